@@ -1,0 +1,49 @@
+using So.Sim.Fitting;
+using So.Sim.Mining;
+
+namespace So.Sim.Crafting;
+
+public sealed record RecycleReturn(string Skill, int Rank, IReadOnlyList<string> Modules,
+    OreFamily? Family, string Item, double Each, double PerTonne)
+{
+    public SocketStandard? Standard { get; init; }
+}
+
+public sealed class RecyclingDef
+{
+    public IReadOnlyDictionary<string, OreFamily> Families { get; }
+    public IReadOnlyList<RecycleReturn> Returns { get; }
+    private RecyclingDef(IReadOnlyDictionary<string, OreFamily> families, IReadOnlyList<RecycleReturn> returns)
+        => (Families, Returns) = (families, returns);
+
+    public static readonly RecyclingDef Empty = new(
+        new Dictionary<string, OreFamily>(StringComparer.Ordinal), []);
+
+    // A module's ore family, looked up by the base of its module family.
+    public OreFamily? FamilyOf(string moduleId) =>
+        Families.TryGetValue(OriginModules.FamilyOf(moduleId).Base, out var family) ? family : null;
+
+    public sealed class Model
+    {
+        public List<FamilyModel> Families { get; set; } = [];
+        public List<ReturnModel> Returns { get; set; } = [];
+    }
+
+    public sealed class FamilyModel
+    {
+        public OreFamily Family { get; set; }
+        public string[] Modules { get; set; } = [];
+    }
+
+    public sealed class ReturnModel
+    {
+        public string Skill { get; set; } = "";
+        public int Rank { get; set; }
+        public string[] Modules { get; set; } = [];
+        public OreFamily? Family { get; set; }
+        public string Item { get; set; } = "";
+        public SocketStandard? Standard { get; set; }
+        public double Each { get; set; }
+        public double PerTonne { get; set; }
+    }
+}

@@ -1,0 +1,382 @@
+using So.Sim.Combat;
+using So.Sim.Fitting;
+using So.Sim.Flight;
+using So.Sim.Traffic;
+using So.Sim.World;
+
+using static So.Sim.Combat.CombatAi;
+
+namespace So.Sim.Fleet;
+
+/// <summary>
+/// A 1v1 between the sector's worker and a pirate, carried to its end.
+///
+/// <para>
+/// One tick, in this order: the worker decides, then the pirate, then both ships fly, then
+/// the turrets track, then the volleys each ship's guns allow, then the slugs that are due
+/// land, then regen, then the end conditions are checked.
+/// </para>
+/// </summary>
+public static class EncounterModel
+{
+    /// <summary>Stored on each Encounter. Setups from version 3 on steer with CombatAi.Engage.</summary>
+    public const int Version = 3;
+
+    /// <summary>The distance setups before version 3 close to.</summary>
+    public const double LegacyStandoff = 450;
+
+    // -- parameters that are deliberately not per-ship yet ------------------------------
+
+    /// <summary>How often a pirate that is still fighting reconsiders whether to run.</summary>
+    public const int ScanTicks = 15;
+
+    public const int MaxTicks = 9000;
+
+    /// <summary>The cruise speed while closing on a standoff.</summary>
+    public const double ChaseSpeed = 300;
+
+    public const double BreakOffHull = 0.25;
+
+    /// <summary>Ships this far apart, with the worker not docked, end the fight as escaped.</summary>
+    public const double BreakOffRange = 9000;
+
+    /// <summary>One calculation per thread, reused from fight to fight.</summary>
+    [System.ThreadStatic]
+    private static Calculation? _scratch;
+
+    /// <summary>
+    /// The gap between the worker and the pirate at spawn, from 1 200 to 3 000, read from the
+    /// seed. SplitMix rather than System.Random, whose algorithm can change between runtimes.
+    /// </summary>
+    public static double GapFrom(ulong seed) => 1_200 + 1_800 * new SplitMix(seed).NextDouble();
+
+    /// <summary>
+    /// Beam DPS plus driver damage per second at the rate the drivers can actually be fired.
+    /// </summary>
+    public static double Firepower(Fit fit) =>
+        fit.Lasers.Sum(l => fit.WeaponScaled(l.Module.Beam.Dps)) +
+        fit.Drivers.Sum(d => d.Module.Driver.Damage * 30.0 / Math.Max(1, fit.Cooldown(d.Module.Driver)));
+
+    public static (EncounterOutcome Outcome, EncounterFrame Final) Resolve(EncounterSetup setup, double cruise)
+    {
+        var calculation = Scratch.Begin(setup, cruise);
+        while (calculation.Step()) { }
+        return (calculation.Outcome, calculation.Frame);
+    }
+
+    public static EncounterFrame At(EncounterSetup setup, double cruise, int ticks)
+    {
+        var calculation = Scratch.Begin(setup, cruise);
+        while (calculation.Frame.Ticks < ticks && calculation.Step()) { }
+        return calculation.Frame;
+    }
+
+    private static EncounterModel.Calculation Scratch => _scratch ??= new();
+
+    /// <remarks>
+    /// Reused between fights: Begin refills its arrays rather than allocating new ones.
+    /// </remarks>
+    public sealed class Calculation
+    {
+        private int[] _wTurrets = [], _pTurrets = [], _wCool = [], _pCool = [];
+
+        /// <summary>
+        /// Slugs in flight: the tick each lands, whether it is aimed at the worker, and the
+        /// driver that fired it.
+        /// </summary>
+        private readonly List<(int Due, bool OnWorker, DriverStats Stats)> _slugs = [];
+        private EncounterSetup _s = default!;
+        private double _cruise;
+        private ShipState _w = default!, _p = default!;
+        private PilotState _wp;
+        private Defenses _wd, _pd;
+        private uint _shots;
+        private Gunnery _wGuns = default!, _pGuns = default!;
+        private bool _press, _fleeing, _done, _pirateRuns;
+        private int _t;
+
+        public EncounterOutcome Outcome { get; private set; }
+
+        public EncounterFrame Frame => new(_t, _w, _wd, _wp.Docked, _p, _pd);
+
+        public bool Done => _done;
+
+        public Calculation Begin(EncounterSetup s, double cruise)
+        {
+            var setup = _s = s;
+
+            var heading = FixedAngle.HeadingOf(setup.Direction.X, setup.Direction.Y);
+            _cruise = cruise;
+            _w = new(setup.Origin, setup.Direction * setup.WorkerSpeed, heading, setup.WorkerCargo);
+            _p = new(setup.Origin - setup.Direction * setup.Gap, setup.Direction * setup.PirateSpeed, heading);
+            _wp = default;
+            _wd = setup.WorkerStart;
+            _pd = setup.PirateStart;
+
+            Fill(ref _wTurrets, setup.WorkerFit.Lasers.Count, heading);
+            Fill(ref _pTurrets, setup.PirateFit.Lasers.Count, heading);
+            Fill(ref _wCool, setup.WorkerFit.Drivers.Count, 0);
+            Fill(ref _pCool, setup.PirateFit.Drivers.Count, 0);
+
+            Magazines(setup.WorkerFit, ref _wMag, ref _wFull, ref _wSpends);
+            Magazines(setup.PirateFit, ref _pMag, ref _pFull, ref _pSpends);
+            _slugs.Clear();
+            _safe[0] = setup.Safe;
+            _wGuns = GunsOf(setup.WorkerFit);
+            _pGuns = GunsOf(setup.PirateFit);
+            _shots = 0;
+            _press = false;
+            _pirateRuns = false;
+            _done = false;
+            _t = 0;
+            Outcome = EncounterOutcome.Escaped;
+            _fleeing = setup.Mode == IfAttacked.Flee;
+            return this;
+        }
+
+        private static void Fill(ref int[] a, int n, int value)
+        {
+            if (a.Length != n) a = n == 0 ? [] : new int[n];
+            System.Array.Fill(a, value);
+        }
+
+        /// <remarks>
+        /// Fills one side's magazines: the shots in a load, the full load, and whether a volley
+        /// spends a shot, which a grown round does not.
+        /// </remarks>
+        private static void Magazines(Fit fit, ref int[] mags, ref int[] full, ref int[] spends)
+        {
+            var n = fit.Drivers.Count;
+            Fill(ref mags, n, 0);
+            Fill(ref full, n, 0);
+            Fill(ref spends, n, 0);
+            for (var i = 0; i < n; i++)
+            {
+                var driver = fit.Drivers[i].Module;
+                mags[i] = full[i] = Ammo.MagazineShots(driver, 0);
+                spends[i] = Ammo.KindOf(driver) is not AmmoKind.Grown ? 1 : 0;
+            }
+        }
+
+        /// <summary>
+        /// The safe body, as the one-element list Piloting reads.
+        /// </summary>
+        private readonly Body[] _safe = [default!];
+
+        /// <summary>
+        /// Runs up to <paramref name="steps"/> ticks and returns whether the fight has ended.
+        /// </summary>
+        public bool Step(int steps)
+        {
+            for (var i = 0; i < steps && !_done; i++) Step();
+            return _done;
+        }
+
+        private static ShipInput Safe(ShipState me, HullStats hull, double hit, Vec2 goal, double cruise, double arrive, ShipState other, double otherHit, bool ignoreOther, Body? body, Vec2 match = default)
+        {
+            var wanted = match + NpcSteering.Wanted(me, hull, goal, cruise, arrive);
+            if (!ignoreOther) wanted = Avoidance.AvoidShip(me, hull, hit, wanted, other, otherHit, goal);
+            if (body is { } b) wanted = Avoidance.AvoidBody(me, hull, hit, wanted, b, goal);
+            var input = NpcSteering.Toward(me, hull, wanted);
+            return ignoreOther ? input : Avoidance.GuardShip(input, me, hull, hit, other, otherHit);
+        }
+
+        private (Vec2 Standoff, bool Firing) Decide(in Gunnery guns, ShipState me, ShipState enemy)
+        {
+            if (_s.Version >= 3)
+            {
+                var (standoff, _, firing) = Engage(in guns, me, enemy);
+                return (standoff, firing);
+            }
+
+            var rel = enemy.Position - me.Position;
+            return (enemy.Position - NpcSteering.Unit(rel, new(0, 1)) * LegacyStandoff, rel.Length < 900);
+        }
+
+        public bool Step()
+        {
+            if (_done) return false;
+            if (!Tick()) _done = true;
+            return !_done;
+        }
+
+        private bool Tick()
+        {
+            if (_t >= MaxTicks) return false;
+
+            var fit = _s.WorkerFit;
+            var theirs = _s.PirateFit;
+            var wd = _s.WorkerStats;
+            var pd = _s.PirateStats;
+
+            // -- worker -------------------------------------------------------------------
+            // The worker breaks off once its hull falls below its break-off share.
+            if (!_fleeing && _wd.Hull < _s.WorkerBreakOff * _s.WorkerStats.HullMax) _fleeing = true;
+
+            // It also breaks off as soon as either ship is under the safe body's protection.
+            if (!_fleeing && (_s.Safe.Protects(_w.Position) || _s.Safe.Protects(_p.Position))) _fleeing = true;
+
+            ShipInput w;
+            if (_fleeing)
+            {
+                var end = _s.Safe;
+                var gate = Piloting.DockableBody(_w, _safe);
+                if (gate is not null)
+                {
+                    // The press alternates every tick, so docking always sees a fresh press.
+                    _press = !_press;
+                    w = new(Press: _press);
+                }
+                else
+                    // Head for a point inside the safe body, 0.4 of its radius from its centre.
+                    w = Safe(_w, fit.Stats, wd.HitRadius, end.Position + NpcSteering.Unit(_w.Position - end.Position, new(0, -1)) * (end.Radius * 0.4), _cruise, 0, _p, pd.HitRadius, false, null);
+            }
+            else
+            {
+                var (standoff, firing) = Decide(_wGuns, _w, _p);
+                w = NpcSteering.FaceIfIdle(Safe(_w, fit.Stats, wd.HitRadius, standoff, ChaseSpeed, 0, _p, pd.HitRadius, true, _s.Safe, _p.Velocity), _w, fit.Stats, _p.Position) with { Fire = firing };
+            }
+
+            // -- pirate -------------------------------------------------------------------
+            if (!_pirateRuns && _t % ScanTicks == 0)
+                if (_pd.Hull < _s.PirateFleeAt * pd.HullMax || Odds() > _s.PirateNerve)
+                    _pirateRuns = true;
+
+            ShipInput p;
+            if (_pirateRuns)
+                // At twice the cruise speed, straight away from the worker.
+                p = Safe(_p, theirs.Stats, pd.HitRadius, _p.Position + NpcSteering.Unit(_p.Position - _w.Position, new(0, 1)) * 4000, _cruise * 2, 0, _w, wd.HitRadius, false, _s.Safe);
+            else
+            {
+                var (standoff, firing) = Decide(_pGuns, _p, _w);
+                p = NpcSteering.FaceIfIdle(Safe(_p, theirs.Stats, pd.HitRadius, standoff, ChaseSpeed, 0, _w, wd.HitRadius, true, _s.Safe, _w.Velocity), _p, theirs.Stats, _w.Position) with { Fire = firing };
+            }
+
+            if (_wd.IsDisabled(_s.WorkerStats)) w = ShipInput.None;
+            if (_pd.IsDisabled(_s.PirateStats)) p = ShipInput.None;
+
+            // -- flight -------------------------------------------------------------------
+            (_w, _wp) = Piloting.Step(_w, _wp, w, fit.Stats, _safe);
+            _p = FlightModel.Step(_p, p, theirs.Stats);
+
+            if (_wp.Docked) w = ShipInput.None;
+
+            // -- combat -------------------------------------------------------------------
+            Track(_wTurrets, fit, _w, _p);
+            Track(_pTurrets, theirs, _p, _w);
+
+            for (var i = 0; i < _wCool.Length; i++) if (_wCool[i] > 0) _wCool[i]--;
+            for (var i = 0; i < _pCool.Length; i++) if (_pCool[i] > 0) _pCool[i]--;
+
+            if (w.Fire) Fire(fit, _w, _wTurrets, _wCool, _p, ref _pd, onWorker: false, targetSafe: false);
+            if (p.Fire) Fire(theirs, _p, _pTurrets, _pCool, _w, ref _wd, onWorker: true, targetSafe: _wp.Docked || _s.Safe.Protects(_w.Position));
+
+            for (var i = _slugs.Count - 1; i >= 0; i--)
+            {
+                if (_slugs[i].Due > _t) continue;
+                var s = _slugs[i].Stats;
+                if (_slugs[i].OnWorker)
+                {
+                    if (!_wp.Docked && !_s.Safe.Protects(_w.Position) && !_wd.IsDestroyed)
+                        _wd = Damage.Apply(_wd, s.Damage, s.VsShield, s.VsArmour, s.VsHull);
+                }
+                else if (!_pd.IsDestroyed)
+                    _pd = Damage.Apply(_pd, s.Damage * _s.WorkerFirepower, s.VsShield, s.VsArmour, s.VsHull);
+                _slugs.RemoveAt(i);
+            }
+
+            _wd = Damage.Regen(_wd, _s.WorkerStats);
+            _pd = Damage.Regen(_pd, _s.PirateStats);
+            _t++;
+
+            // The worker's destruction is checked first when both fall on the same tick.
+            if (_wd.IsDestroyed) { Outcome = EncounterOutcome.Destroyed; return false; }
+            if (_pd.IsDestroyed) { Outcome = EncounterOutcome.PirateDestroyed; return false; }
+            if (!_wp.Docked && (_w.Position - _p.Position).Length > BreakOffRange) { Outcome = EncounterOutcome.Escaped; return false; }
+            return true;
+        }
+
+        private double Odds()
+        {
+            if (double.IsPositiveInfinity(_s.PirateNerve)) return 0;
+            var mine = Threat.Strength(_s.PirateFit, _pd, _s.PirateStats);
+            return mine <= 1e-9 ? double.PositiveInfinity : Threat.Strength(_s.WorkerFit, _wd, _s.WorkerStats) * _s.WorkerFirepower / mine;
+        }
+
+        /// <remarks>
+        /// Turns each laser turret toward the target, within the laser's arc and its tracking
+        /// rate per tick.
+        /// </remarks>
+        private static void Track(int[] turrets, Fit fit, ShipState me, ShipState target)
+        {
+            for (var i = 0; i < turrets.Length; i++)
+            {
+                var beam = fit.Lasers[i].Module.Beam;
+                var rel = target.Position - fit.Lasers[i].Mount.At(me);
+                var wanted = FixedAngle.HeadingOf(rel.X, rel.Y);
+                var aim = Math.Clamp(FixedAngle.Delta(me.Heading, wanted), -beam.HalfArc, beam.HalfArc);
+                var turret = Math.Clamp(FixedAngle.Delta(me.Heading, turrets[i]), -beam.HalfArc, beam.HalfArc);
+                var step = Math.Clamp(aim - turret, -beam.TrackPerTick, beam.TrackPerTick);
+                turrets[i] = FixedAngle.Normalize(me.Heading + turret + step);
+            }
+        }
+
+        private int[] _wMag = [], _pMag = [], _wFull = [], _pFull = [], _wSpends = [], _pSpends = [];
+        private void Fire(Fit fit, ShipState me, int[] turrets, int[] cool, ShipState target, ref Defenses hit, bool onWorker, bool targetSafe)
+        {
+            if (_s.Safe.Protects(me.Position)) return;
+            var durability = onWorker ? _s.WorkerStats : _s.PirateStats;
+
+            if (!targetSafe && !hit.IsDestroyed)
+                for (var i = 0; i < fit.Lasers.Count; i++)
+                {
+                    var beam = fit.Lasers[i].Module.Beam;
+                    var rel = target.Position - fit.Lasers[i].Mount.At(me);
+                    if (rel.Length > beam.Range) continue;
+                    var wanted = FixedAngle.HeadingOf(rel.X, rel.Y);
+                    if (Math.Abs(FixedAngle.Delta(me.Heading, wanted)) > beam.HalfArc) continue;
+                    if (Math.Abs(FixedAngle.Delta(turrets[i], wanted)) > beam.OnTarget) continue;
+                    hit = Damage.Apply(hit, fit.WeaponScaled(beam.Dps * (1.0 / 30)) * (onWorker ? 1 : _s.WorkerFirepower),
+                        beam.VsShield, beam.VsArmour, beam.VsHull);
+                }
+
+            for (var i = 0; i < fit.Drivers.Count; i++)
+            {
+                if (cool[i] != 0) continue;
+                var d = fit.Drivers[i].Module.Driver;
+                cool[i] = fit.Cooldown(d);
+
+                // A loader spends one shot on every volley; a grown round is free.
+                var mags = onWorker ? _pMag : _wMag;
+                if (i < mags.Length && mags[i] > 0 && (onWorker ? _pSpends : _wSpends)[i] != 0 && --mags[i] == 0)
+                {
+                    mags[i] = (onWorker ? _pFull : _wFull)[i];
+                    // Reloading an emptied magazine takes at least ninety-one ticks.
+                    cool[i] = Math.Max(cool[i], 91);
+                }
+
+                var origin = fit.Drivers[i].Mount.At(me);
+                var muzzle = me.Velocity + me.Forward * d.Speed;
+                var rel = target.Position - origin;
+                if (d.AimHalfArc > 0)
+                {
+                    var range = rel.Length;
+                    if (range > 0 && range <= d.Range && Math.Abs(FixedAngle.Delta(me.Heading,
+                        FixedAngle.HeadingOf(rel.X, rel.Y))) <= d.AimHalfArc)
+                        muzzle = me.Velocity + rel * (d.Speed / range);
+                }
+
+                if (d.Spread > 0) muzzle = ShotSpread.Apply(muzzle, me.Velocity, ++_shots, d.Spread,
+                    onWorker ? _s.PirateSpread : 1);
+
+                // The slug's closest approach to the target within its lifetime; a miss is dropped.
+                var closing = target.Velocity - muzzle;
+                var travel = d.LifeTicks * (1.0 / 30);
+                var dt2 = closing.LengthSquared;
+                var t = dt2 < 1e-9 ? 0.0 : Math.Clamp(-(rel.X * closing.X + rel.Y * closing.Y) / dt2, 0, travel);
+                if ((rel + closing * t).Length > durability.HitRadius) continue;
+                _slugs.Add((_t + Math.Max(1, (int)Math.Ceiling(t / (1.0 / 30))), onWorker, d));
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace So.Sim.Creatures;
+
+public enum GrazerEventKind : byte {
+    Pulse,
+    Skim,
+    Harassed
+}

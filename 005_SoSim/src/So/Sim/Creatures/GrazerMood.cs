@@ -1,0 +1,8 @@
+namespace So.Sim.Creatures;
+
+public enum GrazerMood : byte {
+    Drift,
+    Graze,
+    Flee,
+    Defend
+}

@@ -1,0 +1,7 @@
+namespace So.Sim.Economy;
+
+public enum Career : byte {
+    Miner,
+    Trader,
+    Fighter
+}

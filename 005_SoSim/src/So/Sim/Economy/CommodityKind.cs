@@ -1,0 +1,3 @@
+namespace So.Sim.Economy;
+
+public enum CommodityKind : byte { Ore, Ice, Scrap, Good }

@@ -1,0 +1,4 @@
+namespace So.Sim.Economy;
+
+public enum ContractKind : byte { Delivery, Supply, Hunter, Bounty }
+public enum ContractState : byte { Open, Taken }

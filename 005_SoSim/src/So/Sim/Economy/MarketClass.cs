@@ -1,0 +1,4 @@
+namespace So.Sim.Economy;
+
+// How big / what kind of economy a body has.
+public enum MarketClass : byte { Outpost, Colony, Port, Hub, Capital }

@@ -1,0 +1,3 @@
+namespace So.Sim.Economy;
+
+public enum ParcelState : byte { InTransit, Waiting, Returning, Done }

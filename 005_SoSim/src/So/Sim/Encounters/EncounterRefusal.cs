@@ -1,0 +1,4 @@
+namespace So.Sim.Encounters;
+
+// Why a step was refused.
+public enum EncounterRefusal : byte { None, NotNow, StepExpired, RequirementMissing, NoHoldSpace, Locked, NotThere }

@@ -1,0 +1,3 @@
+namespace So.Sim.Encounters;
+
+public enum EncounterResult : byte { None, Good, Mixed, Bad }

@@ -1,0 +1,3 @@
+namespace So.Sim.Fitting;
+
+public enum ModuleSize : byte { S, M, L, XL, XXL }

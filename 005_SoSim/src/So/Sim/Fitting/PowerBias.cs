@@ -1,0 +1,3 @@
+namespace So.Sim.Fitting;
+
+public enum PowerBias : byte { Auto, Weapons, Shields, Engines }

@@ -1,0 +1,3 @@
+namespace So.Sim.Fitting;
+
+public enum ScannerKind : byte { None, Cargo, Outfit, Tactical }

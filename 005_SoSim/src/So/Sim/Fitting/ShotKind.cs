@@ -1,0 +1,3 @@
+namespace So.Sim.Fitting;
+
+public enum ShotKind : byte { Slug, Bolt, Rocket, Missile, Mine }

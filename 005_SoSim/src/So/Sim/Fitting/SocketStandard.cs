@@ -1,0 +1,3 @@
+namespace So.Sim.Fitting;
+
+public enum SocketStandard : byte { Sol, Ai, Organic }

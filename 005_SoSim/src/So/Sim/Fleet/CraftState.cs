@@ -1,0 +1,3 @@
+namespace So.Sim.Fleet;
+
+public enum CraftState : byte { Launching, Defending, Attacking, Returning, Deactivated, Working, Probing }

@@ -1,0 +1,4 @@
+namespace So.Sim.Fleet;
+
+// A resolved encounter's verdict.
+public enum EncounterOutcome : byte { Escaped, Destroyed, PirateDestroyed }

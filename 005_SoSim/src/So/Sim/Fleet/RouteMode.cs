@@ -1,0 +1,3 @@
+namespace So.Sim.Fleet;
+
+public enum RouteMode : byte { Fastest, Safest, FewestStops }

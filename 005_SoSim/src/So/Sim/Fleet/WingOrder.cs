@@ -1,0 +1,3 @@
+namespace So.Sim.Fleet;
+
+public enum WingOrder : byte { Defend, Attack, Recall }

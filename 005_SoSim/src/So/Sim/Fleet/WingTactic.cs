@@ -1,0 +1,3 @@
+namespace So.Sim.Fleet;
+
+public enum WingTactic : byte { None, Screen, Focus }

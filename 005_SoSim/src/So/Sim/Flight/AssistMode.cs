@@ -1,0 +1,13 @@
+namespace So.Sim.Flight;
+
+public enum AssistMode : byte {
+    None,
+    Approach,
+    MatchSpeed,
+    Orbit,
+    KeepAtRange,
+    Pursuit,
+    HoldPosition,
+    Screen,
+    RecoveryCircle,
+}

@@ -1,0 +1,3 @@
+namespace So.Sim.Heists;
+
+public enum HeistPhase : byte { Scope, Prep, Finale, Getaway, Done, Blown, Walked, Failed }

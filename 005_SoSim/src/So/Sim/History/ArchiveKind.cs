@@ -1,0 +1,3 @@
+namespace So.Sim.History;
+
+public enum ArchiveKind : byte { Salvage, Warnings, Occupied }

@@ -1,0 +1,3 @@
+namespace So.Sim.History;
+
+public enum DroneLayer : byte { Outer, Vault, Station }

@@ -1,0 +1,3 @@
+namespace So.Sim.History;
+
+public enum ElderTemplate : byte { Setters, Gatewrights, Shellwrights, Sowers, Bellmakers, Breakers, Latchmakers }

@@ -1,0 +1,4 @@
+namespace So.Sim.History;
+
+// Persisted by name — keep order stable.
+public enum Habitat : byte { Ocean, UnderIce, Desert, Garden, Tundra, GasGiant, Twilight, HighGravity, Caverns, Volcanic }

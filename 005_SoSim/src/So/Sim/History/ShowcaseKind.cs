@@ -1,0 +1,3 @@
+namespace So.Sim.History;
+
+public enum ShowcaseKind : byte { People, Fauna, Wildlife }

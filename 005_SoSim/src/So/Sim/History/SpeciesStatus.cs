@@ -1,0 +1,3 @@
+namespace So.Sim.History;
+
+public enum SpeciesStatus : byte { Alive, Dormant, Absorbed, Extinct }

@@ -1,0 +1,3 @@
+namespace So.Sim.Languages;
+
+public enum LanguageState { Unheard, Heard, Named }

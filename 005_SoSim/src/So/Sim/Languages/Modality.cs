@@ -1,0 +1,3 @@
+namespace So.Sim.Languages;
+
+public enum Modality : byte { Vocal, Written, EmProtocol, Chemical, Chromatic, Mixed }

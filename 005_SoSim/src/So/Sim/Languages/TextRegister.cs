@@ -1,0 +1,3 @@
+namespace So.Sim.Languages;
+
+public enum TextRegister : byte { Everyday, Formal, Trade, Ritual }

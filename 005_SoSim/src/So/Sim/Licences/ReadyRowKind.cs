@@ -1,0 +1,3 @@
+namespace So.Sim.Licences;
+
+public enum ReadyRowKind : byte { Piloting, Training, Skill, OtherSkill, Papers, Language }

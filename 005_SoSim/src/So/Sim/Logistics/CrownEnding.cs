@@ -1,0 +1,4 @@
+namespace So.Sim.Logistics;
+
+// How the act ended.
+public enum CrownEnding : byte { Standing, Toppled, Inherited }

@@ -1,0 +1,3 @@
+namespace So.Sim.Logistics;
+
+public enum EscapeFrame : byte { Gate, Callisto, Belt }

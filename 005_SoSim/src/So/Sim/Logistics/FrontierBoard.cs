@@ -1,0 +1,3 @@
+namespace So.Sim.Logistics;
+
+public enum FrontierBoard : byte { Colony, Pirate, Black }

@@ -1,0 +1,3 @@
+namespace So.Sim.Logistics;
+
+public enum SaltEnding : byte { None, Fought, Paid, Brokered }

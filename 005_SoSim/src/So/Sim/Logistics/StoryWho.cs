@@ -1,0 +1,4 @@
+namespace So.Sim.Logistics;
+
+// Who speaks a mission's own side of a thread.
+public enum StoryWho : byte { Origin, Outsider, Anyone, Members }

@@ -1,0 +1,3 @@
+namespace So.Sim.Logistics;
+
+public enum TrainingKind : byte { FlightLesson, HaulingRun, Exercise, PilotingChallenge }

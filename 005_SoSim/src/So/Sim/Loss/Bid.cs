@@ -1,0 +1,5 @@
+using So.Sim.Economy;
+
+namespace So.Sim.Loss;
+
+public enum BidRefusal : byte { None, Closed, TooLow, NotEnoughCredits, NoSuchLot, AlreadyBid }

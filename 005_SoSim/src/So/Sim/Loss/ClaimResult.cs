@@ -1,0 +1,3 @@
+namespace So.Sim.Loss;
+
+public enum ClaimResult : byte { Paid, NotPvpCovered, NoUnit }

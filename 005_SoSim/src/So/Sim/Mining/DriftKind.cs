@@ -1,0 +1,3 @@
+namespace So.Sim.Mining;
+
+public enum DriftKind : byte { Megasite, Elder, Hazard }

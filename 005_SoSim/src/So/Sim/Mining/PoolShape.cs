@@ -1,0 +1,3 @@
+namespace So.Sim.Mining;
+
+public enum PoolShape : byte { Zone, Disk, BehindShock, Ring }

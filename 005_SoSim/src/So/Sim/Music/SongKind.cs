@@ -1,0 +1,3 @@
+namespace So.Sim.Music;
+
+public enum SongKind { Background, Arrival, Encounter }

@@ -1,0 +1,3 @@
+namespace So.Sim.Science;
+
+public enum BlightRefusal : byte { None, Protected, Refuge, Open, OwnSide, NotWartime, LockedOut, Weaker, NotAHolding }

@@ -1,0 +1,3 @@
+namespace So.Sim.Science;
+
+public enum ContaminationSource : byte { GraftWasp, RemoraTick, ContactMark, Canister }

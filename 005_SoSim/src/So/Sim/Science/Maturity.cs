@@ -1,0 +1,3 @@
+namespace So.Sim.Science;
+
+public enum Maturity : byte { Young, Mature, Old }

@@ -1,0 +1,3 @@
+namespace So.Sim.Science;
+
+public enum WorldSiteKind : byte { Grid, Preserve, Dig, Anomaly, Sealed }

@@ -1,0 +1,3 @@
+namespace So.Sim.Secrets;
+
+public enum SecretTier : byte { Player, Chapter, Myth }

@@ -1,0 +1,2 @@
+namespace So.ClientCore;
+public sealed record LinkConditions(int OneWayDelayMs, double LossPercent, int Seed = 1);

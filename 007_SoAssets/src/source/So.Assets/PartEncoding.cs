@@ -1,0 +1,6 @@
+namespace So.Assets;
+
+public enum PartEncoding : byte
+{
+    Raw, Compact,
+}

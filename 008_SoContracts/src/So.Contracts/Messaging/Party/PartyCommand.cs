@@ -1,0 +1,16 @@
+using So.Contracts.Messaging.Party.Enums;
+
+namespace So.Contracts.Messaging.Party;
+
+/// <summary>Client->Server request to mutate the sender's party.</summary>
+[Message(1510)]
+public sealed record PartyCommand
+{
+    [Field(1)] public required Guid CommandId { get; init; }
+    [Field(2)] public required PartyCommandCode Kind { get; init; }
+
+    [Field(3, MaxLength = 32)]
+    public string Name { get; init; } = "";
+
+    [Field(4)] public required Guid PartyId { get; init; }
+}

@@ -1,0 +1,11 @@
+namespace So.Contracts.Messaging.Party;
+
+/// <summary>A pending party invite: which party and who sent it.</summary>
+[Message(1513)]
+public sealed record PartyInviteInfo
+{
+    [Field(1)] public required Guid PartyId { get; init; }
+
+    [Field(2, MaxLength = 32)]
+    public string From { get; init; } = "";
+}

@@ -1,0 +1,42 @@
+using So.Protocol;
+
+namespace So.Contracts;
+
+[Message((ushort)GameMsg.AdminAuditView)]
+public sealed record AdminAuditView
+{
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2, MaxLength = 100)] public AdminAuditEntry[] Entries { get; init; } = [];
+}
+
+[Message((ushort)GameMsg.AdminAuditEntry)]
+public sealed record AdminAuditEntry
+{
+    [Field(1)] public long AtMs { get; init; }
+    [Field(2, MaxLength = 64)] public string Actor { get; init; } = "";
+    [Field(3)] public AdminRole Role { get; init; }
+    [Field(4)] public AdminAction Action { get; init; }
+    [Field(5, MaxLength = 64)] public string Target { get; init; } = "";
+    [Field(6, MaxLength = 200)] public string Reason { get; init; } = "";
+    [Field(7, MaxLength = 64)] public string Source { get; init; } = "";
+    [Field(8, MaxLength = 32)] public string Outcome { get; init; } = "";
+    [Field(9, MaxLength = 200)] public string Detail { get; init; } = "";
+}
+
+[Message((ushort)GameMsg.AdminNotice)]
+public sealed record AdminNotice
+{
+    [Field(1)] public SanctionKind Kind { get; init; }
+    [Field(2, MaxLength = 200)] public string Reason { get; init; } = "";
+    /// <summary>Ban and Mute end; Kick and Warn are approximately now.</summary>
+    [Field(3)] public long UntilMs { get; init; }
+}
+
+/// <summary>The single envelope every console command gets back.</summary>
+[Message((ushort)GameMsg.AdminTextResult)]
+public sealed record AdminTextResult
+{
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public bool Ok { get; init; }
+    [Field(3, MaxLength = 8000)] public string Text { get; init; } = "";
+}

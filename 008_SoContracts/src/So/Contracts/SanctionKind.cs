@@ -1,0 +1,9 @@
+namespace So.Contracts;
+
+
+public enum SanctionKind : byte
+{
+	Mute = 0,
+	Ban = 1,
+	Caution = 2,
+}

@@ -1,0 +1,10 @@
+namespace So.Contracts;
+
+public enum BackgroundPattern : byte
+{
+    None = 0,
+    Grid = 1,
+    Scanlines = 2,
+    Stars = 3,
+    Vignette = 4,
+}

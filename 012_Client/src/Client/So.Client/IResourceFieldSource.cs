@@ -1,0 +1,6 @@
+namespace So.Client;
+
+public interface IResourceFieldSource
+{
+    IReadOnlyList<MapResourceField> ResourceFields { get; }
+}

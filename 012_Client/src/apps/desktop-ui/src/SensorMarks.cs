@@ -1,0 +1,140 @@
+using So.ClientCore;
+using So.Sim;
+using So.Sim.Mining;
+using So.Sim.Net;
+using So.UI;
+
+namespace So.Client;
+
+/// <summary>
+/// How sensed things are drawn: ship contacts as arrowheads with rings and role marks,
+/// rocks by what scan has revealed about them.
+/// </summary>
+internal static class SensorMarks
+{
+    public readonly static uint RockGrey = Theme.Rgba((byte)150, (byte)150, (byte)150, (byte)170);
+
+    public readonly static uint Halo = Theme.Rgba((byte)255, (byte)255, (byte)255, (byte)210);
+
+    /// <summary>One colour per <see cref="OreFamily"/>, with a colour-blind-safe alternative.</summary>
+    public static uint FamilyColour(OreFamily family)
+    {
+        return family switch
+        {
+            OreFamily.Scrap => Theme.ColourBlind ? Theme.Rgba((byte)204, (byte)121, (byte)167, (byte)255) : Theme.Rgba((byte)186, (byte)176, (byte)160, (byte)255),
+            OreFamily.Metallic => Theme.ColourBlind ? Theme.Rgba((byte)0, (byte)158, (byte)115, (byte)255) : Theme.Rgba((byte)70, (byte)200, (byte)180, (byte)255),
+            OreFamily.SemiMetallic => Theme.ColourBlind ? Theme.Rgba((byte)240, (byte)228, (byte)66, (byte)255) : Theme.Rgba((byte)236, (byte)196, (byte)70, (byte)255),
+            OreFamily.Crystal => Theme.ColourBlind ? Theme.Rgba((byte)86, (byte)180, (byte)233, (byte)255) : Theme.Rgba((byte)150, (byte)200, (byte)240, (byte)255),
+            OreFamily.HighTech => Theme.ColourBlind ? Theme.Rgba((byte)0, (byte)114, (byte)178, (byte)255) : Theme.Rgba((byte)120, (byte)196, (byte)110, (byte)255),
+            _ => Theme.Rgba((byte)150, (byte)150, (byte)150, (byte)255),
+        };
+    }
+
+    private static readonly float[] ClassScale = new float[4] { 0.8f, 1f, 1.25f, 1.5f };
+
+    /// <summary>
+    /// A ship, at screen point <paramref name="p"/>, sized to <paramref name="size"/> px, oriented along
+    /// <paramref name="forward"/> (world-relative so the screen flip is handled here).
+    /// </summary>
+    public static void Contact(DrawList d, System.Numerics.Vector2 p, Vec2 forward, float size, ContactMarks m, float s, double time, float fade = 1f)
+    {
+        uint num = (m.Hostile ? Theme.Hostile : (m.Friendly ? Theme.Friendly : Theme.Neutral));
+        float num2 = ((m.SizeClass >= 0 && m.SizeClass <= 3) ? ClassScale[m.SizeClass] : 1f);
+        float num3 = fade * (((int)m.Brightness < 0) ? 0.55f : 1f);
+        float num4 = size * num2;
+        System.Numerics.Vector2 left = new System.Numerics.Vector2((float)forward.X, (float)(0.0 - forward.Y));
+        if (left.LengthSquared() < 1E-06f)
+        {
+            left = -System.Numerics.Vector2.UnitY;
+        }
+        left = System.Numerics.Vector2.Normalize(left);
+        System.Numerics.Vector2 up = new System.Numerics.Vector2(0f - left.Y, left.X);
+        System.Numerics.Vector2 p2 = p + left * num4;
+        System.Numerics.Vector2 p3 = p - left * num4 * 0.7f + up * num4 * 0.75f;
+        System.Numerics.Vector2 p4 = p - left * num4 * 0.7f - up * num4 * 0.75f;
+        System.Numerics.Vector2 p5 = p - left * num4 * ((!m.Hostile) ? 0.35f : 0.1f);
+        uint packed = DrawList.WithAlpha(num, num3);
+        d.ConvexFill([p2, p3, p5, p4], packed);
+        float num5 = MathF.Max(1f, MathF.Round(s));
+        if ((int)m.Brightness > 0)
+        {
+            uint packed2 = DrawList.WithAlpha(Theme.Rgba((byte)255, (byte)255, (byte)255, (byte)255), num3);
+            d.Polyline([p2, p3, p5, p4], num5, packed2, true);
+        }
+        if (m.SizeClass == 3)
+        {
+            d.Polyline([
+                p + left * (num4 + 3f * s),
+                p - left * (num4 * 0.7f + 2f * s) + up * (num4 * 0.75f + 3f * s),
+                p - left * (num4 * 0.7f + 2f * s) - up * (num4 * 0.75f + 3f * s)
+            ], num5, packed, true);
+        }
+        if (m.Friendly)
+        {
+            d.Ring(p, num4 + 3f * s, num5, packed);
+        }
+        if (m.Hostile)
+        {
+            float num6 = 0.5f + 0.5f * MathF.Sin((float)(time * 5.0));
+            d.Ring(p, num4 + 3f * s + num6 * 2f * s, num5, DrawList.WithAlpha(num, num3 * (0.4f + 0.5f * num6)));
+        }
+        if (m.Threat)
+        {
+            d.Ring(p, num4 + 6f * s, num5, DrawList.WithAlpha(Theme.Warning, num3 * 0.85f));
+        }
+        float num7 = p.X + num4 + 2.5f * s;
+        uint packed3 = DrawList.WithAlpha(num, num3 * 0.9f);
+        if ((m.Roles & ShipRole.Combat) != 0)
+        {
+            d.Line(new System.Numerics.Vector2(num7, p.Y - 2.5f * s), new System.Numerics.Vector2(num7 + 2f * s, p.Y - 4.5f * s), num5, packed3);
+            num7 += 3.5f * s;
+        }
+        if ((m.Roles & ShipRole.Mining) != 0)
+        {
+            d.Circle(new System.Numerics.Vector2(num7 + 1f * s, p.Y - 3.5f * s), 1.1f * s, packed3);
+            num7 += 3.5f * s;
+        }
+        if ((m.Roles & ShipRole.Salvage) != 0)
+        {
+            d.Line(new System.Numerics.Vector2(num7, p.Y - 3.5f * s), new System.Numerics.Vector2(num7 + 3f * s, p.Y - 3.5f * s), num5, packed3);
+        }
+    }
+
+    /// <summary>A rock by what scan has told you about it. Unknown rock stays the background tone.</summary>
+    public static void Rock(DrawList d, System.Numerics.Vector2 at, AsteroidView rock, float s, float fade = 1f)
+    {
+        if (rock.OreKnown)
+        {
+            uint num = DrawList.WithAlpha(ScanText.OreColour(rock), fade);
+            TierShape(d, at, Ores.Tier(rock.Ore), num, s);
+            return;
+        }
+        if (rock.Swept)
+        {
+            uint num2 = DrawList.WithAlpha((rock.SweepFamily >= 0) ? FamilyColour((OreFamily)(byte)rock.SweepFamily) : Theme.Rgba((byte)190, (byte)190, (byte)190, (byte)210), fade);
+            TierShape(d, at, (int)rock.SweepTier, num2, s);
+            return;
+        }
+        d.Circle(at, 1.3f * s, DrawList.WithAlpha(RockGrey, fade));
+    }
+
+    /// <summary>
+    /// Tier 2+ rock is a diamond, T1 is a dot with a short stem, anything lower a small dot.
+    /// Shape carries the tier, never colour alone.
+    /// </summary>
+    public static void TierShape(DrawList d, System.Numerics.Vector2 at, int tier, uint colour, float s)
+    {
+        if (tier >= 2)
+        {
+            Icons.Diamond(d, at, 2.4f * s, colour, filled: true);
+            return;
+        }
+        if (tier == 1)
+        {
+            d.Circle(at, 1.5f * s, colour);
+            d.Line(at + new System.Numerics.Vector2(0f, -2.2f * s), at + new System.Numerics.Vector2(0f, -4.2f * s), MathF.Max(1f, MathF.Round(s)), colour);
+            return;
+        }
+        d.Circle(at, 1.5f * s, colour);
+    }
+}
