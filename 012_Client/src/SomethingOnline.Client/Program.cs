@@ -14,7 +14,7 @@ using So.UI;
 
 namespace So.Client;
 
-public static class Program
+public static partial class Program
 {
     internal const string UpdateRequiredText = "This version of the game is out of date for the server. Restart it so the launcher can update it.";
     internal const string PilotResetReason = "pilot_reset";
