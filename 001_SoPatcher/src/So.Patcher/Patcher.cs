@@ -36,7 +36,7 @@ public sealed class PatchOptions
 }
 
 /// <summary>How a patch run ended.</summary>
-public enum PatchOutcome { UpToDate, Play, Unsigned }
+public enum PatchOutcome { UpToDate, Play, Unsigned, Offline, NeedsClientUpdate, Failed, AlreadyCurrent = UpToDate }
 
 /// <summary>What a patch run did and how it ended.</summary>
 public sealed record PatchResult(
@@ -50,5 +50,5 @@ public sealed record PatchResult(
     int Removed)
 {
     /// <summary>Whether the content may be launched after this run.</summary>
-    public bool Playable => Outcome is PatchOutcome.UpToDate or PatchOutcome.Play;
+    public bool Playable => Outcome is PatchOutcome.UpToDate or PatchOutcome.Play or PatchOutcome.Offline;
 }

@@ -3,7 +3,7 @@ using So.Catalog;
 namespace So.Patcher;
 
 /// <summary>Where a read-only scan of the content folder stands.</summary>
-public enum ScanOutcome { UpToDate, Play, Unsigned, Offline }
+public enum ScanOutcome { UpToDate, Play, Unsigned, Offline, UpdateAvailable, NeedsClientUpdate, Failed }
 
 /// <summary>Read-only answer to what this content folder needs against the published build.</summary>
 public sealed record ScanResult(

@@ -17,7 +17,7 @@ public enum LiveReadyKind
 /// An on-demand download that landed. The Sim drains these; each kind is fetched to its
 /// final directory through a temp name, so acting on one cannot see half a file.
 /// </summary>
-public sealed record LiveReady(LiveReadyKind Kind, string Path, long Serial = 0, string Label = "");
+public sealed record LiveReady(LiveReadyKind Kind, string Path, long Serial = 0, string Name = "");
 
 /// <summary>
 /// Everything the game downloads between shipped builds (decision 0050): catalogs when an
@@ -113,7 +113,7 @@ public sealed class LiveContent
         try
         {
             var loaded = SignedCatalog.LoadWithHeader(dir, Options.PublicKey, Options.SimBuild);
-            if (loaded is { } hit && hit.files.Serial == serial && (hash is null || hit.files.Hash == hash))
+            if (loaded is { } hit && hit.Files.Serial == serial && (hash is null || hit.Files.Hash == hash))
             {
                 return hit;
             }
@@ -203,8 +203,8 @@ public sealed class LiveContent
             // gone. Names and bytes are served from memory, so a later decode cannot
             // resolve a file against a cache folder that has since changed underneath it.
             return (So.Catalog.CatalogFiles.Create(serial, final,
-                loaded.files.Names.Select(n => new KeyValuePair<string, byte[]>(n, loaded.files.Bytes(n).ToArray()))),
-                loaded.header);
+                loaded.Files.Names.Select(n => new KeyValuePair<string, byte[]>(n, loaded.Files.Bytes(n).ToArray()))),
+                loaded.Header);
         }
         finally
         {
