@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System;
-using So.Network.Abstractions.Serialization;
 
 /// <summary>One of your bets: its stake, its odds at placement, and how it settled.</summary>
 [Message(6304)]

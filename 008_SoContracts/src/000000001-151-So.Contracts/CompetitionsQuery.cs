@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System;
-using So.Network.Abstractions.Serialization;
 
 /// <summary>Asks the Races server for the competition structure.</summary>
 [Message(6300)]

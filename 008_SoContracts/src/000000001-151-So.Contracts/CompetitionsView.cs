@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System;
-using So.Network.Abstractions.Serialization;
 
 /// <summary>The Races rooms: the competition structure, and the heat racing.</summary>
 [Message(6301)]

@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System;
-using So.Network.Abstractions.Serialization;
 
 /// <summary>Registers the competitor in a competition.</summary>
 [Message(6305)]

@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System;
-using So.Network.Abstractions.Serialization;
 
 /// <summary>The state of team heat racing.</summary>
 [Message(6303)]

@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System;
-using So.Network.Abstractions.Serialization;
 
 /// <summary>Marshal tool: sets the behaviour of the Grand Prix course's bump systems.</summary>
 [Message(6308)]

@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System;
-using So.Network.Abstractions.Serialization;
 
 /// <summary>Lays a stake on the current heat. Capped per day; the odds are fixed here.</summary>
 [Message(6306)]

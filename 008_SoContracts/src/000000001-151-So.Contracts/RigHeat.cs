@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System;
-using So.Network.Abstractions.Serialization;
 
 /// <summary>Marshal tool: the next heat favours a team, whoever bets. Admin-only.</summary>
 [Message(6307)]

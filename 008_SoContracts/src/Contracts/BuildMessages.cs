@@ -1,4 +1,3 @@
-using Sekai.Net;
 
 namespace So.Contracts;
 

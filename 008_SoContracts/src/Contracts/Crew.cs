@@ -1,4 +1,3 @@
-using WireShape;
 
 namespace So.Contracts;
 

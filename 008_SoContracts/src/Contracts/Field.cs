@@ -6,9 +6,9 @@ namespace So.Contracts;
 /// Wire number of a property.
 /// </summary>
 [AttributeUsage(AttributeTargets.Property)]
-public sealed class FieldAttribute(int number) : Attribute
+public sealed class FieldAttribute(int order) : Attribute
 {
-    public int Number { get; } = number;
+    public int Number { get; } = order;
 
     /// <summary>
     /// String cap in characters. 0 (default) leaves it unbounded.

@@ -6,6 +6,8 @@ namespace So.Contracts;
 [Message(6607)]
 public sealed record LivingHullInfo
 {
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers] public LivingHullInfo() { }
+
     [Field(1)]
     public required bool Organic { get; init; }
 

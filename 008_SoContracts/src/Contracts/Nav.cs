@@ -1,4 +1,3 @@
-using BeltaNor.Core;
 
 namespace So.Contracts;
 

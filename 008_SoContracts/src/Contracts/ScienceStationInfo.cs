@@ -6,6 +6,8 @@ namespace So.Contracts;
 [Message(6606)]
 public sealed record ScienceStationInfo
 {
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers] public ScienceStationInfo() { }
+
     [Field(1)]
     public required uint SystemId { get; init; }
 

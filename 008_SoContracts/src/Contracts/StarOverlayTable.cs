@@ -1,4 +1,3 @@
-using So.Net;
 namespace So.Contracts;
 
 /// <summary>The visible star sky served to every client for the starfield overlay.</summary>

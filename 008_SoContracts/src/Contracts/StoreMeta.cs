@@ -1,4 +1,3 @@
-using So.Net;
 namespace So.Contracts;
 
 /// <summary>One shelf row: a cosmetic skin offered in the store.</summary>

@@ -1,4 +1,3 @@
-using So.Net;
 namespace So.Contracts;
 
 /// <summary>Slot words carried in StoreItems.slot and Skins.slot. A skin may supply any subset; the

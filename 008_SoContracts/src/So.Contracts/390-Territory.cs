@@ -1,5 +1,3 @@
-using H.Formatters;
-using H.Generators;
 
 namespace So.Contracts;
 

@@ -1,5 +1,4 @@
 using System;
-using Spacial.Codec;
 
 namespace So.Contracts;
 

@@ -39,6 +39,12 @@ public enum AuctionNoticeCode
     Withdrawn = 5,
 
     LotsSpilled = 6,
+
+    Listed = 7,
+
+    Watched = 8,
+
+    ProxyBid = 9,
 }
 
 /// <summary>

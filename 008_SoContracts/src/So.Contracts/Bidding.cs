@@ -1,5 +1,4 @@
 using System;
-using So.Protocol;
 
 namespace So.Contracts;
 

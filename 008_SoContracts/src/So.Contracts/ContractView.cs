@@ -1,4 +1,3 @@
-using NetCode;
 
 namespace So.Contracts;
 

@@ -1,4 +1,3 @@
-using Alis.Builtin.Application.WorldRuntime;
 
 namespace So.Contracts;
 

@@ -1,5 +1,4 @@
 using System;
-using So.Framework;
 
 namespace So.Contracts;
 
@@ -43,6 +42,7 @@ public sealed record AlienRun
 [Message(931u)]
 public sealed record AlienText
 {
+    public static readonly AlienText Unknown = new();
     [Field(1)] public uint Language { get; init; }
     [Field(2, MaxLength = 96)] public AlienRun[] Runs { get; init; } = Array.Empty<AlienRun>();
 }

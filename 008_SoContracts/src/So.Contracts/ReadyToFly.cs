@@ -1,5 +1,4 @@
 using System;
-using NetCode;
 
 namespace So.Contracts;
 

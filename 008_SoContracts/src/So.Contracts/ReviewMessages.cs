@@ -1,5 +1,4 @@
 using System;
-using So.Contracts.Messages;
 
 namespace So.Contracts;
 

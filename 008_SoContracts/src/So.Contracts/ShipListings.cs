@@ -1,5 +1,4 @@
 using System;
-using So.Framework;
 
 namespace So.Contracts;
 

@@ -1,5 +1,4 @@
 using System;
-using Wire;
 
 namespace So.Contracts;
 

@@ -1,5 +1,4 @@
 using System;
-using So.Protocol.Attributes;
 
 namespace So.Contracts;
 

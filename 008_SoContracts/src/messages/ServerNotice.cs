@@ -1,4 +1,3 @@
-using So.Protocol.Attributes;
 
 namespace So.Contracts;
 

@@ -1,5 +1,4 @@
 using System;
-using SteroidOverflow.NET;
 
 namespace So.Contracts;
 

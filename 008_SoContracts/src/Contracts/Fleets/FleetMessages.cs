@@ -1,4 +1,3 @@
-using So.Framework.Networking;
 
 namespace So.Contracts;
 

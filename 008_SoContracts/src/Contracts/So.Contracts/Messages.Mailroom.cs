@@ -1,4 +1,3 @@
-using Sovereign.EffectorCore.Wire;
 
 namespace So.Contracts;
 

@@ -44,5 +44,5 @@ public static class ReportRules
     /// Kinds a CLIENT may file — world kinds come server-witnessed and
     /// never arrive over this wire.
     public static bool PlayerKind(ReportKindCode k) =>
-        k >= ReportKindCode.Jump && k <= ReportKindCode.Late;
+        k >= ReportKindCode.ChatLine && k <= ReportKindCode.Conduct;
 }

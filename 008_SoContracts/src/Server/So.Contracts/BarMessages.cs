@@ -1,4 +1,3 @@
-using Gouda;
 
 namespace So.Contracts;
 

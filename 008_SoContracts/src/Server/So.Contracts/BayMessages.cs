@@ -1,5 +1,4 @@
 using System;
-using Gouda;
 
 namespace So.Contracts;
 

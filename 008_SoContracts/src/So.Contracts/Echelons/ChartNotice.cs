@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System.Buffers;
-using Marlinko;
 
 /// <summary>A notice about the outcome of a chart command.</summary>
 [Message(6654)]

@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 using System.Buffers;
-using Marlinko;
 
 /// <summary>A sales contract for a chart.</summary>
 [Message(6652)]

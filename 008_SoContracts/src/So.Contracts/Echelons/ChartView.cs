@@ -2,7 +2,6 @@ namespace So.Contracts;
 
 using System;
 using System.Buffers;
-using Marlinko;
 
 /// <summary>The charts view: charts on offer, sales contracts, library, and held charts.</summary>
 [Message(6653)]

@@ -2,7 +2,6 @@ namespace So.Contracts;
 
 using System;
 using System.Buffers;
-using Marlinko;
 
 /// <summary>A probe command.</summary>
 [Message(6655)]

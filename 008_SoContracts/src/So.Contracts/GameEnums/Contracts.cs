@@ -248,11 +248,11 @@ public enum SampleOutcomeCode : byte
 
 public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite }
 
-public enum SanctionKind { None, Warning, Mute, Ban }
+public enum SanctionKind { None, Warning, Mute, Ban, Caution, Warn = Warning }
 
-public enum ScanKindCode { Rock, Body, Phenomenon, System, Ship, Fauna, HazardEdge }
+public enum ScanKindCode { Rock, Body, Phenomenon, System, Ship, Fauna, HazardEdge, None }
 
-public enum ScanOutcomeCode { Started, Done, NoScanner, OutOfRange, NoDeepScan, NoSuchObject, Cancelled, NothingDeeper, Docked }
+public enum ScanOutcomeCode { Started, Done, NoScanner, OutOfRange, NoDeepScan, NoSuchObject, Cancelled, NothingDeeper, Docked, None }
 
 public enum ScienceCommandCode : byte
 {
@@ -348,7 +348,8 @@ public enum TerritoryNoticeCode
     FortSiteDestroyed, FortFinished, FortDark, FortWoke, PicketLogged
 }
 
-public enum TitleSaleCommandCode { Offer, Cancel, Accept, Decline }
+// second copy of TitleSaleCommandCode; the build uses So.Contracts/500-Title.cs
+// public enum TitleSaleCommandCode { Offer, Cancel, Accept, Decline }
 
 public enum TrackNoticeCode { Jammed }
 

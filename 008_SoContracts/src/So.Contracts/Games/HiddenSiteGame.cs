@@ -1,4 +1,3 @@
-using Trinity.Network.Messaging;
 
 namespace So.Contracts;
 

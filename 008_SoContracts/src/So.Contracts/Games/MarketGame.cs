@@ -1,5 +1,4 @@
 using System;
-using Trinity.Network.Messaging;
 
 namespace So.Contracts;
 

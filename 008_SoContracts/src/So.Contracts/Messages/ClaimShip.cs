@@ -1,4 +1,3 @@
-using RiftLite.Protocol;
 
 namespace So.Contracts;
 

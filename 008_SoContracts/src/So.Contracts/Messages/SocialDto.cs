@@ -1,4 +1,3 @@
-using So.Protocol;
 
 namespace So.Contracts;
 

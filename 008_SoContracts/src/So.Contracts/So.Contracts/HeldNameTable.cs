@@ -1,5 +1,4 @@
 using System.Buffers;
-using So.Core.Net;
 
 namespace So.Contracts;
 

@@ -1,15 +1,14 @@
-using So.Protocol;
 
 namespace So.Contracts;
 
-[Message((ushort)GameMsg.AdminAuditView)]
+[Message(766)]
 public sealed record AdminAuditView
 {
     [Field(1)] public Guid CommandId { get; init; }
     [Field(2, MaxLength = 100)] public AdminAuditEntry[] Entries { get; init; } = [];
 }
 
-[Message((ushort)GameMsg.AdminAuditEntry)]
+[Message(767)]
 public sealed record AdminAuditEntry
 {
     [Field(1)] public long AtMs { get; init; }
@@ -23,7 +22,7 @@ public sealed record AdminAuditEntry
     [Field(9, MaxLength = 200)] public string Detail { get; init; } = "";
 }
 
-[Message((ushort)GameMsg.AdminNotice)]
+[Message(768)]
 public sealed record AdminNotice
 {
     [Field(1)] public SanctionKind Kind { get; init; }
@@ -33,7 +32,7 @@ public sealed record AdminNotice
 }
 
 /// <summary>The single envelope every console command gets back.</summary>
-[Message((ushort)GameMsg.AdminTextResult)]
+[Message(769)]
 public sealed record AdminTextResult
 {
     [Field(1)] public Guid CommandId { get; init; }

@@ -1,14 +1,13 @@
-using So.Protocol;
 
 namespace So.Contracts;
 
-[Message((ushort)GameMsg.AlertQuery)]
+[Message(2300)]
 public sealed record AlertQuery
 {
     [Field(1)] public bool Fresh { get; init; }
 }
 
-[Message((ushort)GameMsg.AlertSettings)]
+[Message(2301)]
 public sealed record AlertSettings
 {
     [Field(1, MaxLength = 128)] public string PageUrl { get; init; } = "";
@@ -30,7 +29,7 @@ public sealed record AlertSettings
     [Field(10)] public int EmailPerDay { get; init; }
 }
 
-[Message((ushort)GameMsg.AlertCommand)]
+[Message(2302)]
 public sealed record AlertCommand
 {
     [Field(1)] public Guid CommandId { get; init; }

@@ -596,6 +596,16 @@ public enum FrameShape : byte {
     Teeth = 5,
     Etched = 6,
     Drip = 7,
+    Gawk = 8,
+    Plain = Line,
+    Bevel = Double,
+    Chevrons = Notched,
+    Points = Studded,
+    Serrated = Teeth,
+    Scallops = Teeth,
+    Cornered = Etched,
+    Glow = Etched,
+    Drips = Drip,
 }
 
 public static class FreeToPlayRules {
@@ -997,6 +1007,8 @@ public enum MarkShape : byte {
     Lure = 28,
     Slash = 29,
     Disc = 30,
+    PlayerRing = 31,
+    PlayerChevron = 32,
 }
 
 public enum MarketClassCode : int {

@@ -3,7 +3,6 @@ namespace So.Contracts;
 using System;
 using System.Runtime.InteropServices;
 
-using So.Ecs;
 
 /// <summary>The <see cref="AdminAction.Lookup"/> report.</summary>
 [Message(763)]

@@ -3,7 +3,6 @@ namespace So.Contracts;
 using System;
 using System.Runtime.InteropServices;
 
-using So.Ecs;
 
 [Message(762)]
 public sealed record AdminRequest

@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 
-using So.Ecs;
 
 [Message(765)]
 public sealed record AdminSanctionEntry

@@ -1,7 +1,6 @@
 namespace So.Contracts;
 
 
-using So.Ecs;
 
 [Message(764)]
 public sealed record AdminSessionEntry

@@ -1,7 +1,4 @@
 using System;
-using Almanac.API;
-using CommunityToolkit.Mvvm.Messaging.Messages;
-using So.Contracts.Interface;
 
 namespace So.Contracts
 {

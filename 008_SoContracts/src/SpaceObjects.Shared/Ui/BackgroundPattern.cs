@@ -7,4 +7,6 @@ public enum BackgroundPattern : byte
     Scanlines = 2,
     Stars = 3,
     Vignette = 4,
+    Motes = 5,
+    Static = 6,
 }

@@ -1,4 +1,3 @@
-using BroadcZ.Sbe;
 
 namespace So.Contracts;
 

@@ -1,5 +1,4 @@
 using System;
-using BroadcZ.Sbe;
 
 namespace So.Contracts;
 

@@ -1,4 +1,3 @@
-using LanroRia.Schema;
 
 namespace So.Contracts;
 

@@ -1,4 +1,3 @@
-using LanroRia.Contracts;
 
 namespace So.Contracts;
 

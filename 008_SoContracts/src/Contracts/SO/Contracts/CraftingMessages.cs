@@ -1,4 +1,3 @@
-using FsNet.Model;
 
 namespace So.Contracts;
 

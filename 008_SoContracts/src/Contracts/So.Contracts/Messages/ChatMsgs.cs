@@ -1,6 +1,5 @@
 namespace So.Contracts;
 
-using So.Serialization;
 
 /// <summary>
 /// Say something to a chat channel. To is a character name for a DIRECT line and unused

@@ -1,4 +1,3 @@
-using So.Codec;
 
 namespace So.Contracts;
 

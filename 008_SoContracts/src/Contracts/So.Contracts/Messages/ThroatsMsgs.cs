@@ -1,6 +1,5 @@
 namespace So.Contracts;
 
-using So.Serialization;
 
 /// <summary>
 /// A THROAT reading as the palette shows it: one row, with the exit, the closing time,

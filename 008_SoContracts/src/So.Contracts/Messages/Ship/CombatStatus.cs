@@ -1,4 +1,3 @@
-using So.Runtime;
 
 namespace So.Contracts;
 

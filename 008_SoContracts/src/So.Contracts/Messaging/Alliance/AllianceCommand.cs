@@ -1,6 +1,5 @@
-using So.Contracts.Messaging.Alliance.Enums;
 
-namespace So.Contracts.Messaging.Alliance;
+namespace So.Contracts;
 
 /// <summary>Client->Server request to mutate the sender's alliance.</summary>
 [Message(1520)]

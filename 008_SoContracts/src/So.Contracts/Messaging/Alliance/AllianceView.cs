@@ -1,6 +1,5 @@
-using So.Contracts.Messaging.Alliance.Enums;
 
-namespace So.Contracts.Messaging.Alliance;
+namespace So.Contracts;
 
 /// <summary>Server->client full snapshot of an alliance.</summary>
 [Message(1521)]

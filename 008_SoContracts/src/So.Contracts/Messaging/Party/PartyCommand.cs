@@ -1,6 +1,5 @@
-using So.Contracts.Messaging.Party.Enums;
 
-namespace So.Contracts.Messaging.Party;
+namespace So.Contracts;
 
 /// <summary>Client->Server request to mutate the sender's party.</summary>
 [Message(1510)]

@@ -1,4 +1,4 @@
-namespace So.Contracts.Messaging.Party;
+namespace So.Contracts;
 
 /// <summary>A pending party invite: which party and who sent it.</summary>
 [Message(1513)]

@@ -1,4 +1,4 @@
-namespace So.Contracts.Messaging.Party;
+namespace So.Contracts;
 
 /// <summary>One party member: name, leader flag, online flag, and map position (SystemId/ShipId).</summary>
 [Message(1512)]

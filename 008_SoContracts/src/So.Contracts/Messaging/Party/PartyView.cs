@@ -1,4 +1,4 @@
-namespace So.Contracts.Messaging.Party;
+namespace So.Contracts;
 
 /// <summary>Server->client full snapshot of a party.</summary>
 [Message(1511)]

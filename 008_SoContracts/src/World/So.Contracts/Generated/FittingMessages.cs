@@ -1,7 +1,5 @@
 #nullable enable
 using System;
-using So.Abstractions;
-using So.Abstractions.Serialization;
 
 namespace So.Contracts;
 

@@ -1,5 +1,4 @@
 using System;
-using So.Core;
 
 namespace So.Contracts;
 

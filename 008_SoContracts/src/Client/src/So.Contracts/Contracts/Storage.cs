@@ -1,4 +1,3 @@
-using So.Wire;
 
 namespace So.Contracts;
 

@@ -1,4 +1,3 @@
-using So.Contracts.Serialization;
 
 namespace So.Contracts;
 

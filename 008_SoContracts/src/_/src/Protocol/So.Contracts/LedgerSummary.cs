@@ -1,4 +1,3 @@
-using Void.Proto;
 
 namespace So.Contracts;
 
