@@ -42,6 +42,12 @@ public sealed class CatalogSet
             Interlocked.CompareExchange(ref _parts[part.Index], made, null) ?? made);
     }
 
+    /// <summary>The part parsed from this set's files, parsed on first use.</summary>
+    public T Get<T>(CatalogPart<T> part) where T : class =>
+        Unsafe.As<T>(Volatile.Read(ref _parts[part.Index])) ?? Build(part);
+
+    public bool Has(CatalogPart part) => Volatile.Read(ref _parts[part.Index]) is not null;
+
     /// <summary>Construct every registered catalog part now.</summary>
     public CatalogSet Preload()
     {
