@@ -4,6 +4,17 @@ using System;
 
 namespace So.Contracts
 {
+  [Message(790)]
+  public sealed record EscortCommand
+  {
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public uint FleetId { get; init; }
+    [Field(3)] public EscortCommandCode Command { get; init; }
+    [Field(4)] public double X { get; init; }
+    [Field(5)] public double Y { get; init; }
+    [Field(6)] public int Half { get; init; }
+  }
+
   /// <summary>An order to collect a wreck piece, to stop collecting it, or to mark
   /// or pin it.</summary>
   [Message(791)]

@@ -49,3 +49,54 @@ public sealed record FleetShipInfo
     [Field(43, MaxLength = 16)] public string Void { get; init; } = "";
     [Field(44)] public long InsuredValue { get; init; }
 }
+
+[Message(711)]
+public sealed record RedeployShip
+{
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public uint FleetId { get; init; }
+}
+
+[Message(712)]
+public sealed record FleetReport
+{
+    [Field(1)] public FleetReportCode Kind { get; init; }
+    [Field(2)] public uint FleetId { get; init; }
+    [Field(3, MaxLength = 32)] public string ShipName { get; init; } = "";
+    [Field(4)] public uint SystemId { get; init; }
+    [Field(5)] public uint BodyId { get; init; }
+    [Field(6, MaxLength = 64)] public string Item { get; init; } = "";
+    [Field(7)] public double Tonnes { get; init; }
+    [Field(8)] public FleetWaitCode Reason { get; init; }
+    [Field(9, MaxLength = 96)] public string Cause { get; init; } = "";
+    [Field(10)] public bool Live { get; init; }
+    [Field(11)] public int Pirates { get; init; }
+    [Field(12)] public int Patrols { get; init; }
+    [Field(13)] public int Traders { get; init; }
+    [Field(14)] public int Pilots { get; init; }
+    [Field(15)] public int Belts { get; init; }
+    [Field(16)] public int Stations { get; init; }
+    [Field(17)] public long AtUnix { get; init; }
+    [Field(18, MaxLength = 32)] public double[] DepositTonnes { get; init; } = [];
+    [Field(19, MaxLength = 32)] public byte[] DepositGrades { get; init; } = [];
+    [Field(20)] public int Pools { get; init; }
+    [Field(21)] public int DeepSites { get; init; }
+    [Field(22)] public int HiddenSites { get; init; }
+    [Field(23)] public int Count { get; init; }
+}
+
+[Message(713)]
+public sealed record FleetNotice
+{
+    [Field(1)] public required FleetReport Report { get; set; }
+}
+
+[Message(714)]
+public sealed record LogoutSummary
+{
+    [Field(1)] public long SinceUnix { get; init; }
+    [Field(2)] public int Deliveries { get; init; }
+    [Field(3)] public double TonnesDelivered { get; init; }
+    [Field(4)] public int Losses { get; init; }
+    [Field(5, MaxLength = 64)] public FleetReport[] Reports { get; init; } = [];
+}

@@ -1,6 +1,27 @@
 
 namespace So.Contracts;
 
+[Message(760)]
+public sealed record AdminStatus
+{
+    [Field(1)] public AdminRole Role { get; init; }
+    [Field(2)] public bool Elevated { get; init; }
+    [Field(3)] public long ElevatedUntilMs { get; init; }
+    [Field(4)] public uint Allowed { get; init; }
+    [Field(5)] public bool TwoFactorEnrolled { get; init; }
+    [Field(6)] public bool Invisible { get; init; }
+    [Field(7)] public bool Invulnerable { get; init; }
+    [Field(8, MaxLength = 64)] public uint[] More { get; init; } = [];
+    [Field(9, MaxLength = 64)] public string TestHull { get; init; } = "";
+}
+
+[Message(761)]
+public sealed record AdminElevate
+{
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2, MaxLength = 10)] public string Code { get; init; } = "";
+}
+
 [Message(766)]
 public sealed record AdminAuditView
 {

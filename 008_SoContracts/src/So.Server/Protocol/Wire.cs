@@ -1155,6 +1155,7 @@ public enum QueueWaitCode : byte {
 public enum RareWreckCommandCode : int {
     RecoverAll = 0,
     Rebuild = 1,
+    Noop = 2,
 }
 
 public enum RareWreckStateCode : int {
@@ -1164,6 +1165,7 @@ public enum RareWreckStateCode : int {
     Rebuilding = 3,
     Rebuilt = 4,
     Expired = 5,
+    Bidding = 6,
 }
 
 public enum ReadyRowCode : byte {

@@ -64,4 +64,24 @@ namespace So.Contracts
         /// <summary>Construction time of the late rebuild, seconds (0 when unknown).</summary>
         [Field(18)] public int RebuildSeconds { get; init; }
     }
+
+    [Message(2603)]
+    public sealed record RareWreckView
+    {
+        [Field(1, MaxLength = 16)] public RareWreckInfo[] Wrecks { get; init; } = [];
+    }
+
+    [Message(2604)]
+    public sealed record RareWreckQuery
+    {
+        [Field(1)] public Guid CommandId { get; init; }
+    }
+
+    [Message(2605)]
+    public sealed record RareWreckCommand
+    {
+        [Field(1)] public Guid CommandId { get; init; }
+        [Field(2)] public Guid WreckId { get; init; }
+        [Field(3)] public RareWreckCommandCode Code { get; init; } = RareWreckCommandCode.Noop;
+    }
 }

@@ -1,6 +1,46 @@
 namespace So.Contracts;
 
 /// <summary>
+/// A body's industry: its slots, the jobs running and the queue behind them.
+/// </summary>
+[Message(4300)]
+public sealed record IndustryView
+{
+    [Field(1)] public uint SystemId { get; init; }
+    [Field(2)] public uint BodyId { get; init; }
+    [Field(3)] public bool Berth { get; init; }
+    [Field(4)] public bool Upgraded { get; init; }
+    [Field(5)] public long UpgradeReadyAtMs { get; init; }
+    [Field(6)] public int Slots { get; init; }
+    [Field(7, MaxLength = 64)] public WorkJobInfo[] Jobs { get; init; } = [];
+    [Field(8, MaxLength = 128)] public QueuedJobInfo[] Queue { get; init; } = [];
+    [Field(9)] public int QueueOrders { get; init; }
+    [Field(10)] public int QueueCap { get; init; }
+    [Field(11, MaxLength = 4)] public HullFacilityCode[] HullFacilities { get; init; } = [];
+    [Field(12)] public double CancelLoss { get; init; }
+    [Field(13)] public long ServerTimeMs { get; init; }
+}
+
+/// <summary>
+/// One job running in a slot.
+/// </summary>
+[Message(4301)]
+public sealed record WorkJobInfo
+{
+    [Field(1, MaxLength = 8)] public string Slot { get; init; } = "";
+    [Field(2, MaxLength = 64)] public string Job { get; init; } = "";
+    [Field(3)] public int Runs { get; init; }
+    [Field(4)] public uint SystemId { get; init; }
+    [Field(5)] public uint BodyId { get; init; }
+    [Field(6)] public long StartedAtMs { get; init; }
+    [Field(7)] public long FinishesAtMs { get; init; }
+    [Field(8)] public Guid OrderId { get; init; }
+    [Field(9)] public bool Final { get; init; }
+    [Field(10)] public bool Xp { get; init; }
+    [Field(11)] public int Repeats { get; init; }
+}
+
+/// <summary>
 /// One row of the player's live job queue.
 /// </summary>
 [Message(4302)]

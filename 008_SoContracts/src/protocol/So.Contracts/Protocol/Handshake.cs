@@ -118,3 +118,48 @@ public sealed record Ping
     [Field(1)]
     public long ClientTimeMs { get; init; }
 }
+
+/// <summary>
+/// Server → client, the answer to <see cref="Ping"/>.
+/// </summary>
+[Message(4)]
+public sealed record Pong
+{
+    /// <summary>
+    /// The client's time from the ping, echoed.
+    /// </summary>
+    [Field(1)]
+    public long ClientTimeMs { get; init; }
+
+    [Field(2)]
+    public long ServerTick { get; init; }
+}
+
+/// <summary>
+/// Client → server: a fresh access token, or word that the refresh was refused.
+/// </summary>
+[Message(1250)]
+public sealed record SessionRenew
+{
+    [Field(1, MaxLength = 4096)]
+    public string AccessToken { get; init; } = "";
+
+    [Field(2)]
+    public bool RefreshRefused { get; init; }
+}
+
+/// <summary>
+/// Server → client: when the session's token runs out, and how a renewal went.
+/// </summary>
+[Message(1251)]
+public sealed record SessionDeadline
+{
+    [Field(1)]
+    public long ExpiresInMs { get; init; }
+
+    [Field(2)]
+    public long GraceMs { get; init; }
+
+    [Field(3)]
+    public SessionRenewOutcome Outcome { get; init; }
+}
