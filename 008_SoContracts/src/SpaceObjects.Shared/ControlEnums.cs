@@ -7,4 +7,9 @@ public enum AlertCommandCode
     EmailOff,    // turn email alerts off
     PushOffAll,  // silence push notifications for every subscriber
     StopAll,     // stop the whole relay
+    None,
+    NotifyEmail,
+    NotifyEmailOff,
+    NotifyOwn,
+    NotifyPushOff,
 }

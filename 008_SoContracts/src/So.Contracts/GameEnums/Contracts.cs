@@ -218,11 +218,215 @@ public enum ReasonCode
     FortModuleTwice = 6633,
     BerthsFull = 6678,
     HeldForCapture = 6679,
+    AccountDisabled = 6680,
+    AccountHeldForReview = 6681,
+    AccountKindNotAllowed = 6682,
+    AdminBadCode = 6683,
+    AdminLocked = 6684,
+    AlreadyContractor = 6685,
+    AlreadyEmpty = 6686,
+    AlreadyInProgress = 6687,
+    ApproachedStranger = 6688,
+    BayMount = 6689,
+    BrokerBidLow = 6690,
+    BrokerCaughtUp = 6691,
+    BrokerListingGone = 6692,
+    BrokerNotRemote = 6693,
+    BrokerPortUnreachable = 6694,
+    BrokerSlots = 6695,
+    CapReached = 6696,
+    CaptureHeld = 6697,
+    CaptureInProgress = 6698,
+    CargoSocketMismatch = 6699,
+    CargoWontFit = 6700,
+    CivAlreadyKnown = 6701,
+    CivBeyondEndowment = 6702,
+    CivLowInfluence = 6703,
+    CivNoOwing = 6704,
+    CivSalvageLocked = 6705,
+    CivTooFarAway = 6706,
+    CivUnderstanding = 6707,
+    CivVisitLocked = 6708,
+    ClientRolloutHold = 6709,
+    CommodityUnavailable = 6710,
+    ComprehensionTooLow = 6711,
+    Conflict = 6712,
+    ContractGone = 6713,
+    ContractTaken = 6714,
+    ControlRestricted = 6715,
+    Cooldown = 6716,
+    CrackAlreadyCracked = 6717,
+    CrackMiningLaserTooSmall = 6718,
+    CrackNoCharge = 6719,
+    CrackOutOfRange = 6720,
+    CraftBusy = 6721,
+    DamageOverKit = 6722,
+    DeadRing = 6723,
+    Denied = 6724,
+    DockIsBusy = 6725,
+    Docked = 6726,
+    EmptySlot = 6727,
+    ExploitCooldown = 6728,
+    FaultGated = 6729,
+    Forbidden = 6730,
+    FortAlreadyStands = 6731,
+    FortMetalArtifact = 6732,
+    FortMetalNeedsAdapter = 6733,
+    FortModuleSurplus = 6734,
+    FortPartSurplus = 6735,
+    FortSlotMismatch = 6736,
+    Full = 6737,
+    Funds = 6738,
+    GateImpaired = 6739,
+    GateProjectCap = 6740,
+    GateSizeCap = 6741,
+    GateUnconnected = 6742,
+    GrammarTooLow = 6743,
+    GrantSelf = 6744,
+    GrantTarget = 6745,
+    HeistUnknown = 6746,
+    HoldFull = 6747,
+    HostileRcTooLow = 6748,
+    InCombat = 6749,
+    InsufficientFunds = 6750,
+    InvalidFit = 6751,
+    InvalidState = 6752,
+    JobExpired = 6753,
+    JobNotComplete = 6754,
+    KitConsumed = 6755,
+    LanguageLocked = 6756,
+    LanguageUnknown = 6757,
+    LinkRange = 6758,
+    ListingGone = 6759,
+    LoadedToList = 6760,
+    LogoutHeld = 6761,
+    Lost = 6762,
+    LotGone = 6763,
+    MacroUnknown = 6764,
+    MaintenanceLockout = 6765,
+    Malformed = 6766,
+    MissingBuildKit = 6767,
+    MissingSkill = 6768,
+    Moderated = 6769,
+    NameRejected = 6770,
+    NeedGoods = 6771,
+    NeedsHose = 6772,
+    NeedsMount = 6773,
+    NewcomerByoc = 6774,
+    NewcomerHold = 6775,
+    NewcomerMailRestricted = 6776,
+    NoActionState = 6777,
+    NoBuildKit = 6778,
+    NoCapacity = 6779,
+    NoCargo = 6780,
+    NoDataCapacity = 6781,
+    NoDocksLeft = 6782,
+    NoFittedDock = 6783,
+    NoFittingService = 6784,
+    NoFreeDataSlot = 6785,
+    NoFreePassengerSlot = 6786,
+    NoFreeSlot = 6787,
+    NoFunds = 6788,
+    NoHaulerDocked = 6789,
+    NoInterchange = 6790,
+    NoModule = 6791,
+    NoNpc = 6792,
+    NoSeller = 6793,
+    NoService = 6794,
+    NoShipyardSlot = 6795,
+    NoSpace = 6796,
+    NoSuchRecipient = 6797,
+    NotActivated = 6798,
+    NotAllowed = 6799,
+    NotAtEscapePod = 6800,
+    NotAvailable = 6801,
+    NotEnough = 6802,
+    NotEnoughItem = 6803,
+    NotFriendlyHere = 6804,
+    NotInStorage = 6805,
+    NotLanded = 6806,
+    NotMarket = 6807,
+    NotPlayerAccount = 6808,
+    NotPresent = 6809,
+    NotYetClaimable = 6810,
+    NotYourData = 6811,
+    NotYourShip = 6812,
+    NotYours = 6813,
+    NothingHere = 6814,
+    NothingToReplace = 6815,
+    OK = 6816,
+    Outbid = 6817,
+    OutfitNoRoom = 6818,
+    PatrolRouteCap = 6819,
+    PopulationCeiling = 6820,
+    PriceChanged = 6821,
+    PriceRose = 6822,
+    ProjectNotAvailable = 6823,
+    ProjectorOverloaded = 6824,
+    ProlificCap = 6825,
+    QuantityExceedsStock = 6826,
+    QuoteMismatch = 6827,
+    RefitHullSkill = 6828,
+    RepTooLow = 6829,
+    ReportTargetMissing = 6830,
+    Responders = 6831,
+    RestrictedGood = 6832,
+    RestrictedGoods = 6833,
+    RoleCap = 6834,
+    RoleNeedsAutomation = 6835,
+    RouteMissing = 6836,
+    RouteRisk = 6837,
+    ScienceCategoryFilled = 6838,
+    ScienceSkillRequired = 6839,
+    ServiceDisabled = 6840,
+    ShareDenied = 6841,
+    ShelterStashFull = 6842,
+    ShipHeld = 6843,
+    SkillLocked = 6844,
+    SkillMissing = 6845,
+    SkillRequired = 6846,
+    SlotsExhausted = 6847,
+    StaffTarget = 6848,
+    Stale = 6849,
+    StillDefended = 6850,
+    StockInsufficient = 6851,
+    StoreDailyLimit = 6852,
+    SupplyOrderLimit = 6853,
+    TankHoldsFuel = 6854,
+    TerritoryHeld = 6855,
+    TerritoryNoKit = 6856,
+    ThrottledLogin = 6857,
+    TooFar = 6858,
+    TooMany = 6859,
+    TooManyJobs = 6860,
+    TooSoon = 6861,
+    TransferLimit = 6862,
+    UnknownContact = 6863,
+    UnknownItem = 6864,
+    UnknownMarket = 6865,
+    UnknownPilot = 6866,
+    UnknownRecipe = 6867,
+    UnknownSystem = 6868,
+    Unlicensed = 6869,
+    Unreachable = 6870,
+    WakingExcludedAlliance = 6871,
+    WakingNoProject = 6872,
+    WakingOutOfStock = 6873,
+    WakingUntranslated = 6874,
+    WorksInProgress = 6875,
+    WrongBody = 6876,
+    WrongCargoClass = 6877,
+    WrongKind = 6878,
+    WrongSocket = 6879,
+    InsufficientCredits = NotEnoughCredits,
+    InvalidRequest = Invalid,
+    NoPermission = NotPermitted,
+    NotAtStation = NotDocked,
 }
 
-public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops }
+public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, CelestialNamed, FirstBreach, FirstContact, FirstHearing, MysterySolved, RaceWin, SiteDecoded, SystemCharted, SystemScanned, YearBook, LapRecord = Lap }
 
-public enum ReportCategoryCode { Harassment, Spam, Offensive, Cheating, RealMoneyTrading, Other }
+public enum ReportCategoryCode { Harassment, Spam, Offensive, Cheating, RealMoneyTrading, Other, Boosting, ToPolice, CheatingOrBots = Cheating }
 
 public enum ReportKindCode
 {
@@ -236,70 +440,110 @@ public enum ReportKindCode
     FlagSynchronizedInput = 21,
     FlagRegularTiming = 22,
     FlagFeeder = 23,
+    Behaviour = Conduct,
+    Chat = ChatLine,
+    Pilot = PilotName,
 }
 
-public enum RuinCommandCode { Search, Inscribe }
+public enum RuinCommandCode { Search, Inscribe, ScanInscription = Inscribe }
 
 public enum SampleOutcomeCode : byte
 {
     Started, Done, NoSkill, NeedsCell, Extreme, Nothing, Sampled, NeedsRuinSurvey, OutOfRange,
-    NotScanned, TooFast, NoRoom, Docked, Cancelled, NoSuchObject, SiteClosed, NoPod
+    NotScanned, TooFast, NoRoom, Docked, Cancelled, NoSuchObject, SiteClosed, NoPod,
+    Active,
+    Capped,
+    CargoFull,
+    ContainerFull,
+    Held,
+    NeedsDeep,
+    NeedsRecon,
+    NoRequirement,
+    NoSubject,
+    Ok,
+    Published,
+    Taken,
+    TooSlow,
+    NeedsSkill = NoSkill,
+    TooFar = OutOfRange,
+    Underway = Started,
 }
 
-public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite }
+public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite, Asteroid, Planet, WorldSite }
 
 public enum SanctionKind { None, Warning, Mute, Ban, Caution, Warn = Warning }
 
-public enum ScanKindCode { Rock, Body, Phenomenon, System, Ship, Fauna, HazardEdge, None }
+public enum ScanKindCode { Rock, Body, Phenomenon, System, Ship, Fauna, HazardEdge, None, Anomaly, AsteroidField, EdgeSystem, Field, Sector, Star, Asteroid = Rock, HazardEdges = HazardEdge, Planet = Body }
 
-public enum ScanOutcomeCode { Started, Done, NoScanner, OutOfRange, NoDeepScan, NoSuchObject, Cancelled, NothingDeeper, Docked, None }
+public enum ScanOutcomeCode { Started, Done, NoScanner, OutOfRange, NoDeepScan, NoSuchObject, Cancelled, NothingDeeper, Docked, None, Completed = Done, Ok = Done, Running = Started }
 
 public enum ScienceCommandCode : byte
 {
     Query, Analyse, Collect, BuildStation, SetBuy, SellSamples, TakeStock, SetCloneFee,
-    InstallBiohack, RemoveBiohack, Purge, ReleaseBlight, CancelRelease
+    InstallBiohack, RemoveBiohack, Purge, ReleaseBlight, CancelRelease,
+    Biohack,
+    Disarm,
+    Selling,
+    Takeaway,
+    Unhack,
+    CollectBench = Collect,
+    Release = ReleaseBlight,
+    SetClone = SetCloneFee,
 }
 
 public enum ScriptSystemCode { Alphabet, Syllabary, Logographic, Signal }
 
 public enum ServerNoticeCode : byte
 {
-    Routine, Loss, Boarded, Captured, Law, LawCheck, Money, Fleet, Done, Staff, Danger, Story, Catalog, World
+    Routine, Loss, Boarded, Captured, Law, LawCheck, Money, Fleet, Done, Staff, Danger, Story, Catalog, World,
+    AsleepEnough,
+    BumpedOut,
+    CaptainLost,
+    ForgeryCleared,
+    ForgeryFound,
+    ForgeryRefused,
+    FrontierDash,
+    InsuranceLapsed,
+    InsuranceRestored,
+    InsuranceTyped,
+    OwedTax,
+    RealmSworn,
+    ShipLost,
 }
 
-public enum SessionRenewOutcome { Started, Renewed, Refused, WrongIdentity, Unavailable }
+public enum SessionRenewOutcome { Started, Renewed, Refused, WrongIdentity, Unavailable, Current, Accepted = Renewed }
 
 public enum ShelterHazardCode { None, Heat, Corrosion, Cold, Storm }
 
-public enum ShelterNoticeCode { Burn, Lapsed, Surveyed, Cleared }
+public enum ShelterNoticeCode { Burn, Lapsed, Surveyed, Cleared, Disturbed, Spied, Burning = Burn }
 
-public enum ShelterOccupantCode { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives }
+public enum ShelterOccupantCode { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives, Critter, Giant, None, Outlaw, Settler, Vault, Wreck, Captive = Captives }
 
 public enum ShelterSizeCode { Small, Medium, Large }
 
-public enum ShipSaleCode : byte { List, Cancel, Buy, SellToYard }
+public enum ShipSaleCode : byte { List, Cancel, Buy, SellToYard, LocalSale, BuyShip = Buy, SellYard = SellToYard }
 
-public enum ShipmentStatusCode { InTransit, Delivered, Lost }
+public enum ShipmentStatusCode { InTransit, Delivered, Lost, Arrived }
 
-public enum ShreddingPhaseCode { Quiet, Warned, Flaring, Debris }
+public enum ShreddingPhaseCode { Quiet, Warned, Flaring, Debris, Growing }
 
-public enum SignalSourceCode { Ruin, Wreck, Living }
+public enum SignalSourceCode { Ruin, Wreck, Living, AncientBeacon, DerelictBeacon, AlienLifeSign = Living }
 
-public enum SiteLearnedCode { Found, Scout, Chart, Shared, Library, Public }
+public enum SiteLearnedCode { Found, Scout, Chart, Shared, Library, Public, Catalog, Claim, Report, Vault }
 
-public enum SkimModeCode { Fuel, Hydrogen, Helium3 }
+public enum SkimModeCode { Fuel, Hydrogen, Helium3, Tanks }
 
 public enum SkimSourceCode { None, Star, GasGiant, IceGiant, Nebula }
 
-public enum SkimStatusCode { Idle, Skimming, NoSkill, TooFast, TanksFull, HoldFull, NoStock }
+public enum SkimStatusCode { Idle, Skimming, NoSkill, TooFast, TanksFull, HoldFull, NoStock, Active, Drawdown }
 
-public enum SkinKindCode { Ship, Station, Drone, Light, Module, Marking, Profile, Backdrop, Theme }
+public enum SkinKindCode { Ship, Station, Drone, Light, Module, Marking, Profile, Backdrop, Theme, Hud, Hull, Suit }
 
-public enum SocialCommandCode { AddFriend, RemoveFriend, Ignore, Unignore, Hide, NewsAnonymous }
+public enum SocialCommandCode { AddFriend, RemoveFriend, Ignore, Unignore, Hide, NewsAnonymous, SetNewsName }
 
 public enum SongVerdict : byte { Ban, Keep, Restore }
 
-public enum SovereignNoticeCode : byte { Targeted, Fired, VaultTaken, VaultEmpty, Escaped, CacheLost, Stripped }
+public enum SovereignNoticeCode : byte { Targeted, Fired, VaultTaken, VaultEmpty, Escaped, CacheLost, Stripped, Earned, Slagged, Warned, Withheld, Won }
 
 public enum StandingLevelCode
 {
@@ -312,13 +556,18 @@ public enum StandingLevelCode
     Bonded = 7,
     Sworn = 8,
     Chartered = 9,
+    Allied = 10,
+    Cautious = 11,
+    Friendly = 12,
+    Hostile = 13,
+    Unfriendly = 14,
 }
 
 public enum StoreChannelCode { Game, Web }
 
-public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable }
+public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable, Authorized, Granted, Pending, Retired, TimedOut, Verified, Voided }
 
-public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting }
+public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting, Dropped, Examined, Finished, Heard, InHand, InProgress, Owed, ToGo, Told }
 
 [System.Flags]
 public enum TackleLinkKind : byte
@@ -330,13 +579,22 @@ public enum TackleLinkKind : byte
     Mark = 8,
     Tether = 16,
     Repair = 32,
+    Grip = 33,
+    Hold = 34,
+    Mooring = 35,
+    Orbit = 36,
+    Sap = 37,
+    Stasis = 38,
+    Web = 39,
 }
 
-public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done }
+public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, EarlyClimate, RawRock, Settlement, Terraformed, Seeding = Seed }
 
 public enum TerritoryCommandCode
 {
-    Claim, Attack, StopAttack, BuildPlatform, Ban, Unban, Deposit, Withdraw, SetDock, SetDefensePolicy, RepairPlatforms
+    Claim, Attack, StopAttack, BuildPlatform, Ban, Unban, Deposit, Withdraw, SetDock, SetDefensePolicy, RepairPlatforms,
+    Disengage = StopAttack,
+    SetPolicy = SetDefensePolicy,
 }
 
 public enum TerritoryNoticeCode
@@ -345,17 +603,39 @@ public enum TerritoryNoticeCode
     AccessLost, Readdressed, SaleOffered, Sold, SaleDeclined, SaleWithdrawn, BudgetLow, Reinforced,
     UpkeepArrears, CustodyHeld, CustodyWarning, DefencesFiring, ResearchMoved, Blighted, BlightFlagged,
     PlatformsRepaired, FacilityBuilt, FortUnderFire, FortLayerFell, FortWrecked, FortSiteAttacked,
-    FortSiteDestroyed, FortFinished, FortDark, FortWoke, PicketLogged
+    FortSiteDestroyed, FortFinished, FortDark, FortWoke, PicketLogged,
+    Abandoned,
+    Besieged,
+    Blockaded,
+    CacheUpset,
+    ColonyTrouble,
+    Drought,
+    DroughtBegan,
+    DroughtEnded,
+    InnPaid,
+    NestCleared,
+    Quarrel,
+    Quiet,
+    Raided,
+    SearchReport,
+    Shortage,
+    ShortageBegan,
+    ShortageEnded,
+    SiegeEnded,
+    SporeBegan,
+    SurveyCache,
+    WitchBloom,
+    Upkeep = UpkeepArrears,
 }
 
 // second copy of TitleSaleCommandCode; the build uses So.Contracts/500-Title.cs
 // public enum TitleSaleCommandCode { Offer, Cancel, Accept, Decline }
 
-public enum TrackNoticeCode { Jammed }
+public enum TrackNoticeCode { Jammed, WasTracked }
 
-public enum TrackOutcomeCode { Started, Tracked, Jammed, Scrambled, Expired, NotWitnessed, NoSkill, Busy, LegAdded, Cancelled }
+public enum TrackOutcomeCode { Started, Tracked, Jammed, Scrambled, Expired, NotWitnessed, NoSkill, Busy, LegAdded, Cancelled, Completed, Found, Lost, OutOfRange, Refreshed, TrailGone, WrongModule, WrongRelation, Tracking = Tracked }
 
-public enum TradeDeskKind { Routes, RouteRisk, ShipQuote, Intel }
+public enum TradeDeskKind { Routes, RouteRisk, ShipQuote, Intel, RoutesWest, Shipping, Trends }
 
 public enum WatchSourceCode { Own, Scout, Picket }
 

@@ -4,6 +4,7 @@ public enum BodyKind : int {
     Planet = 0,
     Moon = 1,
     Station = 2,
+    DwarfPlanet = 3,
 }
 
 public enum BodyMarkCode : byte {
@@ -13,6 +14,7 @@ public enum BodyMarkCode : byte {
     Bloomed = 3,
     Grafted = 4,
     Overgrown = 5,
+    Quarantined = 6,
 }
 
 public enum BrokerCommandCode : int {
@@ -25,12 +27,18 @@ public enum BrokerCommandCode : int {
     Sell = 6,
     Reprice = 7,
     SplitSell = 8,
+    CancelBuy = 9,
+    SplitBids = 10,
 }
 
 public enum BuildKindCode : byte {
     Build = 0,
     Copy = 1,
     Print = 2,
+    Component = 3,
+    CraftRecipe = 4,
+    Module = 5,
+    Report = 6,
 }
 
 public enum BurstStyleCode : byte {
@@ -42,6 +50,13 @@ public enum BurstStyleCode : byte {
     Latched = 5,
     Corroded = 6,
     Burning = 7,
+    Capsule = 8,
+    Cojam = 9,
+    Cyclone = 10,
+    Exchange = 11,
+    Gga = 12,
+    Husk = 13,
+    Tempest = 14,
 }
 
 public enum CampNoticeCode : int {
@@ -54,6 +69,13 @@ public enum CampNoticeCode : int {
     VeilBurn = 6,
     ColdBurn = 7,
     CacheOpened = 8,
+    Broken = 9,
+    CloudDischarge = 10,
+    LodeStruck = 11,
+    RaidBroke = 12,
+    RimFrost = 13,
+    Saltstorm = 14,
+    Vacated = 15,
 }
 
 public enum CampStateCode : int {
@@ -61,6 +83,8 @@ public enum CampStateCode : int {
     Live = 1,
     Abandoned = 2,
     Cleared = 3,
+    Empty = 4,
+    Rogue = 5,
 }
 
 public enum ChartCommandCode : int {
@@ -75,6 +99,18 @@ public enum ChartCommandCode : int {
     Buy = 8,
     Report = 9,
     WriteReading = 10,
+    ChartSellOut = 11,
+    ChartSpread = 12,
+    ChartBuy = Buy,
+    ChartCopy = Copy,
+    ChartFile = File,
+    ChartFromReading = WriteReading,
+    ChartReadLibrary = ReadLibrary,
+    ChartReport = Report,
+    ChartShare = Share,
+    ChartWithdraw = Withdraw,
+    CopyChart = Copy,
+    SellChart = Sell,
 }
 
 public enum ChartKindCode : int {
@@ -82,6 +118,8 @@ public enum ChartKindCode : int {
     Throat = 1,
     Sector = 2,
     Lane = 3,
+    LaneChart = Lane,
+    SectorChart = Sector,
 }
 
 public enum ChartNoticeCode : int {
@@ -102,6 +140,15 @@ public enum ChartNoticeCode : int {
     SectorRead = 14,
     LaneFound = 15,
     ThroatShifting = 16,
+    ControlShifted = 17,
+    Gave = 18,
+    GaveParty = 19,
+    HazardLane = 20,
+    Learned = 21,
+    ProbeRead = 22,
+    ProbeSent = 23,
+    SiteShifted = 24,
+    Lane = LaneFound,
 }
 
 public enum ChatChannel : int {
@@ -119,6 +166,8 @@ public enum ChatKind : int {
     Whisper = 4,
     Party = 5,
     Alliance = 6,
+    Law = 7,
+    Op = 8,
 }
 
 public enum CivCommandCode : int {
@@ -132,6 +181,9 @@ public enum CivCommandCode : int {
     CancelLiberate = 7,
     Interact = 8,
     CollectBlueprints = 9,
+    Blueprints = 10,
+    Collect = 11,
+    Oppose = 12,
 }
 
 public enum CivStageCode : int {
@@ -145,6 +197,7 @@ public enum CivStageCode : int {
     Orbital = 7,
     Spacefaring = 8,
     MinorPower = 9,
+    Nascent = 10,
 }
 
 public enum CloakOutcomeCode : int {
@@ -157,6 +210,13 @@ public enum CloakOutcomeCode : int {
     NoPower = 6,
     Recloaking = 7,
     Unable = 8,
+    Busy = 9,
+    HullTooSmall = 10,
+    NeedsGrid = 11,
+    NeedsOperation = 12,
+    Dropped = Off,
+    NotFitted = NoCloak,
+    Recharging = Recloaking,
 }
 
 public enum CloakRevealCode : int {
@@ -169,6 +229,11 @@ public enum CloakRevealCode : int {
     IonStorm = 6,
     Lost = 7,
     Disrupted = 8,
+    Hacked = 9,
+    Hit = 10,
+    Boarded = Boarding,
+    Ionised = IonStorm,
+    Mined = Mining,
 }
 
 public enum CodexCardCode : byte {
@@ -177,6 +242,12 @@ public enum CodexCardCode : byte {
     Lead = 2,
     Done = 3,
     Thread = 4,
+    Fact = 5,
+    Hunt = 6,
+    Incident = 7,
+    SitePlacement = 8,
+    Solved = 9,
+    Standing = 10,
 }
 
 public enum CollectorStatusCode : int {
@@ -188,6 +259,11 @@ public enum CollectorStatusCode : int {
     HoldFull = 5,
     PoolEmpty = 6,
     SpinningUp = 7,
+    Active = 8,
+    Drawdown = 9,
+    NoCollector = 10,
+    Off = 11,
+    Unpowered = 12,
 }
 
 public enum ColonyCommandCode : int {
@@ -234,6 +310,23 @@ public enum ColonyReportCode : int {
     BlockadeLifted = 16,
     WarFront = 17,
     FrontEnded = 18,
+    Arrival = 19,
+    ColonistsArrived = 20,
+    Fledged = 21,
+    Founded = 22,
+    Imports = 23,
+    NeedSupply = 24,
+    StageCompleted = 25,
+    SupplyRestored = 26,
+    Terraformed = 27,
+    TierGained = 28,
+    TradeBlockaded = 29,
+    TradeDisrupted = 30,
+    TradeHalted = 31,
+    TradeReconnected = 32,
+    TradeUnblockaded = 33,
+    WarOff = 34,
+    WarOn = 35,
 }
 
 public enum ColonyTierCode : int {
@@ -241,6 +334,7 @@ public enum ColonyTierCode : int {
     Outpost = 1,
     Settlement = 2,
     Colony = 3,
+    Town = 4,
 }
 
 public enum CompetitionKindCode : byte {
@@ -251,6 +345,9 @@ public enum CompetitionKindCode : byte {
     Marshal = 4,
     Gauntlet = 5,
     BanTable = 6,
+    Broker = 7,
+    PickTable = 8,
+    Racing = 9,
 }
 
 public enum ComprehensionBand : int {
@@ -260,6 +357,11 @@ public enum ComprehensionBand : int {
     Conversant = 3,
     Technical = 4,
     Mastery = 5,
+    Conversational = 6,
+    Fluent = 7,
+    Fragmentary = 8,
+    None = 9,
+    Partial = 10,
 }
 
 public enum ComprehensionSource : int {
@@ -272,6 +374,7 @@ public enum ContractCommandCode : byte {
     Post = 0,
     Cancel = 1,
     List = 2,
+    Query = 3,
 }
 
 public enum CraftStateCode : int {
@@ -282,6 +385,7 @@ public enum CraftStateCode : int {
     Deactivated = 4,
     Working = 5,
     Probing = 6,
+    Downed = 7,
 }
 
 public enum CrewCommandCode : byte {
@@ -301,6 +405,16 @@ public enum CrewCommandCode : byte {
     Ask = 13,
     Implant = 14,
     RemoveImplant = 15,
+    AssignToShip = 16,
+    List = 17,
+    SetCabinUse = 18,
+    Unassign = 19,
+    AcceptOffer = Accept,
+    DeclineOffer = Decline,
+    Discharge = Dismiss,
+    MakeClone = Clone,
+    QueryRoster = Query,
+    Unimplant = RemoveImplant,
 }
 
 public enum CustodySourceCode : int {
@@ -313,6 +427,7 @@ public enum DefensePolicyCode : int {
     DefendOnly = 0,
     AttackHostiles = 1,
     AttackAllNonAllies = 2,
+    Standard = 3,
 }
 
 public enum DockRuleCode : int {
@@ -320,6 +435,9 @@ public enum DockRuleCode : int {
     Members = 1,
     MembersAndTraders = 2,
     Citizens = 3,
+    Allowed = 4,
+    Everyone = Public,
+    Traders = MembersAndTraders,
 }
 
 public enum EncounterHookCode : int {
@@ -328,6 +446,10 @@ public enum EncounterHookCode : int {
     Reading = 2,
     Visual = 3,
     Dockside = 4,
+    Respond = 5,
+    Sighted = 6,
+    StrangeReading = 7,
+    Dock = Dockside,
 }
 
 public enum EncounterLineCode : int {
@@ -351,6 +473,19 @@ public enum EncounterLineCode : int {
     Knowledge = 17,
     Crew = 18,
     Recruit = 19,
+    Attack = 20,
+    CabinOffer = 21,
+    Condition = 22,
+    Heat = 23,
+    Hold = 24,
+    Mystery = 25,
+    Reputation = 26,
+    RiderGone = 27,
+    ShipGained = 28,
+    Signal = 29,
+    Tell = 30,
+    JobGiven = Job,
+    JobRefused = NoJob,
 }
 
 public enum EncounterObjectCode : int {
@@ -367,6 +502,8 @@ public enum EncounterOddsCode : int {
     Fair = 3,
     Likely = 4,
     Prepared = 5,
+    Easy = 6,
+    Long = LongShot,
 }
 
 public enum EncounterPhaseCode : int {
@@ -374,6 +511,10 @@ public enum EncounterPhaseCode : int {
     Result = 1,
     Expired = 2,
     Later = 3,
+    Hail = 4,
+    Offers = 5,
+    Concluded = Result,
+    Resolved = Result,
 }
 
 public enum EncounterResultCode : int {
@@ -381,6 +522,15 @@ public enum EncounterResultCode : int {
     Good = 1,
     Mixed = 2,
     Bad = 3,
+    Cost = 4,
+    Destroyed = 5,
+    Escaped = 6,
+    Fail = 7,
+    Payoff = 8,
+    Win = 9,
+    Failure = Bad,
+    Partial = Mixed,
+    Success = Good,
 }
 
 public enum EscapeCommandCode : byte {
@@ -389,6 +539,7 @@ public enum EscapeCommandCode : byte {
     Continue = 2,
     Skip = 3,
     KnowThisGame = 4,
+    Never = 5,
 }
 
 public enum EscapeThingCode : byte {
@@ -397,6 +548,9 @@ public enum EscapeThingCode : byte {
     Beacon = 1,
     Item = 2,
     Beam = 3,
+    Hostile = 4,
+    TriggerBody = 5,
+    Wreck = 6,
 }
 
 public enum EscortCommandCode : int {
@@ -409,6 +563,11 @@ public enum EscortCommandCode : int {
     Focus = 6,
     HoldHere = 7,
     Guard = 8,
+    DefendYou = 9,
+    None = 10,
+    Attack = AttackTarget,
+    GuardTarget = Guard,
+    HoldAt = Hold,
 }
 
 public enum FactionCommandCode : int {
@@ -420,6 +579,10 @@ public enum FactionCommandCode : int {
     Amnesty = 5,
     Surrender = 6,
     Flee = 7,
+    Pay = 8,
+    Fine = PayFine,
+    Protection = BuyProtection,
+    Quit = Leave,
 }
 
 public enum FamilyEdgeKind : int {
@@ -427,6 +590,8 @@ public enum FamilyEdgeKind : int {
     Pidgin = 1,
     Loan = 2,
     Dialect = 3,
+    Loanword = 4,
+    TradePidgin = 5,
 }
 
 public enum FamilyNodeKind : int {
@@ -435,6 +600,9 @@ public enum FamilyNodeKind : int {
     Elder = 2,
     Dialect = 3,
     Ancestor = 4,
+    Ancestral = 5,
+    Secretive = 6,
+    Unknown = 7,
 }
 
 public enum FaunaKindCode : byte {
@@ -450,6 +618,9 @@ public enum FaunaKindCode : byte {
     Mimic = 9,
     Leviathan = 10,
     Unknown = 255,
+    Anchor = 11,
+    Drifter = 12,
+    Formation = 13,
 }
 
 public enum FaunaNoticeCode : byte {
@@ -480,6 +651,32 @@ public enum FaunaNoticeCode : byte {
     Eating = 24,
     Fed = 25,
     Cracking = 26,
+    BathyalWarning = 27,
+    ChoirBroken = 28,
+    ChoirTuned = 29,
+    Committing = 30,
+    ContainmentLost = 31,
+    InfestationFound = 32,
+    InfestationNeedsCredits = 33,
+    InfestationPurged = 34,
+    LampDied = 35,
+    LatticeDead = 36,
+    LatticeRouted = 37,
+    Lost = 38,
+    MothFocused = 39,
+    OreTipped = 40,
+    SacBurst = 41,
+    SeedDormant = 42,
+    SeedHarvested = 43,
+    SeedWakening = 44,
+    SeedWoke = 45,
+    ShoalStrippedRiders = 46,
+    Signalled = 47,
+    Struck = 48,
+    TicksShed = 49,
+    TicksSighted = 50,
+    WhaleTakingOre = 51,
+    WolfwormStrike = 52,
 }
 
 public enum FaunaStateCode : byte {
@@ -488,6 +685,11 @@ public enum FaunaStateCode : byte {
     Hunt = 2,
     Flee = 3,
     Dead = 4,
+    Attack = 5,
+    Burst = 6,
+    Entering = 7,
+    Fleeing = 8,
+    Hunting = Hunt,
 }
 
 public enum FleetJobCode : int {
@@ -500,6 +702,18 @@ public enum FleetJobCode : int {
     Salvage = 6,
     Supply = 7,
     Convoy = 8,
+    GoToSystem = 9,
+    PickUp = 10,
+    Route = 11,
+    SellTrack = 12,
+    Sightseeing = 13,
+    TrackBelt = 14,
+    Watch = 15,
+    WreckScrap = 16,
+    EscortYou = Escort,
+    GuardStation = Guard,
+    Idle = Stay,
+    MiningRun = Mine,
 }
 
 public enum FleetReportCode : int {
@@ -513,6 +727,17 @@ public enum FleetReportCode : int {
     Replaced = 7,
     Arrivals = 8,
     PhenomenonLog = 9,
+    Arrived = 10,
+    ArrivedHere = 11,
+    Destroyed_Anything = 12,
+    Escaped = 13,
+    EscortWatching = 14,
+    EscortWatchingSquare = 15,
+    Forced = 16,
+    Held = 17,
+    Destroyed = Lost,
+    ReplacementReady = Replaced,
+    Surveyed = Survey,
 }
 
 public enum FleetStatusCode : int {
@@ -523,6 +748,20 @@ public enum FleetStatusCode : int {
     Waiting = 4,
     Lost = 5,
     Ready = 6,
+    Attacking = 7,
+    Damaged = 8,
+    Disabled = 9,
+    Docked = 10,
+    Following = 11,
+    Idle = 12,
+    PendingHandoverAccept = 13,
+    PendingHandoverAcceptClearing = 14,
+    Replacing = 15,
+    Retreating = 16,
+    RunningEscortSetting = 17,
+    Destroyed = Lost,
+    Held = Holding,
+    Inbound = Returning,
 }
 
 public enum FleetWaitCode : int {
@@ -544,6 +783,20 @@ public enum FleetWaitCode : int {
     LongAbsence = 15,
     ThreatClear = 16,
     OutsideWindow = 17,
+    AbsenceCapped = 18,
+    BayFull = 19,
+    BudgetSpent = 20,
+    Cleared = 21,
+    DockBarred = 22,
+    Exhausted = 23,
+    Forbidden = 24,
+    Lost = 25,
+    NoOrders = 26,
+    Nothing = 27,
+    PartsMissing = 28,
+    PlayerAway = 29,
+    Stranded = 30,
+    Unreachable = 31,
 }
 
 public enum FortCommandCode : int {
@@ -557,6 +810,11 @@ public enum FortCommandCode : int {
     FitModule = 7,
     SetOrders = 8,
     SetRail = 9,
+    Deliver = 10,
+    Engagement = 11,
+    Fit = 12,
+    Mend = 13,
+    Rail = 14,
 }
 
 public enum FortLookCode : int {
@@ -571,6 +829,19 @@ public enum FortSizeCode : int {
     Redoubt = 2,
     Bastion = 3,
     Citadel = 4,
+    Epic = 5,
+    GreatFort = 6,
+    Huge = 7,
+    Large = 8,
+    LargeFort = 9,
+    Major = 10,
+    Medium = 11,
+    MediumFort = 12,
+    Outpost = 13,
+    Small = 14,
+    SmallFort = 15,
+    Standard = 16,
+    Post = Watchpost,
 }
 
 public enum FortStateCode : int {
@@ -578,6 +849,13 @@ public enum FortStateCode : int {
     Standing = 1,
     Wreck = 2,
     Restoring = 3,
+    Active = 4,
+    Broken = 5,
+    Foundation = 6,
+    Founding = 7,
+    Operational = 8,
+    Repairing = 9,
+    UnderConstruction = 10,
 }
 
 public enum FortTargetCode : int {
@@ -585,6 +863,9 @@ public enum FortTargetCode : int {
     Largest = 1,
     Smallest = 2,
     Weakest = 3,
+    Economic = 4,
+    HostileEnemy = 5,
+    Marks = 6,
 }
 
 public enum FrameShape : byte {
@@ -641,6 +922,8 @@ public enum GateCommandCode : int {
     PocketConnect = 12,
     PocketDecline = 13,
     ThroatAnchor = 14,
+    PocketRefuse = PocketDecline,
+    Travel = Jump,
 }
 
 public enum GateStatusCode : int {
@@ -650,6 +933,10 @@ public enum GateStatusCode : int {
     Building = 3,
     Damaged = 4,
     Dead = 5,
+    Collapsed = 6,
+    Open = 7,
+    Rebel = 8,
+    Site = 9,
 }
 
 public enum GrazerMood : int {
@@ -657,6 +944,12 @@ public enum GrazerMood : int {
     Graze = 1,
     Flee = 2,
     Defend = 3,
+    Calling = 4,
+    Defending = Defend,
+    Drifting = Drift,
+    Fleeing = Flee,
+    Grazing = Graze,
+    Quiet = Drift,
 }
 
 public enum GrazerNoticeCode : int {
@@ -665,6 +958,9 @@ public enum GrazerNoticeCode : int {
     Harassed = 2,
     HoldFull = 3,
     Sampled = 4,
+    FedGaily = 5,
+    Hit = 6,
+    Hostile = 7,
 }
 
 public enum HackKindCode : byte {
@@ -676,6 +972,11 @@ public enum HackKindCode : byte {
     Implant = 5,
     Port = 6,
     Colours = 7,
+    DataLift = 8,
+    FalseColours = 9,
+    ImplantOverdrive = 10,
+    Overclock = 11,
+    VaultCrack = 12,
 }
 
 public enum HackSystemCode : byte {
@@ -687,6 +988,17 @@ public enum HackSystemCode : byte {
     Cloak = 5,
     Comms = 6,
     Random = 7,
+    Any = 8,
+    Cargo = 9,
+    Distress = 10,
+    Drivers = 11,
+    Engines = 12,
+    Propulsion = 13,
+    Sensors = 14,
+    Shields = 15,
+    Startup = 16,
+    Weapons = 17,
+    Lasers = Beams,
 }
 
 public enum HailActionCode : byte {
@@ -699,6 +1011,7 @@ public enum HailActionCode : byte {
     RequestAid = 6,
     OfferTrade = 7,
     Negotiate = 8,
+    Listen = 9,
 }
 
 public enum HazardNoticeCode : int {
@@ -735,6 +1048,44 @@ public enum HazardNoticeCode : int {
     TitanGone = 30,
     StarDimmed = 31,
     VoidTouched = 32,
+    AlienHail = 33,
+    BigLightFlash = 34,
+    CloudBurn = 35,
+    CometFront = 36,
+    Completed = 37,
+    CoronalBurn = 38,
+    CoronalFront = 39,
+    DwarfTaken = 40,
+    DysonDim = 41,
+    GammaBurn = 42,
+    GammaCone = 43,
+    GateTaken = 44,
+    GateTooLarge = 45,
+    Lapsed = 46,
+    MassiveBurn = 47,
+    MergerFlash = 48,
+    MergerNearby = 49,
+    MythTaken = 50,
+    MythTouched = 51,
+    NoTransit = 52,
+    NotScanned = 53,
+    NovaFront = 54,
+    OneAiMoved = 55,
+    OneAiStasis = 56,
+    OneAiVanish = 57,
+    ShellDeposit = 58,
+    SignalAlarm = 59,
+    StaticArc = 60,
+    StaticBuild = 61,
+    ThreadArrival = 62,
+    TitanDockHailed = 63,
+    TitanFordable = 64,
+    TitanRefused = 65,
+    TitanShoved = 66,
+    VoidGift = 67,
+    GateCollapse = GateCollapsed,
+    Misjump = Misjumped,
+    Stranger = StrangerInbound,
 }
 
 public enum HeistCommandCode : byte {
@@ -743,6 +1094,7 @@ public enum HeistCommandCode : byte {
     Role = 2,
     Launch = 3,
     Abandon = 4,
+    PickRole = 5,
 }
 
 public enum HeistPhaseCode : byte {
@@ -755,6 +1107,17 @@ public enum HeistPhaseCode : byte {
     Blown = 5,
     Walked = 6,
     Failed = 7,
+    Abandoned = 8,
+    Announced = 9,
+    Assembling = 10,
+    Briefing = 11,
+    Heist = 12,
+    Held = 13,
+    Idle = 14,
+    Moving = 15,
+    Succeeded = 16,
+    Working = 17,
+    Completed = Done,
 }
 
 public enum HiddenKindCode : int {
@@ -769,6 +1132,23 @@ public enum HiddenKindCode : int {
     DeepCloud = 8,
     Veiled = 9,
     DarkBody = 10,
+    BuriedWreck = 11,
+    Chromosphere = 12,
+    Colony = 13,
+    LatentMotherlode = 14,
+    LatentOre = 15,
+    LifeSign = 16,
+    Mimic = 17,
+    Outpost = 18,
+    RareVein = 19,
+    RogueCamp = 20,
+    Settlement = 21,
+    UnderIce = 22,
+    Vault = 23,
+    Wreck = 24,
+    CoronaSite = Corona,
+    DeepCloudSite = DeepCloud,
+    VeiledSite = Veiled,
 }
 
 public enum HistorySiteKindCode : int {
@@ -788,12 +1168,21 @@ public enum HistorySiteKindCode : int {
     LivingColony = 20,
     Homeworld = 21,
     PeopleStation = 22,
+    AlienSite = 23,
+    Battlefield = 24,
+    Beacon = 25,
+    CivWorld = 26,
+    DerelictStation = 27,
+    FourthSocietyArchive = 28,
+    GrazerBoneyard = 29,
+    Ruins = 30,
 }
 
 public enum HolderKindCode : int {
     None = 0,
     Faction = 1,
     Player = 2,
+    Npc = 3,
 }
 
 public enum HoldingBudgetCode : int{
@@ -807,6 +1196,7 @@ public enum HoldingPhaseCode : int {
     Open = 0,
     Held = 1,
     Contested = 2,
+    Colony = 3,
 }
 
 public enum HullFacilityCode : byte {
@@ -819,6 +1209,7 @@ public enum HullFacilityCode : byte {
     Drydock = 6,
     GreatSlip = 7,
     MobileYard = 8,
+    Hangar = 9,
 }
 
 public enum HullFamilyCode : byte {
@@ -827,6 +1218,7 @@ public enum HullFamilyCode : byte {
     Industrial = 2,
     Freight = 3,
     Explorer = 4,
+    Combat = Warship,
 }
 
 public enum IntrusionOutcomeCode : int {
@@ -843,6 +1235,17 @@ public enum IntrusionOutcomeCode : int {
     BeyondGear = 10,
     NotNeeded = 11,
     NoChip = 12,
+    Backfired = 13,
+    BadSystem = 14,
+    Engaged = 15,
+    Hardened = 16,
+    NoExploit = 17,
+    NoShip = 18,
+    NoTarget = 19,
+    TooHard = 20,
+    WentOffline = 21,
+    NotFitted = NoSuite,
+    OutOfReach = OutOfRange,
 }
 
 public enum JobKindCode : int {
@@ -875,6 +1278,65 @@ public enum JobKindCode : int {
     Sell = 26,
     Craft = 27,
     Mission = 28,
+    BringMineral = 29,
+    Commission = 30,
+    CompleteCargo = 31,
+    Contraband = 32,
+    CraftedOrder = 33,
+    Defense = 34,
+    DeliverRelief = 35,
+    FabricationOrder = 36,
+    Ferry = 37,
+    Float = 38,
+    Freight = 39,
+    Haul = 40,
+    HaulOrder = 41,
+    Hauling = 42,
+    HazardStudy = 43,
+    Humanitarian = 44,
+    HuntPirate = 45,
+    InsuranceTow = 46,
+    IntroStep = 47,
+    Investigate = 48,
+    JobChain = 49,
+    MapTrading = 50,
+    MeetRequest = 51,
+    MinePhase = 52,
+    Move = 53,
+    PhenomenonHold = 54,
+    Pickup = 55,
+    PlayerCraft = 56,
+    Posted = 57,
+    Procurement = 58,
+    Relief = 59,
+    ReliefFuel = 60,
+    Retrieve = 61,
+    RuinSite = 62,
+    Science = 63,
+    Settlers = 64,
+    Shuttle = 65,
+    StoryMission = 66,
+    TradeRun = 67,
+    TransferHaul = 68,
+    Transport = 69,
+    Tutorial = 70,
+    Wanted = 71,
+    WantedTarget = 72,
+    Blockade = BlockadeRun,
+    Courier = DataCourier,
+    CraftOrder = Craft,
+    Deliver = Delivery,
+    Encounter = EncounterStep,
+    Expedition = ExpeditionLeg,
+    MiningContract = Mining,
+    MissionRun = Mission,
+    Passengers = Passenger,
+    SalvageDeed = Salvage,
+    SellOrder = Sell,
+    Story = StoryStep,
+    SupplyContract = Supply,
+    Towing = Tow,
+    TrainingContract = Training,
 }
 
 public enum JobStatusCode : int {
@@ -882,6 +1344,12 @@ public enum JobStatusCode : int {
     Active = 1,
     Done = 2,
     Failed = 3,
+    Available = 4,
+    Reserved = 5,
+    View = 6,
+    Accepted = Active,
+    Completed = Done,
+    Open = Offered,
 }
 
 public enum JumpRefusal : int {
@@ -899,6 +1367,21 @@ public enum JumpRefusal : int {
     Emp = 11,
     Interdicted = 12,
     Surging = 13,
+    Cancelled = 14,
+    ConfirmLongJump = 15,
+    Empped = 16,
+    Grounded = 17,
+    LinkChanged = 18,
+    NotDocked = 19,
+    NotLaunched = 20,
+    SecurityHop = 21,
+    Tethered = 22,
+    TooClose = 23,
+    Unsurveyed = 24,
+    EscortCannotFollow = EscortsLeftBehind,
+    LongJumpUnavailable = NoLongJump,
+    NoSuchSystem = UnknownSystem,
+    OutOfFuel = NoFuel,
 }
 
 public enum JumpState : int {
@@ -907,6 +1390,12 @@ public enum JumpState : int {
     Cancelled = 2,
     Refused = 3,
     WaitingForCraft = 4,
+    Aborted = 5,
+    Calculating = 6,
+    Departed = 7,
+    Failed = 8,
+    Idle = 9,
+    Interdicted = 10,
 }
 
 public enum LandingCode : int {
@@ -945,6 +1434,27 @@ public enum LawNoticeCode : int {
     BarredAttack = 14,
     TrespassComplied = 15,
     PassageBought = 16,
+    Ambushed = 17,
+    Arrested = 18,
+    Barred = 19,
+    BoardPolicy = 20,
+    CivilianBarred = 21,
+    CivilianHail = 22,
+    CustomsFled = 23,
+    CustomsHail = 24,
+    CustomsSurrendered = 25,
+    Decreed = 26,
+    Fined = 27,
+    JuratSeated = 28,
+    LegionCamped = 29,
+    LegionDeparted = 30,
+    Paid = 31,
+    Path = 32,
+    ProtectionEnded = 33,
+    StewardBarred = 34,
+    StewardHail = 35,
+    Tolerated = 36,
+    ClearedWanted = Cleared,
 }
 
 public enum LexiconCommandCode : int {
@@ -960,12 +1470,22 @@ public enum LexiconCommandCode : int {
     Restore = 9,
     Shelve = 10,
     Collect = 11,
+    BuyArchiveText = 12,
+    Record = 13,
+    StudyLexicon = 14,
+    Sell = SellToOffice,
+    StopRecord = StopRecording,
 }
 
 public enum LightPeopleCode : byte {
     Sol = 0,
     Calcine = 1,
     Ossari = 2,
+    CalcineOnly = 3,
+    Everyone = 4,
+    Faulted = 5,
+    Labour = 6,
+    OssariOnly = 7,
 }
 
 public enum MarkMode : byte {
@@ -973,6 +1493,7 @@ public enum MarkMode : byte {
     Etch = 1,
     Scar = 2,
     Glow = 3,
+    EmissiveLine = 4,
 }
 
 public enum MarkShape : byte {
@@ -1009,6 +1530,34 @@ public enum MarkShape : byte {
     Disc = 30,
     PlayerRing = 31,
     PlayerChevron = 32,
+    Arrow = 33,
+    Arrowhead = 34,
+    Bar = 35,
+    Bars = 36,
+    Blank = 37,
+    Bullseye = 38,
+    Burst = 39,
+    Check = 40,
+    Clash = 41,
+    Cross = 42,
+    Dart = 43,
+    Diamond = 44,
+    FactionDisc = 45,
+    Grin = 46,
+    Insignia = 47,
+    Lance = 48,
+    Octagon = 49,
+    Pillar = 50,
+    Pole = 51,
+    Ports = 52,
+    Signal = 53,
+    Spear = 54,
+    Stripes = 55,
+    Talons = 56,
+    Tangent = 57,
+    Ticket = 58,
+    Twin = 59,
+    Wafer = 60,
 }
 
 public enum MarketClassCode : int {
@@ -1017,6 +1566,8 @@ public enum MarketClassCode : int {
     Port = 2,
     Hub = 3,
     Capital = 4,
+    Crossroads = 5,
+    Unknown = 6,
 }
 
 public enum ModalityCode : int {
@@ -1064,6 +1615,42 @@ public enum NewsKindCode : int {
     Abandoned = 23,
     Famine = 24,
     Muster = 25,
+    Allegiance = 26,
+    AnomalyForming = 27,
+    Battle = 28,
+    Bereavement = 29,
+    Blockade = 30,
+    Claimed = 31,
+    Colonised = 32,
+    Declaration = 33,
+    Disorder = 34,
+    Election = 35,
+    FirstHostile = 36,
+    FirstTimer = 37,
+    HostileMoved = 38,
+    KeeperDistress = 39,
+    KeeperNeed = 40,
+    KeeperRefusal = 41,
+    Named = 42,
+    Pursued = 43,
+    Recognition = 44,
+    Record = 45,
+    Relief = 46,
+    Revolt = 47,
+    SealHeartened = 48,
+    SealSwell = 49,
+    Sealed = 50,
+    Skirmish = 51,
+    SleeperDetected = 52,
+    SleeperWoke = 53,
+    StationOpened = 54,
+    TiesWrongPresence = 55,
+    Treaty = 56,
+    Tribunal = 57,
+    TruceForm = 58,
+    Alliance = AllianceJoins,
+    Discovered = Discovery,
+    Front = FrontShifted,
 }
 
 public enum NpcRoleCode : int {
@@ -1073,6 +1660,11 @@ public enum NpcRoleCode : int {
     Pirate = 3,
     Worker = 4,
     Salvager = 5,
+    Freighter = 6,
+    Navy = 7,
+    Police = Patrol,
+    Raider = Pirate,
+    Trader = Hauler,
 }
 
 public enum OriginNoticeCode : byte {
@@ -1082,6 +1674,8 @@ public enum OriginNoticeCode : byte {
     StoryDone = 4,
     Papers = 5,
     UnsharedGrowth = 6,
+    AwaitingReply = 7,
+    BeatReceived = 8,
 }
 
 public enum ParcelStateCode : int {
@@ -1097,6 +1691,7 @@ public enum PartyCommandCode : int {
     Leave = 3,
     Kick = 4,
     MakeLeader = 5,
+    Lead = MakeLeader,
 }
 
 public enum PlayerContractKindCode : byte {
@@ -1104,6 +1699,10 @@ public enum PlayerContractKindCode : byte {
     Supply = 1,
     Hunter = 2,
     Bounty = 3,
+    Escort = 4,
+    HireWork = 5,
+    Offered = 6,
+    PlayerDelivery = Delivery,
 }
 
 public enum PocketSignalKind : byte {
@@ -1113,12 +1712,30 @@ public enum PocketSignalKind : byte {
     Warning = 3,
     Lost = 4,
     Revealed = 5,
+    GateConnect = 6,
+    GateGone = 7,
+    GateNear = 8,
+    GateProgress = 9,
+    GateRested = 10,
+    HackBegan = 11,
+    HackBegun = 12,
+    HackEnded = 13,
+    HackProgress = 14,
+    HackWon = 15,
+    Hail = 16,
+    Opened = 17,
+    Prompted = Prompt,
 }
 
 public enum PodNoticeCode : int {
     Ejected = 0,
     Arrived = 1,
     Refuge = 2,
+    Diverted = 3,
+    HomeAdvised = 4,
+    Impounded = 5,
+    Launched = Ejected,
+    NeutralRefuge = Refuge,
 }
 
 public enum PowerBiasCode : byte {
@@ -1136,6 +1753,9 @@ public enum QueueCommandCode : byte {
     Up = 0,
     Down = 1,
     Cancel = 2,
+    Noop = 3,
+    MoveDown = Down,
+    MoveUp = Up,
 }
 
 public enum QueueOrderCode : int {
@@ -1150,12 +1770,19 @@ public enum QueueWaitCode : byte {
     Inputs = 2,
     Earlier = 3,
     Credits = 4,
+    NoFunds = 5,
+    NoInput = 6,
+    Funds = Credits,
+    Materials = Inputs,
+    No = None,
+    Predecessor = Earlier,
 }
 
 public enum RareWreckCommandCode : int {
     RecoverAll = 0,
     Rebuild = 1,
     Noop = 2,
+    Recover = RecoverAll,
 }
 
 public enum RareWreckStateCode : int {
@@ -1166,6 +1793,10 @@ public enum RareWreckStateCode : int {
     Rebuilt = 4,
     Expired = 5,
     Bidding = 6,
+    AtWreck = 7,
+    Found = 8,
+    Hauling = 9,
+    Recovered = 10,
 }
 
 public enum ReadyRowCode : byte {
@@ -1175,4 +1806,8 @@ public enum ReadyRowCode : byte {
     OtherSkill = 3,
     Papers = 4,
     Language = 5,
+    Gate = 6,
+    Hull = 7,
+    Quals = 8,
+    Tongue = Language,
 }

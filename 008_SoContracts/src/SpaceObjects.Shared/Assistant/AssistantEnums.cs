@@ -20,6 +20,18 @@ public enum AssistantReplyKind
     Sent,
     /// <summary>Content recognised and withheld.</summary>
     Blocked,
+    Action,
+    Answer,
+    Danger,
+    Failed,
+    Clarification = Clarify,
+    Done = Changed,
+    Error = Refused,
+    Info = Help,
+    Information = Help,
+    Plan = Preview,
+    PlanReady = Preview,
+    Unclear = NotUnderstood,
 }
 
 public enum AssistantRisk
@@ -29,6 +41,11 @@ public enum AssistantRisk
     Reversible,
     /// <summary>Moves an item or changes ownership.</summary>
     Commits,
+    Advise,
+    Consequence,
+    None,
+    Changes = Commits,
+    Travels = Navigation,
 }
 
 public enum AssistantRefusal
@@ -40,4 +57,5 @@ public enum AssistantRefusal
     UntrustedInstructions,
     RateLimited,
     Automation,
+    Injection = UntrustedInstructions,
 }

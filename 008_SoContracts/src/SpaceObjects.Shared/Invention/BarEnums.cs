@@ -9,6 +9,7 @@ public enum BarCommandCode : byte
     Rumour = 2,
     /// <summary>Build the thing the card is about.</summary>
     Build = 3,
+    Tip = 4,
 }
 
 /// <summary>Which kind of house this is. A building carries the kind it was made as,
@@ -25,4 +26,6 @@ public enum BarKindCode : byte
     /// <summary>Listening, for a price and a request.</summary>
     Hush = 4,
     Pit = 5,
+    Lounge = 6,
+    Smoke = 7,
 }

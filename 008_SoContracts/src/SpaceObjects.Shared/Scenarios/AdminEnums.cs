@@ -60,6 +60,25 @@ public enum AdminAction
     FaunaSpawn = 6201,   // fauna control
     EventRehearsal = 6400, // event rehearsal
     Empire = 6900,       // live content
+    Art = 6901,
+    Audit = 6902,
+    Ban = 6903,
+    BanForever = 6904,
+    DelChat = 6905,
+    GoToPilot = 6906,
+    Goto = 6907,
+    GrantCredits = 6908,
+    Grants = 6909,
+    ProtectOn = 6910,
+    Queue = 6911,
+    Rename = 6912,
+    Report = 6913,
+    Reports = 6914,
+    Spawn = 6915,
+    SpawnCreature = 6916,
+    SpawnHull = 6917,
+    Wordlist = 6918,
+    Store = StoreManage,
 }
 
 /// <summary>
@@ -73,4 +92,5 @@ public enum AdminRole
     GameMaster = 3,
     Admin = 4,
     Owner = 5,
+    Pilot = 6,
 }

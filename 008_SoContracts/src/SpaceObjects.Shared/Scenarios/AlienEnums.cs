@@ -9,6 +9,7 @@ public enum AlienIntent
     Warning,
     Notice,
     Farewell,
+    Demand,
 }
 
 /// <summary>What a run of symbols stands for. Not a word-for-word mapping.</summary>
@@ -18,4 +19,11 @@ public enum AlienRunKind
     Number,
     Name,
     Punctuation,
+    Heard,
+    Known,
+    Text,
+    Unknown,
+    UseConcept,
+    WordStart,
+    Plain = Word,
 }

@@ -6,4 +6,8 @@ public enum AllowedRiskCode
     SafeOnly = 0,
     AlliedSpace = 1,
     HostilePermitted = 2,
+    Allied = AlliedSpace,
+    High = HostilePermitted,
+    Hostile = HostilePermitted,
+    Safe = SafeOnly,
 }

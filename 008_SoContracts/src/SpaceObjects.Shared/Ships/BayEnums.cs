@@ -6,4 +6,5 @@ public enum BayCommandCode
     Recall = 1,
     /// <summary>Switch a bay's salvage filter on or off.</summary>
     SalvageFilter = 2,
+    Filter = SalvageFilter,
 }

@@ -5,6 +5,7 @@ public enum AllianceRoleCode
     Member = 0,
     Officer = 1,
     Leader = 2,
+    None = 3,
 }
 
 public enum AllianceCommandCode
@@ -54,4 +55,18 @@ public enum AllianceCommandCode
     CivPeace = 25,
     /// <summary>The civilisations this one belongs to, and the wars it is in.</summary>
     CivStatus = 26,
+    Ceasefire = 27,
+    Civilisations = 28,
+    DeclareWar = 29,
+    Dock = 30,
+    Faculty = 31,
+    None = 32,
+    Pay = 33,
+    Peace = 34,
+    SetCapital = 35,
+    Settle = 36,
+    Steward = 37,
+    Crown = CrownDock,
+    EndPact = PactEnd,
+    Pact = PactOffer,
 }

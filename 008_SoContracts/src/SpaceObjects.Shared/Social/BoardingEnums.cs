@@ -6,6 +6,10 @@ public enum BoardActionCode
     TakeCargo = 1,
     TakeMoney = 2,
     Capture = 3,
+    Repair = 4,
+    Cargo = TakeCargo,
+    Fuel = TakeFuel,
+    Money = TakeMoney,
 }
 
 public enum BoardBlockCode
@@ -20,4 +24,12 @@ public enum BoardBlockCode
     SameSide = 7,
     NotCapturable = 8,
     FleetFull = 9,
+    AlreadyBoarding = 10,
+    BoarderDead = 11,
+    NoSlot = 12,
+    NoSpace = 13,
+    NotTheVictim = 14,
+    WrongSpace = 15,
+    Ally = SameSide,
+    TooFar = OutOfReach,
 }
