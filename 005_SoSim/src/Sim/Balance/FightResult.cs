@@ -1,5 +1,4 @@
 using So.Sim;
-using So.Sim.Tick;
 
 namespace So.Sim.Balance;
 

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using So.Sim.Mining;
-using So.Sim.Production;
 using So.Sim.Science;
 using So.Sim.Social;
 using So.Sim.World;

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using So.Catalog;
-using So.Core.Ids;
-using So.Protocol;
 
 namespace So.Sim.Encounters;
 

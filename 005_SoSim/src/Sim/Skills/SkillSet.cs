@@ -1,5 +1,4 @@
 using So.Catalog;
-using So.Catalog.Skills;
 
 namespace So.Sim.Skills;
 

@@ -2,11 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using So.Core.Data.Catalog;
-using So.Core.Domain.Civ;
-using So.Core.Domain.Crafting;
-using So.Core.Domain.Elements;
-using So.Core.Domain.Galaxy;
 using So.Sim.Economy;
 using So.Sim.Traffic;
 

@@ -1,7 +1,5 @@
 using So.Sim.Crafting;
-using So.Sim.Facilities;
 using So.Sim.Fitting;
-using So.Sim.Industrial;
 using So.Sim.Skills;
 using So.Sim.Survey;
 

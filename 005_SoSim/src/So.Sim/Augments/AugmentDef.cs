@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Xml.Schema;
 using So.Catalog;
-using So.Sim.Unions;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

@@ -1,7 +1,6 @@
 using So.Sim.Combat;
 using So.Sim.Fitting;
 using So.Sim.Flight;
-using So.Sim.Space;
 using So.Sim.Survey;
 using So.Sim.World;
 

@@ -1,4 +1,3 @@
-using So.Economy;
 
 namespace So.Sim.Balance;
 

@@ -1,4 +1,3 @@
-using So.Sim.Quarry;
 
 namespace So.Sim.Creatures;
 

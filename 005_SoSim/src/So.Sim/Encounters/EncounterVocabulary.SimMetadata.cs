@@ -1,6 +1,4 @@
 using So.Catalog;
-using So.Sim.Aliens;
-using So.Sim.Packs;
 
 namespace So.Sim.Encounters;
 

@@ -2,7 +2,6 @@ namespace So.Sim.Fitting;
 
 using System;
 using System.Collections.Generic;
-using So.Sim.Nav;
 using So.Sim.World;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using So.Sim.Entities;
-using So.Sim.Services;
 using So.Sim.Survey;
 using So.Sim.World;
 

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using So.Content;
 using So.Sim.Encounters;
 using So.Sim.World;
 

@@ -2,14 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using So.Catalog;
-using So.Runtime;
-using So.Runtime.Agents;
-using So.Sim.Cockpit;
-using So.Sim.Comms;
-using So.Sim.Faction;
 using So.Sim.Social;
-using So.Sim.Universe;
-using NullRadio = So.Sim.Comms.Radio;
 
 namespace So.Sim.Logistics;
 

@@ -2,9 +2,6 @@ using So.Sim.Combat;
 using So.Sim.Economy;
 using So.Sim.Fleet;
 using So.Sim.History;
-using So.Sim.Map;
-using So.Sim.Needs;
-using So.Sim.Person;
 using So.Sim.Social;
 
 namespace So.Sim.Logistics;

@@ -1,7 +1,5 @@
 using System.Text.Json;
 using So.Catalog;
-using So.Sim.People;
-using So.Sim.Person;
 
 namespace So.Sim.Logistics;
 

@@ -1,6 +1,4 @@
 using System.Text.Json.Serialization;
-using So.Content;
-using So.Data;
 
 namespace So.Sim.Logistics;
 

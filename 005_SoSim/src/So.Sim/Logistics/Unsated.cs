@@ -4,7 +4,6 @@ using So.Sim.Creatures;
 using So.Sim.Encounters;
 using So.Sim.Fitting;
 using So.Sim.History;
-using So.Sim.OpenWorld;
 using So.Sim.Social;
 
 /// <summary>

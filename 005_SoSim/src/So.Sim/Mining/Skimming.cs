@@ -1,5 +1,4 @@
 using So.Sim.Fitting;
-using So.Sim.FleetOps;
 using So.Sim.Skills;
 using So.Sim.World;
 

@@ -1,4 +1,3 @@
-using So.Sim.Autonomy;
 using So.Sim.Fitting;
 using So.Sim.Traffic;
 

@@ -1,7 +1,6 @@
 using So.Sim.Economy;
 using So.Sim.History;
 using So.Sim.Mining;
-using So.Sim.Mission;
 
 namespace So.Sim.Strategy;
 

@@ -1,5 +1,4 @@
 using So.Catalog;
-using So.Catalog.Tech;
 
 namespace So.Sim.Strategy;
 

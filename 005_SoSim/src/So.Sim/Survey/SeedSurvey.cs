@@ -1,5 +1,4 @@
 using So.Sim.Mining;
-using So.Sim.Spatial;
 
 namespace So.Sim.Survey;
 

@@ -1,5 +1,4 @@
 using So.Catalog;
-using So.Sim.Fitting.Fit.Starter;
 
 namespace So.Sim.Traffic;
 

@@ -1,4 +1,3 @@
-using So.Story;
 
 namespace So.Sim.World;
 

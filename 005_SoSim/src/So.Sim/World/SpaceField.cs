@@ -1,4 +1,3 @@
-using So.Core;
 
 namespace So.Sim.World;
 

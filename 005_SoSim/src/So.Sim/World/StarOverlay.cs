@@ -1,4 +1,3 @@
-using So.Geom;
 using So.Sim.History;
 
 namespace So.Sim.World;

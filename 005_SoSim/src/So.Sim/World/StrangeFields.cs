@@ -1,5 +1,3 @@
-using So.Experience;
-using So.Geom;
 
 namespace So.Sim.World;
 

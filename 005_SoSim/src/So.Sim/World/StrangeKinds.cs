@@ -1,4 +1,3 @@
-using So.Geom;
 
 namespace So.Sim.World;
 

@@ -1,5 +1,4 @@
 using So.Catalog;
-using So.Sim.Military;
 using So.Sim.Traffic;
 
 namespace So.Sim.Strategy;

@@ -2,7 +2,6 @@ namespace So.Sim.History;
 
 using System.Text.Json.Serialization;
 using So.Catalog;
-using So.Sim.Conlang;
 using So.Sim.Crafting;
 using So.Sim.Economy;
 using So.Sim.Encounters;

@@ -1,5 +1,4 @@
 using So.Catalog;
-using So.Sim.Data;
 using So.Sim.Survey;
 
 namespace So.Sim.World;

@@ -1,4 +1,3 @@
-using So.Sim.Save;
 
 namespace So.Sim.World;
 

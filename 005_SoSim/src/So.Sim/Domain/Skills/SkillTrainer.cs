@@ -1,4 +1,3 @@
-using So.Sim.Crews;
 using So.Sim.Fleet;
 
 namespace So.Sim.Skills;

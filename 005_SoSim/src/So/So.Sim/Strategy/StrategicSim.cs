@@ -1,7 +1,6 @@
 using System.Buffers;
 using So.Catalog;
 using So.Sim.History;
-using So.Sim.Ships.Movement;
 using So.Sim.Traffic;
 
 namespace So.Sim.Strategy;

@@ -1,4 +1,3 @@
-using So.Sim.Math;
 
 namespace So.Sim.World;
 

@@ -1,7 +1,4 @@
-using So.Lang;
 using So.Sim.Mining;
-using So.Sim.Planets;
-using So.Sim.Resources;
 
 namespace So.Sim.Survey;
 

@@ -1,10 +1,8 @@
 using So.Catalog;
 using So.Sim;
 using So.Sim.Combat;
-using So.Sim.Events;
 using So.Sim.Fitting;
 using So.Sim.Fleet;
-using So.Sim.Operations;
 using So.Sim.Social;
 using So.Sim.Strategy;
 

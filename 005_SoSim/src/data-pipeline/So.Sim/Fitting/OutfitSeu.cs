@@ -1,4 +1,3 @@
-using So.Sim.Components;
 using So.Sim.Crafting;
 
 namespace So.Sim.Fitting;

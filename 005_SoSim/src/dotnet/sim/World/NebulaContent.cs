@@ -1,11 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using So.Enc;
-using So.Net;
-using So.Save;
 using So.Sim.Logistics;
-using So.Sim.Relationships;
-using So.Sim.Subsystems;
 using So.Sim.World;
 
 namespace So.Sim.World;

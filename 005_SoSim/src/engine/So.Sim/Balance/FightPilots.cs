@@ -2,7 +2,6 @@ using So.Catalog;
 using So.Sim.Combat;
 using So.Sim.Flight;
 using So.Sim.Fitting;
-using So.Sim.Gameplay;
 using So.Sim.Traffic;
 using So.Sim.World;
 

@@ -2,7 +2,6 @@ using System.Linq;
 using System.Numerics;
 using So.Sim.Colonies;
 using So.Sim.Mining;
-using So.Sim.Spatial;
 using So.Sim.World;
 namespace So.Sim.Social;
 /// Crown v1 (11): the crown — the founder's word across the line, recorded once. The balance

@@ -1,9 +1,6 @@
 using System.Runtime.CompilerServices;
-using So.Catalog.Encounters;
-using So.Catalog.Secrets;
 using So.Sim.Encounters;
 using So.Sim.History;
-using So.Sim.Missions;
 using So.Sim.World;
 
 namespace So.Sim.Secrets;

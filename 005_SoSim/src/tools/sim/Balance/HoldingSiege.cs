@@ -1,11 +1,7 @@
 using So.Catalog;
 using So.Sim.Fitting;
-using So.Sim.Rigging;
-using So.Sim.Shipbuilding;
-using So.Sim.Shipbuilding.Quality;
 using So.Sim.Territory;
 using So.Sim.World;
-using So.Sim.World.Galaxy;
 
 namespace So.Sim.Balance;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using So.Catalog;
-using So.Catalog.Model;
 using So.Sim.Encounters;
 using So.Sim.Social;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using So.Sim.Economy;
-using So.Sim.Industrial;
 
 namespace So.Sim.Science;
 

@@ -1,10 +1,8 @@
 namespace So.Sim.History;
 
 using So.Catalog;
-using So.Sim.Conlang;
 using So.Sim.Crafting;
 using So.Sim.Economy;
 using So.Sim.Encounters;
-using So.Sim.Visa;
 
 public sealed record ElderCache(int SiteId, int System, SiteKind Kind, string Item, int Units, EncounterRegion Region);

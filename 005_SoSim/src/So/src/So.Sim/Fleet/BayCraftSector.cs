@@ -2,7 +2,6 @@ using So.Catalog;
 using So.Sim.Combat;
 using So.Sim.Fitting;
 using So.Sim.Flight;
-using So.Sim.Industry;
 using So.Sim.Mining;
 using So.Sim.Skills;
 using So.Sim.Traffic;

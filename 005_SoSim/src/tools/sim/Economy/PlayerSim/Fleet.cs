@@ -1,6 +1,4 @@
 using So.Catalog;
-using So.Sim.Economy.Progression;
-using So.Sim.Economy.SecondYear;
 
 namespace So.Sim.Balance;
 

@@ -1,5 +1,4 @@
 using So.Catalog;
-using So.Core;
 
 namespace So.Sim.World;
 
