@@ -16,11 +16,5 @@ public readonly record struct Vec2(double X, double Y)
 
     public static Vec2 operator -(Vec2 a, Vec2 b) => new(a.X - b.X, a.Y - b.Y);
 
-    public static Vec2 operator -(Vec2 v) => new(-v.X, -v.Y);
-
     public static Vec2 operator *(Vec2 v, double k) => new(v.X * k, v.Y * k);
-
-    public static Vec2 operator *(double k, Vec2 v) => new(v.X * k, v.Y * k);
-
-    public static Vec2 operator /(Vec2 v, double k) => new(v.X / k, v.Y / k);
 }

@@ -21,16 +21,6 @@ public class Vec2Tests
         Assert.Equal(27.0 / 46.0, velocity.X / velocity.Y, 12);
         var moved = position + velocity * dt;
         Assert.Equal(cap * dt, (moved - position).Length, 12);
-    }
-
-    [Fact]
-    public void OppositeAndScaledVectors()
-    {
-        var v = new Vec2(3, -4);
-        Assert.Equal(25, v.LengthSquared);
-        Assert.Equal(Vec2.Zero, v + -v);
-        Assert.Equal(v * 0.5, v / 2);
-        Assert.Equal(2 * v, v * 2);
-        Assert.Equal(Vec2.Zero, default(Vec2));
+        Assert.Equal(Vec2.Zero, velocity - velocity);
     }
 }
