@@ -15,15 +15,15 @@ public sealed partial class TrafficSim
     /// <summary>One NPC garrison: the body it sits at, its unit, faction and hull, and whether it roams or polices.</summary>
     public readonly partial record struct GarrisonSpec
     {
-        public int Unit { get => hvz; init => hvz = value; }
+        public int Unit { get; init; }
 
-        public string Faction { get => hwa; init => hwa = value; }
+        public string Faction { get; init; }
 
-        public string Hull { get => hwb; init => hwb = value; }
+        public string Hull { get; init; }
 
-        public bool Roam { get => hwc; init => hwc = value; }
+        public bool Roam { get; init; }
 
-        public bool Police { get => hwd; init => hwd = value; }
+        public bool Police { get; init; }
 
         public void Deconstruct(out uint Body, out int Unit, out string Faction, out string Hull, out bool Roam, out bool Police)
         {

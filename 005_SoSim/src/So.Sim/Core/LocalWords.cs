@@ -9,14 +9,13 @@ namespace So.Sim;
 /// the system's holder. The world answers each word; a scenario whose text uses a word the
 /// place cannot answer does not happen there.
 /// </summary>
-public static partial class LocalWords
+public static class LocalWords
 {
     // The local words, as text variables.
     private static readonly string[] Words =
         { "local_good", "old_foe", "old_war", "dead_people", "dead_tongue", "holder" };
 
-    [GeneratedRegex("\\{([a-z_.]+)\\}")]
-    private static partial Regex VariableRx();
+    private static readonly Regex Variable = new("\\{([a-z_.]+)\\}", RegexOptions.Compiled);
 
     /// <summary>Whether a text variable is a local word.</summary>
     public static bool Is(string key) => Array.IndexOf(Words, key) >= 0;
@@ -47,7 +46,7 @@ public static partial class LocalWords
         if (s.Leave is { } leave) texts.Add(leave.Text);
         var found = new HashSet<string>(StringComparer.Ordinal);
         foreach (var text in texts)
-            foreach (Match m in VariableRx().Matches(text ?? ""))
+            foreach (Match m in Variable.Matches(text ?? ""))
                 found.Add(m.Groups[1].Value);
         return found;
     }

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace So.Sim.Encounters;
 
 /// <summary>One file of the authored encounter library: scenarios, name pools, hunts and heists.</summary>
-public sealed class EncounterFile
+public sealed partial class EncounterFile
 {
     [JsonPropertyName("scenarios")] public Scenario[] Scenarios { get; set; } = [];
     /// <summary>The name pools generated characters draw from (an "any" pool is required).</summary>

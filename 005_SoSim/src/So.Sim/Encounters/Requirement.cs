@@ -155,16 +155,9 @@ public sealed class ChainDef
     public bool Dangerous { get; set; }
 }
 
-public sealed class EncounterFile
+public sealed partial class EncounterFile
 {
     public int Version { get; set; }
-    public Dictionary<string, string[]> Names { get; set; } = new();
-
-    public Scenario[] Scenarios { get; set; } = Array.Empty<Scenario>();
-
-    public So.Sim.Secrets.HuntDef[] Hunts { get; set; } = Array.Empty<So.Sim.Secrets.HuntDef>();
-
-    public So.Sim.Heists.HeistDef[] Heists { get; set; } = Array.Empty<So.Sim.Heists.HeistDef>();
 }
 
 public sealed class VoicePack

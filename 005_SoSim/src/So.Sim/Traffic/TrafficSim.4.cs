@@ -284,7 +284,7 @@ public sealed partial class TrafficSim
     public readonly record struct ResidentSpec(NpcRole Role,
         string Faction, string Hull, string? Book = null, uint HomeBody = 0);
 
-    public readonly partial struct GarrisonSpec
+    public readonly partial record struct GarrisonSpec
     {
         public GarrisonSpec(uint Body, int Unit, string Faction, string Hull, bool Roam = false, bool Police = false)
         {

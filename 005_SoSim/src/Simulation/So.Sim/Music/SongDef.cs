@@ -12,6 +12,9 @@ public enum SongKind
     War,
     Story,
     Chase,
+    Background,
+    Arrival,
+    Encounter,
 }
 
 // One song: its identity, its album (if any), its kind and source, its home(s), and optional pool.

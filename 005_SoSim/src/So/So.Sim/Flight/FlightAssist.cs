@@ -21,6 +21,8 @@ public enum AssistMode : byte
     Orbit,
     /// <summary>Hold standoff distance.</summary>
     KeepAtRange,
+    /// <summary>Lead the target at full speed.</summary>
+    Pursuit,
     /// <summary>Hold a station near a carrier (Industrial Handling, Rank 2).</summary>
     HoldPosition,
     /// <summary>Hold a flank between a carrier and a threat (Escort Flying).</summary>

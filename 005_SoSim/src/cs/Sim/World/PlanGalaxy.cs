@@ -172,8 +172,8 @@ public static class PlanGalaxy
                 var remnant = pinName == "Metronome" ? "pulsar" : shape?.Remnant;
                 var security = core ? System.Math.Round(1.0 - 0.05 * System.Math.Min(cap[(int)id], 6), 2) : shape!.Security;
                 var owner = core ? faction : shape!.Faction;
-                var sites = id == undertow ? new[] { new So.Sim.SolData.SiteData("the_undertow", 36000, (id * 53u) % 360) }
-                    : sinkholes.Contains(id) ? new[] { new So.Sim.SolData.SiteData("accreting_black_hole", 11000, (id * 41u) % 360) }
+                var sites = id == undertow ? new[] { new So.Sim.World.SolData.SiteData("the_undertow", 36000, (id * 53u) % 360) }
+                    : sinkholes.Contains(id) ? new[] { new So.Sim.World.SolData.SiteData("accreting_black_hole", 11000, (id * 41u) % 360) }
                     : null;
                 var rules = new GalaxyGenerator.FrontierRules(security, owner, core ? 1.0 : shape!.StationChance, remnant, core, salt, shape?.Later, true);
                 var echo = new SolData.CoreStar(placeName, star,
@@ -181,12 +181,12 @@ public static class PlanGalaxy
                     shape?.Tags ?? System.Array.Empty<string>(), sites);
                 systems[k] = GalaxyGenerator.Region(id, echo, at, cap[(int)id], seed, rules);
             }
-            var lanesR = new System.Collections.Generic.List<So.Sim.JumpLane>();
+            var lanesR = new System.Collections.Generic.List<So.Sim.World.JumpLane>();
             for (int k = 0; k < holder.Systems; k++)
             {
                 var a = (int)holder.FirstId + k;
                 foreach (int b in plan.Neighbours(a))
-                    if (b > a && b < (long)holder.FirstId + holder.Systems) lanesR.Add(new So.Sim.JumpLane((uint)a, (uint)b));
+                    if (b > a && b < (long)holder.FirstId + holder.Systems) lanesR.Add(new So.Sim.World.JumpLane((uint)a, (uint)b));
             }
             origins.Add(new OriginRegion(holder.Origin, faction, holder.FirstId,
                 systems, lanesR, holder.CoreCount, bands, lanes[(int)holder.FirstId..((int)holder.FirstId + (int)holder.Systems)]));
@@ -195,12 +195,12 @@ public static class PlanGalaxy
         return solCore;
     }
 
-    private static System.Collections.Generic.List<So.Sim.JumpLane> SolLanes(GalaxyPlan plan, int solWeb)
+    private static System.Collections.Generic.List<So.Sim.World.JumpLane> SolLanes(GalaxyPlan plan, int solWeb)
     {
-        var L = new System.Collections.Generic.List<So.Sim.JumpLane>();
+        var L = new System.Collections.Generic.List<So.Sim.World.JumpLane>();
         for (int a = 0; a < solWeb; a++)
             foreach (int b in plan.Neighbours(a))
-                if (b > a && b < solWeb) L.Add(new So.Sim.JumpLane((uint)a, (uint)b));
+                if (b > a && b < solWeb) L.Add(new So.Sim.World.JumpLane((uint)a, (uint)b));
         return L;
     }
 
