@@ -133,4 +133,21 @@ public class PatcherTests
         Assert.True(result.Playable);
         Assert.Equal("1.0", result.Manifest.Version);
     }
+
+    [Theory]
+    [InlineData("../outside.txt")]
+    [InlineData("/etc/passwd")]
+    [InlineData("assets\\..\\x.txt")]
+    [InlineData("C:/x.txt")]
+    [InlineData(".so/state.json")]
+    [InlineData("assets//x.txt")]
+    public void A_signed_manifest_naming_a_path_outside_the_install_is_refused(string path)
+    {
+        var (priv, pub) = TestStore.NewKey();
+        var manifest = new ContentManifest { Serial = 1, Version = "1.0" };
+        manifest.Files.Add(new ContentFile(path, 1, new string('a', 64)));
+        Assert.Throws<ManifestException>(() => SignedManifest.Verify(TestStore.Sign(manifest, priv), pub));
+        manifest.Files[0] = new ContentFile("assets/x.txt", 1, new string('a', 64));
+        Assert.Equal("assets/x.txt", SignedManifest.Verify(TestStore.Sign(manifest, priv), pub).Files[0].Path);
+    }
 }
