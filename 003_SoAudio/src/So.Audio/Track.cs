@@ -1,5 +1,6 @@
 using System;
 using SDL;
+using static SDL.SDL3;
 using static SDL.SDL3_mixer;
 
 namespace So.Audio;
@@ -45,6 +46,20 @@ public sealed class Track
     {
         MIX_StereoGains gains = new() { left = left, right = right };
         MIX_SetTrackStereo(Handle, &gains);
+    }
+
+    /// <summary>
+    /// Bind <paramref name="sound"/> and play it from the start, <paramref name="loops"/>
+    /// more times after the first (-1 for ever), fading in over <paramref name="fadeInMs"/>.
+    /// </summary>
+    public unsafe void Play(Sound sound, int loops = 0, long fadeInMs = 0)
+    {
+        SDL_PropertiesID options = SDL_CreateProperties();
+        SDL_SetNumberProperty(options, MIX_PROP_PLAY_LOOPS_NUMBER, loops);
+        SDL_SetNumberProperty(options, MIX_PROP_PLAY_FADE_IN_FRAMES_NUMBER, fadeInMs * AudioMixer.SampleRate / 1000);
+        MIX_SetTrackAudio(Handle, sound.Handle);
+        MIX_PlayTrack(Handle, options);
+        SDL_DestroyProperties(options);
     }
 
     public unsafe void Stop(long fadeOutMs = 0) => MIX_StopTrack(Handle, fadeOutMs * AudioMixer.SampleRate / 1000);

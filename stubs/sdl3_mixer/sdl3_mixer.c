@@ -1,0 +1,376 @@
+/*
+ * Stand-in for SDL3_mixer's native library (libSDL3_mixer, SDL_mixer 3.x), which is in neither
+ * Debian's packages nor NuGet. It does, for real, the MIX_* functions the binding in
+ * 004_SDL3mixerCS declares: raw audio and WAV files are converted to the mixer's format on load,
+ * tracks play them with gain, frequency ratio, stereo gains, loops and fades, and MIX_Generate
+ * mixes every playing track into the caller's buffer. There is no audio device here:
+ * MIX_CreateMixerDevice answers NULL, which So.Audio turns into silent mode.
+ * It uses a few functions of SDL3 itself (errors, WAV loading, sample conversion, properties)
+ * from the libSDL3 that ppy.SDL3-CS ships and the binding has already loaded.
+ * Built by SDL3_mixer-CS.csproj with the machine's C compiler.
+ */
+#include <stdbool.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <string.h>
+
+typedef uint32_t SDL_AudioFormat;
+typedef uint32_t SDL_AudioDeviceID;
+typedef uint32_t SDL_PropertiesID;
+typedef struct SDL_AudioSpec { SDL_AudioFormat format; int channels; int freq; } SDL_AudioSpec;
+
+#define SDL_AUDIO_F32 0x8120u /* SDL_AUDIO_F32LE; both targets are little-endian */
+
+/* SDL3's own functions (SDL_error.h, SDL_audio.h, SDL_properties.h, SDL_stdinc.h). */
+extern bool SDL_SetError(const char *fmt, ...);
+extern bool SDL_LoadWAV(const char *path, SDL_AudioSpec *spec, uint8_t **audio_buf, uint32_t *audio_len);
+extern bool SDL_ConvertAudioSamples(const SDL_AudioSpec *src_spec, const uint8_t *src_data, int src_len,
+                                    const SDL_AudioSpec *dst_spec, uint8_t **dst_data, int *dst_len);
+extern int64_t SDL_GetNumberProperty(SDL_PropertiesID props, const char *name, int64_t default_value);
+extern void SDL_free(void *mem);
+
+#define MIX_PROP_PLAY_LOOPS_NUMBER "SDL_mixer.play.loops"
+#define MIX_PROP_PLAY_FADE_IN_FRAMES_NUMBER "SDL_mixer.play.fade_in_frames"
+
+typedef struct MIX_StereoGains { float left; float right; } MIX_StereoGains;
+
+typedef struct MIX_Audio {
+    float *pcm;      /* interleaved, in the format of the mixer it was loaded for */
+    int channels;
+    int freq;
+    int64_t frames;
+    int refs;        /* the caller's reference plus one per track holding it */
+} MIX_Audio;
+
+typedef struct MIX_Track MIX_Track;
+
+typedef struct MIX_Mixer {
+    SDL_AudioSpec spec;
+    float gain;
+    MIX_Track *tracks;
+} MIX_Mixer;
+
+struct MIX_Track {
+    MIX_Mixer *mixer;
+    MIX_Track *next;
+    MIX_Audio *audio;
+    bool playing;
+    bool oneshot;    /* made by MIX_PlayAudio; freed when it ends */
+    double pos;      /* in frames of the audio */
+    int loops;       /* left to play after this pass; -1 forever */
+    float gain;
+    float ratio;
+    bool stereo;
+    MIX_StereoGains gains;
+    int64_t fade_in, fade_in_left, fade_out, fade_out_left;
+};
+
+static void release_audio(MIX_Audio *audio)
+{
+    if (audio && --audio->refs == 0) {
+        free(audio->pcm);
+        free(audio);
+    }
+}
+
+bool MIX_Init(void)
+{
+    return true;
+}
+
+MIX_Mixer *MIX_CreateMixerDevice(SDL_AudioDeviceID devid, const SDL_AudioSpec *spec)
+{
+    (void) devid;
+    (void) spec;
+    SDL_SetError("No audio device (SDL3_mixer stand-in)");
+    return NULL;
+}
+
+MIX_Mixer *MIX_CreateMixer(const SDL_AudioSpec *spec)
+{
+    if (!spec || spec->format != SDL_AUDIO_F32 || spec->channels < 1 || spec->freq < 1) {
+        SDL_SetError("The SDL3_mixer stand-in mixes to 32-bit float only");
+        return NULL;
+    }
+    MIX_Mixer *mixer = calloc(1, sizeof *mixer);
+    if (!mixer) {
+        SDL_SetError("Out of memory");
+        return NULL;
+    }
+    mixer->spec = *spec;
+    mixer->gain = 1.0f;
+    return mixer;
+}
+
+void MIX_DestroyTrack(MIX_Track *track)
+{
+    if (!track)
+        return;
+    for (MIX_Track **t = &track->mixer->tracks; *t; t = &(*t)->next)
+        if (*t == track) {
+            *t = track->next;
+            break;
+        }
+    release_audio(track->audio);
+    free(track);
+}
+
+void MIX_DestroyMixer(MIX_Mixer *mixer)
+{
+    if (!mixer)
+        return;
+    while (mixer->tracks)
+        MIX_DestroyTrack(mixer->tracks);
+    free(mixer);
+}
+
+bool MIX_SetMixerGain(MIX_Mixer *mixer, float gain)
+{
+    if (!mixer)
+        return SDL_SetError("Parameter 'mixer' is invalid");
+    mixer->gain = gain < 0 ? 0 : gain;
+    return true;
+}
+
+/* Converts any SDL audio into the mixer's format. */
+static MIX_Audio *audio_from(MIX_Mixer *mixer, const void *data, size_t datalen, const SDL_AudioSpec *spec)
+{
+    uint8_t *out = NULL;
+    int outlen = 0;
+    if (!SDL_ConvertAudioSamples(spec, data, (int) datalen, &mixer->spec, &out, &outlen))
+        return NULL;
+    MIX_Audio *audio = calloc(1, sizeof *audio);
+    float *pcm = malloc(outlen > 0 ? (size_t) outlen : 1);
+    if (!audio || !pcm) {
+        free(audio);
+        free(pcm);
+        SDL_free(out);
+        SDL_SetError("Out of memory");
+        return NULL;
+    }
+    memcpy(pcm, out, (size_t) outlen);
+    SDL_free(out);
+    audio->pcm = pcm;
+    audio->channels = mixer->spec.channels;
+    audio->freq = mixer->spec.freq;
+    audio->frames = outlen / (int) (sizeof(float) * (size_t) audio->channels);
+    audio->refs = 1;
+    return audio;
+}
+
+MIX_Audio *MIX_LoadRawAudio(MIX_Mixer *mixer, const void *data, size_t datalen, const SDL_AudioSpec *spec)
+{
+    if (!mixer || !spec || (!data && datalen)) {
+        SDL_SetError("Invalid parameter");
+        return NULL;
+    }
+    return audio_from(mixer, data, datalen, spec);
+}
+
+/* WAV files only; everything is decoded up front, whatever predecode says. */
+MIX_Audio *MIX_LoadAudio(MIX_Mixer *mixer, const char *path, bool predecode)
+{
+    (void) predecode;
+    if (!mixer || !path) {
+        SDL_SetError("Invalid parameter");
+        return NULL;
+    }
+    SDL_AudioSpec spec;
+    uint8_t *buf = NULL;
+    uint32_t len = 0;
+    if (!SDL_LoadWAV(path, &spec, &buf, &len))
+        return NULL;
+    MIX_Audio *audio = audio_from(mixer, buf, len, &spec);
+    SDL_free(buf);
+    return audio;
+}
+
+void MIX_DestroyAudio(MIX_Audio *audio)
+{
+    release_audio(audio);
+}
+
+MIX_Track *MIX_CreateTrack(MIX_Mixer *mixer)
+{
+    if (!mixer) {
+        SDL_SetError("Parameter 'mixer' is invalid");
+        return NULL;
+    }
+    MIX_Track *track = calloc(1, sizeof *track);
+    if (!track) {
+        SDL_SetError("Out of memory");
+        return NULL;
+    }
+    track->mixer = mixer;
+    track->gain = 1.0f;
+    track->ratio = 1.0f;
+    track->next = mixer->tracks;
+    mixer->tracks = track;
+    return track;
+}
+
+bool MIX_SetTrackAudio(MIX_Track *track, MIX_Audio *audio)
+{
+    if (!track)
+        return SDL_SetError("Parameter 'track' is invalid");
+    if (audio)
+        audio->refs++;
+    release_audio(track->audio);
+    track->audio = audio;
+    track->playing = false;
+    track->pos = 0;
+    return true;
+}
+
+bool MIX_PlayTrack(MIX_Track *track, SDL_PropertiesID options)
+{
+    if (!track)
+        return SDL_SetError("Parameter 'track' is invalid");
+    if (!track->audio)
+        return SDL_SetError("Track has no audio");
+    track->pos = 0;
+    track->loops = (int) SDL_GetNumberProperty(options, MIX_PROP_PLAY_LOOPS_NUMBER, 0);
+    track->fade_in = track->fade_in_left = SDL_GetNumberProperty(options, MIX_PROP_PLAY_FADE_IN_FRAMES_NUMBER, 0);
+    track->fade_out = track->fade_out_left = 0;
+    track->playing = true;
+    return true;
+}
+
+bool MIX_PlayAudio(MIX_Mixer *mixer, MIX_Audio *audio)
+{
+    if (!audio)
+        return SDL_SetError("Parameter 'audio' is invalid");
+    MIX_Track *track = MIX_CreateTrack(mixer);
+    if (!track)
+        return false;
+    track->oneshot = true;
+    MIX_SetTrackAudio(track, audio);
+    return MIX_PlayTrack(track, 0);
+}
+
+bool MIX_StopTrack(MIX_Track *track, int64_t fade_out_frames)
+{
+    if (!track)
+        return SDL_SetError("Parameter 'track' is invalid");
+    if (!track->playing)
+        return true;
+    if (fade_out_frames <= 0)
+        track->playing = false;
+    else
+        track->fade_out = track->fade_out_left = fade_out_frames;
+    return true;
+}
+
+bool MIX_TrackPlaying(MIX_Track *track)
+{
+    return track && track->playing;
+}
+
+int64_t MIX_GetTrackRemaining(MIX_Track *track)
+{
+    if (!track || !track->audio)
+        return -1;
+    int64_t left = track->audio->frames - (int64_t) track->pos;
+    return left < 0 ? 0 : left;
+}
+
+int64_t MIX_TrackFramesToMS(MIX_Track *track, int64_t frames)
+{
+    if (!track || !track->audio || frames < 0)
+        return -1;
+    return frames * 1000 / track->audio->freq;
+}
+
+bool MIX_SetTrackGain(MIX_Track *track, float gain)
+{
+    if (!track)
+        return SDL_SetError("Parameter 'track' is invalid");
+    track->gain = gain < 0 ? 0 : gain;
+    return true;
+}
+
+bool MIX_SetTrackFrequencyRatio(MIX_Track *track, float ratio)
+{
+    if (!track)
+        return SDL_SetError("Parameter 'track' is invalid");
+    if (!(ratio >= 0.01f && ratio <= 100.0f))
+        return SDL_SetError("Frequency ratio must be between 0.01 and 100");
+    track->ratio = ratio;
+    return true;
+}
+
+bool MIX_SetTrackStereo(MIX_Track *track, const MIX_StereoGains *gains)
+{
+    if (!track)
+        return SDL_SetError("Parameter 'track' is invalid");
+    track->stereo = gains != NULL;
+    if (gains)
+        track->gains = *gains;
+    return true;
+}
+
+/* Adds up to frames of one track into out (interleaved, the mixer's channels). */
+static void mix_track(MIX_Track *track, float *out, int frames, int channels)
+{
+    const MIX_Audio *a = track->audio;
+    for (int i = 0; i < frames && track->playing; i++) {
+        if (a->frames == 0) {
+            track->playing = false;
+            break;
+        }
+        int64_t i0 = (int64_t) track->pos;
+        int64_t i1 = i0 + 1 < a->frames ? i0 + 1 : (track->loops != 0 ? 0 : i0);
+        float t = (float) (track->pos - (double) i0);
+        float g = track->gain;
+        if (track->fade_in_left > 0)
+            g *= 1.0f - (float) track->fade_in_left-- / (float) track->fade_in;
+        if (track->fade_out > 0)
+            g *= (float) track->fade_out_left / (float) track->fade_out;
+        for (int c = 0; c < channels; c++) {
+            float s = a->pcm[i0 * channels + c] * (1.0f - t) + a->pcm[i1 * channels + c] * t;
+            if (track->stereo)
+                s *= c == 0 ? track->gains.left : c == 1 ? track->gains.right : 0.0f;
+            out[i * channels + c] += s * g;
+        }
+        if (track->fade_out > 0 && --track->fade_out_left <= 0) {
+            track->playing = false;
+            track->fade_out = 0;
+        }
+        track->pos += track->ratio;
+        while (track->pos >= (double) a->frames && track->playing) {
+            if (track->loops == 0) {
+                track->playing = false;
+                track->pos = (double) a->frames;
+            } else {
+                track->pos -= (double) a->frames;
+                if (track->loops > 0)
+                    track->loops--;
+            }
+        }
+    }
+}
+
+int MIX_Generate(MIX_Mixer *mixer, void *buffer, int buflen)
+{
+    if (!mixer || !buffer || buflen < 0) {
+        SDL_SetError("Invalid parameter");
+        return -1;
+    }
+    int channels = mixer->spec.channels;
+    int frames = buflen / (int) (sizeof(float) * (size_t) channels);
+    float *out = buffer;
+    memset(out, 0, (size_t) frames * (size_t) channels * sizeof(float));
+    for (MIX_Track *t = mixer->tracks; t; t = t->next)
+        if (t->playing && t->audio)
+            mix_track(t, out, frames, channels);
+    for (int i = 0; i < frames * channels; i++) {
+        float s = out[i] * mixer->gain;
+        out[i] = s > 1.0f ? 1.0f : s < -1.0f ? -1.0f : s;
+    }
+    for (MIX_Track *t = mixer->tracks, *next; t; t = next) {
+        next = t->next;
+        if (t->oneshot && !t->playing)
+            MIX_DestroyTrack(t);
+    }
+    return frames * channels * (int) sizeof(float);
+}
