@@ -62,8 +62,8 @@ public static class PartialLookImport
                 if (model is null) continue;
                 found.Add(new PartialLookSource(
                     Model: model,
-                    OutDir: dir,
-                    BakeDir: bake,
+                    Out: dir,
+                    Bake: bake,
                     Label: Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(dir))!) + "/" + Path.GetFileName(Path.GetDirectoryName(dir)!)));
             }
         }

@@ -1,5 +1,4 @@
 using System.Numerics;
-using SharpGLTF.Materials;
 using So.Assets;
 
 namespace So.Assets.Procedural;

@@ -1,5 +1,3 @@
 using System.Numerics;
-using SharpGLTF.Geometry;
-using SharpGLTF.Geometry.VertexTypes;
 
 namespace So.Assets.Procedural;
