@@ -56,7 +56,7 @@ public sealed class DdsFile
             throw new InvalidDataException($"DDS format {format} is not BC5 or BC7.");
         }
 
-        if (U(136) is not (1 or 0))
+        if (U(140) is not (1 or 0))
         {
             throw new InvalidDataException("DDS texture arrays are not supported.");
         }
