@@ -1,15 +1,35 @@
-using So.Protocol;
 
 namespace So.Contracts;
 
-[Message((ushort)GameMsg.AdminAuditView)]
+[Message(760)]
+public sealed record AdminStatus
+{
+    [Field(1)] public AdminRole Role { get; init; }
+    [Field(2)] public bool Elevated { get; init; }
+    [Field(3)] public long ElevatedUntilMs { get; init; }
+    [Field(4)] public uint Allowed { get; init; }
+    [Field(5)] public bool TwoFactorEnrolled { get; init; }
+    [Field(6)] public bool Invisible { get; init; }
+    [Field(7)] public bool Invulnerable { get; init; }
+    [Field(8, MaxLength = 64)] public uint[] More { get; init; } = [];
+    [Field(9, MaxLength = 64)] public string TestHull { get; init; } = "";
+}
+
+[Message(761)]
+public sealed record AdminElevate
+{
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2, MaxLength = 10)] public string Code { get; init; } = "";
+}
+
+[Message(766)]
 public sealed record AdminAuditView
 {
     [Field(1)] public Guid CommandId { get; init; }
     [Field(2, MaxLength = 100)] public AdminAuditEntry[] Entries { get; init; } = [];
 }
 
-[Message((ushort)GameMsg.AdminAuditEntry)]
+[Message(767)]
 public sealed record AdminAuditEntry
 {
     [Field(1)] public long AtMs { get; init; }
@@ -23,7 +43,7 @@ public sealed record AdminAuditEntry
     [Field(9, MaxLength = 200)] public string Detail { get; init; } = "";
 }
 
-[Message((ushort)GameMsg.AdminNotice)]
+[Message(768)]
 public sealed record AdminNotice
 {
     [Field(1)] public SanctionKind Kind { get; init; }
@@ -33,7 +53,7 @@ public sealed record AdminNotice
 }
 
 /// <summary>The single envelope every console command gets back.</summary>
-[Message((ushort)GameMsg.AdminTextResult)]
+[Message(769)]
 public sealed record AdminTextResult
 {
     [Field(1)] public Guid CommandId { get; init; }
