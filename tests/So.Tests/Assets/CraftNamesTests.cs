@@ -5,14 +5,8 @@ namespace So.Tests.Assets;
 
 public sealed class CraftNamesTests
 {
-    /// <summary>The craft_art.json this build ships, as a catalog set of its own.</summary>
-    internal static CatalogSet Baseline()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "So.slnx"))) dir = dir.Parent!;
-        var file = Path.Combine(dir.FullName, "007_SoAssets", CatalogSchema.SourcePath("craft_art.json"));
-        return CatalogSet.From(CatalogFiles.Create(1, "test", [new("craft_art.json", File.ReadAllBytes(file))]));
-    }
+    /// <summary>The baseline catalog this build ships, with its craft_art.json.</summary>
+    internal static CatalogSet Baseline() => CatalogSet.From(CatalogFiles.Active);
 
     [Fact]
     public void Craft_names_answer_from_the_shipped_vocabulary()
