@@ -22,24 +22,32 @@ namespace So.Protocol
         public static RosterEntry ReadRosterEntry(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new RosterEntry { Name = "", Allegiance = "", AllianceTag = "", Portrait = "", Frame = "", PortraitBg = "" };
+            uint shipId = 0;
+            string name = "";
+            string allegiance = "";
+            string allianceTag = "";
+            string portrait = "";
+            string frame = "";
+            string portraitBg = "";
+            int grade = 0;
+            bool returned = false;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Varint: m.ShipId = r.ReadUInt32(); break;
-                    case 2 when wire == WireType.Len: m.Name = r.ReadString(); break;
-                    case 3 when wire == WireType.Len: m.Allegiance = r.ReadString(); break;
-                    case 4 when wire == WireType.Len: m.AllianceTag = r.ReadString(); break;
-                    case 5 when wire == WireType.Len: m.Portrait = r.ReadString(); break;
-                    case 6 when wire == WireType.Len: m.Frame = r.ReadString(); break;
-                    case 7 when wire == WireType.Len: m.PortraitBg = r.ReadString(); break;
-                    case 8 when wire == WireType.Varint: m.Grade = r.ReadInt32(); break;
-                    case 9 when wire == WireType.Varint: m.Returned = r.ReadBool(); break;
+                    case 1 when wire == WireType.Varint: shipId = r.ReadUInt32(); break;
+                    case 2 when wire == WireType.Len: name = r.ReadString(); break;
+                    case 3 when wire == WireType.Len: allegiance = r.ReadString(); break;
+                    case 4 when wire == WireType.Len: allianceTag = r.ReadString(); break;
+                    case 5 when wire == WireType.Len: portrait = r.ReadString(); break;
+                    case 6 when wire == WireType.Len: frame = r.ReadString(); break;
+                    case 7 when wire == WireType.Len: portraitBg = r.ReadString(); break;
+                    case 8 when wire == WireType.Varint: grade = r.ReadInt32(); break;
+                    case 9 when wire == WireType.Varint: returned = r.ReadBool(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new RosterEntry { ShipId = shipId, Name = name, Allegiance = allegiance, AllianceTag = allianceTag, Portrait = portrait, Frame = frame, PortraitBg = portraitBg, Grade = grade, Returned = returned };
         }
 
         public static ContractViolation? Validate(RosterEntry m)
@@ -64,19 +72,22 @@ namespace So.Protocol
         public static RouteSystemInfo ReadRouteSystemInfo(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new RouteSystemInfo();
+            uint systemId = 0;
+            int raidsLastHour = 0;
+            bool picket = false;
+            long protectionQuote = 0;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Varint: m.SystemId = r.ReadUInt32(); break;
-                    case 2 when wire == WireType.Varint: m.RaidsLastHour = r.ReadInt32(); break;
-                    case 3 when wire == WireType.Varint: m.Picket = r.ReadBool(); break;
-                    case 4 when wire == WireType.Varint: m.ProtectionQuote = r.ReadInt64(); break;
+                    case 1 when wire == WireType.Varint: systemId = r.ReadUInt32(); break;
+                    case 2 when wire == WireType.Varint: raidsLastHour = r.ReadInt32(); break;
+                    case 3 when wire == WireType.Varint: picket = r.ReadBool(); break;
+                    case 4 when wire == WireType.Varint: protectionQuote = r.ReadInt64(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new RouteSystemInfo { SystemId = systemId, RaidsLastHour = raidsLastHour, Picket = picket, ProtectionQuote = protectionQuote };
         }
 
         public static ContractViolation? Validate(RouteSystemInfo m)
@@ -94,18 +105,20 @@ namespace So.Protocol
         public static RuinCommand ReadRuinCommand(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new RuinCommand();
+            Guid commandId = default;
+            RuinCommandCode code = default;
+            uint siteId = 0;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                    case 2 when wire == WireType.Varint: m.Code = (RuinCommandCode)r.ReadInt32(); break;
-                    case 3 when wire == WireType.Varint: m.SiteId = r.ReadUInt32(); break;
+                    case 1 when wire == WireType.Len: commandId = r.ReadGuid(); break;
+                    case 2 when wire == WireType.Varint: code = (RuinCommandCode)r.ReadInt32(); break;
+                    case 3 when wire == WireType.Varint: siteId = r.ReadUInt32(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new RuinCommand { CommandId = commandId, Code = code, SiteId = siteId };
         }
 
         public static ContractViolation? Validate(RuinCommand m)
@@ -127,30 +140,32 @@ namespace So.Protocol
         public static RuinResult ReadRuinResult(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new RuinResult { Label = "" };
+            Guid commandId = default;
+            uint siteId = 0;
+            string label = "";
+            bool cache = false;
+            double left = 0;
             List<CargoLine>? found = null;
             List<string>? lines = null;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                    case 2 when wire == WireType.Varint: m.SiteId = r.ReadUInt32(); break;
-                    case 3 when wire == WireType.Len: m.Label = r.ReadString(); break;
+                    case 1 when wire == WireType.Len: commandId = r.ReadGuid(); break;
+                    case 2 when wire == WireType.Varint: siteId = r.ReadUInt32(); break;
+                    case 3 when wire == WireType.Len: label = r.ReadString(); break;
                     case 4 when wire == WireType.Len:
                         (found ??= []).Add(ReadCargoLine(r.ReadBytesSpan()));
                         break;
-                    case 5 when wire == WireType.Varint: m.Cache = r.ReadBool(); break;
-                    case 6 when wire == WireType.Fixed64: m.Left = r.ReadDouble(); break;
+                    case 5 when wire == WireType.Varint: cache = r.ReadBool(); break;
+                    case 6 when wire == WireType.Fixed64: left = r.ReadDouble(); break;
                     case 7 when wire == WireType.Len:
                         (lines ??= []).Add(r.ReadString());
                         break;
                     default: r.Skip(wire); break;
                 }
             }
-            m.Found = found?.ToArray() ?? [];
-            m.Lines = lines?.ToArray() ?? [];
-            return m;
+            return new RuinResult { CommandId = commandId, SiteId = siteId, Label = label, Found = found?.ToArray() ?? [], Cache = cache, Left = left, Lines = lines?.ToArray() ?? [] };
         }
 
         public static ContractViolation? Validate(RuinResult m)
@@ -174,20 +189,24 @@ namespace So.Protocol
         public static SampleLotInfo ReadSampleLotInfo(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new SampleLotInfo { Item = "" };
+            string item = "";
+            double units = 0;
+            double kept = 0;
+            double cold = 0;
+            double hoursToNextGrade = 0;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Len: m.Item = r.ReadString(); break;
-                    case 2 when wire == WireType.Fixed64: m.Units = r.ReadDouble(); break;
-                    case 3 when wire == WireType.Fixed64: m.Kept = r.ReadDouble(); break;
-                    case 4 when wire == WireType.Fixed64: m.Cold = r.ReadDouble(); break;
-                    case 5 when wire == WireType.Fixed64: m.HoursToNextGrade = r.ReadDouble(); break;
+                    case 1 when wire == WireType.Len: item = r.ReadString(); break;
+                    case 2 when wire == WireType.Fixed64: units = r.ReadDouble(); break;
+                    case 3 when wire == WireType.Fixed64: kept = r.ReadDouble(); break;
+                    case 4 when wire == WireType.Fixed64: cold = r.ReadDouble(); break;
+                    case 5 when wire == WireType.Fixed64: hoursToNextGrade = r.ReadDouble(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new SampleLotInfo { Item = item, Units = units, Kept = kept, Cold = cold, HoursToNextGrade = hoursToNextGrade };
         }
 
         public static ContractViolation? Validate(SampleLotInfo m)
@@ -213,25 +232,34 @@ namespace So.Protocol
         public static SampleStatus ReadSampleStatus(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new SampleStatus { Item = "", Need = "" };
+            Guid commandId = default;
+            SampleSourceCode source = default;
+            uint objectId = 0;
+            SampleOutcomeCode outcome = default;
+            long startTick = 0;
+            long endTick = 0;
+            string item = "";
+            string need = "";
+            bool newSubject = false;
+            bool catalogued = false;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                    case 2 when wire == WireType.Varint: m.Source = (SampleSourceCode)r.ReadInt32(); break;
-                    case 3 when wire == WireType.Varint: m.ObjectId = r.ReadUInt32(); break;
-                    case 4 when wire == WireType.Varint: m.Outcome = (SampleOutcomeCode)r.ReadInt32(); break;
-                    case 5 when wire == WireType.Varint: m.StartTick = r.ReadInt64(); break;
-                    case 6 when wire == WireType.Varint: m.EndTick = r.ReadInt64(); break;
-                    case 7 when wire == WireType.Len: m.Item = r.ReadString(); break;
-                    case 8 when wire == WireType.Len: m.Need = r.ReadString(); break;
-                    case 9 when wire == WireType.Varint: m.NewSubject = r.ReadBool(); break;
-                    case 10 when wire == WireType.Varint: m.Catalogued = r.ReadBool(); break;
+                    case 1 when wire == WireType.Len: commandId = r.ReadGuid(); break;
+                    case 2 when wire == WireType.Varint: source = (SampleSourceCode)r.ReadInt32(); break;
+                    case 3 when wire == WireType.Varint: objectId = r.ReadUInt32(); break;
+                    case 4 when wire == WireType.Varint: outcome = (SampleOutcomeCode)r.ReadInt32(); break;
+                    case 5 when wire == WireType.Varint: startTick = r.ReadInt64(); break;
+                    case 6 when wire == WireType.Varint: endTick = r.ReadInt64(); break;
+                    case 7 when wire == WireType.Len: item = r.ReadString(); break;
+                    case 8 when wire == WireType.Len: need = r.ReadString(); break;
+                    case 9 when wire == WireType.Varint: newSubject = r.ReadBool(); break;
+                    case 10 when wire == WireType.Varint: catalogued = r.ReadBool(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new SampleStatus { CommandId = commandId, Source = source, ObjectId = objectId, Outcome = outcome, StartTick = startTick, EndTick = endTick, Item = item, Need = need, NewSubject = newSubject, Catalogued = catalogued };
         }
 
         public static ContractViolation? Validate(SampleStatus m)
@@ -251,18 +279,20 @@ namespace So.Protocol
         public static SaveLayout ReadSaveLayout(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new SaveLayout { Name = "" };
+            Guid commandId = default;
+            int slot = 0;
+            string name = "";
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                    case 2 when wire == WireType.Varint: m.Slot = r.ReadInt32(); break;
-                    case 3 when wire == WireType.Len: m.Name = r.ReadString(); break;
+                    case 1 when wire == WireType.Len: commandId = r.ReadGuid(); break;
+                    case 2 when wire == WireType.Varint: slot = r.ReadInt32(); break;
+                    case 3 when wire == WireType.Len: name = r.ReadString(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new SaveLayout { CommandId = commandId, Slot = slot, Name = name };
         }
 
         public static ContractViolation? Validate(SaveLayout m)
@@ -283,24 +313,26 @@ namespace So.Protocol
         public static SavePlan ReadSavePlan(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new SavePlan { HullId = "", Name = "" };
+            Guid commandId = default;
+            string hullId = "";
+            int plan = 0;
+            string name = "";
             List<FittedModule>? modules = null;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                    case 2 when wire == WireType.Len: m.HullId = r.ReadString(); break;
-                    case 3 when wire == WireType.Varint: m.Plan = r.ReadInt32(); break;
-                    case 4 when wire == WireType.Len: m.Name = r.ReadString(); break;
+                    case 1 when wire == WireType.Len: commandId = r.ReadGuid(); break;
+                    case 2 when wire == WireType.Len: hullId = r.ReadString(); break;
+                    case 3 when wire == WireType.Varint: plan = r.ReadInt32(); break;
+                    case 4 when wire == WireType.Len: name = r.ReadString(); break;
                     case 5 when wire == WireType.Len:
                         (modules ??= []).Add(ReadFittedModule(r.ReadBytesSpan()));
                         break;
                     default: r.Skip(wire); break;
                 }
             }
-            m.Modules = modules?.ToArray() ?? [];
-            return m;
+            return new SavePlan { CommandId = commandId, HullId = hullId, Plan = plan, Name = name, Modules = modules?.ToArray() ?? [] };
         }
 
         public static ContractViolation? Validate(SavePlan m)
@@ -323,19 +355,22 @@ namespace So.Protocol
         public static ScanObject ReadScanObject(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new ScanObject();
+            Guid commandId = default;
+            ScanKindCode kind = default;
+            uint objectId = 0;
+            bool deep = false;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                    case 2 when wire == WireType.Varint: m.Kind = (ScanKindCode)r.ReadInt32(); break;
-                    case 3 when wire == WireType.Varint: m.ObjectId = r.ReadUInt32(); break;
-                    case 4 when wire == WireType.Varint: m.Deep = r.ReadBool(); break;
+                    case 1 when wire == WireType.Len: commandId = r.ReadGuid(); break;
+                    case 2 when wire == WireType.Varint: kind = (ScanKindCode)r.ReadInt32(); break;
+                    case 3 when wire == WireType.Varint: objectId = r.ReadUInt32(); break;
+                    case 4 when wire == WireType.Varint: deep = r.ReadBool(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new ScanObject { CommandId = commandId, Kind = kind, ObjectId = objectId, Deep = deep };
         }
 
         public static ContractViolation? Validate(ScanObject m)
@@ -357,22 +392,28 @@ namespace So.Protocol
         public static ScanRecordInfo ReadScanRecordInfo(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new ScanRecordInfo { FirstChartedBy = "" };
+            ScanKindCode kind = ScanKindCode.None;
+            uint systemId = 0;
+            uint objectId = 0;
+            int depth = 0;
+            uint ageSeconds = 0;
+            bool remote = false;
+            string firstChartedBy = "";
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Varint: m.Kind = (ScanKindCode)r.ReadInt32(); break;
-                    case 2 when wire == WireType.Varint: m.SystemId = r.ReadUInt32(); break;
-                    case 3 when wire == WireType.Varint: m.ObjectId = r.ReadUInt32(); break;
-                    case 4 when wire == WireType.Varint: m.Depth = r.ReadInt32(); break;
-                    case 5 when wire == WireType.Varint: m.AgeSeconds = r.ReadUInt32(); break;
-                    case 6 when wire == WireType.Varint: m.Remote = r.ReadBool(); break;
-                    case 7 when wire == WireType.Len: m.FirstChartedBy = r.ReadString(); break;
+                    case 1 when wire == WireType.Varint: kind = (ScanKindCode)r.ReadInt32(); break;
+                    case 2 when wire == WireType.Varint: systemId = r.ReadUInt32(); break;
+                    case 3 when wire == WireType.Varint: objectId = r.ReadUInt32(); break;
+                    case 4 when wire == WireType.Varint: depth = r.ReadInt32(); break;
+                    case 5 when wire == WireType.Varint: ageSeconds = r.ReadUInt32(); break;
+                    case 6 when wire == WireType.Varint: remote = r.ReadBool(); break;
+                    case 7 when wire == WireType.Len: firstChartedBy = r.ReadString(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new ScanRecordInfo { Kind = kind, SystemId = systemId, ObjectId = objectId, Depth = depth, AgeSeconds = ageSeconds, Remote = remote, FirstChartedBy = firstChartedBy };
         }
 
         public static ContractViolation? Validate(ScanRecordInfo m)
@@ -389,7 +430,6 @@ namespace So.Protocol
         public static ScanRecords ReadScanRecords(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new ScanRecords();
             List<ScanRecordInfo>? records = null;
             while (r.TryReadTag(out int number, out WireType wire))
             {
@@ -401,8 +441,7 @@ namespace So.Protocol
                     default: r.Skip(wire); break;
                 }
             }
-            m.Records = records?.ToArray() ?? [];
-            return m;
+            return new ScanRecords { Records = records?.ToArray() ?? [] };
         }
 
         public static ContractViolation? Validate(ScanRecords m)
@@ -426,22 +465,28 @@ namespace So.Protocol
         public static ScanStatus ReadScanStatus(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new ScanStatus();
+            Guid commandId = default;
+            ScanKindCode kind = ScanKindCode.None;
+            uint objectId = 0;
+            bool deep = false;
+            ScanOutcomeCode outcome = ScanOutcomeCode.None;
+            long startTick = 0;
+            long endTick = 0;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                    case 2 when wire == WireType.Varint: m.Kind = (ScanKindCode)r.ReadInt32(); break;
-                    case 3 when wire == WireType.Varint: m.ObjectId = r.ReadUInt32(); break;
-                    case 4 when wire == WireType.Varint: m.Deep = r.ReadBool(); break;
-                    case 5 when wire == WireType.Varint: m.Outcome = (ScanOutcomeCode)r.ReadInt32(); break;
-                    case 6 when wire == WireType.Varint: m.StartTick = r.ReadInt64(); break;
-                    case 7 when wire == WireType.Varint: m.EndTick = r.ReadInt64(); break;
+                    case 1 when wire == WireType.Len: commandId = r.ReadGuid(); break;
+                    case 2 when wire == WireType.Varint: kind = (ScanKindCode)r.ReadInt32(); break;
+                    case 3 when wire == WireType.Varint: objectId = r.ReadUInt32(); break;
+                    case 4 when wire == WireType.Varint: deep = r.ReadBool(); break;
+                    case 5 when wire == WireType.Varint: outcome = (ScanOutcomeCode)r.ReadInt32(); break;
+                    case 6 when wire == WireType.Varint: startTick = r.ReadInt64(); break;
+                    case 7 when wire == WireType.Varint: endTick = r.ReadInt64(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new ScanStatus { CommandId = commandId, Kind = kind, ObjectId = objectId, Deep = deep, Outcome = outcome, StartTick = startTick, EndTick = endTick };
         }
 
         public static ContractViolation? Validate(ScanStatus m)
@@ -457,16 +502,16 @@ namespace So.Protocol
         public static ScanSystem ReadScanSystem(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            var m = new ScanSystem();
+            uint systemId = 0;
             while (r.TryReadTag(out int number, out WireType wire))
             {
                 switch (number)
                 {
-                    case 1 when wire == WireType.Varint: m.SystemId = r.ReadUInt32(); break;
+                    case 1 when wire == WireType.Varint: systemId = r.ReadUInt32(); break;
                     default: r.Skip(wire); break;
                 }
             }
-            return m;
+            return new ScanSystem { SystemId = systemId };
         }
 
         public static ContractViolation? Validate(ScanSystem m)

@@ -4,7 +4,7 @@ using So.Contracts;
 
 namespace So.Protocol;
 
-public static class Wire
+public static partial class Wire
 {
     public static void Write(ProtoWriter w, RealmInfo m)
     {

@@ -9,20 +9,19 @@ public static partial class Wire {
         if (m.Seed != 0) { w.WriteInt32(3, m.Seed); }
     }
     public static OwnedSkins ReadOwnedSkins(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new OwnedSkins();
+        var r = new ProtoReader(data);
+        int seed = 0;
         var skins = new System.Collections.Generic.List<OwnedSkin>();
         var choices = new System.Collections.Generic.List<SkinChoice>();
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
                 case 1 when wt == WireType.Len: skins.Add(ReadOwnedSkin(r.ReadBytesSpan())); break;
                 case 2 when wt == WireType.Len: choices.Add(ReadSkinChoice(r.ReadBytesSpan())); break;
-                case 3 when wt == WireType.Varint: m.Seed = r.ReadInt32(); break;
+                case 3 when wt == WireType.Varint: seed = r.ReadInt32(); break;
                 default: r.Skip(wt); break;
             }
         }
-        m.Skins = skins.ToArray();
-        m.Choices = choices.ToArray();
-        return m;
+        return new OwnedSkins { Skins = skins.ToArray(), Choices = choices.ToArray(), Seed = seed };
     }
     public static ContractViolation? Validate(OwnedSkins m) {
         if (m.Skins is { Length: > 4096 }) return new ContractViolation("OwnedSkins", "Skins", "max_length");
@@ -47,26 +46,39 @@ public static partial class Wire {
         if (!string.IsNullOrEmpty(m.Label)) { w.WriteString(13, m.Label); }
     }
     public static ParcelInfo ReadParcelInfo(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new ParcelInfo();
+        var r = new ProtoReader(data);
+        Guid id = default;
+        bool incoming = false;
+        string other = "";
+        string item = "";
+        double quantity = 0;
+        long money = 0;
+        long cod = 0;
+        long owed = 0;
+        ParcelStateCode state = default;
+        uint systemId = 0;
+        uint bodyId = 0;
+        long arrivesUnix = 0;
+        string label = "";
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.Id = r.ReadGuid(); break;
-                case 2 when wt == WireType.Varint: m.Incoming = r.ReadBool(); break;
-                case 3 when wt == WireType.Len: m.Other = r.ReadString(); break;
-                case 4 when wt == WireType.Len: m.Item = r.ReadString(); break;
-                case 5 when wt == WireType.Fixed64: m.Quantity = r.ReadDouble(); break;
-                case 6 when wt == WireType.Varint: m.Money = r.ReadInt64(); break;
-                case 7 when wt == WireType.Varint: m.Cod = r.ReadInt64(); break;
-                case 8 when wt == WireType.Varint: m.Owed = r.ReadInt64(); break;
-                case 9 when wt == WireType.Varint: m.State = (ParcelStateCode)r.ReadInt32(); break;
-                case 10 when wt == WireType.Varint: m.SystemId = r.ReadUInt32(); break;
-                case 11 when wt == WireType.Varint: m.BodyId = r.ReadUInt32(); break;
-                case 12 when wt == WireType.Varint: m.ArrivesUnix = r.ReadInt64(); break;
-                case 13 when wt == WireType.Len: m.Label = r.ReadString(); break;
+                case 1 when wt == WireType.Len: id = r.ReadGuid(); break;
+                case 2 when wt == WireType.Varint: incoming = r.ReadBool(); break;
+                case 3 when wt == WireType.Len: other = r.ReadString(); break;
+                case 4 when wt == WireType.Len: item = r.ReadString(); break;
+                case 5 when wt == WireType.Fixed64: quantity = r.ReadDouble(); break;
+                case 6 when wt == WireType.Varint: money = r.ReadInt64(); break;
+                case 7 when wt == WireType.Varint: cod = r.ReadInt64(); break;
+                case 8 when wt == WireType.Varint: owed = r.ReadInt64(); break;
+                case 9 when wt == WireType.Varint: state = (ParcelStateCode)r.ReadInt32(); break;
+                case 10 when wt == WireType.Varint: systemId = r.ReadUInt32(); break;
+                case 11 when wt == WireType.Varint: bodyId = r.ReadUInt32(); break;
+                case 12 when wt == WireType.Varint: arrivesUnix = r.ReadInt64(); break;
+                case 13 when wt == WireType.Len: label = r.ReadString(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new ParcelInfo { Id = id, Incoming = incoming, Other = other, Item = item, Quantity = quantity, Money = money, Cod = cod, Owed = owed, State = state, SystemId = systemId, BodyId = bodyId, ArrivesUnix = arrivesUnix, Label = label };
     }
     public static ContractViolation? Validate(ParcelInfo m) {
         if (m.Other is { Length: > 64 }) return new ContractViolation("ParcelInfo", "Other", "max_length");
@@ -81,17 +93,21 @@ public static partial class Wire {
         if (m.PartyId != default) { w.WriteGuid(4, m.PartyId); }
     }
     public static PartyCommand ReadPartyCommand(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PartyCommand();
+        var r = new ProtoReader(data);
+        Guid commandId = default;
+        PartyCommandCode kind = default;
+        string name = "";
+        Guid partyId = default;
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                case 2 when wt == WireType.Varint: m.Kind = (PartyCommandCode)r.ReadInt32(); break;
-                case 3 when wt == WireType.Len: m.Name = r.ReadString(); break;
-                case 4 when wt == WireType.Len: m.PartyId = r.ReadGuid(); break;
+                case 1 when wt == WireType.Len: commandId = r.ReadGuid(); break;
+                case 2 when wt == WireType.Varint: kind = (PartyCommandCode)r.ReadInt32(); break;
+                case 3 when wt == WireType.Len: name = r.ReadString(); break;
+                case 4 when wt == WireType.Len: partyId = r.ReadGuid(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new PartyCommand { CommandId = commandId, Kind = kind, Name = name, PartyId = partyId };
     }
     public static ContractViolation? Validate(PartyCommand m) {
         if (m.Name is { Length: > 32 }) return new ContractViolation("PartyCommand", "Name", "max_length");
@@ -102,15 +118,17 @@ public static partial class Wire {
         if (!string.IsNullOrEmpty(m.From)) { w.WriteString(2, m.From); }
     }
     public static PartyInviteInfo ReadPartyInviteInfo(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PartyInviteInfo();
+        var r = new ProtoReader(data);
+        Guid partyId = default;
+        string from = "";
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.PartyId = r.ReadGuid(); break;
-                case 2 when wt == WireType.Len: m.From = r.ReadString(); break;
+                case 1 when wt == WireType.Len: partyId = r.ReadGuid(); break;
+                case 2 when wt == WireType.Len: from = r.ReadString(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new PartyInviteInfo { PartyId = partyId, From = from };
     }
     public static ContractViolation? Validate(PartyInviteInfo m) {
         if (m.From is { Length: > 32 }) return new ContractViolation("PartyInviteInfo", "From", "max_length");
@@ -124,18 +142,23 @@ public static partial class Wire {
         if (m.ShipId != 0) { w.WriteUInt32(5, m.ShipId); }
     }
     public static PartyMemberInfo ReadPartyMemberInfo(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PartyMemberInfo();
+        var r = new ProtoReader(data);
+        string name = "";
+        bool leader = false;
+        bool online = false;
+        uint systemId = 0;
+        uint shipId = 0;
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.Name = r.ReadString(); break;
-                case 2 when wt == WireType.Varint: m.Leader = r.ReadBool(); break;
-                case 3 when wt == WireType.Varint: m.Online = r.ReadBool(); break;
-                case 4 when wt == WireType.Varint: m.SystemId = r.ReadUInt32(); break;
-                case 5 when wt == WireType.Varint: m.ShipId = r.ReadUInt32(); break;
+                case 1 when wt == WireType.Len: name = r.ReadString(); break;
+                case 2 when wt == WireType.Varint: leader = r.ReadBool(); break;
+                case 3 when wt == WireType.Varint: online = r.ReadBool(); break;
+                case 4 when wt == WireType.Varint: systemId = r.ReadUInt32(); break;
+                case 5 when wt == WireType.Varint: shipId = r.ReadUInt32(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new PartyMemberInfo { Name = name, Leader = leader, Online = online, SystemId = systemId, ShipId = shipId };
     }
     public static ContractViolation? Validate(PartyMemberInfo m) {
         if (m.Name is { Length: > 32 }) return new ContractViolation("PartyMemberInfo", "Name", "max_length");
@@ -147,20 +170,19 @@ public static partial class Wire {
         if (m.Invites != null) { foreach (var x in m.Invites) { w.WriteMessage(3, x, (s, v) => Write(s, v)); } }
     }
     public static PartyView ReadPartyView(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PartyView();
+        var r = new ProtoReader(data);
+        Guid partyId = default;
         var members = new System.Collections.Generic.List<PartyMemberInfo>();
         var invites = new System.Collections.Generic.List<PartyInviteInfo>();
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.PartyId = r.ReadGuid(); break;
+                case 1 when wt == WireType.Len: partyId = r.ReadGuid(); break;
                 case 2 when wt == WireType.Len: members.Add(ReadPartyMemberInfo(r.ReadBytesSpan())); break;
                 case 3 when wt == WireType.Len: invites.Add(ReadPartyInviteInfo(r.ReadBytesSpan())); break;
                 default: r.Skip(wt); break;
             }
         }
-        m.Members = members.ToArray();
-        m.Invites = invites.ToArray();
-        return m;
+        return new PartyView { PartyId = partyId, Members = members.ToArray(), Invites = invites.ToArray() };
     }
     public static ContractViolation? Validate(PartyView m) {
         if (m.Members is { Length: > 4 }) return new ContractViolation("PartyView", "Members", "max_length");
@@ -177,20 +199,23 @@ public static partial class Wire {
         if (m.Systems != null) { foreach (var x in m.Systems) { w.WriteUInt32(5, x); } }
     }
     public static PeopleSpaceInfo ReadPeopleSpaceInfo(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PeopleSpaceInfo();
+        var r = new ProtoReader(data);
+        string faction = "";
+        string name = "";
+        StandingLevelCode level = StandingLevelCode.Listed;
+        bool member = false;
         var systems = new System.Collections.Generic.List<uint>();
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.Faction = r.ReadString(); break;
-                case 2 when wt == WireType.Len: m.Name = r.ReadString(); break;
-                case 3 when wt == WireType.Varint: m.Level = (StandingLevelCode)r.ReadInt32(); break;
-                case 4 when wt == WireType.Varint: m.Member = r.ReadBool(); break;
+                case 1 when wt == WireType.Len: faction = r.ReadString(); break;
+                case 2 when wt == WireType.Len: name = r.ReadString(); break;
+                case 3 when wt == WireType.Varint: level = (StandingLevelCode)r.ReadInt32(); break;
+                case 4 when wt == WireType.Varint: member = r.ReadBool(); break;
                 case 5 when wt == WireType.Varint: systems.Add(r.ReadUInt32()); break;
                 default: r.Skip(wt); break;
             }
         }
-        m.Systems = systems.ToArray();
-        return m;
+        return new PeopleSpaceInfo { Faction = faction, Name = name, Level = level, Member = member, Systems = systems.ToArray() };
     }
     public static ContractViolation? Validate(PeopleSpaceInfo m) {
         if (m.Faction is { Length: > 16 }) return new ContractViolation("PeopleSpaceInfo", "Faction", "max_length");
@@ -202,14 +227,15 @@ public static partial class Wire {
         if (m.ClientTimeMs != 0) { w.WriteInt64(1, m.ClientTimeMs); }
     }
     public static Ping ReadPing(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new Ping();
+        var r = new ProtoReader(data);
+        long clientTimeMs = 0;
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Varint: m.ClientTimeMs = r.ReadInt64(); break;
+                case 1 when wt == WireType.Varint: clientTimeMs = r.ReadInt64(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new Ping { ClientTimeMs = clientTimeMs };
     }
     public static ContractViolation? Validate(Ping m) {
         return null;
@@ -220,16 +246,19 @@ public static partial class Wire {
         if (m.Stake != 0) { w.WriteInt64(3, m.Stake); }
     }
     public static PlaceBet ReadPlaceBet(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PlaceBet();
+        var r = new ProtoReader(data);
+        Guid commandId = default;
+        int team = 0;
+        long stake = 0;
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                case 2 when wt == WireType.Varint: m.Team = r.ReadInt32(); break;
-                case 3 when wt == WireType.Varint: m.Stake = r.ReadInt64(); break;
+                case 1 when wt == WireType.Len: commandId = r.ReadGuid(); break;
+                case 2 when wt == WireType.Varint: team = r.ReadInt32(); break;
+                case 3 when wt == WireType.Varint: stake = r.ReadInt64(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new PlaceBet { CommandId = commandId, Team = team, Stake = stake };
     }
     public static ContractViolation? Validate(PlaceBet m) {
         return null;
@@ -241,17 +270,21 @@ public static partial class Wire {
         if (m.MaxAmount != 0) { w.WriteInt64(4, m.MaxAmount); }
     }
     public static PlaceBid ReadPlaceBid(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PlaceBid();
+        var r = new ProtoReader(data);
+        Guid commandId = default;
+        Guid lotId = default;
+        long amount = 0;
+        long maxAmount = 0;
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                case 2 when wt == WireType.Len: m.LotId = r.ReadGuid(); break;
-                case 3 when wt == WireType.Varint: m.Amount = r.ReadInt64(); break;
-                case 4 when wt == WireType.Varint: m.MaxAmount = r.ReadInt64(); break;
+                case 1 when wt == WireType.Len: commandId = r.ReadGuid(); break;
+                case 2 when wt == WireType.Len: lotId = r.ReadGuid(); break;
+                case 3 when wt == WireType.Varint: amount = r.ReadInt64(); break;
+                case 4 when wt == WireType.Varint: maxAmount = r.ReadInt64(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new PlaceBid { CommandId = commandId, LotId = lotId, Amount = amount, MaxAmount = maxAmount };
     }
     public static ContractViolation? Validate(PlaceBid m) {
         return null;
@@ -270,24 +303,35 @@ public static partial class Wire {
         if (m.CargoRuns != 0) { w.WriteInt32(11, m.CargoRuns); }
     }
     public static PlaceBuildOrder ReadPlaceBuildOrder(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PlaceBuildOrder();
+        var r = new ProtoReader(data);
+        Guid commandId = default;
+        BuildKindCode kind = default;
+        string job = "";
+        int runs = 0;
+        HullFacilityCode facility = default;
+        bool buyMissing = false;
+        int repeat = 0;
+        bool reserve = false;
+        bool split = false;
+        string cargoRecipe = "";
+        int cargoRuns = 0;
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                case 2 when wt == WireType.Varint: m.Kind = (BuildKindCode)r.ReadInt32(); break;
-                case 3 when wt == WireType.Len: m.Job = r.ReadString(); break;
-                case 4 when wt == WireType.Varint: m.Runs = r.ReadInt32(); break;
-                case 5 when wt == WireType.Varint: m.Facility = (HullFacilityCode)r.ReadInt32(); break;
-                case 6 when wt == WireType.Varint: m.BuyMissing = r.ReadBool(); break;
-                case 7 when wt == WireType.Varint: m.Repeat = r.ReadInt32(); break;
-                case 8 when wt == WireType.Varint: m.Reserve = r.ReadBool(); break;
-                case 9 when wt == WireType.Varint: m.Split = r.ReadBool(); break;
-                case 10 when wt == WireType.Len: m.CargoRecipe = r.ReadString(); break;
-                case 11 when wt == WireType.Varint: m.CargoRuns = r.ReadInt32(); break;
+                case 1 when wt == WireType.Len: commandId = r.ReadGuid(); break;
+                case 2 when wt == WireType.Varint: kind = (BuildKindCode)r.ReadInt32(); break;
+                case 3 when wt == WireType.Len: job = r.ReadString(); break;
+                case 4 when wt == WireType.Varint: runs = r.ReadInt32(); break;
+                case 5 when wt == WireType.Varint: facility = (HullFacilityCode)r.ReadInt32(); break;
+                case 6 when wt == WireType.Varint: buyMissing = r.ReadBool(); break;
+                case 7 when wt == WireType.Varint: repeat = r.ReadInt32(); break;
+                case 8 when wt == WireType.Varint: reserve = r.ReadBool(); break;
+                case 9 when wt == WireType.Varint: split = r.ReadBool(); break;
+                case 10 when wt == WireType.Len: cargoRecipe = r.ReadString(); break;
+                case 11 when wt == WireType.Varint: cargoRuns = r.ReadInt32(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new PlaceBuildOrder { CommandId = commandId, Kind = kind, Job = job, Runs = runs, Facility = facility, BuyMissing = buyMissing, Repeat = repeat, Reserve = reserve, Split = split, CargoRecipe = cargoRecipe, CargoRuns = cargoRuns };
     }
     public static ContractViolation? Validate(PlaceBuildOrder m) {
         if (m.Job is { Length: > 64 }) return new ContractViolation("PlaceBuildOrder", "Job", "max_length");
@@ -303,19 +347,25 @@ public static partial class Wire {
         if (m.Word2 != 0) { w.WriteInt32(6, m.Word2); }
     }
     public static PlaceDeadMark ReadPlaceDeadMark(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PlaceDeadMark();
+        var r = new ProtoReader(data);
+        Guid commandId = default;
+        int template1 = 0;
+        int word1 = 0;
+        int conj = 0;
+        int template2 = 0;
+        int word2 = 0;
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Len: m.CommandId = r.ReadGuid(); break;
-                case 2 when wt == WireType.Varint: m.Template1 = r.ReadInt32(); break;
-                case 3 when wt == WireType.Varint: m.Word1 = r.ReadInt32(); break;
-                case 4 when wt == WireType.Varint: m.Conj = r.ReadInt32(); break;
-                case 5 when wt == WireType.Varint: m.Template2 = r.ReadInt32(); break;
-                case 6 when wt == WireType.Varint: m.Word2 = r.ReadInt32(); break;
+                case 1 when wt == WireType.Len: commandId = r.ReadGuid(); break;
+                case 2 when wt == WireType.Varint: template1 = r.ReadInt32(); break;
+                case 3 when wt == WireType.Varint: word1 = r.ReadInt32(); break;
+                case 4 when wt == WireType.Varint: conj = r.ReadInt32(); break;
+                case 5 when wt == WireType.Varint: template2 = r.ReadInt32(); break;
+                case 6 when wt == WireType.Varint: word2 = r.ReadInt32(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new PlaceDeadMark { CommandId = commandId, Template1 = template1, Word1 = word1, Conj = conj, Template2 = template2, Word2 = word2 };
     }
     public static ContractViolation? Validate(PlaceDeadMark m) {
         return null;
@@ -326,16 +376,19 @@ public static partial class Wire {
         if (m.Native != null) { w.WriteMessage(3, m.Native, (s, v) => Write(s, v)); }
     }
     public static PlaceName ReadPlaceName(System.ReadOnlySpan<byte> data) {
-        var r = new ProtoReader(data); var m = new PlaceName();
+        var r = new ProtoReader(data);
+        uint bodyId = 0;
+        string nickname = "";
+        AlienText? native = null;
         while (r.TryReadTag(out var field, out var wt)) {
             switch (field) {
-                case 1 when wt == WireType.Varint: m.BodyId = r.ReadUInt32(); break;
-                case 2 when wt == WireType.Len: m.Nickname = r.ReadString(); break;
-                case 3 when wt == WireType.Len: m.Native = ReadAlienText(r.ReadBytesSpan()); break;
+                case 1 when wt == WireType.Varint: bodyId = r.ReadUInt32(); break;
+                case 2 when wt == WireType.Len: nickname = r.ReadString(); break;
+                case 3 when wt == WireType.Len: native = ReadAlienText(r.ReadBytesSpan()); break;
                 default: r.Skip(wt); break;
             }
         }
-        return m;
+        return new PlaceName { BodyId = bodyId, Nickname = nickname, Native = native };
     }
     public static ContractViolation? Validate(PlaceName m) {
         if (m.Nickname is { Length: > 64 }) return new ContractViolation("PlaceName", "Nickname", "max_length");

@@ -25,18 +25,21 @@ public static partial class Wire
 
     public static FitModule ReadFitModule(ReadOnlySpan<byte> data)
     {
-        var r = new ProtoReader(data); var o = new FitModule { CommandId = default, Socket = "", Module = "" };
+        var r = new ProtoReader(data);
+        Guid commandId = default;
+        string socket = "";
+        string module = "";
         while (r.TryReadTag(out var f, out var wt))
         {
             switch ((f, wt))
             {
-                case (1, WireType.Len): o.CommandId = r.ReadGuid(); break;
-                case (2, WireType.Len): o.Socket = r.ReadString(); break;
-                case (3, WireType.Len): o.Module = r.ReadString(); break;
+                case (1, WireType.Len): commandId = r.ReadGuid(); break;
+                case (2, WireType.Len): socket = r.ReadString(); break;
+                case (3, WireType.Len): module = r.ReadString(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return o;
+        return new FitModule { CommandId = commandId, Socket = socket, Module = module };
     }
 
     public static ContractViolation? Validate(FitModule m)
@@ -55,18 +58,21 @@ public static partial class Wire
 
     public static FitPlan ReadFitPlan(ReadOnlySpan<byte> data)
     {
-        var r = new ProtoReader(data); var o = new FitPlan { CommandId = default, Plan = default, ExpectedCost = default };
+        var r = new ProtoReader(data);
+        Guid commandId = default;
+        int plan = default;
+        long expectedCost = default;
         while (r.TryReadTag(out var f, out var wt))
         {
             switch ((f, wt))
             {
-                case (1, WireType.Len): o.CommandId = r.ReadGuid(); break;
-                case (2, WireType.Varint): o.Plan = r.ReadInt32(); break;
-                case (3, WireType.Varint): o.ExpectedCost = r.ReadInt64(); break;
+                case (1, WireType.Len): commandId = r.ReadGuid(); break;
+                case (2, WireType.Varint): plan = r.ReadInt32(); break;
+                case (3, WireType.Varint): expectedCost = r.ReadInt64(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return o;
+        return new FitPlan { CommandId = commandId, Plan = plan, ExpectedCost = expectedCost };
     }
 
     public static ContractViolation? Validate(FitPlan m)
@@ -82,17 +88,19 @@ public static partial class Wire
 
     public static FittedModule ReadFittedModule(ReadOnlySpan<byte> data)
     {
-        var r = new ProtoReader(data); var o = new FittedModule { Socket = "", Module = "" };
+        var r = new ProtoReader(data);
+        string socket = "";
+        string module = "";
         while (r.TryReadTag(out var f, out var wt))
         {
             switch ((f, wt))
             {
-                case (1, WireType.Len): o.Socket = r.ReadString(); break;
-                case (2, WireType.Len): o.Module = r.ReadString(); break;
+                case (1, WireType.Len): socket = r.ReadString(); break;
+                case (2, WireType.Len): module = r.ReadString(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return o;
+        return new FittedModule { Socket = socket, Module = module };
     }
 
     public static ContractViolation? Validate(FittedModule m)
@@ -109,16 +117,17 @@ public static partial class Wire
 
     public static FittingQuery ReadFittingQuery(ReadOnlySpan<byte> data)
     {
-        var r = new ProtoReader(data); var o = new FittingQuery { CommandId = default };
+        var r = new ProtoReader(data);
+        Guid commandId = default;
         while (r.TryReadTag(out var f, out var wt))
         {
             switch ((f, wt))
             {
-                case (1, WireType.Len): o.CommandId = r.ReadGuid(); break;
+                case (1, WireType.Len): commandId = r.ReadGuid(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return o;
+        return new FittingQuery { CommandId = commandId };
     }
 
     public static ContractViolation? Validate(FittingQuery m)
@@ -141,7 +150,12 @@ public static partial class Wire
 
     public static FittingView ReadFittingView(ReadOnlySpan<byte> data)
     {
-        var r = new ProtoReader(data); var o = new FittingView { SystemId = default, BodyId = default, Fit = null, Storage = null, Hold = null, Layouts = null, MaxLayouts = default, CargoUsed = default, Uniques = null };
+        var r = new ProtoReader(data);
+        uint systemId = default;
+        uint bodyId = default;
+        ShipFit? fit = null;
+        int maxLayouts = default;
+        double cargoUsed = default;
         var l_Storage = new List<ItemStack>();
         var l_Hold = new List<ItemStack>();
         var l_Layouts = new List<NamedLayout>();
@@ -150,23 +164,19 @@ public static partial class Wire
         {
             switch ((f, wt))
             {
-                case (1, WireType.Varint): o.SystemId = r.ReadUInt32(); break;
-                case (2, WireType.Varint): o.BodyId = r.ReadUInt32(); break;
-                case (3, WireType.Len): o.Fit = ReadShipFit(r.ReadBytesSpan()); break;
+                case (1, WireType.Varint): systemId = r.ReadUInt32(); break;
+                case (2, WireType.Varint): bodyId = r.ReadUInt32(); break;
+                case (3, WireType.Len): fit = ReadShipFit(r.ReadBytesSpan()); break;
                 case (4, WireType.Len): l_Storage.Add(ReadItemStack(r.ReadBytesSpan())); break;
                 case (5, WireType.Len): l_Hold.Add(ReadItemStack(r.ReadBytesSpan())); break;
                 case (6, WireType.Len): l_Layouts.Add(ReadNamedLayout(r.ReadBytesSpan())); break;
-                case (7, WireType.Varint): o.MaxLayouts = r.ReadInt32(); break;
-                case (8, WireType.Fixed64): o.CargoUsed = r.ReadDouble(); break;
+                case (7, WireType.Varint): maxLayouts = r.ReadInt32(); break;
+                case (8, WireType.Fixed64): cargoUsed = r.ReadDouble(); break;
                 case (9, WireType.Len): l_Uniques.Add(ReadUniqueInfo(r.ReadBytesSpan())); break;
                 default: r.Skip(wt); break;
             }
         }
-        o.Storage = l_Storage.ToArray();
-        o.Hold = l_Hold.ToArray();
-        o.Layouts = l_Layouts.ToArray();
-        o.Uniques = l_Uniques.ToArray();
-        return o;
+        return new FittingView { SystemId = systemId, BodyId = bodyId, Fit = fit, Storage = l_Storage.ToArray(), Hold = l_Hold.ToArray(), Layouts = l_Layouts.ToArray(), MaxLayouts = maxLayouts, CargoUsed = cargoUsed, Uniques = l_Uniques.ToArray() };
     }
 
     public static ContractViolation? Validate(FittingView m)
@@ -252,7 +262,37 @@ public static partial class Wire
 
     public static FleetOrderInfo ReadFleetOrderInfo(ReadOnlySpan<byte> data)
     {
-        var r = new ProtoReader(data); var o = new FleetOrderInfo { Job = default, Risk = default, Fight = default, ReturnAndWait = default, HomeSystem = default, HomeBody = default, TargetSystem = default, TargetBody = default, Belt = default, DestSystem = default, DestBody = default, Item = "", Tonnes = default, Systems = null, SellAtMarket = default, Budget = default, Group = default, Guards = null, SplitGuards = default, MaxPrice = default, NoHelp = default, HelpSystem = default, HelpBody = default, Window = default, Then = null, MoreHomeSystems = null, MoreHomeBodies = null, FleeAt = default, ToColony = default, AnyWorld = default, Goods = default, Lode = default, Lode2 = default, RouteSystems = null, RouteBodies = null, Watch = default, HoldingHome = default };
+        var r = new ProtoReader(data);
+        FleetJobCode job = default;
+        AllowedRiskCode risk = default;
+        bool fight = default;
+        bool returnAndWait = default;
+        uint homeSystem = default;
+        uint homeBody = default;
+        uint targetSystem = default;
+        uint targetBody = default;
+        int belt = default;
+        uint destSystem = default;
+        uint destBody = default;
+        string item = "";
+        double tonnes = default;
+        bool sellAtMarket = default;
+        long budget = default;
+        uint group = default;
+        bool splitGuards = default;
+        long maxPrice = default;
+        bool noHelp = default;
+        uint helpSystem = default;
+        uint helpBody = default;
+        int window = default;
+        double fleeAt = default;
+        bool toColony = default;
+        bool anyWorld = default;
+        int goods = default;
+        int lode = default;
+        int lode2 = default;
+        bool watch = default;
+        bool holdingHome = default;
         var l_Systems = new List<uint>();
         var l_Guards = new List<uint>();
         var l_Then = new List<ChainedJobInfo>();
@@ -264,54 +304,47 @@ public static partial class Wire
         {
             switch ((f, wt))
             {
-                case (1, WireType.Varint): o.Job = (FleetJobCode)r.ReadInt32(); break;
-                case (2, WireType.Varint): o.Risk = (AllowedRiskCode)r.ReadInt32(); break;
-                case (3, WireType.Varint): o.Fight = r.ReadBool(); break;
-                case (4, WireType.Varint): o.ReturnAndWait = r.ReadBool(); break;
-                case (5, WireType.Varint): o.HomeSystem = r.ReadUInt32(); break;
-                case (6, WireType.Varint): o.HomeBody = r.ReadUInt32(); break;
-                case (7, WireType.Varint): o.TargetSystem = r.ReadUInt32(); break;
-                case (8, WireType.Varint): o.TargetBody = r.ReadUInt32(); break;
-                case (9, WireType.Varint): o.Belt = r.ReadInt32(); break;
-                case (10, WireType.Varint): o.DestSystem = r.ReadUInt32(); break;
-                case (11, WireType.Varint): o.DestBody = r.ReadUInt32(); break;
-                case (12, WireType.Len): o.Item = r.ReadString(); break;
-                case (13, WireType.Fixed64): o.Tonnes = r.ReadDouble(); break;
+                case (1, WireType.Varint): job = (FleetJobCode)r.ReadInt32(); break;
+                case (2, WireType.Varint): risk = (AllowedRiskCode)r.ReadInt32(); break;
+                case (3, WireType.Varint): fight = r.ReadBool(); break;
+                case (4, WireType.Varint): returnAndWait = r.ReadBool(); break;
+                case (5, WireType.Varint): homeSystem = r.ReadUInt32(); break;
+                case (6, WireType.Varint): homeBody = r.ReadUInt32(); break;
+                case (7, WireType.Varint): targetSystem = r.ReadUInt32(); break;
+                case (8, WireType.Varint): targetBody = r.ReadUInt32(); break;
+                case (9, WireType.Varint): belt = r.ReadInt32(); break;
+                case (10, WireType.Varint): destSystem = r.ReadUInt32(); break;
+                case (11, WireType.Varint): destBody = r.ReadUInt32(); break;
+                case (12, WireType.Len): item = r.ReadString(); break;
+                case (13, WireType.Fixed64): tonnes = r.ReadDouble(); break;
                 case (14, WireType.Varint): l_Systems.Add(r.ReadUInt32()); break;
-                case (15, WireType.Varint): o.SellAtMarket = r.ReadBool(); break;
-                case (16, WireType.Varint): o.Budget = r.ReadInt64(); break;
-                case (17, WireType.Varint): o.Group = r.ReadUInt32(); break;
+                case (15, WireType.Varint): sellAtMarket = r.ReadBool(); break;
+                case (16, WireType.Varint): budget = r.ReadInt64(); break;
+                case (17, WireType.Varint): group = r.ReadUInt32(); break;
                 case (18, WireType.Varint): l_Guards.Add(r.ReadUInt32()); break;
-                case (19, WireType.Varint): o.SplitGuards = r.ReadBool(); break;
-                case (20, WireType.Varint): o.MaxPrice = r.ReadInt64(); break;
-                case (21, WireType.Varint): o.NoHelp = r.ReadBool(); break;
-                case (22, WireType.Varint): o.HelpSystem = r.ReadUInt32(); break;
-                case (23, WireType.Varint): o.HelpBody = r.ReadUInt32(); break;
-                case (24, WireType.Varint): o.Window = r.ReadInt32(); break;
+                case (19, WireType.Varint): splitGuards = r.ReadBool(); break;
+                case (20, WireType.Varint): maxPrice = r.ReadInt64(); break;
+                case (21, WireType.Varint): noHelp = r.ReadBool(); break;
+                case (22, WireType.Varint): helpSystem = r.ReadUInt32(); break;
+                case (23, WireType.Varint): helpBody = r.ReadUInt32(); break;
+                case (24, WireType.Varint): window = r.ReadInt32(); break;
                 case (25, WireType.Len): l_Then.Add(ReadChainedJobInfo(r.ReadBytesSpan())); break;
                 case (26, WireType.Varint): l_MoreHomeSystems.Add(r.ReadUInt32()); break;
                 case (27, WireType.Varint): l_MoreHomeBodies.Add(r.ReadUInt32()); break;
-                case (28, WireType.Fixed64): o.FleeAt = r.ReadDouble(); break;
-                case (29, WireType.Varint): o.ToColony = r.ReadBool(); break;
-                case (30, WireType.Varint): o.AnyWorld = r.ReadBool(); break;
-                case (31, WireType.Varint): o.Goods = r.ReadInt32(); break;
-                case (32, WireType.Varint): o.Lode = r.ReadInt32(); break;
-                case (33, WireType.Varint): o.Lode2 = r.ReadInt32(); break;
+                case (28, WireType.Fixed64): fleeAt = r.ReadDouble(); break;
+                case (29, WireType.Varint): toColony = r.ReadBool(); break;
+                case (30, WireType.Varint): anyWorld = r.ReadBool(); break;
+                case (31, WireType.Varint): goods = r.ReadInt32(); break;
+                case (32, WireType.Varint): lode = r.ReadInt32(); break;
+                case (33, WireType.Varint): lode2 = r.ReadInt32(); break;
                 case (34, WireType.Varint): l_RouteSystems.Add(r.ReadUInt32()); break;
                 case (35, WireType.Varint): l_RouteBodies.Add(r.ReadUInt32()); break;
-                case (36, WireType.Varint): o.Watch = r.ReadBool(); break;
-                case (37, WireType.Varint): o.HoldingHome = r.ReadBool(); break;
+                case (36, WireType.Varint): watch = r.ReadBool(); break;
+                case (37, WireType.Varint): holdingHome = r.ReadBool(); break;
                 default: r.Skip(wt); break;
             }
         }
-        o.Systems = l_Systems.ToArray();
-        o.Guards = l_Guards.ToArray();
-        o.Then = l_Then.ToArray();
-        o.MoreHomeSystems = l_MoreHomeSystems.ToArray();
-        o.MoreHomeBodies = l_MoreHomeBodies.ToArray();
-        o.RouteSystems = l_RouteSystems.ToArray();
-        o.RouteBodies = l_RouteBodies.ToArray();
-        return o;
+        return new FleetOrderInfo { Job = job, Risk = risk, Fight = fight, ReturnAndWait = returnAndWait, HomeSystem = homeSystem, HomeBody = homeBody, TargetSystem = targetSystem, TargetBody = targetBody, Belt = belt, DestSystem = destSystem, DestBody = destBody, Item = item, Tonnes = tonnes, Systems = l_Systems.ToArray(), SellAtMarket = sellAtMarket, Budget = budget, Group = group, Guards = l_Guards.ToArray(), SplitGuards = splitGuards, MaxPrice = maxPrice, NoHelp = noHelp, HelpSystem = helpSystem, HelpBody = helpBody, Window = window, Then = l_Then.ToArray(), MoreHomeSystems = l_MoreHomeSystems.ToArray(), MoreHomeBodies = l_MoreHomeBodies.ToArray(), FleeAt = fleeAt, ToColony = toColony, AnyWorld = anyWorld, Goods = goods, Lode = lode, Lode2 = lode2, RouteSystems = l_RouteSystems.ToArray(), RouteBodies = l_RouteBodies.ToArray(), Watch = watch, HoldingHome = holdingHome };
     }
 
     public static ContractViolation? Validate(FleetOrderInfo m)
@@ -336,17 +369,19 @@ public static partial class Wire
 
     public static FleetQuery ReadFleetQuery(ReadOnlySpan<byte> data)
     {
-        var r = new ProtoReader(data); var o = new FleetQuery { CommandId = default, Page = default };
+        var r = new ProtoReader(data);
+        Guid commandId = default;
+        int page = default;
         while (r.TryReadTag(out var f, out var wt))
         {
             switch ((f, wt))
             {
-                case (1, WireType.Len): o.CommandId = r.ReadGuid(); break;
-                case (2, WireType.Varint): o.Page = r.ReadInt32(); break;
+                case (1, WireType.Len): commandId = r.ReadGuid(); break;
+                case (2, WireType.Varint): page = r.ReadInt32(); break;
                 default: r.Skip(wt); break;
             }
         }
-        return o;
+        return new FleetQuery { CommandId = commandId, Page = page };
     }
 
     public static ContractViolation? Validate(FleetQuery m)

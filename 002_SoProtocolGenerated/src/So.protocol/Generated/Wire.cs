@@ -245,7 +245,7 @@ namespace So.Protocol {
             if (m.VX != 0) w.WriteDouble(4, m.VX);
             if (m.VY != 0) w.WriteDouble(5, m.VY);
             if (m.Size != 0) w.WriteDouble(6, m.Size);
-            if (m.Mood != GrazerMood.Drifting) w.WriteInt32(7, (int)m.Mood);
+            if (m.Mood != default) w.WriteInt32(7, (int)m.Mood);
             if (m.Fullness != 0) w.WriteDouble(8, m.Fullness);
             if (m.PulseTick != 0) w.WriteInt64(9, m.PulseTick);
             if (m.Seed != 0) w.WriteUInt32(10, m.Seed);
@@ -277,7 +277,7 @@ namespace So.Protocol {
         }
 
         public static void Write(ProtoWriter w, GrazerNotice m) {
-            if (m.Code != GrazerNoticeCode.FedGaily) w.WriteInt32(1, (int)m.Code);
+            if (m.Code != default) w.WriteInt32(1, (int)m.Code);
             if (m.Tonnes != 0) w.WriteDouble(2, m.Tonnes);
         }
 

@@ -42,15 +42,15 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 64 on PriceHistory.Commodity; max_length 720 on PriceHistory.Points</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.PriceHistory m)
+        public static ContractViolation Validate(So.Contracts.PriceHistory m)
         {
             {
                 var s = m.Commodity;
-                if (s != null && s.Length > 64) return new So.Contracts.ContractViolation("PriceHistory", "Commodity", "max_length");
+                if (s != null && s.Length > 64) return new ContractViolation("PriceHistory", "Commodity", "max_length");
             }
             {
                 var a = m.Points;
-                if (a != null && a.Length > 720) return new So.Contracts.ContractViolation("PriceHistory", "Points", "max_length");
+                if (a != null && a.Length > 720) return new ContractViolation("PriceHistory", "Points", "max_length");
             }
             if (m.Points != null) for (int __i = 0; __i < m.Points.Length; __i++)
             {
@@ -99,11 +99,11 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 64 on PriceHistoryQuery.Commodity</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.PriceHistoryQuery m)
+        public static ContractViolation Validate(So.Contracts.PriceHistoryQuery m)
         {
             {
                 var s = m.Commodity;
-                if (s != null && s.Length > 64) return new So.Contracts.ContractViolation("PriceHistoryQuery", "Commodity", "max_length");
+                if (s != null && s.Length > 64) return new ContractViolation("PriceHistoryQuery", "Commodity", "max_length");
             }
             return null;
         }
@@ -144,7 +144,7 @@ namespace So.Protocol
             };
         }
 
-        public static So.Contracts.ContractViolation Validate(So.Contracts.PricePoint m)
+        public static ContractViolation Validate(So.Contracts.PricePoint m)
         {
             return null;
         }
@@ -173,7 +173,7 @@ namespace So.Protocol
             };
         }
 
-        public static So.Contracts.ContractViolation Validate(So.Contracts.ProbeCommand m)
+        public static ContractViolation Validate(So.Contracts.ProbeCommand m)
         {
             return null;
         }
@@ -215,11 +215,11 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 16 on ProtectionInfo.Group</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.ProtectionInfo m)
+        public static ContractViolation Validate(So.Contracts.ProtectionInfo m)
         {
             {
                 var s = m.Group;
-                if (s != null && s.Length > 16) return new So.Contracts.ContractViolation("ProtectionInfo", "Group", "max_length");
+                if (s != null && s.Length > 16) return new ContractViolation("ProtectionInfo", "Group", "max_length");
             }
             return null;
         }
@@ -228,7 +228,7 @@ namespace So.Protocol
         public static void Write(So.Protocol.ProtoWriter w, So.Contracts.QueueCommand m)
         {
             if (m.CommandId != System.Guid.Empty) w.WriteGuid(1, m.CommandId);
-            if (m.Kind != So.Contracts.QueueCommandCode.Noop) w.WriteInt32(2, (int)m.Kind);
+            if (m.Kind != default) w.WriteInt32(2, (int)m.Kind);
             if (m.OrderId != System.Guid.Empty) w.WriteGuid(3, m.OrderId);
         }
 
@@ -236,7 +236,7 @@ namespace So.Protocol
         {
             var m = new ProtoReader(data);
             System.Guid f1 = default;
-            So.Contracts.QueueCommandCode f2 = So.Contracts.QueueCommandCode.Noop;
+            So.Contracts.QueueCommandCode f2 = default;
             System.Guid f3 = default;
             while (m.TryReadTag(out int __field, out WireType __wire))
             {
@@ -256,7 +256,7 @@ namespace So.Protocol
             };
         }
 
-        public static So.Contracts.ContractViolation Validate(So.Contracts.QueueCommand m)
+        public static ContractViolation Validate(So.Contracts.QueueCommand m)
         {
             return null;
         }
@@ -272,7 +272,7 @@ namespace So.Protocol
             if (!string.IsNullOrEmpty(m.Job)) w.WriteString(6, m.Job);
             if (m.Runs != 0) w.WriteInt32(7, m.Runs);
             if (m.Final) w.WriteBool(8, m.Final);
-            if (m.Waiting != So.Contracts.QueueWaitCode.No) w.WriteInt32(9, (int)m.Waiting);
+            if (m.Waiting != default) w.WriteInt32(9, (int)m.Waiting);
             if (m.Facility != So.Contracts.HullFacilityCode.None) w.WriteInt32(10, (int)m.Facility);
             if (m.Repeats != 0) w.WriteInt32(11, m.Repeats);
         }
@@ -288,7 +288,7 @@ namespace So.Protocol
             string f6 = "";
             int f7 = 0;
             bool f8 = false;
-            So.Contracts.QueueWaitCode f9 = So.Contracts.QueueWaitCode.No;
+            So.Contracts.QueueWaitCode f9 = default;
             So.Contracts.HullFacilityCode f10 = So.Contracts.HullFacilityCode.None;
             int f11 = 0;
             while (m.TryReadTag(out int __field, out WireType __wire))
@@ -326,11 +326,11 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 64 on QueuedJobInfo.Job</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.QueuedJobInfo m)
+        public static ContractViolation Validate(So.Contracts.QueuedJobInfo m)
         {
             {
                 var s = m.Job;
-                if (s != null && s.Length > 64) return new So.Contracts.ContractViolation("QueuedJobInfo", "Job", "max_length");
+                if (s != null && s.Length > 64) return new ContractViolation("QueuedJobInfo", "Job", "max_length");
             }
             return null;
         }
@@ -340,7 +340,7 @@ namespace So.Protocol
         {
             if (m.CommandId != System.Guid.Empty) w.WriteGuid(1, m.CommandId);
             if (m.WreckId != System.Guid.Empty) w.WriteGuid(2, m.WreckId);
-            if (m.Code != So.Contracts.RareWreckCommandCode.Noop) w.WriteInt32(3, (int)m.Code);
+            if (m.Code != default) w.WriteInt32(3, (int)m.Code);
         }
 
         public static So.Contracts.RareWreckCommand ReadRareWreckCommand(System.ReadOnlySpan<byte> data)
@@ -348,7 +348,7 @@ namespace So.Protocol
             var m = new ProtoReader(data);
             System.Guid f1 = default;
             System.Guid f2 = default;
-            So.Contracts.RareWreckCommandCode f3 = So.Contracts.RareWreckCommandCode.Noop;
+            So.Contracts.RareWreckCommandCode f3 = default;
             while (m.TryReadTag(out int __field, out WireType __wire))
             {
                 switch (__field)
@@ -367,7 +367,7 @@ namespace So.Protocol
             };
         }
 
-        public static So.Contracts.ContractViolation Validate(So.Contracts.RareWreckCommand m)
+        public static ContractViolation Validate(So.Contracts.RareWreckCommand m)
         {
             return null;
         }
@@ -384,7 +384,7 @@ namespace So.Protocol
             if (m.Y != 0) w.WriteDouble(7, m.Y);
             if (m.Sections != 0) w.WriteInt32(8, m.Sections);
             if (m.DeadlineUnix != 0) w.WriteInt64(9, m.DeadlineUnix);
-            if (m.State != So.Contracts.RareWreckStateCode.Bidding) w.WriteInt32(10, (int)m.State);
+            if (m.State != default) w.WriteInt32(10, (int)m.State);
             if (m.HangarSystem != 0) w.WriteUInt32(11, m.HangarSystem);
             if (m.HangarBody != 0) w.WriteUInt32(12, m.HangarBody);
             if (m.ReadyUnix != 0) w.WriteInt64(13, m.ReadyUnix);
@@ -407,7 +407,7 @@ namespace So.Protocol
             double f7 = 0;
             int f8 = 0;
             long f9 = 0;
-            So.Contracts.RareWreckStateCode f10 = So.Contracts.RareWreckStateCode.Bidding;
+            So.Contracts.RareWreckStateCode f10 = default;
             uint f11 = 0;
             uint f12 = 0;
             long f13 = 0;
@@ -465,19 +465,19 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 64 on RareWreckInfo.HullId; max_length 48 on RareWreckInfo.HullName; max_length 32 on RareWreckInfo.ShipName</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.RareWreckInfo m)
+        public static ContractViolation Validate(So.Contracts.RareWreckInfo m)
         {
             {
                 var s = m.HullId;
-                if (s != null && s.Length > 64) return new So.Contracts.ContractViolation("RareWreckInfo", "HullId", "max_length");
+                if (s != null && s.Length > 64) return new ContractViolation("RareWreckInfo", "HullId", "max_length");
             }
             {
                 var s = m.HullName;
-                if (s != null && s.Length > 48) return new So.Contracts.ContractViolation("RareWreckInfo", "HullName", "max_length");
+                if (s != null && s.Length > 48) return new ContractViolation("RareWreckInfo", "HullName", "max_length");
             }
             {
                 var s = m.ShipName;
-                if (s != null && s.Length > 32) return new So.Contracts.ContractViolation("RareWreckInfo", "ShipName", "max_length");
+                if (s != null && s.Length > 32) return new ContractViolation("RareWreckInfo", "ShipName", "max_length");
             }
             return null;
         }
@@ -506,7 +506,7 @@ namespace So.Protocol
             };
         }
 
-        public static So.Contracts.ContractViolation Validate(So.Contracts.RareWreckQuery m)
+        public static ContractViolation Validate(So.Contracts.RareWreckQuery m)
         {
             return null;
         }
@@ -542,11 +542,11 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 16 on RareWreckView.Wrecks</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.RareWreckView m)
+        public static ContractViolation Validate(So.Contracts.RareWreckView m)
         {
             {
                 var a = m.Wrecks;
-                if (a != null && a.Length > 16) return new So.Contracts.ContractViolation("RareWreckView", "Wrecks", "max_length");
+                if (a != null && a.Length > 16) return new ContractViolation("RareWreckView", "Wrecks", "max_length");
             }
             if (m.Wrecks != null) for (int __i = 0; __i < m.Wrecks.Length; __i++)
             {
@@ -561,11 +561,11 @@ namespace So.Protocol
 
         public static void Write(So.Protocol.ProtoWriter w, So.Contracts.ReadyRowInfo m)
         {
-            if (m.Kind != So.Contracts.ReadyRowCode.Gate) w.WriteInt32(1, (int)m.Kind);
+            if (m.Kind != default) w.WriteInt32(1, (int)m.Kind);
             if (m.Met) w.WriteBool(2, m.Met);
             if (!string.IsNullOrEmpty(m.Skill)) w.WriteString(3, m.Skill);
             if (m.Rank != 0) w.WriteInt32(4, m.Rank);
-            if (m.Family != So.Contracts.HullFamilyCode.Combat) w.WriteInt32(5, (int)m.Family);
+            if (m.Family != default) w.WriteInt32(5, (int)m.Family);
             if (m.Tier != 0) w.WriteInt32(6, m.Tier);
             if (m.Have != 0) w.WriteInt64(7, m.Have);
             if (m.Need != 0) w.WriteInt64(8, m.Need);
@@ -575,11 +575,11 @@ namespace So.Protocol
         public static So.Contracts.ReadyRowInfo ReadReadyRowInfo(System.ReadOnlySpan<byte> data)
         {
             var m = new ProtoReader(data);
-            So.Contracts.ReadyRowCode f1 = So.Contracts.ReadyRowCode.Gate;
+            So.Contracts.ReadyRowCode f1 = default;
             bool f2 = false;
             string f3 = "";
             int f4 = 0;
-            So.Contracts.HullFamilyCode f5 = So.Contracts.HullFamilyCode.Combat;
+            So.Contracts.HullFamilyCode f5 = default;
             int f6 = 0;
             long f7 = 0;
             long f8 = 0;
@@ -615,15 +615,15 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 64 on ReadyRowInfo.Skill; max_length 32 on ReadyRowInfo.Faction</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.ReadyRowInfo m)
+        public static ContractViolation Validate(So.Contracts.ReadyRowInfo m)
         {
             {
                 var s = m.Skill;
-                if (s != null && s.Length > 64) return new So.Contracts.ContractViolation("ReadyRowInfo", "Skill", "max_length");
+                if (s != null && s.Length > 64) return new ContractViolation("ReadyRowInfo", "Skill", "max_length");
             }
             {
                 var s = m.Faction;
-                if (s != null && s.Length > 32) return new So.Contracts.ContractViolation("ReadyRowInfo", "Faction", "max_length");
+                if (s != null && s.Length > 32) return new ContractViolation("ReadyRowInfo", "Faction", "max_length");
             }
             return null;
         }
@@ -657,11 +657,11 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 64 on ReadyToFlyQuery.HullId</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.ReadyToFlyQuery m)
+        public static ContractViolation Validate(So.Contracts.ReadyToFlyQuery m)
         {
             {
                 var s = m.HullId;
-                if (s != null && s.Length > 64) return new So.Contracts.ContractViolation("ReadyToFlyQuery", "HullId", "max_length");
+                if (s != null && s.Length > 64) return new ContractViolation("ReadyToFlyQuery", "HullId", "max_length");
             }
             return null;
         }
@@ -705,15 +705,15 @@ namespace So.Protocol
         }
 
         /// <summary>Boundary check: max_length 64 on ReadyToFlyView.HullId; max_length 12 on ReadyToFlyView.Rows</summary>
-        public static So.Contracts.ContractViolation Validate(So.Contracts.ReadyToFlyView m)
+        public static ContractViolation Validate(So.Contracts.ReadyToFlyView m)
         {
             {
                 var s = m.HullId;
-                if (s != null && s.Length > 64) return new So.Contracts.ContractViolation("ReadyToFlyView", "HullId", "max_length");
+                if (s != null && s.Length > 64) return new ContractViolation("ReadyToFlyView", "HullId", "max_length");
             }
             {
                 var a = m.Rows;
-                if (a != null && a.Length > 12) return new So.Contracts.ContractViolation("ReadyToFlyView", "Rows", "max_length");
+                if (a != null && a.Length > 12) return new ContractViolation("ReadyToFlyView", "Rows", "max_length");
             }
             if (m.Rows != null) for (int __i = 0; __i < m.Rows.Length; __i++)
             {

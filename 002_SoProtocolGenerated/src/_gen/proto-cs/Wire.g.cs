@@ -9,7 +9,7 @@ using So.Contracts;
 
 namespace So.Protocol;
 
-public static class Wire
+public static partial class Wire
 {
     public static ContractViolation? Validate(So.Contracts.TradeDeskView m)
     {

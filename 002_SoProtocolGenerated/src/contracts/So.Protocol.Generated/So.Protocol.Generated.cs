@@ -459,7 +459,7 @@ public static partial class Wire
     {
         if (m.SystemId != 0u) w!.WriteUInt32(1, m.SystemId);
         if (m.BodyId != 0u) w!.WriteUInt32(2, m.BodyId);
-        if (m.Class != MarketClassCode.Unknown) w!.WriteInt32(3, (int)m.Class);
+        if (m.Class != default) w!.WriteInt32(3, (int)m.Class);
         { var _seq = m.Lines; if (_seq != null) foreach (var _il in _seq) w!.WriteMessage(4, _il, static (ProtoWriter _w, MarketLine _v) => Write(_w, _v)); }
         { var _seq = m.Hold; if (_seq != null) foreach (var _il in _seq) w!.WriteMessage(5, _il, static (ProtoWriter _w, CargoLine _v) => Write(_w, _v)); }
         if (m.HoldCapacity != 0d) w!.WriteDouble(6, m.HoldCapacity);

@@ -32,7 +32,6 @@ namespace So.Protocol
 		public static RelocateShip ReadRelocateShip(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RelocateShip();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_FleetId = (uint)0;
 			var arr_ToSystem = (uint)0;
@@ -80,12 +79,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.FleetId = arr_FleetId;
-			m.ToSystem = arr_ToSystem;
-			m.ToBody = arr_ToBody;
-			m.Confirm = arr_Confirm;
-			return m;
+			return new RelocateShip { CommandId = arr_CommandId, FleetId = arr_FleetId, ToSystem = arr_ToSystem, ToBody = arr_ToBody, Confirm = arr_Confirm };
 		}
 		public static ContractViolation Validate(RelocateShip m)
 		{
@@ -126,7 +120,6 @@ namespace So.Protocol
 		public static RelocationInfo ReadRelocationInfo(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RelocationInfo();
 			var arr_FleetId = (uint)0;
 			var arr_ToSystem = (uint)0;
 			var arr_ToBody = (uint)0;
@@ -190,14 +183,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.FleetId = arr_FleetId;
-			m.ToSystem = arr_ToSystem;
-			m.ToBody = arr_ToBody;
-			m.Fee = arr_Fee;
-			m.ArrivesUnix = arr_ArrivesUnix;
-			m.Quote = arr_Quote;
-			m.CommandId = arr_CommandId;
-			return m;
+			return new RelocationInfo { FleetId = arr_FleetId, ToSystem = arr_ToSystem, ToBody = arr_ToBody, Fee = arr_Fee, ArrivesUnix = arr_ArrivesUnix, Quote = arr_Quote, CommandId = arr_CommandId };
 		}
 		public static ContractViolation Validate(RelocationInfo m)
 		{
@@ -218,7 +204,6 @@ namespace So.Protocol
 		public static RemoveAugment ReadRemoveAugment(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RemoveAugment();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_Item = "";
 			while (r.TryReadTag(out var num, out var type))
@@ -242,9 +227,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.Item = arr_Item;
-			return m;
+			return new RemoveAugment { CommandId = arr_CommandId, Item = arr_Item };
 		}
 		public static ContractViolation Validate(RemoveAugment m)
 		{
@@ -274,7 +257,6 @@ namespace So.Protocol
 		public static RemoveModule ReadRemoveModule(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RemoveModule();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_Socket = "";
 			var arr_ToHold = false;
@@ -306,10 +288,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.Socket = arr_Socket;
-			m.ToHold = arr_ToHold;
-			return m;
+			return new RemoveModule { CommandId = arr_CommandId, Socket = arr_Socket, ToHold = arr_ToHold };
 		}
 		public static ContractViolation Validate(RemoveModule m)
 		{
@@ -339,7 +318,6 @@ namespace So.Protocol
 		public static RenameLayout ReadRenameLayout(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RenameLayout();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_Slot = 0;
 			var arr_Name = "";
@@ -371,10 +349,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.Slot = arr_Slot;
-			m.Name = arr_Name;
-			return m;
+			return new RenameLayout { CommandId = arr_CommandId, Slot = arr_Slot, Name = arr_Name };
 		}
 		public static ContractViolation Validate(RenameLayout m)
 		{
@@ -400,7 +375,6 @@ namespace So.Protocol
 		public static RepairOrder ReadRepairOrder(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RepairOrder();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_UseScrap = false;
 			while (r.TryReadTag(out var num, out var type))
@@ -424,9 +398,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.UseScrap = arr_UseScrap;
-			return m;
+			return new RepairOrder { CommandId = arr_CommandId, UseScrap = arr_UseScrap };
 		}
 		public static ContractViolation Validate(RepairOrder m)
 		{
@@ -455,7 +427,6 @@ namespace So.Protocol
 		public static RepairResult ReadRepairResult(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RepairResult();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_Credits = 0L;
 			var arr_ScrapUsed = 0d;
@@ -495,11 +466,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.Credits = arr_Credits;
-			m.ScrapUsed = arr_ScrapUsed;
-			m.Balance = arr_Balance;
-			return m;
+			return new RepairResult { CommandId = arr_CommandId, Credits = arr_Credits, ScrapUsed = arr_ScrapUsed, Balance = arr_Balance };
 		}
 		public static ContractViolation Validate(RepairResult m)
 		{
@@ -520,7 +487,6 @@ namespace So.Protocol
 		public static ReplaceShip ReadReplaceShip(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new ReplaceShip();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_FleetId = (uint)0;
 			while (r.TryReadTag(out var num, out var type))
@@ -544,9 +510,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.FleetId = arr_FleetId;
-			return m;
+			return new ReplaceShip { CommandId = arr_CommandId, FleetId = arr_FleetId };
 		}
 		public static ContractViolation Validate(ReplaceShip m)
 		{
@@ -583,7 +547,6 @@ namespace So.Protocol
 		public static RestockResult ReadRestockResult(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RestockResult();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_Rounds = 0d;
 			var arr_Tonnes = 0d;
@@ -639,13 +602,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.Rounds = arr_Rounds;
-			m.Tonnes = arr_Tonnes;
-			m.Credits = arr_Credits;
-			m.Balance = arr_Balance;
-			m.Short = arr_Short;
-			return m;
+			return new RestockResult { CommandId = arr_CommandId, Rounds = arr_Rounds, Tonnes = arr_Tonnes, Credits = arr_Credits, Balance = arr_Balance, Short = arr_Short };
 		}
 		public static ContractViolation Validate(RestockResult m)
 		{
@@ -662,7 +619,6 @@ namespace So.Protocol
 		public static RestockRounds ReadRestockRounds(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RestockRounds();
 			var arr_CommandId = System.Guid.Empty;
 			while (r.TryReadTag(out var num, out var type))
 			{
@@ -673,8 +629,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			return m;
+			return new RestockRounds { CommandId = arr_CommandId };
 		}
 		public static ContractViolation Validate(RestockRounds m)
 		{
@@ -691,7 +646,6 @@ namespace So.Protocol
 		public static ResumeAll ReadResumeAll(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new ResumeAll();
 			var arr_CommandId = System.Guid.Empty;
 			while (r.TryReadTag(out var num, out var type))
 			{
@@ -702,8 +656,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			return m;
+			return new ResumeAll { CommandId = arr_CommandId };
 		}
 		public static ContractViolation Validate(ResumeAll m)
 		{
@@ -724,7 +677,6 @@ namespace So.Protocol
 		public static ReturnHomeConfirm ReadReturnHomeConfirm(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new ReturnHomeConfirm();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_Stamp = 0L;
 			while (r.TryReadTag(out var num, out var type))
@@ -748,9 +700,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.Stamp = arr_Stamp;
-			return m;
+			return new ReturnHomeConfirm { CommandId = arr_CommandId, Stamp = arr_Stamp };
 		}
 		public static ContractViolation Validate(ReturnHomeConfirm m)
 		{
@@ -861,7 +811,6 @@ namespace So.Protocol
 		public static ReturnHomeManifest ReadReturnHomeManifest(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new ReturnHomeManifest();
 			var arr_BankLossShare = 0d;
 			var arr_BankLoss = 0L;
 			var arr_BankKept = 0L;
@@ -1053,30 +1002,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.BankLossShare = arr_BankLossShare;
-			m.BankLoss = arr_BankLoss;
-			m.BankKept = arr_BankKept;
-			m.ModulesLost = arr_ModulesLost;
-			m.CargoTonnesLost = arr_CargoTonnesLost;
-			m.JobsFailed = arr_JobsFailed;
-			m.Memberships = arr_Memberships.ToArray();
-			m.Alliance = arr_Alliance;
-			m.ShipsKept = arr_ShipsKept;
-			m.ShipsUnreachable = arr_ShipsUnreachable;
-			m.OriginPointsBefore = arr_OriginPointsBefore;
-			m.CarriedLost = arr_CarriedLost;
-			m.LexiconsLost = arr_LexiconsLost;
-			m.TextsLost = arr_TextsLost;
-			m.TranslatorsLost = arr_TranslatorsLost;
-			m.Stamp = arr_Stamp;
-			m.HomePort = arr_HomePort;
-			m.ProtectionLost = arr_ProtectionLost;
-			m.PartyLeft = arr_PartyLeft;
-			m.ShipsKeptNames = arr_ShipsKeptNames.ToArray();
-			m.StandingsReset = arr_StandingsReset;
-			m.WantedCleared = arr_WantedCleared;
-			m.ReturnedDays = arr_ReturnedDays;
-			return m;
+			return new ReturnHomeManifest { BankLossShare = arr_BankLossShare, BankLoss = arr_BankLoss, BankKept = arr_BankKept, ModulesLost = arr_ModulesLost, CargoTonnesLost = arr_CargoTonnesLost, JobsFailed = arr_JobsFailed, Memberships = arr_Memberships.ToArray(), Alliance = arr_Alliance, ShipsKept = arr_ShipsKept, ShipsUnreachable = arr_ShipsUnreachable, OriginPointsBefore = arr_OriginPointsBefore, CarriedLost = arr_CarriedLost, LexiconsLost = arr_LexiconsLost, TextsLost = arr_TextsLost, TranslatorsLost = arr_TranslatorsLost, Stamp = arr_Stamp, HomePort = arr_HomePort, ProtectionLost = arr_ProtectionLost, PartyLeft = arr_PartyLeft, ShipsKeptNames = arr_ShipsKeptNames.ToArray(), StandingsReset = arr_StandingsReset, WantedCleared = arr_WantedCleared, ReturnedDays = arr_ReturnedDays };
 		}
 		public static ContractViolation Validate(ReturnHomeManifest m)
 		{
@@ -1113,7 +1039,6 @@ namespace So.Protocol
 		public static ReturnHomeQuery ReadReturnHomeQuery(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new ReturnHomeQuery();
 			var arr_CommandId = System.Guid.Empty;
 			while (r.TryReadTag(out var num, out var type))
 			{
@@ -1124,8 +1049,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			return m;
+			return new ReturnHomeQuery { CommandId = arr_CommandId };
 		}
 		public static ContractViolation Validate(ReturnHomeQuery m)
 		{
@@ -1146,7 +1070,6 @@ namespace So.Protocol
 		public static RigHeat ReadRigHeat(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RigHeat();
 			var arr_CommandId = System.Guid.Empty;
 			var arr_Team = 0;
 			while (r.TryReadTag(out var num, out var type))
@@ -1170,9 +1093,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.CommandId = arr_CommandId;
-			m.Team = arr_Team;
-			return m;
+			return new RigHeat { CommandId = arr_CommandId, Team = arr_Team };
 		}
 		public static ContractViolation Validate(RigHeat m)
 		{
@@ -1213,7 +1134,6 @@ namespace So.Protocol
 		public static RigInfo ReadRigInfo(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new RigInfo();
 			var arr_Claim = 0;
 			var arr_Tier = 0;
 			var arr_Structure = 0d;
@@ -1277,14 +1197,7 @@ namespace So.Protocol
 				}
 				r.Skip(type);
 			}
-			m.Claim = arr_Claim;
-			m.Tier = arr_Tier;
-			m.Structure = arr_Structure;
-			m.Stopped = arr_Stopped;
-			m.Stored = arr_Stored;
-			m.StoreCap = arr_StoreCap;
-			m.PartsPerDay = arr_PartsPerDay;
-			return m;
+			return new RigInfo { Claim = arr_Claim, Tier = arr_Tier, Structure = arr_Structure, Stopped = arr_Stopped, Stored = arr_Stored, StoreCap = arr_StoreCap, PartsPerDay = arr_PartsPerDay };
 		}
 		public static ContractViolation Validate(RigInfo m)
 		{
@@ -1312,7 +1225,6 @@ namespace So.Protocol
 		public static Roster ReadRoster(System.ReadOnlySpan<byte> data)
 		{
 			var r = new ProtoReader(data);
-			var m = new Roster();
 			var arr_Pilots = new List<RosterEntry>();
 			while (r.TryReadTag(out var num, out var type))
 			{
@@ -1325,8 +1237,7 @@ namespace So.Protocol
 					r.Skip(type);
 				}
 			}
-			m.Pilots = arr_Pilots.ToArray();
-			return m;
+			return new Roster { Pilots = arr_Pilots.ToArray() };
 		}
 		public static ContractViolation Validate(Roster m)
 		{

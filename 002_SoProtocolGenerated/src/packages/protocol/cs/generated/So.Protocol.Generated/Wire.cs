@@ -192,7 +192,7 @@ public static partial class Wire
     public static void Write(ProtoWriter w, AlertCommand m)
     {
         if (m.CommandId != Guid.Empty) w.WriteGuid(1, m.CommandId);
-        if (m.Code != AlertCommandCode.None) w.WriteInt32(2, (int)m.Code);
+        if (m.Code != default) w.WriteInt32(2, (int)m.Code);
         if (m.Revision != 0) w.WriteInt64(3, m.Revision);
     }
 
@@ -200,7 +200,7 @@ public static partial class Wire
     {
         var r = new ProtoReader(data);
         Guid commandId = default;
-        AlertCommandCode code = AlertCommandCode.None;
+        AlertCommandCode code = default;
         long revision = 0;
         while (r.TryReadTag(out var field, out var wt))
         {
@@ -340,7 +340,7 @@ public static partial class Wire
     // ------------------------------------------------------------
     public static void Write(ProtoWriter w, AlienRun m)
     {
-        if (m.Kind != AlienRunKind.Plain) w.WriteInt32(1, (int)m.Kind);
+        if (m.Kind != default) w.WriteInt32(1, (int)m.Kind);
         if (!string.IsNullOrEmpty(m.Text)) w.WriteString(2, m.Text);
         if (m.Glyphs is { Length: > 0 }) w.WriteBytes(3, m.Glyphs);
         if (m.Fresh) w.WriteBool(4, m.Fresh);
@@ -349,7 +349,7 @@ public static partial class Wire
     public static AlienRun ReadAlienRun(ReadOnlySpan<byte> data)
     {
         var r = new ProtoReader(data);
-        AlienRunKind kind = AlienRunKind.Plain;
+        AlienRunKind kind = default;
         string text = "";
         byte[] glyphs = Array.Empty<byte>();
         bool fresh = false;
@@ -495,7 +495,7 @@ public static partial class Wire
     public static void Write(ProtoWriter w, AllianceCommand m)
     {
         if (m.CommandId != Guid.Empty) w.WriteGuid(1, m.CommandId);
-        if (m.Kind != AllianceCommandCode.None) w.WriteInt32(2, (int)m.Kind);
+        if (m.Kind != default) w.WriteInt32(2, (int)m.Kind);
         if (!string.IsNullOrEmpty(m.Name)) w.WriteString(3, m.Name);
         if (!string.IsNullOrEmpty(m.Tag)) w.WriteString(4, m.Tag);
         if (m.Amount != 0) w.WriteInt64(5, m.Amount);
@@ -507,7 +507,7 @@ public static partial class Wire
     {
         var r = new ProtoReader(data);
         Guid commandId = default;
-        AllianceCommandCode kind = AllianceCommandCode.None;
+        AllianceCommandCode kind = default;
         string name = "";
         string tag = "";
         long amount = 0;
@@ -664,7 +664,7 @@ public static partial class Wire
     public static void Write(ProtoWriter w, AllianceMemberInfo m)
     {
         if (!string.IsNullOrEmpty(m.Name)) w.WriteString(1, m.Name);
-        if (m.Role != AllianceRoleCode.None) w.WriteInt32(2, (int)m.Role);
+        if (m.Role != default) w.WriteInt32(2, (int)m.Role);
         if (m.Online) w.WriteBool(3, m.Online);
     }
 
@@ -672,7 +672,7 @@ public static partial class Wire
     {
         var r = new ProtoReader(data);
         string name = "";
-        AllianceRoleCode role = AllianceRoleCode.None;
+        AllianceRoleCode role = default;
         bool online = false;
         while (r.TryReadTag(out var field, out var wt))
         {

@@ -1,5 +1,4 @@
 namespace So.Protocol {
-    using So.Protocol.Core;
     using global::System;
     using global::System.Collections.Generic;
 
@@ -32,15 +31,15 @@ namespace So.Protocol {
             string material = "";
             while (r.TryReadTag(out int fn, out WireType wt)) {
                 switch (fn) {
-                    case 1 when wt == WireType.VarInt: fleetId = r.ReadUInt32(); break;
+                    case 1 when wt == WireType.Varint: fleetId = r.ReadUInt32(); break;
                     case 2 when wt == WireType.Len: shipName = r.ReadString(); break;
-                    case 3 when wt == WireType.VarInt: pvp = r.ReadBool(); break;
-                    case 4 when wt == WireType.VarInt: paid = r.ReadBool(); break;
-                    case 5 when wt == WireType.VarInt: payout = r.ReadInt64(); break;
-                    case 6 when wt == WireType.VarInt: captured = r.ReadBool(); break;
-                    case 7 when wt == WireType.VarInt: replaced = r.ReadBool(); break;
-                    case 8 when wt == WireType.VarInt: queued = r.ReadBool(); break;
-                    case 9 when wt == WireType.VarInt: readyUnix = r.ReadInt64(); break;
+                    case 3 when wt == WireType.Varint: pvp = r.ReadBool(); break;
+                    case 4 when wt == WireType.Varint: paid = r.ReadBool(); break;
+                    case 5 when wt == WireType.Varint: payout = r.ReadInt64(); break;
+                    case 6 when wt == WireType.Varint: captured = r.ReadBool(); break;
+                    case 7 when wt == WireType.Varint: replaced = r.ReadBool(); break;
+                    case 8 when wt == WireType.Varint: queued = r.ReadBool(); break;
+                    case 9 when wt == WireType.Varint: readyUnix = r.ReadInt64(); break;
                     case 10 when wt == WireType.Fixed64: shortUnits = r.ReadDouble(); break;
                     case 11 when wt == WireType.Len: material = r.ReadString(); break;
                     default: r.Skip(wt); break;
@@ -77,9 +76,9 @@ namespace So.Protocol {
             int order = 0;
             while (r.TryReadTag(out int fn, out WireType wt)) {
                 switch (fn) {
-                    case 1 when wt == WireType.VarInt: open = r.ReadBool(); break;
+                    case 1 when wt == WireType.Varint: open = r.ReadBool(); break;
                     case 2 when wt == WireType.Len: scenario = r.ReadString(); break;
-                    case 3 when wt == WireType.VarInt: order = r.ReadInt32(); break;
+                    case 3 when wt == WireType.Varint: order = r.ReadInt32(); break;
                     default: r.Skip(wt); break;
                 }
             }
@@ -104,7 +103,7 @@ namespace So.Protocol {
             while (r.TryReadTag(out int fn, out WireType wt)) {
                 switch (fn) {
                     case 1 when wt == WireType.Len: commandId = r.ReadGuid(); break;
-                    case 2 when wt == WireType.VarInt: accept = r.ReadBool(); break;
+                    case 2 when wt == WireType.Varint: accept = r.ReadBool(); break;
                     default: r.Skip(wt); break;
                 }
             }
@@ -134,12 +133,12 @@ namespace So.Protocol {
             int lessons = 0;
             while (r.TryReadTag(out int fn, out WireType wt)) {
                 switch (fn) {
-                    case 1 when wt == WireType.VarInt: step = r.ReadInt32(); break;
-                    case 2 when wt == WireType.VarInt: steps = r.ReadInt32(); break;
-                    case 3 when wt == WireType.VarInt: finished = r.ReadBool(); break;
+                    case 1 when wt == WireType.Varint: step = r.ReadInt32(); break;
+                    case 2 when wt == WireType.Varint: steps = r.ReadInt32(); break;
+                    case 3 when wt == WireType.Varint: finished = r.ReadBool(); break;
                     case 4 when wt == WireType.Fixed64: standing = r.ReadDouble(); break;
-                    case 5 when wt == WireType.VarInt: done = r.ReadInt32(); break;
-                    case 6 when wt == WireType.VarInt: lessons = r.ReadInt32(); break;
+                    case 5 when wt == WireType.Varint: done = r.ReadInt32(); break;
+                    case 6 when wt == WireType.Varint: lessons = r.ReadInt32(); break;
                     default: r.Skip(wt); break;
                 }
             }
@@ -180,13 +179,13 @@ namespace So.Protocol {
             while (r.TryReadTag(out int fn, out WireType wt)) {
                 switch (fn) {
                     case 1 when wt == WireType.Len: commandId = r.ReadGuid(); break;
-                    case 2 when wt == WireType.VarInt: shipId = r.ReadUInt32(); break;
-                    case 3 when wt == WireType.VarInt: kind = (So.Contracts.HackKindCode)(byte)r.ReadInt32(); break;
-                    case 4 when wt == WireType.VarInt: system = (So.Contracts.HackSystemCode)(byte)r.ReadInt32(); break;
-                    case 5 when wt == WireType.VarInt: body = r.ReadUInt32(); break;
-                    case 6 when wt == WireType.VarInt: site = r.ReadUInt32(); break;
+                    case 2 when wt == WireType.Varint: shipId = r.ReadUInt32(); break;
+                    case 3 when wt == WireType.Varint: kind = (So.Contracts.HackKindCode)(byte)r.ReadInt32(); break;
+                    case 4 when wt == WireType.Varint: system = (So.Contracts.HackSystemCode)(byte)r.ReadInt32(); break;
+                    case 5 when wt == WireType.Varint: body = r.ReadUInt32(); break;
+                    case 6 when wt == WireType.Varint: site = r.ReadUInt32(); break;
                     case 7 when wt == WireType.Len: module = r.ReadString(); break;
-                    case 8 when wt == WireType.VarInt: chip = r.ReadInt32(); break;
+                    case 8 when wt == WireType.Varint: chip = r.ReadInt32(); break;
                     case 9 when wt == WireType.Len: power = r.ReadString(); break;
                     default: r.Skip(wt); break;
                 }
@@ -228,13 +227,13 @@ namespace So.Protocol {
             bool failed = false;
             while (r.TryReadTag(out int fn, out WireType wt)) {
                 switch (fn) {
-                    case 1 when wt == WireType.VarInt: disruptedUntilTick = r.ReadInt64(); break;
-                    case 2 when wt == WireType.VarInt: identified = r.ReadBool(); break;
+                    case 1 when wt == WireType.Varint: disruptedUntilTick = r.ReadInt64(); break;
+                    case 2 when wt == WireType.Varint: identified = r.ReadBool(); break;
                     case 3 when wt == WireType.Len: name = r.ReadString(); break;
                     case 4 when wt == WireType.Fixed64: x = r.ReadDouble(); break;
                     case 5 when wt == WireType.Fixed64: y = r.ReadDouble(); break;
-                    case 6 when wt == WireType.VarInt: system = (So.Contracts.HackSystemCode)(byte)r.ReadInt32(); break;
-                    case 7 when wt == WireType.VarInt: failed = r.ReadBool(); break;
+                    case 6 when wt == WireType.Varint: system = (So.Contracts.HackSystemCode)(byte)r.ReadInt32(); break;
+                    case 7 when wt == WireType.Varint: failed = r.ReadBool(); break;
                     default: r.Skip(wt); break;
                 }
             }
@@ -279,14 +278,14 @@ namespace So.Protocol {
             while (r.TryReadTag(out int fn, out WireType wt)) {
                 switch (fn) {
                     case 1 when wt == WireType.Len: commandId = r.ReadGuid(); break;
-                    case 2 when wt == WireType.VarInt: outcome = (So.Contracts.IntrusionOutcomeCode)r.ReadInt32(); break;
-                    case 3 when wt == WireType.VarInt: shipId = r.ReadUInt32(); break;
-                    case 4 when wt == WireType.VarInt: disruptedUntilTick = r.ReadInt64(); break;
+                    case 2 when wt == WireType.Varint: outcome = (So.Contracts.IntrusionOutcomeCode)r.ReadInt32(); break;
+                    case 3 when wt == WireType.Varint: shipId = r.ReadUInt32(); break;
+                    case 4 when wt == WireType.Varint: disruptedUntilTick = r.ReadInt64(); break;
                     case 5 when wt == WireType.Len: report = ReadShipScanReport(r.ReadBytesSpan()); break;
-                    case 6 when wt == WireType.VarInt: system = (So.Contracts.HackSystemCode)(byte)r.ReadInt32(); break;
+                    case 6 when wt == WireType.Varint: system = (So.Contracts.HackSystemCode)(byte)r.ReadInt32(); break;
                     case 7 when wt == WireType.Fixed64: chance = r.ReadDouble(); break;
                     case 8 when wt == WireType.Len: lines.Add(r.ReadString()); break;
-                    case 9 when wt == WireType.VarInt: kind = (So.Contracts.HackKindCode)(byte)r.ReadInt32(); break;
+                    case 9 when wt == WireType.Varint: kind = (So.Contracts.HackKindCode)(byte)r.ReadInt32(); break;
                     default: r.Skip(wt); break;
                 }
             }
@@ -371,16 +370,16 @@ namespace So.Protocol {
             List<So.Contracts.MercenaryOfferInfo> mercenaries = new List<So.Contracts.MercenaryOfferInfo>();
             while (r.TryReadTag(out int fn, out WireType wt)) {
                 switch (fn) {
-                    case 1 when wt == WireType.VarInt: systemId = r.ReadUInt32(); break;
-                    case 2 when wt == WireType.VarInt: bodyId = r.ReadUInt32(); break;
+                    case 1 when wt == WireType.Varint: systemId = r.ReadUInt32(); break;
+                    case 2 when wt == WireType.Varint: bodyId = r.ReadUInt32(); break;
                     case 3 when wt == WireType.Len: offers.Add(ReadJobInfo(r.ReadBytesSpan())); break;
-                    case 4 when wt == WireType.VarInt: maxActive = r.ReadInt32(); break;
-                    case 5 when wt == WireType.VarInt: exhausted = r.ReadBool(); break;
-                    case 6 when wt == WireType.VarInt: tryInsteadSystem = r.ReadUInt32(); break;
-                    case 7 when wt == WireType.VarInt: tryInsteadBody = r.ReadUInt32(); break;
-                    case 8 when wt == WireType.VarInt: tryInsteadClass = r.ReadInt32(); break;
-                    case 9 when wt == WireType.VarInt: rollEndsUnixSeconds = r.ReadInt64(); break;
-                    case 10 when wt == WireType.VarInt: remote = r.ReadBool(); break;
+                    case 4 when wt == WireType.Varint: maxActive = r.ReadInt32(); break;
+                    case 5 when wt == WireType.Varint: exhausted = r.ReadBool(); break;
+                    case 6 when wt == WireType.Varint: tryInsteadSystem = r.ReadUInt32(); break;
+                    case 7 when wt == WireType.Varint: tryInsteadBody = r.ReadUInt32(); break;
+                    case 8 when wt == WireType.Varint: tryInsteadClass = r.ReadInt32(); break;
+                    case 9 when wt == WireType.Varint: rollEndsUnixSeconds = r.ReadInt64(); break;
+                    case 10 when wt == WireType.Varint: remote = r.ReadBool(); break;
                     case 11 when wt == WireType.Len: mercenaries.Add(ReadMercenaryOfferInfo(r.ReadBytesSpan())); break;
                     default: r.Skip(wt); break;
                 }
