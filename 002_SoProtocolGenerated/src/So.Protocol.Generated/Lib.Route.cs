@@ -392,7 +392,7 @@ namespace So.Protocol
         public static ScanRecordInfo ReadScanRecordInfo(ReadOnlySpan<byte> data)
         {
             var r = new ProtoReader(data);
-            ScanKindCode kind = ScanKindCode.None;
+            ScanKindCode kind = default;
             uint systemId = 0;
             uint objectId = 0;
             int depth = 0;
@@ -466,10 +466,10 @@ namespace So.Protocol
         {
             var r = new ProtoReader(data);
             Guid commandId = default;
-            ScanKindCode kind = ScanKindCode.None;
+            ScanKindCode kind = default;
             uint objectId = 0;
             bool deep = false;
-            ScanOutcomeCode outcome = ScanOutcomeCode.None;
+            ScanOutcomeCode outcome = default;
             long startTick = 0;
             long endTick = 0;
             while (r.TryReadTag(out int number, out WireType wire))
