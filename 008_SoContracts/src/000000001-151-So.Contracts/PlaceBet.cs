@@ -8,13 +8,13 @@ public sealed record PlaceBet
 {
     /// <summary>The UUID echoed back for client-side correlation.</summary>
     [Field(1)]
-    public required Guid CommandId { get; init; }
+    public Guid CommandId { get; set; }
 
     /// <summary>The team backed, 0 (first) or 1 (second).</summary>
     [Field(2)]
-    public required int Team { get; init; }
+    public int Team { get; set; }
 
     /// <summary>The stake.</summary>
     [Field(3)]
-    public required long Stake { get; init; }
+    public long Stake { get; set; }
 }

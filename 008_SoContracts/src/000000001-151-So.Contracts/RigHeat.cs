@@ -8,9 +8,9 @@ public sealed record RigHeat
 {
     /// <summary>The UUID echoed back for client-side correlation.</summary>
     [Field(1)]
-    public required Guid CommandId { get; init; }
+    public Guid CommandId { get; set; }
 
     /// <summary>The team that wins the next heat: 0 or 1.</summary>
     [Field(2)]
-    public required int Team { get; init; }
+    public int Team { get; set; }
 }

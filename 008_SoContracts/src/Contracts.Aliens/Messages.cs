@@ -9,13 +9,13 @@ public sealed record LanguageQuery();
 public sealed record PlaceName
 {
     [Field(1)]
-    public uint BodyId { get; init; }
+    public uint BodyId { get; set; }
 
     [Field(2, MaxLength = 64)]
-    public string Nickname { get; init; } = "";
+    public string Nickname { get; set; } = "";
 
     [Field(3)]
-    public AlienText? Native { get; init; }
+    public AlienText? Native { get; set; }
 }
 
 [Message(936)]

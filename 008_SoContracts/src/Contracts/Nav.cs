@@ -11,27 +11,27 @@ public sealed record JumpRequest
 {
     /// <summary>Destination system id (the acting seat's selection).</summary>
     [Field(1)]
-    public required uint DestinationSystemId { get; init; }
+    public uint DestinationSystemId { get; init; }
 
     /// <summary>True → cancel the pending jump before it departs (back to Idle).</summary>
     [Field(2)]
-    public required bool Cancel { get; init; }
+    public bool Cancel { get; init; }
 
     /// <summary>True → confirm (while Jumping) — expends the fuel and departs.</summary>
     [Field(3)]
-    public required bool Confirm { get; init; }
+    public bool Confirm { get; init; }
 
     /// <summary>Where in the destination seam bar-field the ship arrives (metres from the bar) — the player's
     /// pick on the seam jump point (53.md §8; a fleet moves as one), clamped server-side to within the source
     /// field's radius. 0 = dead-centre (55.md §6).</summary>
     [Field(4)]
-    public required int ArrivalOffset { get; init; }
+    public int ArrivalOffset { get; init; }
 
     /// <summary>Which seam object outbound leaves via: its id — a planet in the source system, or a gate in a
     /// cylinder run (31.md §5.3, 55.md §6.3, 0 = dead-centre) — when the local node orbits a routable planet
     /// (64.md); ignored on a gated ring, which uses its single seam node.</summary>
     [Field(5)]
-    public required uint SeamPick { get; init; }
+    public uint SeamPick { get; init; }
 }
 
 /// <summary>The node's jump status report, sent to the nav seats (71.md: the PDA's Navigation window reads these).</summary>
@@ -48,21 +48,21 @@ public sealed record JumpStatus
 
     /// <summary>Departure tick (Jumping; 0 when Idle).</summary>
     [Field(3)]
-    public required long DepartTick { get; init; }
+    public long DepartTick { get; init; }
 
     /// <summary>Start/confirm refusal reason for this report; <see cref="JumpRefusal.None" /> if not refused.</summary>
     [Field(4)]
-    public required JumpRefusal Refusal { get; init; }
+    public JumpRefusal Refusal { get; init; }
 
     /// <summary>Ships the last grid-walk departure left behind — couldn't afford the hop (54.md §7.1); 0 normally.
     /// Nav-console only: the box PDA's Nav window doesn't need it.</summary>
     [Field(5)]
-    public required int Skipped { get; init; }
+    public int Skipped { get; init; }
 
     /// <summary>The acting seat's cap-ship fuel (71.md "the acting seat's cap-ship fuel"; 0 if at the control desk
     /// with no jump selected yet). Nav-console only.</summary>
     [Field(6)]
-    public required double Fuel { get; init; }
+    public double Fuel { get; init; }
 
     /// <summary>Who rides the jump: the node's occupant players, in Everyone order (54.md §7.1; empty when idle).</summary>
     [Field(7, MaxLength = 8)]

@@ -7,18 +7,18 @@ namespace So.Contracts;
 public sealed record PlaceBid
 {
     [Field(1)]
-    public Guid CommandId { get; init; }
+    public Guid CommandId { get; set; }
 
     [Field(2)]
-    public Guid LotId { get; init; }
+    public Guid LotId { get; set; }
 
     /// <summary>Bid amount in Cr.</summary>
     [Field(3)]
-    public long Amount { get; init; }
+    public long Amount { get; set; }
 
     /// <summary>Bid ceiling in Cr.</summary>
     [Field(4)]
-    public long MaxAmount { get; init; }
+    public long MaxAmount { get; set; }
 }
 
 /// <summary>

@@ -16,9 +16,9 @@ public sealed record ShipyardOffer
     [Field(3)] public required long Price { get; init; }
     [Field(4)] public required double Cargo { get; init; }
     [Field(5, MaxLength = 160)] public required string Summary { get; init; } = "";
-    [Field(6)] public required int Tier { get; init; }
+    [Field(6)] public int Tier { get; init; }
     [Field(7, MaxLength = 32)] public string ClassName { get; init; } = "";
-    [Field(8)] public required bool Ready { get; init; }
+    [Field(8)] public bool Ready { get; init; }
     [Field(9)] public long PapersFee { get; init; }
     [Field(10)] public bool StandingOk { get; init; } = true;
     [Field(11, MaxLength = 32)] public string Maker { get; init; } = "";
@@ -82,6 +82,6 @@ public sealed record ReplaceShip  // Code CS_request_replaceship
 {
     // writable members, exact binary
     // wire.
-    [Field(1)] public Guid CommandId { get; init; }
-    [Field(2)] public uint FleetId { get; init; }
+    [Field(1)] public Guid CommandId { get; set; }
+    [Field(2)] public uint FleetId { get; set; }
 }

@@ -8,7 +8,7 @@ namespace So.Contracts
     public sealed record ScanSystem
     {
         [Field(1)]
-        public uint SystemId { get; init; }
+        public uint SystemId { get; set; }
     }
 
     /// <summary>A discovery finding: First = a fresh discovery.</summary>

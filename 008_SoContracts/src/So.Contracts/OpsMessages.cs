@@ -123,21 +123,21 @@ public sealed record SupplyOrderInfo
 public sealed record RelocateShip
 {
     [Field(1)]
-    public Guid CommandId { get; init; }
+    public Guid CommandId { get; set; }
     [Field(2)]
-    public uint FleetId { get; init; }
+    public uint FleetId { get; set; }
     [Field(3)]
-    public uint ToSystem { get; init; }
+    public uint ToSystem { get; set; }
     /// <summary>
     /// Arrive at this body&apos;s station; 0 for the main gateway.
     /// </summary>
     [Field(4)]
-    public uint ToBody { get; init; }
+    public uint ToBody { get; set; }
     /// <summary>
     /// False quotes the fee and arrival time without withdrawing.
     /// </summary>
     [Field(5)]
-    public bool Confirm { get; init; }
+    public bool Confirm { get; set; }
 }
 
 /// <summary>
@@ -147,17 +147,17 @@ public sealed record RelocateShip
 public sealed record RelocationInfo
 {
     [Field(1)]
-    public uint FleetId { get; init; }
+    public uint FleetId { get; set; }
     [Field(2)]
-    public uint ToSystem { get; init; }
+    public uint ToSystem { get; set; }
     [Field(3)]
-    public uint ToBody { get; init; }
+    public uint ToBody { get; set; }
     [Field(4)]
-    public long Fee { get; init; }
+    public long Fee { get; set; }
     [Field(5)]
-    public long ArrivesUnix { get; init; }
+    public long ArrivesUnix { get; set; }
     [Field(6)]
-    public bool Quote { get; init; }
+    public bool Quote { get; set; }
     [Field(7)]
-    public Guid CommandId { get; init; }
+    public Guid CommandId { get; set; }
 }

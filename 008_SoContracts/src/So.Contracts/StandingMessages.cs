@@ -11,56 +11,56 @@ public sealed record ReturnHomeManifest
 {
 /// <summary>The bank forfeit, as a fraction in [0,1].</summary>
 [Field(1)]
-public double BankLossShare { get; init; }
+public double BankLossShare { get; set; }
 /// <summary>The whole credits forfeit at that share.</summary>
 [Field(2)]
-public long BankLoss { get; init; }
+public long BankLoss { get; set; }
 /// <summary>The bank the player still goes home with.</summary>
 [Field(3)]
-public long BankKept { get; init; }
+public long BankKept { get; set; }
 [Field(4)]
-public int ModulesLost { get; init; }
+public int ModulesLost { get; set; }
 [Field(5)]
-public double CargoTonnesLost { get; init; }
+public double CargoTonnesLost { get; set; }
 /// <summary>How many of the player's hauling jobs fail as a result of the return.</summary>
 [Field(6)]
-public int JobsFailed { get; init; }
+public int JobsFailed { get; set; }
 [Field(7, MaxLength = 16)]
-public string[] Memberships { get; init; } = Array.Empty<string>();
+public string[] Memberships { get; set; } = Array.Empty<string>();
 /// <summary>The player's alliance, "" when none.</summary>
 [Field(8, MaxLength = 32)]
-public string Alliance { get; init; } = "";
+public string Alliance { get; set; } = "";
 [Field(9)]
-public int ShipsKept { get; init; }
+public int ShipsKept { get; set; }
 [Field(10)]
-public int ShipsUnreachable { get; init; }
+public int ShipsUnreachable { get; set; }
 [Field(11)]
-public double OriginPointsBefore { get; init; }
+public double OriginPointsBefore { get; set; }
 [Field(12)]
-public long CarriedLost { get; init; }
+public long CarriedLost { get; set; }
 [Field(13)]
-public int LexiconsLost { get; init; }
+public int LexiconsLost { get; set; }
 [Field(14)]
-public int TextsLost { get; init; }
+public int TextsLost { get; set; }
 [Field(15)]
-public int TranslatorsLost { get; init; }
+public int TranslatorsLost { get; set; }
 /// <summary>The stamp the confirm must echo.</summary>
 [Field(16)]
-public long Stamp { get; init; }
+public long Stamp { get; set; }
 [Field(17, MaxLength = 64)]
-public string HomePort { get; init; } = "";
+public string HomePort { get; set; } = "";
 [Field(18)]
-public int ProtectionLost { get; init; }
+public int ProtectionLost { get; set; }
 [Field(19)]
-public bool PartyLeft { get; init; }
+public bool PartyLeft { get; set; }
 [Field(20, MaxLength = 16)]
-public string[] ShipsKeptNames { get; init; } = Array.Empty<string>();
+public string[] ShipsKeptNames { get; set; } = Array.Empty<string>();
 [Field(21)]
-public int StandingsReset { get; init; }
+public int StandingsReset { get; set; }
 [Field(22)]
-public int WantedCleared { get; init; }
+public int WantedCleared { get; set; }
 [Field(23)]
-public int ReturnedDays { get; init; }
+public int ReturnedDays { get; set; }
 }
 /// <summary>
 /// The client's answer to a manifest. <see cref="CommandId"/> matches the
@@ -71,10 +71,10 @@ public int ReturnedDays { get; init; }
 public sealed record ReturnHomeConfirm
 {
 [Field(1)]
-public Guid CommandId { get; init; }
+public Guid CommandId { get; set; }
 /// <summary>The client echoes the manifest's stamp.</summary>
 [Field(2)]
-public long Stamp { get; init; }
+public long Stamp { get; set; }
 }
 /// <summary>
 /// "Is the realm ready?" Echoed in the response for correlation.

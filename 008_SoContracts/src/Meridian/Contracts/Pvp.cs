@@ -44,23 +44,23 @@ public sealed record ClaimInfo
 public sealed record RigInfo
 {
     [Field(1)]
-    public int Claim { get; init; }
+    public int Claim { get; set; }
 
     [Field(2)]
-    public int Tier { get; init; }
+    public int Tier { get; set; }
 
     [Field(3)]
-    public double Structure { get; init; }
+    public double Structure { get; set; }
 
     [Field(4, MaxLength = 16)]
-    public string Stopped { get; init; } = "";
+    public string Stopped { get; set; } = "";
 
     [Field(5)]
-    public double Stored { get; init; }
+    public double Stored { get; set; }
 
     [Field(6)]
-    public double StoreCap { get; init; }
+    public double StoreCap { get; set; }
 
     [Field(7)]
-    public double PartsPerDay { get; init; }
+    public double PartsPerDay { get; set; }
 }

@@ -24,7 +24,7 @@ public sealed record TrendInfo
     [Field(2)] public required uint BodyId { get; init; }
     [Field(3, MaxLength = 64)] public string Item { get; init; } = "";
     [Field(4)] public required int Direction { get; init; }
-    [Field(5)] public required long SeenUnix { get; init; }
+    [Field(5)] public long SeenUnix { get; init; }
 }
 
 [Message(4907)]

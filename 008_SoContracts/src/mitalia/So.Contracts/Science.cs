@@ -81,17 +81,17 @@ public sealed record BenchJobInfo
 public sealed record SampleLotInfo
 {
     [Field(1, MaxLength = 64)]
-    public string Item { get; init; } = "";
+    public string Item { get; set; } = "";
 
     [Field(2)]
-    public double Units { get; init; }
+    public double Units { get; set; }
 
     [Field(3)]
-    public double Kept { get; init; }
+    public double Kept { get; set; }
 
     [Field(4)]
-    public double Cold { get; init; }
+    public double Cold { get; set; }
 
     [Field(5)]
-    public double HoursToNextGrade { get; init; }
+    public double HoursToNextGrade { get; set; }
 }

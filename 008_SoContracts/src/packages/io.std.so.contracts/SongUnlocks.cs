@@ -15,7 +15,7 @@ public sealed record SongOwned
     public required string Where { get; init; } = "";
 
     [Field(3)]
-    public required bool InRotation { get; init; }
+    public bool InRotation { get; init; }
 }
 
 [Message(0x1A02 /* 6658 */)]

@@ -89,12 +89,12 @@ public sealed record TradeLegInfo
 [Message(4903)]
 public sealed record RouteSystemInfo
 {
-    [Field(1)] public uint SystemId { get; init; }
-    [Field(2)] public int RaidsLastHour { get; init; }
+    [Field(1)] public uint SystemId { get; set; }
+    [Field(2)] public int RaidsLastHour { get; set; }
 
     /// <summary>SOS or skirmish within the lookback.</summary>
-    [Field(3)] public bool Picket { get; init; }
+    [Field(3)] public bool Picket { get; set; }
 
     /// <summary>Protection fee in credits; -1 = nobody selling here.</summary>
-    [Field(4)] public long ProtectionQuote { get; init; }
+    [Field(4)] public long ProtectionQuote { get; set; }
 }

@@ -5,9 +5,9 @@ namespace So.Contracts
     [Message(702)]
     public sealed record FleetQuery
     {
-        [Field(1)] public Guid CommandId { get; init; }
+        [Field(1)] public Guid CommandId { get; set; }
         /// <summary>0-based page of 16 ships.</summary>
-        [Field(2)] public int Page { get; init; }
+        [Field(2)] public int Page { get; set; }
     }
 
     [Message(703)]

@@ -10,11 +10,11 @@ namespace So.Contracts;
 public sealed record RepairResult
 {
     [Field(1)]
-    public Guid CommandId { get; init; }
+    public Guid CommandId { get; set; }
     [Field(2)]
-    public long Credits { get; init; }
+    public long Credits { get; set; }
     [Field(3)]
-    public double ScrapUsed { get; init; }
+    public double ScrapUsed { get; set; }
     [Field(4)]
-    public long Balance { get; init; }
+    public long Balance { get; set; }
 }

@@ -5,11 +5,11 @@ namespace So.Contracts;
 public sealed record RuinCommand
 {
     [Field(1)]
-    public Guid CommandId { get; init; }
+    public Guid CommandId { get; set; }
 
     [Field(2)]
-    public RuinCommandCode Code { get; init; }
+    public RuinCommandCode Code { get; set; }
 
     [Field(3)]
-    public uint SiteId { get; init; }
+    public uint SiteId { get; set; }
 }

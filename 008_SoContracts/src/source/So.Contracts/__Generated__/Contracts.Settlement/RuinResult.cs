@@ -5,23 +5,23 @@ namespace So.Contracts;
 public sealed record RuinResult
 {
     [Field(1)]
-    public Guid CommandId { get; init; }
+    public Guid CommandId { get; set; }
 
     [Field(2)]
-    public uint SiteId { get; init; }
+    public uint SiteId { get; set; }
 
     [Field(3, MaxLength = 64)]
-    public string Label { get; init; } = "";
+    public string Label { get; set; } = "";
 
     [Field(4, MaxLength = 8)]
-    public CargoLine[] Found { get; init; } = [];
+    public CargoLine[] Found { get; set; } = [];
 
     [Field(5)]
-    public bool Cache { get; init; }
+    public bool Cache { get; set; }
 
     [Field(6)]
-    public double Left { get; init; }
+    public double Left { get; set; }
 
     [Field(7, MaxLength = 4)]
-    public string[] Lines { get; init; } = [];
+    public string[] Lines { get; set; } = [];
 }
