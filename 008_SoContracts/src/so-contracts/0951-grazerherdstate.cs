@@ -13,4 +13,18 @@ public sealed record GrazerHerdState
     [Field(5)] public double GroundX { get; init; }
     [Field(6)] public double GroundY { get; init; }
     [Field(7)] public double GroundRadius { get; init; }
+
+    /// <summary>How many of the herd are in each mood, indexed by the mood's value.</summary>
+    public int[] Mood
+    {
+        get
+        {
+            var counts = new int[Enum.GetValues<GrazerMood>().Max(m => (int)m) + 1];
+            foreach (var g in Grazers) counts[(int)g.Mood]++;
+            return counts;
+        }
+    }
+
+    /// <summary>The herd's size.</summary>
+    public int Total => Grazers.Length;
 }

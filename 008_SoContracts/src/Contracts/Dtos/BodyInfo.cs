@@ -21,4 +21,10 @@ public sealed record BodyInfo
     [Field(8)] public required bool NoDock { get; init; }
     // Landing rules for this body.
     [Field(9)] public required LandingCode Landing { get; init; }
+    // A belt's width in engine units (0 for a body that is not a belt).
+    [Field(10)] public double BeltWidth { get; init; }
+    // The body's short tag, as the galaxy plan names it ("" = none).
+    [Field(11, MaxLength = 32)] public string Tag { get; init; } = "";
+    // The global world position as one pair.
+    public (double X, double Y) Position => (X, Y);
 }

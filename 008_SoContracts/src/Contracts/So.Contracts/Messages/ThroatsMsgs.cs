@@ -78,4 +78,11 @@ public sealed record ThroatReadingInfo
     // True when the reading comes from the pilot's own scan.
     [Field(order: 20)]
     public bool FromScan { get; init; }
+
+    // The lane the reading is of: from the mouth's system to the exit system.
+    public uint LaneA => MouthSystem;
+    public uint LaneB => ExitSystem;
+
+    // The danger at the stable end.
+    public int EndTier => Danger;
 }
