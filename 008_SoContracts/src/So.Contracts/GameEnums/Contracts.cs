@@ -422,6 +422,9 @@ public enum ReasonCode
     InvalidRequest = Invalid,
     NoPermission = NotPermitted,
     OK = None,
+    BetAlreadyPlaced = 6880,
+    Embargoed = 6881,
+    InventoryFull = 6882,
 }
 
 public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, CelestialNamed, FirstBreach, FirstContact, FirstHearing, MysterySolved, RaceWin, SiteDecoded, SystemCharted, SystemScanned, YearBook, LapRecord = Lap }

@@ -1651,6 +1651,8 @@ public enum NewsKindCode : int {
     Alliance = AllianceJoins,
     Discovered = Discovery,
     Front = FrontShifted,
+    HostileSealForming = 59,
+    KeeperOutreach = 60,
 }
 
 public enum NpcRoleCode : int {
