@@ -74,4 +74,16 @@ public sealed record ColonyInfo
 
 	[Field(58)] public int ScienceStage { get; init; }
 	[Field(59)] public bool ScienceVat { get; init; }
+
+	[Field(60)] public ColonyKindCode ColonyKind { get; init; }
+	// The colony's launch ramp is built: it can take ice and cargo from orbit.
+	[Field(61)] public bool LaunchRampComplete { get; init; }
+	// The colony is gathering supplies and pays a bonus for deliveries.
+	[Field(62)] public bool SupplyIncentiveActive { get; init; }
+}
+
+/// <summary>What kind of holding a <see cref="ColonyInfo"/> row is.</summary>
+public enum ColonyKindCode
+{
+	Colony,
 }

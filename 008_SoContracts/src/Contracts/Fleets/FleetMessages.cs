@@ -48,6 +48,9 @@ public sealed record FleetShipInfo
     [Field(42)] public bool Unpaid { get; init; }
     [Field(43, MaxLength = 16)] public string Void { get; init; } = "";
     [Field(44)] public long InsuredValue { get; init; }
+
+    // The working group the ship's order puts it in, null when none.
+    public uint? AssignedGroup => Order.Group != 0 ? Order.Group : null;
 }
 
 [Message(711)]
