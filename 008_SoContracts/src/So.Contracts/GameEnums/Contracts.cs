@@ -427,7 +427,7 @@ public enum ReasonCode
     OK = None,
 }
 
-public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, CelestialNamed, FirstBreach, FirstContact, FirstHearing, MysterySolved, RaceWin, SiteDecoded, SystemCharted, SystemScanned, YearBook, LapRecord = Lap }
+public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, RaceWin, CelestialNamed = Named, FirstBreach = Line, FirstContact = Contact, FirstHearing = Heard, LapRecord = Lap, MysterySolved = Solved, SiteDecoded = Decoded, SystemCharted = Charted, SystemScanned = Scanned, YearBook = Honour }
 
 public enum ReportCategoryCode { Harassment, Spam, Offensive, Cheating, RealMoneyTrading, Other, ToPolice, Boosting = RealMoneyTrading, CheatingOrBots = Cheating }
 
