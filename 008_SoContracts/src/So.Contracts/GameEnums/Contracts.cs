@@ -570,7 +570,7 @@ public enum StoreChannelCode { Game, Web }
 
 public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable, Authorized, Granted, Pending, Retired, TimedOut, Verified, Voided }
 
-public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting, Dropped, Examined, Finished, Heard, InHand, InProgress, Owed, ToGo, Told }
+public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting, Examined, Heard, InProgress, Owed, Told, Dropped = Closed, Finished = Done, InHand = Active, ToGo = Open }
 
 [System.Flags]
 public enum TackleLinkKind : ushort
