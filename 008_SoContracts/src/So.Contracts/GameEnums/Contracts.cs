@@ -568,7 +568,7 @@ public enum StandingLevelCode
 
 public enum StoreChannelCode { Game, Web }
 
-public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable, Authorized, Granted, Pending, Retired, TimedOut, Verified, Voided }
+public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable, Authorized, Verified, Granted = Paid, Pending = Held, Retired = NotAvailable, TimedOut = Expired, Voided = Cancelled }
 
 public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting, Examined, Heard, InProgress, Owed, Told, Dropped = Closed, Finished = Done, InHand = Active, ToGo = Open }
 
@@ -636,7 +636,7 @@ public enum TerritoryNoticeCode
 
 public enum TrackNoticeCode { Jammed, WasTracked }
 
-public enum TrackOutcomeCode { Started, Tracked, Jammed, Scrambled, Expired, NotWitnessed, NoSkill, Busy, LegAdded, Cancelled, Completed, Found, Lost, OutOfRange, Refreshed, TrailGone, WrongModule, WrongRelation, Tracking = Tracked }
+public enum TrackOutcomeCode { Started, Tracked, Jammed, Scrambled, Expired, NotWitnessed, NoSkill, Busy, LegAdded, Cancelled, Completed, Found, Lost, Refreshed, TrailGone, WrongRelation, OutOfRange = NotWitnessed, Tracking = Tracked, WrongModule = NoSkill }
 
 public enum TradeDeskKind { Routes, RouteRisk, ShipQuote, Intel, RoutesWest, Shipping, Trends }
 
