@@ -20,10 +20,10 @@ public enum AlienRunKind
     Name,
     Punctuation,
     Heard,
-    Known,
-    Text,
     Unknown,
-    UseConcept,
     WordStart,
+    Known = Word,
     Plain = Word,
+    Text = Punctuation,
+    UseConcept = Name,
 }
