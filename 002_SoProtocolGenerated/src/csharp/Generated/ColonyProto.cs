@@ -121,6 +121,9 @@ namespace So.Protocol
             if (m.Refinery != default) w.WriteInt32(57, m.Refinery);
             if (m.ScienceStage != default) w.WriteInt32(58, m.ScienceStage);
             if (m.ScienceVat) w.WriteBool(59, m.ScienceVat);
+            if (m.ColonyKind != default) w.WriteInt32(60, (int)m.ColonyKind);
+            if (m.LaunchRampComplete) w.WriteBool(61, m.LaunchRampComplete);
+            if (m.SupplyIncentiveActive) w.WriteBool(62, m.SupplyIncentiveActive);
         }
 
         public static ColonyInfo ReadColonyInfo(ReadOnlySpan<byte> data)
@@ -183,6 +186,9 @@ namespace So.Protocol
             int _f57 = 0;
             int _f58 = 0;
             bool _f59 = false;
+            ColonyKindCode _f60 = 0;
+            bool _f61 = false;
+            bool _f62 = false;
             while (r.TryReadTag(out int f, out WireType wt))
             {
                 switch (f)
@@ -245,10 +251,13 @@ namespace So.Protocol
                     case 56: if (wt == WireType.Fixed64) _f56 = r.ReadDouble(); else goto default; break;
                     case 57: if (wt == WireType.Varint) _f57 = r.ReadInt32(); else goto default; break;
                     case 58: if (wt == WireType.Varint) _f58 = r.ReadInt32(); else goto default; break;
-                    case 59: if (wt == WireType.Varint) _f59 = r.ReadBool(); else goto default; break; default: r.Skip(wt); break;
+                    case 59: if (wt == WireType.Varint) _f59 = r.ReadBool(); else goto default; break;
+                    case 60: if (wt == WireType.Varint) _f60 = (ColonyKindCode)r.ReadInt32(); else goto default; break;
+                    case 61: if (wt == WireType.Varint) _f61 = r.ReadBool(); else goto default; break;
+                    case 62: if (wt == WireType.Varint) _f62 = r.ReadBool(); else goto default; break; default: r.Skip(wt); break;
                 }
             }
-            return new ColonyInfo { SystemId = _f1, BodyId = _f2, Name = _f3, SystemName = _f4, YouOwn = _f5, Terraformable = _f6, Stage = _f7, StageProgress = _f8, StageDaysLeft = _f9, Quality = _f10, HabitableMark = _f11, Population = _f12, PopulationCap = _f13, Tier = _f14, Output = _f15, ShortOf = _f16, RunwayDays = _f17, Stock = _a18?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.CargoLine>(), UsesPerDay = _a19?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.CargoLine>(), MakesPerDay = _a20?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.CargoLine>(), TradeOn = _f21, AllowancePerWeek = _f22, SpentThisWeek = _f23, ReserveDays = _f24, SoldTotal = _f25, BoughtTotal = _f26, StageNeeds = _a27?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.CargoLine>(), Reports = _a28?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.ColonyReport>(), PlanetClass = _f29, Mineable = _f30, MiningSetUp = _f31, MiningReadyHours = _f32, MiningRunning = _f33, Priority = _f34, Nanobots = _f35, Deposits = _a36?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.DepositInfo>(), Claims = _a37?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.ClaimInfo>(), Rigs = _a38?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.RigInfo>(), ClaimLimit = _f39, RigLimit = _f40, BestRig = _f41, MinedPerHour = _f42, MinedTotal = _f43, AutomatedStock = _f44, MastUp = _f45, TradeRadius = _f46, TradeReach = _f47, TradeMarkets = _f48, LostRigs = _a49?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.RigInfo>(), Bays = _f50, Bays2 = _f51, Drydock = _f52, GreatSlip = _f53, BaySlots = _f54, Building = _f55, BuildingLeftSeconds = _f56, Refinery = _f57, ScienceStage = _f58, ScienceVat = _f59 };
+            return new ColonyInfo { SystemId = _f1, BodyId = _f2, Name = _f3, SystemName = _f4, YouOwn = _f5, Terraformable = _f6, Stage = _f7, StageProgress = _f8, StageDaysLeft = _f9, Quality = _f10, HabitableMark = _f11, Population = _f12, PopulationCap = _f13, Tier = _f14, Output = _f15, ShortOf = _f16, RunwayDays = _f17, Stock = _a18?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.CargoLine>(), UsesPerDay = _a19?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.CargoLine>(), MakesPerDay = _a20?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.CargoLine>(), TradeOn = _f21, AllowancePerWeek = _f22, SpentThisWeek = _f23, ReserveDays = _f24, SoldTotal = _f25, BoughtTotal = _f26, StageNeeds = _a27?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.CargoLine>(), Reports = _a28?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.ColonyReport>(), PlanetClass = _f29, Mineable = _f30, MiningSetUp = _f31, MiningReadyHours = _f32, MiningRunning = _f33, Priority = _f34, Nanobots = _f35, Deposits = _a36?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.DepositInfo>(), Claims = _a37?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.ClaimInfo>(), Rigs = _a38?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.RigInfo>(), ClaimLimit = _f39, RigLimit = _f40, BestRig = _f41, MinedPerHour = _f42, MinedTotal = _f43, AutomatedStock = _f44, MastUp = _f45, TradeRadius = _f46, TradeReach = _f47, TradeMarkets = _f48, LostRigs = _a49?.ToArray() ?? global::System.Array.Empty<global::So.Contracts.RigInfo>(), Bays = _f50, Bays2 = _f51, Drydock = _f52, GreatSlip = _f53, BaySlots = _f54, Building = _f55, BuildingLeftSeconds = _f56, Refinery = _f57, ScienceStage = _f58, ScienceVat = _f59, ColonyKind = _f60, LaunchRampComplete = _f61, SupplyIncentiveActive = _f62 };
         }
 
         public static ContractViolation? Validate(ColonyInfo m)

@@ -203,6 +203,8 @@ public static void Write(ProtoWriter w, BodyInfo m)
     if (m.ProtectedRadius != default) w.WriteDouble(7, m.ProtectedRadius);
     if (m.NoDock != default) w.WriteBool(8, m.NoDock);
     if (m.Landing != 0) w.WriteInt32(9, (int)m.Landing);
+    if (m.BeltWidth != default) w.WriteDouble(10, m.BeltWidth);
+    if (!string.IsNullOrEmpty(m.Tag)) w.WriteString(11, m.Tag);
 }
 public static BodyInfo ReadBodyInfo(ReadOnlySpan<byte> data)
 {
@@ -216,6 +218,8 @@ public static BodyInfo ReadBodyInfo(ReadOnlySpan<byte> data)
     double protectedRadius = 0;
     bool noDock = false;
     LandingCode landing = 0;
+    double beltWidth = 0;
+    string bodyTag = "";
     while (r.TryReadTag(out var tag, out var wt))
     {
         switch (tag)
@@ -247,6 +251,12 @@ public static BodyInfo ReadBodyInfo(ReadOnlySpan<byte> data)
             case 9 when wt == WireType.Varint:
                 landing = (LandingCode)r.ReadInt32();
                 break;
+            case 10 when wt == WireType.Fixed64:
+                beltWidth = r.ReadDouble();
+                break;
+            case 11 when wt == WireType.Len:
+                bodyTag = r.ReadString();
+                break;
             default:
                 r.Skip(wt);
                 break;
@@ -263,11 +273,14 @@ public static BodyInfo ReadBodyInfo(ReadOnlySpan<byte> data)
         ProtectedRadius = protectedRadius,
         NoDock = noDock,
         Landing = landing,
+        BeltWidth = beltWidth,
+        Tag = bodyTag,
     };
 }
 public static ContractViolation? Validate(BodyInfo m)
 {
     if (m.Name is { Length: > 64 }) return new ContractViolation("BodyInfo", "Name", "max_length");
+    if (m.Tag is { Length: > 32 }) return new ContractViolation("BodyInfo", "Tag", "max_length");
     return null;
 }
 
