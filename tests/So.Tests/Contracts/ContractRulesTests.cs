@@ -1,0 +1,25 @@
+using So.Contracts;
+
+namespace So.Tests.Contracts;
+
+public class ContractRulesTests
+{
+    [Fact]
+    public void A_name_is_sanitized_composed_and_cut_without_splitting_a_pair()
+    {
+        Assert.Equal("Caf\u00E9 Nine", ChatText.Name("Cafe\u0301\u200B  Nine\n"));
+
+        var thirtyOne = new string('a', ChatText.MaxNameLength - 1);
+        Assert.Equal(thirtyOne, ChatText.Name(thirtyOne + "\U0001F600"));
+    }
+
+    [Fact]
+    public void Only_the_kinds_a_player_files_pass_as_player_reports()
+    {
+        Assert.True(ReportRules.PlayerKind(ReportKindCode.ChatLine));
+        Assert.True(ReportRules.PlayerKind(ReportKindCode.Behaviour));
+        Assert.True(ReportRules.PlayerKind(ReportKindCode.PilotName));
+        Assert.False(ReportRules.PlayerKind(ReportKindCode.FlagSharedAddress));
+        Assert.False(ReportRules.PlayerKind(ReportKindCode.FlagFeeder));
+    }
+}
