@@ -8,8 +8,8 @@ public enum AlertCommandCode
     PushOffAll,  // silence push notifications for every subscriber
     StopAll,     // stop the whole relay
     None,
-    NotifyEmail,
-    NotifyEmailOff,
     NotifyOwn,
-    NotifyPushOff,
+    NotifyEmail = EmailOn,
+    NotifyEmailOff = EmailOff,
+    NotifyPushOff = PushOffAll,
 }

@@ -472,7 +472,7 @@ public enum SampleOutcomeCode : byte
     Underway = Started,
 }
 
-public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite, Asteroid, Planet, WorldSite }
+public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite, Asteroid = Rock, Planet = Body, WorldSite = Site }
 
 public enum SanctionKind { None, Warning, Mute, Ban, Caution, Warn = Warning }
 
@@ -520,11 +520,11 @@ public enum ShelterHazardCode { None, Heat, Corrosion, Cold, Storm }
 
 public enum ShelterNoticeCode { Burn, Lapsed, Surveyed, Cleared, Disturbed, Spied, Burning = Burn }
 
-public enum ShelterOccupantCode { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives, Critter, Giant, None, Outlaw, Settler, Vault, Wreck, Captive = Captives }
+public enum ShelterOccupantCode { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives, Critter, Giant, Outlaw, Settler, Vault, Wreck, Captive = Captives, None = Empty }
 
 public enum ShelterSizeCode { Small, Medium, Large }
 
-public enum ShipSaleCode : byte { List, Cancel, Buy, SellToYard, LocalSale, BuyShip = Buy, SellYard = SellToYard }
+public enum ShipSaleCode : byte { List, Cancel, Buy, SellToYard, BuyShip = Buy, LocalSale = List, SellYard = SellToYard }
 
 public enum ShipmentStatusCode { InTransit, Delivered, Lost, Arrived }
 
@@ -534,15 +534,15 @@ public enum SignalSourceCode { Ruin, Wreck, Living, AlienLifeSign = Living, Anci
 
 public enum SiteLearnedCode { Found, Scout, Chart, Shared, Library, Public, Catalog = Public, Claim = Shared, Report = Scout, Vault = Library }
 
-public enum SkimModeCode { Fuel, Hydrogen, Helium3, Tanks }
+public enum SkimModeCode { Fuel, Hydrogen, Helium3, Tanks = Fuel }
 
 public enum SkimSourceCode { None, Star, GasGiant, IceGiant, Nebula }
 
-public enum SkimStatusCode { Idle, Skimming, NoSkill, TooFast, TanksFull, HoldFull, NoStock, Active, Drawdown }
+public enum SkimStatusCode { Idle, Skimming, NoSkill, TooFast, TanksFull, HoldFull, NoStock, Active = Skimming, Drawdown = NoStock }
 
-public enum SkinKindCode { Ship, Station, Drone, Light, Module, Marking, Profile, Backdrop, Theme, Hud, Hull, Suit }
+public enum SkinKindCode { Ship, Station, Drone, Light, Module, Marking, Profile, Backdrop, Theme, Hud, Suit, Hull = Ship }
 
-public enum SocialCommandCode { AddFriend, RemoveFriend, Ignore, Unignore, Hide, NewsAnonymous, SetNewsName }
+public enum SocialCommandCode { AddFriend, RemoveFriend, Ignore, Unignore, Hide, NewsAnonymous, SetNewsName = NewsAnonymous }
 
 public enum SongVerdict : byte { Ban, Keep, Restore }
 
@@ -591,7 +591,7 @@ public enum TackleLinkKind : ushort
     Web = Field,
 }
 
-public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, EarlyClimate, RawRock, Settlement, Terraformed, Seeding = Seed }
+public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, Settlement, EarlyClimate = Atmosphere, RawRock = None, Seeding = Seed, Terraformed = Done }
 
 public enum TerritoryCommandCode
 {

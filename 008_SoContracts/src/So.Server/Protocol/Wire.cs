@@ -83,8 +83,8 @@ public enum CampStateCode : int {
     Live = 1,
     Abandoned = 2,
     Cleared = 3,
-    Empty = 4,
-    Rogue = 5,
+    Empty = Cleared,
+    Rogue = Live,
 }
 
 public enum ChartCommandCode : int {
@@ -181,9 +181,9 @@ public enum CivCommandCode : int {
     CancelLiberate = 7,
     Interact = 8,
     CollectBlueprints = 9,
-    Blueprints = 10,
-    Collect = 11,
-    Oppose = 12,
+    Oppose = 10,
+    Blueprints = CollectBlueprints,
+    Collect = CollectTribute,
 }
 
 public enum CivStageCode : int {
@@ -246,8 +246,8 @@ public enum CodexCardCode : byte {
     Hunt = 6,
     Incident = 7,
     SitePlacement = 8,
-    Solved = 9,
-    Standing = 10,
+    Standing = 9,
+    Solved = Done,
 }
 
 public enum CollectorStatusCode : int {
@@ -259,11 +259,11 @@ public enum CollectorStatusCode : int {
     HoldFull = 5,
     PoolEmpty = 6,
     SpinningUp = 7,
-    Active = 8,
-    Drawdown = 9,
-    NoCollector = 10,
-    Off = 11,
-    Unpowered = 12,
+    Unpowered = 8,
+    Active = Collecting,
+    Drawdown = PoolEmpty,
+    NoCollector = WrongCollector,
+    Off = Idle,
 }
 
 public enum ColonyCommandCode : int {
@@ -374,7 +374,7 @@ public enum ContractCommandCode : byte {
     Post = 0,
     Cancel = 1,
     List = 2,
-    Query = 3,
+    Query = List,
 }
 
 public enum CraftStateCode : int {
@@ -405,15 +405,15 @@ public enum CrewCommandCode : byte {
     Ask = 13,
     Implant = 14,
     RemoveImplant = 15,
-    AssignToShip = 16,
-    List = 17,
-    SetCabinUse = 18,
-    Unassign = 19,
+    List = 16,
     AcceptOffer = Accept,
+    AssignToShip = Aboard,
     DeclineOffer = Decline,
     Discharge = Dismiss,
     MakeClone = Clone,
     QueryRoster = Query,
+    SetCabinUse = Seats,
+    Unassign = Ashore,
     Unimplant = RemoveImplant,
 }
 
@@ -446,10 +446,10 @@ public enum EncounterHookCode : int {
     Reading = 2,
     Visual = 3,
     Dockside = 4,
-    Respond = 5,
-    Sighted = 6,
-    StrangeReading = 7,
     Dock = Dockside,
+    Respond = Hail,
+    Sighted = Visual,
+    StrangeReading = Reading,
 }
 
 public enum EncounterLineCode : int {
@@ -512,8 +512,8 @@ public enum EncounterPhaseCode : int {
     Expired = 2,
     Later = 3,
     Hail = 4,
-    Offers = 5,
     Concluded = Result,
+    Offers = Open,
     Resolved = Result,
 }
 
@@ -590,8 +590,8 @@ public enum FamilyEdgeKind : int {
     Pidgin = 1,
     Loan = 2,
     Dialect = 3,
-    Loanword = 4,
-    TradePidgin = 5,
+    Loanword = Loan,
+    TradePidgin = Pidgin,
 }
 
 public enum FamilyNodeKind : int {
@@ -600,9 +600,9 @@ public enum FamilyNodeKind : int {
     Elder = 2,
     Dialect = 3,
     Ancestor = 4,
-    Ancestral = 5,
-    Secretive = 6,
-    Unknown = 7,
+    Secretive = 5,
+    Unknown = 6,
+    Ancestral = Ancestor,
 }
 
 public enum FaunaKindCode : byte {
@@ -688,7 +688,7 @@ public enum FaunaStateCode : byte {
     Attack = 5,
     Burst = 6,
     Entering = 7,
-    Fleeing = 8,
+    Fleeing = Flee,
     Hunting = Hunt,
 }
 
@@ -810,11 +810,11 @@ public enum FortCommandCode : int {
     FitModule = 7,
     SetOrders = 8,
     SetRail = 9,
-    Deliver = 10,
-    Engagement = 11,
-    Fit = 12,
-    Mend = 13,
-    Rail = 14,
+    Deliver = Deposit,
+    Engagement = SetOrders,
+    Fit = FitModule,
+    Mend = Repair,
+    Rail = SetRail,
 }
 
 public enum FortLookCode : int {
@@ -933,10 +933,10 @@ public enum GateStatusCode : int {
     Building = 3,
     Damaged = 4,
     Dead = 5,
-    Collapsed = 6,
-    Open = 7,
-    Rebel = 8,
-    Site = 9,
+    Open = 6,
+    Rebel = 7,
+    Site = 8,
+    Collapsed = Dead,
 }
 
 public enum GrazerMood : int {
@@ -1094,7 +1094,7 @@ public enum HeistCommandCode : byte {
     Role = 2,
     Launch = 3,
     Abandon = 4,
-    PickRole = 5,
+    PickRole = Role,
 }
 
 public enum HeistPhaseCode : byte {
@@ -1132,20 +1132,20 @@ public enum HiddenKindCode : int {
     DeepCloud = 8,
     Veiled = 9,
     DarkBody = 10,
-    BuriedWreck = 11,
-    Colony = 12,
-    LatentMotherlode = 13,
-    Outpost = 14,
-    RareVein = 15,
-    UnderIce = 16,
-    Vault = 17,
-    Wreck = 18,
+    Colony = 11,
+    LatentMotherlode = 12,
+    Outpost = 13,
+    UnderIce = 14,
+    Vault = 15,
+    Wreck = 16,
+    BuriedWreck = Buried,
     Chromosphere = Corona,
     CoronaSite = Corona,
     DeepCloudSite = DeepCloud,
     LatentOre = LatentLode,
     LifeSign = HiddenPeople,
     Mimic = Veiled,
+    RareVein = Vein,
     RogueCamp = Camp,
     Settlement = HiddenColony,
     VeiledSite = Veiled,
@@ -1390,12 +1390,12 @@ public enum JumpState : int {
     Cancelled = 2,
     Refused = 3,
     WaitingForCraft = 4,
-    Aborted = 5,
-    Calculating = 6,
-    Departed = 7,
-    Failed = 8,
-    Idle = 9,
-    Interdicted = 10,
+    Departed = 5,
+    Failed = 6,
+    Idle = 7,
+    Interdicted = 8,
+    Aborted = Cancelled,
+    Calculating = Charging,
 }
 
 public enum LandingCode : int {
@@ -1470,22 +1470,22 @@ public enum LexiconCommandCode : int {
     Restore = 9,
     Shelve = 10,
     Collect = 11,
-    BuyArchiveText = 12,
-    Record = 13,
-    StudyLexicon = 14,
+    BuyArchiveText = BuyArchive,
+    Record = StartRecording,
     Sell = SellToOffice,
     StopRecord = StopRecording,
+    StudyLexicon = Study,
 }
 
 public enum LightPeopleCode : byte {
     Sol = 0,
     Calcine = 1,
     Ossari = 2,
-    CalcineOnly = 3,
-    Everyone = 4,
-    Faulted = 5,
-    Labour = 6,
-    OssariOnly = 7,
+    Everyone = 3,
+    Faulted = 4,
+    Labour = 5,
+    CalcineOnly = Calcine,
+    OssariOnly = Ossari,
 }
 
 public enum MarkMode : byte {
@@ -1493,7 +1493,7 @@ public enum MarkMode : byte {
     Etch = 1,
     Scar = 2,
     Glow = 3,
-    EmissiveLine = 4,
+    EmissiveLine = Glow,
 }
 
 public enum MarkShape : byte {
@@ -1809,7 +1809,7 @@ public enum ReadyRowCode : byte {
     Papers = 4,
     Language = 5,
     Gate = 6,
-    Hull = 7,
-    Quals = 8,
+    Hull = Piloting,
+    Quals = Papers,
     Tongue = Language,
 }

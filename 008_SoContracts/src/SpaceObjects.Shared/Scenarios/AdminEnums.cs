@@ -92,5 +92,5 @@ public enum AdminRole
     GameMaster = 3,
     Admin = 4,
     Owner = 5,
-    Pilot = 6,
+    Pilot = None,
 }
