@@ -44,8 +44,8 @@ public sealed partial class GameClient
 
     /// <summary>Beats that become station notices here — the player-facing subset.</summary>
     public static bool NoticeKind(NewsKindCode kind) => kind
-        is NewsKindCode.Discovered or NewsKindCode.Claimed or NewsKindCode.Named or NewsKindCode.Colonised
-        or NewsKindCode.FirstHostile or NewsKindCode.FirstTimer or NewsKindCode.Record or NewsKindCode.StationOpened;
+        is NewsKindCode.Discovery or NewsKindCode.Claimed or NewsKindCode.Named or NewsKindCode.Colony
+        or NewsKindCode.FirstHostile or NewsKindCode.FirstTimer or NewsKindCode.Record or NewsKindCode.PortOpened;
 
     /// <summary>The system notices among <paramref name="news"/> that touch one system
     /// and its lane reach — newest first, capped at <paramref name="max"/>.</summary>

@@ -43,7 +43,7 @@ sealed class GrazerVisuals {
             float size    = (float) g.Size;
             if (!renderer.InView(at, size)) continue;
 
-            float phase = (float) (now * (g.Mood == GrazerMood.Fleeing ? 1.6 : 0.45) + g.Seed % 1000u * 0.01);
+            float phase = (float) (now * (g.Mood == GrazerMood.Flee ? 1.6 : 0.45) + g.Seed % 1000u * 0.01);
             _poses.Add(new Pose(at, fwd, right, size, phase, g));
 
             float breathe = 1f + 0.06f * MathF.Sin(phase * MathF.Tau);
@@ -103,7 +103,7 @@ sealed class GrazerVisuals {
                 }
             }
 
-            if (g.Mood == GrazerMood.Grazing && g.Fullness > 0.2) {
+            if (g.Mood == GrazerMood.Graze && g.Fullness > 0.2) {
                 for (int u = 1; u <= 3; u++) {
                     fx.Puff(pose.At - pose.Forward * (pose.Size * (0.9f + 0.35f * u)), pose.Size * (0.28f + 0.08f * u),
                             new Vector3(0.05f, 0.12f, 0.12f) * (float) g.Fullness, (g.Seed % 97u) * 0.1f + u);

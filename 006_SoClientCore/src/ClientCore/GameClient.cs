@@ -153,7 +153,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
     /// <summary>Ask for the board and the pilot's own contracts. The reply is filled in when
     /// it comes; to refresh, ask again.</summary>
-    public Guid QueryContracts() => Command(id => new ContractCommand { CommandId = id, Kind = ContractCommandCode.Query });
+    public Guid QueryContracts() => Command(id => new ContractCommand { CommandId = id, Kind = ContractCommandCode.List });
     /// <summary>A haul for someone else to take on, paid with the reward.</summary>
     public Guid PostContract(string item, double quantity, uint toSystem, uint toBody, long reward, double hours, bool openCargo = false, uint fromSystem = 0, uint fromBody = 0, double npcAfterHours = 0) => Command(id =>
         new ContractCommand { CommandId = id, Kind = ContractCommandCode.Post, Item = item, Quantity = quantity, ToSystem = toSystem, ToBody = toBody, Reward = reward, Hours = hours, OpenCargo = openCargo, FromSystem = fromSystem, FromBody = fromBody, NpcAfterHours = npcAfterHours });

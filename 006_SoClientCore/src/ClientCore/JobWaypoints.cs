@@ -79,7 +79,7 @@ public static class JobWaypoints
             j.ContractKind == PlayerContractKindCode.HireWork)
             return null;
         // A chained expedition routes to its current leg.
-        if (j.Kind == JobKindCode.Expedition
+        if (j.Kind == JobKindCode.ExpeditionLeg
             && JobBoards.ExpeditionLegs(j.Item) is { Length: > 0 } legs)
         {
             var leg = Math.Clamp((int)Math.Floor(j.Progress + 1e-9), 0, legs.Length - 1);
@@ -91,7 +91,7 @@ public static class JobWaypoints
             JobKindCode.MinePhase => Belt(j),
             JobKindCode.Ferry or JobKindCode.Move => null,
             JobKindCode.Pickup when !MissionTexts.HasPlace(j) => null,
-            JobKindCode.SalvageDeed or JobKindCode.Float => Marked(j),
+            JobKindCode.Salvage or JobKindCode.Float => Marked(j),
             JobKindCode.Haul or JobKindCode.TransferHaul when HasSite(j) => Marked(j),
             _ => Planet(j),
         };

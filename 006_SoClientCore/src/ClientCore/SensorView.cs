@@ -36,7 +36,7 @@ public static class SensorView
 		var npc = c.NpcOf(r.Id);
 		if (npc != null)
 			return Hostility.NpcHostile(c.DangerStanding(), npc.Faction, npc.Role == NpcRoleCode.Pirate,
-				npc.Role == NpcRoleCode.Police, law => standing?.Wanted.Any(w => w.Faction == law) ?? false);
+				npc.Role == NpcRoleCode.Patrol, law => standing?.Wanted.Any(w => w.Faction == law) ?? false);
 		if (standing is { Primary.Length: > 0 } && c.BadgeOf(r.Id).Faction is { Length: > 0 } badFaction)
 			return Factions.AtWar(standing.Primary, badFaction);
 		return false;

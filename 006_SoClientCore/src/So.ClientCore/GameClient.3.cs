@@ -192,16 +192,16 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	{
 		var what = s.Kind switch
 		{
-			HiddenKindCode.LatentOre => ClientText.T("Latent lode: M2 rock the old readings took for matrix (found by deep survey of a belt)"),
+			HiddenKindCode.LatentLode => ClientText.T("Latent lode: M2 rock the old readings took for matrix (found by deep survey of a belt)"),
 			HiddenKindCode.Wreck => s.Name.Length > 0 ? ClientText.T("Wreck in the gas, found by deep survey. Its last log: ") + "\"" + s.Name + "\"" : ClientText.T("Buried wreck: a wreck field gone under the dust (found by deep survey)"),
 			HiddenKindCode.Shelter => ClientText.T("Shelter: caves deep enough to set a ship down out of the weather (found by deep survey)"),
-			HiddenKindCode.LifeSign => ClientText.T("Under the ice: warmth, movement, a people nobody has seen from orbit"),
-			HiddenKindCode.Settlement => s.Name + ": " + ClientText.T("a settlement nobody filed. Its market is open to whoever knows the way down, and to nobody else"),
-			HiddenKindCode.Chromosphere => s.Opened ? ClientText.T("Corona site: burst open and burning. Nothing left that the star has not had") : ClientText.T("Corona site: something older than the star's temper, riding deep in its heat. Hold beside it and it opens"),
+			HiddenKindCode.HiddenPeople => ClientText.T("Under the ice: warmth, movement, a people nobody has seen from orbit"),
+			HiddenKindCode.HiddenColony => s.Name + ": " + ClientText.T("a settlement nobody filed. Its market is open to whoever knows the way down, and to nobody else"),
+			HiddenKindCode.Corona => s.Opened ? ClientText.T("Corona site: burst open and burning. Nothing left that the star has not had") : ClientText.T("Corona site: something older than the star's temper, riding deep in its heat. Hold beside it and it opens"),
 			HiddenKindCode.DeepCloud => s.Opened ? ClientText.T("Deep-cloud site: stripped and sinking. The storm still answers") : ClientText.T("Deep-cloud site: a drowned thing in the giant's skim band. It calls the storm down on whoever looks. Hold beside it and it opens"),
-			HiddenKindCode.Mimic => s.Opened ? ClientText.T("Veiled site: torn open. Whatever kept it did not stay") : ClientText.T("Veiled site: hidden where nothing reads, and eating the paint off anything that comes close. Hold beside it and it opens"),
+			HiddenKindCode.Veiled => s.Opened ? ClientText.T("Veiled site: torn open. Whatever kept it did not stay") : ClientText.T("Veiled site: hidden where nothing reads, and eating the paint off anything that comes close. Hold beside it and it opens"),
 			HiddenKindCode.DarkBody => s.Opened ? ClientText.T("Dark body: a cold rock with a hole in it now") : ClientText.T("Dark body: no star has ever lit it. The cold reaches well past the surface. Stay close and it opens"),
-			HiddenKindCode.RogueCamp => s.Camp == CampStateCode.Abandoned
+			HiddenKindCode.Camp => s.Camp == CampStateCode.Abandoned
 				? ClientText.T("Rogue camp: nobody home, cold stoves, the guns gone. They moved on.")
 				: ClientText.T("Rogue camp: a gang's hideout, guns on the approach (found by deep survey or a followed wake)"),
 			_ => ClientText.T("Hidden site (found by deep survey)")
@@ -611,12 +611,12 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 			case EncounterView view:
 				// A concluding view of another instance must not clobber the current one:
 				// only the instance this client is in updates it.
-				if (view.Phase == EncounterPhaseCode.Concluded && Encounter is { } current && current.Instance != view.Instance)
+				if (view.Phase == EncounterPhaseCode.Result && Encounter is { } current && current.Instance != view.Instance)
 				{
 					return true;
 				}
 
-				Encounter = view.Phase == EncounterPhaseCode.Concluded ? null : view;
+				Encounter = view.Phase == EncounterPhaseCode.Result ? null : view;
 				EncounterViews++;
 				return true;
 			case EncounterLog log:
@@ -709,7 +709,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 					Name = o.Label,
 					Faction = o.Faction,
 					Hull = o.Hull,
-					Role = Factions.IsPirateBook(o.Faction) ? NpcRoleCode.Raider : NpcRoleCode.Trader,
+					Role = Factions.IsPirateBook(o.Faction) ? NpcRoleCode.Pirate : NpcRoleCode.Hauler,
 				};
 				if (!_remotes.TryGetValue(o.Id, out RemoteView? remote)) _remotes[o.Id] = remote = new RemoteView { Id = o.Id };
 				remote.Combat = new So.Sim.Net.CombatView(byte.MaxValue, byte.MaxValue, byte.MaxValue, ShipFlags.None, 0u);

@@ -23,48 +23,48 @@ namespace So.ClientCore
             string cargo = n.Good.Length > 0 ? ClientText.Name(EconomyCatalog.Default.Find(n.Good)?.Name ?? n.Good) : "";
             switch (n.Code)
             {
-                case FaunaNoticeCode.Signalled:
+                case FaunaNoticeCode.Revealed:
                     if (n.Species == "lantern_maw") return (ClientText.T("Scan: the lamp is a lure. A Lantern Maw hangs behind it, and its mouth is open to the dark. Do not answer it"), true);
                     return (ClientText.F("Scan: {0}", species), false);
-                case FaunaNoticeCode.Committing:
+                case FaunaNoticeCode.Hunting:
                     if (n.Species == "lantern_maw") return (ClientText.F("The mouth behind the lamp is opening. Turn away now: it comes in {0:0} s", n.Seconds), true);
                     if (n.Species == "hollow_shoal") return (ClientText.T("The dust has turned toward your engines. Cut them and coast"), true);
                     if (n.Species == "hollow_moth") return (ClientText.T("Something is drawn to your signals. Go silent"), true);
                     if (n.Species == DroneSpecies) return (ClientText.F("The drones have stopped ignoring you. They converge in {0:0} s", n.Seconds), true);
                     return (ClientText.F("{0} has turned on you: it comes in {1:0} s", species, n.Seconds), true);
-                case FaunaNoticeCode.Struck:
+                case FaunaNoticeCode.Hit:
                     if (n.Species == DroneSpecies) return (ClientText.T("The drones are cutting into the hull"), true);
                     if (n.Species == "lantern_maw") return (ClientText.F("The mouth closed on the hull: {0:0} damage", n.Amount), true);
                     if (n.Species == "hollow_shoal") return (ClientText.T("A thousand small hits strip the paint and the outer modules"), true);
                     return (ClientText.F("{0} struck the hull: {1:0} damage", species, n.Amount), true);
-                case FaunaNoticeCode.Lost:
+                case FaunaNoticeCode.Escaped:
                     if (n.Species == DroneSpecies) return (ClientText.T("The drones lost your ship"), false);
                     return (n.Species.Length > 0 ? ClientText.F("{0} lost you", species) : ClientText.T("Whatever was behind the lamp has lost you"), false);
                 case FaunaNoticeCode.Killed:
                     if (n.Species == DroneSpecies) return (ClientText.T("A cloud of drones broke apart. The station will send more"), false);
                     return (cargo.Length > 0 ? ClientText.F("{0} is dead. Taken from the body: {1:0.0} t of {2}", species, n.Amount, cargo) : ClientText.F("{0} is dead", species), false);
                 case FaunaNoticeCode.LampDied: return (ClientText.T("The lamp goes out. Something very large moves where it was"), true);
-                case FaunaNoticeCode.InfestationFound: return (ClientText.T("Something moves in the hull's ducts. A brood is growing aboard: a station can purge it"), true);
-                case FaunaNoticeCode.InfestationPurged: return (n.Amount > 0 ? ClientText.F("The station purged the brood for {0} cr and handed you the cut-out sac: {1:0.0} t of {2}", n.Credits, n.Amount, cargo) : ClientText.F("The station purged the brood for {0} cr", n.Credits), false);
-                case FaunaNoticeCode.InfestationNeedsCredits: return (ClientText.F("The station will purge the brood for {0} cr. You cannot pay it", n.Credits), true);
-                case FaunaNoticeCode.TicksSighted: return (n.Count > 0 ? ClientText.F("Hull sweep: {0} Remora Tick on the hull, signalling. A hard burn will shed them", n.Count) : ClientText.T("Hull sweep: nothing riding the hull"), n.Count > 0);
-                case FaunaNoticeCode.TicksShed: return (ClientText.F("The hard burn tore {0} riders off the hull", n.Count), false);
-                case FaunaNoticeCode.MothFocused: return (ClientText.T("A Hollow Moth is eating your signals: scanners, comms and the jump charge are dark. Go silent"), true);
-                case FaunaNoticeCode.SeedHarvested: return (ClientText.F("A dried husk taken aboard: {0:0.00} t of Tun Seed in the hold. Keep it cold", n.Amount), false);
-                case FaunaNoticeCode.SeedWakening: return (ClientText.T("The Tun Seed in the hold stirs in the ship's warmth. Cut the engines"), true);
-                case FaunaNoticeCode.SeedWoke: return (ClientText.F("The Tun Seed woke and multiplies: {0:0.00} t in the hold", n.Amount), true);
-                case FaunaNoticeCode.SeedDormant: return (ClientText.T("The Tun Seed went dormant in the cold"), false);
-                case FaunaNoticeCode.ContainmentLost: return (ClientText.T("The hold is full of Tun Seed and it is eating into the hull"), true);
-                case FaunaNoticeCode.ShoalStrippedRiders: return (ClientText.T("The shoal scoured the hull to bare metal. It will carry the marks"), false);
-                case FaunaNoticeCode.ChoirTuned: return (n.Amount <= 0 ? ClientText.F("{0} has found your hull's note and is singing it back. Change frequency: change your speed", species) : ClientText.F("The choir's song is shaking the hull ({0:0.0} times its first note). Change your speed to break it", n.Amount), true);
-                case FaunaNoticeCode.ChoirBroken: return (ClientText.T("You changed frequency. The choir lost its note"), false);
-                case FaunaNoticeCode.SacBurst: return (ClientText.F("The Maw Sac burst: {0:0} damage, and something wet is loose in the dark", n.Amount), true);
-                case FaunaNoticeCode.WolfwormStrike: return (n.Count > 0 ? ClientText.F("The ship alongside was never a ship. It took one of your crew and bit the hull: {0:0} damage", n.Amount) : ClientText.F("The ship alongside was never a ship. It opened against your hull: {0:0} damage", n.Amount), true);
-                case FaunaNoticeCode.LatticeRouted: return (ClientText.T("The rest of the Brood Lattice turned toward you at once. It will remember your ship"), true);
-                case FaunaNoticeCode.LatticeDead: return (ClientText.T("The last of the Brood Lattice is dead. Nothing is left that remembers you"), false);
-                case FaunaNoticeCode.WhaleTakingOre: return (ClientText.F("A Drift Whale is eating the ore out of your hold: {0:0.0} t gone. Feed it (Interact alongside), or fight it", n.Amount), true);
-                case FaunaNoticeCode.OreTipped: return (cargo.Length > 0 ? ClientText.F("You gave the Drift Whale {0:0.0} t of ore. It turned away, and left {1} behind", n.Amount, cargo) : ClientText.F("You gave the Drift Whale {0:0.0} t of ore. It turned away", n.Amount), false);
-                case FaunaNoticeCode.BathyalWarning: return (ClientText.F("The ice under you is cracking. Something is coming up through it in {0:0} s. Get clear of the moon", n.Seconds), true);
+                case FaunaNoticeCode.Infested: return (ClientText.T("Something moves in the hull's ducts. A brood is growing aboard: a station can purge it"), true);
+                case FaunaNoticeCode.Purged: return (n.Amount > 0 ? ClientText.F("The station purged the brood for {0} cr and handed you the cut-out sac: {1:0.0} t of {2}", n.Credits, n.Amount, cargo) : ClientText.F("The station purged the brood for {0} cr", n.Credits), false);
+                case FaunaNoticeCode.PurgeRefused: return (ClientText.F("The station will purge the brood for {0} cr. You cannot pay it", n.Credits), true);
+                case FaunaNoticeCode.Swept: return (n.Count > 0 ? ClientText.F("Hull sweep: {0} Remora Tick on the hull, signalling. A hard burn will shed them", n.Count) : ClientText.T("Hull sweep: nothing riding the hull"), n.Count > 0);
+                case FaunaNoticeCode.Shed: return (ClientText.F("The hard burn tore {0} riders off the hull", n.Count), false);
+                case FaunaNoticeCode.Feeding: return (ClientText.T("A Hollow Moth is eating your signals: scanners, comms and the jump charge are dark. Go silent"), true);
+                case FaunaNoticeCode.Taken: return (ClientText.F("A dried husk taken aboard: {0:0.00} t of Tun Seed in the hold. Keep it cold", n.Amount), false);
+                case FaunaNoticeCode.Stirring: return (ClientText.T("The Tun Seed in the hold stirs in the ship's warmth. Cut the engines"), true);
+                case FaunaNoticeCode.Woke: return (ClientText.F("The Tun Seed woke and multiplies: {0:0.00} t in the hold", n.Amount), true);
+                case FaunaNoticeCode.Dormant: return (ClientText.T("The Tun Seed went dormant in the cold"), false);
+                case FaunaNoticeCode.Gnawing: return (ClientText.T("The hold is full of Tun Seed and it is eating into the hull"), true);
+                case FaunaNoticeCode.Scoured: return (ClientText.T("The shoal scoured the hull to bare metal. It will carry the marks"), false);
+                case FaunaNoticeCode.Singing: return (n.Amount <= 0 ? ClientText.F("{0} has found your hull's note and is singing it back. Change frequency: change your speed", species) : ClientText.F("The choir's song is shaking the hull ({0:0.0} times its first note). Change your speed to break it", n.Amount), true);
+                case FaunaNoticeCode.Detuned: return (ClientText.T("You changed frequency. The choir lost its note"), false);
+                case FaunaNoticeCode.Burst: return (ClientText.F("The Maw Sac burst: {0:0} damage, and something wet is loose in the dark", n.Amount), true);
+                case FaunaNoticeCode.CrewTaken: return (n.Count > 0 ? ClientText.F("The ship alongside was never a ship. It took one of your crew and bit the hull: {0:0} damage", n.Amount) : ClientText.F("The ship alongside was never a ship. It opened against your hull: {0:0} damage", n.Amount), true);
+                case FaunaNoticeCode.Remembered: return (ClientText.T("The rest of the Brood Lattice turned toward you at once. It will remember your ship"), true);
+                case FaunaNoticeCode.Forgotten: return (ClientText.T("The last of the Brood Lattice is dead. Nothing is left that remembers you"), false);
+                case FaunaNoticeCode.Eating: return (ClientText.F("A Drift Whale is eating the ore out of your hold: {0:0.0} t gone. Feed it (Interact alongside), or fight it", n.Amount), true);
+                case FaunaNoticeCode.Fed: return (cargo.Length > 0 ? ClientText.F("You gave the Drift Whale {0:0.0} t of ore. It turned away, and left {1} behind", n.Amount, cargo) : ClientText.F("You gave the Drift Whale {0:0.0} t of ore. It turned away", n.Amount), false);
+                case FaunaNoticeCode.Cracking: return (ClientText.F("The ice under you is cracking. Something is coming up through it in {0:0} s. Get clear of the moon", n.Seconds), true);
                 default: return (species, false);
             }
         }
@@ -193,7 +193,7 @@ namespace So.ClientCore
         public Guid PinShip(uint shipId, bool release = false) => Command(
             id => new CollectWreck { CommandId = id, PieceId = shipId, Stop = release, Pin = true });
         public Guid SetSalvageFilter(int families) => Command(
-            id => new BayCommand { CommandId = id, Command = BayCommandCode.Filter, Families = families });
+            id => new BayCommand { CommandId = id, Command = BayCommandCode.SalvageFilter, Families = families });
 
         long IFleetControl.Credits => Credits ?? 0L;
         int IFleetControl.LiveRank(string skill) => Skills.LiveRank(skill);
@@ -216,7 +216,7 @@ namespace So.ClientCore
             var rows = Licensing.ReadyToFly(hull, Skills, Training, standing).ToList();
             if (_readyToFly.TryGetValue(hull.Id, out var sent))
             {
-                foreach (var r in sent.Rows.Where(r => r.Kind == ReadyRowCode.Quals))
+                foreach (var r in sent.Rows.Where(r => r.Kind == ReadyRowCode.Papers))
                     rows.Add(new ReadyRow(ReadyRowKind.Quals, r.Met, r.Skill, 0,
                         default, r.Tier, r.Have, r.Need));
             }
@@ -237,7 +237,7 @@ namespace So.ClientCore
             {
                 FleetReportCode.Sold => ClientText.F("{0} sold {1:0.#} t of {2} in {3}", r.ShipName, r.Tonnes, ItemName(r.Item), system),
                 FleetReportCode.Delivered => ClientText.F("{0} delivered {1:0.#} t of {2} in {3}", r.ShipName, r.Tonnes, ItemName(r.Item), system),
-                FleetReportCode.Destroyed => ClientText.F("{0} was destroyed in {1} by {2}", r.ShipName, system, r.Cause.Length > 0 ? r.Cause : ClientText.T("an unseen attacker"))
+                FleetReportCode.Lost => ClientText.F("{0} was destroyed in {1} by {2}", r.ShipName, system, r.Cause.Length > 0 ? r.Cause : ClientText.T("an unseen attacker"))
                     + (r.Tonnes > 0 ? ClientText.F("; {0:0.#} t of cargo lost", r.Tonnes) : "")
                     + (r.Live ? "" : ClientText.T(" (settled while nobody was watching)")),
                 FleetReportCode.Escaped => r.Cause.Length > 0
@@ -248,11 +248,11 @@ namespace So.ClientCore
                     r.ShipName,
                     r.Cause.Length > 0 ? r.Cause : ClientText.T("a pirate"),
                     system),
-                FleetReportCode.Surveyed => r.Reason != FleetWaitCode.None
+                FleetReportCode.Survey => r.Reason != FleetWaitCode.None
                     ? ClientText.F("{0} skipped {1}: {2}", r.ShipName, system, WaitText(r.Reason))
                     : ClientText.F("{0} surveyed {1}: {2} pirates, {3} patrols, {4} traders, {5} other pilots, {6} belts, {7} stations", r.ShipName, system, r.Pirates, r.Patrols, r.Traders, r.Pilots, r.Belts, r.Stations) + SurveyExtras(r),
                 FleetReportCode.Waiting => ClientText.F("{0} is waiting in {1}: {2}", r.ShipName, system, WaitText(r.Reason)),
-                FleetReportCode.ReplacementReady => ClientText.F("{0}'s replacement is ready in {1}: Redeploy as before", r.ShipName, system),
+                FleetReportCode.Replaced => ClientText.F("{0}'s replacement is ready in {1}: Redeploy as before", r.ShipName, system),
                 FleetReportCode.EscortWatching => ClientText.F("{0} watching {1}: {2}", r.ShipName, system, r.Item) + (r.Cause.Length > 0 ? " (" + r.Cause + ")" : ""),
                 FleetReportCode.EscortWatchingSquare => ClientText.F("{0} watching {1}: {2}", r.ShipName, system, r.Item),
                 _ => $"{r.ShipName}: {r.Kind}",
@@ -278,21 +278,21 @@ namespace So.ClientCore
         public static string WaitText(FleetWaitCode w) => ClientText.T(w switch
         {
             FleetWaitCode.Done => "job done",
-            FleetWaitCode.Nothing => "nothing to carry",
-            FleetWaitCode.Unreachable => "no permitted route",
-            FleetWaitCode.Forbidden => "the work area is not permitted by its Allowed risk",
+            FleetWaitCode.NothingToCarry => "nothing to carry",
+            FleetWaitCode.NoRoute => "no permitted route",
+            FleetWaitCode.NotPermitted => "the work area is not permitted by its Allowed risk",
             FleetWaitCode.Recalled => "recalled",
-            FleetWaitCode.BayFull => "home storage full",
-            FleetWaitCode.Exhausted => "nothing left to mine",
+            FleetWaitCode.StorageFull => "home storage full",
+            FleetWaitCode.NothingToMine => "nothing left to mine",
             FleetWaitCode.NoFuel => "out of fuel",
-            FleetWaitCode.BudgetSpent => "its budget is spent",
-            FleetWaitCode.PlayerAway => "you are away (holding at the last station)",
-            FleetWaitCode.Stranded => "left behind (it could not follow you there)",
+            FleetWaitCode.NoBudget => "its budget is spent",
+            FleetWaitCode.LeaderAway => "you are away (holding at the last station)",
+            FleetWaitCode.LeftBehind => "left behind (it could not follow you there)",
             FleetWaitCode.Damaged => "damaged; it broke off and is retreating home",
-            FleetWaitCode.Lost => "your ship was lost; it is retreating home",
-            FleetWaitCode.Cleared => "no wreckage left in its area",
-            FleetWaitCode.AbsenceCapped => "you were away 30 days (Resume all sends it out again)",
-            FleetWaitCode.DockBarred => "it fled hostiles and waits docked until the system is clear for 10 minutes",
+            FleetWaitCode.LeaderLost => "your ship was lost; it is retreating home",
+            FleetWaitCode.NothingToSalvage => "no wreckage left in its area",
+            FleetWaitCode.LongAbsence => "you were away 30 days (Resume all sends it out again)",
+            FleetWaitCode.ThreatClear => "it fled hostiles and waits docked until the system is clear for 10 minutes",
             _ => "",
         });
 
@@ -309,7 +309,7 @@ namespace So.ClientCore
             uint fortId = 0,
             uint bodyId = 0,
             uint gateId = 0,
-            FortSizeCode size = FortSizeCode.Post,
+            FortSizeCode size = FortSizeCode.Watchpost,
             string item = "",
             double quantity = 0,
             bool fromFund = false,

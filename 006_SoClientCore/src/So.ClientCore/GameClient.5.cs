@@ -226,19 +226,19 @@ public sealed partial class GameClient : IFleetControl, IDisposable
     {
         switch (hazard.Code)
         {
-            case HazardNoticeCode.TitanDockHailed:
+            case HazardNoticeCode.TitanDetected:
                 TitanSystem = hazard.SystemId;
                 return;
-            case HazardNoticeCode.TitanRefused:
-            case HazardNoticeCode.TitanShoved:
+            case HazardNoticeCode.TitanRaise:
+            case HazardNoticeCode.TitanSnap:
                 TitanSystem = hazard.SystemId;
                 TitanGesture = (hazard.Code, Tick);
                 return;
-            case HazardNoticeCode.TitanFordable:
+            case HazardNoticeCode.TitanGone:
                 if (TitanSystem == hazard.SystemId) TitanSystem = 0;
                 TitanGesture = default;
                 return;
-            case HazardNoticeCode.DwarfTaken:
+            case HazardNoticeCode.StarDimmed:
                 StarDims[hazard.SystemId] = hazard.Share;
                 return;
         }
@@ -279,7 +279,7 @@ public sealed partial class GameClient : IFleetControl, IDisposable
     /// for other job kinds. A target without a hop count counts as one jump.</summary>
     public static long? HaulFeePerJump(So.Sim.World.Galaxy galaxy, JobInfo job)
     {
-        if (job.Kind is not (JobKindCode.Deliver or JobKindCode.TradeRun)) return null;
+        if (job.Kind is not (JobKindCode.Delivery or JobKindCode.TradeRun)) return null;
         var hops = galaxy.JumpHops(job.IssuerSystem);
         int k = job.TargetSystem < hops.Length && hops[job.TargetSystem] > 0 ? hops[job.TargetSystem] : 1;
         return (long)Math.Round(job.Reward / (double)k, MidpointRounding.AwayFromZero);
@@ -292,10 +292,10 @@ public sealed partial class GameClient : IFleetControl, IDisposable
         var parts = new List<string>();
         void Add(GrazerMood mood, string phrase) { if (herd.Mood[(int)mood] > 0) parts.Add(ClientText.F(phrase, $"{(double)herd.Mood[(int)mood] / herd.Total:P0}")); }
         // Fixed order, not whatever index order GrazerMood happens to be declared in.
-        Add(GrazerMood.Grazing, "grazing {0}");
-        Add(GrazerMood.Quiet, "drifting {0}");
-        Add(GrazerMood.Fleeing, "fleeing {0}");
-        Add(GrazerMood.Defending, "defending {0}");
+        Add(GrazerMood.Graze, "grazing {0}");
+        Add(GrazerMood.Drift, "drifting {0}");
+        Add(GrazerMood.Flee, "fleeing {0}");
+        Add(GrazerMood.Defend, "defending {0}");
         return string.Join(", ", parts);
     }
 
@@ -308,7 +308,7 @@ public sealed partial class GameClient : IFleetControl, IDisposable
     public int PodNotices { get; private set; }
     /// <summary>When the pod docks, in seconds on the local clock; zero when no pod is under way.</summary>
     public double PodDocksAt { get; private set; }
-    public bool InPod => LastPodNotice is { } pod && pod.Kind == PodNoticeCode.Launched && PodDocksAt > 0;
+    public bool InPod => LastPodNotice is { } pod && pod.Kind == PodNoticeCode.Ejected && PodDocksAt > 0;
 
     private bool HandleHulls(object message)
     {
@@ -320,8 +320,8 @@ public sealed partial class GameClient : IFleetControl, IDisposable
             case PodNotice pod:
                 LastPodNotice = pod;
                 PodNotices++;
-                PodDocksAt = pod.Kind == PodNoticeCode.Launched ? Environment.TickCount64 / 1000.0 + pod.Seconds : 0;
-                if (pod.Kind == PodNoticeCode.Launched)
+                PodDocksAt = pod.Kind == PodNoticeCode.Ejected ? Environment.TickCount64 / 1000.0 + pod.Seconds : 0;
+                if (pod.Kind == PodNoticeCode.Ejected)
                 {
                     LostHull = FlownMarks is { Name: { Length: > 0 } shipName }
                         ? shipName + " (" + OwnFit.Hull.Name + ")"
@@ -380,13 +380,13 @@ public sealed partial class GameClient : IFleetControl, IDisposable
         if (PodDockedAt <= 0 || Environment.TickCount64 / 1000.0 - PodDockedAt > PodDockedShowSeconds) return Array.Empty<string>();
         var docked = new List<string>
         {
-            pod.Kind == PodNoticeCode.NeutralRefuge
+            pod.Kind == PodNoticeCode.Refuge
                 ? ClientText.F("Your pod docked at {0}, a neutral refuge: Services offers Return home", port)
                 : pod.Boarded.Length > 0
                     ? ClientText.F("Your pod docked at {0}: you boarded {1}", port, pod.Boarded)
                     : ClientText.F("Your pod docked at {0}: a starter Workboat with its factory fit (the lost ship's fittings and hold are gone)", port),
         };
-        if (pod.Kind != PodNoticeCode.NeutralRefuge)
+        if (pod.Kind != PodNoticeCode.Refuge)
         {
             docked.Add(pod.Boarded.Length <= 0
                 ? ClientText.T("The Workboat is free; Keep insured on the Ship tile covers your next ship.")

@@ -45,7 +45,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             JobKindCode.FabricationOrder => j.Progress >= j.Quantity ? ClientText.T("Module built (it is in your storage here or your hold; the Ship screen fits it): hand in where you took the job") : j.Item.Length > 0 ? IntroCraft.Line(j.Item) : ClientText.F("Craft {0:0} module(s) at a workshop", j.Quantity),
             JobKindCode.Defense =>
                 ClientText.F("Destroy pirates in {0}: {1:0}/{2:0}", j.TargetName, j.Progress, j.Quantity),
-            JobKindCode.Courier =>
+            JobKindCode.DataCourier =>
                 ClientText.F("Carry {0:0} data units to {1}", j.Quantity, j.TargetName),
             JobKindCode.Passenger when j.Grade == 3 => ClientText.F("Fly {0:0} prisoners to the court at {1}", j.Quantity, j.TargetName),
             JobKindCode.Passenger => ClientText.F("Fly {0:0} passengers to {1}", j.Quantity, j.TargetName),
@@ -73,8 +73,8 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 (j.Stage & 1) != 0 ? ClientText.T("Fuel delivered: hand in where you took the job")
                 : ClientText.F("Fuel relief: go alongside in {0} ({1:0.0}, {2:0.0} km)", j.TargetName, j.SiteX / 1000.0, j.SiteY / 1000.0),
             JobKindCode.Tutorial => IntroText(j),
-            JobKindCode.Encounter => EncounterTexts.JobLine(j, null),
-            JobKindCode.Towing => (j.Stage & 1) != 0 ? ClientText.F("Derelict towed in: hand in at {0}", j.TargetName) : ClientText.F("Tow {0} to {1}: take it in tow with a tractor and dock with it", j.Item.Length > 0 ? j.Item : ClientText.T("the derelict"), j.TargetName),
+            JobKindCode.EncounterStep => EncounterTexts.JobLine(j, null),
+            JobKindCode.Tow => (j.Stage & 1) != 0 ? ClientText.F("Derelict towed in: hand in at {0}", j.TargetName) : ClientText.F("Tow {0} to {1}: take it in tow with a tractor and dock with it", j.Item.Length > 0 ? j.Item : ClientText.T("the derelict"), j.TargetName),
             JobKindCode.Training => (TrainingKind)j.Grade switch
             {
                 TrainingKind.Flight => (j.Stage & 1) != 0 ? ClientText.T("Lesson flown: hand in where you took it") : ClientText.F("Flight lesson: come alongside the marker ({0:0.0}, {1:0.0} km) below 30 m/s", j.SiteX / 1000.0, j.SiteY / 1000.0),
@@ -221,22 +221,22 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
     public static string ActionText(BoardActionCode action) => ClientText.T(action switch
     {
-        BoardActionCode.Fuel => "Take fuel",
-        BoardActionCode.Cargo => "Take cargo",
-        BoardActionCode.Money => "Take carried money",
+        BoardActionCode.TakeFuel => "Take fuel",
+        BoardActionCode.TakeCargo => "Take cargo",
+        BoardActionCode.TakeMoney => "Take carried money",
         _ => "Capture",
     });
 
     public static string BlockText(BoardBlockCode block) => ClientText.T(block switch
     {
         BoardBlockCode.NotDisabled => "Only a disabled ship can be boarded.",
-        BoardBlockCode.TooFar => "Come alongside: within 40 m, matching its speed.",
-        BoardBlockCode.BoarderDead => "Your ship cannot board right now.",
-        BoardBlockCode.NotTheVictim => "Whoever did the most damage boards first.",
-        BoardBlockCode.AlreadyBoarding => "Someone is already boarding.",
-        BoardBlockCode.WrongSpace => "Boarding is an attack: not in protected space.",
-        BoardBlockCode.Ally => "That ship is on your side.",
-        BoardBlockCode.NoSlot => "Every escort and prize slot is in use. Bring an escort you are willing to abandon.",
+        BoardBlockCode.OutOfReach => "Come alongside: within 40 m, matching its speed.",
+        BoardBlockCode.CannotAct => "Your ship cannot board right now.",
+        BoardBlockCode.NoRights => "Whoever did the most damage boards first.",
+        BoardBlockCode.Busy => "Someone is already boarding.",
+        BoardBlockCode.ProtectedSpace => "Boarding is an attack: not in protected space.",
+        BoardBlockCode.SameSide => "That ship is on your side.",
+        BoardBlockCode.FleetFull => "Every escort and prize slot is in use. Bring an escort you are willing to abandon.",
         _ => "",
     });
 
@@ -248,9 +248,9 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             return ClientText.F("{0} failed ({1}%): the ship was destroyed, leaving salvage.", ActionText(r.Action), r.Percent);
         string took = r.Action switch
         {
-            BoardActionCode.Fuel => ClientText.F("Took {0:0.##} fuel.", r.Amount),
-            BoardActionCode.Cargo => ClientText.F("Took {0:0.#} t of cargo.", r.Amount),
-            BoardActionCode.Money => ClientText.F("Took {0:0} Cr.", r.Amount),
+            BoardActionCode.TakeFuel => ClientText.F("Took {0:0.##} fuel.", r.Amount),
+            BoardActionCode.TakeCargo => ClientText.F("Took {0:0.#} t of cargo.", r.Amount),
+            BoardActionCode.TakeMoney => ClientText.F("Took {0:0} Cr.", r.Amount),
             _ => ClientText.T("Captured. The prize waits at the nearest station."),
         };
         return took + (r.Destroyed && r.Success ? " " + ClientText.T("A captured hull never survives: it was destroyed.") : "");

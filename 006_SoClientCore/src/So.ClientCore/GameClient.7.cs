@@ -78,7 +78,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         switch (W(1).ToLowerInvariant())
         {
             case "pledge":
-                AllianceAction(AllianceCommandCode.Settle, "", "",
+                AllianceAction(AllianceCommandCode.Pledge, "", "",
                     W(2) == "patrols" ? 1L : 0L, Guid.Empty,
                     W(2) != "off");
                 return true;
@@ -97,7 +97,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                         "all" => 31,
                         _ => 0,
                     };
-                AllianceAction(AllianceCommandCode.Faculty, string.Join(' ', words[2..^1]), "",
+                AllianceAction(AllianceCommandCode.Portfolio, string.Join(' ', words[2..^1]), "",
                     duty, Guid.Empty, false);
                 return true;
             case "governor":
@@ -111,7 +111,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                     : Galaxy.Systems.FirstOrDefault(s =>
                         string.Equals(s.Name, system, StringComparison.OrdinalIgnoreCase))?.Id
                       ?? uint.MaxValue;
-                AllianceAction(AllianceCommandCode.Steward, named, "", there, Guid.Empty,
+                AllianceAction(AllianceCommandCode.Governor, named, "", there, Guid.Empty,
                     !clearing);
                 return true;
             case "levy":
@@ -124,14 +124,14 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 DockRuleCode rule = W(2).ToLowerInvariant() switch
                 {
                     "members" => DockRuleCode.Members,
-                    "traders" => DockRuleCode.Traders,
+                    "traders" => DockRuleCode.MembersAndTraders,
                     "citizens" => DockRuleCode.Citizens,
-                    _ => DockRuleCode.Everyone,
+                    _ => DockRuleCode.Public,
                 };
-                AllianceAction(AllianceCommandCode.Dock, "", "", (int)rule, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CrownDock, "", "", (int)rule, Guid.Empty, false);
                 return true;
             case "crown":
-                AllianceAction(AllianceCommandCode.Crown, "", "", 0, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CrownStatus, "", "", 0, Guid.Empty, false);
                 return true;
             case "pact" when W(2) == "offer" && words.Length >= 5:
                 long feePermil = 0;
@@ -139,7 +139,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                         words[5].TrimEnd('%'), NumberStyles.Float,
                         CultureInfo.InvariantCulture, out double fee))
                     feePermil = (long)Math.Round(fee * 100);
-                AllianceAction(AllianceCommandCode.Pact, words[4], words[3], feePermil, Guid.Empty,
+                AllianceAction(AllianceCommandCode.PactOffer, words[4], words[3], feePermil, Guid.Empty,
                     W(6) == "we");
                 return true;
             case "pact" when W(2) == "accept" && words.Length >= 4:
@@ -164,27 +164,27 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         switch (W(2).ToLowerInvariant())
         {
             case "":
-                AllianceAction(AllianceCommandCode.Civilisations, "", "", 0, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CivStatus, "", "", 0, Guid.Empty, false);
                 return true;
             case "pact" when words.Length >= 5
                 && words[^1].ToLowerInvariant() is "na" or "peace" or "nonaggression" or "non-aggression":
-                AllianceAction(AllianceCommandCode.Peace, T(3, 1), "", 1, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CivPact, T(3, 1), "", 1, Guid.Empty, false);
                 return true;
             case "pact" when words.Length >= 5
                 && words[^1].ToLowerInvariant() is "defence" or "defense" or "defensive":
-                AllianceAction(AllianceCommandCode.Peace, T(3, 1), "", 2, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CivPact, T(3, 1), "", 2, Guid.Empty, false);
                 return true;
             case "pact" when words.Length >= 5:
-                AllianceAction(AllianceCommandCode.Peace, T(3, 1), "", 0, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CivPact, T(3, 1), "", 0, Guid.Empty, false);
                 return true;
             case "end" when words.Length >= 4:
-                AllianceAction(AllianceCommandCode.EndPact, T(3, 0), "", 0, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CivPactEnd, T(3, 0), "", 0, Guid.Empty, false);
                 return true;
             case "war" when words.Length >= 4:
-                AllianceAction(AllianceCommandCode.DeclareWar, T(3, 0), "", 0, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CivWar, T(3, 0), "", 0, Guid.Empty, false);
                 return true;
             case "peace" when words.Length >= 4:
-                AllianceAction(AllianceCommandCode.Ceasefire, T(3, 0), "", 0, Guid.Empty, false);
+                AllianceAction(AllianceCommandCode.CivPeace, T(3, 0), "", 0, Guid.Empty, false);
                 return true;
         }
         return false;
@@ -527,7 +527,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
     public Guid CollectBench(string slot, bool toHold)
         => Command(id => new ScienceCommand
-        { CommandId = id, Kind = ScienceCommandCode.CollectBench, Slot = slot, ToHold = toHold });
+        { CommandId = id, Kind = ScienceCommandCode.Collect, Slot = slot, ToHold = toHold });
 
     public Guid BuildScienceStation()
         => Command(id => new ScienceCommand { CommandId = id, Kind = ScienceCommandCode.BuildStation });
@@ -538,33 +538,33 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
     public Guid SellSamplesToStation(string item, int count)
         => Command(id => new ScienceCommand
-        { CommandId = id, Kind = ScienceCommandCode.Selling, Item = item, Count = count });
+        { CommandId = id, Kind = ScienceCommandCode.SellSamples, Item = item, Count = count });
 
     public Guid TakeStationStock(string item = "")
         => Command(id => new ScienceCommand
-        { CommandId = id, Kind = ScienceCommandCode.Takeaway, Item = item });
+        { CommandId = id, Kind = ScienceCommandCode.TakeStock, Item = item });
 
     public Guid SetCloneFee(int perLevel)
         => Command(id => new ScienceCommand
-        { CommandId = id, Kind = ScienceCommandCode.SetClone, Count = perLevel });
+        { CommandId = id, Kind = ScienceCommandCode.SetCloneFee, Count = perLevel });
 
     public Guid InstallBiohack(string graftItem)
         => Command(id => new ScienceCommand
-        { CommandId = id, Kind = ScienceCommandCode.Biohack, Item = graftItem });
+        { CommandId = id, Kind = ScienceCommandCode.InstallBiohack, Item = graftItem });
 
     public Guid RemoveBiohack(string biohack)
         => Command(id => new ScienceCommand
-        { CommandId = id, Kind = ScienceCommandCode.Unhack, Item = biohack });
+        { CommandId = id, Kind = ScienceCommandCode.RemoveBiohack, Item = biohack });
 
     public Guid Purge()
         => Command(id => new ScienceCommand { CommandId = id, Kind = ScienceCommandCode.Purge });
 
     public Guid ReleaseBlight(string canister, uint body)
         => Command(id => new ScienceCommand
-        { CommandId = id, Kind = ScienceCommandCode.Release, Item = canister, Body = body });
+        { CommandId = id, Kind = ScienceCommandCode.ReleaseBlight, Item = canister, Body = body });
 
     public Guid CancelRelease()
-        => Command(id => new ScienceCommand { CommandId = id, Kind = ScienceCommandCode.Disarm });
+        => Command(id => new ScienceCommand { CommandId = id, Kind = ScienceCommandCode.CancelRelease });
 
     /// <summary>The server's latest word on a released blight. Null until this
     /// pilot has released one. Kept out of <see cref="Science"/>, which is the

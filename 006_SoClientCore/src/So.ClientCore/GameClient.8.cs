@@ -170,23 +170,23 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         }
         return c.Outcome switch
         {
-            CloakOutcomeCode.Dropped => c.Reveal switch
+            CloakOutcomeCode.Off => c.Reveal switch
             {
                 CloakRevealCode.Fired => ClientText.T("Cloak dropped: you fired"),
-                CloakRevealCode.Hit => ClientText.T("Cloak dropped: you were hit"),
-                CloakRevealCode.Mined => ClientText.T("Cloak dropped: the mining laser cut"),
-                CloakRevealCode.Boarded => ClientText.T("Cloak dropped: boarding"),
+                CloakRevealCode.Damaged => ClientText.T("Cloak dropped: you were hit"),
+                CloakRevealCode.Mining => ClientText.T("Cloak dropped: the mining laser cut"),
+                CloakRevealCode.Boarding => ClientText.T("Cloak dropped: boarding"),
                 CloakRevealCode.Jumped => ClientText.T("Cloak dropped: the jump"),
-                CloakRevealCode.Ionised => ClientText.T("Cloak broken by the ion storm"),
-                CloakRevealCode.Hacked => ClientText.T("Cloak knocked out by an intrusion"),
+                CloakRevealCode.IonStorm => ClientText.T("Cloak broken by the ion storm"),
+                CloakRevealCode.Disrupted => ClientText.T("Cloak knocked out by an intrusion"),
                 _ => ClientText.T("Cloak dropped"),
             },
-            CloakOutcomeCode.NeedsOperation => ClientText.T("Cloak Operation is needed for this generator"),
-            CloakOutcomeCode.HullTooSmall => ClientText.T("This generator cannot cover the hull"),
-            CloakOutcomeCode.NeedsGrid => ClientText.T("Not enough grid for the cloak"),
-            CloakOutcomeCode.Recharging => ClientText.T("The cloak is recharging"),
-            CloakOutcomeCode.Busy => ClientText.T("The cloak cannot start now"),
-            CloakOutcomeCode.NotFitted => ClientText.T("No cloak generator fitted"),
+            CloakOutcomeCode.NoSkill => ClientText.T("Cloak Operation is needed for this generator"),
+            CloakOutcomeCode.TooBig => ClientText.T("This generator cannot cover the hull"),
+            CloakOutcomeCode.NoPower => ClientText.T("Not enough grid for the cloak"),
+            CloakOutcomeCode.Recloaking => ClientText.T("The cloak is recharging"),
+            CloakOutcomeCode.Unable => ClientText.T("The cloak cannot start now"),
+            CloakOutcomeCode.NoCloak => ClientText.T("No cloak generator fitted"),
             _ => null,
         };
     }
@@ -252,23 +252,23 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                     : ClientText.F("Intrusion: your {0} offline for a few seconds", SystemWord(notice.System));
         }
         if (LastIntrusion is { Lines.Length: > 0 } result
-            && result.Outcome is IntrusionOutcomeCode.WentOffline or IntrusionOutcomeCode.Failed or IntrusionOutcomeCode.NoTarget)
+            && result.Outcome is IntrusionOutcomeCode.WentOffline or IntrusionOutcomeCode.Failed or IntrusionOutcomeCode.NotSeen)
         {
             return result.Lines[0];
         }
         return LastIntrusion?.Outcome switch
         {
             IntrusionOutcomeCode.WentOffline => ClientText.F("Intrusion in: their {0} offline", SystemWord(LastIntrusion.System)),
-            IntrusionOutcomeCode.Backfired => ClientText.T("The hack failed and was traced back to you"),
-            IntrusionOutcomeCode.TooHard => ClientText.T("Beyond your gear: their security is too strong"),
+            IntrusionOutcomeCode.Traced => ClientText.T("The hack failed and was traced back to you"),
+            IntrusionOutcomeCode.BeyondGear => ClientText.T("Beyond your gear: their security is too strong"),
             IntrusionOutcomeCode.Failed => ClientText.T("The hack failed"),
-            IntrusionOutcomeCode.NoExploit => ClientText.T("No Exploit Chip of that tier aboard"),
-            IntrusionOutcomeCode.NoTarget => ClientText.T("Nothing to hack there"),
-            IntrusionOutcomeCode.NotFitted => ClientText.T("No Intrusion Suite fitted"),
-            IntrusionOutcomeCode.Hardened => ClientText.T("Intrusion in: target hardened, no disruption"),
-            IntrusionOutcomeCode.OutOfReach => ClientText.T("Intrusion: out of reach"),
+            IntrusionOutcomeCode.NoChip => ClientText.T("No Exploit Chip of that tier aboard"),
+            IntrusionOutcomeCode.NotSeen => ClientText.T("Nothing to hack there"),
+            IntrusionOutcomeCode.NoSuite => ClientText.T("No Intrusion Suite fitted"),
+            IntrusionOutcomeCode.Immune => ClientText.T("Intrusion in: target hardened, no disruption"),
+            IntrusionOutcomeCode.OutOfRange => ClientText.T("Intrusion: out of reach"),
             IntrusionOutcomeCode.Cooling => ClientText.T("Intrusion Suite recovering"),
-            IntrusionOutcomeCode.Engaged => ClientText.T("Intrusion is needed to run the suite"),
+            IntrusionOutcomeCode.NoSkill => ClientText.T("Intrusion is needed to run the suite"),
             IntrusionOutcomeCode.NoShip or IntrusionOutcomeCode.BadSystem => ClientText.T("Intrusion: no target"),
             _ => null,
         };
@@ -276,8 +276,8 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
     public static string SystemWord(HackSystemCode system) => system switch
     {
-        HackSystemCode.Propulsion => ClientText.T("tackle"), HackSystemCode.Missiles => ClientText.T("missiles"),
-        HackSystemCode.Lasers => ClientText.T("beams"), HackSystemCode.Drivers => ClientText.T("guns"),
+        HackSystemCode.Tackle => ClientText.T("tackle"), HackSystemCode.Missiles => ClientText.T("missiles"),
+        HackSystemCode.Beams => ClientText.T("beams"), HackSystemCode.Guns => ClientText.T("guns"),
         HackSystemCode.Cloak => ClientText.T("cloak"), HackSystemCode.Comms => ClientText.T("comms"),
         _ => ClientText.T("weapons"),
     };

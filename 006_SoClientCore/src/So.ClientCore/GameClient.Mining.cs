@@ -438,7 +438,7 @@ public sealed partial class GameClient
         Command(id => new TerritoryCommand { CommandId = id, Kind = TerritoryCommandCode.BuildPlatform, BodyId = body, Tier = tier });
 
     public System.Guid TerritoryPolicy(uint body, DefensePolicyCode policy) =>
-        Command(id => new TerritoryCommand { CommandId = id, Kind = TerritoryCommandCode.SetPolicy, BodyId = body, Policy = policy });
+        Command(id => new TerritoryCommand { CommandId = id, Kind = TerritoryCommandCode.SetDefensePolicy, BodyId = body, Policy = policy });
 
     /// <summary>What the Galaxy has told us about the gates here.</summary>
     public GateView? Gates { get; private set; }
@@ -472,7 +472,7 @@ public sealed partial class GameClient
         {
             if (_pocketSignals[i].GateId == gateId)
             {
-                return _pocketSignals[i].Kind == PocketSignalKind.Prompted ? _pocketSignals[i] : null;
+                return _pocketSignals[i].Kind == PocketSignalKind.Prompt ? _pocketSignals[i] : null;
             }
         }
         return null;
@@ -482,7 +482,7 @@ public sealed partial class GameClient
     public System.Guid AnswerPocket(uint gateId, bool connect)
     {
         _pocketAnswered.Add(gateId);
-        return Gate(connect ? GateCommandCode.PocketConnect : GateCommandCode.PocketRefuse, gateId);
+        return Gate(connect ? GateCommandCode.PocketConnect : GateCommandCode.PocketDecline, gateId);
     }
 
     /// <summary>Anchors the Throat.</summary>

@@ -129,7 +129,7 @@ partial class GameClient
             AssistantReplies++;
             if (ar.RequestId == AssistantPending) AssistantPending = default;
             // A plan carries the command id its receipt will name.
-            if (ar.Kind == AssistantReplyKind.PlanReady) { _assistantCommand = ar.CommandId; AssistantReceipt = null; }
+            if (ar.Kind == AssistantReplyKind.Preview) { _assistantCommand = ar.CommandId; AssistantReceipt = null; }
             return true;
         }
         else if (message is CommandReceipt cr && cr.CommandId != default
@@ -646,11 +646,11 @@ public sealed partial class GameClient
 
     /// <summary>Copy a sector chart.</summary>
     public Guid CopySector(uint system)
-        => Command(id => new ChartCommand { CommandId = id, Kind = ChartCommandCode.CopyChart, Chart = ChartKindCode.Sector, SystemId = system });
+        => Command(id => new ChartCommand { CommandId = id, Kind = ChartCommandCode.Copy, Chart = ChartKindCode.Sector, SystemId = system });
 
     /// <summary>Sell a sector chart.</summary>
     public Guid SellSector(uint system)
-        => Command(id => new ChartCommand { CommandId = id, Kind = ChartCommandCode.SellChart, Chart = ChartKindCode.Sector, SystemId = system, Confirm = true });
+        => Command(id => new ChartCommand { CommandId = id, Kind = ChartCommandCode.Sell, Chart = ChartKindCode.Sector, SystemId = system, Confirm = true });
 
     /// <summary>Copy or sell a lane chart.</summary>
     public Guid LaneAction(ChartCommandCode kind, uint a, uint b, bool confirm = false)

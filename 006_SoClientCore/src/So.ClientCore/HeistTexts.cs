@@ -48,9 +48,9 @@ public static class HeistTexts
     /// <summary>How the crew's job froze into its record.</summary>
     public static string Ending(string heist, HeistPhaseCode phase, string[] vars) => phase switch
     {
-        HeistPhaseCode.Completed => Words(PlanningBoard.EndWord(heist, HeistPhase.Completed), vars),
+        HeistPhaseCode.Done => Words(PlanningBoard.EndWord(heist, HeistPhase.Completed), vars),
         HeistPhaseCode.Blown => Words(PlanningBoard.EndWord(heist, HeistPhase.Blown), vars),
-        HeistPhaseCode.Abandoned => Words(PlanningBoard.EndWord(heist, HeistPhase.Abandoned), vars),
+        HeistPhaseCode.Walked => Words(PlanningBoard.EndWord(heist, HeistPhase.Abandoned), vars),
         HeistPhaseCode.Failed => Words(PlanningBoard.EndWord(heist, HeistPhase.Failed), vars),
         _ => ""
     };
@@ -61,10 +61,10 @@ public static class HeistTexts
         HeistPhaseCode.Scope => T("Scope"),
         HeistPhaseCode.Prep => T("Preparation"),
         HeistPhaseCode.Finale => T("Finale"),
-        HeistPhaseCode.Heist => T("Getaway"),
-        HeistPhaseCode.Completed => T("Done"),
+        HeistPhaseCode.Getaway => T("Getaway"),
+        HeistPhaseCode.Done => T("Done"),
         HeistPhaseCode.Blown => T("Blown"),
-        HeistPhaseCode.Abandoned => T("Walked away"),
+        HeistPhaseCode.Walked => T("Walked away"),
         HeistPhaseCode.Failed => T("Failed"),
         _ => T("The Planning Board"),
     };

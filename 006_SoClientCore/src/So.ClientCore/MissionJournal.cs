@@ -43,15 +43,15 @@ public static class MissionJournal
     public static MissionCategory CategoryOf(JobKindCode k) => k switch
     {
         JobKindCode.PlayerCraft => MissionCategory.Exploration,
-        JobKindCode.Delivery or JobKindCode.SupplyContract or JobKindCode.MiningContract
+        JobKindCode.Delivery or JobKindCode.Supply or JobKindCode.Mining
         or JobKindCode.DataCourier or JobKindCode.ColonyRun
-        or JobKindCode.SellOrder
-        or JobKindCode.CraftedOrder or JobKindCode.BlockadeRun => MissionCategory.Cargo,
-        JobKindCode.Passengers or JobKindCode.Evacuation or JobKindCode.Rescue => MissionCategory.Passengers,
-        JobKindCode.Hunt or JobKindCode.Escort or JobKindCode.WantedTarget or JobKindCode.Patrol => MissionCategory.Combat,
-        JobKindCode.StoryStep or JobKindCode.TrainingContract or JobKindCode.IntroStep => MissionCategory.Story,
+        or JobKindCode.Sell
+        or JobKindCode.Craft or JobKindCode.BlockadeRun => MissionCategory.Cargo,
+        JobKindCode.Passenger or JobKindCode.Evacuation or JobKindCode.Rescue => MissionCategory.Passengers,
+        JobKindCode.Hunt or JobKindCode.Escort or JobKindCode.Bounty or JobKindCode.Patrol => MissionCategory.Combat,
+        JobKindCode.StoryStep or JobKindCode.Training or JobKindCode.Escape => MissionCategory.Story,
         JobKindCode.Smuggling => MissionCategory.Crime,
-        JobKindCode.Encounter => MissionCategory.Event,
+        JobKindCode.EncounterStep => MissionCategory.Event,
         _ => MissionCategory.Exploration
     };
 
@@ -100,7 +100,7 @@ public static class MissionJournal
             list.Add(new MissionEntry(j.Id, CategoryOf(j), j.Kind, Title(j, place2), GameClient.ObjectiveText(j, 1, viewer: viewer),
                 goal, place, jumps, j.CargoTonnes, j.Cabins, j.DataUnits, left, deadline, j.Reward,
                 Giver(galaxy, j, place2, viewer), step, steps,
-                !j.Shared && j.Status == JobStatusCode.Accepted, warnings, StopoversOf(j, goal),
+                !j.Shared && j.Status == JobStatusCode.Active, warnings, StopoversOf(j, goal),
                 place2?.Desk ?? MissionTexts.Desk(j), place2?.Line ?? MissionTexts.Line(j), j.Shared,
                 note: ChoiceNote(j.Id) ?? ""));
         }
@@ -164,15 +164,15 @@ public static class MissionJournal
     public static string KindName(JobKindCode k) => k switch
     {
         JobKindCode.Delivery => T("Delivery"),
-        JobKindCode.SupplyContract => T("Supply contract"),
-        JobKindCode.MiningContract => T("Mining contract"),
-        JobKindCode.SellOrder => T("Sell order"),
-        JobKindCode.CraftedOrder => T("Crafting job"),
+        JobKindCode.Supply => T("Supply contract"),
+        JobKindCode.Mining => T("Mining contract"),
+        JobKindCode.Sell => T("Sell order"),
+        JobKindCode.Craft => T("Crafting job"),
         JobKindCode.Hunt => T("Hunt contract"),
         JobKindCode.DataCourier => T("Data courier"),
-        JobKindCode.Passengers => T("Passengers"),
+        JobKindCode.Passenger => T("Passengers"),
         JobKindCode.Escort => T("Escort"),
-        JobKindCode.WantedTarget => T("Wanted bounty"),
+        JobKindCode.Bounty => T("Wanted bounty"),
         JobKindCode.Patrol => T("Patrol"),
         JobKindCode.Survey => T("Survey"),
         JobKindCode.Salvage => T("Salvage"),
@@ -181,16 +181,16 @@ public static class MissionJournal
         JobKindCode.ColonyRun => T("Colony run"),
         JobKindCode.HazardData => T("Hazard data"),
         JobKindCode.Smuggling => T("Smuggling"),
-        JobKindCode.TrainingContract => T("Training contract"),
+        JobKindCode.Training => T("Training contract"),
         JobKindCode.StoryStep => T("Story step"),
-        JobKindCode.Encounter => T("Encounter"),
+        JobKindCode.EncounterStep => T("Encounter"),
         JobKindCode.Evacuation => T("Evacuation"),
         JobKindCode.BlockadeRun => T("Blockade run"),
         JobKindCode.Resurvey => T("Resurvey"),
-        JobKindCode.Expedition => T("Expedition leg"),
-        JobKindCode.RuinSite => T("Archaeology"),
-        JobKindCode.InsuranceTow => T("Tow"),
-        JobKindCode.IntroStep => T("The escape"),
+        JobKindCode.ExpeditionLeg => T("Expedition leg"),
+        JobKindCode.Archaeology => T("Archaeology"),
+        JobKindCode.Tow => T("Tow"),
+        JobKindCode.Escape => T("The escape"),
         _ => k.ToString()
     };
 
@@ -222,11 +222,11 @@ public static class MissionJournal
 
     static string Giver(Galaxy galaxy, JobInfo j, PlaceJob? place, GameClient? viewer = null)
     {
-        if (j.Kind == JobKindCode.Encounter)
+        if (j.Kind == JobKindCode.EncounterStep)
         {
             return T("A chance encounter");
         }
-        if (j.Kind == JobKindCode.IntroStep)
+        if (j.Kind == JobKindCode.Escape)
         {
             return T("The Io Penal Works, Gate Nine");
         }
@@ -260,7 +260,7 @@ public static class MissionJournal
         {
             return (s.Number - 1, offered.Steps.Count);
         }
-        if (j.Kind == JobKindCode.Expedition)
+        if (j.Kind == JobKindCode.ExpeditionLeg)
         {
             return ((int)Math.Min(j.Progress, j.Quantity), (int)j.Quantity);
         }
@@ -271,7 +271,7 @@ public static class MissionJournal
     /// of the current goal.</summary>
     static uint[] StopoversOf(JobInfo j, JobGoal? goal)
     {
-        if (j.Kind != JobKindCode.Expedition)
+        if (j.Kind != JobKindCode.ExpeditionLeg)
         {
             return Array.Empty<uint>();
         }
@@ -299,7 +299,7 @@ public static class MissionJournal
         {
             list.Add(F("Hold too full for the replacement freight: {0:0.#} t needed, {1:0.#} t free.", j.CargoTonnes, room.HoldFree));
         }
-        if (j.Kind is JobKindCode.SupplyContract or JobKindCode.MiningContract
+        if (j.Kind is JobKindCode.Supply or JobKindCode.Mining
             && j.Item.Length > 0 && inHold is not null)
         {
             double need = j.Quantity - inHold(j.Item);

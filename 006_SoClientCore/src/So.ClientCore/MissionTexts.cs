@@ -18,11 +18,11 @@ public static class MissionTexts
 
     // The mission of a logistics order, resolved from the offer's item code.
     public static MissionTemplate Template(JobInfo j) =>
-        j.Kind == JobKindCode.MissionRun ? MissionCatalog.Of(j.Item) : null;
+        j.Kind == JobKindCode.Mission ? MissionCatalog.Of(j.Item) : null;
 
     // The offer's name on the slate, or the generic word on an old server's feed.
     public static string Name(JobInfo j) =>
-        j.Kind == JobKindCode.MissionRun
+        j.Kind == JobKindCode.Mission
         && MissionCatalog.KindOfItem(j.Item) is { } kind
             ? ClientText.Name(kind.Name)
             : ClientText.T("Mission");

@@ -47,22 +47,22 @@ public static class ScienceTexts
     /// <summary>A sampling attempt's outcome, one line, the naturalist's tone.</summary>
     public static string Outcome(SampleStatus s) => s.Outcome switch
     {
-        SampleOutcomeCode.Underway => ClientText.F("Sampling {0}: hold still", Subject(s.Item)),
-        SampleOutcomeCode.Taken => s.NewSubject
+        SampleOutcomeCode.Started => ClientText.F("Sampling {0}: hold still", Subject(s.Item)),
+        SampleOutcomeCode.Sampled => s.NewSubject
             ? ClientText.F("Sample taken: {0}. A new subject for you.", Sample(s.Item))
             : ClientText.F("Sample taken: {0}", Sample(s.Item)),
         SampleOutcomeCode.NoRequirement => ClientText.T("The sample kit needs Field Sampling (Science and medicine)."),
-        SampleOutcomeCode.NeedsSkill => ClientText.F("This needs {0}.", NeedText(s.Need)),
-        SampleOutcomeCode.NeedsDeep => ClientText.T("An extreme site: only Deep Field Sampling can work it."),
-        SampleOutcomeCode.NoSubject => ClientText.T("Nothing here the kit can sample."),
+        SampleOutcomeCode.NoSkill => ClientText.F("This needs {0}.", NeedText(s.Need)),
+        SampleOutcomeCode.Extreme => ClientText.T("An extreme site: only Deep Field Sampling can work it."),
+        SampleOutcomeCode.Nothing => ClientText.T("Nothing here the kit can sample."),
         SampleOutcomeCode.Held => ClientText.T("You have sampled this within the last day."),
-        SampleOutcomeCode.NeedsRecon => ClientText.T("Read the remains first: relic fragments need Ruin Survey 1."),
-        SampleOutcomeCode.TooFar => ClientText.T("Too far: the kit works within 1 km (20 km of a world's surface)."),
+        SampleOutcomeCode.NeedsRuinSurvey => ClientText.T("Read the remains first: relic fragments need Ruin Survey 1."),
+        SampleOutcomeCode.OutOfRange => ClientText.T("Too far: the kit works within 1 km (20 km of a world's surface)."),
         SampleOutcomeCode.NotScanned => ClientText.T("Scan it first."),
         SampleOutcomeCode.SiteClosed => ClientText.T("This site is closed: its holder works it, as Science World Operations opens it."),
-        SampleOutcomeCode.ContainerFull => ClientText.T("A live specimen needs a free place in a fitted Containment Pod."),
-        SampleOutcomeCode.TooSlow => ClientText.T("Hold still: the kit needs the ship below 60 m/s."),
-        SampleOutcomeCode.CargoFull => ClientText.T("No room in the hold for the sample."),
+        SampleOutcomeCode.NeedsCell => ClientText.T("A live specimen needs a free place in a fitted Containment Pod."),
+        SampleOutcomeCode.TooFast => ClientText.T("Hold still: the kit needs the ship below 60 m/s."),
+        SampleOutcomeCode.NoRoom => ClientText.T("No room in the hold for the sample."),
         SampleOutcomeCode.Docked => ClientText.T("Undock to use the sample kit."),
         SampleOutcomeCode.Cancelled => ClientText.T("Sampling broken off."),
         _ => ClientText.T("Nothing to sample there."),
@@ -81,20 +81,20 @@ public static class ScienceTexts
     /// <summary>A blight release's outcome, one line.</summary>
     public static string Blight(BlightStatus b) => b.Outcome switch
     {
-        BlightOutcomeCode.Underway => b.Flagged
+        BlightOutcomeCode.Started => b.Flagged
             ? ClientText.T("Releasing: flagged by the holding's screening posts. Hold 30 s under its fire.")
             : ClientText.T("Releasing: hold 30 s within 10 km."),
-        BlightOutcomeCode.Released => ClientText.F("Released: production −{0:0}% for {1:0.#} h. Sol posts a bounty on you.", b.Cut * 100, b.Hours),
-        BlightOutcomeCode.NotBlightable => ClientText.T("Protected space: never a target."),
+        BlightOutcomeCode.Done => ClientText.F("Released: production −{0:0}% for {1:0.#} h. Sol posts a bounty on you.", b.Cut * 100, b.Hours),
+        BlightOutcomeCode.Protected => ClientText.T("Protected space: never a target."),
         BlightOutcomeCode.Refuge => ClientText.T("A refuge: never a target."),
-        BlightOutcomeCode.NotHostile => ClientText.T("Only a player's holding in wartime can be targeted."),
-        BlightOutcomeCode.OwnFaction => ClientText.T("That holding is your own side's."),
-        BlightOutcomeCode.NoWar => ClientText.T("Not wartime: it needs a conquest window or your side's siege."),
-        BlightOutcomeCode.RefuseLocked => ClientText.T("That holding is locked out after its last debuff."),
-        BlightOutcomeCode.RefuseStronger => ClientText.T("A debuff at least as strong is on it now."),
+        BlightOutcomeCode.NotAHolding => ClientText.T("Only a player's holding in wartime can be targeted."),
+        BlightOutcomeCode.OwnSide => ClientText.T("That holding is your own side's."),
+        BlightOutcomeCode.NotWartime => ClientText.T("Not wartime: it needs a conquest window or your side's siege."),
+        BlightOutcomeCode.LockedOut => ClientText.T("That holding is locked out after its last debuff."),
+        BlightOutcomeCode.Weaker => ClientText.T("A debuff at least as strong is on it now."),
         BlightOutcomeCode.NoSkill => ClientText.T("Using one needs Blight Deployment."),
         BlightOutcomeCode.NoCanister => ClientText.T("No canister aboard."),
-        BlightOutcomeCode.TooFar => ClientText.T("Too far: within 10 km of the holding."),
+        BlightOutcomeCode.OutOfRange => ClientText.T("Too far: within 10 km of the holding."),
         BlightOutcomeCode.Lost => ClientText.T("The carrier was destroyed: the canister is lost."),
         BlightOutcomeCode.Docked => ClientText.T("Undock to release it."),
         _ => ClientText.T("Release broken off."),

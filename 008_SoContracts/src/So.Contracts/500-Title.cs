@@ -10,7 +10,6 @@ public enum TitleSaleCommandCode : byte
     CancelOffer = 4,// retract the sender's offer OfferId
     Remove = 5,     // cascade-drop links to the sender's authored letter
     Blank = 6,      // pull the sender's plain letter off clean
-    Cancel = CancelOffer,
     Decline = 7,
 }
 

@@ -9,7 +9,4 @@ public enum AlertCommandCode
     StopAll,     // stop the whole relay
     None,
     NotifyOwn,
-    NotifyEmail = EmailOn,
-    NotifyEmailOff = EmailOff,
-    NotifyPushOff = PushOffAll,
 }

@@ -301,10 +301,10 @@ public sealed class PromptContext
     {
         var code = job switch
         {
-            "mine" => FleetJobCode.MiningRun,
-            "guard" => FleetJobCode.GuardStation,
+            "mine" => FleetJobCode.Mine,
+            "guard" => FleetJobCode.Guard,
             "scout" => FleetJobCode.Scout,
-            "stay" => FleetJobCode.Idle,
+            "stay" => FleetJobCode.Stay,
             _ => (FleetJobCode?)null,
         };
         var allowed = risk switch
@@ -316,7 +316,7 @@ public sealed class PromptContext
         };
         if (ship is null)
             throw new FormatException("ship");
-        var built = new Intent(IntentKind.FleetJob) { Fleet = ParseAliasId(ship), Risk = allowed, Job = code ?? FleetJobCode.Idle };
+        var built = new Intent(IntentKind.FleetJob) { Fleet = ParseAliasId(ship), Risk = allowed, Job = code ?? FleetJobCode.Stay };
         // A job left out of the call keeps what the ship already does, so changing
         // only the risk of a mining ship does not tell it to stay.
         if (code is null)

@@ -23,7 +23,7 @@ public static class AlienReading
         var continuing = false;
         foreach (var run in text.Runs)
         {
-            var opaque = run.Kind is AlienRunKind.Known or AlienRunKind.UseConcept;
+            var opaque = run.Kind is AlienRunKind.Word or AlienRunKind.Name;
             if (opaque && run.Text.Length == 0)
             {
                 if (!continuing) Word(output, Untranslated);
@@ -31,7 +31,7 @@ public static class AlienReading
                 continue;
             }
             continuing = false;
-            if (run.Kind == AlienRunKind.Text) output.Append(run.Text);
+            if (run.Kind == AlienRunKind.Punctuation) output.Append(run.Text);
             else Word(output, run.Text);
         }
         return output.ToString();

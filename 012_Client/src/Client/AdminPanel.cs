@@ -49,7 +49,7 @@ public sealed class AdminPanel : IFullPanel
         if (Open) { Close(ui); return; }
         if (offline && online == null) { Open = true; return; }
         var admin = online?.Admin;
-        if (admin == null || admin.Role == AdminRole.Pilot) return;
+        if (admin == null || admin.Role == AdminRole.None) return;
         Open = true;
         _receiptsSeen = online.AdminReceipts;
         // Unlocked sessions have no code: the panel is already up.
@@ -106,12 +106,12 @@ public sealed class AdminPanel : IFullPanel
             float spawnW = 170 * s;
             if (ui.Button("admin.creatures.spawn", new UiRect(x, y, spawnW, rowH), Loc.T("Spawn near me"), small, picked != null) && picked != null)
             {
-                online.AdminRequest(new AdminRequest { Action = AdminAction.SpawnCreature, Item = picked.Id });
+                online.AdminRequest(new AdminRequest { Action = AdminAction.FaunaSpawn, Item = picked.Id });
                 _status = Loc.F("Asking for {0}, held ahead of your ship...", Loc.Name(picked.Name));
             }
             if (ui.Button("admin.creatures.clear", new UiRect(x + spawnW + 6 * s, y, 170 * s, rowH), Loc.T("Clear spawned"), small))
             {
-                online.AdminRequest(new AdminRequest { Action = AdminAction.SpawnCreature, Item = "" });
+                online.AdminRequest(new AdminRequest { Action = AdminAction.FaunaSpawn, Item = "" });
                 _status = Loc.T("Clearing the creatures you put down...");
             }
             y += rowH + 4 * s;
@@ -138,7 +138,7 @@ public sealed class AdminPanel : IFullPanel
                      GameClient online, double now)
     {
         var admin = online.Admin;
-        if (admin == null || admin.Role == AdminRole.Pilot) { Open = false; return; }
+        if (admin == null || admin.Role == AdminRole.None) { Open = false; return; }
 
         // A new result since we last looked: show it once.
         if (online.AdminReceipts != _receiptsSeen)
@@ -205,7 +205,7 @@ public sealed class AdminPanel : IFullPanel
 
         if (_page == Page.Creatures)
         {
-            DrawCreatures(ui, new UiRect(x, y, rect.W - 2 * pad, rect.Bottom - pad - y), body, small, online, Allowed(AdminAction.SpawnCreature));
+            DrawCreatures(ui, new UiRect(x, y, rect.W - 2 * pad, rect.Bottom - pad - y), body, small, online, Allowed(AdminAction.FaunaSpawn));
             return;
         }
         if (_page == Page.Ships)
@@ -260,20 +260,20 @@ public sealed class AdminPanel : IFullPanel
             double.TryParse(_y, System.Globalization.NumberStyles.Float, invariant, out double py);
             double.TryParse(_tonnes, System.Globalization.NumberStyles.Float, invariant, out double t);
             long.TryParse(_amount, System.Globalization.NumberStyles.None, invariant, out long credits);
-            if (action == AdminAction.DelChat) double.TryParse(_lines, System.Globalization.NumberStyles.None, invariant, out t);
+            if (action == AdminAction.DeleteChat) double.TryParse(_lines, System.Globalization.NumberStyles.None, invariant, out t);
             online.AdminRequest(new AdminRequest
             {
                 Action = action, Target = _target.Trim(), Reason = _reason.Trim(),
                 Minutes = minutes, SystemId = system, X = px, Y = py,
-                Item = action == AdminAction.Rename ? item.Trim() : _item.Trim(),
+                Item = action == AdminAction.ForceRename ? item.Trim() : _item.Trim(),
                 Quantity = t, On = on, Command = command.Trim(), Amount = credits,
             });
             _status = $"{action}: sent...";
-            if (action == AdminAction.Audit) { _showAudit = true; _showStore = false; _showText = false; }
+            if (action == AdminAction.ViewAudit) { _showAudit = true; _showStore = false; _showText = false; }
             if (action == AdminAction.Lookup) { _showAudit = false; _showStore = false; _showText = false; }
-            if (action is AdminAction.Wordlist or AdminAction.GrantCredits or AdminAction.GrantApprove
-                or AdminAction.GrantReject or AdminAction.Grants or AdminAction.Reports
-                or AdminAction.Report or AdminAction.Queue or AdminAction.Art) { _showAudit = false; _showStore = false; _showText = true; }
+            if (action is AdminAction.WordFilter or AdminAction.GrantPropose or AdminAction.GrantApprove
+                or AdminAction.GrantReject or AdminAction.GrantList or AdminAction.ReportQueue
+                or AdminAction.ReportResolve or AdminAction.Appeals or AdminAction.ArtRequests) { _showAudit = false; _showStore = false; _showText = true; }
         }
         // The player to act on, the reason the audit log keeps, and how long.
         float fx = Box("admin.target", "Pilot name or account id", x, 250 * s, ref _target, 64);
@@ -286,14 +286,14 @@ public sealed class AdminPanel : IFullPanel
         if (Tool(AdminAction.Kick, "Kick")) Ask(AdminAction.Kick);
         if (Tool(AdminAction.Mute, "Mute")) Ask(AdminAction.Mute);
         if (Tool(AdminAction.Unmute, "Unmute")) Ask(AdminAction.Unmute);
-        if (Tool(AdminAction.Ban, "Ban (minutes)", 120)) Ask(AdminAction.Ban);
+        if (Tool(AdminAction.TempBan, "Ban (minutes)", 120)) Ask(AdminAction.TempBan);
         EndRow();
-        if (Tool(AdminAction.BanForever, "Ban forever", 120)) Ask(AdminAction.BanForever);
+        if (Tool(AdminAction.PermBan, "Ban forever", 120)) Ask(AdminAction.PermBan);
         if (Tool(AdminAction.Unban, "Unban")) Ask(AdminAction.Unban);
-        if (Tool(AdminAction.GoToPilot, "Go to pilot", 120)) Ask(AdminAction.GoToPilot);
-        if (Tool(AdminAction.Audit, "Audit log")) Ask(AdminAction.Audit);
+        if (Tool(AdminAction.TeleportToPlayer, "Go to pilot", 120)) Ask(AdminAction.TeleportToPlayer);
+        if (Tool(AdminAction.ViewAudit, "Audit log")) Ask(AdminAction.ViewAudit);
         EndRow(4 * s);
-        if (Allowed(AdminAction.Goto) || Allowed(AdminAction.Spawn))
+        if (Allowed(AdminAction.TeleportToZone) || Allowed(AdminAction.SpawnItem))
         {
             fx = Box("admin.system", "System id", x, 100 * s, ref _system, 10);
             fx = Box("admin.x", "X (m)", fx, 110 * s, ref _x, 12);
@@ -302,9 +302,9 @@ public sealed class AdminPanel : IFullPanel
             Box("admin.tonnes", "Tonnes", fx, 90 * s, ref _tonnes, 8);
             y += small.LineHeight + 2 * s;
             EndRow();
-            if (Tool(AdminAction.Goto, "Go to zone", 120)) Ask(AdminAction.Goto);
-            if (Tool(AdminAction.Spawn, "Spawn item", 120)) Ask(AdminAction.Spawn);
-            if (Tool(AdminAction.SpawnHull, "Spawn test ship", 140)) Ask(AdminAction.SpawnHull);
+            if (Tool(AdminAction.TeleportToZone, "Go to zone", 120)) Ask(AdminAction.TeleportToZone);
+            if (Tool(AdminAction.SpawnItem, "Spawn item", 120)) Ask(AdminAction.SpawnItem);
+            if (Tool(AdminAction.TestShip, "Spawn test ship", 140)) Ask(AdminAction.TestShip);
             if (Tool(AdminAction.RemoveShip, "Remove ship (id)", 150)) Ask(AdminAction.RemoveShip);
             EndRow();
             if (Tool(AdminAction.Invisible, admin.Invisible ? "Invisible: on" : "Invisible: off", 150))
@@ -313,50 +313,50 @@ public sealed class AdminPanel : IFullPanel
                 Ask(AdminAction.Invulnerable, on: !admin.Invulnerable);
             EndRow(4 * s);
         }
-        if (Allowed(AdminAction.ProtectOn) || Allowed(AdminAction.DelChat)
+        if (Allowed(AdminAction.SafePortReset) || Allowed(AdminAction.DeleteChat)
             || Allowed(AdminAction.Summon))
         {
             fx = Box("admin.newname", "New name (rename; empty clears)", x, 250 * s, ref _newName, 32);
             fx = Box("admin.lines", "Chat lines (0 = all)", fx, 140 * s, ref _lines, 4);
-            if (Allowed(AdminAction.Reports))
+            if (Allowed(AdminAction.ReportQueue))
                 Box("admin.reportid", "Report id (empty: open list; all)", fx, 230 * s, ref _reportId, 40);
             y += small.LineHeight + 2 * s;
             EndRow();
-            if (Tool(AdminAction.ProtectOn, "Safe port", 110)) Ask(AdminAction.ProtectOn);
-            if (Tool(AdminAction.Rename, "Rename", 100)) Ask(AdminAction.Rename, item: _newName);
-            if (Tool(AdminAction.DelChat, "Delete chat", 120)) Ask(AdminAction.DelChat);
+            if (Tool(AdminAction.SafePortReset, "Safe port", 110)) Ask(AdminAction.SafePortReset);
+            if (Tool(AdminAction.ForceRename, "Rename", 100)) Ask(AdminAction.ForceRename, item: _newName);
+            if (Tool(AdminAction.DeleteChat, "Delete chat", 120)) Ask(AdminAction.DeleteChat);
             if (Tool(AdminAction.Summon, "Summon", 100)) Ask(AdminAction.Summon);
             if (Tool(AdminAction.Freeze, "Freeze", 90)) Ask(AdminAction.Freeze, on: true);
             if (Tool(AdminAction.Freeze, "Release", 90)) Ask(AdminAction.Freeze);
             EndRow();
-            if (Tool(AdminAction.Reports, "Reports", 90)) Ask(AdminAction.Reports, command: _reportId);
-            if (Tool(AdminAction.Report, "Resolve", 90)) Ask(AdminAction.Report, command: _reportId.Trim() + " resolve");
-            if (Tool(AdminAction.Report, "Dismiss", 90)) Ask(AdminAction.Report, command: _reportId.Trim() + " dismiss");
+            if (Tool(AdminAction.ReportQueue, "Reports", 90)) Ask(AdminAction.ReportQueue, command: _reportId);
+            if (Tool(AdminAction.ReportResolve, "Resolve", 90)) Ask(AdminAction.ReportResolve, command: _reportId.Trim() + " resolve");
+            if (Tool(AdminAction.ReportResolve, "Dismiss", 90)) Ask(AdminAction.ReportResolve, command: _reportId.Trim() + " dismiss");
             EndRow(4 * s);
         }
-        if (Allowed(AdminAction.GrantCredits) || Allowed(AdminAction.Wordlist))
+        if (Allowed(AdminAction.GrantPropose) || Allowed(AdminAction.WordFilter))
         {
             fx = Box("admin.amount", "Grant credits", x, 130 * s, ref _amount, 9);
             Box("admin.command", "Grant id, or filter: list | add <word> | remove <word>", fx, 400 * s, ref _command, 100);
             y += small.LineHeight + 2 * s;
             EndRow();
-            if (Tool(AdminAction.GrantCredits, "Propose grant", 130)) Ask(AdminAction.GrantCredits);
+            if (Tool(AdminAction.GrantPropose, "Propose grant", 130)) Ask(AdminAction.GrantPropose);
             if (Tool(AdminAction.GrantApprove, "Approve", 90)) Ask(AdminAction.GrantApprove, command: _command);
             if (Tool(AdminAction.GrantReject, "Reject", 80)) Ask(AdminAction.GrantReject, command: _command);
-            if (Tool(AdminAction.Grants, "Grants", 80)) Ask(AdminAction.Grants);
-            if (Tool(AdminAction.Wordlist, "Word filter", 110)) Ask(AdminAction.Wordlist, command: _command);
+            if (Tool(AdminAction.GrantList, "Grants", 80)) Ask(AdminAction.GrantList);
+            if (Tool(AdminAction.WordFilter, "Word filter", 110)) Ask(AdminAction.WordFilter, command: _command);
             EndRow(4 * s);
         }
-        if (Allowed(AdminAction.Queue) || Allowed(AdminAction.Art))
+        if (Allowed(AdminAction.Appeals) || Allowed(AdminAction.ArtRequests))
         {
             Box("admin.queue", "Appeals: [all | id | sanctions <pilot> | add <sanction> <text> | id uphold|lift|shorten <min>]  Art: [all | key | key approve...]", x, 640 * s, ref _queueLine, 400);
             y += small.LineHeight + 2 * s;
             EndRow();
-            if (Tool(AdminAction.Queue, "Appeals", 100)) Ask(AdminAction.Queue, command: _queueLine);
-            if (Tool(AdminAction.Art, "Art requests", 130)) Ask(AdminAction.Art, command: _queueLine);
+            if (Tool(AdminAction.Appeals, "Appeals", 100)) Ask(AdminAction.Appeals, command: _queueLine);
+            if (Tool(AdminAction.ArtRequests, "Art requests", 130)) Ask(AdminAction.ArtRequests, command: _queueLine);
             EndRow(4 * s);
         }
-        if (Allowed(AdminAction.Store))
+        if (Allowed(AdminAction.StoreManage))
         {
             // The store's command language, parsed on the server. Every
             // change needs the reason box; the audit log records it.
@@ -398,7 +398,7 @@ public sealed class AdminPanel : IFullPanel
                 else
                 {
                     lines.Add($"{(look.Name.Length > 0 ? look.Name : "(no name)")}   account {look.AccountId}"
-                        + (look.Role != AdminRole.Pilot ? $"   [{look.Role}]" : ""));
+                        + (look.Role != AdminRole.None ? $"   [{look.Role}]" : ""));
                     lines.Add($"{(look.Online ? "Online" : "Offline (last save)")} in {(look.SystemName.Length > 0 ? look.SystemName : "?")} (system {look.SystemId}) at ({look.X:0}, {look.Y:0})"
                         + (look.DockedAt.Length > 0 ? $", docked at {look.DockedAt}" : "")
                         + (look.Online ? $"   ship {look.ShipId} {look.HullId}   {look.Credits:N0} cr" : ""));

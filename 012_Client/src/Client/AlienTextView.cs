@@ -174,12 +174,12 @@ internal static class AlienTextView
     /// <summary>The comprehension band of a score.</summary>
     static ComprehensionBand BandOf(double p) => p switch
     {
-        >= 90 => ComprehensionBand.Fluent,
-        >= 75 => ComprehensionBand.Conversational,
+        >= 90 => ComprehensionBand.Technical,
+        >= 75 => ComprehensionBand.Conversant,
         >= 55 => ComprehensionBand.Working,
         >= 30 => ComprehensionBand.Partial,
-        >= 10 => ComprehensionBand.Fragmentary,
-        _ => ComprehensionBand.None,
+        >= 10 => ComprehensionBand.Fragments,
+        _ => ComprehensionBand.Unintelligible,
     };
 
     /// <summary>Where the player is, the place's name, centred, with its translation and a count of its other names.</summary>

@@ -21,7 +21,7 @@ internal static partial class ArtGallery
             Reward = reward, IssuerSystem = 9, IssuerBody = 1, TargetSystem = 9, TargetBody = 1, TargetName = target,
             Status = JobStatusCode.Reserved, UntilUnixSeconds = until, DeadlineMinutes = 40,
         };
-        var jobs = new[] { Job("9.1.100.4", JobKindCode.Deliver, "Tidepool", 1900), Job("9.1.100.5", JobKindCode.Deliver, "Wetdock", 1200) };
+        var jobs = new[] { Job("9.1.100.4", JobKindCode.Delivery, "Tidepool", 1900), Job("9.1.100.5", JobKindCode.Delivery, "Wetdock", 1200) };
         typeof(GameClient).GetProperty("Jobs").SetValue(conn, jobs);
         typeof(GameClient).GetProperty("Board").SetValue(conn, new JobBoard { SystemId = 9, BodyId = 1, Offers = [], MaxActive = 5 });
         var panel = new LogisticsPanel();

@@ -31,7 +31,7 @@ internal static partial class ArtGallery
         };
         var delivered = new JobInfo
         {
-            Id = "9.1.100.4", Kind = JobKindCode.Deliver, Faction = "organic", Quantity = 6,
+            Id = "9.1.100.4", Kind = JobKindCode.Delivery, Faction = "organic", Quantity = 6,
             TargetName = "Tidepool", Reward = 1900, DeadlineMinutes = 45, Danger = 0.3, Item = "cargo",
         };
         typeof(GameClient).GetProperty("Board").SetValue(conn, new JobBoard { SystemId = 9, BodyId = 1, Offers = [manual, delivered], MaxActive = 5 });
@@ -52,7 +52,7 @@ internal static partial class ArtGallery
         if (done)
         {
             notices.Post(NoticeLevel.Good,
-                LogisticsPanel.JobResultText(new JobResult { Outcome = JobStatusCode.Completed, Credits = 450, Xp = 120 }).text,
+                LogisticsPanel.JobResultText(new JobResult { Outcome = JobStatusCode.Done, Credits = 450, Xp = 120 }).text,
                 0, NoticeSubject.Exploration, 0, true);
             (string text, NoticeLevel level) = AlienComms.IntroText(new IntroNotice { Step = 3, Steps = 5, Done = 1, Lessons = 1 }, "organic");
             notices.Post(level, text, 0, NoticeSubject.Exploration, 0, sticky: true);

@@ -181,7 +181,7 @@ public sealed partial class GalaxyMap : IFullPanel
         if (latest.Count == 0) return;
         // Headlines get an icon when the art is there.
         var iconOk = !ArtImages.Disabled
-            && GameArt.FirstFound("icons", GameArt.NewsIcon(NewsKindCode.Declaration)) != null;
+            && GameArt.FirstFound("icons", GameArt.NewsIcon(NewsKindCode.WarDeclared)) != null;
         var iconPx = MathF.Round(MathF.Max(font.LineHeight, 22f * s));
         var textH = iconOk ? iconPx : font.LineHeight;
         var rowH = textH + 4f * s;
@@ -199,13 +199,13 @@ public sealed partial class GalaxyMap : IFullPanel
             var ty = iconOk ? row + (iconPx - font.LineHeight) / 2f : row;
             var colour = h.Kind switch
             {
-                NewsKindCode.Declaration or NewsKindCode.Battle or NewsKindCode.Front or NewsKindCode.Skirmish
+                NewsKindCode.WarDeclared or NewsKindCode.Battle or NewsKindCode.FrontShifted or NewsKindCode.Skirmish
                     => FrontColour,
-                NewsKindCode.Bereavement or NewsKindCode.Blockade or NewsKindCode.Revolt or NewsKindCode.Tribunal or NewsKindCode.Disorder
+                NewsKindCode.Bereavement or NewsKindCode.Blockade or NewsKindCode.Uprising or NewsKindCode.Tribunal or NewsKindCode.Disorder
                     => UnrestColour,
-                NewsKindCode.Allegiance or NewsKindCode.TruceForm or NewsKindCode.Relief
+                NewsKindCode.Allegiance or NewsKindCode.Peace or NewsKindCode.Relief
                     => Theme.Rgba(120, 230, 150),
-                NewsKindCode.Election or NewsKindCode.Treaty or NewsKindCode.Alliance or NewsKindCode.Recognition
+                NewsKindCode.Election or NewsKindCode.PactSigned or NewsKindCode.AllianceJoins or NewsKindCode.Recognition
                     => HistoryColour,
                 _ => Theme.Text,
             };

@@ -108,7 +108,7 @@ internal sealed class LooksPanel : IFullPanel
 
         foreach (FleetShipInfo s in online.Fleet?.Ships ?? Array.Empty<FleetShipInfo>())
         {
-            if (s.Status != FleetStatusCode.Destroyed && s.Hull.Length > 0)
+            if (s.Status != FleetStatusCode.Lost && s.Hull.Length > 0)
             {
                 hulls.Add(SkinArt.Of(s.Hull));
             }

@@ -536,16 +536,16 @@ internal sealed class SettingsPanel : IFullPanel
         if (a.EmailAvailable)
         {
             if (ui.Checkbox("settings.alert_email", new UiRect(x, ry, w, 26 * s), Loc.F("Email if no phone (max {0}/day)", Math.Max(1, a.EmailPerDay)), small, ref email))
-            { online.Alert(email ? AlertCommandCode.NotifyEmail : AlertCommandCode.NotifyOwn); }
+            { online.Alert(email ? AlertCommandCode.EmailOn : AlertCommandCode.NotifyOwn); }
         }
         else { ui.Label(small, x, ry + 4 * s, Loc.T("Alert emails: unavailable"), Theme.TextDim); }
         ry += 30 * s;
         // Stop phone turns off the devices; Unsubscribe stops all alerts.
         float half = (w - 6 * s) / 2;
         if (ui.Button("settings.alert_push_off", new UiRect(x, ry, half, 26 * s), Loc.T("Stop phone"), small, 5 * s, enabled: a.PushDevices > 0))
-        { online.Alert(AlertCommandCode.NotifyPushOff); }
+        { online.Alert(AlertCommandCode.PushOffAll); }
         if (ui.Button("settings.alert_stop_all", new UiRect(x + half + 6 * s, ry, half, 26 * s), Loc.T("Unsubscribe"), small, 5 * s, enabled: a.PushDevices > 0 || a.EmailEnabled))
-        { online.Alert(AlertCommandCode.NotifyEmailOff); }
+        { online.Alert(AlertCommandCode.EmailOff); }
         if (a.Note.Length > 0) { ui.Label(small, x, qr.Bottom + 2 * s, a.Note.Length > 64 ? a.Note[..63] + "…" : a.Note, Theme.Warning); }
     }
 

@@ -18,7 +18,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         bool docked = online.DockedBody is { } || _boardForSheet;
         bool supply = _postKind == PlayerContractKindCode.Supply;
         bool hunting = _postKind is PlayerContractKindCode.Hunter or PlayerContractKindCode.Bounty;
-        bool delivery = _postKind == PlayerContractKindCode.PlayerDelivery;
+        bool delivery = _postKind == PlayerContractKindCode.Delivery;
         var offered = delivery ? DeliveryGoods(online) : [];
         var wanted = supply ? SupplyGoods() : [];
 
@@ -83,7 +83,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
 
         var jobs = online.MyContracts?.Contracts ?? [];
         var postKind = _postKind;
-        var max = postKind == PlayerContractKindCode.PlayerDelivery
+        var max = postKind == PlayerContractKindCode.Delivery
             ? online.MyContracts?.Limit ?? MarketRules.ContractLimit(postKind, 0)
             : MarketRules.ContractLimit(postKind, 0);
         var open = jobs.Count(k => k.Kind == postKind && k.State == ContractStateCode.Open && !k.Taken);
@@ -94,7 +94,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         // What job this is.
         const float f = 28f, numW = 90f;
         var tw = (w - 18f * s) / 4f;
-        PlayerContractKindCode[] kinds = [PlayerContractKindCode.PlayerDelivery, PlayerContractKindCode.Supply, PlayerContractKindCode.Hunter, PlayerContractKindCode.Bounty];
+        PlayerContractKindCode[] kinds = [PlayerContractKindCode.Delivery, PlayerContractKindCode.Supply, PlayerContractKindCode.Hunter, PlayerContractKindCode.Bounty];
         foreach (var kind in kinds)
         {
             var tab = new UiRect(x + (byte)kind * (tw + 6f * s), y, tw, 24f * s);

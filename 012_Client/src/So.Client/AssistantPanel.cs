@@ -82,7 +82,7 @@ public sealed class AssistantPanel : IFullPanel
                 foreach (var paragraph in entry.Body)
                     add(KeyBindings.Expand(T(paragraph)), body, Theme.Text);
             }
-            if (reply.Kind is AssistantReplyKind.Plan or AssistantReplyKind.Answer
+            if (reply.Kind is AssistantReplyKind.Preview or AssistantReplyKind.Answer
                 && reply.PlanId != Guid.Empty)
                 add(CostLine(reply), small,
                     reply.Risk == AssistantRisk.Consequence ? Theme.Warning : Theme.TextDim);
@@ -185,7 +185,7 @@ public sealed class AssistantPanel : IFullPanel
     {
         var result = new List<(string, string, AssistantAction)>();
         if (reply is null || pending) return result;
-        if ((reply.Kind is AssistantReplyKind.Plan or AssistantReplyKind.Answer)
+        if ((reply.Kind is AssistantReplyKind.Preview or AssistantReplyKind.Answer)
             && reply.PlanId != Guid.Empty)
         {
             result.Add(("confirm", T("Confirm"), AssistantAction.Confirm));
@@ -238,8 +238,8 @@ public sealed class AssistantPanel : IFullPanel
     private static uint KindColour(AssistantReplyKind kind) => kind switch
     {
         AssistantReplyKind.Danger => Theme.Hostile,
-        AssistantReplyKind.Answer or AssistantReplyKind.Unclear or AssistantReplyKind.Failed => Theme.Warning,
-        AssistantReplyKind.Done => Theme.Good,
+        AssistantReplyKind.Answer or AssistantReplyKind.NotUnderstood or AssistantReplyKind.Failed => Theme.Warning,
+        AssistantReplyKind.Changed => Theme.Good,
         _ => Theme.Accent,
     };
 }

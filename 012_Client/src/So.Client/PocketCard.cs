@@ -124,14 +124,14 @@ internal static class PocketGallery
             (Loc.T("The signal is being broken (the holder's card only)"), "Gate 4107  ·  yours  ·  active  ·  to Harrow's Reach (58 jumps)  ·  toll 1,200 cr",
                 yours with { HackProgress = 0.63 }, null),
             (Loc.T("Inside the pocket: the dormant ring"), "Gate 536870915  ·  dormant  ·  no link",
-                new GateInfo { GateId = 536_870_915, Status = GateStatusCode.Collapsed, Pocket = Sim.World.PocketGate.Inside }, null),
+                new GateInfo { GateId = 536_870_915, Status = GateStatusCode.Dead, Pocket = Sim.World.PocketGate.Inside }, null),
         };
         // One notice of each kind, the breach at three levels with its clock running down.
         var notices = new[]
         {
-            Sig(PocketSignalKind.GateNear, 4107, 7, 172_800), Sig(PocketSignalKind.GateGone, 4107, 7, 172_800),
-            Sig(PocketSignalKind.GateProgress, 4107, 7), Sig(PocketSignalKind.HackBegan, 4107, 9, 170_000, 1),
-            Sig(PocketSignalKind.HackBegan, 4107, 9, 86_000, 2), Sig(PocketSignalKind.HackBegan, 4107, 9, 2_000, 3),
+            Sig(PocketSignalKind.GateNear, 4107, 7, 172_800), Sig(PocketSignalKind.Lost, 4107, 7, 172_800),
+            Sig(PocketSignalKind.GateProgress, 4107, 7), Sig(PocketSignalKind.Connecting, 4107, 9, 170_000, 1),
+            Sig(PocketSignalKind.Connecting, 4107, 9, 86_000, 2), Sig(PocketSignalKind.Connecting, 4107, 9, 2_000, 3),
             Sig(PocketSignalKind.HackEnded, 4107, 7), Sig(PocketSignalKind.GateRested, 0, 12),
         };
 
@@ -178,7 +178,7 @@ internal static class PocketGallery
         renderer.Resize(CellW, CellH);
         var model = stations.ModelNow(renderer, def);
         if (model == null) { Console.WriteLine("Pocket proof: the gate model failed to load."); return 1; }
-        var changeDormant = new GateInfo { GateId = 4107, Status = GateStatusCode.Collapsed, Pocket = Sim.World.PocketGate.Inside };
+        var changeDormant = new GateInfo { GateId = 4107, Status = GateStatusCode.Dead, Pocket = Sim.World.PocketGate.Inside };
         var yours0 = new GateInfo { GateId = 4107, Status = GateStatusCode.Active, Pocket = Sim.World.PocketGate.Hidden, HackProgress = 0.78 };
         const uint human = 0xFFF6100Bu;
         // The first moment, from two seconds on, at which the gate shows the wanted look.

@@ -80,7 +80,7 @@ internal static class StorySheet
                     JobInfo row = new()
                     {
                         Id = StoryLines.JobId(line.Id, step.Number, k, 0),
-                        Kind = JobKindCode.Story,
+                        Kind = JobKindCode.StoryStep,
                         Grade = StoryLines.GradeOf(ending.Verb),
                         Item = ending.Target ?? "",
                         Quantity = ending.Quantity,

@@ -25,7 +25,7 @@ internal static class FortGallery
 
         var underConstruction = new FortInfo
         {
-            FortId = 1, BodyId = 3, Size = FortSizeCode.Large, State = FortStateCode.UnderConstruction,
+            FortId = 1, BodyId = 3, Size = FortSizeCode.Bastion, State = FortStateCode.Site,
             YouOwn = true, YourSide = true, Done = 0.26, SiteHealth = 0.82, Builders = 4,
             AssemblySeconds = 301000,
             Parts =
@@ -83,7 +83,7 @@ internal static class FortGallery
         };
         var wreck = new FortInfo
         {
-            FortId = 6, Size = FortSizeCode.Large, State = FortStateCode.Wreck, YouOwn = true, YourSide = true, RestoreCredits = 56_000_000,
+            FortId = 6, Size = FortSizeCode.Bastion, State = FortStateCode.Wreck, YouOwn = true, YourSide = true, RestoreCredits = 56_000_000,
             RestoreBill = [
                 new GateLineInfo { Name = "Hull Steel", Needed = 4800 },
                 new GateLineInfo { Name = "Iridium Bar", Needed = 3600 },
@@ -91,7 +91,7 @@ internal static class FortGallery
         };
         var strangers = new FortInfo
         {
-            FortId = 7, Size = FortSizeCode.Large, State = FortStateCode.Standing, OwnerName = "Kessler Yards",
+            FortId = 7, Size = FortSizeCode.Bastion, State = FortStateCode.Standing, OwnerName = "Kessler Yards",
             Layers = [0, 0.41, 1], Attacking = true,
         };
         var panels = new (string Label, FortInfo? Site, uint BodyId, bool Accepted)[]

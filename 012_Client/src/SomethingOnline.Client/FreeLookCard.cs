@@ -165,8 +165,8 @@ internal sealed class FreeLookCard
                     {
                         lines.Add(f.State switch
                         {
-                            FaunaStateCode.Hunting => Loc.T("Hunting"),
-                            FaunaStateCode.Fleeing => Loc.T("Breaking off"),
+                            FaunaStateCode.Hunt => Loc.T("Hunting"),
+                            FaunaStateCode.Flee => Loc.T("Breaking off"),
                             FaunaStateCode.Dead => Loc.T("Dead"),
                             FaunaStateCode.Entering => Loc.T("Stirring"),
                             _ => Loc.T("Drifting"),

@@ -75,7 +75,7 @@ public static partial class Program
 
     private static readonly HackSystemCode[] HackPicks =
     {
-        HackSystemCode.Any,
+        HackSystemCode.All,
         HackSystemCode.Weapons,
         HackSystemCode.Engines,
         HackSystemCode.Shields,
@@ -297,7 +297,7 @@ public static partial class Program
             if (pick != HackSystemCode.Distress || online.Skills.LiveRank("survey.distress_cutting") >= 1)
                 return pick;
         }
-        return HackSystemCode.Any;
+        return HackSystemCode.All;
     }
 
     private static HudHacks? HackStrip(GameClient online)

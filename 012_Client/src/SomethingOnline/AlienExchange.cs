@@ -51,7 +51,7 @@ internal sealed class AlienComms
         if (online.EncounterViews != _encounterViews)
         {
             _encounterViews = online.EncounterViews;
-            if (online.Encounter is { Phase: EncounterPhaseCode.Offers }) Encounters.Show();
+            if (online.Encounter is { Phase: EncounterPhaseCode.Open }) Encounters.Show();
             // The alien's voice: one line a hail, when one is written and has arrived.
             if (online.Encounter is { Phase: EncounterPhaseCode.Hail, Closed: false } v
                 && v.Instance != _barked
@@ -145,7 +145,7 @@ internal sealed class AlienComms
         bool recording = online.Lexicons?.Recording ?? false;
         if (ui.Button("alien-record", new UiRect(r.Right - pad - 70 * S - 8 * S - 96 * S, y, 96 * S, rowH),
                 recording ? Loc.T("Recording") : Loc.T("Record"), small, 4 * S))
-            online.Lexicon(recording ? LexiconCommandCode.StopRecord : LexiconCommandCode.Record);
+            online.Lexicon(recording ? LexiconCommandCode.StopRecording : LexiconCommandCode.StartRecording);
         if (language is not null)
         {
             string tag = Loc.F("{0} {1:0}", language.Band, language.Effective) +
@@ -293,13 +293,13 @@ internal sealed class AlienComms
             string summary = Loc.F("{0} · {1} entries · +{2} new", l.Label, l.Entries, l.NewEntries)
                 + (l.OfficeNew.Length > 0 ? " · " + Loc.F("new to offices: {0}", l.OfficeNew) : "");
             if (l.OfficeOffer > 0)
-                row("lex-sell-" + l.ItemId, summary, Loc.F("Sell {0} cr", l.OfficeOffer), () => online.Lexicon(LexiconCommandCode.Sell, l.ItemId));
+                row("lex-sell-" + l.ItemId, summary, Loc.F("Sell {0} cr", l.OfficeOffer), () => online.Lexicon(LexiconCommandCode.SellToOffice, l.ItemId));
             else
-                row("lex-study-" + l.ItemId, summary, Loc.T("Study"), () => online.Lexicon(LexiconCommandCode.StudyLexicon, l.ItemId));
+                row("lex-study-" + l.ItemId, summary, Loc.T("Study"), () => online.Lexicon(LexiconCommandCode.Study, l.ItemId));
         }
         foreach (var a in lex.Archive.Take(4))
             row("lex-archive-" + a.Index, Loc.F("Archive text {0}", a.Index + 1) + (a.Owned ? " " + Loc.T("(held)") : ""),
-                a.Owned ? "" : Loc.F("Buy {0} cr", a.Price), () => online.Lexicon(LexiconCommandCode.BuyArchiveText, default, 0, "", a.Index));
+                a.Owned ? "" : Loc.F("Buy {0} cr", a.Price), () => online.Lexicon(LexiconCommandCode.BuyArchive, default, 0, "", a.Index));
         foreach (var t in lex.Texts.Take(4))
             row("lex-text-" + t.ItemId, t.Label + (t.Studied ? " " + Loc.T("(studied)") : ""),
                 t.Readable && !t.Studied ? Loc.T("Study at lab") : "", () => online.Lexicon(LexiconCommandCode.StudyText, t.ItemId));
@@ -347,59 +347,59 @@ internal sealed class AlienComms
         string where = online.Galaxy.Exists(h.SystemId) ? online.PlaceName(h.SystemId) : Loc.T("an unknown system");
         switch (h.Code)
         {
-            case HazardNoticeCode.MythTouched:
+            case HazardNoticeCode.Ejected:
                 return (Loc.F("The horizon threw you out, badly damaged: you are in {0}", where), NoticeLevel.Bad);
-            case HazardNoticeCode.MythTaken:
+            case HazardNoticeCode.VoidTouched:
                 return (VoidCard.Text(h.Detail).Item1 + ". " + Loc.T("The ship came back void-touched."), NoticeLevel.Bad);
-            case HazardNoticeCode.Misjump:
+            case HazardNoticeCode.Misjumped:
                 return (Loc.F("MISJUMP: the seam bent the jump; you arrived in {0}", where), NoticeLevel.Warn);
-            case HazardNoticeCode.Completed:
+            case HazardNoticeCode.ThroughThroat:
                 return (Loc.F("Through the throat: you are in {0}", where), NoticeLevel.Info);
-            case HazardNoticeCode.Stranger:
+            case HazardNoticeCode.StrangerInbound:
                 return (StrangerLine(online, h.SystemId, where), NoticeLevel.Warn);
-            case HazardNoticeCode.NoTransit:
+            case HazardNoticeCode.ThroatNotLearned:
                 return (Loc.T("The throat throws you back: going through a wormhole needs Wormhole Transit"), NoticeLevel.Warn);
-            case HazardNoticeCode.NotScanned:
+            case HazardNoticeCode.ThroatNotIdentified:
                 return (Loc.T("The throat throws you back: scan the mouth to identify it before you go through"), NoticeLevel.Warn);
-            case HazardNoticeCode.CoronalFront:
+            case HazardNoticeCode.HaloRising:
                 return (Loc.F("The star in {0} brightens on one side: a plasma cone comes in seconds. Get a planet between you and the star", where), NoticeLevel.Bad);
-            case HazardNoticeCode.CoronalBurn:
+            case HazardNoticeCode.HaloBurning:
                 return (Loc.T("You are in the open inside the plasma cone, and burning. Get behind a planet"), NoticeLevel.Bad);
-            case HazardNoticeCode.StaticBuild:
+            case HazardNoticeCode.ChorusCharging:
                 return (Loc.T("Static is crawling over the hull: the ring is charging it. Keep away from other ships"), NoticeLevel.Warn);
-            case HazardNoticeCode.StaticArc:
+            case HazardNoticeCode.ChorusArc:
                 return (Loc.T("Ring lightning: an arc jumped between your hull and a ship flying close"), NoticeLevel.Bad);
-            case HazardNoticeCode.Lapsed:
+            case HazardNoticeCode.SlowHour:
                 return (Loc.F("Your ship's clock is {0} minutes behind the station's. It was not, before the shimmer", 11), NoticeLevel.Warn);
-            case HazardNoticeCode.GateTaken:
+            case HazardNoticeCode.GateThrough:
                 return (Loc.F("The gate took you to {0}, and closed behind you. There is no way back through it", where), NoticeLevel.Warn);
-            case HazardNoticeCode.GateCollapse:
+            case HazardNoticeCode.GateCollapsed:
                 return (Loc.F("The shifting gate in {0} collapsed behind a ship. It will open somewhere else next time", where), NoticeLevel.Info);
-            case HazardNoticeCode.GateTooLarge:
+            case HazardNoticeCode.GateTooBig:
                 return (Loc.T("The shifting gate will not take a hull this big"), NoticeLevel.Warn);
-            case HazardNoticeCode.NovaFront:
+            case HazardNoticeCode.KilonovaFire:
                 return (Loc.F("The kilonova's fire in {0} is close: it burns through every layer. Keep to its edge", where), NoticeLevel.Bad);
-            case HazardNoticeCode.CometFront:
+            case HazardNoticeCode.CometDebris:
                 return (Loc.F("A comet is falling through {0}: its head and tail are thick with debris that strips shields", where), NoticeLevel.Bad);
-            case HazardNoticeCode.MassiveBurn:
+            case HazardNoticeCode.BowShock:
                 return (Loc.F("The runaway star's bow shock is on you in {0}: shields draining. Get off the shell", where), NoticeLevel.Bad);
-            case HazardNoticeCode.CloudBurn:
+            case HazardNoticeCode.ColdShadow:
                 return (Loc.F("The cold wanderer's shadow is over you in {0}: the cold is draining the shields", where), NoticeLevel.Warn);
-            case HazardNoticeCode.BigLightFlash:
+            case HazardNoticeCode.SupernovaLight:
                 return (Loc.F("THE BIG LIGHT in {0}: the star has gone. The flash drains shields, and the shell behind it burns through every layer. Keep ahead of the shell or away from the star", where), NoticeLevel.Bad);
-            case HazardNoticeCode.GammaCone:
+            case HazardNoticeCode.BeamRising:
                 return (Loc.F("The star in {0} brightens on one side: a gamma-ray beam comes in seconds, on a fixed line. Get a planet between you and the star", where), NoticeLevel.Bad);
-            case HazardNoticeCode.GammaBurn:
+            case HazardNoticeCode.BeamBurning:
                 return (Loc.F("You are in the gamma-ray beam in {0}: burning through every layer. Get behind a world", where), NoticeLevel.Bad);
-            case HazardNoticeCode.MergerNearby:
+            case HazardNoticeCode.ChirpRipples:
                 return (Loc.F("Ripples from a black-hole merger near {0} are in the instruments. For a week a jump may land somewhere else; plan for slack", where), NoticeLevel.Warn);
-            case HazardNoticeCode.MergerFlash:
+            case HazardNoticeCode.ChirpFlash:
                 return (Loc.F("The merger near {0} ended in a flash. New seams stand where space tore; mind your jumps", where), NoticeLevel.Warn);
-            case HazardNoticeCode.SignalAlarm:
+            case HazardNoticeCode.SignalSounding:
                 return (Loc.F("THE SIGNAL near {0} is sounding: one burst of 72 seconds, once. Listen", where), NoticeLevel.Warn);
-            case HazardNoticeCode.ThreadArrival:
+            case HazardNoticeCode.ThreadShifted:
                 return (Loc.F("THE THREAD: you crossed the cosmic string just before the jump, and the lens bent it: you arrived in {0}", where), NoticeLevel.Warn);
-            case HazardNoticeCode.ShellDeposit:
+            case HazardNoticeCode.RibCut:
                 return (Loc.F("You cut a shell rib in {0}: its Old-maker Alloy is adrift beside you. Scoop it before it fades", where), NoticeLevel.Info);
             case HazardNoticeCode.AlienHail:
                 return (Loc.T("Unknown anomaly detected. Power systems and unknown materials detected. Recommend avoid contact."), NoticeLevel.Bad);
@@ -409,7 +409,7 @@ internal sealed class AlienComms
                 return (Loc.T("It snaps its fingers"), NoticeLevel.Bad);
             case HazardNoticeCode.OneAiMoved:
                 return (Loc.F("The anomaly has left {0}", where), NoticeLevel.Info);
-            case HazardNoticeCode.DysonDim:
+            case HazardNoticeCode.StarDimmed:
                 return (Loc.F("The star of {0} burns {1:0}% dimmer than the charts say. Something fed here",
                     where, h.Share * 100), NoticeLevel.Warn);
             default:

@@ -211,7 +211,7 @@ internal sealed partial class FleetPanel : IFullPanel
                     ? Loc.F("Recover all: hired crew, arrives in {0:0.0} h, {1:N0} Cr", SystemMath.Max(0, wr.QuoteArrivesUnix - now) / 3600.0, wr.QuoteCost)
                     : Loc.T("Recover all: no crew can reach your hangar before the deadline");
                 if (ui.Button("wreck.recover." + wr.WreckId, wb, Hud.Fit(small, line, wb.W - 12 * s), small, 5f * s, wr.QuoteInTime && !(online.Credits < wr.QuoteCost)))
-                    Act(online, online.CommandWreck(wr.WreckId, Contracts.RareWreckCommandCode.Recover), "Recover all");
+                    Act(online, online.CommandWreck(wr.WreckId, Contracts.RareWreckCommandCode.RecoverAll), "Recover all");
               }
             else if (wr.State == Contracts.RareWreckStateCode.Recovered)
               {
@@ -260,21 +260,21 @@ internal sealed partial class FleetPanel : IFullPanel
               }
             else
               {
-                if (sh.Status == Contracts.FleetStatusCode.Docked && sh.HasLastOrder && DrawSelectedButton("redeploy", Loc.T("Redeploy as before"), true))
+                if (sh.Status == Contracts.FleetStatusCode.Holding && sh.HasLastOrder && DrawSelectedButton("redeploy", Loc.T("Redeploy as before"), true))
                     Act(online, online.RedeployShip(sh.FleetId), "redeploy");
                 if (sh.Order.Job == Contracts.FleetJobCode.Escort)
                   {
                     if (DrawSelectedButton("retreat", Loc.T("Retreat"), true)) Act(online, EscortOrder(online, sh.FleetId, Contracts.EscortCommandCode.Retreat), "retreat");
                     if (DrawSelectedButton("hold", Loc.T("Hold"), true)) Act(online, EscortOrder(online, sh.FleetId, Contracts.EscortCommandCode.Hold), "hold");
-                    if (DrawSelectedButton("attack", Loc.T("Attack my target"), true)) Act(online, EscortOrder(online, sh.FleetId, Contracts.EscortCommandCode.Attack), "attack my target");
+                    if (DrawSelectedButton("attack", Loc.T("Attack my target"), true)) Act(online, EscortOrder(online, sh.FleetId, Contracts.EscortCommandCode.AttackTarget), "attack my target");
                     if (DrawSelectedButton("follow", Loc.T("Follow"), true)) Act(online, EscortOrder(online, sh.FleetId, Contracts.EscortCommandCode.Follow), "follow");
                     if (DrawSelectedButton("collect", Loc.T("Collect"), true)) Act(online, EscortOrder(online, sh.FleetId, Contracts.EscortCommandCode.Collect), "collect");
                     int tac = online.LiveRank("leadership.escort_tactics");
                     if (tac >= 1 && DrawSelectedButton("screen", Loc.T("Screen"), true)) Act(online, online.CommandEscort(0, Contracts.EscortCommandCode.DefendYou), "screen");
                     if (tac >= 2 && DrawSelectedButton("focus", Loc.T("Focus"), true)) Act(online, online.CommandEscort(0, Contracts.EscortCommandCode.Focus), "focus");
                     int ord = online.LiveRank("leadership.escort_orders");
-                    if (ord >= 1 && DrawSelectedButton("holdhere", Loc.T("Hold here"), true)) Act(online, online.CommandEscortAt(_split == 0 ? sh.FleetId : 0, Contracts.EscortCommandCode.HoldAt, _split), "hold here");
-                    if (ord >= 2 && DrawSelectedButton("guard", Loc.T("Guard my target"), true)) Act(online, online.CommandEscortAt(sh.FleetId, Contracts.EscortCommandCode.GuardTarget, 0), "guard");
+                    if (ord >= 1 && DrawSelectedButton("holdhere", Loc.T("Hold here"), true)) Act(online, online.CommandEscortAt(_split == 0 ? sh.FleetId : 0, Contracts.EscortCommandCode.HoldHere, _split), "hold here");
+                    if (ord >= 2 && DrawSelectedButton("guard", Loc.T("Guard my target"), true)) Act(online, online.CommandEscortAt(sh.FleetId, Contracts.EscortCommandCode.Guard, 0), "guard");
                     if (ord >= 3 && DrawSelectedButton("split", _split == 1 ? Loc.T("Orders: first half") : _split == 2 ? Loc.T("Orders: second half") : Loc.T("Orders: this escort"), true)) _split = (_split + 1) % 3;
                   }
                 else if (sh.Status != Contracts.FleetStatusCode.Following && DrawSelectedButton("recall", Loc.T("Recall"), true))

@@ -17,10 +17,10 @@ public sealed partial class GalaxyMap : IFullPanel
         if (j == null) return;
         // A too-close refusal with a route set and no distance left to clear
         // says nothing new, so it stays silent.
-        bool clear = j != null && j.State == JumpState.Refused && j.Refusal == JumpRefusal.TooClose;
+        bool clear = j != null && j.State == JumpState.Refused && j.Refusal == JumpRefusal.NotClear;
         double gap = clear && online!.Flying && !online.DockedBody.HasValue ? online.JumpClearMetres() : 0;
         if (clear && gap <= 0 && online!.Route.Count > 0) return;
-        DrawJumpStatus(ui, font, j, galaxy, online!.JumpSecondsLeft, hide: j.State != JumpState.Calculating && online.Route.Count > 0 && !clear,
+        DrawJumpStatus(ui, font, j, galaxy, online!.JumpSecondsLeft, hide: j.State != JumpState.Charging && online.Route.Count > 0 && !clear,
             y, clearMetres: gap, pausedAt: online.JumpPaused ? online.JumpSpeed : null, escortsPace: online.JumpEscortsPace,
             chain: online.ChainHop, online);
     }
@@ -35,7 +35,7 @@ public sealed partial class GalaxyMap : IFullPanel
         float w = font.Measure(text) + 32f * ui.Scale;
         var box = new UiRect((ui.Width - w) / 2f, y, w, font.LineHeight + 14f * ui.Scale);
         ui.Draw.Rect(box, DrawList.WithAlpha(MapPalette.CardBack, 0.85f));
-        ui.Draw.Border(box, MathF.Max(1f, MathF.Round(ui.Scale)), j!.State == JumpState.Calculating ? RouteColour : MapPalette.Caution);
+        ui.Draw.Border(box, MathF.Max(1f, MathF.Round(ui.Scale)), j!.State == JumpState.Charging ? RouteColour : MapPalette.Caution);
         ui.Draw.Text(font, box.X + 16f * ui.Scale, box.Y + 7f * ui.Scale, text, Theme.Text);
     }
 
@@ -49,37 +49,37 @@ public sealed partial class GalaxyMap : IFullPanel
         double left = Math.Max(0, secondsLeft);
         string? text = j!.State switch
         {
-            JumpState.Calculating when pausedAt is { } paused =>
+            JumpState.Charging when pausedAt is { } paused =>
                 Loc.F("Calculating jump to {0}: paused. Ease off to {1:0} m/s ({2:0.0} s left).", dest, Math.Floor(paused), left),
-            JumpState.Calculating when j.Skipped == 0 && chain is ({ } n, { } of) && n > 1 =>
+            JumpState.Charging when j.Skipped == 0 && chain is ({ } n, { } of) && n > 1 =>
                 Loc.F("Chain jump {0} of {1} to {2} ({3:0.#} u fuel): {4:0.0} s", n, of, dest, j.Fuel, left),
-            JumpState.Calculating when j.Skipped == 0 && chain is ({ } n, { } of) =>
+            JumpState.Charging when j.Skipped == 0 && chain is ({ } n, { } of) =>
                 Loc.F("Chain jump {0} of {1} to {2}: {3:0.0} s", n, of, dest, left)
                 + (escortsPace ? " " + Loc.T("(escorts set the pace)") : ""),
-            JumpState.Calculating when j.Skipped > 0 =>
+            JumpState.Charging when j.Skipped > 0 =>
                 (j.Skipped == 1 ? Loc.F("Long jump to {0}, skipping {1} system ({2:0.#} u fuel", dest, j.Skipped, j.Fuel)
                     : Loc.F("Long jump to {0}, skipping {1} systems ({2:0.#} u fuel", dest, j.Skipped, j.Fuel))
                 + (j.Riding.Length > 0 ? ", " + (j.Riding.Length == 1 ? Loc.F("{0} escort aboard", j.Riding.Length) : Loc.F("{0} escorts aboard", j.Riding.Length)) : "")
                 + (j.LeftBehind.Length > 0 ? ", " + Loc.F("{0} left behind", j.LeftBehind.Length) : "") + "): " + Loc.F("{0:0.0} s", Math.Max(0, secondsLeft)),
-            JumpState.Calculating when escortsPace =>
+            JumpState.Charging when escortsPace =>
                 Loc.F("Calculating jump to {0}: {1:0.0} s (escorts set the pace)", dest, left),
-            JumpState.Calculating =>
+            JumpState.Charging =>
                 Loc.F("Calculating jump to {0}: {1:0.0} s", dest, left),
-            JumpState.Refused or JumpState.Aborted => j.Refusal switch
+            JumpState.Refused or JumpState.Cancelled => j.Refusal switch
             {
-                JumpRefusal.TooClose => Loc.T("Too close to the star, a body or a black hole to jump. Fly clear first."),
-                JumpRefusal.NotLaunched => Loc.T("Launch before jumping."),
-                JumpRefusal.Grounded => Loc.T("The jump drive is down."),
-                JumpRefusal.Empped => Loc.T("An EMP knocked the jump drive offline. It comes back when the effect ends."),
-                JumpRefusal.Tethered => Loc.T("Interdicted: a field or a tractor lock holds the jump charge. Break away or wait it out."),
+                JumpRefusal.NotClear => Loc.T("Too close to the star, a body or a black hole to jump. Fly clear first."),
+                JumpRefusal.Docked => Loc.T("Launch before jumping."),
+                JumpRefusal.Disabled => Loc.T("The jump drive is down."),
+                JumpRefusal.Emp => Loc.T("An EMP knocked the jump drive offline. It comes back when the effect ends."),
+                JumpRefusal.Interdicted => Loc.T("Interdicted: a field or a tractor lock holds the jump charge. Break away or wait it out."),
                 JumpRefusal.Surging => Loc.T("The Surge Drive is running. Jump once the surge is spent."),
                 JumpRefusal.NoLane => Loc.F("No lane to {0}.", dest),
-                JumpRefusal.NoSuchSystem => Loc.F("{0} is not on your charts.", dest),
-                JumpRefusal.Cancelled => Loc.T("Jump cancelled."),
-                JumpRefusal.OutOfFuel => Loc.T("Not enough fuel to jump. Buy fuel at a station (Services); core stations top you up to one jump."),
-                JumpRefusal.LongJumpUnavailable => Loc.T("A long jump needs a long-jump drive and Route Planning 3 (5 to skip two systems)."),
+                JumpRefusal.UnknownSystem => Loc.F("{0} is not on your charts.", dest),
+                JumpRefusal.ByPilot => Loc.T("Jump cancelled."),
+                JumpRefusal.NoFuel => Loc.T("Not enough fuel to jump. Buy fuel at a station (Services); core stations top you up to one jump."),
+                JumpRefusal.NoLongJump => Loc.T("A long jump needs a long-jump drive and Route Planning 3 (5 to skip two systems)."),
                 JumpRefusal.Unsurveyed => Loc.F("A long jump only reaches a system you have visited yourself; {0} is not one.", dest),
-                JumpRefusal.EscortCannotFollow => j.Skipped == 0
+                JumpRefusal.EscortsLeftBehind => j.Skipped == 0
                     ? (j.LeftBehind.Length == 1 ? Loc.F("{0} escort cannot ride aboard for the chain hop", j.LeftBehind.Length) : Loc.F("{0} escorts cannot ride aboard for the chain hop", j.LeftBehind.Length))
                         + Loc.F(" ({0:0.#} u fuel). Jump again to go: they follow by ordinary jumps.", j.Fuel)
                     : (j.LeftBehind.Length == 1 ? Loc.F("{0} escort can neither make the jump nor fit aboard", j.LeftBehind.Length) : Loc.F("{0} escorts can neither make the jump nor fit aboard", j.LeftBehind.Length))

@@ -1097,7 +1097,7 @@ public static class GameArt
     /// species portrait. Traders have none.</summary>
     public static string? TrafficFace(NpcRoleCode role, string? faction, string hull, uint shipId, string? name = null)
     {
-        if (role == NpcRoleCode.Trader) return null;
+        if (role == NpcRoleCode.Hauler) return null;
         var people = FacePeople(faction, hull);
         var pooled = PoolFace(people, FaceRole(role, people), shipId, So.Sim.Crew.CrewNames.SexOf(name));
         if (pooled is not null) return pooled;

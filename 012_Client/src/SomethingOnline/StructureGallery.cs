@@ -35,13 +35,13 @@ internal static class StructureGallery
         // 1. Forts: the standard look at every size and the protocol look at the two largest, planted on plain Sol.
         var forts = new[]
         {
-            Fort(FortSizeCode.Small, FortLook.Standard, 160), Fort(FortSizeCode.Large, FortLook.Standard, 280),
-            Fort(FortSizeCode.Huge, FortLook.Standard, 520), Fort(FortSizeCode.Epic, FortLook.Standard, 900),
-            Fort(FortSizeCode.Huge, FortLook.Protocol, 520), Fort(FortSizeCode.Epic, FortLook.Protocol, 900),
+            Fort(FortSizeCode.Watchpost, FortLook.Standard, 160), Fort(FortSizeCode.Bastion, FortLook.Standard, 280),
+            Fort(FortSizeCode.Citadel, FortLook.Standard, 520), Fort(FortSizeCode.Epic, FortLook.Standard, 900),
+            Fort(FortSizeCode.Citadel, FortLook.Protocol, 520), Fort(FortSizeCode.Epic, FortLook.Protocol, 900),
             // Seated on a module socket: the camera aims at the seat.
-            Fort(FortSizeCode.Small, FortLook.Standard, 40, "module_seat_1"),
-            Fort(FortSizeCode.Huge, FortLook.Standard, 80, "module_seat_1"),
-            Fort(FortSizeCode.Huge, FortLook.Protocol, 80, "module_seat_1"),
+            Fort(FortSizeCode.Watchpost, FortLook.Standard, 40, "module_seat_1"),
+            Fort(FortSizeCode.Citadel, FortLook.Standard, 80, "module_seat_1"),
+            Fort(FortSizeCode.Citadel, FortLook.Protocol, 80, "module_seat_1"),
             Fort(FortSizeCode.Epic, FortLook.Protocol, 110, "module_seat_2"),
         };
         int result = Sheet(renderer, uiRenderer, label, small, stations, Path.Combine(outDir, "a3_forts.png"), forts);
@@ -170,7 +170,7 @@ internal static class StructureGallery
     {
         Size = size,
         Look = look,
-        State = FortStateCode.Active,
+        State = FortStateCode.Standing,
         Modules = Enumerable.Range(0, FortModules.Slots((FortSize)size))
             .Select(i => new FortModuleLine { Slot = i, Item = FortModules.Id((FortSize)size, Kinds[i % Kinds.Length], look) })
             .ToArray(),

@@ -28,7 +28,7 @@ internal sealed partial class FleetPanel : IFullPanel
                 // Coming along with you starts out cleared for hostile space and ready to fight.
                 o = _card = (job != FleetJobCode.Sightseeing || o.Job == job)
                     ? o with { Job = job }
-                    : o with { Job = job, Risk = AllowedRiskCode.Hostile, Fight = true };
+                    : o with { Job = job, Risk = AllowedRiskCode.HostilePermitted, Fight = true };
             }
         }
         y += 32 * pow;
@@ -329,15 +329,15 @@ internal sealed partial class FleetPanel : IFullPanel
         y = Row(ui, small, r, y, "Allowed risk", out x);
         (AllowedRiskCode risk, string name)[] risks =
         [
-            (AllowedRiskCode.Safe, "Safe only"),
-            (AllowedRiskCode.Allied, "Allied space"),
-            (AllowedRiskCode.Hostile, "Hostile permitted")
+            (AllowedRiskCode.SafeOnly, "Safe only"),
+            (AllowedRiskCode.AlliedSpace, "Allied space"),
+            (AllowedRiskCode.HostilePermitted, "Hostile permitted")
         ];
         for (int i = 0; i < risks.Length; i++)
         {
             (AllowedRiskCode risk, string name) = risks[i];
             if (Toggle(ui, small, $"card.risk.{risk}", ref x, y, Loc.T(name), o.Risk == risk,
-                risk != AllowedRiskCode.Hostile || fleet.HostilePermitted || o.Job == FleetJobCode.Sightseeing))
+                risk != AllowedRiskCode.HostilePermitted || fleet.HostilePermitted || o.Job == FleetJobCode.Sightseeing))
                 o = _card = o with { Risk = risk };
         }
         y += 32 * pow;

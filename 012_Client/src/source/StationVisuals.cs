@@ -966,7 +966,7 @@ internal sealed class StationVisuals : IDisposable
         {
             string[]? names = found.Kind switch
             {
-                HiddenKindCode.RogueCamp => found.Camp == CampStateCode.Abandoned
+                HiddenKindCode.Camp => found.Camp == CampStateCode.Abandoned
                     ? new[] { HideoutRockProp, RogueCampProp }
                     : new[] { RogueCampProp, HideoutRockProp },
                 HiddenKindCode.HiddenColony => new[] { HiddenColonyProp },
@@ -980,7 +980,7 @@ internal sealed class StationVisuals : IDisposable
             var centre = bodies.Any(b => b.Id == found.BodyId) ? bodies.First(b => b.Id == found.BodyId).Position : at;
             var outward = at - centre;
             outward = outward.Length < 1e-6 ? new Vec2(0, 1) : outward * (1 / outward.Length);
-            var note = found.Kind == HiddenKindCode.RogueCamp
+            var note = found.Kind == HiddenKindCode.Camp
                 ? new StructureNote(found.Camp == CampStateCode.Abandoned ? Loc.T("Rogue camp (empty)") : Loc.T("Rogue camp"),
                     "", Loc.T("A gang's hideout, dug into the world"), false, "")
                 : new StructureNote(found.Name.Length > 0 ? found.Name : Loc.T("Hidden colony"), "",
@@ -1384,13 +1384,13 @@ internal sealed class StationVisuals : IDisposable
     /// it stands.</summary>
     internal static StructureNote FortNote(FortInfo f, string overName)
     {
-        bool shielded = f.State == FortStateCode.Operational && !f.Dark
+        bool shielded = f.State == FortStateCode.Standing && !f.Dark
             && (f.Layers is [] or [.., > 0]);
         string function = f.State switch
         {
-            FortStateCode.Founding or FortStateCode.Repairing =>
+            FortStateCode.Site or FortStateCode.Restoring =>
                 Loc.T("A fort being built or restored: unarmed until it stands"),
-            FortStateCode.Broken => Loc.T("A wrecked fort: no guns, no shield"),
+            FortStateCode.Wreck => Loc.T("A wrecked fort: no guns, no shield"),
             _ => overName.Length > 0
                 ? Loc.F("Holds {0} with guns and shield", overName)
                 : Loc.T("Holds this place with guns and shield"),
@@ -1609,13 +1609,13 @@ internal sealed class StationVisuals : IDisposable
     /// while it is built, a beacon when broken, otherwise a station by size.</summary>
     public static string StandIn(FortSizeCode size, FortStateCode state) => state switch
     {
-        FortStateCode.Founding or FortStateCode.Repairing => Shipyard,
-        FortStateCode.Broken => ClaimBeacon,
+        FortStateCode.Site or FortStateCode.Restoring => Shipyard,
+        FortStateCode.Wreck => ClaimBeacon,
         _ => size switch
         {
-            FortSizeCode.Small => DefencePlatform,
-            FortSizeCode.Medium => SolOutpost,
-            FortSizeCode.Large => Waystation,
+            FortSizeCode.Watchpost => DefencePlatform,
+            FortSizeCode.Redoubt => SolOutpost,
+            FortSizeCode.Bastion => Waystation,
             _ => SolHub,
         },
     };
@@ -1633,8 +1633,8 @@ internal sealed class StationVisuals : IDisposable
                 clear = sb.Radius + 1400;
             }
             var dir = new Vec2(0.7071, 0.7071);
-            var state = fort.Dark ? FortStateCode.Broken : fort.State;
-            bool standing = fort.State == FortStateCode.Operational && !fort.Dark;
+            var state = fort.Dark ? FortStateCode.Wreck : fort.State;
+            bool standing = fort.State == FortStateCode.Standing && !fort.Dark;
             var names = standing
                 ? new[]
                 {
@@ -1642,7 +1642,7 @@ internal sealed class StationVisuals : IDisposable
                     "fort_" + fort.Look.ToString().ToLowerInvariant() + "_" + fort.Size.ToString().ToLowerInvariant(),
                     StandIn(fort.Size, state),
                 }
-                : fort.State == FortStateCode.Founding && !fort.Dark
+                : fort.State == FortStateCode.Site && !fort.Dark
                     ? new[] { FortSiteScaffold, StandIn(fort.Size, state) }
                     : new[] { StandIn(fort.Size, state) };
             var note = FortNote(fort,

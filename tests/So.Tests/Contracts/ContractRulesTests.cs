@@ -17,7 +17,7 @@ public class ContractRulesTests
     public void Only_the_kinds_a_player_files_pass_as_player_reports()
     {
         Assert.True(ReportRules.PlayerKind(ReportKindCode.ChatLine));
-        Assert.True(ReportRules.PlayerKind(ReportKindCode.Behaviour));
+        Assert.True(ReportRules.PlayerKind(ReportKindCode.Conduct));
         Assert.True(ReportRules.PlayerKind(ReportKindCode.PilotName));
         Assert.False(ReportRules.PlayerKind(ReportKindCode.FlagSharedAddress));
         Assert.False(ReportRules.PlayerKind(ReportKindCode.FlagFeeder));

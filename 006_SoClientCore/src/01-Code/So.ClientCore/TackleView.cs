@@ -26,12 +26,12 @@ public static class TackleView
 
         var lines = new List<string>();
         var all   = byMe | byThem;
-        if ((all & So.Contracts.TackleLinkKind.Stasis) != 0)
-            lines.Add((byMe & So.Contracts.TackleLinkKind.Stasis) != 0
+        if ((all & So.Contracts.TackleLinkKind.Dampener) != 0)
+            lines.Add((byMe & So.Contracts.TackleLinkKind.Dampener) != 0
                 ? T("DAMPENED by you")
                 : T("DAMPENED by another ship"));
-        if ((all & So.Contracts.TackleLinkKind.Hold) != 0)
-            lines.Add((byMe & So.Contracts.TackleLinkKind.Hold) != 0
+        if ((all & So.Contracts.TackleLinkKind.Pin) != 0)
+            lines.Add((byMe & So.Contracts.TackleLinkKind.Pin) != 0
                 ? T("JUMP HELD by you")
                 : T("JUMP HELD by another ship"));
         if ((all & So.Contracts.TackleLinkKind.Tether) != 0)

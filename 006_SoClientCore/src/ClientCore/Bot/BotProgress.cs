@@ -326,7 +326,7 @@ public sealed class BotProgress : IBotDockedHook
             var onChassis = ProgressRules.HullLadder.ToList().IndexOf(flying.ClassName);
             foreach (var other in ownFleet.Ships)
             {
-                if (other.BodyId != body || other.Status != FleetStatusCode.Docked)
+                if (other.BodyId != body || other.Status != FleetStatusCode.Holding)
                 {
                     continue;
                 }

@@ -472,7 +472,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         if (Welcome is null || _route.Count == 0) return false;
         if (_routeVia.Count > 0 && _routeVia[0] != 0)
         {
-            Gate(GateCommandCode.Travel, _routeVia[0]);
+            Gate(GateCommandCode.Jump, _routeVia[0]);
             return true;
         }
         // A security-hop refusal for the same onward step is confirmed on resend.

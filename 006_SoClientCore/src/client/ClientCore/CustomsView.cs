@@ -35,7 +35,7 @@ public static class CustomsView
     {
         foreach (JobInfo j in jobs)
         {
-            if (j.Kind == JobKindCode.Contraband && j.Status == JobStatusCode.Accepted) return true;
+            if (j.Kind == JobKindCode.Smuggling && j.Status == JobStatusCode.Active) return true;
         }
         return false;
     }

@@ -341,7 +341,7 @@ public static class ProgressRules
             return at < 0 || rung < 0 ? h.Tier < flying.Tier : at < rung;
         }
         return fleet
-            .Where(s => s.BodyId == body && s.Status == FleetStatusCode.Docked && s.Hull != HullDef.Starter.Id && s.CargoTonnes <= 1e-6)
+            .Where(s => s.BodyId == body && s.Status == FleetStatusCode.Holding && s.Hull != HullDef.Starter.Id && s.CargoTonnes <= 1e-6)
             .Where(s => Hulls.Find(s.Hull) is { } h && Below(h))
             .Where(s => fleet.Any(o => o.FleetId != s.FleetId))
             .Where(s => refused?.Contains(new ProgressStep(ProgressStepKind.SellHull, s.Hull, "", s.FleetId, 0, "").Key) != true)

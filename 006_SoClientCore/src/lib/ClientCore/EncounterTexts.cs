@@ -81,7 +81,7 @@ public static class EncounterTexts
 
     public static string Odds(EncounterOddsCode odds) => odds switch
     {
-        EncounterOddsCode.Long => ClientText.T("long shot"),
+        EncounterOddsCode.LongShot => ClientText.T("long shot"),
         EncounterOddsCode.Risky => ClientText.T("risky"),
         EncounterOddsCode.Fair => ClientText.T("fair"),
         EncounterOddsCode.Likely => ClientText.T("likely"),
@@ -124,23 +124,23 @@ public static class EncounterTexts
         {
             EncounterLineCode.Credits => ClientText.F(l.Amount >= 0 ? "+{0:N0} cr" : "−{0:N0} cr", Math.Abs(l.Amount)),
             EncounterLineCode.Cargo => ClientText.F(l.Amount >= 0 ? "+{0:0.#} t {1}" : "−{0:0.#} t {1}", Math.Abs(l.Amount), GameClient.ItemName(l.Item)),
-            EncounterLineCode.Hold => ClientText.F("No room in the hold for {0:0.#} t of {1}", l.Amount, GameClient.ItemName(l.Item)),
+            EncounterLineCode.NoRoom => ClientText.F("No room in the hold for {0:0.#} t of {1}", l.Amount, GameClient.ItemName(l.Item)),
             EncounterLineCode.Fuel => ClientText.F(l.Amount >= 0 ? "+{0:0.#} jumps of fuel" : "−{0:0.#} jumps of fuel", Math.Abs(l.Amount)),
-            EncounterLineCode.Reputation => ClientText.F(l.Amount >= 0 ? "+{0:0} standing with {1}" : "−{0:0} standing with {1}", Math.Abs(l.Amount), social),
-            EncounterLineCode.Condition => ClientText.F("Armour −{0:0}%", l.Amount * 100),
-            EncounterLineCode.Heat => ClientText.F("Wanted with {0} for {1:0} minutes", social, l.Amount),
-            EncounterLineCode.Mystery => l.Amount > 0 ? ClientText.T("Something will come of this later.") : ClientText.T("Something will come of this at your next dock."),
-            EncounterLineCode.JobGiven => l.Item == "rider"
+            EncounterLineCode.Standing => ClientText.F(l.Amount >= 0 ? "+{0:0} standing with {1}" : "−{0:0} standing with {1}", Math.Abs(l.Amount), social),
+            EncounterLineCode.Damage => ClientText.F("Armour −{0:0}%", l.Amount * 100),
+            EncounterLineCode.Wanted => ClientText.F("Wanted with {0} for {1:0} minutes", social, l.Amount),
+            EncounterLineCode.Later => l.Amount > 0 ? ClientText.T("Something will come of this later.") : ClientText.T("Something will come of this at your next dock."),
+            EncounterLineCode.Job => l.Item == "rider"
                 ? ClientText.F("Fare: {0:N0} cr, paid as you come in to their port", l.Amount)
                 : ClientText.F("New job: {0}, {1:N0} cr (in your Jobs list)", JobKindName(l.Item), l.Amount),
-            EncounterLineCode.JobRefused => l.Item == "hunt"
+            EncounterLineCode.NoJob => l.Item == "hunt"
                 ? ClientText.T("Nothing new for your Rumour Log")
                 : ClientText.F("No room for the {0} job (hold, cabins or the job limit)", JobKindName(l.Item)),
-            EncounterLineCode.Attack => l.Item.StartsWith("fauna.", StringComparison.Ordinal) ? ClientText.T("Something out there has noticed you.")
+            EncounterLineCode.Hostiles => l.Item.StartsWith("fauna.", StringComparison.Ordinal) ? ClientText.T("Something out there has noticed you.")
                 : l.Item == "object" ? ClientText.T("They are turning on you.")
                 : l.Item == "accomplice" ? ClientText.T("A small ship is running with your pod.")
                 : ClientText.F("{0:0} hostile ships closing", l.Amount),
-            EncounterLineCode.RiderGone => ClientText.F("A rider aboard: {0:0.#} t of hold, until their port", l.Amount),
+            EncounterLineCode.Rider => ClientText.F("A rider aboard: {0:0.#} t of hold, until their port", l.Amount),
             EncounterLineCode.Tell => l.Amount > 0 ? ClientText.F("{0} will remember this kindly", l.Item)
                 : l.Amount < 0 ? ClientText.F("{0} will remember this", l.Item)
                 : ClientText.F("{0} will remember you", l.Item),
@@ -148,7 +148,7 @@ public static class EncounterTexts
                 ? ClientText.F("Earned: {0}, the only one there is", CosmeticName(l.Item))
                 : ClientText.F("Earned: {0}", CosmeticName(l.Item)),
             EncounterLineCode.Language => ClientText.F("+{0:0} language points from the exchange", l.Amount),
-            EncounterLineCode.ShipGained => ClientText.F("A rare hull is yours: {0}, docked at the port. It cannot be insured",
+            EncounterLineCode.Hull => ClientText.F("A rare hull is yours: {0}, docked at the port. It cannot be insured",
                 ClientText.Name(Hulls.Find(l.Item)?.Name ?? l.Item)),
             EncounterLineCode.Signal => l.Item == "hunt"
                 ? ClientText.T("A new lead in your Rumour Log (You, Codex)")
@@ -301,9 +301,9 @@ public static class EncounterTexts
 
     public static string Result(EncounterResultCode r) => r switch
     {
-        EncounterResultCode.Success => ClientText.T("went well"),
-        EncounterResultCode.Partial => ClientText.T("mixed"),
-        EncounterResultCode.Failure => ClientText.T("went badly"),
+        EncounterResultCode.Good => ClientText.T("went well"),
+        EncounterResultCode.Mixed => ClientText.T("mixed"),
+        EncounterResultCode.Bad => ClientText.T("went badly"),
         _ => ClientText.T("passed"),
     };
 

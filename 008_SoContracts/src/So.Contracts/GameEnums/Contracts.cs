@@ -394,37 +394,6 @@ public enum ReasonCode
     WrongCargoClass = 6853,
     WrongKind = 6854,
     WrongSocket = 6855,
-    DeadRing = GateDead,
-    FortAlreadyStands = FortExists,
-    FortMetalNeedsAdapter = FortNeedsAdapter,
-    FortModuleSurplus = FortModuleTwice,
-    Full = NoCargoSpace,
-    GateImpaired = GateDamaged,
-    GateProjectCap = ProjectLimit,
-    InsufficientCredits = NotEnoughCredits,
-    InvalidRequest = Invalid,
-    LanguageUnknown = LanguageTooLow,
-    ListingGone = NoSuchListing,
-    NeedsHose = NoHose,
-    NoDataCapacity = NoDataSpace,
-    NoDocksLeft = NoBerth,
-    NoFreePassengerSlot = NoCabins,
-    NoPermission = NotPermitted,
-    NoShipyardSlot = FacilityLimit,
-    NotEnough = NotEnoughCargo,
-    NotYourShip = NotOwner,
-    NotYours = NotOwned,
-    OK = None,
-    PatrolRouteCap = RouteTooLong,
-    PopulationCeiling = ColonyTooSmall,
-    RepTooLow = StandingTooLow,
-    SkillRequired = NeedsSkill,
-    StillDefended = DefencesUp,
-    WakingExcludedAlliance = RingNotHeld,
-    WakingNoProject = RingNeedsResearch,
-    WakingOutOfStock = RingNeedsMaterials,
-    WakingUntranslated = RingLanguageTooLow,
-    WorksInProgress = FacilityBusy,
 }
 
 public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, RaceWin, CelestialNamed = Named, FirstBreach = Line, FirstContact = Contact, FirstHearing = Heard, LapRecord = Lap, MysterySolved = Solved, SiteDecoded = Decoded, SystemCharted = Charted, SystemScanned = Scanned, YearBook = Honour }
@@ -443,9 +412,6 @@ public enum ReportKindCode
     FlagSynchronizedInput = 21,
     FlagRegularTiming = 22,
     FlagFeeder = 23,
-    Behaviour = Conduct,
-    Chat = ChatLine,
-    Pilot = PilotName,
 }
 
 public enum RuinCommandCode { Search, Inscribe, ScanInscription = Inscribe }
@@ -460,16 +426,6 @@ public enum SampleOutcomeCode : byte
     NoRequirement,
     Ok,
     Published,
-    CargoFull = NoRoom,
-    ContainerFull = NeedsCell,
-    NeedsDeep = Extreme,
-    NeedsRecon = NeedsRuinSurvey,
-    NeedsSkill = NoSkill,
-    NoSubject = Nothing,
-    Taken = Sampled,
-    TooFar = OutOfRange,
-    TooSlow = TooFast,
-    Underway = Started,
 }
 
 public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite, Asteroid = Rock, Planet = Body, WorldSite = Site }
@@ -484,14 +440,6 @@ public enum ScienceCommandCode : byte
 {
     Query, Analyse, Collect, BuildStation, SetBuy, SellSamples, TakeStock, SetCloneFee,
     InstallBiohack, RemoveBiohack, Purge, ReleaseBlight, CancelRelease,
-    Biohack = InstallBiohack,
-    CollectBench = Collect,
-    Disarm = CancelRelease,
-    Release = ReleaseBlight,
-    Selling = SellSamples,
-    SetClone = SetCloneFee,
-    Takeaway = TakeStock,
-    Unhack = RemoveBiohack,
 }
 
 public enum ScriptSystemCode { Alphabet, Syllabary, Logographic, Signal }
@@ -586,9 +534,6 @@ public enum TackleLinkKind : ushort
     Mooring = 128,
     Orbit = 256,
     Sap = 512,
-    Stasis = Dampener,
-    Hold = Pin,
-    Web = Field,
 }
 
 public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, Settlement, EarlyClimate = Atmosphere, RawRock = None, Seeding = Seed, Terraformed = Done }
@@ -596,8 +541,6 @@ public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, Settle
 public enum TerritoryCommandCode
 {
     Claim, Attack, StopAttack, BuildPlatform, Ban, Unban, Deposit, Withdraw, SetDock, SetDefensePolicy, RepairPlatforms,
-    Disengage = StopAttack,
-    SetPolicy = SetDefensePolicy,
 }
 
 public enum TerritoryNoticeCode
@@ -628,7 +571,6 @@ public enum TerritoryNoticeCode
     SporeBegan,
     SurveyCache,
     WitchBloom,
-    Upkeep = UpkeepArrears,
 }
 
 // second copy of TitleSaleCommandCode; the build uses So.Contracts/500-Title.cs

@@ -7,11 +7,11 @@ public static class ProfileLooks
 {
     public static readonly IReadOnlyList<FrameStyle> Frames = new[]
     {
-        new FrameStyle("frame.gunmetal",      "Gunmetal Line",  FrameShape.Plain,      0x6E7884, 0x00000000, 2.0f),
+        new FrameStyle("frame.gunmetal",      "Gunmetal Line",  FrameShape.Line,      0x6E7884, 0x00000000, 2.0f),
         new FrameStyle("frame.navy_brackets", "Navy Brackets",  FrameShape.Brackets,   0x8FA6BF, 0x00000000, 2.5f),
         new FrameStyle("frame.salvage_notch", "Salvage Notch",  FrameShape.Notched,    0x9A6A44, 0x00000000, 2.5f),
-        new FrameStyle("frame.bone_teeth",    "Bone Teeth",     FrameShape.Serrated,   0xCFC3A8, 0x00000000, 2.0f),
-        new FrameStyle("frame.etched_lattice","Etched Lattice", FrameShape.Cornered,   0x5C4E86, 0x9C7CFF, 1.5f),
+        new FrameStyle("frame.bone_teeth",    "Bone Teeth",     FrameShape.Teeth,   0xCFC3A8, 0x00000000, 2.0f),
+        new FrameStyle("frame.etched_lattice","Etched Lattice", FrameShape.Etched,   0x5C4E86, 0x9C7CFF, 1.5f),
         new FrameStyle("frame.gilt_double",   "Gilt Double",    FrameShape.Double,     0xC8A050, 0x00000000, 1.5f),
         new FrameStyle("frame.blood_studs",   "Blood Studs",   FrameShape.Studded,    0x7A1E26, 0x00000000, 2.5f),
     };

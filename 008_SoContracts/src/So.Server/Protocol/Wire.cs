@@ -70,12 +70,6 @@ public enum CampNoticeCode : int {
     ColdBurn = 7,
     CacheOpened = 8,
     LodeStruck = 9,
-    Broken = Cleared,
-    CloudDischarge = StormBurn,
-    RaidBroke = RaidPaid,
-    RimFrost = ColdBurn,
-    Saltstorm = VeilBurn,
-    Vacated = Abandoned,
 }
 
 public enum CampStateCode : int {
@@ -83,8 +77,6 @@ public enum CampStateCode : int {
     Live = 1,
     Abandoned = 2,
     Cleared = 3,
-    Empty = Cleared,
-    Rogue = Live,
 }
 
 public enum ChartCommandCode : int {
@@ -99,18 +91,6 @@ public enum ChartCommandCode : int {
     Buy = 8,
     Report = 9,
     WriteReading = 10,
-    ChartBuy = Buy,
-    ChartCopy = Copy,
-    ChartFile = File,
-    ChartFromReading = WriteReading,
-    ChartReadLibrary = ReadLibrary,
-    ChartReport = Report,
-    ChartSellOut = Sell,
-    ChartShare = Share,
-    ChartSpread = Read,
-    ChartWithdraw = Withdraw,
-    CopyChart = Copy,
-    SellChart = Sell,
 }
 
 public enum ChartKindCode : int {
@@ -118,8 +98,6 @@ public enum ChartKindCode : int {
     Throat = 1,
     Sector = 2,
     Lane = 3,
-    LaneChart = Lane,
-    SectorChart = Sector,
 }
 
 public enum ChartNoticeCode : int {
@@ -144,11 +122,6 @@ public enum ChartNoticeCode : int {
     HazardLane = 18,
     Learned = 19,
     SiteShifted = 20,
-    Gave = SharedWithYou,
-    GaveParty = Shared,
-    Lane = LaneFound,
-    ProbeRead = ReadingWritten,
-    ProbeSent = ProbeLaunched,
 }
 
 public enum ChatChannel : int {
@@ -182,8 +155,6 @@ public enum CivCommandCode : int {
     Interact = 8,
     CollectBlueprints = 9,
     Oppose = 10,
-    Blueprints = CollectBlueprints,
-    Collect = CollectTribute,
 }
 
 public enum CivStageCode : int {
@@ -210,13 +181,6 @@ public enum CloakOutcomeCode : int {
     NoPower = 6,
     Recloaking = 7,
     Unable = 8,
-    Busy = Unable,
-    Dropped = Off,
-    HullTooSmall = TooBig,
-    NeedsGrid = NoPower,
-    NeedsOperation = NoSkill,
-    NotFitted = NoCloak,
-    Recharging = Recloaking,
 }
 
 public enum CloakRevealCode : int {
@@ -229,11 +193,6 @@ public enum CloakRevealCode : int {
     IonStorm = 6,
     Lost = 7,
     Disrupted = 8,
-    Boarded = Boarding,
-    Hacked = Disrupted,
-    Hit = Damaged,
-    Ionised = IonStorm,
-    Mined = Mining,
 }
 
 public enum CodexCardCode : byte {
@@ -247,7 +206,6 @@ public enum CodexCardCode : byte {
     Incident = 7,
     SitePlacement = 8,
     Standing = 9,
-    Solved = Done,
 }
 
 public enum CollectorStatusCode : int {
@@ -260,10 +218,6 @@ public enum CollectorStatusCode : int {
     PoolEmpty = 6,
     SpinningUp = 7,
     Unpowered = 8,
-    Active = Collecting,
-    Drawdown = PoolEmpty,
-    NoCollector = WrongCollector,
-    Off = Idle,
 }
 
 public enum ColonyCommandCode : int {
@@ -314,19 +268,6 @@ public enum ColonyReportCode : int {
     Fledged = 20,
     Founded = 21,
     Imports = 22,
-    ColonistsArrived = Settled,
-    NeedSupply = ShortageStarted,
-    StageCompleted = StageDone,
-    SupplyRestored = ShortageEnded,
-    Terraformed = EcosystemDone,
-    TierGained = TierChanged,
-    TradeBlockaded = Blockaded,
-    TradeDisrupted = Raided,
-    TradeHalted = TradeBlocked,
-    TradeReconnected = TradeResumed,
-    TradeUnblockaded = BlockadeLifted,
-    WarOff = FrontEnded,
-    WarOn = WarFront,
 }
 
 public enum ColonyTierCode : int {
@@ -358,10 +299,6 @@ public enum ComprehensionBand : int {
     Technical = 4,
     Mastery = 5,
     Partial = 6,
-    Conversational = Conversant,
-    Fluent = Technical,
-    Fragmentary = Fragments,
-    None = Unintelligible,
 }
 
 public enum ComprehensionSource : int {
@@ -374,7 +311,6 @@ public enum ContractCommandCode : byte {
     Post = 0,
     Cancel = 1,
     List = 2,
-    Query = List,
 }
 
 public enum CraftStateCode : int {
@@ -406,15 +342,6 @@ public enum CrewCommandCode : byte {
     Implant = 14,
     RemoveImplant = 15,
     List = 16,
-    AcceptOffer = Accept,
-    AssignToShip = Aboard,
-    DeclineOffer = Decline,
-    Discharge = Dismiss,
-    MakeClone = Clone,
-    QueryRoster = Query,
-    SetCabinUse = Seats,
-    Unassign = Ashore,
-    Unimplant = RemoveImplant,
 }
 
 public enum CustodySourceCode : int {
@@ -436,8 +363,6 @@ public enum DockRuleCode : int {
     MembersAndTraders = 2,
     Citizens = 3,
     Allowed = 4,
-    Everyone = Public,
-    Traders = MembersAndTraders,
 }
 
 public enum EncounterHookCode : int {
@@ -446,10 +371,6 @@ public enum EncounterHookCode : int {
     Reading = 2,
     Visual = 3,
     Dockside = 4,
-    Dock = Dockside,
-    Respond = Hail,
-    Sighted = Visual,
-    StrangeReading = Reading,
 }
 
 public enum EncounterLineCode : int {
@@ -476,16 +397,6 @@ public enum EncounterLineCode : int {
     CabinOffer = 20,
     Signal = 21,
     Tell = 22,
-    Attack = Hostiles,
-    Condition = Damage,
-    Heat = Wanted,
-    Hold = NoRoom,
-    JobGiven = Job,
-    JobRefused = NoJob,
-    Mystery = Later,
-    Reputation = Standing,
-    RiderGone = Rider,
-    ShipGained = Hull,
 }
 
 public enum EncounterObjectCode : int {
@@ -503,7 +414,6 @@ public enum EncounterOddsCode : int {
     Likely = 4,
     Prepared = 5,
     Easy = 6,
-    Long = LongShot,
 }
 
 public enum EncounterPhaseCode : int {
@@ -512,9 +422,6 @@ public enum EncounterPhaseCode : int {
     Expired = 2,
     Later = 3,
     Hail = 4,
-    Concluded = Result,
-    Offers = Open,
-    Resolved = Result,
 }
 
 public enum EncounterResultCode : int {
@@ -524,13 +431,6 @@ public enum EncounterResultCode : int {
     Bad = 3,
     Destroyed = 4,
     Escaped = 5,
-    Cost = Mixed,
-    Fail = Bad,
-    Failure = Bad,
-    Partial = Mixed,
-    Payoff = Good,
-    Success = Good,
-    Win = Good,
 }
 
 public enum EscapeCommandCode : byte {
@@ -565,9 +465,6 @@ public enum EscortCommandCode : int {
     Guard = 8,
     DefendYou = 9,
     None = 10,
-    Attack = AttackTarget,
-    GuardTarget = Guard,
-    HoldAt = HoldHere,
 }
 
 public enum FactionCommandCode : int {
@@ -580,9 +477,6 @@ public enum FactionCommandCode : int {
     Surrender = 6,
     Flee = 7,
     Pay = 8,
-    Fine = PayFine,
-    Protection = BuyProtection,
-    Quit = Leave,
 }
 
 public enum FamilyEdgeKind : int {
@@ -590,8 +484,6 @@ public enum FamilyEdgeKind : int {
     Pidgin = 1,
     Loan = 2,
     Dialect = 3,
-    Loanword = Loan,
-    TradePidgin = Pidgin,
 }
 
 public enum FamilyNodeKind : int {
@@ -602,7 +494,6 @@ public enum FamilyNodeKind : int {
     Ancestor = 4,
     Secretive = 5,
     Unknown = 6,
-    Ancestral = Ancestor,
 }
 
 public enum FaunaKindCode : byte {
@@ -652,31 +543,6 @@ public enum FaunaNoticeCode : byte {
     Fed = 25,
     Cracking = 26,
     LampDied = 27,
-    BathyalWarning = Cracking,
-    ChoirBroken = Detuned,
-    ChoirTuned = Singing,
-    Committing = Hunting,
-    ContainmentLost = Gnawing,
-    InfestationFound = Infested,
-    InfestationNeedsCredits = PurgeRefused,
-    InfestationPurged = Purged,
-    LatticeDead = Forgotten,
-    LatticeRouted = Remembered,
-    Lost = Escaped,
-    MothFocused = Feeding,
-    OreTipped = Fed,
-    SacBurst = Burst,
-    SeedDormant = Dormant,
-    SeedHarvested = Taken,
-    SeedWakening = Stirring,
-    SeedWoke = Woke,
-    ShoalStrippedRiders = Scoured,
-    Signalled = Revealed,
-    Struck = Hit,
-    TicksShed = Shed,
-    TicksSighted = Swept,
-    WhaleTakingOre = Eating,
-    WolfwormStrike = CrewTaken,
 }
 
 public enum FaunaStateCode : byte {
@@ -688,8 +554,6 @@ public enum FaunaStateCode : byte {
     Attack = 5,
     Burst = 6,
     Entering = 7,
-    Fleeing = Flee,
-    Hunting = Hunt,
 }
 
 public enum FleetJobCode : int {
@@ -711,9 +575,6 @@ public enum FleetJobCode : int {
     TrackBelt = 15,
     Watch = 16,
     WreckScrap = 17,
-    GuardStation = Guard,
-    Idle = Stay,
-    MiningRun = Mine,
 }
 
 public enum FleetReportCode : int {
@@ -735,9 +596,6 @@ public enum FleetReportCode : int {
     EscortWatchingSquare = 15,
     Forced = 16,
     Held = 17,
-    Destroyed = Lost,
-    ReplacementReady = Replaced,
-    Surveyed = Survey,
 }
 
 public enum FleetStatusCode : int {
@@ -758,10 +616,6 @@ public enum FleetStatusCode : int {
     Replacing = 14,
     Retreating = 15,
     RunningEscortSetting = 16,
-    Destroyed = Lost,
-    Docked = Holding,
-    Held = Holding,
-    Inbound = Returning,
 }
 
 public enum FleetWaitCode : int {
@@ -785,18 +639,6 @@ public enum FleetWaitCode : int {
     OutsideWindow = 17,
     NoOrders = 18,
     PartsMissing = 19,
-    AbsenceCapped = LongAbsence,
-    BayFull = StorageFull,
-    BudgetSpent = NoBudget,
-    Cleared = NothingToSalvage,
-    DockBarred = ThreatClear,
-    Exhausted = NothingToMine,
-    Forbidden = NotPermitted,
-    Lost = LeaderLost,
-    Nothing = NothingToCarry,
-    PlayerAway = LeaderAway,
-    Stranded = LeftBehind,
-    Unreachable = NoRoute,
 }
 
 public enum FortCommandCode : int {
@@ -810,11 +652,6 @@ public enum FortCommandCode : int {
     FitModule = 7,
     SetOrders = 8,
     SetRail = 9,
-    Deliver = Deposit,
-    Engagement = SetOrders,
-    Fit = FitModule,
-    Mend = Repair,
-    Rail = SetRail,
 }
 
 public enum FortLookCode : int {
@@ -833,15 +670,6 @@ public enum FortSizeCode : int {
     Major = 6,
     Outpost = 7,
     Standard = 8,
-    GreatFort = Citadel,
-    Huge = Citadel,
-    Large = Bastion,
-    LargeFort = Bastion,
-    Medium = Redoubt,
-    MediumFort = Redoubt,
-    Post = Watchpost,
-    Small = Watchpost,
-    SmallFort = Watchpost,
 }
 
 public enum FortStateCode : int {
@@ -849,13 +677,6 @@ public enum FortStateCode : int {
     Standing = 1,
     Wreck = 2,
     Restoring = 3,
-    Active = Standing,
-    Broken = Wreck,
-    Foundation = Site,
-    Founding = Site,
-    Operational = Standing,
-    Repairing = Restoring,
-    UnderConstruction = Site,
 }
 
 public enum FortTargetCode : int {
@@ -878,15 +699,6 @@ public enum FrameShape : byte {
     Etched = 6,
     Drip = 7,
     Gawk = 8,
-    Plain = Line,
-    Bevel = Double,
-    Chevrons = Notched,
-    Points = Studded,
-    Serrated = Teeth,
-    Scallops = Teeth,
-    Cornered = Etched,
-    Glow = Etched,
-    Drips = Drip,
 }
 
 public static class FreeToPlayRules {
@@ -922,8 +734,6 @@ public enum GateCommandCode : int {
     PocketConnect = 12,
     PocketDecline = 13,
     ThroatAnchor = 14,
-    PocketRefuse = PocketDecline,
-    Travel = Jump,
 }
 
 public enum GateStatusCode : int {
@@ -936,7 +746,6 @@ public enum GateStatusCode : int {
     Open = 6,
     Rebel = 7,
     Site = 8,
-    Collapsed = Dead,
 }
 
 public enum GrazerMood : int {
@@ -945,11 +754,6 @@ public enum GrazerMood : int {
     Flee = 2,
     Defend = 3,
     Calling = 4,
-    Defending = Defend,
-    Drifting = Drift,
-    Fleeing = Flee,
-    Grazing = Graze,
-    Quiet = Drift,
 }
 
 public enum GrazerNoticeCode : int {
@@ -995,10 +799,6 @@ public enum HackSystemCode : byte {
     Shields = 12,
     Startup = 13,
     Weapons = 14,
-    Any = All,
-    Drivers = Guns,
-    Lasers = Beams,
-    Propulsion = Tackle,
 }
 
 public enum HailActionCode : byte {
@@ -1052,40 +852,6 @@ public enum HazardNoticeCode : int {
     OneAiMoved = 34,
     OneAiStasis = 35,
     OneAiVanish = 36,
-    BigLightFlash = SupernovaLight,
-    CloudBurn = ColdShadow,
-    CometFront = CometDebris,
-    Completed = ThroughThroat,
-    CoronalBurn = HaloBurning,
-    CoronalFront = HaloRising,
-    DwarfTaken = StarDimmed,
-    DysonDim = StarDimmed,
-    GammaBurn = BeamBurning,
-    GammaCone = BeamRising,
-    GateCollapse = GateCollapsed,
-    GateTaken = GateThrough,
-    GateTooLarge = GateTooBig,
-    Lapsed = SlowHour,
-    MassiveBurn = BowShock,
-    MergerFlash = ChirpFlash,
-    MergerNearby = ChirpRipples,
-    Misjump = Misjumped,
-    MythTaken = VoidTouched,
-    MythTouched = Ejected,
-    NoTransit = ThroatNotLearned,
-    NotScanned = ThroatNotIdentified,
-    NovaFront = KilonovaFire,
-    ShellDeposit = RibCut,
-    SignalAlarm = SignalSounding,
-    StaticArc = ChorusArc,
-    StaticBuild = ChorusCharging,
-    Stranger = StrangerInbound,
-    ThreadArrival = ThreadShifted,
-    TitanDockHailed = TitanDetected,
-    TitanFordable = TitanGone,
-    TitanRefused = TitanRaise,
-    TitanShoved = TitanSnap,
-    VoidGift = VoidTouched,
 }
 
 public enum HeistCommandCode : byte {
@@ -1094,7 +860,6 @@ public enum HeistCommandCode : byte {
     Role = 2,
     Launch = 3,
     Abandon = 4,
-    PickRole = Role,
 }
 
 public enum HeistPhaseCode : byte {
@@ -1115,9 +880,6 @@ public enum HeistPhaseCode : byte {
     Moving = 13,
     Succeeded = 14,
     Working = 15,
-    Abandoned = Walked,
-    Completed = Done,
-    Heist = Getaway,
 }
 
 public enum HiddenKindCode : int {
@@ -1138,17 +900,6 @@ public enum HiddenKindCode : int {
     UnderIce = 14,
     Vault = 15,
     Wreck = 16,
-    BuriedWreck = Buried,
-    Chromosphere = Corona,
-    CoronaSite = Corona,
-    DeepCloudSite = DeepCloud,
-    LatentOre = LatentLode,
-    LifeSign = HiddenPeople,
-    Mimic = Veiled,
-    RareVein = Vein,
-    RogueCamp = Camp,
-    Settlement = HiddenColony,
-    VeiledSite = Veiled,
 }
 
 public enum HistorySiteKindCode : int {
@@ -1218,7 +969,6 @@ public enum HullFamilyCode : byte {
     Industrial = 2,
     Freight = 3,
     Explorer = 4,
-    Combat = Warship,
 }
 
 public enum IntrusionOutcomeCode : int {
@@ -1238,14 +988,6 @@ public enum IntrusionOutcomeCode : int {
     BadSystem = 13,
     NoShip = 14,
     WentOffline = 15,
-    Backfired = Traced,
-    Engaged = NoSkill,
-    Hardened = Immune,
-    NoExploit = NoChip,
-    NoTarget = NotSeen,
-    NotFitted = NoSuite,
-    OutOfReach = OutOfRange,
-    TooHard = BeyondGear,
 }
 
 public enum JobKindCode : int {
@@ -1316,27 +1058,6 @@ public enum JobKindCode : int {
     Transport = 64,
     Tutorial = 65,
     Wanted = 66,
-    Blockade = BlockadeRun,
-    Contraband = Smuggling,
-    Courier = DataCourier,
-    CraftOrder = Craft,
-    CraftedOrder = Craft,
-    Deliver = Delivery,
-    Encounter = EncounterStep,
-    Expedition = ExpeditionLeg,
-    InsuranceTow = Tow,
-    IntroStep = Escape,
-    MiningContract = Mining,
-    MissionRun = Mission,
-    Passengers = Passenger,
-    RuinSite = Archaeology,
-    SalvageDeed = Salvage,
-    SellOrder = Sell,
-    Story = StoryStep,
-    SupplyContract = Supply,
-    Towing = Tow,
-    TrainingContract = Training,
-    WantedTarget = Bounty,
 }
 
 public enum JobStatusCode : int {
@@ -1347,9 +1068,6 @@ public enum JobStatusCode : int {
     Available = 4,
     Reserved = 5,
     View = 6,
-    Accepted = Active,
-    Completed = Done,
-    Open = Offered,
 }
 
 public enum JumpRefusal : int {
@@ -1372,16 +1090,6 @@ public enum JumpRefusal : int {
     NotDocked = 16,
     SecurityHop = 17,
     Unsurveyed = 18,
-    Cancelled = ByPilot,
-    Empped = Emp,
-    EscortCannotFollow = EscortsLeftBehind,
-    Grounded = Disabled,
-    LongJumpUnavailable = NoLongJump,
-    NoSuchSystem = UnknownSystem,
-    NotLaunched = Docked,
-    OutOfFuel = NoFuel,
-    Tethered = Interdicted,
-    TooClose = NotClear,
 }
 
 public enum JumpState : int {
@@ -1394,8 +1102,6 @@ public enum JumpState : int {
     Failed = 6,
     Idle = 7,
     Interdicted = 8,
-    Aborted = Cancelled,
-    Calculating = Charging,
 }
 
 public enum LandingCode : int {
@@ -1442,19 +1148,6 @@ public enum LawNoticeCode : int {
     LegionCamped = 22,
     LegionDeparted = 23,
     Path = 24,
-    Barred = DockingRefused,
-    CivilianBarred = TrespassAttack,
-    CivilianHail = TrespassWarning,
-    ClearedWanted = Cleared,
-    CustomsFled = Fled,
-    CustomsHail = CustomsStop,
-    CustomsSurrendered = Surrendered,
-    Fined = ContrabandFound,
-    Paid = PassageBought,
-    ProtectionEnded = ProtectionLost,
-    StewardBarred = BarredAttack,
-    StewardHail = BarredWarning,
-    Tolerated = TrespassComplied,
 }
 
 public enum LexiconCommandCode : int {
@@ -1470,11 +1163,6 @@ public enum LexiconCommandCode : int {
     Restore = 9,
     Shelve = 10,
     Collect = 11,
-    BuyArchiveText = BuyArchive,
-    Record = StartRecording,
-    Sell = SellToOffice,
-    StopRecord = StopRecording,
-    StudyLexicon = Study,
 }
 
 public enum LightPeopleCode : byte {
@@ -1484,8 +1172,6 @@ public enum LightPeopleCode : byte {
     Everyone = 3,
     Faulted = 4,
     Labour = 5,
-    CalcineOnly = Calcine,
-    OssariOnly = Ossari,
 }
 
 public enum MarkMode : byte {
@@ -1493,7 +1179,6 @@ public enum MarkMode : byte {
     Etch = 1,
     Scar = 2,
     Glow = 3,
-    EmissiveLine = Glow,
 }
 
 public enum MarkShape : byte {
@@ -1644,15 +1329,6 @@ public enum NewsKindCode : int {
     SleeperWoke = 52,
     TiesWrongPresence = 53,
     Tribunal = 54,
-    Alliance = AllianceJoins,
-    Colonised = Colony,
-    Declaration = WarDeclared,
-    Discovered = Discovery,
-    Front = FrontShifted,
-    Revolt = Uprising,
-    StationOpened = PortOpened,
-    Treaty = PactSigned,
-    TruceForm = Peace,
 }
 
 public enum NpcRoleCode : int {
@@ -1664,9 +1340,6 @@ public enum NpcRoleCode : int {
     Salvager = 5,
     Freighter = 6,
     Navy = 7,
-    Police = Patrol,
-    Raider = Pirate,
-    Trader = Hauler,
 }
 
 public enum OriginNoticeCode : byte {
@@ -1693,7 +1366,6 @@ public enum PartyCommandCode : int {
     Leave = 3,
     Kick = 4,
     MakeLeader = 5,
-    Lead = MakeLeader,
 }
 
 public enum PlayerContractKindCode : byte {
@@ -1704,7 +1376,6 @@ public enum PlayerContractKindCode : byte {
     Escort = 4,
     HireWork = 5,
     Offered = 6,
-    PlayerDelivery = Delivery,
 }
 
 public enum PocketSignalKind : byte {
@@ -1721,12 +1392,6 @@ public enum PocketSignalKind : byte {
     HackEnded = 10,
     HackProgress = 11,
     Opened = 12,
-    GateGone = Lost,
-    HackBegan = Connecting,
-    HackBegun = Connecting,
-    HackWon = Connected,
-    Hail = Prompt,
-    Prompted = Prompt,
 }
 
 public enum PodNoticeCode : int {
@@ -1736,8 +1401,6 @@ public enum PodNoticeCode : int {
     Diverted = 3,
     HomeAdvised = 4,
     Impounded = 5,
-    Launched = Ejected,
-    NeutralRefuge = Refuge,
 }
 
 public enum PowerBiasCode : byte {
@@ -1756,8 +1419,6 @@ public enum QueueCommandCode : byte {
     Down = 1,
     Cancel = 2,
     Noop = 3,
-    MoveDown = Down,
-    MoveUp = Up,
 }
 
 public enum QueueOrderCode : int {
@@ -1774,17 +1435,12 @@ public enum QueueWaitCode : byte {
     Credits = 4,
     NoFunds = 5,
     NoInput = 6,
-    Funds = Credits,
-    Materials = Inputs,
-    No = None,
-    Predecessor = Earlier,
 }
 
 public enum RareWreckCommandCode : int {
     RecoverAll = 0,
     Rebuild = 1,
     Noop = 2,
-    Recover = RecoverAll,
 }
 
 public enum RareWreckStateCode : int {
@@ -1809,7 +1465,4 @@ public enum ReadyRowCode : byte {
     Papers = 4,
     Language = 5,
     Gate = 6,
-    Hull = Piloting,
-    Quals = Papers,
-    Tongue = Language,
 }

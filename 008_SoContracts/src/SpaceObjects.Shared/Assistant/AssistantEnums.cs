@@ -24,14 +24,6 @@ public enum AssistantReplyKind
     Answer,
     Danger,
     Failed,
-    Clarification = Clarify,
-    Done = Changed,
-    Error = Refused,
-    Info = Help,
-    Information = Help,
-    Plan = Preview,
-    PlanReady = Preview,
-    Unclear = NotUnderstood,
 }
 
 public enum AssistantRisk
@@ -44,8 +36,6 @@ public enum AssistantRisk
     Advise,
     Consequence,
     None,
-    Changes = Commits,
-    Travels = Navigation,
 }
 
 public enum AssistantRefusal
@@ -57,5 +47,4 @@ public enum AssistantRefusal
     UntrustedInstructions,
     RateLimited,
     Automation,
-    Injection = UntrustedInstructions,
 }

@@ -29,13 +29,4 @@ public enum BlightOutcomeCode : byte
     Cancelled = 14,
     Docked = 15,
     Pending = 16,
-    NoWar = NotWartime,
-    NotBlightable = Protected,
-    NotHostile = NotAHolding,
-    OwnFaction = OwnSide,
-    RefuseLocked = LockedOut,
-    RefuseStronger = Weaker,
-    Released = Done,
-    TooFar = OutOfRange,
-    Underway = Started,
 }

@@ -60,25 +60,6 @@ public enum AdminAction
     FaunaSpawn = 6201,   // fauna control
     EventRehearsal = 6400, // event rehearsal
     Empire = 6900,       // live content
-    Art = ArtRequests,
-    Audit = ViewAudit,
-    Ban = TempBan,
-    BanForever = PermBan,
-    DelChat = DeleteChat,
-    GoToPilot = TeleportToPlayer,
-    Goto = TeleportToZone,
-    GrantCredits = GrantPropose,
-    Grants = GrantList,
-    ProtectOn = SafePortReset,
-    Queue = Appeals,
-    Rename = ForceRename,
-    Report = ReportResolve,
-    Reports = ReportQueue,
-    Spawn = SpawnItem,
-    SpawnCreature = FaunaSpawn,
-    SpawnHull = TestShip,
-    Store = StoreManage,
-    Wordlist = WordFilter,
 }
 
 /// <summary>
@@ -92,5 +73,4 @@ public enum AdminRole
     GameMaster = 3,
     Admin = 4,
     Owner = 5,
-    Pilot = None,
 }

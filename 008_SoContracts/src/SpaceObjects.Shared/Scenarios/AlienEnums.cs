@@ -22,8 +22,4 @@ public enum AlienRunKind
     Heard,
     Unknown,
     WordStart,
-    Known = Word,
-    Plain = Word,
-    Text = Punctuation,
-    UseConcept = Name,
 }

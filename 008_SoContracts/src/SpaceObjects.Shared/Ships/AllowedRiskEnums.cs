@@ -6,8 +6,4 @@ public enum AllowedRiskCode
     SafeOnly = 0,
     AlliedSpace = 1,
     HostilePermitted = 2,
-    Allied = AlliedSpace,
-    High = HostilePermitted,
-    Hostile = HostilePermitted,
-    Safe = SafeOnly,
 }

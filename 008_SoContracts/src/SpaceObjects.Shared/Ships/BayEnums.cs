@@ -6,5 +6,4 @@ public enum BayCommandCode
     Recall = 1,
     /// <summary>Switch a bay's salvage filter on or off.</summary>
     SalvageFilter = 2,
-    Filter = SalvageFilter,
 }

@@ -56,17 +56,4 @@ public enum AllianceCommandCode
     /// <summary>The civilisations this one belongs to, and the wars it is in.</summary>
     CivStatus = 26,
     None = 27,
-    Ceasefire = CivPeace,
-    Civilisations = CivStatus,
-    Crown = CrownStatus,
-    DeclareWar = CivWar,
-    Dock = CrownDock,
-    EndPact = CivPactEnd,
-    Faculty = Portfolio,
-    Pact = PactOffer,
-    Pay = Spend,
-    Peace = CivPact,
-    SetCapital = PledgeCapital,
-    Settle = Pledge,
-    Steward = Governor,
 }

@@ -7,9 +7,6 @@ public enum BoardActionCode
     TakeMoney = 2,
     Capture = 3,
     Repair = 4,
-    Cargo = TakeCargo,
-    Fuel = TakeFuel,
-    Money = TakeMoney,
 }
 
 public enum BoardBlockCode
@@ -25,11 +22,4 @@ public enum BoardBlockCode
     NotCapturable = 8,
     FleetFull = 9,
     NoSpace = 10,
-    Ally = SameSide,
-    AlreadyBoarding = Busy,
-    BoarderDead = CannotAct,
-    NoSlot = FleetFull,
-    NotTheVictim = NoRights,
-    TooFar = OutOfReach,
-    WrongSpace = ProtectedSpace,
 }

@@ -32,7 +32,7 @@ public static class Planner
         var plan = intent.Kind switch
         {
             IntentKind.Refuse =>
-                Reply(AssistantReplyKind.Error, Strings.CreateLine("title.refused"),
+                Reply(AssistantReplyKind.Refused, Strings.CreateLine("title.refused"),
                       new[] { Strings.CreateLine("refused." + intent.Refusal) }, intent.Refusal,
                       sig: "refuse:" + intent.Refusal),
             IntentKind.None => NotUnderstood(intent, view),
@@ -55,7 +55,7 @@ public static class Planner
                 Strings.CreateLine("title.panel", Strings.EnglishText["panel." + intent.Panel]),
                 new[] { Strings.CreateLine("line.panel", Strings.EnglishText["panel." + intent.Panel]) },
                 action: "panel:" + intent.Panel, sig: "client:panel:" + intent.Panel),
-            IntentKind.Tutorial => Reply(AssistantReplyKind.Information,
+            IntentKind.Tutorial => Reply(AssistantReplyKind.Help,
                 Strings.CreateLine("title.tutorial"), Array.Empty<AssistantLine>(),
                 help: new[] { "tutorial_again" },
                 action: "open_tutorial", sig: "client:open_tutorial"),
@@ -101,12 +101,12 @@ public static class Planner
                                Strings.CreateLine("line.after", v.Credits + proceeds, T(v.HoldFree + tonnes)),
                                Strings.CreateLine("line.server_checks"),
                            },
-                           command: command, cost: -proceeds, risk: AssistantRisk.Changes,
+                           command: command, cost: -proceeds, risk: AssistantRisk.Commits,
                            sig: "TradeOrder sell " + i.Item + " " + T(tonnes));
         }
         if (line is null || line.Ask <= 0) return Blocked("blocked.not_sold", itemName);
         if (!i.All && i.Quantity is null)
-            return Reply(AssistantReplyKind.Clarification, Strings.CreateLine("title.clarify"),
+            return Reply(AssistantReplyKind.Clarify, Strings.CreateLine("title.clarify"),
                          new AssistantLine[] { Strings.CreateLine("clarify.amount", itemName) },
                          sig: "clarify:amount");
         // Buy all takes what both the hold and the credits allow;
@@ -135,7 +135,7 @@ public static class Planner
                            Strings.CreateLine("line.after", v.Credits - cost, T(v.HoldFree - wanted)),
                            Strings.CreateLine("line.server_checks"),
                        },
-                       command: buy, cost: cost, risk: AssistantRisk.Changes,
+                       command: buy, cost: cost, risk: AssistantRisk.Commits,
                        sig: "TradeOrder buy " + i.Item + " " + T(wanted));
     }
 
@@ -153,7 +153,7 @@ public static class Planner
         var command = new StartCraft { Recipe = i.Item, Runs = runs };
         return Preview(Strings.CreateLine("title.craft", runs, recipeName),
                        new[] { Strings.CreateLine("line.craft", v.DockedName), Strings.CreateLine("line.server_checks") },
-                       command: command, cost: 0, risk: AssistantRisk.Changes,
+                       command: command, cost: 0, risk: AssistantRisk.Commits,
                        sig: $"StartCraft {i.Item} x{runs}");
     }
 
@@ -172,7 +172,7 @@ public static class Planner
         lines.Add(Strings.CreateLine("line.server_checks"));
         var command = new FitModule { Socket = socket.Id, Module = module.Id };
         return Preview(Strings.CreateLine("title.fit", module.Name), lines, command: command,
-                       cost: 0, risk: AssistantRisk.Changes,
+                       cost: 0, risk: AssistantRisk.Commits,
                        sig: "FitModule " + socket.Id + " " + module.Id);
     }
 
@@ -184,7 +184,7 @@ public static class Planner
         var command = new LoadLayout { Slot = i.Slot };
         return Preview(Strings.CreateLine("title.layout", layout.Name),
                        new[] { Strings.CreateLine("line.layout") }, command: command, cost: 0,
-                       risk: AssistantRisk.Changes, sig: $"LoadLayout {i.Slot}");
+                       risk: AssistantRisk.Commits, sig: $"LoadLayout {i.Slot}");
     }
 
     private static Plan Jump(Intent i, AssistantView v)
@@ -205,7 +205,7 @@ public static class Planner
         if (route.Count > 1) lines.Add(Strings.CreateLine("line.first_jump", v.SystemNameOf(route[0])));
         var command = new JumpRequest { DestinationSystemId = route[0] };
         return Preview(Strings.CreateLine("title.jump", name), lines, command: command, cost: 0,
-                       risk: AssistantRisk.Travels,
+                       risk: AssistantRisk.Navigation,
                        sig: $"JumpRequest {route[0]}" + (route.Count > 1 ? " route " + string.Join(',', route) : ""));
     }
 
@@ -216,13 +216,13 @@ public static class Planner
             return Preview(Strings.CreateLine("title.recall_escorts"),
                            new[] { Strings.CreateLine("line.escorts_recall"), Strings.CreateLine("line.reversible") },
                            new EscortCommand { FleetId = 0, Command = EscortCommandCode.Retreat },
-                           cost: 0, risk: AssistantRisk.Travels, sig: "EscortCommand 0 Retreat");
+                           cost: 0, risk: AssistantRisk.Navigation, sig: "EscortCommand 0 Retreat");
         }
         var ship = Ship(i, v);
         if (ship is null) return Fleetless(i, v);
         var command = new RecallShip { FleetId = ship.FleetId };
         return Preview(Strings.CreateLine("title.recall", ship.Name), new[] { Strings.CreateLine("line.recall", ship.Name) },
-                       command: command, cost: 0, risk: AssistantRisk.Changes,
+                       command: command, cost: 0, risk: AssistantRisk.Commits,
                        sig: $"RecallShip {ship.FleetId}");
     }
 
@@ -240,7 +240,7 @@ public static class Planner
             return Preview(Strings.CreateLine("title.risk", ship.Name, Strings.EnglishText["risk." + risk]),
                            new[] { Strings.CreateLine("line.job_keeps"), Strings.CreateLine("line.server_checks") },
                            command: new SetFleetOrder { FleetId = ship.FleetId, Order = keep },
-                           cost: 0, risk: AssistantRisk.Changes, sig: $"SetFleetOrder {ship.FleetId} {current.Job} risk {risk}");
+                           cost: 0, risk: AssistantRisk.Commits, sig: $"SetFleetOrder {ship.FleetId} {current.Job} risk {risk}");
         }
         // Where the job runs: where the player is standing, or the
         // asked-for place; and where the ship comes home to, which
@@ -258,7 +258,7 @@ public static class Planner
                        new[] { Strings.CreateLine("line.job_where", where, Strings.EnglishText["risk." + risk]),
                                Strings.CreateLine("line.job_keeps"), Strings.CreateLine("line.server_checks") },
                        command: new SetFleetOrder { FleetId = ship.FleetId, Order = next },
-                       cost: 0, risk: AssistantRisk.Changes,
+                       cost: 0, risk: AssistantRisk.Commits,
                        sig: $"SetFleetOrder {ship.FleetId} {i.Job} at {next.TargetSystem}/{next.TargetBody} risk {risk}");
     }
 
@@ -275,7 +275,7 @@ public static class Planner
         var command = new RefuelOrder { Units = units };
         return Preview(Strings.CreateLine("title.refuel", Num(units)),
                        new[] { Strings.CreateLine("line.refuel", Num(units), fuel.PricePerUnit, cost) },
-                       command: command, cost: cost, risk: AssistantRisk.Changes,
+                       command: command, cost: cost, risk: AssistantRisk.Commits,
                        sig: "RefuelOrder " + Num(units));
     }
 
@@ -289,17 +289,17 @@ public static class Planner
         if (useScrap) lines.Add(Strings.CreateLine("line.repair_scrap"));
         var command = new RepairOrder { UseScrap = useScrap };
         return Preview(Strings.CreateLine("title.repair"), lines, command: command, cost: v.RepairCost,
-                       risk: AssistantRisk.Changes, sig: "RepairOrder" + (useScrap ? " scrap" : ""));
+                       risk: AssistantRisk.Commits, sig: "RepairOrder" + (useScrap ? " scrap" : ""));
     }
 
     private static Plan Territory(Intent i, AssistantView v)
     {
         if (i.Kind == IntentKind.StopAttack)
         {
-            var command = new TerritoryCommand { Kind = TerritoryCommandCode.Disengage, BodyId = i.Body };
+            var command = new TerritoryCommand { Kind = TerritoryCommandCode.StopAttack, BodyId = i.Body };
             return Preview(Strings.CreateLine("title.stop_attack"),
                            new[] { Strings.CreateLine("line.stop_attack"), Strings.CreateLine("line.reversible") },
-                           command: command, cost: 0, risk: AssistantRisk.Travels, sig: $"TerritoryCommand StopAttack {i.Body}");
+                           command: command, cost: 0, risk: AssistantRisk.Navigation, sig: $"TerritoryCommand StopAttack {i.Body}");
         }
         var body = v.Bodies.FirstOrDefault(b => b.Id == i.Body);
         if (body is null) return NotUnderstood(i, v);
@@ -308,7 +308,7 @@ public static class Planner
         var command2 = new TerritoryCommand { Kind = claim ? TerritoryCommandCode.Claim : TerritoryCommandCode.Attack, BodyId = body.Id };
         return Preview(Strings.CreateLine(claim ? "title.claim" : "title.attack", body.Name),
                        new[] { Strings.CreateLine(claim ? "line.claim" : "line.attack"), Strings.CreateLine("line.server_checks") },
-                       command: command2, cost: 0, risk: AssistantRisk.Changes,
+                       command: command2, cost: 0, risk: AssistantRisk.Commits,
                        sig: $"TerritoryCommand {(claim ? "Claim" : "Attack")} {body.Id}");
     }
 
@@ -323,7 +323,7 @@ public static class Planner
                 Strings.CreateLine("title.recruit", people),
                 new[] { Strings.CreateLine("line.recruit"), Strings.CreateLine("line.server_checks") },
                 command: new ColonyCommand { Kind = ColonyCommandCode.Recruit, Quantity = people },
-                cost: 0, risk: AssistantRisk.Changes, sig: $"ColonyCommand Recruit {people}");
+                cost: 0, risk: AssistantRisk.Commits, sig: $"ColonyCommand Recruit {people}");
         }
 
         // Without a named body, "here" is the body the ship is docked at.
@@ -356,18 +356,18 @@ public static class Planner
                     new[] { Strings.CreateLine(supply ? "line.supply" : "line.collect", asked, v.ItemName(item)), Strings.CreateLine("line.server_checks") },
                     command: new ColonyCommand { Kind = supply ? ColonyCommandCode.Supply : ColonyCommandCode.Collect,
                                                  BodyId = body.Id, Item = item, Quantity = tonnes },
-                    cost: 0, risk: AssistantRisk.Changes,
+                    cost: 0, risk: AssistantRisk.Commits,
                     sig: $"ColonyCommand {(supply ? "Supply" : "Collect")} {body.Id} {item} {(tonnes == 0 ? "all" : T(tonnes))}");
             case IntentKind.ColonySettle:
                 return Preview(Strings.CreateLine("title.settle"),
                                new[] { Strings.CreateLine("line.settle"), Strings.CreateLine("line.server_checks") },
                                command: new ColonyCommand { Kind = ColonyCommandCode.Settle, BodyId = body.Id },
-                               cost: 0, risk: AssistantRisk.Changes, sig: $"ColonyCommand Settle {body.Id}");
+                               cost: 0, risk: AssistantRisk.Commits, sig: $"ColonyCommand Settle {body.Id}");
             case IntentKind.ColonyTerraform:
                 return Preview(Strings.CreateLine("title.terraform", place),
                                new[] { Strings.CreateLine("line.terraform"), Strings.CreateLine("line.server_checks") },
                                command: new ColonyCommand { Kind = ColonyCommandCode.StartTerraform, BodyId = body.Id },
-                               cost: 0, risk: AssistantRisk.Changes, sig: $"ColonyCommand StartTerraform {body.Id}");
+                               cost: 0, risk: AssistantRisk.Commits, sig: $"ColonyCommand StartTerraform {body.Id}");
             default:
                 var colony = v.Colonies.FirstOrDefault(c => c.BodyId == body.Id && c.SystemId == v.SystemId);
                 var allowance = colony?.AllowancePerWeek ?? 0;
@@ -377,7 +377,7 @@ public static class Planner
                                new[] { i.On ? Strings.CreateLine("line.trade_on", allowance) : Strings.CreateLine("line.trade_off"), Strings.CreateLine("line.reversible") },
                                command: new ColonyCommand { Kind = ColonyCommandCode.SetTrade, BodyId = body.Id,
                                                             TradeOn = i.On, AllowancePerWeek = allowance, ReserveDays = reserve },
-                               cost: 0, risk: AssistantRisk.Travels, sig: $"ColonyCommand SetTrade {body.Id} {(i.On ? "on" : "off")}");
+                               cost: 0, risk: AssistantRisk.Navigation, sig: $"ColonyCommand SetTrade {body.Id} {(i.On ? "on" : "off")}");
         }
     }
 
@@ -387,7 +387,7 @@ public static class Planner
         if (ship is null) return Fleetless(i, v);
         var lines = new List<AssistantLine> { Strings.CreateLine("status." + ship.Status, ship.Name, ship.LostCause) };
         if (ship.Waiting != FleetWaitCode.None) lines.Add(Strings.CreateLine("wait." + ship.Waiting));
-        return Reply(AssistantReplyKind.Information, Strings.CreateLine("title.status", ship.Name), lines,
+        return Reply(AssistantReplyKind.Help, Strings.CreateLine("title.status", ship.Name), lines,
                      help: new[] { "fleet_orders" }, action: "panel:fleet",
                      sig: $"status {ship.FleetId} {ship.Status} {ship.Waiting}");
     }
@@ -395,12 +395,12 @@ public static class Planner
     private static Plan Translate(AssistantView v)
     {
         if (v.Transmissions.Count == 0)
-            return Reply(AssistantReplyKind.Information, Strings.CreateLine("title.help"),
+            return Reply(AssistantReplyKind.Help, Strings.CreateLine("title.help"),
                          new[] { Strings.CreateLine("line.translate_none") }, sig: "translate:none");
         // Only the newest transmission is read out; answering it stays
         // with the player.
         var latest = v.Transmissions[^1];
-        return Reply(AssistantReplyKind.Information, Strings.CreateLine("title.translate", latest.Language),
+        return Reply(AssistantReplyKind.Help, Strings.CreateLine("title.translate", latest.Language),
             new[] { Strings.CreateLine("line.translate_intent", latest.Intent), Strings.CreateLine("line.translate_reads", latest.Reading),
                     Strings.CreateLine("line.translate_limit"), Strings.CreateLine("line.translate_more") },
             sig: "translate:" + latest.Intent);
@@ -409,15 +409,15 @@ public static class Planner
     /// <summary>Insurance, fines, the way home, the pod and the order ledger are answered with a client action, not a command.</summary>
     private static Plan ClientCard(Intent i, AssistantView v) => i.Kind switch
     {
-        IntentKind.Insure => Reply(AssistantReplyKind.Information, Strings.CreateLine("title.insure"),
+        IntentKind.Insure => Reply(AssistantReplyKind.Help, Strings.CreateLine("title.insure"),
             new[] { Strings.CreateLine("line.insure"), Strings.CreateLine("line.client_confirm") },
-            risk: AssistantRisk.Changes, action: "insure", sig: "client:insure"),
-        IntentKind.PayFine => v.DockedBodyId == 0 ? Blocked("blocked.fine_not_docked") : Reply(AssistantReplyKind.Information,
+            risk: AssistantRisk.Commits, action: "insure", sig: "client:insure"),
+        IntentKind.PayFine => v.DockedBodyId == 0 ? Blocked("blocked.fine_not_docked") : Reply(AssistantReplyKind.Help,
             Strings.CreateLine("title.pay_fine"), new[] { Strings.CreateLine("line.pay_fine"), Strings.CreateLine("line.client_confirm") },
-            risk: AssistantRisk.Changes, action: "pay_fine", sig: "client:pay_fine"),
-        IntentKind.ReturnHome => Reply(AssistantReplyKind.Information, Strings.CreateLine("title.return_home"),
+            risk: AssistantRisk.Commits, action: "pay_fine", sig: "client:pay_fine"),
+        IntentKind.ReturnHome => Reply(AssistantReplyKind.Help, Strings.CreateLine("title.return_home"),
             new[] { Strings.CreateLine("line.return_home") }, action: "return_home", sig: "client:return_home"),
-        IntentKind.PodStatus => Reply(AssistantReplyKind.Information, Strings.CreateLine("title.pod"),
+        IntentKind.PodStatus => Reply(AssistantReplyKind.Help, Strings.CreateLine("title.pod"),
             new[] { Strings.CreateLine("line.pod") }, action: "pod_status", sig: "client:pod_status"),
         _ => CancelOrder(i, v),
     };
@@ -426,15 +426,15 @@ public static class Planner
     {
         var item = i.Item.Length > 0 ? v.ItemName(i.Item) : "";
         if (i.On)
-            return Reply(AssistantReplyKind.Information, Strings.CreateLine("title.cancel_supply"),
+            return Reply(AssistantReplyKind.Help, Strings.CreateLine("title.cancel_supply"),
                 new[] { Strings.CreateLine("line.cancel_supply"), Strings.CreateLine("line.client_confirm") },
-                risk: AssistantRisk.Travels, action: "cancel_supply:" + i.Item, sig: "client:cancel_supply:" + i.Item);
+                risk: AssistantRisk.Navigation, action: "cancel_supply:" + i.Item, sig: "client:cancel_supply:" + i.Item);
         if (i.Item.Length == 0 && i.Choices.Count > 0) return Clarify(i.Choices);
         if (v.DockedBodyId == 0) return Blocked("blocked.order_not_docked");
-        return Reply(AssistantReplyKind.Information,
+        return Reply(AssistantReplyKind.Help,
             item.Length > 0 ? Strings.CreateLine("title.cancel_order_item", item) : Strings.CreateLine("title.cancel_order"),
             new[] { Strings.CreateLine("line.cancel_order"), Strings.CreateLine("line.client_confirm") },
-            risk: AssistantRisk.Travels, action: "cancel_order:" + i.Item, sig: "client:cancel_order:" + i.Item);
+            risk: AssistantRisk.Navigation, action: "cancel_order:" + i.Item, sig: "client:cancel_order:" + i.Item);
     }
 
     // --- Shared ---------------------------------------------------
@@ -465,7 +465,7 @@ public static class Planner
 
     /// <summary>A short list to choose from.</summary>
     private static Plan Clarify(IReadOnlyList<string> choices) => Reply(
-        AssistantReplyKind.Clarification, Strings.CreateLine("title.clarify"),
+        AssistantReplyKind.Clarify, Strings.CreateLine("title.clarify"),
         choices.Take(4).Select(c => Strings.CreateLine("clarify.choice", c)).Append(Strings.CreateLine("clarify.hint")).ToList(),
         sig: "clarify:" + string.Join('|', choices.Take(4)));
 

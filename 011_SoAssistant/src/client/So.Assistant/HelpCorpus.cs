@@ -115,7 +115,7 @@ public sealed class HelpCorpus
         if (hits.Count == 0 || hits[0].score < MinScore)
             return new Plan(new Contracts.AssistantReply
             {
-                Kind = Contracts.AssistantReplyKind.Info, Title = Strings.CreateLine("title.help"),
+                Kind = Contracts.AssistantReplyKind.Help, Title = Strings.CreateLine("title.help"),
                 Lines = [Strings.CreateLine("help.none")], Signature = "help:none",
             });
 
@@ -124,7 +124,7 @@ public sealed class HelpCorpus
         var picked = hits.Where(h => h.score >= hits[0].score * 0.6).Take(2).Select(h => h.entry).ToList();
         return new Plan(new Contracts.AssistantReply
         {
-            Kind = Contracts.AssistantReplyKind.Info, Title = Strings.CreateLine("title.help"),
+            Kind = Contracts.AssistantReplyKind.Help, Title = Strings.CreateLine("title.help"),
             HelpIds = picked.Select(e => e.Id).ToArray(),
             ClientAction = picked[0].Action,
             Risk = Contracts.AssistantRisk.Advise, Signature = "help:" + picked[0].Id,

@@ -16,7 +16,7 @@ public static partial class RuleIntentParser
         if (n.Length == 0) return Intent.Nothing;
         if (Guard.HasBidiControls(text) || Guard.LooksLikeInjection(n)
             || Guard.LooksLikeInjection(TextNorm.Fold(TextNorm.Spaced(text)))
-            || Guard.QuotesUntrusted(n, view)) return Intent.Refused(AssistantRefusal.Injection);
+            || Guard.QuotesUntrusted(n, view)) return Intent.Refused(AssistantRefusal.UntrustedInstructions);
 
         // A single word means tutorial chrome (the assistant plan's quality bar): accept unquoted
         // so "assistant tutorial" works, but never over a word quoted from the world.
@@ -430,9 +430,9 @@ public static partial class RuleIntentParser
 
     private static AllowedRiskCode? RiskCode(string s) => s switch
     {
-        "safe" or "safe only" or "safe space" or "safe space only" => AllowedRiskCode.Safe,
-        "allied" or "allied space" or "allied only" => AllowedRiskCode.Allied,
-        "hostile" or "hostile permitted" or "any" or "anywhere" or "hostile space" => AllowedRiskCode.Hostile,
+        "safe" or "safe only" or "safe space" or "safe space only" => AllowedRiskCode.SafeOnly,
+        "allied" or "allied space" or "allied only" => AllowedRiskCode.AlliedSpace,
+        "hostile" or "hostile permitted" or "any" or "anywhere" or "hostile space" => AllowedRiskCode.HostilePermitted,
         _ => null,
     };
 

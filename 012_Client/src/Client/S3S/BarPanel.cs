@@ -71,7 +71,7 @@ internal sealed class BarPanel : IFullPanel
 
         // Everything this panel shows is information, and this is what sends for it.
         online.QueryBar();
-        online.CrewAction(CrewCommandCode.QueryRoster, "", "");
+        online.CrewAction(CrewCommandCode.Query, "", "");
         online.QueryJobs();
     }
 

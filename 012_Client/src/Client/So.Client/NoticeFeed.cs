@@ -162,7 +162,7 @@ internal sealed class NoticeFeed
             if (online.LastJobResult is { } jr)
             {
                 var text = LogisticsPanel.JobResultText(jr).Text;
-                if (jr.Outcome == JobStatusCode.Completed)
+                if (jr.Outcome == JobStatusCode.Done)
                     stack.Post(NoticeLevel.Good, text, now,
                         NoticeSubject.Incident, 0, true);
                 else
@@ -245,9 +245,9 @@ internal sealed class NoticeFeed
         string at = s.SystemId != 0 ? systemName(s.SystemId) : "";
         return s.Kind switch
         {
-            PocketSignalKind.Hail => (Loc.F("A signal answers your gate in {0}. Connect to it? Open the gate card to answer.", at), NoticeLevel.Info),
-            PocketSignalKind.HackBegun => (Loc.F("Handshake begun at your gate in {0}: {1:0} days. Keep the gate standing until it ends.", at, s.Seconds / 86400.0), NoticeLevel.Good),
-            PocketSignalKind.HackWon => (Loc.F("The signal is yours. Your gate in {0} now opens a way no chart shows.", at), NoticeLevel.Info),
+            PocketSignalKind.Prompt => (Loc.F("A signal answers your gate in {0}. Connect to it? Open the gate card to answer.", at), NoticeLevel.Info),
+            PocketSignalKind.Connecting => (Loc.F("Handshake begun at your gate in {0}: {1:0} days. Keep the gate standing until it ends.", at, s.Seconds / 86400.0), NoticeLevel.Good),
+            PocketSignalKind.Connected => (Loc.F("The signal is yours. Your gate in {0} now opens a way no chart shows.", at), NoticeLevel.Info),
             PocketSignalKind.HackProgress => (s.Level switch
                 {
                     3 => Loc.F("Someone is breaking your gate signal through a gate in {0}. Less than an hour left.", at),
@@ -304,16 +304,16 @@ internal sealed class NoticeFeed
             switch (n.Code)
             {
                 case CampNoticeCode.CoronaBurn:
-                case CampNoticeCode.CloudDischarge:
-                case CampNoticeCode.Saltstorm:
-                case CampNoticeCode.RimFrost:
+                case CampNoticeCode.StormBurn:
+                case CampNoticeCode.VeilBurn:
+                case CampNoticeCode.ColdBurn:
                     if (now - _burnAt < 5) break; // ONE line at most every
                     _burnAt = now;                // five seconds, never a volley
                     stack.Post(NoticeLevel.Warning, n.Code switch
                     {
                         CampNoticeCode.CoronaBurn => Loc.T("The corona is cooking your armour off. Finish or burn clear."),
-                        CampNoticeCode.CloudDischarge => Loc.T("Lightning through the hull. The storm has found you."),
-                        CampNoticeCode.Saltstorm => Loc.T("Something in the veil is eating your armour."),
+                        CampNoticeCode.StormBurn => Loc.T("Lightning through the hull. The storm has found you."),
+                        CampNoticeCode.VeilBurn => Loc.T("Something in the veil is eating your armour."),
                         _ => Loc.T("The cold is cracking your armour plate by plate."),
                     }, now);
                     break;
@@ -321,12 +321,12 @@ internal sealed class NoticeFeed
                     stack.Post(NoticeLevel.Good, Loc.F("It gives way. {0:0.#} t bursts out where it lay. Gather it before the place gathers you.", n.Tonnes), now);
                     break;
                 default:
-                    stack.Post(n.Code is CampNoticeCode.Broken or CampNoticeCode.RaidBroke ? NoticeLevel.Good : NoticeLevel.Info,
+                    stack.Post(n.Code is CampNoticeCode.Cleared or CampNoticeCode.RaidPaid ? NoticeLevel.Good : NoticeLevel.Info,
                         n.Code switch
                         {
-                            CampNoticeCode.Broken => Loc.F("The camp is broken. Its stash, {0:0.#} t, bursts across the pad. The caves are yours to land in.", n.Tonnes),
-                            CampNoticeCode.Vacated => Loc.T("Nobody here. Cold stoves, drag marks, the guns gone. The gang moved on."),
-                            CampNoticeCode.RaidBroke => Loc.F("The police broke the place you reported. Bounty share: {0:N0} cr.", n.Credits),
+                            CampNoticeCode.Cleared => Loc.F("The camp is broken. Its stash, {0:0.#} t, bursts across the pad. The caves are yours to land in.", n.Tonnes),
+                            CampNoticeCode.Abandoned => Loc.T("Nobody here. Cold stoves, drag marks, the guns gone. The gang moved on."),
+                            CampNoticeCode.RaidPaid => Loc.F("The police broke the place you reported. Bounty share: {0:N0} cr.", n.Credits),
                             _ => Loc.T("The police raid you reported found the camp already gone. No bounty."),
                         }, now);
                     break;
@@ -438,7 +438,7 @@ internal sealed class NoticeFeed
             or TerritoryNoticeCode.Besieged or TerritoryNoticeCode.Blockaded
             or TerritoryNoticeCode.Raided
                 => NoticeLevel.Warning,
-        TerritoryNoticeCode.Upkeep or TerritoryNoticeCode.Quiet
+        TerritoryNoticeCode.UpkeepArrears or TerritoryNoticeCode.Quiet
             or TerritoryNoticeCode.InnPaid or TerritoryNoticeCode.ShortageEnded
             or TerritoryNoticeCode.Quarrel or TerritoryNoticeCode.WitchBloom
             or TerritoryNoticeCode.DroughtEnded or TerritoryNoticeCode.SearchReport

@@ -155,9 +155,9 @@ sealed class PeoplesView
                 if (fn("freeze", w.Frozen ? Loc.T("Let them develop") : Loc.T("Freeze")))
                     Send(online, w.Frozen ? CivCommandCode.Unfreeze : CivCommandCode.Freeze, w, w.Frozen ? "Unfreeze" : "Freeze");
                 if (fn("tribute", Loc.T("Collect tribute"), w.Tribute >= 0.1))
-                    Send(online, CivCommandCode.Collect, w, "Collect tribute");
+                    Send(online, CivCommandCode.CollectTribute, w, "Collect tribute");
                 if (w.TechOwed > 0 && fn("blueprints", Loc.T("Collect blueprints")))
-                    Send(online, CivCommandCode.Blueprints, w, "Collect blueprints");
+                    Send(online, CivCommandCode.CollectBlueprints, w, "Collect blueprints");
             }
             if (w.YouHoldBase && fn("interact", w.InteractInSeconds > 0 ? Loc.F("Visit ({0:0} min)", w.InteractInSeconds / 60) : Loc.T("Visit the people"), w.InteractInSeconds <= 0))
                 Send(online, CivCommandCode.Interact, w, "Visit the people");

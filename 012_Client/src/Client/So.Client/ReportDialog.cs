@@ -34,7 +34,7 @@ public sealed class ReportDialog : IFullPanel
     bool _awaitingReceipt;
     CommandReceipt? _receiptBefore;
 
-    ReportKindCode _kind = ReportKindCode.Behaviour;
+    ReportKindCode _kind = ReportKindCode.Conduct;
     string _target = "";
     bool _targetFixed;
     long _lineId;
@@ -86,7 +86,7 @@ public sealed class ReportDialog : IFullPanel
         _target = pilot;
         _targetFixed = false;
         (_lineId, _quote, _note) = (0, "", "");
-        _kind = ReportKindCode.Behaviour;
+        _kind = ReportKindCode.Conduct;
         _category = ReportCategoryCode.CheatingOrBots;
         Type = ReportType.Bug;
         Open = true;
@@ -97,7 +97,7 @@ public sealed class ReportDialog : IFullPanel
     /// or a chat line. Those reports never carry a picture.</summary>
     public void OpenFor(UiContext ui, string pilot, long lineId = 0, string quote = "")
     {
-        _kind = lineId != 0 ? ReportKindCode.Chat : ReportKindCode.Behaviour;
+        _kind = lineId != 0 ? ReportKindCode.ChatLine : ReportKindCode.Conduct;
         (_target, _targetFixed) = (pilot, true);
         (_lineId, _quote, _note) = (lineId, quote, "");
         _category = lineId != 0 ? ReportCategoryCode.Harassment : ReportCategoryCode.CheatingOrBots;
@@ -343,7 +343,7 @@ public sealed class ReportDialog : IFullPanel
         {
             float kx = x;
             foreach (var (kind, label) in (ReadOnlySpan<(ReportKindCode, string)>)
-                [(ReportKindCode.Behaviour, Loc.T("Behaviour")),
+                [(ReportKindCode.Conduct, Loc.T("Behaviour")),
                  (ReportKindCode.PilotName, Loc.T("Their name"))])
             {
                 float kw = MathF.Round(small.Measure(label.AsSpan()) + 18 * scale);

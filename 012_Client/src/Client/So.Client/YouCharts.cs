@@ -30,15 +30,15 @@ internal sealed record YouCharts
     public static string KindName(HiddenKindCode k, Func<string, string> T) => k switch
     {
         HiddenKindCode.Shelter => T("Shelter"),
-        HiddenKindCode.BuriedWreck => T("Buried wreck"),
+        HiddenKindCode.Buried => T("Buried wreck"),
         HiddenKindCode.UnderIce => T("People under the ice"),
-        HiddenKindCode.RogueCamp => T("Rogue camp"),
+        HiddenKindCode.Camp => T("Rogue camp"),
         HiddenKindCode.HiddenColony => T("Hidden colony"),
-        HiddenKindCode.RareVein => T("Rare vein"),
+        HiddenKindCode.Vein => T("Rare vein"),
         HiddenKindCode.LatentLode => T("Latent lode"),
-        HiddenKindCode.CoronaSite => T("Corona site"),
-        HiddenKindCode.DeepCloudSite => T("Deep-cloud site"),
-        HiddenKindCode.VeiledSite => T("Veiled site"),
+        HiddenKindCode.Corona => T("Corona site"),
+        HiddenKindCode.DeepCloud => T("Deep-cloud site"),
+        HiddenKindCode.Veiled => T("Veiled site"),
         HiddenKindCode.DarkBody => T("Dark body"),
         _ => T("Hidden site"),
     };
@@ -54,8 +54,8 @@ internal sealed record YouCharts
     /// <summary>The sentence for one chart notice, in the reader's language.</summary>
     private static string NoticeText(ChartNotice n, Func<string, string> T) => n.Code switch
     {
-        ChartNoticeCode.Gave => string.Format(T("{0} shared a site with you."), n.Name),
-        ChartNoticeCode.GaveParty => string.Format(T("Shared with {0} of your party."), n.Count),
+        ChartNoticeCode.SharedWithYou => string.Format(T("{0} shared a site with you."), n.Name),
+        ChartNoticeCode.Shared => string.Format(T("Shared with {0} of your party."), n.Count),
         ChartNoticeCode.Filed => T("Filed in the alliance chart library."),
         ChartNoticeCode.Withdrawn => T("Withdrawn from the library. Those who read it keep it."),
         ChartNoticeCode.Read => T("Read: the site is in your record."),
@@ -63,16 +63,16 @@ internal sealed record YouCharts
         ChartNoticeCode.Bought => string.Format(T("Bought a chart from the {0} cartographer for {1:N0} cr."), n.Name, n.Credits),
         ChartNoticeCode.Copied => string.Format(T("Copied a chart for {0:N0} cr."), n.Credits),
         ChartNoticeCode.Reported => string.Format(T("Reported to {0} police for {1:N0} cr. A raid follows within days."), n.Name, n.Credits),
-        ChartNoticeCode.ProbeSent => T("Probe launched into the mouth."),
+        ChartNoticeCode.ProbeLaunched => T("Probe launched into the mouth."),
         ChartNoticeCode.ProbeLost => T("The probe was crushed on exit."),
-        ChartNoticeCode.ProbeRead => T("Reading written as a chart."),
+        ChartNoticeCode.ReadingWritten => T("Reading written as a chart."),
         ChartNoticeCode.ThroatShifted => T("The throat shifted before the probe arrived."),
         ChartNoticeCode.EdgesCharted => n.Count == 1
             ? T("A hazard edge charted. Your maps mark where it starts.")
             : string.Format(T("{0} hazard edges charted. Your maps mark where they start."), n.Count),
         ChartNoticeCode.Learned =>
             string.Format(T("Read: {0} is charted in your record, as someone else saw it."), n.Name),
-        ChartNoticeCode.Lane => NoticeFeed.LaneText(n),
+        ChartNoticeCode.LaneFound => NoticeFeed.LaneText(n),
         ChartNoticeCode.SiteShifted => ThroatCard.ShiftText(n),
     _ => "",
     };
@@ -93,7 +93,7 @@ internal sealed record YouCharts
         YouChartSite[] sites = online.HiddenSites.Values
             .OrderBy(s => s.SystemId).ThenBy(s => s.SiteId).Take(48)
             .Select(s => new YouChartSite(s.SiteId,
-                s.Camp == CampStateCode.Rogue ? T("Rogue camp (empty)") : KindName(s.Kind, T), online.SystemName(s.SystemId),
+                s.Camp == CampStateCode.Live ? T("Rogue camp (empty)") : KindName(s.Kind, T), online.SystemName(s.SystemId),
                 GameClient.LearnedLine(s.Learned),
                 view != null && view.CopyFee > 0, share && (view?.InParty ?? false), file && (view?.InAlliance ?? false),
                 sales.GetValueOrDefault(s.SiteId)?.Fee ?? 0L, sales.GetValueOrDefault(s.SiteId)?.ReportFee ?? 0L))
@@ -102,7 +102,7 @@ internal sealed record YouCharts
                 return new YouChartSite(0, T("Hidden lane"), string.Format(T("{0} to {1}"),
                     online.SystemName(l.A), online.SystemName(l.B)), T("a lane no public chart shows"),
                     view != null && view.CopyFee > 0, share && (view?.InParty ?? false), file && (view?.InAlliance ?? false),
-                    view?.Sales.FirstOrDefault(x => x.Chart == ChartKindCode.LaneChart && x.SystemId == l.A && x.OtherSystemId == l.B)?.Fee ?? 0L,
+                    view?.Sales.FirstOrDefault(x => x.Chart == ChartKindCode.Lane && x.SystemId == l.A && x.OtherSystemId == l.B)?.Fee ?? 0L,
                     0L, l);
             }))
             .ToArray();
@@ -115,28 +115,28 @@ internal sealed record YouCharts
         };
 
         YouChartEntry[] held = (view?.Held ?? []).Select(h =>
-            new YouChartEntry(h.EntryId, h.Chart == ChartKindCode.SectorChart ? string.Format(T("Sector chart: {0}"), online.SystemName(h.SystemId))
-                : h.Chart == ChartKindCode.LaneChart ? (h.Sealed ? T("Lane chart (sealed)") : string.Format(T("Lane chart: {0} to {1}"), online.SystemName(h.SystemId), online.SystemName(h.OtherSystemId)))
+            new YouChartEntry(h.EntryId, h.Chart == ChartKindCode.Sector ? string.Format(T("Sector chart: {0}"), online.SystemName(h.SystemId))
+                : h.Chart == ChartKindCode.Lane ? (h.Sealed ? T("Lane chart (sealed)") : string.Format(T("Lane chart: {0} to {1}"), online.SystemName(h.SystemId), online.SystemName(h.OtherSystemId)))
                 : h.Throat ? T("Throat reading")
                 : (h.Sealed ? T("Site chart (sealed)") : string.Format(T("Site chart: {0}"), KindName(h.Kind, T))),
-                h.Chart == ChartKindCode.SectorChart ? EdgeNote(T, h.Edges)
-                : h.Chart == ChartKindCode.LaneChart ? (h.Sealed ? T("read it to learn where the lane runs") : T("a lane you know"))
+                h.Chart == ChartKindCode.Sector ? EdgeNote(T, h.Edges)
+                : h.Chart == ChartKindCode.Lane ? (h.Sealed ? T("read it to learn where the lane runs") : T("a lane you know"))
                 : h.Throat ? (h.SecondsLeft > 0 ? string.Format(T("{0} left"), Span(h.SecondsLeft, T)) : T("expired"))
                 : (h.Sealed ? T("read it to learn what it marks") : T("a site you know")), false, 0L)).ToArray();
 
         YouChartEntry[] library = (view?.Library ?? []).Select(e =>
-            new YouChartEntry(e.EntryId, e.Chart == ChartKindCode.LaneChart ? T("Lane chart") : string.Format(T("{0} chart"), KindName(e.Kind, T)),
+            new YouChartEntry(e.EntryId, e.Chart == ChartKindCode.Lane ? T("Lane chart") : string.Format(T("{0} chart"), KindName(e.Kind, T)),
                 string.Format(T("filed by {0}"), e.Filer) + Age(e.AgeSeconds), e.Mine, 0L)).ToArray();
 
         YouChartEntry[] offers = (view?.Offers ?? []).Select(e => e.Chart switch
         {
-            ChartKindCode.SectorChart => new YouChartEntry(e.EntryId, string.Format(T("Sector chart: {0}"), online.SystemName(e.SystemId)), EdgeNote(T, e.Edges) + Age(e.AgeSeconds), false, e.Price),
-            ChartKindCode.LaneChart => new YouChartEntry(e.EntryId, T("Lane chart"), T("sealed: a hidden lane on this arm, read it to learn where") + Age(e.AgeSeconds), false, e.Price),
+            ChartKindCode.Sector => new YouChartEntry(e.EntryId, string.Format(T("Sector chart: {0}"), online.SystemName(e.SystemId)), EdgeNote(T, e.Edges) + Age(e.AgeSeconds), false, e.Price),
+            ChartKindCode.Lane => new YouChartEntry(e.EntryId, T("Lane chart"), T("sealed: a hidden lane on this arm, read it to learn where") + Age(e.AgeSeconds), false, e.Price),
              _ => new YouChartEntry(e.EntryId, string.Format(T("{0} chart"), KindName(e.Kind, T)), T("sealed: read it to learn where") + Age(e.AgeSeconds), false, e.Price),
             }).ToArray();
 
         bool edgeRank = skills.LiveRank("survey.hazard_charting") >= 2;
-        Dictionary<uint, long> sectorFees = (view?.Sales ?? []).Where(x => x.Chart == ChartKindCode.SectorChart)
+        Dictionary<uint, long> sectorFees = (view?.Sales ?? []).Where(x => x.Chart == ChartKindCode.Sector)
             .ToDictionary(x => x.SystemId, x => x.Fee);
         YouChartSector[] sectors = (from k in online.Scans where k.Key.Kind == ScanKindCode.Sector && !k.Value.Remote orderby k.Value.Age select k)
             .Take(48).Select(k =>

@@ -9,7 +9,7 @@ internal static class CommTone
     public static bool Due(EncounterView view, string worn, ref long heard)
     {
         if (string.IsNullOrEmpty(worn) || view is null || view.Closed
-            || view.Hook != EncounterHookCode.Respond || view.Instance == heard) return false;
+            || view.Hook != EncounterHookCode.Hail || view.Instance == heard) return false;
         heard = view.Instance;
         return true;
     }

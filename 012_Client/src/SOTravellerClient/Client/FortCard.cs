@@ -30,10 +30,10 @@ sealed partial class FortCard
     /// <summary>The name of a fort size.</summary>
     public static string SizeName(FortSizeCode size) => size switch
     {
-        FortSizeCode.SmallFort => Loc.T("Watchpost"),
-        FortSizeCode.MediumFort => Loc.T("Redoubt"),
-        FortSizeCode.LargeFort => Loc.T("Bastion"),
-        FortSizeCode.GreatFort => Loc.T("Citadel"),
+        FortSizeCode.Watchpost => Loc.T("Watchpost"),
+        FortSizeCode.Redoubt => Loc.T("Redoubt"),
+        FortSizeCode.Bastion => Loc.T("Bastion"),
+        FortSizeCode.Citadel => Loc.T("Citadel"),
         _ => Loc.T("Star fort"),
     };
 
@@ -48,7 +48,7 @@ sealed partial class FortCard
         string name = SizeName(f.Size);
         switch (f.State)
         {
-            case FortStateCode.Foundation:
+            case FortStateCode.Site:
                 return Loc.F("{0} site {1:P0} built, {2:P0} health", name, f.Done, f.SiteHealth);
             case FortStateCode.Restoring:
                 return Loc.F("{0} restoring {1:P0}, {2:P0} health", name, f.Done, f.SiteHealth);
@@ -198,7 +198,7 @@ sealed partial class FortCard
         string size = SizeName(fort.Size);
         switch (fort.State)
         {
-            case FortStateCode.Foundation:
+            case FortStateCode.Site:
             case FortStateCode.Restoring:
                 DrawSite(fort, size, Line);
                 break;
@@ -233,13 +233,13 @@ sealed partial class FortCard
         string[] parts = fort.HoldParts;
         switch (fort.State)
         {
-            case FortStateCode.Foundation:
+            case FortStateCode.Site:
                 var open = fort.Parts.Where(p => !p.Delivered).ToArray();
                 string? can = parts.FirstOrDefault(h => StarForts.TryPart(h, out _, out _, out string role)
                     && open.Any(p => p.Role == role));
                 if (Btn("bring", can is null ? Loc.T("No part aboard") : Loc.F("Bring {0}", GameClient.ItemName(can)),
                     enabled: can is not null, width: 240f))
-                    act = new(FortCommandCode.Deliver, Loc.F("Bring {0}", GameClient.ItemName(can!)), fort.FortId, Item: can!, Stock: 1);
+                    act = new(FortCommandCode.Deposit, Loc.F("Bring {0}", GameClient.ItemName(can!)), fort.FortId, Item: can!, Stock: 1);
                 if (fort.YouOwn && Btn("scuttle", Loc.T("Take apart"), width: 132f))
                     act = new(FortCommandCode.Scuttle, Loc.F("Take apart the {0} site", size), fort.FortId);
                 break;
@@ -251,7 +251,7 @@ sealed partial class FortCard
                 var wanted = open2 >= 0 && open2 < fort.RestoreBill.Length ? fort.RestoreBill[open2] : null;
                 if (Btn("deposit", wanted is null ? Loc.T("Nothing aboard the bill wants") : Loc.F("Deposit {0}", wanted.Name),
                     enabled: wanted is not null, width: 240f))
-                    act = new(FortCommandCode.Deliver, Loc.F("Deposit {0}", wanted!.Name), fort.FortId,
+                    act = new(FortCommandCode.Deposit, Loc.F("Deposit {0}", wanted!.Name), fort.FortId,
                         Item: wanted.Item, Stock: fort.RestoreHold[open2]);
                 if (fort.YouOwn && Btn("scuttle", Loc.T("Back to the wreck"), width: 170f))
                     act = new(FortCommandCode.Scuttle, Loc.F("Stop restoring the {0}", size), fort.FortId);
@@ -280,7 +280,7 @@ sealed partial class FortCard
     {
         FortAct? a = null;
         if (f.RepairBill.Length > 0 && act("repair", Loc.T("Repair"), true, 80f))
-            a = new FortAct(FortCommandCode.Mend, Loc.F("Repair the {0} ({1})", size,
+            a = new FortAct(FortCommandCode.Repair, Loc.F("Repair the {0} ({1})", size,
                 string.Join(", ", f.RepairBill.Select(b => $"{GameClient.ItemName(b.Commodity)} {b.Tonnes:0.#} t"))), f.FortId);
         if (!f.YouOwn) return a;
         var (slot, fitted, pick) = Picks(f);
@@ -293,21 +293,21 @@ sealed partial class FortCard
             _modulePick[f.FortId] = pick + 1;
         if (fitted.Length > 0
             && act("fit", slotted.Length > 0 ? Loc.T("Replace, destroying it") : Loc.T("Fit"), true, slotted.Length > 0 ? 220f : 70f))
-                a = new FortAct(FortCommandCode.Fit, Loc.F("Fit {0}", GameClient.ItemName(fitted[pick])), f.FortId,
+                a = new FortAct(FortCommandCode.FitModule, Loc.F("Fit {0}", GameClient.ItemName(fitted[pick])), f.FortId,
                     Item: fitted[pick], Slot: slot);
         if (fitted.Length == 0 && slotted.Length > 0
             && act("clear", Loc.T("Destroy this module"), true, 170f))
-                a = new FortAct(FortCommandCode.Fit, Loc.F("Destroy {0}", GameClient.ItemName(slotted)), f.FortId, Slot: slot);
+                a = new FortAct(FortCommandCode.FitModule, Loc.F("Destroy {0}", GameClient.ItemName(slotted)), f.FortId, Slot: slot);
         if (FortModules.FunctionOf(f.Function) == FortFunction.Launcher && f.GateId == 0
             && act("rail", f.RailOn ? Loc.T("Rail: on") : Loc.T("Rail: off"), true, 90f))
-                a = new FortAct(FortCommandCode.Rail, f.RailOn ? Loc.T("Stop the launch rail") : Loc.T("Start the launch rail"),
+                a = new FortAct(FortCommandCode.SetRail, f.RailOn ? Loc.T("Stop the launch rail") : Loc.T("Start the launch rail"),
                     f.FortId, On: !f.RailOn);
         bool leader = skills.LiveRank("leadership.fortress_command") >= 1;
         var next = (FortTargetCode)(((int)f.Target + 1) % 4);
         if (act("target", Loc.F("Fire first: {0}", TargetName(f.Target)), leader, 170f))
-            a = new FortAct(FortCommandCode.Engagement, Loc.F("Fire first at the {0}", TargetName(next)), f.FortId, Target: next, HoldFire: f.HoldFire);
+            a = new FortAct(FortCommandCode.SetOrders, Loc.F("Fire first at the {0}", TargetName(next)), f.FortId, Target: next, HoldFire: f.HoldFire);
         if (act("hold", f.HoldFire ? Loc.T("Holding fire") : Loc.T("Firing"), leader, 100f))
-            a = new FortAct(FortCommandCode.Engagement, f.HoldFire ? Loc.T("Open fire") : Loc.T("Hold fire"), f.FortId,
+            a = new FortAct(FortCommandCode.SetOrders, f.HoldFire ? Loc.T("Open fire") : Loc.T("Hold fire"), f.FortId,
                 Target: f.Target, HoldFire: !f.HoldFire);
         return a;
     }

@@ -134,10 +134,10 @@ internal sealed partial class CraftingPanel : IFullPanel
 
             string waiting = e.Waiting switch
             {
-                QueueWaitCode.Predecessor => Loc.T("after the step before"),
+                QueueWaitCode.Earlier => Loc.T("after the step before"),
                 QueueWaitCode.Slot => Loc.T("waiting for a free slot"),
-                QueueWaitCode.Materials => Loc.T("waiting for inputs"),
-                QueueWaitCode.Funds => Loc.T("waiting for credits"),
+                QueueWaitCode.Inputs => Loc.T("waiting for inputs"),
+                QueueWaitCode.Credits => Loc.T("waiting for credits"),
                 _ => Loc.T("starting"),
             };
             float tailW = firstOfOrder ? cancelW + 2f * (moveW + 6f * K) : 0f;
@@ -148,7 +148,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             float textX = nameX + nameW + 10f * K;
             ui.Label(small, textX, rowTop + (rowH - small.LineHeight) / 2f,
                 Hud.Fit(small, Loc.F("{0} · {1}", waiting, Where(e.SystemId, e.BodyId)), rightEdge - tailW - 10f * K - textX),
-                e.Waiting == QueueWaitCode.Materials ? Theme.Warning : Theme.TextDim);
+                e.Waiting == QueueWaitCode.Inputs ? Theme.Warning : Theme.TextDim);
 
             if (!firstOfOrder) continue;
             // Order matters only between one system and another (§4.7), and then the
@@ -158,10 +158,10 @@ internal sealed partial class CraftingPanel : IFullPanel
                 && hovering) request = new CraftingRequest.Queue(QueueCommandCode.Cancel, e.OrderId);
             cx -= moveW + 6f * K;
             if (ui.Named(Loc.T("Move this order down")).Button($"queue.down.{e.Id}", new UiRect(cx, rowTop + 1f * K, moveW, rowH - 2f * K), "v", small)
-                && hovering) request = new CraftingRequest.Queue(QueueCommandCode.MoveDown, e.OrderId);
+                && hovering) request = new CraftingRequest.Queue(QueueCommandCode.Down, e.OrderId);
             cx -= moveW + 6f * K;
             if (ui.Named(Loc.T("Move this order up")).Button($"queue.up.{e.Id}", new UiRect(cx, rowTop + 1f * K, moveW, rowH - 2f * K), "^", small)
-                && hovering) request = new CraftingRequest.Queue(QueueCommandCode.MoveUp, e.OrderId);
+                && hovering) request = new CraftingRequest.Queue(QueueCommandCode.Up, e.OrderId);
         }
 
         _ordersList.End(ui);

@@ -21,7 +21,7 @@ namespace So.Client;
 /// <param name="HoldFire">The answer when the asked answer is 'hold fire'.</param>
 /// <param name="On">The answer to an on/off question.</param>
 internal sealed record FortAct(FortCommandCode Kind, string Label, uint FortId = 0, uint BodyId = 0, uint GateId = 0,
-    FortSizeCode Size = FortSizeCode.Small, string Item = "", double Quantity = 0, bool FromFund = false, int Slot = 0,
+    FortSizeCode Size = FortSizeCode.Watchpost, string Item = "", double Quantity = 0, bool FromFund = false, int Slot = 0,
     FortTargetCode Target = FortTargetCode.HostileEnemy, bool HoldFire = false, bool On = false)
 {
     /// <summary>Sends this command.</summary>

@@ -42,7 +42,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
                             => (Loc.F("Replacement ready at {0}", placeName(s.SystemId)), RunFix.Redeploy, Loc.T("Redeploy")),
                         _ when s.Waiting == FleetWaitCode.PartsMissing
                             => (GameClient.WaitText(s.Waiting), RunFix.ResumeAll, Loc.T("Resume all")),
-                        _ when s.Waiting == FleetWaitCode.BudgetSpent
+                        _ when s.Waiting == FleetWaitCode.NoBudget
                             => (GameClient.WaitText(s.Waiting), RunFix.EditOrder, Loc.T("Raise budget")),
                         _ => (GameClient.WaitText(s.Waiting), RunFix.EditOrder, Loc.T("Edit order")),
                     };
@@ -72,7 +72,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
                 {
                     FleetStatusCode.Waiting => Loc.T("Done, waiting for orders"),
                     FleetStatusCode.Outbound => Loc.F("Outbound · {0}", placeName(s.SystemId)),
-                    FleetStatusCode.Inbound => Loc.F("Returning · {0}", placeName(s.SystemId)),
+                    FleetStatusCode.Returning => Loc.F("Returning · {0}", placeName(s.SystemId)),
                     FleetStatusCode.Working => Loc.F("Working · {0}", placeName(s.SystemId)),
                     _ => Loc.F("Holding at {0}", placeName(s.SystemId)),
                 };

@@ -82,7 +82,7 @@ internal sealed class CrewPanel
             string switchLabel = v.CabinsForCrew ? Loc.T("Cabins: crew seats") : Loc.T("Cabins: passengers");
             if (ui.Named(Loc.T("Switch the cabins between crew seats and passengers"))
                   .Button("crew.seats", new UiRect(right, y, switchW, rowH), switchLabel, small, 4f * sc, true))
-                asked = new Command(CrewCommandCode.SetCabinUse, "", !v.CabinsForCrew);
+                asked = new Command(CrewCommandCode.Seats, "", !v.CabinsForCrew);
         }
         if (medical.Length > 0)
             ui.Label(small, x + w - small.Measure(medical.AsSpan()), y + (rowH - small.LineHeight) / 2f, medical, Theme.Good);
@@ -242,12 +242,12 @@ internal sealed class CrewPanel
         if (primary is { } kind) addButton("a1", primaryLabel, new Command(kind, m.Key));
         var (secondary, secondaryLabel) = SecondAction(m, v);
         if (secondary is { } kind2)
-            addButton("a2", kind2 == CrewCommandCode.Discharge && m.Bound ? Loc.T("Let go: they die") : secondaryLabel,
-                new Command(kind2, m.Key), kind2 == CrewCommandCode.Discharge && m.Bound);
+            addButton("a2", kind2 == CrewCommandCode.Dismiss && m.Bound ? Loc.T("Let go: they die") : secondaryLabel,
+                new Command(kind2, m.Key), kind2 == CrewCommandCode.Dismiss && m.Bound);
         if ((v.Medical > 0 || v.Beds > 0)
             && m.Status is "aboard" or "ashore" or "waiting")
             addButton("implant", m.Implant.Length > 0 ? Loc.T("Take out implant") : Loc.T("Fit an implant"),
-                new Command(m.Implant.Length > 0 ? CrewCommandCode.Unimplant : CrewCommandCode.Implant, m.Key));
+                new Command(m.Implant.Length > 0 ? CrewCommandCode.RemoveImplant : CrewCommandCode.Implant, m.Key));
         if (bx > x) y += bh + 6f * sc;
 
         if (m.Bound)
@@ -293,10 +293,10 @@ internal sealed class CrewPanel
         {
             if (ui.Named(Loc.F("Accept {0}", c.Name))
                   .Button("crew.accept." + c.Key, new UiRect(x, y, 120f * sc, bh), Loc.T("Accept"), small, 4f * sc, true))
-                asked = new Command(CrewCommandCode.AcceptOffer, c.Key);
+                asked = new Command(CrewCommandCode.Accept, c.Key);
             if (ui.Named(Loc.F("Turn away {0}", c.Name))
                   .Button("crew.decline." + c.Key, new UiRect(x + 126f * sc, y, 120f * sc, bh), Loc.T("Turn away"), small, 4f * sc, true))
-                asked = new Command(CrewCommandCode.DeclineOffer, c.Key);
+                asked = new Command(CrewCommandCode.Decline, c.Key);
         }
         y += bh + 6f * sc;
 
@@ -316,22 +316,22 @@ internal sealed class CrewPanel
         if (m.Status == "taken" && v.Docked)
             return (CrewCommandCode.Ransom, Loc.F("Ransom {0:N0}", v.RansomFeePerLevel * m.Level));
         if (m.CanClone && m.Status is "aboard" or "ashore" or "waiting")
-            return (CrewCommandCode.MakeClone, v.CloneFreeHere ? Loc.T("Clone (free)") : Loc.F("Clone {0:N0}", v.CloneFeePerLevel * m.Level));
+            return (CrewCommandCode.Clone, v.CloneFreeHere ? Loc.T("Clone (free)") : Loc.F("Clone {0:N0}", v.CloneFeePerLevel * m.Level));
         if (!v.Docked && v.RemoteClone && m.CloneUnixSeconds > 0
             && m.Status is "aboard" or "ashore")
-            return (CrewCommandCode.MakeClone, Loc.T("Update clone"));
+            return (CrewCommandCode.Clone, Loc.T("Update clone"));
         if (v.Medical > 0 && m.WoundedUntilUnixSeconds > now && m.Status is "aboard" or "ashore")
             return (CrewCommandCode.Heal, Loc.F("Heal {0:N0}", v.HealFee));
         if (v.Docked && m.Status == "ashore")
-            return (CrewCommandCode.AssignToShip, Loc.T("Seat"));
+            return (CrewCommandCode.Aboard, Loc.T("Seat"));
         return (null, "");
     }
 
     private static (CrewCommandCode? Kind, string Label) SecondAction(Contracts.CrewMemberInfo m, Contracts.CrewView v)
     {
-        if (v.Docked && m.Status == "aboard") return (CrewCommandCode.Unassign, Loc.T("To reserve"));
+        if (v.Docked && m.Status == "aboard") return (CrewCommandCode.Ashore, Loc.T("To reserve"));
         return m.Status is "aboard" or "ashore" or "waiting"
-            ? (CrewCommandCode.Discharge, Loc.T("Let go"))
+            ? (CrewCommandCode.Dismiss, Loc.T("Let go"))
             : (null, "");
     }
 }

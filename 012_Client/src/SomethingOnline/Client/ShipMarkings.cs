@@ -120,7 +120,7 @@ internal sealed class ShipMarkings
         if (count == 0 && !badge) return null;
         int variant = Variant(style);
         var ink = Linear(style.Variants.Length > 0 ? style.Variants[variant] : style.Ink)
-            * (style.Mode == MarkMode.EmissiveLine ? style.Gain : 1f);
+            * (style.Mode == MarkMode.Glow ? style.Gain : 1f);
         // A style may declare ONE plate for every face, or one per variant.
         uint plateRgb = style.VariantPlates.Length > variant ? style.VariantPlates[variant]
             : (style.Plate ?? 0);
@@ -141,7 +141,7 @@ internal sealed class ShipMarkings
             Extra = new Vector4(Seed % 997 + 0.5f, badge ? Photophores : 0, playerCells, 0),
             // The player's own kill marks: their own ink, or the main ink where none is set.
             PlayerInk = new Vector4(Linear(style.PlayerInk == 0 ? style.Ink : style.PlayerInk)
-                * (style.Mode == MarkMode.EmissiveLine ? style.Gain : 1f), 0f),
+                * (style.Mode == MarkMode.Glow ? style.Gain : 1f), 0f),
         };
         c.SetCells(cells[..count]);
         return c;

@@ -644,7 +644,7 @@ public sealed class SectorMap
             foreach (var fort in online.FortsHere)
             {
                 var at = ToScreen(new Vec2(fort.X, fort.Y));
-                var troubled = fort.Dark || fort.State != FortStateCode.Active || fort.Layers.Any(l => l < 0.999);
+                var troubled = fort.Dark || fort.State != FortStateCode.Standing || fort.Layers.Any(l => l < 0.999);
                 var side = fort.YourSide ? OwnColour : Theme.Hostile;
                 d.Ring(at, 5 * s, 1.6f * s, Fade(side, 0.9f));
                 d.Circle(at, 2 * s, Fade(troubled ? Theme.Warning : side, 0.9f));
@@ -749,13 +749,13 @@ public sealed class SectorMap
         {
             foreach (var camp in online.HiddenIn(online.SystemId))
             {
-                if (camp.Kind != HiddenKindCode.RogueCamp)
+                if (camp.Kind != HiddenKindCode.Camp)
                 {
                     continue;
                 }
 
                 var at = ToScreen(online.HiddenPositionNow(camp));
-                var empty = camp.Camp == CampStateCode.Empty;
+                var empty = camp.Camp == CampStateCode.Cleared;
                 var colour = empty ? Fade(Theme.TextDim) : Fade(Theme.Warning);
                 var arm = 6 * s;
                 d.Line(at + new Vector2(-arm, -arm), at + new Vector2(arm, arm), 1.6f * s, colour);
@@ -1259,7 +1259,7 @@ public sealed class SectorMap
                  lastBlight.BodyId == blightShown.Id && lastBlight.SystemId == online.SystemId)
         {
             d.Text(small, rect.X + pad, statusY, ScienceTexts.Blight(lastBlight),
-                DrawList.WithAlpha(lastBlight.Outcome is BlightOutcomeCode.Pending or BlightOutcomeCode.Released
+                DrawList.WithAlpha(lastBlight.Outcome is BlightOutcomeCode.Pending or BlightOutcomeCode.Done
                     ? Theme.Accent
                     : Theme.Warning, a));
         }

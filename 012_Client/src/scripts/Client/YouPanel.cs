@@ -93,7 +93,7 @@ internal sealed class YouPanel : IFullPanel
 				if (rx + rw > x1 + cw) { rx = x1; y += rowH + 4 * s; }
 				if (y + rowH > bottom) return;
 				if (ui.Button("you.heist.role." + key, new(rx, y, rw, rowH), Hud.Fit(small, text, rw - 12 * s), small, 5 * s,
-					true, who.Length == 0 ? Theme.Accent : null)) Order(HeistCommandCode.PickRole, role: key);
+					true, who.Length == 0 ? Theme.Accent : null)) Order(HeistCommandCode.Role, role: key);
 				rx += rw + 6 * s;
 			}
 			y += rowH + 6 * s;
@@ -186,7 +186,7 @@ internal sealed class YouPanel : IFullPanel
 	/// <summary>A Ship's Sell box chart's way in: sell it to the cartographer, through this panel's confirmation step.</summary>
 	internal void AskSellForSheet(uint site, long fee)
 	{
-		_chartConfirm = (ChartCommandCode.ChartSellOut, site, fee, false);
+		_chartConfirm = (ChartCommandCode.Sell, site, fee, false);
 	}
 	private void Ask(ChartCommandCode kind, uint site = 0, Guid chart = default, Guid entry = default, bool confirm = false)
 	{
@@ -238,7 +238,7 @@ internal sealed class YouPanel : IFullPanel
 			var cw2 = small.Measure(confirmLabel.AsSpan()) + 24 * s;
 			if (ui.Button("you.lane.confirm", new(x1, y, cw2, h), confirmLabel, small, 5 * s, true, Theme.Accent))
 			{
-				AskLane(ChartCommandCode.ChartSellOut, ld.Lane, confirm: true);
+				AskLane(ChartCommandCode.Sell, ld.Lane, confirm: true);
 				_laneConfirm = null;
 			}
 			if (ui.Button("you.lane.cancel", new(x1 + cw2 + 6 * s, y, small.Measure(cancelLabel.AsSpan()) + 24 * s, h),
@@ -257,7 +257,7 @@ internal sealed class YouPanel : IFullPanel
 			var cw2 = small.Measure(confirm.AsSpan()) + 24 * s;
 			if (ui.Button("you.chart.confirm", new(x1, y, cw2, h), confirm, small, 5 * s, true, Theme.Accent))
 			{
-				Ask(reporting.Confirm ? ChartCommandCode.ChartReport : ChartCommandCode.ChartSellOut, site: reporting.Site, confirm: true);
+				Ask(reporting.Confirm ? ChartCommandCode.Report : ChartCommandCode.Sell, site: reporting.Site, confirm: true);
 				_chartConfirm = null;
 			}
 			if (ui.Button("you.chart.cancel", new(x1 + cw2 + 6 * s, y, small.Measure(cancel.AsSpan()) + 24 * s, h), cancel, small, 5 * s, true, null))
@@ -281,19 +281,19 @@ internal sealed class YouPanel : IFullPanel
 			}
 			if (site.Lane is { } lane)
 			{ // Hidden lanes: named private route
-				if (site.Copy && Btn("copy", string.Format(T("Copy ({0:N0} cr)"), c.CopyFee))) AskLane(ChartCommandCode.ChartCopy, lane);
-				if (site.Share && Btn("share", T("Share"))) AskLane(ChartCommandCode.ChartShare, lane);
-				if (site.File && Btn("file", T("File"))) AskLane(ChartCommandCode.ChartFile, lane);
+				if (site.Copy && Btn("copy", string.Format(T("Copy ({0:N0} cr)"), c.CopyFee))) AskLane(ChartCommandCode.Copy, lane);
+				if (site.Share && Btn("share", T("Share"))) AskLane(ChartCommandCode.Share, lane);
+				if (site.File && Btn("file", T("File"))) AskLane(ChartCommandCode.File, lane);
 				if (site.SaleFee > 0 && Btn("sell", string.Format(T("Sell ({0:N0} cr)"), site.SaleFee), accent: true)) _laneConfirm = (lane, site.Where, site.SaleFee);
 				y += h + 4 * s; continue;
 			}
-			if (site.Copy && Btn("copy", string.Format(T("Copy ({0:N0} cr)"), c.CopyFee))) Ask(ChartCommandCode.ChartCopy, site: site.Id);
-			if (site.Share && Btn("share", T("Share"))) Ask(ChartCommandCode.ChartShare, site: site.Id);
-			if (site.File && Btn("file", T("File"))) Ask(ChartCommandCode.ChartFile, site: site.Id);
+			if (site.Copy && Btn("copy", string.Format(T("Copy ({0:N0} cr)"), c.CopyFee))) Ask(ChartCommandCode.Copy, site: site.Id);
+			if (site.Share && Btn("share", T("Share"))) Ask(ChartCommandCode.Share, site: site.Id);
+			if (site.File && Btn("file", T("File"))) Ask(ChartCommandCode.File, site: site.Id);
 			// The sale, and the report, one press to ask, one to go: the game never burns a colony or
 			// raids a camp, or sells a plate the player cannot take back, on a single click.
-			if (site.SaleFee > 0 && Btn("sell", string.Format(T("Sell ({0:N0} cr)"), site.SaleFee), accent: true)) _chartConfirm = (ChartCommandCode.ChartSellOut, site.Id, site.SaleFee, false);
-			if (site.ReportFee > 0 && Btn("report", string.Format(T("Report ({0:N0} cr)"), site.ReportFee), accent: true)) _chartConfirm = (ChartCommandCode.ChartReport, site.Id, site.ReportFee, true);
+			if (site.SaleFee > 0 && Btn("sell", string.Format(T("Sell ({0:N0} cr)"), site.SaleFee), accent: true)) _chartConfirm = (ChartCommandCode.Sell, site.Id, site.SaleFee, false);
+			if (site.ReportFee > 0 && Btn("report", string.Format(T("Report ({0:N0} cr)"), site.ReportFee), accent: true)) _chartConfirm = (ChartCommandCode.Report, site.Id, site.ReportFee, true);
 			y += h + 4 * s;
 		}
 		
@@ -323,7 +323,7 @@ internal sealed class YouPanel : IFullPanel
 			ui.Label(small, x3, y, Hud.Fit(small, where, cw), Theme.Accent); y += small.LineHeight;
 			y = Lines(ui, small, learned, x3 + 10 * s, y, cw - 10 * s, Theme.TextDim);
 			var button = T("Write as a chart");
-			if (ui.Button($"you.chart.write.{reading}", new(x3 + 10 * s, y + 2 * s, small.Measure(button.AsSpan()) + 24 * s, h), button, small, 5 * s, true)) Ask(ChartCommandCode.ChartFromReading, entry: reading);
+			if (ui.Button($"you.chart.write.{reading}", new(x3 + 10 * s, y + 2 * s, small.Measure(button.AsSpan()) + 24 * s, h), button, small, 5 * s, true)) Ask(ChartCommandCode.WriteReading, entry: reading);
 			y += h + 8 * s;
 		}
 		if (c.Note.Length > 0 && y + small.LineHeight * 2 <= bottom) Lines(ui, small, c.Note, x3, bottom - small.LineHeight * 2, cw, Theme.TextDim);
@@ -344,7 +344,7 @@ internal sealed class YouPanel : IFullPanel
 			var ok = small.Measure(confirm.AsSpan()) + 24 * s;
 			if (ui.Button("you.sector.confirm", new(x1, y, ok, h), confirm, small, 5 * s, true, Theme.Accent))
 			{
-				SectorAsk = (ChartCommandCode.ChartSellOut, pick.Site);
+				SectorAsk = (ChartCommandCode.Sell, pick.Site);
 				Pending = Request.SectorOrder;
 				_sectorConfirm = null;
 			}
@@ -371,7 +371,7 @@ internal sealed class YouPanel : IFullPanel
 				var bw = small.Measure(label.AsSpan()) + 20 * s;
 				if (ui.Button($"you.sector.copy.{sec.System}", new(bx, y, bw, h), label, small, 5 * s, true))
 				{
-					SectorAsk = (ChartCommandCode.ChartCopy, sec.System);
+					SectorAsk = (ChartCommandCode.Copy, sec.System);
 					Pending = Request.SectorOrder;
 				}
 				bx += bw + 5 * s;
@@ -405,13 +405,13 @@ internal sealed class YouPanel : IFullPanel
 			{
 				switch (key)
 				{
-					case "held": Ask(ChartCommandCode.ChartSpread, chart: id); break;
-					case "lib": Ask(ChartCommandCode.ChartReadLibrary, entry: id); break;
-					case "buy": Ask(ChartCommandCode.ChartBuy, entry: id); break;
+					case "held": Ask(ChartCommandCode.Read, chart: id); break;
+					case "lib": Ask(ChartCommandCode.ReadLibrary, entry: id); break;
+					case "buy": Ask(ChartCommandCode.Buy, entry: id); break;
 				}
 			}
 			if (second is not null && e.Mine && ui.Button($"you.chart.{key}.withdraw.{id}", new(x + 10 * s + w + 5 * s, y, small.Measure(second.AsSpan()) + 20 * s, h), second, small, 5 * s, true))
-				Ask(ChartCommandCode.ChartWithdraw, entry: id);
+				Ask(ChartCommandCode.Withdraw, entry: id);
 			y += h + 4 * s;
 		}
 		return y;
@@ -551,21 +551,21 @@ internal sealed class YouPanel : IFullPanel
 		return r.Kind switch
 		{
 			ColonyReportCode.TerraformStarted => string.Format(T("{0}: terraforming started."), name),
-			ColonyReportCode.StageCompleted => string.Format(T("{0}: stage done ({1})."), name, T(r.Item)),
+			ColonyReportCode.StageDone => string.Format(T("{0}: stage done ({1})."), name, T(r.Item)),
 			ColonyReportCode.Habitable => string.Format(T("{0} passed the habitable mark ({1:P0}): colonists may land."), name, r.Value),
-			ColonyReportCode.Terraformed => string.Format(T("{0}: the ecosystem is complete."), name),
-			ColonyReportCode.ColonistsArrived => string.Format(T("{0}: {1:N0} colonists landed."), name, r.Value),
-			ColonyReportCode.NeedSupply => string.Format(T("{0} is short of {1}."), name, GameClient.ItemName(r.Item)),
-			ColonyReportCode.SupplyRestored => string.Format(T("{0} has {1} again."), name, GameClient.ItemName(r.Item)),
-			ColonyReportCode.TierGained => string.Format(T("{0} is now a {1} ({2:N0} people)."), name, T(r.Item), r.Value),
+			ColonyReportCode.EcosystemDone => string.Format(T("{0}: the ecosystem is complete."), name),
+			ColonyReportCode.Settled => string.Format(T("{0}: {1:N0} colonists landed."), name, r.Value),
+			ColonyReportCode.ShortageStarted => string.Format(T("{0} is short of {1}."), name, GameClient.ItemName(r.Item)),
+			ColonyReportCode.ShortageEnded => string.Format(T("{0} has {1} again."), name, GameClient.ItemName(r.Item)),
+			ColonyReportCode.TierChanged => string.Format(T("{0} is now a {1} ({2:N0} people)."), name, T(r.Item), r.Value),
 			ColonyReportCode.Captured => string.Format(T("{0} was captured with its ecosystem and colonists."), name),
-			ColonyReportCode.TradeHalted => string.Format(T("{0}: trade is on but no route you know reaches a market within {1:0} jumps; nothing is bought or sold."), name, r.Value),
-			ColonyReportCode.TradeReconnected => string.Format(T("{0}: trade reaches {1:0} markets again."), name, r.Value),
-			ColonyReportCode.TradeDisrupted => string.Format(T("{0}: raiders hit its trade traffic; {1:P0} of its trade still moves."), name, r.Value),
-			ColonyReportCode.TradeBlockaded => string.Format(T("{0} is under blockade: only {1:P0} of its trade gets through."), name, r.Value),
-			ColonyReportCode.TradeUnblockaded => string.Format(T("{0}: the blockade has lifted."), name),
-			ColonyReportCode.WarOn => string.Format(T("{0} is on a war front: imports cost {1:0.##} times as much, and medicine and parts run out faster."), name, r.Value),
-			ColonyReportCode.WarOff => string.Format(T("{0}: the front has moved on."), name),
+			ColonyReportCode.TradeBlocked => string.Format(T("{0}: trade is on but no route you know reaches a market within {1:0} jumps; nothing is bought or sold."), name, r.Value),
+			ColonyReportCode.TradeResumed => string.Format(T("{0}: trade reaches {1:0} markets again."), name, r.Value),
+			ColonyReportCode.Raided => string.Format(T("{0}: raiders hit its trade traffic; {1:P0} of its trade still moves."), name, r.Value),
+			ColonyReportCode.Blockaded => string.Format(T("{0} is under blockade: only {1:P0} of its trade gets through."), name, r.Value),
+			ColonyReportCode.BlockadeLifted => string.Format(T("{0}: the blockade has lifted."), name),
+			ColonyReportCode.WarFront => string.Format(T("{0} is on a war front: imports cost {1:0.##} times as much, and medicine and parts run out faster."), name, r.Value),
+			ColonyReportCode.FrontEnded => string.Format(T("{0}: the front has moved on."), name),
 			_ => name + ": " + r.Kind,
 		};
 	}
@@ -720,7 +720,7 @@ internal sealed class YouPanel : IFullPanel
 		foreach (var card in cards)
 		{
 			if (y + small.LineHeight * 3 > bottom) break;
-			ui.Label(small, x + cw - small.Measure(card.State.AsSpan()), y, card.State, card.Kind == CodexCardCode.Solved ? Theme.Good : card.Kind == CodexCardCode.Hunt ? Theme.Accent : Theme.TextDim);
+			ui.Label(small, x + cw - small.Measure(card.State.AsSpan()), y, card.State, card.Kind == CodexCardCode.Done ? Theme.Good : card.Kind == CodexCardCode.Hunt ? Theme.Accent : Theme.TextDim);
 			ui.Label(small, x, y, Hud.Fit(small, card.Title, cw - small.Measure(card.State.AsSpan()) - 8 * s), card.Kind == CodexCardCode.Hunt ? Theme.Accent : Theme.Text); y += small.LineHeight;
 			// Hunts and the kinds before them show up to five lines; the rest three.
 			foreach (var l in small.Wrap(card.Text, cw - 10 * s).ToArray().Take(card.Kind <= CodexCardCode.Hunt ? 5 : 3))
@@ -1333,7 +1333,7 @@ internal sealed class YouPanel : IFullPanel
 			lines.Add(new(string.Format(T("Open: {0} (answer in the hail box)"), EncounterTexts.Title(log.OpenScenario)), Theme.Warning));
 		foreach (var e in log.Recent.Take(4))
 			lines.Add(new(EncounterTexts.Title(e.Scenario) + ": " + EncounterTexts.Result(e.Result),
-				e.Result switch { EncounterResultCode.Payoff => Theme.Good, EncounterResultCode.Bad => Theme.Hostile, EncounterResultCode.Escaped => Theme.Warning, _ => Theme.TextDim }));
+				e.Result switch { EncounterResultCode.Good => Theme.Good, EncounterResultCode.Bad => Theme.Hostile, EncounterResultCode.Escaped => Theme.Warning, _ => Theme.TextDim }));
 		if (log.Pending > 0)
 			lines.Add(new(string.Format(T(log.Pending == 1 ? "{0} consequence still to come" : "{0} consequences still to come"), log.Pending), Theme.TextDim));
 		foreach (var tid in log.Threads.Take(2))
@@ -1717,7 +1717,7 @@ internal sealed class YouPanel : IFullPanel
 
 	private static uint NodeColour(FamilyNode n) => n.Kind switch
 	{
-		FamilyNodeKind.Ancestral => Theme.Research,
+		FamilyNodeKind.Ancestor => Theme.Research,
 		FamilyNodeKind.Secretive => Theme.Warning,
 		FamilyNodeKind.Dialect => Theme.Related,
 		FamilyNodeKind.Unknown => Theme.TextDim,
@@ -1728,7 +1728,7 @@ internal sealed class YouPanel : IFullPanel
 	/// are all the same mark, told apart by colour; a dialect has its own.</summary>
 	private static string NodePicture(FamilyNode n) => n.Kind switch
 	{
-		FamilyNodeKind.Ancestral or FamilyNodeKind.Secretive or FamilyNodeKind.Unknown
+		FamilyNodeKind.Ancestor or FamilyNodeKind.Secretive or FamilyNodeKind.Unknown
 			=> GameArt.LanguageGraphPicture("language_proto"),
 		FamilyNodeKind.Dialect => GameArt.LanguageGraphPicture("language_dialect"),
 		_ => "",
@@ -1771,7 +1771,7 @@ internal sealed class YouPanel : IFullPanel
 		foreach (var e in graph.Edges)
 		{
 			if (!places.ContainsKey(e.From) || !places.ContainsKey(e.To)) continue;
-			var c = e.Kind switch { FamilyEdgeKind.TradePidgin => Theme.Warning, FamilyEdgeKind.Loanword => Theme.Hostile, FamilyEdgeKind.Dialect => Theme.Related, _ => Theme.PanelEdge };
+			var c = e.Kind switch { FamilyEdgeKind.Pidgin => Theme.Warning, FamilyEdgeKind.Loan => Theme.Hostile, FamilyEdgeKind.Dialect => Theme.Related, _ => Theme.PanelEdge };
 			ui.Draw.Line(At(e.From), At(e.To), MathF.Max(1, s * (1 + e.Percent / 50f)), DrawList.WithAlpha(c, 0.85f));
 		}
 		// Hovering a node names it and its kind, as one line below the graph.
@@ -1800,7 +1800,7 @@ internal sealed class YouPanel : IFullPanel
 
 	private string KindWord(FamilyNodeKind kind) => kind switch
 	{
-		FamilyNodeKind.Ancestral => T("ancestor language"),
+		FamilyNodeKind.Ancestor => T("ancestor language"),
 		FamilyNodeKind.Secretive => T("elder script"),
 		FamilyNodeKind.Dialect => T("dialect"),
 		FamilyNodeKind.Unknown => T("unknown ancestor"),

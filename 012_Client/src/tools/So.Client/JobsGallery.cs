@@ -66,7 +66,7 @@ internal static class JobsGallery
                      string poster = "", int minutesLeft = 41)
             => Offer(id, kind, to, reward, 30, tonnes, item, poster) with
             {
-                Status = JobStatusCode.Accepted, UntilUnixSeconds = now + minutesLeft * 60,
+                Status = JobStatusCode.Active, UntilUnixSeconds = now + minutesLeft * 60,
             };
         static JobInfo StoryOffer(StoryLineDef l)
             => new()
@@ -111,7 +111,7 @@ internal static class JobsGallery
             RollEndsUnixSeconds = now + 720,
             Offers =
             [
-                Offer("0.2.100.1", JobKindCode.Passengers, at, 4400, 22, 2,
+                Offer("0.2.100.1", JobKindCode.Passenger, at, 4400, 22, 2,
                       danger: 0.4) with
                 {
                     IssuerBody = 2, CargoTonnes = 0, Cabins = 2,

@@ -117,7 +117,7 @@ public sealed partial class GameClient
             case "decline": PartyAction(PartyCommandCode.Decline, "", pending); return true;
             case "leave": PartyAction(PartyCommandCode.Leave); return true;
             case "kick": PartyAction(PartyCommandCode.Kick, Rest(1)); return true;
-            case "lead": PartyAction(PartyCommandCode.Lead, Rest(1)); return true;
+            case "lead": PartyAction(PartyCommandCode.MakeLeader, Rest(1)); return true;
             case "alliance":
                 string[] all = body.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 string sub = all.Length > 1 ? all[1].ToLowerInvariant() : "";
@@ -135,7 +135,7 @@ public sealed partial class GameClient
                     case "accept": AllianceAction(AllianceCommandCode.Accept, "", "", 0, allianceDue); break;
                     case "decline": AllianceAction(AllianceCommandCode.Decline, "", "", 0, allianceDue); break;
                     case "leave": AllianceAction(AllianceCommandCode.Leave); break;
-                    case "capital": AllianceAction(AllianceCommandCode.SetCapital, flag: sub2.ToLowerInvariant() != "off"); break;
+                    case "capital": AllianceAction(AllianceCommandCode.PledgeCapital, flag: sub2.ToLowerInvariant() != "off"); break;
                     case "empire": AllianceAction(AllianceCommandCode.EmpireStatus); break;
                     default: return CrownCommand(all);
                 }
@@ -148,7 +148,7 @@ public sealed partial class GameClient
                     AllianceAction(AllianceCommandCode.Deposit, amount: dep);
                 else if (f.Length >= 4 && f[1] == "pay" && long.TryParse(f[^1], System.Globalization.NumberStyles.Integer,
                         System.Globalization.CultureInfo.InvariantCulture, out long pay))
-                    AllianceAction(AllianceCommandCode.Pay, string.Join(' ', f.Skip(2).SkipLast(1)), amount: pay);
+                    AllianceAction(AllianceCommandCode.Spend, string.Join(' ', f.Skip(2).SkipLast(1)), amount: pay);
                 else return false;
                 return true;
             case "report":
@@ -158,7 +158,7 @@ public sealed partial class GameClient
                         || rest.StartsWith(n + " ", StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(n => n.Length).FirstOrDefault() ?? A(1);
                 if (who.Length == 0) return false;
-                Report(ReportKindCode.Pilot, who, category: ReportCategoryCode.ToPolice,
+                Report(ReportKindCode.PilotName, who, category: ReportCategoryCode.ToPolice,
                     detail: rest.Length > who.Length ? rest[who.Length..].Trim() : "");
                 return true;
             case "friend": SocialAction(SocialCommandCode.AddFriend, Rest(1)); return true;
@@ -171,11 +171,11 @@ public sealed partial class GameClient
                 SocialAction(SocialCommandCode.SetNewsName, flag: A(1) == "off"); return true;
             case "join": FactionAction(FactionCommandCode.Join, A(1),
                 leaveWarring: A(2) == "leave"); return true;
-            case "quit": FactionAction(FactionCommandCode.Quit, A(1)); return true;
+            case "quit": FactionAction(FactionCommandCode.Leave, A(1)); return true;
             case "primary": FactionAction(FactionCommandCode.SetPrimary, A(1)); return true;
-            case "fine": FactionAction(FactionCommandCode.Fine, A(1).Length > 0 ? A(1) : "sol"); return true;
+            case "fine": FactionAction(FactionCommandCode.PayFine, A(1).Length > 0 ? A(1) : "sol"); return true;
             case "amnesty": FactionAction(FactionCommandCode.Amnesty, A(1)); return true;
-            case "protection": FactionAction(FactionCommandCode.Protection); return true;
+            case "protection": FactionAction(FactionCommandCode.BuyProtection); return true;
             case "surrender": FactionAction(FactionCommandCode.Surrender); return true;
             case "flee": FactionAction(FactionCommandCode.Flee); return true;
             case "purge": Purge(); return true;
@@ -330,32 +330,32 @@ public sealed partial class GameClient
                 FactionName(n.Faction), n.Amount, WantedLength(n))
             : ClientText.F("You are Wanted by the {0} for {1}. Police will pursue you.",
                 FactionName(n.Faction), WantedLength(n)),
-        LawNoticeCode.ClearedWanted => ClientText.F("You are no longer Wanted by the {0}.", FactionName(n.Faction)),
+        LawNoticeCode.Cleared => ClientText.F("You are no longer Wanted by the {0}.", FactionName(n.Faction)),
         LawNoticeCode.BountyPaid => ClientText.F("Bounty collected: {0:N0} Cr for {1}.", n.Amount, n.Name),
-        LawNoticeCode.Fined => ClientText.F("A {0} patrol found contraband. Fined {1:N0} Cr; cargo confiscated, contract failed.",
+        LawNoticeCode.ContrabandFound => ClientText.F("A {0} patrol found contraband. Fined {1:N0} Cr; cargo confiscated, contract failed.",
             FactionName(n.Faction), n.Amount),
         LawNoticeCode.ProtectionBought => ClientText.F("Protection bought from the {0} for {1:N0} Cr.", FactionName(n.Faction), n.Amount),
-        LawNoticeCode.ProtectionEnded => ClientText.F("Your protection from the {0} has ended.", FactionName(n.Faction)),
-        LawNoticeCode.Barred => ClientText.F("Docking refused: the {0} bar you.", FactionName(n.Faction)),
-        LawNoticeCode.CustomsHail => n.Points > 0
+        LawNoticeCode.ProtectionLost => ClientText.F("Your protection from the {0} has ended.", FactionName(n.Faction)),
+        LawNoticeCode.DockingRefused => ClientText.F("Docking refused: the {0} bar you.", FactionName(n.Faction)),
+        LawNoticeCode.CustomsStop => n.Points > 0
             ? ClientText.F("A {0} patrol found contraband and stops you. Surrender: a {1:N0} Cr fine, class B and C cargo confiscated. Flee: Wanted for {3}. Type /surrender or /flee within {2} s; docking or waiting it out counts as surrender.",
                 FactionName(n.Faction), n.Amount, CustomsSeconds(n), DurationWords((long)LawRules.FledFor.TotalSeconds))
             : ClientText.F("A {0} patrol found contraband and stops you. Surrender: a {1:N0} Cr fine, the cargo stays aboard. Flee: Wanted for {3}. Type /surrender or /flee within {2} s; docking or waiting it out counts as surrender.",
                 FactionName(n.Faction), n.Amount, CustomsSeconds(n), DurationWords((long)LawRules.FledFor.TotalSeconds)),
-        LawNoticeCode.CustomsSurrendered => n.Points > 0
+        LawNoticeCode.Surrendered => n.Points > 0
             ? ClientText.F("You surrendered to the {0}: fined {1:N0} Cr. Contraband confiscated, contract failed.",
                 FactionName(n.Faction), n.Amount)
             : ClientText.F("You surrendered to the {0}: fined {1:N0} Cr.", FactionName(n.Faction), n.Amount),
-        LawNoticeCode.CivilianHail => ClientText.F("A hail from the people of this system: you are in their home. Leave within {0} s, or their ships will remove you.",
+        LawNoticeCode.TrespassWarning => ClientText.F("A hail from the people of this system: you are in their home. Leave within {0} s, or their ships will remove you.",
             CustomsSeconds(n)),
-        LawNoticeCode.CivilianBarred => ClientText.T("You stayed. The people of this system open fire, and they will not stop while you are here."),
-        LawNoticeCode.StewardHail => ClientText.F("A hail from the {0}: you are barred from their space. Leave this system within {1} s, or their patrols will open fire.",
+        LawNoticeCode.TrespassAttack => ClientText.T("You stayed. The people of this system open fire, and they will not stop while you are here."),
+        LawNoticeCode.BarredWarning => ClientText.F("A hail from the {0}: you are barred from their space. Leave this system within {1} s, or their patrols will open fire.",
             FactionName(n.Faction), CustomsSeconds(n)),
-        LawNoticeCode.StewardBarred => ClientText.F("You stayed. The {0} patrols and garrisons here open fire, and they will not stop while you are in this system.",
+        LawNoticeCode.BarredAttack => ClientText.F("You stayed. The {0} patrols and garrisons here open fire, and they will not stop while you are in this system.",
             FactionName(n.Faction)),
-        LawNoticeCode.Tolerated => ClientText.F("They hold fire. Leave this system within {0} s.", CustomsSeconds(n)),
-        LawNoticeCode.Paid => ClientText.F("Passage paid: {0:N0} Cr. You may stay in their home for a day.", n.Amount),
-        LawNoticeCode.CustomsFled => ClientText.F("You fled the {0} patrol: Wanted for {1}. Police will pursue you.",
+        LawNoticeCode.TrespassComplied => ClientText.F("They hold fire. Leave this system within {0} s.", CustomsSeconds(n)),
+        LawNoticeCode.PassageBought => ClientText.F("Passage paid: {0:N0} Cr. You may stay in their home for a day.", n.Amount),
+        LawNoticeCode.Fled => ClientText.F("You fled the {0} patrol: Wanted for {1}. Police will pursue you.",
             FactionName(n.Faction), WantedLength(n)),
         _ => ClientText.F("Standing with {0} {1}{2:0}.", FactionName(n.Faction), n.Points >= 0 ? "+" : "", n.Points),
     };

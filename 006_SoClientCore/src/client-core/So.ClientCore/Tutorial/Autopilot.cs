@@ -166,7 +166,7 @@ public static class Autopilot
         // boarding is in progress.
         BoardActionCode? help = wait.Kind is "boarded" or "board_resolved"
             && !r.Boarding && r.Ticks % 10 == 0
-            ? wait.Target?.ToLowerInvariant() switch { "fuel" => BoardActionCode.Fuel, "cargo" => BoardActionCode.Cargo, "money" => BoardActionCode.Money, _ => BoardActionCode.Repair }
+            ? wait.Target?.ToLowerInvariant() switch { "fuel" => BoardActionCode.TakeFuel, "cargo" => BoardActionCode.TakeCargo, "money" => BoardActionCode.TakeMoney, _ => BoardActionCode.Repair }
             : null;
 
         // ── Push. The jump key, on the pulse, during the jump steps.
@@ -229,7 +229,7 @@ public static class Autopilot
                 => new("order", name, view.Ships[0].FleetId, view.Ships[0].Order with { Job = FleetJobCode.Mine, TargetSystem = sys.Id, Belt = 0 }, EscortCommandCode.None),
             // The last ship in the fleet becomes the escort.
             "fleet_ordered" when string.Equals(c.Target, "escort", StringComparison.OrdinalIgnoreCase)
-                => new("order", name, view.Ships[^1].FleetId, view.Ships[^1].Order with { Job = FleetJobCode.Escort, Risk = AllowedRiskCode.High, Fight = true }, EscortCommandCode.None),
+                => new("order", name, view.Ships[^1].FleetId, view.Ships[^1].Order with { Job = FleetJobCode.Escort, Risk = AllowedRiskCode.HostilePermitted, Fight = true }, EscortCommandCode.None),
             _ => null,
         };
     }

@@ -35,7 +35,7 @@ sealed partial class QaRunner
 
     public static readonly IReadOnlySet<ReasonCode> ExpectedRefusals = new HashSet<ReasonCode>
     {
-        ReasonCode.InsufficientCredits, ReasonCode.HoldFull, ReasonCode.NotDocked, ReasonCode.OutOfRange,
+        ReasonCode.NotEnoughCredits, ReasonCode.HoldFull, ReasonCode.NotDocked, ReasonCode.OutOfRange,
         ReasonCode.ControlRestricted, ReasonCode.Cooldown, ReasonCode.NotAvailable, ReasonCode.AlreadyInProgress,
     };
 

@@ -240,7 +240,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
          Id = StoryLines.OfferId(line.Id, step.Number), Kind = JobKindCode.CompleteCargo,
          Quantity = step.Quantity, Reward = step.Reward, Faction = line.People,
          DeadlineMinutes = StoryLines.TimeOf(step).TotalMinutes, Tier = line.Tier, MaxTierForYou = 6,
-         Status = JobStatusCode.Open, Grade = StoryLines.GradeOf(step.Verb),
+         Status = JobStatusCode.Offered, Grade = StoryLines.GradeOf(step.Verb),
       };
    }
 }

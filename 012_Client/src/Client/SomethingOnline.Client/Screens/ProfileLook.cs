@@ -186,7 +186,7 @@ internal static class ProfileFrames
         {
             default: return;
             case FrameShape.Line: d.Border(r, w, edge); break;
-            case FrameShape.Bevel:
+            case FrameShape.Double:
                 d.Border(r, w, edge);
                 var inner = new UiRect(r.X + w, r.Y + w, r.W - 2 * w, r.H - 2 * w);
                 d.Border(inner, w, shade);
@@ -205,7 +205,7 @@ internal static class ProfileFrames
                 }
                 break;
             }
-            case FrameShape.Chevrons:
+            case FrameShape.Notched:
             {
                 var cut = MathF.Round(r.W * 0.16f);
                 var ring = new Vector2[] { new(r.X + cut, r.Y), new(r.Right - cut, r.Y),
@@ -228,7 +228,7 @@ internal static class ProfileFrames
                 d.Polyline(ring, true, w, edge);
                 break;
             }
-            case FrameShape.Points:
+            case FrameShape.Studded:
             {
                 d.Border(r, w, edge);
                 var dot = MathF.Max(2f, MathF.Round(w * 1.8f));
@@ -237,7 +237,7 @@ internal static class ProfileFrames
                     d.RoundRect(new UiRect(r.X + a * r.W - dot, r.Y + b * r.H - dot, dot * 2, dot * 2), dot, edge);
                 break;
             }
-            case FrameShape.Scallops:
+            case FrameShape.Teeth:
             {
                 d.Border(r, w, edge);
                 const int n = 6;
@@ -253,10 +253,10 @@ internal static class ProfileFrames
                 }
                 break;
             }
-            case FrameShape.Drips:
+            case FrameShape.Drip:
                 Drips(d, f, r, w, edge, alpha);
                 break;
-            case FrameShape.Glow:
+            case FrameShape.Etched:
                 d.Border(r, w, edge);
                 if (f.Glow != 0)
                 {

@@ -41,9 +41,9 @@ internal static class TackleGallery {
         for (int frame_i = 0; frame_i < 2; frame_i++) {
             renderer.BeginFrame(cam.Frame(0.4) with { Star = default });
             WeaponFx.Tether(renderer.Fx, new(-600, -160),
-                new Vec2(420, 220), TackleLinkKind.Hold, 0.4);
+                new Vec2(420, 220), TackleLinkKind.Pin, 0.4);
             WeaponFx.Tether(renderer.Fx, new(-500, 380),
-                new Vec2(420, 60), TackleLinkKind.Web, 0.4);
+                new Vec2(420, 60), TackleLinkKind.Field, 0.4);
             renderer.Fx.Sprite(new Vector3(-600, 1, 160), 26, new(0.7f, 0.8f, 1f, 1f));
             renderer.Fx.Sprite(new Vector3(420, 1, -220), 26, new(1f, 0.7f, 0.6f, 1f));
             renderer.Fx.Sprite(new Vector3(-500, 1, -380), 26, new(0.7f, 0.8f, 1f, 1f));

@@ -164,7 +164,7 @@ internal sealed class TastingHallPanel : IFullPanel {
 
     static string Refusal(ReasonCode reason) => reason switch {
         ReasonCode.ShareDenied => Loc.T("They do not share that with you yet."),
-        ReasonCode.InsufficientCredits => Loc.T("Not enough credits."),
+        ReasonCode.NotEnoughCredits => Loc.T("Not enough credits."),
         ReasonCode.HoldFull => Loc.T("No room in the hold."),
         ReasonCode.Malformed or ReasonCode.UnknownSystem or ReasonCode.InvalidState => Loc.T("The hall turns you away."),
         ReasonCode.NotDocked => Loc.T("Dock first."),

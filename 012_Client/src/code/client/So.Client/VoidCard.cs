@@ -51,7 +51,7 @@ internal sealed class VoidCard
       if (online.HazardNotices == _seen)
          return;
       _seen = online.HazardNotices;
-      if (online.LastHazardNotice is { Code: HazardNoticeCode.VoidGift } notice)
+      if (online.LastHazardNotice is { Code: HazardNoticeCode.VoidTouched } notice)
          _detail = notice.Detail;
    }
 

@@ -130,7 +130,7 @@ internal sealed class EncounterDialog : IFullPanel
         float pad = 14f * s, cw = w - 2f * pad, rowH = 26f * s;
 
         // The engine's own outcome text when a play has resolved.
-        bool resolved = view.Phase == EncounterPhaseCode.Resolved;
+        bool resolved = view.Phase == EncounterPhaseCode.Result;
         string outcome = resolved ? EncounterTexts.Outcome(view.Scenario, view.Outcome, view.Vars, view.Lines) : "";
         var outcomeLines = small.Wrap(outcome, cw).Take(5).ToList();
         var stepLines = small.Wrap(EncounterTexts.StepText(view), cw).Take(4).ToList();
@@ -163,9 +163,9 @@ internal sealed class EncounterDialog : IFullPanel
 
         if (resolved) {
             uint rc = view.Result switch {
-                EncounterResultCode.Win => Theme.Good,
-                EncounterResultCode.Fail => Theme.Hostile,
-                EncounterResultCode.Cost => Theme.Warning,
+                EncounterResultCode.Good => Theme.Good,
+                EncounterResultCode.Bad => Theme.Hostile,
+                EncounterResultCode.Mixed => Theme.Warning,
                 _ => Theme.Text,
             };
             foreach (var line in outcomeLines) { ui.Label(small, panel.X + pad, cy, line, rc); cy += small.LineHeight + 2f * s; }
@@ -265,9 +265,9 @@ internal sealed class EncounterDialog : IFullPanel
     private static string HookWord(EncounterHookCode hook) => hook switch
     {
         EncounterHookCode.Beacon => Loc.T("BEACON"),
-        EncounterHookCode.StrangeReading => Loc.T("STRANGE READING"),
-        EncounterHookCode.Sighted => Loc.T("SIGHTED"),
-        EncounterHookCode.Dock => Loc.T("AT THE DOCK"),
+        EncounterHookCode.Reading => Loc.T("STRANGE READING"),
+        EncounterHookCode.Visual => Loc.T("SIGHTED"),
+        EncounterHookCode.Dockside => Loc.T("AT THE DOCK"),
         _ => Loc.T("HAIL"),
     };
 }

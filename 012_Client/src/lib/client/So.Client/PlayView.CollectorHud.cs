@@ -22,19 +22,19 @@ internal static class CollectorHud
         string pile = Loc.F("pool {0:0.#} / {1:0} u", s.Stock, s.Cap);
         string text = s.Code switch
         {
-            CollectorStatusCode.Active => Loc.F("COLLECTING {0}: {1:0.0} u/h · {2} · +{3:0.0} u", name, s.UnitsPerHour, pile, s.Collected),
+            CollectorStatusCode.Collecting => Loc.F("COLLECTING {0}: {1:0.0} u/h · {2} · +{3:0.0} u", name, s.UnitsPerHour, pile, s.Collected),
             CollectorStatusCode.Unpowered => Loc.F("{0}: collector spinning up · {1}", name, pile),
             CollectorStatusCode.NoSkill => Loc.F("{0}: needs {1} to collect · {2}", name, SkillName(online, mat.Cell), pile),
-            CollectorStatusCode.NoCollector => Loc.F("{0}: fit a {1} to collect · {2}", name, FamilyName(mat.Collector), pile),
+            CollectorStatusCode.WrongCollector => Loc.F("{0}: fit a {1} to collect · {2}", name, FamilyName(mat.Collector), pile),
             CollectorStatusCode.TooFast => Loc.F("{0}: slow below {1:0} m/s to collect · {2}", name, 150d, pile),
             CollectorStatusCode.HoldFull => Loc.F("{0}: hold full · {1}", name, pile),
-            CollectorStatusCode.Drawdown => Loc.F("{0}: pool drawn down, regrowing · {1}", name, pile),
+            CollectorStatusCode.PoolEmpty => Loc.F("{0}: pool drawn down, regrowing · {1}", name, pile),
             _ => Loc.F("{0} · {1}", name, pile),
         };
         if (s.RegrowPerDay > 0) text += " · " + Loc.F("regrows {0:0.#} u/day", s.RegrowPerDay);
         if (s.NextGlitchOrbitTick >= 0) text += " · " + Loc.F("next glitch in {0:0.0} days", DaysTo(online, simTick, s.NextGlitchOrbitTick));
 
-        uint accent = s.Code == CollectorStatusCode.Active ? Good : s.Code == CollectorStatusCode.Off ? Theme.Text : Theme.Warning;
+        uint accent = s.Code == CollectorStatusCode.Collecting ? Good : s.Code == CollectorStatusCode.Idle ? Theme.Text : Theme.Warning;
         float pad = 16 * ui.Scale;
         float width = font.Measure(text.AsSpan()) + pad * 2;
         var r = new UiRect((ui.Width - width) / 2f, y, width, font.LineHeight + 10 * ui.Scale);

@@ -76,9 +76,9 @@ internal sealed class BoardingUi
 	/// <summary>What one boarding row does, where the row is an action rather than a listed item.</summary>
 	public static BoardActionCode? ActionOf(HudAction a) => a switch
 	{
-		HudAction.BoardFuel => BoardActionCode.Fuel,
-		HudAction.BoardCargo => BoardActionCode.Cargo,
-		HudAction.BoardMoney => BoardActionCode.Money,
+		HudAction.BoardFuel => BoardActionCode.TakeFuel,
+		HudAction.BoardCargo => BoardActionCode.TakeCargo,
+		HudAction.BoardMoney => BoardActionCode.TakeMoney,
 		HudAction.BoardCapture => BoardActionCode.Capture,
 		_ => null,
 	};

@@ -131,9 +131,9 @@ internal sealed partial class FleetPanel : IFullPanel
     private static uint FirstBody(uint system) => Galaxy.Launch.Find(system)?.Bodies.FirstOrDefault()?.Id ?? 0;
     private static uint FirstMarket(uint system) => Markets.FirstOrDefault(m => m.SystemId == system)?.BodyId ?? 0;
 
-    /// <summary>A ship that was lost (<see cref="FleetStatusCode.Destroyed"/>) and one whose replacement is ready to be sent out again
-    /// (<see cref="FleetStatusCode.Held"/>) need the player, as does a waiting ship whose reason is not one of the two ordinary ones.</summary>
-    internal static bool NeedsYou(FleetShipInfo s) => s.Status is FleetStatusCode.Destroyed or FleetStatusCode.Held
+    /// <summary>A ship that was lost (<see cref="FleetStatusCode.Lost"/>) and one whose replacement is ready to be sent out again
+    /// (<see cref="FleetStatusCode.Holding"/>) need the player, as does a waiting ship whose reason is not one of the two ordinary ones.</summary>
+    internal static bool NeedsYou(FleetShipInfo s) => s.Status is FleetStatusCode.Lost or FleetStatusCode.Holding
         || s.Status == FleetStatusCode.Waiting && s.Waiting is not (FleetWaitCode.None or FleetWaitCode.NoOrders);
 
     public static string StatusText(IFleetControl online, FleetShipInfo s)
@@ -143,8 +143,8 @@ internal sealed partial class FleetPanel : IFullPanel
         string cargo = s.UsableCargo > 0 ? Loc.F(" · hold {0:P0}", Math.Min(1, s.CargoTonnes / s.UsableCargo)) : "";
         string status = s.Status switch
         {
-            FleetStatusCode.Destroyed => Loc.F("Lost in {0}", where),
-            FleetStatusCode.Held => Loc.F("Replacement ready at {0} · awaiting redeployment", place),
+            FleetStatusCode.Lost => Loc.F("Lost in {0}", where),
+            FleetStatusCode.Holding => Loc.F("Replacement ready at {0} · awaiting redeployment", place),
             FleetStatusCode.Waiting => Loc.F("Waiting at {0}: {1}", place, GameClient.WaitText(s.Waiting)),
             _ when s.Fighting => Loc.F("Under attack in {0}", where),
             _ => s.Status switch
@@ -157,7 +157,7 @@ internal sealed partial class FleetPanel : IFullPanel
                 _ => Loc.F("Holding at {0}", place),
             },
         };
-        return status + (s.Status == FleetStatusCode.Destroyed ? "" : Loc.F(" · hull {0:P0}", s.HullShare));
+        return status + (s.Status == FleetStatusCode.Lost ? "" : Loc.F(" · hull {0:P0}", s.HullShare));
     }
 
     /// <summary>One order in words: the job and where it runs, then how much risk the ship may take on it.</summary>

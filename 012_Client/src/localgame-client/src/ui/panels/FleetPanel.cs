@@ -15,13 +15,13 @@ internal sealed partial class FleetPanel : IFullPanel
     {
         string Line(ReadyRowInfo r) => r.Kind switch
         {
-            ReadyRowCode.Hull => Loc.F("{0} hull training, tier {1}: {2:P0}", r.Family, r.Tier, (double)r.Have / Math.Max(1L, r.Need)),
+            ReadyRowCode.Piloting => Loc.F("{0} hull training, tier {1}: {2:P0}", r.Family, r.Tier, (double)r.Have / Math.Max(1L, r.Need)),
             ReadyRowCode.Papers => Loc.F("tier {0} papers from {1}", r.Tier, r.Faction),
-            ReadyRowCode.Tongue => Loc.F("{0} at Working", TongueName(r.Skill)),
+            ReadyRowCode.Language => Loc.F("{0} at Working", TongueName(r.Skill)),
             _ => Loc.F("needs {0}", Rank(r.Skill, r.Rank)),
         };
         string Rank(string id, int rank) => (catalog.Find(id)?.Name ?? id) + " " + rank;
-        var need = ready.Rows.Where(r => !r.Met).OrderBy(r => r.Kind == ReadyRowCode.Hull ? 0 : r.Kind == ReadyRowCode.Papers ? 1 : 2).Select(Line);
+        var need = ready.Rows.Where(r => !r.Met).OrderBy(r => r.Kind == ReadyRowCode.Piloting ? 0 : r.Kind == ReadyRowCode.Papers ? 1 : 2).Select(Line);
         return Loc.F("not licensed: {0}", string.Join("; ", need));
     }
 
@@ -41,7 +41,7 @@ internal sealed partial class FleetPanel : IFullPanel
         ReasonCode.Docked => Loc.T("dock at a station first"),
         ReasonCode.NotMarket => Loc.T("home must be a station with a market"),
         ReasonCode.Busy => Loc.T("busy, try again"),
-        ReasonCode.NotYours => Loc.T("that ship is not one of your escorts"),
+        ReasonCode.NotOwned => Loc.T("that ship is not one of your escorts"),
         ReasonCode.NoNpc => Loc.T("target a ship first"),
         ReasonCode.Unlicensed => Loc.T("you are not licensed to fly that hull"),
         ReasonCode.RefitHullSkill => Loc.T("it must be docked here and idle"),

@@ -323,7 +323,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
 
     internal static (string, uint) JobResultText(JobResult j)
     {
-        if (j.Outcome == JobStatusCode.Completed)
+        if (j.Outcome == JobStatusCode.Done)
         {
             return (Loc.F("Job done: +{0:N0} Cr, {1:0} XP.", j.Credits, j.Xp), Theme.Good);
         }
@@ -338,7 +338,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
     {
         switch (r.Reason)
         {
-            case ReasonCode.SkillRequired when ReasonText.Skill(r.ReasonParams) is { Length: > 0 } skill:
+            case ReasonCode.NeedsSkill when ReasonText.Skill(r.ReasonParams) is { Length: > 0 } skill:
                 return Loc.F("That job needs {0}.", skill);
             case ReasonCode.TooManyJobs when r.ReasonParams is { Length: >= 1 } args:
                 return Loc.F("You already hold as many of these jobs as you can ({0} at once).", args[0]);
@@ -384,7 +384,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
                 return Loc.T("That cannot be done.");
             case ReasonCode.SupplyOrderLimit:
                 return Loc.T("You already have the most supply orders your skills allow.");
-            case ReasonCode.SkillRequired:
+            case ReasonCode.NeedsSkill:
                 if (p is { Count: > 0 } && ReasonText.Skill(p) is { Length: > 0 } skill)
                 {
                     return Loc.F("That needs {0}.", skill);
