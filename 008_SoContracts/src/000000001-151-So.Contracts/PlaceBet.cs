@@ -8,13 +8,13 @@ public sealed record PlaceBet
 {
     /// <summary>The UUID echoed back for client-side correlation.</summary>
     [Field(1)]
-    public Guid CommandId { get; set; }
+    public Guid CommandId { get; init; }
 
     /// <summary>The team backed, 0 (first) or 1 (second).</summary>
     [Field(2)]
-    public int Team { get; set; }
+    public int Team { get; init; }
 
     /// <summary>The stake.</summary>
     [Field(3)]
-    public long Stake { get; set; }
+    public long Stake { get; init; }
 }

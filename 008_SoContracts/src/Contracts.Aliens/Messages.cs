@@ -9,13 +9,13 @@ public sealed record LanguageQuery();
 public sealed record PlaceName
 {
     [Field(1)]
-    public uint BodyId { get; set; }
+    public uint BodyId { get; init; }
 
     [Field(2, MaxLength = 64)]
-    public string Nickname { get; set; } = "";
+    public string Nickname { get; init; } = "";
 
     [Field(3)]
-    public AlienText? Native { get; set; }
+    public AlienText? Native { get; init; }
 }
 
 [Message(936)]

@@ -26,17 +26,17 @@ public sealed record BuildPreview
 [Message(4307)]
 public sealed record PlaceBuildOrder
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2)] public BuildKindCode Kind { get; set; }
-    [Field(3, MaxLength = 64)] public string Job { get; set; } = "";
-    [Field(4)] public int Runs { get; set; }
-    [Field(5)] public HullFacilityCode Facility { get; set; }
-    [Field(6)] public bool BuyMissing { get; set; }
-    [Field(7)] public int Repeat { get; set; }
-    [Field(8)] public bool Reserve { get; set; }
-    [Field(9)] public bool Split { get; set; }
-    [Field(10, MaxLength = 64)] public string CargoRecipe { get; set; } = "";
-    [Field(11)] public int CargoRuns { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public BuildKindCode Kind { get; init; }
+    [Field(3, MaxLength = 64)] public string Job { get; init; } = "";
+    [Field(4)] public int Runs { get; init; }
+    [Field(5)] public HullFacilityCode Facility { get; init; }
+    [Field(6)] public bool BuyMissing { get; init; }
+    [Field(7)] public int Repeat { get; init; }
+    [Field(8)] public bool Reserve { get; init; }
+    [Field(9)] public bool Split { get; init; }
+    [Field(10, MaxLength = 64)] public string CargoRecipe { get; init; } = "";
+    [Field(11)] public int CargoRuns { get; init; }
 }
 
 [Message(4308)]

@@ -11,27 +11,27 @@ namespace So.Contracts;
 [Message(73)]
 public sealed record RosterEntry
 {
-    [Field(1)] public uint ShipId { get; set; }
-    [Field(2, MaxLength = ChatText.MaxNameLength)] public string Name { get; set; } = "";
+    [Field(1)] public uint ShipId { get; init; }
+    [Field(2, MaxLength = ChatText.MaxNameLength)] public string Name { get; init; } = "";
 
     /// <summary>
     /// Empire / faction (272.6) — a display string; empty when no faction
     /// is known.
     /// </summary>
-    [Field(3, MaxLength = 16)] public string Allegiance { get; set; } = "";
+    [Field(3, MaxLength = 16)] public string Allegiance { get; init; } = "";
 
     /// <summary>
     /// Organizational affiliation (273.6) — short alliance/guild TAG between
     /// the name and the faction, the EVE convention: <c>[TAG] Name</c>.
     /// Empty means "no organization".
     /// </summary>
-    [Field(4, MaxLength = 8)] public string AllianceTag { get; set; } = "";
+    [Field(4, MaxLength = 8)] public string AllianceTag { get; init; } = "";
 
-    [Field(5, MaxLength = 64)] public string Portrait { get; set; } = "";
-    [Field(6, MaxLength = 64)] public string Frame { get; set; } = "";
-    [Field(7, MaxLength = 64)] public string PortraitBg { get; set; } = "";
-    [Field(8)] public int Grade { get; set; }
-    [Field(9)] public bool Returned { get; set; }
+    [Field(5, MaxLength = 64)] public string Portrait { get; init; } = "";
+    [Field(6, MaxLength = 64)] public string Frame { get; init; } = "";
+    [Field(7, MaxLength = 64)] public string PortraitBg { get; init; } = "";
+    [Field(8)] public int Grade { get; init; }
+    [Field(9)] public bool Returned { get; init; }
 
     public RosterEntry() { }
 }

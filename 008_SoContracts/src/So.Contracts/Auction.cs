@@ -7,18 +7,18 @@ namespace So.Contracts;
 public sealed record PlaceBid
 {
     [Field(1)]
-    public Guid CommandId { get; set; }
+    public Guid CommandId { get; init; }
 
     [Field(2)]
-    public Guid LotId { get; set; }
+    public Guid LotId { get; init; }
 
     /// <summary>Bid amount in Cr.</summary>
     [Field(3)]
-    public long Amount { get; set; }
+    public long Amount { get; init; }
 
     /// <summary>Bid ceiling in Cr.</summary>
     [Field(4)]
-    public long MaxAmount { get; set; }
+    public long MaxAmount { get; init; }
 }
 
 /// <summary>

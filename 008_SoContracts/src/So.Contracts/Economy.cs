@@ -82,6 +82,6 @@ public sealed record ReplaceShip  // Code CS_request_replaceship
 {
     // writable members, exact binary
     // wire.
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2)] public uint FleetId { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public uint FleetId { get; init; }
 }

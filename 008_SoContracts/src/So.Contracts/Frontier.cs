@@ -8,7 +8,7 @@ namespace So.Contracts
     public sealed record ScanSystem
     {
         [Field(1)]
-        public uint SystemId { get; set; }
+        public uint SystemId { get; init; }
     }
 
     /// <summary>A discovery finding: First = a fresh discovery.</summary>

@@ -8,7 +8,7 @@ namespace So.Contracts;
 public sealed record ResumeAll
 {
     [Field(1)]
-    public Guid CommandId { get; set; }
+    public Guid CommandId { get; init; }
 }
 
 /// <summary>

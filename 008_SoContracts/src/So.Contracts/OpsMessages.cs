@@ -123,21 +123,21 @@ public sealed record SupplyOrderInfo
 public sealed record RelocateShip
 {
     [Field(1)]
-    public Guid CommandId { get; set; }
+    public Guid CommandId { get; init; }
     [Field(2)]
-    public uint FleetId { get; set; }
+    public uint FleetId { get; init; }
     [Field(3)]
-    public uint ToSystem { get; set; }
+    public uint ToSystem { get; init; }
     /// <summary>
     /// Arrive at this body&apos;s station; 0 for the main gateway.
     /// </summary>
     [Field(4)]
-    public uint ToBody { get; set; }
+    public uint ToBody { get; init; }
     /// <summary>
     /// False quotes the fee and arrival time without withdrawing.
     /// </summary>
     [Field(5)]
-    public bool Confirm { get; set; }
+    public bool Confirm { get; init; }
 }
 
 /// <summary>
@@ -147,17 +147,17 @@ public sealed record RelocateShip
 public sealed record RelocationInfo
 {
     [Field(1)]
-    public uint FleetId { get; set; }
+    public uint FleetId { get; init; }
     [Field(2)]
-    public uint ToSystem { get; set; }
+    public uint ToSystem { get; init; }
     [Field(3)]
-    public uint ToBody { get; set; }
+    public uint ToBody { get; init; }
     [Field(4)]
-    public long Fee { get; set; }
+    public long Fee { get; init; }
     [Field(5)]
-    public long ArrivesUnix { get; set; }
+    public long ArrivesUnix { get; init; }
     [Field(6)]
-    public bool Quote { get; set; }
+    public bool Quote { get; init; }
     [Field(7)]
-    public Guid CommandId { get; set; }
+    public Guid CommandId { get; init; }
 }

@@ -17,15 +17,15 @@ public sealed record TakeSample
 [Message(0x19C9)]
 public sealed record SampleStatus
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2)] public SampleSourceCode Source { get; set; }
-    [Field(3)] public uint ObjectId { get; set; }
-    [Field(4)] public SampleOutcomeCode Outcome { get; set; }
-    [Field(5)] public long StartTick { get; set; }
-    [Field(6)] public long EndTick { get; set; }
-    [Field(7, MaxLength = 64)] public string Item { get; set; } = "";
-    [Field(8, MaxLength = 64)] public string Need { get; set; } = "";
-    [Field(9)] public bool NewSubject { get; set; }
-    [Field(10)] public bool Catalogued { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public SampleSourceCode Source { get; init; }
+    [Field(3)] public uint ObjectId { get; init; }
+    [Field(4)] public SampleOutcomeCode Outcome { get; init; }
+    [Field(5)] public long StartTick { get; init; }
+    [Field(6)] public long EndTick { get; init; }
+    [Field(7, MaxLength = 64)] public string Item { get; init; } = "";
+    [Field(8, MaxLength = 64)] public string Need { get; init; } = "";
+    [Field(9)] public bool NewSubject { get; init; }
+    [Field(10)] public bool Catalogued { get; init; }
 }
 }

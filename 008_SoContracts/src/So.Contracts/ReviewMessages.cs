@@ -57,10 +57,10 @@ public sealed record DeadMarksView
 [Message(5605)]
 public sealed record PlaceDeadMark
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2)] public int Template1 { get; set; }
-    [Field(3)] public int Word1 { get; set; }
-    [Field(4)] public int Conj { get; set; }
-    [Field(5)] public int Template2 { get; set; }
-    [Field(6)] public int Word2 { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public int Template1 { get; init; }
+    [Field(3)] public int Word1 { get; init; }
+    [Field(4)] public int Conj { get; init; }
+    [Field(5)] public int Template2 { get; init; }
+    [Field(6)] public int Word2 { get; init; }
 }

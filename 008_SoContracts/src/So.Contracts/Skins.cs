@@ -35,9 +35,9 @@ public sealed record SkinChoice
 [Message(1009u)]
 public sealed record OwnedSkins
 {
-    [Field(1, MaxLength = 4096)] public OwnedSkin[] Skins { get; set; } = [];
-    [Field(2, MaxLength = 1024)] public SkinChoice[] Choices { get; set; } = [];
-    [Field(3)] public int Seed { get; set; }
+    [Field(1, MaxLength = 4096)] public OwnedSkin[] Skins { get; init; } = [];
+    [Field(2, MaxLength = 1024)] public SkinChoice[] Choices { get; init; } = [];
+    [Field(3)] public int Seed { get; init; }
 }
 
 /// <summary>

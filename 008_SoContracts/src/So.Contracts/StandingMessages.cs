@@ -11,56 +11,56 @@ public sealed record ReturnHomeManifest
 {
 /// <summary>The bank forfeit, as a fraction in [0,1].</summary>
 [Field(1)]
-public double BankLossShare { get; set; }
+public double BankLossShare { get; init; }
 /// <summary>The whole credits forfeit at that share.</summary>
 [Field(2)]
-public long BankLoss { get; set; }
+public long BankLoss { get; init; }
 /// <summary>The bank the player still goes home with.</summary>
 [Field(3)]
-public long BankKept { get; set; }
+public long BankKept { get; init; }
 [Field(4)]
-public int ModulesLost { get; set; }
+public int ModulesLost { get; init; }
 [Field(5)]
-public double CargoTonnesLost { get; set; }
+public double CargoTonnesLost { get; init; }
 /// <summary>How many of the player's hauling jobs fail as a result of the return.</summary>
 [Field(6)]
-public int JobsFailed { get; set; }
+public int JobsFailed { get; init; }
 [Field(7, MaxLength = 16)]
-public string[] Memberships { get; set; } = Array.Empty<string>();
+public string[] Memberships { get; init; } = Array.Empty<string>();
 /// <summary>The player's alliance, "" when none.</summary>
 [Field(8, MaxLength = 32)]
-public string Alliance { get; set; } = "";
+public string Alliance { get; init; } = "";
 [Field(9)]
-public int ShipsKept { get; set; }
+public int ShipsKept { get; init; }
 [Field(10)]
-public int ShipsUnreachable { get; set; }
+public int ShipsUnreachable { get; init; }
 [Field(11)]
-public double OriginPointsBefore { get; set; }
+public double OriginPointsBefore { get; init; }
 [Field(12)]
-public long CarriedLost { get; set; }
+public long CarriedLost { get; init; }
 [Field(13)]
-public int LexiconsLost { get; set; }
+public int LexiconsLost { get; init; }
 [Field(14)]
-public int TextsLost { get; set; }
+public int TextsLost { get; init; }
 [Field(15)]
-public int TranslatorsLost { get; set; }
+public int TranslatorsLost { get; init; }
 /// <summary>The stamp the confirm must echo.</summary>
 [Field(16)]
-public long Stamp { get; set; }
+public long Stamp { get; init; }
 [Field(17, MaxLength = 64)]
-public string HomePort { get; set; } = "";
+public string HomePort { get; init; } = "";
 [Field(18)]
-public int ProtectionLost { get; set; }
+public int ProtectionLost { get; init; }
 [Field(19)]
-public bool PartyLeft { get; set; }
+public bool PartyLeft { get; init; }
 [Field(20, MaxLength = 16)]
-public string[] ShipsKeptNames { get; set; } = Array.Empty<string>();
+public string[] ShipsKeptNames { get; init; } = Array.Empty<string>();
 [Field(21)]
-public int StandingsReset { get; set; }
+public int StandingsReset { get; init; }
 [Field(22)]
-public int WantedCleared { get; set; }
+public int WantedCleared { get; init; }
 [Field(23)]
-public int ReturnedDays { get; set; }
+public int ReturnedDays { get; init; }
 }
 /// <summary>
 /// The client's answer to a manifest. <see cref="CommandId"/> matches the
@@ -71,10 +71,10 @@ public int ReturnedDays { get; set; }
 public sealed record ReturnHomeConfirm
 {
 [Field(1)]
-public Guid CommandId { get; set; }
+public Guid CommandId { get; init; }
 /// <summary>The client echoes the manifest's stamp.</summary>
 [Field(2)]
-public long Stamp { get; set; }
+public long Stamp { get; init; }
 }
 /// <summary>
 /// "Is the realm ready?" Echoed in the response for correlation.

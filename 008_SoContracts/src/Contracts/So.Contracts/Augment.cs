@@ -28,17 +28,17 @@ public sealed record InstallAugment
 [Message(1458)]
 public sealed record RemoveAugment
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2, MaxLength = 64)] public string Item { get; set; } = "";
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2, MaxLength = 64)] public string Item { get; init; } = "";
 }
 
 // ── Overview layouts (server-stored presets) ──
 [Message(1459)]
 public sealed record RenameLayout
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2)] public int Slot { get; set; }
-    [Field(3, MaxLength = 64)] public string Name { get; set; } = "";
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public int Slot { get; init; }
+    [Field(3, MaxLength = 64)] public string Name { get; init; } = "";
 }
 
 [Message(1460)]

@@ -44,20 +44,20 @@ public sealed record MailView
 [Message(1412)]
 public sealed record ParcelInfo
 {
-    [Field(1)] public Guid Id { get; set; }
-    [Field(2)] public bool Incoming { get; set; }
-    [Field(3, MaxLength = 64)] public string Other { get; set; } = "";
-    [Field(4, MaxLength = 64)] public string Item { get; set; } = "";
-    [Field(5)] public double Quantity { get; set; }
-    [Field(6)] public long Money { get; set; }
-    [Field(7)] public long Cod { get; set; }
+    [Field(1)] public Guid Id { get; init; }
+    [Field(2)] public bool Incoming { get; init; }
+    [Field(3, MaxLength = 64)] public string Other { get; init; } = "";
+    [Field(4, MaxLength = 64)] public string Item { get; init; } = "";
+    [Field(5)] public double Quantity { get; init; }
+    [Field(6)] public long Money { get; init; }
+    [Field(7)] public long Cod { get; init; }
     /// <summary>COD we still owe at the pickup.</summary>
-    [Field(8)] public long Owed { get; set; }
-    [Field(9)] public ParcelStateCode State { get; set; }
-    [Field(10)] public uint SystemId { get; set; }
-    [Field(11)] public uint BodyId { get; set; }
-    [Field(12)] public long ArrivesUnix { get; set; }
-    [Field(13, MaxLength = 64)] public string Label { get; set; } = "";
+    [Field(8)] public long Owed { get; init; }
+    [Field(9)] public ParcelStateCode State { get; init; }
+    [Field(10)] public uint SystemId { get; init; }
+    [Field(11)] public uint BodyId { get; init; }
+    [Field(12)] public long ArrivesUnix { get; init; }
+    [Field(13, MaxLength = 64)] public string Label { get; init; } = "";
 }
 
 [Message(1413)]

@@ -44,23 +44,23 @@ public sealed record ClaimInfo
 public sealed record RigInfo
 {
     [Field(1)]
-    public int Claim { get; set; }
+    public int Claim { get; init; }
 
     [Field(2)]
-    public int Tier { get; set; }
+    public int Tier { get; init; }
 
     [Field(3)]
-    public double Structure { get; set; }
+    public double Structure { get; init; }
 
     [Field(4, MaxLength = 16)]
-    public string Stopped { get; set; } = "";
+    public string Stopped { get; init; } = "";
 
     [Field(5)]
-    public double Stored { get; set; }
+    public double Stored { get; init; }
 
     [Field(6)]
-    public double StoreCap { get; set; }
+    public double StoreCap { get; init; }
 
     [Field(7)]
-    public double PartsPerDay { get; set; }
+    public double PartsPerDay { get; init; }
 }

@@ -5,5 +5,5 @@ namespace So.Contracts;
 [Message(1540)]
 public sealed record ReturnHomeQuery
 {
-    [Field(1)] public Guid CommandId { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
 }

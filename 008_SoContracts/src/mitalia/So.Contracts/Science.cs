@@ -81,17 +81,17 @@ public sealed record BenchJobInfo
 public sealed record SampleLotInfo
 {
     [Field(1, MaxLength = 64)]
-    public string Item { get; set; } = "";
+    public string Item { get; init; } = "";
 
     [Field(2)]
-    public double Units { get; set; }
+    public double Units { get; init; }
 
     [Field(3)]
-    public double Kept { get; set; }
+    public double Kept { get; init; }
 
     [Field(4)]
-    public double Cold { get; set; }
+    public double Cold { get; init; }
 
     [Field(5)]
-    public double HoursToNextGrade { get; set; }
+    public double HoursToNextGrade { get; init; }
 }

@@ -46,11 +46,11 @@ namespace So.Contracts
     [Message(1555)]
     public sealed record PeopleSpaceInfo
     {
-        [Field(1, MaxLength = 16)] public string Faction { get; set; } = "";
-        [Field(2, MaxLength = 48)] public string Name { get; set; } = "";
-        [Field(3)] public StandingLevelCode Level { get; set; } = StandingLevelCode.Listed;
-        [Field(4)] public bool Member { get; set; }
-        [Field(5, MaxLength = 512)] public uint[] Systems { get; set; } = Array.Empty<uint>();
+        [Field(1, MaxLength = 16)] public string Faction { get; init; } = "";
+        [Field(2, MaxLength = 48)] public string Name { get; init; } = "";
+        [Field(3)] public StandingLevelCode Level { get; init; } = StandingLevelCode.Listed;
+        [Field(4)] public bool Member { get; init; }
+        [Field(5, MaxLength = 512)] public uint[] Systems { get; init; } = Array.Empty<uint>();
     }
 
     /// <summary>

@@ -72,5 +72,5 @@ public sealed record ChatRedact
 public sealed record Roster
 {
     [Field(order: 1, MaxLength = 1000)]
-    public RosterEntry[] Pilots { get; set; } = [];
+    public RosterEntry[] Pilots { get; init; } = [];
 }

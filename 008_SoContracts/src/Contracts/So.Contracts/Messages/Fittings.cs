@@ -8,9 +8,9 @@ namespace So.Contracts;
 public sealed record FittedModule
 {
     [Field(1, MaxLength = 64)]
-    public string Socket { get; set; } = "";
+    public string Socket { get; init; } = "";
     [Field(2, MaxLength = 64)]
-    public string Module { get; set; } = "";
+    public string Module { get; init; } = "";
 }
 
 /// <summary>
@@ -33,7 +33,7 @@ public sealed record ShipFit
 [Message(600)]
 public sealed record FittingQuery
 {
-    [Field(1)] public Guid CommandId { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
 }
 
 /// <summary>
@@ -46,35 +46,35 @@ public sealed record FittingView
     /// <summary>
     /// 0 = docked, else the body's system id.
     /// </summary>
-    [Field(1)] public uint SystemId { get; set; }
-    [Field(2)] public uint BodyId { get; set; }
+    [Field(1)] public uint SystemId { get; init; }
+    [Field(2)] public uint BodyId { get; init; }
 
-    [Field(3)] public ShipFit Fit { get; set; } = null!;
+    [Field(3)] public ShipFit Fit { get; init; } = null!;
 
     /// <summary>What is carried while NOT in a drive frame.</summary>
     [Field(4, MaxLength = 64)]
-    public ItemStack[] Storage { get; set; } = [];
+    public ItemStack[] Storage { get; init; } = [];
 
     /// <summary>What is carried while IN one. Empty when you are not.</summary>
     [Field(5, MaxLength = 64)]
-    public ItemStack[] Hold { get; set; } = [];
+    public ItemStack[] Hold { get; init; } = [];
 
     [Field(6, MaxLength = 16)]
-    public NamedLayout[] Layouts { get; set; } = [];
+    public NamedLayout[] Layouts { get; init; } = [];
 
     /// <summary>How many layouts the caller may save.</summary>
-    [Field(7)] public int MaxLayouts { get; set; }
+    [Field(7)] public int MaxLayouts { get; init; }
 
     /// <summary>
     /// Storage plus Hold, in cargo-space units.
     /// </summary>
-    [Field(8)] public double CargoUsed { get; set; }
+    [Field(8)] public double CargoUsed { get; init; }
 
     /// <summary>
     /// Every notable the caller still holds.
     /// </summary>
     [Field(9, MaxLength = 32)]
-    public UniqueInfo[] Uniques { get; set; } = [];
+    public UniqueInfo[] Uniques { get; init; } = [];
 }
 
 /// <summary>

@@ -89,12 +89,12 @@ public sealed record TradeLegInfo
 [Message(4903)]
 public sealed record RouteSystemInfo
 {
-    [Field(1)] public uint SystemId { get; set; }
-    [Field(2)] public int RaidsLastHour { get; set; }
+    [Field(1)] public uint SystemId { get; init; }
+    [Field(2)] public int RaidsLastHour { get; init; }
 
     /// <summary>SOS or skirmish within the lookback.</summary>
-    [Field(3)] public bool Picket { get; set; }
+    [Field(3)] public bool Picket { get; init; }
 
     /// <summary>Protection fee in credits; -1 = nobody selling here.</summary>
-    [Field(4)] public long ProtectionQuote { get; set; }
+    [Field(4)] public long ProtectionQuote { get; init; }
 }

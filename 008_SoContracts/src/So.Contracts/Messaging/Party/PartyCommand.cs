@@ -5,11 +5,11 @@ namespace So.Contracts;
 [Message(1510)]
 public sealed record PartyCommand
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2)] public PartyCommandCode Kind { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public PartyCommandCode Kind { get; init; }
 
     [Field(3, MaxLength = 32)]
-    public string Name { get; set; } = "";
+    public string Name { get; init; } = "";
 
-    [Field(4)] public Guid PartyId { get; set; }
+    [Field(4)] public Guid PartyId { get; init; }
 }

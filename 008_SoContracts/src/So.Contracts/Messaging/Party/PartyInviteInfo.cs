@@ -4,8 +4,8 @@ namespace So.Contracts;
 [Message(1513)]
 public sealed record PartyInviteInfo
 {
-    [Field(1)] public Guid PartyId { get; set; }
+    [Field(1)] public Guid PartyId { get; init; }
 
     [Field(2, MaxLength = 32)]
-    public string From { get; set; } = "";
+    public string From { get; init; } = "";
 }

@@ -5,9 +5,9 @@ namespace So.Contracts;
 public sealed record PartyMemberInfo
 {
     [Field(1, MaxLength = 32)]
-    public string Name { get; set; } = "";
-    [Field(2)] public bool Leader { get; set; }
-    [Field(3)] public bool Online { get; set; }
-    [Field(4)] public uint SystemId { get; set; }
-    [Field(5)] public uint ShipId { get; set; }
+    public string Name { get; init; } = "";
+    [Field(2)] public bool Leader { get; init; }
+    [Field(3)] public bool Online { get; init; }
+    [Field(4)] public uint SystemId { get; init; }
+    [Field(5)] public uint ShipId { get; init; }
 }

@@ -4,9 +4,9 @@ namespace So.Contracts;
 [Message(1511)]
 public sealed record PartyView
 {
-    [Field(1)] public Guid PartyId { get; set; }
+    [Field(1)] public Guid PartyId { get; init; }
     [Field(2, MaxLength = 4)]
-    public PartyMemberInfo[] Members { get; set; } = [];
+    public PartyMemberInfo[] Members { get; init; } = [];
     [Field(3, MaxLength = 8)]
-    public PartyInviteInfo[] Invites { get; set; } = [];
+    public PartyInviteInfo[] Invites { get; init; } = [];
 }

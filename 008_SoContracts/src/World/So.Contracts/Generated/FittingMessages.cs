@@ -14,25 +14,25 @@ public sealed record NamedLayout
 [Message(603)]
 public sealed record FitModule
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2, MaxLength = 64)] public string Socket { get; set; } = "";
-    [Field(3, MaxLength = 64)] public string Module { get; set; } = "";
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2, MaxLength = 64)] public string Socket { get; init; } = "";
+    [Field(3, MaxLength = 64)] public string Module { get; init; } = "";
 }
 
 [Message(604)]
 public sealed record RemoveModule
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2, MaxLength = 64)] public string Socket { get; set; } = "";
-    [Field(3)] public bool ToHold { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2, MaxLength = 64)] public string Socket { get; init; } = "";
+    [Field(3)] public bool ToHold { get; init; }
 }
 
 [Message(605)]
 public sealed record SaveLayout
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2)] public int Slot { get; set; }
-    [Field(3, MaxLength = 64)] public string Name { get; set; } = "";
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public int Slot { get; init; }
+    [Field(3, MaxLength = 64)] public string Name { get; init; } = "";
 }
 
 [Message(606)]
@@ -46,11 +46,11 @@ public sealed record LoadLayout
 [Message(1556)]
 public sealed record SavePlan
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2, MaxLength = 64)] public string HullId { get; set; } = "";
-    [Field(3)] public int Plan { get; set; }
-    [Field(4, MaxLength = 64)] public string Name { get; set; } = "";
-    [Field(5, MaxLength = 64)] public FittedModule[] Modules { get; set; } = Array.Empty<FittedModule>();
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2, MaxLength = 64)] public string HullId { get; init; } = "";
+    [Field(3)] public int Plan { get; init; }
+    [Field(4, MaxLength = 64)] public string Name { get; init; } = "";
+    [Field(5, MaxLength = 64)] public FittedModule[] Modules { get; init; } = Array.Empty<FittedModule>();
 }
 
 [Message(1557)]

@@ -5,31 +5,31 @@ namespace So.Contracts;
 [Message(1301)]
 public sealed record ScanStatus
 {
-    [Field(1)] public Guid CommandId { get; set; } = Guid.Empty;
-	[Field(2)] public ScanKindCode Kind { get; set; } = ScanKindCode.None;
-	[Field(3)] public uint ObjectId { get; set; } = 0;
-    [Field(4)] public bool Deep { get; set; } = false;
-    [Field(5)] public ScanOutcomeCode Outcome { get; set; } = ScanOutcomeCode.None;
-    [Field(6)] public long StartTick { get; set; } = 0;
-    [Field(7)] public long EndTick { get; set; } = 0;
+    [Field(1)] public Guid CommandId { get; init; } = Guid.Empty;
+	[Field(2)] public ScanKindCode Kind { get; init; } = ScanKindCode.None;
+	[Field(3)] public uint ObjectId { get; init; } = 0;
+    [Field(4)] public bool Deep { get; init; } = false;
+    [Field(5)] public ScanOutcomeCode Outcome { get; init; } = ScanOutcomeCode.None;
+    [Field(6)] public long StartTick { get; init; } = 0;
+    [Field(7)] public long EndTick { get; init; } = 0;
 }
 
 [Message(1302)]
 public sealed record ScanRecordInfo
 {
-	[Field(1)] public ScanKindCode Kind { get; set; } = ScanKindCode.None;
-	[Field(2)] public uint SystemId { get; set; } = 0;
-    [Field(3)] public uint ObjectId { get; set; } = 0;
-    [Field(4)] public int Depth { get; set; } = 0;
-    [Field(5)] public uint AgeSeconds { get; set; } = 0;
-    [Field(6)] public bool Remote { get; set; } = false;
-    [Field(7, MaxLength = 32)] public string FirstChartedBy { get; set; } = "";
+	[Field(1)] public ScanKindCode Kind { get; init; } = ScanKindCode.None;
+	[Field(2)] public uint SystemId { get; init; } = 0;
+    [Field(3)] public uint ObjectId { get; init; } = 0;
+    [Field(4)] public int Depth { get; init; } = 0;
+    [Field(5)] public uint AgeSeconds { get; init; } = 0;
+    [Field(6)] public bool Remote { get; init; } = false;
+    [Field(7, MaxLength = 32)] public string FirstChartedBy { get; init; } = "";
 }
 
 [Message(1303)]
 public sealed record ScanRecords
 {
-	[Field(1, MaxLength = 4096)] public ScanRecordInfo[] Records { get; set; } = [];
+	[Field(1, MaxLength = 4096)] public ScanRecordInfo[] Records { get; init; } = [];
 }
 
 [Message(5000)]

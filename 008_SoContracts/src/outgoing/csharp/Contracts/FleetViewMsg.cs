@@ -5,9 +5,9 @@ namespace So.Contracts
     [Message(702)]
     public sealed record FleetQuery
     {
-        [Field(1)] public Guid CommandId { get; set; }
+        [Field(1)] public Guid CommandId { get; init; }
         /// <summary>0-based page of 16 ships.</summary>
-        [Field(2)] public int Page { get; set; }
+        [Field(2)] public int Page { get; init; }
     }
 
     [Message(703)]

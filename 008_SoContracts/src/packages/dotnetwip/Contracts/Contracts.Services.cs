@@ -43,6 +43,6 @@ public sealed record ServicesView
 [Message(532)]
 public sealed record RepairOrder
 {
-    [Field(1)] public Guid CommandId { get; set; }
-    [Field(2)] public bool UseScrap { get; set; }
+    [Field(1)] public Guid CommandId { get; init; }
+    [Field(2)] public bool UseScrap { get; init; }
 }

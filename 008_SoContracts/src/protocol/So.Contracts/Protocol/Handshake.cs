@@ -116,7 +116,7 @@ public sealed record Ping
     /// The client's time in milliseconds.
     /// </summary>
     [Field(1)]
-    public long ClientTimeMs { get; set; }
+    public long ClientTimeMs { get; init; }
 }
 
 /// <summary>

@@ -10,11 +10,11 @@ namespace So.Contracts;
 public sealed record RepairResult
 {
     [Field(1)]
-    public Guid CommandId { get; set; }
+    public Guid CommandId { get; init; }
     [Field(2)]
-    public long Credits { get; set; }
+    public long Credits { get; init; }
     [Field(3)]
-    public double ScrapUsed { get; set; }
+    public double ScrapUsed { get; init; }
     [Field(4)]
-    public long Balance { get; set; }
+    public long Balance { get; init; }
 }

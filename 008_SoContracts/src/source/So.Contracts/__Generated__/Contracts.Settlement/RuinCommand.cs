@@ -5,11 +5,11 @@ namespace So.Contracts;
 public sealed record RuinCommand
 {
     [Field(1)]
-    public Guid CommandId { get; set; }
+    public Guid CommandId { get; init; }
 
     [Field(2)]
-    public RuinCommandCode Code { get; set; }
+    public RuinCommandCode Code { get; init; }
 
     [Field(3)]
-    public uint SiteId { get; set; }
+    public uint SiteId { get; init; }
 }
