@@ -5,7 +5,7 @@ namespace So.Assistant;
 /// <summary>
 /// What an action commits to: the assistant's reply and the command it stands for.
 /// </summary>
-public sealed record Plan(AssistantReply Reply, object? Command)
+public sealed record Plan(AssistantReply Reply, object? Command = null)
 {
     /// <summary>
     /// The signature of the reply.

@@ -216,7 +216,7 @@ public sealed class AssistantPanel : IFullPanel
         // Any panel a verb names gets a sensible label from the one panel table, rather than the
         // bare "Open".
         if (action.StartsWith("panel:", StringComparison.Ordinal)
-            && Strings.En.TryGetValue($"panel.{action[6..]}", out var panel))
+            && Strings.EnglishText.TryGetValue($"panel.{action[6..]}", out var panel))
             return string.Format(T("Open {0}"), T(panel));
         return T("Open");
     }

@@ -245,14 +245,14 @@ public static class Planner
         // Where the job runs: where the player is standing, or the
         // asked-for place; and where the ship comes home to, which
         // keeps whatever it already came home to.
-        var next = current with { Job = i.Job, Risk = risk };
-        next.TargetSystem = i.System == 0 ? v.SystemId : i.System;
-        next.TargetBody = i.Body;
-        next.Belt = 0;
-        next.HomeSystem = current.HomeSystem == 0 ? v.SystemId : current.HomeSystem;
-        next.HomeBody = current.HomeBody != 0 ? current.HomeBody
+        var next = current with { Job = i.Job, Risk = risk,
+        TargetSystem = i.System == 0 ? v.SystemId : i.System,
+        TargetBody = i.Body,
+        Belt = 0,
+        HomeSystem = current.HomeSystem == 0 ? v.SystemId : current.HomeSystem,
+        HomeBody = current.HomeBody != 0 ? current.HomeBody
                       : v.DockedBodyId != 0 ? v.DockedBodyId
-                      : v.Bodies.FirstOrDefault(b => b.HasMarket)?.Id ?? 0;
+                      : v.Bodies.FirstOrDefault(b => b.HasMarket)?.Id ?? 0 };
         var where = (i.Body != 0 ? v.Bodies.FirstOrDefault(b => b.Id == i.Body)?.Name + ", " : "") + v.SystemNameOf(next.TargetSystem);
         return Preview(Strings.CreateLine("title.job", ship.Name, Strings.EnglishText["job." + i.Job]),
                        new[] { Strings.CreateLine("line.job_where", where, Strings.EnglishText["risk." + risk]),
