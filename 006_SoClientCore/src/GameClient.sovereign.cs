@@ -21,15 +21,15 @@ public sealed partial class GameClient
     /// central readout.</summary>
     public static (string Text, bool Central) SovereignLine(SovereignNotice n) => n.Code switch
     {
-        SovereignNoticeCode.Warned => (ClientText.F("You are the oldest ship here. The crater's light is on you: {0:0} s. Jump out", n.Seconds), true),
+        SovereignNoticeCode.Targeted => (ClientText.F("You are the oldest ship here. The crater's light is on you: {0:0} s. Jump out", n.Seconds), true),
         SovereignNoticeCode.Fired => (n.Pilot.Length > 0
             ? ClientText.F("The station fired once. {0} is gone", n.Pilot)
             : ClientText.T("The station fired once. A ship is gone"), true),
-        SovereignNoticeCode.Earned => (ClientText.T("The vault gave up what it held. Now leave alive: jump out before the light comes for you"), true),
-        SovereignNoticeCode.Withheld => (ClientText.T("The vault holds nothing for you until the chapter turns"), false),
-        SovereignNoticeCode.Won => (n.Number == 1 ? ClientText.T("You came back from the blank star with what its vault held, the first this chapter. Title: Sovereign-Spared. The Almanac has your name")
+        SovereignNoticeCode.VaultTaken => (ClientText.T("The vault gave up what it held. Now leave alive: jump out before the light comes for you"), true),
+        SovereignNoticeCode.VaultEmpty => (ClientText.T("The vault holds nothing for you until the chapter turns"), false),
+        SovereignNoticeCode.Escaped => (n.Number == 1 ? ClientText.T("You came back from the blank star with what its vault held, the first this chapter. Title: Sovereign-Spared. The Almanac has your name")
             : ClientText.T("You came back from the blank star with what its vault held. Title: Sovereign-Spared"), false),
-        SovereignNoticeCode.Slagged => (ClientText.T("What the vault held went with your ship"), true),
+        SovereignNoticeCode.CacheLost => (ClientText.T("What the vault held went with your ship"), true),
         SovereignNoticeCode.Stripped => (ClientText.T("The drones stripped the wreck to nothing. Nothing here can be salvaged"), false),
         _ => ("", false),
     };

@@ -64,7 +64,7 @@ public sealed partial class GameClient
                 KnowledgeVersion++;
                 return true;
             case ScanStatus status:
-                if (status.Outcome == ScanOutcomeCode.Running) ActiveScan = status;
+                if (status.Outcome == ScanOutcomeCode.Started) ActiveScan = status;
                 else
                 {
                     if (ActiveScan?.CommandId == status.CommandId) ActiveScan = null;

@@ -30,7 +30,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     public Guid SearchRuin(uint siteId = 0) => Command(id =>
         new RuinCommand { CommandId = id, Code = RuinCommandCode.Search, SiteId = siteId });
     public Guid ScanInscription(uint siteId = 0) => Command(id =>
-        new RuinCommand { CommandId = id, Code = RuinCommandCode.ScanInscription, SiteId = siteId });
+        new RuinCommand { CommandId = id, Code = RuinCommandCode.Inscribe, SiteId = siteId });
 
     /// <summary>The story sites in this system that carry a model.</summary>
     public IEnumerable<HistorySiteInfo> ModelledSitesHere =>

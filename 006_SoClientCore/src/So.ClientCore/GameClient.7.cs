@@ -204,11 +204,11 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         _expiresAt = now + TimeSpan.FromMilliseconds(d.ExpiresInMs);
         var left = _expiresAt - now;
 
-        if (d.Outcome == SessionRenewOutcome.Accepted) RenewalsAccepted++;
+        if (d.Outcome == SessionRenewOutcome.Renewed) RenewalsAccepted++;
         // Refreshed or still current: renew ahead of the deadline. Otherwise
         // retry soon, but never later than halfway to the deadline.
         TimeSpan after = d.Outcome is
-                SessionRenewOutcome.Accepted or SessionRenewOutcome.Current
+                SessionRenewOutcome.Renewed or SessionRenewOutcome.Current
             ? left - Min(RenewLead, left / 2.0)
             : Min(RenewRetry, left / 2.0);
 

@@ -75,7 +75,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             }
             case JumpTrackStatus status:
             {
-                if (status.Outcome == TrackOutcomeCode.Tracking)
+                if (status.Outcome == TrackOutcomeCode.Tracked)
                 {
                     ActiveTrace = status;
                     return true;

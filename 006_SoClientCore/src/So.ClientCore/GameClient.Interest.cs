@@ -231,15 +231,15 @@ public sealed partial class GameClient
         {
             r.Source switch
             {
-                SignalSourceCode.AncientBeacon => ClientText.T("Decoded: a ruin's call, older than any people on record. It repeats one bearing, over and over"),
-                SignalSourceCode.DerelictBeacon => ClientText.T("Decoded: a dead people's machine, still calling for a crew that will never answer"),
+                SignalSourceCode.Ruin => ClientText.T("Decoded: a ruin's call, older than any people on record. It repeats one bearing, over and over"),
+                SignalSourceCode.Wreck => ClientText.T("Decoded: a dead people's machine, still calling for a crew that will never answer"),
                 _ => ClientText.T("Decoded: something alive. The pulse is a heartbeat, slow and patient, and it quickens when ships come near"),
             },
         };
-        if (r.LeadSystem != 0 || r.Source != SignalSourceCode.AlienLifeSign)
+        if (r.LeadSystem != 0 || r.Source != SignalSourceCode.Living)
         {
             var lead = Known.Contains(r.LeadSystem) ? Galaxy.Locate(r.LeadSystem)?.name : null;
-            if (r.LeadJumps == 0 && r.Source != SignalSourceCode.AlienLifeSign)
+            if (r.LeadJumps == 0 && r.Source != SignalSourceCode.Living)
                 lines.Add(ClientText.T("Its pattern points to remains in this system"));
             else if (r.LeadJumps > 0)
                 lines.Add(lead is not null

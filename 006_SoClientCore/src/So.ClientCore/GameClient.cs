@@ -673,10 +673,10 @@ public sealed partial class GameClient
         string capacity = ClientText.T(how switch
         {
             SiteLearnedCode.Chart => "read from a chart",
-            SiteLearnedCode.Claim => "shared by your party",
-            SiteLearnedCode.Vault => "read from the alliance library",
-            SiteLearnedCode.Report => "a scout's report",
-            SiteLearnedCode.Catalog => "published by the institute",
+            SiteLearnedCode.Shared => "shared by your party",
+            SiteLearnedCode.Library => "read from the alliance library",
+            SiteLearnedCode.Scout => "a scout's report",
+            SiteLearnedCode.Public => "published by the institute",
             _ => "found by deep survey",
         });
         return capacity;

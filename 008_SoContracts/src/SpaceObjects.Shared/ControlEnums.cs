@@ -7,6 +7,5 @@ public enum AlertCommandCode
     EmailOff,    // turn email alerts off
     PushOffAll,  // silence push notifications for every subscriber
     StopAll,     // stop the whole relay
-    None,
     NotifyOwn,
 }

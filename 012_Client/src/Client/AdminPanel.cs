@@ -404,7 +404,7 @@ public sealed class AdminPanel : IFullPanel
                         + (look.Online ? $"   ship {look.ShipId} {look.HullId}   {look.Credits:N0} cr" : ""));
                     foreach (var sn in look.Sanctions.Take(5))
                         lines.Add($"  {sn.Kind} {DateTimeOffset.FromUnixTimeMilliseconds(sn.IssuedMs).UtcDateTime:yyyy-MM-dd} by {sn.IssuedBy}: {sn.Reason}"
-                            + (sn.Lifted ? " (lifted)" : sn.Kind == SanctionKind.Warn ? "" : sn.UntilMs != 0
+                            + (sn.Lifted ? " (lifted)" : sn.Kind == SanctionKind.Warning ? "" : sn.UntilMs != 0
                                 ? $" (until {DateTimeOffset.FromUnixTimeMilliseconds(sn.UntilMs).UtcDateTime:yyyy-MM-dd HH:mm})" : " (permanent)"));
                     foreach (var se in look.Sessions.Take(6))
                         lines.Add($"  session {DateTimeOffset.FromUnixTimeMilliseconds(se.StartedMs).UtcDateTime:yyyy-MM-dd HH:mm}"
@@ -462,7 +462,7 @@ public sealed class AdminPanel : IFullPanel
     // mute with when it ends, and the reason.
     internal static string NoticeText(AdminNotice n) => n.Kind switch
     {
-        SanctionKind.Warn => "Warning from staff: " + n.Reason,
+        SanctionKind.Warning => "Warning from staff: " + n.Reason,
         SanctionKind.Mute => (n.UntilMs != 0
             ? $"You are muted by staff until {DateTimeOffset.FromUnixTimeMilliseconds(n.UntilMs).ToLocalTime():HH:mm}"
             : "You are muted by staff") + ": " + n.Reason,

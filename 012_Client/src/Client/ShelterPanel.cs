@@ -31,7 +31,7 @@ internal sealed class ShelterPanel : IFullPanel
 
     /// <summary>Some shelters are someone's already when you arrive. One sentence each.</summary>
     public static string OccupantLine(ShelterOccupantCode o, bool live) => !live
-        ? (o == ShelterOccupantCode.None
+        ? (o == ShelterOccupantCode.Empty
             ? Loc.T("Nothing else lives here. It is yours to use.")
             : Loc.T("Whatever lived here is gone. For now."))
         : o switch
@@ -40,7 +40,7 @@ internal sealed class ShelterPanel : IFullPanel
             ShelterOccupantCode.Outlaw => Loc.T("A rogue crew holds the cave mouth. They count your hold when you sleep."),
             ShelterOccupantCode.Vault => Loc.T("An old door waits at the back of the cave, and what guards it is awake."),
             ShelterOccupantCode.Wreck => Loc.T("The pad rings under your hull, and does not stop."),
-            ShelterOccupantCode.Captive => Loc.T("The gang left its captives in the back of the cave. Some of them are still breathing."),
+            ShelterOccupantCode.Captives => Loc.T("The gang left its captives in the back of the cave. Some of them are still breathing."),
             ShelterOccupantCode.Settler => Loc.T("People live in the cave. They ask whether anyone is coming."),
             ShelterOccupantCode.Giant => Loc.T("One thing lives here. It is far too large, and it is facing you."),
             _ => Loc.T("Nothing else lives here. It is yours to use."),

@@ -52,7 +52,7 @@ internal static class StoreFilters
             return byId is not null && item.Parts.Any(p => byId.TryGetValue(p, out var part) && part.Slot != "bundle" && Fits(part, fit));
         return item.Kind switch
         {
-            SkinKindCode.Hull => item.HullType == "any",
+            SkinKindCode.Ship => item.HullType == "any",
             SkinKindCode.Suit => item.HullType == "any" || fit.People is not null && item.HullType == fit.People,
             SkinKindCode.Module => fit.KitSet is not null && StoreSlots.KitSet(item.HullType) == fit.KitSet,
             SkinKindCode.Hud => fit.CraftPeople is not null && StoreSlots.IsCraftTarget(item.HullType) && MarkingPeople.OfArt(item.HullType) == fit.CraftPeople,

@@ -28,7 +28,7 @@ internal sealed class ScanUi
         if (online.FindAsteroid(online.Target) is { } asteroid)
         {
             heading = Loc.T("Asteroid"); object_ = asteroid.Id; at = asteroid.Position; radius = asteroid.Radius;
-            kind = ScanKindCode.Asteroid;
+            kind = ScanKindCode.Rock;
             lines.Add((online.KnowledgeLine(kind, system, object_, true), Theme.TextDim));
             lines.Add((asteroid.OreKnown
                 ? Loc.F("{0}  ·  {1} left", Loc.Name(Ores.Name(asteroid.Ore)), ScanText.Remaining(asteroid))
@@ -59,7 +59,7 @@ internal sealed class ScanUi
         else if (offer.Hint is { } hint) lines.Add((hint, Theme.TextDim));
 
         var progress = online.ScanProgress(kind, object_);
-        if (online.LastScan is { Outcome: ScanOutcomeCode.Completed } mine && mine.CommandId != _flashFor
+        if (online.LastScan is { Outcome: ScanOutcomeCode.Done } mine && mine.CommandId != _flashFor
             && mine.Kind == kind && mine.ObjectId == object_)
         {
             _flashFor = mine.CommandId; _flashAt = now; _flashWhere = at;
@@ -74,11 +74,11 @@ internal sealed class ScanUi
         var blocker = ScanText.Blocker(scanner, scanReach, distance);
         var status = progress is { } runningFraction ? Loc.F("Scanning {0:0}%", runningFraction * 100)
             : online.LastScan is { } last && last.Kind == kind && last.ObjectId == object_
-              && last.Outcome != ScanOutcomeCode.Completed
+              && last.Outcome != ScanOutcomeCode.Done
                 ? ScanText.Outcome(last.Outcome)
                 : offer.ShowButton ? blocker : null;
 
-        var sourceKind = kind == ScanKindCode.Asteroid ? SampleSourceCode.Asteroid : SampleSourceCode.Planet;
+        var sourceKind = kind == ScanKindCode.Rock ? SampleSourceCode.Rock : SampleSourceCode.Body;
         string? sampleLabel = null;
         var sampleCancel = false;
         if (online.Skills.LiveRank("science.field_sampling") >= 1)

@@ -93,7 +93,7 @@ internal sealed class FreeLookCard
                 else
                 {
                     // The merged knowledge line, then a world's resource and giant lines.
-                    lines.Add(online.KnowledgeLine(ScanKindCode.Planet, sysId, t.Id, inReach));
+                    lines.Add(online.KnowledgeLine(ScanKindCode.Body, sysId, t.Id, inReach));
                     if (t.Kind == FocusKind.Body)
                     {
                         lines.AddRange(online.BodyResourceLines(sysId, t.Id));
@@ -138,10 +138,10 @@ internal sealed class FreeLookCard
                         // is known only by what its scans kept.
                         if (rockId != 0 && online.FindAsteroid(rockId) is { } a)
                         {
-                            lines.Add(online.KnowledgeLine(ScanKindCode.Asteroid, sysId, rockId, true));
+                            lines.Add(online.KnowledgeLine(ScanKindCode.Rock, sysId, rockId, true));
                             lines.Add(Loc.F("{0}  ·  {1} left", ScanText.OreName(a), ScanText.Remaining(a)));
                         }
-                        else lines.Add(rockId != 0 ? online.KnowledgeLine(ScanKindCode.Asteroid, sysId, rockId, false) : Loc.T("Not scanned  ·  no live contact"));
+                        else lines.Add(rockId != 0 ? online.KnowledgeLine(ScanKindCode.Rock, sysId, rockId, false) : Loc.T("Not scanned  ·  no live contact"));
                     }
 
                     return ((field?.Name ?? t.Name).ToUpperInvariant(), lines);

@@ -500,10 +500,10 @@ internal static class UiGallery
                 Population = 1840, PopulationCap = 5000, Tier = ColonyTierCode.Settlement, Output = 1.0,
                 RunwayDays = 12.5, TradeOn = true, AllowancePerWeek = 25000, SpentThisWeek = 9400, ReserveDays = 7.0 },
             new ColonyInfo { Name = "Cinder IV", SystemName = "Kestrel Reach", YouOwn = true, Terraformable = true,
-                Stage = TerraformStageCode.EarlyClimate, StageProgress = 0.42, StageDaysLeft = 6.3, Quality = 0.31,
+                Stage = TerraformStageCode.Atmosphere, StageProgress = 0.42, StageDaysLeft = 6.3, Quality = 0.31,
                 HabitableMark = 0.5, Output = 1.0, ShortOf = "ice.water", RunwayDays = 0.8 },
             new ColonyInfo { Name = "Varn", SystemName = "Ostrava", YouOwn = true, Terraformable = true,
-                Stage = TerraformStageCode.RawRock, StageProgress = 0.15, StageDaysLeft = 11,
+                Stage = TerraformStageCode.None, StageProgress = 0.15, StageDaysLeft = 11,
                 Quality = 0.04, HabitableMark = 0.5, Output = 1.0, RunwayDays = 9.0 },
         };
         var data = new YouData

@@ -396,9 +396,9 @@ public enum ReasonCode
     WrongSocket = 6855,
 }
 
-public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, RaceWin, CelestialNamed = Named, FirstBreach = Line, FirstContact = Contact, FirstHearing = Heard, LapRecord = Lap, MysterySolved = Solved, SiteDecoded = Decoded, SystemCharted = Charted, SystemScanned = Scanned, YearBook = Honour }
+public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, RaceWin }
 
-public enum ReportCategoryCode { Harassment, Spam, Offensive, Cheating, RealMoneyTrading, Other, ToPolice, Boosting = RealMoneyTrading, CheatingOrBots = Cheating }
+public enum ReportCategoryCode { Harassment, Spam, Offensive, Cheating, RealMoneyTrading, Other, ToPolice }
 
 public enum ReportKindCode
 {
@@ -414,7 +414,7 @@ public enum ReportKindCode
     FlagFeeder = 23,
 }
 
-public enum RuinCommandCode { Search, Inscribe, ScanInscription = Inscribe }
+public enum RuinCommandCode { Search, Inscribe }
 
 public enum SampleOutcomeCode : byte
 {
@@ -428,13 +428,13 @@ public enum SampleOutcomeCode : byte
     Published,
 }
 
-public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite, Asteroid = Rock, Planet = Body, WorldSite = Site }
+public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite }
 
-public enum SanctionKind { None, Warning, Mute, Ban, Caution, Warn = Warning }
+public enum SanctionKind { None, Warning, Mute, Ban, Caution }
 
-public enum ScanKindCode { Rock, Body, Phenomenon, System, Ship, Fauna, HazardEdge, None, Anomaly, AsteroidField, EdgeSystem, Field, Sector, Star, Asteroid = Rock, HazardEdges = HazardEdge, Planet = Body }
+public enum ScanKindCode { Rock, Body, Phenomenon, System, Ship, Fauna, HazardEdge, None, Anomaly, AsteroidField, EdgeSystem, Field, Sector, Star }
 
-public enum ScanOutcomeCode { Started, Done, NoScanner, OutOfRange, NoDeepScan, NoSuchObject, Cancelled, NothingDeeper, Docked, None, Completed = Done, Ok = Done, Running = Started }
+public enum ScanOutcomeCode { Started, Done, NoScanner, OutOfRange, NoDeepScan, NoSuchObject, Cancelled, NothingDeeper, Docked, None }
 
 public enum ScienceCommandCode : byte
 {
@@ -462,39 +462,39 @@ public enum ServerNoticeCode : byte
     ShipLost,
 }
 
-public enum SessionRenewOutcome { Started, Renewed, Refused, WrongIdentity, Unavailable, Current, Accepted = Renewed }
+public enum SessionRenewOutcome { Started, Renewed, Refused, WrongIdentity, Unavailable, Current }
 
 public enum ShelterHazardCode { None, Heat, Corrosion, Cold, Storm }
 
-public enum ShelterNoticeCode { Burn, Lapsed, Surveyed, Cleared, Disturbed, Spied, Burning = Burn }
+public enum ShelterNoticeCode { Burn, Lapsed, Surveyed, Cleared, Disturbed, Spied }
 
-public enum ShelterOccupantCode { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives, Critter, Giant, Outlaw, Settler, Vault, Wreck, Captive = Captives, None = Empty }
+public enum ShelterOccupantCode { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives, Critter, Giant, Outlaw, Settler, Vault, Wreck }
 
 public enum ShelterSizeCode { Small, Medium, Large }
 
-public enum ShipSaleCode : byte { List, Cancel, Buy, SellToYard, BuyShip = Buy, LocalSale = List, SellYard = SellToYard }
+public enum ShipSaleCode : byte { List, Cancel, Buy, SellToYard }
 
 public enum ShipmentStatusCode { InTransit, Delivered, Lost, Arrived }
 
 public enum ShreddingPhaseCode { Quiet, Warned, Flaring, Debris, Growing }
 
-public enum SignalSourceCode { Ruin, Wreck, Living, AlienLifeSign = Living, AncientBeacon = Ruin, DerelictBeacon = Wreck }
+public enum SignalSourceCode { Ruin, Wreck, Living }
 
-public enum SiteLearnedCode { Found, Scout, Chart, Shared, Library, Public, Catalog = Public, Claim = Shared, Report = Scout, Vault = Library }
+public enum SiteLearnedCode { Found, Scout, Chart, Shared, Library, Public }
 
-public enum SkimModeCode { Fuel, Hydrogen, Helium3, Tanks = Fuel }
+public enum SkimModeCode { Fuel, Hydrogen, Helium3 }
 
 public enum SkimSourceCode { None, Star, GasGiant, IceGiant, Nebula }
 
-public enum SkimStatusCode { Idle, Skimming, NoSkill, TooFast, TanksFull, HoldFull, NoStock, Active = Skimming, Drawdown = NoStock }
+public enum SkimStatusCode { Idle, Skimming, NoSkill, TooFast, TanksFull, HoldFull, NoStock }
 
-public enum SkinKindCode { Ship, Station, Drone, Light, Module, Marking, Profile, Backdrop, Theme, Hud, Suit, Hull = Ship }
+public enum SkinKindCode { Ship, Station, Drone, Light, Module, Marking, Profile, Backdrop, Theme, Hud, Suit }
 
-public enum SocialCommandCode { AddFriend, RemoveFriend, Ignore, Unignore, Hide, NewsAnonymous, SetNewsName = NewsAnonymous }
+public enum SocialCommandCode { AddFriend, RemoveFriend, Ignore, Unignore, Hide, NewsAnonymous }
 
 public enum SongVerdict : byte { Ban, Keep, Restore }
 
-public enum SovereignNoticeCode : byte { Targeted, Fired, VaultTaken, VaultEmpty, Escaped, CacheLost, Stripped, Earned = VaultTaken, Slagged = CacheLost, Warned = Targeted, Withheld = VaultEmpty, Won = Escaped }
+public enum SovereignNoticeCode : byte { Targeted, Fired, VaultTaken, VaultEmpty, Escaped, CacheLost, Stripped }
 
 public enum StandingLevelCode
 {
@@ -516,9 +516,9 @@ public enum StandingLevelCode
 
 public enum StoreChannelCode { Game, Web }
 
-public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable, Authorized, Verified, Granted = Paid, Pending = Held, Retired = NotAvailable, TimedOut = Expired, Voided = Cancelled }
+public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable, Authorized, Verified }
 
-public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting, Examined, Heard, InProgress, Owed, Told, Dropped = Closed, Finished = Done, InHand = Active, ToGo = Open }
+public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting, Examined, Heard, InProgress, Owed, Told }
 
 [System.Flags]
 public enum TackleLinkKind : ushort
@@ -536,7 +536,7 @@ public enum TackleLinkKind : ushort
     Sap = 512,
 }
 
-public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, Settlement, EarlyClimate = Atmosphere, RawRock = None, Seeding = Seed, Terraformed = Done }
+public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, Settlement }
 
 public enum TerritoryCommandCode
 {
@@ -578,7 +578,7 @@ public enum TerritoryNoticeCode
 
 public enum TrackNoticeCode { Jammed, WasTracked }
 
-public enum TrackOutcomeCode { Started, Tracked, Jammed, Scrambled, Expired, NotWitnessed, NoSkill, Busy, LegAdded, Cancelled, Completed, Found, Lost, Refreshed, TrailGone, WrongRelation, OutOfRange = NotWitnessed, Tracking = Tracked, WrongModule = NoSkill }
+public enum TrackOutcomeCode { Started, Tracked, Jammed, Scrambled, Expired, NotWitnessed, NoSkill, Busy, LegAdded, Cancelled, Completed, Found, Lost, Refreshed, TrailGone, WrongRelation }
 
 public enum TradeDeskKind { Routes, RouteRisk, ShipQuote, Intel, RoutesWest, Shipping, Trends }
 

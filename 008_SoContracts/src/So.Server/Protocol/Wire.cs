@@ -762,7 +762,6 @@ public enum GrazerNoticeCode : int {
     Harassed = 2,
     HoldFull = 3,
     Sampled = 4,
-    FedGaily = 5,
     Hit = 6,
     Hostile = 7,
 }
@@ -1252,7 +1251,6 @@ public enum MarketClassCode : int {
     Hub = 3,
     Capital = 4,
     Crossroads = 5,
-    Unknown = 6,
 }
 
 public enum ModalityCode : int {
@@ -1418,7 +1416,6 @@ public enum QueueCommandCode : byte {
     Up = 0,
     Down = 1,
     Cancel = 2,
-    Noop = 3,
 }
 
 public enum QueueOrderCode : int {
@@ -1450,7 +1447,6 @@ public enum RareWreckStateCode : int {
     Rebuilding = 3,
     Rebuilt = 4,
     Expired = 5,
-    Bidding = 6,
     AtWreck = 7,
     Found = 8,
     Hauling = 9,
@@ -1464,5 +1460,4 @@ public enum ReadyRowCode : byte {
     OtherSkill = 3,
     Papers = 4,
     Language = 5,
-    Gate = 6,
 }

@@ -5,7 +5,6 @@ public enum AllianceRoleCode
     Member = 0,
     Officer = 1,
     Leader = 2,
-    None = 3,
 }
 
 public enum AllianceCommandCode
@@ -55,5 +54,4 @@ public enum AllianceCommandCode
     CivPeace = 25,
     /// <summary>The civilisations this one belongs to, and the wars it is in.</summary>
     CivStatus = 26,
-    None = 27,
 }

@@ -278,7 +278,7 @@ internal sealed class NoticeFeed
             var n = online.ShelterNotices[i];
             switch (n.Code)
             {
-                case ShelterNoticeCode.Burning:
+                case ShelterNoticeCode.Burn:
                     if (now - _burnAt < 5) continue;
                     _burnAt = now;
                     stack.Post(NoticeLevel.Warning, Loc.T("The world burns your hull outside the marked corridor. Stay in the lane."), now);

@@ -40,7 +40,7 @@ public sealed class ReportDialog : IFullPanel
     long _lineId;
     string _quote = "";
     string _note = "";
-    ReportCategoryCode _category = ReportCategoryCode.CheatingOrBots;
+    ReportCategoryCode _category = ReportCategoryCode.Cheating;
 
     GameClient? _client;
     int _receiptsSeen;
@@ -87,7 +87,7 @@ public sealed class ReportDialog : IFullPanel
         _targetFixed = false;
         (_lineId, _quote, _note) = (0, "", "");
         _kind = ReportKindCode.Conduct;
-        _category = ReportCategoryCode.CheatingOrBots;
+        _category = ReportCategoryCode.Cheating;
         Type = ReportType.Bug;
         Open = true;
         ui.Focus(BoxId);
@@ -100,7 +100,7 @@ public sealed class ReportDialog : IFullPanel
         _kind = lineId != 0 ? ReportKindCode.ChatLine : ReportKindCode.Conduct;
         (_target, _targetFixed) = (pilot, true);
         (_lineId, _quote, _note) = (lineId, quote, "");
-        _category = lineId != 0 ? ReportCategoryCode.Harassment : ReportCategoryCode.CheatingOrBots;
+        _category = lineId != 0 ? ReportCategoryCode.Harassment : ReportCategoryCode.Cheating;
         _screenshot = [];
         (_shotWidth, _shotHeight) = (0, 0);
         _description = "";
@@ -128,8 +128,8 @@ public sealed class ReportDialog : IFullPanel
         ReportCategoryCode.Harassment => Loc.T("Harassment"),
         ReportCategoryCode.Spam => Loc.T("Spam"),
         ReportCategoryCode.Offensive => Loc.T("Offensive"),
-        ReportCategoryCode.CheatingOrBots => Loc.T("Cheating or bots"),
-        ReportCategoryCode.Boosting => Loc.T("Selling for money"),
+        ReportCategoryCode.Cheating => Loc.T("Cheating or bots"),
+        ReportCategoryCode.RealMoneyTrading => Loc.T("Selling for money"),
         _ => Loc.T("Other"),
     };
 

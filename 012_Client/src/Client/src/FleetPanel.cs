@@ -296,7 +296,7 @@ internal sealed partial class FleetPanel : IFullPanel {
                 && ui.Named(Loc.T("Sell to the yard for scrap")).Button("card.sale.yard",
                     new UiRect(sx + 324f * ui_, y, 130f * ui_, 24f * ui_),
                     Loc.T("Sell to yard"), small, 5f * ui_))
-                Act(online, online.ShipSale(Contracts.ShipSaleCode.SellYard, ship.FleetId, 0), "sale");
+                Act(online, online.ShipSale(Contracts.ShipSaleCode.SellToYard, ship.FleetId, 0), "sale");
         }
         y += 32f * ui_;
     }

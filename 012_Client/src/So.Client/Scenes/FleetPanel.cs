@@ -204,7 +204,7 @@ internal sealed partial class FleetPanel : IFullPanel
                 Theme.Text);
             var bx = new UiRect(card.Right - 8 * s - bw, card.Y, bw, card.H - 2 * s);
             if (!buy.Yours && ui.Named(Loc.F("Buy {0} for {1:N0} Cr", buy.Name, buy.Price)).Button("yard.listing." + buy.FleetId, bx, label, small, 5 * s, online.Credits >= buy.Price))
-                Act(online, online.ShipSale(ShipSaleCode.BuyShip, buy.FleetId, buy.Price), "buyship");
+                Act(online, online.ShipSale(ShipSaleCode.Buy, buy.FleetId, buy.Price), "buyship");
         }
         _yardList.End(ui);
     }

@@ -208,7 +208,7 @@ internal sealed class StorePanel : IFullPanel
 
         // The items the pilot's orders hold or have been granted.
         var taken = online.Orders.Values.Where(o =>
-            o.Status is StoreOrderStatus.Pending or StoreOrderStatus.Granted)
+            o.Status is StoreOrderStatus.Held or StoreOrderStatus.Paid)
             .Select(o => o.ItemId).ToHashSet(StringComparer.Ordinal);
         // One rule for which skins a show holds, shared with the kind chips
         // below.
@@ -338,7 +338,7 @@ internal sealed class StorePanel : IFullPanel
 
         switch (own?.Status)
         {
-            case StoreOrderStatus.Pending:
+            case StoreOrderStatus.Held:
                 if (own.Provider == CreditProvider)
                 {
                     status = online.Balance is { } credit
@@ -368,7 +368,7 @@ internal sealed class StorePanel : IFullPanel
                         Send(online.CancelOrder(own.OrderId));
                 }
                 break;
-            case StoreOrderStatus.Granted:
+            case StoreOrderStatus.Paid:
                 status = Loc.F("Yours on every character. Every {0} you own can wear it.", selected.HullType);
                 if (selected.Slot != ModuleSlots.Bundle
                     && online.WornOn(selected.HullType, selected.Slot)?.ItemId != selected.ItemId
@@ -384,11 +384,11 @@ internal sealed class StorePanel : IFullPanel
                     StoreOrderStatus.Failed when own.Provider == CreditProvider
                         => Loc.T("The payment did not go through. Nothing was taken from your balance; try again."),
                     StoreOrderStatus.Failed => Loc.T("The payment did not go through. Nothing was charged by us; try again."),
-                    StoreOrderStatus.Voided => Loc.T("Cancelled. The skin is back on sale."),
-                    StoreOrderStatus.TimedOut => Loc.T("The hold ran out before the payment was approved. The skin is back on sale."),
+                    StoreOrderStatus.Cancelled => Loc.T("Cancelled. The skin is back on sale."),
+                    StoreOrderStatus.Expired => Loc.T("The hold ran out before the payment was approved. The skin is back on sale."),
                     StoreOrderStatus.SoldOut => Loc.T("Sold out."),
                     StoreOrderStatus.AlreadyOwned => Loc.T("You own this already."),
-                    StoreOrderStatus.Retired => Loc.T("Not on sale right now."),
+                    StoreOrderStatus.NotAvailable => Loc.T("Not on sale right now."),
                     StoreOrderStatus.Unavailable => Loc.T("Purchases are not open on this server."),
                     _ => StoreFilters.SoldToOther(selected, taken)
                         ? (selected.Stock == 1 ? Loc.T("Sold: one of a kind, and another pilot owns it.") : Loc.T("Sold out."))

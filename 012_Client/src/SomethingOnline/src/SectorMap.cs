@@ -1245,7 +1245,7 @@ public sealed class SectorMap
 
         var statusY = rect.Bottom - pad - buttonHeight - small.LineHeight - 2 * s;
         if (online?.LastScan is { } lastScan && scan is { } shown &&
-            lastScan.Kind == shown.Kind && lastScan.ObjectId == shown.Id && lastScan.Outcome != ScanOutcomeCode.Ok)
+            lastScan.Kind == shown.Kind && lastScan.ObjectId == shown.Id && lastScan.Outcome != ScanOutcomeCode.Done)
         {
             d.Text(small, rect.X + pad, statusY, ScanText.Outcome(lastScan.Outcome), DrawList.WithAlpha(Theme.Warning, a));
         }
@@ -1344,7 +1344,7 @@ public sealed class SectorMap
             var sites = WorldSites(online, world.Id);
             if (sites.Count > 0)
             {
-                return (SampleSourceCode.WorldSite, sites[_worldSite % sites.Count].Id);
+                return (SampleSourceCode.Site, sites[_worldSite % sites.Count].Id);
             }
         }
 

@@ -529,10 +529,10 @@ internal sealed class YouPanel : IFullPanel
 
 	public static string StageName(ColonyInfo c, Func<string, string> T) => c.Stage switch
 	{
-		TerraformStageCode.Seeding => T("Seeding the soil"),
+		TerraformStageCode.Seed => T("Seeding the soil"),
 		TerraformStageCode.Atmosphere => T("Building an atmosphere"),
 		TerraformStageCode.Biosphere => T("Growing a biosphere"),
-		TerraformStageCode.Terraformed => T("Terraformed"),
+		TerraformStageCode.Done => T("Terraformed"),
 		_ => c.Terraformable ? T("Not started") : T("Living world"),
 	};
 
@@ -734,7 +734,7 @@ internal sealed class YouPanel : IFullPanel
 
 	/// <summary>The galaxy-wide racing board: the racing record kinds, grouped by what they are about.</summary>
 	public static IReadOnlyList<(string What, IReadOnlyList<RecordEntryInfo> Firsts)> BoardGroups(RecordsView? v) =>
-		(v?.Entries ?? []).Where(e => e.Kind is RecordKindCode.LapRecord or RecordKindCode.RaceWin)
+		(v?.Entries ?? []).Where(e => e.Kind is RecordKindCode.Lap or RecordKindCode.RaceWin)
 			.GroupBy(e => e.Subject).Select(g => (g.Key, (IReadOnlyList<RecordEntryInfo>)g.ToArray())).ToArray();
 	
 	private void DrawBoard(UiContext ui, UiFont body, UiFont small, YouData d, float x, float y, float cw, float bottom)
@@ -889,18 +889,18 @@ internal sealed class YouPanel : IFullPanel
 	{
 		var what = e.Kind switch
 		{
-			RecordKindCode.SystemCharted => T("first charted"), RecordKindCode.SystemScanned => T("first scanned"),
-			RecordKindCode.SiteDecoded => T("first decoded"),
-			RecordKindCode.CelestialNamed => T("first named"), RecordKindCode.MysterySolved => T("first solved"),
-			RecordKindCode.FirstContact => T("first contact"), RecordKindCode.FirstBreach => T("first to break the line"),
-			RecordKindCode.FirstHearing => T("first to hear it"),
-			RecordKindCode.YearBook => T("Year Book: top contributor"),
+			RecordKindCode.Charted => T("first charted"), RecordKindCode.Scanned => T("first scanned"),
+			RecordKindCode.Decoded => T("first decoded"),
+			RecordKindCode.Named => T("first named"), RecordKindCode.Solved => T("first solved"),
+			RecordKindCode.Contact => T("first contact"), RecordKindCode.Line => T("first to break the line"),
+			RecordKindCode.Heard => T("first to hear it"),
+			RecordKindCode.Honour => T("Year Book: top contributor"),
 			_ => T("chapter honour"),
 		};
 		var parts = new List<string> { what };
 		if (e.AtUnixSeconds > 0) parts.Add(DateTimeOffset.FromUnixTimeSeconds(e.AtUnixSeconds).UtcDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
 		// The Year Book row counts who took part, and your own part.
-		if (e.Kind == RecordKindCode.YearBook)
+		if (e.Kind == RecordKindCode.Honour)
 		{
 			if (e.Count > 0) parts.Add(string.Format(T("{0} took part"), e.Count));
 			if (e.YourNumber > 0) parts.Add(string.Format(T("your part: {0}"), e.YourNumber));
@@ -1452,12 +1452,12 @@ internal sealed class YouPanel : IFullPanel
 			habitable ? Theme.Good : Theme.TextDim, qualityFill);
 
 		var stage = StageName(c, T);
-		var working = c.Stage is TerraformStageCode.Seeding or TerraformStageCode.Atmosphere or TerraformStageCode.Biosphere;
+		var working = c.Stage is TerraformStageCode.Seed or TerraformStageCode.Atmosphere or TerraformStageCode.Biosphere;
 		if (working)
 			stage += "  ·  " + string.Format(T("{0:P0}"), c.StageProgress)
 				+ (c.StageDaysLeft > 0 ? "  ·  " + string.Format(T("{0:0.#} d left"), c.StageDaysLeft) : "");
 		double? stageFill = working ? c.StageProgress : null;
-		yield return (stage, c.Stage == TerraformStageCode.Terraformed ? Theme.Good : Theme.TextDim, stageFill);
+		yield return (stage, c.Stage == TerraformStageCode.Done ? Theme.Good : Theme.TextDim, stageFill);
 
 		var runway = c.RunwayDays < 0 ? "" : "  ·  " + string.Format(T("stores last {0:0.#} d"), c.RunwayDays);
 		if (c.ShortOf.Length > 0)

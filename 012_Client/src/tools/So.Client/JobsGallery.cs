@@ -155,7 +155,7 @@ internal static class JobsGallery
                 SetAsideUnixSeconds = now - 172800 },
             new StoryLineInfo { Line = stories[2].Id, Done = 0, State = StoryLineStateCode.Heard },
             new StoryLineInfo { Line = stories[3].Id, Done = 2, State = StoryLineStateCode.Told },
-            new StoryLineInfo { Line = stories[4].Id, Done = 0, State = StoryLineStateCode.Dropped },
+            new StoryLineInfo { Line = stories[4].Id, Done = 0, State = StoryLineStateCode.Closed },
             new StoryLineInfo { Line = stories[5].Id, Done = stories[5].Steps.Count, State = StoryLineStateCode.Open },
         });
         // The local tray also carries two story offers.

@@ -168,7 +168,7 @@ public sealed partial class GameClient
             case "hide": SocialAction(SocialCommandCode.Hide, flag: true); return true;
             case "show": SocialAction(SocialCommandCode.Hide, flag: false); return true;
             case "newsname" when A(1) is "off" or "on":
-                SocialAction(SocialCommandCode.SetNewsName, flag: A(1) == "off"); return true;
+                SocialAction(SocialCommandCode.NewsAnonymous, flag: A(1) == "off"); return true;
             case "join": FactionAction(FactionCommandCode.Join, A(1),
                 leaveWarring: A(2) == "leave"); return true;
             case "quit": FactionAction(FactionCommandCode.Leave, A(1)); return true;

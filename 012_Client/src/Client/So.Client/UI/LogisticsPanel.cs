@@ -78,9 +78,9 @@ sealed partial class LogisticsPanel : IFullPanel
                 string name = ClientText.Name(line.Name);
                 string stepLine = p.State switch
                 {
-                    StoryLineStateCode.Finished => Loc.F("{0} steps · done", line.Steps.Count),
+                    StoryLineStateCode.Done => Loc.F("{0} steps · done", line.Steps.Count),
                     StoryLineStateCode.Closed => p.Done > 0 ? Loc.F("closed at step {0} of {1}", p.Done + 1, line.Steps.Count) : Loc.T("closed"),
-                    StoryLineStateCode.ToGo => Loc.F("{0} steps", line.Steps.Count),
+                    StoryLineStateCode.Open => Loc.F("{0} steps", line.Steps.Count),
                     _ => Loc.F("step {0} of {1}  ·  {2}", next.Number, line.Steps.Count, ClientText.Name(next.Title)),
                 };
                 float wrLeft = btnW + 4f * s + infoW + 8f * s;
@@ -95,10 +95,10 @@ sealed partial class LogisticsPanel : IFullPanel
                     StoryLineStateCode.Waiting => p.SetAsideUnixSeconds > 0
                         ? Loc.F("You set this aside on {0:d MMM}. Pays {1:N0} Cr.", DateTimeOffset.FromUnixTimeSeconds(p.SetAsideUnixSeconds).ToLocalTime(), next.Reward)
                         : Loc.F("You set this aside. Pays {0:N0} Cr.", next.Reward),
-                    StoryLineStateCode.ToGo => Loc.F("{0}  ·  pays {1:N0} Cr for the first step.", who, next.Reward),
-                    StoryLineStateCode.InHand => Loc.T("On it now: open it to see where next."),
+                    StoryLineStateCode.Open => Loc.F("{0}  ·  pays {1:N0} Cr for the first step.", who, next.Reward),
+                    StoryLineStateCode.Active => Loc.T("On it now: open it to see where next."),
                     StoryLineStateCode.Owed => Loc.T("The next step comes to you by itself."),
-                    StoryLineStateCode.Finished => Loc.T("Finished."),
+                    StoryLineStateCode.Done => Loc.T("Finished."),
                     _ => Loc.T("Given up twice: this line is closed for good."),
                 };
                 ui.Label(small, tx2, ty2 + body.LineHeight + 4f * s, Hud.Fit(small, sub, rect.Right - wrLeft - tx2), Theme.TextDim);
@@ -106,12 +106,12 @@ sealed partial class LogisticsPanel : IFullPanel
                 var infoR = new UiRect(rect.Right - 8f * s - infoW, bY, infoW, bH);
                 var startR = new UiRect(infoR.X - 4f * s - btnW, bY, btnW, bH);
                 var open = online.Jobs.FirstOrDefault(j => StoryLines.Parse(j.Id) is (var lid, _, _) && lid == line.Id);
-                if (p.State == StoryLineStateCode.InHand && open != null)
+                if (p.State == StoryLineStateCode.Active && open != null)
                 {
                     if (ui.Named(Loc.F("Open the quest: {0}", name)).Button("story.open." + line.Id, startR, Loc.T("Open"), small, 4f * s,
                         true, Theme.Accent)) QuestRequested = open.Id;
                 }
-                else if (p.State is StoryLineStateCode.ToGo or StoryLineStateCode.Waiting)
+                else if (p.State is StoryLineStateCode.Open or StoryLineStateCode.Waiting)
                 {
                     var at = StoryOfferHere(online, p, line);
                     string verb = p.State == StoryLineStateCode.Waiting ? Loc.T("Resume") : Loc.T("Start");
@@ -120,13 +120,13 @@ sealed partial class LogisticsPanel : IFullPanel
                         Theme.Accent))
                         Send(online.AcceptJob(at.Id));
                 }
-                if (!shelved && p.State != StoryLineStateCode.InHand)
+                if (!shelved && p.State != StoryLineStateCode.Active)
                     if (ui.Named(Loc.F("About: {0}", name)).Button("story.info." + line.Id, infoR, Loc.T("Info"), small, 4f * s, true, null))
                     {
                         var a = StoryOfferHere(online, p, line);
                         OfferRequested = a != null ? (a, true) : (StoryOfferToRead(p, line), false);
                     }
-                if (p.State == StoryLineStateCode.InHand && open != null)
+                if (p.State == StoryLineStateCode.Active && open != null)
                     if (ui.Named(Loc.F("Open the quest: {0}", name)).Button("story.info." + line.Id, infoR, Loc.T("Info"), small, 4f * s,
                         true, null)) QuestRequested = open.Id;
             }

@@ -59,20 +59,20 @@ internal static class CollectorHud
         string mode = s.Mode == SkimModeCode.Helium3 ? Loc.T("Helium-3") : s.Mode == SkimModeCode.Hydrogen ? Loc.T("Hydrogen") : Loc.T("fuel tanks");
         string text = s.Code switch
         {
-            SkimStatusCode.Active => s.Mode == SkimModeCode.Tanks
+            SkimStatusCode.Skimming => s.Mode == SkimModeCode.Fuel
                 ? Loc.F("SCOOPING {0}: {1:0.0} fuel u/h into the tanks · +{2:0.00} u", source, s.Rate, s.Taken)
                 : Loc.F("SKIMMING {0}: {1:0.00} t/h of {2} · +{3:0.00} t", source, s.Rate, mode, s.Taken),
             SkimStatusCode.NoSkill => Loc.F("{0}: no skill to skim into {1} here", source, mode),
             SkimStatusCode.TooFast => Loc.F("{0}: slow below {1:0} m/s to skim", source, 150d),
             SkimStatusCode.TanksFull => Loc.F("{0}: tanks full", source),
             SkimStatusCode.HoldFull => Loc.F("{0}: hold full", source),
-            SkimStatusCode.Drawdown => Loc.F("{0}: Helium-3 drawn down, refilling", source),
+            SkimStatusCode.NoStock => Loc.F("{0}: Helium-3 drawn down, refilling", source),
             _ => Loc.F("{0} · scoop into {1}", source, mode),
         };
-        if (s.Source == SkimSourceCode.Star && s.Code == SkimStatusCode.Active) text += " · " + Loc.T("the band burns the hull");
+        if (s.Source == SkimSourceCode.Star && s.Code == SkimStatusCode.Skimming) text += " · " + Loc.T("the band burns the hull");
         if (s.Helium3 >= 0) text += " · " + Loc.F("Helium-3 {0:N0} t", s.Helium3);
 
-        uint accent = s.Code == SkimStatusCode.Active ? Good : Theme.Warning;
+        uint accent = s.Code == SkimStatusCode.Skimming ? Good : Theme.Warning;
         float pad = 16 * ui.Scale;
         float button = 120 * ui.Scale;
         float width = font.Measure(text.AsSpan()) + pad * 3 + button;
@@ -80,7 +80,7 @@ internal static class CollectorHud
         ui.Draw.Rect(r, DrawList.WithAlpha(Theme.Rgba(4, 10, 8), .8f));
         ui.Draw.Border(r, MathF.Max(1f, MathF.Round(ui.Scale)), accent);
         ui.Draw.Text(font, r.X + pad, r.Y + 5 * ui.Scale, text, accent);
-        SkimModeCode next = s.Mode == SkimModeCode.Hydrogen ? SkimModeCode.Helium3 : s.Mode == SkimModeCode.Helium3 ? SkimModeCode.Tanks : SkimModeCode.Hydrogen;
+        SkimModeCode next = s.Mode == SkimModeCode.Hydrogen ? SkimModeCode.Helium3 : s.Mode == SkimModeCode.Helium3 ? SkimModeCode.Fuel : SkimModeCode.Hydrogen;
         if (ui.Button("hud.skim.mode", new UiRect(r.Right - button - 8 * ui.Scale, r.Y + 3 * ui.Scale, button, r.H - 6 * ui.Scale),
                 Loc.F("Into: {0}", mode), font))
         {
