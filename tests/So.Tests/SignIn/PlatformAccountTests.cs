@@ -1,0 +1,176 @@
+#if SO_CLIENTCORE
+using System.Buffers.Text;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Web;
+using So.ClientCore;
+using So.Stub.Sso;
+
+namespace So.Tests.SignIn;
+
+/// <summary>
+/// PlatformAccount's own browser sign-in, renewal and sign-out, against the sign-in platform's stand-in on loopback. The stand-in
+/// follows the authorize address where Program.PlatformSignIn would open the player's browser.
+/// </summary>
+public sealed class PlatformAccountTests : IDisposable
+{
+    readonly Clock _clock = new();
+    readonly MemoryVault _vault = new();
+    readonly SsoStub _sso;
+    readonly CancellationTokenSource _deadline = new(TimeSpan.FromSeconds(20));
+    Task<HttpStatusCode>? _browser;
+
+    public PlatformAccountTests() => _sso = new SsoStub(time: _clock);
+
+    public void Dispose()
+    {
+        _sso.Dispose();
+        _deadline.Dispose();
+    }
+
+    PlatformAccount Account(ITokenVault? vault = null) => new(_sso.Base, vault ?? _vault, time: _clock);
+
+    void Browser(Uri url) => _browser = SsoStub.FollowAsync(url, _deadline.Token);
+
+    async Task<PlatformTokens> SignIn(PlatformAccount account)
+    {
+        var tokens = await account.SignInAsync(Browser, _deadline.Token);
+        Assert.Equal(HttpStatusCode.OK, await _browser!);
+        return tokens;
+    }
+
+    static MemoryVault Holding(PlatformTokens tokens)
+    {
+        var vault = new MemoryVault();
+        vault.Save(tokens);
+        return vault;
+    }
+
+    [Fact]
+    public async Task Signing_in_through_the_browser_keeps_the_access_token_in_the_vault()
+    {
+        var account = Account();
+        var tokens = await SignIn(account);
+
+        Assert.Equal(tokens, _vault.Load());
+        Assert.True(account.SignedIn);
+        Assert.Equal(_sso.Player, account.Name);
+        Assert.Equal(_sso.Player, _sso.PlayerOf(tokens.AccessToken));
+    }
+
+    [Fact]
+    public async Task A_callback_without_this_sign_ins_state_is_turned_away_and_the_wait_goes_on()
+    {
+        var account = Account();
+        HttpStatusCode forged = 0;
+        var tokens = await account.SignInAsync(url => _browser = Task.Run(async () =>
+        {
+            using var http = new HttpClient();
+            var redirect = HttpUtility.ParseQueryString(url.Query)["redirect_uri"];
+            forged = (await http.GetAsync(redirect + "?code=stolen&state=other", _deadline.Token)).StatusCode;
+            return await SsoStub.FollowAsync(url, _deadline.Token);
+        }), _deadline.Token);
+
+        Assert.Equal(HttpStatusCode.BadRequest, forged);
+        Assert.Equal(HttpStatusCode.OK, await _browser!);
+        Assert.Equal(tokens, _vault.Load());
+    }
+
+    [Fact]
+    public async Task A_code_whose_challenge_is_not_the_games_verifiers_is_refused_and_the_sign_in_fails()
+    {
+        var account = Account();
+        string other = Base64Url.EncodeToString(SHA256.HashData("someone else's verifier"u8));
+
+        var error = await Assert.ThrowsAsync<PlatformSignInException>(() => account.SignInAsync(
+            url => Browser(new Uri(Regex.Replace(url.AbsoluteUri, "code_challenge=[^&]+", "code_challenge=" + other))), _deadline.Token));
+
+        Assert.Equal("The arcade did not accept the sign-in. Try again.", error.Message);
+        Assert.Null(_vault.Load());
+        Assert.False(account.SignedIn);
+    }
+
+    [Fact]
+    public async Task Renewing_rotates_the_tokens_and_a_copy_left_with_the_spent_refresh_token_is_signed_out()
+    {
+        var account = Account();
+        var first = await SignIn(account);
+
+        var fresh = await account.RenewAsync(_deadline.Token);
+
+        Assert.NotNull(fresh);
+        Assert.NotEqual(first.AccessToken, fresh);
+        Assert.Equal(fresh, _vault.Load()!.AccessToken);
+        Assert.NotEqual(first.RefreshToken, _vault.Load()!.RefreshToken);
+        Assert.Equal(_sso.Player, _sso.PlayerOf(fresh));
+
+        var stale = Holding(first);
+        Assert.Null(await Account(stale).RenewAsync(_deadline.Token));
+        Assert.Null(stale.Load());
+    }
+
+    [Fact]
+    public async Task An_access_token_near_its_end_is_renewed_before_it_is_handed_out_and_a_dead_session_is_forgotten()
+    {
+        var account = Account();
+        var first = await SignIn(account);
+        Assert.Equal(first.AccessToken, await account.AccessTokenAsync(_deadline.Token));
+
+        _clock.Now = first.AccessExpires - PlatformAccount.RefreshMargin;
+        var next = await account.AccessTokenAsync(_deadline.Token);
+        Assert.NotEqual(first.AccessToken, next);
+        Assert.Equal(_sso.Player, _sso.PlayerOf(next!));
+
+        _clock.Now = _vault.Load()!.RefreshExpires;
+        Assert.Null(await account.AccessTokenAsync(_deadline.Token));
+        Assert.Null(_vault.Load());
+        Assert.False(account.SignedIn);
+    }
+
+    [Fact]
+    public async Task Signing_out_clears_the_vault_revokes_the_refresh_token_and_puts_the_account_picker_up_next_time()
+    {
+        var account = Account();
+        var tokens = await SignIn(account);
+
+        await account.SignOutAsync(_deadline.Token);
+
+        Assert.Null(_vault.Load());
+        Assert.False(account.SignedIn);
+        Assert.Null(await Account(Holding(tokens)).RenewAsync(_deadline.Token));
+
+        Uri? asked = null;
+        await account.SignInAsync(url => Browser(asked = url), _deadline.Token);
+        Assert.Contains("prompt=login", asked!.Query);
+        Assert.Contains("max_age=30", asked.Query);
+        Assert.False(account.ChooseAccountNext);
+    }
+
+    [Fact]
+    public async Task The_connect_token_is_one_the_platform_vouches_for_and_signing_in_happens_only_when_asked()
+    {
+        var account = Account();
+        Assert.Null(await account.ConnectTokenAsync(null, _deadline.Token));
+
+        var token = await account.ConnectTokenAsync(Browser, _deadline.Token);
+
+        Assert.Equal(_sso.Player, _sso.PlayerOf(token!));
+        Assert.Equal(token, await account.ConnectTokenAsync(null, _deadline.Token));
+    }
+
+    sealed class MemoryVault : ITokenVault
+    {
+        PlatformTokens? _tokens;
+        public PlatformTokens? Load() => _tokens;
+        public void Save(PlatformTokens tokens) => _tokens = tokens;
+        public void Clear() => _tokens = null;
+    }
+
+    sealed class Clock : TimeProvider
+    {
+        public DateTimeOffset Now = new(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+}
+#endif
