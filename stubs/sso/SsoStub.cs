@@ -10,6 +10,7 @@
 // Access tokens are HS256-signed JWTs (sub, name, aud, iat, exp) that a game server holding the
 // same key can check offline with PlayerOf; FollowAsync does what the player's browser would do.
 using System.Buffers.Text;
+using System.Collections.Specialized;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -156,35 +157,28 @@ public sealed class SsoStub : IDisposable
         }
     }
 
-    static System.Collections.Specialized.NameValueCollection ReadForm(HttpListenerRequest request)
+    static NameValueCollection ReadForm(HttpListenerRequest request)
     {
         using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
         return HttpUtility.ParseQueryString(reader.ReadToEnd());
     }
 
-    (int, string) Authorize(System.Collections.Specialized.NameValueCollection query, HttpListenerResponse response)
+    (int, string) Authorize(NameValueCollection query, HttpListenerResponse response)
     {
         string? redirect = query["redirect_uri"];
-        // Only ever back to the game's own loopback listener.
+        // Only ever back to the game's own loopback listener, and only for a code with an S256 challenge.
         if (query["client_id"] != ClientId || !Uri.TryCreate(redirect, UriKind.Absolute, out var back)
-            || back.Scheme != Uri.UriSchemeHttp || !back.IsLoopback)
-            return (400, "unknown client or redirect");
-        string state = query["state"] ?? "";
-        string answer;
-        if (query["response_type"] != "code" || query["code_challenge_method"] != "S256" || query["code_challenge"] is not { Length: > 0 } challenge)
-            answer = "error=invalid_request";
-        else
-        {
-            string code = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(24));
-            lock (_gate)
-                _codes[code] = new Grant(challenge, redirect!, _time.GetUtcNow() + CodeLife);
-            answer = "code=" + code;
-        }
-        response.RedirectLocation = redirect + (redirect!.Contains('?') ? "&" : "?") + answer + "&state=" + Uri.EscapeDataString(state);
+            || back.Scheme != Uri.UriSchemeHttp || !back.IsLoopback || query["response_type"] != "code"
+            || query["code_challenge_method"] != "S256" || query["code_challenge"] is not { Length: > 0 } challenge)
+            return (400, "invalid_request");
+        string code = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(24));
+        lock (_gate)
+            _codes[code] = new Grant(challenge, redirect!, _time.GetUtcNow() + CodeLife);
+        response.RedirectLocation = redirect + "?code=" + code + "&state=" + Uri.EscapeDataString(query["state"] ?? "");
         return (302, "");
     }
 
-    (int, string) Token(System.Collections.Specialized.NameValueCollection form)
+    (int, string) Token(NameValueCollection form)
     {
         if (form["client_id"] != ClientId)
             return Refused("invalid_client");
@@ -211,7 +205,7 @@ public sealed class SsoStub : IDisposable
         }
     }
 
-    (int, string) Revoke(System.Collections.Specialized.NameValueCollection form)
+    (int, string) Revoke(NameValueCollection form)
     {
         // As RFC 7009 has it: 200 whether or not the token was known.
         if (form["token"] is { } token)
