@@ -1,21 +1,12 @@
 using System.Collections.Concurrent;
 using So.Contracts;
-using So.Protocol.Generated;
 using So.Sim;
 using So.Sim.Skills;
 using So.Sim.Combat;
 using So.Sim.Fitting;
-using So.Sim.Impairment;
 using So.Sim.World;
-using So.Sim.Api;
-using So.Sim.Entities;
-using So.Sim.Interaction;
-using So.Sim.Markets;
 using So.Sim.Traffic;
 using So.Link;
-using So.Sim.Navigation;
-using So.Sim.Pirates;
-using So.Sim.Trade;
 
 namespace So.ClientCore;
 

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using So.Contracts;
 using So.Protocol;
-using So.Protocol.Generated;
 using So.Sim;
 using So.Sim.Flight;
 using So.Sim.Languages;

@@ -9,12 +9,9 @@ using So.Contracts;
 using So.ClientCore.Tutorial;
 using So.Link;
 using So.Sim;
-using So.Sim.Communication;
 using So.Sim.Crafting;
 using So.Sim.Economy;
 using So.Sim.Logistics;
-using So.Sim.Protocol;
-using So.Sim.Work;
 
 namespace So.ClientCore;
 

@@ -1,13 +1,9 @@
 using So.Contracts;
 using So.Link;
 using So.Sim;
-using So.Sim.Catalog;
 using So.Sim.Fitting;
-using So.Sim.Inventory;
 using So.Sim.Logistics;
 using So.Sim.Mining;
-using So.Sim.Missions;
-using So.Sim.Psychology;
 using So.Sim.Survey;
 using So.Sim.World;
 

@@ -1,7 +1,6 @@
 using So.Contracts;
 using So.Sim.Crafting;
 using So.Sim.Logistics;
-using So.Sim.Space;
 
 namespace So.ClientCore;
 

@@ -1,7 +1,6 @@
 using So.Contracts;
 using So.Sim.Flight;
 using So.Sim.Social;
-using So.Sim.Space;
 
 namespace So.ClientCore;
 

@@ -1,9 +1,6 @@
 using So.Contracts;
 using So.Link;
-using So.Protocol.Generated;
-using So.Sim.Assets;
 using So.Sim.Logistics;
-using So.Sim.Systems;
 using So.Sim.World;
 
 namespace So.ClientCore;

@@ -8,11 +8,9 @@ using So.Protocol;
 using So.Sim;
 using So.Sim.Combat;
 using So.Sim.Content;
-using So.Sim.Craft;
 using So.Sim.Fitting;
 using So.Sim.Mining;
 using So.Sim.Net;
-using So.Sim.Npc;
 using So.Sim.Skills;
 using So.Sim.World;
 

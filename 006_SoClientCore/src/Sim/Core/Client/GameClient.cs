@@ -5,11 +5,6 @@ using LiteNetLib;
 using LiteNetLib.Utils;
 using So.Catalog;
 using So.Contracts;
-using So.Sim.Core;
-using So.Sim.Store;
-using So.Sim.Admin;
-using So.Sim.Financial;
-using So.Sim.Progression;
 using So.Sim.Social;
 
 namespace So.ClientCore;
