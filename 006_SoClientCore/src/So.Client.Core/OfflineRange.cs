@@ -71,6 +71,11 @@ public sealed partial class OfflineRange
         _brokenTicks = 0;
     }
 
+    /// <summary>Where a hulk is placed: <see cref="HulkAhead"/> beyond the pilot's hull along her nose,
+    /// at rest and facing her.</summary>
+    public static ShipState HulkAt(ShipState at, Fit fit) =>
+        new(at.Position + at.Forward * (HulkAhead + fit.Hull.Defenses.HitRadius), default, (at.Heading + 32768) & 0xFFFF, 0);
+
     /// <summary>One fixed step of the range.</summary>
     /// <param name="flown">Where the flight model says the pilot is this tick.</param>
     public void Step(ShipState flown, bool fire, bool docked = false) 

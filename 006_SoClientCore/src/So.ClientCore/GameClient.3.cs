@@ -95,7 +95,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
 				return true;
 			case SiteStorm storm:
-				_siteStorms.RemoveAll(f => f.Kind == FieldKind.Storm && f.Origin == OfSiteStorm);
+				_siteStorms.RemoveAll(f => f.Kind == FieldKind.IonStorm && f.Phenomenon == OfSiteStorm);
 				if (storm.Active && storm.SystemId == SystemId)
 				{
 					_siteStorms.Add(AnywhereSites.Storm(new Vec2(storm.X, storm.Y), storm.Radius, storm.Seed));

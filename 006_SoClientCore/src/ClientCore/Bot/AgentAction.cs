@@ -30,6 +30,28 @@ public sealed partial record AgentAction(long Turn, AgentVerb Verb)
     public double Seconds { get; init; } = AgentActions.DefaultWait;
     /// <summary>Ask for a frame in the next turn even if nothing changed.</summary>
     public bool WantShot { get; init; }
+    public string VerbName => AgentActions.Name(Verb);
+
+    /// <summary>One-line form for a frame caption, which is width-limited.</summary>
+    public string Short { get { switch (Verb) {
+        case AgentVerb.Click: return Id.Length > 0 ? $"click {Id}"
+            : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"click {X:0},{Y:0}");
+        case AgentVerb.OpenPanel: return $"open_panel {Panel}";
+        case AgentVerb.PressKey: return $"press_key {Key}";
+        case AgentVerb.HoldKey: return string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"hold_key {Key} {Seconds:0.#} s");
+        case AgentVerb.TypeText: return "type_text \"" + Cut(Text, 40) + "\"";
+        case AgentVerb.FlyTo: case AgentVerb.Jump: return $"{VerbName} {Target}";
+        case AgentVerb.Dock: return Target.Length > 0 ? $"dock {Target}" : "dock (nearest)";
+        case AgentVerb.Wait: return string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"wait {Seconds:0.#} s");
+        case AgentVerb.Report: return $"report {Category}: " + Cut(Title, 60);
+        case AgentVerb.Note: return "note \"" + Cut(Text, 60) + "\"";
+        case AgentVerb.Zoom: return Text.Length > 0 ? "zoom " + Text
+            : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"zoom {Seconds:0} m");
+        default: return VerbName; } } }
+
+    internal static string Cut(string s, int n) => s.Length <= n ? s : s[..n] + "...";
 
     public override string ToString() => $"turn {Turn} · {AgentActions.Name(Verb)}{(Why.Length > 0 ? " · " + Why : "")}";
 }
