@@ -283,15 +283,4 @@ private sealed record Weapon(string Name, double Range, double VsShield, double 
     public double Vs(string layer) => layer switch { "shield" => VsShield, "armour" => VsArmour, _ => VsHull };
 }
 
-    public sealed partial record SeenJump
-    {
-        public SeenJump(uint TraceId, string ShipName, Vec2 At, long ExpiresTick, bool Traceable)
-        {
-            this.TraceId = TraceId;
-            this.ShipName = ShipName;
-            this.At = At;
-            this.ExpiresTick = ExpiresTick;
-            this.Traceable = Traceable;
-        }
-    }
 }
