@@ -1,5 +1,6 @@
 using So.Contracts;
 using So.Sim.Fitting;
+using So.Sim.Net;
 using So.Sim.Skills;
 using So.Sim.Social;
 using So.Sim.Survey;
@@ -21,7 +22,7 @@ public static class SensorView
 	/// otherwise only when it carries the hostile flag.</summary>
 	public static bool Hostile(GameClient c, RemoteView r, bool senseLocks)
 	{
-		if (TargetLocks.Locks(c, r)) return senseLocks || (r.Combat.Flags & RemoteFlags.MissIsHostile) != 0;
+		if (TargetLocks.Locks(c, r)) return senseLocks || (r.Combat.Flags & ShipFlags.MissIsHostile) != 0;
 		return false;
 	}
 
@@ -29,7 +30,7 @@ public static class SensorView
 	/// a war between factions. Never for a remote out of detection range, friendly, or flagged away.</summary>
 	public static bool HostileFromAfar(GameClient c, RemoteView r)
 	{
-		if ((r.Combat.Flags & (RemoteFlags.Beyond | RemoteFlags.Indoors | RemoteFlags.Dead)) != 0) return false;
+		if ((r.Combat.Flags & (ShipFlags.Beyond | ShipFlags.Indoors | ShipFlags.Destroyed)) != 0) return false;
 		if ((r.Present.Position - c.Predicted.Position).Length > Sensors.DetectionRange(c.OwnFit)) return false;
 		if (Friendly(c, r)) return false;
 		var standing = c.Standing;
@@ -65,12 +66,12 @@ public static class SensorView
 
 		var contact = c.FitOf(r.Id);
 		var mine = c.OwnFit;
-		int size = (layers & ContactLayers.Class) != 0 ? SensorPicture.SizeClass(contact.Hull) : -1;
-		int glow = (layers & ContactLayers.Class) != 0 ? SensorPicture.Brightness(contact.Hull, mine.Hull) : 0;
+		int size = (layers & ContactLayers.Tier) != 0 ? SensorPicture.SizeClass(contact.Hull) : -1;
+		int glow = (layers & ContactLayers.Tier) != 0 ? SensorPicture.Brightness(contact.Hull, mine.Hull) : 0;
 		// Roles are read only within half the detection range.
 		bool inRange = (r.Present.Position - c.Predicted.Position).Length <=
 			detectionMetres * 0.5;
-		var roles = (layers & ContactLayers.Roles) != 0 && inRange
+		var roles = (layers & ContactLayers.Role) != 0 && inRange
 			? SensorPicture.Roles(contact) : ContactRoles.None;
 		bool threat = (layers & ContactLayers.Threat) != 0 && !friendly && SensorPicture.Outclasses(contact, mine);
 		return new ContactMarks(hostile, friendly, size, glow, roles, threat);

@@ -99,6 +99,6 @@ public sealed partial class OfflineRange
 
         World.SetTarget(Own, World.GetDefenses(Hulk).IsDestroyed ? 0u : Hulk.Value);
         var shoot = fire && !docked;
-        World.Step(id => id == Own ? new ShipInput(Fire: shoot) : ShipInput.None);
+        World.Step(id => id == Own ? new ShipInput(false, 0, false, Fire: shoot) : ShipInput.None);
     }
 }

@@ -373,7 +373,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     public bool Unsafe(uint id) => Unsafe(id, DangerStanding());
 
     bool Unsafe(uint id, PilotStanding? standing)
-        => DangerOf(id, standing).Level >= DangerLevel.Dangerous
+        => DangerOf(id, standing).Level >= Danger.Dangerous
            || StrategicSystem(id) is { Front: true } or { Blockaded: true }
            || EdgeSystems.Contains(id);
 

@@ -13,6 +13,7 @@ using So.Sim.Net;
 using So.Sim.Skills;
 using So.Sim.World;
 using Survey = So.Sim.Survey;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.ClientCore;
 
@@ -152,7 +153,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         return lines;
     }
 
-    public bool Cloaked => (OwnFlags & ShipFlag.Cloaked) != 0;
+    public bool Cloaked => (OwnFlags & ShipFlags.Cloaked) != 0;
 
     public CloakStatus? LastCloak { get; private set; }
     public DateTime LastCloakAt { get; private set; }

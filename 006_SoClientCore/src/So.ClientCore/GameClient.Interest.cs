@@ -4,6 +4,7 @@ using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Logistics;
 using So.Sim.Mining;
+using So.Sim.Net;
 using So.Sim.Survey;
 using So.Sim.World;
 

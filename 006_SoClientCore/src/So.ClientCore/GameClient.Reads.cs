@@ -17,7 +17,7 @@ public sealed partial class GameClient
     public bool IsDocked => DockedBody.HasValue;
 
     /// <summary>The hull as the server flies it: under a tackle's dampening while one holds the ship.</summary>
-    private HullStats Flown(HullStats stats) => Damped is { } d ? So.Sim.Combat.DampedDrive.Apply(stats, d) : stats;
+    private HullStats Flown(HullStats stats) => Damped is { } d ? So.Sim.Combat.Dampening.Apply(stats, d) : stats;
 
     /// <summary>Ticks this ship's own drive charges for a jump, with the pilot's charge cuts. A leg
     /// that skips links charges like any other: a skip costs fuel (<see cref="LongJumps"/>), not time.</summary>

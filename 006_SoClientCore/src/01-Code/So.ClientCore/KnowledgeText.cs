@@ -3,6 +3,7 @@ using So.Sim.Colonies;
 using So.Sim.Survey;
 using So.Sim.World;
 using static So.ClientCore.ClientText;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.ClientCore
 {

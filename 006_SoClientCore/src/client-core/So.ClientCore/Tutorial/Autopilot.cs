@@ -9,6 +9,7 @@ using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.Sim.Mining;
 using So.Sim.World;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.ClientCore.Tutorial;
 

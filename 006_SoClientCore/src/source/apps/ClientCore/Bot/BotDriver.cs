@@ -178,7 +178,7 @@ public sealed class BotDriver
             _hitAt = now;
             _attacker = 0;
             foreach (var r in c.Remotes)
-                if (r.Combat.Target == me && (r.Combat.Flags & CombatFlags.Trigger) != 0) { _attacker = r.Id; break; }
+                if (r.Combat.Target == me && (r.Combat.Flags & ShipFlags.Firing) != 0) { _attacker = r.Id; break; }
             if (_attacker == 0)
                 foreach (var s in c.Projectiles)
                     if (s.Owner != me && (s.Position - p).Length < 400) { _attacker = s.Owner; break; }
@@ -355,7 +355,7 @@ public sealed class BotDriver
     {
         if (attacker == 0) return input;
         var r = c.Remotes.FirstOrDefault(r => r.Id == attacker);
-        if (r == null || (r.Combat.Flags & (CombatFlags.InBubble | CombatFlags.Cloaked)) != 0) return input;
+        if (r == null || (r.Combat.Flags & (ShipFlags.InBubble | ShipFlags.Cloaked)) != 0) return input;
         c.Target = attacker;
         return input with { Fire = (r.Present.Position - c.Predicted.Position).Length < 900 };
     }
