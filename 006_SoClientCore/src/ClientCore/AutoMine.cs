@@ -151,7 +151,7 @@ public sealed class AutoMine
         _rockAt = there!.Value.Position;
         var brg = (there.Value.Position - c.Predicted.Position).Length;
         // A firing beam or a closing distance counts as progress.
-        if ((c.OwnFlags & 32) != 0 || brg < _best - 5)
+        if ((c.OwnFlags & ShipFlags.Mining) != 0 || brg < _best - 5)
         {
             _best = Math.Min(_best, brg);
             _progressTick = c.Tick;

@@ -82,7 +82,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     public void SetPowerBias(PowerBias bias)
     {
         PowerBias = bias;
-        Send(new PowerBiasCommand { Bias = bias });
+        Send(new PowerBiasCommand { Bias = (PowerBiasCode)bias });
     }
 
     /// <summary>The presets in cycle order (§3.8.4), wrapping.</summary>
@@ -128,7 +128,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             case CombatStatus status:
                 EmpUntilTick = status.EmpUntilTick;
                 EmpImmuneUntilTick = status.EmpImmuneUntilTick;
-                PowerBias = status.Bias;
+                PowerBias = (PowerBias)status.Bias;
                 ApplyTackleStatus(status);
                 HackStatus = status;
                 return true;

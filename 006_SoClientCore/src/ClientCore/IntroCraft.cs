@@ -25,7 +25,7 @@ public static class IntroCraft
         {
             var step = catalog.Recipes.FirstOrDefault(r =>
                 CraftingCatalog.IsRefining(r) && r.Starter
-                && r.Outputs.Any(o => o.ItemId == item));
+                && r.Outputs.Any(o => o.Item == item));
             if (step != null && !chain.Contains(step)) chain.Add(step);
         }
         chain.Add(module);
@@ -49,8 +49,8 @@ public static class IntroCraft
         if (chain.Count == 0) return ClientText.T("refine ore and build one module in the Workshop");
         var steps = string.Join(" and ",
             chain.Take(chain.Count - 1).Select(r => ClientText.F("{0:0.#} t of {1} into {2}",
-                r.Inputs[0].Qty, GameClient.ItemName(r.Inputs[0].ItemId),
-                GameClient.ItemName(r.Outputs[0].ItemId))));
+                r.Inputs[0].Qty, GameClient.ItemName(r.Inputs[0].Item),
+                GameClient.ItemName(r.Outputs[0].Item))));
         string[] pick = Choices(recipe)
             .Skip(1)
             .Select(id => CraftingCatalog.Default.Recipe(id))

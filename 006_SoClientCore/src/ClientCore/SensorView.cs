@@ -38,7 +38,7 @@ public static class SensorView
 		if (npc != null)
 			return Hostility.NpcHostile(c.DangerStanding(), npc.Faction, npc.Role == NpcRoleCode.Pirate,
 				npc.Role == NpcRoleCode.Police, law => standing?.Wanted.Any(w => w.Faction == law) ?? false);
-		if (standing is { Primary.Length: > 0 } && c.BadgeOf(r.Id).Faction is { Length: > 0 } badFaction)
+		if (standing is { Primary.Length: > 0 } && c.BadgeOf(r.Id).Allegiance is { Length: > 0 } badFaction)
 			return Factions.AtWar(standing.Primary, badFaction);
 		return false;
 	}
@@ -53,7 +53,7 @@ public static class SensorView
 	{
 		if (c.Fleet?.Ships.Any(f => f.LiveShipId == r.Id) == true) return true;
 		if (c.PilotNameOf(r.Id) is { Length: > 0 } pilot && c.Party?.Members.Any(m => m.Name == pilot) == true) return true;
-		return c.Alliance?.Tag is { Length: > 0 } tag && c.BadgeOf(r.Id).Tag == tag;
+		return c.Alliance?.Tag is { Length: > 0 } tag && c.BadgeOf(r.Id).AllianceTag == tag;
 	}
 
 	/// <summary>The marks for one remote: standing, size, brightness, roles and threat, each only

@@ -49,7 +49,7 @@ public sealed class AutoSalvage
         Piece = p.Id;
         _lastAt = p.Position;
         Engaged = true;
-        c.Collect(p.Id, mass: false);
+        c.Collect(p.Id, stop: false);
     }
 
     /// <summary>The wreck nearest to <paramref name="at"/> within

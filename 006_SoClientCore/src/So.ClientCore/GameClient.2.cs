@@ -427,7 +427,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 if (!_remotes.TryGetValue(ship.Id, out var view))
                     _remotes[ship.Id] = view = new RemoteView { Id = ship.Id };
                 view.Combat = view.Combat with { Flags = ship.Flags };
-                Place(view, new ShipState(ship.Position, ship.Velocity, ship.Heading), ShipInput.None, s.Tick);
+                Place(view, new ShipState(ship.Position, ship.Velocity, ship.Heading, 0), ShipInput.None, s.Tick);
             }
 
         foreach (var view in _remotes.Values)
@@ -514,7 +514,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         for (long predict = tick + 1; predict <= Tick; predict++)
         {
             _fieldTick = predict - 1;
-            (Predicted, _pilot) = Predict(Predicted, _pilot, ShipInput.None);
+            (Predicted, _pilot) = Predict(Predicted, _pilot, ShipInput.None, Target);
         }
         PreviousPredicted = Predicted;
         VisualError = default;

@@ -536,7 +536,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	/// </summary>
 	public Guid SellShipToYard(uint fleetId)
 	{
-		return ShipSale(ShipSaleCode.LocalSale, fleetId);
+		return ShipSale(ShipSaleCode.LocalSale, fleetId, 0);
 	}
 
 	// --- encounters ----------------------------------------------------------

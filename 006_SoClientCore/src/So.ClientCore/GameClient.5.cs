@@ -247,7 +247,7 @@ public sealed partial class GameClient : IFleetControl, IDisposable
     /// and script.</summary>
     public AlienScript? ScriptOf(uint handle) =>
         _scripts.TryGetValue(handle, out var hit) ? hit
-            : LanguageOf(handle) is { } info ? _scripts[handle] = new AlienScript(info.ScriptSeed, info.Script)
+            : LanguageOf(handle) is { } info ? _scripts[handle] = new AlienScript(info.ScriptSeed, (So.Sim.Languages.ScriptSystem)info.Script)
             : null;
 
     public void QueryLanguages()

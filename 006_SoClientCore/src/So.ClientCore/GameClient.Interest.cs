@@ -122,7 +122,7 @@ public sealed partial class GameClient
                 Herd = null;
                 TitanSystem = 0;
                 TitanGesture = default;
-                PlaceNames = new();
+                PlaceNames = new Dictionary<uint, PlaceName>();
                 NameLayersHere = Array.Empty<NameLayer>();
                 return false;    // left for the other handlers
             default:
@@ -235,7 +235,7 @@ public sealed partial class GameClient
         };
         if (r.LeadSystem != 0 || r.Source != SignalSourceCode.AlienLifeSign)
         {
-            var lead = Known.Contains(r.LeadSystem) ? Galaxy.Locate(r.LeadSystem)?.name : null;
+            var lead = Known.Contains(r.LeadSystem) ? Galaxy.Locate(r.LeadSystem)?.Name : null;
             if (r.LeadJumps == 0 && r.Source != SignalSourceCode.AlienLifeSign)
                 lines.Add(ClientText.T("Its pattern points to remains in this system"));
             else if (r.LeadJumps > 0)
@@ -341,7 +341,7 @@ public sealed partial class GameClient
     public int ChatRedacted { get; private set; }
     public IntroHail? Dispatcher { get; private set; }   // the standing greeting, while it is open
     public int DispatcherViews { get; private set; }
-    public bool IntroByDispatcher => Tutorial is { } tutorial && StartingStory.EscapeOf(tutorial.Completed).byDispatcher;
+    public bool IntroByDispatcher => Tutorial is { } tutorial && StartingStory.EscapeOf(tutorial.Completed).Skipped;
     public Guid AnswerDispatcher(bool accept) =>
         Command(id => new IntroHailAnswer { CommandId = id, Accept = accept });
     public Guid UpdateTutorial(IEnumerable<string> completed, bool tourAnswered) => Command(id => new TutorialUpdate

@@ -73,7 +73,7 @@ public sealed partial class GameClient
         return true;
     }
 
-    public Guid QuerySurveyData(uint system = 0, Mining.OreType? ore = null)
+    public Guid QuerySurveyData(uint system = 0, Sim.Mining.OreType? ore = null)
     {
         int code = ore is null ? 0 : (int)ore.Value + 1;
         Guid id = Command(c => new SurveyDataQuery { CommandId = c, SystemId = system, Ore = code });
@@ -81,7 +81,7 @@ public sealed partial class GameClient
         return id;
     }
 
-    private void AskSurvey(uint system, Mining.OreType? ore = null)
+    private void AskSurvey(uint system, Sim.Mining.OreType? ore = null)
     {
         (uint, int) key = (system, ore is null ? 0 : (int)ore.Value + 1);
         if (Welcome is not null && (!_surveyAsked.TryGetValue(key, out DateTime asked) || DateTime.UtcNow - asked >= TimeSpan.FromSeconds(20)))
@@ -163,7 +163,7 @@ public sealed partial class GameClient
     }
 
     /// <summary>Belt surveyor 2's nearest belt above 60 percent, for one ore or any.</summary>
-    public string? BeltSuggestion(Mining.OreType? ore)
+    public string? BeltSuggestion(Sim.Mining.OreType? ore)
     {
         if (Skills.LiveRank("mining.belt_rotation") < 2)
         {
@@ -342,7 +342,7 @@ public sealed partial class GameClient
 
 
     /// <summary>Rebuilds a station's lost Survey rigs.</summary>
-    public Guid RebuildRig(uint body, int lost) => ColonyCommand(Contracts.ColonyCommandCode.RebuildRig, body, amount: lost);
+    public Guid RebuildRig(uint body, int lost) => ColonyCommand(Contracts.ColonyCommandCode.RebuildRig, body, quantity: lost);
 
 
     public So.Sim.Combat.DampedDrive? Damped { get; private set; }

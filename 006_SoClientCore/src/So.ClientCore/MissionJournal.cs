@@ -102,7 +102,7 @@ public static class MissionJournal
                 Giver(galaxy, j, place2, viewer), step, steps,
                 !j.Shared && j.Status == JobStatusCode.Accepted, warnings, StopoversOf(j, goal),
                 place2?.Desk ?? MissionTexts.Desk(j), place2?.Line ?? MissionTexts.Line(j), j.Shared,
-                note: ChoiceNote(j.Id) ?? ""));
+                Note: ChoiceNote(j.Id) ?? ""));
         }
 
         if (codex is not null)

@@ -86,7 +86,7 @@ public static class NameView
             var taught = c.LanguageOf(language);
             if (taught != null)
             {
-                return taught.Band;
+                return (LanguageBand)taught.Band;
             }
         }
         var name = Origins.IsKnown(people) ? Origins.Of(people).Language : "";

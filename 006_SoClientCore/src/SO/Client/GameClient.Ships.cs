@@ -181,7 +181,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         if ((OwnFlags & ShipFlags.Leader) != 0) state = SectorWorld.TowSpeed(state, OwnFit);
         if (pilot.Docked) return (state, pilot);
         if (_rocks.Count > 0)
-            state = RockCollision.Resolve(from, state, OwnFit.Hull.Defenses.HitRadius, _rocks, ref rockHit);
+            state = RockCollision.Resolve(from, state, OwnFit.Hull.Defenses.HitRadius, _rocks, out rockHit);
         if (PredictMining && input.Mine)
         {
             int rock = FindRock(target);
@@ -242,12 +242,12 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
     private ShipState ExtrapolateRemote(RemoteView view, ShipState state) =>
         // Wreckage holds velocity and spin frozen until the next snapshot arrives.
-        (view.Combat.Flags & ShipFlags.Wrecked) != 0 ? state with { Velocity = Vec2.Zero, Spin = 0.0 } :
+        (view.Combat.Flags & ShipFlags.Wrecked) != 0 ? state with { Velocity = Vec2.Zero, Spin = 0 } :
         Extrapolate(
             state,
             (view.Combat.Flags & (ShipFlags.Docked | ShipFlags.Helpless)) != 0
                 ? ShipInput.None
-                : view.LastInput with { Turn = 0.0 },
+                : view.LastInput with { Turn = 0 },
             view.Id);
 
     private ShipState Extrapolate(ShipState state, ShipInput input, uint shipId)

@@ -31,7 +31,7 @@ public sealed class FlightAssistPilot
     public static bool Unlocked(GameClient c, AssistMode mode)
     {
         var gate = So.Sim.Flight.FlightAssist.CellOf(mode);
-        return c.Skills.LiveRank(gate.Skill) >= gate.Rank;
+        return c.Skills.LiveRank(gate.Id) >= gate.Level;
     }
 
     /// <summary>Same button, same mode: that is the kill switch, wherever the ship

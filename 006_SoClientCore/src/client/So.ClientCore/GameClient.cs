@@ -334,7 +334,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     private readonly HashSet<Guid> _storeCommands = [];
     private readonly Dictionary<uint, ShipSkin> _shipSkins = [];
     private readonly Dictionary<Guid, StoreOrder> _orders = [];
-    private readonly Dictionary<(uint, uint), StationSkin> _stationSkins = [];
+    private readonly Dictionary<(uint System, uint Body), StationSkin> _stationSkins = [];
     private readonly List<GalaxyHeadline> _news = [];
     private Dictionary<uint, StrategicSystemInfo> _strategicSystems = [];
     private Dictionary<int, StrategicCivInfo> _civs = [];

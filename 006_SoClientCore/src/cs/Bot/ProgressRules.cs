@@ -18,7 +18,7 @@ public static class ProgressRules
     public const int MaxModuleBuysPerStay = 4;
 
     /// <summary>The skill path a miner walks, in order: (skill id, wanted rank).</summary>
-    public static readonly IReadOnlyList<(string, int)> MinerPath =
+    public static readonly IReadOnlyList<(string Skill, int Rank)> MinerPath =
     [
         ("mining.small_laser_efficiency", 3),
         ("mining.auto_mine", 1),

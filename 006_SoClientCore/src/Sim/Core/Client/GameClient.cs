@@ -153,8 +153,8 @@ public sealed partial class GameClient
                         || rest.StartsWith(n + " ", StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(n => n.Length).FirstOrDefault() ?? A(1);
                 if (who.Length == 0) return false;
-                Report(ReportKindCode.Pilot, who, category: ReportCategoryCode.ToPolice,
-                    detail: rest.Length > who.Length ? rest[who.Length..].Trim() : "");
+                Report(ReportKindCode.Pilot, who, 0, category: ReportCategoryCode.ToPolice,
+                    note: rest.Length > who.Length ? rest[who.Length..].Trim() : "");
                 return true;
             case "friend": SocialAction(SocialCommandCode.AddFriend, Rest(1)); return true;
             case "unfriend": SocialAction(SocialCommandCode.RemoveFriend, Rest(1)); return true;

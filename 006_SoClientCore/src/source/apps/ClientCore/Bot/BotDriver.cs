@@ -316,7 +316,7 @@ public sealed class BotDriver
                     foreach (var line in m.Hold)
                         if (IsMined(line.Commodity) && line.Tonnes > 1e-6
                             && m.Lines.Any(l => l.Commodity == line.Commodity && l.Bid > 0))
-                            c.Trade(line.Commodity, line.Tonnes, sell: true, price: 0);
+                            c.Trade(line.Commodity, line.Tonnes, sell: true, limitPrice: 0);
                 }
                 return input;
             case BotOrderKind.Repair:
