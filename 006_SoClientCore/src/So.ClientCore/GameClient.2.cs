@@ -157,7 +157,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 Security = sector.Security;
                 Faction = sector.Faction;
                 _bodies.Clear();
-                _bodies.AddRange(sector.Bodies.Select(b => new Body(b.Id, b.Kind, b.Name, new Vec2(b.Position.X, b.Position.Y), b.Radius, b.BeltWidth, b.Tag)));
+                _bodies.AddRange(sector.Bodies.Select(b => new Body(b.Id, b.Name, new Vec2(b.Position.X, b.Position.Y), b.Radius, b.Kind switch { So.Contracts.BodyKind.Moon => So.Sim.World.BodyKind.Moon, So.Contracts.BodyKind.Station => So.Sim.World.BodyKind.Station, _ => So.Sim.World.BodyKind.Planet })));
                 // A system with no moving body keeps its footprint and listens for none.
                 if (Galaxy.Find(sector.SystemId) is { Orbits.Moves: true } orbiting)
                 {

@@ -31,7 +31,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 		Dictionary<string, (StandingLevel Overall, bool Blocked)>? tiers = _peopleTiers;
 		string[] wars = sheet?.CivWars ?? Array.Empty<string>();
 		PilotStanding standing = new(
-			s => (tiers?.TryGetValue(s, out var t) ?? false) ? t.Overall : StandingLevel.Neutral,
+			s => (tiers?.TryGetValue(s, out var t) ?? false) ? t.Overall : StandingLevel.Listed,
 			s => (tiers?.TryGetValue(s, out var t) ?? false) && t.Blocked,
 			s => _peopleBookAt?.TryGetValue(s, out var n) ?? false)
 		{

@@ -217,7 +217,7 @@ namespace So.ClientCore
             if (_readyToFly.TryGetValue(hull.Id, out var sent))
             {
                 foreach (var r in sent.Rows.Where(r => r.Kind == ReadyRowCode.Quals))
-                    rows.Add(new ReadyRow(ReadyRowKind.Quals, r.Met, r.Skill, 0,
+                    rows.Add(new ReadyRow(ReadyRowKind.Papers, r.Met, r.Skill, 0,
                         default, r.Tier, r.Have, r.Need));
             }
             return rows;

@@ -74,9 +74,9 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             JobKindCode.Towing => (j.Stage & 1) != 0 ? ClientText.F("Derelict towed in: hand in at {0}", j.TargetName) : ClientText.F("Tow {0} to {1}: take it in tow with a tractor and dock with it", j.Item.Length > 0 ? j.Item : ClientText.T("the derelict"), j.TargetName),
             JobKindCode.Training => (TrainingKind)j.Grade switch
             {
-                TrainingKind.Flight => (j.Stage & 1) != 0 ? ClientText.T("Lesson flown: hand in where you took it") : ClientText.F("Flight lesson: come alongside the marker ({0:0.0}, {1:0.0} km) below 30 m/s", j.SiteX / 1000.0, j.SiteY / 1000.0),
-                TrainingKind.Delivery => ClientText.F("Hauling run: carry {0:0.#} t to {1}", j.Quantity, j.TargetName),
-                TrainingKind.Duty => ClientText.F("Exercise: hold {0} in space {1:0}/{2:0} min", j.TargetName, j.Progress, j.Quantity),
+                TrainingKind.FlightLesson => (j.Stage & 1) != 0 ? ClientText.T("Lesson flown: hand in where you took it") : ClientText.F("Flight lesson: come alongside the marker ({0:0.0}, {1:0.0} km) below 30 m/s", j.SiteX / 1000.0, j.SiteY / 1000.0),
+                TrainingKind.HaulingRun => ClientText.F("Hauling run: carry {0:0.#} t to {1}", j.Quantity, j.TargetName),
+                TrainingKind.Exercise => ClientText.F("Exercise: hold {0} in space {1:0}/{2:0} min", j.TargetName, j.Progress, j.Quantity),
                 _ => j.Progress >= j.Quantity ? ClientText.T("Challenge flown: hand in where you took it") : ClientText.F("Piloting challenge: gate {0:0}/{1:0} at ({2:0.0}, {3:0.0} km)", j.Progress + 1, j.Quantity, j.SiteX / 1000.0, j.SiteY / 1000.0),
             },
             JobKindCode.Evacuation => ClientText.F("Evacuate {0:0} people to {1} before the deadline", j.Quantity, j.TargetName),

@@ -48,9 +48,9 @@ public static class HeistTexts
     /// <summary>How the crew's job froze into its record.</summary>
     public static string Ending(string heist, HeistPhaseCode phase, string[] vars) => phase switch
     {
-        HeistPhaseCode.Completed => Words(PlanningBoard.EndWord(heist, HeistPhase.Completed), vars),
+        HeistPhaseCode.Completed => Words(PlanningBoard.EndWord(heist, HeistPhase.Done), vars),
         HeistPhaseCode.Blown => Words(PlanningBoard.EndWord(heist, HeistPhase.Blown), vars),
-        HeistPhaseCode.Abandoned => Words(PlanningBoard.EndWord(heist, HeistPhase.Abandoned), vars),
+        HeistPhaseCode.Abandoned => Words(PlanningBoard.EndWord(heist, HeistPhase.Walked), vars),
         HeistPhaseCode.Failed => Words(PlanningBoard.EndWord(heist, HeistPhase.Failed), vars),
         _ => ""
     };

@@ -143,12 +143,12 @@ public static class KnowledgeText
 
     public static string DepositName(DepositKind k) => k switch
     {
-        DepositKind.Metals      => T("Crust metals"),
-        DepositKind.Iron        => T("Uranium crust"),
-        DepositKind.Evaporites  => T("Evaporite flats"),
+        DepositKind.CrustMetal      => T("Crust metals"),
+        DepositKind.Uranium        => T("Uranium crust"),
+        DepositKind.Evaporite  => T("Evaporite flats"),
         DepositKind.Ice         => T("Ice"),
-        DepositKind.Hydrocarbon => T("Carbon and phosphate beds"),
-        DepositKind.Sulphur     => T("Volcanic sulphur"),
+        DepositKind.Carbon => T("Carbon and phosphate beds"),
+        DepositKind.Volcanic     => T("Volcanic sulphur"),
         _                       => T("Helium-3 regolith"),
     };
 }

@@ -88,7 +88,7 @@ public static class ProgressRules
     /// to cargo, shields to shields, armour to armour. Fuel, power, pods, berths and empty cargo
     /// modules are <see cref="UpgradeKind.Other"/> and never upgraded.</summary>
     public static UpgradeKind KindOf(ModuleDef m) =>
-        m.Type.Kind == ModuleKind.Miner && m.Mining is not null ? UpgradeKind.Mining
+        m.Type.Kind == ModuleKind.Mining && m.Mining is not null ? UpgradeKind.Mining
         : m.FuelUnits > 0 || m.GridPu > 0 || m.ColonistPods > 0 || m.Berths > 0 ? UpgradeKind.Other
         : m.Type.Kind == ModuleKind.Cargo && m.CargoTonnes <= 0 ? UpgradeKind.Other
         : m.Type.Kind == ModuleKind.Cargo || m.CargoTonnes > 0 ? UpgradeKind.Cargo
