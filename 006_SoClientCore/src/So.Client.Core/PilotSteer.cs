@@ -13,7 +13,7 @@ public static class PilotSteer
     /// <summary>The next flight input toward a point, or <see cref="ShipInput.None"/>
     /// where no throttle is wanted. When a star is in the way, the ship steers for a
     /// detour point around it and keeps at least half cruise speed through it.</summary>
-    public static ShipInput Toward(GameClient c, Vec2 goal, double cruise, double arrive)
+    public static ShipInput Toward(GameClient c, Vec2 goal, double cruise, double arrive = 0)
     {
         var ship = c.Predicted; 
         var hull = c.Hull;

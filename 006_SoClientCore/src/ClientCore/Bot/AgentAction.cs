@@ -21,6 +21,7 @@ public sealed partial record AgentAction(long Turn, AgentVerb Verb)
     public string Panel { get; init; } = "";
     /// <summary>Key name for press_key / hold_key, e.g. "m", "esc", "f1", "GalaxyMap", "ZoomIn".</summary>
     public string Key { get; init; } = "";
+    public double Hold { get; init; }
     public string Text { get; init; } = "";
     public string Target { get; init; } = "";
     public string Category { get; init; } = "";
