@@ -4,12 +4,10 @@ namespace So.ClientCore;
 public enum BlastTone
 {
     Info, Good, Muted, Warning, Bad, Danger, Lode,
-    Ok = Info, Fine = Good, Caution = Warning, Warn = Warning, Status = Danger,
 }
 
 /// <summary>What the scan button offers for a finding (<see cref="ScanView"/>).</summary>
 public enum ScanOffer
 {
     Scan, Again, Complete,
-    Fresh = Scan, InHand = Again, Held = Complete,
 }

@@ -1,11 +1,10 @@
 namespace So.ClientCore;
 
 /// <summary>How loud a notice is, quietest first: a run of parts takes the loudest of them
-/// (<see cref="NoticeStack.Incident"/>). The other names are the same levels.</summary>
+/// (<see cref="NoticeStack.Incident"/>).</summary>
 public enum NoticeLevel : byte
 {
     Info, Good, Note, Work, Check, Warning, Trouble, Urgent,
-    Routine = Info, Context = Note, Warn = Warning, Bad = Trouble, Important = Urgent,
 }
 
 /// <summary>What a notice is about, for the button that goes to it.</summary>

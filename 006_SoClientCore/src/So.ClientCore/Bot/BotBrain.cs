@@ -282,7 +282,7 @@ public sealed class BotBrain
                     return GoSell(v);
                 }
 
-                if (v.Mining == BotMining.RockEmpty || v.Mining == BotMining.RockUnreachable)
+                if (v.Mining == BotMining.NoRock || v.Mining == BotMining.Unreachable)
                 {
                     // A refusal, not a stall: the rock said plainly that this place
                     // will give nothing more, so wait out the timeout for it no
@@ -320,7 +320,7 @@ public sealed class BotBrain
 
                 Status = ClientText.F("Bot: mining at {0} (hold {1:P0})",
                     _place?.Name ?? ClientText.T("the belt"), v.Cargo);
-                return new BotOrder(BotOrderKind.MineAt);
+                return new BotOrder(BotOrderKind.Mine);
             case BotTask.ToMarket:
             case BotTask.Docking:
             case BotTask.Fleeing:
@@ -402,7 +402,7 @@ public sealed class BotBrain
                 }
 
                 Status = ClientText.F("Bot: jumping to {0}", jump.Name);
-                return new BotOrder(BotOrderKind.TravelAndJump, jump.System);
+                return new BotOrder(BotOrderKind.Jump, jump.System);
             }
 
             case BotTask.Recovering:
@@ -412,7 +412,7 @@ public sealed class BotBrain
                     return Tick(v);
                 }
 
-                return new BotOrder(BotOrderKind.StopShip);
+                return new BotOrder(BotOrderKind.Halt);
 
             case BotTask.Idle:
                 Status = ClientText.T("Bot: nothing to do here, waiting");
@@ -421,7 +421,7 @@ public sealed class BotBrain
                     Replan(v);
                 }
 
-                return new BotOrder(BotOrderKind.StopShip);
+                return new BotOrder(BotOrderKind.Halt);
         }
 
         return BotOrder.None;
@@ -476,7 +476,7 @@ public sealed class BotBrain
                     // kilograms was the longest a ship was helpless for doing one.
                     _selling = true;
                     Status = ClientText.F("Bot: docked at {0}, selling ore", port);
-                    return new BotOrder(BotOrderKind.SellOre);
+                    return new BotOrder(BotOrderKind.Sell);
                 }
 
                 if (_selling && v.Sellable <= 0.01)
@@ -725,7 +725,7 @@ public sealed class BotBrain
 
         // Stop and look around again rather than fling the ship somewhere
         // arbitrary - the belts are still out there, it just needs a new plan.
-        return new BotOrder(BotOrderKind.StopShip);
+        return new BotOrder(BotOrderKind.Halt);
     }
 
     void Begin(BotView v, BotTask task, double deadline)

@@ -5,23 +5,18 @@ public enum BotTask
 {
     None, Idle, Waiting, Launching, ToBelt, Mining, ToMarket, Docking, Docked,
     ToJumpPoint, Jumping, Fleeing, Recovering, Disabled, FarmGun, Patrol,
-    Dock = Docked, Mine = Mining, Stuck = Recovering,
 }
 
-/// <summary>What one <see cref="BotOrder"/> asks of the driver. The brain's and the agent's
-/// words for the same order are the same value.</summary>
+/// <summary>What one <see cref="BotOrder"/> asks of the driver.</summary>
 public enum BotOrderKind
 {
     None, TravelTo, Dock, Launch, Mine, Sell, Repair, Refuel, Jump, Halt,
-    MineAt = Mine, SellOre = Sell, StopShip = Halt, TravelAndJump = Jump,
-    FlyTo = TravelTo, DockAt = Dock, Undock = Launch, MineField = Mine, Idle = Halt,
 }
 
 /// <summary>How the driver's mining is going, as the brain reads it.</summary>
 public enum BotMining
 {
     Off, Working, HoldFull, NoRock, Unreachable,
-    RockEmpty = NoRock, RockUnreachable = Unreachable, FieldFull = HoldFull, NoLaser = Unreachable,
 }
 
 /// <summary>The kinds of <see cref="BotGoal"/>, as goal.json names them.</summary>
@@ -40,14 +35,12 @@ public enum ModuleFate { Store, Sell }
 public enum AgentPoll
 {
     Nothing, Action, Refused, Stale,
-    Take = Action, Corrupt = Refused, Rejected = Stale,
 }
 
 /// <summary>Which check noticed a QA finding.</summary>
 public enum QaDetector
 {
     AiAgent, LowFps, Stuck, BadArt, TestBug, Connection, Self, ImplName, NoResponse, ServerImpossible,
-    FrameRate = LowFps, BotStuck = Stuck, Art = BadArt,
 }
 
 /// <summary>Where a bot's next goal comes from.</summary>
