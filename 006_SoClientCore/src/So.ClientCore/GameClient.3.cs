@@ -777,7 +777,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	/// </summary>
 	public Guid ScanFauna(uint id)
 	{
-		return Scan(ScanKindCode.Fauna, id, areaSweep: false);
+		return Scan(ScanKindCode.Fauna, id);
 	}
 
 	/// <summary>
@@ -785,7 +785,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	/// </summary>
 	public Guid SweepHull()
 	{
-		return Scan(ScanKindCode.Fauna, 0, areaSweep: true);
+		return Scan(ScanKindCode.Fauna, 0);
 	}
 
 	/// <summary>

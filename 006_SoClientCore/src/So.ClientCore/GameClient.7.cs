@@ -313,7 +313,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     /// window rebuilds its list from each new version rather than on a timer.</summary>
     public int KnownGatesVersion { get; private set; }
 
-    public RouteMode RouteMode { get; set; } = RouteMode.Shortest;
+    public RouteMode RouteMode { get; set; } = RouteMode.Fastest;
     public IReadOnlyList<uint> Waypoints => _waypoints;
     public PlannedRoute? Plan { get; private set; }
 

@@ -320,7 +320,7 @@ public sealed class BotDriver
                 }
                 return input;
             case BotOrderKind.Repair:
-                if (!_repairSent) { _repairSent = true; c.Repair(all: true); }
+                if (!_repairSent) { _repairSent = true; c.Repair(); }
                 return input;
             case BotOrderKind.Refuel:
                 if (!_fuelSent) { _fuelSent = true; c.Refuel(0); }
