@@ -8,10 +8,7 @@ using System.Threading.Tasks;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using So.Contracts;
-using So.Protocol.Generated;
 using So.Sim;
-using So.Sim.Cargo;
-using So.Sim.Community;
 using So.Sim.Fitting;
 using So.Sim.Fleet;
 using So.Sim.Skills;
@@ -316,7 +313,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     /// window rebuilds its list from each new version rather than on a timer.</summary>
     public int KnownGatesVersion { get; private set; }
 
-    public RouteMode RouteMode { get; set; } = RouteMode.Shortest;
+    public RouteMode RouteMode { get; set; } = RouteMode.Fastest;
     public IReadOnlyList<uint> Waypoints => _waypoints;
     public PlannedRoute? Plan { get; private set; }
 
@@ -376,7 +373,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     public bool Unsafe(uint id) => Unsafe(id, DangerStanding());
 
     bool Unsafe(uint id, PilotStanding? standing)
-        => DangerOf(id, standing).Level >= DangerLevel.Dangerous
+        => DangerOf(id, standing).Level >= Danger.Dangerous
            || StrategicSystem(id) is { Front: true } or { Blockaded: true }
            || EdgeSystems.Contains(id);
 

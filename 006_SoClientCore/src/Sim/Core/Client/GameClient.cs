@@ -5,11 +5,6 @@ using LiteNetLib;
 using LiteNetLib.Utils;
 using So.Catalog;
 using So.Contracts;
-using So.Sim.Core;
-using So.Sim.Store;
-using So.Sim.Admin;
-using So.Sim.Financial;
-using So.Sim.Progression;
 using So.Sim.Social;
 
 namespace So.ClientCore;
@@ -158,8 +153,8 @@ public sealed partial class GameClient
                         || rest.StartsWith(n + " ", StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(n => n.Length).FirstOrDefault() ?? A(1);
                 if (who.Length == 0) return false;
-                Report(ReportKindCode.PilotName, who, category: ReportCategoryCode.ToPolice,
-                    detail: rest.Length > who.Length ? rest[who.Length..].Trim() : "");
+                Report(ReportKindCode.PilotName, who, 0, category: ReportCategoryCode.ToPolice,
+                    note: rest.Length > who.Length ? rest[who.Length..].Trim() : "");
                 return true;
             case "friend": SocialAction(SocialCommandCode.AddFriend, Rest(1)); return true;
             case "unfriend": SocialAction(SocialCommandCode.RemoveFriend, Rest(1)); return true;
