@@ -90,7 +90,7 @@ public static class BlightRules
         if (!h.Claimable) return BlightRefusal.NotAHolding;
         if (h.Protected || core) return BlightRefusal.Protected;
         if (refuge) return BlightRefusal.Refuge;
-        if (h.Phase == HoldingPhase.Tombstoned || !h.Owner.IsPlayer) return BlightRefusal.Open;                // the system's own ground
+        if (h.Phase == HoldingPhase.Open || !h.Owner.IsPlayer) return BlightRefusal.Open;                // the system's own ground
         if (h.OnOwnerSide(Holder.Player(user))) return BlightRefusal.OwnSide;
         if (!Wartime(h, userSieging)) return BlightRefusal.NotWartime;
 

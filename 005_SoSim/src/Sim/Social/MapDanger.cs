@@ -82,7 +82,7 @@ public static class MapDanger
             if (tier <= StandingLevel.Wanted) Worse(Danger.Hostile, DangerReason.HolderWanted);
             else if (tier == StandingLevel.Barred) Worse(Danger.Hostile, DangerReason.HolderBarred);
             else if (tier == StandingLevel.Unwelcome) Worse(Danger.Dangerous, DangerReason.HolderUnwelcome);
-            else if (tier >= StandingLevel.Patrons) { reasons.Add(DangerReason.HolderTrusted); protectedClaim = true; }
+            else if (tier >= StandingLevel.Trusted) { reasons.Add(DangerReason.HolderTrusted); protectedClaim = true; }
             else if (g.IsProtectedCore(system) && f?.Law == true) { protectedClaim = true; reasons.Add(DangerReason.HolderWarned); }
             else reasons.Add(DangerReason.HolderNeutral);
             if (f != null && f.Wars.Any(pilot.Member)) Worse(Danger.Dangerous, DangerReason.AtWarWithYours);

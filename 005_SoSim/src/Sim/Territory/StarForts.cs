@@ -299,7 +299,7 @@ public static class StarForts
         var adapted = look != FortLook.Grown && gotLook == FortLook.Grown;
         if (adapted && !adapter) return (b, FortPartRefusal.NeedsAdapter, false);
         if (RoleCount(b, role) > 0) return (b, FortPartRefusal.NoRoom, false);
-        return (GateWorks.Record(b, item, 1, who), FortPartRefusal.Accepted, adapted);
+        return (GateWorks.Record(b, item, 1, who), FortPartRefusal.None, adapted);
     }
 
     /// <summary>Seconds to assemble: each builder beyond the first adds <see cref="CrewStep"/>, never below the floor.</summary>

@@ -657,8 +657,8 @@ public static class Colony
             : slots == 0 ? 0d : Math.Min(1d, s.Population / (headroom * slots));
         var engine = skills.ColonyEngineering >= 1;
         return new(tier, slots, headcount,
-            Yard: engine && tier >= ColonyTier.TFarm,
-            Bank: engine && tier >= ColonyTier.IronWorks,
+            Yard: engine && tier >= ColonyTier.Outpost,
+            Bank: engine && tier >= ColonyTier.Settlement,
             Shipyard: engine && tier == ColonyTier.Colony,
             Storage: engine && tier == ColonyTier.Colony,
             ColonyRules.MarketClassOf(tier)?.ToString() ?? "");

@@ -42,22 +42,22 @@ public static class PlanetFacilities
     [
         new(PlanetFacility.BayI, "Planet Bay I", 1_200_000,
             R(800, 150, 20),
-            [], Days: 3, ColonyTier.T1),
+            [], Days: 3, ColonyTier.Outpost),
         new(PlanetFacility.BayII, "Planet Bay II", 6_300_000,
             R(3000, 700, 60),
-            [(3, 6d)], Days: 5, ColonyTier.T1),
+            [(3, 6d)], Days: 5, ColonyTier.Outpost),
         new(PlanetFacility.Drydock, "Drydock", 31_500_000,
             R(12000, 3000, 300),
-            [(3, 40d), (4, 8d)], Days: 10, ColonyTier.T3),
+            [(3, 40d), (4, 8d)], Days: 10, ColonyTier.Colony),
         new(PlanetFacility.GreatSlip, "Great Slip", 157_000_000,
             R(40000, 10000, 1100),
-            [(3, 160d), (4, 60d), (5, 6d)], Days: 30, ColonyTier.T3),
+            [(3, 160d), (4, 60d), (5, 6d)], Days: 30, ColonyTier.Colony),
         new(PlanetFacility.RefineryI, "Refinery I", 600_000,
             R(500, 0, 0),
-            [], Days: 2, ColonyTier.T1),
+            [], Days: 2, ColonyTier.Outpost),
         new(PlanetFacility.RefineryII, "Refinery II", 3_000_000,
             R(1500, 300, 0),
-            [], Days: 4, ColonyTier.T1),
+            [], Days: 4, ColonyTier.Outpost),
     ];
 
     public static FacilityBill? Bill(PlanetFacility kind) =>
@@ -131,7 +131,7 @@ public static class PlanetFacilities
             return (s, Refusal.Moon);
         if (s.Building != PlanetFacility.None) return (s, Refusal.Busy);
         // T0 is no installation at all.
-        if (s.Tier < bill.MinTier || s.Tier == ColonyTier.T0) return (s, Refusal.ColonyTooSmall);
+        if (s.Tier < bill.MinTier || s.Tier == ColonyTier.None) return (s, Refusal.ColonyTooSmall);
         switch (kind)
         {
             case PlanetFacility.BayI when s.Bays + s.Bays2 >= BaySlots(s): return (s, Refusal.Limit);

@@ -177,7 +177,7 @@ public static class QuestSites
                         .Select(s => (s, w.Id, w.Id))));
                     break;
                 case 11: // Crown of Hulls: one stronghold per power, the middle region first.
-                    foreach (var power in NpcForts.Of(g, history, null).Where(f => f.Rule == NpcFortRule.Stronghold)
+                    foreach (var power in NpcForts.Of(g, history, null).Where(f => f.Rule == NpcFortRule.PirateStronghold)
                         .GroupBy(f => f.Power).OrderBy(p => p.Key, StringComparer.Ordinal))
                     {
                         var pick = power.Where(f => Available(d, f.System))

@@ -169,7 +169,7 @@ public static class Auditor
         Faction: "ai",
         Who: StoryWho.Sim,
         Quest: 4,
-        AttitudeNeeded: StandingLevel.Allied,
+        AttitudeNeeded: StandingLevel.Trusted,
         ByName: false,
         NoticeProgress: TimeSpan.Zero,
         Steps: new[]

@@ -145,7 +145,7 @@ public static class Bell
         Faction: "independent",
         Who: StoryWho.Sim,
         Quest: 3,
-        AttitudeNeeded: StandingLevel.Allied,
+        AttitudeNeeded: StandingLevel.Trusted,
         ByName: false,
         NoticeProgress: TimeSpan.Zero,
         Steps: new[]

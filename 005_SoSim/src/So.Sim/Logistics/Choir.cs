@@ -168,7 +168,7 @@ public static class Choir
         FleeLeaveBefore: 0, FleeLeaveAfter: 0, LeaveInterdicts: false, EveryMinutes: 4320, MayHaveFirstAlt: true);
 
     public static readonly StoryLineDef Line = new(
-        LineId, "The Choir in the Dead Air", "independent", StoryWho.Announcer, HookJumps, StandingLevel.Liked, false, TimeSpan.Zero,
+        LineId, "The Choir in the Dead Air", "independent", StoryWho.Announcer, HookJumps, StandingLevel.Known, false, TimeSpan.Zero,
         [
             new StoryStepDef(OneTone, "", "One Tone",
                 "Your comm goes at the edge of the dead air in {seam}. Then one tone, held. The nav has started to wander. Go in and hold. Shields do not recover in there, and you cannot jump from it.",

@@ -44,7 +44,7 @@ public static class GearArcs
         Faction: "ai",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -80,7 +80,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 2,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -110,7 +110,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -147,7 +147,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.FromDays(7),
         Steps: new[]
@@ -178,7 +178,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 2,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -206,7 +206,7 @@ public static class GearArcs
         Faction: "ai",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -235,7 +235,7 @@ public static class GearArcs
         Faction: "tithers",
         Who: StoryWho.StoryKeeper,
         Delay: 2,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -260,7 +260,7 @@ public static class GearArcs
         Faction: "organic",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -286,7 +286,7 @@ public static class GearArcs
         Faction: "ai",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -310,7 +310,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -334,7 +334,7 @@ public static class GearArcs
         Faction: "organic",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Warm,
+        Min: StandingLevel.Known,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -358,7 +358,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -382,7 +382,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -406,7 +406,7 @@ public static class GearArcs
         Faction: "tithers",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -430,7 +430,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 2,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]
@@ -455,7 +455,7 @@ public static class GearArcs
         Faction: "independent",
         Who: StoryWho.StoryKeeper,
         Delay: 3,
-        Min: StandingLevel.Tight,
+        Min: StandingLevel.Trusted,
         Decays: false,
         Urgency: TimeSpan.Zero,
         Steps: new[]

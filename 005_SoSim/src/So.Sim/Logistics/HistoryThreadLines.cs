@@ -75,7 +75,7 @@ public static class HistoryThreadLines
 
     private static StoryLineDef Line(ThreadTemplate t, params StoryStepDef[] steps) =>
         new(HistoryThreads.Def(t).LineId, HistoryThreads.Def(t).Name, People, StoryWho.RandomNpc, 3,
-            StandingLevel.Regarded, false, TimeSpan.Zero, steps,
+            StandingLevel.Known, false, TimeSpan.Zero, steps,
             null, false, true, default, 0, null, Repeat, false);
 
     /// <summary>The authored line for a thread.</summary>

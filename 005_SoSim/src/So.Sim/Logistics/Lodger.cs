@@ -187,7 +187,7 @@ public static class Lodger
     static readonly StepRules SealedTable = new(false, 0, false, 0, 0, 0, false, SealedMinutes, false);
 
     public static readonly StoryLineDef Line = new(LineId, "The Lodger", "independent", StoryWho.Player, MinTier,
-        Social.StandingLevel.Neutral, false, TimeSpan.Zero,
+        Social.StandingLevel.Listed, false, TimeSpan.Zero,
         [
             new(Occupied, "", "Occupied",
                 "A hull off {hulk} answers to nothing on any chart but the traders', who call her the Landlady. Hold " +

@@ -53,7 +53,7 @@ public static class LongTick
         new[] { Signal, EarA, EarB, Ruin };
 
     public static readonly StoryLineDef Line = new(LineId, "The Long Tick",
-        "independent", StoryWho.Player, MinTier, StandingLevel.Neutral, false, TimeSpan.Zero,
+        "independent", StoryWho.Player, MinTier, StandingLevel.Listed, false, TimeSpan.Zero,
         [
         StoryLines.VigilStep(1, "The Signal", "The Long Tick",
             "The tick you decoded is not a beacon. Something past the core keeps time with it. " +

@@ -233,7 +233,7 @@ public static class TrophyRoad
         "organic",
         StoryWho.Entity,
         QuestLine,
-        StandingLevel.Friendly,
+        StandingLevel.Known,
         false,
         TimeSpan.Zero,
         new[]

@@ -335,7 +335,7 @@ public static class Unsated
     /// <summary>The line: the nine steps, their alternatives and their scenes.</summary>
     public static readonly StoryLineDef Line = new(
         LineId, "The Unsated", "organic", StoryWho.AtTidepool,
-        4, StandingLevel.Associate, false,
+        4, StandingLevel.Known, false,
         TimeSpan.Zero,
         new StoryStepDef[]
         {

@@ -247,7 +247,7 @@ public static class Unshared
         "hush",
         StoryWho.Sonic,
         3,
-        StandingLevel.Notables,
+        StandingLevel.Known,
         false,
         TimeSpan.Zero,
         new StoryStepDef[]

@@ -64,7 +64,7 @@ public static class TechLines
         {
             if (LineOf(society) is null) continue;
             if (member) members.Add(society);
-            if (level >= StandingLevel.Friendly) known.Add(society);
+            if (level >= StandingLevel.Known) known.Add(society);
         }
         return new Pilot(origin, activeTech, members, known, organicKnowledge);
     }

@@ -128,5 +128,5 @@ public sealed class EmpireState
     /// empire a holder is loyal to belongs to the empire chapter, and the save keeps three volumes in a hundred.</summary>
     public List<CrownPledge> Crown { get; set; } = new();
     [JsonIgnore]
-    public bool Standing => Status is EmpireStatus.Crownsworn or EmpireStatus.Paused;
+    public bool Standing => Status is EmpireStatus.Empire or EmpireStatus.Suspended;
 }

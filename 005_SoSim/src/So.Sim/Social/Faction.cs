@@ -3,7 +3,7 @@ namespace So.Sim.Social;
 /// <summary>
 /// A faction's kind: one of the war states, or one raised through Law.
 /// </summary>
-public enum FactionKind { War = 0, Raised = 1 }
+public enum FactionKind { War = 0, Raised = 1, Major, League, Minor, Pirate, MinorPower, Civ, Empire }
 
 /// <summary>
 /// What defines a faction: its id and name, its kind, its wars, its gain and loss

@@ -235,7 +235,7 @@ public static class Hostility
     public static bool LeftAlone(PilotStanding pilot, string book) => Factions.IsPirateBook(book) && Factions.PirateFriend(pilot.Level, pilot.Member, book);
 
     /// <summary>Hostile to a book's own jobs (Pirates § 2.4 — indifferent is off the table; Factions § 0 — war is the world's grain): unintroduced or hostile/exiled, or at war with the power's people (Factions § 2.1 — each quadrant writes its war set; sol-bound and webs-bound powers meet nothing, ai/organic meet sol).</summary>
-    public static bool BookHostile(PilotStanding pilot, string book) => pilot.Level(book) <= Personal.Hostile || pilot.CivWar(book);
+    public static bool BookHostile(PilotStanding pilot, string book) => pilot.Level(book) <= StandingLevel.Barred || pilot.CivWar(book);
 
     /// <summary>Hostile to one NPC by its own registry fields (2.3, 2.7, 2.8, 2.9, 6.14, Factions § 0.1): the gangs its people back — a servile's hostility is its civ's (Deserters draw their state's); a pirate role by people or on a pirate power's Crucible roster answers by its own book; a patrol-role NPC whose state (or deserter master's state) holds war with the pilot — or the present patrol's own yards — is hostile to the pilot outright, no provocation known or unknown, and so a deserter pirate's yards are hostile to it. The intel-class ripeness tiers are the caller's feeding. No person attacked unprovoked (Pirates § 3.2). The land of judgement is the caller's too — at an enemy civilian's yards the pilot strafes no matter how the books read: one constant fire ship (Pirates § 3.0, Patrol § 3).</summary>
     public static bool NpcHostile(PilotStanding pilot, string npcFaction, bool pirateRole, bool patrolRole, Func<string, bool>? huntedBy = null)

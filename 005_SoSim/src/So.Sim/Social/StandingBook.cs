@@ -65,7 +65,7 @@ public sealed class StandingBook
       return 0;
     var before = Of(faction);
     var damp =
-      raw > 0 && def.Kind == FactionKind.Polity && def.Id != OriginId
+      raw > 0 && def.Kind == FactionKind.Major && def.Id != OriginId
         ? 0.8
         : 1.0;
     var after =
@@ -130,7 +130,7 @@ public sealed class StandingBook
       return "unknown";
     if (IsMember(faction))
       return "member";
-    if (LevelOf(faction) < StandingLevel.Allied)
+    if (LevelOf(faction) < StandingLevel.Trusted)
       return "standing";
     var warring = Members.Keys.Where(m => Factions.AtWar(m, faction)).ToArray();
     if (warring.Length > 0 && !leaveWarring)

@@ -7,8 +7,8 @@ public sealed record StarFort
     public uint Body { get; init; }
     public double X { get; init; }
     public double Y { get; init; }
-    public FortSize Size { get; init; } = FortSize.NotATarget;
-    public FortLook Look { get; init; } = FortLook.Hut;
+    public FortSize Size { get; init; } = FortSize.None;
+    public FortLook Look { get; init; } = FortLook.Standard;
     public FortState State { get; init; } = FortState.Building;
     public Guid Owner { get; init; }
     public Guid Builder { get; init; }

@@ -205,7 +205,7 @@ public static class NpcForts
     public static NpcFortSite? CivFort(StarSystem s, int works, string power)
     {
         if (works < CivFortWorks || RichestWorld(s) is not { } body) return null;
-        return new NpcFortSite(s.Id, body.Id, NpcFortRule.Civilian, FortSize.Settlement, FortLook.Standard,
+        return new NpcFortSite(s.Id, body.Id, NpcFortRule.Civilian, FortSize.Watchpost, FortLook.Standard,
             false, power, 0);
     }
 

@@ -129,7 +129,7 @@ public sealed class TerritoryBook
         {
             // A station is not a planet: nobody's, and claimable even inside a player
             // system, whose bodies above all are not.
-            return Conquest.Start(system, body, protectedSystem: false, claimable: true, Holder.Nobody, Array.Empty<DefenceUnit>());
+            return Conquest.Start(system, body, isProtected: false, claimable: true, Holder.Nobody, Array.Empty<DefenceUnit>());
         }
         var owner = TerritoryRules.LaunchHolder(s);
         var guarded = Guarded(system, body);

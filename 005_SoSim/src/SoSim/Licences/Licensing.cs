@@ -113,7 +113,7 @@ public static class Licensing
     public static double ForeignRecordShare(string pilotOrigin, HullDef hull, StandingLevel standingWithHullOrigin)
     {
         var origin = HullOrigin(hull);
-        return hull.Tier <= 0 || origin == pilotOrigin || standingWithHullOrigin >= StandingLevel.Registered
+        return hull.Tier <= 0 || origin == pilotOrigin || standingWithHullOrigin >= StandingLevel.Trusted
             ? 1d : 0.8;
     }
 
@@ -220,14 +220,14 @@ public static class Licensing
     public static StandingLevel? TierStanding(int tier) => tier switch
     {
         <= 1 => null,
-        2 => StandingLevel.Registered,       // destroyer
-        3 => StandingLevel.ServiceHistory,   // cruiser
-        4 => StandingLevel.Rated,            // carrier
-        _ => StandingLevel.Academic,         // frigate
+        2 => StandingLevel.Trusted,       // destroyer
+        3 => StandingLevel.Bonded,   // cruiser
+        4 => StandingLevel.Sworn,            // carrier
+        _ => StandingLevel.Known,         // frigate
     };
 
     /// <summary>The level a given tier's hull asks when bought.</summary>
-    public static StandingLevel BuyLevel(int tier) => TierStanding(tier) ?? StandingLevel.Notable;
+    public static StandingLevel BuyLevel(int tier) => TierStanding(tier) ?? StandingLevel.Listed;
 
     /// <summary>docs/47 L131's chain on the watchline cadence (L129): once the pilot stands at the
     /// frigate's level or above, the service that told the department is the office that
@@ -252,7 +252,7 @@ public static class Licensing
         var offered = training.T4FirstFlown(faction);
         var capitalLine = storyLinesOn && StoryLines.HasWatchline(faction);
         if (!capitalLine && !training.HasGrantedPapers(faction, 5) && offered > 0
-            && standing.LevelOf(faction) >= StandingLevel.Academic
+            && standing.LevelOf(faction) >= StandingLevel.Known
             && standing.Primary == faction
             && seconds - offered >= (long)WatchlineFloor.TotalSeconds)
         {
@@ -272,7 +272,7 @@ public static class Licensing
 
         if (officeOffered > 0 && alliance is { } tie && !training.HasGrantedPapers(faction, 6)
             && standing.Primary == faction
-            && standing.LevelOf(faction) >= StandingLevel.Academic
+            && standing.LevelOf(faction) >= StandingLevel.Known
             && tie.ActiveMembers >= AllianceMinActive
             && seconds - Math.Max(officeOffered, tie.Joined.ToUnixTimeSeconds())
                >= (long)AllianceFloor.TotalSeconds)

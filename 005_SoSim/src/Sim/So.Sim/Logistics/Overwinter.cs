@@ -330,7 +330,7 @@ public static class Overwinter
     private static readonly StepRules Winter = new StepRules(false, 0, false, 0, 0, 0, false, 20160, true);
 
     public static readonly StoryLineDef Line = new StoryLineDef(LineId, "Overwinter", "independent",
-        StoryWho.Independent, 3, StandingLevel.Neutral, false, TimeSpan.Zero,
+        StoryWho.Independent, 3, StandingLevel.Listed, false, TimeSpan.Zero,
         new[]
         {
             new StoryStepDef(FirstRun, "", "First Run",
@@ -504,7 +504,7 @@ public static class Overwinter
         null, false, true, StoryRoad.None, 0, null, default, false);
 
     public static readonly StoryLineDef WatchLine = new StoryLineDef(WatchLineId, "Overwinter: the Long Dark", "independent",
-        StoryWho.Independent, 3, StandingLevel.Neutral, false, TimeSpan.Zero,
+        StoryWho.Independent, 3, StandingLevel.Listed, false, TimeSpan.Zero,
         new[]
         {
             new StoryStepDef(1, "", "The Long Dark",

@@ -134,7 +134,7 @@ public static class NpcDefence
     /// <summary>Whether a holding builds at all: a claimable faction holding
     /// in a settlement.</summary>
     public static bool Builds(Holding h)
-        => h.Owner.Kind == HolderKind.Faction && h.Phase == HoldingPhase.Settlement && h.Claimable;
+        => h.Owner.Kind == HolderKind.Faction && h.Phase == HoldingPhase.Open && h.Claimable;
 
     /// <summary>The next instant the holding's accrual at
     /// <paramref name="perHour"/> pays for its next job.

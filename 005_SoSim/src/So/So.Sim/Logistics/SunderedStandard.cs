@@ -225,7 +225,7 @@ public static class SunderedStandard
     /// <summary>All eight steps.</summary>
     public static readonly StoryLineDef Line = new(
         LineId, "The Sundered Standard", "independent", StoryWho.Fleet, Cost: 4,
-        Need: StandingLevel.Scout, Secret: false, Expires: default,
+        Need: StandingLevel.Known, Secret: false, Expires: default,
         Steps:
         [
             new StoryStepDef(Shape, "", "The Shape in the Slow Water",

@@ -207,10 +207,10 @@ public static class OriginAccess
         return lines;
     }
 
-    public static bool EarnsMark(StandingLevel level, LanguageBand brine) => level >= StandingLevel.Friendly && brine >= LanguageBand.Working;
+    public static bool EarnsMark(StandingLevel level, LanguageBand brine) => level >= StandingLevel.Known && brine >= LanguageBand.Working;
 
     /// <summary>Whether the origin will keep your Ossari marks.</summary>
-    public static bool KeepsMarks(StandingLevel level) => level >= StandingLevel.Cordial;
+    public static bool KeepsMarks(StandingLevel level) => level >= StandingLevel.Listed;
 
     public static string MarkKey(uint system, uint body) => $"{system}:{body}";
 

@@ -84,7 +84,7 @@ public static class Factions
         };
         foreach (var p in PiratePowers.All)
             factions.Add(new FactionDef(p.Book, p.Name, FactionKind.Pirate, p.Origin == Sol ? new[] { Sol, League } : new[] { p.Origin },
-                ToleranceMultiplier: 1.2, BadGainMultiplier: 1.5, OtherBoardGain: false, p.LevelWords));
+                GainMult: 1.2, LossMult: 1.5, Law: false, p.LevelWords));
         var order = new[] { Sol, League, Independent, Tithers, Calcine, Ossari, Hush };
         return factions.OrderBy(f => { int i = Array.IndexOf(order, f.Id); return i < 0 ? order.Length : i; }).ToArray();
     }
@@ -166,7 +166,7 @@ public static class Factions
         {
             string key = MinorPowerId(s.Id);
             _registered[key] = new FactionDef(key, s.Nickname.Length > 0 ? s.Nickname : "a minor power", FactionKind.MinorPower, HistoryWars(key),
-                ToleranceMultiplier: 1.0, BadGainMultiplier: 1.0, OtherBoardGain: true, Plain);
+                GainMult: 1.0, LossMult: 1.0, Law: true, Plain);
             ids.Add(key);
         }
         foreach (var k in _registered.Keys.Where(k => IsMinorPower(k) && !ids.Contains(k)).ToArray())
@@ -214,7 +214,7 @@ public static class Factions
         bool pirate = kind == FactionKind.Pirate;
         // a pirate power takes standing losses harder and gains nothing from other boards
         var def = new FactionDef(id, name, kind, kind == FactionKind.MinorPower ? HistoryWars(id) : (wars ?? []),
-            ToleranceMultiplier: pirate ? 1.2 : 1.0, BadGainMultiplier: pirate ? 1.5 : 1.0, OtherBoardGain: !pirate, Plain);
+            GainMult: pirate ? 1.2 : 1.0, LossMult: pirate ? 1.5 : 1.0, Law: !pirate, Plain);
         _registered[id] = def;
         if (holder.Length > 0) _civHolders[holder] = id;   // the holder's gigs credit this book
         return def;
@@ -227,7 +227,7 @@ public static class Factions
 
     public static FactionDef RegisterGang(string id, string name, string[] wars, string[]? levelWords)
     {
-        var def = new FactionDef(id, name, FactionKind.Pirate, wars, ToleranceMultiplier: 1.2, BadGainMultiplier: 1.5, OtherBoardGain: false, levelWords ?? Plain);
+        var def = new FactionDef(id, name, FactionKind.Pirate, wars, GainMult: 1.2, LossMult: 1.5, Law: false, levelWords ?? Plain);
         _registered[id] = def;
         return def;
     }

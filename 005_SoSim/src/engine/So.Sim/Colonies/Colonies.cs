@@ -116,7 +116,7 @@ public sealed record ColonyRules
 	/// <summary>Design's three terraforming stages, indexed by the stage's ordinal (<see cref="StageOf(TerraformStage)"/> reads the matching row).</summary>
 	public IReadOnlyList<StageSpec> Stages { get; init; } = new[]
 	{
-		new StageSpec(TerraformStage.PreColonized, "Seed", 12, 0, 0.1,
+		new StageSpec(TerraformStage.None, "Seed", 12, 0, 0.1,
 			new (string, double)[] { (ControlMast, 1) },
 			new (string, double)[]
 			{

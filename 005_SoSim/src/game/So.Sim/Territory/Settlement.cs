@@ -24,11 +24,11 @@ namespace So.Sim.Territory
         {
             switch (e.Kind)
             {
-                case TerritoryEffectKind.WindowOpened:
+                case TerritoryEffectKind.TitleStruck:
                     return Lock(stock, rules.LockShare);
-                case TerritoryEffectKind.Retaken:
+                case TerritoryEffectKind.Held:
                     return Unlock(locked);
-                case TerritoryEffectKind.Captured:
+                case TerritoryEffectKind.TitleAbandoned:
                 {
                     var keepers = stock.Select(l => l.Account).Distinct()
                                        .Where(a => !Conquest.HasAccess(after, a)).ToHashSet();

@@ -188,7 +188,7 @@ public static class CrownOfHulls
     private static readonly StepRules Line_ = new StepRules(false, 0, false, 0, 0, 0, false, 1440, false);
     private static readonly StepRules Retry = new StepRules(false, 0, false, 0, 0, 0, false, 10080, false);
 
-    public static readonly StoryLineDef Line = new StoryLineDef(LineId, "Crown of Hulls", "sol", StoryWho.Player, MinTier, StandingLevel.Neutral, false, TimeSpan.Zero,
+    public static readonly StoryLineDef Line = new StoryLineDef(LineId, "Crown of Hulls", "sol", StoryWho.Player, MinTier, StandingLevel.Listed, false, TimeSpan.Zero,
     [
         new StoryStepDef(Gibbets, "", "Gibbets",
             "Three gibbet buoys hang on the lanes in to {fort}, each with a named hull in its cage. Go to each and hold close enough to read the plate.",
@@ -273,7 +273,7 @@ public static class CrownOfHulls
             null),
     ], null, false, true, StoryRoad.None, 0, null, default, false);
 
-    public static readonly StoryLineDef TitheLine = new StoryLineDef(TitheLineId, "The Lord's Tenth", "tithers", StoryWho.Player, MinTier, StandingLevel.Neutral, false, TimeSpan.Zero,
+    public static readonly StoryLineDef TitheLine = new StoryLineDef(TitheLineId, "The Lord's Tenth", "tithers", StoryWho.Player, MinTier, StandingLevel.Listed, false, TimeSpan.Zero,
     [
         new StoryStepDef(1, "", "Refuse the Tenth",
             "The power your throne answers to wants its tenth. Refuse it at {fort} and meet who it sends. Or pay.",
