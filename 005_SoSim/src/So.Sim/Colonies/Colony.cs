@@ -4,5 +4,5 @@ namespace So.Sim.Colonies;
 public sealed record ColonyNote(ColonyReportKind Kind, long Step, string Item = "", double Value = 0)
 {
     /// <summary>Position in the ledger.</summary>
-    public long Seq { get; init; }
+    public long Seq { get; set; }
 }

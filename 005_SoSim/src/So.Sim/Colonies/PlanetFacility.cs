@@ -82,7 +82,7 @@ public static class PlanetFacilities
     public static (string Id, int Rank)? NeededCell(PlanetFacility kind, SkillSet skills)
     {
         int R(string id) => skills?.LiveRank(id) ?? 0;
-        var need = kind switch
+        (string Id, int Rank) need = kind switch
         {
             PlanetFacility.BayI => (ProductionBaysId, 1),
             PlanetFacility.BayII => (ProductionBaysId, 2),

@@ -382,7 +382,7 @@ public static class PlanetaryMining
             return (s, Refusal.NoSkill);
         if (s.Mining != null)
             return (s, Refusal.AlreadySetUp);
-        if (!s.MastUp && s.Stock.GetValueOrDefault(Colony.ControlMast) < 1 - 1e-9)
+        if (!s.MastUp && s.Stock.GetValueOrDefault(ColonyRules.ControlMast) < 1 - 1e-9)
             return (s, Refusal.MissingMast);
         if (s.Stock.GetValueOrDefault(MiningNanobots) < k.NanobotsNeeded - 1e-9)
             return (s, Refusal.MissingNanobots);
@@ -390,7 +390,7 @@ public static class PlanetaryMining
         var n = s.Clone();
         if (!n.MastUp)
         {
-            Colony.TakeStock(n, Colony.ControlMast, 1);
+            Colony.TakeStock(n, ColonyRules.ControlMast, 1);
             n.MastUp = true;
         }
         Colony.TakeStock(n, MiningNanobots, k.NanobotsNeeded);

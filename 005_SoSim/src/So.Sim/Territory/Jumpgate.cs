@@ -17,7 +17,7 @@ public sealed record Jumpgate : IEquatable<Jumpgate>
     public bool Abandoned { get; init; }
     public GateWarBan[] WarBans { get; init; } = [];
     public string Npc { get; init; } = "";          // non-empty for a pocket NPC gate
-    public GateBuild? Build { get; init; }          // non-null while under way
+    public GateBuild? Build { get; set; }          // non-null while under way
     public double MaterialFactor { get; init; } = 1;
     public double Damage { get; init; }
     public double ShieldDamage { get; init; }

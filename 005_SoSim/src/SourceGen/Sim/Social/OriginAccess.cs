@@ -106,7 +106,7 @@ public static class OriginAccess
 
     public static double AdapterCut(LanguageBand band) => band switch
     {
-        >= LanguageBand.Professional => 0.40,
+        >= LanguageBand.Mastery => 0.40,
         >= LanguageBand.Technical => 0.25,
         _ => 0,
     };

@@ -142,7 +142,7 @@ public sealed record ColonyRules
 	public StageSpec StageOf(TerraformStage s) => Stages[(int)s - 1];
 
 	/// <summary>A body size's two multipliers; Medium is 1 on both.</summary>
-	public static (double, double) SizeMult(WorldSize s) => s switch
+	public static (double per, double days) SizeMult(WorldSize s) => s switch
 	{
 		WorldSize.Small => (0.6, 0.8),
 		WorldSize.Large => (1.6, 1.3),

@@ -293,6 +293,8 @@ public static class CrownOfHulls
 /// <summary>The story's own record for one game.</summary>
 public sealed record CrownState
 {
+    /// <summary>The record of a game not on the crown at all: nothing hung, nothing cut.</summary>
+    public static readonly CrownState OffCrown = new();
     public string Warlord { get; init; } = "";
     public int Round { get; init; }
     public int AnchorsCut { get; init; }
