@@ -24,7 +24,7 @@ public static class RefiningRules
         var c = (economy ?? EconomyCatalog.Default).ForOre(ore);
         return c == null ? null : catalog.Recipes.FirstOrDefault(r =>
             CraftingCatalog.IsRefining(r) && r.Starter && r.Skill.Length == 0 && r.Inputs.Count == 1
-            && r.Inputs[0].Good == c.Id && r.Outputs.Count == 1);
+            && r.Inputs[0].Item == c.Id && r.Outputs.Count == 1);
     }
 
     /// <summary>An ore family's refining line speeds up its ores: ranks 1–2 run 1.1×, rank 3 and
@@ -51,7 +51,7 @@ public static class RefiningRules
     public static double CombineFamilyFactor(RecipeDef recipe, SkillSet skills)
     {
         if (skills == null || recipe.Combine <= 0) return 1;
-        string good = recipe.Outputs.Count > 0 ? recipe.Outputs[0].Good : "";
+        string good = recipe.Outputs.Count > 0 ? recipe.Outputs[0].Item : "";
         var (line, rank) = good switch
         {
             "mat.magnet_alloy" or "mat.tuned_quartz" or "mat.rare_earth_magnet" or "mat.pearl_glass" => ("mining.circuit_refining", 2),
@@ -94,7 +94,7 @@ public static class RefiningRules
     {
         if (skills == null || recipe.Combine != 0 || skills.LiveRank("mining.volatile_refining") < 2) return 1;
         var eco = economy ?? EconomyCatalog.Default;
-        bool volatileLine = recipe.Inputs.Any(i => eco.Find(i.Good) is { IsMaterial: true } c
+        bool volatileLine = recipe.Inputs.Any(i => eco.Find(i.Item) is { IsMaterial: true } c
             && Ores.Family(c.OreType) == OreFamily.Volatile);
         return volatileLine ? 2.0 / 3 : 1;
     }
@@ -121,7 +121,7 @@ public static class RefiningRules
             double take = Math.Min(hold[ore], eff * tput);
             eff -= take / tput;
             taken = taken.Add(ore, take);
-            made.Add((rec.Outputs[0].Good, take * rec.Outputs[0].Amount / rec.Inputs[0].Amount * yield));
+            made.Add((rec.Outputs[0].Item, take * rec.Outputs[0].Qty / rec.Inputs[0].Qty * yield));
         }
         return new FieldResult(taken, made);
     }

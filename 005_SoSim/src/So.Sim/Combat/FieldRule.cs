@@ -30,7 +30,7 @@ public static class FieldRule
     public static int StopsUpTo(So.Sim.Fitting.ModuleDef field, int rank)
     {
         if (field.Interdiction is not { } i || rank <= 0) return 0;
-        return rank < 5 || field.Type.Size < ModuleSize.Field ? Math.Min(i.MaxSizeClass, rank) : int.MaxValue;
+        return rank < 5 || field.Type.Size < ModuleSize.L ? Math.Min(i.MaxSizeClass, rank) : int.MaxValue;
     }
 
     /// <summary>The sentence DoCapture opens on - shared so the lab's 'the shell holds the ship'

@@ -41,7 +41,7 @@ public static class ReverseEngineering
         {
             if (!r.Id.StartsWith("adapt.", StringComparison.Ordinal) || r.Outputs.Count != 1)
                 continue;
-            var adapted = Modules.Find(r.Outputs[0].item);
+            var adapted = Modules.Find(r.Outputs[0].Item);
             if (adapted is null) continue;
             var origin = SourceOf(adapted);
             if (origin is null) continue;
@@ -65,20 +65,20 @@ public static class ReverseEngineering
     public static SocketStandard? TargetOf(ResearchDef p, CraftingCatalog c)
     {
         var r = p.Unlocks.Count == 1 ? c.Recipe(p.Unlocks[0]) : null;
-        return r?.Outputs?.Count == 1 && Modules.Find(r.Outputs[0].item) is { } m
+        return r?.Outputs?.Count == 1 && Modules.Find(r.Outputs[0].Item) is { } m
             ? m.Standard : null;
     }
 
     /// <summary>The reverse project drawing this module apart for this kit.</summary>
     public static ResearchDef? ProjectFor(CraftingCatalog c, string moduleId, SocketStandard own) =>
         c.ReverseProjects.FirstOrDefault(p =>
-            p.Inputs.Count == 1 && p.Inputs[0].item == moduleId
+            p.Inputs.Count == 1 && p.Inputs[0].Item == moduleId
             && TargetOf(p, c) == own);
 
     /// <summary>Why this man at this kit cannot take this module to pieces, or null.</summary>
     public static CraftRefusal? Refusal(ResearchDef p, CraftingCatalog c, SkillSet skills, SocketStandard own) =>
         !IsProject(p.Id) ? null
-        : skills.LiveRank(Id) < 1 ? CraftRefusal.MissingSkill
+        : skills.LiveRank(Id) < 1 ? CraftRefusal.NeedsSkill
         : TargetOf(p, c) != own ? CraftRefusal.WrongStandard
         : null;
 

@@ -152,7 +152,7 @@ public sealed class RigsDef
         : m.GridPu > 0 ? "grid output" : m.LongJumpSkip > 0 || m.ChainJumps > 0 || m.FuelUnits > 0 ? "jump range"
         : m.CloakStrength > 0 ? "a cloak" : m.Interdiction is not null ? "an interdiction field"
         : m.Dampener is not null ? "a drive dampener" : m.DampenerResist > 0 ? "a drive stabiliser"
-        : m.Type.Size is ModuleSize.Capital or ModuleSize.Corvette ? "a yard's work (xl and xxl)"
+        : m.Type.Size is ModuleSize.XL or ModuleSize.XXL ? "a yard's work (xl and xxl)"
         : m.HullBoost > 0 ? "hull strength" : !m.Id.StartsWith(ModulePrefix, StringComparison.Ordinal) ? "not a module" : "";
 
     /// <summary>The catalogue families one module belongs to, in catalogue order.</summary>
@@ -380,7 +380,7 @@ public sealed class RigsDef
     {
         if (recipe.Id.StartsWith(RerigPrefix, StringComparison.Ordinal)
             && (skills?.LiveRank(MasterRiggerId) ?? 0) >= 2)
-            return recipe.Inputs.Select(i => (i.Id, i.Amount * (i.Id == Scrap ? RerigShare : 1d))).ToArray();
+            return recipe.Inputs.Select(i => (i.Item, i.Qty * (i.Item == Scrap ? RerigShare : 1d))).ToArray();
         if (recipe.Id.StartsWith(BodgePrefix, StringComparison.Ordinal)
             && catalog.Recipe(recipe.Id[BodgePrefix.Length..]) is { } plain)
             return BodgeInputs(plain, catalog, BodgeShareFor(skills));
@@ -391,8 +391,8 @@ public sealed class RigsDef
     /// as scrap, the lines ordered by id.</summary>
     private static IReadOnlyList<(string Id, double Amount)> BodgeInputs(RecipeDef plain, CraftingCatalog catalog, double share)
     {
-        double value = plain.Inputs.Sum(i => i.Amount * catalog.UnitTonnes(i.Id)) * share;
-        var kept = plain.Inputs.Select(i => (i.Id, Math.Round(i.Amount * (1d - share), 4))).Where(l => l.Item2 > 0).ToList();
+        double value = plain.Inputs.Sum(i => i.Qty * catalog.UnitTonnes(i.Item)) * share;
+        var kept = plain.Inputs.Select(i => (i.Item, Math.Round(i.Qty * (1d - share), 4))).Where(l => l.Item2 > 0).ToList();
         double tonnes = Math.Round(value, 4);
         int scrap = kept.FindIndex(l => l.Id == Scrap);
         if (scrap >= 0) kept[scrap] = (Scrap, kept[scrap].Item2 + tonnes); else kept.Add((Scrap, tonnes));
@@ -402,7 +402,7 @@ public sealed class RigsDef
     /// <summary>The tech tier of a module: the tier of the recipe that builds it, else its own
     /// tier, at least 1.</summary>
     private static int TierOf(ModuleDef plain, CraftingCatalog catalog)
-        => catalog.Recipes.FirstOrDefault(r => r.Module && !r.Recycle && r.Outputs.Count == 1 && r.Outputs[0].Id == plain.Id)?.Tier
+        => catalog.Recipes.FirstOrDefault(r => r.Module && !r.Recycle && r.Outputs.Count == 1 && r.Outputs[0].Item == plain.Id)?.Tier
            ?? Math.Max(1, ModuleTier.Of(plain));
 
     /// <summary>The generated recipe for an unrig, bodge, rig or re-rig job id; null for any
@@ -420,7 +420,7 @@ public sealed class RigsDef
         {
             // A bodge: the plain module's recipe on the bodge's inputs, made at the rigshop.
             if (catalog.Recipe(id[BodgePrefix.Length..]) is not { } plain || !plain.Module || plain.Recycle || plain.Original || plain.Kit || plain.Hull != "" || plain.Id.StartsWith(BodgePrefix, StringComparison.Ordinal)
-                || plain.Outputs.Count != 1 || plain.Outputs[0].Amount != 1d || Modules.Find(plain.Outputs[0].Id) is not { } outPlain || NeverRigged(outPlain).Length > 0) return null;
+                || plain.Outputs.Count != 1 || plain.Outputs[0].Qty != 1d || Modules.Find(plain.Outputs[0].Item) is not { } outPlain || NeverRigged(outPlain).Length > 0) return null;
             // The product is the bodged module's fitted id.
             return plain with { Id = id, Name = "Bodge " + outPlain.Name, Facility = Facility, Skill = CheapSubstitutesId, SkillRank = 1, Starter = true,
                 Inputs = BodgeInputs(plain, catalog, BodgeShares[0]), Outputs = new[] { (RigId(outPlain.Id, BodgeCode, (int)Math.Round(BodgeHours[0] * 3600d)), 1d) } };

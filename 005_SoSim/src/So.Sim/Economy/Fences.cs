@@ -147,7 +147,7 @@ public static class Fences
                 Ask: 0, catalog.ContrabandBand.Consumer
                     * commodity.Price * Premium(site.Place, EconomyCatalog.ClassNumber(commodity.ClassIn(site.Origin))),
                 Qh: catalog.GoodsQhValue / commodity.Price * qh,
-                Floor: catalog.GoodsFloor, Beta: catalog.GoodsBeta, Weight: 0)
+                Floor: catalog.GoodsFloor, Beta: catalog.GoodsBeta, StockMax: 0)
             { Fence = true });
         }
         return lines;

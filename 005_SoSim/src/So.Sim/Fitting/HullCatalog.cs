@@ -340,7 +340,7 @@ public static class HullCatalog
             DetectionKm = s.Detection,
             FuelCapacity = s.Jumps * burn,
             FuelPerJump = burn,
-            Defense = new DefenseStats(s.Shield, s.Shield * s.Regen, s.Armour, s.Hull, s.HitRadius)
+            Defenses = new DefenseStats(s.Shield, s.Shield * s.Regen, s.Armour, s.Hull, s.HitRadius)
             {
                 RegrowthPerSecond = s.Standard == "organic" ? 0.005 : 0.0,
             },

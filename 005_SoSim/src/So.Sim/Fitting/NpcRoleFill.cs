@@ -138,7 +138,7 @@ public static class NpcRoleFill
 
         if (hull.ClassName == "tender")
         {
-            Swap(s => s.Accepts.Any(a => a.Kind == ModuleKind.Bay && a.Size >= ModuleSize.Medium), "escort_berth");
+            Swap(s => s.Accepts.Any(a => a.Kind == ModuleKind.Bay && a.Size >= ModuleSize.M), "escort_berth");
         }
 
         if (hull.Faction == "tithers" || hull.Maker.Contains("Slagpit", StringComparison.Ordinal))

@@ -26,7 +26,7 @@ public static class VolumeBuilder
         if (spare.Length == 0) return template;
         var largest = spare.Max(x => x.Socket.Accepts.Max(a => a.Size));
         var outp = template.ToList();
-        if (largest > ModuleSize.S0)
+        if (largest > ModuleSize.S)
         {
             // Drive tank: the last of the largest sockets, one size down.
             var (s, i) = spare.Last(x => x.Socket.Accepts.Max(a => a.Size) == largest);

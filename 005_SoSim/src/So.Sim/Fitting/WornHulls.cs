@@ -64,7 +64,7 @@ public static class WornHulls
         Name = h.Name + " (worn)",
         Price = (long)Math.Round(h.Price * ConditionShare, MidpointRounding.AwayFromZero),
         FittedThrust = h.FittedThrust * Wear,
-        Defense = h.Defenses with { ShieldMax = h.Defenses.ShieldMax * Wear, ArmourMax = h.Defenses.ArmourMax * Wear, HullMax = h.Defenses.HullMax * Wear },
+        Defenses = h.Defenses with { ShieldMax = h.Defenses.ShieldMax * Wear, ArmourMax = h.Defenses.ArmourMax * Wear, HullMax = h.Defenses.HullMax * Wear },
     };
 
     /// <summary>The overhaul ledger price Δ: plain price − the hull's own price, +5% of plain.</summary>

@@ -30,7 +30,7 @@ public static class Depreciation
 
     /// <summary>Hollis & Venn keep an office at the higher market classes held by sol, league or independent, and at ports held by league or independent.</summary>
     public static bool IsOffice(So.Sim.Economy.MarketClass cls, string holder) =>
-        cls is So.Sim.Economy.MarketClass.Trading or So.Sim.Economy.MarketClass.Industrial or So.Sim.Economy.MarketClass.Primary ? holder is "sol" or "league" or "independent" : cls == So.Sim.Economy.MarketClass.Port && holder is "league" or "independent";
+        cls is So.Sim.Economy.MarketClass.Hub or So.Sim.Economy.MarketClass.Capital ? holder is "sol" or "league" or "independent" : cls == So.Sim.Economy.MarketClass.Port && holder is "league" or "independent";
     /// <summary>A contract window within this many jumps of the line's work opens the line.</summary>
     public const int OfficeReach = 20;
     /// <summary>A refused contract is posted again after this many days.</summary>

@@ -303,7 +303,7 @@ public static class Licensing
         if (hull.Tier <= 0 || hull.IsCraft) return rows;            // docs/16 - EVA is no licence
 
         var cell = PilotingCell(hull.Tier);
-        rows.Add(new ReadyRow(ReadyRowKind.Cell, skills.LiveRank(cell) >= 1, cell, 1, HullFamily.None, hull.Tier));
+        rows.Add(new ReadyRow(ReadyRowKind.Piloting, skills.LiveRank(cell) >= 1, cell, 1, HullFamily.None, hull.Tier));
         rows.Add(new ReadyRow(ReadyRowKind.Training, training.Has(hull.Family, hull.Tier), "",
             0, hull.Family, hull.Tier, training.Xp(hull.Family, hull.Tier), HullTraining.Needed(hull.Tier)));
         if (RoleCells.TryGetValue(hull.ClassName, out var groups))
@@ -311,11 +311,11 @@ public static class Licensing
             {
                 var any = group.Any(cell => Meets(skills, cell.Skill, cell.Rank));
                 var shown = any ? group.First(cell => Meets(skills, cell.Skill, cell.Rank)) : group[0];
-                rows.Add(new ReadyRow(ReadyRowKind.RoleAny, any, shown.Skill, shown.Rank, HullFamily.None, hull.Tier));
+                rows.Add(new ReadyRow(ReadyRowKind.Skill, any, shown.Skill, shown.Rank, HullFamily.None, hull.Tier));
             }
 
         if (OtherSkill(hull.Tier) is var (skill, rank))
-            rows.Add(new ReadyRow(ReadyRowKind.Qualification, skills.LiveRank(skill) >= rank,
+            rows.Add(new ReadyRow(ReadyRowKind.OtherSkill, skills.LiveRank(skill) >= rank,
                 skill, rank, HullFamily.None, hull.Tier));
         if (hull.Tier >= 2)
             rows.Add(new ReadyRow(ReadyRowKind.Papers, PapersHeld(hull, training, standing),
@@ -356,7 +356,7 @@ public static class Licensing
     {
         foreach (var row in ReadyToFly(target, skills, training, standing))
         {
-            if (row.Met || row.Kind is not (ReadyRowKind.Cell or ReadyRowKind.RoleAny or ReadyRowKind.Qualification)) continue;
+            if (row.Met || row.Kind is not (ReadyRowKind.Piloting or ReadyRowKind.Skill or ReadyRowKind.OtherSkill)) continue;
             var def = skills.Catalog.Find(row.Skill);
             if (def is { Live: true } && skills.Rank(row.Skill) < Math.Min(row.Rank, def.MaxRank))
                 return (row.Skill, Math.Min(row.Rank, def.MaxRank));

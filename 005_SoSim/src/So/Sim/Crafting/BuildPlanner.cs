@@ -37,14 +37,14 @@ public static class BuildPlanner
         IReadOnlyList<(string Item, int Runs)>? extras = null)
     {
         RecipeDef? r = c.Recipe(target);
-        if (r is null || r.Recycle || r.Original) return new(CraftRefusal.UnknownRecipe, [], []);
-        if (runs < 1 || runs > c.MaxRuns) return new(CraftRefusal.BadCount, [], []);
+        if (r is null || r.Recycle || r.Original) return new(CraftRefusal.Unknown, [], []);
+        if (runs < 1 || runs > c.MaxRuns) return new(CraftRefusal.BadRuns, [], []);
         if (!r.Starter && !ctx.Known.Contains(r.Id)) return new(CraftRefusal.NotKnown, [], []);
         if (!CraftingCatalog.CombineAllowed(r, ctx.Skills) || (r.Skill.Length > 0 && (ctx.Skills?.LiveRank(r.Skill) ?? 0) < r.SkillRank) ||
             (r.Kit && !IndustryRules.KitAllowed(r.Tier, ctx.Skills)) ||
             (r.Hull.Length > 0 && !IndustryRules.HullAllowed(r.Tier, ctx.Skills)) || !ModuleLines.Allowed(r, ctx.Skills))
-            return new(CraftRefusal.SkillMissing, [], []);
-        if (runs > ModuleLines.RunCap(r, ctx.Skills, c)) return new(CraftRefusal.BadCount, [], []);
+            return new(CraftRefusal.NeedsSkill, [], []);
+        if (runs > ModuleLines.RunCap(r, ctx.Skills, c)) return new(CraftRefusal.BadRuns, [], []);
         if (r.Hull.Length > 0 ? ctx.HullFacility == HullFacility.None : !ctx.Facilities.Contains(r.Facility)) return new(CraftRefusal.NoFacility, [], []);
 
         var stock = new Dictionary<string, double>(StringComparer.Ordinal);
@@ -81,9 +81,9 @@ public static class BuildPlanner
         foreach (var (item, n) in extras ?? [])
         {
             RecipeDef? ex = c.Recipe(item);
-            if (ex is null || ex.Hull.Length > 0 || ex.Recycle || ex.Original || n < 1) return new(CraftRefusal.UnknownRecipe, [], []);
+            if (ex is null || ex.Hull.Length > 0 || ex.Recycle || ex.Original || n < 1) return new(CraftRefusal.Unknown, [], []);
             if (!ex.Starter && !ctx.Known.Contains(ex.Id)) return new(CraftRefusal.NotKnown, [], []);
-            if (!ModuleLines.Allowed(ex, ctx.Skills) || (ex.Skill.Length > 0 && (ctx.Skills?.LiveRank(ex.Skill) ?? 0) < ex.SkillRank)) return new(CraftRefusal.SkillMissing, [], []);
+            if (!ModuleLines.Allowed(ex, ctx.Skills) || (ex.Skill.Length > 0 && (ctx.Skills?.LiveRank(ex.Skill) ?? 0) < ex.SkillRank)) return new(CraftRefusal.NeedsSkill, [], []);
             if (!ctx.Facilities.Contains(ex.Facility)) return new(CraftRefusal.NoFacility, [], []);
             foreach (var (ing, q) in CraftingCatalog.Inputs(ex, n, ctx.Skills)) NeedOver(ing, q, 1);
             AddStep(ex.Id, n);
@@ -134,7 +134,7 @@ public static class BuildPlanner
         // fee is due per hull built.
         Fitting.HullDef? hd = r.Hull.Length > 0 ? Fitting.Hulls.Find(r.Hull) : null;
         BuildStep assembly = steps[^1];
-        return new(CraftRefusal.Ok, steps, missingList)
+        return new(CraftRefusal.None, steps, missingList)
         {
             Seconds = steps.Sum(s => s.Seconds),
             MaterialValue = Math.Round(materialValue, 2),

@@ -267,7 +267,7 @@ public sealed record ColonyRules
 	public static MarketClass? MarketClassOf(ColonyTier tier) => tier switch
 	{
 		ColonyTier.Outpost => MarketClass.Outpost,
-		ColonyTier.Settlement => MarketClass.Settlement,
+		ColonyTier.Settlement => MarketClass.Outpost,
 		ColonyTier.Colony => MarketClass.Colony,
 		_ => null,
 	};

@@ -58,7 +58,7 @@ public static class Underworld
             }).ToList();
             cand.AddRange(hush.Select(m => new OfferPoint(m.SystemId, m.BodyId, web, "hush")));
             if (hush.Count < MinHushPerRing)
-                foreach (var m in local.Where(m => m.Class <= MarketClass.Low
+                foreach (var m in local.Where(m => m.Class <= MarketClass.Colony
                                 && !hush.Contains(m)
                                 && galaxy.Find(m.SystemId) is { } sys && sys.Security < FallbackSecurity
                                 && sys.Bodies.FirstOrDefault(b => b.Id == m.BodyId) is { } body

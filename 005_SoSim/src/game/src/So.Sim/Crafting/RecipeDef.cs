@@ -14,8 +14,8 @@ public sealed record RecipeDef(
     double Seconds,
     bool Starter,
     bool Module,
-    IReadOnlyList<(string Item, double Units)> Inputs,
-    IReadOnlyList<(string Item, double Units)> Outputs)
+    IReadOnlyList<(string Item, double Qty)> Inputs,
+    IReadOnlyList<(string Item, double Qty)> Outputs)
 {
     public int Combine { get; init; } = -1;
     public string Skill { get; init; } = "";

@@ -9,7 +9,7 @@ public sealed record ResearchDef(
     int Tier,
     double Complexity,
     IReadOnlyList<string> Needs,
-    IReadOnlyList<(string Item, double Units)> Inputs,
+    IReadOnlyList<(string Item, double Qty)> Inputs,
     IReadOnlyList<string> Unlocks)
 {
     /// <summary>Research track; "industry" unless set.</summary>
