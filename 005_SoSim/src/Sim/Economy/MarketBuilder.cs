@@ -112,7 +112,7 @@ public static class MarketBuilder
         if (farmed || world.Any(x => x.Class == PlanetClass.Garden)) tags.Add("farm");
         if (farmed) tags.Add("ocean");
         if (world.Any(x => x.Class == PlanetClass.Garden)) tags.Add("garden");
-        if (world.Any(x => x.Class is PlanetClass.GasGiant or PlanetClass.IceGiant or PlanetClass.Babel) ||
+        if (world.Any(x => x.Class is PlanetClass.Giant or PlanetClass.IceGiant or PlanetClass.Babel) ||
             (!s.HandBuilt && s.Belts.Any(x => x.Mix.Length > 3 && x.Mix[3] > 0.0))) tags.Add("ice");
         // Worked stars buy material drawn from across the web, so they carry
         // the sink for it even where there is no field in this system's

@@ -57,7 +57,7 @@ public static class WorldFit
     /// "sol".</summary>
     public static double For(string people, SystemBody b)
     {
-        if (b.Kind == BodyKind.Station || b.Class == PlanetClass.Unknown) return 0;
+        if (b.Kind == BodyKind.Station || b.Class == PlanetClass.None) return 0;
         if (HabitatOf(people) is Habitat h) return ForHabitat(h, b);
         var thermal = ThermalOf(b);
         bool meso = thermal is ThermalClass.Meso or ThermalClass.CryoMeso;
@@ -93,7 +93,7 @@ public static class WorldFit
     /// <summary>Fit of one world to one habitat-raised class, in [0,1].</summary>
     public static double ForHabitat(Habitat h, SystemBody b)
     {
-        if (b.Kind == BodyKind.Station || b.Class == PlanetClass.Unknown) return 0;
+        if (b.Kind == BodyKind.Station || b.Class == PlanetClass.None) return 0;
         var thermal = ThermalOf(b);
         return h switch
         {
@@ -140,7 +140,7 @@ public static class WorldFit
         };
 
     private static SizeClass SizeOf(SystemBody b) =>
-        b.Size == SizeClass.Unknown ? Classification.SizeOf(b.Class, b.Radius) : b.Size;
+        b.Size == SizeClass.None ? Classification.SizeOf(b.Class, b.Radius) : b.Size;
 
     /// <summary>The verdict word as text.</summary>
     public static string Word(FitWord w) => w switch

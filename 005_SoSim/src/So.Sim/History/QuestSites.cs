@@ -241,7 +241,7 @@ public static class QuestSites
 
     public static bool OutpostWorld(SystemBody b) =>
         (b.Kind is BodyKind.Planet or BodyKind.Moon)
-        && (b.Class is PlanetClass.Rocky or PlanetClass.Barren or PlanetClass.Desert or PlanetClass.Ice);
+        && (b.Class is PlanetClass.Rock or PlanetClass.Barren or PlanetClass.Desert or PlanetClass.Ice);
 
     static IEnumerable<uint> Systems(Galaxy g) =>
         Enumerable.Range(0, g.AllCount).Select(i => (uint)i).Where(g.IsOpenSpace);

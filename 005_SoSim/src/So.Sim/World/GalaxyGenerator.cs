@@ -797,8 +797,8 @@ public static class GalaxyGenerator
         switch (band)
         {
             case 0: odds = [(PlanetClass.Desert, 25), (PlanetClass.Eyeball, 20), (PlanetClass.Carbon, 15), (PlanetClass.Rock, 15), (PlanetClass.Shattered, 15), (PlanetClass.PuffyGiant, 5), (PlanetClass.HotGiant, 5)]; break;
-            case 1: odds = [(PlanetClass.Eyeball, 25), (PlanetClass.Lava, 25), (PlanetClass.Rock, 15), (PlanetClass.Ocean, 15), (PlanetClass.Steam, 10), (PlanetClass.WarmGiant, 5), (PlanetClass.Toxic, luminous ? 5 : 0)]; break;
-            case 2: odds = [(PlanetClass.Eyeball, 15), (PlanetClass.WarmGiant, 15), (PlanetClass.Lava, 15), (PlanetClass.Ocean, 15), (PlanetClass.Garden, 15), (PlanetClass.Ice, 10), (PlanetClass.Toxic, luminous ? 10 : 0), (PlanetClass.MiniNeptune, 5)]; break;
+            case 1: odds = [(PlanetClass.Eyeball, 25), (PlanetClass.Lava, 25), (PlanetClass.Rock, 15), (PlanetClass.Ocean, 15), (PlanetClass.Steam, 10), (PlanetClass.WarmGiant, 5), (PlanetClass.ToxicGreenhouse, luminous ? 5 : 0)]; break;
+            case 2: odds = [(PlanetClass.Eyeball, 15), (PlanetClass.WarmGiant, 15), (PlanetClass.Lava, 15), (PlanetClass.Ocean, 15), (PlanetClass.Garden, 15), (PlanetClass.Ice, 10), (PlanetClass.ToxicGreenhouse, luminous ? 10 : 0), (PlanetClass.MiniNeptune, 5)]; break;
             case 3: odds = [(PlanetClass.Frozen, 30), (PlanetClass.MiniNeptune, 25), (PlanetClass.Eyeball, 15), (PlanetClass.Methane, 15), (PlanetClass.Ocean, 10), (PlanetClass.PuffyGiant, 5)]; break;
             default: odds = [(PlanetClass.MiniNeptune, 35), (PlanetClass.Methane, 30), (PlanetClass.Frozen, 15), (PlanetClass.Eyeball, 15), (PlanetClass.Cryo, 5)]; break;
         }

@@ -107,11 +107,11 @@ public static partial class SpaceFields
                 }
                 case "null_zone":
                     // Not the null nebula - that one is a cloud. This is a hole in open space.
-                    placed.Add(new SpaceField(ph, FieldKind.Null, Place(s, placed, 3000, ref rng), 3000, seed) { Edge = 600 });
+                    placed.Add(new SpaceField(ph, FieldKind.NullZone, Place(s, placed, 3000, ref rng), 3000, seed) { Edge = 600 });
                     break;
                 case "time_pocket":
                     // A bubble of slow time.
-                    placed.Add(new SpaceField(ph, FieldKind.Pocket, Place(s, placed, 2500, ref rng), 2500, seed) { Rate = 0.5, Edge = 500 });
+                    placed.Add(new SpaceField(ph, FieldKind.TimePocket, Place(s, placed, 2500, ref rng), 2500, seed) { Rate = 0.5, Edge = 500 });
                     break;
                 case "gravity_eddy":
                     // The sign of the eddy comes from the seed.

@@ -121,7 +121,7 @@ public static partial class SpaceFields
                     { Length = StarBody.BaseRadius(s.Star), Speed = 450, HalfWidth = 2500, Dps = 7, Rate = 2.2, Edge = 0,
                       Period = (6L + (long)(rng.NextDouble() * 4d)) * 60L * min, Warning = 30L * min };
             case "wrong_dark":
-                return new SpaceField(id, FieldKind.Null, Place(s, placed, 3500, ref rng), 3500, seed) { Edge = 700 };
+                return new SpaceField(id, FieldKind.NullZone, Place(s, placed, 3500, ref rng), 3500, seed) { Edge = 700 };
             case "ash_bloom":
             {
                 var variant = NebulaVariants.Of(s, id, null, true);
@@ -130,7 +130,7 @@ public static partial class SpaceFields
                     { Period = 6L * min, Dps = 1.2, Edge = 1000, Variant = variant };
             }
             case "slow_hour":
-                return new SpaceField(id, FieldKind.Pocket, Place(s, placed, 2200, ref rng), 2200, seed)
+                return new SpaceField(id, FieldKind.TimePocket, Place(s, placed, 2200, ref rng), 2200, seed)
                     { Rate = 0.25, Edge = 500 };
             case "shifting_gate":
                 return new SpaceField(id, FieldKind.Gate, Place(s, placed, 4900, ref rng), 900, seed)

@@ -9,6 +9,8 @@ public enum StrangeKind : byte
 	GiantNeutronPair = 8, ContactBinary = 9, StarBlackHole = 10,
 	Grinder = 11, Cinder = 12, RubbleSea = 13, CometCloud = 14,
 	BlackShore = 15, OrphanMoons = 16, SleepingHole = 17, VoidCell = 18, GraveyardDrift = 19,
+	OceanPlanet = 20, WaterWorlds = 21, WaterfallPlanet = 22, CoastalIsland = 23, FrozenOcean = 24, PeopleSystem = 25, RefugeeConvoy = 26,
+	ImpactCrater = 27, LavaFountain = 28, CidStar = 29, FacFinger = 30, FlareStar = 31, DerelictCluster = 32, ShipGraveyard = 33, Boneyard = 34, DarkDrift = 35,
 }
 
 public static partial class StrangeKinds

@@ -186,7 +186,7 @@ public sealed class TitanRoute
             }
         }
 
-        bool cool(uint s) => g.StarOf(s) is StarClass.Red or StarClass.Orange or StarClass.Giant;
+        bool cool(uint s) => g.StarOf(s) is StarClass.M or StarClass.K or StarClass.Giant;
 
         Vec2 pos(uint s) => g.Locate(s)?.Item2 ?? Vec2.Zero;
 

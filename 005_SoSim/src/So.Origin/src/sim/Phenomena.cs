@@ -41,13 +41,13 @@ public static class Phenomena
     /// Every phenomenon the simulation knows about.
     public static readonly IReadOnlyList<Phenomenon> Catalogue =
     [
-        new("accreting_black_hole", "sinkhole", "black holes", 3, StarClass.black_hole),
-        new("dormant_black_hole", "quiet sink", "black holes", 3, StarClass.black_hole),
+        new("accreting_black_hole", "sinkhole", "black holes", 3, StarClass.BlackHole),
+        new("dormant_black_hole", "quiet sink", "black holes", 3, StarClass.BlackHole),
         new("micro_black_hole", "pinhole", "black holes", 2),
 
-        new("pulsar", "lighthouse", "dead stars", 3, StarClass.neutron_star),
-        new("magnetar", "screamer", "dead stars", 4, StarClass.neutron_star),
-        new("microquasar", "searchlight", "dead stars", 4, StarClass.neutron_star),
+        new("pulsar", "lighthouse", "dead stars", 3, StarClass.NeutronStar),
+        new("magnetar", "screamer", "dead stars", 4, StarClass.NeutronStar),
+        new("microquasar", "searchlight", "dead stars", 4, StarClass.NeutronStar),
 
         new("flare_star", "spitter", "space weather", 1, StarClass.M),
         new("ion_storm", "static front", "space weather", 1),
@@ -77,7 +77,7 @@ public static class Phenomena
 
         // the Undertow, and the black widow, a later draw of its own
         new("the_undertow", "the Undertow", "black holes", 5),
-        new("black_widow", "widow's wake", "dead stars", 4, StarClass.neutron_star) { Later = true, Share = 0.002 },
+        new("black_widow", "widow's wake", "dead stars", 4, StarClass.NeutronStar) { Later = true, Share = 0.002 },
 
         // the first catalog's later-ones
         new("eclipsing_binary", "the dead hour", "space weather", 2) { Later = true, Share = 0.01 },
@@ -85,14 +85,14 @@ public static class Phenomena
         new("flux_tube", "flux tube", "space weather", 2) { Later = true, Share = 0.01 },
         new("polarity_line", "polarity line", "strange space", 2) { Later = true, Share = 0.01 },
         new("herbig_spears", "Herbig spears", "gas and dust", 3) { Later = true, Share = 0.005 },
-        new("recurrent_nova", "recurrent nova", "space weather", 3, StarClass.white_dwarf) { Later = true, Share = 0.005 },
+        new("recurrent_nova", "recurrent nova", "space weather", 3, StarClass.WhiteDwarf) { Later = true, Share = 0.005 },
         new("wrong_dark", "the wrong dark", "strange space", 3) { Later = true, Share = 0.005 },
         new("ash_bloom", "ash bloom", "gas and dust", 2) { Later = true, Share = 0.01 },
         new("slow_hour", "the slow hour", "strange space", 3) { Later = true, Share = 0.005 },
         new("shifting_gate", "shifting gate", "strange space", 4) { Later = true, Share = 0.002 },
 
         // the last stretch of the catalog, the rarest things there
-        new("quark_star", "strange star", "dead stars", 5, StarClass.neutron_star) { Elder = true },
+        new("quark_star", "strange star", "dead stars", 5, StarClass.NeutronStar) { Elder = true },
         new("white_hole", "the fountain", "strange space", 5) { Elder = true },
         new("cosmic_string", "the thread", "strange space", 5) { Elder = true },
         new("dyson_fragment", "shell ribs", "old works", 4) { Elder = true },

@@ -38,7 +38,7 @@ public static class Shrouds
 
     public static bool Eligible(StarSystem s)
         => s.Id != 0 && !s.HandBuilt && s.Security < BelowSecurity && s.Sites.Count == 0
-           && s.Star is not StarClass.BlackHole and not StarClass.Neutron
+           && s.Star is not StarClass.BlackHole and not StarClass.NeutronStar
            && s.Archetype is not (Archetype.Home or Archetype.Passage or Archetype.Hub)
            && s.SectorRadius >= 12_000;
 

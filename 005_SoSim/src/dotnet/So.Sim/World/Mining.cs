@@ -352,7 +352,7 @@ public sealed partial class SectorWorld
 
         for (int k = 0; k < fit.Lasers.Count; k++)
         {
-            if (jammed || disrupted == HackSystem.Beams) continue;
+            if (jammed || disrupted == HackSystem.Lasers) continue;
             if (!handshakeOk && fit.Handshakes(fit.Lasers[k])) continue;
             int victim = _locks.Count == 0 ? target : TurretTarget(i, target, fit.Lasers[k]);
             if (victim < 0 && rock >= 0)
@@ -398,7 +398,7 @@ public sealed partial class SectorWorld
             if (cooldowns[x] != 0) continue;
             if (!handshakeOk && fit.Handshakes(fit.Drivers[x])) continue;
             if (disrupted is HackSystem system
-                && system == (Hacking.IsLauncher(fit.Drivers[x].Module.Driver) ? HackSystem.Launchers : HackSystem.Drivers))
+                && system == (Hacking.IsLauncher(fit.Drivers[x].Module.Driver) ? HackSystem.Missiles : HackSystem.Guns))
                 continue;
             if (!AmmoReady(i, x, out int round)) continue;
 

@@ -48,7 +48,7 @@ public readonly record struct SystemYield(
                 case PlanetClass.Rock or PlanetClass.Iron or PlanetClass.ToxicGreenhouse
                     or PlanetClass.Carbon or PlanetClass.Desert:
                     var th = Colonies.WorldFit.ThermalOf(b);
-                    if (th is ThermalClass.Cold or ThermalClass.Frozen) c += w; else r += w;
+                    if (th is ThermalClass.Psychro or ThermalClass.HypoPsychro) c += w; else r += w;
                     break;
                 case >= PlanetClass.HotGiant and <= PlanetClass.IceGiant: gi += w; break;
             }

@@ -269,7 +269,7 @@ public static class OriginRegions
         }
         bodies.Add(new SystemBody(13u, "Clockface Inner", BodyKind.Planet, PlanetClass.Barren, Snap(Dir(FixedAngle.FromDegrees(210.0)) * 5600.0), 420.0, true, 0u, false, false));
         bodies.Add(new SystemBody(14u, "Clockface Even", BodyKind.Planet, PlanetClass.Desert, Snap(Dir(FixedAngle.FromDegrees(330.0)) * 14000.0), 560.0, true, 0u, false, false));
-        bodies.Add(new SystemBody(15u, "Clockface Outer", BodyKind.Planet, PlanetClass.GasGiant, Snap(Dir(FixedAngle.FromDegrees(150.0)) * 22400.0), 1500.0, true, 0u, false, false));
+        bodies.Add(new SystemBody(15u, "Clockface Outer", BodyKind.Planet, PlanetClass.Giant, Snap(Dir(FixedAngle.FromDegrees(150.0)) * 22400.0), 1500.0, true, 0u, false, false));
         var field = new AsteroidFieldSpec(
             0x434C4F434B464143UL,
             Snap(Dir(FixedAngle.FromDegrees(90.0)) * 11800.0),
@@ -459,7 +459,7 @@ public static class OriginRegions
             (StarClass.A, 2.0),
             (StarClass.BrownDwarf, 6.0),
             (StarClass.WhiteDwarf, 5.0),
-            (StarClass.RedGiant, 2.0)
+            (StarClass.Giant, 2.0)
         ];
         double roll = rng.NextDouble() * table.Sum(t => t.Weight);
         foreach (var (star, weight) in table)

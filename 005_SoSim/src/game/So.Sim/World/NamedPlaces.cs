@@ -471,7 +471,7 @@ public static class NamedPlaces
         }
 
         var worlds = sys.Bodies.Where(b => b.Kind is BodyKind.Planet or BodyKind.Moon).ToList();
-        if (worlds.Any(b => b.Class is PlanetClass.Temperate or PlanetClass.Earthlike))
+        if (worlds.Any(b => b.Class is PlanetClass.Garden))
             return new Found(FactKind.Garden, "", "its living world", false);
         if (worlds.Any(b => b.Class == PlanetClass.Ocean))
             return new Found(FactKind.Ocean, "", "its ocean world", false);
