@@ -1,3 +1,5 @@
+using So.Sim.Logistics;
+
 namespace So.Sim.World;
 
 /// <summary>

@@ -22,7 +22,7 @@ public sealed class Galaxy
 
     /// <summary>The launch galaxy. Whoever asks first builds it, and everything after
     /// reads that.</summary>
-    public static Galaxy Launch => _launch ??= GalaxyGenerator.Generate(LaunchSeed, expensive: true);
+    public static Galaxy Launch => _launch ??= GalaxyGenerator.Generate(LaunchSeed, teachingSinkholeAtWolf359: true);
 
     /// <summary>The launch galaxy WITHOUT building it — null until something has built
     /// or handed one over.</summary>

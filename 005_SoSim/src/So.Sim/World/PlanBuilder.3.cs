@@ -112,7 +112,7 @@ internal sealed partial class PlanBuilder
         {
             var reach = BridgeGates.DonationReach(_asked);
             backbone = new int[n];
-            foreach (var bridgeEnd in bridges.SelectMany(b => new int[] { b.TipA, b.TipB })
+            foreach (var bridgeEnd in bridges.SelectMany(b => new int[] { (int)b.TipA, (int)b.TipB })
                 .Where(v => pins[v] != PlanPin.None && pins[v] != PlanPin.FrontierBeacon)
                 .Distinct())
             {
@@ -256,6 +256,75 @@ internal sealed partial class PlanBuilder
             }
             return (holder, power, names.ToArray(), parent.ToArray());
         }
+
+        // A system joins a holder.
+        void Claim(int k, int h, PlanPower p)
+        {
+            holder[k] = (ushort)h;
+            power[k] = p;
+        }
+
+        // Spreads a holder from a system along the lanes, nearest first, over unheld
+        // systems it may enter, until it holds count more; what it takes goes to placed.
+        void Grow(int from, int count, int h, PlanPower p, Func<int, bool> may, List<int>? placed)
+        {
+            if (from < 0) return;
+            var seen = new HashSet<int> { from };
+            var queue = new Queue<int>();
+            queue.Enqueue(from);
+            var taken = 0;
+            if (holder[from] == 0 && may(from)) { Claim(from, h, p); placed?.Add(from); taken++; }
+            while (queue.Count > 0 && taken < count)
+            {
+                var v = queue.Dequeue();
+                for (var e = start[v]; e < start[v + 1] && taken < count; e++)
+                {
+                    var u = to[e];
+                    if (!seen.Add(u) || holder[u] != 0 || !may(u)) continue;
+                    Claim(u, h, p);
+                    placed?.Add(u);
+                    taken++;
+                    queue.Enqueue(u);
+                }
+            }
+        }
+
+        // A web's system the test takes, on the wall of held space where there is one
+        // (an unheld system beside a held one), picked by its salted key; -1 for none.
+        int FindWall(ulong salt, Func<int, bool> test, int w)
+        {
+            int wall = -1, any = -1;
+            ulong wallKey = ulong.MaxValue, anyKey = ulong.MaxValue;
+            for (var i = w < originFirst.Length ? originFirst[w] : n; i < n && web[i] == w; i++)
+            {
+                if (!test(i)) continue;
+                var key = PlanMath.Mix(_seed, salt, (ulong)i);
+                if (key < anyKey) { anyKey = key; any = i; }
+                var onWall = false;
+                for (var e = start[i]; e < start[i + 1] && !onWall; e++) onWall = holder[to[e]] != 0;
+                if (onWall && key < wallKey) { wallKey = key; wall = i; }
+            }
+            return wall >= 0 ? wall : any;
+        }
+
+        // Of the systems in bands lo..hi, how many in a thousand are held.
+        int Fraction(int lo, int hi)
+        {
+            int all = 0, held = 0;
+            for (var i = 0; i < n; i++)
+            {
+                if (band[i] < lo || band[i] > hi) continue;
+                all++;
+                if (holder[i] != 0) held++;
+            }
+            return all == 0 ? 1000 : (int)(held * 1000L / all);
+        }
+
+        // The web a system belongs to.
+        int HomeAt(int k) => web[k];
+
+        // The system a pirate power seats in: its pinned landmark.
+        uint Lair(PiratePower p) => pins.First(q => q.Name == p.Seat).System;
     }
 
     private static string[] ArmNames(int[] x, int[] y, sbyte[] arm, int centreX, int centreY)
@@ -339,24 +408,24 @@ internal sealed partial class PlanBuilder
     private static readonly PlanTheme[] OriginThemes = { PlanTheme.HomeReaches, PlanTheme.ColdLattice, PlanTheme.OldReef };
 
     /// <summary>Adds a plain region of the given zone and returns its index.</summary>
-    private int AddRegion(PlanZone zone)
+    private int NewRegion(PlanZone zone)
     {
         _regions.Add(new PlanRegion(zone, PlanTheme.Plain, 0, 0));
         return _regions.Count - 1;
     }
 
     /// <summary>Restricts a candidate list to nodes that are still alive.</summary>
-    private List<int> Alive(IEnumerable<int> nodes) => nodes.Where(n => _dead[n]==false).ToList();
+    private List<int> LiveNodes(IEnumerable<int> nodes) => nodes.Where(n => _dead[n]==false).ToList();
     /// <summary>Predicate adapter for the registered-nucleus zone.</summary>
-    private bool InZone_Nucleus_Registered(int n) => _nodeZone[n] == PlanZone.Nucleus;
+    private bool InNucleus(int n) => _nodeZone[n] == PlanZone.Nucleus;
     /// <summary>Predicate: true for nodes that belong to any zone other than the nucleus.</summary>
-    private bool NonNucleusNode(int n) => _nodeZone[n]!=PlanZone.Nucleus;
+    private bool InBar(int n) => _nodeZone[n]!=PlanZone.Nucleus;
     /// <summary>Returns the undirected adjacency list of node n.</summary>
     private IEnumerable<int> Neighbours(int n) => _adj[n];
     /// <summary>Returns the index of the region assigned to node m.</summary>
     private int RegionOf(int m) => _regionOf[m];
     /// <summary>Returns a list of member-node lists indexed by region; dead nodes and those without a region assignment are excluded.</summary>
-    private List<int>[] Members()
+    private List<int>[] RegionMembers()
     {
         var m = new List<int>[_regions.Count];
         for (var r = 0; r < m.Length; r++) m[r] = new List<int>();

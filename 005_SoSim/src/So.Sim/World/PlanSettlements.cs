@@ -25,4 +25,11 @@ public readonly record struct PlanBridge(
 /// <summary>
 /// A named pin on a system of the plan.
 /// </summary>
-public readonly record struct PlanPin(string Name, uint System);
+public readonly record struct PlanPin(string Name, uint System)
+{
+    /// <summary>No pin: what a system no landmark stands on reads.</summary>
+    public static readonly PlanPin None = default;
+
+    /// <summary>The pin a frontier beacon stands under.</summary>
+    public static readonly PlanPin FrontierBeacon = new("frontier_beacon", 0);
+}

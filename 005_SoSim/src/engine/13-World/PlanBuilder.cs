@@ -41,6 +41,46 @@ internal sealed partial class PlanBuilder
             AddLane(link, worst);
         }
         return [.. lanes];
+
+        long Gap2(int i, int j)
+        {
+            long dx = xs[i] - xs[j], dy = ys[i] - ys[j];
+            return dx * dx + dy * dy;
+        }
+
+        // Two lanes that cross each other away from a shared end.
+        bool Conjoined(int a, int b, int c, int d) => a != c && a != d && b != c && b != d
+            && PlanMath.Crosses(xs[a], ys[a], xs[b], ys[b], xs[c], ys[c], xs[d], ys[d]);
+
+        // Hops from the first system over the lanes so far, -1 where unreached.
+        int[] Components()
+        {
+            var hops = new int[n];
+            Array.Fill(hops, -1);
+            hops[0] = 0;
+            var queue = new Queue<int>();
+            queue.Enqueue(0);
+            while (queue.Count > 0)
+            {
+                int u = queue.Dequeue();
+                foreach (var (p, q) in lanes)
+                {
+                    int v = p == u ? q : q == u ? p : -1;
+                    if (v >= 0 && hops[v] < 0) { hops[v] = hops[u] + 1; queue.Enqueue(v); }
+                }
+            }
+            return hops;
+        }
+
+        // A system that can still take a lane.
+        bool Reachable(int i) => degree[i] < 5;
+
+        void AddLane(int a, int b)
+        {
+            lanes.Add((a, b));
+            degree[a]++;
+            degree[b]++;
+        }
     }
 
     private void StampCores()
@@ -273,8 +313,8 @@ internal sealed partial class PlanBuilder
 
         (var regions, var themesArr, var edgeArr, var neighbourArr) = Tag(live, region, ringArr, webArr, startOf, lanes);
         var pins = Pins(id, order, band, web);
-        var bridges = _bridges.Select(b => b).ToArray();
-        (var holder, var power, var holders, var holderParent) = Holders(live, rel, rely, bandArr, webArr, ringArr, zone, startOf, lanes, blockOf, pins, bridges);
+        var bridges = _bridges.Select(b => b with { From = (uint)id[b.From], To = (uint)id[b.To], TipA = (uint)id[b.TipA], TipB = (uint)id[b.TipB] }).ToArray();
+        (var holder, var power, var holders, var holderParent) = Holders(live, rel, rely, bandArr, webArr, ringArr, zone, startOf, lanes, blockOf, pins.Aggregate(new PlanPin[live], (at, p) => { at[p.System] = p; return at; }), bridges);
         var danger = new ushort[live];
         for (int s = 0; s < live; ++s) danger[s] = Danger(bandArr[s], ringArr[s], power[s], zone[s]);
 
