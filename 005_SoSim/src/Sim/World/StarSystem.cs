@@ -172,9 +172,9 @@ public sealed record StarSystem(
 		JumpClear(p, orbitTick)
 		&& !Fields.Any(f =>
 			(f.Kind == FieldKind.Magnetar && f.FieldStrength(p) > 0)
-			|| (f.Phenomenon == "quark_star" && f.DepthAt(p, 0L, out _, null).Item1 >= FieldDepth.Core) // a quark star's core
-			|| (f.Kind == FieldKind.Fountain && f.DepthAt(p, 0L, out _, null).Item1 != FieldDepth.Outside) // inside a fountain
-			|| (f.Variant is { Shroud: ShroudForm.Bank, Damaging: true } && f.DepthAt(p, 0L, out _, null).Item1 != FieldDepth.Outside)); // inside a damaging bank
+			|| (f.Phenomenon == "quark_star" && f.DepthAt(p, 0L, out _, null).Item1 >= FieldZone.Core) // a quark star's core
+			|| (f.Kind == FieldKind.Fountain && f.DepthAt(p, 0L, out _, null).Item1 != FieldZone.None) // inside a fountain
+			|| (f.Variant is { Shroud: ShroudForm.Bank, Damaging: true } && f.DepthAt(p, 0L, out _, null).Item1 != FieldZone.None)); // inside a damaging bank
 
 	/// <summary>Heading from this system toward <paramref name="to"/>. Zero when the two systems share a
 	/// position — there is no bearing to fly.</summary>

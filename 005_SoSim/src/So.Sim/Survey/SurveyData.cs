@@ -77,7 +77,7 @@ public static class SurveyData
                 var samples = new[] { probe, probe + new Vec2(reach, 0), probe - new Vec2(reach, 0), probe + new Vec2(0, reach), probe - new Vec2(0, reach) };
                 foreach (var sample in samples)
                 {
-                    if (r.DepthAt(sample, at, out _) is { Level: >= FieldDepth.Island })
+                    if (r.DepthAt(sample, at, out _) is { Zone: >= FieldZone.Inside })
                     {
                         inStorm = true; break;
                     }

@@ -74,13 +74,13 @@ public static class NebulaContents
     }
 
     public static NebulaContent Of(StarSystem system, SpaceField f) =>
-        f.Kind is SpaceFieldKind.Nebula
+        f.Kind is FieldKind.Nebula
         && f.Variant is { Authored: false } v ? Of(system, f.Phenomenon, v) : NebulaContent.Empty;
 
     /// <summary>Содержимое всех неавторских облаков системы.</summary>
     public static IEnumerable<(SpaceField Field, NebulaContent Content)> In(StarSystem system)
         => from f in system.Fields
-           where f.Kind is SpaceFieldKind.Nebula && f.Variant is { Authored: false }
+           where f.Kind is FieldKind.Nebula && f.Variant is { Authored: false }
            select (f, Of(system, f));
 
     /// <summary>Место: имя семейства облака или засада.</summary>
