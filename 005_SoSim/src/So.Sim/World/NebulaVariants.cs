@@ -38,7 +38,7 @@ public static class NebulaVariants
     }
 
     /// <summary>Forces family and shroud form, and optionally bound, shape class and strength; the caller's salt joins the seed.</summary>
-    internal static NebulaVariant Forced(StarSystem s, string id, NebulaFamily family, ulong salt, ShroudForm form, double? bound, NebulaShapeClass? shape, double? strength)
+    internal static NebulaVariant Forced(StarSystem s, string id, NebulaFamily family, ulong salt, ShroudForm form, double? bound, NebulaShapeClass? shape = null, double? strength = null)
     {
         ulong stable = Stable(id);
         var r = new SplitMix(SplitMix.Mix(Salt ^ 0x5348524FuL, s.Id, stable ^ salt));

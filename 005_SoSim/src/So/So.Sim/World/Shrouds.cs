@@ -70,7 +70,7 @@ public static class Shrouds
             {
                 double share = 0.6 + 0.4 * rng.NextDouble();
                 double bound = 3500 + 2000 * rng.NextDouble();
-                var v = NebulaVariants.Forced(s, cls, family, (ulong)(0xC0 + k), ShroudForm.Full, bound, share: share);
+                var v = NebulaVariants.Forced(s, cls, family, (ulong)(0xC0 + k), ShroudForm.Full, bound, strength: share);
                 var at = SpaceFields.Place(s, list, v.Shape.Bound, ref rng);
                 if (SpaceFields.Clear(s, list, at, v.Shape.Bound))
                     list.Add(new SpaceField(cls, FieldKind.Nebula, at, v.Shape.Bound, (uint)(rng.Next() & 0xffffffff)) { Edge = 1200, Variant = v });
