@@ -131,11 +131,31 @@ internal sealed partial class PlanBuilder
         return new CoreStamp(xs.ToArray(), ys.ToArray(), CoreLanes(xs, ys));
     }
 
-    /// <summary>What the parity trim may take: a live dead end outside every core and off
-    /// every bridge, whose loss cuts nothing else off.</summary>
-    private bool Droppable(int i) => !_dead[i] && _adj[i].Count == 1
-        && !_coreFirst.Any(f => i >= f && i < f + CoreSystems)
-        && !_bridges.Any(b => b.From == i || b.To == i || b.TipA == i || b.TipB == i);
+    /// <summary>What the parity trim may take: a live system outside every core and off every
+    /// bridge whose neighbours stay joined among themselves without it, so its loss cuts
+    /// nothing off.</summary>
+    private bool Droppable(int i)
+    {
+        if (_dead[i] || _coreFirst.Any(f => i >= f && i < f + CoreSystems)
+            || _bridges.Any(b => b.From == i || b.To == i || b.TipA == i || b.TipB == i)) return false;
+        var around = _adj[i];
+        int k = around.Count;
+        if (k <= 1) return true;
+        if (k > 31) return false;
+        uint joined = 1u, grew;
+        do
+        {
+            grew = 0;
+            for (int a = 0; a < k; a++)
+            {
+                if ((joined >> a & 1) == 0) continue;
+                for (int b = 0; b < k; b++)
+                    if ((joined >> b & 1) == 0 && _adj[around[a]].Contains(around[b])) grew |= 1u << b;
+            }
+            joined |= grew;
+        } while (grew != 0);
+        return joined == (1u << k) - 1;
+    }
 
     private readonly partial struct BridgeTry
     {
