@@ -34,6 +34,3 @@ public enum WorldSize { Small, Medium, Large }
 
 /// <summary>How well a world fits a people, in words, best first.</summary>
 public enum FitWord { Prime, Fit, Marginal, Hostile }
-
-/// <summary>How a visitor stays on a body: walking out, or bound to the ship.</summary>
-public enum StayKind { Walk, ShipBound }
