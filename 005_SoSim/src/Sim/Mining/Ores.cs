@@ -11,6 +11,9 @@ public static class Ores
     /// <summary>11</summary>
     public const int M0Count = 11;
 
+    /// <summary>The plain country rock a cut below full grade breaks out as.</summary>
+    public const OreType Basalt = OreType.SilicaSand;
+
     /// <summary>0 = M0, 1 = M1, 2 = M2.</summary>
     public static int Tier(OreType ore) =>
         (int)ore < 16 ? ((int)ore < M0Count ? 0 : 1) : 2;

@@ -11,7 +11,7 @@ namespace So.Sim.Flight;
 /// <param name="AutoMine">Toggle the automatic mining cycle on the locked rock.</param>
 /// <param name="Afterburner">Hold to burn the afterburn bank for extra thrust.</param>
 /// <param name="Surge">Surge request.</param>
-public readonly record struct ShipInput(
+public record struct ShipInput(
     bool Thrust,
     int Turn,
     bool Brake,

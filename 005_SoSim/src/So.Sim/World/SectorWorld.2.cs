@@ -170,7 +170,7 @@ public sealed partial class SectorWorld
             && (_targets[i] == victim
                 || (_locks.Count > 0 && _locks.TryGetValue(by, out var locks) && locks.Exists(x => x.Item1 == victim)));
         _shotHits.Add(new ShotHit(by, victim, Math.Max(0, fromShield), Math.Max(0, fromArmour),
-            OnGrid: onGrid || beam, IsProjectile: !beam && kind is ShotKind.Slug or ShotKind.Missile or ShotKind.Torpedo,
+            Targeted: onGrid || beam, Blast: !beam && kind is ShotKind.Slug or ShotKind.Missile or ShotKind.Torpedo,
             OreBuster: oreBuster));
     }
 
@@ -185,7 +185,7 @@ public sealed partial class SectorWorld
     {
         var id = _ids[i];
         var n = _fits[i].Lasers.Count;
-        if (!_beamWarm.TryGetValue(id, out var w) || w.Length != n) _beamWarm[id] = w = new (uint, long, long)[n];
+        if (!_beamWarm.TryGetValue(id, out var w) || w.Length != n) _beamWarm[id] = w = new (uint Target, long Since, long Last)[n];
         ref var lane = ref w[k];
         if (lane.Target != target || Tick - lane.Last > 1) lane = (target, Tick, Tick);
         else lane.Last = Tick;
@@ -309,7 +309,7 @@ public sealed partial class SectorWorld
         var soonest = long.MaxValue;
         foreach (var t in s.ReadyAt) soonest = Math.Min(soonest, t);
         return new ScreenView(up ? s.Until : 0, up ? s.Left : 0,
-            ReadySince: soonest != long.MaxValue && soonest > Tick ? soonest : 0);
+            ReadyAt: soonest != long.MaxValue && soonest > Tick ? soonest : 0);
     }
 
     /// A Denial shot lands: stamp the mark and how long it holds, renewing it if

@@ -37,11 +37,11 @@ public sealed partial class SectorWorld
 
     private void HashCombat(uint id, Action<ulong> mix)
     {
-        if (_emp.Count > 0 && _emp.TryGetValue(id, out var e)) { mix((ulong)e.Until); mix((ulong)e.Strength); }
+        if (_emp.Count > 0 && _emp.TryGetValue(id, out var e)) { mix((ulong)e.ArmedFrom); mix((ulong)e.ThawFrom); }
         if (_empCharge.Count > 0 && _empCharge.TryGetValue(id, out var ec)) foreach (var c in ec) mix((ulong)c);
         if (_pdCooldowns.Count > 0 && _pdCooldowns.TryGetValue(id, out var pc)) foreach (var c in pc) mix((ulong)c);
         if (_decoyCooldowns.Count > 0 && _decoyCooldowns.TryGetValue(id, out var dc)) foreach (var c in dc) mix((ulong)c);
-        if (_missileLock.Count > 0 && _missileLock.TryGetValue(id, out var lk)) { mix(lk.Target); mix((ulong)lk.Ticks); }
+        if (_missileLock.Count > 0 && _missileLock.TryGetValue(id, out var lk)) { mix(lk.Target); mix((ulong)lk.Held); }
         if (_venom.Count > 0 && _venom.TryGetValue(id, out var v)) mix((ulong)v);
         if (_disableExtra.Count > 0 && _disableExtra.TryGetValue(id, out var x)) mix((ulong)x);
         HashUniques(id, mix);
@@ -93,8 +93,8 @@ public sealed partial class SectorWorld
     /// <summary>Fractured rocks, and the tick each fracture lasts until.</summary>
     private readonly SortedDictionary<uint, long> _fractured = new();
     private readonly Dictionary<uint, uint> _cutting = new();
-    private readonly SortedDictionary<(uint Rock, uint Ship), RockHitEntry> _beamPending = new();
-    private readonly SortedDictionary<uint, (uint, long, long)[]> _beamWarm = new();
+    private readonly SortedDictionary<(uint Miner, uint Rock), RockHitEntry> _beamPending = new();
+    private readonly SortedDictionary<uint, (uint Target, long Since, long Last)[]> _beamWarm = new();
     private readonly List<RockHitEntry> _rockHits = new();
     private readonly List<RockBreak> _rockBreaks = new();
     private readonly List<ShotHit> _shotHits = new();
@@ -102,10 +102,10 @@ public sealed partial class SectorWorld
     private readonly SortedDictionary<uint, ScreenState> _screens = new();
 
     /// <summary>Whose mark each ship is under, and until when.</summary>
-    private readonly SortedDictionary<uint, (uint By, long Until)> _marks = new();
+    private readonly SortedDictionary<uint, (uint Clan, long Until)> _marks = new();
 
     // EMP effects on ships: until when, and how strong.
-    private readonly SortedDictionary<uint, (long Until, long Strength)> _emp = new();
+    private readonly SortedDictionary<uint, (long ArmedFrom, long ThawFrom)> _emp = new();
 
     // Per-ship EMP charge in slot order: ticks left on each slot. Unfitted ships have no entry.
     private readonly SortedDictionary<uint, int[]> _empCharge = new();
@@ -114,7 +114,7 @@ public sealed partial class SectorWorld
     private readonly SortedDictionary<uint, int[]> _pdCooldowns = new();
     private readonly SortedDictionary<uint, int[]> _decoyCooldowns = new();
 
-    private readonly SortedDictionary<uint, (uint Target, int Ticks)> _missileLock = new();
+    private readonly SortedDictionary<uint, (uint Target, int Held)> _missileLock = new();
 
     private readonly SortedDictionary<uint, long> _venom = new();
     private readonly SortedDictionary<uint, int> _disableExtra = new();
@@ -146,9 +146,9 @@ public sealed partial class SectorWorld
     private uint _nextId = 1u;
     private readonly HashSet<uint> _invulnerable = new();
     private readonly HashSet<uint> _noSalvage = new();
-    private readonly Dictionary<uint, (ulong, ulong)> _sides = new();
+    private readonly Dictionary<uint, (ulong Party, ulong Alliance)> _sides = new();
     private uint _nextProjectileId = 1u;
-    private readonly List<List<(uint, double)>> _damageBy = new();
+    private readonly List<List<(uint Id, double Amount)>> _damageBy = new();
     private readonly Dictionary<uint, (uint, long)> _lastHit = new();
     private readonly List<int> _disabledTicks = new();
     private readonly List<int> _quiet = new();
@@ -172,7 +172,7 @@ public sealed partial class SectorWorld
 
     public double AmbientReach { get; private set; } = 1d;
 
-    private readonly SortedDictionary<uint, (long, HackSystem)> _disrupted = new();
+    private readonly SortedDictionary<uint, (long Until, HackSystem System)> _disrupted = new();
     private readonly SortedDictionary<uint, List<(uint, long)>> _locks = new();
     private readonly SortedDictionary<uint, double> _cloaked = new();
     private readonly List<(ShipId, CloakReveal)> _cloakReveals = new();

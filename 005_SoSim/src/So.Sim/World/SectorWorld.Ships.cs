@@ -314,7 +314,7 @@ public sealed partial class SectorWorld
         _fits[i] = KeepLight(id.Value, fit);
         _cooldowns[i] = new int[fit.Drivers.Count];
         _turrets[i] = Enumerable.Repeat(_states[i].Heading, fit.Lasers.Count).ToArray();
-        ForgetCombat(id.Value, onlyCooldowns: true);
+        ForgetCombat(id.Value, refit: true);
         InitAmmo(i, keep: true);
     }
 

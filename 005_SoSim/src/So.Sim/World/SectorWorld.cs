@@ -888,8 +888,8 @@ public sealed partial class SectorWorld
         if (_beamPending.TryGetValue(key, out RockHitEntry pending) && pending.Kind == hit.Kind && pending.Blind == hit.Blind)
         {
             RockHitEntry merged = pending;
-            merged.Broken = pending.Broken + hit.Broken;
-            merged.Lost = pending.Lost + hit.Lost;
+            merged = merged with { Broken = pending.Broken + hit.Broken };
+            merged = merged with { Lost = pending.Lost + hit.Lost };
             hit = merged;
         }
         else if (_beamPending.ContainsKey(key))

@@ -1,3 +1,3 @@
 namespace So.Sim.Fitting;
 
-public enum ShotKind : byte { Slug, Bolt, Rocket, Missile, Mine }
+public enum ShotKind : byte { Slug, Bolt, Rocket, Missile, Mine, Torpedo, Laser, Quantum, Bomb, MicroMissile }

@@ -4,7 +4,7 @@ namespace So.Sim.Net;
 
 // Ship snapshot flag bits.
 [Flags]
-public enum ShipFlags : byte {
+public enum ShipFlags : ushort {
     None = 0,
     Beaming = 1 << 0,
     Disabled = 1 << 1,
@@ -14,5 +14,16 @@ public enum ShipFlags : byte {
     Mining = 1 << 5,
     Firing = 1 << 6,
     Cloaked = 1 << 7,
-    Towing = 1 << 6,
+    Towing = 1 << 8,
+    // Held by a tether, a latch or a tractor.
+    Held = 1 << 9,
+    // Under an EMP lock-out.
+    Jammed = 1 << 10,
+    SpinAssisted = 1 << 11,
+    // Can neither fly nor fight by itself: held or jammed.
+    Helpless = Held | Jammed,
+    // The towing ship leads what it tows and flies at tow speed.
+    Leader = Towing,
+    // A wreck: what is left of a destroyed ship.
+    Wrecked = Destroyed,
 }

@@ -33,6 +33,9 @@ public readonly record struct ScrapPiece(
     public uint ClaimOwner { get; init; }
 
     public long ClaimUntil { get; init; }
+
+    /// <summary>Other ships with a claim on this fragment besides its owner; null for none.</summary>
+    public IReadOnlyList<uint>? Rivals { get; init; }
 }
 
 /// <summary>

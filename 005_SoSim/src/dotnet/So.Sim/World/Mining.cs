@@ -111,10 +111,10 @@ public sealed partial class SectorWorld
         ShipState state = _states[i];
         if ((input.Surge && state.Surge == 0 || state.Surge > 0) && SurgeRefusal(new ShipId(_ids[i])) != null)
         {
-            input.Surge = false;
+            input = input with { Surge = false };
             if (state.Surge > 0)
             {
-                state.Surge = -1800;
+                state = state with { Surge = -1800 };
                 _states[i] = state;
             }
         }
@@ -127,7 +127,7 @@ public sealed partial class SectorWorld
         int i = IndexOfOrThrow(id);
         ShipState state = _states[i];
         if (state.Surge <= 0) return false;
-        state.Surge = -1800;
+        state = state with { Surge = -1800 };
         _states[i] = state;
         return true;
     }
@@ -167,7 +167,7 @@ public sealed partial class SectorWorld
         if (hit || _recoveryHold.Count > 0 && _recoveryHold.Contains(_ids[i])) return;
         int extra = _disableExtra.Count > 0 && _disableExtra.TryGetValue(_ids[i], out int more) ? more : 0;
         if (++_disabledTicks[i] < RecoveryTicks + extra) return;
-        defenses.Hull = Math.Max(defenses.Hull, stats.HullMax * RecoveryFraction);
+        defenses = defenses with { Hull = Math.Max(defenses.Hull, stats.HullMax * RecoveryFraction) };
         _defenses[i] = defenses;
         _disabledTicks[i] = 0;
         if (extra > 0) _disableExtra.Remove(_ids[i]);
@@ -230,7 +230,7 @@ public sealed partial class SectorWorld
             ScrapPiece piece = _scrap[s];
             Vec2 offset = piece.Position - from;
             double distance = offset.Length;
-            piece.Velocity = piece.Velocity + (distance > 1e-6 ? offset * (speed / distance) : new Vec2(speed, 0));
+            piece = piece with { Velocity = piece.Velocity + (distance > 1e-6 ? offset * (speed / distance) : new Vec2(speed, 0)) };
             _scrap[s] = piece;
         }
     }
@@ -477,7 +477,7 @@ public sealed partial class SectorWorld
             return;
 
         Asteroid remaining = cut;
-        remaining.Ore = _asteroids[rock].Ore;
+        remaining = remaining with { Ore = _asteroids[rock].Ore };
         _states[i] = state;
         _ore[i] = hold;
         _asteroids[rock] = remaining;
@@ -560,8 +560,8 @@ public sealed partial class SectorWorld
             {
                 if (!StepMine(shot) && shot.TicksLeft > 1)
                 {
-                    shot.Position = shot.Position + step;
-                    shot.TicksLeft = shot.TicksLeft - 1;
+                    shot = shot with { Position = shot.Position + step };
+                    shot = shot with { TicksLeft = shot.TicksLeft - 1 };
                     _projectiles[kept++] = shot;
                 }
                 continue;
@@ -621,8 +621,8 @@ public sealed partial class SectorWorld
                 }
                 else
                 {
-                    shot.Position = shot.Position + step;
-                    shot.TicksLeft = shot.TicksLeft - 1;
+                    shot = shot with { Position = shot.Position + step };
+                    shot = shot with { TicksLeft = shot.TicksLeft - 1 };
                     _projectiles[kept++] = shot;
                 }
             }
