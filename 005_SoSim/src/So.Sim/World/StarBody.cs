@@ -23,6 +23,10 @@ public sealed record StarBody(StarClass Class, Vec2 Centre, double Radius, bool 
     /// <summary>A companion star, not the system's own.</summary>
     public bool Companion => Locked;
 
+    /// <summary>The star as it stands at an orbit tick: stars hold their places while the bodies
+    /// travel round them.</summary>
+    public StarBody At(long orbitTick) => this;
+
     /// <summary>A star of the class at its place and size, its glare sized from both.</summary>
     public static StarBody Make(StarClass cls, Vec2 centre, double radius, bool locked = false)
         => new(cls, centre, radius, locked) { GlareRadius = StrangeStars.GlareOf(cls, radius) };
