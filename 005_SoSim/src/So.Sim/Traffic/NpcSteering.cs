@@ -27,20 +27,25 @@ public static class NpcSteering
     }
 
     /// <summary>The fastest speed from which the hull, at this cargo mass, can still come to rest
-    /// within <paramref name="distance"/> on its full engine.</summary>
+    /// within <paramref name="distance"/>: it first turns about (a half turn at its turn rate, then
+    /// the engine's spool), coasting, and then burns its full engine against the way.</summary>
     public static double StoppableSpeed(HullStats hull, double cargoMass, double distance)
-        => Math.Sqrt(2 * hull.Acceleration(cargoMass) * Math.Max(0, distance));
+    {
+        double a = hull.Acceleration(cargoMass);
+        if (a <= 0 || distance <= 0) return 0;
+        double flip = 180.0 / Math.Max(1, hull.TurnRateDegrees(cargoMass)) + hull.SpoolUpSeconds;
+        return a * (Math.Sqrt(flip * flip + 2 * distance / a) - flip);
+    }
 
     /// <summary>The velocity to fly toward <paramref name="goal"/>: at most <paramref name="speed"/>,
-    /// and no faster than lets the ship slow to <paramref name="arrive"/> m/s by the time it
-    /// gets there (zero: stop on the goal).</summary>
+    /// and no faster than lets the ship stop on the goal, or pass it at <paramref name="arrive"/>
+    /// m/s.</summary>
     public static Vec2 Wanted(ShipState s, HullStats hull, Vec2 goal, double speed, double arrive = 0)
     {
         Vec2 to = goal - s.Position;
         double distance = to.Length;
         if (distance < 1e-6) return Vec2.Zero;
-        double a = hull.Acceleration(s.CargoMass);
-        double reach = Math.Sqrt(arrive * arrive + 2 * a * distance);
+        double reach = Math.Max(arrive, StoppableSpeed(hull, s.CargoMass, distance));
         return to * (Math.Min(Math.Max(0, speed), reach) / distance);
     }
 
@@ -51,7 +56,9 @@ public static class NpcSteering
     {
         Vec2 change = wanted - s.Velocity;
         if (change.Length < Slack) return ShipInput.None;
-        if (wanted.Length < Slack && s.Speed > Slack)
+        // Slowing down along the course is the brake's work: it flips the hull and burns retro.
+        double against = -(change.X * s.Velocity.X + change.Y * s.Velocity.Y);
+        if (s.Speed > Slack && wanted.Length < s.Speed && against >= 0.9 * change.Length * s.Speed)
             return new ShipInput(false, 0, true);
         int bearing = FixedAngle.HeadingOf(change.X, change.Y);
         int delta = FixedAngle.Delta(s.Heading, bearing);

@@ -185,7 +185,7 @@ public sealed partial class SectorWorld
     {
         var id = _ids[i];
         var n = _fits[i].Lasers.Count;
-        if (!_beamWarm.TryGetValue(id, out var w) || w.Length != n) _beamWarm[id] = w = new (uint Target, long Since, long Last)[n];
+        if (!_beamWarm.TryGetValue(id, out var w) || w.Length != n) _beamWarm[id] = w = new (uint, long, long)[n];
         ref var lane = ref w[k];
         if (lane.Target != target || Tick - lane.Last > 1) lane = (target, Tick, Tick);
         else lane.Last = Tick;
