@@ -82,14 +82,16 @@ public sealed partial class SectorWorld
         Tick++;
     }
 
-    /// <summary>What a ship may fly this tick: a wreck nothing, a disabled or held hull no engine
-    /// and no guns, a jammed one no guns; then the surge gate and the mining pilot.</summary>
+    /// <summary>What a ship may fly this tick: a wreck nothing, a disabled hull no engine and no
+    /// guns (it may still ask to dock), a helpless one (jammed or held on a tether) no helm, as its
+    /// pilot's client flies it; what an EMP silences of the guns is <see cref="Fire(int)"/>'s to
+    /// judge, weapon by weapon. Then the surge gate and the mining pilot.</summary>
     private ShipInput ResolveInput(int i, ShipInput input)
     {
         var d = _defenses[i];
         if (d.IsDestroyed) return ShipInput.None;
         if (d.IsDisabled(_defenseStats[i])) return ShipInput.None with { Interact = input.Interact };
-        if (EmpAffectedAt(i)) input = input with { Fire = false };
+        if (EmpAffectedAt(i) || HeldAt(i)) input = ShipInput.None with { Fire = input.Fire };
         input = GateSurge(i, input);
         if (input.AutoMine && !_pilots[i].Docked) input = ResolveAutoMine(i, input);
         return input;
@@ -132,6 +134,9 @@ public sealed partial class SectorWorld
         _states[i] = RockCollision.Resolve(from, _states[i], radius, _asteroids, out var contact);
         if (contact.Touched) HitRock(i, contact);
     }
+
+    /// <summary>Whether ship <paramref name="i"/> hangs on a live tether.</summary>
+    private bool HeldAt(int i) => _tethers.Count > 0 && _tethers.TryGetValue(_ids[i], out var line) && Tick < line.Until;
 
     /// <summary>A tether holds its ship to the line's top speed and snaps past its length, or when
     /// the one who cast it is gone.</summary>

@@ -15,7 +15,7 @@ public enum ShipFlags : ushort {
     Firing = 1 << 6,
     Cloaked = 1 << 7,
     Towing = 1 << 8,
-    // Held by a tether, a latch or a tractor.
+    // Held on a tether.
     Held = 1 << 9,
     // Under an EMP lock-out.
     Jammed = 1 << 10,
