@@ -111,7 +111,7 @@ public sealed partial class SectorWorld
         ShipState state = _states[i];
         if ((input.Surge && state.Surge == 0 || state.Surge > 0) && SurgeRefusal(new ShipId(_ids[i])) != null)
         {
-            input = input with { Surge = false };
+            input.Surge = false;
             if (state.Surge > 0)
             {
                 state = state with { Surge = -1800 };
