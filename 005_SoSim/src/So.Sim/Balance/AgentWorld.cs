@@ -822,8 +822,8 @@ public sealed class AgentWorld
     if (_majorSol == -2) // resolve once
     {
       _majorSol = 0;
-      _majorCal = sim.Civs.FirstOrDefault(c => c.Kind == CivKind.MajorPower && c.Species == "ai")?.Id ?? -1;
-      _majorOss = sim.Civs.FirstOrDefault(c => c.Kind == CivKind.MajorPower && c.Species == "organic")?.Id ?? -1;
+      _majorCal = sim.Civs.FirstOrDefault(c => c.Kind == CivKind.Major && c.Species == "ai")?.Id ?? -1;
+      _majorOss = sim.Civs.FirstOrDefault(c => c.Kind == CivKind.Major && c.Species == "organic")?.Id ?? -1;
     }
     return origin switch { 0 => _majorSol, 1 => _majorCal, _ => _majorOss };
   }

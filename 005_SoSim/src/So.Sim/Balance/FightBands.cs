@@ -100,7 +100,7 @@ public static class FightBands
         }
 
         // S6: long-game skill gap, same hull. Max should beat Low 70-90% of the time.
-        var sg = results.Where(r => r.Spec.Kind == FightKind.SkillGap).ToList();
+        var sg = results.Where(r => r.Spec.Kind == FightKind.Skill).ToList();
         var groups = sg.GroupBy(r => r.Spec.PeopleA)
             .Select(g => (g: g.Key, w: WinShare(g.ToList()), n: g.Count()))
             .ToList();
@@ -146,7 +146,7 @@ public static class FightBands
         }
 
         // S3: kite finish — Standoff against Screen; warn 60%, breach 80%.
-        foreach (var g in results.Where(r => r.Spec.Kind == FightKind.KiteFinish
+        foreach (var g in results.Where(r => r.Spec.Kind == FightKind.Chase
                     && r.Spec.FitB == Archetype.Screen && r.Spec.FitA == Archetype.Standoff
                     && r.Spec.PeopleA != r.Spec.PeopleB).GroupBy(r => r.Spec.PeopleA))
         {
@@ -165,7 +165,7 @@ public static class FightBands
         }
 
         // S1b: cross-tier upsets. Warn from 15%, breach above 30%.
-        foreach (var g in results.Where(r => r.Spec.Kind == FightKind.CrossTier)
+        foreach (var g in results.Where(r => r.Spec.Kind == FightKind.Tier)
             .GroupBy(r => (r.Spec.PeopleA, r.Spec.ClassA, r.Spec.ClassB)))
         {
             var w = Rate(g.ToList(), r => r.Winner == 0);
@@ -245,7 +245,7 @@ public static class FightBands
             L("");
         }
 
-        var kite = results.Where(r => r.Spec.Kind == FightKind.KiteFinish).ToList();
+        var kite = results.Where(r => r.Spec.Kind == FightKind.Chase).ToList();
         if (kite.Count > 0)
         {
             L("Kite finish: A kites B for 300 s");

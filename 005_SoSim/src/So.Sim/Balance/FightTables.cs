@@ -64,7 +64,7 @@ public sealed class FightTables
                                 PilotKind.Standard, PilotKind.Standard, seed, scales[seed]));
                             list.Add(new FightSpec(
                                 FightKind.Escape, cls, cls, people, enemy, Archetype.Line, Archetype.Hunter,
-                                level, level, PilotKind.Fair, PilotKind.Hunter, seed, 3, EscapeMode.Cornered));
+                                level, level, PilotKind.Fair, PilotKind.Hunt, seed, 3, EscapeMode.Cornered));
                         }
 
         return list;

@@ -219,7 +219,7 @@ public static class StrategicMigrations
         {
             string species = origin == "sol" ? "human" : origin;
             foreach (var c in list)
-                if ((c["Kind"]?.GetValue<int>() ?? -1) == (int)CivKind.Nation
+                if ((c["Kind"]?.GetValue<int>() ?? -1) == (int)CivKind.Major
                     && (string?)c["Species"] == species)
                     return c["Id"]?.GetValue<int>() ?? -1;
             return -1;

@@ -103,7 +103,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         foreach (var n in Map.Neighbours[system])
         {
             var o = OwnerOf(n);
-            if (o >= 0 && o != me && StanceOf(me, o) >= Pact.Stance.Hostile) return true;
+            if (o >= 0 && o != me && StanceOf(me, o) >= Stance.ColdWar) return true;
         }
         return false;
     }

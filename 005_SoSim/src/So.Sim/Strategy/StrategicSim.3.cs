@@ -170,7 +170,7 @@ public sealed partial class StrategicSim : ITrafficPurse
     {
         var c = Living(civ);
         if (c is null) return "that people is gone";
-        if (c.Kind == CivKind.Origin && !OtherOrigin(c, origin)) return OriginRefusal(c);
+        if (c.Kind == CivKind.Major && !OtherOrigin(c, origin)) return OriginRefusal(c);
         if (c.Kind == CivKind.Pirate) return c.Name + " keeps no pacts";
         if (AtWarWithSide(civ, side)) return "you are at war with " + c.Name + ": make peace first";
         var need = CivOrders.PactStanding(kind);
@@ -214,7 +214,7 @@ public sealed partial class StrategicSim : ITrafficPurse
     {
         var c = Living(civ);
         if (c is null) return "that people is gone";
-        if (c.Kind == CivKind.Origin && !OtherOrigin(c, origin)) return OriginRefusal(c);
+        if (c.Kind == CivKind.Major && !OtherOrigin(c, origin)) return OriginRefusal(c);
         if (AtWarWithSide(civ, side)) return "you are already at war with " + c.Name;
         // any pact with this civ is torn up, truces included
         bool tore = State.PlayerPacts.RemoveAll(p => p.Side == side && p.Civ == civ
@@ -227,7 +227,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         foreach (var a in AlliesOf(c))
         {
             var ac = Living(a);
-            if (ac is null || ac.Kind == CivKind.Origin) continue;
+            if (ac is null || ac.Kind == CivKind.Major) continue;
             if (AtWarWithSide(a, side)) continue;
             var theirs = PlayerPactOf(side, a);
             if (theirs is null || !(theirs.Kind == PactKind.NonAggression
@@ -336,7 +336,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             }
             // a civ at peace with every player side that can afford a war looks for a rival;
             // a pirate only when it has a capital
-            if (PlayerHoldings.Count > 0 && c.Kind != CivKind.Origin
+            if (PlayerHoldings.Count > 0 && c.Kind != CivKind.Major
                 && CanAffordWar(c) && PlayerWarsOf(c.Id) <= 0
                 && (c.Kind != CivKind.Pirate || c.Capital >= 0))
             {

@@ -260,7 +260,7 @@ private void Settle(Civ c, int target)
     Transfer(target, c.Id);
     var t = State.Systems[target];
     t.Unrest = 0.05; t.Prosperity = Map.Richness[target] * 0.3; t.Works = 1;
-    Headline(NewsKind.Settled, c.Id, -1, target, c.Name + " settles " + Map.Names[target]);
+    Headline(NewsKind.Colony, c.Id, -1, target, c.Name + " settles " + Map.Names[target]);
     c.Population = Math.Max(ReachLoss, c.Population * 0.97);
     Grabbed(c.Id, target, 0.2, -1);
 }

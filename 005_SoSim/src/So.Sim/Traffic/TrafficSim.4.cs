@@ -133,7 +133,7 @@ public sealed partial class TrafficSim
         n.NextSystem = destination;
         n.DestSystem = destination;
         var where = n.PositionAt(tick);
-        Hold(n, tick, where, NpcActivity.SystemJump, Math.Max(1, departTick - tick));
+        Hold(n, tick, where, NpcActivity.Charge, Math.Max(1, departTick - tick));
         w.Situation = EscortSituation.Of(LeaderFor(w), w) with { Charging = destination };
         w.Revision++;
         return true;
@@ -150,7 +150,7 @@ public sealed partial class TrafficSim
         n.DestSystem = uint.MaxValue;
         w.Situation = null;
         w.Revision++;
-        Hold(n, tick, n.PositionAt(tick), NpcActivity.Docking, 1);
+        Hold(n, tick, n.PositionAt(tick), NpcActivity.Docked, 1);
     }
 
     // A repair stop at the yard's quote, booked against the order's budget
@@ -235,7 +235,7 @@ public sealed partial class TrafficSim
     // How many agents of each kind are kept in play.
     public static readonly (AgentKind Kind, int Count)[] AgentPopulation =
     {
-        (AgentKind.Raider, 8),
+        (AgentKind.Pirate, 8),
         (AgentKind.Trader, 8),
         (AgentKind.Courier, 8),
         (AgentKind.Miner, 8),
@@ -249,7 +249,7 @@ public sealed partial class TrafficSim
     {
         new("ai", AgentKind.Courier, 4, "Stray ", "ai", new[] { "courier", "scout" }, "ring", "core"),
         new("ai", AgentKind.Pilgrim, 4, "Petition carrier ", "alien", new[] { "light_hauler" }, "far_core", "capital"),
-        new("organic", AgentKind.Raider, 4, "Glint hunter ", "pirate", new[] { "light_fighter", "scout", "gunship" }, "near_ring", ""),
+        new("organic", AgentKind.Pirate, 4, "Glint hunter ", "pirate", new[] { "light_fighter", "scout", "gunship" }, "near_ring", ""),
         new("organic", AgentKind.Pilgrim, 4, "Amberlight pilgrim ", "organic", new[] { "courier", "medium_freighter" }, "core", "capital"),
     };
 

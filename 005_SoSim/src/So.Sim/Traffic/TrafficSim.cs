@@ -252,7 +252,7 @@ public sealed partial class TrafficSim
         if (tag == 0 || (system == destSystem && body == destBody)) return null;
         Npc? pick = null;
         foreach (var n in NpcsIn(system))
-            if (n.Role == NpcRole.Hauler && n.Activity == NpcActivity.Idle && n.System == system
+            if (n.Role == NpcRole.Hauler && n.Activity == NpcActivity.Docked && n.System == system
                 && n.Charter == 0 && Config.HoldTonnes - n.Ore.Total >= tonnes - 1e-9)
             {
                 if (pick is null || (n.Body == body && pick.Body != body)) pick = n;

@@ -230,7 +230,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             long age = State.Tick - w.Start;
             if (!a.Alive || !b.Alive) { EndWar(c); continue; }
             if (w.JoinedFor >= 0 && !AtWar(w.JoinedFor, w.B) && !(w.Coalition && AtWar(w.JoinedFor, w.A)))
-            { EndWar(c); News(NewsKind.PeaceSigned, w.A, w.B, -1, $"{a.Name} makes peace with {b.Name} as {State.Civs[w.JoinedFor].Name} did"); continue; }
+            { EndWar(c); News(NewsKind.Peace, w.A, w.B, -1, $"{a.Name} makes peace with {b.Name} as {State.Civs[w.JoinedFor].Name} did"); continue; }
             if (age >= Config.MaxWarTicks) { Treaty(c, "the war had dragged on too long"); continue; }
             if (age < Config.MinWarTicks || age % TicksPerDay != 0) continue;
             if (w.StartA <= 0) w.StartA = System.Math.Max(a.Military, 1e-9);
@@ -302,7 +302,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         else terms = "the border stands where the fighting left it";
         string place = Map.Names[w.Score >= 0 ? (b.Capital >= 0 ? b.Capital : 0) : (a.Capital >= 0 ? a.Capital : 0)];
         if (a.Alive && b.Alive)
-            News(NewsKind.PeaceSigned, w.A, w.B, -1, $"{a.Name} and {b.Name} sign the Treaty of {place}: {terms} ({why})");
+            News(NewsKind.Peace, w.A, w.B, -1, $"{a.Name} and {b.Name} sign the Treaty of {place}: {terms} ({why})");
     }
 
     // ---------------------------------------------------------------- alliances
@@ -320,7 +320,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             Unsign(p);
             if (other.Alive)
             {
-                News(NewsKind.PeaceSigned, a.Id, other.Id, -1, $"{a.Name} ends {PactName(p.Kind)} with {other.Name}: relations soured to {CivMind.F(rel, "0")}");
+                News(NewsKind.Peace, a.Id, other.Id, -1, $"{a.Name} ends {PactName(p.Kind)} with {other.Name}: relations soured to {CivMind.F(rel, "0")}");
                 Why(a, "pact", $"ends {PactName(p.Kind)} with {other.Name}: relations soured", new CivMind.Input("relation", rel));
             }
         }

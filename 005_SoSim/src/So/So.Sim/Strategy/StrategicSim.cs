@@ -771,7 +771,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         string text = count == 1
             ? $"{State.Civs[taker].Name} takes {Map.Names[first]} from {State.Civs[loser].Name}"
             : $"{State.Civs[taker].Name} takes {Map.Names[first]} and {count - 1} more {(count == 2 ? "system" : "systems")} from {State.Civs[loser].Name}";
-        News(NewsKind.Front, taker, loser, first, text);
+        News(NewsKind.FrontShifted, taker, loser, first, text);
     }
 
     /// <summary>

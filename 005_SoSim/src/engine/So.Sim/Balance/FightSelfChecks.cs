@@ -72,7 +72,7 @@ public static class FightSelfChecks
         {
             FitPlan plan = FightBook.Plan("sol", hull, Archetype.Line, SkillLevel.Low);
             var arena = new FightArena();
-            FightShip mover = arena.Add(plan, 0, Vec2.Zero, 0, PilotKind.Idle, RunTrigger.ShieldDown, 0);
+            FightShip mover = arena.Add(plan, 0, Vec2.Zero, 0, PilotKind.Idle, RunTrigger.ShieldsGone, 0);
             arena.Add(plan, 1, new Vec2(500_000, 0), 0, PilotKind.Idle, RunTrigger.Never, 0);
             int charge = JumpCharge.Ticks(plan.Hull, plan.JumpCut);
             while (!mover.Jumped && arena.World.Tick < charge + 60) arena.Tick();

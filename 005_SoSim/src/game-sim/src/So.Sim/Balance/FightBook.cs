@@ -176,10 +176,10 @@ public static class FightBook
         var radar = Math.Max(Sensors.DetectionRange(fit), picks.Max(p => Sensors.DetectionRange(p.NewFit())));
         var (minGap, trigger, pilot, callLine) = spec.Mode switch
         {
-            EscapeMode.Sight => (radar + 3000, RunTrigger.OnFirstSight, PilotKind.Survey, true),
-            EscapeMode.Cold => (reach * 0.9, RunTrigger.AtGunRange, PilotKind.Survey, false),
-            EscapeMode.Bail => (spec.RangeKm * 1000, RunTrigger.Bail, PilotKind.Hold, false),
-            _ => (spec.RangeKm * 1000, RunTrigger.Immediate, PilotKind.Evade, false),
+            EscapeMode.Sight => (radar + 3000, RunTrigger.OnSight, PilotKind.Idle, true),
+            EscapeMode.Cold => (reach * 0.9, RunTrigger.OnStart, PilotKind.Idle, false),
+            EscapeMode.Bail => (spec.RangeKm * 1000, RunTrigger.ShieldsGone, PilotKind.Hold, false),
+            _ => (spec.RangeKm * 1000, RunTrigger.OnStart, PilotKind.Flee, false),
         };
 
         var s = arena.Add(sol, 0, Vec2.Zero, Heading(Vec2.Zero, along) + jitter, pilot, trigger, bearing, spec.PlantA);
@@ -187,7 +187,7 @@ public static class FightBook
         {
             var at = along * minGap + across * (i - (picks.Length - 1) / 2.0) * 250;
             var stats = picks[i].NewFit().Stats;
-            arena.Add(picks[i], 1, at, Heading(at, Vec2.Zero), spec.PilotB, RunTrigger.Immediate,
+            arena.Add(picks[i], 1, at, Heading(at, Vec2.Zero), spec.PilotB, RunTrigger.OnStart,
                 closing: callLine ? along * -stats.MaxSpeed : Vec2.Zero, green: spec.Green);
         }
         arena.KnowEnemyAtStart(1);
@@ -362,7 +362,7 @@ public static class FightBook
                             for (int s = 0; s < (mode == EscapeMode.Sight ? 1 : seeds); s++)
                                 rows.Add(new FightSpec(FightKind.Escape, cls, cls, p.A, p.B,
                                     Archetype.Line, st, level, level,
-                                    PilotKind.Survey, PilotKind.Chase, s, 3, mode));
+                                    PilotKind.Idle, PilotKind.Chase, s, 3, mode));
 
             // The same chase with the class above as the chaser.
             if (ClassAbove(cls) is { } heavier)
@@ -373,7 +373,7 @@ public static class FightBook
                                 for (int s = 0; s < Math.Min(seeds, 2); s++)
                                     rows.Add(new FightSpec(FightKind.Escape, cls, heavier,
                                         p.A, p.B, Archetype.Line, st, level, level,
-                                        PilotKind.Survey, PilotKind.Chase, s, 3, mode));
+                                        PilotKind.Idle, PilotKind.Chase, s, 3, mode));
 
             // Denial: an anchored ship against each chaser fit.
             foreach (var level in levels)
@@ -381,7 +381,7 @@ public static class FightBook
                     foreach (var st in new[] { Archetype.Hunter, Archetype.Chaser, Archetype.Line })
                         for (int s = 0; s < Math.Min(seeds, 2); s++)
                             rows.Add(new FightSpec(FightKind.Deny, cls, cls, p.A, p.B, Archetype.Anchor, st,
-                                level, level, PilotKind.Evade, PilotKind.Chase, s, 2, EscapeMode.Deny));
+                                level, level, PilotKind.Flee, PilotKind.Chase, s, 2, EscapeMode.Deny));
 
             // Chases: a hunting ship against a holding line and against chasing fits.
             foreach (var level in levels)
@@ -411,7 +411,7 @@ public static class FightBook
                                 for (int s = 0; s < (mode == EscapeMode.Run ? 1 : Math.Min(seeds, 2)); s++)
                                     rows.Add(new FightSpec(FightKind.Party, cls, cls, p.A, p.B,
                                         mode == EscapeMode.Run ? Archetype.Standoff : Archetype.Line, st,
-                                        level, level, PilotKind.Survey, PilotKind.Chase, s, 3, mode, party));
+                                        level, level, PilotKind.Idle, PilotKind.Chase, s, 3, mode, party));
         }
 
         // Each people's class against its own class above.

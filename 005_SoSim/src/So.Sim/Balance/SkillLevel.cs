@@ -1,0 +1,8 @@
+namespace So.Sim.Balance;
+
+/// <summary>The two ends of a pilot's skills the harness fights at.</summary>
+public enum SkillLevel : byte
+{
+    Low,
+    Max,
+}

@@ -1,0 +1,9 @@
+namespace So.Sim.Strategy;
+
+/// <summary>The kinds of pact two sides sign.</summary>
+public enum PactKind : byte
+{
+    NonAggression,
+    Trade,
+    Defensive,
+}
