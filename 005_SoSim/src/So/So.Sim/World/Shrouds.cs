@@ -38,7 +38,7 @@ public static class Shrouds
 
     public static bool Eligible(StarSystem s)
         => s.Id != 0 && !s.HandBuilt && s.Security < BelowSecurity && s.Sites.Count == 0
-           && s.Star is not StarClass.BlackHole and not StarClass.Neutron
+           && s.Star is not StarClass.BlackHole and not StarClass.NeutronStar
            && s.Archetype is not (Archetype.Home or Archetype.Passage or Archetype.Hub)
            && s.SectorRadius >= 12_000;
 
@@ -70,7 +70,7 @@ public static class Shrouds
             {
                 double share = 0.6 + 0.4 * rng.NextDouble();
                 double bound = 3500 + 2000 * rng.NextDouble();
-                var v = NebulaVariants.Forced(s, cls, family, (ulong)(0xC0 + k), ShroudForm.Full, bound, share: share);
+                var v = NebulaVariants.Forced(s, cls, family, (ulong)(0xC0 + k), ShroudForm.Full, bound, strength: share);
                 var at = SpaceFields.Place(s, list, v.Shape.Bound, ref rng);
                 if (SpaceFields.Clear(s, list, at, v.Shape.Bound))
                     list.Add(new SpaceField(cls, FieldKind.Nebula, at, v.Shape.Bound, (uint)(rng.Next() & 0xffffffff)) { Edge = 1200, Variant = v });
