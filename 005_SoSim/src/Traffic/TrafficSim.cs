@@ -423,7 +423,7 @@ public sealed partial class TrafficSim
                 break;
 
             case NpcActivity.Salvage:      // loot in the hold; home or on
-                if (!real) n.Ore = n.Ore.Add(OreType.Salvage,
+                if (!real) n.Ore = n.Ore.Add(OreType.RepairScrap,
                     Math.Min(Math.Max(0, Config.HoldTonnes - n.Tonnage),
                              0.5 + 3.0 * Rng(n, tick, 10).NextDouble()));
                 NextLeg(n, tick, at);

@@ -8,6 +8,7 @@ public enum NpcActivity : byte
     Hold,
     Docked,
     Charge,
+    Jump,
     Mine,
     Salvage,
     Patrol,

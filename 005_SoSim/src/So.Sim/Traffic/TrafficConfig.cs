@@ -72,5 +72,5 @@ public sealed record TrafficConfig
     public double PatrolKillChance { get; init; } = 0.0003;
 
     /// <summary>Cargo a hold carries.</summary>
-    public double HoldTonnes { get; init; } = Stats.CargoCapacity;
+    public double HoldTonnes { get; init; } = Flight.HullStats.Starter.CargoCapacity;
 }

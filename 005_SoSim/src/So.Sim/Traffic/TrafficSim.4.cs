@@ -82,7 +82,7 @@ public sealed partial class TrafficSim
     public int ParkOwner(Guid owner, long tick)
     {
         var parked = 0;
-        foreach (var n in Owned(owner).ToList())
+        foreach (var n in OwnedOf(owner).ToList())
         {
             var w = n.Work;
             if (w.Owner != owner || w.Order.Kind == FleetOrderKind.Escort
@@ -102,7 +102,7 @@ public sealed partial class TrafficSim
     public int ResumeOwner(Guid owner, long tick)
     {
         var resumed = 0;
-        foreach (var n in Owned(owner).ToList())
+        foreach (var n in OwnedOf(owner).ToList())
         {
             var w = n.Work;
             if (w.Owner != owner || w.Waiting != WaitReason.LongAbsence) continue;

@@ -95,7 +95,7 @@ public static class NpcOutfit
             var next = entries.ToList();
             if (cur >= 0) next[cur] = entry;
             else next.Add(entry);
-            if (Fit.TryCreate(hull, next, out _, out _) == FitStatus.Complete)
+            if (Fit.TryCreate(hull, next, out _, out _) == FitError.None)
             {
                 entries = next;
                 refit = true;
