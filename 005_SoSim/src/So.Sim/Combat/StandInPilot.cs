@@ -99,7 +99,7 @@ public static class StandInPilot
             // and would strand a body mid-highway the moment the guns go quiet. The stop it was
             // doing when you left is what carries it through the valley the combat one was.
             world.SetTarget(ship, 0);
-            return new ShipInput(false, 0, thrust: state.Speed > 0.5);
+            return new ShipInput(false, 0, Brake: state.Speed > 0.5);
         }
 
         // Mark what it is shooting at, so when you take the body up you are flying at the same

@@ -225,7 +225,7 @@ public static class EncounterModel
                 {
                     // The press alternates every tick, so docking always sees a fresh press.
                     _press = !_press;
-                    w = new(Press: _press);
+                    w = new(false, 0, false, Interact: _press);
                 }
                 else
                     // Head for a point inside the safe body, 0.4 of its radius from its centre.

@@ -49,7 +49,7 @@ public static class RockCollision
             }
             Vec2 n = Unit(p);
             var clear = s;
-            clear.Position = c + n * (group + Skin);
+            clear = clear with { Position = c + n * (group + Skin) };
             s = Bounce(clear, n, Asteroid.SpinFor(r.Id) * group, out var speed);
             entered = true;
             if (speed > contact.Speed)
@@ -76,7 +76,7 @@ public static class RockCollision
         double shear = Math.Clamp(surface - along, -pull, pull);
 
         var r = s;
-        r.Velocity = v + n * (push - d) + tangent * shear;
+        r = r with { Velocity = v + n * (push - d) + tangent * shear };
         return r;
     }
 
@@ -137,7 +137,7 @@ public static class RockCollision
         }
 
         var o = s;
-        o.Position = best;
+        o = o with { Position = best };
         s = o;
         foreach (int i in nearby)
         {
@@ -148,7 +148,7 @@ public static class RockCollision
             double into = s.Velocity.X * n.X + s.Velocity.Y * n.Y;
             if (into >= 0) continue;
             o = s;
-            o.Velocity = s.Velocity - n * into;
+            o = o with { Velocity = s.Velocity - n * into };
             s = o;
         }
         return s;

@@ -152,7 +152,7 @@ public static class FlightAssist
         }
         if (desired.Length > vmax) desired *= vmax / desired.Length;  // never ask past max speed
         if (mode is AssistMode.MatchSpeed or AssistMode.KeepAtRange && RetroSlows(s, hull, desired))
-            return new ShipInput(false, 0, Retro: true);
+            return new ShipInput(false, 0, Brake: true);
         return NpcSteering.Toward(s, hull, desired);
     }
 
