@@ -19,7 +19,8 @@ public enum ShipFlags : ushort {
     Held = 1 << 9,
     // Under an EMP lock-out.
     Jammed = 1 << 10,
-    SpinAssisted = 1 << 11,
+    // The pilot's interact latch, as the client restores its pilot state from a snapshot.
+    SpinAssisted = LastInteract,
     // Can neither fly nor fight by itself: held or jammed.
     Helpless = Held | Jammed,
     // The towing ship leads what it tows and flies at tow speed.
