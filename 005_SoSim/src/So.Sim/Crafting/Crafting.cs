@@ -498,7 +498,7 @@ public sealed class CraftingCatalog
     {
         // A rig job's parts come from the rigs catalog, not a recipe row.
         if (IsRigJob(recipe.Id) && Default.Rigs.Inputs(recipe, Default, skills) is { } rig)
-            return rig.Select(i => (i.Item, i.Qty * runs)).ToArray();
+            return rig.Select(i => (i.Id, i.Amount * runs)).ToArray();
         var factor = ModuleLines.InputFactor(recipe, skills) * runs;
         var fort = recipe.Outputs.Count > 0 && Territory.StarForts.IsPart(recipe.Outputs[0].Item)
             ? Territory.StarForts.MaterialFactor(skills?.LiveRank("manufacturing.fortification") ?? 0) : 1d;

@@ -168,7 +168,7 @@ public sealed partial class Fit
                 HandshakeModules++;
                 if (m.Module.Beam != null || m.Module.Driver != null) HandshakeWeapons++;
             }
-            if (m.Module.Standard == SocketStandard.Human && hull.Standard == SocketStandard.Ai) protocolNoise++;
+            if (m.Module.Standard == SocketStandard.Sol && hull.Standard == SocketStandard.Ai) protocolNoise++;
         }
 
         if (hull.Standard == SocketStandard.Ai

@@ -179,7 +179,7 @@ public static class HullCatalog
     {
         var layout = NpcRoleFill.Layout(h);
         if (!ReferenceEquals(layout, h.Factory)
-            && !Fit.TryCreate(h, layout, out var role, out _)
+            && Fit.TryCreate(h, layout, out var role, out _) == FitError.None
             && role is not null) return role;
         return factory(h);
     }

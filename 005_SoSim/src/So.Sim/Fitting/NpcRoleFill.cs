@@ -10,7 +10,7 @@ public static class NpcRoleFill
     private static readonly Dictionary<SocketStandard, (string Primary, Dictionary<string, string[]> Class)> OwnWeapons =
         new()
         {
-            [SocketStandard.Protocol] = ("protocol_laser_turret", new(StringComparer.Ordinal)
+            [SocketStandard.Ai] = ("protocol_laser_turret", new(StringComparer.Ordinal)
             {
                 ["light_fighter"] = ["arc_projector"],
                 ["interceptor"] = ["arc_projector"],
@@ -21,7 +21,7 @@ public static class NpcRoleFill
                 ["cruiser"] = ["interval_battery"],
                 ["battleship"] = ["sighting_lance"],
             }),
-            [SocketStandard.Acid] = ("acid_lance", new(StringComparer.Ordinal)
+            [SocketStandard.Organic] = ("acid_lance", new(StringComparer.Ordinal)
             {
                 ["light_fighter"] = ["corroding_lance"],
                 ["interceptor"] = ["corroding_lance"],

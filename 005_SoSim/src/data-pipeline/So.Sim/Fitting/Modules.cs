@@ -151,7 +151,7 @@ public sealed class ModuleSet
             .Concat(OriginModules.ProtocolFrom(shared))
             .ToArray();
         All = shared.Concat(origin)
-            .Concat(OriginModules.AdaptedFrom(origin.Concat(shared.Where(m => m.Standard)).ToArray()))
+            .Concat(OriginModules.AdaptedFrom(origin.Concat(shared.Where(m => m.Standard == SocketStandard.Sol)).ToArray()))
             .ToArray();
         ById = All.ToDictionary(m => m.Id, StringComparer.Ordinal);
         FuelScoops = shared.Where(m => m.FuelScoop > 0).ToArray();
