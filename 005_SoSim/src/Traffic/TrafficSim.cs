@@ -25,7 +25,7 @@ public sealed partial class TrafficSim
                 var n = new Npc { Id = next++, Role = role, Faction = faction, Home = sys.Id, HomeBody = homeBody, System = sys.Id };
                 _npcs.Add(n);
                 Register(n);
-                Reborn(n, tick, arriving: true);
+                Reborn(n, tick, first: true);
             }
 
             var mine = _bySystem.GetValueOrDefault(sys.Id) ?? new();
@@ -57,7 +57,7 @@ public sealed partial class TrafficSim
                 };
                 _npcs.Add(n);
                 Register(n);
-                Reborn(n, tick, arriving: true);
+                Reborn(n, tick, first: true);
             }
         }
 
@@ -81,7 +81,7 @@ public sealed partial class TrafficSim
             };
             _npcs.Add(n);
             Register(n);
-            Reborn(n, tick, arriving: true);
+            Reborn(n, tick, first: true);
             return n;
         }
 
@@ -91,7 +91,7 @@ public sealed partial class TrafficSim
             int cap = _npcs.Count + PopulationOf(g + 1);
             var hops = _galaxy.JumpHops(region.CapitalId);
             var here = region.Systems
-                .OrderBy(s => hops.GetValueOrDefault(s.Id, int.MaxValue))
+                .OrderBy(s => s.Id < hops.Length && hops[s.Id] >= 0 ? hops[s.Id] : int.MaxValue)
                 .ThenBy(s => s.Id)
                 .ToArray();
             foreach (var sys in here.Where(s => region.Share[s.Id] > 0))
@@ -376,7 +376,7 @@ public sealed partial class TrafficSim
         if (n.Activity == NpcActivity.Dead) return; // idempotent
         if (!n.Real) AddWreckage(n.System, 6, tick);
         if (n.Engaged != 0) ReleasePirate(n);
-        EndCharter(n, arrived: false, tick); // before Cargo clears
+        EndCharter(n, delivered: false, tick); // before Cargo clears
         if (n.Role == NpcRole.Hauler) HaulersLost++;
         if (n.Role == NpcRole.Pirate) PiratesDown++;
         n.Cargo = null; n.CargoTonnes = 0; n.CargoPaid = 0; n.Ore = default;
@@ -404,7 +404,7 @@ public sealed partial class TrafficSim
         switch (n.Activity)
         {
             case NpcActivity.Dead:         // crew out of the pod: fresh start
-                Reborn(n, tick, arriving: false);
+                Reborn(n, tick, first: false);
                 break;
 
             case NpcActivity.Charge:       // emerged at the far gate
@@ -529,7 +529,7 @@ public sealed partial class TrafficSim
         n.End = tick + Config.DockTicks
               + (long)(Rng(n, tick, 2).Next() % (ulong)(Config.DockTicks / 2 + 1));
         if (n.Charter != 0 && n.System == n.DestSystem && n.Body == n.DestBody)
-            EndCharter(n, arrived: true, tick);
+            EndCharter(n, delivered: true, tick);
         if (n.Celebrity != 0 || n.Agent != null) { LivingDock(n, tick); return; }
         var market = _marketAt(n.System, n.Body);
         if (market != null) Sell(n, market, tick);

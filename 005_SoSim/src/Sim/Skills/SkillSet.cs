@@ -80,7 +80,7 @@ public sealed class SkillSet
     /// <see cref="Restore"/> drops what the catalog cannot place; writing only live skills
     /// instead would erase a mod's levels on the first save after the mod is removed.
     /// </summary>
-    public IEnumerable<(string Skill, int Rank, long Xp)> Stored
+    public IEnumerable<(string Id, int Rank, long Xp)> Stored
         => _skills.Select(kv => (kv.Key, kv.Value.Rank, kv.Value.Xp));
 
     public const string SeenPrefix = "seen:";

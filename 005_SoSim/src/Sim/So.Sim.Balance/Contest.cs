@@ -20,4 +20,7 @@ public sealed record FitPlan(
 	public long Appraisal => So.Sim.Fleet.Shipyards.Appraisal(NewFit());
 
 	public string Label => Archetype.ToString();
+
+	/// <summary>The gunnery the plan's fit fires with.</summary>
+	public So.Sim.Combat.Gunnery Guns => So.Sim.Combat.Gunnery.Of(NewFit());
 }

@@ -422,7 +422,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         foreach (var p in State.Pacts) _pactIdx[Key(p.A, p.B)] = p;
     }
 
-    private void Why(Civ c, string kind, string text, ReadOnlySpan<CivMind.Input> inputs) =>
+    private void Why(Civ c, string kind, string text, params ReadOnlySpan<CivMind.Input> inputs) =>
         WhyLog?.Add(new WhyEntry(State.Tick, c.Id, kind, text, CivMind.Inputs(inputs)));
 
     private bool Turn(Civ c) => (State.Tick + c.Id * 37L) % TicksPerDay == 0;

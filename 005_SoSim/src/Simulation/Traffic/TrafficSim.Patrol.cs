@@ -51,7 +51,7 @@ public sealed partial class TrafficSim
             {
                 (leader.Home, leader.HomeBody, leader.System) = (start, MainBody(start), start);
                 leader.Resident = leader.Resident || _galaxy.IsFrontier(start);
-                Reborn(leader, tick, loiter: false);
+                Reborn(leader, tick, first: false);
                 reborn = true;
             }
             if (reborn || leader.Home != spec.Stop || leader.DestSystem != spec.Stop)
@@ -86,7 +86,7 @@ public sealed partial class TrafficSim
                 if (wing.Activity == NpcActivity.Dead && wing.End == long.MaxValue)
                 {
                     wing.System = leader.System;
-                    Reborn(wing, tick, loiter: false);
+                    Reborn(wing, tick, first: false);
                 }
             }
         }

@@ -538,7 +538,7 @@ public sealed class AgentWorld
     LostShipsCredits += a.Hull.HullPrice;
     // Insurance: a full claim pays out the policy's cover against the hull price.
     long covered = a.Policy.Covered;
-    if (InsuranceRules.Claim(a.Policy, false) == ClaimResult.WreckedFull)
+    if (InsuranceRules.Claim(a.Policy, false) == ClaimResult.Paid)
     {
       long payout = InsuranceRules.Payout(covered, a.Hull.HullPrice);
       Hit("insurance_claim"); InsurancePaid += payout; Earn(a, payout, "insurance_payouts");

@@ -5,7 +5,7 @@ namespace So.Sim.Fleet;
 
 /// <summary>One fleet event: when and where it happened, with optional details.</summary>
 public sealed record FleetEvent(
-    long Tick, FleetEventKind Kind, Guid Owner, uint FleetId, uint System, uint Body)
+    long Tick, FleetEventKind Kind, Guid Owner, uint FleetId, uint System, uint Body = 0)
 {
     public string Item { get; init; } = "";
     public double Tonnes { get; init; }

@@ -46,7 +46,7 @@ public static class MinorDesigns
             return "Ring Hull";
         if (sp.Biology is Biology.Rooted or Biology.Serpentine)
             return "Spindle";
-        return sp.Habitat is Habitat.Water or Habitat.Hollow ? "Pressure Hull" : "Orbital Skiff";
+        return sp.Habitat is Habitat.Ocean or Habitat.Caverns ? "Pressure Hull" : "Orbital Skiff";
     }
 
     /// <summary>The designs a species may fly from its stage on: the ladder up to one stage

@@ -99,7 +99,7 @@ public sealed partial class StrategicSim : ITrafficPurse
                 var id = new SplitMix(roll);
                 State.Orders.Add(new CivOrder
                 {
-                    Id = new Guid((uint)id.Next(), (ushort)id.Next(), (ushort)id.Next(), BitConverter.GetBytes(id.Next())),
+                    Id = new Guid((int)id.Next(), (short)id.Next(), (short)id.Next(), BitConverter.GetBytes(id.Next())),
                     Civ = c.Id, System = c.Capital, Group = g, Tier = CivOrders.TierOf(pick), TierGap = gap,
                     Item = pick.Id, Crisis = crisis, Quantity = quantity,
                     Price = price, Opening = price, Ceiling = ceiling, Reference = reference,

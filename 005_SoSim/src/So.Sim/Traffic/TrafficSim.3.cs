@@ -25,7 +25,7 @@ public sealed partial class TrafficSim
             Home = system, HomeBody = body, System = system, Celebrity = celebrity, Name = name, Hull = hull,
             Resident = resident0, Book = book };
         Insert(c);
-        Reborn(c, tick, real: true);
+        Reborn(c, tick, first: true);
         SetDestination(c, c.System, c.HomeBody);
         for (int i = 1; i <= SysMath.Min(escorts, 15); i++)
         {
@@ -33,7 +33,7 @@ public sealed partial class TrafficSim
                 Home = system, HomeBody = MainBody(system), System = system, Celebrity = celebrity,
                 Escorting = c.Id, Name = $"{name} escort {i}", Hull = escortHull, Resident = resident0, Book = book };
             Insert(e);
-            Reborn(e, tick, real: true);
+            Reborn(e, tick, first: true);
         }
         return c;
     }
@@ -48,7 +48,7 @@ public sealed partial class TrafficSim
             Home = system, HomeBody = body, System = system, Celebrity = celebrity, Name = name, Hull = hull,
             SetPiece = true };
         Insert(c);
-        Reborn(c, tick, real: true);
+        Reborn(c, tick, first: true);
         SetDestination(c, c.System, body);
         for (int i = 1; i <= SysMath.Min(escorts, 15); i++)
         {
@@ -56,7 +56,7 @@ public sealed partial class TrafficSim
                 Home = system, HomeBody = MainBody(system), System = system, Celebrity = celebrity,
                 Escorting = c.Id, Name = $"{name} escort {i}", Hull = escortHull };
             Insert(e);
-            Reborn(e, tick, real: true);
+            Reborn(e, tick, first: true);
         }
         return c;
     }
@@ -154,7 +154,7 @@ public sealed partial class TrafficSim
                 Npc n = new() { Id = id++, Role = AgentRole(kind), Faction = AgentFaction(kind),
                     Home = 0, System = 0, Agent = kind };
                 Insert(n);
-                Reborn(n, tick, real: true);
+                Reborn(n, tick, first: true);
                 born++;
             }
         }
@@ -223,7 +223,7 @@ public sealed partial class TrafficSim
                 Npc n = new() { Id = id++, Role = AgentRole(k.Kind), Faction = k.Faction, Home = home,
                     HomeBody = k.Kind == AgentKind.Pirate ? 0 : MainBody(home), System = home, Agent = k.Kind, PeopleAgent = i };
                 Insert(n);
-                Reborn(n, tick, real: true);
+                Reborn(n, tick, first: true);
                 born++;
             }
         }
@@ -349,7 +349,7 @@ public sealed partial class TrafficSim
             {
                 n = new Npc { Id = b + (uint)i, Role = r.Role, Faction = r.Faction, Home = system,
                     HomeBody = r.HomeBody, System = system, Resident = true, Hull = r.Hull, Book = r.Book };
-                Insert(n); Reborn(n, tick, real: true); made++;
+                Insert(n); Reborn(n, tick, first: true); made++;
             }
             else if (n.Role == r.Role)
             {
@@ -357,7 +357,7 @@ public sealed partial class TrafficSim
                 if (n.Activity == NpcActivity.Dead && n.End == long.MaxValue)
                 {
                     n.Faction = r.Faction; n.Hull = r.Hull; n.Book = r.Book; n.HomeBody = r.HomeBody;
-                    Reborn(n, tick, real: false); made++;
+                    Reborn(n, tick, first: false); made++;
                 }
             }
         }
@@ -382,7 +382,7 @@ public sealed partial class TrafficSim
                 n = new Npc { Id = b + (uint)i, Role = NpcRole.Patrol, Faction = g.Faction, Home = system,
                     System = system, Resident = true, Hull = g.Hull, GuardBody = g.Body, GuardUnit = g.Unit,
                     GuardRoam = g.Roam, GuardPolice = g.Police };
-                Insert(n); Reborn(n, tick, real: true); made++;
+                Insert(n); Reborn(n, tick, first: true); made++;
             }
             else
             {
@@ -393,7 +393,7 @@ public sealed partial class TrafficSim
                 if (n.Activity == NpcActivity.Dead && n.End == long.MaxValue && !n.Real)
                 {
                     n.Faction = g.Faction; n.Hull = g.Hull; n.GuardBody = g.Body; n.GuardUnit = g.Unit;
-                    n.GuardRoam = g.Roam; n.GuardPolice = g.Police; Reborn(n, tick, real: false); made++;
+                    n.GuardRoam = g.Roam; n.GuardPolice = g.Police; Reborn(n, tick, first: false); made++;
                 }
             }
         }
@@ -416,7 +416,7 @@ public sealed partial class TrafficSim
         if (lanes.Count > 0 && rng.NextDouble() < 0.3)
             return s.TransitPoint(Sys(lanes[(int)(rng.Next() % (ulong)lanes.Count)]), 0);
         if (s.Bodies.Count == 0) return new Vec2(0, s.StarKeepOut + 2000);
-        SystemBody[] bodies = s.BodiesAt(OrbitNow);
+        IReadOnlyList<SystemBody> bodies = s.BodiesAt(OrbitNow);
         SystemBody body = bodies[(int)(rng.Next() % (ulong)s.Bodies.Count)];
         int a = rng.NextAngle(); double r = body.Radius + (2500 + 3500 * rng.NextDouble());
         return body.Position + new Vec2(FixedAngle.Cos(a) * r, FixedAngle.Sin(a) * r);

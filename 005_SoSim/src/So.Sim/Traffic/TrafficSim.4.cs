@@ -87,12 +87,12 @@ public sealed partial class TrafficSim
             var w = n.Work;
             if (w.Owner != owner || w.Order.Kind == FleetOrderKind.Escort
                 || w.Waiting == WaitReason.LongAbsence) continue;
-            if (w.Order.Kind == FleetOrderKind.None && w.Waiting == WaitReason.None) continue;
+            if (w.Order.Kind == FleetOrderKind.Stay && w.Waiting == WaitReason.None) continue;
             if (w.Waiting == WaitReason.None) Notice(n, tick, WaitReason.LongAbsence);
             w.Waiting = WaitReason.LongAbsence;
             w.Revision++;
             parked++;
-            if (n.Activity == NpcActivity.Idle && !n.Real) WorkerDocked(n, tick);
+            if (n.Activity == NpcActivity.Hold && !n.Real) WorkerDocked(n, tick);
         }
         return parked;
     }
@@ -126,7 +126,7 @@ public sealed partial class TrafficSim
             return false;
         w.Riding = true;
         w.Phase = WorkerPhase.Outbound;
-        if (w.Waiting is WaitReason.NoRoute or WaitReason.NoCredit or WaitReason.NoFuel)
+        if (w.Waiting is WaitReason.NoRoute or WaitReason.NoBudget or WaitReason.NoFuel)
             w.Waiting = WaitReason.None; // the leader has a destination and credit to plan from
 
         w.Trail.Clear(); // the watch changed; nothing older still describes his heading

@@ -16,9 +16,6 @@ public sealed partial class TrafficSim
     /// <summary>Credits a hand costs to sign on.</summary>
     public const long CrewSignOn = 250;
 
-    /// <summary>Hours a hired escort stays on.</summary>
-    public const long HireTicks = 108000L * 24;
-
     /// <summary>A delivery to the captain's record.</summary>
     private void Credit(Npc n)
     {
@@ -143,12 +140,12 @@ public sealed partial class TrafficSim
     }
 
     /// <summary>The fit his saved layout gives, skilled; null while he has none for the hull he flies.</summary>
-    private Fit? EarnedFit(Npc n)
+    private Fitting.Fit? EarnedFit(Npc n)
     {
         if (n.Progress is not { Layout: { } layout } p || p.LayoutHull != n.Hull) return null;
         if (p.FitCache is { } cached) return cached;
         if (HullCatalog.ForModel(n.Hull) is not { } hull) return null;
-        if (Fit.TryCreate(hull, NpcOutfit.Read(layout), out var fit, out _) != FitError.None || fit is null) return null;
+        if (Fitting.Fit.TryCreate(hull, NpcOutfit.Read(layout), out var fit, out _) != FitError.None || fit is null) return null;
         return p.FitCache = fit.WithSkills(p.Skills.Effects());
     }
 

@@ -250,12 +250,12 @@ public sealed partial class TrafficSim
 
     /// <summary>The guard that takes a fight for a worker: a live convoy guard of its group in the same system,
     /// not already fighting nor mid-jump; null when none is.</summary>
-    private Npc? GuardFor(Worker w, long tick)
+    private Npc? GuardFor(Npc n, long tick)
     {
-        if (w.Ship is not { } ship) return null;
+        if (n.Work is not { } w) return null;
         foreach (Npc m in GroupOf(GroupKey(w), w.Owner))
-            if (!ReferenceEquals(m, ship) && m.Work is { Fight: null } g && g.Order.Kind == FleetOrderKind.Convoy
-                && m.System == ship.System && m.Activity != NpcActivity.Dead
+            if (!ReferenceEquals(m, n) && m.Work is { Fight: null } g && g.Order.Kind == FleetOrderKind.Convoy
+                && m.System == n.System && m.Activity != NpcActivity.Dead
                 && !(m.Activity == NpcActivity.Charge && m.End > tick) && !_fighting.Contains(m.Id))
                 return m;
         return null;
@@ -278,5 +278,22 @@ public sealed partial class TrafficSim
         FleetEvent(new FleetEvent(tick, FleetEventKind.Survey, w.Owner, w.FleetId, n.System, n.Body));
         ViewOf(w).Known.Add(n.System);
         w.ScoutIndex++;
+    }
+
+    /// <summary>Radius past a body's surface a guard holds at.</summary>
+    public const double GuardStandOff = 1500;
+
+    /// <summary>Where a guard order holds at a tick: beside its post's body; where it stands when the post names
+    /// no body; off the star when the body is not there.</summary>
+    private Vec2 GuardPoint(FleetOrder o, Vec2 at, long tick)
+    {
+        var (system, bodyId) = o.GuardPost(tick);
+        var sys = Sys(system);
+        if (bodyId == 0) return at;
+        if (sys.BodyPositionAt(bodyId, OrbitNow) is not { } centre) return new Vec2(0, sys.StarKeepOut + 2000);
+        var rng = new SplitMix(SplitMix.Mix(system, bodyId, (ulong)o.PatrolLeg(tick)));
+        int a = rng.NextAngle();
+        double r = GuardStandOff + 500 * rng.NextDouble();
+        return centre + new Vec2(FixedAngle.Cos(a) * r, FixedAngle.Sin(a) * r);
     }
 }

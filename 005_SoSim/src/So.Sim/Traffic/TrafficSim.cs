@@ -82,8 +82,8 @@ public sealed partial class TrafficSim
     public const double BuyMargin = 0.9;
     private long _nextOffer;
     private long _offerSweep;
-    private Dictionary<(uint, uint, string), (long, uint)>? _buyIndex;
-    private Dictionary<(uint, uint, string), (long, double, uint)>? _sellIndex;
+    private Dictionary<(uint, uint, string), (long Bid, uint Who)>? _buyIndex;
+    private Dictionary<(uint, uint, string), (long Ask, double Tonnes, uint Who)>? _sellIndex;
     public const uint PatrolGroupIdBase = 0x2800_0000u;
     public const int PatrolGroupStride = 8;
     public const int MaxPatrolEscorts = 4;
@@ -122,13 +122,13 @@ public sealed partial class TrafficSim
             Home = system, System = system,
             CampId = camp, CampBody = body, CampOffset = offset,
         };
-        Insert(n); Reborn(n, tick, fresh: true);
+        Insert(n); Reborn(n, tick, first: true);
         return n;
     }
     public bool ReviveCampShip(Npc n, long tick)
     {
         if (n.CampId == 0 || n.CampGun || n.Real || n.Activity != NpcActivity.Dead) return false;
-        Reborn(n, tick, fresh: false); return true;
+        Reborn(n, tick, first: false); return true;
     }
     public void MoveCampShips(uint camp, uint system, uint body, Vec2 offset)
     {
@@ -342,7 +342,7 @@ public sealed partial class TrafficSim
     private readonly SortedSet<int> _patrolGroups = new();
     public int HireDanger { get; set; } = 3;
     private readonly SortedDictionary<uint, (double, long)> _debris = new();
-    private readonly Dictionary<(uint, int), (double, long)> _beltTaken = new();
+    private readonly Dictionary<(uint, int), (double Taken, long Tick)> _beltTaken = new();
 
     public TrafficSim(Galaxy galaxy, EconomyCatalog catalog, IReadOnlyList<MarketSpec> markets,
                       Func<uint, uint, Market> marketAt, ulong seed, TrafficConfig? config = null)

@@ -56,7 +56,7 @@ public sealed partial class TrafficSim
     public void Assign(Npc n, FleetOrder order, long tick, Vec2 at, bool real = false)
     {
         Worker w = n.Work ?? throw new ArgumentException("Not an owned ship.", nameof(n));
-        if (w.Phase is WorkerPhase.Destroyed or WorkerPhase.Lost) return;
+        if (w.Phase is WorkerPhase.Lost) return;
         if (n.Activity == NpcActivity.Mine && !real)
             n.Ore = AddMined(n, tick);
         w.Order = order;
@@ -138,7 +138,7 @@ public sealed partial class TrafficSim
     public void Recall(Npc n, long tick, Vec2 at, bool real = false)
     {
         Worker w = n.Work ?? throw new ArgumentException("Not an owned ship.", nameof(n));
-        if (w.Phase is WorkerPhase.Destroyed or WorkerPhase.Lost) return;
+        if (w.Phase is WorkerPhase.Lost) return;
         if (n.Activity == NpcActivity.Mine && !real)
             n.Ore = AddMined(n, tick);
         w.Recalled = true;
@@ -563,7 +563,7 @@ public sealed partial class TrafficSim
     {
         Worker w = n.Work;
         List<uint> route = RoutePlanner.Plan(_galaxy, ViewOf(w), w.Order.Risk,
-            n.System, system, tick, HomeHops(w.Order), w.RangeJumps);
+            n.System, system, tick, HomeHops(w.Order, true), w.RangeJumps);
         return route is { Count: >= 2 } ? route : null;
     }
 
@@ -602,7 +602,7 @@ public sealed partial class TrafficSim
         if (o.Kind == FleetOrderKind.Escort && w.Waiting == WaitReason.LeaderLost)
         {
             List<uint> safe = RoutePlanner.Plan(_galaxy, ViewOf(w),
-                AllowedRisk.Safe, n.System, o.HomeSystem, tick);
+                AllowedRisk.SafeOnly, n.System, o.HomeSystem, tick);
             if (safe is { Count: >= 2 } && safe.Count - 1 <= w.RetreatJumps)
             {
                 n.DestSystem = o.HomeSystem;
@@ -656,7 +656,7 @@ public sealed partial class TrafficSim
 
     // Tells the owner why the ship is held up.
     private void Notice(Npc n, long tick, WaitReason reason) => FleetEvent(
-        new FleetEvent(tick, FleetEventKind.Stalled, n.Work.Owner, n.Work.FleetId,
+        new FleetEvent(tick, FleetEventKind.Waiting, n.Work.Owner, n.Work.FleetId,
             n.System, n.Body) { Reason = reason });
 
     // Docks at the nearest body in this system with a market; with none, at the

@@ -21,6 +21,24 @@ public static class ArchetypeFit
     /// <summary>The weapon's reach in world units (a beam's range; a driver's too).</summary>
     public static double Reach(ModuleDef m) => m.Beam?.Range ?? (m.Driver is { Kind: not ShotKind.Mine } d ? d.Range : 0);
 
+    /// <summary>The plan for a hull flown as an archetype at a skill level: the factory layout or the archetype's
+    /// picks powered up, the level's skills on it, the jump cut they give, and what the fit refuses or the pilot
+    /// cannot meet.</summary>
+    public static FitPlan For(HullDef hull, Archetype archetype, SkillLevel level)
+    {
+        var entries = archetype == Archetype.Factory ? NativeLoadout.Layout(hull).ToList() : PowerUp(hull, Picked(hull, archetype));
+        var refused = Fit.TryCreate(hull, entries, out var fit, out var detail);
+        if (refused != FitError.None || fit is null)
+            return new FitPlan(hull, archetype, level, entries, Skills.SkillEffects.None, 0, 0, null,
+                detail is { Length: > 0 } ? detail : refused.ToString());
+        var skills = SkillProfiles.For(hull, fit, level);
+        var unmet = ModuleGates.FirstUnmet(fit, skills) is { } u ? $"{u.Module.Id} needs {u.Skill} {u.Op}" : null;
+        var effects = skills.Effects();
+        var jumpCut = Math.Max(0, -Skills.HullClassSkills.From(skills).ChargeCut(hull, false, false));
+        return new FitPlan(hull, archetype, level, entries, effects, jumpCut,
+            (int)Math.Floor(fit.WithSkills(effects).Jumps), unmet, "");
+    }
+
     /// <summary>The toughest defender's protection at a tier, times 1.5.</summary>
     private static double ToughestProtection(int tier)
         => 20.0 * Math.Pow(1.28, tier) * 1.5;

@@ -1,3 +1,3 @@
 namespace So.Sim.Fleet;
 
-public enum FleetEventKind : byte { Delivered, Lost, Survey, Waiting, Attacked, Sold, PirateDown }
+public enum FleetEventKind : byte { Delivered, Lost, Survey, Waiting, Attacked, Sold, PirateDown, TargetLost }

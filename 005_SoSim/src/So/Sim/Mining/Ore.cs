@@ -25,4 +25,5 @@ public enum OreType : byte {
     SingingQuartz,
     ShiverRock,
     EmberSalt,
+    Count,
 }

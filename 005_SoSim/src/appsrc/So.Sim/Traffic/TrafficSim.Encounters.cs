@@ -378,7 +378,7 @@ public sealed partial class TrafficSim
             ? Sys(n.System).SimBodyAt(bodyId, OrbitNow) : null;
         var body = docking ?? default;
         var belt = goal == CruiseGoal.Belt ? BeltOf(n, null) : null;
-        var key = (from, to, goal, body.Position, body.Radius, hull, n.Tonnage, (_arriving, belt));
+        var key = (from, to, goal, body.Position, body.Radius, hull, n.Tonnage, _arriving, belt);
         if (_flown.TryGetValue(key, out var cached))
             return cached;
         if (_flownOld.Remove(key, out cached))

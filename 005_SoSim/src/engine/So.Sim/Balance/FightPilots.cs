@@ -47,7 +47,7 @@ public static class FightPilots
             case PilotKind.Npc:
                 // The NPCs' own tactic, not a copy of it: which distance, at which guns, and whether to fire.
                 var call = CombatAi.Engage(world.GetFit(me.Id), mine, them);
-                var steered = CombatAi.Fly(world, me.Index, target.Id.Value, them, call.Want, call.Guns, true, ref me.Watch);
+                var steered = CombatAi.Fly(world, me.Index, target.Id.Value, them, call.Goal, call.Standoff, true, ref me.Watch);
                 steered.Fire = call.Fire;
                 return steered;
             case PilotKind.Close:

@@ -407,7 +407,7 @@ public sealed partial class TrafficSim
         Cruise(n, tick, at, CruiseGoal.Jump, LaneSlot(n, LaneEnd(n, Sys(n.System), Sys(next))), 0);
     }
 
-    private void Reborn(Npc n, long tick, bool first)
+    private void Reborn(Npc n, long tick, bool first = true)
     {
         if (n.Agent is not null && !PickAgentHome(n, tick)) { Dormant(n, tick); return; }
         if (n.Escorting != 0)

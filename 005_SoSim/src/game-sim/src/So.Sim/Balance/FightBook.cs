@@ -146,9 +146,9 @@ public static class FightBook
                 var range = spec.RangeKm * 1000;
                 var pa = centre + along * range;
                 var a = arena.Add(Plan(spec.PeopleA, spec.ClassA, spec.FitA, spec.LevelA), 0, centre,
-                    Heading(centre, pa) + jitter, spec.PilotA, plant: spec.PlantA, green: spec.Green);
+                    Heading(centre, pa) + jitter, spec.PilotA, durability: spec.PlantA, green: spec.Green);
                 arena.Add(Plan(spec.PeopleB, spec.ClassB, spec.FitB, spec.LevelB), 1, pa,
-                    Heading(pa, centre) - jitter, spec.PilotB, plant: 1, green: spec.Green);
+                    Heading(pa, centre) - jitter, spec.PilotB, durability: 1, green: spec.Green);
                 arena.KnowEnemyAtStart(0);
                 arena.KnowEnemyAtStart(1);
                 return a;
@@ -188,7 +188,7 @@ public static class FightBook
             var at = along * minGap + across * (i - (picks.Length - 1) / 2.0) * 250;
             var stats = picks[i].NewFit().Stats;
             arena.Add(picks[i], 1, at, Heading(at, Vec2.Zero), spec.PilotB, RunTrigger.OnStart,
-                closing: callLine ? along * -stats.MaxSpeed : Vec2.Zero, green: spec.Green);
+                velocity: callLine ? along * -stats.MaxSpeed : Vec2.Zero, green: spec.Green);
         }
         arena.KnowEnemyAtStart(1);
         if (spec.Mode != EscapeMode.Sight) arena.KnowEnemyAtStart(0);
