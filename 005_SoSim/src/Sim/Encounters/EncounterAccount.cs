@@ -295,7 +295,7 @@ public sealed class PendingLater
     }
 }
 
-public sealed record EncounterLine(EncounterLineKind Kind, string Item, double Amount);
+public sealed record EncounterLine(EncounterLineKind Kind, string Item, double Amount = 0);
 
 /// <summary>A chain follow-up: due once its blocks, jumps, dock and system all allow.</summary>
 public sealed class PendingChain

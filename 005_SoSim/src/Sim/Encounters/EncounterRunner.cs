@@ -11,7 +11,7 @@ public static class EncounterRunner
 	public const double LossBankShare = 0.05;
 	public const string TakenScene="crew.taken_back";public const string AnonymousPilot="a pilot";public const string StolenGood="$stolen";   public const int KnowledgeJumps = 5;
 	public const double RiderTonnes=1d;
-	public const double ChainWaitDays = 14;public static double LossHours(EncounterRegion r)=>r is EncounterRegion.High or EncounterRegion.Core?.5:r==EncounterRegion.Near?1.5:3d;
+	public const double ChainWaitDays = 14;public static double LossHours(EncounterRegion r)=>r is EncounterRegion.Protected or EncounterRegion.Core?.5:r==EncounterRegion.Near?1.5:3d;
 		public static EncounterRun Start(EncounterCatalog cat,Scenario s,EncounterAccount a,EncounterTrigger trigger,ulong seed,long now,IReadOnlyDictionary<string,string>vars,bool forced=false,bool chained=false,CastBinding cast=null){a.Serial++;a.Seen[s.Id]=now;if(!chained)MarkShown(a,s,now);if(forced)a.Stats.Forced++;a.Version++;var r=new EncounterRun{Instance=a.Serial,Scenario=s.Id,Step=s.Steps[0].Id,Seed=seed,Trigger=EncounterVocabulary.Name(trigger),Created=now,Object=EncounterVocabulary.ObjectOf(s.Object?.Kind),Chained=chained&&!s.Public,Public=s.Public};foreach(var(k,v)in vars)r.Vars[k]=v;var cn=cast?.Cast??s.Cast;if(cn!=s.Cast)r.Vars["cast"]=cn;var pk=VoicePacks.Find(cn)??VoicePacks.Find(s.Cast);if(pk!=null)r.Vars["voice"]=pk.Id+":"+(SplitMix.Mix(seed,0x701ce)%1000);var person=cast?.People;if(person!=null){r.People=person.Id;r.Vars["people"]=person.Name;}r.Vars["captain"]=Captain(cat,s,seed,cn);if(s.Who!=null)r.Vars["who"]=cast?.People!=null&&s.Who.PeoplePhrase.Length!=0?s.Who.PeoplePhrase:s.Who.Phrase;if(s.Truth.Length!=0){var roll=new SplitMix(SplitMix.Mix(seed,0x7207)).NextDouble()*s.Truth.Sum(t=>Math.Max(0,t.Weight));var picked=s.Truth.FirstOrDefault(t=>(roll-=Math.Max(0,t.Weight))<0)??s.Truth[^1];r.Facts.Add(picked.Fact);}if(s.Hook.Alien.Length>0&&r.People!=0)r.Alien=s.Hook.Alien=="truth"?r.Facts.FirstOrDefault()??"":s.Hook.Alien;var need=s.Conditions.FirstOrDefault(c=>!string.IsNullOrEmpty(c.Npc));if(need!=null){var matched=Director.MatchNpc(need,a);if(matched!=null){r.Vars["npc"]=matched.Name;r.Vars["npc_key"]=matched.Key;}}var o=s.Object;if(o?.Name is {Length:>0})r.Vars["object"]=EncounterText.Fill(o.Name,r.Vars);return r;}
 	public static void MarkShown(EncounterAccount a,Scenario s,long now){a.Due=false;a.Shown.Add(now);a.Seen[s.Id]=now;a.LastHook=s.Hook.Kind;a.ShownBlock=a.Blocks;a.Count++;a.Stats.Shown++;a.Version++;}
 		public static void MarkClosed(EncounterAccount a,long now){a.ClosedAt=now;a.Version++;}
@@ -64,7 +64,7 @@ public static class EncounterRunner
 		if(c.Crew is not {} cd)return null;var sent=CrewFor(c,w,a,now);if(sent.Count==0)return null;
 		var term=CrewPoints(c,sent,w,now);
 		var odds=c.Check is {} ck?OddsOf(Chance(ck,w,term)):EncounterOdds.Prepared;
-		return new(cd.Role,CrewRules.BandHere(cd.Risk,w.Region is EncounterRegion.High or EncounterRegion.Core),sent.Select(n=>n.Key).ToList(),term,odds,c.Requires?.CrewRole is {Length:>0},cd.Away);
+		return new(cd.Role,CrewRules.BandHere(cd.Risk,w.Region is EncounterRegion.Protected or EncounterRegion.Core),sent.Select(n=>n.Key).ToList(),term,odds,c.Requires?.CrewRole is {Length:>0},cd.Away);
 	}
 	static List<EncounterNpc> Sent(ChoiceDef c,IReadOnlyList<string> pick,IEncounterWorld w,EncounterAccount a,long now)
 		{
@@ -79,7 +79,7 @@ public static class EncounterRunner
 		static void CrewAfter(Scenario s,ChoiceDef c,IReadOnlyList<EncounterNpc> sent,EncounterResult result,EncounterAccount a,IEncounterWorld w,EncounterRun run,string stepId,int index,long now,List<EncounterLine> lines)
 		{
 			if(c.Crew is not {} cd||sent.Count==0)return;
-			var civil=w.Region is EncounterRegion.High or EncounterRegion.Core;
+			var civil=w.Region is EncounterRegion.Protected or EncounterRegion.Core;
 			var away=w.SkillRank("leadership.away_teams");
 			var calm=w.SkillRank("leadership.crisis_leadership")>=3||cd.Away&&away>=3;
 			var medicine=ScienceCatalog.Default.Medicine;
@@ -93,9 +93,9 @@ public static class EncounterRunner
 				if(fate=="dead"&&(CrewRules.TriageSaves(medicine,w.SkillRank("science.triage"),prize.NextDouble())||CrewRules.SurgeonSaves(CrewRules.Book(a),w.SkillRank("science.chief_surgeon"),now)))fate="wounded";
 				r.Crises++;
 				CrewRules.Note(r,"crisis:"+s.Id+":"+fate);
-				if((fate=="fine"||fate=="wounded")&&CrewRules.Gain(r,10*xp))lines.Add(new EncounterLine(EncounterLineKind.CrewChanged,n.Key,6));
+				if((fate=="fine"||fate=="wounded")&&CrewRules.Gain(r,10*xp))lines.Add(new EncounterLine(EncounterLineKind.Crew,n.Key,6));
 				CrewRules.Suffer(n,fate,now,a.System,s.Id,CrewRules.WakeSeconds(medicine,w.SkillRank("science.clone_records")));
-				lines.Add(new EncounterLine(EncounterLineKind.CrewChanged,n.Key,fate switch{"wounded"=>1,"dead"=>r.Status=="cloning"?2:3,"taken"=>4,_=>0}));
+				lines.Add(new EncounterLine(EncounterLineKind.Crew,n.Key,fate switch{"wounded"=>1,"dead"=>r.Status=="cloning"?2:3,"taken"=>4,_=>0}));
 				if(fate=="taken")
 				{
 					a.Chains.RemoveAll(x=>x.Scenario==TakenScene&&x.Vars.GetValueOrDefault("mate_key")==n.Key);
@@ -110,7 +110,7 @@ public static class EncounterRunner
 	{
 		List<EncounterNpc>sent=[];
 		ChoiceDef picked=null;
-		if((run.Library??cat).Find(run.Scenario) is not {} s||s.Step(run.Step) is not {} st)return new(EncounterRefusal.NotHere);
+		if((run.Library??cat).Find(run.Scenario) is not {} s||s.Step(run.Step) is not {} st)return new(EncounterRefusal.NotThere);
 		OutcomeDef outcome;string reference;EncounterResult result;List<EncounterLine>lines;string next;
 		if(index==0){outcome=s.Leave;reference=OutcomeRef.Leave(st.Id);a.Stats.Left++;}
 		else
@@ -182,19 +182,19 @@ public static class EncounterRunner
 							tonnes=Math.Min(e.T,removed);
 						}
 						var got=w.GiveCargo(good,tonnes);
-						if(got>1e-9)lines.Add(new(EncounterLineKind.CargoGiven,good,got));
-						if(got<tonnes-1e-6)lines.Add(new(EncounterLineKind.CargoMissing,good,tonnes-got));
+						if(got>1e-9)lines.Add(new(EncounterLineKind.Cargo,good,got));
+						if(got<tonnes-1e-6)lines.Add(new(EncounterLineKind.NoRoom,good,tonnes-got));
 						break;
 					}
 				case "sample":
 					{if(e.Subject is not {Length:>0}id)break;
 						if(!Enum.TryParse<SampleGrade>(e.Grade??"B",out var grade))break;
 						var got=w.GiveSample(id,grade);
-						if(got!=null)lines.Add(new(EncounterLineKind.CargoGiven,got,ScienceCatalog.Default.Rules.SampleTonnes));
-						else lines.Add(new(EncounterLineKind.CargoMissing,ScienceCatalog.SampleItem(id,grade),ScienceCatalog.Default.Rules.SampleTonnes));
+						if(got!=null)lines.Add(new(EncounterLineKind.Cargo,got,ScienceCatalog.Default.Rules.SampleTonnes));
+						else lines.Add(new(EncounterLineKind.NoRoom,ScienceCatalog.SampleItem(id,grade),ScienceCatalog.Default.Rules.SampleTonnes));
 						break;}
 			case "lose_cargo":
-				{var good=e.Good=="*"?w.LargestGood():e.Good;if(good==null)break;var removed=w.TakeCargo(good,e.T);if(removed>1e-9)lines.Add(new(EncounterLineKind.CargoGiven,good,-removed));
+				{var good=e.Good=="*"?w.LargestGood():e.Good;if(good==null)break;var removed=w.TakeCargo(good,e.T);if(removed>1e-9)lines.Add(new(EncounterLineKind.Cargo,good,-removed));
 					if(removed>1e-9&&run!=null)
 					{
 						run.Vars["stolen_good"]=good;
@@ -215,34 +215,34 @@ public static class EncounterRunner
 				case "job":
 					{if(run==null)break;if(e.Job is not {Length:>0}job)break;
 						var issue=w.IssueJob(new(job,e.Qty>0?e.Qty:1,e.K>0?e.K:1.2,e.Rush,run.JobsIssued++),run);
-						lines.Add(issue.Issued?new(EncounterLineKind.JobAdded,job,issue.Reward):new(EncounterLineKind.JobMissed,job));break;}
+						lines.Add(issue.Issued?new(EncounterLineKind.Job,job,issue.Reward):new(EncounterLineKind.NoJob,job));break;}
 				case "spawn":
 					{if(run==null)break;if(e.Role is not {Length:>0}role)break;
 						var made=w.Spawn(new(role,role=="object"?1:Math.Max(1,e.Count)),run);
-						if(made>0)lines.Add(new(EncounterLineKind.Spawned,role,made));break;}
+						if(made>0)lines.Add(new(EncounterLineKind.Hostiles,role,made));break;}
 				case "later":
 					{var clock=!e.NextDock&&e.AfterJumps<=0&&!e.Here;
 						var delayed=new PendingLater{Scenario=s.Id,Ref=$"{reference}#{later}",NextDock=e.NextDock,Seed=SplitMix.Mix(seed,0x1a7e,(ulong)later),
 						DueBlocks=clock?a.Blocks+Math.Max(1,(long)Math.Ceiling(e.Hours*12)):-1,
 						DueJumps=e.AfterJumps>0?a.Jumps+e.AfterJumps:-1,
 							System=e.Here&&e.AfterJumps<=0&&!e.NextDock?a.System:0};
-						foreach(var(k,v)in vars)delayed.Vars[k]=v;delayed.Vars["taken"]=stolen.ToString(CultureInfo.InvariantCulture);a.Pending.Add(delayed);later++;lines.Add(new(EncounterLineKind.LaterPlanned,"",clock?e.Hours:0));break;}
+						foreach(var(k,v)in vars)delayed.Vars[k]=v;delayed.Vars["taken"]=stolen.ToString(CultureInfo.InvariantCulture);a.Pending.Add(delayed);later++;lines.Add(new(EncounterLineKind.Later,"",clock?e.Hours:0));break;}
 			case "rider":
 				{
 					if(run==null)break;var riderRef=OutcomeRef.Rider(reference,riders++);var tonnes=Math.Max(1,Math.Round(e.Qty>0?e.Qty:RiderTonnes));
 					var issue=w.IssueRider(new(e.Nature??"honest",e.Pay??"none",tonnes,e.K>0?e.K:1,run.JobsIssued++,e.Arrive.Length!=0?riderRef:""),run);
-					if(!issue.Issued){lines.Add(new(EncounterLineKind.JobMissed,"rider"));break;}
-					lines.Add(new(EncounterLineKind.RiderAdded,"",tonnes*RiderTonnes));
-					if(issue.Reward>0)lines.Add(new(EncounterLineKind.JobAdded,"rider",issue.Reward));break;
+					if(!issue.Issued){lines.Add(new(EncounterLineKind.NoJob,"rider"));break;}
+					lines.Add(new(EncounterLineKind.Rider,"",tonnes*RiderTonnes));
+					if(issue.Reward>0)lines.Add(new(EncounterLineKind.Job,"rider",issue.Reward));break;
 				}
 			case "npc":
-				{if(e.Npc is not {Length:>0}key||key=="$npc"&&!vars.TryGetValue("npc_key",out key))break;var name=EncounterText.Fill(e.Name??"",vars);var npc=a.Remember(key,name,e.Disposition,e.Status??"",now);lines.Add(new(EncounterLineKind.NpcRemembered,npc.Name,e.Disposition));break;}
+				{if(e.Npc is not {Length:>0}key||key=="$npc"&&!vars.TryGetValue("npc_key",out key))break;var name=EncounterText.Fill(e.Name??"",vars);var npc=a.Remember(key,name,e.Disposition,e.Status??"",now);lines.Add(new(EncounterLineKind.Npc,npc.Name,e.Disposition));break;}
 			case "bounty":
 				{
 					if(run==null)break;var key=e.Npc=="$npc"?vars.GetValueOrDefault("npc_key"):e.Npc;
 					var name=key is {Length:>0}&&a.Npc(key) is {} npc?npc.Name:EncounterText.Fill(e.Name??"",vars);
 					var issue=w.IssueJob(new("bounty",1,e.K>0?e.K:1,false,run.JobsIssued++,name),run);
-					lines.Add(issue.Issued?new(EncounterLineKind.JobAdded,"bounty",issue.Reward):new(EncounterLineKind.JobMissed,"bounty"));
+					lines.Add(issue.Issued?new(EncounterLineKind.Job,"bounty",issue.Reward):new(EncounterLineKind.NoJob,"bounty"));
 					if(issue.Issued&&key is {Length:>0}&&a.Npc(key) is {} b)
 					{if(b.Status.Length==0)b.Status="enemy";b.Seen=now;}
 					break;
@@ -253,7 +253,7 @@ public static class EncounterRunner
 					var next=new PendingChain{Scenario=e.Scenario,NextDock=e.NextDock,DueJumps=e.AfterJumps>0?a.Jumps+e.AfterJumps:-1,
 					DueBlocks=clock?a.Blocks+Math.Max(1,(long)Math.Ceiling(e.Hours*12)):-1,System=e.Here?a.System:0,Expires=now+(long)Math.Round((e.Days>0?e.Days:ChainWaitDays)*86400),NotBefore=e.WaitHours>0?now+(long)Math.Round(e.WaitHours*3600):0};
 					foreach(var(k,v)in vars)next.Vars[k]=v;a.Chains.RemoveAll(c=>c.Scenario==e.Scenario);a.Chains.Add(next);
-					lines.Add(new(EncounterLineKind.LaterPlanned,"",clock?e.Hours:0));break;}
+					lines.Add(new(EncounterLineKind.Later,"",clock?e.Hours:0));break;}
 			case "cosmetic":
 				{if(e.Item is not {Length:>0}item)break;
 					var id=MysteryId(s);var first=firstSolve??=w.FirstSolve(id);
@@ -264,21 +264,21 @@ public static class EncounterRunner
 				{if(e.Text is not {Length:>0}text)break;
 					if(e.First&&!(firstSolve??=w.FirstSolve(MysteryId(s))))break;
 					w.News(NewsLine(text,vars,w));break;}
-			case "hull":{if(e.Hull is not {Length:>0}hull||a.Earned.Contains("hull:"+hull))break;if(!w.GrantHull(hull,run)){lines.Add(new(EncounterLineKind.CargoMissing,hull));break;}a.Earned.Add("hull:"+hull);lines.Add(new(EncounterLineKind.Hull,hull,1));break;}
+			case "hull":{if(e.Hull is not {Length:>0}hull||a.Earned.Contains("hull:"+hull))break;if(!w.GrantHull(hull,run)){lines.Add(new(EncounterLineKind.NoRoom,hull));break;}a.Earned.Add("hull:"+hull);lines.Add(new(EncounterLineKind.Hull,hull,1));break;}
 			case "knowledge":
 				{string found=w.RevealSite(e.Site is {Length:>0}p?p:"any",e.Range>0?e.Range:KnowledgeJumps);if(found==null)break;lines.Add(new(EncounterLineKind.Knowledge,found,1));break;}
 			case "language":
 				{if(run==null||run.People==0)break;var got=w.LanguageContact(e.Points>0?e.Points:25,run);if(got<=1e-9)break;lines.Add(new(EncounterLineKind.Language,"",got));break;}
 			case "record":
 			{if(run==null)break;if(e.Record is not {Length:>0}asked)break;var wanted=asked=="$signal"?vars.GetValueOrDefault("signal"):asked;if(wanted is not {Length:>0})break;var age=w.Record(wanted);if(age<=0)break;run.Vars["record"]=age.ToString(CultureInfo.InvariantCulture);break;}
-			case "story":if(run==null)break;if(e.Story is not {Length:>0}storyId)break;lines.Add(w.OpenStory(storyId,run)?new(EncounterLineKind.JobAdded,"story",0):new(EncounterLineKind.JobMissed,"story"));break;
+			case "story":if(run==null)break;if(e.Story is not {Length:>0}storyId)break;lines.Add(w.OpenStory(storyId,run)?new(EncounterLineKind.Job,"story",0):new(EncounterLineKind.NoJob,"story"));break;
 			case "rival":{if(run==null)break;if(e.Rival is not {Length:>0}r)break;var rival=s.Rival is {Length:>0}sr?sr:"kestrel_vane";var line=w.RivalAct(rival,r,run);if(line is not null)lines.Add(line);break;}
-			case "hunt":if(run==null)break;if(e.Hunt is not {Length:>0}huntId)break;lines.Add(w.StartHunt(huntId,run)?new(EncounterLineKind.Knowledge,"hunt",1):new(EncounterLineKind.JobMissed,"hunt"));break;
+			case "hunt":if(run==null)break;if(e.Hunt is not {Length:>0}huntId)break;lines.Add(w.StartHunt(huntId,run)?new(EncounterLineKind.Knowledge,"hunt",1):new(EncounterLineKind.NoJob,"hunt"));break;
 			case "heist":if(run!=null&&e.Heist is {Length:>0}hact&&s.Heist is {Length:>0}){w.HeistAct(s.Heist,hact,run);}break;
 			case "recruit":
-				{var people=e.People is {Length:>0}chosen?chosen:PeopleOf(CastOf(s,vars));var candidate=CrewRules.Offer(a,SplitMix.Mix(seed,0x2ec2,(ulong)jobs++),people,e.Role??"",e.Level,"encounter",now,w.SkillRank("commerce.specialist_recruiting"));lines.Add(new(EncounterLineKind.CrewOffered,candidate.Name,candidate.Level));break;}
+				{var people=e.People is {Length:>0}chosen?chosen:PeopleOf(CastOf(s,vars));var candidate=CrewRules.Offer(a,SplitMix.Mix(seed,0x2ec2,(ulong)jobs++),people,e.Role??"",e.Level,"encounter",now,w.SkillRank("commerce.specialist_recruiting"));lines.Add(new(EncounterLineKind.Recruit,candidate.Name,candidate.Level));break;}
 			case "crew":
-				{if(e.Op=="release"&&vars.GetValueOrDefault("mate_key") is {Length:>0}key&&CrewRules.Member(a,key) is {} mate&&CrewRules.Release(mate,now,w.SkillRank("leadership.recovery_ops")>=3,s.Id))lines.Add(new(EncounterLineKind.CrewChanged,key,5));
+				{if(e.Op=="release"&&vars.GetValueOrDefault("mate_key") is {Length:>0}key&&CrewRules.Member(a,key) is {} mate&&CrewRules.Release(mate,now,w.SkillRank("leadership.recovery_ops")>=3,s.Id))lines.Add(new(EncounterLineKind.Crew,key,5));
 				break;}
 			}
 		return lines;
@@ -308,7 +308,7 @@ public static class EncounterRunner
 	public static string CastOf(Scenario s,IReadOnlyDictionary<string,string>vars)=>vars.GetValueOrDefault("cast") is {Length:>0}c?c:s.Cast;
 	public static ChoiceOutcome Arrive(EncounterCatalog cat,EncounterRun run,string riderRef,EncounterAccount a,IEncounterWorld w,long now)
 	{
-		var s=(run.Library??cat).Find(run.Scenario);if(s is null||OutcomeRef.FindRider(s,riderRef) is not {Arrive.Length:>0}rider)return new(EncounterRefusal.NotHere);
+		var s=(run.Library??cat).Find(run.Scenario);if(s is null||OutcomeRef.FindRider(s,riderRef) is not {Arrive.Length:>0}rider)return new(EncounterRefusal.NotThere);
 		var roll=new SplitMix(SplitMix.Mix(run.Seed,Hash(riderRef),0xa221));
 		var index=Pick(rider.Arrive,roll.NextDouble(),o=>o.When is not {} gate||Director.Holds(gate,w,a,now,CastOf(s,run),run));var outcome=rider.Arrive[index];
 		var reference=OutcomeRef.Arrival(riderRef,index);

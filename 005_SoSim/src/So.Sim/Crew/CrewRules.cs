@@ -377,7 +377,7 @@ public static class CrewRules
     /// </summary>
     public static string Fate(string band, EncounterResult result, double u, bool core, bool halfDeath = false, bool recall = false)
     {
-        if (result is not (EncounterResult.Mixed or EncounterResult.Lost))
+        if (result is not (EncounterResult.Mixed or EncounterResult.Bad))
             return "fine";
         var (wound, death, taken) = Chances(BandHere(band, core));
         var half = result == EncounterResult.Mixed ? 0.5 : 1.0;

@@ -102,8 +102,8 @@ public sealed class EncounterCatalog
         Reach(s, s.Steps[0], reach, new HashSet<string>(StringComparer.Ordinal));
         // the leave outcome counts as reachable too
         if (s.Leave is { } leave) { reach.Add(leave.Result.ResultOf()); }
-        if (s.Quiet) { return s.Steps[0].Choices.Any(Enabled) && !reach.Contains(EncounterResult.Declined); }
-        return reach.Contains(EncounterResult.Agreed) && reach.Contains(EncounterResult.Declined);
+        if (s.Quiet) { return s.Steps[0].Choices.Any(Enabled) && !reach.Contains(EncounterResult.Bad); }
+        return reach.Contains(EncounterResult.Good) && reach.Contains(EncounterResult.Bad);
     }
     /// The states one step can leave, its branch's rider's every arrival and theirs.
     private void Reach(Scenario s, StepDef step, HashSet<EncounterResult> reach, HashSet<string> seen)

@@ -150,7 +150,7 @@ public static partial class EncounterVocabulary
 
     public static string Name(EncounterTrigger t) => Triggers[(byte)t];
     public static string Name(EncounterRegion r) => Regions[(byte)r];
-    public static EncounterResult ResultOf(string id) => id switch
+    public static EncounterResult ResultOf(this string id) => id switch
     {
         "good" => EncounterResult.Good,
         "mixed" => EncounterResult.Mixed,
