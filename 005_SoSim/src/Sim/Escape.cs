@@ -59,7 +59,7 @@ public static class EscapeQuest
     // Card/S keep the scenario list below readable; they construct nothing that is
     // not already a plain field value.
     private static EscapeStepDef Card(string id)
-        => new(id, new EscapeCheck(EscapeGoal.None, 0, "", 0));
+        => new(id, new EscapeCheck(EscapeGoal.Continue, 0, "", 0));
 
     private static EscapeStepDef S(string id, EscapeGoal goal, double value = 0, string target = "", double speedBelow = 0)
         => new(id, new EscapeCheck(goal, value, target, speedBelow));
@@ -200,9 +200,9 @@ public static class EscapeQuest
             [
                 Card("card"),
                 S("launch",   EscapeGoal.Launched),
-                S("signout",  EscapeGoal.Near,    200, "lock beacon", speedBelow: 20) with { Spawns = [new("lock beacon", EscapeThing.Buoy,   "Lock beacon",       700,  300)],  Marker = "lock beacon" },
-                S("chip",     EscapeGoal.Salvaged, 0,  "route chip")                  with { Spawns = [new("route chip", EscapeThing.Salvage, "The courier", 1300, 700)], Marker = "route chip" },
-                S("route",    EscapeGoal.Near,    400, "lane buoy")                   with { Spawns = [new("lane buoy", EscapeThing.Buoy,   "Courier lane buoy",    6000, 0)],    Marker = "lane buoy" },
+                S("signout",  EscapeGoal.Near,    200, "lock beacon", speedBelow: 20) with { Spawns = [new("lock beacon", EscapeThing.Beacon,   "Lock beacon",       700,  300)],  Marker = "lock beacon" },
+                S("chip",     EscapeGoal.Salvaged, 0,  "route chip")                  with { Spawns = [new("route chip", EscapeThing.Item, "The courier", 1300, 700)], Marker = "route chip" },
+                S("route",    EscapeGoal.Near,    400, "lane buoy")                   with { Spawns = [new("lane buoy", EscapeThing.Beacon,   "Courier lane buoy",    6000, 0)],    Marker = "lane buoy" },
                 Card("believes"),
             ]),
 
@@ -244,7 +244,7 @@ public static class EscapeQuest
             [
                 Card("card"),
                 S("launch",   EscapeGoal.Launched),
-                S("lane",     EscapeGoal.Near,    300, "lane buoy", speedBelow: 60) with { Spawns = [new("lane buoy", EscapeThing.Buoy, "Release lane buoy", 1200, -200)], Marker = "lane buoy" },
+                S("lane",     EscapeGoal.Near,    300, "lane buoy", speedBelow: 60) with { Spawns = [new("lane buoy", EscapeThing.Beacon, "Release lane buoy", 1200, -200)], Marker = "lane buoy" },
                 S("scan",     EscapeGoal.Far,     5000, "gate")                    with { Spawns = [new("scan east", EscapeThing.Beam, "Face scanner", 0, 0) { Facing = 0, Reach = 5200, Arc = 24, Sweep = 20 },
                                                                                   new("scan west", EscapeThing.Beam, "Face scanner", 0, 0) { Facing = 180, Reach = 5200, Arc = 24, Sweep = 20 }],
                         Fail = new(EscapeGoal.Withdraws) },
@@ -262,7 +262,7 @@ public static class EscapeQuest
             [
                 Card("card"),
                 S("launch",  EscapeGoal.Launched),
-                S("ring",    EscapeGoal.Near,    250, "ring buoy", speedBelow: 25) with { Spawns = [new("ring buoy", EscapeThing.Buoy, "Ring buoy 07 of 12", 1400, 200)], Marker = "ring buoy" },
+                S("ring",    EscapeGoal.Near,    250, "ring buoy", speedBelow: 25) with { Spawns = [new("ring buoy", EscapeThing.Beacon, "Ring buoy 07 of 12", 1400, 200)], Marker = "ring buoy" },
                 S("hush",    EscapeGoal.Silent,   15)                               with { Spawns = [new("auditor", EscapeThing.Ship, "Tally audit drone", 700, 900) { Speed = 30, To = (700, -900), Reach = 1100, Hull = "ai_02_scout", Faction = "ai" }],
                         Fail = new(EscapeGoal.Withdraws, 0, "auditor") },
                 S("tug",     EscapeGoal.Far,     7000, "gate")                          with { Spawns = [new("collection tug", EscapeThing.Ship, "Coldstore collection tug", -300, 400) { Follow = true, Speed = 65, Hostile = true, ResetBehind = 2500, Hull = "ai_10_frigate", Faction = "ai" }],
@@ -291,8 +291,8 @@ public static class EscapeQuest
             [
                 Card("card"),
                 S("settle",  EscapeGoal.SpeedBelow, 25),
-                S("receipt", EscapeGoal.Salvaged,   0,  "receipt") with { Spawns = [new("receipt", EscapeThing.Salvage, "Your receipt", 1500, -300)], Marker = "receipt" },
-                S("ledger",  EscapeGoal.Near,     300, "ledger buoy", speedBelow: 40) with { Spawns = [new("ledger buoy", EscapeThing.Buoy, "Sale ledger buoy", -1600, 900)], Marker = "ledger buoy" },
+                S("receipt", EscapeGoal.Salvaged,   0,  "receipt") with { Spawns = [new("receipt", EscapeThing.Item, "Your receipt", 1500, -300)], Marker = "receipt" },
+                S("ledger",  EscapeGoal.Near,     300, "ledger buoy", speedBelow: 40) with { Spawns = [new("ledger buoy", EscapeThing.Beacon, "Sale ledger buoy", -1600, 900)], Marker = "ledger buoy" },
                 S("exit",    EscapeGoal.Far,     7500, "gate"),
                 Card("believes"),
             ]),
@@ -302,7 +302,7 @@ public static class EscapeQuest
             [
                 Card("card"),
                 S("launch",  EscapeGoal.Launched),
-                S("feed",    EscapeGoal.Salvaged, 0, "nutrient sac") with { Spawns = [new("nutrient sac", EscapeThing.Salvage, "Nutrient sac", 900, 400)], Marker = "nutrient sac" },
+                S("feed",    EscapeGoal.Salvaged, 0, "nutrient sac") with { Spawns = [new("nutrient sac", EscapeThing.Item, "Nutrient sac", 900, 400)], Marker = "nutrient sac" },
                 S("tasters", EscapeGoal.Far,     7000, "gate")       with { Spawns = [new("taster skiff", EscapeThing.Ship, "Taster skiff", -250, -450) { Follow = true, Speed = 60, Hostile = true, ResetBehind = 2500, Hull = "organic_02_scout", Faction = "organic" }],
                         Fail = new(EscapeGoal.Near, 900, "taster skiff") },
                 S("hush",    EscapeGoal.Silent,  15),
@@ -314,11 +314,11 @@ public static class EscapeQuest
             [
                 Card("card"),
                 S("bleed",  EscapeGoal.SpeedBelow, 30),
-                S("taste",  EscapeGoal.Near,    450, "sour city", speedBelow: 40) with { Spawns = [new("sour city", EscapeThing.Buoy, "Sealed reef city", 900, 0)], Marker = "sour city" },
+                S("taste",  EscapeGoal.Near,    450, "sour city", speedBelow: 40) with { Spawns = [new("sour city", EscapeThing.Beacon, "Sealed reef city", 900, 0)], Marker = "sour city" },
                 S("warden", EscapeGoal.Targeted, 0, "city warden")
-                    with { Spawns = [new("sour city", EscapeThing.Buoy, "Sealed reef city", 900, 0),
+                    with { Spawns = [new("sour city", EscapeThing.Beacon, "Sealed reef city", 900, 0),
                                      new("city warden", EscapeThing.Ship, "Sealed-city warden", 700, 350) { Hull = "organic_51_mandible_gunship", Faction = "organic" }], Marker = "city warden" },
-                S("back",   EscapeGoal.Far,  3800, "sour city") with { Spawns = [new("sour city", EscapeThing.Buoy, "Sealed reef city", 900, 0)], Marker = "sour city" },
+                S("back",   EscapeGoal.Far,  3800, "sour city") with { Spawns = [new("sour city", EscapeThing.Beacon, "Sealed reef city", 900, 0)], Marker = "sour city" },
                 Card("believes"),
             ]),
 
@@ -330,7 +330,7 @@ public static class EscapeQuest
                 S("one",   EscapeGoal.Targeted,0, "broodling") with { Spawns = [Broodling()], Marker = "broodling" },
                 S("come",  EscapeGoal.Near,  180, "broodling", speedBelow: 30) with { Spawns = [Broodling()], Marker = "broodling" },
                 S("again", EscapeGoal.Turned, 100),
-                S("home",  EscapeGoal.Near,  400, "bladder buoy") with { Spawns = [new("bladder buoy", EscapeThing.Buoy, "Wetdock bladder buoy", 300, 150)], Marker = "bladder buoy" },
+                S("home",  EscapeGoal.Near,  400, "bladder buoy") with { Spawns = [new("bladder buoy", EscapeThing.Beacon, "Wetdock bladder buoy", 300, 150)], Marker = "bladder buoy" },
                 Card("believes"),
             ]),
     ];

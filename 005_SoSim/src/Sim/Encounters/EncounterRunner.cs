@@ -94,7 +94,7 @@ public static class EncounterRunner
 				r.Crises++;
 				CrewRules.Note(r,"crisis:"+s.Id+":"+fate);
 				if((fate=="fine"||fate=="wounded")&&CrewRules.Gain(r,10*xp))lines.Add(new EncounterLine(EncounterLineKind.Crew,n.Key,6));
-				CrewRules.Suffer(n,fate,now,a.System,s.Id,CrewRules.WakeSeconds(medicine,w.SkillRank("science.clone_records")));
+				CrewRules.Suffer(n,fate,now,a.System,s.Id,CrewRules.WakeSeconds(medicine,w.SkillRank("science.clone_records"),w.OwnBankFast));
 				lines.Add(new EncounterLine(EncounterLineKind.Crew,n.Key,fate switch{"wounded"=>1,"dead"=>r.Status=="cloning"?2:3,"taken"=>4,_=>0}));
 				if(fate=="taken")
 				{

@@ -8,7 +8,7 @@ public sealed record Course(
     uint StartSystem, uint StartBody,
     IReadOnlyList<Checkpoint> Points,
     int Window = 0, int Limit = 10_800, bool Loaner = false,
-    bool NoRepairs = false)
+    bool NoRepairs = false, bool Weeknight = false, bool Spectables = false)
 {
     /// <summary>A stop-count course ranks by score.</summary>
     public bool Counts => Kind == CompetitionKind.StopCount;

@@ -102,7 +102,7 @@ public sealed class GrazerHerd
 	{
 		long now = ++Tick;
 		var rules = _rules;
-		double dt = Fixed.Dt;
+		double dt = 1.0 / SimConstants.SimulationTickHz;
 
 		// 0 — a ship that's Firing: the first member within FireRange plus
 		// its Size and in the ship's cone is enraged.
@@ -355,7 +355,7 @@ public sealed class GrazerHerd
 		g.Mood = GrazerMood.Flee;
 		g.MoodUntil = tick + _rules.FleeTicks;
 		g.Target = g.Position + dir * (_rules.FleeSpeed
-									 * _rules.FleeTicks * Fixed.Dt);
+									 * _rules.FleeTicks * (1.0 / SimConstants.SimulationTickHz));
 	}
 
 	static GrazerShip? Find(ReadOnlySpan<GrazerShip> ships, uint id)
@@ -386,7 +386,7 @@ public sealed class GrazerHerd
 
 	long RandomTicks(int minSeconds, int maxSeconds)
 		=> (long)((minSeconds + (maxSeconds - minSeconds) * _rng.NextDouble())
-				  * Fixed.TickHz);
+				  * SimConstants.SimulationTickHz);
 
 	public ulong Hash()
 	{

@@ -36,7 +36,10 @@ public interface IEncounterWorld
     double FreeHold { get; }
     double HoldUsed { get; }
     double FuelJumps { get; }
-    double SickbayM { get; }
+    /// <summary>Whether the ship carries a medium sickbay, where the chief surgeon teaches.</summary>
+    bool SickbayM { get; }
+    /// <summary>Whether the pilot's own clone bank wakes the dead fast.</summary>
+    bool OwnBankFast { get; }
     double CrewBonding { get; }
     /// <summary>The pilot's comprehension band of the local people's tongue.</summary>
     int Comprehension { get; }

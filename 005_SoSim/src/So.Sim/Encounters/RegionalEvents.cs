@@ -723,7 +723,7 @@ public static class RegionalEvents
     internal static uint[] Region(Galaxy galaxy, uint centre, int radius, RegionalEventDef? def = null) =>
         galaxy.WalkFrom(new[] { centre }, radius, LaneSet.Web,
                 n => def == null ? Eligible(galaxy, n) : EligibleFor(galaxy, def, n))
-            .Select(x => x.Id).Order().ToArray();
+            .Select(x => x.System).Order().ToArray();
 
     /// <summary>The salt an event keys its members with.</summary>
     public static ulong Seed(string text) => StoryVerbs.Seed(text);

@@ -16,7 +16,7 @@ public readonly record struct ScannerSpec(
 /// The sensor model: scanner specs by module, per-size scanner strength under the pilot's
 /// skills, detection and scan range, and scan channel durations.
 /// </summary>
-public static class Sensors
+public static partial class Sensors
 {
     public const string SurveyScannerMk2 = "core:module/survey_scanner_mk2_s";
 

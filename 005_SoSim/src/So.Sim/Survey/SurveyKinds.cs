@@ -8,16 +8,19 @@ public enum ScanCategory : byte
     Transient, Artificial, Exotic,
 }
 
-/// <summary>How deep a scan read: a basic scan names the class, a deep one the facts.</summary>
-public enum ScanDepth : byte { Basic, Deep }
+/// <summary>How deep a scan read: a quick scan names the class, a deep one the facts.</summary>
+public enum ScanDepth : byte { None, Quick, Deep }
 
 /// <summary>What a hidden site is; the byte value is what a sensor filter's Hidden channel
-/// carries.</summary>
+/// carries, in the order of the wire's hidden-kind codes.</summary>
 public enum HiddenKind : byte
 {
-    Site, Shelter, Homeworld, BuriedSite, HiddenPeople, HiddenColony, Anomaly, RogueCamp,
-    Vein, LatentLode, Corona, DeepCloud, Veiled, DarkBody,
+    Vein, LatentLode, BuriedSite, Shelter, RogueCamp, HiddenPeople, HiddenColony,
+    Corona, DeepCloud, Veiled, DarkBody, Site, Homeworld, Anomaly,
 }
+
+/// <summary>Who keeps a hidden colony; each keeps its own row of names.</summary>
+public enum ColonyKind : byte { Smugglers, Vigil, Unfiled }
 
 /// <summary>The kind of scan that reveals a hidden site: a site opens only to a scan of its
 /// own mode.</summary>

@@ -36,9 +36,9 @@ public static class ThroatProbes
     /// <summary>The occupant's recorded scan class against a probe's outer rim (§18.4.1.5 O3).</summary>
     /// <remarks>3 = direction + anomalies + Layer 3; 2 = direction + anomalies; 1 = direction (Just Scan); 0 = nothing.</remarks>
     public static int ScanClass(int anomaly, SensorBand band, bool mk2)
-        => anomaly >= 5 && band >= SensorBand.Mk2 && mk2 ? 3
-           : anomaly >= 4 && band >= SensorBand.Mk2 ? 2
-           : anomaly >= 3 || band >= SensorBand.Mk1 ? 1 : 0;
+        => anomaly >= 5 && band >= SensorBand.P2 && mk2 ? 3
+           : anomaly >= 4 && band >= SensorBand.P2 ? 2
+           : anomaly >= 3 || band >= SensorBand.P1 ? 1 : 0;
 
     /// <summary>The spread and cadence a scan class gives the exact timer (§18.4.1.5 O4); zero spread means exact.</summary>
     /// <remarks>Class 0 sweeps the un-ranked grid (§18.4.1.4).</remarks>

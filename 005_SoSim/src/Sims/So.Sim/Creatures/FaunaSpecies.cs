@@ -29,7 +29,7 @@ public sealed record FaunaSpecies
     public double FleeSpeed { get; init; } = 10;
 
     [JsonConverter(typeof(JsonStringEnumConverter<FaunaSense>))]
-    public FaunaSense SenseBy { get; init; } = FaunaSense.Eye;
+    public FaunaSense SenseBy { get; init; } = FaunaSense.Presence;
     public double SenseLevel { get; init; } = 0.25;
     public double Sense { get; init; }
     public double LoseSeconds { get; init; }
@@ -51,7 +51,7 @@ public sealed record FaunaSpecies
 
     public double Home { get; init; } = 500;
     [JsonConverter(typeof(JsonStringEnumConverter<FaunaAnchor>))]
-    public FaunaAnchor Anchor { get; init; } = FaunaAnchor.Relic;
+    public FaunaAnchor Anchor { get; init; } = FaunaAnchor.Empty;
 
     // ---- THE FIGHT'S TEXTURE ---------------------------------------------
     public double Share { get; init; } = 0.25;

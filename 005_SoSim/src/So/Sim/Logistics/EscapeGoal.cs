@@ -15,4 +15,6 @@ public enum EscapeGoal : byte {
     SpeedAbove,
     Time,
     Seen,
+    QuickReport,
+    Withdraws,
 }

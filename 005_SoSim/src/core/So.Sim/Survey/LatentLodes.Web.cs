@@ -7,7 +7,7 @@ public static partial class LatentLodes
 {
     /// <summary>The hidden survey site of a system's latent lode, behind the survey gate.</summary>
     public static HiddenSite SiteOf(uint system, Vec2 centre)
-        => new(IdOf(system), HiddenKind.MiningLode, system, 0, centre, Concealment, HiddenScan.Good, Gate);
+        => new(IdOf(system), HiddenKind.LatentLode, system, 0, centre, Concealment, HiddenScan.Surveying, Gate);
 
     /// <summary>
     /// The latent lodes of a galaxy, per web: a near-band pool, which always gets at least

@@ -102,7 +102,7 @@ public static class FaunaCatalog
                 Bad("needs health");
             if (d.Kind == FaunaKind.Swarm && (d.Members.Length != 2 || d.Members[0] < 2 || d.Members[0] > d.Members[1] || d.Cloud <= 0))
                 Bad("a swarm needs members and a cloud");
-            if (d.Kind == FaunaKind.Lurer && d.LureOffset <= 0)
+            if (d.Kind == FaunaKind.Lure && d.LureOffset <= 0)
                 Bad("a lure needs its lamp's offset");
             if (d.Kind != FaunaKind.Husk && (d.SenseBy == FaunaSense.None || d.Sense <= 0 || d.HuntSpeed <= 0))
                 Bad("a hunter needs a sense and a hunt speed");

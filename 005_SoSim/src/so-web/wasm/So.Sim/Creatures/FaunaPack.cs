@@ -79,7 +79,7 @@ public sealed partial class FaunaPack
     /// position for every other kind.
     /// </summary>
     public Vec2 LampOf(in FaunaBody b)
-        => Species.Kind != FaunaKind.Feral ? b.Position : b.Position + b.Facing * Species.LureOffset;
+        => Species.Kind != FaunaKind.Lure ? b.Position : b.Position + b.Facing * Species.LureOffset;
 
     /// <summary>
     /// How far this body reaches: the swarm's cloud or half the body's size, plus the species' reach.

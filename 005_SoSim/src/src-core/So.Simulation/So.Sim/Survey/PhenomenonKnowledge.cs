@@ -1,4 +1,5 @@
 using So.Sim.World;
+using static So.Sim.SimText;
 
 namespace So.Sim.Survey;
 
@@ -78,7 +79,7 @@ public static class PhenomenonKnowledge
     {
         PhenomenonFacts f = Find(id);
         ScanCategory c = f?.Category ?? ScanCategory.Exotic;
-        if (depth == ScanDepth.Basic || f == null)
+        if (depth == ScanDepth.Quick || f == null)
         {
             return [UnknownLabel(c)];
         }
