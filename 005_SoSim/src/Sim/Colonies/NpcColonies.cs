@@ -54,7 +54,7 @@ public static class NpcColonies
         people ??= WorldFit.PeopleOfHolder(holder.Faction);
         if (holder.Kind != HolderKind.Faction || body.Kind == BodyKind.Station
             || ColonyRules.NaturalQuality(body, people) <= 0) return null;
-        var colony = Colony.Found(system, body, System.Guid.Empty, step, rules, natural: false, people: people);
+        var colony = Colony.Found(system, body, System.Guid.Empty, step, rules, flareStar: false, people: people);
         var ticket = SplitMix.Mix(system, body.Id, 0x4E50434Ful);            // "NPCO" — its own seeding ticket
         var share = (MinShare + (MaxShare - MinShare) * ((ticket >> 11) * 1.1102230246251565e-16)) * Vigour(at, rules);
         colony.Population = System.Math.Max(rules.PodPeople, System.Math.Round(Colony.PopulationCap(colony) * share / 10) * 10);

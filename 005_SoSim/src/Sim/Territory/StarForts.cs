@@ -48,16 +48,16 @@ public static class StarForts
     public static readonly FortSizeDef[] Sizes =
     [
         new(FortSize.Watchpost, "Watchpost", 'w', 2, 2e6, 15e3, 4_500_000, 60e3, 12 * 3600, 3 * 3600, Five,
-            [(ModuleSize.S, 2), (ModuleSize.Xs, 2)], 1, "", 0, true),
+            [(ModuleSize.S, 2), (ModuleSize.S, 2)], 1, "", 0, true),
         new(FortSize.Redoubt, "Redoubt", 'r', 3, 6e6, 25e3, 28_000_000, 375e3, 4 * 86_400, 16 * 3600,
             [.. Five, "armour", "spine"],
-            [(ModuleSize.M, 2), (ModuleSize.S, 2), (ModuleSize.Xs, 4)], 1, "", 0, true),
+            [(ModuleSize.M, 2), (ModuleSize.S, 2), (ModuleSize.S, 4)], 1, "", 0, true),
         new(FortSize.Bastion, "Bastion", 'b', 3, 30e6, 60e3, 140_000_000, 1.9e6, 12 * 86_400, 60 * 3600,
             [.. Five, "armour", "spine", "dock", "mast"],
-            [(ModuleSize.M, 4), (ModuleSize.S, 6), (ModuleSize.Xs, 6)], 1, FacilityId, 5, true),
+            [(ModuleSize.M, 4), (ModuleSize.S, 6), (ModuleSize.S, 6)], 1, FacilityId, 5, true),
         new(FortSize.Citadel, "Citadel", 'c', 3, 120e6, 120e3, 560_000_000, 7.5e6, DarkAfterSeconds, 6 * 86_400,
             [.. Five, "armour", "spine", "dock", "mast", "battery", "bulwark", "stopper"],
-            [(ModuleSize.L, 4), (ModuleSize.M, 8), (ModuleSize.S, 10), (ModuleSize.Xs, 8)], 3,
+            [(ModuleSize.L, 4), (ModuleSize.M, 8), (ModuleSize.S, 10), (ModuleSize.S, 8)], 3,
             CapitalModulesId, 1, false),
     ];
 
@@ -214,7 +214,7 @@ public static class StarForts
     /// <summary>The most fort a holdfast carries (brief §14.1): a minor one a Watchpost, any larger
     /// a Redoubt; a Bastion or Citadel needs a holding.</summary>
     public static FortSize HoldfastCap(ShelterSize site) =>
-        site == ShelterSize.Minor ? FortSize.Watchpost : FortSize.Redoubt;
+        site == ShelterSize.Small ? FortSize.Watchpost : FortSize.Redoubt;
 
     /// <summary>Whether a fort of this size may stand where the site records hold (brief §14.3).</summary>
     public static bool FitsHoldfast(FortSize size, ShelterSize site) => Known(size) && size <= HoldfastCap(site);

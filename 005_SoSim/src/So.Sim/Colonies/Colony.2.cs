@@ -657,10 +657,10 @@ public static class Colony
             : slots == 0 ? 0d : Math.Min(1d, s.Population / (headroom * slots));
         var engine = skills.ColonyEngineering >= 1;
         return new(tier, slots, headcount,
-            Yard: engine && tier >= ColonyTier.Outpost,
-            Bank: engine && tier >= ColonyTier.Settlement,
-            Shipyard: engine && tier == ColonyTier.Colony,
-            Storage: engine && tier == ColonyTier.Colony,
+            FuelAndRepairs: engine && tier >= ColonyTier.Outpost,
+            Refinery: engine && tier >= ColonyTier.Settlement,
+            LabSlot: engine && tier == ColonyTier.Colony,
+            Drydock: engine && tier == ColonyTier.Colony,
             ColonyRules.MarketClassOf(tier)?.ToString() ?? "");
     }
 
