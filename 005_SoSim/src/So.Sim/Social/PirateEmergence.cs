@@ -175,7 +175,7 @@ public static class PirateLoot
     /// <see cref="DevelopmentFromTier" />.</summary>
     public static IReadOnlyList<So.Sim.Augments.AugmentDef> BodyMods(int tier, Func<string, bool> isItem) =>
         tier <= 0 ? Array.Empty<So.Sim.Augments.AugmentDef>() : So.Sim.Augments.AugmentCatalog.All
-            .Where(a => isItem(a.Id) && a.Tier <= Math.Max(1, tier - 1)
+            .Where(a => isItem(a.Id) && a.FamilyTier <= Math.Max(1, tier - 1)
                 && (a.Kind == So.Sim.Augments.AugmentKind.Implant || tier >= DevelopmentFromTier))
             .ToArray();
 
