@@ -161,7 +161,7 @@ public sealed class Market
             return Ev(line);
         }
         var m = ev;
-        m.Ask = m.Bid = 1;
+        m = m with { Ask = 1, Bid = 1 };
         return m;
     }
 
