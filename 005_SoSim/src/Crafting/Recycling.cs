@@ -43,7 +43,7 @@ public sealed class RecyclingDef
 
     // A module's ore family, looked up by the base of its module family.
     public OreFamily? FamilyOf(string moduleId) =>
-        Families.TryGetValue(OriginModules.FamilyOf(moduleId).Base, out var family) ? family : null;
+        Families.TryGetValue(OriginModules.FamilyOf(moduleId).Family, out var family) ? family : null;
 
     public sealed class Model
     {

@@ -38,7 +38,7 @@ public static class NativeLoadout {
     public static Fit For(HullDef hull) {
         var entries = Layout(hull).ToList();
         while (true) {
-            if (Fit.TryCreate(hull, entries, out var ship, out var detail) is FitError.Ok)
+            if (Fit.TryCreate(hull, entries, out var ship, out var detail) is FitError.None)
                 return ship;
             // Drop the entry the refusal names; a refusal naming none leaves an empty ship.
             var at = entries.FindIndex(e => e.Socket == detail || e.Module == detail);

@@ -30,8 +30,8 @@ public sealed record MarketSpec(
     public string ScienceKind { get; init; } = "";
     public double ShortagePremium { get; init; }
     public double CrisisPremium { get; init; }
-    /// <summary>The people whose trade the lines carry; empty for the frame's own.</summary>
-    public string PeopleId { get; init; } = "";
+    /// <summary>The people whose trade the lines carry; -1 for the frame's own.</summary>
+    public int PeopleId { get; init; } = -1;
     public double ExactDayPremium { get; init; }
 
     /// <summary>The line of a commodity, -1 when the market has none.</summary>

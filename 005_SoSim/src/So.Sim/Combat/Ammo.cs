@@ -191,7 +191,7 @@ public static class Ammo
 /// <summary>A body's defense maxima — shield and its regen per second, armour, hull and hit
 /// radius — plus the modifiers on shield delay and regrowth. The starter carries 150 shield,
 /// 100 armour and 150 hull. Disabled at six percent hull. <seealso cref="Damage"/>.</summary>
-public readonly record struct DefenseStats(double ShieldMax, double ShieldRegenPerSecond,
+public record struct DefenseStats(double ShieldMax, double ShieldRegenPerSecond,
     double ArmourMax, double HullMax, double HitRadius)
 {
     public static readonly DefenseStats Starter = new(150, 1.2, 100, 150, 7);
@@ -201,11 +201,11 @@ public readonly record struct DefenseStats(double ShieldMax, double ShieldRegenP
     public int ShieldDelayCut { get; init; }
     /// <summary>In-combat regrowth per second, as a fraction of the armour and hull maxima;
     /// zero for none.</summary>
-    public double RegrowthPerSecond { get; init; }
+    public double RegrowthPerSecond { get; set; }
     /// <summary>Flat armour regrowth per second, on top of the fractional share.</summary>
-    public double ArmourRegrowPerSecond { get; init; }
+    public double ArmourRegrowPerSecond { get; set; }
     /// <summary>Ticks cut from the delay between regrowth ticks.</summary>
-    public int RegrowthDelayCut { get; init; }
+    public int RegrowthDelayCut { get; set; }
 
     /// <summary>Whether this body regrows armour or hull at all.</summary>
     public bool Regrows => RegrowthPerSecond > 0 || ArmourRegrowPerSecond > 0;

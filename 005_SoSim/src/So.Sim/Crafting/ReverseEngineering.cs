@@ -28,8 +28,8 @@ public static class ReverseEngineering
         adapted.AdaptedFrom is { } from
             ? OriginModules.Adaptations
                 .Where(a => a.From == from && a.To == adapted.Standard
-                            && adapted.Id.EndsWith(a.Slot, StringComparison.Ordinal))
-                .Select(a => Modules.Find(adapted.Id[..^a.Slot.Length]))
+                            && adapted.Id.EndsWith(a.Suffix, StringComparison.Ordinal))
+                .Select(a => Modules.Find(adapted.Id[..^a.Suffix.Length]))
                 .FirstOrDefault()
             : null;
 

@@ -311,7 +311,7 @@ public sealed class RigsDef
     {
         if (plain.Type.Kind != ModuleKind.Weapon || skills is null) return 1d;
         double factor = skills.Stat(WeaponWearStat);
-        if (skills.Catalog.CapOf(WeaponWearStat) is { } cap && Math.Abs(factor) > cap.Max) factor = Math.Sign(factor) * cap.Max;
+        if (skills.Catalog.CapOf(WeaponWearStat) is { } cap && Math.Abs(factor) > cap.Cap) factor = Math.Sign(factor) * cap.Cap;
         return Math.Max(0.05, 1d + factor);
     }
 
@@ -394,9 +394,9 @@ public sealed class RigsDef
         double value = plain.Inputs.Sum(i => i.Qty * catalog.UnitTonnes(i.Item)) * share;
         var kept = plain.Inputs.Select(i => (i.Item, Math.Round(i.Qty * (1d - share), 4))).Where(l => l.Item2 > 0).ToList();
         double tonnes = Math.Round(value, 4);
-        int scrap = kept.FindIndex(l => l.Id == Scrap);
+        int scrap = kept.FindIndex(l => l.Item == Scrap);
         if (scrap >= 0) kept[scrap] = (Scrap, kept[scrap].Item2 + tonnes); else kept.Add((Scrap, tonnes));
-        return kept.OrderBy(l => l.Id, StringComparer.Ordinal).ToArray();
+        return kept.OrderBy(l => l.Item, StringComparer.Ordinal).ToArray();
     }
 
     /// <summary>The tech tier of a module: the tier of the recipe that builds it, else its own

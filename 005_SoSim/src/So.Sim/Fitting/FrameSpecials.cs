@@ -42,13 +42,13 @@ public static class FrameSpecials
     static readonly Dictionary<string, FrameSpecial> ByHull = new(StringComparer.Ordinal)
     {
         ["core:hull/frm_sail_tender_kite"] = FrameSpecial.MirrorSails,
-        ["core:hull/frm_sail_tender_bellows"] = FrameSpecial.BalloonTank,
-        ["core:hull/frm_balloon_tanker"] = FrameSpecial.BalloonTank,
-        ["core:hull/frm_tug_barge"] = FrameSpecial.SonarHull,
-        ["core:hull/frm_pressure_hull"] = FrameSpecial.EmbassyHull,
-        ["core:hull/frm_swarm_boat"] = FrameSpecial.RibSkim,
-        ["core:hull/frm_ring_hull"] = FrameSpecial.ToroidalHull,
-        ["core:hull/ai_sw_fusee"] = FrameSpecial.ToroidalHull,
+        ["core:hull/frm_sail_tender_bellows"] = FrameSpecial.SealedBarges,
+        ["core:hull/frm_balloon_tanker"] = FrameSpecial.SealedBarges,
+        ["core:hull/frm_tug_barge"] = FrameSpecial.SonarCloakSense,
+        ["core:hull/frm_pressure_hull"] = FrameSpecial.SiblingShields,
+        ["core:hull/frm_swarm_boat"] = FrameSpecial.RibSkimming,
+        ["core:hull/frm_ring_hull"] = FrameSpecial.NoBlindArc,
+        ["core:hull/ai_sw_fusee"] = FrameSpecial.NoBlindArc,
     };
 
     /// <summary>The special an installed hull pays. A variant not listed itself inherits its

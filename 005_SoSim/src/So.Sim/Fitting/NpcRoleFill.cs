@@ -145,7 +145,7 @@ public static class NpcRoleFill
         {
             var drivers = new HashSet<string>(
                 hull.Factory.Where(e => Modules.Find(e.Module) is { } m
-                        && OriginModules.FamilyOf(m.RootId).family == "mass_driver")
+                        && OriginModules.FamilyOf(m.RootId).Family == "mass_driver")
                     .Select(e => e.Socket),
                 StringComparer.Ordinal);
             Swap(s => drivers.Contains(s.Name), "shard_cannon");
@@ -166,14 +166,14 @@ public static class NpcRoleFill
 
         // A hull whose factory fit already carries an own-book weapon gets none added.
         if (hull.Factory.Any(e => Modules.Find(e.Module) is { Id: var iid }
-            && OwnFamilies.Contains(OriginModules.FamilyOf(iid).family)))
+            && OwnFamilies.Contains(OriginModules.FamilyOf(iid).Family)))
         {
             return [];
         }
 
         var hardpoints = new HashSet<string>(
             hull.Factory.Where(e => Modules.Find(e.Module) is { } m
-                    && OriginModules.FamilyOf(m.Id).family == table.Primary)
+                    && OriginModules.FamilyOf(m.Id).Family == table.Primary)
                 .Select(e => e.Socket),
             StringComparer.Ordinal);
         foreach (var socket in hull.Sockets)
@@ -202,7 +202,7 @@ public static class NpcRoleFill
         foreach (var module in Modules.All)
         {
             if (module.Standard != hull.Standard || module.AdaptedFrom is not null || module.Unique is not null
-                || OriginModules.FamilyOf(module.Id).family != family || OutfitSeu.Of(module.Type.Size) > room + 1e-9
+                || OriginModules.FamilyOf(module.Id).Family != family || OutfitSeu.Of(module.Type.Size) > room + 1e-9
                 || !socket.Takes(module) || !Fit.NativeOnlyAllows(hull, module))
             {
                 continue;
@@ -331,7 +331,7 @@ public static class NpcRoleFill
         }
 
         if (warship && hull.Factory.Any(e => Modules.Find(e.Module) is { } m
-            && OriginModules.FamilyOf(m.RootId).family is "guided_missile_launcher" or "guided_missile_launcher_compact" or "proof_missile"))
+            && OriginModules.FamilyOf(m.RootId).Family is "guided_missile_launcher" or "guided_missile_launcher_compact" or "proof_missile"))
         {
             list.Add("decoy_launcher");
         }
@@ -362,7 +362,7 @@ public static class NpcRoleFill
         {
             var trial = layout.ToList();
             var merged = Apply(trial, [.. extras, e]);
-            if (!Fit.TryCreate(hull, merged, out var fit, out _) || fit is null)
+            if (Fit.TryCreate(hull, merged, out var fit, out _) != FitError.None || fit is null)
             {
                 return false;
             }
@@ -426,7 +426,7 @@ public static class NpcRoleFill
         foreach (var shared in Modules.Shared)
         {
             // A named unique is in the shared catalog but is not a per-player part.
-            if (shared.Unique is not null || OriginModules.FamilyOf(shared.Id).family != family)
+            if (shared.Unique is not null || OriginModules.FamilyOf(shared.Id).Family != family)
             {
                 continue;
             }

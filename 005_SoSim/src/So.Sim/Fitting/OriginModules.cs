@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using So.Sim.Languages;
-using static So.Sim.Fitting.Resolvers;
 
 namespace So.Sim.Fitting;
 

@@ -21,7 +21,7 @@ public static class VolumeBuilder
     public static IReadOnlyList<SocketDef> Apply(IReadOnlyList<SocketDef> template)
     {
         bool Tradeable(SocketDef s) => s.Accepts.Count > 0 && s.Accepts[0].Kind
-            is not (ModuleKind.Propulsion or ModuleKind.Power or ModuleKind.Reactor);
+            is not ModuleKind.Engine;
         var spare = template.Select((s, i) => (Socket: s, Index: i)).Where(x => Tradeable(x.Socket)).ToArray();
         if (spare.Length == 0) return template;
         var largest = spare.Max(x => x.Socket.Accepts.Max(a => a.Size));

@@ -121,8 +121,8 @@ public sealed record HullClassSkills
     public HazardResist Hazard(HullDef hull)
     {
         HazardResist h = HazardResist.None;
-        if (IsHeavyIndustrial(hull) && HeavyIndustrial >= 2) { h.Gravity = 0.9; h.Tidal = HeavyIndustrial >= 3 ? 0.85 : 1.0; } // -10/-15%
-        if (IsExpedition(hull) && Expedition >= 2) h.AllDrag = 0.85;                                          // drag resist -15%
+        if (IsHeavyIndustrial(hull) && HeavyIndustrial >= 2) { h = h with { Gravity = 0.9, Tidal = HeavyIndustrial >= 3 ? 0.85 : 1.0 }; } // -10/-15%
+        if (IsExpedition(hull) && Expedition >= 2) h = h with { AllDrag = 0.85 };                                          // drag resist -15%
         return h;
     }
 
