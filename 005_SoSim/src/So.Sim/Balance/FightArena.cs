@@ -67,7 +67,7 @@ public sealed class FightShip
     public long FirstInReach { get; set; } = -1;
 
     /// <summary>The standoff watch, or null.</summary>
-    public CombatAi.StandoffWatch? Watch;
+    public CombatAi.StandoffWatch Watch;
 
     public bool PinTaken { get; set; }
     public bool WasDamped { get; set; }

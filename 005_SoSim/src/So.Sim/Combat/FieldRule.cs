@@ -73,4 +73,30 @@ public static class FieldRule
         if (world.LastHit(by) is { } hit && hit.Item1 == ship.Value) return world.Tick - hit.Item2 <= AttackerTicks;
         return false;
     }
+
+    /// <summary>The fit's strongest field: the widest class it holds, then the longest range; null with none.</summary>
+    public static ModuleDef? Best(Fit fit) => fit.Modules.Select(m => m.Module).Where(m => m.Interdiction is not null)
+        .OrderByDescending(m => m.Interdiction!.MaxSizeClass).ThenByDescending(m => m.Interdiction!.Range)
+        .ThenBy(m => m.Id, StringComparer.Ordinal).FirstOrDefault();
+
+    /// <summary>Why a ship may not raise its field now, null when it may: no field fitted, no training in it,
+    /// docked, or in protected space.</summary>
+    public static string? Refusal(SectorWorld world, ShipId ship)
+    {
+        var fit = world.GetFit(ship);
+        if (Best(fit) is null) return "no field fitted";
+        if (fit.Skills.Combat.InterdictionRank <= 0) return "not trained in interdiction";
+        if (world.GetPilot(ship).Docked) return "docked";
+        if (world.InProtectedZone(world.Get(ship).Position)) return "in protected space";
+        return null;
+    }
+
+    /// <summary><see cref="Reaches(SectorWorld, Vec2, ModuleDef, int, ShipId)"/> for a ship's own best field at its
+    /// pilot's rank, from where it stands.</summary>
+    public static bool Reaches(SectorWorld world, ShipId by, ShipId ship)
+    {
+        var fit = world.GetFit(by);
+        return Best(fit) is { } field
+            && Reaches(world, world.Get(by).Position, field, fit.Skills.Combat.InterdictionRank, ship);
+    }
 }

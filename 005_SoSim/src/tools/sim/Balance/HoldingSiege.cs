@@ -23,19 +23,19 @@ public static class HoldingSiege {
     public static Holding Start(SiegeSite site) =>
         site switch
         {
-            SiegeSite.Pickets => Conquest.Start(1, 1, protect: false, rerollsDefences: true,
+            SiegeSite.Pickets => Conquest.Start(1, 1, isProtected: false, claimable: true,
                 Holder.Npc("sol"), [TerritoryRules.Picket, TerritoryRules.Picket]),
-            SiegeSite.RichFrontier => Conquest.Start(1, 1, protect: false, rerollsDefences: true,
+            SiegeSite.RichFrontier => Conquest.Start(1, 1, isProtected: false, claimable: true,
                 Holder.Npc("sol"),
                 [TerritoryRules.Heavy, TerritoryRules.Heavy, TerritoryRules.Heavy, TerritoryRules.Heavy,
                  TerritoryRules.Picket, TerritoryRules.Picket, TerritoryRules.Picket, TerritoryRules.Picket]),
-            SiegeSite.PlatformsT4 => Conquest.Start(1, 1, protect: false, rerollsDefences: true,
+            SiegeSite.PlatformsT4 => Conquest.Start(1, 1, isProtected: false, claimable: true,
                 Holder.Player(PlayerOwner),
                 Enumerable.Repeat(PlatformRules.Make(4, 0), 4).ToArray()) with { Phase = HoldingPhase.Held },
-            _ => Conquest.Start(1, 1, protect: true, rerollsDefences: true,
+            _ => Conquest.Start(1, 1, isProtected: true, claimable: true,
                 Holder.Npc("sol"),
                 TerritoryRules.LaunchDefences(
-                    Launch.Find(0) with { CoreDepth = 3 },
+                    Galaxy.Launch.Find(0) with { CoreDepth = 3 },
                     new SystemBody(1, "", BodyKind.Planet, PlanetClass.Barren, Vec2.Zero, 700),
                     Holder.Npc("sol"), spawnsPackage: true)),
         };
