@@ -15,11 +15,12 @@ public enum ShipFlags : ushort {
     Firing = 1 << 6,
     Cloaked = 1 << 7,
     Towing = 1 << 8,
-    // Held by a tether, a latch or a tractor.
+    // Held on a tether.
     Held = 1 << 9,
     // Under an EMP lock-out.
     Jammed = 1 << 10,
-    SpinAssisted = 1 << 11,
+    // The pilot's interact latch, as the client restores its pilot state from a snapshot.
+    SpinAssisted = LastInteract,
     // Can neither fly nor fight by itself: held or jammed.
     Helpless = Held | Jammed,
     // The towing ship leads what it tows and flies at tow speed.
