@@ -140,7 +140,7 @@ public sealed class SkillSet
     /// surplus XP for <see cref="TakeOverMax"/>. The rank is then clamped and the banked XP
     /// re-applied against the current curve.
     /// </summary>
-    public void Restore(string skill, int rank, long xp)
+    public void Restore(string skill, int rank, long xp = 0)
     {
         if (skill.StartsWith(SeenPrefix, StringComparison.Ordinal))
         {

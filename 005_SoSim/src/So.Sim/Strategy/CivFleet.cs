@@ -80,8 +80,8 @@ public static class CivHulls
     /// </summary>
     public static int? StageCapOf(int stage) => stage switch
     {
-        >= (int)Stage.Colony => FullLadder,
-        >= (int)Stage.Remnant => StageCap((Stage)System.Math.Min(stage, (int)Stage.Descendant)),
+        >= CivIdentity.Full => FullLadder,
+        >= (int)Stage.StoneAge => StageCap((Stage)System.Math.Min(stage, (int)Stage.MinorPower)),
         _ => null,
     };
 

@@ -21,12 +21,12 @@ public static class MinorDesigns
 
     private static readonly (Stage Unlock, string Class, int Tier)[] Ladder =
     {
-        (Stage.EmergentNavies, "courier", 1),
-        (Stage.EmergentNavies, "scout", 1),
-        (Stage.NavySkirmish, "gunship", 2),
-        (Stage.NavySkirmish, "medium_freighter", 3),
-        (Stage.Dominant, "destroyer", 4),
-        (Stage.Dominant, "heavy_industrial", 4)
+        (Stage.Orbital, "courier", 1),
+        (Stage.Orbital, "scout", 1),
+        (Stage.Spacefaring, "gunship", 2),
+        (Stage.Spacefaring, "medium_freighter", 3),
+        (Stage.MinorPower, "destroyer", 4),
+        (Stage.MinorPower, "heavy_industrial", 4)
     };
 
     /// <summary>The hull frame, named from the body plan, else from the habitat.</summary>
@@ -53,25 +53,25 @@ public static class MinorDesigns
     /// ahead, and on a Dominant a flagship in place of the scout.</summary>
     public static IReadOnlyList<DesignSeed> Seeds(HistorySpecies sp, ulong galaxySeed)
     {
-        if (sp.Stage < Stage.EmergentNavies)
+        if (sp.Stage < Stage.Orbital)
             return Array.Empty<DesignSeed>();
         var frame = FrameOf(sp);
         // Their own traits, never crude.
         var traits = ShipDesignLibrary.Traits(sp).Where(t => t != "crude").Distinct().ToArray();
-        var horizon = (Stage)Math.Min((byte)Stage.Dominant, (byte)sp.Stage + 1); // reasoning one stage on
+        var horizon = (Stage)Math.Min((byte)Stage.MinorPower, (byte)sp.Stage + 1); // reasoning one stage on
         var list = new List<DesignSeed>();
         foreach (var (unlock, cls, tier) in Ladder)
         {
             if (unlock > horizon) continue;
-            if (sp.Stage >= Stage.Dominant && cls == "scout") continue;
+            if (sp.Stage >= Stage.MinorPower && cls == "scout") continue;
             var seed = SplitMix.Mix(galaxySeed ^ Salt, (ulong)sp.Id, (ulong)list.Count);
             list.Add(new DesignSeed(sp.Id, frame, cls, tier, traits, unlock, seed, sp.CultureSeed, NameOf(sp, frame, cls)));
         }
-        if (sp.Stage >= Stage.Dominant) // the flagship: a battleship or a capital work ship
+        if (sp.Stage >= Stage.MinorPower) // the flagship: a battleship or a capital work ship
         {
             var massive = traits.Any(t => t.Contains("armour") || t.Contains("precision"));
             var cls = massive ? "battleship" : "capital_industrial";
-            list.Add(new DesignSeed(sp.Id, frame, cls, 5, traits, Stage.Dominant,
+            list.Add(new DesignSeed(sp.Id, frame, cls, 5, traits, Stage.MinorPower,
                 SplitMix.Mix(galaxySeed ^ Salt, (ulong)sp.Id, 99UL), sp.CultureSeed, NameOf(sp, frame, cls)));
         }
         return list;
@@ -93,7 +93,7 @@ public static class MinorDesigns
         var all = Seeds(sp, galaxySeed).Count;
         if (all < 2 || all > 6) return false;
         var oversized = unlocked.Where(s => s.Tier > CivHulls.StageCap(sp.Stage)).ToList();
-        return oversized.Count == 0 || (sp.Stage >= Stage.Dominant && oversized.Count == 1 && oversized[0].Tier == 5);
+        return oversized.Count == 0 || (sp.Stage >= Stage.MinorPower && oversized.Count == 1 && oversized[0].Tier == 5);
     }
 
     public static string NameOf(HistorySpecies sp, string frame, string cls)
@@ -118,7 +118,7 @@ public static class MinorDesigns
     /// of the matching unlocked design.</summary>
     public static Fit FitFor(HistorySpecies sp, ulong galaxySeed, string model)
     {
-        if (sp.Stage < Stage.EmergentNavies) return null;
+        if (sp.Stage < Stage.Orbital) return null;
         var spec = HullCatalog.SpecForModel(model);
         if (spec == null) return null;
         return Fits.GetOrCreateValue(spec).GetOrAdd((sp.Id, sp.Stage, galaxySeed), _ =>
@@ -164,7 +164,7 @@ public static class MinorDesigns
             else if (trait.Contains("regenerating")) { hull *= 1.1; shield *= 0.9; }
             else if (trait.Contains("energy-rich")) { shield *= 1.2; armour *= 0.9; }
         }
-        var prelife = seed.Unlocks <= Stage.EmergentNavies && sp.Stage <= Stage.EmergentNavies ? 0.85 : 1.0;
+        var prelife = seed.Unlocks <= Stage.Orbital && sp.Stage <= Stage.Orbital ? 0.85 : 1.0;
         return new GeneratedHull(seed, model, Math.Round(mass, 1), Math.Round(accel * prelife, 1), Math.Round(turn * prelife, 1),
             Math.Round(vmax * prelife, 1), Math.Round(shield * prelife, 1), Math.Round(armour * prelife, 1),
             Math.Round(hull * prelife, 1), Math.Round(hold, 1), Math.Round(det, 2), prelife);

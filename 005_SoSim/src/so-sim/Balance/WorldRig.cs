@@ -35,7 +35,7 @@ public sealed class WorldRig
     /// <summary>Host ticks in one strategic period.</summary>
     public const long HostTicksPerStrategic = DaysPerMonth * 600L;
 
-    private long MarketStep => (long)HostTick / (_economy.MarketStepSeconds * DaysPerMonth);
+    private long MarketStep => (long)(HostTick / (_economy.MarketStepSeconds * DaysPerMonth));
 
     public IReadOnlyCollection<MarketSpec> Specs => _specs.Values;
     public Dictionary<uint, long> Deliveries { get; } = [];

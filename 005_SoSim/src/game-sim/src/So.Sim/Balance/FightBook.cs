@@ -208,7 +208,7 @@ public static class FightBook
         {
             var slot = across * ((i - (spec.SizeA - 1) / 2.0) * pitch);
             var s = arena.Add(Plan(spec.PeopleA, spec.ClassA, spec.FitA, spec.LevelA), 0, slot,
-                Heading(slot, slot + along), spec.PilotA, plant: spec.PlantA);
+                Heading(slot, slot + along), spec.PilotA, durability: spec.PlantA);
             first ??= s;
         }
 
