@@ -50,8 +50,5 @@ public enum DriftBand : byte { None, Green, Watch, Alarm }
 /// <summary>What a chart sold at a port covers.</summary>
 public enum ChartKind : byte { Site, Throat, Sector, Lane }
 
-/// <summary>How big a shelter is; its lock and its stash keep by size.</summary>
-public enum ShelterSize : byte { Small, Medium, Large }
-
 /// <summary>Who is found in a shelter when it is opened.</summary>
 public enum ShelterOccupant : byte { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives }
