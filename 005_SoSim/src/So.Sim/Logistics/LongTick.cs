@@ -58,21 +58,21 @@ public static class LongTick
         StoryLines.VigilStep(1, "The Signal", "The Long Tick",
             "The tick you decoded is not a beacon. Something past the core keeps time with it. " +
             "Sit in its system through a full cycle and record every pulse.",
-            Signal, hours: CycleSeconds, hoursMax: 30, rep: 5000) with
+            Signal, seconds: CycleSeconds, min: 30, cr: 5000) with
         {
             Scenes = [new("Each pulse arrives late, by the same amount, every time. " +
                 "Something is counting slowly, and has been for longer than your people have had ships.")]
         },
         StoryLines.VigilStep(2, "The Signal", "Second Ear",
             "One recording gives a pulse, not a direction. Record it again from the next system out.",
-            EarA, hours: EarSeconds, hoursMax: 30, rep: 5000) with
+            EarA, seconds: EarSeconds, min: 30, cr: 5000) with
         {
             Scenes = [new("From here the pulse is louder, not fainter. Whatever sends it is not where " +
                 "the signal seemed to be. It never was.")]
         },
         StoryLines.VigilStep(3, "The Signal", "Third Ear",
             "Record it once more from another side. Where the bearings cross is where it comes from.",
-            EarB, hours: EarSeconds, hoursMax: 30, rep: 6000) with
+            EarB, seconds: EarSeconds, min: 30, cr: 6000) with
         {
             Scenes = [new("The bearings cross on a dead world nobody charts for trade. " +
                 "The pulse stops for one cycle while you plot it. Then it starts again.")]
@@ -80,7 +80,7 @@ public static class LongTick
         StoryLines.ScanStep(4, "The Ruin", "Where It Points",
             "Fly to the ruin the bearings cross on and scan it. Its makers are long gone. " +
             "Something there still keeps the count.",
-            Ruin, archetype: "star", hours: 30, hoursMax: 45, rep: 8000) with
+            Ruin, target: "star", seconds: 30, min: 45, cr: 8000) with
         {
             Scenes = [new("The ruin is a city laid out round a single mast. Every street faces it. " +
                 "Every door was sealed from outside. The mast is still warm.")]
@@ -88,7 +88,7 @@ public static class LongTick
         StoryLines.SilentStep(5, "The Ruin", "Go Cold",
             "The ruin only speaks to the quiet. Shut down what you can and drift. " +
             "Keep your emissions down until it answers.",
-            Ruin, hours: ColdSeconds, noiseMax: 0.25, hoursMax: 45, rep: 10000) with
+            Ruin, seconds: ColdSeconds, coldCeiling: 0.25, min: 45, cr: 10000) with
         {
             Scenes = [new("In the cold it stops ticking and starts talking: one voice, in a tongue no " +
                 "living mouth uses, saying one short phrase over the dead city.")]
@@ -96,7 +96,7 @@ public static class LongTick
         StoryLines.ScanStep(6, "The Ruin", "Heard",
             "Hold close to the mast and record the voice until you have all of it. Then leave. " +
             "It knows you listened.",
-            Ruin, archetype: "star", hours: ReadSeconds, hoursMax: 60, rep: 14000) with
+            Ruin, target: "star", seconds: ReadSeconds, min: 60, cr: 14000) with
         {
             Grants = [Title],
             Scenes = [new("You have it: a language, Heard for the first time in an age. The last phrase " +

@@ -222,7 +222,7 @@ public static class Unshared
     };
 
     private static StoryAlt Word(string title, long reward, string scene) =>
-        new(Cell, title, StoryVerb.EnactWitness, 45.0, reward, CellTarget, 0L, null, scene, null,
+        new(Cell, title, StoryVerb.Witness, 45.0, reward, CellTarget, 0L, null, scene, null,
             null, null, null);
 
     public static string EndingFlag(int branch) => branch switch
@@ -288,13 +288,13 @@ public static class Unshared
                 "{cell}: a tide-cave in a dead seed-shell, no lamp, no registry. Hold off its mouth. "
               + "The Unshared will offer a taste at arm's length, as the Ossari do. You may refuse. "
               + "Nothing here will stop you.",
-                StoryVerb.EnactWitness, Cell, FirstSeconds,
+                StoryVerb.Witness, Cell, FirstSeconds,
                 10.0, 8000L, null, null, CellTarget,
                 Walks, null, null, null, null)
             {
                 Alts = new[]
                 {
-                    new StoryAlt(Cell, "Refuse the Taste", StoryVerb.EnactWitness, FirstSeconds, 0L,
+                    new StoryAlt(Cell, "Refuse the Taste", StoryVerb.Witness, FirstSeconds, 0L,
                         CellTarget, 0L, null,
                         "Nothing follows you out. Nobody hails. {crew} asks what the salt smell was "
                       + "and you find you cannot quite remember it. The line is quiet now, and it "
@@ -314,7 +314,7 @@ public static class Unshared
                 "The first taste. You are young, a budding in warm water with ten thousand others, at the "
               + "spring-tide vote. Everyone is tasting yes. Hold at the mouth of {cell}. You will be asked "
               + "to explain.",
-                StoryVerb.EnactWitness, Cell, TasteSeconds,
+                StoryVerb.Witness, Cell, TasteSeconds,
                 15.0, 12000L, null, null, CellTarget,
                 Walks, null, null, null, null)
             {
@@ -337,7 +337,7 @@ public static class Unshared
                 "The second taste is not Ossari. You are a Glint raider, young, with nine years to do it "
               + "all in, and the hull you are cutting is still alive. Hold at the cave mouth. The keeper "
               + "says this one was expensive.",
-                StoryVerb.EnactWitness, Cell, TasteSeconds,
+                StoryVerb.Witness, Cell, TasteSeconds,
                 15.0, 12000L, null, null, CellTarget,
                 Walks, null, null, null, null)
             {
@@ -362,7 +362,7 @@ public static class Unshared
                 "The third taste is two persons who went into one for an hour, the most ordinary thing the "
               + "Ossari do. One of them came out with less. Hold at the cave mouth. The keeper will not say "
               + "which you are.",
-                StoryVerb.EnactWitness, Cell, TasteSeconds,
+                StoryVerb.Witness, Cell, TasteSeconds,
                 15.0, 12000L, null, null, CellTarget,
                 Walks, null, null, null, null)
             {
@@ -390,7 +390,7 @@ public static class Unshared
                 "One more, the keeper says. It has been saving this. A stranger's taste, bought and sold "
               + "twice, from people who have never met you. Hold at the cave mouth. You know this one. "
               + "You were there.",
-                StoryVerb.EnactWitness, Cell, RhymeSeconds,
+                StoryVerb.Witness, Cell, RhymeSeconds,
                 15.0, 15000L, null, null, CellTarget,
                 Walks, null, null, null, null)
             {
@@ -421,7 +421,7 @@ public static class Unshared
                 "You carry all of it now. Hold at {cell} and let them taste you keeping it. Or give the "
               + "vial to the moot at {moot}, and every exile here is dissolved, and thanks you. Or sell "
               + "the list at {buyer}.",
-                StoryVerb.EnactWitness, Cell, StaySeconds,
+                StoryVerb.Witness, Cell, StaySeconds,
                 30.0, 0L, null, null, CellTarget,
                 Walks, null, null, null, new[] { Frame })
             {

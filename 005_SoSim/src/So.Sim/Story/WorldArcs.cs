@@ -49,18 +49,18 @@ public static class WorldArcs
                 1, StoryLines.SensedPrefix, "The First Bead",
                 "An Ossari survey craft died in a graveyard of wrecks and its bead is still warm. A bead is a map the reef can taste. Cut it out before something else does.",
                 "wreck", "survey bead",
-                Qty: 1, Hold: 40, Free: 6000),
+                want: 1, min: 40, cr: 6000),
 
             StoryLines.SalvageStep(
                 2, StoryLines.SensedPrefix, "The Second Bead",
                 "The second bead lies further out, grown into a hull that is not Ossari. It has been tasting the wreck's crew for a long time.",
                 "farwreck", "survey bead",
-                Qty: 1, Hold: 40, Free: 7000),
+                want: 1, min: 40, cr: 7000),
 
             StoryLines.ScanStep(
                 3, StoryLines.SensedPrefix, "What the Beads Map",
                 "Hold the beads to a star's light and read them together. They are not charts of the frontier. They are charts of where you have been, every jump, from the day you first undocked.",
-                "far", "star", Hold: 60, Free: 8000),
+                "far", "star", min: 60, cr: 8000),
         ]);
 
     public static readonly IReadOnlyList<StoryLineDef> All =

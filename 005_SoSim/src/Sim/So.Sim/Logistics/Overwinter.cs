@@ -407,7 +407,7 @@ public static class Overwinter
             new StoryStepDef(Generator, "", "Walk the Line",
                 "The generator at {outpost} has stopped. The fault is out on the line, inside the dead air. Hold your " +
                 "lamps on the crew for three minutes: no shields back, no jump, half your guns. Or send them out alone.",
-                StoryVerb.Endure, DeadAir, LineSeconds, 12, Pay(12, 3), null, null, "null_zone", Winter, null, null, null, null)
+                StoryVerb.Survive, DeadAir, LineSeconds, 12, Pay(12, 3), null, null, "null_zone", Winter, null, null, null, null)
             {
                 Alts =
                 [
@@ -445,7 +445,7 @@ public static class Overwinter
             new StoryStepDef(Whisper, "", "Go After Them",
                 "The dead air whispers in the dome now. Tonight {listener} said 'they are asking for me by name' and " +
                 "walked out of the airlock. Go in after them, calling. Or watch, and keep your name to yourself.",
-                StoryVerb.Endure, DeadAir, RescueSeconds, 10, Pay(10, 3), null, null, "null_zone", Winter, null, null, null, null)
+                StoryVerb.Survive, DeadAir, RescueSeconds, 10, Pay(10, 3), null, null, "null_zone", Winter, null, null, null, null)
             {
                 Alts =
                 [

@@ -1,3 +1,3 @@
 namespace So.Sim.Logistics;
 
-public enum StoryRoad : byte { Combat, Logistics }
+public enum StoryRoad : byte { Combat, Logistics, None }

@@ -43,7 +43,7 @@ public static class IntroChain
 
         new(4, IntroVerb.Bounty, 1, 10, 3_000, "combat", "Combat basics"),
 
-        new(5, IntroVerb.Delivery, 2, 5, 1_500, "docking", "Docking and the port tiles"),
+        new(5, IntroVerb.Deliver, 2, 5, 1_500, "docking", "Docking and the port tiles"),
     ];
 
     /// <summary>The job kind each lesson verb is run as.</summary>
@@ -63,7 +63,7 @@ public static class IntroChain
         JobKind.Sell => IntroVerb.Sell,
         JobKind.Craft => IntroVerb.Craft,
         JobKind.Hunt => IntroVerb.Bounty,
-        JobKind.Delivery => IntroVerb.Delivery,
+        JobKind.Delivery => IntroVerb.Deliver,
         _ => null,
     };
 
