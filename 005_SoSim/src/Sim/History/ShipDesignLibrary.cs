@@ -35,8 +35,8 @@ public static class ShipDesignLibrary
 
 	public static string StageCode(Stage s) => s switch
 	{
-		< Stage.ThirdPartyAssisted => "S7",
-		Stage.ThirdPartyAssisted => "S8",
+		< Stage.Spacefaring => "S7",
+		Stage.Spacefaring => "S8",
 		_ => "S9",
 	};
 
@@ -116,7 +116,7 @@ public static class ShipDesignLibrary
 		}
 
 		// 3b — sampling order is fixed, never reordered
-		int extra = sp.Stage > Stage.ThirdPartyAssisted ? 1 : 0;
+		int extra = sp.Stage > Stage.Spacefaring ? 1 : 0;
 		var hulls = Take("hull_archetypes", 3 + extra, 5 + extra);
 		string[] materials = Take("materials", 2, 3);
 		// an all-bio material set gets one conventional material, unless a floating or rooted people rolls to keep it pure

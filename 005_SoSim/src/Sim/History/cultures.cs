@@ -521,7 +521,7 @@ public static class CultureLibrary
         {
             Stage.Orbital => new[] { ("workboat", "orbital utility") },
             Stage.Spacefaring => new[] { ("frigate", "patrol"), ("freighter", "trade") },
-            >= Stage.Interstellar => new[]
+            >= Stage.MinorPower => new[]
             {
                 ("frigate", "patrol"), ("freighter", "trade"),
                 ("destroyer", "line"), ("carrier", "flagship"),

@@ -179,7 +179,7 @@ internal static class ShowcasePlacement
         var dnaRng = new SplitMix(SplitMix.Mix(cultureSeed, 786805UL, 0));
         // A record holds colonies — its sphere bar its home — once it spans more than one system
         // or has reached interplanetary stage.
-        var colonies = (byte)r.Stage < (byte)Stage.Interplanetary && r.Systems <= 1
+        var colonies = (byte)r.Stage < (byte)Stage.Spacefaring && r.Systems <= 1
             ? Array.Empty<int>()
             : sphere.Where(x => x != home).ToArray();
         var dna = CultureLibrary.Dna(r.Biology, r.Habitat, starOf(home), false,
@@ -208,7 +208,7 @@ internal static class ShowcasePlacement
             ToProto = r.LanguageLink.Length > 0 ? 0.9 : 1,
             Dna = dna,
             Showcase = r.Ordinal, Traits = r.Traits,
-            Sphere = fell || (byte)r.Stage < (byte)Stage.Interplanetary && r.Systems <= 1
+            Sphere = fell || (byte)r.Stage < (byte)Stage.Spacefaring && r.Systems <= 1
                 ? new[] { home } : sphere.Order().ToArray(),
             Colonies = colonies.Order().ToArray()
         };
@@ -224,11 +224,11 @@ internal static class ShowcasePlacement
         if ((byte)r.Peak >= (byte)Stage.Orbital)
             Event(record, EventKind.OrbitalReach, id, -1, home, (byte)Stage.Orbital,
                 Math.Max(10, r.FoundedYearsAgo - (int)(span * (fell ? 0.6 : 0.75))));
-        if ((byte)r.Peak >= (byte)Stage.Interplanetary)
-            Event(record, EventKind.NaturalMotif, id, -1, home, (byte)Stage.Interplanetary,
+        if ((byte)r.Peak >= (byte)Stage.Spacefaring)
+            Event(record, EventKind.NaturalMotif, id, -1, home, (byte)Stage.Spacefaring,
                 Math.Max(10, r.FoundedYearsAgo - (int)(span * (fell ? 0.8 : 0.875))));
-        if ((byte)r.Peak >= (byte)Stage.Interstellar)
-            Event(record, EventKind.StageUp, id, -1, home, (byte)Stage.Interstellar,
+        if ((byte)r.Peak >= (byte)Stage.MinorPower)
+            Event(record, EventKind.StageUp, id, -1, home, (byte)Stage.MinorPower,
                 Math.Max(10, r.FoundedYearsAgo - (int)(span * 0.92)));
         foreach (var s in colonies)
             Event(record, EventKind.Settle, id, -1, s, 0, Math.Max(10, r.FoundedYearsAgo / 8));
@@ -239,7 +239,7 @@ internal static class ShowcasePlacement
             record.Events[ev - 1].Cause = CultureLibrary.CollapseCause.CivilWar;
             Pin(record, SiteKind.DebrisRing, home, species, r.FoundedYearsAgo / 2, r.FellYearsAgo,
                 ev, 1, (uint)(cultureSeed & 0xFFFF));
-            int footprint = Math.Min(6, Math.Max(2, (byte)r.Peak >= (byte)Stage.Interplanetary ? 6 : 3));
+            int footprint = Math.Min(6, Math.Max(2, (byte)r.Peak >= (byte)Stage.Spacefaring ? 6 : 3));
             foreach (var s in FormerColonies(galaxy, home, taken, footprint))
                 Pin(record, SiteKind.AbandonedColony, s, species, r.FoundedYearsAgo / 3,
                     r.FellYearsAgo, ev, 2, (uint)(SplitMix.Mix(cultureSeed, (ulong)s, 0) & 0xFFFF));

@@ -358,18 +358,18 @@ public static class ShowcaseSource
     /// showcase, the stage the record sits at now and the peak it reached.</summary>
     public static (ShowcaseKind Kind, Stage Stage, Stage Peak) StageOf(string word) => word switch
     {
-        "fallen_orbital" => (ShowcaseKind.Minor, Stage.Industrial, Stage.OrbitalSingleSystem),
-        "singular" => (ShowcaseKind.Minor, Stage.OrbitalSingleSystem, Stage.OrbitalSingleSystem),
+        "fallen_orbital" => (ShowcaseKind.Minor, Stage.Industrial, Stage.Orbital),
+        "singular" => (ShowcaseKind.Minor, Stage.Orbital, Stage.Orbital),
         "space_fauna" => (ShowcaseKind.SpaceFauna, Stage.StoneAge, Stage.StoneAge),
         "wildlife_world" => (ShowcaseKind.WildlifeWorld, Stage.StoneAge, Stage.StoneAge),
         "stone_age" => (ShowcaseKind.Minor, Stage.StoneAge, Stage.StoneAge),
-        "neolithic_early_metal" => (ShowcaseKind.Minor, Stage.Neolithic, Stage.Neolithic),
+        "neolithic_early_metal" => (ShowcaseKind.Minor, Stage.Farming, Stage.Farming),
         "pre_industrial" => (ShowcaseKind.Minor, Stage.PreIndustrial, Stage.PreIndustrial),
-        "pre_industrial_fallen" => (ShowcaseKind.Minor, Stage.PreIndustrial, Stage.MinorStarFaring),
+        "pre_industrial_fallen" => (ShowcaseKind.Minor, Stage.PreIndustrial, Stage.Spacefaring),
         "industrial" => (ShowcaseKind.Minor, Stage.Industrial, Stage.Industrial),
-        "electric_to_computing" => (ShowcaseKind.Minor, Stage.ElectricToComputing, Stage.ElectricToComputing),
-        "orbital_single_system" => (ShowcaseKind.Minor, Stage.OrbitalSingleSystem, Stage.OrbitalSingleSystem),
-        "minor_spacefaring" => (ShowcaseKind.Minor, Stage.MinorStarFaring, Stage.MinorStarFaring),
+        "electric_to_computing" => (ShowcaseKind.Minor, Stage.Electric, Stage.Electric),
+        "orbital_single_system" => (ShowcaseKind.Minor, Stage.Orbital, Stage.Orbital),
+        "minor_spacefaring" => (ShowcaseKind.Minor, Stage.Spacefaring, Stage.Spacefaring),
         "minor_power" => (ShowcaseKind.Minor, Stage.MinorPower, Stage.MinorPower),
         _ => throw new InvalidDataException($"unknown showcase stage '{word}'"),
     };

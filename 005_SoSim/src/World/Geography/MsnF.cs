@@ -13,7 +13,7 @@ public static class DarkZones
 
     /// <summary>Sites on the system's primary body (body 0) of the darkening kinds.</summary>
     public static bool Darkens(PlacedSite site) =>
-        site.BodyId == 0 && site.Kind is SiteKind.Station or SiteKind.Church or SiteKind.DebrisRing;
+        site.BodyId == 0 && site.Kind is SiteKind.PeopleStation or SiteKind.Church or SiteKind.DebrisRing;
 
     /// <summary>One zone around each darkening site, centred where <paramref name="at"/> places it.</summary>
     public static IReadOnlyList<DarkZone> Of(IEnumerable<PlacedSite> sites, Func<PlacedSite, Vec2> at) =>

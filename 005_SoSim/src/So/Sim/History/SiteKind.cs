@@ -6,4 +6,7 @@ public enum SiteKind : byte {
     ArchiveVault, Monument, Probe, DebrisRing,
     BuriedCity, ElderMegasite, ElderWork, ElderBeacon, GateRing,
     LivingColony = 20, Homeworld, PeopleStation,
+    BoundTown, ElderRubble, Church, CityProper, Ruin, DeepRuinA, DeepRuinB, Fleet, Wreck,
+    LostTechCache, GraveFleet, GraveFleetOutboundPath, MakerMegasite, Feeding, MutyPassage, Maze,
+    Origin, WreckParaphrase, WreckDetail,
 }

@@ -263,7 +263,7 @@ public static class DeepHistory
     private static void Anchor(Run run, FoundingPeople p)
     {
         var rng = run.Rng(0xA4C, p.Id);
-        var l = NewLineage(run, (int)p.Home, Stage.Agrarian, p.CultureSeed, ref rng);
+        var l = NewLineage(run, (int)p.Home, Stage.Farming, p.CultureSeed, ref rng);
         l.Anchored = true;
         l.Family = p.Family;
         l.ToProto = p.ToProto;
@@ -406,7 +406,7 @@ public static class DeepHistory
             int web = run.Web[l.Home];
             if (!l.Active || l.Stage >= Stage.MinorPower || l.RuledBy > 0) continue;
             double years = cfg.Median[(int)l.Stage] * l.Factor;
-            if (l.Contacted && l.Stage is >= Stage.Agrarian and <= Stage.Orbital) years *= cfg.ContactSpeedup;
+            if (l.Contacted && l.Stage is >= Stage.Farming and <= Stage.Orbital) years *= cfg.ContactSpeedup;
             if (l.Anchored && recent) years *= 0.1;
             l.Progress += dt / years;
             if (l.Progress < 1) continue;
@@ -794,7 +794,7 @@ public static class DeepHistory
     /// <summary>Monuments and derelicts left by a people that endures.</summary>
     private static void Remains(Run run, Lineage l, int dt, ref SplitMix rng)
     {
-        if (l.Stage >= Stage.Agrarian && rng.NextDouble() < 0.08 * dt / 1000)
+        if (l.Stage >= Stage.Farming && rng.NextDouble() < 0.08 * dt / 1000)
             run.Site(SiteKind.Monument, l.Home, l, run.Year, run.Event(EventKind.Monument, l.Id, -1, l.Home));
         if (l.Stage >= Stage.Spacefaring && rng.NextDouble() < 0.05 * dt / 100)
         {
@@ -832,7 +832,7 @@ public static class DeepHistory
         l.Sphere.Clear();
         l.Sphere.Add(l.Home);
         if (before >= Stage.Computing) run.Site(SiteKind.DebrisRing, l.Home, l, run.Year, ev);
-        if (before >= Stage.Urban && !extinct && rng.Next() % 3 == 0) run.Site(SiteKind.BuriedCity, l.Home, l, run.Year, ev, 2);
+        if (before >= Stage.PreIndustrial && !extinct && rng.Next() % 3 == 0) run.Site(SiteKind.BuriedCity, l.Home, l, run.Year, ev, 2);
         l.Fell = run.Year;
         EndPacts(run, l.Id);
         foreach (var o in run.Lineages)

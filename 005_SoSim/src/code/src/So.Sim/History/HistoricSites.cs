@@ -111,7 +111,7 @@ public static class HistoricSites
     {
         var family = StationFamily(style);
         if (family.Length == 0) { return ""; }
-        var scale = !home ? "_outpost" : stage == Stage.Orbital ? "_colony" : stage >= Stage.Deep ? "_hub" : "";
+        var scale = !home ? "_outpost" : stage == Stage.Orbital ? "_colony" : stage >= Stage.MinorPower ? "_hub" : "";
         return "station_" + family + scale;
     }
 
