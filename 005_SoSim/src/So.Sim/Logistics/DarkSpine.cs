@@ -49,7 +49,7 @@ public static class DarkSpine
 
     private static StoryStepDef Wreck(string title, string text, string part, StoryScene scene) => new(
         2, "Wreck", title, text, StoryVerb.Recover, WreckPlace, 1, RoadSeconds, 6_000,
-        CountKey: part, Scenes: new[] { scene });
+        Target: part, Scenes: new[] { scene });
 
     private static StoryStepDef Ruin(string title, string text, StoryScene scene) =>
         StoryLines.VigilStep(3, "Ruin", title, text, RuinPlace, RuinSeconds, 60d, 12_000,
@@ -57,7 +57,7 @@ public static class DarkSpine
 
     private static StoryStepDef Road(string title, string text, StoryScene scene) => new(
         4, "The Dead Road", title, text, StoryVerb.Scan, RoadPlace, RoadSeconds, 60, 16_000,
-        CountKey: "star", Scenes: new[] { scene });
+        Target: "star", Scenes: new[] { scene });
 
     private static StoryStepDef Window(string title, string text, StoryScene scene) =>
         StoryLines.WindowStep(5, "First Sight", title, text, CrossingPlace, WindowHold,

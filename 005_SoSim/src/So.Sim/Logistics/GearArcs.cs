@@ -41,12 +41,12 @@ public static class GearArcs
     public static readonly StoryLineDef ClosingTheBooks = new(
         Id: "closing_the_books",
         Name: "Closing the Books",
-        Faction: "ai",
+        People: "ai",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             StoryLines.SalvageStep(1, "", "The First Slip",
@@ -77,12 +77,12 @@ public static class GearArcs
     public static readonly StoryLineDef SilenceBetweenBeacons = new(
         Id: "silence_between_beacons",
         Name: "The Silence Between Beacons",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 2,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 2,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             StoryLines.SilentStep(1, "", "The First Beacon",
@@ -107,12 +107,12 @@ public static class GearArcs
     public static readonly StoryLineDef WhatTheDarkRemembers = new(
         Id: "what_the_dark_remembers",
         Name: "What the Dark Remembers",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             StoryLines.SilentStep(1, "", "Cold Water",
@@ -144,12 +144,12 @@ public static class GearArcs
     public static readonly StoryLineDef FedBeam = new(
         Id: "the_fed_beam",
         Name: "The Fed Beam",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.FromDays(7),
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.FromDays(7),
         Steps: new[]
         {
             StoryLines.SurviveStep(1, "", "It Wakes",
@@ -175,12 +175,12 @@ public static class GearArcs
     public static readonly StoryLineDef Dimming = new(
         Id: "the_dimming",
         Name: "The Dimming",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 2,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 2,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             StoryLines.ScanStep(1, "", "Pulses",
@@ -203,12 +203,12 @@ public static class GearArcs
     public static readonly StoryLineDef LongCount = new(
         Id: "the_long_count",
         Name: "The Long Count",
-        Faction: "ai",
+        People: "ai",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             StoryLines.WitnessStep(1, "", "The First Relay",
@@ -232,12 +232,12 @@ public static class GearArcs
     public static readonly StoryLineDef MordantsSidearm = new(
         Id: "mordants_sidearm",
         Name: "Mordant's Sidearm",
-        Faction: "tithers",
+        People: "tithers",
         Who: StoryWho.StoryKeeper,
-        Delay: 2,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 2,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             D(1, "The Box",
@@ -257,12 +257,12 @@ public static class GearArcs
     public static readonly StoryLineDef EldersGrudge = new(
         Id: "elders_grudge",
         Name: "The Elder's Grudge",
-        Faction: "organic",
+        People: "organic",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             B(1, "The Brood",
@@ -283,12 +283,12 @@ public static class GearArcs
     public static readonly StoryLineDef AccordLattice = new(
         Id: "the_accord_lattice",
         Name: "The Accord Lattice",
-        Faction: "ai",
+        People: "ai",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             V(1, "Locked",
@@ -307,12 +307,12 @@ public static class GearArcs
     public static readonly StoryLineDef TrophyLine = new(
         Id: "the_trophy_line",
         Name: "The Trophy Line",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             B(1, "Witnessed",
@@ -331,12 +331,12 @@ public static class GearArcs
     public static readonly StoryLineDef RibcageChoir = new(
         Id: "the_ribcage_choir",
         Name: "The Ribcage Choir",
-        Faction: "organic",
+        People: "organic",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Known,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Known,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             StoryLines.SalvageStep(1, "", "The Singing Wreck",
@@ -355,12 +355,12 @@ public static class GearArcs
     public static readonly StoryLineDef TermsAndConditions = new(
         Id: "terms_and_conditions",
         Name: "Terms and Conditions",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             D(1, "The Advance",
@@ -379,12 +379,12 @@ public static class GearArcs
     public static readonly StoryLineDef Refusal = new(
         Id: "the_refusal",
         Name: "The Refusal",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             V(1, "A Maker's Ruin",
@@ -403,12 +403,12 @@ public static class GearArcs
     public static readonly StoryLineDef Tithe = new(
         Id: "the_tithe",
         Name: "The Tithe",
-        Faction: "tithers",
+        People: "tithers",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             D(1, "What Is Owed",
@@ -427,12 +427,12 @@ public static class GearArcs
     public static readonly StoryLineDef TappersGrudge = new(
         Id: "the_tappers_grudge",
         Name: "The Tappers' Grudge",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 2,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 2,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             StoryLines.SurviveStep(1, "", "The Hot Seam",
@@ -452,12 +452,12 @@ public static class GearArcs
     public static readonly StoryLineDef LowChoir = new(
         Id: "the_low_choir",
         Name: "The Low Choir",
-        Faction: "independent",
+        People: "independent",
         Who: StoryWho.StoryKeeper,
-        Delay: 3,
-        Min: StandingLevel.Trusted,
-        Decays: false,
-        Urgency: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             StoryLines.SurviveStep(1, "", "The Deep Song",

@@ -33,11 +33,11 @@ public static class WorldArcs
     // trade the read-across for Ossari standing.
     public static readonly StoryLineDef HollowReefCartographers = new(
         Id: "hollow_reef_cartographers",
-        Title: "Hollow Reef Cartographers",
-        Band: "organic",
+        Name: "Hollow Reef Cartographers",
+        People: "organic",
         Who: StoryWho.AnyPlayer,
-        MarkerClimb: 2,
-        MinStanding: StandingLevel.Known,
+        Tier: 2,
+        MinLevel: StandingLevel.Known,
         false,
         TimeSpan.Zero,
         Steps:

@@ -84,7 +84,7 @@ public static class SecondSour
 
 	private static readonly StepRules Carried = new StepRules(NoFire: false, 0.0, KeepCargo: true);
 
-	public static readonly StoryLineDef Line = new StoryLineDef("second_sour", "The Second Sour", "organic", StoryWho.Anyone, 3, StandingLevel.Listed, force: false, TimeSpan.Zero, new StoryStepDef[8]
+	public static readonly StoryLineDef Line = new StoryLineDef("second_sour", "The Second Sour", "organic", StoryWho.Anyone, 3, StandingLevel.Listed, Watchline: false, TimeSpan.Zero, new StoryStepDef[8]
 	{
 		new StoryStepDef(1, "", "Downwind", "A spore-post sac has budded medicine into your hold. Carry it to the quarantine tender for {colony}. Keep it aboard, and keep the ship downwind.", StoryVerb.Dock, "q7port", 2.0, 30.0, 15000L, null, null, null, Carried, null, "good.medical_supplies", new StoryScene[1] { new StoryScene("The tender takes the medicine through a membrane without touching you. Behind it {colony} closes its lanes. Quarantine has begun: a day, the tender says, before the reef is past saving.") }),
 		new StoryStepDef(2, "", "The First Basin", "The tender passes you a sealed sample of the moon's reef, at arm's length. Carry it to the first tasting basin unopened.", StoryVerb.Dock, "q7reef1", 1.0, 30.0, 10000L, null, null, null, Carried, null, "keep.sour_sample", new StoryScene[1] { new StoryScene("The old taster dips one mote into the sample and keeps it there too long. 'I know this. I was two of the five. I remember dying of it, in my grandmother's body. Take it away now.'") }),
