@@ -38,7 +38,7 @@ public static class EncounterXp
         EncounterResult result, double ratePerHour)
     {
         double raw = s.Minutes / 60.0 * ratePerHour * KXp;
-        double primary = raw * (result is EncounterResult.Good or EncounterResult.Mixed
+        double primary = raw * (result is EncounterResult.Good
                                 ? 1.0 : BadShare);
         return (primary, primary * SkillCatalog.Default.Curve.SupportingShare);
     }
