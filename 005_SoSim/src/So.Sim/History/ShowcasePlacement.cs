@@ -100,7 +100,7 @@ internal static class ShowcasePlacement
         for (int relax = 0; relax <= 3; relax++)
         {
             bool InWant(uint id) => relax >= 3 || ThirdOf(galaxy.OpenBand(id), max) is var t
-                && (r.Region.From == ShowcaseBand.None || (t >= r.Region.From && t <= r.Region.To));
+                && (r.Region.From == ShowcaseBand.Any || (t >= r.Region.From && t <= r.Region.To));
             bool Wild(uint id) => !taken.Contains((int)id)
                 && (relax >= 1 || !near[id]) && (relax >= 2 || !sky[id]);
 
@@ -222,7 +222,7 @@ internal static class ShowcasePlacement
         nameIt(species);
 
         if ((byte)r.Peak >= (byte)Stage.Orbital)
-            Event(record, EventKind.OrbitalReach, id, -1, home, (byte)Stage.Orbital,
+            Event(record, EventKind.FirstOrbit, id, -1, home, (byte)Stage.Orbital,
                 Math.Max(10, r.FoundedYearsAgo - (int)(span * (fell ? 0.6 : 0.75))));
         if ((byte)r.Peak >= (byte)Stage.Spacefaring)
             Event(record, EventKind.NaturalMotif, id, -1, home, (byte)Stage.Spacefaring,

@@ -38,7 +38,7 @@ public sealed class ShowcaseRecord
     public string Rarity { get; init; } = "";
 
     public ShowcaseRegion Region { get; init; }
-        = new("", ShowcaseBand.Fringe, ShowcaseBand.Fringe, 0);
+        = new("", ShowcaseBand.Deep, ShowcaseBand.Deep, 0);
 
     /// <summary>People only; "" on artifacts.</summary>
     public string Sense { get; init; } = "";

@@ -273,7 +273,7 @@ public static class ShowcaseSource
 
         // Only a minor whose peak lies past its stage has fallen; an unset
         // fall time reads as -3000.
-        var fell = kind == ShowcaseKind.Minor && peak > stage
+        var fell = kind == ShowcaseKind.People && peak > stage
             ? Math.Max(0, -Int(F("fell_at_t"), -3000))
             : 0;
 
@@ -358,19 +358,19 @@ public static class ShowcaseSource
     /// showcase, the stage the record sits at now and the peak it reached.</summary>
     public static (ShowcaseKind Kind, Stage Stage, Stage Peak) StageOf(string word) => word switch
     {
-        "fallen_orbital" => (ShowcaseKind.Minor, Stage.Industrial, Stage.Orbital),
-        "singular" => (ShowcaseKind.Minor, Stage.Orbital, Stage.Orbital),
-        "space_fauna" => (ShowcaseKind.SpaceFauna, Stage.StoneAge, Stage.StoneAge),
-        "wildlife_world" => (ShowcaseKind.WildlifeWorld, Stage.StoneAge, Stage.StoneAge),
-        "stone_age" => (ShowcaseKind.Minor, Stage.StoneAge, Stage.StoneAge),
-        "neolithic_early_metal" => (ShowcaseKind.Minor, Stage.Farming, Stage.Farming),
-        "pre_industrial" => (ShowcaseKind.Minor, Stage.PreIndustrial, Stage.PreIndustrial),
-        "pre_industrial_fallen" => (ShowcaseKind.Minor, Stage.PreIndustrial, Stage.Spacefaring),
-        "industrial" => (ShowcaseKind.Minor, Stage.Industrial, Stage.Industrial),
-        "electric_to_computing" => (ShowcaseKind.Minor, Stage.Electric, Stage.Electric),
-        "orbital_single_system" => (ShowcaseKind.Minor, Stage.Orbital, Stage.Orbital),
-        "minor_spacefaring" => (ShowcaseKind.Minor, Stage.Spacefaring, Stage.Spacefaring),
-        "minor_power" => (ShowcaseKind.Minor, Stage.MinorPower, Stage.MinorPower),
+        "fallen_orbital" => (ShowcaseKind.People, Stage.Industrial, Stage.Orbital),
+        "singular" => (ShowcaseKind.People, Stage.Orbital, Stage.Orbital),
+        "space_fauna" => (ShowcaseKind.Fauna, Stage.StoneAge, Stage.StoneAge),
+        "wildlife_world" => (ShowcaseKind.Wildlife, Stage.StoneAge, Stage.StoneAge),
+        "stone_age" => (ShowcaseKind.People, Stage.StoneAge, Stage.StoneAge),
+        "neolithic_early_metal" => (ShowcaseKind.People, Stage.Farming, Stage.Farming),
+        "pre_industrial" => (ShowcaseKind.People, Stage.PreIndustrial, Stage.PreIndustrial),
+        "pre_industrial_fallen" => (ShowcaseKind.People, Stage.PreIndustrial, Stage.Spacefaring),
+        "industrial" => (ShowcaseKind.People, Stage.Industrial, Stage.Industrial),
+        "electric_to_computing" => (ShowcaseKind.People, Stage.Electric, Stage.Electric),
+        "orbital_single_system" => (ShowcaseKind.People, Stage.Orbital, Stage.Orbital),
+        "minor_spacefaring" => (ShowcaseKind.People, Stage.Spacefaring, Stage.Spacefaring),
+        "minor_power" => (ShowcaseKind.People, Stage.MinorPower, Stage.MinorPower),
         _ => throw new InvalidDataException($"unknown showcase stage '{word}'"),
     };
 
@@ -394,12 +394,12 @@ public static class ShowcaseSource
     private static ShowcaseRegion RegionOf(string region, int jumps) => region switch
     {
         "sol_near_frontier" => new ShowcaseRegion("sol", ShowcaseBand.Near, ShowcaseBand.Near, jumps),
-        "sol_near_mid_frontier" => new ShowcaseRegion("sol", ShowcaseBand.Near, ShowcaseBand.Mid, jumps),
-        "mid_frontier" or "near_mid_frontier_belts" => new ShowcaseRegion("sol", ShowcaseBand.Mid, ShowcaseBand.Mid, jumps),
+        "sol_near_mid_frontier" => new ShowcaseRegion("sol", ShowcaseBand.Near, ShowcaseBand.Middle, jumps),
+        "mid_frontier" or "near_mid_frontier_belts" => new ShowcaseRegion("sol", ShowcaseBand.Middle, ShowcaseBand.Middle, jumps),
         "deep_frontier" => new ShowcaseRegion("sol", ShowcaseBand.Deep, ShowcaseBand.Deep, jumps),
-        "tide_frontier" => new ShowcaseRegion("organic", ShowcaseBand.Home, ShowcaseBand.Home, jumps),
-        "inside_org_alloc" => new ShowcaseRegion("ai", ShowcaseBand.Home, ShowcaseBand.Home, jumps),
-        _ => new ShowcaseRegion("", ShowcaseBand.Home, ShowcaseBand.Home, jumps),
+        "tide_frontier" => new ShowcaseRegion("organic", ShowcaseBand.Near, ShowcaseBand.Near, jumps),
+        "inside_org_alloc" => new ShowcaseRegion("ai", ShowcaseBand.Near, ShowcaseBand.Near, jumps),
+        _ => new ShowcaseRegion("", ShowcaseBand.Near, ShowcaseBand.Near, jumps),
     };
 
     /// <summary>

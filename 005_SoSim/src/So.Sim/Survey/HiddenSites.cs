@@ -88,7 +88,7 @@ public static class HiddenSites
     /// them); every web of candidates keeps at least one hidden member.
     public static IReadOnlySet<int> HiddenPeoples(Galaxy galaxy, HistoryRecord history, ulong salt)
     {
-        var living = history.Species.Where(s => s.Living && s.Status < SpeciesStatus.Extinct).ToArray();
+        var living = history.Species.Where(s => s.Living && s.Status != SpeciesStatus.Extinct).ToArray();
         var least = living.Where(s => !s.Anchored && s.Habitat == Habitat.UnderIce && galaxy.IsOpenSpace((uint)s.Home)).ToArray();
         if (least.Length == 0)
         {

@@ -4,4 +4,5 @@ namespace So.Sim.History;
 public enum Biology : byte {
     Radial, Colonial, Lithic, Mantled, Gliding, Burrowing, Floating, Plated,
     Rooted, Basking, Filtering, Electric, Biped, Tetrapod, Serpentine,
+    Striding, PackHunting, Undulating,
 }

@@ -1,3 +1,3 @@
 namespace So.Sim.History;
 
-public enum ElderForm : byte { None, Rosette, OrbitalClock, SwarmFragment, ShellWorld, SeedVault, ShatteredWorld, NullScar, LockedArchive }
+public enum ElderForm : byte { None, Rosette, OrbitalClock, SwarmFragment, ShellWorld, SeedVault, ShatteredWorld, NullScar, LockedArchive, Megasite }

@@ -1,3 +1,3 @@
 namespace So.Sim.History;
 
-public enum SpeciesStatus : byte { Alive, Dormant, Absorbed, Extinct }
+public enum SpeciesStatus : byte { Alive, Dormant, Absorbed, Extinct, Diminished, Collapsed }

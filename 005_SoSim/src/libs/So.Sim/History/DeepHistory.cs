@@ -94,7 +94,7 @@ public static class DeepHistory
         public SortedSet<int> Sphere = new(), Colonies = new();
         public HashSet<int> Reserved = new();
 
-        public bool Active => Status is SpeciesStatus.Extant or SpeciesStatus.Dormant;
+        public bool Active => Status is SpeciesStatus.Alive or SpeciesStatus.Dormant;
     }
 
     /// <summary>A scheduled sky event.</summary>
@@ -1205,7 +1205,7 @@ public static class DeepHistory
             int[] colonies = l.Status is SpeciesStatus.Extinct or SpeciesStatus.Absorbed || l.Stage < Stage.Spacefaring
                 ? Array.Empty<int>()
                 : l.Colonies.Where(x => x != l.Home).ToArray();
-            var status = l.Status == SpeciesStatus.Extant && l.Peak >= l.Stage + 2 ? SpeciesStatus.Dormant : l.Status;
+            var status = l.Status == SpeciesStatus.Alive && l.Peak >= l.Stage + 2 ? SpeciesStatus.Dormant : l.Status;
             var dnaRng = new SplitMix(SplitMix.Mix(l.Seed, 0xD4A, 0));
             int cap = CultureLibrary.CapOf(0.15, run.Lineages.Count);
             int branchYear = l.Parent > 0 ? l.BranchYear : 0;

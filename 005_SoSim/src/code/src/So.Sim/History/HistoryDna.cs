@@ -199,7 +199,7 @@ public sealed class HistorySpecies
     public int Showcase { get; set; }
     /// <summary>0 none, 1 orbital, 2 spacefaring, 3 deep and beyond.</summary>
     [System.Text.Json.Serialization.JsonIgnore] public int TechTier => Stage switch { >= Stage.MinorPower => 3, Stage.Spacefaring => 2, Stage.Orbital => 1, _ => 0 };
-    [System.Text.Json.Serialization.JsonIgnore] public bool Living => Status is SpeciesStatus.Living or SpeciesStatus.Diminished or SpeciesStatus.Absorbed;
+    [System.Text.Json.Serialization.JsonIgnore] public bool Living => Status is SpeciesStatus.Alive or SpeciesStatus.Diminished or SpeciesStatus.Absorbed;
     [System.Text.Json.Serialization.JsonIgnore] public bool Spacefaring => Living && Status != SpeciesStatus.Absorbed && Stage >= Stage.Spacefaring;
 }
 
