@@ -20,10 +20,6 @@ public enum AlienRunKind
     Name,
     Punctuation,
     Heard,
-    Known,
-    Text,
     Unknown,
-    UseConcept,
     WordStart,
-    Plain = Word,
 }
