@@ -36,7 +36,7 @@ public enum DangerReason
 [Flags]
 public enum DangerHazards { None = 0, Sovereign = 1, SovereignWarned = 2 }
 
-/// <summary>A member's role in an alliance, least first.</summary>
+/// <summary>A member's role in an alliance, least first (the values are So.Contracts' AllianceRoleCode's).</summary>
 public enum AllianceRole { Member, Officer, Leader }
 
 /// <summary>The portfolios an alliance's leader hands to members.</summary>
@@ -55,5 +55,5 @@ public enum EmpireEvent { None, Claimed, Promoted, ClaimLost, ClaimPaused, Suspe
 /// <summary>Where a customs picket stands, none outside the core.</summary>
 public enum PicketPlace { None, OuterCore, InnerCore, Capital }
 
-/// <summary>A port bar's kind: its people's, or a pirate pit.</summary>
-public enum BarKind { Sol, Calcine, Ossari, Hush, Pit }
+/// <summary>A port bar's kind: its people's, or a pirate pit (the values are So.Contracts' BarKindCode's).</summary>
+public enum BarKind { Sol = 1, Calcine, Ossari, Hush, Pit }

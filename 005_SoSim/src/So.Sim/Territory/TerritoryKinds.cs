@@ -1,16 +1,19 @@
 namespace So.Sim.Territory;
 
+// Where So.Contracts carries one of these on the wire (FortLookCode, FortSizeCode, FortStateCode, FortTargetCode,
+// GateStatusCode, HolderKindCode, HoldingPhaseCode, DockRuleCode, DefensePolicyCode), the values are the codes'.
+
 /// <summary>A star fort's size, smallest first; <see cref="StarForts.Def"/> reads the ordinal, a DefenceUnit's tier carries it.</summary>
 public enum FortSize { None, Watchpost, Redoubt, Bastion, Citadel }
 
 /// <summary>Whose colours a fort and its parts are in: standard, printed (AI origins) or grown (organic origins).</summary>
-public enum FortLook { Standard, Grown, Protocol }
+public enum FortLook { Standard, Protocol, Grown }
 
 /// <summary>Where a fort's assembly stands.</summary>
-public enum FortState { Building, Restoring }
+public enum FortState { Building = 0, Restoring = 3 }
 
 /// <summary>The order a fort's guns take attackers in.</summary>
-public enum FortTarget { Nearest, First, Largest, Smallest }
+public enum FortTarget { First, Largest, Smallest, Nearest }
 
 /// <summary>A fort bay piece's kind (<c>mod_&lt;kind&gt;</c>), a sensor array, or a firewall node (Core).</summary>
 public enum FortModuleKind { None, Gun, Shield, Armour, Dock, Field, Sensor, Depot, Core }
@@ -38,7 +41,7 @@ public enum GateRefusal
 }
 
 /// <summary>A jump gate's state.</summary>
-public enum GateStatus { Active, Building, Damaged, Dormant, Abandoned }
+public enum GateStatus { Active, Dormant, Abandoned, Building, Damaged }
 
 /// <summary>The answer to a gate restoration order: refused for a reason, or Done.</summary>
 public enum GateWorkRefusal { Done, NoGate, NotEngineered, NoDamage, Busy }
@@ -47,13 +50,13 @@ public enum GateWorkRefusal { Done, NoGate, NotEngineered, NoDamage, Busy }
 public enum Richness { Barren, Moderate, Rich }
 
 /// <summary>What kind of holder a <see cref="Holder"/> is.</summary>
-public enum HolderKind { None, Player, Faction }
+public enum HolderKind { None, Faction, Player }
 
 /// <summary>Why an NPC fort stands where it stands.</summary>
 public enum NpcFortRule { OriginHome, PirateCapital, MinorPower, InnerGate, OuterRich, PirateStronghold, Gate, Civilian }
 
 /// <summary>Who may dock at a holding.</summary>
-public enum DockRule { Public, MembersAndTraders, Citizens }
+public enum DockRule { Public = 0, MembersAndTraders = 2, Citizens = 3 }
 
 /// <summary>What a holding's defences do.</summary>
 public enum DefensePolicy { DefendOnly }
