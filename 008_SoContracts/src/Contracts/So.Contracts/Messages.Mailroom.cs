@@ -44,7 +44,7 @@ public sealed record MailView
 [Message(1412)]
 public sealed record ParcelInfo
 {
-    [Field(1)] public required Guid Id { get; init; }
+    [Field(1)] public Guid Id { get; init; }
     [Field(2)] public bool Incoming { get; init; }
     [Field(3, MaxLength = 64)] public string Other { get; init; } = "";
     [Field(4, MaxLength = 64)] public string Item { get; init; } = "";

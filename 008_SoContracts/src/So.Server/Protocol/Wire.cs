@@ -69,13 +69,7 @@ public enum CampNoticeCode : int {
     VeilBurn = 6,
     ColdBurn = 7,
     CacheOpened = 8,
-    Broken = 9,
-    CloudDischarge = 10,
-    LodeStruck = 11,
-    RaidBroke = 12,
-    RimFrost = 13,
-    Saltstorm = 14,
-    Vacated = 15,
+    LodeStruck = 9,
 }
 
 public enum CampStateCode : int {
@@ -83,8 +77,6 @@ public enum CampStateCode : int {
     Live = 1,
     Abandoned = 2,
     Cleared = 3,
-    Empty = 4,
-    Rogue = 5,
 }
 
 public enum ChartCommandCode : int {
@@ -99,18 +91,6 @@ public enum ChartCommandCode : int {
     Buy = 8,
     Report = 9,
     WriteReading = 10,
-    ChartSellOut = 11,
-    ChartSpread = 12,
-    ChartBuy = Buy,
-    ChartCopy = Copy,
-    ChartFile = File,
-    ChartFromReading = WriteReading,
-    ChartReadLibrary = ReadLibrary,
-    ChartReport = Report,
-    ChartShare = Share,
-    ChartWithdraw = Withdraw,
-    CopyChart = Copy,
-    SellChart = Sell,
 }
 
 public enum ChartKindCode : int {
@@ -118,8 +98,6 @@ public enum ChartKindCode : int {
     Throat = 1,
     Sector = 2,
     Lane = 3,
-    LaneChart = Lane,
-    SectorChart = Sector,
 }
 
 public enum ChartNoticeCode : int {
@@ -141,14 +119,9 @@ public enum ChartNoticeCode : int {
     LaneFound = 15,
     ThroatShifting = 16,
     ControlShifted = 17,
-    Gave = 18,
-    GaveParty = 19,
-    HazardLane = 20,
-    Learned = 21,
-    ProbeRead = 22,
-    ProbeSent = 23,
-    SiteShifted = 24,
-    Lane = LaneFound,
+    HazardLane = 18,
+    Learned = 19,
+    SiteShifted = 20,
 }
 
 public enum ChatChannel : int {
@@ -181,9 +154,7 @@ public enum CivCommandCode : int {
     CancelLiberate = 7,
     Interact = 8,
     CollectBlueprints = 9,
-    Blueprints = 10,
-    Collect = 11,
-    Oppose = 12,
+    Oppose = 10,
 }
 
 public enum CivStageCode : int {
@@ -210,13 +181,6 @@ public enum CloakOutcomeCode : int {
     NoPower = 6,
     Recloaking = 7,
     Unable = 8,
-    Busy = 9,
-    HullTooSmall = 10,
-    NeedsGrid = 11,
-    NeedsOperation = 12,
-    Dropped = Off,
-    NotFitted = NoCloak,
-    Recharging = Recloaking,
 }
 
 public enum CloakRevealCode : int {
@@ -229,11 +193,6 @@ public enum CloakRevealCode : int {
     IonStorm = 6,
     Lost = 7,
     Disrupted = 8,
-    Hacked = 9,
-    Hit = 10,
-    Boarded = Boarding,
-    Ionised = IonStorm,
-    Mined = Mining,
 }
 
 public enum CodexCardCode : byte {
@@ -246,8 +205,7 @@ public enum CodexCardCode : byte {
     Hunt = 6,
     Incident = 7,
     SitePlacement = 8,
-    Solved = 9,
-    Standing = 10,
+    Standing = 9,
 }
 
 public enum CollectorStatusCode : int {
@@ -259,11 +217,7 @@ public enum CollectorStatusCode : int {
     HoldFull = 5,
     PoolEmpty = 6,
     SpinningUp = 7,
-    Active = 8,
-    Drawdown = 9,
-    NoCollector = 10,
-    Off = 11,
-    Unpowered = 12,
+    Unpowered = 8,
 }
 
 public enum ColonyCommandCode : int {
@@ -311,22 +265,9 @@ public enum ColonyReportCode : int {
     WarFront = 17,
     FrontEnded = 18,
     Arrival = 19,
-    ColonistsArrived = 20,
-    Fledged = 21,
-    Founded = 22,
-    Imports = 23,
-    NeedSupply = 24,
-    StageCompleted = 25,
-    SupplyRestored = 26,
-    Terraformed = 27,
-    TierGained = 28,
-    TradeBlockaded = 29,
-    TradeDisrupted = 30,
-    TradeHalted = 31,
-    TradeReconnected = 32,
-    TradeUnblockaded = 33,
-    WarOff = 34,
-    WarOn = 35,
+    Fledged = 20,
+    Founded = 21,
+    Imports = 22,
 }
 
 public enum ColonyTierCode : int {
@@ -357,11 +298,7 @@ public enum ComprehensionBand : int {
     Conversant = 3,
     Technical = 4,
     Mastery = 5,
-    Conversational = 6,
-    Fluent = 7,
-    Fragmentary = 8,
-    None = 9,
-    Partial = 10,
+    Partial = 6,
 }
 
 public enum ComprehensionSource : int {
@@ -374,7 +311,6 @@ public enum ContractCommandCode : byte {
     Post = 0,
     Cancel = 1,
     List = 2,
-    Query = 3,
 }
 
 public enum CraftStateCode : int {
@@ -405,16 +341,7 @@ public enum CrewCommandCode : byte {
     Ask = 13,
     Implant = 14,
     RemoveImplant = 15,
-    AssignToShip = 16,
-    List = 17,
-    SetCabinUse = 18,
-    Unassign = 19,
-    AcceptOffer = Accept,
-    DeclineOffer = Decline,
-    Discharge = Dismiss,
-    MakeClone = Clone,
-    QueryRoster = Query,
-    Unimplant = RemoveImplant,
+    List = 16,
 }
 
 public enum CustodySourceCode : int {
@@ -436,8 +363,6 @@ public enum DockRuleCode : int {
     MembersAndTraders = 2,
     Citizens = 3,
     Allowed = 4,
-    Everyone = Public,
-    Traders = MembersAndTraders,
 }
 
 public enum EncounterHookCode : int {
@@ -446,10 +371,6 @@ public enum EncounterHookCode : int {
     Reading = 2,
     Visual = 3,
     Dockside = 4,
-    Respond = 5,
-    Sighted = 6,
-    StrangeReading = 7,
-    Dock = Dockside,
 }
 
 public enum EncounterLineCode : int {
@@ -473,19 +394,9 @@ public enum EncounterLineCode : int {
     Knowledge = 17,
     Crew = 18,
     Recruit = 19,
-    Attack = 20,
-    CabinOffer = 21,
-    Condition = 22,
-    Heat = 23,
-    Hold = 24,
-    Mystery = 25,
-    Reputation = 26,
-    RiderGone = 27,
-    ShipGained = 28,
-    Signal = 29,
-    Tell = 30,
-    JobGiven = Job,
-    JobRefused = NoJob,
+    CabinOffer = 20,
+    Signal = 21,
+    Tell = 22,
 }
 
 public enum EncounterObjectCode : int {
@@ -503,7 +414,6 @@ public enum EncounterOddsCode : int {
     Likely = 4,
     Prepared = 5,
     Easy = 6,
-    Long = LongShot,
 }
 
 public enum EncounterPhaseCode : int {
@@ -512,9 +422,6 @@ public enum EncounterPhaseCode : int {
     Expired = 2,
     Later = 3,
     Hail = 4,
-    Offers = 5,
-    Concluded = Result,
-    Resolved = Result,
 }
 
 public enum EncounterResultCode : int {
@@ -522,15 +429,8 @@ public enum EncounterResultCode : int {
     Good = 1,
     Mixed = 2,
     Bad = 3,
-    Cost = 4,
-    Destroyed = 5,
-    Escaped = 6,
-    Fail = 7,
-    Payoff = 8,
-    Win = 9,
-    Failure = Bad,
-    Partial = Mixed,
-    Success = Good,
+    Destroyed = 4,
+    Escaped = 5,
 }
 
 public enum EscapeCommandCode : byte {
@@ -565,9 +465,6 @@ public enum EscortCommandCode : int {
     Guard = 8,
     DefendYou = 9,
     None = 10,
-    Attack = AttackTarget,
-    GuardTarget = Guard,
-    HoldAt = Hold,
 }
 
 public enum FactionCommandCode : int {
@@ -580,9 +477,6 @@ public enum FactionCommandCode : int {
     Surrender = 6,
     Flee = 7,
     Pay = 8,
-    Fine = PayFine,
-    Protection = BuyProtection,
-    Quit = Leave,
 }
 
 public enum FamilyEdgeKind : int {
@@ -590,8 +484,6 @@ public enum FamilyEdgeKind : int {
     Pidgin = 1,
     Loan = 2,
     Dialect = 3,
-    Loanword = 4,
-    TradePidgin = 5,
 }
 
 public enum FamilyNodeKind : int {
@@ -600,9 +492,8 @@ public enum FamilyNodeKind : int {
     Elder = 2,
     Dialect = 3,
     Ancestor = 4,
-    Ancestral = 5,
-    Secretive = 6,
-    Unknown = 7,
+    Secretive = 5,
+    Unknown = 6,
 }
 
 public enum FaunaKindCode : byte {
@@ -651,32 +542,7 @@ public enum FaunaNoticeCode : byte {
     Eating = 24,
     Fed = 25,
     Cracking = 26,
-    BathyalWarning = 27,
-    ChoirBroken = 28,
-    ChoirTuned = 29,
-    Committing = 30,
-    ContainmentLost = 31,
-    InfestationFound = 32,
-    InfestationNeedsCredits = 33,
-    InfestationPurged = 34,
-    LampDied = 35,
-    LatticeDead = 36,
-    LatticeRouted = 37,
-    Lost = 38,
-    MothFocused = 39,
-    OreTipped = 40,
-    SacBurst = 41,
-    SeedDormant = 42,
-    SeedHarvested = 43,
-    SeedWakening = 44,
-    SeedWoke = 45,
-    ShoalStrippedRiders = 46,
-    Signalled = 47,
-    Struck = 48,
-    TicksShed = 49,
-    TicksSighted = 50,
-    WhaleTakingOre = 51,
-    WolfwormStrike = 52,
+    LampDied = 27,
 }
 
 public enum FaunaStateCode : byte {
@@ -688,8 +554,6 @@ public enum FaunaStateCode : byte {
     Attack = 5,
     Burst = 6,
     Entering = 7,
-    Fleeing = 8,
-    Hunting = Hunt,
 }
 
 public enum FleetJobCode : int {
@@ -702,18 +566,15 @@ public enum FleetJobCode : int {
     Salvage = 6,
     Supply = 7,
     Convoy = 8,
-    GoToSystem = 9,
-    PickUp = 10,
-    Route = 11,
-    SellTrack = 12,
-    Sightseeing = 13,
-    TrackBelt = 14,
-    Watch = 15,
-    WreckScrap = 16,
-    EscortYou = Escort,
-    GuardStation = Guard,
-    Idle = Stay,
-    MiningRun = Mine,
+    EscortYou = 9,
+    GoToSystem = 10,
+    PickUp = 11,
+    Route = 12,
+    SellTrack = 13,
+    Sightseeing = 14,
+    TrackBelt = 15,
+    Watch = 16,
+    WreckScrap = 17,
 }
 
 public enum FleetReportCode : int {
@@ -735,9 +596,6 @@ public enum FleetReportCode : int {
     EscortWatchingSquare = 15,
     Forced = 16,
     Held = 17,
-    Destroyed = Lost,
-    ReplacementReady = Replaced,
-    Surveyed = Survey,
 }
 
 public enum FleetStatusCode : int {
@@ -751,17 +609,13 @@ public enum FleetStatusCode : int {
     Attacking = 7,
     Damaged = 8,
     Disabled = 9,
-    Docked = 10,
-    Following = 11,
-    Idle = 12,
-    PendingHandoverAccept = 13,
-    PendingHandoverAcceptClearing = 14,
-    Replacing = 15,
-    Retreating = 16,
-    RunningEscortSetting = 17,
-    Destroyed = Lost,
-    Held = Holding,
-    Inbound = Returning,
+    Following = 10,
+    Idle = 11,
+    PendingHandoverAccept = 12,
+    PendingHandoverAcceptClearing = 13,
+    Replacing = 14,
+    Retreating = 15,
+    RunningEscortSetting = 16,
 }
 
 public enum FleetWaitCode : int {
@@ -783,20 +637,8 @@ public enum FleetWaitCode : int {
     LongAbsence = 15,
     ThreatClear = 16,
     OutsideWindow = 17,
-    AbsenceCapped = 18,
-    BayFull = 19,
-    BudgetSpent = 20,
-    Cleared = 21,
-    DockBarred = 22,
-    Exhausted = 23,
-    Forbidden = 24,
-    Lost = 25,
-    NoOrders = 26,
-    Nothing = 27,
-    PartsMissing = 28,
-    PlayerAway = 29,
-    Stranded = 30,
-    Unreachable = 31,
+    NoOrders = 18,
+    PartsMissing = 19,
 }
 
 public enum FortCommandCode : int {
@@ -810,11 +652,6 @@ public enum FortCommandCode : int {
     FitModule = 7,
     SetOrders = 8,
     SetRail = 9,
-    Deliver = 10,
-    Engagement = 11,
-    Fit = 12,
-    Mend = 13,
-    Rail = 14,
 }
 
 public enum FortLookCode : int {
@@ -830,18 +667,9 @@ public enum FortSizeCode : int {
     Bastion = 3,
     Citadel = 4,
     Epic = 5,
-    GreatFort = 6,
-    Huge = 7,
-    Large = 8,
-    LargeFort = 9,
-    Major = 10,
-    Medium = 11,
-    MediumFort = 12,
-    Outpost = 13,
-    Small = 14,
-    SmallFort = 15,
-    Standard = 16,
-    Post = Watchpost,
+    Major = 6,
+    Outpost = 7,
+    Standard = 8,
 }
 
 public enum FortStateCode : int {
@@ -849,13 +677,6 @@ public enum FortStateCode : int {
     Standing = 1,
     Wreck = 2,
     Restoring = 3,
-    Active = 4,
-    Broken = 5,
-    Foundation = 6,
-    Founding = 7,
-    Operational = 8,
-    Repairing = 9,
-    UnderConstruction = 10,
 }
 
 public enum FortTargetCode : int {
@@ -878,15 +699,6 @@ public enum FrameShape : byte {
     Etched = 6,
     Drip = 7,
     Gawk = 8,
-    Plain = Line,
-    Bevel = Double,
-    Chevrons = Notched,
-    Points = Studded,
-    Serrated = Teeth,
-    Scallops = Teeth,
-    Cornered = Etched,
-    Glow = Etched,
-    Drips = Drip,
 }
 
 public static class FreeToPlayRules {
@@ -922,8 +734,6 @@ public enum GateCommandCode : int {
     PocketConnect = 12,
     PocketDecline = 13,
     ThroatAnchor = 14,
-    PocketRefuse = PocketDecline,
-    Travel = Jump,
 }
 
 public enum GateStatusCode : int {
@@ -933,10 +743,9 @@ public enum GateStatusCode : int {
     Building = 3,
     Damaged = 4,
     Dead = 5,
-    Collapsed = 6,
-    Open = 7,
-    Rebel = 8,
-    Site = 9,
+    Open = 6,
+    Rebel = 7,
+    Site = 8,
 }
 
 public enum GrazerMood : int {
@@ -945,11 +754,6 @@ public enum GrazerMood : int {
     Flee = 2,
     Defend = 3,
     Calling = 4,
-    Defending = Defend,
-    Drifting = Drift,
-    Fleeing = Flee,
-    Grazing = Graze,
-    Quiet = Drift,
 }
 
 public enum GrazerNoticeCode : int {
@@ -958,7 +762,6 @@ public enum GrazerNoticeCode : int {
     Harassed = 2,
     HoldFull = 3,
     Sampled = 4,
-    FedGaily = 5,
     Hit = 6,
     Hostile = 7,
 }
@@ -988,17 +791,13 @@ public enum HackSystemCode : byte {
     Cloak = 5,
     Comms = 6,
     Random = 7,
-    Any = 8,
-    Cargo = 9,
-    Distress = 10,
-    Drivers = 11,
-    Engines = 12,
-    Propulsion = 13,
-    Sensors = 14,
-    Shields = 15,
-    Startup = 16,
-    Weapons = 17,
-    Lasers = Beams,
+    Cargo = 8,
+    Distress = 9,
+    Engines = 10,
+    Sensors = 11,
+    Shields = 12,
+    Startup = 13,
+    Weapons = 14,
 }
 
 public enum HailActionCode : byte {
@@ -1049,43 +848,9 @@ public enum HazardNoticeCode : int {
     StarDimmed = 31,
     VoidTouched = 32,
     AlienHail = 33,
-    BigLightFlash = 34,
-    CloudBurn = 35,
-    CometFront = 36,
-    Completed = 37,
-    CoronalBurn = 38,
-    CoronalFront = 39,
-    DwarfTaken = 40,
-    DysonDim = 41,
-    GammaBurn = 42,
-    GammaCone = 43,
-    GateTaken = 44,
-    GateTooLarge = 45,
-    Lapsed = 46,
-    MassiveBurn = 47,
-    MergerFlash = 48,
-    MergerNearby = 49,
-    MythTaken = 50,
-    MythTouched = 51,
-    NoTransit = 52,
-    NotScanned = 53,
-    NovaFront = 54,
-    OneAiMoved = 55,
-    OneAiStasis = 56,
-    OneAiVanish = 57,
-    ShellDeposit = 58,
-    SignalAlarm = 59,
-    StaticArc = 60,
-    StaticBuild = 61,
-    ThreadArrival = 62,
-    TitanDockHailed = 63,
-    TitanFordable = 64,
-    TitanRefused = 65,
-    TitanShoved = 66,
-    VoidGift = 67,
-    GateCollapse = GateCollapsed,
-    Misjump = Misjumped,
-    Stranger = StrangerInbound,
+    OneAiMoved = 34,
+    OneAiStasis = 35,
+    OneAiVanish = 36,
 }
 
 public enum HeistCommandCode : byte {
@@ -1094,7 +859,6 @@ public enum HeistCommandCode : byte {
     Role = 2,
     Launch = 3,
     Abandon = 4,
-    PickRole = 5,
 }
 
 public enum HeistPhaseCode : byte {
@@ -1107,17 +871,14 @@ public enum HeistPhaseCode : byte {
     Blown = 5,
     Walked = 6,
     Failed = 7,
-    Abandoned = 8,
-    Announced = 9,
-    Assembling = 10,
-    Briefing = 11,
-    Heist = 12,
-    Held = 13,
-    Idle = 14,
-    Moving = 15,
-    Succeeded = 16,
-    Working = 17,
-    Completed = Done,
+    Announced = 8,
+    Assembling = 9,
+    Briefing = 10,
+    Held = 11,
+    Idle = 12,
+    Moving = 13,
+    Succeeded = 14,
+    Working = 15,
 }
 
 public enum HiddenKindCode : int {
@@ -1132,23 +893,12 @@ public enum HiddenKindCode : int {
     DeepCloud = 8,
     Veiled = 9,
     DarkBody = 10,
-    BuriedWreck = 11,
-    Chromosphere = 12,
-    Colony = 13,
-    LatentMotherlode = 14,
-    LatentOre = 15,
-    LifeSign = 16,
-    Mimic = 17,
-    Outpost = 18,
-    RareVein = 19,
-    RogueCamp = 20,
-    Settlement = 21,
-    UnderIce = 22,
-    Vault = 23,
-    Wreck = 24,
-    CoronaSite = Corona,
-    DeepCloudSite = DeepCloud,
-    VeiledSite = Veiled,
+    Colony = 11,
+    LatentMotherlode = 12,
+    Outpost = 13,
+    UnderIce = 14,
+    Vault = 15,
+    Wreck = 16,
 }
 
 public enum HistorySiteKindCode : int {
@@ -1218,7 +968,6 @@ public enum HullFamilyCode : byte {
     Industrial = 2,
     Freight = 3,
     Explorer = 4,
-    Combat = Warship,
 }
 
 public enum IntrusionOutcomeCode : int {
@@ -1235,17 +984,9 @@ public enum IntrusionOutcomeCode : int {
     BeyondGear = 10,
     NotNeeded = 11,
     NoChip = 12,
-    Backfired = 13,
-    BadSystem = 14,
-    Engaged = 15,
-    Hardened = 16,
-    NoExploit = 17,
-    NoShip = 18,
-    NoTarget = 19,
-    TooHard = 20,
-    WentOffline = 21,
-    NotFitted = NoSuite,
-    OutOfReach = OutOfRange,
+    BadSystem = 13,
+    NoShip = 14,
+    WentOffline = 15,
 }
 
 public enum JobKindCode : int {
@@ -1281,62 +1022,41 @@ public enum JobKindCode : int {
     BringMineral = 29,
     Commission = 30,
     CompleteCargo = 31,
-    Contraband = 32,
-    CraftedOrder = 33,
-    Defense = 34,
-    DeliverRelief = 35,
-    FabricationOrder = 36,
-    Ferry = 37,
-    Float = 38,
-    Freight = 39,
-    Haul = 40,
-    HaulOrder = 41,
-    Hauling = 42,
-    HazardStudy = 43,
-    Humanitarian = 44,
-    HuntPirate = 45,
-    InsuranceTow = 46,
-    IntroStep = 47,
-    Investigate = 48,
-    JobChain = 49,
-    MapTrading = 50,
-    MeetRequest = 51,
-    MinePhase = 52,
-    Move = 53,
-    PhenomenonHold = 54,
-    Pickup = 55,
-    PlayerCraft = 56,
-    Posted = 57,
-    Procurement = 58,
-    Relief = 59,
-    ReliefFuel = 60,
-    Retrieve = 61,
-    RuinSite = 62,
-    Science = 63,
-    Settlers = 64,
-    Shuttle = 65,
-    StoryMission = 66,
-    TradeRun = 67,
-    TransferHaul = 68,
-    Transport = 69,
-    Tutorial = 70,
-    Wanted = 71,
-    WantedTarget = 72,
-    Blockade = BlockadeRun,
-    Courier = DataCourier,
-    CraftOrder = Craft,
-    Deliver = Delivery,
-    Encounter = EncounterStep,
-    Expedition = ExpeditionLeg,
-    MiningContract = Mining,
-    MissionRun = Mission,
-    Passengers = Passenger,
-    SalvageDeed = Salvage,
-    SellOrder = Sell,
-    Story = StoryStep,
-    SupplyContract = Supply,
-    Towing = Tow,
-    TrainingContract = Training,
+    Defense = 32,
+    DeliverRelief = 33,
+    FabricationOrder = 34,
+    Ferry = 35,
+    Float = 36,
+    Freight = 37,
+    Haul = 38,
+    HaulOrder = 39,
+    Hauling = 40,
+    HazardStudy = 41,
+    Humanitarian = 42,
+    HuntPirate = 43,
+    Investigate = 44,
+    JobChain = 45,
+    MapTrading = 46,
+    MeetRequest = 47,
+    MinePhase = 48,
+    Move = 49,
+    PhenomenonHold = 50,
+    Pickup = 51,
+    PlayerCraft = 52,
+    Posted = 53,
+    Procurement = 54,
+    Relief = 55,
+    ReliefFuel = 56,
+    Retrieve = 57,
+    Science = 58,
+    Settlers = 59,
+    Shuttle = 60,
+    StoryMission = 61,
+    TradeRun = 62,
+    TransferHaul = 63,
+    Transport = 64,
+    Tutorial = 65,
+    Wanted = 66,
 }
 
 public enum JobStatusCode : int {
@@ -1347,9 +1067,6 @@ public enum JobStatusCode : int {
     Available = 4,
     Reserved = 5,
     View = 6,
-    Accepted = Active,
-    Completed = Done,
-    Open = Offered,
 }
 
 public enum JumpRefusal : int {
@@ -1367,21 +1084,11 @@ public enum JumpRefusal : int {
     Emp = 11,
     Interdicted = 12,
     Surging = 13,
-    Cancelled = 14,
-    ConfirmLongJump = 15,
-    Empped = 16,
-    Grounded = 17,
-    LinkChanged = 18,
-    NotDocked = 19,
-    NotLaunched = 20,
-    SecurityHop = 21,
-    Tethered = 22,
-    TooClose = 23,
-    Unsurveyed = 24,
-    EscortCannotFollow = EscortsLeftBehind,
-    LongJumpUnavailable = NoLongJump,
-    NoSuchSystem = UnknownSystem,
-    OutOfFuel = NoFuel,
+    ConfirmLongJump = 14,
+    LinkChanged = 15,
+    NotDocked = 16,
+    SecurityHop = 17,
+    Unsurveyed = 18,
 }
 
 public enum JumpState : int {
@@ -1390,12 +1097,10 @@ public enum JumpState : int {
     Cancelled = 2,
     Refused = 3,
     WaitingForCraft = 4,
-    Aborted = 5,
-    Calculating = 6,
-    Departed = 7,
-    Failed = 8,
-    Idle = 9,
-    Interdicted = 10,
+    Departed = 5,
+    Failed = 6,
+    Idle = 7,
+    Interdicted = 8,
 }
 
 public enum LandingCode : int {
@@ -1436,25 +1141,12 @@ public enum LawNoticeCode : int {
     PassageBought = 16,
     Ambushed = 17,
     Arrested = 18,
-    Barred = 19,
-    BoardPolicy = 20,
-    CivilianBarred = 21,
-    CivilianHail = 22,
-    CustomsFled = 23,
-    CustomsHail = 24,
-    CustomsSurrendered = 25,
-    Decreed = 26,
-    Fined = 27,
-    JuratSeated = 28,
-    LegionCamped = 29,
-    LegionDeparted = 30,
-    Paid = 31,
-    Path = 32,
-    ProtectionEnded = 33,
-    StewardBarred = 34,
-    StewardHail = 35,
-    Tolerated = 36,
-    ClearedWanted = Cleared,
+    BoardPolicy = 19,
+    Decreed = 20,
+    JuratSeated = 21,
+    LegionCamped = 22,
+    LegionDeparted = 23,
+    Path = 24,
 }
 
 public enum LexiconCommandCode : int {
@@ -1470,22 +1162,15 @@ public enum LexiconCommandCode : int {
     Restore = 9,
     Shelve = 10,
     Collect = 11,
-    BuyArchiveText = 12,
-    Record = 13,
-    StudyLexicon = 14,
-    Sell = SellToOffice,
-    StopRecord = StopRecording,
 }
 
 public enum LightPeopleCode : byte {
     Sol = 0,
     Calcine = 1,
     Ossari = 2,
-    CalcineOnly = 3,
-    Everyone = 4,
-    Faulted = 5,
-    Labour = 6,
-    OssariOnly = 7,
+    Everyone = 3,
+    Faulted = 4,
+    Labour = 5,
 }
 
 public enum MarkMode : byte {
@@ -1493,7 +1178,6 @@ public enum MarkMode : byte {
     Etch = 1,
     Scar = 2,
     Glow = 3,
-    EmissiveLine = 4,
 }
 
 public enum MarkShape : byte {
@@ -1567,7 +1251,6 @@ public enum MarketClassCode : int {
     Hub = 3,
     Capital = 4,
     Crossroads = 5,
-    Unknown = 6,
 }
 
 public enum ModalityCode : int {
@@ -1621,36 +1304,29 @@ public enum NewsKindCode : int {
     Bereavement = 29,
     Blockade = 30,
     Claimed = 31,
-    Colonised = 32,
-    Declaration = 33,
-    Disorder = 34,
-    Election = 35,
-    FirstHostile = 36,
-    FirstTimer = 37,
-    HostileMoved = 38,
-    KeeperDistress = 39,
-    KeeperNeed = 40,
+    Disorder = 32,
+    Election = 33,
+    FirstHostile = 34,
+    FirstTimer = 35,
+    HostileMoved = 36,
+    HostileSealForming = 37,
+    KeeperDistress = 38,
+    KeeperNeed = 39,
+    KeeperOutreach = 40,
     KeeperRefusal = 41,
     Named = 42,
     Pursued = 43,
     Recognition = 44,
     Record = 45,
     Relief = 46,
-    Revolt = 47,
-    SealHeartened = 48,
-    SealSwell = 49,
-    Sealed = 50,
-    Skirmish = 51,
-    SleeperDetected = 52,
-    SleeperWoke = 53,
-    StationOpened = 54,
-    TiesWrongPresence = 55,
-    Treaty = 56,
-    Tribunal = 57,
-    TruceForm = 58,
-    Alliance = AllianceJoins,
-    Discovered = Discovery,
-    Front = FrontShifted,
+    SealHeartened = 47,
+    SealSwell = 48,
+    Sealed = 49,
+    Skirmish = 50,
+    SleeperDetected = 51,
+    SleeperWoke = 52,
+    TiesWrongPresence = 53,
+    Tribunal = 54,
 }
 
 public enum NpcRoleCode : int {
@@ -1662,9 +1338,6 @@ public enum NpcRoleCode : int {
     Salvager = 5,
     Freighter = 6,
     Navy = 7,
-    Police = Patrol,
-    Raider = Pirate,
-    Trader = Hauler,
 }
 
 public enum OriginNoticeCode : byte {
@@ -1691,7 +1364,6 @@ public enum PartyCommandCode : int {
     Leave = 3,
     Kick = 4,
     MakeLeader = 5,
-    Lead = MakeLeader,
 }
 
 public enum PlayerContractKindCode : byte {
@@ -1702,7 +1374,6 @@ public enum PlayerContractKindCode : byte {
     Escort = 4,
     HireWork = 5,
     Offered = 6,
-    PlayerDelivery = Delivery,
 }
 
 public enum PocketSignalKind : byte {
@@ -1713,18 +1384,12 @@ public enum PocketSignalKind : byte {
     Lost = 4,
     Revealed = 5,
     GateConnect = 6,
-    GateGone = 7,
-    GateNear = 8,
-    GateProgress = 9,
-    GateRested = 10,
-    HackBegan = 11,
-    HackBegun = 12,
-    HackEnded = 13,
-    HackProgress = 14,
-    HackWon = 15,
-    Hail = 16,
-    Opened = 17,
-    Prompted = Prompt,
+    GateNear = 7,
+    GateProgress = 8,
+    GateRested = 9,
+    HackEnded = 10,
+    HackProgress = 11,
+    Opened = 12,
 }
 
 public enum PodNoticeCode : int {
@@ -1734,8 +1399,6 @@ public enum PodNoticeCode : int {
     Diverted = 3,
     HomeAdvised = 4,
     Impounded = 5,
-    Launched = Ejected,
-    NeutralRefuge = Refuge,
 }
 
 public enum PowerBiasCode : byte {
@@ -1753,9 +1416,6 @@ public enum QueueCommandCode : byte {
     Up = 0,
     Down = 1,
     Cancel = 2,
-    Noop = 3,
-    MoveDown = Down,
-    MoveUp = Up,
 }
 
 public enum QueueOrderCode : int {
@@ -1772,17 +1432,12 @@ public enum QueueWaitCode : byte {
     Credits = 4,
     NoFunds = 5,
     NoInput = 6,
-    Funds = Credits,
-    Materials = Inputs,
-    No = None,
-    Predecessor = Earlier,
 }
 
 public enum RareWreckCommandCode : int {
     RecoverAll = 0,
     Rebuild = 1,
     Noop = 2,
-    Recover = RecoverAll,
 }
 
 public enum RareWreckStateCode : int {
@@ -1792,7 +1447,6 @@ public enum RareWreckStateCode : int {
     Rebuilding = 3,
     Rebuilt = 4,
     Expired = 5,
-    Bidding = 6,
     AtWreck = 7,
     Found = 8,
     Hauling = 9,
@@ -1806,8 +1460,4 @@ public enum ReadyRowCode : byte {
     OtherSkill = 3,
     Papers = 4,
     Language = 5,
-    Gate = 6,
-    Hull = 7,
-    Quals = 8,
-    Tongue = Language,
 }

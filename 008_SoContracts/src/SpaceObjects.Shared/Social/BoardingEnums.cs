@@ -7,9 +7,6 @@ public enum BoardActionCode
     TakeMoney = 2,
     Capture = 3,
     Repair = 4,
-    Cargo = TakeCargo,
-    Fuel = TakeFuel,
-    Money = TakeMoney,
 }
 
 public enum BoardBlockCode
@@ -24,12 +21,5 @@ public enum BoardBlockCode
     SameSide = 7,
     NotCapturable = 8,
     FleetFull = 9,
-    AlreadyBoarding = 10,
-    BoarderDead = 11,
-    NoSlot = 12,
-    NoSpace = 13,
-    NotTheVictim = 14,
-    WrongSpace = 15,
-    Ally = SameSide,
-    TooFar = OutOfReach,
+    NoSpace = 10,
 }

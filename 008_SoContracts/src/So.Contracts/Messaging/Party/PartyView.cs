@@ -4,7 +4,7 @@ namespace So.Contracts;
 [Message(1511)]
 public sealed record PartyView
 {
-    [Field(1)] public required Guid PartyId { get; init; }
+    [Field(1)] public Guid PartyId { get; init; }
     [Field(2, MaxLength = 4)]
     public PartyMemberInfo[] Members { get; init; } = [];
     [Field(3, MaxLength = 8)]
