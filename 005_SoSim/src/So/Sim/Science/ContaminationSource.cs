@@ -1,3 +1,3 @@
 namespace So.Sim.Science;
 
-public enum ContaminationSource : byte { GraftWasp, RemoraTick, ContactMark, Canister }
+public enum ContaminationSource : byte { GraftWasp, RemoraTick, ContactMark, Canister, Monoculture, Contagion }
