@@ -11,12 +11,6 @@ public sealed partial class StrategicSim : ITrafficPurse
     /// <summary>The goods the procurement desks order from; no orders open while it is null.</summary>
     public EconomyCatalog? OrderCatalog { get; set; }
 
-    /// <summary>The share of a victim's treasury a won raid carries off, and of its stock.</summary>
-    public const double RaidLoot = 0.02, RaidStock = 0.05;
-
-    /// <summary>The share of a raider's warships a beaten raid costs.</summary>
-    public const double RaidLoss = 0.1;
-
     /// <summary>Systems a new gang takes beside its seat.</summary>
     public const int GangSystems = 3;
 
@@ -120,11 +114,12 @@ public sealed partial class StrategicSim : ITrafficPurse
             if (c.Alive) CivMakers.Day(c);
     }
 
-    /// <summary>A pirate civ on its turn raids a neighbour's border system: its warships against the holder's,
-    /// the winner's share of credits and stock carried off, the loser's hulls lost.</summary>
+    /// <summary>A pirate civ on its turn raids a neighbour's border system (<see cref="PirateLiving"/>): the warships
+    /// it commits against the holder's guard there. A won raid carries off treasury and stores, strips the victim's
+    /// hulls and leaves the system poorer and restive; a failed one costs the raiders dear.</summary>
     private void Raid(Civ c)
     {
-        if (!c.Alive || c.Id >= _border.Length || c.Military <= 0) return;
+        if (!c.Alive || c.Id >= _border.Length || c.Fleet is not { Length: > 0 } fleet || fleet[0] <= 0) return;
         var rng = new SplitMix(SplitMix.Mix(State.Seed, (ulong)State.Tick, 0x7A1D0000UL + (ulong)c.Id));
         var targets = new List<int>();
         foreach (int s in _border[c.Id])
@@ -141,34 +136,40 @@ public sealed partial class StrategicSim : ITrafficPurse
         int target = targets[(int)(rng.Next() % (ulong)targets.Count)];
         SystemCell at = State.Systems[target];
         Civ victim = State.Civs[at.Owner];
-        double odds = c.Military / (c.Military + HomeFleet(victim) * Reach(target) + 1e-9);
+        double sent = fleet[0] * PirateLiving.RaidCommit;
+        double police = victim.Fleet is { Length: > 3 } vf ? vf[3] : 0;
+        double guard = PirateLiving.Guard(police, victim.Fleet is { Length: > 0 } vw ? vw[0] : 0,
+            Map.Neighbours[target].Count, Weighted(victim));
         at.RaidedAt = State.Tick;
-        if (rng.NextDouble() < odds)
+        if (rng.NextDouble() < PirateLiving.Odds(sent, guard))
         {
-            long loot = Math.Min(victim.Treasury, (long)(victim.Treasury * RaidLoot));
+            long loot = PirateLiving.Loot(victim.Treasury, sent);
             victim.Treasury -= loot;
             c.Treasury += loot;
             State.Money.Looted += loot;
-            double tonnes = 0;
+            double room = sent * (1 - PirateLiving.LossOnWin) * PirateLiving.TonnesPerWarship, tonnes = 0;
             if (victim.Stock is { } vs && c.Stock is { } cs)
-                for (int g = 0; g < vs.Length && g < cs.Length; g++)
+                for (int g = 0; g < vs.Length && g < cs.Length && room > tonnes; g++)
                 {
-                    double t = vs[g] * RaidStock;
+                    double t = Math.Min(vs[g] * PirateLiving.StoreShare, room - tonnes);
                     vs[g] -= t;
                     cs[g] += t;
                     tonnes += t;
                 }
+            LoseWarships(victim, PirateLiving.HullShare);
+            LoseWarships(c, PirateLiving.LossOnWin * sent / fleet[0]);
+            at.Prosperity = Math.Max(0, at.Prosperity - PirateLiving.ProsperityHit);
+            at.Unrest = Math.Min(1, at.Unrest + PirateLiving.UnrestHit);
             State.Raids.Won++;
             State.Raids.Tonnes += tonnes;
-            at.Unrest = Math.Min(1, at.Unrest + 0.1);
-            Grabbed(c.Id, target, 0.5, victim.Id);
+            State.Raids.ShipsLost += sent * PirateLiving.LossOnWin;
+            Grabbed(c.Id, target, PirateLiving.RaidPull, victim.Id);
         }
         else
         {
-            double lost = c.Fleet is { } f ? f[0] * RaidLoss : 0;
-            LoseWarships(c, RaidLoss);
+            LoseWarships(c, PirateLiving.LossOnFail * sent / fleet[0]);
             State.Raids.Lost++;
-            State.Raids.ShipsLost += lost;
+            State.Raids.ShipsLost += sent * PirateLiving.LossOnFail;
         }
     }
 
