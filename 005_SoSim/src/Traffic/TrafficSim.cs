@@ -94,7 +94,7 @@ public sealed partial class TrafficSim
                 .OrderBy(s => s.Id < hops.Length && hops[s.Id] >= 0 ? hops[s.Id] : int.MaxValue)
                 .ThenBy(s => s.Id)
                 .ToArray();
-            foreach (var sys in here.Where(s => region.Share[s.Id] > 0))
+            foreach (var sys in here.Where(s => region.IsCore(s.Id)))
             {
                 var mine = _bySystem.GetValueOrDefault(sys.Id) ?? new();
                 int piratesHere = CorePirates(sys.Security);
@@ -115,7 +115,7 @@ public sealed partial class TrafficSim
                 for (int i = 0; i < SalvagersIn(mine.Count) * boost; i++)
                     Make(sys, NpcRole.Salvager, region.Origin, mine[i % mine.Count].BodyId);
             }
-            foreach (var sys in here.Where(s => region.Share[s.Id] <= 0))
+            foreach (var sys in here.Where(s => !region.IsCore(s.Id)))
                 for (int i = 0; i < OpenRaiders(sys.Security); i++)
                     Make(sys, NpcRole.Pirate, "pirate", 0);
         }

@@ -139,7 +139,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         double sent = fleet[0] * PirateLiving.RaidCommit;
         double police = victim.Fleet is { Length: > 3 } vf ? vf[3] : 0;
         double guard = PirateLiving.Guard(police, victim.Fleet is { Length: > 0 } vw ? vw[0] : 0,
-            Map.Neighbours[target].Count, Weighted(victim));
+            Map.Neighbours[target].Length, Weighted(victim));
         at.RaidedAt = State.Tick;
         if (rng.NextDouble() < PirateLiving.Odds(sent, guard))
         {
