@@ -228,205 +228,177 @@ public enum ReasonCode
     AlreadyInProgress = 6687,
     ApproachedStranger = 6688,
     BayMount = 6689,
-    BrokerBidLow = 6690,
-    BrokerCaughtUp = 6691,
-    BrokerListingGone = 6692,
-    BrokerNotRemote = 6693,
-    BrokerPortUnreachable = 6694,
-    BrokerSlots = 6695,
-    CapReached = 6696,
-    CaptureHeld = 6697,
-    CaptureInProgress = 6698,
-    CargoSocketMismatch = 6699,
-    CargoWontFit = 6700,
-    CivAlreadyKnown = 6701,
-    CivBeyondEndowment = 6702,
-    CivLowInfluence = 6703,
-    CivNoOwing = 6704,
-    CivSalvageLocked = 6705,
-    CivTooFarAway = 6706,
-    CivUnderstanding = 6707,
-    CivVisitLocked = 6708,
-    ClientRolloutHold = 6709,
-    CommodityUnavailable = 6710,
-    ComprehensionTooLow = 6711,
-    Conflict = 6712,
-    ContractGone = 6713,
-    ContractTaken = 6714,
-    ControlRestricted = 6715,
-    Cooldown = 6716,
-    CrackAlreadyCracked = 6717,
-    CrackMiningLaserTooSmall = 6718,
-    CrackNoCharge = 6719,
-    CrackOutOfRange = 6720,
-    CraftBusy = 6721,
-    DamageOverKit = 6722,
-    DeadRing = 6723,
+    BetAlreadyPlaced = 6690,
+    BrokerBidLow = 6691,
+    BrokerCaughtUp = 6692,
+    BrokerListingGone = 6693,
+    BrokerNotRemote = 6694,
+    BrokerPortUnreachable = 6695,
+    BrokerSlots = 6696,
+    CapReached = 6697,
+    CaptureHeld = 6698,
+    CaptureInProgress = 6699,
+    CargoSocketMismatch = 6700,
+    CargoWontFit = 6701,
+    CivAlreadyKnown = 6702,
+    CivBeyondEndowment = 6703,
+    CivLowInfluence = 6704,
+    CivNoOwing = 6705,
+    CivSalvageLocked = 6706,
+    CivTooFarAway = 6707,
+    CivUnderstanding = 6708,
+    CivVisitLocked = 6709,
+    ClientRolloutHold = 6710,
+    CommodityUnavailable = 6711,
+    ComprehensionTooLow = 6712,
+    Conflict = 6713,
+    ContractGone = 6714,
+    ContractTaken = 6715,
+    ControlRestricted = 6716,
+    Cooldown = 6717,
+    CrackAlreadyCracked = 6718,
+    CrackMiningLaserTooSmall = 6719,
+    CrackNoCharge = 6720,
+    CrackOutOfRange = 6721,
+    CraftBusy = 6722,
+    DamageOverKit = 6723,
     Denied = 6724,
     DockIsBusy = 6725,
     Docked = 6726,
-    EmptySlot = 6727,
-    ExploitCooldown = 6728,
-    FaultGated = 6729,
-    Forbidden = 6730,
-    FortAlreadyStands = 6731,
+    Embargoed = 6727,
+    EmptySlot = 6728,
+    ExploitCooldown = 6729,
+    FaultGated = 6730,
+    Forbidden = 6731,
     FortMetalArtifact = 6732,
-    FortMetalNeedsAdapter = 6733,
-    FortModuleSurplus = 6734,
-    FortPartSurplus = 6735,
-    FortSlotMismatch = 6736,
-    Full = 6737,
-    Funds = 6738,
-    GateImpaired = 6739,
-    GateProjectCap = 6740,
-    GateSizeCap = 6741,
-    GateUnconnected = 6742,
-    GrammarTooLow = 6743,
-    GrantSelf = 6744,
-    GrantTarget = 6745,
-    HeistUnknown = 6746,
-    HoldFull = 6747,
-    HostileRcTooLow = 6748,
-    InCombat = 6749,
-    InsufficientFunds = 6750,
-    InvalidFit = 6751,
-    InvalidState = 6752,
-    JobExpired = 6753,
-    JobNotComplete = 6754,
-    KitConsumed = 6755,
-    LanguageLocked = 6756,
-    LanguageUnknown = 6757,
-    LinkRange = 6758,
-    ListingGone = 6759,
-    LoadedToList = 6760,
-    LogoutHeld = 6761,
-    Lost = 6762,
-    LotGone = 6763,
-    MacroUnknown = 6764,
-    MaintenanceLockout = 6765,
-    Malformed = 6766,
-    MissingBuildKit = 6767,
-    MissingSkill = 6768,
-    Moderated = 6769,
-    NameRejected = 6770,
-    NeedGoods = 6771,
-    NeedsHose = 6772,
-    NeedsMount = 6773,
-    NewcomerByoc = 6774,
-    NewcomerHold = 6775,
-    NewcomerMailRestricted = 6776,
-    NoActionState = 6777,
-    NoBuildKit = 6778,
-    NoCapacity = 6779,
-    NoCargo = 6780,
-    NoDataCapacity = 6781,
-    NoDocksLeft = 6782,
-    NoFittedDock = 6783,
-    NoFittingService = 6784,
-    NoFreeDataSlot = 6785,
-    NoFreePassengerSlot = 6786,
-    NoFreeSlot = 6787,
-    NoFunds = 6788,
-    NoHaulerDocked = 6789,
-    NoInterchange = 6790,
-    NoModule = 6791,
-    NoNpc = 6792,
-    NoSeller = 6793,
-    NoService = 6794,
-    NoShipyardSlot = 6795,
-    NoSpace = 6796,
-    NoSuchRecipient = 6797,
-    NotActivated = 6798,
-    NotAllowed = 6799,
-    NotAtEscapePod = 6800,
-    NotAvailable = 6801,
-    NotEnough = 6802,
-    NotEnoughItem = 6803,
-    NotFriendlyHere = 6804,
-    NotInStorage = 6805,
-    NotLanded = 6806,
-    NotMarket = 6807,
-    NotPlayerAccount = 6808,
-    NotPresent = 6809,
-    NotYetClaimable = 6810,
-    NotYourData = 6811,
-    NotYourShip = 6812,
-    NotYours = 6813,
-    NothingHere = 6814,
-    NothingToReplace = 6815,
-    OK = 6816,
-    Outbid = 6817,
-    OutfitNoRoom = 6818,
-    PatrolRouteCap = 6819,
-    PopulationCeiling = 6820,
-    PriceChanged = 6821,
-    PriceRose = 6822,
-    ProjectNotAvailable = 6823,
-    ProjectorOverloaded = 6824,
-    ProlificCap = 6825,
-    QuantityExceedsStock = 6826,
-    QuoteMismatch = 6827,
-    RefitHullSkill = 6828,
-    RepTooLow = 6829,
-    ReportTargetMissing = 6830,
-    Responders = 6831,
-    RestrictedGood = 6832,
-    RestrictedGoods = 6833,
-    RoleCap = 6834,
-    RoleNeedsAutomation = 6835,
-    RouteMissing = 6836,
-    RouteRisk = 6837,
-    ScienceCategoryFilled = 6838,
-    ScienceSkillRequired = 6839,
-    ServiceDisabled = 6840,
-    ShareDenied = 6841,
-    ShelterStashFull = 6842,
-    ShipHeld = 6843,
-    SkillLocked = 6844,
-    SkillMissing = 6845,
-    SkillRequired = 6846,
-    SlotsExhausted = 6847,
-    StaffTarget = 6848,
-    Stale = 6849,
-    StillDefended = 6850,
-    StockInsufficient = 6851,
-    StoreDailyLimit = 6852,
-    SupplyOrderLimit = 6853,
-    TankHoldsFuel = 6854,
-    TerritoryHeld = 6855,
-    TerritoryNoKit = 6856,
-    ThrottledLogin = 6857,
-    TooFar = 6858,
-    TooMany = 6859,
-    TooManyJobs = 6860,
-    TooSoon = 6861,
-    TransferLimit = 6862,
-    UnknownContact = 6863,
-    UnknownItem = 6864,
-    UnknownMarket = 6865,
-    UnknownPilot = 6866,
-    UnknownRecipe = 6867,
-    UnknownSystem = 6868,
-    Unlicensed = 6869,
-    Unreachable = 6870,
-    WakingExcludedAlliance = 6871,
-    WakingNoProject = 6872,
-    WakingOutOfStock = 6873,
-    WakingUntranslated = 6874,
-    WorksInProgress = 6875,
-    WrongBody = 6876,
-    WrongCargoClass = 6877,
-    WrongKind = 6878,
-    WrongSocket = 6879,
-    InsufficientCredits = NotEnoughCredits,
-    InvalidRequest = Invalid,
-    NoPermission = NotPermitted,
-    NotAtStation = NotDocked,
+    FortPartSurplus = 6733,
+    FortSlotMismatch = 6734,
+    Funds = 6735,
+    GateSizeCap = 6736,
+    GateUnconnected = 6737,
+    GrammarTooLow = 6738,
+    GrantSelf = 6739,
+    GrantTarget = 6740,
+    HeistUnknown = 6741,
+    HoldFull = 6742,
+    HostileRcTooLow = 6743,
+    InCombat = 6744,
+    InsufficientFunds = 6745,
+    InvalidFit = 6746,
+    InvalidState = 6747,
+    InventoryFull = 6748,
+    JobExpired = 6749,
+    JobNotComplete = 6750,
+    KitConsumed = 6751,
+    LanguageLocked = 6752,
+    LinkRange = 6753,
+    LoadedToList = 6754,
+    LogoutHeld = 6755,
+    Lost = 6756,
+    LotGone = 6757,
+    MacroUnknown = 6758,
+    MaintenanceLockout = 6759,
+    Malformed = 6760,
+    MissingBuildKit = 6761,
+    MissingSkill = 6762,
+    Moderated = 6763,
+    NameRejected = 6764,
+    NeedGoods = 6765,
+    NeedsMount = 6766,
+    NewcomerByoc = 6767,
+    NewcomerHold = 6768,
+    NewcomerMailRestricted = 6769,
+    NoActionState = 6770,
+    NoBuildKit = 6771,
+    NoCapacity = 6772,
+    NoCargo = 6773,
+    NoFittedDock = 6774,
+    NoFittingService = 6775,
+    NoFreeDataSlot = 6776,
+    NoFreeSlot = 6777,
+    NoFunds = 6778,
+    NoHaulerDocked = 6779,
+    NoInterchange = 6780,
+    NoModule = 6781,
+    NoNpc = 6782,
+    NoSeller = 6783,
+    NoService = 6784,
+    NoSpace = 6785,
+    NoSuchRecipient = 6786,
+    NotActivated = 6787,
+    NotAllowed = 6788,
+    NotAtEscapePod = 6789,
+    NotAtStation = 6790,
+    NotAvailable = 6791,
+    NotEnoughItem = 6792,
+    NotFriendlyHere = 6793,
+    NotInStorage = 6794,
+    NotLanded = 6795,
+    NotMarket = 6796,
+    NotPlayerAccount = 6797,
+    NotPresent = 6798,
+    NotYetClaimable = 6799,
+    NotYourData = 6800,
+    NothingHere = 6801,
+    NothingToReplace = 6802,
+    Outbid = 6803,
+    OutfitNoRoom = 6804,
+    PriceChanged = 6805,
+    PriceRose = 6806,
+    ProjectNotAvailable = 6807,
+    ProjectorOverloaded = 6808,
+    ProlificCap = 6809,
+    QuantityExceedsStock = 6810,
+    QuoteMismatch = 6811,
+    RefitHullSkill = 6812,
+    ReportTargetMissing = 6813,
+    Responders = 6814,
+    RestrictedGood = 6815,
+    RestrictedGoods = 6816,
+    RoleCap = 6817,
+    RoleNeedsAutomation = 6818,
+    RouteMissing = 6819,
+    RouteRisk = 6820,
+    ScienceCategoryFilled = 6821,
+    ScienceSkillRequired = 6822,
+    ServiceDisabled = 6823,
+    ShareDenied = 6824,
+    ShelterStashFull = 6825,
+    ShipHeld = 6826,
+    SkillLocked = 6827,
+    SkillMissing = 6828,
+    SlotsExhausted = 6829,
+    StaffTarget = 6830,
+    Stale = 6831,
+    StockInsufficient = 6832,
+    StoreDailyLimit = 6833,
+    SupplyOrderLimit = 6834,
+    TankHoldsFuel = 6835,
+    TerritoryHeld = 6836,
+    TerritoryNoKit = 6837,
+    ThrottledLogin = 6838,
+    TooFar = 6839,
+    TooMany = 6840,
+    TooManyJobs = 6841,
+    TooSoon = 6842,
+    TransferLimit = 6843,
+    UnknownContact = 6844,
+    UnknownItem = 6845,
+    UnknownMarket = 6846,
+    UnknownPilot = 6847,
+    UnknownRecipe = 6848,
+    UnknownSystem = 6849,
+    Unlicensed = 6850,
+    Unreachable = 6851,
+    WrongBody = 6852,
+    WrongCargoClass = 6853,
+    WrongKind = 6854,
+    WrongSocket = 6855,
 }
 
-public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, CelestialNamed, FirstBreach, FirstContact, FirstHearing, MysterySolved, RaceWin, SiteDecoded, SystemCharted, SystemScanned, YearBook, LapRecord = Lap }
+public enum RecordKindCode { Charted, Scanned, Decoded, Named, Solved, Contact, Line, Heard, Honour, Event, Lap, Stops, RaceWin }
 
-public enum ReportCategoryCode { Harassment, Spam, Offensive, Cheating, RealMoneyTrading, Other, Boosting, ToPolice, CheatingOrBots = Cheating }
+public enum ReportCategoryCode { Harassment, Spam, Offensive, Cheating, RealMoneyTrading, Other, ToPolice }
 
 public enum ReportKindCode
 {
@@ -440,12 +412,9 @@ public enum ReportKindCode
     FlagSynchronizedInput = 21,
     FlagRegularTiming = 22,
     FlagFeeder = 23,
-    Behaviour = Conduct,
-    Chat = ChatLine,
-    Pilot = PilotName,
 }
 
-public enum RuinCommandCode { Search, Inscribe, ScanInscription = Inscribe }
+public enum RuinCommandCode { Search, Inscribe }
 
 public enum SampleOutcomeCode : byte
 {
@@ -453,42 +422,24 @@ public enum SampleOutcomeCode : byte
     NotScanned, TooFast, NoRoom, Docked, Cancelled, NoSuchObject, SiteClosed, NoPod,
     Active,
     Capped,
-    CargoFull,
-    ContainerFull,
     Held,
-    NeedsDeep,
-    NeedsRecon,
     NoRequirement,
-    NoSubject,
     Ok,
     Published,
-    Taken,
-    TooSlow,
-    NeedsSkill = NoSkill,
-    TooFar = OutOfRange,
-    Underway = Started,
 }
 
-public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite, Asteroid, Planet, WorldSite }
+public enum SampleSourceCode : byte { Rock, Body, Phenomenon, Fauna, Herd, Wreck, Site, ScienceSite }
 
-public enum SanctionKind { None, Warning, Mute, Ban, Caution, Warn = Warning }
+public enum SanctionKind { None, Warning, Mute, Ban, Caution }
 
-public enum ScanKindCode { Rock, Body, Phenomenon, System, Ship, Fauna, HazardEdge, None, Anomaly, AsteroidField, EdgeSystem, Field, Sector, Star, Asteroid = Rock, HazardEdges = HazardEdge, Planet = Body }
+public enum ScanKindCode { Rock, Body, Phenomenon, System, Ship, Fauna, HazardEdge, None, Anomaly, AsteroidField, EdgeSystem, Field, Sector, Star }
 
-public enum ScanOutcomeCode { Started, Done, NoScanner, OutOfRange, NoDeepScan, NoSuchObject, Cancelled, NothingDeeper, Docked, None, Completed = Done, Ok = Done, Running = Started }
+public enum ScanOutcomeCode { Started, Done, NoScanner, OutOfRange, NoDeepScan, NoSuchObject, Cancelled, NothingDeeper, Docked, None }
 
 public enum ScienceCommandCode : byte
 {
     Query, Analyse, Collect, BuildStation, SetBuy, SellSamples, TakeStock, SetCloneFee,
     InstallBiohack, RemoveBiohack, Purge, ReleaseBlight, CancelRelease,
-    Biohack,
-    Disarm,
-    Selling,
-    Takeaway,
-    Unhack,
-    CollectBench = Collect,
-    Release = ReleaseBlight,
-    SetClone = SetCloneFee,
 }
 
 public enum ScriptSystemCode { Alphabet, Syllabary, Logographic, Signal }
@@ -511,39 +462,39 @@ public enum ServerNoticeCode : byte
     ShipLost,
 }
 
-public enum SessionRenewOutcome { Started, Renewed, Refused, WrongIdentity, Unavailable, Current, Accepted = Renewed }
+public enum SessionRenewOutcome { Started, Renewed, Refused, WrongIdentity, Unavailable, Current }
 
 public enum ShelterHazardCode { None, Heat, Corrosion, Cold, Storm }
 
-public enum ShelterNoticeCode { Burn, Lapsed, Surveyed, Cleared, Disturbed, Spied, Burning = Burn }
+public enum ShelterNoticeCode { Burn, Lapsed, Surveyed, Cleared, Disturbed, Spied }
 
-public enum ShelterOccupantCode { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives, Critter, Giant, None, Outlaw, Settler, Vault, Wreck, Captive = Captives }
+public enum ShelterOccupantCode { Empty, Nest, Squatters, OldGuard, Hunger, Survivors, Predator, Captives, Critter, Giant, Outlaw, Settler, Vault, Wreck }
 
 public enum ShelterSizeCode { Small, Medium, Large }
 
-public enum ShipSaleCode : byte { List, Cancel, Buy, SellToYard, LocalSale, BuyShip = Buy, SellYard = SellToYard }
+public enum ShipSaleCode : byte { List, Cancel, Buy, SellToYard }
 
 public enum ShipmentStatusCode { InTransit, Delivered, Lost, Arrived }
 
 public enum ShreddingPhaseCode { Quiet, Warned, Flaring, Debris, Growing }
 
-public enum SignalSourceCode { Ruin, Wreck, Living, AncientBeacon, DerelictBeacon, AlienLifeSign = Living }
+public enum SignalSourceCode { Ruin, Wreck, Living }
 
-public enum SiteLearnedCode { Found, Scout, Chart, Shared, Library, Public, Catalog, Claim, Report, Vault }
+public enum SiteLearnedCode { Found, Scout, Chart, Shared, Library, Public }
 
-public enum SkimModeCode { Fuel, Hydrogen, Helium3, Tanks }
+public enum SkimModeCode { Fuel, Hydrogen, Helium3 }
 
 public enum SkimSourceCode { None, Star, GasGiant, IceGiant, Nebula }
 
-public enum SkimStatusCode { Idle, Skimming, NoSkill, TooFast, TanksFull, HoldFull, NoStock, Active, Drawdown }
+public enum SkimStatusCode { Idle, Skimming, NoSkill, TooFast, TanksFull, HoldFull, NoStock }
 
-public enum SkinKindCode { Ship, Station, Drone, Light, Module, Marking, Profile, Backdrop, Theme, Hud, Hull, Suit }
+public enum SkinKindCode { Ship, Station, Drone, Light, Module, Marking, Profile, Backdrop, Theme, Hud, Suit }
 
-public enum SocialCommandCode { AddFriend, RemoveFriend, Ignore, Unignore, Hide, NewsAnonymous, SetNewsName }
+public enum SocialCommandCode { AddFriend, RemoveFriend, Ignore, Unignore, Hide, NewsAnonymous }
 
 public enum SongVerdict : byte { Ban, Keep, Restore }
 
-public enum SovereignNoticeCode : byte { Targeted, Fired, VaultTaken, VaultEmpty, Escaped, CacheLost, Stripped, Earned, Slagged, Warned, Withheld, Won }
+public enum SovereignNoticeCode : byte { Targeted, Fired, VaultTaken, VaultEmpty, Escaped, CacheLost, Stripped }
 
 public enum StandingLevelCode
 {
@@ -565,12 +516,12 @@ public enum StandingLevelCode
 
 public enum StoreChannelCode { Game, Web }
 
-public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable, Authorized, Granted, Pending, Retired, TimedOut, Verified, Voided }
+public enum StoreOrderStatus { Held, Paid, Failed, Cancelled, Expired, SoldOut, AlreadyOwned, NotAvailable, Unavailable, Authorized, Verified }
 
-public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting, Dropped, Examined, Finished, Heard, InHand, InProgress, Owed, ToGo, Told }
+public enum StoryLineStateCode : byte { Open, Active, SetAside, Done, Closed, Waiting, Examined, Heard, InProgress, Owed, Told }
 
 [System.Flags]
-public enum TackleLinkKind : byte
+public enum TackleLinkKind : ushort
 {
     None = 0,
     Dampener = 1,
@@ -579,22 +530,17 @@ public enum TackleLinkKind : byte
     Mark = 8,
     Tether = 16,
     Repair = 32,
-    Grip = 33,
-    Hold = 34,
-    Mooring = 35,
-    Orbit = 36,
-    Sap = 37,
-    Stasis = 38,
-    Web = 39,
+    Grip = 64,
+    Mooring = 128,
+    Orbit = 256,
+    Sap = 512,
 }
 
-public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, EarlyClimate, RawRock, Settlement, Terraformed, Seeding = Seed }
+public enum TerraformStageCode { None, Seed, Atmosphere, Biosphere, Done, Settlement }
 
 public enum TerritoryCommandCode
 {
     Claim, Attack, StopAttack, BuildPlatform, Ban, Unban, Deposit, Withdraw, SetDock, SetDefensePolicy, RepairPlatforms,
-    Disengage = StopAttack,
-    SetPolicy = SetDefensePolicy,
 }
 
 public enum TerritoryNoticeCode
@@ -625,7 +571,6 @@ public enum TerritoryNoticeCode
     SporeBegan,
     SurveyCache,
     WitchBloom,
-    Upkeep = UpkeepArrears,
 }
 
 // second copy of TitleSaleCommandCode; the build uses So.Contracts/500-Title.cs
@@ -633,7 +578,7 @@ public enum TerritoryNoticeCode
 
 public enum TrackNoticeCode { Jammed, WasTracked }
 
-public enum TrackOutcomeCode { Started, Tracked, Jammed, Scrambled, Expired, NotWitnessed, NoSkill, Busy, LegAdded, Cancelled, Completed, Found, Lost, OutOfRange, Refreshed, TrailGone, WrongModule, WrongRelation, Tracking = Tracked }
+public enum TrackOutcomeCode { Started, Tracked, Jammed, Scrambled, Expired, NotWitnessed, NoSkill, Busy, LegAdded, Cancelled, Completed, Found, Lost, Refreshed, TrailGone, WrongRelation }
 
 public enum TradeDeskKind { Routes, RouteRisk, ShipQuote, Intel, RoutesWest, Shipping, Trends }
 

@@ -34,13 +34,13 @@ public sealed class ReportDialog : IFullPanel
     bool _awaitingReceipt;
     CommandReceipt? _receiptBefore;
 
-    ReportKindCode _kind = ReportKindCode.Behaviour;
+    ReportKindCode _kind = ReportKindCode.Conduct;
     string _target = "";
     bool _targetFixed;
     long _lineId;
     string _quote = "";
     string _note = "";
-    ReportCategoryCode _category = ReportCategoryCode.CheatingOrBots;
+    ReportCategoryCode _category = ReportCategoryCode.Cheating;
 
     GameClient? _client;
     int _receiptsSeen;
@@ -86,8 +86,8 @@ public sealed class ReportDialog : IFullPanel
         _target = pilot;
         _targetFixed = false;
         (_lineId, _quote, _note) = (0, "", "");
-        _kind = ReportKindCode.Behaviour;
-        _category = ReportCategoryCode.CheatingOrBots;
+        _kind = ReportKindCode.Conduct;
+        _category = ReportCategoryCode.Cheating;
         Type = ReportType.Bug;
         Open = true;
         ui.Focus(BoxId);
@@ -97,10 +97,10 @@ public sealed class ReportDialog : IFullPanel
     /// or a chat line. Those reports never carry a picture.</summary>
     public void OpenFor(UiContext ui, string pilot, long lineId = 0, string quote = "")
     {
-        _kind = lineId != 0 ? ReportKindCode.Chat : ReportKindCode.Behaviour;
+        _kind = lineId != 0 ? ReportKindCode.ChatLine : ReportKindCode.Conduct;
         (_target, _targetFixed) = (pilot, true);
         (_lineId, _quote, _note) = (lineId, quote, "");
-        _category = lineId != 0 ? ReportCategoryCode.Harassment : ReportCategoryCode.CheatingOrBots;
+        _category = lineId != 0 ? ReportCategoryCode.Harassment : ReportCategoryCode.Cheating;
         _screenshot = [];
         (_shotWidth, _shotHeight) = (0, 0);
         _description = "";
@@ -128,8 +128,8 @@ public sealed class ReportDialog : IFullPanel
         ReportCategoryCode.Harassment => Loc.T("Harassment"),
         ReportCategoryCode.Spam => Loc.T("Spam"),
         ReportCategoryCode.Offensive => Loc.T("Offensive"),
-        ReportCategoryCode.CheatingOrBots => Loc.T("Cheating or bots"),
-        ReportCategoryCode.Boosting => Loc.T("Selling for money"),
+        ReportCategoryCode.Cheating => Loc.T("Cheating or bots"),
+        ReportCategoryCode.RealMoneyTrading => Loc.T("Selling for money"),
         _ => Loc.T("Other"),
     };
 
@@ -343,7 +343,7 @@ public sealed class ReportDialog : IFullPanel
         {
             float kx = x;
             foreach (var (kind, label) in (ReadOnlySpan<(ReportKindCode, string)>)
-                [(ReportKindCode.Behaviour, Loc.T("Behaviour")),
+                [(ReportKindCode.Conduct, Loc.T("Behaviour")),
                  (ReportKindCode.PilotName, Loc.T("Their name"))])
             {
                 float kw = MathF.Round(small.Measure(label.AsSpan()) + 18 * scale);

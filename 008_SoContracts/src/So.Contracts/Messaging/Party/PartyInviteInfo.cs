@@ -4,7 +4,7 @@ namespace So.Contracts;
 [Message(1513)]
 public sealed record PartyInviteInfo
 {
-    [Field(1)] public required Guid PartyId { get; init; }
+    [Field(1)] public Guid PartyId { get; init; }
 
     [Field(2, MaxLength = 32)]
     public string From { get; init; } = "";
