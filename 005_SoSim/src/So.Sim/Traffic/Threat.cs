@@ -64,9 +64,13 @@ public static class Threat
     /// <summary>The fit with his skills applied.</summary>
     public static Fit Skilled(Fit fit, Npc n, bool patrol) => fit.WithSkills(SkillsOf(n, patrol).Effects());
 
-    /// <summary>The defense maxima he flies with: his fit's, his hull as worn as he left it.</summary>
-    public static DefenseStats Defences(Fit fit, Npc n) =>
-        fit.Defenses with { HullMax = fit.Defenses.HullMax * Math.Clamp(n.HullShare, Damage.DisableFraction, 1) };
+    /// <summary>A green pilot manages his shields worse: they regrow at this share.</summary>
+    public const double GreenRegen = 0.75;
+
+    /// <summary>The defense maxima he flies with: his fit's, the shield regrowing slower under a green pilot.</summary>
+    public static DefenseStats Defences(Fit fit, Npc n) => PilotOf(n, false).Green
+        ? fit.Defenses with { ShieldRegenPerSecond = fit.Defenses.ShieldRegenPerSecond * GreenRegen }
+        : fit.Defenses;
 
     /// <summary>What a side can still do: its firepower times the defense it has left, the shield it regrows over
     /// a half-minute exchange counted in.</summary>

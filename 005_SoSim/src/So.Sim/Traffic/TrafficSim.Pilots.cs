@@ -102,8 +102,9 @@ public sealed partial class TrafficSim
     private void MaybeHire(Npc n, long tick)
     {
         if (n.Role is not (NpcRole.Trader or NpcRole.Hauler) || n.Progress is not { } p) return;
-        if (_npcs.Any(e => e.Patron == n.Id && e.HireUntil > tick)) return;
-        var guard = _npcs.FirstOrDefault(e => e.Role == NpcRole.Patrol && e.Patron == 0 && e.Work == null
+        var here = NpcsIn(n.System);
+        if (here.Any(e => e.Patron == n.Id && e.HireUntil > tick)) return;
+        var guard = here.FirstOrDefault(e => e.Role == NpcRole.Patrol && e.Patron == 0 && e.Work == null
             && e.System == n.System && e.Activity == NpcActivity.Docked && e.Celebrity == 0 && e.PatrolGroup == 0);
         if (guard is null) return;
         long price = EscortHirePerTier * Math.Max(1, HullCatalog.ForModel(guard.Hull)?.Tier ?? 1);
