@@ -40,7 +40,7 @@ public static class FleetOrderCheck {
 		// A follow-on order is checked as a repeating order of its own, under this order's window, risk and budget.
 		if (then is not null) {
 			if (skills.StandingOrders < 3) return OrderRefusal.NotQualified;
-			if (then.Then is not null || !FleetOrder.MakesTrips(then.Kind) || o.WhenDone != WhenDone.Done || o.Group != 0) return OrderRefusal.Invalid;
+			if (then.Then is not null || !FleetOrder.MakesTrips(then.Kind) || o.WhenDone != WhenDone.RemainIdle || o.Group != 0) return OrderRefusal.Invalid;
 			var tr = Check(c, w, shipSystem, then with {
 				WhenDone = WhenDone.Repeat, Window = o.Window, Risk = o.Risk, Budget = o.Budget,
 			}, out _, out _);

@@ -108,7 +108,7 @@ public static class EncounterModel
             var heading = FixedAngle.HeadingOf(setup.Direction.X, setup.Direction.Y);
             _cruise = cruise;
             _w = new(setup.Origin, setup.Direction * setup.WorkerSpeed, heading, setup.WorkerCargo);
-            _p = new(setup.Origin - setup.Direction * setup.Gap, setup.Direction * setup.PirateSpeed, heading);
+            _p = new(setup.Origin - setup.Direction * setup.Gap, setup.Direction * setup.PirateSpeed, heading, 0);
             _wp = default;
             _wd = setup.WorkerStart;
             _pd = setup.PirateStart;

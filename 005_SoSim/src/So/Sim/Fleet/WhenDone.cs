@@ -1,4 +1,4 @@
 namespace So.Sim.Fleet;
 
 // What a worker does after its cycle limit.
-public enum WhenDone : byte { Repeat, ReturnAndWait }
+public enum WhenDone : byte { RemainIdle, Repeat, ReturnAndWait }

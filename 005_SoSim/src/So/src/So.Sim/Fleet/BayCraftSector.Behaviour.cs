@@ -130,7 +130,7 @@ public sealed partial class BayCraftSector
     {
         var home = _world.Get(new ShipId(b.Ship)).Position;
         var toward = NpcSteering.Unit(_world.Get(new ShipId(enemy)).Position - home, new Vec2(0, 1));
-        int slot = _slots.GetValueOrDefault(f.Ship, (0, 1)).Index;
+        int slot = _slots.GetValueOrDefault(f.Ship, (Index: 0, Count: 1)).Index;
         int offset = (slot + 1) / 2 * (slot % 2 == 1 ? 1 : -1);
         return home + toward * 300 + new Vec2(-toward.Y, toward.X) * (offset * 30d);
     }

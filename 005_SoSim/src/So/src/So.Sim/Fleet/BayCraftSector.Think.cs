@@ -76,7 +76,7 @@ public sealed partial class BayCraftSector
                     if (c is not null) { Bay.Add(BayOf(c, f.BaySocket)?.Out ?? new(), f.Def.Id, -1); c.Revision++; }
                     f.Carrier = null;
                     Changed.Add(f.Ship);
-                    Events.Add(new(CraftEventKind.Destroyed, f.Ship, f.Def, f.Owner, default, default));
+                    Events.Add(new(CraftEventKind.Lost, f.Ship, f.Def, f.Owner, default, default));
                 }
                 else if (tick - f.DeadAt >= 90) Remove(f); // the wreck lingers three seconds
             }
@@ -192,7 +192,7 @@ public sealed partial class BayCraftSector
                 if ((CarrierPosition(b) - pos.Position).Length > _world.GetDefenseStats(new ShipId(b.Ship)).HitRadius + skills.PickupReach) continue;
                 b.Add(f.Def, 1);
                 Events.Add(ownFirst
-                    ? new(CraftEventKind.PickedUp, f.Ship, f.Def, f.Owner, default, default)
+                    ? new(CraftEventKind.Recovered, f.Ship, f.Def, f.Owner, default, default)
                     : new(CraftEventKind.Claimed, f.Ship, f.Def, f.Owner, b.Owner, default));
                 Remove(f);
                 return true;
