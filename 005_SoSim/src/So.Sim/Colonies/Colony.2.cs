@@ -121,7 +121,7 @@ public static class Colony
 
     /// <summary>What the running stage consumes per day: its inputs spread over
     /// its length.</summary>
-    public static IEnumerable<(string Good, double PerDay)> StageUse(ColonyState s,
+    public static IEnumerable<(string item, double perDay)> StageUse(ColonyState s,
         ColonyRules rules)
     {
         if (s.Stage is < TerraformStage.Seed or > TerraformStage.Biosphere) yield break;
@@ -132,7 +132,7 @@ public static class Colony
 
     /// <summary>What the inhabitants consume per day; nothing while nobody
     /// lives there.</summary>
-    public static IEnumerable<(string Good, double PerDay)> Upkeep(ColonyState s,
+    public static IEnumerable<(string item, double perDay)> Upkeep(ColonyState s,
         ColonyRules rules, PlanetSkills? skills = null)
     {
         if (s.Population <= 0d) yield break;

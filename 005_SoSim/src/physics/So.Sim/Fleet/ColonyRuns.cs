@@ -114,7 +114,7 @@ public static class ColonyRuns
     private static double RigPerDay(ColonyState s, ColonyRules rules, string item)
     {
         return RigUse(s).Where(u => u.Good == item).Sum(u => u.PerDay)
-             + Colony.Upkeep(s, rules, null).Where(u => u.Good == item).Sum(u => u.PerDay);
+             + Colony.Upkeep(s, rules, null).Where(u => u.item == item).Sum(u => u.perDay);
     }
 
     /// <summary>Units of one good a colony still needs: rig goods and upkeep goods their per-day draw over the
@@ -126,8 +126,8 @@ public static class ColonyRuns
         if (goods == ColonyGoods.Rigs || (goods == ColonyGoods.None && item == "part.mining_nanobots"))
             return RigGoods.Contains(item) ? Math.Max(0, RigPerDay(s, rules, item) * RunwayDays - have) : 0;
         if (goods == ColonyGoods.Upkeep || (goods == ColonyGoods.None && Upkeep.Contains(item)))
-            return Math.Max(0, Colony.Upkeep(s, rules, null).Where(u => u.Good == item).Sum(u => u.PerDay) * RunwayDays - have);
-        double rate = Colony.StageUse(s, rules).Where(u => u.Good == item).Sum(u => u.PerDay);
+            return Math.Max(0, Colony.Upkeep(s, rules, null).Where(u => u.item == item).Sum(u => u.perDay) * RunwayDays - have);
+        double rate = Colony.StageUse(s, rules).Where(u => u.item == item).Sum(u => u.perDay);
         return rate <= 0 ? 0
             : Math.Max(0, rate * Math.Max(0, Colony.StageLength(s, rules) - s.StageDays) - have);
     }
