@@ -36,8 +36,8 @@ public static class HoldingSiege {
                 Holder.Npc("sol"),
                 TerritoryRules.LaunchDefences(
                     Galaxy.Launch.Find(0) with { CoreDepth = 3 },
-                    new SystemBody(1, "", BodyKind.Planet, PlanetClass.Barren, Vec2.Zero, 700),
-                    Holder.Npc("sol"), spawnsPackage: true)),
+                    new SystemBody(1, "", BodyKind.Planet, PlanetClass.Barren, Vec2.Zero, 700, true),
+                    Holder.Npc("sol"), protectedSpace: true)),
         };
 
     /// <summary>One siege of one band's fleet against one site; the fleet and behaviour from <see cref="FightBook"/>.</summary>
