@@ -164,8 +164,8 @@ public static class Choir
     public const string WrongSongText = "It sings your three names back to you, better than you did. One of them was never asked for. The dead air at {seam} does not move, and something in it thanks you for the new one.";
     public const string RecordSubject = "a dead-air seam, sung smaller";
 
-    static readonly StepRules Walks = new(LeaveSystem: false, LeaveSeconds: 0, TimedOut: false, TimeoutSeconds: 0,
-        FleeLeaveBefore: 0, FleeLeaveAfter: 0, LeaveInterdicts: false, EveryMinutes: 4320, MayHaveFirstAlt: true);
+    static readonly StepRules Walks = new(NoFire: false, SilentUnder: 0, KeepCargo: false, DeadlineMinutes: 0,
+        Tolerance: 0, RipenMinutes: 0, AtTide: false, ReopenMinutes: 4320, RestartLine: true);
 
     public static readonly StoryLineDef Line = new(
         LineId, "The Choir in the Dead Air", "independent", StoryWho.Announcer, HookJumps, StandingLevel.Known, false, TimeSpan.Zero,

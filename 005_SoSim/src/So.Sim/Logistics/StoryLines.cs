@@ -23,8 +23,9 @@ public static class StoryLines
     /// <summary>Every line, in file order.</summary>
     public static IReadOnlyList<StoryLineDef> Lines => _lines ??=
     [
-        .. WorldArcs.All, LongTick.Line, HullCameBack.Line, Lodger.Line, .. HistoryThreadLines.All,
-        .. GearArcs.All, .. DarkSpine.All, SecondSour.Line,
+        .. WorldArcs.All, LongTick.Line, HullCameBack.Line, Lodger.Line, Choir.Line, TrophyRoad.Line,
+        WakeGarden.Line, .. HistoryThreadLines.All, .. GearArcs.All, .. DarkSpine.All,
+        Depreciation.Line, Depreciation.LienLine, SecondSour.Line,
     ];
 
     public static StoryLineDef? Find(string id) => Lines.FirstOrDefault(l => l.Id == id);

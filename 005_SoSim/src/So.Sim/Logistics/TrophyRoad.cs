@@ -253,9 +253,9 @@ public static class TrophyRoad
                 6000,
                 null,
                 null,
-                target: BuoyTarget,
-                rules: Walks,
-                scenes: new[]
+                Target: BuoyTarget,
+                Rules: Walks,
+                Scenes: new[]
                 {
                     new StoryScene(
                         "The buoy goes dark at six percent and stays that way, held "
@@ -278,9 +278,9 @@ public static class TrophyRoad
                 6000,
                 null,
                 null,
-                target: BuoyTarget,
-                rules: Walks,
-                scenes: new[]
+                Target: BuoyTarget,
+                Rules: Walks,
+                Scenes: new[]
                 {
                     new StoryScene(
                         "The pidgin gets a third: '{hunter} [...] Greetings. You are "
@@ -304,9 +304,9 @@ public static class TrophyRoad
                 16000,
                 null,
                 null,
-                target: RunTarget,
-                rules: Walks,
-                scenes: new[]
+                Target: RunTarget,
+                Rules: Walks,
+                Scenes: new[]
                 {
                     new StoryScene(
                         "There is a clean bright square on the plate where your "
@@ -335,9 +335,9 @@ public static class TrophyRoad
                 10000,
                 null,
                 null,
-                target: HallTarget,
-                rules: Walks,
-                scenes: new[]
+                Target: HallTarget,
+                Rules: Walks,
+                Scenes: new[]
                 {
                     new StoryScene(
                         "Nothing fires on you. A hundred small panels in the dark "
@@ -361,9 +361,9 @@ public static class TrophyRoad
                 8000,
                 null,
                 null,
-                target: PlateTarget,
-                rules: Walks,
-                scenes: new[]
+                Target: PlateTarget,
+                Rules: Walks,
+                Scenes: new[]
                 {
                     new StoryScene(
                         "The yard rigs it to a stripped frame and sets a beacon "
@@ -390,9 +390,9 @@ public static class TrophyRoad
                 20000,
                 null,
                 null,
-                target: DuelTarget,
-                rules: Walks,
-                grants: new[] { TitleTaker })
+                Target: DuelTarget,
+                Rules: Walks,
+                Grants: new[] { TitleTaker })
             {
                 Alts = new[]
                 {
@@ -405,18 +405,18 @@ public static class TrophyRoad
                         DuelTarget,
                         0,
                         FlagKilled,
-                        bodyText:
+                        Scene:
                             "The hull splits and the water in it boils for "
                                 + "longer than you would think. A dark shape turns "
                                 + "slowly in a cloud of ice. Two years, it said. "
                                 + "The colour goes out on every band, one panel at "
                                 + "a time.",
-                        standingDeltas: new[]
+                        Standing: new[]
                         {
                             new StandingDelta("organic", 100),
                             new StandingDelta(GlintPeople, -150),
                         },
-                        grants: new[] { TitleTaker }),
+                        Grants: new[] { TitleTaker }),
                     new StoryAlt(
                         FieldPlace,
                         "Be Taken",
@@ -426,17 +426,17 @@ public static class TrophyRoad
                         DuelTarget,
                         0,
                         FlagTaken,
-                        bodyText:
+                        Scene:
                             "The hooks let go. Nothing is missing. Your hull "
                                 + "is painted end to end in colours you cannot "
                                 + "read. {hunter}: 'Counted. Go. You are mine "
                                 + "wherever you fly, and I will be dead soon, and "
                                 + "that will not change it.'",
-                        standingDeltas: new[]
+                        Standing: new[]
                         {
                             new StandingDelta(GlintPeople, 60),
                         },
-                        grants: new[] { TitleTrophy }),
+                        Grants: new[] { TitleTrophy }),
                 },
                 Scenes = new[]
                 {
@@ -464,8 +464,8 @@ public static class TrophyRoad
                 12000,
                 null,
                 null,
-                rules: null,
-                scenes: new[]
+                Rules: null,
+                Scenes: new[]
                 {
                     new StoryScene(
                         "The racks go dark as you dock. A very old Glint "
@@ -487,7 +487,7 @@ public static class TrophyRoad
                             + "lasers fire gold now, or green. A tally is "
                             + "scratched down your hull. Every kill adds to it.")
                 },
-                grants: new[] { BeamGold, BeamGreen, Overlay })
+                Grants: new[] { BeamGold, BeamGreen, Overlay })
         });
 
     /// <summary>The fields a duel can be fought in.</summary>

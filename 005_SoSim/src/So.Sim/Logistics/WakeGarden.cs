@@ -594,9 +594,9 @@ public static class WakeGarden
     // ---------------------------------------------------------------------
 
     private static readonly StepRules Walks = new(
-        MustWait: false, Within: 0d, MustBeClear: false, ClearMetres: 0d,
-        MaxSpeed: 0d, MinClosingSpeed: 0d, RequireStill: false,
-        StationMetres: 0d, LeaveEmpty: true);
+        NoFire: false, SilentUnder: 0d, KeepCargo: false, DeadlineMinutes: 0d,
+        Tolerance: 0d, RipenMinutes: 0d, AtTide: false,
+        ReopenMinutes: 0d, RestartLine: true);
 
     /// <summary>
     /// The loop's .cs literal, built whole (88). The scenarios own every
@@ -605,11 +605,11 @@ public static class WakeGarden
     /// </summary>
     public static readonly StoryLineDef Line = new(
         Id: LineId,
-        Title: "The Wake Garden",
-        Band: "independent",
+        Name: "The Wake Garden",
+        People: "independent",
         Who: StoryWho.AnyPlayer,
-        MarkerClimb: 3,
-        MinStanding: StandingLevel.Known,
+        Tier: 3,
+        MinLevel: StandingLevel.Known,
         false,
         TimeSpan.Zero,
         Steps:
