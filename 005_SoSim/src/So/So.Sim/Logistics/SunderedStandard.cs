@@ -219,13 +219,13 @@ public static class SunderedStandard
     /// Step rules shared by the first seven steps: they walk on after resolution.
     /// </summary>
     static readonly StepRules Walks = new(
-        ForceHails: false, DrawnRadius: 0, DrawnFail: false, DrawnBefore: 0, DrawnAfter: 0,
-        DrawnOutcome: 0, RevealLocker: false, LootCredits: 0, WalkAfterResolution: true);
+        NoFire: false, SilentUnder: 0, KeepCargo: false, DeadlineMinutes: 0, Tolerance: 0,
+        RipenMinutes: 0, AtTide: false, ReopenMinutes: 0, RestartLine: true);
 
     /// <summary>All eight steps.</summary>
     public static readonly StoryLineDef Line = new(
-        LineId, "The Sundered Standard", "independent", StoryWho.Fleet, Cost: 4,
-        Need: StandingLevel.Known, Secret: false, Expires: default,
+        LineId, "The Sundered Standard", "independent", StoryWho.Fleet, Tier: 4,
+        MinLevel: StandingLevel.Known, Watchline: false, Gap: default,
         Steps:
         [
             new StoryStepDef(Shape, "", "The Shape in the Slow Water",
@@ -233,7 +233,7 @@ public static class SunderedStandard
                 "seconds and take a reading. The Almanac has it as slow water and nothing " +
                 "else. The table has a number beside it.",
                 StoryVerb.Dwell, Edge, ReadSeconds, DeckSeconds, 12000,
-                TargetTag: ShapeTarget, Walks: Walks,
+                Target: ShapeTarget, Rules: Walks,
                 Scenes: [new("The return is a smear, then it resolves. Hulls in line, " +
                     "hundreds, and a wall of shot between them, stopped in the air. None " +
                     "of it is moving. {crew} runs it again. 'That volley has been in " +
@@ -242,8 +242,8 @@ public static class SunderedStandard
                 "A Latchmaker archive at {archive} keeps the pocket's time. It opens on " +
                 "nothing you can offer. Hold within 3 km for thirty seconds and read its " +
                 "face: it counts down with the table.",
-                StoryVerb.Dwell, Archive, ReadSeconds, 120, 12000, TargetTag: ArchiveTarget,
-                Walks: Walks,
+                StoryVerb.Dwell, Archive, ReadSeconds, 120, 12000, Target: ArchiveTarget,
+                Rules: Walks,
                 Scenes: [new("The face is a column of figures falling in step with the " +
                     "table. Below it an older column: every opening, and how many hulls " +
                     "went in. In: a number. Out: a smaller number. {crew} adds it up and " +
@@ -252,8 +252,8 @@ public static class SunderedStandard
                 "Be in the slow water at {pocket} when it opens, within 3.5 km of the " +
                 "largest hull. Forty minutes from the opening, not from when you " +
                 "arrive. Inside when it closes, it keeps you.",
-                StoryVerb.Approach, Fleet, 1, 240, 14000, TargetTag: EntryTarget,
-                Walks: Walks,
+                StoryVerb.Approach, Fleet, 1, 240, 14000, Target: EntryTarget,
+                Rules: Walks,
                 Scenes: [new("Nothing changes, and then the hulls have been there all " +
                     "along: {fleet}, in line of battle, lamps lit. The bolts hang at eye " +
                     "level and do not fall. They are moving. You have to watch for a " +
@@ -263,7 +263,7 @@ public static class SunderedStandard
                 "within 3 km, and the pocket takes you for one of its own and stops firing " +
                 "on you. You will have done what it told you.",
                 StoryVerb.Dwell, Mark, HoldLineSeconds, DeckSeconds, 10000,
-                TargetTag: MarkTarget, Walks: Walks,
+                Target: MarkTarget, Rules: Walks,
                 Alts:
                 [
                     new StoryAlt(Fleet, "Break the Line", StoryVerb.Approach, 1, 10000,
@@ -281,8 +281,8 @@ public static class SunderedStandard
                 "Three hulls stand between you and the flagship, firing one shot for every " +
                 "long breath. The slow water holds their guns and yours. Put them down. " +
                 "They have been firing without relief since before the rings.",
-                StoryVerb.Approach, Fleet, EscortCount, DeckSeconds, 28000, TargetTag: EscortTarget,
-                Walks: Walks,
+                StoryVerb.Approach, Fleet, EscortCount, DeckSeconds, 28000, Target: EscortTarget,
+                Rules: Walks,
                 Scenes: [new("The last of them breaks open without hurry. Nobody comes " +
                     "out. Every station was manned, and the crews are still looking at " +
                     "their boards. Behind them the flagship's bow lock has stood open " +
@@ -291,7 +291,7 @@ public static class SunderedStandard
                 "Board her. Hold within 3 km of the flagship, engines cut, for sixty " +
                 "seconds without moving. They are all in motion, and they move when you do. " +
                 "Five minutes aboard and the clock tightens.",
-                StoryVerb.Board, Fleet, DeckSeconds, DeckSeconds, 14000, Walks: Walks,
+                StoryVerb.Board, Fleet, DeckSeconds, DeckSeconds, 14000, Rules: Walks,
                 Scenes: [new("You come out on the bridge. The admiral stands at the plot, " +
                     "one hand raised, not finished bringing it down. The Standard is on " +
                     "the bulkhead: a cut banner-frame of old alloy, split down the middle. " +
@@ -301,7 +301,7 @@ public static class SunderedStandard
                 "have. One trip, one or the other. Hold within 3 km of the flagship to " +
                 "choose.",
                 StoryVerb.Approach, Fleet, 1, DeckSeconds, 20000,
-                TargetTag: BridgeTarget, Walks: Walks,
+                Target: BridgeTarget, Rules: Walks,
                 Alts:
                 [
                     new StoryAlt(Fleet, "The Core", StoryVerb.Approach, 1, 20000, BridgeTarget,
@@ -315,18 +315,18 @@ public static class SunderedStandard
                     "been hung. The script on it runs eight lines and you have the first " +
                     "of them before the lock. The hand has not moved. It has noticed. Out, " +
                     "now.")],
-                Emblems: [Emblem]),
+                Grants: [Emblem]),
             new StoryStepDef(Out, "", "Late Ships",
                 "Get out of {pocket}: out of the system, before it closes. Anything " +
                 "inside at the close is held to the next alignment and comes back frozen. " +
                 "Whatever you took is yours either way.",
                 StoryVerb.OpenMarket, Fleet, 1, 240, 30000,
-                TargetTag: StoryVerbs.WindowTarget(PeriodSeconds, WindowSeconds),
+                Target: StoryVerbs.WindowTarget(PeriodSeconds, WindowSeconds),
                 Scenes: [new("Past the jump your hull comes up in the yard's lamps " +
                     "scorched from bow to stern, slag run along every plate in a pattern " +
                     "nobody here can read. It does not buff out. {crew} has started, " +
                     "quietly, to count hulls in every system.")],
-                Emblems: [Overlay, Title]),
+                Grants: [Overlay, Title]),
         ]);
 
     /// <summary>The alignment window around <paramref name="unix"/> for a system.</summary>

@@ -135,7 +135,7 @@ public static class CrownOfHulls
     public static double RepairFactor(CrownState c, double now)
         => now >= c.StarvedUntil || c.Raided <= 0 ? 1 : Math.Max(0.25, Math.Pow(0.5, c.Raided));
 
-    public static bool Screens(CrownState c) => c.Ending is CrownEnding.Open && c.AnchorsCut < AnchorCount;
+    public static bool Screens(CrownState c) => c.Ending is CrownEnding.Standing && c.AnchorsCut < AnchorCount;
 
     /// <summary>
     /// The thing the pilot took, hung on the frame: a history kept as <c>id|name</c>, trimmed at
