@@ -158,29 +158,29 @@ public static class Auditor
         "along even seams and go out past your bow in order, smallest first.";
 
     static readonly StepRules Walks = new(
-        ShipDestroyedFails: false,
-        MazeSeconds: 0, MazeResetsOnKill: false,
-        BarWallCapSeconds: 0, BarWallTargetSeconds: 0, BarWallHoldSeconds: 0,
-        DisensitiseCounts: false, ShieldsCap: 20160);
+        NoFire: false,
+        SilentUnder: 0, KeepCargo: false,
+        DeadlineMinutes: 0, Tolerance: 0, RipenMinutes: 0,
+        AtTide: false, ReopenMinutes: 20160);
 
     public static readonly StoryLineDef Line = new(
         Id: LineId,
-        Title: "The Auditor of Dead Cycles",
-        Faction: "ai",
+        Name: "The Auditor of Dead Cycles",
+        People: "ai",
         Who: StoryWho.Sim,
-        Quest: 4,
-        AttitudeNeeded: StandingLevel.Trusted,
-        ByName: false,
-        NoticeProgress: TimeSpan.Zero,
+        Tier: 4,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             new StoryStepDef(
-                Index: Handshake, Place: "", Title: "Forty Seconds",
-                Body: "The hulk in {hulk} is looping one chime, exactly. Close to within 3 km and stay the " +
+                Number: Handshake, Chapter: "", Title: "Forty Seconds",
+                Text: "The hulk in {hulk} is looping one chime, exactly. Close to within 3 km and stay the " +
                       "forty seconds a Calcine handshake takes. It wants to confirm that you exist.",
-                Verb: StoryVerb.Hold, Target: Hulk, Seconds: HandshakeSeconds,
-                ClosingSeconds: DeckOneSeconds, Allowance: 6000,
-                TargetId: HulkTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Hulk, Quantity: HandshakeSeconds,
+                Minutes: DeckOneSeconds, Reward: 6000,
+                Target: HulkTarget, Rules: Walks,
                 Scenes: new[]
                 {
                     new StoryScene(
@@ -189,12 +189,12 @@ public static class Auditor
                         "1,800 seconds. It has begun.'"),
                 }),
             new StoryStepDef(
-                Index: DeckOne, Place: "", Title: "Deck One",
-                Body: "Deck one's logs have been deleted oldest first, at even intervals. Hold within 3 km " +
+                Number: DeckOne, Chapter: "", Title: "Deck One",
+                Text: "Deck one's logs have been deleted oldest first, at even intervals. Hold within 3 km " +
                       "and read what the deletions left. The closing's clock is running. It chimes.",
-                Verb: StoryVerb.Hold, Target: Hulk, Seconds: DeckOneSeconds,
-                ClosingSeconds: DeckOneSeconds, Allowance: 14000,
-                TargetId: HulkTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Hulk, Quantity: DeckOneSeconds,
+                Minutes: DeckOneSeconds, Reward: 14000,
+                Target: HulkTarget, Rules: Walks,
                 Scenes: new[]
                 {
                     new StoryScene(
@@ -203,14 +203,14 @@ public static class Auditor
                         "Attention was not allocated. {crew} stops asking what that means."),
                 }),
             new StoryStepDef(
-                Index: DeckTwo, Place: "", Title: "Hold Still",
-                Body: "Deck two still runs. It will read you twelve unanswered lines, one each fifteen " +
+                Number: DeckTwo, Chapter: "", Title: "Hold Still",
+                Text: "Deck two still runs. It will read you twelve unanswered lines, one each fifteen " +
                       "seconds. Cut your drive, hold your fire, stay within 3 km. Act on anything and the " +
                       "count returns to one.",
-                Verb: StoryVerb.StillWithin, Target: Hulk,
-                Seconds: StillSeconds, ClosingSeconds: DeckOneSeconds,
-                Allowance: 34000,
-                TargetId: "0.06",
+                Verb: StoryVerb.StillWithin, Place: Hulk,
+                Quantity: StillSeconds, Minutes: DeckOneSeconds,
+                Reward: 34000,
+                Target: "0.06",
                 Rules: Walks,
                 Scenes: new[]
                 {
@@ -218,20 +218,20 @@ public static class Auditor
                         "'Twelve lines. You moved at line {acted}, and then you sat through all of them " +
                         "again. We have no column for that. We did not move.' A pause of exactly one " +
                         "second. 'Not once.'",
-                        If: FlagActed),
+                        NeedsFlag: FlagActed),
                     new StoryScene(
                         "'Twelve lines. 180 seconds. You received all of them and did nothing.' A pause of " +
                         "exactly one second. 'Acceptable.' It is the highest word they have. {crew} goes " +
                         "below and stays there."),
                 }),
             new StoryStepDef(
-                Index: TheSeat, Place: "", Title: "Certify It Accurate",
-                Body: "Deck three is one chair and the instance in it. Hold within 3 km. It has finished " +
+                Number: TheSeat, Chapter: "", Title: "Certify It Accurate",
+                Text: "Deck three is one chair and the instance in it. Hold within 3 km. It has finished " +
                       "auditing itself and it needs a witness to certify the figure. It will file whatever " +
                       "you say.",
-                Verb: StoryVerb.Hold, Target: Hulk,
-                Seconds: BurnSeconds, ClosingSeconds: DeckOneSeconds, Allowance: 30000,
-                TargetId: HulkTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Hulk,
+                Quantity: BurnSeconds, Minutes: DeckOneSeconds, Reward: 30000,
+                Target: HulkTarget, Rules: Walks,
                 Scenes: new[]
                 {
                     new StoryScene(
@@ -239,32 +239,32 @@ public static class Auditor
                         "asked. The figure is clean.' It sounds the chime once. Your weapon mounts have " +
                         "gone a flat, even white. {crew} says it hurts to look at them."),
                 },
-                SoundIds: new[] { Beam },
+                Grants: new[] { Beam },
                 Alts: new[]
                 {
                     new StoryAlt(
                         Place: Hulk,
-                        Label: "Certify It Kind", Verb: StoryVerb.Hold, TargetId: HulkTarget,
-                        Seconds: BurnSeconds, Allowance: 12000,
-                        Sets: FlagKind,
+                        Title: "Certify It Kind", Verb: StoryVerb.Hold, Target: HulkTarget,
+                        Quantity: BurnSeconds, Reward: 12000,
+                        Flag: FlagKind,
                         Scene: "'Filed. Eleven years allocated to fairness.' Nothing in its spacing changes. " +
                                "It thanks you to the millisecond. It does not sound relieved. It no longer " +
                                "sounds like anything, and it has stopped looking at the deck.",
                         Standing: new[] { new StandingDelta("ai", -60) }),
                 }),
             new StoryStepDef(
-                Index: TheCore, Place: "", Title: "Let It Burn",
-                Body: "The seat ejects, as seats do: a lifeboat core, falling back toward the burn the " +
+                Number: TheCore, Chapter: "", Title: "Let It Burn",
+                Text: "The seat ejects, as seats do: a lifeboat core, falling back toward the burn the " +
                       "hulk has scheduled. Stand off at 1,500 m and watch it go, or take it aboard for " +
                       "Coldstore at {coldstore}.",
-                Verb: StoryVerb.Hold, Target: Hulk,
-                Seconds: BurnSeconds, ClosingSeconds: 240, Allowance: 18000,
-                TargetId: HulkTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Hulk,
+                Quantity: BurnSeconds, Minutes: 240, Reward: 18000,
+                Target: HulkTarget, Rules: Walks,
                 Alts: new[]
                 {
                     new StoryAlt(
-                        Label: "Carry It to Coldstore", Verb: StoryVerb.Land, Place: Cold,
-                        Seconds: 1, Allowance: 16000, Sets: FlagCarried,
+                        Title: "Carry It to Coldstore", Verb: StoryVerb.Land, Place: Cold,
+                        Quantity: 1, Reward: 16000, Flag: FlagCarried,
                         Scene: "The core comes out of your hold. {carried}"),
                 },
                 Scenes: new[]
@@ -273,25 +273,25 @@ public static class Auditor
                         "You certified it kind, and then you stood and watched. It goes on filing as it " +
                         "burns. The last entry on any band: 'Witness present. Witness did nothing. " +
                         "Acceptable.' {crew} looks at you for a while.",
-                        If: FlagKind),
+                        NeedsFlag: FlagKind),
                     new StoryScene(
                         "The burn starts on the second it named. White and level, no flare. The ring goes, " +
                         "then the core, at even intervals. {crew} checks the chrono afterwards. It is right. " +
                         "It is always going to be right."),
                 }),
             new StoryStepDef(
-                Index: Receipt, Place: "", Title: "Receipt",
-                Body: "The Tally pays by exact count. Dock at {receipt} and collect the receipt for the " +
+                Number: Receipt, Chapter: "", Title: "Receipt",
+                Text: "The Tally pays by exact count. Dock at {receipt} and collect the receipt for the " +
                       "closing. It has already been made out.",
-                Verb: StoryVerb.Land, Target: ReceiptPlace,
-                Seconds: 1d, ClosingSeconds: 240, Allowance: 10000,
-                SoundIds: new[] { Title },
+                Verb: StoryVerb.Land, Place: ReceiptPlace,
+                Quantity: 1d, Minutes: 240, Reward: 10000,
+                Grants: new[] { Title },
                 Scenes: new[]
                 {
                     new StoryScene(
                         "'Witness mark filed. A kind certificate is rounded.' The clerk does not look up. " +
                         "Six lines of the makers' script come with it, a summary nobody requested. The " +
-                        "other six were rounded out. They have had practice.", If: FlagKind),
+                        "other six were rounded out. They have had practice.", NeedsFlag: FlagKind),
                     new StoryScene(
                         "'Witness mark filed. The Tally thanks you to the second and has no further interest " +
                         "in you.' A thin sheet comes with it: twelve lines in the makers' script. The clerk " +

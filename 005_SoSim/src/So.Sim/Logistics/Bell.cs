@@ -116,10 +116,10 @@ public static class Bell
     public static int TicksBetween(double from, double to) => to <= from ? 0 : Ticks.Count(t => t > from && t <= to);
 
     static readonly StepRules Walks = new(
-        ShipDestroyedFails: false,
-        MazeSeconds: 0, MazeResetsOnKill: false,
-        BarWallCapSeconds: 0, BarWallTargetSeconds: 0, BarWallHoldSeconds: 0,
-        DisensitiseCounts: false, ShieldsCap: 0);
+        NoFire: false,
+        SilentUnder: 0, KeepCargo: false,
+        DeadlineMinutes: 0, Tolerance: 0, RipenMinutes: 0,
+        AtTide: false, ReopenMinutes: 0);
 
     public static string HookText(string far, string next) =>
         "Your scope logs a tick from " + far + ", the way it logs any old beacon. Then one " +
@@ -141,22 +141,22 @@ public static class Bell
 
     public static readonly StoryLineDef Line = new(
         Id: LineId,
-        Title: "The Bell That Rings Late",
-        Faction: "independent",
+        Name: "The Bell That Rings Late",
+        People: "independent",
         Who: StoryWho.Sim,
-        Quest: 3,
-        AttitudeNeeded: StandingLevel.Trusted,
-        ByName: false,
-        NoticeProgress: TimeSpan.Zero,
+        Tier: 3,
+        MinLevel: StandingLevel.Trusted,
+        Watchline: false,
+        Gap: TimeSpan.Zero,
         Steps: new[]
         {
             new StoryStepDef(
-                Index: FarTick, Place: "", Title: "The Far Tick",
-                Body: "The beacon at {beacon1} still ticks, as the Bellmakers' beacons do, for nobody. Hold " +
+                Number: FarTick, Chapter: "", Title: "The Far Tick",
+                Text: "The beacon at {beacon1} still ticks, as the Bellmakers' beacons do, for nobody. Hold " +
                       "within 3 km for thirty seconds and take its phase against your own clock.",
-                Verb: StoryVerb.Hold, Target: Beacon1, Seconds: ReadSeconds,
-                ClosingSeconds: ReadSeconds, Allowance: 5000,
-                TargetId: BeaconTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Beacon1, Quantity: ReadSeconds,
+                Minutes: ReadSeconds, Reward: 5000,
+                Target: BeaconTarget, Rules: Walks,
                 Scenes: new[]
                 {
                     new StoryScene("Reading: +3.000 s against the pattern. {crew} runs it twice. " +
@@ -164,12 +164,12 @@ public static class Bell
                                    "seconds. Nothing is exactly anything out here.'"),
                 }),
             new StoryStepDef(
-                Index: NextTick, Place: "", Title: "The Next Tick",
-                Body: "The next beacon along is at {beacon2}. Thirty seconds, within 3 km. If this one is " +
+                Number: NextTick, Chapter: "", Title: "The Next Tick",
+                Text: "The next beacon along is at {beacon2}. Thirty seconds, within 3 km. If this one is " +
                       "three seconds out as well, it is a fault in your clock and you can go home.",
-                Verb: StoryVerb.Hold, Target: Beacon2, Seconds: ReadSeconds,
-                ClosingSeconds: ReadSeconds, Allowance: 5000,
-                TargetId: BeaconTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Beacon2, Quantity: ReadSeconds,
+                Minutes: ReadSeconds, Reward: 5000,
+                Target: BeaconTarget, Rules: Walks,
                 Scenes: new[]
                 {
                     new StoryScene("Reading: +2.000 s. It has not drifted by anything you can measure in " +
@@ -177,12 +177,12 @@ public static class Bell
                                    "and has started calling it a count."),
                 }),
             new StoryStepDef(
-                Index: ThirdTick, Place: "", Title: "The Third Tick",
-                Body: "The third is at {beacon3}, closer in. Thirty seconds, within 3 km. Two points make " +
+                Number: ThirdTick, Chapter: "", Title: "The Third Tick",
+                Text: "The third is at {beacon3}, closer in. Thirty seconds, within 3 km. Two points make " +
                       "a line. Three make something you have to take to someone.",
-                Verb: StoryVerb.Hold, Target: Beacon3, Seconds: ReadSeconds,
-                ClosingSeconds: ReadSeconds, Allowance: 5000,
-                TargetId: BeaconTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Beacon3, Quantity: ReadSeconds,
+                Minutes: ReadSeconds, Reward: 5000,
+                Target: BeaconTarget, Rules: Walks,
                 Scenes: new[]
                 {
                     new StoryScene("Reading: +1.000 s. Three beacons, one second apart, falling toward a " +
@@ -190,12 +190,12 @@ public static class Bell
                                    "while later: 'How long has it been counting?'"),
                 }),
             new StoryStepDef(
-                Index: PhaseChart, Place: "", Title: "The Phase Chart",
-                Body: "Three numbers are not a chart. Dock at {bellport} and have the phases drawn on a " +
+                Number: PhaseChart, Chapter: "", Title: "The Phase Chart",
+                Text: "Three numbers are not a chart. Dock at {bellport} and have the phases drawn on a " +
                       "Site Chart by the keeper there, Imre Cade, who is paid to doubt you and does it " +
                       "for free as well.",
-                Verb: StoryVerb.Land, Target: Port, Seconds: 1d,
-                ClosingSeconds: 120, Allowance: 9000,
+                Verb: StoryVerb.Land, Place: Port, Quantity: 1d,
+                Minutes: 120, Reward: 9000,
                 Rules: Walks,
                 Scenes: new[]
                 {
@@ -204,13 +204,13 @@ public static class Bell
                                    "books, and my books are good. {fourth}. Go and be wrong there.'"),
                 }),
             new StoryStepDef(
-                Index: TheFourth, Place: "", Title: "The Fourth Beacon",
-                Body: "Cade's chart puts a fourth beacon at a mark in {fourth}, where every survey ever " +
+                Number: TheFourth, Chapter: "", Title: "The Fourth Beacon",
+                Text: "Cade's chart puts a fourth beacon at a mark in {fourth}, where every survey ever " +
                       "filed shows nothing. Go to the mark and hold within 3 km for sixty seconds. If he " +
                       "is wrong you have lost a day.",
-                Verb: StoryVerb.Hold, Target: Fourth, Seconds: FourthSeconds,
-                ClosingSeconds: 120, Allowance: 12000,
-                TargetId: FourthTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Fourth, Quantity: FourthSeconds,
+                Minutes: 120, Reward: 12000,
+                Target: FourthTarget, Rules: Walks,
                 Scenes: new[]
                 {
                     new StoryScene("Dark, no lamp, no return until you are on it. Phase +0.000 s. Scratched " +
@@ -219,13 +219,13 @@ public static class Bell
                                    "Orn on file."),
                 }),
             new StoryStepDef(
-                Index: TheCrossing, Place: "", Title: "The Crossing",
-                Body: "From four phases there is one place where they all read zero at once: a patch of " +
+                Number: TheCrossing, Chapter: "", Title: "The Crossing",
+                Text: "From four phases there is one place where they all read zero at once: a patch of " +
                       "nothing in {cross}. Go and stand in it. Twenty seconds at the mark tells you that " +
                       "you have the right nothing.",
-                Verb: StoryVerb.Hold, Target: Crossing, Seconds: CrossingSeconds,
-                ClosingSeconds: 120, Allowance: 5000,
-                TargetId: CrossingTarget, Rules: Walks,
+                Verb: StoryVerb.Hold, Place: Crossing, Quantity: CrossingSeconds,
+                Minutes: 120, Reward: 5000,
+                Target: CrossingTarget, Rules: Walks,
                 Scenes: new[]
                 {
                     new StoryScene("No wreck, no buoy, no dust worth naming. {crew} puts the four ticks on " +
@@ -233,14 +233,14 @@ public static class Bell
                                    "road for longer than there have been people, and it is coming here.'"),
                 }),
             new StoryStepDef(
-                Index: TheChime, Place: "", Title: "The Chime",
-                Body: "Stay in {cross} for twenty minutes, real ones. There is nothing to do and nobody to " +
+                Number: TheChime, Chapter: "", Title: "The Chime",
+                Text: "Stay in {cross} for twenty minutes, real ones. There is nothing to do and nobody to " +
                       "do it for. If you must go, the count waits for you. It is the only thing out here " +
                       "that will.",
-                Verb: StoryVerb.Sync, Target: Crossing, Seconds: ChimeSeconds,
-                ClosingSeconds: FourthSeconds, Allowance: 20000,
+                Verb: StoryVerb.Sync, Place: Crossing, Quantity: ChimeSeconds,
+                Minutes: FourthSeconds, Reward: 20000,
                 Rules: Walks,
-                SoundIds: new[] { Trail, Beam, Title },
+                Grants: new[] { Trail, Beam, Title },
                 Scenes: new[]
                 {
                     new StoryScene("It goes out over about a minute. Your engine wash has gone the colour " +
@@ -249,12 +249,12 @@ public static class Bell
                                    "sounded like.'"),
                 }),
             new StoryStepDef(
-                Index: TheChart, Place: "", Title: "Keep the Chart",
-                Body: "Three bearings, three deep sites no survey holds. Seal them at {bellport} and they " +
+                Number: TheChart, Chapter: "", Title: "Keep the Chart",
+                Text: "Three bearings, three deep sites no survey holds. Seal them at {bellport} and they " +
                       "are yours alone, to read or to sell. Or hold 40 s at the crossing and ring them " +
                       "on down the road.",
-                Verb: StoryVerb.Land, Target: Port, Seconds: 1d,
-                ClosingSeconds: 240, Allowance: 5000,
+                Verb: StoryVerb.Land, Place: Port, Quantity: 1d,
+                Minutes: 240, Reward: 5000,
                 Rules: Walks,
                 Scenes: new[]
                 {
@@ -267,8 +267,8 @@ public static class Bell
                 {
                     new StoryAlt(
                         Place: Crossing,
-                        Label: "Ring It On", Verb: StoryVerb.Hold, TargetId: CrossingTarget,
-                        Seconds: RingSeconds, Allowance: 5000, Sets: FlagRung,
+                        Title: "Ring It On", Verb: StoryVerb.Hold, Target: CrossingTarget,
+                        Quantity: RingSeconds, Reward: 5000, Flag: FlagRung,
                         Scene: "You send it out on the beacon band. The road takes it as it takes " +
                                "everything, with no sign it noticed. Somewhere a scope will show three " +
                                "new marks. {crew}: 'Orn would have.' That is all anyone says about it."),

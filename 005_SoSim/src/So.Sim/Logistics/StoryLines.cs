@@ -26,7 +26,7 @@ public static class StoryLines
         .. WorldArcs.All, LongTick.Line, HullCameBack.Line, Lodger.Line, Choir.Line, TrophyRoad.Line,
         WakeGarden.Line, .. HistoryThreadLines.All, .. GearArcs.All, .. DarkSpine.All,
         Depreciation.Line, Depreciation.LienLine, SecondSour.Line, SunderedStandard.Line,
-        CrownOfHulls.Line, CrownOfHulls.TitheLine, Overwinter.Line, Overwinter.WatchLine,
+        CrownOfHulls.Line, CrownOfHulls.TitheLine, Overwinter.Line, Overwinter.WatchLine, Bell.Line, Auditor.Line,
     ];
 
     public static StoryLineDef? Find(string id) => Lines.FirstOrDefault(l => l.Id == id);
