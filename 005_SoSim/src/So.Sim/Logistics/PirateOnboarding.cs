@@ -38,29 +38,29 @@ public static class PirateOnboarding
         [
             // Step 1: carry a sealed box to the den without being stopped.
             new StoryStepDef(TestRun, "", "The Test Run", Verb: StoryVerb.Light,
-                Target: Den, Params: 1, PayBase: 40, Deadline: 4000,
-                Carry: "keep.unmarked_box",
-                Narrative: "DRAFT. A box with a seal nobody here will admit to. " +
+                Place: Den, Quantity: 1, Minutes: 40, Reward: 4000,
+                Cargo: "keep.unmarked_box",
+                Text: "DRAFT. A box with a seal nobody here will admit to. " +
                     "\"Take it to the den named. Do not open it, do not lose it, do not get stopped with it. We only want to see if you come back.\"",
-                Rules: new StepRules(Contraband: true)),
+                Rules: new StepRules(KeepCargo: true)),
             // Step 2: sell the gang's stims to a fence in law space.
             new StoryStepDef(FenceJob, "", "The Fence Job", Verb: StoryVerb.Light,
-                Target: "lawfence", Params: 2, PayBase: 40, Deadline: 6000,
-                Carry: "good.banned_stims",
-                Narrative: "DRAFT. Two tonnes of what the gang calls medicine, for a counter in law space. " +
+                Place: "lawfence", Quantity: 2, Minutes: 40, Reward: 6000,
+                Cargo: "good.banned_stims",
+                Text: "DRAFT. Two tonnes of what the gang calls medicine, for a counter in law space. " +
                     "\"The fence pays. You hand the money over. Count it in front of us.\"",
-                Rules: new StepRules(Contraband: true)),
+                Rules: new StepRules(KeepCargo: true)),
             // Step 3: the hijack.
             new StoryStepDef(Hijack, "", "The Hijack", Verb: StoryVerb.Hijack,
-                Target: Prey, Params: 1, PayBase: 60, Deadline: 12000,
-                Subject: HijackTarget,
-                Narrative: "DRAFT. \"{freighter} runs the lane named, heavy and slow. " +
+                Place: Prey, Quantity: 1, Minutes: 60, Reward: 12000,
+                Target: HijackTarget,
+                Text: "DRAFT. \"{freighter} runs the lane named, heavy and slow. " +
                     "Cut her drive. Board her. Bring her home to us under your own crew. " +
                     "What happens to hers is your business.\""),
             // Step 4: the gang's colours go on the hull.
             new StoryStepDef(Mark, "", "The Mark", Verb: StoryVerb.Encounter,
-                Target: Base, Params: 1, PayBase: 20, Deadline: 8000,
-                Narrative: "DRAFT. \"Come back to the base. We have something for your hull, " +
+                Place: Base, Quantity: 1, Minutes: 20, Reward: 8000,
+                Text: "DRAFT. \"Come back to the base. We have something for your hull, " +
                     "and you will not be able to take it off.\"",
                 Scenes:
                 [
@@ -68,7 +68,7 @@ public static class PirateOnboarding
                         "a debt mark over a broken seal. Every law picket from here to Sol will " +
                         "read it. So will everyone they protect.")
                 ],
-                Markings: [ColoursTitle, ColoursEmblem])
+                Grants: [ColoursTitle, ColoursEmblem])
         ],
         null, false, true, default, 0, null, default, false);
 }

@@ -65,8 +65,8 @@ public static class SaltmarshPaper
                 "The Saltmarsh Co-op hauls brine salt from Pickle Jar, a moon past the core. " +
                 "Its haulers come back light, or not at all. Take pump parts out to the pans " +
                 "and look around.",
-                Verb: StoryVerb.Light, Target: Jar, Params: 4, PayBase: 30, Deadline: 3000,
-                Carry: PartsOut, Rules: new StepRules(Contraband: true),
+                Verb: StoryVerb.Light, Place: Jar, Quantity: 4, Minutes: 30, Reward: 3000,
+                Cargo: PartsOut, Rules: new StepRules(KeepCargo: true),
                 Scenes:
                 [
                     new StoryScene("The pan crews unload in silence and do not meet your eye. A " +
@@ -74,8 +74,8 @@ public static class SaltmarshPaper
                 ]),
             new StoryStepDef(2, "The Run", "Short Barrels",
                 "Scan the brine pans. The co-op's count says every barrel leaves the moon full.",
-                Verb: StoryVerb.Scan, Target: Pans, Params: 30, PayBase: 30, Deadline: 3500,
-                Subject: "body",
+                Verb: StoryVerb.Scan, Place: Pans, Quantity: 30, Minutes: 30, Reward: 3500,
+                Target: "body",
                 Scenes:
                 [
                     new StoryScene("Every barrel is a tenth short. The tenth is skimmed at the " +
@@ -84,8 +84,8 @@ public static class SaltmarshPaper
             new StoryStepDef(3, "The Run", "Salt Home",
                 "Carry this season's salt back to Saltmarsh. Whatever was skimmed, the rest " +
                 "still has to get home.",
-                Verb: StoryVerb.Light, Target: Saltmarsh, Params: 6, PayBase: 40, Deadline: 4000,
-                Carry: SaltHome, Rules: new StepRules(Contraband: true),
+                Verb: StoryVerb.Light, Place: Saltmarsh, Quantity: 6, Minutes: 40, Reward: 4000,
+                Cargo: SaltHome, Rules: new StepRules(KeepCargo: true),
                 Scenes:
                 [
                     new StoryScene("The co-op weighs your load twice. It comes up a tenth short, " +
@@ -95,12 +95,12 @@ public static class SaltmarshPaper
             new StoryStepDef(4, "The Run", "The Hauler",
                 "The co-op's hauler runs the salt road to Pickle Jar. The last one did not " +
                 "arrive. Fly with this one.",
-                Verb: StoryVerb.Shadow, Target: Jar, Params: 1, PayBase: 45, Deadline: 5000),
+                Verb: StoryVerb.Shadow, Place: Jar, Quantity: 1, Minutes: 45, Reward: 5000),
             new StoryStepDef(5, "The Collector", "The Collector",
                 "The Tithers collector at Pickle Jar wants to meet the pilot who keeps flying " +
                 "the co-op's run. Go. Do not fire. He wants to see if you will.",
-                Verb: StoryVerb.Encounter, Target: JarSystem, Params: 1, PayBase: 30, Deadline: 4000,
-                Rules: new(PiratesIgnore: true),
+                Verb: StoryVerb.Encounter, Place: JarSystem, Quantity: 1, Minutes: 30, Reward: 4000,
+                Rules: new(NoFire: true),
                 Scenes:
                 [
                     new StoryScene("He is younger than you expected, and very calm. He names his " +
@@ -110,7 +110,7 @@ public static class SaltmarshPaper
             new StoryStepDef(TheChoice, "The Collector", "Put Them Down",
                 "Pay him, put down his crew at the pans, or carry him a cut in gin and make it " +
                 "a contract. The co-op will live under whatever you choose.",
-                Verb: StoryVerb.Combat, Target: JarSystem, Params: 3, PayBase: 60, Deadline: 7000,
+                Verb: StoryVerb.Combat, Place: JarSystem, Quantity: 3, Minutes: 60, Reward: 7000,
                 Scenes:
                 [
                     new StoryScene("His crew die at the pans. He does not; he was never there. " +
@@ -136,16 +136,16 @@ public static class SaltmarshPaper
             new StoryStepDef(7, "The Paper", "Saltmarsh Paper",
                 "Go back to the co-op's table at Saltmarsh. They will write down what you did, " +
                 "and live under it.",
-                Verb: StoryVerb.Encounter, Target: Saltmarsh, Params: 1, PayBase: 45, Deadline: 9000,
+                Verb: StoryVerb.Encounter, Place: Saltmarsh, Quantity: 1, Minutes: 45, Reward: 9000,
                 Scenes:
                 [
                     new StoryScene("The co-op writes the tithe into its books as a cost of doing " +
                         "business. It has a line of its own now. Nobody at the table thanks you.",
-                        Flag: FlagPaid),
+                        NeedsFlag: FlagPaid),
                     new StoryScene("The co-op pins the paper to the wall: a cut in gin, every " +
                         "season. The old woman crosses out her tenth and writes a new number " +
                         "under it.",
-                        Flag: FlagBrokered),
+                        NeedsFlag: FlagBrokered),
                     new StoryScene("The co-op pays its haulers danger money now, and buries the " +
                         "ones it cannot pay. The old woman draws a line under the tenth. The run " +
                         "remembers who started this.")
