@@ -27,7 +27,7 @@ public static class StoryLines
         WakeGarden.Line, .. HistoryThreadLines.All, .. GearArcs.All, .. DarkSpine.All,
         Depreciation.Line, Depreciation.LienLine, SecondSour.Line, SunderedStandard.Line,
         CrownOfHulls.Line, CrownOfHulls.TitheLine, Overwinter.Line, Overwinter.WatchLine, Bell.Line, Auditor.Line,
-        PirateOnboarding.Line, SaltmarshPaper.Line,
+        PirateOnboarding.Line, SaltmarshPaper.Line, Unsated.Line,
     ];
 
     public static StoryLineDef? Find(string id) => Lines.FirstOrDefault(l => l.Id == id);

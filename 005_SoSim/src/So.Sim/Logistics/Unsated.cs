@@ -309,12 +309,12 @@ public static class Unsated
 
     /// <summary>A kill site: hold and hear the station's logs, or burn what it left.</summary>
     static StoryStepDef KillSite(int step, string title, string text, string place, string listened, string burned) =>
-        new(step, "The Trail", title, text, (StoryVerb)StoryVerbs.Hold, place, ListenSeconds, repeatsEvery: 30,
-            paySim: 22_000, target: "body", rules: Moves)
+        new(step, "The Trail", title, text, StoryVerb.Hold, place, ListenSeconds, Minutes: 30,
+            Reward: 22_000, Target: "body", Rules: Moves)
         {
             Alts = new[]
             {
-                new StoryAlt(place, "Burn What It Left", (StoryVerb)StoryVerbs.Hold, BurnSeconds, paySim: 16_000, target: "body", setFlag: null, scene: burned),
+                new StoryAlt(place, "Burn What It Left", StoryVerb.Hold, BurnSeconds, Reward: 16_000, Target: "body", Flag: null, Scene: burned),
             },
             Scenes = [new StoryScene(listened)],
         };
@@ -339,11 +339,11 @@ public static class Unsated
         TimeSpan.Zero,
         new StoryStepDef[]
         {
-            new(1, "The Trail", "What Is Left of the Herd", "The grazers on the chart at {herd} did not leave. Hold on their ground and read what is there. Take their glands if you can stomach it: Interact, slow, alongside.", (StoryVerb)StoryVerbs.Hold, Herd, HerdSeconds, repeatsEvery: 15, paySim: 12_000, target: HerdTarget, rules: Moves)
+            new(1, "The Trail", "What Is Left of the Herd", "The grazers on the chart at {herd} did not leave. Hold on their ground and read what is there. Take their glands if you can stomach it: Interact, slow, alongside.", StoryVerb.Hold, Herd, HerdSeconds, Minutes: 15, Reward: 12_000, Target: HerdTarget, Rules: Moves)
             {
                 Scenes = [new StoryScene("Every one of them is hollow. It takes everything but the glands, which it leaves in place, in a row, like the bones of something eaten by someone with manners. {crew} asks if you want the lights on. You say no.")],
             },
-            new(2, "The Trail", "The Station That Stopped Answering", "{colony} has stopped answering. Hold off it and read its logs. Do not dock. Anything in there that calls you by name is not who you think.", (StoryVerb)StoryVerbs.Hold, Colony, ColonySeconds, repeatsEvery: LureSeconds, paySim: 18_000, target: "body", rules: Moves)
+            new(2, "The Trail", "The Station That Stopped Answering", "{colony} has stopped answering. Hold off it and read its logs. Do not dock. Anything in there that calls you by name is not who you think.", StoryVerb.Hold, Colony, ColonySeconds, Minutes: LureSeconds, Reward: 18_000, Target: "body", Rules: Moves)
             {
                 Scenes = [new StoryScene("You close the channel. The voice goes on for a few seconds after, the way it should not be able to. The Tidepool envoy, warmly: 'We hear it too. It is very good, is it not? It was never meant to get out. We are so sorry.'")],
             },
@@ -356,22 +356,22 @@ public static class Unsated
             KillSite(5, "Ships Are Lit Rooms", "The last, at {kill3}. There was a freighter at its dock. After this you stop following it and bring it to you. Hear what they worked out, or burn it.", Kill3,
                 "It has been going room to room. You look at the plan of your own ship on the wall of the galley, every room lit, a small warm thing in each. {crew} sees you looking. Neither of you goes to bed.",
                 "Nothing in this station knows your name now. Something somewhere still knows what a ship is, but it will have to go looking for the warm parts. In your log, where the names should be, there is only a count."),
-            new(6, "The Bait", "Lantern Cargo", "It will not come for a hail. Render 20 grazer glands at a workshop (the recipe is in your hold; the herd at {herd} has the glands), and bring the lantern cargo to the envoy at {port}.", (StoryVerb)StoryVerbs.Interact, Port, 1, repeatsEvery: 25, paySim: 8_000, target: null, rules: Moves)
+            new(6, "The Bait", "Lantern Cargo", "It will not come for a hail. Render 20 grazer glands at a workshop (the recipe is in your hold; the herd at {herd} has the glands), and bring the lantern cargo to the envoy at {port}.", StoryVerb.Interact, Port, 1, Minutes: 25, Reward: 8_000, Target: null, Rules: Moves)
             {
                 Scenes = [new StoryScene("The envoy tastes the crate through the seal, at arm's length. 'Yes. We bred it to come to this. It cannot not. Take it to {herd} at low water and put it over the side. You will want to have had a meal.'")],
             },
-            new(7, "The Hunt", "Low Water", "Be at {herd} at low water with the lantern cargo aboard. It comes up the tide to the light and climbs on. Turrets when it opens. Bring company if you have any.", (StoryVerb)StoryVerbs.Begin, Bait, 4, repeatsEvery: 45, paySim: 35_000, target: StoryVerbs.WindowTarget(TidePeriodSeconds, TideLowSeconds), rules: Moves),
-            new(8, "The Hunt", "Kill It", "It lies curled round the sac at {herd}, looking at you. Finish it (bounty, {port}). Cut the sac loose (the breeders, {moot}). Or let it feed at {outpost} and sell what you learn ({buyer}).", (StoryVerb)StoryVerbs.Begin, SacKill, 1, repeatsEvery: LureSeconds, paySim: BountyPay, target: null, rules: Moves)
+            new(7, "The Hunt", "Low Water", "Be at {herd} at low water with the lantern cargo aboard. It comes up the tide to the light and climbs on. Turrets when it opens. Bring company if you have any.", StoryVerb.Begin, Bait, 4, Minutes: 45, Reward: 35_000, Target: StoryVerbs.WindowTarget(TidePeriodSeconds, TideLowSeconds), Rules: Moves),
+            new(8, "The Hunt", "Kill It", "It lies curled round the sac at {herd}, looking at you. Finish it (bounty, {port}). Cut the sac loose (the breeders, {moot}). Or let it feed at {outpost} and sell what you learn ({buyer}).", StoryVerb.Begin, SacKill, 1, Minutes: LureSeconds, Reward: BountyPay, Target: null, Rules: Moves)
             {
                 Alts = new[]
                 {
-                    new StoryAlt(SacCut, "Capture the Sac", (StoryVerb)StoryVerbs.Hold, 45, paySim: 130_000, target: SacTarget, setFlag: FlagCaptured, scene: "The breeders open the crate through a membrane, warm and many. 'Oh, it has kept so much. We forgive it. We will breed it again with improvements.' A small thing is left in your hold. It is hungry. It is yours.", standing: null, items: new[] { Pup }),
-                    new StoryAlt(Outpost, "Feed It", (StoryVerb)StoryVerbs.Hold, FeedSeconds, paySim: 150_000, target: "body", setFlag: FlagFed, scene: "The buyer reads your log with its skin running Twice Red. How it opens. How it learns. It pays fast. 'This one will know it is being hunted,' it says. The Ossari have stopped feeding you first.",
-                        standing: new[] { new StandingDelta("organic", FeedOssari), new StandingDelta("glints", FeedGlints) }),
+                    new StoryAlt(SacCut, "Capture the Sac", StoryVerb.Hold, 45, Reward: 130_000, Target: SacTarget, Flag: FlagCaptured, Scene: "The breeders open the crate through a membrane, warm and many. 'Oh, it has kept so much. We forgive it. We will breed it again with improvements.' A small thing is left in your hold. It is hungry. It is yours.", Standing: null, Grants: new[] { Pup }),
+                    new StoryAlt(Outpost, "Feed It", StoryVerb.Hold, FeedSeconds, Reward: 150_000, Target: "body", Flag: FlagFed, Scene: "The buyer reads your log with its skin running Twice Red. How it opens. How it learns. It pays fast. 'This one will know it is being hunted,' it says. The Ossari have stopped feeding you first.",
+                        Standing: new[] { new StandingDelta("organic", FeedOssari), new StandingDelta("glints", FeedGlints) }),
                 },
                 Scenes = [new StoryScene("The envoy pays you first, then feeds you, and it is very good. It tastes the end of it on you, at arm's length, gently. 'We are so grateful. We have kept what it learned, of course.'")],
             },
-            new(NextTime, "", "We Will Do Better Next Time", "The bounty board has already taken its notice down. The envoy at {port} has something for you to carry, and something to say.", (StoryVerb)StoryVerbs.Interact, Port, seconds: 1, repeatsEvery: 10, paySim: 5_000, null, null, null, null, null, null,
+            new(NextTime, "", "We Will Do Better Next Time", "The bounty board has already taken its notice down. The envoy at {port} has something for you to carry, and something to say.", StoryVerb.Interact, Port, Quantity: 1, Minutes: 10, Reward: 5_000, null, null, null, null, null, null,
                 [
                     new StoryScene("A rib of it, in a case, a bone arch for a wall. 'We will do better next time,' the envoy says. It means this as a comfort. The etching on your hull will not come off. In a month, someone at Tidepool will want a word.", FlagCaptured),
                     new StoryScene("The Ossari send the rib with no note, by a stranger, and do not meet you. The etching on your hull will not come off. The Glints have a colour for you. Somewhere on an empty outpost it is still eating.", FlagFed),

@@ -13,4 +13,4 @@ public enum StoryVerb : ulong { Deliver = 1, Visit = 1 << 1, Bounty = 1 << 2, Sc
     Standard = 1UL << 40, Share = 1UL << 41, Shadow = 1UL << 42, Refine = 1UL << 43,
     OpenMarket = 1UL << 44, Load = 1UL << 45, Hover = 1UL << 46, Hijack = 1UL << 47,
     Feel = 1UL << 48, Destroy = 1UL << 49, CrownInterior = 1UL << 50, Craft = 1UL << 51,
-    Combat = 1UL << 52, Collect = 1UL << 53, Board = 1UL << 54 }
+    Combat = 1UL << 52, Collect = 1UL << 53, Board = 1UL << 54, Interact = 1UL << 55, Begin = 1UL << 56 }
