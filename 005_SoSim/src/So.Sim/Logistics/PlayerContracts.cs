@@ -24,24 +24,24 @@ public static class PlayerContracts
     /// deposit.</summary>
     public static JobOffer OfferOf(DeliveryContract c, Func<string, double> unitTonnes, long now) =>
         new(Id: JobId(c.Id), Kind: JobKindOf(c.Kind),
-            BodySys: c.System,
-            BodyId: c.Body,
-            FromSys: c.Kind == ContractKind.Bounty ? c.System : c.ToSystem,
-            FromBody: c.Kind switch
+            IssuerSystem: c.System,
+            IssuerBody: c.Body,
+            TargetSystem: c.Kind == ContractKind.Bounty ? c.System : c.ToSystem,
+            TargetBody: c.Kind switch
             {
                 ContractKind.Hunter => 0u,
                 ContractKind.Bounty => c.Body,
                 _ => c.ToBody
             },
             Item: c.Kind is ContractKind.Hunter or ContractKind.Bounty ? c.TargetName : c.Item,
-            Tonnes: c.Kind == ContractKind.Delivery ? Math.Round(Tonnes(c, unitTonnes), 3)
+            Quantity: c.Kind == ContractKind.Delivery ? Math.Round(Tonnes(c, unitTonnes), 3)
                 : c.Kind == ContractKind.Supply ? c.Quantity : 1,
             Reward: c.Reward,
             Deposit: c.Kind == ContractKind.Delivery ? MarketRules.ContractDeposit(c.Reward) : 0,
-            DurationMin: Math.Max(1, (c.Ends - now) / 60.0),
-            Credits: 0, ReferenceCredits: 0, PayMultiplier: 1,
+            PlannerMinutes: Math.Max(1, (c.Ends - now) / 60.0),
+            Urgency: 0, Danger: 0, PartySize: 1,
             Window: JobBoards.WindowAt(now),
-            PatronId: "independent", PatronStanding: 0, PatronMultiplier: 0, Tier: 1);
+            Faction: "independent", SiteX: 0, SiteY: 0, Tier: 1);
 
     public static string JobId(Guid contract) => IdPrefix + contract.ToString("N");
 

@@ -27,7 +27,7 @@ public static class StoryLines
         WakeGarden.Line, .. HistoryThreadLines.All, .. GearArcs.All, .. DarkSpine.All,
         Depreciation.Line, Depreciation.LienLine, SecondSour.Line, SunderedStandard.Line,
         CrownOfHulls.Line, CrownOfHulls.TitheLine, Overwinter.Line, Overwinter.WatchLine, Bell.Line, Auditor.Line,
-        PirateOnboarding.Line, SaltmarshPaper.Line, Unsated.Line,
+        PirateOnboarding.Line, SaltmarshPaper.Line, Unsated.Line, Unshared.Line,
     ];
 
     public static StoryLineDef? Find(string id) => Lines.FirstOrDefault(l => l.Id == id);
