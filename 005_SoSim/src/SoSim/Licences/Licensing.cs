@@ -322,8 +322,8 @@ public static class Licensing
                 "", 0, HullFamily.None, hull.Tier, 0, 0, hull.Faction));
         if (language != null && HullPeople(hull) is var people && people != language.PilotOrigin
             && language.BandIn(people) is { } band)
-            rows.Add(new ReadyRow(ReadyRowKind.Language, band >= LanguageBand.Communicable,
-                people, 0, HullFamily.None, hull.Tier, (long)band, (long)LanguageBand.Communicable));
+            rows.Add(new ReadyRow(ReadyRowKind.Language, band >= LanguageBand.Working,
+                people, 0, HullFamily.None, hull.Tier, (long)band, (long)LanguageBand.Working));
         return rows;
     }
 
