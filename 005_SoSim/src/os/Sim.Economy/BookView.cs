@@ -26,7 +26,7 @@ public sealed class BookView : IStorageView, IHoldings
 
     /// <summary>Adapts SharedStorage.Stored — a living group's stock on a body: its holdings in
     ///          the body's storage pocket, freight weighed, cr fenced out of the mass.</summary>
-    public double StorageTonnes(Guid owner, uint system, uint body) => Book.All.Where(x => x.Pocket == Pocket.Storage(owner, system, body) && x.Item != "cr").Sum(x => x.Qty * _unitTonnes(x.Item));
+    public double StorageTonnes(Guid owner, uint system, uint body) => Book.All.Where(x => x.Pocket == Pocket.Storage(owner, system, body) && x.Item != "cr").Sum(x => x.Amount * _unitTonnes(x.Item));
 
     //============================================================================
 

@@ -10,14 +10,6 @@ public class ExchangeTests
     private static readonly Guid Seller = new("00000000-0000-0000-0000-0000000000a1");
     private static readonly Guid Buyer = new("00000000-0000-0000-0000-0000000000b2");
 
-    /// <summary>The book seen as the exchange's storage view: goods in storage weigh a tonne a unit.</summary>
-    private sealed class View(Book book) : IStorageView
-    {
-        public double Has(Pocket p, string item) => book.Has(p, item);
-        public double StorageTonnes(Guid owner, uint system, uint body) =>
-            book.All.Where(h => h.Pocket == Pocket.Storage(owner, system, body) && h.Item != Book.Credits).Sum(h => h.Amount);
-    }
-
     private static EconomyCatalog Economy() =>
         CatalogSet.From(CatalogFiles.Create(1, "test", [new("economy.json", Encoding.UTF8.GetBytes("""
             {
@@ -32,7 +24,7 @@ public class ExchangeTests
             }
             """))])).Get(EconomyCatalog.Part);
 
-    private static (Exchange Exchange, Book Book, View View) Market()
+    private static (Exchange Exchange, Book Book, BookView View) Market()
     {
         var book = new Book();
         var seed = new Plan()
@@ -40,7 +32,7 @@ public class ExchangeTests
             .Money(Pocket.Npc(Sys, Body), Pocket.Bank(Buyer), 500, "seed")
             .Goods(Pocket.Npc(Sys, Body), Pocket.Storage(Seller, Sys, Body), "ore.iron", 10, "seed");
         Assert.True(book.TryApply(seed));
-        return (new Exchange(_ => 1, Economy().SaleFee), book, new View(book));
+        return (new Exchange(_ => 1, Economy().SaleFee), book, new BookView(book, _ => 1));
     }
 
     private static void Commit(Exchange x, Book book, Outcome o)
