@@ -1,3 +1,3 @@
 namespace So.Sim.Economy;
 
-public enum CommodityKind : byte { Ore, Ice, Scrap, Good }
+public enum CommodityKind : byte { Ore, Ice, Scrap, Good, CorePart, ShipPart, Fuel }

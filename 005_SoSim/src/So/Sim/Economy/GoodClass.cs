@@ -1,3 +1,3 @@
 namespace So.Sim.Economy;
 
-public enum GoodClass : byte { None, Basic, Manufactured, Regional, Contraband, Consumer, Processed }
+public enum GoodClass : byte { None, Basic, Manufactured, Regional, Contraband, Consumer, Processed, Normal, Premium }

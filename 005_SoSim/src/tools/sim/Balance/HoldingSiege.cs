@@ -85,7 +85,7 @@ public static class HoldingSiege {
                 continue;
             var step = SiegeStep.Step(
                 sim, holding, alive.Select(s => s.Id).ToList(), [],
-                holdingShield: 0, holdingArmour: 0, safe: false);
+                guardDps: 0, platformTracking: 0, holdFire: false);
             if (step.Damage > 0)
                 holding = Conquest.Apply(holding, new DefenceFire(step.Damage), ConquestRules.Design).Next;
             if (holding.DefencesDown)
