@@ -31,7 +31,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 		Dictionary<string, (StandingLevel Overall, bool Blocked)>? tiers = _peopleTiers;
 		string[] wars = sheet?.CivWars ?? Array.Empty<string>();
 		PilotStanding standing = new(
-			s => (tiers?.TryGetValue(s, out var t) ?? false) ? t.Overall : StandingLevel.Neutral,
+			s => (tiers?.TryGetValue(s, out var t) ?? false) ? t.Overall : StandingLevel.Listed,
 			s => (tiers?.TryGetValue(s, out var t) ?? false) && t.Blocked,
 			s => _peopleBookAt?.TryGetValue(s, out var n) ?? false)
 		{
@@ -95,7 +95,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
 				return true;
 			case SiteStorm storm:
-				_siteStorms.RemoveAll(f => f.Kind == FieldKind.Storm && f.Origin == OfSiteStorm);
+				_siteStorms.RemoveAll(f => f.Kind == FieldKind.IonStorm && f.Phenomenon == OfSiteStorm);
 				if (storm.Active && storm.SystemId == SystemId)
 				{
 					_siteStorms.Add(AnywhereSites.Storm(new Vec2(storm.X, storm.Y), storm.Radius, storm.Seed));
@@ -536,7 +536,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	/// </summary>
 	public Guid SellShipToYard(uint fleetId)
 	{
-		return ShipSale(ShipSaleCode.List, fleetId);
+		return ShipSale(ShipSaleCode.List, fleetId, 0);
 	}
 
 	// --- encounters ----------------------------------------------------------
@@ -777,7 +777,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	/// </summary>
 	public Guid ScanFauna(uint id)
 	{
-		return Scan(ScanKindCode.Fauna, id, areaSweep: false);
+		return Scan(ScanKindCode.Fauna, id);
 	}
 
 	/// <summary>
@@ -785,7 +785,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	/// </summary>
 	public Guid SweepHull()
 	{
-		return Scan(ScanKindCode.Fauna, 0, areaSweep: true);
+		return Scan(ScanKindCode.Fauna, 0);
 	}
 
 	/// <summary>
