@@ -12,14 +12,10 @@ namespace So.Client;
 /// </summary>
 internal sealed partial class Hud
 {
-    private readonly UiFont _tiny;
-
     // ------------------------------------------------------------------
     // Landing icon — a planet under a chevron.
     // Target icon — a bullseye.
     // ------------------------------------------------------------------
-    private static readonly uint PlanetFill = Theme.Rgba(48, 96, 150, 255);
-    private static readonly uint IconInk = Theme.Rgba(220, 235, 255, 255);
 
     private static void LandIcon(DrawList d, Vector2 c, float k, uint a)
     {

@@ -5,7 +5,6 @@ using So.Client.Gfx;
 using So.ClientCore;
 using So.Contracts;
 using So.Sim.Economy;
-using CT = So.Client.ClientText;
 using SUI = So.UI.Theme;
 using So.Sim.World;
 using So.UI;

@@ -346,7 +346,7 @@ internal sealed class AudioDirector : IDisposable, ISongBanSource
             var file = SfxManifest.FileIn(entry, _sfxDirs);
             if (file is not null)
             {
-                decoded = (_mixer.LoadFile(file, streaming: !entry.Loop), file);
+                decoded = (_mixer.LoadFile(file, predecode: entry.Loop), file);
                 if (decoded.Sound is null)
                     Console.WriteLine($"Sound: could not decode {file}; {key} keeps its synth");
             }

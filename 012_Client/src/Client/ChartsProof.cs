@@ -1,4 +1,3 @@
-using So.Assets.Ships;
 using So.Catalog;
 using So.Client.Gfx;
 using So.Sim;

@@ -1,5 +1,3 @@
-using So.Assets.Ships;
-using So.Assets.Ships.Paint;
 using So.Catalog;
 using So.Client.Gfx;
 using So.Sim;

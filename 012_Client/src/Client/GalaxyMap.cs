@@ -1,4 +1,3 @@
-using SDL3;
 using So.ClientCore;
 using So.Contracts;
 using So.Sim;
@@ -8,7 +7,6 @@ using So.Sim.Survey;
 using So.Sim.World;
 using So.UI;
 using System.Numerics;
-using static SDL3.SDL;
 
 namespace So.Client;
 

@@ -71,8 +71,8 @@ internal sealed partial class Hud
         {
             notes.AddRange(_tiny.Wrap(GameClient.AbandonedLine(t.Abandoned), 300 * s - pad * 2 - thumb - 10 * s));
         }
-        float btnH = withActions ? MathF.Round(bbf.LineHeight + 10 * s) : 0;
-        float rowSmall = bbf.LineHeight + 7 * s;
+        float btnH = withActions ? MathF.Round(small.LineHeight + 10 * s) : 0;
+        float rowSmall = small.LineHeight + 7 * s;
         bool gone = (t.Combat.Flags & (ShipFlags.Destroyed | ShipFlags.Disabled)) != 0;
         uint chip = t.Hostile ? Theme.Hostile : Theme.Warning;
         bool boarding = withActions && t.Combat is { Flags: var sf } &&
@@ -118,22 +118,22 @@ internal sealed partial class Hud
         string? grade = t.Grade > 0 ? "  ·  " + Loc.T(CombatGrades.NameOf(t.Grade)).ToUpperInvariant() : null;
         string dist = FormatDistance(distance);
         float distW = _tiny.Measure(dist);
-        float tail = bbf.Measure("  ·  ") + bbf.Measure(state) + (returned == null ? 0 : bbf.Measure(returned))
-            + (grade == null ? 0 : bbf.Measure(grade));
+        float tail = small.Measure("  ·  ") + small.Measure(state) + (returned == null ? 0 : small.Measure(returned))
+            + (grade == null ? 0 : small.Measure(grade));
         float nameW = MathF.Max(40 * s, r.Right - pad - distW - 8 * s - x - tail);
-        float hx = x + ui.Label(bbf, x, y, Fit(bbf, Upper(t.Name), nameW), Theme.Text);
-        hx += ui.Label(bbf, hx, y, "  ·  ", Theme.Accent);
-        hx += ui.Label(bbf, hx, y, state, gone ? Theme.TextDim : chip);
+        float hx = x + ui.Label(small, x, y, Fit(small, Upper(t.Name), nameW), Theme.Text);
+        hx += ui.Label(small, hx, y, "  ·  ", Theme.Accent);
+        hx += ui.Label(small, hx, y, state, gone ? Theme.TextDim : chip);
         if (returned != null)
         {
-            hx += ui.Label(bbf, hx, y, returned, Theme.Warning);
+            hx += ui.Label(small, hx, y, returned, Theme.Warning);
         }
         if (grade != null)
         {
-            ui.Label(bbf, hx, y, grade, t.Grade >= 3 ? Theme.Hostile : Theme.TextDim);
+            ui.Label(small, hx, y, grade, t.Grade >= 3 ? Theme.Hostile : Theme.TextDim);
         }
         ui.Label(_tiny, r.Right - pad - distW, y + 2 * s, dist, Theme.Text);
-        ui.Draw.Rect(new UiRect(x, y + bbf.LineHeight + 3 * s, r.Right - pad - x, 1), Theme.Track);
+        ui.Draw.Rect(new UiRect(x, y + small.LineHeight + 3 * s, r.Right - pad - x, 1), Theme.Track);
         y += rowSmall;
         foreach (string line in notes) { ui.Label(_tiny, x, y + (rowH - _tiny.LineHeight) / 2, line, Theme.Warning); y += rowH; }
 
@@ -251,12 +251,12 @@ internal sealed partial class Hud
                 string label = $"{GameClient.ActionText(o.Action)} {o.Percent}%";
                 if (bc.Active && bc.ActiveAction == o.Action)
                 {
-                    if (ui.Button($"card-board-{i}", slot, Loc.T("Cancel"), bbf, 4 * s, accent: Theme.Warning))
+                    if (ui.Button($"card-board-{i}", slot, Loc.T("Cancel"), small, 4 * s, accent: Theme.Warning))
                     {
                         return HudAction.BoardCancel;
                     }
                 }
-                else if (ui.Button($"card-board-{i}", slot, label, bbf,
+                else if (ui.Button($"card-board-{i}", slot, label, small,
                              4 * s, !bc.Active && bc.Blocked == BoardBlockCode.None
                                  && (o.Action != BoardActionCode.Capture || GameClient.CaptureReady(bc, abandonPick)),
                              o.Action == BoardActionCode.Capture ? Theme.Hostile : Theme.Accent))
@@ -266,13 +266,13 @@ internal sealed partial class Hud
             }
         }
         if (canScan && ui.Named(Loc.T("Scan this ship")).Button("card-scan", new UiRect(r.X + pad, actTop - reportRow - scanRow, halfW,
-                btnH), scanned ? Loc.T("Scan again") : Loc.T("Scan"), bbf, 4 * s, accent: null,
+                btnH), scanned ? Loc.T("Scan again") : Loc.T("Scan"), small, 4 * s, accent: null,
                 enabled: scanProgress == null))
         {
             return HudAction.ScanShip;
         }
         if (canLock && canScan && ui.Named(Loc.T("Lock or unlock this ship as an extra target")).Button("card-lock",
-                new UiRect(r.X + pad + halfW + 10 * s, actTop - reportRow - scanRow, halfW, btnH), Loc.T("Lock"), bbf, 4 * s))
+                new UiRect(r.X + pad + halfW + 10 * s, actTop - reportRow - scanRow, halfW, btnH), Loc.T("Lock"), small, 4 * s))
         {
             return HudAction.Lock;
         }
@@ -280,44 +280,44 @@ internal sealed partial class Hud
         if (canIntrude && ui.Named(Loc.T("Run the Intrusion Suite on this ship: one of its systems offline, if your "
                                            + "strength beats its security"))
                 .Button("card-intrude", new UiRect(r.X + pad, actTop - reportRow - scanRow - intrudeRow, halfW, btnH),
-                    _intrudeLabel?.Invoke(t.Id) ?? Loc.T("Intrude"), bbf, 4 * s, accent: Theme.Hostile))
+                    _intrudeLabel?.Invoke(t.Id) ?? Loc.T("Intrude"), small, 4 * s, accent: Theme.Hostile))
         {
             return HudAction.Intrude;
         }
         if (canIntrude && _hackPickLabel is { } pick
             && ui.Named(Loc.T("The system your next intrusion takes offline")).Button("card-hackpick",
                 new UiRect(r.X + pad + halfW + 10 * s, actTop - reportRow - scanRow - intrudeRow, halfW, btnH),
-                pick, bbf, 4 * s))
+                pick, small, 4 * s))
         {
             return HudAction.HackPick;
         }
         if (ui.Button("card-next",
-            new UiRect(r.X + pad, actTop, halfW, btnH), Loc.F("Next target ({0})", KeyBindings.Key(GameAction.NextTarget)), bbf, 4 * s))
+            new UiRect(r.X + pad, actTop, halfW, btnH), Loc.F("Next target ({0})", KeyBindings.Key(GameAction.NextTarget)), small, 4 * s))
         {
             return HudAction.NextTarget;
         }
         if (reporting && canHose && !gone
             && ui.Named(Loc.T("Pump one jump of fuel into this ship through your hose (within 300 m, 20 m/s)"))
-                .Button("card-hose", new UiRect(r.X + pad, actTop - reportRow, halfW, btnH), Loc.T("Hose fuel"), bbf,
+                .Button("card-hose", new UiRect(r.X + pad, actTop - reportRow, halfW, btnH), Loc.T("Hose fuel"), small,
                     4 * s, accent: Theme.Good))
         {
             return HudAction.HoseFuel;
         }
         // Directly above Next target; only within 2 km.
         if (claimRow > 0 && ui.Named(Loc.T("Claim this abandoned ship: it becomes yours as it stands (within 2 km)"))
-                .Button("card-claim", new UiRect(r.X + pad, actTop - claimRow, halfW, btnH), Loc.T("Claim"), bbf,
+                .Button("card-claim", new UiRect(r.X + pad, actTop - claimRow, halfW, btnH), Loc.T("Claim"), small,
                     4 * s, accent: Theme.Good, enabled: distance <= 2000))
         {
             return HudAction.ClaimShip;
         }
         if (reporting && ui.Button("card-report",
                 new UiRect(r.X + pad + halfW + 10 * s, actTop - reportRow, halfW, btnH), Loc.T("Report pilot"),
-                bbf, 4 * s))
+                small, 4 * s))
         {
             return HudAction.Report;
         }
         if (ui.Button("card-disengage", new UiRect(r.X + pad + halfW + 10 * s, actTop, halfW, btnH),
-                Loc.T("Disengage"), bbf, 4 * s, accent: Theme.Hostile))
+                Loc.T("Disengage"), small, 4 * s, accent: Theme.Hostile))
         {
             return HudAction.Disengage;
         }
@@ -330,14 +330,14 @@ internal sealed partial class Hud
     {
         float s = ui.Scale;
         float pad = 10 * s, thumb = 52 * s;
-        float btnH = MathF.Round(bbf.LineHeight + 10 * s), rowSmall = bbf.LineHeight + 7 * s;
+        float btnH = MathF.Round(small.LineHeight + 10 * s), rowSmall = small.LineHeight + 7 * s;
         List<string> lines =
         [
             .. (f.BodyLines?.Invoke(b.Id) ?? []).SelectMany(l => WrapAtSeparators(_tiny, l,
                 300 * s - pad * 2 - thumb - 10 * s)),
         ];
         float hackRow = f.CanHackStation || f.CanForge ? btnH + 6 * s : 0;
-        float h = pad * 2 + MathF.Max(thumb, rowSmall + bbf.LineHeight + (_tiny.LineHeight + 2 * s) * (1 + lines.Count))
+        float h = pad * 2 + MathF.Max(thumb, rowSmall + small.LineHeight + (_tiny.LineHeight + 2 * s) * (1 + lines.Count))
             + 10 * s + btnH + hackRow;
         UiRect r = CardRect(ui, h);
         ui.Panel(r, 5 * s);
@@ -349,10 +349,10 @@ internal sealed partial class Hud
         float x = thumbRect.Right + 10 * s, y = r.Y + pad;
         string kind = b.Kind switch { BodyKind.Moon => Loc.T("MOON"), BodyKind.Station => Loc.T("STATION"), _ => Loc.T("PLANET") };
         string zone = b.ProtectedRadius > 0 ? Loc.T("PROTECTED") : Loc.T("OPEN SPACE");
-        float hx = x + ui.Label(bbf, x, y, kind, Theme.Text);
-        hx += ui.Label(bbf, hx, y, "  ·  ", Theme.Accent);
-        ui.Label(bbf, hx, y, zone, b.ProtectedRadius > 0 ? Theme.Good : Theme.Warning);
-        ui.Draw.Rect(new UiRect(x, y + bbf.LineHeight + 3 * s, r.Right - pad - x, 1), Theme.Track);
+        float hx = x + ui.Label(small, x, y, kind, Theme.Text);
+        hx += ui.Label(small, hx, y, "  ·  ", Theme.Accent);
+        ui.Label(small, hx, y, zone, b.ProtectedRadius > 0 ? Theme.Good : Theme.Warning);
+        ui.Draw.Rect(new UiRect(x, y + small.LineHeight + 3 * s, r.Right - pad - x, 1), Theme.Track);
         y += rowSmall;
         // Within the body's radius, the ship reads as overhead.
         Vec2 fromIt = f.Position - b.Position;
@@ -363,7 +363,7 @@ internal sealed partial class Hud
         {
             where += " " + "·  " + Loc.T("the Io Penal Works (the Kiln) below");
         }
-        ui.Label(bbf, x, y, $"{where}  ·  {(overhead ? Loc.T("overhead") : FormatDistance(Distance(f.Position, b)))}",
+        ui.Label(small, x, y, $"{where}  ·  {(overhead ? Loc.T("overhead") : FormatDistance(Distance(f.Position, b)))}",
             Theme.Text);
         string what = f.Dockable is { } d && d.Id == b.Id
             ? Loc.T("Ready to land: port with trade, ship, jobs")
@@ -378,10 +378,10 @@ internal sealed partial class Hud
                 : b.ProtectedRadius > 0
                     ? Loc.T("No-weapons zone · land from overhead")
                     : Loc.F("Land from overhead below {0:0} m/s", 30.0);
-        ui.Label(_tiny, x, y + bbf.LineHeight + 2 * s, what, Theme.TextDim);
+        ui.Label(_tiny, x, y + small.LineHeight + 2 * s, what, Theme.TextDim);
         for (int i = 0; i < lines.Count; i++)
         {
-            ui.Label(_tiny, x, y + bbf.LineHeight + 2 * s + (i + 1) * (_tiny.LineHeight + 2 * s), lines[i], Theme.TextDim);
+            ui.Label(_tiny, x, y + small.LineHeight + 2 * s + (i + 1) * (_tiny.LineHeight + 2 * s), lines[i], Theme.TextDim);
         }
 
         float halfW = (r.W - pad * 2 - 10 * s) / 2;
@@ -393,7 +393,7 @@ internal sealed partial class Hud
             float row2 = btnY - hackRow;
             if (f.CanHackStation && ui.Named(Loc.T("Station Intrusion: read its storage and departures; at rank 2, "
                     + "silence its guns (an attack)"))
-                    .Button("card-hackstation", new UiRect(r.X + pad, row2, halfW, btnH), Loc.T("Hack station"), bbf,
+                    .Button("card-hackstation", new UiRect(r.X + pad, row2, halfW, btnH), Loc.T("Hack station"), small,
                         4 * s, accent: Theme.Hostile))
             {
                 HackBody = b.Id;
@@ -401,20 +401,20 @@ internal sealed partial class Hud
             }
             if (f.CanForge && ui.Named(Loc.T("Forged Clearance: a forged berth where this dock refuses you, "
                     + "services only"))
-                    .Button("card-forge", new UiRect(r.X + pad + halfW + 10 * s, row2, halfW, btnH), Loc.T("Forge berth"), bbf,
+                    .Button("card-forge", new UiRect(r.X + pad + halfW + 10 * s, row2, halfW, btnH), Loc.T("Forge berth"), small,
                         4 * s, accent: Theme.Hostile))
             {
                 HackBody = b.Id;
                 return HudAction.ForgeBerth;
             }
         }
-        if (ui.Button("card-land", new UiRect(r.X + pad, btnY, halfW, btnH), Loc.F("Land ({0})", KeyBindings.Key(GameAction.Land)), bbf,
+        if (ui.Button("card-land", new UiRect(r.X + pad, btnY, halfW, btnH), Loc.F("Land ({0})", KeyBindings.Key(GameAction.Land)), small,
                 4 * s, enabled: canLand))
         {
             return HudAction.Land;
         }
         if (ui.Button("card-target", new UiRect(r.X + pad + halfW + 10 * s, btnY, halfW, btnH),
-                Loc.F("Target ship ({0})", KeyBindings.Key(GameAction.NextTarget)), bbf,
+                Loc.F("Target ship ({0})", KeyBindings.Key(GameAction.NextTarget)), small,
                 4 * s, enabled: f.Combat && f.Contacts.Count > 0))
         {
             return HudAction.NextTarget;

@@ -1,18 +1,10 @@
 using System.Numerics;
 using So;
-using So.Settings;
 using So.UI;
 using So.Sim;
-using So.Common;
 using So.Sim.Net;
-using So.Sim.Chat;
-using So.Sim.Jobs;
-using So.Sim.Modules;
 using So.Sim.Survey;
-using So.Sim.Pilot;
-using So.Sim.Sites;
 using So.Sim.Skills;
-using So.Sim.Agents;
 using So.Sim.World;
 
 namespace So.Client;
@@ -43,7 +35,7 @@ internal sealed partial class Hud
         HudAction action = HudAction.None;
         if (ui.Named(Loc.F("Dismiss {0}", offered)).ClickArea("hud.song.dismiss", dismissRect))
             action = HudAction.DismissSong;
-        if (ui.Named(Loc.F("Add {0} to playlist", offered)).Button("hud.song.add", addRect, "", bbf, 4 * s))
+        if (ui.Named(Loc.F("Add {0} to playlist", offered)).Button("hud.song.add", addRect, "", small, 4 * s))
             action = HudAction.AddSong;
         DrawThumbUp(ui, addRect, ui.Hovered(addRect) ? Theme.Accent : Theme.Text);
         float textY = y + (btn - _tiny.LineHeight) / 2;
@@ -82,18 +74,18 @@ internal sealed partial class Hud
         float textY = 5 * s + (btn - _tiny.LineHeight) / 2;
         if (_banAsk is null)
         {
-            if (ui.Named(Loc.T("Previous track")).Button("hud.track.prev", new UiRect(left, 5 * s, btn, btn), "<", bbf, 4 * s))
+            if (ui.Named(Loc.T("Previous track")).Button("hud.track.prev", new UiRect(left, 5 * s, btn, btn), "<", small, 4 * s))
                 action = HudAction.PreviousTrack;
-            if (ui.Named(Loc.T("Next track")).Button("hud.track.next", new UiRect(left + btn + 2 * s, 5 * s, btn, btn), ">", bbf, 4 * s))
+            if (ui.Named(Loc.T("Next track")).Button("hud.track.next", new UiRect(left + btn + 2 * s, 5 * s, btn, btn), ">", small, 4 * s))
                 action = HudAction.NextTrack;
             var banRect = new UiRect(left + 2 * (btn + 2 * s), 5 * s, ThumbW * s, btn);
             var keepRect = new UiRect(banRect.Right + 2 * s, 5 * s, ThumbW * s, btn);
-            if (ui.Named(Loc.F("Thumbs down: never play {0} again", title)).Button("hud.track.ban", banRect, "", bbf, 4 * s))
+            if (ui.Named(Loc.F("Thumbs down: never play {0} again", title)).Button("hud.track.ban", banRect, "", small, 4 * s))
                 _banAsk = title;
             DrawThumbUp(ui, banRect, ui.Hovered(banRect) ? Theme.Hostile : Theme.Text, down: true);
             bool kept = f.NowPlayingKept;
             if (ui.Named(kept ? Loc.F("Kept: {0}", title) : Loc.F("Thumbs up: keep {0}", title))
-                    .Button("hud.track.keep", keepRect, "", bbf, 4 * s, btn: kept ? Theme.Good : null) && !kept)
+                    .Button("hud.track.keep", keepRect, "", small, 4 * s, btn: kept ? Theme.Good : null) && !kept)
                 action = HudAction.KeepTrack;
             DrawThumbUp(ui, keepRect, kept ? Theme.Good : ui.Hovered(keepRect) ? Theme.Accent : Theme.Text);
             string shown = Fit(_tiny, title, titleEnd - titleX);
@@ -107,13 +99,13 @@ internal sealed partial class Hud
             return action;
         }
         string no = Loc.T("No"), yes = Loc.T("Yes");
-        float noW = bbf.Measure(no) + 14 * s, yesW = bbf.Measure(yes) + 14 * s;
+        float noW = small.Measure(no) + 14 * s, yesW = small.Measure(yes) + 14 * s;
         float y = 5 * s;
         var noRect = new UiRect(right - noW, y, noW, btn);
         var yesRect = new UiRect(noRect.X - 4 * s - yesW, y, yesW, btn);
-        if (ui.Named(Loc.F("No, keep playing {0}", title)).Button("hud.track.ban.no", noRect, no, bbf, 4 * s))
+        if (ui.Named(Loc.F("No, keep playing {0}", title)).Button("hud.track.ban.no", noRect, no, small, 4 * s))
             _banAsk = null;
-        if (ui.Named(Loc.F("Yes, never play {0} again", title)).Button("hud.track.ban.yes", yesRect, yes, bbf, 4 * s, btn: Theme.Hostile))
+        if (ui.Named(Loc.F("Yes, never play {0} again", title)).Button("hud.track.ban.yes", yesRect, yes, small, 4 * s, btn: Theme.Hostile))
         {
             _banAsk = null;
             action = HudAction.BanTrack;
@@ -192,10 +184,10 @@ internal sealed partial class Hud
     {
         float u = ui.Scale;
         string n = count.ToString();
-        float nw = bbf.Measure(n);
-        ui.Label(bbf, right - nw, y, n, colour);
+        float nw = small.Measure(n);
+        ui.Label(small, right - nw, y, n, colour);
         float r = 6 * u;
-        icon(new Vector2(right - nw - 6 * u - r, y + bbf.LineHeight / 2), r);
+        icon(new Vector2(right - nw - 6 * u - r, y + small.LineHeight / 2), r);
         return right - nw - 6 * u - 2 * r - 14 * u; // past the count, the icon and a 14px gap
     }
 

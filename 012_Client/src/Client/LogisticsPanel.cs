@@ -58,7 +58,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
 
     /// <summary>One visible board card. Off is where the card sits on today's course,
     /// when there is one.</summary>
-    internal readonly partial struct OfferRow : IEquatable<OfferRow>
+    internal readonly partial record struct OfferRow : IEquatable<OfferRow>
     {
         public bool Equals(OfferRow other) =>
             EqualityComparer<JobInfo>.Default.Equals(Job, other.Job)

@@ -29,8 +29,8 @@ internal static class SfxKeys
         if (people is not null) return LayerOf(people.Value);
         return hull.Standard switch
         {
-            So.Sim.Fitting.SocketStandard.Calcine => "calcine",
-            So.Sim.Fitting.SocketStandard.Ossari => "ossari",
+            So.Sim.Fitting.SocketStandard.Ai => "calcine",
+            So.Sim.Fitting.SocketStandard.Organic => "ossari",
             _ => "sol",
         };
     }

@@ -190,7 +190,7 @@ sealed class ShipVisuals
             }
         }
         DrawLevel(renderer, model, p, in world, tint, strobePhase, animTime, blend, mark, id, current: true, lights.Look);
-        if (markings != null && model.Decals.Count > 0 && model.Tier == ShipTier.Art && renderer.HasMarkingAtlas)
+        if (markings != null && model.Decals.Count > 0 && model.Tier == ShipTier.Mesh && renderer.HasMarkingAtlas)
         {
             var hullPixels = model.Length * scale * renderer.PixelsPerMetre;
             if (ShipMarkings.Fade(hullPixels) > 0)
@@ -198,7 +198,7 @@ sealed class ShipVisuals
                     if (markings.Constants(decal.Box, hullPixels) is { } decalConstants)
                         foreach (var mesh in decal.Meshes) renderer.DrawDecal(mesh, in world, tint, decalConstants, blend, lights.Look);
         }
-        if (lights.Overlay is { } hullOverlay && model.Tier == ShipTier.Art)
+        if (lights.Overlay is { } hullOverlay && model.Tier == ShipTier.Mesh)
             DrawOverlay(renderer, model, in world, tint, animTime, blend, OverlayLooks.ForHull(hullOverlay, markings?.Kills ?? 0));
 
         if (model.Tier == ShipTier.Icon) return world;

@@ -1,6 +1,5 @@
 using So.Assets;
 using So.Client.Gfx;
-using So.Content;
 using So.Sim;
 using So.Sim.World;
 using So.UI;

@@ -3,8 +3,6 @@ namespace So.Client;
 using So.Contracts;
 using So.Sim;
 using So.Sim.Economy;
-using So.Sim.Galaxy;
-using So.Sim.Stations;
 using So.Sim.World;
 using So.UI;
 

@@ -1,4 +1,3 @@
-using SDL3;
 using So.ClientCore;
 using So.Contracts;
 using So.UI;

@@ -1,4 +1,3 @@
-using KnownElsewhere;
 using So.Contracts;
 
 namespace So.Client;

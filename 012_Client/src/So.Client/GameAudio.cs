@@ -1,10 +1,6 @@
 using So.Assets;
 using So.Audio;
 using So.Sim;
-using So.Sim.Cargo;
-using So.Sim.Guns;
-using So.Sim.Navigation;
-using So.Sim.Sharding;
 using So.Sim.World;
 namespace So.Client;
 

@@ -238,5 +238,3 @@ internal static class PocketGallery
         return 0;
     }
 }
-
-internal enum PocketPress { None, Connect, Decline, Enter }

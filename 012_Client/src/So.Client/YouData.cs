@@ -6,7 +6,6 @@ using So.Sim.Fitting;
 using So.Sim.Licences;
 using So.Sim.Skills;
 using So.Sim.World;
-using KnownElsewhere = So.Sim.Economy.KnownElsewhere;
 
 namespace So.Client;
 

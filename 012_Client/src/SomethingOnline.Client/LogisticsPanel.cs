@@ -69,9 +69,6 @@ internal sealed partial class LogisticsPanel : IFullPanel
         _boardForSheet = false;
     }
 
-    internal enum BoardSort : byte
-    { Board, Type, Pay, Jumps, Destination }
-
     /// <summary>The world's offers shaped for the board to draw: the chosen type kept, a type sort (hold before the sheet's hauls and everything else), the search applied to the mission and its places, then the order. Pure.</summary>
     internal static List<JobInfo> BoardView(
         IReadOnlyList<JobInfo> offers, BoardSort sort, MissionCategory? only, string find,

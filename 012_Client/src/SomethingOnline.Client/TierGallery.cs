@@ -155,18 +155,18 @@ internal static partial class TierGallery
                     break;
                 case 1:
                     for (int n = 0; n < 5; n++)   // Neutral, Own, Friendly, Hostile, Alien marks
-                        renderer.DrawIcon(Tiers(-88 + n * 44, 4), cell, IconClass.Gunship, new ShipMark((IconFaction)n, 0), (uint)(200 + n));
+                        renderer.DrawIcon(Tiers(-88 + n * 44, 4), cell, IconClass.Medium, new ShipMark((IconFaction)n, 0), (uint)(200 + n));
                     break;
                 default:
-                    renderer.DrawIcon(Tiers(-72, 4), cell, IconClass.LargeShip, new ShipMark(IconFaction.Hostile, 300), 300);
+                    renderer.DrawIcon(Tiers(-72, 4), cell, IconClass.Large, new ShipMark(IconFaction.Hostile, 300), 300);
                     // Two small hulls of the same hostile group, close by.
-                    renderer.DrawIcon(Tiers(-64, -6), cell, IconClass.SmallShip, new ShipMark(IconFaction.Hostile, 300), 301);
-                    renderer.DrawIcon(Tiers(-80, -8), cell, IconClass.SmallShip, new ShipMark(IconFaction.Hostile, 300), 302);
+                    renderer.DrawIcon(Tiers(-64, -6), cell, IconClass.Small, new ShipMark(IconFaction.Hostile, 300), 301);
+                    renderer.DrawIcon(Tiers(-80, -8), cell, IconClass.Small, new ShipMark(IconFaction.Hostile, 300), 302);
                     // Twelve own escorts in a four-by-three block, 6 units apart.
                     for (int n = 0; n < 12; n++)
-                        renderer.DrawIcon(Tiers(8 + n % 4 * 6, 10 - n / 4 * 6), cell, IconClass.Gunship, new ShipMark(IconFaction.Own, 400), (uint)(401 + n));
+                        renderer.DrawIcon(Tiers(8 + n % 4 * 6, 10 - n / 4 * 6), cell, IconClass.Medium, new ShipMark(IconFaction.Own, 400), (uint)(401 + n));
                     // One icon with no bake behind it, at another heading.
-                    renderer.DrawIcon(Tiers(80, 4, 0.4), null, IconClass.SmallShip, default, 500);
+                    renderer.DrawIcon(Tiers(80, 4, 0.4), null, IconClass.Small, default, 500);
                     break;
             }
             renderer.BeginEffects();

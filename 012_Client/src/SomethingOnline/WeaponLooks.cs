@@ -29,10 +29,10 @@ internal static class WeaponLooks
     {
         "hush" => WeaponPeople.Hush,
         "glints" => WeaponPeople.Glints,
-        "raptor" => WeaponPeople.Raptor,
+        "raptor" => WeaponPeople.Vhar,
         "abyssal" => WeaponPeople.Abyssal,
-        "ai" => WeaponPeople.Ai,
-        "organic" => WeaponPeople.Organic,
+        "ai" => WeaponPeople.Calcine,
+        "organic" => WeaponPeople.Ossari,
         _ => null,
     };
 
@@ -43,9 +43,9 @@ internal static class WeaponLooks
     public static WeaponPeople PeopleOf(ModuleDef module, string? shooterFaction = null) =>
         (module.AdaptedFrom ?? module.Standard) switch
         {
-            SocketStandard.Ossari => WeaponPeople.Ossari,
-            SocketStandard.Calcine => WeaponPeople.Calcine,
-            _ => PeopleOfFaction(shooterFaction) ?? WeaponPeople.Player,
+            SocketStandard.Organic => WeaponPeople.Ossari,
+            SocketStandard.Ai => WeaponPeople.Calcine,
+            _ => PeopleOfFaction(shooterFaction) ?? WeaponPeople.Sol,
         };
 
     /// <summary>
@@ -122,7 +122,7 @@ internal static class WeaponLooks
             var hit = For(anyTier, shooterFaction);
             return hit.Tier == tier ? hit : For(FamilyOf(anyTier), tier, PeopleOf(anyTier, shooterFaction));
         }
-        return For("", tier, PeopleOfFaction(shooterFaction) ?? WeaponPeople.Player);
+        return For("", tier, PeopleOfFaction(shooterFaction) ?? WeaponPeople.Sol);
     }
 
     /// <summary>A look from a band, a module family's hue offset, and a tier.</summary>
@@ -142,7 +142,7 @@ internal static class WeaponLooks
     }
 
     /// <summary>What a drawing with no module in hand falls back to.</summary>
-    public static WeaponLook Default => For("laser_turret", 0, WeaponPeople.Player);
+    public static WeaponLook Default => For("laser_turret", 0, WeaponPeople.Sol);
 
     /// <summary>
     /// A drawing's colour recoloured toward a tint: the tint's own hue, with
@@ -196,12 +196,12 @@ internal static class WeaponLooks
     public static readonly IReadOnlyDictionary<WeaponPeople, Band> Bands =
         new Dictionary<WeaponPeople, Band>
         {
-            [WeaponPeople.Player] = new(50, 2f, 0.85f, 1f),
-            [WeaponPeople.Ai] = new(262, 0f, 0.62f, 1.05f),
-            [WeaponPeople.Organic] = new(92, -2f, 0.88f, 1f),
+            [WeaponPeople.Sol] = new(50, 2f, 0.85f, 1f),
+            [WeaponPeople.Calcine] = new(262, 0f, 0.62f, 1.05f),
+            [WeaponPeople.Ossari] = new(92, -2f, 0.88f, 1f),
             [WeaponPeople.Hush] = new(232, 0f, 0.60f, 0.55f),
             [WeaponPeople.Glints] = new(342, -1f, 0.78f, 1f),
-            [WeaponPeople.Raptor] = new(172, 0f, 0.50f, 0.85f),
+            [WeaponPeople.Vhar] = new(172, 0f, 0.50f, 0.85f),
             [WeaponPeople.Abyssal] = new(310, 0f, 0.80f, 0.85f),
         };
 

@@ -17,7 +17,7 @@ internal interface IStageArt
     /// <summary>Renders <paramref name="model"/> placed by <paramref name="world"/> into a <paramref name="w"/> by <paramref name="h"/> target and returns the texture id, or zero where it cannot be shown.</summary>
     int Picture(string key, ShipModel model, in Matrix4x4 world, SpaceCamera camera, int w, int h);
     /// <summary>A silhouette for <paramref name="model"/>, or null where none exists.</summary>
-    (int, ImpostorCell)? Silhouette(ShipModel model);
+    (int Image, ImpostorCell Cell)? Silhouette(ShipModel model);
     /// <summary>The chassis card for <paramref name="hullId"/>, or zero where there is none.</summary>
     int Card(string hullId, int w, int h);
 

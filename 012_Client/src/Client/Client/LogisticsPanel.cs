@@ -4,12 +4,7 @@ using So.Assets;
 using So.Catalog;
 using So.ClientCore;
 using So.Contracts;
-using So.Shell.Graphics;
-using ShellMedia = So.Shell.Media;
-using ShellStarMap = So.Shell.Rendering.StarMap;
-using So.Sim.FlightPhysics.Pathfinding;
 using So.Sim.Economy;
-using SoMedia = So.Shell.Media.Media;
 using So.Sim.World;
 using So.UI;
 

@@ -4,8 +4,6 @@ using So.Contracts;
 using So.UI;
 
 using So.Sim.Science;
-using So.Sim.Owned;
-using So.Sim.Procedural;
 using So.Sim.Skills;
 
 namespace So.Client;

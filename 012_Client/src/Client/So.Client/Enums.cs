@@ -60,6 +60,8 @@ enum FrontEndStage
     Connecting,
     OriginPick,
     Profile,
+    Intro,
+    Done,
 }
 
 enum GameMenuAction
@@ -226,6 +228,13 @@ enum ModuleClass : byte
     Armour,
     Internal,
     CraftOnly,
+    Airframe,
+    DroneGear,
+    Weapon,
+    Battery,
+    Shield,
+    ShieldBooster,
+    Hangar,
 }
 
 [Flags]
@@ -423,4 +432,7 @@ enum WorkshopSection
     Research,
     Bench,
     Rig,
+    Refine,
+    Modules,
+    Ammo,
 }

@@ -1,6 +1,5 @@
 using So.Audio;
 using So.Contracts;
-using So.Contracts.SongBans;
 
 namespace So.Client;
 
@@ -16,5 +15,5 @@ interface ISongBanSource
 {
     AudioSettings Settings { get; set; }
     bool SaveSettings();
-    Ban BanOf(string track, string pilot, DateTime nowUtc);
+    SongBans.Ban? BanOf(string track, string pilot, DateTime nowUtc);
 }

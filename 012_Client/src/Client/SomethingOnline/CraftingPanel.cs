@@ -7,7 +7,6 @@ using So.Sim.Skills;
 using So.Sim.Augments;
 using So.ClientCore;
 using System.Linq;
-using SdlKeycode = SDL3.SDL.Keycode;
 
 namespace So.Client;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
 using System.Text.Json;
-using So.Contracts.Json;
 using So.Sim;
 
 namespace So.Client;

@@ -11,13 +11,13 @@ namespace So.Client.Mining;
 internal static class AsteroidLibrary
 {
     public const int Shapes = 24;
-    static readonly RockArchetype[] Mix = So.Assets.Procedural.RockMix.Mix;
+    static readonly RockArchetype[] Mix = RockMix.Mix;
     static readonly Lazy<AsteroidModel>[] Models = Enumerable.Range(0, 4*Shapes)
-        .Select(i => new Lazy<AsteroidModel>(() => AsteroidGenerator.Build(SeedFor(i), (RockMineral)(i/Shapes), Mix[i%Shapes], Tess: 2))).ToArray();
+        .Select(i => new Lazy<AsteroidModel>(() => AsteroidGenerator.Build(SeedFor(i), (RockMineral)(i/Shapes), Mix[i%Shapes], finest: 2))).ToArray();
 
     // index = mineral*4 + variant. (Seeds 9000+ live clear of the Models seed range.)
     static readonly Lazy<AsteroidModel>[] Chips = Enumerable.Range(0, 16)
-        .Select(i => new Lazy<AsteroidModel>(() => AsteroidGenerator.Build((uint)(9000 + i), (RockMineral)(i/4), Archetype: RockArchetype.ClimbingTall, Score: 0.9f, Tess: 2, SeaLevel: 1))).ToArray();
+        .Select(i => new Lazy<AsteroidModel>(() => AsteroidGenerator.Build((uint)(9000 + i), (RockMineral)(i/4), archetype: RockArchetype.ClimbingTall, richness: 0.9f, finest: 2, lods: 1))).ToArray();
 
     // seed slot for mineral m, shape s: s<16 → m*16+s; s≥16 → 64+m*8+(s−16), after all the first 16 shapes.
     static uint SeedFor(int index)
@@ -28,9 +28,9 @@ internal static class AsteroidLibrary
     static readonly object Gate = new object();
     public static RockMineral MineralOf(OreType ore) => ore switch
     {
-        OreType.Aluminum => RockMineral.Metal, OreType.Phonezium => RockMineral.Ice,
-        OreType.Silicon or OreType.Mythril => RockMineral.Stone, OreType.Sulfur or OreType.VerdiumSulfate => RockMineral.Ice,
-        OreType.Coal or OreType.Iron or OreType.Lead => RockMineral.Metal, OreType.Copper or OreType.Tin or OreType.Verdite or OreType.Ultrium => RockMineral.Ice, //keep in lockstep with [Ore]
+        OreType.Aluminum => RockMineral.Metal, OreType.Phonezium => RockMineral.WaterIce,
+        OreType.Silicon or OreType.Mythril => RockMineral.Stone, OreType.Sulfur or OreType.VerdiumSulfate => RockMineral.WaterIce,
+        OreType.Coal or OreType.Iron or OreType.Lead => RockMineral.Metal, OreType.Copper or OreType.Tin or OreType.Verdite or OreType.Ultrium => RockMineral.WaterIce, //keep in lockstep with [Ore]
         OreType.Gold => RockMineral.Stone, _ => RockMineral.Basalt };
     // Builds every model once on a background task; later calls reuse that task.
     public static void Warm()

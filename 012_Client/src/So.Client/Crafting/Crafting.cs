@@ -2,12 +2,9 @@ using So.Assets;
 using So.Contracts;
 using So.Sim;
 using So.Sim.Crafting;
-using So.Sim.Entities;
 using So.Sim.Fleet;
 using So.Sim.Skills;
-using So.Sim.Station;
 using So.UI;
-using So.UI.Scenes;
 
 namespace So.Client;
 

@@ -1,6 +1,5 @@
 using System.Numerics;
 using System.Runtime.InteropServices;
-using Vortice.Direct3D.Compilers;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
@@ -65,15 +64,15 @@ internal sealed class AsteroidRenderer : IDisposable
         prefetch.Wait();
         var basemod = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_base", "asteroid_rock" });
         _rockTextures[(int)RockArchetype.Cratered] = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_cratered" }) ?? basemod;
-        _rockTextures[(int)RockArchetype.Kidney]   = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_smooth" }) ?? basemod;
+        _rockTextures[(int)RockArchetype.Smooth]   = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_smooth" }) ?? basemod;
         _rockTextures[(int)RockArchetype.Fractured] = basemod;
         _rockTextures[(int)RockArchetype.Core]      = basemod;
         for (int i = 4; i < _rockTextures.Length; i++)
             _rockTextures[i] = ((RockArchetype)i) is RockArchetype.Binary or RockArchetype.Shell ? _rockTextures[0] : basemod;
-        _oreTextures[(int)RockMineral.Metallic] = AsteroidTextures.Load(renderer, repoRoot, 0.22f, new[] { "iron", "asteroid_metal" });
-        _oreTextures[(int)RockMineral.Dense]    = AsteroidTextures.Load(renderer, repoRoot, 0.38f, new[] { "nickel_iron", "asteroid_metal" });
-        _oreTextures[(int)RockMineral.Silicate] = AsteroidTextures.Load(renderer, repoRoot, 0.16f, new[] { "copper", "asteroid_crystal" });
-        _oreTextures[(int)RockMineral.Icy]      = AsteroidTextures.Load(renderer, repoRoot, 0.4f, new[] { "water_ice", "asteroid_ice" });
+        _oreTextures[(int)RockMineral.Iron] = AsteroidTextures.Load(renderer, repoRoot, 0.22f, new[] { "iron", "asteroid_metal" });
+        _oreTextures[(int)RockMineral.NickelIron] = AsteroidTextures.Load(renderer, repoRoot, 0.38f, new[] { "nickel_iron", "asteroid_metal" });
+        _oreTextures[(int)RockMineral.Copper] = AsteroidTextures.Load(renderer, repoRoot, 0.16f, new[] { "copper", "asteroid_crystal" });
+        _oreTextures[(int)RockMineral.WaterIce] = AsteroidTextures.Load(renderer, repoRoot, 0.4f, new[] { "water_ice", "asteroid_ice" });
         foreach (var o in GameArt.OreTextures)
         {
             if (o.Ore is OreType ore && AsteroidTextures.Load(renderer, repoRoot, o.Luminance, new[] { o.File }) is { } t)

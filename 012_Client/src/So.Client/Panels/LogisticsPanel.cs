@@ -140,7 +140,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         }
         foreach (var choreOn in auto.Order())
         {
-            rows.Add(new RunRow("dock:" + choreOn, RunKind.Dock, Loc.F("Auto on docking: {0}", ChoreWord(choreOn)),
+            rows.Add(new RunRow("dock:" + choreOn, RunKind.Docking, Loc.F("Auto on docking: {0}", ChoreWord(choreOn)),
                 Loc.T("Runs at every docking while the bank covers it."), null, RunFix.AutoOff, Loc.T("Turn off")) { Chore = choreOn });
         }
         // Anything that needs you first, then by kind, then by name.

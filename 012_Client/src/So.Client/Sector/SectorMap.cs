@@ -2,9 +2,6 @@ using So.Sim;
 
 namespace So.Client;
 
-/// <summary>A contact's current behaviour, as shown by its map marker.</summary>
-public enum MapStance { Neutral, Pursuing, Fleeing, Extracting }
-
 /// <summary>
 /// A contact on the sector map: its position, heading and stance.
 /// </summary>

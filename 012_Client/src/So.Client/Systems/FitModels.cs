@@ -664,7 +664,7 @@ sealed class FitModels : IDisposable
     {
         var module = new ModuleDef(moduleFamily is null ? "preview" : "core:module/" + moduleFamily + "_s", "preview",
             new ModuleType(c == ModuleClass.Engine ? ModuleKind.Engine : ModuleKind.Misc, size), 0, 0);
-        var socket = new ShipSocketDef("socket_preview", Matrix4x4.Identity, "preview");
+        var socket = new ShipSocketDef("socket_preview", Matrix4x4.Identity, "preview", "", false);
         var unknown = false;
         var wanted = Kits.Resolve(family, c, size, KitAvailable, null, moduleFamily);
         var placed = Place(family, c, module, socket, null, lod, ref unknown, now: true);

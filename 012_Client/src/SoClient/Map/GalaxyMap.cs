@@ -1,5 +1,4 @@
 using System.Numerics;
-using SDL3;
 using So.Assets;
 using So.Assistant;
 using So.Contracts;
@@ -328,15 +327,4 @@ public sealed partial class GalaxyMap : IFullPanel
     public static readonly int[] DepthBands = [20, 66, 256];
 
     private readonly record struct MapEntry(uint Id, string Name, Vec2 MapPosition, StarClass Star);
-
-    internal sealed partial record TerritoryPicture(
-        byte[] Rgba,
-        int W,
-        int H,
-        (double, double, double, double) Box,
-        int Level,
-        int Version,
-        int[] Idx,
-        uint[] Rgb,
-        double Ms);
 }

@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using So.ClientCore;
 using So.Contracts;
 using So.Sim.Skills;
-using So.Sim.Systems;
 using So.UI;
 using static So.UI.Loc;
 

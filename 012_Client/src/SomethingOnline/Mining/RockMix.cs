@@ -20,15 +20,15 @@ internal static class RockMix
     private const RockArchetype Cr = RockArchetype.Cratered;
     private const RockArchetype Sm = RockArchetype.Smooth;
     private const RockArchetype An = RockArchetype.Angular;
-    private const RockArchetype Bi = RockArchetype.Bifold;
-    private const RockArchetype Ru = RockArchetype.Rugged;
+    private const RockArchetype Bi = RockArchetype.ContactBinary;
+    private const RockArchetype Ru = RockArchetype.RubblePile;
     private const RockArchetype Sl = RockArchetype.Slab;
-    private const RockArchetype Sp = RockArchetype.Spherical;
-    private const RockArchetype Pi = RockArchetype.Pinnacled;
+    private const RockArchetype Sp = RockArchetype.Spindle;
+    private const RockArchetype Pi = RockArchetype.Pitted;
     private const RockArchetype Gr = RockArchetype.Grooved;
-    private const RockArchetype Cl = RockArchetype.Clustering;
-    private const RockArchetype Tr = RockArchetype.Trefoil;
-    private const RockArchetype Dr = RockArchetype.Drifted;
+    private const RockArchetype Cl = RockArchetype.Cleaved;
+    private const RockArchetype Tr = RockArchetype.Trilobe;
+    private const RockArchetype Dr = RockArchetype.DrusCrust;
 
     public static readonly RockArchetype[] Mix =
     [

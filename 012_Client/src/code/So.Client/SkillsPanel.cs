@@ -309,6 +309,15 @@ sealed partial class SkillsPanel : IFullPanel
         return at >= 0 ? at : Math.Clamp(s.Depth, 1, 5) - 1;
     }
 
+    /// The mean row of the skills a skill needs that are already placed, so
+    /// it sits level with them; null when none of them is placed yet.
+    static double? NeedsRow(SkillDef s, Dictionary<string, float> rowOf)
+    {
+        var rows = s.Needs.SelectMany(n => n.AnyOf)
+            .Where(p => rowOf.ContainsKey(p.Item1)).Select(p => (double)rowOf[p.Item1]).ToList();
+        return rows.Count > 0 ? rows.Average() : null;
+    }
+
     /// Whether no skill beyond the starters and the granted ones has been
     /// trained past rank one, in which case the panel opens simple.
     internal static bool SimpleDefault(SkillSet skills)
@@ -369,7 +378,7 @@ sealed partial class SkillsPanel : IFullPanel
             for (int col = 0; col < Columns; col++)
             {
                 var column = drawn.Where(s => ColumnOf(s) == col)
-                    .Select((s, i) => (s, key: bqc(s, rowOf) ?? (i * 1000d + 1_000_000), i))
+                    .Select((s, i) => (s, key: NeedsRow(s, rowOf) ?? (i * 1000d + 1_000_000), i))
                     .OrderBy(t => t.key).ThenBy(t => t.i).Select(t => t.s).ToList();
                 for (int i = 0; i < column.Count; i++)
                 {

@@ -1,7 +1,5 @@
-using SDL3;
 using So.Audio;
 using So.ClientCore;
-using So.Maps;
 using So.Sim;
 using So.UI;
 

@@ -218,7 +218,7 @@ internal sealed class ShipModel
     /// <summary>Atlas cell for this ship's impostor, at the far tiers.</summary>
     public Gfx.ImpostorCell? Impostor { get; init; }
 
-    public bool Fades => Tier != ShipTier.Full ||
+    public bool Fades => Tier != ShipTier.Mesh ||
         (_fades ??= Meshes.TrueForAll(m => m.Ship is not null));
 
     /// <summary>

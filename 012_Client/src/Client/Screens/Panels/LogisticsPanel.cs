@@ -3,7 +3,6 @@ using So.Assets;
 using So.ClientCore;
 using So.Contracts;
 using So.Sim.Logistics;
-using So.Sim.Services;
 using So.Sim.World;
 using So.UI;
 

@@ -1,6 +1,5 @@
 using System.Numerics;
 using So.ClientCore;
-using So.GameData;
 using So.Sim;
 using So.Sim.Flight;
 using So.Sim.World;
@@ -105,7 +104,7 @@ internal sealed partial class Hud
             string near = Loc.T("Edge of the system");
             float beat = 0.65f + 0.35f * MathF.Sin((float)f.Time * 3f);
             float top = Hud.RadarRadius * s;
-            ui.Label(bbf, ui.Width / 2f - bbf.Measure(near) / 2f, top, near,
+            ui.Label(small, ui.Width / 2f - small.Measure(near) / 2f, top, near,
                      DrawList.WithAlpha(Theme.Warning, beat));
         }
 
@@ -216,10 +215,10 @@ internal sealed partial class Hud
             if (prompt is { } line)
             {
                 const float pad = 14f;
-                var at = new UiRect((ui.Width - (bbe.Measure(line) + MinTitleRoom * s)) / 2, ui.Height * 0.62f,
-                    bbe.Measure(line) + MinTitleRoom * s, bbe.LineHeight + 10f * s);
+                var at = new UiRect((ui.Width - (body.Measure(line) + MinTitleRoom * s)) / 2, ui.Height * 0.62f,
+                    body.Measure(line) + MinTitleRoom * s, body.LineHeight + 10f * s);
                 ui.Panel(at, at.H / 2, dockable is not null ? Theme.Accent : null);
-                ui.Label(bbe, at.X + pad * s, at.Y + 5f * s, line, dockable is not null ? Theme.Text : Theme.TextDim);
+                ui.Label(body, at.X + pad * s, at.Y + 5f * s, line, dockable is not null ? Theme.Text : Theme.TextDim);
             }
             return false;
         }
@@ -227,21 +226,21 @@ internal sealed partial class Hud
         var tiles = PortTiles.For(new PortOffer(restricted, trade, craftingTile, crafting, services, shelter, bar, barBuild));
         float gap = 16f * s;
         float cw = MathF.Max((560f * s - gap * 4f) / 3f,
-            tiles.Count == 0 ? 0f : tiles.Max(t => MathF.Max(bbf.Measure(t.Note ?? ""), bbd.Measure(t.Label ?? "")) + 16f * s)); // tiles share one width and lie three across
+            tiles.Count == 0 ? 0f : tiles.Max(t => MathF.Max(small.Measure(t.Note ?? ""), title.Measure(t.Label ?? "")) + 16f * s)); // tiles share one width and lie three across
         const int cols = 3;
         float pw = MathF.Min(ui.Width - 32 * s, MathF.Max(560f * s, cols * cw + 4f * gap));
         cw = MathF.Min(cw, (pw - gap * (cols + 1)) / cols);
-        float ch = MathF.Max(80f * s, bbd.LineHeight + bbf.LineHeight + MinTitleRoom * s);
+        float ch = MathF.Max(80f * s, title.LineHeight + small.LineHeight + MinTitleRoom * s);
         int rows = (tiles.Count + cols - 1) / cols;
         float picBand = (pictureImage > 0 ? pictureImage
             : picture is null ? 0 : ArtImages.Texture("pictures", picture).Image)
             > 0
             ? MathF.Round((pw - 32 * s) * 9f / 32f)
             : 0;
-        float noticeBand = notices is { Count: > 0 } ? bbf.LineHeight * (notices.Count + 1) + 10f * s : 0;
-        float buttonHeight = Em.Row(ui, bbe, 36, 1, 12);
-        float guardBand = restricted ? bbe.LineHeight + 8f * s : 0f; // a living fact in the body, not a tile
-        float ph = gap + (picBand > 0 ? picBand + 10f * s : 0) + bbd.LineHeight + bbf.LineHeight + gap + guardBand
+        float noticeBand = notices is { Count: > 0 } ? small.LineHeight * (notices.Count + 1) + 10f * s : 0;
+        float buttonHeight = Em.Row(ui, body, 36, 1, 12);
+        float guardBand = restricted ? body.LineHeight + 8f * s : 0f; // a living fact in the body, not a tile
+        float ph = gap + (picBand > 0 ? picBand + 10f * s : 0) + title.LineHeight + small.LineHeight + gap + guardBand
             + MathF.Max(2, rows) * (ch + gap * 0.75f) + noticeBand + 8f * s + buttonHeight + gap;
         var panel = new UiRect((ui.Width - pw) / 2f, MathF.Max(52f * s, MathF.Min((ui.Height - ph) / 2f, ui.Height - ph - 150 * s)), pw, ph); // centred, but kept clear of the bottom of the screen
         ui.Panel(panel, 6 * s);
@@ -262,23 +261,23 @@ internal sealed partial class Hud
         /// a long station name.
         /// </summary>
         var rep = Sim.Social.Factions.Find(faction);
-        float lozenge = bbd.LineHeight + bbf.LineHeight;
+        float lozenge = title.LineHeight + small.LineHeight;
         float headRight = panel.Right - gap;
         if (rep is not null)
         {
             var faceZone = new UiRect(panel.Right - gap - lozenge, head, lozenge, lozenge);
             float textRight = ArtImages.Cover(ui.Draw, "portraits", GameArt.RolePortrait("rep", rep.Id), faceZone, 256, 3 * s, 0xFFFFFFFF)
                 ? faceZone.X - 8 * s : panel.Right - gap;
-            string repName = Fit(bbf, rep.Name, (pw - 2 * gap) * 0.4f);
-            ui.Label(bbf, textRight - bbf.Measure(repName), head + (lozenge - bbf.LineHeight) / 2, repName, Theme.TextDim);
-            headRight = textRight - bbf.Measure(repName) - 12 * s;
+            string repName = Fit(small, rep.Name, (pw - 2 * gap) * 0.4f);
+            ui.Label(small, textRight - small.Measure(repName), head + (lozenge - small.LineHeight) / 2, repName, Theme.TextDim);
+            headRight = textRight - small.Measure(repName) - 12 * s;
         }
-        ui.Label(bbd, panel.X + gap, head, Fit(bbd, BodyShown(docked.Value.Name).ToUpperInvariant(), headRight - panel.X - gap), Theme.Text);
-        ui.Label(bbf, panel.X + gap, head + bbd.LineHeight, Fit(bbf, DockHeader(docked.Value, shelter, shipBound, sector), headRight - panel.X - gap), Theme.Accent);
-        float y = head + gap + bbd.LineHeight + bbf.LineHeight;
+        ui.Label(title, panel.X + gap, head, Fit(title, BodyShown(docked.Value.Name).ToUpperInvariant(), headRight - panel.X - gap), Theme.Text);
+        ui.Label(small, panel.X + gap, head + title.LineHeight, Fit(small, DockHeader(docked.Value, shelter, shipBound, sector), headRight - panel.X - gap), Theme.Accent);
+        float y = head + gap + title.LineHeight + small.LineHeight;
         if (restricted) // the state's meaning shows up as its own living fact, not a generic footer
         {
-            ui.Label(bbe, panel.X + gap, y, Fit(bbe, Loc.T("Restricted. Compact Penal Board. No services, no questions."), pw - 2 * gap), Theme.Warning);
+            ui.Label(body, panel.X + gap, y, Fit(body, Loc.T("Restricted. Compact Penal Board. No services, no questions."), pw - 2 * gap), Theme.Warning);
             y += guardBand;
         }
 
@@ -287,23 +286,23 @@ internal sealed partial class Hud
             var t = tiles[i];
             var r = new UiRect(panel.X + gap + (i % cols) * (cw + gap), y + (i / cols) * (ch + gap * 0.75f), cw, ch);
 
-            if (ui.Named(t.Label).Button("tile-" + t.Id, r, "", bbd, 5 * s, tint: t.Live ? Theme.Accent : null) && t.Live)
+            if (ui.Named(t.Label).Button("tile-" + t.Id, r, "", title, 5 * s, tint: t.Live ? Theme.Accent : null) && t.Live)
                 tile = t.Id;
-            float ty = r.Y + (r.H - (bbd.LineHeight + 4f * s + bbf.LineHeight)) / 2;
-            string top = Fit(bbd, t.Label, r.W - 12 * s);
-            ui.Label(bbd, r.X + (r.W - bbd.Measure(top)) / 2, ty, top, Theme.Text);
-            string sub = Fit(bbf, t.Note, r.W - 12 * s);
-            ui.Label(bbf, r.X + (r.W - bbf.Measure(sub)) / 2, ty + bbd.LineHeight + 4 * s, sub, t.Live ? Theme.Accent : Theme.TextDim);
+            float ty = r.Y + (r.H - (title.LineHeight + 4f * s + small.LineHeight)) / 2;
+            string top = Fit(title, t.Label, r.W - 12 * s);
+            ui.Label(title, r.X + (r.W - title.Measure(top)) / 2, ty, top, Theme.Text);
+            string sub = Fit(small, t.Note, r.W - 12 * s);
+            ui.Label(small, r.X + (r.W - small.Measure(sub)) / 2, ty + title.LineHeight + 4 * s, sub, t.Live ? Theme.Accent : Theme.TextDim);
         }
         if (notices is { Count: > 0 })
         {
             float by = y + MathF.Max(2, rows) * (ch + gap * 0.75f) + 4 * s;
-            ui.Label(bbf, panel.X + gap, by, Loc.T("STATION NOTICES"), Theme.Warning);
-            by += bbf.LineHeight;
+            ui.Label(small, panel.X + gap, by, Loc.T("STATION NOTICES"), Theme.Warning);
+            by += small.LineHeight;
             foreach (var n in notices)
             {
-                ui.Label(bbf, panel.X + gap, by, Fit(bbf, n, pw - gap * 2), Theme.Text);
-                by += bbf.LineHeight;
+                ui.Label(small, panel.X + gap, by, Fit(small, n, pw - gap * 2), Theme.Text);
+                by += small.LineHeight;
             }
         }
         float footTop = panel.Bottom - gap - buttonHeight;
@@ -311,16 +310,16 @@ internal sealed partial class Hud
         /// <summary>
         /// Same footprint as Launch, so the two read as a pair.
         /// </summary>
-        float storeW = Em.ButtonW(ui, bbe, Loc.T("Store"), ShipLabelWidth, 24f);
-        if (store && !restricted && ui.Button("tile-Store", new UiRect(panel.X + gap, footTop, storeW, buttonHeight), Loc.T("Store"), bbe, 4 * s))
+        float storeW = Em.ButtonW(ui, body, Loc.T("Store"), ShipLabelWidth, 24f);
+        if (store && !restricted && ui.Button("tile-Store", new UiRect(panel.X + gap, footTop, storeW, buttonHeight), Loc.T("Store"), body, 4 * s))
             tile = "Store";
         if (hall is not null && ui.Button("tile-Hall", new UiRect(panel.X + gap + (store ? storeW + 12 * s : 0), footTop,
-                Em.ButtonW(ui, bbe, hall, ShipLabelWidth, 24f), buttonHeight), hall, bbe, 4 * s, tint: Theme.Warning))
+                Em.ButtonW(ui, body, hall, ShipLabelWidth, 24f), buttonHeight), hall, body, 4 * s, tint: Theme.Warning))
             tile = "Hall"; // the faction's hall, parked at the board's foot
         string launchLabel = Loc.F("Launch ({0})", KeyBindings.Key(GameAction.ActionPrimary));
-        float launchWidth = Em.ButtonW(ui, bbe, launchLabel, ShipLabelWidth, 24f);
+        float launchWidth = Em.ButtonW(ui, body, launchLabel, ShipLabelWidth, 24f);
         var launch = new UiRect(panel.Right - gap - launchWidth, footTop, launchWidth, buttonHeight);
-        bool launched = ui.Button("launch", launch, launchLabel, bbe, 4 * s, tint: Theme.Accent);
+        bool launched = ui.Button("launch", launch, launchLabel, body, 4 * s, tint: Theme.Accent);
         LitDismissed = false;
         int litIndex = lit is null ? -1 : tiles.Select(t => t.Id).ToList().IndexOf(lit);
         if (litIndex >= 0 && litLine is { Length: > 0 })
@@ -333,10 +332,10 @@ internal sealed partial class Hud
 
             // a dismiss button inside this panel, so the player who already knows the spot can say so
             string dismissLabel = Loc.T("Got it");
-            float dismissW = bbf.Measure(dismissLabel) + ThumbW * s;
+            float dismissW = small.Measure(dismissLabel) + ThumbW * s;
             float textRight = panel.W - gap * 2;
-            var wrapped = bbf.Wrap(KeyBindings.Expand(litLine), textRight - dismissW - 30 * s);
-            float bandHeight = MathF.Max(wrapped.Count * bbf.LineHeight, bbf.LineHeight + 10 * s) + 16 * s;
+            var wrapped = small.Wrap(KeyBindings.Expand(litLine), textRight - dismissW - 30 * s);
+            float bandHeight = MathF.Max(wrapped.Count * small.LineHeight, small.LineHeight + 10 * s) + 16 * s;
             float stripTop = MathF.Min(picked.Bottom + 8 * s, panel.Bottom - gap - buttonHeight - bandHeight - 6 * s);
             var strip = new UiRect(panel.X + gap, stripTop, textRight, bandHeight);
             ui.Panel(strip, 6 * s, ring);
@@ -344,11 +343,11 @@ internal sealed partial class Hud
             float textY = strip.Y + 8 * s;
             foreach (string line in wrapped)
             {
-                ui.Label(bbf, strip.X + 12 * s, textY, line, Theme.Text);
-                textY += bbf.LineHeight;
+                ui.Label(small, strip.X + 12 * s, textY, line, Theme.Text);
+                textY += small.LineHeight;
             }
-            var dismiss = new UiRect(strip.Right - 8 * s - dismissW, strip.Y + (bandHeight - bbf.LineHeight - 10 * s) / 2, dismissW, bbf.LineHeight + 10 * s);
-            if (ui.Named(Loc.T("End the port tour")).Button("guide.port.dismiss", dismiss, dismissLabel, bbf, 4 * s))
+            var dismiss = new UiRect(strip.Right - 8 * s - dismissW, strip.Y + (bandHeight - small.LineHeight - 10 * s) / 2, dismissW, small.LineHeight + 10 * s);
+            if (ui.Named(Loc.T("End the port tour")).Button("guide.port.dismiss", dismiss, dismissLabel, small, 4 * s))
                 LitDismissed = true;
         }
         return launched;
@@ -369,10 +368,10 @@ internal sealed partial class Hud
         int rows = 9;
         var panel = new UiRect(ui.Width - 400 * s - 16 * s,
                                48 * s + _tiny.LineHeight + 128 * s + ThumbW * s, 400 * s,
-                               pad * 2 * s + bbd.LineHeight + 8 * s + (rowH + gap) * s * rows + bbf.LineHeight + 6 * s); // below the indicator circles
+                               pad * 2 * s + title.LineHeight + 8 * s + (rowH + gap) * s * rows + small.LineHeight + 6 * s); // below the indicator circles
         ui.Panel(panel, 5 * s);
         float y = panel.Y + pad * s;
-        ui.Label(bbd, panel.X + pad * s, y, Loc.T("Flight tuning"), Theme.Accent); y += bbd.LineHeight + 8 * s;
+        ui.Label(title, panel.X + pad * s, y, Loc.T("Flight tuning"), Theme.Accent); y += title.LineHeight + 8 * s;
 
         double mass = state.CargoMass;
         int step = Row(ui, panel, y, "thrust", Loc.T("Thrust"),
@@ -419,14 +418,14 @@ internal sealed partial class Hud
         y += (rowH + gap) * s;
 
         // the ship's live speed, thrust and turn, so the effect of a step shows where the player tunes
-        ui.Label(bbf, panel.X + pad * s, y, Loc.F("speed {0:0} m/s · thrust {1:0}% · turn {2:0} °/s", state.Speed, state.ThrustLevel * 100, state.SpinDegrees), Theme.TextDim);
-        y += bbf.LineHeight + 6 * s;
+        ui.Label(small, panel.X + pad * s, y, Loc.F("speed {0:0} m/s · thrust {1:0}% · turn {2:0} °/s", state.Speed, state.ThrustLevel * 100, state.SpinDegrees), Theme.TextDim);
+        y += small.LineHeight + 6 * s;
 
         // Two buttons split the panel's padded width in half: reset the hull, and fill or empty the hold.
         float half = (panel.W - pad * 3 * s) / 2f;
-        if (ui.Button("reset", new UiRect(panel.X + pad * s, y, half, rowH * s), Loc.T("Reset hull"), bbe, 4 * s)) hull = HullStats.Starter;
+        if (ui.Button("reset", new UiRect(panel.X + pad * s, y, half, rowH * s), Loc.T("Reset hull"), body, 4 * s)) hull = HullStats.Starter;
         if (ui.Button("cargo", new UiRect(panel.X + pad * 2 * s + half, y, half, rowH * s),
-                      state.CargoMass > 0 ? Loc.T("Empty hold") : Loc.T("Fill hold"), bbe, 4 * s))
+                      state.CargoMass > 0 ? Loc.T("Empty hold") : Loc.T("Fill hold"), body, 4 * s))
             state = state with { CargoMass = state.CargoMass > 0 ? 0 : hull.CargoCapacity };
     }
 
@@ -440,12 +439,12 @@ internal sealed partial class Hud
         const float values = 120; // a value's column, from the panel's edge
         const float step = 34;
 
-        float mid = y + (rowH * s - bbe.LineHeight) / 2;
-        ui.Label(bbe, panel.X + pad * s, mid, label, Theme.TextDim);
-        ui.Label(bbe, panel.X + pad * s + values * s, mid, value, Theme.Text);
+        float mid = y + (rowH * s - body.LineHeight) / 2;
+        ui.Label(body, panel.X + pad * s, mid, label, Theme.TextDim);
+        ui.Label(body, panel.X + pad * s + values * s, mid, value, Theme.Text);
 
-        bool down = ui.Named(Loc.F("Decrease {0}", label)).Button(id + "-", new UiRect(panel.Right - pad * s - step * 2 * s - 6 * s, y, step * s, rowH * s), "-", bbe, 4 * s);
-        bool up = ui.Named(Loc.F("Increase {0}", label)).Button(id + "+", new UiRect(panel.Right - pad * s - step * s, y, step * s, rowH * s), "+", bbe, 4 * s);
+        bool down = ui.Named(Loc.F("Decrease {0}", label)).Button(id + "-", new UiRect(panel.Right - pad * s - step * 2 * s - 6 * s, y, step * s, rowH * s), "-", body, 4 * s);
+        bool up = ui.Named(Loc.F("Increase {0}", label)).Button(id + "+", new UiRect(panel.Right - pad * s - step * s, y, step * s, rowH * s), "+", body, 4 * s);
         return up ? 1 : down ? -1 : 0;
     }
 
@@ -463,8 +462,8 @@ internal sealed partial class Hud
 
         float s = ui.Scale;
         float pad = 16 * s;
-        float top = 9 * s + bbf.LineHeight + 14 * s + bbe.LineHeight + 6 * s + 2 * (_tiny.LineHeight + 10 * s); // under the readouts above it
-        float y = top + ((f.Cloak is not null && f.Docked is null) ? bbf.LineHeight + 12 * s : 0); // the cloak readout takes a line while flying; the hack readout shifts down below it
+        float top = 9 * s + small.LineHeight + 14 * s + body.LineHeight + 6 * s + 2 * (_tiny.LineHeight + 10 * s); // under the readouts above it
+        float y = top + ((f.Cloak is not null && f.Docked is null) ? small.LineHeight + 12 * s : 0); // the cloak readout takes a line while flying; the hack readout shifts down below it
         foreach (var (_, text, veto) in hacks.Lines)
         {
             ui.Label(_tiny, pad, y, text, veto ? Theme.Hostile : Theme.Accent);
@@ -476,11 +475,11 @@ internal sealed partial class Hud
         for (int i = 0; i < hacks.Buttons.Count; i++)
         {
             var button = hacks.Buttons[i];
-            float width = bbf.Measure(button.Label) + ThumbW * s;
+            float width = small.Measure(button.Label) + ThumbW * s;
             /// <summary>
             /// Each button is named by its own tip, so it can be reached and read aloud by name.
             /// </summary>
-            if (ui.Named(button.Tip).Button($"hud.hack.{i}", new UiRect(x, y, width, bbf.LineHeight + 6 * s), button.Label, bbf, 4 * s, tint: Theme.Hostile))
+            if (ui.Named(button.Tip).Button($"hud.hack.{i}", new UiRect(x, y, width, small.LineHeight + 6 * s), button.Label, small, 4 * s, tint: Theme.Hostile))
             {
                 PickedHack = button;
                 action = HudAction.Hack;

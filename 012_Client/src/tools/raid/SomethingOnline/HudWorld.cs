@@ -1,15 +1,11 @@
 using System.Numerics;
-using So.Client.Textures;
 using So.ClientCore;
 using So.Contracts;
 using So.Sim;
 using So.Sim.Crafting;
-using So.Sim.Faction;
 using So.Sim.Logistics;
 using So.Sim.Net;
-using So.Sim.Ships;
 using So.Sim.Survey;
-using So.Sim.Timeline;
 using So.Sim.World;
 using So.UI;
 
@@ -68,11 +64,11 @@ internal sealed partial class Hud
             Vector2 dir = r < MathF.Min(ui.Width, ui.Height) * 0.3f && above.Y > 60 * scale ? -Vector2.UnitY : toCentre / dist;
             Vector2 plate = at + dir * (r + 22 * scale);
             string name = BodyShown(b.Name).ToUpperInvariant();
-            float w = bbf.Measure(name);
+            float w = small.Measure(name);
             if (plate.X < -w || plate.X > ui.Width + w || plate.Y < 0 || plate.Y > ui.Height) continue;
 
             bool marked = f.Docked == null && f.Waypoints.Any(wp => wp.Body == b.Id);
-            ui.Label(bbf, plate.X - w / 2, plate.Y - bbf.LineHeight / 2, name, marked ? WaypointColour : Theme.Text);
+            ui.Label(small, plate.X - w / 2, plate.Y - small.LineHeight / 2, name, marked ? WaypointColour : Theme.Text);
             if (marked)
                 Diamond(ui, new Vector2(plate.X - w / 2 - 9 * scale, plate.Y), 5 * scale, WaypointColour);
 
@@ -80,12 +76,12 @@ internal sealed partial class Hud
             if (stage != null)
             {
                 float sw = _tiny.Measure(stage);
-                ui.Label(_tiny, plate.X - sw / 2, plate.Y + bbf.LineHeight / 2 + 1 * scale, stage, Theme.Rgba(230, 196, 110, 220));
+                ui.Label(_tiny, plate.X - sw / 2, plate.Y + small.LineHeight / 2 + 1 * scale, stage, Theme.Rgba(230, 196, 110, 220));
                 if (r > 6 * scale && r < diag)
                     ui.Draw.Ring(at, r + 4 * scale, 1.2f * scale, Theme.Rgba(230, 196, 110, 90));
             }
 
-            Vector2 tick = plate - dir * (bbf.LineHeight / 2 + 7 * scale);
+            Vector2 tick = plate - dir * (small.LineHeight / 2 + 7 * scale);
             Vector2 side = new Vector2(-dir.Y, dir.X);
             ui.Draw.Polyline(
                 new[] { tick + dir * 4 * scale + side * 4 * scale, tick, tick + dir * 4 * scale - side * 4 * scale },

@@ -1,6 +1,5 @@
 using System;
 using So.Contracts;
-using static So.Contracts.ShipWire;
 
 namespace So.Client;
 

@@ -49,18 +49,18 @@ internal static class ModuleInfo
                 FitError.UnknownEvent =>
                     (SpotVerdict.Needs, T("needs a Technology Adapter with room for it")),
                 FitError.IncompatibleStandard =>
-                    (SpotVerdict.Blocked, m.RegrowOrgan
+                    (SpotVerdict.Never, m.RegrowOrgan
                         || (m.Standard == SocketStandard.Organic && fit.Hull.Standard != SocketStandard.Organic)
                             ? T("grows only in a living hull")
                             : T("a living hull takes only grown modules")),
                 FitError.KindNeedsOutfit =>
-                    (SpotVerdict.Blocked, T("needs a mount: it cannot go in an outfit bay")),
+                    (SpotVerdict.Never, T("needs a mount: it cannot go in an outfit bay")),
                 FitError.OutfitFull when OutfitSeu.Of(m.Type.Size) > socket.OutfitRoom =>
-                    (SpotVerdict.Blocked,
+                    (SpotVerdict.Never,
                         F("too big for this bay ({0:0.#} SEU, room {1:0.#})",
                             OutfitSeu.Of(m.Type.Size), socket.OutfitRoom)),
-                FitError.OutfitFull => (SpotVerdict.Blocked, T("bay full")),
-                _ => (SpotVerdict.Blocked, KindWords(socket, m)),
+                FitError.OutfitFull => (SpotVerdict.Never, T("bay full")),
+                _ => (SpotVerdict.Never, KindWords(socket, m)),
             };
             list.Add(new ModuleSpot(socket.Name, name, verdict, words, error, entry, preview, hereAlready: false));
         }
@@ -209,7 +209,7 @@ internal static class ModuleInfo
             + (m.AltKind is { } alt ? F(" or {0}", OutfitterTab.KindWord(alt)) : "");
         string system = m.Standard switch
         {
-            SocketStandard.Calcine => T("Calcine protocol standard"),
+            SocketStandard.Ai => T("Calcine protocol standard"),
             SocketStandard.Organic => T("grown (organic) standard"),
             _ => T("Sol standard"),
         };

@@ -9,8 +9,6 @@ using So.UI;
 using System.Collections.Generic;
 using System.Linq;
 using Vortice.Mathematics;
-using SDL3;
-using static SDL3.SDL;
 
 namespace So.Client;
 

@@ -3,7 +3,6 @@ using So.Sim;
 using So.Sim.Economy;
 using So.Sim.Skills;
 using So.Sim.World;
-using SDL3;
 using So.UI;
 using static So.UI.Ui;
 

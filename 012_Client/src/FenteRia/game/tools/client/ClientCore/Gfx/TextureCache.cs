@@ -5,7 +5,6 @@ using Vortice.D3DCompiler;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using Buffer = Vortice.Direct3D11.Buffer;
 
 namespace So.Client.Gfx;
 
