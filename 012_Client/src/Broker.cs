@@ -131,17 +131,17 @@ internal sealed class BrokerPanel
 			bool armed = _listArmed == st.Item;
 			switch (ui.ConfirmButton("broker.list." + st.Item, new(sellX + 64 * s, y, armed ? 128 * s : 60 * s, rowH - 2 * s), Loc.T("List"), armed, small))
 			{
-				case ConfirmPress.First:
+				case ConfirmPress.Arm:
 					_listArmed = st.Item;
 					_listNote = Loc.F("List all {0:0.#} {1} at {2:N0} Cr each for 7 days? Yes posts it, No keeps it.", st.Quantity, Ast(st.Item), suggested);
 					break;
-				case ConfirmPress.Second:
+				case ConfirmPress.Yes:
 					_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.List, SystemId = view.SystemId, BodyId = view.BodyId, Item = st.Item, Quantity = st.Quantity, Price = suggested, Days = 7 });
 					_listArmed = ""; break;
-				case ConfirmPress.Cancel:
+				case ConfirmPress.No:
 					_listArmed = ""; break;
 			}
-			if (!armed && ui.Button("broker.chart." + st.Item, new(sellX + 128 * s, y, 64 * s, rowH - 2 * s), Loc.T("Chart"), small, tint: _chart == st.Item ? Theme.Accent : null))
+			if (!armed && ui.Button("broker.chart." + st.Item, new(sellX + 128 * s, y, 64 * s, rowH - 2 * s), Loc.T("Chart"), small, edge: _chart == st.Item ? Theme.Accent : null))
 				Chart(online, view, st.Item);
 			y += rowH;
 		}
@@ -157,7 +157,7 @@ internal sealed class BrokerPanel
 				ItemIcons.Label(ui, body, x1, y + 4 * s, h.Commodity, Hud.Fit(body, $"{Ast(h.Commodity)}  {h.Tonnes:0.#} t", half - 140 * s - ItemIcons.Indent(ui, body)), Theme.Text);
 				if (ui.Button("broker.store." + h.Commodity, new(x1 + half - 132 * s, y, 60 * s, rowH - 2 * s), Loc.T("Store"), small))
 					_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.Store, Item = h.Commodity, Quantity = h.Tonnes / CraftingCatalog.Default.UnitTonnes(h.Commodity) });
-				if (ui.Button("broker.hchart." + h.Commodity, new(x1 + half - 68 * s, y, 64 * s, rowH - 2 * s), Loc.T("Chart"), small, tint: _chart == h.Commodity ? Theme.Accent : null))
+				if (ui.Button("broker.hchart." + h.Commodity, new(x1 + half - 68 * s, y, 64 * s, rowH - 2 * s), Loc.T("Chart"), small, edge: _chart == h.Commodity ? Theme.Accent : null))
 					Chart(online, view, h.Commodity);
 				y += rowH;
 			}

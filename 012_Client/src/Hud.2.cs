@@ -121,7 +121,7 @@ internal sealed partial class Hud
         {
             var rect = new UiRect(x, y, box, box);
             if (ui.Named(Loc.F("Escort {0}", body)).Button($"hud.escort.{body}", rect, "", _tiny, 4 * s,
-                border: low ? Theme.Warning : null))
+                edge: low ? Theme.Warning : null))
                 pick = body;
             ShipSilhouette(ui.Draw, new Vector2(x + box * 0.5f, y + box * 0.5f - 2 * s), box * 0.55f, Theme.Friendly);
             float h = (float)Math.Clamp(health, 0, 1);

@@ -39,7 +39,7 @@ static class GunRenders {
 
         foreach ((string people, string label) in ModuleGallery.Families) {
             foreach (ModuleClass cls in Guns) {
-                foreach (ModuleSize moduleSize in new[] { ModuleSize.Small, ModuleSize.Large, ModuleSize.Capital }) {
+                foreach (ModuleSize moduleSize in new[] { ModuleSize.S, ModuleSize.L, ModuleSize.XL }) {
                     if (fits.Preview(people, cls, moduleSize, 0, null) is not { } preview) continue;
                     if (Key(fits, preview) is not { } key) continue;
                     if (pieces.ContainsKey(key.File)) continue;

@@ -250,7 +250,7 @@ internal sealed class ShipStage
                     p.X - pitch * 0.7f, p.Y - pitch * 0.7f, pitch * 1.4f);
                 if (ui.Named(Loc.F("Socket {0}", mark.Socket)).Button(
                     "fit.socket." + mark.Socket, list, "", small, 4 * scale,
-                    fill: mark.Chosen ? Theme.Accent : mark.Compatible ? Theme.Good : null))
+                    edge: mark.Chosen ? Theme.Accent : mark.Compatible ? Theme.Good : null))
                     picked = mark.Socket;
                 ui.Label(small, list.X + 8 * scale, list.Y + 4 * scale,
                     Hud.Fit(small, mark.Label, labelW - 16 * scale),

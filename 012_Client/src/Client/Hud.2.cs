@@ -251,7 +251,7 @@ internal sealed partial class Hud
                 string label = $"{GameClient.ActionText(o.Action)} {o.Percent}%";
                 if (bc.Active && bc.ActiveAction == o.Action)
                 {
-                    if (ui.Button($"card-board-{i}", slot, Loc.T("Cancel"), small, 4 * s, accent: Theme.Warning))
+                    if (ui.Button($"card-board-{i}", slot, Loc.T("Cancel"), small, 4 * s, edge: Theme.Warning))
                     {
                         return HudAction.BoardCancel;
                     }
@@ -266,7 +266,7 @@ internal sealed partial class Hud
             }
         }
         if (canScan && ui.Named(Loc.T("Scan this ship")).Button("card-scan", new UiRect(r.X + pad, actTop - reportRow - scanRow, halfW,
-                btnH), scanned ? Loc.T("Scan again") : Loc.T("Scan"), small, 4 * s, accent: null,
+                btnH), scanned ? Loc.T("Scan again") : Loc.T("Scan"), small, 4 * s, edge: null,
                 enabled: scanProgress == null))
         {
             return HudAction.ScanShip;
@@ -280,7 +280,7 @@ internal sealed partial class Hud
         if (canIntrude && ui.Named(Loc.T("Run the Intrusion Suite on this ship: one of its systems offline, if your "
                                            + "strength beats its security"))
                 .Button("card-intrude", new UiRect(r.X + pad, actTop - reportRow - scanRow - intrudeRow, halfW, btnH),
-                    _intrudeLabel?.Invoke(t.Id) ?? Loc.T("Intrude"), small, 4 * s, accent: Theme.Hostile))
+                    _intrudeLabel?.Invoke(t.Id) ?? Loc.T("Intrude"), small, 4 * s, edge: Theme.Hostile))
         {
             return HudAction.Intrude;
         }
@@ -299,14 +299,14 @@ internal sealed partial class Hud
         if (reporting && canHose && !gone
             && ui.Named(Loc.T("Pump one jump of fuel into this ship through your hose (within 300 m, 20 m/s)"))
                 .Button("card-hose", new UiRect(r.X + pad, actTop - reportRow, halfW, btnH), Loc.T("Hose fuel"), small,
-                    4 * s, accent: Theme.Good))
+                    4 * s, edge: Theme.Good))
         {
             return HudAction.HoseFuel;
         }
         // Directly above Next target; only within 2 km.
         if (claimRow > 0 && ui.Named(Loc.T("Claim this abandoned ship: it becomes yours as it stands (within 2 km)"))
                 .Button("card-claim", new UiRect(r.X + pad, actTop - claimRow, halfW, btnH), Loc.T("Claim"), small,
-                    4 * s, accent: Theme.Good, enabled: distance <= 2000))
+                    4 * s, edge: Theme.Good, enabled: distance <= 2000))
         {
             return HudAction.ClaimShip;
         }
@@ -317,7 +317,7 @@ internal sealed partial class Hud
             return HudAction.Report;
         }
         if (ui.Button("card-disengage", new UiRect(r.X + pad + halfW + 10 * s, actTop, halfW, btnH),
-                Loc.T("Disengage"), small, 4 * s, accent: Theme.Hostile))
+                Loc.T("Disengage"), small, 4 * s, edge: Theme.Hostile))
         {
             return HudAction.Disengage;
         }
@@ -394,7 +394,7 @@ internal sealed partial class Hud
             if (f.CanHackStation && ui.Named(Loc.T("Station Intrusion: read its storage and departures; at rank 2, "
                     + "silence its guns (an attack)"))
                     .Button("card-hackstation", new UiRect(r.X + pad, row2, halfW, btnH), Loc.T("Hack station"), small,
-                        4 * s, accent: Theme.Hostile))
+                        4 * s, edge: Theme.Hostile))
             {
                 HackBody = b.Id;
                 return HudAction.HackStation;
@@ -402,7 +402,7 @@ internal sealed partial class Hud
             if (f.CanForge && ui.Named(Loc.T("Forged Clearance: a forged berth where this dock refuses you, "
                     + "services only"))
                     .Button("card-forge", new UiRect(r.X + pad + halfW + 10 * s, row2, halfW, btnH), Loc.T("Forge berth"), small,
-                        4 * s, accent: Theme.Hostile))
+                        4 * s, edge: Theme.Hostile))
             {
                 HackBody = b.Id;
                 return HudAction.ForgeBerth;

@@ -85,7 +85,7 @@ internal sealed partial class Hud
             DrawThumbUp(ui, banRect, ui.Hovered(banRect) ? Theme.Hostile : Theme.Text, down: true);
             bool kept = f.NowPlayingKept;
             if (ui.Named(kept ? Loc.F("Kept: {0}", title) : Loc.F("Thumbs up: keep {0}", title))
-                    .Button("hud.track.keep", keepRect, "", small, 4 * s, btn: kept ? Theme.Good : null) && !kept)
+                    .Button("hud.track.keep", keepRect, "", small, 4 * s, edge: kept ? Theme.Good : null) && !kept)
                 action = HudAction.KeepTrack;
             DrawThumbUp(ui, keepRect, kept ? Theme.Good : ui.Hovered(keepRect) ? Theme.Accent : Theme.Text);
             string shown = Fit(_tiny, title, titleEnd - titleX);
@@ -105,7 +105,7 @@ internal sealed partial class Hud
         var yesRect = new UiRect(noRect.X - 4 * s - yesW, y, yesW, btn);
         if (ui.Named(Loc.F("No, keep playing {0}", title)).Button("hud.track.ban.no", noRect, no, small, 4 * s))
             _banAsk = null;
-        if (ui.Named(Loc.F("Yes, never play {0} again", title)).Button("hud.track.ban.yes", yesRect, yes, small, 4 * s, btn: Theme.Hostile))
+        if (ui.Named(Loc.F("Yes, never play {0} again", title)).Button("hud.track.ban.yes", yesRect, yes, small, 4 * s, edge: Theme.Hostile))
         {
             _banAsk = null;
             action = HudAction.BanTrack;
@@ -338,7 +338,7 @@ internal sealed partial class Hud
         string head = $"{Math.Min(fil.Active.Count, fil.Slots)}/{fil.Slots}";
         float hw = _tiny.Measure(head) + 10 * s, hh = _tiny.LineHeight + 4 * s;
         var top = new UiRect(c.X - r - hw - 4 * s, c.Y + r - hh, hw, hh);
-        if (ui.Named(Loc.T("Scanner filters")).Button("hud.radar.filters", top, head, _tiny, 3 * s, btn: fil.Open || fil.Any ? Theme.Accent : null)) fil.Open = !fil.Open;
+        if (ui.Named(Loc.T("Scanner filters")).Button("hud.radar.filters", top, head, _tiny, 3 * s, edge: fil.Open || fil.Any ? Theme.Accent : null)) fil.Open = !fil.Open;
         if (!fil.Open) return;
         float w = 0; foreach (var (label, _) in f.FilterOptions) w = MathF.Max(w, _tiny.Measure(label));
         w += 14 * s;
@@ -351,7 +351,7 @@ internal sealed partial class Hud
             if (y + h > ui.Height - 8 * s) return; // off the bottom: stop rather than draw where you can't click
             bool on = fil.Has(fl);
             if (ui.Button($"hud.radar.filter.{i++}",
-                new UiRect(x, y, w, h - 2 * s), label, _tiny, 3 * s, enabled: on || fil.Active.Count < fil.Slots, btn: on ? Theme.Accent : null)) fil.Toggle(fl);
+                new UiRect(x, y, w, h - 2 * s), label, _tiny, 3 * s, enabled: on || fil.Active.Count < fil.Slots, edge: on ? Theme.Accent : null)) fil.Toggle(fl);
             y += h;
         }
     }

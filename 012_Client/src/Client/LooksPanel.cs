@@ -389,7 +389,7 @@ internal sealed class LooksPanel : IFullPanel
                 if (row.Worn)
                 {
                     if (Visible(put) && ui.Named(Loc.F("Take off {0}", row.Name)).Button("looks.off." + row.ItemId, put,
-                        Loc.T("Take off"), body, 6 * k, accent: Theme.Accent))
+                        Loc.T("Take off"), body, 6 * k, edge: Theme.Accent))
                     {
                         result = new LooksAction.Wear(row.Target, "", row.Slot);
                     }

@@ -252,10 +252,10 @@ internal static class ModuleVisuals
     /// </summary>
     public static ModuleSize BandSize(string band) => band switch
     {
-        Capital => ModuleSize.XLarge,
-        "l"     => ModuleSize.Large,
-        "m"     => ModuleSize.Medium,
-        _       => ModuleSize.Small,
+        Capital => ModuleSize.XL,
+        "l"     => ModuleSize.L,
+        "m"     => ModuleSize.M,
+        _       => ModuleSize.S,
     };
 
     /// <summary>True for the band names a kit spells out — <c>s</c>, <c>m</c>, <c>l</c> and <see cref="Capital"/>.</summary>

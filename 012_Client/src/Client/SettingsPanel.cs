@@ -168,7 +168,7 @@ internal sealed class SettingsPanel : IFullPanel
         {
             float tw = small.Measure(label.AsSpan()) + 24f * s;
             if (tx + tw > panel.Right - pad && tx > panel.X + pad) { tx = panel.X + pad; ty += tabRows + 6f * s; }
-            if (ui.Button($"settings.tab.{t}", new UiRect(tx, ty, tw, tabRows), label, small, pad: 5 * s, accent: Tab == t ? Theme.Accent : null) && Tab != t) { Select(t); }
+            if (ui.Button($"settings.tab.{t}", new UiRect(tx, ty, tw, tabRows), label, small, radius: 5 * s, edge: Tab == t ? Theme.Accent : null) && Tab != t) { Select(t); }
             tx += tw + 6f * s;
         }
         // The chosen tab's own section, in the span under it.
@@ -486,7 +486,7 @@ internal sealed class SettingsPanel : IFullPanel
         if (!ConfirmingDelete)
         {
             if (ui.Named(Loc.T(DeleteAccountLabel)).Button("settings.delete_account",
-                new UiRect(area.X, y, area.W, 30 * s), Loc.T("Delete account…"), body, 6 * s, accent: Theme.Warning)) { ConfirmingDelete = true; }
+                new UiRect(area.X, y, area.W, 30 * s), Loc.T("Delete account…"), body, 6 * s, edge: Theme.Warning)) { ConfirmingDelete = true; }
             return;
         }
         // Confirm: the warning, then open the account page; Cancel ends the confirmation.
@@ -496,7 +496,7 @@ internal sealed class SettingsPanel : IFullPanel
         float cancelW = MathF.Max(90 * s, body.Measure(Loc.T("Cancel").AsSpan()) + 24 * s);
         float openW = area.W - cancelW - 8 * s;
         if (ui.Named(Loc.T(DeleteAccountLabel)).Button("settings.delete_account.open",
-            new UiRect(area.X, y, openW, 30 * s), Loc.T("Open account page"), body, 6 * s, accent: Theme.Warning))
+            new UiRect(area.X, y, openW, 30 * s), Loc.T("Open account page"), body, 6 * s, edge: Theme.Warning))
         { ConfirmingDelete = false; OpenDeleteAccount = true; }
         if (ui.Button("settings.delete_account.cancel", new UiRect(area.Right - cancelW, y, cancelW, 30 * s), Loc.T("Cancel"), body, 6 * s))
         { ConfirmingDelete = false; }

@@ -166,7 +166,7 @@ internal sealed class ShelterPanel : IFullPanel
             string claim = Loc.F("Claim as a holdfast  ({0:0} t steel, 1 claim kit)", view.ClaimSteel);
             float claimW = Em.ButtonW(ui, body, claim, 260f, 24f);
             if (ui.Named(Loc.T("Claim this shelter as a holdfast")).Button("shelter.claim",
-                new UiRect(x, y, claimW, btnH), claim, body, 4 * scale, accent: Theme.Accent))
+                new UiRect(x, y, claimW, btnH), claim, body, 4 * scale, edge: Theme.Accent))
                 _move = online.Territory(TerritoryCommandCode.Claim, Shelters.BodyIdOf(view.SiteId));
             y += rowH + 4 * scale;
         }

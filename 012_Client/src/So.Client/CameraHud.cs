@@ -98,7 +98,7 @@ internal static class CameraHud
             if (d.Charging)
             {
                 if (ui.Button("cam-jump-cancel", jumpBtn, T("Cancel jump") + "  (" + JumpKey + ")", body, 5 * s,
-                    tint: Warning)) act = CameraHudAction.CancelJump;
+                    edge: Warning)) act = CameraHudAction.CancelJump;
             }
             else if (ui.Button("cam-jump", jumpBtn, T("Jump") + "  (" + JumpKey + ")", body, 5 * s, d.CanJump, Accent))
                 act = CameraHudAction.Jump;
@@ -136,7 +136,7 @@ internal static class CameraHud
         dl.Text(title, x, r.Y + pad, heading, accent);
         dl.Text(small, x, r.Y + pad + title.LineHeight, help, TextDim);
         x += boxW + gap;
-        return ui.Button("cam-return", new UiRect(x, r.Y + 8 * s, backW, boxH - 16 * s), back, body, 6 * s, tint: accent);
+        return ui.Button("cam-return", new UiRect(x, r.Y + 8 * s, backW, boxH - 16 * s), back, body, 6 * s, edge: accent);
     }
 
     /// <summary>The free-look return hint's text: the key that brings the camera back to the ship.</summary>
@@ -151,7 +151,7 @@ internal static class CameraHud
         float w = small.Measure(text.AsSpan()) + 28 * s;
         float h = small.LineHeight + 12 * s;
         hint = new UiRect(MathF.Max((ui.Width - w) / 2, 242 * s), 50 * s, w, h);
-        return ui.Button("cam-return-hint", hint, text, small, h / 2, tint: Rgba(96, 200, 255, 255));
+        return ui.Button("cam-return-hint", hint, text, small, h / 2, edge: Rgba(96, 200, 255, 255));
     }
 
     /// <summary>The ring around the hovered target, with its name and kind on a plate beside the cursor.</summary>

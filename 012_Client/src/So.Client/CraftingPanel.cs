@@ -277,7 +277,7 @@ internal sealed partial class CraftingPanel : IFullPanel
         var back = Em.ButtonW(ui, font, Loc.T("Back"), 110f, 24);
         var confirm = new UiRect(r.Right - pad - cw, r.Bottom - pad - bh, cw, bh);
         var dummy = ui.Named(Loc.T("Back to the recipes")).Button("build.back", new UiRect(confirm.X - 8 * s - back, confirm.Y, back, bh), Loc.T("Back"), font);
-        var dummy2 = ui.Button("build.confirm", confirm, Loc.T("Confirm"), font, enabled: enabled, accent: Theme.Accent);
+        var dummy2 = ui.Button("build.confirm", confirm, Loc.T("Confirm"), font, enabled: enabled, edge: Theme.Accent);
         return (dummy, dummy2);
     }
 
@@ -298,7 +298,7 @@ internal sealed partial class CraftingPanel : IFullPanel
         var goX = Em.ButtonW(ui, small, Loc.T("See orders"), 140f, 24);
         var again = Em.ButtonW(ui, small, Loc.T("Make something else"), 160f, 24);
         if (ui.Button("craft.placed.orders", new UiRect(r.X + pad, y, goX, h), Loc.T("See orders"), small,
-            accent: Theme.Accent))
+            edge: Theme.Accent))
         {
             _placed = null;
             _section = WorkshopSection.Orders;

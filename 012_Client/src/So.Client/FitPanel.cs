@@ -903,9 +903,9 @@ internal sealed class FitPanel : IFullPanel
     public static (string Text, uint Colour) Status(FitError error) => error switch
     {
         FitError.None => ("", Theme.TextDim),
-        FitError.WrongKind => (Loc.T("That socket does not take that kind of module."), Theme.Hostile),
-        FitError.GrownMismatch => (Loc.T("A grown hull takes only grown modules; a Quiver Sac grows only in a grown hull."), Theme.Hostile),
-        FitError.NeedsMount => (Loc.T("That module needs a mount: it cannot go in an outfit bay."), Theme.Hostile),
+        FitError.NotAccepted => (Loc.T("That socket does not take that kind of module."), Theme.Hostile),
+        FitError.OrganicOnly => (Loc.T("A grown hull takes only grown modules; a Quiver Sac grows only in a grown hull."), Theme.Hostile),
+        FitError.NotInternal => (Loc.T("That module needs a mount: it cannot go in an outfit bay."), Theme.Hostile),
         FitError.OutfitFull => (Loc.T("That outfit bay has no room for it."), Theme.Hostile),
         _ => (Loc.T("Refused."), Theme.Hostile),
     };

@@ -155,7 +155,7 @@ internal sealed class HangarPanel : IFullPanel
             if (ui.Named(Loc.F("Hangar tab: {0}", Loc.T(TabNames[i]))).Button(
                     $"hangar.tab.{TabNames[i].ToLowerInvariant()}",
                     new UiRect(tabX, tabY, tabWidths[i], tabH), Loc.T(TabNames[i]), body,
-                    4 * s, accent: is_open ? Theme.Accent : null) && !is_open) Select(tab);
+                    4 * s, edge: is_open ? Theme.Accent : null) && !is_open) Select(tab);
             tabX += tabWidths[i] + 6 * s;
         }
         // Round 169: the pilot hint only paints when the tabs share the

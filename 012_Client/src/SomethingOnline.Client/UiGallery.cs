@@ -345,7 +345,7 @@ internal static class UiGallery
         var mining = new Client.Mining.MiningHud(title, body, small);
         var rock = new AsteroidView(16_777_300, new Vec2(160, 90), 22, OreType.Platinum, 640, 1100, true, true, -1, -1, 0x74);
         // The card lines come from the same helper the game draws them with.
-        var lines = So.ClientCore.BlastHud.CardLines(rock, 2, ModuleSize.Small, 577).Select(l => (l.Text, Client.Mining.BlastReadouts.Tone(l.Tone))).ToList();
+        var lines = So.ClientCore.BlastHud.CardLines(rock, 2, ModuleSize.S, 577).Select(l => (l.Text, Client.Mining.BlastReadouts.Tone(l.Tone))).ToList();
         var warnings = new So.ClientCore.BlastWarnings(Selected: "Halden Mire", AutoNearest: null, OwnerFaction: "Kite", RangeMinutes: 84);
         var banner = BlastBanner.Build(Loc.F("BLAST MODE  ·  {0}", Loc.Name("Ore-buster Slugs")), re: false, w: warnings, opsLethal: true, overRange: true,
             pulsing: true, target: null);

@@ -119,6 +119,6 @@ internal sealed class QuestWindow : IFullPanel
         string? gate = LogisticsPanel.AcceptGate(online.Skills, offered);
         bool full = online.Jobs.Length >= (online.Board?.MaxActive ?? 0);
         if (ui.Button("quest.take." + offered.Id, new UiRect(r.Right - m - bw, r.Y + m + titleBand + h + 10 * s, bw, rowH),
-                accept, small, 4 * s, gate == null && !full, fill: Theme.Accent)) online.AcceptJob(offered.Id);
+                accept, small, 4 * s, gate == null && !full, edge: Theme.Accent)) online.AcceptJob(offered.Id);
     }
 }

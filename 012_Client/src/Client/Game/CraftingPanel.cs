@@ -34,7 +34,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             && ui.Named(readyNow ? Loc.T("Showing what you can make now; show all you know")
                                  : Loc.T("Showing all you know; show what you can make now"))
                   .Button("craft.canmake", new UiRect(cx, y, cw, row), $"{toggle} {InfoFold.Mark(small, false)}", small, 4 * s,
-                         color: readyNow ? Theme.Accent : null))
+                         edge: readyNow ? Theme.Accent : null))
         {
             _readyNow = !readyNow;
             _makeList.Reset();

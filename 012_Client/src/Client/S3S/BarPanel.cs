@@ -231,7 +231,7 @@ internal sealed class BarPanel : IFullPanel
             var tw = small.Measure(label) + 24f * scale;
             if (ui.Button("bar.tab." + s.ToString().ToLowerInvariant(), new UiRect(tx, top, tw, btn),
                     label, small, 4f * scale,
-                    active: Showing == s ? Theme.Accent : null))
+                    edge: Showing == s ? Theme.Accent : null))
             {
                 Showing = s;
                 _scroll = 0;
@@ -403,7 +403,7 @@ internal sealed class BarPanel : IFullPanel
             var t = Loc.F("{0:N0}", s);
             var w = small.Measure(t) + 20f * scale;
             if (ui.Button($"bar.stake.{s}", new UiRect(sx, y, w, row), t, small, 4f * scale,
-                    active: _stake == s ? Theme.Accent : null))
+                    edge: _stake == s ? Theme.Accent : null))
                 _stake = s;
             sx += w + 6f * scale;
         }
@@ -414,7 +414,7 @@ internal sealed class BarPanel : IFullPanel
             : Loc.T("Pick one of the four");
         var bw = small.Measure(pickLabel) + 30f * scale;
         if (ui.Named(pickLabel).Button("bar.bet", new UiRect(sx + 10f * scale, y, bw, row), pickLabel, small, 4f * scale,
-                enabled: _pick >= 0 && _stake > 0, active: Theme.Accent))
+                enabled: _pick >= 0 && _stake > 0, edge: Theme.Accent))
             ask = new Ask.Bet(_pick, _stake, v.Round);
         y += row + 8f * scale;
 

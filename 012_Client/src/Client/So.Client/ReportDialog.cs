@@ -226,7 +226,7 @@ public sealed class ReportDialog : IFullPanel
             float tw = MathF.Round(small.Measure(label.AsSpan()) + 24 * scale);
             if (ui.Button("report.type." + type.ToString().ToLowerInvariant(),
                     new UiRect(tx, y, tw, chipH), label, small, 4 * scale, true,
-                    selected: Type == type ? Theme.Accent : null) && Type != type)
+                    edge: Type == type ? Theme.Accent : null) && Type != type)
                 Select(ui, type);
             tx += tw + 6 * scale;
         }
@@ -273,7 +273,7 @@ public sealed class ReportDialog : IFullPanel
                 y += chipH + 6 * scale;
             }
             if (ui.Button("bugreport.cat." + cat, new UiRect(cx, y, cw, chipH), label, small, 4 * scale, true,
-                    selected: cat == _bugCategory ? Theme.Accent : null))
+                    edge: cat == _bugCategory ? Theme.Accent : null))
                 _bugCategory = cat;
             cx += cw + 6 * scale;
         }
@@ -349,7 +349,7 @@ public sealed class ReportDialog : IFullPanel
                 float kw = MathF.Round(small.Measure(label.AsSpan()) + 18 * scale);
                 if (ui.Button("report.kind." + ((int)kind).ToString(),
                         new UiRect(kx, y, kw, chipH), label, small, 4 * scale, true,
-                        selected: kind == _kind ? Theme.Accent : null))
+                        edge: kind == _kind ? Theme.Accent : null))
                     _kind = kind;
                 kx += kw + 6 * scale;
             }
@@ -370,7 +370,7 @@ public sealed class ReportDialog : IFullPanel
                 y += chipH + 6 * scale;
             }
             if (ui.Button("report.cat." + ((int)cat).ToString(), new UiRect(cx, y, cw, chipH), label, small, 4 * scale, true,
-                    selected: cat == _category ? Theme.Accent : null))
+                    edge: cat == _category ? Theme.Accent : null))
                 _category = cat;
             cx += cw + 6 * scale;
         }

@@ -53,7 +53,7 @@ internal sealed partial class FleetPanel : IFullPanel {
                                     Loc.Name(tree?.Name ?? trainingFirst.Tree),
                                     Loc.Name(trainingFirst.Name))).Button(
                                     "yard.train." + o.HullId, new UiRect(r.X, y, trainW, rowH), trainWord, small,
-                                    4f * ui_, accent: Theme.Good))
+                                    4f * ui_, edge: Theme.Good))
                                 Act(online, online.TrainSkill(trainingFirst.Id), "train");
                         }
                         /// The canonical level beside it: same sheet, same screen.
@@ -97,7 +97,7 @@ internal sealed partial class FleetPanel : IFullPanel {
             var word = Loc.F("Compare with your {0}", Loc.Name(flown.Name));
             float w = Em.ButtonW(ui, small, word, 120f, 20f);
             if (ui.Button("yard.compare." + o.HullId, new(x, y, w, rowH), word, small,
-                            5f * ui_, accent: _compare == o.HullId ? Theme.Accent : null))
+                            5f * ui_, edge: _compare == o.HullId ? Theme.Accent : null))
                 _compare = _compare == o.HullId ? "" : o.HullId;
             x += w + 8f * ui_;
         }

@@ -663,7 +663,7 @@ sealed class FitModels : IDisposable
         string family, ModuleClass c, ModuleSize size, int lod = 0, string? moduleFamily = null)
     {
         var module = new ModuleDef(moduleFamily is null ? "preview" : "core:module/" + moduleFamily + "_s", "preview",
-            new ModuleType(c == ModuleClass.Engine ? ModuleKind.Engine : ModuleKind.Misc, size), 0, 0);
+            new ModuleType(c == ModuleClass.Engine ? ModuleKind.Engine : ModuleKind.Utility, size), 0, 0);
         var socket = new ShipSocketDef("socket_preview", Matrix4x4.Identity, "preview", "", false);
         var unknown = false;
         var wanted = Kits.Resolve(family, c, size, KitAvailable, null, moduleFamily);
@@ -693,7 +693,7 @@ sealed class FitModels : IDisposable
             {
                 var socket = hull.Sockets.FirstOrDefault(s => s.Name == name);
                 if (socket is null) continue;
-                var module = new ModuleDef("platform", "platform", new ModuleType(ModuleKind.Misc, size), 0, 0);
+                var module = new ModuleDef("platform", "platform", new ModuleType(ModuleKind.Utility, size), 0, 0);
                 if (Place(family, c, module, socket, null, hull.Lod, ref unknown) is not { } p) continue;
                 meshes.AddRange(p.Meshes); lights.AddRange(p.Lights); markers.AddRange(p.Markers);
             }

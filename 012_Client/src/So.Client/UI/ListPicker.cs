@@ -34,7 +34,7 @@ internal sealed class ListPicker
         float s = ui.Scale;
         float w = icon == null ? r.W - 12 * s : ItemIcons.ButtonTextWidth(r.W, r.H, s);
         if (ui.Named(name ?? label).Button(id, r, Hud.Fit(font, label + "  v", w), font,
-            4 * s, true, open: IsOpen(id) ? Theme.Accent : null))
+            4 * s, true, edge: IsOpen(id) ? Theme.Accent : null))
         { Toggle(id); }
         if (icon != null) ItemIcons.OnButton(ui.Draw, r, icon, s);
     }

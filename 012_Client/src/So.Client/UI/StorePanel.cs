@@ -201,7 +201,7 @@ internal sealed class StorePanel : IFullPanel
             float tabW = MathF.Round(body.Measure(label) + 24f * u);
             if (ui.Named(Loc.F("Show {0}", label)).Button($"store.show.{i}",
                 new UiRect(tx, y, tabW, tabH), label, body, 5f * u,
-                accent: (int)_show == i ? Theme.Accent : null))
+                edge: (int)_show == i ? Theme.Accent : null))
             { _show = (StoreShow)i; _group = -1; _list.Reset(); }
             tx += tabW + 6f * u;
         }
@@ -282,7 +282,7 @@ internal sealed class StorePanel : IFullPanel
             if (row.Y >= rows.Y && row.Bottom <= rows.Bottom)
             {
                 if (ui.Named(item.Name).Button($"store.row.{item.ItemId}", row, "", body, 6f * u,
-                    accent: chosen ? Theme.Accent : null))
+                    edge: chosen ? Theme.Accent : null))
                 { _selected = item.ItemId; _order = Guid.Empty; }
             }
             else ui.Panel(row, 6f * u);                                   // half scrolled: hold the frame
@@ -347,7 +347,7 @@ internal sealed class StorePanel : IFullPanel
                         : Loc.F("Held for you until {0}. Pay {1} from your Something Online balance.",
                             Local(own.ExpiresMs), Price(own.PriceCents, own.Currency));
                     if (ui.Button("store.approve", approveRect,
-                        Loc.F("Pay {0}", Price(own.PriceCents, own.Currency)), body, 6f * u, accent: Theme.Accent))
+                        Loc.F("Pay {0}", Price(own.PriceCents, own.Currency)), body, 6f * u, edge: Theme.Accent))
                         Send(online.AuthorizeOrder(own.OrderId, true));
                     if (ui.Button("store.decline", cancelRect, Loc.T("Decline"), body, 6f * u))
                         Send(online.AuthorizeOrder(own.OrderId, false));
@@ -356,7 +356,7 @@ internal sealed class StorePanel : IFullPanel
                 {
                     status = Loc.F("Held for you until {0}. Sandbox payment: no money moves.", Local(own.ExpiresMs));
                     if (ui.Button("store.approve", approveRect,
-                        Loc.F("Approve {0}", Price(own.PriceCents, own.Currency)), body, 6f * u, accent: Theme.Accent))
+                        Loc.F("Approve {0}", Price(own.PriceCents, own.Currency)), body, 6f * u, edge: Theme.Accent))
                         Send(online.AuthorizeOrder(own.OrderId, true));
                     if (ui.Button("store.decline", cancelRect, Loc.T("Decline"), body, 6f * u))
                         Send(online.AuthorizeOrder(own.OrderId, false));
@@ -372,7 +372,7 @@ internal sealed class StorePanel : IFullPanel
                 status = Loc.F("Yours on every character. Every {0} you own can wear it.", selected.HullType);
                 if (selected.Slot != ModuleSlots.Bundle
                     && online.WornOn(selected.HullType, selected.Slot)?.ItemId != selected.ItemId
-                    && ui.Button("store.wear", approveRect, Loc.T("Wear it now"), body, 6f * u, accent: Theme.Accent))
+                    && ui.Button("store.wear", approveRect, Loc.T("Wear it now"), body, 6f * u, edge: Theme.Accent))
                     Send(online.ApplySkin(selected.HullType, selected.ItemId, selected.Slot));
                 break;
             default:
@@ -400,7 +400,7 @@ internal sealed class StorePanel : IFullPanel
                     && catalogue.Provider.Length > 0;
                 if (ui.Button("store.buy", approveRect,
                     selected.Owned ? Loc.T("Owned") : StoreFilters.SoldToOther(selected, taken) ? Loc.T("Sold") : Loc.F("Buy {0}", Price(selected.PriceCents, selected.Currency)),
-                    body, 6f * u, enabled: canBuy, accent: canBuy ? Theme.Accent : null))
+                    body, 6f * u, enabled: canBuy, edge: canBuy ? Theme.Accent : null))
                 { _order = Guid.Empty; Send(online.Checkout(selected.ItemId)); }
                 if (selected.Owned && selected.Slot != ModuleSlots.Bundle
                     && online.WornOn(selected.HullType, selected.Slot)?.ItemId
@@ -509,7 +509,7 @@ internal sealed class StorePanel : IFullPanel
                 ui.Meter(new UiRect(x, fy, w - 28f * u, 6f * u), 0.80, Theme.Shield);
                 ui.Meter(new UiRect(x, fy + 10f * u, w - 28f * u, 6f * u), 0.55, Theme.Hull); fy += 26f * u;
                 float bw = (w - 28f * u - 10f * u) / 3f;
-                ui.Named(Loc.T("Sample button")).Button("store.theme.a", new UiRect(x, fy, bw, 30f * u), Loc.T("Trade"), body, 5f * u, accent: Theme.Accent);
+                ui.Named(Loc.T("Sample button")).Button("store.theme.a", new UiRect(x, fy, bw, 30f * u), Loc.T("Trade"), body, 5f * u, edge: Theme.Accent);
                 ui.Named(Loc.T("Sample button")).Button("store.theme.b", new UiRect(x + bw + 5f * u, fy, bw, 30f * u), Loc.T("Jobs"), body, 5f * u);
                 ui.Named(Loc.T("Sample button")).Button("store.theme.c", new UiRect(x + 2f * (bw + 5f * u), fy, bw, 30f * u), Loc.T("Later"), body, 5f * u, enabled: false);
             }

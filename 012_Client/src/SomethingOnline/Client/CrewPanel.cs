@@ -232,9 +232,9 @@ internal sealed class CrewPanel
             { if (ui.Named(Loc.F("{0} {1}", label, m.Name)).Button("crew." + id + "." + m.Key, br, label, small, 4f * sc, true)) asked = cmd; }
             else switch (ui.Named(Loc.F("{0} {1}", label, m.Name)).ConfirmButton("crew." + id + "." + m.Key, br, label, _voidAsk == m.Key, small, 4f * sc, Theme.Hostile, true))
             {
-                case ConfirmPress.Asked: _voidAsk = m.Key; break;
-                case ConfirmPress.Confirmed: asked = cmd; break;
-                case ConfirmPress.Cancelled: _voidAsk = ""; break;
+                case ConfirmPress.Arm: _voidAsk = m.Key; break;
+                case ConfirmPress.Yes: asked = cmd; break;
+                case ConfirmPress.No: _voidAsk = ""; break;
             }
             bx += bw + 6f * sc;
         }

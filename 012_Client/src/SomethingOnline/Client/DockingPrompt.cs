@@ -233,7 +233,7 @@ internal sealed class DockingPrompt
             if (ui.Named(on ? Loc.F("Stop doing {0} on every docking", kind)
                         : Loc.F("Do {0} on every docking", kind))
                     .Button("dockprompt.always." + kind, new UiRect(x, by, autoW, rowH),
-                        auto, small, 4f * s, tone: on ? Theme.Accent : null))
+                        auto, small, 4f * s, edge: on ? Theme.Accent : null))
                 Prefs.SetAlways(kind, !on);
             x += autoW + gap;
         }
@@ -250,17 +250,17 @@ internal sealed class DockingPrompt
             var item = pending[i];
             bool checked_ = Ticked(item.Kind);
             if (ui.Button("dockprompt.tick." + item.Kind, new UiRect(x, by, chipH, rowH),
-                    checked_ ? "x" : "", small, 4f * s, tone: checked_ ? Theme.Accent : null)) Toggle(item.Kind);
+                    checked_ ? "x" : "", small, 4f * s, edge: checked_ ? Theme.Accent : null)) Toggle(item.Kind);
             x += chipH + gap;
             if (ui.Button("dockprompt.do." + item.Kind, new UiRect(x, by, labels[i], rowH),
-                    Label(item), small, 4f * s, tone: item.Kind == DockChore.Fine ? Theme.Warning : null)) Do(online, item, faction);
+                    Label(item), small, 4f * s, edge: item.Kind == DockChore.Fine ? Theme.Warning : null)) Do(online, item, faction);
             x += labels[i] + gap;
             Auto(item.Kind);
         }
         // Do all sends the ticked chores in send order.
         var ticked = pending.Where(i => Ticked(i.Kind)).ToList();
         if (allW > 0 && ui.Button("dockprompt.all", new UiRect(x, by, allW, rowH),
-            doAll, small, 4f * s, ticked.Count > 0, tone: Theme.Accent))
+            doAll, small, 4f * s, ticked.Count > 0, edge: Theme.Accent))
             foreach (var item in SendOrder(ticked)) Do(online, item, faction);
         if (allW > 0) x += allW + gap;
         if (ui.Button("dockprompt.skip", new UiRect(x, by, skipW, rowH),

@@ -107,7 +107,7 @@ internal sealed class TradePanel
             string label = Loc.F("Sell all ({0})", hold.Count);
             float bw = small.Measure(label) + 24f * sc;
             if (!ui.Named(Loc.T("Sell everything in the hold this market buys")).Button("trade.sellall", new(right - bw, y, bw, h),
-                    label, small, 4f * sc, foreground: Theme.Good))
+                    label, small, 4f * sc, edge: Theme.Good))
             {
                 return;
             }
@@ -133,7 +133,7 @@ internal sealed class TradePanel
         float ow = small.Measure(owed) + 24f * sc;
         if (!ui.Named(Loc.T("Confirm selling everything in the hold this market buys"))
                .Button("trade.sellall.confirm", new(right - cw - 6f * sc - ow, y, ow, h), owed, small, 4f * sc,
-                       foreground: Theme.Good))
+                       edge: Theme.Good))
         {
             return;
         }
@@ -226,7 +226,7 @@ internal sealed class TradePanel
         for (int i = 0; i < Amounts.Length; i++)
         {
             if (ui.Button($"trade.amount.{i}", new(gx + i * (bw + 6f * sc), y, bw, bh), Loc.T(Amounts[i].Text),
-                    small, 4f * sc, foreground: i == _amount ? Theme.Accent : null))
+                    small, 4f * sc, edge: i == _amount ? Theme.Accent : null))
             {
                 _amount = i;
             }
@@ -535,7 +535,7 @@ internal sealed class TradePanel
                             watched ? Loc.T("Watching") : Loc.T("Alert"),
                             small,
                             4f * sc,
-                            foreground: watched || _watch == line.Commodity ? Theme.Accent : null))
+                            edge: watched || _watch == line.Commodity ? Theme.Accent : null))
                     {
                         _watch = _watch == line.Commodity ? null : line.Commodity;
                         _watchAbove = line.Bid > 0;
@@ -654,7 +654,7 @@ internal sealed class TradePanel
         {
             float sideW = small.Measure(side) + 16f * sc;
             if (ui.Button($"trade.watch.side.{(pays ? "pays" : "sells")}", new(x, cy, sideW, ch),
-                          side, small, 4f * sc, foreground: _watchAbove == pays ? Theme.Accent : null))
+                          side, small, 4f * sc, edge: _watchAbove == pays ? Theme.Accent : null))
             {
                 _watchAbove = pays;
             }

@@ -163,7 +163,7 @@ internal sealed class ControlsPanel
                     Loc.T(KeyBindings.ActionName(action)));
                 if (ui.Named(slotName).Button(
                         $"access.key.{action}.{slot}", slotRect, label, small, 5 * s,
-                        color: waiting ? Theme.Accent : conflicted ? Theme.Warning : null)
+                        edge: waiting ? Theme.Accent : conflicted ? Theme.Warning : null)
                     && list.Contains(ui.Mouse))
                     BeginCapture(action, secondary);
             }
@@ -240,7 +240,7 @@ internal sealed class ControlsPanel
             var segRect = new UiRect(segX, y, segW, row);
             if (ui.Named(Loc.F("Text size: {0}", labels[i]))
                 .Button("access.text." + sizes[i].ToString().ToLowerInvariant(), segRect, labels[i],
-                body, 6 * s, color: cur ? Theme.Accent : null) && !cur)
+                body, 6 * s, edge: cur ? Theme.Accent : null) && !cur)
             {
                 Settings.Text = sizes[i];
                 TextChosen = true;

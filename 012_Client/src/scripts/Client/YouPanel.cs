@@ -843,9 +843,9 @@ internal sealed class YouPanel : IFullPanel
 				}
 				switch (ui.ConfirmButton($"you.rig.{t}", new(x + 2 * (half + 6 * s), y, half, rowH), T("Rig it"), _rigArmed == t, small, 4 * s, Theme.Hostile))
 				{
-					case ConfirmPress.Asked: _rigArmed = t; break;
-					case ConfirmPress.Confirmed: PendingTeam = t; Pending = Request.RigHeat; _rigArmed = -1; _bookAsked = true; break;
-					case ConfirmPress.Declined: _rigArmed = -1; break;
+					case ConfirmPress.Arm: _rigArmed = t; break;
+					case ConfirmPress.Yes: PendingTeam = t; Pending = Request.RigHeat; _rigArmed = -1; _bookAsked = true; break;
+					case ConfirmPress.No: _rigArmed = -1; break;
 				}
 				y += rowH + 4 * s;
 				if (_rigArmed == t && y + small.LineHeight * 2 <= bottom)

@@ -317,7 +317,7 @@ internal sealed class MarketPanel : IFullPanel {
                     if (lot.YourBid == 0 && ui.Button($"auc.bid.{lot.LotId}",
                             new UiRect(r.Right - pad - 150f * s, y + 4f * s, 150f * s, 28f * s),
                             Loc.F("Seal {0:N0}", seal), small,
-                            enabled: online.Credits.GetValueOrDefault() >= seal, accent: Theme.Accent))
+                            enabled: online.Credits.GetValueOrDefault() >= seal, edge: Theme.Accent))
                         Send(online.Bid(lot.LotId, seal));
                     y += rowH;
                     continue;
@@ -325,7 +325,7 @@ internal sealed class MarketPanel : IFullPanel {
                 if (ui.Button($"auc.bid.{lot.LotId}",
                         new UiRect(r.Right - pad - 150f * s, y + 4f * s, 150f * s, 28f * s),
                         Loc.F("E Bid {0:N0}", lot.NextBid), small,
-                        enabled: !lot.YouLead && online.Credits.GetValueOrDefault() >= lot.NextBid, accent: Theme.Accent))
+                        enabled: !lot.YouLead && online.Credits.GetValueOrDefault() >= lot.NextBid, edge: Theme.Accent))
                     Send(ProxySteps[_proxy] > 0 && auctionRank >= 1
                         ? online.Bid(lot.LotId, lot.NextBid,
                             (long)Math.Ceiling(lot.NextBid * ProxySteps[_proxy]))

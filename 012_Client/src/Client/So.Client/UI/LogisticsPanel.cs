@@ -238,9 +238,9 @@ sealed partial class LogisticsPanel : IFullPanel
             _abandonArmed == armKey, small, 4f * s, Theme.Hostile, true);
         switch (act)
         {
-            case ConfirmPress.First: _abandonArmed = armKey; break;
-            case ConfirmPress.Confirmed: Send(online.AbandonJob(e.Id)); _abandonArmed = ""; break;
-            case ConfirmPress.Cancelled: _abandonArmed = ""; break;
+            case ConfirmPress.Arm: _abandonArmed = armKey; break;
+            case ConfirmPress.Yes: Send(online.AbandonJob(e.Id)); _abandonArmed = ""; break;
+            case ConfirmPress.No: _abandonArmed = ""; break;
         }
     }
 

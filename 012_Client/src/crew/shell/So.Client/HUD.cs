@@ -286,7 +286,7 @@ internal sealed partial class Hud
             var t = tiles[i];
             var r = new UiRect(panel.X + gap + (i % cols) * (cw + gap), y + (i / cols) * (ch + gap * 0.75f), cw, ch);
 
-            if (ui.Named(t.Label).Button("tile-" + t.Id, r, "", title, 5 * s, tint: t.Live ? Theme.Accent : null) && t.Live)
+            if (ui.Named(t.Label).Button("tile-" + t.Id, r, "", title, 5 * s, edge: t.Live ? Theme.Accent : null) && t.Live)
                 tile = t.Id;
             float ty = r.Y + (r.H - (title.LineHeight + 4f * s + small.LineHeight)) / 2;
             string top = Fit(title, t.Label, r.W - 12 * s);
@@ -314,12 +314,12 @@ internal sealed partial class Hud
         if (store && !restricted && ui.Button("tile-Store", new UiRect(panel.X + gap, footTop, storeW, buttonHeight), Loc.T("Store"), body, 4 * s))
             tile = "Store";
         if (hall is not null && ui.Button("tile-Hall", new UiRect(panel.X + gap + (store ? storeW + 12 * s : 0), footTop,
-                Em.ButtonW(ui, body, hall, ShipLabelWidth, 24f), buttonHeight), hall, body, 4 * s, tint: Theme.Warning))
+                Em.ButtonW(ui, body, hall, ShipLabelWidth, 24f), buttonHeight), hall, body, 4 * s, edge: Theme.Warning))
             tile = "Hall"; // the faction's hall, parked at the board's foot
         string launchLabel = Loc.F("Launch ({0})", KeyBindings.Key(GameAction.ActionPrimary));
         float launchWidth = Em.ButtonW(ui, body, launchLabel, ShipLabelWidth, 24f);
         var launch = new UiRect(panel.Right - gap - launchWidth, footTop, launchWidth, buttonHeight);
-        bool launched = ui.Button("launch", launch, launchLabel, body, 4 * s, tint: Theme.Accent);
+        bool launched = ui.Button("launch", launch, launchLabel, body, 4 * s, edge: Theme.Accent);
         LitDismissed = false;
         int litIndex = lit is null ? -1 : tiles.Select(t => t.Id).ToList().IndexOf(lit);
         if (litIndex >= 0 && litLine is { Length: > 0 })
@@ -479,7 +479,7 @@ internal sealed partial class Hud
             /// <summary>
             /// Each button is named by its own tip, so it can be reached and read aloud by name.
             /// </summary>
-            if (ui.Named(button.Tip).Button($"hud.hack.{i}", new UiRect(x, y, width, small.LineHeight + 6 * s), button.Label, small, 4 * s, tint: Theme.Hostile))
+            if (ui.Named(button.Tip).Button($"hud.hack.{i}", new UiRect(x, y, width, small.LineHeight + 6 * s), button.Label, small, 4 * s, edge: Theme.Hostile))
             {
                 PickedHack = button;
                 action = HudAction.Hack;

@@ -55,7 +55,7 @@ internal static class StartScreen
         float x0 = MathF.Round((ui.Width - primW - gap - quitW) / 2f);
         // The primary action is filled; Quit stays the outlined alternative.
         if (ui.Button(v.CanSignIn ? "start.signin" : "start.retry", new UiRect(x0, y, primW, h), primary,
-                body, 6f * s, fill: Theme.Accent))
+                body, 6f * s, edge: Theme.Accent))
             act = v.CanSignIn ? StartScreenAction.SignIn : StartScreenAction.Retry;
         if (ui.Button("start.quit", new UiRect(x0 + primW + gap, y, quitW, h), quit, body, 6f * s))
             act = StartScreenAction.Quit;

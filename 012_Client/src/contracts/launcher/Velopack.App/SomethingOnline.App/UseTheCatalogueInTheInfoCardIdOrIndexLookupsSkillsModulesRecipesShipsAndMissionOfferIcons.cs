@@ -46,14 +46,14 @@ internal static class ModuleInfo
                     (SpotVerdict.Needs, gate),
                 FitError.None =>
                     (SpotVerdict.Ok, OkWords(fit, socket, m, held, i)),
-                FitError.UnknownEvent =>
+                FitError.NeedsAdapter =>
                     (SpotVerdict.Needs, T("needs a Technology Adapter with room for it")),
-                FitError.IncompatibleStandard =>
+                FitError.OrganicOnly =>
                     (SpotVerdict.Never, m.RegrowOrgan
                         || (m.Standard == SocketStandard.Organic && fit.Hull.Standard != SocketStandard.Organic)
                             ? T("grows only in a living hull")
                             : T("a living hull takes only grown modules")),
-                FitError.KindNeedsOutfit =>
+                FitError.NotInternal =>
                     (SpotVerdict.Never, T("needs a mount: it cannot go in an outfit bay")),
                 FitError.OutfitFull when OutfitSeu.Of(m.Type.Size) > socket.OutfitRoom =>
                     (SpotVerdict.Never,
@@ -115,7 +115,7 @@ internal static class ModuleInfo
             return needs;
         }
         int tight = spots.ToList().FindIndex(s =>
-            s.Error != FitError.WrongKind || !s.Reason.StartsWith(T("takes "), StringComparison.Ordinal));
+            s.Error != FitError.NotAccepted || !s.Reason.StartsWith(T("takes "), StringComparison.Ordinal));
         return tight >= 0 ? tight : 0;
     }
 
