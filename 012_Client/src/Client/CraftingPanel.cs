@@ -81,7 +81,7 @@ internal sealed partial class CraftingPanel : IFullPanel
                 _card.Draw(ui, title, body, small,
                     new UiRect(panel.X + pad, cy, panel.W - 2 * pad, panel.Bottom - pad - cy),
                     oFit, skills, new(ModuleInfoButtons.None,
-                        OwnedCount: (int)Math.Floor(owned + 1e-9)));
+                        Have: (int)Math.Floor(owned + 1e-9)));
                 return null;
             }
         }

@@ -128,7 +128,7 @@ public sealed partial class GalaxyMap : IFullPanel
     void IFullPanel.Close(UiContext ui) => Close();
 
     /// <summary>Select a system and, online, plot a route to it.</summary>
-    public void Select(uint system, GameClient? online) { _selected = system; _focus = system; online?.PlotRoute(system); }
+    public void Select(uint system, GameClient? online = null) { _selected = system; _focus = system; online?.PlotRoute(system); }
 
     /// <summary>The systems the player knows: the client's list online, else the home system and its jump neighbours.</summary>
     public static IReadOnlySet<uint> KnownFor(GameClient? online, Galaxy galaxy)

@@ -592,10 +592,10 @@ internal static class UiGallery
                 float x = 16;
                 foreach (string? bg in (IEnumerable<string?>)So.Contracts.ProfileLooks.Backgrounds.Select(b => b.Id).Prepend(null))
                 {
-                    PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Backdrop: bg), new UiRect(x, hy, 48, 48), 3f, 1f);
+                    PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Background: bg), new UiRect(x, hy, 48, 48), 3f, 1f);
                     x += 58;
                 }
-                PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Backdrop: "bg.deep_navy"), new UiRect(x + 6, hy + (48 - body.LineHeight) / 2, body.LineHeight, body.LineHeight), 2f, 1f);
+                PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Background: "bg.deep_navy"), new UiRect(x + 6, hy + (48 - body.LineHeight) / 2, body.LineHeight, body.LineHeight), 2f, 1f);
                 hy += 58;
             }
             panel.Draw(ui, title, body, small, rows, "", ProfileLook.Own(skins), fill: true);

@@ -239,7 +239,7 @@ sealed partial class FortCard
                     && open.Any(p => p.Role == role));
                 if (Btn("bring", can is null ? Loc.T("No part aboard") : Loc.F("Bring {0}", GameClient.ItemName(can)),
                     enabled: can is not null, width: 240f))
-                    act = new(FortCommandCode.Deposit, Loc.F("Bring {0}", GameClient.ItemName(can!)), fort.FortId, Item: can!, Stock: 1);
+                    act = new(FortCommandCode.Deposit, Loc.F("Bring {0}", GameClient.ItemName(can!)), fort.FortId, Item: can!, Quantity: 1);
                 if (fort.YouOwn && Btn("scuttle", Loc.T("Take apart"), width: 132f))
                     act = new(FortCommandCode.Scuttle, Loc.F("Take apart the {0} site", size), fort.FortId);
                 break;
@@ -252,7 +252,7 @@ sealed partial class FortCard
                 if (Btn("deposit", wanted is null ? Loc.T("Nothing aboard the bill wants") : Loc.F("Deposit {0}", wanted.Name),
                     enabled: wanted is not null, width: 240f))
                     act = new(FortCommandCode.Deposit, Loc.F("Deposit {0}", wanted!.Name), fort.FortId,
-                        Item: wanted.Item, Stock: fort.RestoreHold[open2]);
+                        Item: wanted.Item, Quantity: fort.RestoreHold[open2]);
                 if (fort.YouOwn && Btn("scuttle", Loc.T("Back to the wreck"), width: 170f))
                     act = new(FortCommandCode.Scuttle, Loc.F("Stop restoring the {0}", size), fort.FortId);
                 break;
@@ -261,7 +261,7 @@ sealed partial class FortCard
                 {
                     if (Btn("restore", Loc.F("Restore ({0:N0} cr)", fort.RestoreCredits), enabled: credits >= fort.RestoreCredits, width: 240f))
                         act = new(FortCommandCode.Restore, Loc.F("Restore the {0}", size), fort.FortId);
-                    if (fund >= fort.RestoreCredits && Btn("restore-fund", Loc.T("From the fund"))) act = new(FortCommandCode.Restore, Loc.F("Restore the {0} from the fund", size), fort.FortId, Fund: true);
+                    if (fund >= fort.RestoreCredits && Btn("restore-fund", Loc.T("From the fund"))) act = new(FortCommandCode.Restore, Loc.F("Restore the {0} from the fund", size), fort.FortId, FromFund: true);
                     if (Btn("clear", Loc.T("Clear wreck"))) act = new(FortCommandCode.Scuttle, Loc.F("Clear the {0} wreck", size), fort.FortId);
                 }
                 break;

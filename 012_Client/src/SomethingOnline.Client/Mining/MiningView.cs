@@ -58,7 +58,7 @@ internal sealed partial class MiningView : IDisposable
 
     /// <summary>The rocks for the current state: the connection's if there is one, else the sample
     /// rocks converted to views.</summary>
-    public IEnumerable<AsteroidView> Rocks(GameClient? online)
+    public IEnumerable<AsteroidView> Rocks(GameClient? online = null)
         => online == null ? _offlineRocks.Select(View) : online.Asteroids;
 
     private static AsteroidView View(Asteroid a) => new(a.Id, a.Position, a.Radius, a.Ore, a.Tonnes,

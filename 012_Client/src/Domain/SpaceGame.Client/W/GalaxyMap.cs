@@ -15,7 +15,7 @@ namespace So.Client;
 
 public sealed partial class GalaxyMap : IFullPanel
 {
-    public void Draw(UiContext ui, UiFont title, UiFont body, UiFont small, GameClient? online)
+    public void Draw(UiContext ui, UiFont title, UiFont body, UiFont small, GameClient? online = null)
     {
         if (!Open) return;
         var galaxy = online?.Galaxy ?? OfflineGalaxy ?? Galaxy.Launch;

@@ -28,7 +28,7 @@ internal static class ModuleInfo
             if (held is not null && held.Id == m.Id)
             {
                 list.Add(new ModuleSpot(socket.Name, name, SpotVerdict.Ok, T("fitted here now"),
-                    FitError.None, socket.Name, fit, hereAlready: true));
+                    FitError.None, socket.Name, fit, Holds: true));
                 continue;
             }
 
@@ -62,7 +62,7 @@ internal static class ModuleInfo
                 FitError.OutfitFull => (SpotVerdict.Never, T("bay full")),
                 _ => (SpotVerdict.Never, KindWords(socket, m)),
             };
-            list.Add(new ModuleSpot(socket.Name, name, verdict, words, error, entry, preview, hereAlready: false));
+            list.Add(new ModuleSpot(socket.Name, name, verdict, words, error, entry, preview, Holds: false));
         }
         return list;
     }
