@@ -296,7 +296,7 @@ public sealed partial class GalaxyMap : IFullPanel
     public Func<uint, TerritoryOwner?>? OfflineTerritory { get; set; }
 
     internal static bool TerritorySynchronous { get; set; }
-    public (int Done, int Total, int Hit, double Ms) TerritoryLast { get; private set; }
+    public (int Width, int Height, int Systems, double Ms) TerritoryLast { get; private set; }
     public int TerritoryBuilds { get; private set; }
 
     // One system's owner for painting: a player's claim first, then a

@@ -328,7 +328,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
     private string _postHours = "24";
     private string _postTarget = "";
     private string _postNpcHours = "2";
-    private (uint, uint, string, int)[] _postAll = Array.Empty<(uint, uint, string, int)>();
+    private (uint System, uint Body, string Name, int Hop)[] _postAll = Array.Empty<(uint, uint, string, int)>();
     private readonly ScrollList _postList = new();
 
     public StationPrefs Prefs { get; set; } = new StationPrefs(null);

@@ -48,7 +48,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
     private bool _postNpc;
     private (uint, uint) _postFrom;
     private int _postDest;
-    private (uint, uint, string, int) _postHere;
+    private (uint System, uint Body, string Name, int Hop) _postHere;
     private Guid _postCommand;
 
     private string? _runHighlight;

@@ -20,7 +20,7 @@ public sealed partial class GalaxyMap : IFullPanel
     private readonly LabelClaims _labelClaims = new();
     private readonly HashSet<int> _labelled = [];
     private long _lastStrategicQuery = -10000L;
-    private readonly Dictionary<uint, (float, string, string)> _labelFit = [];
+    private readonly Dictionary<uint, (float Width, string Label, string Source)> _labelFit = [];
     private int[] _terrOwners = [];
     private List<TerritoryOwner> _terrList = [];
     private int _terrLevel = int.MinValue;
