@@ -124,7 +124,7 @@ internal static partial class ArtGallery
                 new TrendInfo { SystemId = 5, BodyId = 1, Item = "good.food", Direction = -1, SeenUnix = hour * 3600 },
             ] };
         }
-        panel.Show(conn, desk ? MarketPanel.Tab.Desk : MarketPanel.Tab.Market);
+        panel.Show(conn, desk ? MarketPanel.Tab.Desk : MarketPanel.Tab.Trade);
         var screen = new TradeScreen(view, 48250, "", SUI.Text);
         var sky = new SkyConstants { Camera = new System.Numerics.Vector4(0f, 0f, width / 140f, 0f), Screen = new System.Numerics.Vector4(width, height, 0f, 0f) };
         for (int frame = 0; frame < 3; frame++)
