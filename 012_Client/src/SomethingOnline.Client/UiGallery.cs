@@ -935,7 +935,7 @@ internal static class UiGallery
     }
 
     /// <summary>Saves the back buffer, then updates or compares the golden.</summary>
-    internal static int Finish(Renderer renderer, string outPath, string? goldenPath, bool updateGolden)
+    internal static int Finish(Renderer renderer, string outPath, string? goldenPath = null, bool updateGolden = false)
     {
         renderer.SaveBackBufferPng(outPath);
         return FinishFile(outPath, goldenPath, updateGolden);

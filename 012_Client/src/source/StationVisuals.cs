@@ -1497,7 +1497,7 @@ internal sealed class StationVisuals : IDisposable
     /// <summary>A gate's light state. A site or a rebel gate is plainly lit.
     /// A gate in a pocket, or open, warms and cools a lamp on a slow cycle.
     /// A gate being hacked flickers with arcs that grow with the hack.</summary>
-    internal static GateLook GateLookOf(GateInfo g, double time, uint id, bool reduceFlashing)
+    internal static GateLook GateLookOf(GateInfo g, double time, uint id, bool reduceFlashing = false)
     {
         if (g.Status is GateStatusCode.Site or GateStatusCode.Rebel)
         {

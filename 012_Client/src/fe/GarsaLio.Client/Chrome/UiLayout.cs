@@ -7,11 +7,11 @@ namespace So.Client;
 internal static class Em
 {
     /// <summary>A list row tall enough for its content: N lines of text plus padding, and no shorter than min.</summary>
-    public static float Row(UiContext ui, UiFont font, float minPx, int lines = 1, float padPx = 10f)
+    public static float Row(UiContext ui, UiFont font, float minPx = 0f, int lines = 1, float padPx = 10f)
         => MathF.Round(MathF.Max(minPx * ui.Scale, lines * font.LineHeight + padPx * ui.Scale));
 
     /// <summary>Width for a labelled button of this text, with padding; the longer-label / English-grows rule.</summary>
-    public static float ButtonW(UiContext ui, UiFont font, string label, float minPx, float padPx = 24f)
+    public static float ButtonW(UiContext ui, UiFont font, string label, float minPx = 0f, float padPx = 24f)
         => MathF.Round(MathF.Max(minPx * ui.Scale, font.Measure(label) + padPx * ui.Scale));
 
     /// <summary>A column of form rows: wide enough for the longest label, plus a gutter, and never narrower than the floor.</summary>
