@@ -443,7 +443,7 @@ internal sealed class DetailFx
                 Range(1.0f, 2.0f), Range(2.5f, 4.5f));
     }
 
-    public void Wreck(Vec2 at, Vec2 velocity, float size)
+    public void Wreck(Vec2 at, Vec2 velocity, float size = 16f)
     {
         var center = World(at, 2);
         var flow = new Vector3((float)velocity.X, 0f, (float)(-velocity.Y));

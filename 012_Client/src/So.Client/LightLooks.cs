@@ -14,7 +14,7 @@ internal static class LightLooks
     public const float SecondArrivalEcho = 4f;
 
     /// <summary>The built-in light for an asset id; <c>null</c> for anything a skin folder supplies.</summary>
-    public static (Vector3 Colour, float TrailSeconds)? Earned(string asset, int seed) => asset switch
+    public static (Vector3 Colour, float TrailSeconds)? Earned(string asset, int seed = 0) => asset switch
     {
         "enc.first_lamp"              => (FromSrgb(new Vector3(1f, 0.62f, 0.23f)), 0f),
         "enc.first_lamp_lit"          => (Seeded(seed, 18f, 40f, 0.55f), 0f),

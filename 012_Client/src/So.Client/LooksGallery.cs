@@ -171,7 +171,7 @@ internal static class LooksGallery
 
         // what it leaves: the acid etch and the bile-green beam, on the first hull
         var (wonHull, wonModel, _) = hulls[0];
-        var glaze = LightLooks.Earned("enc.beam.bile_green")!.Value.Color;
+        var glaze = LightLooks.Earned("enc.beam.bile_green")!.Value.Colour;
         var leftLights = new ShipLights(null, null, null, 0f, glaze, null, overlay, 0f);
         double leftFit = CellW / (MathF.Max(wonModel.Length, wonModel.Width) * 1.3);
         var leftPoses = new (string, double, double, ShipLights, bool)[]
@@ -219,8 +219,8 @@ internal static class LooksGallery
         }
         var hulls = PickHulls(renderer, ships, only ?? "sol_05_gunship,organic_00_starter");
         if (hulls.Count == 0) hulls = PickHulls(renderer, ships, null).Take(2).ToList();
-        var voidLights = new ShipLights(LightLooks.Earned("enc.glow.void")!.Value.Color, null, null, 0f,
-            LightLooks.Earned("enc.beam.void")!.Value.Color, LightLooks.Earned("enc.trail.void")!.Value.Color,
+        var voidLights = new ShipLights(LightLooks.Earned("enc.glow.void")!.Value.Colour, null, null, 0f,
+            LightLooks.Earned("enc.beam.void")!.Value.Colour, LightLooks.Earned("enc.trail.void")!.Value.Colour,
             OverlayLooks.Find("enc.overlay.void", null));
 
         int rows = hulls.Count + 2;
@@ -317,8 +317,8 @@ internal static class LooksGallery
         (CatalogueShip Hull, ShipModel Model, string Band) hull, int row, UiFont label, UiFont small, string trailAsset)
     {
         var model = hull.Model;
-        var beam = LightLooks.Earned("enc.beam.slag")!.Value.Color;
-        var trail = LightLooks.Earned(trailAsset)!.Value.Color;
+        var beam = LightLooks.Earned("enc.beam.slag")!.Value.Colour;
+        var trail = LightLooks.Earned(trailAsset)!.Value.Colour;
         var poses = new (string Label, ShipLights Lights, bool Fire)[]
         {
             ("default fire and trail", default, true),
