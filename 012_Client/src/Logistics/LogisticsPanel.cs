@@ -22,19 +22,19 @@ internal sealed partial class LogisticsPanel : IFullPanel
 
         // A delivery picks the good from what we can actually reach. Prefer the good at the last origin, else the first one there is,
         // the way supply defaults to its first wanted good.
-        if (delivery && offered.Length > 0 && !offered.Any(g => g.Name == _postItem))
+        if (delivery && offered.Length > 0 && !offered.Any(g => g.Item == _postItem))
         {
-            var pick = offered.FirstOrDefault(g => g.Station == _postFrom.Station && g.System == _postFrom.System);
-            var chosen = pick.Name is { Length: > 0 } ? pick : offered[0];
-            _postItem = chosen.Name;
-            _postFrom = (chosen.System, chosen.Station);
+            var pick = offered.FirstOrDefault(g => g.Body == _postFrom.Body && g.System == _postFrom.System);
+            var chosen = pick.Item is { Length: > 0 } ? pick : offered[0];
+            _postItem = chosen.Item;
+            _postFrom = (chosen.System, chosen.Body);
         }
-        if (supply && (_postItem.Length == 0 || wanted.All(g => g.Name != _postItem)))
+        if (supply && (_postItem.Length == 0 || wanted.All(g => g.Item != _postItem)))
         {
-            _postItem = wanted.Length > 0 ? wanted[0].Name : "";
+            _postItem = wanted.Length > 0 ? wanted[0].Item : "";
         }
-        var pickedGood = delivery && offered.Length > 0 ? offered.First(g => g.Name == _postItem) : default;
-        var origin = delivery ? (pickedGood.System, pickedGood.Station) : (_postHere.System, _postHere.Station);
+        var pickedGood = delivery && offered.Length > 0 ? offered.First(g => g.Item == _postItem) : default;
+        var origin = delivery ? (pickedGood.System, pickedGood.Body) : (_postHere.System, _postHere.Body);
         var targets = PostTargets(origin);
         var localJumps = online.Galaxy.Exists(origin.System) ? HopsFrom(online.Galaxy, origin.System) : [];
         int Hops(uint system) => system < localJumps.Length ? localJumps[system] : -1;
@@ -48,19 +48,19 @@ internal sealed partial class LogisticsPanel : IFullPanel
                 if (delivery)
                 {
                     var picked = _picker.Draw(ui, area, body, small, So.UI.Loc.T("POST WHICH GOOD? (ANY STORAGE YOU REACH)"), [.. offered.Select(g => (
-                        ClientCore.GameClient.ItemName(g.Name),
-                        So.UI.Loc.F("{0:0.##} at {1}", g.Stock, g.Where), g.Name))], Math.Max(0, Array.FindIndex(offered, g => g.Name == _postItem)));
+                        ClientCore.GameClient.ItemName(g.Item),
+                        So.UI.Loc.F("{0:0.##} at {1}", g.Quantity, g.Site), g.Item))], Math.Max(0, Array.FindIndex(offered, g => g.Item == _postItem)));
                     if (picked >= 0)
                     {
-                        _postItem = offered[picked].Name;
-                        _postFrom = (offered[picked].System, offered[picked].Station);
+                        _postItem = offered[picked].Item;
+                        _postFrom = (offered[picked].System, offered[picked].Body);
                     }
                 }
                 else
                 {
                     var picked = _picker.Draw(ui, area, body, small, So.UI.Loc.T("WHICH GOOD IS WANTED?"), [.. wanted.Select(g =>
-                        (ClientCore.GameClient.ItemName(g.Name), (string?)null, g.Name))], Math.Max(0, Array.FindIndex(wanted, g => g.Name == _postItem)));
-                    if (picked >= 0) { _postItem = wanted[picked].Name; }
+                        (ClientCore.GameClient.ItemName(g.Item), (string?)null, g.Item))], Math.Max(0, Array.FindIndex(wanted, g => g.Item == _postItem)));
+                    if (picked >= 0) { _postItem = wanted[picked].Item; }
                 }
             }
             else
@@ -72,7 +72,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
                     _ => So.UI.Loc.T("DELIVER IT TO"),
                 };
                 var picked = _picker.Draw(ui, area, body, small, caption,
-                    [.. targets.Select(d => (online.PlaceName(d.System), d.Station > 0 ? (string?)online.StationKindName(online.PlacedStation(d.System, d.Station)?.Kind ?? 0) : null, d.Name))],
+                    [.. targets.Select(d => (online.PlaceName(d.System), d.Body > 0 ? (string?)online.StationKindName(online.PlacedStation(d.System, d.Body)?.Kind ?? 0) : null, d.Name))],
                     _postDest % Math.Max(1, targets.Length));
                 if (picked >= 0) { _postDest = picked; }
             }
@@ -114,8 +114,8 @@ internal sealed partial class LogisticsPanel : IFullPanel
             if (delivery && offered.Length > 0)
             {
                 _picker.Choice(ui, "post.item", good,
-                    So.UI.Loc.F("{0}  ·  {1:0.##} at {2}", ClientCore.GameClient.ItemName(pickedGood.Name), pickedGood.Stock, pickedGood.Where),
-                    small, pickedGood.Name, So.UI.Loc.T("Choose the good to post, from any storage you reach"));
+                    So.UI.Loc.F("{0}  ·  {1:0.##} at {2}", ClientCore.GameClient.ItemName(pickedGood.Item), pickedGood.Quantity, pickedGood.Site),
+                    small, pickedGood.Item, So.UI.Loc.T("Choose the good to post, from any storage you reach"));
             }
             else if (supply && wanted.Length > 0)
             {
@@ -142,7 +142,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
             {
                 PlayerContractKindCode.Supply => So.UI.Loc.F("wanted at {0}", pick.Name),
                 PlayerContractKindCode.Hunter => So.UI.Loc.F("around {0}", GalaxyName(online, pick.System)),
-                _ => pick.System == _postHere.System && pick.Station == _postHere.Station && _postHere.Station != 0 ? So.UI.Loc.F("to {0}  ·  where you are", pick.Name) : So.UI.Loc.F("to {0}", pick.Name),
+                _ => pick.System == _postHere.System && pick.Body == _postHere.Body && _postHere.Body != 0 ? So.UI.Loc.F("to {0}  ·  where you are", pick.Name) : So.UI.Loc.F("to {0}", pick.Name),
             };
             _picker.Choice(ui, "post.dest", dest, verb + (Hops(pick.System) >= 0 ? So.UI.Loc.F("  ·  {0} jumps", Hops(pick.System)) : ""), small, null, So.UI.Loc.T("Choose where"));
         }
@@ -191,14 +191,14 @@ internal sealed partial class LogisticsPanel : IFullPanel
         };
         var post = Em.ButtonW(ui, small, So.UI.Loc.T("Post job"), 100, 20);
         // Goods posted from storage at another port name that port as their origin.
-        var origOrigin = delivery && (origin.System != _postHere.System || origin.Station != _postHere.Station);
+        var origOrigin = delivery && (origin.System != _postHere.System || origin.Body != _postHere.Body);
         var explain = _postKind switch
         {
             PlayerContractKindCode.Bounty => So.UI.Loc.F("{0} credits leave your bank now, paid at the kill. {1:0.#} h, then it comes back.", reward, hours),
             PlayerContractKindCode.Hunter => So.UI.Loc.F("{0} credits leave your bank now, paid at the kill. {1:0.#} h, then it comes back.", reward, hours),
             PlayerContractKindCode.Supply => So.UI.Loc.F("{0} credits leave your bank now. The carrier brings the goods. {1:0.#} h to fill it.", reward, hours),
             _ => So.UI.Loc.F("{0} credits leave your bank now; the {1:0.##} t sit in escrow. Pilots see it on {2}'s board; the carrier puts down {3} Cr.",
-                reward, quantity, origOrigin ? pickedGood.Where : So.UI.Loc.T("this port"), reward > 0 ? MarketRules.ContractDeposit(reward) : 0)
+                reward, quantity, origOrigin ? pickedGood.Site : So.UI.Loc.T("this port"), reward > 0 ? MarketRules.ContractDeposit(reward) : 0)
                 + (_postNpc && npcOk ? So.UI.Loc.F(" No pilot in {0:0.#} h: an NPC hauler takes it.", npcAfter) : ""),
         };
         ui.Label(small, x, y + 5f * s, Hud.Fit(small, explain, w - post - 12f * s), Theme.TextDim);
@@ -206,11 +206,11 @@ internal sealed partial class LogisticsPanel : IFullPanel
         {
             var commandId = _postKind switch
             {
-                PlayerContractKindCode.Supply => online.PostSupply(_postItem, quantity, target.System, target.Station, reward, hours),
+                PlayerContractKindCode.Supply => online.PostSupply(_postItem, quantity, target.System, target.Body, reward, hours),
                 PlayerContractKindCode.Hunter => online.PostHunter(_postTarget.Trim(), target.System, reward, hours),
                 PlayerContractKindCode.Bounty => online.PostBounty(_postTarget.Trim(), reward, hours),
-                _ => online.PostContract(_postItem, quantity, target.System, target.Station, reward, hours, _postOpenCargo,
-                    (uint)(origOrigin ? origin.System : 0), (uint)(origOrigin ? origin.Station : 0),
+                _ => online.PostContract(_postItem, quantity, target.System, target.Body, reward, hours, _postOpenCargo,
+                    (uint)(origOrigin ? origin.System : 0), (uint)(origOrigin ? origin.Body : 0),
                     _postNpc ? npcAfter : 0),
             };
             _postCommand = _lastCommand = commandId;

@@ -46,7 +46,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
     private PlayerContractKindCode _postKind;
     private bool _postOpenCargo;
     private bool _postNpc;
-    private (uint, uint) _postFrom;
+    private (uint System, uint Body) _postFrom;
     private int _postDest;
     private (uint System, uint Body, string Name, int Hop) _postHere;
     private Guid _postCommand;
