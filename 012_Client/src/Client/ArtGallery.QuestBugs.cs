@@ -52,7 +52,7 @@ internal static partial class ArtGallery
         if (done)
         {
             notices.Post(NoticeLevel.Good,
-                LogisticsPanel.JobResultText(new JobResult { Outcome = JobStatusCode.Done, Credits = 450, Xp = 120 }).text,
+                LogisticsPanel.JobResultText(new JobResult { Outcome = JobStatusCode.Done, Credits = 450, Xp = 120 }).Text,
                 0, NoticeSubject.Exploration, 0, true);
             (string text, NoticeLevel level) = AlienComms.IntroText(new IntroNotice { Step = 3, Steps = 5, Done = 1, Lessons = 1 }, "organic");
             notices.Post(level, text, 0, NoticeSubject.Exploration, 0, sticky: true);

@@ -137,7 +137,7 @@ public sealed partial class GalaxyMap : IFullPanel
         return galaxy.JumpNeighbours(0).Append(0u).ToHashSet();
     }
 
-    public (int Unlisted, int Display, string Join) Last { get; private set; }
+    public (int Stars, int Lanes, string Look) Last { get; private set; }
 
     /// <summary>The autopilot guidance — settable after GameClient's constructed.</summary>
     public RouteAutopilot? Autopilot { get; set; }

@@ -77,8 +77,8 @@ internal static class LanesProof
                 uiRenderer.Render(ui.Draw, (int)w, (int)h);
             }
             UiGallery.Finish(renderer, Path.Combine(outDir, file));
-            Console.WriteLine($"  {file}: {map.Last.systems} systems on screen, " +
-                              $"{map.Last.lanes} lanes, {map.HiddenLanesDrawn} hidden lane(s), " +
+            Console.WriteLine($"  {file}: {map.Last.Stars} systems on screen, " +
+                              $"{map.Last.Lanes} lanes, {map.HiddenLanesDrawn} hidden lane(s), " +
                               $"route {map.OfflineRoute?.Jumps.ToString() ?? "none"}");
         }
     }

@@ -77,7 +77,7 @@ internal static class ModuleGallery
                 var (family, title) = Families[r];
                 var preview = fits.Preview(family, classes[c], default(ModuleSize), 0, null);
                 Cell(renderer, ownShips, preview?.Model, viewWidth: 4.5f, id: (uint)(r * nClasses + c + 1));
-                Label(ui, uiRenderer, label, small, $"{title} {ModuleVisuals.Word(classes[c])}", preview?.Tier ?? "bare");
+                Label(ui, uiRenderer, label, small, $"{title} {ModuleVisuals.Word(classes[c])}", preview?.Label ?? "bare");
                 Blit(renderer, sheet, sheetW, c * CellW, r * CellH);
                 if (preview != null) count++;
                 bookkeep(preview, $"{title} {ModuleVisuals.Word(classes[c])}");
@@ -92,7 +92,7 @@ internal static class ModuleGallery
                 var preview = fits.Preview("sol", cls, sizes[i]);
                 var at = i + pass * (sizes.Length + 1);
                 Cell(renderer, ownShips, preview?.Model, viewWidth: 26f, id: (uint)(1000 + at));
-                Label(ui, uiRenderer, label, small, $"{ModuleVisuals.Word(cls)} {sizes[i].ToString().ToLowerInvariant()}", preview?.Tier ?? "bare");
+                Label(ui, uiRenderer, label, small, $"{ModuleVisuals.Word(cls)} {sizes[i].ToString().ToLowerInvariant()}", preview?.Label ?? "bare");
                 Blit(renderer, sheet, sheetW, at * CellW, Families.Length * CellH);
                 bookkeep(preview, $"sol {ModuleVisuals.Word(cls)} {sizes[i]}");
             }
@@ -110,7 +110,7 @@ internal static class ModuleGallery
         {
             var preview = fits.Preview("sol", capitalRow[i].Class, capitalRow[i].Size);
             Cell(renderer, ownShips, preview?.Model, viewWidth: 26f, id: (uint)(2000 + i));
-            Label(ui, uiRenderer, label, small, $"{ModuleVisuals.Word(capitalRow[i].Class)} {capitalRow[i].Size.ToString().ToLowerInvariant()}", preview?.Tier ?? "bare");
+            Label(ui, uiRenderer, label, small, $"{ModuleVisuals.Word(capitalRow[i].Class)} {capitalRow[i].Size.ToString().ToLowerInvariant()}", preview?.Label ?? "bare");
             Blit(renderer, sheet, sheetW, i * CellW, (Families.Length + 1) * CellH);
             bookkeep(preview, $"sol {ModuleVisuals.Word(capitalRow[i].Class)} {capitalRow[i].Size}");
         }
@@ -142,7 +142,7 @@ internal static class ModuleGallery
             var (family, title, cls, band) = capitals[i];
             var preview = fits.Preview(family, cls, band);
             Cell(renderer, ownShips, preview?.Model, viewWidth: 26f, id: (uint)(4000 + i));
-            Label(ui, uiRenderer, label, small, $"{title} {ModuleVisuals.Word(cls)} {band.ToString().ToLowerInvariant()}", preview?.Tier ?? "bare");
+            Label(ui, uiRenderer, label, small, $"{title} {ModuleVisuals.Word(cls)} {band.ToString().ToLowerInvariant()}", preview?.Label ?? "bare");
             Blit(renderer, sheet, sheetW, i * CellW, (rows - familyRows - 1) * CellH);
             bookkeep(preview, $"{title} {ModuleVisuals.Word(cls)} {band}");
         }
@@ -155,7 +155,7 @@ internal static class ModuleGallery
             var (family, title, cls, band) = families[i];
             var preview = fits.Preview(family, cls, band, tier: title);
             Cell(renderer, ownShips, preview?.Model, viewWidth: 4.5f * ModuleVisuals.Ladder(band), id: (uint)(9000 + i));
-            Label(ui, uiRenderer, label, small, $"{family} {title}", preview?.Tier ?? "bare");
+            Label(ui, uiRenderer, label, small, $"{family} {title}", preview?.Label ?? "bare");
             Blit(renderer, sheet, sheetW, (i % nClasses) * CellW, (rows - familyRows + i / nClasses) * CellH);
             if (preview != null) count++;
         }

@@ -342,7 +342,7 @@ internal sealed class AlienComms
     /// A hazard's ship lines, one place for the Hazards panel's log and the toast. Places
     /// come by name; a system this copy's charts lack gets the honest "somewhere".
     /// </summary>
-    internal static (string L, NoticeLevel Lvl) HazardText(GameClient online, HazardNotice h)
+    internal static (string Text, NoticeLevel Level) HazardText(GameClient online, HazardNotice h)
     {
         string where = online.Galaxy.Exists(h.SystemId) ? online.PlaceName(h.SystemId) : Loc.T("an unknown system");
         switch (h.Code)
@@ -450,7 +450,7 @@ internal sealed class AlienComms
     /// The escape pod's ship lines, one place for the overlay's log and the toast:
     /// name the place by name where the client's charts know it, else the hangar.
     /// </summary>
-    internal static (string L, NoticeLevel Lvl) PodText(GameClient online, PodNotice p)
+    internal static (string Text, NoticeLevel Level) PodText(GameClient online, PodNotice p)
     {
         string where = online.Galaxy.Exists(p.SystemId) ? online.PlaceName(p.SystemId) : Loc.T("your hangar");
         switch (p.Kind)
@@ -483,7 +483,7 @@ internal sealed class AlienComms
     /// The encounter's later ships as a ship log line: the outcome plus the extra lines
     /// past the one each hail showed, one place for the toast and the panel's log.
     /// </summary>
-    internal static (string L, NoticeLevel Lvl) EncounterLaterText(EncounterView v)
+    internal static (string Text, NoticeLevel Level) EncounterLaterText(EncounterView v)
     {
         string outcome = EncounterTexts.Outcome(v.Scenario, v.Outcome, v.Vars, v.Lines);
         string extra = string.Join("  ·  ", v.Lines.Select(EncounterTexts.Line).Where(t => t.Length > 0));
@@ -491,7 +491,7 @@ internal sealed class AlienComms
             v.Result == EncounterResultCode.Destroyed ? NoticeLevel.Bad : NoticeLevel.Warn);
     }
 
-    internal static (string L, NoticeLevel Lvl) IntroText(IntroNotice n, string origin = "sol")
+    internal static (string Text, NoticeLevel Level) IntroText(IntroNotice n, string origin = "sol")
     {
         string? shipped = n.Done is >= 1 and <= 5 ? ((IntroVerb)(byte)n.Done).ToString().ToLowerInvariant() : null;
         string done = shipped is null ? "" : (Tutorial.DispatcherLines.Current.Line("done_" + shipped, origin) ?? Loc.T("Done.")) + " ";

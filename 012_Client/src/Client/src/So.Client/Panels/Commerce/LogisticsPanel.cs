@@ -321,7 +321,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         return Loc.F("needs {0} {1}", Loc.Name(SkillCatalog.Default.Find(n.Skill)?.Name ?? n.Skill), n.Rank);
     }
 
-    internal static (string, uint) JobResultText(JobResult j)
+    internal static (string Text, uint Colour) JobResultText(JobResult j)
     {
         if (j.Outcome == JobStatusCode.Done)
         {
