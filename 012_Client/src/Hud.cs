@@ -191,7 +191,7 @@ internal sealed partial class Hud
 
     private static string SlotKey(int n)
         => n is < 1 or > 8 ? n.ToString(CultureInfo.InvariantCulture)
-        : KeyBindings.PrimaryKeyShort(GameAction.Hotbar0 + (n - 1));
+        : KeyBindings.PrimaryKeyShort(GameAction.Slot1 + (n - 1));
 
     /// <summary>A small "A" in the icon's lower-left corner — the auto-mine
     /// state at a glance.</summary>

@@ -408,7 +408,7 @@ internal sealed partial class Hud
                 return HudAction.ForgeBerth;
             }
         }
-        if (ui.Button("card-land", new UiRect(r.X + pad, btnY, halfW, btnH), Loc.F("Land ({0})", KeyBindings.Key(GameAction.Land)), small,
+        if (ui.Button("card-land", new UiRect(r.X + pad, btnY, halfW, btnH), Loc.F("Land ({0})", KeyBindings.Key(GameAction.Interact)), small,
                 4 * s, enabled: canLand))
         {
             return HudAction.Land;

@@ -430,14 +430,14 @@ internal static class TutorialScreen
                 }
                 if (!runner.Paused && !runner.Completed)
                 {
-                    if (PressedEdge(GameAction.Target))
+                    if (PressedEdge(GameAction.NextTarget))
                         target = runner.NextTarget(target);
-                    if (PressedEdge(GameAction.Galaxy))
+                    if (PressedEdge(GameAction.GalaxyMap))
                     {
                         if (sectorMap.Showing) sectorMap.Toggle();
                         galaxyMap.Toggle();
                     }
-                    if (PressedEdge(GameAction.Sector))
+                    if (PressedEdge(GameAction.SectorMap))
                     { galaxyMap.Close(); sectorMap.Toggle(); }
                     if (PressedEdge(GameAction.Fleet) && runner.HasFleet)
                         fleetPanel.Toggle();
@@ -454,7 +454,7 @@ internal static class TutorialScreen
                     (PressedHeld(GameAction.TurnRight) ? 1 : 0) - (PressedHeld(GameAction.TurnLeft) ? 1 : 0),
                     PressedHeld(GameAction.Brake),
                     PressedHeld(GameAction.Fire) || UiClicked(GameAction.Fire),
-                    PressedHeld(GameAction.Land) || dockHeld > 0,
+                    PressedHeld(GameAction.Interact) || dockHeld > 0,
                     PressedHeld(GameAction.Mine) || UiClicked(GameAction.Mine),
                     false,
                     false, false);
@@ -721,15 +721,15 @@ internal static class TutorialScreen
                         CargoUsed = state.CargoMass,
                         Hint = CameraHud.Strip(new[]
                         {
-                            KeyBindings.Hint(GameAction.Galaxy, "Galaxy map"),
+                            KeyBindings.Hint(GameAction.GalaxyMap, "Galaxy map"),
                             KeyBindings.Hint(GameAction.Jump, "Jump"),
-                            KeyBindings.Hint(GameAction.Sector, "Sector map"),
-                            KeyBindings.Hint(GameAction.Land, "Land"),
+                            KeyBindings.Hint(GameAction.SectorMap, "Sector map"),
+                            KeyBindings.Hint(GameAction.Interact, "Land"),
                             KeyBindings.PrimaryKey(GameAction.Thrust) + "/" + KeyBindings.PrimaryKey(GameAction.TurnRight)
                                 + "/" + KeyBindings.PrimaryKey(GameAction.TurnLeft) + " " + Loc.T("fly"),
                             KeyBindings.Hint(GameAction.Brake, "brake"),
                             KeyBindings.Hint(GameAction.Fire, "fire"),
-                            KeyBindings.Hint(GameAction.Target, "target"),
+                            KeyBindings.Hint(GameAction.NextTarget, "target"),
                             KeyBindings.Hint(GameAction.Mine, "mine"),
                             "Esc " + Loc.T("pause"),
                         }),
@@ -925,7 +925,7 @@ internal static class TutorialScreen
                     ui.Label(small, colonyRect.X + colonyPad, colonyRect.Bottom - colonyPad - small.LineHeight,
                              !docked.HasValue
                                  ? Loc.F("{0} closes this card", KeyBindings.Key(GameAction.Territory))
-                                 : Loc.F("{0} closes this card, {1} launches", KeyBindings.Key(GameAction.Territory), KeyBindings.Key(GameAction.Land)),
+                                 : Loc.F("{0} closes this card, {1} launches", KeyBindings.Key(GameAction.Territory), KeyBindings.Key(GameAction.Interact)),
                              Theme.TextDim);
                 }
 

@@ -59,9 +59,9 @@ internal sealed class GameMenu : IFullPanel
                     : new("gamemenu.play", T("Play"), null, GameMenuAction.Play, GroupTop),
                 new("gamemenu.server", o.Server is { Length: > 0 } s ? string.Format(T("Server: {0}"), s) : T("Server"),
                     null, GameMenuAction.Server, GroupBottom),
-                new("gamemenu.settings", T("Settings"), GameAction.OpenSettings, GameMenuAction.Settings, GroupBottom),
+                new("gamemenu.settings", T("Settings"), GameAction.Settings, GameMenuAction.Settings, GroupBottom),
                 new("gamemenu.credits", T("Credits"), null, GameMenuAction.Credits, GroupBottom),
-                new("gamemenu.report", T("Bug report"), GameAction.OpenReport, GameMenuAction.BugReport, GroupBottom),
+                new("gamemenu.report", T("Bug report"), GameAction.BugReport, GameMenuAction.BugReport, GroupBottom),
             };
             if (o.Account is not null)
             {
@@ -84,27 +84,27 @@ internal sealed class GameMenu : IFullPanel
             // Panels split by what a player goes to the screen for: Fly with the stars, Own what you have or hold,
             // Trade at a station. Every row carries the key the client already binds, so voice and the menu say
             // the same word; a row's Id is its name behind the "gamemenu." prefix.
-            Row(GroupFly, "galaxy", T("Galaxy map"), GameAction.OpenGalaxy, GameMenuAction.GalaxyMap);
-            Row(GroupFly, "sector", T("Sector map"), GameAction.OpenMap, GameMenuAction.SectorMap);
-            Row(GroupFly, "skills", T("Skills"), GameAction.OpenSkills, GameMenuAction.Skills);
+            Row(GroupFly, "galaxy", T("Galaxy map"), GameAction.GalaxyMap, GameMenuAction.GalaxyMap);
+            Row(GroupFly, "sector", T("Sector map"), GameAction.SectorMap, GameMenuAction.SectorMap);
+            Row(GroupFly, "skills", T("Skills"), GameAction.Skills, GameMenuAction.Skills);
             if (o.Online)
             {
-                Row(GroupOwn, "you", T("You"), GameAction.OpenYou, GameMenuAction.You);
-                Row(GroupOwn, "hangar", T("Hangar"), GameAction.OpenFleet, GameMenuAction.Fleet);
-                Row(GroupOwn, "holdings", T("Holdings"), GameAction.OpenTerritory, GameMenuAction.Territory);
-                Row(GroupOwn, "journal", T("Journal"), GameAction.OpenMissions, GameMenuAction.Missions);
-                Row(GroupTrade, "market", T("Market and broker"), GameAction.OpenMarket, GameMenuAction.Market);
+                Row(GroupOwn, "you", T("You"), GameAction.You, GameMenuAction.You);
+                Row(GroupOwn, "hangar", T("Hangar"), GameAction.Fleet, GameMenuAction.Fleet);
+                Row(GroupOwn, "holdings", T("Holdings"), GameAction.Territory, GameMenuAction.Territory);
+                Row(GroupOwn, "journal", T("Journal"), GameAction.Missions, GameMenuAction.Missions);
+                Row(GroupTrade, "market", T("Market and broker"), GameAction.Broker, GameMenuAction.Market);
                 // No key: the workshop is only offered while docked where crafting is available.
                 if (o.Docked && o.CraftingHere) Row(GroupTrade, "crafting", T("Workshop"), null, GameMenuAction.Crafting);
                 Row(GroupTrade, "store", T("Store"), null, GameMenuAction.Store);
-                Row(GroupBottom, "assistant", T("Assistant"), GameAction.OpenAssistant, GameMenuAction.Assistant);
+                Row(GroupBottom, "assistant", T("Assistant"), GameAction.Assistant, GameMenuAction.Assistant);
             }
 
-            Row(GroupBottom, "report", T("Bug report"), GameAction.OpenReport, GameMenuAction.BugReport);
+            Row(GroupBottom, "report", T("Bug report"), GameAction.BugReport, GameMenuAction.BugReport);
             if (o.Bot) Row(GroupBottom, "bot", T("Bot"), null, GameMenuAction.Bot);
         }
 
-        items.Add(new("gamemenu.settings", T("Settings"), GameAction.OpenSettings, GameMenuAction.Settings, GroupBottom));
+        items.Add(new("gamemenu.settings", T("Settings"), GameAction.Settings, GameMenuAction.Settings, GroupBottom));
         if (o.Online)
         {
             items.Add(new("gamemenu.startover", T("Start over"), null,

@@ -483,7 +483,7 @@ sealed partial class AgentRunner
         if (AgentInput.Resolve(a.Key, keys) is not { } key)
             return AgentResult.Refused(a.Short, "unknown key \"" + a.Key + "\" (a key name such as m, esc, enter, f1, up, or a game action such as GalaxyMap, Thrust, TurnLeft)");
         if (key.Item1 == 69 // F12, the bot toggle
-            || keys.Is(GameAction.ReportIssue, key.Item1) // the agent is not the user: no bug reports
+            || keys.Is(GameAction.BugReport, key.Item1) // the agent is not the user: no bug reports
             || keys.Is(GameAction.Builder, key.Item1)) // staff panels
             return AgentResult.Refused(a.Short, "that key is not for the agent (the bot toggle, staff tools or the bug report: use the report verb)");
         AgentInput.Press(key.Item1, KeySeconds(a), now, key.Item2);
@@ -1097,7 +1097,7 @@ sealed partial class AgentRunner
                 if ((o.At - c.Predicted.Position).Length <= o.Stop + 300 && c.Predicted.Speed < 60)
                 {
                     bot.Steer = new BotOrder(BotOrderKind.Idle, 0, default, 0);
-                    var key = hands.Keys.Primary(GameAction.ShipJump); // the action's binding, read now
+                    var key = hands.Keys.Primary(GameAction.Jump); // the action's binding, read now
                     if (key is < 1 or >= 4096) // nothing bound
                     {
                         EndOrder(bot, AgentResult.Refused(name, "the jump action has no key bound"));

@@ -38,7 +38,7 @@ internal static class CameraHud
     public static string KeyStrip => Strip(
         KeyBindings.Hint(GameAction.GalaxyMap, "Galaxy map"), KeyBindings.Hint(GameAction.Jump, "Jump"),
         KeyBindings.Hint(GameAction.FreeLook, "Free look"), KeyBindings.Hint(GameAction.SectorMap, "Sector map"),
-        KeyBindings.Hint(GameAction.Land, "Land"));
+        KeyBindings.Hint(GameAction.Interact, "Land"));
 
     /// <summary>The flight HUD's content bottom edge (device units, from the top), reserving room for the
     /// button stack and the destination hint.</summary>

@@ -147,7 +147,7 @@ internal static class UiGallery
             ui.Card("station", new UiRect(24, 64, 400, 240), title, body,
                 Localize("Brannock Relay"),
                 Localize("Independent trade station orbiting a cold moon. Sells hull plating, fuel and survey data. Docking is free for licensed pilots."),
-                new[] { Loc.F("Dock ({0})", KeyBindings.Key(GameAction.Dock)), Localize("Hail"), Localize("More") });
+                new[] { Loc.F("Dock ({0})", KeyBindings.Key(GameAction.Interact)), Localize("Hail"), Localize("More") });
 
             ui.List("cargo", new UiRect(448, 64, 340, 320), cargo, body, ref scroll, 7);
             ui.Panel(new UiRect(812, 64, 440, 240));
@@ -312,7 +312,7 @@ internal static class UiGallery
             Target = 7, NeutralWarningFor = 7, Combat = true,
             Objective = Loc.F("Deliver {0:0.#} t of {1} to {2}", 12d, Loc.Name("Iron"), "Earth"),
             Goal = SkillsPanel.GoalLine(skills, ("mining.auto_mine", 1), tr),
-            Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.LockTarget, "target")),
+            Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.NextTarget, "target")),
             NowPlaying = ("Requiem for a Dead Sun", "Graveyard of Carriers"),
         };
         var camera = new SkyConstants
@@ -354,7 +354,7 @@ internal static class UiGallery
             Sector = "Sol", Security = 1.0, LawSpace = true,
             Credits = 48210, ShipName = "Mara Voss  ·  Kestrel", Fuel = 0.6, FuelText = "3 J",
             Target = rock.Id, TargetIsRock = true, Combat = true, Blast = banner,
-            Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.LockTarget, "target")),
+            Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.NextTarget, "target")),
         };
         var camera = new SkyConstants
         {

@@ -190,7 +190,7 @@ internal sealed class ControlsPanel
         }
         float resetW = 150 * s, by = area.Bottom - 34 * s;
         string thrustText = Loc.F("Double-tap {0}: auto thrust ({1}, {2}, {3} or {0} stops)",
-            KeyName(GameAction.Thrust), KeyName(GameAction.Left), KeyName(GameAction.Right), KeyName(GameAction.Stop));
+            KeyName(GameAction.Thrust), KeyName(GameAction.TurnLeft), KeyName(GameAction.TurnRight), KeyName(GameAction.Brake));
         bool doubleTap = Settings.Keys.DoubleTapThrust;
         if (ui.Named(Loc.T("Auto thrust: double-tap Thrust")).Checkbox("access.doubletap.thrust", new UiRect(x, by - rowH - 4 * s,
                 MathF.Min(area.W, ui.CheckboxWidth(small, thrustText) + 4 * s), rowH),

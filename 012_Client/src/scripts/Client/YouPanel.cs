@@ -1280,7 +1280,7 @@ internal sealed class YouPanel : IFullPanel
 		if (d.Ships.Count > drawn)
 		{
 			ui.Label(small, x, y, string.Format(T("{0} more in the fleet panel ({1})"),
-				d.Ships.Count - drawn, KeyBindings.Key(GameAction.FleetPanel)), Theme.TextDim);
+				d.Ships.Count - drawn, KeyBindings.Key(GameAction.Fleet)), Theme.TextDim);
 			y += small.LineHeight + 4 * s;
 		}
 

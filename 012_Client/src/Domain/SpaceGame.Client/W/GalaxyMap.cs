@@ -456,7 +456,7 @@ public sealed partial class GalaxyMap : IFullPanel
             : Loc.F("{0} KNOWN SYSTEMS   ·   YOU ARE IN {1}", ix.Count, place);
         d.Text(body, (w - body.Measure(summary)) / 2f, pad + 4f * S, summary, DrawList.WithAlpha(Theme.Text, 0.9f));
         if (ui.Button("galaxy-close", new UiRect(w - 196f * S, pad, 180f * S, title.LineHeight + 16f * S),
-                Loc.F("Close map  ({0})", KeyBindings.Key(GameAction.Map)), body, 5f * S, true, null))
+                Loc.F("Close map  ({0})", KeyBindings.Key(GameAction.GalaxyMap)), body, 5f * S, true, null))
             Open = false;
 
         DrawMiniMap(ui, small, ix, here, galaxy, vX0, vY0, vX1, vY1);
@@ -479,7 +479,7 @@ public sealed partial class GalaxyMap : IFullPanel
 
         DrawJumpStatus(ui, body, online, galaxy, H - 70f * S);
         string help = Loc.F("{0} or Esc  close   ·   click a system to set your destination   ·   shift-click  add a stop   ·   {1}  jump   ·   {2}  politics   ·   wheel  zoom   ·   drag  pan",
-            KeyBindings.FirstKey(GameAction.Map), KeyBindings.FirstKey(GameAction.Jump), KeyBindings.FirstKey(GameAction.Politics));
+            KeyBindings.FirstKey(GameAction.GalaxyMap), KeyBindings.FirstKey(GameAction.Jump), KeyBindings.FirstKey(GameAction.Politics));
         d.Text(small, (w - small.Measure(help)) / 2f, H - small.LineHeight - 14f * S, help, Theme.TextDim);
 
         if (clicked && !overStar && !ui.MouseOverUi)

@@ -143,7 +143,7 @@ internal sealed class MiningHud
         {
             (text, colour) = status switch
             {
-                MiningStatus.NoTarget => (Loc.F("Target an asteroid ({0})", KeyBindings.Key(GameAction.Target)), Theme.TextDim),
+                MiningStatus.NoTarget => (Loc.F("Target an asteroid ({0})", KeyBindings.Key(GameAction.NextTarget)), Theme.TextDim),
                 MiningStatus.OutOfRange => (Loc.F("Out of range: {0:0} m (laser {1:0} m)", surfaceDistance, 600.0), Warn),
                 MiningStatus.HoldFull => (Loc.T("Hold full"), Warn),
                 MiningStatus.Depleted => (Loc.T("Asteroid mined out"), Warn),

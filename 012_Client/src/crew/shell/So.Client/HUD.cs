@@ -209,7 +209,7 @@ internal sealed partial class Hud
             /// What there is to do with the world goes where the player can see it: one light
             /// line in front of them.
             /// </summary>
-            var prompt = dockable is { } ready ? DockPrompt(ready, KeyBindings.Key(GameAction.ActionPrimary))
+            var prompt = dockable is { } ready ? DockPrompt(ready, KeyBindings.Key(GameAction.Interact))
                        : tooFast is { } fast ? SlowPrompt(fast)
                        : null;
             if (prompt is { } line)
@@ -316,7 +316,7 @@ internal sealed partial class Hud
         if (hall is not null && ui.Button("tile-Hall", new UiRect(panel.X + gap + (store ? storeW + 12 * s : 0), footTop,
                 Em.ButtonW(ui, body, hall, ShipLabelWidth, 24f), buttonHeight), hall, body, 4 * s, edge: Theme.Warning))
             tile = "Hall"; // the faction's hall, parked at the board's foot
-        string launchLabel = Loc.F("Launch ({0})", KeyBindings.Key(GameAction.ActionPrimary));
+        string launchLabel = Loc.F("Launch ({0})", KeyBindings.Key(GameAction.Interact));
         float launchWidth = Em.ButtonW(ui, body, launchLabel, ShipLabelWidth, 24f);
         var launch = new UiRect(panel.Right - gap - launchWidth, footTop, launchWidth, buttonHeight);
         bool launched = ui.Button("launch", launch, launchLabel, body, 4 * s, edge: Theme.Accent);
