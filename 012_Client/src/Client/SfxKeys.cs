@@ -119,7 +119,7 @@ internal static class SfxKeys
         "ai" => PortCalcineHall,
         "organic" => PortOssariHive,
         "tithers" or "hush" => PortPirateBase,
-        _ => cls is >= So.Sim.Economy.MarketClass.TradeHub ? PortTradeHub : PortOutpost,
+        _ => cls is >= So.Sim.Economy.MarketClass.Hub ? PortTradeHub : PortOutpost,
     };
 
     /// <summary>Each bar keeps its own song.</summary>

@@ -757,7 +757,7 @@ internal static class TutorialScreen
                         var capacity = world.HullAt(0).CargoCapacity;
                         var miningStatus = world.MiningAt(0) ? MiningStatus.Mining : MiningLaser.Check(state, capacity, rockTarget, world.FitAt(0));
                         if (miningStatus == MiningStatus.Mining && !world.MiningAt(0))
-                            miningStatus = MiningStatus.Ready;
+                            miningStatus = MiningStatus.Idle;
                         var surface = rockTarget is { } aimed
                             ? MiningLaser.SurfaceDistance(world.FitAt(0).MiningLasers[0].Mount.At(state), aimed)
                             : 0;

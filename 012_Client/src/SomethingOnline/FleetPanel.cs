@@ -292,9 +292,9 @@ internal sealed partial class FleetPanel : IFullPanel
                   {
                     string why = short0.Kind switch
                       {
-                        ReadyRowKind.Assignment => Loc.F("needs {0} hull training T{1}", Loc.T(short0.Family.ToString()), short0.Tier),
-                        ReadyRowKind.TierUnlock => Loc.F("needs tier {0} papers", short0.Tier),
-                        ReadyRowKind.Tongue => Loc.F("needs {0} at Working", TongueName(short0.Skill)),
+                        ReadyRowKind.Training => Loc.F("needs {0} hull training T{1}", Loc.T(short0.Family.ToString()), short0.Tier),
+                        ReadyRowKind.Papers => Loc.F("needs tier {0} papers", short0.Tier),
+                        ReadyRowKind.Language => Loc.F("needs {0} at Working", TongueName(short0.Skill)),
                         _ => Loc.F("needs {0}", CellName(SkillCatalog.Default, short0.Skill, short0.Rank)),
                       };
                     // The reason shares the row with the buttons above it; give it only the
@@ -306,7 +306,7 @@ internal sealed partial class FleetPanel : IFullPanel
                     bx -= wrw + 8 * s;
                     if (why.Length > 0)
                         ui.Label(small, bx, row.Y + 6 * s + (rowButtonH - small.LineHeight) / 2f, why, Theme.Warning);
-                    if (why.Length > 0 && short0.Kind is not (ReadyRowKind.Assignment or ReadyRowKind.TierUnlock or ReadyRowKind.Tongue))
+                    if (why.Length > 0 && short0.Kind is not (ReadyRowKind.Training or ReadyRowKind.Papers or ReadyRowKind.Language))
                         if (ui.Named(Loc.F("Open {0} in Skills", CellName(SkillCatalog.Default, short0.Skill, short0.Rank))).ClickArea($"fleet.needs.{sh.FleetId}", new UiRect(bx, row.Y + 6 * s, wrw, rowButtonH)))
                             SkillLinks.RequestOpen(short0.Skill == "commerce:depth1" ? "commerce.direct" : short0.Skill);
                   }

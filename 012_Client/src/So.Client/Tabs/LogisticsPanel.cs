@@ -282,9 +282,9 @@ internal sealed partial class LogisticsPanel : IFullPanel
             JobKindCode.ReliefFuel => Loc.F("stranded ship in {0}", j.TargetName),
             JobKindCode.Training => ((TrainingKind)j.Grade) switch
             {
-                TrainingKind.Survey => Loc.T("flight lesson: a marker in this system"),
-                TrainingKind.Deliver => Loc.F("hauling run: {0:0} t to {1}", j.Quantity, j.TargetName),
-                TrainingKind.Watch => Loc.F("exercise: hold {0} {1:0} min", j.TargetName, j.Quantity),
+                TrainingKind.FlightLesson => Loc.T("flight lesson: a marker in this system"),
+                TrainingKind.HaulingRun => Loc.F("hauling run: {0:0} t to {1}", j.Quantity, j.TargetName),
+                TrainingKind.Exercise => Loc.F("exercise: hold {0} {1:0} min", j.TargetName, j.Quantity),
                 _ => Loc.F("piloting challenge: {0:0} gates against the clock", j.Quantity)
             },
             JobKindCode.Evacuation => Loc.F("{0:0} evacuees to {1}, no late hand-in", j.Quantity, j.TargetName),

@@ -114,7 +114,7 @@ internal sealed partial class MiningView : IDisposable
         uint ownId = online?.Welcome?.YourShipId ?? uint.MaxValue;
         if (online == null)
         {
-            if (OfflineStatus == MiningStatus.Cutting && Struck(null, ownShip, Fit.Starter, OfflineTarget) is { } r1)
+            if (OfflineStatus == MiningStatus.Mining && Struck(null, ownShip, Fit.Starter, OfflineTarget) is { } r1)
                 for (int i = 0; i < Fit.Starter.MiningLasers.Count; i++)
                     Beam((uint)i, From(ownId, Fit.Starter.MiningLasers[i], ownShip), r1);
             while (_offlineBroken.TryDequeue(out var broken)) fx.Breakup(broken);
@@ -254,7 +254,7 @@ internal sealed partial class MiningView : IDisposable
         if (_renderer == null) return;
         if (online == null)
         {
-            if (OfflineStatus == MiningStatus.Cutting && Struck(null, ownShip, Fit.Starter, OfflineTarget) is { } r1)
+            if (OfflineStatus == MiningStatus.Mining && Struck(null, ownShip, Fit.Starter, OfflineTarget) is { } r1)
                 foreach (var laser in Fit.Starter.MiningLasers)
                     _renderer.DrawBeam(renderer, From(uint.MaxValue, laser).At(ownShip), r1, now, 0);
             return;

@@ -1227,7 +1227,7 @@ internal sealed class YouPanel : IFullPanel
 	{
 		var s = ui.Scale;
 		var earned = d.Training is { } t
-			? Enum.GetValues<HullFamily>().Where(f => f != HullFamily.Unknown && t.Xp(f, 1) > 0).ToArray()
+			? Enum.GetValues<HullFamily>().Where(f => f != HullFamily.None && t.Xp(f, 1) > 0).ToArray()
 			: [];
 		AugmentView? aug = d.Augments is { } a && (a.Implants.Length > 0 || a.Development.Length > 0) ? a : null;
 		if (earned.Length == 0 && aug is null) return y;

@@ -146,10 +146,10 @@ internal sealed class MiningHud
                 MiningStatus.NoTarget => (Loc.F("Target an asteroid ({0})", KeyBindings.Key(GameAction.NextTarget)), Theme.TextDim),
                 MiningStatus.OutOfRange => (Loc.F("Out of range: {0:0} m (laser {1:0} m)", surfaceDistance, 600.0), Warn),
                 MiningStatus.HoldFull => (Loc.T("Hold full"), Warn),
-                MiningStatus.Depleted => (Loc.T("Asteroid mined out"), Warn),
+                MiningStatus.RockEmpty => (Loc.T("Asteroid mined out"), Warn),
                 MiningStatus.NoLaser => (Loc.T("No mining laser fitted"), Warn),
-                MiningStatus.ToolGradeTooLow => (Loc.T("Tool grade too low for this ore"), Warn),
-                MiningStatus.SkillTooLow => (Loc.F("This ore needs {0} {1}",
+                MiningStatus.ToolTooWeak => (Loc.T("Tool grade too low for this ore"), Warn),
+                MiningStatus.NeedsSkill => (Loc.F("This ore needs {0} {1}",
                     Loc.Name(SkillCatalog.Default.Find("mining.mineral")?.Name ?? "Mineral Specialization"), oreTier), Warn),
                 _ => (Loc.T("Mining..."), Theme.TextDim),
             };

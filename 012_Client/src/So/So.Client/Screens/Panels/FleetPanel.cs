@@ -196,10 +196,10 @@ internal sealed partial class FleetPanel : IFullPanel
         ? Loc.T("the intro missions grant it")
         : Loc.T(family switch
         {
-            HullFamily.Combat => "combat, bounties, escort and defence contracts, Sol's training exercises",
-            HullFamily.Mining => "mining, salvage and colony deliveries",
-            HullFamily.Hauling => "trade runs, deliveries and hauling contracts, Sol's training runs",
-            HullFamily.Exploration => "survey, first visits and hazard transits, Sol's training lessons",
+            HullFamily.Warship => "combat, bounties, escort and defence contracts, Sol's training exercises",
+            HullFamily.Industrial => "mining, salvage and colony deliveries",
+            HullFamily.Freight => "trade runs, deliveries and hauling contracts, Sol's training runs",
+            HullFamily.Explorer => "survey, first visits and hazard transits, Sol's training lessons",
             _ => "the family's own work",
         });
 
@@ -234,7 +234,7 @@ internal sealed partial class FleetPanel : IFullPanel
                 case ReadyRowKind.Standing:
                     string word = hull.Tier switch { 2 => Loc.T("Known"), 3 => Loc.T("Trusted"), 4 => Loc.T("Bonded"), _ => "" };
                     parts.Add(word.Length > 0 ? Loc.F("{0} standing with {1} for tier {2} papers", word, Loc.T(hull.Faction), hull.Tier) : Loc.F("tier {0} papers from {1}", hull.Tier, Loc.T(hull.Faction))); break;
-                case ReadyRowKind.Tongue: parts.Add(Loc.F("{0} at Working", TongueName(row.Skill))); break;
+                case ReadyRowKind.Language: parts.Add(Loc.F("{0} at Working", TongueName(row.Skill))); break;
                 default: parts.Add(CellName(catalog, row.Skill, row.Rank)); break;
             }
         return parts;
