@@ -843,9 +843,9 @@ internal sealed class YouPanel : IFullPanel
 				}
 				switch (ui.ConfirmButton($"you.rig.{t}", new(x + 2 * (half + 6 * s), y, half, rowH), T("Rig it"), _rigArmed == t, small, 4 * s, Theme.Hostile))
 				{
-					case ConfirmPress.Asked: _rigArmed = t; break;
-					case ConfirmPress.Confirmed: PendingTeam = t; Pending = Request.RigHeat; _rigArmed = -1; _bookAsked = true; break;
-					case ConfirmPress.Declined: _rigArmed = -1; break;
+					case ConfirmPress.Arm: _rigArmed = t; break;
+					case ConfirmPress.Yes: PendingTeam = t; Pending = Request.RigHeat; _rigArmed = -1; _bookAsked = true; break;
+					case ConfirmPress.No: _rigArmed = -1; break;
 				}
 				y += rowH + 4 * s;
 				if (_rigArmed == t && y + small.LineHeight * 2 <= bottom)
@@ -1227,7 +1227,7 @@ internal sealed class YouPanel : IFullPanel
 	{
 		var s = ui.Scale;
 		var earned = d.Training is { } t
-			? Enum.GetValues<HullFamily>().Where(f => f != HullFamily.Unknown && t.Xp(f, 1) > 0).ToArray()
+			? Enum.GetValues<HullFamily>().Where(f => f != HullFamily.None && t.Xp(f, 1) > 0).ToArray()
 			: [];
 		AugmentView? aug = d.Augments is { } a && (a.Implants.Length > 0 || a.Development.Length > 0) ? a : null;
 		if (earned.Length == 0 && aug is null) return y;
@@ -1280,7 +1280,7 @@ internal sealed class YouPanel : IFullPanel
 		if (d.Ships.Count > drawn)
 		{
 			ui.Label(small, x, y, string.Format(T("{0} more in the fleet panel ({1})"),
-				d.Ships.Count - drawn, KeyBindings.Key(GameAction.FleetPanel)), Theme.TextDim);
+				d.Ships.Count - drawn, KeyBindings.Key(GameAction.Fleet)), Theme.TextDim);
 			y += small.LineHeight + 4 * s;
 		}
 
