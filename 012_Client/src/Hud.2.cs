@@ -12,14 +12,10 @@ namespace So.Client;
 /// </summary>
 internal sealed partial class Hud
 {
-    private readonly UiFont _tiny;
-
     // ------------------------------------------------------------------
     // Landing icon — a planet under a chevron.
     // Target icon — a bullseye.
     // ------------------------------------------------------------------
-    private static readonly uint PlanetFill = Theme.Rgba(48, 96, 150, 255);
-    private static readonly uint IconInk = Theme.Rgba(220, 235, 255, 255);
 
     private static void LandIcon(DrawList d, Vector2 c, float k, uint a)
     {
@@ -125,7 +121,7 @@ internal sealed partial class Hud
         {
             var rect = new UiRect(x, y, box, box);
             if (ui.Named(Loc.F("Escort {0}", body)).Button($"hud.escort.{body}", rect, "", _tiny, 4 * s,
-                border: low ? Theme.Warning : null))
+                edge: low ? Theme.Warning : null))
                 pick = body;
             ShipSilhouette(ui.Draw, new Vector2(x + box * 0.5f, y + box * 0.5f - 2 * s), box * 0.55f, Theme.Friendly);
             float h = (float)Math.Clamp(health, 0, 1);
