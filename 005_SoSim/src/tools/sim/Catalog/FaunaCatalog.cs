@@ -162,7 +162,7 @@ public static class FaunaCatalog
                     || d.Families.Values.Sum() <= 0)
                     Bad("a nebula species names the families it nests in (weights 0-3, at least one above 0)");
             }
-            if (d.Anchor != FaunaAnchor.Nebula && d.Families is not null)
+            if (d.Anchor != FaunaAnchor.Nebula && d.Families is { Count: > 0 })
                 Bad("only a nebula species has family weights");
         }
         return errors;
