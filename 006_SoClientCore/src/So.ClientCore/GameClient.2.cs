@@ -1,25 +1,16 @@
-using So.Assistant.Ships;
 using So.Catalog;
-using So.Contracts.Codec;
-using So.Contracts.Codecs.Fleet;
-using So.Contracts.Codecs.Trading;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using So.Contracts;
-using So.Contracts.Protocol;
 using So.Protocol;
-using So.Protocol.Generated;
 using So.Sim;
 using So.Sim.Crafting;
 using So.Sim.Fitting;
-using So.Sim.Security;
 using So.Sim.Flight;
 using So.Sim.Mining;
-using So.Sim.Ships;
 using So.Sim.Net;
 using So.Sim.Social;
 using So.Sim.Skills;
-using So.Sim.Trading;
 using So.Sim.World;
 using LiteNetLib;
 using LiteNetLib.Utils;
@@ -166,7 +157,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 Security = sector.Security;
                 Faction = sector.Faction;
                 _bodies.Clear();
-                _bodies.AddRange(sector.Bodies.Select(b => new Body(b.Id, b.Kind, b.Name, new Vec2(b.Position.X, b.Position.Y), b.Radius, b.BeltWidth, b.Tag)));
+                _bodies.AddRange(sector.Bodies.Select(b => new Body(b.Id, b.Name, new Vec2(b.Position.X, b.Position.Y), b.Radius, b.Kind switch { So.Contracts.BodyKind.Moon => So.Sim.World.BodyKind.Moon, So.Contracts.BodyKind.Station => So.Sim.World.BodyKind.Station, _ => So.Sim.World.BodyKind.Planet })));
                 // A system with no moving body keeps its footprint and listens for none.
                 if (Galaxy.Find(sector.SystemId) is { Orbits.Moves: true } orbiting)
                 {
@@ -436,7 +427,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 if (!_remotes.TryGetValue(ship.Id, out var view))
                     _remotes[ship.Id] = view = new RemoteView { Id = ship.Id };
                 view.Combat = view.Combat with { Flags = ship.Flags };
-                Place(view, new ShipState(ship.Position, ship.Velocity, ship.Heading), ShipInput.None, s.Tick);
+                Place(view, new ShipState(ship.Position, ship.Velocity, ship.Heading, 0), ShipInput.None, s.Tick);
             }
 
         foreach (var view in _remotes.Values)
@@ -523,7 +514,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         for (long predict = tick + 1; predict <= Tick; predict++)
         {
             _fieldTick = predict - 1;
-            (Predicted, _pilot) = Predict(Predicted, _pilot, ShipInput.None);
+            (Predicted, _pilot) = Predict(Predicted, _pilot, ShipInput.None, Target);
         }
         PreviousPredicted = Predicted;
         VisualError = default;

@@ -178,7 +178,7 @@ public sealed class BotDriver
             _hitAt = now;
             _attacker = 0;
             foreach (var r in c.Remotes)
-                if (r.Combat.Target == me && (r.Combat.Flags & CombatFlags.Trigger) != 0) { _attacker = r.Id; break; }
+                if (r.Combat.Target == me && (r.Combat.Flags & ShipFlags.Firing) != 0) { _attacker = r.Id; break; }
             if (_attacker == 0)
                 foreach (var s in c.Projectiles)
                     if (s.Owner != me && (s.Position - p).Length < 400) { _attacker = s.Owner; break; }
@@ -316,11 +316,11 @@ public sealed class BotDriver
                     foreach (var line in m.Hold)
                         if (IsMined(line.Commodity) && line.Tonnes > 1e-6
                             && m.Lines.Any(l => l.Commodity == line.Commodity && l.Bid > 0))
-                            c.Trade(line.Commodity, line.Tonnes, sell: true, price: 0);
+                            c.Trade(line.Commodity, line.Tonnes, sell: true, limitPrice: 0);
                 }
                 return input;
             case BotOrderKind.Repair:
-                if (!_repairSent) { _repairSent = true; c.Repair(all: true); }
+                if (!_repairSent) { _repairSent = true; c.Repair(); }
                 return input;
             case BotOrderKind.Refuel:
                 if (!_fuelSent) { _fuelSent = true; c.Refuel(0); }
@@ -355,7 +355,7 @@ public sealed class BotDriver
     {
         if (attacker == 0) return input;
         var r = c.Remotes.FirstOrDefault(r => r.Id == attacker);
-        if (r == null || (r.Combat.Flags & (CombatFlags.InBubble | CombatFlags.Cloaked)) != 0) return input;
+        if (r == null || (r.Combat.Flags & (ShipFlags.InBubble | ShipFlags.Cloaked)) != 0) return input;
         c.Target = attacker;
         return input with { Fire = (r.Present.Position - c.Predicted.Position).Length < 900 };
     }
