@@ -1,4 +1,3 @@
-using SDL3;
 using So.ClientCore;
 using So.Contracts;
 using So.Sim;
@@ -8,7 +7,6 @@ using So.Sim.Survey;
 using So.Sim.World;
 using So.UI;
 using System.Numerics;
-using static SDL3.SDL;
 
 namespace So.Client;
 
@@ -130,7 +128,7 @@ public sealed partial class GalaxyMap : IFullPanel
     void IFullPanel.Close(UiContext ui) => Close();
 
     /// <summary>Select a system and, online, plot a route to it.</summary>
-    public void Select(uint system, GameClient? online) { _selected = system; _focus = system; online?.PlotRoute(system); }
+    public void Select(uint system, GameClient? online = null) { _selected = system; _focus = system; online?.PlotRoute(system); }
 
     /// <summary>The systems the player knows: the client's list online, else the home system and its jump neighbours.</summary>
     public static IReadOnlySet<uint> KnownFor(GameClient? online, Galaxy galaxy)
@@ -139,7 +137,7 @@ public sealed partial class GalaxyMap : IFullPanel
         return galaxy.JumpNeighbours(0).Append(0u).ToHashSet();
     }
 
-    public (int Unlisted, int Display, string Join) Last { get; private set; }
+    public (int Stars, int Lanes, string Look) Last { get; private set; }
 
     /// <summary>The autopilot guidance — settable after GameClient's constructed.</summary>
     public RouteAutopilot? Autopilot { get; set; }

@@ -147,7 +147,7 @@ internal static class UiGallery
             ui.Card("station", new UiRect(24, 64, 400, 240), title, body,
                 Localize("Brannock Relay"),
                 Localize("Independent trade station orbiting a cold moon. Sells hull plating, fuel and survey data. Docking is free for licensed pilots."),
-                new[] { Loc.F("Dock ({0})", KeyBindings.Key(GameAction.Dock)), Localize("Hail"), Localize("More") });
+                new[] { Loc.F("Dock ({0})", KeyBindings.Key(GameAction.Interact)), Localize("Hail"), Localize("More") });
 
             ui.List("cargo", new UiRect(448, 64, 340, 320), cargo, body, ref scroll, 7);
             ui.Panel(new UiRect(812, 64, 440, 240));
@@ -312,7 +312,7 @@ internal static class UiGallery
             Target = 7, NeutralWarningFor = 7, Combat = true,
             Objective = Loc.F("Deliver {0:0.#} t of {1} to {2}", 12d, Loc.Name("Iron"), "Earth"),
             Goal = SkillsPanel.GoalLine(skills, ("mining.auto_mine", 1), tr),
-            Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.LockTarget, "target")),
+            Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.NextTarget, "target")),
             NowPlaying = ("Requiem for a Dead Sun", "Graveyard of Carriers"),
         };
         var camera = new SkyConstants
@@ -345,7 +345,7 @@ internal static class UiGallery
         var mining = new Client.Mining.MiningHud(title, body, small);
         var rock = new AsteroidView(16_777_300, new Vec2(160, 90), 22, OreType.Platinum, 640, 1100, true, true, -1, -1, 0x74);
         // The card lines come from the same helper the game draws them with.
-        var lines = So.ClientCore.BlastHud.CardLines(rock, 2, ModuleSize.Small, 577).Select(l => (l.Text, Client.Mining.BlastReadouts.Tone(l.Tone))).ToList();
+        var lines = So.ClientCore.BlastHud.CardLines(rock, 2, ModuleSize.S, 577).Select(l => (l.Text, Client.Mining.BlastReadouts.Tone(l.Tone))).ToList();
         var warnings = new So.ClientCore.BlastWarnings(Selected: "Halden Mire", AutoNearest: null, OwnerFaction: "Kite", RangeMinutes: 84);
         var banner = BlastBanner.Build(Loc.F("BLAST MODE  ·  {0}", Loc.Name("Ore-buster Slugs")), re: false, w: warnings, opsLethal: true, overRange: true,
             pulsing: true, target: null);
@@ -354,7 +354,7 @@ internal static class UiGallery
             Sector = "Sol", Security = 1.0, LawSpace = true,
             Credits = 48210, ShipName = "Mara Voss  ·  Kestrel", Fuel = 0.6, FuelText = "3 J",
             Target = rock.Id, TargetIsRock = true, Combat = true, Blast = banner,
-            Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.LockTarget, "target")),
+            Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.NextTarget, "target")),
         };
         var camera = new SkyConstants
         {
@@ -592,10 +592,10 @@ internal static class UiGallery
                 float x = 16;
                 foreach (string? bg in (IEnumerable<string?>)So.Contracts.ProfileLooks.Backgrounds.Select(b => b.Id).Prepend(null))
                 {
-                    PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Backdrop: bg), new UiRect(x, hy, 48, 48), 3f, 1f);
+                    PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Background: bg), new UiRect(x, hy, 48, 48), 3f, 1f);
                     x += 58;
                 }
-                PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Backdrop: "bg.deep_navy"), new UiRect(x + 6, hy + (48 - body.LineHeight) / 2, body.LineHeight, body.LineHeight), 2f, 1f);
+                PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Background: "bg.deep_navy"), new UiRect(x + 6, hy + (48 - body.LineHeight) / 2, body.LineHeight, body.LineHeight), 2f, 1f);
                 hy += 58;
             }
             panel.Draw(ui, title, body, small, rows, "", ProfileLook.Own(skins), fill: true);
@@ -935,7 +935,7 @@ internal static class UiGallery
     }
 
     /// <summary>Saves the back buffer, then updates or compares the golden.</summary>
-    internal static int Finish(Renderer renderer, string outPath, string? goldenPath, bool updateGolden)
+    internal static int Finish(Renderer renderer, string outPath, string? goldenPath = null, bool updateGolden = false)
     {
         renderer.SaveBackBufferPng(outPath);
         return FinishFile(outPath, goldenPath, updateGolden);

@@ -58,7 +58,7 @@ internal sealed partial class MiningView : IDisposable
 
     /// <summary>The rocks for the current state: the connection's if there is one, else the sample
     /// rocks converted to views.</summary>
-    public IEnumerable<AsteroidView> Rocks(GameClient? online)
+    public IEnumerable<AsteroidView> Rocks(GameClient? online = null)
         => online == null ? _offlineRocks.Select(View) : online.Asteroids;
 
     private static AsteroidView View(Asteroid a) => new(a.Id, a.Position, a.Radius, a.Ore, a.Tonnes,
@@ -114,7 +114,7 @@ internal sealed partial class MiningView : IDisposable
         uint ownId = online?.Welcome?.YourShipId ?? uint.MaxValue;
         if (online == null)
         {
-            if (OfflineStatus == MiningStatus.Cutting && Struck(null, ownShip, Fit.Starter, OfflineTarget) is { } r1)
+            if (OfflineStatus == MiningStatus.Mining && Struck(null, ownShip, Fit.Starter, OfflineTarget) is { } r1)
                 for (int i = 0; i < Fit.Starter.MiningLasers.Count; i++)
                     Beam((uint)i, From(ownId, Fit.Starter.MiningLasers[i], ownShip), r1);
             while (_offlineBroken.TryDequeue(out var broken)) fx.Breakup(broken);
@@ -254,7 +254,7 @@ internal sealed partial class MiningView : IDisposable
         if (_renderer == null) return;
         if (online == null)
         {
-            if (OfflineStatus == MiningStatus.Cutting && Struck(null, ownShip, Fit.Starter, OfflineTarget) is { } r1)
+            if (OfflineStatus == MiningStatus.Mining && Struck(null, ownShip, Fit.Starter, OfflineTarget) is { } r1)
                 foreach (var laser in Fit.Starter.MiningLasers)
                     _renderer.DrawBeam(renderer, From(uint.MaxValue, laser).At(ownShip), r1, now, 0);
             return;
