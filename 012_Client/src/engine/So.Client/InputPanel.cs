@@ -1,7 +1,5 @@
-using SDL3;
 using So.Audio;
 using So.ClientCore;
-using So.Maps;
 using So.Sim;
 using So.UI;
 
@@ -165,7 +163,7 @@ internal sealed class ControlsPanel
                     Loc.T(KeyBindings.ActionName(action)));
                 if (ui.Named(slotName).Button(
                         $"access.key.{action}.{slot}", slotRect, label, small, 5 * s,
-                        color: waiting ? Theme.Accent : conflicted ? Theme.Warning : null)
+                        edge: waiting ? Theme.Accent : conflicted ? Theme.Warning : null)
                     && list.Contains(ui.Mouse))
                     BeginCapture(action, secondary);
             }
@@ -192,7 +190,7 @@ internal sealed class ControlsPanel
         }
         float resetW = 150 * s, by = area.Bottom - 34 * s;
         string thrustText = Loc.F("Double-tap {0}: auto thrust ({1}, {2}, {3} or {0} stops)",
-            KeyName(GameAction.Thrust), KeyName(GameAction.Left), KeyName(GameAction.Right), KeyName(GameAction.Stop));
+            KeyName(GameAction.Thrust), KeyName(GameAction.TurnLeft), KeyName(GameAction.TurnRight), KeyName(GameAction.Brake));
         bool doubleTap = Settings.Keys.DoubleTapThrust;
         if (ui.Named(Loc.T("Auto thrust: double-tap Thrust")).Checkbox("access.doubletap.thrust", new UiRect(x, by - rowH - 4 * s,
                 MathF.Min(area.W, ui.CheckboxWidth(small, thrustText) + 4 * s), rowH),
@@ -242,7 +240,7 @@ internal sealed class ControlsPanel
             var segRect = new UiRect(segX, y, segW, row);
             if (ui.Named(Loc.F("Text size: {0}", labels[i]))
                 .Button("access.text." + sizes[i].ToString().ToLowerInvariant(), segRect, labels[i],
-                body, 6 * s, color: cur ? Theme.Accent : null) && !cur)
+                body, 6 * s, edge: cur ? Theme.Accent : null) && !cur)
             {
                 Settings.Text = sizes[i];
                 TextChosen = true;
