@@ -227,7 +227,7 @@ public static class DriftDeposits
     {
         if (ExoticMaterials.Find("exotic.driftmetal") is not { } mineral) return null;
         var site = table.SiteOf(slot);
-        var deposit = new PoolSite(s.Id, index, mineral, PoolShape.Volume, slot.Size, 0,
+        var deposit = new PoolSite(s.Id, index, mineral, PoolShape.Sphere, slot.Size, 0,
             (uint)(SplitMix.Mix(table.Seed, (ulong)slot.Id, (ulong)slot.Gen) & 0xFFFFFFFF))
         { Inner = s.StarKeepOut + 500, Outer = s.StarKeepOut + 5000 };
         if (site.Kind == DriftKind.Hazard)
