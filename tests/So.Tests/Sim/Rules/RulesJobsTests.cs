@@ -17,7 +17,7 @@ public class RulesJobsTests
     [Fact]
     public void TheStarterTakesItsFactoryLayoutAndRefusesWhatItsSocketsDoNot()
     {
-        using var _ = CatalogSet.Use(Set());
+        using var scope = CatalogSet.Use(Set());
         var starter = HullDef.Starter;
         Assert.Equal(FitError.None, Fit.TryCreate(starter, starter.Factory, out var fit, out var detail));
         Assert.Equal("", detail);
@@ -62,7 +62,7 @@ public class RulesJobsTests
     public void SkillsAndTrainingGateWhatAPilotFliesAndBuilds()
     {
         var set = Set();
-        using var _ = CatalogSet.Use(set);
+        using var scope = CatalogSet.Use(set);
         var skills = new SkillSet(set.Get(SkillCatalog.Part));
         var training = new HullTraining();
         Assert.True(Licensing.CanFly(HullDef.Starter, skills, training));     // tier 0: no licence
