@@ -44,11 +44,11 @@ internal static class LightLooks
         var p = (uint)(seed & 0xFF);
         var hue = from + span * (((p * 37u) % 256) / 255f);
         var sat = saturation + 0.3f * (((p * 11u) % 8) / 7f);
-        return FromSrgb(So.UI.WeaponLooks.FromHsv(hue, MathF.Min(sat, 0.95f), 1));
+        return FromSrgb(WeaponLooks.FromHsv(hue, MathF.Min(sat, 0.95f), 1));
     }
 
     /// <summary>One of the kit's lamps by its authored look: sRGB to linear, strength on top.</summary>
-    public static Vector3 FromSrgb(Vector3 srgb) => So.UI.WeaponLooks.Linear(srgb) * Strength;
+    public static Vector3 FromSrgb(Vector3 srgb) => WeaponLooks.Linear(srgb) * Strength;
 
     /// <summary>A skin folder's authored light colour and trail from its skin.json, or <c>null</c>
     /// when it has none or it cannot be read.</summary>

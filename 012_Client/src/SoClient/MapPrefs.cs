@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using So.ClientCore;
+using So.UI;
 
 namespace So.Client;
 

@@ -51,7 +51,7 @@ sealed partial class LogisticsPanel : IFullPanel
         _scroll = Math.Clamp(_scroll, 0f, Math.Max(0f, total - viewR.H));
         float cy = y - _scroll, viewBottom = footer - 6f * s;
         uint markCol = MissionMarks.Colour(MissionCategory.Story);
-        float btnW = ui.ButtonW(small, Loc.T("Resume"), 84f, 20f), infoW = ui.ButtonW(small, Loc.T("Info"), 52f, 18f);
+        float btnW = Em.ButtonW(ui, small, Loc.T("Resume"), 84f, 20f), infoW = Em.ButtonW(ui, small, Loc.T("Info"), 52f, 18f);
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         foreach (var (head, list) in groups)
         {

@@ -1,5 +1,6 @@
 using So.Contracts;
 using So.ClientCore;
+using So.UI;
 
 namespace So.Client;
 

@@ -1,3 +1,5 @@
+using So.UI;
+
 namespace So.Client;
 
 // The game's first screen. Nothing else -- no lobby chrome, no worlds,

@@ -1,4 +1,5 @@
 using System.Globalization;
+using So.UI;
 
 namespace So.Client;
 

@@ -1,3 +1,5 @@
+using So.UI;
+
 namespace So.Client;
 
 // The small measures every rail and list was repeating, now in one place.

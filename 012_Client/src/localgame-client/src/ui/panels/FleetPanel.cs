@@ -5,7 +5,6 @@ using So.Sim.Skills;
 using So.Sim.World;
 using SDL3;
 using So.UI;
-using static So.UI.Ui;
 
 namespace So.Client;
 
