@@ -196,7 +196,7 @@ internal sealed partial class SkillsPanel
 			ui.Label(small, r.X + pad, y, Hud.Fit(small, autoPick, r.W - 2f * pad - legendW - 16f * scale), Theme.TextDim);
 		y += small.LineHeight + 6f * scale;
 
-		GraphLayout layout = LayoutCached(skills, _tree);
+		TabLayout layout = LayoutCached(skills, _tree);
 		_lastLayout = layout;
 		_lastTab = _tree;
 		_selected ??= next ?? layout.Order.FirstOrDefault();
