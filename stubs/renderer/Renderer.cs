@@ -175,8 +175,8 @@ public sealed class Renderer : IDisposable
         Vector3 lo = new(float.MaxValue), hi = new(float.MinValue);
         foreach (var m in meshes)
         {
-            lo = Vector3.Min(lo, Vector3.Transform(m.BoundsMin, m.Local));
-            hi = Vector3.Max(hi, Vector3.Transform(m.BoundsMax, m.Local));
+            lo = Vector3.Min(lo, m.BoundsMin);
+            hi = Vector3.Max(hi, m.BoundsMax);
         }
         var (centre, half) = ImpostorCell.Frame(lo, hi);
         ImpostorBakes++;

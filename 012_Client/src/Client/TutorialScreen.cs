@@ -122,7 +122,7 @@ internal static class TutorialScreen
         var progress = LoadProgress();
         var ui = new UiContext();
 
-        var marker = Gfx.ModelLoader.Sphere(renderer.Device, 1f, Vector3.Zero, tess: 24);
+        var marker = Gfx.ModelLoader.Sphere(renderer.Device, 1f, Vector3.Zero, segments: 24);
         var ships = new ShipVisuals();
         // The starter ship, which is what every tutorial scene is: lessons run
         // before you have a hull of your own to fit.
