@@ -86,9 +86,14 @@ internal sealed class ShipCatalogue : IDisposable
 
     public CatalogueShip SkinnedIn(CatalogueShip ship, string dir) => ship with { SkinDir = dir };
 
-    /// <summary>The hull repainted by a paint skin; null when the skin is not here.</summary>
+    /// <summary>The hull repainted by a paint skin or a mask look; null when the skin is not here.</summary>
     public CatalogueShip? Skinned(CatalogueShip ship, string asset)
-        => SkinFolder(asset) is { } dir ? SkinnedIn(ship, dir) with { Paint = asset } : null;
+    {
+        if (PaintMasks.Split(asset) is var (set, look))
+            return SkinFolder(set) is { } maskDir && PaintMasks.Read(maskDir) is { } masks && masks.Looks.ContainsKey(look)
+                ? ship with { Paint = asset, Mask = new PaintMaskLook(masks, look) } : null;
+        return SkinFolder(asset) is { } dir ? SkinnedIn(ship, dir) with { Paint = asset } : null;
+    }
 
     /// <summary>The hull as a skin folder has it: its own model there, else its paint there; null when the folder has neither.</summary>
     public CatalogueShip? SkinnedAt(CatalogueShip ship, string dir)
