@@ -50,11 +50,11 @@ internal static class AsteroidGallery
             var camera = new SpaceCamera(new Vector3((float)focus.X, 0, (float)-focus.Y),
                 width, renderer.Width, renderer.Height);
             renderer.BeginFrame(camera.Frame(20));
-            scene.Draw(renderer, camera, bodies, 20, pulse: true);
+            scene.Draw(renderer, camera, bodies, 20, overlay: true);
             rocks.DrawRocks(renderer, views, focus,
                 new Vector2((float)(width * 0.9), (float)(width * 0.9)), 0, 20);
             renderer.BeginEffects();
-            scene.DrawEffects(renderer, 20, pulse: true);
+            scene.DrawEffects(renderer, 20, overlay: true);
             renderer.EndFrame();
             ScreenCapture.SaveOpaque(renderer, Path.Combine(folder, $"{name}.png"));
             Console.WriteLine($"{name}: {views.Count} rocks");

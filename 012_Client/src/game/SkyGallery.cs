@@ -45,10 +45,10 @@ static class SkyGallery
                 report.AppendLine($"  {c + 1,2} id {id}: {scene.SkyPick?.A} + {scene.SkyPick?.B}  " +
                                   $"tints {Fmt(renderer.Sky.TintA)} {Fmt(renderer.Sky.TintB)}  (with all art: {pool.A} + {pool.B})");
 
-                renderer.BeginFrame(camera.Frame(shieldCap: 20));
+                renderer.BeginFrame(camera.Frame(time: 20));
                 scene.Draw(renderer, camera, ships, time: 20);
                 renderer.BeginEffects();
-                scene.DrawEffects(renderer, time: 20, shieldCap: false, ships);
+                scene.DrawEffects(renderer, time: 20, overlay: false, ships);
 
                 // Render the frame and blit it into its cell.
                 renderer.EndFrame();
