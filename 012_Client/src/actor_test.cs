@@ -2,7 +2,7 @@ using System.Numerics;
 
 namespace So.Client.Gfx;
 
-public readonly struct SpaceCamera
+public readonly partial struct SpaceCamera
 {
     public const float FovY = (float)(32.0 * Math.PI / 180.0);
 

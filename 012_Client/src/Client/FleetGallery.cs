@@ -154,7 +154,7 @@ internal static class FleetGallery
                 {
                     // No model: an empty cell, but the label says why.
                     renderer.Resize(CellW, CellH);
-                    renderer.BeginFrame(new gfx.SpaceCamera(System.Numerics.Vector3.Zero, 100, CellW, CellH, fovYDegrees: 55).Frame());
+                    renderer.BeginFrame(new gfx.SpaceCamera(System.Numerics.Vector3.Zero, 100, CellW, CellH, pitch: 55).Frame(0));
                     renderer.BeginEffects();
                     renderer.EndFrame();
                 }
@@ -206,7 +206,7 @@ internal static class FleetGallery
                 int level = LodTiers.Raw(longPx);
                 var shown = level >= 4 ? model : ships.Level(renderer, hull, Math.Min(level, 3)) ?? model;
                 renderer.Resize(CellW, CellH);
-                var camera = new SpaceCamera(System.Numerics.Vector3.Zero, CellW / dpm, CellW, CellH, fovYDegrees: 55);
+                var camera = new SpaceCamera(System.Numerics.Vector3.Zero, CellW / dpm, CellW, CellH, pitch: 55);
                 renderer.BeginFrame(camera.Frame(0.4));
                 uint seed = (uint)(n * 10 + col + 1);
                 while (ShipVisuals.StrobeOn(0.4 + seed * 0.37f)) seed += 100;
@@ -266,7 +266,7 @@ internal static class FleetGallery
         {
             double t = f / 60.0;
             var pos = forward * (length * t);
-            var camera = new SpaceCamera(new System.Numerics.Vector3((float)pos.X, 0, (float)-pos.Y), viewWidth, CellW, CellH, fovYDegrees: 55);
+            var camera = new SpaceCamera(new System.Numerics.Vector3((float)pos.X, 0, (float)-pos.Y), viewWidth, CellW, CellH, pitch: 55);
             renderer.BeginFrame(camera.Frame(t));
             visuals.Draw(renderer, model, strobed, pos, -0.65, 0.9, true, t, 1.0 / 60.0);
             renderer.BeginEffects();

@@ -220,7 +220,7 @@ internal static class ModuleGallery
     internal static void Draw(Renderer renderer, ShipVisuals visuals, ShipModel? model, float viewWidth, uint id, int width)
     {
         while (ShipVisuals.StrobeOn(id * 0.37f)) id += 100;
-        var camera = new SpaceCamera(System.Numerics.Vector3.Zero, viewWidth, width, CellH, azimuthDeg: 55);
+        var camera = new SpaceCamera(System.Numerics.Vector3.Zero, viewWidth, width, CellH, pitch: 55);
         renderer.BeginFrame(camera.Frame(0));
         if (model != null)
             visuals.Draw(renderer, model, id, Vec2.Zero, heading: -0.65, now: 0, moving: false, secPhase: 0, uPhase: 0, miningLit: true);

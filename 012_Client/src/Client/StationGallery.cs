@@ -43,7 +43,7 @@ internal static class StationGallery
             // ruins and props are framed from further out and get no starter ship beside them
             bool abeam = list[i].Name.StartsWith("ruin_", StringComparison.Ordinal) || list[i].Name.StartsWith("prop_", StringComparison.Ordinal);
             var cam = new SpaceCamera(centre with { Y = 0 }, sx * (abeam ? 2.6f : 1.35f), CellW, CellH,
-                fovOverrideYDeg: 55, falcon: false);
+                pitch: 55, flat: false);
             var frame = cam.Frame(2.0);
             frame.Star = default;
             renderer.BeginFrame(frame);

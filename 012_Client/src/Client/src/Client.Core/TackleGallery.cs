@@ -36,8 +36,8 @@ internal static class TackleGallery {
         };
         var fit = Balance.FightBook.Plan("sol", "cruiser",
             Archetype.Assassin, SkillLevel.Well).NewFit();
-        var cam = new SpaceCamera(Vector3.Zero, distance: 2600, w, h,
-            vFov: 55);
+        var cam = new SpaceCamera(Vector3.Zero, viewWidth: 2600, w, h,
+            pitch: 55);
         for (int frame_i = 0; frame_i < 2; frame_i++) {
             renderer.BeginFrame(cam.Frame(0.4) with { Star = default });
             WeaponFx.Tether(renderer.Fx, new(-600, -160),
