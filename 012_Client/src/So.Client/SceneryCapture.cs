@@ -40,7 +40,7 @@ internal static class SceneryCapture
             double? interiorCeiling = name.StartsWith("docks", StringComparison.Ordinal) ? 78 : null;
             var camera = new SpaceCamera(new Vector3((float)eye.X, 0, (float)-eye.Y), altitude,
                 renderer.Width, renderer.Height,
-                interiorCeiling: interiorCeiling);
+                pitch: interiorCeiling);
             renderer.BeginFrame(camera.Frame(elapsed));
             scene.Draw(renderer, camera, bodies, elapsed, true);
             mining.DrawRocks(renderer, null, eye, altitude * 1.8, elapsed);

@@ -62,7 +62,7 @@ internal static class StoreLookProof
                 {
                     double t = s / 60.0;
                     var cam = new SpaceCamera(System.Numerics.Vector3.Zero, radius, w, h,
-                        fovOverrideYDeg: fov, falcon: false, orbitYawDeg: yaw);
+                        pitch: fov, flat: false, yaw: yaw);
                     renderer.BeginFrame(cam.Frame(t));
                     visuals.Draw(renderer, placed, 1, Vec2.Zero, 0, 0.4, 1f, t, 1.0 / 60, shootDown: false);
                     renderer.BeginEffects();
