@@ -1,5 +1,6 @@
 using So.Assets;
 using So.Client.Gfx;
+using So.Sim.Fitting;
 
 namespace So.Client;
 
@@ -76,9 +77,11 @@ internal sealed class ShipCatalogue : IDisposable
 
     public CatalogueShip? ByName(string name) => _byName.GetValueOrDefault(name);
 
-    /// <summary>By art name, or by the hull id whose art it is.</summary>
+    /// <summary>By art name, or by the hull id whose art it is: a craft hull's art, else the
+    /// model the hull catalog names for it.</summary>
     public CatalogueShip? Named(string name)
-        => ByName(name) ?? (HullArt.TryGetValue(name, out var art) ? ByName(art) : null);
+        => ByName(name) ?? (HullArt.TryGetValue(name, out var art) ? ByName(art)
+            : HullCatalog.Spec(name) is { Model.Length: > 0 } spec ? ByName(spec.Model) : null);
 
     /// <summary>The folder of a skin asset, newest root first; null when none has it.</summary>
     public string? SkinFolder(string asset)
