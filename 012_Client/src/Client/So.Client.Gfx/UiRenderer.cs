@@ -69,7 +69,7 @@ public sealed class UiRenderer : IDisposable
             new InputElementDescription("COLOR", 0, Format.R8G8B8A8_UNorm, 16, 0),
         }, vsBlob.Span);
 
-        _screenCb = _device.CreateBuffer(new BufferDescription(16, BindFlags.ConstantBuffer), null);
+        _screenCb = _device.CreateBuffer(new BufferDescription(16, BindFlags.ConstantBuffer), (SubresourceData?)null);
         _blend = _device.CreateBlendState(BlendDescription.NonPremultiplied);
         _sampler = _device.CreateSamplerState(SamplerDescription.LinearClamp);
         _depthOff = _device.CreateDepthStencilState(DepthStencilDescription.None);
