@@ -43,10 +43,10 @@ internal static class WindowFocus
     /// </summary>
     public static SDL_WindowFlags CreateFlags(
         bool windowed, bool showLater, SDL_WindowFlags headless, bool noFocus) =>
-        (windowed ? SDL_WINDOW_BORDERLESS : SDL_WINDOW_RESIZABLE)
-        | headless
+        (SDL_WindowFlags)((windowed ? SDL_WINDOW_BORDERLESS : SDL_WINDOW_RESIZABLE)
+        | (ulong)headless
         | (showLater ? SDL_WINDOW_HIDDEN : 0)
-        | (noFocus ? SDL_WINDOW_NOT_FOCUSABLE : 0);
+        | (noFocus ? SDL_WINDOW_NOT_FOCUSABLE : 0));
 
     /// <summary>
     /// Whether SDL_WINDOW_RAISED would win the window its own keyboard: SDL's
