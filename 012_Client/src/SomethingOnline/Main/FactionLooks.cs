@@ -7,8 +7,6 @@ using So.Contracts;
 using So.ClientCore;
 using So.Patcher;
 using So.Sim;
-using ShipCatalogue = So.Patcher.ShipCatalogue;
-using CatalogueShip = So.Patcher.CatalogueShip;
 
 namespace So.Client;
 
