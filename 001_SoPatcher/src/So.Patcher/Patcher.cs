@@ -36,7 +36,7 @@ public sealed class PatchOptions
 }
 
 /// <summary>How a patch run ended.</summary>
-public enum PatchOutcome { UpToDate, Play, Unsigned, Offline, NeedsClientUpdate, Failed, AlreadyCurrent = UpToDate }
+public enum PatchOutcome { UpToDate, Play, Unsigned, Offline, NeedsClientUpdate, Failed }
 
 /// <summary>What a patch run did and how it ended.</summary>
 public sealed record PatchResult(

@@ -34,6 +34,6 @@ internal static class LauncherTasks
 
         if (game.UpdateAvailable) await Updater.ApplyGameAsync(game, args, status);
         return result ?? new So.Patcher.PatchResult(
-            So.Patcher.PatchOutcome.AlreadyCurrent, content.Manifest, content.Message, 0, 0, 0, 0, 0);
+            So.Patcher.PatchOutcome.UpToDate, content.Manifest, content.Message, 0, 0, 0, 0, 0);
     }
 }
