@@ -4,7 +4,6 @@ using So.Sim.Economy;
 using So.Sim.Skills;
 using So.Sim.World;
 using So.UI;
-using static So.UI.Ui;
 
 namespace So.Client;
 
