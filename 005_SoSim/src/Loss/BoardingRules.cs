@@ -72,7 +72,7 @@ public static class BoardingRules
     {
         So.Sim.Languages.LanguageBand.Working => 2,
         So.Sim.Languages.LanguageBand.Conversant => 4,
-        >= So.Sim.Languages.LanguageBand.Fluent => 6,
+        >= So.Sim.Languages.LanguageBand.Technical => 6,
         _ => 0,
     };
 

@@ -84,7 +84,7 @@ public static class AuctionRules
         if (amount < Opening(lot.Value))
             return (BidRefusal.TooLow, default, false);
         if (lot.Envelopes.ContainsKey(bidder))
-            return (BidRefusal.Settled, default, false);
+            return (BidRefusal.AlreadyBid, default, false);
 
         lot.Envelopes[bidder] = amount;
         lot.Revision++;

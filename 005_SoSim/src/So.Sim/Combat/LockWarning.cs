@@ -31,6 +31,9 @@ public static partial class LockWarning
         return false;
     }
 
+    /// <summary>A module that senses: a contact sensor or one that changes the fit's sensor factor.</summary>
+    private static bool SensingModule(ModuleDef m) => m.DetectionKm > 0 || m.SensorFactor != 1;
+
     /// <summary>The say-what sentence names one lock; naming every lock is worse than saying
     /// that the locks are queued, since a row that grows without limit fixes nothing (#645).
     /// One happens: you are being targeted by pirate, and the rest count.</summary>

@@ -39,7 +39,7 @@ public static class SkyFeed
                 bool magnetar = remnant == "magnetar";
                 bool fast = magnetar ? kind < 0.7 : kind < 0.15;
                 int period = fast ? 1000 + (int)(timing * 49000) : 150_000 + (int)(timing * 900_000);
-                ofs.Add(new SkyObject((int)sys, SkyKind.NeutronStar, period, magnetar && pulse < 0.6));
+                ofs.Add(new SkyObject((int)sys, SkyKind.Pulsar, period, magnetar && pulse < 0.6));
             }
 
             // A hole shows only where the run's own map drew one (a section 9.2 site's own roll),

@@ -89,8 +89,8 @@ public static class Skimming
             if (f.Phenomenon != "glowing_nebula") continue;
             var v = f.Variant;
             if (v is not null && !v.Authored && v.Family != NebulaFamily.Ember) continue;
-            var (layer, _, _, _) = f.DepthAt(p, tick, out _);
-            if (layer >= NebulaLayer.Dense)
+            var (layer, _) = f.DepthAt(p, tick, out _);
+            if (layer >= FieldZone.Inside)
                 return new(SkimSource.Nebula, 0.5, 0, SudarskyClass.None);
         }
         var (zone, star, prox) = StarBody.Worst(stars, p);

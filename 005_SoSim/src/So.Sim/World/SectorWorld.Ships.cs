@@ -210,7 +210,7 @@ public sealed partial class SectorWorld
     }
 
     /// <summary>A ship's seeker holds, in the order they were taken up.</summary>
-    public IReadOnlyList<(uint Id, long Ready)> LocksOf(ShipId id)
+    public IReadOnlyList<(uint Target, long Ready)> LocksOf(ShipId id)
         => _locks.TryGetValue(id.Value, out var l) ? l : new List<(uint, long)>();
 
     /// <summary>The ship a laser shall try: the given target when this turret bears on

@@ -131,7 +131,7 @@ public static class Comprehension
     {
         "ai" => (m == Modality.EmProtocol ? 1.5 : 1.0, m == Modality.Chemical ? WeakModality : 1.0),
         "organic" => (m == Modality.Chemical ? 1.5 : 1.0, m == Modality.EmProtocol ? WeakModality : 1.0),
-        _ => (m <= Modality.Textual ? 1.25 : 1.0, m == Modality.Chemical ? WeakModality : 1.0),
+        _ => (m <= Modality.Written ? 1.25 : 1.0, m == Modality.Chemical ? WeakModality : 1.0),
     };
 
     public static double Effective(double permanent, double gear, double derived) =>

@@ -37,7 +37,7 @@ public static class Translators
     {
         TranslatorOrigin.Ai => m == Modality.EmProtocol,
         TranslatorOrigin.Organic => m == Modality.Chemical,
-        _ => m <= Modality.Textual,
+        _ => m <= Modality.Written,
     };
 
     /// <summary>

@@ -1,3 +1,3 @@
 namespace So.Sim.History;
 
-public enum SkyKind : byte { Remnant, BlackHole, Blastwall, CometCloud }
+public enum SkyKind : byte { Remnant, BlackHole, Blastwall, CometCloud, Pulsar }

@@ -23,7 +23,7 @@ public static class FitRebuild
         {
             return null;
         }
-        if (Fit.TryCreate(hull, entries, out Fit? whole, out string? reason) == SimStatus.Ok)
+        if (Fit.TryCreate(hull, entries, out Fit? whole, out string? reason) == FitError.None)
         {
             return (whole!, Array.Empty<LayoutEntry>());
         }
@@ -32,7 +32,7 @@ public static class FitRebuild
         foreach (LayoutEntry entry in entries)
         {
             kept.Add(entry);
-            if (Fit.TryCreate(hull, kept, out Fit? tried, out _) == SimStatus.Ok)
+            if (Fit.TryCreate(hull, kept, out Fit? tried, out _) == FitError.None)
             {
                 current = tried;
             }
@@ -44,7 +44,7 @@ public static class FitRebuild
         }
         // When no entry was kept, the empty layout is tried on its own: the
         // result is always a fit or null.
-        if (current is null && Fit.TryCreate(hull, Array.Empty<LayoutEntry>(), out Fit? empty, out _) == SimStatus.Ok)
+        if (current is null && Fit.TryCreate(hull, Array.Empty<LayoutEntry>(), out Fit? empty, out _) == FitError.None)
         {
             current = empty;
         }

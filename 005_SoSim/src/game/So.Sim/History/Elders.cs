@@ -249,7 +249,7 @@ public static class Elders
     public static List<HistoryElder> Roll(ulong historySeed, bool all = false)
     {
         var r = new SplitMix(SplitMix.Mix(historySeed, Salt, 1));
-        var pick = r.Next() % 10;
+        var pick = (int)(r.Next() % 10);
         var n = 3; int[] weights = [1, 2, 4, 2, 1];
         var cum = 0;
         for (var i = 0; i < 5; i++) { cum += weights[i]; if (pick < cum) { n = 3 + i; break; } }
@@ -306,7 +306,7 @@ public static class Elders
             .ToArray();
         var elders = record.Elders;
         if (elders.Count == 0) return;
-        var breakers = elders.First(e => e.Template == ElderTemplate.Breakers);
+        var breakers = elders.FirstOrDefault(e => e.Template == ElderTemplate.Breakers);
 
         var megaWeb = 0;
         var megaSystem = galaxy.Plan != null ? PaleSovereign.MegasiteSystem(record, galaxy) : -1;
@@ -317,7 +317,7 @@ public static class Elders
         var turn = 0;
         for (var w = 0; w < webs; w++)
         {
-            var el = w == megaWeb ? breakers : others[(start + turn++) % others.Count];
+            var el = w == megaWeb && breakers != null ? breakers : others[(start + turn++) % others.Count];
             var system = el == breakers ? (megaSystem >= 0 ? megaSystem : PaleSovereign.MegasiteSystem(record, galaxy)) : -1;
             if (system < 0 && el != breakers && galaxy.Plan != null)
                 system = RimMegasite(galaxy, galaxy.Plan, open[w], historySeed);
