@@ -179,7 +179,7 @@ public static class PaleSovereign
         // the homes of living species: advanced ones make a system a refuge, any one
         // keeps the city out
         var living = new HashSet<int>(record.Species
-            .Where(s => s.Status == SpeciesStatus.Alive && s.Stage >= SpeciesStage.Alive)
+            .Where(s => s.Status == SpeciesStatus.Alive && s.Stage >= Stage.Spacefaring)
             .Select(s => s.Home));
         var inhabited = new HashSet<int>(record.Species
             .Where(s => s.Status == SpeciesStatus.Alive).Select(s => s.Home));

@@ -1,4 +1,3 @@
-#if SO_SIM_ENCOUNTERS // EncounterRunner, the catalog and EncounterHost are out of So.Sim's build until Galaxy, the crew, heist and secrets types compile (see README)
 using So.Sim.Encounters;
 
 namespace So.Tests.Sim.Encounters;
@@ -81,4 +80,3 @@ public class EncounterRunnerTests
         Assert.Equal(1L, a2.Stats.Left);
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if SO_SIM_ENCOUNTERS // FaunaCatalog is out of So.Sim's build until the history and encounter catalogs compile (see README)
 using So.Sim.Creatures;
 
 namespace So.Tests.Sim.Encounters;
@@ -36,4 +35,3 @@ public class FaunaCatalogTests
         Assert.Contains("drift_husk: needs a unique id", twice.Message);
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if SO_SIM_ENCOUNTERS // HiddenSites is out of So.Sim's build until Galaxy, the history record and the secrets types compile (see README)
 using So.Sim;
 using So.Sim.Survey;
 
@@ -36,4 +35,3 @@ public class HiddenScanTests
         Assert.True(hot.Met(Ranks((HiddenSites.PlanetarySurveyId, 5), (HiddenSites.HazardNavigationId, 2))));
     }
 }
-#endif

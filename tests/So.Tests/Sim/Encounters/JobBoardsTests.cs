@@ -1,4 +1,3 @@
-#if SO_SIM_ENCOUNTERS // JobBoards is out of So.Sim's build until Galaxy, MarketSpec and MissionCatalog compile (see README)
 using So.Sim.Economy;
 using So.Sim.Logistics;
 using So.Sim.World;
@@ -41,4 +40,3 @@ public class JobBoardsTests
         Assert.Equal(So.Sim.Social.Rates.Nph[0] / 60, JobBoards.PaidRate[0], 9);
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if SO_SIM_ENCOUNTERS // Racing is out of So.Sim's build until StarSystem and the job boards compile (see README)
 using So.Sim.Competitions;
 using So.Sim.Logistics;
 using So.Sim.World;
@@ -30,4 +29,3 @@ public class RacingTests
         Assert.NotEqual(stops.Points[0], night.Points[0]);               // each course lays its own gates
     }
 }
-#endif

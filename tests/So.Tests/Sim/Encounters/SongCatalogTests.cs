@@ -1,4 +1,3 @@
-#if SO_SIM_ENCOUNTERS // SongCatalog is out of So.Sim's build until Galaxy and the history types compile (see README)
 using So.Sim.Music;
 
 namespace So.Tests.Sim.Encounters;
@@ -37,4 +36,3 @@ public class SongCatalogTests
         Assert.Contains("two: a home is exactly one of", ex.Message);
     }
 }
-#endif

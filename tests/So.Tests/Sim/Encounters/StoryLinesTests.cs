@@ -1,4 +1,3 @@
-#if SO_SIM_ENCOUNTERS // StoryLines and the story files are out of So.Sim's build until Galaxy, the history, crew and languages types compile (see README)
 using So.Sim.Logistics;
 
 namespace So.Tests.Sim.Encounters;
@@ -32,4 +31,3 @@ public class StoryLinesTests
         Assert.Equal(StoryLines.Lines.Count, StoryLines.Lines.Select(l => l.Id).Distinct().Count());
     }
 }
-#endif

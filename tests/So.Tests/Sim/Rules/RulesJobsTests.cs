@@ -1,4 +1,3 @@
-#if SO_SIM_RULES // Fit, HullCatalog, the crafting and skill catalogs and Licensing are out of So.Sim's build until StoryLines (issue 12) and the survey kinds compile (see README)
 using So.Catalog;
 using So.Sim.Crafting;
 using So.Sim.Fitting;
@@ -84,4 +83,3 @@ public class RulesJobsTests
         Assert.True(ModuleLines.Allowed(module, skills));
     }
 }
-#endif

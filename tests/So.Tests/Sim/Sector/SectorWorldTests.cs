@@ -1,4 +1,3 @@
-#if SO_SIM_SECTOR // SectorWorld is out of So.Sim's build until Fit, HullDef and the world types compile (see README)
 using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Flight;
@@ -88,4 +87,3 @@ public class SectorWorldTests
         Assert.False(world.Despawn(ship));
     }
 }
-#endif

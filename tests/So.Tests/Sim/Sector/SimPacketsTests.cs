@@ -1,4 +1,3 @@
-#if SO_SIM_SECTOR // SimPackets' codec is out of So.Sim's build until its Net records compile (see README)
 using So.Sim;
 using So.Sim.Combat;
 using So.Sim.Fitting;
@@ -123,4 +122,3 @@ public class SimPacketsTests
         Assert.Null(SimPackets.ReadSnapshot(buffer.AsSpan(0, delta), new SnapshotHistory()));
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if SO_SIM_TRAFFIC // the fight harness is out of So.Sim's build until the sector world, fits and hulls compile (see README)
 using So.Sim.Balance;
 
 namespace So.Tests.Sim.Traffic;
@@ -18,4 +17,3 @@ public class FightHarnessTests
         Assert.Equal(result.Hash, FightBook.Run(spec).Hash);
     }
 }
-#endif

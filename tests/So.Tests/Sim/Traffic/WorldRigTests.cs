@@ -1,4 +1,3 @@
-#if SO_SIM_TRAFFIC // WorldRig is out of So.Sim's build until the galaxy, history, fleet, territory and sector types compile (see README)
 using So.Sim.Balance;
 using So.Sim.World;
 
@@ -28,4 +27,3 @@ public class WorldRigTests
         Assert.NotEqual(first.Hash, Run(12).Hash);
     }
 }
-#endif

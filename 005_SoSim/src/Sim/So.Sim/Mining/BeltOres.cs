@@ -142,11 +142,11 @@ public static class BeltOres
         bool dense = belt.Count >= DenseCount;
         var weights = new (OreType Ore, double Weight)[]
         {
-            (OreType.Glauconite, 4),
-            (OreType.Convertine, 3),
-            (OreType.PurifiableRock, hasSulphur ? 3 : dense ? 2 : 0.5),
-            (OreType.UncommonRock, dense ? 2 : 1),
-            (OreType.PalladiumRock, hostOxygen ? 3 : 0),
+            (OreType.Iron, 4),
+            (OreType.Titanium, 3),
+            (OreType.Copper, hasSulphur ? 3 : dense ? 2 : 0.5),
+            (OreType.RareEarth, dense ? 2 : 1),
+            (OreType.Platinum, hostOxygen ? 3 : 0),
         };
         var mix = new double[22];
         double hostTotal = belt.Mix.Sum();
@@ -163,17 +163,17 @@ public static class BeltOres
     public static IReadOnlyList<AsteroidFieldSpec> Trojans(StarSystem system)
     {
         if (!system.Phenomena.Contains("trojan_swarm")) return Array.Empty<AsteroidFieldSpec>();
-        var giants = system.Bodies.Where(b => b.Kind == SystemBodyKind.Planet && b.Parent is 0).ToList();
+        var giants = system.Bodies.Where(b => b.Kind == BodyKind.Planet && b.Parent is 0).ToList();
         var host = giants.Where(b => IsGiant(b.Class)).OrderByDescending(b => b.Radius).ThenBy(b => b.Id).FirstOrDefault()
             ?? giants.OrderByDescending(b => b.Radius).ThenBy(b => b.Id).FirstOrDefault();
         if (host is null || host.Position.Length < 1.0) return Array.Empty<AsteroidFieldSpec>();
         bool ice = host.Class is PlanetClass.IceGiant or PlanetClass.Iceteroid or PlanetClass.ShiveringWorld;
-        var mix = new double[11];
-        mix[(int)OreType.SilicaRock] = ice ? 0.4 : 0.5;
+        var mix = new double[22];
+        mix[(int)OreType.SilicaSand] = ice ? 0.4 : 0.5;
         mix[(int)OreType.CarbonRock] = 0.2;
         mix[(int)OreType.ShiverRock] = ice ? 0.1 : 0.2;
-        mix[(int)OreType.MetalRock] = 0.1;
-        if (ice) mix[(int)OreType.CobaltRock] = 0.2;
+        mix[(int)OreType.NickelIron] = 0.1;
+        if (ice) mix[(int)OreType.Cobalt] = 0.2;
         double radius = host.Position.Length;
         int bearing = GravityWell.BearingOf(host.Position);
         var fields = new List<AsteroidFieldSpec>(2);
