@@ -230,7 +230,7 @@ internal static class ModuleGallery
 
     internal static void Label(UiContext ui, UiRenderer uiRenderer, UiFont label, UiFont small, string title, string detail, int width = CellW)
     {
-        ui.BeginFrame(width, CellH, 1f, new(-1000, -1000), primary: false);
+        ui.BeginFrame(width, CellH, 1f, new(-1000, -1000), mouseDown: false);
         ui.Draw.Text(small, 6, 4, title, Theme.Text);
         ui.Draw.Text(small, 6, CellH - small.LineHeight - 4, detail, Theme.TextDim);
         uiRenderer.Render(ui.Draw, width, CellH);

@@ -155,12 +155,12 @@ internal sealed class SettingsPanel : IFullPanel
         height = MathF.Max(height, 2 * pad + tabW);
         // Enough for the camera-angle row's choices.
         height = MathF.Max(height, 2 * pad + body.Measure(Loc.T("Camera angle").AsSpan()) + 16f * s + Angles.Length * (AngleWidth(ui, body, lw) + 6f * s));
-        height = MathF.Max(height, 2 * pad + title.Measure(Loc.T("Settings").AsSpan()) + 24f * s + small.Measure(PanelChrome.CloseHint(GameAction.Menu).AsSpan()) + 12f * s + MathF.Max(90f * s, body.Measure(Loc.T("Close").AsSpan()) + 20f * s));
+        height = MathF.Max(height, 2 * pad + title.Measure(Loc.T("Settings").AsSpan()) + 24f * s + small.Measure(PanelChrome.CloseHint(GameAction.Settings).AsSpan()) + 12f * s + MathF.Max(90f * s, body.Measure(Loc.T("Close").AsSpan()) + 20f * s));
         var panel = HudChrome.FullPanel(ui, height, 760 * s);
         using var window = PanelChrome.Window(ui, "settings", ref panel, title, pad);
         var head = PanelChrome.Begin(ui, panel, title, body, Loc.T("Settings"), "settings", pad);
         if (head.Closed) { Close(); return; }
-        PanelChrome.Hint(ui, ref head, small, GameAction.Menu);
+        PanelChrome.Hint(ui, ref head, small, GameAction.Settings);
         // The tab row: the selected tab accented, wrapping to a new row when the width runs out — picking one shows its section below.
         float ty = head.Below + 10f * s;
         float tx = panel.X + pad;

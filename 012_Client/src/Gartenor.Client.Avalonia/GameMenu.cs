@@ -213,7 +213,7 @@ internal sealed class GameMenu : IFullPanel
         bool Cell(GameMenuItem item, UiRect cell, bool accent = false)
         {
             bool hit = ui.Button(item.Id, cell, item.Label, body, pad: 6f * s, uppercase: true,
-                fill: accent ? Theme.Accent : null);
+                background: accent ? Theme.Accent : null);
             string key = Key(item);
             if (key.Length > 0)
                 ui.Label(small, cell.Right - 12f * s - small.Measure(key.AsSpan()),

@@ -153,8 +153,8 @@ sealed partial class AgentRunner
             return Loc.F("Bot agent: turn {0}, {1}", r.Turn, r.VerbName);
         if (order is { } o)
             return Loc.F("Bot agent: {0} {1}, waiting for the agent",
-                         o.Verb == AgentVerb.JumpTo ? Loc.T("jumping to")
-                       : o.Verb == AgentVerb.MineField ? Loc.T("mining")
+                         o.Verb == AgentVerb.Jump ? Loc.T("jumping to")
+                       : o.Verb == AgentVerb.Mine ? Loc.T("mining")
                        : Loc.T("flying to"), o.Name);
         return session.PublishedThisRun
             ? Loc.F("Bot agent: waiting for the agent (turn {0})", session.Turn)
@@ -253,11 +253,11 @@ sealed partial class AgentRunner
         // and an answer handed in during unanswered time is taken, not backed up over.
         switch (session.Poll(now))
         {
-            case AgentPoll.Take:
+            case AgentPoll.Action:
                 Start(session.Accepted, ui, renderer, c, bot, now, hands);
                 return;
-            case AgentPoll.Rejected:
-            case AgentPoll.Corrupt:
+            case AgentPoll.Stale:
+            case AgentPoll.Refused:
                 // An action out of the valid set: answer at once with why.
                 var look = Look(ui, c, bot, hands);
                 lastSummary = ReadoutKey(look);
@@ -353,8 +353,8 @@ sealed partial class AgentRunner
     AgentResult Begin(AgentAction a, UiContext ui, Renderer renderer, GameClient c, BotDriver bot, double now, AgentHands hands)
     {
         var inGame = BotDriver.InGame(c);
-        var orderAction = a.Verb is AgentVerb.FlyTo or AgentVerb.DockAt or AgentVerb.Launch or AgentVerb.JumpTo or AgentVerb.MineField;
-        if (!bot.Active && a.Verb is not (AgentVerb.Wait or AgentVerb.Screenshot or AgentVerb.Help or AgentVerb.Note))
+        var orderAction = a.Verb is AgentVerb.FlyTo or AgentVerb.Dock or AgentVerb.Undock or AgentVerb.Jump or AgentVerb.Mine;
+        if (!bot.Active && a.Verb is not (AgentVerb.Wait or AgentVerb.Screenshot or AgentVerb.Report or AgentVerb.Note))
             return AgentResult.Refused(a.Short, "the pilot has the controls (F12 hands them back to the bot)");
 
         if (orderAction && !inGame)
@@ -379,19 +379,19 @@ sealed partial class AgentRunner
             case AgentVerb.Wait:
                 until = now + a.Seconds;
                 return null;
-            case AgentVerb.Help:
+            case AgentVerb.Report:
                 return Report(a, renderer, c, bot, hands);
             case AgentVerb.Click:
                 return Click(a, ui, renderer, now, hands);
-            case AgentVerb.Key:
-            case AgentVerb.Wheel:
+            case AgentVerb.PressKey:
+            case AgentVerb.HoldKey:
                 {
                     var refused = PressKey(a, hands.Keys, now);
                     if (refused is not null) return refused;
                     until = now + KeySeconds(a) + 1.0; // the press plus its echo frame the next read
                     return null;
                 }
-            case AgentVerb.Type:
+            case AgentVerb.TypeText:
                 AgentInput.Type(a.Text);
                 until = now + 0.5; // a beat for the line and its echo before the readout re-reads
                 return null;
@@ -411,10 +411,10 @@ sealed partial class AgentRunner
                     if (c.DockedBody is not null)
                         return AgentResult.Refused(a.Short, "docked: undock first");
                     SetOrder(bot, new Order { Verb = a.Verb, Name = place.Name, Id = place.Id, At = place.At, Stop = place.Stop, StartedAt = now },
-                        new BotOrder(BotOrderKind.FlyTo, place.Id, place.At, place.Stop));
+                        new BotOrder(BotOrderKind.TravelTo, place.Id, place.At, place.Stop));
                     return null;
                 }
-            case AgentVerb.DockAt:
+            case AgentVerb.Dock:
                 {
                     if (c.DockedBody is { } current)
                         return AgentResult.Refused(a.Short, "already docked at " + ClientText.Name(current.Name) + " (undock first)");
@@ -428,16 +428,16 @@ sealed partial class AgentRunner
                             ? "no port called \"" + a.Target + "\" here (where.near marks the ones you can dock at)"
                             : "no port in this system");
                     SetOrder(bot, new Order { Verb = a.Verb, Name = p.Name, Id = p.Id, At = p.At, Stop = p.Stop, StartedAt = now },
-                        new BotOrder(BotOrderKind.DockAt, p.Id, p.At, p.Stop));
+                        new BotOrder(BotOrderKind.Dock, p.Id, p.At, p.Stop));
                     return null;
                 }
-            case AgentVerb.Launch:
+            case AgentVerb.Undock:
                 if (c.DockedBody is not { } where)
                     return AgentResult.Refused(a.Short, "not docked");
                 SetOrder(bot, new Order { Verb = a.Verb, Name = ClientText.Name(where.Name), StartedAt = now },
-                    new BotOrder(BotOrderKind.Undock, 0, default, 0));
+                    new BotOrder(BotOrderKind.Launch, 0, default, 0));
                 return null;
-            case AgentVerb.MineField:
+            case AgentVerb.Mine:
                 {
                     if (c.DockedBody is not null)
                         return AgentResult.Refused(a.Short, "docked: undock and fly to a belt first");
@@ -445,10 +445,10 @@ sealed partial class AgentRunner
                     if (view is not null && !view.RockInReach)
                         return AgentResult.Refused(a.Short, "no rock in reach: fly_to a belt first (where.near lists them)");
                     SetOrder(bot, new Order { Verb = a.Verb, Name = Loc.T("the field"), StartedAt = now },
-                        new BotOrder(BotOrderKind.MineField, 0, default, 0));
+                        new BotOrder(BotOrderKind.Mine, 0, default, 0));
                     return null;
                 }
-            case AgentVerb.JumpTo:
+            case AgentVerb.Jump:
                 {
                     var host = c;
                     if (FindSystem(host, a.Target) is not { } target)
@@ -463,7 +463,7 @@ sealed partial class AgentRunner
                     var o = new Order { Verb = a.Verb, Name = SystemName(host, target), System = target, StartedAt = now, Jump = JumpPhase.ToClearPoint };
                     if (!ClearPoint(host, o))
                         return AgentResult.Refused(a.Short, "cannot find the jump point toward the next system");
-                    SetOrder(bot, o, new BotOrder(BotOrderKind.FlyTo, o.Id, o.At, o.Stop));
+                    SetOrder(bot, o, new BotOrder(BotOrderKind.TravelTo, o.Id, o.At, o.Stop));
                     return null;
                 }
             default:
@@ -472,7 +472,7 @@ sealed partial class AgentRunner
     }
 
     /// <summary>How long a key action holds: a scroll its seconds, any other press its hold.</summary>
-    internal static double KeySeconds(AgentAction a) => a.Verb != AgentVerb.Wheel ? a.Hold : a.Seconds;
+    internal static double KeySeconds(AgentAction a) => a.Verb != AgentVerb.HoldKey ? a.Hold : a.Seconds;
 
     /// <summary>
     /// Presses one key or scroll step: resolves the name and refuses the few keys that are not for
@@ -484,7 +484,7 @@ sealed partial class AgentRunner
             return AgentResult.Refused(a.Short, "unknown key \"" + a.Key + "\" (a key name such as m, esc, enter, f1, up, or a game action such as GalaxyMap, Thrust, TurnLeft)");
         if (key.Item1 == 69 // F12, the bot toggle
             || keys.Is(GameAction.BugReport, key.Item1) // the agent is not the user: no bug reports
-            || keys.Is(GameAction.Builder, key.Item1)) // staff panels
+            || keys.Is(GameAction.Admin, key.Item1)) // staff panels
             return AgentResult.Refused(a.Short, "that key is not for the agent (the bot toggle, staff tools or the bug report: use the report verb)");
         AgentInput.Press(key.Item1, KeySeconds(a), now, key.Item2);
         return null;
@@ -536,9 +536,9 @@ sealed partial class AgentRunner
         {
             case AgentVerb.OpenPanel:
             case AgentVerb.Click:
-            case AgentVerb.Key:
-            case AgentVerb.Type:
-            case AgentVerb.Wheel:
+            case AgentVerb.PressKey:
+            case AgentVerb.TypeText:
+            case AgentVerb.HoldKey:
                 // A held key or scroll still pressing at the end of the turn finishes first, so
                 // the next turn opens on a settled screen.
                 if (AgentInput.Busy || now < until) return false;
@@ -549,7 +549,7 @@ sealed partial class AgentRunner
                 result = AgentResult.Done(a.Short, "the view is " + zoomedTo.ToString("0", CultureInfo.InvariantCulture) + " m across");
                 return true;
             case AgentVerb.Screenshot:
-            case AgentVerb.Help:
+            case AgentVerb.Report:
             case AgentVerb.Note:
                 return now >= until;
             case AgentVerb.Wait:
@@ -951,10 +951,10 @@ sealed partial class AgentRunner
         return o.Verb switch
         {
             AgentVerb.FlyTo => "flying to " + o.Name + ", " + km.ToString("0.0", CultureInfo.InvariantCulture) + " km left",
-            AgentVerb.DockAt => "flying in to dock at " + o.Name + ", " + km.ToString("0.0", CultureInfo.InvariantCulture) + " km left",
-            AgentVerb.Launch => "launching",
-            AgentVerb.MineField => "mining (" + bot_mining(c) + ")",
-            AgentVerb.JumpTo => o.Jump != JumpPhase.ToClearPoint
+            AgentVerb.Dock => "flying in to dock at " + o.Name + ", " + km.ToString("0.0", CultureInfo.InvariantCulture) + " km left",
+            AgentVerb.Undock => "launching",
+            AgentVerb.Mine => "mining (" + bot_mining(c) + ")",
+            AgentVerb.Jump => o.Jump != JumpPhase.ToClearPoint
                 ? (c.JumpCharging ? "jump drive charging for " + o.Name : "jumping to " + o.Name)
                 : "to the jump point for " + o.Name + ", " + km.ToString("0.0", CultureInfo.InvariantCulture) + " km left",
             _ => null
@@ -1000,7 +1000,7 @@ sealed partial class AgentRunner
                         if (body.Id == o.Id && o.Id != 0)
                         {
                             o.At = body.Position;
-                            bot.Steer = new BotOrder(BotOrderKind.FlyTo, o.Id, o.At, o.Stop);
+                            bot.Steer = new BotOrder(BotOrderKind.TravelTo, o.Id, o.At, o.Stop);
                         }
                     to = o.At - c.Predicted.Position;
                     if (to.Length <= o.Stop + 400 && c.Predicted.Speed < 40)
@@ -1015,7 +1015,7 @@ sealed partial class AgentRunner
                     }
                     break;
                 }
-            case AgentVerb.DockAt:
+            case AgentVerb.Dock:
                 if (c.DockedBody is { } dock)
                 {
                     EndOrder(bot, AgentResult.Done("dock " + o.Name,
@@ -1024,7 +1024,7 @@ sealed partial class AgentRunner
                     return;
                 }
                 break;
-            case AgentVerb.Launch:
+            case AgentVerb.Undock:
                 if (c.DockedBody is null)
                 {
                     EndOrder(bot, AgentResult.Done(name, "launched: in space"));
@@ -1036,11 +1036,11 @@ sealed partial class AgentRunner
                     return;
                 }
                 break;
-            case AgentVerb.MineField:
+            case AgentVerb.Mine:
                 {
                     // The brain's mining state answers the order when there is nothing left to do here.
                     var mining = bot.LastView?.Mining;
-                    if (mining == BotMining.FieldFull)
+                    if (mining == BotMining.HoldFull)
                     {
                         EndOrder(bot, AgentResult.Done(name, "the hold is full"));
                         return;
@@ -1050,14 +1050,14 @@ sealed partial class AgentRunner
                         EndOrder(bot, AgentResult.Refused(name, AutoMine.Describe(hands.AutoMine.LastStop) ?? "no rock left in reach"));
                         return;
                     }
-                    if (mining == BotMining.NoLaser)
+                    if (mining == BotMining.Unreachable)
                     {
                         EndOrder(bot, AgentResult.Refused(name, AutoMine.Describe(hands.AutoMine.LastStop) ?? "no mining laser can reach a rock"));
                         return;
                     }
                     break;
                 }
-            case AgentVerb.JumpTo:
+            case AgentVerb.Jump:
                 {
                     TrackJump(c, bot, now, hands, o);
                     break;
@@ -1091,12 +1091,12 @@ sealed partial class AgentRunner
                     // Not yet clear for the jump: step outward along the point's bearing.
                     var away = o.At.Length > 1 ? o.At * (1 / o.At.Length) : new Vec2(0, -1);
                     o.At += away * (c.JumpClearMetres() + 800);
-                    bot.Steer = new BotOrder(BotOrderKind.FlyTo, o.Id, o.At, o.Stop);
+                    bot.Steer = new BotOrder(BotOrderKind.TravelTo, o.Id, o.At, o.Stop);
                     return;
                 }
                 if ((o.At - c.Predicted.Position).Length <= o.Stop + 300 && c.Predicted.Speed < 60)
                 {
-                    bot.Steer = new BotOrder(BotOrderKind.Idle, 0, default, 0);
+                    bot.Steer = new BotOrder(BotOrderKind.Halt, 0, default, 0);
                     var key = hands.Keys.Primary(GameAction.Jump); // the action's binding, read now
                     if (key is < 1 or >= 4096) // nothing bound
                     {

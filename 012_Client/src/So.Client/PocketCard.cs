@@ -160,9 +160,9 @@ internal static class PocketGallery
             foreach (var p in notices)
             {
                 var (text, level) = NoticeFeed.PocketText(p, Name);
-                var tint = level switch { NoticeLevel.Warning => Theme.Warning, NoticeLevel.Breach => PocketCard.Breach, _ => Theme.TextDim };
+                var tint = level switch { NoticeLevel.Warning => Theme.Warning, NoticeLevel.Trouble => PocketCard.Breach, _ => Theme.TextDim };
                 ui.Draw.Rect(new UiRect(20, y + 3, 6, small.LineHeight - 6), tint);
-                ui.Label(small, 34, y, Loc.F("{0}  ·  {1}", level, text), level == NoticeLevel.About ? Theme.TextDim : Theme.Text);
+                ui.Label(small, 34, y, Loc.F("{0}  ·  {1}", level, text), level == NoticeLevel.Info ? Theme.TextDim : Theme.Text);
                 y += small.LineHeight + 4;
             }
             uiRenderer.Render(ui.Draw, w, h);

@@ -162,7 +162,7 @@ internal sealed class HangarPanel : IFullPanel
         // chrome row.
         if (tabY == head.Top)
             PanelChrome.Hint(ui, ref head, small,
-                Tab == HangarTab.Crew ? GameAction.Marketplace : GameAction.Help, tabX);
+                Tab == HangarTab.Crew ? GameAction.Crew : GameAction.Fleet, tabX);
         Area = new UiRect(card.X, searchY + 8 * s, card.W, card.Bottom - searchY - 8 * s);
         return true;
     }

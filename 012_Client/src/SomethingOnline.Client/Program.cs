@@ -171,7 +171,7 @@ public static partial class Program
         {
             ScanOffer offer = Has("--complete") ? ScanOffer.Complete
                 : Has("--again") ? ScanOffer.Again
-                : ScanOffer.Fresh;
+                : ScanOffer.Scan;
             bool scanned = Has("--scanned") || Has("--complete") || Has("--again");
             return ScanGallery.Run(renderer, uiRenderer, bold, text, small, scanned, galleryOut, offer, Has("--with-cargo"));
         }

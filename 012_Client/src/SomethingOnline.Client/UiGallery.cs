@@ -87,7 +87,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, 1f, new Vector2(4f, 4f), false, wheel: 0f);
             ui.Draw.Rect(new UiRect(0, 0, w, h), Theme.Rgba(6, 9, 15, 255));
             ui.Label(title, 24f, 18f, "PW7 / PW8 · real classification and suitability", Theme.Text);
             ui.Label(small, 24f, 18f + title.LineHeight, "Star lines as the galaxy and sector map cards show them; world cards are the HUD's own selection card (Classification, Suitability).", Theme.TextDim);
@@ -141,7 +141,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(560f, 240f), false, hazardWarningOwned: frame == 0 ? -2f : 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(560f, 240f), false, wheel: frame == 0 ? -2f : 0f);
 
             ui.Label(title, 24f, 20f, Localize("Interface gallery (So.UI, slice 0)"), Theme.Accent);
             ui.Card("station", new UiRect(24, 64, 400, 240), title, body,
@@ -262,7 +262,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: scale, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: scale, new Vector2(4f, 4f), false, wheel: 0f);
             panel.Draw(ui, title, body, small, skills, null, tiny);
             toast.Draw(ui, small, w / 2f, h - 24f * scale, now: 1.0);
             uiRenderer.Render(ui.Draw, w, h);
@@ -286,17 +286,17 @@ internal static class UiGallery
         skills.Restore("mining.small_laser_efficiency", 1, 420L);
 
         var notices = new So.ClientCore.NoticeStack();
-        notices.Recap(So.ClientCore.NoticeLevel.Important, Loc.F("While you were away: {0} deliveries ({1:0.#} t), {2} ship lost, {3} reports", 6, 84.5d, 1, 9),
+        notices.Recap(So.ClientCore.NoticeLevel.Urgent, Loc.F("While you were away: {0} deliveries ({1:0.#} t), {2} ship lost, {3} reports", 6, 84.5d, 1, 9),
             new[] { Loc.F("{0} delivered {1:0.#} t of {2} in {3}", "Kite", 14d, Loc.Name("Iron"), "Sol"), Loc.F("{0} was destroyed in {1} by {2}", "Moth", "Barnard's Star", "Red Saint") });
-        notices.Post(So.ClientCore.NoticeLevel.Context, Loc.F("Your goods in custody at {0} go to a recovery auction in {1}{2}.", "Earth", Loc.F("{0} days", 3), ""), endsAt: 1,
+        notices.Post(So.ClientCore.NoticeLevel.Note, Loc.F("Your goods in custody at {0} go to a recovery auction in {1}{2}.", "Earth", Loc.F("{0} days", 3), ""), endsAt: 1,
             subject: So.ClientCore.NoticeSubject.Custody, subjectId: 0u);
         foreach (var (who, ends) in new[] { ("Kite", 2.0), ("Wren", 3.0), ("Heron", 4.0) })
-            notices.Post(So.ClientCore.NoticeLevel.Routine, Loc.F("{0} delivered {1:0.#} t of {2} in {3}", who, 12d, Loc.Name("Iron"), "Sol"), endsAt: ends,
+            notices.Post(So.ClientCore.NoticeLevel.Info, Loc.F("{0} delivered {1:0.#} t of {2} in {3}", who, 12d, Loc.Name("Iron"), "Sol"), endsAt: ends,
                 subject: So.ClientCore.NoticeSubject.Trader, subjectId: 0u, aggregated: true);
         // One fleet fight, two ships: both incidents share a key, so they fold into one card.
-        notices.Incident("fleet-fight:7", "away", So.ClientCore.NoticeLevel.Context, Fight, Loc.F("{0} was attacked in {1} and got away ({2:P0} hull)", "Kite", "Wolf 359", 0.4), endsAt: 5, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
-        notices.Incident("fleet-fight:7", "lost", So.ClientCore.NoticeLevel.Important, Fight, Loc.F("{0} was destroyed in {1} by {2}", "Wren", "Wolf 359", "Red Saint"), endsAt: 6, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
-        notices.Post(So.ClientCore.NoticeLevel.Important, Loc.F("You are Wanted by the {0} for {2}. Police will pursue you; a bounty of {1:N0} Cr is on you.", Loc.Name("Sol Union"), 4200, So.ClientCore.GameClient.DurationWords(1800L)), endsAt: 7, subject: So.ClientCore.NoticeSubject.Sentence, subjectId: 0u);
+        notices.Incident("fleet-fight:7", "away", So.ClientCore.NoticeLevel.Note, Fight, Loc.F("{0} was attacked in {1} and got away ({2:P0} hull)", "Kite", "Wolf 359", 0.4), endsAt: 5, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
+        notices.Incident("fleet-fight:7", "lost", So.ClientCore.NoticeLevel.Urgent, Fight, Loc.F("{0} was destroyed in {1} by {2}", "Wren", "Wolf 359", "Red Saint"), endsAt: 6, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
+        notices.Post(So.ClientCore.NoticeLevel.Urgent, Loc.F("You are Wanted by the {0} for {2}. Police will pursue you; a bounty of {1:N0} Cr is on you.", Loc.Name("Sol Union"), 4200, So.ClientCore.GameClient.DurationWords(1800L)), endsAt: 7, subject: So.ClientCore.NoticeSubject.Sentence, subjectId: 0u);
         var stack = new NoticeStackView { T = tr };
         stack.Toggle(notices, now: 8.0);
         var tips = new So.ClientCore.TipBook();
@@ -323,7 +323,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             hud.DrawFlight(ui, fs);
             // The stack starts below the goal line and stops above the right-hand column.
             float stackTop = NoticeStackView.Top(ui, tiny) + hud.GoalHeight(ui, fs);
@@ -364,7 +364,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             hud.DrawFlight(ui, fs);
             mining.DrawTarget(ui, rock, new Vector2(w * 0.62f, h * 0.55f), 70f, 120d, null,
                 out _, null, lines, null, null, Theme.Hostile);
@@ -402,7 +402,7 @@ internal static class UiGallery
             for (int frame = 0; frame < 2; frame++)
             {
                 renderer.BeginClassicFrame(in camera);
-                ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+                ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
                 hud.DrawFlight(ui, fs);
                 uiRenderer.Render(ui.Draw, w, h);
             }
@@ -418,7 +418,7 @@ internal static class UiGallery
             for (int frame = 0; frame < 2; frame++)
             {
                 renderer.BeginClassicFrame(in camera);
-                ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+                ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
                 ship.DrawFlight(ui, fs);
                 uiRenderer.Render(ui.Draw, w, h);
             }
@@ -442,7 +442,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 3; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             if (frame == 1) settings.ScrollCollection(10000f);
             settings.Draw(ui, title, body, small, null, null);
             uiRenderer.Render(ui.Draw, w, h);
@@ -468,7 +468,7 @@ internal static class UiGallery
         {
             renderer.BeginClassicFrame(in camera);
             // The mouse sits near the hover's anchor.
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(w * 0.42f + 40f, h * 0.55f + 30f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(w * 0.42f + 40f, h * 0.55f + 30f), false, wheel: 0f);
             CameraHud.DrawFlightButtons(ui, body, small, new DestinationLine("Alpha Centauri", 2, false, true), out _, tr);
             CameraHud.DrawFreeBar(ui, title, body, small, out _, tr);
             // The bottom strip, centred on its measured width.
@@ -546,7 +546,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             you.Draw(ui, title, body, small, data);
             uiRenderer.Render(ui.Draw, w, h);
         }
@@ -583,7 +583,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             // One row per frame: the frame without a backdrop, then with each backdrop, then a small
             // deep-navy sample at text height.
             float hy = 16;
@@ -629,7 +629,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             if (hangar.Begin(ui, title, body, small, "Ceres"))
             {
                 if (looks)
@@ -661,7 +661,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             hud.DrawDocking(ui, station, null, null, "Ossari Reach", true, out _, true, null, true, null, "sol", null, null, true,
                 null, null, false, false, null, false, skyImage, shipBound);
             uiRenderer.Render(ui.Draw, w, h);
@@ -736,7 +736,7 @@ internal static class UiGallery
             for (int frame = 0; frame < 2; frame++)
             {
                 renderer.BeginClassicFrame(in camera);
-                ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+                ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
                 if (hangar.Begin(ui, title, body, small, "Kestrel Port"))
                 {
                     hangar.Crew.Draw(ui, title, body, small, view, hangar.Area, "", false);
@@ -786,7 +786,7 @@ internal static class UiGallery
             for (int frame = 0; frame < 2; frame++)
             {
                 renderer.BeginClassicFrame(in camera);
-                ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+                ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
                 bar.DrawView(ui, title, body, small, view, crew, 48_250, "", CannedMercenaries());
                 uiRenderer.Render(ui.Draw, w, h);
             }
@@ -902,7 +902,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             panel.Draw(ui, title, body, small, reply, false, false, "");
             uiRenderer.Render(ui.Draw, w, h);
         }
@@ -927,7 +927,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             settings.Draw(ui, title, body, small, null, null);
             uiRenderer.Render(ui.Draw, w, h);
         }
@@ -1028,7 +1028,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(4f, 4f), false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(4f, 4f), false, wheel: 0f);
             var dc = ui.Draw;
             dc.Rect(new UiRect(0, 0, w, h), Theme.Rgba(6, 9, 15, 255));
             ui.Label(title, 24f, 18f, Localize("WH-2 · what a pilot sees of a throat (plan galaxy)"), Theme.Text);
@@ -1109,7 +1109,7 @@ internal static class UiGallery
         for (int frame = 0; frame < 3; frame++)
         {
             renderer.BeginClassicFrame(in camera);
-            ui.BeginFrame(w, h, uiScale: 1f, new Vector2(-1000f, -1000f), pseudo: false, hazardWarningOwned: 0f);
+            ui.BeginFrame(w, h, scale: 1f, new Vector2(-1000f, -1000f), mouseDown: false, wheel: 0f);
             ui.Draw.Rect(new UiRect(0, 0, w, h), Theme.Rgba(6, 9, 15, 255));
             ui.Label(title, 24f, 18f, Localize("VT-1 · black-hole losses are never insured"), Theme.Text);
             ui.Label(small, 24f, 18f + title.LineHeight,

@@ -348,72 +348,72 @@ internal sealed class AlienComms
         switch (h.Code)
         {
             case HazardNoticeCode.Ejected:
-                return (Loc.F("The horizon threw you out, badly damaged: you are in {0}", where), NoticeLevel.Bad);
+                return (Loc.F("The horizon threw you out, badly damaged: you are in {0}", where), NoticeLevel.Trouble);
             case HazardNoticeCode.VoidTouched:
-                return (VoidCard.Text(h.Detail).Item1 + ". " + Loc.T("The ship came back void-touched."), NoticeLevel.Bad);
+                return (VoidCard.Text(h.Detail).Item1 + ". " + Loc.T("The ship came back void-touched."), NoticeLevel.Trouble);
             case HazardNoticeCode.Misjumped:
-                return (Loc.F("MISJUMP: the seam bent the jump; you arrived in {0}", where), NoticeLevel.Warn);
+                return (Loc.F("MISJUMP: the seam bent the jump; you arrived in {0}", where), NoticeLevel.Warning);
             case HazardNoticeCode.ThroughThroat:
                 return (Loc.F("Through the throat: you are in {0}", where), NoticeLevel.Info);
             case HazardNoticeCode.StrangerInbound:
-                return (StrangerLine(online, h.SystemId, where), NoticeLevel.Warn);
+                return (StrangerLine(online, h.SystemId, where), NoticeLevel.Warning);
             case HazardNoticeCode.ThroatNotLearned:
-                return (Loc.T("The throat throws you back: going through a wormhole needs Wormhole Transit"), NoticeLevel.Warn);
+                return (Loc.T("The throat throws you back: going through a wormhole needs Wormhole Transit"), NoticeLevel.Warning);
             case HazardNoticeCode.ThroatNotIdentified:
-                return (Loc.T("The throat throws you back: scan the mouth to identify it before you go through"), NoticeLevel.Warn);
+                return (Loc.T("The throat throws you back: scan the mouth to identify it before you go through"), NoticeLevel.Warning);
             case HazardNoticeCode.HaloRising:
-                return (Loc.F("The star in {0} brightens on one side: a plasma cone comes in seconds. Get a planet between you and the star", where), NoticeLevel.Bad);
+                return (Loc.F("The star in {0} brightens on one side: a plasma cone comes in seconds. Get a planet between you and the star", where), NoticeLevel.Trouble);
             case HazardNoticeCode.HaloBurning:
-                return (Loc.T("You are in the open inside the plasma cone, and burning. Get behind a planet"), NoticeLevel.Bad);
+                return (Loc.T("You are in the open inside the plasma cone, and burning. Get behind a planet"), NoticeLevel.Trouble);
             case HazardNoticeCode.ChorusCharging:
-                return (Loc.T("Static is crawling over the hull: the ring is charging it. Keep away from other ships"), NoticeLevel.Warn);
+                return (Loc.T("Static is crawling over the hull: the ring is charging it. Keep away from other ships"), NoticeLevel.Warning);
             case HazardNoticeCode.ChorusArc:
-                return (Loc.T("Ring lightning: an arc jumped between your hull and a ship flying close"), NoticeLevel.Bad);
+                return (Loc.T("Ring lightning: an arc jumped between your hull and a ship flying close"), NoticeLevel.Trouble);
             case HazardNoticeCode.SlowHour:
-                return (Loc.F("Your ship's clock is {0} minutes behind the station's. It was not, before the shimmer", 11), NoticeLevel.Warn);
+                return (Loc.F("Your ship's clock is {0} minutes behind the station's. It was not, before the shimmer", 11), NoticeLevel.Warning);
             case HazardNoticeCode.GateThrough:
-                return (Loc.F("The gate took you to {0}, and closed behind you. There is no way back through it", where), NoticeLevel.Warn);
+                return (Loc.F("The gate took you to {0}, and closed behind you. There is no way back through it", where), NoticeLevel.Warning);
             case HazardNoticeCode.GateCollapsed:
                 return (Loc.F("The shifting gate in {0} collapsed behind a ship. It will open somewhere else next time", where), NoticeLevel.Info);
             case HazardNoticeCode.GateTooBig:
-                return (Loc.T("The shifting gate will not take a hull this big"), NoticeLevel.Warn);
+                return (Loc.T("The shifting gate will not take a hull this big"), NoticeLevel.Warning);
             case HazardNoticeCode.KilonovaFire:
-                return (Loc.F("The kilonova's fire in {0} is close: it burns through every layer. Keep to its edge", where), NoticeLevel.Bad);
+                return (Loc.F("The kilonova's fire in {0} is close: it burns through every layer. Keep to its edge", where), NoticeLevel.Trouble);
             case HazardNoticeCode.CometDebris:
-                return (Loc.F("A comet is falling through {0}: its head and tail are thick with debris that strips shields", where), NoticeLevel.Bad);
+                return (Loc.F("A comet is falling through {0}: its head and tail are thick with debris that strips shields", where), NoticeLevel.Trouble);
             case HazardNoticeCode.BowShock:
-                return (Loc.F("The runaway star's bow shock is on you in {0}: shields draining. Get off the shell", where), NoticeLevel.Bad);
+                return (Loc.F("The runaway star's bow shock is on you in {0}: shields draining. Get off the shell", where), NoticeLevel.Trouble);
             case HazardNoticeCode.ColdShadow:
-                return (Loc.F("The cold wanderer's shadow is over you in {0}: the cold is draining the shields", where), NoticeLevel.Warn);
+                return (Loc.F("The cold wanderer's shadow is over you in {0}: the cold is draining the shields", where), NoticeLevel.Warning);
             case HazardNoticeCode.SupernovaLight:
-                return (Loc.F("THE BIG LIGHT in {0}: the star has gone. The flash drains shields, and the shell behind it burns through every layer. Keep ahead of the shell or away from the star", where), NoticeLevel.Bad);
+                return (Loc.F("THE BIG LIGHT in {0}: the star has gone. The flash drains shields, and the shell behind it burns through every layer. Keep ahead of the shell or away from the star", where), NoticeLevel.Trouble);
             case HazardNoticeCode.BeamRising:
-                return (Loc.F("The star in {0} brightens on one side: a gamma-ray beam comes in seconds, on a fixed line. Get a planet between you and the star", where), NoticeLevel.Bad);
+                return (Loc.F("The star in {0} brightens on one side: a gamma-ray beam comes in seconds, on a fixed line. Get a planet between you and the star", where), NoticeLevel.Trouble);
             case HazardNoticeCode.BeamBurning:
-                return (Loc.F("You are in the gamma-ray beam in {0}: burning through every layer. Get behind a world", where), NoticeLevel.Bad);
+                return (Loc.F("You are in the gamma-ray beam in {0}: burning through every layer. Get behind a world", where), NoticeLevel.Trouble);
             case HazardNoticeCode.ChirpRipples:
-                return (Loc.F("Ripples from a black-hole merger near {0} are in the instruments. For a week a jump may land somewhere else; plan for slack", where), NoticeLevel.Warn);
+                return (Loc.F("Ripples from a black-hole merger near {0} are in the instruments. For a week a jump may land somewhere else; plan for slack", where), NoticeLevel.Warning);
             case HazardNoticeCode.ChirpFlash:
-                return (Loc.F("The merger near {0} ended in a flash. New seams stand where space tore; mind your jumps", where), NoticeLevel.Warn);
+                return (Loc.F("The merger near {0} ended in a flash. New seams stand where space tore; mind your jumps", where), NoticeLevel.Warning);
             case HazardNoticeCode.SignalSounding:
-                return (Loc.F("THE SIGNAL near {0} is sounding: one burst of 72 seconds, once. Listen", where), NoticeLevel.Warn);
+                return (Loc.F("THE SIGNAL near {0} is sounding: one burst of 72 seconds, once. Listen", where), NoticeLevel.Warning);
             case HazardNoticeCode.ThreadShifted:
-                return (Loc.F("THE THREAD: you crossed the cosmic string just before the jump, and the lens bent it: you arrived in {0}", where), NoticeLevel.Warn);
+                return (Loc.F("THE THREAD: you crossed the cosmic string just before the jump, and the lens bent it: you arrived in {0}", where), NoticeLevel.Warning);
             case HazardNoticeCode.RibCut:
                 return (Loc.F("You cut a shell rib in {0}: its Old-maker Alloy is adrift beside you. Scoop it before it fades", where), NoticeLevel.Info);
             case HazardNoticeCode.AlienHail:
-                return (Loc.T("Unknown anomaly detected. Power systems and unknown materials detected. Recommend avoid contact."), NoticeLevel.Bad);
+                return (Loc.T("Unknown anomaly detected. Power systems and unknown materials detected. Recommend avoid contact."), NoticeLevel.Trouble);
             case HazardNoticeCode.OneAiStasis:
-                return (Loc.T("It lifts its hand. Every ship that fired on it is held still"), NoticeLevel.Bad);
+                return (Loc.T("It lifts its hand. Every ship that fired on it is held still"), NoticeLevel.Trouble);
             case HazardNoticeCode.OneAiVanish:
-                return (Loc.T("It snaps its fingers"), NoticeLevel.Bad);
+                return (Loc.T("It snaps its fingers"), NoticeLevel.Trouble);
             case HazardNoticeCode.OneAiMoved:
                 return (Loc.F("The anomaly has left {0}", where), NoticeLevel.Info);
             case HazardNoticeCode.StarDimmed:
                 return (Loc.F("The star of {0} burns {1:0}% dimmer than the charts say. Something fed here",
-                    where, h.Share * 100), NoticeLevel.Warn);
+                    where, h.Share * 100), NoticeLevel.Warning);
             default:
-                return (Loc.T("This hull is too big for the throat: it will not take you"), NoticeLevel.Warn);
+                return (Loc.T("This hull is too big for the throat: it will not take you"), NoticeLevel.Warning);
         }
     }
 
@@ -460,13 +460,13 @@ internal sealed class AlienComms
                 string? resolution = GameClient.ClaimText(online.PodClaim);
                 return (base1 + (resolution is not null ? "  ·  " + resolution
                     : p.Replaced ? "  ·  " + Loc.T("insurance paid: your replacement waits there") : "")
-                    + (p.RareWreck ? "  ·  " + Loc.T("the wreck left sections you can recover (Fleet)") : ""), NoticeLevel.Bad);
+                    + (p.RareWreck ? "  ·  " + Loc.T("the wreck left sections you can recover (Fleet)") : ""), NoticeLevel.Trouble);
             case PodNoticeCode.Diverted:
-                return (Loc.F("Your hangar refused the pod: it docked at {0}, a neutral refuge. Services offers Return home", where), NoticeLevel.Warn);
+                return (Loc.F("Your hangar refused the pod: it docked at {0}, a neutral refuge. Services offers Return home", where), NoticeLevel.Warning);
             default:
                 return (p.Boarded.Length > 0
                     ? Loc.F("Your pod docked at {0}: you boarded {1}", where, p.Boarded)
-                    : Loc.F("Your pod docked at {0}: a starter Workboat waits for you", where), NoticeLevel.Warn);
+                    : Loc.F("Your pod docked at {0}: a starter Workboat waits for you", where), NoticeLevel.Warning);
         }
     }
 
@@ -488,7 +488,7 @@ internal sealed class AlienComms
         string outcome = EncounterTexts.Outcome(v.Scenario, v.Outcome, v.Vars, v.Lines);
         string extra = string.Join("  ·  ", v.Lines.Select(EncounterTexts.Line).Where(t => t.Length > 0));
         return (Loc.F("{0}: {1}", EncounterTexts.Title(v.Scenario), outcome) + (extra.Length > 0 ? "  ·  " + extra : ""),
-            v.Result == EncounterResultCode.Destroyed ? NoticeLevel.Bad : NoticeLevel.Warn);
+            v.Result == EncounterResultCode.Destroyed ? NoticeLevel.Trouble : NoticeLevel.Warning);
     }
 
     internal static (string Text, NoticeLevel Level) IntroText(IntroNotice n, string origin = "sol")
@@ -505,11 +505,11 @@ internal sealed class AlienComms
                 ? Loc.F("Intake complete: +{0:0} Calcine standing and Tier 1 hull training. The Tally's boards will take your seat now.", n.Standing)
                 : origin == "organic"
                     ? Loc.F("Feeding complete: +{0:0} Ossari standing and Tier 1 hull training. The reef's boards will feed you now.", n.Standing)
-                    : Loc.F("Intro complete: +{0:0} Sol standing and Tier 1 hull training. The job boards are yours now.", n.Standing)) + lessons, NoticeLevel.Warn);
+                    : Loc.F("Intro complete: +{0:0} Sol standing and Tier 1 hull training. The job boards are yours now.", n.Standing)) + lessons, NoticeLevel.Warning);
         return (done + (origin == "ai"
             ? Loc.F("The Tally clerk: entry {0} of {1} is in your jobs.", n.Step, n.Steps)
             : origin == "organic"
                 ? Loc.F("The Deep-taster: feeding {0} of {1} is in your jobs.", n.Step, n.Steps)
-                : Loc.F("Training office: intro step {0} of {1} is in your jobs.", n.Step, n.Steps)) + lessons, NoticeLevel.Warn);
+                : Loc.F("Training office: intro step {0} of {1} is in your jobs.", n.Step, n.Steps)) + lessons, NoticeLevel.Warning);
     }
 }

@@ -145,14 +145,14 @@ public sealed class UiContext
     public bool MouseOverUi { get; private set; }
     public bool WantsTextInput => _focused is not null;
 
-    public void BeginFrame(float width, float height, float scale, Vector2 mouse,
-        bool mouseDown, float wheel = 0f)
+    public void BeginFrame(float width, float height, float scale = 1f, Vector2? mouse = null,
+        bool mouseDown = false, float wheel = 0f)
     {
         _wheel = wheel;
         _blocked = false;        // never survives into the next frame
         _windows.Clear();
         _draw.Clear();
-        Width = width; Height = height; Scale = scale; _mouse = mouse;
+        Width = width; Height = height; Scale = scale; _mouse = mouse ?? Nowhere;   // no mouse: nothing hovered
         _wasDown = _down; _down = mouseDown;
 
         Layout.NewFrame(mouseDown);
@@ -272,7 +272,7 @@ public sealed class UiContext
     }
 
     public bool Button(string id, UiRect r, string label, UiFont font,
-            float radius, bool enabled = true, uint? edge = null)
+            float radius = 0f, bool enabled = true, uint? edge = null)
     {
         Note("button", id, label, r, font);
         bool over = r.Contains(Mouse);
@@ -314,7 +314,7 @@ public sealed class UiContext
     // Unarmed, a plain button that asks to be armed. Armed, two buttons
     // splitting the rectangle, yes and no, with a slash between them.
     public ConfirmPress ConfirmButton(string id, UiRect r, string label,
-        bool armed, UiFont font, float radius, uint? edge = null, bool enabled = true)
+        bool armed, UiFont font, float radius = 0f, uint? edge = null, bool enabled = true)
     {
         if (!armed || !enabled)
             return Button(id, r, label, font, radius, enabled, edge) ? ConfirmPress.Arm : ConfirmPress.None;
@@ -339,6 +339,25 @@ public sealed class UiContext
             result = ConfirmPress.No;
         return result;
     }
+    // A button with its label set `pad` in from the left edge, in capitals
+    // when asked, filled with `background` while not hovered when one is given.
+    public bool Button(string id, UiRect r, string label, UiFont font, float pad,
+        uint? background, bool uppercase = false, float cornerRadius = 0f)
+    {
+        if (uppercase) label = label.ToUpperInvariant();
+        Note("button", id, label, r, font);
+        bool over = r.Contains(Mouse);
+        if (over) MouseOverUi = true;
+        if (over && Pressed) _active = id;
+        bool result = _active == id && Released && over;
+        bool down = _active == id && _down;
+        _draw.RoundRect(r, cornerRadius,
+            down ? Theme.ButtonDown : over ? Theme.ButtonHover : background ?? Theme.Button);
+        _draw.RoundBorder(r, cornerRadius, MathF.Max(1f, MathF.Round(Scale)), over ? Theme.Accent : Theme.ButtonEdge);
+        _draw.Text(font, r.X + pad, r.Y + (r.H - font.LineHeight) / 2, label, Theme.Text);
+        return result;
+    }
+
     // A square-cornered button.
     public bool Button(string id, UiRect r, string label, UiFont font)
     {

@@ -134,7 +134,7 @@ public static class Theme
 
     /// <summary>Darken (<c>k</c> &lt; 1) a colour's RGB by scalar multiply
     /// (not a mix) at the given alpha; each channel rounds separately.</summary>
-    public static uint Shade(uint colour, float k, byte alpha) => Rgba(
+    public static uint Shade(uint colour, float k, byte alpha = 255) => Rgba(
         (byte)MathF.Round((colour & 0xFF) * k),
         (byte)MathF.Round(((colour >> 8) & 0xFF) * k),
         (byte)MathF.Round(((colour >> 16) & 0xFF) * k),

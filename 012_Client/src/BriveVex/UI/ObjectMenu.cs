@@ -132,9 +132,9 @@ public static class ObjectMenu
     private static void AddScan(List<ObjectMenuItem> items, in ObjectMenuState s,
         bool needsLive)
     {
-        if (s.Offer == ScanOffer.Held) return;
+        if (s.Offer == ScanOffer.Complete) return;
         items.Add(new(ObjectVerb.Scan,
-            s.Offer == ScanOffer.InHand ? "Scan again" : "Scan",
+            s.Offer == ScanOffer.Again ? "Scan again" : "Scan",
             Scan(in s, needsLive)));
     }
 

@@ -22,7 +22,7 @@ internal static class BlastReadouts
     public static uint Tone(BlastTone tone) => tone switch
     {
         BlastTone.Bad => Theme.Hostile,
-        BlastTone.Warn => Theme.Warning,
+        BlastTone.Warning => Theme.Warning,
         BlastTone.Lode => LodeReadouts.LodeColour,
         _ => Theme.TextDim,
     };

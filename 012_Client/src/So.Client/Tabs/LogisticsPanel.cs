@@ -179,7 +179,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         string balance = credits is { } cr ? Loc.F("Credits {0:N0} Cr", cr) : "";
         float barX = Showing == Tab.Jobs
             ? DrawViewTabs(ui, small, online, head.TitleRight + 18f * s, head.Top + (head.Below - head.Top - small.LineHeight - 8f * s) / 2f) : head.TitleRight;
-        PanelChrome.Hint(ui, ref head, small, Showing == Tab.Jobs ? GameAction.CargoOps : null, barX + body.Measure(balance) + 12f * s);
+        PanelChrome.Hint(ui, ref head, small, Showing == Tab.Jobs ? GameAction.Missions : null, barX + body.Measure(balance) + 12f * s);
         float ty = head.Top;
         ui.Label(body, head.ToolsRight - body.Measure(balance), ty + 2f * s, balance, Theme.Text);
 
@@ -339,7 +339,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         var tutorialDone = online.Tutorial?.Completed.Contains(step.Lesson) == true;
         bool seen = tutorialDone || TutorialScreen.LocalProgress().Completed.Contains(step.Lesson);
         return !seen
-            ? Loc.F("New to this? Press {0} and ask the assistant how. Abandon skips the intro.", KeyBindings.FirstKey(GameAction.JoinBeacon))
+            ? Loc.F("New to this? Press {0} and ask the assistant how. Abandon skips the intro.", KeyBindings.FirstKey(GameAction.Assistant))
             : Loc.T("Abandon skips the rest of the intro.");
     }
 

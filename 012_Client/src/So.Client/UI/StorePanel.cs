@@ -113,7 +113,7 @@ internal sealed class StorePanel : IFullPanel
         var head = PanelChrome.Begin(ui, section, title, body,
             Loc.T("Store"), "store", pad);
         if (head.Closed) Close();
-        PanelChrome.Hint(ui, ref head, small, GameAction.OpenStore);
+        PanelChrome.Hint(ui, ref head, small);
 
         float x = section.X + pad;
         float y = head.Below + 2f * u;

@@ -1396,7 +1396,7 @@ internal sealed class YouPanel : IFullPanel
 		y = Heading(ui, body, x, y, cw, T("Colonies"));
 		if (d.Colonies.Count == 0)
 		{
-			Lines(ui, small, string.Format(T("No colonies yet. Claim a dead rock world ({0}), bring a Control Mast and nanobots, and start terraforming."), KeyBindings.Key(GameAction.ColonyPanel)), x, y, cw, Theme.TextDim);
+			Lines(ui, small, string.Format(T("No colonies yet. Claim a dead rock world ({0}), bring a Control Mast and nanobots, and start terraforming."), KeyBindings.Key(GameAction.Territory)), x, y, cw, Theme.TextDim);
 			return;
 		}
 		var cardH = body.LineHeight + small.LineHeight * 5 + 22 * s;

@@ -135,7 +135,7 @@ internal sealed class MarketPanel : IFullPanel {
             string surface = docked && station.Length > 0
                 ? Loc.F("{0}  ·  MARKET", station.ToUpperInvariant()) : Loc.T("MARKET");
             PanelHead head = StationChrome.BackBar(ui, panel, title, body, small,
-                 [surface], "market", pad, onMenu: online is null ? null : GameAction.PageMenu);
+                 [surface], "market", pad, key: online is null ? null : GameAction.Broker);
             if (head.Back && Showing == Tab.Modules && _modules.Card.Open) {
                 _modules.Card.Close();
             } else if (head.Closed || head.Back) Open = false;

@@ -141,12 +141,12 @@ sealed partial class QaRunner
             case Phase.Miner:
             {
                 if (docked != 0 && !_dockPassDone && now - _dockedSince > DockedAfter
-                    && bot.Brain.Task == BotTask.Dock)
+                    && bot.Brain.Task == BotTask.Docked)
                     StartPass(Phase.Docked, c, bot, autoMine, assist, now, hands);
                 else if ((docked == 0
                           && (now - _flyingSince > (Quick ? 10 : FirstFlightPass))
                           && (now - _lastFlightPass > (Quick ? 300 : FlightEvery))
-                          && (bot.Brain.Task is BotTask.Mine or BotTask.FarmGun
+                          && (bot.Brain.Task is BotTask.Mining or BotTask.FarmGun
                               || (Quick && bot.Brain.Task == BotTask.Patrol)))
                          && !bot.InDanger)
                     StartPass(Phase.Flight, c, bot, autoMine, assist, now, hands);
@@ -297,14 +297,14 @@ sealed partial class QaRunner
         {
             _recoveriesSeen = brain.Recoveries;
             if (brain.Status == ClientText.T("Bot: stuck, planning again"))
-                Report(new QaFinding(QaDetector.BotStuck,
+                Report(new QaFinding(QaDetector.Stuck,
                                      c.DockedBody is not null ? "port screen" : "flight", Situation(c, bot) with { Task = _lastTask.ToString() },
                                      $"ship stuck during {_lastTask}",
                                      $"last status \"{_lastBotStatus}\"; position {c.Predicted.Position.X:0}, {c.Predicted.Position.Y:0}; speed {c.Predicted.Speed:0.0} m/s"), now);
         }
         // Remember what the brain was doing, not the word it used for it: the reset turns
         // the brain to Stuck, so never record Stuck itself as the task that was stuck.
-        if (brain.Task != BotTask.Stuck)
+        if (brain.Task != BotTask.Recovering)
         {
             _lastTask = brain.Task;
             _lastBotStatus = brain.Status;
@@ -329,7 +329,7 @@ sealed partial class QaRunner
         }
 
         while (ArtImages.Problems.TryDequeue(out var image))
-            Report(new QaFinding(QaDetector.Art, Window(c, null), Situation(c, bot), image, ""), now);
+            Report(new QaFinding(QaDetector.BadArt, Window(c, null), Situation(c, bot), image, ""), now);
     }
 
     void WatchConnection(GameClient? c, double now)
@@ -371,7 +371,7 @@ sealed partial class QaRunner
         if (!_lowReported && now - _lowSince >= LowFpsSeconds)
         {
             _lowReported = true;
-            Report(new QaFinding(QaDetector.FrameRate, Window(c, hands), Situation(c, bot),
+            Report(new QaFinding(QaDetector.LowFps, Window(c, hands), Situation(c, bot),
                 $"under {LowFps:0} fps for {LowFpsSeconds:0} s",
                 $"last second {fps:0.0} fps; {c.Remotes.Count} other ships, {c.Projectiles.Count} projectiles, {c.Bodies.Count} bodies; " +
                 $"working set {Process.GetCurrentProcess().WorkingSet64 / 1048576} MB"), now);

@@ -32,7 +32,7 @@ internal static class TackleGallery {
                 ClientText.T("JUMP HELD by you") },
             Hint = CameraHud.Strip(CameraHud.KeyStrip,
                 KeyBindings.Hint(GameAction.Fire, "fire"),
-                KeyBindings.Hint(GameAction.HoldTarget, "hold target")),
+                KeyBindings.Hint(GameAction.Tackle, "hold target")),
         };
         var fit = Balance.FightBook.Plan("sol", "cruiser",
             Archetype.Assassin, SkillLevel.Well).NewFit();

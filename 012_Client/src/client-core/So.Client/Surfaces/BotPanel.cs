@@ -45,7 +45,7 @@ internal sealed class BotPanel : IFullPanel
                       Loc.T("Reports"), small, 4f * s, cornerRadius: 4f * s,
                       background: _reports ? Theme.Accent : null)) { _reports = true; _scroll = 0; }
         PanelChrome.Hint(ui, ref head, small, default, tabL + 2 * tabW + 8f * s,
-            Loc.F("Shift+{0} or Esc to close", HudChrome.KeyLabel(GameAction.ToggleBot)));
+            Loc.F("Shift+{0} or Esc to close", KeyBindings.KeyName(69)));
 
         // Text, not buttons: the log is read by a human, so it scrolls with the wheel.
         float x = rect.X + pad;

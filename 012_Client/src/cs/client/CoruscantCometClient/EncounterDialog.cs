@@ -31,21 +31,21 @@ internal sealed class EncounterDialog : IFullPanel
         if (online is null) { Open = false; return false; }
         if (!Open)                                     // the open key
         {
-            if (online.EncounterOpen && hit(GameAction.OpenEncounter)) { Open = true; return true; }
+            if (online.EncounterOpen && hit(GameAction.Interact)) { Open = true; return true; }
             return false;
         }
         var v = online.Encounter;
         if (v is null) { Open = false; return false; }
         if (v.Closed)
         {
-            return hit(GameAction.FlingPass) && Close(true);
+            return hit(GameAction.Slot1) && Close(true);
         }
         for (int i = 0; i < 4; i++)
         {
-            if (hit(GameAction.FlingPass + i)
+            if (hit(GameAction.Slot1 + i)
                 && v.Choices.Any(c => c.Index == i + 1)) { online.ChooseEncounter(i + 1); return true; }
         }
-        return Enumerable.Range(0, 4).Any(i => hit(GameAction.FlingPass + i));
+        return Enumerable.Range(0, 4).Any(i => hit(GameAction.Slot1 + i));
     }
 
     private bool Close(bool result) { Open = false; return result; }
@@ -114,7 +114,7 @@ internal sealed class EncounterDialog : IFullPanel
         if (view.Watching)
             ui.Label(small, box.X + pad, box.Bottom - pad - small.LineHeight - 30f * s,
                 Hud.Fit(small, Loc.F("{0} chooses for the party.", view.Chooser), box.W - 2f * pad), Theme.TextDim);
-        string openName = Loc.F("Open ({0})", KeyBindings.Key(GameAction.OpenEncounter));
+        string openName = Loc.F("Open ({0})", KeyBindings.Key(GameAction.Interact));
         if (ui.Named(Loc.T("Open the encounter")).Button("enc-open", new UiRect(box.X + pad, by, 150f * s, aw),
                                        openName, small, 4f * s)) Open = true;
         if (!view.Watching &&
@@ -175,7 +175,7 @@ internal sealed class EncounterDialog : IFullPanel
 
         if (view.Closed) {
             // Close carries its key chip.
-            string closeName = Loc.F("Close ({0})", KeyBindings.PrimaryKey(GameAction.FlingPass));
+            string closeName = Loc.F("Close ({0})", KeyBindings.PrimaryKey(GameAction.Slot1));
             if (ui.Named(Loc.T("Close the encounter")).Button("enc-close", new UiRect(panel.Right - pad - 140f * s, cy, 140f * s, rowH),
                                closeName, small, 4f * s)) Open = false;
             return;
@@ -190,7 +190,7 @@ internal sealed class EncounterDialog : IFullPanel
 
         foreach (var c in choices) {
             string label = EncounterTexts.ChoiceLabel(view, c.Index);
-            string key = KeyBindings.PrimaryKey(GameAction.FlingPass + (c.Index - 1));
+            string key = KeyBindings.PrimaryKey(GameAction.Slot1 + (c.Index - 1));
             // The odds chip sits at the row's right end; the label is fitted to
             // the width the chip leaves.
             string chip = EncounterTexts.Chip(c);

@@ -17,9 +17,9 @@ internal sealed record BlastBanner(IReadOnlyList<BlastLine> Lines, BlastAlarm Al
 	/// </summary>
 	public static uint Colour(BlastTone tone) => tone switch
 	{
-		BlastTone.Status => Theme.Hostile,
-		BlastTone.Caution => Theme.Warning,
-		BlastTone.Fine => Theme.Good,
+		BlastTone.Danger => Theme.Hostile,
+		BlastTone.Warning => Theme.Warning,
+		BlastTone.Good => Theme.Good,
 		_ => Theme.Text,
 	};
 
@@ -38,38 +38,38 @@ internal sealed record BlastBanner(IReadOnlyList<BlastLine> Lines, BlastAlarm Al
 		if (ring)
 		{
 			lines.Add(new(Loc.T("Weapons offline in protected space: use the mining laser."),
-				BlastTone.Caution, Headline: true));
+				BlastTone.Warning, Headline: true));
 		}
 		else if (mode is not null)
 		{
 		if (w.InLine is { } inLine)
 		{
-			lines.Add(new(Loc.F("SHIP IN LINE OF FIRE: {0}", inLine), BlastTone.Status, Headline: true));
+			lines.Add(new(Loc.F("SHIP IN LINE OF FIRE: {0}", inLine), BlastTone.Danger, Headline: true));
 			if (law == true)
 			{
-				lines.Add(new(Loc.T("Law space: a hit on a ship makes you Wanted."), BlastTone.Caution));
+				lines.Add(new(Loc.T("Law space: a hit on a ship makes you Wanted."), BlastTone.Warning));
 			}
 			if (holding)
 			{
-				lines.Add(new(Loc.T("Holding fire: a ship is in the line of fire."), BlastTone.Status));
+				lines.Add(new(Loc.T("Holding fire: a ship is in the line of fire."), BlastTone.Danger));
 			}
 		}
 		if (w.FriendlyInRange is { } fr)
 		{
-			lines.Add(new(Loc.F("Friendly in range: {0}", fr), BlastTone.Caution,
+			lines.Add(new(Loc.F("Friendly in range: {0}", fr), BlastTone.Warning,
 				Headline: lines.Count == 0));
 		}
 		if (w.NearName is { } near && near != w.InLine && near != w.FriendlyInRange)
 		{
 			lines.Add(new(Loc.F("Ship near rock: {0}, {1} m",
-				near, Math.Round(w.NearMetres)), BlastTone.Caution));
+				near, Math.Round(w.NearMetres)), BlastTone.Warning));
 		}
 		if (ordinaryRockets)
 		{
-			lines.Add(new(Loc.T("Ordinary rockets loaded: their blast reaches 60 m."), BlastTone.Caution));
+			lines.Add(new(Loc.T("Ordinary rockets loaded: their blast reaches 60 m."), BlastTone.Warning));
 		}
 		// The mode leads, above every warning
-		lines.Insert(0, new(mode, BlastTone.Ok, Headline: lines.Count == 0));
+		lines.Insert(0, new(mode, BlastTone.Info, Headline: lines.Count == 0));
 		}
 		if (hit is { } endTally)
 		{
@@ -81,7 +81,7 @@ internal sealed record BlastBanner(IReadOnlyList<BlastLine> Lines, BlastAlarm Al
 		}
 		var alarm = ring ? BlastAlarm.Incoming : mode is null ? BlastAlarm.None : w.Alarm;
 		// A hit in the status tone raises the alarm whatever the warnings said
-		if (hit is { tone: BlastTone.Status })
+		if (hit is { tone: BlastTone.Danger })
 		{
 			alarm = BlastAlarm.Status;
 		}
