@@ -236,6 +236,14 @@ internal sealed partial class Hud
         DrawFilterStrip(ui, f, c, r);
         var fil = f.Filters is { Any: true } ft ? ft : null; // an empty selection = the unfiltered scope
         float rim = r - 5 * s, kth = (float)r * 0.5f / (float)span;
+        // A world point on the scope, north up; past the rim it sits on the rim, out of range.
+        Vector2 PointOnCircle(Vec2 at, out bool inRange)
+        {
+            var d = at - f.Position;
+            var v = new Vector2((float)d.X, -(float)d.Y) * kth;
+            inRange = v.Length() <= rim;
+            return inRange ? c + v : c + Vector2.Normalize(v) * rim;
+        }
         if (f.WatchPing is { } ping && ping.Item2 < 3)
         {
             var (ws, wt) = ping;

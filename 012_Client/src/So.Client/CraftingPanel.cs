@@ -79,7 +79,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             if (cargoes.Length > 0 && _cargoPicker.IsOpen("build.cargo"))
             {
                 var options = new List<(string Label, string Detail, string Item)> { (Loc.T("No cargo modules"), null, null) };
-                options.AddRange(cargoes.Select(id => (RecipeName(id), (string)null,
+                options.AddRange(cargoes.Select(id => (Name(id), (string)null,
                     CraftingCatalog.Default.Recipe(id)?.Outputs[0].Item1)));
                 var picked = _cargoPicker.Draw(ui, new UiRect(r.X + pad, y, w - 2 * pad, r.Bottom - pad - y),
                     body, small, Loc.T("CARGO MODULES FOR THIS HULL"), options,
@@ -100,7 +100,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             }
             if (cargoes.Length > 0)
             {
-                var cargoLabel = _cargoRuns == 0 ? Loc.T("+ Cargo modules") : RecipeName(_cargo);
+                var cargoLabel = _cargoRuns == 0 ? Loc.T("+ Cargo modules") : Name(_cargo);
                 var cbw = Em.ButtonW(ui, small, $"{cargoLabel}  v", 140f, 24);
                 if (fx > r.X + pad && fx + cbw > r.Right - pad)
                 {
@@ -264,6 +264,48 @@ internal sealed partial class CraftingPanel : IFullPanel
         }
 
         return cargoChosen;
+
+        // A line of text under the rows, fitted to the panel; an open row of pills ends first.
+        void Line(string text, uint colour)
+        {
+            EndRow();
+            ui.Label(small, r.X + pad, y, Hud.Fit(small, text, w - 2 * pad), colour);
+            y += small.LineHeight + 2 * s;
+        }
+
+        // A toggle in the current row, accented while on; the row wraps where it runs out.
+        bool Pill(string id, string label, bool on, string tip = null)
+        {
+            var pw = Em.ButtonW(ui, small, label, 0f, 24);
+            Wrap(pw);
+            var hit = ui.Named(tip ?? label).Button(id, new UiRect(fx, y, pw, bh), label, small, 4 * s, edge: on ? Theme.Accent : null);
+            fx += pw + 8 * s;
+            return hit;
+        }
+
+        // A number stepper in the current row; the new value when it was stepped.
+        int? Stepper(string id, int value, int min, int max, string label, string valueText, string tip)
+        {
+            var sw = StationChrome.StepperWidth(ui, small, valueText, label);
+            Wrap(sw);
+            var next = StationChrome.Stepper(ui, small, id, fx, y, value, min, max, label, valueText, name: tip);
+            fx += sw + 8 * s;
+            return next;
+        }
+
+        // Starts a new row when a piece this wide no longer fits on the current one.
+        void Wrap(float width)
+        {
+            if (fx > r.X + pad && fx + width > r.Right - pad) EndRow();
+        }
+
+        // Closes the current row of pills: the next row starts at the left edge below it.
+        void EndRow()
+        {
+            if (fx <= r.X + pad) return;
+            fx = r.X + pad;
+            y += bh + 6 * s;
+        }
     }
 
     /// <summary>The Back and Confirm buttons under an order, in the same place

@@ -244,6 +244,16 @@ internal sealed partial class FleetPanel : IFullPanel
             ui.Label(small, row.X + 10 * s, row.Y + 10 * s + headH + small.LineHeight,
                 Hud.Fit(small, OrderText(online, sh.Order), row.W - 20 * s), Theme.TextDim);
             float bx = row.Right - 8 * s;
+            // One of the row's buttons, laid right to left from bx along the row's top.
+            bool DrawSelectedButton(string key, string label, bool enabled)
+            {
+                float bw = Em.ButtonW(ui, small, label, 0f, 16f);
+                bx -= bw;
+                bool hit = ui.Named(Loc.F("{0}: {1}", label, sh.Name)).Button($"fleet.{key}.{sh.FleetId}",
+                    new UiRect(bx, row.Y + 6 * s, bw, rowButtonH), label, small, 4f * s, enabled);
+                bx -= 6 * s;
+                return hit;
+            }
             if (Sellable(sh))
               {
                 if (DrawSelectedButton("more", chosen && _saleOpen ? Loc.T("Less") : Loc.T("More"), true))

@@ -132,6 +132,9 @@ public static class Theme
         return Rgba(Ch(0), Ch(8), Ch(16));
     }
 
+    /// <summary>The colour with its alpha scaled by <paramref name="factor"/> (<see cref="DrawList.WithAlpha"/>).</summary>
+    public static uint WithAlpha(this uint colour, float factor) => DrawList.WithAlpha(colour, factor);
+
     /// <summary>Darken (<c>k</c> &lt; 1) a colour's RGB by scalar multiply
     /// (not a mix) at the given alpha; each channel rounds separately.</summary>
     public static uint Shade(uint colour, float k, byte alpha = 255) => Rgba(

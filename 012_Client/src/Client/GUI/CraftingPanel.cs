@@ -223,4 +223,15 @@ internal sealed partial class CraftingPanel : IFullPanel
         _previewLoad.Asked();
         return new CraftingRequest.Preview(order.Kind, order.Job, runs, _facility, _cargo, _cargoRuns);
     }
+
+    /// <summary>Text wrapped to the width, one line under the other from y, with a small gap after.</summary>
+    private static void Line(UiContext ui, UiFont font, float x, float w, ref float y, string text, uint colour)
+    {
+        foreach (var line in font.Wrap(text, w))
+        {
+            ui.Label(font, x, y, line, colour);
+            y += font.LineHeight;
+        }
+        y += 2 * ui.Scale;
+    }
 }

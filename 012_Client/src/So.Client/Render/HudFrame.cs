@@ -12,6 +12,10 @@ using SMath = System.Math;
 
 namespace So.Client;
 
+/// <summary>What the HUD hides or marks this frame: the radar hidden, the ship inside a safe zone.</summary>
+[System.Flags]
+internal enum HudFlags { None = 0, HideRadar = 1 << 0, InSafe = 1 << 1 }
+
 /// <summary>Everything a HUD pass reads (plain data the client refreshes once a frame before drawing).</summary>
 internal sealed class HudFrame
 {
@@ -49,7 +53,7 @@ internal sealed class HudFrame
     public int? Notices, Mail;
     public string? Connection;
     public Defenses Own;
-    public ShipFlags Flags;
+    public HudFlags Flags;
     public string? ProtectedBy;
     public string? FuelText;
     public bool FuelLow;

@@ -19,6 +19,9 @@ namespace So.Client;
 /// missions you have taken on.</summary>
 sealed partial class LogisticsPanel : IFullPanel
 {
+    /// <summary>A story line finished, or closed for good: it goes under DONE OR CLOSED.</summary>
+    private static bool Done(StoryLineInfo p) => p.State is StoryLineStateCode.Done or StoryLineStateCode.Closed;
+
     /// <summary>The story lines: the main ones first, then local ones, then the ones you are done with or have closed. Each card has
     /// the step to do next, its reward, and Start, Resume, Open or Info buttons.</summary>
     private void DrawStories(UiContext ui, UiFont body, UiFont small, GameClient online, UiRect r, float y, float footer)

@@ -184,6 +184,10 @@ internal sealed partial class FleetPanel : IFullPanel
             _ => Loc.F("Stay at {0}", Place(o.TargetSystem, o.TargetBody)),
         };
         return job + " · " + risk;
+
+        // A system, or a body in it, as the status line names it.
+        string Place(uint system, uint body) => body == 0 ? online.SystemName(system)
+            : BodyShown(system, Galaxy.Launch.Find(system)?.Bodies.FirstOrDefault(b => b.Id == body)?.Name) + ", " + online.SystemName(system);
     }
 
     /// <summary>The requirement rows the service reports for an offered hull the player cannot fly yet; none for a ready or untiered offer.</summary>

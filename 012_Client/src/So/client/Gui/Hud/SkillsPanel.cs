@@ -400,4 +400,17 @@ internal sealed partial class SkillsPanel : IFullPanel
         }
         return train;
     }
+
+    /// <summary>Text wrapped to the width less the indent, drawn line under line from y while it
+    /// stays above the bottom.</summary>
+    private static void Wrapped(UiContext ui, UiFont font, string text, uint colour, float indent,
+                                float x, float w, float bottom, ref float y)
+    {
+        foreach (var line in font.Wrap(text, w - indent))
+        {
+            if (y + font.LineHeight > bottom) return;
+            ui.Label(font, x + indent, y, line, colour);
+            y += font.LineHeight;
+        }
+    }
 }

@@ -437,4 +437,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
             _boardLoad.Asked(online.QueryJobs());
         }
     }
+
+    /// <summary>Whether a row this high at y shows in the list's viewport, so rows out of it are not drawn.</summary>
+    private static bool RowShows(UiRect view, float y, float h) => y + h >= view.Y && y <= view.Bottom;
 }
