@@ -30,6 +30,10 @@ internal static partial class FitStats
             ? socket : fit.FreeOutfitEntry(host, module.Type.Size);
     }
 
+    // The cargo concealment the fit's modules carry, in the points a cargo scan must beat.
+    internal static string ConcealmentText(Fit f) =>
+        Stealth.GearPoints(f) > 0 ? Loc.F("{0:0} points against cargo scans", Stealth.GearPoints(f)) : Loc.T("none");
+
     // Calcine's module effects: the beam warm-up, the designator mark, the
     // formation bonus, the splitting missile and the shard screen. Nothing
     // when the fit carries none of them.
@@ -162,7 +166,7 @@ internal static partial class FitStats
         rows.AddRange(HoldRows(f));
         rows.AddRange(CalcineRows(f));
         rows.AddRange(OssariRows(f));
-        rows.Add(("Concealment", ConcealmentText(f), Stealth.ConcealmentPoints(f), false));
+        rows.Add(("Concealment", ConcealmentText(f), Stealth.GearPoints(f), false));
         rows.Add(("Weapons",
             Loc.F("{0} laser, {1} driver", f.Lasers.Count, f.Drivers.Count),
             f.Lasers.Count * 100 + f.Drivers.Count, false));

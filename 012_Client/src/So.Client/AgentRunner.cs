@@ -541,7 +541,7 @@ sealed partial class AgentRunner
             case AgentVerb.HoldKey:
                 // A held key or scroll still pressing at the end of the turn finishes first, so
                 // the next turn opens on a settled screen.
-                if (AgentInput.Busy || now < until) return false;
+                if (AgentInput.HoldingKeys || now < until) return false;
                 result = AgentResult.Done(a.Short, Outcome(c, a));
                 return true;
             case AgentVerb.Zoom:

@@ -51,15 +51,15 @@ public sealed class SectorBeltFields : IResourceFieldSource
             for (var i = 0; i < specs.Count; i++)
             {
                 var spec = specs[i];
-                var field = byField[i];
-                var deposits = field.Count >= 3 ? Deposits(field) : new List<Vec2>();
+                var @field = byField[i];
+                var deposits = @field.Count >= 3 ? Deposits(@field) : new List<Vec2>();
                 var view = spec.Arc is { } arc
                     ? new MapResourceField("Belt", arc.Centre, arc.Radius - arc.HalfWidth,
                         arc.Radius + arc.HalfWidth, arc.From * Math.PI / 32768.0, arc.Span * Math.PI / 32768.0, deposits)
                     : new MapResourceField("Asteroid field", spec.Centre, 0.0,
                         Math.Max(spec.RadiusAlong, spec.RadiusAcross),
                         0.0, Math.Tau, deposits);
-                result.Add(view with { Rocks = field.Select(r => (r.Position, r.Radius)).ToArray() });
+                result.Add(view with { Rocks = @field.Select(r => (r.Position, r.Radius)).ToArray() });
             }
             return fields = result;
         }

@@ -225,7 +225,7 @@ public sealed partial class GalaxyMap : IFullPanel
                         _labelled.Add(v);
             }
 
-            bool ClaimLabel(int i) => _labelClaims.TryClaim(StarAt(i), cellW);
+            bool ClaimLabel(int i) => StarAt(i) is var p && _labelClaims.Claim(p.X, p.Y, cellW);
         }
         else
         {
