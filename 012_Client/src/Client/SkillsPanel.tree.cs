@@ -99,7 +99,7 @@ internal sealed partial class SkillsPanel
 		}
 
 		float left = _routeMode ? right : simpleButton.X;
-		int lineCount = Lines.Count(l => l.On);
+		int lineCount = Lines.Count(l => LineShown(l.Id));
 		string linesLabel = lineCount > 0 ? string.Format(T("Show lines ({0})"), lineCount) : T("Show lines");
 		float linesW = small.Measure(linesLabel) + 24f * scale;
 		UiRect linesButton = new(left - 16f * scale - linesW, y, linesW, rowH);

@@ -31,7 +31,7 @@ internal sealed partial class SkillsPanel : IFullPanel
             return null;
         }
         // The pinned rank counts only when the goal is this skill.
-        int goalRank = Goal is { } g && g.Skill == target ? g.Rank : 0;
+        int goalRank = Goal is { } g && g.MetaId == target ? g.Rank : 0;
         var (nodes, links, path) = RouteOf(skills, target, goalRank);
         // Trees the route touches.
         var touched = path.Steps.Select(p => p.Skill.Tree).Distinct().ToList();
@@ -103,6 +103,9 @@ internal sealed partial class SkillsPanel : IFullPanel
             Math.Clamp(_routeScroll.X, 0, MathF.Max(0, vw - graph.W)),
             Math.Clamp(_routeScroll.Y, 0, MathF.Max(0, acc - graph.H)));
         var byId = nodes.ToDictionary(n => n.Skill.Id, StringComparer.Ordinal);
+        // A node's box: its step's column, its lane's band and its row in it, scrolled.
+        UiRect Box(RouteNode n) => new(graph.X + laneLabelW + n.Column * colW + 9 * s - _routeScroll.X,
+            graph.Y + laneTop[n.Skill.Tree] + 8 * s + n.Row * pitch - _routeScroll.Y, boxW, boxH);
         ui.Draw.PushClip(graph);
         for (int col = 0; col < cols; col++)
         {
@@ -261,7 +264,7 @@ internal sealed partial class SkillsPanel : IFullPanel
         }
         if (ui.Hovered(switchr)) hoverText = T("On: the pinned goal steers training. Each tree's XP goes to its next step on the plan; training another skill by hand pauses that tree.");
 
-        bool pinned = Goal is { } gl && gl.Skill == target && gl.Rank == path.Rank;
+        bool pinned = Goal is { } gl && gl.MetaId == target && gl.Rank == path.Rank;
         // The bottom row has two buttons; the pin button gets a fixed width that fits either of its labels.
         float pw2 = MathF.Max(small.Measure(T("Unpin")), small.Measure(T("Pin to HUD"))) + 24 * s;
         var goalRow = new UiRect(px, plan.Bottom - 12 * s - by, plan.W - 24 * s - pw2 - 8 * s, by);

@@ -341,7 +341,7 @@ internal sealed class StorePanel : IFullPanel
             case StoreOrderStatus.Held:
                 if (own.Provider == CreditProvider)
                 {
-                    status = online.Balance is { } credit
+                    status = online.StoreCatalogue is { BalanceCents: >= 0 and var credit }
                         ? Loc.F("Held for you until {0}. Pay {1} from your balance ({2} available).",
                             Local(own.ExpiresMs), Price(own.PriceCents, own.Currency), Price(credit, "USD"))
                         : Loc.F("Held for you until {0}. Pay {1} from your Something Online balance.",
@@ -379,7 +379,7 @@ internal sealed class StorePanel : IFullPanel
                 status = own?.Status switch
                 {
                     StoreOrderStatus.Failed when own.Provider == CreditProvider
-                        && online.Balance is { } balance && balance < own.PriceCents
+                        && online.StoreCatalogue is { BalanceCents: >= 0 and var balance } && balance < own.PriceCents
                         => Loc.T("Not enough balance. Add balance on somethingonline.com, then buy it again."),
                     StoreOrderStatus.Failed when own.Provider == CreditProvider
                         => Loc.T("The payment did not go through. Nothing was taken from your balance; try again."),

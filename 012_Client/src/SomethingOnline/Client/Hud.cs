@@ -187,9 +187,9 @@ internal sealed partial class Hud
         }
         width += pad * 2f;
         var rect = new UiRect((ui.Width - width) / 2f, MathF.Round(ui.Height * 0.2f), width, height);
-        uint edge = blast.Alarm switch { BlastAlarm.Danger => Theme.Warning, BlastAlarm.Hostile => Theme.Hostile, _ => Theme.PanelEdge };
+        uint edge = blast.Alarm switch { BlastAlarm.Amber => Theme.Warning, BlastAlarm.Red => Theme.Hostile, _ => Theme.PanelEdge };
         ui.Draw.Rect(rect, Theme.Panel);
-        ui.Draw.Border(rect, blast.Alarm == BlastAlarm.Hostile ? 2f * s : s, edge);
+        ui.Draw.Border(rect, blast.Alarm == BlastAlarm.Red ? 2f * s : s, edge);
         float y = rect.Y + pad;
         foreach (var line in blast.Lines)
         {

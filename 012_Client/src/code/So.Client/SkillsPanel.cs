@@ -88,7 +88,7 @@ sealed partial class SkillsPanel : IFullPanel
         if (Open) SaveSettings();
         Open = false;
     }
-    public void Show(string tree, string skill)
+    public void Show(string tree, string skill = null)
     {
         Open = true;
         EnsureSettings();

@@ -79,11 +79,11 @@ internal sealed record BlastBanner(IReadOnlyList<BlastLine> Lines, BlastAlarm Al
 		{
 			return null;
 		}
-		var alarm = ring ? BlastAlarm.Incoming : mode is null ? BlastAlarm.None : w.Alarm;
+		var alarm = ring ? BlastAlarm.Amber : mode is null ? BlastAlarm.None : w.Alarm;
 		// A hit in the status tone raises the alarm whatever the warnings said
 		if (hit is { tone: BlastTone.Danger })
 		{
-			alarm = BlastAlarm.Status;
+			alarm = BlastAlarm.Red;
 		}
 		bool lawMark = law == false && w.InLine is not null;
 		return new BlastBanner(lines, alarm, lawMark);

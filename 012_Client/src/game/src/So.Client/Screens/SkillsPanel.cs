@@ -298,7 +298,13 @@ internal sealed partial class SkillsPanel : IFullPanel
                         parents[child].Add(p.Skill);
                     }
         var depth = new Dictionary<string, int>(System.StringComparer.Ordinal);
-        var rows = ids.Select(id => new RouteNode(catalog[id], skills)).ToList();
+        var rows = ids.Select(id => new RouteNode(catalog.Find(id)!, skills)).ToList();
+        // Each node's step in the plan, and its column: one past its deepest parent.
+        foreach (var n in rows)
+            if (steps.TryGetValue(n.Skill.Id, out var st)) (n.Out, n.Step) = (st.p, st.i + 1);
+        int Depth(string id) => depth.TryGetValue(id, out int d) ? d
+            : depth[id] = parents[id].Count == 0 ? 0 : parents[id].Max(Depth) + 1;
+        foreach (var n in rows) n.Column = Depth(n.Skill.Id);
         var byId = rows.ToDictionary(n => n.Skill.Id, System.StringComparer.Ordinal);
         // Walking the rows by column, each remembers its costliest chain of
         // predecessors; the goal's chain is then marked back to its start.
