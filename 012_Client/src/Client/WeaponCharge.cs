@@ -2,6 +2,7 @@ using So.Client.Gfx;
 using So.ClientCore;
 using So.Sim;
 using So.Sim.Fitting;
+using So.Sim.Net;
 
 namespace So.Client;
 
@@ -126,7 +127,7 @@ internal sealed class WeaponCharge(AudioDirector? audio = null, DetailFx? sparks
         _shotsSeen.UnionWith(_shotsNow);
 
         // Our own ship's from its OWN rig and clock: this frame's prediction is what the shot is cast at.
-        if (online.Flying && own != 0 && (online.OwnFlags & (SimVisual.Destroyed | SimVisual.Landed)) == 0) {
+        if (online.Flying && own != 0 && (online.OwnFlags & (ShipFlags.Destroyed | ShipFlags.Docked)) == 0) {
             var fit = online.OwnFit;
             var velocity = online.Predicted.Velocity;
             for (int i = 0; i < fit.Drivers.Count; i++) {
@@ -140,14 +141,14 @@ internal sealed class WeaponCharge(AudioDirector? audio = null, DetailFx? sparks
                 Show(fx, own, i, g, (charge, flare, raise), origin, lookOf, velocity, now, dt, own: true);
             }
 
-            var open = (online.OwnFlags & SimVisual.FiringLaser) != 0;
+            var open = (online.OwnFlags & ShipFlags.Beaming) != 0;
             for (int k = 0; k < fit.Lasers.Count; k++)
                 Beam(fx, own, k, fit.Lasers[k], open, origin, lookOf, velocity, now, dt, own: true);
         }
 
         // Every other ship's from its LAST SHOT alone: the age of its newest shot is how far its cooldown has run.
         foreach (var r in online.Remotes)
-            if (r.Id != own && (r.Combat.Flags & (SimVisual.Destroyed | SimVisual.Landed)) == 0) {
+            if (r.Id != own && (r.Combat.Flags & (ShipFlags.Destroyed | ShipFlags.Docked)) == 0) {
                 var fit = online.FitOf(r.Id);
                 var velocity = r.Present.Velocity;
                 for (int i = 0; i < fit.Drivers.Count; i++) {
@@ -156,7 +157,7 @@ internal sealed class WeaponCharge(AudioDirector? audio = null, DetailFx? sparks
                     var state = Step(r.Id, i, driver.CooldownTicks, _fired.Contains((r.Id, driver.Kind)), held: true, null, now, Hums(g.Module));
                     Show(fx, r.Id, i, g, state, origin, lookOf, velocity, now, dt, own: false);
                 }
-                bool firing = (r.Combat.Flags & SimVisual.FiringLaser) != 0;
+                bool firing = (r.Combat.Flags & ShipFlags.Beaming) != 0;
                 for (int k = 0; k < fit.Lasers.Count; k++)
                     Beam(fx, r.Id, k, fit.Lasers[k], firing, origin, lookOf, velocity, now, dt, own: false);
             }

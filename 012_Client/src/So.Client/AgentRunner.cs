@@ -766,7 +766,7 @@ sealed partial class AgentRunner
         var threats = new List<string>();
         foreach (var remote in c.Remotes)
         {
-            if ((remote.Combat.Flags & (CombatFlags.Destroyed | CombatFlags.Docked)) != 0 || !TargetLocks.Locks(c, remote))
+            if ((remote.Combat.Flags & (ShipFlags.Destroyed | ShipFlags.Docked)) != 0 || !TargetLocks.Locks(c, remote))
                 continue;
             var km = (remote.Present.Position - at).Length / 1000;
             if (km < 8)

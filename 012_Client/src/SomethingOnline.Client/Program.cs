@@ -387,7 +387,7 @@ public static partial class Program
     private static uint NextTarget(GameClient online)
     {
         List<uint> order = online.Remotes
-            .Where(r => (r.Combat.Flags & CombatFlags.Destroyed) == 0)
+            .Where(r => (r.Combat.Flags & ShipFlags.Destroyed) == 0)
             .OrderBy(r => (r.Present.Position - online.Predicted.Position).Length)
             .ThenBy(r => r.Id)
             .Select(r => r.Id)

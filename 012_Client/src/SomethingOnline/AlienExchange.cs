@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using So.ClientCore;
+using Tutorial = So.ClientCore.Tutorial;
 using So.Contracts;
 using So.Sim.Languages;
 using So.Sim.Logistics;

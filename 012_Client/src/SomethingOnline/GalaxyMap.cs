@@ -1,4 +1,5 @@
 using System.Numerics;
+using So.Sim;
 using So.ClientCore;
 using So.Contracts;
 using So.Sim.Social;

@@ -2,6 +2,7 @@ using So.ClientCore;
 using So.Sim;
 using So.Sim.Mining;
 using So.Sim.Net;
+using So.Sim.Survey;
 using So.UI;
 
 namespace So.Client;
@@ -84,17 +85,17 @@ internal static class SensorMarks
         }
         float num7 = p.X + num4 + 2.5f * s;
         uint packed3 = DrawList.WithAlpha(num, num3 * 0.9f);
-        if ((m.Roles & ShipRole.Combat) != 0)
+        if ((m.Roles & ContactRoles.Armed) != 0)
         {
             d.Line(new System.Numerics.Vector2(num7, p.Y - 2.5f * s), new System.Numerics.Vector2(num7 + 2f * s, p.Y - 4.5f * s), num5, packed3);
             num7 += 3.5f * s;
         }
-        if ((m.Roles & ShipRole.Mining) != 0)
+        if ((m.Roles & ContactRoles.Miner) != 0)
         {
             d.Circle(new System.Numerics.Vector2(num7 + 1f * s, p.Y - 3.5f * s), 1.1f * s, packed3);
             num7 += 3.5f * s;
         }
-        if ((m.Roles & ShipRole.Salvage) != 0)
+        if ((m.Roles & ContactRoles.Bays) != 0)
         {
             d.Line(new System.Numerics.Vector2(num7, p.Y - 3.5f * s), new System.Numerics.Vector2(num7 + 3f * s, p.Y - 3.5f * s), num5, packed3);
         }
