@@ -2,6 +2,11 @@ namespace So.Client;
 
 public sealed partial class GalaxyMap
 {
+    /// <summary>Whether a picture's box (left, top, right, bottom) takes in the whole view.</summary>
+    static bool Covers((double Left, double Top, double Right, double Bottom) box,
+                       double vx0, double vy0, double vx1, double vy1) =>
+        box.Left <= vx0 && box.Right >= vx1 && box.Bottom <= vy0 && box.Top >= vy1;
+
     sealed partial class TerritoryJob
     {
         /// <summary>Where a system sits among the picture's points; -1 for one outside them.</summary>

@@ -21,7 +21,7 @@ internal sealed partial class FleetPanel : IFullPanel
         var last = online.LastReceipt;
         if (last is null || last.CommandId != _lastCommand) return;
         var text = last.Accepted ? Loc.F("Done: {0}.", Loc.T(_lastAction)) : Loc.F("Refused: {0}", Reason(last.Reason));
-        if (!last.Accepted && last.Reason == Refusal.NoLicence && online.ReadyFor(_flyHull) is { } ready)
+        if (!last.Accepted && last.Reason == ReasonCode.NotLicensed && online.ReadyFor(_flyHull) is { } ready)
             text = Loc.F("Refused: {0}", LicenceText(SkillCatalog.Default, ready));
         ui.Label(small, r.X + 18 * ui.Scale, r.Bottom - 18 * ui.Scale - small.LineHeight, text,
             last.Accepted ? Theme.Good : Theme.Hostile);
@@ -110,7 +110,7 @@ internal sealed partial class FleetPanel : IFullPanel
         }
         if (ui.Button("fleet.name.cancel", new UiRect(box.Right + 16 * s + okW, y, noW, h), Loc.T("Cancel"), body, 6 * s, true)) _naming = 0;
         y += h + 4 * s;
-        string msg = last is not null && last.Reason == Refusal.NameFiltered ? Loc.T("That name is not allowed. Try another.")
+        string msg = last is not null && last.Reason == ReasonCode.ShipNameRefused ? Loc.T("That name is not allowed. Try another.")
             : last is not null ? Loc.T("The name could not be set.") : "";
         if (msg.Length > 0) ui.Label(small, r.X, y, msg, Theme.Warning);
         return y + small.LineHeight + 10 * s - r.Y;

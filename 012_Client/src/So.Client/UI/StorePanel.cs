@@ -370,7 +370,7 @@ internal sealed class StorePanel : IFullPanel
                 break;
             case StoreOrderStatus.Paid:
                 status = Loc.F("Yours on every character. Every {0} you own can wear it.", selected.HullType);
-                if (selected.Slot != ModuleSlots.Bundle
+                if (selected.Slot != StoreSlots.Bundle
                     && online.WornOn(selected.HullType, selected.Slot)?.ItemId != selected.ItemId
                     && ui.Button("store.wear", approveRect, Loc.T("Wear it now"), body, 6f * u, edge: Theme.Accent))
                     Send(online.ApplySkin(selected.HullType, selected.ItemId, selected.Slot));
@@ -402,7 +402,7 @@ internal sealed class StorePanel : IFullPanel
                     selected.Owned ? Loc.T("Owned") : StoreFilters.SoldToOther(selected, taken) ? Loc.T("Sold") : Loc.F("Buy {0}", Price(selected.PriceCents, selected.Currency)),
                     body, 6f * u, enabled: canBuy, edge: canBuy ? Theme.Accent : null))
                 { _order = Guid.Empty; Send(online.Checkout(selected.ItemId)); }
-                if (selected.Owned && selected.Slot != ModuleSlots.Bundle
+                if (selected.Owned && selected.Slot != StoreSlots.Bundle
                     && online.WornOn(selected.HullType, selected.Slot)?.ItemId
                         != selected.ItemId
                     && ui.Button("store.wear", cancelRect, Loc.T("Wear it"), body, 6f * u))

@@ -96,6 +96,13 @@ internal sealed partial class OutfitterTab
                     ? Loc.F("into {0}", FitPanel.Pretty(socket))
                     : fit.In(socket) is { } inIt ? Loc.F("replaces {0}", inIt.Name) : Loc.F("into {0}", FitPanel.Pretty(socket)));
 
+    /// <summary>Why no socket of the hull takes the module: none of its size and kind, or
+    /// every one that would is an outfit bay without the room.</summary>
+    internal static string CantFit(Fit fit, ModuleDef m)
+        => fit.Hull.Sockets.Any(s => s.Takes(m))
+            ? Loc.F("no room for a size {0} {1} module", SizeWord(m.Type.Size), KindWord(m.Type.Kind))
+            : Loc.F("this hull has no socket for a size {0} {1} module", SizeWord(m.Type.Size), KindWord(m.Type.Kind));
+
     internal static string KindWord(ModuleKind kind) => kind switch
     {
         ModuleKind.Engine => Loc.T("engine"),

@@ -438,6 +438,15 @@ internal sealed partial class LogisticsPanel : IFullPanel
         }
     }
 
+    /// <summary>A good as a picker row: its name, its base price and its icon.</summary>
+    private static (string, string?, string?) CommodityRow(Commodity c) =>
+        (GameClient.ItemName(c.Id), Loc.F("{0:N0} Cr", c.Price), c.Id);
+
+    /// <summary>A market as a picker row: its name, and how many jumps away it is.</summary>
+    private static (string, string?, string?) DestinationRow(MarketSpec m, int[] hops) =>
+        (Loc.Name(m.Name),
+         m.SystemId < hops.Length && hops[m.SystemId] >= 0 ? Loc.F("{0} jumps", hops[m.SystemId]) : null, null);
+
     /// <summary>Whether a row this high at y shows in the list's viewport, so rows out of it are not drawn.</summary>
     private static bool RowShows(UiRect view, float y, float h) => y + h >= view.Y && y <= view.Bottom;
 }
