@@ -697,7 +697,7 @@ public static class GameArt
     /// <summary>The first of <paramref name="names"/> with shipped art — names are file stems and a file's
     /// presence is its authorisation. Null when none exists; every caller falls back to something
     /// of its own. Memoised per (kind, name).</summary>
-    public static string? FirstFound(string kind, IEnumerable<string> names)
+    public static string? FirstFound(string kind, params IEnumerable<string> names)
     {
         foreach (var name in names)
         {
@@ -733,7 +733,7 @@ public static class GameArt
     }
 
     /// <summary>A station's picture names: its own named picture first, then its model keys.</summary>
-    public static IEnumerable<string> StationPictures(string bodyName, IEnumerable<string> modelKeys)
+    public static IEnumerable<string> StationPictures(string bodyName, params IEnumerable<string> modelKeys)
     {
         string named = bodyName.EndsWith(" Station", StringComparison.Ordinal)
             ? bodyName[..^" Station".Length] : bodyName;

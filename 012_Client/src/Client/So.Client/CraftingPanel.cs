@@ -101,12 +101,12 @@ internal sealed partial class CraftingPanel : IFullPanel
         float gap = 10 * scale;
         int take = Math.Max(1, Math.Min(cards.Count, (int)((r.W - 2 * pad + gap) / (210 * scale + gap))));
         float cardW = (r.W - 2 * pad - (take - 1) * gap) / take;
-        float cardH = StationChrome.CardHeight(ui, body, small, isScience: true, true);
+        float cardH = StationChrome.CardHeight(ui, body, small, sub: true, true);
         for (int i = 0; i < cards.Count; i++)
         {
             var (key, name, detail, right, action, enabled, request) = cards[i];
             var rect = new UiRect(r.X + pad + (i % take) * (cardW + gap), y + (i / take) * (cardH + gap), cardW, cardH);
-            if (StationChrome.Card(ui, rect, body, small, key, name, detail, right, null, action, enabled, null, scienceChrome: true) == 1 && request != null) issued = request;
+            if (StationChrome.Card(ui, rect, body, small, key, name, detail, right, null, action, enabled, null, edge: Theme.Research) == 1 && request != null) issued = request;
         }
         y += ((cards.Count + take - 1) / take) * (cardH + gap);
         ui.Label(small, r.X + pad, y,

@@ -103,7 +103,7 @@ internal sealed partial class FleetPanel : IFullPanel
         var box = new UiRect(r.X, y, r.W - okW - noW - 16 * s, h);
         bool enter = ui.Named(Loc.T("Ship name")).TextBox("fleet.name.text", box, ref _nameText, body, 32);
         bool ok = _nameText.Trim().Length > 0;
-        if ((ui.Named(Loc.F("Save the name of {0}", ship.Name)).Button("fleet.name.save", new UiRect(box.Right + 8 * s, y, okW, h), Loc.T("Save"), body, 6 * s, ok, new(Theme.Accent)) | enter) & ok)
+        if ((ui.Named(Loc.F("Save the name of {0}", ship.Name)).Button("fleet.name.save", new UiRect(box.Right + 8 * s, y, okW, h), Loc.T("Save"), body, 6 * s, ok, Theme.Accent) | enter) & ok)
         {
             NameRequest = (_naming, _nameText.Trim());
             ui.Focus(null);
@@ -131,7 +131,7 @@ internal sealed partial class FleetPanel : IFullPanel
             var (id, lbl) = filters[i];
             float fw = Em.ButtonW(ui, small, lbl, 60, 22);
             fx0 -= fw;
-            if (ui.Named(Loc.F("Show {0}", lbl)).Button("yard.filter." + id, new UiRect(fx0, y, fw, rowH), lbl, small, rowH / 2f, true, _yardFilter == i ? new(Theme.Accent) : null))
+            if (ui.Named(Loc.F("Show {0}", lbl)).Button("yard.filter." + id, new UiRect(fx0, y, fw, rowH), lbl, small, rowH / 2f, true, _yardFilter == i ? Theme.Accent : null))
             { _yardFilter = i; _yardList.Reset(); }
             fx0 -= 6 * s;
         }
@@ -265,7 +265,7 @@ internal sealed partial class FleetPanel : IFullPanel
         float licW = InfoFold.Width(ui, small, Loc.T("Licence"));
         float bx = r.Right - pad - buyW;
         if (ui.Named(Loc.F("{0} {1} for {2:N0} Cr", buyLabel, o.Name, o.Price)).
-            Button("yard.buy." + o.HullId, new(bx, top, buyW, row), priceLabel, small, 5 * s, online.Credits >= o.Price && o.StandingOk, new(Theme.Accent)))
+            Button("yard.buy." + o.HullId, new(bx, top, buyW, row), priceLabel, small, 5 * s, online.Credits >= o.Price && o.StandingOk, Theme.Accent))
             Act(online, online.BuyShip(o.HullId, ""), "buy");
         bx -= 6 * s + infoW;
         if (_yardFolds.Press(ui, small, "yard.more." + o.HullId, moreKey, new(bx, top, infoW, row), Loc.T("More"), Loc.F("More for {0}: pattern, compare, skins", o.Name), null))

@@ -170,7 +170,7 @@ sealed partial class LogisticsPanel : IFullPanel
     }
 
     /// <summary>Draws one mission card; <paramref name="window"/> expands its details.</summary>
-    internal void DrawMissionCard(UiContext ui, UiFont body, UiFont small, GameClient online, MissionEntry e, UiRect card, double now, bool window)
+    internal void DrawMissionCard(UiContext ui, UiFont body, UiFont small, GameClient online, MissionEntry e, UiRect card, double now, bool window = false)
     {
         float s = ui.Scale;
         ui.Draw.Rect(card, Theme.Well(120));

@@ -438,6 +438,11 @@ internal sealed partial class LogisticsPanel : IFullPanel
         }
     }
 
+    /// <summary>One of the three destinations a split shipment goes to: the k-th nearest in a
+    /// system of its own, else simply the k-th nearest.</summary>
+    private static MarketSpec SplitDestination(MarketSpec[] dests, int k) =>
+        dests.DistinctBy(d => d.SystemId).ElementAtOrDefault(k) ?? dests[k];
+
     /// <summary>A good as a picker row: its name, its base price and its icon.</summary>
     private static (string, string?, string?) CommodityRow(Commodity c) =>
         (GameClient.ItemName(c.Id), Loc.F("{0:N0} Cr", c.Price), c.Id);
