@@ -8,6 +8,7 @@ using SUI = So.UI.Theme;
 using So.Sim.World;
 using So.UI;
 using Body = So.Sim.World.Body;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

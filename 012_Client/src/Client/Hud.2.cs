@@ -10,6 +10,7 @@ using So.Sim.Social;
 using So.Sim.World;
 using So.Contracts;
 using So.UI;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

@@ -6,6 +6,7 @@ using So.Sim.Mining;
 using So.Sim.Survey;
 using So.Sim.World;
 using So.UI;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

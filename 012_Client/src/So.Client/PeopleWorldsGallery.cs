@@ -4,6 +4,7 @@ using So.Contracts;
 using So.Sim;
 using So.Sim.World;
 using So.UI;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

@@ -19,6 +19,7 @@ using So.Sim.Net;
 using So.Sim.Skills;
 using So.Sim.Social;
 using StbImageSharp;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

@@ -14,6 +14,7 @@ using So.Sim.Social;
 using So.Sim.Territory;
 using So.Sim.World;
 using So.UI;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

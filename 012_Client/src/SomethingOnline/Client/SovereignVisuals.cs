@@ -4,6 +4,7 @@ using So.ClientCore;
 using So.Contracts;
 using So.Sim;
 using So.Sim.World;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

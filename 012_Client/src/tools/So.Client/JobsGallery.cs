@@ -9,6 +9,7 @@ using So.Sim.Logistics;
 using So.Sim.World;
 using So.UI;
 using Vortice.Direct3D11;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

@@ -10,6 +10,7 @@ using So.Sim.Survey;
 using So.Sim.World;
 using So.ClientCore;
 using So.UI;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 

@@ -8,6 +8,7 @@ using So.Sim.Net;
 using So.Sim.Survey;
 using So.Sim.World;
 using So.UI;
+using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.Client;
 
