@@ -56,7 +56,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             // Until the preview matches the order, the loading state is shown.
             if (_previewLoad.Draw(ui, small, small, r.X + x, y,
                     Loc.T("Working out the order..."), Loc.T("Couldn't work out the order, try again."),
-                    Loc.T("Retry working out the order"), "build.retry", accent: Theme.Accent))
+                    Loc.T("Retry working out the order"), "build.retry", loadingColour: Theme.Accent))
             {
                 // Asks again with the same order, facility and cargo.
                 _previewLoad.Asked();

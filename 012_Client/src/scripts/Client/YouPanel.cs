@@ -1187,7 +1187,7 @@ internal sealed class YouPanel : IFullPanel
 		{
 			if (_load.Draw(ui, body, small, x, y, T("Loading…"),
 				T("Couldn't load your credits, try again."), T("Retry loading your credits"), "you.retry", d.Receipt,
-					value: Theme.Fuel))
+					loadingColour: Theme.Fuel))
 				ReloadRequested = true;
 			return summaryGap;
 		}
