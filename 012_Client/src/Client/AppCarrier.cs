@@ -73,7 +73,7 @@ internal static class CarrierGallery
                 ? (Name: n, Model: m) : ((string, ShipModel)?)null)
             .Where(c => c.HasValue).Select(c => c!.Value).ToList();
         double camWidth = crafts.Count > 0
-            ? crafts.Max(c => MathF.Max(c.Model.Length, c.Model.Width)) * 1.9 : 10;
+            ? crafts.Max(c => MathF.Max(c.Item2.Length, c.Item2.Width)) * 1.9 : 10;
         for (int i = 0; i < crafts.Count; i++)
         {
             (string Name, ShipModel Model) = crafts[i];

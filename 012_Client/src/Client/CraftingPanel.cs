@@ -291,9 +291,9 @@ internal sealed partial class CraftingPanel : IFullPanel
     internal static string SkillGap(RecipeDef rc, SkillSet skills)
     {
         if (skills == null || CraftingCatalog.MissingSkill(rc, skills) is not {} gap) return null;
-        skills.Encounter(gap.SkillId);
-        var asked = skills.Catalog.Find(gap.SkillId);
-        string text = Loc.F("needs {0} {1}", Loc.Name(asked?.Name ?? gap.SkillId), gap.Min);
+        skills.Encounter(gap.Skill);
+        var asked = skills.Catalog.Find(gap.Skill);
+        string text = Loc.F("needs {0} {1}", Loc.Name(asked?.Name ?? gap.Skill), gap.Rank);
         return asked == null || asked.Live ? text : Loc.F("{0} ({1})", text,
             SkillsPanel.HomeText(asked.Home, Loc.T).ToLowerInvariant());
     }

@@ -39,8 +39,8 @@ public sealed partial class GalaxyMap : IFullPanel
 
             var far = throat.FarSide(sysId).Far;
             if (galaxy.Locate(sysId) is not { } from || galaxy.Locate(far) is not { } to) continue;
-            var a = at(from.Position);
-            var b = at(to.Position);
+            var a = at(from.MapPosition);
+            var b = at(to.MapPosition);
             var pulse = 0.55f + 0.45f * MathF.Sin(time * 2.2f);
             d.DashedLine(a, b, 1.8f * s, 3f * s, 4f * s, DrawList.WithAlpha(ThroatColour, pulse), time * 6f * s);
 
@@ -67,12 +67,12 @@ public sealed partial class GalaxyMap : IFullPanel
         foreach (var t in online.ThroatReadings)
         {
             if (galaxy.Locate(t.MouthSystem) is not { } from) continue;
-            var a = at(from.Position);
+            var a = at(from.MapPosition);
             var pulse = 0.55f + 0.45f * MathF.Sin(time * 2.2f);
             Vector2 b;
             if (t.ExitSystem != 0 && galaxy.Locate(t.ExitSystem) is { } to)
             {
-                b = at(to.Position);
+                b = at(to.MapPosition);
                 d.DashedLine(a, b, 1.8f * s, 3f * s, 4f * s, DrawList.WithAlpha(ThroatColour, pulse), time * 6f * s);
                 if (!known.Contains(t.ExitSystem))
                 {
@@ -111,7 +111,7 @@ public sealed partial class GalaxyMap : IFullPanel
             GameClient.SignalsNear(galaxy, online.SystemId, online.Skills.LiveRank("survey.signal_hunting"), online.OrbitNow))
         {
             if (galaxy.Locate(sys) is not { } place) continue;
-            var p = at(place.Position);
+            var p = at(place.MapPosition);
             d.Ring(p, 7f * s, 1.4f * s, DrawList.WithAlpha(SignalColour, 0.85f));
             var note = Loc.F("Signal · {0} j", hops);
             if (nextSlot is long slot) note += Loc.F(" · next {0}:{1:00}", slot / 60, slot % 60);
@@ -144,7 +144,7 @@ public sealed partial class GalaxyMap : IFullPanel
         {
             if (w.State != RareWreckStateCode.Found || !known.Contains(w.SystemId)) continue;
             if (galaxy.Locate(w.SystemId) is not { } place) continue;
-            var p = at(place.Position);
+            var p = at(place.MapPosition);
             d.Ring(p, 11f * s, 1.6f * s, WreckColour);
             var left = Math.Max(0L, w.DeadlineUnix - now) / 3600.0;
             var note = Loc.F("Wreck of your {0} · {1} sections · {2:0.0} h", w.HullName, w.Sections, left);

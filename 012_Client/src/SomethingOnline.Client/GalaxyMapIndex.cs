@@ -57,7 +57,7 @@ internal sealed class GalaxyMapIndex
         double mnx = double.MaxValue, mny = double.MaxValue, mxx = double.MinValue, mxy = double.MinValue;
         for (int i = 0; i < Count; i++)
         {
-            var l = galaxy.Locate(Ids[i])!.Value.pos;
+            var l = galaxy.Locate(Ids[i])!.Value.MapPosition;
             X[i] = (float)l.X; Y[i] = (float)l.Y; Star[i] = galaxy.StarOf(Ids[i]);
             _indexOf[Ids[i]] = i;
             mnx = Math.Min(mnx, l.X); mxx = Math.Max(mxx, l.X);

@@ -100,9 +100,9 @@ internal sealed record YouCharts
             .Concat(online.HiddenLanes.Take(24).Select(l =>
             {
                 return new YouChartSite(0, T("Hidden lane"), string.Format(T("{0} to {1}"),
-                    online.SystemName(l.A), online.SystemName(l.B)), T("a lane no public chart shows"),
+                    online.SystemName(l.Item1), online.SystemName(l.Item2)), T("a lane no public chart shows"),
                     view != null && view.CopyFee > 0, share && (view?.InParty ?? false), file && (view?.InAlliance ?? false),
-                    view?.Sales.FirstOrDefault(x => x.Chart == ChartKindCode.Lane && x.SystemId == l.A && x.OtherSystemId == l.B)?.Fee ?? 0L,
+                    view?.Sales.FirstOrDefault(x => x.Chart == ChartKindCode.Lane && x.SystemId == l.Item1 && x.OtherSystemId == l.Item2)?.Fee ?? 0L,
                     0L, l);
             }))
             .ToArray();

@@ -178,8 +178,8 @@ internal static class GalaxyMapGallery
         uint? home = known.Where(id => id < hops.Length && hops[(int)id] > 0 && Holders.At(galaxy, id) is { Length: > 0 } hs
                 && Holders.Of(hs)?.Role is null or HolderRole.Freeholds or HolderRole.Assembly)
             .OrderBy(id => hops[(int)id]).ThenBy(id => id).Select(id => (uint?)id).FirstOrDefault();
-        if (home is { } minor) { var p = galaxy.Locate(minor)!.Value.P; views = [.. views, ("minor", p.X, p.Y, openZoom * 0.7)]; }
-        if (realm.Any()) { var r = galaxy.Locate(realm.OrderBy(id => id).First())!.Value.P; views = [.. views, ("realm", r.X, r.Y, openZoom * 0.9)]; }
+        if (home is { } minor) { var p = galaxy.Locate(minor)!.Value.MapPosition; views = [.. views, ("minor", p.X, p.Y, openZoom * 0.7)]; }
+        if (realm.Any()) { var r = galaxy.Locate(realm.OrderBy(id => id).First())!.Value.MapPosition; views = [.. views, ("realm", r.X, r.Y, openZoom * 0.9)]; }
         foreach (var (what, pan, offset, zoom) in views)
         {
             map.SetView(pan, offset, zoom);
@@ -281,7 +281,7 @@ internal static class GalaxyMapGallery
 
         // Pan and zoom so the whole route fits beside the panels.
         {
-        List<Vec2> points = tRoute.Select(s => galaxy.Locate(s)!.Value.P).ToList();
+        List<Vec2> points = tRoute.Select(s => galaxy.Locate(s)!.Value.MapPosition).ToList();
         double minX = points.Min(p => p.X), maxX = points.Max(p => p.X);
         double minY = points.Min(p => p.Y), maxY = points.Max(p => p.Y);
         double span = Math.Max(Math.Max(maxX - minX, maxY - minY), 6);
@@ -311,7 +311,7 @@ internal static class GalaxyMapGallery
         map.Prefs.Toggle(MapOverlay.Hazards);
         map.ListOpen = true;
         var (_, _, offlineZoom) = map.View;
-        map.SetView(galaxy.Locate(mid)!.Value.P.X, galaxy.Locate(mid)!.Value.P.Y, offlineZoom * 3);
+        map.SetView(galaxy.Locate(mid)!.Value.MapPosition.X, galaxy.Locate(mid)!.Value.MapPosition.Y, offlineZoom * 3);
         Save("mga_minimap.png");
         GalaxyMap.FixedTime = null;
         Console.WriteLine("MG-A proof: " + Path.Combine(dir, "mga_search.png") + ", mga_route.png, mga_minimap.png");
@@ -369,11 +369,11 @@ internal static class GalaxyMapGallery
         try
         {
             // The overview around here, at a zoom taken from the span of the known systems.
-            var pts = known.Select(id => galaxy.Locate(id)!.Value.P).ToList();
+            var pts = known.Select(id => galaxy.Locate(id)!.Value.MapPosition).ToList();
             double minX = pts.Min(p => p.X), maxX = pts.Max(p => p.X), minY = pts.Min(p => p.Y), maxY = pts.Max(p => p.Y);
             double span = Math.Max(Math.Max(maxX - minX, maxY - minY), 6);
             double sc = Math.Min((w - 180 * scale - 380 * scale) / span, (h - 260 * scale) / span);
-            map.SetView(galaxy.Locate(here)!.Value.P.X, galaxy.Locate(here)!.Value.P.Y, sc * 2.2);
+            map.SetView(galaxy.Locate(here)!.Value.MapPosition.X, galaxy.Locate(here)!.Value.MapPosition.Y, sc * 2.2);
             var oh = new Dictionary<string, double>(points, StringComparer.Ordinal); points.Clear();
             Save("danger_overview_fresh_pilot.png");
             Console.WriteLine($"Fresh pilot: " + string.Join(", ", known.GroupBy(id => Read(id).Level).OrderBy(gr => gr.Key).Select(gr => $"{gr.Key} {gr.Count()}")));
@@ -386,7 +386,7 @@ internal static class GalaxyMapGallery
             foreach (var (id, file) in new[] { (hostile, "danger_hostile_card.png"), (dangerous, "danger_dangerous_card.png"), (neutral, "danger_neutral_card.png"), (safe, "danger_safe_card.png") })
             {
                 map.Select(id);
-                var at = galaxy.Locate(id)!.Value.P; map.SetView(at.X, at.Y, sc * 4);
+                var at = galaxy.Locate(id)!.Value.MapPosition; map.SetView(at.X, at.Y, sc * 4);
                 Save(file);
                 Console.WriteLine($"{file}: {galaxy.Locate(id)!.Value.Name} ({Holders.At(galaxy, id)}), {Read(id).Level}: {string.Join(", ", Read(id).Reasons)}");
             }
@@ -394,7 +394,7 @@ internal static class GalaxyMapGallery
             // The dangerous card again, with the pilot well liked by the pirates.
             points["glints"] = 2_000;
             map.Select(dangerous);
-            var q = galaxy.Locate(dangerous)!.Value.P; map.SetView(q.X, q.Y, sc * 4);
+            var q = galaxy.Locate(dangerous)!.Value.MapPosition; map.SetView(q.X, q.Y, sc * 4);
             Save("danger_pirate_friend_card.png");
             Console.WriteLine($"danger_pirate_friend_card.png: {galaxy.Locate(dangerous)!.Value.Name}, {Read(dangerous).Level}: {string.Join(", ", Read(dangerous).Reasons)}");
         }
@@ -467,7 +467,7 @@ internal static class GalaxyMapGallery
         foreach (uint id in known)
             if (g.Locate(id) is { } s)
             {
-                double c = axis == 0 ? s.P.X : s.P.Y;
+                double c = axis == 0 ? s.MapPosition.X : s.MapPosition.Y;
                 lo = Math.Min(lo, c); hi = Math.Max(hi, c);
             }
         return hi - lo;
@@ -477,7 +477,7 @@ internal static class GalaxyMapGallery
     {
         double lox = double.MaxValue, hix = double.MinValue, loy = double.MaxValue, hiy = double.MinValue;
         foreach (uint id in known)
-            if (g.Locate(id) is { } s) { lox = Math.Min(lox, s.P.X); hix = Math.Max(hix, s.P.X); loy = Math.Min(loy, s.P.Y); hiy = Math.Max(hiy, s.P.Y); }
+            if (g.Locate(id) is { } s) { lox = Math.Min(lox, s.MapPosition.X); hix = Math.Max(hix, s.MapPosition.X); loy = Math.Min(loy, s.MapPosition.Y); hiy = Math.Max(hiy, s.MapPosition.Y); }
         return ((lox + hix) / 2, (loy + hiy) / 2);
     }
 

@@ -168,21 +168,21 @@ internal static class ModuleInfo
                 list.Add(new StatChange(name, a.Value, T("none"), T("lost"), -1, false, true));
                 continue;
             }
-            double delta = b.Number - a.Number;
-            if (Math.Abs(delta) <= 1e-9 && a.Value == b.Value && a.Flaw == b.Flaw)
+            double delta = b.Score - a.Score;
+            if (Math.Abs(delta) <= 1e-9 && a.Value == b.Value && a.Bad == b.Bad)
             {
                 list.Add(new StatChange(name, a.Value, b.Value, T("no change"), 0, false, false));
                 continue;
             }
             int sign = Math.Abs(delta) > 1e-9 ? Math.Sign(delta) : 0;
-            bool good = sign != 0 ? (sign > 0) == !LowerBetter(name) : !b.Flaw;
-            if (b.Flaw && !a.Flaw) { good = false; }
+            bool good = sign != 0 ? (sign > 0) == !LowerBetter(name) : !b.Bad;
+            if (b.Bad && !a.Bad) { good = false; }
             // Speed and acceleration only read as a percentage off a number that was worth
             // dividing by, which the one a hull without an engine is not.
             string change = name is "Top speed" or "Acceleration"
-                ? (a.Number > 0
+                ? (a.Score > 0
                     ? (delta >= 0 ? "+" : "-")
-                        + Math.Abs(delta / a.Number * 100).ToString("0.#", CultureInfo.CurrentCulture) + "%"
+                        + Math.Abs(delta / a.Score * 100).ToString("0.#", CultureInfo.CurrentCulture) + "%"
                     : T("changed"))
                 : Unit(name) is { } unit && sign != 0
                     ? (delta >= 0 ? "+" : "-") + ModuleText.Num(Math.Abs(delta)) + (unit.Length > 0 ? " " + unit : "")
