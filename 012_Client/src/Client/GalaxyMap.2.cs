@@ -37,7 +37,7 @@ public sealed partial class GalaxyMap : IFullPanel
             if (near is not uint sysId) continue;
             if (!ReferenceEquals(galaxy.RegionOf(sysId), web)) continue;
 
-            var far = throat.FarSide(sysId).Far;
+            var far = throat.FarSide(sysId).System;
             if (galaxy.Locate(sysId) is not { } from || galaxy.Locate(far) is not { } to) continue;
             var a = at(from.MapPosition);
             var b = at(to.MapPosition);

@@ -28,7 +28,7 @@ internal static class PodHud
             {
                 // The pod's travel: the burn's ease, then the cruise leg.
                 var after = Math.Max(0, p.Seconds - (online.PodDocksAt - Environment.TickCount64 / 1000.0));
-                var from = online.PodFrom.Point;
+                var from = online.PodFrom.Position;
                 var forward = Heading(online, p, from);
                 var along = after < BurnSeconds
                     ? 0.5 * (PodSpeed / BurnSeconds) * after * after
