@@ -538,7 +538,7 @@ public sealed class AgentWorld
     LostShipsCredits += a.Hull.HullPrice;
     // Insurance: a full claim pays out the policy's cover against the hull price.
     long covered = a.Policy.Covered;
-    if (InsuranceRules.Claim(a.Policy, false) == ClaimResult.WreckedFull)
+    if (InsuranceRules.Claim(a.Policy, false) == ClaimResult.Paid)
     {
       long payout = InsuranceRules.Payout(covered, a.Hull.HullPrice);
       Hit("insurance_claim"); InsurancePaid += payout; Earn(a, payout, "insurance_payouts");
@@ -771,7 +771,7 @@ public sealed class AgentWorld
     if (WarFront(a) is (int w, bool enemy) && a.Rng.NextDouble() < 0.4)
     {
       double leg = Fly(a, w);
-      if (Fight(a, w, hunting: true)) { Rig.Strategy.ReportFrontPush(w, enemy ? 1 : -1); Earn(a, LawRules.Bounty(a.Tier, 1.2), "bounties"); }
+      if (Fight(a, w, hunting: true)) { Rig.Strategy.ReportFrontPush(w, enemy ? 1 : -1); Earn(a, (long)LawRules.Bounty(a.Tier, 1.2), "bounties"); }
       Hit("war_sortie");
       return leg + 0.5;
     }
@@ -782,7 +782,7 @@ public sealed class AgentWorld
     if (Fight(a, pirate, hunting: true))
     {
       a.Kills++;
-      Earn(a, LawRules.Bounty(a.Tier, 1 + (0.5 - Security(pirate))), "bounties"); // more in empty space
+      Earn(a, (long)LawRules.Bounty(a.Tier, 1 + (0.5 - Security(pirate))), "bounties"); // more in empty space
       string? mine = MapDanger.PirateBookAt(Galaxy, (uint)pirate);
       if (mine != null) a.Standing.Points[mine] = a.Standing.Points.GetValueOrDefault(mine) + StandingRules.Destroyed(a.Tier, a.Standing.Points.GetValueOrDefault(mine), false);
     }
@@ -822,8 +822,8 @@ public sealed class AgentWorld
     if (_majorSol == -2) // resolve once
     {
       _majorSol = 0;
-      _majorCal = sim.Civs.FirstOrDefault(c => c.Kind == CivKind.MajorPower && c.Species == "ai")?.Id ?? -1;
-      _majorOss = sim.Civs.FirstOrDefault(c => c.Kind == CivKind.MajorPower && c.Species == "organic")?.Id ?? -1;
+      _majorCal = sim.Civs.FirstOrDefault(c => c.Kind == CivKind.Major && c.Species == "ai")?.Id ?? -1;
+      _majorOss = sim.Civs.FirstOrDefault(c => c.Kind == CivKind.Major && c.Species == "organic")?.Id ?? -1;
     }
     return origin switch { 0 => _majorSol, 1 => _majorCal, _ => _majorOss };
   }

@@ -21,7 +21,7 @@ internal sealed partial class FleetPanel : IFullPanel
         var last = online.LastReceipt;
         if (last is null || last.CommandId != _lastCommand) return;
         var text = last.Accepted ? Loc.F("Done: {0}.", Loc.T(_lastAction)) : Loc.F("Refused: {0}", Reason(last.Reason));
-        if (!last.Accepted && last.Reason == Refusal.NoLicence && online.ReadyFor(_flyHull) is { } ready)
+        if (!last.Accepted && last.Reason == ReasonCode.NotLicensed && online.ReadyFor(_flyHull) is { } ready)
             text = Loc.F("Refused: {0}", LicenceText(SkillCatalog.Default, ready));
         ui.Label(small, r.X + 18 * ui.Scale, r.Bottom - 18 * ui.Scale - small.LineHeight, text,
             last.Accepted ? Theme.Good : Theme.Hostile);
@@ -103,14 +103,14 @@ internal sealed partial class FleetPanel : IFullPanel
         var box = new UiRect(r.X, y, r.W - okW - noW - 16 * s, h);
         bool enter = ui.Named(Loc.T("Ship name")).TextBox("fleet.name.text", box, ref _nameText, body, 32);
         bool ok = _nameText.Trim().Length > 0;
-        if ((ui.Named(Loc.F("Save the name of {0}", ship.Name)).Button("fleet.name.save", new UiRect(box.Right + 8 * s, y, okW, h), Loc.T("Save"), body, 6 * s, ok, new(Theme.Accent)) | enter) & ok)
+        if ((ui.Named(Loc.F("Save the name of {0}", ship.Name)).Button("fleet.name.save", new UiRect(box.Right + 8 * s, y, okW, h), Loc.T("Save"), body, 6 * s, ok, Theme.Accent) | enter) & ok)
         {
             NameRequest = (_naming, _nameText.Trim());
             ui.Focus(null);
         }
         if (ui.Button("fleet.name.cancel", new UiRect(box.Right + 16 * s + okW, y, noW, h), Loc.T("Cancel"), body, 6 * s, true)) _naming = 0;
         y += h + 4 * s;
-        string msg = last is not null && last.Reason == Refusal.NameFiltered ? Loc.T("That name is not allowed. Try another.")
+        string msg = last is not null && last.Reason == ReasonCode.ShipNameRefused ? Loc.T("That name is not allowed. Try another.")
             : last is not null ? Loc.T("The name could not be set.") : "";
         if (msg.Length > 0) ui.Label(small, r.X, y, msg, Theme.Warning);
         return y + small.LineHeight + 10 * s - r.Y;
@@ -131,7 +131,7 @@ internal sealed partial class FleetPanel : IFullPanel
             var (id, lbl) = filters[i];
             float fw = Em.ButtonW(ui, small, lbl, 60, 22);
             fx0 -= fw;
-            if (ui.Named(Loc.F("Show {0}", lbl)).Button("yard.filter." + id, new UiRect(fx0, y, fw, rowH), lbl, small, rowH / 2f, true, _yardFilter == i ? new(Theme.Accent) : null))
+            if (ui.Named(Loc.F("Show {0}", lbl)).Button("yard.filter." + id, new UiRect(fx0, y, fw, rowH), lbl, small, rowH / 2f, true, _yardFilter == i ? Theme.Accent : null))
             { _yardFilter = i; _yardList.Reset(); }
             fx0 -= 6 * s;
         }
@@ -265,7 +265,7 @@ internal sealed partial class FleetPanel : IFullPanel
         float licW = InfoFold.Width(ui, small, Loc.T("Licence"));
         float bx = r.Right - pad - buyW;
         if (ui.Named(Loc.F("{0} {1} for {2:N0} Cr", buyLabel, o.Name, o.Price)).
-            Button("yard.buy." + o.HullId, new(bx, top, buyW, row), priceLabel, small, 5 * s, online.Credits >= o.Price && o.StandingOk, new(Theme.Accent)))
+            Button("yard.buy." + o.HullId, new(bx, top, buyW, row), priceLabel, small, 5 * s, online.Credits >= o.Price && o.StandingOk, Theme.Accent))
             Act(online, online.BuyShip(o.HullId, ""), "buy");
         bx -= 6 * s + infoW;
         if (_yardFolds.Press(ui, small, "yard.more." + o.HullId, moreKey, new(bx, top, infoW, row), Loc.T("More"), Loc.F("More for {0}: pattern, compare, skins", o.Name), null))

@@ -116,7 +116,7 @@ public sealed record ColonyRules
 	/// <summary>Design's three terraforming stages, indexed by the stage's ordinal (<see cref="StageOf(TerraformStage)"/> reads the matching row).</summary>
 	public IReadOnlyList<StageSpec> Stages { get; init; } = new[]
 	{
-		new StageSpec(TerraformStage.PreColonized, "Seed", 12, 0, 0.1,
+		new StageSpec(TerraformStage.None, "Seed", 12, 0, 0.1,
 			new (string, double)[] { (ControlMast, 1) },
 			new (string, double)[]
 			{
@@ -142,7 +142,7 @@ public sealed record ColonyRules
 	public StageSpec StageOf(TerraformStage s) => Stages[(int)s - 1];
 
 	/// <summary>A body size's two multipliers; Medium is 1 on both.</summary>
-	public static (double, double) SizeMult(WorldSize s) => s switch
+	public static (double per, double days) SizeMult(WorldSize s) => s switch
 	{
 		WorldSize.Small => (0.6, 0.8),
 		WorldSize.Large => (1.6, 1.3),
@@ -267,7 +267,7 @@ public sealed record ColonyRules
 	public static MarketClass? MarketClassOf(ColonyTier tier) => tier switch
 	{
 		ColonyTier.Outpost => MarketClass.Outpost,
-		ColonyTier.Settlement => MarketClass.Settlement,
+		ColonyTier.Settlement => MarketClass.Outpost,
 		ColonyTier.Colony => MarketClass.Colony,
 		_ => null,
 	};
