@@ -21,12 +21,12 @@ public static class VolumeBuilder
     public static IReadOnlyList<SocketDef> Apply(IReadOnlyList<SocketDef> template)
     {
         bool Tradeable(SocketDef s) => s.Accepts.Count > 0 && s.Accepts[0].Kind
-            is not (ModuleKind.Propulsion or ModuleKind.Power or ModuleKind.Reactor);
+            is not ModuleKind.Engine;
         var spare = template.Select((s, i) => (Socket: s, Index: i)).Where(x => Tradeable(x.Socket)).ToArray();
         if (spare.Length == 0) return template;
         var largest = spare.Max(x => x.Socket.Accepts.Max(a => a.Size));
         var outp = template.ToList();
-        if (largest > ModuleSize.S0)
+        if (largest > ModuleSize.S)
         {
             // Drive tank: the last of the largest sockets, one size down.
             var (s, i) = spare.Last(x => x.Socket.Accepts.Max(a => a.Size) == largest);

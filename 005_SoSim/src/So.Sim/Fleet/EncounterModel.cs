@@ -108,7 +108,7 @@ public static class EncounterModel
             var heading = FixedAngle.HeadingOf(setup.Direction.X, setup.Direction.Y);
             _cruise = cruise;
             _w = new(setup.Origin, setup.Direction * setup.WorkerSpeed, heading, setup.WorkerCargo);
-            _p = new(setup.Origin - setup.Direction * setup.Gap, setup.Direction * setup.PirateSpeed, heading);
+            _p = new(setup.Origin - setup.Direction * setup.Gap, setup.Direction * setup.PirateSpeed, heading, 0);
             _wp = default;
             _wd = setup.WorkerStart;
             _pd = setup.PirateStart;
@@ -225,7 +225,7 @@ public static class EncounterModel
                 {
                     // The press alternates every tick, so docking always sees a fresh press.
                     _press = !_press;
-                    w = new(Press: _press);
+                    w = new(false, 0, false, Interact: _press);
                 }
                 else
                     // Head for a point inside the safe body, 0.4 of its radius from its centre.

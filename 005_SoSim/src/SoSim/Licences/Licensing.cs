@@ -113,7 +113,7 @@ public static class Licensing
     public static double ForeignRecordShare(string pilotOrigin, HullDef hull, StandingLevel standingWithHullOrigin)
     {
         var origin = HullOrigin(hull);
-        return hull.Tier <= 0 || origin == pilotOrigin || standingWithHullOrigin >= StandingLevel.Registered
+        return hull.Tier <= 0 || origin == pilotOrigin || standingWithHullOrigin >= StandingLevel.Trusted
             ? 1d : 0.8;
     }
 
@@ -220,14 +220,14 @@ public static class Licensing
     public static StandingLevel? TierStanding(int tier) => tier switch
     {
         <= 1 => null,
-        2 => StandingLevel.Registered,       // destroyer
-        3 => StandingLevel.ServiceHistory,   // cruiser
-        4 => StandingLevel.Rated,            // carrier
-        _ => StandingLevel.Academic,         // frigate
+        2 => StandingLevel.Trusted,       // destroyer
+        3 => StandingLevel.Bonded,   // cruiser
+        4 => StandingLevel.Sworn,            // carrier
+        _ => StandingLevel.Known,         // frigate
     };
 
     /// <summary>The level a given tier's hull asks when bought.</summary>
-    public static StandingLevel BuyLevel(int tier) => TierStanding(tier) ?? StandingLevel.Notable;
+    public static StandingLevel BuyLevel(int tier) => TierStanding(tier) ?? StandingLevel.Listed;
 
     /// <summary>docs/47 L131's chain on the watchline cadence (L129): once the pilot stands at the
     /// frigate's level or above, the service that told the department is the office that
@@ -252,7 +252,7 @@ public static class Licensing
         var offered = training.T4FirstFlown(faction);
         var capitalLine = storyLinesOn && StoryLines.HasWatchline(faction);
         if (!capitalLine && !training.HasGrantedPapers(faction, 5) && offered > 0
-            && standing.LevelOf(faction) >= StandingLevel.Academic
+            && standing.LevelOf(faction) >= StandingLevel.Known
             && standing.Primary == faction
             && seconds - offered >= (long)WatchlineFloor.TotalSeconds)
         {
@@ -272,7 +272,7 @@ public static class Licensing
 
         if (officeOffered > 0 && alliance is { } tie && !training.HasGrantedPapers(faction, 6)
             && standing.Primary == faction
-            && standing.LevelOf(faction) >= StandingLevel.Academic
+            && standing.LevelOf(faction) >= StandingLevel.Known
             && tie.ActiveMembers >= AllianceMinActive
             && seconds - Math.Max(officeOffered, tie.Joined.ToUnixTimeSeconds())
                >= (long)AllianceFloor.TotalSeconds)
@@ -303,7 +303,7 @@ public static class Licensing
         if (hull.Tier <= 0 || hull.IsCraft) return rows;            // docs/16 - EVA is no licence
 
         var cell = PilotingCell(hull.Tier);
-        rows.Add(new ReadyRow(ReadyRowKind.Cell, skills.LiveRank(cell) >= 1, cell, 1, HullFamily.None, hull.Tier));
+        rows.Add(new ReadyRow(ReadyRowKind.Piloting, skills.LiveRank(cell) >= 1, cell, 1, HullFamily.None, hull.Tier));
         rows.Add(new ReadyRow(ReadyRowKind.Training, training.Has(hull.Family, hull.Tier), "",
             0, hull.Family, hull.Tier, training.Xp(hull.Family, hull.Tier), HullTraining.Needed(hull.Tier)));
         if (RoleCells.TryGetValue(hull.ClassName, out var groups))
@@ -311,19 +311,19 @@ public static class Licensing
             {
                 var any = group.Any(cell => Meets(skills, cell.Skill, cell.Rank));
                 var shown = any ? group.First(cell => Meets(skills, cell.Skill, cell.Rank)) : group[0];
-                rows.Add(new ReadyRow(ReadyRowKind.RoleAny, any, shown.Skill, shown.Rank, HullFamily.None, hull.Tier));
+                rows.Add(new ReadyRow(ReadyRowKind.Skill, any, shown.Skill, shown.Rank, HullFamily.None, hull.Tier));
             }
 
         if (OtherSkill(hull.Tier) is var (skill, rank))
-            rows.Add(new ReadyRow(ReadyRowKind.Qualification, skills.LiveRank(skill) >= rank,
+            rows.Add(new ReadyRow(ReadyRowKind.OtherSkill, skills.LiveRank(skill) >= rank,
                 skill, rank, HullFamily.None, hull.Tier));
         if (hull.Tier >= 2)
             rows.Add(new ReadyRow(ReadyRowKind.Papers, PapersHeld(hull, training, standing),
                 "", 0, HullFamily.None, hull.Tier, 0, 0, hull.Faction));
         if (language != null && HullPeople(hull) is var people && people != language.PilotOrigin
             && language.BandIn(people) is { } band)
-            rows.Add(new ReadyRow(ReadyRowKind.Language, band >= LanguageBand.Communicable,
-                people, 0, HullFamily.None, hull.Tier, (long)band, (long)LanguageBand.Communicable));
+            rows.Add(new ReadyRow(ReadyRowKind.Language, band >= LanguageBand.Working,
+                people, 0, HullFamily.None, hull.Tier, (long)band, (long)LanguageBand.Working));
         return rows;
     }
 
@@ -356,7 +356,7 @@ public static class Licensing
     {
         foreach (var row in ReadyToFly(target, skills, training, standing))
         {
-            if (row.Met || row.Kind is not (ReadyRowKind.Cell or ReadyRowKind.RoleAny or ReadyRowKind.Qualification)) continue;
+            if (row.Met || row.Kind is not (ReadyRowKind.Piloting or ReadyRowKind.Skill or ReadyRowKind.OtherSkill)) continue;
             var def = skills.Catalog.Find(row.Skill);
             if (def is { Live: true } && skills.Rank(row.Skill) < Math.Min(row.Rank, def.MaxRank))
                 return (row.Skill, Math.Min(row.Rank, def.MaxRank));
