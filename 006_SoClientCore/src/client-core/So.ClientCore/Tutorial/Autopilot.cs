@@ -51,9 +51,9 @@ public static class Autopilot
         // ── The hand: what to hold this poll, and what to have targeted.
         (ShipInput, uint) decision = wait.Kind switch
         {
-            "speed_above" => (new(Thrust: true), drft),
-            "turned" => (new(Steer: 1), drft),
-            "speed_below" => (new(Brake: true), drft),
+            "speed_above" => (ShipInput.None with { Thrust = true }, drft),
+            "turned" => (ShipInput.None with { Turn = 1 }, drft),
+            "speed_below" => (ShipInput.None with { Brake = true }, drft),
 
             // Close on the named ship or place, no faster than 200 (or the
             // step's speed limit).
@@ -65,10 +65,10 @@ public static class Autopilot
 
             // Targeting steps only set the target; firing steps add the trigger.
             "targeted" => (ShipInput.None, tid),
-            "target_shield_below" or "target_disabled" => (new(Fire: true), tid),
+            "target_shield_below" or "target_disabled" => (ShipInput.None with { Fire = true }, tid),
             "driver_hits" or "own_shield_below" => (Face(player, hull, tracked ?? player.Position) with { Fire = true }, tid),
             "docked" => (Dock(r, player, pulse), drft),
-            "launched" => (new(Dock: docked && pulse), drft),
+            "launched" => (ShipInput.None with { Interact = docked && pulse }, drft),
             "targeted_rock" => (ShipInput.None, r.NearestRock(wait.Target is null ? null : new RockDef(0, 0, 0, wait.Target).OreType)?.Id ?? 0u),
             "jump_clear" => (Steer(player, hull, r.Marker ?? player.Position + player.Forward * 5000, 300), drft),
 
@@ -83,14 +83,14 @@ public static class Autopilot
             // within 120 of its surface, then brake there.
             "ore_mined" => (rock is { } r3 && MiningLaser.SurfaceDistance(r.World.GetFit(r.Player).MiningLasers[0].Mount.At(player), r3) > 120
                 ? Steer(player, hull, r3.Position, 100) with { Mine = true }
-                : new(Brake: player.Speed > 2, Mine: true), drft),
+                : ShipInput.None with { Brake = player.Speed > 2, Mine = true }, drft),
 
             // ── Escort and boarding steps: hold station beside the tracked ship.
             "alongside" or "boarded" or "board_resolved" => (Alongside(player, hull, tracked ?? player.Position), tid),
 
             // ── Escort command: fly to the marker and hold there.
             "escort_formed" => (r.Marker is { } fm && (fm - player.Position).Length > 200
-                ? Steer(player, hull, fm, 70) : new(Brake: player.Speed > 2), drft),
+                ? Steer(player, hull, fm, 70) : ShipInput.None with { Brake = player.Speed > 2 }, drft),
 
             _ => (ShipInput.None, drft),
         };
@@ -205,7 +205,7 @@ public static class Autopilot
             "attack_declared" => new("attack", null, true),
             "claimed" => new("claim", null, true),
             "colony_supplied" => new("supply", c.Target, true),
-            "colony_stage" when r.Colony is { Stage: TerraformStage.Barren } => new("terraform", null, true),
+            "colony_stage" when r.Colony is { Stage: TerraformStage.None } => new("terraform", null, true),
             "colony_settled" => new("settle", null, true),
             "colony_trade" => new("trade", null, true),
             _ => null,
@@ -248,8 +248,8 @@ public static class Autopilot
         if (r.World.Bodies.Count > 0 && (me.Position - body.Position).Length > body.Radius * 0.8)
             return Steer(me, hull, body.Position, 25);
         if (me.Speed > 5)
-            return new(Brake: true);
-        return new(Dock: pulse);
+            return ShipInput.None with { Brake = true };
+        return ShipInput.None with { Interact = pulse };
     }
 
     private static Vec2 Away(Vec2 from, Vec2 threat)
@@ -269,7 +269,7 @@ public static class Autopilot
         var range = (at - me.Position).Length;
         if (range > 30)
             return Steer(me, hull, at, Math.Clamp(range / 3.0, 4, 80));
-        return new(Brake: me.Speed > 2);
+        return ShipInput.None with { Brake = me.Speed > 2 };
     }
 
     /// <summary>Turn onto the heading of a goal.</summary>
@@ -279,7 +279,7 @@ public static class Autopilot
         var heading = FixedAngle.HeadingOf(delta.X, delta.Y);
         int headError = FixedAngle.Delta(me.Heading, heading);
         int step = FlightModel.TurnToward(me, hull, me.Heading + headError, FixedAngle.FromDegrees(3));
-        return new(Steer: step);
+        return ShipInput.None with { Turn = step };
     }
 
     internal static ShipInput Steer(ShipState me, HullStats hull, Vec2 goal, double maxSpeed)
@@ -291,6 +291,6 @@ public static class Autopilot
         int headError = FixedAngle.Delta(me.Heading, heading);
         int step = FlightModel.TurnToward(me, hull, heading, FixedAngle.FromDegrees(4));
         bool burn = Math.Abs(headError) < FixedAngle.FromDegrees(25) && desired.Length > 5;
-        return new(Thrust: burn, Steer: step);
+        return ShipInput.None with { Thrust = burn, Turn = step };
     }
 }
