@@ -1,0 +1,98 @@
+#if SO_CLIENTCORE
+using So.ClientCore.Tutorial;
+using So.Sim;
+using So.Sim.Flight;
+using So.Sim.World;
+
+namespace So.Tests.Tutorial;
+
+public class TutorialRunnerTests
+{
+    static readonly string Lessons = Path.Combine(AppContext.BaseDirectory, "assets", "tutorial", "lessons");
+
+    /// <summary>The autopilot at the keys until the lesson completes (or the tick budget runs out),
+    /// noting each step it passed through.</summary>
+    static List<int> Fly(TutorialRunner runner, int budget = 180 * 30)
+    {
+        var seen = new List<int> { runner.StepIndex };
+        for (var i = 0; i < budget && !runner.Completed; i++)
+        {
+            runner.Tick(Autopilot.Decide(runner));
+            if (runner.StepIndex != seen[^1]) seen.Add(runner.StepIndex);
+        }
+        return seen;
+    }
+
+    [Fact]
+    public void The_first_lesson_loads_and_the_autopilot_completes_it_step_by_step()
+    {
+        var lesson = Lesson.LoadAll(Lessons)[0];
+        var runner = new TutorialRunner(lesson);
+
+        var seen = Fly(runner);
+
+        Assert.Equal("look_and_fly", lesson.Id);
+        Assert.True(runner.Completed, $"stuck at step '{runner.Step.Id}'");
+        Assert.Equal(Enumerable.Range(0, lesson.Steps.Length), seen);
+    }
+
+    [Fact]
+    public void Rewinding_goes_back_to_the_step_where_the_ship_stood_and_the_lesson_completes_again()
+    {
+        var runner = new TutorialRunner(Lesson.LoadAll(Lessons)[0]);
+        Fly(runner);
+        var rewound = Array.FindIndex(runner.Lesson.Steps, s => s.Id == "relay");
+        runner.RewindToStep(rewound);
+        var at = runner.World.Get(runner.Player).Position;
+
+        Assert.False(runner.Completed);
+        Assert.Equal(rewound, runner.StepIndex);
+        Assert.True((at - runner.PositionOf("Halo Relay")!.Value).Length > TutorialRunner.NearReach);
+
+        var seen = Fly(runner);
+
+        Assert.True(runner.Completed, $"stuck at step '{runner.Step.Id}'");
+        Assert.Equal(Enumerable.Range(rewound, runner.Lesson.Steps.Length - rewound), seen);
+    }
+
+    [Fact]
+    public void A_step_whose_condition_does_not_hold_keeps_the_runner_on_it()
+    {
+        var runner = new TutorialRunner(Lesson.LoadAll(Lessons)[0]);
+
+        // Nothing pressed: the ship never reaches the speed the first step asks for.
+        for (var i = 0; i < 300; i++) runner.Tick(new TutorialInput(ShipInput.None, 0));
+        Assert.Equal(0, runner.StepIndex);
+
+        // Paused, even the right keys do not move the lesson on.
+        runner.Paused = true;
+        for (var i = 0; i < 300; i++) runner.Tick(Autopilot.Decide(runner));
+        Assert.Equal(0, runner.StepIndex);
+        Assert.False(runner.Completed);
+    }
+
+    [Fact]
+    public void OriginLessons_moves_a_lesson_to_another_origins_system()
+    {
+        var lesson = Lesson.LoadAll(Lessons).Single(l => l.System == "Sol");
+        var framing = OriginFraming.Load(OriginFraming.FolderFor(Lessons), "organic")!;
+        // The launch zone as Sol alone, Earth on its ring; the origin regions grow beyond it.
+        var sol = new StarSystem(Galaxy.SolId, "Sol", Vec2.Zero, StarClass.G, Archetype.Home, 30000, 4000, 0, 1, "sol",
+            [new SystemBody(3, "Earth", BodyKind.Planet, PlanetClass.Garden, new Vec2(0, 7000), 640, true)], [], [], "home", true);
+        var galaxy = new Galaxy(Galaxy.LaunchSeed, [sol], []);
+        Vec2 BodyAt(string system, string body) =>
+            OriginLessons.SystemNamed(galaxy, system)!.SimBodies().First(b => b.Name == body).Position;
+
+        var adapted = OriginLessons.Adapt(lesson, framing.World, galaxy);
+
+        Assert.Equal("Tidepool", adapted.System);
+        Assert.Equal("Tidepool", adapted.Steps[0].Wait.Target);
+        Assert.Equal("Tidepool", adapted.Steps[0].Marker!.Target);
+        Assert.Equal("Fly to Tidepool.", adapted.Steps[0].Say);
+        var moved = BodyAt("Tidepool", "Tidepool") - BodyAt("Sol", "Earth");
+        Assert.Equal(lesson.Start!.X + moved.X, adapted.Start!.X, 6);
+        Assert.Equal(lesson.Start.Y + moved.Y, adapted.Start.Y, 6);
+        Assert.Same(lesson, OriginLessons.Adapt(lesson, framing.World with { Systems = new() }, galaxy));
+    }
+}
+#endif
