@@ -5,11 +5,15 @@ using So.Sim.Combat;
 using So.Sim.Economy;
 using So.Sim.Fitting;
 using So.Sim.Flight;
+using So.Sim.Loss;
 using So.Sim.Mining;
 using So.Sim.World;
 using BodyKind = So.Sim.World.BodyKind;
 
 namespace So.ClientCore.Tutorial;
+
+/// <summary>How a line of the territory card is shown.</summary>
+public enum CardTone { Plain, Dim, Good, Warning }
 
 /// <summary>
 /// Runs one lesson on a world of its own (as <see cref="OfflineRange"/> does): the sector tick,
@@ -98,6 +102,18 @@ public sealed class TutorialRunner
     public FleetView? FleetView() => null;
     public IEnumerable<uint> Owned => Enumerable.Empty<uint>();
     public CommandReceipt? FleetReceipt => null;
+    public MarketView? MarketView() => null;
+    public TradeResult? LastTrade => null;
+    public ReasonCode LastRefusal => ReasonCode.None;
+    public FitError LastFitError => FitError.None;
+    public CraftingView? CraftingView() => null;
+    public ReasonCode LastCraftRefusal => ReasonCode.None;
+    public BoardOutcome? LastBoarding => null;
+    public BoardingCard? BoardCard(uint target) => null;
+    public double? JumpPausedAt => null;
+    public So.Assistant.Plan? LastAssistant => null;
+    public IReadOnlyList<(string, CardTone)> ColonyLines() => [];
+    public IReadOnlyList<(string, TutorialColonyCommand, bool)> ColonyActions() => [];
 
     public bool HasAsteroids => World.Asteroids.Count > 0;
     public bool HasDrones => _drones.Count > 0;
