@@ -40,19 +40,23 @@ public class TutorialRunnerTests
     public void Rewinding_goes_back_to_the_step_where_the_ship_stood_and_the_lesson_completes_again()
     {
         var runner = new TutorialRunner(Lesson.LoadAll(Lessons)[0]);
-        Fly(runner);
         var rewound = Array.FindIndex(runner.Lesson.Steps, s => s.Id == "relay");
+        while (runner.StepIndex < rewound) runner.Tick(Autopilot.Decide(runner));
+        var stood = runner.World.Get(runner.Player).Position;
+        Fly(runner);
+
         runner.RewindToStep(rewound);
-        var at = runner.World.Get(runner.Player).Position;
 
         Assert.False(runner.Completed);
         Assert.Equal(rewound, runner.StepIndex);
-        Assert.True((at - runner.PositionOf("Halo Relay")!.Value).Length > TutorialRunner.NearReach);
-
+        Assert.Equal(stood, runner.World.Get(runner.Player).Position);
         var seen = Fly(runner);
-
         Assert.True(runner.Completed, $"stuck at step '{runner.Step.Id}'");
         Assert.Equal(Enumerable.Range(rewound, runner.Lesson.Steps.Length - rewound), seen);
+
+        // Rewound twice over, the step still begins where the ship first stood at it.
+        runner.RewindToStep(rewound);
+        Assert.Equal(stood, runner.World.Get(runner.Player).Position);
     }
 
     [Fact]

@@ -191,8 +191,8 @@ public sealed class TutorialRunner
         World.Reset(Player, at);
         World.SetOre(Player, ore);
         World.SetCargo(Player, at.CargoMass);
-        _stepStarts.Add(at);
-        _stepOre.Add(ore);
+        _stepStarts[index] = at;
+        _stepOre[index] = ore;
     }
 
     private void Build(int step)
