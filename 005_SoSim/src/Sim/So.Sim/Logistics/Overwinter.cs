@@ -330,7 +330,7 @@ public static class Overwinter
     private static readonly StepRules Winter = new StepRules(false, 0, false, 0, 0, 0, false, 20160, true);
 
     public static readonly StoryLineDef Line = new StoryLineDef(LineId, "Overwinter", "independent",
-        StoryWho.Independent, 3, StandingLevel.Neutral, false, TimeSpan.Zero,
+        StoryWho.Independent, 3, StandingLevel.Listed, false, TimeSpan.Zero,
         new[]
         {
             new StoryStepDef(FirstRun, "", "First Run",
@@ -407,7 +407,7 @@ public static class Overwinter
             new StoryStepDef(Generator, "", "Walk the Line",
                 "The generator at {outpost} has stopped. The fault is out on the line, inside the dead air. Hold your " +
                 "lamps on the crew for three minutes: no shields back, no jump, half your guns. Or send them out alone.",
-                StoryVerb.Endure, DeadAir, LineSeconds, 12, Pay(12, 3), null, null, "null_zone", Winter, null, null, null, null)
+                StoryVerb.Survive, DeadAir, LineSeconds, 12, Pay(12, 3), null, null, "null_zone", Winter, null, null, null, null)
             {
                 Alts =
                 [
@@ -445,7 +445,7 @@ public static class Overwinter
             new StoryStepDef(Whisper, "", "Go After Them",
                 "The dead air whispers in the dome now. Tonight {listener} said 'they are asking for me by name' and " +
                 "walked out of the airlock. Go in after them, calling. Or watch, and keep your name to yourself.",
-                StoryVerb.Endure, DeadAir, RescueSeconds, 10, Pay(10, 3), null, null, "null_zone", Winter, null, null, null, null)
+                StoryVerb.Survive, DeadAir, RescueSeconds, 10, Pay(10, 3), null, null, "null_zone", Winter, null, null, null, null)
             {
                 Alts =
                 [
@@ -504,7 +504,7 @@ public static class Overwinter
         null, false, true, StoryRoad.None, 0, null, default, false);
 
     public static readonly StoryLineDef WatchLine = new StoryLineDef(WatchLineId, "Overwinter: the Long Dark", "independent",
-        StoryWho.Independent, 3, StandingLevel.Neutral, false, TimeSpan.Zero,
+        StoryWho.Independent, 3, StandingLevel.Listed, false, TimeSpan.Zero,
         new[]
         {
             new StoryStepDef(1, "", "The Long Dark",
