@@ -1,0 +1,167 @@
+#if SO_CLIENTCORE
+using System.Diagnostics;
+using System.Net;
+using System.Text;
+using So.ClientCore;
+using So.Contracts;
+using So.Link;
+using So.Sim;
+using So.Sim.Flight;
+using So.Sim.Net;
+using So.Sim.World;
+using So.Stub.Server;
+using So.Stub.Sso;
+
+namespace So.Tests.Server;
+
+/// <summary>
+/// The game client's own networking against the game server's stand-in on loopback: connecting, the first
+/// snapshots, flying, chat and jumps, and the refusals.
+/// </summary>
+public sealed class GameServerStubTests : IDisposable
+{
+    const string DevToken = "dev-token-for-tests";
+    const string Invite = "INVITE-7";
+    static readonly byte[] SsoKey = Encoding.UTF8.GetBytes("sign-in key for tests");
+
+    readonly GameServerStub _server = new(ssoKey: SsoKey, devToken: DevToken, invites: [Invite]);
+    readonly List<GameClient> _clients = [];
+
+    public void Dispose()
+    {
+        foreach (var client in _clients) client.Dispose();
+        _server.Dispose();
+    }
+
+    GameClient Join(string token = DevToken, string? pilotName = "Test Pilot", string? inviteCode = null, LinkPublicKey? linkKey = null)
+    {
+        var client = new GameClient("127.0.0.1", _server.Port, token, pilotName: pilotName, inviteCode: inviteCode, linkKey: linkKey);
+        _clients.Add(client);
+        return client;
+    }
+
+    /// <summary>Runs the clients' frames as the game's loop does until <paramref name="done"/> holds.</summary>
+    static void Play(GameClient[] clients, Func<bool> done, Func<GameClient, ShipInput>? input = null, double seconds = 10)
+    {
+        var clock = Stopwatch.StartNew();
+        double last = 0;
+        while (!done() && clock.Elapsed.TotalSeconds < seconds)
+        {
+            Thread.Sleep(5);
+            double now = clock.Elapsed.TotalSeconds;
+            foreach (var client in clients) client.Update(now - last, input?.Invoke(client) ?? ShipInput.None);
+            last = now;
+        }
+        Assert.True(done(), "timed out");
+    }
+
+    static void Flying(params GameClient[] clients) => Play(clients, () => clients.All(c => c.InSession));
+
+    [Fact]
+    public void A_client_is_welcomed_into_a_system_of_its_galaxy()
+    {
+        var client = Join();
+        Play([client], () => client.Welcome != null && client.SectorName.Length > 0);
+
+        Assert.Null(client.DisconnectReason);
+        Assert.Equal(30, client.Welcome.TickRate);
+        Assert.NotEqual(0u, client.Welcome.YourShipId);
+        Assert.Equal(Galaxy.SolId, client.SystemId);
+        Assert.Equal(client.Galaxy.Find(Galaxy.SolId)!.Name, client.SectorName);
+    }
+
+    [Fact]
+    public void The_first_snapshot_has_its_ship_flying_at_the_spawn()
+    {
+        var client = Join();
+        Flying(client);
+
+        Assert.True(client.LastSnapshotTick > 0);
+        Assert.InRange((client.Predicted.Position - Galaxy.SolSpawn).Length, 0, 400);
+        Assert.Equal(ShipFlags.None, client.OwnFlags & (ShipFlags.Docked | ShipFlags.Destroyed | ShipFlags.Disabled));
+        Assert.True(client.OwnDefenses.Hull > 0);
+    }
+
+    [Fact]
+    public void Thrust_moves_the_ship_in_the_snapshots_another_pilot_sees()
+    {
+        var pilot = Join();
+        var watcher = Join(pilotName: "Watcher");
+        Flying(pilot, watcher);
+        uint id = pilot.Welcome.YourShipId;
+        Play([pilot, watcher], () => watcher.Remotes.Any(r => r.Id == id));
+        var before = watcher.Remotes.First(r => r.Id == id).Present.Position;
+
+        Play([pilot, watcher], () => (watcher.Remotes.First(r => r.Id == id).Present.Position - before).Length > 20,
+            c => c == pilot ? new ShipInput(Thrust: true, Turn: 0, Brake: false) : ShipInput.None);
+        Assert.True((pilot.Predicted.Position - before).Length > 20);
+    }
+
+    [Fact]
+    public void Chat_lines_and_jump_requests_are_answered()
+    {
+        var client = Join();
+        Flying(client);
+        Assert.Equal(GameClient.ChatSendResult.Sent, client.SendChat("hello out there"));
+        Play([client], () => client.ChatReceived > 0);
+        var line = client.ChatHistory[^1];
+        Assert.Equal(("Test Pilot", "hello out there"), (line.Sender, line.Text));
+        Assert.Equal(0, client.ChatRefusals);
+
+        uint next = client.Galaxy.JumpNeighbours(Galaxy.SolId)[0];
+        client.RequestJump(next);
+        Play([client], () => client.Jump != null);
+        Assert.Equal((JumpState.Charging, next), (client.Jump!.State, client.Jump.DestinationSystemId));
+        Assert.True(client.Jump.DepartTick > client.LastSnapshotTick);
+
+        uint far = client.Galaxy.Systems.Select(s => s.Id).First(s => s != Galaxy.SolId && !client.Galaxy.JumpLinked(Galaxy.SolId, s));
+        client.RequestJump(far);
+        Play([client], () => client.Jump!.State == JumpState.Refused);
+        Assert.Equal((JumpRefusal.NoLane, far), (client.Jump!.Refusal, client.Jump.DestinationSystemId));
+    }
+
+    [Fact]
+    public void A_refused_token_surfaces_as_the_disconnect_reason()
+    {
+        var client = Join(token: "not a token");
+        Play([client], () => client.DisconnectReason != null);
+
+        Assert.Contains("account_required", client.DisconnectReason);
+        Assert.Null(client.Welcome);
+    }
+
+    [Fact]
+    public async Task A_signed_in_token_and_an_invite_code_are_let_in()
+    {
+        using var sso = new SsoStub(key: SsoKey);
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var account = new PlatformAccount(sso.Base, new MemoryVault());
+        Task<HttpStatusCode>? browser = null;
+        string token = (await account.ConnectTokenAsync(url => browser = SsoStub.FollowAsync(url, deadline.Token), deadline.Token))!;
+
+        var signedIn = Join(token: token, pilotName: null);
+        var invited = Join(token: "", pilotName: null, inviteCode: Invite);
+        Play([signedIn, invited], () => signedIn.Welcome != null && invited.Welcome != null);
+        Assert.Equal(HttpStatusCode.OK, await browser!);
+    }
+
+    [Fact]
+    public void A_client_holding_another_link_key_does_not_connect()
+    {
+        using var stranger = LinkKeyPair.Generate();
+        var client = Join(linkKey: stranger.Public);
+        Play([client], () => client.DisconnectReason != null, seconds: 15);
+
+        Assert.Null(client.Welcome);
+        Assert.DoesNotContain("account_required", client.DisconnectReason);
+    }
+
+    sealed class MemoryVault : ITokenVault
+    {
+        PlatformTokens? _tokens;
+        public PlatformTokens? Load() => _tokens;
+        public void Save(PlatformTokens tokens) => _tokens = tokens;
+        public void Clear() => _tokens = null;
+    }
+}
+#endif
