@@ -196,8 +196,9 @@ public sealed class GameServerStub : IDisposable
                 return;
         }
         if (!p.Welcomed) return;
-        // Every command names itself, and hears back that it was taken.
-        if (message.GetType().GetProperty("CommandId")?.GetValue(message) is Guid id && id != Guid.Empty)
+        // Every command names itself and hears back that it was taken; a chat line's answer is the
+        // line itself (the client files any receipt for one as a refusal).
+        if (message is not ChatSay && message.GetType().GetProperty("CommandId")?.GetValue(message) is Guid id && id != Guid.Empty)
             Send(p, new CommandReceipt { CommandId = id, Accepted = true });
         switch (message)
         {
