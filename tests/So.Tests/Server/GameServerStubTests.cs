@@ -92,9 +92,11 @@ public sealed class GameServerStubTests : IDisposable
         Play([pilot, watcher], () => watcher.Remotes.Any(r => r.Id == id));
         var before = watcher.Remotes.First(r => r.Id == id).Present.Position;
 
-        Play([pilot, watcher], () => (watcher.Remotes.First(r => r.Id == id).Present.Position - before).Length > 20,
+        // Heading zero: the nose, and the thrust, point along +Y.
+        RemoteView Seen() => watcher.Remotes.First(r => r.Id == id);
+        Play([pilot, watcher], () => Seen().LastInput.Thrust && Seen().Present.Position.Y - before.Y > 20,
             c => c == pilot ? new ShipInput(Thrust: true, Turn: 0, Brake: false) : ShipInput.None);
-        Assert.True((pilot.Predicted.Position - before).Length > 20);
+        Assert.True(pilot.Predicted.Position.Y - before.Y > 20);
     }
 
     [Fact]
