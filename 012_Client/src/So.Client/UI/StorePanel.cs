@@ -113,7 +113,7 @@ internal sealed class StorePanel : IFullPanel
         var head = PanelChrome.Begin(ui, section, title, body,
             Loc.T("Store"), "store", pad);
         if (head.Closed) Close();
-        PanelChrome.Hint(ui, ref head, small, GameAction.OpenStore);
+        PanelChrome.Hint(ui, ref head, small);
 
         float x = section.X + pad;
         float y = head.Below + 2f * u;
@@ -341,7 +341,7 @@ internal sealed class StorePanel : IFullPanel
             case StoreOrderStatus.Held:
                 if (own.Provider == CreditProvider)
                 {
-                    status = online.Balance is { } credit
+                    status = online.StoreCatalogue is { BalanceCents: >= 0 and var credit }
                         ? Loc.F("Held for you until {0}. Pay {1} from your balance ({2} available).",
                             Local(own.ExpiresMs), Price(own.PriceCents, own.Currency), Price(credit, "USD"))
                         : Loc.F("Held for you until {0}. Pay {1} from your Something Online balance.",
@@ -370,7 +370,7 @@ internal sealed class StorePanel : IFullPanel
                 break;
             case StoreOrderStatus.Paid:
                 status = Loc.F("Yours on every character. Every {0} you own can wear it.", selected.HullType);
-                if (selected.Slot != ModuleSlots.Bundle
+                if (selected.Slot != StoreSlots.Bundle
                     && online.WornOn(selected.HullType, selected.Slot)?.ItemId != selected.ItemId
                     && ui.Button("store.wear", approveRect, Loc.T("Wear it now"), body, 6f * u, edge: Theme.Accent))
                     Send(online.ApplySkin(selected.HullType, selected.ItemId, selected.Slot));
@@ -379,7 +379,7 @@ internal sealed class StorePanel : IFullPanel
                 status = own?.Status switch
                 {
                     StoreOrderStatus.Failed when own.Provider == CreditProvider
-                        && online.Balance is { } balance && balance < own.PriceCents
+                        && online.StoreCatalogue is { BalanceCents: >= 0 and var balance } && balance < own.PriceCents
                         => Loc.T("Not enough balance. Add balance on somethingonline.com, then buy it again."),
                     StoreOrderStatus.Failed when own.Provider == CreditProvider
                         => Loc.T("The payment did not go through. Nothing was taken from your balance; try again."),
@@ -402,7 +402,7 @@ internal sealed class StorePanel : IFullPanel
                     selected.Owned ? Loc.T("Owned") : StoreFilters.SoldToOther(selected, taken) ? Loc.T("Sold") : Loc.F("Buy {0}", Price(selected.PriceCents, selected.Currency)),
                     body, 6f * u, enabled: canBuy, edge: canBuy ? Theme.Accent : null))
                 { _order = Guid.Empty; Send(online.Checkout(selected.ItemId)); }
-                if (selected.Owned && selected.Slot != ModuleSlots.Bundle
+                if (selected.Owned && selected.Slot != StoreSlots.Bundle
                     && online.WornOn(selected.HullType, selected.Slot)?.ItemId
                         != selected.ItemId
                     && ui.Button("store.wear", cancelRect, Loc.T("Wear it"), body, 6f * u))
