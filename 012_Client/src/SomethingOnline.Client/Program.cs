@@ -171,7 +171,7 @@ public static partial class Program
         {
             ScanOffer offer = Has("--complete") ? ScanOffer.Complete
                 : Has("--again") ? ScanOffer.Again
-                : ScanOffer.Fresh;
+                : ScanOffer.Scan;
             bool scanned = Has("--scanned") || Has("--complete") || Has("--again");
             return ScanGallery.Run(renderer, uiRenderer, bold, text, small, scanned, galleryOut, offer, Has("--with-cargo"));
         }
@@ -387,7 +387,7 @@ public static partial class Program
     private static uint NextTarget(GameClient online)
     {
         List<uint> order = online.Remotes
-            .Where(r => (r.Combat.Flags & CombatFlags.Destroyed) == 0)
+            .Where(r => (r.Combat.Flags & ShipFlags.Destroyed) == 0)
             .OrderBy(r => (r.Present.Position - online.Predicted.Position).Length)
             .ThenBy(r => r.Id)
             .Select(r => r.Id)
