@@ -466,11 +466,11 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     }
 
     private PilotState ServerPilot(Snapshot s) => s.OwnDockedBody == 0
-        ? new PilotState(0, (s.OwnFlags & ShipFlags.SpinAssisted) != 0, default, 0, false)
+        ? new PilotState(0, (s.OwnFlags & ShipFlags.LastInteract) != 0, default, 0, false)
         : _pilot.DockedBody == s.OwnDockedBody
-        ? new PilotState(s.OwnDockedBody, (s.OwnFlags & ShipFlags.SpinAssisted) != 0,
+        ? new PilotState(s.OwnDockedBody, (s.OwnFlags & ShipFlags.LastInteract) != 0,
             _pilot.Landing, _pilot.ClampUntil, _pilot.LaunchQueued)
-        : new PilotState(s.OwnDockedBody, (s.OwnFlags & ShipFlags.SpinAssisted) != 0, default, 0, false);
+        : new PilotState(s.OwnDockedBody, (s.OwnFlags & ShipFlags.LastInteract) != 0, default, 0, false);
 
     /// <summary>Puts the clock back to what the authority's own clock says it is, without
     /// discarding the history a replay needs. Unlike `Resync`, this replaces the *timestamps*,

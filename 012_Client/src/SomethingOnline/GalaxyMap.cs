@@ -311,7 +311,7 @@ public sealed partial class GalaxyMap : IFullPanel
                 TerritoryField.FromTheme(p.YouControl ? FleetColour : p.Colour != 0 ? RealmColour(p.Colour) : TerritoryColour));
         if (civ != null)
         {
-            if (Holders.Of(civ.Name) is { Role: not (HolderRole.Empire or HolderRole.None) } pre)
+            if (Holders.Of(civ.Name) is { Role: not (HolderRole.Empire or HolderRole.Unclaimed) } pre)
                 return HolderOwner(pre.Name, pre);
             return new TerritoryOwner(CivKeyPrefix + civ.CivId, civ.Name.Length > 0 ? civ.Name : civ.Species,
                 TerritoryField.FromTheme(FlagColour(civ, 255)));
@@ -319,10 +319,10 @@ public sealed partial class GalaxyMap : IFullPanel
         string holder = Holders.At(g, id);
         HolderInfo? info = Holders.Of(holder);
         if (peopleBook != null && peopleBook != info?.Book
-            && info?.Role is null or HolderRole.None or HolderRole.IndependentHolder
+            && info?.Role is null or HolderRole.Unclaimed or HolderRole.IndependentHolder
             && Factions.Find(peopleBook) is { } people)
             return new TerritoryOwner("b:" + peopleBook, people.Name, TerritoryField.Hashed("b:" + peopleBook));
-        if (string.IsNullOrEmpty(holder) || info?.Role == HolderRole.None)
+        if (string.IsNullOrEmpty(holder) || info?.Role == HolderRole.Unclaimed)
             return default;
         return HolderOwner(holder, info);
     }

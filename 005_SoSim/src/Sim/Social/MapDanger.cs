@@ -42,7 +42,7 @@ public static class MapDanger
     {
         if (realm != null) return realm;
         var h = Holders.Of(Holders.At(g, system));
-        if (peopleBook != null && (h?.Role is null or HolderRole.None or HolderRole.Independent)
+        if (peopleBook != null && (h?.Role is null or HolderRole.Unclaimed or HolderRole.Independent)
             && !g.IsProtectedCore(system) && peopleBook(system) is { } book && Factions.Find(book) != null)
             return book;
         return h?.Book;

@@ -16,10 +16,4 @@ public enum HolderRole : byte
     Civ,
 
     // The names other callers give the same roles.
-    None = Unclaimed,
-    Home = Major,
-    Colony = Aligned,
-    Faction = Major,
-    Ai = Major,
-    Machine = Major,
 }

@@ -9,5 +9,4 @@ public enum PlanRing : byte
     B,
     C,
     /// <summary>Ring 0 as the sinkhole picks name it.</summary>
-    Sum = Open,
 }

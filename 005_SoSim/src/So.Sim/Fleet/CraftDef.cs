@@ -11,9 +11,6 @@ public enum CraftKind : byte
     Mining,
     Salvage,
     Probe,
-    Drone = Combat,
-    MiningDrone = Mining,
-    SalvageDrone = Salvage,
 }
 
 /// <summary>A craft class: the pilot's bought ship, a combat drone, or a work drone. Hull is the

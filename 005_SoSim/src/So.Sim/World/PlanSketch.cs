@@ -50,7 +50,7 @@ public static partial class PlanSketch
             {
                 if (plan.Band[id] < SinkholeMinBand || plan.Band[id] > SinkholeMaxBand)
                     continue;
-                if (plan.Ring[id] != PlanRing.Sum) continue;
+                if (plan.Ring[id] != PlanRing.Open) continue;
                 if (anchors.Contains(id)) continue;
                 var key = SplitMix.Mix(seed ^ 0x5349_4e4b_484f_4c45UL,
                     (ulong)origin, (ulong)id);
@@ -82,7 +82,7 @@ public static partial class PlanSketch
             for (var id = (int)o.FirstId; id < (int)o.FirstId + o.Systems; ++id)
             {
                 if (plan.Band[id] < lo || plan.Band[id] > hi) continue;
-                if (plan.Ring[id] != PlanRing.Sum) continue;
+                if (plan.Ring[id] != PlanRing.Open) continue;
                 if (anchors.Contains(id)) continue;
                 if (native.Contains((uint)id)) continue;
                 var key = SplitMix.Mix(seed ^ 0x5349_4e4b_3248_4f4cUL,

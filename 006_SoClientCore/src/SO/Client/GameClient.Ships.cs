@@ -178,7 +178,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         HazardResist? resist = hazard.IsNone ? null : hazard;
         (state, pilot) = Piloting.Step(state, pilot, input, Hull, DockBodies(), WellsAt(_fieldTick),
             null, _zones, _fieldTick, resist, Edge);
-        if ((OwnFlags & ShipFlags.Leader) != 0) state = SectorWorld.TowSpeed(state, OwnFit);
+        if ((OwnFlags & ShipFlags.Towing) != 0) state = SectorWorld.TowSpeed(state, OwnFit);
         if (pilot.Docked) return (state, pilot);
         if (_rocks.Count > 0)
             state = RockCollision.Resolve(from, state, OwnFit.Hull.Defenses.HitRadius, _rocks, out rockHit);
@@ -242,7 +242,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
     private ShipState ExtrapolateRemote(RemoteView view, ShipState state) =>
         // Wreckage holds velocity and spin frozen until the next snapshot arrives.
-        (view.Combat.Flags & ShipFlags.Wrecked) != 0 ? state with { Velocity = Vec2.Zero, Spin = 0 } :
+        (view.Combat.Flags & ShipFlags.Destroyed) != 0 ? state with { Velocity = Vec2.Zero, Spin = 0 } :
         Extrapolate(
             state,
             (view.Combat.Flags & (ShipFlags.Docked | ShipFlags.Helpless)) != 0
@@ -432,7 +432,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         _jumpHeld = 0;
         if (!fresh) return;
         NoteChain(status);
-        bool leading = (OwnFlags & ShipFlags.Leader) != 0;
+        bool leading = (OwnFlags & ShipFlags.Towing) != 0;
         _escortsPace = !leading && status.DepartTick - Tick >
             JumpEstimateTicks(status.Skipped) + 6;
     }

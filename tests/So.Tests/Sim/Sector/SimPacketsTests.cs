@@ -62,7 +62,7 @@ public class SimPacketsTests
         };
         var ore = OreHold.FromArray([5.5, 0, 0, 2.25]);
         return new Snapshot(tick, 2, 16, own, others, new Defenses(120.5, 80, 149.25, 0),
-            ShipFlags.Mining | ShipFlags.SpinAssisted, 16_777_300, shots, 0, ore,
+            ShipFlags.Mining | ShipFlags.LastInteract, 16_777_300, shots, 0, ore,
             [new AsteroidView(16_777_300, new Vec2(500, 600), 40, OreType.Copper, 900, 1200, SweepTier: 2)],
             [16_777_201], null);
     }

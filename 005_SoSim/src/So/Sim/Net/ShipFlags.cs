@@ -20,11 +20,8 @@ public enum ShipFlags : ushort {
     // Under an EMP lock-out.
     Jammed = 1 << 10,
     // The pilot's interact latch, as the client restores its pilot state from a snapshot.
-    SpinAssisted = LastInteract,
     // Can neither fly nor fight by itself: held or jammed.
     Helpless = Held | Jammed,
     // The towing ship leads what it tows and flies at tow speed.
-    Leader = Towing,
     // A wreck: what is left of a destroyed ship.
-    Wrecked = Destroyed,
 }

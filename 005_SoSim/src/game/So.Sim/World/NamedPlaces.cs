@@ -274,7 +274,7 @@ public static class NamedPlaces
         {
             taken.Add(galaxy.Locate(id).Value.Item1);
             var holder = Holders.Of(galaxy.LaunchFactionOf(id));
-            if (holder is { Role: HolderRole.Home or HolderRole.Colony } && holder.People is "sol" or "ai" or "organic")
+            if (holder is { Role: HolderRole.Major or HolderRole.Aligned } && holder.People is "sol" or "ai" or "organic")
                 holders.Add((id, holder.People));
         }
 

@@ -94,7 +94,7 @@ public sealed partial class BayCraftSector
             if (f.State == CraftState.Working && tick >= f.EnduranceEnd) SetState(f, CraftState.Returning, tick);
             if (f.State == CraftState.Working)
             {
-                var work = f.Def.Kind == CraftKind.MiningDrone ? Mine(f, b, me) : Collect(f, b, me);
+                var work = f.Def.Kind == CraftKind.Mining ? Mine(f, b, me) : Collect(f, b, me);
                 if (work.HasValue) return work.Value;
                 SetState(f, CraftState.Returning, tick);
             }
@@ -189,8 +189,8 @@ public sealed partial class BayCraftSector
         f.Def.Kind == CraftKind.Interceptor
             ? f.Def.Leash + SkillsOf(f.Owner).InterceptorLeash
             : f.Def.Leash + SkillsOf(f.Owner).DroneLeash
-              + (f.Def.Kind == CraftKind.MiningDrone ? CoordinationReach(f.Owner) : 0)
-              + (f.Def.Kind == CraftKind.Drone ? SkillsOf(f.Owner).CombatDroneLeash : 0);
+              + (f.Def.Kind == CraftKind.Mining ? CoordinationReach(f.Owner) : 0)
+              + (f.Def.Kind == CraftKind.Combat ? SkillsOf(f.Owner).CombatDroneLeash : 0);
 
     private double CoordinationReach(System.Guid owner) => SkillsOf(owner).Coordination >= 2 ? 2000 : 0;
 
@@ -259,7 +259,7 @@ public sealed partial class BayCraftSector
         foreach (var other in _craft.Values)
         {
             if (other.Ship == f.Ship) break;
-            if (ReferenceEquals(other.Carrier, b) && other.Def.Kind == CraftKind.MiningDrone &&
+            if (ReferenceEquals(other.Carrier, b) && other.Def.Kind == CraftKind.Mining &&
                 other.State == CraftState.Working && other.DeadAt < 0)
                 rank++;
         }

@@ -218,7 +218,7 @@ public sealed partial class BayCraftSector
 
             // Salvage Handling II+: what the mothership could not take goes on to the owner's other ships
             // within 5 km, nearest first.
-            if (f.Def.Kind != CraftKind.MiningDrone && SkillsOf(b.Owner).SalvageHandling >= 2)
+            if (f.Def.Kind != CraftKind.Mining && SkillsOf(b.Owner).SalvageHandling >= 2)
             {
                 var left = _world.GetOre(ship);
                 if (left.Total > 1e-6)
@@ -250,7 +250,7 @@ public sealed partial class BayCraftSector
         if (moved.Total > 1e-6 || whatItWas is not null) Events.Add(new(CraftEventKind.Unloaded, f.Ship, f.Def, f.Owner, default, moved, Items: whatItWas, Carrier: b.Ship));
         if (b.Order == WingOrder.Recall || !_carriers.TryGetValue(b.Owner, out var target) || !CarrierReady(b)) return;
         // Relaunch the craft while there is still work for it and room to bring it home.
-        if (f.Def.Kind == CraftKind.MiningDrone)
+        if (f.Def.Kind == CraftKind.Mining)
         {
             if (target.WorkRock == 0 || _world.FindAsteroid(target.WorkRock) is not { Tonnes: >= 5 }) return;
             if (_world.GetFit(mother).Stats.CargoCapacity - _world.Get(mother).CargoMass <= 1) return;
@@ -303,7 +303,7 @@ public sealed partial class BayCraftSector
         var skills = SkillsOf(owner);
         int ticks = def.EnduranceTicks
                     + (def.Kind == CraftKind.Interceptor ? skills.InterceptorEnduranceTicks : 0)
-                    + (def.Kind == CraftKind.Drone ? skills.CombatDroneEnduranceTicks : 0);
+                    + (def.Kind == CraftKind.Combat ? skills.CombatDroneEnduranceTicks : 0);
         if (def.Kind != CraftKind.Interceptor && skills.DroneEndurance != 1)
             ticks = (int)System.Math.Round(ticks * skills.DroneEndurance);
         return skills.EnduranceFactor != 1 ? (long)System.Math.Round(ticks * skills.EnduranceFactor) : ticks;
@@ -335,7 +335,7 @@ public sealed partial class BayCraftSector
             var skills = def.Works ? SkillsOf(b.Owner) : null;
             var ship = _spawn(state, def.Defense, skills is null ? def.Fit : def.Fit.WithSkills(skills.Effects));
             if (skills?.RockProof == true) _world.SetRockProof(ship, true);
-            if (def.Kind == CraftKind.SalvageDrone) _world.SetCollector(ship, true);
+            if (def.Kind == CraftKind.Salvage) _world.SetCollector(ship, true);
             if (def.Works) _world.SetToolsAuto(ship, true); // a drone puts its tools to work and must not ask
             var f = new FlyingCraft { Ship = ship.Value, Def = def, Owner = b.Owner, Carrier = b,
                                       BaySocket = bay.Socket, State = CraftState.Launching, StateTick = tick,
