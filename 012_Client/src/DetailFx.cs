@@ -80,7 +80,7 @@ internal sealed class DetailFx
     }
 
     int Add(Kind kind, Vector3 at, Vector3 velocity, float size, float life,
-            float grow = 0f, OreType ore = OreType.Stone, byte host = 0,
+            float grow = 0f, OreType ore = OreType.SilicaSand, byte host = 0,
             Vector3 tint = default)
     {
         int slot;
@@ -243,7 +243,7 @@ internal sealed class DetailFx
         var away = new Vector3(System.MathF.Cos(angle), 0.25f, System.MathF.Sin(angle));
         var at = World(rock.Position, 0.6f) + away * radius * 0.9f;
         // Host material for the chips (0 while unknown).
-        var host = HostOf(rock.Id, rock.OreKnown ? rock.Ore : OreType.Stone);
+        var host = HostOf(rock.Id, rock.OreKnown ? rock.Ore : OreType.SilicaSand);
 
         var count = (int)System.Math.Clamp(5f + 6f * yieldScale, 5f, 16f);
         for (var n = 0; n < count; n++)
@@ -252,7 +252,7 @@ internal sealed class DetailFx
             var size = Rand() < 0.2f ? Range(0.7f, 1.2f) : Range(0.18f, 0.55f);
             Add(Kind.Chip, at + RandomUnit() * radius * 0.15f, dir * Range(6f, 24f)
                 * System.MathF.Sqrt(yieldScale), size, Range(2.2f, 4.5f), 0f,
-                rock.OreKnown ? rock.Ore : OreType.Stone, host);
+                rock.OreKnown ? rock.Ore : OreType.SilicaSand, host);
         }
 
         for (var n = (int)(5f + 6f * yieldScale); n-- > 0;)

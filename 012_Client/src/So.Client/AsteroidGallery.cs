@@ -16,7 +16,7 @@ internal static class AsteroidGallery
 {
     private static readonly OreType[] Minerals =
     {
-        OreType.WaterIce, OreType.Regolith, OreType.CommonOre, OreType.RareMetals,
+        OreType.WaterIce, OreType.SilicaSand, OreType.Iron, OreType.Platinum,
     };
 
     public static void Run(Renderer renderer, WorldScene scene, MiningView mining,

@@ -172,7 +172,7 @@ internal static class PeopleWorldsGallery
         var body = new SystemBody(1, $"pw{salt}", en.Kind, en.Class, at, radius,
                                   false, 0, en.Rings);
         var sys = new SceneSystem(9100 + salt / 10, "pw", star, [],
-            new Dictionary<uint, SystemBody> { [1] = body }, [], Archetype.FringeFrontier, 1.0, "");
+            new Dictionary<uint, SystemBody> { [1] = body }, [], Archetype.Frontier, 1.0, "");
         scene.SetSystem(renderer, sys, null);
         scene.ForcedVariant = PlanetVariants.Pick.None;
         scene.ForcedPeople = shaped ? en.Pick : PeopleWorlds.Pick.None;

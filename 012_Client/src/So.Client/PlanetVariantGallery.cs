@@ -87,7 +87,7 @@ internal static class PlanetVariantGallery
             var sys = new SceneSystem(7700u + (uint)variantNo, $"v{variantNo}", StarClass.M,
                 Array.Empty<string>(),
                 new Dictionary<uint, SystemBody> { [1] = b },
-                Array.Empty<PhenomenonSite>(), Archetype.Normal, 1d, "");
+                Array.Empty<PhenomenonSite>(), Archetype.Frontier, 1d, "");
             scene.SetSystem(renderer, sys);          // re-rolls, so force the variant <i>after</i>
             scene.ForcedVariant = pick;
             // Distance: close enough that the planet is big, further out when it has rings

@@ -28,11 +28,11 @@ internal static class RigCard
         }
         if (rigs.Pattern(m.Id) is not { } p) return lines;
         string name = Modules.Find(p.Plain)?.Name ?? m.Name;
-        lines.Add((Loc.F("{0}  ·  {1}", p.Row.Kind == RigKind.Bodged ? Loc.T("BODGED") : Loc.T("RIGGED"),
+        lines.Add((Loc.F("{0}  ·  {1}", p.Row.Kind == RigKind.Bodge ? Loc.T("BODGED") : Loc.T("RIGGED"),
             Loc.Name(name).ToUpperInvariant()), Theme.Accent));
         // A bodge names no pattern, only the effect line below.
-        if (p.Row.Kind != RigKind.Bodged) lines.Add((Loc.T(p.Row.Name), Theme.Text));
-        lines.Add((rigs.Describe(p), p.Row.Kind == RigKind.Bodged ? Theme.TextDim : Theme.Good));
+        if (p.Row.Kind != RigKind.Bodge) lines.Add((Loc.T(p.Row.Name), Theme.Text));
+        lines.Add((rigs.Describe(p), p.Row.Kind == RigKind.Bodge ? Theme.TextDim : Theme.Good));
         lines.Add((p.Wears ? Loc.F("Wears out with use: {0} of flying left", Hours(p.SecondsLeft))
             : Loc.T("Never wears out."), p.Wears ? Theme.Hostile : Theme.TextDim));
         lines.Add((Loc.T("Legal to fly. Law-space markets will not buy it; insurance does not cover it."),
@@ -49,7 +49,7 @@ internal static class RigCard
         var rigs = CraftingCatalog.Default.Rigs;
         if (RigsDef.IsBurnt(id)) return Loc.T("burnt out: does nothing");
         if (rigs.Pattern(id) is not { } p) return "";
-        string what = p.Row.Kind == RigKind.Bodged ? Loc.T("bodged") : Loc.F("rigged: {0}", rigs.Describe(p));
+        string what = p.Row.Kind == RigKind.Bodge ? Loc.T("bodged") : Loc.F("rigged: {0}", rigs.Describe(p));
         return p.Wears ? Loc.F("{0}  ·  {1} of use left", what, Hours(p.SecondsLeft)) : what;
     }
 

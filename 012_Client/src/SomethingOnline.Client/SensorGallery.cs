@@ -50,13 +50,13 @@ internal static class SensorGallery
             for (int i = 0; i < 6; i++)
             {
                 double a = i * Math.PI / 3;
-                rocks.Add(Rock(600 * Math.Cos(a), 600 * Math.Sin(a), OreType.None, false, ref rid, (sbyte)(i % 3), -1));
-                rocks.Add(Rock(1_000 * Math.Cos(a + 0.4), 1_000 * Math.Sin(a + 0.4), OreType.None, false, ref rid, (sbyte)(i % 3), (sbyte)(i % 4)));
-                rocks.Add(Rock(1_300 * Math.Cos(a + 0.8), 1_300 * Math.Sin(a + 0.8), OreType.None, false, ref rid));
+                rocks.Add(Rock(600 * Math.Cos(a), 600 * Math.Sin(a), default, false, ref rid, (sbyte)(i % 3), -1));
+                rocks.Add(Rock(1_000 * Math.Cos(a + 0.4), 1_000 * Math.Sin(a + 0.4), default, false, ref rid, (sbyte)(i % 3), (sbyte)(i % 4)));
+                rocks.Add(Rock(1_300 * Math.Cos(a + 0.8), 1_300 * Math.Sin(a + 0.8), default, false, ref rid));
             }
-            rocks.Add(Rock(300, 200, OreType.Gold, true, ref rid));
+            rocks.Add(Rock(300, 200, OreType.PhosphateRock, true, ref rid));
             rocks.Add(Rock(-350, 250, OreType.Titanium, true, ref rid));
-            rocks.Add(Rock(200, -380, OreType.Diamond, true, ref rid));
+            rocks.Add(Rock(200, -380, OreType.SingingQuartz, true, ref rid));
 
             var frame = new HudFrame
             {
@@ -105,7 +105,7 @@ internal static class SensorGallery
     private static AsteroidView Rock(double x, double y, OreType ore, bool known, ref uint nextId,
         sbyte tier = -1, sbyte family = -1)
     {
-        return new AsteroidView(nextId++, new Vec2(x, y), 20, known ? ore : OreType.None, 60, 100, known, false,
+        return new AsteroidView(nextId++, new Vec2(x, y), 20, known ? ore : default, 60, 100, known, false,
             known ? (sbyte)-1 : tier, known ? (sbyte)-1 : family, 0);
     }
 }

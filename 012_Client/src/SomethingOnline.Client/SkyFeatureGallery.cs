@@ -30,7 +30,7 @@ internal static class SkyFeatureGallery
 
 	private static SceneSystem Plain(uint id) =>
 		new(id, $"sky{id}", StarClass.G, [], new Dictionary<uint, SystemBody>(),
-			[], Archetype.Generic);
+			[], Archetype.Frontier);
 
 	private static void Frame(Renderer renderer, WorldScene scene, SpaceCamera camera)
 	{

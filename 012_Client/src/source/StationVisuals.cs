@@ -546,7 +546,7 @@ internal sealed class StationVisuals : IDisposable
     public static string LegacyModelFor(SceneSystem system) =>
         system.Id == 0 ? SolPort
         : system.Faction == "pirate" || Holders.IsPirate(system.Faction) || system.Security < LowSecurity ? PirateDen
-        : system.Archetype is Archetype.CalcineFactory or Archetype.LopsidedPlanet ? Refinery
+        : system.Archetype is Archetype.WorkingSystem or Archetype.LoneGiant ? Refinery
         : TradeOutpost;
 
     /// <summary>The faction a civilisation's places are drawn as.</summary>
@@ -1947,7 +1947,7 @@ internal sealed class StationVisuals : IDisposable
     {
         float angle = (float)Math.Sin(time * 0.05 + index * 2.399) * 0.7f
             + (float)Math.Sin(time * 0.017 + index) * 0.35f;
-        if (part.Kind == PartAnimKind.Valve)
+        if (part.Kind == PartAnimKind.AimPitch)
         {
             angle = 0.14f + 0.1f * (float)Math.Sin(time * 0.03 + index * 1.3);
         }

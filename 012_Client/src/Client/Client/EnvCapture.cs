@@ -33,7 +33,7 @@ internal static class EnvCapture
         {
             var body = new SystemBody(1, name, BodyKind.Planet, type, spot, radius, hasRings: ring);
             var sys = new SceneSystem(bodyId++, name, StarClass.Anomalous, [],
-                new Dictionary<uint, SystemBody> { [1] = body }, [], Archetype.PristineLiberty, 1.0, "");
+                new Dictionary<uint, SystemBody> { [1] = body }, [], Archetype.Frontier, 1.0, "");
             var view = ring ? 1.9 : 1.0; // a ringed body is shown wider, so the ring and its shadow are framed
             Capture(name, sys, new[] { body.ToBody() }, spot, radius * 3.6 * view);
         }
@@ -43,24 +43,24 @@ internal static class EnvCapture
         Capture("planet_earth", sol, solBodies, new Vec2(-700, 6300), 1200, 10);
         // Mars up close, in a Sol of its own.
         var mars = new SystemBody(5, "Mars", BodyKind.Planet, PlanetClass.Desert, spot, 380, hasRings: false);
-        Capture("sol_mars", new SceneSystem(0, "Sol", StarClass.Anomalous, [], new Dictionary<uint, SystemBody> { [5] = mars }, [], Archetype.PristineLiberty, 1.0, ""),
+        Capture("sol_mars", new SceneSystem(0, "Sol", StarClass.Anomalous, [], new Dictionary<uint, SystemBody> { [5] = mars }, [], Archetype.Frontier, 1.0, ""),
             [mars.ToBody()], spot, 1368, 20);
         var empty = new Dictionary<uint, SystemBody>();
         // The Sol star itself.
         Capture("star_g", sol, solBodies, new Vec2(-200, 800), 5200, 10);
         // A flare star.
-        var red = new SceneSystem(61, "red", StarClass.M, ["flare_star"], empty, [], Archetype.PristineLiberty, 1.0, "");
+        var red = new SceneSystem(61, "red", StarClass.M, ["flare_star"], empty, [], Archetype.Frontier, 1.0, "");
         Capture("star_m_flare", red, [], new Vec2(-200, 800), 5200, 5.9);
         // A white dwarf: the collapse remnant, a small hot solid ball.
-        var white = new SceneSystem(62, "white", StarClass.D, [], empty, [], Archetype.PristineLiberty, 1.0, "");
+        var white = new SceneSystem(62, "white", StarClass.D, [], empty, [], Archetype.Frontier, 1.0, "");
         Capture("star_white_dwarf", white, [], new Vec2(-200, 800), 5200, 10);
         // The sky phenomena: a glowing nebula, an ion storm.
-        var sky = new SceneSystem(70, "glow", StarClass.G, ["glowing_nebula"], empty, [], Archetype.PristineLiberty, 1.0, "");
+        var sky = new SceneSystem(70, "glow", StarClass.G, ["glowing_nebula"], empty, [], Archetype.Frontier, 1.0, "");
         Capture("sky_emission_nebula", sky, [], new Vec2(9000, -4000), 2600, 20);
-        var storm2 = new SceneSystem(71, "storm", StarClass.M, ["ion_storm"], empty, [], Archetype.PristineLiberty, 1.0, "");
+        var storm2 = new SceneSystem(71, "storm", StarClass.M, ["ion_storm"], empty, [], Archetype.Frontier, 1.0, "");
         Capture("sky_ion_storm", storm2, [], new Vec2(9000, -4000), 2600, 20);
         // A dark nebula occluding its star's light.
-        var ink = new SceneSystem(72, "ink", StarClass.M, ["dark_nebula"], empty, [], Archetype.PristineLiberty, 1.0, "");
+        var ink = new SceneSystem(72, "ink", StarClass.M, ["dark_nebula"], empty, [], Archetype.Frontier, 1.0, "");
         Capture("sky_dark_nebula", ink, [], new Vec2(9000, -4000), 2600, 20);
         // A black hole, from the galaxy's generator rather than the edited archetype.
         var blackHoleSys = Galaxy.Launch.FindByName("Wolf 359");
@@ -150,7 +150,7 @@ internal static class EnvCapture
             var giant = new SystemBody(2, "gas_giant", BodyKind.Planet, PlanetClass.GasGiant, here + new Vec2(4200, 600), 1100, hasRings: true);
             var moon = new SystemBody(3, "gas_moon", BodyKind.Moon, PlanetClass.Rock, here + new Vec2(-2600, 1900), 260, hasRings: false);
             var gasSys = new SceneSystem(130, "gasworld", StarClass.M, ["glowing_nebula"],
-                new Dictionary<uint, SystemBody> { [1] = rock, [2] = giant, [3] = moon }, [], Archetype.PristineLiberty, 1.0, "")
+                new Dictionary<uint, SystemBody> { [1] = rock, [2] = giant, [3] = moon }, [], Archetype.Frontier, 1.0, "")
             { Zones = [zone] };
             var gasBodies = new[] { rock.ToBody(), giant.ToBody(), moon.ToBody() };
             scene.SimTick = 900;
@@ -301,7 +301,7 @@ internal static class EnvCapture
         }
 
         SceneSystem ExampleScene(uint id, string name, IReadOnlyList<SpaceField> zones) =>
-            new(id, name, StarClass.M, zones.Select(z => z.Phenomenon).Distinct().ToArray(), empty, [], Archetype.PristineLiberty, 1.0, "") { Zones = zones };
+            new(id, name, StarClass.M, zones.Select(z => z.Phenomenon).Distinct().ToArray(), empty, [], Archetype.Frontier, 1.0, "") { Zones = zones };
     }
 
     private static int MinStars(StrangeKind k) => k switch { StrangeKind.GravitationalLensing or StrangeKind.FlickeringArrival => 1, StrangeKind.GhostForest or StrangeKind.WeakLensingRift or StrangeKind.HighVelocityCluster or StrangeKind.PostSupernovaSystem or StrangeKind.AmbientTurbulence or StrangeKind.HighEnergyWind or StrangeKind.PreStellarCore or StrangeKind.DeadNuclei => 0, StrangeKind.StarFormingEnvelopes => 1, _ => 2 };

@@ -17,7 +17,7 @@ internal static class AsteroidLibrary
 
     // index = mineral*4 + variant. (Seeds 9000+ live clear of the Models seed range.)
     static readonly Lazy<AsteroidModel>[] Chips = Enumerable.Range(0, 16)
-        .Select(i => new Lazy<AsteroidModel>(() => AsteroidGenerator.Build((uint)(9000 + i), (RockMineral)(i/4), archetype: RockArchetype.ClimbingTall, richness: 0.9f, finest: 2, lods: 1))).ToArray();
+        .Select(i => new Lazy<AsteroidModel>(() => AsteroidGenerator.Build((uint)(9000 + i), (RockMineral)(i/4), archetype: RockArchetype.Spindle, richness: 0.9f, finest: 2, lods: 1))).ToArray();
 
     // seed slot for mineral m, shape s: s<16 → m*16+s; s≥16 → 64+m*8+(s−16), after all the first 16 shapes.
     static uint SeedFor(int index)
@@ -28,10 +28,10 @@ internal static class AsteroidLibrary
     static readonly object Gate = new object();
     public static RockMineral MineralOf(OreType ore) => ore switch
     {
-        OreType.Aluminum => RockMineral.Metal, OreType.Phonezium => RockMineral.WaterIce,
-        OreType.Silicon or OreType.Mythril => RockMineral.Stone, OreType.Sulfur or OreType.VerdiumSulfate => RockMineral.WaterIce,
-        OreType.Coal or OreType.Iron or OreType.Lead => RockMineral.Metal, OreType.Copper or OreType.Tin or OreType.Verdite or OreType.Ultrium => RockMineral.WaterIce, //keep in lockstep with [Ore]
-        OreType.Gold => RockMineral.Stone, _ => RockMineral.Basalt };
+        OreType.Bauxite => RockMineral.Iron, OreType.WaterIce => RockMineral.WaterIce,
+        OreType.SilicaSand or OreType.Titanium => RockMineral.Copper, OreType.Sulphur or OreType.NitrogenIce => RockMineral.WaterIce,
+        OreType.CarbonRock or OreType.Iron or OreType.Tungsten => RockMineral.Iron, OreType.Copper or OreType.Cobalt or OreType.ShiverRock or OreType.Uranium => RockMineral.WaterIce, //keep in lockstep with [Ore]
+        OreType.PhosphateRock => RockMineral.Copper, _ => RockMineral.NickelIron };
     // Builds every model once on a background task; later calls reuse that task.
     public static void Warm()
     {

@@ -84,10 +84,10 @@ internal static class LightsProof
             // A rock field for the lit asteroid cell.
             AsteroidView[] field = cell.Scene == Scene.Rocks ? new[]
             {
-                new AsteroidView(900, new Vec2(10, -30), 34, OreType.Vantablack, 300, 300, true, true, -1, -1, 0),
-                new AsteroidView(901, new Vec2(70, 45), 26, OreType.Irogem, 200, 200, true, true, -1, -1, 0),
-                new AsteroidView(902, new Vec2(150, -10), 40, OreType.Quantum, 400, 400, true, true, -1, -1, 0),
-                new AsteroidView(903, new Vec2(-30, 60), 18, OreType.Palmorexx, 80, 80, true, true, -1, -1, 0),
+                new AsteroidView(900, new Vec2(10, -30), 34, OreType.CarbonRock, 300, 300, true, true, -1, -1, 0),
+                new AsteroidView(901, new Vec2(70, 45), 26, OreType.Iridium, 200, 200, true, true, -1, -1, 0),
+                new AsteroidView(902, new Vec2(150, -10), 40, OreType.RareEarth, 400, 400, true, true, -1, -1, 0),
+                new AsteroidView(903, new Vec2(-30, 60), 18, OreType.Platinum, 80, 80, true, true, -1, -1, 0),
             } : Array.Empty<AsteroidView>();
 
             // The props the beam stops at: the station's hull, the wreck, the rocks.

@@ -65,10 +65,10 @@ internal sealed class AsteroidRenderer : IDisposable
         var basemod = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_base", "asteroid_rock" });
         _rockTextures[(int)RockArchetype.Cratered] = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_cratered" }) ?? basemod;
         _rockTextures[(int)RockArchetype.Smooth]   = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_smooth" }) ?? basemod;
-        _rockTextures[(int)RockArchetype.Fractured] = basemod;
-        _rockTextures[(int)RockArchetype.Core]      = basemod;
+        _rockTextures[(int)RockArchetype.Angular] = basemod;
+        _rockTextures[(int)RockArchetype.ContactBinary]      = basemod;
         for (int i = 4; i < _rockTextures.Length; i++)
-            _rockTextures[i] = ((RockArchetype)i) is RockArchetype.Binary or RockArchetype.Shell ? _rockTextures[0] : basemod;
+            _rockTextures[i] = ((RockArchetype)i) is RockArchetype.Trilobe or RockArchetype.DrusCrust ? _rockTextures[0] : basemod;
         _oreTextures[(int)RockMineral.Iron] = AsteroidTextures.Load(renderer, repoRoot, 0.22f, new[] { "iron", "asteroid_metal" });
         _oreTextures[(int)RockMineral.NickelIron] = AsteroidTextures.Load(renderer, repoRoot, 0.38f, new[] { "nickel_iron", "asteroid_metal" });
         _oreTextures[(int)RockMineral.Copper] = AsteroidTextures.Load(renderer, repoRoot, 0.16f, new[] { "copper", "asteroid_crystal" });
@@ -125,26 +125,26 @@ internal sealed class AsteroidRenderer : IDisposable
     public static Vector3 OreGlow(OreType ore) => ore switch
     {
         OreType.Iron => new Vector3(1.7f, 0.62f, 0.14f),
-        OreType.Nickel => new Vector3(0.22f, 1.05f, 1.6f),
+        OreType.NickelIron => new Vector3(0.22f, 1.05f, 1.6f),
         OreType.Copper => new Vector3(0.25f, 1.0f, 0.55f),
-        OreType.Ice => new Vector3(0.55f, 0.9f, 1.5f),
+        OreType.WaterIce => new Vector3(0.55f, 0.9f, 1.5f),
         OreType.Titanium => new Vector3(1.5f, 0.45f, 0.25f),
-        OreType.Gold => new Vector3(1.6f, 1.4f, 0.2f),
-        OreType.Silver => new Vector3(0.8f, 0.8f, 0.75f),
-        OreType.Helium => new Vector3(0.35f, 0.5f, 1.7f),
+        OreType.PhosphateRock => new Vector3(1.6f, 1.4f, 0.2f),
+        OreType.CarbonRock => new Vector3(0.8f, 0.8f, 0.75f),
+        OreType.NitrogenIce => new Vector3(0.35f, 0.5f, 1.7f),
         OreType.Uranium => new Vector3(0.9f, 1.6f, 0.3f),
         OreType.Platinum => new Vector3(1.3f, 1.3f, 1.4f),
         OreType.Iridium => new Vector3(1.1f, 0.9f, 1.5f),
-        OreType.Palladium => new Vector3(1.4f, 0.7f, 1.1f),
-        OreType.Chromium => new Vector3(1.2f, 1.5f, 1.7f),
-        OreType.Sulfur => new Vector3(0.6f, 1.4f, 1.5f),
+        OreType.RareEarth => new Vector3(1.4f, 0.7f, 1.1f),
+        OreType.ShiverRock => new Vector3(1.2f, 1.5f, 1.7f),
+        OreType.Sulphur => new Vector3(0.6f, 1.4f, 1.5f),
         OreType.Cobalt => new Vector3(0.8f, 0.85f, 1.6f),
-        OreType.Molybdenum => new Vector3(1.4f, 1.3f, 0.9f),
+        OreType.SilicaSand => new Vector3(1.4f, 1.3f, 0.9f),
         OreType.Tungsten => new Vector3(0.5f, 0.5f, 0.55f),
-        OreType.Lithium => new Vector3(1.1f, 1.2f, 0.7f),
-        OreType.Vanadium => new Vector3(1.5f, 1.1f, 1.2f),
-        OreType.Manganese => new Vector3(1.0f, 1.1f, 1.3f),
-        OreType.Strontium => new Vector3(1.8f, 0.55f, 0.25f),
+        OreType.LithiumSalt => new Vector3(1.1f, 1.2f, 0.7f),
+        OreType.Bauxite => new Vector3(1.5f, 1.1f, 1.2f),
+        OreType.SingingQuartz => new Vector3(1.0f, 1.1f, 1.3f),
+        OreType.EmberSalt => new Vector3(1.8f, 0.55f, 0.25f),
         _ => Vector3.One,
     };
     /// <summary>
@@ -303,7 +303,7 @@ internal sealed class AsteroidRenderer : IDisposable
             {
                 DrawOne(ctx, ChipMesh(mineral, variant),
                         Matrix4x4.CreateScale(size, size * 0.8f, size * 0.9f) * spin * place,
-                        ore, RockArchetype.Fractured, 1f, 0.85f, variant * 0.37f + Unit(20), 1.2f, 0f, now, Vector3.One);
+                        ore, RockArchetype.Angular, 1f, 0.85f, variant * 0.37f + Unit(20), 1.2f, 0f, now, Vector3.One);
             }
             else
             {
@@ -317,7 +317,7 @@ internal sealed class AsteroidRenderer : IDisposable
                                 Matrix4x4.CreateFromAxisAngle(Vector3.Normalize(axis + new Vector3(k, 0.3f, -k)), k * 1.7f) *
                                 Matrix4x4.CreateTranslation(offset);
                     DrawOne(ctx, ChipMesh(mineral, variant + k), local * spin * place,
-                            ore, RockArchetype.Fractured, 1f, 0.85f, (variant + k) * 0.37f, 1.2f, 0f, now, Vector3.One);
+                            ore, RockArchetype.Angular, 1f, 0.85f, (variant + k) * 0.37f, 1.2f, 0f, now, Vector3.One);
                 }
             }
         }
@@ -353,7 +353,7 @@ internal sealed class AsteroidRenderer : IDisposable
         {
             if (!fx.TryGetChip(i, out var world, out var ore, out var life, out var variant, out var host)) continue;
             var mesh = ChipMesh(AsteroidLibrary.MineralOf(ore), variant);
-            DrawOne(ctx, mesh, world, ore, RockArchetype.Fractured, 1f, 0.8f,
+            DrawOne(ctx, mesh, world, ore, RockArchetype.Angular, 1f, 0.8f,
                     variant * 0.37f, 1.2f, 0f, now, Vector3.One, 0f, life, 0f, host);
         }
         EndPass(ctx, saved);

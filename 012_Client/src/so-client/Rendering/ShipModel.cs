@@ -153,7 +153,7 @@ internal sealed class ShipModel
         {
             if (m.Socket != socket) continue;
             PartAnim? anim = m.Anim;
-            if (anim is null || anim.Kind != PartAnimKind.Turret) continue;
+            if (anim is null || anim.Kind != PartAnimKind.AimYaw) continue;
             turret ??= anim;
             if (anim != turret) continue;
 
@@ -175,7 +175,7 @@ internal sealed class ShipModel
         {
             if (m.Socket != socket) continue;
             PartAnim? anim = m.Anim;
-            if (anim is not null && anim.Kind == PartAnimKind.BankBelt) continue;
+            if (anim is not null && anim.Kind == PartAnimKind.SwayChain) continue;
             lo = Vector3.Min(lo, m.BoundsMin);
             hi = Vector3.Max(hi, m.BoundsMax);
             any = true;

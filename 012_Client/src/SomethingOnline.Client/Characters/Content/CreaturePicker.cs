@@ -16,34 +16,34 @@ internal sealed class CreaturePicker
     {
         var action = s.Kind switch
         {
-            FaunaKind.Anglerfish => Loc.T("Hangs a lamp ahead of its mouth and bites what answers it"),
-            FaunaKind.Shoal => Loc.T("A cloud of barbed bodies that strips a hull"),
-            FaunaKind.Leecher => Loc.T("Lays a brood in the hull and leaves"),
-            FaunaKind.Clinger => Loc.T("Rides a hull and marks it for every hunter"),
-            FaunaKind.Jammer => Loc.T("Eats a ship's signals, then its transmitter"),
-            FaunaKind.Sporecase => Loc.T("A dormant husk that wakes in a warm hold"),
-            FaunaKind.Drifter when s.Hidden => Loc.T("Waits unseen and bites from below"),
-            FaunaKind.Drifter when s.ActEvery > 0 => Loc.T("Hunts, holds on and tears"),
-            FaunaKind.Drifter => Loc.T("Hunts and bites"),
-            FaunaKind.Bellwether => Loc.T("Sings a hull's own note until it shakes"),
-            FaunaKind.Mine => Loc.T("Swells, then bursts on everything near"),
-            FaunaKind.Mirror => Loc.T("Wears a ship's face and opens on ships alongside"),
-            FaunaKind.Orefeeder => Loc.T("Eats the ore out of holds; feed it or fight it"),
+            FaunaKind.Lure => Loc.T("Hangs a lamp ahead of its mouth and bites what answers it"),
+            FaunaKind.Swarm => Loc.T("A cloud of barbed bodies that strips a hull"),
+            FaunaKind.Graft => Loc.T("Lays a brood in the hull and leaves"),
+            FaunaKind.Rider => Loc.T("Rides a hull and marks it for every hunter"),
+            FaunaKind.Moth => Loc.T("Eats a ship's signals, then its transmitter"),
+            FaunaKind.Husk => Loc.T("A dormant husk that wakes in a warm hold"),
+            FaunaKind.Biter when s.Hidden => Loc.T("Waits unseen and bites from below"),
+            FaunaKind.Biter when s.ActEvery > 0 => Loc.T("Hunts, holds on and tears"),
+            FaunaKind.Biter => Loc.T("Hunts and bites"),
+            FaunaKind.Resonance => Loc.T("Sings a hull's own note until it shakes"),
+            FaunaKind.Clutch => Loc.T("Swells, then bursts on everything near"),
+            FaunaKind.Mimic => Loc.T("Wears a ship's face and opens on ships alongside"),
+            FaunaKind.Leviathan => Loc.T("Eats the ore out of holds; feed it or fight it"),
             _ => Loc.T("Unknown"),
         };
         var when = s.SenseBy switch
         {
-            FaunaSense.Anything => Loc.F(
+            FaunaSense.Presence => Loc.F(
                 "any ship within {0:0} m", s.Sense),
-            FaunaSense.Engines => Loc.F(
+            FaunaSense.Heat => Loc.F(
                 "burning engines within {0:0} m", s.Sense),
-            FaunaSense.Noise => Loc.F(
+            FaunaSense.Emission => Loc.F(
                 "loud signals within {0:0} m", s.Sense),
-            FaunaSense.FastShips => Loc.F(
+            FaunaSense.Fast => Loc.F(
                 "ships over {0:0} m/s within {1:0} m", s.SenseLevel, s.Sense),
-            FaunaSense.SlowShips => Loc.F(
+            FaunaSense.Slow => Loc.F(
                 "ships under {0:0} m/s within {1:0} m", s.SenseLevel, s.Sense),
-            FaunaSense.OreHold => Loc.F(
+            FaunaSense.Cargo => Loc.F(
                 "ore in a hold within {0:0} m", s.Sense),
             _ => "",
         };

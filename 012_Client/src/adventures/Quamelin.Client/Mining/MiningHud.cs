@@ -23,28 +23,28 @@ internal sealed class MiningHud
     /// <summary>The per-ore hue the ore swatches draw.</summary>
     public static uint OreColour(OreType ore) => ore switch
     {
-        OreType.Ferrite => Theme.Rgba(240, 150, 60),   // burnt orange
-        OreType.Aluminite => Theme.Rgba(90, 210, 245),   // sky blue
-        OreType.Duranite => Theme.Rgba(100, 225, 160),  // mint
-        OreType.Perevium => Theme.Rgba(200, 235, 255),  // crystal white
-        OreType.Crite => Theme.Rgba(205, 170, 120),  // tan
-        OreType.Malatium => Theme.Rgba(220, 120, 80),   // clay
-        OreType.Vandium => Theme.Rgba(235, 220, 170),  // cream
-        OreType.Zolium => Theme.Rgba(160, 160, 170),  // slate
-        OreType.Pendalium => Theme.Rgba(190, 200, 255),  // periwinkle
-        OreType.Auranite => Theme.Rgba(240, 225, 80),   // gold
-        OreType.Prismium => Theme.Rgba(200, 215, 150),  // moss
-        OreType.Elarium => Theme.Rgba(190, 200, 215),  // silver
-        OreType.Subarite => Theme.Rgba(90, 120, 235),  // deep blue
-        OreType.Salvage => Theme.Rgba(150, 150, 140),  // grey
-        OreType.Tavulan => Theme.Rgba(170, 230, 90),   // lime
-        OreType.Zilfalite => Theme.Rgba(245, 200, 210),  // rose
-        OreType.Zilfali => Theme.Rgba(230, 230, 240),  // frost
-        OreType.Gerdiumite => Theme.Rgba(205, 180, 235),  // lilac
-        OreType.Krelusium => Theme.Rgba(225, 140, 190),  // berry
-        OreType.Aluminixium => Theme.Rgba(225, 245, 255),  // ice
-        OreType.Tholanite => Theme.Rgba(130, 220, 230),  // cyan
-        OreType.Emberite => Theme.Rgba(255, 110, 60),  // ember
+        OreType.Iron => Theme.Rgba(240, 150, 60),   // burnt orange
+        OreType.NickelIron => Theme.Rgba(90, 210, 245),   // sky blue
+        OreType.Copper => Theme.Rgba(100, 225, 160),  // mint
+        OreType.WaterIce => Theme.Rgba(200, 235, 255),  // crystal white
+        OreType.RepairScrap => Theme.Rgba(205, 170, 120),  // tan
+        OreType.Bauxite => Theme.Rgba(220, 120, 80),   // clay
+        OreType.SilicaSand => Theme.Rgba(235, 220, 170),  // cream
+        OreType.CarbonRock => Theme.Rgba(160, 160, 170),  // slate
+        OreType.NitrogenIce => Theme.Rgba(190, 200, 255),  // periwinkle
+        OreType.Sulphur => Theme.Rgba(240, 225, 80),   // gold
+        OreType.PhosphateRock => Theme.Rgba(200, 215, 150),  // moss
+        OreType.Titanium => Theme.Rgba(190, 200, 215),  // silver
+        OreType.Cobalt => Theme.Rgba(90, 120, 235),  // deep blue
+        OreType.Tungsten => Theme.Rgba(150, 150, 140),  // grey
+        OreType.Uranium => Theme.Rgba(170, 230, 90),   // lime
+        OreType.LithiumSalt => Theme.Rgba(245, 200, 210),  // rose
+        OreType.Platinum => Theme.Rgba(230, 230, 240),  // frost
+        OreType.Iridium => Theme.Rgba(205, 180, 235),  // lilac
+        OreType.RareEarth => Theme.Rgba(225, 140, 190),  // berry
+        OreType.SingingQuartz => Theme.Rgba(225, 245, 255),  // ice
+        OreType.ShiverRock => Theme.Rgba(130, 220, 230),  // cyan
+        OreType.EmberSalt => Theme.Rgba(255, 110, 60),  // ember
         _ => Theme.Text,
     };
 

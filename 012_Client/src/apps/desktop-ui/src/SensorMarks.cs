@@ -23,10 +23,10 @@ internal static class SensorMarks
         return family switch
         {
             OreFamily.Scrap => Theme.ColourBlind ? Theme.Rgba((byte)204, (byte)121, (byte)167, (byte)255) : Theme.Rgba((byte)186, (byte)176, (byte)160, (byte)255),
-            OreFamily.Metallic => Theme.ColourBlind ? Theme.Rgba((byte)0, (byte)158, (byte)115, (byte)255) : Theme.Rgba((byte)70, (byte)200, (byte)180, (byte)255),
-            OreFamily.SemiMetallic => Theme.ColourBlind ? Theme.Rgba((byte)240, (byte)228, (byte)66, (byte)255) : Theme.Rgba((byte)236, (byte)196, (byte)70, (byte)255),
-            OreFamily.Crystal => Theme.ColourBlind ? Theme.Rgba((byte)86, (byte)180, (byte)233, (byte)255) : Theme.Rgba((byte)150, (byte)200, (byte)240, (byte)255),
-            OreFamily.HighTech => Theme.ColourBlind ? Theme.Rgba((byte)0, (byte)114, (byte)178, (byte)255) : Theme.Rgba((byte)120, (byte)196, (byte)110, (byte)255),
+            OreFamily.Structure => Theme.ColourBlind ? Theme.Rgba((byte)0, (byte)158, (byte)115, (byte)255) : Theme.Rgba((byte)70, (byte)200, (byte)180, (byte)255),
+            OreFamily.Energy => Theme.ColourBlind ? Theme.Rgba((byte)240, (byte)228, (byte)66, (byte)255) : Theme.Rgba((byte)236, (byte)196, (byte)70, (byte)255),
+            OreFamily.Volatile => Theme.ColourBlind ? Theme.Rgba((byte)86, (byte)180, (byte)233, (byte)255) : Theme.Rgba((byte)150, (byte)200, (byte)240, (byte)255),
+            OreFamily.Circuit => Theme.ColourBlind ? Theme.Rgba((byte)0, (byte)114, (byte)178, (byte)255) : Theme.Rgba((byte)120, (byte)196, (byte)110, (byte)255),
             _ => Theme.Rgba((byte)150, (byte)150, (byte)150, (byte)255),
         };
     }

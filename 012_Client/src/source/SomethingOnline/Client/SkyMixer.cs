@@ -147,7 +147,7 @@ internal static class SkyMixer
         if (s.Has("comet_tail"))
             return "saltflats";
 
-        if (s.Archetype == Archetype.Graveyard)
+        if (s.Archetype == Archetype.ColdDark)
             return "graveyard";
 
         switch (s.Star)
@@ -167,17 +167,17 @@ internal static class SkyMixer
 
         switch (s.Archetype)
         {
-            case Archetype.Magnetar:
+            case Archetype.DimStar:
                 return "quiet";
-            case Archetype.Waterworld:
+            case Archetype.TwinSuns:
                 return "tidewater";
-            case Archetype.Cluster:
+            case Archetype.CrowdedSky:
                 return "crowd";
-            case Archetype.Garden:
+            case Archetype.LivingWorld:
                 return "orchard";
-            case Archetype.Vault:
+            case Archetype.Motherlode:
                 return "strongbox";
-            case Archetype.Volcanic:
+            case Archetype.Scatter:
                 return "cinderfield";
         }
 

@@ -263,9 +263,9 @@ internal sealed partial class CraftingPanel : IFullPanel
                 if (row.Kind == RigKind.Bodge
                     || row.Kind == RigKind.Master && !master
                     || row.Kind == RigKind.Overclock && jury < rigs.OverclockRank
-                    || row.Kind == RigKind.Tune && band == 0)
+                    || row.Kind == RigKind.TradeOff && band == 0)
                     continue;
-                int level = row.Kind == RigKind.Tune ? band : 0;
+                int level = row.Kind == RigKind.TradeOff ? band : 0;
                 string job = RigsDef.JobId(plain.Id, row, level, burnt);
                 string detail = rigs.Pattern(RigsDef.RigId(plain.Id, RigsDef.CodeOf(row, level), row.Kind == RigKind.Overclock ? 3600 : 0)) is { } pattern
                     ? rigs.Describe(pattern)

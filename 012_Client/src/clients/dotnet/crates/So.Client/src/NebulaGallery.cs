@@ -31,7 +31,7 @@ internal static class NebulaGallery
 
     private static SceneSystem Zoned(uint id, string name, IReadOnlyList<SpaceField> zones) =>
         new(id, name, StarClass.K, zones.Select(z => z.Phenomenon).Distinct().ToArray(),
-            new Dictionary<uint, SystemBody>(), System.Array.Empty<PhenomenonSite>(), Archetype.Anarchy, 1.0, "") { Zones = zones };
+            new Dictionary<uint, SystemBody>(), System.Array.Empty<PhenomenonSite>(), Archetype.Frontier, 1.0, "") { Zones = zones };
 
     /// <summary>A generated system guaranteed to roll the form and family asked for.</summary>
     private static StarSystem Shrouded(ShroudForm form, NebulaFamily family)
