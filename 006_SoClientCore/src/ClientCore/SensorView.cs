@@ -30,7 +30,7 @@ public static class SensorView
 	/// a war between factions. Never for a remote out of detection range, friendly, or flagged away.</summary>
 	public static bool HostileFromAfar(GameClient c, RemoteView r)
 	{
-		if ((r.Combat.Flags & (ShipFlags.Beyond | ShipFlags.Indoors | ShipFlags.Destroyed)) != 0) return false;
+		if ((r.Combat.Flags & (ShipFlags.Beyond | ShipFlags.Docked | ShipFlags.Destroyed)) != 0) return false;
 		if ((r.Present.Position - c.Predicted.Position).Length > Sensors.DetectionRange(c.OwnFit)) return false;
 		if (Friendly(c, r)) return false;
 		var standing = c.Standing;

@@ -12,7 +12,7 @@ public static class TargetLocks
 	public static bool Locks(GameClient c, RemoteView r)
 	{
 		if (c.Welcome?.YourShipId is not uint own || own == 0 || r.Combat.Target != own) return false;
-		return (r.Combat.Flags & (ShipFlags.Beyond | ShipFlags.Indoors)) == 0;
+		return (r.Combat.Flags & (ShipFlags.Beyond | ShipFlags.Docked)) == 0;
 	}
 
 	/// <summary>Whether this client's fit and skills let it sense locks.</summary>

@@ -41,7 +41,7 @@ public static class BlastHud
         foreach (var v in c.Remotes)
         {
             if (v.Id == own) continue;
-            if ((v.Combat.Flags & MsgFlags.IsRock) != 0) continue;
+            if ((v.Combat.Flags & ShipFlags.IsRock) != 0) continue;
             var npc = c.NpcOf(v.Id);
             var fair = npc != null && SensorView.IsPirate(npc) || TargetLocks.Locks(c, v);
             list.Add(new BlastContact(v.Id, c.NameOf(v.Id) ?? ClientText.T("a ship"),

@@ -50,7 +50,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
 	public DangerReading DangerOf(uint system, PilotStanding? standing = null)
 	{
-		DangerHazards hazards = (DangerHazards)((IsBlankStar(system) ? (int)DangerHazards.BlankStar : 0)
+		DangerHazards hazards = (DangerHazards)((IsBlankStar(system) ? (int)DangerHazards.Sovereign : 0)
 			| (SovereignChart.Warned ? (int)DangerHazards.SovereignWarned : 0));
 		return MapDanger.DangerTo(standing ?? DangerStanding(), Galaxy, system, DangerBookAt(system), hazards);
 	}
@@ -288,7 +288,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
 		foreach (SpaceField zone in _zones)
 		{
-			if (zone.Kind != FieldKind.Radar)
+			if (zone.Kind != FieldKind.Echo)
 			{
 				continue;
 			}

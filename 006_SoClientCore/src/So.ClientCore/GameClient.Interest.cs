@@ -112,7 +112,7 @@ public sealed partial class GameClient
                 if (notice.Code == HazardNoticeCode.GateCollapsed)
                 {
                     // The collapsed gate is noted for its current cycle.
-                    var gate = Galaxy.Find(notice.SystemId)?.Fields.FirstOrDefault(f => f.Kind == FieldKind.InstabilityField);
+                    var gate = Galaxy.Find(notice.SystemId)?.Fields.FirstOrDefault(f => f.Kind == FieldKind.Gate);
                     if (gate is not null) CollapsedGates[(notice.SystemId, gate.ScheduleCycle(Tick))] = 0;
                 }
                 TitanNotice(notice);

@@ -183,7 +183,7 @@ public sealed partial class GameClient
     {
         var lines = new List<string>();
         So.Sim.Survey.SurveyRanks ranks = SurveyRanks;
-        if (PhenomenonDepth(system.Id, phenomenon) < So.Sim.Survey.ScanDepth.Planet)
+        if (PhenomenonDepth(system.Id, phenomenon) < So.Sim.Survey.ScanDepth.Deep)
         {
             return lines;
         }

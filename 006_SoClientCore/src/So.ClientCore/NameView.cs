@@ -33,9 +33,9 @@ public static class NameView
                 var seed = CrewNames.SeedOf(family);
                 return given + (band switch
                 {
-                    LanguageBand.Translation => Mask(family, CalcineGlyph),
-                    LanguageBand.Office => Mask(family[..dash], CalcineGlyph) + family[dash..],
-                    LanguageBand.Policy or LanguageBand.Bargain => family,
+                    LanguageBand.Unintelligible => Mask(family, CalcineGlyph),
+                    LanguageBand.Fragments => Mask(family[..dash], CalcineGlyph) + family[dash..],
+                    LanguageBand.Working or LanguageBand.Conversant => family,
                     _ => family + ", " + CrewNames.CalcineOffice(seed),
                 });
             }
@@ -53,10 +53,10 @@ public static class NameView
                 var coded = CrewNames.OssariRaw(seed);
                 var family = band switch
                 {
-                    LanguageBand.Translation => Mask(coded, OssariGlyph),
-                    LanguageBand.Office => coded,                // the cipher's own spelling
-                    LanguageBand.Policy => words[at] + " " + coded[..coded.IndexOf('\'')],
-                    LanguageBand.Bargain => taste,               // the word for it, plain
+                    LanguageBand.Unintelligible => Mask(coded, OssariGlyph),
+                    LanguageBand.Fragments => coded,                // the cipher's own spelling
+                    LanguageBand.Working => words[at] + " " + coded[..coded.IndexOf('\'')],
+                    LanguageBand.Conversant => taste,               // the word for it, plain
                     _ => taste + ", " + CrewNames.OssariLineage(seed),
                 };
                 return plain + family;
@@ -64,7 +64,7 @@ public static class NameView
             case "human":
                 return fullName;
             default:
-                return band == LanguageBand.Translation ? Mask(fullName, CalcineGlyph) : fullName;
+                return band == LanguageBand.Unintelligible ? Mask(fullName, CalcineGlyph) : fullName;
         }
     }
 
@@ -78,7 +78,7 @@ public static class NameView
     {
         if (people.Length == 0 || people == c.Origin || CrewNames.Group(people) == "human")
         {
-            return LanguageBand.Oath;               // yours, or human
+            return LanguageBand.Mastery;               // yours, or human
         }
         // The text's own tongue wins (when it has one): YOUR reading of IT is the rung.
         if (language != 0)
@@ -93,10 +93,10 @@ public static class NameView
         if (name.Length == 0)
         {
             // No world language for these people: plain unless the text names a tongue.
-            return language == 0 ? LanguageBand.Oath : LanguageBand.Translation;
+            return language == 0 ? LanguageBand.Mastery : LanguageBand.Unintelligible;
         }
         var lang = c.Languages.FirstOrDefault(l => l.Name == name);
-        return lang?.Band ?? LanguageBand.Translation;  // no banked record: the lowest rung
+        return (LanguageBand?)lang?.Band ?? LanguageBand.Unintelligible;  // no banked record: the lowest rung
     }
 
     public static string Shown(GameClient c, string fullName, string people, uint language = 0) =>

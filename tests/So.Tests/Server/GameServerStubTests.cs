@@ -1,4 +1,3 @@
-#if SO_CLIENTCORE
 using System.Diagnostics;
 using System.Net;
 using System.Text;
@@ -166,4 +165,3 @@ public sealed class GameServerStubTests : IDisposable
         public void Clear() => _tokens = null;
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if SO_CLIENTCORE
 using System.Buffers.Text;
 using System.Net;
 using System.Security.Cryptography;
@@ -173,4 +172,3 @@ public sealed class PlatformAccountTests : IDisposable
         public override DateTimeOffset GetUtcNow() => Now;
     }
 }
-#endif

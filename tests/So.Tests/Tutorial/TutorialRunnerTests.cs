@@ -1,4 +1,3 @@
-#if SO_CLIENTCORE
 using So.ClientCore.Tutorial;
 using So.Sim;
 using So.Sim.Flight;
@@ -99,4 +98,3 @@ public class TutorialRunnerTests
         Assert.Same(lesson, OriginLessons.Adapt(lesson, framing.World with { Systems = new() }, galaxy));
     }
 }
-#endif

@@ -60,13 +60,13 @@ public static class StoryLines
         Split(jobId) is var (line, step, ending, _) ? (line, step, ending) : null;
 
     /// <summary>A board offer's line and step; null for any other id.</summary>
-    public static (string Line, int Step)? OfferOf(string id)
+    public static (StoryLineDef Line, StoryStepDef Step)? OfferOf(string id)
     {
         if (!id.StartsWith(OfferPrefix, StringComparison.Ordinal)) return null;
         var rest = id[OfferPrefix.Length..];
         var dot = rest.LastIndexOf('.');
         return dot > 0 && int.TryParse(rest[(dot + 1)..], NumberStyles.None, CultureInfo.InvariantCulture, out var step)
-            ? (rest[..dot], step) : null;
+            && Find(rest[..dot]) is { } line && line.Steps.FirstOrDefault(s => s.Number == step) is { } st ? (line, st) : null;
     }
 
     private static (string Line, int Step, int Ending, int Serial)? Split(string jobId)

@@ -48,6 +48,11 @@ public static partial class Sensors
     /// <summary>The fit's local-detection distance in metres.</summary>
     public static double DetectionRange(Fitting.Fit fit) => fit.DetectionKm * 1000d;
 
+    /// <summary>The share of detection left in an environment whose own detection factor is given,
+    /// with the fit's counter modules (a sensor filter) trimming the clutter's cut.</summary>
+    public static double ClutterFactor(Fitting.Fit fit, double environmentFactor) =>
+        1 - ((1 - environmentFactor) * CounterModules.Combined(World.HazardResist.None, fit.Modules.Select(m => m.Module)).Clutter);
+
     public static bool HasScanner(Fitting.Fit fit) => fit.Modules.Any(m => Scanners.ContainsKey(m.Module.Id));
 
     /// <summary>

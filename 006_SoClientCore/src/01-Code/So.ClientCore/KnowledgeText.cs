@@ -78,7 +78,7 @@ public static class KnowledgeText
 
         IReadOnlyList<Deposit> deposits = body is { Kind: BodyKind.Planet or BodyKind.Moon } b
             ? PlanetaryMining.DepositsOf(
-                system, b.Id, b.Class, ColonyRules.SizeOf(b), b.Kind == BodyKind.Planet)
+                system, b.Id, b.Class, ColonyRules.SizeOf(b), b.Kind == BodyKind.Moon, flareStar: false)
             : System.Array.Empty<Deposit>();
 
         if (deposits.Count == 0) return

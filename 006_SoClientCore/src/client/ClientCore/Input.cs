@@ -41,7 +41,7 @@ public sealed class FlightAssistPilot
         if (Mode == mode) { Stop(AssistStop.Cancelled); return LastStop; }
         if (!Unlocked(c, mode)) return LastStop = AssistStop.Locked;
         if (c.DockedBody is not null) return LastStop = AssistStop.Docked;
-        if (mode == AssistMode.Recover)
+        if (mode == AssistMode.RecoveryCircle)
         {
             var own = c.Predicted;
             (Mode, Target, LastStop, Centre, Range, Destination) = (mode, 0u, AssistStop.None, own.Position, 0, null);
@@ -83,9 +83,9 @@ public sealed class FlightAssistPilot
     /// (at least 1 m).</summary>
     public AssistStop TravelTo(GameClient c, Vec2 at, double stop)
     {
-        if (!Unlocked(c, AssistMode.Travel)) return LastStop = AssistStop.Locked;
+        if (!Unlocked(c, AssistMode.Approach)) return LastStop = AssistStop.Locked;
         if (c.DockedBody is not null) return LastStop = AssistStop.Docked;
-        (Mode, Target, LastStop, Range, Destination) = (AssistMode.Travel, 0u, AssistStop.None, Math.Max(1, stop), at);
+        (Mode, Target, LastStop, Range, Destination) = (AssistMode.Approach, 0u, AssistStop.None, Math.Max(1, stop), at);
         return LastStop;
     }
 
@@ -106,7 +106,7 @@ public sealed class FlightAssistPilot
     public double Settle(GameClient c)
         => So.Sim.Skills.HullClassSkills.From(c.Skills).Settle(
                c.OwnFit.Hull, Mode, Mode == AssistMode.HoldPosition)
-           * (Mode == AssistMode.Travel && c.OwnFit.DockAssist
+           * (Mode == AssistMode.Approach && c.OwnFit.DockAssist
                ? 0.7
                : 1.0);
 
@@ -135,7 +135,7 @@ public sealed class FlightAssistPilot
         if (manual.Thrust || manual.Turn != 0 || manual.Brake) return Stop(AssistStop.ManualControl, manual);
         if (!(c.Flying && c.DockedBody is null)) return Stop(AssistStop.Docked, manual);
         ShipInput steer;
-        if (Mode == AssistMode.Recover)
+        if (Mode == AssistMode.RecoveryCircle)
         {
             steer = So.Sim.Flight.FlightAssist.Steer(Mode, c.Predicted, c.Hull, Centre, Vec2.Zero, Range, Settle(c));
             return manual with { Thrust = steer.Thrust, Turn = steer.Turn, Brake = steer.Brake };
@@ -177,14 +177,14 @@ public sealed class FlightAssistPilot
     /// <summary>The flight panel's name for the mode being flown.</summary>
     public static string? Describe(AssistMode mode) => mode switch
     {
-        AssistMode.Travel => "Approach",
+        AssistMode.Approach => "Approach",
         AssistMode.MatchSpeed => "Matching speed",
         AssistMode.Orbit => "Orbiting",
-        AssistMode.KeepRange => "Keeping at range",
-        AssistMode.Follow => "Pursuing",
+        AssistMode.KeepAtRange => "Keeping at range",
+        AssistMode.Pursuit => "Pursuing",
         AssistMode.HoldPosition => "Holding position",
         AssistMode.Screen => "Screening",
-        AssistMode.Recover => "Flying the recovery circle",
+        AssistMode.RecoveryCircle => "Flying the recovery circle",
         _ => null
     };
 

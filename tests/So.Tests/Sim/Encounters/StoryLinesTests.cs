@@ -14,7 +14,7 @@ public class StoryLinesTests
         var job = StoryLines.JobId(line.Id, 2, 1, 7);
         Assert.Equal((line.Id, 2, 7), StoryLines.Parse(job));
         Assert.Equal((line.Id, 2, 1), StoryLines.ParseBranch(job));
-        Assert.Equal((line.Id, 2), StoryLines.OfferOf(StoryLines.OfferId(line.Id, 2)));
+        Assert.Equal((line, line.Steps.First(s => s.Number == 2)), StoryLines.OfferOf(StoryLines.OfferId(line.Id, 2)));
         Assert.Null(StoryLines.Parse(StoryLines.OfferId(line.Id, 2)));
         Assert.Null(StoryLines.OfferOf(job));
         Assert.Null(StoryLines.Parse("story.line.x.0.0"));

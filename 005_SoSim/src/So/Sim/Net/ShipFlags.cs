@@ -24,4 +24,12 @@ public enum ShipFlags : ushort {
     Helpless = Held | Jammed,
     // The towing ship leads what it tows and flies at tow speed.
     // A wreck: what is left of a destroyed ship.
+    // Out of this viewer's reach: seen, but beyond what its sensors resolve.
+    Beyond = 1 << 11,
+    // A missed shot from this ship counts as hostile.
+    MissIsHostile = 1 << 12,
+    // Inside an interdiction bubble.
+    InBubble = 1 << 13,
+    // A rock sent as a remote, not a ship.
+    IsRock = 1 << 14,
 }

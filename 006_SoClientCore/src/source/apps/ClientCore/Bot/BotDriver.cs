@@ -337,7 +337,7 @@ public sealed class BotDriver
 
     static ShipInput Travel(GameClient c, Vec2 at, double stop, FlightAssistPilot assist)
     {
-        if (FlightAssistPilot.Unlocked(c, AssistMode.Travel))
+        if (FlightAssistPilot.Unlocked(c, AssistMode.Approach))
         {
             if (!assist.Engaged || assist.Destination is not { } d || (d - at).Length > Keep
                 || Math.Abs(assist.Range - Math.Max(1, stop)) > 1)
