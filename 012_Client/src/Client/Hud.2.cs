@@ -370,9 +370,9 @@ internal sealed partial class Hud
             ? Loc.T("Ready to land: port with trade, ship, jobs")
             : f.TooFast is { } fast && fast.Id == b.Id
                 ? Loc.F("Slow below {0:0} m/s to land", 30.0)
-                : b.Landing == LandingClass.ScenicLanding
+                : b.Landing == LandingClass.Scenic
                     ? Loc.T("Scenic world · survey and sampling from orbit · no port")
-                : b.Landing == LandingClass.OrbitOnly && b.Kind != BodyKind.Station
+                : b.Landing == LandingClass.NoLanding && b.Kind != BodyKind.Station
                     ? Loc.T("No landing · orbit only: scan, sample, skim")
                 : b.NoDock
                     ? Loc.T("Restricted · Compact Penal Board · no docking")

@@ -74,6 +74,6 @@ internal static class JumpGallery
         System.Console.WriteLine("Jump lines: " + outPath);
         return 0;
 
-        static HullDef HullOf(string cls) => Hulls.All.First(x => !x.IsCraft && x.ClassName == cls && x.Standard == SocketStandard.Experimental);
+        static HullDef HullOf(string cls) => Hulls.All.First(x => !x.IsCraft && x.ClassName == cls && x.Standard == SocketStandard.Sol);
     }
 }

@@ -25,8 +25,8 @@ internal static class PeopleWorlds
     }
 
     /// <summary>Classes drawn as giants (banded, no solid surface to shape).</summary>
-    public static bool Giant(PlanetClass c) => c is PlanetClass.GasGiant or PlanetClass.IceGiant
-        or PlanetClass.ColdGiant or PlanetClass.WaterGiant or PlanetClass.Jovian;
+    public static bool Giant(PlanetClass c) => c is PlanetClass.Giant or PlanetClass.IceGiant
+        or PlanetClass.ColdGiant or PlanetClass.MiniNeptune or PlanetClass.HotGiant or PlanetClass.PuffyGiant or PlanetClass.WarmGiant;
 }
 
 /// <summary>

@@ -41,7 +41,7 @@ internal static class PeopleWorldsGallery
             };
             foreach (var (title, p) in lifecycle)
             {
-                foreach (PlanetClass c in new[] { PlanetClass.TerranRock, PlanetClass.FrozenIce, PlanetClass.TempOcean })
+                foreach (PlanetClass c in new[] { PlanetClass.Rock, PlanetClass.Ice, PlanetClass.Ocean })
                     e.Add(new Entry($"{title} · {c}", p, c));
             }
             e.Add(new Entry("C3 machined · ColdGiant (ring)", P(PeopleWorlds.WorldPeople.Calcine, 3, 0f), PlanetClass.ColdGiant, Rings: true));
@@ -57,7 +57,7 @@ internal static class PeopleWorldsGallery
             };
             foreach (var (title, p) in lifecycle)
             {
-                foreach (PlanetClass c in new[] { PlanetClass.TempOcean, PlanetClass.GasGiant, PlanetClass.TerranRock, PlanetClass.Jungle })
+                foreach (PlanetClass c in new[] { PlanetClass.Ocean, PlanetClass.Giant, PlanetClass.Rock, PlanetClass.Garden })
                     e.Add(new Entry($"{title} · {c}", p, c));
             }
         }
@@ -71,7 +71,7 @@ internal static class PeopleWorldsGallery
                 ("SX dead colony", P(PeopleWorlds.WorldPeople.Sol, 1, 0.5f, fallen: true)),
             };
             foreach (var (title, p) in mix)
-                foreach (PlanetClass c in new[] { PlanetClass.Garden, PlanetClass.TerranRock })
+                foreach (PlanetClass c in new[] { PlanetClass.Garden, PlanetClass.Rock })
                     e.Add(new Entry($"{title} · {c}", p, c));
             for (int stage = 1; stage <= 9; stage++)
                 e.Add(new Entry($"Minor {(CivStageCode)stage} · Garden", P(PeopleWorlds.WorldPeople.Minor, stage, 0.3f), PlanetClass.Garden));
@@ -86,18 +86,18 @@ internal static class PeopleWorldsGallery
                 ("Elder Latchmakers", P(PeopleWorlds.WorldPeople.Elder, 1, 1f, form: PeopleWorlds.ElderForm.Latchmakers)),
             };
             foreach (var (title, p) in shape)
-                foreach (PlanetClass c in new[] { PlanetClass.FrozenIce, PlanetClass.TerranRock })
+                foreach (PlanetClass c in new[] { PlanetClass.Ice, PlanetClass.Rock })
                     e.Add(new Entry($"{title} · {c}", p, c));
         }
         else if (set == "orbit")
         {
-            e.Add(new Entry("C1 lattice · Ice (relay)", P(PeopleWorlds.WorldPeople.Calcine, 1, 0.2f), PlanetClass.FrozenIce));
-            e.Add(new Entry("C2 plated · Rock (6 stations)", P(PeopleWorlds.WorldPeople.Calcine, 2, 0.5f), PlanetClass.TerranRock));
-            e.Add(new Entry("C3 machined · Ice (ring + 12)", P(PeopleWorlds.WorldPeople.Calcine, 3, 0.9f), PlanetClass.FrozenIce));
-            e.Add(new Entry("C4 cold archive · Ice (sunshade)", P(PeopleWorlds.WorldPeople.Calcine, 4, 1f), PlanetClass.FrozenIce));
-            e.Add(new Entry("O1 rooted · Ocean (bladders)", P(PeopleWorlds.WorldPeople.Ossari, 1, 0.22f), PlanetClass.TempOcean));
-            e.Add(new Entry("O2 reefed · Ocean (seed cloud)", P(PeopleWorlds.WorldPeople.Ossari, 2, 0.5f), PlanetClass.TempOcean));
-            e.Add(new Entry("O3 grown · Ocean (tethers)", P(PeopleWorlds.WorldPeople.Ossari, 3, 0.88f), PlanetClass.TempOcean));
+            e.Add(new Entry("C1 lattice · Ice (relay)", P(PeopleWorlds.WorldPeople.Calcine, 1, 0.2f), PlanetClass.Ice));
+            e.Add(new Entry("C2 plated · Rock (6 stations)", P(PeopleWorlds.WorldPeople.Calcine, 2, 0.5f), PlanetClass.Rock));
+            e.Add(new Entry("C3 machined · Ice (ring + 12)", P(PeopleWorlds.WorldPeople.Calcine, 3, 0.9f), PlanetClass.Ice));
+            e.Add(new Entry("C4 cold archive · Ice (sunshade)", P(PeopleWorlds.WorldPeople.Calcine, 4, 1f), PlanetClass.Ice));
+            e.Add(new Entry("O1 rooted · Ocean (bladders)", P(PeopleWorlds.WorldPeople.Ossari, 1, 0.22f), PlanetClass.Ocean));
+            e.Add(new Entry("O2 reefed · Ocean (seed cloud)", P(PeopleWorlds.WorldPeople.Ossari, 2, 0.5f), PlanetClass.Ocean));
+            e.Add(new Entry("O3 grown · Ocean (tethers)", P(PeopleWorlds.WorldPeople.Ossari, 3, 0.88f), PlanetClass.Ocean));
             e.Add(new Entry("S2 industrial · Garden (yard)", P(PeopleWorlds.WorldPeople.Sol, 2, 0.7f), PlanetClass.Garden));
             e.Add(new Entry("Minor Computing · Garden (shell)", P(PeopleWorlds.WorldPeople.Minor, 6, 0.3f), PlanetClass.Garden));
         }
@@ -166,7 +166,7 @@ internal static class PeopleWorldsGallery
                              StarClass star, bool close, bool orbit, uint salt)
     {
         bool large = PeopleWorlds.Giant(en.Class)
-                     && en.Class != PlanetClass.WaterGiant && en.Class != PlanetClass.IceGiant;
+                     && en.Class != PlanetClass.MiniNeptune && en.Class != PlanetClass.IceGiant;
         double radius = large ? 1400d : 700d;
         var at = new Vec2(6000, 6000);
         var body = new SystemBody(1, $"pw{salt}", en.Kind, en.Class, at, radius,

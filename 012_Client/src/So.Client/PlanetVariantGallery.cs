@@ -80,8 +80,8 @@ internal static class PlanetVariantGallery
             int variantNo, int slot, string? fullPath, byte[] target, bool rings)
         {
             // One body at a fixed spot in a one-body system, framed by the camera below.
-            double radius = cls is PlanetClass.Jovian or PlanetClass.Exotic or PlanetClass.Ecological
-                              or PlanetClass.Hazardous or PlanetClass.Asteroid ? 1400 : 700;   // rocky=700
+            double radius = cls is PlanetClass.HotGiant or PlanetClass.PuffyGiant or PlanetClass.WarmGiant
+                              or PlanetClass.Giant or PlanetClass.ColdGiant ? 1400 : 700;   // rocky=700
             var hero = new Vec2(6000, 6000);
             var b = new SystemBody(1, $"v{variantNo}", kind, cls, hero, radius, false, 0, rings);
             var sys = new SceneSystem(7700u + (uint)variantNo, $"v{variantNo}", StarClass.M,

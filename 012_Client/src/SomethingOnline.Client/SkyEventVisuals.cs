@@ -55,7 +55,7 @@ internal static class SkyEventVisuals
 				Vector3 src = P(centre);
 				Vector4 hot = new(0.9f, 1.5f, 3.2f, 1);  // blue-white, the way GRBs look
 
-				if (beam.Phase == HaloPhase.Run)
+				if (beam.Phase == HaloPhase.Warning)
 				{
 					float f = 1 - (float)(beam.SecondsLeft / 60);
 					fx.Sprite(src + Dir(beam.Angle) * 2500, 2200 + 2800 * f, hot * (0.25f + 0.5f * f));

@@ -46,8 +46,8 @@ internal static class UiGallery
         // The home system and three named homes, then the first generated system of each remaining family.
         var stars = new List<StarSystem> { galaxy.Systems[0], galaxy.HomeNamed("ai", "Clockface")!, galaxy.HomeNamed("ai", "Coldstore")!, galaxy.HomeNamed("organic", "Tidepool")! };
         Func<StarSystem, bool>[] stPick = { s => s.Spectral.Letter == 'K', s => s.Spectral.Letter == 'M', s => s.Spectral.Letter == 'F',
-            s => s.Spectral.Letter is 'A' or 'B' or 'O', s => s.Star == StarClass.Quasar, s => s.Star == StarClass.NeutronStar,
-            s => s.Star == StarClass.BlackHole, s => s.Star == StarClass.WolfRayet };
+            s => s.Spectral.Letter is 'A' or 'B' or 'O', s => s.Star == StarClass.Supermassive, s => s.Star == StarClass.NeutronStar,
+            s => s.Star == StarClass.BlackHole, s => s.Star == StarClass.HotSupergiant };
         foreach (var pick in stPick)
         {
             var found = systems.FirstOrDefault(s => !s.HandBuilt && pick(s));
@@ -65,12 +65,12 @@ internal static class UiGallery
         worlds.Add((galaxy.HomeNamed("organic", "Tidepool")!, find(galaxy.HomeNamed("organic", "Tidepool")!, "Tidepool")));
         Func<StarSystem, SystemBody, bool>[] wPick =
         {
-            (_, b) => b.Sudarsky is SudarskyClass.IceGiant or SudarskyClass.WaterGiant,
-            (_, b) => b.Size == SizeClass.Medium && b.Class == PlanetClass.Terrestrial,
-            (_, b) => b.Class == PlanetClass.IceWorld,
-            (_, b) => b.Class == PlanetClass.NitrogenWorld,
+            (_, b) => b.Sudarsky is SudarskyClass.I or SudarskyClass.II,
+            (_, b) => b.Size == SizeClass.Terran && b.Class == PlanetClass.Rock,
+            (_, b) => b.Class == PlanetClass.Ice,
+            (_, b) => b.Class == PlanetClass.Frozen,
             (s, b) => b.Class == PlanetClass.Snowball && !s.HandBuilt,
-            (s, b) => b.Class == PlanetClass.WaterWorld && s.Faction == "Calcine" && b.Kind == BodyKind.Planet,
+            (s, b) => b.Class == PlanetClass.Ocean && s.Faction == "Calcine" && b.Kind == BodyKind.Planet,
         };
         foreach (var pick in wPick)
         {

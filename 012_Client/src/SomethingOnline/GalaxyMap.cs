@@ -96,9 +96,9 @@ public sealed partial class GalaxyMap : IFullPanel
     {
         StarClass.BrownDwarf => Loc.T("Brown dwarf"),
         StarClass.WhiteDwarf => Loc.T("White dwarf"),
-        StarClass.Neutron => Loc.T("Neutron"),
+        StarClass.NeutronStar => Loc.T("Neutron"),
         StarClass.BlackHole => Loc.T("Black hole"),
-        StarClass.None => Loc.T("No"),
+        StarClass.Starless => Loc.T("No"),
         StarClass.Giant => Loc.T("Giant"),
         _ => Loc.F("{0}-class", c),
     };

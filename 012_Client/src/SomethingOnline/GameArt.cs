@@ -758,15 +758,15 @@ public static class GameArt
     /// <summary>The picture group of a planet class, or null.</summary>
     public static string? WorldGroup(PlanetClass cls) => cls switch
     {
-        PlanetClass.Tellite or PlanetClass.Cinderite or PlanetClass.Rockite
-            or PlanetClass.Lithite => "rocky",
-        PlanetClass.Desertite => "desert",
-        PlanetClass.Icyte => "icy",
-        PlanetClass.Oceanite or PlanetClass.Continentite or PlanetClass.Forestite => "wet",
-        PlanetClass.Gardentide => "deck",
-        PlanetClass.Volcanite => "lava",
-        PlanetClass.Gasyte or PlanetClass.Helyte or PlanetClass.Hydrite or PlanetClass.Stormyte
-            or PlanetClass.Dualyte or PlanetClass.Icegiant or PlanetClass.Jupiter => "giant",
+        PlanetClass.Rock or PlanetClass.Iron
+            or PlanetClass.Barren => "rocky",
+        PlanetClass.Desert => "desert",
+        PlanetClass.Ice => "icy",
+        PlanetClass.Ocean => "wet",
+        PlanetClass.Garden => "deck",
+        PlanetClass.Lava => "lava",
+        PlanetClass.Giant or PlanetClass.HotGiant or PlanetClass.MiniNeptune or PlanetClass.WarmGiant
+            or PlanetClass.ColdGiant or PlanetClass.IceGiant => "giant",
         _ => null,
     };
 

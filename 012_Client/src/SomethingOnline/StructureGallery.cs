@@ -60,8 +60,8 @@ internal static class StructureGallery
         // 3. Sol bases: one rolled appearance per market class, seeded by the id.
         var soCells = new[]
         {
-            Sol(MarketClass.Civilian, 1000), Sol(MarketClass.Industry, 1001),
-            Sol(MarketClass.Marginal, 1002), Sol(MarketClass.Refinery, 1003),
+            Sol(MarketClass.Colony, 1000), Sol(MarketClass.Hub, 1001),
+            Sol(MarketClass.Outpost, 1002), Sol(MarketClass.Port, 1003),
         };
         result = Fail(result, Sheet(renderer, uiRenderer, label, small, stations, Path.Combine(outDir, "a3_sol_sections.png"), soCells));
 

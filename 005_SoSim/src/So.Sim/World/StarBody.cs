@@ -85,6 +85,27 @@ public sealed record StarBody(StarClass Class, Vec2 Centre, double Radius, bool 
     /// <summary>The stars of a system, as its view holds them.</summary>
     public static IReadOnlyList<StarBody> Of(StarSystem s) => s.Stars;
 
+    /// <summary>The lone star of a class at the heart, at its class's size; none for a class with
+    /// no star disc.</summary>
+    public static IReadOnlyList<StarBody> Alone(StarClass cls)
+        => BaseRadius(cls) <= 0 ? Array.Empty<StarBody>() : [Make(cls, Vec2.Zero, BaseRadius(cls))];
+
+    /// <summary>The share of scanner returns the glare clutters at <paramref name="p"/>, 0 to 1:
+    /// nothing at the glare band's outer edge, rising to all of it at the heat band's edge; the
+    /// worst star counts.</summary>
+    public static double ClutterOf(IReadOnlyList<StarBody> stars, Vec2 p)
+    {
+        double clutter = 0;
+        foreach (var star in stars)
+        {
+            double d = (p - star.Centre).Length;
+            if (d >= star.GlareRadius) continue;
+            double band = star.GlareRadius - star.HeatRadius;
+            clutter = Math.Max(clutter, band <= 0 || d <= star.HeatRadius ? 1 : (star.GlareRadius - d) / band);
+        }
+        return clutter;
+    }
+
     /// <summary>The deepest band any star reaches at <paramref name="p"/>, the star, and the
     /// distance from its centre; the nearest star breaks a tie.</summary>
     public static (HeatZone Zone, StarBody? Star, double Distance) Worst(IReadOnlyList<StarBody> stars, Vec2 p)

@@ -51,7 +51,7 @@ public static class ObjectMenu
             // A body is somewhere to go; one with a surface to come
             // down to also offers landing.
             case FocusKind.Body:
-                if (s.Landing == LandingClass.Surface)
+                if (s.Landing == LandingClass.Port)
                     items.Add(new(ObjectVerb.Dock, "Land", Dock(in s)));
                 items.Add(new(ObjectVerb.TravelTo, "Travel to",
                     s.DockableHere ? Loc.T("You are here") : Travel(in s, false)));

@@ -25,14 +25,14 @@ internal static class EnvCapture
         {
             ("planet_rock", PlanetClass.Rock, 600.0, false), ("planet_desert", PlanetClass.Desert, 700.0, false),
             ("planet_ice", PlanetClass.Ice, 650.0, false), ("planet_ocean", PlanetClass.Ocean, 750.0, false),
-            ("planet_gas_giant", PlanetClass.GasGiant, 1400.0, true), ("planet_ice_giant", PlanetClass.IceGiant, 1200.0, false),
+            ("planet_gas_giant", PlanetClass.Giant, 1400.0, true), ("planet_ice_giant", PlanetClass.IceGiant, 1200.0, false),
             ("planet_lava", PlanetClass.Lava, 600.0, false),
         };
         uint bodyId = 40;
         foreach (var (name, type, radius, ring) in roster)
         {
             var body = new SystemBody(1, name, BodyKind.Planet, type, spot, radius, hasRings: ring);
-            var sys = new SceneSystem(bodyId++, name, StarClass.Anomalous, [],
+            var sys = new SceneSystem(bodyId++, name, StarClass.Starless, [],
                 new Dictionary<uint, SystemBody> { [1] = body }, [], Archetype.PristineLiberty, 1.0, "");
             var view = ring ? 1.9 : 1.0; // a ringed body is shown wider, so the ring and its shadow are framed
             Capture(name, sys, new[] { body.ToBody() }, spot, radius * 3.6 * view);
@@ -43,7 +43,7 @@ internal static class EnvCapture
         Capture("planet_earth", sol, solBodies, new Vec2(-700, 6300), 1200, 10);
         // Mars up close, in a Sol of its own.
         var mars = new SystemBody(5, "Mars", BodyKind.Planet, PlanetClass.Desert, spot, 380, hasRings: false);
-        Capture("sol_mars", new SceneSystem(0, "Sol", StarClass.Anomalous, [], new Dictionary<uint, SystemBody> { [5] = mars }, [], Archetype.PristineLiberty, 1.0, ""),
+        Capture("sol_mars", new SceneSystem(0, "Sol", StarClass.Starless, [], new Dictionary<uint, SystemBody> { [5] = mars }, [], Archetype.PristineLiberty, 1.0, ""),
             [mars.ToBody()], spot, 1368, 20);
         var empty = new Dictionary<uint, SystemBody>();
         // The Sol star itself.
@@ -52,7 +52,7 @@ internal static class EnvCapture
         var red = new SceneSystem(61, "red", StarClass.M, ["flare_star"], empty, [], Archetype.PristineLiberty, 1.0, "");
         Capture("star_m_flare", red, [], new Vec2(-200, 800), 5200, 5.9);
         // A white dwarf: the collapse remnant, a small hot solid ball.
-        var white = new SceneSystem(62, "white", StarClass.D, [], empty, [], Archetype.PristineLiberty, 1.0, "");
+        var white = new SceneSystem(62, "white", StarClass.WhiteDwarf, [], empty, [], Archetype.PristineLiberty, 1.0, "");
         Capture("star_white_dwarf", white, [], new Vec2(-200, 800), 5200, 10);
         // The sky phenomena: a glowing nebula, an ion storm.
         var sky = new SceneSystem(70, "glow", StarClass.G, ["glowing_nebula"], empty, [], Archetype.PristineLiberty, 1.0, "");
@@ -147,7 +147,7 @@ internal static class EnvCapture
             var here = new Vec2(16000, 3000);
             var zone = new SpaceField("glowing_nebula", FieldKind.Gas, here, v.Shape.Bound, 7) { Edge = 1200, Variant = v };
             var rock = new SystemBody(1, "gas_rock", BodyKind.Planet, PlanetClass.Rock, here + new Vec2(-300, 0), 1400, hasRings: false);
-            var giant = new SystemBody(2, "gas_giant", BodyKind.Planet, PlanetClass.GasGiant, here + new Vec2(4200, 600), 1100, hasRings: true);
+            var giant = new SystemBody(2, "gas_giant", BodyKind.Planet, PlanetClass.Giant, here + new Vec2(4200, 600), 1100, hasRings: true);
             var moon = new SystemBody(3, "gas_moon", BodyKind.Moon, PlanetClass.Rock, here + new Vec2(-2600, 1900), 260, hasRings: false);
             var gasSys = new SceneSystem(130, "gasworld", StarClass.M, ["glowing_nebula"],
                 new Dictionary<uint, SystemBody> { [1] = rock, [2] = giant, [3] = moon }, [], Archetype.PristineLiberty, 1.0, "")

@@ -53,51 +53,51 @@ internal static class PlanetVariants
 	public static readonly IReadOnlyList<Variant> All =
 	[
 		new(1, "Broken ring (gap and arc)", Tier.Uncommon, 0.06f,
-			(c, _) => Giant(c) || c == PlanetClass.Ocean || c == PlanetClass.Rocky,
+			(c, _) => Giant(c) || c == PlanetClass.Ocean || c == PlanetClass.Rock,
 			NeedsRings: true),
 		new(2, "Dark dust ring", Tier.Uncommon, 0.04f,
-			(c, _) => Giant(c) || c == PlanetClass.Rocky,
+			(c, _) => Giant(c) || c == PlanetClass.Rock,
 			NeedsRings: true),
 		new(3, "Double thin rings", Tier.Rare, 0.015f,
 			(c, _) => Giant(c), NeedsRings: true),
 		new(4, "Tilted bright ice ring", Tier.Rare, 0.01f,
-			(c, _) => c == PlanetClass.Ocean || c == PlanetClass.IceVolcanic,
+			(c, _) => c == PlanetClass.Ocean || c == PlanetClass.Cryo,
 			NeedsRings: true),
 
 		new(5, "Glowing cracks", Tier.Uncommon, 0.05f,
 			(c, _) => Airless(c)),
 		new(6, "Glowing seas", Tier.Rare, 0.02f,
-			(c, k) => c == PlanetClass.GlowingSilicate || c == PlanetClass.Sulfurous
-				|| (c == PlanetClass.IceWorld && k == BodyKind.Planet)),
+			(c, k) => c == PlanetClass.Lava || c == PlanetClass.ToxicGreenhouse
+				|| (c == PlanetClass.Ice && k == BodyKind.Planet)),
 
 		new(7, "Polar aurora ring", Tier.Uncommon, 0.06f,
 			Atmosphere),
 		new(8, "Extra storm set", Tier.Uncommon, 0.08f,
 			(c, _) => GasGiant(c)),
 
-		new(9, "Tar seas", Tier.Rare, 0.015f, (c, _) => c == PlanetClass.Chthonian),
+		new(9, "Tar seas", Tier.Rare, 0.015f, (c, _) => c == PlanetClass.Carbon),
 		new(10, "Salt flats", Tier.Uncommon, 0.05f,
-			(c, _) => c == PlanetClass.Desert || c == PlanetClass.IceVolcanic),
+			(c, _) => c == PlanetClass.Desert || c == PlanetClass.Cryo),
 		new(11, "Canyon scar", Tier.Uncommon, 0.05f,
-			(c, _) => c is PlanetClass.Rocky or PlanetClass.Cratered
+			(c, _) => c is PlanetClass.Rock or PlanetClass.Iron
 				or PlanetClass.Desert),
 
 		new(12, "Impact basin", Tier.Uncommon, 0.06f,
-			(c, k) => c is PlanetClass.Rocky or PlanetClass.Cratered
+			(c, k) => c is PlanetClass.Rock or PlanetClass.Iron
 				|| IceMoon(c, k)),
 		new(13, "Ice fractures (dark lineae)", Tier.Uncommon, 0.06f,
-			(c, k) => c == PlanetClass.IceVolcanic || IceMoon(c, k)),
+			(c, k) => c == PlanetClass.Cryo || IceMoon(c, k)),
 		new(14, "Cryo-plumes", Tier.Rare, 0.015f, IceMoon),
 		new(15, "Mottled hemispheres", Tier.Rare, 0.01f,
-			(c, k) => k == BodyKind.Moon && (c == PlanetClass.Rocky
+			(c, k) => k == BodyKind.Moon && (c == PlanetClass.Rock
 				|| IceMoon(c, k))),
 
 		new(16, "Glass-bright crystal", Tier.VeryRare, 0.003f,
-			(c, _) => c == PlanetClass.IceVolcanic || c == PlanetClass.Barren),
+			(c, _) => c == PlanetClass.Cryo || c == PlanetClass.Barren),
 		new(17, "Tide-locked terminator glow", Tier.Rare, 0.015f,
-			(c, _) => c == PlanetClass.LavaOcean || c == PlanetClass.ElectricStorm),
+			(c, _) => c == PlanetClass.Lava || c == PlanetClass.Eyeball),
 		new(18, "Bruised palette", Tier.Rare, 0.01f,
-			(c, _) => c == PlanetClass.Warm || c == PlanetClass.Ocean),
+			(c, _) => c == PlanetClass.Steam || c == PlanetClass.Ocean),
 		new(19, "Dust ocean", Tier.Rare, 0.015f,
 			(c, _) => c == PlanetClass.Desert),
 		new(20, "Ghost ring", Tier.VeryRare, 0.005f,
@@ -148,25 +148,25 @@ internal static class PlanetVariants
 
 	/// <summary>Any giant, gas or ice.</summary>
 	static bool Giant(PlanetClass c)
-		=> Is(c, PlanetClass.IceGiant, PlanetClass.GasGiant, PlanetClass.Jovian);
+		=> Is(c, PlanetClass.IceGiant, PlanetClass.Giant, PlanetClass.HotGiant, PlanetClass.PuffyGiant, PlanetClass.WarmGiant, PlanetClass.ColdGiant);
 
 	static bool GasGiant(PlanetClass c)
-		=> Giant(c) || Is(c, PlanetClass.ElectricStorm, PlanetClass.Tempest);
+		=> Giant(c) || Is(c, PlanetClass.Eyeball, PlanetClass.Methane);
 
 	/// <summary>Ice moons specifically: icy classes on a moon.</summary>
 	static bool IceMoon(PlanetClass c, BodyKind k)
-		=> k == BodyKind.Moon && Is(c, PlanetClass.IceVolcanic, PlanetClass.IceWorld);
+		=> k == BodyKind.Moon && Is(c, PlanetClass.Cryo, PlanetClass.Ice);
 
 	/// <summary>Rocky bodies without an atmosphere.</summary>
 	static bool Airless(PlanetClass c)
-		=> Is(c, PlanetClass.Rocky, PlanetClass.Cratered,
-			PlanetClass.Chthonian, PlanetClass.Barren);
+		=> Is(c, PlanetClass.Rock, PlanetClass.Iron,
+			PlanetClass.Carbon, PlanetClass.Barren);
 
 	/// <summary>Worlds that wear an atmosphere, including icy planets (not moons).</summary>
 	static bool Atmosphere(PlanetClass c, BodyKind k)
 		=> GasGiant(c)
-			|| Is(c, PlanetClass.Ocean, PlanetClass.Earth, PlanetClass.Warm,
-				PlanetClass.LavaOcean, PlanetClass.Desert, PlanetClass.GlowingSilicate,
-				PlanetClass.Sulfurous)
-			|| (Is(c, PlanetClass.IceVolcanic, PlanetClass.IceWorld) && k == BodyKind.Planet);
+			|| Is(c, PlanetClass.Ocean, PlanetClass.Garden, PlanetClass.Steam,
+				PlanetClass.Lava, PlanetClass.Desert,
+				PlanetClass.ToxicGreenhouse)
+			|| (Is(c, PlanetClass.Cryo, PlanetClass.Ice) && k == BodyKind.Planet);
 }

@@ -113,52 +113,52 @@ internal static class HazardHud
         var (zone, well, distance) = GravityWell.Worst(wells, ship, ownAcceleration);
         if (well == null || zone == WellZone.None) return zone;
         // Outside the tidal edge as this hull's reach sets it, tidal stress reads as plain proximity.
-        if (zone == WellZone.PastEdge && distance >= well.TidalEdge(reach)) zone = WellZone.Warned;
+        if (zone == WellZone.Tidal && distance >= well.TidalEdge(reach)) zone = WellZone.Proximity;
         // An unscanned well keeps its class to itself.
         bool judged = scanned?.Invoke(well) ?? true;
         string name = judged ? Loc.T("black hole") : Loc.T("unknown gravitational source");
         float warn = MathF.Max(1f, ui.Scale);
-        if (zone >= WellZone.Warned)
+        if (zone >= WellZone.Proximity)
         {
             if (judged || band) Ring(ui, camera, well.Centre, well.TidalEdge(reach), Caution, 1.2f * warn, true);
-            float pulse = zone >= WellZone.PastEdge ? 0.55f + 0.45f * MathF.Sin((float)time * 6f) : 0.7f;
+            float pulse = zone >= WellZone.Tidal ? 0.55f + 0.45f * MathF.Sin((float)time * 6f) : 0.7f;
             Ring(ui, camera, well.Centre, well.NoReturnRadius(ownAcceleration), DrawList.WithAlpha(Critical, pulse), 1.8f * warn, false);
         }
         double pull = well.PullAt(distance);
         double km = distance / 1000;
         var (word, colour) = zone switch
         {
-            WellZone.Felt => (Loc.F("Gravity well: {0} {1:0.0} km · pull {2:0.0} m/s²", name, km, pull), Notice),
-            WellZone.Warned => (Loc.F("PROXIMITY: {0} {1:0.0} km · pull {2:0.0} m/s² · keep clear", name, km, pull), Caution),
-            WellZone.PastEdge when stats is { } hull && well.ShearSecondsLeft(distance, hull, left, tidal, reach)
+            WellZone.Well => (Loc.F("Gravity well: {0} {1:0.0} km · pull {2:0.0} m/s²", name, km, pull), Notice),
+            WellZone.Proximity => (Loc.F("PROXIMITY: {0} {1:0.0} km · pull {2:0.0} m/s² · keep clear", name, km, pull), Caution),
+            WellZone.Tidal when stats is { } hull && well.ShearSecondsLeft(distance, hull, left, tidal, reach)
                 is var secs && double.IsFinite(secs) =>
                 (Loc.F("TIDAL STRESS: the hull is tearing · {0:0.00} km · about {1:0} s left at this depth · burn away now", km, secs), Danger),
-            WellZone.PastEdge => (Loc.F("TIDAL STRESS: hull damage · {0:0.00} km · burn away now", km), Danger),
-            WellZone.Held => (Loc.T("POINT OF NO RETURN: pull exceeds thrust"), Critical),
+            WellZone.Tidal => (Loc.F("TIDAL STRESS: hull damage · {0:0.00} km · burn away now", km), Danger),
+            WellZone.NoReturn => (Loc.T("POINT OF NO RETURN: pull exceeds thrust"), Critical),
             _ => (Loc.T("EVENT HORIZON"), Critical),
         };
         // A live jet at the ship outranks ordinary proximity in words and colour: burning the engine does
         // not clear the beam, so the only answer the readout can give is to move sideways.
         double eta = well.JetEta(ship, tick);
-        if (zone < WellZone.Held && eta == 0)
+        if (zone < WellZone.NoReturn && eta == 0)
         {
             word = Loc.F("IN A JET: {0:0} damage/s · burn sideways now", well.JetDpsAt(ship, tick));
             colour = Critical;
         }
-        else if (zone < WellZone.PastEdge && eta < 30)
+        else if (zone < WellZone.Tidal && eta < 30)
         {
             word = Loc.F("JET sweeping toward you: {0:0} s · move sideways, out of its path", eta);
             colour = eta < 10 ? Critical : Danger;
         }
-        else if (zone < WellZone.PastEdge && well.InFrameDrag(ship)) word += " · " + Loc.T("FRAME DRAG: autopilot off, fly by hand");
-        else if (zone < WellZone.PastEdge && well.PlasmaAt(distance) > 0.05) word += " · " + Loc.T("accretion disk: fast current, shields heating");
-        bool emphasis = zone >= WellZone.PastEdge || colour == Critical || colour == Danger;
-        bool flashing = (zone >= WellZone.Held || colour == Critical) && ((int)(time * 4) & 1) == 0;
+        else if (zone < WellZone.Tidal && well.InFrameDrag(ship)) word += " · " + Loc.T("FRAME DRAG: autopilot off, fly by hand");
+        else if (zone < WellZone.Tidal && well.PlasmaAt(distance) > 0.05) word += " · " + Loc.T("accretion disk: fast current, shields heating");
+        bool emphasis = zone >= WellZone.Tidal || colour == Critical || colour == Danger;
+        bool flashing = (zone >= WellZone.NoReturn || colour == Critical) && ((int)(time * 4) & 1) == 0;
         float width = font.Measure(word) + 32 * ui.Scale;
         var slab = new UiRect((ui.Width - width) / 2, y, width, font.LineHeight + 14 * ui.Scale);
         ui.Draw.Rect(slab, DrawList.WithAlpha(flashing ? Theme.Rgba(70, 8, 8) : MapPalette.CardBack, 0.85f));
         ui.Draw.Border(slab, MathF.Max(1f, MathF.Round(ui.Scale)) * (emphasis ? 2 : 1), colour);
-        ui.Draw.Text(font, slab.X + 16 * ui.Scale, slab.Y + 7 * ui.Scale, word, zone >= WellZone.Warned || emphasis ? colour : Theme.Text);
+        ui.Draw.Text(font, slab.X + 16 * ui.Scale, slab.Y + 7 * ui.Scale, word, zone >= WellZone.Proximity || emphasis ? colour : Theme.Text);
         return zone;
     }
 
@@ -220,7 +220,7 @@ internal static class HazardHud
         float warn = MathF.Max(1f, ui.Scale);
         if (field.Kind is not (FieldKind.Nebula or FieldKind.Tail or FieldKind.IonStorm or FieldKind.ShockShell or FieldKind.Region
             or FieldKind.BeamSweep or FieldKind.Flare or FieldKind.Ring or FieldKind.Willow or FieldKind.SandClock))
-            Ring(ui, camera, field.Centre, field.Radius, effect.Zone == FieldZone.Warned ? Caution : DrawList.WithAlpha(Caution, 0.6f), 1.2f * warn, true);
+            Ring(ui, camera, field.Centre, field.Radius, effect.Zone == FieldZone.Near ? Caution : DrawList.WithAlpha(Caution, 0.6f), 1.2f * warn, true);
         if (field.Kind == FieldKind.Ring)
         {
             // The ring's band, drawn where it is now.
@@ -228,7 +228,7 @@ internal static class HazardHud
             Ring(ui, camera, c, field.Radius - field.HalfWidth, DrawList.WithAlpha(Caution, 0.6f), 1.2f * warn, true);
             Ring(ui, camera, c, field.Radius + field.HalfWidth, DrawList.WithAlpha(Caution, 0.6f), 1.2f * warn, true);
             // With the dose path known, a line from the ship to the nearer edge of the band: the short way out.
-            if (counters.DosePath && effect.Zone != FieldZone.Warned
+            if (counters.DosePath && effect.Zone != FieldZone.Near
                 && camera.ProjectPlane(ship.X, ship.Y) is { } from)
             {
                 var off = ship - c;
@@ -242,11 +242,11 @@ internal static class HazardHud
             }
         }
         string sensors = Loc.F("sensors {0:0}%", effect.DetectionFactorFor(counters) * 100.0);
-        uint colour = effect.Zone == FieldZone.Warned ? Caution
-            : effect.Zone == FieldZone.Raging ? Danger : Notice;
+        uint colour = effect.Zone == FieldZone.Near ? Caution
+            : effect.Zone == FieldZone.Core ? Danger : Notice;
         bool emphasis = false;
         string line;
-        if (effect.Zone == FieldZone.Warned)
+        if (effect.Zone == FieldZone.Near)
         {
             line = field.Kind switch
             {
@@ -300,15 +300,15 @@ internal static class HazardHud
                     break;
                 case FieldKind.Region when field.Phenomenon == "cosmic_string":
                     line = Loc.F("THE THREAD: {0} · contacts doubled · {1}", name, sensors)
-                        + (effect.Zone == FieldZone.Raging ? " · " + Loc.F("a jump started within {0:0} s of crossing is shifted to a neighbour", 30.0) : "");
+                        + (effect.Zone == FieldZone.Core ? " · " + Loc.F("a jump started within {0:0} s of crossing is shifted to a neighbour", 30.0) : "");
                     break;
                 case FieldKind.Region when field.Phenomenon == "dimensional_tear":
                     line = Loc.F("DIMENSIONAL TEAR: {0} · glimpses of elsewhere: contacts doubled · a jump started here may misjump ({1:0}%), and farther than a seam's",
-                            name, effect.Misjump * 100.0) + (effect.Zone == FieldZone.Raging ? " · " + Loc.T("shields recharge at half") : "");
+                            name, effect.Misjump * 100.0) + (effect.Zone == FieldZone.Core ? " · " + Loc.T("shields recharge at half") : "");
                     break;
                 case FieldKind.Region when field.Phenomenon == "polarity_line":
                     line = Loc.F("POLARITY LINE: {0} · readouts flip · {1}", name, sensors)
-                        + (effect.Zone == FieldZone.Raging ? " · " + Loc.T("locks dropping, lasers at 30%") : "");
+                        + (effect.Zone == FieldZone.Core ? " · " + Loc.T("locks dropping, lasers at 30%") : "");
                     break;
                 case FieldKind.Willow:
                     line = Loc.F("SHELL RIBS: {0} · plates the size of ships · hold still beside one to cut it · the star is dimmed on this side", name);
@@ -373,7 +373,7 @@ internal static class HazardHud
                     line = Loc.F("MAGNETAR FIELD: {0} · shields draining {1:0.0}/s · lasers at {2:0}% · {3}",
                         name, effect.ShieldDpsFor(counters), effect.Lasers * 100.0, sensors);
                     break;
-                case FieldKind.Eclipse when effect.Zone == FieldZone.Raging:
+                case FieldKind.Eclipse when effect.Zone == FieldZone.Core:
                     line = Loc.F("THE DEAD HOUR: {0} · the light is gone · {1}", name, sensors);
                     break;
                 case FieldKind.Eclipse:
@@ -410,18 +410,18 @@ internal static class HazardHud
                     break;
                 default:
                     line = Loc.F("SEAM: {0} · a jump started here may misjump ({1:0}%)", name, effect.Misjump * 100.0)
-                        + (effect.Zone == FieldZone.Raging ? " · " + Loc.T("shields recharge at half") : "");
+                        + (effect.Zone == FieldZone.Core ? " · " + Loc.T("shields recharge at half") : "");
                     break;
             }
             // Storms, shells, null zones, beams and flares always read as danger; seams and rings when raging.
             if (field.Kind is FieldKind.IonStorm or FieldKind.ShockShell or FieldKind.NullZone
                     or FieldKind.BeamSweep or FieldKind.GiantFlare or FieldKind.Flare
-                || ((field.Kind is FieldKind.Region or FieldKind.Ring) && effect.Zone == FieldZone.Raging)) { colour = Danger; }
+                || ((field.Kind is FieldKind.Region or FieldKind.Ring) && effect.Zone == FieldZone.Core)) { colour = Danger; }
             // A generated nebula wears its family's colour, emphasised at the core.
             if (field.Kind == FieldKind.Nebula && field.Variant is { Authored: false } volume)
             {
                 colour = FamilyColour(volume);
-                emphasis = effect.Zone == FieldZone.Raging;
+                emphasis = effect.Zone == FieldZone.Core;
             }
         }
         // A volume gets a small colour glyph at the left of the slab, echoing the map/radar diamond,
@@ -591,7 +591,7 @@ internal static class HazardHud
     {
         int level = 0;
         var (wZone, well, _) = GravityWell.Worst(wells, ship, ownAcceleration);
-        level = Math.Max(level, wZone switch { WellZone.Warned => 1, WellZone.PastEdge => 2, WellZone.Held or WellZone.Inescapable => 3, _ => 0 });
+        level = Math.Max(level, wZone switch { WellZone.Proximity => 1, WellZone.Tidal => 2, WellZone.NoReturn or WellZone.Horizon => 3, _ => 0 });
         if (well is not null)
         {
             double eta = well.JetEta(ship, tick);
@@ -605,9 +605,9 @@ internal static class HazardHud
             if (effect.Zone != FieldZone.None && effect.Field is { } f
                 && f.Kind is FieldKind.IonStorm or FieldKind.ShockShell or FieldKind.NullZone or FieldKind.Region
                     or FieldKind.GiantFlare or FieldKind.Flare or FieldKind.Ring)
-                level = Math.Max(level, effect.Zone == FieldZone.Warned ? 1 : 2);
+                level = Math.Max(level, effect.Zone == FieldZone.Near ? 1 : 2);
             if (effect.Field is { Kind: FieldKind.BeamSweep })
-                level = Math.Max(level, effect.Zone == FieldZone.Warned ? 2 : 3);
+                level = Math.Max(level, effect.Zone == FieldZone.Near ? 2 : 3);
         }
         return level;
     }
@@ -627,7 +627,7 @@ internal static class HazardHud
         if (well is not null)
         {
             var from = well.Centre;
-            int level = wZone switch { WellZone.Warned => 1, WellZone.PastEdge => 2, WellZone.Held or WellZone.Inescapable => 3, _ => 0 };
+            int level = wZone switch { WellZone.Proximity => 1, WellZone.Tidal => 2, WellZone.NoReturn or WellZone.Horizon => 3, _ => 0 };
             Offer(from, level);
             if (well.JetEta(ship, tick) is var eta && eta < 30) Offer(well.Centre, eta < 10 ? 3 : 2);
         }
@@ -643,9 +643,9 @@ internal static class HazardHud
             var effect = SpaceFields.Sample(zones, ship, tick, bodies);
             if (effect.Zone != FieldZone.None && effect.Field is { } f)
             {
-                int level = f.Kind == FieldKind.BeamSweep ? (effect.Zone == FieldZone.Warned ? 2 : 3)
+                int level = f.Kind == FieldKind.BeamSweep ? (effect.Zone == FieldZone.Near ? 2 : 3)
                     : f.Kind is FieldKind.IonStorm or FieldKind.ShockShell or FieldKind.NullZone or FieldKind.Region or FieldKind.GiantFlare or FieldKind.Flare or FieldKind.Ring
-                    ? (effect.Zone == FieldZone.Warned ? 1 : 2) : 0;
+                    ? (effect.Zone == FieldZone.Near ? 1 : 2) : 0;
                 if (level > 0) Offer(Origin(f, ship, tick, bodies), level);
             }
         }

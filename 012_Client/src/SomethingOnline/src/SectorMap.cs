@@ -310,12 +310,12 @@ public sealed class SectorMap
                     if (index >= 0)
                     {
                         var orbit = system.Orbits.Orbits[index];
-                        if (orbit.Mode == OrbitMode.Free)
+                        if (orbit.Mode == OrbitMode.Attached)
                         {
                             continue;
                         }
 
-                        if (orbit.Mode != OrbitMode.None)
+                        if (orbit.Mode != OrbitMode.Fixed)
                         {
                             var origin = orbit.Parent != 0
                                 ? f.Bodies.FirstOrDefault(x => x.Id == orbit.Parent).Position
@@ -680,7 +680,7 @@ public sealed class SectorMap
             var strange = StrangeKinds.Of(system);
             if (strange != StrangeKind.None)
             {
-                if (system.Star == StarClass.Void)
+                if (system.Star == StarClass.Starless)
                 {
                     d.DashedRing(starAt, 14 * s, 1.2f * s, 4 * s, 5 * s, Fade(Theme.Rgba(150, 160, 190), 0.7f), 0);
                 }
@@ -970,7 +970,7 @@ public sealed class SectorMap
             lines.Add(picked.Landing switch
             {
                 LandingClass.Scenic => Loc.T("Scenic world: survey and sampling from orbit, no port"),
-                LandingClass.OrbitOnly => picked.Kind != BodyKind.Station
+                LandingClass.NoLanding => picked.Kind != BodyKind.Station
                     ? Loc.T("No landing: orbit only (scan, sample, skim)")
                     : Loc.T("Restricted: no docking"),
                 _ => Loc.T("Port: trade, ship, jobs, services"),

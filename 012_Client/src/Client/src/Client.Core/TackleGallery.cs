@@ -35,7 +35,7 @@ internal static class TackleGallery {
                 KeyBindings.Hint(GameAction.Tackle, "hold target")),
         };
         var fit = Balance.FightBook.Plan("sol", "cruiser",
-            Archetype.Assassin, SkillLevel.Well).NewFit();
+            Archetype.Assassin, SkillLevel.Max).NewFit();
         var cam = new SpaceCamera(Vector3.Zero, viewWidth: 2600, w, h,
             pitch: 55);
         for (int frame_i = 0; frame_i < 2; frame_i++) {

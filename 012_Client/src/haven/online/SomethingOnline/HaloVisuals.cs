@@ -27,13 +27,13 @@ internal static class HaloVisuals
             return;
 
         var pulse = HaloBurst.At(running.Key, phase.Start, now);
-        if (pulse.Phase == HaloPhase.Absent) return;
+        if (pulse.Phase == HaloPhase.Quiet) return;
 
         var centre = online.Stars.Count > 0 ? online.Stars[0].Centre : Vec2.Zero;
         var halfLength = (float)(online.Galaxy.Find(online.SystemId)?.SectorRadius ?? 60000);
         var origin = new Vector3((float)centre.X, 0, (float)-centre.Y);
 
-        if (pulse.Phase == HaloPhase.Focus)
+        if (pulse.Phase == HaloPhase.Warning)
         {
             var progress = 1 - (float)(pulse.SecondsLeft / 30.0);
             fx.Sprite(origin + Dir(pulse.Angle) * 2500, 2500 + 2500 * progress,

@@ -155,9 +155,7 @@ internal static class SkyMixer
             case StarClass.K:
             case StarClass.WhiteDwarf:
                 return "quiet";
-            case StarClass.L:
-            case StarClass.T:
-            case StarClass.Y:
+            case StarClass.BrownDwarf:
                 return "graveyard";
             case StarClass.M:
                 return "furnace";

@@ -229,13 +229,13 @@ internal sealed partial class FleetPanel : IFullPanel
         SkillCatalog catalog = SkillCatalog.Default;
         rows = rows is { Count: > 0 } ? rows : OfflineRows(hull);
         List<string> parts = [];
-        foreach (ReadyRow row in rows.Where(r => !r.Met).OrderBy(r => r.Kind switch { ReadyRowKind.HullKit => 0, ReadyRowKind.Standing => 1, _ => 2 }))
+        foreach (ReadyRow row in rows.Where(r => !r.Met).OrderBy(r => r.Kind switch { ReadyRowKind.Training => 0, ReadyRowKind.Papers => 1, _ => 2 }))
             switch (row.Kind)
             {
-                case ReadyRowKind.HullKit: parts.Add(row.Need > 0 && row.Have > 0
+                case ReadyRowKind.Training: parts.Add(row.Need > 0 && row.Have > 0
                     ? Loc.F("{0} training T{1} {2:P0} ({3})", Loc.T(hull.Family.ToString()), row.Tier, (double)row.Have / row.Need, TrainingSource(hull.Family, row.Tier))
                     : Loc.F("{0} training T{1} ({2})", Loc.T(hull.Family.ToString()), row.Tier, TrainingSource(hull.Family, row.Tier))); break;
-                case ReadyRowKind.Standing:
+                case ReadyRowKind.Papers:
                     string word = hull.Tier switch { 2 => Loc.T("Known"), 3 => Loc.T("Trusted"), 4 => Loc.T("Bonded"), _ => "" };
                     parts.Add(word.Length > 0 ? Loc.F("{0} standing with {1} for tier {2} papers", word, Loc.T(hull.Faction), hull.Tier) : Loc.F("tier {0} papers from {1}", hull.Tier, Loc.T(hull.Faction))); break;
                 case ReadyRowKind.Language: parts.Add(Loc.F("{0} at Working", TongueName(row.Skill))); break;
@@ -262,7 +262,7 @@ internal sealed partial class FleetPanel : IFullPanel
         rows ??= Licensing.ReadyToFly(hull, skills, new HullTraining(), null, null);
         foreach (ReadyRow row in rows)
         {
-            if (row.Met || row.Kind is not (ReadyRowKind.Skill or ReadyRowKind.AnySkill or ReadyRowKind.SkillRank)) continue;
+            if (row.Met || row.Kind is not (ReadyRowKind.Piloting or ReadyRowKind.Skill or ReadyRowKind.OtherSkill)) continue;
             string id = row.Skill == "commerce:depth1"
                 // Any Basic (depth one) Commerce skill that can be trained now meets this cell.
                 ? skills.Catalog.InTree("commerce").Where(c => c.Depth == 1 && skills.Trainable(c)).Select(c => c.Id).FirstOrDefault() ?? ""
