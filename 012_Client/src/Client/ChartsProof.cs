@@ -131,10 +131,10 @@ internal static class ChartsProof
         var (system, field) = Galaxy.Launch.Systems.Take(600)
             .SelectMany(s => s.Fields.Select(f => (s, f)))
             .First(x => x.f.Kind == FieldKind.Nebula && x.f.Variant is { Authored: false, Shroud: ShroudForm.None }
-                && x.f.Variant.ShapeClass == NebulaShapeClass.Aurora);
+                && x.f.Variant.ShapeClass == NebulaShapeClass.Filament);
         // A storm field for the third cell.
         var storm = Galaxy.Launch.Systems.Take(600).SelectMany(s => s.Fields)
-            .FirstOrDefault(f => f.Kind == FieldKind.Storm);
+            .FirstOrDefault(f => f.Kind == FieldKind.IonStorm);
         var ui = new UiContext();
         int sourceRank(string id) => id == "survey.anomaly" ? 2 : 0;
         for (int frame = 0; frame < 2; frame++) // overlay in its own pass, as the live HUD paints it

@@ -44,8 +44,8 @@ public sealed partial class GalaxyMap : IFullPanel
         var peek = CustomsView.Contest(picket, hold);
         yield return peek.Result switch
         {
-            ScanResult.Missed => (Loc.F("Your hold ({0:0}) beats their scanner.", hold), Theme.Good),
-            ScanResult.Contested => (Loc.F("Their scanner nearly reads your hold ({0:0}): {1:0}% they find it.", hold, peek.Chance * 100), MapPalette.Caution),
+            ScanResult.Pass => (Loc.F("Your hold ({0:0}) beats their scanner.", hold), Theme.Good),
+            ScanResult.Odds => (Loc.F("Their scanner nearly reads your hold ({0:0}): {1:0}% they find it.", hold, peek.Chance * 100), MapPalette.Caution),
             _ => (Loc.F("Their scanner outclasses your concealment ({0:0}).", hold), Theme.Hostile),
         };
         if (id != here && skills != null && CustomsView.WarnBeforeJump(skills, picket, hold, contraband))

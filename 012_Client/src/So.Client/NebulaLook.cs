@@ -26,7 +26,7 @@ internal static class NebulaLook
         {
             // Sky Shroud's dust is not a loose cloud floating in the dark: where light does reach it
             // reads as a heavy phase — warm umber body, copper sheen edge.
-            NebulaFamily.Ash => new(new Vector3(0.004f, 0.002f, 0.002f),
+            NebulaFamily.Ink => new(new Vector3(0.004f, 0.002f, 0.002f),
                 Blend(new(0.20f, 0.075f, 0.030f), new(0.26f, 0.090f, 0.022f)),
                 new Vector3(1.7f, 0.55f, 0.13f), Opacity: 3.2f, Rim: 0.85f, Glow: 0.1f),
             NebulaFamily.Emission => new(new Vector3(0.04f, 0.002f, 0.006f),
@@ -35,19 +35,19 @@ internal static class NebulaLook
             NebulaFamily.Reflection => new(new Vector3(0.002f, 0.008f, 0.06f),
                 Blend(new(0.018f, 0.11f, 0.78f), new Vector3(0.035f, 0.24f, 0.95f)),
                 new Vector3(0.4f, 0.9f, 2.3f), Opacity: 1.8f, Rim: 1.05f, Glow: 0.46f),
-            NebulaFamily.Dopamine => new(new Vector3(0.008f, 0.020f, 0.001f),
+            NebulaFamily.Caustic => new(new Vector3(0.008f, 0.020f, 0.001f),
                 Blend(new(0.32f, 0.62f, 0.012f), new(0.52f, 0.72f, 0.010f)),
                 new Vector3(2.4f, 3.1f, 0.25f), Opacity: 2.2f, Rim: 1.05f, Glow: 0.85f),
-            NebulaFamily.Biofluorescent => new(new Vector3(0.004f, 0.016f, 0.010f),
+            NebulaFamily.Spore => new(new Vector3(0.004f, 0.016f, 0.010f),
                 Blend(new(0.035f, 0.40f, 0.17f), new(0.09f, 0.50f, 0.085f)),
                 new Vector3(0.95f, 2.1f, 0.55f), Opacity: 2.5f, Rim: 0.9f, Glow: 0.6f),
-            NebulaFamily.Euphoric => new(new Vector3(0.018f, 0.002f, 0.036f),
+            NebulaFamily.Fog => new(new Vector3(0.018f, 0.002f, 0.036f),
                 Blend(new(0.34f, 0.022f, 0.70f), new(0.70f, 0.016f, 0.38f)),
                 new Vector3(2.7f, 0.55f, 2.5f), Opacity: 1.9f, Rim: 1.15f, Glow: 0.72f),
-            NebulaFamily.Serotonin => new(new Vector3(0.001f, 0.012f, 0.018f),
+            NebulaFamily.Veil => new(new Vector3(0.001f, 0.012f, 0.018f),
                 Blend(new(0.02f, 0.27f, 0.30f), new(0.035f, 0.36f, 0.34f)),
                 new Vector3(0.42f, 1.55f, 1.55f), Opacity: 0.9f, Rim: 0.7f, Glow: 0.55f),
-            NebulaFamily.Weathered => new(new Vector3(0.016f, 0.005f, 0.001f),
+            NebulaFamily.Lanes => new(new Vector3(0.016f, 0.005f, 0.001f),
                 Blend(new(0.62f, 0.26f, 0.03f), new(0.68f, 0.17f, 0.018f)),
                 new Vector3(2.7f, 1.45f, 0.36f), Opacity: 2.2f, Rim: 1.1f, Glow: 0.55f),
             _ => new(new Vector3(0.06f, 0.004f, 0.001f),
@@ -60,20 +60,20 @@ internal static class NebulaLook
     internal static string[] Pictures(NebulaFamily f) => f switch
     {
         // Sky Shroud Ink first: the distinct near-black mat the name promises.
-        NebulaFamily.Ash => ["sky_shroud_ink", "nebula_ink_02", "nebula_ink_01"],
+        NebulaFamily.Ink => ["sky_shroud_ink", "nebula_ink_02", "nebula_ink_01"],
         NebulaFamily.Emission => ["nebula_red", "nebula_ember_02", "nebula_amber_01"],
         NebulaFamily.Reflection => ["nebula_blue", "nebula_azure_02", "nebula_azure_03"],
         // nebula_reef_01 is left out: its magenta side reads worse than Dopamine's own quadrants.
-        NebulaFamily.Dopamine => ["nebula_caustic_01", "nebula_green", "nebula_reef_02"],
+        NebulaFamily.Caustic => ["nebula_caustic_01", "nebula_green", "nebula_reef_02"],
         // Latent Heat is the warm hot dust — pyre_01 (ember-and-ash) first.
-        NebulaFamily.LatentHeat => ["nebula_pyre_01", "nebula_red", "nebula_amber_01"],
-        NebulaFamily.Biofluorescent => ["nebula_spore_01", "nebula_reef_01", "nebula_teal_02", "nebula_reef_02"],
+        NebulaFamily.Pyre => ["nebula_pyre_01", "nebula_red", "nebula_amber_01"],
+        NebulaFamily.Spore => ["nebula_spore_01", "nebula_reef_01", "nebula_teal_02", "nebula_reef_02"],
         // Euphoric reads as radiant mist that has parted: the Sky Shroud Fog dust, then the violet it haloes.
-        NebulaFamily.Euphoric => ["sky_shroud_fog", "nebula_violet_01", "nebula_violet_02"],
+        NebulaFamily.Fog => ["sky_shroud_fog", "nebula_violet_01", "nebula_violet_02"],
         // Serotonin is calm haze — the Veil dust curtain, cool whisper after.
-        NebulaFamily.Serotonin => ["sky_shroud_veil", "nebula_teal_02", "nebula_azure_03"],
+        NebulaFamily.Veil => ["sky_shroud_veil", "nebula_teal_02", "nebula_azure_03"],
         // The Lanes Shroud's dust reads as crosswinds, not a flood — the Lanes plate family leads.
-        NebulaFamily.Weathered => ["sky_shroud_lanes", "nebula_amber_02", "nebula_amber_01"],
+        NebulaFamily.Lanes => ["sky_shroud_lanes", "nebula_amber_02", "nebula_amber_01"],
         _ => ["nebula_red", "nebula_amber_01", "sky_shroud_ink"]
     };
 
@@ -86,7 +86,7 @@ internal static class NebulaLook
     {
         var rim = Pictures(v.Family).Where(has).ToArray();
         if (rim.Length == 0) return null;
-        if (v.Shroud != ShroudForm.Dust)
+        if (v.Shroud != ShroudForm.Full)
             return rim[(int)((v.Shape.NoiseSeed >> 7) % (uint)rim.Length)];
         return rim[0];   // a Sky Shroud volume has no rim to wear one — it carries its family's own dust atlas
     }
@@ -99,10 +99,10 @@ internal static class NebulaLook
     {
         string? name = f switch
         {
-            NebulaFamily.Ash => "sky_shroud_ink",
-            NebulaFamily.Euphoric => "sky_shroud_fog",
-            NebulaFamily.Serotonin => "sky_shroud_veil",
-            NebulaFamily.Weathered => "sky_shroud_lanes",
+            NebulaFamily.Ink => "sky_shroud_ink",
+            NebulaFamily.Fog => "sky_shroud_fog",
+            NebulaFamily.Veil => "sky_shroud_veil",
+            NebulaFamily.Lanes => "sky_shroud_lanes",
             _ => null
         };
         return (name is not null && has(name)) ? name : null;
@@ -115,9 +115,9 @@ internal static class NebulaLook
     internal static float PlateGain(NebulaFamily f)
         => f switch
         {
-            NebulaFamily.Ash => 1.15f,
-            NebulaFamily.Euphoric => 0.7f,
-            NebulaFamily.Serotonin => 0.6f,
+            NebulaFamily.Ink => 1.15f,
+            NebulaFamily.Fog => 0.7f,
+            NebulaFamily.Veil => 0.6f,
             _ => 0.42f
         };
 

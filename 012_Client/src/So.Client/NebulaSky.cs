@@ -25,7 +25,7 @@ internal static class NebulaSky
     internal static NebulaVariant Interior(SceneSystem s)
     {
         foreach (var z in s.Zones)
-            if (z.Kind == FieldKind.Nebula && z.Variant is { } v && v.Shroud == ShroudForm.Dust)
+            if (z.Kind == FieldKind.Nebula && z.Variant is { } v && v.Shroud == ShroudForm.Full)
                 return v;
         return null;
     }
@@ -35,14 +35,14 @@ internal static class NebulaSky
     private static (float Thinning, Vector3 Base, float Intensity, float Gain, float Rim, float Glow) Look(NebulaFamily f)
         => f switch
         {
-            NebulaFamily.Ash => (0.08f, new(0.15f, 0.12f, 0.12f), 0.40f, 0.10f, 0.4f, 0.4f),
+            NebulaFamily.Ink => (0.08f, new(0.15f, 0.12f, 0.12f), 0.40f, 0.10f, 0.4f, 0.4f),
             NebulaFamily.Emission => (0.42f, new(0.25f, 0.85f, 0.8f), 1.0f, 0.35f, 1.6f, 1.4f),
             NebulaFamily.Reflection => (0.4f, new(0.2f, 0.3f, 0.9f), 1.0f, 0.32f, 1.5f, 1.4f),
-            NebulaFamily.Dopamine => (0.34f, new(0.3f, 0.45f, 0.08f), 0.9f, 0.30f, 1.35f, 1.2f),
-            NebulaFamily.Biofluorescent => (0.22f, new(0.16f, 0.20f, 0.14f), 0.7f, 0.18f, 0.85f, 0.75f),
-            NebulaFamily.Euphoric => (0.36f, new(0.30f, 0.10f, 0.45f), 0.95f, 0.30f, 1.30f, 1.20f),
-            NebulaFamily.Serotonin => (0.14f, new(0.18f, 0.28f, 0.30f), 0.65f, 0.08f, 0.60f, 0.55f),
-            NebulaFamily.LatentHeat => (0.40f, new(0.7f, 0.14f, 0.06f), 1.0f, 0.34f, 1.55f, 1.35f),
+            NebulaFamily.Caustic => (0.34f, new(0.3f, 0.45f, 0.08f), 0.9f, 0.30f, 1.35f, 1.2f),
+            NebulaFamily.Spore => (0.22f, new(0.16f, 0.20f, 0.14f), 0.7f, 0.18f, 0.85f, 0.75f),
+            NebulaFamily.Fog => (0.36f, new(0.30f, 0.10f, 0.45f), 0.95f, 0.30f, 1.30f, 1.20f),
+            NebulaFamily.Veil => (0.14f, new(0.18f, 0.28f, 0.30f), 0.65f, 0.08f, 0.60f, 0.55f),
+            NebulaFamily.Pyre => (0.40f, new(0.7f, 0.14f, 0.06f), 1.0f, 0.34f, 1.55f, 1.35f),
             _ => (0.24f, new(0.40f, 0.26f, 0.12f), 0.8f, 0.25f, 0.9f, 0.8f)
         };
 
@@ -77,22 +77,22 @@ internal static class NebulaSky
     /// <summary>The hue biases for the atlas's generated picture set: the family's own hue leads, its companions fill.</summary>
     internal static (string Name, float Gain)[] PictureBias(NebulaVariant v) => v.Family switch
     {
-        NebulaFamily.Ash => [("ink", 8), ("amber", 1.5f)],
+        NebulaFamily.Ink => [("ink", 8), ("amber", 1.5f)],
         NebulaFamily.Emission => [("ember", 6), ("teal", 2), ("violet", 1.5f)],
         NebulaFamily.Reflection => [("azure", 6), ("violet", 2)],
-        NebulaFamily.Dopamine => [("teal", 4), ("amber", 3)],
-        NebulaFamily.Biofluorescent => [("ash", 6), ("teal", 1.5f)],
-        NebulaFamily.Euphoric => [("violet", 6), ("ink", 2)],
-        NebulaFamily.Serotonin => [("teal", 6), ("ash", 1.5f)],
-        NebulaFamily.LatentHeat => [("amber", 5), ("ember", 4)],
+        NebulaFamily.Caustic => [("teal", 4), ("amber", 3)],
+        NebulaFamily.Spore => [("ash", 6), ("teal", 1.5f)],
+        NebulaFamily.Fog => [("violet", 6), ("ink", 2)],
+        NebulaFamily.Veil => [("teal", 6), ("ash", 1.5f)],
+        NebulaFamily.Pyre => [("amber", 5), ("ember", 4)],
         _ => [("amber", 6), ("ink", 2)]
     };
 
     /// <summary>The baked dust's gain: the dark and misty families thinner, the calm haze between, the rest dense.</summary>
     internal static float DustGain(NebulaVariant v) => v.Family switch
     {
-        NebulaFamily.Ash or NebulaFamily.Euphoric => 0.5f,
-        NebulaFamily.Serotonin => 0.8f,
+        NebulaFamily.Ink or NebulaFamily.Fog => 0.5f,
+        NebulaFamily.Veil => 0.8f,
         _ => 1.5f
     };
 }

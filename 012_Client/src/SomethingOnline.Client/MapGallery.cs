@@ -29,7 +29,7 @@ internal static class NebulaHudGallery
         var fields = new List<(StarSystem, SpaceField)>();
         var fronts = new[]
         {
-            NebulaShapeClass.Sparse, NebulaShapeClass.LowContrast,
+            NebulaShapeClass.Filament, NebulaShapeClass.Lobed,
             NebulaShapeClass.Elongated, NebulaShapeClass.Round,
         };
         int fi = 0;
@@ -38,9 +38,9 @@ internal static class NebulaHudGallery
             var shapeClass = fronts[fi++ % fronts.Length];
             // Each family borrows the shape of the first system whose variant
             // matches the front, is large enough and holds contents.
-            var catalog = family is NebulaFamily.Gas or NebulaFamily.EntropyField or NebulaFamily.Pulsar
+            var catalog = family is NebulaFamily.Ink or NebulaFamily.Pyre or NebulaFamily.Veil
                 ? "dark_nebula"
-                : family == NebulaFamily.Scan
+                : family == NebulaFamily.Lanes
                     ? "dust_lanes"
                     : "glowing_nebula";
             NebulaVariant? variant = null;

@@ -63,7 +63,7 @@ internal static class SensorGallery
                 Sector = "Barnard's Star", Security = 0.4, LawSpace = false, Credits = 12_400,
                 ShipName = "Mara Voss  ·  Kestrel", Fuel = 0.8, FuelText = "4 J",
                 Contacts = contacts, Combat = true, Rocks = rocks,
-                Band = SensorBand.OreRare, Zoom = zoom, ViewWidth = 2_000, DetectionRange = 6_000,
+                Band = SensorBand.P4, Zoom = zoom, ViewWidth = 2_000, DetectionRange = 6_000,
                 Filters = filters, FilterOptions = new[]
                 {
                     (Loc.Name("Copper"), new SensorFilter(FilterChannel.Material, 2)),

@@ -28,7 +28,7 @@ internal static class SkyEventVisuals
 		// a shift front makes the sun pulse with a glow
 		if (system != null)
 			foreach (var f in system.Fields)
-				if (f.Kind == FieldKind.ShiftFront)
+				if (f.Kind == FieldKind.Pulse)
 				{
 					float p = (float)f.PulseFactor(online.Tick);
 					fx.Sprite(P(centre), 1800 + 2600 * p,

@@ -104,7 +104,7 @@ internal static class ThroatCard
     public static bool Stabilizable(GameClient online, uint system)
     {
         if (online.Galaxy.Plan is not { } plan) return false;
-        var anchor = ThroatBook.Anchors(plan).Any(a => a.System == system && a.Kind == ThroatKind.SystemThroat);
+        var anchor = ThroatBook.Anchors(plan).Any(a => a.System == system && a.Kind == ThroatKind.Wandering);
         return anchor && ThroatAnchors.Skilled(online.Skills.LiveRank("flight.wormhole"),
             online.Skills.LiveRank("manufacturing.gate_engineering"), online.Skills.LiveRank("survey.anomaly"));
     }

@@ -997,9 +997,9 @@ internal static class UiGallery
         var galaxy = PlanGalaxy.Build(GalaxyPlanner.Build(Seed, 10000, SolStamp.Of(universe), null), universe);
         var plan = galaxy.Plan;
         var anchors = ThroatBook.Anchors(plan);
-        var t3 = anchors.First(a => a.Kind == ThroatKind.Transit);
-        var cos = anchors.First(a => a.Kind == ThroatKind.Civilization);
-        var calm = anchors.First(a => a.Kind == ThroatKind.Natural);
+        var t3 = anchors.First(a => a.Kind == ThroatKind.Wandering);
+        var cos = anchors.First(a => a.Kind == ThroatKind.Outlet);
+        var calm = anchors.First(a => a.Kind == ThroatKind.Stable);
         // The exit: the first system 120 hops from the transit mouth with a danger tier of at least 4.
         var hops = plan.Bfs(new[] { (int)t3.System });
         uint hopUnscanned = (uint)Enumerable.Range(0, plan.Count).First(i =>
@@ -1009,16 +1009,16 @@ internal static class UiGallery
         {
             ("Unscanned mouth", t3.System, (ThroatReadingInfo?)null),
             ("Mouth scan, no skills (±30 min)", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
-                FromScan = true, Low = 2400, High = 6000, Danger = ThroatBook.Tier(plan, hopUnscanned), Kind = (byte)ThroatKind.Transit }),
+                FromScan = true, Low = 2400, High = 6000, Danger = ThroatBook.Tier(plan, hopUnscanned), Kind = (byte)ThroatKind.Wandering }),
             ("Wormhole Transit 3, not visited: the area", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
                 FromScan = true, Low = 3900, High = 4500, Danger = ThroatBook.Tier(plan, hopUnscanned),
                 AreaX = ax, AreaY = ay, AreaRadius = ar }),
             ("Probe reading: the exact system", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
                 ExitSystem = hopUnscanned, Low = 4200, High = 4200, Exact = true, Danger = ThroatBook.Tier(plan, hopUnscanned) }),
             ("Civilization outlet, scanned", cos.System, new ThroatReadingInfo { MouthSystem = cos.System,
-                FromScan = true, Low = 1200, High = 4800, Danger = 5, Kind = (byte)ThroatKind.Civilization }),
+                FromScan = true, Low = 1200, High = 4800, Danger = 5, Kind = (byte)ThroatKind.Outlet }),
             ("Naturally stable", calm.System, new ThroatReadingInfo { MouthSystem = calm.System,
-                FromScan = true, Danger = 4, Kind = (byte)ThroatKind.Natural, Exact = true }),
+                FromScan = true, Danger = 4, Kind = (byte)ThroatKind.Stable, Exact = true }),
         };
         var accent = MapPalette.Signal;
         var camera = new SkyConstants

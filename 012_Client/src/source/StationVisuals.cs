@@ -1066,7 +1066,7 @@ internal sealed class StationVisuals : IDisposable
         for (int z = 0; z < system.Zones.Count; z++)
         {
             var field = system.Zones[z];
-            if (field.Kind != FieldKind.SingingLattice)
+            if (field.Kind != FieldKind.Lattice)
             {
                 continue;
             }
@@ -2152,13 +2152,13 @@ internal sealed class StationVisuals : IDisposable
             var field = system.Zones[z];
             (List<SiteRecipes.Piece> Pieces, Vec2 Origin, StructureNote Note)? elder = field.Kind switch
             {
-                FieldKind.DeadGateRing => (SiteRecipes.GateRing(field), field.Centre,
+                FieldKind.Ring => (SiteRecipes.GateRing(field), field.Centre,
                     new StructureNote(Loc.T("Dead gate ring"), "", Loc.T("A dead ring of the old gates: it routes nothing"),
                         false, "")),
-                FieldKind.ShellRibs => (SiteRecipes.Ribs(field), Vec2.Zero,
+                FieldKind.Ribs => (SiteRecipes.Ribs(field), Vec2.Zero,
                     new StructureNote(Loc.T("Shell ribs"), "",
                         Loc.T("Plates of an old shell round the star, the size of ships"), false, "")),
-                FieldKind.BrokenRing => (SiteRecipes.ArcSegments(field), Vec2.Zero,
+                FieldKind.Arc => (SiteRecipes.ArcSegments(field), Vec2.Zero,
                     new StructureNote(Loc.T("Broken ring"), "", Loc.T("A landmark of the old makers"), false, "")),
                 _ => null,
             };

@@ -74,13 +74,13 @@ internal static class EnvCapture
         scene.SimTick = 0;
         Capture("phenomena_gas_and_dust", ExampleScene(80, "dust",
                 [ new("glowing_nebula", FieldKind.Gas, new(-2500, 0), 5000, 11) { Edge = 1200 },
-                  new("comet_tail", FieldKind.Wind, new(5500, 1500), 7000, 12) { Period = 648000 } ]),
+                  new("comet_tail", FieldKind.CometTail, new(5500, 1500), 7000, 12) { Period = 648000 } ]),
             [], new Vec2(1500, 0), 16000);
         // Space weather: an ion storm and a supernova shock, anchored at a fixed tick of their schedules.
         scene.SimTick = 16200;
         Capture("phenomena_space_weather", ExampleScene(81, "weather",
-                [ new("ion_storm", FieldKind.Storm, Vec2.Zero, 20000, 13) { Length = 2000, Speed = 40, Period = 108000 },
-                  new("supernova_shock", FieldKind.Shock, new(6000, -3000), 15000, 14) { Length = 900, Speed = 8, Period = 72000, Edge = 2500 } ]),
+                [ new("ion_storm", FieldKind.IonStorm, Vec2.Zero, 20000, 13) { Length = 2000, Speed = 40, Period = 108000 },
+                  new("supernova_shock", FieldKind.Blastwall, new(6000, -3000), 15000, 14) { Length = 900, Speed = 8, Period = 72000, Edge = 2500 } ]),
             [], new Vec2(2000, 0), 22000);
 
         // The strange space fields around a wormhole mouth, anchored after the wormhole opens.
@@ -88,8 +88,8 @@ internal static class EnvCapture
         var mouth = hole.AtA;
         scene.SimTick = hole.Opens + 18000;
         Capture("phenomena_strange_space", ExampleScene(hole.A, "strange",
-                [ new("null_zone", FieldKind.Null, mouth + new Vec2(-6500, 3500), 3000, 15) { Edge = 600 },
-                  new("time_pocket", FieldKind.Time, mouth + new Vec2(6000, 3500), 2500, 16) { Rate = 0.5 },
+                [ new("null_zone", FieldKind.NullZone, mouth + new Vec2(-6500, 3500), 3000, 15) { Edge = 600 },
+                  new("time_pocket", FieldKind.TimePocket, mouth + new Vec2(6000, 3500), 2500, 16) { Rate = 0.5 },
                   new("gravity_eddy", FieldKind.Eddy, mouth + new Vec2(-6000, -4500), 4000, 17) { Rate = 1.0 },
                   new("spatial_seam", FieldKind.Seam, mouth + new Vec2(6000, -4500), 2000, 18) { Length = 3000, Axis = new Vec2(0.8, 0.6) } ]),
             [], mouth, 24000);
@@ -100,7 +100,7 @@ internal static class EnvCapture
         {
             var nearest = Galaxy.Launch.Systems[5];
             // One shape class per family, in turn.
-            var classes = new[] { NebulaShapeClass.Irregular, NebulaShapeClass.Filamentary, NebulaShapeClass.Reticulated, NebulaShapeClass.Rounded };
+            var classes = new[] { NebulaShapeClass.Lobed, NebulaShapeClass.Filament, NebulaShapeClass.Elongated, NebulaShapeClass.Round };
             int ci = 0;
             foreach (var family in Enum.GetValues<NebulaFamily>())
             {
@@ -114,8 +114,8 @@ internal static class EnvCapture
                 }
                 // The family is set on the found variant, keeping its shape.
                 v = new NebulaVariant(family, 0.8, 0.4, [], v.Shape, v.ShapeClass);
-                var domain = family is NebulaFamily.DarkNebula or NebulaFamily.BokGlobule or NebulaFamily.MolecularCloud ? "dark_nebula"
-                    : family == NebulaFamily.DustLane ? "dust_lanes" : "glowing_nebula";
+                var domain = family is NebulaFamily.Shadow or NebulaFamily.Pale or NebulaFamily.Mire ? "dark_nebula"
+                    : family == NebulaFamily.Lanes ? "dust_lanes" : "glowing_nebula";
                 var here = new Vec2(16000, 3000);
                 var zone = new SpaceField(domain, FieldKind.Gas, here, v.Shape.Bound, 7) { Edge = 1200, Variant = v };
                 scene.SimTick = 900;
@@ -141,9 +141,9 @@ internal static class EnvCapture
             for (uint id = 100; wide is null && id < 2000; id++)
             {
                 var c = NebulaVariants.Of(source with { Id = id, SectorRadius = 60000 }, "glowing_nebula");
-                if (c.ShapeClass == NebulaShapeClass.Rounded && c.Shape.Bound > 6500) wide = c;
+                if (c.ShapeClass == NebulaShapeClass.Round && c.Shape.Bound > 6500) wide = c;
             }
-            var v = new NebulaVariant(NebulaFamily.EmissionNebula, 0.8, 0.4, [], wide.Shape, wide.ShapeClass);
+            var v = new NebulaVariant(NebulaFamily.Emission, 0.8, 0.4, [], wide.Shape, wide.ShapeClass);
             var here = new Vec2(16000, 3000);
             var zone = new SpaceField("glowing_nebula", FieldKind.Gas, here, v.Shape.Bound, 7) { Edge = 1200, Variant = v };
             var rock = new SystemBody(1, "gas_rock", BodyKind.Planet, PlanetClass.Rock, here + new Vec2(-300, 0), 1400, hasRings: false);
@@ -172,10 +172,10 @@ internal static class EnvCapture
                 if (s is not null && Shrouds.Eligible(s) && s.Bodies.Count >= 4 && s.SectorRadius >= 27000 && s.Phenomena.Count == 0) template = s;
             }
 
-            foreach (var family in new[] { NebulaFamily.DarkNebula, NebulaFamily.MolecularCloud, NebulaFamily.BokGlobule, NebulaFamily.DustLane })
+            foreach (var family in new[] { NebulaFamily.Shadow, NebulaFamily.Mire, NebulaFamily.Pale, NebulaFamily.Lanes })
             {
                 var system = FindShroud(ShroudForm.Full, family, ref template);
-                var shroud = system?.Fields.FirstOrDefault(f => f.Variant?.Shroud == ShroudForm.Sparse);
+                var shroud = system?.Fields.FirstOrDefault(f => f.Variant?.Shroud == ShroudForm.Core);
                 if (system is null || shroud is null) continue;
                 scene.SimTick = 900;
                 var scene2 = SceneSystem.From(system);
@@ -186,10 +186,10 @@ internal static class EnvCapture
                 Capture($"shroud_full_{NebulaFamilies.Name(family)}_open", scene2, system.SimBodies().ToArray(),
                     new Vec2(0, 0), system.SectorRadius * 1.6, 30);
             }
-            foreach (var family in new[] { NebulaFamily.EmissionNebula, NebulaFamily.DarkNebula, NebulaFamily.ReflectionNebula, NebulaFamily.DustLane })
+            foreach (var family in new[] { NebulaFamily.Emission, NebulaFamily.Shadow, NebulaFamily.Reflection, NebulaFamily.Lanes })
             {
-                var system = FindShroud(ShroudForm.Partial, family, ref template);
-                var shroud = system?.Fields.FirstOrDefault(f => f.Variant?.Shroud == ShroudForm.Partial);
+                var system = FindShroud(ShroudForm.Bank, family, ref template);
+                var shroud = system?.Fields.FirstOrDefault(f => f.Variant?.Shroud == ShroudForm.Bank);
                 if (system is null || shroud is null) continue;
                 scene.SimTick = 900;
                 // Framed halfway towards the bank's centre.
@@ -228,12 +228,12 @@ internal static class EnvCapture
                     var edge1 = Math.Max(bodies.Length == 0 ? 0 : bodies.Max(b => b.Position.Length + b.Radius),
                         system.Belts.Count == 0 ? 0 : system.Belts.Max(b => b.Centre.Length + Math.Max(b.RadiusAlong, b.RadiusAcross)));
                     // These kinds are framed by their bodies and belts rather than by the stars' glare.
-                    var nearWorld = kind is StrangeKind.GravitationalLensing or StrangeKind.GhostForest or StrangeKind.WeakLensingRift
-                        or StrangeKind.HighVelocityCluster or StrangeKind.AmbientTurbulence or StrangeKind.HighEnergyWind or StrangeKind.PreStellarCore or StrangeKind.StarFormingEnvelopes;
+                    var nearWorld = kind is StrangeKind.StarBlackHole or StrangeKind.BlackShore or StrangeKind.SleepingHole
+                        or StrangeKind.Grinder or StrangeKind.RubbleSea or StrangeKind.Cinder or StrangeKind.OrphanMoons or StrangeKind.Circumbinary;
                     if (nearWorld) edge0 = edge1 > 0 ? edge1 / 2.6 * 1.25 : edge0;
                     // A flickering arrival is framed close on its site; a twilight junction between its stars.
-                    var focus = kind == StrangeKind.FlickeringArrival ? system.Sites[0].Position : kind == StrangeKind.DeepTwilightJunction ? sys.Stars[1].Centre * 0.5 : Vec2.Zero;
-                    Capture($"strange_{name}", sys, bodies, focus, kind == StrangeKind.FlickeringArrival ? 11000 : Math.Max(6000, edge0 * (kind == StrangeKind.DeadSignalSystem ? 4.5 : 2.6)), 30);
+                    var focus = kind == StrangeKind.CometCloud ? system.Sites[0].Position : kind == StrangeKind.ContactBinary ? sys.Stars[1].Centre * 0.5 : Vec2.Zero;
+                    Capture($"strange_{name}", sys, bodies, focus, kind == StrangeKind.CometCloud ? 11000 : Math.Max(6000, edge0 * (kind == StrangeKind.GiantNeutronPair ? 4.5 : 2.6)), 30);
                 }
             }
 
@@ -245,7 +245,7 @@ internal static class EnvCapture
             for (ulong salt = 0; sys is null && salt < 12; salt++)
             {
                 var g = salt == 0 ? Galaxy.Launch : GalaxyGenerator.Generate(6003095174085957721ul + salt, includeLaunchSite: true);
-                sys = g.OpenSpace.Select(id => g.Find(id)!).FirstOrDefault(x => StrangeKinds.Of(x) == StrangeKind.BinaryStarStructure);
+                sys = g.OpenSpace.Select(id => g.Find(id)!).FirstOrDefault(x => StrangeKinds.Of(x) == StrangeKind.MixedPair);
             }
             if (sys is not null)
             {
@@ -304,7 +304,7 @@ internal static class EnvCapture
             new(id, name, StarClass.M, zones.Select(z => z.Phenomenon).Distinct().ToArray(), empty, [], Archetype.PristineLiberty, 1.0, "") { Zones = zones };
     }
 
-    private static int MinStars(StrangeKind k) => k switch { StrangeKind.GravitationalLensing or StrangeKind.FlickeringArrival => 1, StrangeKind.GhostForest or StrangeKind.WeakLensingRift or StrangeKind.HighVelocityCluster or StrangeKind.PostSupernovaSystem or StrangeKind.AmbientTurbulence or StrangeKind.HighEnergyWind or StrangeKind.PreStellarCore or StrangeKind.DeadNuclei => 0, StrangeKind.StarFormingEnvelopes => 1, _ => 2 };
+    private static int MinStars(StrangeKind k) => k switch { StrangeKind.StarBlackHole or StrangeKind.CometCloud => 1, StrangeKind.BlackShore or StrangeKind.SleepingHole or StrangeKind.Grinder or StrangeKind.RemnantCentred or StrangeKind.RubbleSea or StrangeKind.Cinder or StrangeKind.OrphanMoons or StrangeKind.GraveyardDrift => 0, StrangeKind.Circumbinary => 1, _ => 2 };
 
     /// <summary>
     /// The claimed outline against the placed gas itself, on the back buffer the shape pass drew into: at

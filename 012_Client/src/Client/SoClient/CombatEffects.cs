@@ -73,7 +73,7 @@ internal sealed class CombatEffects
             if (heatD > 0) _debris.Scorched(own, ownAt, online.Predicted.Velocity,
                 MathF.Min(1f, (float)(heatD / HeatFull)), 16f, dt);
         }
-        if (online.Zones.Count > 0 && online.Zones.Any(z => z.Kind == FieldKind.MeteorStorm))
+        if (online.Zones.Count > 0 && online.Zones.Any(z => z.Kind == FieldKind.IonStorm))
         {
             var storm = SpaceFields.Sample(online.Zones, ownAt, online.Tick).Storm;
             if (storm > 0) _debris.Lashed(own, ownAt, online.Predicted.Velocity, (float)storm, 16f, dt);

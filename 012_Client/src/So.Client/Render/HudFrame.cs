@@ -33,7 +33,7 @@ internal sealed class HudFrame
     /// <summary>The radar lens's scan range (what the drawn rim is), and the ship's own scanner reach for the members that don't zoom with the lens.</summary>
     public double RadarRange = 2000, DetectionRange = Fit.Starter.DetectionKm * 1000;
     public double ViewWidth = 2000;
-    public SensorBand Band = SensorBand.Gravimetric;
+    public SensorBand Band = SensorBand.P0;
     public IReadOnlyList<(string Label, SensorFilter Filter)> FilterOptions = [];
     public IReadOnlyList<Vec2> Wrecks = [];
     public IEnumerable<AsteroidView> Rocks = [];

@@ -218,10 +218,10 @@ internal static class HazardHud
             ? PhenomenonKnowledge.Title(known.Id) + " (\"" + known.Nickname + "\")"
             : PhenomenonKnowledge.UnknownLabel(PhenomenonKnowledge.CategoryOf(field.Phenomenon)).ToLowerInvariant();
         float warn = MathF.Max(1f, ui.Scale);
-        if (field.Kind is not (FieldKind.Nebula or FieldKind.Tail or FieldKind.IonStorm or FieldKind.ShockShell or FieldKind.Region
-            or FieldKind.BeamSweep or FieldKind.Flare or FieldKind.Ring or FieldKind.Willow or FieldKind.SandClock))
+        if (field.Kind is not (FieldKind.Nebula or FieldKind.CometTail or FieldKind.IonStorm or FieldKind.Blastwall or FieldKind.Seam
+            or FieldKind.Beam or FieldKind.Flare or FieldKind.RadiationBelt or FieldKind.Ribs or FieldKind.Arc))
             Ring(ui, camera, field.Centre, field.Radius, effect.Zone == FieldZone.Warned ? Caution : DrawList.WithAlpha(Caution, 0.6f), 1.2f * warn, true);
-        if (field.Kind == FieldKind.Ring)
+        if (field.Kind == FieldKind.RadiationBelt)
         {
             // The ring's band, drawn where it is now.
             var c = field.CentreAt(bodies);
@@ -251,8 +251,8 @@ internal static class HazardHud
             line = field.Kind switch
             {
                 FieldKind.IonStorm => Loc.F("STORM FRONT in {0:0} s: {1} · shields will drain, no recharge", Arrival(field, ship, tick), name),
-                FieldKind.ShockShell => Loc.F("BLASTWALL in {0:0} s: {1} · outward push, shield burn", Arrival(field, ship, tick), name),
-                FieldKind.BeamSweep => Loc.F("BEAM SWEEP in {0:0.0} s: {1} · radiation on the beam, cross between sweeps",
+                FieldKind.Blastwall => Loc.F("BLASTWALL in {0:0} s: {1} · outward push, shield burn", Arrival(field, ship, tick), name),
+                FieldKind.Beam => Loc.F("BEAM SWEEP in {0:0.0} s: {1} · radiation on the beam, cross between sweeps",
                     field.BeamEta(ship, tick), name),
                 FieldKind.Flare => field.WaveRadius(tick) is double r
                     ? Loc.F("FLARE WAVE in {0:0} s: {1} · outward push and radiation",
@@ -262,16 +262,16 @@ internal static class HazardHud
                             name, (field.EventForecast(tick).Item2 - tick) / 1800.0)
                         : Loc.F("FLARE WARNING: {0} · the wave comes in {1:0} s · push and radiation",
                             name, (field.EventForecast(tick).Item2 - tick) / 30.0),
-                FieldKind.GiantFlare when field.Warned(tick) =>
+                FieldKind.Magnetar when field.Warned(tick) =>
                     Loc.F("GIANT FLARE in {0:0} s: {1} · whole sector: shields drained, radiation",
                         (field.EventForecast(tick).Item2 - tick) / 30.0, name),
-                FieldKind.GiantFlare when field.AftershockAt(tick).Item2 =>
+                FieldKind.Magnetar when field.AftershockAt(tick).Item2 =>
                     Loc.F("AFTERSHOCK coming: {0} · a pulse across the sector · shields drain, no recharge", name),
                 FieldKind.Eclipse =>
                     Loc.F("THE DEAD HOUR: {0} · one star passes the other · the light goes, then the glare", name),
-                FieldKind.Spears =>
+                FieldKind.Spear =>
                     Loc.F("SPEARS: {0} · the jets fire in seconds along their axis · get off the line", name),
-                FieldKind.ShiftingGate =>
+                FieldKind.Gate =>
                     Loc.F("SHIFTING GATE: {0} · an unstable passage · it collapses behind whoever goes through", name),
                 _ => Loc.F("Ahead: {0} · {1}", name, Hint(field)),
             };
@@ -280,49 +280,49 @@ internal static class HazardHud
         {
             switch (field.Kind)
             {
-                case FieldKind.Ring when field.Phenomenon == "quark_star":
+                case FieldKind.RadiationBelt when field.Phenomenon == "quark_star":
                     line = Loc.F("STRANGE STAR: {0} · radiation {1:0.0}/s through every layer · recharge at half",
                         name, effect.RadDpsFor(counters));
                     break;
-                case FieldKind.Ring when field.Phenomenon == "static_chorus":
+                case FieldKind.RadiationBelt when field.Phenomenon == "static_chorus":
                     line = Loc.F("STATIC CHORUS: {0} · hull charge building · no recharge · keep clear of other ships", name);
                     break;
-                case FieldKind.Ring when field.Phenomenon == "black_widow":
+                case FieldKind.RadiationBelt when field.Phenomenon == "black_widow":
                     line = Loc.F("WIDOW'S WAKE: {0} · stripped matter {1:0.0}/s through every layer · recharge at half",
                         name, effect.RadDpsFor(counters));
                     break;
-                case FieldKind.Ring:
+                case FieldKind.RadiationBelt:
                     line = Loc.F("RADIATION BELT: {0} · radiation {1:0.0}/s through every layer", name, effect.RadDpsFor(counters));
                     break;
                 case FieldKind.Fountain:
                     line = Loc.F("THE FOUNTAIN: {0} · thrown outward {1:0.0} m/s², harder toward the middle · nothing gets in · {2}",
                         name, effect.Accel.Length, Loc.T("it only holds you out: no damage"));
                     break;
-                case FieldKind.Region when field.Phenomenon == "cosmic_string":
+                case FieldKind.Seam when field.Phenomenon == "cosmic_string":
                     line = Loc.F("THE THREAD: {0} · contacts doubled · {1}", name, sensors)
                         + (effect.Zone == FieldZone.Raging ? " · " + Loc.F("a jump started within {0:0} s of crossing is shifted to a neighbour", 30.0) : "");
                     break;
-                case FieldKind.Region when field.Phenomenon == "dimensional_tear":
+                case FieldKind.Seam when field.Phenomenon == "dimensional_tear":
                     line = Loc.F("DIMENSIONAL TEAR: {0} · glimpses of elsewhere: contacts doubled · a jump started here may misjump ({1:0}%), and farther than a seam's",
                             name, effect.Misjump * 100.0) + (effect.Zone == FieldZone.Raging ? " · " + Loc.T("shields recharge at half") : "");
                     break;
-                case FieldKind.Region when field.Phenomenon == "polarity_line":
+                case FieldKind.Seam when field.Phenomenon == "polarity_line":
                     line = Loc.F("POLARITY LINE: {0} · readouts flip · {1}", name, sensors)
                         + (effect.Zone == FieldZone.Raging ? " · " + Loc.T("locks dropping, lasers at 30%") : "");
                     break;
-                case FieldKind.Willow:
+                case FieldKind.Ribs:
                     line = Loc.F("SHELL RIBS: {0} · plates the size of ships · hold still beside one to cut it · the star is dimmed on this side", name);
                     break;
-                case FieldKind.SandClock:
+                case FieldKind.Arc:
                     line = Loc.F("BROKEN RING: {0} · a landmark of the old makers", name);
                     break;
-                case FieldKind.DeadRing:
+                case FieldKind.Ring:
                     line = Loc.F("DEAD RING: {0} · it routes nothing", name);
                     break;
-                case FieldKind.EchoField:
+                case FieldKind.Echo:
                     line = Loc.F("ECHO FIELD: {0} · contacts doubled · ships that passed are shown again, late · {1}", name, sensors);
                     break;
-                case FieldKind.SingingGlass:
+                case FieldKind.Lattice:
                     line = Loc.F("SINGING GLASS: {0} · shields ring and drain (a little lower each pass) · recharge {1:0}% · lasers at {2:0}%",
                         name, effect.Regen * 100.0, effect.Lasers * 100.0);
                     break;
@@ -345,15 +345,15 @@ internal static class HazardHud
                 case FieldKind.NullZone:
                     line = Loc.F("DEAD AIR: {0} · no shield recharge · lasers at half · no jumps from here", name);
                     break;
-                case FieldKind.SlowWater when field.Phenomenon == "slow_hour":
+                case FieldKind.TimePocket when field.Phenomenon == "slow_hour":
                     line = Loc.F("THE SLOW HOUR: {0} · local time {1:0}% · your clock will not agree with the station's",
                         name, effect.TimeRate * 100.0);
                     break;
-                case FieldKind.SlowWater when anomaly >= 1 && effect.TimeRate > 0:
+                case FieldKind.TimePocket when anomaly >= 1 && effect.TimeRate > 0:
                     line = Loc.F("SLOW WATER: {0} · local time {1:0}% · a 15 s cooldown takes {2:0} s here, a 10 s charge {3:0} s",
                         name, effect.TimeRate * 100.0, 15.0 / effect.TimeRate, 10.0 / effect.TimeRate);
                     break;
-                case FieldKind.SlowWater:
+                case FieldKind.TimePocket:
                     line = Loc.F("SLOW WATER: {0} · recharge and cooldowns at {1:0}%", name, effect.TimeRate * 100.0);
                     break;
                 case FieldKind.Flare when field.Phenomenon == "recurrent_nova":
@@ -362,14 +362,14 @@ internal static class HazardHud
                 case FieldKind.Flare:
                     line = Loc.F("FLARE WAVE: {0} · pushed outward · radiation {1:0.0}/s", name, effect.RadDpsFor(counters));
                     break;
-                case FieldKind.GiantFlare when field.AftershockAt(tick).Item1:
+                case FieldKind.Magnetar when field.AftershockAt(tick).Item1:
                     line = Loc.F("AFTERSHOCK: {0} · shields draining {1:0.0}/s, no recharge", name, effect.ShieldDpsFor(counters));
                     break;
-                case FieldKind.GiantFlare when field.GiantFlaring(tick):
+                case FieldKind.Magnetar when field.GiantFlaring(tick):
                     line = Loc.F("GIANT FLARE: {0} · shields draining {1:0.0}/s, no recharge · radiation {2:0.0}/s",
                         name, effect.ShieldDpsFor(counters), effect.RadDpsFor(counters));
                     break;
-                case FieldKind.GiantFlare:
+                case FieldKind.Magnetar:
                     line = Loc.F("MAGNETAR FIELD: {0} · shields draining {1:0.0}/s · lasers at {2:0}% · {3}",
                         name, effect.ShieldDpsFor(counters), effect.Lasers * 100.0, sensors);
                     break;
@@ -379,33 +379,33 @@ internal static class HazardHud
                 case FieldKind.Eclipse:
                     line = Loc.F("THE GLARE: {0} · shields burning {1:0.0}/s near the pair", name, effect.ShieldDpsFor(counters));
                     break;
-                case FieldKind.FluxTube:
+                case FieldKind.Tube:
                     line = Loc.F("FLUX TUBE: {0} · radiation {1:0.0}/s · current {2:0.0} m/s² toward the giant",
                         name, effect.RadDpsFor(counters), effect.Accel.Length);
                     break;
-                case FieldKind.Spears:
+                case FieldKind.Spear:
                     line = Loc.F("IN THE SPEAR: {0} · thrown along the jet · radiation {1:0.0}/s", name, effect.RadDpsFor(counters));
                     break;
-                case FieldKind.ShiftingGate:
+                case FieldKind.Gate:
                     line = Loc.F("SHIFTING GATE: {0} · the mouth is open · {1}", name, sensors);
                     break;
-                case FieldKind.Tail:
+                case FieldKind.CometTail:
                     line = Loc.F("{0}: drag {1:0.00}/s · hidden, {2}", name, effect.DragFor(counters), sensors)
                         + (counters.Drag < 1 ? " · " + (PoolSite.TailActive(field, tick) ? Loc.T("tail active") : Loc.T("tail quiet")) : "");
                     break;
                 case FieldKind.IonStorm:
                     line = Loc.F("ION STORM: {0} · shields draining {1:0.0}/s, no recharge · {2}", name, effect.ShieldDps, sensors);
                     break;
-                case FieldKind.ShockShell:
+                case FieldKind.Blastwall:
                     line = Loc.F("BLASTWALL: {0} · pushed outward · shields burning {1:0.0}/s", name, effect.ShieldDps);
                     break;
-                case FieldKind.Whirlpool:
+                case FieldKind.Eddy:
                     line = Loc.F("WHIRLPOOL: {0} · sideways current {1:0.0} m/s²", name, effect.Accel.Length);
                     break;
-                case FieldKind.BeamSweep:
+                case FieldKind.Beam:
                     line = Loc.F("IN THE BEAM: {0} · radiation {1:0.0}/s through every layer · get across", name, effect.RadDpsFor(counters));
                     break;
-                case FieldKind.Observable:
+                case FieldKind.Lens:
                     line = Loc.F("LENS: {0} · contacts may be doubled or displaced; a deep scan resolves them", name);
                     break;
                 default:
@@ -414,9 +414,9 @@ internal static class HazardHud
                     break;
             }
             // Storms, shells, null zones, beams and flares always read as danger; seams and rings when raging.
-            if (field.Kind is FieldKind.IonStorm or FieldKind.ShockShell or FieldKind.NullZone
-                    or FieldKind.BeamSweep or FieldKind.GiantFlare or FieldKind.Flare
-                || ((field.Kind is FieldKind.Region or FieldKind.Ring) && effect.Zone == FieldZone.Raging)) { colour = Danger; }
+            if (field.Kind is FieldKind.IonStorm or FieldKind.Blastwall or FieldKind.NullZone
+                    or FieldKind.Beam or FieldKind.Magnetar or FieldKind.Flare
+                || ((field.Kind is FieldKind.Seam or FieldKind.RadiationBelt) && effect.Zone == FieldZone.Raging)) { colour = Danger; }
             // A generated nebula wears its family's colour, emphasised at the core.
             if (field.Kind == FieldKind.Nebula && field.Variant is { Authored: false } volume)
             {
@@ -494,10 +494,10 @@ internal static class HazardHud
         string detail = string.Join(" · ", parts);
         return v.Shroud switch
         {
-            ShroudForm.WholeSector =>
+            ShroudForm.Full =>
                 Loc.F("SHROUDED IN {0} GAS: {1} · the whole sector, {2:0}% strength · {3}",
                     Loc.T(NebulaFamilies.Name(v.Family)).ToUpperInvariant(), name, v.ShroudShare * 100, detail),
-            ShroudForm.DenseCore =>
+            ShroudForm.Core =>
                 Loc.F("DENSE CORE OF THE {0} SHROUD: {1} · {2}",
                     Loc.T(NebulaFamilies.Name(v.Family)).ToUpperInvariant(), name, detail),
             ShroudForm.Bank =>
@@ -509,14 +509,14 @@ internal static class HazardHud
     /// <summary>What a generated nebula of each family does to a ship inside it.</summary>
     private static string FamilyHint(NebulaFamily f) => f switch
     {
-        NebulaFamily.Dark => Loc.T("drag and blind sensors inside; ships hide in it"),
+        NebulaFamily.Ink => Loc.T("drag and blind sensors inside; ships hide in it"),
         NebulaFamily.Emission => Loc.T("drag and shield burn inside"),
-        NebulaFamily.Ion => Loc.T("shields drained and slow to recharge inside"),
-        NebulaFamily.Corrosive => Loc.T("eats armour and hull inside; shields hold"),
+        NebulaFamily.Static => Loc.T("shields drained and slow to recharge inside"),
+        NebulaFamily.Caustic => Loc.T("eats armour and hull inside; shields hold"),
         NebulaFamily.Spore => Loc.T("spores through every layer inside"),
-        NebulaFamily.Warp => Loc.T("guns fouled, jumps may misjump, no jump start at the core"),
-        NebulaFamily.Mirage => Loc.T("blind sensors and ghost contacts inside; no damage"),
-        NebulaFamily.Thermal => Loc.T("heat through every layer inside; guns and recharge slow; heat sinks help"),
+        NebulaFamily.Fog => Loc.T("guns fouled, jumps may misjump, no jump start at the core"),
+        NebulaFamily.Veil => Loc.T("blind sensors and ghost contacts inside; no damage"),
+        NebulaFamily.Pyre => Loc.T("heat through every layer inside; guns and recharge slow; heat sinks help"),
         _ => Loc.T("rings of drag inside, with clear gaps between them"),
     };
 
@@ -534,17 +534,17 @@ internal static class HazardHud
         FieldKind.NullZone => f.Phenomenon == "wrong_dark"
             ? Loc.T("no starlight inside: blind, no jumps")
             : Loc.T("no shield recharge, weak lasers, no jumps inside"),
-        FieldKind.SlowWater => f.Phenomenon == "slow_hour"
+        FieldKind.TimePocket => f.Phenomenon == "slow_hour"
             ? Loc.T("your clock will lose time inside")
             : Loc.T("local time runs slow inside"),
-        FieldKind.Region => f.Phenomenon switch
+        FieldKind.Seam => f.Phenomenon switch
         {
             "polarity_line" => Loc.T("readouts flip and locks drop on the line"),
             "cosmic_string" => Loc.T("contacts doubled near the thread; a jump started soon after crossing it is shifted"),
             "dimensional_tear" => Loc.T("misjump risk near the crack, reaching farther than a seam's; glimpses of elsewhere"),
             _ => Loc.T("misjump risk near the crack"),
         },
-        FieldKind.Ring => f.Phenomenon switch
+        FieldKind.RadiationBelt => f.Phenomenon switch
         {
             "static_chorus" => Loc.T("hull charge builds in the ring and arcs between ships"),
             "black_widow" => Loc.T("stripped matter: radiation through every layer"),
@@ -552,16 +552,16 @@ internal static class HazardHud
             _ => Loc.T("radiation through every layer inside the ring"),
         },
         FieldKind.Fountain => Loc.T("a push outward that grows toward the middle: nothing gets in"),
-        FieldKind.Willow => Loc.T("old shell plates: sensor clutter; hold still beside one to cut it"),
-        FieldKind.SandClock => Loc.T("a landmark of the old makers"),
-        FieldKind.DeadRing => Loc.T("a dead ring of the old gates"),
-        FieldKind.EchoField => Loc.T("contacts doubled; ships that passed are shown again, late"),
-        FieldKind.SingingGlass => Loc.T("a crystal lattice: shields ring and drain, guns foul"),
-        FieldKind.Tail => Loc.T("drag inside the tail"),
-        FieldKind.Whirlpool => Loc.T("a sideways current inside"),
-        FieldKind.GiantFlare => Loc.T("shields drop and electronics fail near the star"),
-        FieldKind.Observable => Loc.T("contacts doubled or displaced inside"),
-        FieldKind.FluxTube => Loc.T("radiation and a current toward the giant inside"),
+        FieldKind.Ribs => Loc.T("old shell plates: sensor clutter; hold still beside one to cut it"),
+        FieldKind.Arc => Loc.T("a landmark of the old makers"),
+        FieldKind.Ring => Loc.T("a dead ring of the old gates"),
+        FieldKind.Echo => Loc.T("contacts doubled; ships that passed are shown again, late"),
+        FieldKind.Lattice => Loc.T("a crystal lattice: shields ring and drain, guns foul"),
+        FieldKind.CometTail => Loc.T("drag inside the tail"),
+        FieldKind.Eddy => Loc.T("a sideways current inside"),
+        FieldKind.Magnetar => Loc.T("shields drop and electronics fail near the star"),
+        FieldKind.Lens => Loc.T("contacts doubled or displaced inside"),
+        FieldKind.Tube => Loc.T("radiation and a current toward the giant inside"),
         _ => "",
     };
 
@@ -577,7 +577,7 @@ internal static class HazardHud
     {
         double soonest = double.PositiveInfinity;
         foreach (var f in zones)
-            if (f.Kind == FieldKind.BeamSweep) soonest = Math.Min(soonest, f.BeamEta(ship, tick));
+            if (f.Kind == FieldKind.Beam) soonest = Math.Min(soonest, f.BeamEta(ship, tick));
         return soonest;
     }
 
@@ -603,10 +603,10 @@ internal static class HazardHud
         {
             var effect = SpaceFields.Sample(zones, ship, tick, bodies);
             if (effect.Zone != FieldZone.None && effect.Field is { } f
-                && f.Kind is FieldKind.IonStorm or FieldKind.ShockShell or FieldKind.NullZone or FieldKind.Region
-                    or FieldKind.GiantFlare or FieldKind.Flare or FieldKind.Ring)
+                && f.Kind is FieldKind.IonStorm or FieldKind.Blastwall or FieldKind.NullZone or FieldKind.Seam
+                    or FieldKind.Magnetar or FieldKind.Flare or FieldKind.RadiationBelt)
                 level = Math.Max(level, effect.Zone == FieldZone.Warned ? 1 : 2);
-            if (effect.Field is { Kind: FieldKind.BeamSweep })
+            if (effect.Field is { Kind: FieldKind.Beam })
                 level = Math.Max(level, effect.Zone == FieldZone.Warned ? 2 : 3);
         }
         return level;
@@ -643,8 +643,8 @@ internal static class HazardHud
             var effect = SpaceFields.Sample(zones, ship, tick, bodies);
             if (effect.Zone != FieldZone.None && effect.Field is { } f)
             {
-                int level = f.Kind == FieldKind.BeamSweep ? (effect.Zone == FieldZone.Warned ? 2 : 3)
-                    : f.Kind is FieldKind.IonStorm or FieldKind.ShockShell or FieldKind.NullZone or FieldKind.Region or FieldKind.GiantFlare or FieldKind.Flare or FieldKind.Ring
+                int level = f.Kind == FieldKind.Beam ? (effect.Zone == FieldZone.Warned ? 2 : 3)
+                    : f.Kind is FieldKind.IonStorm or FieldKind.Blastwall or FieldKind.NullZone or FieldKind.Seam or FieldKind.Magnetar or FieldKind.Flare or FieldKind.RadiationBelt
                     ? (effect.Zone == FieldZone.Warned ? 1 : 2) : 0;
                 if (level > 0) Offer(Origin(f, ship, tick, bodies), level);
             }
@@ -657,13 +657,13 @@ internal static class HazardHud
         {
             case FieldKind.IonStorm when f.StormFront(tick) is (var normal, _):
                 return ship - normal * 2000;
-            case FieldKind.BeamSweep:
+            case FieldKind.Beam:
                 // The beam's centre line where the ship projects onto it.
                 int angle = f.BeamAngle(tick); var dir = new Vec2(FixedAngle.Cos(angle), FixedAngle.Sin(angle));
                 var offset = ship - f.Centre; double along = offset.X * dir.X + offset.Y * dir.Y; return f.Centre + dir * along;
-            case FieldKind.Ring:
+            case FieldKind.RadiationBelt:
                 return f.CentreAt(bodies);
-            case FieldKind.Region:
+            case FieldKind.Seam:
                 var rel = ship - f.Centre;
                 return f.Centre + f.Axis * Math.Clamp(rel.X * f.Axis.X + rel.Y * f.Axis.Y, -f.Length, f.Length);
             default:

@@ -19,32 +19,32 @@ internal static class NebulaGlyphs
     // one polyline shape each, so the rasteriser draws every glyph.
     private static readonly Dictionary<NebulaFamily, Shape> Shapes = new()
     {
-        [NebulaFamily.Gas] = new(
+        [NebulaFamily.Ink] = new(
             [],
             [],
             [(Vector2.Zero, 0.78f)],
             []),
         // A closed front, pointed at both ends.
-        [NebulaFamily.Avalanche] = new(
+        [NebulaFamily.Fog] = new(
             [P([0f, -1f, .55f, -.1f, .4f, .75f, 0f, 1f, -.4f, .75f, -.55f, -.1f])],
             [],
             [],
             []),
         // A shard: one jagged stroke.
-        [NebulaFamily.Crystal] = new(
+        [NebulaFamily.Static] = new(
             [],
             [P([.35f, -1f, -.45f, .1f, .1f, .1f, -.35f, 1f])],
             [],
             []),
         // A rounded flame with a stroke for its core.
-        [NebulaFamily.Plasma] = new(
+        [NebulaFamily.Ember] = new(
             [P([0f, -1f, .62f, .3f, .42f, .85f, 0f, 1f, -.42f, .85f, -.62f, .3f])],
             [P([0f, .2f, 0f, .62f])],
             [],
             []),
         // The barren family's own field: a cluster of rounded blobs drawn together,
         // not a ringed disc and not a taller mountain range.
-        [NebulaFamily.Asteroids] = new(
+        [NebulaFamily.Caustic] = new(
             [],
             [],
             [
@@ -55,7 +55,7 @@ internal static class NebulaGlyphs
             ],
             []),
         // Parallel waves drifting apart, no shared source.
-        [NebulaFamily.EntropyField] = new(
+        [NebulaFamily.Pyre] = new(
             [],
             [
                 P([-1f, -.6f, -.5f, -.8f, 0f, -.6f, .5f, -.4f, 1f, -.6f]),
@@ -65,13 +65,13 @@ internal static class NebulaGlyphs
             [],
             []),
         // A lone arc: the pulse's sweep.
-        [NebulaFamily.Pulsar] = new(
+        [NebulaFamily.Veil] = new(
             [],
             [],
             [],
             [(.8f, .45f, 5f)]),
         // Rays round a core.
-        [NebulaFamily.Weather] = new(
+        [NebulaFamily.Spore] = new(
             [],
             [
                 P([0f, -1f, 0f, -.55f]),
@@ -86,7 +86,7 @@ internal static class NebulaGlyphs
             [(Vector2.Zero, .34f)],
             []),
         // A survey's result is a ring round a probe.
-        [NebulaFamily.Scan] = new(
+        [NebulaFamily.Lanes] = new(
             [],
             [],
             [(Vector2.Zero, .16f)],
@@ -124,7 +124,7 @@ internal static class NebulaGlyphs
     /// </summary>
     internal static uint Colour(NebulaVariant v, uint notice)
     {
-        if (v.Family is NebulaFamily.Gas or NebulaFamily.Pulsar) return notice;
+        if (v.Family is NebulaFamily.Ink or NebulaFamily.Veil) return notice;
         var (rr, g, b, _) = NebulaFamilies.Colour(v.Family, v.Hue);
         // Every channel is lifted on its own, so a dim channel cannot drag the
         // glyph into the card's darkness.

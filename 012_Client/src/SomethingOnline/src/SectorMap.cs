@@ -1423,7 +1423,7 @@ public sealed class SectorMap
             var reach = charted && charting ? long.MaxValue / 4 : horizon;
             switch (z.Kind)
             {
-                case FieldKind.Storm:
+                case FieldKind.IonStorm:
                 {
                     (var start, var end, var axis) = z.Forecast(now);
                     if (now < start && start - now > reach)
@@ -1451,7 +1451,7 @@ public sealed class SectorMap
                     Callout(d, small, P(tail), text, a, s);
                     continue;
                 }
-                case FieldKind.Shell:
+                case FieldKind.Blastwall:
                 {
                     if (z.ShellRadius(now) is { } shell)
                     {
@@ -1461,7 +1461,7 @@ public sealed class SectorMap
                     Callout(d, small, P(z.Centre), Name(z.Phenomenon), a, s);
                     continue;
                 }
-                case FieldKind.Comet:
+                case FieldKind.CometTail:
                 {
                     var head = z.HeadAt(now);
                     var outward = head * (1 / Math.Max(1, head.Length));
@@ -1483,7 +1483,7 @@ public sealed class SectorMap
                     Callout(d, small, P(head), Name(z.Phenomenon), a, s);
                     continue;
                 }
-                case FieldKind.Jet:
+                case FieldKind.Seam:
                 {
                     d.Line(P(z.Centre - z.Axis * z.Length), P(z.Centre + z.Axis * z.Length), 2 * s,
                         DrawList.WithAlpha(Theme.Rgba(255, 140, 255), 0.85f * a));
@@ -1561,7 +1561,7 @@ public sealed class SectorMap
                     Callout(d, small, P(z.Centre + new Vec2(z.Radius * 0.7, 0)), text, a, s);
                     continue;
                 }
-                case FieldKind.Torus:
+                case FieldKind.RadiationBelt:
                 {
                     var host = online.Bodies.FirstOrDefault(b => b.Id == z.Body);
                     var at = host.Id == z.Body && host.Id != 0 ? host.Position : z.Centre;
@@ -1570,7 +1570,7 @@ public sealed class SectorMap
                     Callout(d, small, P(at + new Vec2(z.Radius + z.HalfWidth, 0)), Name(z.Phenomenon), a, s);
                     continue;
                 }
-                case FieldKind.Bridge:
+                case FieldKind.Tube:
                 {
                     var first = online.Bodies.FirstOrDefault(b => b.Id == z.Body);
                     var second = online.Bodies.FirstOrDefault(b => b.Id == z.Body2);
@@ -1583,7 +1583,7 @@ public sealed class SectorMap
                     Callout(d, small, P((second.Position + first.Position) * 0.5), Name(z.Phenomenon), a, s);
                     continue;
                 }
-                case FieldKind.Lance:
+                case FieldKind.Spear:
                 {
                     var firing = z.ScheduleAt(now) == 2;
                     foreach (var sign in new[] { 1.0, -1.0 })
@@ -1627,7 +1627,7 @@ public sealed class SectorMap
                     Callout(d, small, P(z.Centre + new Vec2(z.Radius, 0)), text, a, s);
                     continue;
                 }
-                case FieldKind.Shade:
+                case FieldKind.Ribs:
                 {
                     for (var i = 0; i < z.Count; i++)
                     {
@@ -1764,7 +1764,7 @@ public sealed class SectorMap
 
             title = nv.Shroud switch
             {
-                ShroudForm.Shrouded => Loc.F("SHROUDED · {0} gas everywhere", Loc.T(NebulaFamilies.Name(nv.Family))),
+                ShroudForm.Full => Loc.F("SHROUDED · {0} gas everywhere", Loc.T(NebulaFamilies.Name(nv.Family))),
                 ShroudForm.Bank => Loc.F("{0} bank", Loc.T(NebulaFamilies.Name(nv.Family))),
                 ShroudForm.Core => Loc.F("dense core · {0}", Loc.T(NebulaFamilies.Name(nv.Family))),
                 _ => name,

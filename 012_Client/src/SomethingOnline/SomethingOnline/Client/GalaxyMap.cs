@@ -150,7 +150,7 @@ public sealed partial class GalaxyMap : IFullPanel
             if (shroudForm != ShroudForm.None)
             {
                 string banks = Loc.T(NebulaFamilies.Name(Shrouds.FamilyOf(scanned.Id, shroudForm)));
-                Line(shroudForm == ShroudForm.Total
+                Line(shroudForm == ShroudForm.Full
                     ? Loc.F("Shrouded: the whole sector lies in {0} gas", banks)
                     : Loc.F("Half-shrouded: a bank of {0} gas over part of the sector", banks),
                     MapPalette.Caution);

@@ -16,7 +16,7 @@ internal static class NebulaGallery
     /// <summary>A cloud for one shaped class and one family, placed in a synthetic sector.</summary>
     private static (SpaceField Field, NebulaVariant Variant) Cloud(NebulaFamily family, int index)
     {
-        var wanted = new[] { NebulaShapeClass.Sheet, NebulaShapeClass.Pillar, NebulaShapeClass.Banks, NebulaShapeClass.Cloud }[index % 4];
+        var wanted = new[] { NebulaShapeClass.Filament, NebulaShapeClass.Elongated, NebulaShapeClass.Lobed, NebulaShapeClass.Round }[index % 4];
         var sector = Galaxy.Launch.Systems[5];
         NebulaVariant variant = null;
         for (uint seed = (uint)(100 + index * 7); variant is null && seed < 4000; seed++)
@@ -101,9 +101,9 @@ internal static class NebulaGallery
         }
 
         // A shroud, so its sky plate and the faint sky behind it are both on screen.
-        foreach (var family in new[] { NebulaFamily.Glowing, NebulaFamily.Ionized, NebulaFamily.Dark, NebulaFamily.Ice })
+        foreach (var family in new[] { NebulaFamily.Ember, NebulaFamily.Static, NebulaFamily.Ink, NebulaFamily.Pale })
         {
-            var system = Shrouded(ShroudForm.Open, family);
+            var system = Shrouded(ShroudForm.Full, family);
             if (system is null) continue;
             var field = system.Fields.FirstOrDefault(f => f.Variant?.Shroud == ShroudForm.Core);
             if (field is null) continue;
@@ -123,7 +123,7 @@ internal static class NebulaGallery
         }
 
         // A bank, which has no ring arrangement of its own.
-        foreach (var family in new[] { NebulaFamily.Reflection, NebulaFamily.Glowing, NebulaFamily.Dust, NebulaFamily.Ice })
+        foreach (var family in new[] { NebulaFamily.Reflection, NebulaFamily.Ember, NebulaFamily.Dust, NebulaFamily.Pale })
         {
             var system = Shrouded(ShroudForm.Bank, family);
             if (system is null) continue;
@@ -217,9 +217,9 @@ internal static class NebulaGallery
         }
 
         // A shrouded system, timed on the same frames the gallery screenshots use.
-        foreach (var family in new[] { NebulaFamily.Glowing, NebulaFamily.Dark })
+        foreach (var family in new[] { NebulaFamily.Ember, NebulaFamily.Ink })
         {
-            var system = Shrouded(ShroudForm.Open, family);
+            var system = Shrouded(ShroudForm.Full, family);
             if (system is null) continue;
             var field = system.Fields.FirstOrDefault(f => f.Variant?.Shroud == ShroudForm.Core);
             if (field is null) continue;
