@@ -228,12 +228,12 @@ internal static class EnvCapture
                     var edge1 = Math.Max(bodies.Length == 0 ? 0 : bodies.Max(b => b.Position.Length + b.Radius),
                         system.Belts.Count == 0 ? 0 : system.Belts.Max(b => b.Centre.Length + Math.Max(b.RadiusAlong, b.RadiusAcross)));
                     // These kinds are framed by their bodies and belts rather than by the stars' glare.
-                    var nearWorld = kind is StrangeKind.StarBlackHole or StrangeKind.BlackShore or StrangeKind.SleepingHole
+                    var nearWorld = kind is StrangeKind.GlobularCluster or StrangeKind.BlackShore or StrangeKind.SleepingHole
                         or StrangeKind.Grinder or StrangeKind.RubbleSea or StrangeKind.Cinder or StrangeKind.OrphanMoons or StrangeKind.Circumbinary;
                     if (nearWorld) edge0 = edge1 > 0 ? edge1 / 2.6 * 1.25 : edge0;
                     // A flickering arrival is framed close on its site; a twilight junction between its stars.
-                    var focus = kind == StrangeKind.CometCloud ? system.Sites[0].Position : kind == StrangeKind.ContactBinary ? sys.Stars[1].Centre * 0.5 : Vec2.Zero;
-                    Capture($"strange_{name}", sys, bodies, focus, kind == StrangeKind.CometCloud ? 11000 : Math.Max(6000, edge0 * (kind == StrangeKind.GiantNeutronPair ? 4.5 : 2.6)), 30);
+                    var focus = kind == StrangeKind.StarBlackHole ? system.Sites[0].Position : kind == StrangeKind.ContactBinary ? sys.Stars[1].Centre * 0.5 : Vec2.Zero;
+                    Capture($"strange_{name}", sys, bodies, focus, kind == StrangeKind.StarBlackHole ? 11000 : Math.Max(6000, edge0 * (kind == StrangeKind.GiantNeutronPair ? 4.5 : 2.6)), 30);
                 }
             }
 
@@ -304,7 +304,7 @@ internal static class EnvCapture
             new(id, name, StarClass.M, zones.Select(z => z.Phenomenon).Distinct().ToArray(), empty, [], Archetype.PristineLiberty, 1.0, "") { Zones = zones };
     }
 
-    private static int MinStars(StrangeKind k) => k switch { StrangeKind.StarBlackHole or StrangeKind.CometCloud => 1, StrangeKind.BlackShore or StrangeKind.SleepingHole or StrangeKind.Grinder or StrangeKind.RemnantCentred or StrangeKind.RubbleSea or StrangeKind.Cinder or StrangeKind.OrphanMoons or StrangeKind.GraveyardDrift => 0, StrangeKind.Circumbinary => 1, _ => 2 };
+    private static int MinStars(StrangeKind k) => k switch { StrangeKind.GlobularCluster or StrangeKind.StarBlackHole => 1, StrangeKind.BlackShore or StrangeKind.SleepingHole or StrangeKind.Grinder or StrangeKind.RemnantCentred or StrangeKind.RubbleSea or StrangeKind.Cinder or StrangeKind.OrphanMoons or StrangeKind.GraveyardDrift => 0, StrangeKind.Circumbinary => 1, _ => 2 };
 
     /// <summary>
     /// The claimed outline against the placed gas itself, on the back buffer the shape pass drew into: at
