@@ -112,7 +112,7 @@ internal sealed partial class Hud
         string? banner = flags.HasFlag(ShipFlags.Destroyed) ? Loc.T("DESTROYED · respawning shortly")
             : flags.HasFlag(ShipFlags.Disabled) ? Loc.T("DISABLED · drifting, cannot act")
             : protectedBy is not null ? Loc.F("PROTECTED SPACE · {0} · weapons offline", protectedBy!)
-            : flags.HasFlag(ShipFlags.FiringLaser) ? Loc.T("LASER ON TARGET") : null;
+            : flags.HasFlag(ShipFlags.Beaming) ? Loc.T("LASER ON TARGET") : null;
         if (banner is null)
             return;
 

@@ -126,7 +126,7 @@ internal static class FleetGallery
         (CivRole role, string job)[] jobs =
         {
             (CivRole.Hauler, "hauler"), (CivRole.Miner, "miner"), (CivRole.Police, "police"),
-            (CivRole.Salvage, "salvager"), (CivRole.Colonize, "colony ship"), (CivRole.Warship, "warship"),
+            (CivRole.Salvager, "salvager"), (CivRole.Colony, "colony ship"), (CivRole.Warship, "warship"),
         };
         Directory.CreateDirectory(outDir);
         int cols = jobs.Length;

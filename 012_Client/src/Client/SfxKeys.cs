@@ -37,7 +37,7 @@ internal static class SfxKeys
 
     public static string FamilyOf(So.Sim.Fitting.ShotKind kind) => kind switch
     {
-        So.Sim.Fitting.ShotKind.Beam => "beam",
+        So.Sim.Fitting.ShotKind.Bolt => "beam",
         So.Sim.Fitting.ShotKind.Rocket => "rocket",
         So.Sim.Fitting.ShotKind.Missile => "missile",
         So.Sim.Fitting.ShotKind.Mine => "mine",

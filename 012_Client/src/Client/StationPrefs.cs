@@ -61,7 +61,7 @@ internal sealed class StationPrefs
     public static bool Keepable(string commodity)
     {
         var c = EconomyCatalog.Default.Find(commodity);
-        return c != null && c.Class != GoodClass.Item
+        return c != null && c.Class != GoodClass.Contraband
             && EconomyCatalog.Default.ClassOf(commodity, "sol").Length == 0;
     }
 

@@ -29,7 +29,7 @@ internal static class StoreFilters
         string? set = family is not null && kits.Families.TryGetValue(family, out var f) ? f.Set : people;
         // Only a hull with a socket that takes flight modules has craft people.
         var h = HullCatalog.ForModel(hull);
-        string? craft = h is not null && h.Sockets.Any(s => s.Accepts.Any(t => t.Kind == ModuleKind.Flight))
+        string? craft = h is not null && h.Sockets.Any(s => s.Accepts.Any(t => t.Kind == ModuleKind.Bay))
             ? CraftNames.PeopleOf(family!) ?? people : null;
         return new HullFit(hull, people, set, craft);
     }

@@ -68,7 +68,7 @@ internal sealed class WeaponCharge(AudioDirector? audio = null, DetailFx? sparks
     /// for every weapon of that size.</summary>
     public static float SizeOf(ModuleDef module) => MathF.Pow(1.4f, (byte)module.Type.Size);
 
-    public static bool Hums(ModuleDef module) => (byte)module.Type.Size >= 2 || module.Driver is { Kind: ShotKind.Scan } or { Guided: true };
+    public static bool Hums(ModuleDef module) => (byte)module.Type.Size >= 2 || module.Driver is { Kind: ShotKind.Missile } or { Guided: true };
 
     /// <summary>Steps one gun one frame: its charge, its flare and whether its hum is to be raised now.
     /// <paramref name="ticksLeft"/> is the gun's cooldown left where it is known (our own ship); without it the

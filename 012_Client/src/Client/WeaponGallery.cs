@@ -35,7 +35,7 @@ internal static class WeaponGallery
             [("protocol_laser_turret", "beam", null), ("protocol_pulse_laser", "bolt", ShotKind.Bolt),
              ("protocol_mass_driver", "slug", ShotKind.Slug)]),
         new("Ossari", WeaponPeople.Ossari,
-            [("acid_lance", "beam", null), ("spore_mine_layer", "mine", ShotKind.Spore),
+            [("acid_lance", "beam", null), ("spore_mine_layer", "mine", ShotKind.Mine),
              ("thorn_spitter", "slug", ShotKind.Slug)]),
         new("Hush", WeaponPeople.Hush, SolLanes),
         new("Glints", WeaponPeople.Glints, SolLanes),
@@ -159,7 +159,7 @@ internal static class WeaponGallery
                 WeaponFx.Beam(fx, new Vec2(-half * 0.42, y), new Vec2(half * 0.36, y), look);
             } else {
                 // Spores stay near the weapon; the others fly off towards the right.
-                var to = new Vec2(kind == ShotKind.Spore ? 30 : 900, 0);
+                var to = new Vec2(kind == ShotKind.Mine ? 30 : 900, 0);
                 WeaponFx.Shot(fx, new Vec2(-half * 0.12, y), to, kind.Value, 1, 3, look);
                 WeaponFx.Shot(fx, new Vec2(half * 0.28, y), to, kind.Value, 1, 5, look);
             }

@@ -102,7 +102,7 @@ internal sealed class LogoutList : IFullPanel
         if (online.ArrivalProtected) notes.Add((Loc.T("Arrival protection: firing ends it."), Theme.Good));
         if (online.EmpAffected) notes.Add((Loc.F("EMP: energy weapons, scanners and jump drive offline, thrust cut ({0:0} s)", (online.EmpUntilTick - online.Tick) / 30d), Theme.Hostile));
         foreach (var (text, roots) in TackleView.OwnLines(online)) notes.Add((text, roots ? Theme.Hostile : Theme.Fuel));
-        if (online.PowerBias != PowerBias.Balanced) notes.Add((online.PowerBias switch { PowerBias.Weapons => Loc.T("Power bias: weapons first"), PowerBias.Shields => Loc.T("Power bias: shields first"), _ => Loc.T("Power bias: engines first") }, Theme.Fuel));
+        if (online.PowerBias != PowerBias.Auto) notes.Add((online.PowerBias switch { PowerBias.Weapons => Loc.T("Power bias: weapons first"), PowerBias.Shields => Loc.T("Power bias: shields first"), _ => Loc.T("Power bias: engines first") }, Theme.Fuel));
         if (online.KillSwitchedRefusals != _killSwitchedSeen) { _killSwitchedSeen = online.KillSwitchedRefusals; _killSwitchedAt = now; }
         if (_killSwitchedAt > 0 && now - _killSwitchedAt < 6_000)
             notes.Add((online.HeldReason switch

@@ -123,7 +123,7 @@ internal static class FortGallery
                 y += small.LineHeight + 2f;
                 var h = FortCard.Height(site, accepted, small, 1f);
                 ui.Draw.Rect(new UiRect(20, y, width - 40, h), Theme.Panel.WithAlpha(0.6f));
-                card.Draw(ui, small, new UiRect(28, y, width - 56, h - 4), site, 3, bodyId, accepted, builder, 200_000_000, 50_000_000, FortSize.Major);
+                card.Draw(ui, small, new UiRect(28, y, width - 56, h - 4), site, 3, bodyId, accepted, builder, 200_000_000, 50_000_000, FortSize.Citadel);
                 y += h + 8;
             }
 

@@ -40,8 +40,8 @@ internal static class SensorGallery
                 Contact(1, -1_500, 1_600, ContactMarks.Plain, ref plain),
                 Contact(2, 1_400, 1_700, ContactMarks.Plain with { Friendly = true, SizeClass = 1 }, ref plain),
                 Contact(3, 2_200, -600, ContactMarks.Plain with { Hostile = true, SizeClass = 2, Brightness = 1, Roles = ContactRoles.Miner, Threat = true }, ref plain),
-                Contact(4, -2_400, -1_200, ContactMarks.Plain with { SizeClass = 0, Brightness = -1, Roles = ContactRoles.Escort }, ref plain),
-                Contact(5, -600, -2_600, ContactMarks.Plain with { SizeClass = 3, Roles = ContactRoles.Miner | ContactRoles.Wreck }, ref plain),
+                Contact(4, -2_400, -1_200, ContactMarks.Plain with { SizeClass = 0, Brightness = -1, Roles = ContactRoles.Armed }, ref plain),
+                Contact(5, -600, -2_600, ContactMarks.Plain with { SizeClass = 3, Roles = ContactRoles.Miner | ContactRoles.Bays }, ref plain),
             };
             // Unknown rocks on three rings - tiers and families cycle, the outer ring reads nothing -
             // then three known ores near the centre.
@@ -66,11 +66,11 @@ internal static class SensorGallery
                 Band = SensorBand.OreRare, Zoom = zoom, ViewWidth = 2_000, DetectionRange = 6_000,
                 Filters = filters, FilterOptions = new[]
                 {
-                    (Loc.Name("Copper"), new SensorFilter(FilterChannel.Material, 2)),
-                    (Loc.F("{0} family", Loc.T("Circuit")), new SensorFilter(FilterChannel.MaterialFamily, 1)),
+                    (Loc.Name("Copper"), new SensorFilter(FilterChannel.Ore, 2)),
+                    (Loc.F("{0} family", Loc.T("Circuit")), new SensorFilter(FilterChannel.Family, 1)),
                     (Loc.F("M{0} rocks", (byte)1), new SensorFilter(FilterChannel.Tier, 1)),
-                    (Loc.T("Heavy hulls"), new SensorFilter(FilterChannel.ShipSizeClass, 2)),
-                    (Loc.T("Wrecks"), new SensorFilter(FilterChannel.ShipPresence, 0)),
+                    (Loc.T("Heavy hulls"), new SensorFilter(FilterChannel.HullClass, 2)),
+                    (Loc.T("Wrecks"), new SensorFilter(FilterChannel.Wrecks, 0)),
                 },
             };
 

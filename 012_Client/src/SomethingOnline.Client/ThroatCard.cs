@@ -94,7 +94,7 @@ internal static class ThroatCard
         yield return r?.Kind == 1
             ? Loc.F("Stable end: the throat stands at this hole; it does not move."
                 + " Danger there: {0}. Hulls up to {1:0} t may pass; {2} potential hull or more money cannot."
-                + " What is not passed survives.", r.EndTier, Stability.PassLimit(r.EndTier), Loc.Money(Stability.BlockCost))
+                + " What is not passed survives.", r.EndTier, Stability.PassLimit(r.EndTier), Loc.F("{0:N0} Cr", Stability.BlockCost))
             : Loc.F("Throat: a sideways edge, {0:0.#} u at most, not a hull's range. Doors that close end",
                 Proximity.MouthRadius);
         yield return Loc.T("Survey the mouth to learn where it leads and what it will move to; that scan is also the road it is built to");

@@ -127,7 +127,7 @@ public sealed partial class GalaxyMap : IFullPanel
     public static uint DangerColour(Danger danger) => danger switch
     {
         Danger.Hostile => Theme.Hostile,
-        Danger.Danger => Theme.Swap(Theme.Rgba(246, 170, 46), Theme.Rgba(240, 228, 66)),
+        Danger.Dangerous => Theme.Swap(Theme.Rgba(246, 170, 46), Theme.Rgba(240, 228, 66)),
         Danger.Safe => Theme.Swap(Theme.Rgba(132, 202, 255), Theme.Rgba(86, 180, 233)),
         _ => Theme.Rgba(226, 229, 236),
     };
@@ -135,7 +135,7 @@ public sealed partial class GalaxyMap : IFullPanel
     public static string ShortWord(Danger danger) => danger switch
     {
         Danger.Hostile => Loc.T("Hostile"),
-        Danger.Danger => Loc.T("Dangerous"),
+        Danger.Dangerous => Loc.T("Dangerous"),
         Danger.Safe => Loc.T("Safe"),
         _ => Loc.T("Neutral"),
     };
@@ -181,7 +181,7 @@ public sealed partial class GalaxyMap : IFullPanel
             d.Ring(c, radius, 2.6f * s, colour);
             d.Ring(c, radius + 3.4f * s, 1.1f * s, colour);
         }
-        else if (danger == Danger.Danger)
+        else if (danger == Danger.Dangerous)
         {
             // Dashed: eight arc dashes around the ring.
             for (int i = 0; i < 8; i++)
@@ -212,7 +212,7 @@ public sealed partial class GalaxyMap : IFullPanel
     private static float DrawDangerLegend(UiContext ui, UiFont small, float x, float bottom)
     {
         float s = ui.Scale;
-        Danger[] danger = [Danger.Hostile, Danger.Danger, Danger.Neutral, Danger.Safe];
+        Danger[] danger = [Danger.Hostile, Danger.Dangerous, Danger.Caution, Danger.Safe];
         string[] names = [Loc.T("Hostile: attacks you, refuses docking"),
             Loc.T("Dangerous: pirates or hazards"), Loc.T("Neutral"),
             Loc.T("Safe or protected")];
@@ -244,10 +244,10 @@ public sealed partial class GalaxyMap : IFullPanel
 
     private static string Gloss(StandingLevel level) => level switch
     {
-        <= StandingLevel.Outcast => Loc.T("attack on sight"),
+        <= StandingLevel.Barred => Loc.T("attack on sight"),
         StandingLevel.Unwelcome => Loc.T("docking refused"),
-        StandingLevel.Unfriendly => Loc.T("no work for you"),
-        StandingLevel.Neutral => Loc.T("neutral"),
+        StandingLevel.Listed => Loc.T("no work for you"),
+        StandingLevel.Known => Loc.T("neutral"),
         _ => Loc.T("safe to dock"),
     };
 
@@ -268,14 +268,14 @@ public sealed partial class GalaxyMap : IFullPanel
         if (r.Book != null && r.Tier is { } t && !colonial)
         {
             string name = GameClient.FactionName(r.Book);
-            if (Has(DangerReason.Wanted)) lines.Add((Loc.F("Hostile to you: Wanted by {0}", name), Theme.Hostile));
-            else if (Has(DangerReason.Barred)) lines.Add((Loc.F("Hostile to you: Barred by {0} (docking refused)", name), Theme.Hostile));
+            if (Has(DangerReason.HolderWanted)) lines.Add((Loc.F("Hostile to you: Wanted by {0}", name), Theme.Hostile));
+            else if (Has(DangerReason.HolderBarred)) lines.Add((Loc.F("Hostile to you: Barred by {0} (docking refused)", name), Theme.Hostile));
             lines.Add((t <= StandingLevel.Unwelcome
                     ? Loc.F("Held by {0}  ·  they see you as {1}", The(name), LevelWord(r.Book, t))
                     : Loc.F("Held by {0}  ·  they see you as {1} ({2})", The(name), LevelWord(r.Book, t), Gloss(t)),
-                t >= StandingLevel.Favored ? DangerColour(Danger.Safe) : t <= StandingLevel.Unfriendly ? DangerColour(t <= StandingLevel.Unwelcome ? Danger.Hostile : Danger.Danger) : Theme.Text));
-            if (Has(DangerReason.Core)) lines.Add((Loc.T("Protected core: its police look after you"), DangerColour(Danger.Safe)));
-            if (Has(DangerReason.Territorial)) lines.Add((Loc.F("{0} are at war with a faction you belong to", The(name)), DangerColour(Danger.Danger)));
+                t >= StandingLevel.Trusted ? DangerColour(Danger.Safe) : t <= StandingLevel.Listed ? DangerColour(t <= StandingLevel.Unwelcome ? Danger.Hostile : Danger.Dangerous) : Theme.Text));
+            if (Has(DangerReason.HolderWarned)) lines.Add((Loc.T("Protected core: its police look after you"), DangerColour(Danger.Safe)));
+            if (Has(DangerReason.AtWarWithYours)) lines.Add((Loc.F("{0} are at war with a faction you belong to", The(name)), DangerColour(Danger.Dangerous)));
         }
         else if (r.Book == null)
             lines.Add((Loc.T("Held by nobody"), Theme.TextDim));
@@ -283,13 +283,13 @@ public sealed partial class GalaxyMap : IFullPanel
         {
             string raiders = GameClient.FactionName(r.PirateBook);
             string prowl = colonial ? Loc.F("{0} space", raiders) : Loc.F("{0} prowl here", raiders);
-            if (Has(DangerReason.PirateWanted)) lines.Add((Loc.F("Hostile to you: Wanted by {0}", The(raiders)), Theme.Hostile));
-            else if (Has(DangerReason.PirateRespected)) lines.Add((prowl + "  ·  " + Loc.T("pirates ignore you"), DangerColour(Danger.Safe)));
-            else if (Has(DangerReason.PirateRecognized)) lines.Add((prowl + "  ·  " + Loc.T("your protection holds"), DangerColour(Danger.Safe)));
-            else lines.Add((prowl + "  ·  " + Loc.T("pirates attack you unless protected"), DangerColour(colonial || Has(DangerReason.Undefended) ? Danger.Danger : Danger.Neutral)));
+            if (Has(DangerReason.WantedByPirates)) lines.Add((Loc.F("Hostile to you: Wanted by {0}", The(raiders)), Theme.Hostile));
+            else if (Has(DangerReason.PiratesFriendly)) lines.Add((prowl + "  ·  " + Loc.T("pirates ignore you"), DangerColour(Danger.Safe)));
+            else if (Has(DangerReason.PiratesWardTravel)) lines.Add((prowl + "  ·  " + Loc.T("your protection holds"), DangerColour(Danger.Safe)));
+            else lines.Add((prowl + "  ·  " + Loc.T("pirates attack you unless protected"), DangerColour(colonial || Has(DangerReason.LowSecurity) ? Danger.Dangerous : Danger.Caution)));
         }
-        if (Has(DangerReason.Undefended)) lines.Add((Loc.T("Low security: raiders hunt here"), DangerColour(Danger.Danger)));
-        if (Has(DangerReason.Blackhole)) lines.Add((Loc.T("A black hole: deadly near the core"), DangerColour(Danger.Danger)));
+        if (Has(DangerReason.LowSecurity)) lines.Add((Loc.T("Low security: raiders hunt here"), DangerColour(Danger.Dangerous)));
+        if (Has(DangerReason.BlackHole)) lines.Add((Loc.T("A black hole: deadly near the core"), DangerColour(Danger.Dangerous)));
         if (Has(DangerReason.Sovereign)) lines.Add((Loc.T("The Pale Sovereign's station: stay away"), Theme.Hostile));
         return lines;
     }
@@ -311,7 +311,7 @@ public sealed partial class GalaxyMap : IFullPanel
                 TerritoryField.FromTheme(p.YouControl ? FleetColour : p.Colour != 0 ? RealmColour(p.Colour) : TerritoryColour));
         if (civ != null)
         {
-            if (Holders.Of(civ.Name) is { Role: not (HolderRole.Empire or HolderRole.Unclaimed) } pre)
+            if (Holders.Of(civ.Name) is { Role: not (HolderRole.Civ or HolderRole.Unclaimed) } pre)
                 return HolderOwner(pre.Name, pre);
             return new TerritoryOwner(CivKeyPrefix + civ.CivId, civ.Name.Length > 0 ? civ.Name : civ.Species,
                 TerritoryField.FromTheme(FlagColour(civ, 255)));
@@ -319,7 +319,7 @@ public sealed partial class GalaxyMap : IFullPanel
         string holder = Holders.At(g, id);
         HolderInfo? info = Holders.Of(holder);
         if (peopleBook != null && peopleBook != info?.Book
-            && info?.Role is null or HolderRole.Unclaimed or HolderRole.IndependentHolder
+            && info?.Role is null or HolderRole.Unclaimed or HolderRole.Independent
             && Factions.Find(peopleBook) is { } people)
             return new TerritoryOwner("b:" + peopleBook, people.Name, TerritoryField.Hashed("b:" + peopleBook));
         if (string.IsNullOrEmpty(holder) || info?.Role == HolderRole.Unclaimed)
@@ -337,7 +337,7 @@ public sealed partial class GalaxyMap : IFullPanel
         for (int i = 0; i < index.Count; i++)
         {
             if (OwnerOf(index.Galaxy, index.Ids[i], null, null, null) is not { } o
-                || Holders.Of(o.Name) is not { Role: HolderRole.Resident or HolderRole.Enclave } info
+                || Holders.Of(o.Name) is not { Role: HolderRole.Major or HolderRole.Aligned } info
                 || info.People != origin)
                 continue;
             any = true;
@@ -367,18 +367,18 @@ public sealed partial class GalaxyMap : IFullPanel
         string key = "h:" + holder;
         uint colour = (info?.Role) switch
         {
-            HolderRole.Resident => TerritoryField.Condition(
+            HolderRole.Major => TerritoryField.Condition(
                 TerritoryField.FromTheme(HolderColour(info.People ?? "")), true),
-            HolderRole.Enclave => TerritoryField.Variant(
+            HolderRole.Aligned => TerritoryField.Variant(
                 TerritoryField.FromTheme(HolderColour(info.People ?? "")), 26f, 0.08f),
-            HolderRole.Base => PirateRgb(info.Book),
+            HolderRole.PiratePower => PirateRgb(info.Book),
             // The pirate people's hue, varied per holder so neighbouring
             // havens tell apart.
-            HolderRole.Jumpgate => TerritoryField.Variant(
+            HolderRole.Gang => TerritoryField.Variant(
                 PirateRgb(PiratePowers.OfOrigin(info.People)?.Book),
                 (int)(GameArt.StableHash(holder) % 5 * 15 - 30),
                 0.12f + GameArt.StableHash(holder) / 7 % 3 * 0.08f),
-            HolderRole.IndependentHolder => IndependentRgb,
+            HolderRole.Independent => IndependentRgb,
             _ => TerritoryField.Hashed(key),
         };
         return new TerritoryOwner(key, holder, colour);

@@ -32,7 +32,7 @@ internal sealed class RadarFilters
         foreach (int f in families) d.Add((Loc.F("{0} family", Loc.T(((OreFamily)f).ToString())), new SensorFilter(FilterChannel.Family, (byte)f)));
         foreach (int t in tiers) d.Add((Loc.F("M{0} rocks", t), new SensorFilter(FilterChannel.Tier, (byte)t)));
         if ((SensorView.Layers(c) & SensorBands.Contacts) != 0)
-            for (int k = 0; k < 4; k++) d.Add((Loc.T(ClassNames[k]), new SensorFilter(FilterChannel.SizeClass, (byte)k)));
+            for (int k = 0; k < 4; k++) d.Add((Loc.T(ClassNames[k]), new SensorFilter(FilterChannel.HullClass, (byte)k)));
         d.Add((Loc.T("Wrecks"), new SensorFilter(FilterChannel.Wrecks)));
         d.Add((Loc.T("Lodes"), new SensorFilter(FilterChannel.Lodes)));
         d.Add((Loc.T("Mission places"), new SensorFilter(FilterChannel.Missions)));
@@ -42,25 +42,25 @@ internal sealed class RadarFilters
             d.Add((Loc.T("Wanted pilots"), new SensorFilter(FilterChannel.Wanted)));
         if (c.Skills.LiveRank("survey.planetary_survey") >= 5)
         {
-            d.Add((Loc.T("Shelters"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Shelter)));
-            d.Add((Loc.T("Peoples under the ice"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Cave)));
+            d.Add((Loc.T("Shelters"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.Shelter)));
+            d.Add((Loc.T("Peoples under the ice"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.Cave)));
         }
         // Hidden colonies open at the planetary survey rank their gate names.
         if (c.Skills.LiveRank("survey.planetary_survey") >= HiddenColonies.Gate.Rank)
-            d.Add((Loc.T("Hidden colonies"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Hidden)));
+            d.Add((Loc.T("Hidden colonies"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.Hidden)));
         if (c.Skills.LiveRank("survey.deep_scanning") >= 4)
-            d.Add((Loc.T("Buried wrecks"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Invisible)));
+            d.Add((Loc.T("Buried wrecks"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.Invisible)));
         if (LatentLodes.Gate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Latent lodes"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.CurveLode)));
+            d.Add((Loc.T("Latent lodes"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.CurveLode)));
         // Anywhere sites: each is a filter the moment its gate is met.
         if (AnywhereSites.CoronaGate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Corona sites"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Corona)));
+            d.Add((Loc.T("Corona sites"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.Corona)));
         if (AnywhereSites.DeepCloudGate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Deep-cloud sites"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.DeepCloud)));
+            d.Add((Loc.T("Deep-cloud sites"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.DeepCloud)));
         if (AnywhereSites.VeiledNebulaGate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Veiled sites"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.VeiledNebula)));
+            d.Add((Loc.T("Veiled sites"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.VeiledNebula)));
         if (AnywhereSites.DarkBodyGate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Dark bodies"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.DarkBody)));
+            d.Add((Loc.T("Dark bodies"), new SensorFilter(FilterChannel.Hidden, (byte)SensorMark.Kind.DarkBody)));
         return d;
     }
 
@@ -90,7 +90,7 @@ internal sealed class RadarFilters
 
     /// <summary>A contact against the active filters: only size-class filters match a contact.</summary>
     public bool Matches(ContactMarks m) => m.SizeClass >= 0
-        && Live.Any(f => f.Channel == FilterChannel.SizeClass && f.Class == m.SizeClass);
+        && Live.Any(f => f.Channel == FilterChannel.HullClass && f.Class == m.SizeClass);
 
     public bool Wrecks => Live.Any(f => f.Channel == FilterChannel.Wrecks);
     public bool Missions => Live.Any(f => f.Channel == FilterChannel.Missions);
@@ -98,7 +98,7 @@ internal sealed class RadarFilters
     /// <summary>Any of the ore, family, tier or lode filters live.</summary>
     public bool RockChannel => Live.Any(f => f.Channel is FilterChannel.Ore or FilterChannel.Family or FilterChannel.Tier
         or FilterChannel.Lodes);
-    public bool ContactChannel => Live.Any(f => f.Channel == FilterChannel.SizeClass);
+    public bool ContactChannel => Live.Any(f => f.Channel == FilterChannel.HullClass);
 
     public static readonly string[] ClassNames = ["Light hulls", "Medium hulls", "Heavy hulls", "Capital hulls"];
 

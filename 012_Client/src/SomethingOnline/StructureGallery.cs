@@ -161,8 +161,8 @@ internal static class StructureGallery
         return 0;
     }
 
-    static readonly FortModuleKind[] Kinds = [FortModuleKind.Provision, FortModuleKind.Store, FortModuleKind.Furnish,
-        FortModuleKind.Oversee, FortModuleKind.Shade, FortModuleKind.Battery, FortModuleKind.Foundry, FortModuleKind.Lookout];
+    static readonly FortModuleKind[] Kinds = [FortModuleKind.Dock, FortModuleKind.Depot, FortModuleKind.Armour,
+        FortModuleKind.Core, FortModuleKind.Shield, FortModuleKind.Gun, FortModuleKind.Field, FortModuleKind.Sensor];
 
     /// <summary>A fort's record for a sheet cell, with every slot filled: the kinds run in Kinds' fixed order,
     /// folding back onto the start when the slots outnumber them.</summary>

@@ -388,20 +388,20 @@ internal sealed class StationVisuals : IDisposable
     {
         string lookName = look switch
         {
-            FortLook.Calcine => "ai",
-            FortLook.Organic => "organic",
+            FortLook.Protocol => "ai",
+            FortLook.Grown => "organic",
             _ => "sol",
         };
         string kindName = kind switch
         {
-            FortModuleKind.GunBattery => "gun_battery",
-            FortModuleKind.ShieldProjector => "shield_projector",
-            FortModuleKind.ArmourPlate => "armour_plate",
-            FortModuleKind.DockBay => "dock_bay",
-            FortModuleKind.Interdiction => "interdiction",
-            FortModuleKind.SensorArray => "sensor_array",
+            FortModuleKind.Gun => "gun_battery",
+            FortModuleKind.Shield => "shield_projector",
+            FortModuleKind.Armour => "armour_plate",
+            FortModuleKind.Dock => "dock_bay",
+            FortModuleKind.Field => "interdiction",
+            FortModuleKind.Sensor => "sensor_array",
             FortModuleKind.Depot => "depot",
-            FortModuleKind.ComputerCore => "computer_core",
+            FortModuleKind.Core => "computer_core",
             _ => "none",
         };
         return $"module_{lookName}_fort_{kindName}_l";
@@ -1247,19 +1247,19 @@ internal sealed class StationVisuals : IDisposable
         var yards = new List<PlanetFacility>();
         for (int i = 0; i < Math.Min(bays2, MaxBaysDrawn); i++)
         {
-            yards.Add(PlanetFacility.Bay2);
+            yards.Add(PlanetFacility.BayII);
         }
         for (int i = 0; i < Math.Min(bays, MaxBaysDrawn); i++)
         {
-            yards.Add(PlanetFacility.Bay);
+            yards.Add(PlanetFacility.BayI);
         }
         if (refinery >= 2)
         {
-            yards.Add(PlanetFacility.Refinery2);
+            yards.Add(PlanetFacility.RefineryII);
         }
         else if (refinery == 1)
         {
-            yards.Add(PlanetFacility.Refinery);
+            yards.Add(PlanetFacility.RefineryI);
         }
         if (drydock)
         {
@@ -1275,12 +1275,12 @@ internal sealed class StationVisuals : IDisposable
     /// <summary>The width and depth of each drawn yard.</summary>
     public static (double Width, double Depth) YardSize(PlanetFacility yard) => yard switch
     {
-        PlanetFacility.Bay => (260, 112),
-        PlanetFacility.Bay2 => (380, 124),
+        PlanetFacility.BayI => (260, 112),
+        PlanetFacility.BayII => (380, 124),
         PlanetFacility.Drydock => (700, 296),
         PlanetFacility.GreatSlip => (1600, 588),
-        PlanetFacility.Refinery => (165, 87),
-        PlanetFacility.Refinery2 => (240, 156),
+        PlanetFacility.RefineryI => (165, 87),
+        PlanetFacility.RefineryII => (240, 156),
         _ => (0.0, 0.0),
     };
 
@@ -1322,10 +1322,10 @@ internal sealed class StationVisuals : IDisposable
             uint id = 0xFFF70000u + bodyId * 16u + (uint)i;
             switch (yards[i])
             {
-                case PlanetFacility.Bay:
+                case PlanetFacility.BayI:
                     Place(renderer, new[] { PlanetBay }, id, yardAt, outward, false,
                         note: YardNote(yards[i], holder, bodyName)); break;
-                case PlanetFacility.Bay2:
+                case PlanetFacility.BayII:
                     Place(renderer, new[] { PlanetBay2, PlanetBay }, id, yardAt, outward, false,
                         note: YardNote(yards[i], holder, bodyName)); break;
                 case PlanetFacility.Drydock:
@@ -1334,10 +1334,10 @@ internal sealed class StationVisuals : IDisposable
                 case PlanetFacility.GreatSlip:
                     Place(renderer, new[] { GreatSlip, ColonyDrydock }, id, yardAt, outward, false,
                         note: YardNote(yards[i], holder, bodyName)); break;
-                case PlanetFacility.Refinery:
+                case PlanetFacility.RefineryI:
                     Place(renderer, new[] { ColonyRefinery }, id, yardAt, outward, false,
                         note: YardNote(yards[i], holder, bodyName)); break;
-                case PlanetFacility.Refinery2:
+                case PlanetFacility.RefineryII:
                     Place(renderer, new[] { ColonyRefinery2, ColonyRefinery }, id, yardAt, outward, false,
                         note: YardNote(yards[i], holder, bodyName)); break;
             }
@@ -1349,15 +1349,15 @@ internal sealed class StationVisuals : IDisposable
     internal static StructureNote YardNote(PlanetFacility yard, string holder, string bodyName) =>
         yard switch
         {
-            PlanetFacility.Bay => new StructureNote(Loc.T("Planet bay"), holder,
+            PlanetFacility.BayI => new StructureNote(Loc.T("Planet bay"), holder,
                 Loc.F("Production bay of {0}", bodyName), false, ""),
-            PlanetFacility.Bay2 => new StructureNote(Loc.T("Planet bay II"), holder,
+            PlanetFacility.BayII => new StructureNote(Loc.T("Planet bay II"), holder,
                 Loc.F("Production bay of {0}", bodyName), false, ""),
             PlanetFacility.Drydock => new StructureNote(Loc.T("Drydock"), holder,
                 Loc.F("Builds and refits large hulls for {0}", bodyName), false, ""),
             PlanetFacility.GreatSlip => new StructureNote(Loc.T("Great slip"), holder,
                 Loc.F("Builds capital hulls for {0}", bodyName), false, ""),
-            PlanetFacility.Refinery => new StructureNote(Loc.T("Refinery"), holder,
+            PlanetFacility.RefineryI => new StructureNote(Loc.T("Refinery"), holder,
                 Loc.F("Refines ore for {0}", bodyName), false, ""),
             _ => new StructureNote(Loc.T("Refinery II"), holder,
                 Loc.F("Refines ore for {0}", bodyName), false, ""),

@@ -139,7 +139,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             }
             if (AugmentCatalog.Find(item) is { } aug)
             {
-                string kind = aug.Kind == AugmentKind.Permanent ? Loc.T("permanent, no slot") : Loc.T("fitted, destroyed if removed");
+                string kind = aug.Kind == AugmentKind.Development ? Loc.T("permanent, no slot") : Loc.T("fitted, destroyed if removed");
                 bool ok = view.Facilities.Contains("lab");
                 rows.Add((item, Loc.Name(aug.Name), ok ? Loc.F("Augment: {0}", kind) : Loc.F("Augment: {0}  ·  installed at a port with a lab", kind), Loc.T("Install"), "craft.install." + item, ok, () => new CraftingRequest.Install(item)));
             }

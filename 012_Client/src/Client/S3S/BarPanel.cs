@@ -136,7 +136,7 @@ internal sealed class BarPanel : IFullPanel
         var kind = v == null ? default : v.Kind;
         var skin = PortBars.Skin(kind);
         var head = PanelChrome.Begin(ui, panel, title, body,
-            v != null && kind != BarKind.Unbuilt ? T(skin.Name) : Loc.T("Bar"), "bar", pad, 10f);
+            v != null && kind != BarKindCode.None ? T(skin.Name) : Loc.T("Bar"), "bar", pad, 10f);
         if (head.Closed) Close();
         PanelChrome.Hint(ui, ref head, small, null);
 
@@ -164,7 +164,7 @@ internal sealed class BarPanel : IFullPanel
             refusal.Length > 0 ? Theme.Warning : Theme.TextDim);
         bottom -= small.LineHeight + 8f * scale;
 
-        if (kind == BarKind.Unbuilt)
+        if (kind == BarKindCode.None)
         {
             foreach (var line in (v.BuildReadyUnixSeconds <= 0
                 ? new[] { Loc.T("There is no bar here yet. Build one and the hands, the book, the broker and the back room come to your port."),
@@ -187,8 +187,8 @@ internal sealed class BarPanel : IFullPanel
         {
             BarKind.Calcine => Loc.T("Calcine"),
             BarKind.Ossari => Loc.T("Ossari"),
-            BarKind.Gate => Loc.T("the Hush"),
-            BarKind.Reach => Loc.T("the Tithers"),
+            BarKindCode.Hush => Loc.T("the Hush"),
+            BarKindCode.Pit => Loc.T("the Tithers"),
             _ => Loc.T("dock hands and pilots"),
         };
         ui.Label(small, x, top, Hud.Fit(small, v.Player ? Loc.F("Run by {0}  ·  built by a pilot", kindName)

@@ -89,10 +89,10 @@ internal sealed class CombatEffects
             var hull = r.Combat.Hull / 255f;
             var native = _watch.Look(r, ref died);
             if (r.Detailed && shown.TryGetValue(r.Id, out var pos)
-                && (r.Combat.Flags & (ShipFlags.HullDestroyed | ShipFlags.ReactorDestroyed)) == 0)
+                && (r.Combat.Flags & ShipFlags.Destroyed) == 0)
                 _debris?.Damaged(r.Id, pos, r.Present.Velocity, hull, 16f, dt);
             if (r.Detailed && shown.TryGetValue(r.Id, out var saltAt)
-                && (r.Combat.Flags & (ShipFlags.HullDestroyed | ShipFlags.ReactorDestroyed)) == 0
+                && (r.Combat.Flags & ShipFlags.Destroyed) == 0
                 && online.SkinOfShip(r.Id)?.In("overlay") == "enc.overlay.void")
                 _debris?.Voided(r.Id, saltAt, r.Present.Velocity, 16f, dt);
             if (shown.TryGetValue(r.Id, out var hitAt))
@@ -116,7 +116,7 @@ internal sealed class CombatEffects
                     _debris?.Wreck(hitAt, r.Present.Velocity);
                 }
             }
-            if ((r.Combat.Flags & ShipFlags.BeamFiring) != 0 && shown.TryGetValue(r.Id, out var beamAt)
+            if ((r.Combat.Flags & ShipFlags.Beaming) != 0 && shown.TryGetValue(r.Id, out var beamAt)
                 && now >= _remoteZap.GetValueOrDefault(r.Id))
             {
                 _audio?.PlayAt(RemoteBeamKey(online, r.Id), beamAt, 0.45f, 0.92f + (r.Id % 5) * 0.03f);
@@ -151,7 +151,7 @@ internal sealed class CombatEffects
         var d = online.OwnDefenses;
         var structure = d.Armour + d.Hull;
         var ownHull = (float)(d.Hull / DefenseStats.Starter.HullMax);
-        var holed = (online.OwnFlags & (ShipFlags.HullDestroyed | ShipFlags.ReactorDestroyed)) != 0;
+        var holed = (online.OwnFlags & ShipFlags.Destroyed) != 0;
         if (!holed)
         {
             _debris?.Damaged(online.Welcome?.YourShipId ?? 0u, ownAt, online.Predicted.Velocity, ownHull, 16f, dt);
@@ -174,8 +174,8 @@ internal sealed class CombatEffects
         }
         _ownStructure = structure;
 
-        if ((online.OwnFlags & ShipFlags.HullDestroyed) != 0 &&
-            (_ownFlags & ShipFlags.HullDestroyed) == 0)
+        if ((online.OwnFlags & ShipFlags.Destroyed) != 0 &&
+            (_ownFlags & ShipFlags.Destroyed) == 0)
         {
             Explode(ownAt, now, own: true, tier: online.OwnFit.Hull.Tier);
             _debris?.Wreck(ownAt, online.Predicted.Velocity);
@@ -190,7 +190,7 @@ internal sealed class CombatEffects
 
         // A burning beam reads as a slow zap, shots on each FRESH
         // predicted round.
-        var burning = (online.OwnFlags & ShipFlags.BeamFiring) != 0;
+        var burning = (online.OwnFlags & ShipFlags.Beaming) != 0;
         if (burning && now >= _nextZap)
         {
             _audio?.Play(online.OwnFit.Lasers.Count > 0

@@ -15,7 +15,7 @@ internal enum RemoteHit : byte { None, Shield, Structure }
 /// </summary>
 internal sealed class RemoteHitWatch
 {
-    private const ShipFlags Dead = ShipFlags.HullDestroyed | ShipFlags.ReactorDestroyed;
+    private const ShipFlags Dead = ShipFlags.Destroyed;
 
     private Dictionary<uint, CombatView> _last = [];
     private Dictionary<uint, CombatView> _now = [];

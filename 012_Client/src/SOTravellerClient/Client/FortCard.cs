@@ -139,8 +139,8 @@ sealed partial class FortCard
     static string FunctionWord(string item) => FortModules.FunctionOf(item) switch
     {
         FortFunction.Refinery => Loc.T("refinery"),
-        FortFunction.FuelDepot => Loc.T("fuel depot"),
-        FortFunction.Launcher => Loc.T("launch rail"),
+        FortFunction.Depot => Loc.T("fuel depot"),
+        FortFunction.Rail => Loc.T("launch rail"),
         _ => "",
     };
 
@@ -172,7 +172,7 @@ sealed partial class FortCard
     /// <summary>Draws the card for a body's fort, or the placing rows when there is none, and
     /// returns the action the player picked, if any.</summary>
     public FortAct? Draw(UiContext ui, UiFont small, UiRect area, FortInfo? fort, uint bodyId, uint gateId,
-        bool mayPlace, SkillSet skills, long credits, long fund, FortSize cap = FortSize.Great)
+        bool mayPlace, SkillSet skills, long credits, long fund, FortSize cap = FortSize.Citadel)
     {
         float s = ui.Scale;
         ui.Draw.Rect(new UiRect(area.X, area.Y, area.W, MathF.Max(1f, s)), Theme.PanelEdge);
@@ -298,7 +298,7 @@ sealed partial class FortCard
         if (fitted.Length == 0 && slotted.Length > 0
             && act("clear", Loc.T("Destroy this module"), true, 170f))
                 a = new FortAct(FortCommandCode.FitModule, Loc.F("Destroy {0}", GameClient.ItemName(slotted)), f.FortId, Slot: slot);
-        if (FortModules.FunctionOf(f.Function) == FortFunction.Launcher && f.GateId == 0
+        if (FortModules.FunctionOf(f.Function) == FortFunction.Rail && f.GateId == 0
             && act("rail", f.RailOn ? Loc.T("Rail: on") : Loc.T("Rail: off"), true, 90f))
                 a = new FortAct(FortCommandCode.SetRail, f.RailOn ? Loc.T("Stop the launch rail") : Loc.T("Start the launch rail"),
                     f.FortId, On: !f.RailOn);

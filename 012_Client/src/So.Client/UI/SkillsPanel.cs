@@ -85,7 +85,7 @@ internal sealed partial class SkillsPanel : IFullPanel
     internal static string? PirateFactionOf(Contracts.StandingView? standing)
     {
         Contracts.FactionStandingInfo? row = standing?.Factions.FirstOrDefault(f =>
-            f.Faction == "tithers" && (f.Member || f.Level >= So.Sim.Skills.PiracySkills.FreeLevel));
+            f.Faction == "tithers" && (f.Member || (So.Sim.Social.StandingLevel)f.Level >= So.Sim.Skills.PiracySkills.Needed(1)));
         return row == null ? null : Loc.Name(So.Sim.Social.Factions.Find("tithers")?.ShortName ?? "Tithers");
     }
 

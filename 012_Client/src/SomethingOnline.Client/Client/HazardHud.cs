@@ -759,7 +759,7 @@ internal static class HazardHud
             ? Loc.F("A STRANGER: {0:0.0} km · from another star, tumbling, unlit · gone in {1} h {2:00} m",
                 distance / 1000, left / 3600, left % 3600 / 60)
             : Loc.F("{0}: {1:0.0} km · moving slowly across the system",
-                PhenomenonKnowledge.UnknownLabel(ScanCategory.Strange), distance / 1000);
+                PhenomenonKnowledge.UnknownLabel(ScanCategory.SmallBodies), distance / 1000);
         if (deep) named += " · " + (visitor.HasCore
             ? Loc.F("a Visitor Core inside, about {0:0} u", visitor.CoreUnits)
             : Loc.T("no core"));

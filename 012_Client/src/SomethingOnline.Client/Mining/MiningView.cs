@@ -193,7 +193,7 @@ internal sealed partial class MiningView : IDisposable
         var candidates = new List<(uint Id, double D)>();
         if (online != null)
             foreach (var r in online.Remotes)
-                if ((r.Combat.Flags & (byte)ShipFlags.NotTargetable) == 0)
+                if ((r.Combat.Flags & ShipFlags.Destroyed) == 0)
                     candidates.Add((r.Id, (r.Present.Position - from).Length));
         foreach (var k in Rocks(online))
         {

@@ -91,7 +91,7 @@ internal static class ModuleText
             {
                 ShotKind.Missile => new Family("driver.missile", new object[] { Num(d.Damage), cycle, Num(d.Range) }),
                 ShotKind.Rocket => new Family("driver.rocket", new object[] { Num(d.Damage), cycle, Num(d.Range) }),
-                ShotKind.Beam => new Family("driver.bolt", new object[] { Num(DriverDps(d)), Num(d.Range) }),
+                ShotKind.Bolt => new Family("driver.bolt", new object[] { Num(DriverDps(d)), Num(d.Range) }),
                 _ when d.FalloffFrom > 0 => new Family("driver.shard", new object[] { Num(DriverDps(d)), Num(d.FalloffFrom), Num(d.Range) }),
                 _ => new Family("driver.slug", new object[] { Num(DriverDps(d)), Num(d.Range) }),
             };

@@ -70,17 +70,17 @@ internal sealed class EscapePanel
         EscapeCheck check = def.Steps[v.Step].Wait;
         string text = check.Goal switch
         {
-            EscapeGoal.ClearOf or EscapeGoal.ClearOfWreck =>
+            EscapeGoal.Far =>
                 string.Format(CultureInfo.InvariantCulture, tr("{0:0.0} km to go"), Math.Max(0.0, v.Progress - v.Needed) / 1000.0),
-            EscapeGoal.EmissionBelow => string.Format(CultureInfo.InvariantCulture, tr("{0:0.0} of {1:0.0} km"), v.Progress / 1000.0, v.Needed / 1000.0),
-            EscapeGoal.Quiet => string.Format(CultureInfo.InvariantCulture,
+            EscapeGoal.Near => string.Format(CultureInfo.InvariantCulture, tr("{0:0.0} of {1:0.0} km"), v.Progress / 1000.0, v.Needed / 1000.0),
+            EscapeGoal.Silent => string.Format(CultureInfo.InvariantCulture,
                 tr("Quiet {0:0} of {1:0} s  ·  emission {2:0.00} (at most {3:0.00})"),
                 Math.Floor(v.Progress), v.Needed, v.Emission, v.Threshold),
-            EscapeGoal.Cargo => string.Format(CultureInfo.InvariantCulture, tr("{0:0.0} of {1:0} t"), Math.Max(0.0, v.Progress), v.Needed),
+            EscapeGoal.OreMined => string.Format(CultureInfo.InvariantCulture, tr("{0:0.0} of {1:0} t"), Math.Max(0.0, v.Progress), v.Needed),
             EscapeGoal.Turned => string.Format(CultureInfo.InvariantCulture, tr("Turned {0:0} of {1:0} degrees"), v.Progress, v.Needed),
-            EscapeGoal.SpeedAtLeast or EscapeGoal.SpeedAtMost =>
-                string.Format(CultureInfo.InvariantCulture, tr("{0:0} m/s (needs {1} {2:0})"), v.Progress, check.Goal == EscapeGoal.SpeedAtLeast ? tr("over") : tr("under"), v.Needed),
-            EscapeGoal.Spun => string.Format(CultureInfo.InvariantCulture, tr("{0:0} of {1:0} s"), v.Progress, v.Needed),
+            EscapeGoal.SpeedAbove or EscapeGoal.SpeedBelow =>
+                string.Format(CultureInfo.InvariantCulture, tr("{0:0} m/s (needs {1} {2:0})"), v.Progress, check.Goal == EscapeGoal.SpeedAbove ? tr("over") : tr("under"), v.Needed),
+            EscapeGoal.Time => string.Format(CultureInfo.InvariantCulture, tr("{0:0} of {1:0} s"), v.Progress, v.Needed),
             _ => "",
         };
         string s = v.Clock > 0
@@ -88,7 +88,7 @@ internal sealed class EscapePanel
             : text;
         // The step's failure threshold, shown while the engines are above it.
         EscapeCheck? fail = def.Steps[v.Step].Fail;
-        if (fail is { Goal: EscapeGoal.EmissionAbove } && check.Goal != EscapeGoal.Quiet && v.Emission > v.Threshold)
+        if (fail is { Goal: EscapeGoal.Withdraws } && check.Goal != EscapeGoal.Silent && v.Emission > v.Threshold)
         {
             s += (s.Length > 0 ? "  ·  " : "")
                 + string.Format(CultureInfo.InvariantCulture, tr("Engines hot ({0:0.00})"), v.Emission);

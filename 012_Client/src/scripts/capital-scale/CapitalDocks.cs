@@ -58,11 +58,11 @@ internal sealed class CapitalDocks
     // muster, less those residents, supplies the freighter berths.
     public static (string[] Bays, string[] Freighters, string[] Arms) HullsOf(string origin)
     {
-        var residents = Muster.ForOrigin(origin, NpcRole.CargoTrader, 1)
-            .Concat(Muster.ForOrigin(origin, NpcRole.Mercenary, 1))
+        var residents = Muster.Query(origin, NpcRole.Trader, 1).Select(e => e.Model)
+            .Concat(Muster.Query(origin, NpcRole.Guard, 1).Select(e => e.Model))
             .Distinct().ToArray();
-        var freighters = Muster.ForOrigin(origin, NpcRole.CargoTrader, 6)
-            .Concat(Muster.ForOrigin(origin, NpcRole.Mercenary, 6))
+        var freighters = Muster.Query(origin, NpcRole.Trader, 6).Select(e => e.Model)
+            .Concat(Muster.Query(origin, NpcRole.Guard, 6).Select(e => e.Model))
             .Distinct().Except(residents).ToArray();
         return (residents, freighters.Length > 0 ? freighters : residents, residents);
     }

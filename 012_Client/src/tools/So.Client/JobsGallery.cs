@@ -47,7 +47,7 @@ internal static class JobsGallery
 
         string SystemName(uint system) => online.SystemName(system);
         uint BodyOf(uint system)
-            => g.Find(system)?.Bodies.FirstOrDefault(b => b.Kind is BodyKind.Planet or BodyKind.DwarfPlanet)?.Id ?? 1u;
+            => g.Find(system)?.Bodies.FirstOrDefault(b => b.Kind is BodyKind.Planet or BodyKind.Moon)?.Id ?? 1u;
         JobInfo Offer(string id, JobKindCode kind, uint to, long reward, double minutes, double tonnes,
                       string item = "cargo", string poster = "", double danger = 0.4)
             => new()

@@ -169,7 +169,7 @@ static class WeaponFx
     /// holds no lock.</remarks>
     public static bool ShowsDistantFire(ShipFlags flags, bool ownSlugShown, bool beamDrawn) =>
         (flags & ShipFlags.Firing) != 0 && !ownSlugShown && !beamDrawn
-            && (flags & (ShipFlags.Tack | ShipFlags.LockBeam | ShipFlags.LockHeld)) == 0;
+            && (flags & (ShipFlags.Towing | ShipFlags.Beaming | ShipFlags.Held)) == 0;
 
     /// <summary>The muzzle flash one gun makes, on its own strobe.</summary>
     public static float DistantMuzzle(double now, uint id) =>
@@ -214,7 +214,7 @@ static class WeaponFx
 
     public static void Shot(FxBatch fx, Vec2 at, Vec2 velocity, ShotKind kind, double now, uint id, in WeaponLook look)
     {
-        if (kind == ShotKind.Gun)
+        if (kind == ShotKind.Slug)
         {
             Slug(fx, at, velocity, look);
             return;
@@ -225,26 +225,26 @@ static class WeaponFx
         float w = look.Width;
         switch (kind)
         {
-            case ShotKind.SalvoBolt:
+            case ShotKind.Bolt:
                 fx.Sprite(p, 2 * w, Access.ReduceFlashing ? V(look.Glow, 1.4f) : V(look.Core, 0.6f));
                 fx.Streak(p, p - d * (14f * look.Impact), 1.1f * w, 0.2f, V(look.Glow, 2.2f), V(look.Haze, 1, 0));
                 break;
             // a fat hot ball trailing a long smooth flare
-            case ShotKind.SpineSlug:
+            case ShotKind.Rocket:
                 fx.Sprite(p, 2 * w, new Vector4(8f, 4f, 1.2f, 1f) * look.Gain);
                 fx.Sprite(p, 3 * w, V(look.Glow, 0.6f, 0.6f));
                 fx.Streak(p, p - d * (22f * look.Impact), 1.3f * w, 0.6f,
                     new Vector4(3, 1.6f, 0.6f, 0.9f), new Vector4(0.25f, 0.22f, 0.2f, 0f));
                 break;
             // a silver tracer
-            case ShotKind.Flak:
+            case ShotKind.Missile:
                 fx.Sprite(p, 2.6f * w, new Vector4(9f, 8f, 6f, 1f) * look.Gain);
                 fx.Sprite(p, 3.6f * w, V(look.Glow, 0.6f, 0.6f));
                 fx.Streak(p, p - d * (45f * look.Impact), 1f * w, 0.8f,
                     new Vector4(5, 3.8f, 2.5f, 1f), new Vector4(0.3f, 0.3f, 0.32f, 0f));
                 break;
             // a pulsing glob on a hard strobe
-            case ShotKind.AcidBile:
+            case ShotKind.Mine:
                 float e = 0.6f + 0.4f * MathF.Sin((float)(now * 3.1 + id % 7u));
                 e = Access.Strobe(e, 0.8f);
                 fx.Sprite(p, (4.5f * e + 2) * w, V(look.Glow, 0.9f * e, 0.9f));

@@ -176,7 +176,7 @@ internal static class GalaxyMapGallery
         };
         // The nearest system held by a minor holder, and the player realm, when there is one.
         uint? home = known.Where(id => id < hops.Length && hops[(int)id] > 0 && Holders.At(galaxy, id) is { Length: > 0 } hs
-                && Holders.Of(hs)?.Role is null or HolderRole.Freeholds or HolderRole.Assembly)
+                && Holders.Of(hs)?.Role is null or HolderRole.Independent or HolderRole.Aligned)
             .OrderBy(id => hops[(int)id]).ThenBy(id => id).Select(id => (uint?)id).FirstOrDefault();
         if (home is { } minor) { var p = galaxy.Locate(minor)!.Value.MapPosition; views = [.. views, ("minor", p.X, p.Y, openZoom * 0.7)]; }
         if (realm.Any()) { var r = galaxy.Locate(realm.OrderBy(id => id).First())!.Value.MapPosition; views = [.. views, ("realm", r.X, r.Y, openZoom * 0.9)]; }
@@ -363,7 +363,7 @@ internal static class GalaxyMapGallery
 
         uint hostile = Pick(id => Holders.At(galaxy, id) == "Colony League" && Read(id).Level == Danger.Hostile);
         uint dangerous = Pick(id => Holders.At(galaxy, id) == "Tithers" && Read(id).Level == Danger.Dangerous);
-        uint neutral = Pick(id => Holders.At(galaxy, id) == "Independent" && Read(id).Level == Danger.Neutral);
+        uint neutral = Pick(id => Holders.At(galaxy, id) == "Independent" && Read(id).Level == Danger.Caution);
         uint safe = Pick(id => galaxy.IsProtectedCore(id) && Read(id).Level == Danger.Safe);
 
         try

@@ -126,7 +126,7 @@ internal sealed partial class Hud
                 new Vector2[] { origin + new Vector2(-5 * scale, bob + 4 * scale), origin + new Vector2(0, bob + 9 * scale), origin + new Vector2(5 * scale, bob + 4 * scale) },
                 1.6f * scale, AccentAt(200));
 
-        var tg = target is { } tt && (tt.Combat.Flags & ShipFlags.Gone) == 0 ? tt : (HudContact?)null;
+        var tg = target is { } tt && (tt.Combat.Flags & ShipFlags.Destroyed) == 0 ? tt : (HudContact?)null;
         Vector2 tSp = tg is { } t ? f.ToScreen(t.Position) + Jitter(t.Id, f, scale) : default;
         bool tOn = tg != null && tSp.X >= 0 && tSp.X <= ui.Width && tSp.Y >= 0 && tSp.Y <= ui.Height;
 
@@ -137,7 +137,7 @@ internal sealed partial class Hud
         {
             var ct = f.Contacts[i];
             if (f.Clutter > 0 && Static(ct.Id, f.Time) < f.Clutter * 0.45) continue; // smoke swallows the hull, not the box
-            if ((ct.Combat.Flags & ShipFlags.Gone) != 0) continue;
+            if ((ct.Combat.Flags & ShipFlags.Destroyed) != 0) continue;
             var ctSp = f.ToScreen(ct.Position) + Jitter(ct.Id, f, scale);
             bool ctOn = ctSp.X > -bob && ctSp.X < ui.Width + bob && ctSp.Y > -bob && ctSp.Y < ui.Height + bob;
             // The target gets its own mark and label below.
