@@ -126,6 +126,30 @@ internal static partial class FitStats
         return rows.ToArray();
     }
 
+    // The fit's hold on a target and against one: the dampener's cut, the
+    // interdiction field, the tractor, and how much of a dampener's cut the
+    // ship shrugs off. Lines only on the fits that carry them.
+    internal static (string Name, string Value, double Score, bool Bad)[]
+        HoldRows(Fit f)
+    {
+        var rows = new List<(string, string, double, bool)>();
+        if (So.Sim.Combat.Dampening.Best(f) is { } d)
+            rows.Add(("Dampener", Loc.F("top speed {0:0}%, thrust {1:0}%, within {2:0} m",
+                d.TopSpeed * 100, d.Thrust * 100, d.Range), d.Range, false));
+        if (So.Sim.Combat.FieldRule.Best(f)?.Interdiction is { } field)
+            rows.Add(("Interdiction Field", Loc.F("holds jumps within {0:0} m, hulls to class {1}, {2:0} s on; shows you within {3:0.#} km",
+                field.Range, field.MaxSizeClass, field.OnTicks / 30.0, field.RevealRange / 1000), field.Range, false));
+        if (f.Tractors.Count > 0)
+        {
+            var t = f.Tractors[0].Module.Tractor!;
+            rows.Add(("Tractor", Loc.F("{0:0} kN pull within {1:0} m", t.PullKn, t.Range), t.PullKn, false));
+        }
+        if (f.DampenerResist > 0)
+            rows.Add(("Drive hardening", Loc.F("shrugs off {0:0}% of a dampener's cut", f.DampenerResist * 100),
+                f.DampenerResist, false));
+        return rows.ToArray();
+    }
+
     // The ore a ship of this fit brings home per Sim-minute of jumps: the
     // mining cut it carries, with the same brownout the jump itself runs at.
     internal static double MiningRate(Fit f) =>
