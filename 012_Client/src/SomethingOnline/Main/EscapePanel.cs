@@ -70,9 +70,9 @@ internal sealed class EscapePanel
         EscapeCheck check = def.Steps[v.Step].Wait;
         string text = check.Goal switch
         {
-            EscapeGoal.Far =>
+            EscapeGoal.Near =>
                 string.Format(CultureInfo.InvariantCulture, tr("{0:0.0} km to go"), Math.Max(0.0, v.Progress - v.Needed) / 1000.0),
-            EscapeGoal.Near => string.Format(CultureInfo.InvariantCulture, tr("{0:0.0} of {1:0.0} km"), v.Progress / 1000.0, v.Needed / 1000.0),
+            EscapeGoal.Far => string.Format(CultureInfo.InvariantCulture, tr("{0:0.0} of {1:0.0} km"), v.Progress / 1000.0, v.Needed / 1000.0),
             EscapeGoal.Silent => string.Format(CultureInfo.InvariantCulture,
                 tr("Quiet {0:0} of {1:0} s  ·  emission {2:0.00} (at most {3:0.00})"),
                 Math.Floor(v.Progress), v.Needed, v.Emission, v.Threshold),
