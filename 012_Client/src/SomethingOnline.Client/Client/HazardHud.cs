@@ -416,7 +416,7 @@ internal static class HazardHud
             // Storms, shells, null zones, beams and flares always read as danger; seams and rings when raging.
             if (field.Kind is FieldKind.IonStorm or FieldKind.Blastwall or FieldKind.NullZone
                     or FieldKind.Beam or FieldKind.Magnetar or FieldKind.Flare
-                || ((field.Kind is FieldKind.Seam or FieldKind.RadiationBelt) && effect.Zone == FieldZone.Raging)) { colour = Danger; }
+                || ((field.Kind is FieldKind.Seam or FieldKind.RadiationBelt) && effect.Zone == FieldZone.Core)) { colour = Danger; }
             // A generated nebula wears its family's colour, emphasised at the core.
             if (field.Kind == FieldKind.Nebula && field.Variant is { Authored: false } volume)
             {
