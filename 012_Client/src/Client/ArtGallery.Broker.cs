@@ -48,7 +48,7 @@ internal static partial class ArtGallery
         {
             renderer.BeginClassicFrame(in sky);
             ui.BeginFrame(width, height);
-            panel.Draw(ui, title, body, small, TradeScreen.For(conn), "", conn);
+            panel.Draw(ui, title, body, small, TradeScreen.For(conn), "", conn, docked: true);
             uiRenderer.Render(ui.Draw, width, height);
         }
         Console.WriteLine($"Broker icons: {ItemIcons.Loaded} material icons loaded (the rest draw the neutral icon)");

@@ -23,7 +23,7 @@ internal static partial class ArtGallery
         var port = new Body(18, "Luna Station", default, 50, BodyKind.Station);
         string portPic = GameArt.FirstFound("pictures", GameArt.StationPictures(port.Name, "station_sol_port"));
         var faceIds = new List<string>();
-        faceIds.AddRange(GameArt.CelebrityPortraits.Values.SelectMany(c => new[] { c.shot, c.small }));
+        faceIds.AddRange(GameArt.CelebrityPortraits.Values.SelectMany(c => new[] { c.Owner, c.Captain }));
         faceIds.AddRange(GameArt.PortraitFactions.Select(f => GameArt.RolePortrait("rep", f)));
         faceIds.AddRange(GameArt.AllRoleFaces("missions"));
         faceIds.AddRange(GameArt.AllRoleFaces("clerk").Where(c => c.StartsWith("clerk_sol", StringComparison.Ordinal) || c.StartsWith("clerk_league", StringComparison.Ordinal)));

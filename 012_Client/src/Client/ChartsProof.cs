@@ -94,9 +94,9 @@ internal static class ChartsProof
                 var constants = camera.Frame(world);
                 constants.Star = default;
                 renderer.BeginFrame(in constants);
-                visuals.Draw(renderer, parent, 7, lhs, axis, 0, false, world);
-                if (t < 1.0) visuals.Draw(renderer, drone, 1001, probePos, axis, alive: true,
-                    time: world, markScale: scale);
+                visuals.Draw(renderer, parent, 7, lhs, axis, 0, false, world, 0);
+                if (t < 1.0) visuals.Draw(renderer, drone, 1001, probePos, axis, 0, true,
+                    world, 0, scale: scale);
                 renderer.BeginEffects();
                 if (t < 1.0) CombatEffects.ProbeGlow(renderer.Fx, probePos, world);
                 else CombatEffects.Swallowed(renderer.Fx,

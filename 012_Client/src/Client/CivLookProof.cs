@@ -77,7 +77,7 @@ internal static class CivLookProof
                 var camera = new SpaceCamera(new System.Numerics.Vector3(
                     (float)at.X, 0, (float)(-at.Y)), radius, CellW, CellH);
                 renderer.BeginFrame(camera.Frame(time));
-                visuals.Draw(renderer, fitted, 1, at, -0.65, 0.9, 1f, time, lights: lights);
+                visuals.Draw(renderer, fitted, 1, at, -0.65, 0.9, 1f, time, 0, lights: lights);
                 renderer.BeginEffects();
                 renderer.EndFrame();
             }

@@ -278,7 +278,7 @@ internal sealed partial class CraftingPanel : IFullPanel
     }
 
     private static string FacilityName(HullFacilityCode f)
-        => CraftingCatalog.Default.Industry.Facility(f)?.Name is { } n ? Loc.Name(n) : Loc.T("Station workshop");
+        => CraftingCatalog.Default.Industry.Facility((HullFacility)f)?.Name is { } n ? Loc.Name(n) : Loc.T("Station workshop");
 
     /// <summary>A hand slot is free: no craft job is running, or the berth here has a slot to spare.</summary>
     private static bool HandSlotFree(CraftingView view, IndustryView industry)

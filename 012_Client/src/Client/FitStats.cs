@@ -24,7 +24,7 @@ internal static partial class FitStats
     // still fails as SocketClosed.
     internal static string? TargetEntry(Fit fit, string socket, ModuleDef module)
     {
-        int host = Fit.ResolveEntry(fit.Hull, socket).Outfit;
+        int host = Fit.ResolveEntry(fit.Hull, socket).Index;
         if (host < 0 || !fit.Hull.Sockets[host].IsOutfit) return socket;
         return socket != fit.Hull.Sockets[host].Name && fit.In(socket) != null
             ? socket : fit.FreeOutfitEntry(host, module.Type.Size);

@@ -32,8 +32,8 @@ public sealed partial class GalaxyMap : IFullPanel
         foreach (var throat in Wormholes.Open(galaxy, online.Tick))
         {
             uint? near = null;
-            if (known.Contains(throat.A) && online.PhenomenonDepth(throat.A, "wormhole") >= 1) near = throat.A;
-            else if (known.Contains(throat.B) && online.PhenomenonDepth(throat.B, "wormhole") >= 1) near = throat.B;
+            if (known.Contains(throat.A) && (int)online.PhenomenonDepth(throat.A, "wormhole") >= 1) near = throat.A;
+            else if (known.Contains(throat.B) && (int)online.PhenomenonDepth(throat.B, "wormhole") >= 1) near = throat.B;
             if (near is not uint sysId) continue;
             if (!ReferenceEquals(galaxy.RegionOf(sysId), web)) continue;
 

@@ -349,10 +349,10 @@ internal sealed partial class Hud
 
         float x = thumbRect.Right + 10 * s, y = r.Y + pad;
         string kind = b.Kind switch { BodyKind.Moon => Loc.T("MOON"), BodyKind.Station => Loc.T("STATION"), _ => Loc.T("PLANET") };
-        string zone = b.ProtectedRadius > 0 ? Loc.T("PROTECTED") : Loc.T("OPEN SPACE");
+        string zone = b.KeepOut > 0 ? Loc.T("PROTECTED") : Loc.T("OPEN SPACE");
         float hx = x + ui.Label(small, x, y, kind, Theme.Text);
         hx += ui.Label(small, hx, y, "  ·  ", Theme.Accent);
-        ui.Label(small, hx, y, zone, b.ProtectedRadius > 0 ? Theme.Good : Theme.Warning);
+        ui.Label(small, hx, y, zone, b.KeepOut > 0 ? Theme.Good : Theme.Warning);
         ui.Draw.Rect(new UiRect(x, y + small.LineHeight + 3 * s, r.Right - pad - x, 1), Theme.Track);
         y += rowSmall;
         // Within the body's radius, the ship reads as overhead.
@@ -376,7 +376,7 @@ internal sealed partial class Hud
                     ? Loc.T("No landing · orbit only: scan, sample, skim")
                 : b.NoDock
                     ? Loc.T("Restricted · Compact Penal Board · no docking")
-                : b.ProtectedRadius > 0
+                : b.KeepOut > 0
                     ? Loc.T("No-weapons zone · land from overhead")
                     : Loc.F("Land from overhead below {0:0} m/s", 30.0);
         ui.Label(_tiny, x, y + small.LineHeight + 2 * s, what, Theme.TextDim);

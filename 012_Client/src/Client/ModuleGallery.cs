@@ -153,7 +153,7 @@ internal static class ModuleGallery
         for (var i = 0; i < families.Count; i++)
         {
             var (family, title, cls, band) = families[i];
-            var preview = fits.Preview(family, cls, band, tier: title);
+            var preview = fits.Preview(family, cls, band, moduleFamily: title);
             Cell(renderer, ownShips, preview?.Model, viewWidth: 4.5f * ModuleVisuals.Ladder(band), id: (uint)(9000 + i));
             Label(ui, uiRenderer, label, small, $"{family} {title}", preview?.Label ?? "bare");
             Blit(renderer, sheet, sheetW, (i % nClasses) * CellW, (rows - familyRows + i / nClasses) * CellH);
@@ -223,7 +223,7 @@ internal static class ModuleGallery
         var camera = new SpaceCamera(System.Numerics.Vector3.Zero, viewWidth, width, CellH, pitch: 55);
         renderer.BeginFrame(camera.Frame(0));
         if (model != null)
-            visuals.Draw(renderer, model, id, Vec2.Zero, heading: -0.65, now: 0, moving: false, secPhase: 0, uPhase: 0, miningLit: true);
+            visuals.Draw(renderer, model, id, Vec2.Zero, headingRad: -0.65, turnRate: 0, thrusting: false, now: 0, frameDt: 0, still: true);
         renderer.BeginEffects();
         renderer.EndFrame();
     }

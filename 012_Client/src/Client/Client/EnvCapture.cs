@@ -31,7 +31,7 @@ internal static class EnvCapture
         uint bodyId = 40;
         foreach (var (name, type, radius, ring) in roster)
         {
-            var body = new SystemBody(1, name, BodyKind.Planet, type, spot, radius, hasRings: ring);
+            var body = new SystemBody(1, name, BodyKind.Planet, type, spot, radius, Rings: ring);
             var sys = new SceneSystem(bodyId++, name, StarClass.Anomalous, [],
                 new Dictionary<uint, SystemBody> { [1] = body }, [], Archetype.PristineLiberty, 1.0, "");
             var view = ring ? 1.9 : 1.0; // a ringed body is shown wider, so the ring and its shadow are framed
@@ -42,7 +42,7 @@ internal static class EnvCapture
         var solBodies = Galaxy.Launch.Systems[0].SimBodies().ToArray();
         Capture("planet_earth", sol, solBodies, new Vec2(-700, 6300), 1200, 10);
         // Mars up close, in a Sol of its own.
-        var mars = new SystemBody(5, "Mars", BodyKind.Planet, PlanetClass.Desert, spot, 380, hasRings: false);
+        var mars = new SystemBody(5, "Mars", BodyKind.Planet, PlanetClass.Desert, spot, 380, Rings: false);
         Capture("sol_mars", new SceneSystem(0, "Sol", StarClass.Anomalous, [], new Dictionary<uint, SystemBody> { [5] = mars }, [], Archetype.PristineLiberty, 1.0, ""),
             [mars.ToBody()], spot, 1368, 20);
         var empty = new Dictionary<uint, SystemBody>();
@@ -84,7 +84,7 @@ internal static class EnvCapture
             [], new Vec2(2000, 0), 22000);
 
         // The strange space fields around a wormhole mouth, anchored after the wormhole opens.
-        var hole = Wormholes.Of(Galaxy.Launch);
+        var hole = Wormholes.Of(Galaxy.Launch, 0, 0)!;
         var mouth = hole.AtA;
         scene.SimTick = hole.Opens + 18000;
         Capture("phenomena_strange_space", ExampleScene(hole.A, "strange",
@@ -113,7 +113,7 @@ internal static class EnvCapture
                     if (c.ShapeClass == wish && c.Shape.Bound > 6500) v = c;
                 }
                 // The family is set on the found variant, keeping its shape.
-                v = new NebulaVariant(family, 0.8, 0.4, [], v.Shape, v.ShapeClass);
+                v = new NebulaVariant(family, 0.8, 0.4, [], v.Shape, v.ShapeClass, v.ContentsSeed);
                 var domain = family is NebulaFamily.DarkNebula or NebulaFamily.BokGlobule or NebulaFamily.MolecularCloud ? "dark_nebula"
                     : family == NebulaFamily.DustLane ? "dust_lanes" : "glowing_nebula";
                 var here = new Vec2(16000, 3000);
@@ -143,12 +143,12 @@ internal static class EnvCapture
                 var c = NebulaVariants.Of(source with { Id = id, SectorRadius = 60000 }, "glowing_nebula");
                 if (c.ShapeClass == NebulaShapeClass.Rounded && c.Shape.Bound > 6500) wide = c;
             }
-            var v = new NebulaVariant(NebulaFamily.EmissionNebula, 0.8, 0.4, [], wide.Shape, wide.ShapeClass);
+            var v = new NebulaVariant(NebulaFamily.EmissionNebula, 0.8, 0.4, [], wide.Shape, wide.ShapeClass, wide.ContentsSeed);
             var here = new Vec2(16000, 3000);
             var zone = new SpaceField("glowing_nebula", FieldKind.Gas, here, v.Shape.Bound, 7) { Edge = 1200, Variant = v };
-            var rock = new SystemBody(1, "gas_rock", BodyKind.Planet, PlanetClass.Rock, here + new Vec2(-300, 0), 1400, hasRings: false);
-            var giant = new SystemBody(2, "gas_giant", BodyKind.Planet, PlanetClass.GasGiant, here + new Vec2(4200, 600), 1100, hasRings: true);
-            var moon = new SystemBody(3, "gas_moon", BodyKind.Moon, PlanetClass.Rock, here + new Vec2(-2600, 1900), 260, hasRings: false);
+            var rock = new SystemBody(1, "gas_rock", BodyKind.Planet, PlanetClass.Rock, here + new Vec2(-300, 0), 1400, Rings: false);
+            var giant = new SystemBody(2, "gas_giant", BodyKind.Planet, PlanetClass.GasGiant, here + new Vec2(4200, 600), 1100, Rings: true);
+            var moon = new SystemBody(3, "gas_moon", BodyKind.Moon, PlanetClass.Rock, here + new Vec2(-2600, 1900), 260, Rings: false);
             var gasSys = new SceneSystem(130, "gasworld", StarClass.M, ["glowing_nebula"],
                 new Dictionary<uint, SystemBody> { [1] = rock, [2] = giant, [3] = moon }, [], Archetype.PristineLiberty, 1.0, "")
             { Zones = [zone] };
@@ -206,7 +206,7 @@ internal static class EnvCapture
                 StarSystem? system = null;
                 for (ulong salt = 0; system is null && salt < 10; salt++)
                 {
-                    var g = salt == 0 ? Galaxy.Launch : GalaxyGenerator.Generate(6003095174085957721ul + salt, includeLaunchSite: true);
+                    var g = salt == 0 ? Galaxy.Launch : GalaxyGenerator.Generate(6003095174085957721ul + salt, teachingSinkholeAtWolf359: true);
                     system = g.OpenSpace.Select(id => g.Find(id)!).FirstOrDefault(x => StrangeKinds.Of(x) == kind && StarBody.Of(x).Count >= MinStars(kind));
                 }
                 if (system is null) continue;
@@ -244,7 +244,7 @@ internal static class EnvCapture
             StarSystem? sys = null;
             for (ulong salt = 0; sys is null && salt < 12; salt++)
             {
-                var g = salt == 0 ? Galaxy.Launch : GalaxyGenerator.Generate(6003095174085957721ul + salt, includeLaunchSite: true);
+                var g = salt == 0 ? Galaxy.Launch : GalaxyGenerator.Generate(6003095174085957721ul + salt, teachingSinkholeAtWolf359: true);
                 sys = g.OpenSpace.Select(id => g.Find(id)!).FirstOrDefault(x => StrangeKinds.Of(x) == StrangeKind.BinaryStarStructure);
             }
             if (sys is not null)
@@ -350,7 +350,7 @@ internal static class EnvCapture
     {
         for (uint id = 60000000; id < 60900000; id++)
             if (Shrouds.Roll(id) == form && Shrouds.FamilyOf(id, form) == family)
-                return new StarSystem(id, template.Name, template.MapPosition, template.Star, template.Archetype, template.SectorRadius, template.StarKeepOut, template.CoreDepth, template.Security, template.Faction, template.Bodies, template.Belts, template.Phenomena, template.Signature);
+                return new StarSystem(id, template.Name, template.MapPosition, template.Star, template.Archetype, template.SectorRadius, template.StarKeepOut, template.CoreDepth, template.Security, template.Faction, template.Bodies, template.Belts, template.Phenomena, template.Signature, template.HandBuilt);
         return null;
     }
 }

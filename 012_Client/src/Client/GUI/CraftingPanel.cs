@@ -67,7 +67,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             Line(ui, small, x0, w, ref y, Loc.T("You do not know this recipe yet: learn its blueprint."), Theme.Hostile);
         if (missingSkill is not null)
             Line(ui, small, x0, w, ref y, Loc.F("You need a skill for this: {0}.", missingSkill), Theme.Hostile);
-        if (!CraftingCatalog.Default.CanMake(rec, view.Stock, 1))
+        if (CraftingCatalog.Inputs(rec, 1, _skills).Any(i => Have(view, i.Item) + 1e-9 < i.Qty))
             Line(ui, small, x0, w, ref y, Loc.T("Build makes or buys what is missing where it can; the order shows each step first."), Theme.TextDim);
         // Buttons on the bottom row, so a long panel still has them in reach.
         float btnAreaH = Em.Row(ui, body, 30f, 1, 10f);
@@ -134,7 +134,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             {
                 rows.Add((item, Loc.F("Original: {0}", Loc.Name(made.Name)), Loc.F("{0} uses, {1} copies left{2}", orig.Uses, orig.Copies,
                     cardsKnow ? "" : "  ·  " + Loc.T("copying needs Blueprint Copying 1")), Loc.T("Copy"), "craft.copy." + item,
-                    cardsKnow && orig.Copies > 0, () => Open1(BuildKindCode.Original, made.Id, 1, false)));
+                    cardsKnow && orig.Copies > 0, () => Open1(BuildKindCode.Copy, made.Id, 1, false)));
                 continue;
             }
             if (AugmentCatalog.Find(item) is { } aug)

@@ -16,18 +16,18 @@ internal sealed partial class CraftingPanel : IFullPanel
         CraftingCatalog cat = CraftingCatalog.Default;
         float x0 = r.X + pad, right = r.Right - pad;
         float bottom = r.Bottom - pad;
-        string[] pins = Pinned;
+        IReadOnlyList<string> pins = Pinned;
 
         var known = KnownHere(view, _origin);
-        var other = cat.Recipes.Where(c => !view.Known.Contains(c.Id)
-                && !(c.RequirePriceSource && !PriceResolver.Has(c.PriceSource ?? PriceResolver.DefaultMarket))).ToArray();
+        var other = cat.Recipes.Where(c => view.Known.Contains(c.Id) && ForPeople(c, _origin)
+                && !view.Facilities.Contains(c.Facility)).ToArray();
         bool readyNow = _readyNow ?? known.Length >= ReadyNowFrom;
         bool many = known.Length > 12;
         float row = Em.Row(ui, small, 26, 1, 8);
         float w = MathF.Min(260 * s, (right - x0) * 0.4f);
         string toggle = readyNow ? Loc.T("Ready now") : Loc.T("All I know");
         string count = Loc.F("READY TO MAKE HERE ({0})",
-            readyNow ? known.Count(c => c.Have && (c.Missing is null || c.Missing.Length == 0)) : known.Length);
+            readyNow ? known.Count(Ready) : known.Length);
         ui.Label(small, x0, y + (row - small.LineHeight) / 2, count, Theme.TextDim);
         float cx = x0 + small.Measure(count) + 14 * s, cw = Em.ButtonW(ui, small, toggle + " v", 110, 20);
         if (many && cx + cw <= right - w - 10 * s
@@ -43,7 +43,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             MathF.Max(row, small.LineHeight + 8 * s)), small, ref _filter)) _makeList.Reset();
         y += MathF.Max(row, PanelChrome.FilterHeight(ui, small)) + 6 * s;
 
-        var missing = other.Where(c => !(c.Missing is null)).ToArray();
+        var missing = other;
         int reachable = cat.Recipes.Count(c => !view.Known.Contains(c.Id));
         float infoW = InfoFold.Width(ui, small, null);
         float countH = Em.Row(ui, small, 26, 1, 8);
@@ -55,7 +55,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             string.Join(", ", missing.GroupBy(c => c.Facility).Select(g => Loc.F("{0} ({1})", FacilityWord(g.Key), g.Count()))),
             string.Join(", ", view.Facilities.Select(FacilityWord)));
         string locked = reachable == 0 ? null : Loc.F("{0} more blueprints exist.", reachable);
-        string[] papers = cat.Research.Where(p => p.Prereqs.All(need => view.Known.Contains(need))).Take(3)
+        string[] papers = cat.Research.Where(p => p.Needs.All(need => view.Known.Contains(need))).Take(3)
             .Select(p => Loc.Name(p.Name)).ToArray();
         string mystery = Loc.T("Blueprints come from research at a lab, from blueprints found in wrecks and sites or bought, and from hull patterns at the yards. Learn one from On hand.")
             + (papers.Length == 0 ? "" : " " + Loc.F("Research unlocks more: {0}.", string.Join(", ", papers)));
@@ -63,8 +63,8 @@ internal sealed partial class CraftingPanel : IFullPanel
                     + (locked is null ? 0 : countH + NoteH("locked", mystery));
         float by = bottom - foots - (foots > 0 ? 6 * s : 0);
 
-        var assigned = pins.Select(cat.Recipe).OfType<RecipeDef>().Where(c => c.Grant is not null).ToArray();
-        var listed = known.Where(c => (!readyNow || c.Have && (c.Missing is null || c.Missing.Length == 0))
+        var assigned = pins.Select(cat.Recipe).OfType<RecipeDef>().ToArray();
+        var listed = known.Where(c => (!readyNow || Ready(c))
                 && Loc.Name(c.Name).Contains(_filter, System.StringComparison.OrdinalIgnoreCase)).ToArray();
         var groups = listed
             .GroupBy(Group).OrderBy(g => g.Key.Item1).ThenBy(g => g.Key.Item2, System.StringComparer.Ordinal).ToArray();
@@ -139,7 +139,7 @@ internal sealed partial class CraftingPanel : IFullPanel
                 float sx = barW + nameW + 10 * s;
                 ui.Label(small, sx, show + (rowH - small.LineHeight) / 2,
                     Hud.Fit(small, sub, bx - 10 * s - sx), (here && why is null) && know ? Theme.TextDim : Theme.Hostile);
-                uint io = c.Inputs.All(i => view.Has(i.Item1)) ? Theme.TextDim : Theme.Warning;
+                uint io = c.Inputs.All(i => Have(view, i.Item1) + 1e-9 >= i.Item2) ? Theme.TextDim : Theme.Warning;
                 float after = ItemIcons.Inline(ui, small, barW + 8 * s, show + rowH, "→",
                     c.Outputs.Select(o => (o.Item1, Amount(o.Item1, o.Item2) + " " + Name(o.Item1))), io, bx - 8 * s);
                 ItemIcons.Inline(ui, small, after + 8 * s, show + rowH, Loc.T("needs"),
@@ -161,10 +161,17 @@ internal sealed partial class CraftingPanel : IFullPanel
         {
             float h = NoteH(key, hint);
             ui.Label(small, x0, cy, text, Theme.TextDim);
-            InfoFold.Draw(ui, small, key, ref _folded,
-                new UiRect(x0, cy + countH, foldW, h - countH), hint);
+            _folds.Press(ui, small, "craft.fold." + key, key, new UiRect(x0 + foldW - infoW, cy, infoW, countH - 4 * s));
+            if (_folds.IsOpen(key)) InfoFold.Text(ui, small, x0, cy + countH, foldW, hint);
             cy += h;
         }
+
+        // A footer note's height: its line, and the open tip beneath it.
+        float NoteH(string key, string hint) => countH
+            + (_folds.IsOpen(key) ? small.Wrap(hint, foldW - 16 * s).Count * small.LineHeight + 8 * s : 0);
+
+        // Every input of one run is on hand here.
+        bool Ready(RecipeDef c) => CraftingCatalog.Inputs(c, 1, _skills).All(i => Have(view, i.Item) + 1e-9 >= i.Qty);
     }
 
     /// <summary>Facility id → its lower-case display name, or the id itself when the catalog has none.</summary>

@@ -134,7 +134,7 @@ internal sealed class BarPanel : IFullPanel
         var panel = HudChrome.FullPanel(ui, 1080f * scale, 760f * scale);
         using var _ = PanelChrome.Window(ui, "bar", ref panel, title, pad);
         var kind = v == null ? default : v.Kind;
-        var skin = PortBars.Skin(kind);
+        var skin = PortBars.Skin((BarKind)kind);
         var head = PanelChrome.Begin(ui, panel, title, body,
             v != null && kind != BarKind.Unbuilt ? T(skin.Name) : Loc.T("Bar"), "bar", pad, 10f);
         if (head.Closed) Close();
@@ -185,9 +185,9 @@ internal sealed class BarPanel : IFullPanel
 
         var kindName = kind switch
         {
-            BarKind.Calcine => Loc.T("Calcine"),
-            BarKind.Ossari => Loc.T("Ossari"),
-            BarKind.Gate => Loc.T("the Hush"),
+            BarKindCode.Calcine => Loc.T("Calcine"),
+            BarKindCode.Ossari => Loc.T("Ossari"),
+            BarKindCode.Hush => Loc.T("the Hush"),
             BarKind.Reach => Loc.T("the Tithers"),
             _ => Loc.T("dock hands and pilots"),
         };
@@ -287,7 +287,7 @@ internal sealed class BarPanel : IFullPanel
             _selected = picked;
 
         var sel = hands.First(h => h.Key == _selected);
-        var cmd = CrewPanel.CandidateSheet(ui, title, body, small, sel, hireButton: true,
+        var cmd = CrewPanel.CandidateSheet(ui, title, body, small, sel, hire: true,
             new UiRect(gridRect.Right + 14f * scale, area.Y, sheetWide, area.H));
         return cmd is { Kind: CrewCommandCode.Hire } c ? new Ask.Hire(c.Key) : null;
     }
@@ -436,7 +436,7 @@ internal sealed class BarPanel : IFullPanel
     }
 
     private static int LastEntrant(BarView v) =>
-        PortBars.Card(v.Kind, v.SystemId, v.BodyId, v.LastRound) is { } c
+        PortBars.Card((BarKind)v.Kind, v.SystemId, v.BodyId, v.LastRound) is { } c
         && v.LastWinner >= 0 && v.LastWinner < c.Entrants.Length
             ? c.Entrants[v.LastWinner] : -1;
 

@@ -57,7 +57,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
                     rows.Add(new RunRow(key, RunKind.Fleet, s.Name, orderText(s.Order), problem, fix, offer) { FleetId = s.FleetId, SystemId = s.SystemId });
                     continue;
                 }
-                if (s.Order.Job == FleetJob.Stand && s.Status == FleetStatusCode.Idle)
+                if (s.Order.Job == FleetJobCode.Stay && s.Status == FleetStatusCode.Idle)
                 {
                     continue;
                 }
@@ -182,6 +182,22 @@ internal sealed partial class LogisticsPanel : IFullPanel
     private List<RunRow> _running = [];
     private readonly ScrollList _runningList = new();
     private readonly HashSet<string> _runDismissed = new(StringComparer.Ordinal);
+
+    /// <summary>What runs now, for the Running tab and its count: rebuilt once a second, or at once
+    /// after a fix was pressed.</summary>
+    private List<RunRow> RunningNow(GameClient online)
+    {
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        if (ReferenceEquals(_runningFor, online) && _runningAt == now && _runningDirty == 0) return _running;
+        _runningFor = online;
+        _runningAt = now;
+        _runningDirty = 0;
+        var docked = online.DockedBody is { } at ? (online.SystemId, at.Id) : default;
+        _running = RunningRows(online.Fleet, online.Mail?.SupplyOrders ?? [], online.ShipmentLines, online.Industry, Prefs.Always,
+            id => online.Galaxy.Exists(id) ? online.PlaceName(id) : "?", o => FleetPanel.OrderText(online, o),
+            online.Skills.LiveRank(SupplyPlanningId) > 0, now, _runDismissed, docked);
+        return _running;
+    }
 
     private void DrawRunning(UiContext ui, UiFont body, UiFont small, GameClient online, UiRect r, float y, float footer)
     {

@@ -50,9 +50,9 @@ internal sealed partial class LogisticsPanel : IFullPanel
       // The hold's tonnes of an item, or no answer at all when the hold isn't known.
       MissionJournal.Build(online.Jobs, online.Galaxy, online.SystemId,
          DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Room(online),
-         hold: online.Market?.Hold is { } hold
+         inHold: online.Market?.Hold is { } hold
             ? item => hold.Where(h => h.Commodity == item).Sum(h => h.Tonnes) : null,
-         stored: online.Codex, storage: online);
+         codex: online.Codex, viewer: online);
 
    /// <summary>The journal: the sort controls, the type filter, the "this system" lens and the map
    /// markers toggle on top; then the missions and the jobs, each under its own heading, in a
