@@ -594,7 +594,7 @@ internal sealed partial class SkillsPanel
 			float pipX = box.X + 8f * scale;
 			float pip = (skill.TailFrom > 0 ? 5 : 7) * scale;
 			float pipGap = (skill.TailFrom > 0 ? 2 : 3) * scale;
-			int pips = Math.Min(skill.DesignedRanks, 8);
+			int pips = Math.Min(skill.TailFrom > 0 ? skill.TailFrom - 1 : skill.MaxRank, 8);
 			uint pipColor = maxed ? Theme.Good : classed ? classColor : Theme.Accent;
 			for (int i = 0; i < pips; i++)
 			{
@@ -607,7 +607,7 @@ internal sealed partial class SkillsPanel
 			{
 				UiRect tail = new(pipX + pips * (pip + pipGap), pipY + (tiny.LineHeight - 3f * scale) / 2f, 16f * scale, 3f * scale);
 				ui.Draw.Rect(tail, DrawList.WithAlpha(Theme.TextDim, 0.35f));
-				float filled = Math.Clamp((float)(rank - skill.DesignedRanks) / (skill.MaxRank - skill.DesignedRanks), 0f, 1f);
+				float filled = Math.Clamp((float)(rank - (skill.TailFrom - 1)) / (skill.MaxRank - (skill.TailFrom - 1)), 0f, 1f);
 				if (filled > 0f)
 					ui.Draw.Rect(tail with { W = tail.W * filled }, pipColor);
 				after = tail.Right + 4f * scale;

@@ -46,7 +46,7 @@ internal static class StationGallery
             var frame = cam.Frame(2.0);
             frame.Star = default;
             renderer.BeginFrame(frame);
-            stations.Draw(renderer, SceneSystem.Sol, [], allMarkers: false);
+            stations.Draw(renderer, SceneSystem.Sol, [], solScenery: false);
             stations.DrawModel(renderer, model, world, (uint)(i + 1), true, false, stage[i]);
             double estRoll = Math.Atan2(-sun.X, sun.Y);
             // the starter ship at the station's origin, for scale

@@ -513,9 +513,9 @@ internal static class TutorialScreen
             var pitch = CameraRig.PitchForBlend(sectorMap.Blend, CameraRig.FlightTilt);
             var camera = new SpaceCamera(new Vector3((float)camAt.X, 0f, (float)-camAt.Y), viewWidth,
                                          renderer.Width, renderer.Height, pitch, false, 0);
-            var drawn = state;
-            drawn.Position = pos;
-            drawn.Heading = (int)Math.Round(heading);
+            var drawn = state with
+            { Position = pos,
+              Heading = (int)Math.Round(heading) };
 
             Vector2 ToScreen(Vec2 p) => camera.ProjectPlane(p.X, p.Y, 0) ?? new Vector2(-100000f, -100000f);
             (Vector2, float)? BodyOnScreen(Body b) => scene.ProjectOverlay(in camera, b);
@@ -584,7 +584,7 @@ internal static class TutorialScreen
                 }
                 foreach (var shot in world.Projectiles)
                 {
-                    var shotLook = WeaponLooks.ForShot(shot.Kind, (int)shot.Tier, null, null);
+                    var shotLook = WeaponLooks.ForShot(shot.Kind, (int)shot.Tier, (Fit?)null, null);
                     WeaponFx.Shot(renderer.Fx, shot.Position, shot.Velocity, shot.Kind, now, shot.Id, in shotLook);
                 }
                 renderer.BeginEffects();
@@ -679,7 +679,7 @@ internal static class TutorialScreen
                     if (runner.LastBoarding is { } boarding)
                         boardLine = GameClient.ResultText(new BoardResult
                         {
-                            Action = boarding.Attempt.Action,
+                            Action = (BoardActionCode)boarding.Attempt.Action,
                             Success = boarding.Success,
                             Cancelled = boarding.Cancelled,
                             Percent = boarding.Percent,

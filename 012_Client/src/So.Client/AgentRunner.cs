@@ -349,6 +349,28 @@ sealed partial class AgentRunner
         eventKey = EventKey(c, bot, hands);
     }
 
+    /// <summary>Files the agent's report the way the QA explorer files a finding: counted once in the
+    /// ledger, sent to the host while connected and the pacer allows it, always kept in the reports
+    /// folder. Null once filed; the answer goes out on the next frame.</summary>
+    AgentResult Report(AgentAction a, Renderer renderer, GameClient c, BotDriver bot, AgentHands hands)
+    {
+        var situation = c is not null
+            ? new QaSituation(c.DockedBody is not null, c.SectorName ?? "", c.DockedBody?.Name ?? "",
+                bot.Brain.Task.ToString(), bot.Brain.Status)
+            : QaSituation.Unknown;
+        var f = AgentReportText.Finding(a, hands.OpenWindow() ?? (c?.DockedBody is not null ? "port screen" : "flight HUD"), situation);
+        if (ledger.Consider(f, DateTimeOffset.UtcNow) != QaVerdict.New)
+            return AgentResult.Done(a.Short, "already reported: " + QaText.ShortId(f.Signature));
+        byte[] png; int w, h;
+        try { (png, w, h) = ReportDialog.CapturePng(renderer); }
+        catch (Exception e) { Console.Error.WriteLine($"Bot agent: screenshot failed: {e.Message}"); (png, w, h) = ([], 0, 0); }
+        var (sent, path) = QaRunner.FileReport(f, AgentReportText.Describe(a, f, Persona), AgentReportText.Category(a.Category),
+            png, w, h, c, pacer, reportsFolder);
+        ledger.Note(DateTimeOffset.UtcNow, $"agent filed {QaText.ShortId(f.Signature)}: {(sent ? "sent to the host and " : "")}saved {Path.GetFileName(path)}");
+        until = 0;
+        return null;
+    }
+
     /// <summary>Performs an action's first step; null once it runs to the end of this frame.</summary>
     AgentResult Begin(AgentAction a, UiContext ui, Renderer renderer, GameClient c, BotDriver bot, double now, AgentHands hands)
     {
@@ -641,7 +663,7 @@ sealed partial class AgentRunner
         {
             // Damage with no hostile near, inside a star's warning rings, is the star's heat.
             if (v.UnderAttack && !v.HostileNear && c is not null
-                && StarBody.Worst(c.Stars, c.Predicted.Position).Item1 >= StarGlareTracker.Warning)
+                && StarBody.Worst(c.Stars, c.Predicted.Position).Item1 >= HeatZone.Glare)
                 return "the star's heat is burning your ship: fly away from the star";
             return v.UnderAttack ? "you are under attack" : "a hostile ship is closing in";
         }
@@ -822,7 +844,7 @@ sealed partial class AgentRunner
             Pod = c.PodLines(),
             Jumps = jumps,
         };
-        state.ScreenKey = ScreenIdentity(ui, $"{c.SystemId}|{c.DockedBody?.Id ?? 0}", open);
+        state = state with { ScreenKey = ScreenIdentity(ui, $"{c.SystemId}|{c.DockedBody?.Id ?? 0}", open) };
         return state;
     }
 

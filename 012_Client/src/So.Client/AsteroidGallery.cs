@@ -38,9 +38,9 @@ internal static class AsteroidGallery
             var id = AsteroidRenderer.IdWith((RockArchetype)(k % 4), 5);
             var l = origin + new Vec2((k - 1.5) * 46, 0);
             mined.Add(new(id, l + new Vec2(0, 24), 18, Minerals[k], 1000, 1000,
-                Deposit: true, Known: true));
+                SizeKnown: true, OreKnown: true));
             mined.Add(new(id, l + new Vec2(0, -24), 18 * Math.Cbrt(0.25), Minerals[k], 250, 1000,
-                Deposit: true, Known: true));
+                SizeKnown: true, OreKnown: true));
         }
         Capture("asteroids_mined", origin, 200, mined);
         Console.WriteLine($"Saved 3 asteroid sheets in {folder}");
@@ -68,7 +68,7 @@ internal static class AsteroidGallery
                 {
                     var id = AsteroidRenderer.IdWith(shape, m);
                     var at = origin + new Vec2((m - 1.5) * spacing * 1.25, (1.5 - (int)shape) * spacing);
-                    views.Add(new(id, at, radius, Minerals[m], 1000, 1000, Deposit: true, Known: true));
+                    views.Add(new(id, at, radius, Minerals[m], 1000, 1000, SizeKnown: true, OreKnown: true));
                 }
             return views;
         }

@@ -107,7 +107,7 @@ internal sealed partial class CraftingPanel : IFullPanel
                     fx = r.X + pad;
                     y += bh + 6 * s;
                 }
-                _cargoPicker.Choice(ui, "build.cargo", new UiRect(fx, y, cbw, bh), cargoLabel, small, hint: Loc.T("Add cargo modules to this order"));
+                _cargoPicker.Choice(ui, "build.cargo", new UiRect(fx, y, cbw, bh), cargoLabel, small, name: Loc.T("Add cargo modules to this order"));
                 fx += cbw + 8 * s;
                 if (_cargoRuns > 0)
                     if (Stepper("build.cargoruns", _cargoRuns, 1, 8,
@@ -349,4 +349,10 @@ internal sealed partial class CraftingPanel : IFullPanel
             Loc.T("Make something else"), small)) { _placed = null; _section = WorkshopSection.Make; }
         return null;
     }
+
+    /// <summary>A recipe that makes a cargo module one of the hull's sockets takes.</summary>
+    private static bool CargoModule(RecipeDef rc, RecipeDef hull)
+        => rc.Module && rc.Outputs.Count > 0
+            && So.Sim.Fitting.Modules.Find(rc.Outputs[0].Item) is { Type.Kind: So.Sim.Fitting.ModuleKind.Cargo } m
+            && So.Sim.Fitting.Hulls.Find(hull.Hull) is { } h && h.Sockets.Any(x => x.Takes(m));
 }

@@ -31,7 +31,7 @@ internal static class EnvCapture
         uint bodyId = 40;
         foreach (var (name, type, radius, ring) in roster)
         {
-            var body = new SystemBody(1, name, BodyKind.Planet, type, spot, radius, Rings: ring);
+            var body = new SystemBody(1, name, BodyKind.Planet, type, spot, radius, false, Rings: ring);
             var sys = new SceneSystem(bodyId++, name, StarClass.Anomalous, [],
                 new Dictionary<uint, SystemBody> { [1] = body }, [], Archetype.PristineLiberty, 1.0, "");
             var view = ring ? 1.9 : 1.0; // a ringed body is shown wider, so the ring and its shadow are framed
@@ -42,7 +42,7 @@ internal static class EnvCapture
         var solBodies = Galaxy.Launch.Systems[0].SimBodies().ToArray();
         Capture("planet_earth", sol, solBodies, new Vec2(-700, 6300), 1200, 10);
         // Mars up close, in a Sol of its own.
-        var mars = new SystemBody(5, "Mars", BodyKind.Planet, PlanetClass.Desert, spot, 380, Rings: false);
+        var mars = new SystemBody(5, "Mars", BodyKind.Planet, PlanetClass.Desert, spot, 380, false, Rings: false);
         Capture("sol_mars", new SceneSystem(0, "Sol", StarClass.Anomalous, [], new Dictionary<uint, SystemBody> { [5] = mars }, [], Archetype.PristineLiberty, 1.0, ""),
             [mars.ToBody()], spot, 1368, 20);
         var empty = new Dictionary<uint, SystemBody>();
@@ -146,9 +146,9 @@ internal static class EnvCapture
             var v = new NebulaVariant(NebulaFamily.EmissionNebula, 0.8, 0.4, [], wide.Shape, wide.ShapeClass, wide.ContentsSeed);
             var here = new Vec2(16000, 3000);
             var zone = new SpaceField("glowing_nebula", FieldKind.Gas, here, v.Shape.Bound, 7) { Edge = 1200, Variant = v };
-            var rock = new SystemBody(1, "gas_rock", BodyKind.Planet, PlanetClass.Rock, here + new Vec2(-300, 0), 1400, Rings: false);
-            var giant = new SystemBody(2, "gas_giant", BodyKind.Planet, PlanetClass.GasGiant, here + new Vec2(4200, 600), 1100, Rings: true);
-            var moon = new SystemBody(3, "gas_moon", BodyKind.Moon, PlanetClass.Rock, here + new Vec2(-2600, 1900), 260, Rings: false);
+            var rock = new SystemBody(1, "gas_rock", BodyKind.Planet, PlanetClass.Rock, here + new Vec2(-300, 0), 1400, false, Rings: false);
+            var giant = new SystemBody(2, "gas_giant", BodyKind.Planet, PlanetClass.GasGiant, here + new Vec2(4200, 600), 1100, false, Rings: true);
+            var moon = new SystemBody(3, "gas_moon", BodyKind.Moon, PlanetClass.Rock, here + new Vec2(-2600, 1900), 260, false, Rings: false);
             var gasSys = new SceneSystem(130, "gasworld", StarClass.M, ["glowing_nebula"],
                 new Dictionary<uint, SystemBody> { [1] = rock, [2] = giant, [3] = moon }, [], Archetype.PristineLiberty, 1.0, "")
             { Zones = [zone] };

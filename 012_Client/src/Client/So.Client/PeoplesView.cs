@@ -261,12 +261,12 @@ sealed class PeoplesView
         if (ui.Button("civ-confirm", new UiRect(area.X, yy, 160 * s, 28 * s),
             c.C == CivCommandCode.Dominate ? Loc.T("I understand: rule") : Loc.T("Confirm"), small))
         {
-            _lastCommand = online.Civ(c.C, c.Site, c.Item, c.Qty, confirmed: true);
+            _lastCommand = online.Civ(c.C, c.Site, c.Item, c.Qty, confirm: true);
             _lastAction = title;
-            _confirm = _asked = null;
+            (_confirm, _asked) = (null, null);
         }
         if (ui.Button("civ-cancel", new UiRect(area.X + 170 * s, yy, 120 * s, 28 * s), Loc.T("Cancel"), small))
-            _confirm = _asked = null;
+            (_confirm, _asked) = (null, null);
     }
 
     static IEnumerable<string> Wrap(UiFont font, string text, float width)

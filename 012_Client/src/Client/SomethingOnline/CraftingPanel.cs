@@ -71,7 +71,7 @@ internal sealed partial class CraftingPanel : IFullPanel
     public void Close() => Open = false;
     void IFullPanel.Close(UiContext u) => Close();
     void IFullPanel.Back(UiContext u) { if (!StepBack()) Close(); }
-    internal void OpenModuleInfoForSheet(string module) => _card.Show(module, fit: null);
+    internal void OpenModuleInfoForSheet(string module) => _card.Show(module, null);
 
     private bool StepBack()
     {
@@ -218,8 +218,8 @@ internal sealed partial class CraftingPanel : IFullPanel
     {
         if (Pinned.Count > 0) return false;
         if (view.Jobs.Any(j => j.Research)) return true;
-        var own = view.OwnLabs.Where(l => l.UntilMs > nowMs).Select(l => l.Labs).DefaultIfEmpty(0).Max();
-        return CraftingCatalog.Default.Research.Any(r => r.Labs <= own);
+        var own = view.OwnLabs.Select(l => ResearchRules.Level(l.Level)?.TierCap ?? 0).DefaultIfEmpty(0).Max();
+        return CraftingCatalog.Default.Research.Any(r => r.Tier <= own);
     }
 
     private bool BenchShown(CraftingView view)

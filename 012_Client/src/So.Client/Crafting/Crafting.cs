@@ -190,4 +190,31 @@ internal sealed partial class CraftingPanel : IFullPanel
             .OrderBy(x => x.Item2.Item1.Credits).ThenBy(x => x.p.Id, StringComparer.Ordinal).Take(3)
             .Select(x => x.p)
         ];
+
+    /// <summary>
+    /// Where one project stands here: the quote for the labs chosen, whether a lab of its
+    /// tier is here or yours, whether what it comes after is done (and the skill it asks),
+    /// whether it is done already, whether its inputs are on hand, where it runs, what it
+    /// needs, and whether it can start now.
+    /// </summary>
+    internal (LabPlan Plan, bool ReachableHere, bool Open, bool Done, bool CanAfford, string Where, string Needs,
+        bool CanStart, bool Locked) ResearchState(ResearchDef project, CraftingView view, long nowMs)
+    {
+        int own = ResearchRules.OwnLabsFor(view.OwnLabs.Where(l => l.ReadyAtMs <= nowMs).Select(l => l.Level), project.Tier, _skills);
+        bool reachable = own > 0 || view.NpcLabTier >= project.Tier;
+        var kind = own > 0 ? LabKind.Own : LabKind.Station;
+        // The rumour cut is the server's to grant; the quote here is the plain one.
+        var plan = ResearchRules.Plan(project, kind, own > 0 ? Math.Min(_labs, own) : _labs, _skills, false,
+            CraftingCatalog.Default.ResearchHours);
+        bool open = project.Needs.All(n => view.ResearchDone.Contains(n))
+            && (_skills is null || ResearchRules.MeetsPrerequisite(project, _skills));
+        bool done = view.ResearchDone.Contains(project.Id);
+        var inputs = ResearchRules.PrototypeInputs(project.Inputs, _skills);
+        bool afford = inputs.All(i => Have(view, i.Item1) + 1e-9 >= i.Item2);
+        string where = kind == LabKind.Own ? Loc.T("your labs") : Loc.F("NPC lab T{0}", view.NpcLabTier);
+        string needs = inputs.Count == 0 ? Loc.T("nothing")
+            : string.Join(", ", inputs.Select(i => Loc.F("{0:0.#} {1}", i.Item2, Name(i.Item1))));
+        bool start = reachable && open && !done && afford && !view.Jobs.Any(j => j.Research);
+        return (plan, reachable, open, done, afford, where, needs, start, !open || done);
+    }
 }

@@ -91,7 +91,7 @@ internal sealed partial class SkillsPanel : IFullPanel
 
     /// <summary>A pirate skill's gate by level: what standing opens it, for the panel and the detail box.</summary>
     internal static string PirateLevelWord(SkillDef def, Func<string, string> T) =>
-        So.ClientCore.GameClient.LevelName(PiracySkills.Needed(PiracySkills.LevelOf(def)));
+        So.ClientCore.GameClient.LevelName((Contracts.StandingLevelCode)PiracySkills.Needed(PiracySkills.LevelOf(def)));
 
     internal static string UnlockLine(SkillDef def, Func<string, string> T) => PiracySkills.LevelOf(def) switch
     {
@@ -204,12 +204,16 @@ internal sealed partial class SkillsPanel : IFullPanel
     {
         string perRank = string.Format(T("{0} each rank."), c.TailSteps(def));
         string capText = string.Format(T("At rank {0}: {1}"), def.MaxRank,
-            KeyBindings.Expand(T(def.RankText(def.MaxRank))));
+            KeyBindings.Expand(T(RankText(def, def.MaxRank))));
         if (rank < def.TailFrom || rank >= def.MaxRank) return perRank + " " + capText;
         return perRank + " "
-            + string.Format(T("Now: {0}"), KeyBindings.Expand(T(def.RankText(rank)))) + " "
+            + string.Format(T("Now: {0}"), KeyBindings.Expand(T(RankText(def, rank)))) + " "
             + capText;
     }
+
+    /// <summary>A rank's line, its tokens filled at that rank: the authored line, or the tail line past the designed ranks.</summary>
+    internal static string RankText(SkillDef def, int rank) =>
+        SkillCatalog.FillTokens(rank >= 1 && rank <= def.Ranks.Count ? def.Ranks[rank - 1] : def.TailLine, def, rank);
 
     internal static bool TailAtLimit(SkillSet skills, SkillDef def) =>
         def.Effects.Any(e => e.Tail != 0 && skills.AtLimit(e.Stat));

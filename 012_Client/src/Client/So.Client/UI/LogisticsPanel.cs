@@ -10,8 +10,6 @@ using So.Sim.Logistics;
 using So.Sim.Social;
 using So.UI;
 using static So.Client.Em;
-using static So.Client.Em.Design;
-using static So.Client.Em.Text;
 
 namespace So.Client;
 

@@ -21,7 +21,7 @@ internal static class TackleGallery {
         var ui = new UiContext();
         var hud = new Hud(title, body, small, tiny);
         var quarry = new HudContact(77, "Plumb Line",
-            new Vec2(1100, 500), new Vec2(0, 1), new CombatView(180, 240, 255, ShipFlags.None));
+            new Vec2(1100, 500), new Vec2(0, 1), new CombatView(180, 240, 255, ShipFlags.None, 0), true);
         var frame = new HudFrame {
             Sector = "Wolf 359", Security = 0.4, LawSpace = false,
             Credits = 48210, ShipName = "Mara Voss  ·  Harrow",
@@ -34,7 +34,7 @@ internal static class TackleGallery {
                 KeyBindings.Hint(GameAction.Fire, "fire"),
                 KeyBindings.Hint(GameAction.Tackle, "hold target")),
         };
-        var fit = Balance.FightBook.Plan("sol", "cruiser",
+        var fit = FightBook.Plan("sol", "cruiser",
             Archetype.Assassin, SkillLevel.Well).NewFit();
         var cam = new SpaceCamera(Vector3.Zero, viewWidth: 2600, w, h,
             pitch: 55);

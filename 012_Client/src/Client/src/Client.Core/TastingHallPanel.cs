@@ -37,7 +37,7 @@ internal sealed class TastingHallPanel : IFullPanel {
         _page = online.QueryTastingHall;
         DrawView(ui, title, body, small, online.TastingHall, online.Credits, online.LastReceipt,
             (item, voucher) => voucher
-                ? online.BuyFromHall(item, 1, warrantWithVoucher: true)
+                ? online.BuyFromHall(item, 1, useVoucher: true)
                 : online.BuyFromHall(item, 1));
     }
 

@@ -39,7 +39,7 @@ internal sealed partial class CraftingPanel : IFullPanel
         y += small.LineHeight + 6f * s;
 
         IReadOnlyList<ResearchDef> suggested = Suggested(projects, view, nowMs);
-        LabInfo? own = view.OwnLabs.FirstOrDefault(l => l.StationId == view.StationId);
+        LabInfo? own = view.OwnLabs.FirstOrDefault(l => l.SystemId == view.SystemId && l.BodyId == view.BodyId);
         bool ownCard = HoldsHere || own != null;
         int cards = suggested.Count + (ownCard ? 1 : 0);
         if (cards > 0)
