@@ -421,7 +421,7 @@ internal sealed class FitPanel : IFullPanel
         }
 
         var stage = new UiRect(left, top, leftW, MathF.Max(0f, stripY - 6f * s - chipsH - (chipsH > 0f ? 4f * s : 0f) - top));
-        if (Covered(stage)) stage.H = MathF.Max(0f, cover.Y - 6f * s - stage.Y);
+        if (Covered(stage)) stage = stage with { H = MathF.Max(0f, cover.Y - 6f * s - stage.Y) };
         var statsText = _allStats ? Loc.T("Hide stats") : Loc.T("All stats");
         var statsW = Em.ButtonW(ui, small, statsText + " v", 100f, 20f);
         if (unique is null && _socket is { } fittedSocket && fit.In(fittedSocket) is { Unique: not null } fittedUnique && _hovered is null)

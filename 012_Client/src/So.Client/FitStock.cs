@@ -17,7 +17,7 @@ internal sealed record FitStock(
 
     public long? Credits { get; init; }
 
-    public IReadOnlyList<ModuleSale> Elsewhere { get; init; } =
+    public IReadOnlyList<KnownElsewhere.ModuleSale> Elsewhere { get; init; } =
         [];
 
     public IReadOnlyList<MarketLine> Local { get; init; } = [];

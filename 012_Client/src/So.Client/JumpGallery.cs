@@ -65,8 +65,8 @@ internal static class JumpGallery
 
             void Line(JumpStatus line, double left, double? paused = null, bool escorts = false, (int, int)? chain = null)
             {
-                GalaxyMap.DrawJumpStatus(ui, body, line, galaxy, left, pastBail: false, y, 0,
-                    paused: paused, escortsHeld: escorts, chain: chain);
+                GalaxyMap.DrawJumpStatus(ui, body, line, galaxy, left, hide: false, y, 0,
+                    pausedAt: paused, escortsPace: escorts, chain: chain);
                 y += body.LineHeight + 30f;
             }
         }

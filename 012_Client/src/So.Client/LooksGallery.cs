@@ -89,7 +89,7 @@ internal static class LooksGallery
                 renderer.BeginFrame(cam.Frame(0.4) with { Star = default });
                 uint seed = (uint)(row * 10 + poses.Select(p => p.Item1).ToList().IndexOf(look) + 1);
                 while (ShipVisuals.StrobeOn(0.4 + seed * 0.37f)) seed += 100;   // skip the strobe flash
-                shipFx.Draw(renderer, show, seed, new Vec2(0, 0), angle, 0, 0, 0.4, 0, false, bodyLights: bodyLights);
+                shipFx.Draw(renderer, show, seed, new Vec2(0, 0), angle, 0, 0, 0.4, 0, false, lights: bodyLights);
                 renderer.EndFrame();
                 if (bodyLights.Overlay is not null) Console.WriteLine($"  {hull.Name} view {poses.Select(p => p.Item1).ToList().IndexOf(look)}: {renderer.OverlaysDrawn} overlay draws");
                 Caption(renderer, uiRenderer, ui, sheet, poses.Select(p => p.Item1).ToList().IndexOf(look), row,
@@ -187,10 +187,10 @@ internal static class LooksGallery
             renderer.BeginFrame(cam.Frame(0.4) with { Star = default });
             uint seed = (uint)(90 + i);
             while (ShipVisuals.StrobeOn(0.4 + seed * 0.37f)) seed += 100;
-            shipFx.Draw(renderer, wonModel, seed, new Vec2(0, 0), leftPoses[i].Item3, 0, 0, 0.4, 0, false, bodyLights: leftPoses[i].Item4);
+            shipFx.Draw(renderer, wonModel, seed, new Vec2(0, 0), leftPoses[i].Item3, 0, 0, 0.4, 0, false, lights: leftPoses[i].Item4);
             if (leftPoses[i].Item5)
             {
-                var tinted = WeaponLooks.Tinted(WeaponLooks.For("laser_turret", 3), glaze);
+                var tinted = WeaponLooks.Tinted(WeaponLooks.For("laser_turret", 3, WeaponPeople.Sol), glaze);
                 var ahead = new Vec2(-Math.Sin(leftPoses[i].Item3), Math.Cos(leftPoses[i].Item3));
                 Vec2 origin = ahead * (wonModel.Length * 0.45);
                 WeaponFx.Beam(renderer.Fx, origin, origin + ahead * (wonModel.Length * 1.1), tinted);
@@ -262,10 +262,10 @@ internal static class LooksGallery
                     fxFx.Update(1f / 30);
                     renderer.BeginFrame(cam.Frame(t) with { Star = default });
                     shipFx.Draw(renderer, model, seed, pos, p == 1 ? -0.5 : 0, 0,
-                        fire ? 1f : 0f, t, 1.0 / 30, false, bodyLights: lights);
+                        fire ? 1f : 0f, t, 1.0 / 30, false, lights: lights);
                     if (fire && f == frames)
                     {
-                        var beam = WeaponLooks.Tinted(WeaponLooks.For("laser_turret", 3), lights.Beam);
+                        var beam = WeaponLooks.Tinted(WeaponLooks.For("laser_turret", 3, WeaponPeople.Sol), lights.Beam);
                         Vec2 origin = pos + run * (model.Length * 0.45);
                         WeaponFx.Beam(renderer.Fx, origin, origin + new Vec2(fireScale * 0.18, fireScale * 0.30), beam);
                     }
@@ -344,10 +344,10 @@ internal static class LooksGallery
                 double t = 1.0 + f / 30.0;
                 Vec2 pos = run * (glide * (f - frameCount) / 30.0);  // it coasts from its trail to the fire spot
                 renderer.BeginFrame(cam.Frame(t) with { Star = default });
-                shipFx.Draw(renderer, model, seed, pos, 0, 0, 1f, t, 1.0 / 30, false, bodyLights: lights);
+                shipFx.Draw(renderer, model, seed, pos, 0, 0, 1f, t, 1.0 / 30, false, lights: lights);
                 if (fire && f == frameCount)
                 {
-                    var tinted = WeaponLooks.Tinted(WeaponLooks.For("laser_turret", 3), lights.Beam);
+                    var tinted = WeaponLooks.Tinted(WeaponLooks.For("laser_turret", 3, WeaponPeople.Sol), lights.Beam);
                     Vec2 origin = pos + run * (model.Length * 0.45);
                     WeaponFx.Beam(renderer.Fx, origin, origin + new Vec2(fitScale * 0.18, fitScale * 0.30), tinted);
                 }

@@ -44,9 +44,9 @@ internal static class ModuleIcons
             24f, 1f, 1024, 1024,
             0.8f, 1.15f);
         byte[] dark = GunRenders.Read(renderer, stage, cam, view,
-            GunRenders.ClearDark);
+            GunRenders.ClearDark, null);
         byte[] light = GunRenders.Read(renderer, stage, cam, view,
-            GunRenders.ClearLight);
+            GunRenders.ClearLight, null);
 
         var all = new List<(ModuleDef M, string People, ModuleClass C, string? Family)>();
         var skipped = new List<(ModuleDef M, string Why)>();
@@ -85,7 +85,7 @@ internal static class ModuleIcons
                 if (prev == last) continue; // same piece as the size before
                 last = prev;
                 byte[]? bmp = GunRenders.Render(renderer, stage, preview.Item1,
-                    dark, light);
+                    dark, light, null);
                 string name = GameArt.KitIconName(people, c, size);
                 if (bmp == null) { empty++; shared.Add(name + " (render empty)"); continue; }
                 Gfx.PngWriter.WriteRgba(Path.Combine(dir, name + ".png"), FileSize, FileSize,
@@ -118,7 +118,7 @@ internal static class ModuleIcons
                 if (prev == last) continue;
                 last = prev;
                 byte[]? bmp = GunRenders.Render(renderer, stage, preview.Item1,
-                    dark, light);
+                    dark, light, null);
                 string name = GameArt.KitIconName(people, c, size, family);
                 if (bmp == null) { empty++; shared.Add(name + " (render empty)"); continue; }
                 Gfx.PngWriter.WriteRgba(Path.Combine(dir, name + ".png"), FileSize, FileSize,

@@ -128,7 +128,7 @@ internal sealed class NebulaLibrary
         else
         {
             ImageResult image = loaded.Image!;
-            view = _renderer.Textures.FromPixels(Key(name), image.Width, image.Height, image.Data, mipmaps: true);
+            view = _renderer.Textures.FromPixels(Key(name), image.Width, image.Height, image.Data, srgb: true);
         }
         _resident[name] = (view, ++_tick);
         Trim();

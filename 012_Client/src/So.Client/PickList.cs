@@ -59,7 +59,7 @@ internal sealed class PickList
             var matched = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(g.Rows,
                 r => PanelChrome.Matches(_filter, r.Label, r.Detail)));
             var folds = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-                System.Linq.Enumerable.Select(g.Folds, f => (f.Tag, f.Caption, Rows: (IReadOnlyList<PickRow>)System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(f.Rows, r => PanelChrome.Matches(_filter, r.Label, r.Detail))))),
+                System.Linq.Enumerable.Select(g.Folds, f => (f.Key, f.Title, Rows: (IReadOnlyList<PickRow>)System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(f.Rows, r => PanelChrome.Matches(_filter, r.Label, r.Detail))))),
                 f => f.Rows.Count > 0));
             items.Add((Kind.Header, g, g.Title, null, g.Key, lineH));
             if (matched.Count == 0 && folds.Count == 0)

@@ -23,7 +23,7 @@ internal static class PlanetVariantGallery
         foreach (var cls in Enum.GetValues<PlanetClass>())
             if (cls != PlanetClass.None)
                 foreach (BodyKind kind in new[] { BodyKind.Planet, BodyKind.Moon })
-                    if (PlanetVariants.IsEligible(v, cls, kind, beltSystem: true))
+                    if (PlanetVariants.IsEligible(v, cls, kind, rings: true))
                     {
                         planet.Add((cls, kind));
                         break;

@@ -254,7 +254,7 @@ internal static class StorySheet
         right.Para(small, Unsated.HookText(Unsated.Colonies[0], true), Theme.TextDim);
         right.Head(body, "Held at the sites (the recordings)");
         foreach (int step in new[] { 1, 2, 3, 4, 5 })
-            foreach (string id in Unsated.BeatsOf(step))
+            foreach (string id in Unsated.BeatsOf(step, Unsated.KillBranch))
                 right.Para(small, $"[step {step}] {Fill(id)}", Theme.TextDim);
         right.Para(small, "[burned] You put the torch through the junction boxes. The intercom gets out half a name before it goes. The next one is a different voice, and the next. It takes longer than you thought and you do not get to stop hearing them.", Theme.TextDim);
         right.Head(body, "Low water, and the hull");

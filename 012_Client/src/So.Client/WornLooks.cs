@@ -70,7 +70,7 @@ internal sealed class WornLooks(Func<string, string?> skinFolder)
     /// <summary>A worn ship gets the built-in weathered overlay; an overlay the pilot gave always wins.</summary>
     public ShipLights WornCondition(ShipLights lights)
     {
-        if (lights.Overlay is null) lights.Overlay = OverlayLooks.Find("enc.overlay.weathered", skinFolder);
+        if (lights.Overlay is null) lights = lights with { Overlay = OverlayLooks.Find("enc.overlay.weathered", skinFolder) };
         return lights;
     }
 

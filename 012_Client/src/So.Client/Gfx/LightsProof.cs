@@ -124,19 +124,17 @@ internal static class LightsProof
 
                 if (cell.Scene == Scene.Station && post != null)
                     stations.DrawModel(renderer, post, StationVisuals.Placement(post, Vec2.Zero,
-                        new Vec2(-0.7, -0.45)), 1, lit: true);
+                        new Vec2(-0.7, -0.45)), 1, light: 1f);
                 else if (groundLit && lamp != null)
                     visuals.Draw(renderer, lamp, 7, new Vec2(0, 0), 0.55, 0, 0f, tod, 1.0 / 60,
-                        atHour: true, lightDir: new Vector4(-0.55f, 0.5f, -0.42f, 0),
-                        cameraRot: frame.CameraRot, lit: 1f, flash: 0f, mark: default, lights: default,
-                        markings: null, model: null, secondary: false);
+                        mark: default, lights: default,
+                        markings: null);
                 if (cell.Scene == Scene.Rocks)
                     asteroids.DrawRocks(renderer, field, new Vec2(0, 0), new Vector2(cellW, cellH), 0, tod);
                 if (cell.Range > 0 && diver != null)
                     visuals.Draw(renderer, diver, 1, cam, -Math.PI / 2, 0, 0f, tod, 1.0 / 60,
-                        atHour: true, lightDir: new Vector4(-0.55f, 0.5f, -0.42f, 0),
-                        cameraRot: frame.CameraRot, lit: 1f, flash: 0f, mark: default, lights: default,
-                        markings: null, model: null, secondary: false);
+                        mark: default, lights: default,
+                        markings: null);
 
                 renderer.BeginEffects();
                 fx.Draw(renderer, beams, 0, cam, id => id == 1 ? cam : null, used, tod);
@@ -201,9 +199,7 @@ internal static class LightsProof
                 renderer.BeginFrame(frame with { Ambient = frame.Ambient * 0.12f });
                 foreach ((uint id, Vec2 at) in places)
                     visuals.Draw(renderer, diver, id, at, id * 0.3, 0, 0f, 2.0, 1.0 / 60,
-                        atHour: true, lightDir: null, cameraRot: null,
-                        lit: 1f, flash: 0f, mark: default, lights: default, markings: null, model: null,
-                        secondary: false);
+                        mark: default, lights: default, markings: null);
                 renderer.BeginEffects();
                 fx.Draw(renderer, beams, 0, Vec2.Zero, id => places.TryGetValue(id, out Vec2 v) ? v : null,
                     Array.Empty<(uint, Vec2, double)>(), 2 + f / 30.0);

@@ -208,7 +208,7 @@ internal sealed class AsteroidRenderer : IDisposable
         var mineral = AsteroidLibrary.MineralOf(ore);
         var rock = _rockTextures[(int)archetype];
         var orem = _oreOwn.GetValueOrDefault(ore) ?? _oreTextures[(int)mineral];
-        bool ice = ore.IsIce();
+        bool ice = Ores.IsIce(ore);
         bool both = rock != null && orem != null;
         var constants = new RockConstants
         {
@@ -246,7 +246,7 @@ internal sealed class AsteroidRenderer : IDisposable
                 Math.Abs(rock.Position.Y - viewCentre.Y) > halfView.Y + margin) continue;
             var field = RockMix.Current;
             var look = Look(rock.Id, field);
-            int host = RockMix.HostFor(rock.Id, rock.OreKnown && rock.Ore.IsIce(), field);
+            int host = RockMix.HostFor(rock.Id, rock.OreKnown && Ores.IsIce(rock.Ore), field);
             if (Pick != null) (look.Shape, host) = Pick(rock.Id);
             var ore = rock.OreKnown ? (OreType)(byte)rock.Ore : default;
             float share = rock.OreKnown ? 1f : 0f;

@@ -16,7 +16,7 @@ internal static class BlastReadouts
     public const double CardReach = 600;
 
     public static List<(string Text, uint Colour)>? CardLines(GameClient c, AsteroidView rock) =>
-        BlastHud.CardLines(rock, c.OwnFit, c.FractureSecondsLeft(rock.Id))
+        BlastHud.CardLines(rock, c.Skills.LiveRank(Blasting.PrecisionBlastingId), BlastHud.HeaviestWeapon(c.OwnFit), c.FractureSecondsLeft(rock.Id))
             .Select(l => (l.Text, Tone(l.Tone))).ToList();
 
     public static uint Tone(BlastTone tone) => tone switch

@@ -198,7 +198,7 @@ sealed class FitModels : IDisposable
         if (wanted.Source == KitSource.Legacy) return wanted;
         // A human set's pick falls back to the class's original art at the size's ladder scale.
         if (wanted.Set is { } s && kits.Human.Contains(s) && kits.Legacy.TryGetValue(c, out var pack))
-            return new KitPick(pack, ModuleVisuals.Ladder(size), KitSource.Legacy, null, c, "s");
+            return new KitPick(pack, ModuleVisuals.Ladder(size), KitSource.Legacy, null, c, "s", null);
         return null;
     }
 

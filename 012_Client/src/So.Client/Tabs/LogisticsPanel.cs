@@ -172,7 +172,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         using var _ = PanelChrome.Window(ui, "jobs", ref rect, title, pad);
 
         string tabName = Showing == Tab.Services ? Loc.F("{0}  ·  {1}", station.ToUpperInvariant(), Loc.T("SERVICES")) : Loc.T("JOURNAL");
-        var head = StationChrome.BackBar(ui, rect, title, body, small, new PanelText<string>(tabName), "log", pad);
+        var head = StationChrome.BackBar(ui, rect, title, body, small, [tabName], "log", pad);
         if (head.Closed) Open = false;
 
         long? credits = online.Credits;
@@ -245,7 +245,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
 
     private static string What(JobInfo j)
     {
-        if (GameClient.CelebrityText(j, verb: true) is { } named) return named;
+        if (GameClient.CelebrityText(j, board: true) is { } named) return named;
         return j.Kind switch
         {
             JobKindCode.Delivery when j.Poster.Length > 0 && j.OpenCargo =>
@@ -275,7 +275,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
             JobKindCode.Patrol => Loc.F("hold {0} {1:0} min", j.TargetName, j.Quantity),
             JobKindCode.HazardStudy => Loc.F("{0:0} min in {1}'s phenomenon", j.Quantity, j.TargetName),
             JobKindCode.Survey when j.Item.StartsWith("sample:", System.StringComparison.Ordinal) =>
-                Loc.F("scan {0}, {1:0} {2} samples", j.TargetName, j.Quantity, Loc.T(Sim.Science.ScienceCatalog.Default.Kind(j.Item[7..])?.Name ?? j.Item[7..]).ToLowerInvariant()),
+                Loc.F("scan {0}, {1:0} {2} samples", j.TargetName, j.Quantity, Loc.T(Sim.Science.ScienceCatalog.Default.Kinds.FirstOrDefault(k => k.Id == j.Item[7..])?.Name ?? j.Item[7..]).ToLowerInvariant()),
             JobKindCode.Survey => Loc.F("scan {0}", j.TargetName),
             JobKindCode.Salvage => Loc.F("{0:0} wreck items, {1}", j.Quantity, j.TargetName),
             JobKindCode.Rescue => Loc.F("{0:0} survivors from {1}", j.Quantity, j.TargetName),
@@ -332,7 +332,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
     internal static string? IntroHint(GameClient online, JobInfo j)
     {
         if (!StoryLines.IsIntro(j.Id)) return null;
-        var verb = IntroChain.VerbOf(j.Kind);
+        var verb = IntroChain.VerbOf((JobKind)j.Kind);
         if (verb is null) return null;
         var step = IntroChain.All.FirstOrDefault(s => s.Verb == verb);
         if (step is null) return null;
