@@ -67,7 +67,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             Line(ui, small, x0, w, ref y, Loc.T("You do not know this recipe yet: learn its blueprint."), Theme.Hostile);
         if (missingSkill is not null)
             Line(ui, small, x0, w, ref y, Loc.F("You need a skill for this: {0}.", missingSkill), Theme.Hostile);
-        if (CraftingCatalog.Inputs(rec, 1, _skills).Any(i => Have(view, i.Item) + 1e-9 < i.Qty))
+        if (!CanMake(rec, view, 1))
             Line(ui, small, x0, w, ref y, Loc.T("Build makes or buys what is missing where it can; the order shows each step first."), Theme.TextDim);
         // Buttons on the bottom row, so a long panel still has them in reach.
         float btnAreaH = Em.Row(ui, body, 30f, 1, 10f);

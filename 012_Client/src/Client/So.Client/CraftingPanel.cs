@@ -123,7 +123,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             float pH = Em.Row(ui, small, 24, 1, 8);
             ui.Label(small, r.X + pad, y + (pH - small.LineHeight) / 2,
                 Hud.Fit(small, note, r.W - 2 * pad - purgeW - 10 * scale), Theme.Warning);
-            if (sci.Contamination.Any(b => Contaminant.MustPurge.Contains(b)))
+            if (sci.Contamination.Any(b => Enum.TryParse<ContaminationSource>(b.Replace("_", ""), true, out var src) && Contamination.Purgeable(src)))
                 if ((_skills?.LiveRank("science.decontamination") ?? 0) >= 1)
                     if (ui.Button("bench.purge", new UiRect(r.Right - pad - purgeW, y, purgeW, pH),
                                   Loc.T("Purge"), small, 4 * scale, sci.PurgeEndsMs <= nowMs))
