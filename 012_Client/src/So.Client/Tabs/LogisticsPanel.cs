@@ -426,6 +426,79 @@ internal sealed partial class LogisticsPanel : IFullPanel
         return pay is null ? what : what + "  ·  " + pay;
     }
 
+    /// <summary>The Jobs view: where and whose boards on top, then the board's sort, type and search,
+    /// then every board in scope under its heading with its offers as cards. Only the live board of
+    /// the port you are docked at can be taken from; the others are read.</summary>
+    private void DrawJobs(UiContext ui, UiFont body, UiFont small, GameClient online, string station, UiRect r, float y, float footer)
+    {
+        float s = ui.Scale, pad = 18f * s, left = r.X + pad, right = r.Right - pad;
+        AskBoards(online);
+        y = DrawScopeBar(ui, small, online, left, right, y);
+        y = DrawBoardTools(ui, small, left, right, y);
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        if (_hops.Item1 != online.Galaxy || _hops.Item2 != online.SystemId)
+            _hops = (online.Galaxy, online.SystemId, online.Galaxy.Exists(online.SystemId) ? online.Galaxy.Hops(online.SystemId) : []);
+        int[] hops = _hops.Item3;
+        int Jumps(JobInfo j) => j.TargetSystem < hops.Length ? hops[j.TargetSystem] : -1;
+
+        // The boards in scope: the port's own (live), the system's live boards, the ones seen
+        // elsewhere, or the seen ones on the planned route.
+        var boards = new List<(JobBoard Board, bool Live, long Seen)>();
+        bool docked = online.DockedBody is not null || _boardForSheet;
+        if (_scope == JobsScope.Port && docked && online.Board is { } here) boards.Add((here, true, now));
+        else if (_scope == JobsScope.System && online.LiveBoards is { } live && live.SystemId == online.SystemId)
+            boards.AddRange(live.Boards.Select(b => (b, true, live.AtUnixSeconds)));
+        else if (_scope is JobsScope.Elsewhere or JobsScope.Route)
+            boards.AddRange(online.SeenBoards.All
+                .Where(x => x.Board.SystemId != online.SystemId && (_scope == JobsScope.Elsewhere || online.Route.Contains(x.Board.SystemId)))
+                .Select(x => (x.Board, false, x.SeenUnixSeconds)));
+
+        var rows = new List<OfferRow>();
+        foreach (var (board, isLive, seen) in boards)
+        {
+            var shown = BoardView(board.Offers.Where(SourceKeeps).ToList(), _boardSort, _boardOnly, _boardFind, Jumps, j => j.TargetName);
+            if (shown.Count == 0) continue;
+            rows.Add(new OfferRow(null!, BoardHeading(online, board, isLive, seen, now)));
+            bool takeable = isLive && _scope == JobsScope.Port;
+            rows.AddRange(shown.Select(j => new OfferRow(j, "", takeable)));
+        }
+        if (rows.Count == 0)
+        {
+            StationChrome.Empty(ui, body, small, left, y, right - left, _scope == JobsScope.Port && !docked
+                ? Loc.T("Dock at a port to read its board, or look at the boards seen elsewhere.")
+                : Loc.F("No work on the boards here{0}.", station.Length > 0 ? Loc.F(" at {0}", station) : ""));
+            return;
+        }
+        float headH = small.LineHeight + 10f * s, cardH = body.LineHeight + small.LineHeight + 14f * s;
+        var area = new UiRect(left - 4f * s, y, right - left + 8f * s, Math.Max(cardH, footer - 6f * s - y));
+        float top = _boardList.Begin(ui, area, rows.Sum(x => x.Header.Length > 0 ? headH : cardH + 6f * s));
+        float takeW = Em.ButtonW(ui, small, Loc.T("Take"), 80f, 20f);
+        foreach (var (job, header, takeable, _) in rows)
+        {
+            float h = header.Length > 0 ? headH : cardH + 6f * s, at = top;
+            top += h;
+            if (at + h < area.Y || at > area.Bottom) continue;
+            if (header.Length > 0)
+            {
+                ui.Label(small, left, at + 4f * s, Hud.Fit(small, header, right - left), Theme.Accent);
+                continue;
+            }
+            var card = new UiRect(left, at, right - left - 10f * s, cardH);
+            ui.Draw.RoundRect(card, 5f * s, Theme.WindowWell(150));
+            float textW = card.W - takeW - 30f * s;
+            ui.Label(body, card.X + 10f * s, card.Y + 6f * s, Hud.Fit(body, What(job), textW), Theme.Text);
+            int jumps = Jumps(job);
+            string sub = Loc.F("{0:N0} Cr", job.Reward) + (job.TargetName.Length > 0 ? "  ·  " + job.TargetName : "")
+                + (jumps >= 0 ? "  ·  " + Loc.F("{0} jumps", jumps) : "") + (ByPilot(job) ? "  ·  " + Loc.T("posted by a pilot") : "");
+            ui.Label(small, card.X + 10f * s, card.Y + 8f * s + body.LineHeight, Hud.Fit(small, sub, textW), Theme.TextDim);
+            if (ui.Named(Loc.F("Take {0}", What(job))).Button("job.take." + job.Id,
+                    new UiRect(card.Right - 10f * s - takeW, card.Y + (cardH - 28f * s) / 2f, takeW, 28f * s), Loc.T("Take"), small, 4f * s, takeable)
+                && area.Contains(ui.Mouse))
+                Send(online.AcceptJob(job.Id));
+        }
+        _boardList.End(ui);
+    }
+
     private static void DrawDetail(
         UiContext ui,
         UiFont small,
