@@ -275,7 +275,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
             JobKindCode.Patrol => Loc.F("hold {0} {1:0} min", j.TargetName, j.Quantity),
             JobKindCode.HazardStudy => Loc.F("{0:0} min in {1}'s phenomenon", j.Quantity, j.TargetName),
             JobKindCode.Survey when j.Item.StartsWith("sample:", System.StringComparison.Ordinal) =>
-                Loc.F("scan {0}, {1:0} {2} samples", j.TargetName, j.Quantity, Loc.T(Sim.Science.ScienceCatalog.Default.Kinds.FirstOrDefault(k => k.Id == j.Item[7..])?.Name ?? j.Item[7..]).ToLowerInvariant()),
+                Loc.F("scan {0}, {1:0} {2} samples", j.TargetName, j.Quantity, Loc.T(Sim.Science.ScienceCatalog.Default.Kind(j.Item[7..])?.Name ?? j.Item[7..]).ToLowerInvariant()),
             JobKindCode.Survey => Loc.F("scan {0}", j.TargetName),
             JobKindCode.Salvage => Loc.F("{0:0} wreck items, {1}", j.Quantity, j.TargetName),
             JobKindCode.Rescue => Loc.F("{0:0} survivors from {1}", j.Quantity, j.TargetName),
