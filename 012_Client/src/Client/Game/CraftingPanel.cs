@@ -27,7 +27,7 @@ internal sealed partial class CraftingPanel : IFullPanel
         float w = MathF.Min(260 * s, (right - x0) * 0.4f);
         string toggle = readyNow ? Loc.T("Ready now") : Loc.T("All I know");
         string count = Loc.F("READY TO MAKE HERE ({0})",
-            readyNow ? known.Count(Ready) : known.Length);
+            readyNow ? known.Count(c => CanMake(c, view, 1)) : known.Length);
         ui.Label(small, x0, y + (row - small.LineHeight) / 2, count, Theme.TextDim);
         float cx = x0 + small.Measure(count) + 14 * s, cw = Em.ButtonW(ui, small, toggle + " v", 110, 20);
         if (many && cx + cw <= right - w - 10 * s
@@ -64,7 +64,7 @@ internal sealed partial class CraftingPanel : IFullPanel
         float by = bottom - foots - (foots > 0 ? 6 * s : 0);
 
         var assigned = pins.Select(cat.Recipe).OfType<RecipeDef>().ToArray();
-        var listed = known.Where(c => (!readyNow || Ready(c))
+        var listed = known.Where(c => (!readyNow || CanMake(c, view, 1))
                 && Loc.Name(c.Name).Contains(_filter, System.StringComparison.OrdinalIgnoreCase)).ToArray();
         var groups = listed
             .GroupBy(Group).OrderBy(g => g.Key.Item1).ThenBy(g => g.Key.Item2, System.StringComparer.Ordinal).ToArray();
@@ -169,9 +169,6 @@ internal sealed partial class CraftingPanel : IFullPanel
         // A footer note's height: its line, and the open tip beneath it.
         float NoteH(string key, string hint) => countH
             + (_folds.IsOpen(key) ? small.Wrap(hint, foldW - 16 * s).Count * small.LineHeight + 8 * s : 0);
-
-        // Every input of one run is on hand here.
-        bool Ready(RecipeDef c) => CraftingCatalog.Inputs(c, 1, _skills).All(i => Have(view, i.Item) + 1e-9 >= i.Qty);
     }
 
     /// <summary>Facility id → its lower-case display name, or the id itself when the catalog has none.</summary>
