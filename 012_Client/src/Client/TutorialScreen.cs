@@ -696,7 +696,7 @@ internal static class TutorialScreen
                         ShipName = "BI-18 Workboat (tutorial)",
                         Urgent = contacts.Count(c => c.Hostile),
                         Own = own,
-                        Flags = (world.BeamingAt(0) ? ShipFlags.Beaming : ShipFlags.None)
+                        OwnFlags = (world.BeamingAt(0) ? ShipFlags.Beaming : ShipFlags.None)
                                 | (own.IsDisabled(world.GetDefenseStats(runner.Player)) ? ShipFlags.Disabled : ShipFlags.None),
                         Position = pos,
                         Forward = new Vec2(-Math.Sin(headingRad), Math.Cos(headingRad)),

@@ -54,6 +54,8 @@ internal sealed class HudFrame
     public string? Connection;
     public Defenses Own;
     public HudFlags Flags;
+    /// <summary>The own ship's state bits (beaming, disabled, destroyed), for the status banner.</summary>
+    public ShipFlags OwnFlags;
     public string? ProtectedBy;
     public string? FuelText;
     public bool FuelLow;
