@@ -461,8 +461,8 @@ public static partial class Program
                     continue;
             }
 
-            bool owned = (remote.Combat.Flags & CombatFlags.Owned) != 0;
-            if (best != null && (!owned || (best.Combat.Flags & CombatFlags.Owned) != 0))
+            bool owned = (remote.Combat.Flags & ShipFlags.Owned) != 0;
+            if (best != null && (!owned || (best.Combat.Flags & ShipFlags.Owned) != 0))
                 continue;
             best = remote;
         }

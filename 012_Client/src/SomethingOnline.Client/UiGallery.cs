@@ -288,16 +288,16 @@ internal static class UiGallery
 
         var notices = new So.ClientCore.NoticeStack();
         notices.Recap(So.ClientCore.NoticeLevel.Urgent, Loc.F("While you were away: {0} deliveries ({1:0.#} t), {2} ship lost, {3} reports", 6, 84.5d, 1, 9),
-            new[] { Loc.F("{0} delivered {1:0.#} t of {2} in {3}", "Kite", 14d, Loc.Name("Iron"), "Sol"), Loc.F("{0} was destroyed in {1} by {2}", "Moth", "Barnard's Star", "Red Saint") });
-        notices.Post(So.ClientCore.NoticeLevel.Note, Loc.F("Your goods in custody at {0} go to a recovery auction in {1}{2}.", "Earth", Loc.F("{0} days", 3), ""), endsAt: 1,
+            new[] { Loc.F("{0} delivered {1:0.#} t of {2} in {3}", "Kite", 14d, Loc.Name("Iron"), "Sol"), Loc.F("{0} was destroyed in {1} by {2}", "Moth", "Barnard's Star", "Red Saint") }, resumeAll: false, now: 0);
+        notices.Post(So.ClientCore.NoticeLevel.Note, Loc.F("Your goods in custody at {0} go to a recovery auction in {1}{2}.", "Earth", Loc.F("{0} days", 3), ""), now: 1,
             subject: So.ClientCore.NoticeSubject.Custody, subjectId: 0u);
         foreach (var (who, ends) in new[] { ("Kite", 2.0), ("Wren", 3.0), ("Heron", 4.0) })
-            notices.Post(So.ClientCore.NoticeLevel.Info, Loc.F("{0} delivered {1:0.#} t of {2} in {3}", who, 12d, Loc.Name("Iron"), "Sol"), endsAt: ends,
-                subject: So.ClientCore.NoticeSubject.Trader, subjectId: 0u, aggregated: true);
+            notices.Post(So.ClientCore.NoticeLevel.Info, Loc.F("{0} delivered {1:0.#} t of {2} in {3}", who, 12d, Loc.Name("Iron"), "Sol"), now: ends,
+                subject: So.ClientCore.NoticeSubject.Trader, subjectId: 0u, completion: true);
         // One fleet fight, two ships: both incidents share a key, so they fold into one card.
-        notices.Incident("fleet-fight:7", "away", So.ClientCore.NoticeLevel.Note, Fight, Loc.F("{0} was attacked in {1} and got away ({2:P0} hull)", "Kite", "Wolf 359", 0.4), endsAt: 5, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
-        notices.Incident("fleet-fight:7", "lost", So.ClientCore.NoticeLevel.Urgent, Fight, Loc.F("{0} was destroyed in {1} by {2}", "Wren", "Wolf 359", "Red Saint"), endsAt: 6, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
-        notices.Post(So.ClientCore.NoticeLevel.Urgent, Loc.F("You are Wanted by the {0} for {2}. Police will pursue you; a bounty of {1:N0} Cr is on you.", Loc.Name("Sol Union"), 4200, So.ClientCore.GameClient.DurationWords(1800L)), endsAt: 7, subject: So.ClientCore.NoticeSubject.Sentence, subjectId: 0u);
+        notices.Incident("fleet-fight:7", "away", So.ClientCore.NoticeLevel.Note, Fight, Loc.F("{0} was attacked in {1} and got away ({2:P0} hull)", "Kite", "Wolf 359", 0.4), now: 5, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
+        notices.Incident("fleet-fight:7", "lost", So.ClientCore.NoticeLevel.Urgent, Fight, Loc.F("{0} was destroyed in {1} by {2}", "Wren", "Wolf 359", "Red Saint"), now: 6, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
+        notices.Post(So.ClientCore.NoticeLevel.Urgent, Loc.F("You are Wanted by the {0} for {2}. Police will pursue you; a bounty of {1:N0} Cr is on you.", Loc.Name("Sol Union"), 4200, So.ClientCore.GameClient.DurationWords(1800L)), now: 7, subject: So.ClientCore.NoticeSubject.Sentence, subjectId: 0u);
         var stack = new NoticeStackView { T = tr };
         stack.Toggle(notices, now: 8.0);
         var tips = new So.ClientCore.TipBook();
@@ -309,7 +309,7 @@ internal static class UiGallery
             Sector = "Wolf 359", Security = 0.4, LawSpace = false,
             Credits = 48210, ShipName = "Mara Voss  ·  Kestrel", Fuel = 0.6, FuelText = "3 J",
             Contacts = [new HudContact(7, "Kestrel Dawn", new Vec2(400d, 300d), new Vec2(0d, 1d),
-                new CombatView(0xFF, 0xC8, 0xFF, 0, 0))],
+                new CombatView(0xFF, 0xC8, 0xFF, 0, 0), false)],
             Target = 7, NeutralWarningFor = 7, Combat = true,
             Objective = Loc.F("Deliver {0:0.#} t of {1} to {2}", 12d, Loc.Name("Iron"), "Earth"),
             Goal = SkillsPanel.GoalLine(skills, ("mining.auto_mine", 1), tr),
@@ -347,9 +347,9 @@ internal static class UiGallery
         var rock = new AsteroidView(16_777_300, new Vec2(160, 90), 22, OreType.Platinum, 640, 1100, true, true, -1, -1, 0x74);
         // The card lines come from the same helper the game draws them with.
         var lines = So.ClientCore.BlastHud.CardLines(rock, 2, ModuleSize.S, 577).Select(l => (l.Text, Client.Mining.BlastReadouts.Tone(l.Tone))).ToList();
-        var warnings = new So.ClientCore.BlastWarnings(Selected: "Halden Mire", AutoNearest: null, OwnerFaction: "Kite", RangeMinutes: 84);
-        var banner = BlastBanner.Build(Loc.F("BLAST MODE  ·  {0}", Loc.Name("Ore-buster Slugs")), re: false, w: warnings, opsLethal: true, overRange: true,
-            pulsing: true, target: null);
+        var warnings = new So.ClientCore.BlastWarnings(InLine: "Halden Mire", FriendlyInRange: null, NearName: "Kite", NearMetres: 84);
+        var banner = BlastBanner.Build(Loc.F("BLAST MODE  ·  {0}", Loc.Name("Ore-buster Slugs")), ring: false, w: warnings, holding: true, ordinaryRockets: true,
+            law: true, hit: null);
         var fs = new HudFrame
         {
             Sector = "Sol", Security = 1.0, LawSpace = true,

@@ -31,7 +31,7 @@ internal sealed class RadarFilters
         foreach (int o in ores) d.Add((Loc.Name(Ores.Name((OreType)o)), new SensorFilter(FilterChannel.Ore, (byte)o)));
         foreach (int f in families) d.Add((Loc.F("{0} family", Loc.T(((OreFamily)f).ToString())), new SensorFilter(FilterChannel.Family, (byte)f)));
         foreach (int t in tiers) d.Add((Loc.F("M{0} rocks", t), new SensorFilter(FilterChannel.Tier, (byte)t)));
-        if ((SensorView.Layers(c) & SensorBands.Contacts) != 0)
+        if ((SensorView.Layers(c) & ContactLayers.Tier) != 0)
             for (int k = 0; k < 4; k++) d.Add((Loc.T(ClassNames[k]), new SensorFilter(FilterChannel.SizeClass, (byte)k)));
         d.Add((Loc.T("Wrecks"), new SensorFilter(FilterChannel.Wrecks)));
         d.Add((Loc.T("Lodes"), new SensorFilter(FilterChannel.Lodes)));
@@ -42,25 +42,25 @@ internal sealed class RadarFilters
             d.Add((Loc.T("Wanted pilots"), new SensorFilter(FilterChannel.Wanted)));
         if (c.Skills.LiveRank("survey.planetary_survey") >= 5)
         {
-            d.Add((Loc.T("Shelters"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Shelter)));
-            d.Add((Loc.T("Peoples under the ice"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Cave)));
+            d.Add((Loc.T("Shelters"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.Shelter)));
+            d.Add((Loc.T("Peoples under the ice"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.HiddenPeople)));
         }
         // Hidden colonies open at the planetary survey rank their gate names.
         if (c.Skills.LiveRank("survey.planetary_survey") >= HiddenColonies.Gate.Rank)
-            d.Add((Loc.T("Hidden colonies"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Hidden)));
+            d.Add((Loc.T("Hidden colonies"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.HiddenColony)));
         if (c.Skills.LiveRank("survey.deep_scanning") >= 4)
-            d.Add((Loc.T("Buried wrecks"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Invisible)));
+            d.Add((Loc.T("Buried wrecks"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.BuriedSite)));
         if (LatentLodes.Gate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Latent lodes"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.CurveLode)));
+            d.Add((Loc.T("Latent lodes"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.LatentLode)));
         // Anywhere sites: each is a filter the moment its gate is met.
         if (AnywhereSites.CoronaGate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Corona sites"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.Corona)));
+            d.Add((Loc.T("Corona sites"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.Corona)));
         if (AnywhereSites.DeepCloudGate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Deep-cloud sites"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.DeepCloud)));
+            d.Add((Loc.T("Deep-cloud sites"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.DeepCloud)));
         if (AnywhereSites.VeiledNebulaGate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Veiled sites"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.VeiledNebula)));
+            d.Add((Loc.T("Veiled sites"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.Veiled)));
         if (AnywhereSites.DarkBodyGate.Met(c.Skills.LiveRank))
-            d.Add((Loc.T("Dark bodies"), new SensorFilter(FilterChannel.Mark, (byte)SensorMark.Kind.DarkBody)));
+            d.Add((Loc.T("Dark bodies"), new SensorFilter(FilterChannel.Mark, (byte)HiddenKind.DarkBody)));
         return d;
     }
 

@@ -123,21 +123,21 @@ internal sealed partial class MiningView : IDisposable
         {
             // rocks broken since the last frame
             AsteroidView spent = default;
-            while (online.TryTakeBrokenRock(ref spent))
+            while (online.TryTakeBrokenRock(out spent))
             {
                 fx.Breakup(spent);
                 audio?.Breakup(spent.Position, Ores.IsIce(spent.Ore));
             }
             RockChipped chip = default;
-            while (online.TryTakeChippedRock(ref chip)) fx.Chipped(chip.Rock, chip.ShareLost, chip.Fractured);
+            while (online.TryTakeChippedRock(out chip)) fx.Chipped(chip.Rock, chip.ShareLost, chip.Fractured);
             // emitter ids: four per ship
             uint own = online.Welcome?.YourShipId ?? 0;
-            if ((online.OwnFlags & (byte)ShipFlags.Mining) != 0 && Struck(online, ownShip, online.OwnFit, online.OwnTarget) is { } r2)
+            if ((online.OwnFlags & ShipFlags.Mining) != 0 && Struck(online, ownShip, online.OwnFit, online.OwnTarget) is { } r2)
                 for (int i = 0; i < online.OwnFit.MiningLasers.Count; i++)
                     Beam(own * 4 + (uint)i, From(own, online.OwnFit.MiningLasers[i], ownShip), r2);
             foreach (var r in online.Remotes)
             {
-                if ((r.Combat.Flags & (byte)ShipFlags.Mining) == 0) continue;
+                if ((r.Combat.Flags & ShipFlags.Mining) == 0) continue;
                 var pos = r.PreviousPresent.Position + (r.Present.Position - r.PreviousPresent.Position) * alpha + r.VisualError;
                 var heading = r.DrawnHeading(alpha);
                 var ship = new ShipState(pos, Vec2.Zero, (int)Math.Round(heading), 0);
@@ -175,7 +175,7 @@ internal sealed partial class MiningView : IDisposable
             i = MiningLaser.Struck(state, Fit.Starter, _offlineRocks, i);
             var rock = _offlineRocks[i];
             var before = _offlineRocks[i];
-            OfflineStatus = MiningLaser.Cut(ref state, ref hold, ref rock, hull.CargoCapacity, Fit.Starter, 1, mineCollectsLoot: false);
+            OfflineStatus = MiningLaser.Cut(ref state, ref hold, ref rock, hull.CargoCapacity, Fit.Starter, 1);
             _offlineRocks[i] = rock;
             if (rock.Depleted && !before.Depleted) _offlineBroken.Enqueue(View(before));
             OfflineOre = hold;
@@ -238,6 +238,23 @@ internal sealed partial class MiningView : IDisposable
         _renderer.DrawScoopBeam(renderer, from, DetailFx.ScrapAt(piece, elapsed), (OreType)(piece.Kind >= 22 ? 0 : piece.Kind), now, (int)piece.Id);
     }
 
+    /// <summary>The nearest fragment inside the reach of the own ship's ore scoops, if it has any.</summary>
+    private static ScrapView? ScoopTarget(GameClient online, ShipState own, double elapsed)
+    {
+        var scoops = online.OwnFit.OreScoops;
+        if (scoops.Count == 0) return null;
+        double reach = 0;
+        foreach (var m in scoops) reach = Math.Max(reach, m.Module.Scoop!.Range);
+        ScrapView? best = null;
+        double bestD = reach;
+        foreach (var piece in online.Scrap)
+        {
+            double d = (DetailFx.ScrapAt(piece, elapsed) - own.Position).Length;
+            if (d <= bestD) { best = piece; bestD = d; }
+        }
+        return best;
+    }
+
     /// <summary>Draws the rocks of <see cref="DrawnRocks"/> around <paramref name="centre"/>, with the
     /// current target marked.</summary>
     public void DrawRocks(Renderer renderer, GameClient? online, Vec2 centre, double viewWidth, double now)
@@ -260,12 +277,12 @@ internal sealed partial class MiningView : IDisposable
             return;
         }
         uint own = online.Welcome?.YourShipId ?? uint.MaxValue;
-        if ((online.OwnFlags & (byte)ShipFlags.Mining) != 0 && Struck(online, ownShip, online.OwnFit, online.OwnTarget) is { } r2)
+        if ((online.OwnFlags & ShipFlags.Mining) != 0 && Struck(online, ownShip, online.OwnFit, online.OwnTarget) is { } r2)
             foreach (var laser in online.OwnFit.MiningLasers)
                 _renderer.DrawBeam(renderer, From(own, laser).At(ownShip), r2, now, 0);
         foreach (var r in online.Remotes)
         {
-            if ((r.Combat.Flags & (byte)ShipFlags.Mining) == 0) continue;
+            if ((r.Combat.Flags & ShipFlags.Mining) == 0) continue;
             var pos = r.PreviousPresent.Position + (r.Present.Position - r.PreviousPresent.Position) * alpha + r.VisualError;
             var heading = r.DrawnHeading(alpha);
             var ship = new ShipState(pos, Vec2.Zero, (int)Math.Round(heading), 0);

@@ -5,6 +5,7 @@ using So.Catalog;
 using So.ClientCore;
 using So.Sim;
 using So.Sim.World;
+using Flight = So.Sim.Flight;
 using So.UI;
 
 namespace So.Client;
@@ -219,13 +220,13 @@ internal sealed partial class Hud
         }
         if (f.JumpSeen is { } seen)
         {
-            string heard = seen.Traced ? Loc.F("Jump seen: {0} · wake fades in {1:0} s", seen.Origin, seen.Seconds)
-                : Loc.F("Jump seen: {0} · FTL Analysis traces where it went", seen.Origin);
+            string heard = seen.Charging ? Loc.F("Jump seen: {0} · wake fades in {1:0} s", seen.Where, seen.In)
+                : Loc.F("Jump seen: {0} · FTL Analysis traces where it went", seen.Where);
             float heardW = _tiny.Measure(heard);
-            float btn = seen.Traced ? small.Measure(Loc.T("Trace")) + ThumbW * s : 0f;
+            float btn = seen.Charging ? small.Measure(Loc.T("Trace")) + ThumbW * s : 0f;
             float heardX = (ui.Width - heardW - btn - 8f * s) / 2f;
             ui.Label(_tiny, heardX, top + (small.LineHeight + 6f * s - _tiny.LineHeight) / 2f, heard, Theme.Text);
-            if (seen.Traced && ui.Named(Loc.T("Trace the jump")).Button("hud.trace",
+            if (seen.Charging && ui.Named(Loc.T("Trace the jump")).Button("hud.trace",
                     new UiRect(heardX + heardW + 8f * s, top, btn, small.LineHeight + 6f * s),
                     Loc.T("Trace"), small, 4f * s, true, Theme.Accent))
                 return HudAction.TrackJump;
@@ -251,16 +252,16 @@ internal sealed partial class Hud
         float s = ui.Scale;
         float top = 9f * s + small.LineHeight + 14f * s + body.LineHeight + 6f * s
             + 2f * (_tiny.LineHeight + 10f * s);
-        string text = c.On ? Loc.T("Decloak") : Loc.T("Cloak");
+        string text = c.Seeking ? Loc.T("Decloak") : Loc.T("Cloak");
         float btnW = small.Measure(text) + ThumbW * s;
         float left = 16f * s;
-        bool press = ui.Named(c.On ? Loc.T("Turn the cloak off") : Loc.T("Turn the cloak on")).Button("hud.cloak",
+        bool press = ui.Named(c.Seeking ? Loc.T("Turn the cloak off") : Loc.T("Turn the cloak on")).Button("hud.cloak",
             new UiRect(left, top, btnW, small.LineHeight + 6f * s), text, small, 4f * s, true,
-            c.On ? Theme.Accent : null);
-        string? state = c.On ? Loc.T("CLOAKED") : c.Report;
+            c.Seeking ? Theme.Accent : null);
+        string? state = c.Seeking ? Loc.T("CLOAKED") : c.Label;
         if (state is { Length: > 0 })
             ui.Label(_tiny, left + btnW + 8f * s, top + (small.LineHeight + 6f * s - _tiny.LineHeight) / 2f, state,
-                c.On ? Theme.Accent : Theme.Warning);
+                c.Seeking ? Theme.Accent : Theme.Warning);
         return press ? HudAction.Cloak : HudAction.None;
     }
 
@@ -276,6 +277,36 @@ internal sealed partial class Hud
             : text.Contains("HOSTILE", StringComparison.Ordinal) ? Theme.Hostile : Theme.Warning;
         ui.Label(body, (ui.Width - body.Measure(text)) / 2f,
             BarTop(ui) - body.LineHeight - 8f * s - lift, text, tone);
+    }
+
+    /// <summary>The action bar over the flight column: the auto-mine toggle once it is unlocked and the
+    /// craft bay's launch and recall; returns the action pressed.</summary>
+    private HudAction DrawAbilityBar(UiContext ui, in HudFrame f)
+    {
+        var buttons = new List<(string Id, string Label, string Hint, HudAction Action, bool On)>();
+        if (f.AutoMineUnlocked)
+            buttons.Add(("hud.automine", Loc.T("Auto-mine"), f.AutoMineOn ? Loc.T("Stop auto-mining") : Loc.T("Mine the nearest rock by itself"),
+                HudAction.AutoMine, f.AutoMineOn));
+        if (f.Bays is { } bays)
+        {
+            int stored = 0;
+            foreach (var bay in bays.Bays) foreach (var c in bay.Stored) stored += c.Count;
+            if (stored > 0) buttons.Add(("hud.launch", Loc.T("Launch"), Loc.T("Launch the craft in your bays"), HudAction.LaunchCraft, false));
+            if (bays.InFlight > 0) buttons.Add(("hud.recall", Loc.T("Recall"), Loc.T("Call your craft home"), HudAction.RecallCraft, false));
+        }
+        if (buttons.Count == 0) return HudAction.None;
+        float s = ui.Scale, h = small.LineHeight + 6f * s, gap = 6f * s, total = -gap;
+        foreach (var b in buttons) total += small.Measure(b.Label) + ThumbW * s + gap;
+        float x = (ui.Width - total) / 2f, top = BarTop(ui);
+        var pick = HudAction.None;
+        foreach (var b in buttons)
+        {
+            float w = small.Measure(b.Label) + ThumbW * s;
+            if (ui.Named(b.Hint).Button(b.Id, new UiRect(x, top, w, h), b.Label, small, 4f * s, true, b.On ? Theme.Accent : null))
+                pick = b.Action;
+            x += w + gap;
+        }
+        return pick;
     }
 
     internal float BarTop(UiContext ui) => BarTopFor(ui.Height, ui.Scale, _tiny.LineHeight, body.LineHeight);

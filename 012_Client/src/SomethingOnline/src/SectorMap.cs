@@ -964,7 +964,7 @@ public sealed class SectorMap
             position = picked.Position;
             var colour = BodyColour(picked);
             portrait = (at, radius) => Sphere(d, at, radius, colour, a);
-            lines.Add(picked.ProtectedRadius > 0
+            lines.Add(picked.KeepOut > 0
                 ? Loc.T("Protected space  ·  weapons offline")
                 : Loc.T("Open space"));
             lines.Add(picked.Landing switch

@@ -4,6 +4,7 @@ using System.Numerics;
 using So.Assets;
 using So.Client.Gfx;
 using So.Sim;
+using Flight = So.Sim.Flight;
 using So.Sim.Fitting;
 using So.UI;
 

@@ -570,6 +570,67 @@ internal sealed class YouPanel : IFullPanel
 		};
 	}
 
+	/// <summary>The panel: its head and tabs, then the shown tab in three columns.</summary>
+	public void Draw(UiContext ui, UiFont title, UiFont body, UiFont small, YouData d)
+	{
+		if (!Open) { HeaderRect = default; PortraitRect = default; return; }
+		var s = ui.Scale;
+		var pad = 18 * s;
+		var panel = HudChrome.FullPanel(ui, 1240 * s, 820 * s);
+		using var _ = PanelChrome.Window(ui, "you", ref panel, title, pad);
+		var head = PanelChrome.Begin(ui, panel, title, body, T("You"), "you", pad);
+		HeaderRect = new(panel.X, panel.Y, panel.W, head.Below - panel.Y);
+		if (head.Closed) { Close(); return; }
+		PanelChrome.Hint(ui, ref head, small);
+		var top = head.Below + 8 * s;
+		DrawTabs(ui, small, panel.X + pad, top);
+		top += small.LineHeight + 8 * s + 12 * s;
+		var bottom = panel.Bottom - pad;
+		var gap = 22 * s;
+		var cw = (panel.W - pad * 2 - gap * 2) / 3;
+		float x1 = panel.X + pad, x2 = x1 + cw + gap, x3 = x2 + cw + gap;
+		switch (Showing)
+		{
+			case Tab.Overview:
+				DrawCharacter(ui, body, small, d, x1, top, cw, bottom);
+				DrawFleet(ui, body, small, d, x2, top, cw, bottom);
+				DrawColonies(ui, body, small, d, x3, top, cw, bottom);
+				break;
+			case Tab.Standing:
+				DrawFactions(ui, body, small, d, x1, top, cw, bottom);
+				DrawLaw(ui, body, small, d, x2, top, cw, bottom);
+				DrawReturnHome(ui, body, small, d, x3, top, cw, bottom);
+				break;
+			case Tab.Records:
+				DrawRecords(ui, body, small, d, T("Firsts"), [RecordKindCode.Charted, RecordKindCode.Scanned, RecordKindCode.Decoded, RecordKindCode.Named,
+					RecordKindCode.Solved, RecordKindCode.Contact, RecordKindCode.Line, RecordKindCode.Heard], x1, top, cw, bottom);
+				DrawRecords(ui, body, small, d, T("Honours"), [RecordKindCode.Honour, RecordKindCode.Event], x2, top, cw, bottom);
+				DrawRecords(ui, body, small, d, T("Routes flown"), [RecordKindCode.Stops], x3, top, cw, bottom);
+				break;
+			case Tab.Codex:
+				DrawCodex(ui, body, small, d, x1, top, cw, bottom);
+				DrawRumours(ui, body, small, d, T("Rumours"), [CodexCardCode.Hunt, CodexCardCode.Lead, CodexCardCode.Clue, CodexCardCode.Thread,
+					CodexCardCode.Rumour, CodexCardCode.Fact, CodexCardCode.Done], x2, top, cw, bottom);
+				DrawRumours(ui, body, small, d, T("On your record"), [CodexCardCode.SitePlacement, CodexCardCode.Incident, CodexCardCode.Standing],
+					x3, top, cw, bottom);
+				break;
+			case Tab.Board:
+				DrawBoard(ui, body, small, d, x1, x2, x3, top, cw, bottom);
+				break;
+			case Tab.Racing:
+				DrawCompetitions(ui, body, small, d, x1, top, cw, bottom);
+				DrawBook(ui, body, small, d, x2, top, cw, bottom);
+				DrawBoard(ui, body, small, d, x3, top, cw, bottom);
+				break;
+			case Tab.Languages:
+				DrawLanguagesTab(ui, body, small, d, x1, x2, x3, top, cw, bottom);
+				break;
+			case Tab.Charts:
+				DrawCharts(ui, body, small, d, x1, x2, x3, top, cw, bottom);
+				break;
+		}
+	}
+
 	private float DrawTabs(UiContext ui, UiFont small, float x, float y)
 	{
 		var s = ui.Scale;
@@ -1234,7 +1295,7 @@ internal sealed class YouPanel : IFullPanel
 		y = Heading(ui, body, x, y, cw, T("Licences and augments"));
 		foreach (var family in earned)
 		{
-			var high = d.Training.Highest(family);
+			var high = Enumerable.Range(1, HullTraining.MaxTier).LastOrDefault(k => d.Training.Has(family, k));
 			var next = Math.Min(6, high + 1);
 			var fraction = high >= 6 ? 1
 				: (double)d.Training.Xp(family, next) / HullTraining.Needed(next);
@@ -1360,7 +1421,7 @@ internal sealed class YouPanel : IFullPanel
 		y = Heading(ui, body, x, y, cw, T("Languages"));
 		foreach (var l in d.Languages.Take(4))
 		{
-			if (!Scripts.TryGetValue(l.ScriptSeed, out var f)) Scripts[l.ScriptSeed] = f = new(l.ScriptSeed, l.Script);
+			if (!Scripts.TryGetValue(l.ScriptSeed, out var f)) Scripts[l.ScriptSeed] = f = new(l.ScriptSeed, (ScriptSystem)l.Script);
 			// A little of its own script, drawn from its own glyph data, so the row shows which
 			// writing this is rather than only its name.
 			float gx = x;

@@ -36,9 +36,9 @@ internal sealed partial class Hud
             Vector2 toCentre = centre - at;
             float dist = toCentre.Length();
 
-            if (b.ProtectedRadius > 0)
+            if (b.KeepOut > 0)
             {
-                float zr = (float)(b.ProtectedRadius * f.PixelsPerMetre);
+                float zr = (float)(b.KeepOut * f.PixelsPerMetre);
                 if (MathF.Abs((centre - sp).Length() - zr) < diag * 0.6f)
                 {
                     for (int s = 0; s < 72; s++)
