@@ -20,8 +20,8 @@ internal static class FortGallery
         var ui = new UiContext();
         var card = new FortCard();
         var builder = new SkillSet();
-        builder.Restore("manufacturing.fortification", level: 1, xp: 0);
-        builder.Restore("leadership.fortress_command", level: 3, xp: 0);
+        builder.Restore("manufacturing.fortification", rank: 1, xp: 0);
+        builder.Restore("leadership.fortress_command", rank: 3, xp: 0);
 
         var underConstruction = new FortInfo
         {

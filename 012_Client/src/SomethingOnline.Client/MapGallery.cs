@@ -79,7 +79,7 @@ internal static class NebulaHudGallery
             // The warning line for each family, one row each.
             foreach (var (_, f) in fields)
             {
-                HazardHud.DrawZone(ui, body, camera, new Optional<SpaceField>(f),
+                HazardHud.DrawZone(ui, body, camera, f,
                     f.Centre, 0, 0.4, y, null, null, null, 0, 0);
                 y += body.LineHeight + 20f;
             }
@@ -104,7 +104,7 @@ internal static class NebulaHudGallery
                 SectorMap.DrawNebula(ui.Draw, small, f, f.Variant, sys,
                     i < fields.Count ? armed : plainArmed,
                     NebulaFamilies.Name(f.Variant.Family) + (i < fields.Count ? "" : " (no analysis)"),
-                    p => new Vector2(c.X + (float)(p.X * ppm), c.Y - (float)(p.Y * ppm)), ppm);
+                    p => new Vector2(c.X + (float)(p.X * ppm), c.Y - (float)(p.Y * ppm)), ppm, 1f, 1f);
                 ui.Draw.PopClip();
             }
             uiRenderer.Render(ui.Draw, w, h);

@@ -63,7 +63,7 @@ internal static class MarkingGallery
                 var cam = new SpaceCamera(System.Numerics.Vector3.Zero, CellW / pxM, CellW, CellH, 55);
                 // A still frame: step the seed until its strobe is off at this moment.
                 renderer.BeginFrame(cam.Frame(0.4) with { Star = default }); uint seq = (uint)(n + 1); while (ShipVisuals.StrobeOn(0.4 + seq * 0.37f)) seq += 100;
-                visuals.Draw(renderer, tier, seq, default, -0.5, 0, 0, 0.4, 0, bg: want < 4 ? marks : null);
+                visuals.Draw(renderer, tier, seq, default, -0.5, 0, 0, 0.4, 0, markings: want < 4 ? marks : null);
                 renderer.EndFrame();
                 ui.BeginFrame(400f, 320f, 1f, new Vector2(-1000f, -1000f));
                 if (row == 0)

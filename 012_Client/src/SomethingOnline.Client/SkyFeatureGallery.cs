@@ -206,7 +206,7 @@ internal static class SkyFeatureGallery
 		{
 			var f = top[s];
 			var p = new SkyFeatures.Placed(f, s, new Vector2(-0.25f + s * 0.25f, -0.21f),
-				f.ScaleMax, 0.35f, 17, 0, f.Gain);
+				f.ScaleMax, 0.35f, 17, 0, f.Gain, false);
 			Array.Copy(SkyFeatures.Pack(new("plain", [p])), s * 3, three, s * 3, 3);
 		}
 		(double backThree, double msThree) = Measure(three, null, renderer, scene, camera);

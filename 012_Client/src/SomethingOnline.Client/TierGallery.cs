@@ -25,7 +25,7 @@ internal static partial class TierGallery
         // A sealed gallery draws over the backdrop's plain stand-in, so no machine's nebula
         // changes its pixels.
         if (sealed_) renderer.SetNebula(null, null);
-        var meshes = RepoHull(renderer, starterPath);
+        var meshes = ModelLoader.Load(renderer, starterPath);
         var hull = ShipModel.For(meshes);
         var cell = renderer.RequestImpostor(meshes) ?? throw new InvalidOperationException("the repository hull has nothing to bake");
         CatalogueShip? catalogueHull = null;
@@ -98,7 +98,7 @@ internal static partial class TierGallery
                 for (int begun = 0; begun < 2; begun++)
                 {
                     renderer.BeginFrame(Frame(viewWidth, star));
-                    visuals.Draw(renderer, begun == 0 ? meshes : fromCell, 7, Vec2.Zero, Heading, 0, false, begun / 60.0, 1.0 / 60.0, showImpostor: true);
+                    visuals.Draw(renderer, begun == 0 ? meshes : fromCell, 7, Vec2.Zero, Heading, 0, false, begun / 60.0, 1.0 / 60.0);
                     renderer.BeginEffects();
                     renderer.EndFrame();
                     renderer.Present();
@@ -106,7 +106,7 @@ internal static partial class TierGallery
             renderer.BeginFrame(Frame(viewWidth, star));
             var model = i == 0 ? meshes : fromCell;
             visuals.Draw(renderer, model, 7, Vec2.Zero, Heading, 0, false,
-                i == 3 ? 8.5 / 60.0 : 0, i == 3 ? 1.0 / 60.0 : 0, showImpostor: true);
+                i == 3 ? 8.5 / 60.0 : 0, i == 3 ? 1.0 / 60.0 : 0);
             renderer.BeginEffects();
             renderer.EndFrame();
             Label(ui, uiRenderer, label, small, titles[i], details[i]);
@@ -126,10 +126,10 @@ internal static partial class TierGallery
         var visuals = new ShipVisuals();
         renderer.IconScale = 1;
         renderer.BeginFrame(Frame(viewWidth, -1));
-        visuals.Draw(renderer, meshes, 11, new Vec2(-2.7 * length, 0), Heading, 0, false, showImpostor: true);
-        visuals.Draw(renderer, impostor, 12, new Vec2(-0.9 * length, 0), Heading, 0, false, showImpostor: true, pxScale: 0.46666667f);
-        visuals.Draw(renderer, impostor, 13, new Vec2(0.6 * length, 0), Heading, 0, false, showImpostor: true, pxScale: 0.26666668f);
-        visuals.Draw(renderer, icon, 14, new Vec2(2.3 * length, 0), Heading, 0, false, showImpostor: true, pxScale: 0.13333334f);
+        visuals.Draw(renderer, meshes, 11, new Vec2(-2.7 * length, 0), Heading, 0, false);
+        visuals.Draw(renderer, impostor, 12, new Vec2(-0.9 * length, 0), Heading, 0, false, scale: 0.46666667f);
+        visuals.Draw(renderer, impostor, 13, new Vec2(0.6 * length, 0), Heading, 0, false, scale: 0.26666668f);
+        visuals.Draw(renderer, icon, 14, new Vec2(2.3 * length, 0), Heading, 0, false, scale: 0.13333334f);
         renderer.BeginEffects();
         renderer.EndFrame();
         Label(ui, uiRenderer, label, small, "tiers at size", "30 px, 14 px, 8 px, icon");

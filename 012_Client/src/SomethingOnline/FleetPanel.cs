@@ -158,7 +158,7 @@ internal sealed partial class FleetPanel : IFullPanel
               {
                 string ovh = Loc.F("Overhaul {0:N0} Cr", fly.OverhaulPrice);
                 if (ui.Named(Loc.T("Overhaul the hull you fly")).Button("flown.overhaul", new UiRect(r.X + pad, y, Em.ButtonW(ui, small, ovh, 150f), 24f * s), ovh, small, 5f * s, online.Credits >= fly.OverhaulPrice))
-                    Act(online, online.Overhaul(), "overhaul");
+                    Act(online, online.Overhaul(0), "overhaul");
                 ui.Label(small, r.X + pad + Em.ButtonW(ui, small, ovh, 150f) + 10f * s, y + 4 * s, Loc.T("Worn: −5% shield, armour, hull and thrust"), Theme.TextDim);
                 y += 30.0f * s;
               }

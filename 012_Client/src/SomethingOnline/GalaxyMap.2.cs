@@ -117,7 +117,7 @@ public sealed partial class GalaxyMap : IFullPanel
         if (keys.TryGetValue(owner.Key, out int at))
             return at;
         if (Theme.ColourBlind && !owner.Key.StartsWith(CivKeyPrefix, StringComparison.Ordinal))
-            owner.Rgb = TerritoryField.ColourBlindPick(owner.Key);
+            owner = owner with { Rgb = TerritoryField.ColourBlindPick(owner.Key) };
         keys[owner.Key] = list.Count;
         list.Add(owner);
         return list.Count - 1;
@@ -453,10 +453,10 @@ public sealed partial class GalaxyMap : IFullPanel
             Gates = gates,
             Passable = s => known.Contains(s) || ends.Contains(s),
         };
-        req.Lanes = OfflineHiddenLanes ?? [];
-        req.TankJumps = OfflineFuel?.Tank ?? int.MaxValue;
-        req.FullTankJumps = OfflineFuel?.Full ?? int.MaxValue;
-        req.Port = OfflinePort;
+        req = req with { Lanes = OfflineHiddenLanes ?? [] };
+        req = req with { TankJumps = OfflineFuel?.Tank ?? int.MaxValue };
+        req = req with { FullTankJumps = OfflineFuel?.Full ?? int.MaxValue };
+        req = req with { Port = OfflinePort };
         _planCache = RoutePlanner.Plan(galaxy, req);
         return _planCache;
     }

@@ -77,7 +77,7 @@ internal static class LookProof
                     var frameConstants = camera.Frame(2d);
                     frameConstants.Star = default; // no star in the picture
                     renderer.BeginFrame(in frameConstants);
-                    stations.Draw(renderer, SceneSystem.Sol, [], showLabels: false, highlight: null); // the system's backdrop, with no bodies
+                    stations.Draw(renderer, SceneSystem.Sol, [], solScenery: false, online: null); // the system's backdrop, with no bodies
                     stations.DrawModel(renderer, model, placement, 1, true, false, int.MaxValue, look == null ? 0 : table.StationLight(look, people), 1f);
                     renderer.BeginEffects();
                     stations.DrawEffects(renderer, 2d); // the station's lamps
@@ -98,7 +98,7 @@ internal static class LookProof
                         var center = ahead * (model.Length * 1.6 * proof); // the pose's offset, so the card has it in view
                         var camera = new SpaceCamera(new System.Numerics.Vector3((float)center.X, 0, (float)-center.Y), distance, W, H);
                         renderer.BeginFrame(camera.Frame(proof));
-                        shipVisuals.Draw(renderer, model, 1, center, -0.65, bank: 0.9, speed: 1f, time: proof, dt: 1d / 60, frameOwner: false, lights: lights);
+                        shipVisuals.Draw(renderer, model, 1, center, -0.65, turnRate: 0.9, thrustLevel: 1f, now: proof, frameDt: 1d / 60, lights: lights);
                         renderer.BeginEffects(); // the ship's own lamps, as they are drawn in flight
                         renderer.EndFrame();
                     }

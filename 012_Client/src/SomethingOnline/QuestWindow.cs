@@ -102,7 +102,7 @@ internal sealed class QuestWindow : IFullPanel
         uint col = MissionMarks.Colour(e.Category);
         ui.Draw.Rect(new UiRect(r.X + m, r.Y + m + titleBand - 6 * s, inner, 3 * s), col);
         journal.DrawMissionCard(ui, body, small, online, e, new UiRect(r.X + m, r.Y + m + titleBand, inner, h),
-            Environment.TickCount64 / 1000.0, known: true);
+            Environment.TickCount64 / 1000.0, window: true);
         if (offered is null) return;
         // Accept lives on the window itself. A window left on a kept copy is read-only, and says
         // so where Accept would have stood.

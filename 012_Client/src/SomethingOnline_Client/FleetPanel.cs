@@ -46,7 +46,7 @@ internal sealed partial class FleetPanel : IFullPanel
             case FleetJobCode.TrackBelt:
                 {
                     // A shorter list of systems with belts, or every known system when there is none.
-                    uint[] belts = [.. known.Where(s => online.ColonyTraffic.BeltScans.Any(b => b.SystemId == s))];
+                    uint[] belts = [.. known.Where(s => Galaxy.Launch.Find(s) is { Belts.Count: > 0 })];
                     y = PickSystem(ui, small, r, y, "Belt in", belts.Length > 0 ? belts : known, o.TargetSystem,
                         s => o = _card = o with { TargetSystem = s });
 
@@ -141,7 +141,7 @@ internal sealed partial class FleetPanel : IFullPanel
 
             case FleetJobCode.PickUp:
             case FleetJobCode.SellTrack:
-                uint[] hauled = [.. known.Where(s => _client.LiveGalaxy.Station(s) is not null)];
+                uint[] hauled = [.. known.Where(s => Galaxy.Launch.Find(s) is { } sys && JumpFuel.AnyStation(sys))];
                 y = PickSystem(ui, small, r, y, "From", hauled, o.TargetSystem,
                     s => o = _card = o with { TargetSystem = s });
                 y = PickBody(ui, small, r, y, "Pick up at", o.TargetSystem, o.TargetBody, true,
@@ -603,4 +603,7 @@ internal sealed partial class FleetPanel : IFullPanel
             Act(online, online.SetFleetOrder(ship.FleetId, o), "order sent");
         }
     }
+
+    /// <summary>A system a card may name: set, and one the launch galaxy holds.</summary>
+    private static bool KnownSystemPickable(uint id) => id != 0 && Galaxy.Launch.Find(id) is not null;
 }

@@ -104,7 +104,7 @@ sealed partial class FortCard
     (int slot, string[] fitted, int pick) Picks(FortInfo f)
     {
         var fitted = f.HoldParts.Where(i =>
-            FortModules.TryModule(i, out var size, out _, out _) && size == f.Size).ToArray();
+            FortModules.TryModule(i, out var size, out _, out _) && size == (FortSize)f.Size).ToArray();
         return (f.Slots == 0 ? 0 : _slotPick.GetValueOrDefault(f.FortId) % f.Slots,
             fitted, fitted.Length == 0 ? 0 : _modulePick.GetValueOrDefault(f.FortId) % fitted.Length);
     }
@@ -268,6 +268,31 @@ sealed partial class FortCard
             case FortStateCode.Standing:
                 act = DrawStandingActions(fort, size, skills, Btn);
                 break;
+        }
+        return act;
+    }
+
+    /// <summary>The placing rows for a body with no fort: one button per size this place and the cap allow,
+    /// each open when the skills are held and the purse (credits, or the fund when chosen) covers it.</summary>
+    FortAct? DrawNone(UiContext ui, UiFont small, UiRect area, uint bodyId, uint gateId, SkillSet skills, long credits, long fund,
+        Action<string, uint> line, Func<string, string, bool, float, bool> btn, FortSize cap)
+    {
+        line(gateId == 0 ? Loc.T("No fort here. Place a site, then bring its parts and a builder to raise it.")
+            : Loc.T("No fort at this gate. Place a site, then bring its parts and a builder to raise it."), Theme.TextDim);
+        var sizes = StarForts.Sizes.Where(d => Fits(d, gateId, cap)).ToArray();
+        if (sizes.FirstOrDefault(d => StarForts.Missing(d.Size, skills) is not null) is { } first
+            && StarForts.Missing(first.Size, skills) is var (skill, rank))
+            line(Loc.F("A {0} needs {1} {2}", Loc.T(first.Name), skill, rank), Theme.Warning);
+        if (fund > 0 && btn("fund", _fromFund ? Loc.T("From the fund") : Loc.T("From your credits"), true, 150f))
+            _fromFund = !_fromFund;
+        long purse = _fromFund ? fund : credits;
+        FortAct? act = null;
+        foreach (var d in sizes)
+        {
+            bool can = StarForts.Missing(d.Size, skills) is null && purse >= d.Credits;
+            if (btn($"place-{d.Letter}", Loc.F("{0} ({1:N0} cr)", Loc.T(d.Name), d.Credits), can, 200f))
+                act = new(FortCommandCode.Place, Loc.F("Place a {0} site", Loc.T(d.Name)), 0, bodyId, gateId,
+                    (FortSizeCode)d.Size, FromFund: _fromFund);
         }
         return act;
     }

@@ -41,7 +41,7 @@ internal static class SovereignVisuals
         var model = catalogue.Model(renderer, hull, pixelsPerMetre, DrawId);
         if (model is null || model.Length <= 0) return;
         var scale = (float)(v.StationRadius * 2 / model.Length);
-        visuals.Draw(renderer, model, DrawId, new Vec2(v.StationX, v.StationY), 0, 0, 0, now, frameTime, maxLod: true, scale: scale);
+        visuals.Draw(renderer, model, DrawId, new Vec2(v.StationX, v.StationY), 0, 0, 0, now, frameTime, scale: scale);
     }
 
     private static Vector3 Crater(SovereignView v)

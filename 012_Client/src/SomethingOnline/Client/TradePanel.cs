@@ -176,7 +176,7 @@ internal sealed class TradePanel
         TradeRequest? requested = null;
         EconomyCatalog cat = EconomyCatalog.Default;
         float sc = ui.Scale;
-        float row = Em.Row(ui, body, 30f, gap: 8f);
+        float row = Em.Row(ui, body, 30f, padPx: 8f);
 
         MarketView? view = online.View;
         string won = online.Credits is { } c ? Loc.F("{0:N0} Cr", c) : "-";
@@ -218,8 +218,8 @@ internal sealed class TradePanel
 
         // The quantity row: round it out to the widest button (Em.ButtonW) so every one
         // fits whatever the language, and the rest lays out off that width.
-        float bh = Em.Row(ui, small, 26f, gap: 8f);
-        float gx = r.X + pad + Em.Col(ui, small, 80f, Loc.T("Quantity"));
+        float bh = Em.Row(ui, small, 26f, padPx: 8f);
+        float gx = r.X + pad + Em.Col(ui, small, 80f, [Loc.T("Quantity")]);
         float bw = Amounts.Max(a => Em.ButtonW(ui, small, Loc.T(a.Text)));
         ui.Label(small, r.X + pad, y + (bh - small.LineHeight) / 2f, Loc.T("Quantity"),
                  Theme.TextDim);
@@ -288,7 +288,7 @@ internal sealed class TradePanel
         bool variant = _picked is not null
                        && view?.Lines.FirstOrDefault(l => l.Commodity == _picked)?.Variant is { Length: > 0 };
         float detailH = _picked is not null && view is not null
-            ? (variant ? 3 : 2) * Em.Row(ui, small, 28f, gap: 8f) + 10f * sc
+            ? (variant ? 3 : 2) * Em.Row(ui, small, 28f, padPx: 8f) + 10f * sc
             : 0f;
         float detailTop = listBottom - detailH - 4f * sc;
         if (detailH > 0) listBottom = detailTop;
@@ -711,7 +711,7 @@ internal sealed class TradePanel
 
         string name = Loc.Name(EconomyCatalog.Default.Find(id)?.Name ?? id);
         ui.Draw.Rect(r, Theme.Rgba(20, 32, 50, 160)); // a tinted surface, no named Theme token to carry the translucency
-        float row = Em.Row(ui, small, 28f, gap: 8f);
+        float row = Em.Row(ui, small, 28f, padPx: 8f);
         float x = r.X + 8f * sc;
         float cy = r.Y + 4f * sc;
         float closeW = Em.ButtonW(ui, small, Loc.T("Close"), 70f, 20f);
@@ -747,7 +747,7 @@ internal sealed class TradePanel
                     small,
                     "trade.keep",
                     x,
-                    cy + (row - Em.Row(ui, small, 26f, gap: 8f)) / 2f,
+                    cy + (row - Em.Row(ui, small, 26f, padPx: 8f)) / 2f,
                     keep,
                     0,
                     (int)Math.Max(1, view.HoldCapacity),

@@ -114,7 +114,7 @@ internal sealed class EscapePanel
 
             float maxW = MathF.Min(620f * scale, ui.Width - 32f * scale);
             float pad = 16f * scale;
-            List<string> rows = body.Wrap(say, maxW - pad * 2f);
+            List<string> cardRows = body.Wrap(say, maxW - pad * 2f);
             List<string> meta = [];
             if (v.Step == 0 && (lines.Find(v.Scenario, v.StepId)?.Readout ?? true) && record != null)
             {
@@ -125,7 +125,7 @@ internal sealed class EscapePanel
                 }
             }
             float talkH = body.LineHeight + 12f * scale;
-            float height = pad * 2f + title.LineHeight + 8f * scale + rows.Count * body.LineHeight
+            float height = pad * 2f + title.LineHeight + 8f * scale + cardRows.Count * body.LineHeight
                 + (meta.Count > 0 ? 8f * scale + meta.Count * small.LineHeight : 0f) + 14f * scale + talkH;
             UiRect rect = new(float.Round((ui.Width - maxW) / 2f), float.Round(MathF.Max(60f * scale, ui.Height * 0.26f)), maxW, height);
             ui.Panel(rect, 6f * scale, Theme.Warning);
@@ -148,7 +148,7 @@ internal sealed class EscapePanel
             }
             ui.Label(title, rect.X + pad, y, cardTag, Theme.Warning);
             y += title.LineHeight + 8f * scale;
-            foreach (string row in rows)
+            foreach (string row in cardRows)
             {
                 ui.Label(body, rect.X + pad, y, row, Theme.Text);
                 y += body.LineHeight;

@@ -129,8 +129,8 @@ internal static class ChargeGallery
             {
                 var lastFrame = step + Dt > tail + 1e-9;
                 renderer.BeginFrame(cam.Frame(1 + step) with { Star = default });
-                ship.Draw(renderer, model, 77, Vec2.Zero, 0, 0, zoom: 0.3f, time: 1 + step,
-                    dt: Dt, landed: false);
+                ship.Draw(renderer, model, 77, Vec2.Zero, 0, 0, thrustLevel: 0f, now: 1 + step,
+                    frameDt: Dt, still: false);
                 var phase = WeaponCharge.Phase(-step / (1 / 30.0), stats.CooldownTicks, true);
                 var flare = WeaponCharge.Flare(step);
                 for (var d = 0; d < mounted.Count; d++)

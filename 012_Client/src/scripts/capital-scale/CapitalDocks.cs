@@ -219,8 +219,8 @@ internal sealed class CapitalDocks
 
             if (PoseAt(in lane, now, reach) is not { } pose) continue;
             visuals.Draw(renderer, model, variant, new(pose.At.X, -pose.At.Z), pose.Heading, 0,
-                pose.Thrust, now, frameTime, atStation: pose.Phase == DockPhase.Berthed,
-                height: pose.At.Y, orientation: Matrix4x4.CreateRotationX(sign * pose.Lean));
+                pose.Thrust, now, frameTime, still: pose.Phase == DockPhase.Berthed,
+                lift: pose.At.Y, lean: Matrix4x4.CreateRotationX(sign * pose.Lean));
         }
     }
 

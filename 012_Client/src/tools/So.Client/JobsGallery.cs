@@ -135,7 +135,7 @@ internal static class JobsGallery
             ],
         }, now - 2400);
         Set(online, "Plan", new PlannedRoute(sol,
-            route.Skip(1).Select(x => new RouteStep(x)).ToList(), [], 0, reaches: false));
+            route.Skip(1).Select(x => new RouteStep(x, 0)).ToList(), [], 0, FuelShort: false));
         var owed = StoryLines.Lines.First(l => l.Steps.Count > 1);
         JobInfo[] jobs =
         [

@@ -64,7 +64,7 @@ internal static class StoreLookProof
                     var cam = new SpaceCamera(System.Numerics.Vector3.Zero, radius, w, h,
                         pitch: fov, flat: false, yaw: yaw);
                     renderer.BeginFrame(cam.Frame(t));
-                    visuals.Draw(renderer, placed, 1, Vec2.Zero, 0, 0.4, 1f, t, 1.0 / 60, shootDown: false);
+                    visuals.Draw(renderer, placed, 1, Vec2.Zero, 0, 0.4, 1f, t, 1.0 / 60);
                     renderer.BeginEffects();
                     renderer.EndFrame();
                 }

@@ -117,7 +117,7 @@ internal sealed class ModuleInfoCard
         var hit = DrawFooter(ui, small, m, spot, ctx, x, fy, w, bh, warnings);
 
         float bottom = fy - 8 * s;
-        bool wide = w >= 600 * s * Em.TextFactor(ui, small);
+        bool wide = w >= 600 * s * Em.TextFactor(ui, small, 15f);
         // Numbers and places share the pane, the larger part going to the numbers.
         // Side by side when the panel is wide, stacked when it is not.
         var column = wide

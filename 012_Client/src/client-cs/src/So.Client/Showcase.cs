@@ -41,7 +41,7 @@ sealed class Showcase
 
     /// <summary>The player's own hull's script while the showcase runs.</summary>
     public static ShipInput OwnScript(int tick) =>
-        new ShipInput(tick > 48, tick > 64 && tick < 76 ? 1 : 0);
+        new ShipInput(tick > 48, tick > 64 && tick < 76 ? 1 : 0, false);
 
     /// <summary>
     /// Heading is 16.16 turns where an up-thrust hull points along <c>(sin h, -cos h)</c>;
@@ -66,13 +66,13 @@ sealed class Showcase
                 rng.NextDouble() * Math.PI * 2, rng.Next(3) > 0));
         }
 
-        Add(101, new Vec2(-770, 5405), new Vec2(52, 30), -60, t => new ShipInput(t > 44, t > 66 && t < 74 ? 1 : 0));
+        Add(101, new Vec2(-770, 5405), new Vec2(52, 30), -60, t => new ShipInput(t > 44, t > 66 && t < 74 ? 1 : 0, false));
         var cyclone = new Vec2(-860, 5500);
-        Add(102, cyclone, new Vec2(52, 30), -60, t => new ShipInput(t > 52, t > 62 && t < 76 ? 1 : 0));
+        Add(102, cyclone, new Vec2(52, 30), -60, t => new ShipInput(t > 52, t > 62 && t < 76 ? 1 : 0, false));
 
-        Add(103, new Vec2(-560, 5650), new Vec2(-25, 5), 140, t => new ShipInput(t % 40 < 8, t % 45 < 14 ? 1 : 0));
-        Add(104, new Vec2(-520, 5600), new Vec2(-15, -5), 95, t => new ShipInput(t % 30 < 6, t % 50 < 9 ? -1 : 0));
-        Add(105, new Vec2(-470, 5700), new Vec2(-20, -10), 120, t => new ShipInput(t % 36 < 7, t % 60 < 12 ? 1 : 0));
+        Add(103, new Vec2(-560, 5650), new Vec2(-25, 5), 140, t => new ShipInput(t % 40 < 8, t % 45 < 14 ? 1 : 0, false));
+        Add(104, new Vec2(-520, 5600), new Vec2(-15, -5), 95, t => new ShipInput(t % 30 < 6, t % 50 < 9 ? -1 : 0, false));
+        Add(105, new Vec2(-470, 5700), new Vec2(-20, -10), 120, t => new ShipInput(t % 36 < 7, t % 60 < 12 ? 1 : 0, false));
     }
 
     void Add(uint id, Vec2 at, Vec2 velocity, double headingDeg, Func<int, ShipInput> script)

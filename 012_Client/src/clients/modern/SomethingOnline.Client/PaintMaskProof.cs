@@ -62,8 +62,8 @@ internal static class PaintMaskProof
                         var cam = new SpaceCamera(centre, hull * (close3 ? 1.35f : 3f), CellW, CellH);
                         var frame = cam.Frame(2) with { Star = default };
                         renderer.BeginFrame(in frame);
-                        stations.Draw(renderer, SceneSystem.Sol, Array.Empty<Body>(), ships: false);
-                        stations.DrawModel(renderer, mdl, f, 1u, coat: true, lit: false, int.MaxValue, 0f, 1f);
+                        stations.Draw(renderer, SceneSystem.Sol, Array.Empty<Body>(), solScenery: false);
+                        stations.DrawModel(renderer, mdl, f, 1u, lane: true, traverse: false, int.MaxValue, 0f, 1f);
                         renderer.BeginEffects();
                         stations.DrawEffects(renderer, 2);
                         renderer.EndFrame();
@@ -87,7 +87,7 @@ internal static class PaintMaskProof
                             var cam = new SpaceCamera(new System.Numerics.Vector3((float)centre.X, 0, (float)-centre.Y), close3 ? hull * 1.15 : hull * 2.3, CellW, CellH);
                             var frame = cam.Frame(f);
                             renderer.BeginFrame(in frame);
-                            v.Draw(renderer, mdl, 1u, centre, -0.65, 0.9, 1f, f);
+                            v.Draw(renderer, mdl, 1u, centre, -0.65, 0.9, 1f, f, 1d / 60);
                             renderer.BeginEffects();
                             renderer.EndFrame();
                         }

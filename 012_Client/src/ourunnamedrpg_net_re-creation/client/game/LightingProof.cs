@@ -118,8 +118,8 @@ internal static class LightingProof
             var camera = new SpaceCamera(at, span * (close ? 1.25f : 0.9f), cw, h, hullScreen);
 
             renderer.BeginFrame(camera.Frame(2.0) with { Star = star });
-            stations.Draw(renderer, SceneSystem.Sol, [], background: false, null);
-            if (model) stations.DrawModel(renderer, model2, place, 1, yardAlive: true, undocking: false, int.MaxValue);
+            stations.Draw(renderer, SceneSystem.Sol, [], solScenery: false, null);
+            if (model) stations.DrawModel(renderer, model2, place, 1, lane: true, traverse: false, int.MaxValue);
             renderer.BeginEffects();
             if (model) stations.DrawEffects(renderer, 2.0);
             renderer.EndFrame();

@@ -70,7 +70,7 @@ internal static class StarterGallery
                 var frame = cam.Frame(t);
                 renderer.BeginFrame(frame with { Star = default });
                 visuals.Draw(renderer, model, seed, pos, -0.65, 0, true, t, 1.0 / 60, false,
-                    target: gunTarget, weaponScale: 1.0f);
+                    aimAt: gunTarget);
                 if (gunTarget is { } gt) { var p = new Vector3((float)gt.X, 0, (float)-gt.Y); renderer.Fx.Sprite(p, 0.6f, new Vector4(6f, 1.2f, 0.6f, 1f)); renderer.Fx.Sprite(p, 1.8f, new Vector4(1.5f, 0.3f, 0.15f, 0.4f)); }
                 renderer.BeginEffects();
                 renderer.EndFrame();
