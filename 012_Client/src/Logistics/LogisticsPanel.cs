@@ -82,9 +82,9 @@ internal sealed partial class LogisticsPanel : IFullPanel
         var jobs = online.MyContracts?.Contracts ?? [];
         var postKind = _postKind;
         var max = postKind == PlayerContractKindCode.Delivery
-            ? online.MyContracts?.Limit ?? MarketRules.ContractLimit(postKind, 0)
-            : MarketRules.ContractLimit(postKind, 0);
-        var open = jobs.Count(k => k.Kind == postKind && k.State == ContractStateCode.Open && !k.Taken);
+            ? online.MyContracts?.Limit ?? MarketRules.ContractLimit((ContractKind)postKind, 0)
+            : MarketRules.ContractLimit((ContractKind)postKind, 0);
+        var open = jobs.Count(k => k.Kind == postKind && !k.Taken);
 
         ui.Label(small, x, y, So.UI.Loc.F("POST A JOB  ·  {0}/{1} POSTED  ·  THE REWARD IS HELD IN ESCROW, NO FEE", open, max), Theme.Accent);
         y += small.LineHeight + 10f * s;

@@ -79,7 +79,7 @@ internal static class NebulaHudGallery
             // The warning line for each family, one row each.
             foreach (var (_, f) in fields)
             {
-                HazardHud.DrawZone(ui, body, camera, f,
+                HazardHud.DrawZone(ui, body, camera, [f],
                     f.Centre, 0, 0.4, y, null, null, null, 0, 0);
                 y += body.LineHeight + 20f;
             }

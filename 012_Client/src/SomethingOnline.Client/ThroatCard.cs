@@ -96,7 +96,7 @@ internal static class ThroatCard
                 + " Danger there: {0}. Hulls up to {1:0} t may pass; {2} potential hull or more money cannot."
                 + " What is not passed survives.", r.EndTier, Stability.PassLimit(r.EndTier), Loc.Money(Stability.BlockCost))
             : Loc.F("Throat: a sideways edge, {0:0.#} u at most, not a hull's range. Doors that close end",
-                Proximity.MouthRadius);
+                Throat.MouthRadius);
         yield return Loc.T("Survey the mouth to learn where it leads and what it will move to; that scan is also the road it is built to");
     }
 

@@ -126,10 +126,10 @@ internal static partial class TierGallery
         var visuals = new ShipVisuals();
         renderer.IconScale = 1;
         renderer.BeginFrame(Frame(viewWidth, -1));
-        visuals.Draw(renderer, meshes, 11, new Vec2(-2.7 * length, 0), Heading, 0, false);
-        visuals.Draw(renderer, impostor, 12, new Vec2(-0.9 * length, 0), Heading, 0, false, scale: 0.46666667f);
-        visuals.Draw(renderer, impostor, 13, new Vec2(0.6 * length, 0), Heading, 0, false, scale: 0.26666668f);
-        visuals.Draw(renderer, icon, 14, new Vec2(2.3 * length, 0), Heading, 0, false, scale: 0.13333334f);
+        visuals.Draw(renderer, meshes, 11, new Vec2(-2.7 * length, 0), Heading, 0, false, 0, 0);
+        visuals.Draw(renderer, impostor, 12, new Vec2(-0.9 * length, 0), Heading, 0, false, 0, 0, scale: 0.46666667f);
+        visuals.Draw(renderer, impostor, 13, new Vec2(0.6 * length, 0), Heading, 0, false, 0, 0, scale: 0.26666668f);
+        visuals.Draw(renderer, icon, 14, new Vec2(2.3 * length, 0), Heading, 0, false, 0, 0, scale: 0.13333334f);
         renderer.BeginEffects();
         renderer.EndFrame();
         Label(ui, uiRenderer, label, small, "tiers at size", "30 px, 14 px, 8 px, icon");

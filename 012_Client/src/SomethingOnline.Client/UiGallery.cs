@@ -599,7 +599,7 @@ internal static class UiGallery
                 PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Background: "bg.deep_navy"), new UiRect(x + 6, hy + (48 - body.LineHeight) / 2, body.LineHeight, body.LineHeight), 2f, 1f);
                 hy += 58;
             }
-            panel.Draw(ui, title, body, small, rows, "", ProfileLook.Own(skins), fill: true);
+            panel.Draw(ui, title, body, small, rows, "", ProfileLook.Own(skins));
             uiRenderer.Render(ui.Draw, w, h);
         }
         return Finish(renderer, outPath, null, false);
@@ -634,7 +634,7 @@ internal static class UiGallery
             if (hangar.Begin(ui, title, body, small, "Ceres"))
             {
                 if (looks)
-                    hangar.Looks.Draw(ui, title, body, small, lkRows, "", default, fill: true, area: hangar.Area);
+                    hangar.Looks.Draw(ui, title, body, small, lkRows, "", default, area: hangar.Area);
                 else
                     hangar.Fit.Draw(ui, title, body, small, Fit.Starter, "Ceres", "", Theme.TextDim, stock, area: hangar.Area);
                 hangar.End(ui);

@@ -169,7 +169,7 @@ internal static class StructureGallery
     internal static FortInfo Built(FortSizeCode size, FortLook look) => new()
     {
         Size = size,
-        Look = look,
+        Look = (FortLookCode)look,
         State = FortStateCode.Standing,
         Modules = Enumerable.Range(0, FortModules.Slots((FortSize)size))
             .Select(i => new FortModuleLine { Slot = i, Item = FortModules.Id((FortSize)size, Kinds[i % Kinds.Length], look) })

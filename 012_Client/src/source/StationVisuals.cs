@@ -416,7 +416,7 @@ internal sealed class StationVisuals : IDisposable
         FortSize size = default;
         foreach (var line in f.Modules)
         {
-            if (line.Item.Length > 0 && FortModules.TryModule(line.Item, ref size, ref look, ref kind))
+            if (line.Item.Length > 0 && FortModules.TryModule(line.Item, out size, out look, out kind))
             {
                 parts.Add(new Attach(new[] { FortModuleModel(look, kind) }, -1, $"module_seat_{line.Slot + 1}", -1f));
             }

@@ -20,6 +20,9 @@ internal sealed partial class ObjectMenuView
 
     /// <summary>The object the menu is open for; null when shut.</summary>
     public FocusTarget? Target { get; private set; }
+
+    /// <summary>Whether the menu is open for an object.</summary>
+    public bool Open => Target is not null;
     private Vector2 _at;
     private UiRect _rect;
 

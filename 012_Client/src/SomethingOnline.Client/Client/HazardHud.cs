@@ -48,7 +48,7 @@ internal static class HazardHud
         var warm = MathF.Max(1f, ui.Scale);
         Ring(ui, camera, star.Centre, star.HeatRadius, Caution, 1.2f * warm, true);
         float pulse = zone >= HeatZone.Extreme ? 0.55f + 0.45f * MathF.Sin((float)time * 6f) : 0.6f;
-        Ring(ui, camera, star.Centre, star.CoreRadius, DrawList.WithAlpha(Critical, pulse), 1.6f * warm, false);
+        Ring(ui, camera, star.Centre, star.NoFlyRadius, DrawList.WithAlpha(Critical, pulse), 1.6f * warm, false);
         double dps = StarBody.DpsOf(stars, ship) * heat;
         double clutter = StarBody.ClutterOf(stars, ship);
         double depth = Math.Max(0, distance - star.HeatRadius) / 1000;

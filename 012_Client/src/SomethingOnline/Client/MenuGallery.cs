@@ -68,8 +68,8 @@ internal static class MenuGallery
         }
         switch (screen)
         {
-            case "fe-splash": FrontEndFlow.DrawSplash(ui, logo); break;
-            case "fe-company": FrontEndFlow.DrawCompany(ui, f.Title, text.Company); break;
+            case "fe-splash": FrontEndFlow.DrawSplash(ui, logo, 1f, 0f); break;
+            case "fe-company": FrontEndFlow.DrawCompany(ui, f.Title, text.Company, 1f); break;
             case "fe-menu": menu.Draw(ui, f.Title, f.Body, f.Small, new GameMenuOffer(false, false, false, true, "Nova", false, true, "Nova", T("Live"))); break;
             case "fe-servers":
                 FrontEndFlow.DrawServers(ui, f.Title, f.Body, f.Small, ServerList.For(null, "staging.game.example:7777", "space.game.example:7777"), "live", false,

@@ -1288,7 +1288,7 @@ public sealed class SectorMap
                     continue;
                 }
 
-                var subject = ScienceCatalog.Default.BySource(source);
+                var subject = ScienceCatalog.Default.Subjects.FirstOrDefault(s => s.Source == source);
                 if (subject is null)
                 {
                     continue;

@@ -77,7 +77,7 @@ namespace So.Client
             string refusal = receipt is { Accepted: false, Reason: ReasonCode.HeistUnknown } && receipt.ReasonParams is [var id, ..] ? HeistTexts.Refusal(id) : "";
             if (v.Phase == HeistPhaseCode.None || v.Heist.Length == 0)
             {
-                return new YouBoard { Offers = v.Offers.Select(o => (o, HeistTexts.Title(o), HeistTexts.Blurb(o))).ToArray(), Refusal = refusal };
+                return new YouBoard { Offers = v.Offers.Select(o => (o, HeistTexts.Title(o), HeistTexts.Blurb(o, []))).ToArray(), Refusal = refusal };
             }
 
             EncounterCatalog reg = EncounterCatalog.Default;

@@ -344,6 +344,27 @@ sealed partial class QaRunner
 
     // ----------------------------------------------------------- the interface checks
 
+    // With nothing open every control on screen is the HUD's. Each control is looked at once per
+    // situation (flying, docked): a label that shows its own id, or reads as a code name (dots or
+    // underscores, no space), is an implementation name leaking onto the screen.
+    void CheckInterface(UiContext ui, GameClient c, BotDriver bot, double now, QaHands hands)
+    {
+        if (_step is not null || hands.AnyOpen()) return;
+        var docked = c.DockedBody is not null;
+        var baseline = docked ? _baselineDocked : _baselineFlight;
+        var hud = docked ? _hudControlsDocked : _hudControlsFlight;
+        foreach (var control in ui.Controls)
+        {
+            hud.Add(control.Id);
+            if (!baseline.Add(control.Id + "|" + control.Label)) continue;
+            var label = control.Label.Trim();
+            bool code = label.Length > 0 && !label.Contains(' ') && (label.Contains('.') || label.Contains('_'));
+            if (label == control.Id || code)
+                Report(new QaFinding(QaDetector.ImplName, Window(c, hands), Situation(c, bot),
+                    $"a control shows an internal name: {Cut(label)}", $"control {control.Id} ({control.Role})"), now);
+        }
+    }
+
     public void Inspect(UiContext ui, GameClient? c, BotDriver bot, double now, double frameSeconds, Renderer renderer, QaHands hands)
     {
         _frame++;

@@ -164,7 +164,7 @@ public sealed partial class GalaxyMap : IFullPanel
                 if (history.Count > 4)
                     Line(Loc.F("... and {0} more history sites", history.Count - 4), Theme.TextDim);
             }
-            var territory = online?.TerritoryMap?.Systems.FirstOrDefault(t => t.Id == id);
+            var territory = online?.TerritoryMap?.Systems.FirstOrDefault(t => t.SystemId == id);
             if (territory is not null)
             {
                 Line(Loc.F("Territory: {0} held by players", territory.PlayerHoldings)

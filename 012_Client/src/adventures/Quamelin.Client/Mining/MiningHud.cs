@@ -172,7 +172,7 @@ internal sealed class MiningHud
         var bar = new UiRect(box.X + pad, box.Bottom - pad - 4 * s, w - pad * 2, 4 * s);
         ui.Draw.Rect(bar, Theme.Button);
         var fill = bar;
-        fill.W = (float)(bar.W * Math.Clamp(cargo / capacity, 0.0, 1.0));
+        fill = fill with { W = (float)(bar.W * Math.Clamp(cargo / capacity, 0.0, 1.0)) };
         ui.Draw.Rect(fill, Amber);
     }
 

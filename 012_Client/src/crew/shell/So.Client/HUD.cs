@@ -73,7 +73,7 @@ internal sealed partial class Hud
             else if (point.Arrow)
             {
                 EdgeArrow(ui, ship, where, 58f * s, colour,
-                          FormatDistance(Math.Max(0, (point.Position - f.Position).Length - point.Radius)), close: true);
+                          FormatDistance(Math.Max(0, (point.Position - f.Position).Length - point.Radius)), diamond: true);
             }
         }
     }
@@ -123,7 +123,7 @@ internal sealed partial class Hud
         /// </summary>
         string what = guide.Body == 0 ? Loc.T("The star") : guide.Name;
         string gap = what + "  " + FormatDistance(Math.Max(0, (guide.Position - f.Position).Length - guide.Stop));
-        EdgeArrow(ui, ship, target, 84f * s, colour, gap, close: false);
+        EdgeArrow(ui, ship, target, 84f * s, colour, gap, diamond: false);
 
         /// <summary>
         /// Pressing it travels there; it is armed at the arrow's rim, and says so, because a control
@@ -233,7 +233,7 @@ internal sealed partial class Hud
         float ch = MathF.Max(80f * s, title.LineHeight + small.LineHeight + MinTitleRoom * s);
         int rows = (tiles.Count + cols - 1) / cols;
         float picBand = (pictureImage > 0 ? pictureImage
-            : picture is null ? 0 : ArtImages.Texture("pictures", picture).Image)
+            : picture is null ? 0 : ArtImages.Texture("pictures", picture, 1024).Id)
             > 0
             ? MathF.Round((pw - 32 * s) * 9f / 32f)
             : 0;

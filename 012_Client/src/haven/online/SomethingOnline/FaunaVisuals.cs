@@ -118,7 +118,7 @@ internal sealed class FaunaVisuals
             var model = catalogue.Model(renderer, art, pixelsPerMetre, DrawIdBase + f.Id * 64);
             if (model is null || model.Length <= 0) continue;
 
-            if (f.IsMimic)
+            if (f.Mimic)
             {
                 // the hull it impersonates, untinted and at its own size
                 visuals.Draw(renderer, model, DrawIdBase + f.Id * 64, at, yaw, 0, 0, now, frameTime, true);

@@ -263,7 +263,7 @@ internal sealed partial class SkillsPanel : IFullPanel
             y += linkRect.H + 6f * scale;
         }
 
-        for (int r = 1; r <= def.DesignedRanks && y < bottom; r++)
+        for (int r = 1; r <= def.Ranks.Count && y < bottom; r++)
         {
             bool have = r <= rank;
             bool next = r == rank + 1;
@@ -273,7 +273,7 @@ internal sealed partial class SkillsPanel : IFullPanel
                 have ? Theme.Good : next ? Theme.Accent : Theme.TextDim);
             ui.Label(tiny, side.Right - pad - tiny.Measure(price), y, price, Theme.TextDim);
             y += tiny.LineHeight;
-            Wrapped(ui, small, KeyBindings.Expand(T(def.RankText(r))), have || next ? Theme.Text : Theme.TextDim,
+            Wrapped(ui, small, KeyBindings.Expand(T(def.Ranks[r - 1])), have || next ? Theme.Text : Theme.TextDim,
                 14f * scale, x, w, bottom, ref y);
             y += 2f * scale;
         }

@@ -67,6 +67,10 @@ internal static class ModuleInfo
         return list;
     }
 
+    /// <summary>A socket that refuses the module for its kind says what it takes ("takes M weapon, S engine").</summary>
+    private static string KindWords(SocketDef socket, ModuleDef m) =>
+        F("takes {0}", string.Join(", ", socket.Accepts.Select(a => F("{0} {1}", a.Size, T(a.Kind.ToString().ToLowerInvariant())))));
+
     /// <summary>In an outfit bay, the room worry belongs in the words.</summary>
     private static string OkWords(Fit fit, SocketDef socket, ModuleDef m, ModuleDef held, int index)
     {

@@ -249,8 +249,8 @@ internal static class NebulaGallery
             Frame(renderer, scene, camera, bodies, 30);
             renderer.Present();
             if (frame < 12) continue;
-            var timing = renderer.LastGpuPasses.FirstOrDefault(p => p.Pass == "zones");
-            if (timing.Pass is null || double.IsNaN(renderer.LastGpuMs)) continue;
+            var timing = renderer.LastGpuPasses.FirstOrDefault(p => p.Name == "zones");
+            if (timing.Name is null || double.IsNaN(renderer.LastGpuMs)) continue;
             zones.Add(timing.Ms); frames.Add(renderer.LastGpuMs);
         }
         return (Median(zones), Median(frames));
