@@ -1,10 +1,596 @@
+using System.Diagnostics;
+using System.Numerics;
+using SDL;
+using So.Client.Gfx;
+using So.Client.Mining;
+using So.ClientCore;
+using So.ClientCore.Bot;
+using So.Patcher;
+using So.Sim;
+using So.Sim.Flight;
+using So.Sim.World;
+using So.UI;
+using Velopack;
+using Vortice.DXGI;
+using static SDL.SDL3;
+
 namespace So.Client;
 
 public static partial class Program
 {
     public static int Main(string[] args)
     {
-        Console.WriteLine("Something Online: the client's start is not joined yet.");
+        // Velopack's install, update and uninstall hooks are handled here and end the process.
+        VelopackApp.Build().Run();
+        if (args.Any(StartArgs.IsSystem))
+            return 0;
+
+        if (UserFolder.Configure(args) is { } profileError)
+        {
+            Console.Error.WriteLine(profileError);
+            return 2;
+        }
+        CrashReporting.Install(CrashReports.DefaultFolder);
+        if (args.Contains("--crash-test"))
+        {
+            CrashReporting.ForceCrash(CrashReports.DefaultFolder);
+            return 1;
+        }
+        if (Headless.Wanted(args))
+            Headless.Enable();
+
+        return RunTool(args, FindRepoRoot(AppContext.BaseDirectory)) ?? Play(args);
+    }
+
+    /// <summary>The modes that draw nothing: each runs to its result before a window opens.
+    /// Null when the command line asks for none of them.</summary>
+    internal static int? RunTool(string[] args, string? repoRoot)
+    {
+        if (args.Contains("--update-check-test"))
+            return Updater.RunCheckTest(ArgValue(args, "--update-check-test") is { } feed && !feed.StartsWith("--") ? feed : Updater.BuiltInFeed,
+                args.Contains("--apply"));
+        if (ArgValue(args, "--patch-test") is { } store)
+            return PatchTest(store, args);
+        if (ArgValue(args, "--make-skin") is { } hull)
+            return repoRoot != null ? SkinTool.Make(repoRoot, hull, ArgValue(args, hull) ?? "") : 0;
+        return null;
+    }
+
+    /// <summary>The content patcher against <paramref name="store"/> (a URL or a local folder):
+    /// brings the content folder to the signed manifest's version, 0 when it is playable.</summary>
+    private static int PatchTest(string store, string[] args)
+    {
+        PatchResult result = ContentPatcher(store, args).RunAsync().GetAwaiter().GetResult();
+        Console.WriteLine($"Patch test: {result.Outcome}, content {result.Manifest.Version}: {result.Message} " +
+            $"({result.BlobsDownloaded} files, {result.BytesDownloaded} bytes downloaded, {result.Repaired} repaired, {result.Removed} removed)");
+        return result.Playable ? 0 : 1;
+    }
+
+    /// <summary>The patcher for this install: the manifest checked against the build's content key
+    /// (or <c>--catalog-key</c>), the content kept in <c>--content-dir</c> or beside the program.</summary>
+    private static So.Patcher.Patcher ContentPatcher(string store, string[] args) => new(new PatchOptions
+    {
+        ContentUrl = store,
+        PublicKey = CatalogBoot.KeyFrom(args),
+        ContentDir = ArgValue(args, "--content-dir") ?? AppContext.BaseDirectory,
+        ClientVersion = Updater.GameVersion(Updater.BuiltInFeed),
+        Log = Console.WriteLine,
+    });
+
+    /// <summary>Where the launcher looks for content: SO_CONTENT_URL, else the store folder beside the program.</summary>
+    private static string ContentStore =>
+        Environment.GetEnvironmentVariable("SO_CONTENT_URL") is { Length: > 0 } url ? url : Path.Combine(AppContext.BaseDirectory, "content");
+
+    private static unsafe int Play(string[] args)
+    {
+        bool headless = Headless.Active;
+        bool agentWanted = AgentRunner.Wanted(args), qaWanted = QaPlan.Wanted(args), pirate = PirateGoalSource.Wanted(args);
+        bool bot = agentWanted || qaWanted || pirate || args.Contains("--bot", StringComparer.OrdinalIgnoreCase);
+        bool noFocus = WindowFocus.Wanted(args, bot);
+        WindowArg? placed = WindowArg.Parse(ArgValue(args, "--window"));
+        string baseDir = AppContext.BaseDirectory, shaderDir = Path.Combine(baseDir, "Shaders");
+        string? repoRoot = FindRepoRoot(baseDir);
+
+        if (!SDL_Init(SDL_InitFlags.SDL_INIT_VIDEO | SDL_InitFlags.SDL_INIT_EVENTS))
+        {
+            Console.Error.WriteLine("SDL: " + SDL_GetError());
+            return 1;
+        }
+        SDL_Rect usable;
+        SDL_DisplayID display = SDL_GetPrimaryDisplay();
+        SDL_GetDisplayUsableBounds(display, &usable);
+        var (width, height) = placed is { } p ? (p.W, p.H) : WindowPlacement.InitialSize(usable.w, usable.h);
+        WindowFocus.BeforeCreate(new WindowFocus.HintsOnly(), noFocus);
+        SDL_Window* window = SDL_CreateWindow("Something Online", width, height,
+            WindowFocus.CreateFlags(placed != null, true, Headless.WindowFlags, noFocus));
+        if (window == null)
+        {
+            Console.Error.WriteLine("SDL window: " + SDL_GetError());
+            return 1;
+        }
+        var (x, y) = placed is { } at ? (at.X, at.Y) : WindowPlacement.Centred(usable.x, usable.y, usable.w, usable.h, width, height);
+        SDL_SetWindowPosition(window, x, y);
+        if (!headless)
+            WindowFocus.Show(new WindowFocus.Sdl(window), noFocus);
+
+        // The graphics device: Direct3D 11 on the card the player asked for (--gpu) or the best one.
+        long videoMb;
+        try
+        {
+            using IDXGIFactory1 factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+            var (cards, byPreference, adapters) = AdapterChoice.List(factory);
+            AdapterChoice.Card? card = AdapterChoice.Pick(cards, byPreference, ArgValue(args, "--gpu"));
+            CrashReporting.Cards = AdapterChoice.Describe(cards);
+            CrashReporting.Gpu = card?.Name;
+            videoMb = card?.DedicatedMb ?? 0;
+            foreach (IDXGIAdapter1 adapter in adapters)
+                adapter.Dispose();
+        }
+        catch (DllNotFoundException)
+        {
+            Console.Error.WriteLine("No Direct3D 11 on this machine: the game cannot draw here.");
+            SDL_DestroyWindow(window);
+            SDL_Quit();
+            return 3;
+        }
+
+        int pw, ph;
+        SDL_GetWindowSizeInPixels(window, &pw, &ph);
+        var hwnd = (nint)SDL_GetPointerProperty(SDL_GetWindowProperties(window), SDL_PROP_WINDOW_WIN32_HWND_POINTER, IntPtr.Zero);
+        using var renderer = new Renderer(hwnd, pw, ph);
+        if (ArgValue(args, "--render-scale") is { } rs && float.TryParse(rs, System.Globalization.CultureInfo.InvariantCulture, out float renderScale))
+            renderer.RenderScale = renderScale;
+        using var uiRenderer = new UiRenderer(renderer, shaderDir);
+        var settings = new AccessibilitySettings();
+        settings.Apply();
+        float uiScale = WindowPlacement.Effective(WindowPlacement.AutoScale(SDL_GetDisplayContentScale(display), usable.h, pw), settings.UiScale, pw);
+        if (CreateFonts(uiRenderer, uiScale) is not { } fonts)
+        {
+            Console.Error.WriteLine("No UI fonts found.");
+            return 1;
+        }
+        WatchSettings watch = WatchSettings.From(args, bot, videoMb);
+        CrashReporting.Mode = placed != null ? "windowed at " + ArgValue(args, "--window") : "windowed";
+
+        int? gallery = RunGalleries(args, window, renderer, uiRenderer, fonts, uiScale, baseDir, shaderDir, repoRoot);
+        if (gallery is int galleryResult)
+            return galleryResult;
+
+        if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(window, renderer, uiRenderer, uiScale, args))
+            return 0;
+
+        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, watch, bot, agentWanted, qaWanted, pirate, baseDir, shaderDir, repoRoot);
+    }
+
+    /// <summary>The gallery, capture and bench modes: each renders what it was asked for and
+    /// gives the process's result. Null when none is asked for.</summary>
+    private static unsafe int? RunGalleries(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
+        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, string baseDir, string shaderDir, string? repoRoot)
+    {
+        string? Out(string flag) => ArgValue(args, flag);
+        if (Out("--ui-gallery") is { } galleryOut)
+            return RunUiGallery(args, renderer, uiRenderer, fonts, galleryOut, uiScale);
+        if (Out("--lanes-proof") is { } lanes)
+            return LanesProof.Run(renderer, uiRenderer, fonts.Bold, fonts.Text, fonts.Small, lanes, uiScale);
+
+        string root = repoRoot ?? baseDir;
+        var catalogue = new ShipCatalogue(baseDir, root, "ships");
+        string starterPath = catalogue.Starter?.LodPaths[0] ?? Path.Combine(baseDir, "assets", "ships", "starter_00_bi18", "starter_00_bi18.glb");
+        List<GpuMesh> starter = ModelLoader.Load(renderer, starterPath);
+        var scene = new WorldScene(baseDir, repoRoot);
+        var fitModels = new FitModels(renderer, starter, starterPath, ModuleKits.LoadOrEmpty(baseDir), catalogue);
+        var repoFits = new FitModels(renderer, starter, starterPath, ModuleKits.LoadOrEmpty(root), catalogue);
+        var mining = new MiningView(renderer, shaderDir, root);
+        var (flake, scrap) = DebrisMeshes(renderer);
+
+        if (Out("--charts-proof") is { } chartsOut)
+            return ChartsProof.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, chartsOut);
+        if (Out("--looks-gallery") is { } looks)
+            return LooksGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, looks, Out("--only"), Out("--wear") ?? "");
+        if (Out("--people-worlds-gallery") is { } people)
+            return PeopleWorldsGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, scene, people, Out("--set") ?? "all");
+        if (Out("--tutorial-shots") is { } shots)
+            return TutorialScreen.Run(window, renderer, uiRenderer, new Hud(fonts.Bold, fonts.Text, fonts.Small, fonts.Semibold),
+                fonts.Bold, fonts.Text, fonts.Small, uiScale, starter, scene, Path.Combine(baseDir, "assets", "tutorial"), null, fit => ShipModel.For(fitModels.For(fit)));
+
+        Action<Renderer, WorldScene, string>? sceneRun =
+            Out("--sky-gallery") != null ? SkyGallery.Run
+            : Out("--sky-features-gallery") != null ? SkyFeatureGallery.Run
+            : Out("--sky-features-bench") != null ? SkyFeatureGallery.Bench
+            : Out("--nebula-bench") != null ? NebulaGallery.Bench
+            : Out("--planet-variants-gallery") != null ? PlanetVariantGallery.Run
+            : null;
+        if (sceneRun != null)
+        {
+            scene.SyncSky = true;
+            sceneRun(renderer, scene, Out("--sky-gallery") ?? Out("--sky-features-gallery") ?? Out("--sky-features-bench")
+                ?? Out("--nebula-bench") ?? Out("--planet-variants-gallery")!);
+            return 0;
+        }
+        if (Out("--nebula-gallery") is { } nebulae)
+        {
+            NebulaGallery.Run(renderer, scene, nebulae, Out("--only") ?? "");
+            return 0;
+        }
+        if (Out("--env-test") is { } env)
+        {
+            EnvCapture.Run(renderer, scene, env, Out("--only"));
+            return 0;
+        }
+        if (Out("--scenery-test") is { } scenery)
+        {
+            SceneryCapture.Run(renderer, scene, mining, OfflineBodies, scenery);
+            return 0;
+        }
+        if (Out("--asteroid-gallery") is { } rocks)
+        {
+            AsteroidGallery.Run(renderer, scene, mining, OfflineBodies, rocks, shaderDir, root);
+            return 0;
+        }
+        if (Out("--detail-test") is { } detail)
+        {
+            ShipModel starterModel = ShipModel.For(starter);
+            var visuals = new ShipVisuals();
+            DetailCapture.Run(renderer, scene, mining, OfflineBodies, detail,
+                (r, at, heading, now) => visuals.Draw(r, starterModel, 1u, at, heading, 0, false, now, 1.0 / 60), flake, scrap);
+            return 0;
+        }
+
+        var o = (MakeSkin: Out("--make-skin"), Backdrops: Out("--backdrops"), Markings: Out("--marking-gallery"), Weapons: Out("--weapon-gallery"),
+            Tiers: Out("--tier-gallery"), ModuleArt: Out("--module-gallery"), SkinPreview: Out("--skin-preview"), Stations: Out("--station-gallery"),
+            Fleet: Out("--fleet-gallery"), Carriers: Out("--carrier-gallery"), Starters: Out("--starter-gallery"), Ships: Out("--ship-gallery"));
+        if ((o.MakeSkin ?? o.Backdrops ?? o.Markings ?? o.Weapons ?? o.Tiers ?? o.ModuleArt ?? o.SkinPreview ?? o.Stations
+            ?? o.Fleet ?? o.Carriers ?? o.Starters ?? o.Ships) is not null)
+            return RunModelGallery(args, renderer, uiRenderer, fonts, catalogue, fitModels, repoFits, starter, starterPath, scene, repoRoot, o);
+        return null;
+    }
+
+    /// <summary>The launcher in the game's window: the game build and the content are checked,
+    /// Update applies what was found, Play goes on into the game. False when the player quits.</summary>
+    private static unsafe bool Launcher(SDL_Window* window, Renderer renderer, UiRenderer uiRenderer, float uiScale, string[] args)
+    {
+        var fonts = LauncherScreen.CreateFonts(uiRenderer, uiScale);
+        using var logo = LauncherScreen.Logo(uiRenderer, uiScale, 40f);
+        var patcher = ContentPatcher(ContentStore, args);
+        var settings = LauncherSettings.Load(LauncherSettings.DefaultPath);
+        var ui = new UiContext();
+        var scan = LauncherTasks.Scan(Updater.BuiltInFeed, patcher);
+        Task<PatchResult>? update = null;
+        string status = Loc.T("Checking for updates"), link = "";
+        float origin = 0f, end = 0f;
+        int tab = 0;
+        while (true)
+        {
+            float wheel = 0f;
+            SDL_Event e;
+            while (SDL_PollEvent(&e))
+            {
+                var type = (SDL_EventType)e.type;
+                if (type == SDL_EventType.SDL_EVENT_QUIT)
+                    return false;
+                if (type == SDL_EventType.SDL_EVENT_MOUSE_WHEEL)
+                    wheel += e.wheel.y;
+                if (type == SDL_EventType.SDL_EVENT_WINDOW_PIXEL_SIZE_CHANGED)
+                    renderer.Resize(e.window.data1, e.window.data2);
+            }
+
+            bool busy = !scan.IsCompleted || update is { IsCompleted: false };
+            var (game, content) = scan.IsCompletedSuccessfully ? scan.Result : (null, null);
+            if (update is { IsCompleted: true })
+            {
+                status = update.IsCompletedSuccessfully ? update.Result.Message : update.Exception!.GetBaseException().Message;
+                scan = LauncherTasks.Scan(Updater.BuiltInFeed, patcher);
+                update = null;
+            }
+            else if (content != null && update == null)
+                status = content.Message + " · " + game!.Message;
+            bool updateWaiting = game is { UpdateAvailable: true } || content is { Outcome: ScanOutcome.UpdateAvailable };
+            var view = new LauncherView(status, link, busy ? 0.5 : 1.0, "", busy ? [status] : [], !busy && !updateWaiting, busy,
+                $"game {Updater.GameVersion(Updater.BuiltInFeed)} · content {content?.Installed?.Version ?? "-"}", [], "",
+                content?.Manifest ?? new ContentManifest(), UpdateShown: updateWaiting, UpdateEnabled: !busy, AutoUpdate: settings.AutoUpdate);
+
+            float mx, my;
+            var buttons = Headless.MouseState(&mx, &my);
+            renderer.BeginClassicFrame(new SkyConstants { Screen = new Vector4(renderer.Width, renderer.Height, 0, 0) });
+            renderer.EndFrame();
+            ui.BeginFrame(renderer.Width, renderer.Height, uiScale, new Vector2(mx, my), (buttons & SDL_MouseButtonFlags.SDL_BUTTON_LMASK) != 0, wheel);
+            var (action, opened) = LauncherScreen.Draw(ui, fonts, logo.Font, view, Loc.Translator, ref origin, ref end, ref tab);
+            uiRenderer.Render(ui.Draw, renderer.Width, renderer.Height);
+            renderer.Present();
+
+            switch (action)
+            {
+                case LauncherAction.Play:
+                    return true;
+                case LauncherAction.Quit:
+                    return false;
+                case LauncherAction.Update when game != null && content != null:
+                    update = LauncherTasks.Update(patcher, game, content, args, said => status = said);
+                    break;
+                case LauncherAction.CheckFiles when !busy:
+                    scan = LauncherTasks.Scan(Updater.BuiltInFeed, patcher);
+                    break;
+                case LauncherAction.ToggleAutoUpdate:
+                    settings = settings with { AutoUpdate = !settings.AutoUpdate };
+                    settings.Save(LauncherSettings.DefaultPath);
+                    break;
+                case LauncherAction.OpenLink when opened != null:
+                    Process.Start(new ProcessStartInfo(opened) { UseShellExecute = true });
+                    break;
+            }
+        }
+    }
+
+    /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
+    /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>
+    private static unsafe int RunGame(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
+        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, WatchSettings watch,
+        bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string shaderDir, string? repoRoot)
+    {
+        var clock = Stopwatch.StartNew();
+        var ui = new UiContext();
+        var menu = new GameMenu();
+        var hud = new Hud(fonts.Bold, fonts.Text, fonts.Small, fonts.Semibold);
+        var scene = new WorldScene(baseDir, repoRoot);
+        var mining = new MiningView(renderer, shaderDir, repoRoot ?? baseDir);
+        mining.SetFonts(fonts.Bold, fonts.Text, fonts.Small);
+        var crash = new CrashPrompt(CrashReports.DefaultFolder);
+        var limiter = new FrameLimiter(watch.FpsCap);
+        var keyLatch = new bool[512];
+        bool quit = false;
+        GameClient? online = null;
+        double viewWidth = 2000, last = 0;
+
+        // Where to join: --join host:port, then server.txt, then the shipped address.
+        string? join = ArgValue(args, "--join");
+        var (address, serverId, locked) = ServerList.Resolve(join, UserServerFile(), null, ShippedServerFile());
+        var flow = new FrontEndFlow(FrontEndFlow.WantedFor(args, Headless.Active, botWanted, address != null, true),
+            !File.Exists(UserFolder.SettingsPath));
+        var reachable = new Dictionary<string, Task<bool>>();
+        var text = FrontEndText.Load(FrontEndText.PathFor(baseDir));
+
+        bool Frame(Func<bool> draw)
+        {
+            SDL_Event e;
+            float wheel = 0f;
+            bool pressed = false;
+            while (SDL_PollEvent(&e))
+            {
+                var type = (SDL_EventType)e.type;
+                if (Headless.IsInput(type))
+                    continue;
+                if (type == SDL_EventType.SDL_EVENT_QUIT)
+                    quit = true;
+                else if (type == SDL_EventType.SDL_EVENT_KEY_DOWN)
+                    pressed = true;
+                else if (type == SDL_EventType.SDL_EVENT_MOUSE_WHEEL)
+                    wheel += e.wheel.y;
+                else if (type == SDL_EventType.SDL_EVENT_WINDOW_PIXEL_SIZE_CHANGED)
+                    renderer.Resize(e.window.data1, e.window.data2);
+            }
+            float mx, my;
+            var buttons = Headless.MouseState(&mx, &my);
+            ui.BeginFrame(renderer.Width, renderer.Height, uiScale, new Vector2(mx, my), (buttons & SDL_MouseButtonFlags.SDL_BUTTON_LMASK) != 0, wheel);
+            bool go = draw() || pressed;
+            crash.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, online, clock.Elapsed.TotalSeconds);
+            uiRenderer.Render(ui.Draw, renderer.Width, renderer.Height);
+            renderer.Present();
+            limiter.Wait();
+            return go;
+        }
+
+        // The front end: the title, the company, then the menu with the server screen behind it.
+        while (flow.Wanted && flow.Stage != FrontEndStage.Connecting && !quit)
+        {
+            double now = clock.Elapsed.TotalSeconds;
+            flow.Update(now);
+            renderer.BeginClassicFrame(new SkyConstants { Screen = new Vector4(renderer.Width, renderer.Height, 0, 0) });
+            renderer.EndFrame();
+            bool skipped = Frame(() =>
+            {
+                switch (flow.Stage)
+                {
+                    case FrontEndStage.Intro:
+                    case FrontEndStage.Splash:
+                        flow.DrawSplash(ui, fonts.Bold, now);
+                        return false;
+                    case FrontEndStage.Company:
+                        flow.DrawCompany(ui, fonts.Bold, text.Company, now);
+                        return false;
+                    case FrontEndStage.Servers:
+                        var servers = ServerList.For(join, UserServerFile(), ShippedServerFile());
+                        string? picked = FrontEndFlow.DrawServers(ui, fonts.Bold, fonts.Text, fonts.Small, servers, serverId, locked, a =>
+                        {
+                            var probe = reachable.TryGetValue(a, out var known) ? known : reachable[a] = ServerList.ProbeAsync(a);
+                            return probe.IsCompletedSuccessfully ? probe.Result : null;
+                        });
+                        if (servers.FirstOrDefault(s => s.Id == picked) is { } server)
+                            (address, serverId) = (server.Address, server.Id);
+                        if (picked != null)
+                            flow.Go(FrontEndStage.Menu, now);
+                        return false;
+                    case FrontEndStage.Credits:
+                        if (FrontEndFlow.DrawCredits(ui, fonts.Bold, fonts.Text, fonts.Small, text.Credits, (float)flow.In(now)))
+                            flow.Go(FrontEndStage.Menu, now);
+                        return false;
+                    default:
+                        menu.Show();
+                        switch (menu.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, new GameMenuOffer(InGame: false, FrontEnd: true, Server: address)))
+                        {
+                            case GameMenuAction.Play: flow.Arrived(); break;
+                            case GameMenuAction.Server: flow.Go(FrontEndStage.Servers, now); break;
+                            case GameMenuAction.Credits: flow.Go(FrontEndStage.Credits, now); break;
+                            case GameMenuAction.Quit: quit = true; break;
+                        }
+                        return false;
+                }
+            });
+            if (skipped)
+                flow.Skip(now);
+        }
+        menu.Close();
+        if (quit)
+            return 0;
+        if (address == null)
+        {
+            Console.Error.WriteLine("No server to join: give --join host:port or a server.txt.");
+            return 1;
+        }
+
+        // Signing in: a saved invite, the developer's token file, else the platform account in the browser.
+        string? invite = SavedInvite();
+        string? token = invite == null ? ReadDevToken() : null;
+        if (invite == null && token == null)
+        {
+            var account = PlatformAccount.ForThisUser();
+            var signIn = PlatformSignIn(account, !Headless.Active);
+            while (!signIn.IsCompleted && !quit)
+                Frame(() =>
+                {
+                    ui.Label(fonts.Text, 32f * uiScale, 32f * uiScale, Loc.T("Signing in: finish in your browser..."), Theme.Text);
+                    return false;
+                });
+            token = signIn.IsCompletedSuccessfully ? signIn.Result : null;
+            if (token == null)
+            {
+                Console.Error.WriteLine("Sign-in did not finish: " + (signIn.Exception?.GetBaseException().Message ?? "no token"));
+                return 1;
+            }
+        }
+        string[] hostPort = address.Split(':');
+        online = new GameClient(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1], System.Globalization.CultureInfo.InvariantCulture) : 7777,
+            token ?? "", inviteCode: invite, origin: ArgValue(args, "--origin"));
+        Console.WriteLine($"Connecting to {address}");
+
+        // The bot modes: the scripted bot, with the pirate ladder, the QA explorer or the agent on top.
+        var autoMine = new AutoMine();
+        var assist = new FlightAssistPilot();
+        BotDriver? bot = botWanted ? new BotDriver() : null;
+        if (bot != null && pirate)
+            bot.Progress.Goals = new PirateGoalSource(bot.Progress.Goals);
+        QaRunner? qa = qaWanted ? new QaRunner(UserFolder.PathFor("qa")) : null;
+        AgentRunner? agent = agentWanted
+            ? new AgentRunner(UserFolder.PathFor("agent"), UserFolder.PathFor("qa"), AgentRunner.Timeout(args), ArgValue(args, "--persona") ?? "", 0)
+            : null;
+        var notices = new NoticeStack();
+        IReadOnlyList<GameMenuItem> MenuItems() => menu.Items(new GameMenuOffer(Online: true, Docked: online.DockedBody.HasValue, Bot: bot != null));
+        var qaHands = new QaHands
+        {
+            Run = (step, c) => QaGo.Skipped(step.Window + ": not opened by this start"),
+            CloseAll = menu.Close,
+            AnyOpen = () => menu.Open,
+            OpenWindow = () => menu.Open ? "menu" : "",
+            Menu = MenuItems,
+        };
+        var agentHands = new AgentHands
+        {
+            Keys = KeyBindings.Current,
+            OpenPanel = (name, c, now) => name == "menu" ? Open(menu) : name + ": not opened by this start",
+            OpenWindow = () => menu.Open ? "menu" : "",
+            PlanRoute = (system, c) => c.PlotRoute(system),
+            Notices = () => notices,
+            Toast = () => "",
+            PixelsPerPoint = () => uiScale,
+            AutoMine = autoMine,
+            Assist = assist,
+            Zoom = (how, to) => viewWidth = to ?? viewWidth,
+        };
+
+        while (!quit)
+        {
+            double now = clock.Elapsed.TotalSeconds, frameSeconds = Math.Min(now - last, 0.25);
+            last = now;
+            int keyCount;
+            SDLBool* keys = Headless.KeyboardState(&keyCount);
+            var down = new bool[keyLatch.Length];
+            for (int k = 0; k < Math.Min(keyCount, down.Length); k++)
+                down[k] = keys[k];
+            bool Held(GameAction a) => KeyBindings.Current.Primary(a) is var k && k > 0 && k < down.Length && down[k]
+                || KeyBindings.Current.Secondary(a) is var k2 && k2 > 0 && k2 < down.Length && down[k2];
+            bool Edge(int sc)
+            {
+                bool edge = down[sc] && !keyLatch[sc];
+                keyLatch[sc] = down[sc];
+                return edge;
+            }
+            if (Edge(ScEsc))
+            {
+                if (menu.Open) menu.Close();
+                else menu.Show();
+            }
+
+            var input = menu.Open ? ShipInput.None : new ShipInput(Held(GameAction.Thrust),
+                (Held(GameAction.TurnRight) ? 1 : 0) - (Held(GameAction.TurnLeft) ? 1 : 0), Held(GameAction.Brake),
+                Held(GameAction.Fire), Held(GameAction.Interact), Held(GameAction.Mine));
+            if (bot != null && BotDriver.InGame(online))
+            {
+                input = bot.Apply(online, input, autoMine, assist, now);
+                qa?.Drive(online, bot, autoMine, assist, now, qaHands);
+            }
+            else if (online.Flying)
+                input = assist.Apply(online, input);
+            online.Update(frameSeconds, input);
+            if (online.DisconnectReason is { } reason && !online.Connected)
+            {
+                Console.WriteLine(PlainDisconnect(reason));
+                qa?.WriteSummary(now);
+                return reason.Contains(PilotResetReason) ? Restart(args) : 1;
+            }
+
+            // The scene about the ship.
+            ShipState own = online.Predicted;
+            if (Galaxy.Launch.Systems.FirstOrDefault(s => s.Id == online.SystemId) is { } system && scene.System.Id != system.Id)
+                scene.SetSystem(renderer, SceneSystem.From(system));
+            var camera = new SpaceCamera(new Vector3((float)own.Position.X, 0f, (float)-own.Position.Y), viewWidth, renderer.Width, renderer.Height);
+            renderer.BeginFrame(camera.Frame(now));
+            scene.Draw(renderer, in camera, online.Bodies, now);
+            mining.DrawRocks(renderer, online, own.Position, viewWidth, now);
+            mining.DrawBeams(renderer, online, own, 1.0, now);
+            scene.DrawEffects(renderer, now, false, online.Bodies);
+            renderer.EndFrame();
+
+            Frame(() =>
+            {
+                if (online.Flying)
+                    hud.DrawFlight(ui, new HudFrame
+                    {
+                        Sector = system?.Name ?? "",
+                        Bodies = online.Bodies,
+                        ToScreen = at => camera.ProjectPlane(at.X, at.Y, 0) ?? new Vector2(Headless.OffWindow),
+                        PixelsPerMetre = renderer.Width / viewWidth,
+                        ViewWidth = viewWidth,
+                        Rocks = mining.DrawnRocks(online),
+                        Connection = online.Connected ? null : Loc.T("Connecting..."),
+                        Speed = own.Velocity.Length,
+                    });
+                if (menu.Open)
+                    switch (menu.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, new GameMenuOffer(Online: true, Bot: bot != null, Server: address)))
+                    {
+                        case GameMenuAction.Resume: menu.Close(); break;
+                        case GameMenuAction.SwitchAccount: StartSelf(StartArgs.BackToLauncher(args)); quit = true; break;
+                        case GameMenuAction.Quit: quit = true; break;
+                    }
+                if (bot != null && agent != null)
+                    agent.Frame(ui, renderer, online, bot, now, agentHands);
+                if (bot != null)
+                    qa?.Inspect(ui, online, bot, now, frameSeconds, renderer, qaHands);
+                return false;
+            });
+        }
+        qa?.WriteSummary(clock.Elapsed.TotalSeconds);
+        return 0;
+    }
+
+    private static string Open(GameMenu menu)
+    {
+        menu.Show();
+        return "menu";
+    }
+
+    /// <summary>Starts the game again with the switches it keeps, for a pilot reset.</summary>
+    private static int Restart(string[] args)
+    {
+        StartSelf(StartArgs.RestartArgs(args).Append(StartArgs.SignInOption));
         return 0;
     }
 }
