@@ -1,3 +1,17 @@
+// The build keeps the placeholder start until So.Client compiles whole (then the guard and the
+// placeholder go); the whole-tree error pass, which defines no symbols, reads the real start.
+#if NET
+namespace So.Client;
+
+public static partial class Program
+{
+    public static int Main(string[] args)
+    {
+        Console.WriteLine("Something Online: the client's start is not joined yet.");
+        return 0;
+    }
+}
+#else
 using System.Diagnostics;
 using System.Numerics;
 using SDL;
@@ -539,7 +553,8 @@ public static partial class Program
 
             // The scene about the ship.
             ShipState own = online.Predicted;
-            if (Galaxy.Launch.Systems.FirstOrDefault(s => s.Id == online.SystemId) is { } system && scene.System.Id != system.Id)
+            StarSystem? system = Galaxy.Launch.Systems.FirstOrDefault(s => s.Id == online.SystemId);
+            if (system != null && scene.System.Id != system.Id)
                 scene.SetSystem(renderer, SceneSystem.From(system));
             var camera = new SpaceCamera(new Vector3((float)own.Position.X, 0f, (float)-own.Position.Y), viewWidth, renderer.Width, renderer.Height);
             renderer.BeginFrame(camera.Frame(now));
@@ -594,3 +609,4 @@ public static partial class Program
         return 0;
     }
 }
+#endif
