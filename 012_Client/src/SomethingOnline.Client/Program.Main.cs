@@ -65,8 +65,9 @@ public static partial class Program
                 args.Contains("--apply"));
         if (ArgValue(args, "--patch-test") is { } store)
             return PatchTest(store, args);
-        if (ArgValue(args, "--make-skin") is { } hull)
-            return repoRoot != null ? SkinTool.Make(repoRoot, hull, ArgValue(args, hull) ?? "") : 0;
+        int skin = Array.IndexOf(args, "--make-skin");
+        if (skin >= 0 && skin + 1 < args.Length)
+            return repoRoot != null ? SkinTool.Make(repoRoot, args[skin + 1], skin + 2 < args.Length ? args[skin + 2] : "") : 0;
         return null;
     }
 
