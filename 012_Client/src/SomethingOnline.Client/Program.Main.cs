@@ -76,7 +76,7 @@ public static partial class Program
     private static int PatchTest(string store, string[] args)
     {
         PatchResult result = ContentPatcher(store, args).RunAsync().GetAwaiter().GetResult();
-        Console.WriteLine($"Patch test: {result.Outcome}, content {result.Manifest.Version}: {result.Message} " +
+        Console.WriteLine($"Patch test: {result.Outcome}, content {result.Manifest?.Version ?? "none"}: {result.Message} " +
             $"({result.BlobsDownloaded} files, {result.BytesDownloaded} bytes downloaded, {result.Repaired} repaired, {result.Removed} removed)");
         return result.Playable ? 0 : 1;
     }
