@@ -251,6 +251,9 @@ public static partial class Program
             return 0;
         }
 
+        if (args.Contains("--screenshot-test") || args.Contains("--handedness-test") || args.Contains("--bench"))
+            return RunOffline(args, renderer, scene, mining, starter);
+
         var o = (MakeSkin: Out("--make-skin"), Backdrops: Out("--backdrops"), Markings: Out("--marking-gallery"), Weapons: Out("--weapon-gallery"),
             Tiers: Out("--tier-gallery"), ModuleArt: Out("--module-gallery"), SkinPreview: Out("--skin-preview"), Stations: Out("--station-gallery"),
             Fleet: Out("--fleet-gallery"), Carriers: Out("--carrier-gallery"), Starters: Out("--starter-gallery"), Ships: Out("--ship-gallery"));
@@ -258,6 +261,56 @@ public static partial class Program
             ?? o.Fleet ?? o.Carriers ?? o.Starters ?? o.Ships) is not null)
             return RunModelGallery(args, renderer, uiRenderer, fonts, catalogue, fitModels, repoFits, starter, starterPath, scene, repoRoot, o);
         return null;
+    }
+
+    /// <summary>The checks that fly with no server: the starter thrusts and turns through Sol, and
+    /// then <c>--screenshot-test</c> saves the frame, <c>--handedness-test</c> checks its running lights
+    /// and its shape, and <c>--bench</c> writes the frame numbers.</summary>
+    private static int RunOffline(string[] args, Renderer renderer, WorldScene scene, MiningView mining, List<GpuMesh> starter)
+    {
+        const double Dt = 1.0 / 30;
+        int frames = args.Contains("--bench") ? 600 : 60;
+        ShipModel model = ShipModel.For(starter);
+        var visuals = new ShipVisuals();
+        var perf = new PerfStats();
+        var bench = new BenchPerf();
+        CrashReporting.Perf = () => perf.Summary(renderer);
+        Body start = OfflineBodies.First(b => b.Kind == BodyKind.Station);
+        var state = new ShipState(start.Position + new Vec2(0, start.Radius * 3), Vec2.Zero, 0, 0);
+        for (int frame = 0; frame < frames; frame++)
+        {
+            double now = frame * Dt;
+            var input = new ShipInput(frame % 90 < 60, frame % 180 < 90 ? 1 : 0, false);
+            Vec2 from = state.Position;
+            state = FlightModel.Step(state, input, HullStats.Starter);
+            mining.OfflineStep(from, ref state, input, HullStats.Starter, false);
+            var camera = new SpaceCamera(new Vector3((float)state.Position.X, 0f, (float)-state.Position.Y), 260, renderer.Width, renderer.Height);
+            renderer.BeginFrame(camera.Frame(now));
+            scene.Draw(renderer, in camera, OfflineBodies, now);
+            mining.DrawRocks(renderer, null, state.Position, 260, now);
+            visuals.Draw(renderer, model, 1u, state.Position, state.Heading * 2 * Math.PI / 65536, input.Turn, input.Thrust, now, Dt);
+            scene.DrawEffects(renderer, now, false, OfflineBodies);
+            renderer.EndFrame();
+            perf.BeforePresent();
+            if (frame == frames - 1)
+                break;
+            renderer.Present();
+            perf.AfterPresent(renderer);
+            bench.Add(renderer, perf);
+        }
+        if (ArgValue(args, "--screenshot-test") is { } shot)
+        {
+            ScreenCapture.SaveOpaque(renderer, shot);
+            Console.WriteLine("Screenshot test: " + shot);
+        }
+        if (args.Contains("--handedness-test"))
+        {
+            var (w, h, rgba) = renderer.ReadBackBuffer();
+            return Handedness.Check(rgba, w, h);
+        }
+        if (args.Contains("--bench"))
+            Console.WriteLine(bench.Report(renderer));
+        return 0;
     }
 
     /// <summary>The launcher in the game's window: the game build and the content are checked,
@@ -350,6 +403,9 @@ public static partial class Program
         var mining = new MiningView(renderer, shaderDir, repoRoot ?? baseDir);
         mining.SetFonts(fonts.Bold, fonts.Text, fonts.Small);
         var crash = new CrashPrompt(CrashReports.DefaultFolder);
+        using var audio = AudioDirector.Create(args.Contains("--mute", StringComparer.OrdinalIgnoreCase) || Headless.Active, repoRoot, baseDir);
+        var perf = new PerfStats();
+        CrashReporting.Perf = () => perf.Summary(renderer);
         var limiter = new FrameLimiter(watch.FpsCap);
         var keyLatch = new bool[512];
         bool quit = false;
@@ -389,7 +445,9 @@ public static partial class Program
             bool go = draw() || pressed;
             crash.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, online, clock.Elapsed.TotalSeconds);
             uiRenderer.Render(ui.Draw, renderer.Width, renderer.Height);
+            perf.BeforePresent();
             renderer.Present();
+            perf.AfterPresent(renderer);
             limiter.Wait();
             return go;
         }
@@ -557,6 +615,8 @@ public static partial class Program
             StarSystem? system = Galaxy.Launch.Systems.FirstOrDefault(s => s.Id == online.SystemId);
             if (system != null && scene.System.Id != system.Id)
                 scene.SetSystem(renderer, SceneSystem.From(system));
+            audio?.Update(frameSeconds, new AudioFrame(online.Flying, input.Thrust, input.Brake, own.Velocity.Length / online.Hull.MaxSpeed,
+                input.Mine, online.DockedBody.HasValue, online.Target, online.OwnDefenses.Hull / online.OwnFit.Defenses.HullMax, system?.Name ?? ""));
             var camera = new SpaceCamera(new Vector3((float)own.Position.X, 0f, (float)-own.Position.Y), viewWidth, renderer.Width, renderer.Height);
             renderer.BeginFrame(camera.Frame(now));
             scene.Draw(renderer, in camera, online.Bodies, now);
@@ -571,6 +631,8 @@ public static partial class Program
                     hud.DrawFlight(ui, new HudFrame
                     {
                         Sector = system?.Name ?? "",
+                        Stats = online.OwnFit.Defenses,
+                        Own = online.OwnDefenses,
                         Bodies = online.Bodies,
                         ToScreen = at => camera.ProjectPlane(at.X, at.Y, 0) ?? new Vector2(Headless.OffWindow),
                         PixelsPerMetre = renderer.Width / viewWidth,
