@@ -167,36 +167,40 @@ public static partial class Program
         WatchSettings watch = WatchSettings.From(args, bot, videoMb);
         CrashReporting.Mode = placed != null ? "windowed at " + ArgValue(args, "--window") : "windowed";
 
-        int? gallery = RunGalleries(args, window, renderer, uiRenderer, fonts, uiScale, baseDir, shaderDir, repoRoot);
-        if (gallery is int galleryResult)
-            return galleryResult;
-
-        if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(window, renderer, uiRenderer, uiScale, args))
-            return 0;
-
-        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, watch, bot, agentWanted, qaWanted, pirate, baseDir, shaderDir, repoRoot);
-    }
-
-    /// <summary>The gallery, capture and bench modes: each renders what it was asked for and
-    /// gives the process's result. Null when none is asked for.</summary>
-    private static unsafe int? RunGalleries(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
-        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, string baseDir, string shaderDir, string? repoRoot)
-    {
         string? Out(string flag) => ArgValue(args, flag);
         if (Out("--ui-gallery") is { } galleryOut)
             return RunUiGallery(args, renderer, uiRenderer, fonts, galleryOut, uiScale);
         if (Out("--lanes-proof") is { } lanes)
             return LanesProof.Run(renderer, uiRenderer, fonts.Bold, fonts.Text, fonts.Small, lanes, uiScale);
 
+        // The art every other mode draws with: the ship catalogue and the starter, the fits, the scene and the rocks.
         string root = repoRoot ?? baseDir;
         var catalogue = new ShipCatalogue(baseDir, root, "ships");
         string starterPath = catalogue.Starter?.LodPaths[0] ?? Path.Combine(baseDir, "assets", "ships", "starter_00_bi18", "starter_00_bi18.glb");
         List<GpuMesh> starter = ModelLoader.Load(renderer, starterPath);
-        var scene = new WorldScene(baseDir, repoRoot);
-        var fitModels = new FitModels(renderer, starter, starterPath, ModuleKits.LoadOrEmpty(baseDir), catalogue);
-        var repoFits = new FitModels(renderer, starter, starterPath, ModuleKits.LoadOrEmpty(root), catalogue);
-        var mining = new MiningView(renderer, shaderDir, root);
-        var (flake, scrap) = DebrisMeshes(renderer);
+        var art = new Art(catalogue, starter, starterPath, new WorldScene(baseDir, repoRoot),
+            new FitModels(renderer, starter, starterPath, ModuleKits.LoadOrEmpty(baseDir), catalogue), new MiningView(renderer, shaderDir, root));
+        art.Mining.SetFonts(fonts.Bold, fonts.Text, fonts.Small);
+        if (RunGalleries(args, window, renderer, uiRenderer, fonts, uiScale, art, baseDir, shaderDir, repoRoot) is int galleryResult)
+            return galleryResult;
+
+        if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(window, renderer, uiRenderer, uiScale, args))
+            return 0;
+
+        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
+    }
+
+    /// <summary>What the modes draw the ships, the scene and the rocks with.</summary>
+    private sealed record Art(ShipCatalogue Catalogue, List<GpuMesh> Starter, string StarterPath, WorldScene Scene, FitModels Fits, MiningView Mining);
+
+    /// <summary>The gallery, capture and bench modes: each renders what it was asked for and
+    /// gives the process's result. Null when none is asked for.</summary>
+    private static unsafe int? RunGalleries(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
+        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, Art art, string baseDir, string shaderDir, string? repoRoot)
+    {
+        string? Out(string flag) => ArgValue(args, flag);
+        string root = repoRoot ?? baseDir;
+        var (catalogue, starter, starterPath, scene, fitModels, mining) = art;
 
         if (Out("--charts-proof") is { } chartsOut)
             return ChartsProof.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, chartsOut);
@@ -244,6 +248,7 @@ public static partial class Program
         }
         if (Out("--detail-test") is { } detail)
         {
+            var (flake, scrap) = DebrisMeshes(renderer);
             ShipModel starterModel = ShipModel.For(starter);
             var visuals = new ShipVisuals();
             DetailCapture.Run(renderer, scene, mining, OfflineBodies, detail,
@@ -259,7 +264,8 @@ public static partial class Program
             Fleet: Out("--fleet-gallery"), Carriers: Out("--carrier-gallery"), Starters: Out("--starter-gallery"), Ships: Out("--ship-gallery"));
         if ((o.MakeSkin ?? o.Backdrops ?? o.Markings ?? o.Weapons ?? o.Tiers ?? o.ModuleArt ?? o.SkinPreview ?? o.Stations
             ?? o.Fleet ?? o.Carriers ?? o.Starters ?? o.Ships) is not null)
-            return RunModelGallery(args, renderer, uiRenderer, fonts, catalogue, fitModels, repoFits, starter, starterPath, scene, repoRoot, o);
+            return RunModelGallery(args, renderer, uiRenderer, fonts, catalogue, fitModels,
+                new FitModels(renderer, starter, starterPath, ModuleKits.LoadOrEmpty(root), catalogue), starter, starterPath, scene, repoRoot, o);
         return null;
     }
 
@@ -392,16 +398,22 @@ public static partial class Program
     /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
     /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>
     private static unsafe int RunGame(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
-        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, WatchSettings watch,
-        bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string shaderDir, string? repoRoot)
+        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, WatchSettings watch, Art art,
+        bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string? repoRoot)
     {
         var clock = Stopwatch.StartNew();
         var ui = new UiContext();
         var menu = new GameMenu();
         var hud = new Hud(fonts.Bold, fonts.Text, fonts.Small, fonts.Semibold);
-        var scene = new WorldScene(baseDir, repoRoot);
-        var mining = new MiningView(renderer, shaderDir, repoRoot ?? baseDir);
-        mining.SetFonts(fonts.Bold, fonts.Text, fonts.Small);
+        var (scene, mining) = (art.Scene, art.Mining);
+        var visuals = new ShipVisuals();
+        using var stageArt = new StageArt(renderer, uiRenderer, hull => art.Catalogue.ByName(ShipCatalogue.HullArt.GetValueOrDefault(hull, hull)) is { } ship
+            && art.Catalogue.ModelNow(renderer, ship) is { } model ? model : ShipModel.For(art.Starter))
+        {
+            PlanModels = fit => ShipModel.For(art.Fits.For(fit)),
+            Low = watch.Low,
+        };
+        var postcard = new LivePostcard();
         var crash = new CrashPrompt(CrashReports.DefaultFolder);
         using var audio = AudioDirector.Create(args.Contains("--mute", StringComparer.OrdinalIgnoreCase) || Headless.Active, repoRoot, baseDir);
         var perf = new PerfStats();
@@ -535,6 +547,15 @@ public static partial class Program
             token ?? "", inviteCode: invite, origin: ArgValue(args, "--origin"));
         Console.WriteLine($"Connecting to {address}");
 
+        // Live content: the catalog, art and plan a server runs on, fetched while the game runs.
+        string installDir = ArgValue(args, "--content-dir") ?? baseDir;
+        var live = new LiveContent(new LiveContentOptions
+        {
+            ContentUrl = ContentStore, PublicKey = CatalogBoot.KeyFrom(args), InstallDir = installDir,
+            CacheRoot = UserFolder.PathFor("content"), SimBuild = SimBuild.Id, Log = Console.WriteLine,
+        });
+        var liveArt = new LiveArt(live, InstallState.Load(installDir).Serial);
+
         // The bot modes: the scripted bot, with the pirate ladder, the QA explorer or the agent on top.
         var autoMine = new AutoMine();
         var assist = new FlightAssistPilot();
@@ -591,6 +612,8 @@ public static partial class Program
                 if (menu.Open) menu.Close();
                 else menu.Show();
             }
+            if (Edge(KeyBindings.Current.Primary(GameAction.NextTarget)))
+                online.Target = NextTarget(online);
 
             var input = menu.Open ? ShipInput.None : new ShipInput(Held(GameAction.Thrust),
                 (Held(GameAction.TurnRight) ? 1 : 0) - (Held(GameAction.TurnLeft) ? 1 : 0), Held(GameAction.Brake),
@@ -603,9 +626,15 @@ public static partial class Program
             else if (online.Flying)
                 input = assist.Apply(online, input);
             online.Update(frameSeconds, input);
+            Headless.MouseMuted = WindowFocus.MutesMouse(bot != null, bot?.Active ?? false, online.InSession);
             if (online.DisconnectReason is { } reason && !online.Connected)
             {
-                Console.WriteLine(PlainDisconnect(reason));
+                if (reason.Contains("catalog_required"))
+                    Console.WriteLine(CatalogRequiredText(reason));
+                var fetched = liveArt.FetchForLogin(reason);
+                fetched.Wait();
+                Console.WriteLine(reason.Contains("plan_required") ? FetchPlanForLogin(live, reason)
+                    : reason.Contains("catalog_required") ? LiveArt.ApplyLoginCatalog(fetched) : PlainDisconnect(reason));
                 qa?.WriteSummary(now);
                 return reason.Contains(PilotResetReason) ? Restart(args) : 1;
             }
@@ -621,14 +650,20 @@ public static partial class Program
             renderer.BeginFrame(camera.Frame(now));
             scene.Draw(renderer, in camera, online.Bodies, now);
             mining.DrawRocks(renderer, online, own.Position, viewWidth, now);
+            ShipModel ownModel = ShipModel.For(art.Fits.For(online.OwnFit));
+            stageArt.Flown = ownModel;
+            if (online.Flying && online.Welcome is { } welcome)
+                visuals.Draw(renderer, ownModel, welcome.YourShipId, own.Position, own.Heading * 2 * Math.PI / 65536, input.Turn,
+                    input.Thrust ? 1f : 0f, now, frameSeconds, markings: OwnMarkings(online, null));
             mining.DrawBeams(renderer, online, own, 1.0, now);
             scene.DrawEffects(renderer, now, false, online.Bodies);
             renderer.EndFrame();
+            postcard.Update(renderer, stageArt, scene, online.Bodies, online.DockedBody, true, art.Catalogue, art.Fits, uiScale);
+            stageArt.Flush();
 
             Frame(() =>
             {
-                if (online.Flying)
-                    hud.DrawFlight(ui, new HudFrame
+                if (online.Flying && hud.DrawFlight(ui, new HudFrame
                     {
                         Sector = system?.Name ?? "",
                         Stats = online.OwnFit.Defenses,
@@ -640,7 +675,8 @@ public static partial class Program
                         Rocks = mining.DrawnRocks(online),
                         Connection = online.Connected ? null : Loc.T("Connecting..."),
                         Speed = own.Velocity.Length,
-                    });
+                    }) == HudAction.NextTarget)
+                    online.Target = NextTarget(online);
                 if (menu.Open)
                     switch (menu.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, new GameMenuOffer(Online: true, Bot: bot != null, Server: address)))
                     {
