@@ -46,8 +46,8 @@ internal static class UiGallery
         // The home system and three named homes, then the first generated system of each remaining family.
         var stars = new List<StarSystem> { galaxy.Systems[0], galaxy.HomeNamed("ai", "Clockface")!, galaxy.HomeNamed("ai", "Coldstore")!, galaxy.HomeNamed("organic", "Tidepool")! };
         Func<StarSystem, bool>[] stPick = { s => s.Spectral.Letter == 'K', s => s.Spectral.Letter == 'M', s => s.Spectral.Letter == 'F',
-            s => s.Spectral.Letter is 'A' or 'B' or 'O', s => s.Star == StarClass.Quasar, s => s.Star == StarClass.NeutronStar,
-            s => s.Star == StarClass.BlackHole, s => s.Star == StarClass.WolfRayet };
+            s => s.Spectral.Letter is 'A' or 'B' or 'O', s => s.Star == StarClass.Supermassive, s => s.Star == StarClass.NeutronStar,
+            s => s.Star == StarClass.BlackHole, s => s.Star == StarClass.HotSupergiant };
         foreach (var pick in stPick)
         {
             var found = systems.FirstOrDefault(s => !s.HandBuilt && pick(s));
@@ -65,12 +65,12 @@ internal static class UiGallery
         worlds.Add((galaxy.HomeNamed("organic", "Tidepool")!, find(galaxy.HomeNamed("organic", "Tidepool")!, "Tidepool")));
         Func<StarSystem, SystemBody, bool>[] wPick =
         {
-            (_, b) => b.Sudarsky is SudarskyClass.IceGiant or SudarskyClass.WaterGiant,
-            (_, b) => b.Size == SizeClass.Medium && b.Class == PlanetClass.Terrestrial,
-            (_, b) => b.Class == PlanetClass.IceWorld,
-            (_, b) => b.Class == PlanetClass.NitrogenWorld,
+            (_, b) => b.Sudarsky is SudarskyClass.I or SudarskyClass.II,
+            (_, b) => b.Size == SizeClass.Terran && b.Class == PlanetClass.Rock,
+            (_, b) => b.Class == PlanetClass.Ice,
+            (_, b) => b.Class == PlanetClass.Frozen,
             (s, b) => b.Class == PlanetClass.Snowball && !s.HandBuilt,
-            (s, b) => b.Class == PlanetClass.WaterWorld && s.Faction == "Calcine" && b.Kind == BodyKind.Planet,
+            (s, b) => b.Class == PlanetClass.Ocean && s.Faction == "Calcine" && b.Kind == BodyKind.Planet,
         };
         foreach (var pick in wPick)
         {
@@ -803,7 +803,7 @@ internal static class UiGallery
         const long Now = 1_790_000_000;
         const long Cycle = 900L;
         long round = PortBars.RoundAt(Now);
-        var card = PortBars.Card(BarKind.Smoke, systemId: 3, portBody: 4, round);
+        var card = PortBars.Card(BarKind.Hush, systemId: 3, portBody: 4, round);
         return new()
         {
             SystemId = 3, BodyId = 4, Kind = BarKindCode.Smoke,
@@ -997,9 +997,9 @@ internal static class UiGallery
         var galaxy = PlanGalaxy.Build(GalaxyPlanner.Build(Seed, 10000, SolStamp.Of(universe), null), universe);
         var plan = galaxy.Plan;
         var anchors = ThroatBook.Anchors(plan);
-        var t3 = anchors.First(a => a.Kind == ThroatKind.Transit);
-        var cos = anchors.First(a => a.Kind == ThroatKind.Civilization);
-        var calm = anchors.First(a => a.Kind == ThroatKind.Natural);
+        var t3 = anchors.First(a => a.Kind == ThroatKind.Wandering);
+        var cos = anchors.First(a => a.Kind == ThroatKind.Outlet);
+        var calm = anchors.First(a => a.Kind == ThroatKind.Stable);
         // The exit: the first system 120 hops from the transit mouth with a danger tier of at least 4.
         var hops = plan.Bfs(new[] { (int)t3.System });
         uint hopUnscanned = (uint)Enumerable.Range(0, plan.Count).First(i =>
@@ -1009,16 +1009,16 @@ internal static class UiGallery
         {
             ("Unscanned mouth", t3.System, (ThroatReadingInfo?)null),
             ("Mouth scan, no skills (±30 min)", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
-                FromScan = true, Low = 2400, High = 6000, Danger = ThroatBook.Tier(plan, hopUnscanned), Kind = (byte)ThroatKind.Transit }),
+                FromScan = true, Low = 2400, High = 6000, Danger = ThroatBook.Tier(plan, hopUnscanned), Kind = (byte)ThroatKind.Wandering }),
             ("Wormhole Transit 3, not visited: the area", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
                 FromScan = true, Low = 3900, High = 4500, Danger = ThroatBook.Tier(plan, hopUnscanned),
                 AreaX = ax, AreaY = ay, AreaRadius = ar }),
             ("Probe reading: the exact system", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
                 ExitSystem = hopUnscanned, Low = 4200, High = 4200, Exact = true, Danger = ThroatBook.Tier(plan, hopUnscanned) }),
             ("Civilization outlet, scanned", cos.System, new ThroatReadingInfo { MouthSystem = cos.System,
-                FromScan = true, Low = 1200, High = 4800, Danger = 5, Kind = (byte)ThroatKind.Civilization }),
+                FromScan = true, Low = 1200, High = 4800, Danger = 5, Kind = (byte)ThroatKind.Outlet }),
             ("Naturally stable", calm.System, new ThroatReadingInfo { MouthSystem = calm.System,
-                FromScan = true, Danger = 4, Kind = (byte)ThroatKind.Natural, Exact = true }),
+                FromScan = true, Danger = 4, Kind = (byte)ThroatKind.Stable, Exact = true }),
         };
         var accent = MapPalette.Signal;
         var camera = new SkyConstants
