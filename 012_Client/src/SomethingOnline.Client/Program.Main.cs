@@ -100,7 +100,8 @@ public static partial class Program
     {
         bool headless = Headless.Active;
         bool agentWanted = AgentRunner.Wanted(args), qaWanted = QaPlan.Wanted(args), pirate = PirateGoalSource.Wanted(args);
-        bool bot = agentWanted || qaWanted || pirate || args.Contains("--bot", StringComparer.OrdinalIgnoreCase);
+        bool bot = agentWanted || qaWanted || pirate || args.Contains("--bot", StringComparer.OrdinalIgnoreCase)
+            || args.Contains("--bot-mode", StringComparer.OrdinalIgnoreCase);
         bool noFocus = WindowFocus.Wanted(args, bot);
         WindowArg? placed = WindowArg.Parse(ArgValue(args, "--window"));
         string baseDir = AppContext.BaseDirectory, shaderDir = Path.Combine(baseDir, "Shaders");
@@ -256,8 +257,21 @@ public static partial class Program
             return 0;
         }
 
-        if (args.Contains("--screenshot-test") || args.Contains("--handedness-test") || args.Contains("--bench"))
-            return RunOffline(args, renderer, scene, mining, starter);
+        if (args.Contains("--screenshot-test") || args.Contains("--handedness-test") || args.Contains("--bench") || args.Contains("--bench-ships"))
+            return RunOffline(args, renderer, art);
+        if (Out("--postcard-test") is { } postcardOut)
+        {
+            Body station = OfflineBodies.First(b => b.Kind == BodyKind.Station);
+            var (w, h) = Postcards.SizeFor(uiScale);
+            StageTarget surface = renderer.CreateStageTarget(w, h);
+            var postcardArt = new Postcards.ShotArt(ShipModel.For(starter), name => catalogue.ByName(name) is { } ship ? catalogue.ModelNow(renderer, ship) : null,
+                catalogue.All.Select(c => c.Name).ToList(), ship => scene.Stations.ModelNow(renderer, ship));
+            if (!Postcards.Render(renderer, scene, surface, new ShipVisuals(), scene.System, OfflineBodies, station, postcardArt, false, out string bought))
+                return 1;
+            PngWriter.WriteRgba(postcardOut, w, h, renderer.ReadStage(surface));
+            Console.WriteLine($"Postcard test: {bought}, in {postcardOut}");
+            return 0;
+        }
 
         var o = (MakeSkin: Out("--make-skin"), Backdrops: Out("--backdrops"), Markings: Out("--marking-gallery"), Weapons: Out("--weapon-gallery"),
             Tiers: Out("--tier-gallery"), ModuleArt: Out("--module-gallery"), SkinPreview: Out("--skin-preview"), Stations: Out("--station-gallery"),
@@ -272,11 +286,14 @@ public static partial class Program
     /// <summary>The checks that fly with no server: the starter thrusts and turns through Sol, and
     /// then <c>--screenshot-test</c> saves the frame, <c>--handedness-test</c> checks its running lights
     /// and its shape, and <c>--bench</c> writes the frame numbers.</summary>
-    private static int RunOffline(string[] args, Renderer renderer, WorldScene scene, MiningView mining, List<GpuMesh> starter)
+    private static int RunOffline(string[] args, Renderer renderer, Art art)
     {
         const double Dt = 1.0 / 30;
-        int frames = args.Contains("--bench") ? 600 : 60;
-        ShipModel model = ShipModel.For(starter);
+        var (catalogue, scene, mining) = (art.Catalogue, art.Scene, art.Mining);
+        ShipBench? crowd = args.Contains("--bench-ships")
+            ? new ShipBench(int.TryParse(ArgValue(args, "--bench-ships"), out int ships) ? ships : 200, 600) : null;
+        int frames = crowd != null ? int.MaxValue : args.Contains("--bench") ? 600 : 60;
+        ShipModel model = ShipModel.For(art.Starter);
         var visuals = new ShipVisuals();
         var perf = new PerfStats();
         var bench = new BenchPerf();
@@ -290,11 +307,23 @@ public static partial class Program
             Vec2 from = state.Position;
             state = FlightModel.Step(state, input, HullStats.Starter);
             mining.OfflineStep(from, ref state, input, HullStats.Starter, false);
-            var camera = new SpaceCamera(new Vector3((float)state.Position.X, 0f, (float)-state.Position.Y), 260, renderer.Width, renderer.Height);
+            double view = crowd?.ViewWidth(frame) ?? 260;
+            var camera = new SpaceCamera(new Vector3((float)state.Position.X, 0f, (float)-state.Position.Y), view, renderer.Width, renderer.Height);
             renderer.BeginFrame(camera.Frame(now));
             scene.Draw(renderer, in camera, OfflineBodies, now);
-            mining.DrawRocks(renderer, null, state.Position, 260, now);
+            mining.DrawRocks(renderer, null, state.Position, view, now);
             visuals.Draw(renderer, model, 1u, state.Position, state.Heading * 2 * Math.PI / 65536, input.Turn, input.Thrust, now, Dt);
+            var shipPath = Stopwatch.StartNew();
+            long allocated = GC.GetAllocatedBytesForCurrentThread();
+            for (int i = 0; crowd != null && i < crowd.Ships; i++)
+            {
+                // The crowd: a square of varied hulls about the flown ship, every one turning slowly.
+                int side = (int)Math.Ceiling(Math.Sqrt(crowd.Ships));
+                var at = state.Position + new Vec2((i % side - side / 2) * 120.0, (i / side - side / 2) * 120.0);
+                ShipModel hull = catalogue.All.Count > 0 && catalogue.Model(renderer, catalogue.All[i % catalogue.All.Count], renderer.Width / view, 2u + (uint)i) is { } m ? m : model;
+                visuals.Draw(renderer, hull, 2u + (uint)i, at, now * 0.1 + i, 0.1, false, now, Dt);
+            }
+            double shipMs = shipPath.Elapsed.TotalMilliseconds;
             scene.DrawEffects(renderer, now, false, OfflineBodies);
             renderer.EndFrame();
             perf.BeforePresent();
@@ -303,6 +332,13 @@ public static partial class Program
             renderer.Present();
             perf.AfterPresent(renderer);
             bench.Add(renderer, perf);
+            if (crowd == null)
+                continue;
+            crowd.TryStart(frame, catalogue);
+            if (crowd.Measuring)
+                crowd.Record(perf.LastCpuMs + perf.LastPresentWaitMs, perf.LastCpuMs, shipMs, GC.GetAllocatedBytesForCurrentThread() - allocated, renderer, crowd.Ships + 1);
+            if (crowd.Done)
+                return crowd.Report(renderer, catalogue, null);
         }
         if (ArgValue(args, "--screenshot-test") is { } shot)
         {
