@@ -185,7 +185,7 @@ public static partial class Program
         if (RunGalleries(args, window, renderer, uiRenderer, fonts, uiScale, art, baseDir, shaderDir, repoRoot) is int galleryResult)
             return galleryResult;
 
-        if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(window, renderer, uiRenderer, uiScale, args))
+        if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(renderer, uiRenderer, uiScale, args))
             return 0;
 
         return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
@@ -209,9 +209,9 @@ public static partial class Program
             return LooksGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, looks, Out("--only"), Out("--wear") ?? "");
         if (Out("--people-worlds-gallery") is { } people)
             return PeopleWorldsGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, scene, people, Out("--set") ?? "all");
-        if (Out("--tutorial-shots") is { } shots)
-            return TutorialScreen.Run(window, renderer, uiRenderer, new Hud(fonts.Bold, fonts.Text, fonts.Small, fonts.Semibold),
-                fonts.Bold, fonts.Text, fonts.Small, uiScale, starter, scene, Path.Combine(baseDir, "assets", "tutorial"), null, fit => ShipModel.For(fitModels.For(fit)));
+        if (Out("--tutorial-shots") != null)   // the tutorial reads the folder and the lesson from the command line
+            return TutorialScreen.Run(window, renderer, uiRenderer, new Hud(fonts.Bold, fonts.Text, fonts.Small, fonts.Semibold), fonts.Bold, fonts.Text,
+                fonts.Small, uiScale, starter, scene, Path.Combine(baseDir, "assets", "tutorial", "lessons"), null, fit => ShipModel.For(fitModels.For(fit)));
 
         Action<Renderer, WorldScene, string>? sceneRun =
             Out("--sky-gallery") != null ? SkyGallery.Run
@@ -357,7 +357,7 @@ public static partial class Program
 
     /// <summary>The launcher in the game's window: the game build and the content are checked,
     /// Update applies what was found, Play goes on into the game. False when the player quits.</summary>
-    private static unsafe bool Launcher(SDL_Window* window, Renderer renderer, UiRenderer uiRenderer, float uiScale, string[] args)
+    private static unsafe bool Launcher(Renderer renderer, UiRenderer uiRenderer, float uiScale, string[] args)
     {
         var fonts = LauncherScreen.CreateFonts(uiRenderer, uiScale);
         using var logo = LauncherScreen.Logo(uiRenderer, uiScale, 40f);
@@ -366,7 +366,8 @@ public static partial class Program
         var ui = new UiContext();
         var scan = LauncherTasks.Scan(Updater.BuiltInFeed, patcher);
         Task<PatchResult>? update = null;
-        string status = Loc.T("Checking for updates"), link = "";
+        string status = Loc.T("Checking for updates"), gameVersion = Updater.GameVersion(Updater.BuiltInFeed);
+        bool autoUpdated = false;
         float origin = 0f, end = 0f;
         int tab = 0;
         while (true)
@@ -395,8 +396,13 @@ public static partial class Program
             else if (content != null && update == null)
                 status = content.Message + " · " + game!.Message;
             bool updateWaiting = game is { UpdateAvailable: true } || content is { Outcome: ScanOutcome.UpdateAvailable };
-            var view = new LauncherView(status, link, busy ? 0.5 : 1.0, "", busy ? [status] : [], !busy && !updateWaiting, busy,
-                $"game {Updater.GameVersion(Updater.BuiltInFeed)} · content {content?.Installed?.Version ?? "-"}", [], "",
+            if (settings.AutoUpdate && updateWaiting && !busy && !autoUpdated && game != null && content != null)
+            {
+                autoUpdated = true;   // once: a failed update waits for the player's press
+                update = LauncherTasks.Update(patcher, game, content, args, said => status = said);
+            }
+            var view = new LauncherView(status, "", busy ? 0.5 : 1.0, "", busy ? [status] : [], !busy && !updateWaiting, busy,
+                $"game {gameVersion} · content {content?.Installed?.Version ?? "-"}", [], "",
                 content?.Manifest ?? new ContentManifest(), UpdateShown: updateWaiting, UpdateEnabled: !busy, AutoUpdate: settings.AutoUpdate);
 
             float mx, my;
