@@ -188,7 +188,7 @@ public static partial class Program
         if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(renderer, uiRenderer, uiScale, args))
             return 0;
 
-        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
+        return RunGame(args, renderer, uiRenderer, fonts, uiScale, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
     }
 
     /// <summary>What the modes draw the ships, the scene and the rocks with.</summary>
@@ -439,7 +439,7 @@ public static partial class Program
 
     /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
     /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>
-    private static unsafe int RunGame(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
+    private static unsafe int RunGame(string[] args, Renderer renderer, UiRenderer uiRenderer,
         (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, WatchSettings watch, Art art,
         bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string? repoRoot)
     {
