@@ -461,6 +461,8 @@ public static partial class Program
         var perf = new PerfStats();
         CrashReporting.Perf = () => perf.Summary(renderer);
         var limiter = new FrameLimiter(watch.FpsCap);
+        // A newer game build downloads while the game runs and goes in when the player quits.
+        Updater? updater = args.Contains("--no-update", StringComparer.OrdinalIgnoreCase) ? null : Updater.StartBackground(Updater.BuiltInFeed);
         var keyLatch = new bool[512];
         bool quit = false;
         GameClient? online = null;
@@ -734,6 +736,7 @@ public static partial class Program
             });
         }
         qa?.WriteSummary(clock.Elapsed.TotalSeconds);
+        updater?.ApplyAfterExitAndRestart();
         return 0;
     }
 
