@@ -34,31 +34,6 @@ internal static partial class FitStats
     internal static string ConcealmentText(Fit f) =>
         Stealth.GearPoints(f) > 0 ? Loc.F("{0:0} points against cargo scans", Stealth.GearPoints(f)) : Loc.T("none");
 
-    // The fit's hold on another ship: the drive dampener, the interdiction field that holds a
-    // jump charge, the EMP projector, and how much of a dampener's cut the fit shrugs off.
-    // Nothing when the fit carries none of them.
-    internal static (string Name, string Value, double Score, bool Bad)[]
-        HoldRows(Fit f)
-    {
-        var rows = new List<(string, string, double, bool)>();
-        var damp = f.Dampeners.Select(m => m.Module.Dampener!).OrderBy(d => d.TopSpeed).FirstOrDefault();
-        if (damp is not null) rows.Add(("Dampener", Loc.F(
-            "target's top speed {0:0}%, thrust {1:0}%, within {2:0} m",
-            damp.TopSpeed * 100, damp.Thrust * 100, damp.Range), damp.Range, false));
-        var field = f.Modules.Select(m => m.Module.Interdiction).FirstOrDefault(i => i is not null);
-        if (field is not null) rows.Add(("Interdiction", Loc.F(
-            "holds jump charges within {0:0} m for {1:0} s, {2:0} s to recharge; you are shown within {3:0} km",
-            field.Range, field.OnTicks / 30.0, field.CooldownTicks / 30.0, field.RevealRange / 1000),
-            field.Range, false));
-        var emp = f.EmpProjectors.Select(m => m.Module.Emp!).OrderByDescending(e => e.Strength).FirstOrDefault();
-        if (emp is not null) rows.Add(("EMP", Loc.F(
-            "strength {0:0} within {1:0} m, recharges in {2:0} s",
-            emp.Strength, emp.Range, emp.RechargeTicks / 30.0), emp.Strength, false));
-        if (f.DampenerResist > 0) rows.Add(("Drive hardening",
-            Loc.F("shrugs off {0:0}% of a dampener's cut", f.DampenerResist * 100), f.DampenerResist, false));
-        return rows.ToArray();
-    }
-
     // Calcine's module effects: the beam warm-up, the designator mark, the
     // formation bonus, the splitting missile and the shard screen. Nothing
     // when the fit carries none of them.
