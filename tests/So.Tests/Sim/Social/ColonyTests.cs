@@ -33,4 +33,35 @@ public class ColonyTests
         Assert.True(starved.UpkeepShort);
         Assert.Equal(start.Population, starved.Population);
     }
+    [Fact]
+    public void TerraformingIsStartedFromItsDeliveriesAndAdvancesStageByStage()
+    {
+        var rules = ColonyRules.Design;
+        var sol = GalaxyGenerator.Generate(1).Systems[0];
+        var body = sol.Bodies.First(b => Colony.Terraformable(Colony.Found(0, b, Guid.NewGuid(), 0, rules)) && ColonyRules.NaturalQuality(b, null) <= 0);
+        var bare = Colony.Found(0, body, Guid.NewGuid(), 0, rules);
+        Assert.Equal(TerraformStage.None, bare.Stage);
+        Assert.Equal(Colony.Refusal.NotHabitable, Colony.Settle(bare, 100, rules).refusal);
+        Assert.Equal(Colony.Refusal.MissingInputs, Colony.StartTerraform(bare, rules).refusal);
+
+        var stocked = bare;
+        foreach (var stage in new[] { TerraformStage.Seed, TerraformStage.Atmosphere, TerraformStage.Biosphere })
+        {
+            var spec = rules.StageOf(stage);
+            foreach (var (item, qty) in Colony.Upfront(spec)) stocked = Colony.Supply(stocked, item, qty);
+            foreach (var (item, qty) in Colony.StageInputs(stocked, spec, rules)) stocked = Colony.Supply(stocked, item, qty * 2);
+        }
+        var (started, refusal) = Colony.StartTerraform(stocked, rules);
+        Assert.Equal(Colony.Refusal.None, refusal);
+        Assert.Equal(TerraformStage.Seed, started.Stage);
+        Assert.Equal(Colony.Refusal.AlreadyStarted, Colony.StartTerraform(started, rules).refusal);
+
+        var days = Colony.StageLength(started, rules);
+        var on = Colony.Advance(started, (long)Math.Ceiling(days / rules.StepDays) + 1, rules, _ => 10).Next;
+        Assert.True(on.Stage > TerraformStage.Seed);
+        Assert.False(on.TerraformShort);
+
+        var garden = Colony.Found(0, sol.Bodies.First(b => b.Name == "Earth"), Guid.NewGuid(), 0, rules);
+        Assert.Equal(Colony.Refusal.NotTerraformable, Colony.StartTerraform(garden, rules).refusal);
+    }
 }
