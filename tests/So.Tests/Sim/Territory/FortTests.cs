@@ -193,4 +193,34 @@ public class FortTests
         Assert.Equal(TerritoryRefusal.WindowOpen, On(contested, new AddPlatform(A)));
         Assert.Equal(TerritoryRefusal.WindowOpen, On(contested, new DefenceFire(100)));
     }
+    [Fact]
+    public void BayModulesFitTheirSizeAndLookAndScaleTheLayersAndGuns()
+    {
+        string Mod(FortModuleKind kind, FortLook look = FortLook.Standard) => FortModules.Id(FortSize.Redoubt, kind, look);
+        FortPartRefusal Check(FortSize size, FortLook look, string item, bool adapter = false) =>
+            FortModules.Check(size, look, item, adapter, out _);
+
+        Assert.Equal(FortPartRefusal.None, Check(FortSize.Redoubt, FortLook.Standard, Mod(FortModuleKind.Shield)));
+        Assert.Equal(FortPartRefusal.WrongSize, Check(FortSize.Bastion, FortLook.Standard, Mod(FortModuleKind.Shield)));
+        Assert.Equal(FortPartRefusal.WrongSize, Check(FortSize.Redoubt, FortLook.Standard, Mod(FortModuleKind.Dock)));   // docks from a Bastion
+        Assert.Equal(FortPartRefusal.WrongPeople, Check(FortSize.Redoubt, FortLook.Grown, Mod(FortModuleKind.Gun)));
+        Assert.Equal(FortPartRefusal.WrongPeople, Check(FortSize.Redoubt, FortLook.Grown, "core:module/sensor_array_xl"));
+        Assert.Equal(FortPartRefusal.NeedsAdapter, Check(FortSize.Redoubt, FortLook.Standard, Mod(FortModuleKind.Gun, FortLook.Grown)));
+        Assert.Equal(FortPartRefusal.None, FortModules.Check(FortSize.Redoubt, FortLook.Standard, Mod(FortModuleKind.Gun, FortLook.Grown), true, out var adapted));
+        Assert.True(adapted);
+        Assert.Equal(FortPartRefusal.NotAPart, Check(FortSize.Redoubt, FortLook.Standard, StarForts.PartId(FortSize.Redoubt, "frame")));
+
+        var layers = StarForts.Make(FortSize.Redoubt, 1);
+        layers[2] = layers[2] with { Dps = 100 };
+        string[] fitted = [Mod(FortModuleKind.Shield), Mod(FortModuleKind.Shield), Mod(FortModuleKind.Armour), Mod(FortModuleKind.Gun)];
+        layers[1] = layers[1] with { Hp = 1e6 };
+        var refit = FortModules.Refit(layers, [], fitted);
+        Assert.Equal(6e6 * 1.3, refit[0].MaxHp, 3);
+        Assert.Equal(6e6 * 1.3, refit[0].Hp, 3);
+        Assert.Equal(6e6 * 1.1, refit[1].MaxHp, 3);
+        Assert.Equal(1e6 + 6e5, refit[1].Hp, 3);                                      // a hurt layer gains the added hull only
+        Assert.Equal(6e6, refit[2].MaxHp, 3);
+        Assert.Equal(125, refit[2].Dps, 9);
+        Assert.Equal(layers.Select(u => u.MaxHp), FortModules.Refit(refit, fitted, []).Select(u => Math.Round(u.MaxHp, 3)));
+    }
 }
