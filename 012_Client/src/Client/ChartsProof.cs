@@ -94,9 +94,9 @@ internal static class ChartsProof
                 var constants = camera.Frame(world);
                 constants.Star = default;
                 renderer.BeginFrame(in constants);
-                visuals.Draw(renderer, parent, 7, lhs, axis, 0, false, world);
-                if (t < 1.0) visuals.Draw(renderer, drone, 1001, probePos, axis, alive: true,
-                    time: world, markScale: scale);
+                visuals.Draw(renderer, parent, 7, lhs, axis, 0, false, world, 0);
+                if (t < 1.0) visuals.Draw(renderer, drone, 1001, probePos, axis, 0, true,
+                    world, 0, scale: scale);
                 renderer.BeginEffects();
                 if (t < 1.0) CombatEffects.ProbeGlow(renderer.Fx, probePos, world);
                 else CombatEffects.Swallowed(renderer.Fx,
@@ -131,10 +131,10 @@ internal static class ChartsProof
         var (system, field) = Galaxy.Launch.Systems.Take(600)
             .SelectMany(s => s.Fields.Select(f => (s, f)))
             .First(x => x.f.Kind == FieldKind.Nebula && x.f.Variant is { Authored: false, Shroud: ShroudForm.None }
-                && x.f.Variant.ShapeClass == NebulaShapeClass.Aurora);
+                && x.f.Variant.ShapeClass == NebulaShapeClass.Filament);
         // A storm field for the third cell.
         var storm = Galaxy.Launch.Systems.Take(600).SelectMany(s => s.Fields)
-            .FirstOrDefault(f => f.Kind == FieldKind.Storm);
+            .FirstOrDefault(f => f.Kind == FieldKind.IonStorm);
         var ui = new UiContext();
         int sourceRank(string id) => id == "survey.anomaly" ? 2 : 0;
         for (int frame = 0; frame < 2; frame++) // overlay in its own pass, as the live HUD paints it

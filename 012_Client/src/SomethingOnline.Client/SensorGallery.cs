@@ -40,8 +40,8 @@ internal static class SensorGallery
                 Contact(1, -1_500, 1_600, ContactMarks.Plain, ref plain),
                 Contact(2, 1_400, 1_700, ContactMarks.Plain with { Friendly = true, SizeClass = 1 }, ref plain),
                 Contact(3, 2_200, -600, ContactMarks.Plain with { Hostile = true, SizeClass = 2, Brightness = 1, Roles = ContactRoles.Miner, Threat = true }, ref plain),
-                Contact(4, -2_400, -1_200, ContactMarks.Plain with { SizeClass = 0, Brightness = -1, Roles = ContactRoles.Escort }, ref plain),
-                Contact(5, -600, -2_600, ContactMarks.Plain with { SizeClass = 3, Roles = ContactRoles.Miner | ContactRoles.Wreck }, ref plain),
+                Contact(4, -2_400, -1_200, ContactMarks.Plain with { SizeClass = 0, Brightness = -1, Roles = ContactRoles.Armed }, ref plain),
+                Contact(5, -600, -2_600, ContactMarks.Plain with { SizeClass = 3, Roles = ContactRoles.Miner | ContactRoles.Bays }, ref plain),
             };
             // Unknown rocks on three rings - tiers and families cycle, the outer ring reads nothing -
             // then three known ores near the centre.
@@ -50,27 +50,27 @@ internal static class SensorGallery
             for (int i = 0; i < 6; i++)
             {
                 double a = i * Math.PI / 3;
-                rocks.Add(Rock(600 * Math.Cos(a), 600 * Math.Sin(a), OreType.None, false, ref rid, (sbyte)(i % 3), -1));
-                rocks.Add(Rock(1_000 * Math.Cos(a + 0.4), 1_000 * Math.Sin(a + 0.4), OreType.None, false, ref rid, (sbyte)(i % 3), (sbyte)(i % 4)));
-                rocks.Add(Rock(1_300 * Math.Cos(a + 0.8), 1_300 * Math.Sin(a + 0.8), OreType.None, false, ref rid));
+                rocks.Add(Rock(600 * Math.Cos(a), 600 * Math.Sin(a), default, false, ref rid, (sbyte)(i % 3), -1));
+                rocks.Add(Rock(1_000 * Math.Cos(a + 0.4), 1_000 * Math.Sin(a + 0.4), default, false, ref rid, (sbyte)(i % 3), (sbyte)(i % 4)));
+                rocks.Add(Rock(1_300 * Math.Cos(a + 0.8), 1_300 * Math.Sin(a + 0.8), default, false, ref rid));
             }
-            rocks.Add(Rock(300, 200, OreType.Gold, true, ref rid));
+            rocks.Add(Rock(300, 200, OreType.PhosphateRock, true, ref rid));
             rocks.Add(Rock(-350, 250, OreType.Titanium, true, ref rid));
-            rocks.Add(Rock(200, -380, OreType.Diamond, true, ref rid));
+            rocks.Add(Rock(200, -380, OreType.SingingQuartz, true, ref rid));
 
             var frame = new HudFrame
             {
                 Sector = "Barnard's Star", Security = 0.4, LawSpace = false, Credits = 12_400,
                 ShipName = "Mara Voss  ·  Kestrel", Fuel = 0.8, FuelText = "4 J",
                 Contacts = contacts, Combat = true, Rocks = rocks,
-                Band = SensorBand.OreRare, Zoom = zoom, ViewWidth = 2_000, DetectionRange = 6_000,
+                Band = SensorBand.P4, Zoom = zoom, ViewWidth = 2_000, DetectionRange = 6_000,
                 Filters = filters, FilterOptions = new[]
                 {
-                    (Loc.Name("Copper"), new SensorFilter(FilterChannel.Material, 2)),
-                    (Loc.F("{0} family", Loc.T("Circuit")), new SensorFilter(FilterChannel.MaterialFamily, 1)),
+                    (Loc.Name("Copper"), new SensorFilter(FilterChannel.Ore, 2)),
+                    (Loc.F("{0} family", Loc.T("Circuit")), new SensorFilter(FilterChannel.Family, 1)),
                     (Loc.F("M{0} rocks", (byte)1), new SensorFilter(FilterChannel.Tier, 1)),
-                    (Loc.T("Heavy hulls"), new SensorFilter(FilterChannel.ShipSizeClass, 2)),
-                    (Loc.T("Wrecks"), new SensorFilter(FilterChannel.ShipPresence, 0)),
+                    (Loc.T("Heavy hulls"), new SensorFilter(FilterChannel.HullClass, 2)),
+                    (Loc.T("Wrecks"), new SensorFilter(FilterChannel.Wrecks, 0)),
                 },
             };
 
@@ -105,7 +105,7 @@ internal static class SensorGallery
     private static AsteroidView Rock(double x, double y, OreType ore, bool known, ref uint nextId,
         sbyte tier = -1, sbyte family = -1)
     {
-        return new AsteroidView(nextId++, new Vec2(x, y), 20, known ? ore : OreType.None, 60, 100, known, false,
+        return new AsteroidView(nextId++, new Vec2(x, y), 20, known ? ore : default, 60, 100, known, false,
             known ? (sbyte)-1 : tier, known ? (sbyte)-1 : family, 0);
     }
 }

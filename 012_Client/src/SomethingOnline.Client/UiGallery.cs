@@ -46,8 +46,8 @@ internal static class UiGallery
         // The home system and three named homes, then the first generated system of each remaining family.
         var stars = new List<StarSystem> { galaxy.Systems[0], galaxy.HomeNamed("ai", "Clockface")!, galaxy.HomeNamed("ai", "Coldstore")!, galaxy.HomeNamed("organic", "Tidepool")! };
         Func<StarSystem, bool>[] stPick = { s => s.Spectral.Letter == 'K', s => s.Spectral.Letter == 'M', s => s.Spectral.Letter == 'F',
-            s => s.Spectral.Letter is 'A' or 'B' or 'O', s => s.Star == StarClass.Quasar, s => s.Star == StarClass.NeutronStar,
-            s => s.Star == StarClass.BlackHole, s => s.Star == StarClass.WolfRayet };
+            s => s.Spectral.Letter is 'A' or 'B' or 'O', s => s.Star == StarClass.Supermassive, s => s.Star == StarClass.NeutronStar,
+            s => s.Star == StarClass.BlackHole, s => s.Star == StarClass.HotSupergiant };
         foreach (var pick in stPick)
         {
             var found = systems.FirstOrDefault(s => !s.HandBuilt && pick(s));
@@ -65,12 +65,12 @@ internal static class UiGallery
         worlds.Add((galaxy.HomeNamed("organic", "Tidepool")!, find(galaxy.HomeNamed("organic", "Tidepool")!, "Tidepool")));
         Func<StarSystem, SystemBody, bool>[] wPick =
         {
-            (_, b) => b.Sudarsky is SudarskyClass.IceGiant or SudarskyClass.WaterGiant,
-            (_, b) => b.Size == SizeClass.Medium && b.Class == PlanetClass.Terrestrial,
-            (_, b) => b.Class == PlanetClass.IceWorld,
-            (_, b) => b.Class == PlanetClass.NitrogenWorld,
+            (_, b) => b.Sudarsky is SudarskyClass.I or SudarskyClass.II,
+            (_, b) => b.Size == SizeClass.Terran && b.Class == PlanetClass.Rock,
+            (_, b) => b.Class == PlanetClass.Ice,
+            (_, b) => b.Class == PlanetClass.Frozen,
             (s, b) => b.Class == PlanetClass.Snowball && !s.HandBuilt,
-            (s, b) => b.Class == PlanetClass.WaterWorld && s.Faction == "Calcine" && b.Kind == BodyKind.Planet,
+            (s, b) => b.Class == PlanetClass.Ocean && s.Faction == "Calcine" && b.Kind == BodyKind.Planet,
         };
         foreach (var pick in wPick)
         {
@@ -288,16 +288,16 @@ internal static class UiGallery
 
         var notices = new So.ClientCore.NoticeStack();
         notices.Recap(So.ClientCore.NoticeLevel.Urgent, Loc.F("While you were away: {0} deliveries ({1:0.#} t), {2} ship lost, {3} reports", 6, 84.5d, 1, 9),
-            new[] { Loc.F("{0} delivered {1:0.#} t of {2} in {3}", "Kite", 14d, Loc.Name("Iron"), "Sol"), Loc.F("{0} was destroyed in {1} by {2}", "Moth", "Barnard's Star", "Red Saint") });
-        notices.Post(So.ClientCore.NoticeLevel.Note, Loc.F("Your goods in custody at {0} go to a recovery auction in {1}{2}.", "Earth", Loc.F("{0} days", 3), ""), endsAt: 1,
+            new[] { Loc.F("{0} delivered {1:0.#} t of {2} in {3}", "Kite", 14d, Loc.Name("Iron"), "Sol"), Loc.F("{0} was destroyed in {1} by {2}", "Moth", "Barnard's Star", "Red Saint") }, resumeAll: false, now: 0);
+        notices.Post(So.ClientCore.NoticeLevel.Note, Loc.F("Your goods in custody at {0} go to a recovery auction in {1}{2}.", "Earth", Loc.F("{0} days", 3), ""), now: 1,
             subject: So.ClientCore.NoticeSubject.Custody, subjectId: 0u);
         foreach (var (who, ends) in new[] { ("Kite", 2.0), ("Wren", 3.0), ("Heron", 4.0) })
-            notices.Post(So.ClientCore.NoticeLevel.Info, Loc.F("{0} delivered {1:0.#} t of {2} in {3}", who, 12d, Loc.Name("Iron"), "Sol"), endsAt: ends,
-                subject: So.ClientCore.NoticeSubject.Trader, subjectId: 0u, aggregated: true);
+            notices.Post(So.ClientCore.NoticeLevel.Info, Loc.F("{0} delivered {1:0.#} t of {2} in {3}", who, 12d, Loc.Name("Iron"), "Sol"), now: ends,
+                subject: So.ClientCore.NoticeSubject.Trader, subjectId: 0u, completion: true);
         // One fleet fight, two ships: both incidents share a key, so they fold into one card.
-        notices.Incident("fleet-fight:7", "away", So.ClientCore.NoticeLevel.Note, Fight, Loc.F("{0} was attacked in {1} and got away ({2:P0} hull)", "Kite", "Wolf 359", 0.4), endsAt: 5, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
-        notices.Incident("fleet-fight:7", "lost", So.ClientCore.NoticeLevel.Urgent, Fight, Loc.F("{0} was destroyed in {1} by {2}", "Wren", "Wolf 359", "Red Saint"), endsAt: 6, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
-        notices.Post(So.ClientCore.NoticeLevel.Urgent, Loc.F("You are Wanted by the {0} for {2}. Police will pursue you; a bounty of {1:N0} Cr is on you.", Loc.Name("Sol Union"), 4200, So.ClientCore.GameClient.DurationWords(1800L)), endsAt: 7, subject: So.ClientCore.NoticeSubject.Sentence, subjectId: 0u);
+        notices.Incident("fleet-fight:7", "away", So.ClientCore.NoticeLevel.Note, Fight, Loc.F("{0} was attacked in {1} and got away ({2:P0} hull)", "Kite", "Wolf 359", 0.4), now: 5, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
+        notices.Incident("fleet-fight:7", "lost", So.ClientCore.NoticeLevel.Urgent, Fight, Loc.F("{0} was destroyed in {1} by {2}", "Wren", "Wolf 359", "Red Saint"), now: 6, subject: So.ClientCore.NoticeSubject.Incident, subjectId: 0u);
+        notices.Post(So.ClientCore.NoticeLevel.Urgent, Loc.F("You are Wanted by the {0} for {2}. Police will pursue you; a bounty of {1:N0} Cr is on you.", Loc.Name("Sol Union"), 4200, So.ClientCore.GameClient.DurationWords(1800L)), now: 7, subject: So.ClientCore.NoticeSubject.Sentence, subjectId: 0u);
         var stack = new NoticeStackView { T = tr };
         stack.Toggle(notices, now: 8.0);
         var tips = new So.ClientCore.TipBook();
@@ -309,7 +309,7 @@ internal static class UiGallery
             Sector = "Wolf 359", Security = 0.4, LawSpace = false,
             Credits = 48210, ShipName = "Mara Voss  ·  Kestrel", Fuel = 0.6, FuelText = "3 J",
             Contacts = [new HudContact(7, "Kestrel Dawn", new Vec2(400d, 300d), new Vec2(0d, 1d),
-                new CombatView(0xFF, 0xC8, 0xFF, 0, 0))],
+                new CombatView(0xFF, 0xC8, 0xFF, 0, 0), false)],
             Target = 7, NeutralWarningFor = 7, Combat = true,
             Objective = Loc.F("Deliver {0:0.#} t of {1} to {2}", 12d, Loc.Name("Iron"), "Earth"),
             Goal = SkillsPanel.GoalLine(skills, ("mining.auto_mine", 1), tr),
@@ -347,9 +347,9 @@ internal static class UiGallery
         var rock = new AsteroidView(16_777_300, new Vec2(160, 90), 22, OreType.Platinum, 640, 1100, true, true, -1, -1, 0x74);
         // The card lines come from the same helper the game draws them with.
         var lines = So.ClientCore.BlastHud.CardLines(rock, 2, ModuleSize.S, 577).Select(l => (l.Text, Client.Mining.BlastReadouts.Tone(l.Tone))).ToList();
-        var warnings = new So.ClientCore.BlastWarnings(Selected: "Halden Mire", AutoNearest: null, OwnerFaction: "Kite", RangeMinutes: 84);
-        var banner = BlastBanner.Build(Loc.F("BLAST MODE  ·  {0}", Loc.Name("Ore-buster Slugs")), re: false, w: warnings, opsLethal: true, overRange: true,
-            pulsing: true, target: null);
+        var warnings = new So.ClientCore.BlastWarnings(InLine: "Halden Mire", FriendlyInRange: null, NearName: "Kite", NearMetres: 84);
+        var banner = BlastBanner.Build(Loc.F("BLAST MODE  ·  {0}", Loc.Name("Ore-buster Slugs")), ring: false, w: warnings, holding: true, ordinaryRockets: true,
+            law: true, hit: null);
         var fs = new HudFrame
         {
             Sector = "Sol", Security = 1.0, LawSpace = true,
@@ -599,7 +599,7 @@ internal static class UiGallery
                 PilotPortraits.Draw(ui.Draw, "", new ProfileLook(Frame: frameStyle.Id, Background: "bg.deep_navy"), new UiRect(x + 6, hy + (48 - body.LineHeight) / 2, body.LineHeight, body.LineHeight), 2f, 1f);
                 hy += 58;
             }
-            panel.Draw(ui, title, body, small, rows, "", ProfileLook.Own(skins), fill: true);
+            panel.Draw(ui, title, body, small, rows, "", ProfileLook.Own(skins));
             uiRenderer.Render(ui.Draw, w, h);
         }
         return Finish(renderer, outPath, null, false);
@@ -634,7 +634,7 @@ internal static class UiGallery
             if (hangar.Begin(ui, title, body, small, "Ceres"))
             {
                 if (looks)
-                    hangar.Looks.Draw(ui, title, body, small, lkRows, "", default, fill: true, area: hangar.Area);
+                    hangar.Looks.Draw(ui, title, body, small, lkRows, "", default, area: hangar.Area);
                 else
                     hangar.Fit.Draw(ui, title, body, small, Fit.Starter, "Ceres", "", Theme.TextDim, stock, area: hangar.Area);
                 hangar.End(ui);
@@ -803,7 +803,7 @@ internal static class UiGallery
         const long Now = 1_790_000_000;
         const long Cycle = 900L;
         long round = PortBars.RoundAt(Now);
-        var card = PortBars.Card(BarKind.Smoke, systemId: 3, portBody: 4, round);
+        var card = PortBars.Card(BarKind.Hush, systemId: 3, portBody: 4, round);
         return new()
         {
             SystemId = 3, BodyId = 4, Kind = BarKindCode.Smoke,
@@ -997,9 +997,9 @@ internal static class UiGallery
         var galaxy = PlanGalaxy.Build(GalaxyPlanner.Build(Seed, 10000, SolStamp.Of(universe), null), universe);
         var plan = galaxy.Plan;
         var anchors = ThroatBook.Anchors(plan);
-        var t3 = anchors.First(a => a.Kind == ThroatKind.Transit);
-        var cos = anchors.First(a => a.Kind == ThroatKind.Civilization);
-        var calm = anchors.First(a => a.Kind == ThroatKind.Natural);
+        var t3 = anchors.First(a => a.Kind == ThroatKind.Wandering);
+        var cos = anchors.First(a => a.Kind == ThroatKind.Outlet);
+        var calm = anchors.First(a => a.Kind == ThroatKind.Stable);
         // The exit: the first system 120 hops from the transit mouth with a danger tier of at least 4.
         var hops = plan.Bfs(new[] { (int)t3.System });
         uint hopUnscanned = (uint)Enumerable.Range(0, plan.Count).First(i =>
@@ -1009,16 +1009,16 @@ internal static class UiGallery
         {
             ("Unscanned mouth", t3.System, (ThroatReadingInfo?)null),
             ("Mouth scan, no skills (±30 min)", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
-                FromScan = true, Low = 2400, High = 6000, Danger = ThroatBook.Tier(plan, hopUnscanned), Kind = (byte)ThroatKind.Transit }),
+                FromScan = true, Low = 2400, High = 6000, Danger = ThroatBook.Tier(plan, hopUnscanned), Kind = (byte)ThroatKind.Wandering }),
             ("Wormhole Transit 3, not visited: the area", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
                 FromScan = true, Low = 3900, High = 4500, Danger = ThroatBook.Tier(plan, hopUnscanned),
                 AreaX = ax, AreaY = ay, AreaRadius = ar }),
             ("Probe reading: the exact system", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
                 ExitSystem = hopUnscanned, Low = 4200, High = 4200, Exact = true, Danger = ThroatBook.Tier(plan, hopUnscanned) }),
             ("Civilization outlet, scanned", cos.System, new ThroatReadingInfo { MouthSystem = cos.System,
-                FromScan = true, Low = 1200, High = 4800, Danger = 5, Kind = (byte)ThroatKind.Civilization }),
+                FromScan = true, Low = 1200, High = 4800, Danger = 5, Kind = (byte)ThroatKind.Outlet }),
             ("Naturally stable", calm.System, new ThroatReadingInfo { MouthSystem = calm.System,
-                FromScan = true, Danger = 4, Kind = (byte)ThroatKind.Natural, Exact = true }),
+                FromScan = true, Danger = 4, Kind = (byte)ThroatKind.Stable, Exact = true }),
         };
         var accent = MapPalette.Signal;
         var camera = new SkyConstants

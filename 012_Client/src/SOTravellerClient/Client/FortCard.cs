@@ -104,7 +104,7 @@ sealed partial class FortCard
     (int slot, string[] fitted, int pick) Picks(FortInfo f)
     {
         var fitted = f.HoldParts.Where(i =>
-            FortModules.TryModule(i, out var size, out _, out _) && size == f.Size).ToArray();
+            FortModules.TryModule(i, out var size, out _, out _) && size == (FortSize)f.Size).ToArray();
         return (f.Slots == 0 ? 0 : _slotPick.GetValueOrDefault(f.FortId) % f.Slots,
             fitted, fitted.Length == 0 ? 0 : _modulePick.GetValueOrDefault(f.FortId) % fitted.Length);
     }
@@ -139,8 +139,8 @@ sealed partial class FortCard
     static string FunctionWord(string item) => FortModules.FunctionOf(item) switch
     {
         FortFunction.Refinery => Loc.T("refinery"),
-        FortFunction.FuelDepot => Loc.T("fuel depot"),
-        FortFunction.Launcher => Loc.T("launch rail"),
+        FortFunction.Depot => Loc.T("fuel depot"),
+        FortFunction.Rail => Loc.T("launch rail"),
         _ => "",
     };
 
@@ -172,7 +172,7 @@ sealed partial class FortCard
     /// <summary>Draws the card for a body's fort, or the placing rows when there is none, and
     /// returns the action the player picked, if any.</summary>
     public FortAct? Draw(UiContext ui, UiFont small, UiRect area, FortInfo? fort, uint bodyId, uint gateId,
-        bool mayPlace, SkillSet skills, long credits, long fund, FortSize cap = FortSize.Great)
+        bool mayPlace, SkillSet skills, long credits, long fund, FortSize cap = FortSize.Citadel)
     {
         float s = ui.Scale;
         ui.Draw.Rect(new UiRect(area.X, area.Y, area.W, MathF.Max(1f, s)), Theme.PanelEdge);
@@ -272,6 +272,31 @@ sealed partial class FortCard
         return act;
     }
 
+    /// <summary>The placing rows for a body with no fort: one button per size this place and the cap allow,
+    /// each open when the skills are held and the purse (credits, or the fund when chosen) covers it.</summary>
+    FortAct? DrawNone(UiContext ui, UiFont small, UiRect area, uint bodyId, uint gateId, SkillSet skills, long credits, long fund,
+        Action<string, uint> line, Func<string, string, bool, float, bool> btn, FortSize cap)
+    {
+        line(gateId == 0 ? Loc.T("No fort here. Place a site, then bring its parts and a builder to raise it.")
+            : Loc.T("No fort at this gate. Place a site, then bring its parts and a builder to raise it."), Theme.TextDim);
+        var sizes = StarForts.Sizes.Where(d => Fits(d, gateId, cap)).ToArray();
+        if (sizes.FirstOrDefault(d => StarForts.Missing(d.Size, skills) is not null) is { } first
+            && StarForts.Missing(first.Size, skills) is var (skill, rank))
+            line(Loc.F("A {0} needs {1} {2}", Loc.T(first.Name), skill, rank), Theme.Warning);
+        if (fund > 0 && btn("fund", _fromFund ? Loc.T("From the fund") : Loc.T("From your credits"), true, 150f))
+            _fromFund = !_fromFund;
+        long purse = _fromFund ? fund : credits;
+        FortAct? act = null;
+        foreach (var d in sizes)
+        {
+            bool can = StarForts.Missing(d.Size, skills) is null && purse >= d.Credits;
+            if (btn($"place-{d.Letter}", Loc.F("{0} ({1:N0} cr)", Loc.T(d.Name), d.Credits), can, 200f))
+                act = new(FortCommandCode.Place, Loc.F("Place a {0} site", Loc.T(d.Name)), 0, bodyId, gateId,
+                    (FortSizeCode)d.Size, FromFund: _fromFund);
+        }
+        return act;
+    }
+
     static bool Fits(FortSizeDef d, uint gateId, FortSize cap) => (gateId == 0 || d.AtGate) && d.Size <= cap;
 
     /// <summary>The owner's buttons for a standing fort: repair, module fitting, the launch rail
@@ -298,7 +323,7 @@ sealed partial class FortCard
         if (fitted.Length == 0 && slotted.Length > 0
             && act("clear", Loc.T("Destroy this module"), true, 170f))
                 a = new FortAct(FortCommandCode.FitModule, Loc.F("Destroy {0}", GameClient.ItemName(slotted)), f.FortId, Slot: slot);
-        if (FortModules.FunctionOf(f.Function) == FortFunction.Launcher && f.GateId == 0
+        if (FortModules.FunctionOf(f.Function) == FortFunction.Rail && f.GateId == 0
             && act("rail", f.RailOn ? Loc.T("Rail: on") : Loc.T("Rail: off"), true, 90f))
                 a = new FortAct(FortCommandCode.SetRail, f.RailOn ? Loc.T("Stop the launch rail") : Loc.T("Start the launch rail"),
                     f.FortId, On: !f.RailOn);

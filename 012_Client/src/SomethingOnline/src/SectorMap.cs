@@ -310,12 +310,12 @@ public sealed class SectorMap
                     if (index >= 0)
                     {
                         var orbit = system.Orbits.Orbits[index];
-                        if (orbit.Mode == OrbitMode.Free)
+                        if (orbit.Mode == OrbitMode.Attached)
                         {
                             continue;
                         }
 
-                        if (orbit.Mode != OrbitMode.None)
+                        if (orbit.Mode != OrbitMode.Fixed)
                         {
                             var origin = orbit.Parent != 0
                                 ? f.Bodies.FirstOrDefault(x => x.Id == orbit.Parent).Position
@@ -680,7 +680,7 @@ public sealed class SectorMap
             var strange = StrangeKinds.Of(system);
             if (strange != StrangeKind.None)
             {
-                if (system.Star == StarClass.Void)
+                if (system.Star == StarClass.Starless)
                 {
                     d.DashedRing(starAt, 14 * s, 1.2f * s, 4 * s, 5 * s, Fade(Theme.Rgba(150, 160, 190), 0.7f), 0);
                 }
@@ -964,13 +964,13 @@ public sealed class SectorMap
             position = picked.Position;
             var colour = BodyColour(picked);
             portrait = (at, radius) => Sphere(d, at, radius, colour, a);
-            lines.Add(picked.ProtectedRadius > 0
+            lines.Add(picked.KeepOut > 0
                 ? Loc.T("Protected space  ·  weapons offline")
                 : Loc.T("Open space"));
             lines.Add(picked.Landing switch
             {
                 LandingClass.Scenic => Loc.T("Scenic world: survey and sampling from orbit, no port"),
-                LandingClass.OrbitOnly => picked.Kind != BodyKind.Station
+                LandingClass.NoLanding => picked.Kind != BodyKind.Station
                     ? Loc.T("No landing: orbit only (scan, sample, skim)")
                     : Loc.T("Restricted: no docking"),
                 _ => Loc.T("Port: trade, ship, jobs, services"),
@@ -1288,7 +1288,7 @@ public sealed class SectorMap
                     continue;
                 }
 
-                var subject = ScienceCatalog.Default.BySource(source);
+                var subject = ScienceCatalog.Default.Subjects.FirstOrDefault(s => s.Source == source);
                 if (subject is null)
                 {
                     continue;
@@ -1423,7 +1423,7 @@ public sealed class SectorMap
             var reach = charted && charting ? long.MaxValue / 4 : horizon;
             switch (z.Kind)
             {
-                case FieldKind.Storm:
+                case FieldKind.IonStorm:
                 {
                     (var start, var end, var axis) = z.Forecast(now);
                     if (now < start && start - now > reach)
@@ -1451,7 +1451,7 @@ public sealed class SectorMap
                     Callout(d, small, P(tail), text, a, s);
                     continue;
                 }
-                case FieldKind.Shell:
+                case FieldKind.Blastwall:
                 {
                     if (z.ShellRadius(now) is { } shell)
                     {
@@ -1461,7 +1461,7 @@ public sealed class SectorMap
                     Callout(d, small, P(z.Centre), Name(z.Phenomenon), a, s);
                     continue;
                 }
-                case FieldKind.Comet:
+                case FieldKind.CometTail:
                 {
                     var head = z.HeadAt(now);
                     var outward = head * (1 / Math.Max(1, head.Length));
@@ -1483,7 +1483,7 @@ public sealed class SectorMap
                     Callout(d, small, P(head), Name(z.Phenomenon), a, s);
                     continue;
                 }
-                case FieldKind.Jet:
+                case FieldKind.Seam:
                 {
                     d.Line(P(z.Centre - z.Axis * z.Length), P(z.Centre + z.Axis * z.Length), 2 * s,
                         DrawList.WithAlpha(Theme.Rgba(255, 140, 255), 0.85f * a));
@@ -1561,7 +1561,7 @@ public sealed class SectorMap
                     Callout(d, small, P(z.Centre + new Vec2(z.Radius * 0.7, 0)), text, a, s);
                     continue;
                 }
-                case FieldKind.Torus:
+                case FieldKind.RadiationBelt:
                 {
                     var host = online.Bodies.FirstOrDefault(b => b.Id == z.Body);
                     var at = host.Id == z.Body && host.Id != 0 ? host.Position : z.Centre;
@@ -1570,7 +1570,7 @@ public sealed class SectorMap
                     Callout(d, small, P(at + new Vec2(z.Radius + z.HalfWidth, 0)), Name(z.Phenomenon), a, s);
                     continue;
                 }
-                case FieldKind.Bridge:
+                case FieldKind.Tube:
                 {
                     var first = online.Bodies.FirstOrDefault(b => b.Id == z.Body);
                     var second = online.Bodies.FirstOrDefault(b => b.Id == z.Body2);
@@ -1583,7 +1583,7 @@ public sealed class SectorMap
                     Callout(d, small, P((second.Position + first.Position) * 0.5), Name(z.Phenomenon), a, s);
                     continue;
                 }
-                case FieldKind.Lance:
+                case FieldKind.Spear:
                 {
                     var firing = z.ScheduleAt(now) == 2;
                     foreach (var sign in new[] { 1.0, -1.0 })
@@ -1627,7 +1627,7 @@ public sealed class SectorMap
                     Callout(d, small, P(z.Centre + new Vec2(z.Radius, 0)), text, a, s);
                     continue;
                 }
-                case FieldKind.Shade:
+                case FieldKind.Ribs:
                 {
                     for (var i = 0; i < z.Count; i++)
                     {
@@ -1764,7 +1764,7 @@ public sealed class SectorMap
 
             title = nv.Shroud switch
             {
-                ShroudForm.Shrouded => Loc.F("SHROUDED · {0} gas everywhere", Loc.T(NebulaFamilies.Name(nv.Family))),
+                ShroudForm.Full => Loc.F("SHROUDED · {0} gas everywhere", Loc.T(NebulaFamilies.Name(nv.Family))),
                 ShroudForm.Bank => Loc.F("{0} bank", Loc.T(NebulaFamilies.Name(nv.Family))),
                 ShroudForm.Core => Loc.F("dense core · {0}", Loc.T(NebulaFamilies.Name(nv.Family))),
                 _ => name,

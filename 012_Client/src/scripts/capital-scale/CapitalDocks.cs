@@ -58,11 +58,11 @@ internal sealed class CapitalDocks
     // muster, less those residents, supplies the freighter berths.
     public static (string[] Bays, string[] Freighters, string[] Arms) HullsOf(string origin)
     {
-        var residents = Muster.ForOrigin(origin, NpcRole.CargoTrader, 1)
-            .Concat(Muster.ForOrigin(origin, NpcRole.Mercenary, 1))
+        var residents = Muster.Query(origin, NpcRole.Trader, 1).Select(e => e.Model)
+            .Concat(Muster.Query(origin, NpcRole.Guard, 1).Select(e => e.Model))
             .Distinct().ToArray();
-        var freighters = Muster.ForOrigin(origin, NpcRole.CargoTrader, 6)
-            .Concat(Muster.ForOrigin(origin, NpcRole.Mercenary, 6))
+        var freighters = Muster.Query(origin, NpcRole.Trader, 6).Select(e => e.Model)
+            .Concat(Muster.Query(origin, NpcRole.Guard, 6).Select(e => e.Model))
             .Distinct().Except(residents).ToArray();
         return (residents, freighters.Length > 0 ? freighters : residents, residents);
     }
@@ -219,8 +219,8 @@ internal sealed class CapitalDocks
 
             if (PoseAt(in lane, now, reach) is not { } pose) continue;
             visuals.Draw(renderer, model, variant, new(pose.At.X, -pose.At.Z), pose.Heading, 0,
-                pose.Thrust, now, frameTime, atStation: pose.Phase == DockPhase.Berthed,
-                height: pose.At.Y, orientation: Matrix4x4.CreateRotationX(sign * pose.Lean));
+                pose.Thrust, now, frameTime, still: pose.Phase == DockPhase.Berthed,
+                lift: pose.At.Y, lean: Matrix4x4.CreateRotationX(sign * pose.Lean));
         }
     }
 

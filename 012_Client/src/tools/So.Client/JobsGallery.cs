@@ -47,7 +47,7 @@ internal static class JobsGallery
 
         string SystemName(uint system) => online.SystemName(system);
         uint BodyOf(uint system)
-            => g.Find(system)?.Bodies.FirstOrDefault(b => b.Kind is BodyKind.Planet or BodyKind.DwarfPlanet)?.Id ?? 1u;
+            => g.Find(system)?.Bodies.FirstOrDefault(b => b.Kind is BodyKind.Planet or BodyKind.Moon)?.Id ?? 1u;
         JobInfo Offer(string id, JobKindCode kind, uint to, long reward, double minutes, double tonnes,
                       string item = "cargo", string poster = "", double danger = 0.4)
             => new()
@@ -135,7 +135,7 @@ internal static class JobsGallery
             ],
         }, now - 2400);
         Set(online, "Plan", new PlannedRoute(sol,
-            route.Skip(1).Select(x => new RouteStep(x)).ToList(), [], 0, reaches: false));
+            route.Skip(1).Select(x => new RouteStep(x, 0)).ToList(), [], 0, FuelShort: false));
         var owed = StoryLines.Lines.First(l => l.Steps.Count > 1);
         JobInfo[] jobs =
         [
