@@ -162,7 +162,7 @@ internal static class ChartsProof
                 if (i < 2)
                 {
                     SectorMap.DrawNebula(ui.Draw, small, field, field.Variant, system, sourceRank,
-                        NebulaFamilies.Name(field.Variant!.Family), cph, ppm);
+                        NebulaFamilies.Name(field.Variant!.Family), cph, ppm, 1f, 1f);
                     if (i == 1) SectorMap.DrawChartedEdge(ui.Draw, field, system, cph, 1f, 1);
                     caption = i == 0 ? "A stranger's map: only the gas"
                         : "Read from a sector chart: the charted edge (amber)";

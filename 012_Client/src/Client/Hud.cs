@@ -311,7 +311,7 @@ internal sealed partial class Hud
             }
         }
         // Contacts: hostile or neutral arrows (or their scan marks), dimmed off the scope.
-        foreach (var x in f.Contacts) if ((x.Combat.Flags & ContactFlags.Missions) == 0)
+        foreach (var x in f.Contacts) if ((x.Combat.Flags & ShipFlags.Missions) == 0)
         {
             var p = PointOnCircle(x.Position, out var inRange);
             uint colour = x.Hostile ? Theme.Hostile : Theme.Neutral;

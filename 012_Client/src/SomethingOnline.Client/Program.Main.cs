@@ -719,6 +719,7 @@ public static partial class Program
                         Rocks = mining.DrawnRocks(online),
                         Connection = online.Connected ? null : Loc.T("Connecting..."),
                         Speed = own.Velocity.Length,
+                        OwnFlags = online.OwnFlags,
                     }) == HudAction.NextTarget)
                     online.Target = NextTarget(online);
                 if (menu.Open)

@@ -461,8 +461,8 @@ public static partial class Program
                     continue;
             }
 
-            bool owned = (remote.Combat.Flags & ShipFlags.Owned) != 0;
-            if (best != null && (!owned || (best.Combat.Flags & ShipFlags.Owned) != 0))
+            bool owned = online.IsOwnFleetShip(remote.Id);
+            if (best != null && (!owned || online.IsOwnFleetShip(best.Id)))
                 continue;
             best = remote;
         }

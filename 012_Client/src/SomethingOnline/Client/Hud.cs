@@ -112,7 +112,7 @@ internal sealed partial class Hud
         string loadout = Loc.F("{0:N0} kN · {1:0} m/s²   HOLD {2:0.#} / {3:0} t",
             f.Fit.ThrustKn, h.Acceleration(f.CargoUsed), f.CargoUsed, h.CargoCapacity);
         FuelText = f.FuelText; FuelLow = f.FuelLow;
-        DrawStatus(ui, f.Own, f.Stats, f.Flags, f.ProtectedBy, f.Fuel,
+        DrawStatus(ui, f.Own, f.Stats, f.OwnFlags, f.ProtectedBy, f.Fuel,
             Loc.F("{0:0} m/s   HDG {1:000}°   {2:0} fps", f.Speed, f.HeadingDegrees, f.Fps), loadout,
             f.ArrivalTimer, f.WantedTimer, f.SovereignTimer);
 

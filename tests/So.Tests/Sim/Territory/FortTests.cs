@@ -144,10 +144,7 @@ public class FortTests
 
         // The skills a size asks for, and the sizes a holdfast carries.
         Assert.Equal(("manufacturing.fortification", 1), StarForts.Missing(FortSize.Watchpost, new SkillSet()));
-        var file = System.Text.Json.Nodes.JsonNode.Parse(So.Catalog.CatalogSet.Current.Files.Text("skills.json"))!;
-        file["skills"]!.AsArray().Add(System.Text.Json.Nodes.JsonNode.Parse(
-            """{"id":"manufacturing.fortification","name":"Fortification","depth":1,"maxRank":3}"""));
-        var skills = new SkillSet(SkillCatalog.Load(file.ToJsonString()));
+        var skills = new SkillSet();
         skills.Restore("manufacturing.fortification", 1);
         Assert.Null(StarForts.Missing(FortSize.Redoubt, skills));
         Assert.Equal(("manufacturing.fortification", 3), StarForts.Missing(FortSize.Citadel, skills));

@@ -20,14 +20,14 @@ public struct OwnFields
     public double Shield;
     public double Armour;
     public double Hull;
-    public ushort Flags;
+    public uint Flags;
     public uint Target;
     public uint Docked;
     public OreHold Ore;
     public short Surge;
 
     public OwnFields(double px, double py, double vx, double vy, int heading, double cargo, double level,
-        short spin, short afterburn, double shield, double armour, double hull, ushort flags, uint target,
+        short spin, short afterburn, double shield, double armour, double hull, uint flags, uint target,
         uint docked, OreHold ore)
     {
         Surge = 0;
@@ -54,7 +54,7 @@ public struct OwnFields
     {
         return new OwnFields(own.Position.X, own.Position.Y, own.Velocity.X, own.Velocity.Y, own.Heading,
             own.CargoMass, own.ThrustLevel, (short)own.Spin, (short)Math.Clamp(own.Afterburn, -32768, 32767),
-            d.Shield, d.Armour, d.Hull, (ushort)flags, target, docked, AsDecoded(in ore))
+            d.Shield, d.Armour, d.Hull, (uint)flags, target, docked, AsDecoded(in ore))
         {
             Surge = (short)Math.Clamp(own.Surge, -32768, 32767),
         };
@@ -96,11 +96,11 @@ public struct RemoteFields
     public byte Shield;
     public byte Armour;
     public byte Hull;
-    public ushort Flags;
+    public uint Flags;
     public uint Target;
 
     public RemoteFields(int px, int py, short vx, short vy, ushort heading, short spin, byte level, byte input,
-        byte shield, byte armour, byte hull, ushort flags, uint target)
+        byte shield, byte armour, byte hull, uint flags, uint target)
     {
         Px = px;
         Py = py;
@@ -124,7 +124,7 @@ public struct RemoteFields
             SimPackets.QuantizeVelocity(o.State.Velocity.X), SimPackets.QuantizeVelocity(o.State.Velocity.Y),
             (ushort)FixedAngle.Normalize(o.State.Heading), (short)o.State.Spin,
             SimPackets.QuantizeLevel(o.State.ThrustLevel), SimPackets.PackInput(o.LastInput),
-            o.Combat.Shield, o.Combat.Armour, o.Combat.Hull, (ushort)o.Combat.Flags, o.Combat.Target);
+            o.Combat.Shield, o.Combat.Armour, o.Combat.Hull, (uint)o.Combat.Flags, o.Combat.Target);
     }
 
     public readonly RemoteShip ToRemote(uint id)

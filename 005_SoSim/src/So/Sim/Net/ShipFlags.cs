@@ -4,7 +4,7 @@ namespace So.Sim.Net;
 
 // Ship snapshot flag bits.
 [Flags]
-public enum ShipFlags : ushort {
+public enum ShipFlags : uint {
     None = 0,
     Beaming = 1 << 0,
     Disabled = 1 << 1,
@@ -32,4 +32,8 @@ public enum ShipFlags : ushort {
     InBubble = 1 << 13,
     // A rock sent as a remote, not a ship.
     IsRock = 1 << 14,
+    // Under the law's protection: not to be boarded or claimed.
+    LawBound = 1 << 15,
+    // The target of one of this pilot's missions, shown by its mission mark.
+    Missions = 1 << 16,
 }

@@ -171,7 +171,7 @@ public static class SimPackets
         WriteList(ref w, snapshot.Coarse, static (ref Writer w, CoarseShip c) =>
         {
             w.Unsigned(c.Id); w.Double(c.Position.X); w.Double(c.Position.Y); w.Double(c.Velocity.X); w.Double(c.Velocity.Y);
-            w.Signed(c.Heading); w.Unsigned((ushort)c.Flags);
+            w.Signed(c.Heading); w.Unsigned((uint)c.Flags);
         });
         w.Double(snapshot.CoarseOrigin.X);
         w.Double(snapshot.CoarseOrigin.Y);
@@ -243,7 +243,7 @@ public static class SimPackets
             uint id = (uint)r.Unsigned();
             var at = new Vec2(r.Double(), r.Double());
             var v = new Vec2(r.Double(), r.Double());
-            return new CoarseShip(id, at, v, (int)r.Signed(), (ShipFlags)(ushort)r.Unsigned());
+            return new CoarseShip(id, at, v, (int)r.Signed(), (ShipFlags)(uint)r.Unsigned());
         });
         var origin = new Vec2(r.Double(), r.Double());
         r.End();
@@ -355,7 +355,7 @@ public static class SimPackets
         if ((mask & 512) != 0) q.Shield = r.Double();
         if ((mask & 1024) != 0) q.Armour = r.Double();
         if ((mask & 2048) != 0) q.Hull = r.Double();
-        if ((mask & 4096) != 0) q.Flags = (ushort)r.Unsigned();
+        if ((mask & 4096) != 0) q.Flags = (uint)r.Unsigned();
         if ((mask & 8192) != 0) q.Target = (uint)r.Unsigned();
         if ((mask & 16384) != 0) q.Docked = (uint)r.Unsigned();
         if ((mask & 32768) != 0)
@@ -416,7 +416,7 @@ public static class SimPackets
         if ((mask & 256) != 0) q.Shield = r.Byte();
         if ((mask & 512) != 0) q.Armour = r.Byte();
         if ((mask & 1024) != 0) q.Hull = r.Byte();
-        if ((mask & 2048) != 0) q.Flags = (ushort)r.Unsigned();
+        if ((mask & 2048) != 0) q.Flags = (uint)r.Unsigned();
         if ((mask & 4096) != 0) q.Target = (uint)r.Unsigned();
         return q;
     }

@@ -33,7 +33,7 @@ internal sealed class BoardingUi
 		HudContact f = contacts.FirstOrDefault(c => c.Id == online.Target && online.Target != 0);
 		// Only an abandoned ship that is not law-bound has a card worth asking for
 		bool wanted = f.Id != 0
-			&& (f.Combat.Flags & ShipFlags.Abandoned) != 0
+			&& f.Abandoned > 0
 			&& (f.Combat.Flags & ShipFlags.LawBound) == 0;
 		// The detail is a window onto what is ON OFFER, so facing another ship closes it rather
 		// than letting a row's position pick out a different thing
