@@ -206,6 +206,19 @@ namespace So.ClientCore
             }
         }
 
+        /// <summary>Delete the reports older than <see cref="KeepFor"/>, with their dumps. Returns how many went.</summary>
+        public static int PruneOld(string folder)
+        {
+            var cutoff = DateTime.UtcNow - KeepFor;
+            int gone = 0;
+            foreach (var report in Pending(folder).Where(r => r.CreatedUtc < cutoff))
+            {
+                Resolve(folder, report.Id);
+                if (!File.Exists(Path.Combine(folder, report.Id + ".json"))) gone++;
+            }
+            return gone;
+        }
+
         private static string Clip(string text, int max, bool fromEnd = false)
         {
             if (text.Length <= max) return text;

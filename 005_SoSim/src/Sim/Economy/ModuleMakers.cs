@@ -13,6 +13,11 @@ public static class ModuleMakers
     /// <summary>A module's reference price: its value as the yards reckon it.</summary>
     public static long Reference(ModuleDef module) => Fleet.Shipyards.ModuleValue(module);
 
+    /// <summary>What a maker pays for a module: its reference price at the catalog's buy-back
+    /// share, which stays below every maker's multiplier.</summary>
+    public static long BuyBack(ModuleDef module, MakerCatalog makers)
+        => (long)Math.Round(Reference(module) * makers.BuyBack, MidpointRounding.AwayFromZero);
+
     public static IReadOnlyList<MakerLineSpec> LinesFor(MakerCatalog makers, StarSystem system, SystemBody body,
         MarketClass cls, IReadOnlySet<string> tags, int makerCap = int.MaxValue, string? holder = null)
     {

@@ -175,7 +175,7 @@ internal sealed partial class CraftingPanel : IFullPanel
         if (sci.Benches.Length != 0) y += 6 * scale;
         var have = view.Hold.Concat(view.Storage).Where(s => cat.Sample(s.Item) is not null)
             .Select(s => s.Item).Distinct(StringComparer.Ordinal)
-            .Select(item => { var (subject, grade) = cat.Sample(item).Value; return (Item: item, Units: (double)ScienceRules.Units(s => (cat.DomainOf(subject)?.Exotic ?? false) && (_skills?.ExoticKnown(s) ?? false)), grade.Scalar); })
+            .Select(item => { var (subject, grade) = cat.Sample(item).Value; return (Item: item, Units: Have(view, item), grade.Scalar); })
             .OrderBy(h => h.Item, StringComparer.Ordinal).ToArray();
         if (have.Length == 0)
         {

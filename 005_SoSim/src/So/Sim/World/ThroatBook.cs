@@ -70,6 +70,22 @@ public sealed class ThroatBook
 
     public static IReadOnlyList<ThroatAnchor> Anchors(GalaxyPlan plan) => Of(plan).Anchors;
 
+    /// <summary>Names a mouth by the system it stands in.</summary>
+    public readonly record struct Key(uint System)
+    {
+        public static Key At(uint system) => new(system);
+    }
+
+    /// <summary>The countdown the laid plan gives the lines anchored at a key's system, or null
+    /// where the plan lays none. A stable line's far end is an exit the plan fixes; a line that
+    /// moves fixes none, so its far end counts down to the next shift.</summary>
+    public static ThroatCountdown? Countdown(GalaxyPlan plan, Key key)
+    {
+        var here = Of(plan).Anchors.Where(a => a.System == key.System).ToArray();
+        return here.Length == 0 ? null
+            : new ThroatCountdown(here.Count(a => a.Kind == ThroatKind.Stable));
+    }
+
     public static int Tier(GalaxyPlan plan, uint id) => Math.Clamp(plan.Danger[(int)id] / 100, 0, 6);
 
     public static double DangerWeight(int tier) => tier switch
