@@ -772,7 +772,7 @@ internal sealed class AudioDirector : IDisposable, ISongBanSource
     {
         _songsOff.Clear();
         foreach (var e in Shelf.Entries)
-            if (e.Kind != SongKind.ShipRewards) _songsOff.Add(e.Id);
+            if (e.Kind != SongKind.Background) _songsOff.Add(e.Id);
         _owned.Clear();
         foreach (var o in owned)
         {

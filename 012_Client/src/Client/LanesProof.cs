@@ -38,12 +38,12 @@ internal static class LanesProof
             .Select(i => (uint)i).ToHashSet();
         // After: what is known before, plus the far end and its neighbours.
         var after = before.Concat(galaxy.JumpNeighbours(lane.B)).Append(lane.B).ToHashSet();
-        Console.WriteLine($"Lanes proof: lane {lane.Index} {galaxy.Locate(lane.A)?.name} " +
-                          $"to {galaxy.Locate(lane.B)?.name}, {lane.MapJumps} jump-lengths; " +
+        Console.WriteLine($"Lanes proof: lane {lane.Index} {galaxy.Locate(lane.A)?.Name} " +
+                          $"to {galaxy.Locate(lane.B)?.Name}, {lane.MapJumps} jump-lengths; " +
                           $"known {before.Count} then {after.Count}.");
         float w = renderer.Width, h = renderer.Height;
-        var a = galaxy.Locate(lane.A)!.Value.position;
-        var b = galaxy.Locate(lane.B)!.Value.position;
+        var a = galaxy.Locate(lane.A)!.Value.MapPosition;
+        var b = galaxy.Locate(lane.B)!.Value.MapPosition;
         double ppl = (h - 180 * scale) * 0.8 / Math.Max(0.001, (b - a).Length);
         var ui = new UiContext();
         var sky = new SkyConstants

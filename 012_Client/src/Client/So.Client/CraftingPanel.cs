@@ -175,7 +175,7 @@ internal sealed partial class CraftingPanel : IFullPanel
         if (sci.Benches.Length != 0) y += 6 * scale;
         var have = view.Hold.Concat(view.Storage).Where(s => cat.Sample(s.Item) is not null)
             .Select(s => s.Item).Distinct(StringComparer.Ordinal)
-            .Select(item => { var (subject, grade) = cat.Sample(item).Value; return (Item: item, Units: Have(view, item), grade.Scalar); })
+            .Select(item => { var (subject, grade) = cat.Sample(item).Value; return (Item: item, Units: Have(view, item), Scalar: 0d); })
             .OrderBy(h => h.Item, StringComparer.Ordinal).ToArray();
         if (have.Length == 0)
         {
@@ -185,7 +185,7 @@ internal sealed partial class CraftingPanel : IFullPanel
         }
         float runW = Em.ButtonW(ui, small, Loc.F("Analyse x{0}", cat.Rules.BenchMaxBatch), 100, 20), toLabW = Em.ButtonW(ui, small, Loc.T("Aboard"), 90, 20),
             sellW = Em.ButtonW(ui, small, Loc.F("Sell {0:N0} Cr", 99999), 110, 20);
-        var labels = have.Select(h => Loc.F("{0} u ={1:0.#}", h.Units, h.Units.Dust())).ToArray();
+        var labels = have.Select(h => Loc.F("{0:0.#} u", h.Units)).ToArray();
         float haveW = MathF.Max(body.Measure(Loc.T("Have")), labels.Max(l => body.Measure(l))) + 14 * scale;
         float haveX = r.Right - pad - toLabW - 6 * scale - runW - (sci.Station.Owner ? 0 : 6 * scale + sellW) - 10 * scale - haveW;
         ui.Label(small, r.X + pad, y, Loc.T("SAMPLE"), Theme.TextDim);

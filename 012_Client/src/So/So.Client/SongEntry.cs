@@ -26,7 +26,7 @@ internal sealed record SongEntry(string Id, string Title, string Album, SongKind
 
     /// <summary>It is fight music: a battle track, marked as fight music, or able to
     /// stand in for a cue that is not calm.</summary>
-    public bool IsFightSong => Kind == SongKind.Battle || Fight || Pool.Any(t => !MusicCues.IsCalm(t));
+    public bool IsFightSong => Kind == SongKind.War || Fight || Pool.Any(t => !MusicCues.IsCalm(t));
 
     /// <summary>Marks the track as fight music outright.</summary>
     public bool Fight { get; init; }
