@@ -147,6 +147,15 @@ public sealed partial class GameClient
         => ScanOf(kind, system, objectId) is { FirstChartedBy: { Length: > 0 } who }
             ? ClientText.F("First charted by {0}", who) : null;
 
+    /// <summary>Whether the pilot holds a sector chart of their own for this system.</summary>
+    public bool SystemCharted(uint system)
+        => ScanOf(ScanKindCode.Sector, system, system) is { Remote: false };
+
+    /// <summary>Whether the edge of a phenomenon's field in this system is charted.</summary>
+    public bool EdgeCharted(uint system, string phenomenon)
+        => PhenomenonIndex(phenomenon) is var index && index >= 0
+           && ScanOf(ScanKindCode.HazardEdge, system, (uint)index) is not null;
+
     /// <summary>How deep the pilot's knowledge of a phenomenon reaches.</summary>
     public ScanDepth PhenomenonDepth(uint system, string phenomenon)
         => PhenomenonIndex(phenomenon) is var index && index >= 0

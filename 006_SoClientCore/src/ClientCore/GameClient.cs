@@ -285,6 +285,10 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         || crafting?.OwnLabs.Any(l => l.SystemId == system && l.BodyId == body) == true
         || hangars?.Berths.Any(b => b.SystemId == system && b.BodyId == body) == true;
 
+    /// <summary>The market a station at this place trades as, or null where there is none.</summary>
+    public MarketSpec? PlacedStation(uint system, uint body)
+        => MarketBuilder.Cached(Galaxy, EconomyCatalog.Default).FirstOrDefault(m => m.SystemId == system && m.BodyId == body);
+
     void OnCraftingView(CraftingView view)
     {
         Crafting = view;

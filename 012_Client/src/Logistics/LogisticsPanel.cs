@@ -72,7 +72,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
                     _ => So.UI.Loc.T("DELIVER IT TO"),
                 };
                 var picked = _picker.Draw(ui, area, body, small, caption,
-                    [.. targets.Select(d => (online.PlaceName(d.System), d.Body > 0 ? (string?)online.StationKindName(online.PlacedStation(d.System, d.Body)?.Kind ?? 0) : null, d.Name))],
+                    [.. targets.Select(d => (online.PlaceName(d.System), d.Body > 0 ? (string?)ClassWord((int)(online.PlacedStation(d.System, d.Body)?.Class ?? 0)) : null, d.Name))],
                     _postDest % Math.Max(1, targets.Length));
                 if (picked >= 0) { _postDest = picked; }
             }

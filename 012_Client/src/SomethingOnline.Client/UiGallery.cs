@@ -803,7 +803,7 @@ internal static class UiGallery
         const long Now = 1_790_000_000;
         const long Cycle = 900L;
         long round = PortBars.RoundAt(Now);
-        var card = PortBars.Card(BarKind.Hush, systemId: 3, portBody: 4, round);
+        var card = PortBars.Card(BarKind.Hush, system: 3, body: 4, round);
         return new()
         {
             SystemId = 3, BodyId = 4, Kind = BarKindCode.Smoke,
