@@ -1,17 +1,3 @@
-// The build keeps the placeholder start until So.Client compiles whole (then the guard and the
-// placeholder go); the whole-tree error pass, which defines no symbols, reads the real start.
-#if NET
-namespace So.Client;
-
-public static partial class Program
-{
-    public static int Main(string[] args)
-    {
-        Console.WriteLine("Something Online: the client's start is not joined yet.");
-        return 0;
-    }
-}
-#else
 using System.Diagnostics;
 using System.Numerics;
 using SDL;
@@ -754,4 +740,3 @@ public static partial class Program
         return 0;
     }
 }
-#endif

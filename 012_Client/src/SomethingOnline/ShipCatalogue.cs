@@ -17,7 +17,7 @@ internal sealed class ShipCatalogue : IDisposable
 {
     /// <summary>Hull ids whose art carries another name: each craft hull and its art.</summary>
     public static IReadOnlyDictionary<string, string> HullArt =>
-        _hullArt ??= CraftNames.Types.ToDictionary(t => t.Hull, t => t.Legacy, StringComparer.Ordinal);
+        _hullArt ??= CraftNames.Types.Where(t => t.Legacy is not null).ToDictionary(t => t.Hull, t => t.Legacy, StringComparer.Ordinal);
     private static IReadOnlyDictionary<string, string>? _hullArt;
 
     private readonly List<CatalogueShip> _all = [];

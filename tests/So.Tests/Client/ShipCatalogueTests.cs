@@ -1,6 +1,3 @@
-// Needs So.Client's ShipCatalogue and SkillsPanel, which compile once So.Sim and So.ClientCore
-// do (issues 21-22); until then this file is left out by the SO_CLIENT switch.
-#if SO_CLIENT
 using So.Client;
 using So.Sim.Fitting;
 using So.Sim.Skills;
@@ -63,4 +60,3 @@ public class TabLayoutTests
         Assert.All(layout.Lanes, l => Assert.True(l.Rows >= 1));
     }
 }
-#endif

@@ -1,4 +1,3 @@
-#if SO_CLIENT
 using System.Text.Json;
 using So.Assets;
 using So.Client;
@@ -99,4 +98,3 @@ public class StartTests
         return rgba;
     }
 }
-#endif
