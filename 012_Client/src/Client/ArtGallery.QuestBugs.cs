@@ -17,7 +17,7 @@ internal static partial class ArtGallery
         var ui = new UiContext();
         ArtImages.Synchronous = true;
         string dir = AppContext.BaseDirectory;
-        for (; dir != null && !File.Exists(Path.Combine(dir, "SomethingOnline.slnx")); dir = Path.GetDirectoryName(dir)) { }
+        for (; dir != null && !File.Exists(Path.Combine(dir, "So.slnx")); dir = Path.GetDirectoryName(dir)) { }
         if (dir != null)
             DispatcherLines.Current = DispatcherLines.Load(DispatcherLines.PathFor(Path.Combine(dir, "assets", "tutorial", "lessons")));
         using var conn = new GameClient("127.0.0.1", 9, "gallery");

@@ -1164,7 +1164,7 @@ internal static class TutorialScreen
     private static string? FindRepoRoot(string start)
     {
         for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "SomethingOnline.slnx")))
+            if (File.Exists(Path.Combine(d.FullName, "So.slnx")))
                 return d.FullName;
         return null;
     }

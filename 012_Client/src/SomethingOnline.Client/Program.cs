@@ -580,7 +580,7 @@ public static partial class Program
     {
         for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
         {
-            if (File.Exists(Path.Combine(dir.FullName, "SomethingOnline.slnx")))
+            if (File.Exists(Path.Combine(dir.FullName, "So.slnx")))
                 return dir.FullName;
         }
         return null;

@@ -95,7 +95,7 @@ internal static class MenuGallery
     private static string RepoRoot()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "SomethingOnline.slnx"))) return dir.FullName;
+            if (File.Exists(Path.Combine(dir.FullName, "So.slnx"))) return dir.FullName;
         return AppContext.BaseDirectory;
     }
 
