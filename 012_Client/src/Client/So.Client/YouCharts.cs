@@ -142,7 +142,7 @@ internal sealed record YouCharts
             .Take(48).Select(k =>
         {
             uint id = k.Key.Id;
-            int edges = edgeRank ? online.Scans.Keys.Count(x => x.Kind == ScanKindCode.HazardEdge && x.Id == id) : 0;
+            int edges = edgeRank ? online.Scans.Keys.Count(x => x.Kind == ScanKindCode.HazardEdge && x.System == id) : 0;
             return new YouChartSector(id, online.SystemName(id), EdgeNote(T, edges), view != null && view.CopyFee > 0, sectorFees.GetValueOrDefault(id));
         }).ToArray();
 
