@@ -71,7 +71,7 @@ internal sealed class HudFrame
     public bool TargetIsRock;
     public Body? Docked, Dockable, TooFast;
     public bool Firing, Combat, CanScanShips;
-    public (bool Seeking, string Label)? Cloak;
+    public (bool On, string Report)? Cloak;
     public bool CanLock, CanIntrude;
     public System.Func<uint, string>? IntrudeLabel;
     public string? HackPickLabel;
@@ -85,7 +85,7 @@ internal sealed class HudFrame
     public HudHacks Hacks;
     public bool CanHose;
     public uint NeutralWarningFor;
-    public (string Where, double In, bool Charging)? JumpSeen;
+    public (string Origin, double Seconds, bool Traced)? JumpSeen;
         /// <summary>How far through the hack in front of you it is, or null when you are not reaching into one. Drawn around the cursor.</summary>
         public double? TraceProgress;
         public System.Func<uint, bool?>? Locked;

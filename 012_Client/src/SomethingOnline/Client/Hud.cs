@@ -220,13 +220,13 @@ internal sealed partial class Hud
         }
         if (f.JumpSeen is { } seen)
         {
-            string heard = seen.Charging ? Loc.F("Jump seen: {0} · wake fades in {1:0} s", seen.Where, seen.In)
-                : Loc.F("Jump seen: {0} · FTL Analysis traces where it went", seen.Where);
+            string heard = seen.Traced ? Loc.F("Jump seen: {0} · wake fades in {1:0} s", seen.Origin, seen.Seconds)
+                : Loc.F("Jump seen: {0} · FTL Analysis traces where it went", seen.Origin);
             float heardW = _tiny.Measure(heard);
-            float btn = seen.Charging ? small.Measure(Loc.T("Trace")) + ThumbW * s : 0f;
+            float btn = seen.Traced ? small.Measure(Loc.T("Trace")) + ThumbW * s : 0f;
             float heardX = (ui.Width - heardW - btn - 8f * s) / 2f;
             ui.Label(_tiny, heardX, top + (small.LineHeight + 6f * s - _tiny.LineHeight) / 2f, heard, Theme.Text);
-            if (seen.Charging && ui.Named(Loc.T("Trace the jump")).Button("hud.trace",
+            if (seen.Traced && ui.Named(Loc.T("Trace the jump")).Button("hud.trace",
                     new UiRect(heardX + heardW + 8f * s, top, btn, small.LineHeight + 6f * s),
                     Loc.T("Trace"), small, 4f * s, true, Theme.Accent))
                 return HudAction.TrackJump;
@@ -252,16 +252,16 @@ internal sealed partial class Hud
         float s = ui.Scale;
         float top = 9f * s + small.LineHeight + 14f * s + body.LineHeight + 6f * s
             + 2f * (_tiny.LineHeight + 10f * s);
-        string text = c.Seeking ? Loc.T("Decloak") : Loc.T("Cloak");
+        string text = c.On ? Loc.T("Decloak") : Loc.T("Cloak");
         float btnW = small.Measure(text) + ThumbW * s;
         float left = 16f * s;
-        bool press = ui.Named(c.Seeking ? Loc.T("Turn the cloak off") : Loc.T("Turn the cloak on")).Button("hud.cloak",
+        bool press = ui.Named(c.On ? Loc.T("Turn the cloak off") : Loc.T("Turn the cloak on")).Button("hud.cloak",
             new UiRect(left, top, btnW, small.LineHeight + 6f * s), text, small, 4f * s, true,
-            c.Seeking ? Theme.Accent : null);
-        string? state = c.Seeking ? Loc.T("CLOAKED") : c.Label;
+            c.On ? Theme.Accent : null);
+        string? state = c.On ? Loc.T("CLOAKED") : c.Report;
         if (state is { Length: > 0 })
             ui.Label(_tiny, left + btnW + 8f * s, top + (small.LineHeight + 6f * s - _tiny.LineHeight) / 2f, state,
-                c.Seeking ? Theme.Accent : Theme.Warning);
+                c.On ? Theme.Accent : Theme.Warning);
         return press ? HudAction.Cloak : HudAction.None;
     }
 
