@@ -1,7 +1,4 @@
-using System.Text;
 using System.Text.Json;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
 
 namespace So.Patcher;
 
@@ -17,22 +14,7 @@ public static class SignedManifest
     /// <summary>The verified manifest, or a ManifestException; never "trust it anyway".</summary>
     public static ContentManifest Verify(byte[] file, byte[] publicKey)
     {
-        var nl = Array.IndexOf(file, (byte)0x0A);
-        if (nl < 0 || nl > 200) throw new ManifestException("not a signed manifest");
-        var first = Encoding.ASCII.GetString(file, 0, nl);
-        if (!first.StartsWith(Magic, StringComparison.Ordinal)) throw new ManifestException("not a signed manifest");
-
-        byte[] signature;
-        try { signature = Convert.FromBase64String(first[Magic.Length..]); }
-        catch (FormatException) { throw new ManifestException("bad manifest signature encoding"); }
-        if (signature.Length != 64 || publicKey.Length != 32) throw new ManifestException("bad manifest signature or key length");
-
-        var payload = file.AsSpan(nl + 1).ToArray();
-        var verifier = new Ed25519Signer();
-        verifier.Init(false, new Ed25519PublicKeyParameters(publicKey));
-        verifier.BlockUpdate(payload, 0, payload.Length);
-        if (!verifier.VerifySignature(signature))
-            throw new ManifestException("manifest signature does not match the content key");
+        var payload = SignedCatalog.SignedPayload(file, publicKey, Magic, "manifest", m => new ManifestException(m));
 
         ContentManifest manifest;
         try { manifest = JsonSerializer.Deserialize<ContentManifest>(payload, ContentManifest.Json) ?? throw new ManifestException("empty manifest"); }

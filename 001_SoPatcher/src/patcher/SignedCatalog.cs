@@ -67,22 +67,7 @@ public static class SignedCatalog
     /// somewhere later. A bad key is a CatalogException, never "trust it anyway".</summary>
     public static CatalogHeader Verify(byte[] file, byte[] publicKey)
     {
-        var nl = Array.IndexOf(file, (byte)0x0A);
-        if (nl < 0 || nl > 200) throw new CatalogException("not a signed catalog");
-        var first = Encoding.ASCII.GetString(file, 0, nl);
-        if (!first.StartsWith(Magic, StringComparison.Ordinal)) throw new CatalogException("not a signed catalog");
-
-        byte[] signature;
-        try { signature = Convert.FromBase64String(first[Magic.Length..]); }
-        catch (FormatException) { throw new CatalogException("bad catalog signature encoding"); }
-        if (signature.Length != 64 || publicKey.Length != 32) throw new CatalogException("bad catalog signature or key length");
-
-        var payload = file.AsSpan(nl + 1).ToArray();
-        var verifier = new Ed25519Signer();
-        verifier.Init(false, new Ed25519PublicKeyParameters(publicKey));
-        verifier.BlockUpdate(payload, 0, payload.Length);
-        if (!verifier.VerifySignature(signature))
-            throw new CatalogException("catalog signature does not match the content key");
+        var payload = SignedPayload(file, publicKey, Magic, "catalog", m => new CatalogException(m));
 
         CatalogHeader header;
         try { header = JsonSerializer.Deserialize<CatalogHeader>(payload, CatalogHeader.Json) ?? throw new CatalogException("empty catalog header"); }
@@ -90,6 +75,30 @@ public static class SignedCatalog
         try { header.Validate(); }
         catch (FormatException e) { throw new CatalogException(e.Message); }
         return header;
+    }
+
+    /// <summary>The content after a signed file's first line "&lt;magic&gt;&lt;base64 Ed25519 signature&gt;",
+    /// once the signature is checked against the content key; <paramref name="fail"/> makes the
+    /// error for a file that is not signed, is malformed, or is signed with another key.</summary>
+    internal static byte[] SignedPayload(byte[] file, byte[] publicKey, string magic, string what, Func<string, Exception> fail)
+    {
+        var nl = Array.IndexOf(file, (byte)0x0A);
+        if (nl < 0 || nl > 200) throw fail($"not a signed {what}");
+        var first = Encoding.ASCII.GetString(file, 0, nl);
+        if (!first.StartsWith(magic, StringComparison.Ordinal)) throw fail($"not a signed {what}");
+
+        byte[] signature;
+        try { signature = Convert.FromBase64String(first[magic.Length..]); }
+        catch (FormatException) { throw fail($"bad {what} signature encoding"); }
+        if (signature.Length != 64 || publicKey.Length != 32) throw fail($"bad {what} signature or key length");
+
+        var payload = file.AsSpan(nl + 1).ToArray();
+        var verifier = new Ed25519Signer();
+        verifier.Init(false, new Ed25519PublicKeyParameters(publicKey));
+        verifier.BlockUpdate(payload, 0, payload.Length);
+        if (!verifier.VerifySignature(signature))
+            throw fail($"{what} signature does not match the content key");
+        return payload;
     }
 
     /// <summary>Bind a verified header to files. The Sim build is checked before any file is read,
