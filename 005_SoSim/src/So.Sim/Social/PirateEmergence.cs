@@ -64,7 +64,7 @@ public static class PirateEmergence
     public static string GangName(string origin, ulong key,
         ISet<string> used)
     {
-        var places = new World.SplitMix64(key);
+        var places = new SplitMix(key);
         var rng = new SplitMix(key);
         string name;
         do

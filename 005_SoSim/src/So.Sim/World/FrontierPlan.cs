@@ -84,7 +84,7 @@ public sealed class FrontierPlan
     }
 
     /// <summary>A catalogue designation for an unnamed system: a survey's prefix and number.</summary>
-    public static string DesignationOf(ref SplitMix64 rng)
+    public static string DesignationOf(ref SplitMix rng)
     {
         var prefix = Catalogues[(int)(rng.NextDouble() * Catalogues.Length)];
         int digits = prefix.Length <= 2 ? 6 : 4;

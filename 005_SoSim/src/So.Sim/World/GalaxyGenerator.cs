@@ -49,7 +49,7 @@ public static class GalaxyGenerator
                 };
             }
         }
-        var rng = new SplitMix64(seed);
+        var rng = new SplitMix(seed);
         var count = core.Core.Count + 1;
         var at = new Vec2[count];
         for (var i = 1; i < count; i++)
@@ -317,8 +317,8 @@ public static class GalaxyGenerator
         FrontierRules? frontier = null)
     {
         var rng = frontier is null
-            ? new SplitMix64(seed ^ (0x9E3779B97F4A7C15UL * (id + 1)) ^ ((ulong)attempt << 56))
-            : new SplitMix64(seed ^ ((frontier.Salt == 0 ? FrontierSalt : frontier.Salt)
+            ? new SplitMix(seed ^ (0x9E3779B97F4A7C15UL * (id + 1)) ^ ((ulong)attempt << 56))
+            : new SplitMix(seed ^ ((frontier.Salt == 0 ? FrontierSalt : frontier.Salt)
                 * (id + 1)));
         var cls = star.Star;
         var tags = star.Tags;
@@ -610,7 +610,7 @@ public static class GalaxyGenerator
             && remnant is null && later is null
             && archetype is Archetype.DimStar or Archetype.BareSystem or Archetype.ColdDark or Archetype.LoneGiant
             && !bodies.Any(b => b.Kind == BodyKind.Station)
-            && new SplitMix64(seed ^ 0x564F4944UL ^ (id * 0x9E3779B97F4A7C15UL)).NextDouble() < VoidChance;
+            && new SplitMix(seed ^ 0x564F4944UL ^ (id * 0x9E3779B97F4A7C15UL)).NextDouble() < VoidChance;
         if (void13)
         {
             bodies.Clear();
@@ -681,7 +681,7 @@ public static class GalaxyGenerator
     }
 
     // Weights calibrated for the new distribution: working biased, hubs/starless rare.
-    private static Archetype ChooseArchetype(ref SplitMix64 rng, StarClass cls, string[] tags)
+    private static Archetype ChooseArchetype(ref SplitMix rng, StarClass cls, string[] tags)
     {
         var roll = rng.NextDouble();
         if (tags.Contains("binary"))
@@ -737,7 +737,7 @@ public static class GalaxyGenerator
     /// belt's own stream, so no surrounding draw depends on the outcome.</summary>
     public static bool Tailings(ulong beltSeed, Archetype archetype)
     {
-        var rng = new SplitMix64(beltSeed ^ 0x5441494C494EUL);
+        var rng = new SplitMix(beltSeed ^ 0x5441494C494EUL);
         var keep = archetype is Archetype.WorkingSystem or Archetype.Motherlode ? 0.25 : 0.10;
         return rng.NextDouble() < keep;
     }
@@ -747,7 +747,7 @@ public static class GalaxyGenerator
     {
         var total = (double)(iron + nickel + copper);
         // A second stream, so the main stream's draws are untouched.
-        var rng = new SplitMix64(beltSeed ^ 0x4D304F524553UL);
+        var rng = new SplitMix(beltSeed ^ 0x4D304F524553UL);
         var w = new double[22];
         void Add(OreType ore, int low, int high)
             => w[(byte)ore] += low + (int)(rng.NextDouble() * (high - low + 1));
@@ -790,7 +790,7 @@ public static class GalaxyGenerator
 
     /// <summary>One weighted draw from the band's class table; luminous A and
     /// B stars add toxic worlds.</summary>
-    private static PlanetClass PlanetClassFor(ref SplitMix64 rng, int band, StarClass cls)
+    private static PlanetClass PlanetClassFor(ref SplitMix rng, int band, StarClass cls)
     {
         var luminous = cls is StarClass.A or StarClass.B;
         (PlanetClass, double)[] odds;
@@ -820,7 +820,7 @@ public static class GalaxyGenerator
 
     /// <summary>One uniform draw, so every consumer of the stream keeps its
     /// stride; the range follows the class.</summary>
-    private static double PlanetRadius(ref SplitMix64 rng, PlanetClass c)
+    private static double PlanetRadius(ref SplitMix rng, PlanetClass c)
     {
         int lo, hi;
         switch (c)
@@ -892,7 +892,7 @@ public static class GalaxyGenerator
             ? parent * 2 - p
             : p;
 
-    private static Vec2 RandomUnit(ref SplitMix64 rng)
+    private static Vec2 RandomUnit(ref SplitMix rng)
     {
         while (true)
         {
@@ -953,7 +953,7 @@ public static class GalaxyGenerator
                 var dormantArc = dormantProximity + 900;
                 sectorRadius = Math.Max(sectorRadius,
                     Math.Ceiling((dormantSite.Position.Length + dormantArc + 3_500) / 1000) * 1000);
-                var dstream = new SplitMix64(SplitMix.Mix(6004796191539087137UL, id, 0));
+                var dstream = new SplitMix(SplitMix.Mix(6004796191539087137UL, id, 0));
                 for (var i = 0; i < 5; i++)
                 {
                     var sweep = i * 13107 + (int)(dstream.Next() % 2_000);
@@ -1010,7 +1010,7 @@ public static class GalaxyGenerator
         sectorRadius = Math.Max(sectorRadius, Math.Ceiling((clear + 2 * far.Radius + 5_500) / 1000) * 1000);
         var distance = sectorRadius - far.Radius - 3_000;
         var at = Snap(new Vec2(FixedAngle.Cos(angle), FixedAngle.Sin(angle)) * distance);
-        var stream = new SplitMix64(SplitMix.Mix(5062417991087574084UL, id, (byte)kind));
+        var stream = new SplitMix(SplitMix.Mix(5062417991087574084UL, id, (byte)kind));
         var brightest = far.Members.Max(m => Luminosity(m.Item1));
         var band1 = far.Members[0].Item1;
         for (var i = 0; i < far.Planets; i++)
@@ -1032,7 +1032,7 @@ public static class GalaxyGenerator
     static void Survivors(uint id, List<SystemBody> bodies, List<AsteroidFieldSpec> belts,
         double sectorRadius, double keepOut)
     {
-        var rng = new SplitMix64(SplitMix.Mix(6004796208719482706UL, id, 0));
+        var rng = new SplitMix(SplitMix.Mix(6004796208719482706UL, id, 0));
         (PlanetClass, double)[] odds = [(PlanetClass.MiniNeptune, 35), (PlanetClass.Eyeball, 25), (PlanetClass.Cryo, 20), (PlanetClass.PuffyGiant, 10), (PlanetClass.Carbon, 10)];
         for (var i = 0; i < bodies.Count; i++)
         {
@@ -1120,7 +1120,7 @@ public static class GalaxyGenerator
     static void RockChoked(uint id, StrangeKind kind, List<SystemBody> bodies, List<AsteroidFieldSpec> belts,
         List<string> phenomena, double sectorRadius, double keepOut)
     {
-        var rng = new SplitMix64(SplitMix.Mix(5931033224800653131UL, id, (byte)kind));
+        var rng = new SplitMix(SplitMix.Mix(5931033224800653131UL, id, (byte)kind));
         if (kind == StrangeKind.Cinder)
         {
             for (var k = 0; k < bodies.Count; k++)
@@ -1163,7 +1163,7 @@ public static class GalaxyGenerator
     static void OrphanMoons(uint id, string name, List<SystemBody> bodies,
         List<AsteroidFieldSpec> belts, ref double sectorRadius, double keepOut)
     {
-        var stream = new SplitMix64(SplitMix.Mix(5715719148350098766UL, id, 0));
+        var stream = new SplitMix(SplitMix.Mix(5715719148350098766UL, id, 0));
         StripWorlds(bodies);
         belts.Clear();
         var planetClass = stream.NextDouble() < .5 ? PlanetClass.ColdGiant : PlanetClass.IceGiant;
@@ -1205,7 +1205,7 @@ public static class GalaxyGenerator
     static void Graveyard(uint id, List<SystemBody> bodies, List<AsteroidFieldSpec> belts,
         double sectorRadius, double keepOut)
     {
-        var stream = new SplitMix64(SplitMix.Mix(5139241963569627474UL, id, 0));
+        var stream = new SplitMix(SplitMix.Mix(5139241963569627474UL, id, 0));
         bodies.RemoveAll(b => b.Kind == BodyKind.Station);
         var near = keepOut + 5_500;
         var far = Math.Min(sectorRadius * 0.75, sectorRadius - 4_500);
@@ -1262,7 +1262,7 @@ public static class GalaxyGenerator
     /// sector for one patch clear of every body and field; returns whether
     /// one was laid.</summary>
     static bool LayPatch(
-        ref SplitMix64 rng,
+        ref SplitMix rng,
         List<SystemBody> bodies,
         List<AsteroidFieldSpec> belts,
         double sectorRadius,

@@ -144,7 +144,7 @@ public static partial class PlanSketch
         return mul;
     }
 
-    public static StarClass PickStar(ref SplitMix64 rng, PlanZone zone, PlanTheme theme)
+    public static StarClass PickStar(ref SplitMix rng, PlanZone zone, PlanTheme theme)
     {
         double total = 0;
         foreach (var (c, weight) in BaseMix)

@@ -37,7 +37,7 @@ public static class Classification
 
     public static Spectral Draw(StarClass star, ulong seed, uint id)
     {
-        var rng = new SplitMix64(seed ^ SpectralSalt ^ ((id + 1) * 0x9E3779B97F4A7C15UL));
+        var rng = new SplitMix(seed ^ SpectralSalt ^ ((id + 1) * 0x9E3779B97F4A7C15UL));
 
         byte subclass = (byte)(rng.Next() % 10);
         double u      = rng.NextDouble();

@@ -79,7 +79,7 @@ public static class PlanGalaxy
         for (int id = 0; id < n; id++)
 {
             if (plan.Ring[id] == PlanRing.A) continue;
-            var r = new SplitMix64((seed ^ 5786071425925529938UL) ^ (ulong)id * 0x9E3779B97F4A7C15UL);
+            var r = new SplitMix((seed ^ 5786071425925529938UL) ^ (ulong)id * 0x9E3779B97F4A7C15UL);
             var star = PlanSketch.PickStar(ref r, plan.Zone[id], plan.Theme[id]);
             var tags = new System.Collections.Generic.List<string>();
             if (r.NextDouble() < 0.08) tags.Add("binary");
@@ -140,7 +140,7 @@ public static class PlanGalaxy
             var systems = new StarSystem[holder.Systems];
             var bands = new int[holder.Systems];
             var coreIdx = holder.CoreCount;
-            var namer = new SplitMix64(seed ^ salt ^ 0x4E414D455321UL);
+            var namer = new SplitMix(seed ^ salt ^ 0x4E414D455321UL);
             for (int k = 0; k < holder.Systems; k++)
             {
                 var id = holder.FirstId + (uint)k;
@@ -166,7 +166,7 @@ public static class PlanGalaxy
                     do placeName = OriginRegions.PlaceName(ref namer, isAi); while (!takenNames.Add(placeName));
                 }
                 var shape = core ? null : nodes[indexOf[(int)id]];
-                var sr = new SplitMix64(seed ^ salt ^ (ulong)id * 0x9E3779B97F4A7C15UL);
+                var sr = new SplitMix(seed ^ salt ^ (ulong)id * 0x9E3779B97F4A7C15UL);
                 var classStar = shape?.Star ?? OriginRegions.PickStarOf(ref sr);
                 var star = pinName == "Metronome" ? StarClass.NeutronStar : classStar;
                 var remnant = pinName == "Metronome" ? "pulsar" : shape?.Remnant;

@@ -78,7 +78,7 @@ public static class OriginRegions
             for (int x = -15; x <= 15; x++)
             {
                 bool hub = x == 0 && y == 0;
-                var rng = new SplitMix64(seed ^ salt ^ (((ulong)(uint)(x + 32768) << 16) | (uint)(y + 32768)) * 0x9E3779B97F4A7C15UL);
+                var rng = new SplitMix(seed ^ salt ^ (((ulong)(uint)(x + 32768) << 16) | (uint)(y + 32768)) * 0x9E3779B97F4A7C15UL);
                 Vec2 offset = hub
                     ? Vec2.Zero
                     : new Vec2((x - 0.35 + 0.7 * rng.NextDouble()) * CellLy, (y - 0.35 + 0.7 * rng.NextDouble()) * CellLy);
@@ -123,7 +123,7 @@ public static class OriginRegions
 
         var names = new string[count];
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var nameRng = new SplitMix64(seed ^ salt ^ 0x4E414D455321UL);
+        var nameRng = new SplitMix(seed ^ salt ^ 0x4E414D455321UL);
         bool calcine = origin == "ai";
         var named = new Dictionary<int, string>();
 
@@ -247,10 +247,10 @@ public static class OriginRegions
     internal static StarSystem ColdstoreAt(uint id, Vec2 at, int depth, double security, string holder)
         => Coldstore(id, at, depth, security, holder);
 
-    internal static StarClass PickStarOf(ref SplitMix64 rng)
+    internal static StarClass PickStarOf(ref SplitMix rng)
         => PickStar(ref rng);
 
-    internal static string PlaceName(ref SplitMix64 rng, bool calcine)
+    internal static string PlaceName(ref SplitMix rng, bool calcine)
     {
         if (!calcine)
         {
@@ -448,7 +448,7 @@ public static class OriginRegions
         return ((d1 > 0 && d2 < 0) || (d1 < 0 && d2 > 0)) && ((d3 > 0 && d4 < 0) || (d3 < 0 && d4 > 0));
     }
 
-    private static StarClass PickStar(ref SplitMix64 rng)
+    private static StarClass PickStar(ref SplitMix rng)
     {
         (StarClass Star, double Weight)[] table =
         [

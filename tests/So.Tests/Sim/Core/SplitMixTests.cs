@@ -1,12 +1,12 @@
-using So.Sim.World;
+using So.Sim;
 
 namespace So.Tests.Sim;
 
-public class SplitMix64Tests
+public class SplitMixTests
 {
     private static ulong[] Draw(ulong seed, int n)
     {
-        var rng = new SplitMix64(seed);
+        var rng = new SplitMix(seed);
         var values = new ulong[n];
         for (int i = 0; i < n; i++) values[i] = rng.Next();
         return values;
@@ -24,7 +24,7 @@ public class SplitMix64Tests
     public void KnownSplitMix64Stream()
     {
         // reference values of the published SplitMix64 for seed 1234567
-        var rng = new SplitMix64(1234567);
+        var rng = new SplitMix(1234567);
         Assert.Equal(6457827717110365317UL, rng.Next());
         Assert.Equal(3203168211198807973UL, rng.Next());
     }
@@ -32,7 +32,7 @@ public class SplitMix64Tests
     [Fact]
     public void NextDoubleStaysInUnitRange()
     {
-        var rng = new SplitMix64(7);
+        var rng = new SplitMix(7);
         for (int i = 0; i < 1000; i++)
         {
             double d = rng.NextDouble();
