@@ -771,7 +771,7 @@ public sealed class AgentWorld
     if (WarFront(a) is (int w, bool enemy) && a.Rng.NextDouble() < 0.4)
     {
       double leg = Fly(a, w);
-      if (Fight(a, w, hunting: true)) { Rig.Strategy.ReportFrontPush(w, enemy ? 1 : -1); Earn(a, (long)LawRules.Bounty(a.Tier, 1.2), "bounties"); }
+      if (Fight(a, w, hunting: true)) { Rig.Strategy.ReportFrontPush(w, enemy ? 1 : -1); Earn(a, LawRules.Bounty(a.Tier, 1.2), "bounties"); }
       Hit("war_sortie");
       return leg + 0.5;
     }
@@ -782,7 +782,7 @@ public sealed class AgentWorld
     if (Fight(a, pirate, hunting: true))
     {
       a.Kills++;
-      Earn(a, (long)LawRules.Bounty(a.Tier, 1 + (0.5 - Security(pirate))), "bounties"); // more in empty space
+      Earn(a, LawRules.Bounty(a.Tier, 1 + (0.5 - Security(pirate))), "bounties"); // more in empty space
       string? mine = MapDanger.PirateBookAt(Galaxy, (uint)pirate);
       if (mine != null) a.Standing.Points[mine] = a.Standing.Points.GetValueOrDefault(mine) + StandingRules.Destroyed(a.Tier, a.Standing.Points.GetValueOrDefault(mine), false);
     }

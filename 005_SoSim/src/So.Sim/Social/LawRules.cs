@@ -32,8 +32,8 @@ public static class LawRules
     public const int InnerDepth = 2;
 
     /// <summary>A kill's bounty in a system of this tier, scaled by its risk.</summary>
-    public static double Bounty(int tier, double kRisk) =>
-        Math.Round(BountyHours * Rates.Nph[Math.Clamp(tier, 0, Rates.Nph.Length - 1)] * Math.Max(0, kRisk));
+    public static long Bounty(int tier, double kRisk) =>
+        (long)Math.Round(BountyHours * Rates.Nph[Math.Clamp(tier, 0, Rates.Nph.Length - 1)] * Math.Max(0, kRisk));
 
     /// <summary>The credits a patrol fines a pilot caught with contraband at this tier.</summary>
     public static long Fine(int tier) =>
