@@ -75,7 +75,7 @@ public static class NpcColonies
     public static string? StartingPeopleOf(string faction)
     {
         var hi = Holders.Of(faction);
-        return hi is { Role: HolderRole.Major or HolderRole.Major or HolderRole.Major } ? hi.People : null;
+        return hi is { Role: HolderRole.Major } ? hi.People : null;
     }
 
     /// <summary>The settled worlds at the start: each people takes the habitable worlds of its own systems,

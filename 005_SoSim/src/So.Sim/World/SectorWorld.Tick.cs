@@ -64,7 +64,8 @@ public sealed partial class SectorWorld
         }
 
         StepDampeners();
-        for (int i = 0; i < n; i++) Fly(i, _resolved[i]);
+        var bodies = DockBodies();
+        for (int i = 0; i < n; i++) Fly(i, _resolved[i], bodies);
         for (int i = 0; i < n; i++) StepHazards(i);
 
         StepSplits();
@@ -109,7 +110,7 @@ public sealed partial class SectorWorld
 
     /// <summary>Flight: as many flight steps as the local time rate gives, docking and undocking
     /// through <see cref="Piloting"/>, then the tow's drag, a tether's line and the rocks.</summary>
-    private void Fly(int i, ShipInput input)
+    private void Fly(int i, ShipInput input, IReadOnlyList<Body> bodies)
     {
         if (_defenses[i].IsDestroyed) return;
         var state = _states[i];
@@ -121,7 +122,6 @@ public sealed partial class SectorWorld
         HazardResist? resist = hazard.IsNone ? null : hazard;
         Func<uint, bool>? mayDock = MayDock is { } may ? body => may(id, body) : null;
         int steps = _env[i].TimeRate == 1 ? 1 : TimeSteps(_env[i].TimeRate, Tick);
-        var bodies = DockBodies();
         for (int s = 0; s < steps; s++)
             (state, pilot) = Piloting.Step(state, pilot, input, hull, bodies, _wells, mayDock, _spaceFields, OrbitTick, resist, Edge);
         _states[i] = state;

@@ -132,14 +132,7 @@ public sealed partial class SectorWorld
         });
     }
 
-    private int IndexOfShip(uint id) {
-        for (var k = 0; k < _ids.Count; k++) {
-            if (_ids[k] == id) {
-                return k;
-            }
-        }
-        return -1;
-    }
+    private int IndexOfShip(uint id) => IndexOf(new ShipId(id));
 
     private void HoldTowSpeed(int i) {
         if (!_towing.Contains(_ids[i])) {
