@@ -39,20 +39,6 @@ internal sealed class InfoFold
         return true;
     }
 
-    /// <summary>One folded hint in its own area: the Info button on the area's first row, and the hint
-    /// beneath it while <paramref name="open"/> names this key. The button opens this hint and closes
-    /// whichever other one was open, or closes this one.</summary>
-    public static void Draw(UiContext ui, UiFont small, string key, ref string open, UiRect r, string hint)
-    {
-        var row = Em.Row(ui, small, 26, 1, 8);
-        var word = Loc.T("Info") + (open == key ? " ^" : " v");
-        if (ui.Named(word).Button("fold." + key, new UiRect(r.X, r.Y, Width(ui, small), row), word, small,
-                4f * ui.Scale, enabled: true, edge: open == key ? Theme.Accent : null))
-            open = open == key ? null : key;
-        if (open == key)
-            Text(ui, small, r.X, r.Y + row, r.W, hint);
-    }
-
     public static float Width(UiContext ui, UiFont small, string label = null) =>
         Em.ButtonW(ui, small, (label ?? Loc.T("Info")) + " v", 64f, 20f);
 

@@ -209,8 +209,9 @@ internal sealed class ShipCatalogue : IDisposable
             var asset = ShipImporter.Import(path);
             if (ship.SkinDir is { } skin && SkinAlbedo(skin, ship.Name) is { } albedo)
             {
+                var encoded = File.ReadAllBytes(albedo);
                 foreach (var m in asset.Materials.Where(m => m.AlbedoImage >= 0))
-                    asset.Images[m.AlbedoImage] = asset.Images[m.AlbedoImage] with { Encoded = File.ReadAllBytes(albedo) };
+                    asset.Images[m.AlbedoImage] = asset.Images[m.AlbedoImage] with { Encoded = encoded };
             }
             var (meshes, texBytes, meshBytes) = ModelLoader.UploadShip(renderer, asset, path + "|" + ship.SkinDir, MaxTextureSize);
             TextureBytes += texBytes;

@@ -436,9 +436,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         y = DrawScopeBar(ui, small, online, left, right, y);
         y = DrawBoardTools(ui, small, left, right, y);
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        if (_hops.Item1 != online.Galaxy || _hops.Item2 != online.SystemId)
-            _hops = (online.Galaxy, online.SystemId, online.Galaxy.Exists(online.SystemId) ? online.Galaxy.Hops(online.SystemId) : []);
-        int[] hops = _hops.Item3;
+        int[] hops = online.Galaxy.Exists(online.SystemId) ? HopsFrom(online.Galaxy, online.SystemId) : [];
         int Jumps(JobInfo j) => j.TargetSystem < hops.Length ? hops[j.TargetSystem] : -1;
 
         // The boards in scope: the port's own (live), the system's live boards, the ones seen
@@ -477,7 +475,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         {
             float h = header.Length > 0 ? headH : cardH + 6f * s, at = top;
             top += h;
-            if (at + h < area.Y || at > area.Bottom) continue;
+            if (!RowShows(area, at, h)) continue;
             if (header.Length > 0)
             {
                 ui.Label(small, left, at + 4f * s, Hud.Fit(small, header, right - left), Theme.Accent);

@@ -289,9 +289,7 @@ internal sealed partial class Hud
                 HudAction.AutoMine, f.AutoMineOn));
         if (f.Bays is { } bays)
         {
-            int stored = 0;
-            foreach (var bay in bays.Bays) foreach (var c in bay.Stored) stored += c.Count;
-            if (stored > 0) buttons.Add(("hud.launch", Loc.T("Launch"), Loc.T("Launch the craft in your bays"), HudAction.LaunchCraft, false));
+            if (BayStored(f) > 0) buttons.Add(("hud.launch", Loc.T("Launch"), Loc.T("Launch the craft in your bays"), HudAction.LaunchCraft, false));
             if (bays.InFlight > 0) buttons.Add(("hud.recall", Loc.T("Recall"), Loc.T("Call your craft home"), HudAction.RecallCraft, false));
         }
         if (buttons.Count == 0) return HudAction.None;
