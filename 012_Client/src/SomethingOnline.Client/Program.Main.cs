@@ -39,7 +39,8 @@ public static partial class Program
         if (Headless.Wanted(args))
             Headless.Enable();
 
-        return RunTool(args, FindRepoRoot(AppContext.BaseDirectory)) ?? Play(args);
+        string? repoRoot = FindRepoRoot(AppContext.BaseDirectory);
+        return RunTool(args, repoRoot) ?? Play(args, repoRoot);
     }
 
     /// <summary>The modes that draw nothing: each runs to its result before a window opens.
@@ -82,16 +83,14 @@ public static partial class Program
     private static string ContentStore =>
         Environment.GetEnvironmentVariable("SO_CONTENT_URL") is { Length: > 0 } url ? url : Path.Combine(AppContext.BaseDirectory, "content");
 
-    private static unsafe int Play(string[] args)
+    private static unsafe int Play(string[] args, string? repoRoot)
     {
         bool headless = Headless.Active;
         bool agentWanted = AgentRunner.Wanted(args), qaWanted = QaPlan.Wanted(args), pirate = PirateGoalSource.Wanted(args);
-        bool bot = agentWanted || qaWanted || pirate || args.Contains("--bot", StringComparer.OrdinalIgnoreCase)
-            || args.Contains("--bot-mode", StringComparer.OrdinalIgnoreCase);
+        bool bot = args.Contains("--bot", StringComparer.OrdinalIgnoreCase) || args.Contains("--bot-mode", StringComparer.OrdinalIgnoreCase);
         bool noFocus = WindowFocus.Wanted(args, bot);
         WindowArg? placed = WindowArg.Parse(ArgValue(args, "--window"));
         string baseDir = AppContext.BaseDirectory, shaderDir = Path.Combine(baseDir, "Shaders");
-        string? repoRoot = FindRepoRoot(baseDir);
 
         if (!SDL_Init(SDL_InitFlags.SDL_INIT_VIDEO | SDL_InitFlags.SDL_INIT_EVENTS))
         {
@@ -259,10 +258,10 @@ public static partial class Program
             return 0;
         }
 
-        var o = (MakeSkin: Out("--make-skin"), Backdrops: Out("--backdrops"), Markings: Out("--marking-gallery"), Weapons: Out("--weapon-gallery"),
+        var o = (MakeSkin: (string?)null, Backdrops: Out("--backdrops"), Markings: Out("--marking-gallery"), Weapons: Out("--weapon-gallery"),
             Tiers: Out("--tier-gallery"), ModuleArt: Out("--module-gallery"), SkinPreview: Out("--skin-preview"), Stations: Out("--station-gallery"),
             Fleet: Out("--fleet-gallery"), Carriers: Out("--carrier-gallery"), Starters: Out("--starter-gallery"), Ships: Out("--ship-gallery"));
-        if ((o.MakeSkin ?? o.Backdrops ?? o.Markings ?? o.Weapons ?? o.Tiers ?? o.ModuleArt ?? o.SkinPreview ?? o.Stations
+        if ((o.Backdrops ?? o.Markings ?? o.Weapons ?? o.Tiers ?? o.ModuleArt ?? o.SkinPreview ?? o.Stations
             ?? o.Fleet ?? o.Carriers ?? o.Starters ?? o.Ships) is not null)
             return RunModelGallery(args, renderer, uiRenderer, fonts, catalogue, fitModels,
                 new FitModels(renderer, starter, starterPath, ModuleKits.LoadOrEmpty(root), catalogue), starter, starterPath, scene, repoRoot, o);
