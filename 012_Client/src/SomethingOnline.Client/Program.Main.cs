@@ -670,7 +670,7 @@ public static partial class Program
 
             // The scene about the ship.
             ShipState own = online.Predicted;
-            StarSystem? system = Galaxy.Launch.Systems.FirstOrDefault(s => s.Id == online.SystemId);
+            StarSystem? system = online.Galaxy.Find(online.SystemId);
             if (system != null && scene.System.Id != system.Id)
                 scene.SetSystem(renderer, SceneSystem.From(system));
             audio?.Update(frameSeconds, new AudioFrame(online.Flying, input.Thrust, input.Brake, own.Velocity.Length / online.Hull.MaxSpeed,
