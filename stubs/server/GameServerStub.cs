@@ -5,8 +5,9 @@
 //   - the connect request: a connect token (checked offline against the sign-in stand-in's key,
 //     or the dev token), then the pilot name or an invite code; a refusal names its reason;
 //   - reliable messages through So.Protocol.Wire: Hello -> Welcome, SectorInfo, ShipFit, Wallet,
-//     SkillSheet; Ping -> Pong; a command -> CommandReceipt; JumpRequest -> JumpStatus;
-//     ChatSay -> ChatLine;
+//     SkillSheet, and AdminStatus to staff; Ping -> Pong; a command -> CommandReceipt; JumpRequest ->
+//     JumpStatus; ChatSay -> ChatLine; BugReport -> CommandReceipt; StartOverRequest -> StartOverManifest,
+//     and its confirm with the manifest's stamp wipes the pilot (the connection ends "pilot_reset");
 //   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
 //     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
 using System.Diagnostics;
@@ -52,12 +53,14 @@ public sealed class GameServerStub : IDisposable
         public ShipInput LastInput;
         public uint JumpTo;
         public long DepartTick = -1;
+        public long StartOverStamp;
     }
 
     readonly LinkKeyPair _key;
     readonly byte[]? _ssoKey;
     readonly string? _devToken;
     readonly HashSet<string> _invites;
+    readonly HashSet<string> _staff;
     readonly NetManager _net;
     readonly Galaxy _galaxy = Galaxy.Launch;
     readonly Dictionary<int, Player> _players = [];
@@ -66,6 +69,7 @@ public sealed class GameServerStub : IDisposable
     readonly Thread _loop;
     volatile bool _stop;
     long _lineId;
+    long _stamps;
 
     /// <summary>The loopback port the server listens on.</summary>
     public int Port { get; }
@@ -78,13 +82,15 @@ public sealed class GameServerStub : IDisposable
     /// <param name="ssoKey">The sign-in stand-in's signing key; connect tokens it signed are accepted.</param>
     /// <param name="devToken">A token accepted as it is (the dev token file's).</param>
     /// <param name="invites">Invite codes accepted in place of a token.</param>
+    /// <param name="staff">Pilot names told they are staff (an admin, not yet elevated).</param>
     public GameServerStub(int port = 0, LinkKeyPair? key = null, byte[]? ssoKey = null,
-        string? devToken = null, IEnumerable<string>? invites = null)
+        string? devToken = null, IEnumerable<string>? invites = null, IEnumerable<string>? staff = null)
     {
         _key = key ?? LinkKeyPair.Generate();
         _ssoKey = ssoKey;
         _devToken = devToken;
         _invites = new HashSet<string>(invites ?? [], StringComparer.Ordinal);
+        _staff = new HashSet<string>(staff ?? [], StringComparer.Ordinal);
         var listener = new EventBasedNetListener();
         listener.ConnectionRequestEvent += OnRequest;
         listener.NetworkReceiveEvent += OnReceive;
@@ -190,6 +196,8 @@ public sealed class GameServerStub : IDisposable
             case Hello hello when !p.Welcomed:
                 if (hello.Origin.Length > 0) p.Origin = hello.Origin;
                 Enter(p, Galaxy.SolId, Galaxy.SolSpawn + Galaxy.SpawnGridOffset(p.Peer.Id));
+                if (_staff.Contains(p.Name))
+                    Send(p, new AdminStatus { Role = AdminRole.Admin });
                 return;
             case Ping ping:
                 Send(p, new Pong { ClientTimeMs = ping.ClientTimeMs, ServerTick = Tick });
@@ -197,11 +205,32 @@ public sealed class GameServerStub : IDisposable
         }
         if (!p.Welcomed) return;
         // Every command names itself and hears back that it was taken; a chat line's answer is the
-        // line itself (the client files any receipt for one as a refusal).
-        if (message is not ChatSay && message.GetType().GetProperty("CommandId")?.GetValue(message) is Guid id && id != Guid.Empty)
+        // line itself (the client files any receipt for one as a refusal); a start over's confirm is
+        // answered below.
+        if (message is not (ChatSay or StartOverRequest { Stamp: not 0 })
+            && message.GetType().GetProperty("CommandId")?.GetValue(message) is Guid id && id != Guid.Empty)
             Send(p, new CommandReceipt { CommandId = id, Accepted = true });
         switch (message)
         {
+            case BugReport report:
+                // Filed for whoever runs the server; the report's answer is a receipt of its own.
+                Console.WriteLine($"Bug report from {p.Name} ({report.Category}, {report.Context.SectorId}): {report.Description}");
+                Send(p, new CommandReceipt { CommandId = Guid.NewGuid(), Accepted = true });
+                break;
+            case StartOverRequest { Stamp: 0 }:
+                Send(p, StartOverManifest(p));
+                break;
+            case StartOverRequest confirm:
+                bool current = confirm.Stamp == p.StartOverStamp;
+                Send(p, new CommandReceipt { CommandId = confirm.CommandId, Accepted = current, Reason = current ? ReasonCode.None : ReasonCode.Stale });
+                if (current)
+                {
+                    // The pilot is wiped: its ship goes with the connection, and the client signs in again.
+                    var reason = new NetDataWriter();
+                    reason.Put("pilot_reset");
+                    p.Peer.Disconnect(reason);
+                }
+                break;
             case ChatSay say:
                 var line = new ChatLine
                 {
@@ -215,6 +244,14 @@ public sealed class GameServerStub : IDisposable
                 Send(p, Jump(p, jump));
                 break;
         }
+    }
+
+    /// <summary>What a start over would take from this pilot: the one ship it flies and where it began;
+    /// the stamp its confirm must carry back.</summary>
+    StartOverManifest StartOverManifest(Player p)
+    {
+        p.StartOverStamp = ++_stamps;
+        return new StartOverManifest { Stamp = p.StartOverStamp, Origin = p.Origin, Ships = 1 };
     }
 
     JumpStatus Jump(Player p, JumpRequest request)

@@ -5,7 +5,7 @@
 // SO_LINK_KEY_PUB when that is set. A dev token is kept in dev_client_token.txt beside them,
 // where the game's dev-token path reads it. SO_SSO_KEY, when set, is the sign-in stand-in's
 // signing key: connect tokens it signed are accepted. SO_INVITES lists accepted invite codes
-// (comma-separated). It runs until Ctrl+C.
+// (comma-separated), SO_STAFF the pilot names told they are staff. It runs until Ctrl+C.
 using System.Security.Cryptography;
 using System.Text;
 using So.Link;
@@ -27,8 +27,10 @@ public static class Program
         byte[]? ssoKey = Environment.GetEnvironmentVariable("SO_SSO_KEY") is { Length: > 0 } k ? Encoding.UTF8.GetBytes(k) : null;
         string[] invites = (Environment.GetEnvironmentVariable("SO_INVITES") ?? "")
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        string[] staff = (Environment.GetEnvironmentVariable("SO_STAFF") ?? "")
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-        using var server = new GameServerStub(port is { Length: > 0 } ? int.Parse(port) : 7777, key, ssoKey, devToken, invites);
+        using var server = new GameServerStub(port is { Length: > 0 } ? int.Parse(port) : 7777, key, ssoKey, devToken, invites, staff);
         Console.WriteLine($"Game server stand-in on 127.0.0.1:{server.Port}, link key {key.Public.Text}");
         var stop = new TaskCompletionSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
