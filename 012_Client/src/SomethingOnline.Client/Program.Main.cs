@@ -139,11 +139,12 @@ public static partial class Program
         SDL_GetWindowSizeInPixels(window, &pw, &ph);
         var hwnd = (nint)SDL_GetPointerProperty(SDL_GetWindowProperties(window), SDL_PROP_WINDOW_WIN32_HWND_POINTER, IntPtr.Zero);
         using var renderer = new Renderer(hwnd, pw, ph);
+        var (settings, gameplay) = SavedSettings(renderer);
         if (ArgValue(args, "--render-scale") is { } rs && float.TryParse(rs, System.Globalization.CultureInfo.InvariantCulture, out float renderScale))
             renderer.RenderScale = renderScale;
+        if (gameplay.Fullscreen && placed == null && !headless)
+            SDL_SetWindowFullscreen(window, true);
         using var uiRenderer = new UiRenderer(renderer, shaderDir);
-        var settings = new AccessibilitySettings();
-        settings.Apply();
         float uiScale = WindowPlacement.Effective(WindowPlacement.AutoScale(SDL_GetDisplayContentScale(display), usable.h, pw), settings.UiScale, pw);
         if (CreateFonts(uiRenderer, uiScale) is not { } fonts)
         {
@@ -151,6 +152,8 @@ public static partial class Program
             return 1;
         }
         WatchSettings watch = WatchSettings.From(args, bot, videoMb);
+        if (watch.FpsCap > 0)
+            FrameCap.Current = watch.FpsCap;
         CrashReporting.Mode = placed != null ? "windowed at " + ArgValue(args, "--window") : "windowed";
 
         string? Out(string flag) => ArgValue(args, flag);
@@ -173,7 +176,20 @@ public static partial class Program
         if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(renderer, uiRenderer, uiScale, args))
             return 0;
 
-        return RunGame(args, renderer, uiRenderer, fonts, uiScale, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
+        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, settings, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
+    }
+
+    /// <summary>The saved settings the start puts in force: the accessibility choices (keys, palette,
+    /// flashing, window backing) live, and the gameplay ones the start reads (the frame cap, the render
+    /// scale; the caller makes the window fullscreen).</summary>
+    internal static (AccessibilitySettings Access, GameplaySettings Gameplay) SavedSettings(Renderer renderer)
+    {
+        var access = AccessibilitySettings.Load(AccessibilitySettings.DefaultPath);
+        access.Apply();
+        var gameplay = GameplaySettings.Load(GameplaySettings.DefaultPath);
+        FrameCap.Current = gameplay.FrameCapFps;
+        renderer.RenderScale = gameplay.RenderScale / 100f;
+        return (access, gameplay);
     }
 
     /// <summary>What the modes draw the ships, the scene and the rocks with.</summary>
@@ -424,8 +440,8 @@ public static partial class Program
 
     /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
     /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>
-    private static unsafe int RunGame(string[] args, Renderer renderer, UiRenderer uiRenderer,
-        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, WatchSettings watch, Art art,
+    private static unsafe int RunGame(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
+        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, AccessibilitySettings access, WatchSettings watch, Art art,
         bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string? repoRoot)
     {
         var clock = Stopwatch.StartNew();
@@ -443,12 +459,15 @@ public static partial class Program
         var postcard = new LivePostcard();
         var crash = new CrashPrompt(CrashReports.DefaultFolder);
         using var audio = AudioDirector.Create(args.Contains("--mute", StringComparer.OrdinalIgnoreCase) || Headless.Active, repoRoot, baseDir);
+        var screens = new GameScreens(ui, fonts, menu, hud, access, audio, renderer);
         var perf = new PerfStats();
         CrashReporting.Perf = () => perf.Summary(renderer);
-        var limiter = new FrameLimiter(watch.FpsCap);
+        var limiter = new FrameLimiter(FrameCap.Current);
         // A newer game build downloads while the game runs and goes in when the player quits.
         Updater? updater = args.Contains("--no-update", StringComparer.OrdinalIgnoreCase) ? null : Updater.StartBackground(Updater.BuiltInFeed);
         var keyLatch = new bool[512];
+        var pressedKeys = new List<int>();
+        SDL_MouseButtonFlags heldButtons = 0;
         bool quit = false;
         GameClient? online = null;
         double viewWidth = 2000, last = 0;
@@ -466,6 +485,7 @@ public static partial class Program
             SDL_Event e;
             float wheel = 0f;
             bool pressed = false;
+            string typed = AgentInput.TakeTyped();
             while (SDL_PollEvent(&e))
             {
                 var type = (SDL_EventType)e.type;
@@ -475,15 +495,39 @@ public static partial class Program
                     quit = true;
                 else if (type == SDL_EventType.SDL_EVENT_KEY_DOWN)
                     pressed = true;
+                else if (type == SDL_EventType.SDL_EVENT_TEXT_INPUT)
+                    typed += PtrToStringUTF8(e.text.text);
                 else if (type == SDL_EventType.SDL_EVENT_MOUSE_WHEEL)
                     wheel += e.wheel.y;
                 else if (type == SDL_EventType.SDL_EVENT_WINDOW_PIXEL_SIZE_CHANGED)
                     renderer.Resize(e.window.data1, e.window.data2);
             }
+            // The keys and the bindable mouse buttons (middle, right, the two side ones) pressed since the last frame.
+            int keyCount;
+            SDLBool* keys = Headless.KeyboardState(&keyCount);
+            pressedKeys.Clear();
+            for (int k = 0; k < Math.Min(keyCount, keyLatch.Length); k++)
+            {
+                if (keys[k] && !keyLatch[k])
+                    pressedKeys.Add(k);
+                keyLatch[k] = keys[k];
+            }
             float mx, my;
             var buttons = Headless.MouseState(&mx, &my);
+            for (int b = 2; b <= 5; b++)
+                if (((int)buttons & ~(int)heldButtons & 1 << (b - 1)) != 0)
+                    pressedKeys.Add(KeyBindings.MouseBase + b);
+            heldButtons = buttons;
             ui.BeginFrame(renderer.Width, renderer.Height, uiScale, new Vector2(mx, my), (buttons & SDL_MouseButtonFlags.SDL_BUTTON_LMASK) != 0, wheel);
+            ui.Keyboard(typed, pressedKeys.Count(k => k == ScBackspace), pressedKeys.Contains(ScReturn) || pressedKeys.Contains(ScKeypadEnter));
+            foreach (int key in pressedKeys)
+                screens.Key(key);
             bool go = draw() || pressed;
+            bool typing = SDL_TextInputActive(window);
+            if (ui.WantsTextInput && !typing)
+                Headless.StartTextInput(window);
+            else if (!ui.WantsTextInput && typing)
+                SDL_StopTextInput(window);
             crash.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, online, clock.Elapsed.TotalSeconds);
             uiRenderer.Render(ui.Draw, renderer.Width, renderer.Height);
             perf.BeforePresent();
@@ -529,13 +573,15 @@ public static partial class Program
                         return false;
                     default:
                         menu.Show();
-                        switch (menu.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, new GameMenuOffer(InGame: false, FrontEnd: true, Server: address)))
+                        screens.Server = address;
+                        switch (screens.DrawMenu())
                         {
                             case GameMenuAction.Play: flow.Arrived(); break;
                             case GameMenuAction.Server: flow.Go(FrontEndStage.Servers, now); break;
                             case GameMenuAction.Credits: flow.Go(FrontEndStage.Credits, now); break;
                             case GameMenuAction.Quit: quit = true; break;
                         }
+                        screens.Draw(now);
                         return false;
                 }
             });
@@ -575,6 +621,7 @@ public static partial class Program
         online = new GameClient(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1], System.Globalization.CultureInfo.InvariantCulture) : 7777,
             token ?? "", inviteCode: invite, origin: ArgValue(args, "--origin"));
         Console.WriteLine($"Connecting to {address}");
+        (screens.Online, screens.Server) = (online, address);
 
         // Live content: the catalog, art and plan a server runs on, fetched while the game runs.
         string installDir = ArgValue(args, "--content-dir") ?? baseDir;
@@ -595,23 +642,22 @@ public static partial class Program
         AgentRunner? agent = agentWanted
             ? new AgentRunner(UserFolder.PathFor("agent"), UserFolder.PathFor("qa"), AgentRunner.Timeout(args), ArgValue(args, "--persona") ?? "", 0)
             : null;
-        var notices = new NoticeStack();
-        IReadOnlyList<GameMenuItem> MenuItems() => menu.Items(new GameMenuOffer(Online: true, Docked: online.DockedBody.HasValue, Bot: bot != null));
+        screens.Bot = bot;
         var qaHands = new QaHands
         {
-            Run = (step, c) => QaGo.Skipped(step.Window + ": not opened by this start"),
-            CloseAll = menu.Close,
-            AnyOpen = () => menu.Open,
-            OpenWindow = () => menu.Open ? "menu" : "",
-            Menu = MenuItems,
+            Run = (step, c) => screens.Run(step),
+            CloseAll = screens.CloseAll,
+            AnyOpen = () => screens.AnyOpen,
+            OpenWindow = () => screens.OpenWindow()!,
+            Menu = screens.MenuItems,
         };
         var agentHands = new AgentHands
         {
             Keys = KeyBindings.Current,
-            OpenPanel = (name, c, now) => name == "menu" ? Open(menu) : name + ": not opened by this start",
-            OpenWindow = () => menu.Open ? "menu" : "",
+            OpenPanel = (name, c, now) => screens.OpenPanel(name)!,
+            OpenWindow = () => screens.OpenWindow()!,
             PlanRoute = (system, c) => c.PlotRoute(system),
-            Notices = () => notices,
+            Notices = () => screens.Notices,
             Toast = () => "",
             PixelsPerPoint = () => uiScale,
             AutoMine = autoMine,
@@ -623,6 +669,8 @@ public static partial class Program
         {
             double now = clock.Elapsed.TotalSeconds, frameSeconds = Math.Min(now - last, 0.25);
             last = now;
+            if (agent != null)
+                AgentInput.BeginFrame(now);
             int keyCount;
             SDLBool* keys = Headless.KeyboardState(&keyCount);
             var down = new bool[keyLatch.Length];
@@ -630,21 +678,11 @@ public static partial class Program
                 down[k] = keys[k];
             bool Held(GameAction a) => KeyBindings.Current.Primary(a) is var k && k > 0 && k < down.Length && down[k]
                 || KeyBindings.Current.Secondary(a) is var k2 && k2 > 0 && k2 < down.Length && down[k2];
-            bool Edge(int sc)
-            {
-                bool edge = down[sc] && !keyLatch[sc];
-                keyLatch[sc] = down[sc];
-                return edge;
-            }
-            if (Edge(ScEsc))
-            {
-                if (menu.Open) menu.Close();
-                else menu.Show();
-            }
+            bool Edge(int sc) => pressedKeys.Contains(sc) && !ui.WantsTextInput;
             if (Edge(KeyBindings.Current.Primary(GameAction.NextTarget)))
                 online.Target = NextTarget(online);
 
-            var input = menu.Open ? ShipInput.None : new ShipInput(Held(GameAction.Thrust),
+            var input = screens.Covered ? ShipInput.None : new ShipInput(Held(GameAction.Thrust),
                 (Held(GameAction.TurnRight) ? 1 : 0) - (Held(GameAction.TurnLeft) ? 1 : 0), Held(GameAction.Brake),
                 Held(GameAction.Fire), Held(GameAction.Interact), Held(GameAction.Mine));
             if (bot != null && BotDriver.InGame(online))
@@ -707,13 +745,13 @@ public static partial class Program
                         OwnFlags = online.OwnFlags,
                     }) == HudAction.NextTarget)
                     online.Target = NextTarget(online);
-                if (menu.Open)
-                    switch (menu.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, new GameMenuOffer(Online: true, Bot: bot != null, Server: address)))
-                    {
-                        case GameMenuAction.Resume: menu.Close(); break;
-                        case GameMenuAction.SwitchAccount: StartSelf(StartArgs.BackToLauncher(args)); quit = true; break;
-                        case GameMenuAction.Quit: quit = true; break;
-                    }
+                screens.Draw(now);
+                switch (screens.DrawMenu())
+                {
+                    case GameMenuAction.Resume: menu.Close(); break;
+                    case GameMenuAction.SwitchAccount: StartSelf(StartArgs.BackToLauncher(args)); quit = true; break;
+                    case GameMenuAction.Quit: quit = true; break;
+                }
                 if (bot != null && agent != null)
                     agent.Frame(ui, renderer, online, bot, now, agentHands);
                 if (bot != null)
@@ -724,12 +762,6 @@ public static partial class Program
         qa?.WriteSummary(clock.Elapsed.TotalSeconds);
         updater?.ApplyAfterExitAndRestart();
         return 0;
-    }
-
-    private static string Open(GameMenu menu)
-    {
-        menu.Show();
-        return "menu";
     }
 
     /// <summary>Starts the game again with the switches it keeps, for a pilot reset.</summary>

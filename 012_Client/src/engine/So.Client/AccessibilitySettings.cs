@@ -8,14 +8,14 @@ namespace So.Client;
 /// The player's accessibility and controls choices: key bindings, interface size, text
 /// size, colour-blind palette, reduced flashing and how solid windows are. <see cref="Apply"/>
 /// makes them live (the theme, the flash limiter, the bindings every key check reads);
-/// <see cref="Save"/> writes them to the profile folder.
+/// <see cref="Save"/> writes them to the profile folder and <see cref="Load"/> reads them back.
 /// </summary>
 internal sealed class AccessibilitySettings
 {
     /// <summary>accessibility.json in the current profile's folder.</summary>
     public static string DefaultPath => Path.Combine(UserFolder.Current, "accessibility.json");
 
-    public KeyBindings Keys { get; } = new();
+    public KeyBindings Keys { get; init; } = new();
 
     /// <summary>The interface size as a factor of the screen's own, 0.75..2.</summary>
     public float UiScale { get; set; } = 1f;
@@ -50,5 +50,29 @@ internal sealed class AccessibilitySettings
         };
         if (Path.GetDirectoryName(Path.GetFullPath(path)) is { } dir) Directory.CreateDirectory(dir);
         File.WriteAllText(path, o.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    /// <summary>What <see cref="Save"/> wrote, the keys through <see cref="KeyBindings.FromJson"/>; the
+    /// defaults for what a missing or unreadable file does not hold.</summary>
+    public static AccessibilitySettings Load(string path)
+    {
+        try
+        {
+            if (!File.Exists(path) || JsonNode.Parse(File.ReadAllText(path)) is not JsonObject o)
+                return new AccessibilitySettings();
+            return new AccessibilitySettings
+            {
+                Keys = KeyBindings.FromJson(o["keys"] as JsonObject),
+                UiScale = o["uiScale"] is JsonValue scale && scale.TryGetValue(out float s) ? s : 1f,
+                Text = o["text"] is JsonValue text && text.TryGetValue(out string? name) && Enum.TryParse(name, out TextSize t) ? t : TextSize.Normal,
+                ColourBlind = o["colourBlind"] is JsonValue cb && cb.TryGetValue(out bool c) && c,
+                ReduceFlashing = o["reduceFlashing"] is JsonValue rf && rf.TryGetValue(out bool r) && r,
+                WindowBacking = o["windowBacking"] is JsonValue wb && wb.TryGetValue(out float w) ? w : 1f,
+            };
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            return new AccessibilitySettings();
+        }
     }
 }
