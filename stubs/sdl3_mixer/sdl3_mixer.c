@@ -3,10 +3,11 @@
  * Debian's packages nor NuGet. It does, for real, the MIX_* functions the binding in
  * 004_SDL3mixerCS declares: raw audio and WAV files are converted to the mixer's format on load,
  * tracks play them with gain, frequency ratio, stereo gains, loops and fades, and MIX_Generate
- * mixes every playing track into the caller's buffer. There is no audio device here:
- * MIX_CreateMixerDevice answers NULL, which So.Audio turns into silent mode.
- * It uses a few functions of SDL3 itself (errors, WAV loading, sample conversion, properties)
- * from the libSDL3 that ppy.SDL3-CS ships and the binding has already loaded.
+ * mixes every playing track into the caller's buffer. MIX_CreateMixerDevice opens the playback
+ * device as an SDL audio stream whose callback pulls the same mix on SDL's audio thread; the
+ * stream's lock keeps the caller's changes out of a mix in progress.
+ * It uses a few functions of SDL3 itself (errors, WAV loading, sample conversion, properties,
+ * audio streams) from the libSDL3 that ppy.SDL3-CS ships and the binding has already loaded.
  * Built by SDL3_mixer-CS.csproj with the machine's C compiler.
  */
 #include <stdbool.h>
@@ -18,6 +19,8 @@ typedef uint32_t SDL_AudioFormat;
 typedef uint32_t SDL_AudioDeviceID;
 typedef uint32_t SDL_PropertiesID;
 typedef struct SDL_AudioSpec { SDL_AudioFormat format; int channels; int freq; } SDL_AudioSpec;
+typedef struct SDL_AudioStream SDL_AudioStream;
+typedef void (*SDL_AudioStreamCallback)(void *userdata, SDL_AudioStream *stream, int additional_amount, int total_amount);
 
 #define SDL_AUDIO_F32 0x8120u /* SDL_AUDIO_F32LE; both targets are little-endian */
 
@@ -28,6 +31,13 @@ extern bool SDL_ConvertAudioSamples(const SDL_AudioSpec *src_spec, const uint8_t
                                     const SDL_AudioSpec *dst_spec, uint8_t **dst_data, int *dst_len);
 extern int64_t SDL_GetNumberProperty(SDL_PropertiesID props, const char *name, int64_t default_value);
 extern void SDL_free(void *mem);
+extern SDL_AudioStream *SDL_OpenAudioDeviceStream(SDL_AudioDeviceID devid, const SDL_AudioSpec *spec,
+                                                  SDL_AudioStreamCallback callback, void *userdata);
+extern bool SDL_ResumeAudioStreamDevice(SDL_AudioStream *stream);
+extern bool SDL_PutAudioStreamData(SDL_AudioStream *stream, const void *buf, int len);
+extern bool SDL_LockAudioStream(SDL_AudioStream *stream);
+extern bool SDL_UnlockAudioStream(SDL_AudioStream *stream);
+extern void SDL_DestroyAudioStream(SDL_AudioStream *stream);
 
 #define MIX_PROP_PLAY_LOOPS_NUMBER "SDL_mixer.play.loops"
 #define MIX_PROP_PLAY_FADE_IN_FRAMES_NUMBER "SDL_mixer.play.fade_in_frames"
@@ -39,7 +49,7 @@ typedef struct MIX_Audio {
     int channels;
     int freq;
     int64_t frames;
-    int refs;        /* the caller's reference plus one per track holding it */
+    _Atomic int refs; /* the caller's reference plus one per track holding it */
 } MIX_Audio;
 
 typedef struct MIX_Track MIX_Track;
@@ -48,13 +58,14 @@ typedef struct MIX_Mixer {
     SDL_AudioSpec spec;
     float gain;
     MIX_Track *tracks;
+    SDL_AudioStream *stream; /* the device's; NULL for a mixer the caller drains */
 } MIX_Mixer;
 
 struct MIX_Track {
     MIX_Mixer *mixer;
     MIX_Track *next;
     MIX_Audio *audio;
-    bool playing;
+    _Atomic bool playing; /* read without the lock by MIX_TrackPlaying and MIX_StopTrack */
     bool oneshot;    /* made by MIX_PlayAudio; freed when it ends */
     double pos;      /* in frames of the audio */
     int loops;       /* left to play after this pass; -1 forever */
@@ -73,17 +84,39 @@ static void release_audio(MIX_Audio *audio)
     }
 }
 
+/* A device's audio thread mixes under its stream's lock (held around the callback, recursive). */
+static void lock_mixer(MIX_Mixer *mixer)
+{
+    if (mixer->stream)
+        SDL_LockAudioStream(mixer->stream);
+}
+
+static void unlock_mixer(MIX_Mixer *mixer)
+{
+    if (mixer->stream)
+        SDL_UnlockAudioStream(mixer->stream);
+}
+
 bool MIX_Init(void)
 {
     return true;
 }
 
+MIX_Mixer *MIX_CreateMixer(const SDL_AudioSpec *spec);
+static void feed_device(void *userdata, SDL_AudioStream *stream, int additional_amount, int total_amount);
+
 MIX_Mixer *MIX_CreateMixerDevice(SDL_AudioDeviceID devid, const SDL_AudioSpec *spec)
 {
-    (void) devid;
-    (void) spec;
-    SDL_SetError("No audio device (SDL3_mixer stand-in)");
-    return NULL;
+    MIX_Mixer *mixer = MIX_CreateMixer(spec);
+    if (!mixer)
+        return NULL;
+    mixer->stream = SDL_OpenAudioDeviceStream(devid, &mixer->spec, feed_device, mixer);
+    if (!mixer->stream) {
+        free(mixer);
+        return NULL;
+    }
+    SDL_ResumeAudioStreamDevice(mixer->stream); /* a device stream opens paused */
+    return mixer;
 }
 
 MIX_Mixer *MIX_CreateMixer(const SDL_AudioSpec *spec)
@@ -106,11 +139,13 @@ void MIX_DestroyTrack(MIX_Track *track)
 {
     if (!track)
         return;
+    lock_mixer(track->mixer);
     for (MIX_Track **t = &track->mixer->tracks; *t; t = &(*t)->next)
         if (*t == track) {
             *t = track->next;
             break;
         }
+    unlock_mixer(track->mixer);
     release_audio(track->audio);
     free(track);
 }
@@ -119,6 +154,8 @@ void MIX_DestroyMixer(MIX_Mixer *mixer)
 {
     if (!mixer)
         return;
+    SDL_DestroyAudioStream(mixer->stream); /* closes the device; no callback runs after it */
+    mixer->stream = NULL;
     while (mixer->tracks)
         MIX_DestroyTrack(mixer->tracks);
     free(mixer);
@@ -128,7 +165,9 @@ bool MIX_SetMixerGain(MIX_Mixer *mixer, float gain)
 {
     if (!mixer)
         return SDL_SetError("Parameter 'mixer' is invalid");
+    lock_mixer(mixer);
     mixer->gain = gain < 0 ? 0 : gain;
+    unlock_mixer(mixer);
     return true;
 }
 
@@ -204,8 +243,10 @@ MIX_Track *MIX_CreateTrack(MIX_Mixer *mixer)
     track->mixer = mixer;
     track->gain = 1.0f;
     track->ratio = 1.0f;
+    lock_mixer(mixer);
     track->next = mixer->tracks;
     mixer->tracks = track;
+    unlock_mixer(mixer);
     return track;
 }
 
@@ -215,10 +256,12 @@ bool MIX_SetTrackAudio(MIX_Track *track, MIX_Audio *audio)
         return SDL_SetError("Parameter 'track' is invalid");
     if (audio)
         audio->refs++;
+    lock_mixer(track->mixer);
     release_audio(track->audio);
     track->audio = audio;
     track->playing = false;
     track->pos = 0;
+    unlock_mixer(track->mixer);
     return true;
 }
 
@@ -228,11 +271,13 @@ bool MIX_PlayTrack(MIX_Track *track, SDL_PropertiesID options)
         return SDL_SetError("Parameter 'track' is invalid");
     if (!track->audio)
         return SDL_SetError("Track has no audio");
+    lock_mixer(track->mixer);
     track->pos = 0;
     track->loops = (int) SDL_GetNumberProperty(options, MIX_PROP_PLAY_LOOPS_NUMBER, 0);
     track->fade_in = track->fade_in_left = SDL_GetNumberProperty(options, MIX_PROP_PLAY_FADE_IN_FRAMES_NUMBER, 0);
     track->fade_out = track->fade_out_left = 0;
     track->playing = true;
+    unlock_mixer(track->mixer);
     return true;
 }
 
@@ -243,9 +288,12 @@ bool MIX_PlayAudio(MIX_Mixer *mixer, MIX_Audio *audio)
     MIX_Track *track = MIX_CreateTrack(mixer);
     if (!track)
         return false;
+    lock_mixer(mixer);
     track->oneshot = true;
     MIX_SetTrackAudio(track, audio);
-    return MIX_PlayTrack(track, 0);
+    bool played = MIX_PlayTrack(track, 0);
+    unlock_mixer(mixer);
+    return played;
 }
 
 bool MIX_StopTrack(MIX_Track *track, int64_t fade_out_frames)
@@ -254,10 +302,12 @@ bool MIX_StopTrack(MIX_Track *track, int64_t fade_out_frames)
         return SDL_SetError("Parameter 'track' is invalid");
     if (!track->playing)
         return true;
+    lock_mixer(track->mixer);
     if (fade_out_frames <= 0)
         track->playing = false;
     else
         track->fade_out = track->fade_out_left = fade_out_frames;
+    unlock_mixer(track->mixer);
     return true;
 }
 
@@ -270,7 +320,9 @@ int64_t MIX_GetTrackRemaining(MIX_Track *track)
 {
     if (!track || !track->audio)
         return -1;
+    lock_mixer(track->mixer);
     int64_t left = track->audio->frames - (int64_t) track->pos;
+    unlock_mixer(track->mixer);
     return left < 0 ? 0 : left;
 }
 
@@ -285,7 +337,9 @@ bool MIX_SetTrackGain(MIX_Track *track, float gain)
 {
     if (!track)
         return SDL_SetError("Parameter 'track' is invalid");
+    lock_mixer(track->mixer);
     track->gain = gain < 0 ? 0 : gain;
+    unlock_mixer(track->mixer);
     return true;
 }
 
@@ -295,7 +349,9 @@ bool MIX_SetTrackFrequencyRatio(MIX_Track *track, float ratio)
         return SDL_SetError("Parameter 'track' is invalid");
     if (!(ratio >= 0.01f && ratio <= 100.0f))
         return SDL_SetError("Frequency ratio must be between 0.01 and 100");
+    lock_mixer(track->mixer);
     track->ratio = ratio;
+    unlock_mixer(track->mixer);
     return true;
 }
 
@@ -303,9 +359,11 @@ bool MIX_SetTrackStereo(MIX_Track *track, const MIX_StereoGains *gains)
 {
     if (!track)
         return SDL_SetError("Parameter 'track' is invalid");
+    lock_mixer(track->mixer);
     track->stereo = gains != NULL;
     if (gains)
         track->gains = *gains;
+    unlock_mixer(track->mixer);
     return true;
 }
 
@@ -373,4 +431,22 @@ int MIX_Generate(MIX_Mixer *mixer, void *buffer, int buflen)
             MIX_DestroyTrack(t);
     }
     return frames * channels * (int) sizeof(float);
+}
+
+/* The device's stream asks for more of the mix: it is generated as MIX_Generate gives it to an
+   offline caller, a bufferful at a time. */
+static void feed_device(void *userdata, SDL_AudioStream *stream, int additional_amount, int total_amount)
+{
+    (void) total_amount;
+    MIX_Mixer *mixer = userdata;
+    float buf[1024];
+    int frame = (int) sizeof(float) * mixer->spec.channels;
+    int most = (int) sizeof buf / frame * frame;
+    while (additional_amount > 0) {
+        int len = additional_amount < most ? (additional_amount + frame - 1) / frame * frame : most;
+        len = MIX_Generate(mixer, buf, len);
+        if (len <= 0 || !SDL_PutAudioStreamData(stream, buf, len))
+            break;
+        additional_amount -= len;
+    }
 }

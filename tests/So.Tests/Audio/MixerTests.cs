@@ -7,8 +7,8 @@ public class MixerTests
 {
     static MixerTests()
     {
-        // No sound card is needed for an offline mixer; the dummy driver keeps SDL's audio init
-        // independent of what the machine has.
+        // No sound card is needed: the dummy driver keeps SDL's audio init independent of what the
+        // machine has, and its playback device pulls a device mixer as a sound card would.
         SDL_SetHint(SDL_HINT_AUDIO_DRIVER, "dummy");
     }
 
@@ -151,9 +151,16 @@ public class MixerTests
     }
 
     [Fact]
-    public void NoDeviceMeansSilentModeAndOneShotsMixOffline()
+    public void TheDeviceMixerIsPulledByThePlaybackDeviceAndOneShotsMixOffline()
     {
-        Assert.Null(AudioMixer.CreateDevice());
+        using (var device = AudioMixer.CreateDevice())
+        {
+            Assert.NotNull(device);
+            // Nothing but the device drains this mixer: a 50 ms sound plays out by itself.
+            var track = device.CreateTrack();
+            track.Play(device.Load(Constant(AudioMixer.SampleRate / 20, 0.25f, 0.25f)));
+            Assert.True(SpinWait.SpinUntil(() => !track.Playing, TimeSpan.FromSeconds(5)));
+        }
 
         using var mixer = AudioMixer.CreateOffline();
         var sound = mixer.Load(Constant(8, 0.25f, 0.25f));
