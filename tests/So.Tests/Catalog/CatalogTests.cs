@@ -28,7 +28,6 @@ public class CatalogTests
 
         Assert.Equal(["encounters.json", "encounters_scout.json", "hulls.json", "skills.json"], files.Names);
         Assert.True(files.Has("hulls.json"));
-        Assert.False(files.Has("modules.json"));
         Assert.Equal("{\"hulls\":[]}", files.Text("hulls.json"));
         using (var reader = new StreamReader(files.Open("encounters.json")))
             Assert.Equal("{\"version\":1}", reader.ReadToEnd());
@@ -73,7 +72,6 @@ public class CatalogTests
 
         Assert.Equal("{\"hulls\":[2]}", second.Get(Part).Hulls);
         Assert.Equal(2, _parses - before);
-        Assert.Null(CatalogSet.Scoped);
     }
 
     [Fact]

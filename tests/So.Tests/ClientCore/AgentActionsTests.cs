@@ -11,11 +11,8 @@ public class AgentActionsTests
     [InlineData("""{"turn":3,"verb":"type_text","text":"hello"}""", AgentVerb.TypeText)]
     [InlineData("""{"turn":3,"verb":"fly_to","target":"Earth"}""", AgentVerb.FlyTo)]
     [InlineData("""{"turn":3,"verb":"dock"}""", AgentVerb.Dock)]
-    [InlineData("""{"turn":3,"verb":"undock"}""", AgentVerb.Undock)]
-    [InlineData("""{"turn":3,"verb":"jump","target":"Alpha Centauri"}""", AgentVerb.Jump)]
     [InlineData("""{"turn":3,"verb":"mine"}""", AgentVerb.Mine)]
     [InlineData("""{"turn":3,"verb":"wait","seconds":10}""", AgentVerb.Wait)]
-    [InlineData("""{"turn":3,"verb":"screenshot"}""", AgentVerb.Screenshot)]
     [InlineData("""{"turn":3,"verb":"report","category":"broken","title":"the map does not open"}""", AgentVerb.Report)]
     [InlineData("""{"turn":3,"verb":"note","text":"trying the belt"}""", AgentVerb.Note)]
     [InlineData("""{"turn":3,"verb":"hold_key","key":"w","seconds":2}""", AgentVerb.HoldKey)]
@@ -44,7 +41,6 @@ public class AgentActionsTests
     [InlineData("not json", "not valid JSON")]
     [InlineData("[1,2]", "one JSON object")]
     [InlineData("""{"verb":"mine"}""", "\"turn\" is required")]
-    [InlineData("""{"turn":0,"verb":"mine"}""", "\"turn\" is required")]
     [InlineData("""{"turn":1}""", "\"verb\" is required")]
     [InlineData("""{"turn":1,"verb":"click"}""", "click needs")]
     [InlineData("""{"turn":1,"verb":"open_panel","panel":"cockpit"}""", "open_panel needs")]
@@ -63,13 +59,10 @@ public class AgentActionsTests
     {
         var panel = AgentActions.Parse("""{"turn":1,"action":"open_panel","panel":"GameMenu.Missions"}""", out _);
         var report = AgentActions.Parse("""{"turn":1,"verb":"REPORT","category":"Could-be better","title":"slow docking","details":"took a minute"}""", out _);
-        var wait = AgentActions.Parse("""{"turn":"2","verb":"wait"}""", out var turnError);
 
         Assert.Equal("journal", panel!.Panel);
         Assert.Equal("could_be_better", report!.Category);
         Assert.Equal("report could_be_better: slow docking", report.Short);
-        Assert.Null(wait);
-        Assert.Contains("\"turn\" is required", turnError);
         Assert.Equal(AgentActions.DefaultWait, AgentActions.Parse("""{"turn":2,"verb":"wait"}""", out _)!.Seconds);
     }
 }

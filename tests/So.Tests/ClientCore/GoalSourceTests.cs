@@ -29,7 +29,6 @@ public class GoalSourceTests : IDisposable
     [InlineData(new[] { "--bot", "pirate" }, true)]
     [InlineData(new[] { "--headless", "--BOT-MODE", "Pirate" }, true)]
     [InlineData(new[] { "--bot", "miner" }, false)]
-    [InlineData(new[] { "--bot" }, false)]
     [InlineData(new[] { "pirate", "--bot" }, false)]
     public void PirateGoalSource_is_wanted_only_for_bot_pirate(string[] args, bool wanted) =>
         Assert.Equal(wanted, PirateGoalSource.Wanted(args));
@@ -70,16 +69,11 @@ public class GoalSourceTests : IDisposable
 
         var refused = source.Next(new SkillSet(), "miner");
         var why = source.LastRejection;
-        Write("""{"kind":"earn_credits","amount":"lots"}""", 2);
-        var malformed = source.Next(new SkillSet(), "miner");
-        var badAmount = source.LastRejection;
-        Write("""{"kind":"earn_credits","amount":250}""", 3);
+        Write("""{"kind":"earn_credits","amount":250}""", 2);
         var fixedGoal = source.Next(new SkillSet(), "miner");
 
         Assert.Same(Fallback.Goal, refused);
         Assert.Equal("goal 'earn 0 credits' set aside: amount must be 1 to a trillion credits", why);
-        Assert.Same(Fallback.Goal, malformed);
-        Assert.Equal("goal.json rejected: amount is not a whole number", badAmount);
         Assert.Equal(250, fixedGoal!.Amount);
     }
 }

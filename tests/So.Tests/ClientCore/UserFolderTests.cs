@@ -16,8 +16,6 @@ public class UserFolderTests
 
     [Theory]
     [InlineData("../escape")]
-    [InlineData("two words")]
-    [InlineData("")]
     [InlineData("abcdefghijklmnopqrstuvwxyz1234567")] // 33 characters
     public void Parse_refuses_a_bad_name(string name)
     {

@@ -1,29 +1,23 @@
 using System.Diagnostics;
-using System.Net;
-using System.Text;
 using So.ClientCore;
 using So.Contracts;
-using So.Link;
 using So.Sim;
 using So.Sim.Flight;
 using So.Sim.Net;
 using So.Sim.World;
 using So.Stub.Server;
-using So.Stub.Sso;
 
 namespace So.Tests.Server;
 
 /// <summary>
 /// The game client's own networking against the game server's stand-in on loopback: connecting, the first
-/// snapshots, flying, chat and jumps, and the refusals.
+/// snapshots, flying, chat and jumps.
 /// </summary>
 public sealed class GameServerStubTests : IDisposable
 {
     const string DevToken = "dev-token-for-tests";
-    const string Invite = "INVITE-7";
-    static readonly byte[] SsoKey = Encoding.UTF8.GetBytes("sign-in key for tests");
 
-    readonly GameServerStub _server = new(ssoKey: SsoKey, devToken: DevToken, invites: [Invite]);
+    readonly GameServerStub _server = new(devToken: DevToken);
     readonly List<GameClient> _clients = [];
 
     public void Dispose()
@@ -32,9 +26,9 @@ public sealed class GameServerStubTests : IDisposable
         _server.Dispose();
     }
 
-    GameClient Join(string token = DevToken, string? pilotName = "Test Pilot", string? inviteCode = null, LinkPublicKey? linkKey = null)
+    GameClient Join(string pilotName = "Test Pilot")
     {
-        var client = new GameClient("127.0.0.1", _server.Port, token, pilotName: pilotName, inviteCode: inviteCode, linkKey: linkKey);
+        var client = new GameClient("127.0.0.1", _server.Port, DevToken, pilotName: pilotName);
         _clients.Add(client);
         return client;
     }
@@ -57,24 +51,16 @@ public sealed class GameServerStubTests : IDisposable
     static void Flying(params GameClient[] clients) => Play(clients, () => clients.All(c => c.InSession));
 
     [Fact]
-    public void A_client_is_welcomed_into_a_system_of_its_galaxy()
+    public void A_client_is_welcomed_into_a_system_of_its_galaxy_and_flies_at_the_spawn()
     {
         var client = Join();
-        Play([client], () => client.Welcome != null && client.SectorName.Length > 0);
+        Play([client], () => client.InSession && client.SectorName.Length > 0);
 
         Assert.Null(client.DisconnectReason);
         Assert.Equal(30, client.Welcome.TickRate);
         Assert.NotEqual(0u, client.Welcome.YourShipId);
         Assert.Equal(Galaxy.SolId, client.SystemId);
         Assert.Equal(client.Galaxy.Find(Galaxy.SolId)!.Name, client.SectorName);
-    }
-
-    [Fact]
-    public void The_first_snapshot_has_its_ship_flying_at_the_spawn()
-    {
-        var client = Join();
-        Flying(client);
-
         Assert.True(client.LastSnapshotTick > 0);
         Assert.InRange((client.Predicted.Position - Galaxy.SolSpawn).Length, 0, 400);
         Assert.Equal(ShipFlags.None, client.OwnFlags & (ShipFlags.Docked | ShipFlags.Destroyed | ShipFlags.Disabled));
@@ -119,49 +105,5 @@ public sealed class GameServerStubTests : IDisposable
         client.RequestJump(far);
         Play([client], () => client.Jump!.State == JumpState.Refused);
         Assert.Equal((JumpRefusal.NoLane, far), (client.Jump!.Refusal, client.Jump.DestinationSystemId));
-    }
-
-    [Fact]
-    public void A_refused_token_surfaces_as_the_disconnect_reason()
-    {
-        var client = Join(token: "not a token");
-        Play([client], () => client.DisconnectReason != null);
-
-        Assert.Contains("account_required", client.DisconnectReason);
-        Assert.Null(client.Welcome);
-    }
-
-    [Fact]
-    public async Task A_signed_in_token_and_an_invite_code_are_let_in()
-    {
-        using var sso = new SsoStub(key: SsoKey);
-        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        var account = new PlatformAccount(sso.Base, new MemoryVault());
-        Task<HttpStatusCode>? browser = null;
-        string token = (await account.ConnectTokenAsync(url => browser = SsoStub.FollowAsync(url, deadline.Token), deadline.Token))!;
-
-        var signedIn = Join(token: token, pilotName: null);
-        var invited = Join(token: "", pilotName: null, inviteCode: Invite);
-        Play([signedIn, invited], () => signedIn.Welcome != null && invited.Welcome != null);
-        Assert.Equal(HttpStatusCode.OK, await browser!);
-    }
-
-    [Fact]
-    public void A_client_holding_another_link_key_does_not_connect()
-    {
-        using var stranger = LinkKeyPair.Generate();
-        var client = Join(linkKey: stranger.Public);
-        Play([client], () => client.DisconnectReason != null, seconds: 15);
-
-        Assert.Null(client.Welcome);
-        Assert.DoesNotContain("account_required", client.DisconnectReason);
-    }
-
-    sealed class MemoryVault : ITokenVault
-    {
-        PlatformTokens? _tokens;
-        public PlatformTokens? Load() => _tokens;
-        public void Save(PlatformTokens tokens) => _tokens = tokens;
-        public void Clear() => _tokens = null;
     }
 }

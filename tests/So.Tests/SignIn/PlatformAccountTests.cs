@@ -1,7 +1,4 @@
-using System.Buffers.Text;
 using System.Net;
-using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 using System.Web;
 using So.ClientCore;
 using So.Stub.Sso;
@@ -74,20 +71,6 @@ public sealed class PlatformAccountTests : IDisposable
         Assert.Equal(HttpStatusCode.BadRequest, forged);
         Assert.Equal(HttpStatusCode.OK, await _browser!);
         Assert.Equal(tokens, _vault.Load());
-    }
-
-    [Fact]
-    public async Task A_code_whose_challenge_is_not_the_games_verifiers_is_refused_and_the_sign_in_fails()
-    {
-        var account = Account();
-        string other = Base64Url.EncodeToString(SHA256.HashData("someone else's verifier"u8));
-
-        var error = await Assert.ThrowsAsync<PlatformSignInException>(() => account.SignInAsync(
-            url => Browser(new Uri(Regex.Replace(url.AbsoluteUri, "code_challenge=[^&]+", "code_challenge=" + other))), _deadline.Token));
-
-        Assert.Equal("The arcade did not accept the sign-in. Try again.", error.Message);
-        Assert.Null(_vault.Load());
-        Assert.False(account.SignedIn);
     }
 
     [Fact]

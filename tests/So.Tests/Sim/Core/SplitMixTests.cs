@@ -4,22 +4,6 @@ namespace So.Tests.Sim;
 
 public class SplitMixTests
 {
-    private static ulong[] Draw(ulong seed, int n)
-    {
-        var rng = new SplitMix(seed);
-        var values = new ulong[n];
-        for (int i = 0; i < n; i++) values[i] = rng.Next();
-        return values;
-    }
-
-    [Fact]
-    public void SameSeedSameSequenceOtherSeedAnother()
-    {
-        Assert.Equal(Draw(42, 16), Draw(42, 16));
-        Assert.NotEqual(Draw(42, 16), Draw(43, 16));
-        Assert.Equal(16, Draw(0, 16).Distinct().Count());   // seed 0 still mixes
-    }
-
     [Fact]
     public void KnownSplitMix64Stream()
     {

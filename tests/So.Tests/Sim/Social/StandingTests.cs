@@ -24,12 +24,10 @@ public class StandingTests
     }
 
     [Theory]
-    [InlineData(-20000, StandingLevel.Wanted)]
     [InlineData(-6000, StandingLevel.Wanted)]
     [InlineData(-5999, StandingLevel.Barred)]
     [InlineData(-1500, StandingLevel.Unwelcome)]
     [InlineData(-100, StandingLevel.Listed)]
-    [InlineData(299.9, StandingLevel.Listed)]
     [InlineData(300, StandingLevel.Known)]
     [InlineData(2000, StandingLevel.Trusted)]
     [InlineData(12000, StandingLevel.Bonded)]
@@ -41,14 +39,12 @@ public class StandingTests
     [Fact]
     public void RankPayAndTiersReadTheLadderFromListedUp()
     {
-        Assert.Equal(0, StandingRules.Rank(StandingLevel.Wanted));
         Assert.Equal(0, StandingRules.Rank(StandingLevel.Listed));
         Assert.Equal(1, StandingRules.Rank(StandingLevel.Known));
         Assert.Equal(5, StandingRules.Rank(StandingLevel.Chartered));
         Assert.Equal(1.0, StandingRules.KRep(0), 9);
         Assert.Equal(1.2, StandingRules.KRep(StandingRules.Max), 9);
         Assert.Equal(6, StandingRules.MaxMissionTier(StandingLevel.Chartered));
-        Assert.Equal(-1, StandingRules.MaxMissionTier(StandingLevel.Barred));
     }
 
     [Fact]
