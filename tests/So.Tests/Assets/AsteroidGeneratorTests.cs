@@ -5,7 +5,7 @@ namespace So.Tests.Assets;
 public sealed class AsteroidGeneratorTests
 {
     [Fact]
-    public void The_same_seed_builds_the_same_mesh()
+    public void TheSameSeedBuildsTheSameMesh()
     {
         var a = AsteroidGenerator.Build(4242, RockMineral.NickelIron, finest: 3, lods: 2);
         var b = AsteroidGenerator.Build(4242, RockMineral.NickelIron, finest: 3, lods: 2);
@@ -17,7 +17,7 @@ public sealed class AsteroidGeneratorTests
     }
 
     [Fact]
-    public void Another_seed_another_rock_and_every_level_stays_inside_the_radius_cap()
+    public void AnotherSeedAnotherRockAndEveryLevelStaysInsideTheRadiusCap()
     {
         var a = AsteroidGenerator.Build(4242, RockMineral.WaterIce, RockArchetype.DrusCrust, finest: 3, lods: 2);
         var b = AsteroidGenerator.Build(4243, RockMineral.WaterIce, RockArchetype.DrusCrust, finest: 3, lods: 2);

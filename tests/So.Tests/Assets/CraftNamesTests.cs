@@ -9,7 +9,7 @@ public sealed class CraftNamesTests
     internal static CatalogSet Baseline() => CatalogSet.From(CatalogFiles.Active);
 
     [Fact]
-    public void Craft_names_answer_from_the_shipped_vocabulary()
+    public void CraftNamesAnswerFromTheShippedVocabulary()
     {
         using var _ = CatalogSet.Use(Baseline());
 
@@ -22,7 +22,7 @@ public sealed class CraftNamesTests
     }
 
     [Fact]
-    public void Art_names_parse_canonical_and_legacy_and_refuse_the_rest()
+    public void ArtNamesParseCanonicalAndLegacyAndRefuseTheRest()
     {
         using var _ = CatalogSet.Use(Baseline());
 

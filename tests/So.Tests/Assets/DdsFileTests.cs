@@ -26,7 +26,7 @@ public sealed class DdsFileTests
     }
 
     [Fact]
-    public void A_small_bc7_dds_reads_with_every_mip_laid_out()
+    public void ASmallBc7DdsReadsWithEveryMipLaidOut()
     {
         // 8x8 is 2x2 blocks of 16 bytes; its 4x4 mip is one block.
         var dds = DdsFile.Read(Dds(DdsFile.Bc7UnormSrgb, 8, 8, 2, 64 + 16));
@@ -38,7 +38,7 @@ public sealed class DdsFileTests
     }
 
     [Fact]
-    public void Another_format_an_array_or_missing_blocks_are_refused()
+    public void AnotherFormatAnArrayOrMissingBlocksAreRefused()
     {
         const int R8G8B8A8Unorm = 28;
         Assert.Throws<InvalidDataException>(() => DdsFile.Read(Dds(R8G8B8A8Unorm, 4, 4, 1, 64)));

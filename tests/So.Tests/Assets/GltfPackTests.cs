@@ -11,7 +11,7 @@ public sealed class GltfPackTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public void A_glb_imports_into_a_pack_that_comes_back_equal_through_the_pack_format()
+    public void AGlbImportsIntoAPackThatComesBackEqualThroughThePackFormat()
     {
         var path = Path.Combine(_dir, "quad.glb");
         GlbWriter.Quad(ShipTextures.PlaceholderPng,
@@ -44,7 +44,7 @@ public sealed class GltfPackTests : IDisposable
     }
 
     [Fact]
-    public void A_compact_part_comes_back_within_its_quantisation_and_broken_packs_are_refused()
+    public void ACompactPartComesBackWithinItsQuantisationAndBrokenPacksAreRefused()
     {
         var pack = new ModelPack();
         pack.Materials.Add(new PackMaterial("m", Vector4.One, Vector3.Zero, -1));

@@ -11,7 +11,7 @@ public sealed class ShipImporterTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public void A_ship_named_by_the_rule_imports_and_a_badly_named_one_is_refused()
+    public void AShipNamedByTheRuleImportsAndABadlyNamedOneIsRefused()
     {
         var path = Path.Combine(_dir, "frigate_02_hull.glb");
         GlbWriter.Quad(ShipTextures.PlaceholderPng,
@@ -41,7 +41,7 @@ public sealed class ShipImporterTests : IDisposable
     }
 
     [Fact]
-    public void A_craft_model_takes_no_sockets_from_its_file()
+    public void ACraftModelTakesNoSocketsFromItsFile()
     {
         using var _ = So.Catalog.CatalogSet.Use(CraftNamesTests.Baseline());
         var path = Path.Combine(_dir, "craft_03_sol_mining_drone.glb");

@@ -22,7 +22,7 @@ public class CatalogTests
     }
 
     [Fact]
-    public void A_set_made_from_written_files_serves_them_by_name()
+    public void ASetMadeFromWrittenFilesServesThemByName()
     {
         var files = Written(7);
 
@@ -57,7 +57,7 @@ public class CatalogTests
     });
 
     [Fact]
-    public void A_registered_part_parses_once_per_set_with_that_set_in_use()
+    public void ARegisteredPartParsesOncePerSetWithThatSetInUse()
     {
         var first = CatalogSet.From(Written(1));
         var second = CatalogSet.From(Written(2, "{\"hulls\":[2]}"));
@@ -75,7 +75,7 @@ public class CatalogTests
     }
 
     [Fact]
-    public void Use_scopes_a_set_to_the_thread_and_restores_the_previous_one()
+    public void UseScopesASetToTheThreadAndRestoresThePreviousOne()
     {
         var outer = CatalogSet.From(Written(1));
         var inner = CatalogSet.From(Written(2));
@@ -113,7 +113,7 @@ public class CatalogTests
     [InlineData("hash")]
     [InlineData("schema")]
     [InlineData("art")]
-    public void Validate_refuses_a_bad_header(string fault)
+    public void ValidateRefusesABadHeader(string fault)
     {
         var header = Header(Written(3));
         header.Validate();

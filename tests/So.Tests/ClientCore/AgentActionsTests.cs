@@ -17,7 +17,7 @@ public class AgentActionsTests
     [InlineData("""{"turn":3,"verb":"note","text":"trying the belt"}""", AgentVerb.Note)]
     [InlineData("""{"turn":3,"verb":"hold_key","key":"w","seconds":2}""", AgentVerb.HoldKey)]
     [InlineData("""{"turn":3,"verb":"zoom","dir":"in"}""", AgentVerb.Zoom)]
-    public void Parses_each_verb(string json, AgentVerb verb)
+    public void ParsesEachVerb(string json, AgentVerb verb)
     {
         var action = AgentActions.Parse(json, out var error);
 
@@ -28,7 +28,7 @@ public class AgentActionsTests
     }
 
     [Fact]
-    public void Refuses_an_unknown_verb_and_says_which_verbs_there_are()
+    public void RefusesAnUnknownVerbAndSaysWhichVerbsThereAre()
     {
         var action = AgentActions.Parse("""{"turn":3,"verb":"teleport"}""", out var error);
 
@@ -48,14 +48,14 @@ public class AgentActionsTests
     [InlineData("""{"turn":1,"verb":"hold_key","key":"w"}""", "hold_key needs \"seconds\"")]
     [InlineData("""{"turn":1,"verb":"report","category":"meh","title":"something"}""", "report needs \"category\"")]
     [InlineData("""{"turn":1,"verb":"zoom","width":5}""", "zoom needs")]
-    public void Refuses_a_malformed_action_with_the_reason(string json, string why)
+    public void RefusesAMalformedActionWithTheReason(string json, string why)
     {
         Assert.Null(AgentActions.Parse(json, out var error));
         Assert.Contains(why, error);
     }
 
     [Fact]
-    public void Reads_older_names_and_spellings_the_way_the_game_now_uses_them()
+    public void ReadsOlderNamesAndSpellingsTheWayTheGameNowUsesThem()
     {
         var panel = AgentActions.Parse("""{"turn":1,"action":"open_panel","panel":"GameMenu.Missions"}""", out _);
         var report = AgentActions.Parse("""{"turn":1,"verb":"REPORT","category":"Could-be better","title":"slow docking","details":"took a minute"}""", out _);

@@ -26,7 +26,7 @@ public class BotBrainTests
     }
 
     [Fact]
-    public void Docked_with_ore_in_the_hold_orders_a_sale()
+    public void DockedWithOreInTheHoldOrdersASale()
     {
         var brain = new BotBrain();
 
@@ -37,7 +37,7 @@ public class BotBrainTests
     }
 
     [Fact]
-    public void An_empty_hold_in_a_belt_orders_mining()
+    public void AnEmptyHoldInABeltOrdersMining()
     {
         var brain = new BotBrain();
         var inBelt = new BotView
@@ -53,7 +53,7 @@ public class BotBrainTests
     }
 
     [Fact]
-    public void Ore_the_port_will_not_buy_is_taken_to_another_port()
+    public void OreThePortWillNotBuyIsTakenToAnotherPort()
     {
         var brain = new BotBrain();
 
@@ -67,7 +67,7 @@ public class BotBrainTests
     }
 
     [Fact]
-    public void A_ship_under_attack_flees_to_the_nearest_port_and_a_paused_brain_gives_no_orders()
+    public void AShipUnderAttackFleesToTheNearestPortAndAPausedBrainGivesNoOrders()
     {
         var brain = new BotBrain();
         var attacked = new BotView
@@ -90,7 +90,7 @@ public class BotBrainTests
     }
 
     [Fact]
-    public void A_disabled_ship_waits_for_help()
+    public void ADisabledShipWaitsForHelp()
     {
         var brain = new BotBrain();
 

@@ -6,7 +6,7 @@ namespace So.Tests.ClientCore;
 public class CrashReportsTests
 {
     [Fact]
-    public void PruneOld_deletes_reports_older_than_KeepFor_with_their_dumps_and_counts_them()
+    public void PruneOldDeletesReportsOlderThanKeepForWithTheirDumpsAndCountsThem()
     {
         var folder = Path.Combine(Path.GetTempPath(), "so-crash-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);

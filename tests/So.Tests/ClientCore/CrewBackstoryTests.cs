@@ -5,7 +5,7 @@ namespace So.Tests.ClientCore;
 public class CrewBackstoryTests
 {
     [Fact]
-    public void The_same_crew_reads_the_same_three_sentences_with_the_placeholders_filled()
+    public void TheSameCrewReadsTheSameThreeSentencesWithThePlaceholdersFilled()
     {
         var first = CrewBackstory.For("crew:17", "Ana Reyes", "tithers", "gunner", "rescued");
         var again = CrewBackstory.For("crew:17", "Ana Reyes", "tithers", "gunner", "rescued");
@@ -19,7 +19,7 @@ public class CrewBackstoryTests
     }
 
     [Fact]
-    public void A_role_or_source_without_lines_of_its_own_falls_back_and_the_people_picks_the_voice()
+    public void ARoleOrSourceWithoutLinesOfItsOwnFallsBackAndThePeoplePicksTheVoice()
     {
         var text = CrewBackstory.For("crew:3", "Iko", "ai", "cook", "unheard-of");
 
@@ -31,7 +31,7 @@ public class CrewBackstoryTests
     }
 
     [Fact]
-    public void SourceOf_reads_the_first_join_line()
+    public void SourceOfReadsTheFirstJoinLine()
     {
         Assert.Equal("rescued", CrewBackstory.SourceOf(["wounded:12", "join:400:rescued", "join:900:hired"]));
         Assert.Equal("", CrewBackstory.SourceOf(["wounded:12"]));

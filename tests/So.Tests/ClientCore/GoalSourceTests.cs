@@ -30,11 +30,11 @@ public class GoalSourceTests : IDisposable
     [InlineData(new[] { "--headless", "--BOT-MODE", "Pirate" }, true)]
     [InlineData(new[] { "--bot", "miner" }, false)]
     [InlineData(new[] { "pirate", "--bot" }, false)]
-    public void PirateGoalSource_is_wanted_only_for_bot_pirate(string[] args, bool wanted) =>
+    public void PirateGoalSourceIsWantedOnlyForBotPirate(string[] args, bool wanted) =>
         Assert.Equal(wanted, PirateGoalSource.Wanted(args));
 
     [Fact]
-    public void FileGoalSource_picks_up_goal_json()
+    public void FileGoalSourcePicksUpGoalJson()
     {
         Write("""{"kind":"earn_credits","amount":5000}""", 1);
         var source = new FileGoalSource(GoalPath, new Fallback());
@@ -46,7 +46,7 @@ public class GoalSourceTests : IDisposable
     }
 
     [Fact]
-    public void FileGoalSource_rejects_a_bad_goal_once_and_falls_back()
+    public void FileGoalSourceRejectsABadGoalOnceAndFallsBack()
     {
         Write("""{"kind":"teleport","target":"sol"}""", 1);
         var said = new List<string>();
@@ -62,7 +62,7 @@ public class GoalSourceTests : IDisposable
     }
 
     [Fact]
-    public void FileGoalSource_sets_aside_a_goal_it_cannot_run_and_reads_the_file_again_when_it_changes()
+    public void FileGoalSourceSetsAsideAGoalItCannotRunAndReadsTheFileAgainWhenItChanges()
     {
         Write("""{"kind":"earn_credits","amount":0}""", 1);
         var source = new FileGoalSource(GoalPath, new Fallback());

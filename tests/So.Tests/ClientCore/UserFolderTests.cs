@@ -5,7 +5,7 @@ namespace So.Tests.ClientCore;
 public class UserFolderTests
 {
     [Fact]
-    public void Parse_takes_a_valid_profile()
+    public void ParseTakesAValidProfile()
     {
         var (profile, error) = UserFolder.Parse(["--windowed", "--PROFILE", "alt_2-b"]);
 
@@ -17,7 +17,7 @@ public class UserFolderTests
     [Theory]
     [InlineData("../escape")]
     [InlineData("abcdefghijklmnopqrstuvwxyz1234567")] // 33 characters
-    public void Parse_refuses_a_bad_name(string name)
+    public void ParseRefusesABadName(string name)
     {
         var (profile, error) = UserFolder.Parse(["--profile", name]);
 
@@ -26,7 +26,7 @@ public class UserFolderTests
     }
 
     [Fact]
-    public void Parse_refuses_a_missing_name_and_without_the_option_there_is_no_profile()
+    public void ParseRefusesAMissingNameAndWithoutTheOptionThereIsNoProfile()
     {
         Assert.NotNull(UserFolder.Parse(["--profile"]).Error);
         Assert.Equal((null, null), UserFolder.Parse(["--windowed"]));

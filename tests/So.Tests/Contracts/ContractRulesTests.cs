@@ -5,7 +5,7 @@ namespace So.Tests.Contracts;
 public class ContractRulesTests
 {
     [Fact]
-    public void A_name_is_sanitized_composed_and_cut_without_splitting_a_pair()
+    public void ANameIsSanitizedComposedAndCutWithoutSplittingAPair()
     {
         Assert.Equal("Caf\u00E9 Nine", ChatText.Name("Cafe\u0301\u200B  Nine\n"));
 
@@ -14,7 +14,7 @@ public class ContractRulesTests
     }
 
     [Fact]
-    public void Only_the_kinds_a_player_files_pass_as_player_reports()
+    public void OnlyTheKindsAPlayerFilesPassAsPlayerReports()
     {
         Assert.True(ReportRules.PlayerKind(ReportKindCode.ChatLine));
         Assert.True(ReportRules.PlayerKind(ReportKindCode.Conduct));

@@ -22,7 +22,7 @@ public class FeedTests : IDisposable
     }
 
     [Fact]
-    public async Task News_feed_parses_and_keeps_only_allowed_links()
+    public async Task NewsFeedParsesAndKeepsOnlyAllowedLinks()
     {
         File.WriteAllText(Path.Combine(_root, "news.json"), """
             {"items":[
@@ -42,7 +42,7 @@ public class FeedTests : IDisposable
     }
 
     [Fact]
-    public async Task Featured_feed_asks_with_the_token_and_keeps_only_allowed_links()
+    public async Task FeaturedFeedAsksWithTheTokenAndKeepsOnlyAllowedLinks()
     {
         File.WriteAllText(Path.Combine(_root, "store", "v1", "featured"), """
             {"items":[
@@ -67,11 +67,11 @@ public class FeedTests : IDisposable
     [InlineData("http://portal.example/news", false)]
     [InlineData("https://evilportal.example/", false)]
     [InlineData("/relative/link", false)]
-    public void Link_policy_allows_https_on_the_site_domain_only(string link, bool allowed)
+    public void LinkPolicyAllowsHttpsOnTheSiteDomainOnly(string link, bool allowed)
         => Assert.Equal(allowed, LinkPolicy.IsAllowed(link));
 
     [Fact]
-    public void Featured_feed_sits_beside_an_https_news_url_only()
+    public void FeaturedFeedSitsBesideAnHttpsNewsUrlOnly()
     {
         Assert.Equal("https://news.portal.example/store/v1/featured", FeaturedFeed.UrlBeside("https://news.portal.example/launcher/news.json"));
         Assert.Null(FeaturedFeed.UrlBeside("http://news.portal.example/launcher/news.json"));

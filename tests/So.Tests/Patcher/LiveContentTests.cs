@@ -6,7 +6,7 @@ namespace So.Tests.Patcher;
 public class LiveContentTests
 {
     [Fact]
-    public async Task Live_content_fetches_a_catalogs_art_into_its_cache()
+    public async Task LiveContentFetchesACatalogsArtIntoItsCache()
     {
         using var s = new TestStore();
         s.Publish(3, "3.0", new Dictionary<string, string>

@@ -9,7 +9,7 @@ public class PatcherTests
         => files.ToDictionary(f => f.Path, f => f.Text);
 
     [Fact]
-    public async Task Local_store_update_downloads_only_changes_and_removes_stale_files()
+    public async Task LocalStoreUpdateDownloadsOnlyChangesAndRemovesStaleFiles()
     {
         using var s = new TestStore();
         s.Publish(1, "1.0", Files(("assets/ships/a.txt", "alpha"), ("assets/b.txt", "bravo 1"), ("assets/old/gone.txt", "retired")));
@@ -35,7 +35,7 @@ public class PatcherTests
     }
 
     [Fact]
-    public async Task Loopback_http_update_resumes_a_cut_download_and_fetches_only_what_changed()
+    public async Task LoopbackHttpUpdateResumesACutDownloadAndFetchesOnlyWhatChanged()
     {
         using var s = new TestStore();
         var hull = new string('h', 300_000);
@@ -61,7 +61,7 @@ public class PatcherTests
     }
 
     [Fact]
-    public async Task Manifest_signed_with_another_key_is_refused_and_the_install_plays_on()
+    public async Task ManifestSignedWithAnotherKeyIsRefusedAndTheInstallPlaysOn()
     {
         using var s = new TestStore();
         s.Publish(1, "1.0", Files(("assets/a.txt", "one")));
@@ -80,7 +80,7 @@ public class PatcherTests
     }
 
     [Fact]
-    public async Task Rollback_to_an_older_serial_is_refused()
+    public async Task RollbackToAnOlderSerialIsRefused()
     {
         using var s = new TestStore();
         s.Publish(5, "5.0", Files(("assets/a.txt", "five")));
@@ -97,7 +97,7 @@ public class PatcherTests
     [Theory]
     [InlineData("1.9.3", PatchOutcome.NeedsClientUpdate)]
     [InlineData("2.0.0-beta.1", PatchOutcome.UpToDate)]   // pre-release tags compare as their x.y.z
-    public async Task Content_needing_a_newer_client_is_not_installed(string client, PatchOutcome expected)
+    public async Task ContentNeedingANewerClientIsNotInstalled(string client, PatchOutcome expected)
     {
         using var s = new TestStore();
         s.Publish(1, "1.0", Files(("assets/a.txt", "new")), minClient: "2.0.0");
@@ -107,7 +107,7 @@ public class PatcherTests
     }
 
     [Fact]
-    public async Task A_blob_that_does_not_match_its_hash_never_lands()
+    public async Task ABlobThatDoesNotMatchItsHashNeverLands()
     {
         using var s = new TestStore();
         var m = s.Publish(1, "1.0", Files(("assets/a.txt", "genuine")));
@@ -122,7 +122,7 @@ public class PatcherTests
     }
 
     [Fact]
-    public async Task Unreachable_server_plays_the_installed_content_offline()
+    public async Task UnreachableServerPlaysTheInstalledContentOffline()
     {
         using var s = new TestStore();
         s.Publish(1, "1.0", Files(("assets/a.txt", "one")));
@@ -137,7 +137,7 @@ public class PatcherTests
     [Theory]
     [InlineData("../outside.txt")]
     [InlineData("assets\\..\\x.txt")]
-    public void A_signed_manifest_naming_a_path_outside_the_install_is_refused(string path)
+    public void ASignedManifestNamingAPathOutsideTheInstallIsRefused(string path)
     {
         var (priv, pub) = TestStore.NewKey();
         var manifest = new ContentManifest { Serial = 1, Version = "1.0" };

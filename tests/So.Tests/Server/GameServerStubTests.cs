@@ -51,7 +51,7 @@ public sealed class GameServerStubTests : IDisposable
     static void Flying(params GameClient[] clients) => Play(clients, () => clients.All(c => c.InSession));
 
     [Fact]
-    public void A_client_is_welcomed_into_a_system_of_its_galaxy_and_flies_at_the_spawn()
+    public void AClientIsWelcomedIntoASystemOfItsGalaxyAndFliesAtTheSpawn()
     {
         var client = Join();
         Play([client], () => client.InSession && client.SectorName.Length > 0);
@@ -68,7 +68,7 @@ public sealed class GameServerStubTests : IDisposable
     }
 
     [Fact]
-    public void Thrust_moves_the_ship_in_the_snapshots_another_pilot_sees()
+    public void ThrustMovesTheShipInTheSnapshotsAnotherPilotSees()
     {
         var pilot = Join();
         var watcher = Join(pilotName: "Watcher");
@@ -85,7 +85,7 @@ public sealed class GameServerStubTests : IDisposable
     }
 
     [Fact]
-    public void Chat_lines_and_jump_requests_are_answered()
+    public void ChatLinesAndJumpRequestsAreAnswered()
     {
         var client = Join();
         Flying(client);

@@ -44,7 +44,7 @@ public sealed class PlatformAccountTests : IDisposable
     }
 
     [Fact]
-    public async Task Signing_in_through_the_browser_keeps_the_access_token_in_the_vault()
+    public async Task SigningInThroughTheBrowserKeepsTheAccessTokenInTheVault()
     {
         var account = Account();
         var tokens = await SignIn(account);
@@ -56,7 +56,7 @@ public sealed class PlatformAccountTests : IDisposable
     }
 
     [Fact]
-    public async Task A_callback_without_this_sign_ins_state_is_turned_away_and_the_wait_goes_on()
+    public async Task ACallbackWithoutThisSignInsStateIsTurnedAwayAndTheWaitGoesOn()
     {
         var account = Account();
         HttpStatusCode forged = 0;
@@ -74,7 +74,7 @@ public sealed class PlatformAccountTests : IDisposable
     }
 
     [Fact]
-    public async Task Renewing_rotates_the_tokens_and_a_copy_left_with_the_spent_refresh_token_is_signed_out()
+    public async Task RenewingRotatesTheTokensAndACopyLeftWithTheSpentRefreshTokenIsSignedOut()
     {
         var account = Account();
         var first = await SignIn(account);
@@ -93,7 +93,7 @@ public sealed class PlatformAccountTests : IDisposable
     }
 
     [Fact]
-    public async Task An_access_token_near_its_end_is_renewed_before_it_is_handed_out_and_a_dead_session_is_forgotten()
+    public async Task AnAccessTokenNearItsEndIsRenewedBeforeItIsHandedOutAndADeadSessionIsForgotten()
     {
         var account = Account();
         var first = await SignIn(account);
@@ -111,7 +111,7 @@ public sealed class PlatformAccountTests : IDisposable
     }
 
     [Fact]
-    public async Task Signing_out_clears_the_vault_revokes_the_refresh_token_and_puts_the_account_picker_up_next_time()
+    public async Task SigningOutClearsTheVaultRevokesTheRefreshTokenAndPutsTheAccountPickerUpNextTime()
     {
         var account = Account();
         var tokens = await SignIn(account);
@@ -130,7 +130,7 @@ public sealed class PlatformAccountTests : IDisposable
     }
 
     [Fact]
-    public async Task The_connect_token_is_one_the_platform_vouches_for_and_signing_in_happens_only_when_asked()
+    public async Task TheConnectTokenIsOneThePlatformVouchesForAndSigningInHappensOnlyWhenAsked()
     {
         var account = Account();
         Assert.Null(await account.ConnectTokenAsync(null, _deadline.Token));

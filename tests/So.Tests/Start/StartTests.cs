@@ -13,7 +13,7 @@ namespace So.Tests.Start;
 public class StartTests
 {
     [Fact]
-    public void Each_mode_that_draws_nothing_reaches_its_runner_and_a_plain_start_goes_on_to_the_window()
+    public void EachModeThatDrawsNothingReachesItsRunnerAndAPlainStartGoesOnToTheWindow()
     {
         // A bad profile name ends the start before anything else runs.
         Assert.Equal(2, Program.Main(["--profile", "no spaces!"]));
@@ -26,7 +26,7 @@ public class StartTests
     }
 
     [Fact]
-    public void Make_skin_writes_the_recoloured_albedo_and_its_skin_file()
+    public void MakeSkinWritesTheRecolouredAlbedoAndItsSkinFile()
     {
         const string hull = "bi18_test", asset = "nightfall_test";
         string root = Path.Combine(Path.GetTempPath(), "so-start-" + Guid.NewGuid().ToString("N"));
@@ -60,7 +60,7 @@ public class StartTests
     }
 
     [Fact]
-    public void Patch_test_brings_the_content_folder_to_the_signed_manifests_version()
+    public void PatchTestBringsTheContentFolderToTheSignedManifestsVersion()
     {
         using var store = new TestStore();
         string[] args = ["--patch-test", store.Store, "--content-dir", store.Install, "--catalog-key", Convert.ToBase64String(store.PublicKey)];
@@ -77,7 +77,7 @@ public class StartTests
     }
 
     [Fact]
-    public void Patch_test_refuses_a_manifest_signed_with_another_key_and_installs_nothing()
+    public void PatchTestRefusesAManifestSignedWithAnotherKeyAndInstallsNothing()
     {
         using var store = new TestStore();
         store.Publish(1, "1.0", new Dictionary<string, string> { ["assets/a.txt"] = "forged" }, signWith: TestStore.NewKey().Private);
