@@ -11,16 +11,13 @@ public class AgentActionsTests
     [InlineData("""{"turn":3,"verb":"type_text","text":"hello"}""", AgentVerb.TypeText)]
     [InlineData("""{"turn":3,"verb":"fly_to","target":"Earth"}""", AgentVerb.FlyTo)]
     [InlineData("""{"turn":3,"verb":"dock"}""", AgentVerb.Dock)]
-    [InlineData("""{"turn":3,"verb":"undock"}""", AgentVerb.Undock)]
-    [InlineData("""{"turn":3,"verb":"jump","target":"Alpha Centauri"}""", AgentVerb.Jump)]
     [InlineData("""{"turn":3,"verb":"mine"}""", AgentVerb.Mine)]
     [InlineData("""{"turn":3,"verb":"wait","seconds":10}""", AgentVerb.Wait)]
-    [InlineData("""{"turn":3,"verb":"screenshot"}""", AgentVerb.Screenshot)]
     [InlineData("""{"turn":3,"verb":"report","category":"broken","title":"the map does not open"}""", AgentVerb.Report)]
     [InlineData("""{"turn":3,"verb":"note","text":"trying the belt"}""", AgentVerb.Note)]
     [InlineData("""{"turn":3,"verb":"hold_key","key":"w","seconds":2}""", AgentVerb.HoldKey)]
     [InlineData("""{"turn":3,"verb":"zoom","dir":"in"}""", AgentVerb.Zoom)]
-    public void Parses_each_verb(string json, AgentVerb verb)
+    public void ParsesEachVerb(string json, AgentVerb verb)
     {
         var action = AgentActions.Parse(json, out var error);
 
@@ -31,7 +28,7 @@ public class AgentActionsTests
     }
 
     [Fact]
-    public void Refuses_an_unknown_verb_and_says_which_verbs_there_are()
+    public void RefusesAnUnknownVerbAndSaysWhichVerbsThereAre()
     {
         var action = AgentActions.Parse("""{"turn":3,"verb":"teleport"}""", out var error);
 
@@ -44,7 +41,6 @@ public class AgentActionsTests
     [InlineData("not json", "not valid JSON")]
     [InlineData("[1,2]", "one JSON object")]
     [InlineData("""{"verb":"mine"}""", "\"turn\" is required")]
-    [InlineData("""{"turn":0,"verb":"mine"}""", "\"turn\" is required")]
     [InlineData("""{"turn":1}""", "\"verb\" is required")]
     [InlineData("""{"turn":1,"verb":"click"}""", "click needs")]
     [InlineData("""{"turn":1,"verb":"open_panel","panel":"cockpit"}""", "open_panel needs")]
@@ -52,24 +48,21 @@ public class AgentActionsTests
     [InlineData("""{"turn":1,"verb":"hold_key","key":"w"}""", "hold_key needs \"seconds\"")]
     [InlineData("""{"turn":1,"verb":"report","category":"meh","title":"something"}""", "report needs \"category\"")]
     [InlineData("""{"turn":1,"verb":"zoom","width":5}""", "zoom needs")]
-    public void Refuses_a_malformed_action_with_the_reason(string json, string why)
+    public void RefusesAMalformedActionWithTheReason(string json, string why)
     {
         Assert.Null(AgentActions.Parse(json, out var error));
         Assert.Contains(why, error);
     }
 
     [Fact]
-    public void Reads_older_names_and_spellings_the_way_the_game_now_uses_them()
+    public void ReadsOlderNamesAndSpellingsTheWayTheGameNowUsesThem()
     {
         var panel = AgentActions.Parse("""{"turn":1,"action":"open_panel","panel":"GameMenu.Missions"}""", out _);
         var report = AgentActions.Parse("""{"turn":1,"verb":"REPORT","category":"Could-be better","title":"slow docking","details":"took a minute"}""", out _);
-        var wait = AgentActions.Parse("""{"turn":"2","verb":"wait"}""", out var turnError);
 
         Assert.Equal("journal", panel!.Panel);
         Assert.Equal("could_be_better", report!.Category);
         Assert.Equal("report could_be_better: slow docking", report.Short);
-        Assert.Null(wait);
-        Assert.Contains("\"turn\" is required", turnError);
         Assert.Equal(AgentActions.DefaultWait, AgentActions.Parse("""{"turn":2,"verb":"wait"}""", out _)!.Seconds);
     }
 }

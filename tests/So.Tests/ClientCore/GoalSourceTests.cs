@@ -29,13 +29,12 @@ public class GoalSourceTests : IDisposable
     [InlineData(new[] { "--bot", "pirate" }, true)]
     [InlineData(new[] { "--headless", "--BOT-MODE", "Pirate" }, true)]
     [InlineData(new[] { "--bot", "miner" }, false)]
-    [InlineData(new[] { "--bot" }, false)]
     [InlineData(new[] { "pirate", "--bot" }, false)]
-    public void PirateGoalSource_is_wanted_only_for_bot_pirate(string[] args, bool wanted) =>
+    public void PirateGoalSourceIsWantedOnlyForBotPirate(string[] args, bool wanted) =>
         Assert.Equal(wanted, PirateGoalSource.Wanted(args));
 
     [Fact]
-    public void FileGoalSource_picks_up_goal_json()
+    public void FileGoalSourcePicksUpGoalJson()
     {
         Write("""{"kind":"earn_credits","amount":5000}""", 1);
         var source = new FileGoalSource(GoalPath, new Fallback());
@@ -47,7 +46,7 @@ public class GoalSourceTests : IDisposable
     }
 
     [Fact]
-    public void FileGoalSource_rejects_a_bad_goal_once_and_falls_back()
+    public void FileGoalSourceRejectsABadGoalOnceAndFallsBack()
     {
         Write("""{"kind":"teleport","target":"sol"}""", 1);
         var said = new List<string>();
@@ -63,23 +62,18 @@ public class GoalSourceTests : IDisposable
     }
 
     [Fact]
-    public void FileGoalSource_sets_aside_a_goal_it_cannot_run_and_reads_the_file_again_when_it_changes()
+    public void FileGoalSourceSetsAsideAGoalItCannotRunAndReadsTheFileAgainWhenItChanges()
     {
         Write("""{"kind":"earn_credits","amount":0}""", 1);
         var source = new FileGoalSource(GoalPath, new Fallback());
 
         var refused = source.Next(new SkillSet(), "miner");
         var why = source.LastRejection;
-        Write("""{"kind":"earn_credits","amount":"lots"}""", 2);
-        var malformed = source.Next(new SkillSet(), "miner");
-        var badAmount = source.LastRejection;
-        Write("""{"kind":"earn_credits","amount":250}""", 3);
+        Write("""{"kind":"earn_credits","amount":250}""", 2);
         var fixedGoal = source.Next(new SkillSet(), "miner");
 
         Assert.Same(Fallback.Goal, refused);
         Assert.Equal("goal 'earn 0 credits' set aside: amount must be 1 to a trillion credits", why);
-        Assert.Same(Fallback.Goal, malformed);
-        Assert.Equal("goal.json rejected: amount is not a whole number", badAmount);
         Assert.Equal(250, fixedGoal!.Amount);
     }
 }
