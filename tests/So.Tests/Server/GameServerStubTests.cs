@@ -79,9 +79,11 @@ public sealed class GameServerStubTests : IDisposable
 
         // Heading zero: the nose, and the thrust, point along +Y.
         RemoteView Seen() => watcher.Remotes.First(r => r.Id == id);
-        Play([pilot, watcher], () => Seen().LastInput.Thrust && Seen().Present.Position.Y - before.Y > 20,
+        // The watcher carries a remote forward on its last input, so it may see the move before the pilot's own
+        // prediction does: both are waited for.
+        Play([pilot, watcher], () => Seen().LastInput.Thrust && Seen().Present.Position.Y - before.Y > 20
+            && pilot.Predicted.Position.Y - before.Y > 20,
             c => c == pilot ? new ShipInput(Thrust: true, Turn: 0, Brake: false) : ShipInput.None);
-        Assert.True(pilot.Predicted.Position.Y - before.Y > 20);
     }
 
     [Fact]
