@@ -6,7 +6,8 @@
 //     or the dev token), then the pilot name or an invite code; a refusal names its reason;
 //   - reliable messages through So.Protocol.Wire: Hello -> Welcome, SectorInfo, ShipFit, Wallet,
 //     SkillSheet; Ping -> Pong; a command -> CommandReceipt; JumpRequest -> JumpStatus;
-//     ChatSay -> ChatLine;
+//     ChatSay -> ChatLine; a player who signed in with the platform hears when the token runs out
+//     (SessionDeadline), and SessionRenew -> SessionDeadline for the renewed token;
 //   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
 //     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
 using System.Diagnostics;
@@ -40,6 +41,9 @@ public sealed class GameServerStub : IDisposable
     {
         public required NetPeer Peer { get; init; }
         public required string Name { get; init; }
+        /// <summary>The platform account the connect token was issued to; null for the dev token or an invite.</summary>
+        public string? Account { get; init; }
+        public DateTimeOffset Expires;
         public Guid Session { get; } = Guid.NewGuid();
         public bool Welcomed;
         public string Origin = "sol";
@@ -132,7 +136,7 @@ public sealed class GameServerStub : IDisposable
     {
         string token = request.Data.TryGetString(out var t) ? t : "";
         string? secret = request.Data.TryGetString(out var s) && s.Length > 0 ? s : null;
-        string? who = Admit(token, secret);
+        string? who = Admit(token, secret, out string? account);
         if (who is null)
         {
             var refusal = new NetDataWriter();
@@ -141,15 +145,16 @@ public sealed class GameServerStub : IDisposable
             return;
         }
         var peer = request.Accept();
-        _players[peer.Id] = new Player { Peer = peer, Name = who };
+        _players[peer.Id] = new Player { Peer = peer, Name = who, Account = account, Expires = account is null ? default : SsoStub.ExpiresOf(token) };
     }
 
     /// <summary>The pilot's name when the request may play, else null: an invite code plays as a
     /// guest; a signed-in or dev token plays under the pilot name sent with it.</summary>
-    string? Admit(string token, string? secret)
+    string? Admit(string token, string? secret, out string? account)
     {
+        account = null;
         if (secret != null && _invites.Contains(secret)) return "Guest";
-        string? account = _ssoKey is null ? null : SsoStub.PlayerOf(token, _ssoKey, DateTimeOffset.UtcNow);
+        account = _ssoKey is null ? null : SsoStub.PlayerOf(token, _ssoKey, DateTimeOffset.UtcNow);
         if (account is null && (_devToken is null || token != _devToken)) return null;
         string name = secret ?? account ?? "Pilot";
         return name.Length > 32 ? name[..32] : name;
@@ -190,6 +195,7 @@ public sealed class GameServerStub : IDisposable
             case Hello hello when !p.Welcomed:
                 if (hello.Origin.Length > 0) p.Origin = hello.Origin;
                 Enter(p, Galaxy.SolId, Galaxy.SolSpawn + Galaxy.SpawnGridOffset(p.Peer.Id));
+                if (p.Account != null) Send(p, Deadline(p, SessionRenewOutcome.Started));
                 return;
             case Ping ping:
                 Send(p, new Pong { ClientTimeMs = ping.ClientTimeMs, ServerTick = Tick });
@@ -214,8 +220,27 @@ public sealed class GameServerStub : IDisposable
             case JumpRequest jump:
                 Send(p, Jump(p, jump));
                 break;
+            case SessionRenew renew when p.Account != null:
+                Send(p, Renew(p, renew));
+                break;
         }
     }
+
+    /// <summary>A renewal: a fresh token for the same account moves the deadline to its expiry.</summary>
+    SessionDeadline Renew(Player p, SessionRenew renew)
+    {
+        string? who = renew.RefreshRefused ? null : SsoStub.PlayerOf(renew.AccessToken, _ssoKey!, DateTimeOffset.UtcNow);
+        var outcome = who is null ? SessionRenewOutcome.Refused
+            : who != p.Account ? SessionRenewOutcome.WrongIdentity
+            : SessionRenewOutcome.Renewed;
+        if (outcome == SessionRenewOutcome.Renewed) p.Expires = SsoStub.ExpiresOf(renew.AccessToken);
+        return Deadline(p, outcome);
+    }
+
+    static SessionDeadline Deadline(Player p, SessionRenewOutcome outcome) => new()
+    {
+        ExpiresInMs = (long)Math.Max(0, (p.Expires - DateTimeOffset.UtcNow).TotalMilliseconds), Outcome = outcome,
+    };
 
     JumpStatus Jump(Player p, JumpRequest request)
     {

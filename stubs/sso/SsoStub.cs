@@ -8,7 +8,8 @@
 //                   refresh_token (single use: every refresh rotates it);
 //   POST revoke     forgets a refresh token.
 // Access tokens are HS256-signed JWTs (sub, name, aud, iat, exp) that a game server holding the
-// same key can check offline with PlayerOf; FollowAsync does what the player's browser would do.
+// same key can check offline with PlayerOf (and when it runs out with ExpiresOf); FollowAsync does
+// what the player's browser would do.
 using System.Buffers.Text;
 using System.Collections.Specialized;
 using System.Net;
@@ -117,6 +118,13 @@ public sealed class SsoStub : IDisposable
         {
             return null;
         }
+    }
+
+    /// <summary>When a token <see cref="PlayerOf(string, byte[], DateTimeOffset)"/> accepted runs out.</summary>
+    public static DateTimeOffset ExpiresOf(string token)
+    {
+        using var payload = JsonDocument.Parse(Base64Url.DecodeFromChars(token.Split('.')[1]));
+        return DateTimeOffset.FromUnixTimeSeconds(payload.RootElement.GetProperty("exp").GetInt64());
     }
 
     async Task ServeAsync()

@@ -23,7 +23,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     private Guid _assistantCommand;
     /// <summary>The system and body the Bar was last queried for.</summary>
     private (uint Sys, uint Body)? _barProbed;
-    private Task<string> _renewing = Task.FromResult("");
+    private Task<string>? _renewing;
     /// <summary>Minimum ticks between two chip notices for the same rock.</summary>
     public const int ChipEveryTicks = 7;
     /// <summary>The catalog fetch in flight or finished, for the build in <see cref="_prefetchFor"/>.</summary>
