@@ -170,7 +170,7 @@ public static partial class Program
         if (RunGalleries(args, window, renderer, uiRenderer, fonts, uiScale, art, baseDir, shaderDir, repoRoot) is int galleryResult)
             return galleryResult;
 
-        if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(renderer, uiRenderer, uiScale, args))
+        if (!StartArgs.SkipsLauncher(args) && !Launcher(renderer, uiRenderer, uiScale, args))
             return 0;
 
         return RunGame(args, renderer, uiRenderer, fonts, uiScale, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
@@ -350,6 +350,10 @@ public static partial class Program
         var settings = LauncherSettings.Load(LauncherSettings.DefaultPath);
         var ui = new UiContext();
         var scan = LauncherTasks.Scan(Updater.BuiltInFeed, patcher);
+        var account = PlatformAccount.ForThisUser();
+        Task? signIn = null;
+        using var http = new HttpClient();
+        var feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
         Task<PatchResult>? update = null;
         string status = Loc.T("Checking for updates"), gameVersion = Updater.GameVersion(Updater.BuiltInFeed);
         bool autoUpdated = false;
@@ -380,15 +384,20 @@ public static partial class Program
             }
             else if (content != null && update == null)
                 status = content.Message + " · " + game!.Message;
+            if (signIn is { IsCompleted: true })
+            {
+                if (!signIn.IsCompletedSuccessfully)
+                    Console.Error.WriteLine("Sign-in did not finish: " + signIn.Exception?.GetBaseException().Message);
+                signIn = null;
+                feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
+            }
             bool updateWaiting = game is { UpdateAvailable: true } || content is { Outcome: ScanOutcome.UpdateAvailable };
             if (settings.AutoUpdate && updateWaiting && !busy && !autoUpdated && game != null && content != null)
             {
                 autoUpdated = true;   // once: a failed update waits for the player's press
                 update = LauncherTasks.Update(patcher, game, content, args, said => status = said);
             }
-            var view = new LauncherView(status, "", busy ? 0.5 : 1.0, "", busy ? [status] : [], !busy && !updateWaiting, busy,
-                $"game {gameVersion} · content {content?.Installed?.Version ?? "-"}", [], "",
-                content?.Manifest ?? new ContentManifest(), UpdateShown: updateWaiting, UpdateEnabled: !busy, AutoUpdate: settings.AutoUpdate);
+            var view = LauncherShows(status, busy, updateWaiting, gameVersion, content, settings, account, signIn, feeds);
 
             float mx, my;
             var buttons = Headless.MouseState(&mx, &my);
@@ -418,9 +427,61 @@ public static partial class Program
                 case LauncherAction.OpenLink when opened != null:
                     Process.Start(new ProcessStartInfo(opened) { UseShellExecute = true });
                     break;
+                case LauncherAction.SignIn:
+                    signIn = AccountPressed(action, account, OpenBrowser);
+                    break;
+                case LauncherAction.SignOut:
+                    AccountPressed(action, account, OpenBrowser);
+                    feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
+                    break;
             }
         }
+
+        static void OpenBrowser(Uri url) => Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true });
     }
+
+    /// <summary>What the launcher shows: Play only when nothing is running and the scan finds the
+    /// content playable, the account with its Sign in or Sign out, the news and the store's featured items.</summary>
+    internal static LauncherView LauncherShows(string status, bool busy, bool updateWaiting, string gameVersion, ScanResult? content,
+        LauncherSettings settings, PlatformAccount account, Task? signIn,
+        Task<(IReadOnlyList<NewsItem> News, IReadOnlyList<FeaturedItem> Featured)> feeds) =>
+        new(status, "", busy ? 0.5 : 1.0, "", busy ? [status] : [], !busy && !updateWaiting && content is { Playable: true }, busy,
+            $"game {gameVersion} · content {content?.Installed?.Version ?? "-"}", feeds.IsCompletedSuccessfully ? feeds.Result.News : [],
+            feeds.IsFaulted ? feeds.Exception!.GetBaseException().Message : "",
+            content?.Manifest ?? new ContentManifest(), UpdateShown: updateWaiting, UpdateEnabled: !busy, AutoUpdate: settings.AutoUpdate,
+            AccountShown: true, AccountName: account.Name, SignedIn: account.SignedIn, SigningIn: signIn is { IsCompleted: false },
+            Featured: feeds.IsCompletedSuccessfully ? feeds.Result.Featured : null);
+
+    /// <summary>The prompt's account buttons: Sign in sends the player through the platform's pages in
+    /// <paramref name="browser"/>; Sign out forgets the session (the vault is cleared) and revokes it.
+    /// The task under way, null for any other press.</summary>
+    internal static Task? AccountPressed(LauncherAction action, PlatformAccount account, Action<Uri> browser) => action switch
+    {
+        LauncherAction.SignIn => account.SignInAsync(browser),
+        LauncherAction.SignOut => account.SignOutAsync(),
+        _ => null,
+    };
+
+    /// <summary>The launcher's news file, beside the content store: news.json in the folder or at the
+    /// address the store sits in.</summary>
+    internal static string NewsUrl(string store) =>
+        store.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || store.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
+            ? new Uri(new Uri(store.TrimEnd('/')), "news.json").AbsoluteUri
+            : Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(store))) ?? store, "news.json");
+
+    /// <summary>The launcher's lists: the news from <paramref name="newsUrl"/>, and the store's featured
+    /// items from the feed beside it, asked for with the signed-in account.</summary>
+    internal static async Task<(IReadOnlyList<NewsItem> News, IReadOnlyList<FeaturedItem> Featured)> LauncherFeeds(
+        HttpClient http, string newsUrl, PlatformAccount account)
+    {
+        var news = await NewsFeed.FetchAsync(http, newsUrl, CancellationToken.None);
+        var featured = FeaturedFeed.UrlBeside(newsUrl) is { } url ? await LauncherTasks.Featured(http, account, url) : [];
+        return (news, featured);
+    }
+
+    /// <summary>The front end's words with the credits the launcher's feed carries, when it carries any.</summary>
+    internal static async Task<FrontEndText> FrontEndCredits(HttpClient http, string newsUrl, FrontEndText text) =>
+        text.WithFeed(await CreditsFeed.FetchAsync(http, newsUrl, CancellationToken.None));
 
     /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
     /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>

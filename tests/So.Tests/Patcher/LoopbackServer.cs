@@ -1,16 +1,20 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 namespace So.Tests.Patcher;
 
 /// <summary>A small HTTP/1.1 file server on 127.0.0.1 for the tests: serves a folder, answers
-/// "Range: bytes=N-" with 206, records each request, and can cut one file's first download short.</summary>
+/// "Range: bytes=N-" with 206, records each request, and can cut one file's first download short.
+/// Given a certificate, it speaks HTTPS.</summary>
 internal sealed class LoopbackServer : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly string _root;
+    private readonly X509Certificate2? _certificate;
     private int _cut;
 
     /// <summary>"GET /path range=... auth=..." per request, in arrival order.</summary>
@@ -20,14 +24,15 @@ internal sealed class LoopbackServer : IDisposable
     public string? CutPath { get; set; }
     public int CutAfter { get; set; }
 
-    public LoopbackServer(string root)
+    public LoopbackServer(string root, X509Certificate2? certificate = null)
     {
         _root = root;
+        _certificate = certificate;
         _listener.Start();
         _ = Task.Run(Loop);
     }
 
-    public string Url => $"http://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/";
+    public string Url => $"{(_certificate is null ? "http" : "https")}://127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port}/";
 
     private async Task Loop()
     {
@@ -45,7 +50,13 @@ internal sealed class LoopbackServer : IDisposable
         using var _ = client;
         try
         {
-            var stream = client.GetStream();
+            Stream stream = client.GetStream();
+            if (_certificate is not null)
+            {
+                var tls = new SslStream(stream);
+                await tls.AuthenticateAsServerAsync(_certificate);
+                stream = tls;
+            }
             var reader = new StreamReader(stream, Encoding.ASCII, false, 1024, leaveOpen: true);
             var requestLine = await reader.ReadLineAsync() ?? "";
             string? range = null, auth = null;
