@@ -514,13 +514,16 @@ public static partial class Program
         GameClient? online = null;
         double viewWidth = 2000, last = 0;
 
-        // Where to join: --join host:port, then server.txt, then the shipped address.
+        // Where to join: --join host:port, then server.txt, then the server last joined, then the shipped address.
         string? join = ArgValue(args, "--join");
-        var (address, serverId, locked) = ServerList.Resolve(join, UserServerFile(), null, ShippedServerFile());
+        var prefs = FrontEndPrefs.Load(UserFolder.SettingsPath);
+        var (address, serverId, locked) = ServerFor(join, prefs);
         var flow = new FrontEndFlow(FrontEndFlow.WantedFor(args, Headless.Active, botWanted, address != null, true),
-            !File.Exists(UserFolder.SettingsPath));
+            !prefs.Seen);
         var reachable = new Dictionary<string, Task<bool>>();
         var text = FrontEndText.Load(FrontEndText.PathFor(baseDir));
+        using var feedHttp = new HttpClient();
+        var credited = FrontEndCredits(feedHttp, NewsUrl(ContentStore), text);
 
         bool Frame(Func<bool> draw)
         {
@@ -585,7 +588,7 @@ public static partial class Program
                             flow.Go(FrontEndStage.Menu, now);
                         return false;
                     case FrontEndStage.Credits:
-                        if (FrontEndFlow.DrawCredits(ui, fonts.Bold, fonts.Text, fonts.Small, text.Credits, (float)flow.In(now)))
+                        if (FrontEndFlow.DrawCredits(ui, fonts.Bold, fonts.Text, fonts.Small, (credited.IsCompletedSuccessfully ? credited.Result : text).Credits, (float)flow.In(now)))
                             flow.Go(FrontEndStage.Menu, now);
                         return false;
                     default:
@@ -615,10 +618,11 @@ public static partial class Program
         // Signing in: a saved invite, the developer's token file, else the platform account in the browser.
         string? invite = SavedInvite();
         string? token = invite == null ? ReadDevToken() : null;
+        PlatformAccount? account = null;
         if (invite == null && token == null)
         {
-            var account = PlatformAccount.ForThisUser();
-            var signIn = PlatformSignIn(account, !Headless.Active);
+            account = PlatformAccount.ForThisUser();
+            var signIn = PlatformSignIn(account, !Headless.Active && !account.SignedIn);
             while (!signIn.IsCompleted && !quit)
                 Frame(() =>
                 {
@@ -632,9 +636,8 @@ public static partial class Program
                 return 1;
             }
         }
-        string[] hostPort = address.Split(':');
-        online = new GameClient(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1], System.Globalization.CultureInfo.InvariantCulture) : 7777,
-            token ?? "", inviteCode: invite, origin: ArgValue(args, "--origin"));
+        online = Connect(address, token, invite, account, ArgValue(args, "--origin"), InstallIdentity.DefaultFolder);
+        Joined(prefs, serverId, UserFolder.SettingsPath);
         Console.WriteLine($"Connecting to {address}");
 
         // Live content: the catalog, art and plan a server runs on, fetched while the game runs.
@@ -645,13 +648,12 @@ public static partial class Program
             CacheRoot = UserFolder.PathFor("content"), SimBuild = SimBuild.Id, Log = Console.WriteLine,
         });
         var liveArt = new LiveArt(live, InstallState.Load(installDir).Serial);
+        Console.WriteLine(Upkeep(live.Options.CacheRoot, installDir, CrashReports.DefaultFolder, UserFolder.Current));
 
         // The bot modes: the scripted bot, with the pirate ladder, the QA explorer or the agent on top.
         var autoMine = new AutoMine();
         var assist = new FlightAssistPilot();
-        BotDriver? bot = botWanted ? new BotDriver() : null;
-        if (bot != null && pirate)
-            bot.Progress.Goals = new PirateGoalSource(bot.Progress.Goals);
+        BotDriver? bot = Bot(botWanted, pirate, UserFolder.PathFor("bot"));
         QaRunner? qa = qaWanted ? new QaRunner(UserFolder.PathFor("qa")) : null;
         AgentRunner? agent = agentWanted
             ? new AgentRunner(UserFolder.PathFor("agent"), UserFolder.PathFor("qa"), AgentRunner.Timeout(args), ArgValue(args, "--persona") ?? "", 0)
@@ -769,10 +771,10 @@ public static partial class Program
                     }) == HudAction.NextTarget)
                     online.Target = NextTarget(online);
                 if (menu.Open)
-                    switch (menu.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, new GameMenuOffer(Online: true, Bot: bot != null, Server: address)))
+                    switch (menu.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, new GameMenuOffer(Online: true, Account: account?.Name, Bot: bot != null, Server: address)))
                     {
                         case GameMenuAction.Resume: menu.Close(); break;
-                        case GameMenuAction.SwitchAccount: StartSelf(StartArgs.BackToLauncher(args)); quit = true; break;
+                        case GameMenuAction.SwitchAccount: StartSelf(SwitchAccount(account, args)); quit = true; break;
                         case GameMenuAction.Quit: quit = true; break;
                     }
                 if (bot != null && agent != null)
@@ -785,6 +787,55 @@ public static partial class Program
         qa?.WriteSummary(clock.Elapsed.TotalSeconds);
         updater?.ApplyAfterExitAndRestart();
         return 0;
+    }
+
+    /// <summary>Where a start joins: <c>--join</c>, then server.txt, then the server last joined from
+    /// the menu, then the shipped address.</summary>
+    internal static (string? Address, string Id, bool Locked) ServerFor(string? join, FrontEndPrefs prefs) =>
+        ServerList.Resolve(join, UserServerFile(), prefs.Server, ShippedServerFile());
+
+    /// <summary>A server joined: remembered in settings.json for the next start, with this machine
+    /// marked as having played.</summary>
+    internal static void Joined(FrontEndPrefs prefs, string serverId, string settingsPath)
+    {
+        prefs.Seen = true;
+        prefs.Server = serverId;
+        prefs.Save(settingsPath);
+    }
+
+    /// <summary>The session with <paramref name="address"/>: this install's id in its Hello and, where the
+    /// player signed in with the platform, the platform's renewal answering the server's deadline.</summary>
+    internal static GameClient Connect(string address, string? token, string? invite, PlatformAccount? account, string? origin, string installFolder)
+    {
+        string[] hostPort = address.Split(':');
+        var online = new GameClient(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1], System.Globalization.CultureInfo.InvariantCulture) : 7777,
+            token ?? "", inviteCode: invite, origin: origin, installId: InstallIdentity.LoadOrCreate(installFolder));
+        if (account != null)
+            online.RenewToken = async ct => await account.RenewAsync(ct) ?? "";
+        return online;
+    }
+
+    /// <summary>The running client's upkeep pass over the content cache, the art packs, the crash
+    /// reports and the logs, measured against the content installed in <paramref name="installDir"/>.</summary>
+    internal static string Upkeep(string cacheRoot, string installDir, string crashFolder, string logFolder) =>
+        LiveArt.Hygiene(cacheRoot, InstallState.Load(installDir).Serial, new ArtPackStore(installDir).Installed, crashFolder, logFolder);
+
+    /// <summary>The scripted bot for <c>--bot</c>: it knows who it flies for, so its goal.json and notes
+    /// are kept in <paramref name="folder"/>; the pirate ladder goes on top when asked for.</summary>
+    internal static BotDriver? Bot(bool wanted, bool pirate, string folder)
+    {
+        BotDriver? bot = wanted ? new BotDriver() : null;
+        bot?.Progress.UseFolder(folder);
+        if (bot != null && pirate)
+            bot.Progress.Goals = new PirateGoalSource(bot.Progress.Goals);
+        return bot;
+    }
+
+    /// <summary>Switch account: signed out of the platform, the game starts again at the start-up prompt.</summary>
+    internal static string[] SwitchAccount(PlatformAccount? account, string[] args)
+    {
+        account?.SignOutAsync().Wait();
+        return StartArgs.BackToLauncher(args);
     }
 
     private static string Open(GameMenu menu)
