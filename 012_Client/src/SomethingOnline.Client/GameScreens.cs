@@ -80,6 +80,9 @@ internal sealed partial class GameScreens
     /// <summary>The server the menu names.</summary>
     public string? Server { get; set; }
 
+    /// <summary>The signed-in account the menu names (and offers to switch), null when none.</summary>
+    public string? Account { get; set; }
+
     /// <summary>The notice stack the client's notices are posted to.</summary>
     public NoticeStack Notices { get; } = new();
 
@@ -93,7 +96,7 @@ internal sealed partial class GameScreens
     /// before a connection, the game's after.</summary>
     public GameMenuOffer Offer() => Online is not { } online
         ? new GameMenuOffer(InGame: false, FrontEnd: true, Server: Server)
-        : new GameMenuOffer(Online: true, Docked: online.DockedBody.HasValue, CraftingHere: online.CraftingHere, Bot: Bot != null, Server: Server);
+        : new GameMenuOffer(Online: true, Docked: online.DockedBody.HasValue, CraftingHere: online.CraftingHere, Account: Account, Bot: Bot != null, Server: Server);
 
     /// <summary>The menu's rows as offered now.</summary>
     public IReadOnlyList<GameMenuItem> MenuItems() => _menu.Items(Offer());

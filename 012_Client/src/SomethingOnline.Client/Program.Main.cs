@@ -173,7 +173,7 @@ public static partial class Program
         if (RunGalleries(args, window, renderer, uiRenderer, fonts, uiScale, art, baseDir, shaderDir, repoRoot) is int galleryResult)
             return galleryResult;
 
-        if (!StartArgs.SkipsLauncher(args) && !headless && !bot && !args.Contains("--no-update") && !Launcher(renderer, uiRenderer, uiScale, args))
+        if (!StartArgs.SkipsLauncher(args) && !Launcher(renderer, uiRenderer, uiScale, args))
             return 0;
 
         return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, settings, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
@@ -366,6 +366,10 @@ public static partial class Program
         var settings = LauncherSettings.Load(LauncherSettings.DefaultPath);
         var ui = new UiContext();
         var scan = LauncherTasks.Scan(Updater.BuiltInFeed, patcher);
+        var account = PlatformAccount.ForThisUser();
+        Task? signIn = null;
+        using var http = new HttpClient();
+        var feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
         Task<PatchResult>? update = null;
         string status = Loc.T("Checking for updates"), gameVersion = Updater.GameVersion(Updater.BuiltInFeed);
         bool autoUpdated = false;
@@ -396,15 +400,20 @@ public static partial class Program
             }
             else if (content != null && update == null)
                 status = content.Message + " · " + game!.Message;
+            if (signIn is { IsCompleted: true })
+            {
+                if (!signIn.IsCompletedSuccessfully)
+                    Console.Error.WriteLine("Sign-in did not finish: " + signIn.Exception?.GetBaseException().Message);
+                signIn = null;
+                feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
+            }
             bool updateWaiting = game is { UpdateAvailable: true } || content is { Outcome: ScanOutcome.UpdateAvailable };
             if (settings.AutoUpdate && updateWaiting && !busy && !autoUpdated && game != null && content != null)
             {
                 autoUpdated = true;   // once: a failed update waits for the player's press
                 update = LauncherTasks.Update(patcher, game, content, args, said => status = said);
             }
-            var view = new LauncherView(status, "", busy ? 0.5 : 1.0, "", busy ? [status] : [], !busy && !updateWaiting, busy,
-                $"game {gameVersion} · content {content?.Installed?.Version ?? "-"}", [], "",
-                content?.Manifest ?? new ContentManifest(), UpdateShown: updateWaiting, UpdateEnabled: !busy, AutoUpdate: settings.AutoUpdate);
+            var view = LauncherShows(status, busy, updateWaiting, gameVersion, content, settings, account, signIn, feeds);
 
             float mx, my;
             var buttons = Headless.MouseState(&mx, &my);
@@ -434,9 +443,61 @@ public static partial class Program
                 case LauncherAction.OpenLink when opened != null:
                     Process.Start(new ProcessStartInfo(opened) { UseShellExecute = true });
                     break;
+                case LauncherAction.SignIn:
+                    signIn = AccountPressed(action, account, OpenBrowser);
+                    break;
+                case LauncherAction.SignOut:
+                    AccountPressed(action, account, OpenBrowser);
+                    feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
+                    break;
             }
         }
+
+        static void OpenBrowser(Uri url) => Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true });
     }
+
+    /// <summary>What the launcher shows: Play only when nothing is running and the scan finds the
+    /// content playable, the account with its Sign in or Sign out, the news and the store's featured items.</summary>
+    internal static LauncherView LauncherShows(string status, bool busy, bool updateWaiting, string gameVersion, ScanResult? content,
+        LauncherSettings settings, PlatformAccount account, Task? signIn,
+        Task<(IReadOnlyList<NewsItem> News, IReadOnlyList<FeaturedItem> Featured)> feeds) =>
+        new(status, "", busy ? 0.5 : 1.0, "", busy ? [status] : [], !busy && !updateWaiting && content is { Playable: true }, busy,
+            $"game {gameVersion} · content {content?.Installed?.Version ?? "-"}", feeds.IsCompletedSuccessfully ? feeds.Result.News : [],
+            feeds.IsFaulted ? feeds.Exception!.GetBaseException().Message : "",
+            content?.Manifest ?? new ContentManifest(), UpdateShown: updateWaiting, UpdateEnabled: !busy, AutoUpdate: settings.AutoUpdate,
+            AccountShown: true, AccountName: account.Name, SignedIn: account.SignedIn, SigningIn: signIn is { IsCompleted: false },
+            Featured: feeds.IsCompletedSuccessfully ? feeds.Result.Featured : null);
+
+    /// <summary>The prompt's account buttons: Sign in sends the player through the platform's pages in
+    /// <paramref name="browser"/>; Sign out forgets the session (the vault is cleared) and revokes it.
+    /// The task under way, null for any other press.</summary>
+    internal static Task? AccountPressed(LauncherAction action, PlatformAccount account, Action<Uri> browser) => action switch
+    {
+        LauncherAction.SignIn => account.SignInAsync(browser),
+        LauncherAction.SignOut => account.SignOutAsync(),
+        _ => null,
+    };
+
+    /// <summary>The launcher's news file, beside the content store: news.json in the folder or at the
+    /// address the store sits in.</summary>
+    internal static string NewsUrl(string store) =>
+        store.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || store.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
+            ? new Uri(new Uri(store.TrimEnd('/')), "news.json").AbsoluteUri
+            : Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(store))) ?? store, "news.json");
+
+    /// <summary>The launcher's lists: the news from <paramref name="newsUrl"/>, and the store's featured
+    /// items from the feed beside it, asked for with the signed-in account.</summary>
+    internal static async Task<(IReadOnlyList<NewsItem> News, IReadOnlyList<FeaturedItem> Featured)> LauncherFeeds(
+        HttpClient http, string newsUrl, PlatformAccount account)
+    {
+        var news = await NewsFeed.FetchAsync(http, newsUrl, CancellationToken.None);
+        var featured = FeaturedFeed.UrlBeside(newsUrl) is { } url ? await LauncherTasks.Featured(http, account, url) : [];
+        return (news, featured);
+    }
+
+    /// <summary>The front end's words with the credits the launcher's feed carries, when it carries any.</summary>
+    internal static async Task<FrontEndText> FrontEndCredits(HttpClient http, string newsUrl, FrontEndText text) =>
+        text.WithFeed(await CreditsFeed.FetchAsync(http, newsUrl, CancellationToken.None));
 
     /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
     /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>
@@ -472,13 +533,16 @@ public static partial class Program
         GameClient? online = null;
         double viewWidth = 2000, last = 0;
 
-        // Where to join: --join host:port, then server.txt, then the shipped address.
+        // Where to join: --join host:port, then server.txt, then the server last joined, then the shipped address.
         string? join = ArgValue(args, "--join");
-        var (address, serverId, locked) = ServerList.Resolve(join, UserServerFile(), null, ShippedServerFile());
+        var prefs = FrontEndPrefs.Load(UserFolder.SettingsPath);
+        var (address, serverId, locked) = ServerFor(join, prefs);
         var flow = new FrontEndFlow(FrontEndFlow.WantedFor(args, Headless.Active, botWanted, address != null, true),
-            !File.Exists(UserFolder.SettingsPath));
+            !prefs.Seen);
         var reachable = new Dictionary<string, Task<bool>>();
         var text = FrontEndText.Load(FrontEndText.PathFor(baseDir));
+        using var feedHttp = new HttpClient();
+        var credited = FrontEndCredits(feedHttp, NewsUrl(ContentStore), text);
 
         bool Frame(Func<bool> draw)
         {
@@ -568,7 +632,7 @@ public static partial class Program
                             flow.Go(FrontEndStage.Menu, now);
                         return false;
                     case FrontEndStage.Credits:
-                        if (FrontEndFlow.DrawCredits(ui, fonts.Bold, fonts.Text, fonts.Small, text.Credits, (float)flow.In(now)))
+                        if (FrontEndFlow.DrawCredits(ui, fonts.Bold, fonts.Text, fonts.Small, (credited.IsCompletedSuccessfully ? credited.Result : text).Credits, (float)flow.In(now)))
                             flow.Go(FrontEndStage.Menu, now);
                         return false;
                     default:
@@ -600,10 +664,11 @@ public static partial class Program
         // Signing in: a saved invite, the developer's token file, else the platform account in the browser.
         string? invite = SavedInvite();
         string? token = invite == null ? ReadDevToken() : null;
+        PlatformAccount? account = null;
         if (invite == null && token == null)
         {
-            var account = PlatformAccount.ForThisUser();
-            var signIn = PlatformSignIn(account, !Headless.Active);
+            account = PlatformAccount.ForThisUser();
+            var signIn = PlatformSignIn(account, !Headless.Active && !account.SignedIn);
             while (!signIn.IsCompleted && !quit)
                 Frame(() =>
                 {
@@ -617,11 +682,10 @@ public static partial class Program
                 return 1;
             }
         }
-        string[] hostPort = address.Split(':');
-        online = new GameClient(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1], System.Globalization.CultureInfo.InvariantCulture) : 7777,
-            token ?? "", inviteCode: invite, origin: ArgValue(args, "--origin"));
+        online = Connect(address, token, invite, account, ArgValue(args, "--origin"), InstallIdentity.DefaultFolder);
+        Joined(prefs, serverId, UserFolder.SettingsPath);
         Console.WriteLine($"Connecting to {address}");
-        (screens.Online, screens.Server) = (online, address);
+        (screens.Online, screens.Server, screens.Account) = (online, address, account?.Name);
 
         // Live content: the catalog, art and plan a server runs on, fetched while the game runs.
         string installDir = ArgValue(args, "--content-dir") ?? baseDir;
@@ -631,13 +695,12 @@ public static partial class Program
             CacheRoot = UserFolder.PathFor("content"), SimBuild = SimBuild.Id, Log = Console.WriteLine,
         });
         var liveArt = new LiveArt(live, InstallState.Load(installDir).Serial);
+        Console.WriteLine(Upkeep(live.Options.CacheRoot, installDir, CrashReports.DefaultFolder, UserFolder.Current));
 
         // The bot modes: the scripted bot, with the pirate ladder, the QA explorer or the agent on top.
         var autoMine = new AutoMine();
         var assist = new FlightAssistPilot();
-        BotDriver? bot = botWanted ? new BotDriver() : null;
-        if (bot != null && pirate)
-            bot.Progress.Goals = new PirateGoalSource(bot.Progress.Goals);
+        BotDriver? bot = Bot(botWanted, pirate, UserFolder.PathFor("bot"));
         QaRunner? qa = qaWanted ? new QaRunner(UserFolder.PathFor("qa")) : null;
         AgentRunner? agent = agentWanted
             ? new AgentRunner(UserFolder.PathFor("agent"), UserFolder.PathFor("qa"), AgentRunner.Timeout(args), ArgValue(args, "--persona") ?? "", 0)
@@ -749,7 +812,7 @@ public static partial class Program
                 switch (screens.DrawMenu())
                 {
                     case GameMenuAction.Resume: menu.Close(); break;
-                    case GameMenuAction.SwitchAccount: StartSelf(StartArgs.BackToLauncher(args)); quit = true; break;
+                    case GameMenuAction.SwitchAccount: StartSelf(SwitchAccount(account, args)); quit = true; break;
                     case GameMenuAction.Quit: quit = true; break;
                 }
                 if (bot != null && agent != null)
@@ -762,6 +825,55 @@ public static partial class Program
         qa?.WriteSummary(clock.Elapsed.TotalSeconds);
         updater?.ApplyAfterExitAndRestart();
         return 0;
+    }
+
+    /// <summary>Where a start joins: <c>--join</c>, then server.txt, then the server last joined from
+    /// the menu, then the shipped address.</summary>
+    internal static (string? Address, string Id, bool Locked) ServerFor(string? join, FrontEndPrefs prefs) =>
+        ServerList.Resolve(join, UserServerFile(), prefs.Server, ShippedServerFile());
+
+    /// <summary>A server joined: remembered in settings.json for the next start, with this machine
+    /// marked as having played.</summary>
+    internal static void Joined(FrontEndPrefs prefs, string serverId, string settingsPath)
+    {
+        prefs.Seen = true;
+        prefs.Server = serverId;
+        prefs.Save(settingsPath);
+    }
+
+    /// <summary>The session with <paramref name="address"/>: this install's id in its Hello and, where the
+    /// player signed in with the platform, the platform's renewal answering the server's deadline.</summary>
+    internal static GameClient Connect(string address, string? token, string? invite, PlatformAccount? account, string? origin, string installFolder)
+    {
+        string[] hostPort = address.Split(':');
+        var online = new GameClient(hostPort[0], hostPort.Length > 1 ? int.Parse(hostPort[1], System.Globalization.CultureInfo.InvariantCulture) : 7777,
+            token ?? "", inviteCode: invite, origin: origin, installId: InstallIdentity.LoadOrCreate(installFolder));
+        if (account != null)
+            online.RenewToken = async ct => await account.RenewAsync(ct) ?? "";
+        return online;
+    }
+
+    /// <summary>The running client's upkeep pass over the content cache, the art packs, the crash
+    /// reports and the logs, measured against the content installed in <paramref name="installDir"/>.</summary>
+    internal static string Upkeep(string cacheRoot, string installDir, string crashFolder, string logFolder) =>
+        LiveArt.Hygiene(cacheRoot, InstallState.Load(installDir).Serial, new ArtPackStore(installDir).Installed, crashFolder, logFolder);
+
+    /// <summary>The scripted bot for <c>--bot</c>: it knows who it flies for, so its goal.json and notes
+    /// are kept in <paramref name="folder"/>; the pirate ladder goes on top when asked for.</summary>
+    internal static BotDriver? Bot(bool wanted, bool pirate, string folder)
+    {
+        BotDriver? bot = wanted ? new BotDriver() : null;
+        bot?.Progress.UseFolder(folder);
+        if (bot != null && pirate)
+            bot.Progress.Goals = new PirateGoalSource(bot.Progress.Goals);
+        return bot;
+    }
+
+    /// <summary>Switch account: signed out of the platform, the game starts again at the start-up prompt.</summary>
+    internal static string[] SwitchAccount(PlatformAccount? account, string[] args)
+    {
+        account?.SignOutAsync().Wait();
+        return StartArgs.BackToLauncher(args);
     }
 
     /// <summary>Starts the game again with the switches it keeps, for a pilot reset.</summary>
