@@ -77,7 +77,7 @@ public class TutorialRunnerTests
     [Fact]
     public void OriginLessons_moves_a_lesson_to_another_origins_system()
     {
-        var lesson = Lesson.LoadAll(Lessons).Single(l => l.System == "Sol");
+        var lesson = Lesson.LoadAll(Lessons).Single(l => l.Id == "landing");
         var framing = OriginFraming.Load(OriginFraming.FolderFor(Lessons), "organic")!;
         // The launch zone as Sol alone, Earth on its ring; the origin regions grow beyond it.
         var sol = new StarSystem(Galaxy.SolId, "Sol", Vec2.Zero, StarClass.G, Archetype.Home, 30000, 4000, 0, 1, "sol",

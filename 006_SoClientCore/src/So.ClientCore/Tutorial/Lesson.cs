@@ -12,7 +12,7 @@ public sealed record Condition(string Kind, string? Target = null, double SpeedB
 public sealed record Step(string Id, string Say, Condition Wait, SpawnDef[]? Spawn = null, MarkerDef? Marker = null);
 
 /// <summary>One tutorial lesson, as written in lessons/*.json: where the ship starts, what is
-/// around it, and the steps in order.</summary>
+/// around it, what the pilot holds and owns, and the steps in order.</summary>
 public sealed record Lesson(
     string Id,
     string Title,
@@ -27,7 +27,9 @@ public sealed record Lesson(
     CargoDef[]? Cargo = null,
     FieldDef? Field = null,
     StockDef[]? Storage = null,
-    FleetDef[]? Fleet = null)
+    FleetDef[]? Fleet = null,
+    long Credits = 0,
+    ColonyDef? Colony = null)
 {
     static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
 

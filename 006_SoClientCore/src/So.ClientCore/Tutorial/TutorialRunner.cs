@@ -21,7 +21,7 @@ public enum CardTone { Plain, Dim, Good, Warning }
 /// stepped, then the current step's condition is read off the world and the view; when it holds,
 /// the next step starts, and after the last the lesson is <see cref="Completed"/>.
 /// </summary>
-public sealed class TutorialRunner
+public sealed partial class TutorialRunner
 {
     /// <summary>How close "near" a place or ship is.</summary>
     public const double NearReach = 300;
@@ -42,7 +42,9 @@ public sealed class TutorialRunner
     private readonly Dictionary<uint, SpawnDef> _droneDefs = new();
     private readonly List<ShipState> _stepStarts = new();
     private readonly List<OreHold> _stepOre = new();
+    private readonly List<Ledger> _stepLedgers = new();
     private Galaxy? _galaxy;
+    private StarSystem? _here;
 
     public TutorialRunner(Lesson lesson)
     {
@@ -81,39 +83,14 @@ public sealed class TutorialRunner
 
     public Galaxy Galaxy => _galaxy ??= Galaxy.Launch;
 
-    /// <summary>The system the lesson is set in, or null for a lesson in open space.</summary>
-    public StarSystem? System => Lesson.System is { } name ? OriginLessons.SystemNamed(Galaxy, name) : null;
+    /// <summary>The system the ship is in: the lesson's own until a jump takes it elsewhere, or
+    /// null for a lesson in open space.</summary>
+    public StarSystem? System => _here;
 
     public IEnumerable<uint> Lanes(uint system) => Galaxy.Neighbours(system);
 
     /// <summary>Systems the lesson's galaxy map shows: where it is and the lanes out.</summary>
     public IReadOnlySet<uint> Known => System is { } here ? Lanes(here.Id).Append(here.Id).ToHashSet() : new HashSet<uint>();
-
-    // The offline lessons carry no wallet, market, workshop, fleet, colony, boarding or jump of
-    // their own: these read as absent.
-    public long Credits => 0;
-    public Market? DockedMarket => null;
-    public bool CraftDone => false;
-    public bool Boarding => false;
-    public JumpStatus? Jump => null;
-    public bool HasColony => false;
-    public ColonyState? Colony => null;
-    public bool HasFleet => false;
-    public FleetView? FleetView() => null;
-    public IEnumerable<uint> Owned => Enumerable.Empty<uint>();
-    public CommandReceipt? FleetReceipt => null;
-    public MarketView? MarketView() => null;
-    public TradeResult? LastTrade => null;
-    public ReasonCode LastRefusal => ReasonCode.None;
-    public FitError LastFitError => FitError.None;
-    public CraftingView? CraftingView() => null;
-    public ReasonCode LastCraftRefusal => ReasonCode.None;
-    public BoardOutcome? LastBoarding => null;
-    public BoardingCard? BoardCard(uint target) => null;
-    public double? JumpPausedAt => null;
-    public So.Assistant.Plan? LastAssistant => null;
-    public IReadOnlyList<(string, CardTone)> ColonyLines() => [];
-    public IReadOnlyList<(string, TutorialColonyCommand, bool)> ColonyActions() => [];
 
     public bool HasAsteroids => World.Asteroids.Count > 0;
     public bool HasDrones => _drones.Count > 0;
@@ -175,27 +152,35 @@ public sealed class TutorialRunner
     {
         _stepStarts.Clear();
         _stepOre.Clear();
-        Build(0);
+        _stepLedgers.Clear();
+        _here = Lesson.System is { } name ? OriginLessons.SystemNamed(Galaxy, name) : null;
+        Build(0, null);
     }
 
     /// <summary>Go back to the start of a step: the world is built again with the ships of the
-    /// steps up to it, and the player's ship stands where it stood when that step began.</summary>
+    /// steps up to it, and the player's ship stands where it stood when that step began, with
+    /// what it held, owned and had under way then.</summary>
     public void RewindToStep(int index)
     {
         index = Math.Clamp(index, 0, Math.Min(_stepStarts.Count, Lesson.Steps.Length) - 1);
         var at = _stepStarts[index];
         var ore = _stepOre[index];
+        var ledger = _stepLedgers[index];
         _stepStarts.RemoveRange(index, _stepStarts.Count - index);
         _stepOre.RemoveRange(index, _stepOre.Count - index);
-        Build(index);
+        _stepLedgers.RemoveRange(index, _stepLedgers.Count - index);
+        _here = ledger.Here;
+        Build(index, ledger);
         World.Reset(Player, at);
         World.SetOre(Player, ore);
         World.SetCargo(Player, at.CargoMass);
+        World.Restore(Player, World.GetDefenses(Player), ledger.Pilot);
         _stepStarts[index] = at;
         _stepOre[index] = ore;
+        _stepLedgers[index] = ledger;
     }
 
-    private void Build(int step)
+    private void Build(int step, Ledger? from)
     {
         World = new SectorWorld(0);
         _drones.Clear();
@@ -209,9 +194,17 @@ public sealed class TutorialRunner
                 Asteroid.RadiusFor(r.Tonnes), r.OreType, r.Tonnes, r.Tonnes)));
         var start = Lesson.Start ?? new StartDef(0, 0);
         var ore = Lesson.Cargo?.Aggregate(default(OreHold), (h, c) => h.Add(c.OreType, c.Tonnes)) ?? default;
+        var fit = from?.Fit ?? StarterFit;
         Player = World.Spawn(new ShipState(new Vec2(start.X, start.Y), default,
-            FixedAngle.FromDegrees(start.Heading), ore.Total), StarterFit.Defenses, StarterFit);
+            FixedAngle.FromDegrees(start.Heading), ore.Total), fit.Defenses, fit);
         World.SetOre(Player, ore);
+        // A lesson that starts at a port starts with the ship set down there.
+        if (start.Docked is { } port && World.Bodies.FirstOrDefault(b => b.Name == port) is { Id: not 0 } berth)
+        {
+            World.Reset(Player, World.Get(Player) with { Position = berth.Position });
+            World.Restore(Player, World.GetDefenses(Player),
+                new PilotState(berth.Id, false, new Vec2(start.X, start.Y) - berth.Position));
+        }
         for (var s = 0; s <= step && s < Lesson.Steps.Length; s++) Bring(Lesson.Steps[s]);
         StepIndex = step;
         StepTicks = 0;
@@ -219,6 +212,8 @@ public sealed class TutorialRunner
         Completed = Lesson.Steps.Length == 0;
         PlayerTarget = 0;
         View = default;
+        if (from is null) Open();
+        else Resume(from);
         if (_stepStarts.Count == step) Mark();
     }
 
@@ -238,6 +233,7 @@ public sealed class TutorialRunner
     {
         _stepStarts.Add(World.Get(Player));
         _stepOre.Add(World.GetOre(Player));
+        _stepLedgers.Add(Keep());
     }
 
     /// <summary>One fixed tick: the player's input stepped, then the step's condition read.</summary>
@@ -247,6 +243,14 @@ public sealed class TutorialRunner
         View = input.View;
         PlayerTarget = input.Target;
         World.SetTarget(Player, input.Target);
+        if (input.Trade is { } trade) LastRefusal = Trade(trade);
+        if (input.Fit is { } refit) Refit(refit);
+        if (input.Craft is { } craft) LastCraftRefusal = Craft(craft);
+        if (input.Fleet is { } order) FleetReceipt = Command(order);
+        if (input.Board is { } board) Board(board);
+        if (input.Colony is { } colony) _colonyRefusal = Command(colony);
+        if (input.Ask is { } ask) Ask(ask);
+        if (input.Jump) PressJump();
         foreach (var (_, d) in _drones)
             if (World.Contains(d) && _droneDefs[d.Value].FireEvery > 0)
                 World.SetTarget(d, Player.Value);
@@ -255,6 +259,7 @@ public sealed class TutorialRunner
                 ? ShipInput.None with { Fire = true } : ShipInput.None);
         Ticks++;
         StepTicks++;
+        Advance();
         if (!Holds(Step.Wait)) return;
         if (StepIndex + 1 >= Lesson.Steps.Length)
         {
@@ -307,7 +312,7 @@ public sealed class TutorialRunner
                 <= World.GetDefenseStats(s1).ShieldMax * Number(50) / 100,
             "target_disabled" => tracked is { } s2 && World.GetDefenses(s2).IsDisabled(World.GetDefenseStats(s2)),
             "own_shield_below" => World.GetDefenses(Player).Shield <= World.GetDefenseStats(Player).ShieldMax * Number(50) / 100,
-            _ => false,
+            _ => HoldsAtPort(c) || HoldsOutThere(c),
         };
     }
 }
