@@ -6,18 +6,21 @@
 //     or the dev token), then the pilot name or an invite code; a refusal names its reason;
 //   - reliable messages through So.Protocol.Wire: Hello -> Welcome, SectorInfo, ShipFit, Wallet,
 //     SkillSheet; Ping -> Pong; a command -> CommandReceipt; JumpRequest -> JumpStatus;
-//     ChatSay -> ChatLine;
+//     ChatSay -> ChatLine; AssistantAsk -> AssistantReply from So.Assistant's own engine, and
+//     AssistantConfirm sends the confirmed plan's command on as any command (AssistantCancel drops it);
 //   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
 //     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
 using System.Diagnostics;
 using System.Net;
 using LiteNetLib;
 using LiteNetLib.Utils;
+using So.Assistant;
 using So.Contracts;
 using So.Link;
 using So.Protocol;
 using So.Sim;
 using So.Sim.Combat;
+using So.Sim.Economy;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.Sim.Net;
@@ -35,6 +38,8 @@ public sealed class GameServerStub : IDisposable
     public const int SnapshotEvery = 3;
     /// <summary>How long a jump charges before the ship leaves.</summary>
     public const int ChargeTicks = 150;
+    /// <summary>What a new pilot's wallet holds, as So.Sim's player agents start (AgentWorld).</summary>
+    public const long StartingCredits = 10000;
 
     sealed class Player
     {
@@ -52,6 +57,9 @@ public sealed class GameServerStub : IDisposable
         public ShipInput LastInput;
         public uint JumpTo;
         public long DepartTick = -1;
+        public long Credits = StartingCredits;
+        /// <summary>The assistant's proposed plans awaiting the pilot's word, by plan id: their commands.</summary>
+        public readonly Dictionary<Guid, object> Plans = [];
     }
 
     readonly LinkKeyPair _key;
@@ -62,6 +70,8 @@ public sealed class GameServerStub : IDisposable
     readonly Galaxy _galaxy = Galaxy.Launch;
     readonly Dictionary<int, Player> _players = [];
     readonly Dictionary<uint, SectorWorld> _worlds = [];
+    readonly Dictionary<(uint System, uint Body), Market> _markets = [];
+    readonly AssistantEngine _assistant = new(HelpCorpus.Default, null);
     readonly byte[] _packet = new byte[64 * 1024];
     readonly Thread _loop;
     volatile bool _stop;
@@ -214,7 +224,66 @@ public sealed class GameServerStub : IDisposable
             case JumpRequest jump:
                 Send(p, Jump(p, jump));
                 break;
+            case AssistantAsk ask:
+                Send(p, Answer(p, ask));
+                break;
+            case AssistantConfirm confirm when p.Plans.Remove(confirm.PlanId, out var command):
+                Handle(p, command);
+                break;
+            case AssistantCancel cancel:
+                p.Plans.Remove(cancel.PlanId);
+                break;
         }
+    }
+
+    /// <summary>The assistant's answer to what the pilot typed, given by So.Assistant's engine from
+    /// where the pilot is; a proposed plan's command is kept, under the ids the reply names, until
+    /// the pilot confirms or cancels it.</summary>
+    AssistantReply Answer(Player p, AssistantAsk ask)
+    {
+        var plan = _assistant.AnswerFast(ask.Text, Sees(p), ask.HelpOnly);
+        var reply = plan.Reply with { RequestId = ask.RequestId };
+        if (plan.Command is not { } command) return reply;
+        reply = reply with { PlanId = Guid.NewGuid(), CommandId = Guid.NewGuid() };
+        p.Plans[reply.PlanId] = Planner.WithCommandId(command, reply.CommandId);
+        return reply;
+    }
+
+    /// <summary>What the assistant may know of a pilot: the system and its lanes, where the ship is
+    /// docked, the wallet, the ore aboard, and the docked body's market.</summary>
+    AssistantView Sees(Player p)
+    {
+        var world = _worlds[p.SystemId];
+        var docked = world.GetPilot(p.Ship).DockedBody;
+        var market = docked == 0 ? null : MarketAt(p.SystemId, docked);
+        var ore = world.GetOre(p.Ship);
+        var economy = EconomyCatalog.Default;
+        return new AssistantView
+        {
+            SystemId = p.SystemId, SystemName = _galaxy.Find(p.SystemId)!.Name,
+            DockedBodyId = docked, DockedName = docked == 0 ? "" : world.Bodies.First(b => b.Id == docked).Name,
+            Bodies = [.. world.Bodies.Where(b => b.Kind != SimBodyKind.Star).Select(b =>
+                new ViewBody(b.Id, b.Name, b.Kind.ToString().ToLowerInvariant()) { HasMarket = MarketAt(p.SystemId, b.Id) is not null })],
+            KnownSystems = [.. _galaxy.JumpNeighbours(p.SystemId).Append(p.SystemId)
+                .Select(id => new ViewNamed(id.ToString(), _galaxy.Find(id)?.Name ?? ""))],
+            RouteTo = to => _galaxy.JumpRoute(p.SystemId, to) is { Count: > 1 } route ? route.Skip(1).ToList() : null,
+            Credits = p.Credits,
+            Hold = [.. economy.Commodities.Where(c => economy.ForOre(c.OreType) == c && ore[c.OreType] > 1e-9)
+                .Select(c => new CargoLine { Commodity = c.Id, Tonnes = ore[c.OreType] })],
+            HoldFree = world.GoodsRoom(p.Ship),
+            Market = market is null ? [] : [.. market.Spec.Lines.Select((l, i) => new MarketLine
+                { Commodity = l.Commodity.Id, Ask = market.AskOf(i), Bid = market.BidPerTonne(i, p.Session, 0) })],
+            SaleFee = economy.SaleFee,
+            Items = [.. economy.Commodities.Select(c => new ViewNamed(c.Id, c.Name))],
+        };
+    }
+
+    /// <summary>A body's market, built by So.Sim from the galaxy, or null where the body has none.</summary>
+    Market? MarketAt(uint system, uint body)
+    {
+        if (_markets.TryGetValue((system, body), out var market)) return market;
+        var spec = MarketBuilder.Cached(_galaxy, EconomyCatalog.Default).FirstOrDefault(m => m.SystemId == system && m.BodyId == body);
+        return spec is null ? null : _markets[(system, body)] = new Market(spec);
     }
 
     JumpStatus Jump(Player p, JumpRequest request)
@@ -263,7 +332,7 @@ public sealed class GameServerStub : IDisposable
             ShipId = p.Ship.Value, HullId = fit.Layout.HullId,
             Modules = [.. fit.Layout.Entries.Select(e => new FittedModule { Socket = e.Socket, Module = e.Module })],
         });
-        Send(p, new Wallet());
+        Send(p, new Wallet { Credits = p.Credits });
         Send(p, new SkillSheet());
     }
 
