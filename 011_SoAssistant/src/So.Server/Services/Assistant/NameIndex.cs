@@ -41,7 +41,8 @@ public static class NameIndex
         if (words.Length == 0) return new NameMatch([]);
         var phrase = string.Join(' ', words);
         List<NameEntry> full = [], prefix = [], fuzzy = [];
-        foreach (var entry in entries)
+        // One thing listed twice (a market line and its variant line) is still one thing to pick.
+        foreach (var entry in entries.DistinctBy(e => e.Id))
         {
             var tokens = new[] { entry.Name }.Concat(entry.Aliases)
                 .Select(f => TextNorm.Tokens(f).Select(TextNorm.Stem).ToArray()).ToArray();
