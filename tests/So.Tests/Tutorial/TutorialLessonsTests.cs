@@ -81,7 +81,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void A_fit_is_built_by_the_sims_fitting_rules()
+    public void AFitIsBuiltByTheSimsFittingRules()
     {
         var r = AtEarth();
         var before = r.World.GetFit(r.Player);
@@ -97,7 +97,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void A_craft_takes_its_inputs_runs_its_time_and_is_collected_once()
+    public void ACraftTakesItsInputsRunsItsTimeAndIsCollectedOnce()
     {
         var r = AtEarth(0, new CargoDef("iron", 1));
         r.Tick(Input(r) with { Craft = TutorialCraft.Craft("refine.iron", 1) });
@@ -125,7 +125,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void A_jump_charges_only_to_a_lane_from_clear_space_and_holds_while_too_fast()
+    public void AJumpChargesOnlyToALaneFromClearSpaceAndHoldsWhileTooFast()
     {
         var galaxy = Galaxy.Launch;
         uint lane = galaxy.Neighbours(Galaxy.SolId)[0];
@@ -155,7 +155,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void Fleet_commands_go_through_the_shipyard_price_and_the_sims_order_check()
+    public void FleetCommandsGoThroughTheShipyardPriceAndTheSimsOrderCheck()
     {
         var poor = AtEarth(100);
         poor.Tick(Input(poor) with { Fleet = new TutorialFleetCommand("buy", Guid.NewGuid()) });
@@ -180,7 +180,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void Boarding_needs_a_disabled_ship_in_reach_and_takes_its_cargo_once()
+    public void BoardingNeedsADisabledShipInReachAndTakesItsCargoOnce()
     {
         var r = new TutorialRunner(new Lesson("board", "Board", [new Step("hold", "", new Condition("never"),
             [new SpawnDef("derelict", "hauler", 0, 30, Radius: 9, Hull: 40, Item: "pod.colonists", Quantity: 2)])]));
@@ -206,7 +206,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void A_world_is_claimed_only_once_its_defences_fall_and_settled_only_once_habitable()
+    public void AWorldIsClaimedOnlyOnceItsDefencesFallAndSettledOnlyOnceHabitable()
     {
         var r = new TutorialRunner(new Lesson("colony", "Colony", [Hold], Start: new StartDef(0, 300, Docked: "Cinder"),
             Bodies: [new BodyDef(1, "Cinder", 0, 0, 300)], Colony: new ColonyDef("Cinder"),
@@ -231,7 +231,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void A_world_in_protected_space_cannot_be_attacked()
+    public void AWorldInProtectedSpaceCannotBeAttacked()
     {
         var r = new TutorialRunner(new Lesson("colony", "Colony", [Hold], System: "Sol",
             Start: new StartDef(-4200, 9100), Colony: new ColonyDef("Luna")));
@@ -243,7 +243,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void The_assistant_answers_from_the_lesson_and_a_confirmed_plan_is_carried_out_once()
+    public void TheAssistantAnswersFromTheLessonAndAConfirmedPlanIsCarriedOutOnce()
     {
         var r = AtEarth(0, new CargoDef("iron", 10));
         TutorialInput Ask(string? text, bool confirm = false) => Input(r) with { Ask = new TutorialAsk(text!, false, confirm) };
@@ -265,7 +265,7 @@ public class TutorialLessonsTests
     }
 
     [Fact]
-    public void Rewinding_a_step_gives_back_what_the_pilot_held_when_it_began()
+    public void RewindingAStepGivesBackWhatThePilotHeldWhenItBegan()
     {
         var r = new TutorialRunner(new Lesson("port", "Port",
             [new Step("sell", "", new Condition("sold")), Hold],
