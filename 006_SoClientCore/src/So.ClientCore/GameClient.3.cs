@@ -51,7 +51,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	public DangerReading DangerOf(uint system, PilotStanding? standing = null)
 	{
 		DangerHazards hazards = (DangerHazards)((IsBlankStar(system) ? (int)DangerHazards.Sovereign : 0)
-			| (SovereignChart.Warned ? (int)DangerHazards.SovereignWarned : 0));
+			| (SovereignChart is { Warned: true } ? (int)DangerHazards.SovereignWarned : 0));
 		return MapDanger.DangerTo(standing ?? DangerStanding(), Galaxy, system, DangerBookAt(system), hazards);
 	}
 
