@@ -5,7 +5,7 @@
 //   - the connect request: a connect token (checked offline against the sign-in stand-in's key,
 //     or the dev token), then the pilot name or an invite code; a refusal names its reason;
 //   - reliable messages through So.Protocol.Wire: Hello -> Welcome, SectorInfo, ShipFit, Wallet,
-//     SkillSheet, and AdminStatus to staff; Ping -> Pong; a command -> CommandReceipt; JumpRequest ->
+//     SkillSheet, KnownSystems (the system and its lanes), and AdminStatus to staff; Ping -> Pong; a command -> CommandReceipt; JumpRequest ->
 //     JumpStatus; ChatSay -> ChatLine; BugReport -> CommandReceipt; StartOverRequest -> StartOverManifest,
 //     and its confirm with the manifest's stamp wipes the pilot (the connection ends "pilot_reset");
 //   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
@@ -302,6 +302,8 @@ public sealed class GameServerStub : IDisposable
         });
         Send(p, new Wallet());
         Send(p, new SkillSheet());
+        // The pilot's chart grows by the system entered and the lanes out of it.
+        Send(p, new KnownSystems { SystemIds = [systemId, .. _galaxy.JumpNeighbours(systemId)], Added = true });
     }
 
     static BodyInfo Info(Body b) => new()

@@ -66,6 +66,14 @@ internal sealed partial class GameScreens
             new(_admin, "admin", GameMenuAction.None),
             new(_bot, "bot", GameMenuAction.Bot),
             new(new PanelHook(() => _noticesOpen, _ => ToggleNotices()), "notices", GameMenuAction.Notices),
+            new(_comms.Encounters, "encounter", GameMenuAction.None),
+            new(_quest, "quest", GameMenuAction.None),
+            new(_journal, "journal", GameMenuAction.Missions),
+            new(_holdings, "holdings", GameMenuAction.Territory),
+            new(_you, "you", GameMenuAction.You),
+            new(_skills, "skills", GameMenuAction.Skills),
+            new(_galaxy, "galaxy", GameMenuAction.GalaxyMap),
+            new(new PanelHook(() => _sector.Showing, _ => _sector.Toggle()), "sector", GameMenuAction.SectorMap),
             new(menu, "menu", GameMenuAction.None),
         ];
         _host = new PanelHost(_screens.ConvertAll(s => s.Panel));
@@ -121,6 +129,10 @@ internal sealed partial class GameScreens
             case GameMenuAction.Bot when Bot != null:
                 if (!_bot.Open) _bot.Toggle();
                 return true;
+            case GameMenuAction.GalaxyMap or GameMenuAction.SectorMap or GameMenuAction.Skills or GameMenuAction.You
+                or GameMenuAction.Territory or GameMenuAction.Missions when Online != null:
+                OpenMaps(action, Online);
+                return true;
             default:
                 return false;
         }
@@ -133,6 +145,8 @@ internal sealed partial class GameScreens
         {
             case GameAction.Admin when Online != null:
                 _admin.Toggle(_ui, Online);
+                return true;
+            case var other when MapKey(other):
                 return true;
             default:
                 return false;
@@ -148,6 +162,8 @@ internal sealed partial class GameScreens
             case ["settings", "tab", var tab] when Enum.TryParse(tab, true, out SettingsTab t):
                 _settings.Show(t);
                 return () => _settings.Open && _settings.Tab == t;
+            case var _ when MapStep(id) is { } mapStep:
+                return mapStep;
             default:
                 return null;
         }
@@ -256,6 +272,7 @@ internal sealed partial class GameScreens
         if (Online is { } online)
         {
             _feed.Pump(online, Notices, now);
+            DrawMaps(online, now);
             _notices.Draw(_ui, small, small, Notices, now, quiet: false, top: NoticeStackView.Top(_ui, tiny),
                 limit: online.Flying ? _hud.RightColumnTop - 8f : _ui.Height);
             if (Bot != null)

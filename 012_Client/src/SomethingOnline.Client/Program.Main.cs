@@ -684,7 +684,7 @@ public static partial class Program
 
             var input = screens.Covered ? ShipInput.None : new ShipInput(Held(GameAction.Thrust),
                 (Held(GameAction.TurnRight) ? 1 : 0) - (Held(GameAction.TurnLeft) ? 1 : 0), Held(GameAction.Brake),
-                Held(GameAction.Fire), Held(GameAction.Interact), Held(GameAction.Mine));
+                Held(GameAction.Fire), Held(GameAction.Interact) || screens.MapDocking, Held(GameAction.Mine));
             if (bot != null && BotDriver.InGame(online))
             {
                 input = bot.Apply(online, input, autoMine, assist, now);
@@ -713,7 +713,8 @@ public static partial class Program
                 scene.SetSystem(renderer, SceneSystem.From(system));
             audio?.Update(frameSeconds, new AudioFrame(online.Flying, input.Thrust, input.Brake, own.Velocity.Length / online.Hull.MaxSpeed,
                 input.Mine, online.DockedBody.HasValue, online.Target, online.OwnDefenses.Hull / online.OwnFit.Defenses.HullMax, system?.Name ?? ""));
-            var camera = new SpaceCamera(new Vector3((float)own.Position.X, 0f, (float)-own.Position.Y), viewWidth, renderer.Width, renderer.Height);
+            Vec2 eye = screens.MapCamera(own.Position, ref viewWidth, frameSeconds);
+            var camera = new SpaceCamera(new Vector3((float)eye.X, 0f, (float)-eye.Y), viewWidth, renderer.Width, renderer.Height);
             renderer.BeginFrame(camera.Frame(now));
             scene.Draw(renderer, in camera, online.Bodies, now);
             mining.DrawRocks(renderer, online, own.Position, viewWidth, now);

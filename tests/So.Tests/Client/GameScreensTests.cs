@@ -266,7 +266,7 @@ public sealed class GameScreensTests : IDisposable
 
         _screens.CloseAll();
         Assert.False(_screens.AnyOpen);
-        Assert.NotNull(_screens.Run(steps.Single(s => s.Id == "open:gamemenu.galaxy")).Skip);
+        Assert.NotNull(_screens.Run(steps.Single(s => s.Id == "journal.view.boards")).Skip);
         Assert.Null(_screens.OpenPanel("menu"));
         Assert.Equal("menu", _screens.OpenWindow());
         Assert.NotNull(_screens.OpenPanel("bot"));   // no bot in this start: no Bot row

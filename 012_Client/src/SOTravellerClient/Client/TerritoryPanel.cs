@@ -5,7 +5,7 @@ namespace So.Client;
 
 /// <summary>The territory texts other screens borrow: a holding's notice as one line, an assembly
 /// clock, and a holding's defence platforms by tier.</summary>
-internal static class TerritoryPanel
+internal sealed partial class TerritoryPanel : IFullPanel
 {
     /// <summary>A duration as a short clock: "2 d 4 h", "3 h 20 min", "12 min", "40 s".</summary>
     public static string Clock(double seconds)
