@@ -64,6 +64,7 @@ internal sealed partial class GameScreens
             new(_report, "report", GameMenuAction.BugReport),
             new(_startOver, "startover", GameMenuAction.StartOver),
             new(_admin, "admin", GameMenuAction.None),
+            new(_assistant, "assistant", GameMenuAction.Assistant),
             new(_bot, "bot", GameMenuAction.Bot),
             new(new PanelHook(() => _noticesOpen, _ => ToggleNotices()), "notices", GameMenuAction.Notices),
             new(menu, "menu", GameMenuAction.None),
@@ -117,6 +118,9 @@ internal sealed partial class GameScreens
                 return true;
             case GameMenuAction.Notices when Online != null:
                 if (!_noticesOpen) ToggleNotices();
+                return true;
+            case GameMenuAction.Assistant when Online != null:
+                _assistant.Show(_ui);
                 return true;
             case GameMenuAction.Bot when Bot != null:
                 if (!_bot.Open) _bot.Toggle();
@@ -263,6 +267,7 @@ internal sealed partial class GameScreens
             if (_admin.Open)
                 _admin.Draw(_ui, title, body, small, online, now);
             DrawStartOver(online);
+            DrawAssistant(online);
         }
         _settings.Controls.EffectiveScale = _ui.Scale;
         _settings.OwnedSongs = Online?.Songs;
