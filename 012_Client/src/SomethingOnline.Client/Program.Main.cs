@@ -5,6 +5,7 @@ using So.Client.Gfx;
 using So.Client.Mining;
 using So.ClientCore;
 using So.ClientCore.Bot;
+using So.ClientCore.Tutorial;
 using So.Patcher;
 using So.Sim;
 using So.Sim.Flight;
@@ -664,6 +665,10 @@ public static partial class Program
             Assist = assist,
             Zoom = (how, to) => viewWidth = to ?? viewWidth,
         };
+        // The escape, offered to a new character once the account's tutorial progress is heard.
+        EscapeStory.Offer? escape = null;
+        int tutorialHeard = 0;
+        bool playEscape = false;
 
         while (!quit)
         {
@@ -705,6 +710,8 @@ public static partial class Program
                 qa?.WriteSummary(now);
                 return reason.Contains(PilotResetReason) ? Restart(args) : 1;
             }
+            if (bot == null && online.TutorialUpdates != tutorialHeard)
+                (tutorialHeard, escape) = (online.TutorialUpdates, EscapeOffer(online.Origin, online.Tutorial));
 
             // The scene about the ship.
             ShipState own = online.Predicted;
@@ -746,6 +753,12 @@ public static partial class Program
                     }) == HudAction.NextTarget)
                     online.Target = NextTarget(online);
                 screens.Draw(now);
+                if (escape != null && DrawEscapeOffer(ui, fonts, escape) is { } play)
+                {
+                    escape = null;
+                    if (play) playEscape = true;
+                    else RecordEscape(online, online.Tutorial, skipped: true);
+                }
                 switch (screens.DrawMenu())
                 {
                     case GameMenuAction.Resume: menu.Close(); break;
@@ -758,6 +771,11 @@ public static partial class Program
                     qa?.Inspect(ui, online, bot, now, frameSeconds, renderer, qaHands);
                 return false;
             });
+            if (playEscape || screens.OpenTutorial)
+            {
+                (playEscape, screens.OpenTutorial) = (false, false);
+                PlayEscape(window, renderer, uiRenderer, hud, fonts, uiScale, art, baseDir, online);
+            }
         }
         qa?.WriteSummary(clock.Elapsed.TotalSeconds);
         updater?.ApplyAfterExitAndRestart();
