@@ -68,6 +68,9 @@ public sealed class GameServerStub : IDisposable
         public long Credits = StartingCredits;
         /// <summary>The assistant's proposed plans awaiting the pilot's word, by plan id: their commands.</summary>
         public readonly Dictionary<Guid, object> Plans = [];
+        /// <summary>The character this connection flies, and the tutorial it has done.</summary>
+        public readonly Guid Character = Guid.NewGuid();
+        public TutorialProgress Tutorial = new();
     }
 
     readonly LinkKeyPair _key;
@@ -213,6 +216,7 @@ public sealed class GameServerStub : IDisposable
             case Hello hello when !p.Welcomed:
                 if (hello.Origin.Length > 0) p.Origin = hello.Origin;
                 Enter(p, Galaxy.SolId, Galaxy.SolSpawn + Galaxy.SpawnGridOffset(p.Peer.Id));
+                Send(p, p.Tutorial with { CharacterId = p.Character });
                 if (_staff.Contains(p.Name))
                     Send(p, new AdminStatus { Role = AdminRole.Admin });
                 if (p.Account != null) Send(p, Deadline(p, SessionRenewOutcome.Started));
@@ -269,6 +273,9 @@ public sealed class GameServerStub : IDisposable
                 break;
             case AssistantConfirm confirm when p.Plans.Remove(confirm.PlanId, out var command):
                 Handle(p, command);
+                break;
+            case TutorialUpdate update:
+                p.Tutorial = new TutorialProgress { Completed = update.Completed, TourAnswered = update.TourAnswered, CharacterId = p.Character };
                 break;
             case AssistantCancel cancel:
                 p.Plans.Remove(cancel.PlanId);

@@ -1,17 +1,9 @@
 using So.Audio;
-using static SDL.SDL3;
 
 namespace So.Tests.Audio;
 
 public class MixerTests
 {
-    static MixerTests()
-    {
-        // No sound card is needed: the dummy driver keeps SDL's audio init independent of what the
-        // machine has, and its playback device pulls a device mixer as a sound card would.
-        SDL_SetHint(SDL_HINT_AUDIO_DRIVER, "dummy");
-    }
-
     /// <summary>Interleaved stereo: left = <paramref name="left"/>, right = <paramref name="right"/>.</summary>
     static float[] Constant(int frames, float left, float right)
     {

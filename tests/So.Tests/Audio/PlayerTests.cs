@@ -1,12 +1,9 @@
 using So.Audio;
-using static SDL.SDL3;
 
 namespace So.Tests.Audio;
 
 public class PlayerTests
 {
-    static PlayerTests() => SDL_SetHint(SDL_HINT_AUDIO_DRIVER, "dummy");
-
     static float[] Generate(AudioMixer mixer, int frames)
     {
         var buffer = new float[frames * AudioMixer.Channels];

@@ -1,13 +1,9 @@
 using So.Client;
-using static SDL.SDL3;
 
 namespace So.Tests.Client;
 
 public class AudioDirectorTests
 {
-    // CI has no sound card: SDL's dummy driver gives the playback device.
-    static AudioDirectorTests() => SDL_SetHint(SDL_HINT_AUDIO_DRIVER, "dummy");
-
     [Fact]
     public void CreateBuildsTheDirectorOnThePlaybackDevice()
     {
