@@ -60,6 +60,9 @@ internal sealed partial class GameScreens
         // In the order Esc closes them: the screens, then the menu under them.
         _screens =
         [
+            new(_crafting, "crafting", GameMenuAction.Crafting),
+            new(_hangar, "hangar", GameMenuAction.Fleet),
+            new(_jobs, "jobs", GameMenuAction.Jobs),
             new(_settings, "settings", GameMenuAction.Settings),
             new(_report, "report", GameMenuAction.BugReport),
             new(_startOver, "startover", GameMenuAction.StartOver),
@@ -121,6 +124,24 @@ internal sealed partial class GameScreens
             case GameMenuAction.Bot when Bot != null:
                 if (!_bot.Open) _bot.Toggle();
                 return true;
+            case GameMenuAction.Fleet when Online != null:
+                ShowHangar(Online, HangarTab.Fleet);
+                return true;
+            case GameMenuAction.Ship when Online != null:
+                ShowHangar(Online, HangarTab.Fit);
+                return true;
+            case GameMenuAction.Looks when Online != null:
+                ShowHangar(Online, HangarTab.Looks);
+                return true;
+            case GameMenuAction.Crew when Online != null:
+                ShowHangar(Online, HangarTab.Crew);
+                return true;
+            case GameMenuAction.Crafting when Online is { DockedBody: not null, CraftingHere: true }:
+                _crafting.Show(Online.QueryCrafting());
+                return true;
+            case GameMenuAction.Jobs when Online != null:
+                _jobs.Show(Online, LogisticsPanel.Tab.Jobs);
+                return true;
             default:
                 return false;
         }
@@ -133,6 +154,9 @@ internal sealed partial class GameScreens
         {
             case GameAction.Admin when Online != null:
                 _admin.Toggle(_ui, Online);
+                return true;
+            case GameAction.Crew when Online != null:
+                _hangar.ToggleCrew();
                 return true;
             default:
                 return false;
@@ -148,6 +172,9 @@ internal sealed partial class GameScreens
             case ["settings", "tab", var tab] when Enum.TryParse(tab, true, out SettingsTab t):
                 _settings.Show(t);
                 return () => _settings.Open && _settings.Tab == t;
+            case ["hangar", "tab", var tab] when Online != null && Enum.TryParse(tab, true, out HangarTab t):
+                ShowHangar(Online, t);
+                return () => _hangar.Open && _hangar.Tab == t;
             default:
                 return null;
         }
@@ -263,6 +290,7 @@ internal sealed partial class GameScreens
             if (_admin.Open)
                 _admin.Draw(_ui, title, body, small, online, now);
             DrawStartOver(online);
+            DrawHangarScreens(online);
         }
         _settings.Controls.EffectiveScale = _ui.Scale;
         _settings.OwnedSongs = Online?.Songs;

@@ -460,6 +460,7 @@ public static partial class Program
         var crash = new CrashPrompt(CrashReports.DefaultFolder);
         using var audio = AudioDirector.Create(args.Contains("--mute", StringComparer.OrdinalIgnoreCase) || Headless.Active, repoRoot, baseDir);
         var screens = new GameScreens(ui, fonts, menu, hud, access, audio, renderer);
+        screens.Art = stageArt;
         var perf = new PerfStats();
         CrashReporting.Perf = () => perf.Summary(renderer);
         var limiter = new FrameLimiter(FrameCap.Current);
