@@ -8,6 +8,9 @@
 //     SkillSheet, and AdminStatus to staff; Ping -> Pong; a command -> CommandReceipt; JumpRequest ->
 //     JumpStatus; ChatSay -> ChatLine; BugReport -> CommandReceipt; StartOverRequest -> StartOverManifest,
 //     and its confirm with the manifest's stamp wipes the pilot (the connection ends "pilot_reset");
+//     CrewCommand -> CrewView (So.Sim's crew rules: the seats, the docked port's hiring board, a hire
+//     joining the roster); CraftingQuery -> CraftingView (the recipes the origin knows, the docked
+//     market's facilities); JobBoardQuery -> JobBoard (the docked port's offer from So.Sim's job boards);
 //   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
 //     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
 using System.Diagnostics;
@@ -19,8 +22,13 @@ using So.Link;
 using So.Protocol;
 using So.Sim;
 using So.Sim.Combat;
+using So.Sim.Crafting;
+using So.Sim.Crew;
+using So.Sim.Economy;
+using So.Sim.Encounters;
 using So.Sim.Fitting;
 using So.Sim.Flight;
+using So.Sim.Logistics;
 using So.Sim.Net;
 using So.Sim.World;
 using So.Stub.Sso;
@@ -54,6 +62,7 @@ public sealed class GameServerStub : IDisposable
         public uint JumpTo;
         public long DepartTick = -1;
         public long StartOverStamp;
+        public EncounterAccount Account = new();
     }
 
     readonly LinkKeyPair _key;
@@ -65,6 +74,7 @@ public sealed class GameServerStub : IDisposable
     readonly Galaxy _galaxy = Galaxy.Launch;
     readonly Dictionary<int, Player> _players = [];
     readonly Dictionary<uint, SectorWorld> _worlds = [];
+    readonly JobBoards _boards = new(Galaxy.Launch, EconomyCatalog.Default, MarketBuilder.Cached(Galaxy.Launch, EconomyCatalog.Default), Galaxy.Launch.Seed);
     readonly byte[] _packet = new byte[64 * 1024];
     readonly Thread _loop;
     volatile bool _stop;
@@ -73,6 +83,9 @@ public sealed class GameServerStub : IDisposable
 
     /// <summary>The loopback port the server listens on.</summary>
     public int Port { get; }
+
+    /// <summary>Raised, on the server's thread, with each command answered with its receipt.</summary>
+    public event Action<object>? Answered;
 
     /// <summary>The server's tick: every system's sector stands at it.</summary>
     public long Tick { get; private set; }
@@ -209,7 +222,10 @@ public sealed class GameServerStub : IDisposable
         // answered below.
         if (message is not (ChatSay or StartOverRequest { Stamp: not 0 })
             && message.GetType().GetProperty("CommandId")?.GetValue(message) is Guid id && id != Guid.Empty)
+        {
             Send(p, new CommandReceipt { CommandId = id, Accepted = true });
+            Answered?.Invoke(message);
+        }
         switch (message)
         {
             case BugReport report:
@@ -243,7 +259,87 @@ public sealed class GameServerStub : IDisposable
             case JumpRequest jump:
                 Send(p, Jump(p, jump));
                 break;
+            case CrewCommand crew:
+                Send(p, Crew(p, crew));
+                break;
+            case CraftingQuery:
+                Send(p, Crafting(p));
+                break;
+            case JobBoardQuery:
+                Send(p, Board(p));
+                break;
         }
+    }
+
+    /// <summary>The body the player's ship is docked at; 0 in flight.</summary>
+    uint DockedAt(Player p) => WorldOf(p.SystemId).GetPilot(p.Ship).DockedBody;
+
+    /// <summary>The pilot's crew after a command: the seats its hull gives, the hiring board of the port it
+    /// is docked at, and a hire from that board joining the roster where there is room.</summary>
+    CrewView Crew(Player p, CrewCommand command)
+    {
+        uint docked = DockedAt(p);
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        int tier = WorldOf(p.SystemId).GetFit(p.Ship).Hull.Tier, seats = CrewRules.Seats(tier, 0, false);
+        var board = docked == 0 ? [] : CrewRules.Board(p.SystemId, docked, p.Origin, now / 86_400, 0, 0, "", "",
+            So.Sim.Social.Rates.Nph[Math.Clamp(tier, 0, 6)], [.. CrewRules.Members(p.Account).Select(n => n.Key)], now);
+        if (command.Kind == CrewCommandCode.Hire && board.Find(c => c.Key == command.Key) is { } hired
+            && CrewRules.PlaceFor(p.Account, seats) is { Length: > 0 } place)
+        {
+            CrewRules.Join(p.Account, hired, place, now, "board");
+            board.Remove(hired);
+        }
+        return new CrewView
+        {
+            Seats = seats, HullSeats = seats, Reserve = CrewRules.Reserve(seats), Docked = docked != 0, NowUnixSeconds = now,
+            Members = [.. CrewRules.Living(p.Account).Select(n => new CrewMemberInfo
+            {
+                Key = n.Key, Name = n.Name, Portrait = n.Crew.Portrait, Role = n.Crew.Role, People = n.Crew.People,
+                Level = n.Crew.Level, Status = n.Crew.Status, Quirk = n.Crew.Quirk, JoinedUnixSeconds = n.Crew.Joined,
+            })],
+            Board = [.. board.Select(c => new CrewCandidateInfo
+            {
+                Key = c.Key, Name = c.Name, Portrait = c.Portrait, Role = c.Role, People = c.People, Level = c.Level,
+                Fee = c.Fee, Quirk = c.Quirk, Source = c.Source, ExpiresUnixSeconds = c.Expires,
+            })],
+        };
+    }
+
+    /// <summary>What the workshop at the docked port offers: its market's facilities and the recipes the
+    /// pilot's origin knows from the start.</summary>
+    CraftingView Crafting(Player p)
+    {
+        uint docked = DockedAt(p);
+        var catalog = CraftingCatalog.Default;
+        var market = MarketBuilder.Cached(_galaxy, EconomyCatalog.Default).FirstOrDefault(m => m.SystemId == p.SystemId && m.BodyId == docked);
+        return new CraftingView
+        {
+            SystemId = p.SystemId, BodyId = docked, ServerTimeMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            Facilities = market is null ? [] : [.. catalog.FacilitiesAt(market.Class).Select(f => f.Id)],
+            Known = [.. OriginRecipes.KnownFor(catalog, p.Origin, catalog.StarterRecipes.Select(r => r.Id))],
+        };
+    }
+
+    /// <summary>The docked port's job board: this hour's offer.</summary>
+    JobBoard Board(Player p)
+    {
+        uint docked = DockedAt(p);
+        var markets = MarketBuilder.Cached(_galaxy, EconomyCatalog.Default);
+        var here = markets.FirstOrDefault(m => m.SystemId == p.SystemId && m.BodyId == docked);
+        var offer = here is null ? null : _boards.Offer(here, JobBoards.WindowAt(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
+        return new JobBoard
+        {
+            SystemId = p.SystemId, BodyId = docked, MaxActive = JobRules.MaxActive,
+            Offers = offer is null ? [] : [new JobInfo
+            {
+                Id = offer.Id, Kind = (JobKindCode)offer.Kind, IssuerSystem = offer.IssuerSystem, IssuerBody = offer.IssuerBody,
+                TargetSystem = offer.TargetSystem, TargetBody = offer.TargetBody, Item = offer.Item, Quantity = offer.Quantity,
+                Reward = offer.Reward, Deposit = offer.Deposit, DeadlineMinutes = offer.DeadlineMinutes, Tier = offer.Tier,
+                Danger = offer.Danger, Status = JobStatusCode.Offered, Faction = offer.Faction, SiteX = offer.SiteX, SiteY = offer.SiteY,
+                Grade = offer.Grade, PartySize = offer.PartySize, PlannerMinutes = offer.PlannerMinutes,
+                TargetName = markets.FirstOrDefault(m => m.SystemId == offer.TargetSystem && m.BodyId == offer.TargetBody)?.Name ?? "",
+            }],
+        };
     }
 
     /// <summary>What a start over would take from this pilot: the one ship it flies and where it began;
