@@ -60,6 +60,9 @@ internal sealed partial class GameScreens
         // In the order Esc closes them: the screens, then the menu under them.
         _screens =
         [
+            new(_crafting, "crafting", GameMenuAction.Crafting),
+            new(_hangar, "hangar", GameMenuAction.Fleet),
+            new(new PanelHook(() => _jobs.Open && _jobs.View == LogisticsPanel.JobsView.Jobs, ui => ((IFullPanel)_jobs).Close(ui), true), "jobs", GameMenuAction.Jobs),
             new(_settings, "settings", GameMenuAction.Settings),
             new(_report, "report", GameMenuAction.BugReport),
             new(_startOver, "startover", GameMenuAction.StartOver),
@@ -140,6 +143,24 @@ internal sealed partial class GameScreens
                 or GameMenuAction.Territory or GameMenuAction.Missions when Online != null:
                 OpenMaps(action, Online);
                 return true;
+            case GameMenuAction.Fleet when Online != null:
+                ShowHangar(Online, HangarTab.Fleet);
+                return true;
+            case GameMenuAction.Ship when Online != null:
+                ShowHangar(Online, HangarTab.Fit);
+                return true;
+            case GameMenuAction.Looks when Online != null:
+                ShowHangar(Online, HangarTab.Looks);
+                return true;
+            case GameMenuAction.Crew when Online != null:
+                ShowHangar(Online, HangarTab.Crew);
+                return true;
+            case GameMenuAction.Crafting when Online is { DockedBody: not null, CraftingHere: true }:
+                _crafting.Show(Online.QueryCrafting());
+                return true;
+            case GameMenuAction.Jobs when Online != null:
+                _jobs.Show(Online, LogisticsPanel.Tab.Jobs);
+                return true;
             default:
                 return false;
         }
@@ -152,6 +173,9 @@ internal sealed partial class GameScreens
         {
             case GameAction.Admin when Online != null:
                 _admin.Toggle(_ui, Online);
+                return true;
+            case GameAction.Crew when Online != null:
+                _hangar.ToggleCrew();
                 return true;
             case var other when MapKey(other):
                 return true;
@@ -169,6 +193,9 @@ internal sealed partial class GameScreens
             case ["settings", "tab", var tab] when Enum.TryParse(tab, true, out SettingsTab t):
                 _settings.Show(t);
                 return () => _settings.Open && _settings.Tab == t;
+            case ["hangar", "tab", var tab] when Online != null && Enum.TryParse(tab, true, out HangarTab t):
+                ShowHangar(Online, t);
+                return () => _hangar.Open && _hangar.Tab == t;
             case var _ when MapStep(id) is { } mapStep:
                 return mapStep;
             default:
@@ -288,6 +315,7 @@ internal sealed partial class GameScreens
                 _admin.Draw(_ui, title, body, small, online, now);
             DrawStartOver(online);
             DrawAssistant(online);
+            DrawHangarScreens(online);
         }
         _settings.Controls.EffectiveScale = _ui.Scale;
         _settings.OwnedSongs = Online?.Songs;
