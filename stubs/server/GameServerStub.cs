@@ -8,6 +8,8 @@
 //     SkillSheet, and AdminStatus to staff; Ping -> Pong; a command -> CommandReceipt; JumpRequest ->
 //     JumpStatus; ChatSay -> ChatLine; BugReport -> CommandReceipt; StartOverRequest -> StartOverManifest,
 //     and its confirm with the manifest's stamp wipes the pilot (the connection ends "pilot_reset");
+//     MarketQuery -> MarketView of the docked station's So.Sim market; BarCommand -> BarView of the
+//     docked body's port bar as So.Sim's PortBars places it;
 //   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
 //     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
 using System.Diagnostics;
@@ -19,9 +21,12 @@ using So.Link;
 using So.Protocol;
 using So.Sim;
 using So.Sim.Combat;
+using So.Sim.Competitions;
+using So.Sim.Economy;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.Sim.Net;
+using So.Sim.Social;
 using So.Sim.World;
 using So.Stub.Sso;
 using SimBodyKind = So.Sim.World.BodyKind;
@@ -54,6 +59,7 @@ public sealed class GameServerStub : IDisposable
         public uint JumpTo;
         public long DepartTick = -1;
         public long StartOverStamp;
+        public readonly List<(object Asked, long Due)> Later = [];
     }
 
     readonly LinkKeyPair _key;
@@ -243,7 +249,65 @@ public sealed class GameServerStub : IDisposable
             case JumpRequest jump:
                 Send(p, Jump(p, jump));
                 break;
+            case MarketQuery or BarCommand:
+                // Asked at the dock the client's flight already stands at: answered when the sector reaches its
+                // tick, the tick after the last input heard (the input of the frame that asked may come behind it).
+                p.Later.Add((message, p.Inputs.ClientTick + 1));
+                break;
         }
+    }
+
+    /// <summary>The station's answers to what was asked by the tick the sector has reached.</summary>
+    void Answer(Player p)
+    {
+        while (p.Later is [var (asked, due), ..] && due <= Tick)
+        {
+            p.Later.RemoveAt(0);
+            if (asked is BarCommand) Send(p, Bar(p));
+            else if (Docked(p) is { } spec) Send(p, Board(p, spec));
+        }
+    }
+
+    /// <summary>The market of the station the player is docked at; null away from one.</summary>
+    MarketSpec? Docked(Player p)
+    {
+        uint body = _worlds[p.SystemId].GetPilot(p.Ship).DockedBody;
+        return MarketBuilder.Cached(_galaxy, EconomyCatalog.Default).FirstOrDefault(m => m.SystemId == p.SystemId && m.BodyId == body);
+    }
+
+    /// <summary>The station's board at its opening prices, as So.Sim's market quotes them to this pilot.</summary>
+    MarketView Board(Player p, MarketSpec spec)
+    {
+        var market = new Market(spec);
+        return new MarketView
+        {
+            SystemId = spec.SystemId, BodyId = spec.BodyId, Class = (MarketClassCode)spec.Class,
+            Lines = [.. spec.Lines.Select((line, i) => new MarketLine
+            {
+                Commodity = line.Commodity.Id, Ask = market.AskOf(i), Bid = market.BidPerTonne(i, p.Session, 0, 1),
+                Demand = market.Demand(i, p.Session), Stock = market.Stock(i), Trend = market.Trend(i),
+            })],
+            HoldCapacity = _worlds[p.SystemId].GetFit(p.Ship).Stats.CargoCapacity, SaleFee = EconomyCatalog.Default.SaleFee,
+        };
+    }
+
+    /// <summary>The bar of the body the player is docked at: the joint PortBars rolls for its market
+    /// and faction, with the round's card; none where it rolls none.</summary>
+    BarView Bar(Player p)
+    {
+        uint body = _worlds[p.SystemId].GetPilot(p.Ship).DockedBody;
+        string faction = Factions.OfSystem(_galaxy.Find(p.SystemId)) ?? "";
+        var kind = Docked(p) is { } spec && PortBars.Rolls(spec.Class, faction, p.SystemId, body) ? PortBars.KindFor(faction) : default;
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), round = PortBars.RoundAt(now);
+        var card = kind == default ? null : PortBars.Card(kind, p.SystemId, body, round);
+        return new BarView
+        {
+            SystemId = p.SystemId, BodyId = body, Kind = (BarKindCode)kind, NowUnixSeconds = now,
+            Round = round, RoundEndsUnixSeconds = (round + 1) * PortBars.RoundSeconds,
+            Entrants = card?.Entrants ?? [], OddsMilli = card?.OddsMilli ?? [],
+            StakeCap = Racing.CapFor(0), MinStake = Racing.MinStake,
+            RumourPrices = PortBars.RumourPrices, StoryPrice = PortBars.StoryPrice, BuildCredits = PortBars.BuildCredits,
+        };
     }
 
     /// <summary>What a start over would take from this pilot: the one ship it flies and where it began;
@@ -361,6 +425,8 @@ public sealed class GameServerStub : IDisposable
 
         foreach (var p in _players.Values)
             if (p.Welcomed && p.DepartTick >= 0 && Tick >= p.DepartTick) Arrive(p);
+        foreach (var p in _players.Values)
+            if (p.Welcomed) Answer(p);
         if (Tick % SnapshotEvery != 0) return;
         foreach (var p in _players.Values)
             if (p.Welcomed) SendSnapshot(p);

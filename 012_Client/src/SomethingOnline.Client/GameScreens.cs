@@ -64,6 +64,11 @@ internal sealed partial class GameScreens
             new(_report, "report", GameMenuAction.BugReport),
             new(_startOver, "startover", GameMenuAction.StartOver),
             new(_admin, "admin", GameMenuAction.None),
+            new(_market, "market", GameMenuAction.Market),
+            new(_store, "store", GameMenuAction.Store),
+            new(_bar, "bar", GameMenuAction.None),
+            new(_hall, "hall", GameMenuAction.None),
+            new(_shelter, "shelter", GameMenuAction.None),
             new(_bot, "bot", GameMenuAction.Bot),
             new(new PanelHook(() => _noticesOpen, _ => ToggleNotices()), "notices", GameMenuAction.Notices),
             new(menu, "menu", GameMenuAction.None),
@@ -121,6 +126,12 @@ internal sealed partial class GameScreens
             case GameMenuAction.Bot when Bot != null:
                 if (!_bot.Open) _bot.Toggle();
                 return true;
+            case GameMenuAction.Market when Online != null:
+                ShowMarket(Online);
+                return true;
+            case GameMenuAction.Store when Online != null:
+                _store.Show(Online);
+                return true;
             default:
                 return false;
         }
@@ -148,6 +159,9 @@ internal sealed partial class GameScreens
             case ["settings", "tab", var tab] when Enum.TryParse(tab, true, out SettingsTab t):
                 _settings.Show(t);
                 return () => _settings.Open && _settings.Tab == t;
+            case ["market", "tab", var tab] when Online != null && Enum.TryParse(tab, true, out MarketPanel.Tab t):
+                _market.Show(Online, t);
+                return () => _market.Open && _market.Showing == t;
             default:
                 return null;
         }
@@ -263,6 +277,7 @@ internal sealed partial class GameScreens
             if (_admin.Open)
                 _admin.Draw(_ui, title, body, small, online, now);
             DrawStartOver(online);
+            DrawStation(online);
         }
         _settings.Controls.EffectiveScale = _ui.Scale;
         _settings.OwnedSongs = Online?.Songs;

@@ -1,0 +1,118 @@
+using So.ClientCore;
+using So.Contracts;
+using So.Sim.Social;
+using So.Sim.World;
+using So.UI;
+
+namespace So.Client;
+
+/// <summary>
+/// The station's screens: the market and broker, the store, and at a dock the port with what it
+/// has (the bar, the tasting hall, the shelter's stash), the chores the docking prompt settles,
+/// and in flight the prompt to dock where a dock is in reach.
+/// </summary>
+internal sealed partial class GameScreens
+{
+    private readonly MarketPanel _market = new();
+    private readonly StorePanel _store = new();
+    private readonly BarPanel _bar = new();
+    private readonly TastingHallPanel _hall = new();
+    private readonly ShelterPanel _shelter = new();
+    private readonly DockingPrompt _dockPrompt = new() { Prefs = StationPrefs.Load(StationPrefs.DefaultPath) };
+    private (uint System, uint Body)? _portAt;
+    private int _launchFrames;
+
+    /// <summary>Whether the port's Launch button asks for the interact key this frame: held for
+    /// three frames, as a press of the key itself would be.</summary>
+    public bool Launching => _launchFrames > 0;
+
+    /// <summary>The market on the tab it leads with: buy and sell at a dock, the broker away from one.</summary>
+    private void ShowMarket(GameClient online) =>
+        _market.Show(online, online.DockedBody.HasValue ? MarketPanel.Tab.Trade : MarketPanel.Tab.Broker);
+
+    /// <summary>The station's screens this frame, each with what it reads from the connection, and
+    /// what they ask sent.</summary>
+    private void DrawStation(GameClient online)
+    {
+        var (title, body, small, _) = _fonts;
+        var docked = online.Flying ? online.DockedBody : null;
+        Arrive(online, docked);
+        if (_launchFrames > 0)
+            _launchFrames--;
+        if (online.Flying && !_host.AnyOpen)
+            DrawPort(online, docked);
+
+        _market.Prefs ??= _dockPrompt.Prefs;
+        if (_market.Draw(_ui, title, body, small, TradeScreen.For(online), Hud.BodyShown(docked?.Name), online, docked.HasValue) is { } trade)
+            online.Trade(trade.Commodity, trade.Tonnes, trade.Sell);
+        if (_market.TakeHangarRequest())
+            Open(GameMenuAction.Ship);
+        _store.Draw(_ui, title, body, small, online);
+        _bar.Draw(_ui, title, body, small, online);
+        if (_hall.Open)
+            _hall.Draw(_ui, title, body, small, online);
+        _shelter.Draw(_ui, title, body, small, online);
+    }
+
+    /// <summary>A new dock: its bar and tasting hall are asked after. Leaving one forgets them, and
+    /// the screens of its services close.</summary>
+    private void Arrive(GameClient online, Body? docked)
+    {
+        (uint, uint)? at = docked is { } b ? (online.SystemId, b.Id) : null;
+        if (_portAt == at)
+            return;
+        if (_portAt != null)
+        {
+            online.ForgetBar();
+            online.ForgetTastingHall();
+            _market.Undocked();
+            _bar.Close();
+            _hall.Close();
+            _shelter.Close();
+        }
+        _portAt = at;
+        if (at is var (system, body))
+        {
+            online.ProbeBar(system, body);
+            online.ProbeTastingHall(system, body);
+        }
+    }
+
+    /// <summary>In flight the prompt to dock; at a dock the port with the tiles of what it has,
+    /// each opening its screen, and above it the chores to settle.</summary>
+    private void DrawPort(GameClient online, Body? docked)
+    {
+        var own = online.Predicted;
+        Body? dockable = docked is null ? Piloting.DockableBody(own, online.Bodies, null, online.Hull.DockSpeed) : null;
+        Body? tooFast = null;
+        if (docked is null && dockable is null)
+            foreach (var candidate in online.Bodies)
+                if (!candidate.NoDock && (own.Position - candidate.Position).Length <= candidate.Radius)
+                    tooFast = candidate;
+        uint system = online.SystemId;
+        var bar = docked is { } here ? online.BarHere(system, here.Id) : null;
+        var shelter = online.ShelterHere;
+        if (_hud.DrawDocking(_ui, docked, dockable, tooFast, online.SectorName,
+                docked is { } port && online.PlacedStation(system, port.Id) != null, out var tile,
+                crafting: online.Connected, store: true,
+                faction: Factions.OfSystem(online.Galaxy.Find(system)),
+                hall: docked is { } hall ? TastingHallPanel.ButtonFor(online, system, hall.Id) : null,
+                craftingTile: online.CraftingHere, shelter: shelter != null,
+                bar: bar is { Kind: not BarKindCode.None } b ? ClientText.T(PortBars.Skin((BarKind)b.Kind).Name) : null,
+                barBuild: bar?.CanBuild == true))
+            _launchFrames = 3;
+        switch (tile)
+        {
+            case "Trade": Open(GameMenuAction.Market); break;
+            case "Store": Open(GameMenuAction.Store); break;
+            case "Ship": Open(GameMenuAction.Ship); break;
+            case "Crafting": Open(GameMenuAction.Crafting); break;
+            case "Jobs": Open(GameMenuAction.Jobs); break;
+            case "Bar": _bar.Show(online); break;
+            case "Hall": _hall.Show(online); break;
+            case "Services" when shelter != null: _shelter.Show(online); break;
+        }
+        if (docked != null && _hud.PortPanel is { } panel)
+            _dockPrompt.Draw(_ui, _fonts.Text, _fonts.Small, online, panel);
+    }
+}
