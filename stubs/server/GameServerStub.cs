@@ -15,6 +15,8 @@
 //     command (AssistantCancel drops it); CrewCommand -> CrewView (So.Sim's crew rules: the seats, the docked port's hiring board, a hire
 //     joining the roster); CraftingQuery -> CraftingView (the recipes the origin knows, the docked
 //     market's facilities); JobBoardQuery -> JobBoard (the docked port's offer from So.Sim's job boards);
+//     MarketQuery -> MarketView of the docked station's So.Sim market; BarCommand -> BarView of the
+//     docked body's port bar as So.Sim's PortBars places it;
 //   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
 //     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
 using System.Diagnostics;
@@ -31,10 +33,12 @@ using So.Sim.Crafting;
 using So.Sim.Crew;
 using So.Sim.Economy;
 using So.Sim.Encounters;
+using So.Sim.Competitions;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.Sim.Logistics;
 using So.Sim.Net;
+using So.Sim.Social;
 using So.Sim.World;
 using So.Stub.Sso;
 using SimBodyKind = So.Sim.World.BodyKind;
@@ -80,6 +84,7 @@ public sealed class GameServerStub : IDisposable
         public TutorialProgress Tutorial = new();
         /// <summary>The pilot's people as So.Sim's crew rules keep them.</summary>
         public EncounterAccount People = new();
+        public readonly List<(object Asked, long Due)> Later = [];
     }
 
     readonly LinkKeyPair _key;
@@ -284,9 +289,6 @@ public sealed class GameServerStub : IDisposable
             case SessionRenew renew when p.Account != null:
                 Send(p, Renew(p, renew));
                 break;
-            case AssistantAsk ask:
-                Send(p, Answer(p, ask));
-                break;
             case AssistantConfirm confirm when p.Plans.Remove(confirm.PlanId, out var command):
                 Handle(p, command);
                 break;
@@ -296,14 +298,10 @@ public sealed class GameServerStub : IDisposable
             case AssistantCancel cancel:
                 p.Plans.Remove(cancel.PlanId);
                 break;
-            case CrewCommand crew:
-                Send(p, Crew(p, crew));
-                break;
-            case CraftingQuery:
-                Send(p, Crafting(p));
-                break;
-            case JobBoardQuery:
-                Send(p, Board(p));
+            case MarketQuery or BarCommand or AssistantAsk or CrewCommand or CraftingQuery or JobBoardQuery:
+                // Asked where the client's flight already stands (at a dock, say): answered when the sector reaches
+                // its tick, the tick after the last input heard (the input of the frame that asked may come behind it).
+                p.Later.Add((message, p.Inputs.ClientTick + 1));
                 break;
         }
     }
@@ -348,7 +346,7 @@ public sealed class GameServerStub : IDisposable
     {
         uint docked = DockedAt(p);
         var catalog = CraftingCatalog.Default;
-        var market = MarketBuilder.Cached(_galaxy, EconomyCatalog.Default).FirstOrDefault(m => m.SystemId == p.SystemId && m.BodyId == docked);
+        var market = MarketAt(p.SystemId, docked)?.Spec;
         return new CraftingView
         {
             SystemId = p.SystemId, BodyId = docked, ServerTimeMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
@@ -362,7 +360,7 @@ public sealed class GameServerStub : IDisposable
     {
         uint docked = DockedAt(p);
         var markets = MarketBuilder.Cached(_galaxy, EconomyCatalog.Default);
-        var here = markets.FirstOrDefault(m => m.SystemId == p.SystemId && m.BodyId == docked);
+        var here = MarketAt(p.SystemId, docked)?.Spec;
         var offer = here is null ? null : _boards.Offer(here, JobBoards.WindowAt(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         return new JobBoard
         {
@@ -376,6 +374,62 @@ public sealed class GameServerStub : IDisposable
                 Grade = offer.Grade, PartySize = offer.PartySize, PlannerMinutes = offer.PlannerMinutes,
                 TargetName = markets.FirstOrDefault(m => m.SystemId == offer.TargetSystem && m.BodyId == offer.TargetBody)?.Name ?? "",
             }],
+        };
+    }
+
+    /// <summary>The station's answers to what was asked by the tick the sector has reached.</summary>
+    void Answer(Player p)
+    {
+        while (p.Later is [var (asked, due), ..] && due <= Tick)
+        {
+            p.Later.RemoveAt(0);
+            switch (asked)
+            {
+                case BarCommand: Send(p, Bar(p)); break;
+                case MarketQuery when Docked(p) is { } market: Send(p, Board(p, market)); break;
+                case AssistantAsk ask: Send(p, Answer(p, ask)); break;
+                case CrewCommand crew: Send(p, Crew(p, crew)); break;
+                case CraftingQuery: Send(p, Crafting(p)); break;
+                case JobBoardQuery: Send(p, Board(p)); break;
+            }
+        }
+    }
+
+    /// <summary>The market of the station the player is docked at; null away from one.</summary>
+    Market? Docked(Player p) => MarketAt(p.SystemId, DockedAt(p));
+
+    /// <summary>The station's board, as So.Sim's market quotes it to this pilot.</summary>
+    MarketView Board(Player p, Market market)
+    {
+        var spec = market.Spec;
+        return new MarketView
+        {
+            SystemId = spec.SystemId, BodyId = spec.BodyId, Class = (MarketClassCode)spec.Class,
+            Lines = [.. spec.Lines.Select((line, i) => new MarketLine
+            {
+                Commodity = line.Commodity.Id, Ask = market.AskOf(i), Bid = market.BidPerTonne(i, p.Session, 0, 1),
+                Demand = market.Demand(i, p.Session), Stock = market.Stock(i), Trend = market.Trend(i),
+            })],
+            HoldCapacity = _worlds[p.SystemId].GetFit(p.Ship).Stats.CargoCapacity, SaleFee = EconomyCatalog.Default.SaleFee,
+        };
+    }
+
+    /// <summary>The bar of the body the player is docked at: the joint PortBars rolls for its market
+    /// and faction, with the round's card; none where it rolls none.</summary>
+    BarView Bar(Player p)
+    {
+        uint body = DockedAt(p);
+        string faction = Factions.OfSystem(_galaxy.Find(p.SystemId)) ?? "";
+        var kind = Docked(p) is { } market && PortBars.Rolls(market.Spec.Class, faction, p.SystemId, body) ? PortBars.KindFor(faction) : default;
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), round = PortBars.RoundAt(now);
+        var card = kind == default ? null : PortBars.Card(kind, p.SystemId, body, round);
+        return new BarView
+        {
+            SystemId = p.SystemId, BodyId = body, Kind = (BarKindCode)kind, NowUnixSeconds = now,
+            Round = round, RoundEndsUnixSeconds = (round + 1) * PortBars.RoundSeconds,
+            Entrants = card?.Entrants ?? [], OddsMilli = card?.OddsMilli ?? [],
+            StakeCap = Racing.CapFor(0), MinStake = Racing.MinStake,
+            RumourPrices = PortBars.RumourPrices, StoryPrice = PortBars.StoryPrice, BuildCredits = PortBars.BuildCredits,
         };
     }
 
@@ -421,7 +475,7 @@ public sealed class GameServerStub : IDisposable
     AssistantView Sees(Player p)
     {
         var world = _worlds[p.SystemId];
-        var docked = world.GetPilot(p.Ship).DockedBody;
+        var docked = DockedAt(p);
         var market = docked == 0 ? null : MarketAt(p.SystemId, docked);
         var ore = world.GetOre(p.Ship);
         var economy = EconomyCatalog.Default;
@@ -562,6 +616,8 @@ public sealed class GameServerStub : IDisposable
 
         foreach (var p in _players.Values)
             if (p.Welcomed && p.DepartTick >= 0 && Tick >= p.DepartTick) Arrive(p);
+        foreach (var p in _players.Values)
+            if (p.Welcomed) Answer(p);
         if (Tick % SnapshotEvery != 0) return;
         foreach (var p in _players.Values)
             if (p.Welcomed) SendSnapshot(p);

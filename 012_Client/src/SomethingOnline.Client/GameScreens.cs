@@ -68,6 +68,11 @@ internal sealed partial class GameScreens
             new(_startOver, "startover", GameMenuAction.StartOver),
             new(_admin, "admin", GameMenuAction.None),
             new(_assistant, "assistant", GameMenuAction.Assistant),
+            new(_market, "market", GameMenuAction.Market),
+            new(_store, "store", GameMenuAction.Store),
+            new(_bar, "bar", GameMenuAction.None),
+            new(_hall, "hall", GameMenuAction.None),
+            new(_shelter, "shelter", GameMenuAction.None),
             new(_bot, "bot", GameMenuAction.Bot),
             new(new PanelHook(() => _noticesOpen, _ => ToggleNotices()), "notices", GameMenuAction.Notices),
             new(_comms.Encounters, "encounter", GameMenuAction.None),
@@ -161,6 +166,12 @@ internal sealed partial class GameScreens
             case GameMenuAction.Jobs when Online != null:
                 _jobs.Show(Online, LogisticsPanel.Tab.Jobs);
                 return true;
+            case GameMenuAction.Market when Online != null:
+                ShowMarket(Online);
+                return true;
+            case GameMenuAction.Store when Online != null:
+                _store.Show(Online);
+                return true;
             default:
                 return false;
         }
@@ -193,6 +204,9 @@ internal sealed partial class GameScreens
             case ["settings", "tab", var tab] when Enum.TryParse(tab, true, out SettingsTab t):
                 _settings.Show(t);
                 return () => _settings.Open && _settings.Tab == t;
+            case ["market", "tab", var tab] when Online != null && Enum.TryParse(tab, true, out MarketPanel.Tab t):
+                _market.Show(Online, t);
+                return () => _market.Open && _market.Showing == t;
             case ["hangar", "tab", var tab] when Online != null && Enum.TryParse(tab, true, out HangarTab t):
                 ShowHangar(Online, t);
                 return () => _hangar.Open && _hangar.Tab == t;
@@ -316,6 +330,7 @@ internal sealed partial class GameScreens
             DrawStartOver(online);
             DrawAssistant(online);
             DrawHangarScreens(online);
+            DrawStation(online);
         }
         _settings.Controls.EffectiveScale = _ui.Scale;
         _settings.OwnedSongs = Online?.Songs;
