@@ -89,9 +89,9 @@ internal sealed partial class Hud
                     f.ShipScanProgress?.Invoke(ship.Id),
                     f.CanScanShips, f.CanLock, f.CanIntrude,
                     f.NeutralWarningFor == ship.Id && ship.Id != 0 ? NeutralFire.Line : null,
-                    f.CanHose, f.ShipScanLines?.Invoke(ship.Id) is not null);
+                    f.CanHose, f.ShipScanLines?.Invoke(ship.Id) is not null) is var card and not HudAction.None ? card : detail;
             else if (nearby is { } body)
-                detail = DrawBodyCard(ui, f, body);
+                detail = DrawBodyCard(ui, f, body) is var bodyCard and not HudAction.None ? bodyCard : detail;
         }
         if (place != HudAction.None) detail = place;
 
