@@ -643,6 +643,7 @@ public static partial class Program
             ? new AgentRunner(UserFolder.PathFor("agent"), UserFolder.PathFor("qa"), AgentRunner.Timeout(args), ArgValue(args, "--persona") ?? "", 0)
             : null;
         screens.Bot = bot;
+        var flight = new Flight(ui, online, screens, hud, audio, autoMine, assist, bot);
         var qaHands = new QaHands
         {
             Run = (step, c) => screens.Run(step),
@@ -685,6 +686,7 @@ public static partial class Program
             var input = screens.Covered ? ShipInput.None : new ShipInput(Held(GameAction.Thrust),
                 (Held(GameAction.TurnRight) ? 1 : 0) - (Held(GameAction.TurnLeft) ? 1 : 0), Held(GameAction.Brake),
                 Held(GameAction.Fire), Held(GameAction.Interact), Held(GameAction.Mine));
+            input = flight.Keys(pressedKeys, down, (int)heldButtons, input, now);
             if (bot != null && BotDriver.InGame(online))
             {
                 input = bot.Apply(online, input, autoMine, assist, now);
@@ -713,7 +715,7 @@ public static partial class Program
                 scene.SetSystem(renderer, SceneSystem.From(system));
             audio?.Update(frameSeconds, new AudioFrame(online.Flying, input.Thrust, input.Brake, own.Velocity.Length / online.Hull.MaxSpeed,
                 input.Mine, online.DockedBody.HasValue, online.Target, online.OwnDefenses.Hull / online.OwnFit.Defenses.HullMax, system?.Name ?? ""));
-            var camera = new SpaceCamera(new Vector3((float)own.Position.X, 0f, (float)-own.Position.Y), viewWidth, renderer.Width, renderer.Height);
+            var camera = flight.Camera(own.Position, ref viewWidth, renderer.Width, renderer.Height, frameSeconds);
             renderer.BeginFrame(camera.Frame(now));
             scene.Draw(renderer, in camera, online.Bodies, now);
             mining.DrawRocks(renderer, online, own.Position, viewWidth, now);
@@ -730,9 +732,54 @@ public static partial class Program
 
             Frame(() =>
             {
-                if (online.Flying && hud.DrawFlight(ui, new HudFrame
+                if (online.Flying)
+                    flight.DrawCamera(ui, fonts);
+                if (online.Flying)
+                    flight.Act(hud.DrawFlight(ui, new HudFrame
                     {
                         Sector = system?.Name ?? "",
+                        Security = system?.Security ?? 1,
+                        Credits = online.Credits,
+                        Contacts = flight.Contacts(now),
+                        Target = online.Target,
+                        TargetIsRock = online.FindAsteroid(online.Target) != null,
+                        Position = own.Position,
+                        Forward = own.Forward,
+                        HeadingDegrees = FixedAngle.ToDegrees(own.Heading),
+                        Docked = online.DockedBody,
+                        Dockable = online.DockableBody,
+                        TooFast = flight.TooFast,
+                        ProtectedBy = online.ProtectedBy?.Name,
+                        Boarding = BoardingUi.Card(online),
+                        BoardLine = flight.Boarding.Line(now),
+                        AbandonPick = flight.Boarding.Pick,
+                        CanScanShips = online.ShipScanningRank >= 1,
+                        CanLock = online.LocksAllowed > 0,
+                        CanIntrude = online.CanIntrude,
+                        HackPickLabel = Loc.T(online.HackPick.ToString()),
+                        Hacks = HackStrip(online),
+                        CanHackStation = online.Skills.LiveRank(So.Sim.Survey.Hacking.StationIntrusionId) >= 1,
+                        CanForge = online.Skills.LiveRank(So.Sim.Survey.Hacking.ForgedClearanceId) >= 1,
+                        CanHose = online.OwnFit.HoseRate > 0,
+                        Cloak = So.Sim.Survey.Cloaking.Generator(online.OwnFit) != null ? (online.Cloaked, online.CloakLine() ?? "") : null,
+                        Bays = online.Bays,
+                        AutoMineUnlocked = online.AutoMineUnlocked,
+                        AutoMineOn = autoMine.Engaged,
+                        AutoMineNotice = AutoMine.Describe(autoMine.LastStop),
+                        JumpSeen = online.TraceableJump is { } seen ? (seen.ShipName, Math.Max(0, (seen.ExpiresTick - online.Tick) / 30.0), seen.Traceable) : null,
+                        TraceLine = TrackingText.Line(online),
+                        ColonyIncome = online.ColonyIncome,
+                        NowPlaying = audio?.NowPlaying,
+                        NowPlayingKept = audio?.NowPlayingKept ?? false,
+                        SongOffer = flight.SongOffer,
+                        Objective = online.Objective ?? "",
+                        HandInObjective = flight.ReadyJob is { } ready ? MissionTexts.Objective(ready) : "",
+                        EdgeGuide = flight.Edge,
+                        Zoom = flight.Zoom,
+                        DetectionRange = flight.Detection,
+                        Fit = online.OwnFit,
+                        Hull = online.Hull,
+                        CargoUsed = own.CargoMass,
                         Stats = online.OwnFit.Defenses,
                         Own = online.OwnDefenses,
                         Bodies = online.Bodies,
@@ -743,8 +790,9 @@ public static partial class Program
                         Connection = online.Connected ? null : Loc.T("Connecting..."),
                         Speed = own.Velocity.Length,
                         OwnFlags = online.OwnFlags,
-                    }) == HudAction.NextTarget)
-                    online.Target = NextTarget(online);
+                    }), now);
+                if (online.Flying)
+                    flight.Draw(ui, fonts, camera, now);
                 screens.Draw(now);
                 switch (screens.DrawMenu())
                 {

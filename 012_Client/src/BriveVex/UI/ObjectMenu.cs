@@ -174,7 +174,7 @@ public static class ObjectMenu
         return null;
     }
 
-    private static string? Locked(GameClient c, AssistMode mode)
+    internal static string? Locked(GameClient c, AssistMode mode)
     {
         if (FlightAssistPilot.Unlocked(c, mode)) return null;
         var (skill, rank) = FlightAssist.CellOf(mode);
