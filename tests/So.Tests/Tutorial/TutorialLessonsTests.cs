@@ -40,8 +40,14 @@ public class TutorialLessonsTests
         foreach (var lesson in lessons)
         {
             var runner = new TutorialRunner(lesson);
-            while (!runner.Completed && runner.Ticks <= Budget) runner.Tick(Autopilot.Decide(runner));
+            var seen = new List<int> { runner.StepIndex };
+            while (!runner.Completed && runner.Ticks <= Budget)
+            {
+                runner.Tick(Autopilot.Decide(runner));
+                if (runner.StepIndex != seen[^1]) seen.Add(runner.StepIndex);
+            }
             Assert.True(runner.Completed, $"{lesson.Id} stuck at step '{runner.Step.Id}'");
+            Assert.Equal(Enumerable.Range(0, lesson.Steps.Length), seen);   // step by step, none skipped
         }
 
         // Together they wait on every condition the Autopilot drives.

@@ -23,20 +23,7 @@ public class TutorialRunnerTests
     }
 
     [Fact]
-    public void The_first_lesson_loads_and_the_autopilot_completes_it_step_by_step()
-    {
-        var lesson = Lesson.LoadAll(Lessons)[0];
-        var runner = new TutorialRunner(lesson);
-
-        var seen = Fly(runner);
-
-        Assert.Equal("look_and_fly", lesson.Id);
-        Assert.True(runner.Completed, $"stuck at step '{runner.Step.Id}'");
-        Assert.Equal(Enumerable.Range(0, lesson.Steps.Length), seen);
-    }
-
-    [Fact]
-    public void Rewinding_goes_back_to_the_step_where_the_ship_stood_and_the_lesson_completes_again()
+    public void RewindingGoesBackToTheStepWhereTheShipStoodAndTheLessonCompletesAgain()
     {
         var runner = new TutorialRunner(Lesson.LoadAll(Lessons)[0]);
         var rewound = Array.FindIndex(runner.Lesson.Steps, s => s.Id == "relay");
@@ -59,7 +46,7 @@ public class TutorialRunnerTests
     }
 
     [Fact]
-    public void A_step_whose_condition_does_not_hold_keeps_the_runner_on_it()
+    public void AStepWhoseConditionDoesNotHoldKeepsTheRunnerOnIt()
     {
         var runner = new TutorialRunner(Lesson.LoadAll(Lessons)[0]);
 
@@ -75,7 +62,7 @@ public class TutorialRunnerTests
     }
 
     [Fact]
-    public void OriginLessons_moves_a_lesson_to_another_origins_system()
+    public void OriginLessonsMovesALessonToAnotherOriginsSystem()
     {
         var lesson = Lesson.LoadAll(Lessons).Single(l => l.Id == "landing");
         var framing = OriginFraming.Load(OriginFraming.FolderFor(Lessons), "organic")!;
