@@ -18,6 +18,8 @@ internal sealed partial class GameScreens
     /// plan shown, and an action the game does itself is done here.</summary>
     private void DrawAssistant(GameClient online)
     {
+        if (!_assistant.Open)
+            return;
         var reply = online.Assistant;
         uint me = online.Welcome?.YourShipId ?? 0;
         bool underFire = online.Remotes.Any(r => r.Combat.Target == me && (r.Combat.Flags & ShipFlags.Firing) != 0);
