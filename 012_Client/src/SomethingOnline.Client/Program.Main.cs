@@ -544,7 +544,7 @@ public static partial class Program
         var reachable = new Dictionary<string, Task<bool>>();
         var text = FrontEndText.Load(FrontEndText.PathFor(baseDir));
         using var feedHttp = new HttpClient();
-        var credited = FrontEndCredits(feedHttp, NewsUrl(ContentStore), text);
+        var credited = flow.Wanted ? FrontEndCredits(feedHttp, NewsUrl(ContentStore), text) : Task.FromResult(text);
 
         bool Frame(Func<bool> draw)
         {
