@@ -370,7 +370,8 @@ public static partial class Program
         var account = PlatformAccount.ForThisUser();
         Task? signIn = null;
         using var http = new HttpClient();
-        var feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
+        string newsUrl = NewsUrl(ContentStore);
+        var feeds = LauncherFeeds(http, newsUrl, account);
         Task<PatchResult>? update = null;
         string status = Loc.T("Checking for updates"), gameVersion = Updater.GameVersion(Updater.BuiltInFeed);
         bool autoUpdated = false;
@@ -406,7 +407,7 @@ public static partial class Program
                 if (!signIn.IsCompletedSuccessfully)
                     Console.Error.WriteLine("Sign-in did not finish: " + signIn.Exception?.GetBaseException().Message);
                 signIn = null;
-                feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
+                feeds = LauncherFeeds(http, newsUrl, account);
             }
             bool updateWaiting = game is { UpdateAvailable: true } || content is { Outcome: ScanOutcome.UpdateAvailable };
             if (settings.AutoUpdate && updateWaiting && !busy && !autoUpdated && game != null && content != null)
@@ -449,7 +450,7 @@ public static partial class Program
                     break;
                 case LauncherAction.SignOut:
                     AccountPressed(action, account, OpenBrowser);
-                    feeds = LauncherFeeds(http, NewsUrl(ContentStore), account);
+                    feeds = LauncherFeeds(http, newsUrl, account);
                     break;
             }
         }
