@@ -6,6 +6,7 @@ using So.Sim.Crafting;
 using So.Sim.Economy;
 using So.Sim.Fitting;
 using So.Sim.Fleet;
+using So.Sim.Flight;
 using So.Sim.Loss;
 using So.Sim.Mining;
 using So.Sim.Skills;
@@ -404,13 +405,13 @@ public sealed partial class TutorialRunner
     /// <summary>Events counted since the lesson began; a step waiting on one compares with its start.</summary>
     private readonly record struct Counts(int Sold, int Collected, int Bought, int Boarded, int Resolved);
 
-    /// <summary>What the pilot held, owned and had under way when a step began.</summary>
-    private sealed record Ledger(StarSystem? Here, PilotState Pilot, Fit Fit, long Credits,
+    /// <summary>Where the ship stood and what the pilot held, owned and had under way when a step began.</summary>
+    private sealed record Ledger(StarSystem? Here, ShipState At, OreHold Ore, PilotState Pilot, Fit Fit, long Credits,
         Dictionary<string, double> Hold, Dictionary<uint, Dictionary<string, double>> Storage,
         HashSet<string> Known, CraftJob? Job, JumpStatus? Jump, Plan? Assistant, Counts Counts,
         (uint FleetId, string Name, FleetOrder Order)[] Fleet, Holding? Holding, bool Attacking, ColonyState? Colony);
 
-    private Ledger Keep() => new(_here, World.GetPilot(Player), World.GetFit(Player), Credits,
+    private Ledger Keep() => new(_here, World.Get(Player), World.GetOre(Player), World.GetPilot(Player), World.GetFit(Player), Credits,
         new(_hold, StringComparer.Ordinal), _storage.ToDictionary(kv => kv.Key, kv => new Dictionary<string, double>(kv.Value, StringComparer.Ordinal)),
         new(_known, StringComparer.Ordinal), _job, Jump, LastAssistant, _counts,
         [.. _fleet.Select(w => (w.FleetId, w.Name, w.Order))], _holding, _attacking, Colony?.Clone());

@@ -40,8 +40,6 @@ public sealed partial class TutorialRunner
 
     private readonly Dictionary<string, ShipId> _drones = new(StringComparer.Ordinal);
     private readonly Dictionary<uint, SpawnDef> _droneDefs = new();
-    private readonly List<ShipState> _stepStarts = new();
-    private readonly List<OreHold> _stepOre = new();
     private readonly List<Ledger> _stepLedgers = new();
     private Galaxy? _galaxy;
     private StarSystem? _here;
@@ -150,8 +148,6 @@ public sealed partial class TutorialRunner
     /// <summary>Start the lesson over: a fresh world, the first step.</summary>
     public void Restart()
     {
-        _stepStarts.Clear();
-        _stepOre.Clear();
         _stepLedgers.Clear();
         _here = Lesson.System is { } name ? OriginLessons.SystemNamed(Galaxy, name) : null;
         Build(0, null);
@@ -162,21 +158,15 @@ public sealed partial class TutorialRunner
     /// what it held, owned and had under way then.</summary>
     public void RewindToStep(int index)
     {
-        index = Math.Clamp(index, 0, Math.Min(_stepStarts.Count, Lesson.Steps.Length) - 1);
-        var at = _stepStarts[index];
-        var ore = _stepOre[index];
+        index = Math.Clamp(index, 0, Math.Min(_stepLedgers.Count, Lesson.Steps.Length) - 1);
         var ledger = _stepLedgers[index];
-        _stepStarts.RemoveRange(index, _stepStarts.Count - index);
-        _stepOre.RemoveRange(index, _stepOre.Count - index);
         _stepLedgers.RemoveRange(index, _stepLedgers.Count - index);
         _here = ledger.Here;
         Build(index, ledger);
-        World.Reset(Player, at);
-        World.SetOre(Player, ore);
-        World.SetCargo(Player, at.CargoMass);
+        World.Reset(Player, ledger.At);
+        World.SetOre(Player, ledger.Ore);
+        World.SetCargo(Player, ledger.At.CargoMass);
         World.Restore(Player, World.GetDefenses(Player), ledger.Pilot);
-        _stepStarts[index] = at;
-        _stepOre[index] = ore;
         _stepLedgers[index] = ledger;
     }
 
@@ -214,7 +204,7 @@ public sealed partial class TutorialRunner
         View = default;
         if (from is null) Open();
         else Resume(from);
-        if (_stepStarts.Count == step) Mark();
+        if (_stepLedgers.Count == step) Mark();
     }
 
     /// <summary>Bring in the ships a step spawns.</summary>
@@ -229,12 +219,7 @@ public sealed partial class TutorialRunner
         }
     }
 
-    private void Mark()
-    {
-        _stepStarts.Add(World.Get(Player));
-        _stepOre.Add(World.GetOre(Player));
-        _stepLedgers.Add(Keep());
-    }
+    private void Mark() => _stepLedgers.Add(Keep());
 
     /// <summary>One fixed tick: the player's input stepped, then the step's condition read.</summary>
     public void Tick(TutorialInput input)
@@ -288,11 +273,11 @@ public sealed partial class TutorialRunner
         {
             "speed_above" => me.Speed > Number(DefaultSpeedAbove),
             "speed_below" => me.Speed < (c.SpeedBelow > 0 ? c.SpeedBelow : DefaultSpeedBelow),
-            "turned" => Math.Abs(FixedAngle.Delta(_stepStarts[StepIndex].Heading, me.Heading))
+            "turned" => Math.Abs(FixedAngle.Delta(_stepLedgers[StepIndex].At.Heading, me.Heading))
                 >= FixedAngle.FromDegrees(TurnDegrees),
             "near" => (c.Target is null ? Marker : PositionOf(c.Target)) is { } near
                 && (near - me.Position).Length <= NearReach && slow,
-            "far" => (PositionOf(c.Target) ?? _stepStarts[StepIndex].Position) is { } far
+            "far" => (PositionOf(c.Target) ?? _stepLedgers[StepIndex].At.Position) is { } far
                 && (far - me.Position).Length >= FarReach,
             "over_body" => World.Bodies.Any(b => (c.Target is null || b.Name == c.Target)
                 && (b.Position - me.Position).Length <= b.Radius) && slow,
@@ -306,7 +291,7 @@ public sealed partial class TutorialRunner
             "launched" => !pilot.Docked,
             "in_mining_range" => rock is { } m && MiningLaser.SurfaceDistance(
                 World.GetFit(Player).MiningLasers[0].Mount.At(me), m) <= MiningLaser.Range,
-            "ore_mined" => World.GetOre(Player).Total - _stepOre[StepIndex].Total >= Number(1),
+            "ore_mined" => World.GetOre(Player).Total - _stepLedgers[StepIndex].Ore.Total >= Number(1),
             "rock_blasted" => PlayerTarget != 0 && World.FindAsteroid(PlayerTarget) is not { Depleted: false },
             "target_shield_below" => tracked is { } s1 && World.GetDefenses(s1).Shield
                 <= World.GetDefenseStats(s1).ShieldMax * Number(50) / 100,
