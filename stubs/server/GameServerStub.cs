@@ -359,7 +359,6 @@ public sealed class GameServerStub : IDisposable
     JobBoard Board(Player p)
     {
         uint docked = DockedAt(p);
-        var markets = MarketBuilder.Cached(_galaxy, EconomyCatalog.Default);
         var here = MarketAt(p.SystemId, docked)?.Spec;
         var offer = here is null ? null : _boards.Offer(here, JobBoards.WindowAt(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         return new JobBoard
@@ -372,7 +371,7 @@ public sealed class GameServerStub : IDisposable
                 Reward = offer.Reward, Deposit = offer.Deposit, DeadlineMinutes = offer.DeadlineMinutes, Tier = offer.Tier,
                 Danger = offer.Danger, Status = JobStatusCode.Offered, Faction = offer.Faction, SiteX = offer.SiteX, SiteY = offer.SiteY,
                 Grade = offer.Grade, PartySize = offer.PartySize, PlannerMinutes = offer.PlannerMinutes,
-                TargetName = markets.FirstOrDefault(m => m.SystemId == offer.TargetSystem && m.BodyId == offer.TargetBody)?.Name ?? "",
+                TargetName = MarketAt(offer.TargetSystem, offer.TargetBody)?.Spec.Name ?? "",
             }],
         };
     }
