@@ -491,8 +491,7 @@ public sealed class GameServerStub : IDisposable
             Hold = [.. economy.Commodities.Where(c => economy.ForOre(c.OreType) == c && ore[c.OreType] > 1e-9)
                 .Select(c => new CargoLine { Commodity = c.Id, Tonnes = ore[c.OreType] })],
             HoldFree = world.GoodsRoom(p.Ship),
-            Market = market is null ? [] : [.. market.Spec.Lines.Select((l, i) => new MarketLine
-                { Commodity = l.Commodity.Id, Ask = market.AskOf(i), Bid = market.BidPerTonne(i, p.Session, 0) })],
+            Market = market is null ? [] : Board(p, market).Lines,
             SaleFee = economy.SaleFee,
             Items = [.. economy.Commodities.Select(c => new ViewNamed(c.Id, c.Name))],
         };
