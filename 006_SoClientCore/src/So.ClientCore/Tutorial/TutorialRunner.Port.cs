@@ -272,7 +272,7 @@ public sealed partial class TutorialRunner
                 _counts = _counts with { Collected = _counts.Collected + 1 };
                 return ReasonCode.None;
         }
-        if (!World.GetPilot(Player).Docked || DockedMarket is not { } market) return ReasonCode.NotDocked;
+        if (DockedMarket is not { } market) return ReasonCode.NotDocked;
         // The same order again while it runs is the order already given.
         if (_job is { } running) return running.Job == c.Id ? ReasonCode.None : ReasonCode.CraftBusy;
         var refusal = catalog.CanCraft(c.Id, c.Runs, _known, FacilitiesHere, Have, Skills);
