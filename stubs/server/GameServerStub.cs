@@ -475,7 +475,7 @@ public sealed class GameServerStub : IDisposable
     {
         var world = _worlds[p.SystemId];
         var docked = DockedAt(p);
-        var market = docked == 0 ? null : MarketAt(p.SystemId, docked);
+        var market = MarketAt(p.SystemId, docked);
         var ore = world.GetOre(p.Ship);
         var economy = EconomyCatalog.Default;
         return new AssistantView
