@@ -359,7 +359,6 @@ public sealed class GameServerStub : IDisposable
     JobBoard Board(Player p)
     {
         uint docked = DockedAt(p);
-        var markets = MarketBuilder.Cached(_galaxy, EconomyCatalog.Default);
         var here = MarketAt(p.SystemId, docked)?.Spec;
         var offer = here is null ? null : _boards.Offer(here, JobBoards.WindowAt(DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         return new JobBoard
@@ -372,7 +371,7 @@ public sealed class GameServerStub : IDisposable
                 Reward = offer.Reward, Deposit = offer.Deposit, DeadlineMinutes = offer.DeadlineMinutes, Tier = offer.Tier,
                 Danger = offer.Danger, Status = JobStatusCode.Offered, Faction = offer.Faction, SiteX = offer.SiteX, SiteY = offer.SiteY,
                 Grade = offer.Grade, PartySize = offer.PartySize, PlannerMinutes = offer.PlannerMinutes,
-                TargetName = markets.FirstOrDefault(m => m.SystemId == offer.TargetSystem && m.BodyId == offer.TargetBody)?.Name ?? "",
+                TargetName = MarketAt(offer.TargetSystem, offer.TargetBody)?.Spec.Name ?? "",
             }],
         };
     }
@@ -476,7 +475,7 @@ public sealed class GameServerStub : IDisposable
     {
         var world = _worlds[p.SystemId];
         var docked = DockedAt(p);
-        var market = docked == 0 ? null : MarketAt(p.SystemId, docked);
+        var market = MarketAt(p.SystemId, docked);
         var ore = world.GetOre(p.Ship);
         var economy = EconomyCatalog.Default;
         return new AssistantView
@@ -492,8 +491,7 @@ public sealed class GameServerStub : IDisposable
             Hold = [.. economy.Commodities.Where(c => economy.ForOre(c.OreType) == c && ore[c.OreType] > 1e-9)
                 .Select(c => new CargoLine { Commodity = c.Id, Tonnes = ore[c.OreType] })],
             HoldFree = world.GoodsRoom(p.Ship),
-            Market = market is null ? [] : [.. market.Spec.Lines.Select((l, i) => new MarketLine
-                { Commodity = l.Commodity.Id, Ask = market.AskOf(i), Bid = market.BidPerTonne(i, p.Session, 0) })],
+            Market = market is null ? [] : Board(p, market).Lines,
             SaleFee = economy.SaleFee,
             Items = [.. economy.Commodities.Select(c => new ViewNamed(c.Id, c.Name))],
         };
