@@ -58,6 +58,10 @@ internal sealed class WorldScene : IDisposable
 
     public SkyFeatures.FeaturePick SkyFeaturePick { get; private set; } = SkyFeatures.FeaturePick.None;
 
+    /// <summary>The depth layers chosen in the settings (0 off, 1 low, 2 full): how many sky features
+    /// <see cref="SetSystem"/> places (<see cref="SkyFeatures.LimitFor"/>).</summary>
+    public int DepthLayers { get; set; } = 2;
+
     /// <summary>A sky art file in the local art folders (assets_local), or null.</summary>
     public static string? FindLocalArt(string? repoRoot, string name)
     {
@@ -98,6 +102,7 @@ internal sealed class WorldScene : IDisposable
             PlateGain = pick.PlateGain,
         };
         SkyFeaturePick = SkyFeatures.Pick(system.Id, pick.Theme, SkyFeatures.HasBlackHole(system), lib.Has);
+        SkyFeaturePick = SkyFeaturePick with { Placed = [.. SkyFeaturePick.Placed.Take(SkyFeatures.LimitFor(DepthLayers))] };
         lib.Request(pick.Files.Concat(SkyFeaturePick.Atlases));
         SyncNebula(renderer);
         StarKeyLight = new Vector4(0f, 0f, 0f, ShowStar ? LightScale * StarStrength(system.Star) : 0f);

@@ -174,6 +174,7 @@ internal sealed partial class GameScreens
         var own = online.Predicted;
         var frame = new SectorMapFrame(own.Position, own.Heading * 2 * Math.PI / 65536, own.Velocity, online.Bodies, online,
             online.DockableBody, online.DockedBody, online.PlaceName(online.SystemId));
+        _sector.OrbitLines = _settings.Gameplay.OrbitLines;
         switch (_sector.Draw(_ui, _fonts.Bold, _fonts.Text, _fonts.Small, in frame))
         {
             case SectorMapRequest.Dock:

@@ -57,6 +57,9 @@ internal sealed partial class GameScreens
             PreviewSong = audio is null ? null : audio.PreviewSong,
             EffectiveRenderScale = renderer is null ? 100 : (int)MathF.Round(renderer.RenderScale * 100f),
         };
+        // The mission markers' own toggle and the setting are one value.
+        MissionMarks.Restore(_settings.Gameplay.MissionMarkers);
+        MissionMarks.Saved = _settings.SetMissionMarkers;
         // In the order Esc closes them: the screens, then the menu under them.
         _screens =
         [
@@ -99,6 +102,9 @@ internal sealed partial class GameScreens
 
     /// <summary>The signed-in account the menu names (and offers to switch), null when none.</summary>
     public string? Account { get; set; }
+
+    /// <summary>The gameplay choices as the settings screen holds them: saved, and read by the parts they steer.</summary>
+    public GameplaySettings Gameplay => _settings.Gameplay;
 
     /// <summary>The notice stack the client's notices are posted to.</summary>
     public NoticeStack Notices { get; } = new();
@@ -335,6 +341,8 @@ internal sealed partial class GameScreens
         _settings.Controls.EffectiveScale = _ui.Scale;
         _settings.OwnedSongs = Online?.Songs;
         _settings.SetSongRotation = Online is { } songs ? songs.SetSongRotation : null;
+        if (_renderer != null)
+            _settings.EffectiveRenderScale = (int)MathF.Round(_renderer.RenderScale * 100f);
         _settings.Draw(_ui, title, body, small, _audio, Online);
         if (_settings.OpenDeleteAccount)
         {

@@ -272,7 +272,8 @@ public static partial class Program
         // ===== The camera =====
 
         /// <summary>This frame's camera: the rig eased, snapped back on what ends a free look, over the
-        /// ship or where the free look has gone, turned as the orbit has it.</summary>
+        /// ship or where the free look has gone, posed as the rig has it: the flight tilt (the settings' camera
+        /// angle) or the orbit's pitch and turn, rising to straight down with the sector map.</summary>
         public SpaceCamera Camera(Vec2 ship, ref double viewWidth, int width, int height, double dt)
         {
             if (_free)
@@ -287,8 +288,9 @@ public static partial class Program
             Rig.Update(ref viewWidth, dt, width, height, ship, pivot, key);
             _width = viewWidth;
             var at = Rig.Effective(ship);
+            var (pitch, yaw) = Rig.PoseAt(viewWidth);
             return new SpaceCamera(new Vector3((float)at.X, 0f, (float)-at.Y), viewWidth, width, height,
-                Rig.Orbiting ? Rig.OrbitPitch : null, false, Rig.OrbitYaw);
+                pitch, false, yaw);
         }
 
         // ===== The overlays =====

@@ -182,7 +182,7 @@ public static partial class Program
 
     /// <summary>The saved settings the start puts in force: the accessibility choices (keys, palette,
     /// flashing, window backing) live, and the gameplay ones the start reads (the frame cap, the render
-    /// scale; the caller makes the window fullscreen).</summary>
+    /// scale, the camera angle; the caller makes the window fullscreen).</summary>
     internal static (AccessibilitySettings Access, GameplaySettings Gameplay) SavedSettings(Renderer renderer)
     {
         var access = AccessibilitySettings.Load(AccessibilitySettings.DefaultPath);
@@ -190,7 +190,27 @@ public static partial class Program
         var gameplay = GameplaySettings.Load(GameplaySettings.DefaultPath);
         FrameCap.Current = gameplay.FrameCapFps;
         renderer.RenderScale = gameplay.RenderScale / 100f;
+        CameraRig.FlightTilt = CameraRig.TiltFor(gameplay.TopDown);
         return (access, gameplay);
+    }
+
+    /// <summary>A gameplay choice made on the settings screen since <paramref name="was"/>, in force as the
+    /// start puts it (<see cref="SavedSettings"/>, the window made fullscreen), and the depth layers with it:
+    /// the sky's features placed again.</summary>
+    internal static unsafe void Chosen(GameplaySettings was, GameplaySettings now, Renderer renderer, SDL_Window* window, WorldScene scene)
+    {
+        if (now.FrameCapFps != was.FrameCapFps)
+            FrameCap.Current = now.FrameCapFps;
+        if (now.RenderScale != was.RenderScale)
+            renderer.RenderScale = now.RenderScale / 100f;
+        if (now.Fullscreen != was.Fullscreen && !Headless.Active)
+            SDL_SetWindowFullscreen(window, now.Fullscreen);
+        CameraRig.FlightTilt = CameraRig.TiltFor(now.TopDown);
+        if (now.DepthLayers != was.DepthLayers)
+        {
+            scene.DepthLayers = now.DepthLayers;
+            scene.SetSystem(renderer, scene.System);
+        }
     }
 
     /// <summary>What the modes draw the ships, the scene and the rocks with.</summary>
@@ -524,6 +544,8 @@ public static partial class Program
         using var audio = AudioDirector.Create(args.Contains("--mute", StringComparer.OrdinalIgnoreCase) || Headless.Active, repoRoot, baseDir);
         var screens = new GameScreens(ui, fonts, menu, hud, access, audio, renderer);
         screens.Art = stageArt;
+        var gameplay = screens.Gameplay;
+        scene.DepthLayers = gameplay.DepthLayers;
         var perf = new PerfStats();
         CrashReporting.Perf = () => perf.Summary(renderer);
         var limiter = new FrameLimiter(FrameCap.Current);
@@ -595,6 +617,14 @@ public static partial class Program
                 Headless.StartTextInput(window);
             else if (!ui.WantsTextInput && typing)
                 SDL_StopTextInput(window);
+            if (screens.Gameplay is var chosen && chosen != gameplay)
+            {
+                Chosen(gameplay, chosen, renderer, window, scene);
+                gameplay = chosen;
+            }
+            if (limiter.Fps != FrameCap.Current)
+                limiter = new FrameLimiter(FrameCap.Current);
+            crash.AutoSend = gameplay.AutoCrashReports;
             crash.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, online, clock.Elapsed.TotalSeconds);
             uiRenderer.Render(ui.Draw, renderer.Width, renderer.Height);
             perf.BeforePresent();
