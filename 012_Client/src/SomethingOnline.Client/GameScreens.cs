@@ -26,7 +26,7 @@ internal sealed partial class GameScreens
     private readonly record struct Screen(IFullPanel Panel, string Name, GameMenuAction Action);
 
     private readonly UiContext _ui;
-    private readonly (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) _fonts;
+    private (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) _fonts;
     private readonly GameMenu _menu;
     private readonly Hud _hud;
     private readonly AudioDirector? _audio;
@@ -105,6 +105,10 @@ internal sealed partial class GameScreens
 
     /// <summary>The gameplay choices as the settings screen holds them: saved, and read by the parts they steer.</summary>
     public GameplaySettings Gameplay => _settings.Gameplay;
+
+    /// <summary>Makes the fonts again at the interface and text sizes chosen on the settings screen, as the
+    /// start makes them; the screens and the HUD draw with them from then on.</summary>
+    public Func<(UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold)?>? MakeFonts { get; set; }
 
     /// <summary>The notice stack the client's notices are posted to.</summary>
     public NoticeStack Notices { get; } = new();
@@ -344,6 +348,12 @@ internal sealed partial class GameScreens
         if (_renderer != null)
             _settings.EffectiveRenderScale = (int)MathF.Round(_renderer.RenderScale * 100f);
         _settings.Draw(_ui, title, body, small, _audio, Online);
+        if (_settings.Controls.ScaleChanged && MakeFonts?.Invoke() is { } made)
+        {
+            _settings.Controls.ScaleChanged = false;
+            _fonts = made;
+            _hud.SetFonts(made.Bold, made.Text, made.Small, made.Semibold);
+        }
         if (_settings.OpenDeleteAccount)
         {
             _settings.OpenDeleteAccount = false;

@@ -146,8 +146,9 @@ public static partial class Program
         if (gameplay.Fullscreen && placed == null && !headless)
             SDL_SetWindowFullscreen(window, true);
         using var uiRenderer = new UiRenderer(renderer, shaderDir);
-        float uiScale = WindowPlacement.Effective(WindowPlacement.AutoScale(SDL_GetDisplayContentScale(display), usable.h, pw), settings.UiScale, pw);
-        if (CreateFonts(uiRenderer, uiScale) is not { } fonts)
+        float autoScale = WindowPlacement.AutoScale(SDL_GetDisplayContentScale(display), usable.h, pw);
+        float uiScale = WindowPlacement.Effective(autoScale, settings.UiScale, pw);
+        if (CreateFonts(uiRenderer, uiScale, settings.TextScale) is not { } fonts)
         {
             Console.Error.WriteLine("No UI fonts found.");
             return 1;
@@ -177,7 +178,7 @@ public static partial class Program
         if (!StartArgs.SkipsLauncher(args) && !Launcher(renderer, uiRenderer, uiScale, args))
             return 0;
 
-        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, settings, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
+        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, autoScale, settings, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
     }
 
     /// <summary>The saved settings the start puts in force: the accessibility choices (keys, palette,
@@ -524,7 +525,7 @@ public static partial class Program
     /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
     /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>
     private static unsafe int RunGame(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
-        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, AccessibilitySettings access, WatchSettings watch, Art art,
+        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, float autoScale, AccessibilitySettings access, WatchSettings watch, Art art,
         bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string? repoRoot)
     {
         var clock = Stopwatch.StartNew();
@@ -544,6 +545,14 @@ public static partial class Program
         using var audio = AudioDirector.Create(args.Contains("--mute", StringComparer.OrdinalIgnoreCase) || Headless.Active, repoRoot, baseDir);
         var screens = new GameScreens(ui, fonts, menu, hud, access, audio, renderer);
         screens.Art = stageArt;
+        // Sizes chosen on the settings screen: the fonts made again at the interface scale they give, with the text size.
+        screens.MakeFonts = () =>
+        {
+            uiScale = WindowPlacement.Effective(autoScale, access.UiScale, renderer.Width);
+            fonts = CreateFonts(uiRenderer, uiScale, access.TextScale) ?? fonts;
+            art.Mining.SetFonts(fonts.Bold, fonts.Text, fonts.Small);
+            return fonts;
+        };
         var gameplay = screens.Gameplay;
         scene.DepthLayers = gameplay.DepthLayers;
         var perf = new PerfStats();

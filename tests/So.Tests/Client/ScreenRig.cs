@@ -82,11 +82,17 @@ public abstract class ScreenRig : IDisposable
     {
         UserFolder.UseRoot(Root);
         Ui.Draw.TextLog = new();
-        var px = Program.FontPixels(1f);
         var (bold, regular) = (File.ReadAllBytes(Font + "-Bold.ttf"), File.ReadAllBytes(Font + ".ttf"));
-        Fonts = (new UiFont(bold, px.Bold), new UiFont(regular, px.Text), new UiFont(regular, px.Small), new UiFont(bold, px.Semibold));
+        var access = AccessibilitySettings.Load(AccessibilitySettings.DefaultPath);
+        // The fonts as the start makes them, at the text size chosen, and made again when the sizes are.
+        (UiFont, UiFont, UiFont, UiFont) Made()
+        {
+            var px = Program.FontPixels(access.TextScale);
+            return (new UiFont(bold, px.Bold), new UiFont(regular, px.Text), new UiFont(regular, px.Small), new UiFont(bold, px.Semibold));
+        }
+        Fonts = Made();
         Hud = new Hud(Fonts.Bold, Fonts.Text, Fonts.Small, Fonts.Semibold);
-        Screens = new GameScreens(Ui, Fonts, Menu, Hud, AccessibilitySettings.Load(AccessibilitySettings.DefaultPath));
+        Screens = new GameScreens(Ui, Fonts, Menu, Hud, access) { MakeFonts = () => Made() };
         _ownServer = pilot is null;
         Server = pilot?.Server ?? new GameServerStub(devToken: DevToken, staff: staff);
         if (pilot != null)

@@ -20,6 +20,9 @@ internal sealed partial class Hud
         this.TuningHull = Flight.HullStats.Starter;
     }
 
+    /// <summary>The fonts made again at the sizes the player chose: the HUD draws with them from the next frame.</summary>
+    public void SetFonts(UiFont title, UiFont body, UiFont small, UiFont tiny) => (this.title, this.body, this.small, this._tiny) = (title, body, small, tiny);
+
     public bool ShowTuning { get; set; }
     public Flight.HullStats TuningHull;
     public Flight.ShipState TuningState;
@@ -28,7 +31,7 @@ internal sealed partial class Hud
     private const float RadarRadius = 64f;
 
     private UiFont title, body, small;
-    private readonly UiFont _tiny;
+    private UiFont _tiny;
     private string? _banAsk;
     private string? FuelText;
     private bool FuelLow;

@@ -22,6 +22,9 @@ internal sealed class AccessibilitySettings
 
     public TextSize Text { get; set; } = TextSize.Normal;
 
+    /// <summary>The text size as the factor the fonts are made at (the fonts' text scale).</summary>
+    public float TextScale => Text switch { TextSize.Small => 0.875f, TextSize.Large => 1.25f, _ => 1f };
+
     public bool ColourBlind { get; set; }
 
     public bool ReduceFlashing { get; set; }
