@@ -588,12 +588,13 @@ internal sealed class AudioDirector : IDisposable, ISongBanSource
         _music.Playlist.Chooser = RegionMusic.Chooser(theme, systemId,
             i => i >= 0 && i < _music.Playlist.Tracks.Count ? _music.Playlist.Tracks[i] : "");
 
-    /// <summary>Album and title for the overlay, or null when the shown track isn't on the shelf.</summary>
+    /// <summary>Album and title for the overlay, or null when the player hid it (the settings' Show the player)
+    /// or the shown track isn't on the shelf.</summary>
     public (string Album, string Title)? NowPlaying
     {
         get
         {
-            if (ShownId is not { } id || Shelf.Find(id) is not { } e) return null;
+            if (!_settings.ShowPlayer || ShownId is not { } id || Shelf.Find(id) is not { } e) return null;
             return (e.Album, e.Title);
         }
     }
