@@ -125,6 +125,32 @@ public sealed class GameScreensTests() : ScreenRig(staff: ["Staff"])
     }
 
     [Fact]
+    public void AChoiceOnTheSettingsScreenIsInForceInThePartThatReadsIt()
+    {
+        var online = Connect();
+        string name = online.PlaceName(online.SystemId).ToUpperInvariant();
+        Press(KeyBindings.Default(GameAction.SectorMap).Primary);
+        Until(() => Frame().Any(t => t.StartsWith(name + "   ·", StringComparison.Ordinal)), 15);
+        Press(F10);
+        // The sector map's orbit lines, drawn in their own colour.
+        int OrbitLines()
+        {
+            Frame();
+            uint orbit = Theme.Rgba(150, 170, 200, 0);
+            return Ui.Draw.Vertices.ToArray().Count(v => (v.Color & 0x00FFFFFF) == orbit);
+        }
+        Assert.NotEqual(0, OrbitLines());
+        Click("settings.orbit_lines");
+        Assert.Equal(0, OrbitLines());
+
+        float Title() => Ui.Draw.TextLog!.First(t => t.Text == "Settings").Box.H;
+        Click("settings.tab.Accessibility");
+        float normal = Title();
+        Click("access.text.large");
+        Assert.True(Title() > normal);
+    }
+
+    [Fact]
     public void AMissingOrUnreadableSettingsFileStartsOnTheDefaults()
     {
         string path = Path.Combine(Root, "accessibility.json");
