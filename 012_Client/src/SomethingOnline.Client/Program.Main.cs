@@ -146,8 +146,9 @@ public static partial class Program
         if (gameplay.Fullscreen && placed == null && !headless)
             SDL_SetWindowFullscreen(window, true);
         using var uiRenderer = new UiRenderer(renderer, shaderDir);
-        float uiScale = WindowPlacement.Effective(WindowPlacement.AutoScale(SDL_GetDisplayContentScale(display), usable.h, pw), settings.UiScale, pw);
-        if (CreateFonts(uiRenderer, uiScale) is not { } fonts)
+        float autoScale = WindowPlacement.AutoScale(SDL_GetDisplayContentScale(display), usable.h, pw);
+        float uiScale = WindowPlacement.Effective(autoScale, settings.UiScale, pw);
+        if (CreateFonts(uiRenderer, uiScale, settings.TextScale) is not { } fonts)
         {
             Console.Error.WriteLine("No UI fonts found.");
             return 1;
@@ -177,12 +178,12 @@ public static partial class Program
         if (!StartArgs.SkipsLauncher(args) && !Launcher(renderer, uiRenderer, uiScale, args))
             return 0;
 
-        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, settings, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
+        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, autoScale, settings, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
     }
 
     /// <summary>The saved settings the start puts in force: the accessibility choices (keys, palette,
     /// flashing, window backing) live, and the gameplay ones the start reads (the frame cap, the render
-    /// scale; the caller makes the window fullscreen).</summary>
+    /// scale, the camera angle; the caller makes the window fullscreen).</summary>
     internal static (AccessibilitySettings Access, GameplaySettings Gameplay) SavedSettings(Renderer renderer)
     {
         var access = AccessibilitySettings.Load(AccessibilitySettings.DefaultPath);
@@ -190,7 +191,27 @@ public static partial class Program
         var gameplay = GameplaySettings.Load(GameplaySettings.DefaultPath);
         FrameCap.Current = gameplay.FrameCapFps;
         renderer.RenderScale = gameplay.RenderScale / 100f;
+        CameraRig.FlightTilt = CameraRig.TiltFor(gameplay.TopDown);
         return (access, gameplay);
+    }
+
+    /// <summary>A gameplay choice made on the settings screen since <paramref name="was"/>, in force as the
+    /// start puts it (<see cref="SavedSettings"/>, the window made fullscreen), and the depth layers with it:
+    /// the sky's features placed again.</summary>
+    internal static unsafe void Chosen(GameplaySettings was, GameplaySettings now, Renderer renderer, SDL_Window* window, WorldScene scene)
+    {
+        if (now.FrameCapFps != was.FrameCapFps)
+            FrameCap.Current = now.FrameCapFps;
+        if (now.RenderScale != was.RenderScale)
+            renderer.RenderScale = now.RenderScale / 100f;
+        if (now.Fullscreen != was.Fullscreen && !Headless.Active)
+            SDL_SetWindowFullscreen(window, now.Fullscreen);
+        CameraRig.FlightTilt = CameraRig.TiltFor(now.TopDown);
+        if (now.DepthLayers != was.DepthLayers)
+        {
+            scene.DepthLayers = now.DepthLayers;
+            scene.SetSystem(renderer, scene.System);
+        }
     }
 
     /// <summary>What the modes draw the ships, the scene and the rocks with.</summary>
@@ -504,7 +525,7 @@ public static partial class Program
     /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
     /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>
     private static unsafe int RunGame(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
-        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, AccessibilitySettings access, WatchSettings watch, Art art,
+        (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, float autoScale, AccessibilitySettings access, WatchSettings watch, Art art,
         bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string? repoRoot)
     {
         var clock = Stopwatch.StartNew();
@@ -524,6 +545,16 @@ public static partial class Program
         using var audio = AudioDirector.Create(args.Contains("--mute", StringComparer.OrdinalIgnoreCase) || Headless.Active, repoRoot, baseDir);
         var screens = new GameScreens(ui, fonts, menu, hud, access, audio, renderer);
         screens.Art = stageArt;
+        // Sizes chosen on the settings screen: the fonts made again at the interface scale they give, with the text size.
+        screens.MakeFonts = () =>
+        {
+            uiScale = WindowPlacement.Effective(autoScale, access.UiScale, renderer.Width);
+            fonts = CreateFonts(uiRenderer, uiScale, access.TextScale) ?? fonts;
+            art.Mining.SetFonts(fonts.Bold, fonts.Text, fonts.Small);
+            return fonts;
+        };
+        var gameplay = screens.Gameplay;
+        scene.DepthLayers = gameplay.DepthLayers;
         var perf = new PerfStats();
         CrashReporting.Perf = () => perf.Summary(renderer);
         var limiter = new FrameLimiter(FrameCap.Current);
@@ -595,6 +626,14 @@ public static partial class Program
                 Headless.StartTextInput(window);
             else if (!ui.WantsTextInput && typing)
                 SDL_StopTextInput(window);
+            if (screens.Gameplay is var chosen && chosen != gameplay)
+            {
+                Chosen(gameplay, chosen, renderer, window, scene);
+                gameplay = chosen;
+            }
+            if (limiter.Fps != FrameCap.Current)
+                limiter = new FrameLimiter(FrameCap.Current);
+            crash.AutoSend = gameplay.AutoCrashReports;
             crash.Draw(ui, fonts.Bold, fonts.Text, fonts.Small, online, clock.Elapsed.TotalSeconds);
             uiRenderer.Render(ui.Draw, renderer.Width, renderer.Height);
             perf.BeforePresent();
