@@ -19,6 +19,8 @@
 //     docked body's port bar as So.Sim's PortBars places it;
 //   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
 //     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
+//   - what the real server sends on rules this stand-in does not keep (a job taken on, the fuel in
+//     the tank, a protection timer, the roster's names) is sent to a pilot as given (Tell).
 using System.Diagnostics;
 using System.Net;
 using LiteNetLib;
@@ -100,6 +102,7 @@ public sealed class GameServerStub : IDisposable
     readonly AssistantEngine _assistant = new(HelpCorpus.Default, null);
     readonly JobBoards _boards = new(Galaxy.Launch, EconomyCatalog.Default, MarketBuilder.Cached(Galaxy.Launch, EconomyCatalog.Default), Galaxy.Launch.Seed);
     readonly byte[] _packet = new byte[64 * 1024];
+    readonly System.Collections.Concurrent.ConcurrentQueue<(string Pilot, object Message)> _told = new();
     readonly Thread _loop;
     volatile bool _stop;
     long _lineId;
@@ -149,6 +152,11 @@ public sealed class GameServerStub : IDisposable
         LinkKeys.Unregister(Port, _key.Public);
     }
 
+    /// <summary>Sends a pilot, by name, a message the real server sends on rules this stand-in does not keep:
+    /// a job taken on, the fuel in the tank, a protection timer, the roster's names. Sent as given, on the
+    /// server's own thread.</summary>
+    public void Tell(string pilot, object message) => _told.Enqueue((pilot, message));
+
     void Run()
     {
         var clock = Stopwatch.StartNew();
@@ -156,6 +164,9 @@ public sealed class GameServerStub : IDisposable
         while (!_stop)
         {
             _net.PollEvents();
+            while (_told.TryDequeue(out var told))
+                foreach (var p in _players.Values)
+                    if (p.Welcomed && p.Name == told.Pilot) Send(p, told.Message);
             long due = clock.ElapsedMilliseconds * TickRate / 1000;
             // A stall is not made up for beyond a few ticks.
             if (due - steps > 4) steps = due - 4;
