@@ -34,7 +34,7 @@ internal sealed partial class GameScreens
     }
 
     /// <summary>The flown ship as the fleet view lists it; null until a fleet view has come.</summary>
-    private static FleetShipInfo? Flown(GameClient online) =>
+    internal static FleetShipInfo? Flown(GameClient online) =>
         online.Fleet?.Ships.FirstOrDefault(s => online.Welcome is { } w && s.LiveShipId == w.YourShipId);
 
     /// <summary>The hangar, opened on a tab with the flown ship's name.</summary>

@@ -38,6 +38,9 @@ internal sealed partial class GameScreens
     /// <summary>Whether the sector map's Dock asked for the dock key to be held, as the flight input reads it.</summary>
     public bool MapDocking => _mapDock > 0;
 
+    /// <summary>The skills screen's goal as one line for the HUD, searched again at most once a second.</summary>
+    public string? GoalLine(double now) => Online is { } online ? _skills.GoalLineEverySecond(online.Skills, now) : null;
+
     /// <summary>Opens the quest window on a held job, over the journal.</summary>
     public void OpenQuest(string jobId)
     {
@@ -126,6 +129,10 @@ internal sealed partial class GameScreens
     private void DrawMaps(GameClient online, double now)
     {
         var (title, body, small, tiny) = _fonts;
+        // The maps' mission marks, from the journal's entries, while the Mission markers setting is on.
+        var entries = _settings.Gameplay.MissionMarkers ? LogisticsPanel.Entries(online) : null;
+        _galaxy.Missions = entries is null ? null : MissionJournal.MapMarks(entries);
+        _sector.Missions = entries is null ? [] : MissionMarks.InSystem(online.SystemId, entries, online.Bodies, online.Asteroids, online.Predicted.Position);
         if (_galaxy.Open)
             _galaxy.Draw(_ui, title, body, small, online);
         else

@@ -7,6 +7,7 @@ using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.Sim.Net;
+using So.Sim.Social;
 using So.Sim.Survey;
 using So.Sim.World;
 using So.UI;
@@ -38,10 +39,14 @@ public static partial class Program
         private readonly XpToast _xp = new();
         /// <summary>The menu on a body or a ship, opened by a tap on it.</summary>
         private readonly ObjectMenuView _menu = new();
+        /// <summary>The radar's filters, kept per pilot in the settings file.</summary>
+        private readonly RadarFilters _filters = new();
+        private SensorFilter[] _filtersSaved = [];
+        private string? _filtersFor;
         private bool[] _down = [];
-        private int _buttons, _dockHeld, _songs = -1, _xpSeen;
+        private int _buttons, _dockHeld, _songs = -1, _xpSeen, _frames;
         private bool _free, _tapping;
-        private double _width = 2000, _last, _tapAt;
+        private double _width = 2000, _last, _tapAt, _fpsFrom = double.NaN, _fps;
         private Vector2 _tapPx, _mouse;
         private Vec2 _pointer;
 
@@ -101,6 +106,135 @@ public static partial class Program
                     Abandoned: _online.AbandonedSecondsLeft(r.Id)));
             Boarding.Update(_online, contacts, now);
             return contacts;
+        }
+
+        /// <summary>This frame's flight HUD, each thing it draws read from where it comes from: the ship, its fuel,
+        /// name and timers, the contacts and what the scans, locks and tackle say of them, the radar's band and
+        /// filters, the marks in the world (the job arrows while Guidance is on, the mission marks while Mission
+        /// markers is on), and the camera's projection of it all.</summary>
+        public HudFrame Frame(SpaceCamera camera, WorldScene scene, IEnumerable<AsteroidView> rocks, double now)
+        {
+            var (online, audio, autoMine, gameplay) = (_online, _audio, _autoMine, _screens.Gameplay);
+            ShipState own = online.Predicted;
+            StarSystem? system = online.Galaxy.Find(online.SystemId);
+            var contacts = Contacts(now);
+            // Frames counted over half a second at least, as the tutorial counts them.
+            _frames++;
+            if (double.IsNaN(_fpsFrom) || now < _fpsFrom)
+                (_fpsFrom, _frames) = (now, 0);
+            else if (now - _fpsFrom >= 0.5)
+                (_fps, _fpsFrom, _frames) = (_frames / (now - _fpsFrom), now, 0);
+            // The radar's filters: loaded for the pilot flying, saved when the pilot changed them.
+            if (online.OwnName is { } pilot && pilot != _filtersFor)
+            {
+                _filters.Load(UserFolder.SettingsPath, pilot);
+                (_filtersFor, _filtersSaved) = (pilot, [.. _filters.Active]);
+            }
+            if (!_filters.Active.SequenceEqual(_filtersSaved))
+            {
+                _filters.Save(UserFolder.SettingsPath);
+                _filtersSaved = [.. _filters.Active];
+            }
+            _filters.Slots = SensorPicture.FilterSlots(online.OwnFit, online.Skills);
+            var entries = gameplay.MissionMarkers ? LogisticsPanel.Entries(online) : [];
+            var shipName = GameScreens.Flown(online)?.Name;
+            return new HudFrame
+            {
+                Sector = system?.Name ?? "",
+                Security = system?.Security ?? 1,
+                Credits = online.Credits,
+                Contacts = contacts,
+                Target = online.Target,
+                TargetIsRock = online.FindAsteroid(online.Target) != null,
+                Position = own.Position,
+                Forward = own.Forward,
+                HeadingDegrees = FixedAngle.ToDegrees(own.Heading),
+                Docked = online.DockedBody,
+                Dockable = online.DockableBody,
+                TooFast = TooFast,
+                ProtectedBy = online.ProtectedBy?.Name,
+                Boarding = BoardingUi.Card(online),
+                BoardLine = Boarding.Line(now),
+                AbandonPick = Boarding.Pick,
+                CanScanShips = online.ShipScanningRank >= 1,
+                CanLock = online.LocksAllowed > 0,
+                CanIntrude = online.CanIntrude,
+                HackPickLabel = Loc.T(online.HackPick.ToString()),
+                Hacks = HackStrip(online),
+                CanHackStation = online.Skills.LiveRank(So.Sim.Survey.Hacking.StationIntrusionId) >= 1,
+                CanForge = online.Skills.LiveRank(So.Sim.Survey.Hacking.ForgedClearanceId) >= 1,
+                CanHose = online.OwnFit.HoseRate > 0,
+                Cloak = So.Sim.Survey.Cloaking.Generator(online.OwnFit) != null ? (online.Cloaked, online.CloakLine() ?? "") : null,
+                Bays = online.Bays,
+                AutoMineUnlocked = online.AutoMineUnlocked,
+                AutoMineOn = autoMine.Engaged,
+                AutoMineNotice = AutoMine.Describe(autoMine.LastStop),
+                JumpSeen = online.TraceableJump is { } seen ? (seen.ShipName, Math.Max(0, (seen.ExpiresTick - online.Tick) / 30.0), seen.Traceable) : null,
+                TraceLine = TrackingText.Line(online),
+                ColonyIncome = online.ColonyIncome,
+                NowPlaying = audio?.NowPlaying,
+                NowPlayingKept = audio?.NowPlayingKept ?? false,
+                SongOffer = SongOffer,
+                Objective = online.Objective ?? "",
+                HandInObjective = ReadyJob is { } ready ? MissionTexts.Objective(ready) : "",
+                EdgeGuide = Edge,
+                Zoom = Zoom,
+                DetectionRange = Detection,
+                Fit = online.OwnFit,
+                Hull = online.Hull,
+                CargoUsed = own.CargoMass,
+                Stats = online.OwnFit.Defenses,
+                Own = online.OwnDefenses,
+                Bodies = online.Bodies,
+                ToScreen = at => camera.ProjectPlane(at.X, at.Y, 0) ?? new Vector2(Headless.OffWindow),
+                PixelsPerMetre = camera.PixelsPerMetre,
+                ViewWidth = camera.ViewWidth,
+                Rocks = rocks,
+                Connection = online.Connected ? null : Loc.T("Connecting..."),
+                Speed = own.Velocity.Length,
+                OwnFlags = online.OwnFlags,
+                // The status box and the top bar.
+                LawSpace = LawRules.PlaceOf(online.Galaxy, online.SystemId) != PicketPlace.None,
+                ShipName = shipName is null ? online.OwnName ?? "" : $"{online.OwnName}  ·  {shipName}",
+                Fuel = online.Fuel is { Capacity: > 0 } fuel ? fuel.Fuel / fuel.Capacity : 1,
+                FuelText = online.Fuel is null ? null : Loc.F("{0} J", online.FuelJumps),
+                Urgent = contacts.Count(c => c.Hostile),
+                Notices = _screens.Notices.Unread,
+                Fps = _fps,
+                ArrivalTimer = online.ArrivalTimer,
+                WantedTimer = online.WantedTimer?.Item1,
+                SovereignTimer = online.SovereignTimer,
+                Goal = _screens.GoalLine(now),
+                Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.NextTarget, "target")),
+                // The radar.
+                Band = SensorView.Band(online),
+                Filters = _filters,
+                FilterOptions = RadarFilters.Options(online),
+                Wrecks = [.. online.Scrap.Select(w => w.Position), .. online.SalvageSkills.KeepsMarkers
+                    ? online.WreckMarks.Where(m => online.NearestWreck(m.Item1, 300.0) is null).Select(m => m.Item1) : []],
+                RockTarget = online.FindAsteroid(online.Target) != null ? online.Target : 0,
+                WatchPing = online.WatchPing is { } ping && ping.SystemId == online.SystemId
+                    ? (new Vec2(ping.X, ping.Y), (float)(DateTime.UtcNow - ping.At).TotalSeconds) : null,
+                MissionMarks = MissionMarks.InSystem(online.SystemId, entries, online.Bodies, rocks, own.Position),
+                // The marks in the world.
+                Waypoints = gameplay.Guidance ? Hud.Waypoints(online.SystemId, JobWaypoints.All(online.Jobs), online.Bodies, rocks, own.Position) : [],
+                Shelters = Hud.ShelterMarks(online),
+                FoundSites = Hud.FoundSiteMarks(online, own.Position),
+                Flags = online.ProtectedBy != null ? HudFlags.InSafe : HudFlags.None,
+                BodyOnScreen = b => scene.ProjectOverlay(in camera, b),
+                BodyStage = id => online.CivWorldOn(id)?.StageName,
+                Time = now,
+                Clutter = SpaceFields.Sample(online.Zones, own.Position, online.OrbitNow, online.Bodies).Clutter,
+                // The cards.
+                LockWarning = TargetLocks.Warning(online),
+                Locked = id => online.Locks.TryGetValue(id, out var lockedAt) ? online.Tick >= lockedAt : null,
+                ShipScanLines = online.ShipScanLinesOf,
+                TargetAnalysis = (id, view) => GameClient.TargetAnalysis(online.FitOf(id), view, online.OwnFit, online.Skills.LiveRank(GameClient.TargetAnalysisId)),
+                TargetHold = id => TackleView.TargetLines(online, id),
+                ShipScanProgress = id => online.ScanProgress(ScanKindCode.Ship, id),
+                DangerReach = id => GameClient.WeaponReach(online.FitOf(id)),
+                BodyLines = id => ClassificationText.Lines(scene.System.Bodies, id),
+            };
         }
 
         // ===== The keys =====

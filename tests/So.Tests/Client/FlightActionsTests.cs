@@ -3,6 +3,7 @@ using So.Client;
 using So.Client.Gfx;
 using So.ClientCore;
 using So.ClientCore.Bot;
+using So.Contracts;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.UI;
@@ -82,6 +83,34 @@ public sealed class FlightActionsTests : ScreenRig
         _flight.Draw(Ui, Fonts, camera, now);
         Screens.Draw(now);
         return Ui.Draw.TextLog!.Select(t => t.Text).ToList();
+    }
+
+    /// <summary>One frame of the HUD as RunGame builds and draws it, from the flight's own frame: the frame and
+    /// the texts drawn.</summary>
+    (HudFrame Frame, List<string> Texts) FlightHud(WorldScene scene)
+    {
+        var (now, dt) = Clock();
+        Update(dt, _flight.Keys([], new bool[512], 0, ShipInput.None, now));
+        var camera = _flight.Camera(Online.Predicted.Position, ref ViewWidth, 1280, 800, dt);
+        Ui.BeginFrame(1280, 800, 1f, null, false);
+        var frame = _flight.Frame(camera, scene, Online.Asteroids, now);
+        _flight.Act(Hud.DrawFlight(Ui, frame), now);
+        Screens.Draw(now);
+        return (frame, Ui.Draw.TextLog!.Select(t => t.Text).ToList());
+    }
+
+    /// <summary>What the server tells the pilot of its ship and work: the tank, its name and its ship's in the
+    /// fleet, a protection timer of 90 s, and a delivery to Mars.</summary>
+    void Told()
+    {
+        uint own = Online.Welcome!.YourShipId;
+        Server.Tell("Test Pilot", new FuelStatus { Fuel = 20, Capacity = 30, PerJump = 10 });
+        Server.Tell("Test Pilot", new Roster { Pilots = [new RosterEntry { ShipId = own, Name = "Test Pilot" }] });
+        Server.Tell("Test Pilot", new FleetView { Ships = [new FleetShipInfo { FleetId = 1, Name = "Kestrel", LiveShipId = own }] });
+        Server.Tell("Test Pilot", new ArrivalProtection { UntilTick = Server.Tick + 90 * 30 });
+        Server.Tell("Test Pilot", new ActiveJobs { Jobs = [new JobInfo { Id = "job.mars", Kind = JobKindCode.Delivery, Status = JobStatusCode.Active,
+            TargetSystem = Online.SystemId, TargetBody = Online.Bodies.Single(b => b.Name == "Mars").Id, TargetName = "Mars" }] });
+        Until(() => Online.Fuel != null && Online.Fleet != null && Online.OwnName == "Test Pilot" && Online.ArrivalTimer != null && Online.Jobs.Length == 1);
     }
 
     /// <summary>The flight frame pumps the clicks and waits.</summary>
@@ -214,5 +243,35 @@ public sealed class FlightActionsTests : ScreenRig
         Assert.Contains(Loc.T("Travel to"), Tap(body.At!.Value));
         Click("objmenu-TravelTo");
         Assert.Equal((AssistMode.Approach, body.b.Position), (_assist.Mode, _assist.Destination));
+    }
+
+    [Fact]
+    public void TheHudDrawsThePilotsFuelNameTimerMissionMarkAndJobArrowWhileGuidanceIsOn()
+    {
+        Fly();
+        Told();
+        using var scene = new WorldScene(Root, Root);
+        var (frame, texts) = FlightHud(scene);
+        var mars = Online.Bodies.Single(b => b.Name == "Mars");
+        // The tank in jumps, the pilot and the ship flown, the protection's ring in minutes.
+        Assert.Equal(2 / 3.0, frame.Fuel, 6);
+        Assert.Contains("2 J", texts);
+        Assert.Contains("Test Pilot  ·  Kestrel", texts);
+        Assert.Contains("2m", texts);
+        // The job's mark on the radar, and its arrow at the screen's edge with the way to go.
+        Assert.Equal(mars.Position, Assert.Single(frame.MissionMarks).Position);
+        Assert.True(Assert.Single(frame.Waypoints).Arrow);
+        string way = Loc.F("{0:0.0} km", ((mars.Position - frame.Position).Length - mars.Radius) / 1000.0);
+        Assert.Contains(way, texts);
+
+        // Guidance off in the settings: no job arrow.
+        Screens.Pick(GameMenuAction.Settings);
+        Frame();
+        Click("settings.guidance");
+        Screens.CloseAll();
+        Assert.False(Screens.Gameplay.Guidance);
+        (frame, texts) = FlightHud(scene);
+        Assert.Empty(frame.Waypoints);
+        Assert.DoesNotContain(way, texts);
     }
 }
