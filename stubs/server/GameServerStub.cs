@@ -17,8 +17,9 @@
 //     market's facilities); JobBoardQuery -> JobBoard (the docked port's offer from So.Sim's job boards);
 //     MarketQuery -> MarketView of the docked station's So.Sim market; BarCommand -> BarView of the
 //     docked body's port bar as So.Sim's PortBars places it;
-//   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
-//     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
+//   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships and the system's
+//     belts, fed by their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets
+//     (with the rocks nearest each ship);
 //   - what the real server sends on rules this stand-in does not keep (a job taken on, the fuel in
 //     the tank, a protection timer, the roster's names) is sent to a pilot as given (Tell).
 using System.Diagnostics;
@@ -39,6 +40,7 @@ using So.Sim.Competitions;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.Sim.Logistics;
+using So.Sim.Mining;
 using So.Sim.Net;
 using So.Sim.Social;
 using So.Sim.World;
@@ -53,6 +55,8 @@ public sealed class GameServerStub : IDisposable
     public const int TickRate = 30;
     /// <summary>A snapshot every third tick: ten a second.</summary>
     public const int SnapshotEvery = 3;
+    /// <summary>The most rocks nearest the ship a snapshot carries, where the unreliable packet holds them.</summary>
+    public const int RocksPerSnapshot = 16;
     /// <summary>How long a jump charges before the ship leaves.</summary>
     public const int ChargeTicks = 150;
     /// <summary>What a new pilot's wallet holds, as So.Sim's player agents start (AgentWorld).</summary>
@@ -598,6 +602,7 @@ public sealed class GameServerStub : IDisposable
         foreach (var well in system.Wells) world.AddWell(well);
         foreach (var star in system.Stars) world.AddStar(star);
         foreach (var field in system.Fields) world.AddZone(field);
+        foreach (var belt in AsteroidFieldSpec.SectorFields(system)) world.AddField(belt);
         world.Edge = system.Edge;
         return _worlds[systemId] = world;
     }
@@ -654,9 +659,18 @@ public sealed class GameServerStub : IDisposable
             .ToArray();
         // Before the client's first input there is no lead to measure: the slack it aims for.
         int slack = p.Inputs.ClientTick < 0 ? 2 : (int)Math.Clamp(p.Inputs.ClientTick - Tick, int.MinValue, int.MaxValue);
+        var at = world.Get(p.Ship).Position;
+        var rocks = world.Asteroids.OrderBy(r => (r.Position - at).LengthSquared).Take(RocksPerSnapshot)
+            .Select(r => new AsteroidView(r.Id, r.Position, r.Radius, r.Ore, r.Tonnes, r.StartTonnes, OreKnown: false)).ToArray();
         var snapshot = new Snapshot(Tick, slack, p.Ship.Value, world.Get(p.Ship), others,
             world.GetDefenses(p.Ship), flags, world.GetTarget(p.Ship), OwnDockedBody: pilot.DockedBody);
-        int length = SimPackets.WriteSnapshot(_packet, snapshot, p.Sent, p.Ack);
+        // The nearest rocks, as many as the unreliable packet holds.
+        int length, room = p.Peer.GetMaxSinglePacketSize(DeliveryMethod.Unreliable);
+        for (int k = rocks.Length; ; k--)
+        {
+            length = SimPackets.WriteSnapshot(_packet, snapshot with { Asteroids = rocks[..k] }, p.Sent, p.Ack);
+            if (length <= room || k == 0) break;
+        }
         p.Peer.Send(_packet, 0, length, DeliveryMethod.Unreliable);
     }
 
