@@ -50,6 +50,31 @@ public static class BlastHud
         return list;
     }
 
+    /// <summary>The warnings for a shot from <paramref name="ship"/> at the rock at <paramref name="rock"/>: the
+    /// nearest ship not fair to hit within <see cref="LineReach"/> of the line of fire (to the rock and the
+    /// rocket's overshoot past it), the nearest friendly within <see cref="NearReach"/> of the rock, and the
+    /// nearest ship there with its distance</summary>
+    public static BlastWarnings Warnings(Vec2 ship, Vec2 rock, IReadOnlyList<BlastContact> contacts)
+    {
+        var line = rock - ship;
+        var length = line.Length;
+        string? inLine = null, friendly = null, near = null;
+        double inLineAt = double.MaxValue, friendlyAt = double.MaxValue, nearAt = double.MaxValue;
+        foreach (var c in contacts)
+        {
+            var to = c.Position - ship;
+            var along = length > 0 ? (to.X * line.X + to.Y * line.Y) / length : 0;
+            var off = Math.Sqrt(Math.Max(0, to.LengthSquared - along * along));
+            if (!c.Fair && along > 0 && along <= length + RocketOvershoot && off <= LineReach && along < inLineAt)
+                (inLine, inLineAt) = (c.Name, along);
+            var gap = (c.Position - rock).Length;
+            if (gap > NearReach) continue;
+            if (c.Friendly && gap < friendlyAt) (friendly, friendlyAt) = (c.Name, gap);
+            if (gap < nearAt) (near, nearAt) = (c.Name, gap);
+        }
+        return new BlastWarnings(inLine, friendly, near, near is null ? 0 : nearAt);
+    }
+
     /// <summary>The widest blast radius among the rocket drivers, 20 m where an
     /// ore-buster charge is loaded; 0 without rockets</summary>
     public static double BlastRadius(Fit fit, IReadOnlyList<MagazineInfo> magazines, out bool rockets)

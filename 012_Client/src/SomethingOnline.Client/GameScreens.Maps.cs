@@ -38,6 +38,9 @@ internal sealed partial class GameScreens
     /// <summary>Whether the sector map's Dock asked for the dock key to be held, as the flight input reads it.</summary>
     public bool MapDocking => _mapDock > 0;
 
+    /// <summary>Whether the galaxy map is open.</summary>
+    public bool GalaxyOpen => _galaxy.Open;
+
     /// <summary>The skills screen's goal as one line for the HUD, searched again at most once a second.</summary>
     public string? GoalLine(double now) => Online is { } online ? _skills.GoalLineEverySecond(online.Skills, now) : null;
 

@@ -2,10 +2,12 @@ using System.Numerics;
 using So.Client.Gfx;
 using So.ClientCore;
 using So.ClientCore.Bot;
+using So.ClientCore.Tutorial;
 using So.Contracts;
 using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Flight;
+using So.Sim.Logistics;
 using So.Sim.Net;
 using So.Sim.Social;
 using So.Sim.Survey;
@@ -43,6 +45,15 @@ public static partial class Program
         private readonly RadarFilters _filters = new();
         private SensorFilter[] _filtersSaved = [];
         private string? _filtersFor;
+        /// <summary>Safe firing: fire held while a ship is in the line of fire.</summary>
+        private readonly SafeFire _safeFire = new();
+        /// <summary>The neutral gate: a first pull on a neutral ship held back, with its warning.</summary>
+        private readonly NeutralFire _neutral = new();
+        /// <summary>The coaching's hint card.</summary>
+        private readonly TipView _tips = new();
+        private BlastWarnings _warnings;
+        private bool _blasting;
+        private int _tutorialHeard;
         private bool[] _down = [];
         private int _buttons, _dockHeld, _songs = -1, _xpSeen, _frames;
         private bool _free, _tapping;
@@ -65,6 +76,9 @@ public static partial class Program
 
         /// <summary>The boarding card of a disabled target, the abandon pick and the last result.</summary>
         public BoardingUi Boarding { get; } = new();
+
+        /// <summary>The new pilot's coaching, stepped each flight frame while the Guidance setting is on.</summary>
+        public Guidance? Guidance { get; init; }
 
         /// <summary>The scanner's reach, the radar's outer rim.</summary>
         public double Detection => _online.OwnFit.DetectionKm * 1000;
@@ -138,6 +152,7 @@ public static partial class Program
             _filters.Slots = SensorPicture.FilterSlots(online.OwnFit, online.Skills);
             var entries = gameplay.MissionMarkers ? LogisticsPanel.Entries(online) : [];
             var shipName = GameScreens.Flown(online)?.Name;
+            bool law = LawRules.PlaceOf(online.Galaxy, online.SystemId) != PicketPlace.None;
             return new HudFrame
             {
                 Sector = system?.Name ?? "",
@@ -194,7 +209,7 @@ public static partial class Program
                 Speed = own.Velocity.Length,
                 OwnFlags = online.OwnFlags,
                 // The status box and the top bar.
-                LawSpace = LawRules.PlaceOf(online.Galaxy, online.SystemId) != PicketPlace.None,
+                LawSpace = law,
                 ShipName = shipName is null ? online.OwnName ?? "" : $"{online.OwnName}  ·  {shipName}",
                 Fuel = online.Fuel is { Capacity: > 0 } fuel ? fuel.Fuel / fuel.Capacity : 1,
                 FuelText = online.Fuel is null ? null : Loc.F("{0} J", online.FuelJumps),
@@ -234,6 +249,10 @@ public static partial class Program
                 ShipScanProgress = id => online.ScanProgress(ScanKindCode.Ship, id),
                 DangerReach = id => GameClient.WeaponReach(online.FitOf(id)),
                 BodyLines = id => ClassificationText.Lines(scene.System.Bodies, id),
+                // Blast mode's banner, and the neutral gate's warning.
+                Blast = _blasting ? BlastBanner.Build(BlastHud.ModeLine(online.OwnFit, online.Magazines), BlastHud.Protected(own.Position, online.Bodies),
+                    _warnings, _safeFire.Holding, BlastHud.OrdinaryRocketsLoaded(online.OwnFit, online.Magazines), law, null) : null,
+                NeutralWarningFor = _neutral.WarningFor,
             };
         }
 
@@ -275,6 +294,13 @@ public static partial class Program
                 Afterburner = Held(GameAction.Afterburner) && _online.AfterburnerUnlocked,
                 Surge = Held(GameAction.Surge) && _online.SurgeUnlocked,
             };
+            // Fire on a rock is blast mode: its warnings read from the ships about, and safe firing holds the fire
+            // while one is in the line of fire; fire on a neutral ship goes through the neutral gate.
+            var rock = input.Fire ? _online.FindAsteroid(_online.Target) : null;
+            _blasting = rock != null;
+            _warnings = rock is { } aimed ? BlastHud.Warnings(_online.Predicted.Position, aimed.Position, BlastHud.Contacts(_online)) : BlastWarnings.None;
+            input = _safeFire.Apply(input, _screens.Gameplay.SafeFire, _blasting, _warnings.Alarm);
+            input = _neutral.Apply(input, _online.Target, NeutralFire.IsNeutral(_online, _online.Target), now);
             return _bot == null ? _autoMine.Apply(_online, input) : input;
         }
 
@@ -502,6 +528,7 @@ public static partial class Program
                 HazardHud.DrawSignal(ui, small, camera, signal, ship, _online.OrbitNow,
                     _online.PhenomenonDepth(system.Id, "repeating_signal") > ScanDepth.None);
             PodHud.Draw(ui, body, small, camera, _online);
+            Coach(ui, body, small, now);
             _xp.Draw(ui, small, ui.Width / 2f, _hud.BarTop(ui) - small.LineHeight - 16f * s, now);
             if (_bot != null)
                 BotHud.Draw(ui, small, _bot.Progress.Status, _bot.Active, rightTop: _hud.RightColumnTop,
@@ -530,6 +557,34 @@ public static partial class Program
             _xpSeen = _online.XpGainsReceived;
             if (_audio != null)
                 _bans.Tick(_audio, _online, now);
+        }
+
+        /// <summary>The coaching: synced with the account's completed lessons when they are heard, stepped on this
+        /// frame's facts while the Guidance setting is on, its hint drawn (Got it dismisses it), and what it newly
+        /// saw sent with the tutorial progress.</summary>
+        private void Coach(UiContext ui, UiFont body, UiFont small, double now)
+        {
+            if (Guidance is not { } guide)
+                return;
+            if (_online.Tutorial is { } heard && _online.TutorialUpdates != _tutorialHeard)
+            {
+                _tutorialHeard = _online.TutorialUpdates;
+                guide.Sync(heard.Completed);
+            }
+            var ship = _online.Predicted;
+            var job = _online.FocusJob;
+            var goal = job is null ? null : JobWaypoints.For(job);
+            var at = goal is { } g ? Hud.Waypoints(_online.SystemId, [g], _online.Bodies, _online.Asteroids, ship.Position) : [];
+            double? gap = at.Count > 0 ? Math.Max(0, (at[0].Position - ship.Position).Length - at[0].Radius) : null;
+            var hint = guide.Step(new GuideInput(_screens.Gameplay.Guidance, _online.Tutorial != null, now, _online.SystemId, _online.Flying,
+                _online.DockedBody?.Id ?? 0, goal, job is not null && IntroChain.IsIntro(job.Id) ? JobWaypoints.IntroVerbOf(job) : null,
+                gap, at.Count > 0 && (at[0].Position - ship.Position).Length <= at[0].Radius, ship.Speed,
+                GalaxyOpen: _screens.GalaxyOpen, JumpClear: _online.Galaxy.Find(_online.SystemId)?.JumpClear(ship.Position, _online.OrbitNow) ?? false,
+                JumpCharging: _online.JumpCharging, Routed: _online.Route.Count > 0));
+            if (hint != null && _tips.DrawGuide(ui, body, small, hint.Text))
+                guide.Dismiss();
+            if (guide.TakeNewlySeen().Count > 0 && _online.Tutorial is { } account)
+                _online.UpdateTutorial(account.Completed.Concat(guide.Seen), account.TourAnswered);
         }
 
         /// <summary>The route's end for the camera's Jump button, while a route is plotted.</summary>

@@ -709,7 +709,11 @@ public static partial class Program
             ? new AgentRunner(UserFolder.PathFor("agent"), UserFolder.PathFor("qa"), AgentRunner.Timeout(args), ArgValue(args, "--persona") ?? "", 0)
             : null;
         screens.Bot = bot;
-        var flight = new Flight(ui, online, screens, hud, audio, autoMine, assist, bot);
+        // The new pilot's coaching, loaded from its lines beside the tutorial's lessons.
+        var flight = new Flight(ui, online, screens, hud, audio, autoMine, assist, bot)
+        {
+            Guidance = Guidance.Load(Guidance.PathFor(Path.Combine(baseDir, "assets", "tutorial", "lessons"))),
+        };
         var qaHands = new QaHands
         {
             Run = (step, c) => screens.Run(step),

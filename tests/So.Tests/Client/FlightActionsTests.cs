@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
 using System.Numerics;
 using So.Client;
 using So.Client.Gfx;
 using So.ClientCore;
 using So.ClientCore.Bot;
+using So.ClientCore.Tutorial;
 using So.Contracts;
+using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.UI;
@@ -43,7 +46,10 @@ public sealed class FlightActionsTests : ScreenRig
         _audio = audio;
         Screens.Online = Join("Test Pilot");
         Screens.Bot = bot;
-        _flight = new Program.Flight(Ui, Online, Screens, Hud, audio, _autoMine, _assist, bot);
+        _flight = new Program.Flight(Ui, Online, Screens, Hud, audio, _autoMine, _assist, bot)
+        {
+            Guidance = Guidance.Load(Guidance.PathFor(Path.Combine(AppContext.BaseDirectory, "assets", "tutorial", "lessons"))),
+        };
         Until(() => Online.InSession);
     }
 
@@ -85,16 +91,18 @@ public sealed class FlightActionsTests : ScreenRig
         return Ui.Draw.TextLog!.Select(t => t.Text).ToList();
     }
 
-    /// <summary>One frame of the HUD as RunGame builds and draws it, from the flight's own frame: the frame and
-    /// the texts drawn.</summary>
-    (HudFrame Frame, List<string> Texts) FlightHud(WorldScene scene)
+    /// <summary>One frame as RunGame runs it, with the HUD from the flight's own frame and the stick's
+    /// <paramref name="input"/>: the frame and the texts drawn.</summary>
+    (HudFrame Frame, List<string> Texts) FlightHud(WorldScene scene, ShipInput? input = null)
     {
         var (now, dt) = Clock();
-        Update(dt, _flight.Keys([], new bool[512], 0, ShipInput.None, now));
+        _input = _flight.Keys([], new bool[512], 0, input ?? ShipInput.None, now);
+        Update(dt, _input);
         var camera = _flight.Camera(Online.Predicted.Position, ref ViewWidth, 1280, 800, dt);
         Ui.BeginFrame(1280, 800, 1f, null, false);
         var frame = _flight.Frame(camera, scene, Online.Asteroids, now);
         _flight.Act(Hud.DrawFlight(Ui, frame), now);
+        _flight.Draw(Ui, Fonts, camera, now);
         Screens.Draw(now);
         return (frame, Ui.Draw.TextLog!.Select(t => t.Text).ToList());
     }
@@ -273,5 +281,67 @@ public sealed class FlightActionsTests : ScreenRig
         (frame, texts) = FlightHud(scene);
         Assert.Empty(frame.Waypoints);
         Assert.DoesNotContain(way, texts);
+    }
+
+    [Fact]
+    public void TheCoachingHintPointsTheWayToTheJobAndGotItSendsItWithTheTutorialProgress()
+    {
+        var sent = new ConcurrentQueue<object>();
+        Server.Answered += sent.Enqueue;
+        Fly();
+        Told();
+        Until(() => Online.Tutorial != null);
+        using var scene = new WorldScene(Root, Root);
+        const string Line = "Your job is marked in gold. Follow the gold arrow to it.";
+        Assert.Contains(Line, string.Join(" ", FlightHud(scene).Texts));
+
+        Click("guide.dismiss");
+        Assert.DoesNotContain(Line, string.Join(" ", FlightHud(scene).Texts));
+        Until(() => sent.Any(c => c is TutorialUpdate u && u.Completed.Contains(Guidance.Waypoint)));
+    }
+
+    [Fact]
+    public void SafeFireHoldsFireOnARockWhileAShipIsInTheLineOfFireAndNotWithTheSettingOff()
+    {
+        Fly();
+        var other = Join("Watcher");
+        Until(() => other.InSession && Online.Remotes.Any(r => r.Id == other.Welcome!.YourShipId) && Online.Asteroids.Count > 0);
+        // The ship flown to stand behind the Watcher, as seen from the nearest rock.
+        var rock = Online.Asteroids.MinBy(r => (r.Position - Online.Predicted.Position).Length);
+        var watcher = Online.Remotes.Single(r => r.Id == other.Welcome!.YourShipId).Present.Position;
+        var stand = watcher + (watcher - rock.Position) * (100 / (watcher - rock.Position).Length);
+        Until(() => (Online.Predicted.Position - stand).Length < 20, 60,
+            () => FlightAssist.Steer(AssistMode.Approach, Online.Predicted, Online.Hull, stand, Vec2.Zero, 1));
+        Online.Target = rock.Id;
+        using var scene = new WorldScene(Root, Root);
+        var fire = ShipInput.None with { Fire = true };
+
+        var texts = FlightHud(scene, fire).Texts;
+        Assert.False(_input.Fire);
+        Assert.Contains(texts, t => t.StartsWith("SHIP IN LINE OF FIRE: ", StringComparison.Ordinal));
+        Assert.Contains("Holding fire: a ship is in the line of fire.", texts);
+
+        // Safe fire off in the settings: the fire goes.
+        Screens.Pick(GameMenuAction.Settings);
+        Frame();
+        Click("settings.safe_fire");
+        Screens.CloseAll();
+        texts = FlightHud(scene, fire).Texts;
+        Assert.True(_input.Fire);
+        Assert.DoesNotContain("Holding fire: a ship is in the line of fire.", texts);
+    }
+
+    [Fact]
+    public void AFirstPullOnANeutralShipIsHeldWithTheNeutralWarningOnItsCard()
+    {
+        Fly();
+        var other = Join("Watcher");
+        Until(() => other.InSession && Online.Remotes.Any(r => r.Id == other.Welcome!.YourShipId));
+        Online.Target = other.Welcome!.YourShipId;
+        using var scene = new WorldScene(Root, Root);
+        var (frame, texts) = FlightHud(scene, ShipInput.None with { Fire = true });
+        Assert.False(_input.Fire);
+        Assert.Equal(Online.Target, frame.NeutralWarningFor);
+        Assert.Contains(NeutralFire.Line, string.Join(" ", texts));
     }
 }
