@@ -2,11 +2,14 @@ using System.Numerics;
 using So.Client.Gfx;
 using So.ClientCore;
 using So.ClientCore.Bot;
+using So.ClientCore.Tutorial;
 using So.Contracts;
 using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Flight;
+using So.Sim.Logistics;
 using So.Sim.Net;
+using So.Sim.Social;
 using So.Sim.Survey;
 using So.Sim.World;
 using So.UI;
@@ -38,10 +41,23 @@ public static partial class Program
         private readonly XpToast _xp = new();
         /// <summary>The menu on a body or a ship, opened by a tap on it.</summary>
         private readonly ObjectMenuView _menu = new();
+        /// <summary>The radar's filters, kept per pilot in the settings file.</summary>
+        private readonly RadarFilters _filters = new();
+        private SensorFilter[] _filtersSaved = [];
+        private string? _filtersFor;
+        /// <summary>Safe firing: fire held while a ship is in the line of fire.</summary>
+        private readonly SafeFire _safeFire = new();
+        /// <summary>The neutral gate: a first pull on a neutral ship held back, with its warning.</summary>
+        private readonly NeutralFire _neutral = new();
+        /// <summary>The coaching's hint card.</summary>
+        private readonly TipView _tips = new();
+        private BlastWarnings _warnings;
+        private bool _blasting;
+        private int _tutorialHeard;
         private bool[] _down = [];
-        private int _buttons, _dockHeld, _songs = -1, _xpSeen;
+        private int _buttons, _dockHeld, _songs = -1, _xpSeen, _frames;
         private bool _free, _tapping;
-        private double _width = 2000, _last, _tapAt;
+        private double _width = 2000, _last, _tapAt, _fpsFrom = double.NaN, _fps;
         private Vector2 _tapPx, _mouse;
         private Vec2 _pointer;
 
@@ -60,6 +76,9 @@ public static partial class Program
 
         /// <summary>The boarding card of a disabled target, the abandon pick and the last result.</summary>
         public BoardingUi Boarding { get; } = new();
+
+        /// <summary>The new pilot's coaching, stepped each flight frame while the Guidance setting is on.</summary>
+        public Guidance? Guidance { get; init; }
 
         /// <summary>The scanner's reach, the radar's outer rim.</summary>
         public double Detection => _online.OwnFit.DetectionKm * 1000;
@@ -103,6 +122,140 @@ public static partial class Program
             return contacts;
         }
 
+        /// <summary>This frame's flight HUD, each thing it draws read from where it comes from: the ship, its fuel,
+        /// name and timers, the contacts and what the scans, locks and tackle say of them, the radar's band and
+        /// filters, the marks in the world (the job arrows while Guidance is on, the mission marks while Mission
+        /// markers is on), and the camera's projection of it all.</summary>
+        public HudFrame Frame(SpaceCamera camera, WorldScene scene, IEnumerable<AsteroidView> rocks, double now)
+        {
+            var (online, audio, autoMine, gameplay) = (_online, _audio, _autoMine, _screens.Gameplay);
+            ShipState own = online.Predicted;
+            StarSystem? system = online.Galaxy.Find(online.SystemId);
+            var contacts = Contacts(now);
+            // Frames counted over half a second at least, as the tutorial counts them.
+            _frames++;
+            if (double.IsNaN(_fpsFrom) || now < _fpsFrom)
+                (_fpsFrom, _frames) = (now, 0);
+            else if (now - _fpsFrom >= 0.5)
+                (_fps, _fpsFrom, _frames) = (_frames / (now - _fpsFrom), now, 0);
+            // The radar's filters: loaded for the pilot flying, saved when the pilot changed them.
+            if (online.OwnName is { } pilot && pilot != _filtersFor)
+            {
+                _filters.Load(UserFolder.SettingsPath, pilot);
+                (_filtersFor, _filtersSaved) = (pilot, [.. _filters.Active]);
+            }
+            if (!_filters.Active.SequenceEqual(_filtersSaved))
+            {
+                _filters.Save(UserFolder.SettingsPath);
+                _filtersSaved = [.. _filters.Active];
+            }
+            _filters.Slots = SensorPicture.FilterSlots(online.OwnFit, online.Skills);
+            var entries = gameplay.MissionMarkers ? LogisticsPanel.Entries(online) : [];
+            var shipName = GameScreens.Flown(online)?.Name;
+            bool law = LawRules.PlaceOf(online.Galaxy, online.SystemId) != PicketPlace.None;
+            return new HudFrame
+            {
+                Sector = system?.Name ?? "",
+                Security = system?.Security ?? 1,
+                Credits = online.Credits,
+                Contacts = contacts,
+                Target = online.Target,
+                TargetIsRock = online.FindAsteroid(online.Target) != null,
+                Position = own.Position,
+                Forward = own.Forward,
+                HeadingDegrees = FixedAngle.ToDegrees(own.Heading),
+                Docked = online.DockedBody,
+                Dockable = online.DockableBody,
+                TooFast = TooFast,
+                ProtectedBy = online.ProtectedBy?.Name,
+                Boarding = BoardingUi.Card(online),
+                BoardLine = Boarding.Line(now),
+                AbandonPick = Boarding.Pick,
+                CanScanShips = online.ShipScanningRank >= 1,
+                CanLock = online.LocksAllowed > 0,
+                CanIntrude = online.CanIntrude,
+                HackPickLabel = Loc.T(online.HackPick.ToString()),
+                Hacks = HackStrip(online),
+                CanHackStation = online.Skills.LiveRank(So.Sim.Survey.Hacking.StationIntrusionId) >= 1,
+                CanForge = online.Skills.LiveRank(So.Sim.Survey.Hacking.ForgedClearanceId) >= 1,
+                CanHose = online.OwnFit.HoseRate > 0,
+                Cloak = So.Sim.Survey.Cloaking.Generator(online.OwnFit) != null ? (online.Cloaked, online.CloakLine() ?? "") : null,
+                Bays = online.Bays,
+                AutoMineUnlocked = online.AutoMineUnlocked,
+                AutoMineOn = autoMine.Engaged,
+                AutoMineNotice = AutoMine.Describe(autoMine.LastStop),
+                JumpSeen = online.TraceableJump is { } seen ? (seen.ShipName, Math.Max(0, (seen.ExpiresTick - online.Tick) / 30.0), seen.Traceable) : null,
+                TraceLine = TrackingText.Line(online),
+                ColonyIncome = online.ColonyIncome,
+                NowPlaying = audio?.NowPlaying,
+                NowPlayingKept = audio?.NowPlayingKept ?? false,
+                SongOffer = SongOffer,
+                Objective = online.Objective ?? "",
+                HandInObjective = ReadyJob is { } ready ? MissionTexts.Objective(ready) : "",
+                EdgeGuide = Edge,
+                Zoom = Zoom,
+                DetectionRange = Detection,
+                Fit = online.OwnFit,
+                Hull = online.Hull,
+                CargoUsed = own.CargoMass,
+                Stats = online.OwnFit.Defenses,
+                Own = online.OwnDefenses,
+                Bodies = online.Bodies,
+                ToScreen = at => camera.ProjectPlane(at.X, at.Y, 0) ?? new Vector2(Headless.OffWindow),
+                PixelsPerMetre = camera.PixelsPerMetre,
+                ViewWidth = camera.ViewWidth,
+                Rocks = rocks,
+                Connection = online.Connected ? null : Loc.T("Connecting..."),
+                Speed = own.Velocity.Length,
+                OwnFlags = online.OwnFlags,
+                // The status box and the top bar.
+                LawSpace = law,
+                ShipName = shipName is null ? online.OwnName ?? "" : $"{online.OwnName}  ·  {shipName}",
+                Fuel = online.Fuel is { Capacity: > 0 } fuel ? fuel.Fuel / fuel.Capacity : 1,
+                FuelText = online.Fuel is null ? null : Loc.F("{0} J", online.FuelJumps),
+                Urgent = contacts.Count(c => c.Hostile),
+                Notices = _screens.Notices.Unread,
+                Fps = _fps,
+                ArrivalTimer = online.ArrivalTimer,
+                WantedTimer = online.WantedTimer?.Item1,
+                SovereignTimer = online.SovereignTimer,
+                Goal = _screens.GoalLine(now),
+                Hint = CameraHud.Strip(CameraHud.KeyStrip, KeyBindings.Hint(GameAction.Fire, "fire"), KeyBindings.Hint(GameAction.NextTarget, "target")),
+                // The radar.
+                Band = SensorView.Band(online),
+                Filters = _filters,
+                FilterOptions = RadarFilters.Options(online),
+                Wrecks = [.. online.Scrap.Select(w => w.Position), .. online.SalvageSkills.KeepsMarkers
+                    ? online.WreckMarks.Where(m => online.NearestWreck(m.Item1, 300.0) is null).Select(m => m.Item1) : []],
+                RockTarget = online.FindAsteroid(online.Target) != null ? online.Target : 0,
+                WatchPing = online.WatchPing is { } ping && ping.SystemId == online.SystemId
+                    ? (new Vec2(ping.X, ping.Y), (float)(DateTime.UtcNow - ping.At).TotalSeconds) : null,
+                MissionMarks = MissionMarks.InSystem(online.SystemId, entries, online.Bodies, rocks, own.Position),
+                // The marks in the world.
+                Waypoints = gameplay.Guidance ? Hud.Waypoints(online.SystemId, JobWaypoints.All(online.Jobs), online.Bodies, rocks, own.Position) : [],
+                Shelters = Hud.ShelterMarks(online),
+                FoundSites = Hud.FoundSiteMarks(online, own.Position),
+                Flags = online.ProtectedBy != null ? HudFlags.InSafe : HudFlags.None,
+                BodyOnScreen = b => scene.ProjectOverlay(in camera, b),
+                BodyStage = id => online.CivWorldOn(id)?.StageName,
+                Time = now,
+                Clutter = SpaceFields.Sample(online.Zones, own.Position, online.OrbitNow, online.Bodies).Clutter,
+                // The cards.
+                LockWarning = TargetLocks.Warning(online),
+                Locked = id => online.Locks.TryGetValue(id, out var lockedAt) ? online.Tick >= lockedAt : null,
+                ShipScanLines = online.ShipScanLinesOf,
+                TargetAnalysis = (id, view) => GameClient.TargetAnalysis(online.FitOf(id), view, online.OwnFit, online.Skills.LiveRank(GameClient.TargetAnalysisId)),
+                TargetHold = id => TackleView.TargetLines(online, id),
+                ShipScanProgress = id => online.ScanProgress(ScanKindCode.Ship, id),
+                DangerReach = id => GameClient.WeaponReach(online.FitOf(id)),
+                BodyLines = id => ClassificationText.Lines(scene.System.Bodies, id),
+                // Blast mode's banner, and the neutral gate's warning.
+                Blast = _blasting ? BlastBanner.Build(BlastHud.ModeLine(online.OwnFit, online.Magazines), BlastHud.Protected(own.Position, online.Bodies),
+                    _warnings, _safeFire.Holding, BlastHud.OrdinaryRocketsLoaded(online.OwnFit, online.Magazines), law, null) : null,
+                NeutralWarningFor = _neutral.WarningFor,
+            };
+        }
+
         // ===== The keys =====
 
         /// <summary>The flight keys pressed this frame, each doing what it names; the held ones (the
@@ -141,6 +294,13 @@ public static partial class Program
                 Afterburner = Held(GameAction.Afterburner) && _online.AfterburnerUnlocked,
                 Surge = Held(GameAction.Surge) && _online.SurgeUnlocked,
             };
+            // Fire on a rock is blast mode: its warnings read from the ships about, and safe firing holds the fire
+            // while one is in the line of fire; fire on a neutral ship goes through the neutral gate.
+            var rock = input.Fire ? _online.FindAsteroid(_online.Target) : null;
+            _blasting = rock != null;
+            _warnings = rock is { } aimed ? BlastHud.Warnings(_online.Predicted.Position, aimed.Position, BlastHud.Contacts(_online)) : BlastWarnings.None;
+            input = _safeFire.Apply(input, _screens.Gameplay.SafeFire, _blasting, _warnings.Alarm);
+            input = _neutral.Apply(input, _online.Target, NeutralFire.IsNeutral(_online, _online.Target), now);
             return _bot == null ? _autoMine.Apply(_online, input) : input;
         }
 
@@ -370,6 +530,7 @@ public static partial class Program
                 HazardHud.DrawSignal(ui, small, camera, signal, ship, _online.OrbitNow,
                     _online.PhenomenonDepth(system.Id, "repeating_signal") > ScanDepth.None);
             PodHud.Draw(ui, body, small, camera, _online);
+            Coach(ui, body, small, now);
             _xp.Draw(ui, small, ui.Width / 2f, _hud.BarTop(ui) - small.LineHeight - 16f * s, now);
             if (_bot != null)
                 BotHud.Draw(ui, small, _bot.Progress.Status, _bot.Active, rightTop: _hud.RightColumnTop,
@@ -398,6 +559,34 @@ public static partial class Program
             _xpSeen = _online.XpGainsReceived;
             if (_audio != null)
                 _bans.Tick(_audio, _online, now);
+        }
+
+        /// <summary>The coaching: synced with the account's completed lessons when they are heard, stepped on this
+        /// frame's facts while the Guidance setting is on, its hint drawn (Got it dismisses it), and what it newly
+        /// saw sent with the tutorial progress.</summary>
+        private void Coach(UiContext ui, UiFont body, UiFont small, double now)
+        {
+            if (Guidance is not { } guide)
+                return;
+            if (_online.Tutorial is { } heard && _online.TutorialUpdates != _tutorialHeard)
+            {
+                _tutorialHeard = _online.TutorialUpdates;
+                guide.Sync(heard.Completed);
+            }
+            var ship = _online.Predicted;
+            var job = _online.FocusJob;
+            var goal = job is null ? null : JobWaypoints.For(job);
+            var at = goal is { } g ? Hud.Waypoints(_online.SystemId, [g], _online.Bodies, _online.Asteroids, ship.Position) : [];
+            double? gap = at.Count > 0 ? Math.Max(0, (at[0].Position - ship.Position).Length - at[0].Radius) : null;
+            var hint = guide.Step(new GuideInput(_screens.Gameplay.Guidance, _online.Tutorial != null, now, _online.SystemId, _online.Flying,
+                _online.DockedBody?.Id ?? 0, goal, job is not null && IntroChain.IsIntro(job.Id) ? JobWaypoints.IntroVerbOf(job) : null,
+                gap, at.Count > 0 && (at[0].Position - ship.Position).Length <= at[0].Radius, ship.Speed,
+                GalaxyOpen: _screens.GalaxyOpen, JumpClear: _online.Galaxy.Find(_online.SystemId)?.JumpClear(ship.Position, _online.OrbitNow) ?? false,
+                JumpCharging: _online.JumpCharging, Routed: _online.Route.Count > 0));
+            if (hint != null && _tips.DrawGuide(ui, body, small, hint.Text))
+                guide.Dismiss();
+            if (guide.TakeNewlySeen().Count > 0 && _online.Tutorial is { } account)
+                _online.UpdateTutorial(account.Completed.Concat(guide.Seen), account.TourAnswered);
         }
 
         /// <summary>The route's end for the camera's Jump button, while a route is plotted.</summary>

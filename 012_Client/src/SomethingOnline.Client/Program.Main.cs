@@ -748,7 +748,11 @@ public static partial class Program
             ? new AgentRunner(UserFolder.PathFor("agent"), UserFolder.PathFor("qa"), AgentRunner.Timeout(args), ArgValue(args, "--persona") ?? "", 0)
             : null;
         screens.Bot = bot;
-        var flight = new Flight(ui, online, screens, hud, audio, autoMine, assist, bot);
+        // The new pilot's coaching, loaded from its lines beside the tutorial's lessons.
+        var flight = new Flight(ui, online, screens, hud, audio, autoMine, assist, bot)
+        {
+            Guidance = Guidance.Load(Guidance.PathFor(Path.Combine(baseDir, "assets", "tutorial", "lessons"))),
+        };
         var qaHands = new QaHands
         {
             Run = (step, c) => screens.Run(step),
@@ -847,62 +851,7 @@ public static partial class Program
                 if (online.Flying)
                     flight.DrawCamera(ui, fonts);
                 if (online.Flying)
-                    flight.Act(hud.DrawFlight(ui, new HudFrame
-                    {
-                        Sector = system?.Name ?? "",
-                        Security = system?.Security ?? 1,
-                        Credits = online.Credits,
-                        Contacts = flight.Contacts(now),
-                        Target = online.Target,
-                        TargetIsRock = online.FindAsteroid(online.Target) != null,
-                        Position = own.Position,
-                        Forward = own.Forward,
-                        HeadingDegrees = FixedAngle.ToDegrees(own.Heading),
-                        Docked = online.DockedBody,
-                        Dockable = online.DockableBody,
-                        TooFast = flight.TooFast,
-                        ProtectedBy = online.ProtectedBy?.Name,
-                        Boarding = BoardingUi.Card(online),
-                        BoardLine = flight.Boarding.Line(now),
-                        AbandonPick = flight.Boarding.Pick,
-                        CanScanShips = online.ShipScanningRank >= 1,
-                        CanLock = online.LocksAllowed > 0,
-                        CanIntrude = online.CanIntrude,
-                        HackPickLabel = Loc.T(online.HackPick.ToString()),
-                        Hacks = HackStrip(online),
-                        CanHackStation = online.Skills.LiveRank(So.Sim.Survey.Hacking.StationIntrusionId) >= 1,
-                        CanForge = online.Skills.LiveRank(So.Sim.Survey.Hacking.ForgedClearanceId) >= 1,
-                        CanHose = online.OwnFit.HoseRate > 0,
-                        Cloak = So.Sim.Survey.Cloaking.Generator(online.OwnFit) != null ? (online.Cloaked, online.CloakLine() ?? "") : null,
-                        Bays = online.Bays,
-                        AutoMineUnlocked = online.AutoMineUnlocked,
-                        AutoMineOn = autoMine.Engaged,
-                        AutoMineNotice = AutoMine.Describe(autoMine.LastStop),
-                        JumpSeen = online.TraceableJump is { } seen ? (seen.ShipName, Math.Max(0, (seen.ExpiresTick - online.Tick) / 30.0), seen.Traceable) : null,
-                        TraceLine = TrackingText.Line(online),
-                        ColonyIncome = online.ColonyIncome,
-                        NowPlaying = audio?.NowPlaying,
-                        NowPlayingKept = audio?.NowPlayingKept ?? false,
-                        SongOffer = flight.SongOffer,
-                        Objective = online.Objective ?? "",
-                        HandInObjective = flight.ReadyJob is { } ready ? MissionTexts.Objective(ready) : "",
-                        EdgeGuide = flight.Edge,
-                        Zoom = flight.Zoom,
-                        DetectionRange = flight.Detection,
-                        Fit = online.OwnFit,
-                        Hull = online.Hull,
-                        CargoUsed = own.CargoMass,
-                        Stats = online.OwnFit.Defenses,
-                        Own = online.OwnDefenses,
-                        Bodies = online.Bodies,
-                        ToScreen = at => camera.ProjectPlane(at.X, at.Y, 0) ?? new Vector2(Headless.OffWindow),
-                        PixelsPerMetre = renderer.Width / viewWidth,
-                        ViewWidth = viewWidth,
-                        Rocks = mining.DrawnRocks(online),
-                        Connection = online.Connected ? null : Loc.T("Connecting..."),
-                        Speed = own.Velocity.Length,
-                        OwnFlags = online.OwnFlags,
-                    }), now);
+                    flight.Act(hud.DrawFlight(ui, flight.Frame(camera, scene, mining.DrawnRocks(online), now)), now);
                 if (online.Flying)
                     flight.Draw(ui, fonts, camera, now);
                 screens.Draw(now);
