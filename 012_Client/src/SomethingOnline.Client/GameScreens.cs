@@ -113,9 +113,6 @@ internal sealed partial class GameScreens
     /// <summary>The notice stack the client's notices are posted to.</summary>
     public NoticeStack Notices { get; } = new();
 
-    /// <summary>The gameplay settings as the settings screen holds them.</summary>
-    public GameplaySettings Gameplay => _settings.Gameplay;
-
     /// <summary>Whether any screen the player can close is open.</summary>
     public bool AnyOpen => _host.AnyOpen;
 
