@@ -3,10 +3,10 @@ using So.Client;
 using So.Client.Gfx;
 using So.ClientCore;
 using So.ClientCore.Bot;
+using So.Contracts;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.UI;
-using static SDL.SDL3;
 using Program = So.Client.Program;
 
 namespace So.Tests.Client;
@@ -20,9 +20,6 @@ namespace So.Tests.Client;
 public sealed class FlightActionsTests : ScreenRig
 {
     static int Key(GameAction action) => KeyBindings.Default(action).Primary;
-
-    // CI has no sound card: SDL's dummy driver gives the playback device.
-    static FlightActionsTests() => SDL_SetHint(SDL_HINT_AUDIO_DRIVER, "dummy");
 
     readonly AutoMine _autoMine = new();
     readonly FlightAssistPilot _assist = new();
@@ -87,17 +84,21 @@ public sealed class FlightActionsTests : ScreenRig
     /// <summary>The flight frame pumps the clicks and waits.</summary>
     internal override List<string> Pump(Vector2? mouse = null, bool down = false) => Frame(mouse: mouse, down: down);
 
-    /// <summary>Does something that sends a command, and waits for the server's accepted receipt.</summary>
-    void Answered(Action send) => Assert.True(Receipt(send).Accepted);
-
     [Fact]
     public void FlightKeysAndTheHudsOrdersLeaveAsTheCommandsAndModesTheyName()
     {
         Fly();
         // The craft, the escorts and the salvage go to the server; the cloak from its HUD button.
-        foreach (var key in new[] { GameAction.LaunchCraft, GameAction.RecallCraft, GameAction.EscortFollow, GameAction.Collect })
-            Answered(() => Frame([Key(key)]));
-        Answered(() => Click("hud.cloak"));
+        Frame([Key(GameAction.LaunchCraft)]);
+        AnsweredCommand<BayCommand>(b => b.Command == BayCommandCode.Launch);
+        Frame([Key(GameAction.RecallCraft)]);
+        AnsweredCommand<BayCommand>(b => b.Command == BayCommandCode.Recall);
+        Frame([Key(GameAction.EscortFollow)]);
+        AnsweredCommand<EscortCommand>(e => e.Command == EscortCommandCode.Follow);
+        Frame([Key(GameAction.Collect)]);
+        AnsweredCommand<CollectWreck>(c => (c.PieceId, c.Stop) == (0u, false));
+        Click("hud.cloak");
+        AnsweredCommand<CloakCommand>(c => c.On);
 
         // A mode the pilot has not learned refuses; learned, the same key flies it and pressed again stops it.
         Frame([Key(GameAction.RecoveryCircle)]);
@@ -140,12 +141,19 @@ public sealed class FlightActionsTests : ScreenRig
         Frame();
         Assert.Contains("Disengage", Frame());
 
-        Answered(() => _flight.Act(HudAction.BoardCapture, 0));
-        Answered(() => _flight.Act(HudAction.BoardCancel, 0));
-        Answered(() => _flight.Act(HudAction.ClaimShip, 0));
-        Answered(() => _flight.Act(HudAction.HoseFuel, 0));
-        Answered(() => _flight.Act(HudAction.ScanShip, 0));
-        Answered(() => Frame([Key(GameAction.Tackle)]));
+        uint ship = Online.Target;
+        _flight.Act(HudAction.BoardCapture, 0);
+        AnsweredCommand<BoardStart>(b => (b.TargetShipId, b.Action) == (ship, BoardActionCode.Capture));
+        _flight.Act(HudAction.BoardCancel, 0);
+        AnsweredCommand<BoardCancel>(_ => true);
+        _flight.Act(HudAction.ClaimShip, 0);
+        AnsweredCommand<ClaimShip>(c => c.ShipId == ship);
+        _flight.Act(HudAction.HoseFuel, 0);
+        AnsweredCommand<FuelTransferOrder>(f => f.Ship == ship);
+        _flight.Act(HudAction.ScanShip, 0);
+        AnsweredCommand<ScanObject>(o => (o.Kind, o.ObjectId) == (ScanKindCode.Ship, ship));
+        Frame([Key(GameAction.Tackle)]);
+        AnsweredCommand<TackleCommand>(t => (t.Target, t.Stop) == (ship, false));
 
         _flight.Act(HudAction.Report, 0);
         Assert.Equal("report", Screens.OpenWindow());

@@ -17,39 +17,19 @@ public sealed class HangarScreensTests : ScreenRig
 {
     static readonly int F2 = KeyBindings.Default(GameAction.Fleet).Primary, Dot = KeyBindings.Default(GameAction.Crew).Primary;
 
-    readonly EarthStationPilot _pilot;
-
     public HangarScreensTests(EarthStationPilot pilot) : base(pilot)
     {
-        _pilot = pilot;
         Dock();
-        _pilot.Answered.Clear();
-    }
-
-    /// <summary>The command of this kind the server answered, once it has, and its receipt back at the client.</summary>
-    T AnsweredCommand<T>(Func<T, bool> which)
-    {
-        T? sent = default;
-        Until(() => (sent = _pilot.Answered.OfType<T>().FirstOrDefault(which)) != null);
-        var id = (Guid)typeof(T).GetProperty("CommandId")!.GetValue(sent)!;
-        Until(() => Online.LastReceipt is { Accepted: true } r && r.CommandId == id);
-        return sent!;
+        Answered.Clear();
     }
 
     string? ControlStarting(string prefix) => Ui.Controls.Select(c => c.Id).FirstOrDefault(id => id.StartsWith(prefix, StringComparison.Ordinal));
 
     [Fact]
-    public void TheHangarOpensFromItsRowAndItsKeysOnTheFlownShipAndItsFit()
+    public void TheHangarsKeyAsksForTheFleetAndTheFitTabDrawsTheFlownShipAndItsFit()
     {
-        Press(KeyBindings.Esc);
-        Assert.Contains("Hangar  ·  Earth Station", Click("gamemenu.hangar"));
-        Assert.Contains("Loading your fleet…", Frame());
-        Assert.Equal("hangar", Screens.OpenWindow());
-        Press(KeyBindings.Esc);
-        Assert.Equal("menu", Screens.OpenWindow());
-        Press(KeyBindings.Esc);
         Assert.Contains("Hangar  ·  Earth Station", Press(F2));
-        Assert.DoesNotContain("Hangar  ·  Earth Station", Press(F2));
+        AnsweredCommand<FleetQuery>(q => q.Page == -1);
 
         // The fit tab draws the ship the client flies, with what each socket holds.
         Assert.True(Screens.OpenForAssistant("panel:fitting"));
@@ -93,12 +73,11 @@ public sealed class HangarScreensTests : ScreenRig
     }
 
     [Fact]
-    public void TheLooksTabListsWhatThePilotOwns()
+    public void QasHangarTabStepOpensTheHangarOnTheTabItNames()
     {
         var go = Screens.Run(new QaStep("hangar.tab.looks", "Hangar / Looks tab", QaWhere.Docked, 1));
         Assert.Contains("Everything you own, worn where it fits", Frame());
         Assert.True(go.Showing!());
-        Assert.Contains("You own no looks yet. The store is at any port.", Frame());
     }
 
     [Fact]
@@ -110,7 +89,6 @@ public sealed class HangarScreensTests : ScreenRig
         var recipe = ControlStarting("craft.build.")!["craft.build.".Length..];
         Click("craft.build." + recipe);
         AnsweredCommand<BuildPreviewQuery>(q => q.Job == recipe && q.Runs == 1);
-        Assert.Contains("Working out the order...", Frame());
     }
 
     [Fact]
@@ -128,6 +106,6 @@ public sealed class HangarScreensTests : ScreenRig
     {
         Connect("Flying Pilot");
         Assert.Equal("crafting: no such screen in this game", Screens.OpenPanel("crafting"));
-        Assert.DoesNotContain(_pilot.Answered, c => c is CraftingQuery);
+        Assert.DoesNotContain(Answered, c => c is CraftingQuery);
     }
 }

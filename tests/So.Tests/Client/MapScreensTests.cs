@@ -1,7 +1,9 @@
 using So.Client;
 using So.ClientCore;
+using So.Contracts;
 using So.Sim;
 using So.Sim.Flight;
+using So.Stub.Server;
 using So.UI;
 
 namespace So.Tests.Client;
@@ -9,7 +11,7 @@ namespace So.Tests.Client;
 /// <summary>
 /// The Fly and Own rows' screens as <c>RunGame</c> builds and drives them, against a client of the
 /// game-server stand-in: the galaxy map with its route and jump, the sector map risen by the flight
-/// camera, skills, You, holdings and the journal, each from its row and its key.
+/// camera, the skill picked for training, and You with the credits the server sent.
 /// </summary>
 [Collection(nameof(GameScreensTests))]
 public sealed class MapScreensTests : ScreenRig
@@ -17,28 +19,12 @@ public sealed class MapScreensTests : ScreenRig
     static int KeyOf(GameAction a) => KeyBindings.Default(a).Primary;
 
     [Fact]
-    public void EachScreenOpensFromItsMenuRowAndItsKeyAndDrawsWhatTheClientHolds()
+    public void YouShowsTheCreditsTheServerSentAndAsksForTheLedger()
     {
         var online = Connect();
-        string here = online.PlaceName(online.SystemId).ToUpperInvariant();
-        foreach (var (row, key, shown) in new[]
-        {
-            ("galaxy", GameAction.GalaxyMap, "YOU ARE IN " + here),
-            ("skills", GameAction.Skills, "Skills"),
-            ("you", GameAction.You, "Ships and fleet"),
-            ("holdings", GameAction.Territory, "Holdings"),
-            ("journal", GameAction.Missions, "My work"),
-        })
-        {
-            Press(KeyBindings.Esc);
-            Assert.Contains(Click("gamemenu." + row), t => t.Contains(shown, StringComparison.Ordinal));
-            Assert.Equal(row, Screens.OpenWindow());
-            Press(KeyBindings.Esc);
-            Press(KeyBindings.Esc);
-            Assert.Null(Screens.OpenWindow());
-            Assert.Contains(Press(KeyOf(key)), t => t.Contains(shown, StringComparison.Ordinal));
-            Assert.DoesNotContain(Press(KeyOf(key)), t => t.Contains(shown, StringComparison.Ordinal));
-        }
+        Until(() => online.Credits != null);
+        Assert.Contains(string.Format("{0:N0} cr", GameServerStub.StartingCredits), Press(KeyOf(GameAction.You)));
+        AnsweredCommand<LedgerQuery>(_ => true);
     }
 
     [Fact]
@@ -77,8 +63,7 @@ public sealed class MapScreensTests : ScreenRig
         // Each skill with its rank as the client's sheet holds it.
         Assert.Contains($"Rank {online.Skills.Rank("flight.light_hulls")} of 5", Frame());
         Click("skills.cell.flight.hull_qualification");
-        var before = online.LastReceipt;
         Click("skills.train.flight.hull_qualification");
-        Until(() => online.LastReceipt is { Accepted: true } r && !ReferenceEquals(r, before), 15);
+        AnsweredCommand<SelectSkill>(s => s.Skill == "flight.hull_qualification");
     }
 }

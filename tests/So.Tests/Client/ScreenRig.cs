@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Numerics;
 using So.Client;
 using So.ClientCore;
-using So.Contracts;
 using So.Sim;
 using So.Sim.Flight;
 using So.Sim.World;
@@ -25,12 +24,9 @@ public sealed class EarthStationPilot : IDisposable
 {
     public GameServerStub Server { get; } = new(devToken: ScreenRig.DevToken);
     public GameClient Online { get; }
-    /// <summary>Every command the server answered with its receipt.</summary>
-    public ConcurrentQueue<object> Answered { get; } = new();
 
     public EarthStationPilot()
     {
-        Server.Answered += Answered.Enqueue;
         Online = new GameClient("127.0.0.1", Server.Port, ScreenRig.DevToken, pilotName: "Station Pilot");
         var clock = Stopwatch.StartNew();
         while (!Online.InSession && clock.Elapsed.TotalSeconds < 10)
@@ -72,6 +68,8 @@ public abstract class ScreenRig : IDisposable
     internal (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) Fonts { get; }
     internal Hud Hud { get; }
     internal GameScreens Screens { get; }
+    /// <summary>Every command the server answered with its receipt while this rig stood.</summary>
+    internal ConcurrentQueue<object> Answered { get; } = new();
     /// <summary>The flight camera's width, as the sector map's glide moves it.</summary>
     internal double ViewWidth = 2000;
 
@@ -89,6 +87,7 @@ public abstract class ScreenRig : IDisposable
         Screens = new GameScreens(Ui, Fonts, Menu, Hud, AccessibilitySettings.Load(AccessibilitySettings.DefaultPath));
         _ownServer = pilot is null;
         Server = pilot?.Server ?? new GameServerStub(devToken: DevToken, staff: staff);
+        Server.Answered += Answered.Enqueue;
         if (pilot != null)
             (Screens.Online, Screens.Server) = (pilot.Online, "127.0.0.1:" + Server.Port);
     }
@@ -97,6 +96,7 @@ public abstract class ScreenRig : IDisposable
     {
         foreach (var client in _clients)
             client.Dispose();
+        Server.Answered -= Answered.Enqueue;
         if (_ownServer)
             Server.Dispose();
         new AccessibilitySettings().Apply();
@@ -207,13 +207,14 @@ public abstract class ScreenRig : IDisposable
         Assert.True(done(), "timed out");
     }
 
-    /// <summary>Does something that sends a command; the receipt the server sends back for it, waited for.</summary>
-    internal CommandReceipt Receipt(Action send)
+    /// <summary>The command of this kind the server answered, once it has, and its receipt back at the client.</summary>
+    internal T AnsweredCommand<T>(Func<T, bool> which)
     {
-        var before = Online.LastReceipt;
-        send();
-        Until(() => !ReferenceEquals(Online.LastReceipt, before));
-        return Online.LastReceipt;
+        T? sent = default;
+        Until(() => (sent = Answered.OfType<T>().FirstOrDefault(which)) != null);
+        var id = (Guid)typeof(T).GetProperty("CommandId")!.GetValue(sent)!;
+        Until(() => Online.LastReceipt is { Accepted: true } r && r.CommandId == id);
+        return sent!;
     }
 
     /// <summary>Flies the ship to Earth Station until the dock is in reach; the texts drawn then.</summary>

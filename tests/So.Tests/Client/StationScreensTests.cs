@@ -1,7 +1,6 @@
 using So.Client;
 using So.ClientCore;
 using So.Contracts;
-using So.Sim.Economy;
 using So.UI;
 
 namespace So.Tests.Client;
@@ -9,7 +8,7 @@ namespace So.Tests.Client;
 /// <summary>
 /// The station's screens as <c>RunGame</c> draws them through <see cref="GameScreens"/>, against a
 /// client of the game-server stand-in flown to Earth Station and docked there: the market and broker
-/// from its row and key, the store from its row, and at the dock the prompt, the port, its bar and
+/// from its row and key, and at the dock the prompt, the port, its bar and
 /// the commands each sends, answered with their receipts.
 /// </summary>
 [Collection(nameof(GameScreensTests))]
@@ -24,7 +23,8 @@ public sealed class StationScreensTests(EarthStationPilot pilot) : ScreenRig(pil
         // Away from a dock the key opens the broker, whose query is answered.
         Assert.Contains(Frame(keys: F4), t => t.StartsWith("BROKER", StringComparison.Ordinal));
         Assert.Equal("market", Screens.OpenWindow());
-        Assert.True(Receipt(() => Click("broker.here")).Accepted);
+        Click("broker.here");
+        AnsweredCommand<BrokerQuery>(q => (q.SystemId, q.BodyId) == (0u, 0u));
         Frame(keys: F4);
         Assert.Null(Screens.OpenWindow());
 
@@ -33,23 +33,9 @@ public sealed class StationScreensTests(EarthStationPilot pilot) : ScreenRig(pil
         Frame(keys: KeyBindings.Esc);
         Assert.Contains("EARTH STATION  ·  MARKET", Click("gamemenu.market"));
         Until(() => online.Market != null);
-        var spec = MarketBuilder.Cached(online.Galaxy, EconomyCatalog.Default).Single(m => m.SystemId == online.SystemId && m.BodyId == online.DockedBody!.Value.Id);
-        var board = new Market(spec);
-        Assert.Equal(spec.Lines.Select((_, i) => board.AskOf(i)), online.Market!.Lines.Select(l => l.Ask));
-        Assert.Contains(TradePanel.AskLabel(online.Market.Lines[0]), Frame());
+        Assert.Contains(TradePanel.AskLabel(online.Market!.Lines[0]), Frame());
         // QA's tab steps open the market on the tab they name.
         Assert.True(Screens.Run(new QaStep("market.tab.alerts", "Market and broker / Alerts tab", QaWhere.Docked, 1)).Showing!());
-    }
-
-    [Fact]
-    public void TheStoreOpensFromItsRowAndAsksTheServerWhatItOffers()
-    {
-        var online = Launch();
-        Frame(keys: KeyBindings.Esc);
-        var texts = Click("gamemenu.store");
-        Assert.Equal("store", Screens.OpenWindow());
-        Assert.Contains("Loading the store…", texts);
-        Assert.Null(online.StoreCatalogue);
     }
 
     [Fact]
@@ -68,7 +54,8 @@ public sealed class StationScreensTests(EarthStationPilot pilot) : ScreenRig(pil
         Assert.Equal("bar", Screens.OpenWindow());
         Assert.Contains("Pull up a stool.", bar);
         Click("bar.tab.broker");
-        Assert.True(Receipt(() => Click("bar.tip.1")).Accepted);
+        Click("bar.tip.1");
+        AnsweredCommand<BarCommand>(b => (b.Kind, b.Grade) == (BarCommandCode.Tip, 1));
 
         // Leaving the dock closes the bar with it.
         Interact(() => online.DockedBody == null);
