@@ -78,17 +78,24 @@ internal sealed partial class GameScreens
         }
     }
 
+    /// <summary>The body the ship is inside but too fast to land on, when it is neither docked nor in reach of a dock.</summary>
+    internal static Body? TooFast(GameClient online, Body? docked, Body? dockable)
+    {
+        Body? tooFast = null;
+        if (docked is null && dockable is null)
+            foreach (var candidate in online.Bodies)
+                if (!candidate.NoDock && (online.Predicted.Position - candidate.Position).Length <= candidate.Radius)
+                    tooFast = candidate;
+        return tooFast;
+    }
+
     /// <summary>In flight the prompt to dock; at a dock the port with the tiles of what it has,
     /// each opening its screen, and above it the chores to settle.</summary>
     private void DrawPort(GameClient online, Body? docked)
     {
         var own = online.Predicted;
         Body? dockable = docked is null ? Piloting.DockableBody(own, online.Bodies, null, online.Hull.DockSpeed) : null;
-        Body? tooFast = null;
-        if (docked is null && dockable is null)
-            foreach (var candidate in online.Bodies)
-                if (!candidate.NoDock && (own.Position - candidate.Position).Length <= candidate.Radius)
-                    tooFast = candidate;
+        Body? tooFast = TooFast(online, docked, dockable);
         uint system = online.SystemId;
         var bar = docked is { } here ? online.BarHere(system, here.Id) : null;
         var shelter = online.ShelterHere;

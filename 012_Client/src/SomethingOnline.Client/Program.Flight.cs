@@ -75,19 +75,7 @@ public static partial class Program
             _online.Stars.Select(s => s.HeatRadius).DefaultIfEmpty(0).Max());
 
         /// <summary>The body the ship is inside but too fast to land on.</summary>
-        public Body? TooFast
-        {
-            get
-            {
-                if (_online.DockedBody.HasValue || _online.DockableBody.HasValue)
-                    return null;
-                Body? fast = null;
-                foreach (var b in _online.Bodies)
-                    if (!b.NoDock && (_online.Predicted.Position - b.Position).Length <= b.Radius)
-                        fast = b;
-                return fast;
-            }
-        }
+        public Body? TooFast => GameScreens.TooFast(_online, _online.DockedBody, _online.DockableBody);
 
         /// <summary>The ships about the HUD draws and the card reads, and the boarding card asked for the
         /// target among them.</summary>
@@ -319,7 +307,8 @@ public static partial class Program
             double dt = Math.Clamp(now - _last, 0, 0.25);
             _last = now;
             Vec2 ship = _online.Predicted.Position;
-            _pointer = Ground(camera, ui.Mouse);
+            _pointer = CameraRig.GroundPointAt(new Vec2(camera.Focus.X, -camera.Focus.Z), camera.ViewWidth, camera.Width, camera.Height,
+                ui.Mouse, camera.Pitch * 180 / Math.PI, Rig.OrbitYaw);
             Pump(now, dt);
 
             // The pointer: the light follows it, the orbit key drags the view round, the wheel zooms, a free look pans.
@@ -401,14 +390,6 @@ public static partial class Program
         /// <summary>The route's end for the camera's Jump button, while a route is plotted.</summary>
         private DestinationLine? Destination() => _online.Route.Count == 0 ? null
             : new DestinationLine(_online.SystemName(_online.Route[^1]), _online.Route.Count, _online.JumpCharging, _online.DockedBody is null);
-
-        /// <summary>Where a pixel falls on the flight plane.</summary>
-        private static Vec2 Ground(in SpaceCamera camera, Vector2 px)
-        {
-            var (origin, dir) = camera.PixelRay(px);
-            float t = -origin.Y / dir.Y;
-            return new Vec2(camera.Focus.X + origin.X + dir.X * t, -(camera.Focus.Z + origin.Z + dir.Z * t));
-        }
 
         // ===== The object menu =====
 
