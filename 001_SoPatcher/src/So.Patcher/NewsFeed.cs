@@ -16,8 +16,13 @@ public static class NewsFeed
     /// skipped. Every text field is cleaned and capped, and links or images outside
     /// <see cref="LinkPolicy"/> are dropped while the entry stays. A feed that is too large or not
     /// valid JSON yields an empty list.</summary>
-    public static IReadOnlyList<NewsItem> Parse(byte[] json)
+    public static IReadOnlyList<NewsItem> Parse(byte[] json) => Parse(json, out _);
+
+    /// <summary>The news as <see cref="Parse(byte[])"/> reads it, and the credits the feed carries: its
+    /// <c>credits</c> array, string entries only; null when it has none.</summary>
+    public static IReadOnlyList<NewsItem> Parse(byte[] json, out CreditsDoc? credits)
     {
+        credits = null;
         if (json.Length > 262_144)
             return [];
 
@@ -25,6 +30,8 @@ public static class NewsFeed
         try
         {
             using var doc = JsonDocument.Parse(json);
+            if (doc.RootElement.TryGetProperty("credits", out var lines) && lines.ValueKind == JsonValueKind.Array)
+                credits = new CreditsDoc([.. lines.EnumerateArray().Where(l => l.ValueKind == JsonValueKind.String).Select(l => l.GetString()!)]);
             if (!doc.RootElement.TryGetProperty("items", out var arr) || arr.ValueKind != JsonValueKind.Array)
                 return [];
 
@@ -60,13 +67,18 @@ public static class NewsFeed
 
     /// <summary>Reads the feed from a local path, or over HTTP(S) with the body capped at 256 KiB.</summary>
     public static async Task<IReadOnlyList<NewsItem>> FetchAsync(
+        HttpClient http, string url, CancellationToken ct) => (await FetchWithCreditsAsync(http, url, ct)).News;
+
+    /// <summary>The news and the credits the feed carries, from one read of it as <see cref="FetchAsync"/> reads it.</summary>
+    public static async Task<(IReadOnlyList<NewsItem> News, CreditsDoc? Credits)> FetchWithCreditsAsync(
         HttpClient http, string url, CancellationToken ct)
     {
+        CreditsDoc? credits;
         if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase))
-            return Parse(await File.ReadAllBytesAsync(url, ct));
+            return (Parse(await File.ReadAllBytesAsync(url, ct), out credits), credits);
 
         var response = await FeedHttp.GetAsync(http, url, ct, null, null, 262_144);
-        return Parse(response.Body ?? []);
+        return (Parse(response.Body ?? [], out credits), credits);
     }
 
     private static string Str(JsonElement el, string name) =>

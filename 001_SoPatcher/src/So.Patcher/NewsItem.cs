@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace So.Patcher;
 
 /// <summary>One launcher news entry, cleaned to plain text. The links are null unless
@@ -18,35 +16,5 @@ public static class CreditsFeed
     {
         var lines = doc.Lines.Select(l => NewsFeed.Clean(l ?? "", 120, multiline: false)).ToList();
         return lines.All(l => l.Length == 0) ? [] : lines;
-    }
-
-    /// <summary>The credits the launcher's news feed carries: its <c>credits</c> array, string
-    /// entries only. Null when the feed has none, is too large or is not valid JSON.</summary>
-    public static CreditsDoc? Parse(byte[] json)
-    {
-        if (json.Length > 262_144)
-            return null;
-        try
-        {
-            using var doc = JsonDocument.Parse(json);
-            return doc.RootElement.ValueKind == JsonValueKind.Object
-                && doc.RootElement.TryGetProperty("credits", out var arr) && arr.ValueKind == JsonValueKind.Array
-                ? new CreditsDoc([.. arr.EnumerateArray().Where(l => l.ValueKind == JsonValueKind.String).Select(l => l.GetString()!)])
-                : null;
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>Reads the feed's credits from a local path, or over HTTP(S) with the body capped at 256 KiB.</summary>
-    public static async Task<CreditsDoc?> FetchAsync(HttpClient http, string url, CancellationToken ct)
-    {
-        if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase))
-            return Parse(await File.ReadAllBytesAsync(url, ct));
-
-        var response = await FeedHttp.GetAsync(http, url, ct, null, null, 262_144);
-        return Parse(response.Body ?? []);
     }
 }

@@ -174,10 +174,13 @@ public static partial class Program
         if (RunGalleries(args, window, renderer, uiRenderer, fonts, uiScale, art, baseDir, shaderDir, repoRoot) is int galleryResult)
             return galleryResult;
 
-        if (!StartArgs.SkipsLauncher(args) && !Launcher(renderer, uiRenderer, uiScale, args))
+        // news.json is read once, when the launcher or the front end first asks: the news and the credits both come from that read.
+        using var feedHttp = new HttpClient();
+        var feed = new Lazy<Task<(IReadOnlyList<NewsItem> News, CreditsDoc? Credits)>>(() => NewsFeed.FetchWithCreditsAsync(feedHttp, NewsUrl(ContentStore), CancellationToken.None));
+        if (!StartArgs.SkipsLauncher(args) && !Launcher(renderer, uiRenderer, uiScale, args, feed))
             return 0;
 
-        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, settings, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot);
+        return RunGame(args, window, renderer, uiRenderer, fonts, uiScale, settings, watch, art, bot, agentWanted, qaWanted, pirate, baseDir, repoRoot, feed);
     }
 
     /// <summary>The saved settings the start puts in force: the accessibility choices (keys, palette,
@@ -359,7 +362,7 @@ public static partial class Program
 
     /// <summary>The launcher in the game's window: the game build and the content are checked,
     /// Update applies what was found, Play goes on into the game. False when the player quits.</summary>
-    private static unsafe bool Launcher(Renderer renderer, UiRenderer uiRenderer, float uiScale, string[] args)
+    private static unsafe bool Launcher(Renderer renderer, UiRenderer uiRenderer, float uiScale, string[] args, Lazy<Task<(IReadOnlyList<NewsItem> News, CreditsDoc? Credits)>> feed)
     {
         var fonts = LauncherScreen.CreateFonts(uiRenderer, uiScale);
         using var logo = LauncherScreen.Logo(uiRenderer, uiScale, 40f);
@@ -371,7 +374,7 @@ public static partial class Program
         Task? signIn = null;
         using var http = new HttpClient();
         string newsUrl = NewsUrl(ContentStore);
-        var feeds = LauncherFeeds(http, newsUrl, account);
+        var feeds = LauncherFeeds(http, newsUrl, feed.Value, account);
         Task<PatchResult>? update = null;
         string status = Loc.T("Checking for updates"), gameVersion = Updater.GameVersion(Updater.BuiltInFeed);
         bool autoUpdated = false;
@@ -407,7 +410,7 @@ public static partial class Program
                 if (!signIn.IsCompletedSuccessfully)
                     Console.Error.WriteLine("Sign-in did not finish: " + signIn.Exception?.GetBaseException().Message);
                 signIn = null;
-                feeds = LauncherFeeds(http, newsUrl, account);
+                feeds = LauncherFeeds(http, newsUrl, feed.Value, account);
             }
             bool updateWaiting = game is { UpdateAvailable: true } || content is { Outcome: ScanOutcome.UpdateAvailable };
             if (settings.AutoUpdate && updateWaiting && !busy && !autoUpdated && game != null && content != null)
@@ -450,7 +453,7 @@ public static partial class Program
                     break;
                 case LauncherAction.SignOut:
                     AccountPressed(action, account, OpenBrowser);
-                    feeds = LauncherFeeds(http, newsUrl, account);
+                    feeds = LauncherFeeds(http, newsUrl, feed.Value, account);
                     break;
             }
         }
@@ -487,25 +490,25 @@ public static partial class Program
             ? new Uri(new Uri(store.TrimEnd('/')), "news.json").AbsoluteUri
             : Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(store))) ?? store, "news.json");
 
-    /// <summary>The launcher's lists: the news from <paramref name="newsUrl"/>, and the store's featured
+    /// <summary>The launcher's lists: the news <paramref name="feed"/> read from <paramref name="newsUrl"/>, and the store's featured
     /// items from the feed beside it, asked for with the signed-in account.</summary>
     internal static async Task<(IReadOnlyList<NewsItem> News, IReadOnlyList<FeaturedItem> Featured)> LauncherFeeds(
-        HttpClient http, string newsUrl, PlatformAccount account)
+        HttpClient http, string newsUrl, Task<(IReadOnlyList<NewsItem> News, CreditsDoc? Credits)> feed, PlatformAccount account)
     {
-        var news = await NewsFeed.FetchAsync(http, newsUrl, CancellationToken.None);
+        var news = (await feed).News;
         var featured = FeaturedFeed.UrlBeside(newsUrl) is { } url ? await LauncherTasks.Featured(http, account, url) : [];
         return (news, featured);
     }
 
     /// <summary>The front end's words with the credits the launcher's feed carries, when it carries any.</summary>
-    internal static async Task<FrontEndText> FrontEndCredits(HttpClient http, string newsUrl, FrontEndText text) =>
-        text.WithFeed(await CreditsFeed.FetchAsync(http, newsUrl, CancellationToken.None));
+    internal static async Task<FrontEndText> FrontEndCredits(Task<(IReadOnlyList<NewsItem> News, CreditsDoc? Credits)> feed, FrontEndText text) =>
+        text.WithFeed((await feed).Credits);
 
     /// <summary>The game: the front end unless skipped, the sign-in, the connection, and the frame
     /// loop (input, the bot, the simulation step, the scene, the HUD, the panels, present, the cap).</summary>
     private static unsafe int RunGame(string[] args, SDL_Window* window, Renderer renderer, UiRenderer uiRenderer,
         (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts, float uiScale, AccessibilitySettings access, WatchSettings watch, Art art,
-        bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string? repoRoot)
+        bool botWanted, bool agentWanted, bool qaWanted, bool pirate, string baseDir, string? repoRoot, Lazy<Task<(IReadOnlyList<NewsItem> News, CreditsDoc? Credits)>> feed)
     {
         var clock = Stopwatch.StartNew();
         var ui = new UiContext();
@@ -544,8 +547,7 @@ public static partial class Program
             !prefs.Seen);
         var reachable = new Dictionary<string, Task<bool>>();
         var text = FrontEndText.Load(FrontEndText.PathFor(baseDir));
-        using var feedHttp = new HttpClient();
-        var credited = flow.Wanted ? FrontEndCredits(feedHttp, NewsUrl(ContentStore), text) : Task.FromResult(text);
+        var credited = flow.Wanted ? FrontEndCredits(feed.Value, text) : Task.FromResult(text);
 
         bool Frame(Func<bool> draw)
         {

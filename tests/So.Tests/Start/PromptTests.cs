@@ -126,21 +126,24 @@ public sealed class PromptTests : IDisposable
         string news = Program.NewsUrl(store + Path.DirectorySeparatorChar);
         Assert.Equal(Path.Combine(_root, "news.json"), news);
         Assert.Equal("https://cdn.portal.example/news.json", Program.NewsUrl("https://cdn.portal.example/content/"));
-        var feeds = Program.LauncherFeeds(http, news, Account(new Uri("http://127.0.0.1:9/connect/")));
+        // One read of the file gives the launcher its news and the front end its credits.
+        var read = NewsFeed.FetchWithCreditsAsync(http, news, CancellationToken.None);
+        var feeds = Program.LauncherFeeds(http, news, read, Account(new Uri("http://127.0.0.1:9/connect/")));
         await feeds;
 
         var texts = Press(Shows(Account(new Uri("http://127.0.0.1:9/connect/")), feeds: feeds), null).Texts;
         Assert.Contains(texts, t => t.Text == "Patch 2 is out");
         Assert.Contains(texts, t => t.Text == "Drills no longer stall.");
         Assert.DoesNotContain(texts, t => t.Text == "Store");
-        Assert.Equal(["# Something Online", "Made by the crew"], (await Program.FrontEndCredits(http, news, FrontEndText.Default)).Credits);
+        Assert.Equal(["# Something Online", "Made by the crew"], (await Program.FrontEndCredits(read, FrontEndText.Default)).Credits);
 
         // No news file: the launcher says why instead of showing an empty page, and the credits stay.
         File.Delete(news);
-        feeds = Program.LauncherFeeds(http, news, Account(new Uri("http://127.0.0.1:9/connect/")));
+        read = NewsFeed.FetchWithCreditsAsync(http, news, CancellationToken.None);
+        feeds = Program.LauncherFeeds(http, news, read, Account(new Uri("http://127.0.0.1:9/connect/")));
         await Assert.ThrowsAsync<FileNotFoundException>(() => feeds);
         Assert.Contains(news, Shows(Account(new Uri("http://127.0.0.1:9/connect/")), feeds: feeds).NewsState);
-        await Assert.ThrowsAsync<FileNotFoundException>(() => Program.FrontEndCredits(http, news, FrontEndText.Default));
+        await Assert.ThrowsAsync<FileNotFoundException>(() => Program.FrontEndCredits(read, FrontEndText.Default));
     }
 
     [Fact]
@@ -158,15 +161,17 @@ public sealed class PromptTests : IDisposable
         var account = Account(sso.Base);
 
         // Signed out: the news only, and the store is not asked.
-        var feeds = await Program.LauncherFeeds(http, server.Url + "news.json", account);
+        var read = NewsFeed.FetchWithCreditsAsync(http, server.Url + "news.json", CancellationToken.None);
+        var feeds = await Program.LauncherFeeds(http, server.Url + "news.json", read, account);
         Assert.Equal(("Paint for sale", 0), (feeds.News[0].Title, feeds.Featured.Count));
         Assert.DoesNotContain(server.Requests, r => r.StartsWith("GET /store/"));
 
         await account.SignInAsync(url => _ = SsoStub.FollowAsync(url, _deadline.Token), _deadline.Token);
-        var signedIn = Program.LauncherFeeds(http, server.Url + "news.json", account);
+        var signedIn = Program.LauncherFeeds(http, server.Url + "news.json", read, account);
         await signedIn;
 
         Assert.Contains(server.Requests, r => r == "GET /store/v1/featured range= auth=Bearer " + account.AccessTokenAsync().Result);
+        Assert.Single(server.Requests, r => r.StartsWith("GET /news.json", StringComparison.Ordinal));
         var texts = Press(Shows(account, feeds: signedIn), null, tab: 2).Texts;
         Assert.Contains(texts, t => t.Text == "Store");
         Assert.Contains(texts, t => t.Text == "Red Paint");
