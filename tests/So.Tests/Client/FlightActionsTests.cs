@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Numerics;
 using So.Client;
 using So.Client.Gfx;
@@ -10,7 +9,6 @@ using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.UI;
-using static SDL.SDL3;
 using Program = So.Client.Program;
 
 namespace So.Tests.Client;
@@ -24,9 +22,6 @@ namespace So.Tests.Client;
 public sealed class FlightActionsTests : ScreenRig
 {
     static int Key(GameAction action) => KeyBindings.Default(action).Primary;
-
-    // CI has no sound card: SDL's dummy driver gives the playback device.
-    static FlightActionsTests() => SDL_SetHint(SDL_HINT_AUDIO_DRIVER, "dummy");
 
     readonly AutoMine _autoMine = new();
     readonly FlightAssistPilot _assist = new();
@@ -124,17 +119,21 @@ public sealed class FlightActionsTests : ScreenRig
     /// <summary>The flight frame pumps the clicks and waits.</summary>
     internal override List<string> Pump(Vector2? mouse = null, bool down = false) => Frame(mouse: mouse, down: down);
 
-    /// <summary>Does something that sends a command, and waits for the server's accepted receipt.</summary>
-    void Answered(Action send) => Assert.True(Receipt(send).Accepted);
-
     [Fact]
     public void FlightKeysAndTheHudsOrdersLeaveAsTheCommandsAndModesTheyName()
     {
         Fly();
         // The craft, the escorts and the salvage go to the server; the cloak from its HUD button.
-        foreach (var key in new[] { GameAction.LaunchCraft, GameAction.RecallCraft, GameAction.EscortFollow, GameAction.Collect })
-            Answered(() => Frame([Key(key)]));
-        Answered(() => Click("hud.cloak"));
+        Frame([Key(GameAction.LaunchCraft)]);
+        AnsweredCommand<BayCommand>(b => b.Command == BayCommandCode.Launch);
+        Frame([Key(GameAction.RecallCraft)]);
+        AnsweredCommand<BayCommand>(b => b.Command == BayCommandCode.Recall);
+        Frame([Key(GameAction.EscortFollow)]);
+        AnsweredCommand<EscortCommand>(e => e.Command == EscortCommandCode.Follow);
+        Frame([Key(GameAction.Collect)]);
+        AnsweredCommand<CollectWreck>(c => (c.PieceId, c.Stop) == (0u, false));
+        Click("hud.cloak");
+        AnsweredCommand<CloakCommand>(c => c.On);
 
         // A mode the pilot has not learned refuses; learned, the same key flies it and pressed again stops it.
         Frame([Key(GameAction.RecoveryCircle)]);
@@ -177,12 +176,19 @@ public sealed class FlightActionsTests : ScreenRig
         Frame();
         Assert.Contains("Disengage", Frame());
 
-        Answered(() => _flight.Act(HudAction.BoardCapture, 0));
-        Answered(() => _flight.Act(HudAction.BoardCancel, 0));
-        Answered(() => _flight.Act(HudAction.ClaimShip, 0));
-        Answered(() => _flight.Act(HudAction.HoseFuel, 0));
-        Answered(() => _flight.Act(HudAction.ScanShip, 0));
-        Answered(() => Frame([Key(GameAction.Tackle)]));
+        uint ship = Online.Target;
+        _flight.Act(HudAction.BoardCapture, 0);
+        AnsweredCommand<BoardStart>(b => (b.TargetShipId, b.Action) == (ship, BoardActionCode.Capture));
+        _flight.Act(HudAction.BoardCancel, 0);
+        AnsweredCommand<BoardCancel>(_ => true);
+        _flight.Act(HudAction.ClaimShip, 0);
+        AnsweredCommand<ClaimShip>(c => c.ShipId == ship);
+        _flight.Act(HudAction.HoseFuel, 0);
+        AnsweredCommand<FuelTransferOrder>(f => f.Ship == ship);
+        _flight.Act(HudAction.ScanShip, 0);
+        AnsweredCommand<ScanObject>(o => (o.Kind, o.ObjectId) == (ScanKindCode.Ship, ship));
+        Frame([Key(GameAction.Tackle)]);
+        AnsweredCommand<TackleCommand>(t => (t.Target, t.Stop) == (ship, false));
 
         _flight.Act(HudAction.Report, 0);
         Assert.Equal("report", Screens.OpenWindow());
@@ -286,8 +292,6 @@ public sealed class FlightActionsTests : ScreenRig
     [Fact]
     public void TheCoachingHintPointsTheWayToTheJobAndGotItSendsItWithTheTutorialProgress()
     {
-        var sent = new ConcurrentQueue<object>();
-        Server.Answered += sent.Enqueue;
         Fly();
         Told();
         Until(() => Online.Tutorial != null);
@@ -297,7 +301,7 @@ public sealed class FlightActionsTests : ScreenRig
 
         Click("guide.dismiss");
         Assert.DoesNotContain(Line, string.Join(" ", FlightHud(scene).Texts));
-        Until(() => sent.Any(c => c is TutorialUpdate u && u.Completed.Contains(Guidance.Waypoint)));
+        Until(() => Answered.Any(c => c is TutorialUpdate u && u.Completed.Contains(Guidance.Waypoint)));
     }
 
     [Fact]
