@@ -187,11 +187,11 @@ public sealed class SessionTests : IDisposable
         using var sso = new SsoStub();
         var account = await SignedIn(sso);
 
-        string[] next = Program.SwitchAccount(account, ["--no-launcher", "--mute", "--join", "127.0.0.1:7777"]);
+        string[] next = Program.SwitchAccount(account, ["--no-launcher", "--mute", "--join", "127.0.0.1:7777", "--catalog-key", "a2V5"]);
 
         Assert.False(account.SignedIn);
         Assert.False(File.Exists(Path.Combine(_root, "arcade_tokens.bin")));
-        Assert.Equal(["--mute", StartArgs.SignInOption], next);
+        Assert.Equal(["--mute", "--join", "127.0.0.1:7777", "--catalog-key", "a2V5", StartArgs.SignInOption], next);
         Assert.False(StartArgs.SkipsLauncher(next));
     }
 

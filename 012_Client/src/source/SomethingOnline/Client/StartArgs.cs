@@ -61,13 +61,13 @@ public static class StartArgs
     {
         "--content-dir", "--no-update", "--mute", "--bot", "--bot-mode", "--window",
         "--low", "--high", "--fps", "--profile", "--no-focus", "--gpu",
-        "--render-scale", "--agent-timeout", "--persona",
+        "--render-scale", "--agent-timeout", "--persona", "--join", "--catalog-key",
     };
 
     /// The options whose next argument must survive a relaunch with them; anything else is a lone switch.
     private static readonly IReadOnlySet<string> WithValue = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         "--content-dir", "--window", "--fps", "--profile", "--bot-mode", "--gpu",
-        "--render-scale", "--agent-timeout", "--persona",
+        "--render-scale", "--agent-timeout", "--persona", "--join", "--catalog-key",
     };
 }
