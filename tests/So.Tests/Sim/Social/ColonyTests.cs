@@ -43,6 +43,9 @@ public class ColonyTests
         Assert.Equal(TerraformStage.None, bare.Stage);
         Assert.Equal(Colony.Refusal.NotHabitable, Colony.Settle(bare, 100, rules).refusal);
         Assert.Equal(Colony.Refusal.MissingInputs, Colony.StartTerraform(bare, rules).refusal);
+        // The Atmosphere stage's water ice is drawn less the share the world gives locally.
+        double Ice(ColonyRules r) => Colony.StageInputs(bare, r.StageOf(TerraformStage.Atmosphere), r).Single(i => i.item == ColonyRules.WaterIce).qty;
+        Assert.Equal(Ice(rules with { LocalIceShare = 0 }) * (1 - rules.LocalIceShare), Ice(rules), 9);
 
         var stocked = bare;
         foreach (var stage in new[] { TerraformStage.Seed, TerraformStage.Atmosphere, TerraformStage.Biosphere })

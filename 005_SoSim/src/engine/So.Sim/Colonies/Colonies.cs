@@ -116,20 +116,20 @@ public sealed record ColonyRules
 	/// <summary>Design's three terraforming stages, indexed by the stage's ordinal (<see cref="StageOf(TerraformStage)"/> reads the matching row).</summary>
 	public IReadOnlyList<StageSpec> Stages { get; init; } = new[]
 	{
-		new StageSpec(TerraformStage.None, "Seed", 12, 0, 0.1,
+		new StageSpec(TerraformStage.Seed, "Seed", 12, 0, 0.1,
 			new (string, double)[] { (ControlMast, 1) },
 			new (string, double)[]
 			{
 				(Nanobots, 40), (WaterIce, 2000), (NitrogenIce, 1000), (PowerCells, 150),
 			}),
-		new StageSpec(TerraformStage.Seed, "Atmosphere and water", 21, 0.1, 0.4,
+		new StageSpec(TerraformStage.Atmosphere, "Atmosphere and water", 21, 0.1, 0.4,
 			Array.Empty<(string, double)>(),
 			new (string, double)[]
 			{
 				(Nanobots, 20), (WaterIce, 18000), (NitrogenIce, 7000),
 				(GreenhouseCanisters, 1000), (PowerCells, 300),
 			}),
-		new StageSpec(TerraformStage.Atmosphere, "Biosphere", 28, 0.4, 1.0,
+		new StageSpec(TerraformStage.Biosphere, "Biosphere", 28, 0.4, 1.0,
 			Array.Empty<(string, double)>(),
 			new (string, double)[]
 			{
