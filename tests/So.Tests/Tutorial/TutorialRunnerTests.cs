@@ -46,6 +46,20 @@ public class TutorialRunnerTests
     }
 
     [Fact]
+    public void RewindingAStepKeepsWhatTheFleetsShipsMayCarry()
+    {
+        var runner = new TutorialRunner(Lesson.LoadAll(Lessons).Single(l => l.Id == "port"));
+        var closing = Array.FindIndex(runner.Lesson.Steps, s => s.Id == "fleet_close");
+        while (runner.StepIndex < closing && runner.Ticks < 180 * 30) runner.Tick(Autopilot.Decide(runner));
+        var holds = runner.FleetView()!.Ships.Select(s => s.UsableCargo).ToArray();
+        Assert.Contains(holds, h => h > 0);   // the escort's hold, set by its order
+
+        runner.RewindToStep(closing);
+
+        Assert.Equal(holds, runner.FleetView()!.Ships.Select(s => s.UsableCargo));
+    }
+
+    [Fact]
     public void AStepWhoseConditionDoesNotHoldKeepsTheRunnerOnIt()
     {
         var runner = new TutorialRunner(Lesson.LoadAll(Lessons)[0]);

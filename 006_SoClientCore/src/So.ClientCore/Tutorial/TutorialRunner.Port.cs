@@ -409,12 +409,12 @@ public sealed partial class TutorialRunner
     private sealed record Ledger(StarSystem? Here, ShipState At, OreHold Ore, PilotState Pilot, Fit Fit, long Credits,
         Dictionary<string, double> Hold, Dictionary<uint, Dictionary<string, double>> Storage,
         HashSet<string> Known, CraftJob? Job, JumpStatus? Jump, Plan? Assistant, Counts Counts,
-        (uint FleetId, string Name, FleetOrder Order)[] Fleet, Holding? Holding, bool Attacking, ColonyState? Colony);
+        (uint FleetId, string Name, FleetOrder Order, double UsableCargo, int RangeJumps)[] Fleet, Holding? Holding, bool Attacking, ColonyState? Colony);
 
     private Ledger Keep() => new(_here, World.Get(Player), World.GetOre(Player), World.GetPilot(Player), World.GetFit(Player), Credits,
         new(_hold, StringComparer.Ordinal), _storage.ToDictionary(kv => kv.Key, kv => new Dictionary<string, double>(kv.Value, StringComparer.Ordinal)),
         new(_known, StringComparer.Ordinal), _job, Jump, LastAssistant, _counts,
-        [.. _fleet.Select(w => (w.FleetId, w.Name, w.Order))], _holding, _attacking, Colony?.Clone());
+        [.. _fleet.Select(w => (w.FleetId, w.Name, w.Order, w.UsableCargo, w.RangeJumps))], _holding, _attacking, Colony?.Clone());
 
     /// <summary>The lesson's own start: its wallet, what it stores where, its fleet and its colony.</summary>
     private void Open()

@@ -514,8 +514,9 @@ public sealed partial class TutorialRunner
         Jump = from.Jump;
         FleetReceipt = null;
         _fleet.Clear();
-        foreach (var (id, name, order) in from.Fleet)
-            _fleet.Add(new Worker { Owner = Account, FleetId = id, Name = name, Fit = StarterFit, Order = order });
+        foreach (var (id, name, order, usable, range) in from.Fleet)
+            _fleet.Add(new Worker { Owner = Account, FleetId = id, Name = name, Fit = StarterFit, Order = order,
+                UsableCargo = usable, RangeJumps = range });
         _boarding = new BoardingTable();
         LastBoarding = null;
         _attacking = from.Attacking;
