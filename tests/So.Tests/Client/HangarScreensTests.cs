@@ -127,7 +127,7 @@ public sealed class HangarScreensTests : ScreenRig
     public void InFlightTheWorkshopDoesNotOpen()
     {
         Connect("Flying Pilot");
-        Assert.Equal("crafting: no such screen in this game", Screens.OpenPanel("crafting"));
+        Assert.Equal("crafting: needs a dock that has it", Screens.OpenPanel("crafting"));
         Assert.DoesNotContain(_pilot.Answered, c => c is CraftingQuery);
     }
 }
