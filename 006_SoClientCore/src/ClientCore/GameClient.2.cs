@@ -82,7 +82,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     public void SetPowerBias(PowerBias bias)
     {
         PowerBias = bias;
-        Send(new PowerBiasCommand { Bias = (PowerBiasCode)bias });
+        Command(id => new PowerBiasCommand { CommandId = id, Bias = (PowerBiasCode)bias });
     }
 
     /// <summary>The presets in cycle order (§3.8.4), wrapping.</summary>

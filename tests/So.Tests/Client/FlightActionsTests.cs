@@ -1,8 +1,10 @@
+using System.Collections.Concurrent;
 using System.Numerics;
 using So.Client;
 using So.Client.Gfx;
 using So.ClientCore;
 using So.ClientCore.Bot;
+using So.Contracts;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.UI;
@@ -29,6 +31,8 @@ public sealed class FlightActionsTests : ScreenRig
     Program.Flight _flight = null!;
     AudioDirector? _audio;
     ShipInput _input;
+    /// <summary>Every command the server answered with its receipt.</summary>
+    readonly ConcurrentQueue<object> _answered = new();
 
     public override void Dispose()
     {
@@ -40,6 +44,7 @@ public sealed class FlightActionsTests : ScreenRig
     void Fly(BotDriver? bot = null, AudioDirector? audio = null)
     {
         _audio = audio;
+        Server.Answered += _answered.Enqueue;
         Screens.Online = Join("Test Pilot");
         Screens.Bot = bot;
         _flight = new Program.Flight(Ui, Online, Screens, Hud, audio, _autoMine, _assist, bot);
@@ -108,8 +113,13 @@ public sealed class FlightActionsTests : ScreenRig
         Frame([Key(GameAction.RecoveryCircle)]);
         Assert.Equal(AssistStop.Cancelled, _assist.LastStop);
 
+        // The power bias leaves as its command, which the server answers.
         Frame([Key(GameAction.PowerBias)]);
         Assert.Equal(PowerBias.Weapons, Online.PowerBias);
+        PowerBiasCommand? bias = null;
+        Until(() => (bias = _answered.OfType<PowerBiasCommand>().FirstOrDefault()) != null);
+        Assert.Equal(PowerBiasCode.Weapons, bias!.Bias);
+        Until(() => Online.LastReceipt is { Accepted: true } r && r.CommandId == bias.CommandId);
         Frame([Key(GameAction.BiasEngines)]);
         Assert.Equal(PowerBias.Engines, Online.PowerBias);
         Frame([Key(GameAction.RadarZoomIn)]);
