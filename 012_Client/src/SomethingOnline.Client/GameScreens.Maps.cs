@@ -16,7 +16,7 @@ internal sealed partial class GameScreens
     private readonly GalaxyMap _galaxy = new() { Prefs = MapPrefs.Load(MapPrefs.DefaultPath) };
     private readonly SectorMap _sector = new();
     private uint? _sectorFor;
-    private int _mapDock;
+    private long? _interactAt;
     private readonly SkillsPanel _skills = new() { SettingsPath = UserFolder.SettingsPath, Goal = SkillsPanel.LoadGoal(UserFolder.SettingsPath) };
     private readonly YouPanel _you = new();
     private readonly TerritoryPanel _holdings = new();
@@ -28,15 +28,17 @@ internal sealed partial class GameScreens
     /// view width widened toward the overview while the map rises and narrowed back as it falls.</summary>
     public Vec2 MapCamera(Vec2 ship, ref double viewWidth, double dt)
     {
-        if (_mapDock > 0)
-            _mapDock--;
         if (Online is { } online && _sectorFor != online.SystemId)
             SectorFor(online);
         return _sector.Camera(ship, ref viewWidth, dt);
     }
 
-    /// <summary>Whether the sector map's Dock asked for the dock key to be held, as the flight input reads it.</summary>
-    public bool MapDocking => _mapDock > 0;
+    /// <summary>Holds the interact key, as a press of the key itself would, until the client's next sim tick
+    /// has taken it: the sector map's Dock, the port's Launch and the flight's Land and Dock ask for it.</summary>
+    public void HoldInteract() => _interactAt = Online?.Tick;
+
+    /// <summary>Whether the interact key is held this frame, as the flight input reads it.</summary>
+    public bool Interacting => _interactAt is { } at && at == Online?.Tick;
 
     /// <summary>Opens the quest window on a held job, over the journal.</summary>
     public void OpenQuest(string jobId)
@@ -177,7 +179,7 @@ internal sealed partial class GameScreens
         switch (_sector.Draw(_ui, _fonts.Bold, _fonts.Text, _fonts.Small, in frame))
         {
             case SectorMapRequest.Dock:
-                _mapDock = 3;
+                HoldInteract();
                 break;
             case SectorMapRequest.Galaxy:
                 OpenMaps(GameMenuAction.GalaxyMap, online);

@@ -20,11 +20,6 @@ internal sealed partial class GameScreens
     private readonly ShelterPanel _shelter = new();
     private readonly DockingPrompt _dockPrompt = new() { Prefs = StationPrefs.Load(StationPrefs.DefaultPath) };
     private (uint System, uint Body)? _portAt;
-    private int _launchFrames;
-
-    /// <summary>Whether the port's Launch button asks for the interact key this frame: held for
-    /// three frames, as a press of the key itself would be.</summary>
-    public bool Launching => _launchFrames > 0;
 
     /// <summary>The market on the tab it leads with: buy and sell at a dock, the broker away from one.</summary>
     private void ShowMarket(GameClient online) =>
@@ -37,8 +32,6 @@ internal sealed partial class GameScreens
         var (title, body, small, _) = _fonts;
         var docked = online.Flying ? online.DockedBody : null;
         Arrive(online, docked);
-        if (_launchFrames > 0)
-            _launchFrames--;
         if (online.Flying && !_host.AnyOpen)
             DrawPort(online, docked);
 
@@ -100,7 +93,7 @@ internal sealed partial class GameScreens
                 craftingTile: online.CraftingHere, shelter: shelter != null,
                 bar: bar is { Kind: not BarKindCode.None } b ? ClientText.T(PortBars.Skin((BarKind)b.Kind).Name) : null,
                 barBuild: bar?.CanBuild == true))
-            _launchFrames = 3;
+            HoldInteract();
         switch (tile)
         {
             case "Trade": Open(GameMenuAction.Market); break;

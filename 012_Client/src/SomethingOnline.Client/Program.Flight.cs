@@ -39,7 +39,7 @@ public static partial class Program
         /// <summary>The menu on a body or a ship, opened by a tap on it.</summary>
         private readonly ObjectMenuView _menu = new();
         private bool[] _down = [];
-        private int _buttons, _dockHeld, _songs = -1, _xpSeen;
+        private int _buttons, _songs = -1, _xpSeen;
         private bool _free, _tapping;
         private double _width = 2000, _last, _tapAt;
         private Vector2 _tapPx, _mouse;
@@ -119,11 +119,8 @@ public static partial class Program
                 else
                     _bot.Resume();
             }
-            if (_dockHeld > 0)
-            {
+            if (_screens.Interacting)
                 input = input with { Interact = true };
-                _dockHeld--;
-            }
             if (_screens.Covered || _ui.WantsTextInput)
                 return input;
             foreach (int code in pressed)
@@ -216,7 +213,7 @@ public static partial class Program
             switch (action)
             {
                 case HudAction.Goal: _screens.Pick(GameMenuAction.Skills); break;
-                case HudAction.Land: _dockHeld = 3; break;
+                case HudAction.Land: _screens.HoldInteract(); break;
                 case HudAction.NextTarget: _online.Target = NextTarget(_online); break;
                 case HudAction.Disengage: _online.Target = 0; break;
                 case HudAction.BoardFuel or HudAction.BoardCargo or HudAction.BoardMoney or HudAction.BoardCapture:
@@ -471,7 +468,7 @@ public static partial class Program
                 case ObjectVerb.TravelTo:
                     _assist.TravelTo(_online, t.Position, ObjectMenu.TravelStop(t));
                     break;
-                case ObjectVerb.Dock: _dockHeld = 3; break;
+                case ObjectVerb.Dock: _screens.HoldInteract(); break;
                 case ObjectVerb.Target: _online.Target = t.Id; break;
                 case ObjectVerb.Follow:
                     _online.Target = t.Id;

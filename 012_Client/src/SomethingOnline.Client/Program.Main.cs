@@ -755,7 +755,7 @@ public static partial class Program
 
             var input = screens.Covered ? ShipInput.None : new ShipInput(Held(GameAction.Thrust),
                 (Held(GameAction.TurnRight) ? 1 : 0) - (Held(GameAction.TurnLeft) ? 1 : 0), Held(GameAction.Brake),
-                Held(GameAction.Fire), Held(GameAction.Interact) || screens.MapDocking || screens.Launching, Held(GameAction.Mine));
+                Held(GameAction.Fire), Held(GameAction.Interact), Held(GameAction.Mine));
             input = flight.Keys(pressedKeys, down, (int)heldButtons, input, now);
             if (bot != null && BotDriver.InGame(online))
             {

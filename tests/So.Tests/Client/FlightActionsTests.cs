@@ -134,10 +134,13 @@ public sealed class FlightActionsTests : ScreenRig
         Frame(held: held);
         Assert.True(_input.Afterburner);
 
-        // Land holds the dock key three frames.
+        // Land holds the dock key until a sim tick has taken it, however fast the frames come: the ship docks.
+        FlyIntoReach();
         _flight.Act(HudAction.Land, 0);
         Frame();
-        Assert.True(_input.Interact);
+        Frame();
+        Frame();
+        Until(() => Online.DockedBody?.Name == "Earth Station");
     }
 
     [Fact]

@@ -149,7 +149,7 @@ public abstract class ScreenRig : IDisposable
     {
         var (now, dt) = Clock();
         var online = Screens.Online;
-        Update(dt, Screens.MapDocking ? (input ?? ShipInput.None) with { Interact = true } : input ?? ShipInput.None);
+        Update(dt, Screens.Interacting ? (input ?? ShipInput.None) with { Interact = true } : input ?? ShipInput.None);
         if (online != null)
             Screens.MapCamera(online.Predicted.Position, ref ViewWidth, dt);
         Ui.BeginFrame(1280, 800, 1f, mouse, down);
