@@ -414,7 +414,8 @@ public static partial class Program
         {
             if (_menu.Target is { } open && _menu.Draw(ui, title, small, ObjectMenu.Build(open, State(open))) is { } verb)
                 Do(verb, open);
-            if (ui.MousePressed && !ui.MouseOverUi && !_screens.AnyOpen && !_menu.Covers(ui.Mouse))
+            // The port panel is drawn later in the frame: a click on it (where it was last drawn) is not a tap on the world.
+            if (ui.MousePressed && !ui.MouseOverUi && !_screens.AnyOpen && !_menu.Covers(ui.Mouse) && _hud.PortPanel?.Contains(ui.Mouse) != true)
                 (_tapping, _tapAt, _tapPx) = (true, now, ui.Mouse);
             if (!_tapping || ui.MouseDown)
                 return;

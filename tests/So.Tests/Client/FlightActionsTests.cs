@@ -141,6 +141,12 @@ public sealed class FlightActionsTests : ScreenRig
         Frame();
         Frame();
         Until(() => Online.DockedBody?.Name == "Earth Station");
+
+        // A click on a port tile opens its screen, and is no tap on the station under the port.
+        Frame();
+        Click("tile-Ship");
+        Assert.Equal("hangar", Screens.OpenWindow());
+        Assert.DoesNotContain(Ui.Controls, c => c.Id.StartsWith("objmenu-", StringComparison.Ordinal));
     }
 
     [Fact]
