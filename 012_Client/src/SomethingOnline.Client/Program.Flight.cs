@@ -55,7 +55,7 @@ public static partial class Program
         private bool _blasting;
         private int _tutorialHeard;
         private bool[] _down = [];
-        private int _buttons, _dockHeld, _songs = -1, _xpSeen, _frames;
+        private int _buttons, _songs = -1, _xpSeen, _frames;
         private bool _free, _tapping;
         private double _width = 2000, _last, _tapAt, _fpsFrom = double.NaN, _fps;
         private Vector2 _tapPx, _mouse;
@@ -260,11 +260,8 @@ public static partial class Program
                 else
                     _bot.Resume();
             }
-            if (_dockHeld > 0)
-            {
+            if (_screens.Interacting)
                 input = input with { Interact = true };
-                _dockHeld--;
-            }
             if (_screens.Covered || _ui.WantsTextInput)
                 return input;
             foreach (int code in pressed)
@@ -364,7 +361,7 @@ public static partial class Program
             switch (action)
             {
                 case HudAction.Goal: _screens.Pick(GameMenuAction.Skills); break;
-                case HudAction.Land: _dockHeld = 3; break;
+                case HudAction.Land: _screens.HoldInteract(); break;
                 case HudAction.NextTarget: _online.Target = NextTarget(_online); break;
                 case HudAction.Disengage: _online.Target = 0; break;
                 case HudAction.BoardFuel or HudAction.BoardCargo or HudAction.BoardMoney or HudAction.BoardCapture:
@@ -589,7 +586,8 @@ public static partial class Program
         {
             if (_menu.Target is { } open && _menu.Draw(ui, title, small, ObjectMenu.Build(open, State(open))) is { } verb)
                 Do(verb, open);
-            if (ui.MousePressed && !ui.MouseOverUi && !_screens.AnyOpen && !_menu.Covers(ui.Mouse))
+            // The port panel is drawn later in the frame: a click on it (where it was last drawn) is not a tap on the world.
+            if (ui.MousePressed && !ui.MouseOverUi && !_screens.AnyOpen && !_menu.Covers(ui.Mouse) && _hud.PortPanel?.Contains(ui.Mouse) != true)
                 (_tapping, _tapAt, _tapPx) = (true, now, ui.Mouse);
             if (!_tapping || ui.MouseDown)
                 return;
@@ -643,7 +641,7 @@ public static partial class Program
                 case ObjectVerb.TravelTo:
                     _assist.TravelTo(_online, t.Position, ObjectMenu.TravelStop(t));
                     break;
-                case ObjectVerb.Dock: _dockHeld = 3; break;
+                case ObjectVerb.Dock: _screens.HoldInteract(); break;
                 case ObjectVerb.Target: _online.Target = t.Id; break;
                 case ObjectVerb.Follow:
                     _online.Target = t.Id;

@@ -144,8 +144,10 @@ public sealed class FlightActionsTests : ScreenRig
         Frame([Key(GameAction.RecoveryCircle)]);
         Assert.Equal(AssistStop.Cancelled, _assist.LastStop);
 
+        // The power bias leaves as its command, which the server answers.
         Frame([Key(GameAction.PowerBias)]);
         Assert.Equal(PowerBias.Weapons, Online.PowerBias);
+        AnsweredCommand<PowerBiasCommand>(b => b.Bias == PowerBiasCode.Weapons);
         Frame([Key(GameAction.BiasEngines)]);
         Assert.Equal(PowerBias.Engines, Online.PowerBias);
         Frame([Key(GameAction.RadarZoomIn)]);
@@ -160,10 +162,19 @@ public sealed class FlightActionsTests : ScreenRig
         Frame(held: held);
         Assert.True(_input.Afterburner);
 
-        // Land holds the dock key three frames.
+        // Land holds the dock key until a sim tick has taken it, however fast the frames come: the ship docks.
+        FlyIntoReach();
         _flight.Act(HudAction.Land, 0);
         Frame();
-        Assert.True(_input.Interact);
+        Frame();
+        Frame();
+        Until(() => Online.DockedBody?.Name == "Earth Station");
+
+        // A click on a port tile opens its screen, and is no tap on the station under the port.
+        Frame();
+        Click("tile-Ship");
+        Assert.Equal("hangar", Screens.OpenWindow());
+        Assert.DoesNotContain(Ui.Controls, c => c.Id.StartsWith("objmenu-", StringComparison.Ordinal));
     }
 
     [Fact]
