@@ -19,7 +19,8 @@ internal enum QaVerdict
 }
 
 /// <summary>
-/// The QA explorer's memory in its folder: a running log (<see cref="LogPath"/>), every
+/// The QA explorer's memory in its folder: a running log (<see cref="LogPath"/>, the findings log
+/// <see cref="BotReports"/> reads), every
 /// signature ever filed with how often it was seen (filed.json, kept across runs, so one bug
 /// is filed once), and a summary of the last run.
 /// </summary>
@@ -33,7 +34,7 @@ internal sealed class QaLedger
     public QaLedger(string folder)
     {
         Directory.CreateDirectory(folder);
-        LogPath = Path.Combine(folder, "qa_log.txt");
+        LogPath = Path.Combine(folder, "qa_findings.log");
         _filedPath = Path.Combine(folder, "filed.json");
         _summaryPath = Path.Combine(folder, "summary.txt");
         try
@@ -66,7 +67,7 @@ internal sealed class QaLedger
         _seen[sig] = SeenCount(sig) + 1;
         File.WriteAllText(_filedPath, JsonSerializer.Serialize(_seen));
         var verdict = again ? QaVerdict.Counted : before ? QaVerdict.Known : QaVerdict.New;
-        Note(at, $"{verdict} [{finding.Detector}] {finding.Window}: {finding.Message}");
+        Note(at, $"{(verdict == QaVerdict.New ? "FILED" : "DUPLICATE")} x{SeenCount(sig)} {QaText.ShortId(sig)} [{finding.Detector}] {finding.Window} | {finding.Situation.Key} | {finding.Message}");
         return verdict;
     }
 
