@@ -20,6 +20,9 @@ public sealed class CrashPrompt(string folder) : IFullPanel
 
     public bool Open => _report != null && !_done && !AutoSend;
 
+    /// <summary>The toast the last frame showed; null when none showed.</summary>
+    public string? ShownToast { get; private set; }
+
     /// <summary>
     /// Consent was given in advance: the report is sent the moment a session is online,
     /// with the same toasts, and no prompt is ever shown.
@@ -39,6 +42,7 @@ public sealed class CrashPrompt(string folder) : IFullPanel
                 : Loc.T("The server is busy; the crash report will be offered again next time."), now);
         }
 
+        ShownToast = _toast != null && now < _toastUntil ? _toast : null;
         if (_toast != null && now < _toastUntil)
         {
             float width = small.Measure(_toast) + 24 * ui.Scale;

@@ -286,6 +286,9 @@ internal sealed partial class GameScreens
     /// <summary>The agent's <c>open_panel</c>: null when the screen is up, else why not.</summary>
     public string? OpenPanel(string name) => OpenNamed(name) != null ? null : name + ": no such screen in this game";
 
+    /// <summary>The toast the report dialog shows, null when none shows.</summary>
+    public string? Toast => _report.ShownToast;
+
     /// <summary>The name of the top open screen (the menu last), null when none is open.</summary>
     public string? OpenWindow() => _screens.Find(s => s.Panel.Open).Name;
 

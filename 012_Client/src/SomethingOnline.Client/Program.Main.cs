@@ -725,7 +725,7 @@ public static partial class Program
             OpenWindow = () => screens.OpenWindow()!,
             PlanRoute = (system, c) => c.PlotRoute(system),
             Notices = () => screens.Notices,
-            Toast = () => "",
+            Toast = () => screens.Toast ?? crash.ShownToast!,
             PixelsPerPoint = () => uiScale,
             AutoMine = autoMine,
             Assist = assist,

@@ -47,6 +47,9 @@ public sealed class ReportDialog : IFullPanel
     string? _toast;
     double _toastUntil;
 
+    /// <summary>The toast the last frame showed; null when none showed.</summary>
+    public string? ShownToast { get; private set; }
+
     // ===== Bug: screenshot capture and the offline bundle =====
 
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
@@ -181,6 +184,7 @@ public sealed class ReportDialog : IFullPanel
             Toast(ReceiptText(rr), now);
         }
         // A report's answer is a toast, not chat.
+        ShownToast = _toast != null && now < _toastUntil ? _toast : null;
         if (_toast != null && now < _toastUntil)
         {
             var ts = small.Measure(_toast.AsSpan()) + 24f * ui.Scale;
