@@ -88,7 +88,8 @@ internal sealed partial class GameScreens
         return Online is { } online && _comms.Encounters.Keys(online, a => a == key);
     }
 
-    /// <summary>QA's steps inside these screens: a route on the galaxy map, a tab of You, of Skills, a view of the journal.</summary>
+    /// <summary>QA's steps inside these screens: a route on the galaxy map, a tab of You, of Skills, a view of the journal
+    /// (its board at the port's or the system's scope).</summary>
     private Func<bool>? MapStep(string id)
     {
         if (Online is not { } online)
@@ -109,6 +110,10 @@ internal sealed partial class GameScreens
             case ["journal", "view", var view] when Enum.TryParse(view, true, out LogisticsPanel.JobsView v):
                 _journal.ShowView(online, v);
                 return () => _journal.Open && _journal.View == v;
+            case ["journal", "view", var board and ("board" or "boards")]:
+                var scope = board == "board" ? LogisticsPanel.JobsScope.Port : LogisticsPanel.JobsScope.System;
+                _journal.ShowView(online, LogisticsPanel.JobsView.Jobs, scope);
+                return () => _journal.Open && _journal.View == LogisticsPanel.JobsView.Jobs && _journal.Scope == scope;
             default:
                 return null;
         }

@@ -111,8 +111,34 @@ internal sealed partial class GameScreens
             case "Bar": _bar.Show(online); break;
             case "Hall": _hall.Show(online); break;
             case "Services" when shelter != null: _shelter.Show(online); break;
+            case "Services": _jobs.ShowServices(online, LogisticsPanel.ServicesSection.Storage); break;
         }
         if (docked != null && _hud.PortPanel is { } panel)
             _dockPrompt.Draw(_ui, _fonts.Text, _fonts.Small, online, panel);
     }
+
+    /// <summary>QA's steps at the port: the Services screen, on the section a step names.</summary>
+    private Func<bool>? StationStep(string id)
+    {
+        if (Online is not { } online)
+            return null;
+        switch (id.Split('.'))
+        {
+            case ["port", "services"]:
+                _jobs.ShowServices(online, LogisticsPanel.ServicesSection.Storage);
+                return () => _jobs.Open && _jobs.Showing == LogisticsPanel.Tab.Services;
+            case ["services", "section", var name] when Enum.TryParse(name, true, out LogisticsPanel.ServicesSection section):
+                _jobs.ShowServices(online, section);
+                return () => _jobs.Open && _jobs.Showing == LogisticsPanel.Tab.Services && _jobs.Section == section;
+            default:
+                return null;
+        }
+    }
+
+    /// <summary>QA's chores of the docking prompt (<c>port.repair</c>, <c>port.refuel</c>), done as its
+    /// button does them: the command sent; null when the step names no chore or the ship is not docked.</summary>
+    private Guid? PortChore(string id) =>
+        Online is { DockedBody: not null } online && id.Split('.') is ["port", var chore] && Enum.TryParse(chore, true, out DockChore kind)
+            ? _dockPrompt.Do(online, new DockChoreItem(kind, 0), Factions.OfSystem(online.Galaxy.Find(online.SystemId)) ?? "independent")
+            : null;
 }

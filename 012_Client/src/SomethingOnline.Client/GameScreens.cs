@@ -212,6 +212,8 @@ internal sealed partial class GameScreens
                 return () => _hangar.Open && _hangar.Tab == t;
             case var _ when MapStep(id) is { } mapStep:
                 return mapStep;
+            case var _ when StationStep(id) is { } stationStep:
+                return stationStep;
             default:
                 return null;
         }
@@ -295,6 +297,8 @@ internal sealed partial class GameScreens
     /// <summary>QA's step: the screen it names opened, and what shows it; skipped when no screen here answers.</summary>
     public QaGo Run(QaStep step)
     {
+        if (PortChore(step.Id) is { } command)
+            return new QaGo(Command: command);
         const string row = "open:gamemenu.";
         var panel = step.Id == "open:gamemenu" ? OpenNamed("menu")
             : step.Id.StartsWith(row, StringComparison.Ordinal) ? OpenNamed(step.Id[row.Length..])

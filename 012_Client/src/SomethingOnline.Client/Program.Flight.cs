@@ -490,5 +490,42 @@ public static partial class Program
                 case ObjectVerb.Sample: _online.ToggleSample(SampleSourceCode.Body, t.Id); break;
             }
         }
+
+        /// <summary>Closes the object menu.</summary>
+        public void CloseMenu() => _menu.Close();
+
+        // ===== QA's steps =====
+
+        /// <summary>QA's steps in flight, done as the flight frame does them: its own free look, a scan of
+        /// the nearest body or rock, the next ship targeted, the object menu on the nearest body. Null when
+        /// the step is none of these.</summary>
+        public QaGo? Run(QaStep step)
+        {
+            var own = _online.Predicted.Position;
+            var body = _online.Bodies.Where(b => b.Kind != BodyKind.Station).OrderBy(b => (b.Position - own).Length)
+                .Select(b => (Body?)b).FirstOrDefault();
+            switch (step.Id)
+            {
+                case "scan.body" or "objectmenu.body" when body is null:
+                    return QaGo.Skipped("no body in sight");
+                case "freelook":
+                    _free = !Rig.Free;
+                    return new QaGo(Showing: () => Rig.Free);
+                case "scan.body" when body is { } scanned:
+                    return new QaGo(Command: _online.Scan(ScanKindCode.Body, scanned.Id));
+                case "scan.rock":
+                    return _online.Asteroids.OrderBy(r => (r.Position - own).Length).Select(r => (uint?)r.Id).FirstOrDefault() is { } rock
+                        ? new QaGo(Command: _online.Scan(ScanKindCode.Rock, rock))
+                        : QaGo.Skipped("no rock in sight");
+                case "target.ship":
+                    uint ship = _online.Target = NextTarget(_online);
+                    return ship != 0 ? new QaGo(Showing: () => _online.Target == ship) : QaGo.Skipped("no ship in sight");
+                case "objectmenu.body" when body is { } b:
+                    _menu.OpenFor(new FocusTarget(b.Name, b.Position, b.Radius, FocusKind.Body, b.Id), _ui.Mouse);
+                    return new QaGo(Showing: () => _menu.Open);
+                default:
+                    return null;
+            }
+        }
     }
 }

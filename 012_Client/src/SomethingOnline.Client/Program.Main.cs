@@ -712,8 +712,8 @@ public static partial class Program
         var flight = new Flight(ui, online, screens, hud, audio, autoMine, assist, bot);
         var qaHands = new QaHands
         {
-            Run = (step, c) => screens.Run(step),
-            CloseAll = screens.CloseAll,
+            Run = (step, c) => (c.DockedBody is null ? flight.Run(step) : null) ?? screens.Run(step),
+            CloseAll = () => { screens.CloseAll(); flight.CloseMenu(); },
             AnyOpen = () => screens.AnyOpen,
             OpenWindow = () => screens.OpenWindow()!,
             Menu = screens.MenuItems,

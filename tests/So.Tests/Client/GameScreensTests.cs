@@ -165,7 +165,7 @@ public sealed class GameScreensTests() : ScreenRig(staff: ["Staff"])
 
         Screens.CloseAll();
         Assert.False(Screens.AnyOpen);
-        Assert.NotNull(Screens.Run(steps.Single(s => s.Id == "journal.view.boards")).Skip);
+        Assert.NotNull(Screens.Run(steps.Single(s => s.Id == "freelook")).Skip);   // the flight frame's, not a screen
         Assert.Null(Screens.OpenPanel("menu"));
         Assert.Equal("menu", Screens.OpenWindow());
         Assert.NotNull(Screens.OpenPanel("bot"));   // no bot in this start: no Bot row

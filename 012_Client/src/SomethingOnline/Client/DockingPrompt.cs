@@ -136,14 +136,15 @@ internal sealed class DockingPrompt
 
     public bool Skipped => _skipped;
 
-    /// <summary>Carries out one chore by the same verb the buttons use.</summary>
-    public void Do(GameClient online, DockChoreItem item, string faction)
+    /// <summary>Carries out one chore by the same verb the buttons use; the repair's or the refuel's
+    /// command, else empty.</summary>
+    public Guid Do(GameClient online, DockChoreItem item, string faction)
     {
         _sent.Add(item.Kind);
         switch (item.Kind)
         {
-            case DockChore.Repair: online.Repair(true); break;
-            case DockChore.Refuel: online.Refuel(0); break;
+            case DockChore.Repair: return online.Repair(true);
+            case DockChore.Refuel: return online.Refuel(0);
             case DockChore.Restock: online.RestockRounds(); break;
             case DockChore.Deposit: online.DepositCarried(0); break;
             case DockChore.Fine:
@@ -153,6 +154,7 @@ internal sealed class DockingPrompt
                 foreach (var t in _topUp) online.Trade(t.Commodity, t.Qty, false, 0);
                 break;
         }
+        return Guid.Empty;
     }
 
     /// <summary>
