@@ -72,7 +72,7 @@ public sealed class QaWalkTests(EarthStationPilot pilot) : ScreenRig(pilot)
     }
 
     [Fact]
-    public void AQaPassDocked_AndInFlight_OpensOrActsAtEachStepWithNoneSkippedForWantOfAScreen()
+    public void AQaPassDockedAndInFlightOpensOrActsAtEachStepWithNoneSkippedForWantOfAScreen()
     {
         var online = Dock();
         Walk(true, "journal.view.board", "journal.view.boards", "port.services", "services.section.deliveries", "port.repair", "port.refuel");
