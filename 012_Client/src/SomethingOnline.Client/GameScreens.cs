@@ -222,6 +222,8 @@ internal sealed partial class GameScreens
                 return () => _hangar.Open && _hangar.Tab == t;
             case var _ when MapStep(id) is { } mapStep:
                 return mapStep;
+            case var _ when StationStep(id) is { } stationStep:
+                return stationStep;
             default:
                 return null;
         }
@@ -298,12 +300,17 @@ internal sealed partial class GameScreens
         : _menu.Items(Offer() with { Docked = true, CraftingHere = true }).Any(i => i.Id == "gamemenu." + name) ? name + ": needs a dock that has it"
         : name + ": no such screen in this game";
 
+    /// <summary>The toast the report dialog shows, null when none shows.</summary>
+    public string? Toast => _report.ShownToast;
+
     /// <summary>The name of the top open screen (the menu last), null when none is open.</summary>
     public string? OpenWindow() => _screens.Find(s => s.Panel.Open).Name;
 
     /// <summary>QA's step: the screen it names opened, and what shows it; skipped when no screen here answers.</summary>
     public QaGo Run(QaStep step)
     {
+        if (PortChore(step.Id) is { } command)
+            return new QaGo(Command: command);
         const string row = "open:gamemenu.";
         var panel = step.Id == "open:gamemenu" ? OpenNamed("menu")
             : step.Id.StartsWith(row, StringComparison.Ordinal) ? OpenNamed(step.Id[row.Length..])

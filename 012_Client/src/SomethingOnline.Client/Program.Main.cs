@@ -757,8 +757,8 @@ public static partial class Program
         };
         var qaHands = new QaHands
         {
-            Run = (step, c) => screens.Run(step),
-            CloseAll = screens.CloseAll,
+            Run = (step, c) => (c.DockedBody is null ? flight.Run(step) : null) ?? screens.Run(step),
+            CloseAll = () => { screens.CloseAll(); flight.CloseMenu(); },
             AnyOpen = () => screens.AnyOpen,
             OpenWindow = () => screens.OpenWindow()!,
             Menu = screens.MenuItems,
@@ -770,7 +770,7 @@ public static partial class Program
             OpenWindow = () => screens.OpenWindow()!,
             PlanRoute = (system, c) => c.PlotRoute(system),
             Notices = () => screens.Notices,
-            Toast = () => "",
+            Toast = () => screens.Toast ?? crash.ShownToast!,
             PixelsPerPoint = () => uiScale,
             AutoMine = autoMine,
             Assist = assist,
