@@ -16,8 +16,6 @@ namespace So.Tests.Client;
 [Collection(nameof(GameScreensTests))]
 public sealed class QaWalkTests(EarthStationPilot pilot) : ScreenRig(pilot)
 {
-    /// <summary>Every command the stand-in answered.</summary>
-    readonly IEnumerable<object> _answered = pilot.Answered;
     Program.Flight? _flight;
 
     /// <summary>The screens' frame, then in flight the flight frame's camera and overlays, as RunGame draws them.</summary>
@@ -50,7 +48,7 @@ public sealed class QaWalkTests(EarthStationPilot pilot) : ScreenRig(pilot)
             if (go.Showing is { } showing)
                 Until(showing, 3);
             if (go.Command != Guid.Empty)
-                Until(() => _answered.Any(m => m.GetType().GetProperty("CommandId")!.GetValue(m) is Guid id && id == go.Command));
+                Until(() => Answered.Any(m => m.GetType().GetProperty("CommandId")!.GetValue(m) is Guid id && id == go.Command));
             Screens.CloseAll();
             _flight?.CloseMenu();
             Pump();
@@ -76,8 +74,8 @@ public sealed class QaWalkTests(EarthStationPilot pilot) : ScreenRig(pilot)
     {
         var online = Dock();
         Walk(true, "journal.view.board", "journal.view.boards", "port.services", "services.section.deliveries", "port.repair", "port.refuel");
-        Assert.Contains(_answered, m => m is RepairOrder);
-        Assert.Contains(_answered, m => m is RefuelOrder);
+        Assert.Contains(Answered, m => m is RepairOrder);
+        Assert.Contains(Answered, m => m is RefuelOrder);
         // The skills steps open trees the catalog has: the weapons tab lists its own.
         Screens.Run(new QaStep("skills.tab.weapons", "Skills / Weapons tab", QaWhere.Docked, 1));
         Assert.Contains(Pump(), t => t.StartsWith("Weapons XP goes to ", StringComparison.Ordinal));
@@ -88,7 +86,7 @@ public sealed class QaWalkTests(EarthStationPilot pilot) : ScreenRig(pilot)
         Until(() => other.InSession && online.Remotes.Any(r => r.Id == other.Welcome!.YourShipId));
         _flight = new Program.Flight(Ui, online, Screens, Hud, null, new AutoMine(), new FlightAssistPilot(), null);
         Walk(false, "freelook", "scan.body", "target.ship", "objectmenu.body");
-        Assert.Contains(_answered, m => m is ScanObject { Kind: ScanKindCode.Body });
+        Assert.Contains(Answered, m => m is ScanObject { Kind: ScanKindCode.Body });
         Assert.Contains(online.Remotes, r => r.Id == online.Target);
 
         // The object menu opens on the nearest body, and closing what a step left open closes it too.
