@@ -15,10 +15,13 @@
 //     command (AssistantCancel drops it); CrewCommand -> CrewView (So.Sim's crew rules: the seats, the docked port's hiring board, a hire
 //     joining the roster); CraftingQuery -> CraftingView (the recipes the origin knows, the docked
 //     market's facilities); JobBoardQuery -> JobBoard (the docked port's offer from So.Sim's job boards);
-//     MarketQuery -> MarketView of the docked station's So.Sim market; BarCommand -> BarView of the
+//     MarketQuery -> MarketView of the docked station's So.Sim market with the ore aboard; a sale of ore
+//     (TradeOrder) -> TradeResult with the balance, and the MarketView after it; BarCommand -> BarView of the
 //     docked body's port bar as So.Sim's PortBars places it;
-//   - a 30 Hz loop stepping one So.Sim SectorWorld per system with the players' ships, fed by
-//     their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets.
+//   - a 30 Hz loop stepping one So.Sim SectorWorld per system, with its asteroid fields, and the players'
+//     ships, fed by their input packets, sending unreliable snapshots through So.Sim.Net.SimPackets that
+//     carry the ore aboard and the rocks about the ship (new or changed ones first, each again before the
+//     client forgets it, and the ones gone).
 using System.Diagnostics;
 using System.Net;
 using LiteNetLib;
@@ -37,6 +40,7 @@ using So.Sim.Competitions;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.Sim.Logistics;
+using So.Sim.Mining;
 using So.Sim.Net;
 using So.Sim.Social;
 using So.Sim.World;
@@ -55,6 +59,13 @@ public sealed class GameServerStub : IDisposable
     public const int ChargeTicks = 150;
     /// <summary>What a new pilot's wallet holds, as So.Sim's player agents start (AgentWorld).</summary>
     public const long StartingCredits = 10000;
+    /// <summary>How far about the ship a snapshot tells of rocks: as far as the client forgets the ones it is
+    /// not told of again (GameClient.StaleAsteroidRange).</summary>
+    const double RockRange = 4000;
+    /// <summary>Ticks after which a rock is told of again; the client forgets one it has not heard of in 450.</summary>
+    const long RockRefresh = 300;
+    /// <summary>The most one rock (its id, five doubles, five bytes) and one gone rock's id take in a snapshot.</summary>
+    const int RockBytes = 50, GoneBytes = 5;
 
     sealed class Player
     {
@@ -70,6 +81,8 @@ public sealed class GameServerStub : IDisposable
         public ShipId Ship;
         public InputBuffer Inputs = new();
         public SnapshotHistory Sent = new();
+        /// <summary>The rocks the client was told of, as told, and the tick it was told.</summary>
+        public Dictionary<uint, (AsteroidView View, long Tick)> Rocks = [];
         public long Ack;
         public uint Target;
         public ShipInput LastInput;
@@ -92,6 +105,7 @@ public sealed class GameServerStub : IDisposable
     readonly string? _devToken;
     readonly HashSet<string> _invites;
     readonly HashSet<string> _staff;
+    readonly OreHold _hold;
     readonly NetManager _net;
     readonly Galaxy _galaxy = Galaxy.Launch;
     readonly Dictionary<int, Player> _players = [];
@@ -120,14 +134,16 @@ public sealed class GameServerStub : IDisposable
     /// <param name="devToken">A token accepted as it is (the dev token file's).</param>
     /// <param name="invites">Invite codes accepted in place of a token.</param>
     /// <param name="staff">Pilot names told they are staff (an admin, not yet elevated).</param>
+    /// <param name="hold">The ore a pilot's ship carries when it comes in; none when not given.</param>
     public GameServerStub(int port = 0, LinkKeyPair? key = null, byte[]? ssoKey = null,
-        string? devToken = null, IEnumerable<string>? invites = null, IEnumerable<string>? staff = null)
+        string? devToken = null, IEnumerable<string>? invites = null, IEnumerable<string>? staff = null, OreHold hold = default)
     {
         _key = key ?? LinkKeyPair.Generate();
         _ssoKey = ssoKey;
         _devToken = devToken;
         _invites = new HashSet<string>(invites ?? [], StringComparer.Ordinal);
         _staff = new HashSet<string>(staff ?? [], StringComparer.Ordinal);
+        _hold = hold;
         var listener = new EventBasedNetListener();
         listener.ConnectionRequestEvent += OnRequest;
         listener.NetworkReceiveEvent += OnReceive;
@@ -234,6 +250,8 @@ public sealed class GameServerStub : IDisposable
             case Hello hello when !p.Welcomed:
                 if (hello.Origin.Length > 0) p.Origin = hello.Origin;
                 Enter(p, Galaxy.SolId, Galaxy.SolSpawn + Galaxy.SpawnGridOffset(p.Peer.Id));
+                _worlds[p.SystemId].SetCargo(p.Ship, _hold.Total);
+                _worlds[p.SystemId].SetOre(p.Ship, _hold);
                 Send(p, p.Tutorial with { CharacterId = p.Character });
                 if (_staff.Contains(p.Name))
                     Send(p, new AdminStatus { Role = AdminRole.Admin });
@@ -298,7 +316,7 @@ public sealed class GameServerStub : IDisposable
             case AssistantCancel cancel:
                 p.Plans.Remove(cancel.PlanId);
                 break;
-            case MarketQuery or BarCommand or AssistantAsk or CrewCommand or CraftingQuery or JobBoardQuery:
+            case MarketQuery or BarCommand or AssistantAsk or CrewCommand or CraftingQuery or JobBoardQuery or TradeOrder { Sell: true }:
                 // Asked where the client's flight already stands (at a dock, say): answered when the sector reaches
                 // its tick, the tick after the last input heard (the input of the frame that asked may come behind it).
                 p.Later.Add((message, p.Inputs.ClientTick + 1));
@@ -386,6 +404,7 @@ public sealed class GameServerStub : IDisposable
             {
                 case BarCommand: Send(p, Bar(p)); break;
                 case MarketQuery when Docked(p) is { } market: Send(p, Board(p, market)); break;
+                case TradeOrder sale when Docked(p) is { } market: Sell(p, market, sale); break;
                 case AssistantAsk ask: Send(p, Answer(p, ask)); break;
                 case CrewCommand crew: Send(p, Crew(p, crew)); break;
                 case CraftingQuery: Send(p, Crafting(p)); break;
@@ -409,8 +428,41 @@ public sealed class GameServerStub : IDisposable
                 Commodity = line.Commodity.Id, Ask = market.AskOf(i), Bid = market.BidPerTonne(i, p.Session, 0, 1),
                 Demand = market.Demand(i, p.Session), Stock = market.Stock(i), Trend = market.Trend(i),
             })],
-            HoldCapacity = _worlds[p.SystemId].GetFit(p.Ship).Stats.CargoCapacity, SaleFee = EconomyCatalog.Default.SaleFee,
+            Hold = Hold(p), HoldCapacity = _worlds[p.SystemId].GetFit(p.Ship).Stats.CargoCapacity, SaleFee = EconomyCatalog.Default.SaleFee,
         };
+    }
+
+    /// <summary>The ore aboard, each by the commodity it sells as.</summary>
+    CargoLine[] Hold(Player p)
+    {
+        var ore = _worlds[p.SystemId].GetOre(p.Ship);
+        var economy = EconomyCatalog.Default;
+        return [.. economy.Commodities.Where(c => economy.ForOre(c.OreType) == c && ore[c.OreType] > 1e-9)
+            .Select(c => new CargoLine { Commodity = c.Id, Tonnes = ore[c.OreType] })];
+    }
+
+    /// <summary>A sale of ore aboard to the docked station's market at the price So.Sim's market quotes: the ore
+    /// leaves the hold and the pay, less the sale fee, goes to the wallet; told with the board after it.</summary>
+    void Sell(Player p, Market market, TradeOrder order)
+    {
+        var world = _worlds[p.SystemId];
+        var economy = EconomyCatalog.Default;
+        int line = market.Spec.IndexOf(order.Commodity);
+        var ore = world.GetOre(p.Ship);
+        if (line < 0 || economy.Find(order.Commodity) is not { } sold || economy.ForOre(sold.OreType) != sold) return;
+        double tonnes = Math.Min(order.Tonnes, ore[sold.OreType]);
+        if (!(tonnes > 1e-9)) return;
+        var sale = market.QuoteSell(line, p.Session, tonnes, economy.SaleFee);
+        market.ApplySell(line, p.Session, tonnes);
+        world.SetCargo(p.Ship, world.Get(p.Ship).CargoMass - tonnes);
+        world.SetOre(p.Ship, ore.Add(sold.OreType, -tonnes));
+        p.Credits += sale.Net;
+        Send(p, new TradeResult
+        {
+            CommandId = order.CommandId, Commodity = order.Commodity, Tonnes = tonnes, Sell = true,
+            Credits = sale.Net, Fee = sale.Fee, Balance = p.Credits,
+        });
+        Send(p, Board(p, market));
     }
 
     /// <summary>The bar of the body the player is docked at: the joint PortBars rolls for its market
@@ -476,7 +528,6 @@ public sealed class GameServerStub : IDisposable
         var world = _worlds[p.SystemId];
         var docked = DockedAt(p);
         var market = MarketAt(p.SystemId, docked);
-        var ore = world.GetOre(p.Ship);
         var economy = EconomyCatalog.Default;
         return new AssistantView
         {
@@ -488,8 +539,7 @@ public sealed class GameServerStub : IDisposable
                 .Select(id => new ViewNamed(id.ToString(), _galaxy.Find(id)?.Name ?? ""))],
             RouteTo = to => _galaxy.JumpRoute(p.SystemId, to) is { Count: > 1 } route ? route.Skip(1).ToList() : null,
             Credits = p.Credits,
-            Hold = [.. economy.Commodities.Where(c => economy.ForOre(c.OreType) == c && ore[c.OreType] > 1e-9)
-                .Select(c => new CargoLine { Commodity = c.Id, Tonnes = ore[c.OreType] })],
+            Hold = Hold(p),
             HoldFree = world.GoodsRoom(p.Ship),
             Market = market is null ? [] : Board(p, market).Lines,
             SaleFee = economy.SaleFee,
@@ -532,6 +582,7 @@ public sealed class GameServerStub : IDisposable
         p.Ship = world.Spawn(new ShipState(at, Vec2.Zero, 0, 0), fit.Defenses, fit);
         p.Inputs = new InputBuffer();
         p.Sent = new SnapshotHistory();
+        p.Rocks = [];
         p.Ack = 0;
         p.Target = 0;
         p.Welcomed = true;
@@ -587,6 +638,7 @@ public sealed class GameServerStub : IDisposable
         foreach (var well in system.Wells) world.AddWell(well);
         foreach (var star in system.Stars) world.AddStar(star);
         foreach (var field in system.Fields) world.AddZone(field);
+        foreach (var rocks in AsteroidFieldSpec.SectorFields(system)) world.AddField(rocks);
         world.Edge = system.Edge;
         return _worlds[systemId] = world;
     }
@@ -644,9 +696,30 @@ public sealed class GameServerStub : IDisposable
         // Before the client's first input there is no lead to measure: the slack it aims for.
         int slack = p.Inputs.ClientTick < 0 ? 2 : (int)Math.Clamp(p.Inputs.ClientTick - Tick, int.MinValue, int.MaxValue);
         var snapshot = new Snapshot(Tick, slack, p.Ship.Value, world.Get(p.Ship), others,
-            world.GetDefenses(p.Ship), flags, world.GetTarget(p.Ship), OwnDockedBody: pilot.DockedBody);
-        int length = SimPackets.WriteSnapshot(_packet, snapshot, p.Sent, p.Ack);
+            world.GetDefenses(p.Ship), flags, world.GetTarget(p.Ship), OwnDockedBody: pilot.DockedBody, OwnOre: world.GetOre(p.Ship));
+        // The rocks take what room the rest leaves in one datagram.
+        int room = p.Peer.GetMaxSinglePacketSize(DeliveryMethod.Unreliable) - SimPackets.WriteSnapshot(_packet, snapshot, p.Sent, p.Ack);
+        var (rocks, gone) = Rocks(p, world, world.Get(p.Ship).Position, room);
+        int length = SimPackets.WriteSnapshot(_packet, snapshot with { Asteroids = rocks, GoneAsteroids = gone }, p.Sent, p.Ack);
         p.Peer.Send(_packet, 0, length, DeliveryMethod.Unreliable);
+    }
+
+    /// <summary>What a snapshot tells of rocks, in <paramref name="room"/> bytes: the ones told of that are gone;
+    /// the rocks within <see cref="RockRange"/> the client has not been told of as they are, nearest first, then
+    /// the ones told of longest ago, again before the client forgets them.</summary>
+    (AsteroidView[] Rocks, uint[] Gone) Rocks(Player p, SectorWorld world, Vec2 at, int room)
+    {
+        uint[] gone = [.. p.Rocks.Keys.Where(id => world.FindAsteroid(id) is null).Take(Math.Max(0, room / GoneBytes))];
+        foreach (uint id in gone) p.Rocks.Remove(id);
+        room -= gone.Length * GoneBytes;
+        long? Told(AsteroidView rock) => p.Rocks.TryGetValue(rock.Id, out var told) && told.View == rock ? told.Tick : null;
+        AsteroidView[] rocks = [.. world.Asteroids.Where(a => (a.Position - at).Length < RockRange)
+            .Select(a => new AsteroidView(a.Id, a.Position, a.Radius, a.Ore, a.Tonnes, a.StartTonnes))
+            .Where(rock => !(Told(rock) > Tick - RockRefresh))
+            .OrderBy(Told).ThenBy(rock => (rock.Position - at).Length)
+            .Take(Math.Max(0, room / RockBytes))];
+        foreach (var rock in rocks) p.Rocks[rock.Id] = (rock, Tick);
+        return (rocks, gone);
     }
 
     static CombatView View(SectorWorld world, ShipId id)

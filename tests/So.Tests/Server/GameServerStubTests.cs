@@ -1,17 +1,20 @@
 using System.Diagnostics;
 using So.ClientCore;
+using So.ClientCore.Bot;
 using So.Contracts;
 using So.Sim;
 using So.Sim.Flight;
+using So.Sim.Mining;
 using So.Sim.Net;
 using So.Sim.World;
 using So.Stub.Server;
+using Program = So.Client.Program;
 
 namespace So.Tests.Server;
 
 /// <summary>
 /// The game client's own networking against the game server's stand-in on loopback: connecting, the first
-/// snapshots, flying, chat and jumps.
+/// snapshots, flying, chat and jumps, and the bot's round of the belt and the port.
 /// </summary>
 public sealed class GameServerStubTests : IDisposable
 {
@@ -107,5 +110,44 @@ public sealed class GameServerStubTests : IDisposable
         client.RequestJump(far);
         Play([client], () => client.Jump!.State == JumpState.Refused);
         Assert.Equal((JumpRefusal.NoLane, far), (client.Jump!.Refusal, client.Jump.DestinationSystemId));
+    }
+
+    [Fact]
+    public void TheBotMinesTheBeltDocksAtEarthStationSellsTheOreAndReadsItsGoal()
+    {
+        // A hold all but full, so that a short spell at the belt by the spawn fills it (the starter's laser mines 2 t a minute).
+        using var server = new GameServerStub(devToken: DevToken, hold: new OreHold(Iron: 33.9, NickelIron: 0, Copper: 0));
+        string folder = Path.Combine(Path.GetTempPath(), "so-bot-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "goal.json"), """{"kind":"earn_credits","amount":50000}""");
+        using var client = new GameClient("127.0.0.1", server.Port, DevToken, pilotName: "Bot Pilot");
+        var bot = Program.Bot(true, false, folder)!;
+        var (autoMine, assist) = (new AutoMine(), new FlightAssistPilot());
+        double mined = 0;
+        var clock = Stopwatch.StartNew();
+        double last = 0;
+        // The frame as RunGame runs it with --bot: the bot's input, then the client's update.
+        while (bot.Brain.Sales == 0 && clock.Elapsed.TotalSeconds < 90)
+        {
+            Thread.Sleep(5);
+            double now = clock.Elapsed.TotalSeconds;
+            var input = BotDriver.InGame(client) ? bot.Apply(client, ShipInput.None, autoMine, assist, now) : ShipInput.None;
+            client.Update(now - last, input);
+            last = now;
+            if (client.DockedBody is null) mined = Math.Max(mined, client.OwnOre.Iron);
+        }
+        Directory.Delete(folder, true);
+
+        Assert.Equal(1, bot.Brain.Sales);
+        Assert.True(mined > 33.9 + 0.01, $"mined to {mined} t");
+        Assert.Contains(client.Rocks, rock => rock.Tonnes < rock.StartTonnes);
+        Assert.Equal("Earth Station", client.DockedBody?.Name);
+        var sale = client.LastTrade!;
+        Assert.Equal(("ore.iron", true), (sale.Commodity, sale.Sell));
+        Assert.InRange(sale.Tonnes, mined - 0.01, mined + 0.01);
+        Assert.True(sale.Credits > 0);
+        Assert.Equal(GameServerStub.StartingCredits + sale.Credits, client.Credits);
+        Assert.Empty(client.Market!.Hold);
+        Assert.Equal(new BotGoal(BotGoalKind.EarnCredits, "", 50000, "file"), bot.Progress.Goal);
     }
 }
