@@ -1,19 +1,23 @@
 /*
  * Stand-in for SDL3_mixer's native library (libSDL3_mixer, SDL_mixer 3.x), which is in neither
  * Debian's packages nor NuGet. It does, for real, the MIX_* functions the binding in
- * 004_SDL3mixerCS declares: raw audio and WAV files are converted to the mixer's format on load,
+ * 004_SDL3mixerCS declares: raw audio and WAV, MP3 and Ogg Vorbis files are converted to the mixer's
+ * format on load (MP3 decoded by Debian's libmpg123, Ogg Vorbis by its libvorbisfile),
  * tracks play them with gain, frequency ratio, stereo gains, loops and fades, and MIX_Generate
  * mixes every playing track into the caller's buffer. MIX_CreateMixerDevice opens the playback
  * device as an SDL audio stream whose callback pulls the same mix on SDL's audio thread; the
  * stream's lock keeps the caller's changes out of a mix in progress.
  * It uses a few functions of SDL3 itself (errors, WAV loading, sample conversion, properties,
  * audio streams) from the libSDL3 that ppy.SDL3-CS ships and the binding has already loaded.
- * Built by SDL3_mixer-CS.csproj with the machine's C compiler.
+ * Built by SDL3_mixer-CS.csproj with the machine's C compiler, linked against libmpg123 and libvorbisfile.
  */
 #include <stdbool.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <mpg123.h>
+#include <vorbis/vorbisfile.h>
 
 typedef uint32_t SDL_AudioFormat;
 typedef uint32_t SDL_AudioDeviceID;
@@ -206,7 +210,111 @@ MIX_Audio *MIX_LoadRawAudio(MIX_Mixer *mixer, const void *data, size_t datalen, 
     return audio_from(mixer, data, datalen, spec);
 }
 
-/* WAV files only; everything is decoded up front, whatever predecode says. */
+/* Grows a buffer of decoded float samples to hold more; false when out of memory. */
+static bool grow(float **pcm, size_t *room, size_t want)
+{
+    if (want <= *room)
+        return true;
+    size_t room2 = *room ? *room : 65536;
+    while (room2 < want)
+        room2 *= 2;
+    float *more = realloc(*pcm, room2 * sizeof(float));
+    if (!more)
+        return false;
+    *pcm = more;
+    *room = room2;
+    return true;
+}
+
+/* An MP3 file decoded by libmpg123 to interleaved float at its own rate and channels. */
+static MIX_Audio *load_mp3(MIX_Mixer *mixer, const char *path)
+{
+    int err = MPG123_OK;
+    mpg123_handle *mh = mpg123_new(NULL, &err);
+    if (!mh) {
+        SDL_SetError("libmpg123: %s", mpg123_plain_strerror(err));
+        return NULL;
+    }
+    const long *rates;
+    size_t nrates;
+    mpg123_rates(&rates, &nrates);
+    mpg123_format_none(mh);
+    for (size_t i = 0; i < nrates; i++)
+        mpg123_format(mh, rates[i], MPG123_MONO | MPG123_STEREO, MPG123_ENC_FLOAT_32);
+    long rate = 0;
+    int channels = 0, encoding = 0;
+    float *pcm = NULL;
+    size_t room = 0, used = 0;
+    MIX_Audio *audio = NULL;
+    if (mpg123_open(mh, path) != MPG123_OK || mpg123_getformat(mh, &rate, &channels, &encoding) != MPG123_OK) {
+        SDL_SetError("libmpg123 could not read %s: %s", path, mpg123_strerror(mh));
+        goto done;
+    }
+    for (;;) {
+        if (!grow(&pcm, &room, used + 16384)) {
+            SDL_SetError("Out of memory");
+            goto done;
+        }
+        size_t got = 0;
+        err = mpg123_read(mh, (unsigned char *) (pcm + used), (room - used) * sizeof(float), &got);
+        used += got / sizeof(float);
+        if (err == MPG123_DONE)
+            break;
+        if (err != MPG123_OK && err != MPG123_NEW_FORMAT) {
+            SDL_SetError("libmpg123 could not decode %s: %s", path, mpg123_strerror(mh));
+            goto done;
+        }
+    }
+    SDL_AudioSpec spec = { SDL_AUDIO_F32, channels, (int) rate };
+    audio = audio_from(mixer, pcm, used * sizeof(float), &spec);
+done:
+    free(pcm);
+    mpg123_close(mh);
+    mpg123_delete(mh);
+    return audio;
+}
+
+/* An Ogg Vorbis file decoded by libvorbisfile, its channels interleaved. */
+static MIX_Audio *load_ogg(MIX_Mixer *mixer, const char *path)
+{
+    OggVorbis_File vf;
+    if (ov_fopen(path, &vf) != 0) {
+        SDL_SetError("libvorbisfile could not read %s", path);
+        return NULL;
+    }
+    vorbis_info *info = ov_info(&vf, -1);
+    int channels = info->channels;
+    float *pcm = NULL;
+    size_t room = 0, used = 0;
+    MIX_Audio *audio = NULL;
+    for (;;) {
+        float **planes;
+        int section;
+        long frames = ov_read_float(&vf, &planes, 4096, &section);
+        if (frames == 0)
+            break;
+        if (frames < 0) {
+            SDL_SetError("libvorbisfile could not decode %s", path);
+            goto done;
+        }
+        if (!grow(&pcm, &room, used + (size_t) frames * (size_t) channels)) {
+            SDL_SetError("Out of memory");
+            goto done;
+        }
+        for (long i = 0; i < frames; i++)
+            for (int c = 0; c < channels; c++)
+                pcm[used++] = planes[c][i];
+    }
+    SDL_AudioSpec spec = { SDL_AUDIO_F32, channels, (int) info->rate };
+    audio = audio_from(mixer, pcm, used * sizeof(float), &spec);
+done:
+    free(pcm);
+    ov_clear(&vf);
+    return audio;
+}
+
+/* WAV through SDL, MP3 and Ogg Vorbis as their first bytes say; everything is decoded up front,
+   whatever predecode says. */
 MIX_Audio *MIX_LoadAudio(MIX_Mixer *mixer, const char *path, bool predecode)
 {
     (void) predecode;
@@ -214,6 +322,17 @@ MIX_Audio *MIX_LoadAudio(MIX_Mixer *mixer, const char *path, bool predecode)
         SDL_SetError("Invalid parameter");
         return NULL;
     }
+    unsigned char magic[4] = { 0 };
+    FILE *file = fopen(path, "rb");
+    if (file) {
+        size_t got = fread(magic, 1, sizeof magic, file);
+        (void) got;
+        fclose(file);
+    }
+    if (memcmp(magic, "OggS", 4) == 0)
+        return load_ogg(mixer, path);
+    if (memcmp(magic, "ID3", 3) == 0 || (magic[0] == 0xFF && (magic[1] & 0xE0) == 0xE0))
+        return load_mp3(mixer, path);
     SDL_AudioSpec spec;
     uint8_t *buf = NULL;
     uint32_t len = 0;

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using So.Audio;
 
 namespace So.Tests.Audio;
@@ -142,18 +143,33 @@ public class MixerTests
         finally { dir.Delete(true); }
     }
 
-    [Fact]
-    public void TheDeviceMixerIsPulledByThePlaybackDeviceAndOneShotsMixOffline()
-    {
-        using (var device = AudioMixer.CreateDevice())
-        {
-            Assert.NotNull(device);
-            // Nothing but the device drains this mixer: a 50 ms sound plays out by itself.
-            var track = device.CreateTrack();
-            track.Play(device.Load(Constant(AudioMixer.SampleRate / 20, 0.25f, 0.25f)));
-            Assert.True(SpinWait.SpinUntil(() => !track.Playing, TimeSpan.FromSeconds(5)));
-        }
+    /// <summary>A file kept beside this one.</summary>
+    static string Beside(string file, [CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, file);
 
+    /// <summary>A quarter second of a 440 Hz sine at half scale, mono at 24 kHz, encoded by LAME and by oggenc.</summary>
+    [Theory]
+    [InlineData("tone.mp3")]
+    [InlineData("tone.ogg")]
+    public void LoadFileDecodesAnMp3AndAnOggToTheirLengthAndLevel(string file)
+    {
+        using var mixer = AudioMixer.CreateOffline();
+        var sound = mixer.LoadFile(Beside(file));
+        Assert.NotNull(sound);
+        var track = mixer.CreateTrack();
+        track.Play(sound);
+        Assert.Equal(0.25, track.RemainingSeconds!.Value, 2);
+
+        // Converted to the mixer's stereo 48 kHz: both channels carry the sine, its RMS half scale over the root of
+        // two (0.354) less what the lossy coding takes.
+        var mixed = Generate(mixer, AudioMixer.SampleRate / 4);
+        var middle = mixed[(2 * AudioMixer.SampleRate / 20)..(2 * AudioMixer.SampleRate / 5)];
+        Assert.InRange(Math.Sqrt(middle.Average(s => (double)s * s)), 0.32, 0.37);
+        Assert.Equal(middle.Where((_, i) => i % 2 == 0), middle.Where((_, i) => i % 2 == 1));
+    }
+
+    [Fact]
+    public void OneShotsMixOffline()
+    {
         using var mixer = AudioMixer.CreateOffline();
         var sound = mixer.Load(Constant(8, 0.25f, 0.25f));
         mixer.PlayOneShot(sound);

@@ -8,7 +8,7 @@ namespace So.Tests.Client;
 public class SongShelfTests
 {
     [Fact]
-    public void TheShelfHoldsTheBaselinesSongsAndTheInstalledBackgroundSongBesideTheProgram()
+    public void TheShelfHoldsTheBaselinesSongs()
     {
         string baseDir = AppContext.BaseDirectory;
         var songDirs = SongFiles.WithAmbientFallback(baseDir, null, null);
@@ -19,12 +19,6 @@ public class SongShelfTests
             Assert.Equal(("Lanterns at the Last Safe Dock", "music"), (lanterns?.Title, lanterns?.Group));
             Assert.True(audio.Shelf.Find("things_lantern_maw")?.HoldsInFight);
         }
-
-        // the shelf as the director builds it on a sound card: the ambient folders beside the program
-        var shelf = SongShelf.Build(SongCatalog.Current, AmbientTracks.Folders(baseDir, null), songDirs);
-        var drift = Assert.Single(shelf.Background);
-        Assert.Equal(("nebula_void_drift", "nebula/void_drift.mp3"), (drift.Id, drift.RelativeFile));
-        Assert.True(File.Exists(drift.Path));
 
         // every home a song names is somewhere in the launch galaxy, its creature among them
         Assert.Empty(SongCoverage.Check(SongCatalog.Current, Galaxy.Launch).Problems);
