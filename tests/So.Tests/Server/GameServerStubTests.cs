@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using So.Client;
 using So.ClientCore;
 using So.ClientCore.Bot;
 using So.Contracts;
@@ -141,6 +142,9 @@ public sealed class GameServerStubTests : IDisposable
         Assert.Equal(1, bot.Brain.Sales);
         Assert.True(mined > 33.9 + 0.01, $"mined to {mined} t");
         Assert.Contains(client.Rocks, rock => rock.Tonnes < rock.StartTonnes);
+        // The rocks are the ones the client's own chart of the system places, under the same ids.
+        var charted = SectorBeltFields.Generated(client.Galaxy.Find(client.SystemId)!).ToDictionary(rock => rock.Id, rock => rock.Position);
+        Assert.All(client.Rocks, rock => Assert.Equal(charted[rock.Id], rock.Position));
         Assert.Equal("Earth Station", client.DockedBody?.Name);
         var sale = client.LastTrade!;
         Assert.Equal(("ore.iron", true), (sale.Commodity, sale.Sell));
