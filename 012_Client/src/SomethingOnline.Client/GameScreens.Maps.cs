@@ -139,8 +139,8 @@ internal sealed partial class GameScreens
     private void DrawMaps(GameClient online, double now)
     {
         var (title, body, small, tiny) = _fonts;
-        // The maps' mission marks, from the journal's entries, while the Mission markers setting is on.
-        var entries = _settings.Gameplay.MissionMarkers ? LogisticsPanel.Entries(online) : null;
+        // The maps' mission marks, from the journal's entries, while a map shows and the Mission markers setting is on.
+        var entries = _settings.Gameplay.MissionMarkers && (_galaxy.Open || _sector.Blend > 0) ? LogisticsPanel.Entries(online) : null;
         _galaxy.Missions = entries is null ? null : MissionJournal.MapMarks(entries);
         _sector.Missions = entries is null ? [] : MissionMarks.InSystem(online.SystemId, entries, online.Bodies, online.Asteroids, online.Predicted.Position);
         if (_galaxy.Open)
