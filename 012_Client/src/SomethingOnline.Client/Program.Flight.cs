@@ -212,7 +212,7 @@ public static partial class Program
                 // The radar.
                 Band = SensorView.Band(online),
                 Filters = _filters,
-                FilterOptions = RadarFilters.Options(online),
+                FilterOptions = _filters.Open ? RadarFilters.Options(online) : [],
                 Wrecks = [.. online.Scrap.Select(w => w.Position), .. online.SalvageSkills.KeepsMarkers
                     ? online.WreckMarks.Where(m => online.NearestWreck(m.Item1, 300.0) is null).Select(m => m.Item1) : []],
                 RockTarget = online.FindAsteroid(online.Target) != null ? online.Target : 0,
