@@ -466,8 +466,7 @@ public static partial class Program
             double dt = Math.Clamp(now - _last, 0, 0.25);
             _last = now;
             Vec2 ship = _online.Predicted.Position;
-            _pointer = CameraRig.GroundPointAt(new Vec2(camera.Focus.X, -camera.Focus.Z), camera.ViewWidth, camera.Width, camera.Height,
-                ui.Mouse, camera.Pitch * 180 / Math.PI, Rig.OrbitYaw);
+            _pointer = Rig.Ground(new Vec2(camera.Focus.X, -camera.Focus.Z), camera.ViewWidth, camera.Width, camera.Height, ui.Mouse);
             Pump(now, dt);
 
             // The pointer: the light follows it, the orbit key drags the view round, the wheel zooms, a free look pans.
