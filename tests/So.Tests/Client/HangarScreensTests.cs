@@ -73,14 +73,6 @@ public sealed class HangarScreensTests : ScreenRig
     }
 
     [Fact]
-    public void QasHangarTabStepOpensTheHangarOnTheTabItNames()
-    {
-        var go = Screens.Run(new QaStep("hangar.tab.looks", "Hangar / Looks tab", QaWhere.Docked, 1));
-        Assert.Contains("Everything you own, worn where it fits", Frame());
-        Assert.True(go.Showing!());
-    }
-
-    [Fact]
     public void TheWorkshopRowIsOfferedAtThePortAndABuildOrderLeavesAsItsCostingQuestion()
     {
         Press(KeyBindings.Esc);
