@@ -179,19 +179,9 @@ public sealed class GameScreensTests() : ScreenRig(staff: ["Staff"])
     }
 
     [Fact]
-    public void QaAndTheAgentOpenTheScreensTheirPlanNamesAndSkipThoseNotInTheGame()
+    public void TheAgentOpensTheScreensByNameAndIsToldWhichAreNotInTheGame()
     {
-        var online = Connect();
-        var steps = QaPlan.Steps(Screens.MenuItems(), docked: false);
-        var settingsTab = steps.Single(s => s.Id == "settings.tab.sound");
-        var go = Screens.Run(settingsTab);
-        Assert.Null(go.Skip);
-        Frame();
-        Assert.True(go.Showing!());
-
-        Screens.CloseAll();
-        Assert.False(Screens.AnyOpen);
-        Assert.NotNull(Screens.Run(steps.Single(s => s.Id == "freelook")).Skip);   // the flight frame's, not a screen
+        Connect();
         Assert.Null(Screens.OpenPanel("menu"));
         Assert.Equal("menu", Screens.OpenWindow());
         Assert.NotNull(Screens.OpenPanel("bot"));   // no bot in this start: no Bot row

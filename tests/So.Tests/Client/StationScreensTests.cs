@@ -34,8 +34,6 @@ public sealed class StationScreensTests(EarthStationPilot pilot) : ScreenRig(pil
         Assert.Contains("EARTH STATION  ·  MARKET", Click("gamemenu.market"));
         Until(() => online.Market != null);
         Assert.Contains(TradePanel.AskLabel(online.Market!.Lines[0]), Frame());
-        // QA's tab steps open the market on the tab they name.
-        Assert.True(Screens.Run(new QaStep("market.tab.alerts", "Market and broker / Alerts tab", QaWhere.Docked, 1)).Showing!());
     }
 
     [Fact]
