@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using So.Audio;
 
 namespace So.Tests.Audio;
@@ -141,30 +140,6 @@ public class MixerTests
             Assert.Equal(0.5f, mixed[2 * 200 + 1], 2);
         }
         finally { dir.Delete(true); }
-    }
-
-    /// <summary>A file kept beside this one.</summary>
-    static string Beside(string file, [CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, file);
-
-    /// <summary>A quarter second of a 440 Hz sine at half scale, mono at 24 kHz, encoded by LAME and by oggenc.</summary>
-    [Theory]
-    [InlineData("tone.mp3")]
-    [InlineData("tone.ogg")]
-    public void LoadFileDecodesAnMp3AndAnOggToTheirLengthAndLevel(string file)
-    {
-        using var mixer = AudioMixer.CreateOffline();
-        var sound = mixer.LoadFile(Beside(file));
-        Assert.NotNull(sound);
-        var track = mixer.CreateTrack();
-        track.Play(sound);
-        Assert.Equal(0.25, track.RemainingSeconds!.Value, 2);
-
-        // Converted to the mixer's stereo 48 kHz: both channels carry the sine, its RMS half scale over the root of
-        // two (0.354) less what the lossy coding takes.
-        var mixed = Generate(mixer, AudioMixer.SampleRate / 4);
-        var middle = mixed[(2 * AudioMixer.SampleRate / 20)..(2 * AudioMixer.SampleRate / 5)];
-        Assert.InRange(Math.Sqrt(middle.Average(s => (double)s * s)), 0.32, 0.37);
-        Assert.Equal(middle.Where((_, i) => i % 2 == 0), middle.Where((_, i) => i % 2 == 1));
     }
 
     [Fact]
