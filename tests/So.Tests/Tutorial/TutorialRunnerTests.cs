@@ -60,6 +60,23 @@ public class TutorialRunnerTests
     }
 
     [Fact]
+    public void AMineOrderToAKnownBeltIsTakenOnceExtractionIsTrained()
+    {
+        var runner = new TutorialRunner(Lesson.LoadAll(Lessons).Single(l => l.Id == "port"));
+        var ship = runner.FleetControl.Fleet!.Ships[0];
+        So.Contracts.ReasonCode Order()
+        {
+            runner.FleetControl.SetFleetOrder(ship.FleetId, ship.Order with { Job = So.Contracts.FleetJobCode.Mine, TargetSystem = runner.System!.Id, Belt = 0 });
+            runner.Tick(new TutorialInput(ShipInput.None, 0, Fleet: runner.FleetControl.TakePending()));
+            return runner.FleetControl.LastReceipt!.Reason;
+        }
+
+        Assert.Equal(So.Contracts.ReasonCode.NotQualified, Order());
+        runner.Skills.Restore("remote.extraction", 1);
+        Assert.Equal(So.Contracts.ReasonCode.None, Order());
+    }
+
+    [Fact]
     public void AStepWhoseConditionDoesNotHoldKeepsTheRunnerOnIt()
     {
         var runner = new TutorialRunner(Lesson.LoadAll(Lessons)[0]);

@@ -177,10 +177,12 @@ public sealed partial class TutorialRunner
             TargetBody = info.TargetBody, Belt = info.Belt, DestSystem = info.DestSystem, DestBody = info.DestBody,
             Item = info.Item, Tonnes = info.Tonnes, Budget = info.Budget, MaxPrice = info.MaxPrice,
         };
+        var view = new RiskView();
+        view.Known.UnionWith(Known);
         var refusal = FleetOrderCheck.Check(new FleetOrderContext
         {
             Galaxy = Galaxy, Known = Known, HasMarket = (s, b) => MarketAt(s, b) is not null, Skills = Crew,
-            View = new RiskView(), Others = _fleet.Where(w => w != ship).ToList(), Tick = Ticks, LeaderSystem = System?.Id,
+            View = view, Others = _fleet.Where(w => w != ship).ToList(), Tick = Ticks, LeaderSystem = System?.Id,
         }, ship, ship.Order.HomeSystem, order, out var usable, out var range);
         if (refusal != OrderRefusal.None)
             return refusal switch
