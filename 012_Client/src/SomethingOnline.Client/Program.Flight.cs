@@ -567,7 +567,7 @@ public static partial class Program
                 _online.DockedBody?.Id ?? 0, goal, job is not null && IntroChain.IsIntro(job.Id) ? JobWaypoints.IntroVerbOf(job) : null,
                 gap, at.Count > 0 && (at[0].Position - ship.Position).Length <= at[0].Radius, ship.Speed,
                 GalaxyOpen: _screens.GalaxyOpen, JumpClear: _online.Galaxy.Find(_online.SystemId)?.JumpClear(ship.Position, _online.OrbitNow) ?? false,
-                JumpCharging: _online.JumpCharging, Routed: _online.Route.Count > 0));
+                JumpCharging: _online.JumpCharging, PanelOpen: _screens.AnyOpen && !_screens.GalaxyOpen, Routed: _online.Route.Count > 0));
             if (hint != null && _tips.DrawGuide(ui, body, small, hint.Text))
                 guide.Dismiss();
             if (guide.TakeNewlySeen().Count > 0 && _online.Tutorial is { } account)

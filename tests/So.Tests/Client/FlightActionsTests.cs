@@ -316,6 +316,21 @@ public sealed class FlightActionsTests : ScreenRig
     }
 
     [Fact]
+    public void TheCoachingHintIsHiddenWhileAScreenIsOpen()
+    {
+        Fly();
+        Told();
+        Until(() => Online.Tutorial != null);
+        using var scene = new WorldScene(Root, Root);
+        const string Line = "Your job is marked in gold. Follow the gold arrow to it.";
+        Screens.Pick(GameMenuAction.Settings);
+        Assert.DoesNotContain(Line, string.Join(" ", FlightHud(scene).Texts));
+
+        Screens.CloseAll();
+        Assert.Contains(Line, string.Join(" ", FlightHud(scene).Texts));
+    }
+
+    [Fact]
     public void SafeFireHoldsFireOnARockWhileAShipIsInTheLineOfFireAndNotWithTheSettingOff()
     {
         Fly();
