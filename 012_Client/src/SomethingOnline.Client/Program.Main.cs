@@ -217,6 +217,13 @@ public static partial class Program
         }
     }
 
+    /// <summary>The scene on the pilot's system: placed on the first frame (its sky unpicked yet) and again on each jump.</summary>
+    internal static void PlaceSystem(WorldScene scene, Renderer renderer, StarSystem? system)
+    {
+        if (system != null && (scene.System.Id != system.Id || scene.SkyPick is null))
+            scene.SetSystem(renderer, SceneSystem.From(system));
+    }
+
     /// <summary>What the modes draw the ships, the scene and the rocks with.</summary>
     private sealed record Art(ShipCatalogue Catalogue, List<GpuMesh> Starter, string StarterPath, WorldScene Scene, FitModels Fits, MiningView Mining);
 
@@ -828,8 +835,7 @@ public static partial class Program
             // The scene about the ship.
             ShipState own = online.Predicted;
             StarSystem? system = online.Galaxy.Find(online.SystemId);
-            if (system != null && scene.System.Id != system.Id)
-                scene.SetSystem(renderer, SceneSystem.From(system));
+            PlaceSystem(scene, renderer, system);
             audio?.Update(frameSeconds, new AudioFrame(online.Flying, input.Thrust, input.Brake, own.Velocity.Length / online.Hull.MaxSpeed,
                 input.Mine, online.DockedBody.HasValue, online.Target, online.OwnDefenses.Hull / online.OwnFit.Defenses.HullMax, system?.Name ?? ""));
             Vec2 eye = screens.MapCamera(own.Position, ref viewWidth, frameSeconds);

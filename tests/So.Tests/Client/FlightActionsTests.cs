@@ -331,6 +331,18 @@ public sealed class FlightActionsTests : ScreenRig
     }
 
     [Fact]
+    public void ThePilotsSystemsSkyIsPlacedOnTheFirstFrameInSol()
+    {
+        Fly();
+        using var scene = new WorldScene(Root, Root);
+        using var renderer = new Renderer(0, 1280, 800);
+        Assert.Equal(SceneSystem.Sol.Id, Online.SystemId);
+        Program.PlaceSystem(scene, renderer, Online.Galaxy.Find(Online.SystemId));
+        Assert.NotNull(scene.SkyPick);
+        Assert.NotEqual(SkyLook.Default, renderer.Sky);
+    }
+
+    [Fact]
     public void SafeFireHoldsFireOnARockWhileAShipIsInTheLineOfFireAndNotWithTheSettingOff()
     {
         Fly();
