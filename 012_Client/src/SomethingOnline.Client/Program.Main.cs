@@ -148,7 +148,7 @@ public static partial class Program
         using var uiRenderer = new UiRenderer(renderer, shaderDir);
         float autoScale = WindowPlacement.AutoScale(SDL_GetDisplayContentScale(display), usable.h, pw);
         float uiScale = WindowPlacement.Effective(autoScale, settings.UiScale, pw);
-        if (CreateFonts(uiRenderer, uiScale, settings.TextScale) is not { } fonts)
+        if (CreateFonts(uiRenderer, uiScale, settings.TextScale * WindowPlacement.AutoText(ph, uiScale)) is not { } fonts)
         {
             Console.Error.WriteLine("No UI fonts found.");
             return 1;
@@ -559,7 +559,7 @@ public static partial class Program
         screens.MakeFonts = () =>
         {
             uiScale = WindowPlacement.Effective(autoScale, access.UiScale, renderer.Width);
-            fonts = CreateFonts(uiRenderer, uiScale, access.TextScale) ?? fonts;
+            fonts = CreateFonts(uiRenderer, uiScale, access.TextScale * WindowPlacement.AutoText(renderer.Height, uiScale)) ?? fonts;
             art.Mining.SetFonts(fonts.Bold, fonts.Text, fonts.Small);
             return fonts;
         };
