@@ -765,7 +765,7 @@ public static partial class Program
         var qaHands = new QaHands
         {
             Run = (step, c) => (c.DockedBody is null ? flight.Run(step) : null) ?? screens.Run(step),
-            CloseAll = () => { screens.CloseAll(); flight.CloseMenu(); },
+            CloseAll = () => { screens.CloseAll(); flight.CloseMenu(); viewWidth = flight.Rig.SnapBack(viewWidth); },
             AnyOpen = () => screens.AnyOpen,
             OpenWindow = () => screens.OpenWindow()!,
             Menu = screens.MenuItems,
