@@ -172,7 +172,8 @@ internal static class TutorialScreen
         int frames = 0;
         bool quit = false;
         int exitCode = 0;
-        int dockHeld = 0;
+        // The dock key the HUD's Land, the docking prompt and the map's Dock ask for: held from this tick until a step has taken it.
+        int? dockAt = null;
         var completeFrames = 0;
         ShipState previous = default;
         ShipInput lastInput = default;
@@ -454,13 +455,11 @@ internal static class TutorialScreen
                     (PressedHeld(GameAction.TurnRight) ? 1 : 0) - (PressedHeld(GameAction.TurnLeft) ? 1 : 0),
                     PressedHeld(GameAction.Brake),
                     PressedHeld(GameAction.Fire) || UiClicked(GameAction.Fire),
-                    PressedHeld(GameAction.Interact) || dockHeld > 0,
+                    PressedHeld(GameAction.Interact) || dockAt == runner.Ticks,
                     PressedHeld(GameAction.Mine) || UiClicked(GameAction.Mine),
                     false,
                     false, false);
 
-                if (dockHeld > 0)
-                    dockHeld--;
                 if (shotDir != null)
                 {
                     // A check run steps a few ticks per frame and stops at a
@@ -738,7 +737,7 @@ internal static class TutorialScreen
                     switch (action)
                     {
                         case HudAction.Land:
-                            dockHeld = 3;
+                            dockAt = runner.Ticks;
                             break;
                         case HudAction.NextTarget:
                             target = runner.NextTarget(target);
@@ -777,7 +776,7 @@ internal static class TutorialScreen
                         && hud.DrawDocking(ui, docked, dockable, tooFast, sector, market != null, out tile, false,
                                            market == null ? ShipTileOnly : PortTiles, false, null, null, null, null,
                                            true, null, null, false, false, null, false, 0, false))
-                        dockHeld = 3;
+                        dockAt = runner.Ticks;
                     if (tile == "Trade" && market != null)
                         tradePanel.Show();
                     if (tile == "Ship")
@@ -833,7 +832,7 @@ internal static class TutorialScreen
                     var mapFrame = new SectorMapFrame(pos, headingRad, state.Velocity, world.Bodies, null, dockable, docked, sector);
                     var request = sectorMap.Draw(ui, title, body, small, in mapFrame);
                     if (request == SectorMapRequest.Dock)
-                        dockHeld = 3;
+                        dockAt = runner.Ticks;
                     if (request == SectorMapRequest.Galaxy)
                         galaxyMap.Toggle();
                 }
