@@ -148,7 +148,7 @@ public static partial class Program
         using var uiRenderer = new UiRenderer(renderer, shaderDir);
         float autoScale = WindowPlacement.AutoScale(SDL_GetDisplayContentScale(display), usable.h, pw);
         float uiScale = WindowPlacement.Effective(autoScale, settings.UiScale, pw);
-        if (CreateFonts(uiRenderer, uiScale, settings.TextScale) is not { } fonts)
+        if (CreateFonts(uiRenderer, uiScale, settings.TextScale * WindowPlacement.AutoText(ph, uiScale)) is not { } fonts)
         {
             Console.Error.WriteLine("No UI fonts found.");
             return 1;
@@ -215,6 +215,13 @@ public static partial class Program
             scene.DepthLayers = now.DepthLayers;
             scene.SetSystem(renderer, scene.System);
         }
+    }
+
+    /// <summary>The scene on the pilot's system: placed on the first frame (its sky unpicked yet) and again on each jump.</summary>
+    internal static void PlaceSystem(WorldScene scene, Renderer renderer, StarSystem? system)
+    {
+        if (system != null && (scene.System.Id != system.Id || scene.SkyPick is null))
+            scene.SetSystem(renderer, SceneSystem.From(system));
     }
 
     /// <summary>What the modes draw the ships, the scene and the rocks with.</summary>
@@ -552,7 +559,7 @@ public static partial class Program
         screens.MakeFonts = () =>
         {
             uiScale = WindowPlacement.Effective(autoScale, access.UiScale, renderer.Width);
-            fonts = CreateFonts(uiRenderer, uiScale, access.TextScale) ?? fonts;
+            fonts = CreateFonts(uiRenderer, uiScale, access.TextScale * WindowPlacement.AutoText(renderer.Height, uiScale)) ?? fonts;
             art.Mining.SetFonts(fonts.Bold, fonts.Text, fonts.Small);
             return fonts;
         };
@@ -758,7 +765,7 @@ public static partial class Program
         var qaHands = new QaHands
         {
             Run = (step, c) => (c.DockedBody is null ? flight.Run(step) : null) ?? screens.Run(step),
-            CloseAll = () => { screens.CloseAll(); flight.CloseMenu(); },
+            CloseAll = () => { screens.CloseAll(); flight.CloseMenu(); viewWidth = flight.Rig.SnapBack(viewWidth); },
             AnyOpen = () => screens.AnyOpen,
             OpenWindow = () => screens.OpenWindow()!,
             Menu = screens.MenuItems,
@@ -828,8 +835,7 @@ public static partial class Program
             // The scene about the ship.
             ShipState own = online.Predicted;
             StarSystem? system = online.Galaxy.Find(online.SystemId);
-            if (system != null && scene.System.Id != system.Id)
-                scene.SetSystem(renderer, SceneSystem.From(system));
+            PlaceSystem(scene, renderer, system);
             audio?.Update(frameSeconds, new AudioFrame(online.Flying, input.Thrust, input.Brake, own.Velocity.Length / online.Hull.MaxSpeed,
                 input.Mine, online.DockedBody.HasValue, online.Target, online.OwnDefenses.Hull / online.OwnFit.Defenses.HullMax, system?.Name ?? ""));
             Vec2 eye = screens.MapCamera(own.Position, ref viewWidth, frameSeconds);

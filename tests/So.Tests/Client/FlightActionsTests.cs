@@ -316,6 +316,33 @@ public sealed class FlightActionsTests : ScreenRig
     }
 
     [Fact]
+    public void TheCoachingHintIsHiddenWhileAScreenIsOpen()
+    {
+        Fly();
+        Told();
+        Until(() => Online.Tutorial != null);
+        using var scene = new WorldScene(Root, Root);
+        const string Line = "Your job is marked in gold. Follow the gold arrow to it.";
+        Screens.Pick(GameMenuAction.Settings);
+        Assert.DoesNotContain(Line, string.Join(" ", FlightHud(scene).Texts));
+
+        Screens.CloseAll();
+        Assert.Contains(Line, string.Join(" ", FlightHud(scene).Texts));
+    }
+
+    [Fact]
+    public void ThePilotsSystemsSkyIsPlacedOnTheFirstFrameInSol()
+    {
+        Fly();
+        using var scene = new WorldScene(Root, Root);
+        using var renderer = new Renderer(0, 1280, 800);
+        Assert.Equal(SceneSystem.Sol.Id, Online.SystemId);
+        Program.PlaceSystem(scene, renderer, Online.Galaxy.Find(Online.SystemId));
+        Assert.NotNull(scene.SkyPick);
+        Assert.NotEqual(SkyLook.Default, renderer.Sky);
+    }
+
+    [Fact]
     public void SafeFireHoldsFireOnARockWhileAShipIsInTheLineOfFireAndNotWithTheSettingOff()
     {
         Fly();
