@@ -359,4 +359,25 @@ public sealed class FlightActionsTests : ScreenRig
         Assert.Equal(Online.Target, frame.NeutralWarningFor);
         Assert.Contains(NeutralFire.Line, string.Join(" ", texts));
     }
+
+    [Fact]
+    public void InsideEarthStationsRingTheHudShowsSafeSpaceAndTheFireIsHeld()
+    {
+        // The ship at the station, with a mass driver, whose shots the client fires itself.
+        Fly();
+        FlyIntoReach();
+        Server.Tell("Test Pilot", new ShipFit { ShipId = Online.Welcome!.YourShipId, HullId = "core:hull/starter",
+            Modules = [new FittedModule { Socket = "weapon", Module = "core:module/mass_driver_s" }] });
+        Until(() => Online.OwnFit.Drivers.Count == 1);
+        using var scene = new WorldScene(Root, Root);
+        var fire = ShipInput.None with { Fire = true };
+        long tick = Online.Tick;
+        int shots = Online.ShotsFired;
+        HudFrame frame;
+        do { Thread.Sleep(5); frame = FlightHud(scene, fire).Frame; } while (Online.Tick < tick + 30);
+        Assert.True(_input.Fire);
+        Assert.Equal(HudFlags.InSafe, frame.Flags & HudFlags.InSafe);
+        Assert.Equal(shots, Online.ShotsFired);
+    }
+
 }
