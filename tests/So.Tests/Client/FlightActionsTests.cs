@@ -380,4 +380,20 @@ public sealed class FlightActionsTests : ScreenRig
         Assert.Equal(shots, Online.ShotsFired);
     }
 
+    [Fact]
+    public void AnOreFilterSetOnTheRadarIsLoadedAgainByTheNextFlight()
+    {
+        // The pilot named and a scanner fitted: the radar's filter slots open.
+        Fly();
+        Told();
+        Server.Tell("Test Pilot", new ShipFit { ShipId = Online.Welcome!.YourShipId, HullId = "core:hull/starter",
+            Modules = [new FittedModule { Socket = "utility", Module = "core:module/survey_scanner_s" }] });
+        Until(() => So.Sim.Survey.Sensors.Best(Online.OwnFit) != null);
+        using var scene = new WorldScene(Root, Root);
+        var ore = new So.Sim.Survey.SensorFilter(So.Sim.Survey.FilterChannel.Ore, 2);
+        Assert.True(FlightHud(scene).Frame.Filters!.Toggle(ore));
+        FlightHud(scene);
+        _flight = new Program.Flight(Ui, Online, Screens, Hud, null, _autoMine, _assist, null);
+        Assert.Equal([ore], FlightHud(scene).Frame.Filters!.Active);
+    }
 }

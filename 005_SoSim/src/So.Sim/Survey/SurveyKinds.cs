@@ -39,7 +39,7 @@ public enum ContactLayers : byte { None = 0, Tier = 1, Role = 2, Threat = 4 }
 public enum ContactRoles : byte { None = 0, Armed = 1, Miner = 2, Bays = 4 }
 
 /// <summary>What a sensor filter's value means.</summary>
-public enum FilterChannel : byte { Ore, Family, Tier, HullClass, Lodes, Wrecks, Phenomena, Wanted, Hidden, Missions }
+public enum FilterChannel : byte { Ore = 1, Family, Tier, HullClass, Lodes, Wrecks, Phenomena, Wanted, Hidden, Missions }
 
 /// <summary>How a scan contest came out: the scanner could not see, saw with odds, or caught.</summary>
 public enum ScanResult : byte { Pass, Odds, Caught }
