@@ -386,4 +386,41 @@ public sealed class FlightActionsTests : ScreenRig
         Assert.Equal(Online.Target, frame.NeutralWarningFor);
         Assert.Contains(NeutralFire.Line, string.Join(" ", texts));
     }
+
+    [Fact]
+    public void InsideEarthStationsRingTheHudShowsSafeSpaceAndTheFireIsHeld()
+    {
+        // The ship at the station, with a mass driver, whose shots the client fires itself.
+        Fly();
+        FlyIntoReach();
+        Server.Tell("Test Pilot", new ShipFit { ShipId = Online.Welcome!.YourShipId, HullId = "core:hull/starter",
+            Modules = [new FittedModule { Socket = "weapon", Module = "core:module/mass_driver_s" }] });
+        Until(() => Online.OwnFit.Drivers.Count == 1);
+        using var scene = new WorldScene(Root, Root);
+        var fire = ShipInput.None with { Fire = true };
+        long tick = Online.Tick;
+        int shots = Online.ShotsFired;
+        HudFrame frame;
+        do { Thread.Sleep(5); frame = FlightHud(scene, fire).Frame; } while (Online.Tick < tick + 30);
+        Assert.True(_input.Fire);
+        Assert.Equal(HudFlags.InSafe, frame.Flags & HudFlags.InSafe);
+        Assert.Equal(shots, Online.ShotsFired);
+    }
+
+    [Fact]
+    public void AnOreFilterSetOnTheRadarIsLoadedAgainByTheNextFlight()
+    {
+        // The pilot named and a scanner fitted: the radar's filter slots open.
+        Fly();
+        Told();
+        Server.Tell("Test Pilot", new ShipFit { ShipId = Online.Welcome!.YourShipId, HullId = "core:hull/starter",
+            Modules = [new FittedModule { Socket = "utility", Module = "core:module/survey_scanner_s" }] });
+        Until(() => So.Sim.Survey.Sensors.Best(Online.OwnFit) != null);
+        using var scene = new WorldScene(Root, Root);
+        var ore = new So.Sim.Survey.SensorFilter(So.Sim.Survey.FilterChannel.Ore, 2);
+        Assert.True(FlightHud(scene).Frame.Filters!.Toggle(ore));
+        FlightHud(scene);
+        _flight = new Program.Flight(Ui, Online, Screens, Hud, null, _autoMine, _assist, null);
+        Assert.Equal([ore], FlightHud(scene).Frame.Filters!.Active);
+    }
 }
