@@ -4,6 +4,7 @@ using So.ClientCore;
 using So.ClientCore.Bot;
 using So.Contracts;
 using So.Sim;
+using So.Sim.Economy;
 using So.Sim.Flight;
 using So.Sim.Mining;
 using So.Sim.Net;
@@ -116,8 +117,9 @@ public sealed class GameServerStubTests : IDisposable
     [Fact]
     public void TheBotMinesTheBeltDocksAtEarthStationSellsTheOreAndReadsItsGoal()
     {
-        // A hold all but full, so that a short spell at the belt by the spawn fills it (the starter's laser mines 2 t a minute).
-        using var server = new GameServerStub(devToken: DevToken, hold: new OreHold(Iron: 33.9, NickelIron: 0, Copper: 0));
+        // A hold all but full of Nickel-Iron, what the belts by Earth Station mostly hold, so that a short spell at the belt by
+        // the spawn fills it (the starter's laser mines 2 t a minute).
+        using var server = new GameServerStub(devToken: DevToken, hold: new OreHold(Iron: 0, NickelIron: 33.9, Copper: 0));
         string folder = Path.Combine(Path.GetTempPath(), "so-bot-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "goal.json"), """{"kind":"earn_credits","amount":50000}""");
@@ -135,7 +137,7 @@ public sealed class GameServerStubTests : IDisposable
             var input = BotDriver.InGame(client) ? bot.Apply(client, ShipInput.None, autoMine, assist, now) : ShipInput.None;
             client.Update(now - last, input);
             last = now;
-            if (client.DockedBody is null) mined = Math.Max(mined, client.OwnOre.Iron);
+            if (client.DockedBody is null) mined = Math.Max(mined, client.OwnOre.Total);
         }
         Directory.Delete(folder, true);
 
@@ -146,12 +148,16 @@ public sealed class GameServerStubTests : IDisposable
         var charted = SectorBeltFields.Generated(client.Galaxy.Find(client.SystemId)!).ToDictionary(rock => rock.Id, rock => rock.Position);
         Assert.All(client.Rocks, rock => Assert.Equal(charted[rock.Id], rock.Position));
         Assert.Equal("Earth Station", client.DockedBody?.Name);
+        // The whole hold is sold, the Nickel-Iron with what was mined (of whichever ore the rock held), the last line for
+        // what So.Sim's market at the station quotes for it.
+        Play([client], () => client.OwnOre.Total == 0);
         var sale = client.LastTrade!;
-        Assert.Equal(("ore.iron", true), (sale.Commodity, sale.Sell));
-        Assert.InRange(sale.Tonnes, mined - 0.01, mined + 0.01);
-        Assert.True(sale.Credits > 0);
-        Assert.Equal(GameServerStub.StartingCredits + sale.Credits, client.Credits);
+        var spec = MarketBuilder.Cached(Galaxy.Launch, EconomyCatalog.Default)
+            .First(m => m.SystemId == client.Market!.SystemId && m.BodyId == client.Market.BodyId);
+        var quote = new Market(spec).QuoteSell(spec.IndexOf(sale.Commodity), Guid.NewGuid(), sale.Tonnes, EconomyCatalog.Default.SaleFee);
+        Assert.Equal((true, quote.Net, sale.Balance), (sale.Sell, sale.Credits, client.Credits));
         Assert.Empty(client.Market!.Hold);
         Assert.Equal(new BotGoal(BotGoalKind.EarnCredits, "", 50000, "file"), bot.Progress.Goal);
     }
+
 }
