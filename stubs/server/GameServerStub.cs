@@ -688,9 +688,12 @@ public sealed class GameServerStub : IDisposable
     {
         var from = _galaxy.Find(p.SystemId)!;
         var to = _galaxy.Find(p.JumpTo)!;
+        var (ore, cargo) = (_worlds[p.SystemId].GetOre(p.Ship), _worlds[p.SystemId].Get(p.Ship).CargoMass);
         _worlds[p.SystemId].Despawn(p.Ship);
         p.DepartTick = -1;
         Enter(p, to.Id, to.ArrivalPoint(from, Tick));
+        _worlds[p.SystemId].SetCargo(p.Ship, cargo);
+        _worlds[p.SystemId].SetOre(p.Ship, ore);
         Send(p, new JumpStatus { State = JumpState.Arrived, DestinationSystemId = to.Id });
     }
 

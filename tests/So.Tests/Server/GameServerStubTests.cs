@@ -160,4 +160,19 @@ public sealed class GameServerStubTests : IDisposable
         Assert.Equal(new BotGoal(BotGoalKind.EarnCredits, "", 50000, "file"), bot.Progress.Goal);
     }
 
+    [Fact]
+    public void OreAboardBeforeAJumpIsAboardInTheSystemArrivedIn()
+    {
+        var hold = new OreHold(Iron: 0, NickelIron: 12, Copper: 0);
+        using var server = new GameServerStub(devToken: DevToken, hold: hold);
+        using var client = new GameClient("127.0.0.1", server.Port, DevToken);
+        Flying(client);
+        uint next = client.Galaxy.JumpNeighbours(Galaxy.SolId)[0];
+        client.RequestJump(next);
+        Play([client], () => client.Jump?.State == JumpState.Arrived, seconds: 15);
+        long arrived = client.LastSnapshotTick;
+        Play([client], () => client.LastSnapshotTick > arrived);
+
+        Assert.Equal((next, hold), (client.SystemId, client.OwnOre));
+    }
 }
