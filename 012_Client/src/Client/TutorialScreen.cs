@@ -521,8 +521,7 @@ internal static class TutorialScreen
             Vector2? Project(Vec2 p) => camera.ProjectPlane(p.X, p.Y, 0);
 
             var system = runner?.System;
-            if (system != null && scene.System.Id != system.Id)
-                scene.SetSystem(renderer, SceneSystem.From(system), null);
+            Program.PlaceSystem(scene, renderer, system);
             scene.ShowStar = runner?.System != null;
             var frameConstants = camera.Frame(now);
             renderer.BeginFrame(in frameConstants);
