@@ -696,5 +696,16 @@ public static partial class Program
                     return null;
             }
         }
+
+        /// <summary>QA's hands on this flight: a step run by the flight frame first in flight, then by the screens;
+        /// closing what a step left open closes the screens, the object menu and the free look.</summary>
+        public QaHands QaHands() => new()
+        {
+            Run = (step, c) => (c.DockedBody is null ? Run(step) : null) ?? _screens.Run(step),
+            CloseAll = () => { _screens.CloseAll(); CloseMenu(); _free = Rig.Free; },
+            AnyOpen = () => _screens.AnyOpen,
+            OpenWindow = () => _screens.OpenWindow()!,
+            Menu = _screens.MenuItems,
+        };
     }
 }

@@ -762,14 +762,7 @@ public static partial class Program
         {
             Guidance = Guidance.Load(Guidance.PathFor(Path.Combine(baseDir, "assets", "tutorial", "lessons"))),
         };
-        var qaHands = new QaHands
-        {
-            Run = (step, c) => (c.DockedBody is null ? flight.Run(step) : null) ?? screens.Run(step),
-            CloseAll = () => { screens.CloseAll(); flight.CloseMenu(); viewWidth = flight.Rig.SnapBack(viewWidth); },
-            AnyOpen = () => screens.AnyOpen,
-            OpenWindow = () => screens.OpenWindow()!,
-            Menu = screens.MenuItems,
-        };
+        var qaHands = flight.QaHands();
         var agentHands = new AgentHands
         {
             Keys = KeyBindings.Current,
