@@ -67,13 +67,21 @@ public sealed class QaWalkTests(EarthStationPilot pilot) : ScreenRig(pilot)
     }
 
     [Fact]
-    public void TheServicesTileAtAPortThatIsNoShelterOpensTheStationsServicesAndLaunchingClosesThem()
+    public void TheServicesTileAtAPortThatIsNoShelterAsksForTheStationsServicesAndShowsItsStorageAndLaunchingClosesThem()
     {
         var online = Dock();
         Frame();
         Assert.Null(online.ShelterHere);
-        Assert.Contains("EARTH STATION  ·  SERVICES", Click("tile-Services"));
+        // The docking prompt asks once an arrival; the tile asks again (with the market), docked at Earth Station.
+        AnsweredCommand<ServicesQuery>(_ => true);
+        var asked = Answered.OfType<ServicesQuery>().ToList();
+        var texts = Click("tile-Services");
+        Until(() => Answered.OfType<ServicesQuery>().Except(asked).Any());
+        Assert.Equal("Earth Station", online.DockedBody?.Name);
         Assert.Equal("journal", Screens.OpenWindow());
+        // The Services panel on its Storage section, loading the view asked for.
+        Assert.Contains("EARTH STATION  ·  SERVICES", texts);
+        Assert.Contains("Loading...", texts);
 
         Interact(() => online.DockedBody == null);
         Frame();
