@@ -27,11 +27,13 @@ public sealed class FlightActionsTests : ScreenRig
     readonly FlightAssistPilot _assist = new();
     Program.Flight _flight = null!;
     AudioDirector? _audio;
+    WorldScene? _scene;
     ShipInput _input;
 
     public override void Dispose()
     {
         _audio?.Dispose();
+        _scene?.Dispose();
         base.Dispose();
     }
 
@@ -39,6 +41,7 @@ public sealed class FlightActionsTests : ScreenRig
     void Fly(BotDriver? bot = null, AudioDirector? audio = null)
     {
         _audio = audio;
+        _scene = new WorldScene(Root, Root);
         Screens.Online = Join("Test Pilot");
         Screens.Bot = bot;
         _flight = new Program.Flight(Ui, Online, Screens, Hud, audio, _autoMine, _assist, bot)
@@ -48,54 +51,19 @@ public sealed class FlightActionsTests : ScreenRig
         Until(() => Online.InSession);
     }
 
-    /// <summary>One frame as RunGame's loop runs it: the keys, the step, the camera, the HUD and what
-    /// it was clicked for, the overlays, the screens. The texts drawn.</summary>
-    List<string> Frame(int[]? keys = null, Vector2? mouse = null, bool down = false, bool[]? held = null)
+    /// <summary>One frame as RunGame's loop runs it: the keys and the stick's <paramref name="input"/>, the step, the
+    /// camera, the HUD from the flight's own frame and what it was clicked for, the overlays, the screens. The frame
+    /// and the texts drawn.</summary>
+    (HudFrame Frame, List<string> Texts) Frame(int[]? keys = null, Vector2? mouse = null, bool down = false, bool[]? held = null, ShipInput? input = null)
     {
         var (now, dt) = Clock();
-        _input = _flight.Keys(keys ?? [], held ?? new bool[512], 0, ShipInput.None, now);
+        _input = _flight.Keys(keys ?? [], held ?? new bool[512], 0, input ?? ShipInput.None, now);
         Update(dt, _input);
         _audio?.Update(dt, new AudioFrame(true, false, false, 0, false, false, 0, 1, Online.SectorName));
         var camera = _flight.Camera(Online.Predicted.Position, ref ViewWidth, 1280, 800, dt);
         Ui.BeginFrame(1280, 800, 1f, mouse, down);
         _flight.DrawCamera(Ui, Fonts);
-        var own = Online.Predicted;
-        _flight.Act(Hud.DrawFlight(Ui, new HudFrame
-        {
-            Sector = Online.SectorName,
-            Contacts = _flight.Contacts(now),
-            Target = Online.Target,
-            Position = own.Position,
-            Forward = own.Forward,
-            Bodies = Online.Bodies,
-            ToScreen = at => camera.ProjectPlane(at.X, at.Y, 0) ?? new Vector2(-1e4f),
-            PixelsPerMetre = camera.PixelsPerMetre,
-            Boarding = BoardingUi.Card(Online),
-            BoardLine = _flight.Boarding.Line(now),
-            AbandonPick = _flight.Boarding.Pick,
-            Cloak = (Online.Cloaked, Online.CloakLine() ?? ""),
-            NowPlaying = _audio?.NowPlaying,
-            Zoom = _flight.Zoom,
-            Stats = Online.OwnFit.Defenses,
-            Own = Online.OwnDefenses,
-            Fit = Online.OwnFit,
-            Hull = Online.Hull,
-        }), now);
-        _flight.Draw(Ui, Fonts, camera, now);
-        Screens.Draw(now);
-        return Ui.Draw.TextLog!.Select(t => t.Text).ToList();
-    }
-
-    /// <summary>One frame as RunGame runs it, with the HUD from the flight's own frame and the stick's
-    /// <paramref name="input"/>: the frame and the texts drawn.</summary>
-    (HudFrame Frame, List<string> Texts) FlightHud(WorldScene scene, ShipInput? input = null)
-    {
-        var (now, dt) = Clock();
-        _input = _flight.Keys([], new bool[512], 0, input ?? ShipInput.None, now);
-        Update(dt, _input);
-        var camera = _flight.Camera(Online.Predicted.Position, ref ViewWidth, 1280, 800, dt);
-        Ui.BeginFrame(1280, 800, 1f, null, false);
-        var frame = _flight.Frame(camera, scene, Online.Asteroids, now);
+        var frame = _flight.Frame(camera, _scene!, Online.Asteroids, now);
         _flight.Act(Hud.DrawFlight(Ui, frame), now);
         _flight.Draw(Ui, Fonts, camera, now);
         Screens.Draw(now);
@@ -117,13 +85,14 @@ public sealed class FlightActionsTests : ScreenRig
     }
 
     /// <summary>The flight frame pumps the clicks and waits.</summary>
-    internal override List<string> Pump(Vector2? mouse = null, bool down = false) => Frame(mouse: mouse, down: down);
+    internal override List<string> Pump(Vector2? mouse = null, bool down = false) => Frame(mouse: mouse, down: down).Texts;
 
     [Fact]
     public void FlightKeysAndTheHudsOrdersLeaveAsTheCommandsAndModesTheyName()
     {
         Fly();
-        // The craft, the escorts and the salvage go to the server; the cloak from its HUD button.
+        // The craft, the escorts and the salvage go to the server; the cloak from its HUD action (the button shows with
+        // a cloak generator, which no hull here has a socket for).
         Frame([Key(GameAction.LaunchCraft)]);
         AnsweredCommand<BayCommand>(b => b.Command == BayCommandCode.Launch);
         Frame([Key(GameAction.RecallCraft)]);
@@ -132,7 +101,7 @@ public sealed class FlightActionsTests : ScreenRig
         AnsweredCommand<EscortCommand>(e => e.Command == EscortCommandCode.Follow);
         Frame([Key(GameAction.Collect)]);
         AnsweredCommand<CollectWreck>(c => (c.PieceId, c.Stop) == (0u, false));
-        Click("hud.cloak");
+        _flight.Act(HudAction.Cloak, 0);
         AnsweredCommand<CloakCommand>(c => c.On);
 
         // A mode the pilot has not learned refuses; learned, the same key flies it and pressed again stops it.
@@ -185,7 +154,7 @@ public sealed class FlightActionsTests : ScreenRig
         Until(() => other.InSession && Online.Remotes.Any(r => r.Id == other.Welcome!.YourShipId));
         Online.Target = other.Welcome!.YourShipId;
         Frame();
-        Assert.Contains("Disengage", Frame());
+        Assert.Contains("Disengage", Frame().Texts);
 
         uint ship = Online.Target;
         _flight.Act(HudAction.BoardCapture, 0);
@@ -226,12 +195,12 @@ public sealed class FlightActionsTests : ScreenRig
         Fly(audio: audio);
         Until(() => audio.NowPlaying != null);
         var title = audio.NowPlaying!.Value.Title;
-        Assert.Contains(title, Frame());
+        Assert.Contains(title, Frame().Texts);
 
         Click("hud.track.keep");
         Assert.True(audio.NowPlayingKept);
         Click("hud.track.ban");
-        Assert.Contains("Never play this song again?", Frame());
+        Assert.Contains("Never play this song again?", Frame().Texts);
         Click("hud.track.ban.yes");
         Assert.NotEmpty(audio.Settings.BannedTracks);
         // The verdicts go up as music reports, and each is marked once the server has it.
@@ -243,13 +212,13 @@ public sealed class FlightActionsTests : ScreenRig
     {
         var bot = new BotDriver();
         Fly(bot);
-        var texts = Frame();
+        var texts = Frame().Texts;
         Assert.Contains(texts, t => t.StartsWith(Loc.T("Galaxy map"), StringComparison.Ordinal));
         Assert.Contains(BotHud.Line(bot.Progress.Status, bot.Active), texts);
         bool active = bot.Active;
         Frame([BotHud.ToggleScancode]);
         Assert.NotEqual(active, bot.Active);
-        Assert.Contains(BotHud.Line(bot.Progress.Status, bot.Active), Frame());
+        Assert.Contains(BotHud.Line(bot.Progress.Status, bot.Active), Frame().Texts);
 
         // Free look: its button, its bar and its key back.
         Assert.Contains(Loc.T("FREE LOOK"), Click("cam-free"));
@@ -275,8 +244,7 @@ public sealed class FlightActionsTests : ScreenRig
     {
         Fly();
         Told();
-        using var scene = new WorldScene(Root, Root);
-        var (frame, texts) = FlightHud(scene);
+        var (frame, texts) = Frame();
         var mars = Online.Bodies.Single(b => b.Name == "Mars");
         // The tank in jumps, the pilot and the ship flown, the protection's ring in minutes.
         Assert.Equal(2 / 3.0, frame.Fuel, 6);
@@ -295,7 +263,7 @@ public sealed class FlightActionsTests : ScreenRig
         Click("settings.guidance");
         Screens.CloseAll();
         Assert.False(Screens.Gameplay.Guidance);
-        (frame, texts) = FlightHud(scene);
+        (frame, texts) = Frame();
         Assert.Empty(frame.Waypoints);
         Assert.DoesNotContain(way, texts);
     }
@@ -306,12 +274,11 @@ public sealed class FlightActionsTests : ScreenRig
         Fly();
         Told();
         Until(() => Online.Tutorial != null);
-        using var scene = new WorldScene(Root, Root);
         const string Line = "Your job is marked in gold. Follow the gold arrow to it.";
-        Assert.Contains(Line, string.Join(" ", FlightHud(scene).Texts));
+        Assert.Contains(Line, string.Join(" ", Frame().Texts));
 
         Click("guide.dismiss");
-        Assert.DoesNotContain(Line, string.Join(" ", FlightHud(scene).Texts));
+        Assert.DoesNotContain(Line, string.Join(" ", Frame().Texts));
         Until(() => Answered.Any(c => c is TutorialUpdate u && u.Completed.Contains(Guidance.Waypoint)));
     }
 
@@ -321,13 +288,12 @@ public sealed class FlightActionsTests : ScreenRig
         Fly();
         Told();
         Until(() => Online.Tutorial != null);
-        using var scene = new WorldScene(Root, Root);
         const string Line = "Your job is marked in gold. Follow the gold arrow to it.";
         Screens.Pick(GameMenuAction.Settings);
-        Assert.DoesNotContain(Line, string.Join(" ", FlightHud(scene).Texts));
+        Assert.DoesNotContain(Line, string.Join(" ", Frame().Texts));
 
         Screens.CloseAll();
-        Assert.Contains(Line, string.Join(" ", FlightHud(scene).Texts));
+        Assert.Contains(Line, string.Join(" ", Frame().Texts));
     }
 
     [Fact]
@@ -355,10 +321,9 @@ public sealed class FlightActionsTests : ScreenRig
         Until(() => (Online.Predicted.Position - stand).Length < 20, 60,
             () => FlightAssist.Steer(AssistMode.Approach, Online.Predicted, Online.Hull, stand, Vec2.Zero, 1));
         Online.Target = rock.Id;
-        using var scene = new WorldScene(Root, Root);
         var fire = ShipInput.None with { Fire = true };
 
-        var texts = FlightHud(scene, fire).Texts;
+        var texts = Frame(input: fire).Texts;
         Assert.False(_input.Fire);
         Assert.Contains(texts, t => t.StartsWith("SHIP IN LINE OF FIRE: ", StringComparison.Ordinal));
         Assert.Contains("Holding fire: a ship is in the line of fire.", texts);
@@ -368,7 +333,7 @@ public sealed class FlightActionsTests : ScreenRig
         Frame();
         Click("settings.safe_fire");
         Screens.CloseAll();
-        texts = FlightHud(scene, fire).Texts;
+        texts = Frame(input: fire).Texts;
         Assert.True(_input.Fire);
         Assert.DoesNotContain("Holding fire: a ship is in the line of fire.", texts);
     }
@@ -380,8 +345,7 @@ public sealed class FlightActionsTests : ScreenRig
         var other = Join("Watcher");
         Until(() => other.InSession && Online.Remotes.Any(r => r.Id == other.Welcome!.YourShipId));
         Online.Target = other.Welcome!.YourShipId;
-        using var scene = new WorldScene(Root, Root);
-        var (frame, texts) = FlightHud(scene, ShipInput.None with { Fire = true });
+        var (frame, texts) = Frame(input: ShipInput.None with { Fire = true });
         Assert.False(_input.Fire);
         Assert.Equal(Online.Target, frame.NeutralWarningFor);
         Assert.Contains(NeutralFire.Line, string.Join(" ", texts));
@@ -396,12 +360,11 @@ public sealed class FlightActionsTests : ScreenRig
         Server.Tell("Test Pilot", new ShipFit { ShipId = Online.Welcome!.YourShipId, HullId = "core:hull/starter",
             Modules = [new FittedModule { Socket = "weapon", Module = "core:module/mass_driver_s" }] });
         Until(() => Online.OwnFit.Drivers.Count == 1);
-        using var scene = new WorldScene(Root, Root);
         var fire = ShipInput.None with { Fire = true };
         long tick = Online.Tick;
         int shots = Online.ShotsFired;
         HudFrame frame;
-        do { Thread.Sleep(5); frame = FlightHud(scene, fire).Frame; } while (Online.Tick < tick + 30);
+        do { Thread.Sleep(5); frame = Frame(input: fire).Frame; } while (Online.Tick < tick + 30);
         Assert.True(_input.Fire);
         Assert.Equal(HudFlags.InSafe, frame.Flags & HudFlags.InSafe);
         Assert.Equal(shots, Online.ShotsFired);
@@ -416,11 +379,10 @@ public sealed class FlightActionsTests : ScreenRig
         Server.Tell("Test Pilot", new ShipFit { ShipId = Online.Welcome!.YourShipId, HullId = "core:hull/starter",
             Modules = [new FittedModule { Socket = "utility", Module = "core:module/survey_scanner_s" }] });
         Until(() => So.Sim.Survey.Sensors.Best(Online.OwnFit) != null);
-        using var scene = new WorldScene(Root, Root);
         var ore = new So.Sim.Survey.SensorFilter(So.Sim.Survey.FilterChannel.Ore, 2);
-        Assert.True(FlightHud(scene).Frame.Filters!.Toggle(ore));
-        FlightHud(scene);
+        Assert.True(Frame().Frame.Filters!.Toggle(ore));
+        Frame();
         _flight = new Program.Flight(Ui, Online, Screens, Hud, null, _autoMine, _assist, null);
-        Assert.Equal([ore], FlightHud(scene).Frame.Filters!.Active);
+        Assert.Equal([ore], Frame().Frame.Filters!.Active);
     }
 }
