@@ -100,7 +100,7 @@ public sealed class QaWalkTests(EarthStationPilot pilot) : ScreenRig(pilot)
         _flight = new Program.Flight(Ui, online, Screens, Hud, null, _autoMine, _assist, bot);
         var hands = _flight.QaHands();
 
-        // The bot mining in a belt since long enough for the runner's first flight pass.
+        // The bot at its mining in a belt, flying long enough for the runner's first flight pass.
         bot.Brain.Tick(new BotView { Online = true, Flying = true, Now = _now, RockInReach = true, Belts = [new BotPlace(1, "belt", default, 2000)] });
         qa.Drive(online, bot, _autoMine, _assist, _now, hands);
         _now += QaRunner.FirstFlightPass;
