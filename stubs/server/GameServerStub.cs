@@ -260,9 +260,7 @@ public sealed class GameServerStub : IDisposable
         {
             case Hello hello when !p.Welcomed:
                 if (hello.Origin.Length > 0) p.Origin = hello.Origin;
-                Enter(p, Galaxy.SolId, Galaxy.SolSpawn + Galaxy.SpawnGridOffset(p.Peer.Id));
-                _worlds[p.SystemId].SetCargo(p.Ship, _hold.Total);
-                _worlds[p.SystemId].SetOre(p.Ship, _hold);
+                Enter(p, Galaxy.SolId, Galaxy.SolSpawn + Galaxy.SpawnGridOffset(p.Peer.Id), _hold.Total, _hold);
                 Send(p, p.Tutorial with { CharacterId = p.Character });
                 if (_staff.Contains(p.Name))
                     Send(p, new AdminStatus { Role = AdminRole.Admin });
@@ -584,13 +582,15 @@ public sealed class GameServerStub : IDisposable
         return new JumpStatus { State = JumpState.Charging, DestinationSystemId = p.JumpTo, DepartTick = p.DepartTick };
     }
 
-    /// <summary>Puts the player's ship into a system and tells the client all it starts from.</summary>
-    void Enter(Player p, uint systemId, Vec2 at)
+    /// <summary>Puts the player's ship into a system, with the cargo and ore it carries in, and tells the client
+    /// all it starts from.</summary>
+    void Enter(Player p, uint systemId, Vec2 at, double cargo, OreHold ore)
     {
         var world = WorldOf(systemId);
         var fit = Fit.Starter;
         p.SystemId = systemId;
-        p.Ship = world.Spawn(new ShipState(at, Vec2.Zero, 0, 0), fit.Defenses, fit);
+        p.Ship = world.Spawn(new ShipState(at, Vec2.Zero, 0, cargo), fit.Defenses, fit);
+        world.SetOre(p.Ship, ore);
         p.Inputs = new InputBuffer();
         p.Sent = new SnapshotHistory();
         p.Rocks = [];
@@ -691,9 +691,7 @@ public sealed class GameServerStub : IDisposable
         var (ore, cargo) = (_worlds[p.SystemId].GetOre(p.Ship), _worlds[p.SystemId].Get(p.Ship).CargoMass);
         _worlds[p.SystemId].Despawn(p.Ship);
         p.DepartTick = -1;
-        Enter(p, to.Id, to.ArrivalPoint(from, Tick));
-        _worlds[p.SystemId].SetCargo(p.Ship, cargo);
-        _worlds[p.SystemId].SetOre(p.Ship, ore);
+        Enter(p, to.Id, to.ArrivalPoint(from, Tick), cargo, ore);
         Send(p, new JumpStatus { State = JumpState.Arrived, DestinationSystemId = to.Id });
     }
 
