@@ -173,9 +173,17 @@ public sealed partial class TutorialRunner
         var order = new FleetOrder
         {
             Kind = kind, Risk = (AllowedRisk)info.Risk, IfAttacked = info.Fight ? IfAttacked.Fight : IfAttacked.Flee,
+            WhenDone = info.ReturnAndWait ? WhenDone.ReturnAndWait : WhenDone.RemainIdle,
             HomeSystem = info.HomeSystem, HomeBody = info.HomeBody, TargetSystem = info.TargetSystem,
             TargetBody = info.TargetBody, Belt = info.Belt, DestSystem = info.DestSystem, DestBody = info.DestBody,
             Item = info.Item, Tonnes = info.Tonnes, Budget = info.Budget, MaxPrice = info.MaxPrice,
+            Systems = info.Systems, Watch = info.Watch, UnloadTo = info.SellAtMarket ? UnloadTo.Market : UnloadTo.Storage,
+            Group = info.Group, Guards = info.Guards, SplitGuards = info.SplitGuards, MayHelp = !info.NoHelp,
+            HelpSystem = info.HelpSystem, HelpBody = info.HelpBody, Window = (WorkWindow)info.Window,
+            MoreHomes = [.. info.MoreHomeSystems.Zip(info.MoreHomeBodies, (s, b) => new HomePlace(s, b))],
+            HoldingHome = info.HoldingHome, FleeAt = info.FleeAt, ToColony = info.ToColony, AnyWorld = info.AnyWorld,
+            Goods = (ColonyGoods)info.Goods, Lode = info.Lode, Lode2 = info.Lode2,
+            Route = [.. info.RouteSystems.Zip(info.RouteBodies, (s, b) => new HomePlace(s, b))],
         };
         var view = new RiskView();
         view.Known.UnionWith(Known);
