@@ -629,7 +629,7 @@ public sealed class GameServerStub : IDisposable
             _ => WireBodyKind.Planet,
         },
         ProtectedRadius = b.KeepOut,
-        NoDock = b.NoDock || b.Landing != LandingClass.Port,
+        NoDock = b.NoDock,
         Landing = b.Landing switch
         {
             LandingClass.Port => LandingCode.Port,
@@ -644,7 +644,7 @@ public sealed class GameServerStub : IDisposable
         if (_worlds.TryGetValue(systemId, out var world)) return world;
         var system = _galaxy.Find(systemId)!;
         world = new SectorWorld(Tick);
-        foreach (var body in system.SimBodies()) world.AddBody(body);
+        foreach (var body in system.SimBodies()) world.AddBody(body with { NoDock = body.NoDock || body.Landing != LandingClass.Port });
         world.SetOrbits(system.Orbits, 0);
         foreach (var well in system.Wells) world.AddWell(well);
         foreach (var star in system.Stars) world.AddStar(star);
