@@ -4,6 +4,7 @@ using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Fleet;
 using So.Sim.Flight;
+using So.Sim.Mining;
 using So.Sim.World;
 
 namespace So.Tests.Tutorial;
@@ -67,8 +68,10 @@ public class TutorialLessonsTests
     public void SalesAreQuotedByTheDockedMarketAndMoveItsPrice()
     {
         var r = AtEarth(100, new CargoDef("iron", 10));
-        double Bid() => r.MarketView()!.Lines.Single(l => l.Commodity == "ore.iron").Bid;
+        double Bid(string commodity = "ore.iron") => r.MarketView()!.Lines.Single(l => l.Commodity == commodity).Bid;
         var bid = Bid();
+        // Iron is bid for at its reference price as Nickel-Iron is at its own.
+        Assert.Equal(Bid("ore.nickel_iron") / Ores.ReferencePrice(OreType.NickelIron), bid / Ores.ReferencePrice(OreType.Iron), 6);
 
         r.Tick(Input(r) with { Trade = new TutorialTrade("ore.iron", 10, true) });
 

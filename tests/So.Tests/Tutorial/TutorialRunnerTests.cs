@@ -22,6 +22,14 @@ public class TutorialRunnerTests
         return seen;
     }
 
+    /// <summary>An order given to a fleet ship as the fleet panel gives it, taken on the runner's next tick; its receipt's reason.</summary>
+    static So.Contracts.ReasonCode Order(TutorialRunner runner, uint fleetId, So.Contracts.FleetOrderInfo order)
+    {
+        runner.FleetControl.SetFleetOrder(fleetId, order);
+        runner.Tick(new TutorialInput(ShipInput.None, 0, Fleet: runner.FleetControl.TakePending()));
+        return runner.FleetControl.LastReceipt!.Reason;
+    }
+
     [Fact]
     public void RewindingGoesBackToTheStepWhereTheShipStoodAndTheLessonCompletesAgain()
     {
@@ -64,16 +72,23 @@ public class TutorialRunnerTests
     {
         var runner = new TutorialRunner(Lesson.LoadAll(Lessons).Single(l => l.Id == "port"));
         var ship = runner.FleetControl.Fleet!.Ships[0];
-        So.Contracts.ReasonCode Order()
-        {
-            runner.FleetControl.SetFleetOrder(ship.FleetId, ship.Order with { Job = So.Contracts.FleetJobCode.Mine, TargetSystem = runner.System!.Id, Belt = 0 });
-            runner.Tick(new TutorialInput(ShipInput.None, 0, Fleet: runner.FleetControl.TakePending()));
-            return runner.FleetControl.LastReceipt!.Reason;
-        }
+        var mine = ship.Order with { Job = So.Contracts.FleetJobCode.Mine, TargetSystem = runner.System!.Id, Belt = 0 };
 
-        Assert.Equal(So.Contracts.ReasonCode.NotQualified, Order());
+        Assert.Equal(So.Contracts.ReasonCode.NotQualified, Order(runner, ship.FleetId, mine));
         runner.Skills.Restore("remote.extraction", 1);
-        Assert.Equal(So.Contracts.ReasonCode.None, Order());
+        Assert.Equal(So.Contracts.ReasonCode.None, Order(runner, ship.FleetId, mine));
+    }
+
+    [Fact]
+    public void AScoutOrderToAKnownSystemIsTakenOnceSurveyIsTrained()
+    {
+        var runner = new TutorialRunner(Lesson.LoadAll(Lessons).Single(l => l.Id == "port"));
+        var ship = runner.FleetControl.Fleet!.Ships[0];
+        var scout = ship.Order with { Job = So.Contracts.FleetJobCode.Scout, Systems = [runner.System!.Id] };
+
+        Assert.Equal(So.Contracts.ReasonCode.NotQualified, Order(runner, ship.FleetId, scout));
+        runner.Skills.Restore("remote.survey", 1);
+        Assert.Equal(So.Contracts.ReasonCode.None, Order(runner, ship.FleetId, scout));
     }
 
     [Fact]
