@@ -354,8 +354,14 @@ public sealed class FlightActionsTests : ScreenRig
     [Fact]
     public void InsideEarthStationsRingTheHudShowsSafeSpaceAndTheFireIsHeld()
     {
-        // The ship at the station, with a mass driver, whose shots the client fires itself.
         Fly();
+        // Over Luna, no port, the body's card offers no landing: the no-dock flag and landing class the server sends are kept.
+        So.Sim.World.Body Luna() => Online.Bodies.Single(b => b.Name == "Luna");
+        Until(() => (Online.Predicted.Position - Luna().Position).Length < Luna().Radius, 30,
+            () => FlightAssist.Steer(AssistMode.Approach, Online.Predicted, Online.Hull, Luna().Position, Vec2.Zero, 50));
+        Assert.Contains(Loc.T("Scenic world · survey and sampling from orbit · no port"), Frame().Texts);
+
+        // The ship at the station, with a mass driver, whose shots the client fires itself.
         FlyIntoReach();
         Server.Tell("Test Pilot", new ShipFit { ShipId = Online.Welcome!.YourShipId, HullId = "core:hull/starter",
             Modules = [new FittedModule { Socket = "weapon", Module = "core:module/mass_driver_s" }] });

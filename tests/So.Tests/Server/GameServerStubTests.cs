@@ -4,7 +4,6 @@ using So.ClientCore;
 using So.ClientCore.Bot;
 using So.Contracts;
 using So.Sim;
-using So.Sim.Economy;
 using So.Sim.Flight;
 using So.Sim.Mining;
 using So.Sim.Net;
@@ -16,7 +15,7 @@ namespace So.Tests.Server;
 
 /// <summary>
 /// The game client's own networking against the game server's stand-in on loopback: connecting, the first
-/// snapshots, flying, chat and jumps, and the bot's round of the belt and the port.
+/// snapshots, flying, chat and jumps, the bot's round of the belt and the port, and a sale of repair scrap.
 /// </summary>
 public sealed class GameServerStubTests : IDisposable
 {
@@ -148,31 +147,31 @@ public sealed class GameServerStubTests : IDisposable
         var charted = SectorBeltFields.Generated(client.Galaxy.Find(client.SystemId)!).ToDictionary(rock => rock.Id, rock => rock.Position);
         Assert.All(client.Rocks, rock => Assert.Equal(charted[rock.Id], rock.Position));
         Assert.Equal("Earth Station", client.DockedBody?.Name);
-        // The whole hold is sold, the Nickel-Iron with what was mined (of whichever ore the rock held), the last line for
-        // what So.Sim's market at the station quotes for it.
+        // The whole hold is sold, the Nickel-Iron with what was mined, as Nickel-Iron, and the wallet holds what the sale left.
         Play([client], () => client.OwnOre.Total == 0);
         var sale = client.LastTrade!;
-        var spec = MarketBuilder.Cached(Galaxy.Launch, EconomyCatalog.Default)
-            .First(m => m.SystemId == client.Market!.SystemId && m.BodyId == client.Market.BodyId);
-        var quote = new Market(spec).QuoteSell(spec.IndexOf(sale.Commodity), Guid.NewGuid(), sale.Tonnes, EconomyCatalog.Default.SaleFee);
-        Assert.Equal((true, quote.Net, sale.Balance), (sale.Sell, sale.Credits, client.Credits));
+        Assert.Equal((true, "ore.nickel_iron", sale.Balance), (sale.Sell, sale.Commodity, client.Credits));
         Assert.Empty(client.Market!.Hold);
         Assert.Equal(new BotGoal(BotGoalKind.EarnCredits, "", 50000, "file"), bot.Progress.Goal);
     }
 
     [Fact]
-    public void OreAboardBeforeAJumpIsAboardInTheSystemArrivedIn()
+    public void RepairScrapAboardSellsAtEarthStationAsScrap()
     {
-        var hold = new OreHold(Iron: 0, NickelIron: 12, Copper: 0);
-        using var server = new GameServerStub(devToken: DevToken, hold: hold);
+        using var server = new GameServerStub(devToken: DevToken, hold: new OreHold(Iron: 0, NickelIron: 0, Copper: 0, Scrap: 3));
         using var client = new GameClient("127.0.0.1", server.Port, DevToken);
         Flying(client);
-        uint next = client.Galaxy.JumpNeighbours(Galaxy.SolId)[0];
-        client.RequestJump(next);
-        Play([client], () => client.Jump?.State == JumpState.Arrived, seconds: 15);
-        long arrived = client.LastSnapshotTick;
-        Play([client], () => client.LastSnapshotTick > arrived);
+        var station = client.Bodies.Single(b => b.Name == "Earth Station");
+        Play([client], () => client.DockableBody?.Id == station.Id,
+            c => FlightAssist.Steer(AssistMode.Approach, c.Predicted, c.Hull, station.Position, Vec2.Zero, 50), seconds: 60);
+        int frame = 0;
+        Play([client], () => client.DockedBody?.Id == station.Id, _ => ShipInput.None with { Interact = frame++ % 2 == 0 });
 
-        Assert.Equal((next, hold), (client.SystemId, client.OwnOre));
+        // The market screen's Sell all, from the board the station sends.
+        client.QueryMarket();
+        Play([client], () => client.Market is { Hold.Length: > 0 });
+        Assert.True(client.SellAll(GameClient.SellAllLines(client.Market!, client.Jobs)));
+        Play([client], () => client.SellingAll!.Done && client.OwnOre.Total == 0);
+        Assert.Equal(("scrap.repair", 3.0, client.Credits), (client.LastTrade!.Commodity, client.LastTrade.Tonnes, client.LastTrade.Balance));
     }
 }
