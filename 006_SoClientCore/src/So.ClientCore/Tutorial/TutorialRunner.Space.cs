@@ -119,7 +119,7 @@ public sealed partial class TutorialRunner
     private static FleetShipInfo Info(Worker w) => new()
     {
         FleetId = w.FleetId, Name = w.Name, Hull = w.Fit.Hull.Id, SystemId = w.Order.HomeSystem, BodyId = w.Order.HomeBody,
-        UsableCargo = w.UsableCargo,
+        UsableCargo = w.UsableCargo, ShieldShare = w.ShieldShare, ArmourShare = w.ArmourShare, HullShare = 1,
         Order = new FleetOrderInfo
         {
             Job = Enum.TryParse<FleetJobCode>(w.Order.Kind.ToString(), out var job) ? job : FleetJobCode.Stay,
@@ -127,7 +127,9 @@ public sealed partial class TutorialRunner
             HomeSystem = w.Order.HomeSystem, HomeBody = w.Order.HomeBody,
             TargetSystem = w.Order.TargetSystem, TargetBody = w.Order.TargetBody, Belt = w.Order.Belt,
             DestSystem = w.Order.DestSystem, DestBody = w.Order.DestBody, Item = w.Order.Item, Tonnes = w.Order.Tonnes,
-            Budget = w.Order.Budget, MaxPrice = w.Order.MaxPrice,
+            Budget = w.Order.Budget, MaxPrice = w.Order.MaxPrice, Systems = [.. w.Order.Systems], Watch = w.Order.Watch,
+            HelpSystem = w.Order.HelpSystem, HelpBody = w.Order.HelpBody, NoHelp = !w.Order.MayHelp,
+            RouteSystems = [.. w.Order.Route.Select(p => p.System)], RouteBodies = [.. w.Order.Route.Select(p => p.Body)],
         },
     };
 
@@ -169,10 +171,19 @@ public sealed partial class TutorialRunner
     private ReasonCode Order(uint fleetId, FleetOrderInfo? info)
     {
         if (_fleet.FirstOrDefault(w => w.FleetId == fleetId) is not { } ship || info is null) return ReasonCode.NotFound;
-        if (!Enum.TryParse<FleetOrderKind>(info.Job.ToString(), out var kind)) return ReasonCode.Invalid;
+        // The order card's jobs each fill one kind's order; the kinds' own names go by name.
+        var kind = info.Job switch
+        {
+            FleetJobCode.GoToSystem => FleetOrderKind.Stay, FleetJobCode.TrackBelt => FleetOrderKind.Mine,
+            FleetJobCode.PickUp => FleetOrderKind.Haul, FleetJobCode.Watch => FleetOrderKind.Scout,
+            FleetJobCode.WreckScrap => FleetOrderKind.Salvage, FleetJobCode.SellTrack => FleetOrderKind.Supply,
+            FleetJobCode.Sightseeing or FleetJobCode.EscortYou => FleetOrderKind.Escort,
+            _ => Enum.TryParse<FleetOrderKind>(info.Job.ToString(), out var named) ? named : (FleetOrderKind?)null,
+        };
+        if (kind is null) return ReasonCode.Invalid;
         var order = new FleetOrder
         {
-            Kind = kind, Risk = (AllowedRisk)info.Risk, IfAttacked = info.Fight ? IfAttacked.Fight : IfAttacked.Flee,
+            Kind = kind.Value, Risk = (AllowedRisk)info.Risk, IfAttacked = info.Fight ? IfAttacked.Fight : IfAttacked.Flee,
             WhenDone = info.ReturnAndWait ? WhenDone.ReturnAndWait : WhenDone.RemainIdle,
             HomeSystem = info.HomeSystem, HomeBody = info.HomeBody, TargetSystem = info.TargetSystem,
             TargetBody = info.TargetBody, Belt = info.Belt, DestSystem = info.DestSystem, DestBody = info.DestBody,
