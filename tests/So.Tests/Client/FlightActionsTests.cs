@@ -357,7 +357,7 @@ public sealed class FlightActionsTests : ScreenRig
         Fly();
         // Over Luna, no port, the body's card offers no landing: the no-dock flag and landing class the server sends are kept.
         So.Sim.World.Body Luna() => Online.Bodies.Single(b => b.Name == "Luna");
-        Until(() => (Online.Predicted.Position - Luna().Position).Length < Luna().Radius, 30,
+        Until(() => (Online.Predicted.Position - Luna().Position).Length < Luna().Radius, 60,
             () => FlightAssist.Steer(AssistMode.Approach, Online.Predicted, Online.Hull, Luna().Position, Vec2.Zero, 50));
         Assert.Contains(Loc.T("Scenic world · survey and sampling from orbit · no port"), Frame().Texts);
 

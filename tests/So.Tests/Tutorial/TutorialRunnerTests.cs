@@ -89,6 +89,23 @@ public class TutorialRunnerTests
         Assert.Equal(So.Contracts.ReasonCode.NotQualified, Order(runner, ship.FleetId, scout));
         runner.Skills.Restore("remote.survey", 1);
         Assert.Equal(So.Contracts.ReasonCode.None, Order(runner, ship.FleetId, scout));
+        Assert.Contains(runner.System.Name, So.Client.FleetPanel.OrderText(runner.FleetControl, runner.FleetControl.Fleet!.Ships[0].Order));
+    }
+
+    [Fact]
+    public void ThePortLessonsEscortIsOrderedFromTheCardsWithYouJob()
+    {
+        var runner = new TutorialRunner(Lesson.LoadAll(Lessons).Single(l => l.Id == "port"));
+        var escort = Array.FindIndex(runner.Lesson.Steps, s => s.Id == "escort");
+        while (runner.StepIndex < escort && runner.Ticks < 180 * 30) runner.Tick(Autopilot.Decide(runner));
+        var boat = runner.FleetControl.Fleet!.Ships[^1];
+        var withYou = boat.Order with
+        {
+            Job = So.Contracts.FleetJobCode.Sightseeing, Risk = So.Contracts.AllowedRiskCode.HostilePermitted, Fight = true,
+        };
+
+        Assert.Equal(So.Contracts.ReasonCode.None, Order(runner, boat.FleetId, withYou));
+        Assert.Equal("fleet_close", runner.Step.Id);
     }
 
     [Fact]
