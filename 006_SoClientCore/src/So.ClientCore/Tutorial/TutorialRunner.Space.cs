@@ -172,18 +172,17 @@ public sealed partial class TutorialRunner
     {
         if (_fleet.FirstOrDefault(w => w.FleetId == fleetId) is not { } ship || info is null) return ReasonCode.NotFound;
         // The order card's jobs each fill one kind's order; the kinds' own names go by name.
-        var kind = info.Job switch
+        if (info.Job switch
         {
             FleetJobCode.GoToSystem => FleetOrderKind.Stay, FleetJobCode.TrackBelt => FleetOrderKind.Mine,
             FleetJobCode.PickUp => FleetOrderKind.Haul, FleetJobCode.Watch => FleetOrderKind.Scout,
             FleetJobCode.WreckScrap => FleetOrderKind.Salvage, FleetJobCode.SellTrack => FleetOrderKind.Supply,
             FleetJobCode.Sightseeing or FleetJobCode.EscortYou => FleetOrderKind.Escort,
             _ => Enum.TryParse<FleetOrderKind>(info.Job.ToString(), out var named) ? named : (FleetOrderKind?)null,
-        };
-        if (kind is null) return ReasonCode.Invalid;
+        } is not FleetOrderKind kind) return ReasonCode.Invalid;
         var order = new FleetOrder
         {
-            Kind = kind.Value, Risk = (AllowedRisk)info.Risk, IfAttacked = info.Fight ? IfAttacked.Fight : IfAttacked.Flee,
+            Kind = kind, Risk = (AllowedRisk)info.Risk, IfAttacked = info.Fight ? IfAttacked.Fight : IfAttacked.Flee,
             WhenDone = info.ReturnAndWait ? WhenDone.ReturnAndWait : WhenDone.RemainIdle,
             HomeSystem = info.HomeSystem, HomeBody = info.HomeBody, TargetSystem = info.TargetSystem,
             TargetBody = info.TargetBody, Belt = info.Belt, DestSystem = info.DestSystem, DestBody = info.DestBody,
