@@ -476,7 +476,15 @@ public sealed class Patcher
             {
                 using var req = new HttpRequestMessage(HttpMethod.Get, BaseUri + url);
                 if (have > 0) req.Headers.Range = new RangeHeaderValue(have, null);
-                response = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+                using (var headers = CancellationTokenSource.CreateLinkedTokenSource(ct))
+                {
+                    headers.CancelAfter(_options.IdleTimeout);
+                    try { response = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, headers.Token); }
+                    catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                    {
+                        throw new TimeoutException("no response from content server");
+                    }
+                }
                 if (response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
                 {
                     // The server cannot serve from this offset; start this
