@@ -16,7 +16,7 @@ public sealed record ScanResult(
     DateTime? LastVerified,
     TimeSpan Took)
 {
-    public bool Playable => Outcome is ScanOutcome.UpToDate or ScanOutcome.Offline;
+    public bool Playable => Outcome is ScanOutcome.UpToDate or ScanOutcome.Play or ScanOutcome.Offline;
 
     /// <summary>Download size of <see cref="Needed"/>, counting files with the same content once.</summary>
     public long NeededBytes => Needed.GroupBy(f => f.Sha256).Sum(g => g.First().Size);
