@@ -276,7 +276,7 @@ namespace So.Protocol
                 X = x,
                 Y = y,
                 Destination = destination,
-                Order = order ?? throw new ProtocolException("FleetShipInfo.Order is required."),
+                Order = order ?? new So.Contracts.FleetOrderInfo(),
                 ShieldShare = shieldShare,
                 ArmourShare = armourShare,
                 HullShare = hullShare,
