@@ -120,8 +120,12 @@ namespace So.Sim.Territory
 				if (tie.Held && tie.HolderGate != connect.Gate)
 					events.Add(new PocketEvent(PocketEventKind.Displaced, tie.Holder, tie.HolderGate, connect.Gate, 0, 0));
 				events.Add(new PocketEvent(PocketEventKind.Connected, connect.Account, connect.Gate, 0, 0, 0));
+				bool newHolder = tie.Holder != connect.Account || tie.HolderGate != connect.Gate;
 				tie = tie with { Holder = connect.Account, HolderGate = connect.Gate };
 				attempts.Remove(connect);
+				if (newHolder)
+					for (int j = 0; j < attempts.Count; j++)
+						attempts[j] = attempts[j] with { Warned = 0 };
 			}
 
 			for (int i = 0; i < attempts.Count; i++)
