@@ -171,7 +171,7 @@ public static class MissionValidator
                     + " is handed in at the issuer");
             }
             if (t.Steps.Any(s => s.Verb is "build" or "liberate")
-                && (t.Qty[0] != 1 || t.Qty[1] != 1))
+                && t.Qty.Length >= 2 && (t.Qty[0] != 1 || t.Qty[1] != 1))
             {
                 drz("a build or liberate step is one piece of work (qty [1, 1])");
             }
