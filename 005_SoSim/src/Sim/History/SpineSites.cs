@@ -80,7 +80,7 @@ namespace So.Sim.History
 			else
 			{
 				var fallback = Available(component.Where(s => Hop(s) > Hop(signal.System)));
-				mid = Signal(Nearest(fallback.DefaultIfEmpty(Nearest(Available(component)))), -1);
+				mid = Signal(Nearest(fallback.DefaultIfEmpty(Nearest(Available(component).DefaultIfEmpty(signal.System)))), -1);
 			}
 
 			// A deep ruin pinned in the reckoned range wins; else one pinned farther out; else the
@@ -101,7 +101,7 @@ namespace So.Sim.History
 				else
 				{
 					var ruin = Available(component.Where(s => InRuinRange(Hop(s)))).ToList();
-					far = Signal(Nearest(ruin.Count > 0 ? ruin : Available(component)), -1);
+					far = Signal(Nearest(ruin.Count > 0 ? ruin : Available(component).DefaultIfEmpty(mid.System)), -1);
 				}
 			}
 
