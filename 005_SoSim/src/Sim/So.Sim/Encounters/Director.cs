@@ -553,7 +553,7 @@ namespace So.Sim.Encounters
             double generated = open.Where(x => x.s.Who != null).Sum(x => x.s.GeneratedWeight * (CastHere(x.s, w)?.People != null ? 2 : 1));
             if (generated > 0d)
             {
-                double scale = simple > 0d ? simple * GeneratedShare / (1 - GeneratedShare) / generated : 1d;
+                double scale = simple > 0d ? System.Math.Min(1d, simple * GeneratedShare / (1 - GeneratedShare) / generated) : 1d;
                 for (int i = 0; i < open.Length; i++)
                 {
                     if (open[i].s.Who != null)
