@@ -10,6 +10,7 @@ public sealed record NebulaVariant(NebulaFamily Family, double Strength, double 
     NebulaShapeClass ShapeClass, ulong ContentsSeed, bool Authored = false)
 {
     NebulaEffect? _effect;
+    object? _effectOwner;
 
     public ShroudForm Shroud { get; init; }
     public double ShroudShare { get; init; } = 1;
@@ -28,7 +29,14 @@ public sealed record NebulaVariant(NebulaFamily Family, double Strength, double 
     public int HueBucket => Math.Min(11, (int)(Hue * 12));
     public int LookKey => (int)Family * 1000 + HueBucket * 10 + (int)ShapeClass;
 
-    public NebulaEffect Effect => _effect ??= Compute();
+    public NebulaEffect Effect
+    {
+        get
+        {
+            if (!ReferenceEquals(_effectOwner, this)) { _effect = null; _effectOwner = this; }
+            return _effect ??= Compute();
+        }
+    }
 
     NebulaEffect Compute()
     {
