@@ -84,6 +84,10 @@ public static class Classification
                 LuminosityClass.D,
                 Enum.Parse<WhiteDwarfType>(code[..2]));
         }
+        if (code.Length == 0)
+        {
+            return default;
+        }
         var luminosity = code.Length > 2 ? Enum.Parse<LuminosityClass>(code[2..]) : LuminosityClass.None;
         return new Spectral(code[0], (byte)(code[1] - '0'), luminosity);
     }
