@@ -237,7 +237,7 @@ public static class FortModules
     /// </summary>
     private static double HpFactor(int layer, int layers, System.Collections.Generic.IReadOnlyCollection<string> modules)
     {
-        if (layer == 0)
+        if (layer == 0 && layers > 1)
             return 1 + ShieldPerModule * Count(modules, FortModuleKind.Shield);
         if (layer != Math.Min(1, layers - 1))
             return 1;
