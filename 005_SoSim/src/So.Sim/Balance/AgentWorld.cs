@@ -459,8 +459,10 @@ public sealed class AgentWorld
     int jumps = a.Location == to ? 0 : Hops(a.Location, to);
     long fuel = (long)Math.Ceiling(jumps * FuelPerJump(a));
     Pay(a, Math.Min(fuel, a.Credits), "fuel");
+    int losses = a.Losses;
     for (int j = 0; j < jumps; j++)
       if (Encounter(a, to)) break; // one fight per leg at most
+    if (a.Losses > losses) return (jumps * 30.0 + 90.0) / 3600; // lost on the way: back home
     a.Location = to;
     if (a.Visited.Add(to)) SystemsVisited.Add(to);
     Meet(a, to);
@@ -610,7 +612,9 @@ public sealed class AgentWorld
         .FirstOrDefault();
       Market? market = to != null ? MarketOf(to) : null;
       if (market == null) { a.Cargo += held; continue; } // parked aboard, no sale booked
+      int losses = a.Losses;
       used += Fly(a, (int)to!.SystemId) * 0.5; // the legs count half
+      if (a.Losses > losses) break; // lost on the way: the haul went with the ship
       Sell(a, market, line, held, "npc_market_sales", "market_sell");
       a.Location = (int)sys.Id;
     }
@@ -626,6 +630,7 @@ public sealed class AgentWorld
     string? com = Economy.ForOre(OreType.Iron)?.Id; // listed as iron ore
     if (com == null || a.Cargo <= 1) return;
     var key = (a.Location, com);
+    if (_book.TryGetValue(key, out var held) && held.seller != a.Id) return; // one seller a listing
     double ask = Economy.Find(com)!.Price * 0.95;
     long fee = MarketRules.ListingFee(a.Cargo * ask, 7);
     if (!Pay(a, fee, "broker_fees")) return;
@@ -663,7 +668,13 @@ public sealed class AgentWorld
       BrokerSoldT += (long)take;
       BrokerFlow[a.Location] = BrokerFlow.GetValueOrDefault(a.Location) + refund;
       Hit("broker_buy");
-      a.Cargo += take;
+      (MarketSpec? outlet, int outLine) = MarketsNear(a.Location)
+        .Select(ms => (m: ms, line: ms.IndexOf(key.com)))
+        .Where(x => x.line >= 0 && x.m.Lines[x.line].BidRef > 0)
+        .OrderByDescending(x => x.m.Lines[x.line].BidRef).ThenBy(x => x.m.SystemId)
+        .FirstOrDefault();
+      Market? outM = outlet != null ? MarketOf(outlet) : null;
+      if (outM == null || Sell(a, outM, outLine, take, "npc_market_sales", "market_sell") <= 0) a.Cargo += take;
     }
 
     // Then the main route: best margin from markets a hop away to buyers in reach.
@@ -737,7 +748,7 @@ public sealed class AgentWorld
     Hit("mission_take");
     var m = Missions.GetValueOrDefault(pick.Kind);
     m.Item1++;
-    Pay(a, pick.Deposit, "deposits_lost"); // on lodging, held until the job lands
+    if (!Pay(a, pick.Deposit, "deposits_lost")) return handing + 0.1; // on lodging, held until the job lands
     double contracted = pick.PlannerMinutes;
     int lossesBefore = a.Losses;
     // The trip: 30% of the flight plus 70% of the contracted time.
@@ -877,10 +888,11 @@ public sealed class AgentWorld
       int next = map.Neighbours[a.Location].Where(n => !a.Visited.Contains(n))
         .OrderBy(n => SplitMix.Mix((ulong)n, (ulong)a.Id, 0)).FirstOrDefault(-1);
       if (next < 0) next = map.Neighbours[a.Location][(int)(a.Rng.Next() % (ulong)map.Neighbours[a.Location].Length)];
+      int seen = a.Visited.Count;
       used += Fly(a, next);
       Hit("explore_system");
       // One find every ten systems visited, sold as an ordinary chart.
-      if (a.Visited.Count % 10 == 0) { Earn(a, SiteCharts.FirstFee(a.Tier, 1), "chart_sales"); Hit("chart_sold"); }
+      if (a.Visited.Count > seen && a.Visited.Count % 10 == 0) { Earn(a, SiteCharts.FirstFee(a.Tier, 1), "chart_sales"); Hit("chart_sold"); }
     }
     // Language practice with the first three peoples met.
     foreach (int p in a.PeoplesMet.Take(3))
