@@ -63,6 +63,7 @@ public sealed class CarrierBays
         Bay? home = Bays.FirstOrDefault(b => b.Socket == socket);
         int took = 0;
         if (home != null) while (took < count && home.Free >= craft.Points && home.Points >= craft.MinBayPoints) { Bay.Add(home.Stored, craft.Id, 1); took++; }
+        if (took > 0) Revision++;
         return took + Add(craft, count - took);
     }
 
