@@ -667,7 +667,7 @@ public static class PlanetaryMining
             var d = deposits[claim.Deposit];
             double partsCost;
             if (s.Step < claim.ReadyStep)                               // the claim is still being staked
-                rig.Stopped = "claim_moving";
+                rig.Stopped = rig.Stopped is "damaged" or "store_full" ? rig.Stopped : "claim_moving";
             else if (rig.Stopped is "claim_moving" or "rig_tier" && rig.Tier >= TierNeeded(d))
                 rig.Stopped = "";
             if (rig.Stopped.Length > 0 && rig.Stopped != "parts") continue;
