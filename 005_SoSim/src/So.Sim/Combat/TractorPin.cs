@@ -29,7 +29,7 @@ public static class TractorPin
         // A byte won't hold 10,000m's 11,000 - the measured 11,000m doesn't pin against that; the
         // reset arrived as a fresh constraint (ID 0431), and the captain's method caught it clipped.
         // A salvage tether reels a wreck that won't fight. The pin (#817) lands at 95km.
-        if (Cloaking.SizeClass(tHull) >= Cloaking.SizeClass(pf.Hull)) return "size";
+        if (Cloaking.SizeClass(tHull) > Cloaking.SizeClass(pf.Hull)) return "size";
         double gap = (tpos - ppos).Length - world.GetDefenseStats(by).HitRadius - world.GetDefenseStats(target).HitRadius;
         foreach (var m in pf.Tractors)
             if (m.Module.Tractor is { Holds: > 0 } t && World.SectorWorld.SizeClassOf(m.Module.Type.Size) >= World.SectorWorld.SizeClassOf(tHull) && gap <= t.Range) return null;
