@@ -42,6 +42,7 @@ public static class HullCatalog
             ..Hulls.Coded, ..Defs, ..Unique(Defs), ..EquippedDefs]);
         public Dictionary<string, HullDef> ById { get; } =
             Hulls.Coded.Concat(Defs).Concat(Unique(Defs)).Concat(EquippedDefs)
+                .DistinctBy(h => h.Id, StringComparer.Ordinal)
                 .ToDictionary(h => h.Id, StringComparer.Ordinal);
 
         static IEnumerable<HullDef> Unique(IReadOnlyList<HullDef> defs) =>
