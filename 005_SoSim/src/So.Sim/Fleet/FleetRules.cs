@@ -127,7 +127,7 @@ public sealed class RiskView
     /// </summary>
     public bool IsHostile(uint system, long tick)
     {
-        return Hostile.TryGetValue(system, out var seen) && tick - seen < FleetRules.ReportLifeTicks;
+        return Hostile.TryGetValue(system, out var seen) && tick - seen < ClearTicks;
     }
 
     public long ClearAt(uint system)
