@@ -187,7 +187,7 @@ public static class HistoryThreads
             // without one does the people's own Monument away from home serve.
             var tale = h.PhenomenonNames(p.Id)
                 .Where(n => n.System != p.Home && LiveSystem(n.System))
-                .OrderByDescending(n => n.YearsAgo)
+                .OrderBy(n => n.YearsAgo)
                 .ThenBy(n => n.System)
                 .FirstOrDefault();
             var place = h.Sites
