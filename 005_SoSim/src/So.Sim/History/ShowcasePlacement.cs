@@ -231,7 +231,8 @@ internal static class ShowcasePlacement
             Event(record, EventKind.StageUp, id, -1, home, (byte)Stage.MinorPower,
                 Math.Max(10, r.FoundedYearsAgo - (int)(span * 0.92)));
         foreach (var s in colonies)
-            Event(record, EventKind.Settle, id, -1, s, 0, Math.Max(10, r.FoundedYearsAgo / 8));
+            Event(record, EventKind.Settle, id, -1, s, 0, Math.Max(10, fell
+                ? r.FoundedYearsAgo - (int)(span * 0.875) : r.FoundedYearsAgo / 8));
 
         if (fell)
         {
