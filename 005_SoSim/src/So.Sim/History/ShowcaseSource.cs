@@ -219,9 +219,10 @@ public static class ShowcaseSource
                 start = i + 1;
             }
         }
-        if (raw[start..^1].Trim().Length > 0)
+        var last = raw[start..^1].Trim();
+        if (last.Length > 0 && !(items.Count == 0 && last is "[]" or "\"\""))
         {
-            items.Add(Unquote(raw[start..^1].Trim()));
+            items.Add(Unquote(last));
         }
         return items.ToArray();
     }
