@@ -39,7 +39,7 @@ public sealed class InsurerBook
     /// capped at "every fated hull pops" once λ×321 ≥ 1; N dissolves in ln N
     /// (λ scales with population), so it does not enter.</summary>
     public static double ExpectedClaims(int hullTier)
-        => hullTier is < 3 or > 6 ? 0.0 : Math.Min(1.0, Lambda[hullTier] * ActiveHours90);
+        => hullTier is < 1 or > 6 ? 0.0 : Math.Min(1.0, Lambda[hullTier] * ActiveHours90);
 
     /// <summary>Units the insurer should hold for one gate tier.</summary>
     public double Target(int gateTier)
