@@ -676,7 +676,7 @@ public static class WakeGarden
             new StoryStepDef(
                 7, "", "The Long Wait",
                 "The vault at {garden} does not open for being asked. Come back on three different days. {keeper}: 'It is not testing you. It has not noticed you. You are just going to have to be here when it does.'",
-                StoryVerb.Visit, Garden, 4d, 60d, 14000L,
+                StoryVerb.Visit, Garden, 3d, 60d, 14000L,
                 null, null, WaitTarget, null, null, null, null, null),
 
             new StoryStepDef(
