@@ -133,6 +133,7 @@ public static class EmpireLaw
                     if (!Meets(t, r))
                     {
                         s.Reason = Short(t, r); // short of the row: the clock pauses too
+                        s.PausedSince = now;
                     }
                     else if (now - since < TimeSpan.FromDays(r.HeldDays))
                     {
