@@ -172,5 +172,7 @@ public sealed class StandingBook
     PresenceMinutes.Clear();
     EnemyKills.Clear();
     ProtectionPaidDay.Clear();
+    Origin = origin;
+    RealmTrip = null;
   }
 }
