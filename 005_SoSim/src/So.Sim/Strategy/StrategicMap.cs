@@ -76,8 +76,8 @@ public sealed class StrategicMap
             if (i + w < count && rng.NextDouble() < 0.85) Link(i, i + w);
             if (x + 1 < w && i + w + 1 < count && rng.NextDouble() < 0.15) Link(i, i + w + 1);  // a shortcut
         }
-        for (int i = 1; i < count; i++)            // no orphans
-            if (links[i].Count == 0) Link(i, i - 1);
+        for (int i = 0; i < count; i++)            // no orphans
+            if (links[i].Count == 0 && count > 1) Link(i, i == 0 ? 1 : i - 1);
         var names = new string[count];
         var rich = new double[count];
         for (int i = 0; i < count; i++)
