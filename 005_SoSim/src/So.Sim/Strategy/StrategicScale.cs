@@ -18,6 +18,7 @@ public static class StrategicScale
         while (sim.Civs.Count(c => c.Alive) < target)
         {
             int before = forced;
+            bool attempted = false;
             var sources = sim.Civs.Where(c => c.Alive && c.Systems >= 8)
                 .OrderByDescending(c => c.Systems).ThenBy(c => c.Id)
                 .Take(64)
@@ -30,11 +31,13 @@ public static class StrategicScale
                 if (owner < 0 || !sources.Contains(owner)) continue;
                 int n = harvested.GetValueOrDefault(owner) + 1;
                 harvested[owner] = n;
-                if (n % 13 != 0 || sim.ForceBreakaway(s) is null) continue;
+                if (n % 13 != 0) continue;
+                attempted = true;
+                if (sim.ForceBreakaway(s) is null) continue;
                 forced++; alive++;
                 sources.Remove(owner);   // one breakaway per source per pass
             }
-            if (forced == before) break;   // nothing more splits
+            if (forced == before && attempted) break;   // nothing more splits
         }
         return forced;
     }
