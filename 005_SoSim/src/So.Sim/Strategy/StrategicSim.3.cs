@@ -98,17 +98,20 @@ public sealed partial class StrategicSim : ITrafficPurse
             var pulls = new Dictionary<int, double>();
             var frontier = new List<int>();
             var next = new List<int>();
+            var seen = new HashSet<int>();
             foreach (var d in RaiderDenIndex)
             {
                 frontier.Clear();
                 frontier.Add(d);
+                seen.Clear();
+                seen.Add(d);
                 pulls[d] = 1.5;
                 for (int dist = 0; dist < 2; dist++)
                 {
                     next.Clear();
                     foreach (var f in frontier)
                         foreach (var n in Map.Neighbours[f])
-                            if (pulls.TryAdd(n, 1.5)) next.Add(n);
+                            if (seen.Add(n)) { pulls[n] = 1.5; next.Add(n); }
                     (frontier, next) = (next, frontier);
                 }
             }
@@ -230,7 +233,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             if (ac is null || ac.Kind == CivKind.Major) continue;
             if (AtWarWithSide(a, side)) continue;
             var theirs = PlayerPactOf(side, a);
-            if (theirs is null || !(theirs.Kind == PactKind.NonAggression
+            if (theirs is not null && (theirs.Kind == PactKind.NonAggression
                                     || theirs.Kind == PactKind.Defensive)) continue;
             var basis = PactOf(a, civ) is { } p ? $"its alliance with {c.Name} ({p.Reason})"
                       : "its bloc with " + c.Name;
