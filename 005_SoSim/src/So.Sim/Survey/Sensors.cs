@@ -53,7 +53,7 @@ public static partial class Sensors
     public static double ClutterFactor(Fitting.Fit fit, double environmentFactor) =>
         1 - ((1 - environmentFactor) * CounterModules.Combined(World.HazardResist.None, fit.Modules.Select(m => m.Module)).Clutter);
 
-    public static bool HasScanner(Fitting.Fit fit) => fit.Modules.Any(m => Scanners.ContainsKey(m.Module.Id));
+    public static bool HasScanner(Fitting.Fit fit) => fit.Modules.Any(m => Scanner(m.Module) is not null);
 
     /// <summary>
     /// Effective scan strength for one scanner under the pilot's skill set: the band's
