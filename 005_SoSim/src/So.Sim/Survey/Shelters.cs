@@ -110,7 +110,7 @@ public static class Shelters
     /// station's tank.</summary>
     public static bool CanRefuel(PlanetClass cls, int fuelRefiningRank) => cls == PlanetClass.Ice && fuelRefiningRank >= 1;
 
-    public static double RefuelPerMinute(int fuelRefiningRank) => FieldRepairScrap * Math.Clamp(fuelRefiningRank, 0, 5);
+    public static double RefuelPerMinute(int fuelRefiningRank) => FieldRepairShare * Math.Clamp(fuelRefiningRank, 0, 5);
 
     /// <summary>What a site holds, rolled from its salt and id against the band table
     /// (<see cref="HiddenPeopleTable"/> under hidden people, else
