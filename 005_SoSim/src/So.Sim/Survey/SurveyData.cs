@@ -153,7 +153,7 @@ public static class SurveyData
 
     /// <summary>The supermassive note's disk lane (SPEC §14.15): the disk's midpoint and an
     /// inner/outer pair inset from its edges; null when nothing accretes.</summary>
-    public static (double Inner, double Outer, double FullSpeed)? DiskLane(GravityWell w)
+    public static (double Mid, double Inner, double Outer)? DiskLane(GravityWell w)
     {
         if (w.CurrentAccel <= 0 || w.DiskOuter <= w.DiskInner) return null;
         double span = w.DiskOuter - w.DiskInner, d = (1 - Math.Sqrt(.95)) / 2;
