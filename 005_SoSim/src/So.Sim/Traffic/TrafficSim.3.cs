@@ -403,7 +403,7 @@ public sealed partial class TrafficSim
     private Vec2 GuardPoint(Npc n, SplitMix rng)
     {
         if (n.GuardRoam) return PatrolPoint(n, rng);
-        SystemBody body = Sys(n.System).Bodies.FirstOrDefault(b => b.Id == n.GuardBody);
+        SystemBody body = Sys(n.System).BodiesAt(OrbitNow).FirstOrDefault(b => b.Id == n.GuardBody);
         if (body is null) return new Vec2(0, Sys(n.System).StarKeepOut + 2000);
         int a = rng.NextAngle(); double r = body.Radius + (1500 + 200 + 1400 * rng.NextDouble());
         return body.Position + new Vec2(FixedAngle.Cos(a) * r, FixedAngle.Sin(a) * r);
