@@ -429,7 +429,7 @@ public sealed partial class TrafficSim
     // survey asks on traffic's clock; null when it stops.
     public long? OrbitClockOffset { get; set; }
     private long OrbitNow => _orbitNow;
-    private void Clock(long tick) => _orbitNow = tick + OrbitClockOffset ?? 0;
+    private void Clock(long tick) => _orbitNow = tick + (OrbitClockOffset ?? 0);
 
     public double Security(uint id) => Sys(id).Security + (id < State.SecurityShift.Length ? State.SecurityShift[id] : 0);
 
