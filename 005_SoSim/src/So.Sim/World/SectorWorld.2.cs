@@ -24,7 +24,7 @@ public sealed partial class SectorWorld
         var freeUntil = Tick + Blasting.ClaimTicks(0, 0);  // anyone grabs when it cools
         // A blind shot drops plain Fe, not the rock's real ore — the geology is
         // read by finding a rock, the same rule as mining's probe.
-        var ore = hit.Blind ? OreType.Iron : rock.Grade >= 1d ? rock.Ore : Ores.Basalt;
+        var ore = hit.Blind ? OreType.Iron : rock.Ore;
         var grade = hit.Blind ? 1d : rock.Grade;
         // The rock splits into two lots, ore and matrix, each cracked into its
         // own number of chunks.
