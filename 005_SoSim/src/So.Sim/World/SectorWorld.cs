@@ -318,7 +318,7 @@ public sealed partial class SectorWorld
                 AmmoKind.Decoy => it.Grade <= cur.Grade
                     ? it.Grade == cur.Grade && reserve[j] > reserve[pick] + 1e-9
                     : true,
-                AmmoKind.Slug => it.Flak && !cur.Flak,
+                AmmoKind.Slug => it.Flak != cur.Flak ? !it.Flak : reserve[j] > reserve[pick] + 1e-9,
                 _ => reserve[j] > reserve[pick] + 1e-9,
             };
             if (better)
