@@ -268,7 +268,7 @@ public sealed partial class TrafficSim
                     if (n.Tonnage > 0.5) { GoHome(n, tick, at); break; }
                     if (w.SearchedEmpty) { w.Waiting = WaitReason.NothingToSalvage; HomeOrHold(n, tick, at); break; }
                     w.SearchedEmpty = true;
-                    Wait(n, tick, at, WaitReason.NothingToSalvage);
+                    Plan(n, tick, at);
                     break;
                 }
                 if (n.Tonnage > w.PassStart + 0.05) w.SearchedEmpty = false;
