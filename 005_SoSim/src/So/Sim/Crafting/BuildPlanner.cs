@@ -83,7 +83,8 @@ public static class BuildPlanner
             RecipeDef? ex = c.Recipe(item);
             if (ex is null || ex.Hull.Length > 0 || ex.Recycle || ex.Original || n < 1) return new(CraftRefusal.Unknown, [], []);
             if (!ex.Starter && !ctx.Known.Contains(ex.Id)) return new(CraftRefusal.NotKnown, [], []);
-            if (!ModuleLines.Allowed(ex, ctx.Skills) || (ex.Skill.Length > 0 && (ctx.Skills?.LiveRank(ex.Skill) ?? 0) < ex.SkillRank)) return new(CraftRefusal.NeedsSkill, [], []);
+            if (!ModuleLines.Allowed(ex, ctx.Skills) || (ex.Skill.Length > 0 && (ctx.Skills?.LiveRank(ex.Skill) ?? 0) < ex.SkillRank) ||
+                !CraftingCatalog.CombineAllowed(ex, ctx.Skills) || (ex.Kit && !IndustryRules.KitAllowed(ex.Tier, ctx.Skills))) return new(CraftRefusal.NeedsSkill, [], []);
             if (!ctx.Facilities.Contains(ex.Facility)) return new(CraftRefusal.NoFacility, [], []);
             foreach (var (ing, q) in CraftingCatalog.Inputs(ex, n, ctx.Skills)) NeedOver(ing, q, 1);
             AddStep(ex.Id, n);
