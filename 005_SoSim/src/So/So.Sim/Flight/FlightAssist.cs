@@ -113,7 +113,7 @@ public static class FlightAssist
                     var tan = new Vec2(-face.Y, face.X);
                     if ((s.Velocity.X * tan.X + s.Velocity.Y * tan.Y) < 0) tan *= -1;
                     var drift = Math.Clamp((dist - radius) * gain, -vmax, vmax);
-                    desired = tan * Math.Min(vmax, RecoveryCruise) + face * drift;
+                    desired = targetVelocity + tan * Math.Min(vmax, RecoveryCruise) + face * drift;
                     break;
                 }
             case AssistMode.Approach:  // mass-aware stop at the approach distance
