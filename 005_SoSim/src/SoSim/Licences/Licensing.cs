@@ -114,7 +114,7 @@ public static class Licensing
     {
         var origin = HullOrigin(hull);
         return hull.Tier <= 0 || origin == pilotOrigin || standingWithHullOrigin >= StandingLevel.Trusted
-            ? 1d : 0.8;
+            ? 1d : ForeignRecordCost;
     }
 
     /// <summary>Sol, ai or organic - the four mechanical laboratories whose own wells (docs/17 D5).</summary>
