@@ -135,7 +135,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             double fear = Fear(a.Id, id);
             List<int> c = null;
             double militaryFor = a.Military / (1 + WarsOf(a.Id));
-            if (fear >= 0.5)
+            if (fear >= 0.5 && _border.Length > id)
                 foreach (int n in ContactsOf(d))
                 {
                     Civ f = State.Civs[n];
@@ -176,7 +176,7 @@ public sealed partial class StrategicSim : ITrafficPurse
                 Civ d = State.Civs[id];
                 if (AtWar(id, b.Id) || WarsOf(id) >= Config.MaxWarsPerCiv) continue;
                 string why = $"it fears {b.Name}'s land grabs too (threat remembered {CivMind.F(ThreatOf(id, b.Id), "0.0")})";
-                Declare(id, b.Id, GoalOf(d, b), why, true, a.Id);
+                Declare(id, b.Id, _border.Length > id ? GoalOf(d, b) : new List<int>(), why, true, a.Id);
                 Why(d, "war", $"joins {a.Name}'s coalition against {b.Name}: {why}",
                     new CivMind.Input("fear", Fear(id, b.Id)));
             }
