@@ -254,7 +254,7 @@ public sealed partial class TrafficSim
             : long.MaxValue;
         var pirates = _encPirates; var patrols = _encPatrols; var raided = _encRaided;
         var workers = _encounterWorkers; var free = _encounterFree;
-        bool fresh = _encWorker > 0;
+        bool fresh = _encWorker >= 0;
         while (_encSystem < raided.Length)
         {
             uint s = raided[_encSystem];
