@@ -126,7 +126,7 @@ public static class Blasting
     public static (int Ore, int Matrix) HitChunks(double ore, double matrix)
     {
         int o = Chunks(ore), m = Chunks(matrix);
-        while (o + m > MaxChunksPerHit) if (o >= m) o--; else m--;
+        o = Math.Min(o, MaxChunksPerHit - m);
         return (o, m);
     }
 
