@@ -163,6 +163,7 @@ public sealed class DriftTable
 
     public void Restore(IEnumerable<SavedDriftSlot> rows)
     {
+        HashSet<DriftSlot> restored = [];
         foreach (SavedDriftSlot row in rows)
         {
             if (row.Slot < 0 || row.Slot >= _slots.Count) continue;
@@ -170,6 +171,7 @@ public sealed class DriftTable
             IReadOnlyList<DriftSite> candidates = CandidatesOf(slot);
             if (row.Site < 0 || row.Site >= candidates.Count || candidates[row.Site].System != row.System || (byte)slot.Kind != row.Kind) continue;
             if (_bySystem.TryGetValue(slot.System, out DriftSlot old) && ReferenceEquals(old, slot)) _bySystem.Remove(slot.System);
+            restored.Add(slot);
             slot.Site = row.Site;
             slot.System = row.System;
             slot.Stock = Math.Clamp(row.Stock, 0, slot.Size);
@@ -178,9 +180,13 @@ public sealed class DriftTable
             slot.OpenedUnix = row.OpenedUnix;
             if (slot.Open)
             {
-                if (_bySystem.TryGetValue(slot.System, out DriftSlot taken) && !ReferenceEquals(taken, slot))
+                if (_bySystem.TryGetValue(slot.System, out DriftSlot taken) && !ReferenceEquals(taken, slot) && restored.Contains(taken))
                     slot.DueUnix = 1; // two open fields restored to one system (an edit to the save): the later one waits
-                else _bySystem[slot.System] = slot;
+                else
+                {
+                    if (taken != null && !ReferenceEquals(taken, slot)) taken.DueUnix = 1;
+                    _bySystem[slot.System] = slot;
+                }
             }
         }
     }
