@@ -72,7 +72,7 @@ public static class FleetMonitors
             int block = BlocOf(sim, civ);
             byOwner[block] = byOwner.GetValueOrDefault(block) + 1;
         }
-        return (total, byBlock, bySpecies, byOwner);
+        return (total, byOwner, bySpecies, byBlock);
     }
 
     /// <summary>The bloc a civilization counts for: up its parents until a breakaway, then whom it is aligned with.</summary>
