@@ -438,7 +438,7 @@ public sealed partial class SectorWorld
                 else
                 {
                     double trophy = TrophyFactor(i, fit.Drivers[x]);
-                    if (trophy > 1) shot = driver with { Damage = driver.Damage * trophy };
+                    if (trophy > 1) shot = shot with { Damage = shot.Damage * trophy };
                 }
                 if (unique.SpoolTicks > 0) AuditFired(i);
                 if (unique.HeatPerShot > 0) Scorch(i, unique.HeatPerShot);
