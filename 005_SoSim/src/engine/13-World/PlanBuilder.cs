@@ -220,8 +220,8 @@ internal sealed partial class PlanBuilder
         var pulled = new int[3];
         for (int iter = 0; iter < n; ++iter)
         {
-            int row = -1; long bestMargin = 1000;
-            for (int r = 0; r < rows.Length; ++r) { long margin = Margin(r); if (margin > bestMargin) (bestMargin, row) = (margin, r); }
+            int row = -1; long bestMargin = 0;
+            for (int r = 0; r < rows.Length; ++r) { long margin = Margin(r); if (margin > rows[r].Item3 && margin > bestMargin) (bestMargin, row) = (margin, r); }
             if (row < 0) break;
             int machine = count[row, 0] >= count[row, 1] && count[row, 0] >= count[row, 2] ? 0 : count[row, 1] >= count[row, 2] ? 1 : 2;
             if (count[2, machine] <= parityMachine) break;
