@@ -30,7 +30,7 @@ public static class CrownLaw
     /// The fee split: `holderCut` is what the OWNER pays the holder, of which `levy` share is the
     /// alliance's — floored, so a small payment rounds to zero, never negative.
     public static long FeeLevy(long fee, long holderCut, double levy)
-        => fee > 0 && holderCut > 0 && levy > 0 ? Math.Min(holderCut, (long)Math.Floor(fee * Math.Clamp(levy, 0, 1) + 1e-9)) : 0;
+        => fee > 0 && holderCut > 0 && levy > 0 ? Math.Min(holderCut, (long)Math.Floor(holderCut * Math.Clamp(levy, 0, 1) + 1e-9)) : 0;
 
     /// The operation tax: the alliance takes ActivityFee of every prosperous day's income into
     /// the fund, capped.
