@@ -49,7 +49,7 @@ public static class CommerceDesk
         IEnumerable<string?> openItems)
         => bonus <= 0 ? local :
            IsMaterial(item) ? local + bonus :
-           local + Math.Min(bonus, openItems.Count(IsMaterial));
+           local + Math.Min(bonus, openItems.Count(i => i is not null && IsMaterial(i)));
 
     /// <summary>The load push as a hint: exact when asked for, otherwise
     /// rounded to the nearest HintStep.</summary>
