@@ -152,7 +152,7 @@ public static class NamedPlaces
     /// </summary>
     public static NamedPlace? Of(Galaxy galaxy, uint system, uint body) =>
         All.FirstOrDefault(p =>
-            Resolve(galaxy, p) is (var s, var b) && s == system && (b == body || b == 0 && body == 0)
+            Resolve(galaxy, p) is (var s, var b) && s == system && (b == body || p.Body.Length == 0)
         );
 
     /// <summary>
