@@ -53,11 +53,13 @@ public static class RoutePlanner
         public Heuristic(World.Galaxy g, uint goal, IReadOnlyList<RouteGate> gates, IReadOnlyList<(uint A, uint B)>? lanes = null)
         {
             var geometry = GeometryOf(g);
-            _x = geometry.X;
-            _y = geometry.Y;
+            // A goal outside the coordinate table or without a position leaves the bound at 0.
+            var known = goal < geometry.X.Length && !double.IsNaN(geometry.X[goal]);
+            _x = known ? geometry.X : [];
+            _y = known ? geometry.Y : [];
             _inv = 1 / geometry.Longest;
 
-            var (goalX, goalY) = (_x[(int)goal], _y[(int)goal]);
+            var (goalX, goalY) = known ? (_x[(int)goal], _y[(int)goal]) : (0d, 0d);
             _gx = goalX;
             _gy = goalY;
 
@@ -302,6 +304,7 @@ public static class RoutePlanner
             var d = dist[at];
             foreach (var nb in Neighbours(g, r, at))
             {
+                if (nb >= n) continue; // lane into unseen space
                 if (!Enter(r, nb, to, gateEnds)) continue;
                 var cost = d + 1 + EnterCost(g, r, nb, to);
                 if (cost < dist[nb] - 1e-12)
