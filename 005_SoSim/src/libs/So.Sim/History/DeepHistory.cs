@@ -374,13 +374,14 @@ public static class DeepHistory
     private static void Mark(Run run, int from, int hops, bool[] mark)
     {
         var ring = new List<int> { from };
+        var seen = new HashSet<int> { from };
         mark[from] = true;
         for (int h = 0; h < hops; h++)
         {
             var next = new List<int>();
             foreach (int s in ring)
                 foreach (int x in run.Nb[s])
-                    if (!mark[x]) { mark[x] = true; next.Add(x); }
+                    if (seen.Add(x)) { mark[x] = true; next.Add(x); }
             ring = next;
         }
     }
