@@ -200,7 +200,9 @@ public static class SimPackets
         bool hasOwn = r.Byte() != 0;
         var own = hasOwn ? ReadOwn(ref r, basis is { HasOwn: true } ? basis.Own : null) : default;
 
-        int shipCount = (int)r.Unsigned();
+        ulong shipWire = r.Unsigned();
+        if (shipWire > (ulong)r.Left) throw new SimPacketException("Ship list longer than the packet.");
+        int shipCount = (int)shipWire;
         var ships = new (uint Id, RemoteFields Q)[shipCount];
         uint last = 0;
         for (int i = 0; i < shipCount; i++)
@@ -208,7 +210,9 @@ public static class SimPackets
             last += (uint)r.Unsigned();
             ships[i] = (last, ReadShip(ref r, basis is not null && basis.TryShip(last, out var was) ? was : null));
         }
-        int shotCount = (int)r.Unsigned();
+        ulong shotWire = r.Unsigned();
+        if (shotWire > (ulong)r.Left) throw new SimPacketException("Shot list longer than the packet.");
+        int shotCount = (int)shotWire;
         var shots = new (uint Id, ShotFields Q)[shotCount];
         last = 0;
         for (int i = 0; i < shotCount; i++)
