@@ -430,7 +430,7 @@ public sealed class WorldRig
             StartA = Strategy.Civs[attacker].Military,
             StartB = Strategy.Civs[defender].Military });
         Strategy.SetRelation(attacker, defender, -80);
-        Strategy = new StrategicSim(Strategy.Map, Strategy.State, Strategy.Config);
+        Strategy = new StrategicSim(Strategy.Map, Strategy.State, Strategy.Config) { History = History, OrderCatalog = _economy };
     }
 
     /// <summary>Adopt a state as this host's own simulation — the state every book continues from.</summary>
