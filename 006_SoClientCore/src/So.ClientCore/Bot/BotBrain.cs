@@ -155,7 +155,7 @@ public sealed class BotBrain
             return BotOrder.None;
         }
 
-        if (Task == BotTask.None || Task == BotTask.Disabled)
+        if (Task == BotTask.None || Task == BotTask.Disabled || Task == BotTask.Waiting)
         {
             Replan(v);
         }
@@ -360,7 +360,7 @@ public sealed class BotBrain
                 // units leaves forty of them on their way in and trying to dock
                 // again where they left off, which is what leaves a crowd
                 // crawling in and out of a port that could take them all.
-                return new BotOrder(Task == BotTask.Docking ? BotOrderKind.Dock : BotOrderKind.TravelTo, port.Id, port.At, port.Radius * 0.5,
+                return new BotOrder(Task == BotTask.Docking || (fleeing && v.Dockable == port.Id) ? BotOrderKind.Dock : BotOrderKind.TravelTo, port.Id, port.At, port.Radius * 0.5,
                     fleeing && v.UnderAttack ? v.Attacker : 0);
             }
 
