@@ -162,7 +162,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                     // The wire's landing code and the sim's landing class share names, not numbers.
                     var landing = b.Landing switch { LandingCode.Port => LandingClass.Port, LandingCode.Scenic => LandingClass.Scenic, _ => LandingClass.NoLanding };
                     return new Body(b.Id, b.Name, new Vec2(b.Position.X, b.Position.Y), b.Radius, b.Kind switch { So.Contracts.BodyKind.Moon => So.Sim.World.BodyKind.Moon, So.Contracts.BodyKind.Station => So.Sim.World.BodyKind.Station, _ => So.Sim.World.BodyKind.Planet },
-                        b.ProtectedRadius, landing != LandingClass.None, landing) { NoDock = b.NoDock };
+                        b.ProtectedRadius, landing != LandingClass.NoLanding, landing) { NoDock = b.NoDock };
                 }));
                 // A system with no moving body keeps its footprint and listens for none.
                 if (Galaxy.Find(sector.SystemId) is { Orbits.Moves: true } orbiting)
