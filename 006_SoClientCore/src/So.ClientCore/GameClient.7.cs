@@ -135,7 +135,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 if (words.Length > 5 && double.TryParse(
                         words[5].TrimEnd('%'), NumberStyles.Float,
                         CultureInfo.InvariantCulture, out double fee))
-                    feePermil = (long)Math.Round(fee * 100);
+                    feePermil = (long)Math.Round(fee * 10);
                 AllianceAction(AllianceCommandCode.PactOffer, words[4], words[3], feePermil, Guid.Empty,
                     W(6) == "we");
                 return true;
