@@ -137,7 +137,7 @@ public static partial class ShipImporter
                     {
                         var t = Vector3.Normalize(Vector3.TransformNormal(
                             new Vector3(tangents[i].X, tangents[i].Y, tangents[i].Z), world));
-                        tan[i] = new Vector4(t, tangents[i].W < 0 ? -1f : 1f);
+                        tan[i] = new Vector4(t, (tangents[i].W < 0) != (world.GetDeterminant() < 0) ? -1f : 1f);
                     }
                 }
                 else
