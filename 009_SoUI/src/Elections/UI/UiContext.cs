@@ -117,7 +117,7 @@ public sealed class UiContext
         int layer = Layout.Enter(id, rect, _mouse, Pressed, out bool obscured);
         _windows.Push((id, rect with { H = MathF.Min(rect.H, titleHeight) },
                        obscured, _blocked));
-        _blocked = obscured;
+        _blocked = obscured || _blocked;
         _draw.BeginLayer(layer);
         if (!obscured && rect.Contains(_mouse)) MouseOverUi = true;
         return obscured;
