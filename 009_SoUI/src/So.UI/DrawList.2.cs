@@ -73,7 +73,7 @@ public sealed class DrawList
     private IReadOnlyList<DrawCommand> Ordered()
     {
         var sorted = true;
-        for (var k = 1; k < _layers.Count && sorted; k++) sorted = _layers[k].Z > _layers[k - 1].Z;
+        for (var k = 1; k < _layers.Count && sorted; k++) sorted = _layers[k].Z > _layers[k - 1].Z && _layers[k].Start == _layers[k - 1].End;
         if (sorted) return _commands;
         _ordered.Clear();
         int basicEnd = _layers.Count > 0 ? _layers[^1].End : 0, bi = 0;
