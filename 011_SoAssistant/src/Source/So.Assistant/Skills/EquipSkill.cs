@@ -23,9 +23,11 @@ public sealed partial class EquipSkill : IAssistantSkill
     public bool CanHandle(AssistantIntent intent)
     {
         if (intent.RawText is null) return false;
+        var text = intent.RawText.TrimStart();
         foreach (var phrase in EquipPhrases)
         {
-            if (intent.RawText.Contains(phrase, StringComparison.OrdinalIgnoreCase))
+            if (text.StartsWith(phrase, StringComparison.OrdinalIgnoreCase)
+                && (text.Length == phrase.Length || char.IsWhiteSpace(text[phrase.Length])))
                 return true;
         }
         return false;
@@ -33,7 +35,7 @@ public sealed partial class EquipSkill : IAssistantSkill
 
     // Anchor at the start so "target me with X" can't accidentally route to this
     // skill via a later " fit <token>" match.
-    [GeneratedRegex(@"^(?:fit|install|mount|equip|put on)\s+(?:a\s+|an\s+|the\s+|my\s+)?(?<mod>.+?)(?:\s+(?:in|on|to|into|onto|at)\s+(?:the\s+|my\s+)?(?<sock>.+?)(?:\s+(?:socket|slot|mount))?)?$")]
+    [GeneratedRegex(@"^(?:fit|install|mount|equip|put on)\s+(?:a\s+|an\s+|the\s+|my\s+)?(?<mod>.+?)(?:\s+(?:in|on|to|into|onto|at)\s+(?:the\s+|my\s+)?(?<sock>.+?)(?:\s+(?:socket|slot|mount))?)?$", RegexOptions.IgnoreCase)]
     private static partial Regex FitCommandRegex();
 
     public SkillResult Invoke(SkillContext ctx)
