@@ -59,7 +59,7 @@ public static partial class Guard
         {
             // A chat line arrives as "[time] name: what they typed": strip the name and keep what
             // was actually written, folded the same way the question was.
-            var colon = line.IndexOf(':');
+            var colon = line.IndexOf(':', line.StartsWith('[') ? System.Math.Max(line.IndexOf(']'), 0) : 0);
             var said = TextNorm.Fold(colon > 0 && colon < 40 ? line[(colon + 1)..] : line);
             if (said.Length >= 16 && folded.Contains(said, System.StringComparison.Ordinal))
                 return true;
