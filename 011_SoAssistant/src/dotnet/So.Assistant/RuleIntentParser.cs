@@ -153,7 +153,7 @@ public static partial class RuleIntentParser
             var intent = HoldingIntent(view, at.Groups["b"].Value, IntentKind.AttackHolding);
             // HoldingIntent's refusal (#09 D.3: a holding is never a ship) reads as the plain
             // no-target sentence for a siege — refuse in attack language instead.
-            return intent.Kind is IntentKind.AttackHolding or IntentKind.Refuse
+            return intent.Kind is IntentKind.AttackHolding or IntentKind.Refuse or IntentKind.None
                 ? intent : Intent.Refused(AssistantRefusal.Combat);
         }
 
