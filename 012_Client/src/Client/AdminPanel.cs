@@ -260,7 +260,7 @@ public sealed class AdminPanel : IFullPanel
             double.TryParse(_y, System.Globalization.NumberStyles.Float, invariant, out double py);
             double.TryParse(_tonnes, System.Globalization.NumberStyles.Float, invariant, out double t);
             long.TryParse(_amount, System.Globalization.NumberStyles.None, invariant, out long credits);
-            if (action == AdminAction.DeleteChat) double.TryParse(_lines, System.Globalization.NumberStyles.None, invariant, out t);
+            if (action == AdminAction.DeleteChat && !double.TryParse(_lines.Trim(), System.Globalization.NumberStyles.None, invariant, out t)) { _status = "Chat lines: enter a whole number (0 = all)."; return; }
             online.AdminRequest(new AdminRequest
             {
                 Action = action, Target = _target.Trim(), Reason = _reason.Trim(),
