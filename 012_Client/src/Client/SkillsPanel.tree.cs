@@ -199,7 +199,7 @@ internal sealed partial class SkillsPanel
 		TabLayout layout = LayoutCached(skills, _tree);
 		_lastLayout = layout;
 		_lastTab = _tree;
-		_selected ??= next ?? layout.Order.FirstOrDefault();
+		if (tree.Id == _tree) _selected ??= next ?? layout.Order.FirstOrDefault();
 
 		float sideW = r.W * 0.26f >= 330f * scale ? r.W * 0.26f : Math.Clamp(r.W * 0.3f, 250f * scale, 330f * scale);
 		UiRect graph = new(r.X + pad, y, r.W - 3f * pad - sideW, r.Bottom - pad - y);
