@@ -219,7 +219,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             ui.Label(small, r.X + pad + 12 * scale, y + barH + 1 * scale,
                 Hud.Fit(small, rate, r.W - 2 * pad - 12 * scale), earns ? Theme.Good : Theme.TextDim);
             int batch = (int)Math.Floor(units + scalar + 1e-9);
-            bool canLab = sci.BenchHere && (sci.TakesLiving || !cat.Living(item)) && !sci.Benches.Any(j => j.Aboard);
+            bool canLab = sci.BenchHere && (sci.TakesLiving || !cat.Living(item)) && !sci.Benches.Any(j => !j.Aboard);
             float ax = r.Right - pad - toLabW;
             bool canAboard = sci.FieldLab > 0 && sci.Benches.Count(j => j.Aboard) < sci.FieldLabSlots && units >= 1;
             if (ui.Button($"bench.aboard.{item}", new UiRect(ax, y, toLabW, barH), Loc.T("Aboard"), small, 4 * scale, canAboard))
