@@ -88,12 +88,14 @@ internal sealed record YouCharts
         // The read note on a chart row once Chart sharing reaches rank 3: the time since the read.
         string Age(uint s) => showAge && s > 0 ? "  ·  " + string.Format(T("read {0} ago"), Span(s, T)) : "";
 
-        Dictionary<uint, ChartSaleInfo> sales = view?.Sales.ToDictionary(x => x.SiteId) ?? [];
+        Dictionary<uint, ChartSaleInfo> sales = view?.Sales
+            .Where(x => x.Chart != ChartKindCode.Lane && x.Chart != ChartKindCode.Sector)
+            .ToDictionary(x => x.SiteId) ?? [];
 
         YouChartSite[] sites = online.HiddenSites.Values
             .OrderBy(s => s.SystemId).ThenBy(s => s.SiteId).Take(48)
             .Select(s => new YouChartSite(s.SiteId,
-                s.Camp == CampStateCode.Live ? T("Rogue camp (empty)") : KindName(s.Kind, T), online.SystemName(s.SystemId),
+                s.Kind == HiddenKindCode.Camp && s.Camp is CampStateCode.Abandoned or CampStateCode.Cleared ? T("Rogue camp (empty)") : KindName(s.Kind, T), online.SystemName(s.SystemId),
                 GameClient.LearnedLine(s.Learned),
                 view != null && view.CopyFee > 0, share && (view?.InParty ?? false), file && (view?.InAlliance ?? false),
                 sales.GetValueOrDefault(s.SiteId)?.Fee ?? 0L, sales.GetValueOrDefault(s.SiteId)?.ReportFee ?? 0L))
