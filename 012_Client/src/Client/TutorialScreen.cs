@@ -400,7 +400,7 @@ internal static class TutorialScreen
 
             bool KeyEdge(int sc)
             {
-                if (sc <= 0 || sc >= keyLatch.Length) return false;
+                if (sc <= 0 || sc >= keyLatch.Length || escClosedAssistant) return false;
                 bool now = KeyHeld(sc), edge = now && !keyLatch[sc];
                 keyLatch[sc] = now;
                 return edge;
@@ -497,7 +497,12 @@ internal static class TutorialScreen
                 {
                     completeFrames++;
                     if (!auto && !progress.Completed.Contains(runner.Lesson.Id))
-                    { progress.Completed.Add(runner.Lesson.Id); SaveProgress(progress); }
+                    {
+                        progress.Completed.Add(runner.Lesson.Id);
+                        try { SaveProgress(progress); }
+                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                        { Console.WriteLine("Tutorial progress not saved: " + ex.Message); }
+                    }
                     if (shotDir != null && completeFrames == 30)
                         shotName = $"{ShotPrefix()}_{runner.Lesson.Id}_complete.png";
                 }
