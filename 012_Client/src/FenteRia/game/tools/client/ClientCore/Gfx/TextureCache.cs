@@ -37,6 +37,7 @@ public sealed class TextureCache : IDisposable
         process(img.Width, img.Height, img.Data);
         ID3D11ShaderResourceView srv = Upload(img.Width, img.Height, img.Data);
         _byKey[key] = srv;
+        _texOf[key] = _textures[^1];
         return srv;
     }
 
@@ -50,6 +51,7 @@ public sealed class TextureCache : IDisposable
         ImageResult img = ImageResult.FromMemory(bytes(), ColorComponents.RedGreenBlueAlpha);
         ID3D11ShaderResourceView srv = Upload(img.Width, img.Height, img.Data);
         _byKey[key] = srv;
+        _texOf[key] = _textures[^1];
         return srv;
     }
 
@@ -93,6 +95,7 @@ public sealed class TextureCache : IDisposable
         var (texture, srv) = UploadDds(_device, DdsFile.Read(File.ReadAllBytes(path)));
         _textures.Add(texture);
         _byKey[key] = srv;
+        _texOf[key] = texture;
         return srv;
     }
 
