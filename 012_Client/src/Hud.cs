@@ -187,7 +187,7 @@ internal sealed partial class Hud
         return slots;
     }
 
-    public static int LandKey(Fit fit) => fit.Lasers.Count + fit.Drivers.Count + 1;
+    public static int LandKey(Fit fit, bool bays = false, bool autoMine = false) => SlotsFor(fit, bays, autoMine).IndexOf(Slot.Land) + 1;
 
     private static string SlotKey(int n)
         => n is < 1 or > 8 ? n.ToString(CultureInfo.InvariantCulture)
