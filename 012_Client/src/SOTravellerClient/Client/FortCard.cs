@@ -285,6 +285,7 @@ sealed partial class FortCard
             line(Loc.F("A {0} needs {1} {2}", Loc.T(first.Name), skill, rank), Theme.Warning);
         if (fund > 0 && btn("fund", _fromFund ? Loc.T("From the fund") : Loc.T("From your credits"), true, 150f))
             _fromFund = !_fromFund;
+        if (fund <= 0) _fromFund = false;
         long purse = _fromFund ? fund : credits;
         FortAct? act = null;
         foreach (var d in sizes)
