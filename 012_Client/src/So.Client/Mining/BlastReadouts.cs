@@ -37,7 +37,7 @@ internal static class BlastReadouts
         foreach (var s in scrap)
         {
             var d = (s.Position - own).LengthSquared;
-            if (d <= best) { best = d; nearest = s; }
+            if (s.IsFragment && d <= best) { best = d; nearest = s; }
         }
         if (nearest is not { IsFragment: true } sc || sc.Kind >= 22) return null;
         var lines = new List<(string Text, uint Colour)>();
