@@ -174,7 +174,7 @@ internal sealed class GalaxyMapIndex
 
     /// A bare number is looked up as a system id first; otherwise names match by prefix, ignoring case.
     public List<int> Search(string text, int max, Func<uint, string?> nameOf)
-        => Search(text, max, id => new[] { nameOf(id) }, 0);
+        => Search(text, max, id => nameOf(id) is { } n ? new[] { n } : Array.Empty<string>(), 0);
 
     (string, int)[]? _names;
     ulong _namesVersion;
