@@ -15,6 +15,8 @@ namespace So.Client;
 /// </summary>
 internal static class SkyEventVisuals
 {
+	private static double chirpPhase, chirpLast;
+
 	public static void Draw(FxBatch fx, GameClient online)
 	{
 		if (!online.Flying) return;
@@ -76,9 +78,12 @@ internal static class SkyEventVisuals
 				float rip = (float)SkyEvents.Ripple(ev, now);
 				if (rip <= 0) break;
 				double speed = 0.4 + 1.6 * rip;
+				double dt = chirpLast > 0 ? Math.Max(0, now - chirpLast) : 0;
+				chirpLast = now;
+				chirpPhase = (chirpPhase + dt * speed / 60) % 1;
 				for (int k = 0; k < 5; k++)
 				{
-					double t = (now * speed / 60 + k / (double)5) % 1;
+					double t = (chirpPhase + k / (double)5) % 1;
 					float rad = (float)(t * size);
 					Vector4 c = new Vector4(0.5f, 0.8f, 1.6f, 1) * (0.05f + 0.25f * rip) * (float)(1 - t);
 					RingAt(fx, P(centre), rad, c, 30);
