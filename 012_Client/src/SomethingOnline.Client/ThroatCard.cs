@@ -85,7 +85,7 @@ internal static class ThroatCard
 
         // What is known about this mouth and either exit, from the plan at first; a scan reading
         // refines the range in place and appends a local band line when it is wider than the plan's.
-        if (ThroatBook.Countdown(plan, ThroatBook.Key.At(system)) is { } c && c.Exits == 0)
+        if (ThroatBook.Countdown(plan, ThroatBook.Key.At(system)) is { } c && c.Exits == 0 && r is not null)
         {
             yield return r is { FromScan: false, Low: > 0 }
                 ? Loc.F("About {0} min left, by the plan; closer to the end, a passing hull sharpens it", Range(r) + " " + Loc.T("(a band)"))
