@@ -151,7 +151,7 @@ internal sealed class AlienComms
         {
             string tag = Loc.F("{0} {1:0}", language.Band, language.Effective) +
                 (language.Gear > language.Learned + language.Researched ? "  " + Loc.T("(translator)") : "");
-            ui.Label(small, r.Right - pad - 80 * S - small.Measure(tag), y + (rowH - small.LineHeight) / 2, tag, Theme.TextDim);
+            ui.Label(small, r.Right - pad - 70 * S - 8 * S - 96 * S - 8 * S - small.Measure(tag), y + (rowH - small.LineHeight) / 2, tag, Theme.TextDim);
         }
     }
 
