@@ -20,6 +20,7 @@ internal sealed class DockingPrompt
     bool _servicesAsked;
     bool _marketAsked;
     long _autoSpent;
+    long? _spentAgainst;
 
     /// <summary>
     /// Remembered shopping lists and auto-run cards.
@@ -178,8 +179,9 @@ internal sealed class DockingPrompt
             online.QueryMarket();
         }
         // Credits already spent by this dock's auto-runs are taken off the
-        // balance the list is drafted against. Once the top-up is sent the
-        // draft is left as it was.
+        // balance the list is drafted against until the server's balance
+        // changes. Once the top-up is sent the draft is left as it was.
+        if (_autoSpent > 0 && online.Credits != _spentAgainst) _autoSpent = 0;
         var bankCredits = Math.Max(0, (online.Credits ?? 0) - _autoSpent);
         if (!_sent.Contains(DockChore.TopUp))
             _topUp = market == null
@@ -198,7 +200,10 @@ internal sealed class DockingPrompt
             Do(online, item, faction);
             _autoDone.Add(item);
             if (item.Kind is not DockChore.Deposit and not DockChore.Restock)
+            {
                 _autoSpent += item.Amount;
+                _spentAgainst = online.Credits;
+            }
         }
         if (_autoDone.Count > 0) pending = Pending(pending);
         if (_skipped || pending.Count == 0 && _autoDone.Count == 0) return;
