@@ -52,6 +52,7 @@ internal sealed class StageArt : IStageArt, IDisposable
 
     private void Drop(string key, Slot slot)
     {
+        _queue.RemoveAll(q => q.Slot == slot);
         _ui.RemoveView(slot.Image);
         slot.Target.Dispose();
         _slots.Remove(key);
