@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using So.Assets;
 using So.Audio;
@@ -440,7 +441,8 @@ public sealed partial class GalaxyMap : IFullPanel
     PlannedRoute OfflinePlan(So.Sim.World.Galaxy galaxy, uint here, uint to, IReadOnlySet<uint> known)
     {
         var key = (here, to, known.Count, _offlineMode,
-                   string.Join(',', _offlineWaypoints),
+                   string.Join(',', _offlineWaypoints) + "|" + OfflineFuel + "|" + RuntimeHelpers.GetHashCode(OfflinePort) + "|"
+                   + string.Join(',', (OfflineGates ?? []).Select(g => (g.GateId, g.SystemId, g.LinkSystemId, g.Toll, g.Npc))),
                    (OfflineGates?.Count ?? 0) * 1000 + (OfflineHiddenLanes?.Count ?? 0));
         if (_planKey is { } k && k == key) return _planCache;
         _planKey = key;
