@@ -1274,6 +1274,7 @@ public static class GameArt
         if (_liveRoots.Contains(root, StringComparer.OrdinalIgnoreCase)) return;
         _liveRoots = [root, .. _liveRoots];
         IconProbe.Clear();
+        Exists.Clear();
         _facePools = null;
     }
 
@@ -1282,6 +1283,7 @@ public static class GameArt
     {
         _liveRoots = System.Array.Empty<string>();
         IconProbe.Clear();
+        Exists.Clear();
         _facePools = null;
     }
 
