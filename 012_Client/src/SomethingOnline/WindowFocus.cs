@@ -139,7 +139,7 @@ internal static class WindowFocus
     {
         calls.Show();
         if (RaisesOnShow(noFocus)) calls.Raise();
-        else calls.SetFocusable(true);
+        else calls.SetFocusable(false);
     }
 
     /// <summary>
