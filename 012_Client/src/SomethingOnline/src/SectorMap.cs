@@ -105,7 +105,7 @@ public sealed class SectorMap
     /// <summary>Rise to the overview, unless already headed there.</summary>
     public void Open()
     {
-        var target = _targetWidth is { } to ? to : Blend;
+        var target = _targetWidth is { } to ? to : _viewWidth;
         if (target >= BlendEnd)
         {
             return;
