@@ -66,7 +66,7 @@ internal sealed class EncounterDialog : IFullPanel
             bool said = run.Text.Length > 0;
             float w = said ? font.Measure(run.Text) : AlienTextView.RunWidth(script, run.Glyphs.Length, size);
 
-            if (run.Kind == AlienRunKind.WordStart) { cx -= space; }
+            if (run.Kind == AlienRunKind.WordStart && cx > x) { cx -= space; }
 
             // A line too long to fit ends in an ellipsis.
             if (cx + w > x + width - dot) { ui.Label(font, cx, y, "…", Theme.TextDim); return; }
