@@ -249,7 +249,7 @@ internal static class GalaxyMapGallery
         }
 
         // The gate nearest to here; the route goes to its far end by way of a waypoint a third of the way out.
-        var glint = gates.OrderBy(g => hops[(int)g.SystemId] < 0 ? int.MaxValue : hops[(int)g.SystemId]).First();
+        var glint = gates.OrderBy(g => g.SystemId >= hops.Length || hops[(int)g.SystemId] < 0 ? int.MaxValue : hops[(int)g.SystemId]).First();
         var far = glint.LinkSystemId;
         var nearHops = galaxy.JumpHops(glint.SystemId);
         int third = Math.Max(3, hops[(int)glint.SystemId] / 3);
