@@ -51,7 +51,7 @@ internal sealed class BoardingUi
 				Pick = 0;
 			}
 		}
-		BoardingCard? card = online.Boarding;
+		BoardingCard? card = Card(online);
 		if (wanted && (card is not { Active: true }
 			&& (f.Id != _queried || now - _at > 1.0)))
 		{
