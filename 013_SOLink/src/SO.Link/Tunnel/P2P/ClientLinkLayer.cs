@@ -22,7 +22,7 @@ public sealed class ClientLinkLayer : PacketLayerBase, IDisposable
     const uint ContextHostFrame = 0x31484F53;
 
     volatile Keys? _keys;
-    readonly ReplayWindow _window = new();
+    ReplayWindow _window = new();
     readonly object _outLock = new();
     readonly object _inLock = new();
     ulong _sendCounter;
@@ -56,8 +56,12 @@ public sealed class ClientLinkLayer : PacketLayerBase, IDisposable
         uint sid = 0;
         while (sid == 0) sid = BinaryPrimitives.ReadUInt32LittleEndian(RandomNumberGenerator.GetBytes(4));
 
-        _keys = new Keys(host, point, sid,
-            DateTimeOffset.UtcNow.ToUnixTimeSeconds(), new AesGcm(c2s, TagBytes), new AesGcm(s2c, TagBytes));
+        lock (_inLock)
+        {
+            _window = new ReplayWindow();
+            _keys = new Keys(host, point, sid,
+                DateTimeOffset.UtcNow.ToUnixTimeSeconds(), new AesGcm(c2s, TagBytes), new AesGcm(s2c, TagBytes));
+        }
         CryptographicOperations.ZeroMemory(c2s);
         CryptographicOperations.ZeroMemory(s2c);
     }
