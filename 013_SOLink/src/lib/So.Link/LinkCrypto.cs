@@ -295,7 +295,10 @@ public sealed class LinkKeyPair : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
             pair = Generate();
             var pkcs8 = pair.Key.ExportPkcs8PrivateKey();
-            using (var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write))
+            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write };
+            if (!OperatingSystem.IsWindows())
+                options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            using (var stream = new FileStream(path, options))
                 stream.Write(pkcs8);
             // Only the owner may read or write the private key.
             if (!OperatingSystem.IsWindows())
