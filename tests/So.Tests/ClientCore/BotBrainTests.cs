@@ -90,6 +90,42 @@ public class BotBrainTests
     }
 
     [Fact]
+    public void AShipFleeingToAPortDocksOnceItIsInRange()
+    {
+        var brain = new BotBrain();
+        var attacked = new BotView
+        {
+            Online = true, Flying = true, Now = 0, SystemId = 1, Position = Belt.At,
+            Cargo = 0.2, UnderAttack = true, Attacker = 44, Structure = 0.4,
+            Ports = [Port, OtherPort], Belts = [Belt], FuelJumps = 3,
+        };
+
+        brain.Tick(attacked);
+        var order = brain.Tick(attacked with { Now = 1, Position = Port.At, Dockable = Port.Id });
+
+        Assert.Equal(BotOrderKind.Dock, order.Kind);
+        Assert.Equal(Port.Id, order.Id);
+    }
+
+    [Fact]
+    public void AResumedBrainPlansAgainAtOnce()
+    {
+        var brain = new BotBrain();
+        var inBelt = new BotView
+        {
+            Online = true, Flying = true, Now = 0, SystemId = 1, Position = Belt.At + new Vec2(100, 0),
+            Cargo = 0, RockInReach = true, Ports = [Port], Belts = [Belt], FuelJumps = 3,
+        };
+
+        brain.Tick(inBelt);
+        brain.Pause();
+        brain.Resume();
+        var order = brain.Tick(inBelt with { Now = 1 });
+
+        Assert.Equal(BotOrderKind.Mine, order.Kind);
+    }
+
+    [Fact]
     public void ADisabledShipWaitsForHelp()
     {
         var brain = new BotBrain();
