@@ -28,6 +28,16 @@ public sealed class MapScreensTests : ScreenRig
     }
 
     [Fact]
+    public void YouOpensWithTwoLaneChartsOnSale()
+    {
+        var online = Connect();
+        Server.Tell("Test Pilot", new ChartView { Sales = [new ChartSaleInfo { Chart = ChartKindCode.Lane, SystemId = 1, OtherSystemId = 2, Fee = 500 },
+            new ChartSaleInfo { Chart = ChartKindCode.Lane, SystemId = 3, OtherSystemId = 4, Fee = 500 }] });
+        Until(() => online.Charts != null && online.Credits != null);
+        Assert.Contains(string.Format("{0:N0} cr", GameServerStub.StartingCredits), Press(KeyOf(GameAction.You)));
+    }
+
+    [Fact]
     public void ARoutePlottedOnTheGalaxyMapIsFlownByTheJumpTheServerAnswers()
     {
         var online = Connect();
