@@ -21,7 +21,7 @@ public sealed record SystemBody(
         return new Body(
             Id, Name, Position, Radius, Kind,
             // # RULE: keepout_scales_with_body
-            Protected ? Radius + 1500 : 0, landing != LandingClass.None, landing);
+            Protected ? Radius + 1500 : 0, landing != LandingClass.NoLanding, landing);
     }
 
     /// <summary>Whether and how this body can be set down on.</summary>
