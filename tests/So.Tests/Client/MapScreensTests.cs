@@ -3,6 +3,7 @@ using So.ClientCore;
 using So.Contracts;
 using So.Sim;
 using So.Sim.Flight;
+using So.Sim.World;
 using So.Stub.Server;
 using So.UI;
 
@@ -75,5 +76,15 @@ public sealed class MapScreensTests : ScreenRig
         Click("skills.cell.flight.hull_qualification");
         Click("skills.train.flight.hull_qualification");
         AnsweredCommand<SelectSkill>(s => s.Skill == "flight.hull_qualification");
+    }
+
+    [Fact]
+    public void AWormholeCardInAPlanGalaxyNeedsNoReadingOfTheThroat()
+    {
+        const ulong Seed = 6003095174085957721UL;
+        var universe = GalaxyGenerator.Generate(Seed, false);
+        var galaxy = PlanGalaxy.Build(GalaxyPlanner.Build(Seed, 10000, SolStamp.Of(universe), null), universe);
+        var mouth = ThroatBook.Anchors(galaxy.Plan!).First(a => a.Kind != ThroatKind.Stable).System;
+        Assert.Contains(ThroatCard.PlanLines(galaxy, mouth, null), l => l.StartsWith("Survey the mouth", StringComparison.Ordinal));
     }
 }
