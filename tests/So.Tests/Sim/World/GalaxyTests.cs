@@ -1,4 +1,5 @@
 using So.Sim;
+using So.Sim.Fleet;
 using So.Sim.World;
 
 namespace So.Tests.Sim.World;
@@ -31,5 +32,14 @@ public class GalaxyTests
             Assert.True(g.Linked(route[i - 1], route[i]));
         Assert.Null(g.Route(0, 50_000));
         Assert.Null(g.Route(0, far, s => s != far));
+    }
+
+    [Fact]
+    public void APlannedRouteSkipsASurveyedLaneIntoUnseenSpace()
+    {
+        var g = GalaxyGenerator.Generate(3);
+        var far = (uint)(g.Systems.Count - 1);
+        var plan = RoutePlanner.Plan(g, new RouteRequest { From = 0, To = far, Lanes = [(0u, (uint)g.AllCount + 5)] });
+        Assert.Equal(far, plan!.Steps[^1].System);
     }
 }
