@@ -60,13 +60,14 @@ internal static class ShowcasePlacement
     private static void Mark(Galaxy galaxy, int from, int hops, bool[] mark)
     {
         var frontier = new List<int> { from };
+        var seen = new HashSet<uint> { (uint)from };
         mark[from] = true;
         for (int hop = 0; hop < hops; hop++)
         {
             var next = new List<int>();
             foreach (var sys in frontier)
                 foreach (var n in galaxy.JumpNeighbours((uint)sys))
-                    if (!mark[n]) { mark[n] = true; next.Add((int)n); }
+                    if (seen.Add(n)) { mark[n] = true; next.Add((int)n); }
             frontier = next;
         }
     }
