@@ -80,4 +80,17 @@ public class SectorJobsTests
         Assert.Equal(predicted.Tonnes, world.Asteroids[0].Tonnes);
         Assert.Equal(100, world.Asteroids[0].Tonnes + hold.Iron, 9);
     }
+
+    [Fact]
+    public void BlastingARareRockDropsItsOreAsFragments()
+    {
+        var rock = new Asteroid(Asteroid.FirstId, new Vec2(0, 200), Asteroid.RadiusFor(100), OreType.Platinum, 100, 100);
+        var world = new SectorWorld(0);
+        world.AddAsteroids([rock]);
+        var own = world.Spawn(AtRest, Fit.Create(new ShipLayout("core:hull/sol_cruiser", Hulls.Find("core:hull/sol_cruiser")!.Factory)));
+        world.SetTarget(own, rock.Id);
+        for (int t = 0; t < 300; t++) world.Step(_ => new ShipInput(false, 0, false, Fire: true));
+
+        Assert.Contains(world.Scrap, p => p.Fragment && p.Ore == OreType.Platinum);
+    }
 }
