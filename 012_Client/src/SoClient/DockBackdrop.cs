@@ -3,7 +3,7 @@ using So.UI;
 namespace So.Client;
 
 // Pick the backdrop shown behind the ship while docked at a station
-// (issue 44). A click on the empty space around the ship opens it.
+//. A click on the empty space around the ship opens it.
 // Nothing else changes: the ship stays exactly where it is, and clicks
 // on it keep flying.
 //

@@ -8,7 +8,7 @@ using So.UI;
 
 namespace So.Client;
 
-// The map palette (issue 54). The meaning is fixed; the status colours
+// The map palette. The meaning is fixed; the status colours
 // follow the theme.
 internal static class MapPalette
 {
@@ -22,7 +22,7 @@ internal static class MapPalette
     public static readonly uint Signal = Theme.Rgba(190, 150, 255);           // probe findings
 }
 
-// The client's persisted map preferences (issue 54 decisions): bookmarks,
+// The client's persisted map preferences: bookmarks,
 // recents and overlays, kept per client like identity, not like the
 // profile.
 //

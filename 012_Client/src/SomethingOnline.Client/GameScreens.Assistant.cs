@@ -4,7 +4,7 @@ using So.UI;
 
 namespace So.Client;
 
-// The in-game assistant (issue 33): its box, what it sends through the connection, and the actions
+// The in-game assistant: its box, what it sends through the connection, and the actions
 // its replies name.
 internal sealed partial class GameScreens
 {

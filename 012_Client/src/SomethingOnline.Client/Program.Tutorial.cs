@@ -7,7 +7,7 @@ using So.UI;
 
 namespace So.Client;
 
-// The escape for the player (issue 33): offered to a new character at the start, played in the
+// The escape for the player: offered to a new character at the start, played in the
 // tutorial, skipped, and recorded either way.
 public static partial class Program
 {

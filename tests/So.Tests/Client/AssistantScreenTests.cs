@@ -30,7 +30,7 @@ public sealed class AssistantScreenTests(EarthStationPilot pilot) : ScreenRig(pi
         Assert.NotEqual(Guid.Empty, asked);
         Assert.Contains("Working it out...", Frame());
 
-        // From here on the stand-in's answers (issue 33's first half): the engine's buy preview comes
+        // From here on the stand-in's answers: the engine's buy preview comes
         // back and is drawn, and its confirm leaves as the buy the receipt names.
         Until(() => online.AssistantPending == default);
         var reply = online.Assistant!;

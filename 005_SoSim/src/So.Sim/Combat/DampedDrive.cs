@@ -9,12 +9,12 @@ namespace So.Sim.Combat;
 /// dampener is the same fit as before this existed.</summary>
 public readonly record struct DampedDrive(double TopSpeed, double Thrust);
 
-/// <summary>The metagaming counter (#572): a dampening field is worth what it costs the other ship
+/// <summary>The metagaming counter: a dampening field is worth what it costs the other ship
 /// to sit inside, so it has to be the closest thing to a committed mid-fight reaction that exists -
 /// fittable, ammo-less, and gone the moment the field drops, exactly like a point.
 ///
 /// It is the point's own discipline on the sitting-duck side (the weapon point steadies the
-/// shooter's held gun; this one curbs how fast and how hard the shot target moves, #514 - not the
+/// shooter's held gun; this one curbs how fast and how hard the shot target moves - not the
 /// warp-out-fence range where the 84.9 matchup pin measured it), and the depth the fitting chart has
 /// needed since ECM - the posture down there asked what to be where up here only names a race.
 /// Both effects are downs, never ups, so the escape spec's load-outs only shift where the pin says
@@ -24,7 +24,7 @@ public readonly record struct DampedDrive(double TopSpeed, double Thrust);
 /// "force" the world answers *taking the hold would have pulled <you> in* - against slide the answer
 /// is even printed, because a structure's whole generation is what run is holding, and pulling the
 /// breaker would be telling the player the command was unavailable when the object is in the way.
-/// A structure that holds one is warping.dampening_structures (#532): the answer is "jumps on";
+/// A structure that holds one is warping.dampening_structures: the answer is "jumps on";
 /// whether the 10x it always had holds the other way is the class's call.</summary>
 public static class Dampening
 {
@@ -43,31 +43,31 @@ public static class Dampening
 
     /// <summary>Inertial dampening is what resists the loss, and it tops out at 60%: a ship is never
     /// turned into a clean sitting shot however well fitted, the counter-punch the shell leaves the
-    /// target (#500's bar, the class rule's 25-30%).</summary>
+    /// target (the class rule's 25-30%).</summary>
     public const double ResistCap = 0.60;
 
-    /// <summary>Three of its seven roles (#514). What running it costs is not ammo - it has none, and
+    /// <summary>Three of its seven roles. What running it costs is not ammo - it has none, and
     /// a point does not either - but the speed the field brings with it: the burn headroom a field
     /// that brings its own drag would eat for free. Zero when the ship had none, and none when the
     /// ship had more - an eased burn swaps headroom for speed and never grows it.
     ///
-    /// This is not a second curve for the matchup model to disagree with (#543). It settled what
+    /// This is not a second curve for the matchup model to disagree with. It settled what
     /// <see cref="BaseTop"/>/<see cref="ClassesAbove"/> had begged for: the harness caught the two
     /// hits the fit lost under the assumption and gained them once the range bent, now that the
     /// measured swing is pinned as a band the lab beat in both directions, in both sectors.</summary>
     public const double BurnShare = 0;
 
-    /// <summary>The model's assumed incumbent (#543): none of the hulls it gates on fields its own
+    /// <summary>The model's assumed incumbent: none of the hulls it gates on fields its own
     /// drive, so it nudges the fast-rebind picture at what a fast fitted ship looks like - a cruiser,
     /// the probe and the rush_escape assassin (ID 0431: measured, so no opinion list). The captains
-    /// rule's 0.70 was a guess at the incumbent and #514 set the fit floors at worst case; what the
+    /// rule's 0.70 was a guess at the incumbent and the fit floors were set at worst case; what the
     /// measurement wants is the incumbent that exists. A fast-rebind picture, not a new
-    /// classification - the band is wide thanks to the proc (#531), so at the fast corner only.
+    /// classification - the band is wide thanks to the proc, so at the fast corner only.
     /// Ignored where the ship in the seat fits a dampener of its own: what its chart names there is
     /// the job the band refused to pin, so the model meets that ship as fitted.</summary>
     public const double BaseTop = 0.70;
 
-    /// <summary>Size classes up a ship may be and still land the field (#555's stance, #566's
+    /// <summary>Size classes up a ship may be and still land the field (the class rule's
     /// ruling): the size-conditional speed rule L.9.1, one class of margin - cruiser onto cruiser,
     /// field cruiser onto battleship, never battleship onto probe. Ungoverned, a capture point's
     /// dampener killed every escape off it, cloak or not: a brawl with the whole frontier watching.</summary>
@@ -89,12 +89,12 @@ public static class Dampening
     /// The losses are fractions of the *hull's own* top and thrust, so a ship already slow takes the
     /// cut on its speed while a fast one keeps most of its feel - the class rule's top+thrust
     /// proration, which is what the captains mod's "escape-pod dampening" printed (positions.py)
-    /// while computing a flat speed loss instead (#514). Drag is left alone: the slow ship's most
+    /// while computing a flat speed loss instead. Drag is left alone: the slow ship's most
     /// punishing part is its loiter floor, and the proration already carries it through the thrust
     /// side of that ratio.</summary>
     public static HullStats Apply(HullStats stats, DampedDrive d)
     {
-        // #659 held the line on this: pouring it in as Thrust alone keeps BurnCost dry, so a
+        // Pouring it in as Thrust alone keeps BurnCost dry, so a
         // dampened afterburner burns at dry price without touching a single matchup pin. But a cut
         // cost that exceeded the thrust cut would set both the ramp shape and the engine desire
         // negative on a hot ship - the burn self-flips with no pin moving. BurnSpeedShare already
@@ -132,10 +132,10 @@ public static class Dampening
         var pt = world.Get(target).Position;
         if (world.InProtectedZone(pb) || world.InProtectedZone(pt)) return "ring";
 
-        // The class rule (#566): nothing field-class is depended on landing on ships a class above
-        // it (#563): neither side gets the field - a capture already pays the zone tax.
+        // The class rule: nothing field-class is depended on landing on ships a class above
+        // it: neither side gets the field - a capture already pays the zone tax.
         // A ceiling, as the sim has always measured hulls: run's skirmish is a *cruiser* dependent,
-        // the battlecruiser ships slip under it (#514), and the 10,000-warp matchups pin a pirate
+        // the battlecruiser ships slip under it, and the 10,000-warp matchups pin a pirate
         // the captains mod called a cruiser as a battleship. "Known body" stays the disposal rule's
         // proc table; here the measured hull is the spec, the one rule every systemic shell shares.
         if (Survey.Cloaking.SizeClass(world.GetFit(target).Hull) > Survey.Cloaking.SizeClass(fit.Hull) + ClassesAbove) return "size";

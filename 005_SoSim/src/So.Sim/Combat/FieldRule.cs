@@ -4,7 +4,7 @@ using So.Sim.World;
 
 namespace So.Sim.Combat;
 
-/// <summary>The systemic generation's shared rule (#566, the class rule): a ship-targeted field
+/// <summary>The systemic generation's shared rule (the class rule): a ship-targeted field
 /// holds what it holds - **cruiser class and below** - landed from a zone anchor, handed out by a
 /// **hostile or pinned** body, never **held above it**.
 ///
@@ -14,19 +14,19 @@ namespace So.Sim.Combat;
 /// of the two. The class depended on the model (captures held a field and class-down them, the frame
 /// landed on the flagship's own boundary), which is an assumption recorded rather than calibrated:
 /// the model measured equal pair rates with and without both. ID 0431: once the model stopped being
-/// the measurement (#570), what it endorsed was dropped - the captains sat out a whole re-run about
+/// the measurement, what it endorsed was dropped - the captains sat out a whole re-run about
 /// a class two calls back because the lab wanted it, while three things the runtime did were a
 /// blind spot the measurement had never seen, each taken together as the model's say-so.
 /// `Survey.Cloaking.SizeClass` is the hull banding both already wore.</summary>
 public static class FieldRule
 {
-    /// <summary>How long a grudge outlasts the hit it came from (#536): enough ticks to chase after,
+    /// <summary>How long a grudge outlasts the hit it came from: enough ticks to chase after,
     /// almost nowhere near forever - long enough to chase, short enough that a systemic field sits
     /// on a cruiser only while one is genuinely handing its hull guns out over the line.</summary>
     public const int AttackerTicks = 15 * 40;
 
     /// <summary>What a field's hint holds: the hint's own size class, capped by the rank, and no
-    /// limit at all for a field-sized module at rank 5 and above (#654).</summary>
+    /// limit at all for a field-sized module at rank 5 and above.</summary>
     public static int StopsUpTo(So.Sim.Fitting.ModuleDef field, int rank)
     {
         if (field.Interdiction is not { } i || rank <= 0) return 0;
@@ -35,8 +35,8 @@ public static class FieldRule
 
     /// <summary>The sentence DoCapture opens on - shared so the lab's 'the shell holds the ship'
     /// is the same 'reaches' the guard speaks (the tool names the function it runs), and so the
-    /// label and the bite never disagree about the class underneath (#654). The runtime imports
-    /// this line rather than restating it (#823).</summary>
+    /// label and the bite never disagree about the class underneath. The runtime imports
+    /// this line rather than restating it.</summary>
     public static bool Reaches(SectorWorld world, Vec2 from, ModuleDef field, int rank, ShipId ship)
     {
         if (!world.Contains(ship) || world.GetDefenses(ship).IsDestroyed || world.GetPilot(ship).Docked) return false;
@@ -61,7 +61,7 @@ public static class FieldRule
     /// <summary>The measured trigger's other half:
     /// it
     /// fails, and a reached non-hostile ship finds somewhere else to find the lane. The renderer keeps
-    /// the same two-part rule (#536) so the model is not smarter about a fence than the player is.
+    /// the same two-part rule so the model is not smarter about a fence than the player is.
     /// `by`'s locks are the shooter's targeting on `ship` - never the reverse, because a lock the
     /// breaker holds on *it* is one of these rules' own works and the field must not be the reason
     /// for another field.</summary>

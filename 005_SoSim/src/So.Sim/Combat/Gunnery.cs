@@ -9,14 +9,14 @@ namespace So.Sim.Combat;
 /// Per weapon we know its range and its full-damage DPS, which is enough for the two
 /// questions that matter: which guns can reach at all, and which can be told.
 ///
-/// The share is 80% (#632). It was 90%, which read as something to maximise - "your main
+/// The share is 80%. It was 90%, which read as something to maximise - "your main
 /// guns decide" - but the choice was never surfaced and the mix is not tacticalable. We
 /// stop saying things should be maximised, and pick a number that says it for us. The
 /// rest the hull keeps, because a range-aware AI already works the inner guns when the
 /// target is close and shared damage understates the laggards either way.
 ///
 /// One place places the cut, so the hover, the tactical board and the chooser agree or
-/// the new bar is wrong somewhere (#632).</summary>
+/// the new bar is wrong somewhere.</summary>
 public readonly record struct Gunnery(
     double Reach,                                   // 0 = no guns
     double Shortest,                                // the least-ranged gun, for burst cycles
@@ -30,7 +30,7 @@ public readonly record struct Gunnery(
     /// <summary>What a matchup shell assumes lands; exposed for the tool's readout.</summary>
     public const double MainShare = 0.8;
 
-    /// <summary>What you could hit the target for at this range (#623): only the guns whose
+    /// <summary>What you could hit the target for at this range: only the guns whose
     /// own range reaches it, counting every active gun in full. This is what lets the number
     /// fall as the target closes past the far rack and fall further past the near ones - the
     /// 80% cut below never looks past Main, so its DPS is flat all the way in.</summary>

@@ -6,7 +6,7 @@ namespace So.Sim.Combat;
 /// <summary>Counter-surveillance is passive and it is yours (Survey tree): at Level I your
 /// sensors know when something is locking you, at III they say what, at IV they see it coming,
 /// and at V they identify the point the lock will actually settle - the pilot, not the ship,
-/// has to know (#645).</summary>
+/// has to know.</summary>
 public static partial class LockWarning
 {
     /// <summary>What a lock on you is worth telling: one instance, Lv 1 - "someone has you."
@@ -35,7 +35,7 @@ public static partial class LockWarning
     private static bool SensingModule(ModuleDef m) => m.DetectionKm > 0 || m.SensorFactor != 1;
 
     /// <summary>The say-what sentence names one lock; naming every lock is worse than saying
-    /// that the locks are queued, since a row that grows without limit fixes nothing (#645).
+    /// that the locks are queued, since a row that grows without limit fixes nothing.
     /// One happens: you are being targeted by pirate, and the rest count.</summary>
     public static string? Text(IReadOnlyList<string> lockers) => lockers.Count switch
     {

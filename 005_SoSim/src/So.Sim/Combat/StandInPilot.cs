@@ -5,7 +5,7 @@ using So.Sim.World;
 
 namespace So.Sim.Combat;
 
-/// <summary>The fourth pilot, and the first one the ship has when you put it down (#598): a stand-in
+/// <summary>The fourth pilot, and the first one the ship has when you put it down: a stand-in
 /// that flies the body you left behind until you claim it again.
 ///
 /// Player-only by shape - a wingman is already AI, and NPC ticks must stay rng-free, so this exists
@@ -17,7 +17,7 @@ namespace So.Sim.Combat;
 /// than leaving it sitting still, and both with no tidy way back to distinguish them after the fact:
 /// nobody on its target list is shooting - it was told nothing - and you are already somewhere else.
 ///
-/// The leash is range from where you stood it down, not from the station (#612). One sector has no
+/// The leash is range from where you stood it down, not from the station. One sector has no
 /// station to home on, and a body six systems out is not one people pay to tow home when the answer
 /// was already sitting on the highway: the pirates were gone bodies minutes ago and the GCs jumped
 /// through to honour them.</summary>
@@ -28,7 +28,7 @@ public static class StandInPilot
     /// system for the rest of the session is the one thing this must not do.</summary>
     public const int CalmTicks = 15 * 60;
 
-    /// <summary>How long a stand-down waits before its pilot re-shows (#667, CT-8): long enough that
+    /// <summary>How long a stand-down waits before its pilot re-shows (CT-8): long enough that
     /// closing the client is not what brings the ship back, short enough that no session outlasts
     /// it. The tick stream is the simulation's only clock, so the grace is counted in the things it
     /// does, and a clock that is not being turned out of the client must not count at all.</summary>
@@ -52,7 +52,7 @@ public static class StandInPilot
     /// close enough, alive, and still out in space rather than having docked a moment ago. A lock is
     /// not among them, deliberately: a target lock is how you mark who to shoot, the damage a pirate
     /// was doing before a lock is what is shooting you now, and keying on the lock is how a body came
-    /// to turn hours out of the way for a ship that was nowhere near this one (#612).</summary>
+    /// to turn hours out of the way for a ship that was nowhere near this one.</summary>
     public static uint Enemy(SectorWorld world, ShipId ship)
     {
         if (world.LastHit(ship) is not { } hit) return 0;
@@ -83,7 +83,7 @@ public static class StandInPilot
     /// those exist by the time you are past the gate - and because the wingman's goto runs off
     /// `Pilot.Commands`, which an absent player does not have. It reuses the wingman's flight model
     /// instead, whose two clamps - a per-tick speed change, and the surplus kept turning it down to
-    /// the line that still stops it on its cell - are what keep the body on a network's grid (#634).</summary>
+    /// the line that still stops it on its cell - are what keep the body on a network's grid.</summary>
     public static ShipInput Fly(SectorWorld world, ShipId ship)
     {
         int at = -1;
@@ -110,7 +110,7 @@ public static class StandInPilot
         var targetState = world.Get(new ShipId(who));
         (Vec2 wanted, double gun, bool fire) = CombatAi.Engage(fit, state, targetState);
 
-        // Thrust along the turn, the captain's discipline take ship 10099 had (#634): rotating
+        // Thrust along the turn, the captain's discipline take ship 10099 had: rotating
         // into the line before it, flat out, is the foot the clamps are left working alone.
         // Where it is standing-off or winding off there is no single heading to align with, and
         // the retreat already points where it is going - fly that.
@@ -118,7 +118,7 @@ public static class StandInPilot
         Vec2 doWanted = wanted;
         if (gun > 0) doWanted = targetState.Velocity + NpcSteering.Wanted(state, stats, wanted, stats.MaxSpeed);
 
-        // Around a neighbour the wanted heading may be a node rather than the enemy (#627) - the
+        // Around a neighbour the wanted heading may be a node rather than the enemy - the
         // trade fly-around, which is what turns the body off a wall it would otherwise push. The
         // aim stays on the enemy, so where nothing is in the way this is the heading it always was.
         ShipInput intent = NpcSteering.FaceIfIdle(Avoidance.Toward(world, at, doWanted, wanted), state, stats, targetState.Position);

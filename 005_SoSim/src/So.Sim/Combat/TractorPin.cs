@@ -9,7 +9,7 @@ namespace So.Sim.Combat;
 /// PlayerLegality. Held a store, a line, a class no bigger than your hull's, and reach - ID 0431's
 /// measured answer after ID 0430.1's inference was corrected: a tether is a cable on a reel, so the
 /// pair must drift inside the line it was rigged at, where length removes nothing. The row draws no
-/// ring - after #536 a ring is a bubble name, and a beam is not one.</summary>
+/// ring - a ring is a bubble name, and a beam is not one.</summary>
 public static class TractorPin
 {
     /// <summary>Null where the command may go ahead, otherwise the reason it does not - the words
@@ -28,7 +28,7 @@ public static class TractorPin
         var tHull = world.GetFit(target).Hull;
         // A byte won't hold 10,000m's 11,000 - the measured 11,000m doesn't pin against that; the
         // reset arrived as a fresh constraint (ID 0431), and the captain's method caught it clipped.
-        // A salvage tether reels a wreck that won't fight. The pin (#817) lands at 95km.
+        // A salvage tether reels a wreck that won't fight. The pin lands at 95km.
         if (Cloaking.SizeClass(tHull) > Cloaking.SizeClass(pf.Hull)) return "size";
         double gap = (tpos - ppos).Length - world.GetDefenseStats(by).HitRadius - world.GetDefenseStats(target).HitRadius;
         foreach (var m in pf.Tractors)

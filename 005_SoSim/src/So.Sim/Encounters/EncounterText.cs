@@ -22,7 +22,7 @@ public static class EncounterText
     /// <paramref name="content"/> where the token is prose. A brace that names no resolution
     /// is not a placeholder and is left as written.</para>
     ///
-    /// <para><paramref name="goodName"/> is a layer over the base, not a rewrite of it (#1089).
+    /// <para><paramref name="goodName"/> is a layer over the base, not a rewrite of it.
     /// Without it the token fills with the catalogue key itself.</para></summary>
     public static string Fill(string text, IReadOnlyDictionary<string, string> vars,
         IReadOnlyList<EncounterLine>? lines = null, Func<string, string>? goodName = null,
@@ -39,7 +39,7 @@ public static class EncounterText
     {
         if (text.IndexOf('{') < 0) return text;
 
-        // Credits and cargo are read off the outcome's own lines (#1046).
+        // Credits and cargo are read off the outcome's own lines.
         var credits = lines?.FirstOrDefault(l => l.Kind == EncounterLineKind.Credits);
         var cargo = lines?.FirstOrDefault(l => l.Kind == EncounterLineKind.Cargo);
 
@@ -60,7 +60,7 @@ public static class EncounterText
                 "credits" => credits is null
                     ? ""
                     : Math.Abs(credits.Amount).ToString("N0", CultureInfo.InvariantCulture),
-                // Without catalogue vocabulary `good` fills with the item id itself (#1089).
+                // Without catalogue vocabulary `good` fills with the item id itself.
                 "good" => cargo is null ? "" : goodName?.Invoke(cargo.Item) ?? cargo.Item,
                 // `t` is the cargo amount itself.
                 "t" => cargo is null
@@ -79,7 +79,7 @@ public static class EncounterText
     /// <param name="content">The language's own translation of a base string, or null
     /// for English.</param>
     /// <param name="vars">The recipe's variables.</param>
-    /// <param name="goodName">Catalogue vocabulary for a good's own name (#1089); see
+    /// <param name="goodName">Catalogue vocabulary for a good's own name; see
     /// <see cref="Fill"/>.</param>
     /// <param name="lines">The outcome's lines, for a nested fill.</param>
     sealed class Resolver(

@@ -1,7 +1,7 @@
 namespace So.Sim.Encounters;
 
-/// <summary>One job handed off (#919): the delivered work rides the continuation.
-/// <see cref="Kind"/> is the shipment sold (#941), since a buyer is shown the kind they
+/// <summary>One job handed off: the delivered work rides the continuation.
+/// <see cref="Kind"/> is the shipment sold, since a buyer is shown the kind they
 /// will receive.</summary>
 public sealed record JobHandOff(string Kind, double Qty, double K, bool Rush, int Index, string Name = "");
 

@@ -12,7 +12,7 @@ public sealed record EncounterNpcInfo
 }
 
 /// <summary>
-/// The Encounter view's full picture (#82): the shared log - bounded and
+/// The Encounter view's full picture: the shared log - bounded and
 /// everyone-sees-everything - plus this player's own encounters. Pushed
 /// whenever either changes.
 /// </summary>

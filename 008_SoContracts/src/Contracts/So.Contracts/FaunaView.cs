@@ -1,7 +1,7 @@
 namespace So.Contracts;
 
 /// <summary>
-/// What the instrument sees of one mote - a bird or a fish (#83). Chaff is
+/// What the instrument sees of one mote - a bird or a fish. Chaff is
 /// excluded server-side: #24 chose nobody simulates it and the client paints
 /// it as ambient life. Painted as a dot at its local position.
 /// </summary>
@@ -39,7 +39,7 @@ public sealed record FaunaInfo
 
 /// <summary>
 /// One system's local fauna, pushed while the instrument lists birds or
-/// fish (#83). Each push is a complete current picture.
+/// fish. Each push is a complete current picture.
 /// </summary>
 [Message(5900)]
 public sealed record FaunaView
