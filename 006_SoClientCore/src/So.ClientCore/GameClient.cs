@@ -1,690 +1,503 @@
+using System.Buffers;
+using System.Net;
+using System.Text.Json;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using So.Contracts;
-using So.Catalog;
 using So.Link;
+using So.Protocol;
+using So.Catalog;
 using So.Sim;
-using So.Sim.Net;
-using So.Sim.World;
-using So.Sim.Economy;
-using So.Sim.Skills;
 using So.Sim.Flight;
 using So.Sim.Fitting;
+using So.Sim.Licences;
+using So.Sim.Net;
 using So.Sim.Mining;
-using So.Sim.Social;
-using So.Sim.Fleet;
-using So.Sim.Survey;
+using So.Sim.Languages;
+using So.Sim.Skills;
+using So.Sim.World;
 
 namespace So.ClientCore;
 
-/// <summary>Snapshot-interpolating game client.</summary>
 public sealed partial class GameClient : IDisposable, IFleetControl
 {
-    private Guid _assistantCommand;
-    /// <summary>The system and body the Bar was last queried for.</summary>
-    private (uint Sys, uint Body)? _barProbed;
-    private Task<string>? _renewing;
-    /// <summary>Minimum ticks between two chip notices for the same rock.</summary>
-    public const int ChipEveryTicks = 7;
-    /// <summary>The catalog fetch in flight or finished, for the build in <see cref="_prefetchFor"/>.</summary>
-    private Task<CatalogSet>? _prefetch;
-    private (long Serial, string Hash)? _prefetchFor;
-    private long _prefetchStartedMs;
-    /// <summary>
-    /// After a catalog switch, outgoing input is held until this instant
-    /// (cleared early when a refit arrives).
-    /// </summary>
-    private long _holdUntilMs;
-    private long _craftingViewAt;
-    private long _marketViewAt;
-    public const int TargetSlackTicks = 2;
-    public const int MaxCatchUpTicks = 4;
-    public const int ResyncTicks = 8;
-    public const double SmoothingSeconds = 0.12;
-    public const int StaleTicks = 60;
-    public const int StaleClockTicks = 120;
-    private const int History = 128;
-    private readonly NetManager _net;
-    private (string, int, NetDataWriter)? _connectLater;
-    private Task<LinkPublicKey>? _linkKeyFetch;
-    private long _fieldTick;
-    private OrbitTable _orbits;
-    private PilotState _pilot;
-    private NetPeer? _peer;
-    private bool _hasState;
-    private double _accumulator;
-    private long _lastSnapshotTick;
-    private long _nextPing;
-    private Snapshot _pending;
-    private readonly string _build;
-    private readonly LinkConditions _link;
-    private readonly Random _linkRandom;
-    private IReadOnlyList<GravityWell>? _wellsAt;
-    /// <summary>Ticks after which an unchanged view request is sent again.</summary>
-    public const int ViewResendTicks = 15;
-    /// <summary>The view we last asked for.</summary>
-    private ViewRect? _viewSent;
-    public const int StaleAsteroidTicks = 450;
-    public const double StaleAsteroidRange = 4000;
-    public const double CoarseClearRange = 3500;
-    public const int CoarseSettleTicks = 90;
-    public const int MaxChatHistory = 200;
-    private long _jumpHeld;
-    private bool _escortsPace;
-    private int _chainLeft;
-    private int _chainCovers;
-    private long _chainUntil;
-    private (int, int)? _chainHop;
-    public const int EscortsPaceSlackTicks = 6;
-    private Dictionary<uint, string>? _peopleBookAt;
-    private Dictionary<string, (StandingLevel, bool)>? _peopleTiers;
-    private StandingView? _dangerFrom;
-    private PilotStanding? _dangerStanding;
-    private StandingView? _dangerStandingFrom;
-    private int _hiddenRev;
-    private Guid _dockCommand;
-    private uint _dockAsked;
-    public const int BerthHoldTicks = 5400;
-    private const string DroneSpecies = "breaker_drones";
-    public const double PodDockedShowSeconds = 90;
-    private long _arrivalProtectedFrom;
-    public const string LinkKeyUnavailable = "link_key_unavailable";
-    public const string CredentialTooLarge = "credential_too_large";
-    private const int ConnectRequestHeader = 46;
-    public const string SignalHuntingId = "survey.signal_hunting";
-    private long _droneAt;
-    private (uint, int, IReadOnlyList<LodeSite>) _lodeList;
-    private BeltStockView? _stock;
-    private InsuranceClaim? _flownClaim;
-    private Fit? _biased;
-    public const int MaxServerNotices = 200;
-    private bool _hallFromChat;
-    private (uint, uint)? _hallProbed;
-    private bool _printRealms;
-    private DateTimeOffset? _renewAt;
-    private DateTimeOffset _expiresAt;
-    public const string GateNavigationId = "flight.gate_navigation";
-    private (uint, Fit, Fit, int, double)? _hackChance;
-    public const string TargetAnalysisId = "weapons.target_analysis";
-    private uint _padsSystem;
-    public const int MaxXpGains = 32;
-    private bool _printStanding;
-    private SovereignView? _sovereign;
-    private SovereignHail? _hail;
-    private const int FreshScanSeconds = 10;
-}
-partial class GameClient
-{
-    public const double WreckCell = 300;
-    public const double AppraiseEverySeconds = 2;
-    private uint _wreckMarksSystem;
-    private DateTime _appraisedAt;
-    private uint _appraisedPiece;
+    private readonly HashSet<Guid> _adminCommands = [];
 
-    private bool HandleAssistant(object message)
+    public List<AdminNotice> AdminNotices { get; } = [];
+    public IReadOnlyList<MagazineInfo> Magazines { get; private set; } = [];
+
+    private readonly List<(long At, BurstInfo Burst)> _bursts = [];
+
+    private readonly Dictionary<uint, CraftEntry> _craft = [];
+    readonly Queue<RockChipped> _chipped = new();
+    readonly Dictionary<uint, (double Fraction, long At)> _chipOwed = new();
+
+    /// <summary>The catalogs as the public game data they are: this client's, loaded from
+    /// what shipped, and what the server answered its hello with. Every rule here reads
+    /// the set; every check against the code cut compares it to the server's.</summary>
+    public CatalogSet Catalogs { get; private set; } = CatalogSet.Current;
+
+    /// <summary>Chart notices since the last ListChartNotices, in the server's own order.</summary>
+    private readonly List<ChartNotice> _chartNotices = [];
+    private readonly List<ThroatReadingInfo> _readings = [];
+
+    /// <summary>Every system this client has heard of. The first World names the home
+    /// and its links only; map information travels after that, per system and revoked,
+    /// rather than rediscovered as people fly around (Living-World Jump-Gate
+    /// Architecture). Sent system by system because the web transport's sends carry no
+    /// size beyond the buffer itself and a whole-map World reportet on web is cut down
+    /// to the reachable links, so nothing learned by sinking a check could be told back.</summary>
+    private readonly HashSet<uint> _edgeSystems = [];
+
+    /// <summary>Each system's civilisation view, as this client has heard of it.</summary>
+    private readonly Dictionary<uint, CivView> _civViews = [];
+    private readonly Dictionary<(uint, uint), ColonyInfo> _colonies = [];
+    private readonly List<ColonyReport> _colonyReports = [];
+
+    private readonly ClientLinkLayer _linkLayer = new();
+    // Writing goes into one buffer, allocation-free at input rate; the memory a send keeps is that one buffer.
+    private readonly ProtoWriter _writer = new();
+    private readonly byte[] _packet = new byte[64];
+    private readonly ShipInput[] _inputs = new ShipInput[128];
+    private readonly ShipState[] _states = new ShipState[128];
+    private readonly PilotState[] _pilots = new PilotState[128];
+    private readonly List<Body> _bodies = [];
+    private IReadOnlyList<GravityWell> _wells = [];
+    private IReadOnlyList<SpaceField> _zones = [];
+    private int[] _orbitIndex = [];
+    private Vec2[] _orbitAt = [];
+    private long _orbitPlaced = long.MinValue;
+
+    // The two Keplerian ticks of every orbiting body, overwritten per snapshot
+    private Vec2[] _orbitPrev = [];
+    private Vec2[] _orbitNow = [];
+    private readonly List<Body> _drawnBodies = [];
+    private readonly long[] _ticks = new long[128];
+    private readonly uint[] _targetHistory = new uint[128];
+    private Vec2[] _drawnFrom = [];
+    private Vec2[] _drawnTo = [];
+    private IReadOnlyList<StarBody> _stars = [];
+    private int _lastSlack = 2;
+    private readonly Dictionary<uint, RemoteView> _remotes = [];
+    public ReplayLog Replay { get; } = new();
+
+    private readonly Queue<(long Due, byte[] Bytes, DeliveryMethod Method)> _inbound = [];
+    private readonly Queue<(long Due, byte[] Bytes, DeliveryMethod Method)> _outbound = [];
+    public double TimeScale { get; private set; } = 1;
+
+    // The last tick the TimeScale was adopted at, so a held message is not undone
+    private long _clockStepGuard = long.MinValue;
+    private long _wellsAtTick = long.MinValue;
+
+    public string SectorName { get; private set; } = "";
+    private long _viewSentTick = long.MinValue / 2;
+    private readonly SnapshotHistory _baselines = new();
+    public IReadOnlyList<ProjectileView> Projectiles { get; private set; } = [];
+    private readonly Dictionary<uint, AsteroidView> _asteroids = [];
+    private readonly List<Asteroid> _rocks = [];
+    private readonly Dictionary<uint, long> _asteroidSeen = [];
+    private readonly List<uint> _staleRocks = [];
+    private readonly HashSet<uint> _goneRocks = [];
+    private long _sectorSince = -1;
+    private readonly List<uint> _staleRemotes = [];
+    private readonly Queue<AsteroidView> _brokenRocks = [];
+    public IReadOnlyList<ScrapView> Scrap { get; private set; } = [];
+
+    /// <summary>Turns client-side prediction of your own mining on and off, for
+    /// comparison; on by default, and invisible except in latency.</summary>
+    public bool PredictMining { get; set; } = true;
+
+    // ice is spent the instant the keys go down, not a snapshot later
+    readonly List<PredictedShot> _predictedShots = [];
+    readonly HashSet<uint> _confirmedShots = [];
+
+    // driver-module cooldown, counted down locally between confirmations so the
+    // overheat tint holds without asking the server every three seconds
+    private int[] _driverCooldowns = new int[Fit.Starter.Drivers.Count];
+
+    /// <summary>Every fit the server has told this client about, the pilot's own included.</summary>
+    private readonly Dictionary<uint, Fit> _fits = [];
+
+    /// <summary>Turning this off stops the ship being sent at all, including the stop an
+    /// empty input sends when the pilot lets go. For a headless client, so the pilot the
+    /// game teleports into it when its tutorial ends does not start to sail.</summary>
+    public bool SendInputs { get; set; } = true;
+
+    /// <summary>Names and faces the server has answered for; a face is overwritten
+    /// the moment a snapshot carries a new skin, without asking again.</summary>
+    private readonly Dictionary<uint, string> _names = [];
+    private readonly Dictionary<uint, string> _faces = [];
+
+    /// <summary>Profile looks the server has asked this client about. An empty
+    /// face means a player (or multiplayer ghost) who has none; absent means not
+    /// asked yet. No negative caching: a test expects removing the face to make
+    /// the next request ask again.</summary>
+    private readonly Dictionary<uint, (string Name, string Face)> _profileLooks = [];
+    private readonly Dictionary<uint, NpcShipEntry> _npcs = [];
+
+    private readonly List<ChatLine> _chat = [];
+    private readonly HashSet<Guid> _chatCommands = [];
+    private readonly Queue<Guid> _chatCommandOrder = [];
+    private readonly SortedSet<uint> _known = [];
+    private readonly List<uint> _route = [];
+    // The canonical sector map and the origin this client proves among. Riverworld is a
+    // mode of the ordinary game (One Universe), so it is not an origin and shares this
+    // one map; the close-doors probe still keeps two realms apart. Assigned before the
+    // connection opens, because the first World is read against it.
+    public Galaxy Galaxy { get; init; } = Galaxy.Launch;
+    public double Security { get; private set; } = 1;
+    public string Faction { get; private set; } = "";
+    private readonly Dictionary<uint, HiddenSiteInfo> _hidden = [];
+    private readonly List<WatchAlert> _watchLog = [];
+
+    public IReadOnlyList<HiddenSiteInfo> LastHiddenFinds { get; private set; } = [];
+
+    /// <summary>The news of the place defences on this client's sector, in the
+    /// order they happened. Read from the recent log that rides every snapshot
+    /// the blockade exists in, so every crew present on that sector shows the
+    /// same lines, offline in company and against the host alike.</summary>
+    readonly List<CampNotice> _campNotices = [];
+    readonly List<SpaceField> _siteStorms = [];
+    private uint _echoSystem = uint.MaxValue;
+
+    private readonly HashSet<uint> _phantoms = [];
+    private readonly Dictionary<int, FaunaView> _faunaPacks = [];
+    private readonly List<FaunaNotice> _faunaLog = [];
+    private readonly List<FleetReport> _notices = [];
+    private readonly HashSet<uint> _ownLive = [];
+    private readonly HashSet<uint> _scanned = [];
+    private Dictionary<uint, HeldName> _heldNames = [];
+    private readonly List<HeldName> _heldIncoming = [];
+    private readonly Dictionary<uint, PlaceLabel> _labelCache = [];
+    private readonly Dictionary<uint, string> _nameCache = [];
+    private readonly Dictionary<(uint, string), string> _bodyCache = [];
+    private string _labelOrigin = "";
+    private readonly Dictionary<uint, string> _whys = [];
+    private readonly Dictionary<uint, HistorySiteInfo> _historySites = [];
+
+    /// <summary>What this client last lost selling a hull, kept until the next one; read by the
+    /// screen, which phrases it rather than receiving a message.</summary>
+    public string LostHull { get; private set; } = "";
+
+    /// <summary>Scripts this client has earned, by scrap and then partly. Kept between
+    /// ascensions (Alien Languages); the server holds the authoritative copy.</summary>
+    private readonly Dictionary<uint, AlienScript> _scripts = [];
+
+    public IReadOnlyList<LanguageInfo> Languages { get; private set; } = [];
+
+    public IReadOnlyDictionary<uint, PlaceName> PlaceNames { get; private set; } =
+        new Dictionary<uint, PlaceName>();
+
+    public IReadOnlyList<AlienTransmission> Transmissions { get; private set; } = [];
+    // A star's drawn disc and the sign it lights with, learnt from the gravity wells and
+    // never edited by the general ceiling
+    public Dictionary<uint, double> StarDims { get; } = [];
+
+    /// <summary>The additional name layers this system carries. One your script does not read
+    /// scans as static; a pocket's glyphs are that scan's alone, never stored.</summary>
+    public IReadOnlyList<NameLayer> NameLayersHere { get; private set; } = [];
+
+    private readonly Dictionary<uint, NameLayer[]> _nameLayers = [];
+    private readonly HashSet<uint> _layersAsked = [];
+    private readonly Dictionary<uint, SignalReading> _signalReadings = [];
+    private readonly Dictionary<uint, LightBeam> _beams = [];
+
+    /// <summary>Which of four measured directions the beam is pointed along this tick,
+    /// once it is lit; every other change of heading goes to the server.</summary>
+    private int _lightAimSent = -1;
+    private long _lightSentAt = long.MinValue;
+    private IReadOnlyList<DarkZone> _dark = [];
+    private IReadOnlyList<LightDroneView> _drones = [];
+
+    /// <summary>Rocks this pilot had mined before, so a lode already worked does not
+    /// credit twice (Deepest Living Lode).</summary>
+    private readonly HashSet<uint> _lodeWorked = [];
+
+    public JobInfo[] Jobs { get; private set; } = [];
+    public StoryLineInfo[] Stories { get; private set; } = [];
+    public So.Contracts.ShipmentInfo[] ShipmentLines { get; private set; } = [];
+    private readonly List<AuctionNotice> _auctionNotices = [];
+    private readonly List<InsuranceClaim> _claims = [];
+    private readonly Dictionary<uint, long> _abandonedUntilMs = [];
+    public BoardMemory SeenBoards { get; } = new();
+    private readonly List<ServerNotice> _serverNotices = [];
+
+    /// <summary>Every cosmetic mark the client has a drawing for, sent in welcome; never empty,
+    /// since a server trimmed to nothing is an incompatible client, not an empty one (Cosmetic Marks).</summary>
+    private readonly List<ArtKey> _artKeys = [];
+
+    /// <summary>The marks on what is seen, kept as it was heard and dropped when nothing sends
+    /// one anymore: a crep's code, and its ship's code apart from it, under the crep's name as a
+    /// second and lesser fallback (Cosmetic Marks).</summary>
+    private readonly Dictionary<(uint Entity, uint Ship), BodyMarkCode> _bodyMarks = [];
+    public CollectorStatus Collector { get; private set; } = new();
+
+    /// <summary>The mercy's cut timer, as the server last told it: open, and from what
+    /// tick. Open means the guild is cutting; pay before then and you are free.</summary>
+    public ShreddingNotice Shredding { get; private set; } = new();
+
+    /// <summary>How many venues at each place one trip now reaches, as the server last told it
+    /// when the pilot settled at a place (Jetmax Gateway Course).</summary>
+    public SkimStatus Skim { get; private set; } = new();
+    private readonly Dictionary<string, PlansView> _plans = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, ReadyToFlyView> _readyToFly = new(StringComparer.Ordinal);
+
+    public HullTraining Training { get; private set; } = new();
+
+    /// <summary>The clock the mark-expiry ages against, and the wake deadline a timed mark is
+    /// waiting on; a test puts a synthetic a day on from both at once, exactly as it would for
+    /// any monster, so an expired mark is watched with its owner gone rather than imitated.</summary>
+    public TimeProvider RenewalClock { get; set; } = TimeProvider.System;
+    private readonly HashSet<Guid> _reportCommands = [];
+
+    /// <summary>A detour to reach a destination: jumps to this system first, in order;
+    /// a destination is a furthest jump the outs are reachable from (Motion Graphs).</summary>
+    private readonly List<uint> _routeVia = [];
+
+    /// <summary>The order along the way to the destination: each point is reached
+    /// before the next is aimed at, so a spine of symposia, trial corridors and cited
+    /// gates is a walk rather than one jump. Riding the route counts the points
+    /// through; the route through is all of them ahead, so the whole of it shows on
+    /// the map rather than each point as it falls.</summary>
+    private readonly List<uint> _waypoints = [];
+    private readonly HashSet<uint> _fuelStops = [];
+
+    /// <summary>The public lane catalogue the client saw with the world.</summary>
+    public IReadOnlyList<KnownGateInfo> KnownGateList { get; private set; } =
+        Array.Empty<KnownGateInfo>();
+
+    /// <summary>The network's own edges, the outs the map draws both ways: from, to.</summary>
+    public IReadOnlyList<(uint, uint)> RouteOuts { get; private set; } =
+        Array.Empty<(uint, uint)>();
+
+    /// <summary>Hidden lanes this pilot knows, for the map to draw as yours alone.</summary>
+    public IReadOnlyList<(uint, uint)> HiddenLanes { get; private set; } =
+        Array.Empty<(uint, uint)>();
+
+    /// <summary>The scan each ship has been asked about, kept until asked again.</summary>
+    private readonly Dictionary<uint, ShipScanReport> _shipScans = [];
+
+    /// <summary>Ship id, or module id for a probe: when each target's lock
+    /// expires, read to show how long remains and judged against.</summary>
+    private readonly Dictionary<uint, long> _locks = [];
+
+    /// <summary>The subsystem the next attempt tries first, chosen from the window.</summary>
+    public HackSystemCode HackPick { get; set; } = HackSystemCode.Startup;
+
+    private readonly List<DockPad> _pads = [];
+    private int _padsFor = -1;
+    private readonly List<ShelterNotice> _shelterNotices = [];
+    private readonly List<XpGain> _xpGains = [];
+
+    /// <summary>Experience and unspent points from the progression snapshot; the server
+    /// adds the XP and the client drops its cache so the new sheet is asked for once, every
+    /// time, no matter how small the gain (Progress Report).</summary>
+    public So.Sim.Skills.SkillSet Skills { get; private set; } = new(null!);
+
+    private readonly Dictionary<string, string> _selectedSkills = new(StringComparer.Ordinal);
+
+    /// <summary>Pilots who can see the viewer's named First Pilot badge, by pilot, mapped to
+    /// the badge and its name, both of them what the server computed when the snapshot arrived
+    /// rather than anything this client decided (Fleet Register).</summary>
+    private readonly Dictionary<uint, (string Key, string Name)> _badges = [];
+
+    /// <summary>Pilots who can see a class badge, mapped to the grade's number; the
+    /// client turns the number back into the grade's name when it draws the badge, so the
+    /// render never judges a grade and the grade itself is what this stores (Fleet Register).</summary>
+    private readonly Dictionary<uint, int> _grades = [];
+
+    /// <summary>Licences with their votes in, kept so every member known to vote on one can
+    /// show the count without asking; informational only, since the tallying and the credit
+    /// both live on the server (Fleet Register).</summary>
+    private readonly HashSet<uint> _returned = [];
+
+    // Setlists: what this owner still holds, by song, and the titles that have
+    // arrived since the last drain, in arrival order; the client plays the first and
+    // holds the rest, which is accrued, never oblivious, and ends with roll credits.
+    private readonly Dictionary<string, SongOwned> _songs = new(StringComparer.Ordinal);
+    private readonly Queue<string> _songArrivals = new();
+
+    /// <summary>The cue requests the server has pushed since the last drain, in arrival order;
+    /// the client plays the first and holds the rest, the same accrual the arrivals get (Setlists).</summary>
+    private readonly Queue<MusicCue> _musicCues = new();
+
+    /// <summary>The music this client has brought from wherever it was launched; never
+    /// confiscated, so a session zone credits songs played from outside Sound Test (Setlists).</summary>
+    private readonly HashSet<string> _songsHeard = new(StringComparer.Ordinal);
+    public StarOverlay StarOverlay { get; private set; } = StarOverlay.Empty;
+
+    /// <summary>Sovereign contracts as this client heard of them, in the
+    /// order the server said them, dedup'd against what was already told.
+    /// Read by the panel: the rights and the consequence, said in full, while
+    /// the patron is still deciding and cannot open the document.</summary>
+    private readonly List<SovereignNotice> _sovereignLog = [];
+    private readonly HashSet<Guid> _storeCommands = [];
+    private readonly Dictionary<uint, ShipSkin> _shipSkins = [];
+    private readonly Dictionary<Guid, StoreOrder> _orders = [];
+    private readonly Dictionary<(uint System, uint Body), StationSkin> _stationSkins = [];
+    private readonly List<GalaxyHeadline> _news = [];
+    private Dictionary<uint, StrategicSystemInfo> _strategicSystems = [];
+    private Dictionary<int, StrategicCivInfo> _civs = [];
+
+    /// <summary>When the map as a whole was last asked for, so a shop overview can
+    /// be asked once a minute rather than on every re-render.</summary>
+    private DateTime _mapAsked = DateTime.MinValue;
+
+    /// <summary>Scans this client has read, by kind level and system: enough to draw
+    /// the map without asking, for as long as it lasts (World Scans).</summary>
+    private readonly Dictionary<(ScanKindCode Kind, uint Level, uint System), KnownScan> _scans = [];
+
+    /// <summary>Scans this client has read with a readiMade device, disguised or not,
+    /// which address the system as a whole rather than the ring they point along (Charted Vectors).</summary>
+    private readonly Dictionary<(ScanKindCode, uint, uint), ScanGear> _scanGear = [];
+
+    /// <summary>When each ship's scan was asked for, so there is an interval between
+    /// scans (Ship Scan): a ship scans what it sees, once, until the pilot
+    /// asks for it again.</summary>
+    private readonly Dictionary<uint, DateTime> _shipScanAt = [];
+
+    private readonly Dictionary<uint, SurveyDataView> _surveyData = [];
+    private readonly Dictionary<Guid, int> _surveyOre = [];
+    private readonly Dictionary<(uint, int), SurveyDataView> _suggestions = [];
+    private readonly Dictionary<(uint, int), DateTime> _surveyAsked = [];
+
+    /// <summary>Warp points this client has ever heard of, so one hidden stops being
+    /// heard of, for the route finder and the compendium alike (Surveying).</summary>
+    private readonly HashSet<uint> _seamSeen = [];
+
+    /// <summary>Warp's sighting, as the last reading said: zero when the rest is
+    /// unknown this trip, and DARK (2) once the last stretch will take paying
+    /// attention to. The closing seconds read as 2 as well, and a ring seen is the
+    /// clue either way, so the client keeps its own memory (Warping in Revolt).</summary>
+    public double BlindSight { get; private set; } = 1.0;
+
+    /// <summary>Links formed with Tackle modules: the link, then the fork that watches it
+    /// (Watching a lock). Council One's test run is the fork at either end.</summary>
+    public IReadOnlyList<TackleLinkInfo> Links { get; private set; } = [];
+
+    /// <summary>Holdings and claims as the server last sent them, for the TERRITORY screen
+    /// (Living World Sovereign Claims): saying, not judging, in the client's own words.</summary>
+    private readonly Dictionary<uint, TerritoryView> _territory = [];
+
+    /// <summary>The common law's bulletins these panels had asked to see, in arrival
+    /// order, marked read and made answerable once dealt with; what is arriving now
+    /// comes from ActiveContracts (The Pay You Owe).</summary>
+    private readonly List<TerritoryNotice> _territoryNotices = [];
+
+    /// <summary>How much work was asked, how much was paid to whom, where. Filled in by
+    /// TradeDeskInfo, and read directly by the sales table and the trade-demand note
+    /// rather than asked for again, because both want data that arrives by itself anyway
+    /// (the world, every commodity's overview) and the round trip would have to come
+    /// before a number could be rendered, which a number never waits for.</summary>
+    private readonly Dictionary<TradeDeskKind, TradeDeskView> _tradeDesk = [];
+
+    /// <summary>Persistent prices rising again: a cost lapsed and the server has fallen
+    /// back to standard, or the player has been quiet past the rule's limit. Said once,
+    /// here, rather than by reading the rules booklet.</summary>
+    private readonly List<PriceAlertNotice> _priceNotices = [];
+
+    /// <summary>Expeditions known for what they are: a distress wave so far, with the
+    /// system it left from, a sighting, position and when; judged fresh or stale when
+    /// read. A third of a whisper that was never answered.</summary>
+    readonly List<PocketSignal> _pocketSignals = [];
+    readonly HashSet<uint> _pocketAnswered = [];
+
+    /// <summary>Most recent wreck markings: position and when.</summary>
+    private readonly Dictionary<(long Layer, long Id), (Vec2 Position, DateTime At)> _wreckMarks = [];
+    private readonly List<SeenJump> _seenJumps = [];
+    public GameClient(string host, int port, string token,
+        string build = "so-client/0.1", LinkConditions? link = null,
+        string? pilotName = null, string? inviteCode = null, string? origin = null,
+        LinkPublicKey? linkKey = null, Guid? installId = null)
     {
-        if (message is AssistantReply ar)
+        _build = build;
+        InstallId = installId is { } i && i != Guid.Empty ? i : Guid.NewGuid();
+        _link = link;
+        _linkRandom = link is null ? null! : new Random(link.Seed);
+        var listener = new EventBasedNetListener();
+        listener.PeerConnectedEvent += peer =>
         {
-            Assistant = ar;
-            AssistantReplies++;
-            if (ar.RequestId == AssistantPending) AssistantPending = default;
-            // A plan carries the command id its receipt will name.
-            if (ar.Kind == AssistantReplyKind.Preview) { _assistantCommand = ar.CommandId; AssistantReceipt = null; }
-            return true;
-        }
-        else if (message is CommandReceipt cr && cr.CommandId != default
-                                              && cr.CommandId == _assistantCommand)
-        { AssistantReceipt = cr; LastReceipt = cr; return true; }
-        return false;
-    }
-
-    private bool HandleAmmo(object message)
-    {
-        if (message is MagazineStatus ms)
-        {
-            Magazines = ms.Weapons;
-            MagazineUpdates++;
-            return true;
-        }
-        else if (message is RestockResult rr)
-        {
-            LastRestock = rr;
-            Credits = rr.Balance;
-            return true;
-        }
-        else if (message is Bursts bb)
-        {
-            _bursts.RemoveAll(r => bb.Tick - r.Item1 > 150);
-            foreach (var row in bb.Items) _bursts.Add((bb.Tick, row));
-            return true;
-        }
-        return false;
-    }
-}
-/// <summary>Mining preference and customs checks.</summary>
-partial class GameClient
-{
-    public SensorFilter? AutoMinePrefer { get; set; }
-
-    public double HoldPoints => CustomsView.HoldPoints(OwnFit, Skills);
-
-    public bool CarriesContraband => CustomsView.CarriesContraband(Jobs);
-
-    /// <summary>Whether entering <paramref name="system"/> would meet a customs
-    /// picket that classes something in the hold as contraband.</summary>
-    public bool CarriesContrabandInto(uint system)
-    {
-        if (CarriesContraband) return true;
-        var picket = CustomsView.Picket(Galaxy, system);
-        if (picket is null || Market is not { } market) return false;
-        return market.Hold.Any(h => h.Tonnes > 1e-6
-            && EconomyCatalog.ClassNumber(EconomyCatalog.Default.ClassOf(h.Commodity, picket.Origin)) > 0);
-    }
-}
-/// <summary>Admin commands and their answers.</summary>
-partial class GameClient
-{
-    public AdminStatus? Admin { get; private set; }
-    public AdminLookupResult? LastLookup { get; private set; }
-    public AdminAuditView? LastAudit { get; private set; }
-    /// <summary>The receipt of the last admin command this client sent.</summary>
-    public CommandReceipt? AdminReceipt { get; private set; }
-    public int AdminReceipts { get; private set; }
-
-    public Guid AdminElevate(string code) =>
-        AdminCommand(id => new AdminElevate { CommandId = id, Code = code.Trim() });
-
-    public Guid AdminRequest(AdminRequest request) =>
-        AdminCommand(id => request with { CommandId = id });
-
-    private Guid AdminCommand(Func<Guid, object> make)
-    {
-        var id = Guid.CreateVersion7();
-        _adminCommands.Add(id);
-        if (_adminCommands.Count > 64) _adminCommands.Clear();
-        if (Welcome is not null) Send(make(id));
-        return id;
-    }
-
-    private bool HandleAdmin(object message)
-    {
-        switch (message)
-        {
-            case AdminStatus status:
-                Admin = status;
-                return true;
-            case AdminLookupResult lookup:
-                LastLookup = lookup;
-                return true;
-            case AdminAuditView audit:
-                LastAudit = audit;
-                return true;
-            case AdminNotice notice:
-                AdminNotices.Add(notice);
-                if (AdminNotices.Count > 20) AdminNotices.RemoveAt(0);
-                return true;
-            case CommandReceipt receipt when _adminCommands.Remove(receipt.CommandId):
-                AdminReceipt = receipt;
-                AdminReceipts++;
-                return true;
-            default:
-                return false;
-        }
-    }
-}
-/// <summary>Alert settings.</summary>
-partial class GameClient
-{
-    public AlertSettings? AlertSettings { get; private set; }
-    public int AlertSettingsVersion { get; private set; }
-
-    public void QueryAlerts()
-    {
-        if (Welcome is not null) Send(new AlertQuery { Fresh = true });
-    }
-
-    public Guid Alert(AlertCommandCode code) =>
-        Command(id => new AlertCommand { CommandId = id, Code = code, Revision = AlertSettings?.EmailRevision ?? 0 });
-
-    private bool HandleAlerts(object message)
-    {
-        if (message is not AlertSettings settings) return false;
-        AlertSettings = settings;
-        AlertSettingsVersion++;
-        return true;
-    }
-}
-partial class GameClient
-{
-    /// <summary>The last report from your assistant.</summary>
-    public AssistantReply? Assistant { get; private set; }
-    /// <summary>Replies received.</summary>
-    public int AssistantReplies { get; private set; }
-    /// <summary>The confirmed command the assistant just ran (null until one runs).</summary>
-    public CommandReceipt? AssistantReceipt { get; private set; }
-    /// <summary>The question outstanding (default when every ask is answered).</summary>
-    public Guid AssistantPending { get; private set; }
-
-    /// <summary>Ask the assistant — or, with <paramref name="helpOnly"/>,
-    /// ask only for help.</summary>
-    public Guid AskAssistant(string text, bool helpOnly = false)
-    {
-        var id = Guid.CreateVersion7();
-        if (Welcome is null) return id;
-        text = text.Trim();
-        if (text.Length > 200) text = text[..200];
-        AssistantPending = id;
-        Send(new AssistantAsk { RequestId = id, Text = text, HelpOnly = helpOnly });
-        return id;
-    }
-
-    /// <summary>Confirm the pending plan by its id.</summary>
-    public void ConfirmAssistant(Guid planId)
-    {
-        if (Welcome is not null && planId != default) Send(new AssistantConfirm { PlanId = planId });
-    }
-
-    /// <summary>Cancel the pending plan.</summary>
-    public void CancelAssistant(Guid planId)
-    {
-        if (Welcome is not null && planId != default) Send(new AssistantCancel { PlanId = planId });
-        Assistant = null;
-    }
-
-    /// <summary>Report a failed action, with a note of at most 500 characters.</summary>
-    public void ReportAssistant(Guid requestId, string note)
-    {
-        if (Welcome is not null)
-            Send(new AssistantReport { RequestId = requestId, Note = note.Length > 500 ? note[..500] : note });
-    }
-}
-/// <summary>Reload: the loaded stock and the latest restock's result.</summary>
-partial class GameClient
-{
-    public int MagazineUpdates { get; private set; }
-    public RestockResult? LastRestock { get; private set; }
-
-    /// <summary>Recent bursts the server reported, with the tick they arrived at.</summary>
-    public IReadOnlyList<(long Tick, BurstInfo Row)> RecentBursts => _bursts;
-
-    /// <summary>Ask the server to top off every loaded weapon from your credits.</summary>
-    public Guid RestockRounds() => Command(id => new RestockRounds { CommandId = id });
-
-    /// <summary>Whether driver <paramref name="k"/> is clear to fire: true when
-    /// the mount carries no magazine at all or any live weapon still has
-    /// rounds.</summary>
-    public bool DriverLoaded(int k)
-        => k >= Magazines.Count || Magazines[k].Full == 0 || Magazines[k].Shots > 0;
-}
-partial class GameClient
-{
-    /// <summary>The last station bar view.</summary>
-    public BarView? Bar { get; private set; }
-    /// <summary>How many bar views the server sent.</summary>
-    public int BarViews { get; private set; }
-
-    /// <summary>The bar view for that body in that system, when it has a
-    /// bar, can build one, or has a build time set.</summary>
-    public BarView? BarHere(uint system, uint body) =>
-        Bar is { } b && b.SystemId == system && b.BodyId == body
-        && (b.Kind != BarKindCode.None || b.CanBuild || b.BuildReadyUnixSeconds > 0)
-            ? b : null;
-
-    /// <summary>Query the bar once per system and body.</summary>
-    public void ProbeBar(uint system, uint body)
-    {
-        if (_barProbed is { Sys: var s, Body: var b } && s == system && b == body)
-            return;
-        _barProbed = (system, body);
-        QueryBar();
-    }
-
-    /// <summary>Let the next probe ask again, and drop the held view.</summary>
-    public void ForgetBar()
-    {
-        _barProbed = null;
-        Bar = null;
-    }
-
-    /// <summary>Re-read the station's bar.</summary>
-    public Guid QueryBar() => Command(id => new BarCommand { CommandId = id, Kind = BarCommandCode.Query });
-
-    public Guid BetAtBar(int pick, long stake, long round)
-        => Command(id => new BarCommand { CommandId = id, Kind = BarCommandCode.Bet, Pick = pick, Stake = stake, Round = round });
-
-    public Guid BuyTip(int grade)
-        => Command(id => new BarCommand { CommandId = id, Kind = BarCommandCode.Tip, Grade = grade });
-
-    /// <summary>Build a bar on this body.</summary>
-    public Guid BuildBar() => Command(id => new BarCommand { CommandId = id, Kind = BarCommandCode.Build });
-
-    private bool HandleBar(object message)
-    {
-        if (message is BarView b) { Bar = b; BarViews++; return true; }
-        return false;
-    }
-}
-partial class GameClient
-{
-    /// <summary>The latest bay and its movable craft.</summary>
-    public BayView? Bays { get; private set; }
-    /// <summary>How many bay views the server sent.</summary>
-    public int BayViews { get; private set; }
-
-    public IReadOnlyDictionary<uint, CraftEntry> Craft => _craft;
-
-    public bool HasBays => Bays?.Bays is { Length: > 0 };
-
-    /// <summary>The Craft catalog row of the company with that ship id, if the
-    /// ship is one we know.</summary>
-    public CraftDef? CraftOf(uint shipId) =>
-        _craft.TryGetValue(shipId, out var e) ? CraftCatalog.Find(e.CraftId) : null;
-
-    /// <summary>Launch the craft of one bay.</summary>
-    public Guid LaunchCraft(int bay = 0, LaunchOnlyCode only = LaunchOnlyCode.All) =>
-        Command(id => new BayCommand { CommandId = id, Command = BayCommandCode.Launch, Bay = bay, Only = only });
-
-    /// <summary>Recall launched craft.</summary>
-    public Guid RecallCraft() => Command(id => new BayCommand { CommandId = id, Command = BayCommandCode.Recall });
-
-    /// <summary>Buy deployable craft of one type from the wallet.</summary>
-    public Guid BuyCraft(string craftId, int count) =>
-        Command(id => new BuyCraft { CommandId = id, CraftId = craftId, Count = count });
-
-    /// <summary>Load craft into a bay, or with <paramref name="unload"/> return them.</summary>
-    public Guid LoadCraft(string craftId, int count, bool unload = false) =>
-        Command(id => new LoadCraft { CommandId = id, CraftId = craftId, Count = count, Unload = unload });
-}
-partial class GameClient
-{
-    private bool HandleBayCraft(object message)
-    {
-        if (message is BayView bv)
-        {
-            Bays = bv;
-            BayViews++;
-            return true;
-        }
-
-        if (message is CraftShips cs)
-        {
-            if (cs.Full) _craft.Clear();
-            foreach (var id in cs.Removed) _craft.Remove(id);
-            foreach (var e in cs.Entries) _craft[e.ShipId] = e;
-            return true;
-        }
-
-        return false;
-    }
-
-    private Fit? CraftFit(uint shipId) => CraftOf(shipId)?.Fit;
-
-    /// <summary>The display name for a known craft ship, with its clock while
-    /// downed; <c>null</c> for any ship id we don't know, so the caller's
-    /// own word stands.</summary>
-    private string? CraftLabel(uint shipId)
-    {
-        if (!_craft.TryGetValue(shipId, out var e) || CraftCatalog.Find(e.CraftId) is not { } def) return null;
-        var name = e.Yours ? ClientText.F("Your {0}", ClientText.Name(def.Name).ToLowerInvariant())
-            : ClientText.Name(def.Name);
-        if (e.State != CraftStateCode.Downed) return name;
-        var left = Math.Max(0L, (e.UntilTick - Tick) / 30);
-        var clock = $"{left / 60}:{left % 60:00}";
-        return ClientText.F(e.Claimable ? "{0} · claimable {1}" : e.Yours ? "{0} · recover {1}" : "{0} · deactivated, claimable in {1}", name, clock);
-    }
-}
-partial class GameClient
-{
-    /// <summary>Seconds left in a rock's fracture stage, counted from when it
-    /// was last seen (0 for an unfractured or unknown rock).</summary>
-    public double FractureSecondsLeft(uint rock)
-    {
-        if (!_asteroids.TryGetValue(rock, out var a) || !a.Fractured) return 0;
-        var elapsed = (Tick - _asteroidSeen.GetValueOrDefault(rock, Tick)) / 30d;
-        return System.Math.Max(0, a.FractureSeconds - elapsed);
-    }
-
-    /// <summary>The next folded rock chip, if any arrived since this was last
-    /// asked — in arrival order.</summary>
-    public bool TryTakeChippedRock(out RockChipped chipped) => _chipped.TryDequeue(out chipped!);
-
-    /// <summary>
-    /// Fold one sampled rock's share change into the chip queue. A fracture
-    /// starting is queued at once; a rock being cut by a beam right now is
-    /// skipped; other cuts accumulate until <see cref="ChipEveryTicks"/> has
-    /// passed since the rock's last chip.
-    /// </summary>
-    private void NoteRockChange(in AsteroidView was, in AsteroidView now)
-    {
-        var cut = was.Share - now.Share;
-        bool begun = now.Fractured && !was.Fractured;
-        if (cut < 0.0005 && !begun) return;
-        bool cuttingNow = !begun && BeamCutting(now.Id);
-        if (cuttingNow)
-            return;
-        _chipOwed.TryGetValue(now.Id, out var owed);
-        owed.Item1 += Math.Max(0, cut);
-        if (!begun && Tick - owed.Item2 < ChipEveryTicks) { _chipOwed[now.Id] = owed; return; }
-        _chipOwed[now.Id] = (0, Tick);
-        if (_chipOwed.Count > 256) _chipOwed.Clear();
-        _chipped.Enqueue(new RockChipped(now, owed.Item1, begun));
-        while (_chipped.Count > MaxXpGains) _chipped.Dequeue();
-    }
-
-    /// <summary>Whether a rock is being cut this tick — by our own beam, or by
-    /// any other pilot's beam targeting it as of their last sample.</summary>
-    private bool BeamCutting(uint rock)
-    {
-        if ((OwnFlags & ShipFlags.Firing) != 0 && OwnTarget == rock) return true;
-        foreach (var r in Remotes)
-            if ((r.Combat.Flags & ShipFlags.Firing) != 0 && r.Combat.Target == rock) return true;
-        return false;
-    }
-
-}
-/// <summary>Coordinated catalog switches: the client loads the announced
-/// content first, then answers the server with whether the hash matched.</summary>
-public sealed partial class GameClient
-{
-    /// <summary>Whether a switch also replaces the process-wide active catalog.</summary>
-    public bool CatalogSwitchIsProcessWide { get; init; }
-    /// <summary>Where catalog bodies come from, given a serial and hash;
-    /// null when unavailable. Runs off-thread.</summary>
-    public Func<long, string, CatalogFiles?>? CatalogSource { get; set; }
-    public Action<long, string>? CatalogAnnounced { get; set; }
-    /// <summary>The latest announce (null until one arrives).</summary>
-    public CatalogNotice? LatestCatalog { get; private set; }
-    public int CatalogSwitches { get; private set; }
-    public int CatalogSwitchesRefused { get; private set; }
-
-    /// <summary>Switch the design data this client simulates with. The
-    /// process-wide active catalog follows only when
-    /// <see cref="CatalogSwitchIsProcessWide"/> is set.</summary>
-    public void SwitchCatalogs(CatalogSet next)
-    {
-        ArgumentNullException.ThrowIfNull(next);
-        SimCatalogs.Load(next);
-        Catalogs = next;
-        Skills.Bind(next.Get<SkillCatalog>(SkillCatalog.Part));
-        if (CatalogSwitchIsProcessWide) CatalogSet.SetActive(next);
-    }
-
-    /// <summary>Scope work to this client's catalog rather than the active one.</summary>
-    public CatalogSet.Scope UseCatalogs() => CatalogSet.Use(Catalogs);
-
-    private bool HandleCatalogs(object message)
-    {
-        switch (message)
-        {
-            case CatalogNotice notice:
+            _peer = peer;
+            DisconnectReason = null;
+            var hello = new Hello
             {
-                LatestCatalog = notice;
-                // Start fetching now, off the hot path.
-                if (notice.Hash != Catalogs.Hash) Prefetch(notice.Serial, notice.Hash);
-                CatalogAnnounced?.Invoke(notice.Serial, notice.Hash);
-                return true;
-            }
-            case CatalogSwitch ask:
-                AnswerSwitch(ask);
-                return true;
-            default:
-                return false;
-        }
-    }
-
-    private void Prefetch(long serial, string hash)
-    {
-        var source = CatalogSource;
-        if (source is null) return;
-        // Already fetching or fetched this build:
-        if (_prefetchFor is (var s, var h) && s == serial && h == hash
-            && (_prefetch is not { IsCompleted: true } || _prefetch is { IsCompletedSuccessfully: true, Result: not null }))
-            return;
-        _prefetchFor = (serial, hash);
-        _prefetchStartedMs = Clock.ElapsedMilliseconds;
-        _prefetch = Task.Run(() =>
+                ProtocolVersion = 193,
+                ClientBuild = build,
+                InstallId = InstallId,
+                Origin = origin ?? "sol",
+                RealmStart = RealmStart,
+                // Sent honestly: the hash already covers the sim rule as well as the
+                // catalogs, so one comparison at the server catches a rule change too
+                ContentHash = Catalogs.Hash,
+                CatalogSerial = Catalogs.Serial,
+                WorldHash = So.Sim.SimBuild.WorldHashOf(Galaxy),
+                SimBuild = So.Sim.SimBuild.Id,
+            };
+            Send(HelloEdit?.Invoke(hello) ?? hello);
+        };
+        listener.NetworkReceiveEvent += OnReceive;
+        listener.PeerDisconnectedEvent += (_, info) =>
         {
-            var files = source(serial, hash);
-            if (files is null || files.Hash != hash) return null;   // never load a lie
-            return SimCatalogs.Load(CatalogSet.From(files));
-        });
-    }
+            // The host says why in the data it refuses with
+            var detail = info.AdditionalData is { } data && data.AvailableBytes > 0
+                && data.TryGetString(out var text) ? $": {text}" : "";
+            DisconnectReason = info.Reason + detail;
+        };
+        _net = new NetManager(listener, _linkLayer) { AutoRecycle = true };
+        if (IsThisPc(host))
+            _net.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, 0);
+        else
+            _net.Start();
+        var connect = new NetDataWriter();
+        connect.Put(token);
+        var secret = pilotName ?? inviteCode;
+        if (secret != null) connect.Put(secret);
 
-    /// <summary>Answer a switch request: acknowledge when the set is already
-    /// loaded, otherwise wait briefly for the prefetch and switch on a hash
-    /// match, refusing when it isn't ready.</summary>
-    private void AnswerSwitch(CatalogSwitch ask)
-    {
-        CatalogSet? next = null;
-        if (ask.Hash == Catalogs.Hash) next = Catalogs;                 // already there: an ack
+        // Too large to be delivered is too large to connect with: the host would never
+        // even hear the request. Refused before an attempt, under a title that names the
+        // cause rather than a handshake timeout.
+        if (connect.Length + 107 + ConnectRequestHeader > 1432)
+        {
+            DisconnectReason = CredentialTooLarge;
+            return;
+        }
+        // The host's real key, named beside the address the connect goes to: the payload
+        // is encrypted to it and only it. A host running a build that holds no remembered
+        // block can still be reached: the connect waits for its key, fetched over the
+        // same unreliable channel the game uses, which then remembers it for next time.
+        var expected = linkKey ?? (IsThisPc(host) ? LinkKeys.Local(port) : null);
+        if (expected is not null)
+        {
+            _linkLayer.SetHost(expected);
+            _net.Connect(host, port, connect);
+        }
         else
         {
-            Prefetch(ask.Serial, ask.Hash);
-            try
-            {
-                // Wait out what remains of two seconds since the fetch began.
-                var wait = TimeSpan.FromSeconds(2)
-                    - TimeSpan.FromMilliseconds(Clock.ElapsedMilliseconds - _prefetchStartedMs);
-                if (_prefetch is { } t && (t.IsCompleted || (wait > TimeSpan.Zero && t.Wait(wait))))
-                    next = t.Result;        // null == unavailable: refused below
-            }
-            catch (AggregateException) { next = null; }
+            _connectLater = (host, port, connect);
+            _linkKeyFetch = LinkKeys.FetchOrRememberedAsync(host);
         }
-        if (next is null || next.Hash != ask.Hash)
+    }
+
+    /// <summary>Whether the host is this machine; the local link then starts on
+    /// loopback instead of all interfaces.</summary>
+    private static bool IsThisPc(string host) =>
+        host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
+        || (IPAddress.TryParse(host, out var ip) && IPAddress.IsLoopback(ip));
+    private void OnReceive(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod method)
+    {
+        var bytes = reader.GetRemainingBytesSpan();
+        if (_link is null)
         {
-            CatalogSwitchesRefused++;
-            Send(new CatalogSwitched { Serial = ask.Serial, Hash = ask.Hash, Ok = false });
+            Deliver(bytes, method);
             return;
         }
-        if (!ReferenceEquals(next, Catalogs)) SwitchCatalogs(next);
-        CatalogSwitches++;
-        _holdUntilMs = Clock.ElapsedMilliseconds + 2000;
-        Send(new CatalogSwitched { Serial = ask.Serial, Hash = ask.Hash, Ok = true });
+        // Loss is an honesty probe, never an input to simulation correctness:
+        // reliable traffic still learns the latency. An unreliable frame that lost
+        // the race against a newler one is simply not delivered below either.
+        if (Lost(method)) return;
+        _inbound.Enqueue((Clock.ElapsedMilliseconds + _link.OneWayDelayMs, bytes.ToArray(), method));
     }
 
-    /// <summary>The catalog-switch hold: for up to 2 s after a switch, input
-    /// goes out as <see cref="ShipInput.None"/>.</summary>
-    private ShipInput CatalogHold(ShipInput input) =>
-        _holdUntilMs > 0 && Clock.ElapsedMilliseconds < _holdUntilMs ? ShipInput.None : input;
-
-    /// <summary>A refit arrived: the hold ends.</summary>
-    private void CatalogRefitArrived() => _holdUntilMs = 0;
-}
-/// <summary>The charting surface: chart commands go over the wire, and the
-/// answers are held here.</summary>
-public sealed partial class GameClient
-{
-    /// <summary>The latest chart answer.</summary>
-    public ChartView? Charts { get; private set; }
-    /// <summary>The most recent chart notices (up to 16).</summary>
-    public IReadOnlyList<ChartNotice> ChartNotices => _chartNotices;
-    /// <summary>How many ChartNotices arrived.</summary>
-    public int ChartNoticeCount { get; private set; }
-    /// <summary>Readings whose window is still open.</summary>
-    public IReadOnlyList<ThroatReadingInfo> ThroatReadings =>
-        _readings.Where(r => r.ClosesTick > Tick).ToArray();
-
-    private bool HandleCharts(object message)
-    {
-        switch (message)
-        {
-            case ChartView view:
-                Charts = view;
-                return true;
-            case ChartNotice notice:
-                _chartNotices.Add(notice);
-                if (_chartNotices.Count > 16) _chartNotices.RemoveAt(0);
-                ChartNoticeCount++;
-                return true;
-            case ThroatReadingInfo row:
-                _readings.RemoveAll(r => r.ClosesTick <= Tick);
-                if (!row.Second) _readings.Add(row);
-                else
-                {
-                    var i = _readings.FindIndex(r => r.Second && r.LaneA == row.LaneA && r.LaneB == row.LaneB);
-                    if (i >= 0) _readings[i] = row with { ReadingId = _readings[i].ReadingId };
-                    else _readings.Add(row);
-                }
-                return true;
-            default:
-                return false;
-        }
-    }
-
-    /// <summary>
-    /// Send a chart action by kind. <paramref name="chartId"/> and
-    /// <paramref name="entryId"/> name a chart and an entry;
-    /// <paramref name="confirm"/> confirms the action.
-    /// </summary>
-    public Guid ChartAction(ChartCommandCode kind, uint siteId = 0, Guid chartId = default,
-        Guid entryId = default, bool confirm = false)
-        => Command(id => new ChartCommand { CommandId = id, Kind = kind, SiteId = siteId,
-            ChartId = chartId, EntryId = entryId, Confirm = confirm });
-
-    /// <summary>Systems at the edge.</summary>
-    public IReadOnlySet<uint> EdgeSystems => _edgeSystems;
-
-    /// <summary>Copy a sector chart.</summary>
-    public Guid CopySector(uint system)
-        => Command(id => new ChartCommand { CommandId = id, Kind = ChartCommandCode.Copy, Chart = ChartKindCode.Sector, SystemId = system });
-
-    /// <summary>Sell a sector chart.</summary>
-    public Guid SellSector(uint system)
-        => Command(id => new ChartCommand { CommandId = id, Kind = ChartCommandCode.Sell, Chart = ChartKindCode.Sector, SystemId = system, Confirm = true });
-
-    /// <summary>Copy or sell a lane chart.</summary>
-    public Guid LaneAction(ChartCommandCode kind, uint a, uint b, bool confirm = false)
-        => Command(id => new ChartCommand { CommandId = id, Kind = kind, Chart = ChartKindCode.Lane, SystemId = a, SiteId = b, Confirm = confirm });
-
-    /// <summary>Ask for the current chart view.</summary>
-    public Guid QueryCharts() => ChartAction(ChartCommandCode.Query);
-
-    /// <summary>Launch a probe.</summary>
-    public Guid LaunchProbe()
-        => Command(id => new ProbeCommand { CommandId = id });
-
-    /// <summary>The chart id a chart result row names, if any.</summary>
-    public static Guid? ChartIdOf(string item) =>
-        SiteCharts.TryItem(item, out _, out var id) ? id : null;
-
-    /// <summary>How a site's capacity came to be known.</summary>
-    public static string LearnedLine(SiteLearnedCode how)
-    {
-        string capacity = ClientText.T(how switch
-        {
-            SiteLearnedCode.Chart => "read from a chart",
-            SiteLearnedCode.Shared => "shared by your party",
-            SiteLearnedCode.Library => "read from the alliance library",
-            SiteLearnedCode.Scout => "a scout's report",
-            SiteLearnedCode.Public => "published by the institute",
-            _ => "found by deep survey",
-        });
-        return capacity;
-    }
-
-}
-public sealed partial class GameClient
-{
-    /// <summary>Every polity as this client knows it.</summary>
-    public IReadOnlyDictionary<uint, CivView> CivViews => _civViews;
+    private bool Lost(DeliveryMethod method) =>
+        method == DeliveryMethod.Unreliable && _linkRandom.NextDouble() * 100 < _link!.LossPercent;
 }

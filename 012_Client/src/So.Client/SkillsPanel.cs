@@ -1,310 +1,467 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Numerics;
 using So.Sim.Skills;
 using So.UI;
+using static So.UI.Theme;
 
 namespace So.Client;
 
-internal sealed partial class SkillsPanel : IFullPanel
+/// <summary>The skill tree (S): one tab per tree, each tab divided into
+/// boxed bands, one per branch, with every skill of the band placed in the
+/// column of its level. Skills on other tabs that a band's skills need are
+/// listed inside the band.</summary>
+sealed partial class SkillsPanel : IFullPanel
 {
-    /// <summary>The path to settings.json, where the panel saves its settings.</summary>
-    public string SettingsPath { get; set; }
-    internal void ShowExplainer() { _explainer = true; }
-    public bool Explained { get; set; }                 // explainer seen at least once
+    const int Columns = 6;
+    string _selected;
+    float _scroll;
+    bool _scrollToSelection, _reveal;
+    string _keyTrain;
+    bool? _simpleChoice;
+    SkillLink? _linkRequest;
+    TabLayout _lastLayout;
+    const string SearchId = "skills.search";
 
-    /// <summary>Draws the route to the goal as a graph: one lane per tree, one column per step, each box
-    /// marked for what is held, started, or the goal itself, with the ordered plan down the right.
-    /// Arrows run from a prerequisite to what it opens.</summary>
-    private string DrawRoute(UiContext ui, UiFont body, UiFont small, UiFont tiny, UiRect area,
-                             SkillSet skills, ref string hoverText)
+    // Every scancode this panel reacts to, once.
+    const int KeyTab = 43, KeyReturn = 40, KeyKeypadEnter = 88, KeyRight = 79,
+        KeyLeft = 80, KeyDown = 81, KeyUp = 82, KeyPageUp = 75, KeyPageDown = 78,
+        KeyHome = 74;
+
+    (string, int)? _goalLineFor;
+    string _goalLine;
+    bool _routeMode;
+    string _routeGoal;
+    Vector2 _routeScroll;
+    bool _linesMenu;
+    (string, int)? _followFor;
+    SkillSet _pathsFor;
+    ((string, int), (List<RouteNode>, List<(string, string)>, SkillPath))? _routeCache;
+    (string, TabLayout)? _layoutCache;
+    bool _explainer;
+    bool _settingsLoaded;
+
+    public void Toggle()
     {
-        float s = ui.Scale;
-        var c = skills.Catalog;
-        var target = RouteTarget(skills);
-        var goalDef = target == null ? null : c.Find(target);
-        if (goalDef == null)
-        {
-            ui.Label(body, area.X, area.Y, T("Pick a goal with the search above."), Theme.TextDim);
-            return null;
-        }
-        // The pinned rank counts only when the goal is this skill.
-        int goalRank = Goal is { } g && g.MetaId == target ? g.Rank : 0;
-        var (nodes, links, path) = RouteOf(skills, target, goalRank);
-        // Trees the route touches.
-        var touched = path.Steps.Select(p => p.Skill.Tree).Distinct().ToList();
-
-        // ── the goal, as a rank then where it sits in the tree ──
-        float bh = body.LineHeight + 16 * s;
-        var strip = new UiRect(area.X, area.Y, area.W, bh);
-        ui.Draw.RoundRect(strip, 6 * s, Theme.Mix(Theme.Button, Theme.Fuel, 0.08f));
-        ui.Draw.RoundBorder(strip, 6 * s, MathF.Max(1, s), Theme.Fuel);
-        float tx = strip.X + 14 * s;
-        float ty = strip.Y + (bh - body.LineHeight) / 2;
-        ui.Label(small, tx, strip.Y + (bh - small.LineHeight) / 2, T("GOAL"), Theme.Fuel);
-        tx += small.Measure(T("GOAL")) + 14 * s;
-        var head = $"{Loc.Name(skills.NameOf(goalDef))} {path.Rank}";
-        ui.Label(body, tx, ty, head, Theme.Fuel);
-        tx += body.Measure(head) + 12 * s;
-        var where = $"{T(goalDef.Capital ? "Capital" : goalDef.Level.Length > 0 ? goalDef.Level : LevelNames[ColumnOf(goalDef)])} · {Loc.Name(c.Trees.First(t => t.Id == goalDef.Tree).Name)}";
-        ui.Label(small, tx, strip.Y + (bh - small.LineHeight) / 2, where, Theme.TextDim);
-        tx += small.Measure(where) + 20 * s;
-        string aim;
-        if (!path.Reached)
-            aim = string.Format(T("{0} skills to train · in {1} trees · {2:N0} XP · about {3} at {4}"),
-                path.Steps.Count, touched.Count, path.TotalXp,
-                TimeWords(path.TotalXp / c.RatePerHour(Tier), T), TierWords(Tier, T));
+        if (Open) Close();
         else
-            aim = T("You have this rank.");
-        // Part of the route may wait elsewhere: say where.
-        if (path.Arrives > 0) aim += " · " + string.Format(T("part of it waits: {0}"), HomeText(path.Home, T));
-        ui.Label(small, tx, strip.Y + (bh - small.LineHeight) / 2, Hud.Fit(small, aim, strip.Right - 14 * s - tx),
-                 path.Arrives > 0 ? Theme.Warning : Theme.Text);
-
-        // The graph on the left, the plan's steps on the right.
-        float gy = strip.Bottom + 10 * s;
-        float pw = MathF.Min(MathF.Max(300 * s, area.W * 0.27f), 420 * s);
-        var graph = new UiRect(area.X, gy, area.W - pw - 12 * s, area.Bottom - gy);
-        var plan = new UiRect(graph.Right + 12 * s, gy, pw, graph.H);
-        ui.Draw.RoundRect(graph, 6 * s, Theme.WindowWell(110));
-        ui.Draw.RoundRect(plan, 6 * s, Theme.WindowWell(110));
-
-        // ── the whole route at once: one lane per tree, steps run left to right, the goal in glow.
-        // Two trained skills on the same step sit on different rows, so every box names its own rank. ──
-        var lanes = TabsOf(c).Select(t => t.Item1).Where(touched.Contains).ToList();
-        int cols = nodes.Count == 0 ? 1 : nodes.Max(n => n.Column) + 1;
-        var rowOf = new Dictionary<string, int>(StringComparer.Ordinal);
-        foreach (var lane in lanes)
-            foreach (var col in nodes.Where(n => n.Skill.Tree == lane).GroupBy(n => n.Column))
-            {
-                int at = 0;
-                foreach (var cell in col.OrderBy(n => n.Step == 0 ? int.MaxValue : n.Step)) cell.Row = at++;
-                rowOf[lane] = Math.Max(rowOf.GetValueOrDefault(lane), at);
-            }
-        float laneLabelW = MathF.Min(140 * s, lanes.Select(l => small.Measure(Loc.Name(TabShort(
-            c.Trees.First(t => t.Id == l).Name)).ToUpperInvariant())).DefaultIfEmpty(0).Max() + 20 * s);
-        float step = tiny.LineHeight + 10 * s;
-        float colW = MathF.Max(118 * s, (graph.W - laneLabelW - 16 * s) / cols);
-        float boxW = colW - 18 * s;
-        float boxH = 2 * tiny.LineHeight + 12 * s;
-        float pitch = boxH + 10 * s;
-        var laneTop = new Dictionary<string, float>(StringComparer.Ordinal);
-        float acc = step;
-        foreach (var lane in lanes) { laneTop[lane] = acc; acc += rowOf[lane] * pitch + 14 * s; }
-        float vw = laneLabelW + cols * colW + 8 * s;       // content, for the wheel's clamp
-        if (ui.Hovered(graph) && ui.Wheel != 0)        // vertical when the tree is tall, sideways when wide
         {
-            if (acc > graph.H) _routeScroll.Y -= ui.Wheel * 90 * s;
-            else _routeScroll.X -= ui.Wheel * 90 * s;
+            Open = true;
+            _scrollToSelection = true;
+            EnsureSettings();
+            if (!Explained) _explainer = true;
         }
-        _routeScroll = new Vector2(
-            Math.Clamp(_routeScroll.X, 0, MathF.Max(0, vw - graph.W)),
-            Math.Clamp(_routeScroll.Y, 0, MathF.Max(0, acc - graph.H)));
-        var byId = nodes.ToDictionary(n => n.Skill.Id, StringComparer.Ordinal);
-        // A node's box: its step's column, its lane's band and its row in it, scrolled.
-        UiRect Box(RouteNode n) => new(graph.X + laneLabelW + n.Column * colW + 9 * s - _routeScroll.X,
-            graph.Y + laneTop[n.Skill.Tree] + 8 * s + n.Row * pitch - _routeScroll.Y, boxW, boxH);
-        ui.Draw.PushClip(graph);
-        for (int col = 0; col < cols; col++)
-        {
-            float cx = graph.X + laneLabelW + col * colW + 9 * s - _routeScroll.X;
-            ui.Label(tiny, cx, graph.Y + 4 * s, string.Format(T("STEP {0}"), col + 1), Theme.TextDim);
-        }
-        foreach (var lane in lanes)
-        {
-            float ly = graph.Y + laneTop[lane] - _routeScroll.Y;
-            float lh = rowOf[lane] * pitch + 14 * s;
-            ui.Draw.Rect(new UiRect(graph.X + 4 * s, ly + 4 * s, 3 * s, lh - 8 * s), TreeColour(lane));
-            ui.Label(small, graph.X + 14 * s, ly + 8 * s,
-                Hud.Fit(small, Loc.Name(TabShort(c.Trees.First(t => t.Id == lane).Name)).ToUpperInvariant(),
-                        laneLabelW - 18 * s), TreeColour(lane));
-            ui.Draw.Rect(new UiRect(graph.X + 4 * s, ly + lh - 2 * s, graph.W - 8 * s, MathF.Max(1, s)),
-                         DrawList.WithAlpha(Theme.PanelEdge, 0.5f));
-        }
-        foreach (var (a, b) in links)
-        {
-            var na = byId[a];
-            var nb = byId[b];
-            var ar = Box(na);
-            var br = Box(nb);
-            bool gold = na.Gold && nb.Gold;
-            uint col = gold ? Theme.Fuel
-                : na.Held ? DrawList.WithAlpha(Theme.Good, 0.55f) : DrawList.WithAlpha(Theme.Text, 0.4f);
-            if (na.Column < nb.Column)
-                Curve(ui.Draw, new(ar.Right, ar.Y + ar.H / 2), new(br.X, br.Y + br.H / 2),
-                      (gold ? 2.4f : 1.1f) * s, col, 0, 0, false);
-            else
-                Curve(ui.Draw, new(ar.Right, ar.Y + ar.H / 2), new(br.Right, br.Y + br.H / 2),
-                      (gold ? 2.4f : 1.1f) * s, col, 0, 10 * s, false);
-        }
-        foreach (var n in nodes)
-        {
-            var box = Box(n);
-            if (box.Right < graph.X || box.X > graph.Right || box.Bottom < graph.Y || box.Y > graph.Bottom)
-                continue;
-            bool isGoal = n.Skill.Id == target;
-            uint edge = isGoal ? Theme.Fuel : n.Gold ? Theme.Fuel : n.Held ? Theme.Good : n.Started ? Theme.Accent : Theme.ButtonEdge;
-            uint fill = n.Held ? Theme.Mix(Theme.Button, Theme.Good, 0.12f)
-                : n.Gold ? Theme.Mix(Theme.Button, Theme.Fuel, 0.14f)
-                : n.Started ? Theme.Mix(Theme.Button, Theme.Accent, 0.14f) : Theme.Button;
-            ui.Draw.RoundRect(box, 4 * s, fill);
-            ui.Draw.Rect(new UiRect(box.X, box.Y + 2 * s, 3 * s, box.H - 4 * s), TreeColour(n.Skill.Tree));
-            ui.Draw.RoundBorder(box, 4 * s, (isGoal || n.Gold) ? 2 * s : 1 * s, edge);
-            if (n.Skill.Class.Length > 0) ui.Draw.RoundBorder(
-                new UiRect(box.X + 3 * s, box.Y + 3 * s, box.W - 6 * s, box.H - 6 * s),
-                3 * s, 1.4f * s, DrawList.WithAlpha(LineColor(n.Skill.Class), 0.9f));
-            var nm = Loc.Name(skills.NameOf(n.Skill));
-            // Two lines at most, the rest sliced off by Fit.
-            var wrap = tiny.Wrap(nm, box.W - 16 * s);
-            if (wrap.Count > 2)
-                wrap = [wrap[0], Hud.Fit(tiny, string.Join(" ", wrap.Skip(1)), box.W - 16 * s)];
-            for (int l = 0; l < wrap.Count; l++)
-                ui.Label(tiny, box.X + 8 * s, box.Y + 4 * s + l * tiny.LineHeight, wrap[l], isGoal || n.Gold ? Theme.Fuel : Theme.Text);
-            // What practice will give: the rank it starts from and the rank it reaches.
-            string next = n.Held ? "" : n.FromRank > 0 ? $"{n.FromRank}→{n.ToRank}" : string.Format(T("r{0}"), n.ToRank);
-            // Held is a check, not a level token: the plan done marks itself.
-            if (n.Held)
-                Icons.Check(ui.Draw, new UiRect(box.Right - 14 * s, box.Bottom - 12 * s, 9 * s, 8 * s),
-                    1.5f * s, Theme.Good);
-            else ui.Label(tiny, box.Right - 6 * s - tiny.Measure(next), box.Bottom - tiny.LineHeight - 3 * s,
-                          next, n.Started ? Theme.Accent : Theme.TextDim);
-            string tip = n.Held
-                ? string.Format(T("{0}: you have it."), nm)
-                : string.Format(T("{0}: step {1} of the plan, rank {2}, {3:N0} XP. Click to see it in its tree."),
-                                nm, n.Step, n.ToRank, n.Xp);
-            if (ui.Hovered(box) && ui.Hovered(graph)) hoverText = tip;
-            // Click jumps to the skill's tree and panel, highlighted. Switches view modes too.
-            if (ui.Named(tip).ClickArea("skills.route." + n.Skill.Id, box) && ui.Hovered(graph))
-            {
-                _routeMode = false;
-                _tree = n.Skill.Tree;
-                _selected = n.Skill.Id;
-                _scrollToSelection = true;
-            }
-        }
-        ui.Draw.PopClip();
-        ScrollList.Bar(ui, graph, acc, _routeScroll.Y);
-
-        // ── what the colours and the marks mean ──
-        float ly2 = graph.Bottom - tiny.LineHeight - 8 * s;
-        // Only where the lanes leave room for it.
-        if (acc + tiny.LineHeight + 16 * s < graph.H)
-        {
-            // The key names what the boxes can be marked with.
-            float kx = graph.X + 14 * s;
-            (string, uint)[] keys = [(T("held"), Theme.Good), (T("started"), Theme.Accent),
-                                      (T("to train"), Theme.ButtonEdge), (T("longest chain: it sets the time"), Theme.Fuel)];
-            foreach (var (kname, kcol) in keys)
-            {
-                ui.Draw.RoundBorder(new UiRect(kx, ly2 + 2 * s, 12 * s, tiny.LineHeight - 4 * s), 2 * s, MathF.Max(1, s), kcol);
-                ui.Label(tiny, kx + 18 * s, ly2, kname, Theme.TextDim);
-                kx += tiny.Measure(kname) + 36 * s;
-            }
-        }
-        // ── the plan, on the right ──
-        float px = plan.X + 12 * s;
-        float py = plan.Y + 10 * s;
-        ui.Label(small, px, py, T("PLAN · THE ORDER TO TRAIN"), Theme.Fuel);
-        py += small.LineHeight + 4 * s;
-        foreach (var line in tiny.Wrap(T("Each tree's XP goes to its next step here. Cheapest first, then what opens the most."), plan.W - 24 * s))
-        {
-            ui.Label(tiny, px, py, line, Theme.TextDim);
-            py += tiny.LineHeight;
-        }
-        py += 6 * s;
-        // Each step of the plan and what it is worth, in the order the plan puts it.
-        float by = 34 * s;
-        float ay = plan.Bottom - 12 * s - by - 10 * s - (small.LineHeight + 8 * s) - (small.LineHeight + 10 * s);
-        float rh = small.LineHeight + 4 * s;                       // the row pitch of one step
-        int room = Math.Max(1, (int)((ay - py) / rh));
-        for (int i = 0; i < path.Steps.Count; i++)
-        {
-            if (i >= room - 1 && path.Steps.Count > room)    // keep a line for the clipped count
-            {
-                ui.Label(tiny, px + 24 * s, py, string.Format(T("+ {0} more"), path.Steps.Count - i), Theme.TextDim);
-                py += rh;
-                break;
-            }
-            var st = path.Steps[i];
-            ui.Label(tiny, px + 18 * s - tiny.Measure($"{i + 1}"),
-                     py + (small.LineHeight - tiny.LineHeight) / 2, $"{i + 1}", Theme.TextDim);
-            // The tree it trains, in its own colour: a list of bare names cannot tell same-named skills apart.
-            var tag = TreeTag(c, st.Skill.Tree);
-            float tagW = tiny.Measure(tag) + 8 * s;
-            var chip = new UiRect(px + 24 * s, py + 1 * s, tagW, small.LineHeight - 2 * s);
-            ui.Draw.RoundRect(chip, 2 * s, DrawList.WithAlpha(TreeColour(st.Skill.Tree), 0.25f));
-            ui.Label(tiny, chip.X + 4 * s, py + (small.LineHeight - tiny.LineHeight) / 2, tag, TreeColour(st.Skill.Tree));
-            var worth = st.Skill.Live ? st.Xp.ToString("N0", CultureInfo.CurrentCulture) : HomeTag(st.Skill.Home, T);
-            bool isGold = byId.TryGetValue(st.Skill.Id, out var pn) && pn.Gold;
-            var nm = $"{Loc.Name(skills.NameOf(st.Skill))} {st.ToRank}";
-            ui.Label(small, chip.Right + 6 * s, py,
-                     Hud.Fit(small, nm, plan.Right - 12 * s - tiny.Measure(worth) - 10 * s - chip.Right - 6 * s),
-                     isGold ? Theme.Fuel : Theme.Text);
-            ui.Label(tiny, plan.Right - 12 * s - tiny.Measure(worth), py + (small.LineHeight - tiny.LineHeight) / 2,
-                     worth, st.Skill.Live ? Theme.TextDim : Theme.Warning);
-            py += rh;
-        }
-        var droom = new UiRect(px, ay + 4 * s, plan.W - 24 * s, small.LineHeight);
-        ui.Label(small, px, droom.Y,
-            path.Steps.Count == 1 ? T("1 to train") : string.Format(T("{0} to train"), path.Steps.Count),
-            Theme.TextDim);
-        string sum = string.Format(T("{0:N0} XP · about {1}"), path.TotalXp, TimeWords(path.TotalXp / c.RatePerHour(Tier), T));
-        ui.Label(small, plan.Right - 12 * s - small.Measure(sum), droom.Y, sum, Theme.Fuel);
-
-        // Following the goal steers XP; the plan stands still while it is off.
-        bool follow = FollowGoal;
-        var switchr = new UiRect(px, plan.Bottom - 12 * s - by - 8 * s - (small.LineHeight + 10 * s), plan.W - 24 * s, small.LineHeight + 10 * s);
-        if (ui.Named(T("Follow the goal: each tree's XP goes to its next step on the plan"))
-              .Checkbox("skills.route.follow", switchr, T("Follow the goal"), small, ref follow))
-        {
-            FollowGoal = follow;
-            SaveSettings();
-        }
-        if (ui.Hovered(switchr)) hoverText = T("On: the pinned goal steers training. Each tree's XP goes to its next step on the plan; training another skill by hand pauses that tree.");
-
-        bool pinned = Goal is { } gl && gl.MetaId == target && gl.Rank == path.Rank;
-        // The bottom row has two buttons; the pin button gets a fixed width that fits either of its labels.
-        float pw2 = MathF.Max(small.Measure(T("Unpin")), small.Measure(T("Pin to HUD"))) + 24 * s;
-        var goalRow = new UiRect(px, plan.Bottom - 12 * s - by, plan.W - 24 * s - pw2 - 8 * s, by);
-        var pinRow = new UiRect(goalRow.Right + 8 * s, goalRow.Y, pw2, by);
-        string gtext = pinned && FollowGoal ? T("Every tree follows this plan") : T("Set every tree to this plan");
-        if (ui.Named(T("Set every tree to this plan: pin it as the goal and follow it")).Button(
-                "skills.route.set", goalRow, Hud.Fit(small, gtext, goalRow.W - 16 * s), small, 6 * s,
-                !path.Reached && (!pinned || !FollowGoal), Theme.Fuel))
-        {
-            Goal = (target, path.Rank);
-            GoalChanged = true;
-            FollowGoal = true;
-            _followPaused.Clear();
-            SaveSettings();
-        }
-        if (ui.Hovered(goalRow)) hoverText = T("Pins this goal and makes each tree's XP follow the plan: when a step reaches its rank, that tree moves to its next step.");
-        if (ui.Named(pinned ? T("Unpin the goal from the HUD") : T("Pin this route to the HUD as a goal"))
-              .Button("skills.route.pin", pinRow, pinned ? T("Unpin") : T("Pin to HUD"), small, 6 * s,
-                      pinned || !path.Reached))
-        {
-            Goal = pinned ? null : (target, path.Rank);
-            GoalChanged = true;
-        }
-
-        return null;
     }
 
-    /// <summary>One colour per tree, the base colour its boxes carry across lanes.</summary>
-    internal static uint TreeColour(string tree) => tree switch
+    public bool Open { get; private set; }
+
+    public int Tier { get; set; }
+
+    /// Whether the player is docked.
+    public bool Docked { get; set; }
+
+    // The faction the piracy line stands with, kept as that line's standing.
+    public string PirateFaction
     {
-        "flight" => Theme.Rgba(70, 150, 255),
-        "weapons" => Theme.Rgba(235, 70, 60),
-        "mining" => Theme.Rgba(240, 140, 40),
-        "commerce" => Theme.Rgba(70, 200, 110),
-        "survey" => Theme.Rgba(40, 200, 210),
-        "salvage" => Theme.Rgba(190, 120, 70),
-        "manufacturing" => Theme.Rgba(230, 70, 150),
-        "leadership" => Theme.Rgba(220, 210, 50),
-        "remote" => Theme.Rgba(80, 110, 255),
-        "science" => Theme.Rgba(160, 100, 255),
-        _ => Theme.TextDim,
+        get => LineStanding.GetValueOrDefault(PiracyLine);
+        set { if (value == null) LineStanding.Remove(PiracyLine); else LineStanding[PiracyLine] = value; }
+    }
+
+    /// The tab shown in the skill tree.
+    public string Tree => _tree;
+
+    /// The skill the cursor is on, or null.
+    public string SelectedSkill => _selected;
+
+    /// The skill and rank the player aims at, or null.
+    public (string MetaId, int Rank)? Goal { get; set; }
+
+    /// Set when the goal changes, so it gets saved.
+    public bool GoalChanged { get; set; }
+
+    public bool Searching { get; private set; }
+
+    void IFullPanel.Close(UiContext ui) => Close();
+    public void Close()
+    {
+        if (Open) SaveSettings();
+        Open = false;
+    }
+    public void Show(string tree, string skill = null)
+    {
+        Open = true;
+        EnsureSettings();
+        _tree = tree;
+        _selected = skill;
+        _scrollToSelection = true;
+        _reveal = skill != null;
+    }
+
+    /// Marks a line as shown, or no longer shown.
+    public void ShowLine(string line, bool shown)
+    {
+        if (shown) _lineTicks.Add(line);
+        else _lineTicks.Remove(line);
+    }
+
+    /// The pending link request, handed over once.
+    public SkillLink? TakeLink()
+    {
+        var l = _linkRequest;
+        _linkRequest = null;
+        return l;
+    }
+
+    /// Keys the open panel handles; returns whether the key was used.
+    public bool Key(int scancode, bool shift, SkillSet skills)
+    {
+        if (!Open) return false;
+        var cat = skills.Catalog;
+        switch (scancode)
+        {
+            case 43: // Tab
+                var tabs = TabsOf(cat);
+                int at = tabs.FindIndex(t => t.Id == _tree);
+                _tree = tabs[((at + (shift ? -1 : 1)) % tabs.Count + tabs.Count)
+                    % tabs.Count].Id;
+                _selected = null;
+                _scroll = 0;
+                _scrollToSelection = true;
+                return true;
+            // Arrows move the selection to the skill nearest that way, by
+            // its place in the grid.
+            case 79 or 80 or 81 or 82: // right left down up
+                MoveSelection(skills, scancode);
+                return true;
+            // Pages move the bands by a screenful, Home returns to the skill
+            // selected in this tree.
+            case 75: _scroll -= 400; return true;   // page up
+            case 78: _scroll += 400; return true;   // page down
+            case 74: // home
+                _selected = skills.Selected(_tree)?.Id;
+                _scrollToSelection = true;
+                return true;
+            case 40 or 88: // return, keypad enter
+                if (_selected != null && cat.Find(_selected) is { } k
+                    && skills.Trainable(k))
+                    _keyTrain = k.Id;
+                return true;
+        }
+        return false;
+    }
+
+    /// One press of an arrow moves the selection to the nearest skill in that
+    /// direction and no further; where there is none the selection stays.
+    /// The nearest is one in the same column before one to the side.
+    void MoveSelection(SkillSet skills, int key)
+    {
+        var l = LayoutFor(skills);
+        if (_selected == null || !l.Pos.TryGetValue(_selected, out var at))
+        {
+            // No selection yet, or the last one is not on this tab any
+            // longer: the first press on a tab lands on its corner and the
+            // next moves on from there.
+            _selected = l.Order.FirstOrDefault();
+            _scrollToSelection = true;
+            return;
+        }
+        string best = null;
+        float bd = float.MaxValue;
+        foreach (var (id, p) in l.Pos)
+        {
+            if (id == _selected) continue;
+            int dc = p.Col - at.Col;                    // +1 is one column on
+            int dl = (p.Lane - at.Lane) * 1000 + (p.Sub - at.Sub);
+            bool ahead = key switch
+            {
+                KeyRight => dc > 0, KeyLeft => dc < 0,
+                KeyDown => dl > 0, _ => dl < 0,
+            };
+            if (!ahead) continue;
+            bool across = key is KeyRight or KeyLeft;
+            int d = across ? Math.Abs(dc) * 100000 + Math.Abs(dl)
+                : Math.Abs(dc) * 100000 + Math.Abs(dl);
+            if (d < bd) { bd = d; best = id; }
+        }
+        if (best != null) _selected = best;
+        _scrollToSelection = true;
+    }
+
+    internal static List<(string Id, string Name)> TabsOf(SkillCatalog c)
+    {
+        var tabs = new List<(string, string)>();
+        foreach (var id in TabOrder)
+        {
+            var t = c.Trees.FirstOrDefault(t => t.Id == id);
+            if (t != null) tabs.Add((t.Id, t.Name));
+        }
+        foreach (var t in c.Trees)
+            if (!TabOrder.Contains(t.Id)) tabs.Add((t.Id, t.Name));
+        return tabs;
+    }
+
+    /// The first word of a tab's name, which is what the tabs are called by.
+    static string TabShort(string name)
+        => name.Split(' ')[0];
+
+    /// The line with the given id, or null.
+    internal static SkillLine LineOf(string id)
+        => Array.Find(Lines, l => l.Id == id);
+
+    /// What the tooltip over a tab says.
+    string TabTip(string id) => id switch
+    {
+        "flight" => T("Flight: piloting, hull licences, engines, jumps and hazards."),
+        "weapons" => T("Weapons: guns, missiles, shields, armour and boarding."),
+        "mining" => T("Mining: lasers, ore types, refining, drones and planet rigs."),
+        "commerce" => T("Commerce: markets, contracts, cargo, brokers and hiring crew."),
+        "survey" => T("Survey: scanners, charts, languages, computers and stealth."),
+        "salvage" => T("Salvage: wrecks, recovery tools, recycling and rebuilds."),
+        "manufacturing" => T("Manufacturing: crafting, hulls, shipyards, colonies and facilities."),
+        "leadership" => T("Leadership: escorts, fleets, carriers, crew and defending territory."),
+        "remote" => T("Remote: ships and workers that do the job for you."),
+        "science" => T("Science: sampling, labs, medicine, living hulls and exotic science."),
+        _ => "",
     };
+
+    public void SetTechLines(SkillSet skills)
+    {
+        foreach (var line in TechLines.All)
+        {
+            var why = skills.TechReason(line);
+            if (why != null) LineStanding[line] = TechReasonWords(line, why, T);
+            else LineStanding.Remove(line);
+        }
+    }
+
+    /// A TechReason given as the player means it, in their language.
+    internal static string TechReasonWords(string line, string reason, Func<string, string> t)
+    {
+        // The players' words beside the sim's term: Calcine and Ossari.
+        var word = line == "machine" ? "Calcine" : "Ossari";
+        return reason switch
+        {
+            "origin" => string.Format(t("You were made {0}"), word),
+            "ship" => line == "machine"
+                ? t("You fly a Calcine hull")
+                : t("You fly a grown hull"),
+            "member" => string.Format(t("You joined the {0}"), word),
+            "standing" => string.Format(t("The {0} know you"), word),
+            "knowledge" => t("You have studied living hulls"),
+            _ => t(reason),
+        };
+    }
+
+    internal const string PiracyLine = "piracy";
+
+    internal const string HackingClass = "hacking";
+
+    internal static uint LineColor(string cls) => cls switch
+    {
+        PiracyLine => PiracyClass,
+        HackingClass => Theme.HackingClass,
+        "machine" => MachineLine,
+        "living" => LivingLine,
+        _ => Warning,
+    };
+
+    /// A small mark for a line's class: a square, a ring, a prompt or a star.
+    static void LineGlyph(DrawList d, string cls, Vector2 centre,
+        float size, uint color)
+    {
+        float th = MathF.Max(1.2f, size * 0.4f);
+        switch (cls)
+        {
+            case "machine":  // a square
+                d.Border(new UiRect(centre.X - size, centre.Y - size, 2 * size, 2 * size),
+                    th, color);
+                break;
+            case "living": // an open ring
+                d.Ring(centre, size, th, color);
+                break;
+            case HackingClass: // a chevron with a cursor beside it
+                d.Line(centre + new Vector2(-size, -size), centre + new Vector2(0, 0), th, color);
+                d.Line(centre + new Vector2(0, 0), centre + new Vector2(-size, size), th, color);
+                d.Line(centre + new Vector2(0.2f * size, size), centre + new Vector2(size, size), th, color);
+                break;
+            default:         // piracy stays a star
+                PirateGlyph(d, centre, size, color);
+                break;
+        }
+    }
+
+    /// A line is listed while it has been shown or while it holds a standing.
+    internal bool LineShown(string line)
+        => _lineTicks.Contains(line) || LineStanding.ContainsKey(line);
+
+    internal bool PiracyShown => LineShown(PiracyLine);
+
+    static bool Drawn(SkillSet skills, SkillDef s)
+        => skills.Shown(s);
+
+    /// The column a skill sits in: capitals last, then by its level, else by
+    /// its depth.
+    internal static int ColumnOf(SkillDef s)
+    {
+        if (s.Capital) return Columns - 1;
+        int at = Array.IndexOf(LevelNames, s.Level);
+        return at >= 0 ? at : Math.Clamp(s.Depth, 1, 5) - 1;
+    }
+
+    /// The mean row of the skills a skill needs that are already placed, so
+    /// it sits level with them; null when none of them is placed yet.
+    static double? NeedsRow(SkillDef s, Dictionary<string, float> rowOf)
+    {
+        var rows = s.Needs.SelectMany(n => n.AnyOf)
+            .Where(p => rowOf.ContainsKey(p.Item1)).Select(p => (double)rowOf[p.Item1]).ToList();
+        return rows.Count > 0 ? rows.Average() : null;
+    }
+
+    /// Whether no skill beyond the starters and the granted ones has been
+    /// trained past rank one, in which case the panel opens simple.
+    internal static bool SimpleDefault(SkillSet skills)
+        => !skills.Catalog.Skills.Any(s => !s.Starter && !s.Granted
+            && skills.Rank(s.Id) >= 2);
+
+    bool Simple(SkillSet skills) => _simpleChoice ?? SimpleDefault(skills);
+
+    /// Where every skill on a tab sits, as its column and its row across the
+    /// bands (lane times a thousand plus its place in the lane).
+    internal IReadOnlyDictionary<string, (int Lane, float Sub)> PlacesFor(
+        SkillSet skills, string tab)
+        => Build(skills, tab).Pos.ToDictionary(
+            p => p.Key, p => (p.Value.Col, (float)p.Value.Lane * 1000 + p.Value.Sub),
+            StringComparer.Ordinal);
+
+    /// The panel's own layout for a tab, for a test: the placement the
+    /// player is shown is the one read, not a second reading of it.
+    internal TabLayout LayoutOf(SkillSet skills, string tab) => Build(skills, tab);
+
+    /// Where every skill on the tab you are looking at sits right now: the
+    /// last layout while it is of this tab, else a fresh one.
+    TabLayout LayoutFor(SkillSet skills)
+    {
+        var l = _lastLayout;
+        return l != null && _lastTab == _tree ? l : Build(skills, _tree);
+    }
+
+    /// Where a tab's skills sit: one band per branch, each skill in the
+    /// column of its level and a row within the band.
+    TabLayout Build(SkillSet skills, string tab)
+    {
+        var cat = skills.Catalog;
+        var onTab = cat.InTree(tab).Where(s => !s.Retired).ToList();
+        var l = new TabLayout();
+        var rowOf = new Dictionary<string, float>(StringComparer.Ordinal);
+        float end = 0f;
+        foreach (var branch in onTab.Select(s => s.Branch).Distinct().ToList())
+        {
+            var band = onTab.Where(s => s.Branch == branch).ToList();
+            string cls = band.Select(s => s.Class).Distinct().ToList() is { Count: 1 }
+                        && band.Select(s => s.Class).Distinct().First() is { Length: > 0 } c
+                ? c : "";
+            var drawn = band.Where(s => Drawn(skills, s)).ToList();
+            int hidden = band.Count - drawn.Count;
+            if (drawn.Count == 0 && hidden == 0) continue;
+            var lane = new Lane
+            {
+                Key = branch,
+                Name = LaneName(branch),
+                Line = cls,
+                Hidden = hidden,
+                Started = band.Any(s => skills.Rank(s.Id) > 0),
+            };
+            int li = l.Lanes.Count;
+            l.Lanes.Add(lane);
+            int rows = 0;
+            for (int col = 0; col < Columns; col++)
+            {
+                var column = drawn.Where(s => ColumnOf(s) == col)
+                    .Select((s, i) => (s, key: NeedsRow(s, rowOf) ?? (i * 1000d + 1_000_000), i))
+                    .OrderBy(t => t.key).ThenBy(t => t.i).Select(t => t.s).ToList();
+                for (int i = 0; i < column.Count; i++)
+                {
+                    l.Pos[column[i].Id] = new Place(col, li, i);
+                    rowOf[column[i].Id] = end + i;
+                }
+                rows = Math.Max(rows, column.Count);
+            }
+            if (cat.StartsFrom.ContainsKey(branch)
+                && !drawn.Any(s => ColumnOf(s) == 0))
+            {
+                l.StartsFrom.Add((li, branch));
+                rows = Math.Max(rows, 1);
+            }
+            lane.Rows = Math.Max(1, rows);
+            end += lane.Rows;
+        }
+        l.Order.AddRange(l.Pos.OrderBy(p => p.Value.Col).ThenBy(p => p.Value.Lane)
+            .ThenBy(p => p.Value.Sub).Select(p => p.Key));
+        // A foreign prerequisite is a chip inside its own lane: one chip per
+        // foreign skill, listing each of this lane's skills that needs it.
+        var index = new Dictionary<(int, string), int>();
+        foreach (var (id, p) in l.Pos.OrderBy(p => p.Value.Col).ThenBy(p => p.Value.Sub))
+        {
+            var own = l.Lanes[p.Lane];
+            foreach (var need in CrossLinks(skills, tab, cat.Find(id), true).Item1)
+            {
+                int rank = NeedRank(cat.Find(id), need.Id);
+                if (index.TryGetValue((p.Lane, need.Id), out int j))
+                {
+                    own.Foreign[j].Item3.Add(id);
+                    if (rank > own.Foreign[j].Item2)
+                        own.Foreign[j] = (own.Foreign[j].Item1, rank,
+                            own.Foreign[j].Item3);
+                    continue;
+                }
+                index[(p.Lane, need.Id)] = own.Foreign.Count;
+                own.Foreign.Add((need, rank, new List<string> { id }));
+            }
+        }
+        foreach (var lane in l.Lanes) lane.Chips = lane.Foreign.Count > 0;
+        return l;
+    }
+
+    /// The skills a branch starts from, each with the level it needs and a
+    /// label naming it.
+    internal List<(SkillDef Skill, int Need, string Line)> StartsFromRefs(
+        SkillSet skills, string row)
+    {
+        var cat = skills.Catalog;
+        var l = new List<(SkillDef Skill, int Need, string Line)>();
+        foreach (var (id, level) in cat.StartsFrom.GetValueOrDefault(row) ?? (IReadOnlyList<(string, int)>)Array.Empty<(string, int)>())
+        {
+            var def = cat.Find(id);
+            if (def == null) continue;
+            // The requirement shows its level beside the name.
+            var lbl = Loc.Name(skills.NameOf(def)) + " " + level;
+            if (def.Tree != _tree) // from another tab: say where
+                lbl += " (" + Loc.Name(TreeShort(cat.Trees.First(
+                    t => t.Id == def.Tree))) + ")";
+            l.Add((def, level, lbl));
+        }
+        return l;
+    }
+
+    /// The name a band carries; a skill without a branch falls under Other.
+    static string LaneName(string branch)
+        => Loc.Name(branch.Length > 0 ? branch : "Other");
+
+    /// The shown skills on other tabs that a skill needs, and those that it
+    /// unlocks unless only the needs are asked for.
+    static (List<SkillDef> Needs, List<SkillDef> Unlocks) CrossLinks(
+        SkillSet skills, string tab, SkillDef s, bool needsOnly = false)
+    {
+        var cat = skills.Catalog;
+        // Requirements, deduplicated; only skills that show count.
+        var needs = s.Needs.SelectMany(n => n.AnyOf).Select(p => cat.Find(p.Item1))
+            .Where(o => o.Tree != tab && Drawn(skills, o))
+            .DistinctBy(o => o.Id).ToList();
+        var unlocked = needsOnly ? new List<SkillDef>()
+            : cat.Unlocks(s.Id).Where(u => Drawn(skills, u) && u.Tree != tab).DistinctBy(u => u.Id).ToList();
+        return (needs, unlocked);
+    }
+
+    static string TreeShort(SkillTree t) => TabShort(t.Name);
 }

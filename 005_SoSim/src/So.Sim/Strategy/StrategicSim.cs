@@ -1,532 +1,821 @@
 using System.Buffers;
+using So.Catalog;
+using So.Sim.History;
 using So.Sim.Traffic;
 
 namespace So.Sim.Strategy;
 
-// ---- Rebellions and new factions ----
-
+/// <summary>
+/// The background world: every polity's expansion, diplomacy and wars over border systems, advanced
+/// one tick at a time from a single seeded state.
+/// </summary>
 public sealed partial class StrategicSim : ITrafficPurse
 {
-private void Rebels(ref SplitMix rng)
-{
-    var sys = State.Systems;
-    // Running uprisings: consolidate every tick, move momentum, resolve.
-    for (int k = State.Rebellions.Count - 1; k >= 0; k--)
+    private int _claimable;
+    private int _censusCivs;
+
+    /// <summary>
+    /// Reach falls off with distance from the capital at this rate: a steep band around home that thins
+    /// out into a frontier.
+    /// </summary>
+    public const double ReachLoss = 0.1;
+
+    public const int ColonyVoyageTicks = 2;
+    public const int AwakeningQuotaDays = 7;
+    public const int ReservedUntouchedEvery = 4;
+    public const int QuotaMonthDays = 30;
+    public const int SpacefarersPerMonth = 3;
+    public const int PowersPerMonth = 1;
+    public const int SettledForPower = 12;
+    public const double InsightPerDay = 0.0016666666666666668;
+    public const double InsightContact = 5;
+    public const double InsightRelic = 2;
+    public const int HeadlineGapTicks = 36;
+    public const double WearPerWar = 0.001;
+    public const double WearRecovery = 0.0005;
+    public const double StrainNoWar = 0.25;
+    public const double PopPerWorks = 0.25;
+    public const double LaneValuePerDay = 1500;
+    public const double HabitatPop = 0.4;
+    public const int PirateCapitalWorks = 3;
+    private int _needCivs;
+    public const double WarMargin = 1;
+    public const double ArmMargin = 0.85;
+    private int _stampNow;
+    private SortedSet<int>? _raiderDens;
+    private Dictionary<int, double>? _denPull;
+    public const int AttackWarningTicks = 36;
+    public const string TruceReason = "truce";
+
+    private readonly Dictionary<long, Relation> _relations = new();
+    private readonly HashSet<long> _wars = new();
+
+    public StrategicSim(StrategicMap map, StrategicState state, StrategicConfig? config = null)
     {
-        var reb = State.Rebellions[k];
-        var c = State.Civs[reb.Civ];
-        reb.Members.RemoveAll(m => sys[m].Owner != reb.Civ);
-        if (reb.Members.Count == 0 || !c.Alive) { EndRebellion(k); continue; }
-        double force = 0;
-        foreach (int m in reb.Members) { force += sys[m].Unrest; sys[m].Unrest = Math.Min(1, sys[m].Unrest + 0.002); }
-        int wars = WarsOf(c.Id);
-        force *= 0.5 * (1 + 0.5 * wars);
-        double loyal = c.Military / Math.Max(1, Weighted(c)) * reb.Members.Count * 2.5 * (0.5 + c.Stability) / (1 + 0.5 * wars);
-        reb.Momentum = Math.Clamp(reb.Momentum + 0.012 * (force - loyal) / (force + loyal + 1e-9)
-            + (rng.NextDouble() - 0.5) * 0.02, -1, 1);
-        // The fighting costs the garrison warships.
-        if (c.Military > 0) LoseWarships(c, Math.Min(1.0, 0.002 * force / c.Military));
-        long age = State.Tick - reb.Start;
-        if (age >= Config.MinRebellionTicks)
+        if (state.Systems.Length != map.Count)
+            throw new ArgumentException("State and map differ in system count.");
+        if (state.Version != 10)
+            throw new InvalidDataException($"Strategic state version {state.Version} is not 10.");
+        Map = map;
+        State = state;
+        Config = config ?? new();
+
+        foreach (Civ? c in state.Civs)
+            if (c.ProtectedCapital && c.Capital is >= 0 and var k && k < map.Count)
+                map.Protected[k] = true;
+        foreach (Relation edge in state.Relations)
+            _relations[Key(edge.A, edge.B)] = edge;
+        foreach (War war in state.Wars)
+            _wars.Add(Key(war.A, war.B));
+        LoadMind();
+
+        for (int i = 0; i < map.Count; i++)
+            if (!map.Protected[i])
+                _claimable++;
+    }
+
+    public StrategicMap Map { get; }
+    public StrategicState State { get; }
+    public StrategicConfig Config { get; }
+    public long Tick => State.Tick;
+
+    /// <summary>Every polity in order of founding.</summary>
+    public IReadOnlyList<Civ> Civs => State.Civs;
+
+    public long TicksPerDay => 1440 / Config.TickMinutes;
+    public HistoryRecord? History { get; set; }
+
+    /// <summary>
+    /// Found a polity without garrison or pops: a capital cell and a kind, nothing else.
+    /// </summary>
+    public Civ AddCiv(string name, string species, CivKind kind, string style, uint colourA, uint colourB, int capital)
+    {
+        Civ civ = new()
         {
-            string seat = Map.Names[reb.Seat];
-            if (reb.Momentum <= -0.6)
+            Id = State.Civs.Count,
+            Name = name,
+            Species = species,
+            Kind = kind,
+            Style = style,
+            ColourA = colourA,
+            ColourB = colourB,
+            Capital = capital,
+            Founded = State.Tick,
+            Protected = kind == CivKind.Major,
+        };
+        State.Civs.Add(civ);
+        return civ;
+    }
+
+    /// <summary>
+    /// Hand a cell from one owner to another, keeping both system counts and resetting the cell's
+    /// prosperity to the map's richness.
+    /// </summary>
+    public void Grant(int system, int civ)
+    {
+        SystemCell cell = State.Systems[system];
+        if (cell.Owner >= 0)
+            State.Civs[cell.Owner].Systems--;
+        cell.Owner = civ;
+        cell.Prosperity = Map.Richness[system];
+        State.Civs[civ].Systems++;
+    }
+
+    /// <summary>
+    /// Derive the population, military and tech the first economy pass works from. Runs once, after founding.
+    /// </summary>
+    public void Settle()
+    {
+        _claimable = Map.Protected.Count(p => !p);
+        Census();
+        foreach (Civ c in State.Civs)
+        {
+            double civSize = Weighted(c);
+            c.Population = 1 + 1.5 * civSize;
+            c.Military = 1 + civSize;
+            c.Tech = c.Kind == CivKind.Major ? 3 : c.Kind == CivKind.Pirate ? 1.5 : 1;
+            c.Enclave = c.Systems == 0 && !c.Protected;
+        }
+        FillEconomy();
+    }
+
+    /// <summary>The galaxy at epoch: nobody owns a cell, every cell at half its richness.</summary>
+    public static StrategicState Empty(StrategicMap map, ulong seed)
+    {
+        StrategicState state = new() { Seed = seed, Systems = new SystemCell[map.Count] };
+        for (int i = 0; i < map.Count; i++)
+            state.Systems[i] = new() { Prosperity = map.Richness[i] * 0.5 };
+        return state;
+    }
+
+    /// <summary>The seeded galaxy: an optional protected core around system 0, then independent starts.</summary>
+    public static StrategicSim Seeded(StrategicMap map, ulong seed, int civs, int protectedCore = 0,
+        StrategicConfig? config = null)
+    {
+        StrategicSim sim = new(map, Empty(map, seed), config);
+        SplitMix rng = new(SplitMix.Mix(seed, 0x5EEDu, 0));
+        int first = 0;
+        if (protectedCore > 0)
+        {
+            // The Sol core: a connected ball from home, every cell held and uncontestable.
+            Civ home = sim.AddCiv("Sol", "human", CivKind.Major, "sol", 0x4A90E2, 0xF0F0F0, 0);
+            Queue<int> frontier = new(new[] { 0 });
+            while (frontier.Count > 0 && home.Systems < protectedCore)
             {
-                foreach (int m in reb.Members)
+                int system = frontier.Dequeue();
+                if (sim.State.Systems[system].Owner >= 0) continue;
+                sim.Grant(system, home.Id);
+                map.Protected[system] = true;
+                foreach (int n in map.Neighbours[system])
+                    frontier.Enqueue(n);
+            }
+            sim._claimable = map.Protected.Count(p => !p);
+            first = 1;
+        }
+        for (int i = first; i < civs; i++)
+        {
+            int start;
+            int guard = 0;
+            do { start = (int)(rng.Next() % (ulong)map.Count); } while (sim.State.Systems[start].Owner >= 0 && ++guard < 100);
+            if (sim.State.Systems[start].Owner >= 0)
+                break;
+            CivKind kind = i % 9 == 4 ? CivKind.Pirate : CivKind.Minor;
+            string name = CivNames.Word(ref rng);
+            Civ civ = sim.AddCiv(name, $"{name.ToLowerInvariant()}i", kind,
+                StyleCycle[i % StyleCycle.Length],
+                CivNames.Colour((int)(rng.Next() % 360), 220),
+                CivNames.Colour((int)(rng.Next() % 360), 120), start);
+            sim.Grant(start, civ.Id);
+            foreach (int n in map.Neighbours[start])
+                if (sim.State.Systems[n].Owner < 0)
+                    sim.Grant(n, civ.Id);
+        }
+        sim.Settle();
+        CivIdentity.Fill(sim, null);
+        return sim;
+    }
+
+    /// <summary>Wall time in, whole ticks out, passed-time capped so a sleeping machine does not grind.</summary>
+    public int Advance(long elapsedMs)
+    {
+        if (elapsedMs < 0)
+            elapsedMs = 0;
+        long period = Config.TickMinutes * 60_000L;
+        long delta = State.CarryMs + elapsedMs;
+        long ticks = delta / period;
+        State.CarryMs = delta % period;
+        int ran = (int)Math.Min(ticks, Config.MaxCatchUpTicks);
+        if (ticks > ran)
+            State.CarryMs = 0;
+        for (int i = 0; i < ran; i++)
+            Step();
+        return ran;
+    }
+
+    public void Step()
+    {
+        State.Tick++;
+        SplitMix rng = new(SplitMix.Mix(State.Seed, (ulong)State.Tick, 0x57A7E6u));
+        long mark = PhaseMs is null ? 0 : System.Diagnostics.Stopwatch.GetTimestamp();
+        Census();
+        Lap(0, ref mark);
+        Influence();
+        Lap(1, ref mark);
+        Economy();
+        Lap(2, ref mark);
+        NoteOrdering();
+        Diplomacy(ref rng);
+        Lap(3, ref mark);
+        Orders();
+        Lap(4, ref mark);
+        MakerDays();
+        Wars(ref rng);
+        PlayerSides();
+        Lap(5, ref mark);
+        Fronts(ref rng);
+        Lap(6, ref mark);
+        Rebels(ref rng);
+        Emergence(ref rng);
+        Colonize(ref rng);
+        Lap(7, ref mark);
+        Explorers();
+        PruneThreats();
+        Milestones();
+        Celebrities();
+        Peoples();
+        Stages();
+        Lap(8, ref mark);
+    }
+
+    /// <summary>
+    /// Null, or one slot per tick phase: milliseconds spent in each. Accumulates, so reading it and
+    /// clearing it is the caller's affair; a null costs a pointer test.
+    /// </summary>
+    public double[]? PhaseMs { get; set; }
+
+    private void Lap(int phase, ref long t)
+    {
+        double[]? v = PhaseMs;
+        if (v is null) return;
+        long now = System.Diagnostics.Stopwatch.GetTimestamp();
+        v[phase] += System.Diagnostics.Stopwatch.GetElapsedTime(t, now).TotalMilliseconds;
+        t = now;
+    }
+
+    private SystemCell? Cell(int system) => system < 0 || system >= State.Systems.Length ? null : State.Systems[system];
+
+    /// <summary>Trade credits delivered to this system.</summary>
+    public void ReportTrade(int system, double credits)
+    {
+        if (Cell(system) is SystemCell c) c.TradeIn += Math.Max(0, credits);
+    }
+
+    /// <summary>
+    /// A ship of <paramref name="victimCiv"/>'s was robbed here: disruption at the system, and the
+    /// victim thinks worse of the player's origin.
+    /// </summary>
+    public void ReportPiracy(int system, int victimCiv)
+    {
+        SystemCell? c = Cell(system);
+        if (c is null) return;
+        c.PiracyIn += 1;
+        if (victimCiv >= 0 && victimCiv < State.Civs.Count && victimCiv != Config.PlayerOriginCiv)
+            Nudge(Config.PlayerOriginCiv, victimCiv, -0.2);
+    }
+
+    /// <summary><paramref name="amount"/> deliveries of donated goods to this system.</summary>
+    public void ReportAid(int system, double amount = 1)
+    {
+        if (Cell(system) is SystemCell c) c.AidIn += Math.Max(0, amount);
+    }
+
+    /// <summary>A player army progressed against the enemy in this system.</summary>
+    public void ReportFrontPush(int system, double amount)
+    {
+        if (Cell(system) is SystemCell c) c.PushIn += amount;
+    }
+
+    /// <summary>A real warship of this civ went down: its strategic fleet loses one.</summary>
+    public void ReportWarshipLost(int civ)
+    {
+        if (civ < 0 || civ >= State.Civs.Count || State.Civs[civ] is not { Fleet: double[] f } lost) return;
+        f[0] = Math.Max(0, f[0] - 1);
+        SyncMilitary(lost);
+    }
+
+    /// <summary>
+    /// The player's fleet took this system: unrest rises, the former owner loses stability and thinks
+    /// worse of the player's origin.
+    /// </summary>
+    public void ReportCapture(int system, int fromCiv, bool playerControls)
+    {
+        SystemCell? c = Cell(system);
+        if (c is null) return;
+        c.PlayerHeld = playerControls;
+        c.Unrest = Math.Min(1, c.Unrest + ReachLoss);
+        if (fromCiv >= 0 && fromCiv < State.Civs.Count)
+        {
+            Civ lost = State.Civs[fromCiv];
+            lost.Stability = Math.Max(0, lost.Stability - 0.02);
+            if (fromCiv != Config.PlayerOriginCiv)
+                Nudge(Config.PlayerOriginCiv, fromCiv, -1);
+        }
+    }
+
+    /// <summary>The fleet that held this system left; the front fights for it again.</summary>
+    public void ReleasePlayerHold(int system)
+    {
+        if (Cell(system) is SystemCell c) c.PlayerHeld = false;
+    }
+
+    // ---- influence: the second scale, where play leaves a mark on the world -------------------------------
+
+    private void Influence()
+    {
+        for (int i = 0; i < State.Systems.Length; i++)
+        {
+            SystemCell c = State.Systems[i];
+            if (c.TradeIn == 0 && c.PiracyIn == 0 && c.AidIn == 0 && c.PushIn == 0)
+                continue;
+            // Trade and aid feed prosperity and quiet the system a little; piracy stirs unrest.
+            c.Prosperity = Math.Min(1, c.Prosperity + Math.Min(0.02, c.TradeIn * 1e-6) + Math.Min(0.01, c.AidIn * 0.002));
+            c.Unrest = Math.Clamp(c.Unrest - Math.Min(0.01, c.TradeIn * 5e-7) - Math.Min(0.05, c.AidIn * 0.01)
+                + Math.Min(0.05, c.PiracyIn * 0.01), 0, 1);
+            // Aid earns the player's origin goodwill with the owner.
+            if (c.AidIn > 0 && c.Owner >= 0 && c.Owner != Config.PlayerOriginCiv)
+                Nudge(Config.PlayerOriginCiv, c.Owner, Math.Min(0.5, c.AidIn * 0.05));
+            // Armed pushes move the contest for a system under attack.
+            if (c.PushIn != 0 && c.Attacker >= 0)
+                c.Control = Math.Clamp(c.Control + Math.Clamp(c.PushIn * 0.01, -0.1, ReachLoss), 0, 1);
+            c.TradeIn = c.PiracyIn = c.AidIn = c.PushIn = 0;
+        }
+    }
+
+    /// <summary>
+    /// Symmetric by key order so the relation map is stable: the same pair always finds the same cell
+    /// whichever end the caller named first. The lower index sits in the high half.
+    /// </summary>
+    private static long Key(int a, int b) => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+
+    private double Baseline(int a, int b)
+    {
+        // The anchor a relation relaxes toward: pirate allies hold at forty, anyone facing a pirate
+        // at minus fifty, everyone else at neutral.
+        if (PirateAllies(State.Civs[a], State.Civs[b]))
+            return 40;
+        return State.Civs[a].Kind == CivKind.Pirate || State.Civs[b].Kind == CivKind.Pirate ? -50 : 0;
+    }
+
+    private Relation Rel(int a, int b)
+    {
+        long key = Key(a, b);
+        if (!_relations.TryGetValue(key, out Relation? r))
+        {
+            r = new Relation { A = Math.Min(a, b), B = Math.Max(a, b), Value = Baseline(a, b), Tick = State.Tick };
+            _relations[key] = r;
+            State.Relations.Add(r);
+            return r;
+        }
+        if (r.Tick != State.Tick)
+        {
+            double drift = 0.002 * (State.Tick - r.Tick);
+            double target = Baseline(a, b);
+            r.Value = r.Value > target ? Math.Max(target, r.Value - drift) : Math.Min(target, r.Value + drift);
+            r.Tick = State.Tick;
+        }
+        return r;
+    }
+
+    /// <summary>Relation of one civ toward another, drift applied on read.</summary>
+    public double RelationOf(int a, int b)
+    {
+        if (a == b) return 100;
+        double target = Baseline(a, b);
+        // Read without creating: an absent edge is exactly its baseline, forever.
+        if (!_relations.TryGetValue(Key(a, b), out Relation? r)) return target;
+        double drift = 0.002 * (State.Tick - r.Tick);
+        // Toward the baseline from whichever side it is on, and stop there.
+        return r.Value > target ? Math.Max(target, r.Value - drift) : Math.Min(target, r.Value + drift);
+    }
+
+    public void SetRelation(int a, int b, double value) =>
+        Rel(a, b).Value = Math.Clamp(value, -100, 100);
+
+    private void Nudge(int a, int b, double by)
+    {
+        if (a == b || a < 0 || b < 0 || a >= State.Civs.Count || b >= State.Civs.Count) return;
+        Relation r = Rel(a, b);
+        r.Value = Math.Clamp(r.Value + by, -100, 100);
+    }
+
+    public bool AtWar(int a, int b) => a != b && _wars.Contains(Key(a, b));
+
+    public Stance StanceOf(int a, int b)
+    {
+        if (a == b) return Stance.Allied;
+        if (AtWar(a, b)) return Stance.War;
+        double v = RelationOf(a, b);
+        return v >= 60 ? Stance.Allied : v >= 20 ? Stance.Friendly : v > -20 ? Stance.Neutral : v > -50 ? Stance.Tense : Stance.ColdWar;
+    }
+
+    private int WarsOf(int c)
+    {
+        int n = 0;
+        foreach (War w in State.Wars)
+            if (w.A == c || w.B == c)
+                n++;
+        return n;
+    }
+
+    private double Weight(int system) => Map.Protected[system] ? Config.ProtectedWeight : 1;
+
+    /// <summary>Size of a civ with its protected systems counted at their own weight.</summary>
+    private double Weighted(Civ c) => c.Systems - c.ProtectedSystems + c.ProtectedSystems * Config.ProtectedWeight;
+
+    /// <summary>A civ's supply, 1 when unstrained and shrinking as strain grows.</summary>
+    public double Supply(Civ c) => 1 / (1 + 2 * c.Strain);
+
+    /// <summary>Share of the claimable world a civ holds.</summary>
+    public double Share(Civ c) =>
+        _claimable == 0 ? 0 : (double)(c.Systems - c.ProtectedSystems) / _claimable;
+
+    private int[] _fronts = [];
+    private int[] _candidate = [];
+    private double[] _income = [];
+    private double[] _popCap = [];
+    private double[] _unrestSum = [];
+    /// <summary>
+    /// Shared border cells per pair of civs, keyed by <see cref="Key"/>.
+    /// </summary>
+    private readonly SortedDictionary<long, int> _contacts = new();
+    private int[] _dist = [];
+    private int[] _queue = [];
+    private int[] _seat = [];
+    private int[] _maxDist = [];
+    private int[] _bestBuild = [];
+    private int[] _poorest = [];
+    private int[] _farPort = [];
+    private int[] _yards = [];
+    private int[] _ports = [];
+    private int[] _worked = [];
+    private double[] _prod = [];
+    private double[] _need = [];
+    private double[] _alloyCap = [];
+    private double[] _worksSum = [];
+    private double[] _wages = [];
+    private double[] _bestScore = [];
+    private double[] _poorMargin = [];
+    private double[] _mintDay = [];
+    private double[] _upkeepDay = [];
+    private double[] _habitat = [];
+    private readonly Dictionary<int, (int, CivEconomy.Fit)> _fits = new();
+
+    public double MintDial { get; private set; } = 1;
+
+    private readonly Dictionary<long, Threat> _threatIdx = new();
+    private readonly Dictionary<long, Pact> _pactIdx = new();
+    private readonly Dictionary<long, int> _haul = new();
+    private List<int>[] _border = [];
+    private double[] _threatIn = [];
+    private double[] _plan = [];
+    private int[] _stamp = [];
+    private int[] _bfs = [];
+    private int[] _depth = [];
+    private double _threatFactor = -1;
+    private readonly HashSet<int> _noticed = new();
+    private readonly HashSet<(int, int)> _ordering = new();
+    private int[] _peopleOf = [];
+    private int[] _peopleHeld = [];
+    private bool[] _hasPower = [];
+
+    public IReadOnlyList<PlayerHolding> PlayerHoldings { get; set; } = Array.Empty<PlayerHolding>();
+
+    private int[] _playerDist = [];
+
+    /// <summary>
+    /// Recount systems, border cells, contacts and each civ's best settlement candidate from the grid.
+    /// </summary>
+    private void Census()
+    {
+        int n = State.Civs.Count;
+        if (_fronts.Length < n)
+        {
+            int cap = Math.Max(16, n * 2);
+            _fronts = new int[cap];
+            _candidate = new int[cap];
+            _income = new double[cap];
+            _popCap = new double[cap];
+            _unrestSum = new double[cap];
+        }
+        foreach (Civ c in State.Civs)
+            c.Systems = c.ProtectedSystems = 0;
+        for (int i = 0; i < n; i++)
+            _candidate[i] = -1;
+        if (_border.Length < n)
+        {
+            List<int>[] grown = new List<int>[Math.Max(16, n * 2)];
+            for (int i = 0; i < grown.Length; i++)
+                grown[i] = i < _border.Length ? _border[i] : [];
+            _border = grown;
+        }
+        for (int c = 0; c < n; c++)
+            _border[c].Clear();
+        _censusCivs = n;
+        _contacts.Clear();
+        SystemCell[] systems = State.Systems;
+        for (int i = 0; i < systems.Length; i++)
+        {
+            int owner = systems[i].Owner;
+            if (owner < 0)
+                continue;
+            Civ holder = State.Civs[owner];
+            holder.Systems++;
+            if (Map.Protected[i])
+                holder.ProtectedSystems++;
+            bool bordered = false;
+            foreach (int n2 in Map.Neighbours[i])
+            {
+                int other = systems[n2].Owner;
+                if (other >= 0)
                 {
-                    sys[m].Unrest = 0.35;
-                    foreach (int n in Map.Neighbours[m])
-                        if (sys[n].Owner == c.Id) sys[n].Unrest = Math.Max(0, sys[n].Unrest - 0.15);
+                    if (other != owner && n2 > i)
+                        _contacts[Key(owner, other)] = _contacts.GetValueOrDefault(Key(owner, other)) + 1;
+                    if (other != owner && !bordered)
+                    {
+                        bordered = true;
+                        _border[owner].Add(i);
+                    }
                 }
-                c.Stability = Math.Max(0, c.Stability - 0.05);
-                News(NewsKind.Crushed, c.Id, -1, reb.Seat, c.Name + " crushes the uprising in " + seat);
-                EndRebellion(k);
+                else if (!Map.Protected[n2] && !systems[n2].PlayerHeld)
+                {
+                    int cur = _candidate[owner];
+                    // The best free neighbour by settlement value, ties to the lower index.
+                    if (cur < 0) _candidate[owner] = n2;
+                    else
+                    {
+                        double v = SettleValue(holder, n2), cv = SettleValue(holder, cur);
+                        if (v > cv || (v == cv && n2 < cur))
+                            _candidate[owner] = n2;
+                    }
+                }
             }
-            else if (reb.Momentum >= 0.6 && reb.Members.Count >= 2)
+        }
+    }
+
+    // ---- diplomacy -----------------------------------------------------------------------------------------
+
+    private void Diplomacy(ref SplitMix rng)
+    {
+        Hauls();
+        foreach (var (key, contact) in _contacts)
+        {
+            int a = (int)(key >> 32), b = (int)(key & 0xFFFFFFFF);
+            Civ ca = State.Civs[a], cb = State.Civs[b];
+            Relation r = Rel(a, b);
+            int weight = Math.Min(contact, 6);
+            bool pirate = ca.Kind == CivKind.Pirate || cb.Kind == CivKind.Pirate;
+            bool war = AtWar(a, b);
+            double delta = 0;
+            if (!war && !pirate)
             {
-                var faction = Breakaway(reb, ref rng);
-                News(NewsKind.Breakaway, faction.Id, c.Id, reb.Seat, $"{seat} breaks away from {c.Name} as the {faction.Name}");
-                EndRebellion(k);
+                TradePair(ca, cb, weight);
+                delta += (r.Value > -30 ? 0.008 : 0.003) * weight;
             }
-            else if (age >= Config.MaxRebellionTicks)
+            if (PirateAllies(ca, cb))
+                delta += 0.004 * weight;
+            else
             {
-                foreach (int m in reb.Members) sys[m].Unrest = 0.30;
-                c.Tax = 0.08;
-                Burn(c, c.Treasury / 10);
-                News(NewsKind.Concessions, c.Id, -1, reb.Seat, c.Name + " grants concessions to the rebels of " + seat);
-                EndRebellion(k);
+                delta -= 0.006 * weight * (0.3 + (ca.Expansion + cb.Expansion) / 2);
+                if (pirate)
+                    delta -= 0.005 * weight;
             }
+            if (Config.ThreatMemory)
+                delta -= WearPerWar * (ThreatOf(a, b) + ThreatOf(b, a));
+            Pact? pact = PactOf(a, b);
+            if (pact is not null)
+                delta += pact.Kind == PactKind.Defensive ? 0.01 : 0.004;
+            if (war)
+                delta = 0.005 + 0.01 * Math.Max(ca.WarWeariness, cb.WarWeariness);
+            delta += (rng.NextDouble() - 0.5) * 0.06;
+            // A rare border incident between neighbours at peace.
+            if (!war && rng.NextDouble() < WearRecovery * weight && !PirateAllies(ca, cb))
+                delta -= 5;
+            r.Value = Math.Clamp(r.Value + delta, -100, 100);
         }
+        foreach (Civ c in State.Civs)
+            if (c.Id < _censusCivs && Turn(c))
+                ConsiderPacts(c);
     }
 
-    // New uprisings: a pressured, unprotected member system that is not the capital.
-    int civs = State.Civs.Count;
-    var pressed = new int[civs];
-    var hot = new int[civs];
-    for (int id = 0; id < sys.Length; id++)
-    {
-        ref readonly var s = ref sys[id];
-        if (s.Owner < 0 || s.Rebellion >= 0 || s.Unrest < Config.RebellionUnrest || Map.Protected[id] || s.PlayerHeld) continue;
-        int owner = s.Owner;
-        if (id == State.Civs[owner].Capital) continue;
-        if (pressed[owner]++ == 0 || s.Unrest > sys[hot[owner]].Unrest) hot[owner] = id;
-    }
-    for (int ci = 0; ci < civs; ci++)
-    {
-        if (pressed[ci] == 0) continue;
-        var c = State.Civs[ci];
-        if (c.Systems < 4) continue;
-        int running = State.Rebellions.Count(r => r.Civ == ci);
-        if (running >= 1 + c.Systems / 50) continue;
-        double chance = 0.0004 * Math.Min(pressed[ci], 8) * (1 + 2 * c.Strain);   // strained empires crack sooner
-        if (rng.NextDouble() >= chance) continue;
-        int seat = hot[ci];
-        var reb = new Rebellion { Id = State.NextRebellionId++, Civ = c.Id, Seat = seat, Start = State.Tick };
-        reb.Members.Add(seat); sys[seat].Rebellion = reb.Id;
-        foreach (int m in Map.Neighbours[seat])
-        {
-            ref var ms = ref sys[m];
-            if (ms.Owner != c.Id || ms.Rebellion >= 0 || ms.Unrest < 0.5
-                || Map.Protected[m] || ms.PlayerHeld || m == c.Capital) continue;
-            reb.Members.Add(m); ms.Rebellion = reb.Id;
-        }
-        State.Rebellions.Add(reb);
-        News(NewsKind.Uprising, c.Id, -1, seat, "Uprising in " + Map.Names[seat] + " against " + c.Name);
-    }
-}
+    // ---- wars and the front --------------------------------------------------------------------------------
 
-private void EndRebellion(int index)
-{
-    var reb = State.Rebellions[index];
-    foreach (int m in reb.Members) if (State.Systems[m].Rebellion == reb.Id) State.Systems[m].Rebellion = -1;
-    State.Rebellions.RemoveAt(index);
-}
+    private void Wars(ref SplitMix rng)
+    {
+        Peace();
+        foreach (Civ c in State.Civs)
+            if (c.Id < _censusCivs && Turn(c))
+                ConsiderWar(c);
+        foreach (Civ c in State.Civs)
+            if (c.Id < _censusCivs && c.Kind == CivKind.Pirate && Turn(c))
+                Raid(c);
+        // Pirate polities found raider dens only while the player holds systems.
+        if (PlayerHoldings.Count > 0)
+            foreach (Civ c in State.Civs)
+                if (c.Id < _censusCivs && c.Kind == CivKind.Pirate && Turn(c))
+                    FoundRaiderDen(c);
+    }
 
-private Civ Breakaway(Rebellion reb, ref SplitMix rng, Civ? pirateOf = null)
-{
-    var parent = State.Civs[reb.Civ];
-    // A pirate gang takes a gang name; any other breakaway draws a fresh faction name.
-    string name;
-    if (pirateOf != null)
-        name = So.Sim.Social.PirateEmergence.GangName(OriginOf(pirateOf), SplitMix.Mix(
-            State.Seed, (ulong)State.Tick, 0x6A460000UL + (ulong)pirateOf.Id),
-            new HashSet<string>(State.Civs.Select(c => c.Name), StringComparer.Ordinal));
-    else
+    private void EndWar(int index)
     {
-        name = CivNames.Breakaway(ref rng);
-        for (int tries = 2; State.Civs.Any(c => c.Name == name); tries++)
-            name = CivNames.Breakaway(ref rng) + (tries > 5 ? " " + tries : "");
-        if (parent.Species is "ai" or "organic")
-        {
-            // Rebel machines are Strays, rebel gene-lines the Unshared.
-            string kind = parent.Species == "ai" ? "Strays" : "Unshared";
-            name = kind;
-            for (int k = 2; State.Civs.Any(c => c.Name == name); k++)
-                name = $"{kind} {k}";
-        }
-    }
-    // The rebel palette is offset clear of the parent's hue.
-    int hue = HueOf(parent.ColourA) + 120 + (int)(rng.Next() % 120);
-    var c = AddCiv(name, parent.Species, pirateOf == null ? CivKind.Breakaway : CivKind.Pirate,
-        parent.Style,
-        CivNames.Colour(hue, 220), CivNames.Colour(hue + 180, 140),
-        reb.Seat);
-    if (pirateOf == null)
-        c.Parent = parent.Id;
-    else
-        c.OffshootOf = pirateOf.Id;
-    c.Habitat = parent.Habitat;
-    c.Rebel = true;
-    c.Protected = false;
-    // The rebels take the parent's population and economy by their share of its systems.
-    double share = (double)reb.Members.Count / Math.Max(1, parent.Systems);
-    foreach (int s in reb.Members.ToArray())
-    {
-        Transfer(s, c.Id);
-        State.Systems[s].Unrest = 0.2;
-        // A pirate gang's systems keep little in the way of works.
-        if (pirateOf != null) State.Systems[s].Works = Math.Min(State.Systems[s].Works,
-            s == reb.Seat ? 2 : 1);
-    }
-    c.Population = Math.Max(0.5, parent.Population * share);
-    parent.Population = Math.Max(ReachLoss, parent.Population - c.Population);
-    c.Tech = parent.Tech * 0.9;
-    SplitEconomy(parent, c, share * 0.5);
-    if (c.Military < 1) GrantWarships(c, 1);
-    c.Stability = 0.70;
-    c.Tax = ReachLoss;
-    c.Stage = parent.Stage;
-    CivIdentity.Birth(this, c);
-    SetRelation(c.Id, parent.Id, pirateOf == null ? -45 : -100);
-    if (pirateOf != null && pirateOf.Id != parent.Id)     // gangs hate whoever ruled them, and their victors
-        SetRelation(c.Id, pirateOf.Id, -100);
-    if (pirateOf != null)
-    {
-        // Seed truces with the parent, the victor and every neighbour of the gang's systems.
-        Rel(c.Id, parent.Id).TruceUntil = State.Tick + Config.TruceTicks;
-        Rel(c.Id, pirateOf.Id).TruceUntil = State.Tick + Config.TruceTicks;
-        foreach (int s in reb.Members)
-            foreach (int m in Map.Neighbours[s])
+        War w = State.Wars[index];
+        State.Wars.RemoveAt(index);
+        _wars.Remove(Key(w.A, w.B));
+        Relation r = Rel(w.A, w.B);
+        r.Value = Math.Max(r.Value, -25); // white peace, not warmth
+        r.TruceUntil = State.Tick + Config.TruceTicks;
+        foreach (SystemCell c in State.Systems)
+            if (c.Attacker >= 0 && ((c.Attacker == w.A && c.Owner == w.B) || (c.Attacker == w.B && c.Owner == w.A)))
             {
-                int nb = State.Systems[m].Owner;
-                if (nb >= 0 && nb != c.Id) Rel(c.Id, nb).TruceUntil = State.Tick + Config.TruceTicks;
+                c.Attacker = -1;
+                c.Control = 0;
             }
-        // The gang's first hulls are taken from the parent's fleet, one per system.
-        if (c.Fleet is { } cf && cf[0] < reb.Members.Count)
+    }
+
+    private void Fronts(ref SplitMix rng)
+    {
+        int n = State.Civs.Count;
+        for (int c = 0; c < n; c++)
+            _fronts[c] = 0;
+        SystemCell[] systems = State.Systems;
+        foreach (SystemCell c in systems)
         {
-            double need = reb.Members.Count - cf[0]; var parentFleet = parent.Fleet;
-            double loan = parentFleet is null ? 0 : Math.Min(need, parentFleet[0]);
-            if (parentFleet is not null) { parentFleet[0] -= loan; SyncMilitary(parent); }
-            cf[0] += loan; SyncMilitary(c);
+            c.Front = false;
+            c.Blockaded = false;
+        }
+        if (State.Wars.Count == 0)
+        {
+            foreach (SystemCell c in systems)
+            {
+                c.Attacker = -1;
+                c.Control = 0;
+            }
+            return;
+        }
+        // A front is an owned cell that touches a cell of an enemy its owner is at war with.
+        for (int i = 0; i < systems.Length; i++)
+        {
+            int owner = systems[i].Owner;
+            if (owner < 0)
+                continue;
+            foreach (int nb in Map.Neighbours[i])
+            {
+                int other = systems[nb].Owner;
+                if (other >= 0 && other != owner && AtWar(owner, other))
+                {
+                    systems[i].Front = true;
+                    _fronts[owner]++;
+                    break;
+                }
+            }
+        }
+        for (int i = 0; i < systems.Length; i++)
+        {
+            SystemCell cell = systems[i];
+            if (!cell.Front)
+            {
+                cell.Attacker = -1;
+                cell.Control = 0;
+                continue;
+            }
+            Civ defender = State.Civs[cell.Owner];
+            // The strongest enemy neighbour is the attacker; a new attacker starts from nothing.
+            int attacker = -1;
+            double attack = 0;
+            foreach (int nb in Map.Neighbours[i])
+            {
+                int other = systems[nb].Owner;
+                if (other >= 0 && other != cell.Owner && AtWar(cell.Owner, other))
+                {
+                    double s = Strength(State.Civs[other], nb);
+                    if (attacker < 0 || s > attack)
+                    {
+                        attacker = other;
+                        attack = s;
+                    }
+                }
+            }
+            if (attacker != cell.Attacker)
+            {
+                cell.Attacker = attacker;
+                cell.Control = 0;
+            }
+            double defence = Strength(defender, i) * (i == defender.Capital ? 1.5 : 1);
+            if (Map.Protected[i] || cell.PlayerHeld)
+            {
+                cell.Control = 0;
+                continue;
+            }
+            double edge = (attack - defence) / (attack + defence + 1e-9);
+            cell.Blockaded = attack > 1.5 * defence;
+            if (!Contested(i, attacker, cell.Owner))
+            {
+                cell.Control = 0;
+                continue;
+            }
+            cell.Control = Math.Clamp(cell.Control + 0.06 * edge + (rng.NextDouble() - 0.5) * 0.04, 0, 1);
+            if (cell.Control < 1)
+                continue;
+            // Full control: the system changes hands.
+            int loser = cell.Owner;
+            Transfer(i, attacker);
+            Grabbed(attacker, i, 1, loser);
+            cell.Unrest = Math.Min(1, cell.Unrest + 0.25);
+            cell.Prosperity *= 0.7;
+            cell.Works = Math.Max(0, cell.Works - 1);
+            cell.Attacker = -1;
+            cell.Control = 0;
+            cell.Front = false;
+            foreach (War w in State.Wars)
+                if (w.A == attacker && w.B == loser)
+                {
+                    w.Score++;
+                    if (w.TakenA++ == 0)
+                        w.FirstA = i;
+                }
+                else if (w.B == attacker && w.A == loser)
+                {
+                    w.Score--;
+                    if (w.TakenB++ == 0)
+                        w.FirstB = i;
+                }
+        }
+        foreach (Civ c in State.Civs)
+            if (_fronts[c.Id] > 0)
+                LoseWarships(c, Math.Min(0.02, 0.0006 * _fronts[c.Id]));
+        // At most one report per side of a war per headline gap.
+        foreach (War w in State.Wars)
+            if (w.TakenA + w.TakenB != 0 && State.Tick - w.LastNews >= HeadlineGapTicks)
+            {
+                w.LastNews = State.Tick;
+                if (w.TakenA > 0)
+                    FrontNews(w.A, w.B, w.FirstA, w.TakenA);
+                if (w.TakenB > 0)
+                    FrontNews(w.B, w.A, w.FirstB, w.TakenB);
+                w.TakenB = w.TakenA = 0;
+            }
+    }
+
+    // A round's take against one nation, named by the first system taken.
+    private void FrontNews(int taker, int loser, int first, int count)
+    {
+        string text = count == 1
+            ? $"{State.Civs[taker].Name} takes {Map.Names[first]} from {State.Civs[loser].Name}"
+            : $"{State.Civs[taker].Name} takes {Map.Names[first]} and {count - 1} more {(count == 2 ? "system" : "systems")} from {State.Civs[loser].Name}";
+        News(NewsKind.FrontShifted, taker, loser, first, text);
+    }
+
+    /// <summary>
+    /// What a civ deploys at one system: its military spread over its front cells, scaled by supply,
+    /// stability and reach.
+    /// </summary>
+    private double Strength(Civ c, int system) =>
+        c.Military / Math.Max(1, _fronts[c.Id]) * Supply(c) * (0.6 + 0.4 * c.Stability) * Reach(system);
+
+    /// <summary>Reach of a system, 1 at distance zero, halving ten systems out.</summary>
+    private double Reach(int system) => 1 / (1 + ReachLoss * Math.Max(0, DistanceOf(system)));
+
+    /// <summary>
+    /// Move a system to a new owner (or to nobody), keeping both censuses, clearing any raider den
+    /// and taking the system out of its rebellion.
+    /// </summary>
+    private void Transfer(int system, int to)
+    {
+        SystemCell cell = State.Systems[system];
+        if (cell.Owner >= 0)
+        {
+            Civ from = State.Civs[cell.Owner];
+            from.Systems--;
+            if (Map.Protected[system])
+                from.ProtectedSystems--;
+        }
+        cell.Owner = to;
+        cell.HeldSince = State.Tick;
+        if (cell.RaiderDenGuard > 0)
+        {
+            cell.RaiderDenGuard = 0;
+            RaiderDenGone(system);
+        }
+        if (cell.Rebellion >= 0)
+        {
+            State.Rebellions.FirstOrDefault(r => r.Id == cell.Rebellion)?.Members.Remove(system);
+            cell.Rebellion = -1;
+        }
+        if (to >= 0)
+        {
+            Civ gainer = State.Civs[to];
+            gainer.Systems++;
+            if (Map.Protected[system])
+                gainer.ProtectedSystems++;
         }
     }
-    if (pirateOf == null)
-        State.ArtRequests.Add(new ArtRequest { Civ = c.Id, Tick = State.Tick,
-            Brief = $"New faction {c.Name} (broke away from {parent.Name}; species "
-                + $"{parent.Species}). Flies its parent's {parent.Style} hulls with "
-                + $"the rebel look in code, in flag colours #{c.ColourA:X6} and "
-                + $"#{c.ColourB:X6} (no new hull art); "
-                + $"needs a flag, a station trim and a decal set." });
-    return c;
-}
-
-private static int HueOf(uint rgb)
-{
-    // HSV hue 0..359, the only property the palette has to keep apart.
-    int r = (int)(rgb >> 16 & 0xFF), g = (int)(rgb >> 8 & 0xFF), b = (int)(rgb & 0xFF);
-    int mx = Math.Max(r, Math.Max(g, b)), mn = Math.Min(r, Math.Min(g, b));
-    if (mx == mn) return 0;
-    int h = mx == r ? 60 * (g - b) / (mx - mn) : mx == g ? 120 + 60 * (b - r) / (mx - mn) : 240 + 60 * (r - g) / (mx - mn);
-    return (h + 360) % 360;
-}
-}
-
-// ---- Colonies ----
-
-public sealed partial class StrategicSim : ITrafficPurse
-{
-private void Colonize(ref SplitMix rng)
-{
-    ColonyArrivals();     // ships launched earlier land first
-    foreach (var c in State.Civs)
-    {
-        // Civs added after the census have no candidate yet.
-        if (!c.Alive || c.Enclave || c.Id >= _censusCivs) continue;
-        int target = _candidate[c.Id];
-        if (target < 0 || State.Systems[target].Owner >= 0 || c.Expansion < 0.5 || VoyageOf(c.Id) != null) continue;
-        double plan = _plan[c.Id * 5];
-        if (!CanSettle(c, target) || rng.NextDouble() >= 0.06 * Math.Min(2.0, 3.0 * plan)) continue;
-        PayColonyShip(c);
-        int from = -1;
-        foreach (int nb in Map.Neighbours[target])
-            if (State.Systems[nb].Owner == c.Id && (from < 0 || _dist[nb] < _dist[from])) from = nb;
-        State.Voyages.Add(new ColonyVoyage { Civ = c.Id, From = from < 0 ? c.Capital : from, Target = target,
-            Launched = State.Tick, Arrive = State.Tick + 2 });
-        if (WhyLog is not null)
-        {
-            double worth = SettleValue(c, target) / Math.Max(1e-9, MeanValue(c));
-            double mint = MintPerDay(c);
-            Why(c, "settle", $"sends a colony ship to {Map.Names[target]}: worth {CivMind.F(worth, "0.0")} times its border systems, crowding {CivMind.F(c.Expansion, "0.00")}, " +
-                $"upkeep {CivMind.F(mint > 0 ? UpkeepPerDay(c) / mint * 100 : 0, "0")}% of its mint",
-                new CivMind.Input("settle plan", plan), new CivMind.Input("worth", CivMind.Sat(worth, 1)),
-                new CivMind.Input("crowding", c.Expansion), new CivMind.Input("expand", c.Personality?.Expand ?? 1));
-        }
-    }
-}
-
-public ColonyVoyage? VoyageOf(int civ)
-{
-    foreach (var v in State.Voyages) if (v.Civ == civ) return v;
-    return null;
-}
-
-private void ColonyArrivals()
-{
-    for (int i = 0; i < State.Voyages.Count; i++)
-    {
-        var v = State.Voyages[i];
-        if (v.Arrive > State.Tick) continue;
-        State.Voyages.RemoveAt(i--);
-        if (v.Civ < 0 || v.Civ >= State.Civs.Count) continue;
-        var c = State.Civs[v.Civ];
-        if (c is null || !c.Alive || v.Target < 0 || v.Target >= State.Systems.Length
-            || State.Systems[v.Target].Owner >= 0) continue;
-        Settle(c, v.Target);
-    }
-}
-
-private void Settle(Civ c, int target)
-{
-    Transfer(target, c.Id);
-    var t = State.Systems[target];
-    t.Unrest = 0.05; t.Prosperity = Map.Richness[target] * 0.3; t.Works = 1;
-    Headline(NewsKind.Colony, c.Id, -1, target, c.Name + " settles " + Map.Names[target]);
-    c.Population = Math.Max(ReachLoss, c.Population * 0.97);
-    Grabbed(c.Id, target, 0.2, -1);
-}
-}
-
-// ---- Milestones, celebrities, peoples, and new species ----
-
-public sealed partial class StrategicSim : ITrafficPurse
-{
-private void Milestones()
-{
-    foreach (var c in State.Civs)
-    {
-        if (!c.Alive) continue;
-        if (c.Systems == 0 && !c.Protected && !c.Enclave)
-        {
-            c.Alive = false;
-            Burn(c, c.Treasury);
-            // A fallen civ's wars and pacts end with it.
-            for (int w = State.Wars.Count - 1; w >= 0; w--)
-                if (State.Wars[w].A == c.Id || State.Wars[w].B == c.Id) EndWar(w);
-            foreach (var p in State.Pacts.Where(p => p.A == c.Id || p.B == c.Id).ToArray()) Unsign(p);
-            News(NewsKind.Fallen, c.Id, -1, c.Capital, c.Name + " has fallen");
-            continue;
-        }
-        double share = Share(c);
-        if (!c.Superpower && share >= Config.SuperpowerShare && c.Tech >= 2) { c.Superpower = true; News(NewsKind.Superpower, c.Id, -1, c.Capital, c.Name + " rises as a great power"); }
-        else if (c.Superpower && share < Config.SuperpowerShare * 0.6) c.Superpower = false;
-        if (c.Systems is 10 or 25 or 50 or 100 && c.Milestone < c.Systems)
-        { c.Milestone = c.Systems; News(NewsKind.Milestone, c.Id, -1, -1, $"{c.Name} now holds {c.Systems} systems"); }
-    }
-}
-
-private void Celebrities()
-{
-    foreach (var cs in State.Celebrities)
-    {
-        int at = cs.StopAt(State.Tick);
-        if (at < 0 || at == cs.StopAt(State.Tick - 1)) continue;
-        if (cs.Kind == CelebrityKind.Racer)
-        {
-            long lap = State.Tick / Math.Max(1, cs.StopTicks * cs.Route.Length);
-            if (at == cs.Route[0] && lap % Math.Max(1, TicksPerDay / Math.Max(1, cs.StopTicks * cs.Route.Length)) == 0)
-                News(NewsKind.Celebrity, cs.Civ, -1, at, $"The {cs.Name} crosses the line at {Map.Names[at]}, flown by {cs.Owner}'s pilot; the books are open on the next lap");
-        }
-        else News(NewsKind.Celebrity, cs.Civ, -1, at, $"The {cs.Name} arrives at {Map.Names[at]} with {cs.Escorts} escorts");
-    }
-}
-
-private void Peoples()
-{
-    List<NativePeople>? newlyLevel6 = null;   // threshold arrivals this pass, in list order
-    foreach (var p in State.Peoples)
-    {
-        if (p.Civ >= 0 || p.Absorbed || p.Frozen) continue;        // only developing peoples
-        if (p.RuledBy >= 0 && State.Civs[p.RuledBy].Alive) continue;   // a living ruler holds it back
-        if (p.Stage >= 7) continue;                                // awakened ones run their own economy
-        if (p.LockStage > 0 && State.Tick >= p.LockUntil) LiftLock(p);
-        // Patrons speed development; peoples not yet awakened develop slowly.
-        double access = (p.Patrons > 0 ? So.Sim.History.DevelopingWorlds.PatronPace(p.Patrons) : 1.0)
-            * (p.Awakened ? 1.0 : ReachLoss);
-        p.Progress += access / (LiveDays[p.Stage] * p.Pace * TicksPerDay);
-        if (p.Progress < 1) continue;
-        if (p.LockStage > 0 && p.Stage >= p.LockStage) { p.Progress = 1; continue; }   // locked at the cap
-        if (p.Stage == 6)                                          // threshold: flies only if uncontested
-        {
-            p.Progress = 1;
-            if (p.ThresholdSince < 0) p.ThresholdSince = State.Tick;
-            if (OwnerOf(p.System) < 0)
-                (newlyLevel6 ??= []).Add(p);
-            continue;
-        }
-        p.Stage++; p.Progress = 0;
-    }
-    // At most one people takes to space per week, picked by threshold precedence.
-    if (newlyLevel6 is null || State.Tick - State.LastAwakening < 7L * TicksPerDay) return;
-    var first = NextOffThreshold(newlyLevel6, State.UntouchedSince);
-    State.UntouchedSince = ThresholdRank(first) == 3 ? 0 : State.UntouchedSince + 1;
-    Awakening(first);
-}
-
-// Threshold precedence, lowest first: patroned, awakened, bordering a living civ, untouched.
-public int ThresholdRank(NativePeople p)
-{
-    if (p.Patrons > 0) return 0;
-    if (p.Awakened) return 1;
-    if (p.System >= 0 && p.System < Map.Count)
-        foreach (int n in Map.Neighbours[p.System])
-        {
-            int o = OwnerOf(n);
-            if (o >= 0 && State.Civs[o].Alive) return 2;
-        }
-    return 3;
-}
-
-public NativePeople? NextOffThreshold(System.Collections.Generic.IReadOnlyList<NativePeople> waiting, int sinceUntouched)
-{
-    bool Earlier(NativePeople a, NativePeople b) => a.ThresholdSince < b.ThresholdSince
-        || (a.ThresholdSince == b.ThresholdSince && a.SpeciesId < b.SpeciesId);
-    NativePeople? best = null, bestUntouched = null;
-    foreach (var p in waiting)
-    {
-        int rank = ThresholdRank(p);
-        if (rank == 3 && (bestUntouched is null || Earlier(p, bestUntouched))) bestUntouched = p;
-        if (best is null || rank < ThresholdRank(best) || (rank == ThresholdRank(best) && Earlier(p, best))) best = p;
-    }
-    // After three others, an untouched people goes first.
-    return bestUntouched is not null && sinceUntouched >= 3 ? bestUntouched : best;
-}
-
-// The order the pass above would clear the waiting peoples in.
-public System.Collections.Generic.IReadOnlyList<NativePeople> ThresholdQueue()
-{
-    var waiting = State.Peoples.Where(p => p.Civ < 0 && p.Stage == 6 && p.Progress >= 1
-        && p.ThresholdSince >= 0 && OwnerOf(p.System) < 0).ToList();
-    var order = new System.Collections.Generic.List<NativePeople>();
-    int since = State.UntouchedSince;
-    while (waiting.Count > 0)
-    {
-        var next = NextOffThreshold(waiting, since)!;
-        since = ThresholdRank(next) == 3 ? 0 : since + 1;
-        order.Add(next);
-        waiting.Remove(next);
-    }
-    return order;
-}
-
-// Awaken a named people, or else the next in the threshold queue, or else the
-// most developed free people.
-public Civ? ForceAwakening(int speciesId = 0)
-{
-    bool Free(NativePeople x) => x.Civ < 0 && !x.Absorbed && x.Stage < 7
-        && x.System >= 0 && x.System < Map.Count && OwnerOf(x.System) < 0;
-    var p = speciesId > 0 ? PeopleOf(speciesId)
-        : (ThresholdQueue().FirstOrDefault()
-            ?? State.Peoples.Where(Free).OrderByDescending(x => x.Stage).ThenBy(x => x.SpeciesId).FirstOrDefault());
-    if (p is null || !Free(p)) return null;
-    p.Stage = 6; p.Progress = 1; Awakening(p);
-    return State.Civs[p.Civ];
-}
-
-// Break a system away from its owner at once, with the same constraints Rebels
-// enforces: an owned system that is not a capital, not protected, not held by the
-// player and not already in a rebellion. Its eligible neighbours go with it.
-public Civ? ForceBreakaway(int system)
-{
-    if (system < 0 || system >= Map.Count) return null;
-    var scell = State.Systems[system];
-    if (scell is null || scell.Owner < 0 || Map.Protected[system] || scell.PlayerHeld || scell.Rebellion >= 0)
-        return null;
-    var parent = State.Civs[scell.Owner];
-    if (!parent.Alive || parent.Capital == system) return null;
-    var reb = new Rebellion
-    {
-        Id = State.NextRebellionId++, Civ = parent.Id, Seat = system,
-        Start = State.Tick, Momentum = 1,
-    };
-    reb.Members.Add(system);
-    foreach (int nb in Map.Neighbours[system])
-    {
-        var ns = State.Systems[nb];
-        if (ns is null) continue;
-        if (ns.Rebellion >= 0 || ns.PlayerHeld || ns.Owner != parent.Id || nb == parent.Capital
-            || Map.Protected[nb]) continue;
-        reb.Members.Add(nb);
-    }
-    var rng = new SplitMix(SplitMix.Mix(State.Seed, (ulong)State.Tick, 0x42565241UL + (ulong)system));
-    var c = Breakaway(reb, ref rng);
-    News(NewsKind.Breakaway, c.Id, parent.Id, system,
-        $"{Map.Names[system]} breaks away from {parent.Name} as the {c.Name}");
-    return c;
-}
-}
-
-// ---- Peoples, awakening, staged polities ----
-
-public sealed partial class StrategicSim : ITrafficPurse
-{
-private void Awakening(NativePeople p)
-{
-    // A people that reaches space becomes a minor civ on its home system.
-    p.Stage = 7; p.Progress = 0;
-    State.LastAwakening = State.Tick;
-    var c = AddCiv(p.Name, p.Name, CivKind.Minor, p.Style, p.ColourA, p.ColourB, p.System);
-    c.SpeciesId = p.SpeciesId;
-    c.Habitat = p.Habitat;
-    c.Population = 1; c.Tech = 0.5;                   // a first off-world people: tiny, inward
-    StartEconomy(c, 0);
-    c.Stage = 7;
-    CivIdentity.Birth(this, c);
-    Transfer(p.System, c.Id);
-    State.Systems[p.System].Works = Math.Max(State.Systems[p.System].Works, 2);
-    p.Civ = c.Id;
-    News(NewsKind.Awakening, c.Id, -1, p.System, "A new people takes to space at " + Map.Names[p.System]);
-    // Request art for the new species' crude first hull.
-    State.ArtRequests.Add(new ArtRequest { Civ = c.Id, Tick = State.Tick, Kind = "species_hull",
-        SpeciesId = p.SpeciesId, Species = p.Name, Hull = "workboat", Role = "orbital utility",
-        Brief = $"{p.Name} reached orbit: a crude first hull (T0–T1). {p.Dna}" });
-}
-
-// Young civs advance from stage 7 to 8 and from 8 to 9. Each month at most three
-// spacefarers and one power may rise, contacted civs and earlier claimants first.
-private void Stages()
-{
-    long month = State.Tick / (30L * TicksPerDay);
-    if (month != State.QuotaMonth) { State.QuotaMonth = month; State.SpacefarersThisMonth = 0; State.PowersThisMonth = 0; }
-    List<Civ>? due = null;
-    foreach (var c in State.Civs)
-    {
-        if (!c.Alive || c.Stage is not (7 or 8)) continue;
-        // A stage lasts at least its minimum length.
-        if (c.StageProgress < 1)
-        {
-            c.StageProgress = Math.Min(1, c.StageProgress + 1.0 / (LiveDays[c.Stage] * TicksPerDay));
-            if (c.StageProgress < 1) continue;
-        }
-        if (c.Stage == 7 && c.StageReadySince < 0)
-        {
-            if ((State.Tick + c.Id) % TicksPerDay != 0) continue;          // one roll per civ per day
-            double accrual = InsightPerDay * (Contacted(c) ? 5.0 : 1.0)
-                * (c.Capital >= 0 && c.Capital < Map.Count && Map.Interest[c.Capital] > 0 ? 2.0 : 1.0);
-            if ((SplitMix.Mix(State.Seed, (ulong)State.Tick, 0x1A510000UL + (ulong)c.Id) >> 11)
-                * 1.1102230246251565E-16 >= accrual) continue;         // a uniform draw in [0, 1)
-            c.StageReadySince = State.Tick;
-        }
-        if (c.Stage == 8)
-        {
-            if (c.Systems < SettledForPower) { c.StageReadySince = -1; continue; }
-            if (c.StageReadySince < 0) c.StageReadySince = State.Tick;
-        }
-        (due ??= []).Add(c);
-    }
-    if (due is null) return;
-    foreach (var c in due.OrderBy(c => Contacted(c) ? 0 : 1).ThenBy(c => c.StageReadySince).ThenBy(c => c.Id))
-    {
-        if (c.Stage == 7 ? State.SpacefarersThisMonth >= 3 : State.PowersThisMonth >= 1) continue;
-        if (c.Stage == 7) State.SpacefarersThisMonth++; else State.PowersThisMonth++;
-        c.Stage++; c.StageProgress = 0; c.StageReadySince = -1;
-        string seat = c.Capital >= 0 && c.Capital < Map.Count ? " out of " + Map.Names[c.Capital] : "";
-        News(NewsKind.Spacefarers, c.Id, -1, c.Capital,
-            c.Stage == 8 ? $"Ships of {c.Name} make their first jump{seat}: a new spacefaring people" : $"{c.Name} now holds {c.Systems} systems and rises as a minor power");
-        // Request art for the designs the new stage unlocks, or a generic warship if none.
-        var designs = c.SpeciesId > 0 && History?.SpeciesOf(c.SpeciesId) is { } species
-            ? MinorDesigns.UnlockedAt(species, State.Seed, (So.Sim.History.Stage)Math.Min(c.Stage, 9)).ToList()
-            : new List<DesignSeed>();
-        if (designs.Count == 0)
-            State.ArtRequests.Add(new ArtRequest { Civ = c.Id, Tick = State.Tick, Kind = "species_hull",
-                SpeciesId = c.SpeciesId, Species = c.Name, Hull = c.Stage == 8 ? "frigate" : "destroyer", Role = "warship",
-                Brief = $"{c.Name} reached S{c.Stage}: its ships may now be built to T{(c.Stage == 8 ? 3 : 4)}. A request only: it flies its family's hulls in its own colours meanwhile." });
-        foreach (var seed in designs)
-            State.ArtRequests.Add(new ArtRequest { Civ = c.Id, Tick = State.Tick, Kind = "species_hull",
-                SpeciesId = c.SpeciesId, Species = c.Name, Hull = seed.Class, Role = seed.Frame,
-                Brief = $"{c.Name} reached S{c.Stage}: the {seed.Name} ({seed.Frame}, {seed.Class.Replace('_', ' ')}, T{seed.Tier}; traits {string.Join(", ", seed.Traits)}) is unlocked. A request only: it flies its family's hulls in its own colours meanwhile." });
-    }
-}
-
-private bool Contacted(Civ c)
-{
-    // An awakened people, or a living neighbour at the capital, counts as contact.
-    if (c.SpeciesId > 0) { var people = PeopleOf(c.SpeciesId); if (people is not null && people.Awakened) return true; }
-    if (c.Capital < 0 || c.Capital >= Map.Count) return false;
-    foreach (int nb in Map.Neighbours[c.Capital])
-    {
-        int o = OwnerOf(nb);
-        if (o >= 0 && o != c.Id && State.Civs[o].Alive) return true;
-    }
-    return false;
-}
 }
