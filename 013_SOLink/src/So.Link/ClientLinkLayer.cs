@@ -12,14 +12,14 @@ namespace So.Link;
 public sealed class ClientLinkLayer : PacketLayerBase, IDisposable
 {
     // Wire layout.
-    const int OverheadBytes = 28;
-    const int HelloBytes = 107;
+    const int OverheadBytes = LinkCrypto.Overhead;
+    const int HelloBytes = LinkCrypto.HelloOverhead;
     const int CounterOffset = 4;
-    const int TagBytes = 16;
+    const int TagBytes = LinkCrypto.TagSize;
     const int PropertyMask = 0x1F;
-    const byte ConnectRequest = 6;
-    const uint ContextClientFrame = 0x31434F53;
-    const uint ContextHostFrame = 0x31484F53;
+    const byte ConnectRequest = LinkCrypto.ConnectRequestProperty;
+    const uint ContextClientFrame = LinkCrypto.ClientToHost;
+    const uint ContextHostFrame = LinkCrypto.HostToClient;
 
     volatile Keys? _keys;
     ReplayWindow _window = new();

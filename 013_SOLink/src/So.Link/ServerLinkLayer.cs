@@ -22,23 +22,23 @@ namespace So.Link;
 public sealed class ServerLinkLayer : PacketLayerBase
 {
     // Wire layout.
-    const int OverheadBytes = 28;
-    const int HelloBytes = 107;
+    const int OverheadBytes = LinkCrypto.Overhead;
+    const int HelloBytes = LinkCrypto.HelloOverhead;
     const int CounterOffset = 4;
     const int KindOffset = 4;
     const int KeyIdOffset = 5;
     const int SidOffset = 6;
     const int UnixOffset = 10;
     const int PointOffset = 18;
-    const int PointBytes = 65;
+    const int PointBytes = LinkCrypto.PointSize;
     const int HelloCounterOffset = 83;
-    const int TagBytes = 16;
+    const int TagBytes = LinkCrypto.TagSize;
     const byte KindHello = 1;
     const int PropertyMask = 0x1F;
-    const byte ConnectRequest = 6;
-    const uint ContextClientFrame = 0x31434F53;
-    const uint ContextHostFrame = 0x31484F53;
-    const long MaxHelloSkewSeconds = 3600;
+    const byte ConnectRequest = LinkCrypto.ConnectRequestProperty;
+    const uint ContextClientFrame = LinkCrypto.ClientToHost;
+    const uint ContextHostFrame = LinkCrypto.HostToClient;
+    const long MaxHelloSkewSeconds = LinkCrypto.HelloWindowSeconds;
     const long HelloLifetimeSeconds = 7200;
 
     readonly LinkKeyPair[] _keys;
