@@ -116,11 +116,11 @@ public sealed class ChatPanel
             lineBottom = rect.Y - 4 * s;
         }
 
-        var out_ = new List<(string Text, string Prefix, uint Color, float Alpha, Line Origin)>();
+        var rows = new List<(string Text, string Prefix, uint Color, float Alpha, Line Origin)>();
         int shown = Open ? ShownOpen : ShownClosed;
         float wrapWidth = width - 2 * pad;
         // Newest first, wrapping back.
-        for (int i = _lines.Count - 1; i >= 0 && out_.Count < shown; i--)
+        for (int i = _lines.Count - 1; i >= 0 && rows.Count < shown; i--)
         {
             Line line = _lines[i];
             float alpha = Opacity(now - line.Time, Open);
@@ -136,19 +136,19 @@ public sealed class ChatPanel
             };
             // A face takes the first row's indent; continuations stay flush.
             var wrapped = font.Wrap(prefix + line.Text, wrapWidth - FaceIndent(line, font, s));
-            for (int j = wrapped.Count - 1; j >= 0 && out_.Count < shown; j--)
-                out_.Add((wrapped[j], j == 0 ? prefix : "", color, alpha, line));
+            for (int j = wrapped.Count - 1; j >= 0 && rows.Count < shown; j--)
+                rows.Add((wrapped[j], j == 0 ? prefix : "", color, alpha, line));
         }
 
-        if (out_.Count > 0)
+        if (rows.Count > 0)
         {
             float lh = font.LineHeight;
-            float top = lineBottom - out_.Count * lh - pad;
+            float top = lineBottom - rows.Count * lh - pad;
             if (Open)
                 ui.Draw.Rect(new UiRect(x, top - pad, width, lineBottom - top + pad),
                     Theme.Rgba(9, 14, 24, 150));
 
-            foreach (var (text, prefix, color, alpha, line) in out_)
+            foreach (var (text, prefix, color, alpha, line) in rows)
             {
                 lineBottom -= lh;
                 float tx = x + pad;

@@ -352,7 +352,7 @@ public sealed class DrawList
         var baseV = (uint)_vertices.Count;
         // Two spoke rows (inner / outer), both vertices per point flattened through one scale.
         var clear = Clear(color);
-        const float ax = 0.5f;
+        const float halfFeather = 0.5f;
         for (int k = 0; k < n; k++)
         {
             var p = points[k];
@@ -363,8 +363,8 @@ public sealed class DrawList
             var nj = np + nn;
             nj = nj.LengthSquared() < 1e-6f ? nn : Vector2.Normalize(nj);
             var scale = 1f / MathF.Max(Vector2.Dot(nj, nn), 0.35f); // the ring's join flattening
-            Vertex(p - nj * (ax * scale), color);
-            Vertex(p + nj * (ax * scale), clear);
+            Vertex(p - nj * (halfFeather * scale), color);
+            Vertex(p + nj * (halfFeather * scale), clear);
         }
         for (int k = 1; k < n - 1; k++)
             Triangle(baseV, baseV + (uint)(2 * k), baseV + (uint)(2 * (k + 1)));

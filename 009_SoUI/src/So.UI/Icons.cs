@@ -25,11 +25,11 @@ public static class Icons
     public static void Ship(DrawList d, Vector2 centre, float size, float angle, uint color)
     {
         Vector2 dir = Dir(angle);
-        Vector2 nose = Perp(dir);
+        Vector2 side = Perp(dir);
         Vector2 tip = centre + dir * size;
         Vector2 tail = centre - dir * (size * 0.35f);
-        Vector2 wingA = centre - dir * (size * 0.75f) + nose * (size * 0.7f);
-        Vector2 wingB = centre - dir * (size * 0.75f) - nose * (size * 0.7f);
+        Vector2 wingA = centre - dir * (size * 0.75f) + side * (size * 0.7f);
+        Vector2 wingB = centre - dir * (size * 0.75f) - side * (size * 0.7f);
         d.Triangle(tip, wingA, tail, color);
         d.Triangle(tip, tail, wingB, color);
     }

@@ -514,9 +514,9 @@ public sealed class UiContext
         float w = (r.W - 2 * pad - gap * (actions.Count - 1)) / Math.Max(1, actions.Count);
         for (int i = 0; i < actions.Count; i++)
         {
-            var byR = new UiRect(MathF.Round(r.X + pad + i * (w + gap)),
+            var buttonRect = new UiRect(MathF.Round(r.X + pad + i * (w + gap)),
                                  r.Bottom - pad - buttonH, MathF.Round(w), buttonH);
-            if (Button(id + "#" + i, byR, actions[i], bodyFont)) clicked = i;
+            if (Button(id + "#" + i, buttonRect, actions[i], bodyFont)) clicked = i;
         }
         return clicked;
     }
