@@ -256,7 +256,7 @@ public sealed class KeyBindings
     /// <summary>A key's name as the rebind screen prints it.</summary>
     public static string KeyName(int code) => code switch
     {
-        0 => "",
+        None => "",
         MouseMiddle => "Middle mouse",
         MouseRight => "Right mouse",
         MouseX1 => "Mouse 4",
@@ -265,7 +265,7 @@ public sealed class KeyBindings
         >= 30 and <= 38 => $"{(char)('1' + code - 30)}",
         39 => "0",
         40 => "Enter",
-        41 => "Esc",
+        Esc => "Esc",
         42 => "Backspace",
         43 => "Tab",
         44 => "Space",
@@ -328,8 +328,8 @@ public sealed class KeyBindings
     {
         var cur = Current;
         int p = cur.Primary(a), s = cur.Secondary(a);
-        if (p == 0 && s == 0) return Loc.T("unbound");
-        if (p != 0) return s != 0 ? PromptName(p) + " / " + PromptName(s) : PromptName(p);
+        if (p == None && s == None) return Loc.T("unbound");
+        if (p != None) return s != None ? PromptName(p) + " / " + PromptName(s) : PromptName(p);
         return PromptName(s);
     }
 
@@ -337,8 +337,8 @@ public sealed class KeyBindings
     public static string PrimaryKey(GameAction a)
     {
         var cur = Current;
-        int code = cur.Primary(a) != 0 ? cur.Primary(a) : cur.Secondary(a);
-        return code != 0 ? PromptName(code) : "";
+        int code = cur.Primary(a) != None ? cur.Primary(a) : cur.Secondary(a);
+        return code != None ? PromptName(code) : "";
     }
 
     /// <summary>
@@ -348,10 +348,10 @@ public sealed class KeyBindings
     public static string PrimaryKeyShort(GameAction a)
     {
         var cur = Current;
-        int code = cur.Primary(a) != 0 ? cur.Primary(a) : cur.Secondary(a);
+        int code = cur.Primary(a) != None ? cur.Primary(a) : cur.Secondary(a);
         return code switch
         {
-            0 => "",
+            None => "",
             KeyBindings.MouseMiddle => "MMB",
             KeyBindings.MouseRight => "RMB",
             KeyBindings.MouseX1 => "M4",
