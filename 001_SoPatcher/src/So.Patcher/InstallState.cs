@@ -165,13 +165,13 @@ namespace So.Patcher
                                       out string why)
         {
             manifest = null!;
-            var ip = InstalledManifestPath(contentDir);
-            if (!File.Exists(ip))
+            var installedPath = InstalledManifestPath(contentDir);
+            if (!File.Exists(installedPath))
             {
                 why = "no content installed";
                 return false;
             }
-            try { manifest = SignedManifest.Verify(File.ReadAllBytes(ip), publicKey); }
+            try { manifest = SignedManifest.Verify(File.ReadAllBytes(installedPath), publicKey); }
             catch (Exception ex) when (ex is ManifestException or IOException)
             {
                 why = "installed manifest rejected: " + ex.Message;

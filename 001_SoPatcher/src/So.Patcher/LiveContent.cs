@@ -277,11 +277,11 @@ public sealed class LiveContent
             : null;
         // Core art the install does not already have: what the catalog lists first,
         // then the rest up to the in-game cap.
-        var theCatalogs = manifest.Files.Where(f => f.IsCore && ArtPrefixes.Any(p => f.Path.StartsWith(p, StringComparison.Ordinal))).Where(f => !Have(f, installed)).ToList();
-        var all = theCatalogs.Where(f => Listed(f.Path, listed)).ToList();
+        var missingArt = manifest.Files.Where(f => f.IsCore && ArtPrefixes.Any(p => f.Path.StartsWith(p, StringComparison.Ordinal))).Where(f => !Have(f, installed)).ToList();
+        var all = missingArt.Where(f => Listed(f.Path, listed)).ToList();
         var extra = new List<ContentFile>();
         var taken = 0L;
-        foreach (var file in theCatalogs.Except(all).OrderBy(f => f.Path, StringComparer.Ordinal))
+        foreach (var file in missingArt.Except(all).OrderBy(f => f.Path, StringComparer.Ordinal))
         {
             if (taken + file.Size > Options.MaxExtraArtBytes)
             {
