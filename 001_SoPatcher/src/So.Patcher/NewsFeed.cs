@@ -23,7 +23,7 @@ public static class NewsFeed
     public static IReadOnlyList<NewsItem> Parse(byte[] json, out CreditsDoc? credits)
     {
         credits = null;
-        if (json.Length > 262_144)
+        if (json.Length > FeedHttp.MaxBytes)
             return [];
 
         var items = new List<NewsItem>();
@@ -77,7 +77,7 @@ public static class NewsFeed
         if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase))
             return (Parse(await File.ReadAllBytesAsync(url, ct), out credits), credits);
 
-        var response = await FeedHttp.GetAsync(http, url, ct, null, null, 262_144);
+        var response = await FeedHttp.GetAsync(http, url, ct, null, null, FeedHttp.MaxBytes);
         return (Parse(response.Body ?? [], out credits), credits);
     }
 
