@@ -71,7 +71,7 @@ public static class GltfImporter
 public sealed class HullPlan
 {
     private const int Bins = 64;
-    private readonly float[] _t;                        // nine floats per triangle: x,y,z per vertex
+    private readonly float[] _triangles;                // nine floats per triangle: x,y,z per vertex
     private readonly List<int>[] _cells;
     private readonly float _x0, _z0, _cellX, _cellZ;
     public float Length { get; }
@@ -84,23 +84,23 @@ public sealed class HullPlan
             var v = part.Vertices; var idx = part.Indices;
             for (int i = 0; i < idx.Length; i++) { int o = (int)idx[i] * 12; pts.Add(v[o]); pts.Add(v[o + 1]); pts.Add(v[o + 2]); }
         }
-        _t = [.. pts];
+        _triangles = [.. pts];
         float minX = float.MaxValue, minZ = float.MaxValue, maxX = float.MinValue, maxZ = float.MinValue;
-        for (int i = 0; i + 2 < _t.Length; i += 3)
+        for (int i = 0; i + 2 < _triangles.Length; i += 3)
         {
-            minX = MathF.Min(minX, _t[i]); maxX = MathF.Max(maxX, _t[i]);
-            minZ = MathF.Min(minZ, _t[i + 2]); maxZ = MathF.Max(maxZ, _t[i + 2]);
+            minX = MathF.Min(minX, _triangles[i]); maxX = MathF.Max(maxX, _triangles[i]);
+            minZ = MathF.Min(minZ, _triangles[i + 2]); maxZ = MathF.Max(maxZ, _triangles[i + 2]);
         }
-        if (_t.Length == 0) minX = minZ = maxX = maxZ = 0f;
+        if (_triangles.Length == 0) minX = minZ = maxX = maxZ = 0f;
         _x0 = minX; _z0 = minZ;
         _cellX = MathF.Max((maxX - minX) / Bins, 0.001f); _cellZ = MathF.Max((maxZ - minZ) / Bins, 0.001f);
         Length = maxZ - minZ;
         _cells = new List<int>[Bins * Bins];
-        for (int t = 0; t * 9 + 8 < _t.Length; t++)
+        for (int t = 0; t * 9 + 8 < _triangles.Length; t++)
         {
             int b = t * 9;
-            int x0 = Cell(MathF.Min(_t[b], MathF.Min(_t[b + 3], _t[b + 6])), _x0, _cellX), x1 = Cell(MathF.Max(_t[b], MathF.Max(_t[b + 3], _t[b + 6])), _x0, _cellX);
-            int z0 = Cell(MathF.Min(_t[b + 2], MathF.Min(_t[b + 5], _t[b + 8])), _z0, _cellZ), z1 = Cell(MathF.Max(_t[b + 2], MathF.Max(_t[b + 5], _t[b + 8])), _z0, _cellZ);
+            int x0 = Cell(MathF.Min(_triangles[b], MathF.Min(_triangles[b + 3], _triangles[b + 6])), _x0, _cellX), x1 = Cell(MathF.Max(_triangles[b], MathF.Max(_triangles[b + 3], _triangles[b + 6])), _x0, _cellX);
+            int z0 = Cell(MathF.Min(_triangles[b + 2], MathF.Min(_triangles[b + 5], _triangles[b + 8])), _z0, _cellZ), z1 = Cell(MathF.Max(_triangles[b + 2], MathF.Max(_triangles[b + 5], _triangles[b + 8])), _z0, _cellZ);
             for (int z = z0; z <= z1; z++) for (int x = x0; x <= x1; x++)
                 (_cells[z * Bins + x] ??= []).Add(t);
         }
@@ -124,7 +124,7 @@ public sealed class HullPlan
 
     private float? Inside(int o, float x, float z)
     {
-        float ax = _t[o], ay = _t[o + 1], az = _t[o + 2], bx = _t[o + 3], by = _t[o + 4], bz = _t[o + 5], cx = _t[o + 6], cy = _t[o + 7], cz = _t[o + 8];
+        float ax = _triangles[o], ay = _triangles[o + 1], az = _triangles[o + 2], bx = _triangles[o + 3], by = _triangles[o + 4], bz = _triangles[o + 5], cx = _triangles[o + 6], cy = _triangles[o + 7], cz = _triangles[o + 8];
         float den = (bz - cz) * (ax - cx) + (cx - bx) * (az - cz);
         if (MathF.Abs(den) <= 1e-9f) return null;
         float wa = ((bz - cz) * (x - cx) + (cx - bx) * (z - cz)) / den;
@@ -143,7 +143,7 @@ public sealed class HullPlan
         Vector2 nearestAt = new(x, z);
         void Edge(int p, int q)
         {
-            float ax = _t[p], ay = _t[p + 1], az = _t[p + 2], bx = _t[q] - ax, by = _t[q + 1] - ay, bz = _t[q + 2] - az;
+            float ax = _triangles[p], ay = _triangles[p + 1], az = _triangles[p + 2], bx = _triangles[q] - ax, by = _triangles[q + 1] - ay, bz = _triangles[q + 2] - az;
             float len = bx * bx + bz * bz;
             float t = len > 1e-12f ? Math.Clamp(((x - ax) * bx + (z - az) * bz) / len, 0f, 1f) : 0f;
             float ex = ax + t * bx, ez = az + t * bz, ey = ay + t * by;
@@ -152,7 +152,7 @@ public sealed class HullPlan
             // never depends on the order the edges are scanned.
             if (d < nearest || (d == nearest && ey > nearestY)) { nearest = d; nearestY = ey; nearestAt = new Vector2(ex, ez); }
         }
-        for (int t = 0; t + 8 < _t.Length; t += 9) { Edge(t, t + 3); Edge(t + 3, t + 6); Edge(t + 6, t); }
+        for (int t = 0; t + 8 < _triangles.Length; t += 9) { Edge(t, t + 3); Edge(t + 3, t + 6); Edge(t + 6, t); }
         return nearest != float.PositiveInfinity ? (nearestY, nearest, nearestAt) : (0f, 0f, new Vector2(x, z));
     }
 }
