@@ -105,12 +105,12 @@ public static class PartialLookImport
         {
             // Each key is a two-channel map: the zones' RGBA split into RG and BA, the grey bone
             // mask in R with G at zero.
-            var rg = Load(src.Zones, ColorComponents.RedGreenBlueAlpha);
-            var ba = Load(src.Bones, ColorComponents.Grey);
-            if (rg.Width != ba.Width || rg.Height != ba.Height)
-                throw new InvalidDataException($"zones {rg.Width}x{rg.Height} and bones {ba.Width}x{ba.Height} differ");
-            var (w, h, rgba) = HalveTo(rg.Width, rg.Height, rg.Data, 4, Size);
-            var (_, _, bones) = HalveTo(ba.Width, ba.Height, ba.Data, 1, Size);
+            var zonesImage = Load(src.Zones, ColorComponents.RedGreenBlueAlpha);
+            var bonesImage = Load(src.Bones, ColorComponents.Grey);
+            if (zonesImage.Width != bonesImage.Width || zonesImage.Height != bonesImage.Height)
+                throw new InvalidDataException($"zones {zonesImage.Width}x{zonesImage.Height} and bones {bonesImage.Width}x{bonesImage.Height} differ");
+            var (w, h, rgba) = HalveTo(zonesImage.Width, zonesImage.Height, zonesImage.Data, 4, Size);
+            var (_, _, bones) = HalveTo(bonesImage.Width, bonesImage.Height, bonesImage.Data, 1, Size);
 
             var channels = new (string key, Func<int, (byte A, byte B)> from)[]
             {
@@ -123,23 +123,23 @@ public static class PartialLookImport
             Directory.CreateDirectory(texDir);
             foreach (var (key, from) in channels)
             {
-                var rgp = new byte[w * h * 4];
+                var raster = new byte[w * h * 4];
                 for (var i = 0; i < w * h; i++)
                 {
                     var (a, b) = from(i);
-                    rgp[i * 4 + 0] = a;
-                    rgp[i * 4 + 1] = b;
-                    rgp[i * 4 + 3] = 255;
+                    raster[i * 4 + 0] = a;
+                    raster[i * 4 + 1] = b;
+                    raster[i * 4 + 3] = 255;
                 }
                 var tga = Path.Combine(staging, src.Model + "_" + key + ".tga");
-                File.WriteAllBytes(tga, PaintMaskImport.Tga(w, h, rgp));
+                File.WriteAllBytes(tga, PaintMaskImport.Tga(w, h, raster));
                 var dds = Path.Combine(texDir, src.Model + "_" + key + ".dds");
                 compress(tga, dds, "BC5_UNORM", false, Size, false);
-                var expected = DdsFile.Read(File.ReadAllBytes(dds));
+                var written = DdsFile.Read(File.ReadAllBytes(dds));
                 // 83: DXGI_FORMAT_BC5_UNORM
-                if (expected.Format != 83 || expected.Width != w || expected.Height != h)
+                if (written.Format != 83 || written.Width != w || written.Height != h)
                     throw new InvalidDataException($"{dds}: not a {w}x{h} BC5 map");
-                var stored = DecodeBc5(expected, 0);
+                var stored = DecodeBc5(written, 0);
                 var leaked = 0;
                 for (var i = 0; i < w * h; i++)
                 {

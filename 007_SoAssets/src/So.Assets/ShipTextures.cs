@@ -50,10 +50,10 @@ public static class ShipTextures
             if (offset + length > binLength)
                 throw new InvalidDataException("GLB buffer view outside the binary chunk.");
             // One 1×1 PNG shared by every image slot.
-            byte[] placeholder = referenced.Contains(i) ? PlaceholderPng : glb[(binStart + offset)..(binStart + offset + length)];
+            byte[] viewBytes = referenced.Contains(i) ? PlaceholderPng : glb[(binStart + offset)..(binStart + offset + length)];
             view["byteOffset"] = (int)binOut.Length;
-            view["byteLength"] = placeholder.Length;
-            binOut.Write(placeholder);
+            view["byteLength"] = viewBytes.Length;
+            binOut.Write(viewBytes);
         }
         while (binOut.Length % 4 != 0) binOut.WriteByte(0);
 

@@ -110,7 +110,7 @@ public static class SkinRecolor
                 count[s]++;
             }
         }
-        var library = sum.Select((v, s) => count[s] > 0 ? (float)Math.Max(1e-4, v / count[s]) : 1f).ToArray();
+        var meanLuma = sum.Select((v, s) => count[s] > 0 ? (float)Math.Max(1e-4, v / count[s]) : 1f).ToArray();
 
         int recoloured = 0;
         for (int y = 0; y < height; y++)
@@ -123,7 +123,7 @@ public static class SkinRecolor
                 var t = target[s]!.Value;
                 int at = (y * width + x) * 4;
                 float ratio = Math.Clamp(
-                    Luma(ToLinear[albedoRgba[at]], ToLinear[albedoRgba[at + 1]], ToLinear[albedoRgba[at + 2]]) / library[s],
+                    Luma(ToLinear[albedoRgba[at]], ToLinear[albedoRgba[at + 1]], ToLinear[albedoRgba[at + 2]]) / meanLuma[s],
                     0f, 2.5f); // ratio in linear light
                 albedoRgba[at] = ToSrgb(t.R * ratio);
                 albedoRgba[at + 1] = ToSrgb(t.G * ratio);
