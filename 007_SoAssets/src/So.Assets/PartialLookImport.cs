@@ -137,7 +137,7 @@ public static class PartialLookImport
                 compress(tga, dds, "BC5_UNORM", false, Size, false);
                 var written = DdsFile.Read(File.ReadAllBytes(dds));
                 // 83: DXGI_FORMAT_BC5_UNORM
-                if (written.Format != 83 || written.Width != w || written.Height != h)
+                if (written.Format != DdsFile.Bc5Unorm || written.Width != w || written.Height != h)
                     throw new InvalidDataException($"{dds}: not a {w}x{h} BC5 map");
                 var stored = DecodeBc5(written, 0);
                 var leaked = 0;
