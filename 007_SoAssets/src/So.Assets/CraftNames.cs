@@ -77,7 +77,7 @@ public static partial class CraftNames
 	{
 		CraftArtType? type = ForCraft(craftId);
 		if (type == null) return [];
-		string me = PeopleOf(family) ?? "sol";
+		string people = PeopleOf(family) ?? "sol";
 
 		var names = new List<string>();
 		void Own(string p)
@@ -86,9 +86,9 @@ public static partial class CraftNames
 				names.Add(Canonical(p, t));
 		}
 
-		Own(me);
-		if (!IsHuman(me)) return names;
-		if (me != "sol") Own("sol");
+		Own(people);
+		if (!IsHuman(people)) return names;
+		if (people != "sol") Own("sol");
 		for (CraftArtType? t = type; t != null; t = t.Smaller == null ? null : Type(t.Smaller))
 			if (t.Legacy is { } legacy) { names.Add(legacy); break; }
 		names.AddRange(type.StandIns);

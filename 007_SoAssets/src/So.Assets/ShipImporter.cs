@@ -402,7 +402,7 @@ public static partial class ShipImporter
         if (scale == 1f || !(scale > 0f)) return;
         var c = new ScaleCtx
         {
-            m = Matrix4x4.CreateScale(scale),
+            matrix = Matrix4x4.CreateScale(scale),
             anims = new Dictionary<PartAnim, PartAnim>(ReferenceEqualityComparer.Instance),
             scale = scale,
         };
@@ -601,7 +601,7 @@ public static partial class ShipImporter
 
     private struct ScaleCtx
     {
-        public Matrix4x4 m;
+        public Matrix4x4 matrix;
         public Dictionary<PartAnim, PartAnim> anims;
         public float scale;
     }
@@ -609,7 +609,7 @@ public static partial class ShipImporter
     /// <summary>Scale a part animation; the memo keeps shared ones shared.</summary>
     private static PartAnim? ScaledAnim(PartAnim? a, ref ScaleCtx c)
     {
-        return a?.Transformed(c.m, c.anims, c.scale);
+        return a?.Transformed(c.matrix, c.anims, c.scale);
     }
 
     private static PartAnim? AnimOf(SharpGLTF.Schema2.Node node, ref ImportCtx c)

@@ -196,10 +196,10 @@ public static class AsteroidGenerator
                     var ox = Vector3.Dot(d, su1);
                     var oy = Vector3.Dot(d, su2);
                     float env = 1f / MathF.Sqrt(ax * ax + (ox * ox + oy * oy) / (0.8f * 0.8f));
-                    float ax0 = MathF.Atan2(oy, ox);
+                    float angle = MathF.Atan2(oy, ox);
 
                     var w = Warp(d, 1.6f, 0.35f);
-                    float lobe = MathF.Pow(MathF.Abs(MathF.Cos(ax0 * lobes * 0.5f
+                    float lobe = MathF.Pow(MathF.Abs(MathF.Cos(angle * lobes * 0.5f
                         + phase + 0.5f * noise.Fbm(w, 2))), 2) * (1 - ax * ax);
                     radius[i] = env * (1 + 0.06f * lobe + 0.07f * noise.Fbm(w, 3));
                 }
@@ -642,19 +642,19 @@ public static class AsteroidGenerator
     private static AsteroidVertex[] WithNormals(Vector3[] pos, Vector4[] data, int count, uint[] tris)
     {
         // Outward normals accumulated from the face normals
-        var p = new Vector3[count];
+        var normalSums = new Vector3[count];
         for (int t = 0; t < tris.Length; t += 3)
         {
             var face = Vector3.Cross(pos[tris[t + 1]] - pos[tris[t]], pos[tris[t + 2]] - pos[tris[t]]);
-            p[tris[t]] += face;
-            p[tris[t + 1]] += face;
-            p[tris[t + 2]] += face;
+            normalSums[tris[t]] += face;
+            normalSums[tris[t + 1]] += face;
+            normalSums[tris[t + 2]] += face;
         }
 
         var vertices = new AsteroidVertex[count];
         for (int i = 0; i < count; i++)
         {
-            var n = p[i].LengthSquared() > 0 ? Vector3.Normalize(p[i]) : Vector3.Normalize(pos[i]);
+            var n = normalSums[i].LengthSquared() > 0 ? Vector3.Normalize(normalSums[i]) : Vector3.Normalize(pos[i]);
             if (Vector3.Dot(n, pos[i]) < 0) n = -n;
             vertices[i] = new AsteroidVertex(pos[i], n, data[i]);
         }
