@@ -429,8 +429,7 @@ public sealed class LiveContent
         // every load, so a second session downloads nothing.
         if (files.All(f => Matches(InstallState.FullPath(root, f.Path), f)))
         {
-            var ready = Enqueue(new LiveReady(LiveReadyKind.Skin, dir, 0, asset));
-            return ready.Path;
+            return Enqueue(new LiveReady(LiveReadyKind.Skin, dir, 0, asset)).Path;
         }
         // Finished in a temp directory and renamed in: the directory either is the
         // whole skin or is absent, never a download in progress.

@@ -399,8 +399,7 @@ public sealed class Patcher
             lock (_lock) _filesDone++;
         });
 
-        var ordered = needed.OrderBy(f => f.Path, StringComparer.Ordinal).ToList();
-        return (ordered, stamps, repaired);
+        return (needed.OrderBy(f => f.Path, StringComparer.Ordinal).ToList(), stamps, repaired);
     }
 
     // --- offline -----------------------------------------------------------

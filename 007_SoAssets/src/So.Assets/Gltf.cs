@@ -14,8 +14,7 @@ public static class GltfImporter
         var pack = new ModelPack();
         foreach (var image in doc.LogicalImages)
         {
-            byte[] encoded = image.Content.Content.ToArray();
-            pack.Textures.Add(new PackTexture(image.Name ?? $"image{image.LogicalIndex}", encoded));
+            pack.Textures.Add(new PackTexture(image.Name ?? $"image{image.LogicalIndex}", image.Content.Content.ToArray()));
         }
         foreach (var material in doc.LogicalMaterials)
         {
