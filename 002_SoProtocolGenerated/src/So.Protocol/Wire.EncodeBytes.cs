@@ -6,8 +6,8 @@ public static partial class Wire
 {
     public static byte[] Encode(object message)
     {
-        var m = new ProtoWriter();
-        Encode(m, message);
-        return m.ToArray();
+        var w = new ProtoWriter();
+        Encode(w, message);
+        return w.ToArray();
     }
 }
