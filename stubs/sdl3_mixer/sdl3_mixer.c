@@ -215,14 +215,14 @@ static bool grow(float **pcm, size_t *room, size_t want)
 {
     if (want <= *room)
         return true;
-    size_t room2 = *room ? *room : 65536;
-    while (room2 < want)
-        room2 *= 2;
-    float *more = realloc(*pcm, room2 * sizeof(float));
+    size_t larger = *room ? *room : 65536;
+    while (larger < want)
+        larger *= 2;
+    float *more = realloc(*pcm, larger * sizeof(float));
     if (!more)
         return false;
     *pcm = more;
-    *room = room2;
+    *room = larger;
     return true;
 }
 
