@@ -39,65 +39,65 @@ internal static class SensorMarks
     /// </summary>
     public static void Contact(DrawList d, System.Numerics.Vector2 p, Vec2 forward, float size, ContactMarks m, float s, double time, float fade = 1f)
     {
-        uint num = (m.Hostile ? Theme.Hostile : (m.Friendly ? Theme.Friendly : Theme.Neutral));
-        float num2 = ((m.SizeClass >= 0 && m.SizeClass <= 3) ? ClassScale[m.SizeClass] : 1f);
-        float num3 = fade * (((int)m.Brightness < 0) ? 0.55f : 1f);
-        float num4 = size * num2;
-        System.Numerics.Vector2 left = new System.Numerics.Vector2((float)forward.X, (float)(0.0 - forward.Y));
-        if (left.LengthSquared() < 1E-06f)
+        uint tint = (m.Hostile ? Theme.Hostile : (m.Friendly ? Theme.Friendly : Theme.Neutral));
+        float classScale = ((m.SizeClass >= 0 && m.SizeClass <= 3) ? ClassScale[m.SizeClass] : 1f);
+        float alpha = fade * (((int)m.Brightness < 0) ? 0.55f : 1f);
+        float radius = size * classScale;
+        System.Numerics.Vector2 ahead = new System.Numerics.Vector2((float)forward.X, (float)(0.0 - forward.Y));
+        if (ahead.LengthSquared() < 1E-06f)
         {
-            left = -System.Numerics.Vector2.UnitY;
+            ahead = -System.Numerics.Vector2.UnitY;
         }
-        left = System.Numerics.Vector2.Normalize(left);
-        System.Numerics.Vector2 up = new System.Numerics.Vector2(0f - left.Y, left.X);
-        System.Numerics.Vector2 p2 = p + left * num4;
-        System.Numerics.Vector2 p3 = p - left * num4 * 0.7f + up * num4 * 0.75f;
-        System.Numerics.Vector2 p4 = p - left * num4 * 0.7f - up * num4 * 0.75f;
-        System.Numerics.Vector2 p5 = p - left * num4 * ((!m.Hostile) ? 0.35f : 0.1f);
-        uint packed = DrawList.WithAlpha(num, num3);
-        d.ConvexFill([p2, p3, p5, p4], packed);
-        float num5 = MathF.Max(1f, MathF.Round(s));
+        ahead = System.Numerics.Vector2.Normalize(ahead);
+        System.Numerics.Vector2 side = new System.Numerics.Vector2(0f - ahead.Y, ahead.X);
+        System.Numerics.Vector2 nose = p + ahead * radius;
+        System.Numerics.Vector2 wing = p - ahead * radius * 0.7f + side * radius * 0.75f;
+        System.Numerics.Vector2 otherWing = p - ahead * radius * 0.7f - side * radius * 0.75f;
+        System.Numerics.Vector2 notch = p - ahead * radius * ((!m.Hostile) ? 0.35f : 0.1f);
+        uint fill = DrawList.WithAlpha(tint, alpha);
+        d.ConvexFill([nose, wing, notch, otherWing], fill);
+        float lineWidth = MathF.Max(1f, MathF.Round(s));
         if ((int)m.Brightness > 0)
         {
-            uint packed2 = DrawList.WithAlpha(Theme.Rgba((byte)255, (byte)255, (byte)255, (byte)255), num3);
-            d.Polyline([p2, p3, p5, p4], num5, packed2, true);
+            uint outline = DrawList.WithAlpha(Theme.Rgba((byte)255, (byte)255, (byte)255, (byte)255), alpha);
+            d.Polyline([nose, wing, notch, otherWing], lineWidth, outline, true);
         }
         if (m.SizeClass == 3)
         {
             d.Polyline([
-                p + left * (num4 + 3f * s),
-                p - left * (num4 * 0.7f + 2f * s) + up * (num4 * 0.75f + 3f * s),
-                p - left * (num4 * 0.7f + 2f * s) - up * (num4 * 0.75f + 3f * s)
-            ], num5, packed, true);
+                p + ahead * (radius + 3f * s),
+                p - ahead * (radius * 0.7f + 2f * s) + side * (radius * 0.75f + 3f * s),
+                p - ahead * (radius * 0.7f + 2f * s) - side * (radius * 0.75f + 3f * s)
+            ], lineWidth, fill, true);
         }
         if (m.Friendly)
         {
-            d.Ring(p, num4 + 3f * s, num5, packed);
+            d.Ring(p, radius + 3f * s, lineWidth, fill);
         }
         if (m.Hostile)
         {
-            float num6 = 0.5f + 0.5f * MathF.Sin((float)(time * 5.0));
-            d.Ring(p, num4 + 3f * s + num6 * 2f * s, num5, DrawList.WithAlpha(num, num3 * (0.4f + 0.5f * num6)));
+            float pulse = 0.5f + 0.5f * MathF.Sin((float)(time * 5.0));
+            d.Ring(p, radius + 3f * s + pulse * 2f * s, lineWidth, DrawList.WithAlpha(tint, alpha * (0.4f + 0.5f * pulse)));
         }
         if (m.Threat)
         {
-            d.Ring(p, num4 + 6f * s, num5, DrawList.WithAlpha(Theme.Warning, num3 * 0.85f));
+            d.Ring(p, radius + 6f * s, lineWidth, DrawList.WithAlpha(Theme.Warning, alpha * 0.85f));
         }
-        float num7 = p.X + num4 + 2.5f * s;
-        uint packed3 = DrawList.WithAlpha(num, num3 * 0.9f);
+        float markX = p.X + radius + 2.5f * s;
+        uint markColour = DrawList.WithAlpha(tint, alpha * 0.9f);
         if ((m.Roles & ContactRoles.Armed) != 0)
         {
-            d.Line(new System.Numerics.Vector2(num7, p.Y - 2.5f * s), new System.Numerics.Vector2(num7 + 2f * s, p.Y - 4.5f * s), num5, packed3);
-            num7 += 3.5f * s;
+            d.Line(new System.Numerics.Vector2(markX, p.Y - 2.5f * s), new System.Numerics.Vector2(markX + 2f * s, p.Y - 4.5f * s), lineWidth, markColour);
+            markX += 3.5f * s;
         }
         if ((m.Roles & ContactRoles.Miner) != 0)
         {
-            d.Circle(new System.Numerics.Vector2(num7 + 1f * s, p.Y - 3.5f * s), 1.1f * s, packed3);
-            num7 += 3.5f * s;
+            d.Circle(new System.Numerics.Vector2(markX + 1f * s, p.Y - 3.5f * s), 1.1f * s, markColour);
+            markX += 3.5f * s;
         }
         if ((m.Roles & ContactRoles.Bays) != 0)
         {
-            d.Line(new System.Numerics.Vector2(num7, p.Y - 3.5f * s), new System.Numerics.Vector2(num7 + 3f * s, p.Y - 3.5f * s), num5, packed3);
+            d.Line(new System.Numerics.Vector2(markX, p.Y - 3.5f * s), new System.Numerics.Vector2(markX + 3f * s, p.Y - 3.5f * s), lineWidth, markColour);
         }
     }
 
@@ -106,14 +106,14 @@ internal static class SensorMarks
     {
         if (rock.OreKnown)
         {
-            uint num = DrawList.WithAlpha(ScanText.OreColour(rock), fade);
-            TierShape(d, at, Ores.Tier(rock.Ore), num, s);
+            uint colour = DrawList.WithAlpha(ScanText.OreColour(rock), fade);
+            TierShape(d, at, Ores.Tier(rock.Ore), colour, s);
             return;
         }
         if (rock.Swept)
         {
-            uint num2 = DrawList.WithAlpha((rock.SweepFamily >= 0) ? FamilyColour((OreFamily)(byte)rock.SweepFamily) : Theme.Rgba((byte)190, (byte)190, (byte)190, (byte)210), fade);
-            TierShape(d, at, (int)rock.SweepTier, num2, s);
+            uint colour = DrawList.WithAlpha((rock.SweepFamily >= 0) ? FamilyColour((OreFamily)(byte)rock.SweepFamily) : Theme.Rgba((byte)190, (byte)190, (byte)190, (byte)210), fade);
+            TierShape(d, at, (int)rock.SweepTier, colour, s);
             return;
         }
         d.Circle(at, 1.3f * s, DrawList.WithAlpha(RockGrey, fade));
