@@ -247,25 +247,25 @@ internal sealed class TradePanel
         // Five columns, commodity, in hold, buy at, sell at, demand, sized to what they
         // show, the commodity widest.
         float s = 14f * sc;
-        float shw = MathF.Max(80f * sc, MathF.Max(small.Measure(Loc.T("In hold")), body.Measure("999.9 t")) + s);
-        float btw = MathF.Max(
+        float holdW = MathF.Max(80f * sc, MathF.Max(small.Measure(Loc.T("In hold")), body.Measure("999.9 t")) + s);
+        float buyW = MathF.Max(
             90f * sc,
             MathF.Max(
                 small.Measure(Loc.T("Buy at")),
                 lines.Length == 0 ? 0f : lines.Max(l => body.Measure(AskLabel(l)))) + s);
-        float stw = MathF.Max(
+        float sellW = MathF.Max(
             90f * sc,
             MathF.Max(
                 small.Measure(Loc.T("Sell at")),
                 lines.Length == 0 ? 0f : lines.Max(l => body.Measure($"{l.Bid:N0}/u"))) + s);
-        float demw = MathF.Max(small.Measure(Loc.T("Demand")), 70f * sc + 6f * sc + small.Measure("^")) + s;
+        float demandColW = MathF.Max(small.Measure(Loc.T("Demand")), 70f * sc + 6f * sc + small.Measure("^")) + s;
         float right = r.Right - pad - 150f * sc; // the buy, sell and alert buttons sit from here
         float x = r.X + pad;
-        float nameW = MathF.Max(120f * sc, MathF.Min(230f * sc, right - x - shw - btw - stw - demw));
+        float nameW = MathF.Max(120f * sc, MathF.Min(230f * sc, right - x - holdW - buyW - sellW - demandColW));
         float hx = x + nameW;
-        float bx = hx + shw;
-        float sx = bx + btw;
-        float nx = sx + stw;
+        float bx = hx + holdW;
+        float sx = bx + buyW;
+        float nx = sx + sellW;
         ui.Label(small, x, y, Loc.T("Commodity"), Theme.TextDim);
         ui.Label(small, hx, y, Loc.T("In hold"), Theme.TextDim);
         ui.Label(small, bx, y, Loc.T("Buy at"), Theme.TextDim);
