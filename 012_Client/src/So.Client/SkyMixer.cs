@@ -257,7 +257,7 @@ internal static class SkyMixer
             if (f != null) avail.Add((s, f));
         }
 
-        float[] Hom(Theme t)
+        float[] ClipWeights(Theme t)
         {
             float[] w = new float[avail.Count];
             var perFam = avail.GroupBy(a => a.Slot.Family).ToDictionary(g => g.Key, g => g.Count());
@@ -275,29 +275,29 @@ internal static class SkyMixer
         }
 
         // Fallbacks run on a copy of the theme; the theme passed in is never changed.
-        float[] homS = Hom(theme);
+        float[] weights = ClipWeights(theme);
         Theme themeUsed = theme;
-        if (avail.Count >= 2 && Usable(homS) < 2 && theme.Fallback is { } fb)
+        if (avail.Count >= 2 && Usable(weights) < 2 && theme.Fallback is { } fb)
         {
             themeUsed = theme with { Families = fb, Others = 0f };
-            homS = Hom(themeUsed);
+            weights = ClipWeights(themeUsed);
         }
-        if (avail.Count >= 2 && Usable(homS) < 2)
+        if (avail.Count >= 2 && Usable(weights) < 2)
         {
             themeUsed = Themes[0];
-            homS = Hom(themeUsed);
+            weights = ClipWeights(themeUsed);
         }
-        if (avail.Count < 2 || Usable(homS) < 2)
+        if (avail.Count < 2 || Usable(weights) < 2)
             return new SkyPick(theme.Key, avail.Count == 1 ? avail[0].File : null,
                 null, null, null, Palette("azure", 0), Palette("ember", 0),
                 "azure", "ember", 0, 0, false);
 
-        int a = Draw(homS, U($"sky:{id}:a"));
-        var homB = (float[])homS.Clone();
-        homB[a] = 0; // b never draws the same clip as a
-        if (Usable(homB) == 0)
-            homB = avail.Select((_, i) => i == a ? 0f : 1f).ToArray();
-        int b = Draw(homB, U($"sky:{id}:b"));
+        int a = Draw(weights, U($"sky:{id}:a"));
+        var weightsB = (float[])weights.Clone();
+        weightsB[a] = 0; // b never draws the same clip as a
+        if (Usable(weightsB) == 0)
+            weightsB = avail.Select((_, i) => i == a ? 0f : 1f).ToArray();
+        int b = Draw(weightsB, U($"sky:{id}:b"));
 
         var x = avail[a];
         var y = avail[b];
