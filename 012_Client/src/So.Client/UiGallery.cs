@@ -45,10 +45,10 @@ internal static class UiGallery
 
         // The home system and three named homes, then the first generated system of each remaining family.
         var stars = new List<StarSystem> { galaxy.Systems[0], galaxy.HomeNamed("ai", "Clockface")!, galaxy.HomeNamed("ai", "Coldstore")!, galaxy.HomeNamed("organic", "Tidepool")! };
-        Func<StarSystem, bool>[] stPick = { s => s.Spectral.Letter == 'K', s => s.Spectral.Letter == 'M', s => s.Spectral.Letter == 'F',
+        Func<StarSystem, bool>[] starPicks = { s => s.Spectral.Letter == 'K', s => s.Spectral.Letter == 'M', s => s.Spectral.Letter == 'F',
             s => s.Spectral.Letter is 'A' or 'B' or 'O', s => s.Star == StarClass.Supermassive, s => s.Star == StarClass.NeutronStar,
             s => s.Star == StarClass.BlackHole, s => s.Star == StarClass.HotSupergiant };
-        foreach (var pick in stPick)
+        foreach (var pick in starPicks)
         {
             var found = systems.FirstOrDefault(s => !s.HandBuilt && pick(s));
             if (found is not null) stars.Add(found);
@@ -63,7 +63,7 @@ internal static class UiGallery
         Func<StarSystem, string, SystemBody> find = (s, name) => s.Bodies.Single(b => b.Name == name);
         worlds.Add((galaxy.HomeNamed("ai", "Coldstore")!, find(galaxy.HomeNamed("ai", "Coldstore")!, "Coldstore")));
         worlds.Add((galaxy.HomeNamed("organic", "Tidepool")!, find(galaxy.HomeNamed("organic", "Tidepool")!, "Tidepool")));
-        Func<StarSystem, SystemBody, bool>[] wPick =
+        Func<StarSystem, SystemBody, bool>[] worldPicks =
         {
             (_, b) => b.Sudarsky is SudarskyClass.I or SudarskyClass.II,
             (_, b) => b.Size == SizeClass.Terran && b.Class == PlanetClass.Rock,
@@ -72,7 +72,7 @@ internal static class UiGallery
             (s, b) => b.Class == PlanetClass.Snowball && !s.HandBuilt,
             (s, b) => b.Class == PlanetClass.Ocean && s.Faction == "Calcine" && b.Kind == BodyKind.Planet,
         };
-        foreach (var pick in wPick)
+        foreach (var pick in worldPicks)
         {
             var hit = systems.SelectMany(s => s.Bodies.Select(b => (s, b)))
                 .FirstOrDefault(x => !x.s.HandBuilt && pick(x.s, x.b));
@@ -84,7 +84,7 @@ internal static class UiGallery
             Camera = new Vector4(0f, 0f, w / 140f, 0f),
             Screen = new Vector4(w, h, 0f, 0f),
         };
-        const int Col = 400, Gap = 16, Colw = 300;
+        const int StarCardW = 400, Gap = 16, ColumnW = 300;
         for (int frame = 0; frame < 2; frame++)
         {
             renderer.BeginClassicFrame(in camera);
@@ -96,7 +96,7 @@ internal static class UiGallery
             float yStars = 30f + title.LineHeight + small.LineHeight;
             foreach (var s in stars)
             {
-                var r = new UiRect(24f, yStars, Col, 12f + small.LineHeight + body.LineHeight + 10f);
+                var r = new UiRect(24f, yStars, StarCardW, 12f + small.LineHeight + body.LineHeight + 10f);
                 ui.Panel(r);
                 ui.Label(small, r.X + 10f, r.Y + 6f, s.Name.ToUpperInvariant() + "  ·  " + s.Faction, Theme.Accent);
                 ui.Label(body, r.X + 10f, r.Y + 8f + small.LineHeight, ClassificationText.Star(s.Star, s.Spectral), Theme.Text);
@@ -114,7 +114,7 @@ internal static class UiGallery
                 // The ship stands just outside the body, so the card reads as a close selection.
                 frameState.Position = b.Position + new Vec2(b.Radius + 2400d, 0);
                 frameState.BodyLines = id => ClassificationText.Lines(b);
-                hud.CardAt = new Vector2(450f + col * (Colw + Gap), y[col]);
+                hud.CardAt = new Vector2(450f + col * (ColumnW + Gap), y[col]);
                 y[col] += hud.DrawBodyCardForSheet(ui, frameState, b.ToBody()) + 10f;
                 if (col == 3 && y[col] > h) break;
             }
@@ -614,13 +614,13 @@ internal static class UiGallery
         var hangar = new HangarPanel();
         hangar.Show(looks ? HangarTab.Looks : HangarTab.Fit, "Sable Wake");
         hangar.Fit.SkinsEnabled = true;
-        var gsks = new OwnedSkins { Skins = new[]
+        var ownedSkins = new OwnedSkins { Skins = new[]
         {
             new OwnedSkin { ItemId = "nightfall_bi18", HullType = "bi18_workboat", Name = "Nightfall", AcquiredMs = 1761000000000L },
             new OwnedSkin { ItemId = "lamp_sodium", HullType = "any", Slot = "lamp", Name = "Sodium Lamp", AcquiredMs = 1761600000000L },
             new OwnedSkin { ItemId = "theme_ember", HullType = "hud", Slot = "hud", Name = "Ash and Ember", AcquiredMs = 1763000000000L }
         } };
-        var lkRows = LooksPanel.Rows(gsks, new HashSet<string> { "bi18_workboat" }, "bi18_workboat");
+        var lookRows = LooksPanel.Rows(ownedSkins, new HashSet<string> { "bi18_workboat" }, "bi18_workboat");
         var stock = new FitStock(new Dictionary<string, int>(), new[] { (1, "Mining"), (2, "Escort") }, 4);
         var camera = new SkyConstants
         {
@@ -634,7 +634,7 @@ internal static class UiGallery
             if (hangar.Begin(ui, title, body, small, "Ceres"))
             {
                 if (looks)
-                    hangar.Looks.Draw(ui, title, body, small, lkRows, "", default, area: hangar.Area);
+                    hangar.Looks.Draw(ui, title, body, small, lookRows, "", default, area: hangar.Area);
                 else
                     hangar.Fit.Draw(ui, title, body, small, Fit.Starter, "Ceres", "", Theme.TextDim, stock, area: hangar.Area);
                 hangar.End(ui);
@@ -997,25 +997,25 @@ internal static class UiGallery
         var galaxy = PlanGalaxy.Build(GalaxyPlanner.Build(Seed, 10000, SolStamp.Of(universe), null), universe);
         var plan = galaxy.Plan;
         var anchors = ThroatBook.Anchors(plan);
-        var t3 = anchors.First(a => a.Kind == ThroatKind.Wandering);
-        var cos = anchors.First(a => a.Kind == ThroatKind.Outlet);
+        var wandering = anchors.First(a => a.Kind == ThroatKind.Wandering);
+        var outlet = anchors.First(a => a.Kind == ThroatKind.Outlet);
         var calm = anchors.First(a => a.Kind == ThroatKind.Stable);
         // The exit: the first system 120 hops from the transit mouth with a danger tier of at least 4.
-        var hops = plan.Bfs(new[] { (int)t3.System });
+        var hops = plan.Bfs(new[] { (int)wandering.System });
         uint hopUnscanned = (uint)Enumerable.Range(0, plan.Count).First(i =>
             hops[i] == 120 && ThroatBook.Tier(plan, (uint)i) >= 4);
         var (ax, ay, ar) = ThroatBook.Area(plan, hopUnscanned, 24301UL);
         var rows = new[]
         {
-            ("Unscanned mouth", t3.System, (ThroatReadingInfo?)null),
-            ("Mouth scan, no skills (±30 min)", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
+            ("Unscanned mouth", wandering.System, (ThroatReadingInfo?)null),
+            ("Mouth scan, no skills (±30 min)", wandering.System, new ThroatReadingInfo { MouthSystem = wandering.System,
                 FromScan = true, Low = 2400, High = 6000, Danger = ThroatBook.Tier(plan, hopUnscanned), Kind = (byte)ThroatKind.Wandering }),
-            ("Wormhole Transit 3, not visited: the area", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
+            ("Wormhole Transit 3, not visited: the area", wandering.System, new ThroatReadingInfo { MouthSystem = wandering.System,
                 FromScan = true, Low = 3900, High = 4500, Danger = ThroatBook.Tier(plan, hopUnscanned),
                 AreaX = ax, AreaY = ay, AreaRadius = ar }),
-            ("Probe reading: the exact system", t3.System, new ThroatReadingInfo { MouthSystem = t3.System,
+            ("Probe reading: the exact system", wandering.System, new ThroatReadingInfo { MouthSystem = wandering.System,
                 ExitSystem = hopUnscanned, Low = 4200, High = 4200, Exact = true, Danger = ThroatBook.Tier(plan, hopUnscanned) }),
-            ("Civilization outlet, scanned", cos.System, new ThroatReadingInfo { MouthSystem = cos.System,
+            ("Civilization outlet, scanned", outlet.System, new ThroatReadingInfo { MouthSystem = outlet.System,
                 FromScan = true, Low = 1200, High = 4800, Danger = 5, Kind = (byte)ThroatKind.Outlet }),
             ("Naturally stable", calm.System, new ThroatReadingInfo { MouthSystem = calm.System,
                 FromScan = true, Danger = 4, Kind = (byte)ThroatKind.Stable, Exact = true }),
