@@ -125,14 +125,14 @@ sealed class PeoplesView
             // Buttons in a row, left to right.
             float bw = 120 * s, bh = 26 * s, bx = p.X + 10 * s;
             float by = p.Y + 14 * s + body.LineHeight + 2 * small.LineHeight;
-            bool fn(string id, string label, bool enabled = true, float width = 0)
+            bool RowButton(string id, string label, bool enabled = true, float width = 0)
             {
                 float wv = width > 0 ? width : bw;
                 bool r = ui.Button($"civ-{id}-{w.SiteId}", new UiRect(bx, by, wv, bh), label, small, enabled);
                 bx += wv + 6 * s;
                 return r;
             }
-            if (fn("observe", w.ObserveInSeconds > 0 ? Loc.F("Observe ({0:0} s)", w.ObserveInSeconds) : Loc.T("Observe"), w.ObserveInSeconds <= 0))
+            if (RowButton("observe", w.ObserveInSeconds > 0 ? Loc.F("Observe ({0:0} s)", w.ObserveInSeconds) : Loc.T("Observe"), w.ObserveInSeconds <= 0))
                 Send(online, CivCommandCode.Observe, w, "Observe");
             if (w.Ruler.Length == 0 && !w.YouDonated && !w.Absorbed)
             {
@@ -142,34 +142,34 @@ sealed class PeoplesView
                 string pickLabel = billed.Length == 0 ? Loc.T("Hold: none needed")
                     : Hud.Fit(small, $"{GameClient.ItemName(billed[pick])} {hold[billed[pick]]:0.#}", ItemIcons.ButtonTextWidth(bw * 1.3f, bh, s));
                 var pickRect = new UiRect(bx, by, bw * 1.3f, bh);
-                if (fn("pick", pickLabel, billed.Length > 1, bw * 1.3f))
+                if (RowButton("pick", pickLabel, billed.Length > 1, bw * 1.3f))
                     _donatePick[w.SiteId] = pick + 1; // the next needed good shows on the next draw
                 if (billed.Length > 0) ItemIcons.OnButton(ui.Draw, pickRect, billed[pick], s);
-                if (fn("donate", Loc.T("Donate all…"), billed.Length > 0))
+                if (RowButton("donate", Loc.T("Donate all…"), billed.Length > 0))
                     Send(online, CivCommandCode.Donate, w, "Donate", billed[pick], hold[billed[pick]]);
             }
-            if (w.Ruler.Length == 0 && w.Receptive && !w.Absorbed && fn("dominate", Loc.T("Pose as god…"), w.YouHoldBase))
+            if (w.Ruler.Length == 0 && w.Receptive && !w.Absorbed && RowButton("dominate", Loc.T("Pose as god…"), w.YouHoldBase))
                 Send(online, CivCommandCode.Dominate, w, "Pose as god");
             if (w.YouRule)
             {
-                if (fn("freeze", w.Frozen ? Loc.T("Let them develop") : Loc.T("Freeze")))
+                if (RowButton("freeze", w.Frozen ? Loc.T("Let them develop") : Loc.T("Freeze")))
                     Send(online, w.Frozen ? CivCommandCode.Unfreeze : CivCommandCode.Freeze, w, w.Frozen ? "Unfreeze" : "Freeze");
-                if (fn("tribute", Loc.T("Collect tribute"), w.Tribute >= 0.1))
+                if (RowButton("tribute", Loc.T("Collect tribute"), w.Tribute >= 0.1))
                     Send(online, CivCommandCode.CollectTribute, w, "Collect tribute");
-                if (w.TechOwed > 0 && fn("blueprints", Loc.T("Collect blueprints")))
+                if (w.TechOwed > 0 && RowButton("blueprints", Loc.T("Collect blueprints")))
                     Send(online, CivCommandCode.CollectBlueprints, w, "Collect blueprints");
             }
-            if (w.YouHoldBase && fn("interact", w.InteractInSeconds > 0 ? Loc.F("Visit ({0:0} min)", w.InteractInSeconds / 60) : Loc.T("Visit the people"), w.InteractInSeconds <= 0))
+            if (w.YouHoldBase && RowButton("interact", w.InteractInSeconds > 0 ? Loc.F("Visit ({0:0} min)", w.InteractInSeconds / 60) : Loc.T("Visit the people"), w.InteractInSeconds <= 0))
                 Send(online, CivCommandCode.Interact, w, "Visit the people");
             else if (w.Ruler.Length > 0)
             {
                 // A ruled people can be set free, or its freeing stopped.
                 if (w.YouLiberating)
                 {
-                    if (fn("unfree", Loc.T("Stop freeing")))
+                    if (RowButton("unfree", Loc.T("Stop freeing")))
                         Send(online, CivCommandCode.Oppose, w, "Stop freeing");
                 }
-                else if (fn("free", Loc.T("Free population…")))
+                else if (RowButton("free", Loc.T("Free population…")))
                     Send(online, CivCommandCode.Liberate, w, "Free population");
             }
             if (!w.YouHoldBase && w.Ruler.Length == 0 && w.Receptive && !w.Absorbed && bx < p.Right - 220 * s)
