@@ -63,7 +63,7 @@ internal static class ModuleGallery
         var count = 0;
         var kitCells = 0;
         var standIns = new List<string>();
-        void bookkeep((ShipModel Model, string Tier, KitPick Base, KitPick? Model2)? preview, string cell)
+        void bookkeep((ShipModel Model, string Label, KitPick Wanted, KitPick? Drawn)? preview, string cell)
         {
             if (preview is not var (_, _, baseKit, modelKit) || baseKit == null) return;
             if (modelKit is { Source: not KitSource.Legacy }) kitCells++;
