@@ -23,7 +23,7 @@ internal static class WeaponGallery
 
     // A row's lanes: each names a weapon, the word its lane is captioned with, and its kind of fire (a null kind is
     // a beam). Sol's set - a beam, a bolt and a slug - is the one most rows share.
-    private static (string Item1, string Item2, ShotKind?)[] SolLanes =>
+    private static (string Weapon, string Caption, ShotKind? Kind)[] SolLanes =>
         [("laser_turret", "beam", null), ("pulse_laser", "bolt", ShotKind.Bolt), ("mass_driver", "slug", ShotKind.Slug)];
 
     public static readonly int[] Tiers = [0, 2, 3, 4, 5];
@@ -123,7 +123,7 @@ internal static class WeaponGallery
                 d.Text(label, 10, 8, row.Label, Theme.Text);
                 for (int g = 0; g < row.Lanes.Length; g++)
                     d.Text(small, 10, 14 + label.LineHeight + g * (small.LineHeight + 4),
-                        row.Lanes[g].Item2 + ": " + row.Lanes[g].Item1, Theme.TextDim);
+                        row.Lanes[g].Caption + ": " + row.Lanes[g].Weapon, Theme.TextDim);
             });
             for (int t = 0; t < Tiers.Length; t++) {
                 int tier = Tiers[t];
@@ -228,5 +228,5 @@ internal static class WeaponGallery
     /// <summary>One gallery row: its caption, its people's look set, and its lanes - a weapon, the word its lane is
     /// captioned with, and its kind of fire (null = a beam). <paramref name="ReduceFlashing"/> draws the row with
     /// reduce flashing on.</summary>
-    internal sealed record Row(string Label, WeaponPeople People, (string Item1, string Item2, ShotKind? Item3)[] Lanes, bool ReduceFlashing = false);
+    internal sealed record Row(string Label, WeaponPeople People, (string Weapon, string Caption, ShotKind? Kind)[] Lanes, bool ReduceFlashing = false);
 }
