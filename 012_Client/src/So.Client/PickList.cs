@@ -129,27 +129,27 @@ internal sealed class PickList
                 default:
                     var r = row!;
                     var labelH = h - small.LineHeight - 4 * s;
-                    var rect2 = new UiRect(area.X, top, width, h - 2 * s);
+                    var rowRect = new UiRect(area.X, top, width, h - 2 * s);
                     var infoAction = r.Action == null && r.Info != null;
                     var caption = infoAction ? Loc.T("Info") : r.Action;
                     var actionW = caption == null ? 0 : infoAction ? InfoFold.Width(ui, small) : ButtonW(ui, small, caption);
-                    var actionX = rect2.Right - actionW;
-                    if (ui.Hovered(rect2) && hovered)
+                    var actionX = rowRect.Right - actionW;
+                    if (ui.Hovered(rowRect) && hovered)
                     {
-                        ui.Draw.RoundRect(rect2, 3 * s, Theme.Button);
+                        ui.Draw.RoundRect(rowRect, 3 * s, Theme.Button);
                         showInfo = r;
                     }
 
-                    if (opens && r.Icon != null && ui.Named(Loc.F("Info on {0}", r.Label)).ClickArea(id + ".open." + r.Id, rect2) && hovered)
+                    if (opens && r.Icon != null && ui.Named(Loc.F("Info on {0}", r.Label)).ClickArea(id + ".open." + r.Id, rowRect) && hovered)
                         opened = r;
 
                     var textRight = actionX - 8 * s;
                     var textW = textRight - area.X;
-                    var text0 = r.Enabled || infoAction ? Theme.Text : Theme.TextDim;
+                    var labelColour = r.Enabled || infoAction ? Theme.Text : Theme.TextDim;
                     if (r.Icon != null)
-                        ItemIcons.Label(ui, body, area.X + 4 * s, top + (labelH - body.LineHeight) / 2, r.Icon, Hud.Fit(body, r.Label, textW - 4 * s - ItemIcons.Indent(ui, body)), text0);
+                        ItemIcons.Label(ui, body, area.X + 4 * s, top + (labelH - body.LineHeight) / 2, r.Icon, Hud.Fit(body, r.Label, textW - 4 * s - ItemIcons.Indent(ui, body)), labelColour);
                     else
-                        ui.Label(body, area.X + 4 * s, top + (labelH - body.LineHeight) / 2, Hud.Fit(body, r.Label, textW - 4 * s), text0);
+                        ui.Label(body, area.X + 4 * s, top + (labelH - body.LineHeight) / 2, Hud.Fit(body, r.Label, textW - 4 * s), labelColour);
                     var x = area.X + 4 * s;
                     var detailY = top + labelH;
                     if (r.Delta is (var delta, var color))
@@ -160,7 +160,7 @@ internal sealed class PickList
                     }
 
                     if (r.Detail is { } detail)
-                        ui.Label(small, x, detailY, Hud.Fit(small, detail, MathF.Max(0, rect2.Right - 4 * s - x)), Theme.TextDim);
+                        ui.Label(small, x, detailY, Hud.Fit(small, detail, MathF.Max(0, rowRect.Right - 4 * s - x)), Theme.TextDim);
 
                     if (caption != null)
                     {
