@@ -240,7 +240,7 @@ internal static class SkyFeatures
     const float FieldLateral = 0.4f, FieldDepth = 0.4f;
     private static Vector2 Position(uint id, int slot, List<Placed> others)
     {
-        Vector2 Full = Vector2.Zero; float Best = -1f;
+        Vector2 Farthest = Vector2.Zero; float Best = -1f;
         for (int k = 0; k < 8; k++)
         {
             var Point = new Vector2(
@@ -248,9 +248,9 @@ internal static class SkyFeatures
                 -0.46f + SkyMixer.U($"sky:{id}:f{slot}:z{k}") * FieldDepth);
             float Nearest = others.Count == 0 ? 1f : others.Min(o => Vector2.Distance(o.Centre, Point));
             if (Nearest >= 0.22f) return Point;
-            if (Nearest > Best) { Best = Nearest; Full = Point; }
+            if (Nearest > Best) { Best = Nearest; Farthest = Point; }
         }
-        return Full;
+        return Farthest;
     }
 
     // Three per slot: feature = {code, centre x, centre y, scale}, follow = {yaw, phase, gain, cell index},
