@@ -42,11 +42,11 @@ internal static class PaintMaskProof
             if (masks != null) columns.AddRange(masks.Looks.Keys);
             // RGBA rows, full sheet width: one column per look, the game camera above the close one.
             byte[] sheet = new byte[columns.Count * CellW * 2 * CellH * 4];
-            for (int row = 0; row < columns.Count; row++)
+            for (int col = 0; col < columns.Count; col++)
             for (int close = 0; close < 2; close++)
             {
-                string? key = columns[row];
-                bool close3 = close == 1;
+                string? key = columns[col];
+                bool closeUp = close == 1;
                 renderer.Resize(CellW, CellH);
                 bool drawn = false;
                 if (station != null)
@@ -59,7 +59,7 @@ internal static class PaintMaskProof
                         float hull = MathF.Max(mdl.Length, mdl.Width) * 1.5f;
                         var eye = System.Numerics.Vector3.Transform(System.Numerics.Vector3.Zero, f);
                         var centre = eye; centre.Y = 0f;
-                        var cam = new SpaceCamera(centre, hull * (close3 ? 1.35f : 3f), CellW, CellH);
+                        var cam = new SpaceCamera(centre, hull * (closeUp ? 1.35f : 3f), CellW, CellH);
                         var frame = cam.Frame(2) with { Star = default };
                         renderer.BeginFrame(in frame);
                         stations.Draw(renderer, SceneSystem.Sol, Array.Empty<Body>(), solScenery: false);
@@ -84,7 +84,7 @@ internal static class PaintMaskProof
                         {
                             double f = k / 60.0;
                             var centre = dir * (mdl.Length * 1.6 * f);
-                            var cam = new SpaceCamera(new System.Numerics.Vector3((float)centre.X, 0, (float)-centre.Y), close3 ? hull * 1.15 : hull * 2.3, CellW, CellH);
+                            var cam = new SpaceCamera(new System.Numerics.Vector3((float)centre.X, 0, (float)-centre.Y), closeUp ? hull * 1.15 : hull * 2.3, CellW, CellH);
                             var frame = cam.Frame(f);
                             renderer.BeginFrame(in frame);
                             v.Draw(renderer, mdl, 1u, centre, -0.65, 0.9, 1f, f, 1d / 60);
@@ -98,18 +98,18 @@ internal static class PaintMaskProof
                 ui.BeginFrame(CellW, CellH, 1f, new System.Numerics.Vector2(-1000, -1000));
                 string coat = key != null && masks != null && masks.Looks.TryGetValue(key, out var l) && !l.Organic && !masks.Partial
                     ? $", wear {PaintMasks.WearOverride ?? l.Wear:0.##}" : "";
-                ui.Draw.Text(small, 10, 8, $"{name} - {(key == null ? "worn (its own paint)" : key == CleanColumn ? "clean repaint (painted)" : masks != null && masks.Partial && masks.Looks.TryGetValue(key, out var part) && part.Title != null ? $"look {key} ({part.Title})" : "mask " + key + coat)} - {(close3 ? "close" : "game camera")}", Theme.Text);
+                ui.Draw.Text(small, 10, 8, $"{name} - {(key == null ? "worn (its own paint)" : key == CleanColumn ? "clean repaint (painted)" : masks != null && masks.Partial && masks.Looks.TryGetValue(key, out var part) && part.Title != null ? $"look {key} ({part.Title})" : "mask " + key + coat)} - {(closeUp ? "close" : "game camera")}", Theme.Text);
                 uiRenderer.Render(ui.Draw, CellW, CellH);
                 var (pw, ph, px) = renderer.ReadBackBuffer();
                 renderer.Present();
                 for (int y = 0; y < Math.Min(ph, CellH); y++)
                     Buffer.BlockCopy(px, y * pw * 4, sheet,
-                        ((close * CellH + y) * columns.Count * CellW + row * CellW) * 4, Math.Min(pw, CellW) * 4);
+                        ((close * CellH + y) * columns.Count * CellW + col * CellW) * 4, Math.Min(pw, CellW) * 4);
             }
             for (int k = 3; k < sheet.Length; k += 4) sheet[k] = 255;
-            string out2 = Path.Combine(outDir, (file != null && keep.Length == 1 ? file : "a2b_" + name + ".png"));
-            PngWriter.WriteRgba(out2, columns.Count * CellW, 2 * CellH, sheet);
-            Console.WriteLine($"  {out2} ({string.Join(", ", columns.Select(l => l ?? "worn"))})");
+            string sheetPath = Path.Combine(outDir, (file != null && keep.Length == 1 ? file : "a2b_" + name + ".png"));
+            PngWriter.WriteRgba(sheetPath, columns.Count * CellW, 2 * CellH, sheet);
+            Console.WriteLine($"  {sheetPath} ({string.Join(", ", columns.Select(l => l ?? "worn"))})");
         }
         return 0;
     }
