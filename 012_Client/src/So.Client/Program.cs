@@ -190,7 +190,7 @@ public static partial class Program
         return UiGallery.Run(renderer, uiRenderer, bold, text, small, pseudo, galleryOut, golden, updateGolden);
     }
 
-    private static int RunModelGallery(string[] args, Renderer renderer, UiRenderer uiRenderer, (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) gf,
+    private static int RunModelGallery(string[] args, Renderer renderer, UiRenderer uiRenderer, (UiFont Bold, UiFont Text, UiFont Small, UiFont Semibold) fonts,
         ShipCatalogue catalogue, FitModels fitModels, FitModels repoFits, List<GpuMesh> starter, string starterPath, WorldScene scene, string? repoRoot,
         (string? MakeSkin, string? Backdrops, string? Markings, string? Weapons, string? Tiers, string? ModuleArt, string? SkinPreview,
          string? Stations, string? Fleet, string? Carriers, string? Starters, string? Ships) o)
@@ -213,79 +213,79 @@ public static partial class Program
             return repoRoot != null ? SkinTool.Make(repoRoot, o.MakeSkin, After("--make-skin", 2)) : 0;
 
         if (o.Backdrops != null)
-            return SkinTool.Backdrops(renderer, uiRenderer, gf.Bold, gf.Small, ShipModel.For(starter), o.Backdrops);
+            return SkinTool.Backdrops(renderer, uiRenderer, fonts.Bold, fonts.Small, ShipModel.For(starter), o.Backdrops);
 
         if (o.Markings != null)
         {
             string? viewWidth = ArgValue(args, "--view-width");
-            return MarkingGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, o.Markings, ArgValue(args, "--only"),
+            return MarkingGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, o.Markings, ArgValue(args, "--only"),
                 viewWidth != null ? double.Parse(viewWidth, CultureInfo.InvariantCulture) : 220d, ArgValue(args, "--wear"));
         }
 
         if (o.Weapons != null)
         {
-            int result = WeaponGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, o.Weapons);
+            int result = WeaponGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, o.Weapons);
             if (result == 0)
-                return ChargeGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, ChargeGallery.PathFor(o.Weapons));
+                return ChargeGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, ChargeGallery.PathFor(o.Weapons));
             return result;
         }
 
         if (o.Tiers != null)
-            return TierGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, starterPath, o.Tiers, ArgValue(args, "--golden"), Has("--update-golden"));
+            return TierGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, starterPath, o.Tiers, ArgValue(args, "--golden"), Has("--update-golden"));
 
         if (o.ModuleArt != null)
         {
             string? iconsOut = ArgValue(args, "--module-icons");
             if (iconsOut != null)
-                return ModuleIcons.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, iconsOut, o.ModuleArt);
+                return ModuleIcons.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, iconsOut, o.ModuleArt);
 
             string? gunsOut = ArgValue(args, "--gun-renders");
             if (gunsOut != null)
                 return GunRenders.Run(renderer, fitModels, gunsOut, o.ModuleArt);
 
-            return ModuleGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, repoFits, o.ModuleArt, ArgValue(args, "--golden"), Has("--update-golden"));
+            return ModuleGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, repoFits, o.ModuleArt, ArgValue(args, "--golden"), Has("--update-golden"));
         }
 
         if (o.SkinPreview != null)
-            return SkinTool.Preview(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, repoRoot, o.SkinPreview, After("--skin-preview", 2));
+            return SkinTool.Preview(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, repoRoot, o.SkinPreview, After("--skin-preview", 2));
 
         if (o.Stations != null)
         {
             if (Has("--a3-proof"))
-                return StructureGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, scene.Stations, o.Stations);
+                return StructureGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, scene.Stations, o.Stations);
             if (Has("--pocket-proof"))
-                return PocketGallery.Run(renderer, uiRenderer, gf.Bold, gf.Text, gf.Small, scene.Stations, o.Stations);
-            return StationGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, scene.Stations, ShipModel.For(starter), o.Stations, ArgValue(args, "--only"));
+                return PocketGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Text, fonts.Small, scene.Stations, o.Stations);
+            return StationGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, scene.Stations, ShipModel.For(starter), o.Stations, ArgValue(args, "--only"));
         }
 
         if (o.Fleet != null)
         {
             if (Has("--look-proof"))
-                return LookProof.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, scene.Stations, o.Fleet, ArgValue(args, "--only"));
+                return LookProof.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, scene.Stations, o.Fleet, ArgValue(args, "--only"));
             if (Has("--civ-look-proof"))
-                return CivLookProof.Run(renderer, uiRenderer, gf.Small, catalogue, fitModels, o.Fleet, ArgValue(args, "--only"), ArgValue(args, "--civ-colours"));
+                return CivLookProof.Run(renderer, uiRenderer, fonts.Small, catalogue, fitModels, o.Fleet, ArgValue(args, "--only"), ArgValue(args, "--civ-colours"));
             if (Has("--store-look-proof"))
-                return StoreLookProof.Run(renderer, uiRenderer, gf.Small, catalogue, fitModels, o.Fleet, ArgValue(args, "--looks"), ArgValue(args, "--only"), MaskCell(480));
+                return StoreLookProof.Run(renderer, uiRenderer, fonts.Small, catalogue, fitModels, o.Fleet, ArgValue(args, "--looks"), ArgValue(args, "--only"), MaskCell(480));
             if (Has("--civ-fleet"))
-                return FleetGallery.CivFleet(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, o.Fleet);
+                return FleetGallery.CivFleet(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, o.Fleet);
             if (Has("--ladder"))
-                return FleetGallery.Ladder(renderer, uiRenderer, gf.Bold, gf.Small, Has("--stations") ? scene.Stations.Catalogue : catalogue, o.Fleet, ArgValue(args, "--only"), ArgValue(args, "--paint"));
+                return FleetGallery.Ladder(renderer, uiRenderer, fonts.Bold, fonts.Small, Has("--stations") ? scene.Stations.Catalogue : catalogue, o.Fleet, ArgValue(args, "--only"), ArgValue(args, "--paint"));
             if (Has("--views"))
-                return SolidViews.Run(renderer, uiRenderer, gf.Small, catalogue, fitModels, o.Fleet, ArgValue(args, "--only"), MaskCell(640), ArgValue(args, "--mask-file"));
+                return SolidViews.Run(renderer, uiRenderer, fonts.Small, catalogue, fitModels, o.Fleet, ArgValue(args, "--only"), MaskCell(640), ArgValue(args, "--mask-file"));
             if (Has("--lighting-proof"))
-                return LightingProof.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, scene.Stations, o.Fleet, ArgValue(args, "--only"), ArgValue(args, "--tag") ?? "after", ArgValue(args, "--targets"), Has("--thrust"));
+                return LightingProof.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, scene.Stations, o.Fleet, ArgValue(args, "--only"), ArgValue(args, "--tag") ?? "after", ArgValue(args, "--targets"), Has("--thrust"));
             if (Has("--mask-proof"))
-                return PaintMaskProof.Run(renderer, uiRenderer, gf.Small, catalogue, fitModels, scene.Stations, o.Fleet, ArgValue(args, "--only"), MaskCell(400), ArgValue(args, "--mask-file"));
-            return FleetGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, o.Fleet, ArgValue(args, "--only"), Has("--to-scale"), Has("--close"), ArgValue(args, "--paint"));
+                return PaintMaskProof.Run(renderer, uiRenderer, fonts.Small, catalogue, fitModels, scene.Stations, o.Fleet, ArgValue(args, "--only"), MaskCell(400), ArgValue(args, "--mask-file"));
+            return FleetGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, o.Fleet, ArgValue(args, "--only"), Has("--to-scale"), Has("--close"), ArgValue(args, "--paint"));
         }
 
         if (o.Carriers != null)
-            return CarrierGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, o.Carriers);
+            return CarrierGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, o.Carriers);
 
         if (o.Starters != null)
-            return StarterGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, fitModels, starterPath, o.Starters);
+            return StarterGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, fitModels, starterPath, o.Starters);
 
-        return ShipGallery.Run(renderer, uiRenderer, gf.Bold, gf.Small, catalogue, o.Ships, Has("--all"), ArgValue(args, "--only"));
+        return ShipGallery.Run(renderer, uiRenderer, fonts.Bold, fonts.Small, catalogue, o.Ships, Has("--all"), ArgValue(args, "--only"));
     }
 
     private static HackSystemCode NextHackPick(GameClient online)
