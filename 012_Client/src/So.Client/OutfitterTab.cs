@@ -208,11 +208,11 @@ internal sealed partial class OutfitterTab
             string name = line?.Module ?? owns;
             ModuleDef? m = Modules.Find(name);
             string display = m?.Name ?? name;
-            double owned1 = owned.GetValueOrDefault(name);
+            double ownedCount = owned.GetValueOrDefault(name);
             if (m is not null && ui.Named(Loc.F("Info on {0}", display)).ClickArea($"outfit.open.{name}.{line?.Maker ?? "mine"}", new UiRect(col, y + 1 * scale, makerCol - col - 8 * scale, rowH - 2 * scale)))
                 Card.Show(name);
             ItemIcons.Label(ui, body, col, cy, name, Hud.Fit(body, line is null
-                ? Loc.F("{0} × {1:0}", display, owned1)
+                ? Loc.F("{0} × {1:0}", display, ownedCount)
                 : Loc.F("T{0}  {1}", line.Tier, display), makerCol - col - 8 * scale - ItemIcons.Indent(ui, body)), Theme.Text);
             string? socket = m is null ? null : SocketFor(fit, m);
             if (m is not null)
@@ -260,7 +260,7 @@ internal sealed partial class OutfitterTab
             {
                 long back = ModuleMakers.BuyBack(m, EconomyCatalog.Default.Makers);
                 ui.Label(body, priceCol, cy, Loc.F("{0:N0}", back), Theme.Good);
-                if (ui.Named(Loc.F("Sell {0}", display)).Button($"outfit.sell.{name}", new UiRect(actions + sideW + 8 * scale, y + 2 * scale, scrapW, rowH - 4 * scale), Loc.T("Scrap"), small, 4 * scale, owned1 >= 1))
+                if (ui.Named(Loc.F("Sell {0}", display)).Button($"outfit.sell.{name}", new UiRect(actions + sideW + 8 * scale, y + 2 * scale, scrapW, rowH - 4 * scale), Loc.T("Scrap"), small, 4 * scale, ownedCount >= 1))
                 {
                     _last = online.SellModule(name, 1);
                     _lastName = display;

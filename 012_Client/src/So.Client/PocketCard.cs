@@ -179,7 +179,7 @@ internal static class PocketGallery
         var model = stations.ModelNow(renderer, def);
         if (model == null) { Console.WriteLine("Pocket proof: the gate model failed to load."); return 1; }
         var changeDormant = new GateInfo { GateId = 4107, Status = GateStatusCode.Dead, Pocket = Sim.World.PocketGate.Inside };
-        var yours0 = new GateInfo { GateId = 4107, Status = GateStatusCode.Active, Pocket = Sim.World.PocketGate.Hidden, HackProgress = 0.78 };
+        var hacking = new GateInfo { GateId = 4107, Status = GateStatusCode.Active, Pocket = Sim.World.PocketGate.Hidden, HackProgress = 0.78 };
         const uint human = 0xFFF6100Bu;
         // The first moment, from two seconds on, at which the gate shows the wanted look.
         double Find(Func<double, bool> want)
@@ -189,20 +189,20 @@ internal static class PocketGallery
         }
         var whenLit = Find(t =>
         {
-            var l = StationVisuals.GateLookOf(yours0, t, human);
+            var l = StationVisuals.GateLookOf(hacking, t, human);
             return l.Lights == 1 && l.Arcs is > 0.3f and < 0.6f;
         });
         var whenStutter = Find(t =>
         {
-            var l = StationVisuals.GateLookOf(yours0, t, human);
+            var l = StationVisuals.GateLookOf(hacking, t, human);
             return l.Lights < 0.5f && l.Arcs > 0.9f;
         });
         var cases = new (string Title, GateInfo G, double T)[]
         {
             ("Dormant ring, ember at its height", changeDormant, Find(t => StationVisuals.GateLookOf(changeDormant, t, human).Ember > 0.95f)),
             ("Dormant ring, ember at its lowest", changeDormant, Find(t => StationVisuals.GateLookOf(changeDormant, t, human).Ember < 0.22f)),
-            ("Signal being broken (78%): lights up", yours0, whenLit),
-            ("Signal being broken (78%): stutter, arcs", yours0, whenStutter),
+            ("Signal being broken (78%): lights up", hacking, whenLit),
+            ("Signal being broken (78%): stutter, arcs", hacking, whenStutter),
         };
         int cols = 2, gridRows = (cases.Length + cols - 1) / cols;
         byte[] grid = new byte[cols * CellW * gridRows * CellH * 4];

@@ -39,19 +39,19 @@ internal static class SkyEventVisuals
 
 		var ev = RegionalEvents.At(online.Galaxy, online.SystemId, (long)now);
 		if (ev == null) return;
-		RegionalPhase? now0 = ev.PhaseAt((long)now);
+		RegionalPhase? phase = ev.PhaseAt((long)now);
 
 		switch (ev.Def.Kind)
 		{
 			case "kilonova": case "comet_shower": case "runaway_star":
 			case "cold_wanderer": case "supernova":
-				if (now0 is not { } ph || ph.Def?.Witness != true) break;
+				if (phase is not { } ph || ph.Def?.Witness != true) break;
 				foreach (var s in LaterPhenomena.Shapes(ev.Def.Kind, ev.Key, ph.Start, ph.End, now, size))
 					DrawShape(fx, s, P, Dir);
 				break;
 
 			case "gamma_ray_burst":
-				if (now0 is not { } gp || gp.Def?.Witness != true) break;
+				if (phase is not { } gp || gp.Def?.Witness != true) break;
 				var beam = HaloBurst.BeamAt(ev.Key, gp.Start, now);
 				if (beam.Phase == HaloPhase.Quiet) break;
 				Vector3 src = P(centre);
@@ -90,7 +90,7 @@ internal static class SkyEventVisuals
 				}
 
 				// the flash phase is seen only in its first seconds
-				if (now0 is not { } fp || fp.Def?.Id != "flash" || now - fp.Start >= 20) break;
+				if (phase is not { } fp || fp.Def?.Id != "flash" || now - fp.Start >= 20) break;
 				fx.Sprite(P(centre), 6000 + 12000 * (float)(1 - (now - fp.Start) / 20.0),
 					new Vector4(1.8f, 2f, 3f, 1) * 0.6f);
 				break;

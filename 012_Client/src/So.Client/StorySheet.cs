@@ -144,11 +144,11 @@ internal static class StorySheet
                 right.Head(body, "The repossession, and the walk-out");
                 right.Para(small, Depreciation.RepoText("Kestrel"), Theme.Hull);
                 right.Para(small, Fill("Hollis & Venn regret your early termination. Clause 31: the advance against {ship} falls due at once. A bailiff has been engaged. The contract will be posted again in 7 days."), Theme.Hull);
-                StoryStepDef lock1 = Depreciation.LienLine.Steps[0];
-                right.Para(small, Fill($"{Depreciation.LienLine.Name}: {lock1.Title}. {lock1.Text}"), Theme.Text);
-                foreach (StoryScene scene in lock1.Scenes ?? [])
+                StoryStepDef lienStep = Depreciation.LienLine.Steps[0];
+                right.Para(small, Fill($"{Depreciation.LienLine.Name}: {lienStep.Title}. {lienStep.Text}"), Theme.Text);
+                foreach (StoryScene scene in lienStep.Scenes ?? [])
                     right.Para(small, $"[fought off] {Fill(scene.Text)}", Theme.TextDim);
-                foreach (StoryAlt alternative in lock1.Alternatives)
+                foreach (StoryAlt alternative in lienStep.Alternatives)
                     right.Para(small, $"[{alternative.Title}] {Fill(alternative.Scene ?? "")}", Theme.TextDim);
                 right.Para(small, "The bailiff breaks off on the hour, exactly a day after it started. Hollis & Venn write the lien off. Somewhere a column changes by one line.", Theme.TextDim);
                 right.Head(body, "The party, the broker's week");
