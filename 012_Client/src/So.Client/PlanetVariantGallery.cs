@@ -55,8 +55,8 @@ internal static class PlanetVariantGallery
             {
                 var (cls, kind) = combos[s];
                 int slot = (row * Cols) + baseCol + s;           // row-major across the six columns
-                Blit1(new PlanetVariants.Pick(v.Id, 0.9f, 0.3f + 0.2f * s, 0.65f - 0.2f * s), cls, kind, v.Id, slot, s == 0 ? Path.ChangeExtension(output, null) + $"_full_{v.Id:00}.png" : null, sheet, v.NeedsRings);
-                Blit1(PlanetVariants.Pick.None, cls, kind, v.Id, slot, null, bare, v.NeedsRings);
+                RenderCell(new PlanetVariants.Pick(v.Id, 0.9f, 0.3f + 0.2f * s, 0.65f - 0.2f * s), cls, kind, v.Id, slot, s == 0 ? Path.ChangeExtension(output, null) + $"_full_{v.Id:00}.png" : null, sheet, v.NeedsRings);
+                RenderCell(PlanetVariants.Pick.None, cls, kind, v.Id, slot, null, bare, v.NeedsRings);
                 log.Append($"{cls}{(kind == BodyKind.Moon ? " (moon)" : "")}; ");
             }
             log.AppendLine();
@@ -76,7 +76,7 @@ internal static class PlanetVariantGallery
             return bytes;
         }
 
-        void Blit1(PlanetVariants.Pick pick, PlanetClass cls, BodyKind kind,
+        void RenderCell(PlanetVariants.Pick pick, PlanetClass cls, BodyKind kind,
             int variantNo, int slot, string? fullPath, byte[] target, bool rings)
         {
             // One body at a fixed spot in a one-body system, framed by the camera below.

@@ -193,9 +193,9 @@ internal static class SkyFeatureGallery
 		var dear = new List<(SkyFeatures.Feature F, double Ms)>();
 		foreach (var f in SkyFeatures.All.Where(f => f.HasProgram))
 		{
-			(double back, double ms2) = Measure(Solo(f), null, renderer, scene, camera);
+			(double back, double frameMs) = Measure(Solo(f), null, renderer, scene, camera);
 			dear.Add((f, back - baseBack));
-			b.AppendLine($"{$"#{f.Id} {f.Name}",-52} backdrop {back,6:0.000} ms   (+{back - baseBack,6:0.000})   frame {ms2,6:0.000} ms");
+			b.AppendLine($"{$"#{f.Id} {f.Name}",-52} backdrop {back,6:0.000} ms   (+{back - baseBack,6:0.000})   frame {frameMs,6:0.000} ms");
 		}
 
 		// The three dearest appearing together, spaced around the disc, at
@@ -221,8 +221,8 @@ internal static class SkyFeatureGallery
 			new SkyFeatures.Placed(galaxy, 0, new(-0.2f, -0.21f), 0.13f, 0.3f, 0, 0, 1, true),
 			new SkyFeatures.Placed(SkyFeatures.Get(17)!, 1, new(0.05f, -0.21f), 0.18f, 0.1f, 0, 4, 1, true),
 			new SkyFeatures.Placed(SkyFeatures.Get(33)!, 2, new(0.28f, -0.21f), 0.14f, 0f, 0, 12, 1, true)]));
-		(double backN, double msN) = Measure(sprites, atlases, renderer, scene, camera);
-		b.AppendLine($"{"three sprites (synthetic 512 px atlases)",-52} backdrop {backN,6:0.000} ms   (+{backN - baseBack,6:0.000})   frame {msN,6:0.000} ms");
+		(double backSprites, double msSprites) = Measure(sprites, atlases, renderer, scene, camera);
+		b.AppendLine($"{"three sprites (synthetic 512 px atlases)",-52} backdrop {backSprites,6:0.000} ms   (+{backSprites - baseBack,6:0.000})   frame {msSprites,6:0.000} ms");
 		b.AppendLine();
 		b.AppendLine("Budget (scope 3.5): sky features at most 0.3 ms at 4K on the reference GPU.");
 		File.WriteAllText(output, b.ToString());
