@@ -464,13 +464,13 @@ internal sealed class NoticeFeed
     private void ServerNotices(GameClient online, NoticeStack stack, double now)
     {
         if (online.ServerNoticesReceived < _server) _server = 0; // reconnect restart
-        var snh = online.ServerNoticeHistory;
-        for (int i = Math.Max(0, snh.Count - (online.ServerNoticesReceived - _server));
-            i < snh.Count; i++)
+        var history = online.ServerNoticeHistory;
+        for (int i = Math.Max(0, history.Count - (online.ServerNoticesReceived - _server));
+            i < history.Count; i++)
         {
             var (level, subject, warranted) =
-                GameClient.Filing(snh[i].Kind);
-            stack.Post(level, snh[i].Text, now, subject, 0, warranted);
+                GameClient.Filing(history[i].Kind);
+            stack.Post(level, history[i].Text, now, subject, 0, warranted);
         }
         _server = online.ServerNoticesReceived;
     }
