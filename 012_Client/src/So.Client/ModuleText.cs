@@ -12,7 +12,7 @@ namespace So.Client;
 /// language and, when comparing two fits, adds the bonus change and the whole-ship acceleration change.</summary>
 internal static class ModuleText
 {
-    private const double Rate = 30.0;
+    private const double Rate = Sim.SimConstants.SimulationTickHz;
 
     private static readonly Lazy<(Dictionary<string, string>, Dictionary<string, string>)> Table = new(Load);
 

@@ -73,7 +73,7 @@ internal static class NebulaGallery
         scene.Stations.Synchronous = true;   // the gallery screenshots, it never measures
         var wanted = only?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         const int warm = 30;
-        scene.SimTick = 30 * warm;
+        scene.SimTick = SimConstants.SimulationTickHz * warm;
         var sets = new Dictionary<string, List<(string Name, string Path)>>();
 
         bool Wanted(string set) => wanted is null || wanted.Contains(set);

@@ -321,7 +321,7 @@ public static partial class Program
     /// and its shape, and <c>--bench</c> writes the frame numbers.</summary>
     private static int RunOffline(string[] args, Renderer renderer, Art art)
     {
-        const double Dt = 1.0 / 30;
+        const double Dt = 1.0 / SimConstants.SimulationTickHz;
         var (catalogue, scene, mining) = (art.Catalogue, art.Scene, art.Mining);
         ShipBench? crowd = args.Contains("--bench-ships")
             ? new ShipBench(int.TryParse(ArgValue(args, "--bench-ships"), out int ships) ? ships : 200, 600) : null;

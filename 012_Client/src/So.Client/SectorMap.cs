@@ -1031,7 +1031,7 @@ public sealed class SectorMap
                      (int)online.PhenomenonDepth(system.Id, "wormhole") >= 1 &&
                      Wormholes.In(online.Galaxy, system.Id, online.Tick) is { } throat)
             {
-                var seconds = (throat.Closes - online.Tick) / 30;
+                var seconds = (throat.Closes - online.Tick) / SimConstants.SimulationTickHz;
                 lines.Add(Loc.F("Unstable: collapses in {0} d {1} h", seconds / 86400, seconds % 86400 / 3600));
                 lines.Add(online.Skills.LiveRank("flight.wormhole") < 3
                     ? Loc.F("Leads somewhere unknown; hulls over {0:0} t cannot pass", 2000.0)

@@ -70,7 +70,7 @@ internal static class SovereignVisuals
         fx.Sprite(crater, r * (0.25f + 0.10f * stage), rim * (0.35f * burn)); // the lake behind it, growing with the on-screen stage
 
         // The shot: a bright line from where it was fired to where it struck, fading over 3 s.
-        var age = (online.Tick - v.ShotTick) * (1.0 / 30);
+        var age = (online.Tick - v.ShotTick) * (1.0 / SimConstants.SimulationTickHz);
         if (v.ShotTick > 0 && age >= 0 && age < 3)
         {
             var k = (float)(1 - age / 3);

@@ -102,7 +102,7 @@ internal static class TutorialScreen
         Func<So.Sim.Fitting.Fit, ShipModel?>? modelFor = null,
         TutorialVoice? voice = null)
     {
-        const double Dt = 1.0 / 30;
+        const double Dt = 1.0 / SimConstants.SimulationTickHz;
         var args = Environment.GetCommandLineArgs();
         var shotDir = ArgValue(args, "--tutorial-shots");
         var onlyLesson = ArgValue(args, "--tutorial-lesson");
@@ -477,7 +477,7 @@ internal static class TutorialScreen
                         }
                     }
                     simulated = Math.Max(1, stepped) * Dt;
-                    if (runner.Ticks > 180 * 30 && !runner.Completed)
+                    if (runner.Ticks > 180 * SimConstants.SimulationTickHz && !runner.Completed)
                     {
                         Console.Error.WriteLine($"Tutorial check: {runner.Lesson.Title} stuck at step '{runner.Step.Id}'.");
                         exitCode = 1;

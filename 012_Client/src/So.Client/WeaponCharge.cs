@@ -32,7 +32,7 @@ internal sealed class WeaponCharge(AudioDirector? audio = null, DetailFx? sparks
     public const double SoundLeadSeconds = 0.5;
 
     // The length of one simulation tick, in seconds.
-    private const double TickSeconds = 1d / 30;
+    private const double TickSeconds = 1d / SimConstants.SimulationTickHz;
 
     // The cooldown a beam's flare is stepped with.
     private const int BeamCooldownTicks = 30;

@@ -157,7 +157,7 @@ internal sealed record YouCharts
                 string.Join("  ·  ", (new[]
                 {
                     online.Galaxy.Plan != null ? ThroatCard.Range(r)
-                    : string.Format(r.Exact ? T("collapses in {0}") : T("collapses in about {0}"), Span(Math.Max(0L, (r.ClosesTick - online.Tick) / 30L), T)),
+                    : string.Format(r.Exact ? T("collapses in {0}") : T("collapses in about {0}"), Span(Math.Max(0L, (r.ClosesTick - online.Tick) / Sim.SimConstants.SimulationTickHz), T)),
                     r.MassLimit > 0 ? string.Format(T("hulls over {0:0} t cannot pass"), r.MassLimit) : "",
                     r.Hazards.Length > 0 ? string.Format(T("hazards at the exit: {0}"), string.Join(", ", r.Hazards)) : "",
                     r.From.Length > 0 ? string.Format(T("from {0}"), r.From) : "",
