@@ -123,8 +123,8 @@ internal sealed class MapPrefs
             catch (JsonException) { root = new JsonObject(); }
             root["map"] = new JsonObject
             {
-                ["bookmarks"] = new JsonArray(_bookmarks.Select(b => (JsonNode)JsonValue.Create((uint)b)).ToArray()),
-                ["recent"] = new JsonArray(_recent.Select(b => (JsonNode)JsonValue.Create((uint)b)).ToArray()),
+                ["bookmarks"] = new JsonArray(_bookmarks.Select(b => (JsonNode)JsonValue.Create(b)).ToArray()),
+                ["recent"] = new JsonArray(_recent.Select(b => (JsonNode)JsonValue.Create(b)).ToArray()),
                 ["overlays"] = (int)Overlays,
             };
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);

@@ -129,7 +129,7 @@ internal static class NebulaGlyphs
         // Every channel is lifted on its own, so a dim channel cannot drag the
         // glyph into the card's darkness.
         static byte Lift(float c) => (byte)Math.Clamp((c * .7f + .3f) * 255f, 0f, 255f);
-        return Theme.Rgba(Lift(rr), Lift(g), Lift(b), (byte)255);
+        return Theme.Rgba(Lift(rr), Lift(g), Lift(b), 255);
     }
 
     // One point list from normalised (x, y) pairs.

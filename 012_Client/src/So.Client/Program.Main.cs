@@ -138,7 +138,7 @@ public static partial class Program
 
         int pw, ph;
         SDL_GetWindowSizeInPixels(window, &pw, &ph);
-        var hwnd = (nint)SDL_GetPointerProperty(SDL_GetWindowProperties(window), SDL_PROP_WINDOW_WIN32_HWND_POINTER, IntPtr.Zero);
+        var hwnd = SDL_GetPointerProperty(SDL_GetWindowProperties(window), SDL_PROP_WINDOW_WIN32_HWND_POINTER, IntPtr.Zero);
         using var renderer = new Renderer(hwnd, pw, ph);
         var (settings, gameplay) = SavedSettings(renderer);
         if (ArgValue(args, "--render-scale") is { } rs && float.TryParse(rs, System.Globalization.CultureInfo.InvariantCulture, out float renderScale))

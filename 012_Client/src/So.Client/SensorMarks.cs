@@ -13,21 +13,21 @@ namespace So.Client;
 /// </summary>
 internal static class SensorMarks
 {
-    public readonly static uint RockGrey = Theme.Rgba((byte)150, (byte)150, (byte)150, (byte)170);
+    public readonly static uint RockGrey = Theme.Rgba(150, 150, 150, 170);
 
-    public readonly static uint Halo = Theme.Rgba((byte)255, (byte)255, (byte)255, (byte)210);
+    public readonly static uint Halo = Theme.Rgba(255, 255, 255, 210);
 
     /// <summary>One colour per <see cref="OreFamily"/>, with a colour-blind-safe alternative.</summary>
     public static uint FamilyColour(OreFamily family)
     {
         return family switch
         {
-            OreFamily.Scrap => Theme.ColourBlind ? Theme.Rgba((byte)204, (byte)121, (byte)167, (byte)255) : Theme.Rgba((byte)186, (byte)176, (byte)160, (byte)255),
-            OreFamily.Structure => Theme.ColourBlind ? Theme.Rgba((byte)0, (byte)158, (byte)115, (byte)255) : Theme.Rgba((byte)70, (byte)200, (byte)180, (byte)255),
-            OreFamily.Energy => Theme.ColourBlind ? Theme.Rgba((byte)240, (byte)228, (byte)66, (byte)255) : Theme.Rgba((byte)236, (byte)196, (byte)70, (byte)255),
-            OreFamily.Volatile => Theme.ColourBlind ? Theme.Rgba((byte)86, (byte)180, (byte)233, (byte)255) : Theme.Rgba((byte)150, (byte)200, (byte)240, (byte)255),
-            OreFamily.Circuit => Theme.ColourBlind ? Theme.Rgba((byte)0, (byte)114, (byte)178, (byte)255) : Theme.Rgba((byte)120, (byte)196, (byte)110, (byte)255),
-            _ => Theme.Rgba((byte)150, (byte)150, (byte)150, (byte)255),
+            OreFamily.Scrap => Theme.ColourBlind ? Theme.Rgba(204, 121, 167, 255) : Theme.Rgba(186, 176, 160, 255),
+            OreFamily.Structure => Theme.ColourBlind ? Theme.Rgba(0, 158, 115, 255) : Theme.Rgba(70, 200, 180, 255),
+            OreFamily.Energy => Theme.ColourBlind ? Theme.Rgba(240, 228, 66, 255) : Theme.Rgba(236, 196, 70, 255),
+            OreFamily.Volatile => Theme.ColourBlind ? Theme.Rgba(86, 180, 233, 255) : Theme.Rgba(150, 200, 240, 255),
+            OreFamily.Circuit => Theme.ColourBlind ? Theme.Rgba(0, 114, 178, 255) : Theme.Rgba(120, 196, 110, 255),
+            _ => Theme.Rgba(150, 150, 150, 255),
         };
     }
 
@@ -41,7 +41,7 @@ internal static class SensorMarks
     {
         uint tint = (m.Hostile ? Theme.Hostile : (m.Friendly ? Theme.Friendly : Theme.Neutral));
         float classScale = ((m.SizeClass >= 0 && m.SizeClass <= 3) ? ClassScale[m.SizeClass] : 1f);
-        float alpha = fade * (((int)m.Brightness < 0) ? 0.55f : 1f);
+        float alpha = fade * ((m.Brightness < 0) ? 0.55f : 1f);
         float radius = size * classScale;
         System.Numerics.Vector2 ahead = new System.Numerics.Vector2((float)forward.X, (float)(0.0 - forward.Y));
         if (ahead.LengthSquared() < 1E-06f)
@@ -57,9 +57,9 @@ internal static class SensorMarks
         uint fill = DrawList.WithAlpha(tint, alpha);
         d.ConvexFill([nose, wing, notch, otherWing], fill);
         float lineWidth = MathF.Max(1f, MathF.Round(s));
-        if ((int)m.Brightness > 0)
+        if (m.Brightness > 0)
         {
-            uint outline = DrawList.WithAlpha(Theme.Rgba((byte)255, (byte)255, (byte)255, (byte)255), alpha);
+            uint outline = DrawList.WithAlpha(Theme.Rgba(255, 255, 255, 255), alpha);
             d.Polyline([nose, wing, notch, otherWing], lineWidth, outline, true);
         }
         if (m.SizeClass == 3)
@@ -112,7 +112,7 @@ internal static class SensorMarks
         }
         if (rock.Swept)
         {
-            uint colour = DrawList.WithAlpha((rock.SweepFamily >= 0) ? FamilyColour((OreFamily)(byte)rock.SweepFamily) : Theme.Rgba((byte)190, (byte)190, (byte)190, (byte)210), fade);
+            uint colour = DrawList.WithAlpha((rock.SweepFamily >= 0) ? FamilyColour((OreFamily)(byte)rock.SweepFamily) : Theme.Rgba(190, 190, 190, 210), fade);
             TierShape(d, at, (int)rock.SweepTier, colour, s);
             return;
         }
