@@ -246,29 +246,29 @@ internal sealed partial class SkillsPanel : IFullPanel
                      worth, st.Skill.Live ? Theme.TextDim : Theme.Warning);
             py += rh;
         }
-        var droom = new UiRect(px, ay + 4 * s, plan.W - 24 * s, small.LineHeight);
-        ui.Label(small, px, droom.Y,
+        var summaryRow = new UiRect(px, ay + 4 * s, plan.W - 24 * s, small.LineHeight);
+        ui.Label(small, px, summaryRow.Y,
             path.Steps.Count == 1 ? T("1 to train") : string.Format(T("{0} to train"), path.Steps.Count),
             Theme.TextDim);
         string sum = string.Format(T("{0:N0} XP · about {1}"), path.TotalXp, TimeWords(path.TotalXp / c.RatePerHour(Tier), T));
-        ui.Label(small, plan.Right - 12 * s - small.Measure(sum), droom.Y, sum, Theme.Fuel);
+        ui.Label(small, plan.Right - 12 * s - small.Measure(sum), summaryRow.Y, sum, Theme.Fuel);
 
         // Following the goal steers XP; the plan stands still while it is off.
         bool follow = FollowGoal;
-        var switchr = new UiRect(px, plan.Bottom - 12 * s - by - 8 * s - (small.LineHeight + 10 * s), plan.W - 24 * s, small.LineHeight + 10 * s);
+        var followRect = new UiRect(px, plan.Bottom - 12 * s - by - 8 * s - (small.LineHeight + 10 * s), plan.W - 24 * s, small.LineHeight + 10 * s);
         if (ui.Named(T("Follow the goal: each tree's XP goes to its next step on the plan"))
-              .Checkbox("skills.route.follow", switchr, T("Follow the goal"), small, ref follow))
+              .Checkbox("skills.route.follow", followRect, T("Follow the goal"), small, ref follow))
         {
             FollowGoal = follow;
             SaveSettings();
         }
-        if (ui.Hovered(switchr)) hoverText = T("On: the pinned goal steers training. Each tree's XP goes to its next step on the plan; training another skill by hand pauses that tree.");
+        if (ui.Hovered(followRect)) hoverText = T("On: the pinned goal steers training. Each tree's XP goes to its next step on the plan; training another skill by hand pauses that tree.");
 
         bool pinned = Goal is { } gl && gl.MetaId == target && gl.Rank == path.Rank;
         // The bottom row has two buttons; the pin button gets a fixed width that fits either of its labels.
-        float pw2 = MathF.Max(small.Measure(T("Unpin")), small.Measure(T("Pin to HUD"))) + 24 * s;
-        var goalRow = new UiRect(px, plan.Bottom - 12 * s - by, plan.W - 24 * s - pw2 - 8 * s, by);
-        var pinRow = new UiRect(goalRow.Right + 8 * s, goalRow.Y, pw2, by);
+        float pinW = MathF.Max(small.Measure(T("Unpin")), small.Measure(T("Pin to HUD"))) + 24 * s;
+        var goalRow = new UiRect(px, plan.Bottom - 12 * s - by, plan.W - 24 * s - pinW - 8 * s, by);
+        var pinRow = new UiRect(goalRow.Right + 8 * s, goalRow.Y, pinW, by);
         string gtext = pinned && FollowGoal ? T("Every tree follows this plan") : T("Set every tree to this plan");
         if (ui.Named(T("Set every tree to this plan: pin it as the goal and follow it")).Button(
                 "skills.route.set", goalRow, Hud.Fit(small, gtext, goalRow.W - 16 * s), small, 6 * s,
