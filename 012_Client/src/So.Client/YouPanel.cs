@@ -1215,18 +1215,18 @@ internal sealed class YouPanel : IFullPanel
 			// Only the one skill queued or training in this tree gets a progress line; a second in
 			// the same tree would mean two skills training at once, which the server refuses.
 			string? queuedHere = d.Selected is not null && d.Selected.TryGetValue(tree.Id, out var qid) ? qid : d.Skills.Selected(tree.Id)?.Id;
-			var namecol = x + nameCol;
-			var widthc = cw - nameCol;
+			var queuedX = x + nameCol;
+			var queuedW = cw - nameCol;
 			if (queuedHere is not null && cat.Find(queuedHere) is { } queued && !d.Skills.Maxed(queued))
 			{
 				int next = d.Skills.Rank(queued.Id) + 1;
 				double prog = (double)d.Skills.Progress(queued.Id) / cat.Cost(queued, next);
 				var pctTxt = $"{prog:P0}";
-				ui.Label(small, namecol, y, Hud.Fit(small, $"{Loc.Name(queued.Name)} {next}", widthc - small.Measure(pctTxt.AsSpan()) - 8 * s), Theme.Text);
-				ui.Label(small, namecol + widthc - small.Measure(pctTxt.AsSpan()), y, pctTxt, Theme.TextDim);
-				if (prog > 0) ui.Meter(new(namecol, y + small.LineHeight, widthc, 2 * s), prog, Theme.Accent);
+				ui.Label(small, queuedX, y, Hud.Fit(small, $"{Loc.Name(queued.Name)} {next}", queuedW - small.Measure(pctTxt.AsSpan()) - 8 * s), Theme.Text);
+				ui.Label(small, queuedX + queuedW - small.Measure(pctTxt.AsSpan()), y, pctTxt, Theme.TextDim);
+				if (prog > 0) ui.Meter(new(queuedX, y + small.LineHeight, queuedW, 2 * s), prog, Theme.Accent);
 			}
-			else ui.Label(small, namecol, y, Hud.Fit(small, T("all learned"), widthc), Theme.TextDim);
+			else ui.Label(small, queuedX, y, Hud.Fit(small, T("all learned"), queuedW), Theme.TextDim);
 			if (ui.Named(Loc.F("Open {0} in Skills", Loc.Name(tree.Name))).ClickArea($"you.skill.{tree.Id}", new(x, y, cw, small.LineHeight + 3 * s)))
 				// The skill being trained on this tree if there is one, otherwise its first.
 				SkillLinks.RequestOpen(queuedHere ?? cat.InTree(tree.Id).First().Id);
@@ -1331,11 +1331,11 @@ internal sealed class YouPanel : IFullPanel
 			ui.Label(small, x, y, T("No fleet ships yet (buy one at a shipyard)."), Theme.TextDim); y += small.LineHeight + 4 * s;
 		}
 		int drawn = 0;
-		foreach (var s1 in d.Ships)
+		foreach (var ship in d.Ships)
 		{
 			if (drawn == maxRows) break;
-			ui.Label(small, x, y, Hud.Fit(small, s1.Name + "  ·  " + s1.Hull, cw), Theme.Text); y += small.LineHeight;
-			ui.Label(small, x + 10 * s, y, Hud.Fit(small, s1.Status, cw - 10 * s), Theme.TextDim); y += small.LineHeight + 4 * s;
+			ui.Label(small, x, y, Hud.Fit(small, ship.Name + "  ·  " + ship.Hull, cw), Theme.Text); y += small.LineHeight;
+			ui.Label(small, x + 10 * s, y, Hud.Fit(small, ship.Status, cw - 10 * s), Theme.TextDim); y += small.LineHeight + 4 * s;
 			drawn++;
 		}
 		if (d.Ships.Count > drawn)
