@@ -149,11 +149,11 @@ public sealed class AutoMine
 
         there = c.FindAsteroid(Rock);
         _rockAt = there!.Value.Position;
-        var brg = (there.Value.Position - c.Predicted.Position).Length;
+        var distance = (there.Value.Position - c.Predicted.Position).Length;
         // A firing beam or a closing distance counts as progress.
-        if ((c.OwnFlags & ShipFlags.Mining) != 0 || brg < _best - 5)
+        if ((c.OwnFlags & ShipFlags.Mining) != 0 || distance < _best - 5)
         {
-            _best = Math.Min(_best, brg);
+            _best = Math.Min(_best, distance);
             _progressTick = c.Tick;
         }
         else if (c.Tick - _progressTick > 600)

@@ -38,10 +38,10 @@ public static class Autopilot
         var player = r.World.Get(r.Player);
         var hull = r.World.GetFit(r.Player).Stats;
         bool docked = r.World.GetPilot(r.Player).Docked;
-        var drft = r.PlayerTarget;
-        var tid = wait.Target is not null && wait.Kind is not ("boarded" or "board_resolved") ? r.DroneId(wait.Target) : drft;
+        var target = r.PlayerTarget;
+        var tid = wait.Target is not null && wait.Kind is not ("boarded" or "board_resolved") ? r.DroneId(wait.Target) : target;
         var tracked = tid != 0 && r.World.Contains(new ShipId(tid)) ? r.World.Get(new ShipId(tid)).Position : (Vec2?)null;
-        var rock = r.World.FindAsteroid(drft);
+        var rock = r.World.FindAsteroid(target);
         bool pulse = r.Ticks % 2 == 0;
         var view = r.View;
 
@@ -51,48 +51,48 @@ public static class Autopilot
         // ── The hand: what to hold this poll, and what to have targeted.
         (ShipInput, uint) decision = wait.Kind switch
         {
-            "speed_above" => (ShipInput.None with { Thrust = true }, drft),
-            "turned" => (ShipInput.None with { Turn = 1 }, drft),
-            "speed_below" => (ShipInput.None with { Brake = true }, drft),
+            "speed_above" => (ShipInput.None with { Thrust = true }, target),
+            "turned" => (ShipInput.None with { Turn = 1 }, target),
+            "speed_below" => (ShipInput.None with { Brake = true }, target),
 
             // Close on the named ship or place, no faster than 200 (or the
             // step's speed limit).
             "near" => (Steer(player, hull, r.PositionOf(wait.Target) ?? player.Position,
-                Math.Min(Math.Min(200, cruise), gas)), drft),
+                Math.Min(Math.Min(200, cruise), gas)), target),
             "far" => (Steer(player, hull, player.Position + Away(player.Position, r.PositionOf(wait.Target) ?? player.Position) * 5000,
-                Math.Min(300, gas)), drft),
-            "over_body" => (Steer(player, hull, r.Marker ?? r.World.Bodies[0].Position, 200), drft),
+                Math.Min(300, gas)), target),
+            "over_body" => (Steer(player, hull, r.Marker ?? r.World.Bodies[0].Position, 200), target),
 
             // Targeting steps only set the target; firing steps add the trigger.
             "targeted" => (ShipInput.None, tid),
             "target_shield_below" or "target_disabled" => (ShipInput.None with { Fire = true }, tid),
             "driver_hits" or "own_shield_below" => (Face(player, hull, tracked ?? player.Position) with { Fire = true }, tid),
-            "docked" => (Dock(r, player, pulse), drft),
-            "launched" => (ShipInput.None with { Interact = docked && pulse }, drft),
+            "docked" => (Dock(r, player, pulse), target),
+            "launched" => (ShipInput.None with { Interact = docked && pulse }, target),
             "targeted_rock" => (ShipInput.None, r.NearestRock(wait.Target is null ? null : new RockDef(0, 0, 0, wait.Target).OreType)?.Id ?? 0u),
-            "jump_clear" => (Steer(player, hull, r.Marker ?? player.Position + player.Forward * 5000, 300), drft),
+            "jump_clear" => (Steer(player, hull, r.Marker ?? player.Position + player.Forward * 5000, 300), target),
 
             // Close in on the rock while firing, and just face it once it is
             // near enough.
             "rock_blasted" => rock is { } r1 ?
                 ((r1.Position - player.Position).Length > 650
                     ? Steer(player, hull, r1.Position, 120) with { Fire = true }
-                    : Face(player, hull, r1.Position) with { Fire = true }, drft) : (ShipInput.None, drft),
-            "in_mining_range" => rock is { } r2 ? (Steer(player, hull, r2.Position, 150), drft) : (ShipInput.None, drft),
+                    : Face(player, hull, r1.Position) with { Fire = true }, target) : (ShipInput.None, target),
+            "in_mining_range" => rock is { } r2 ? (Steer(player, hull, r2.Position, 150), target) : (ShipInput.None, target),
             // Mine all the way: steer onto the rock until the laser's mount is
             // within 120 of its surface, then brake there.
             "ore_mined" => (rock is { } r3 && MiningLaser.SurfaceDistance(r.World.GetFit(r.Player).MiningLasers[0].Mount.At(player), r3) > 120
                 ? Steer(player, hull, r3.Position, 100) with { Mine = true }
-                : ShipInput.None with { Brake = player.Speed > 2, Mine = true }, drft),
+                : ShipInput.None with { Brake = player.Speed > 2, Mine = true }, target),
 
             // ── Escort and boarding steps: hold station beside the tracked ship.
             "alongside" or "boarded" or "board_resolved" => (Alongside(player, hull, tracked ?? player.Position), tid),
 
             // ── Escort command: fly to the marker and hold there.
             "escort_formed" => (r.Marker is { } fm && (fm - player.Position).Length > 200
-                ? Steer(player, hull, fm, 70) : ShipInput.None with { Brake = player.Speed > 2 }, drft),
+                ? Steer(player, hull, fm, 70) : ShipInput.None with { Brake = player.Speed > 2 }, target),
 
-            _ => (ShipInput.None, drft),
+            _ => (ShipInput.None, target),
         };
 
         // ── The lens. The map steps set a fresh view; the others open or
