@@ -219,7 +219,7 @@ public sealed partial class GameClient
                             {
                                 var (ow, _) when unix < ow => ClientText.F("be at {0} with the lantern cargo: low water in {1}",
                                     j.TargetName, Span(ow - unix)),
-                                var (_, ew2) => ClientText.F("low water at {0} for {1}: lantern cargo aboard, undocked", j.TargetName, Span(ew2 - unix)),
+                                var (_, ew) => ClientText.F("low water at {0} for {1}: lantern cargo aboard, undocked", j.TargetName, Span(ew - unix)),
                             }
                             : ClientText.F("go to {0}", j.TargetName),
                     },

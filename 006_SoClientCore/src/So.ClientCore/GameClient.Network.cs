@@ -104,7 +104,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         if (HandleLodes(message)) return;
         if (HandleWrecks(message)) return;
         if (HandleSocial(message)) return;
-        if (HandlePhenomena2(message)) return;
+        if (HandlePhenomena(message)) return;
         if (HandleLaunchPhenomena(message)) return;
         if (HandleStarOverlay(message)) return;
         if (HandleHeldNames(message)) return;

@@ -367,7 +367,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     public bool HasFuelScoop => OwnFit.Modules.Any(m => m.Module.FuelScoop > 0);
     /// <summary>Apply this slice's inbound phenomena messages (sim/07 §3.5.6); returns false for
     /// anything else.</summary>
-    private bool HandlePhenomena2(object decoded)
+    private bool HandlePhenomena(object decoded)
     {
         switch (decoded)
         {

@@ -116,21 +116,21 @@ public sealed partial class GameClient
             case "alliance":
                 string[] all = body.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 string sub = all.Length > 1 ? all[1].ToLowerInvariant() : "";
-                string sub2 = string.Join(' ', all.Skip(2));
+                string arg = string.Join(' ', all.Skip(2));
                 switch (sub)
                 {
                     case "create" when all.Length >= 4:
                         AllianceAction(AllianceCommandCode.Create,
                             string.Join(' ', all.Skip(2).SkipLast(1)), all[^1]);
                         break;
-                    case "invite": AllianceAction(AllianceCommandCode.Invite, sub2); break;
-                    case "kick": AllianceAction(AllianceCommandCode.Kick, sub2); break;
-                    case "promote": AllianceAction(AllianceCommandCode.Promote, sub2); break;
-                    case "demote": AllianceAction(AllianceCommandCode.Demote, sub2); break;
+                    case "invite": AllianceAction(AllianceCommandCode.Invite, arg); break;
+                    case "kick": AllianceAction(AllianceCommandCode.Kick, arg); break;
+                    case "promote": AllianceAction(AllianceCommandCode.Promote, arg); break;
+                    case "demote": AllianceAction(AllianceCommandCode.Demote, arg); break;
                     case "accept": AllianceAction(AllianceCommandCode.Accept, "", "", 0, allianceDue); break;
                     case "decline": AllianceAction(AllianceCommandCode.Decline, "", "", 0, allianceDue); break;
                     case "leave": AllianceAction(AllianceCommandCode.Leave); break;
-                    case "capital": AllianceAction(AllianceCommandCode.PledgeCapital, flag: sub2.ToLowerInvariant() != "off"); break;
+                    case "capital": AllianceAction(AllianceCommandCode.PledgeCapital, flag: arg.ToLowerInvariant() != "off"); break;
                     case "empire": AllianceAction(AllianceCommandCode.EmpireStatus); break;
                     default: return CrownCommand(all);
                 }

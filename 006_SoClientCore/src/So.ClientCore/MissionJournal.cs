@@ -96,12 +96,12 @@ public static class MissionJournal
             var warnings = Warnings(j, room, cabinsUsed, inHold);
             double deadline = j.DeadlineMinutes * 60d;
             long left = j.UntilUnixSeconds > 0 ? j.UntilUnixSeconds - nowUnix : long.MaxValue;
-            var place2 = JobBoards.PlaceOf(j.Id);
-            list.Add(new MissionEntry(j.Id, CategoryOf(j), j.Kind, Title(j, place2), GameClient.ObjectiveText(j, 1, viewer: viewer),
+            var placeJob = JobBoards.PlaceOf(j.Id);
+            list.Add(new MissionEntry(j.Id, CategoryOf(j), j.Kind, Title(j, placeJob), GameClient.ObjectiveText(j, 1, viewer: viewer),
                 goal, place, jumps, j.CargoTonnes, j.Cabins, j.DataUnits, left, deadline, j.Reward,
-                Giver(galaxy, j, place2, viewer), step, steps,
+                Giver(galaxy, j, placeJob, viewer), step, steps,
                 !j.Shared && j.Status == JobStatusCode.Active, warnings, StopoversOf(j, goal),
-                place2?.Desk ?? MissionTexts.Desk(j), place2?.Line ?? MissionTexts.Line(j), j.Shared,
+                placeJob?.Desk ?? MissionTexts.Desk(j), placeJob?.Line ?? MissionTexts.Line(j), j.Shared,
                 Note: ChoiceNote(j.Id) ?? ""));
         }
 

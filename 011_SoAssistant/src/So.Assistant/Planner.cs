@@ -305,10 +305,10 @@ public static class Planner
         if (body is null) return NotUnderstood(i, v);
         if (!body.Holdable) return Blocked("blocked.not_holdable", body.Name);
         var claim = i.Kind == IntentKind.Claim;
-        var command2 = new TerritoryCommand { Kind = claim ? TerritoryCommandCode.Claim : TerritoryCommandCode.Attack, BodyId = body.Id };
+        var claimOrAttack = new TerritoryCommand { Kind = claim ? TerritoryCommandCode.Claim : TerritoryCommandCode.Attack, BodyId = body.Id };
         return Preview(Strings.CreateLine(claim ? "title.claim" : "title.attack", body.Name),
                        new[] { Strings.CreateLine(claim ? "line.claim" : "line.attack"), Strings.CreateLine("line.server_checks") },
-                       command: command2, cost: 0, risk: AssistantRisk.Commits,
+                       command: claimOrAttack, cost: 0, risk: AssistantRisk.Commits,
                        sig: $"TerritoryCommand {(claim ? "Claim" : "Attack")} {body.Id}");
     }
 

@@ -84,8 +84,8 @@ public static partial class RuleIntentParser
                 Quantity = rc.Groups["n"].Success ? TextNorm.Number(rc.Groups["n"].Value) : null,
             };
 
-        if (Rx.Collect().Match(n) is { Success: true } co2)
-            return Goods(view, co2.Groups["rest"].Value, IntentKind.ColonyCollect, null);
+        if (Rx.Collect().Match(n) is { Success: true } collect)
+            return Goods(view, collect.Groups["rest"].Value, IntentKind.ColonyCollect, null);
 
         if (Rx.SupplyInto().Match(n) is { Success: true } si)
             return Goods(view, si.Groups["rest"].Value, IntentKind.ColonySupply, view.Hold);

@@ -237,7 +237,7 @@ public sealed class BotDriver
         {
             Online = true, Flying = true, Now = now, SystemId = c.SystemId, Position = p, Speed = c.Predicted.Speed,
             Docked = dock.HasValue, DockedAt = (uint)(dock?.Id ?? 0),
-            DockedName = dock is { } here2 ? ClientText.Name(here2.Name) : "",
+            DockedName = dock is { } docked ? ClientText.Name(docked.Name) : "",
             Dockable = (uint)(c.DockableBody?.Id ?? 0),
             Structure = structure,
             Cargo = hull.CargoCapacity > 0 ? c.Predicted.CargoMass / hull.CargoCapacity : 1,

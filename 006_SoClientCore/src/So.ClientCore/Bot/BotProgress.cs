@@ -488,7 +488,7 @@ public sealed class BotProgress : IBotDockedHook
             }
         }
         // Nothing is bought while the credit goal is unmet.
-        if (Goal is { Kind: BotGoalKind.EarnCredits } earn2 && (c.Credits ?? 0) < earn2.Amount)
+        if (Goal is { Kind: BotGoalKind.EarnCredits } earn && (c.Credits ?? 0) < earn.Amount)
         {
             return ProgressStep.None;
         }
@@ -805,8 +805,8 @@ public sealed class BotProgress : IBotDockedHook
             .Where(h => h.BlightShown && (h.BlightCut > 0 || h.BlightLockoutUnixSeconds > 0))
             .Select(h => new { bodyId = h.BodyId, cut = h.BlightCut, endsAt = h.BlightEndsUnixSeconds, lockedUntil = h.BlightLockoutUnixSeconds });
         // Loose modules in storage at this port.
-        var storage = c.Fitting is { } fit2
-            ? fit2.Storage.Where(i => Modules.Find(i.Item) is not null).Select(i => $"{i.Item} x{i.Quantity:0}")
+        var storage = c.Fitting is { } fittingView
+            ? fittingView.Storage.Where(i => Modules.Find(i.Item) is not null).Select(i => $"{i.Item} x{i.Quantity:0}")
             : [];
         var state = new
         {

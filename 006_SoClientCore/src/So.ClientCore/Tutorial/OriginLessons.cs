@@ -77,7 +77,7 @@ public static class OriginLessons
         // The answer is discovered by hauling them out of a field or a wreck wherever this
         // galaxy actually put them; the stock here is only a head start.
         StockDef At(StockDef s) => s with { At = Body(s.At) };
-        FleetDef At2(FleetDef s) => s with { At = Body(s.At) };
+        FleetDef FleetAt(FleetDef s) => s with { At = Body(s.At) };
 
         var result = lesson with
         {
@@ -88,7 +88,7 @@ public static class OriginLessons
             // other field moves with the anchor.
             Field = lesson.Field is { } f ? FieldIn(f, from, to, d) : null,
             Storage = lesson.Storage?.Select(At).ToArray(),
-            Fleet = lesson.Fleet?.Select(At2).ToArray(),
+            Fleet = lesson.Fleet?.Select(FleetAt).ToArray(),
             // This is what makes the lesson read in the right tongue. Without it a
             // Dagon-born world's tutorial instructs them to boost "from Earth" and ack
             // "Earth arrived" while the game says "from Saturn" and arrives at Ouranos -
