@@ -10,7 +10,7 @@ namespace So.ClientCore.Tutorial;
 /// workboat at the station dock.</summary>
 public sealed class TutorialFleetControl(TutorialRunner runner) : IFleetControl
 {
-    private TutorialRunner R = runner;
+    private TutorialRunner _runner = runner;
     private TutorialFleetCommand? _pending;
 
     /// <summary>Latest request for the client script, then cleared.</summary>
@@ -29,39 +29,39 @@ public sealed class TutorialFleetControl(TutorialRunner runner) : IFleetControl
         return id;
     }
 
-    public FleetView? Fleet => R.FleetView();
-    public IReadOnlySet<uint> Known => R.Known;
-    public long Credits => R.Credits;
-    public bool IsDocked => R.World.GetPilot(R.Player).Docked;
+    public FleetView? Fleet => _runner.FleetView();
+    public IReadOnlySet<uint> Known => _runner.Known;
+    public long Credits => _runner.Credits;
+    public bool IsDocked => _runner.World.GetPilot(_runner.Player).Docked;
 
     public ShipyardView? Shipyard
     {
         get
         {
-            var yard = R.DockedMarket;
+            var yard = _runner.DockedMarket;
             if (yard is null) return null;
             return new()
             {
                 SystemId = yard.Spec.SystemId,
                 BodyId = yard.Spec.BodyId,
-                Owned = R.Owned.Count(),
+                Owned = _runner.Owned.Count(),
                 Offers = [new()
                 {
-                    HullId = R.StarterFit.Hull.Id,
-                    Name = R.StarterFit.Hull.Name,
+                    HullId = _runner.StarterFit.Hull.Id,
+                    Name = _runner.StarterFit.Hull.Name,
                     Price = FleetRules.WorkboatPrice,
-                    Cargo = R.StarterFit.Stats.CargoCapacity,
-                    Summary = R.StarterFit.Hull == HullDef.Starter
+                    Cargo = _runner.StarterFit.Stats.CargoCapacity,
+                    Summary = _runner.StarterFit.Hull == HullDef.Starter
                         ? ClientText.T("Factory fit: two turrets, mass driver, CX-20 mining laser, survey scanner, cargo pod.")
                         : ClientText.F("Factory fit: {0}.", string.Join(", ",
-                            R.StarterFit.Modules.Select(m => m.Module.Name).Distinct())),
+                            _runner.StarterFit.Modules.Select(m => m.Module.Name).Distinct())),
                 }],
             };
         }
     }
     public int ShipyardViews => Shipyard is null ? 0 : 1;
-    public CommandReceipt? LastReceipt => R.FleetReceipt;
-    public string SystemName(uint id) => R.Galaxy.Find(id)?.Name ?? ClientText.F("system {0}", id);
+    public CommandReceipt? LastReceipt => _runner.FleetReceipt;
+    public string SystemName(uint id) => _runner.Galaxy.Find(id)?.Name ?? ClientText.F("system {0}", id);
 
     public Guid QueryShipyard() => Guid.Empty;
     public Guid BuyShip(string hullId, string name = "") => Queue("buy");
