@@ -111,7 +111,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     private bool _printStanding;
     private SovereignView? _sovereign;
     private SovereignHail? _hail;
-    private const int FreshScanSeconds = 10;
+    private const int ViewMoveDivisor = 10;
 }
 partial class GameClient
 {

@@ -282,10 +282,10 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     private void SendInput()
     {
         bool Moved(ViewRect left, ViewRect right) =>
-            Math.Abs(left.CenterX - right.CenterX) * FreshScanSeconds > Math.Max(1, right.HalfWidth) ||
-            Math.Abs(left.CenterY - right.CenterY) * FreshScanSeconds > Math.Max(1, right.HalfHeight) ||
-            Math.Abs(left.HalfWidth - right.HalfWidth) * FreshScanSeconds > Math.Max(1, right.HalfWidth) ||
-            Math.Abs(left.HalfHeight - right.HalfHeight) * FreshScanSeconds > Math.Max(1, right.HalfHeight);
+            Math.Abs(left.CenterX - right.CenterX) * ViewMoveDivisor > Math.Max(1, right.HalfWidth) ||
+            Math.Abs(left.CenterY - right.CenterY) * ViewMoveDivisor > Math.Max(1, right.HalfHeight) ||
+            Math.Abs(left.HalfWidth - right.HalfWidth) * ViewMoveDivisor > Math.Max(1, right.HalfWidth) ||
+            Math.Abs(left.HalfHeight - right.HalfHeight) * ViewMoveDivisor > Math.Max(1, right.HalfHeight);
 
         if (_peer is null) return;
         var held = new ShipInput[4];
