@@ -107,7 +107,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     private (uint, Fit, Fit, int, double)? _hackChance;
     public const string TargetAnalysisId = "weapons.target_analysis";
     private uint _padsSystem;
-    public const int MaxXpGains = 32;
+    public const int MaxRecent = 32;
     private bool _printStanding;
     private SovereignView? _sovereign;
     private SovereignHail? _hail;
@@ -468,7 +468,7 @@ partial class GameClient
         _chipOwed[now.Id] = (0, Tick);
         if (_chipOwed.Count > 256) _chipOwed.Clear();
         _chipped.Enqueue(new RockChipped(now, owed.Item1, begun));
-        while (_chipped.Count > MaxXpGains) _chipped.Dequeue();
+        while (_chipped.Count > MaxRecent) _chipped.Dequeue();
     }
 
     /// <summary>Whether a rock is being cut this tick — by our own beam, or by

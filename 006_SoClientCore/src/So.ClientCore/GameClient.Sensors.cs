@@ -385,7 +385,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     /// <summary>How many skill sheets have arrived.</summary>
     public int SkillSheets { get; private set; }
 
-    /// <summary>The most recent experience gains, bounded by <see cref="MaxXpGains"/>.</summary>
+    /// <summary>The most recent experience gains, bounded by <see cref="MaxRecent"/>.</summary>
     public IReadOnlyList<XpGain> XpGains => _xpGains;
 
     public int XpGainsReceived { get; private set; }
@@ -444,7 +444,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     void OnXpGain(XpGain gain)
     {
         _xpGains.Add(gain);
-        if (_xpGains.Count > MaxXpGains)
+        if (_xpGains.Count > MaxRecent)
         {
             _xpGains.RemoveAt(0);
         }

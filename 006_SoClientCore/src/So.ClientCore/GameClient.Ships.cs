@@ -309,12 +309,12 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 _viewSentTick = Tick;
             }
         }
-        uint xpMask = 0;
-        for (int gain = 0; gain < MaxXpGains; gain++)
-            if (_baselines.Find(_lastSnapshotTick - 1 - gain) is not null) xpMask |= 1u << gain;
+        uint ackMask = 0;
+        for (int back = 0; back < MaxRecent; back++)
+            if (_baselines.Find(_lastSnapshotTick - 1 - back) is not null) ackMask |= 1u << back;
         int length = SimPackets.WriteInput(_packet, new(
             Tick, held[..count],
-            _lastSnapshotTick, Target, viewRect, xpMask));
+            _lastSnapshotTick, Target, viewRect, ackMask));
         Transmit(_packet.AsSpan(0, length), LiteNetLib.DeliveryMethod.Unreliable);
     }
 
@@ -379,7 +379,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         Guid commandId = Guid.CreateVersion7();
         _chatCommands.Add(commandId);
         _chatCommandOrder.Enqueue(commandId);
-        while (_chatCommandOrder.Count > MaxXpGains) _chatCommands.Remove(_chatCommandOrder.Dequeue());
+        while (_chatCommandOrder.Count > MaxRecent) _chatCommands.Remove(_chatCommandOrder.Dequeue());
         Send(new ChatSay { CommandId = commandId, Text = clean });
         return ChatSendResult.Sent;
     }

@@ -42,7 +42,7 @@ public sealed partial class GameClient
         {
             SovereignNotices++;
             _sovereignLog.Add(n);
-            if (_sovereignLog.Count > MaxXpGains) _sovereignLog.RemoveAt(0);
+            if (_sovereignLog.Count > MaxRecent) _sovereignLog.RemoveAt(0);
             return true;
         }
         if (message is SovereignChart c) { SovereignChart = c; return true; }
