@@ -103,16 +103,16 @@ public sealed partial class TutorialRunner
     public CommandReceipt? FleetReceipt { get; private set; }
 
     /// <summary>The fleet ranks of the pilot's skills.</summary>
-    private FleetSkills Crew => FleetSkills.From(Skills);
+    private FleetSkills FleetRanks => FleetSkills.From(Skills);
 
     public FleetView? FleetView()
     {
         if (!HasFleet) return null;
-        var crew = Crew;
+        var ranks = FleetRanks;
         return new FleetView
         {
-            Ships = [.. _fleet.Select(Info)], Total = _fleet.Count, RangeJumps = crew.RangeJumps,
-            HostilePermitted = crew.HostilePermitted, EscortsAllowed = crew.Escorts,
+            Ships = [.. _fleet.Select(Info)], Total = _fleet.Count, RangeJumps = ranks.RangeJumps,
+            HostilePermitted = ranks.HostilePermitted, EscortsAllowed = ranks.Escorts,
         };
     }
 
@@ -199,7 +199,7 @@ public sealed partial class TutorialRunner
         view.Known.UnionWith(Known);
         var refusal = FleetOrderCheck.Check(new FleetOrderContext
         {
-            Galaxy = Galaxy, Known = Known, HasMarket = (s, b) => MarketAt(s, b) is not null, Skills = Crew,
+            Galaxy = Galaxy, Known = Known, HasMarket = (s, b) => MarketAt(s, b) is not null, Skills = FleetRanks,
             View = view, Others = _fleet.Where(w => w != ship).ToList(), Tick = Ticks, LeaderSystem = System?.Id,
         }, ship, ship.Order.HomeSystem, order, out var usable, out var range);
         if (refusal != OrderRefusal.None)
