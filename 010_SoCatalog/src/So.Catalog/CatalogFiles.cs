@@ -87,13 +87,13 @@ public sealed class CatalogFiles
 
     private static string HashOf(SortedDictionary<string, byte[]> files)
     {
-        using var i = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         foreach (var (name, bytes) in files)
         {
-            i.AppendData(Encoding.UTF8.GetBytes(name + "\n"));
-            i.AppendData(bytes);
+            hash.AppendData(Encoding.UTF8.GetBytes(name + "\n"));
+            hash.AppendData(bytes);
         }
-        return Convert.ToHexStringLower(i.GetHashAndReset().AsSpan(0, 16));
+        return Convert.ToHexStringLower(hash.GetHashAndReset().AsSpan(0, 16));
     }
 }
 
