@@ -326,7 +326,7 @@ public sealed partial class GameClient
     /// <summary>How far out a holding can reach now, metres; null for all of space.</summary>
     public double? ReachRing(HoldingInfo h)
     {
-        return ConquestOps.ReachRing((int)Skills.LiveRank("leadership.conquest_operations"), h.SystemId == SystemId && FortsHere.Any(f => f.Sensors), (HoldingPhase)h.Phase, h.Defenders, h.YouOwn || h.YouAlly);
+        return ConquestOps.ReachRing(Skills.LiveRank("leadership.conquest_operations"), h.SystemId == SystemId && FortsHere.Any(f => f.Sensors), (HoldingPhase)h.Phase, h.Defenders, h.YouOwn || h.YouAlly);
     }
 
 

@@ -258,7 +258,7 @@ public sealed partial class GameClient : IFleetControl, IDisposable
     public int NameLayerUpdates { get; private set; }
 
     public IReadOnlyList<NameLayer> NameLayersOf(uint system) =>
-        system == SystemId && NameLayersHere.Count > 0 ? (IReadOnlyList<NameLayer>)NameLayersHere
+        system == SystemId && NameLayersHere.Count > 0 ? NameLayersHere
         : _nameLayers.TryGetValue(system, out var layers) ? layers : Array.Empty<NameLayer>();
 
     public void QuerySystemNames(uint system)

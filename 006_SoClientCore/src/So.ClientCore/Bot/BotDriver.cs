@@ -236,9 +236,9 @@ public sealed class BotDriver
         return new BotView
         {
             Online = true, Flying = true, Now = now, SystemId = c.SystemId, Position = p, Speed = c.Predicted.Speed,
-            Docked = dock.HasValue, DockedAt = (uint)(dock?.Id ?? 0),
+            Docked = dock.HasValue, DockedAt = dock?.Id ?? 0,
             DockedName = dock is { } docked ? ClientText.Name(docked.Name) : "",
-            Dockable = (uint)(c.DockableBody?.Id ?? 0),
+            Dockable = c.DockableBody?.Id ?? 0,
             Structure = structure,
             Cargo = hull.CargoCapacity > 0 ? c.Predicted.CargoMass / hull.CargoCapacity : 1,
             Helpless = c.OwnHelpless,
