@@ -349,8 +349,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     {
         get
         {
-            var collector = Collector;
-            if (collector?.Running == true && CollectorMaterial is { } material)
+            if (Collector?.Running == true && CollectorMaterial is { } material)
                 return OwnFit.Hazard.Times(Collecting.WhileCollecting(Skills, material));
             return OwnFit.Hazard;
         }

@@ -178,8 +178,7 @@ public static partial class RuleIntentParser
         Match jb = Rx.Job().Match(n);
         if (jb.Success || (jb = Rx.JobAfter().Match(n)).Success)
         {
-            var m = jb;
-            return JobIntent(view, m);
+            return JobIntent(view, jb);
         }
 
         if (Rx.Jump().Match(n) is { Success: true } jp)

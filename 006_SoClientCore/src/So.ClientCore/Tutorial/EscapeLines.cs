@@ -70,15 +70,13 @@ public sealed class EscapeLines
     /// <summary>The line a step is said in, scripted words first, the code's English second.</summary>
     public string Say(string scenario, string step)
     {
-        var tl = Find(scenario, step);
-        return tl?.Say is { Length: > 0 } said ? ClientText.T(said) : Goal(scenario, step);
+        return Find(scenario, step)?.Say is { Length: > 0 } said ? ClientText.T(said) : Goal(scenario, step);
     }
 
     /// <summary>The objective line the hull shows for a step, scripted words first, the step's own name second.</summary>
     public string Goal(string scenario, string step)
     {
-        var tl = Find(scenario, step);
-        return tl?.Goal is { Length: > 0 } goal ? ClientText.T(goal)
+        return Find(scenario, step)?.Goal is { Length: > 0 } goal ? ClientText.T(goal)
              : step is "card" or "believes" ? ClientText.T("Read the card and continue")
              : ClientText.Name(step);
     }
