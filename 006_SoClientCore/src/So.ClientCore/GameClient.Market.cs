@@ -247,7 +247,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 	{
 		return Clearance is { Granted: true } c
 			&& c.BodyId == bodyId
-			&& unchecked(Tick - c.AskedTick) < 5400L;
+			&& unchecked(Tick - c.AskedTick) < BerthHoldTicks;
 	}
 
 	private bool HandleDocking(object message)

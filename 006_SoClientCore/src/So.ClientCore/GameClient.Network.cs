@@ -316,7 +316,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 break;
             case ChatLine line:
                 _chat.Add(line);
-                if (_chat.Count > 200) _chat.RemoveAt(0);
+                if (_chat.Count > MaxChatHistory) _chat.RemoveAt(0);
                 ChatReceived++;
                 break;
         }
@@ -372,7 +372,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             if (s.Tick % 30 == 0)
             {
                 foreach (var r in _asteroids.Values)
-                    if (s.Tick - _asteroidSeen.GetValueOrDefault(r.Id, s.Tick) > 450 && (r.Position - own.Position).Length < StaleAsteroidRange)
+                    if (s.Tick - _asteroidSeen.GetValueOrDefault(r.Id, s.Tick) > StaleAsteroidTicks && (r.Position - own.Position).Length < StaleAsteroidRange)
                         _staleRocks.Add(r.Id);
             }
         }
@@ -406,7 +406,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             // No state yet, the authority at or past our own tick, or more than the replay
             // window behind it: re-base on whatever the server says. Inside the window,
             // replay from the acknowledged tick.
-            if (!_hasState || s.Tick >= Tick || Tick - s.Tick > 120)
+            if (!_hasState || s.Tick >= Tick || Tick - s.Tick > StaleClockTicks)
             {
                 if (_hasState && s.Tick >= Tick) ResyncsBehind++;
                 _pilot = ServerPilot(s);
@@ -437,7 +437,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             }
 
         foreach (var view in _remotes.Values)
-            if (s.Tick - view.SnapshotTick > 60) _staleRemotes.Add(view.Id);
+            if (s.Tick - view.SnapshotTick > StaleTicks) _staleRemotes.Add(view.Id);
 
         foreach (var id in _staleRemotes) _remotes.Remove(id);
         _staleRemotes.Clear();
@@ -483,8 +483,8 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     /// not the world — the steps already taken stand.</summary>
     private void StepClockBack(Snapshot s)
     {
-        long tick = Math.Max(s.Tick + 1, Tick - (s.Slack - 2));
-        int slot = (int)(tick % 128);
+        long tick = Math.Max(s.Tick + 1, Tick - (s.Slack - TargetSlackTicks));
+        int slot = (int)(tick % History);
         if (tick >= Tick || _ticks[slot] != tick) return;
 
         // Every tick beyond the new one is cleared, so a replay cannot find an entry stamped
@@ -492,7 +492,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         var before = Predicted;
         for (long t = tick + 1; t <= Tick; t++)
         {
-            int clear = (int)(t % 128);
+            int clear = (int)(t % History);
             if (_ticks[clear] == t) _ticks[clear] = -1;
         }
         Tick = tick;
@@ -505,7 +505,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 
         // One step per snapshot stamped after this one is enough to correct a persistent offset.
         _clockStepGuard = tick;
-        _lastSlack = 2;
+        _lastSlack = TargetSlackTicks;
         ClockStepBacks++;
     }
 
@@ -515,7 +515,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         _hasState = true;
         // Cleared rather than trimmed: nothing in the old window can lie about the new Tick.
         Array.Fill(_ticks, -1L);
-        Tick = tick + 2 + LatencyTicks();
+        Tick = tick + TargetSlackTicks + LatencyTicks();
         Predicted = PreviousPredicted = own;
         for (long predict = tick + 1; predict <= Tick; predict++)
         {

@@ -185,7 +185,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     private void OnServerNotice(ServerNotice n)
     {
         _serverNotices.Add(n);
-        if (_serverNotices.Count > 200) _serverNotices.RemoveAt(0);
+        if (_serverNotices.Count > MaxServerNotices) _serverNotices.RemoveAt(0);
         ServerNoticesReceived++;
     }
 
@@ -335,7 +335,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     {
         if (text.Length == 0) return;
         _chat.Add(new ChatLine { Kind = ChatKind.Op, Text = text, ServerTick = 0 });
-        if (_chat.Count > 200) _chat.RemoveAt(0);
+        if (_chat.Count > MaxChatHistory) _chat.RemoveAt(0);
         ChatReceived++;
     }
 

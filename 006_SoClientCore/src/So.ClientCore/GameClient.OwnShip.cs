@@ -44,7 +44,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         }
 
         return _sectorSince < 0
-            || Tick - _sectorSince < 90
+            || Tick - _sectorSince < CoarseSettleTicks
             || (at - Predicted.Position).Length > CoarseClearRange;
     }
 

@@ -19,7 +19,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
 {
     private void Reconcile(ShipState own, PilotState pilot, long tick)
     {
-        int slot = (int)(tick % 128);
+        int slot = (int)(tick % History);
         if (_ticks[slot] != tick) return; // the snapshot is older than the history window
         // Docked at the same body: the locally adopted landing fields are kept rather than compared.
         if (pilot.Docked && _pilots[slot].DockedBody == pilot.DockedBody)
@@ -43,7 +43,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
             CargoAdoptions++;
             for (long cargoTick = tick; cargoTick <= Tick; cargoTick++)
             {
-                int cargoSlot = (int)(cargoTick % 128);
+                int cargoSlot = (int)(cargoTick % History);
                 if (_ticks[cargoSlot] == cargoTick)
                     _states[cargoSlot] = _states[cargoSlot] with { CargoMass = own.CargoMass };
             }
@@ -59,7 +59,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         PilotState anchoredPilot = pilot;
         for (long t = tick + 1; t <= Tick; t++)
         {
-            int tSlot = (int)(t % 128);
+            int tSlot = (int)(t % History);
             _fieldTick = t - 1;
             (snapshot, anchoredPilot) = _ticks[tSlot] == t
                 ? Predict(snapshot, anchoredPilot, _inputs[tSlot], _targetHistory[tSlot])
@@ -103,8 +103,8 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         if (!_hasState) return;
 
         // Keep the server's input slack near two ticks, nudging the pace by at most 5% either way.
-        TimeScale = 1.0 - Math.Clamp((_lastSlack - 2) * 0.02, -0.05, 0.05);
-        _accumulator = Math.Min(_accumulator + realSeconds * TimeScale, 4.0 / 30);
+        TimeScale = 1.0 - Math.Clamp((_lastSlack - TargetSlackTicks) * 0.02, -0.05, 0.05);
+        _accumulator = Math.Min(_accumulator + realSeconds * TimeScale, MaxCatchUpTicks / 30.0);
         while (_accumulator >= 1.0 / 30)
         {
             StepTick(input);
@@ -139,7 +139,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
                 rock >= 0 ? _rocks[rock].Ore : default,
                 rock >= 0 ? _rocks[rock].Radius : 10);
         }
-        int slot = (int)(Tick % 128);
+        int slot = (int)(Tick % History);
         _ticks[slot] = Tick;
         _inputs[slot] = input;
         _targetHistory[slot] = Target;
@@ -151,7 +151,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         {
             view.PreviousPresent = view.Present;
             view.Present = ExtrapolateRemote(view, view.Present);
-            if (Tick - view.SnapshotTick > 120) _staleRemotes.Add(view.Id);
+            if (Tick - view.SnapshotTick > StaleClockTicks) _staleRemotes.Add(view.Id);
         }
         if (_staleRemotes.Count > 0)
         {
@@ -292,7 +292,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         int count = 0;
         for (long tick = Tick; tick > Tick - 4; tick--)
         {
-            int slot = (int)(tick % 128);
+            int slot = (int)(tick % History);
             if (_ticks[slot] != tick) break;
             held[count++] = _inputs[slot];
         }
@@ -301,7 +301,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         if (View is { } current)
         {
             bool changed = _viewSent is not { } sent ||
-                Tick - _viewSentTick >= 15 || Moved(current, sent);
+                Tick - _viewSentTick >= ViewResendTicks || Moved(current, sent);
             if (changed)
             {
                 viewRect = current;
@@ -434,7 +434,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         NoteChain(status);
         bool leading = (OwnFlags & ShipFlags.Towing) != 0;
         _escortsPace = !leading && status.DepartTick - Tick >
-            JumpEstimateTicks(status.Skipped) + 6;
+            JumpEstimateTicks(status.Skipped) + EscortsPaceSlackTicks;
     }
 
     public (int Hop, int Of)? ChainHop => JumpCharging ? _chainHop : null;

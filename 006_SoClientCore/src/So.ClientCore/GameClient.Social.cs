@@ -218,12 +218,12 @@ public sealed partial class GameClient
                 LawNotices++;
                 // Law lands in chat too, so it is in the history you scroll back through.
                 _chat.Add(new ChatLine { Kind = ChatKind.Law, Text = LawText(n) });
-                if (_chat.Count > 200) _chat.RemoveAt(0);
+                if (_chat.Count > MaxChatHistory) _chat.RemoveAt(0);
                 ChatReceived++;
                 return true;
             case ChatHistory h:
                 foreach (ChatLine l in h.Lines) _chat.Add(l);
-                while (_chat.Count > 200) _chat.RemoveAt(0);
+                while (_chat.Count > MaxChatHistory) _chat.RemoveAt(0);
                 ChatReceived++;
                 return true;
             case Roster r:

@@ -206,7 +206,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     {
         if (piece == 0 || Welcome is null || !SalvageSkills.ShowsContents) return;
         var now = DateTime.UtcNow;
-        if (piece == _appraisedPiece && (now - _appraisedAt).TotalSeconds < 2) return;
+        if (piece == _appraisedPiece && (now - _appraisedAt).TotalSeconds < AppraiseEverySeconds) return;
         if ((now - _appraisedAt).TotalSeconds < 0.5) return;
         (_appraisedPiece, _appraisedAt) = (piece, now);
         SendCommand(id => new WreckQuery { CommandId = id, Piece = piece });

@@ -58,9 +58,9 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     // Writing goes into one buffer, allocation-free at input rate; the memory a send keeps is that one buffer.
     private readonly ProtoWriter _writer = new();
     private readonly byte[] _packet = new byte[64];
-    private readonly ShipInput[] _inputs = new ShipInput[128];
-    private readonly ShipState[] _states = new ShipState[128];
-    private readonly PilotState[] _pilots = new PilotState[128];
+    private readonly ShipInput[] _inputs = new ShipInput[History];
+    private readonly ShipState[] _states = new ShipState[History];
+    private readonly PilotState[] _pilots = new PilotState[History];
     private readonly List<Body> _bodies = [];
     private IReadOnlyList<GravityWell> _wells = [];
     private IReadOnlyList<SpaceField> _zones = [];
@@ -72,12 +72,12 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     private Vec2[] _orbitPrev = [];
     private Vec2[] _orbitNow = [];
     private readonly List<Body> _drawnBodies = [];
-    private readonly long[] _ticks = new long[128];
-    private readonly uint[] _targetHistory = new uint[128];
+    private readonly long[] _ticks = new long[History];
+    private readonly uint[] _targetHistory = new uint[History];
     private Vec2[] _drawnFrom = [];
     private Vec2[] _drawnTo = [];
     private IReadOnlyList<StarBody> _stars = [];
-    private int _lastSlack = 2;
+    private int _lastSlack = TargetSlackTicks;
     private readonly Dictionary<uint, RemoteView> _remotes = [];
     public ReplayLog Replay { get; } = new();
 
