@@ -156,7 +156,7 @@ public sealed class AutoMine
             _best = Math.Min(_best, distance);
             _progressTick = c.Tick;
         }
-        else if (c.Tick - _progressTick > 600)
+        else if (c.Tick - _progressTick > GiveUpTicks)
         {
             return Stop(AutoMineStop.Unreachable, manual);
         }

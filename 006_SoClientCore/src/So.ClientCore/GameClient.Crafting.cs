@@ -424,7 +424,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     public bool InSession => Welcome != null && _hasState && (DisconnectReason == null || Connected);
 
     /// <summary>The hull as flown, with the cloak's stats while the cloak flag is set.</summary>
-    public HullStats Hull => Flown(((int)OwnFlags & 0x80) != 0
+    public HullStats Hull => Flown((OwnFlags & So.Sim.Net.ShipFlags.Cloaked) != 0
         ? Cloaking.CloakedStats(OwnFit.Stats, Cloaking.SpeedFactor(SensorSkills.From(Skills)))
         : OwnFit.Stats);
 

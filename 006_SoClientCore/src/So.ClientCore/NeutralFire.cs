@@ -29,7 +29,7 @@ public sealed class NeutralFire
             return false;
         }
         var hull = c.Remotes.FirstOrDefault(r => r.Id == target);
-        if (hull is null || ((int)hull.Combat.Flags & 4) != 0)
+        if (hull is null || (hull.Combat.Flags & So.Sim.Net.ShipFlags.Destroyed) != 0)
         {
             return false;                           // unknown hull, or flagged out of the gate
         }

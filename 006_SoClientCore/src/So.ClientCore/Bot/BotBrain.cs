@@ -19,7 +19,7 @@ public sealed class BotBrain
     public string Status { get; private set; }
     public bool Paused { get; private set; }
 
-    public BotBrain(int seed = 1, int jumpAfter = 3)
+    public BotBrain(int seed = 1, int jumpAfter = JumpEvery)
     {
         _jumpAfter = jumpAfter;
         _rng = new Random(seed);
@@ -546,7 +546,7 @@ public sealed class BotBrain
             return;
         }
 
-        if (v.Cargo < 0.97)
+        if (v.Cargo < FullHold)
         {
             BotPlace belt = Nearest(v, v.Belts, 'b');
             if (belt != null)
@@ -651,7 +651,7 @@ public sealed class BotBrain
             return;
         }
 
-        if (v.Cargo >= 0.97)
+        if (v.Cargo >= FullHold)
         {
             BotPlace port = SalePort(v);
             if (port != null)

@@ -492,7 +492,7 @@ public sealed class BotProgress : IBotDockedHook
         {
             return ProgressStep.None;
         }
-        if (_moduleBuys >= 4)
+        if (_moduleBuys >= ProgressRules.MaxModuleBuysPerStay)
         {
             return ProgressStep.None;
         }
