@@ -51,7 +51,7 @@ public static class RacingTexts
         // A Maw's final gate is not a fly-through: the line reads its own state.
         if (course.StartsWith("maw.", StringComparison.Ordinal) && Math.Abs(j.Progress - 1) < 1e-9)
             return ClientText.F("{0}: hold inside the hazard near ({1:0.0}, {2:0.0}) km in {3}: {4:0} / {5:0} s",
-                kind, j.SiteX / 1000, j.SiteY / 1000, j.TargetName, j.Reading, 30);
+                kind, j.SiteX / 1000, j.SiteY / 1000, j.TargetName, j.Reading, So.Sim.Competitions.Racing.MawSurviveSeconds);
         return j.SiteX != 0 || j.SiteY != 0
             ? ClientText.F("{0}: checkpoint {1:0} of {2:0}, the gate at ({3:0.0}, {4:0.0}) km", kind, j.Progress + 1, j.Quantity, j.SiteX / 1000, j.SiteY / 1000)
             : ClientText.F("{0}: checkpoint {1:0} of {2:0}, next {3}", kind, j.Progress + 1, j.Quantity, j.TargetName);
