@@ -54,7 +54,7 @@ namespace So.Stub.Server;
 
 public sealed class GameServerStub : IDisposable
 {
-    public const int TickRate = 30;
+    public const int TickRate = SimConstants.SimulationTickHz;
     /// <summary>A snapshot every third tick: ten a second.</summary>
     public const int SnapshotEvery = 3;
     /// <summary>How long a jump charges before the ship leaves.</summary>

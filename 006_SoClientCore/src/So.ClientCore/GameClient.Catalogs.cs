@@ -428,7 +428,7 @@ partial class GameClient
         var name = e.Yours ? ClientText.F("Your {0}", ClientText.Name(def.Name).ToLowerInvariant())
             : ClientText.Name(def.Name);
         if (e.State != CraftStateCode.Downed) return name;
-        var left = Math.Max(0L, (e.UntilTick - Tick) / 30);
+        var left = Math.Max(0L, (e.UntilTick - Tick) / SimConstants.SimulationTickHz);
         var clock = $"{left / 60}:{left % 60:00}";
         return ClientText.F(e.Claimable ? "{0} · claimable {1}" : e.Yours ? "{0} · recover {1}" : "{0} · deactivated, claimable in {1}", name, clock);
     }

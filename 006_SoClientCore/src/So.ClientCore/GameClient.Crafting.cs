@@ -435,7 +435,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     public double VisualHeadingError { get; private set; }
 
     /// <summary>How far into the next tick the clock has run, as a fraction of a tick.</summary>
-    public double Alpha => _accumulator / (1.0 / 30);
+    public double Alpha => _accumulator / (1.0 / SimConstants.SimulationTickHz);
 
     public int Corrections { get; private set; }
     public int ExactMatches { get; private set; }

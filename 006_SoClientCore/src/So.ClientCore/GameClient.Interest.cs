@@ -177,7 +177,7 @@ public sealed partial class GameClient
         var depth = PhenomenonDepth(system.Id, phenomenon);
         if (phenomenon == "interstellar_visitor" && Strangers.In(Galaxy, system.Id, OrbitNow) is { } stranger)
         {
-            var left = Math.Max(0, stranger.Leaves - OrbitNow) / 30;    // seconds
+            var left = Math.Max(0, stranger.Leaves - OrbitNow) / SimConstants.SimulationTickHz;    // seconds
             lines.Add(ClientText.F("Crossing at {0:0.0} m/s; gone from the system in {1} h {2:00} m", stranger.Speed, left / 3600, left % 3600 / 60));
             if ((int)depth >= 2)
                 lines.Add(stranger.HasCore
@@ -197,8 +197,8 @@ public sealed partial class GameClient
     /// <summary>The call's pattern: how long it pulses, how often, and the countdown to the next pulse.</summary>
     public static string SignalCycleLine(SignalSite sig, long tick)
     {
-        var left = Math.Max(0, sig.NextPulse(tick) - tick) / 30;
-        return ClientText.F("Pulses for {0} s every {1} min; next in {2}:{3:00}", 6, sig.Period / 30 / 60, left / 60, left % 60);
+        var left = Math.Max(0, sig.NextPulse(tick) - tick) / SimConstants.SimulationTickHz;
+        return ClientText.F("Pulses for {0} s every {1} min; next in {2}:{3:00}", 6, sig.Period / SimConstants.SimulationTickHz / 60, left / 60, left % 60);
     }
 
     /// <summary>Every signal within three jumps, with the seconds to its next pulse from rank 2 and its source
@@ -214,7 +214,7 @@ public sealed partial class GameClient
             if (hops[id] < 0 || hops[id] > 3) continue;
             if (galaxy.Find(id) is not { } system || Signals.Of(system) is not { } sig) continue;
             near.Add((id, hops[id],
-                rank >= 2 ? Math.Max(0, sig.NextPulse(tick) - tick) / 30 : null,
+                rank >= 2 ? Math.Max(0, sig.NextPulse(tick) - tick) / SimConstants.SimulationTickHz : null,
                 rank >= 3 ? sig.Source : null));
         }
         return near;

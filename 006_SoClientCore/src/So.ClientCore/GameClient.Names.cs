@@ -449,7 +449,7 @@ public sealed partial class GameClient : IFleetControl, IDisposable
     public bool LogoutKeepsShip => Logout is { Stays: true } logout && (logout.Disabled || LogoutSecondsLeft > 0);
     public long ArrivalProtectedUntil { get; private set; }
     public bool ArrivalProtected => ArrivalProtectedUntil > Tick;
-    public HudTimer? ArrivalTimer => HudReadouts.Arrival(ArrivalProtectedUntil, _arrivalProtectedFrom, Tick, 30);
+    public HudTimer? ArrivalTimer => HudReadouts.Arrival(ArrivalProtectedUntil, _arrivalProtectedFrom, Tick, SimConstants.SimulationTickHz);
     public (HudTimer, string)? WantedTimer => HudReadouts.Wanted(Standing?.Wanted, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
     public ColonyIncome? ColonyIncome => HudReadouts.Colonies(YourColonies, LedgerSummary);
     public int KillSwitchedRefusals { get; private set; }

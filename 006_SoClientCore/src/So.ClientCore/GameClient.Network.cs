@@ -533,5 +533,5 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     /// and a command that arrives late becomes an input the authority ran fewer ticks, which is
     /// the resimulation all over again.</remarks>
     private int LatencyTicks() => _peer == null ? 1 : (int)Math.Ceiling(
-        (RoundTripMs ?? (_peer.RoundTripTime + 2 * (_link?.OneWayDelayMs ?? 0))) / 2 / (1000.0 / 30));
+        (RoundTripMs ?? (_peer.RoundTripTime + 2 * (_link?.OneWayDelayMs ?? 0))) / 2 / (1000.0 / SimConstants.SimulationTickHz));
 }

@@ -105,10 +105,10 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         // Keep the server's input slack near two ticks, nudging the pace by at most 5% either way.
         TimeScale = 1.0 - Math.Clamp((_lastSlack - TargetSlackTicks) * 0.02, -0.05, 0.05);
         _accumulator = Math.Min(_accumulator + realSeconds * TimeScale, MaxCatchUpTicks / 30.0);
-        while (_accumulator >= 1.0 / 30)
+        while (_accumulator >= 1.0 / SimConstants.SimulationTickHz)
         {
             StepTick(input);
-            _accumulator -= 1.0 / 30;
+            _accumulator -= 1.0 / SimConstants.SimulationTickHz;
         }
         double kept = Math.Exp(-realSeconds / SmoothingSeconds);
         VisualError = VisualError * kept;
@@ -253,7 +253,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
     private ShipState Extrapolate(ShipState state, ShipInput input, uint shipId)
     {
         if (LightRemotes)
-            return state with { Position = state.Position + state.Velocity * (1.0 / 30) };
+            return state with { Position = state.Position + state.Velocity * (1.0 / SimConstants.SimulationTickHz) };
         var next = FlightModel.Step(state, input, FitOf(shipId).Stats, default, Edge);
         return _rocks.Count == 0 ? next : RockCollision.Resolve(state.Position, next, OwnFit.Hull.Defenses.HitRadius, _rocks);
     }

@@ -460,8 +460,8 @@ public sealed partial class TutorialRunner
             // The pilot's guns work on the defences while the attack stands, and its presence
             // holds the ground.
             if (_attacking && !holding.DefencesDown)
-                holding = Conquest.Apply(holding, new DefenceFire(TerritoryRules.Dps(World.GetFit(Player)) / 30), ConquestRules.Design).Next;
-            _holding = Conquest.Apply(holding, new Presence(Holder.Player(Account), false, 1.0 / 30), ConquestRules.Design).Next;
+                holding = Conquest.Apply(holding, new DefenceFire(TerritoryRules.Dps(World.GetFit(Player)) / SimConstants.SimulationTickHz), ConquestRules.Design).Next;
+            _holding = Conquest.Apply(holding, new Presence(Holder.Player(Account), false, 1.0 / SimConstants.SimulationTickHz), ConquestRules.Design).Next;
         }
         if (Colony is { } colony && _colonyRules is { } rules && ColonyStep(rules) > colony.Step)
         {

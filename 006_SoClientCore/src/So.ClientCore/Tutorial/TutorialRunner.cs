@@ -65,7 +65,7 @@ public sealed partial class TutorialRunner
     public int StepTicks { get; private set; }
 
     /// <summary>The lesson clock in milliseconds.</summary>
-    public long NowMs => Ticks * 1000L / 30;
+    public long NowMs => Ticks * 1000L / SimConstants.SimulationTickHz;
 
     /// <summary>The view the player last reported, and what they have targeted.</summary>
     public TutorialView View { get; private set; }
