@@ -10,7 +10,7 @@ namespace So.Sim.Mining;
 /// Whether a worked-out lode returns, and after how many days, is drawn off its own seed.
 /// </summary>
 public sealed record LodeSite(uint SystemId, int Field, int Number, ulong Seed, OreType Ore, Vec2 Centre,
-                              uint[] RockIds, double StartTonnes, double MeanGrade, int RichRocks,
+                              uint[] RockIds, double StartTonnes, double MeanGrade, int RockCount,
                               bool Returns, int ReturnDays)
 {
     /// <summary>Whether a rock is part of this band.</summary>

@@ -93,7 +93,7 @@ public static partial class LatentLodes
         var composition = new double[22];
         composition[(int)site.Ore] = 1;
         return new AsteroidFieldSpec(site.Seed, site.Centre, 320, 200, fields[field].AngleDegrees,
-            site.RichRocks, 0, 0, composition, 0, null, false) {
+            site.RockCount, 0, 0, composition, 0, null, false) {
             Lode = true, Hot = fields[field].Hot,
         };
     }

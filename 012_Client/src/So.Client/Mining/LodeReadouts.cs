@@ -75,7 +75,7 @@ internal static class LodeReadouts
             if (k.LodeTonnage)
                 lines.Add((s is not null
                     ? Loc.F("Lode: {0} rocks, {1:0} of {2:0} t left", s.Rocks, s.Tonnes, s.StartTonnes)
-                    : Loc.F("Lode: {0} rocks, {1:0} t when found", lode.RichRocks, lode.StartTonnes), Theme.TextDim));
+                    : Loc.F("Lode: {0} rocks, {1:0} t when found", lode.RockCount, lode.StartTonnes), Theme.TextDim));
             var crackLeft = c.CrackSecondsLeft(lode);
             if (crackLeft > 0)
                 lines.Add((Loc.F("Cracked: +50% for {0}:{1:00}", crackLeft / 60, crackLeft % 60), LodeColour));
@@ -200,7 +200,7 @@ internal static class LodeReadouts
             else if ((k.LodeBands && near) || roaming)
                 labels.Add((centre,
                     k.LodeBands
-                        ? Loc.F("{0} lode, grade {1}, {2} rocks", Loc.Name(Ores.Name(site.Ore)), site.RichBand ? "50-70%" : "30-50%", site.RichRocks)
+                        ? Loc.F("{0} lode, grade {1}, {2} rocks", Loc.Name(Ores.Name(site.Ore)), site.RichBand ? "50-70%" : "30-50%", site.RockCount)
                         : Loc.F("{0} lode", Loc.Name(Ores.Name(site.Ore))),
                     LodeColour));
         }
