@@ -78,7 +78,7 @@ public static class Blasting
     /// <summary>The seconds a rock stays yours after the shot, orbit folded in: Precision Blasting's 30 or 45, Blast and Grab's shares.</summary>
     public static int ClaimTicks(int precisionRank, int grabRank) =>
         ((precisionRank >= 4 ? ClaimSecondsPrecise : ClaimSeconds)
-         + (grabRank >= 2 ? ClaimSeconds : grabRank >= 1 ? ClaimSeconds / 2 : 0)) * ClaimSeconds;
+         + (grabRank >= 2 ? ClaimSeconds : grabRank >= 1 ? ClaimSeconds / 2 : 0)) * SimConstants.SimulationTickHz;
 
     /// <summary>True for a matrix: anything Unity set at Hardness 1.0 took neither crystal nor lode, and nothing from one casts.</summary>
     public static bool IsSoft(OreType ore) => Ores.Hardness(ore) > 1.0;
