@@ -55,7 +55,7 @@ public static class ElderCaches
 
     static IReadOnlyList<ElderCache> Build(HistoryRecord history, Galaxy galaxy, int web)
     {
-        var target = Target(Enumerable.Range(0, (int)galaxy.AllCount).Count(i => galaxy.WebOf((uint)i) == web));
+        var target = Target(Enumerable.Range(0, galaxy.AllCount).Count(i => galaxy.WebOf((uint)i) == web));
         var counts = new int[3];
         var remainders = new (double Remainder, int Band)[3];
         for (var b = 0; b < 3; b++)

@@ -21,7 +21,7 @@ public static class GateRings
 
     /// <summary>The gate id of a ring: its site id plus `(3 << 29) = 1610612736`.</summary>
     public static uint GateIdOf(HistorySite ring) =>
-        (uint)(GateIdBase + (int)ring.Id);
+        (uint)(GateIdBase + ring.Id);
 
     /// <summary>True for a Grant Ring id — the block from `GateIdBase` up to, but not including,
     /// `GateIdBase + (1 << 28)`.</summary>
