@@ -91,7 +91,7 @@ public static class JumpCharge
 
     /// <summary>Fixed-tick form the engine spins against (30 Hz sim).</summary>
     public static int ToTicks(double seconds) =>
-        Math.Max(1, (int)Math.Round(seconds * 30.0, MidpointRounding.AwayFromZero));
+        Math.Max(1, (int)Math.Round(seconds * SimConstants.SimulationTickHz, MidpointRounding.AwayFromZero));
 
     /// <summary>Charge ticks for a hull: class/tier charge × current drive
     /// cuts. NPCs may set an override in ticks.</summary>

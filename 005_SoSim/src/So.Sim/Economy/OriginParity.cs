@@ -57,7 +57,7 @@ public static class OriginParity
     /// free and endless, so a beam counts whether or not a hold of them is aboard.
     public static double Dps(Fit f) =>
         (f.Lasers.Sum(m => m.Module.Beam.Dps)
-         + f.Drivers.Sum(m => m.Module.Driver.Damage / m.Module.Driver.CooldownTicks * 30.0))
+         + f.Drivers.Sum(m => m.Module.Driver.Damage / m.Module.Driver.CooldownTicks * SimConstants.SimulationTickHz))
         * f.WeaponPower;
 
     public static double Ehp(HullDef h) => h.Defenses.ShieldMax + h.Defenses.ArmourMax + h.Defenses.HullMax;

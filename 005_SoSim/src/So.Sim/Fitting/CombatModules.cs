@@ -6,7 +6,7 @@ namespace So.Sim.Fitting;
 /// (combat_module). The record shapes are the one copy of how each reads.</summary>
 public sealed record PointDefenceStats(double InterceptsPerSecond, double Range, double DroneDps)
 {
-    public int IntervalTicks => System.Math.Max(1, (int)System.Math.Round(30.0 / InterceptsPerSecond, System.MidpointRounding.AwayFromZero));
+    public int IntervalTicks => System.Math.Max(1, (int)System.Math.Round(SimConstants.SimulationTickHz / InterceptsPerSecond, System.MidpointRounding.AwayFromZero));
 }
 
 public sealed record DecoyStats(int IntervalTicks, double Reach, int PerShot = 1);

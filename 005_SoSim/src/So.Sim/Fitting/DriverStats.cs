@@ -20,7 +20,7 @@ public sealed record DriverStats(
     /// </summary>
     public int LifeTicks => Kind == ShotKind.Mine
         ? MineLifeTicks
-        : (int)System.Math.Ceiling(Range * FlightRange / Speed * 30.0);
+        : (int)System.Math.Ceiling(Range * FlightRange / Speed * SimConstants.SimulationTickHz);
 
     /// <summary>
     /// Which family of shot actually flies.

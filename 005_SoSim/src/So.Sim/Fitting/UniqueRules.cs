@@ -77,7 +77,7 @@ public static class UniqueRules
     /// view always read the same number: the main output of the module's own kind.</summary>
     public static double MainStat(ModuleDef m) =>
         m.Beam is { } beam ? beam.Dps
-        : m.Driver is { } driver ? driver.Damage * 30.0 / System.Math.Max(1, driver.CooldownTicks)
+        : m.Driver is { } driver ? driver.Damage * SimConstants.SimulationTickHz / System.Math.Max(1, driver.CooldownTicks)
         : m.Mining is { } mining ? mining.TonnesPerMinute
         : m.Collector is { } collector ? collector.UnitsPerHour
         : m.ShieldBoost > 0 ? m.ShieldBoost

@@ -33,8 +33,8 @@ public static class MiningLaser
             var matrix = Ores.Matrix(ore);
             hardness = 1 / (grade / hardness + (1 - grade) / Ores.Hardness(matrix));
         }
-        double tons = laser.OreFactors is not null ? laser.TonnesPerMinute * laser.FactorFor(ore) * hardness / 60 / 30
-            : laser.TonnesPerMinute * hardness / 60 / 30;
+        double tons = laser.OreFactors is not null ? laser.TonnesPerMinute * laser.FactorFor(ore) * hardness / 60 / SimConstants.SimulationTickHz
+            : laser.TonnesPerMinute * hardness / 60 / SimConstants.SimulationTickHz;
         double factor = laser.GradeFactor(ore);
         if (factor != 1) tons *= factor;
         if (laser.SoftRock != 1 && laser.IsSoft(ore)) tons *= laser.SoftRock;

@@ -43,7 +43,7 @@ public static class Pools
             // A pulsar's pool is a ring about the star that glitches rather than regrows.
             if (m.Phenomenon == "pulsar")
             {
-                var ticks = (long)(10 + Math.Floor(31 * r.NextDouble())) * 86400 * 30;
+                var ticks = (long)(10 + Math.Floor(31 * r.NextDouble())) * 86400 * SimConstants.SimulationTickHz;
                 pool = pool with { Shape = PoolShape.Ring,
                     Inner = s.StarKeepOut + 500, Outer = s.StarKeepOut + 4000,
                     Cap = m.CapMax, RegrowPerDay = 0, GlitchTicks = ticks,

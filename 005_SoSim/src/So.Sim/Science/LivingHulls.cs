@@ -163,7 +163,7 @@ public static class LivingHulls
         {
             Armour = 1 + armour,
             Regrowth = Math.Max(0, 1 + regen),
-            RegrowthDelayTicks = (int)Math.Round(delay * 30),
+            RegrowthDelayTicks = (int)Math.Round(delay * SimConstants.SimulationTickHz),
             Turn = 1 + turn,
             TopSpeed = 1 + speed,
             Draw = Math.Max(0.1, 1 + draw),

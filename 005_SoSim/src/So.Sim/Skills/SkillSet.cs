@@ -369,7 +369,7 @@ public sealed class SkillSet
         static int LaunchTicks(double seconds)
         {
             if (seconds == 0) return 10;
-            return Math.Max(1, (int)Math.Round((1.0 / 3 + seconds) * 30, MidpointRounding.AwayFromZero));
+            return Math.Max(1, (int)Math.Round((1.0 / 3 + seconds) * SimConstants.SimulationTickHz, MidpointRounding.AwayFromZero));
         }
 
         var fx = Effects();
@@ -403,7 +403,7 @@ public sealed class SkillSet
             Interceptors = (int)Math.Round(Stat("interceptors_out")),
             Squadrons = (int)Math.Round(Stat("squadrons")),
             SquadronSize = Math.Max(8, (int)Math.Round(Stat("squadron_size"))),
-            InterceptorEnduranceTicks = (int)Math.Round(Stat("interceptor_endurance") * 30),
+            InterceptorEnduranceTicks = (int)Math.Round(Stat("interceptor_endurance") * SimConstants.SimulationTickHz),
             InterceptorLeash = Stat("interceptor_leash") * 1000,
             EnduranceFactor = (carrier >= 1 ? 1.2 : 1) * (LiveRank("leadership.air_group") >= 3 ? 1.15 : 1),
             RelaunchFactor = carrier >= 2 ? 0.7 : 1,
@@ -414,7 +414,7 @@ public sealed class SkillSet
             GradeOrder = LiveRank("mining.lode_cutting") >= 2,
             MediumSalvage = salvageBay ? (int)Math.Round(Stat("salvage_drones_m_out")) : 0,
             HeavySalvage = salvageBay ? Math.Min(2, LiveRank("salvage.heavy_salvage_drones")) : 0,
-            CombatDroneEnduranceTicks = (int)Math.Round(Stat("drone_endurance") * 30),
+            CombatDroneEnduranceTicks = (int)Math.Round(Stat("drone_endurance") * SimConstants.SimulationTickHz),
             CombatDroneLeash = Stat("drone_leash") * 1000,
             LandingSpeedFactor = LiveRank("flight.carrier_handling") >= 2 ? 1.2 : 1,
             ClaimOthers = LiveRank("salvage.craft_recovery") >= 1,

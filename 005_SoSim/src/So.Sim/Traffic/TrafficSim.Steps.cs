@@ -499,7 +499,7 @@ public sealed partial class TrafficSim
     }
 
     public long TravelTicks(double distance) =>
-        (long)Math.Ceiling(distance / Config.CruiseSpeed * 30.0) + 120;
+        (long)Math.Ceiling(distance / Config.CruiseSpeed * SimConstants.SimulationTickHz) + 120;
 
     /// <summary>A cruising ship just materialised (real flight) at
     /// <paramref name="at"/>: its course starts there, and its ETA is

@@ -42,7 +42,7 @@ public sealed partial class TrafficSim
         var mid = (f.MinTonnes + f.MaxTonnes) / 2;
         var full = f.Count * mid;
         if (!_beltTaken.TryGetValue((system, belt), out var take)) return full;
-        var regrown = mid * (tick - take.Tick) / Math.Max(1, f.RespawnSeconds * 30.0);
+        var regrown = mid * (tick - take.Tick) / Math.Max(1, f.RespawnSeconds * SimConstants.SimulationTickHz);
         return Math.Clamp(full - Math.Max(0, take.Taken - regrown), 0, full);
     }
 

@@ -137,7 +137,7 @@ public sealed partial class TrafficSim
     {
         if (n.Work is not { } w || w.MiningRate <= 0) return Config.MineTicks;
         double seconds = Math.Max(0, w.UsableCargo - n.Tonnage) / w.MiningRate + MineOverheadSeconds;
-        return Math.Max(1, (long)Math.Ceiling(seconds * 30));
+        return Math.Max(1, (long)Math.Ceiling(seconds * SimConstants.SimulationTickHz));
     }
 
     /// <summary>The belt a worker works in a system (its current one by default): the trip's own pick, else the

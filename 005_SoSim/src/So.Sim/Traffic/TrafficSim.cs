@@ -195,7 +195,7 @@ public sealed partial class TrafficSim
         {
             double seconds = 120 + rng.NextDouble() * 240;
             Hold(n, tick, CampGuardPoint(n, 60, (rng.NextDouble() - 0.5) * 120),
-                 NpcActivity.Hold, (long)(seconds * 30));
+                 NpcActivity.Hold, (long)(seconds * SimConstants.SimulationTickHz));
             n.CampDocked = true; return true;
         }
         n.CampDocked = false;
