@@ -33,7 +33,7 @@ public sealed partial class TrafficSim
         SweepOffers(tick);                 // retire spent and expired posts
         var p = ProgressOf(n, tick);
         if (p == null) return;
-        double hours = Math.Min(4.0, Math.Max(0, tick - p.LastTick) / 108000.0);
+        double hours = Math.Min(4.0, Math.Max(0, tick - p.LastTick) / HazardRates.TicksPerHour);
         p.LastTick = tick;
         if (hours > 0)
         {
