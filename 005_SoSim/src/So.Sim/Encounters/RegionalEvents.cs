@@ -629,11 +629,9 @@ public static class RegionalEvents
                 // A lane event needs somewhere eligible a jump away.
                 return galaxy.JumpNeighbours(id).Any(n => EligibleFor(galaxy, def, n));
             case "supernova":
-                var s = galaxy.StarOf(id);
-                return s is StarClass.HotSupergiant or StarClass.Supergiant or StarClass.Giant;
+                return galaxy.StarOf(id) is StarClass.HotSupergiant or StarClass.Supergiant or StarClass.Giant;
             case "halo_burst" or "hollow_sun" or "gamma_ray_burst":
-                var sb = galaxy.StarOf(id);
-                return sb is not (StarClass.StellarMass or StarClass.IntermediateMass or
+                return galaxy.StarOf(id) is not (StarClass.StellarMass or StarClass.IntermediateMass or
                     StarClass.Supermassive or StarClass.StellarRemnant or StarClass.AncientRemnant);
             case "collapse":
                 // A claimed system with somewhere eligible a jump away.

@@ -104,8 +104,7 @@ public static class ModuleGates {
             };
             yield return ("survey.adapters", d);
         }
-        var g = GateOf(m);
-        if (g is { } gate)
+        if (GateOf(m) is { } gate)
             yield return gate;
         var size = m.Type.Size;
         // Mining lasers above S climb their size line.

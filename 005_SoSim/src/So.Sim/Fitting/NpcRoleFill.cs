@@ -408,8 +408,7 @@ public static class NpcRoleFill
                     ?? Largest(hull, "emp_projector_compact", room, socket);
                 if (module is not null)
                 {
-                    var entry = new LayoutEntry(socket.Name, module.Id);
-                    if (Bounded(entry))
+                    if (Bounded(new LayoutEntry(socket.Name, module.Id)))
                     {
                         break;
                     }

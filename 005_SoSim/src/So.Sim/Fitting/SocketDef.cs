@@ -40,7 +40,6 @@ public sealed record SocketDef(string Name, Mount Mount, IReadOnlyList<ModuleTyp
         {
             return false;
         }
-        var one = type with { Size = (ModuleSize)((byte)type.Size + 1) };
-        return Accepts.Contains(one);
+        return Accepts.Contains(type with { Size = (ModuleSize)((byte)type.Size + 1) });
     }
 }

@@ -225,8 +225,7 @@ public static class Hunts
 	{
 		var inv = System.Globalization.CultureInfo.InvariantCulture;
 		var f = new Dictionary<string, string>(StringComparer.Ordinal);
-		var loc = galaxy.Locate(system);
-		var name = loc?.Item1 ?? "";
+		var name = galaxy.Locate(system)?.Item1 ?? "";
 		var star = galaxy.Frontier.Node(system)?.Star ?? galaxy.Find(system)?.Star ?? StarClass.G;
 		f["star"] = StarWord(star);
 		f["letter"] = name.Length > 0 ? char.ToUpperInvariant(name[0]).ToString() : "?";
@@ -246,8 +245,7 @@ public static class Hunts
 	/// <summary>How many planets the system has; zero when it is unknown.</summary>
 	public static int Worlds(Galaxy galaxy, uint system)
 	{
-		var body = galaxy.Find(system);
-		return body?.Bodies.Count(b => b.Kind == BodyKind.Planet) ?? 0;
+		return galaxy.Find(system)?.Bodies.Count(b => b.Kind == BodyKind.Planet) ?? 0;
 	}
 
 	public static readonly string[] Keepsakes = new[]

@@ -68,8 +68,7 @@ public sealed class SkillSet
     public int Rank(string skill)
     {
         if (_skills.TryGetValue(skill, out var e)) return e.Rank;
-        var def = Catalog.Find(skill);
-        return def is { Granted: true } ? 1 : 0;
+        return Catalog.Find(skill) is { Granted: true } ? 1 : 0;
     }
 
     public long Progress(string skill)

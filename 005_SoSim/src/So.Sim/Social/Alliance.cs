@@ -14,15 +14,13 @@ public static class AllianceRules
 
   public static bool ValidName(string name)
   {
-    var len = name.Length;
-    return len is >= MinName and <= MaxName
+    return name.Length is >= MinName and <= MaxName
       && name.All(c => char.IsLetterOrDigit(c) || c is ' ' or '\'' or '-');
   }
 
   public static bool ValidTag(string tag)
   {
-    var len = tag.Length;
-    return len is >= MinTag and <= MaxTag
+    return tag.Length is >= MinTag and <= MaxTag
       && tag.All(c => c is >= 'A' and <= 'Z' or >= '0' and <= '9');
   }
 

@@ -172,8 +172,7 @@ public static class EmpireLaw
                 }
                 break;
             case EmpireStatus.Empire:
-                var held = Holds(t, r);
-                if (!held)
+                if (!Holds(t, r))
                 {
                     s.Status = EmpireStatus.Suspended;
                     s.SuspendedSince = now;

@@ -27,8 +27,7 @@ public sealed partial class TrafficSim {
                 continue;
             }
 
-            int h = hops[s];
-            if (h is >= 0 and <= 6) {
+            if (hops[s] is >= 0 and <= 6) {
                 foreach (TrafficGate g in gs) {
                     if (Open(g)) {
                         known.Add(g);
