@@ -87,11 +87,11 @@ public static class CatalogDiff
                 lines.Add($"{FileOf(kind)}: {lost.Count} {Name(kind)} removed or re-keyed (rows may be added or retired, never deleted): {Sample(lost)}");
             }
         }
-        foreach ((string id, int was2) in was.SkillTopRanks)
+        foreach ((string id, int wasRank) in was.SkillTopRanks)
         {
-            if (now.SkillTopRanks.TryGetValue(id, out int rank) && rank < was2)
+            if (now.SkillTopRanks.TryGetValue(id, out int rank) && rank < wasRank)
             {
-                lines.Add($"skills.json: {id} top rank lowered from {was2} to {rank} (trained ranks never go down)");
+                lines.Add($"skills.json: {id} top rank lowered from {wasRank} to {rank} (trained ranks never go down)");
             }
         }
         foreach (CatalogKind kind in RetiredRows.Lists.Keys)

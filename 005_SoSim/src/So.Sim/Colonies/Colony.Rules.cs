@@ -339,15 +339,15 @@ public static class Colony
         var trading = s.TradeOn && !blocked;
 
         var boughtStep = 0d;
-        string? short0 = null; // the first good a shortfall turned away
+        string? firstShort = null; // the first good a shortfall turned away
         foreach (var (item, ratePerDay) in Upkeep(s, rules, k).ToArray())
         {
             var need = ratePerDay * dt;
             var onHand = Math.Min(s.Stock.GetValueOrDefault(item), need);
             TakeStock(s, item, onHand);
-            var short1 = need - onHand;
-            if (short1 <= 1e-12) continue;
-            var wanted = short1 * TradeShare(s, rules); // the tradeable part of the shortfall
+            var shortfall = need - onHand;
+            if (shortfall <= 1e-12) continue;
+            var wanted = shortfall * TradeShare(s, rules); // the tradeable part of the shortfall
             var cost = wanted * price(item) * rules.ImportMarkup * s.WarDemand;
             if (trading && cost > 0d &&
                 boughtStep + cost <= funds &&
@@ -356,13 +356,13 @@ public static class Colony
                 s.WeekSpent += cost;
                 s.BoughtTotal += cost;
                 boughtStep += cost;
-                if (short1 - wanted > 1e-12 && short0 is null) short0 = item;
+                if (shortfall - wanted > 1e-12 && firstShort is null) firstShort = item;
             }
-            else short0 ??= item;
+            else firstShort ??= item;
         }
 
         var wasShort = s.UpkeepShort;
-        s.UpkeepShort = short0 is not null;
+        s.UpkeepShort = firstShort is not null;
         var oldTier = s.Tier;
         if (!s.UpkeepShort)
         {
@@ -378,11 +378,11 @@ public static class Colony
             // Colony Administration 2 sets the weekly output drop to 0.15.
             var drop = k.ColonyAdministration >= 2 ? 0.15d : rules.OutputDropPerWeek;
             s.Output = Math.Max(rules.OutputFloor, s.Output - drop * dt / 7d);
-            if (!wasShort) Report(s, new ColonyNote(ColonyReportKind.UpkeepShort, s.Step, short0!, 0d), rules);
+            if (!wasShort) Report(s, new ColonyNote(ColonyReportKind.UpkeepShort, s.Step, firstShort!, 0d), rules);
         }
 
         s.ShortOf = s.UpkeepShort || s.TerraformShort
-            ? (s.UpkeepShort ? short0! : s.ShortOf) : "";
+            ? (s.UpkeepShort ? firstShort! : s.ShortOf) : "";
 
         if (s.Tier != oldTier)
             Report(s, new ColonyNote(ColonyReportKind.Tier, s.Step, s.Tier.ToString(), s.Population), rules);

@@ -90,8 +90,8 @@ public static class NpcColonies
         {
             var web = galaxy.WebOfOrigin(people);
             if (web < 0) continue;
-            var cap2 = galaxy.WebCapital(web);                                     // the capital: hop 0
-            var hops = galaxy.JumpHops(cap2);                                      // hops (not pushes): the web is the highways
+            var capital = galaxy.WebCapital(web);                                  // the capital: hop 0
+            var hops = galaxy.JumpHops(capital);                                   // hops (not pushes): the web is the highways
             var near = Enumerable.Range(0, hops.Length)
                                  .Where(i => hops[i] >= 0 && galaxy.IsOpenSpace((uint)i))
                                  .OrderBy(i => hops[i]).ThenBy(i => i);

@@ -189,8 +189,8 @@ public static class PlanetaryMining
         {
             var kind = i < families.Length ? families[i] : families[r.Next() % (ulong)families.Length];
             var roll = r.NextDouble();
-            var size2 = roll < 0.30 ? DepositSize.Small : roll < 0.80 ? DepositSize.Medium : DepositSize.Rich;
-            list.Add(new Deposit(i, kind, size2, r.NextDouble() < 0.30, hazard));
+            var depositSize = roll < 0.30 ? DepositSize.Small : roll < 0.80 ? DepositSize.Medium : DepositSize.Rich;
+            list.Add(new Deposit(i, kind, depositSize, r.NextDouble() < 0.30, hazard));
         }
         return list;
     }

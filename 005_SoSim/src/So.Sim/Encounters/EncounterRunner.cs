@@ -40,9 +40,9 @@ public static class EncounterRunner
 	public static double Chance(CheckDef c,IEncounterWorld w,int crewPoints=0)
 	{
 		double Bonus(string skill){var have=w.SkillRank(skill);return have<c.Rank?-10.0*(c.Rank-have):8.0*(have-c.Rank);}
-		var base1=Bonus(c.Skill);
-		if(c.Also is {Length:>0}also){var other=Bonus(also);base1=Math.Max(base1,other)+Math.Max(0.0,Math.Min(base1,other))/2.0;}
-		return Math.Clamp(c.Base+base1+crewPoints,10.0,90)/100.0;
+		var skillBonus=Bonus(c.Skill);
+		if(c.Also is {Length:>0}also){var other=Bonus(also);skillBonus=Math.Max(skillBonus,other)+Math.Max(0.0,Math.Min(skillBonus,other))/2.0;}
+		return Math.Clamp(c.Base+skillBonus+crewPoints,10.0,90)/100.0;
 	}
 
 		public static List<EncounterNpc> CrewFor(ChoiceDef c,IEncounterWorld w,EncounterAccount a,long now)
@@ -257,9 +257,9 @@ public static class EncounterRunner
 			case "cosmetic":
 				{if(e.Item is not {Length:>0}item)break;
 					var id=MysteryId(s);var first=firstSolve??=w.FirstSolve(id);
-					var item2=first?item:e.Variant is {Length:>0}alt?alt:item;
+					var granted=first?item:e.Variant is {Length:>0}alt?alt:item;
 					a.Solved[id]=a.Solved.GetValueOrDefault(id,now);
-					if(w.GrantCosmetic(item2,first))lines.Add(new(EncounterLineKind.Cosmetic,item2,first?1:2));break;}
+					if(w.GrantCosmetic(granted,first))lines.Add(new(EncounterLineKind.Cosmetic,granted,first?1:2));break;}
 			case "news":
 				{if(e.Text is not {Length:>0}text)break;
 					if(e.First&&!(firstSolve??=w.FirstSolve(MysteryId(s))))break;

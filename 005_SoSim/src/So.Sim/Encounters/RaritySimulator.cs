@@ -74,8 +74,8 @@ public static class RaritySimulator
             }
         }
         var target = Targets.FirstOrDefault(t => Math.Abs(t.Hours - hours) < 1e-9);
-        var days2 = (double)pilots * days;
-        return new Row(hours, region, total / days2, withOne / days2, max, target.Expected, target.AtLeastOne);
+        var pilotDays = (double)pilots * days;
+        return new Row(hours, region, total / pilotDays, withOne / pilotDays, max, target.Expected, target.AtLeastOne);
     }
 
     public static IReadOnlyList<Row> Report(ulong seed = 0x5EEDE1)

@@ -161,10 +161,10 @@ public static class QuestSites
                 case 12: // The Lodger: a work of the lodging elder within reach of a gate ring, away from species homes first.
                     var lodgers = history.Elders.FirstOrDefault(e => e.Lodgers);
                     if (lodgers is null) break;
-                    var rings2 = history.Sites.Where(s => s.Kind == SiteKind.GateRing).Select(s => (uint)s.System).ToHashSet();
+                    var ringSystems = history.Sites.Where(s => s.Kind == SiteKind.GateRing).Select(s => (uint)s.System).ToHashSet();
                     var homes = history.Species.Where(sp => sp.Showcase > 0).Select(sp => sp.Home).ToHashSet();
                     bool NearLodgerRing(HistorySite s) => s.Elder == lodgers.Id && s.Kind == SiteKind.ElderWork
-                        && Available(d, (uint)s.System) && Within(g, (uint)s.System, LodgerRingJumps).Any(rings2.Contains);
+                        && Available(d, (uint)s.System) && Within(g, (uint)s.System, LodgerRingJumps).Any(ringSystems.Contains);
                     int WithSpecies(HistorySite s) => homes.Contains(s.System) ? 0 : 1;
                     if (history.Sites.Where(NearLodgerRing).OrderBy(WithSpecies)
                         .ThenBy(s => Seed(d.Number, (uint)s.System)).FirstOrDefault() is { } lodger)

@@ -175,10 +175,10 @@ public static partial class MiningPilot
             int slotIdx = turn + slot;
             int offset = (slotIdx + 1) / 2 * ((slotIdx & 1) == 0 ? 1 : -1) * stepAngle;
             int bearing = FixedAngle.Normalize(awayHeading + offset);
-            var away2 = new Vec2(-FixedAngle.Sin(bearing), FixedAngle.Cos(bearing));
+            var toSlot = new Vec2(-FixedAngle.Sin(bearing), FixedAngle.Cos(bearing));
             foreach (var sep in standoffs)
             {
-                var p = rock.Position + away2 * (rock.Radius + sep);
+                var p = rock.Position + toSlot * (rock.Radius + sep);
                 if (slot == 0 && sep == standoff) wanted = p; // the radial point, the fallback when no slot is clear
                 // Never on top of another rock: each neighbour's footprint plus the ship's hull and a margin.
                 if (!Clear(p, hitRadius + Clearance + 10, rocks, rock.Id)) continue;
