@@ -187,7 +187,7 @@ public static class BeltOres
                 SplitMix.Mix(system.Id, TrojanSalt, (ulong)(side + 1)),
                 new Vec2(Asteroid.Snap(centre.X), Asteroid.Snap(centre.Y)),
                 radius * Math.PI / 15.0, 650, (degrees % 360 + 360) % 360, 150, 15, 200,
-                (double[])mix.Clone(), DenseCount, new BeltArc(Vec2.Zero, radius, FixedAngle.Normalize(angle - annulus / 2), annulus, 650, system.StarKeepOut)
+                (double[])mix.Clone(), 300, new BeltArc(Vec2.Zero, radius, FixedAngle.Normalize(angle - annulus / 2), annulus, 650, system.StarKeepOut)
             ) { Trojan = true });
         }
         return fields;
