@@ -40,20 +40,20 @@ public static class Collecting
     /// then adds its own rate stat.</summary>
     public static double Rate(Fit fit, SkillSet set, ExoticMaterial m)
     {
-        int lq = set?.LiveRank("mining.large_collectors") ?? 0;
-        double din = 0;
-        int big = 0;
+        int largeRank = set?.LiveRank("mining.large_collectors") ?? 0;
+        double intake = 0;
+        int counted = 0;
         foreach (Mounted md in fit.Collectors)
         {
             CollectorStats c = md.Module.Collector;
             if (c.Family != m.Collector) continue;
             bool match = md.Module.Type.Size >= (c.Grade == 4 ? ModuleSize.XL : ModuleSize.L);
-            if (match && lq < 1) continue;
+            if (match && largeRank < 1) continue;
             double comp = c.UnitsPerHour * (match ? 1 + (set?.Stat("collector_rate_xl") ?? 0) : 1);
-            din += big == 0 || lq >= 3 ? comp : comp * .5;
-            big++;
+            intake += counted == 0 || largeRank >= 3 ? comp : comp * .5;
+            counted++;
         }
-        return din <= 0 ? 0 : din * Multiplier(set, m) * fit.PowerFactor;
+        return intake <= 0 ? 0 : intake * Multiplier(set, m) * fit.PowerFactor;
     }
 
     /// <summary>The skill multiplier on one grade's rate: its own skill's stat plus the material's own pipeline skill.</summary>
