@@ -19,7 +19,7 @@ public sealed partial class TrafficSim
         double hold = n.Ore.Total;
         MarketSpec best = null;
         Market homeNow = _marketAt(n.Home, n.HomeBody);
-        double bestTl = homeNow == null
+        double bestNet = homeNow == null
             ? -1
             : OreValue(n, homeNow) - HaulCost(n.System == n.Home ? 0 : Math.Max(0, hops[n.Home]), hold);
         foreach (var d in _specs)
@@ -29,13 +29,13 @@ public sealed partial class TrafficSim
             if (dist < 0 || dist > Config.HaulMaxJumps || Blockaded(d.SystemId)) continue;
             var m = _marketAt(d.SystemId, d.BodyId);
             if (m == null) continue;
-            double pTl = OreValue(n, m);
-            if (pTl <= 0) continue;
+            double gross = OreValue(n, m);
+            if (gross <= 0) continue;
             double risk = dist > 0 || d.SystemId != n.System
                 ? RiskMargin(Math.Max(Danger(n.System), Danger(d.SystemId))) : 0;
-            double tl = pTl * (1 - risk) - HaulCost(dist, hold);
-            if (tl <= bestTl + 1e-6) continue;
-            bestTl = tl;
+            double net = gross * (1 - risk) - HaulCost(dist, hold);
+            if (net <= bestNet + 1e-6) continue;
+            bestNet = net;
             best = d;
         }
         return best;
@@ -104,7 +104,7 @@ public sealed partial class TrafficSim
         // Buy here for the markets that pay best per jump, breaking ties by place.
         var hops = Hops(n.System);
         double fee = _catalog.SaleFee;
-        var options = new List<(double Tl, int Index, MarketSpec To, double Tonnes)>();
+        var options = new List<(double PerJump, int Index, MarketSpec To, double Tonnes)>();
         double free = Math.Max(0, Config.HoldTonnes - n.Tonnage);
         for (int i = 0; i < here.Spec.Lines.Count && free >= 1; i++)
         {
@@ -137,19 +137,19 @@ public sealed partial class TrafficSim
                 double sellPrice = Math.Max(market.BidPerTonne(dLine, NpcAccount, buyTonnes), demandPrice / Math.Max(1e-9, 1 - fee));
                 var (seller, buyer) = Civs(n, dest.SystemId);
                 if (seller >= 0 && seller != buyer && Purse.Treasury(buyer) < sellPrice * buyTonnes) continue;
-                double tl = (sellPrice * (1 - fee) - buyPrice) * buyTonnes
-                          - (Config.RiskMargins ? HaulCost(dist, buyTonnes) : 0);
-                if (tl < HaulMargin(here.Spec.SystemId, dest.SystemId, only is not null) * buyPrice * buyTonnes) continue;
-                options.Add((tl / (dist + 1), i, dest, buyTonnes));
+                double profit = (sellPrice * (1 - fee) - buyPrice) * buyTonnes
+                              - (Config.RiskMargins ? HaulCost(dist, buyTonnes) : 0);
+                if (profit < HaulMargin(here.Spec.SystemId, dest.SystemId, only is not null) * buyPrice * buyTonnes) continue;
+                options.Add((profit / (dist + 1), i, dest, buyTonnes));
             }
         }
 
         var rng = Rng(n, tick, 3);
         if (options.Count > 0)
         {
-            options.Sort((a, b) => b.Tl == a.Tl
+            options.Sort((a, b) => b.PerJump == a.PerJump
                 ? (a.To.SystemId == b.To.SystemId ? a.To.BodyId == b.To.BodyId ? a.Index.CompareTo(b.Index) : a.To.BodyId.CompareTo(b.To.BodyId) : a.To.SystemId.CompareTo(b.To.SystemId))
-                : b.Tl.CompareTo(a.Tl));
+                : b.PerJump.CompareTo(a.PerJump));
             var pick = options[(int)(rng.Next() % (ulong)Math.Min(3, options.Count))];
             var (civSeller, civBuyer) = Civs(n, here.Spec.SystemId);
             bool civTrade = civSeller >= 0 && civSeller != civBuyer;
