@@ -287,17 +287,17 @@ public sealed partial class TrafficSim
             n.End = tick + 3 * Config.DockTicks;
             return;
         }
-        Market xm = _marketAt(n.System, n.Body); SplitMix rng;
+        Market here = _marketAt(n.System, n.Body); SplitMix rng;
         if (n.PeopleAgent >= 0)
         {
-            if (n.Agent == AgentKind.Smuggler && xm != null) Sell(n, xm, tick);
+            if (n.Agent == AgentKind.Smuggler && here != null) Sell(n, here, tick);
             PeopleErrand(n, tick);
             return;
         }
         int[] hops = Hops(n.System); rng = Rng(n, tick, 12);
-        if (n.Agent == AgentKind.Smuggler && xm != null)
+        if (n.Agent == AgentKind.Smuggler && here != null)
         {
-            Sell(n, xm, tick);
+            Sell(n, here, tick);
             if (Blockaded(n.System))
             {
                 // Trapped: head for the nearest open market within three jumps.
@@ -308,7 +308,7 @@ public sealed partial class TrafficSim
             }
             n.DestSystem = uint.MaxValue; n.DestBody = 0;
             if (Blockaded(n.Home) && _specs.FirstOrDefault(d => d.SystemId == n.Home && d.BodyId == n.HomeBody) is { } sh)
-                PlanHaul(n, xm, tick, sh);
+                PlanHaul(n, here, tick, sh);
             if (!n.HasDest) SetDestination(n, n.Home, n.HomeBody); // a haul may have set another dock
             return;
         }
