@@ -50,7 +50,7 @@ internal sealed class BrokerPanel
 	public void Draw(UiContext ui, UiFont body, UiFont small, GameClient online, UiRect r, float pad, float y)
 	{
 		var cat = EconomyCatalog.Default;
-		float s = ui.Scale, rowH = (float)(26 * s);
+		float s = ui.Scale, rowH = 26 * s;
 		var view = online.Broker;                          // here, until the server's listing comes
 		string portName = Markets.FirstOrDefault(m => m.SystemId == view?.SystemId && m.BodyId == view.BodyId)?.Name ?? "";
 		float right = r.X + r.W - pad;
@@ -184,7 +184,7 @@ internal sealed class BrokerPanel
 			else if (l.Auction)
 			{
 				if (ui.Button("broker.bid." + l.Id, new(bx, y, 76 * s, rowH - 2 * s), Loc.T("Bid"), small, enabled: !l.YouLead))
-					_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.Bid, SystemId = view.SystemId, BodyId = view.BodyId, TargetId = l.Id, Price = (long)l.NextBid });
+					_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.Bid, SystemId = view.SystemId, BodyId = view.BodyId, TargetId = l.Id, Price = l.NextBid });
 			}
 			else if (ui.Button("broker.buy." + l.Id, new(bx, y, 76 * s, rowH - 2 * s), Loc.T("Buy"), small))
 				_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.Buy, SystemId = view.SystemId, BodyId = view.BodyId, TargetId = l.Id, Quantity = l.Quantity });

@@ -23,7 +23,7 @@ internal static class GalaxyMapGallery
     {
         int w = renderer.Width, h = renderer.Height;
         var galaxy = Galaxy.Launch;
-        uint here = (uint)(Program.ArgValue(args, "--here") is { } sh ? uint.Parse(sh, System.Globalization.CultureInfo.InvariantCulture) : 0);
+        uint here = Program.ArgValue(args, "--here") is { } sh ? uint.Parse(sh, System.Globalization.CultureInfo.InvariantCulture) : 0;
         string knownArg = Program.ArgValue(args, "--known") ?? "all";
 
         galaxy.RegionOf(here);

@@ -235,7 +235,7 @@ internal sealed partial class Hud
 
         DrawFilterStrip(ui, f, c, r);
         var fil = f.Filters is { Any: true } ft ? ft : null; // an empty selection = the unfiltered scope
-        float rim = r - 5 * s, kth = (float)r * 0.5f / (float)span;
+        float rim = r - 5 * s, kth = r * 0.5f / (float)span;
         // A world point on the scope, north up; past the rim it sits on the rim, out of range.
         Vector2 PointOnCircle(Vec2 at, out bool inRange)
         {

@@ -94,7 +94,7 @@ internal static class ItemIcons
     // The icon's width for a font's line height.
     public static float Indent(UiContext ui, UiFont font)
     {
-        return (float)(font.LineHeight + 4f * ui.Scale);
+        return font.LineHeight + 4f * ui.Scale;
     }
 
     // A row of item labels after a lead, each an icon with its text; when the next one would pass `right`, an ellipsis ends the row if it fits.
@@ -107,10 +107,10 @@ internal static class ItemIcons
         }
         foreach (var (id, text2) in parts)
         {
-            float num2 = Indent(ui, font) + (float)font.Measure(text2.AsSpan());
+            float num2 = Indent(ui, font) + font.Measure(text2.AsSpan());
             if (x + num2 > right)
             {
-                if ((float)(x + font.Measure("...".AsSpan())) <= right)
+                if (x + font.Measure("...".AsSpan()) <= right)
                 {
                     x += ui.Label(font, x, y, "...", colour);
                 }

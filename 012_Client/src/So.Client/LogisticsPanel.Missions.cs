@@ -215,7 +215,7 @@ sealed partial class LogisticsPanel : IFullPanel
         float btnW = 110f * s, btnY = card.Y + 6f * s, bH = small.LineHeight + 8f * s;
         // Hand in shows once the job can pay out where you are docked.
         var offer = online.Jobs.FirstOrDefault(j => j.Id == e.Id);
-        if (offer != null && JobHandIn.Ready(offer, online.SystemId, (uint)((online.DockedBody?.Id) ?? 0)))
+        if (offer != null && JobHandIn.Ready(offer, online.SystemId, online.DockedBody?.Id ?? 0))
             if (ui.Named(Loc.F("Hand in: {0}", e.Title)).Button((window ? "quest" : "journal") + ".handin." + e.Id,
                 new UiRect(card.Right - 8f * s - btnW, btnY + bH + 6f * s, btnW, bH), Loc.T("Hand in"), small, 4f * s, true, Theme.Good))
                 Send(online.CompleteJob(e.Id));

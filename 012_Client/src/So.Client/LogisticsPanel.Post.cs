@@ -210,7 +210,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
                 PlayerContractKindCode.Hunter => online.PostHunter(_postTarget.Trim(), target.System, reward, hours),
                 PlayerContractKindCode.Bounty => online.PostBounty(_postTarget.Trim(), reward, hours),
                 _ => online.PostContract(_postItem, quantity, target.System, target.Body, reward, hours, _postOpenCargo,
-                    (uint)(origOrigin ? origin.System : 0), (uint)(origOrigin ? origin.Body : 0),
+                    origOrigin ? origin.System : 0, origOrigin ? origin.Body : 0,
                     _postNpc ? npcAfter : 0),
             };
             _postCommand = _lastCommand = commandId;
@@ -253,7 +253,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
             ui.Label(small, row.X, row.Y + (f * s - small.LineHeight) / 2f, Hud.Fit(small, spec, row.W - cancelW - statusW - 12f * s), Theme.Text);
             ui.Label(small, row.Right - cancelW - 8f * s - statusW, row.Y + (f * s - small.LineHeight) / 2f, status, statusColor);
             // Only a job no pilot has taken yet can be pulled back.
-            if (!k.Taken && ui.Named(So.UI.Loc.F("Cancel the contract: {0}", ContractLine(k))).Button((string)$"post.cancel.{k.Id}", new UiRect(row.Right - cancelW, row.Y + 2f * s, cancelW, f * s - 4f * s), So.UI.Loc.T("Cancel"), small))
+            if (!k.Taken && ui.Named(So.UI.Loc.F("Cancel the contract: {0}", ContractLine(k))).Button($"post.cancel.{k.Id}", new UiRect(row.Right - cancelW, row.Y + 2f * s, cancelW, f * s - 4f * s), So.UI.Loc.T("Cancel"), small))
             {
                 _lastCommand = _postCommand = online.CancelContract(k.Id);
             }

@@ -111,7 +111,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
         if (x + h2 > right && x > x0) { x = x0; y += h + 4f * s; }
         if (ui.Named(T("Filter the board by type")).Button("job.filter", new UiRect(x, y, h2, h), typeLabel, small, 4f * s, true,
             _boardOnly is { } w2 ? MissionMarks.Colour(w2) : null))
-        { _boardOnly = _boardOnly is null ? MissionCategory.Logistics : (_boardOnly == MissionCategory.Other ? null : (MissionCategory?)(_boardOnly + 1)); _boardList.Reset(); }
+        { _boardOnly = _boardOnly is null ? MissionCategory.Logistics : (_boardOnly == MissionCategory.Other ? null : _boardOnly + 1); _boardList.Reset(); }
         x += h2 + 10f * s;
         float w3 = System.MathF.Min(260f * s, right - x);
         if (w3 < 120f * s) { y += h + 4f * s; x = left; w3 = System.MathF.Min(260f * s, right - left); }

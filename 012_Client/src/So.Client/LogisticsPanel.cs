@@ -72,7 +72,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
             return _dests.Item4;
         var built = MarketBuilder.Cached(galaxy, EconomyCatalog.Default).Where(m =>
             online.Known.Contains(m.SystemId) && !(m.SystemId == here.System && m.BodyId == here.Body))
-            .OrderBy(m => (uint)m.SystemId < hops.Length && hops[m.SystemId] >= 0 ? hops[m.SystemId] : int.MaxValue)
+            .OrderBy(m => m.SystemId < hops.Length && hops[m.SystemId] >= 0 ? hops[m.SystemId] : int.MaxValue)
             .ThenBy(m => m.Name, StringComparer.Ordinal)
             .ToArray();
         _dests = (galaxy, here, online.Known.Count, built);
