@@ -131,7 +131,7 @@ internal static class ChargeGallery
                 renderer.BeginFrame(cam.Frame(1 + step) with { Star = default });
                 ship.Draw(renderer, model, 77, Vec2.Zero, 0, 0, thrustLevel: 0f, now: 1 + step,
                     frameDt: Dt, still: false);
-                var phase = WeaponCharge.Phase(-step / (1 / 30.0), stats.CooldownTicks, true);
+                var phase = WeaponCharge.Phase(-step / (1.0 / SimConstants.SimulationTickHz), stats.CooldownTicks, true);
                 var flare = WeaponCharge.Flare(step);
                 for (var d = 0; d < mounted.Count; d++)
                 {
@@ -174,7 +174,7 @@ internal static class ChargeGallery
             var stats = m.Driver;
             // the charge is shown at least well under way
             var phase = stats != null
-                ? WeaponCharge.Phase(Math.Max(0.4, -step / (1 / 30.0)), Math.Max(1, stats.CooldownTicks), true)
+                ? WeaponCharge.Phase(Math.Max(0.4, -step / (1.0 / SimConstants.SimulationTickHz)), Math.Max(1, stats.CooldownTicks), true)
                 : 0f;
             detail.Charge(1, mount, Vec2.Zero, look.Glow, phase, size, Dt);
             detail.Update(Dt);

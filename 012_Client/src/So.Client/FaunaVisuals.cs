@@ -28,7 +28,7 @@ internal sealed class FaunaVisuals
     // moves on from there at its last velocity.
     private static Vec2 Present(GameClient online, FaunaInfo f, double alpha)
     {
-        var seconds = (online.Tick - online.FaunaTickOf(f.Id) + alpha) / 30.0;
+        var seconds = (online.Tick - online.FaunaTickOf(f.Id) + alpha) / SimConstants.SimulationTickHz;
         return new Vec2(f.X + f.VX * seconds, f.Y + f.VY * seconds);
     }
 

@@ -4,6 +4,7 @@ using System.Numerics;
 using So.Client.Gfx;
 using So.ClientCore;
 using So.Contracts;
+using So.Sim;
 
 namespace So.Client;
 
@@ -11,7 +12,7 @@ namespace So.Client;
 /// wide thin fin), with rows of glowing spots, trailing tendrils, dust puffs while grazing and
 /// an expanding ring when it pulses.</summary>
 sealed class GrazerVisuals {
-    const double TickSeconds = 1.0 / 30.0;
+    const double TickSeconds = 1.0 / SimConstants.SimulationTickHz;
 
     static readonly float[] Sides = { -1f, 1f };
 

@@ -754,7 +754,7 @@ internal static class HazardHud
     {
         double distance = (at - ship).Length;
         if (distance > 4000) return; // a whole other scene away: not this room's news
-        long left = Math.Max(0, visitor.Leaves - orbitTick) / 30;
+        long left = Math.Max(0, visitor.Leaves - orbitTick) / SimConstants.SimulationTickHz;
         var named = scanned
             ? Loc.F("A STRANGER: {0:0.0} km · from another star, tumbling, unlit · gone in {1} h {2:00} m",
                 distance / 1000, left / 3600, left % 3600 / 60)
