@@ -31,7 +31,7 @@ internal static class HudChrome
     }
     public static float PanelTop(float scale)
     {
-        return 52f * scale;
+        return TopClearance * scale;
     }
     public static UiRect FullPanel(UiContext ui, float maxW, float maxH, float lift = 0f)
     {

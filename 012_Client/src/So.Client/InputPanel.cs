@@ -1,3 +1,4 @@
+using SDL;
 using So.Audio;
 using So.ClientCore;
 using So.Sim;
@@ -10,8 +11,8 @@ namespace So.Client;
 internal sealed class ControlsPanel
 {
     // SDL scancodes for the capture's cancel and clear keys.
-    private const int EscapeScancode = 41;
-    private const int DeleteScancode = 76;
+    private const int EscapeScancode = (int)SDL_Scancode.SDL_SCANCODE_ESCAPE;
+    private const int DeleteScancode = (int)SDL_Scancode.SDL_SCANCODE_DELETE;
 
     private readonly ScrollList _list = new ScrollList();
 

@@ -262,14 +262,14 @@ internal static class LightingProof
     {
         renderer.Resize(cw, LabelH);
         var ui = new UiContext();
-        ui.BeginFrame(cw, 34, 1, new Vector2(-1000, -1000), false, 0);
-        ui.Draw.Rect(new UiRect(0, 0, cw, 34), Theme.Rgba(6, 8, 12, 255));
+        ui.BeginFrame(cw, LabelH, 1, new Vector2(-1000, -1000), false, 0);
+        ui.Draw.Rect(new UiRect(0, 0, cw, LabelH), Theme.Rgba(6, 8, 12, 255));
         if (title != null) ui.Draw.Text(label, 8, 6, title, Theme.Text);
         else ui.Draw.Text(small, 8, 10, caption, Theme.TextDim);
         if (title != null) ui.Draw.Text(small, cw - 70, 10, caption, Theme.TextDim);
-        ui.Draw.Rect(new UiRect(cw - 1, 0, 1, 34), Theme.Rgba(40, 52, 68, 255));
+        ui.Draw.Rect(new UiRect(cw - 1, 0, 1, LabelH), Theme.Rgba(40, 52, 68, 255));
 
-        renderer.BeginClassicFrame(new SkyConstants { Camera = new Vector4(0, 0, cw / 140f, 0), Screen = new Vector4(cw, 34, 0, 0) });
+        renderer.BeginClassicFrame(new SkyConstants { Camera = new Vector4(0, 0, cw / 140f, 0), Screen = new Vector4(cw, LabelH, 0, 0) });
         uiRenderer.Render(ui.Draw, cw, LabelH);
         (int w, int h, byte[] rgba) = renderer.ReadBackBuffer();
         renderer.Present();
