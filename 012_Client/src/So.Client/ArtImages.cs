@@ -80,8 +80,7 @@ internal static class ArtImages
         Loading.TryRemove(key, out _);
         try
         {
-            var img = task.Result;
-            Ids[key] = img switch
+            Ids[key] = task.Result switch
             {
                 DdsFile d => (_ui.AddImage(d), d.Width, d.Height),
                 ImageResult r => (_ui.AddImage(r.Width, r.Height, r.Data), r.Width, r.Height),

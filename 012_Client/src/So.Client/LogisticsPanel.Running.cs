@@ -238,8 +238,7 @@ internal sealed partial class LogisticsPanel : IFullPanel
             ui.Draw.RoundRect(card, 5 * s, Theme.WindowWell(150));
             ui.Draw.RoundBorder(card, 5 * s, MathF.Max(1, s), edge);
             string kind = KindWord(row.Kind);
-            float kflt = kindW;
-            var tag = new UiRect(card.X + 8 * s, card.Y + 7 * s, kflt, small.LineHeight + 2 * s);
+            var tag = new UiRect(card.X + 8 * s, card.Y + 7 * s, kindW, small.LineHeight + 2 * s);
             ui.Draw.RoundRect(tag, 3 * s, DrawList.WithAlpha(KindColour(row.Kind), 0.18f));
             ui.Label(small, tag.X + 6 * s, tag.Y + 1 * s, kind, KindColour(row.Kind));
             string offerText = row.FixLabel;
