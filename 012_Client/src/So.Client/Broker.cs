@@ -100,13 +100,13 @@ internal sealed class BrokerPanel
 		}
 		y += PanelChrome.FilterHeight(ui, small) + 6 * s;
 		top = y;
-		var storage = view.Storage.Where(st => PanelChrome.Matches(_filter, Ast(st.Item))).ToArray();
-		var listings = view.Listings.Where(l => PanelChrome.Matches(_filter, Ast(l.Item))).ToArray();
-		var orders = view.Orders.Where(o => PanelChrome.Matches(_filter, Ast(o.Item))).ToArray();
+		var storage = view.Storage.Where(st => PanelChrome.Matches(_filter, ItemName(st.Item))).ToArray();
+		var listings = view.Listings.Where(l => PanelChrome.Matches(_filter, ItemName(l.Item))).ToArray();
+		var orders = view.Orders.Where(o => PanelChrome.Matches(_filter, ItemName(o.Item))).ToArray();
 		ui.Label(small, x1, y, Loc.T("YOUR STORAGE HERE"), Theme.Accent);
 		y += small.LineHeight + 4 * s;
 		// The hold section shows only at the port you are at, not at a remote one.
-		int buy = view.Remote || online.Market is not { } mkt ? -1 : mkt.Hold.Count(h => PanelChrome.Matches(_filter, Ast(h.Commodity)));
+		int buy = view.Remote || online.Market is not { } mkt ? -1 : mkt.Hold.Count(h => PanelChrome.Matches(_filter, ItemName(h.Commodity)));
 		var leftView = new UiRect(x1 - 4 * s, y, half + 8 * s, MathF.Max(rowH, listsY - y));
 		float leftContent = Math.Max(1, storage.Length) * rowH + (buy >= 0 ? 6 * s + small.LineHeight + 4 * s + buy * rowH : 0);
 		y = _leftList.Begin(ui, leftView, leftContent);
@@ -118,9 +118,9 @@ internal sealed class BrokerPanel
 			bool split = online.Skills.LiveRank("commerce.ore_trading") >= 2 && CommerceDesk.IsMaterial(st.Item);
 			float schedW = Em.ButtonW(ui, small, Loc.T("Schedule delivery"), 120, 16);
 			float schedX = sellX - (split ? 64 * s : 0) - 4 * s - schedW;
-			ItemIcons.Label(ui, body, x1, y + 4 * s, st.Item, Hud.Fit(body, $"{Ast(st.Item)}  {st.Quantity:0.#}", schedX - x1 - 6 * s - ItemIcons.Indent(ui, body)), Theme.Text);
+			ItemIcons.Label(ui, body, x1, y + 4 * s, st.Item, Hud.Fit(body, $"{ItemName(st.Item)}  {st.Quantity:0.#}", schedX - x1 - 6 * s - ItemIcons.Indent(ui, body)), Theme.Text);
 			if (!st.Item.StartsWith("lexicon:", StringComparison.Ordinal)
-				&& ui.Named(Loc.F("Schedule a delivery of {0}", Ast(st.Item))).Button("broker.schedule." + st.Item, new(schedX, y, schedW, rowH - 2 * s), Loc.T("Schedule delivery"), small))
+				&& ui.Named(Loc.F("Schedule a delivery of {0}", ItemName(st.Item))).Button("broker.schedule." + st.Item, new(schedX, y, schedW, rowH - 2 * s), Loc.T("Schedule delivery"), small))
 				ScheduleRequest = (view.SystemId, view.BodyId, st.Item, st.Quantity);
 			if (ui.Button("broker.sell." + st.Item, new(sellX, y, 60 * s, rowH - 2 * s), Loc.T("Sell"), small))
 				_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.Sell, SystemId = view.SystemId, BodyId = view.BodyId, Item = st.Item, Quantity = st.Quantity });
@@ -133,7 +133,7 @@ internal sealed class BrokerPanel
 			{
 				case ConfirmPress.Arm:
 					_listArmed = st.Item;
-					_listNote = Loc.F("List all {0:0.#} {1} at {2:N0} Cr each for 7 days? Yes posts it, No keeps it.", st.Quantity, Ast(st.Item), suggested);
+					_listNote = Loc.F("List all {0:0.#} {1} at {2:N0} Cr each for 7 days? Yes posts it, No keeps it.", st.Quantity, ItemName(st.Item), suggested);
 					break;
 				case ConfirmPress.Yes:
 					_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.List, SystemId = view.SystemId, BodyId = view.BodyId, Item = st.Item, Quantity = st.Quantity, Price = suggested, Days = 7 });
@@ -151,10 +151,10 @@ internal sealed class BrokerPanel
 		if (!view.Remote && mkt2 is not null)
 		{
 			y += 6 * s; ui.Label(small, x1, y, Loc.T("IN THE HOLD"), Theme.Accent); y += small.LineHeight + 4 * s;
-			foreach (var h in mkt2.Hold.Where(h => PanelChrome.Matches(_filter, Ast(h.Commodity))))
+			foreach (var h in mkt2.Hold.Where(h => PanelChrome.Matches(_filter, ItemName(h.Commodity))))
 			{
 				if (!Show(y)) { y += rowH; continue; }
-				ItemIcons.Label(ui, body, x1, y + 4 * s, h.Commodity, Hud.Fit(body, $"{Ast(h.Commodity)}  {h.Tonnes:0.#} t", half - 140 * s - ItemIcons.Indent(ui, body)), Theme.Text);
+				ItemIcons.Label(ui, body, x1, y + 4 * s, h.Commodity, Hud.Fit(body, $"{ItemName(h.Commodity)}  {h.Tonnes:0.#} t", half - 140 * s - ItemIcons.Indent(ui, body)), Theme.Text);
 				if (ui.Button("broker.store." + h.Commodity, new(x1 + half - 132 * s, y, 60 * s, rowH - 2 * s), Loc.T("Store"), small))
 					_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.Store, Item = h.Commodity, Quantity = h.Tonnes / CraftingCatalog.Default.UnitTonnes(h.Commodity) });
 				if (ui.Button("broker.hchart." + h.Commodity, new(x1 + half - 68 * s, y, 64 * s, rowH - 2 * s), Loc.T("Chart"), small, edge: _chart == h.Commodity ? Theme.Accent : null))
@@ -173,7 +173,7 @@ internal sealed class BrokerPanel
 		foreach (var l in listings)
 		{
 			if (!ShowR(y)) { y += rowH; continue; }
-			string head = l.Auction ? Loc.F("{0} {1:0.#}  bid {2:N0} ({3})", Ast(l.Item), l.Quantity, Math.Max(l.TopBid, l.NextBid), l.Bids) : $"{Ast(l.Item)} {l.Quantity:0.#} @ {l.Price:N0}";
+			string head = l.Auction ? Loc.F("{0} {1:0.#}  bid {2:N0} ({3})", ItemName(l.Item), l.Quantity, Math.Max(l.TopBid, l.NextBid), l.Bids) : $"{ItemName(l.Item)} {l.Quantity:0.#} @ {l.Price:N0}";
 			ItemIcons.Label(ui, body, x1, y + 4 * s, l.Item, Hud.Fit(body, head, half - 90 * s - ItemIcons.Indent(ui, body)), l.Yours ? Theme.Good : Theme.Text);
 			float bx = x1 + half - 80 * s;
 			if (l.Yours)
@@ -193,7 +193,7 @@ internal sealed class BrokerPanel
 		foreach (var o in orders)
 		{
 			if (!ShowR(y)) { y += rowH; continue; }
-			ItemIcons.Label(ui, body, x1, y + 4 * s, o.Item, Hud.Fit(body, Loc.F("WANTED {0} {1:0.#} @ {2:N0}", Ast(o.Item), o.Quantity, o.Price), half - 90 * s - ItemIcons.Indent(ui, body)), o.Yours ? Theme.Good : Theme.Fuel);
+			ItemIcons.Label(ui, body, x1, y + 4 * s, o.Item, Hud.Fit(body, Loc.F("WANTED {0} {1:0.#} @ {2:N0}", ItemName(o.Item), o.Quantity, o.Price), half - 90 * s - ItemIcons.Indent(ui, body)), o.Yours ? Theme.Good : Theme.Fuel);
 			if (o.Yours && ui.Button("broker.ocancel." + o.Id, new(x1 + half - 80 * s, y, 76 * s, rowH - 2 * s), Loc.T("Cancel"), small))
 				_lastCommand = online.BrokerAction(new() { Kind = BrokerCommandCode.Cancel, SystemId = view.SystemId, BodyId = view.BodyId, TargetId = o.Id });
 			y += rowH;
@@ -264,7 +264,7 @@ internal sealed class BrokerPanel
 			ui.Label(small, r.X + pad, y, Loc.F("{0}: {1}{2:N0} Cr (bank {3:N0} Cr).", KindWord(res.Kind), res.Credits >= 0 ? "+" : "", res.Credits, res.Balance), Theme.Good);
 	}
 
-	internal static string Ast(string id) => GameClient.ItemName(id);
+	internal static string ItemName(string id) => GameClient.ItemName(id);
 
 	private static string KindWord(BrokerCommandCode kind) => kind switch
 	{

@@ -259,7 +259,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             : order.Kind == BuildKindCode.Copy ? Loc.F("Blueprints of {0}", Name(order.Id))
             : CraftingCatalog.Default.Recipe(order.Id)?.Name is { } rcName ? Loc.Name(rcName) : order.Id;
 
-    private CraftingRequest Open1(BuildKindCode kind, string job, int runs, bool fromItem = false)
+    private CraftingRequest OpenOrder(BuildKindCode kind, string job, int runs, bool fromItem = false)
     {
         _order = (kind, job, runs);
         _orderFromItem = fromItem;

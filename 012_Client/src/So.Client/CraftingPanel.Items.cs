@@ -77,14 +77,14 @@ internal sealed partial class CraftingPanel : IFullPanel
         bx -= bw;
         if (ui.Named(Loc.F("Build order: {0}", Loc.Name(rec.Name))).Button($"craft.build.{rec.Id}", new UiRect(bx, btnY, bw, btnAreaH),
             Loc.T("Build"), body, 4 * s, known && missingSkill is null, Theme.Accent))
-            act = Open1(BuildKindCode.Component, rec.Id, 1, true);
+            act = OpenOrder(BuildKindCode.Component, rec.Id, 1, true);
         if (known && !rec.Starter && rec.Hull.Length == 0)
         {
             float pw = Em.ButtonW(ui, small, Loc.T("Print"), 90f, 20f);
             bx -= pw + 8 * s;
             if (ui.Named(Loc.F("Print a blueprint of {0}", Loc.Name(rec.Name))).Button($"craft.print.{rec.Id}",
                 new UiRect(bx, btnY, pw, btnAreaH), Loc.T("Print"), small, 4 * s, true))
-                act = Open1(BuildKindCode.Print, rec.Id, 1, true);
+                act = OpenOrder(BuildKindCode.Print, rec.Id, 1, true);
         }
         if (CraftingCatalog.IsRefining(rec) && rec.Inputs.Count == 1)
         {
@@ -134,7 +134,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             {
                 rows.Add((item, Loc.F("Original: {0}", Loc.Name(made.Name)), Loc.F("{0} uses, {1} copies left{2}", orig.Uses, orig.Copies,
                     cardsKnow ? "" : "  ·  " + Loc.T("copying needs Blueprint Copying 1")), Loc.T("Copy"), "craft.copy." + item,
-                    cardsKnow && orig.Copies > 0, () => Open1(BuildKindCode.Copy, made.Id, 1, false)));
+                    cardsKnow && orig.Copies > 0, () => OpenOrder(BuildKindCode.Copy, made.Id, 1, false)));
                 continue;
             }
             if (AugmentCatalog.Find(item) is { } aug)

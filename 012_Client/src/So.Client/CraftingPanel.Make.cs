@@ -147,17 +147,17 @@ internal sealed partial class CraftingPanel : IFullPanel
                 if (ui.Named(Loc.F("Build order: {0}", Loc.Name(c.Name)))
                       .Button("craft.build." + c.Id, new UiRect(bx, show + 2 * s, bw, rowH - 4 * s),
                              Loc.T("Build"), small, 4 * s, know && why is null, e.Edge ? Theme.Accent : null) && hv)
-                    order = Open1(BuildKindCode.CraftRecipe, c.Id, 1);
+                    order = OpenOrder(BuildKindCode.CraftRecipe, c.Id, 1);
             }
             _makeList.End(ui);
         }
         float cy = by + 6 * s;
-        if (nothere is not null) foots1("nothere", nothere, elsewhere);
-        if (locked is not null) foots1("locked", locked, mystery);
+        if (nothere is not null) FooterNote("nothere", nothere, elsewhere);
+        if (locked is not null) FooterNote("locked", locked, mystery);
         return order;
 
         // One footer note with its folded hint.
-        void foots1(string key, string text, string hint)
+        void FooterNote(string key, string text, string hint)
         {
             float h = NoteH(key, hint);
             ui.Label(small, x0, cy, text, Theme.TextDim);

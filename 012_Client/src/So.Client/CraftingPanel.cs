@@ -57,7 +57,7 @@ internal sealed partial class CraftingPanel : IFullPanel
     }
 
     public void Show(Guid query) { Show(); Asked(query); }
-    public CraftingRequest? ShowOrder(Guid query, string recipe) { Show(query); return Open1(BuildKindCode.Module, recipe, 1, false); }
+    public CraftingRequest? ShowOrder(Guid query, string recipe) { Show(query); return OpenOrder(BuildKindCode.Module, recipe, 1, false); }
     public void Asked(Guid query) => _load.Asked(query);
     public static string LoadProblem(ReasonCode? refused, double waitedSeconds) =>
         LoadingState.Problem(refused, waitedSeconds, Loc.T("Couldn't load crafting here, try again."), LoadReason);
@@ -102,7 +102,7 @@ internal sealed partial class CraftingPanel : IFullPanel
     }
     internal void OpenOrderForSheet(string recipe)
     {
-        Open1(BuildKindCode.Module, recipe, 1, false);
+        OpenOrder(BuildKindCode.Module, recipe, 1, false);
     }
     internal void OpenItemForSheet(string recipe) { _item = recipe; }
     internal void OpenDetailsForSheet() { _details = true; }

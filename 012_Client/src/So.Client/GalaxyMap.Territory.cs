@@ -224,7 +224,7 @@ public sealed partial class GalaxyMap : IFullPanel
         public double Texel, Left, Top, Radius;
         public List<int> Points;
         public Dictionary<int, int> At;
-        public int[] Idx, LaneA, LaneB, Os;
+        public int[] Idx, LaneA, LaneB, Owners;
         public float[] Xs, Ys;
         public uint[] Rgb, Colours;
         public (double, double, double, double) Box;
@@ -284,14 +284,14 @@ public sealed partial class GalaxyMap : IFullPanel
         job.LaneB = laneB.ToArray();
         job.Xs = new float[job.Idx.Length];
         job.Ys = new float[job.Idx.Length];
-        job.Os = new int[job.Idx.Length];
+        job.Owners = new int[job.Idx.Length];
         job.Rgb = new uint[job.Idx.Length];
         for (int s = 0; s < job.Idx.Length; s++)
         {
             job.Xs[s] = index.X[job.Idx[s]];
             job.Ys[s] = index.Y[job.Idx[s]];
-            job.Os[s] = _terrOwners[job.Idx[s]];
-            job.Rgb[s] = job.Os[s] < 0 ? 0xFF000000u : _terrList[job.Os[s]].Rgb;
+            job.Owners[s] = _terrOwners[job.Idx[s]];
+            job.Rgb[s] = job.Owners[s] < 0 ? 0xFF000000u : _terrList[job.Owners[s]].Rgb;
         }
         job.Colours = _terrList.Select(o => o.Rgb).ToArray();
         job.Version = _terrVersion;

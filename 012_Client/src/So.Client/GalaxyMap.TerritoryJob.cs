@@ -22,10 +22,10 @@ public sealed partial class GalaxyMap
             var nearest = new float[W * H];
             System.Array.Fill(nearest, float.MaxValue);
             for (int s = 0; s < Idx.Length; s++)
-                if (Os[s] >= 0) Stamp(rgba, nearest, Xs[s], Ys[s], Xs[s], Ys[s], Os[s]);
+                if (Owners[s] >= 0) Stamp(rgba, nearest, Xs[s], Ys[s], Xs[s], Ys[s], Owners[s]);
             for (int l = 0; l < LaneA.Length; l++)
                 if (LaneA[l] >= 0 && LaneB[l] >= 0)
-                    Stamp(rgba, nearest, Xs[LaneA[l]], Ys[LaneA[l]], Xs[LaneB[l]], Ys[LaneB[l]], Os[LaneA[l]]);
+                    Stamp(rgba, nearest, Xs[LaneA[l]], Ys[LaneA[l]], Xs[LaneB[l]], Ys[LaneB[l]], Owners[LaneA[l]]);
             double ms = System.Diagnostics.Stopwatch.GetElapsedTime(start).TotalMilliseconds;
             return new TerritoryPicture(rgba, W, H, Box, Level, Version, Idx, Rgb, ms);
         }
