@@ -318,9 +318,9 @@ internal sealed partial class CraftingPanel : IFullPanel
         var cw = Em.ButtonW(ui, font, Loc.T("Confirm"), 160f, 24);
         var back = Em.ButtonW(ui, font, Loc.T("Back"), 110f, 24);
         var confirm = new UiRect(r.Right - pad - cw, r.Bottom - pad - bh, cw, bh);
-        var dummy = ui.Named(Loc.T("Back to the recipes")).Button("build.back", new UiRect(confirm.X - 8 * s - back, confirm.Y, back, bh), Loc.T("Back"), font);
-        var dummy2 = ui.Button("build.confirm", confirm, Loc.T("Confirm"), font, enabled: enabled, edge: Theme.Accent);
-        return (dummy, dummy2);
+        var wentBack = ui.Named(Loc.T("Back to the recipes")).Button("build.back", new UiRect(confirm.X - 8 * s - back, confirm.Y, back, bh), Loc.T("Back"), font);
+        var confirmed = ui.Button("build.confirm", confirm, Loc.T("Confirm"), font, enabled: enabled, edge: Theme.Accent);
+        return (wentBack, confirmed);
     }
 
     /// <summary>The screen after an order is placed: what was queued, and the

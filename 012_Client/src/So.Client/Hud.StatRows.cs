@@ -15,9 +15,9 @@ internal sealed partial class Hud
         double c = Math.Clamp(double.IsFinite(fraction) ? fraction : 0d, 0d, 1d);
         a.ui.Label(_tiny, a.x, a.y + (a.rowH - _tiny.LineHeight) / 2f, Loc.T(label), Theme.TextDim);
         a.ui.Meter(new UiRect(a.x + a.labelW, MathF.Round(a.y + a.rowH / 2f - 3f * a.s), a.barW, MathF.Max(4f, MathF.Round(6f * a.s))), c, colour);
-        string text2 = text ?? $"{c * 100d:0}%";
-        float num = a.panel.Right - a.pad - _tiny.Measure(text2.AsSpan());
-        a.ui.Label(_tiny, num, a.y + (a.rowH - _tiny.LineHeight) / 2f, text2, Theme.Text);
+        string shown = text ?? $"{c * 100d:0}%";
+        float textX = a.panel.Right - a.pad - _tiny.Measure(shown.AsSpan());
+        a.ui.Label(_tiny, textX, a.y + (a.rowH - _tiny.LineHeight) / 2f, shown, Theme.Text);
         a.y = a.y + a.rowH;
     }
 
@@ -26,8 +26,8 @@ internal sealed partial class Hud
         a.ui.Label(_tiny, a.x, a.y + (a.rowH - _tiny.LineHeight) / 2f, Loc.T(label), Theme.TextDim);
         a.ui.Meter(new UiRect(a.x + a.labelW, MathF.Round(a.y + a.rowH / 2f - 2.5f * a.s), a.r.Right - a.pad - a.pctW - a.x - a.labelW, MathF.Max(3f, MathF.Round(5f * a.s))), (double)share / 255.0, c);
         string text = $"{share * 100 / 255}%";
-        float num = a.r.Right - a.pad - _tiny.Measure(text.AsSpan());
-        a.ui.Label(_tiny, num, a.y + (a.rowH - _tiny.LineHeight) / 2f, text, Theme.Text);
+        float textX = a.r.Right - a.pad - _tiny.Measure(text.AsSpan());
+        a.ui.Label(_tiny, textX, a.y + (a.rowH - _tiny.LineHeight) / 2f, text, Theme.Text);
         a.y = a.y + a.rowH;
     }
 

@@ -36,16 +36,16 @@ internal static class HudChrome
     public static UiRect FullPanel(UiContext ui, float maxW, float maxH, float lift = 0f)
     {
         float scale = ui.Scale;
-        float val = PanelTop(scale);
+        float top = PanelTop(scale);
         float w = MathF.Min(maxW, ui.Width - 32f * scale);
-        float h = MathF.Min(maxH, ui.Height - val - 16f * scale);
-        return new UiRect(MathF.Round((ui.Width - w) / 2f), MathF.Round(MathF.Max(val, (ui.Height - h) / 2f - lift)), w, h);
+        float h = MathF.Min(maxH, ui.Height - top - 16f * scale);
+        return new UiRect(MathF.Round((ui.Width - w) / 2f), MathF.Round(MathF.Max(top, (ui.Height - h) / 2f - lift)), w, h);
     }
     public static UiRect SidePanel(UiContext ui, float w)
     {
         float scale = ui.Scale;
-        float val = PanelTop(scale);
-        return new UiRect(MathF.Round(ui.Width - w - 16f * scale), MathF.Round(val), MathF.Round(w), MathF.Round(ui.Height - val - 16f * scale));
+        float top = PanelTop(scale);
+        return new UiRect(MathF.Round(ui.Width - w - 16f * scale), MathF.Round(top), MathF.Round(w), MathF.Round(ui.Height - top - 16f * scale));
     }
     public static UiRect AssistantButton(UiContext ui)
     {
@@ -53,19 +53,19 @@ internal static class HudChrome
     }
     public static (bool Assistant, bool Report) TopButtons(UiContext ui, bool covered, UiFont small, bool assistantOpen, bool reportOpen)
     {
-        UiRect uiRect = AssistantButton(ui);
-        bool item;
+        UiRect assistantRect = AssistantButton(ui);
+        bool assistant;
         if (!covered && !assistantOpen)
         {
-            item = ui.Named(Loc.T("Open the assistant")).Button("assistant.open", uiRect, "?", small);
+            assistant = ui.Named(Loc.T("Open the assistant")).Button("assistant.open", assistantRect, "?", small);
         }
         else
         {
-            item = false;
+            assistant = false;
         }
         string text = Loc.T("Report");
-        float num = small.Measure(text.AsSpan()) + 16f * ui.Scale;
-        bool item2 = !reportOpen && ui.Named(Loc.T("Report a bug or a player")).Button("report.open", new UiRect(uiRect.Right + 6f * ui.Scale, uiRect.Y, num, uiRect.H), text, small);
-        return (Assistant: item, Report: item2);
+        float reportW = small.Measure(text.AsSpan()) + 16f * ui.Scale;
+        bool report = !reportOpen && ui.Named(Loc.T("Report a bug or a player")).Button("report.open", new UiRect(assistantRect.Right + 6f * ui.Scale, assistantRect.Y, reportW, assistantRect.H), text, small);
+        return (Assistant: assistant, Report: report);
     }
 }

@@ -43,10 +43,10 @@ internal static class ItemIcons
     public static void Draw(DrawList d, string itemId, float x, float y, float size)
     {
         UiRect uiRect = new UiRect(MathF.Round(x), MathF.Round(y), MathF.Round(size), MathF.Round(size));
-        int num = TextureFor(itemId);
-        if (num > 0)
+        int texture = TextureFor(itemId);
+        if (texture > 0)
         {
-            d.Image(num, uiRect, uint.MaxValue);
+            d.Image(texture, uiRect, uint.MaxValue);
             d.RoundBorder(uiRect, MathF.Max(1f, size * 0.12f), 1f, Theme.Rgba(90, 120, 150, 120));
             return;
         }
@@ -59,10 +59,10 @@ internal static class ItemIcons
     public static void DrawFile(DrawList d, string iconFile, float x, float y, float size)
     {
         UiRect uiRect = new UiRect(MathF.Round(x), MathF.Round(y), MathF.Round(size), MathF.Round(size));
-        int num = ArtImages.Texture("icons", iconFile, PngSize).Item1;
-        if (num > 0)
+        int texture = ArtImages.Texture("icons", iconFile, PngSize).Item1;
+        if (texture > 0)
         {
-            d.Image(num, uiRect, uint.MaxValue);
+            d.Image(texture, uiRect, uint.MaxValue);
             d.RoundBorder(uiRect, MathF.Max(1f, size * 0.12f), 1f, Theme.Rgba(90, 120, 150, 120));
             return;
         }
@@ -72,17 +72,17 @@ internal static class ItemIcons
     // The item icon with its name following. Returns the x where the text ends.
     public static float Label(UiContext ui, UiFont font, float x, float y, string itemId, string text, uint colour)
     {
-        float num = font.LineHeight;
-        Draw(ui.Draw, itemId, x, y, num);
-        float num2 = x + num + 4f * ui.Scale;
-        return num2 + ui.Label(font, num2, y, text, colour);
+        float size = font.LineHeight;
+        Draw(ui.Draw, itemId, x, y, size);
+        float textX = x + size + 4f * ui.Scale;
+        return textX + ui.Label(font, textX, y, text, colour);
     }
 
     // Dressing for a button just built: the item icon at the button's inner height, inset from the leading edge.
     public static void OnButton(DrawList d, UiRect button, string itemId, float scale)
     {
-        float num = MathF.Max(8f, button.H - 8f * scale);
-        Draw(d, itemId, button.X + 4f * scale, button.Y + (button.H - num) / 2f, num);
+        float size = MathF.Max(8f, button.H - 8f * scale);
+        Draw(d, itemId, button.X + 4f * scale, button.Y + (button.H - size) / 2f, size);
     }
 
     // The width left for a button's text with an icon's room kept clear at each end.
@@ -100,15 +100,15 @@ internal static class ItemIcons
     // A row of item labels after a lead, each an icon with its text; when the next one would pass `right`, an ellipsis ends the row if it fits.
     public static float Inline(UiContext ui, UiFont font, float x, float y, string lead, IEnumerable<(string id, string text)> parts, uint colour, float right)
     {
-        float num = 10f * ui.Scale;
+        float gap = 10f * ui.Scale;
         if (((ReadOnlySpan<char>)lead).Length > 0)
         {
             x += ui.Label(font, x, y, lead, colour) + 6f * ui.Scale;
         }
-        foreach (var (id, text2) in parts)
+        foreach (var (id, text) in parts)
         {
-            float num2 = Indent(ui, font) + font.Measure(text2.AsSpan());
-            if (x + num2 > right)
+            float width = Indent(ui, font) + font.Measure(text.AsSpan());
+            if (x + width > right)
             {
                 if (x + font.Measure("...".AsSpan()) <= right)
                 {
@@ -116,7 +116,7 @@ internal static class ItemIcons
                 }
                 break;
             }
-            x = Label(ui, font, x, y, id, text2, colour) + num;
+            x = Label(ui, font, x, y, id, text, colour) + gap;
         }
         return x;
     }
