@@ -89,14 +89,14 @@ internal sealed class AlienComms
                 EncounterDialog.HookHeight(ui, small, online.Encounter?.Alien is { } ha && online.ScriptOf(ha.Language) is not null)),
             h => online.ScriptOf(h)); return; }
         if (_hidden || online.Transmissions.Count == 0) return;
-        AlienTransmission hail2 = online.Transmissions[^1];   // the latest hail is the one that fits the panel
-        if (hail2.Text is not { } text || online.ScriptOf(text.Language) is not { } script) return;
-        if (!hail2.CanReply && now - _shownAt > ShowSeconds) return;   // an overheard transmission fades; a hail waits
+        AlienTransmission transmission = online.Transmissions[^1];   // the latest hail is the one that fits the panel
+        if (transmission.Text is not { } text || online.ScriptOf(text.Language) is not { } script) return;
+        if (!transmission.CanReply && now - _shownAt > ShowSeconds) return;   // an overheard transmission fades; a hail waits
         var language = online.LanguageOf(text.Language);
         float w = MathF.Min(470 * S, ui.Width * .4f), pad = 12 * S, glyph = 14 * S;
         float h = pad * 2 + small.LineHeight + 6 * S + glyph * 1.5f * 2 + 6 * S
                   + (small.LineHeight + 2) * 2 + 8 * S + 26 * S;
-        var verbs = hail2.CanReply ? hail2.Actions.Where(a => a != HailActionCode.Acknowledge).ToArray()
+        var verbs = transmission.CanReply ? transmission.Actions.Where(a => a != HailActionCode.Acknowledge).ToArray()
                                    : System.Array.Empty<HailActionCode>();
         float tileW = 128 * S;
         int perRow = Math.Max(1, (int)((MathF.Min(470 * S, ui.Width * .4f) - 24 * S + 8 * S) / (tileW + 8 * S)));
@@ -116,9 +116,9 @@ internal sealed class AlienComms
         ui.Label(small, r.X + pad, y,
             Hud.Fit(small, Loc.F("INCOMING  ·  {0}", language?.Name ?? Loc.T("Unknown language")), w - 2 * pad - 90 * S),
             Theme.Text);
-        string intent = Loc.F("Intent: {0}", hail2.Intent);
+        string intent = Loc.F("Intent: {0}", transmission.Intent);
         ui.Label(small, r.Right - pad - small.Measure(intent), y, intent,
-            hail2.Intent == AlienIntent.Demand ? Theme.Warning : Theme.Accent);
+            transmission.Intent == AlienIntent.Demand ? Theme.Warning : Theme.Accent);
         y += small.LineHeight + 6 * S;
         y += AlienTextView.DrawScript(ui, script, text, r.X + pad, y, w - 2 * pad, glyph, AlienTextView.Glyph);
         y += 2 * S;
@@ -127,20 +127,20 @@ internal sealed class AlienComms
         for (int i = 0; i < verbs.Length; i++)
         {
             var cell = new UiRect(r.X + pad + (i % perRow) * (tileW + 8 * S), y + (i / perRow) * 30 * S, tileW, rowH);
-            if (ui.Button("alien-verb-" + (byte)verbs[i], cell, VerbLabel(verbs[i], hail2.PassagePrice),
-                    small, 4 * S)) online.ReplyToHail(hail2.TransmissionId, verbs[i]);
+            if (ui.Button("alien-verb-" + (byte)verbs[i], cell, VerbLabel(verbs[i], transmission.PassagePrice),
+                    small, 4 * S)) online.ReplyToHail(transmission.TransmissionId, verbs[i]);
         }
         y += verbRows * 30 * S;
         float bx = r.X + pad;
-        if (hail2.CanReply
+        if (transmission.CanReply
             && ui.Button("alien-answer", new UiRect(bx, y, 104 * S, rowH), Loc.T("Answer"), small, 4 * S))
-            online.ReplyToHail(hail2.TransmissionId, HailActionCode.Acknowledge);
-        if (hail2.CanReply) bx += 112 * S;
+            online.ReplyToHail(transmission.TransmissionId, HailActionCode.Acknowledge);
+        if (transmission.CanReply) bx += 112 * S;
         // Studying needs a lab: only a world you are docked at offers the button.
-        if (online.DockedBody.HasValue && !hail2.Studied
+        if (online.DockedBody.HasValue && !transmission.Studied
             && ui.Button("alien-study", new UiRect(bx, y, 170 * S, rowH),
                 Loc.F("Study at lab ({0} cr)", 900), small, 4 * S))
-            online.StudyText(hail2.TransmissionId);
+            online.StudyText(transmission.TransmissionId);
         if (ui.Button("alien-close", new UiRect(r.Right - pad - 70 * S, y, 70 * S, rowH), Loc.T("Close"), small, 4 * S))
             _hidden = true;
         bool recording = online.Lexicons?.Recording ?? false;
@@ -457,9 +457,9 @@ internal sealed class AlienComms
         switch (p.Kind)
         {
             case PodNoticeCode.Ejected:
-                string base1 = Loc.F("You ejected. Your escape pod cannot be harmed and docks at {0} in {1} s", where, p.Seconds);
+                string ejected = Loc.F("You ejected. Your escape pod cannot be harmed and docks at {0} in {1} s", where, p.Seconds);
                 string? resolution = GameClient.ClaimText(online.PodClaim);
-                return (base1 + (resolution is not null ? "  ·  " + resolution
+                return (ejected + (resolution is not null ? "  ·  " + resolution
                     : p.Replaced ? "  ·  " + Loc.T("insurance paid: your replacement waits there") : "")
                     + (p.RareWreck ? "  ·  " + Loc.T("the wreck left sections you can recover (Fleet)") : ""), NoticeLevel.Trouble);
             case PodNoticeCode.Diverted:

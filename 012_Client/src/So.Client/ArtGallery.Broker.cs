@@ -111,11 +111,11 @@ internal static partial class ArtGallery
             conn.Skills.Restore("commerce.market_intelligence", 3, 0);
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), hour = now / 3600 - 5;
             var desks = (Dictionary<TradeDeskKind, TradeDeskView>)typeof(GameClient).GetField("_tradeDesk", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(conn)!;
-            string made2 = earth.Lines[made].Commodity.Id;
+            string madeItem = earth.Lines[made].Commodity.Id;
             desks[TradeDeskKind.RoutesWest] = new TradeDeskView { Kind = TradeDeskKind.RoutesWest, Legs =
             [
                 new TradeLegInfo { Item = "ore.iron", FromSystem = 0, FromBody = 1, ToSystem = 5, ToBody = 1, Buy = market.AskOf(ironI), Sell = 131, ProfitPerTonne = 117.9 - market.AskOf(ironI), Jumps = 3, SellSeenUnix = hour * 3600 },
-                new TradeLegInfo { Item = made2, FromSystem = 0, FromBody = 1, ToSystem = 2, ToBody = 1, Buy = market.AskOf(made), Sell = market.AskOf(made) * 1.3, ProfitPerTonne = market.AskOf(made) * 0.17, Jumps = 2 },
+                new TradeLegInfo { Item = madeItem, FromSystem = 0, FromBody = 1, ToSystem = 2, ToBody = 1, Buy = market.AskOf(made), Sell = market.AskOf(made) * 1.3, ProfitPerTonne = market.AskOf(made) * 0.17, Jumps = 2 },
                 new TradeLegInfo { Item = "ore.copper", FromSystem = 7, FromBody = 1, ToSystem = 0, ToBody = 1, Buy = 88, Sell = 120, ProfitPerTonne = 20, Jumps = 4, BuySeenUnix = now - 26 * 3600 },
             ] };
             desks[TradeDeskKind.Trends] = new TradeDeskView { Kind = TradeDeskKind.Trends, Trends =

@@ -54,9 +54,9 @@ internal sealed class BackdropPicker : IFullPanel
             y += rowH + 6 * k;
         }
         float halfW = (width - pad * 3) / 2;
-        var store2 = new UiRect(x, r.Bottom - pad - rowH, halfW, rowH);
+        var storeRect = new UiRect(x, r.Bottom - pad - rowH, halfW, rowH);
         if (ui.Named(Loc.T("More backdrops in the store")).Button(
-            "backdrop.store", store2, Loc.T("Store"), body, 6 * k, true)) store = true;
+            "backdrop.store", storeRect, Loc.T("Store"), body, 6 * k, true)) store = true;
         var close = new UiRect(x + halfW + pad, r.Bottom - pad - rowH, halfW, rowH);
         if (ui.Named(Loc.T("Close the backdrop picker")).Button(
             "backdrop.close", close, Loc.T("Close"), body, 6 * k, true)) Open = false;

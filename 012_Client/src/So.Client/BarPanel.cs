@@ -376,12 +376,12 @@ internal sealed class BarPanel : IFullPanel
 
             var tile = new UiRect(area.X + i * (tileW + gap), y, tileW, tileH);
             ui.Panel(tile, 6f * scale, _pick == i ? Theme.Accent : null);
-            var tile2 = new UiRect(tile.X + 6f * scale, tile.Y + 6f * scale, tileW - 12f * scale, tileW - 12f * scale);
-            Picture(ui, small, e.Picture, $"{skin.Book}.{v.Entrants[i]}", e.Name, tile2);
+            var pictureRect = new UiRect(tile.X + 6f * scale, tile.Y + 6f * scale, tileW - 12f * scale, tileW - 12f * scale);
+            Picture(ui, small, e.Picture, $"{skin.Book}.{v.Entrants[i]}", e.Name, pictureRect);
             var fighter = T(e.Name);
-            ui.Label(body, tile.X + 8f * scale, tile2.Bottom + 4f * scale,
+            ui.Label(body, tile.X + 8f * scale, pictureRect.Bottom + 4f * scale,
                 Hud.Fit(body, fighter, tileW - 16f * scale), Theme.Text);
-            ui.Label(small, tile.X + 8f * scale, tile2.Bottom + 4f * scale + body.LineHeight,
+            ui.Label(small, tile.X + 8f * scale, pictureRect.Bottom + 4f * scale + body.LineHeight,
                 i < v.OddsMilli.Length ? Odds(v.OddsMilli[i]) : "", Theme.Accent);
 
             if (ui.Named(Loc.F("Pick {0}", fighter)).ClickArea($"bar.pick.{i}", tile))
@@ -538,18 +538,18 @@ internal sealed class BarPanel : IFullPanel
                 ui.Label(small, area.X, y, line, Theme.TextDim);
                 y += small.LineHeight;
             }
-            var line2 = j.Deposit > 0
+            var contract = j.Deposit > 0
                 ? Loc.F("{0} to {1}  ·  T{2}  ·  pays {3:N0} cr  ·  {4:N0} cr down",
                         MissionJournal.KindName(j.Kind), j.TargetName, j.Tier, j.Reward, j.Deposit)
                 : Loc.F("{0} to {1}  ·  T{2}  ·  pays {3:N0} cr",
                         MissionJournal.KindName(j.Kind), j.TargetName, j.Tier, j.Reward);
-            ui.Label(body, area.X, y, Hud.Fit(body, line2, area.W - btnW - 20f * scale), Theme.Text);
+            ui.Label(body, area.X, y, Hud.Fit(body, contract, area.W - btnW - 20f * scale), Theme.Text);
             y += body.LineHeight;
 
             var btn = new UiRect(area.Right - btnW, top, btnW, row);
             if (j.Taken)
                 ui.Label(small, btn.X, btn.Y + (row - small.LineHeight) / 2f, Loc.T("Taken"), Theme.Good);
-            else if (ui.Named(Loc.F("Take the work: {0}", line2)).Button("bar.take." + j.Id, btn, Loc.T("Take it"), small, 4f * scale))
+            else if (ui.Named(Loc.F("Take the work: {0}", contract)).Button("bar.take." + j.Id, btn, Loc.T("Take it"), small, 4f * scale))
                 ask = new Ask.Take(j.Id);
             y = MathF.Max(y, top + row) + 12f * scale;
         }

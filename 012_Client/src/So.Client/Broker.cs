@@ -147,11 +147,11 @@ internal sealed class BrokerPanel
 		}
 		if (storage.Length == 0) { ui.Label(small, x1, y, view.Storage.Length == 0 ? Loc.T("Nothing stored here.") : Loc.T("Nothing matches."), Theme.TextDim); y += rowH; }
 		// The hold, when at this port: store a line or chart it.
-		var mkt2 = online.Market;
-		if (!view.Remote && mkt2 is not null)
+		var market = online.Market;
+		if (!view.Remote && market is not null)
 		{
 			y += 6 * s; ui.Label(small, x1, y, Loc.T("IN THE HOLD"), Theme.Accent); y += small.LineHeight + 4 * s;
-			foreach (var h in mkt2.Hold.Where(h => PanelChrome.Matches(_filter, ItemName(h.Commodity))))
+			foreach (var h in market.Hold.Where(h => PanelChrome.Matches(_filter, ItemName(h.Commodity))))
 			{
 				if (!Show(y)) { y += rowH; continue; }
 				ItemIcons.Label(ui, body, x1, y + 4 * s, h.Commodity, Hud.Fit(body, $"{ItemName(h.Commodity)}  {h.Tonnes:0.#} t", half - 140 * s - ItemIcons.Indent(ui, body)), Theme.Text);

@@ -119,9 +119,9 @@ internal sealed class CapitalDocks
             float u = (float)(at / ArriveSeconds), k = 1 - u;
             float eased = 1 - k * k * k;
             var (from, c1, c2) = Inbound(lane, hover, visit, lane.Seat);
-            var at10 = Bezier(from, c1, c2, hover, eased);
-            var turn = Bezier(from, c1, c2, hover, MathF.Min(1, eased + 2e-3f)) - at10;
-            return new DockShipPose(At: at10,
+            var position = Bezier(from, c1, c2, hover, eased);
+            var turn = Bezier(from, c1, c2, hover, MathF.Min(1, eased + 2e-3f)) - position;
+            return new DockShipPose(At: position,
                 // The bow follows the curve until the last stretch, which takes the berth heading.
                 Heading: u > 0.97f ? heading : HeadingOf(turn),
                 Lean: eased * eased * eased * eased,
@@ -146,11 +146,11 @@ internal sealed class CapitalDocks
         {
             float u = (float)(at / LeaveSeconds), k = u * u * u;
             var (from, c1, c2) = Inbound(lane, hover, visit + 1, lane.Seat);
-            var at10 = Bezier(hover, c2, c1, from, k);
-            var turn = Bezier(hover, c2, c1, from, MathF.Min(1, k + 2e-3f)) - at10;
+            var position = Bezier(hover, c2, c1, from, k);
+            var turn = Bezier(hover, c2, c1, from, MathF.Min(1, k + 2e-3f)) - position;
             float swing = Smooth(MathF.Min(1, u * 5));
             double to = HeadingOf(turn), h = heading + AngleBetween(heading, to) * swing;
-            return new DockShipPose(At: at10, Heading: h, Lean: (1 - k) * (1 - k) * (1 - k) * (1 - k),
+            return new DockShipPose(At: position, Heading: h, Lean: (1 - k) * (1 - k) * (1 - k) * (1 - k),
                 Thrust: 0.4f + 0.6f * MathF.Min(1, u * 3), Visit: visit,
                 Phase: DockPhase.Leaving);
         }

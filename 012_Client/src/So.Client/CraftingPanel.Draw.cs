@@ -104,9 +104,9 @@ internal sealed partial class CraftingPanel : IFullPanel
         float railW = StationChrome.RailWidth(ui, body, rail);
         // Slot status sits at the bottom of the rail, where the player keeps
         // looking while they work.
-        var status2 = SlotSummary(view, nowMs);
-        float sumH = status2.Count == 0 ? 0f
-            : small.LineHeight + 10f * sc + status2.Count * (small.LineHeight + 2f * sc);
+        var summary = SlotSummary(view, nowMs);
+        float sumH = summary.Count == 0 ? 0f
+            : small.LineHeight + 10f * sc + summary.Count * (small.LineHeight + 2f * sc);
         int tab = StationChrome.Rail(ui, new UiRect(panel.X + pad, cy, railW,
             MathF.Max(0f, bodyBottom - sumH - cy)), body, rail, (int)_section, "craft.tab");
         if (tab >= 0)
@@ -120,12 +120,12 @@ internal sealed partial class CraftingPanel : IFullPanel
             // The science bench asks for its records when you open it.
             if (_section == WorkshopSection.Bench) request = new CraftingRequest.ScienceRefresh();
         }
-        if (status2.Count > 0)
+        if (summary.Count > 0)
         {
             float y = bodyBottom - sumH + 8f * sc;
             ui.Label(small, panel.X + pad, y, Loc.T("SLOTS"), Theme.TextDim);
             y += small.LineHeight + 2f * sc;
-            foreach (var (line, col) in status2)
+            foreach (var (line, col) in summary)
             {
                 ui.Label(small, panel.X + pad, y, Hud.Fit(small, line, railW - 8f * sc), col);
                 y += small.LineHeight + 2f * sc;

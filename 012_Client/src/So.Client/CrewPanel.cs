@@ -241,9 +241,9 @@ internal sealed class CrewPanel
         var (primary, primaryLabel) = PrimaryAction(m, v, now);
         if (primary is { } kind) addButton("a1", primaryLabel, new Command(kind, m.Key));
         var (secondary, secondaryLabel) = SecondAction(m, v);
-        if (secondary is { } kind2)
-            addButton("a2", kind2 == CrewCommandCode.Dismiss && m.Bound ? Loc.T("Let go: they die") : secondaryLabel,
-                new Command(kind2, m.Key), kind2 == CrewCommandCode.Dismiss && m.Bound);
+        if (secondary is { } secondKind)
+            addButton("a2", secondKind == CrewCommandCode.Dismiss && m.Bound ? Loc.T("Let go: they die") : secondaryLabel,
+                new Command(secondKind, m.Key), secondKind == CrewCommandCode.Dismiss && m.Bound);
         if ((v.Medical > 0 || v.Beds > 0)
             && m.Status is "aboard" or "ashore" or "waiting")
             addButton("implant", m.Implant.Length > 0 ? Loc.T("Take out implant") : Loc.T("Fit an implant"),

@@ -224,16 +224,16 @@ internal static class EnvCapture
                 else
                 {
                     // The whole system seen at once, with a margin past the furthest thing in it.
-                    var edge0 = sys.Stars.Count == 0 ? 0 : sys.Stars.Max(st => st.Centre.Length + st.GlareRadius);
-                    var edge1 = Math.Max(bodies.Length == 0 ? 0 : bodies.Max(b => b.Position.Length + b.Radius),
+                    var starEdge = sys.Stars.Count == 0 ? 0 : sys.Stars.Max(st => st.Centre.Length + st.GlareRadius);
+                    var bodyEdge = Math.Max(bodies.Length == 0 ? 0 : bodies.Max(b => b.Position.Length + b.Radius),
                         system.Belts.Count == 0 ? 0 : system.Belts.Max(b => b.Centre.Length + Math.Max(b.RadiusAlong, b.RadiusAcross)));
                     // These kinds are framed by their bodies and belts rather than by the stars' glare.
                     var nearWorld = kind is StrangeKind.GlobularCluster or StrangeKind.BlackShore or StrangeKind.SleepingHole
                         or StrangeKind.Grinder or StrangeKind.RubbleSea or StrangeKind.Cinder or StrangeKind.OrphanMoons or StrangeKind.Circumbinary;
-                    if (nearWorld) edge0 = edge1 > 0 ? edge1 / 2.6 * 1.25 : edge0;
+                    if (nearWorld) starEdge = bodyEdge > 0 ? bodyEdge / 2.6 * 1.25 : starEdge;
                     // A flickering arrival is framed close on its site; a twilight junction between its stars.
                     var focus = kind == StrangeKind.StarBlackHole ? system.Sites[0].Position : kind == StrangeKind.ContactBinary ? sys.Stars[1].Centre * 0.5 : Vec2.Zero;
-                    Capture($"strange_{name}", sys, bodies, focus, kind == StrangeKind.StarBlackHole ? 11000 : Math.Max(6000, edge0 * (kind == StrangeKind.GiantNeutronPair ? 4.5 : 2.6)), 30);
+                    Capture($"strange_{name}", sys, bodies, focus, kind == StrangeKind.StarBlackHole ? 11000 : Math.Max(6000, starEdge * (kind == StrangeKind.GiantNeutronPair ? 4.5 : 2.6)), 30);
                 }
             }
 

@@ -180,7 +180,7 @@ internal sealed class EscapePanel
         // Course panel: near the top of the screen rather than centred, so the flight stays visible.
 
         float width = MathF.Max(300f * scale, MathF.Min(640f * scale, ui.Width - 2f * (MathF.Min(380f * scale, ui.Width * 0.32f) + 16f * scale)));
-        float pad2 = 10f * scale;
+        float coursePad = 10f * scale;
         EscapeScenarioDef? def = So.Sim.Logistics.EscapeQuest.Find(v.Scenario);
         int total = def == null ? 0 : So.Sim.Logistics.EscapeQuest.Playable(def);
         int ordinal = def == null ? 0 : Math.Min(total, def.Steps.Take(v.Step).Count(st => !st.Card) + 1);
@@ -191,42 +191,42 @@ internal sealed class EscapePanel
         string skipWord = starter ? T("Skip the escape") : T("Skip the opening");
         float skipW = small.Measure(skipWord) + 20f * scale;
 
-        List<string> rows = body.Wrap(say, width - pad2 * 2f);
+        List<string> rows = body.Wrap(say, width - coursePad * 2f);
         // A failure line stays up for FailSeconds after the server reports one.
         string? failSay = now - _failAt < FailSeconds
             ? lines.Find(v.Scenario, v.StepId)?.FailSay is { } fail ? Loc.T(fail) : null
             : null;
         string progress = ProgressLine(v, T);
-        float height2 = pad2 * 2f + small.LineHeight + 4f * scale           // tag row with the skip button
+        float courseHeight = coursePad * 2f + small.LineHeight + 4f * scale           // tag row with the skip button
             + rows.Count * body.LineHeight
             + (progress.Length > 0 ? small.LineHeight + 4f * scale : 0f)
             + (failSay != null ? small.LineHeight + 4f * scale : 0f);
-        UiRect rect2 = new(float.Round((ui.Width - width) / 2f), float.Round(54f * scale), width, height2);
-        ui.Panel(rect2, 6f * scale, failSay != null ? Theme.Hostile : Theme.Warning);
-        ui.Block(rect2);
-        float y2 = rect2.Y + pad2;
-        ui.Label(small, rect2.X + pad2, y2, badge, Theme.Warning);
-        ui.Label(small, rect2.X + pad2 + small.Measure(badge) + 14f * scale, y2, dose, Theme.TextDim);
-        if (ui.Named(skipWord).Button("escape.skip", new UiRect(rect2.Right - pad2 - skipW, y2 - 3f * scale, skipW, small.LineHeight + 6f * scale), skipWord, small, 4f * scale))
+        UiRect courseRect = new(float.Round((ui.Width - width) / 2f), float.Round(54f * scale), width, courseHeight);
+        ui.Panel(courseRect, 6f * scale, failSay != null ? Theme.Hostile : Theme.Warning);
+        ui.Block(courseRect);
+        float courseY = courseRect.Y + coursePad;
+        ui.Label(small, courseRect.X + coursePad, courseY, badge, Theme.Warning);
+        ui.Label(small, courseRect.X + coursePad + small.Measure(badge) + 14f * scale, courseY, dose, Theme.TextDim);
+        if (ui.Named(skipWord).Button("escape.skip", new UiRect(courseRect.Right - coursePad - skipW, courseY - 3f * scale, skipW, small.LineHeight + 6f * scale), skipWord, small, 4f * scale))
         {
             online.SkipEscape();
         }
-        y2 += small.LineHeight + 4f * scale;
+        courseY += small.LineHeight + 4f * scale;
         foreach (string row in rows)
         {
-            ui.Label(body, rect2.X + pad2, y2, row, Theme.Text);
-            y2 += body.LineHeight;
+            ui.Label(body, courseRect.X + coursePad, courseY, row, Theme.Text);
+            courseY += body.LineHeight;
         }
         if (progress.Length > 0)
         {
-            y2 += 4f * scale;
-            ui.Label(small, rect2.X + pad2, y2, progress, Theme.Accent);
-            y2 += small.LineHeight;
+            courseY += 4f * scale;
+            ui.Label(small, courseRect.X + coursePad, courseY, progress, Theme.Accent);
+            courseY += small.LineHeight;
         }
         if (failSay != null)
         {
-            y2 += 4f * scale;
-            ui.Label(small, rect2.X + pad2, y2, failSay, Theme.Hostile);
+            courseY += 4f * scale;
+            ui.Label(small, courseRect.X + coursePad, courseY, failSay, Theme.Hostile);
         }
     }
 

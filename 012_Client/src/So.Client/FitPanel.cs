@@ -128,9 +128,9 @@ internal sealed class FitPanel : IFullPanel
     /// <summary>What this panel saw for the first time while it was open, in order, for the game to write down.</summary>
     public IReadOnlyList<string> TakeSeen()
     {
-        var out2 = _newlySeen.ToArray();
+        var seen = _newlySeen.ToArray();
         _newlySeen.Clear();
-        return out2;
+        return seen;
     }
     /// <summary>The sockets that hold a void gun: changing one asks first, because removing the gun destroys it.</summary>
     public IReadOnlyList<string> VoidGuns { get; set; } = [];

@@ -101,9 +101,9 @@ internal sealed partial class FleetPanel : IFullPanel
         string name = _names?.SystemName(shown) ?? Galaxy.Launch.Find(shown)?.Name ?? "?";
         if (at < 0) set(choices[0]);
         StarSystem sys = Galaxy.Launch.Find(current);
-        string label2 = sys is null ? name : Loc.F("{0}  (security {1:0.00})", name, sys.Security);
-        float w = MathF.Max(188 * s, small.Measure(label2.AsSpan()) + 8 * s);
-        ui.Label(small, x + 34 * s, y + (row - small.LineHeight) / 2, label2, Theme.Text);
+        string systemLabel = sys is null ? name : Loc.F("{0}  (security {1:0.00})", name, sys.Security);
+        float w = MathF.Max(188 * s, small.Measure(systemLabel.AsSpan()) + 8 * s);
+        ui.Label(small, x + 34 * s, y + (row - small.LineHeight) / 2, systemLabel, Theme.Text);
         if (ui.Named(Loc.F("Next {0}", Loc.T(label))).Button("pick." + label + ".next", new UiRect(x + 34 * s + w + 8 * s, y, 26 * s, row), ">", small, 5 * s)) set(choices[((at < 0 ? 0 : at) + 1) % choices.Length]);
         return y + row + 8 * s;
     }

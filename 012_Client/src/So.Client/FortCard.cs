@@ -244,15 +244,15 @@ sealed partial class FortCard
                     act = new(FortCommandCode.Scuttle, Loc.F("Take apart the {0} site", size), fort.FortId);
                 break;
             case FortStateCode.Restoring:
-                int open2 = Array.FindIndex(fort.RestoreBill, b => b.Stock < b.Needed - 1e-6);
-                for (; open2 >= 0 && open2 < fort.RestoreBill.Length
-                    && (open2 >= fort.RestoreHold.Length || fort.RestoreHold[open2] <= 1e-9
-                        || fort.RestoreBill[open2].Stock >= fort.RestoreBill[open2].Needed - 1e-6); open2++) ;
-                var wanted = open2 >= 0 && open2 < fort.RestoreBill.Length ? fort.RestoreBill[open2] : null;
+                int openBill = Array.FindIndex(fort.RestoreBill, b => b.Stock < b.Needed - 1e-6);
+                for (; openBill >= 0 && openBill < fort.RestoreBill.Length
+                    && (openBill >= fort.RestoreHold.Length || fort.RestoreHold[openBill] <= 1e-9
+                        || fort.RestoreBill[openBill].Stock >= fort.RestoreBill[openBill].Needed - 1e-6); openBill++) ;
+                var wanted = openBill >= 0 && openBill < fort.RestoreBill.Length ? fort.RestoreBill[openBill] : null;
                 if (Btn("deposit", wanted is null ? Loc.T("Nothing aboard the bill wants") : Loc.F("Deposit {0}", wanted.Name),
                     enabled: wanted is not null, width: 240f))
                     act = new(FortCommandCode.Deposit, Loc.F("Deposit {0}", wanted!.Name), fort.FortId,
-                        Item: wanted.Item, Quantity: fort.RestoreHold[open2]);
+                        Item: wanted.Item, Quantity: fort.RestoreHold[openBill]);
                 if (fort.YouOwn && Btn("scuttle", Loc.T("Back to the wreck"), width: 170f))
                     act = new(FortCommandCode.Scuttle, Loc.F("Stop restoring the {0}", size), fort.FortId);
                 break;

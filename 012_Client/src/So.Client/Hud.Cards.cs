@@ -391,10 +391,10 @@ internal sealed partial class Hud
         if (hackRow > 0)
         {
             // Above Land and Target, never instead of them.
-            float row2 = btnY - hackRow;
+            float hackY = btnY - hackRow;
             if (f.CanHackStation && ui.Named(Loc.T("Station Intrusion: read its storage and departures; at rank 2, "
                     + "silence its guns (an attack)"))
-                    .Button("card-hackstation", new UiRect(r.X + pad, row2, halfW, btnH), Loc.T("Hack station"), small,
+                    .Button("card-hackstation", new UiRect(r.X + pad, hackY, halfW, btnH), Loc.T("Hack station"), small,
                         4 * s, edge: Theme.Hostile))
             {
                 HackBody = b.Id;
@@ -402,7 +402,7 @@ internal sealed partial class Hud
             }
             if (f.CanForge && ui.Named(Loc.T("Forged Clearance: a forged berth where this dock refuses you, "
                     + "services only"))
-                    .Button("card-forge", new UiRect(r.X + pad + halfW + 10 * s, row2, halfW, btnH), Loc.T("Forge berth"), small,
+                    .Button("card-forge", new UiRect(r.X + pad + halfW + 10 * s, hackY, halfW, btnH), Loc.T("Forge berth"), small,
                         4 * s, edge: Theme.Hostile))
             {
                 HackBody = b.Id;

@@ -108,10 +108,10 @@ internal static class LightingProof
         CatalogueShip? station = stations.ByName(name);
         if (station is not null)
         {
-            ShipModel? model2 = stations.ModelNow(renderer, station);
-            if (model2 is null) return null; // no model for this one
-            Matrix4x4 place = StationVisuals.Placement(model2, Vec2.Zero, new Vec2(-0.7, -0.45), 0);
-            float span = MathF.Max(model2.Length, model2.Width) * 1.5f; // the exteriors' span
+            ShipModel? stationModel = stations.ModelNow(renderer, station);
+            if (stationModel is null) return null; // no model for this one
+            Matrix4x4 place = StationVisuals.Placement(stationModel, Vec2.Zero, new Vec2(-0.7, -0.45), 0);
+            float span = MathF.Max(stationModel.Length, stationModel.Width) * 1.5f; // the exteriors' span
             // The camera looks at the placed model's origin, on the ground plane.
             Vector3 at = Vector3.Transform(Vector3.Zero, place);
             at.Y = 0;
@@ -119,7 +119,7 @@ internal static class LightingProof
 
             renderer.BeginFrame(camera.Frame(2.0) with { Star = star });
             stations.Draw(renderer, SceneSystem.Sol, [], solScenery: false, null);
-            if (model) stations.DrawModel(renderer, model2, place, 1, lane: true, traverse: false, int.MaxValue);
+            if (model) stations.DrawModel(renderer, stationModel, place, 1, lane: true, traverse: false, int.MaxValue);
             renderer.BeginEffects();
             if (model) stations.DrawEffects(renderer, 2.0);
             renderer.EndFrame();
@@ -134,9 +134,9 @@ internal static class LightingProof
             if (hullSpec is not null)
                 if (ships.Skinned(ship, PaintMasks.Asset(ship.Name, hullSpec.Paint))
                         is { } painted) ship = painted;
-            ShipModel? model2 = ships.ModelNow(renderer, ship);
-            if (model2 is null) return null; // no model for this one
-            ShipModel body = fits.OnHull(model2, HullCatalog.YardFit(ship.Name), ship.SkinDir);
+            ShipModel? shipModel = ships.ModelNow(renderer, ship);
+            if (shipModel is null) return null; // no model for this one
+            ShipModel body = fits.OnHull(shipModel, HullCatalog.YardFit(ship.Name), ship.SkinDir);
             // Close up the camera stands off by the hull's larger extent; otherwise the length fills the card.
             double distance = close ? MathF.Max(body.Length, body.Width) * 1.25 : body.Length / (2.0 * 0.35) * cw / h;
             var camera = new SpaceCamera(Vector3.Zero, distance, cw, h, hullScreen);

@@ -72,8 +72,8 @@ sealed partial class LogisticsPanel : IFullPanel
                 bool shelved = Done(p);
                 ui.Draw.Rect(rect, Theme.Well(120));
                 ui.Draw.Rect(new UiRect(rect.X, rect.Y, 3f * s, rect.H), shelved ? Theme.TextDim : markCol);
-                float tx2 = rect.X + 12f * s, ty2 = rect.Y + 5f * s;
-                MissionMarks.Draw(ui.Draw, new Vector2(tx2 + 6f * s, ty2 + body.LineHeight / 2f), 5.5f * s, MissionCategory.Story, false, 0d, s, false);
+                float tx = rect.X + 12f * s, ty = rect.Y + 5f * s;
+                MissionMarks.Draw(ui.Draw, new Vector2(tx + 6f * s, ty + body.LineHeight / 2f), 5.5f * s, MissionCategory.Story, false, 0d, s, false);
                 int si = Math.Clamp(p.Done, 0, line.Steps.Count - 1);
                 var next = line.Steps[si];
                 string name = ClientText.Name(line.Name);
@@ -85,10 +85,10 @@ sealed partial class LogisticsPanel : IFullPanel
                     _ => Loc.F("step {0} of {1}  ·  {2}", next.Number, line.Steps.Count, ClientText.Name(next.Title)),
                 };
                 float wrLeft = btnW + 4f * s + infoW + 8f * s;
-                ui.Label(body, tx2 + 18f * s, ty2, Hud.Fit(body, name, rect.Right - wrLeft - tx2 - 26f * s),
+                ui.Label(body, tx + 18f * s, ty, Hud.Fit(body, name, rect.Right - wrLeft - tx - 26f * s),
                     shelved ? Theme.TextDim : Theme.Text);
-                ui.Label(small, tx2 + 18f * s + MathF.Min(body.Measure(name), rect.W * 0.4f) + 12f * s, ty2 + (body.LineHeight - small.LineHeight) / 2f,
-                    Hud.Fit(small, stepLine, MathF.Max(0f, rect.Right - wrLeft - tx2 - MathF.Min(body.Measure(name), rect.W * 0.4f) - 40f * s)),
+                ui.Label(small, tx + 18f * s + MathF.Min(body.Measure(name), rect.W * 0.4f) + 12f * s, ty + (body.LineHeight - small.LineHeight) / 2f,
+                    Hud.Fit(small, stepLine, MathF.Max(0f, rect.Right - wrLeft - tx - MathF.Min(body.Measure(name), rect.W * 0.4f) - 40f * s)),
                     Theme.TextDim);
                 string who = ClientText.Name(Factions.Find(line.People)?.ShortName ?? line.People);
                 string sub = p.State switch
@@ -102,7 +102,7 @@ sealed partial class LogisticsPanel : IFullPanel
                     StoryLineStateCode.Done => Loc.T("Finished."),
                     _ => Loc.T("Given up twice: this line is closed for good."),
                 };
-                ui.Label(small, tx2, ty2 + body.LineHeight + 4f * s, Hud.Fit(small, sub, rect.Right - wrLeft - tx2), Theme.TextDim);
+                ui.Label(small, tx, ty + body.LineHeight + 4f * s, Hud.Fit(small, sub, rect.Right - wrLeft - tx), Theme.TextDim);
                 float bY = rect.Y + (rect.H - (small.LineHeight + 8f * s)) / 2f, bH = small.LineHeight + 8f * s;
                 var infoR = new UiRect(rect.Right - 8f * s - infoW, bY, infoW, bH);
                 var startR = new UiRect(infoR.X - 4f * s - btnW, bY, btnW, bH);

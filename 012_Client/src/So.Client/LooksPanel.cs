@@ -369,10 +369,10 @@ internal sealed class LooksPanel : IFullPanel
 
             if (extent + rowHeight >= list.Y && extent <= list.Bottom)
             {
-                string title2 = row.Test
+                string rowTitle = row.Test
                     ? string.Concat(row.Name, "  ·  ", Loc.T("test"))
                     : row.Name;
-                ui.Label(body, left, extent + 4 * k, title2,
+                ui.Label(body, left, extent + 4 * k, rowTitle,
                     row.Worn ? Theme.Accent : Theme.Text);
 
                 string acquired = DateTimeOffset
