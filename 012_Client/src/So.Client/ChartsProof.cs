@@ -157,20 +157,20 @@ internal static class ChartsProof
                 var f = i < 2 || storm == null ? field : storm;
                 double bound = f.Variant?.Shape.Bound ?? f.Radius;
                 double ppm = Math.Min(cell.W, cell.H) * 0.42 / bound;
-                System.Numerics.Vector2 cph(Vec2 p) => new(c.X + (float)((p.X - f.Centre.X) * ppm), c.Y - (float)((p.Y - f.Centre.Y) * ppm));
+                System.Numerics.Vector2 ToCell(Vec2 p) => new(c.X + (float)((p.X - f.Centre.X) * ppm), c.Y - (float)((p.Y - f.Centre.Y) * ppm));
                 string caption;
                 if (i < 2)
                 {
                     SectorMap.DrawNebula(ui.Draw, small, field, field.Variant, system, sourceRank,
-                        NebulaFamilies.Name(field.Variant!.Family), cph, ppm, 1f, 1f);
-                    if (i == 1) SectorMap.DrawChartedEdge(ui.Draw, field, system, cph, 1f, 1);
+                        NebulaFamilies.Name(field.Variant!.Family), ToCell, ppm, 1f, 1f);
+                    if (i == 1) SectorMap.DrawChartedEdge(ui.Draw, field, system, ToCell, 1f, 1);
                     caption = i == 0 ? "A stranger's map: only the gas"
                         : "Read from a sector chart: the charted edge (amber)";
                 }
                 else
                 {
-                    ui.Draw.Ring(cph(f.Centre), (float)(f.Radius * ppm), 1.4f, Theme.Rgba(110, 160, 255, 255).WithAlpha(0.6f));
-                    SectorMap.DrawChartedEdge(ui.Draw, f, Galaxy.Launch.Find(0), cph, 1f, 1);
+                    ui.Draw.Ring(ToCell(f.Centre), (float)(f.Radius * ppm), 1.4f, Theme.Rgba(110, 160, 255, 255).WithAlpha(0.6f));
+                    SectorMap.DrawChartedEdge(ui.Draw, f, Galaxy.Launch.Find(0), ToCell, 1f, 1);
                     caption = "A storm's charted reach";
                 }
                 ui.Draw.PopClip();

@@ -43,18 +43,18 @@ internal sealed partial class CraftingPanel : IFullPanel
         bool researching = _section == WorkshopSection.Research && _startProject != null && view != null;
         bool prefilled = _order != null && view != null;
         bool done = !prefilled && _placed != null && view != null;
-        bool chosened = !prefilled && !done && _item != null && view != null;
+        bool recipeChosen = !prefilled && !done && _item != null && view != null;
         string chosen = _item == null ? "" : CraftingCatalog.Default.Recipe(_item) is { } rcName ? Loc.Name(rcName.Name) : "";
         IReadOnlyList<string> trail = prefilled
             ? _orderFromItem && _item != null
                 ? new[] { head, chosen, Loc.T("Order") }
                 : new[] { head, OrderName(_order.Value), Loc.T("Order") }
             : done ? new[] { head, Loc.T("Order placed") }
-            : chosened ? new[] { head, chosen } : new[] { head };
+            : recipeChosen ? new[] { head, chosen } : new[] { head };
         var backBar = StationChrome.BackBar(ui, panel, title, body, small, trail,
-            "craft", pad, prefilled || done || chosened || researching || _card.Open);
+            "craft", pad, prefilled || done || recipeChosen || researching || _card.Open);
         if (backBar.Closed) { Close(); return null; }
-        if (backBar.Back && (prefilled || done || chosened || _card.Open)) { StepBack(); return null; }
+        if (backBar.Back && (prefilled || done || recipeChosen || _card.Open)) { StepBack(); return null; }
         if (backBar.Back && researching) { _startProject = null; return null; }
         if (backBar.Crumb is int crumb)
         {
@@ -140,7 +140,7 @@ internal sealed partial class CraftingPanel : IFullPanel
             DrawPlaced(ui, body, small, panes, pad, cy);
             return request;
         }
-        if (chosened)
+        if (recipeChosen)
             return DrawItem(ui, body, small, panes, pad, cy, view, industry, status, statusColour) ?? request;
         switch (_section)
         {

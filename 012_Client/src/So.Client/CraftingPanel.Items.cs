@@ -156,14 +156,14 @@ internal sealed partial class CraftingPanel : IFullPanel
         bool inside = listRect.Contains(ui.Mouse);
         foreach (var (item, title, line, action, key, enabled, go) in rows)
         {
-            float rry = ry;
+            float rowY = ry;
             ry += linePitch;
-            if (rry + linePitch < listRect.Y || rry > listRect.Bottom)
+            if (rowY + linePitch < listRect.Y || rowY > listRect.Bottom)
                 continue;
             float cx = right - 10 * s - cw;
-            ItemIcons.Label(ui, body, x, rry + (lh - body.LineHeight) / 2, item, Hud.Fit(body, title, cx - 10 * s - x - ItemIcons.Indent(ui, body)), Theme.Text);
-            ui.Label(small, x + ItemIcons.Indent(ui, body), rry + lh, Hud.Fit(small, line, cx - 10 * s - x - ItemIcons.Indent(ui, body)), Theme.TextDim);
-            if (ui.Named(Loc.F("{0} {1}", action, title)).Button(key, new UiRect(cx, rry + 2 * s, cw, lh - 4 * s),
+            ItemIcons.Label(ui, body, x, rowY + (lh - body.LineHeight) / 2, item, Hud.Fit(body, title, cx - 10 * s - x - ItemIcons.Indent(ui, body)), Theme.Text);
+            ui.Label(small, x + ItemIcons.Indent(ui, body), rowY + lh, Hud.Fit(small, line, cx - 10 * s - x - ItemIcons.Indent(ui, body)), Theme.TextDim);
+            if (ui.Named(Loc.F("{0} {1}", action, title)).Button(key, new UiRect(cx, rowY + 2 * s, cw, lh - 4 * s),
                 action, small, 4 * s, enabled) && inside)
                 act = go();
         }

@@ -31,10 +31,10 @@ internal static class DetailCapture
 
         // A small copy of the rock breaking up, a third of a second in.
         var big = rock with { Position = new Vec2(600, 4400), Radius = 6, Tonnes = 0.01 };
-        DetailFx clef = new();
-        clef.Breakup(big);
-        for (int i = 0; i < 21; i++) clef.Update(0.016666668f);
-        DrawAt("rock_breakup", big.Position, 80, 20, clef, _ => { }, null);
+        DetailFx breakup = new();
+        breakup.Breakup(big);
+        for (int i = 0; i < 21; i++) breakup.Update(0.016666668f);
+        DrawAt("rock_breakup", big.Position, 80, 20, breakup, _ => { }, null);
 
         // A moving body, to show the trailing damage and the drift off behind it.
         Vec2 vel = new(40, 10);

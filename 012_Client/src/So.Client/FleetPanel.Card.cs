@@ -17,7 +17,7 @@ internal sealed partial class FleetPanel : IFullPanel {
     void DrawYardFold(UiContext ui, UiFont small, ClientCore.IFleetControl online,
         ShipyardOffer o, IReadOnlyList<Sim.Licences.ReadyRow> rows,
         string hint, HullDef? flown, UiRect r) {
-        float ui_ = ui.Scale;
+        float s = ui.Scale;
         float rowH = Em.Row(ui, small, 24f, 1, 8f);
         float y = r.Y;
         /// What the flying of it needs in the way of skills.
@@ -25,13 +25,13 @@ internal sealed partial class FleetPanel : IFullPanel {
             ui.Label(small, r.X, y, Hud.Fit(small, Loc.F("Info ({0}): what flying it still needs", o.Name), r.W), Theme.Warning);
             y += small.LineHeight;
             foreach (var row in YardLicenceRows(o, rows)) {
-                foreach (var rowLine in small.Wrap("· " + row, r.W - 16f * ui_)) {
-                    ui.Label(small, r.X + 8f * ui_, y, rowLine, Theme.Text);
+                foreach (var rowLine in small.Wrap("· " + row, r.W - 16f * s)) {
+                    ui.Label(small, r.X + 8f * s, y, rowLine, Theme.Text);
                     y += small.LineHeight;
                 }
             }
             ui.Label(small, r.X, y, Hud.Fit(small, Loc.T("Buying never needs a licence; flying does."), r.W), Theme.TextDim);
-            y += small.LineHeight + 8f * ui_;
+            y += small.LineHeight + 8f * s;
             var skills = online.PilotSkills;
             if (skills != null) {
                 /// The level that needs training (the prerequisite chain first).
@@ -53,7 +53,7 @@ internal sealed partial class FleetPanel : IFullPanel {
                                     Loc.Name(tree?.Name ?? trainingFirst.Tree),
                                     Loc.Name(trainingFirst.Name))).Button(
                                     "yard.train." + o.HullId, new UiRect(r.X, y, trainW, rowH), trainWord, small,
-                                    4f * ui_, edge: Theme.Good))
+                                    4f * s, edge: Theme.Good))
                                 Act(online, online.TrainSkill(trainingFirst.Id), "train");
                         }
                         /// The canonical level beside it: same sheet, same screen.
@@ -61,8 +61,8 @@ internal sealed partial class FleetPanel : IFullPanel {
                         float showW = Em.ButtonW(ui, small, showWord, 100f, 20f);
                         if (ui.Named(Loc.F("Open {0} in the Skills screen", Loc.Name(chosen.Name))).Button(
                                 "yard.skill." + o.HullId,
-                                new UiRect(r.X + (idle ? small.Measure(trainWord) : trainW) + 10f * ui_, y, showW, rowH),
-                                showWord, small, 4f * ui_))
+                                new UiRect(r.X + (idle ? small.Measure(trainWord) : trainW) + 10f * s, y, showW, rowH),
+                                showWord, small, 4f * s))
                             SkillLinks.RequestOpen(chosen.Id);
                     }
                 }
@@ -76,7 +76,7 @@ internal sealed partial class FleetPanel : IFullPanel {
             if (o.PatternKnown) {
                 ui.Label(small, x, y + (rowH - small.LineHeight) / 2f,
                     Loc.T("Pattern known"), Theme.Good);
-                x += small.Measure(Loc.T("Pattern known")) + 14f * ui_;
+                x += small.Measure(Loc.T("Pattern known")) + 14f * s;
             } else {
                 /// Standing-gated: the button is off without the credits or
                 /// the standing.
@@ -84,10 +84,10 @@ internal sealed partial class FleetPanel : IFullPanel {
                 float w = Em.ButtonW(ui, small, word, 110f, 20f);
                 if (ui.Named(Loc.F("Buy the pattern of {0} for {1:N0} Cr", o.Name, o.PatternPrice))
                     .Button("yard.pattern." + o.HullId, new(x, y, w, rowH),
-                    word, small, 5f * ui_,
+                    word, small, 5f * s,
                     online.Credits >= o.PatternPrice && o.StandingOk))
                     Act(online, online.BuyHullPattern(o.HullId), "pattern");
-                x += w + 8f * ui_;
+                x += w + 8f * s;
             }
         }
         /// Compare: this hull beside the one being flown, because "what am
@@ -97,19 +97,19 @@ internal sealed partial class FleetPanel : IFullPanel {
             var word = Loc.F("Compare with your {0}", Loc.Name(flown.Name));
             float w = Em.ButtonW(ui, small, word, 120f, 20f);
             if (ui.Button("yard.compare." + o.HullId, new(x, y, w, rowH), word, small,
-                            5f * ui_, edge: _compare == o.HullId ? Theme.Accent : null))
+                            5f * s, edge: _compare == o.HullId ? Theme.Accent : null))
                 _compare = _compare == o.HullId ? "" : o.HullId;
-            x += w + 8f * ui_;
+            x += w + 8f * s;
         }
         if (SkinsEnabled) {
             /// The browse route the Hangar also carries: a yard is where
             /// a marque is met, and often where a ship of it rests.
             float w = Em.ButtonW(ui, small, Loc.T("Skins"), 80f, 20f);
             if (ui.Named(Loc.F("Skins for {0}", o.Name)).Button("yard.skins." + o.HullId,
-                    new(x, y, w, rowH), Loc.T("Skins"), small, 5f * ui_))
+                    new(x, y, w, rowH), Loc.T("Skins"), small, 5f * s))
                 SkinRequest = (SkinArt.Of(o.HullId), o.Name);
         }
-        y += rowH + 8f * ui_;
+        y += rowH + 8f * s;
         if (_compare == o.HullId && flown != null && candidate != null) {
             x = r.X;
             foreach (var (label, a, b, unit, higher) in new[] {
@@ -122,7 +122,7 @@ internal sealed partial class FleetPanel : IFullPanel {
                 var (tail, tone) = StationChrome.Delta(a - b, unit, higher, "0.#");
                 if (x + small.Measure(head + tail) > r.Right) break;
                 x += ui.Label(small, x, y, head, Theme.TextDim);
-                x += ui.Label(small, x, y, tail, tone) + 16f * ui_;
+                x += ui.Label(small, x, y, tail, tone) + 16f * s;
             }
         }
     }
@@ -154,7 +154,7 @@ internal sealed partial class FleetPanel : IFullPanel {
 
     void DrawCard(UiContext ui, UiFont body, UiFont small,
         ClientCore.IFleetControl online, FleetView fleet, FleetShipInfo ship, UiRect r) {
-        float ui_ = ui.Scale;
+        float s = ui.Scale;
         if (_saleOpen && Sellable(ship)) {
             DrawSale(ui, body, small, online, ship, r);
             return;
@@ -174,9 +174,9 @@ internal sealed partial class FleetPanel : IFullPanel {
             Loc.F("Copy from {0}", others[(_copyFrom + 1) % others.Length].Name);
         float copyW = Em.ButtonW(ui, small, copy, 170f, 20f);
         if (others.Length != 0 && ui.Button("card.copy",
-                new(r.Right - copyW, y, copyW, Em.Row(ui, small, 24f)), copy, small, 5f * ui_))
+                new(r.Right - copyW, y, copyW, Em.Row(ui, small, 24f)), copy, small, 5f * s))
             { _copyFrom = (_copyFrom + 1) % others.Length; card = _card = others[_copyFrom].Order with { }; }
-        y += body.LineHeight + 10f * ui_;
+        y += body.LineHeight + 10f * s;
         /// What the ship is: behaviour facts beside the orders, since they
         /// change what the orders do (a mercenary's only order is to end).
         if (ship.Wage > 0) {
@@ -185,24 +185,24 @@ internal sealed partial class FleetPanel : IFullPanel {
             string words = ship.Unpaid
                 ? Loc.F("{0:N0} Cr a day, unpaid: leaves at the next dock", ship.Wage)
                 : Loc.F("{0:N0} Cr a day from your bank  ·  paid for {1:0.#} h more  ·  covers its own fuel and repairs", ship.Wage, hours);
-            ui.Label(small, wx, y + 4f * ui_, Hud.Fit(small, words, r.Right - wx - 140f * ui_),
+            ui.Label(small, wx, y + 4f * s, Hud.Fit(small, words, r.Right - wx - 140f * s),
                 ship.Unpaid ? Theme.Warning : Theme.Text);
             if (!ship.Unpaid && ui.Button("card.merc.dismiss",
-                    new(r.Right - 130f * ui_, y, 130f * ui_, 24f * ui_),
-                    Loc.T("End contract"), small, 5f * ui_))
+                    new(r.Right - 130f * s, y, 130f * s, 24f * s),
+                    Loc.T("End contract"), small, 5f * s))
                 Act(online, online.DismissMercenary(ship.FleetId), "contract");
-            y += 32f * ui_;
+            y += 32f * s;
         } else if (ship.OverhaulPrice > 0 && ship.BodyId != 0
                    && ship.Status != Contracts.FleetStatusCode.Lost) {
             y = Row(ui, small, r, y, "Condition", out var cx);
             string words = Loc.F("Overhaul {0:N0} Cr", ship.OverhaulPrice);
-            ui.Label(small, cx, y + 4f * ui_,
+            ui.Label(small, cx, y + 4f * s,
                 Loc.T("Worn: −5% shield, armour, hull and thrust"), Theme.TextDim);
             if (ui.Button("card.overhaul",
-                    new(r.Right - 170f * ui_, y, 170f * ui_, 24f * ui_),
-                    words, small, 5f * ui_, online.Credits >= ship.OverhaulPrice))
+                    new(r.Right - 170f * s, y, 170f * s, 24f * s),
+                    words, small, 5f * s, online.Credits >= ship.OverhaulPrice))
                 Act(online, online.Overhaul(ship.FleetId), "overhaul");
-            y += 32f * ui_;
+            y += 32f * s;
         }
         /// Insurance lives here: the ship's preference, not a ledger, so it
         /// is kept for it and set on its own sheet.
@@ -217,38 +217,38 @@ internal sealed partial class FleetPanel : IFullPanel {
             if (Toggle(ui, small, "card.ins.replace", ref ix, y,
                     Loc.T("Replace if uninsured"), ship.ReplaceIfUninsured))
                 Act(online, online.SetInsurance(ship.FleetId, ship.KeepInsured, ship.PvpCover, !ship.ReplaceIfUninsured), "Insurance");
-            y += 28f * ui_;
-            ui.Label(small, r.X + 90f * ui_, y,
+            y += 28f * s;
+            ui.Label(small, r.X + 90f * s, y,
                 Loc.F("Units held: {0}", ship.Units + ship.PvpUnits)
                   + (ship.PvpUnits > 0 ? Loc.F(" ({0} with PvP cover)", ship.PvpUnits) : "")
                   + Loc.T("  ·  a unit pays one loss, destroyed or captured; only PvP cover pays a loss to players"), Theme.TextDim);
-            y += small.LineHeight + 4f * ui_;
+            y += small.LineHeight + 4f * s;
             if (ship.Units + ship.PvpUnits > 0) {
                 bool partial = ship.InsuredValue < ship.UnitPrice;
-                ui.Label(small, r.X + 90f * ui_, y,
+                ui.Label(small, r.X + 90f * s, y,
                     Loc.F("Covered {0:N0} of {1:N0} Cr", ship.InsuredValue, ship.UnitPrice)
                     + (partial ? Loc.T("  ·  the rest is not covered: Keep insured on tops it up") : ""),
                     partial ? Theme.Warning : Theme.TextDim);
-                y += small.LineHeight + 4f * ui_;
+                y += small.LineHeight + 4f * s;
             }
-            ui.Label(small, r.X + 90f * ui_, y, Loc.T("Not covered: loss to a black hole."), Theme.Warning);
-            y += small.LineHeight + 8f * ui_;
+            ui.Label(small, r.X + 90f * s, y, Loc.T("Not covered: loss to a black hole."), Theme.Warning);
+            y += small.LineHeight + 8f * s;
         } else if (ship.Captured) {
             ui.Label(small, r.X, y, Loc.T("Captured hull: bound to you (it cannot be sold or gifted intact) and not insurable."), Theme.TextDim);
-            y += small.LineHeight + 8f * ui_;
+            y += small.LineHeight + 8f * s;
         }
         /// The ship's void marks and what they bind.
         if (ship.Void.Length > 0) {
             ui.Label(small, r.X, y, Hud.Fit(small,
                 VoidTag(ship.Void) + Loc.T("  ·  void guns bound to their sockets (+10%); morphed crew bound to this ship"), r.W), VoidCard.Edge);
-            y += small.LineHeight + 8f * ui_;
+            y += small.LineHeight + 8f * s;
         }
         if (ship.Crafter.Length > 0 || ship.CommissionDue > 0) {
             string words = ship.Crafter.Length > 0 ? Loc.F("Built by {0}", ship.Crafter) : "";
             if (ship.CommissionDue > 0)
                 words += (words.Length > 0 ? "  ·  " : "") + Loc.F("Commissioning {0:N0} Cr is paid at its first undock", ship.CommissionDue);
             ui.Label(small, r.X, y, Hud.Fit(small, words, r.W), Theme.TextDim);
-            y += small.LineHeight + 8f * ui_;
+            y += small.LineHeight + 8f * s;
         }
         /// Move before the order rows so those stay on static anchors.
         y = DrawRelocate(ui, small, online, ship, r, y);
@@ -264,40 +264,40 @@ internal sealed partial class FleetPanel : IFullPanel {
     /// what the listing is and offer to take it back.
     void DrawSale(UiContext ui, UiFont body, UiFont small,
         ClientCore.IFleetControl online, FleetShipInfo ship, UiRect r) {
-        float ui_ = ui.Scale;
+        float s = ui.Scale;
         float y = r.Y;
         ui.Label(body, r.X, y, Loc.F("Sell {0}", ship.Name), Theme.Accent);
         float backW = Em.ButtonW(ui, small, Loc.T("Back to its orders"), 150f, 20f);
         if (ui.Button("card.sale.back", new UiRect(r.Right - backW, y, backW, Em.Row(ui, small, 24f)),
-                Loc.T("Back to its orders"), small, 5f * ui_))
+                Loc.T("Back to its orders"), small, 5f * s))
             _saleOpen = false;
-        y += body.LineHeight + 10f * ui_;
+        y += body.LineHeight + 10f * s;
         y = Row(ui, small, r, y, "Sale", out var sx);
         if (ship.ListedPrice > 0) {
-            ui.Label(small, sx, y + 4f * ui_, Loc.F("Listed at {0:N0} Cr here", ship.ListedPrice), Theme.Text);
-            if (ui.Button("card.sale.cancel", new UiRect(sx + 220f * ui_, y, 130f * ui_, 24f * ui_),
-                    Loc.T("Cancel listing"), small, 5f * ui_))
+            ui.Label(small, sx, y + 4f * s, Loc.F("Listed at {0:N0} Cr here", ship.ListedPrice), Theme.Text);
+            if (ui.Button("card.sale.cancel", new UiRect(sx + 220f * s, y, 130f * s, 24f * s),
+                    Loc.T("Cancel listing"), small, 5f * s))
                 Act(online, online.ShipSale(Contracts.ShipSaleCode.Cancel, ship.FleetId, 0), "sale");
         } else {
             long ask = Hulls.Find(ship.Hull)?.Price ?? 0;
             long price = Math.Max(1, (long)Math.Round(ask * (1 + 0.1 * _saleStep)));
             if (ui.Named(Loc.T("Lower the asking price")).Button("card.sale.down",
-                    new UiRect(sx, y, 26f * ui_, 24f * ui_), "-", small, 5f * ui_))
+                    new UiRect(sx, y, 26f * s, 24f * s), "-", small, 5f * s))
                 _saleStep = Math.Max(-9, _saleStep - 1);
-            ui.Label(small, sx + 34f * ui_, y + 4f * ui_, Loc.F("{0:N0} Cr", price), Theme.Text);
+            ui.Label(small, sx + 34f * s, y + 4f * s, Loc.F("{0:N0} Cr", price), Theme.Text);
             if (ui.Named(Loc.T("Raise the asking price")).Button("card.sale.up",
-                    new UiRect(sx + 150f * ui_, y, 26f * ui_, 24f * ui_), "+", small, 5f * ui_))
+                    new UiRect(sx + 150f * s, y, 26f * s, 24f * s), "+", small, 5f * s))
                 _saleStep = Math.Min(20, _saleStep + 1);
-            if (ui.Button("card.sale.list", new UiRect(sx + 186f * ui_, y, 130f * ui_, 24f * ui_),
-                    Loc.T("List for sale"), small, 5f * ui_))
+            if (ui.Button("card.sale.list", new UiRect(sx + 186f * s, y, 130f * s, 24f * s),
+                    Loc.T("List for sale"), small, 5f * s))
                 Act(online, online.ShipSale(Contracts.ShipSaleCode.List, ship.FleetId, price), "sale");
             /// The starter hull cannot be sold to the yard for scrap.
             if (ship.Hull != HullDef.Starter.Id
                 && ui.Named(Loc.T("Sell to the yard for scrap")).Button("card.sale.yard",
-                    new UiRect(sx + 324f * ui_, y, 130f * ui_, 24f * ui_),
-                    Loc.T("Sell to yard"), small, 5f * ui_))
+                    new UiRect(sx + 324f * s, y, 130f * s, 24f * s),
+                    Loc.T("Sell to yard"), small, 5f * s))
                 Act(online, online.ShipSale(Contracts.ShipSaleCode.SellToYard, ship.FleetId, 0), "sale");
         }
-        y += 32f * ui_;
+        y += 32f * s;
     }
 }

@@ -312,12 +312,12 @@ internal sealed partial class FleetPanel : IFullPanel
                     float reasonAvail = (bx - 8 * s) - (row.X + 10 * s + SystemMath.Min(body.Measure(sh.Name), 120 * s) + 8 * s);
                     if (reasonAvail <= 40 * s) why = "";
                     else why = Hud.Fit(small, why, reasonAvail);
-                    float wrw = small.Measure(why);
-                    bx -= wrw + 8 * s;
+                    float whyW = small.Measure(why);
+                    bx -= whyW + 8 * s;
                     if (why.Length > 0)
                         ui.Label(small, bx, row.Y + 6 * s + (rowButtonH - small.LineHeight) / 2f, why, Theme.Warning);
                     if (why.Length > 0 && short0.Kind is not (ReadyRowKind.Training or ReadyRowKind.Papers or ReadyRowKind.Language))
-                        if (ui.Named(Loc.F("Open {0} in Skills", CellName(SkillCatalog.Default, short0.Skill, short0.Rank))).ClickArea($"fleet.needs.{sh.FleetId}", new UiRect(bx, row.Y + 6 * s, wrw, rowButtonH)))
+                        if (ui.Named(Loc.F("Open {0} in Skills", CellName(SkillCatalog.Default, short0.Skill, short0.Rank))).ClickArea($"fleet.needs.{sh.FleetId}", new UiRect(bx, row.Y + 6 * s, whyW, rowButtonH)))
                             SkillLinks.RequestOpen(short0.Skill == "commerce:depth1" ? "commerce.direct" : short0.Skill);
                   }
               }

@@ -14,7 +14,7 @@ internal sealed partial class FleetPanel : IFullPanel
     private void DrawOrder(UiContext ui, UiFont body, UiFont small,
         IFleetControl online, FleetView fleet, FleetShipInfo ship, UiRect r, float y, uint[] known, FleetOrderInfo o)
     {
-        float pow = ui.Scale;
+        float scale = ui.Scale;
         y = Row(ui, small, r, y, "Job", out float x);
         FleetJobCode[] jobs = ship.Wage > 0
             ? [FleetJobCode.GoToSystem, FleetJobCode.Sightseeing]
@@ -31,7 +31,7 @@ internal sealed partial class FleetPanel : IFullPanel
                     : o with { Job = job, Risk = AllowedRiskCode.HostilePermitted, Fight = true };
             }
         }
-        y += 32 * pow;
+        y += 32 * scale;
 
         switch (o.Job)
         {
@@ -58,7 +58,7 @@ internal sealed partial class FleetPanel : IFullPanel
                         if (Toggle(ui, small, $"card.belt.{b}", ref x, y, Loc.F("Belt {0}", b + 1), o.Lode == 0 && o.Belt == b, true))
                             o = _card = o with { Belt = b, Lode = 0, Lode2 = 0 };
                     }
-                    y += 32 * pow;
+                    y += 32 * scale;
 
                     int rank = online.LiveRank("remote.lode_workers");
                     IReadOnlyList<LodeSite> lodes = rank >= 1 ? online.LodesIn(o.TargetSystem) : [];
@@ -82,7 +82,7 @@ internal sealed partial class FleetPanel : IFullPanel
                                     Lode2 = o.Lode2 == site.Number ? 0 : o.Lode2
                                 };
                         }
-                        y += 32 * pow;
+                        y += 32 * scale;
 
                         // A second lode, from rank three.
                         if (rank >= 3 && o.Lode != 0)
@@ -95,7 +95,7 @@ internal sealed partial class FleetPanel : IFullPanel
                                 if (Toggle(ui, small, $"card.lode2.{site.Number}", ref x, y, Loc.F("Lode {0}", site.Number), o.Lode2 == site.Number, true))
                                     o = _card = o with { Lode2 = site.Number };
                             }
-                            y += 32 * pow;
+                            y += 32 * scale;
                         }
                     }
 
@@ -105,7 +105,7 @@ internal sealed partial class FleetPanel : IFullPanel
                         !o.SellAtMarket, true)) o = _card = o with { SellAtMarket = false };
                     if (Toggle(ui, small, "card.unload.market", ref x, y, Loc.T("Sell at home market"),
                         o.SellAtMarket, true)) o = _card = o with { SellAtMarket = true };
-                    y += 32 * pow;
+                    y += 32 * scale;
 
                     // And where the ice goes: with the rest, or to one of your colonies once the
                     // rank allows it. A choice that no longer applies is cleared.
@@ -126,7 +126,7 @@ internal sealed partial class FleetPanel : IFullPanel
                                 o.ToColony && o.DestSystem == c.SystemId && o.DestBody == c.BodyId, true))
                                 o = _card = o with { ToColony = true, DestSystem = c.SystemId, DestBody = c.BodyId };
                         }
-                        y += 32 * pow;
+                        y += 32 * scale;
                     }
                     break;
                 }
@@ -135,8 +135,8 @@ internal sealed partial class FleetPanel : IFullPanel
                 y = PickSystem(ui, small, r, y, "Wrecks in", known, o.TargetSystem,
                     s => o = _card = o with { TargetSystem = s });
                 y = Row(ui, small, r, y, "", out x);
-                ui.Label(small, x, y + 4 * pow, Hud.Fit(small, Loc.T("Collects ordinary wrecks there (needs a scoop or a tractor fitted), unloads at home."), r.Right - x), Theme.TextDim);
-                y += 32 * pow;
+                ui.Label(small, x, y + 4 * scale, Hud.Fit(small, Loc.T("Collects ordinary wrecks there (needs a scoop or a tractor fitted), unloads at home."), r.Right - x), Theme.TextDim);
+                y += 32 * scale;
                 break;
 
             case FleetJobCode.PickUp:
@@ -172,7 +172,7 @@ internal sealed partial class FleetPanel : IFullPanel
                         o = _card = o with { ToColony = true, AnyWorld = false, DestSystem = gathering[0].SystemId, DestBody = gathering[0].BodyId };
                     if (terraSupply >= 1 && Toggle(ui, small, "card.to.anyworld", ref x, y, Loc.T("Lowest runway"), o.AnyWorld, true))
                         o = _card = o with { ToColony = true, AnyWorld = true, DestSystem = 0, DestBody = 0 };
-                    y += 32 * pow;
+                    y += 32 * scale;
                 }
 
                 if (!o.ToColony)
@@ -186,18 +186,18 @@ internal sealed partial class FleetPanel : IFullPanel
                 {
                     y = Row(ui, small, r, y, "Colony", out x);
                     int pick = Math.Max(0, Array.FindIndex(gathering, c => c.SystemId == o.DestSystem && c.BodyId == o.DestBody));
-                    if (ui.Named(Loc.T("Previous colony")).Button("card.colony.prev", new UiRect(x, y, 26 * pow, 24 * pow), "<", small, 5 * pow))
+                    if (ui.Named(Loc.T("Previous colony")).Button("card.colony.prev", new UiRect(x, y, 26 * scale, 24 * scale), "<", small, 5 * scale))
                     {
                         pick = (pick + gathering.Length - 1) % gathering.Length;
                         o = _card = o with { DestSystem = gathering[pick].SystemId, DestBody = gathering[pick].BodyId };
                     }
-                    ui.Label(small, x + 34 * pow, y + 4 * pow, Loc.F("{0}, {1}", gathering[pick].Name, gathering[pick].SystemName), Theme.Text);
-                    if (ui.Named(Loc.T("Next colony")).Button("card.colony.next", new UiRect(x + 230 * pow, y, 26 * pow, 24 * pow), ">", small, 5 * pow))
+                    ui.Label(small, x + 34 * scale, y + 4 * scale, Loc.F("{0}, {1}", gathering[pick].Name, gathering[pick].SystemName), Theme.Text);
+                    if (ui.Named(Loc.T("Next colony")).Button("card.colony.next", new UiRect(x + 230 * scale, y, 26 * scale, 24 * scale), ">", small, 5 * scale))
                     {
                         pick = (pick + 1) % gathering.Length;
                         o = _card = o with { DestSystem = gathering[pick].SystemId, DestBody = gathering[pick].BodyId };
                     }
-                    y += 32 * pow;
+                    y += 32 * scale;
                 }
 
                 string[] from = !o.ToColony ? Goods
@@ -222,7 +222,7 @@ internal sealed partial class FleetPanel : IFullPanel
                     if (Toggle(ui, small, "card.goods.one", ref x, y, Loc.T("One good"),
                         o.Item.Length > 0, true))
                         o = _card = o with { Item = from[0], Goods = 0 };
-                    y += 32 * pow;
+                    y += 32 * scale;
                     y = Row(ui, small, r, y, "", out x); // carry a selector into its own row
                 }
                 if (o.Item.Length > 0 || !o.ToColony)
@@ -232,13 +232,13 @@ internal sealed partial class FleetPanel : IFullPanel
                     int at = Math.Max(0, Array.IndexOf(from, o.Item));
                     if (o.Item.Length == 0 || at < 0 || Array.IndexOf(from, o.Item) < 0)
                         o = _card = o with { Item = from[at], Goods = 0 };
-                    if (ui.Named(Loc.T("Previous goods")).Button("card.goods.prev", new UiRect(x, y, 26 * pow, 24 * pow), "<", small, 5 * pow))
+                    if (ui.Named(Loc.T("Previous goods")).Button("card.goods.prev", new UiRect(x, y, 26 * scale, 24 * scale), "<", small, 5 * scale))
                         o = _card = o with { Item = from[(at + from.Length - 1) % from.Length] };
-                    ItemIcons.Label(ui, small, x + 34 * pow, y + 4 * pow, o.Item, Hud.Fit(small, GameClient.ItemName(o.Item), 190 * pow - ItemIcons.Indent(ui, small)), Theme.Text);
-                    if (ui.Named(Loc.T("Next goods")).Button("card.goods.next", new UiRect(x + 230 * pow, y, 26 * pow, 24 * pow), ">", small, 5 * pow))
+                    ItemIcons.Label(ui, small, x + 34 * scale, y + 4 * scale, o.Item, Hud.Fit(small, GameClient.ItemName(o.Item), 190 * scale - ItemIcons.Indent(ui, small)), Theme.Text);
+                    if (ui.Named(Loc.T("Next goods")).Button("card.goods.next", new UiRect(x + 230 * scale, y, 26 * scale, 24 * scale), ">", small, 5 * scale))
                         o = _card = o with { Item = from[(at + 1) % from.Length] };
                 }
-                y += 32 * pow;
+                y += 32 * scale;
 
                 // How much: "All" is offered only where it is not a purchase at a price.
                 y = Row(ui, small, r, y, "Tonnes", out x);
@@ -250,7 +250,7 @@ internal sealed partial class FleetPanel : IFullPanel
                         Math.Abs(o.Tonnes - tons) < 1e-6, true))
                         o = _card = o with { Tonnes = tons };
                 }
-                y += 32 * pow;
+                y += 32 * scale;
 
                 if (o.Job == FleetJobCode.SellTrack)
                 {
@@ -258,13 +258,13 @@ internal sealed partial class FleetPanel : IFullPanel
 
                     y = Row(ui, small, r, y, "Top price", out x);
                     long cap = o.MaxPrice > 0 ? o.MaxPrice : 100;
-                    if (ui.Named(Loc.T("Lower the price")).Button("card.price.down", new UiRect(x, y, 26 * pow, 24 * pow), "-", small, 5 * pow))
+                    if (ui.Named(Loc.T("Lower the price")).Button("card.price.down", new UiRect(x, y, 26 * scale, 24 * scale), "-", small, 5 * scale))
                         o = _card = o with { MaxPrice = Math.Max(10, cap - 10) };
-                    ui.Label(small, x + 34 * pow, y + 4 * pow, Loc.F("{0:N0} Cr/t  (at most {1:N0} Cr)", cap, cap * o.Tonnes), Theme.Text);
-                    if (ui.Named(Loc.T("Raise the price")).Button("card.price.up", new UiRect(x + 230 * pow, y, 26 * pow, 24 * pow), "+", small, 5 * pow))
+                    ui.Label(small, x + 34 * scale, y + 4 * scale, Loc.F("{0:N0} Cr/t  (at most {1:N0} Cr)", cap, cap * o.Tonnes), Theme.Text);
+                    if (ui.Named(Loc.T("Raise the price")).Button("card.price.up", new UiRect(x + 230 * scale, y, 26 * scale, 24 * scale), "+", small, 5 * scale))
                         o = _card = o with { MaxPrice = cap + 10 };
                     if (o.MaxPrice <= 0) o = _card = o with { MaxPrice = cap };
-                    y += 32 * pow;
+                    y += 32 * scale;
                 }
                 break;
 
@@ -276,29 +276,29 @@ internal sealed partial class FleetPanel : IFullPanel
                     if (scout >= 1 || watches >= 1)
                     {
                         y = Row(ui, small, r, y, "Job", out x);
-                        if (ui.Button("card.scout.tour", new UiRect(x, y, 90 * pow, 24 * pow), Loc.T("Tour"), small, 5 * pow, true,
+                        if (ui.Button("card.scout.tour", new UiRect(x, y, 90 * scale, 24 * scale), Loc.T("Tour"), small, 5 * scale, true,
                             o.Watch ? null : Theme.Accent)) o = _card = o with { Watch = false };
-                        if (ui.Button("card.scout.watch", new UiRect(x + 96 * pow, y, 90 * pow, 24 * pow), Loc.T("Watch"), small, 5 * pow, true,
+                        if (ui.Button("card.scout.watch", new UiRect(x + 96 * scale, y, 90 * scale, 24 * scale), Loc.T("Watch"), small, 5 * scale, true,
                             o.Watch ? Theme.Accent : null))
                             o = _card = o with { Watch = true, Systems = o.Systems.Take(scout >= 3 || watches >= 3 ? 2 : 1).ToArray() };
-                        y += 32 * pow;
+                        y += 32 * scale;
                     }
 
                     // The pattern: where the ship goes and in what order. A watch takes one system,
                     // or two at the higher ranks.
                     y = Row(ui, small, r, y, o.Watch ? "Post" : "Survey", out x);
-                    ui.Label(small, x, y + 4 * pow, Hud.Fit(small,
+                    ui.Label(small, x, y + 4 * scale, Hud.Fit(small,
                         o.Systems.Length == 0 ? Loc.T("(click systems below)")
                             : string.Join(" → ", o.Systems.Select(online.SystemName)), r.Right - x), Theme.Text);
-                    y += 28 * pow;
-                    x = r.X + 110 * pow;
+                    y += 28 * scale;
+                    x = r.X + 110 * scale;
                     foreach (uint id in known.Where(KnownSystemPickable).Take(18))
                     {
                         string name = online.SystemName(id);
-                        float width = small.Measure(name) + 16 * pow;
-                        if (x + width > r.Right) { x = r.X + 110 * pow; y += 28 * pow; }
+                        float width = small.Measure(name) + 16 * scale;
+                        if (x + width > r.Right) { x = r.X + 110 * scale; y += 28 * scale; }
                         bool on = o.Systems.Contains(id);
-                        if (ui.Button($"card.scout.{id}", new UiRect(x, y, width, 24 * pow), name, small, 5 * pow,
+                        if (ui.Button($"card.scout.{id}", new UiRect(x, y, width, 24 * scale), name, small, 5 * scale,
                             on || o.Systems.Length < (o.Watch ? (scout >= 3 || watches >= 3 ? 2 : 1) : 8),
                             on ? Theme.Accent : null))
                         {
@@ -309,18 +309,18 @@ internal sealed partial class FleetPanel : IFullPanel
                                     : [.. o.Systems, id]
                             };
                         }
-                        x += width + 6 * pow;
+                        x += width + 6 * scale;
                     }
-                    y += 32 * pow;
+                    y += 32 * scale;
                     break;
                 }
 
             case FleetJobCode.Sightseeing:
                 y = Row(ui, small, r, y, "Where", out x);
-                ui.Label(small, x, y + 4 * pow, Hud.Fit(small, Loc.T("With you: docks, launches and jumps with you, and defends you."), r.Right - x), Theme.Text);
-                y += 24 * pow;
-                ui.Label(small, x, y + 4 * pow, Hud.Fit(small, Loc.T("It stays behind where its Allowed risk does not permit."), r.Right - x), Theme.TextDim);
-                y += 32 * pow;
+                ui.Label(small, x, y + 4 * scale, Hud.Fit(small, Loc.T("With you: docks, launches and jumps with you, and defends you."), r.Right - x), Theme.Text);
+                y += 24 * scale;
+                ui.Label(small, x, y + 4 * scale, Hud.Fit(small, Loc.T("It stays behind where its Allowed risk does not permit."), r.Right - x), Theme.TextDim);
+                y += 32 * scale;
                 break;
         }
 
@@ -340,16 +340,16 @@ internal sealed partial class FleetPanel : IFullPanel
                 risk != AllowedRiskCode.HostilePermitted || fleet.HostilePermitted || o.Job == FleetJobCode.Sightseeing))
                 o = _card = o with { Risk = risk };
         }
-        y += 32 * pow;
+        y += 32 * scale;
         if (new[] { o.TargetSystem, o.DestSystem, o.HelpSystem }.Concat(o.Systems).Any(KnownSystemPickable))
         {
-            ui.Label(small, r.X + 90 * pow, y, Loc.T("Not covered: loss to a black hole."), Theme.Warning);
-            y += small.LineHeight + 8 * pow;
+            ui.Label(small, r.X + 90 * scale, y, Loc.T("Not covered: loss to a black hole."), Theme.Warning);
+            y += small.LineHeight + 8 * scale;
         }
 
-        if (ui.Button("card.more", new UiRect(r.X, y, 90 * pow, 24 * pow), _more ? Loc.T("Less") : Loc.T("More"), small, 5 * pow))
+        if (ui.Button("card.more", new UiRect(r.X, y, 90 * scale, 24 * scale), _more ? Loc.T("Less") : Loc.T("More"), small, 5 * scale))
             _more = !_more;
-        y += 32 * pow;
+        y += 32 * scale;
 
         if (_more)
         {
@@ -379,7 +379,7 @@ internal sealed partial class FleetPanel : IFullPanel
                         HoldingHome = true, HomeSystem = holdings[0].SystemId, HomeBody = holdings[0].BodyId,
                         MoreHomeSystems = [], MoreHomeBodies = []
                     };
-                y += 32 * pow;
+                y += 32 * scale;
             }
             if (o.HoldingHome)
             {
@@ -387,13 +387,13 @@ internal sealed partial class FleetPanel : IFullPanel
                 int at = Array.FindIndex(holdings, c => c.SystemId == o.HomeSystem && c.BodyId == o.HomeBody);
                 y = Row(ui, small, r, y, "Holding", out x);
                 string name = at >= 0 ? holdings[at].Name : Loc.T("Pick a holding");
-                if (ui.Named(Loc.T("Next holding")).Button("card.home.holding.next", new UiRect(x, y, 230 * pow, 24 * pow), name, small, 5 * pow))
+                if (ui.Named(Loc.T("Next holding")).Button("card.home.holding.next", new UiRect(x, y, 230 * scale, 24 * scale), name, small, 5 * scale))
                 {
                     ColonyInfo pick = holdings[(at + 1) % holdings.Length];
                     o = _card = o with { HomeSystem = pick.SystemId, HomeBody = pick.BodyId };
                 }
-                ui.Label(small, x + 240 * pow, y + 4 * pow, Loc.T("its planet budget pays"), Theme.TextDim);
-                y += 32 * pow;
+                ui.Label(small, x + 240 * scale, y + 4 * scale, Loc.T("its planet budget pays"), Theme.TextDim);
+                y += 32 * scale;
             }
             else
             {
@@ -420,7 +420,7 @@ internal sealed partial class FleetPanel : IFullPanel
                 if (o.MoreHomeSystems.Length > 0
                     && Toggle(ui, small, "card.homes.clear", ref x, y, Loc.T("Clear"), false, true))
                     o = _card = o with { MoreHomeSystems = [], MoreHomeBodies = [] };
-                y += 32 * pow;
+                y += 32 * scale;
                 for (int p = 0; p < o.MoreHomeSystems.Length; p++)
                 {
                     int at = p;
@@ -433,13 +433,13 @@ internal sealed partial class FleetPanel : IFullPanel
 
             y = Row(ui, small, r, y, "Budget", out x);
             long budget = o.Budget > 0 ? o.Budget : 5_000;
-            if (ui.Named(Loc.T("Lower the budget")).Button("card.budget.down", new UiRect(x, y, 26 * pow, 24 * pow), "-", small, 5 * pow))
+            if (ui.Named(Loc.T("Lower the budget")).Button("card.budget.down", new UiRect(x, y, 26 * scale, 24 * scale), "-", small, 5 * scale))
                 o = _card = o with { Budget = Math.Max(1_000, budget - 1_000) };
             // What is left under it is reported by the server.
-            ui.Label(small, x + 34 * pow, y + 4 * pow, Loc.F("{0:N0} Cr  ({1:N0} left)", budget, ship.BudgetLeft), Theme.Text);
-            if (ui.Named(Loc.T("Raise the budget")).Button("card.budget.up", new UiRect(x + 230 * pow, y, 26 * pow, 24 * pow), "+", small, 5 * pow))
+            ui.Label(small, x + 34 * scale, y + 4 * scale, Loc.F("{0:N0} Cr  ({1:N0} left)", budget, ship.BudgetLeft), Theme.Text);
+            if (ui.Named(Loc.T("Raise the budget")).Button("card.budget.up", new UiRect(x + 230 * scale, y, 26 * scale, 24 * scale), "+", small, 5 * scale))
                 o = _card = o with { Budget = budget + 1_000 };
-            y += 32 * pow;
+            y += 32 * scale;
 
             // What happens when the job is done; repeating a working job needs the standing-orders rank.
             y = Row(ui, small, r, y, "When done", out x);
@@ -455,7 +455,7 @@ internal sealed partial class FleetPanel : IFullPanel
             }
             if (Toggle(ui, small, "card.wait", ref x, y, Loc.T("Return and wait"), o.ReturnAndWait, true))
                 o = _card = o with { ReturnAndWait = true };
-            y += 32 * pow;
+            y += 32 * scale;
             // When it works: always (0), while you are online (1), or while you are away (2).
             if (work && orders >= 2)
             {
@@ -463,7 +463,7 @@ internal sealed partial class FleetPanel : IFullPanel
                 if (Toggle(ui, small, "card.window.always", ref x, y, Loc.T("Always"), o.Window == 0, true)) o = _card = o with { Window = 0 };
                 if (Toggle(ui, small, "card.window.online", ref x, y, Loc.T("While I am online"), o.Window == 1, true)) o = _card = o with { Window = 1 };
                 if (Toggle(ui, small, "card.window.offline", ref x, y, Loc.T("While I am offline"), o.Window == 2, true)) o = _card = o with { Window = 2 };
-                y += 32 * pow;
+                y += 32 * scale;
             }
             // What the ship takes up next: nothing, or a copy of its current job.
             if (work && orders >= 3 && !o.ReturnAndWait)
@@ -486,7 +486,7 @@ internal sealed partial class FleetPanel : IFullPanel
                         Item = current.Item, Tonnes = current.Tonnes, Systems = current.Systems,
                         SellAtMarket = current.SellAtMarket, MaxPrice = current.MaxPrice
                     }] };
-                y += 32 * pow;
+                y += 32 * scale;
             }
 
             y = Row(ui, small, r, y, "If attacked", out x);
@@ -507,14 +507,14 @@ internal sealed partial class FleetPanel : IFullPanel
             {
                 double at = o.FleeAt > 0 ? o.FleeAt : 0.25;
                 if (ui.Named(Loc.T("Flee at a lower hull level")).Button("card.fleeat.down",
-                    new UiRect(x, y, 26 * pow, 24 * pow), "-", small, 5 * pow))
+                    new UiRect(x, y, 26 * scale, 24 * scale), "-", small, 5 * scale))
                     o = _card = o with { FleeAt = Math.Max(0.05, Math.Round(at - 0.05, 2)) };
-                ui.Label(small, x + 34 * pow, y + 4 * pow, Loc.F("Flee at {0:P0} hull", at), Theme.Text);
+                ui.Label(small, x + 34 * scale, y + 4 * scale, Loc.F("Flee at {0:P0} hull", at), Theme.Text);
                 if (ui.Named(Loc.T("Flee at a higher hull level")).Button("card.fleeat.up",
-                    new UiRect(x + 200 * pow, y, 26 * pow, 24 * pow), "+", small, 5 * pow))
+                    new UiRect(x + 200 * scale, y, 26 * scale, 24 * scale), "+", small, 5 * scale))
                     o = _card = o with { FleeAt = Math.Min(0.95, Math.Round(at + 0.05, 2)) };
             }
-            y += 32 * pow;
+            y += 32 * scale;
             // A guard may be kept from helping others nearby.
             if (o.Job == FleetJobCode.Guard)
             {
@@ -523,7 +523,7 @@ internal sealed partial class FleetPanel : IFullPanel
                     o = _card = o with { NoHelp = false };
                 if (Toggle(ui, small, "card.help.off", ref x, y, Loc.T("Off"), o.NoHelp, true))
                     o = _card = o with { NoHelp = true };
-                y += 32 * pow;
+                y += 32 * scale;
 
                 // A patrol route instead of one post: up to three points at rank one, five above.
                 int patrol = online.LiveRank("leadership.patrol_routes");
@@ -542,7 +542,7 @@ internal sealed partial class FleetPanel : IFullPanel
                     if (o.RouteSystems.Length > 0
                         && Toggle(ui, small, "card.route.clear", ref x, y, Loc.T("Hold the post"), false, true))
                         o = _card = o with { RouteSystems = [], RouteBodies = [] };
-                    y += 32 * pow;
+                    y += 32 * scale;
                     for (int p = 0; p < o.RouteSystems.Length; p++)
                     {
                         int at = p;
@@ -575,7 +575,7 @@ internal sealed partial class FleetPanel : IFullPanel
                         };
                     }
                 }
-                y += 32 * pow;
+                y += 32 * scale;
                 if (o.Guards.Length > 1)
                 {
                     y = Row(ui, small, r, y, "Guards home", out x);
@@ -583,14 +583,14 @@ internal sealed partial class FleetPanel : IFullPanel
                         !o.SplitGuards, true)) o = _card = o with { SplitGuards = false };
                     if (Toggle(ui, small, "card.split", ref x, y, Loc.T("Split"),
                         o.SplitGuards, true)) o = _card = o with { SplitGuards = true };
-                    y += 32 * pow;
+                    y += 32 * scale;
                 }
             }
         }
 
         ui.Label(small, r.X, y, Hud.Fit(small, Loc.F("Fuel {0:0.#}/{1:0} u   ·   hold {2:0.#}/{3:0.#} t   ·   delivered {4:0.#} t",
             ship.Fuel, ship.FuelCapacity, ship.CargoTonnes, ship.UsableCargo, ship.Delivered), r.W), Theme.TextDim);
-        if (ui.Button("card.start", new UiRect(r.Right - 140 * pow, r.Bottom - 34 * pow, 140 * pow, 32 * pow), Loc.T("Start"), body, 6 * pow))
+        if (ui.Button("card.start", new UiRect(r.Right - 140 * scale, r.Bottom - 34 * scale, 140 * scale, 32 * scale), Loc.T("Start"), body, 6 * scale))
         {
             // A ship that never chose a home keeps the one it is based at.
             if (o.HomeSystem == 0 && o.HomeBody == 0)

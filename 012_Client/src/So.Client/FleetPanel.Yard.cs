@@ -158,9 +158,9 @@ internal sealed partial class FleetPanel : IFullPanel
         art = MathF.Max(24 * s, art);
         float cardH = MathF.Round(gap + art + 6 * s + head + gap);
         int rows = (offers.Length + columns - 1) / columns;
-        float w2 = Em.Row(ui, small, 24, 1, 10);
+        float listingH = Em.Row(ui, small, 24, 1, 10);
         float lh = yard.Listings.Length > 0 ? small.LineHeight + 10 * s : 0;
-        float list = rows * (cardH + gap) + lh + yard.Listings.Length * (w2 + 4 * s)
+        float list = rows * (cardH + gap) + lh + yard.Listings.Length * (listingH + 4 * s)
             + (offers.Length == 0 ? body.LineHeight * 2 : 0);
         y = _yardList.Begin(ui, view, list);
 
@@ -190,8 +190,8 @@ internal sealed partial class FleetPanel : IFullPanel
         }
         foreach (var buy in yard.Listings)
         {
-            var card = new UiRect(r.X, y, r.W, w2);
-            y += w2 + 4 * s;
+            var card = new UiRect(r.X, y, r.W, listingH);
+            y += listingH + 4 * s;
             if (!Visible(card.Y, card.H)) continue;
             string who = buy.Yours ? Loc.T("yours") : buy.Seller;
             string crafted = (buy.Crafter.Length > 0 ? Loc.F("  ·  built by {0}", buy.Crafter) : "")

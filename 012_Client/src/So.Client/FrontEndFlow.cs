@@ -135,7 +135,7 @@ internal sealed class FrontEndFlow
 
     public static void DrawSplash(UiContext ui, UiFont logo, float alpha, float t)
     {
-        var a = ui.Scale;
+        var s = ui.Scale;
         ui.Draw.Rect(new UiRect(0, 0, ui.Width, ui.Height),
             Theme.Rgba(0, 0, 0, 255));
 
@@ -148,9 +148,9 @@ internal sealed class FrontEndFlow
             head, Alpha(Theme.Text, alpha));
 
         // The game's own mark in amber under the title: a rule, not a word.
-        y += logo.LineHeight + 12 * a;
-        var w = 160 * a;
-        ui.Draw.Rect(new UiRect(MathF.Round((ui.Width - w) / 2f), y, w, MathF.Max(1, 2 * a)),
+        y += logo.LineHeight + 12 * s;
+        var w = 160 * s;
+        ui.Draw.Rect(new UiRect(MathF.Round((ui.Width - w) / 2f), y, w, MathF.Max(1, 2 * s)),
             Alpha(Theme.Rgba(224, 102, 26, 255), alpha));
     }
 

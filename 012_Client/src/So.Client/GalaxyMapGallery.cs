@@ -148,8 +148,8 @@ internal static class GalaxyMapGallery
         if (galaxy.Plan is null)
         {
             // A player realm around a system twelve jumps out: everything within two jumps of it outside the protected core.
-            uint herald = known.Where(id => id < hops.Length && hops[(int)id] == 12).OrderBy(id => id).FirstOrDefault();
-            var afar = galaxy.JumpHops(herald);
+            uint realmCentre = known.Where(id => id < hops.Length && hops[(int)id] == 12).OrderBy(id => id).FirstOrDefault();
+            var afar = galaxy.JumpHops(realmCentre);
             realm = known.Where(id => id < afar.Length && afar[(int)id] is >= 0 and <= 2 && !galaxy.IsProtectedCore(id)).ToHashSet();
         }
         var map = new GalaxyMap

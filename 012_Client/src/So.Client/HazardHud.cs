@@ -18,7 +18,7 @@ namespace So.Client;
 internal static class HazardHud
 {
     public const double HeatWarnSeconds = 12.0; // how far ahead HeatAhead looks
-    private static uint _place; private static StrangeKind _place_kind;
+    private static uint _place; private static StrangeKind _placeKind;
     private static readonly uint Notice = Theme.Rgba(150, 190, 240);
     private static uint Caution => Theme.Warning;
     private static readonly uint Danger = Theme.Rgba(250, 120, 60);
@@ -75,9 +75,9 @@ internal static class HazardHud
     public static void DrawPlace(UiContext ui, UiFont font, StarSystem? system, float y)
     {
         if (system == null) return;
-        if (_place != system.Id) { _place = system.Id; _place_kind = StrangeKinds.Of(system); }
-        if (_place_kind == StrangeKind.None) return;
-        var text = Loc.T(StrangePlaces.Short(_place_kind));
+        if (_place != system.Id) { _place = system.Id; _placeKind = StrangeKinds.Of(system); }
+        if (_placeKind == StrangeKind.None) return;
+        var text = Loc.T(StrangePlaces.Short(_placeKind));
         float width = font.Measure(text) + 28 * ui.Scale;
         var bar = new UiRect((ui.Width - width) / 2, y, width, font.LineHeight + 10 * ui.Scale);
         ui.Draw.Rect(bar, DrawList.WithAlpha(Theme.Rgba(8, 10, 16), 0.6f));

@@ -235,12 +235,12 @@ internal sealed partial class Hud
 
         DrawFilterStrip(ui, f, c, r);
         var fil = f.Filters is { Any: true } ft ? ft : null; // an empty selection = the unfiltered scope
-        float rim = r - 5 * s, kth = r * 0.5f / (float)span;
+        float rim = r - 5 * s, ppm = r * 0.5f / (float)span;
         // A world point on the scope, north up; past the rim it sits on the rim, out of range.
         Vector2 PointOnCircle(Vec2 at, out bool inRange)
         {
             var d = at - f.Position;
-            var v = new Vector2((float)d.X, -(float)d.Y) * kth;
+            var v = new Vector2((float)d.X, -(float)d.Y) * ppm;
             inRange = v.Length() <= rim;
             return inRange ? c + v : c + Vector2.Normalize(v) * rim;
         }
@@ -287,7 +287,7 @@ internal sealed partial class Hud
             {
                 // the true size while it's inside the scope's span, else a small floor; never past the rim.
                 bool inSys = (o.Position - f.Position).Length <= span;
-                float rp = MathF.Min(MathF.Max(3 * s, inSys ? (float)o.Radius * kth : 3 * s), MathF.Max(3 * s, r - 2 * s - Vector2.Distance(p, c)));
+                float rp = MathF.Min(MathF.Max(3 * s, inSys ? (float)o.Radius * ppm : 3 * s), MathF.Max(3 * s, r - 2 * s - Vector2.Distance(p, c)));
                 dl.Circle(p, rp, colour);
                 dl.Ring(p, rp, th, Theme.Rgba(160, 210, 250, 150));
             }

@@ -107,15 +107,15 @@ internal sealed partial class LogisticsPanel : IFullPanel
         x = System.MathF.Min(x, right) + 8f * s;
         // The type filter (wraps to its own row at the window's width like the 1.7a.1 tabs, ADR-304): one choice or all, with its sheet seal's colour against the list.
         string typeLabel = _boardOnly is { } only ? MissionJournal.CategoryName(only) : T("All types");
-        float h2 = small.Measure(typeLabel) + 30f * s;
-        if (x + h2 > right && x > x0) { x = x0; y += h + 4f * s; }
-        if (ui.Named(T("Filter the board by type")).Button("job.filter", new UiRect(x, y, h2, h), typeLabel, small, 4f * s, true,
+        float typeW = small.Measure(typeLabel) + 30f * s;
+        if (x + typeW > right && x > x0) { x = x0; y += h + 4f * s; }
+        if (ui.Named(T("Filter the board by type")).Button("job.filter", new UiRect(x, y, typeW, h), typeLabel, small, 4f * s, true,
             _boardOnly is { } w2 ? MissionMarks.Colour(w2) : null))
         { _boardOnly = _boardOnly is null ? MissionCategory.Logistics : (_boardOnly == MissionCategory.Other ? null : _boardOnly + 1); _boardList.Reset(); }
-        x += h2 + 10f * s;
-        float w3 = System.MathF.Min(260f * s, right - x);
-        if (w3 < 120f * s) { y += h + 4f * s; x = left; w3 = System.MathF.Min(260f * s, right - left); }
-        if (PanelChrome.Filter(ui, "job.find", new UiRect(x, y, w3, h), small, ref _boardFind)) _boardList.Reset();
+        x += typeW + 10f * s;
+        float findW = System.MathF.Min(260f * s, right - x);
+        if (findW < 120f * s) { y += h + 4f * s; x = left; findW = System.MathF.Min(260f * s, right - left); }
+        if (PanelChrome.Filter(ui, "job.find", new UiRect(x, y, findW, h), small, ref _boardFind)) _boardList.Reset();
         return y + System.MathF.Max(h, PanelChrome.FilterHeight(ui, small)) + 6f * s;
     }
 

@@ -246,7 +246,7 @@ internal static class LooksGallery
             {
                 var (look, scale, lights, fire) = poses[p];
                 var shipFx = new ShipVisuals();
-                var fxFx = new DetailFx();
+                var detailFx = new DetailFx();
                 var run = new Vec2(-Math.Sin(0.0), Math.Cos(0.0));
                 double glide = fire ? model.Length * 2.5 : 0;
                 uint seed = (uint)(700 + i * 10 + p);
@@ -258,8 +258,8 @@ internal static class LooksGallery
                 {
                     double t = 1.0 + f / 30.0;
                     Vec2 pos = run * (glide * (f - frames) / 30.0);   // it coasts from its mark to the fire spot
-                    if (!lights.IsDefault) fxFx.Voided(seed, pos, run * glide, model.Length, 1f / 30);
-                    fxFx.Update(1f / 30);
+                    if (!lights.IsDefault) detailFx.Voided(seed, pos, run * glide, model.Length, 1f / 30);
+                    detailFx.Update(1f / 30);
                     renderer.BeginFrame(cam.Frame(t) with { Star = default });
                     shipFx.Draw(renderer, model, seed, pos, p == 1 ? -0.5 : 0, 0,
                         fire ? 1f : 0f, t, 1.0 / 30, false, lights: lights);
@@ -269,7 +269,7 @@ internal static class LooksGallery
                         Vec2 origin = pos + run * (model.Length * 0.45);
                         WeaponFx.Beam(renderer.Fx, origin, origin + new Vec2(fireScale * 0.18, fireScale * 0.30), beam);
                     }
-                    if (!lights.IsDefault) fxFx.DrawAdditive(renderer.Fx);
+                    if (!lights.IsDefault) detailFx.DrawAdditive(renderer.Fx);
                     renderer.EndFrame();
                     if (f < frames) renderer.Present();   // each of the trail's fade frames its own step of the world
                 }

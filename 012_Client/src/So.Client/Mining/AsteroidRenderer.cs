@@ -62,13 +62,13 @@ internal sealed class AsteroidRenderer : IDisposable
         _cb = _device.CreateBuffer(new BufferDescription((uint)Marshal.SizeOf<RockConstants>(), BindFlags.ConstantBuffer));
         AsteroidLibrary.Warm();
         prefetch.Wait();
-        var basemod = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_base", "asteroid_rock" });
-        _rockTextures[(int)RockArchetype.Cratered] = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_cratered" }) ?? basemod;
-        _rockTextures[(int)RockArchetype.Smooth]   = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_smooth" }) ?? basemod;
-        _rockTextures[(int)RockArchetype.Angular] = basemod;
-        _rockTextures[(int)RockArchetype.ContactBinary]      = basemod;
+        var baseTexture = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_base", "asteroid_rock" });
+        _rockTextures[(int)RockArchetype.Cratered] = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_cratered" }) ?? baseTexture;
+        _rockTextures[(int)RockArchetype.Smooth]   = AsteroidTextures.Load(renderer, repoRoot, 0.085f, new[] { "rock_smooth" }) ?? baseTexture;
+        _rockTextures[(int)RockArchetype.Angular] = baseTexture;
+        _rockTextures[(int)RockArchetype.ContactBinary]      = baseTexture;
         for (int i = 4; i < _rockTextures.Length; i++)
-            _rockTextures[i] = ((RockArchetype)i) is RockArchetype.Trilobe or RockArchetype.DrusCrust ? _rockTextures[0] : basemod;
+            _rockTextures[i] = ((RockArchetype)i) is RockArchetype.Trilobe or RockArchetype.DrusCrust ? _rockTextures[0] : baseTexture;
         _oreTextures[(int)RockMineral.Iron] = AsteroidTextures.Load(renderer, repoRoot, 0.22f, new[] { "iron", "asteroid_metal" });
         _oreTextures[(int)RockMineral.NickelIron] = AsteroidTextures.Load(renderer, repoRoot, 0.38f, new[] { "nickel_iron", "asteroid_metal" });
         _oreTextures[(int)RockMineral.Copper] = AsteroidTextures.Load(renderer, repoRoot, 0.16f, new[] { "copper", "asteroid_crystal" });
@@ -207,25 +207,25 @@ internal sealed class AsteroidRenderer : IDisposable
     {
         var mineral = AsteroidLibrary.MineralOf(ore);
         var rock = _rockTextures[(int)archetype];
-        var orem = _oreOwn.GetValueOrDefault(ore) ?? _oreTextures[(int)mineral];
+        var oreTexture = _oreOwn.GetValueOrDefault(ore) ?? _oreTextures[(int)mineral];
         bool ice = Ores.IsIce(ore);
-        bool both = rock != null && orem != null;
+        bool both = rock != null && oreTexture != null;
         var constants = new RockConstants
         {
             World = world,
             RockColor = new Vector4(tint, rock != null ? 1f : 0f),
             VeinColor = new Vector4(OreGlow(ore), Math.Clamp(share, 0f, 1f)),
             Params = new Vector4(tiles, seed, target, (float)(now % 10000.0)),
-            OreParams = new Vector4(orem != null ? 1f : 0f, Math.Clamp(amount, 0f, 1f), ice ? 0.4f : 1.2f, (int)mineral),
+            OreParams = new Vector4(oreTexture != null ? 1f : 0f, Math.Clamp(amount, 0f, 1f), ice ? 0.4f : 1.2f, (int)mineral),
             Material = new Vector4(ice ? 1f : 0f, fade, sinkRadius, (1f - Math.Clamp(share, 0f, 1f)) * 0.6f),
-            TexParams = new Vector4(rock?.Scale ?? 1f, orem?.Scale ?? 1f, _veinTexture != null ? 1f : 0f, both ? 1f : 0f),
+            TexParams = new Vector4(rock?.Scale ?? 1f, oreTexture?.Scale ?? 1f, _veinTexture != null ? 1f : 0f, both ? 1f : 0f),
             Extra = new Vector4(Math.Clamp(fracture, 0f, 1f), ice ? 0 : host, 0f, 0f)
         };
         ctx.UpdateSubresource(constants, _cb);
         ctx.PSSetShaderResource(0, rock?.Albedo);
-        ctx.PSSetShaderResource(1, orem?.Albedo);
+        ctx.PSSetShaderResource(1, oreTexture?.Albedo);
         ctx.PSSetShaderResource(2, both ? rock!.Normal : null);
-        ctx.PSSetShaderResource(3, both ? orem!.Normal : null);
+        ctx.PSSetShaderResource(3, both ? oreTexture!.Normal : null);
         ctx.PSSetShaderResource(4, _veinTexture?.Albedo);
         ctx.IASetVertexBuffer(0, mesh.Vertices, (uint)_stride, 0);
         ctx.IASetIndexBuffer(mesh.Indices, Format.R32_UInt, 0);
