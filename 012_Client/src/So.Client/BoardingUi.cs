@@ -15,7 +15,7 @@ namespace So.Client;
 /// </summary>
 internal sealed class BoardingUi
 {
-	private double _at = double.NegativeInfinity;
+	private double _queriedAt = double.NegativeInfinity;
 	private uint _queried;
 	private int _results;
 	private string? _line;
@@ -53,11 +53,11 @@ internal sealed class BoardingUi
 		}
 		BoardingCard? card = Card(online);
 		if (wanted && (card is not { Active: true }
-			&& (f.Id != _queried || now - _at > 1.0)))
+			&& (f.Id != _queried || now - _queriedAt > 1.0)))
 		{
 			online.QueryBoarding(f.Id);
 			_queried = f.Id;
-			_at = now;
+			_queriedAt = now;
 		}
 		if (online.BoardResults != _results && online.LastBoardResult is { } r)
 		{

@@ -22,7 +22,7 @@ internal sealed class DetailFx
 {
     public const int Capacity = 1200;
 
-    readonly Particle[] _p = new Particle[Capacity];
+    readonly Particle[] _particles = new Particle[Capacity];
     private enum Kind : byte
     {
         // Solid, lit: mesh chips and flakes the renderer draws.
@@ -86,7 +86,7 @@ internal sealed class DetailFx
         int slot;
         if (_count < Capacity) slot = _count++;
         else slot = _overwrite = (_overwrite + 1) % Capacity;
-        _p[slot] = new Particle
+        _particles[slot] = new Particle
         {
             Kind = kind, Position = at, Velocity = velocity, Size = size,
             Life = life, Grow = grow, Ore = ore, Host = host, Tint = tint,
@@ -181,7 +181,7 @@ internal sealed class DetailFx
                 Range(0.1f, 0.2f) * size * (0.6f + 0.4f * charge), life,
                 tint: colour);
             // The streak stretches along its own travel toward the nose.
-            _p[slot].Axis = (noseAt - start) / life;
+            _particles[slot].Axis = (noseAt - start) / life;
         }
     }
 
@@ -470,11 +470,11 @@ internal sealed class DetailFx
         if (dt <= 0f) return;
         for (var i = 0; i < _count; i++)
         {
-            ref var fx = ref _p[i];
+            ref var fx = ref _particles[i];
             fx.Age += dt;
             if (fx.Age >= fx.Life)
             {
-                _p[i] = _p[--_count];
+                _particles[i] = _particles[--_count];
                 i--;
                 continue;
             }
@@ -505,7 +505,7 @@ internal sealed class DetailFx
         rocks?.DrawChips(renderer, this, now);
         for (var i = 0; i < _count; i++)
         {
-            ref var fx = ref _p[i];
+            ref var fx = ref _particles[i];
             if (fx.Kind != Kind.Flake)
                 continue;
             var life = fx.Age / fx.Life;
@@ -525,7 +525,7 @@ internal sealed class DetailFx
     public bool TryGetChip(int i, out Matrix4x4 world, out OreType ore, out float fade,
         out int variant, out int host)
     {
-        ref var fx = ref _p[i];
+        ref var fx = ref _particles[i];
         world = default; ore = fx.Ore; fade = 0f; variant = 0; host = fx.Host;
         if (fx.Kind != Kind.Chip)
             return false;
@@ -545,7 +545,7 @@ internal sealed class DetailFx
     {
         for (var i = 0; i < _count; i++)
         {
-            ref var p = ref _p[i];
+            ref var p = ref _particles[i];
             var life = p.Age / p.Life;
             // Fade in quickly (steam and vapour more slowly), out over the
             // whole life, no popping.
