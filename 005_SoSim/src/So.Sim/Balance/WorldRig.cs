@@ -33,9 +33,9 @@ public sealed class WorldRig
     public double Month => (double)Strategy.Tick / (DaysPerMonth * Strategy.TicksPerDay);
 
     /// <summary>Host ticks in one strategic period.</summary>
-    public const long HostTicksPerStrategic = DaysPerMonth * 600L;
+    public const long HostTicksPerStrategic = SimConstants.SimulationTickHz * 600L;
 
-    private long MarketStep => (long)(HostTick / (_economy.MarketStepSeconds * DaysPerMonth));
+    private long MarketStep => (long)(HostTick / (_economy.MarketStepSeconds * SimConstants.SimulationTickHz));
 
     public IReadOnlyCollection<MarketSpec> Specs => _specs.Values;
     public Dictionary<uint, long> Deliveries { get; } = [];
