@@ -179,7 +179,7 @@ public static class Auditor
                 Text: "The hulk in {hulk} is looping one chime, exactly. Close to within 3 km and stay the " +
                       "forty seconds a Calcine handshake takes. It wants to confirm that you exist.",
                 Verb: StoryVerb.Hold, Place: Hulk, Quantity: HandshakeSeconds,
-                Minutes: DeckOneSeconds, Reward: 6000,
+                Minutes: 60, Reward: 6000,
                 Target: HulkTarget, Rules: Walks,
                 Scenes: new[]
                 {
@@ -193,7 +193,7 @@ public static class Auditor
                 Text: "Deck one's logs have been deleted oldest first, at even intervals. Hold within 3 km " +
                       "and read what the deletions left. The closing's clock is running. It chimes.",
                 Verb: StoryVerb.Hold, Place: Hulk, Quantity: DeckOneSeconds,
-                Minutes: DeckOneSeconds, Reward: 14000,
+                Minutes: 60, Reward: 14000,
                 Target: HulkTarget, Rules: Walks,
                 Scenes: new[]
                 {
@@ -208,7 +208,7 @@ public static class Auditor
                       "seconds. Cut your drive, hold your fire, stay within 3 km. Act on anything and the " +
                       "count returns to one.",
                 Verb: StoryVerb.StillWithin, Place: Hulk,
-                Quantity: StillSeconds, Minutes: DeckOneSeconds,
+                Quantity: StillSeconds, Minutes: 60,
                 Reward: 34000,
                 Target: "0.06",
                 Rules: Walks,
@@ -230,7 +230,7 @@ public static class Auditor
                       "auditing itself and it needs a witness to certify the figure. It will file whatever " +
                       "you say.",
                 Verb: StoryVerb.Hold, Place: Hulk,
-                Quantity: BurnSeconds, Minutes: DeckOneSeconds, Reward: 30000,
+                Quantity: BurnSeconds, Minutes: 60, Reward: 30000,
                 Target: HulkTarget, Rules: Walks,
                 Scenes: new[]
                 {

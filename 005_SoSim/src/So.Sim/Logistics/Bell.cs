@@ -155,7 +155,7 @@ public static class Bell
                 Text: "The beacon at {beacon1} still ticks, as the Bellmakers' beacons do, for nobody. Hold " +
                       "within 3 km for thirty seconds and take its phase against your own clock.",
                 Verb: StoryVerb.Hold, Place: Beacon1, Quantity: ReadSeconds,
-                Minutes: ReadSeconds, Reward: 5000,
+                Minutes: 30, Reward: 5000,
                 Target: BeaconTarget, Rules: Walks,
                 Scenes: new[]
                 {
@@ -168,7 +168,7 @@ public static class Bell
                 Text: "The next beacon along is at {beacon2}. Thirty seconds, within 3 km. If this one is " +
                       "three seconds out as well, it is a fault in your clock and you can go home.",
                 Verb: StoryVerb.Hold, Place: Beacon2, Quantity: ReadSeconds,
-                Minutes: ReadSeconds, Reward: 5000,
+                Minutes: 30, Reward: 5000,
                 Target: BeaconTarget, Rules: Walks,
                 Scenes: new[]
                 {
@@ -181,7 +181,7 @@ public static class Bell
                 Text: "The third is at {beacon3}, closer in. Thirty seconds, within 3 km. Two points make " +
                       "a line. Three make something you have to take to someone.",
                 Verb: StoryVerb.Hold, Place: Beacon3, Quantity: ReadSeconds,
-                Minutes: ReadSeconds, Reward: 5000,
+                Minutes: 30, Reward: 5000,
                 Target: BeaconTarget, Rules: Walks,
                 Scenes: new[]
                 {
@@ -238,7 +238,7 @@ public static class Bell
                       "do it for. If you must go, the count waits for you. It is the only thing out here " +
                       "that will.",
                 Verb: StoryVerb.Sync, Place: Crossing, Quantity: ChimeSeconds,
-                Minutes: FourthSeconds, Reward: 20000,
+                Minutes: 60, Reward: 20000,
                 Rules: Walks,
                 Grants: new[] { Trail, Beam, Title },
                 Scenes: new[]

@@ -48,7 +48,7 @@ public static class DarkSpine
         StoryLines.VigilStep(1, "Signal", title, text, SignalPlace, SignalSeconds, 30d, 3_000) with { Scenes = new[] { scene } };
 
     private static StoryStepDef Wreck(string title, string text, string part, StoryScene scene) => new(
-        2, "Wreck", title, text, StoryVerb.Recover, WreckPlace, 1, RoadSeconds, 6_000,
+        2, "Wreck", title, text, StoryVerb.Recover, WreckPlace, 1, 45, 6_000,
         Target: part, Scenes: new[] { scene });
 
     private static StoryStepDef Ruin(string title, string text, StoryScene scene) =>
@@ -61,7 +61,7 @@ public static class DarkSpine
 
     private static StoryStepDef Window(string title, string text, StoryScene scene) =>
         StoryLines.WindowStep(5, "First Sight", title, text, CrossingPlace, WindowHold,
-            WindowPeriod, WindowLength, SignalSeconds, 25_000,
+            WindowPeriod, WindowLength, 90, 25_000,
             new StepRules(false, 0, false, 0, 0, 0, false, 360, false), new[] { Title }) with { Scenes = new[] { scene } };
 
     private static StoryLineDef Line(string id, string name, string people, params StoryStepDef[] steps)

@@ -232,7 +232,7 @@ public static class SunderedStandard
                 "Hold within 3 km of the edge of the time pocket at {pocket} for thirty " +
                 "seconds and take a reading. The Almanac has it as slow water and nothing " +
                 "else. The table has a number beside it.",
-                StoryVerb.Dwell, Edge, ReadSeconds, DeckSeconds, 12000,
+                StoryVerb.Dwell, Edge, ReadSeconds, 60, 12000,
                 Target: ShapeTarget, Rules: Walks,
                 Scenes: [new("The return is a smear, then it resolves. Hulls in line, " +
                     "hundreds, and a wall of shot between them, stopped in the air. None " +
@@ -262,7 +262,7 @@ public static class SunderedStandard
                 "The flagship has an order for you. Hold its mark for forty-five seconds, " +
                 "within 3 km, and the pocket takes you for one of its own and stops firing " +
                 "on you. You will have done what it told you.",
-                StoryVerb.Dwell, Mark, HoldLineSeconds, DeckSeconds, 10000,
+                StoryVerb.Dwell, Mark, HoldLineSeconds, 60, 10000,
                 Target: MarkTarget, Rules: Walks,
                 Alts:
                 [
@@ -281,7 +281,7 @@ public static class SunderedStandard
                 "Three hulls stand between you and the flagship, firing one shot for every " +
                 "long breath. The slow water holds their guns and yours. Put them down. " +
                 "They have been firing without relief since before the rings.",
-                StoryVerb.Approach, Fleet, EscortCount, DeckSeconds, 28000, Target: EscortTarget,
+                StoryVerb.Approach, Fleet, EscortCount, 60, 28000, Target: EscortTarget,
                 Rules: Walks,
                 Scenes: [new("The last of them breaks open without hurry. Nobody comes " +
                     "out. Every station was manned, and the crews are still looking at " +
@@ -291,7 +291,7 @@ public static class SunderedStandard
                 "Board her. Hold within 3 km of the flagship, engines cut, for sixty " +
                 "seconds without moving. They are all in motion, and they move when you do. " +
                 "Five minutes aboard and the clock tightens.",
-                StoryVerb.Board, Fleet, DeckSeconds, DeckSeconds, 14000, Rules: Walks,
+                StoryVerb.Board, Fleet, DeckSeconds, 60, 14000, Rules: Walks,
                 Scenes: [new("You come out on the bridge. The admiral stands at the plot, " +
                     "one hand raised, not finished bringing it down. The Standard is on " +
                     "the bulkhead: a cut banner-frame of old alloy, split down the middle. " +
@@ -300,7 +300,7 @@ public static class SunderedStandard
                 "The frame is too long for the lock and the core takes every hand you " +
                 "have. One trip, one or the other. Hold within 3 km of the flagship to " +
                 "choose.",
-                StoryVerb.Approach, Fleet, 1, DeckSeconds, 20000,
+                StoryVerb.Approach, Fleet, 1, 60, 20000,
                 Target: BridgeTarget, Rules: Walks,
                 Alts:
                 [

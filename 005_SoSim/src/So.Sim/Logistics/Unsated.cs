@@ -343,7 +343,7 @@ public static class Unsated
             {
                 Scenes = [new StoryScene("Every one of them is hollow. It takes everything but the glands, which it leaves in place, in a row, like the bones of something eaten by someone with manners. {crew} asks if you want the lights on. You say no.")],
             },
-            new(2, "The Trail", "The Station That Stopped Answering", "{colony} has stopped answering. Hold off it and read its logs. Do not dock. Anything in there that calls you by name is not who you think.", StoryVerb.Hold, Colony, ColonySeconds, Minutes: LureSeconds, Reward: 18_000, Target: "body", Rules: Moves)
+            new(2, "The Trail", "The Station That Stopped Answering", "{colony} has stopped answering. Hold off it and read its logs. Do not dock. Anything in there that calls you by name is not who you think.", StoryVerb.Hold, Colony, ColonySeconds, Minutes: 20, Reward: 18_000, Target: "body", Rules: Moves)
             {
                 Scenes = [new StoryScene("You close the channel. The voice goes on for a few seconds after, the way it should not be able to. The Tidepool envoy, warmly: 'We hear it too. It is very good, is it not? It was never meant to get out. We are so sorry.'")],
             },
@@ -361,7 +361,7 @@ public static class Unsated
                 Scenes = [new StoryScene("The envoy tastes the crate through the seal, at arm's length. 'Yes. We bred it to come to this. It cannot not. Take it to {herd} at low water and put it over the side. You will want to have had a meal.'")],
             },
             new(7, "The Hunt", "Low Water", "Be at {herd} at low water with the lantern cargo aboard. It comes up the tide to the light and climbs on. Turrets when it opens. Bring company if you have any.", StoryVerb.Begin, Bait, 4, Minutes: 45, Reward: 35_000, Target: StoryVerbs.WindowTarget(TidePeriodSeconds, TideLowSeconds), Rules: Moves),
-            new(8, "The Hunt", "Kill It", "It lies curled round the sac at {herd}, looking at you. Finish it (bounty, {port}). Cut the sac loose (the breeders, {moot}). Or let it feed at {outpost} and sell what you learn ({buyer}).", StoryVerb.Begin, SacKill, 1, Minutes: LureSeconds, Reward: BountyPay, Target: null, Rules: Moves)
+            new(8, "The Hunt", "Kill It", "It lies curled round the sac at {herd}, looking at you. Finish it (bounty, {port}). Cut the sac loose (the breeders, {moot}). Or let it feed at {outpost} and sell what you learn ({buyer}).", StoryVerb.Begin, SacKill, 1, Minutes: 20, Reward: BountyPay, Target: null, Rules: Moves)
             {
                 Alts = new[]
                 {

@@ -641,7 +641,7 @@ public static class WakeGarden
             new StoryStepDef(
                 4, "", "A Minute",
                 "There is nothing else to do for a minute. Stay in the system. {keeper}: 'Cut your plant if you want to hear it. There is nothing to hear. That is what you came for, you just had not been told.'",
-                StoryVerb.Stay, Garden, 60d, TickSeconds, 6000L,
+                StoryVerb.Stay, Garden, 60d, 30d, 6000L,
                 null, null, null, Walks, null, null,
                 [new StoryScene("Nobody speaks for a minute. {crew} sleeps sitting up, for the first time since you have known them, and wakes up looking old. Whoever aboard was hurt is not hurt now, which nobody here did, and which nobody thinks to log.", null)],
                 null),
