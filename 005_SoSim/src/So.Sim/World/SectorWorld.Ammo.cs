@@ -832,7 +832,7 @@ public sealed partial class SectorWorld
         bool blast = assailant >= 0 && shot.BlastRock == rock.Id;
         bool beam = shot.Kind is ShotKind.Laser or ShotKind.Quantum;
         (double loss, double rate) = shot.OreBuster
-            ? beam ? (3.0, WreckTankHigh) : (GuidedTurnHold, 0.7)
+            ? beam ? (3.0, 0.8) : (1.5, 0.7)
             : beam ? (2.5, 1.2) : (1.0, 1.0);
         int gap = Mining.Blasting.ClassGap((ModuleSize)shot.SizeClass, rock.Ore);
         double broken = Mining.Blasting.Broken(shot.Driver.Damage, rock.Ore, rock.Grade, gap, loss);
@@ -870,7 +870,7 @@ public sealed partial class SectorWorld
         Asteroid rock = CutAs(_ids[i], _asteroids[struck]);
         bool blast = struck == a;
         int gap = Mining.Blasting.ClassGap(laser.Module.Type.Size, rock.Ore);
-        double broken = Mining.Blasting.Broken(damage, rock.Ore, rock.Grade, gap, GuidedTurnHold);
+        double broken = Mining.Blasting.Broken(damage, rock.Ore, rock.Grade, gap, 1.5);
         if (broken <= 0)
         {
             return;
