@@ -279,8 +279,8 @@ public sealed partial class StrategicSim : ITrafficPurse
         if (w == null || (Living(civ) is not { } c)) return "you are not at war with that people";
         if (State.Tick - w.Start < 1 * TicksPerDay) return c.Name + " will not hear of peace in the first day";
         var will = PeaceWillOf(c, w);
-        if (will < HabitatPop)
-            return $"{c.Name} fights on (its will to stop {will:0.00}, it wants {HabitatPop:0.00}: tire it, or bleed its fleet)";
+        if (will < 0.4)
+            return $"{c.Name} fights on (its will to stop {will:0.00}, it wants {0.4:0.00}: tire it, or bleed its fleet)";
         EndPlayerWar(w, $"[{w.Tag}] sued for peace and {c.Name} accepted");
         return "";
     }
@@ -374,10 +374,10 @@ public sealed partial class StrategicSim : ITrafficPurse
     }
 
     /// <summary>
-    /// The warships a civ's assault fields: <see cref="HabitatPop"/> times its fleet, and
+    /// The warships a civ's assault fields: 0.4 times its fleet, and
     /// never fewer than two.
     /// </summary>
-    public double AssaultWarships(Civ c) => Math.Max(2, HabitatPop * (c.Fleet?[0] ?? c.Military));
+    public double AssaultWarships(Civ c) => Math.Max(2, 0.4 * (c.Fleet?[0] ?? c.Military));
 
     /// <summary>The systems' names (the newspaper's). Empty names (a hand-built snapshot) read as the id.</summary>
     private string SystemName(int system)

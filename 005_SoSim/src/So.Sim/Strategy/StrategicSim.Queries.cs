@@ -112,7 +112,7 @@ public sealed partial class StrategicSim : ITrafficPurse
     public double SecurityShift(int system)
     {
         var c = Cell(system); if (c == null) return 0;
-        return -.3 * c.Unrest - (c.Front ? .15 : 0) - (c.Blockaded ? .05 : 0) - (RecentlyRaided(c) ? ReachLoss : 0);
+        return -.3 * c.Unrest - (c.Front ? .15 : 0) - (c.Blockaded ? .05 : 0) - (RecentlyRaided(c) ? .1 : 0);
     }
 
     /// Which kinds of agent this system draws, and how strongly.
@@ -125,9 +125,9 @@ public sealed partial class StrategicSim : ITrafficPurse
         {
             (AgentKind.RefugeeWave, Math.Min(1, c.Unrest + (c.Owner < 0 ? .3 : 0) + (RecentlyRaided(c) ? .5 : 0))),
             (AgentKind.RebelOrganizer, c.Unrest * .8),
-            (AgentKind.BlockadeRunner, c.Blockaded ? 1.0 : ReachLoss * c.Unrest),
+            (AgentKind.BlockadeRunner, c.Blockaded ? 1.0 : .1 * c.Unrest),
             (AgentKind.MilitaryColumn, Math.Min(1, (c.Front ? 1 : 0) + .6 * i)),
-            (AgentKind.Settler, Math.Min(1, (c.Owner < 0 ? .6 : 0) + HabitatPop * i)),
+            (AgentKind.Settler, Math.Min(1, (c.Owner < 0 ? .6 : 0) + .4 * i)),
             (AgentKind.TreatyBearer, c.Front ? .8 : atWar ? .3 : 0),
             (AgentKind.Diplomat, Math.Min(1, (c.Rebellion >= 0 ? .5 : 0) + .3 * i)),
             (AgentKind.GovernorSupplyRun, c.Rebellion >= 0 ? 1.0 : 0),
@@ -422,7 +422,7 @@ public sealed partial class StrategicSim : ITrafficPurse
     }
 
     /// Hops from each civ's seat to every system it holds, through its own territory. Systems cut
-    /// off from the seat count as SettledForPower hops away.
+    /// off from the seat count as 12 hops away.
     void Distances()
     {
         var systems = State.Systems;
@@ -476,8 +476,8 @@ public sealed partial class StrategicSim : ITrafficPurse
         {
             var o = systems[i].Owner;
             if (o < 0 || _dist[i] >= 0) continue;
-            _dist[i] = SettledForPower;
-            if (_maxDist[o] < SettledForPower) _maxDist[o] = SettledForPower;
+            _dist[i] = 12;
+            if (_maxDist[o] < 12) _maxDist[o] = 12;
         }
     }
 
@@ -487,7 +487,7 @@ public sealed partial class StrategicSim : ITrafficPurse
     {
         var s = State.Systems[system];
         if (s.Owner < 0) return 0;
-        var hops = DistanceOf(system) is var d && d >= 0 ? d : SettledForPower;
+        var hops = DistanceOf(system) is var d && d >= 0 ? d : 12;
         return 1837.5 * (s.Works + 1) * (1 + .15 * hops) * (Map.Protected[system] ? .2 : 1);
     }
 }

@@ -149,12 +149,12 @@ private Civ Breakaway(Rebellion reb, ref SplitMix rng, Civ? pirateOf = null)
             s == reb.Seat ? 2 : 1);
     }
     c.Population = Math.Max(0.5, parent.Population * share);
-    parent.Population = Math.Max(ReachLoss, parent.Population - c.Population);
+    parent.Population = Math.Max(0.1, parent.Population - c.Population);
     c.Tech = parent.Tech * 0.9;
     SplitEconomy(parent, c, share * 0.5);
     if (c.Military < 1) GrantWarships(c, 1);
     c.Stability = 0.70;
-    c.Tax = ReachLoss;
+    c.Tax = 0.1;
     c.Stage = parent.Stage;
     CivIdentity.Birth(this, c);
     SetRelation(c.Id, parent.Id, pirateOf == null ? -45 : -100);
@@ -261,7 +261,7 @@ private void Settle(Civ c, int target)
     var t = State.Systems[target];
     t.Unrest = 0.05; t.Prosperity = Map.Richness[target] * 0.3; t.Works = 1;
     Headline(NewsKind.Colony, c.Id, -1, target, c.Name + " settles " + Map.Names[target]);
-    c.Population = Math.Max(ReachLoss, c.Population * 0.97);
+    c.Population = Math.Max(0.1, c.Population * 0.97);
     Grabbed(c.Id, target, 0.2, -1);
 }
 }
@@ -321,7 +321,7 @@ private void Peoples()
         if (p.LockStage > 0 && State.Tick >= p.LockUntil) LiftLock(p);
         // Patrons speed development; peoples not yet awakened develop slowly.
         double access = (p.Patrons > 0 ? So.Sim.History.DevelopingWorlds.PatronPace(p.Patrons) : 1.0)
-            * (p.Awakened ? 1.0 : ReachLoss);
+            * (p.Awakened ? 1.0 : 0.1);
         p.Progress += access / (LiveDays[p.Stage] * p.Pace * TicksPerDay);
         if (p.Progress < 1) continue;
         if (p.LockStage > 0 && p.Stage >= p.LockStage) { p.Progress = 1; continue; }   // locked at the cap

@@ -10,12 +10,12 @@ public sealed partial class StrategicSim : ITrafficPurse
         int id = c.Id;
         var p = _plan.AsSpan(id * 5, 5);
         double margin = mint > 0 ? (mint - upkeep) / mint : -1;
-        p[0] = _candidate[id] >= 0 ? CivMind.Rise(c.Expansion, HabitatPop, 1) * CivMind.Soft(CivMind.Rise(margin, -0.2, 0.3), 0.2) * lean.Expand : 0;
+        p[0] = _candidate[id] >= 0 ? CivMind.Rise(c.Expansion, 0.4, 1) * CivMind.Soft(CivMind.Rise(margin, -0.2, 0.3), 0.2) * lean.Expand : 0;
         p[1] = _bestBuild[id] >= 0 ? CivMind.Soft(CivMind.Rise(_bestScore[id] * System.Math.Max(1, c.Systems) / System.Math.Max(1, mint), 0, 1), 0.3) * lean.Build : 0.05;
         double scouts = c.Fleet[4];
         p[2] = CivMind.Fall(scouts, 0, ExplorerTarget(c)) * lean.Explore;
         double target2 = CivEconomy.MilitaryTarget(Weighted(c), lean.Fight, atWar);
-        p[3] = CivMind.Soft(System.Math.Max(_threatIn[id], System.Math.Max(atWar ? 0.8 : 0, CivMind.Fall(c.Military / System.Math.Max(1e-9, target2), 0.5, 1))), ReachLoss) * lean.Fight;
+        p[3] = CivMind.Soft(System.Math.Max(_threatIn[id], System.Math.Max(atWar ? 0.8 : 0, CivMind.Fall(c.Military / System.Math.Max(1e-9, target2), 0.5, 1))), 0.1) * lean.Fight;
         p[4] = 0.2 + CivMind.Rise(c.Strain, 0, 0.3) + 0.5 * CivMind.Fall(c.Treasury / (upkeep + 1), 5, 20);
         double sum = 0;
         foreach (double v in p) sum += v;
@@ -153,7 +153,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             double rel = RelationOf(a.Id, id);
             double mint = MintPerDay(a);
 
-            bool scarcity = _candidate[a.Id] < 0 && CivMind.Rise(a.Expansion, HabitatPop, 1) > 0;
+            bool scarcity = _candidate[a.Id] < 0 && CivMind.Rise(a.Expansion, 0.4, 1) > 0;
             var inputs = new CivMind.Input[] {
                 new("prize", CivMind.Soft(prize, 0.2)),
                 new("strength", CivMind.Rise(ratio, 0.9, 2.5)),
@@ -205,7 +205,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         parts.Add($"its fleet {CivMind.F(ratio, "0.0")} times theirs" + (partners is { Count: > 0 } ? $" with {partners.Count} {(partners.Count == 1 ? "ally" : "allies")} who fear them too" : ""));
         double threat = ThreatOf(a.Id, b.Id);
         if (Fear(a.Id, b.Id) >= 0.25) parts.Add(b.Name + " has been grabbing land near it (threat " + CivMind.F(threat, "0.0") + ")");
-        else if (RelationOf(a.Id, b.Id) <= -40 && hostility > HabitatPop) parts.Add("bad blood");
+        else if (RelationOf(a.Id, b.Id) <= -40 && hostility > 0.4) parts.Add("bad blood");
         else if (_candidate[a.Id] < 0 && a.Expansion >= 0.7) parts.Add("it has no free land left to settle");
         return string.Join("; ", parts);
     }
@@ -241,13 +241,13 @@ public sealed partial class StrategicSim : ITrafficPurse
                 new("goal taken", taken >= 1 ? 1 : 0),
                 new("weariness", CivMind.Rise(a.WarWeariness, 0.6, 1) * (1 - 0.5 * taken)),
                 new("losses", CivMind.Rise(lossA, 0.3, 0.7)),
-                new("unpaid upkeep", CivMind.Rise(a.Strain, ReachLoss, 0.5)),
+                new("unpaid upkeep", CivMind.Rise(a.Strain, 0.1, 0.5)),
                 new("losing", w.Score < 0 ? CivMind.Rise(-w.Score, 0, 3) : 0),
             };
             var seekB = new CivMind.Input[] {
                 new("weariness", CivMind.Rise(b.WarWeariness, 0.6, 1)),
                 new("losses", CivMind.Rise(lossB, 0.3, 0.7)),
-                new("unpaid upkeep", CivMind.Rise(b.Strain, ReachLoss, 0.5)),
+                new("unpaid upkeep", CivMind.Rise(b.Strain, 0.1, 0.5)),
                 new("losing", w.Score > 0 ? CivMind.Rise(w.Score, 0, System.Math.Max(2, w.Goal.Count)) : 0),
             };
             double needA = 0; foreach (var v in seekA) needA = System.Math.Max(needA, v.Value);
@@ -401,7 +401,7 @@ public sealed partial class StrategicSim : ITrafficPurse
                 var (shared, foe) = SharedEnemy(a, b);
                 if (shared <= 0) return (0, System.Array.Empty<CivMind.Input>(), "");
                 var inputs = new CivMind.Input[] { new("shared enemy", shared), new("relation", CivMind.Rise(rel, -40, 30)),
-                    new("trust", CivMind.Soft(lean.Trade / 1.5, HabitatPop)) };
+                    new("trust", CivMind.Soft(lean.Trade / 1.5, 0.4)) };
                 string why = AtWar(a.Id, foe) && AtWar(b.Id, foe) ? "both are at war with " + State.Civs[foe].Name
                     : "both fear " + State.Civs[foe].Name + "'s land grabs";
                 return (CivMind.Score(inputs, 1, jitter), inputs, why);

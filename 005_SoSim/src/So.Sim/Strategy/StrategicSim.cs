@@ -312,7 +312,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         SystemCell? c = Cell(system);
         if (c is null) return;
         c.PlayerHeld = playerControls;
-        c.Unrest = Math.Min(1, c.Unrest + ReachLoss);
+        c.Unrest = Math.Min(1, c.Unrest + 0.1);
         if (fromCiv >= 0 && fromCiv < State.Civs.Count)
         {
             Civ lost = State.Civs[fromCiv];
@@ -346,7 +346,7 @@ public sealed partial class StrategicSim : ITrafficPurse
                 Nudge(Config.PlayerOriginCiv, c.Owner, Math.Min(0.5, c.AidIn * 0.05));
             // Armed pushes move the contest for a system under attack.
             if (c.PushIn != 0 && c.Attacker >= 0)
-                c.Control = Math.Clamp(c.Control + Math.Clamp(c.PushIn * 0.01, -0.1, ReachLoss), 0, 1);
+                c.Control = Math.Clamp(c.Control + Math.Clamp(c.PushIn * 0.01, -0.1, 0.1), 0, 1);
             c.TradeIn = c.PiracyIn = c.AidIn = c.PushIn = 0;
         }
     }

@@ -86,15 +86,15 @@ public static class CivIdentity
 
 	public static bool IsCivBook(string book) => Factions.IsMinorPower(book) || Factions.IsCiv(book);
 
-	private static Lean TraitLean(string trait) => trait.Contains("volume builder", StringComparison.Ordinal) ? new Lean(BreakawayExpand, BreakawayFight)
-		: trait.Contains("precision", StringComparison.Ordinal) ? new Lean(Build: BreakawayExpand)
-		: trait.Contains("heavy armour", StringComparison.Ordinal) ? new Lean(Fight: BreakawayExpand)
-		: trait.Contains("big holds", StringComparison.Ordinal) ? new Lean(Trade: BreakawayFight)
-		: trait.Contains("strong sensors", StringComparison.Ordinal) ? new Lean(Explore: BreakawayFight)
-		: trait.Contains("speed", StringComparison.Ordinal) ? new Lean(0, 0, BreakawayExpand, BreakawayExpand)
-		: trait.Contains("energy-rich", StringComparison.Ordinal) ? new Lean(Build: BreakawayExpand)
-		: trait.Contains("regenerating", StringComparison.Ordinal) ? new Lean(Expand: BreakawayExpand)
-		: trait.Contains("builds smaller", StringComparison.Ordinal) ? new Lean(Explore: BreakawayExpand) : default;
+	private static Lean TraitLean(string trait) => trait.Contains("volume builder", StringComparison.Ordinal) ? new Lean(0.1, 0.2)
+		: trait.Contains("precision", StringComparison.Ordinal) ? new Lean(Build: 0.1)
+		: trait.Contains("heavy armour", StringComparison.Ordinal) ? new Lean(Fight: 0.1)
+		: trait.Contains("big holds", StringComparison.Ordinal) ? new Lean(Trade: 0.2)
+		: trait.Contains("strong sensors", StringComparison.Ordinal) ? new Lean(Explore: 0.2)
+		: trait.Contains("speed", StringComparison.Ordinal) ? new Lean(0, 0, 0.1, 0.1)
+		: trait.Contains("energy-rich", StringComparison.Ordinal) ? new Lean(Build: 0.1)
+		: trait.Contains("regenerating", StringComparison.Ordinal) ? new Lean(Expand: 0.1)
+		: trait.Contains("builds smaller", StringComparison.Ordinal) ? new Lean(Explore: 0.1) : default;
 
 	public static CivPersonality FromCulture(string temperament, string society, string trait, int wars, bool pirate)
 	{
@@ -122,7 +122,7 @@ public static class CivIdentity
 		if (c is { Kind: CivKind.Pirate, OffshootOf: >= 0 and var o } && o < civs.Count && civs[o].Kind != CivKind.Pirate)
 		{
 			var p = civs[o].Personality ?? PersonalityOf(civs[o], civs, history, seed, wars);
-			return new() { Expand = p.Expand, Build = W(p.Build - BreakawayFight), Explore = p.Explore, Fight = W(p.Fight + PirateFight), Trade = p.Trade };
+			return new() { Expand = p.Expand, Build = W(p.Build - 0.2), Explore = p.Explore, Fight = W(p.Fight + PirateFight), Trade = p.Trade };
 		}
 		var r = Root(c, civs);
 		var pirate = r.Kind == CivKind.Pirate;
