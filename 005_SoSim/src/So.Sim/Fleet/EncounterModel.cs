@@ -85,33 +85,33 @@ public static class EncounterModel
         /// driver that fired it.
         /// </summary>
         private readonly List<(int Due, bool OnWorker, DriverStats Stats)> _slugs = [];
-        private EncounterSetup _s = default!;
+        private EncounterSetup _setup = default!;
         private double _cruise;
-        private ShipState _w = default!, _p = default!;
-        private PilotState _wp;
-        private Defenses _wd, _pd;
+        private ShipState _worker = default!, _pirate = default!;
+        private PilotState _workerPilot;
+        private Defenses _workerDefences, _pirateDefences;
         private uint _shots;
         private Gunnery _wGuns = default!, _pGuns = default!;
         private bool _press, _fleeing, _done, _pirateRuns;
-        private int _t;
+        private int _tick;
 
         public EncounterOutcome Outcome { get; private set; }
 
-        public EncounterFrame Frame => new(_t, _w, _wd, _wp.Docked, _p, _pd);
+        public EncounterFrame Frame => new(_tick, _worker, _workerDefences, _workerPilot.Docked, _pirate, _pirateDefences);
 
         public bool Done => _done;
 
         public Calculation Begin(EncounterSetup s, double cruise)
         {
-            var setup = _s = s;
+            var setup = _setup = s;
 
             var heading = FixedAngle.HeadingOf(setup.Direction.X, setup.Direction.Y);
             _cruise = cruise;
-            _w = new(setup.Origin, setup.Direction * setup.WorkerSpeed, heading, setup.WorkerCargo);
-            _p = new(setup.Origin - setup.Direction * setup.Gap, setup.Direction * setup.PirateSpeed, heading, 0);
-            _wp = default;
-            _wd = setup.WorkerStart;
-            _pd = setup.PirateStart;
+            _worker = new(setup.Origin, setup.Direction * setup.WorkerSpeed, heading, setup.WorkerCargo);
+            _pirate = new(setup.Origin - setup.Direction * setup.Gap, setup.Direction * setup.PirateSpeed, heading, 0);
+            _workerPilot = default;
+            _workerDefences = setup.WorkerStart;
+            _pirateDefences = setup.PirateStart;
 
             Fill(ref _wTurrets, setup.WorkerFit.Lasers.Count, heading);
             Fill(ref _pTurrets, setup.PirateFit.Lasers.Count, heading);
@@ -128,7 +128,7 @@ public static class EncounterModel
             _press = false;
             _pirateRuns = false;
             _done = false;
-            _t = 0;
+            _tick = 0;
             Outcome = EncounterOutcome.Escaped;
             _fleeing = setup.Mode == IfAttacked.Flee;
             return this;
@@ -183,7 +183,7 @@ public static class EncounterModel
 
         private (Vec2 Standoff, bool Firing) Decide(in Gunnery guns, ShipState me, ShipState enemy)
         {
-            if (_s.Version >= 3)
+            if (_setup.Version >= 3)
             {
                 var (standoff, _, firing) = Engage(in guns, me, enemy);
                 return (standoff, firing);
@@ -202,25 +202,25 @@ public static class EncounterModel
 
         private bool Tick()
         {
-            if (_t >= MaxTicks) return false;
+            if (_tick >= MaxTicks) return false;
 
-            var fit = _s.WorkerFit;
-            var theirs = _s.PirateFit;
-            var wd = _s.WorkerStats;
-            var pd = _s.PirateStats;
+            var fit = _setup.WorkerFit;
+            var theirs = _setup.PirateFit;
+            var wd = _setup.WorkerStats;
+            var pd = _setup.PirateStats;
 
             // -- worker -------------------------------------------------------------------
             // The worker breaks off once its hull falls below its break-off share.
-            if (!_fleeing && _wd.Hull < _s.WorkerBreakOff * _s.WorkerStats.HullMax) _fleeing = true;
+            if (!_fleeing && _workerDefences.Hull < _setup.WorkerBreakOff * _setup.WorkerStats.HullMax) _fleeing = true;
 
             // It also breaks off as soon as either ship is under the safe body's protection.
-            if (!_fleeing && (_s.Safe.Protects(_w.Position) || _s.Safe.Protects(_p.Position))) _fleeing = true;
+            if (!_fleeing && (_setup.Safe.Protects(_worker.Position) || _setup.Safe.Protects(_pirate.Position))) _fleeing = true;
 
             ShipInput w;
             if (_fleeing)
             {
-                var end = _s.Safe;
-                var gate = Piloting.DockableBody(_w, _safe);
+                var end = _setup.Safe;
+                var gate = Piloting.DockableBody(_worker, _safe);
                 if (gate is not null)
                 {
                     // The press alternates every tick, so docking always sees a fresh press.
@@ -229,78 +229,78 @@ public static class EncounterModel
                 }
                 else
                     // Head for a point inside the safe body, 0.4 of its radius from its centre.
-                    w = Safe(_w, fit.Stats, wd.HitRadius, end.Position + NpcSteering.Unit(_w.Position - end.Position, new(0, -1)) * (end.Radius * 0.4), _cruise, 0, _p, pd.HitRadius, false, null);
+                    w = Safe(_worker, fit.Stats, wd.HitRadius, end.Position + NpcSteering.Unit(_worker.Position - end.Position, new(0, -1)) * (end.Radius * 0.4), _cruise, 0, _pirate, pd.HitRadius, false, null);
             }
             else
             {
-                var (standoff, firing) = Decide(_wGuns, _w, _p);
-                w = NpcSteering.FaceIfIdle(Safe(_w, fit.Stats, wd.HitRadius, standoff, ChaseSpeed, 0, _p, pd.HitRadius, true, _s.Safe, _p.Velocity), _w, fit.Stats, _p.Position) with { Fire = firing };
+                var (standoff, firing) = Decide(_wGuns, _worker, _pirate);
+                w = NpcSteering.FaceIfIdle(Safe(_worker, fit.Stats, wd.HitRadius, standoff, ChaseSpeed, 0, _pirate, pd.HitRadius, true, _setup.Safe, _pirate.Velocity), _worker, fit.Stats, _pirate.Position) with { Fire = firing };
             }
 
             // -- pirate -------------------------------------------------------------------
-            if (!_pirateRuns && _t % ScanTicks == 0)
-                if (_pd.Hull < _s.PirateFleeAt * pd.HullMax || Odds() > _s.PirateNerve)
+            if (!_pirateRuns && _tick % ScanTicks == 0)
+                if (_pirateDefences.Hull < _setup.PirateFleeAt * pd.HullMax || Odds() > _setup.PirateNerve)
                     _pirateRuns = true;
 
             ShipInput p;
             if (_pirateRuns)
                 // At twice the cruise speed, straight away from the worker.
-                p = Safe(_p, theirs.Stats, pd.HitRadius, _p.Position + NpcSteering.Unit(_p.Position - _w.Position, new(0, 1)) * 4000, _cruise * 2, 0, _w, wd.HitRadius, false, _s.Safe);
+                p = Safe(_pirate, theirs.Stats, pd.HitRadius, _pirate.Position + NpcSteering.Unit(_pirate.Position - _worker.Position, new(0, 1)) * 4000, _cruise * 2, 0, _worker, wd.HitRadius, false, _setup.Safe);
             else
             {
-                var (standoff, firing) = Decide(_pGuns, _p, _w);
-                p = NpcSteering.FaceIfIdle(Safe(_p, theirs.Stats, pd.HitRadius, standoff, ChaseSpeed, 0, _w, wd.HitRadius, true, _s.Safe, _w.Velocity), _p, theirs.Stats, _w.Position) with { Fire = firing };
+                var (standoff, firing) = Decide(_pGuns, _pirate, _worker);
+                p = NpcSteering.FaceIfIdle(Safe(_pirate, theirs.Stats, pd.HitRadius, standoff, ChaseSpeed, 0, _worker, wd.HitRadius, true, _setup.Safe, _worker.Velocity), _pirate, theirs.Stats, _worker.Position) with { Fire = firing };
             }
 
-            if (_wd.IsDisabled(_s.WorkerStats)) w = ShipInput.None;
-            if (_pd.IsDisabled(_s.PirateStats)) p = ShipInput.None;
+            if (_workerDefences.IsDisabled(_setup.WorkerStats)) w = ShipInput.None;
+            if (_pirateDefences.IsDisabled(_setup.PirateStats)) p = ShipInput.None;
 
             // -- flight -------------------------------------------------------------------
-            (_w, _wp) = Piloting.Step(_w, _wp, w, fit.Stats, _safe);
-            _p = FlightModel.Step(_p, p, theirs.Stats);
+            (_worker, _workerPilot) = Piloting.Step(_worker, _workerPilot, w, fit.Stats, _safe);
+            _pirate = FlightModel.Step(_pirate, p, theirs.Stats);
 
-            if (_wp.Docked) w = ShipInput.None;
+            if (_workerPilot.Docked) w = ShipInput.None;
 
             // -- combat -------------------------------------------------------------------
-            Track(_wTurrets, fit, _w, _p);
-            Track(_pTurrets, theirs, _p, _w);
+            Track(_wTurrets, fit, _worker, _pirate);
+            Track(_pTurrets, theirs, _pirate, _worker);
 
             for (var i = 0; i < _wCool.Length; i++) if (_wCool[i] > 0) _wCool[i]--;
             for (var i = 0; i < _pCool.Length; i++) if (_pCool[i] > 0) _pCool[i]--;
 
-            if (w.Fire) Fire(fit, _w, _wTurrets, _wCool, _p, ref _pd, onWorker: false, targetSafe: false);
-            if (p.Fire) Fire(theirs, _p, _pTurrets, _pCool, _w, ref _wd, onWorker: true, targetSafe: _wp.Docked || _s.Safe.Protects(_w.Position));
+            if (w.Fire) Fire(fit, _worker, _wTurrets, _wCool, _pirate, ref _pirateDefences, onWorker: false, targetSafe: false);
+            if (p.Fire) Fire(theirs, _pirate, _pTurrets, _pCool, _worker, ref _workerDefences, onWorker: true, targetSafe: _workerPilot.Docked || _setup.Safe.Protects(_worker.Position));
 
             for (var i = _slugs.Count - 1; i >= 0; i--)
             {
-                if (_slugs[i].Due > _t) continue;
+                if (_slugs[i].Due > _tick) continue;
                 var s = _slugs[i].Stats;
                 if (_slugs[i].OnWorker)
                 {
-                    if (!_wp.Docked && !_s.Safe.Protects(_w.Position) && !_wd.IsDestroyed)
-                        _wd = Damage.Apply(_wd, s.Damage, s.VsShield, s.VsArmour, s.VsHull);
+                    if (!_workerPilot.Docked && !_setup.Safe.Protects(_worker.Position) && !_workerDefences.IsDestroyed)
+                        _workerDefences = Damage.Apply(_workerDefences, s.Damage, s.VsShield, s.VsArmour, s.VsHull);
                 }
-                else if (!_pd.IsDestroyed)
-                    _pd = Damage.Apply(_pd, s.Damage * _s.WorkerFirepower, s.VsShield, s.VsArmour, s.VsHull);
+                else if (!_pirateDefences.IsDestroyed)
+                    _pirateDefences = Damage.Apply(_pirateDefences, s.Damage * _setup.WorkerFirepower, s.VsShield, s.VsArmour, s.VsHull);
                 _slugs.RemoveAt(i);
             }
 
-            _wd = Damage.Regen(_wd, _s.WorkerStats);
-            _pd = Damage.Regen(_pd, _s.PirateStats);
-            _t++;
+            _workerDefences = Damage.Regen(_workerDefences, _setup.WorkerStats);
+            _pirateDefences = Damage.Regen(_pirateDefences, _setup.PirateStats);
+            _tick++;
 
             // The worker's destruction is checked first when both fall on the same tick.
-            if (_wd.IsDestroyed) { Outcome = EncounterOutcome.Destroyed; return false; }
-            if (_pd.IsDestroyed) { Outcome = EncounterOutcome.PirateDestroyed; return false; }
-            if (!_wp.Docked && (_w.Position - _p.Position).Length > BreakOffRange) { Outcome = EncounterOutcome.Escaped; return false; }
+            if (_workerDefences.IsDestroyed) { Outcome = EncounterOutcome.Destroyed; return false; }
+            if (_pirateDefences.IsDestroyed) { Outcome = EncounterOutcome.PirateDestroyed; return false; }
+            if (!_workerPilot.Docked && (_worker.Position - _pirate.Position).Length > BreakOffRange) { Outcome = EncounterOutcome.Escaped; return false; }
             return true;
         }
 
         private double Odds()
         {
-            if (double.IsPositiveInfinity(_s.PirateNerve)) return 0;
-            var mine = Threat.Strength(_s.PirateFit, _pd, _s.PirateStats);
-            return mine <= 1e-9 ? double.PositiveInfinity : Threat.Strength(_s.WorkerFit, _wd, _s.WorkerStats) * _s.WorkerFirepower / mine;
+            if (double.IsPositiveInfinity(_setup.PirateNerve)) return 0;
+            var mine = Threat.Strength(_setup.PirateFit, _pirateDefences, _setup.PirateStats);
+            return mine <= 1e-9 ? double.PositiveInfinity : Threat.Strength(_setup.WorkerFit, _workerDefences, _setup.WorkerStats) * _setup.WorkerFirepower / mine;
         }
 
         /// <remarks>
@@ -324,8 +324,8 @@ public static class EncounterModel
         private int[] _wMag = [], _pMag = [], _wFull = [], _pFull = [], _wSpends = [], _pSpends = [];
         private void Fire(Fit fit, ShipState me, int[] turrets, int[] cool, ShipState target, ref Defenses hit, bool onWorker, bool targetSafe)
         {
-            if (_s.Safe.Protects(me.Position)) return;
-            var durability = onWorker ? _s.WorkerStats : _s.PirateStats;
+            if (_setup.Safe.Protects(me.Position)) return;
+            var durability = onWorker ? _setup.WorkerStats : _setup.PirateStats;
 
             if (!targetSafe && !hit.IsDestroyed)
                 for (var i = 0; i < fit.Lasers.Count; i++)
@@ -336,7 +336,7 @@ public static class EncounterModel
                     var wanted = FixedAngle.HeadingOf(rel.X, rel.Y);
                     if (Math.Abs(FixedAngle.Delta(me.Heading, wanted)) > beam.HalfArc) continue;
                     if (Math.Abs(FixedAngle.Delta(turrets[i], wanted)) > beam.OnTarget) continue;
-                    hit = Damage.Apply(hit, fit.WeaponScaled(beam.Dps * (1.0 / 30)) * (onWorker ? 1 : _s.WorkerFirepower),
+                    hit = Damage.Apply(hit, fit.WeaponScaled(beam.Dps * (1.0 / 30)) * (onWorker ? 1 : _setup.WorkerFirepower),
                         beam.VsShield, beam.VsArmour, beam.VsHull);
                 }
 
@@ -367,7 +367,7 @@ public static class EncounterModel
                 }
 
                 if (d.Spread > 0) muzzle = ShotSpread.Apply(muzzle, me.Velocity, ++_shots, d.Spread,
-                    onWorker ? _s.PirateSpread : 1);
+                    onWorker ? _setup.PirateSpread : 1);
 
                 // The slug's closest approach to the target within its lifetime; a miss is dropped.
                 var closing = target.Velocity - muzzle;
@@ -375,7 +375,7 @@ public static class EncounterModel
                 var dt2 = closing.LengthSquared;
                 var t = dt2 < 1e-9 ? 0.0 : Math.Clamp(-(rel.X * closing.X + rel.Y * closing.Y) / dt2, 0, travel);
                 if ((rel + closing * t).Length > durability.HitRadius) continue;
-                _slugs.Add((_t + Math.Max(1, (int)Math.Ceiling(t / (1.0 / 30))), onWorker, d));
+                _slugs.Add((_tick + Math.Max(1, (int)Math.Ceiling(t / (1.0 / 30))), onWorker, d));
             }
         }
     }
