@@ -143,8 +143,8 @@ public static class SecondSour
 
 	public static int BeatsDue(long endUnix, long nowUnix)
 	{
-		double num = endUnix - 86400.0;
-		double share = (double)(nowUnix - num) / 86400.0;
+		double lastDayStart = endUnix - 86400.0;
+		double share = (double)(nowUnix - lastDayStart) / 86400.0;
 		return BeatShares.Count((double b) => share >= b);
 	}
 

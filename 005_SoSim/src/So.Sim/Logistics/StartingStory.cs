@@ -86,11 +86,11 @@ public static class StartingStory
 
 	public static (int Term, double NoticeHours) Dose(Guid character)
 	{
-		int num = Terms[(int)(Seed(character, 10515uL) % (ulong)Terms.Count)];
-		int num2 = Math.Max(1, num);
-		int num3 = num * 10 - 5;
-		int num4 = num2 + (int)(Seed(character, 10516uL) % (ulong)(num3 - num2 + 1));
-		return (Term: num, NoticeHours: (double)num4 / 10.0);
+		int term = Terms[(int)(Seed(character, 10515uL) % (ulong)Terms.Count)];
+		int earliestTenths = Math.Max(1, term);
+		int latestTenths = term * 10 - 5;
+		int noticeTenths = earliestTenths + (int)(Seed(character, 10516uL) % (ulong)(latestTenths - earliestTenths + 1));
+		return (Term: term, NoticeHours: (double)noticeTenths / 10.0);
 	}
 
 	public static int PickIndex(Guid character)
