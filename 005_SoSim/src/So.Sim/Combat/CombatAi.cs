@@ -113,9 +113,9 @@ public static class CombatAi
             return false;
         }
         double speed = me.Velocity.Length;
-        bool infinum = gap < standoff && speed >= StallSpeedShare * topSpeed
+        bool stalling = gap < standoff && speed >= StallSpeedShare * topSpeed
             && enemy.Velocity.Length >= StallKeepUpShare * speed;
-        if (!w.Turned && !infinum) { w.Since = tick; return false; }
+        if (!w.Turned && !stalling) { w.Since = tick; return false; }
         if (!w.Turned && tick - w.Since >= 240) w.Turned = true;
         return w.Turned;
     }

@@ -142,14 +142,14 @@ public sealed record CombatSkills
     public double DecoyCut { get; init; } = 0d;
     public static CombatSkills From(SkillSet s)
     {
-        int rockets = s.LiveRank(RocketsId), barrages = s.LiveRank(RocketBarragesId), mguid = s.LiveRank(MissileGuidanceId), heavyRank = s.LiveRank(HeavyMissilesId);
+        int rockets = s.LiveRank(RocketsId), barrages = s.LiveRank(RocketBarragesId), guidance = s.LiveRank(MissileGuidanceId), heavyRank = s.LiveRank(HeavyMissilesId);
         int emp = s.LiveRank(EmpId), heavyEmp = s.LiveRank(HeavyEmpId), empHard = s.LiveRank(EmpHardeningId), manual = s.LiveRank(ManualOverrideId);
         int pd = s.LiveRank(PointDefenceId), area = s.LiveRank(AreaDefenceId), cm = s.LiveRank(CountermeasuresId);
-        int pulse = s.LiveRank(PulseLasersId), mdrv = s.LiveRank(MassDriverTechniqueId), shard = s.LiveRank(ShardCannonsId);
+        int pulse = s.LiveRank(PulseLasersId), massDriver = s.LiveRank(MassDriverTechniqueId), shard = s.LiveRank(ShardCannonsId);
         int turrets = s.LiveRank(FixedMountsId), turretRank = s.LiveRank(TurretHandlingId);
         int shieldM = s.LiveRank(HeavyShieldingId), shieldL = s.LiveRank(CapitalShieldingId);
         int armourM = s.LiveRank(MediumArmourId), armourL = s.LiveRank(HeavyArmourId), armourXL = s.LiveRank(CapitalArmourId), foreign = s.LiveRank(ForeignDefencesId);
-        int clampRank = s.LiveRank(BoardingClampsId), let = s.LiveRank(DisablingFireId);
+        int clampRank = s.LiveRank(BoardingClampsId), disabling = s.LiveRank(DisablingFireId);
         double pdIntercepts = s.Stat("pd_intercepts");
         var skills = new CombatSkills
         {
@@ -161,12 +161,12 @@ public sealed record CombatSkills
             MissileReach = heavyRank >= 2 ? 1.10 : 1,
             MissileLocks = System.Math.Max(1, (int)System.Math.Round(s.Stat("missile_locks"))),
             LockTime = 1 + s.Stat("lock_time"),
-            Reacquire = mguid >= 3,
+            Reacquire = guidance >= 3,
             PulseHalfArc = pulse >= 1 ? 9 : 0,
             PulseSpeed = pulse >= 2 ? 1.10 : 1,
             SlugVsArmour = System.Math.Max(0.0, s.Stat("slug_vs_armour")),
             SlugSpeed = 1 + s.Stat("slug_speed"),
-            SlugVsShield = mdrv >= 3 ? 0.05 : 0,
+            SlugVsShield = massDriver >= 3 ? 0.05 : 0,
             ShardReach = shard >= 2 ? 130.0 / 120d : 1,
             ShardFalloff = shard >= 3 ? 1.10 : 1,
             FixedSpeed = turrets >= 1 ? 1.05 : 1,
@@ -234,12 +234,12 @@ public sealed record CombatSkills
             ClampPoints = clampRank >= 1 ? 2 : 0,
             ClampCapturePoints = clampRank >= 2 ? 1 : 0,
             ClampMoneyPoints = clampRank >= 3 ? 5 : 0,
-            HoldAtDisable = let >= 1,
+            HoldAtDisable = disabling >= 1,
             PowerManagement = s.LiveRank("weapons.power_management"),
-            DisableExtraTicks = let >= 3 ? 15 * 30 : 0,
+            DisableExtraTicks = disabling >= 3 ? 15 * 30 : 0,
             ProjectileRank = s.LiveRank("weapons.projectile"),
             AmmoMass = s.Stat("ammo_mass"),
-            DecoyCut = mguid >= 2 ? 0.10 : mguid >= 1 ? 0.05 : 0,
+            DecoyCut = guidance >= 2 ? 0.10 : guidance >= 1 ? 0.05 : 0,
         };
         return skills == None ? None : skills;
     }

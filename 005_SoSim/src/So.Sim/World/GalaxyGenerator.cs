@@ -605,13 +605,13 @@ public static class GalaxyGenerator
 
         // A bare frontier system with nothing to offer may be left as an empty
         // void, drawn from its own stream so no other draw shifts.
-        var void13 = frontier is { Exact: true } && !frontier.Settled
+        var emptyVoid = frontier is { Exact: true } && !frontier.Settled
             && strange == StrangeKind.None && phen.Count == 0 && sites.Count == 0
             && remnant is null && later is null
             && archetype is Archetype.DimStar or Archetype.BareSystem or Archetype.ColdDark or Archetype.LoneGiant
             && !bodies.Any(b => b.Kind == BodyKind.Station)
             && new SplitMix(seed ^ 0x564F4944UL ^ (id * 0x9E3779B97F4A7C15UL)).NextDouble() < VoidChance;
-        if (void13)
+        if (emptyVoid)
         {
             bodies.Clear();
             belts.Clear();
