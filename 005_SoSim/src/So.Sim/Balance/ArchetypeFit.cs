@@ -62,7 +62,7 @@ public static class ArchetypeFit
         {
             var sizes = s.Accepts.Where(t => t.Kind == kind).Select(t => t.Size)
                 .OrderByDescending(z => z).ToList();
-            foreach (var size in sizes.Concat(sizes.Where(z => z > 0).Select(z => (ModuleSize)(z - 1))).Distinct())
+            foreach (var size in sizes.Concat(sizes.Where(z => z > 0).Select(z => z - 1)).Distinct())
             {
                 var cands = pool.Where(m => m.Type.Kind == kind && m.Type.Size == size && s.Takes(m) && which(m)).ToList();
                 if (cands.Count > 0) return cands.OrderByDescending(score).ThenBy(m => m.Id, StringComparer.Ordinal).First();

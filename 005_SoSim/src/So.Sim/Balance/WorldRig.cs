@@ -163,7 +163,7 @@ public sealed class WorldRig
         {
             TrafficEvent e = events[i];
             EventCounts[(int)e.Kind]++;
-            if ((TrafficEventKind)e.Kind == TrafficEventKind.Delivered) Deliveries[e.System] = Deliveries.GetValueOrDefault(e.System) + 1;
+            if (e.Kind == TrafficEventKind.Delivered) Deliveries[e.System] = Deliveries.GetValueOrDefault(e.System) + 1;
         }
         if (events.Count > 0) _lastEvent = events[^1];
     }

@@ -144,7 +144,7 @@ public static class SecondSour
 	public static int BeatsDue(long endUnix, long nowUnix)
 	{
 		double lastDayStart = endUnix - 86400.0;
-		double share = (double)(nowUnix - lastDayStart) / 86400.0;
+		double share = (nowUnix - lastDayStart) / 86400.0;
 		return BeatShares.Count((double b) => share >= b);
 	}
 

@@ -81,7 +81,7 @@ public sealed partial class StrategicSim : ITrafficPurse
                 int gap = Math.Max(0, CivOrders.TierOf(pick) - CivOrders.OwnTier(c));
                 bool crisis = c.Strain < 1 && shortness >= 0.5;
                 double cap = crisis ? CivOrders.CrisisPremium : 1;
-                long reference = Math.Max(1, (long)Math.Ceiling((double)pick.Price));
+                long reference = Math.Max(1, (long)Math.Ceiling(pick.Price));
                 long price = (long)Math.Ceiling(reference * (1 + CivOrders.Premium(shortness, gap, cap)));
                 long ceiling = (long)Math.Ceiling(reference * (1 + cap * (1 + CivOrders.TierGapWeight * gap)));
                 double quantity = Math.Clamp(need - c.Stock[g], CivOrders.MinQuantity, CivOrders.MaxQuantity);

@@ -41,7 +41,7 @@ public static partial class LatentLodes
         Galaxy galaxy, uint[] band, int web, ulong key, bool smallestFloor)
     {
         var sites = band.SelectMany(s => galaxy.Find(s) is { } system
-            ? (IReadOnlyList<LodeSite>)Lodes.Of(system) : Array.Empty<LodeSite>()).ToArray();
+            ? Lodes.Of(system) : Array.Empty<LodeSite>()).ToArray();
         var S = sites.Sum(l => l.StartTonnes);
         var latent = new List<LatentLode>();
         var budget = PoolShare * S;

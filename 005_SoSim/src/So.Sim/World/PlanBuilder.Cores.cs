@@ -228,7 +228,7 @@ internal sealed partial class PlanBuilder
             (int band2, ulong key) pick = (int.MinValue, 0); int victim = -1;
             for (int i = 0; i < n; ++i) if (web[i] == machine && band[i] >= rows[row].Item1 && band[i] <= rows[row].Item2 && Droppable(i))
             {
-                var key = (band: band[i], key: (ulong)~H(1313882450UL, (ulong)i, 0));
+                var key = (band: band[i], key: ~H(1313882450UL, (ulong)i, 0));
                 if (key.band > pick.band2 || (key.band == pick.band2 && key.key > pick.key)) (pick, victim) = (key, i);
             }
             if (victim < 0) break;

@@ -189,7 +189,7 @@ public static class PlanGalaxy
                     if (b > a && b < (long)holder.FirstId + holder.Systems) lanesR.Add(new So.Sim.World.JumpLane((uint)a, (uint)b));
             }
             origins.Add(new OriginRegion(holder.Origin, faction, holder.FirstId,
-                systems, lanesR, holder.CoreCount, bands, lanes[(int)holder.FirstId..((int)holder.FirstId + (int)holder.Systems)]));
+                systems, lanesR, holder.CoreCount, bands, lanes[(int)holder.FirstId..((int)holder.FirstId + holder.Systems)]));
         }
         solCore.AdoptPlan(plan, basis, origins);
         return solCore;

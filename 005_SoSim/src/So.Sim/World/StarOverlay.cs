@@ -65,7 +65,7 @@ public sealed class StarOverlay
 		foreach (var p in StarPhenomena.Of(history, galaxy))
 		{
 			if (off?.Contains(p.Id) == true) continue;
-			uint hint = p.Site > 0 && history.Sites.FirstOrDefault(s => s.Id == p.Site) is { } s ? (uint)s.BodyHint : 0;
+			uint hint = p.Site > 0 && history.Sites.FirstOrDefault(s => s.Id == p.Site) is { } s ? s.BodyHint : 0;
 			a.Add(new((uint)p.System, p.Id, p.Site, hint));
 		}
 		return new(a);

@@ -121,7 +121,7 @@ public static class Strangers
             // name -- one draw, so they cannot drift apart and never
             // touch the ledger.
             var seed = (uint)(r.Next() & 0xFFFFFFFFul);
-            return new Stranger((int)key.Item2, key.Item3, id, warnAt, arrives, leaves,
+            return new Stranger(key.Item2, key.Item3, id, warnAt, arrives, leaves,
                 n * far - t * h, n * far + t * h, core, seed);
         });
 
