@@ -141,7 +141,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             foreach (var civ in State.Civs)
             {
                 if (!civ.Alive || civ.Stock == null || civ.Fleet == null) continue;
-                double staffed = Math.Clamp(civ.Population / Math.Max(1e-9, 0.25 * _worksSum[civ.Id]), 0.25, 1.0);
+                double staffed = Math.Clamp(civ.Population / Math.Max(1e-9, PopPerWorks * _worksSum[civ.Id]), 0.25, 1.0);
                 double value = 0.0;
                 for (int g = 0; g < groups; g++)
                     value += _prod[civ.Id * groups + g] * staffed * CivEconomy.UnitValue[g];
@@ -161,7 +161,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             if (Math.Abs(civ.Military - fleet[0] * TierWeight(civ)) > 1e-9 * Math.Max(1.0, civ.Military))
                 fleet[0] = civ.Military / TierWeight(civ);
 
-            double staffed = Math.Clamp(civ.Population / Math.Max(1e-9, 0.25 * _worksSum[id]), 0.25, 1.0);
+            double staffed = Math.Clamp(civ.Population / Math.Max(1e-9, PopPerWorks * _worksSum[id]), 0.25, 1.0);
             double value = 0.0;
             for (int g = 0; g < groups; g++)
             {
@@ -339,7 +339,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         cell.Control = 0.0;
         cell.Unrest = 0.1;
         State.AbandonedSystems++;
-        if (State.Tick - c.AbandonNews < 36) return;
+        if (State.Tick - c.AbandonNews < HeadlineGapTicks) return;
         c.AbandonNews = State.Tick;
         News(NewsKind.Abandoned, c.Id, -1, system, c.Name + " cannot pay to hold " + Map.Names[system] + " and abandons it");
     }

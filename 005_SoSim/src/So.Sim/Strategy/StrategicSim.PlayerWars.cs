@@ -367,10 +367,10 @@ public sealed partial class StrategicSim : ITrafficPurse
         if (target.System < 0) return;
         w.TargetSystem = target.System;
         w.TargetBody = target.Body;
-        w.AttackAt = State.Tick + 36;
+        w.AttackAt = State.Tick + AttackWarningTicks;
         var mass = AssaultWarships(c);
         News(NewsKind.AssaultCalledUp, c.Id, -1, target.System,
-            $"{c.Name} masses {mass:0} warships against [{w.Tag}]'s holding at {SystemName(target.System)}: the assault comes in {36 * Config.TickMinutes / 60} hours");
+            $"{c.Name} masses {mass:0} warships against [{w.Tag}]'s holding at {SystemName(target.System)}: the assault comes in {AttackWarningTicks * Config.TickMinutes / 60} hours");
     }
 
     /// <summary>

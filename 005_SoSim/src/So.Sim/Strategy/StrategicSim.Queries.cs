@@ -78,7 +78,7 @@ public sealed partial class StrategicSim : ITrafficPurse
     /// 36 ticks is dropped.
     void Headline(NewsKind kind, int civ, int b, int system, string text)
     {
-        for (int i = State.News.Count - 1; i >= 0 && State.Tick - State.News[i].Tick < 36; i--)
+        for (int i = State.News.Count - 1; i >= 0 && State.Tick - State.News[i].Tick < HeadlineGapTicks; i--)
             if (State.News[i].Kind == kind && State.News[i].CivA == civ) return;
         News(kind, civ, b, system, text);
     }
@@ -272,7 +272,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         TreasuryAt(system) is { } c && group >= 0 ? PriceOf(c, group) / CivEconomy.Reference(group) : 1;
 
     public bool CanAffordWar(Civ c) =>
-        c.Strain < .25 && (c.Id >= _upkeepDay.Length || _upkeepDay[c.Id] <= _mintDay[c.Id]);
+        c.Strain < StrainNoWar && (c.Id >= _upkeepDay.Length || _upkeepDay[c.Id] <= _mintDay[c.Id]);
 
     public static bool Aligned(Civ a, Civ b) =>
         a.AlignedWith == b.Id || b.AlignedWith == a.Id || a.AlignedWith >= 0 && a.AlignedWith == b.AlignedWith;
@@ -296,11 +296,11 @@ public sealed partial class StrategicSim : ITrafficPurse
             var o = systems[i].Owner;
             if (o < 0 || !fresh[o] || worked[o]) continue;
             var civ = State.Civs[o];
-            systems[i].Works = civ.Kind == CivKind.Pirate ? (i == civ.Capital ? 3 : 1) : i == civ.Capital ? 4 : Map.Protected[i] ? 3 : 2;
+            systems[i].Works = civ.Kind == CivKind.Pirate ? (i == civ.Capital ? PirateCapitalWorks : 1) : i == civ.Capital ? 4 : Map.Protected[i] ? 3 : 2;
         }
         foreach (var c in State.Civs)
             if (fresh[c.Id] && c.Capital >= 0 && c.Capital < systems.Length && systems[c.Capital].Owner == c.Id)
-                systems[c.Capital].Works = c.Kind == CivKind.Pirate ? 3 : 4;
+                systems[c.Capital].Works = c.Kind == CivKind.Pirate ? PirateCapitalWorks : 4;
 
         Distances();
         var mint = new double[State.Civs.Count];

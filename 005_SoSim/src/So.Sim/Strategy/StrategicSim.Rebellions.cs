@@ -221,7 +221,7 @@ private void Colonize(ref SplitMix rng)
         foreach (int nb in Map.Neighbours[target])
             if (State.Systems[nb].Owner == c.Id && (from < 0 || _dist[nb] < _dist[from])) from = nb;
         State.Voyages.Add(new ColonyVoyage { Civ = c.Id, From = from < 0 ? c.Capital : from, Target = target,
-            Launched = State.Tick, Arrive = State.Tick + 2 });
+            Launched = State.Tick, Arrive = State.Tick + ColonyVoyageTicks });
         if (WhyLog is not null)
         {
             double worth = SettleValue(c, target) / Math.Max(1e-9, MeanValue(c));
@@ -336,7 +336,7 @@ private void Peoples()
         p.Stage++; p.Progress = 0;
     }
     // At most one people takes to space per week, picked by threshold precedence.
-    if (newlyLevel6 is null || State.Tick - State.LastAwakening < 7L * TicksPerDay) return;
+    if (newlyLevel6 is null || State.Tick - State.LastAwakening < AwakeningQuotaDays * TicksPerDay) return;
     var first = NextOffThreshold(newlyLevel6, State.UntouchedSince);
     State.UntouchedSince = ThresholdRank(first) == 3 ? 0 : State.UntouchedSince + 1;
     Awakening(first);
@@ -465,7 +465,7 @@ private void Awakening(NativePeople p)
 // spacefarers and one power may rise, contacted civs and earlier claimants first.
 private void Stages()
 {
-    long month = State.Tick / (30L * TicksPerDay);
+    long month = State.Tick / (QuotaMonthDays * TicksPerDay);
     if (month != State.QuotaMonth) { State.QuotaMonth = month; State.SpacefarersThisMonth = 0; State.PowersThisMonth = 0; }
     List<Civ>? due = null;
     foreach (var c in State.Civs)
@@ -480,7 +480,7 @@ private void Stages()
         if (c.Stage == 7 && c.StageReadySince < 0)
         {
             if ((State.Tick + c.Id) % TicksPerDay != 0) continue;          // one roll per civ per day
-            double accrual = InsightPerDay * (Contacted(c) ? 5.0 : 1.0)
+            double accrual = InsightPerDay * (Contacted(c) ? InsightContact : 1.0)
                 * (c.Capital >= 0 && c.Capital < Map.Count && Map.Interest[c.Capital] > 0 ? 2.0 : 1.0);
             if ((SplitMix.Mix(State.Seed, (ulong)State.Tick, 0x1A510000UL + (ulong)c.Id) >> 11)
                 * 1.1102230246251565E-16 >= accrual) continue;         // a uniform draw in [0, 1)
@@ -496,7 +496,7 @@ private void Stages()
     if (due is null) return;
     foreach (var c in due.OrderBy(c => Contacted(c) ? 0 : 1).ThenBy(c => c.StageReadySince).ThenBy(c => c.Id))
     {
-        if (c.Stage == 7 ? State.SpacefarersThisMonth >= 3 : State.PowersThisMonth >= 1) continue;
+        if (c.Stage == 7 ? State.SpacefarersThisMonth >= SpacefarersPerMonth : State.PowersThisMonth >= PowersPerMonth) continue;
         if (c.Stage == 7) State.SpacefarersThisMonth++; else State.PowersThisMonth++;
         c.Stage++; c.StageProgress = 0; c.StageReadySince = -1;
         string seat = c.Capital >= 0 && c.Capital < Map.Count ? " out of " + Map.Names[c.Capital] : "";

@@ -54,7 +54,7 @@ public sealed partial class StrategicSim : ITrafficPurse
     {
         if (state.Systems.Length != map.Count)
             throw new ArgumentException("State and map differ in system count.");
-        if (state.Version != 10)
+        if (state.Version != StrategicState.CurrentVersion)
             throw new InvalidDataException($"Strategic state version {state.Version} is not 10.");
         Map = map;
         State = state;
