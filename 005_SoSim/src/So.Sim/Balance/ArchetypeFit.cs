@@ -16,7 +16,7 @@ public static class ArchetypeFit
     /// <summary>A beam's DPS; a driver's damage over its cooldown at 30 ticks a second;
     /// 0 for a mine or a non-gun.</summary>
     public static double Dps(ModuleDef m) => m.Beam is { } b ? b.Dps
-        : m.Driver is { Kind: not ShotKind.Mine } d ? d.Damage * 30.0 / Math.Max(1, d.CooldownTicks) : 0;
+        : m.Driver is { Kind: not ShotKind.Mine } d ? d.Damage * SimConstants.SimulationTickHz / Math.Max(1, d.CooldownTicks) : 0;
 
     /// <summary>The weapon's reach in world units (a beam's range; a driver's too).</summary>
     public static double Reach(ModuleDef m) => m.Beam?.Range ?? (m.Driver is { Kind: not ShotKind.Mine } d ? d.Range : 0);

@@ -57,7 +57,7 @@ public static class HoldingSiege {
         double firePerSecond = TerritoryRules.Dps(sim.GetFit(arena.Ships[0].Id)) * count;
         double downAt = -1, goneAt = -1;
 
-        while (sim.Tick < (long)CapSeconds * 30)
+        while (sim.Tick < (long)CapSeconds * SimConstants.SimulationTickHz)
         {
             arena.Tick();
             if (sim.Tick % 30 != 0)

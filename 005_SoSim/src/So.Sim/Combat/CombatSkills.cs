@@ -97,7 +97,7 @@ public sealed record CombatSkills
     public double EmpThrust { get; init; } = 0.4d;
     public bool EmpJumpResume { get; init; } = false;
     public double EmpProtectionBonus { get; init; } = 0d;
-    public int EmpImmunityTicks { get; init; } = 45 * 30;
+    public int EmpImmunityTicks { get; init; } = 45 * SimConstants.SimulationTickHz;
     public int InterdictionRank { get; init; } = 0;
     public double DampenerReach { get; init; } = 1d;
     public double DampenerResist { get; init; } = 0d;
@@ -197,7 +197,7 @@ public sealed record CombatSkills
             EmpThrust = manual >= 2 ? 0.55 : manual >= 1 ? 0.50 : 0.40,
             EmpJumpResume = manual >= 3,
             EmpProtectionBonus = empHard >= 2 ? 20 : empHard >= 1 ? 10 : 0,
-            EmpImmunityTicks = (empHard >= 3 ? 55 : 45) * 30,
+            EmpImmunityTicks = (empHard >= 3 ? 55 : 45) * SimConstants.SimulationTickHz,
             InterdictionRank = s.LiveRank(InterdictionId),
             DampenerReach = s.LiveRank(DriveDampeningId) >= 3 ? 1.08 : s.LiveRank(DriveDampeningId) >= 2 ? 1.05 : 1,
             DampenerResist = s.LiveRank(DriveHardeningId) switch { >= 3 => 0.35, 2 => 0.25, 1 => 0.15, _ => 0 },
@@ -223,7 +223,7 @@ public sealed record CombatSkills
             PlateMassXL = armourXL >= 2 ? 0.95 : 1,
             LayerHardening = s.LiveRank(LayerHardeningId),
             RegrowthRate = 1 + System.Math.Max(0.0, s.Stat("regrowth_rate")),
-            RegrowthDelayCut = foreign >= 2 ? 15 * 30 : 0,
+            RegrowthDelayCut = foreign >= 2 ? 15 * SimConstants.SimulationTickHz : 0,
             LatticeRepair = System.Math.Max(0.0, s.Stat("lattice_repair")),
             TorpedoLock = s.LiveRank("weapons.torpedoes") >= 2 ? 0.90 : 1,
             RepairRate = 1 + System.Math.Max(0.0, s.Stat("repair_rate")),
@@ -236,7 +236,7 @@ public sealed record CombatSkills
             ClampMoneyPoints = clampRank >= 3 ? 5 : 0,
             HoldAtDisable = disabling >= 1,
             PowerManagement = s.LiveRank("weapons.power_management"),
-            DisableExtraTicks = disabling >= 3 ? 15 * 30 : 0,
+            DisableExtraTicks = disabling >= 3 ? 15 * SimConstants.SimulationTickHz : 0,
             ProjectileRank = s.LiveRank("weapons.projectile"),
             AmmoMass = s.Stat("ammo_mass"),
             DecoyCut = guidance >= 2 ? 0.10 : guidance >= 1 ? 0.05 : 0,

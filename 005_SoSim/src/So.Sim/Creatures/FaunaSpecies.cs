@@ -73,5 +73,5 @@ public sealed record FaunaSpecies
     public FaunaCling? Cling { get; init; }
 
     // A PERIOD IN SECONDS, IN TICKS.
-    public int Ticks(double seconds) => (int)Math.Round(seconds * 30, MidpointRounding.AwayFromZero);
+    public int Ticks(double seconds) => (int)Math.Round(seconds * SimConstants.SimulationTickHz, MidpointRounding.AwayFromZero);
 }

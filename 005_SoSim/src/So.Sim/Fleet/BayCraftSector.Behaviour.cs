@@ -151,7 +151,7 @@ public sealed partial class BayCraftSector
             (screen is null || ((goal - me.Position).Length < 60 && (me.Velocity - them.Velocity).Length < 20)))
         {
             int delta = FixedAngle.Delta(me.Heading, FixedAngle.HeadingOf(to.X, to.Y));
-            int step = FixedAngle.FromDegrees(stats.TurnRateDegrees(0) * (1d / 30));
+            int step = FixedAngle.FromDegrees(stats.TurnRateDegrees(0) * (1d / SimConstants.SimulationTickHz));
             input.Turn = System.Math.Abs(delta) * 2 <= step ? 0 : System.Math.Sign(delta);
         }
         input.Fire = range < f.Def.WeaponRange;

@@ -55,7 +55,7 @@ public static class EncounterModel
     /// </summary>
     public static double Firepower(Fit fit) =>
         fit.Lasers.Sum(l => fit.WeaponScaled(l.Module.Beam.Dps)) +
-        fit.Drivers.Sum(d => d.Module.Driver.Damage * 30.0 / Math.Max(1, fit.Cooldown(d.Module.Driver)));
+        fit.Drivers.Sum(d => d.Module.Driver.Damage * SimConstants.SimulationTickHz / Math.Max(1, fit.Cooldown(d.Module.Driver)));
 
     public static (EncounterOutcome Outcome, EncounterFrame Final) Resolve(EncounterSetup setup, double cruise)
     {
@@ -336,7 +336,7 @@ public static class EncounterModel
                     var wanted = FixedAngle.HeadingOf(rel.X, rel.Y);
                     if (Math.Abs(FixedAngle.Delta(me.Heading, wanted)) > beam.HalfArc) continue;
                     if (Math.Abs(FixedAngle.Delta(turrets[i], wanted)) > beam.OnTarget) continue;
-                    hit = Damage.Apply(hit, fit.WeaponScaled(beam.Dps * (1.0 / 30)) * (onWorker ? 1 : _setup.WorkerFirepower),
+                    hit = Damage.Apply(hit, fit.WeaponScaled(beam.Dps * (1.0 / SimConstants.SimulationTickHz)) * (onWorker ? 1 : _setup.WorkerFirepower),
                         beam.VsShield, beam.VsArmour, beam.VsHull);
                 }
 
@@ -371,11 +371,11 @@ public static class EncounterModel
 
                 // The slug's closest approach to the target within its lifetime; a miss is dropped.
                 var closing = target.Velocity - muzzle;
-                var travel = d.LifeTicks * (1.0 / 30);
+                var travel = d.LifeTicks * (1.0 / SimConstants.SimulationTickHz);
                 var dt2 = closing.LengthSquared;
                 var t = dt2 < 1e-9 ? 0.0 : Math.Clamp(-(rel.X * closing.X + rel.Y * closing.Y) / dt2, 0, travel);
                 if ((rel + closing * t).Length > durability.HitRadius) continue;
-                _slugs.Add((_tick + Math.Max(1, (int)Math.Ceiling(t / (1.0 / 30))), onWorker, d));
+                _slugs.Add((_tick + Math.Max(1, (int)Math.Ceiling(t / (1.0 / SimConstants.SimulationTickHz))), onWorker, d));
             }
         }
     }

@@ -61,7 +61,7 @@ public sealed record FleetOrder
 
     /// <summary>The system <paramref name="tick"/> falls to in a watch — the first two, in turn; a one-system watch stands still.</summary>
     public uint WatchPost(long tick)
-        => Systems.Count == 0 ? 0u : Systems[Systems.Count < 2 ? 0 : (int)(Math.Max(0, tick) / (WatchLegSeconds * 30L) % 2)];
+        => Systems.Count == 0 ? 0u : Systems[Systems.Count < 2 ? 0 : (int)(Math.Max(0, tick) / (WatchLegSeconds * SimConstants.SimulationTickHz) % 2)];
 
     /// <summary>What a group does with the goods it brings home.</summary>
     public UnloadTo UnloadTo { get; init; }
@@ -143,12 +143,12 @@ public sealed record FleetOrder
 
     /// <summary>The patrol leg <paramref name="tick"/> falls in: 0 is the target, then each stop of the route in turn.</summary>
     public int PatrolLeg(long tick)
-        => Route.Count == 0 ? 0 : (int)(Math.Max(0, tick) / (PatrolLegSeconds * 30L) % (Route.Count + 1));
+        => Route.Count == 0 ? 0 : (int)(Math.Max(0, tick) / (PatrolLegSeconds * SimConstants.SimulationTickHz) % (Route.Count + 1));
 
     /// <summary>The tick the patrol leg after <paramref name="tick"/> starts at.</summary>
     public static long NextPatrolLeg(long tick)
     {
-        const long leg = PatrolLegSeconds * 30L;
+        const long leg = PatrolLegSeconds * SimConstants.SimulationTickHz;
         return (Math.Max(0, tick) / leg + 1) * leg;
     }
 

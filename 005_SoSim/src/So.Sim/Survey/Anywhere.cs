@@ -208,7 +208,7 @@ public static class AnywhereSites
             {
                 Length = 600,
                 Speed  = 2.0 * (radius + 600) / StormCrossSeconds,
-                Period = StormPeriodSeconds * 30,
+                Period = StormPeriodSeconds * SimConstants.SimulationTickHz,
                 Edge   = 4000,
             };
 

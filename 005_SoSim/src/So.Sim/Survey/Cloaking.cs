@@ -125,7 +125,7 @@ public static class Cloaking
 
     /// <summary>The recloak timer in ticks (§18.5.2): 6 seconds base, 5 from Cloaking Operation II.</summary>
     public static long RecloakTicks(SensorSkills skills)
-        => (long)((skills.CloakOperation >= 2 ? SkilledRecloakSeconds : RecloakSeconds) * 30.0);
+        => (long)((skills.CloakOperation >= 2 ? SkilledRecloakSeconds : RecloakSeconds) * SimConstants.SimulationTickHz);
 
     /// <summary>The effective cloak rating in a dark-ink field (§18.5.4): +50%/+60% scaled by ink depth.</summary>
     public static double Strength(Fit fit, SensorSkills skills, FieldEffect env)

@@ -187,9 +187,9 @@ public static class JumpTracking
     /// The seconds a jump's wake lasts.
     public const double WakeSeconds = 120;
 
-    public static long WitnessTicks => (long)(WitnessSeconds * 30);
-    public static long FollowTicks => (long)(FollowSeconds * 30);
-    public static long TraceTicks(int rank) => (long)Math.Round(TraceSeconds * (rank >= 2 ? 0.8 : 1) * 30);
+    public static long WitnessTicks => (long)(WitnessSeconds * SimConstants.SimulationTickHz);
+    public static long FollowTicks => (long)(FollowSeconds * SimConstants.SimulationTickHz);
+    public static long TraceTicks(int rank) => (long)Math.Round(TraceSeconds * (rank >= 2 ? 0.8 : 1) * SimConstants.SimulationTickHz);
     public static int Legs(int rank) => rank >= 4 ? 3 : rank >= 3 ? 2 : rank >= 1 ? 1 : 0;
 
     /// The tracer and jammer classes by skill rank; a tracer beats a jammer of a lower class.
@@ -198,7 +198,7 @@ public static class JumpTracking
     public static bool Beats(int tracer, int jammer) => tracer > jammer;
 
     /// The wake a jump leaves, in ticks.
-    public static long WakeTicks => (long)(WakeSeconds * 30);
+    public static long WakeTicks => (long)(WakeSeconds * SimConstants.SimulationTickHz);
 
     /// The best tracker module a fit carries, scaled by the fit.
     public static double TrackerModule(So.Sim.Fitting.Fit fit)

@@ -72,7 +72,7 @@ public static partial class Sensors
     /// above 1, up to four ranks.
     /// </summary>
     public static int ScanTicks(bool deep, Skills.SkillSet skills) =>
-        (int)Math.Ceiling((deep ? DeepScanSeconds : ScanSeconds) * 30 / (1 + 0.05 * Math.Clamp(skills.Rank("survey.field") - 1, 0, 4)));
+        (int)Math.Ceiling((deep ? DeepScanSeconds : ScanSeconds) * SimConstants.SimulationTickHz / (1 + 0.05 * Math.Clamp(skills.Rank("survey.field") - 1, 0, 4)));
 
     /// <summary>
     /// Deposit quantity reads as remaining ore at survey.analysis rank 2 or

@@ -97,5 +97,5 @@ public static class ThroatProbes
         => ExactTimer(anomaly) ? left : left > 0 ? System.Math.Max(CoarseSeconds, left / CoarseSeconds * CoarseSeconds) : 0;
 
     /// <summary>Ticks for the probe's flight at its flat speed, rounded up (§18.4.1.4).</summary>
-    public static int FlightTicks(double distance) => (int)System.Math.Ceiling(System.Math.Max(0, distance) / Speed * 30.0);
+    public static int FlightTicks(double distance) => (int)System.Math.Ceiling(System.Math.Max(0, distance) / Speed * SimConstants.SimulationTickHz);
 }

@@ -128,7 +128,7 @@ public static class TerritoryRules
     public static double Dps(Fit fit) =>
         fit.Lasers.Sum(m => m.Module.Beam?.Dps ?? 0)
       + fit.Drivers.Sum(m => m.Module.Driver is { } d
-            ? d.Damage * 30.0 / Math.Max(1, d.CooldownTicks) : 0);
+            ? d.Damage * SimConstants.SimulationTickHz / Math.Max(1, d.CooldownTicks) : 0);
 
     /// <summary>
     /// Apply one time-advance of damage to a defence roster: the first live fort

@@ -56,7 +56,7 @@ public sealed class EchoLog
             if (log.Count > 0)
             {
                 var last = log[^1];
-                if (last.tick / 30 >= tick / 30) return false;
+                if (last.tick / SimConstants.SimulationTickHz >= tick / SimConstants.SimulationTickHz) return false;
             }
             log.Add((tick, at, heading));
             var expire = tick - 18_000;

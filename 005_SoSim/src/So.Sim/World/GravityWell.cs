@@ -119,7 +119,7 @@ public sealed record GravityWell(Vec2 Centre, double HorizonRadius, double Stren
         int current = JetAngle(tick);
         int inbound = So.Sim.FixedAngle.Normalize(bearing - current) % 32768;
         int slack = Math.Max(0, inbound - halfWidth);                 // how far the beam still has to swing onto it
-        return (double)slack * JetPeriod / 65536d / 30d;             // 30 ticks a second
+        return (double)slack * JetPeriod / 65536d / SimConstants.SimulationTickHz;             // 30 ticks a second
     }
 
     public static int BearingOf(Vec2 d) => So.Sim.FixedAngle.Normalize(
@@ -274,7 +274,7 @@ public sealed record GravityWell(Vec2 Centre, double HorizonRadius, double Stren
         if (site.Phenomenon != "micro_black_hole") return well;
         // a micro hole drifts across the whole sector
         double reach = sectorRadius + well.InfluenceRadius + site.Position.Length;
-        long period = Math.Max(30L, (long)Math.Round(2d * reach / DriftSpeed * 30d));   // 30 ticks a second
+        long period = Math.Max(30L, (long)Math.Round(2d * reach / DriftSpeed * SimConstants.SimulationTickHz));   // 30 ticks a second
         return well with
         {
             Anchor = site.Position,

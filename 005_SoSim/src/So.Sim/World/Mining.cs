@@ -75,7 +75,7 @@ public sealed partial class SectorWorld
             if (hullDps > 0)
             {
                 bool wasDestroyed = _defenses[i].IsDestroyed;
-                _defenses[i] = Damage.Apply(_defenses[i], hullDps * (1.0 / 30), 1, 1, 1);
+                _defenses[i] = Damage.Apply(_defenses[i], hullDps * (1.0 / SimConstants.SimulationTickHz), 1, 1, 1);
                 if (tidal > 0 && (hazard.IsNone || hazard.Tidal > 0) && !wasDestroyed && _defenses[i].IsDestroyed)
                     _wellLosses.Add(new ShipId(_ids[i]));
             }
@@ -84,7 +84,7 @@ public sealed partial class SectorWorld
                 : hazard.IsNone ? well.DiskShieldDpsAt(distance)
                 : well.DiskShieldDpsAt(distance) * hazard.Heat * hazard.DiskHeat * hazard.Shield;
             if (shieldDps > 0)
-                _defenses[i] = Damage.Apply(_defenses[i], shieldDps * (1.0 / 30), 1, 0, 0);
+                _defenses[i] = Damage.Apply(_defenses[i], shieldDps * (1.0 / SimConstants.SimulationTickHz), 1, 0, 0);
         }
     }
 
@@ -152,7 +152,7 @@ public sealed partial class SectorWorld
         double dps = StarBody.DpsOf(_stars, _states[i].Position, OrbitTick);
         if (!hazard.IsNone) dps *= hazard.Heat;
         if (dps > 0)
-            _defenses[i] = Damage.Apply(_defenses[i], dps * (1.0 / 30), 1, 1, 1);
+            _defenses[i] = Damage.Apply(_defenses[i], dps * (1.0 / SimConstants.SimulationTickHz), 1, 1, 1);
     }
 
     void Recover(int i, bool hit)
@@ -216,7 +216,7 @@ public sealed partial class SectorWorld
 
     public void AddHangingBolt(Vec2 at, Vec2 velocity, int ticks, double damage)
     {
-        var stats = new DriverStats(damage, 0, velocity.Length, velocity.Length * ticks * (1.0 / 30), 1, 1, 1)
+        var stats = new DriverStats(damage, 0, velocity.Length, velocity.Length * ticks * (1.0 / SimConstants.SimulationTickHz), 1, 1, 1)
         {
             Kind = ShotKind.Bolt,
         };
@@ -383,7 +383,7 @@ public sealed partial class SectorWorld
                 if (_streamDry.Count > 0 && _streamDry.Contains(_ids[i])) continue;
                 BurnStreamFuel(_ids[i], beam.FuelJumpsPerSecond);
             }
-            Strike(victim, _ids[i], fit.WeaponScaled(beam.Dps * (1.0 / 30)) * output, beam.VsShield, beam.VsArmour, beam.VsHull,
+            Strike(victim, _ids[i], fit.WeaponScaled(beam.Dps * (1.0 / SimConstants.SimulationTickHz)) * output, beam.VsShield, beam.VsArmour, beam.VsHull,
                 default(ShotKind), true, 0, false, beam.PastShields, beam.CorrodeTicks, beam.FeedShare);
             if (beam.BurnDps > 0) Ignite(victim, _ids[i], beam);
             if (beam.MarkTicks > 0) Mark(victim, _ids[i], beam.MarkTicks);
@@ -553,7 +553,7 @@ public sealed partial class SectorWorld
             Projectile shot = _projectiles[s];
             if (_shotsGone is { Count: > 0 } && _shotsGone.Contains(shot.Id)) continue;
             if (shot.Target != 0) shot = Steer(shot);
-            Vec2 step = shot.Velocity * (1.0 / 30);
+            Vec2 step = shot.Velocity * (1.0 / SimConstants.SimulationTickHz);
             if (InProtectedZone(shot.Position + step)) continue;
 
             if (shot.Kind == ShotKind.Mine)
@@ -599,7 +599,7 @@ public sealed partial class SectorWorld
                 if (shot.Driver.Push > 0) Push(hit, shot);
                 if (shot.Driver.FalloffFrom > 0)
                 {
-                    double flown = (shot.Driver.LifeTicks - shot.TicksLeft + 1) * shot.Driver.Speed * (1.0 / 30);
+                    double flown = (shot.Driver.LifeTicks - shot.TicksLeft + 1) * shot.Driver.Speed * (1.0 / SimConstants.SimulationTickHz);
                     Strike(hit, shot.Owner, shot.Driver with { Damage = shot.Driver.Damage * shot.Driver.Falloff(flown) }, shot.OreBuster);
                 }
                 else

@@ -650,7 +650,7 @@ public sealed partial class SectorWorld
         {
             return false;
         }
-        double budget = FixedAngle.ToDegrees(d.TurnPerTick) * 30;
+        double budget = FixedAngle.ToDegrees(d.TurnPerTick) * SimConstants.SimulationTickHz;
         return _fits[t].Stats.TurnRateDegrees(_states[t].CargoMass) > GuidedTurnHold * budget;
     }
 
@@ -914,7 +914,7 @@ public sealed partial class SectorWorld
             return false;
         }
         double laserMult = _env.Length > i && _env[i].Lasers != 1.0 ? _env[i].Lasers : 1;
-        QueueBeamOnRock(i, a, fit.Lasers[k], fit.WeaponScaled(b.Dps * (1.0 / 30)) * laserMult);
+        QueueBeamOnRock(i, a, fit.Lasers[k], fit.WeaponScaled(b.Dps * (1.0 / SimConstants.SimulationTickHz)) * laserMult);
         _beaming[i] = true;
         _quiet[i] = 0; // a mining beam resets the re-run cadence
         return true;

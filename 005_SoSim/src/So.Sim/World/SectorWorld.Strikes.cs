@@ -257,14 +257,14 @@ public sealed partial class SectorWorld
     {
         uint id = _ids[victim];
         if (_defenses[victim].IsDestroyed || _pilots[victim].Docked || _invulnerable.Contains(id)) return;
-        _burning[id] = new Burn(Tick + Math.Max(1, beam.BurnTicks), beam.BurnDps * (1.0 / 30), by);
+        _burning[id] = new Burn(Tick + Math.Max(1, beam.BurnTicks), beam.BurnDps * (1.0 / SimConstants.SimulationTickHz), by);
     }
 
     /// <summary>A stream weapon draws on the jump fuel: a tick's worth of its rate; a ship that has
     /// drawn its tank's jumps dry cannot stream again.</summary>
     private void BurnStreamFuel(uint id, double jumpsPerSecond)
     {
-        double spent = _streamFuel.GetValueOrDefault(id) + jumpsPerSecond * (1.0 / 30);
+        double spent = _streamFuel.GetValueOrDefault(id) + jumpsPerSecond * (1.0 / SimConstants.SimulationTickHz);
         _streamFuel[id] = spent;
         int i = IndexOfShip(id);
         if (i >= 0 && spent >= _fits[i].Jumps) _streamDry.Add(id);
@@ -360,7 +360,7 @@ public sealed partial class SectorWorld
             if (_defenses[i].IsDestroyed || _pilots[i].Docked) continue;
             var fit = _fits[i];
             if (fit.MenderRate > 0 && _quiet[i] >= MenderQuietTicks)
-                _defenses[i] = _defenses[i] with { Hull = Math.Min(_defenseStats[i].HullMax, _defenses[i].Hull + fit.MenderRate * (1.0 / 30)) };
+                _defenses[i] = _defenses[i] with { Hull = Math.Min(_defenseStats[i].HullMax, _defenses[i].Hull + fit.MenderRate * (1.0 / SimConstants.SimulationTickHz)) };
             if (fit.RepairBeams.Count == 0 || _targets[i] == 0) continue;
             int t = IndexOfShip(_targets[i]);
             if (t < 0 || t == i || _defenses[t].IsDestroyed || !Friendly(id, _ids[t])) continue;
@@ -368,7 +368,7 @@ public sealed partial class SectorWorld
             {
                 var stats = beam.Module.RepairBeam;
                 if (stats is null || (_states[t].Position - beam.Mount.At(_states[i])).Length > stats.Range) continue;
-                double points = fit.Scaled(stats.PointsPerSecond) * (1.0 / 30);
+                double points = fit.Scaled(stats.PointsPerSecond) * (1.0 / SimConstants.SimulationTickHz);
                 var d = _defenses[t];
                 var s = _defenseStats[t];
                 double plates = Math.Min(points, s.ArmourMax - d.Armour);

@@ -168,8 +168,8 @@ public sealed partial class SectorWorld
         var env = _env[i];
         double shield = env.ShieldDpsFor(hazard);
         double hull = env.RadDpsFor(hazard) + env.CorrodeDpsFor(hazard) + env.HeatDpsFor(hazard) + AmbientRadAt(_states[i].Position);
-        if (shield > 0) _defenses[i] = Damage.Apply(_defenses[i], shield * (1.0 / 30), 1, 0, 0);
-        if (hull > 0) _defenses[i] = Damage.Apply(_defenses[i], hull * (1.0 / 30), 0, 1, 1);
+        if (shield > 0) _defenses[i] = Damage.Apply(_defenses[i], shield * (1.0 / SimConstants.SimulationTickHz), 1, 0, 0);
+        if (hull > 0) _defenses[i] = Damage.Apply(_defenses[i], hull * (1.0 / SimConstants.SimulationTickHz), 0, 1, 1);
     }
 
     /// <summary>A ship's guns, beams, drill and counters for the tick: cooldowns and charges run
@@ -295,7 +295,7 @@ public sealed partial class SectorWorld
                     continue;
                 }
                 int craft = pd.DroneDps > 0 ? NearestCraft(i, pd.Range) : -1;
-                if (craft >= 0) Strike(craft, id, pd.DroneDps * (1.0 / 30), 1, 1, 1, default, true);
+                if (craft >= 0) Strike(craft, id, pd.DroneDps * (1.0 / SimConstants.SimulationTickHz), 1, 1, 1, default, true);
             }
             if (removed is not null) _projectiles.RemoveAll(p => removed.Contains(p.Id));
         }

@@ -76,11 +76,11 @@ public sealed partial class SectorWorld
                 hulk = hulk with { Velocity = hulk.Velocity + pull, TowedBy = id, TicksLeft = HulkLifeTicks };
                 _towing.Add(id);
                 _towCount[id] = _towCount.GetValueOrDefault(id) + 1;
-                _towLead.TryAdd(id, (hulk.Position + hulk.Velocity * (1.0 / 30), hulk.Radius));
+                _towLead.TryAdd(id, (hulk.Position + hulk.Velocity * (1.0 / SimConstants.SimulationTickHz), hulk.Radius));
             } else {
                 hulk = hulk with { TowedBy = 0, Velocity = hulk.Velocity * 0.995, TicksLeft = hulk.TicksLeft - 1 };
             }
-            hulk = hulk with { Position = hulk.Position + hulk.Velocity * (1.0 / 30) };
+            hulk = hulk with { Position = hulk.Position + hulk.Velocity * (1.0 / SimConstants.SimulationTickHz) };
             if (hulk.TicksLeft > 0) {
                 _hulks[kept++] = hulk;
             }

@@ -68,7 +68,7 @@ public static class Signals
         if (!s.Phenomena.Contains("repeating_signal"))
             return null;
         var rng = new SplitMix(SplitMix.Mix(Salt, s.Id));
-        var cycle = (MinCycleMinutes + (long)Math.Floor((MaxCycleMinutes - MinCycleMinutes + 1) * rng.NextDouble())) * 60L * 30L;
+        var cycle = (MinCycleMinutes + (long)Math.Floor((MaxCycleMinutes - MinCycleMinutes + 1) * rng.NextDouble())) * 60L * SimConstants.SimulationTickHz;
         var phase = (long)Math.Floor(cycle * rng.NextDouble());
         var roll = rng.NextDouble();
         var source =
@@ -76,6 +76,6 @@ public static class Signals
             : roll < 0.65 ? SignalSource.Wreck
             : SignalSource.Living;
         var seed = (uint)(rng.Next() & 0xFF_FF_FF_FF);
-        return new SignalSite(s.Id, SpaceFields.ClearPoint(s, 800, seed), cycle, PulseSeconds * 30, phase, source, seed);
+        return new SignalSite(s.Id, SpaceFields.ClearPoint(s, 800, seed), cycle, PulseSeconds * SimConstants.SimulationTickHz, phase, source, seed);
     }
 }

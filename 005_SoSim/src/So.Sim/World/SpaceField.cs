@@ -145,7 +145,7 @@ public sealed record SpaceField(string Phenomenon, FieldKind Kind, Vec2 Centre, 
             cycle--;
         }
         var distance = Kind == FieldKind.IonStorm ? 2 * (Radius + Length) : Radius - ShellStart;
-        var duration = Math.Min(Period, (long)Math.Ceiling(distance / Speed * 30));
+        var duration = Math.Min(Period, (long)Math.Ceiling(distance / Speed * SimConstants.SimulationTickHz));
         return (cycle, offset, duration);
     }
 
@@ -162,7 +162,7 @@ public sealed record SpaceField(string Phenomenon, FieldKind Kind, Vec2 Centre, 
         var (cycle, offset, duration) = CycleAt(tick);
         if (offset >= duration)
             return null;
-        return (StormDirection(cycle), -Radius - Length + Speed * offset / 30);
+        return (StormDirection(cycle), -Radius - Length + Speed * offset / SimConstants.SimulationTickHz);
     }
 
     public (long Start, long End, Vec2 Direction) Forecast(long tick)
@@ -180,7 +180,7 @@ public sealed record SpaceField(string Phenomenon, FieldKind Kind, Vec2 Centre, 
             return null;
         var (_, offset, duration) = CycleAt(tick);
         if (offset < duration)
-            return ShellStart + Speed * offset / 30;
+            return ShellStart + Speed * offset / SimConstants.SimulationTickHz;
         return null;
     }
 
@@ -222,7 +222,7 @@ public sealed record SpaceField(string Phenomenon, FieldKind Kind, Vec2 Centre, 
         var bearing = GravityWell.BearingOf(d);
         var halfAngle = (int)((HalfWidth + Spread * distance) / distance * 65536 / (2 * Math.PI));
         var behind = FixedAngle.Normalize(bearing - BeamAngle(tick)) % 32768;
-        return (double)Math.Max(0, behind - halfAngle) * Period / 65536 / 30;
+        return (double)Math.Max(0, behind - halfAngle) * Period / 65536 / SimConstants.SimulationTickHz;
     }
 
     public long CycleOf(long tick)
@@ -236,7 +236,7 @@ public sealed record SpaceField(string Phenomenon, FieldKind Kind, Vec2 Centre, 
     public long EventTicks =>
         Kind != FieldKind.Flare
             ? Active
-            : (long)Math.Ceiling((Radius - Length) / Math.Max(1, Speed) * 30);
+            : (long)Math.Ceiling((Radius - Length) / Math.Max(1, Speed) * SimConstants.SimulationTickHz);
 
     long EventStart(long cycle) => cycle * Period + Period - EventTicks;
 
@@ -257,7 +257,7 @@ public sealed record SpaceField(string Phenomenon, FieldKind Kind, Vec2 Centre, 
         var (_, start, end) = EventForecast(tick);
         if (tick < start || tick >= end)
             return null;
-        return Length + Speed * (tick - start) / 30;
+        return Length + Speed * (tick - start) / SimConstants.SimulationTickHz;
     }
 
     public bool GiantFlaring(long tick)

@@ -150,7 +150,7 @@ public static partial class SpaceFields
                     { Period = (6L + (long)(rng.NextDouble() * 6d)) * min, Edge = 0 };
             case "echo_field":
                 return new SpaceField(id, FieldKind.Replay, Place(s, placed, 3200, ref rng), 3200, seed)
-                    { Period = (60L + (long)(rng.NextDouble() * 60d)) * 30L, Edge = 600 };
+                    { Period = (60L + (long)(rng.NextDouble() * 60d)) * SimConstants.SimulationTickHz, Edge = 600 };
             case "singing_glass":
                 return new SpaceField(id, FieldKind.Echo, Place(s, placed, 3000, ref rng), 3000, seed) { Edge = 700, Dps = 3d, Count = 5 };
             case "sentient_nebula":
@@ -178,21 +178,21 @@ public static partial class SpaceFields
                 return new SpaceField(id, FieldKind.Beam, Vec2.Zero, sector * 0.85, seed)
                     { Length = 300, HalfWidth = 40, Spread = 0.012,
                       Dps = 45, Edge = 0,
-                      Period = (60L + (long)(rng.NextDouble() * 60d)) * 30L, Phase = rng.NextAngle() };
+                      Period = (60L + (long)(rng.NextDouble() * 60d)) * SimConstants.SimulationTickHz, Phase = rng.NextAngle() };
             case "microquasar":
                 return new SpaceField(id, FieldKind.Beam, Vec2.Zero, sector * 0.9, seed)
                     { Length = 1500, HalfWidth = 150, Spread = 0.03,
                       Dps = 70, Edge = 0,
-                      Period = (15L + (long)(rng.NextDouble() * 10d)) * 60L * 30L, Phase = rng.NextAngle() };
+                      Period = (15L + (long)(rng.NextDouble() * 10d)) * 60L * SimConstants.SimulationTickHz, Phase = rng.NextAngle() };
             case "magnetar":
                 return new SpaceField(id, FieldKind.Magnetar, Vec2.Zero, s.StarKeepOut + 2500, seed)
                     { Length = sector, Dps = 6, Edge = 1500,
-                      Period = (120L + (long)(rng.NextDouble() * 120d)) * 60L * 30L, Warning = 18000, Active = 1200 };
+                      Period = (120L + (long)(rng.NextDouble() * 120d)) * 60L * SimConstants.SimulationTickHz, Warning = 18000, Active = 1200 };
             case "flare_star":
                 // The burst rides a window; between bursts the field is quiet.
                 return new SpaceField(id, FieldKind.Flare, Vec2.Zero, sector, seed)
                     { Length = StarBody.BaseRadius(s.Star), Speed = 350, HalfWidth = 1200, Dps = 2.5, Edge = 0,
-                      Period = (25L + (long)(rng.NextDouble() * 20d)) * 60L * 30L, Warning = 2700 };
+                      Period = (25L + (long)(rng.NextDouble() * 20d)) * 60L * SimConstants.SimulationTickHz, Warning = 2700 };
             case "radiation_belt":
             {
                 // The largest planet hosts the belt.

@@ -77,7 +77,7 @@ public static partial class SpaceFields
                     double along = System.Math.Clamp(sector * 0.55, s.StarKeepOut + 6000,
                         System.Math.Max(s.StarKeepOut + 6000, sector - 9000));
                     int a = rng.NextAngle();
-                    long period = (long)(6d + rng.NextDouble() * 4d) * 3600L * 30L;
+                    long period = (long)(6d + rng.NextDouble() * 4d) * 3600L * SimConstants.SimulationTickHz;
                     placed.Add(new SpaceField(ph, FieldKind.CometTail, new Vec2(FixedAngle.Cos(a), FixedAngle.Sin(a)) * along, 7000, seed)
                     {
                         Period = period, Edge = 900,
@@ -89,7 +89,7 @@ public static partial class SpaceFields
                     placed.Add(new SpaceField(ph, FieldKind.IonStorm, Vec2.Zero, sector, seed)
                     {
                         Length = 2000, Speed = 40,
-                        Period = (45L + (long)(rng.NextDouble() * 30d)) * 60L * 30L,
+                        Period = (45L + (long)(rng.NextDouble() * 30d)) * 60L * SimConstants.SimulationTickHz,
                         Edge = 4000,
                     });
                     break;

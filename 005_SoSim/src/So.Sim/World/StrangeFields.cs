@@ -24,7 +24,7 @@ internal static class StrangeFields
 				int a = r.NextAngle();
 				list.Add(new("comet_tail", FieldKind.CometTail, new Vec2(FixedAngle.Cos(a), FixedAngle.Sin(a)) * dist, Math.Round(3000 + 2000 * r.NextDouble()), (uint)(r.Next() & 0xFFFFFFFF))
 				{
-					Period = (long)(6 + 4 * r.NextDouble()) * 3600 * 30, Edge = 900,
+					Period = (long)(6 + 4 * r.NextDouble()) * 3600 * SimConstants.SimulationTickHz, Edge = 900,
 				});
 			}
 			return;

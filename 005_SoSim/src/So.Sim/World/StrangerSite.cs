@@ -43,7 +43,7 @@ public sealed record Stranger(
     public double LengthMetres => 180 + Seed % 241;
 
     /// <summary>Off-axis 3-9 minutes at 30 ticks/s; gone from the presence display before it reappears (R14).</summary>
-    public long TumbleTicks => (3 + (Seed / 7) % 7) * 60L * 30;
+    public long TumbleTicks => (3 + (Seed / 7) % 7) * 60L * SimConstants.SimulationTickHz;
 
     /// <summary>The 5-digit designation, the daemon's sibling (R08b).</summary>
     public int Number => (int)(((long)Line * 100003 + Cycle) % 30000);

@@ -66,7 +66,7 @@ public static class SystemEdge
         // What remains outward at the boundary is shed, more the deeper in the band.
         double radial = after.X * outward.X + after.Y * outward.Y;
         if (radial > 0)
-            after -= outward * (radial * Math.Min(1, Drag * Math.Min(deep, 4) * (1.0 / 30)));
+            after -= outward * (radial * Math.Min(1, Drag * Math.Min(deep, 4) * (1.0 / SimConstants.SimulationTickHz)));
         return after;
     }
 

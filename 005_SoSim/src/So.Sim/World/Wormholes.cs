@@ -108,7 +108,7 @@ public static class Wormholes
         var sysA = g.Find(b);
         var sysB = g.Find(c2);
         if (sysA is null || sysB is null) return null;
-        var opens = c * CycleTicks + (long)(rng.NextDouble() * 3_600.0 * 30.0);
+        var opens = c * CycleTicks + (long)(rng.NextDouble() * 3_600.0 * SimConstants.SimulationTickHz);
         var life = MinLifeTicks + (long)(rng.NextDouble() * (MaxLifeTicks - MinLifeTicks));
         var scatterSeed = rng.Next();
         return new Throat(l, c, b, SpaceFields.ClearPoint(sysA, 1500.0, scatterSeed),
