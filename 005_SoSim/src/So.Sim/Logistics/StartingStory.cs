@@ -149,6 +149,6 @@ public static class StartingStory
 	public static (Vec2 Position, int Heading) StartPoint(Vec2 gate)
 	{
 		Vec2 vec = ((!(gate.Length < 1E-06)) ? (gate * (-1.0 / gate.Length)) : new Vec2(0.0, -1.0));
-		return (Position: gate + vec * 2000.0, Heading: FixedAngle.HeadingOf(vec.X, vec.Y));
+		return (Position: gate + vec * StartMetres, Heading: FixedAngle.HeadingOf(vec.X, vec.Y));
 	}
 }
