@@ -241,12 +241,12 @@ public static class Overwinter
 
     public static TableState Walk(IEnumerable<(int Step, int Keep)> choices, int absence = 0)
     {
-        var alive = Enumerable.Range(0, 9).ToList();
+        var alive = Enumerable.Range(0, Chairs).ToList();
         var gone  = new List<int>();
 
         int? Take(int? wanted)
         {
-            if (alive.Count <= 3) return null;
+            if (alive.Count <= Floor) return null;
             var seat = wanted is { } w && alive.Contains(w) ? w : FallbackOrder.First(alive.Contains);
             alive.Remove(seat);
             gone.Add(seat);

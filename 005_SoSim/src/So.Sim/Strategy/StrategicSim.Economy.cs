@@ -111,7 +111,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             if (works >= 2) _ports[owner]++;
             if (works >= 3) _yards[owner]++;
 
-            double value = CivEconomy.ValueFor(in fit, in yield) * 12.25 * Config.MintScale * Weight(s);
+            double value = CivEconomy.ValueFor(in fit, in yield) * CivEconomy.MintPerValue * Config.MintScale * Weight(s);
             int maxWorks = s == civ.Capital || Map.Richness[s] >= 0.8 ? 4 : 3;
             if (works < maxWorks)
             {
@@ -145,7 +145,7 @@ public sealed partial class StrategicSim : ITrafficPurse
                 double value = 0.0;
                 for (int g = 0; g < groups; g++)
                     value += _prod[civ.Id * groups + g] * staffed * CivEconomy.UnitValue[g];
-                total += value * 12.25 * (civ.Tax / 0.2);
+                total += value * CivEconomy.MintPerValue * (civ.Tax / 0.2);
             }
             if (total > 0.0) mintDial = Math.Clamp(Config.MintTarget * Map.Count / total, 0.5, 2.0);
         }
@@ -168,7 +168,7 @@ public sealed partial class StrategicSim : ITrafficPurse
                 _prod[row + g] *= staffed;
                 value += _prod[row + g] * CivEconomy.UnitValue[g];
             }
-            double mint = value * 12.25 * Config.MintScale * mintDial * (civ.Tax / 0.2);
+            double mint = value * CivEconomy.MintPerValue * Config.MintScale * mintDial * (civ.Tax / 0.2);
             _mintDay[id] = mint;
             Mint(civ, (long)(mint * perTick));
             for (int g = 0; g < groups; g++) stock[g] += _prod[row + g] * perTick;
@@ -223,7 +223,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             civ.Tax += (0.2 - civ.Tax) * 0.002;
             var persona = civ.Personality ?? new CivPersonality();
             civ.Expansion = Math.Clamp(0.8 * civ.Population / popCap + Math.Min(0.3, civ.Treasury / 980000.0) + 0.2 * (persona.Expand - 1.0), 0.0, 1.5);
-            double treasuryCap = 30.0 * mint;
+            double treasuryCap = CivEconomy.TreasuryCapDays * mint;
             if (civ.Treasury > treasuryCap) Burn(civ, civ.Treasury - (long)treasuryCap);
 
             civ.Prices ??= new double[groups];
@@ -355,7 +355,7 @@ public sealed partial class StrategicSim : ITrafficPurse
         foreach (int nb in Map.Neighbours[target])
             if (State.Systems[nb].Owner == c.Id && _dist[nb] + 1 < hops) hops = _dist[nb] + 1;
         double mint = _mintDay[c.Id];
-        double gain = SettleValue(c, target) * CivEconomy.WorksOutput[1] * 12.25 * Config.MintScale;
+        double gain = SettleValue(c, target) * CivEconomy.WorksOutput[1] * CivEconomy.MintPerValue * Config.MintScale;
         double cost = 3675.0 * (1.0 + 0.15 * hops);
         double slack = Math.Max(0.0, expand - 1.0) * 0.6 * mint;
         return mint + gain - upkeep - cost >= -slack;
@@ -390,7 +390,7 @@ public sealed partial class StrategicSim : ITrafficPurse
             double surplus = seller.Stock[g] - NeedOf(seller, g);
             if (surplus <= 0.0) continue;
             double wanted = 1.5 * NeedOf(buyer, g) - buyer.Stock[g];
-            double worth = CivEconomy.UnitValue[g] * 12.25;
+            double worth = CivEconomy.UnitValue[g] * CivEconomy.MintPerValue;
             if (wanted <= 0.0 && (buyer.Personality?.Trade ?? 1.0) >= 1.2 && low <= 0.85 * worth)
                 wanted = (0.2 * buyer.Treasury - HeldForResale(buyer)) / low;
             if (wanted <= 0.0) continue;
@@ -410,7 +410,7 @@ public sealed partial class StrategicSim : ITrafficPurse
     {
         double held = 0.0;
         for (int g = 0; g < 5; g++)
-            held += Math.Max(0.0, c.Stock[g] - NeedOf(c, g)) * CivEconomy.UnitValue[g] * 12.25;
+            held += Math.Max(0.0, c.Stock[g] - NeedOf(c, g)) * CivEconomy.UnitValue[g] * CivEconomy.MintPerValue;
         return held;
     }
 

@@ -308,9 +308,9 @@ public sealed partial class StrategicSim : ITrafficPurse
         {
             var o = systems[i].Owner;
             if (o >= 0 && fresh[o])
-                mint[o] += SettleValue(State.Civs[o], i) * CivEconomy.WorksOutput[systems[i].Works] * 12.25 * Config.MintScale * Weight(i);
+                mint[o] += SettleValue(State.Civs[o], i) * CivEconomy.WorksOutput[systems[i].Works] * CivEconomy.MintPerValue * Config.MintScale * Weight(i);
         }
-        foreach (var c in State.Civs) if (fresh[c.Id]) StartEconomy(c, c.Alive ? (long)(30 * mint[c.Id]) : 0);
+        foreach (var c in State.Civs) if (fresh[c.Id]) StartEconomy(c, c.Alive ? (long)(CivEconomy.OpeningDays * mint[c.Id]) : 0);
     }
 
     void StartEconomy(Civ c, long treasury)
