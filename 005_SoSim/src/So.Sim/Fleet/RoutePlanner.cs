@@ -147,8 +147,7 @@ public static class RoutePlanner
         if (id >= g.Systems.Count)
             return g.Frontier.Node(id) is { } node ? node.Security
                 : g.RegionOf(id)?.Find(id)?.Security is { } position ? position : 1;
-        var system = g.Systems[(int)id];
-        return system.Security;
+        return g.Systems[(int)id].Security;
     }
 
     /// <summary>Plans a route honouring gates and tank range. Deterministic.</summary>

@@ -113,8 +113,7 @@ public static class StarForts
     /// size's damage cap per second over <paramref name="seconds"/>.</summary>
     public static double Take(DefenceUnit layer, double damage, double seconds = 1)
     {
-        var soak = Math.Min(layer.Hp, Math.Min(damage, Def((FortSize)layer.Tier).DamageCap * Math.Max(0, seconds)));
-        return soak;
+        return Math.Min(layer.Hp, Math.Min(damage, Def((FortSize)layer.Tier).DamageCap * Math.Max(0, seconds)));
     }
 
     /// <summary>The crew's wage per week; zero when the hull is gone or its guns are silent.</summary>

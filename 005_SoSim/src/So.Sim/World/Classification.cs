@@ -121,14 +121,13 @@ public static class Classification
     public static SudarskyClass SudarskyOf(PlanetClass c, int band)
     {
         if (!IsHydrogenGiant(c)) return SudarskyClass.None;
-        SudarskyClass cls = band switch
+        return band switch
         {
             <= 0 => c == PlanetClass.PuffyGiant ? SudarskyClass.V : SudarskyClass.IV,
             1 => SudarskyClass.III,
             2 => SudarskyClass.II,
             _ => SudarskyClass.I,
         };
-        return cls;
     }
 
     /// Classifies one system's bodies in place: each gets its thermal band off its distance from the
