@@ -55,9 +55,9 @@ public static class FleetMonitors
     public static (int Claimable, Dictionary<int, int> ByBlock, Dictionary<string, int> BySpecies, Dictionary<int, int> ByOwnerCiv)
         Territory(StrategicSim sim)
     {
-        var byBlock = new Dictionary<int, int>();
-        var bySpecies = new Dictionary<string, int>(StringComparer.Ordinal);
         var byOwner = new Dictionary<int, int>();
+        var bySpecies = new Dictionary<string, int>(StringComparer.Ordinal);
+        var byBlock = new Dictionary<int, int>();
         int total = 0;
         for (int i = 0; i < sim.Map.Count; i++)
         {
@@ -65,14 +65,14 @@ public static class FleetMonitors
             total++;
             int civ = sim.OwnerOf(i);
             if (civ < 0) continue;
-            byBlock[civ] = byBlock.GetValueOrDefault(civ) + 1;
+            byOwner[civ] = byOwner.GetValueOrDefault(civ) + 1;
             var owner = sim.Civs[civ];
             string species = owner.Species.Length > 0 ? owner.Species : owner.SpeciesId > 0 ? $"people {owner.SpeciesId}" : $"civ {owner.Id}";
             bySpecies[species] = bySpecies.GetValueOrDefault(species) + 1;
             int block = BlocOf(sim, civ);
-            byOwner[block] = byOwner.GetValueOrDefault(block) + 1;
+            byBlock[block] = byBlock.GetValueOrDefault(block) + 1;
         }
-        return (total, byOwner, bySpecies, byBlock);
+        return (total, byBlock, bySpecies, byOwner);
     }
 
     /// <summary>The bloc a civilization counts for: up its parents until a breakaway, then whom it is aligned with.</summary>
