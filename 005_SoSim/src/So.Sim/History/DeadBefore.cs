@@ -95,8 +95,6 @@ public static class DeadBefore
                     pairs = candidates
                         .Where(s => !used.Contains(s.System) && (pass > 0 || RegionOf(s.System) >= from))
                         .ToList();
-                    if (def.Dead && pass < 2 && pairs.Count > 0 && !pairs.Any(Fallen))
-                        pairs = new List<HistorySite>();
                     if (pass < 3)
                     {
                         foreach (var taken in placed)
@@ -110,6 +108,8 @@ public static class DeadBefore
                                 .ToList();
                         }
                     }
+                    if (def.Dead && pass < 2 && pairs.Count > 0 && !pairs.Any(Fallen))
+                        pairs = new List<HistorySite>();
                 }
                 if (pairs.Count == 0)
                     break;
