@@ -55,7 +55,7 @@ public static class Conquest
             Presence p => OnPresence(h, p, rules),
             DefenceFire f => OnFire(h, f),
             UnitHp d => OnUnitHp(h, d),
-            ClaimTitle c => OnClaim(h, c),
+            ClaimTitle c => OnClaim(h, c, rules),
             AddPlatform a => OnPlatform(h, a, rules),
             RepairPlatforms r => OnRepair(h, r),
             ImperialPatrols p => OnPatrols(h, p),
@@ -155,11 +155,12 @@ public static class Conquest
         return new(next, TerritoryRefusal.None, effects);
     }
 
-    private static Result OnClaim(Holding h, ClaimTitle c)
+    private static Result OnClaim(Holding h, ClaimTitle c, ConquestRules rules)
     {
         if (h.Phase != HoldingPhase.Open) return Refuse(h, TerritoryRefusal.AlreadyHeld);
         if (!h.DefencesDown) return Refuse(h, TerritoryRefusal.DefencesUp);
-        if (h.Occupier != Holder.Player(c.By)) return Refuse(h, TerritoryRefusal.NotPresent);
+        var need = c.Occupy > 0d && double.IsFinite(c.Occupy) ? c.Occupy : rules.OccupySeconds;
+        if (h.Occupier != Holder.Player(c.By) || h.Occupied < need) return Refuse(h, TerritoryRefusal.NotPresent);
         return Hold(h, Holder.Player(c.By), Array.Empty<DefenceUnit>());
     }
 

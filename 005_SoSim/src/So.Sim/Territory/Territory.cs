@@ -3,7 +3,7 @@ using So.Catalog;
 namespace So.Sim.Territory;
 
 public sealed record UnitHp(int Unit, double Hp) : TerritoryEvent;
-public sealed record ClaimTitle(Guid By) : TerritoryEvent;
+public sealed record ClaimTitle(Guid By, double Occupy = 0.0) : TerritoryEvent;
 public sealed record AddPlatform(Guid By, int Limit=0, DefenceUnit? Unit=null) : TerritoryEvent;
 public sealed record RepairPlatforms(double Share) : TerritoryEvent;
 public sealed record ImperialPatrols(int Alive) : TerritoryEvent;

@@ -190,6 +190,17 @@ public class FortTests
         Assert.Equal(TerritoryRefusal.WindowOpen, On(contested, new AddPlatform(A)));
         Assert.Equal(TerritoryRefusal.WindowOpen, On(contested, new DefenceFire(100)));
     }
+
+    [Fact]
+    public void AClaimWaitsForTheWholeOccupation()
+    {
+        var open = Conquest.Start(1, 3, false, true, Holder.Npc("sol"), [TerritoryRules.Picket]);
+        var down = Conquest.Apply(open, new DefenceFire(TerritoryRules.Picket.MaxHp), Rules).Next;
+        var brief = Conquest.Apply(down, new Presence(Holder.Player(A), false, 1.0 / 30), Rules).Next;
+        Assert.Equal(TerritoryRefusal.NotPresent, Conquest.Apply(brief, new ClaimTitle(A), Rules).Refusal);
+        var stayed = Conquest.Apply(brief, new Presence(Holder.Player(A), false, Rules.OccupySeconds), Rules).Next;
+        Assert.True(Conquest.Apply(stayed, new ClaimTitle(A), Rules).Accepted);
+    }
     [Fact]
     public void BayModulesFitTheirSizeAndLookAndScaleTheLayersAndGuns()
     {
