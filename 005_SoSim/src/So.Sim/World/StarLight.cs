@@ -21,6 +21,8 @@ public static class StarLight
         StarClass.K => 0.45,
         StarClass.M => 0.1,
         StarClass.Giant => 60,
+        StarClass.HotSupergiant => 100,
+        StarClass.Supergiant => 80,
         StarClass.WhiteDwarf => 0.01,
         StarClass.BrownDwarf => 0.001,
         _ => 0,

@@ -42,4 +42,15 @@ public class GalaxyTests
         var plan = RoutePlanner.Plan(g, new RouteRequest { From = 0, To = far, Lanes = [(0u, (uint)g.AllCount + 5)] });
         Assert.Equal(far, plan!.Steps[^1].System);
     }
+
+    [Fact]
+    public void ASupergiantLightsItsSystemAndWarmsItsNearOrbits()
+    {
+        var sol = GalaxyGenerator.Generate(3).Systems[0];
+        foreach (var star in new[] { StarClass.HotSupergiant, StarClass.Supergiant })
+        {
+            Assert.True(StarLight.Factor(sol with { Star = star }, default, 1, 0) > 0);
+            Assert.True(StarLight.Band(8_000, StarLight.Luminosity(star)) < StarLight.Band(8_000, StarLight.Luminosity(StarClass.G)));
+        }
+    }
 }
