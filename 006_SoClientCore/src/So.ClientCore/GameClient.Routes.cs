@@ -621,7 +621,7 @@ public sealed partial class GameClient : IDisposable, IFleetControl
         Send(new LockTargets
         {
             CommandId = Guid.NewGuid(),
-            Ships = [.. set.Take(3)],  // up to three
+            Ships = [.. set.TakeLast(Math.Min(3, LocksAllowed))],  // the newest, up to the allowance (three at most)
         });
     }
 

@@ -178,6 +178,25 @@ public sealed class FlightActionsTests : ScreenRig
     }
 
     [Fact]
+    public void ALockOnANewTargetKeepsItWithinThePilotsAllowance()
+    {
+        Fly();
+        // Three locks held and allowed: the new target takes the oldest one's place.
+        Online.Skills.SetGear([("locks", 4)]);
+        Server.Tell("Test Pilot", new LockStatus { Ships = [11, 12, 13], ReadyTicks = [0, 0, 0], Allowed = 3 });
+        Until(() => Online.Locks.Count == 3);
+        Online.Target = 14;
+        _flight.Act(HudAction.Lock, 0);
+        Assert.Equal([12u, 13u, 14u], AnsweredCommand<LockTargets>(l => l.Ships.Contains(14u)).Ships);
+
+        // One lock allowed: the new target is the one sent.
+        Online.Skills.SetGear([("locks", 2)]);
+        Online.Target = 15;
+        _flight.Act(HudAction.Lock, 0);
+        Assert.Equal([15u], AnsweredCommand<LockTargets>(l => l.Ships.Contains(15u)).Ships);
+    }
+
+    [Fact]
     public void TheTrackButtonsReachTheAudioAndABannedSongIsReportedToTheServer()
     {
         // A song in the ambient folder, as a short silent WAV the mixer plays.
