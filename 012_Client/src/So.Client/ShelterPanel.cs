@@ -140,9 +140,9 @@ internal sealed class ShelterPanel : IFullPanel
         float claimY = panel.Bottom - margin - small.LineHeight * 3 - 12 * scale
             - (view.ClaimSteel > 0 || view.Holdfast ? rowH + 4 * scale : 0);
         int rows = Math.Max(1, (int)((claimY - y) / rowH));
-        _scroll = Math.Clamp(_scroll, 0, Math.Max(0, view.Stash.Length - rows));
         if (ui.Hovered(new(x, y, cw, claimY - y)) && ui.Wheel != 0)
             _scroll -= (int)MathF.Round(ui.Wheel * 3f);
+        _scroll = Math.Clamp(_scroll, 0, Math.Max(0, view.Stash.Length - rows));
         for (int i = _scroll; i < view.Stash.Length && i < _scroll + rows; i++)
         {
             var line = view.Stash[i];

@@ -71,4 +71,19 @@ public sealed class StationScreensTests(EarthStationPilot pilot) : ScreenRig(pil
         bar.Draw(Ui, Fonts.Item1, Fonts.Item2, Fonts.Item3, online);
         Assert.Contains(Ui.Draw.TextLog!, t => t.Text == "The bar is quiet.");
     }
+
+    [Fact]
+    public void TheShelterStashAtItsTopStaysThereWhenTheWheelScrollsUp()
+    {
+        using var online = new GameClient("127.0.0.1", 9, "offline");
+        var shelter = new ShelterPanel();
+        shelter.Show(online);
+        var sheet = new ShelterView { Name = "Cave", Stash = [new CargoLine { Commodity = "Ore", Tonnes = 5 }] };
+        Ui.BeginFrame(1280, 800);
+        shelter.Draw(Ui, Fonts.Item1, Fonts.Item2, Fonts.Item3, online, sheet);
+        var take = Ui.Controls.Single(c => c.Id == "shelter.take.Ore").Rect;
+        Ui.BeginFrame(1280, 800, mouse: new(take.X + take.W / 2, take.Y + take.H / 2), wheel: 1f);
+        shelter.Draw(Ui, Fonts.Item1, Fonts.Item2, Fonts.Item3, online, sheet);
+        Assert.Contains(Ui.Draw.TextLog!, t => t.Text == "Ore");
+    }
 }
