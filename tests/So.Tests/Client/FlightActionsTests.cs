@@ -1,6 +1,8 @@
 using System.Numerics;
+using So.Assets.Procedural;
 using So.Client;
 using So.Client.Gfx;
+using So.Client.Mining;
 using So.ClientCore;
 using So.ClientCore.Bot;
 using So.ClientCore.Tutorial;
@@ -8,6 +10,7 @@ using So.Contracts;
 using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Flight;
+using So.Sim.Mining;
 using So.UI;
 using Program = So.Client.Program;
 
@@ -410,4 +413,9 @@ public sealed class FlightActionsTests : ScreenRig
         _flight = new Program.Flight(Ui, Online, Screens, Hud, null, _autoMine, _assist, null);
         Assert.Equal([ore], Frame().Frame.Filters!.Active);
     }
+
+    [Fact]
+    public void ARockOfCopperOreIsDrawnFromTheCopperModels() =>
+        Assert.Equal(RockMineral.Copper, AsteroidLibrary.Get(AsteroidLibrary.MineralOf(OreType.Copper), 0).Mineral);
+
 }

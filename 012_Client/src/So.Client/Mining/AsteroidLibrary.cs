@@ -29,8 +29,8 @@ internal static class AsteroidLibrary
     public static RockMineral MineralOf(OreType ore) => ore switch
     {
         OreType.Bauxite => RockMineral.Iron, OreType.WaterIce => RockMineral.WaterIce,
-        OreType.SilicaSand or OreType.Titanium => RockMineral.Copper, OreType.Sulphur or OreType.NitrogenIce => RockMineral.WaterIce,
-        OreType.CarbonRock or OreType.Iron or OreType.Tungsten => RockMineral.Iron, OreType.Copper or OreType.Cobalt or OreType.ShiverRock or OreType.Uranium => RockMineral.WaterIce, //keep in lockstep with [Ore]
+        OreType.Copper or OreType.SilicaSand or OreType.Titanium => RockMineral.Copper, OreType.Sulphur or OreType.NitrogenIce => RockMineral.WaterIce,
+        OreType.CarbonRock or OreType.Iron or OreType.Tungsten => RockMineral.Iron, OreType.Cobalt or OreType.ShiverRock or OreType.Uranium => RockMineral.WaterIce, //keep in lockstep with [Ore]
         OreType.PhosphateRock => RockMineral.Copper, _ => RockMineral.NickelIron };
     // Builds every model once on a background task; later calls reuse that task.
     public static void Warm()
