@@ -11,6 +11,7 @@ using So.Sim;
 using So.Sim.Fitting;
 using So.Sim.Flight;
 using So.Sim.Mining;
+using So.Sim.Net;
 using So.UI;
 using Program = So.Client.Program;
 
@@ -418,4 +419,19 @@ public sealed class FlightActionsTests : ScreenRig
     public void ARockOfCopperOreIsDrawnFromTheCopperModels() =>
         Assert.Equal(RockMineral.Copper, AsteroidLibrary.Get(AsteroidLibrary.MineralOf(OreType.Copper), 0).Mineral);
 
+    [Fact]
+    public void TheWreckCardNamesComponentsOnlyWhenTheSalvageSkillsReadSystems()
+    {
+        // A wreck beside the ship whose appraisal holds a surviving component.
+        Fly();
+        Server.Tell("Test Pilot", new WreckReport { Piece = 7, Hull = "core:hull/starter", Tier = 1, Systems = ["core:module/mass_driver_s"] });
+        Until(() => Online.Appraisal != null);
+        typeof(GameClient).GetProperty(nameof(GameClient.Scrap))!.SetValue(Online, new[] { new ScrapView(7, Online.Predicted.Position, Vec2.Zero, 5) });
+        List<string> Card() => [.. WreckReadouts.Card(Online, Online.Predicted.Position)!.Value.Lines.Select(l => l.Text)];
+
+        Online.Skills.Restore("salvage.wreck_appraisal", 1);   // reads contents, not systems
+        Assert.DoesNotContain(Card(), t => t.StartsWith("Component: ", StringComparison.Ordinal));
+        Online.Skills.Restore("salvage.wreck_appraisal", 3);
+        Assert.Contains(Card(), t => t.StartsWith("Component: ", StringComparison.Ordinal));
+    }
 }

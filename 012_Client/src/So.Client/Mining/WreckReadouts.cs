@@ -45,10 +45,10 @@ internal static class WreckReadouts
             lines.Add((Loc.T("No loose material left"), Theme.TextDim));
         if (skills.ShowsValue)
             lines.Add((Loc.F("Worth about {0:N0} cr at market", appraisal.Value), Theme.Accent));
-        foreach (var system in appraisal.Systems.Take(4))                // up to four named components
-            lines.Add((Loc.F("Component: {0}", GameClient.ItemName(system)), Theme.Accent));
         if (skills.ShowsSystems)
         {
+            foreach (var system in appraisal.Systems.Take(4))                // up to four named components
+                lines.Add((Loc.F("Component: {0}", GameClient.ItemName(system)), Theme.Accent));
             if (appraisal.Systems.Length == 0 && !appraisal.UnreadContents)
                 lines.Add((Loc.T("No whole system survived"), Theme.TextDim));
             if (appraisal.Aboard.Length != 0)
