@@ -536,7 +536,7 @@ internal sealed class SettingsPanel : IFullPanel
         if (a.EmailAvailable)
         {
             if (ui.Checkbox("settings.alert_email", new UiRect(x, ry, w, 26 * s), Loc.F("Email if no phone (max {0}/day)", Math.Max(1, a.EmailPerDay)), small, ref email))
-            { online.Alert(email ? AlertCommandCode.EmailOn : AlertCommandCode.NotifyOwn); }
+            { online.Alert(email ? AlertCommandCode.EmailOn : AlertCommandCode.EmailOff); }
         }
         else { ui.Label(small, x, ry + 4 * s, Loc.T("Alert emails: unavailable"), Theme.TextDim); }
         ry += 30 * s;

@@ -2,6 +2,7 @@ using So.Client;
 using So.Client.Gfx;
 using So.ClientCore;
 using So.ClientCore.Bot;
+using So.Contracts;
 using Program = So.Client.Program;
 using So.UI;
 
@@ -149,6 +150,21 @@ public sealed class GameScreensTests() : ScreenRig(staff: ["Staff"])
         Click("access.text.large");
         Assert.True(Title() > normal);
     }
+
+    /// <summary>The Account tab's phone alerts, as the server reported them, and the command a control sends.</summary>
+    AlertCommandCode AlertSent(string control)
+    {
+        Connect();
+        Server.Tell("Test Pilot", new AlertSettings { PushAvailable = true, PushDevices = 1, EmailAvailable = true, EmailEnabled = true, EmailPerDay = 3 });
+        Until(() => Online.AlertSettings != null);
+        Press(F10);
+        Click("settings.tab.Account");
+        Click(control);
+        return AnsweredCommand<AlertCommand>(_ => true).Code;
+    }
+
+    [Fact]
+    public void UntickingAlertEmailsTurnsThemOff() => Assert.Equal(AlertCommandCode.EmailOff, AlertSent("settings.alert_email"));
 
     [Fact]
     public void AMissingOrUnreadableSettingsFileStartsOnTheDefaults()
