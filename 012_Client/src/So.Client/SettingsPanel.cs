@@ -545,7 +545,7 @@ internal sealed class SettingsPanel : IFullPanel
         if (ui.Button("settings.alert_push_off", new UiRect(x, ry, half, 26 * s), Loc.T("Stop phone"), small, 5 * s, enabled: a.PushDevices > 0))
         { online.Alert(AlertCommandCode.PushOffAll); }
         if (ui.Button("settings.alert_stop_all", new UiRect(x + half + 6 * s, ry, half, 26 * s), Loc.T("Unsubscribe"), small, 5 * s, enabled: a.PushDevices > 0 || a.EmailEnabled))
-        { online.Alert(AlertCommandCode.EmailOff); }
+        { online.Alert(AlertCommandCode.StopAll); }
         if (a.Note.Length > 0) { ui.Label(small, x, qr.Bottom + 2 * s, a.Note.Length > 64 ? a.Note[..63] + "…" : a.Note, Theme.Warning); }
     }
 

@@ -167,6 +167,9 @@ public sealed class GameScreensTests() : ScreenRig(staff: ["Staff"])
     public void UntickingAlertEmailsTurnsThemOff() => Assert.Equal(AlertCommandCode.EmailOff, AlertSent("settings.alert_email"));
 
     [Fact]
+    public void UnsubscribeStopsEveryAlertNotOnlyTheEmails() => Assert.Equal(AlertCommandCode.StopAll, AlertSent("settings.alert_stop_all"));
+
+    [Fact]
     public void AMissingOrUnreadableSettingsFileStartsOnTheDefaults()
     {
         string path = Path.Combine(Root, "accessibility.json");
